@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using Zalmevan.Common.Extensions;
+using Zalmevan.Common.Utils;
+
+namespace Zalmevan.Office365.Constants
+{
+    public class LicenseSubscriptionNames
+    {
+        private static string config = @"{
+                    'EXCHANGE_L_STANDARD': 'Exchange Online (Plan 1)',
+                    'MCOLITE': 'Lync Online (Plan 1)',
+                    'SHAREPOINTLITE': 'SharePoint Online (Plan 1)',
+                    'OFFICE_PRO_PLUS_SUBSCRIPTION_SMBIZ': 'Office ProPlus',
+                    'EXCHANGE_S_STANDARD_MIDMARKET': 'Exchange Online (Plan 1)',
+                    'MCOSTANDARD_MIDMARKET': 'Lync Online (Plan 1)',
+                    'SHAREPOINTENTERPRISE_MIDMARKET': 'SharePoint Online (Plan 1)',
+                    'SHAREPOINTWAC': 'Office Online',
+                    'OFFICESUBSCRIPTION': 'Office ProPlus',
+                    'YAMMER_MIDSIZE': 'Yammer',
+                    'EXCHANGE_S_STANDARD': 'Exchange Online (Plan 2)',
+                    'MCOSTANDARD': 'Lync Online (Plan 2)',
+                    'SHAREPOINTENTERPRISE': 'SharePoint Online (Plan 2)',
+                    'RMS_S_ENTERPRISE': 'Azure Active Directory Rights Management',
+                    'YAMMER_ENTERPRISE': 'Yammer for the Starship Enterprise',
+                    'MCVOICECONF': 'Lync Online (Plan 3)',
+                    'EXCHANGE_S_DESKLESS': 'Exchange Online Kiosk',
+                    'SHAREPOINTDESKLESS': 'SharePoint Online Kiosk',
+                    'STANDARDPACK_STUDENT': 'Microsoft Office 365 (Plan A1) for Students',
+                    'STANDARDPACK_FACULTY': 'Microsoft Office 365 (Plan A1) for Faculty',
+                    'STANDARDWOFFPACK_FACULTY': 'Office 365 Education E1 for Faculty',
+                    'STANDARDWOFFPACK_STUDENT': 'Microsoft Office 365 (Plan A2) for Students',
+                    'STANDARDWOFFPACK_IW_STUDENT': 'Office 365 Education for Students',
+                    'STANDARDWOFFPACK_IW_FACULTY': 'Office 365 Education for Faculty',
+                    'EOP_ENTERPRISE_FACULTY': 'Exchange Online Protection for Faculty',
+                    'EXCHANGESTANDARD_STUDENT': 'Exchange Online (Plan 1) for Students',
+                    'OFFICESUBSCRIPTION_STUDENT': 'Office ProPlus Student Benefit',
+                    'STANDARDPACK_GOV': 'Microsoft Office 365 (Plan G1) for Government',
+                    'STANDARDWOFFPACK_GOV': 'Microsoft Office 365 (Plan G2) for Government',
+                    'ENTERPRISEPACK_GOV': 'Microsoft Office 365 (Plan G3) for Government',
+                    'ENTERPRISEWITHSCAL_GOV': 'Microsoft Office 365 (Plan G4) for Government',
+                    'DESKLESSPACK_GOV': 'Microsoft Office 365 (Plan K1) for Government',
+                    'ESKLESSWOFFPACK_GOV': 'Microsoft Office 365 (Plan K2) for Government',
+                    'EXCHANGESTANDARD_GOV': 'Microsoft Office 365 Exchange Online (Plan 1) only for Government',
+                    'EXCHANGEENTERPRISE_GOV': 'Microsoft Office 365 Exchange Online (Plan 2) only for Government',
+                    'SHAREPOINTDESKLESS_GOV': 'SharePoint Online Kiosk',
+                    'EXCHANGE_S_DESKLESS_GOV': 'Exchange Kiosk',
+                    'RMS_S_ENTERPRISE_GOV': 'Windows Azure Active Directory Rights Management',
+                    'OFFICESUBSCRIPTION_GOV': 'Office ProPlus',
+                    'MCOSTANDARD_GOV': 'Skype for Business Online (Plan 2)',
+                    'SHAREPOINTWAC_GOV': 'Office Online for Government',
+                    'SHAREPOINTENTERPRISE_GOV': 'SharePoint Plan 2G',
+                    'EXCHANGE_S_ENTERPRISE_GOV': 'Exchange Plan 2G',
+                    'EXCHANGE_S_ARCHIVE_ADDON_GOV': 'Exchange Online Archiving',
+                    'LITEPACK': 'Office 365 (Plan P1)',
+                    'STANDARDPACK': 'Microsoft Office 365 (Plan E1)',
+                    'STANDARDWOFFPACK': 'Microsoft Office 365 (Plan E2)',
+                    'DESKLESSPACK': 'Office 365 (Plan K1)',
+                    'EXCHANGEARCHIVE': 'Exchange Online Archiving',
+                    'EXCHANGETELCO': 'Exchange Online POP',
+                    'SHAREPOINTSTORAGE': 'SharePoint Online Storage',
+                    'SHAREPOINTPARTNER': 'SharePoint Online Partner Access',
+                    'PROJECTONLINE_PLAN_1': 'Project Online (Plan 1)',
+                    'PROJECTONLINE_PLAN_2': 'Project Online (Plan 2)',
+                    'PROJECT_CLIENT_SUBSCRIPTION': 'Project Pro for Office 365',
+                    'VISIO_CLIENT_SUBSCRIPTION': 'Visio Pro for Office 365',
+                    'INTUNE_A': 'Intune for Office 365',
+                    'CRMSTANDARD': 'CRM Online',
+                    'CRMTESTINSTANCE': 'CRM Test Instance',
+                    'ONEDRIVESTANDARD': 'OneDrive',
+                    'WACONEDRIVESTANDARD': 'OneDrive for Business (Plan 1)',
+                    'SQL_IS_SSIM': 'Power BI Information Services',
+                    'BI_AZURE_P1': 'Power BI Reporting and Analytics',
+                    'EOP_ENTERPRISE': 'Exchange Online Protection',
+                    'PROJECT_ESSENTIALS': 'Project Lite',
+                    'CRMIUR': 'CRM for Partners',
+                    'NBPROFESSIONALFORCRM': 'Microsoft Social Listening Professional',
+                    'AAD_PREMIUM': 'Azure Active Directory Premium',
+                    'MFA_PREMIUM': 'Azure Multi-Factor Authentication',
+                    'O365_BUSINESS': 'Office 365 Business',
+                    'O365_BUSINESS_ESSENTIALS': 'Office 365 Business Essentials',
+                    'O365_BUSINESS_PREMIUM': 'Office 365 Business Premium',
+                    'EXCHANGEDESKLESS': 'Exchange Online Kiosk',
+                    'EXCHANGESTANDARD': 'Exchange Online (Plan 1)',
+                    'EXCHANGEENTERPRISE': 'Exchange Online (Plan 2)',
+                    'ENTERPRISEPACK': 'Office 365 Enterprise E3',
+                    'ENTERPRISEWITHSCAL': 'Office 365 Enterprise E4',
+                    'ENTERPRISEPREMIUM_NOPSTNCONF': 'Office 365 Enterprise E5 without PSTN Conferencing',
+                    'WACONEDRIVEENTERPRISE': 'OneDrive for Business (Plan 2)',
+                    'POWER_BI_PRO': 'Power BI Pro',
+                    'PROJECTESSENTIALS': 'Project Lite',
+                    'PROJECTCLIENT': 'Project Pro for Office 365',
+                    'SHAREPOINTSTANDARD': 'SharePoint Online (Plan 1)',
+                    'MCOIMP': 'Skype for Business Online (Plan 1)',
+                    'VISIOCLIENT': 'Visio Pro for Office 365',
+                    'YAMMER_ENTERPRISE_STANDALONE': 'Yammer Enterprise',
+                    'LOCKBOX': 'Customer Lockbox',
+                    'EXCHANGE_ANALYTICS': 'Delve Analytics',
+                    'EQUIVIO_ANALYTICS': 'Office 365 Equivio Analytics for eDiscovery',
+                    'EXCHANGEARCHIVE_ADDON': 'Exchange Online Archiving for Exchange Online',
+                    'ATP_ENTERPRISE': 'Exchange Online Advanced Threat Protection',
+                    'MCOEV': 'Skype for Business Cloud PBX',
+                    'MCOPLUSCAL': 'Skype for Business Plus CAL',
+                    'AAD_BASIC': 'Azure Active Directory Basic',
+                    'RIGHTSMANAGEMENT': 'Azure Rights Management',
+                    'EMS': 'Enterprise Mobility Suite',
+                    'INTUNE_STORAGE': 'Intune Extra Storage',
+                    'CRMPLAN2': 'Microsoft Dynamics CRM Online Basic (Government Pricing)',
+                    'CRMPLAN1': 'Microsoft Dynamics CRM Online Essential (Government Pricing)',
+                    'CRMSTORAGE': 'Microsoft Dynamics CRM Online Additional Storage (Government Pricing)',
+                    'CRMINSTANCE': 'Microsoft Dynamics CRM Online Additional Production Instance (Government Pricing)',
+                    'NBPOSTS': 'Microsoft Social Engagement Additional 10k Posts (minimum 100 licenses) (Government Pricing)',
+                    'MS-AZR-0145P': 'Azure',
+                    
+                    'PROJECTPROFESSIONAL': 'Project Online Pro',
+                    'EXCHANGEARCHIVE': 'Exchange Online Archiving',
+                    'ADALLOM_O365': 'Office 365 Advanced Security Management',
+                    'AAD_PREMIUM_P2': 'Azure Active Directory Premium P2',
+                    'AAD_PREMIUM_P1': 'Azure Active Directory Premium P1',
+                    'DMENTERPRISE': 'Dynamics Marketing Enterprise'
+                }";
+
+        private static Dictionary<string, string> ItemsBySkuName = config.DeserializeFromJson<Dictionary<string, string>>();
+
+        public static string Get(string skuName)
+        {
+            if (ItemsBySkuName.ContainsKey(skuName))
+                return ItemsBySkuName[skuName];
+            else
+                return skuName.Replace("_", " ");
+        }
+    }
+}

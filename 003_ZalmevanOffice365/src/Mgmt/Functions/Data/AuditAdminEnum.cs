@@ -1,0 +1,44 @@
+using System;
+
+namespace Zalmevan.Office365.Mgmt.Functions.Data
+{
+    /// <summary>
+    /// Same bit layout as AuditDelegateEnum and AuditOwnerEnum, so a numeric cast between them
+    /// keeps action names. Change all three together.
+    /// </summary>
+    [Flags]
+    public enum AuditAdminEnum: long
+    {
+        /// <summary>
+        /// Zero means no audited actions.
+        /// </summary>
+        None = 0,
+        Update = 1,
+        Copy = 2,
+        Move = 4,
+        MoveToDeletedItems = 8,
+        SoftDelete = 16,
+        HardDelete = 32,
+        FolderBind = 64,
+        SendAs = 128,
+        SendOnBehalf = 256,
+        MessageBind = 512,
+        Create = 1024,
+        MailboxLogin = 2048,
+        UpdateFolderPermissions = 4096,
+        UpdateCalendarDelegation = 8192,
+        UpdateInboxRules = 16384,
+        MailItemsAccessed = 32768,
+        AddFolderPermissions = 65536,
+        RecordDelete = 131072,
+        ApplyRecord = 262144,
+        Send = 524288,
+        UpdateComplianceTag = 1048576,
+        SearchQueryInitiated = 2097152,
+        ModifyFolderPermissions = 4194304,
+        /// <summary>
+        /// 8388608 is 2^23, the highest bit in use; the long backing leaves room above it.
+        /// </summary>
+        RemoveFolderPermissions = 8388608
+    }
+}

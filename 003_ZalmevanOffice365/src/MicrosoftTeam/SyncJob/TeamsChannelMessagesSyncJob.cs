@@ -1,0 +1,231 @@
+namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
+{
+    using Zalmevan.Common.Badges;
+    using Zalmevan.Common.Constants;
+    using Zalmevan.Common.Utils;
+    using Zalmevan.Office365.MicrosoftTeam.Chat;
+    using Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation;
+    using static Zalmevan.Office365.MicrosoftTeam.Chat.ChatDatCollector;
+    using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
+    using Zalmevan.Office365.Operations.Caching.DataActivityAlerts;
+    using Zalmevan.Office365.Operations.LocalCache;
+    using Zalmevan.Office365.Operations.Reporting.AccessControl.Position;
+    using Zalmevan.Office365.Operations.Sync.Scheduling;
+    using Zalmevan.Office365.PersistentObjects;
+    using Zalmevan.ProductCore.Entity.Tracking;
+    using Zalmevan.ProductCore.Essentials.Caching;
+    using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
+    using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
+    using Newtonsoft.Json;
+    using NHibernate.Criterion;
+    using Quartz;
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Threading.Tasks;
+
+    /// <summary>
+    /// Quartz job that collects Teams channel messages per tenant and aggregates them for
+    /// analytics; each run is handed to the periodic task engine rather than doing the work itself.
+    /// </summary>
+    public class TeamsChannelMessagesSyncJob : AbstractEntitySyncJob<TeamsChannelEntity>
+    {
+        private static ITrigger trigger;
+        private static IScheduler scheduler;
+        private static string jobName = "TeamsChannelMessagesSyncJob";
+        private static string groupName = "nogroup";
+        public static string CriterionKey = "Criterion";
+        public ChatDatCollectorCache syncLevelCache = new ChatDatCollectorCache();
+        private static bool IsInitialized = false;
+        protected override int pageSize { get; set; }
+        private Stopwatch timer = Stopwatch.StartNew();
+
+        static TeamsChannelMessagesSyncJob()
+        {
+            // Runs once per type, so the schedule is registered the first time the class is
+            // touched.
+            Initialize();
+        }
+
+        public static void Initialize()
+        {
+            try
+            {
+                // The flag keeps a second call from scheduling the job twice; it is set only after
+                // scheduling succeeds, so a failed attempt can be retried.
+                if (!IsInitialized)
+                {
+                    trigger = SchedulerUtil
+                    .PrepareTrigger(periodType: PeriodType.Day, repeat: 30);
+                    scheduler = SchedulerUtil.ScheduleJob<TeamsChannelMessagesSyncJob>(jobName, groupName, trigger: trigger);
+                    // Only one instance of this task may run at a time.
+                    TaskSettings.For<TeamsChannelMessagesSyncJob>().maxConcurrentTasks = 1;
+                    Log.Info("TeamsChannelMessagesSyncJob SyncSchedule is Initialized");
+                    IsInitialized = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Scheduling errors are logged and swallowed so the static constructor does not
+                // throw a type initialization error.
+                Log.Exception(ex);
+            }
+        }
+
+        /// <summary>
+        /// Here, we are going to inject task to periodic task engin to execute the job
+        /// </summary>
+        /// <param name="context"></param>
+        public override  Task Execute(IJobExecutionContext context)
+        {
+            try
+            {
+                Log.Info($"TeamsChannelMessagesSyncJob Invoked");
+                // Tenant id 0 starts the tenant-level task, which CanStart fans out to the
+                // individual tenants.
+                TaskManager.Run<TeamsChannelMessagesSyncJob>(0);
+                return Task.CompletedTask;
+            }
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+                // A failure to hand off is returned as a faulted task instead of being thrown to
+                // Quartz.
+                return Task.FromException(ex);
+            }
+        }
+        /// <summary>
+        /// The tenant id is ignored; every tenant shares one Quartz trigger, so all get the same
+        /// next fire time.
+        /// </summary>
+        public static DateTime GetNextSyncTime(int tenantId)
+        {
+            return QuartzUtil.GetNextFireTime(scheduler, jobName, groupName);
+        }
+
+        public override Func<int, long, bool> RegisterAccessChecker()
+        {
+            return AzureSyncJob.VerifyAccess;
+        }
+
+        /// <summary>
+        /// Normalizes task info for the Teams delegation under the tenant delegation, passing
+        /// itself as the callback.
+        /// </summary>
+        public static TaskInfo Normalize(TaskInfo taskInfo, long userId, out bool isNormalized) =>
+            Normalizer(Operations.Delegation.Office365DelegationControl.Tenant.id, Operations.Delegation.Office365DelegationControl.Teams.id, taskInfo, userId, out isNormalized, Normalize);
+
+        public override Func<int, DateTime> RegisterNextScheduleTimeGetter()
+        {
+            return GetNextSyncTime;
+        }
+
+        /// <summary>
+        /// Order matters: the Graph scope check runs first, then tenant 0 fans out, then the tenant
+        /// enable check, and last the advanced reporting check. A result that is never set
+        /// successful means the task is skipped.
+        /// </summary>
+        public override TaskResult CanStart(int tenantId, Dictionary<string, object> taskData = null)
+        {
+            TaskResult taskResult = new TaskResult();
+            if (!Zalmevan.Office365.Operations.Sync.Office365SyncControl
+                    .HasAccessToRun<TeamsChannelMessagesSyncJob>(tenantId, ref taskResult
+                        , Office365.Util.MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId)))
+                return taskResult;
+            // Tenant 0 means the tenant-level run, which starts one task per tenant.
+            if (tenantId == 0)    //for tenant level
+                return Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo.Start<TeamsChannelMessagesSyncJob>(TaskContext.GetCurrent().executedBy, taskData);
+            else if (!ETService.SyncControlHasAccessToRun<TeamsChannelEntity>(Operations.Delegation.Office365DelegationControl.Tenant.id, tenantId, ref taskResult))   //check tenant is enabled or not
+                return taskResult;
+            else
+            {
+                Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo tenantInfo = ScopeInfoCache<Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo>.Get(tenantId);
+                ServiceAppInfo serviceAppInfo = ServiceApplicationInfoCache.Get(tenantInfo.TenantId, ServiceApplicationName.ZalmeVanServiceApplication);
+                // With no service application registered, advanced reporting is off. The task is
+                // skipped with a message and isSuccess left false.
+                if (serviceAppInfo == null)
+                {
+                    Log.Info($"Skipping TeamsChannelMessagesSyncJob data collection as advancedReporting not enabled for tenant {tenantInfo.TenantId}");
+                    taskResult.message = "Advanced Reporting not enabled";
+                    return taskResult;
+                }   
+                taskResult.isSuccess = true;
+                return taskResult;
+            }
+        }
+
+        public override void SyncJobStarting()
+        {
+            try
+            {
+                using (Log.LogContext.PrintLogsUsing(TeamsAnalyticsCPanel.logger.CustomLog))
+                {
+                    // With isFullSync true in taskData, full sync is prepared before any entity is
+                    // synced. A missing key counts as false, but a value that is not a bool throws
+                    // and is caught below.
+                    Log.Info($"T:{taskId} Syncjob starting..");
+                    //Preparing for the fill historical data.
+                    if (((((taskData as Dictionary<string, object>)?.ContainsKey("isFullSync")) ?? false) && ((bool)(taskData as Dictionary<string, object>)["isFullSync"])))
+                        ChatDatCollector.PrepareFullSync(taskId, (int)DataFor.Channel);
+                    // When the previous run was interrupted, its collected but unaggregated data
+                    // is aggregated first.
+                    if (TaskContext.GetCurrent().isPreviousTaskInterrupted)
+                    {
+                        // The stopwatch is started, and each aggregation starts and stops it, so
+                        // Elapsed adds up aggregation time for the whole run.
+                        timer.Start();
+                        TeamsMessageDataAggregator.AggregateData<TeamsChannelEntity>(taskId, (int)DataFor.Channel, "InterruptedSync");
+                        timer.Stop();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and do not stop the sync from going ahead.
+                Log.Exception(ex);
+            }
+        }
+
+        protected override void Sync(TeamsChannelEntity entity)
+        {
+            using (Log.LogContext.PrintLogsUsing(TeamsAnalyticsCPanel.logger.CustomLog))
+            {
+                // Collection must finish before aggregation so that this entity's new messages are
+                // included.
+                ChatDatCollector.Collect(entity, syncLevelCache);
+                timer.Start();
+                TeamsMessageDataAggregator.AggregateData<TeamsChannelEntity>(taskId, (int)DataFor.Channel, entity.GetEntitySyncingMessageFormat("-"));
+                timer.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Limits entities to the current tenant (taskId is the scope) and adds any extra
+        /// ICriterion passed in taskData under CriterionKey.
+        /// </summary>
+        protected override ICriterion Criterion()
+        {
+            var junction = Restrictions.Conjunction();
+            junction.Add(Restrictions.Eq(nameof(Entity.ScopeId), taskId));
+
+            // A value under CriterionKey that is not an ICriterion is ignored.
+            if (taskData != null && ((Dictionary<string, object>)taskData).ContainsKey(CriterionKey) && ((Dictionary<string, object>)taskData)[CriterionKey] is ICriterion)
+                junction.Add((ICriterion)((Dictionary<string, object>)taskData)[CriterionKey]);
+
+            return junction;
+        }
+
+        public override void SyncJobEnding()
+        {
+            using (Log.LogContext.PrintLogsUsing(TeamsAnalyticsCPanel.logger.CustomLog))
+            {
+                // The run is always reported as a success; per-entity errors do not change this
+                // result.
+                taskResult = new TaskResult(true, (int)SyncResult.SUCCESS);
+                Log.Info($"T:{taskId} Syncjob ending..");
+                Log.Info($"{taskId} Time taken for aggregation : {timer.Elapsed.TotalSeconds}");
+            }
+        }
+    }
+}

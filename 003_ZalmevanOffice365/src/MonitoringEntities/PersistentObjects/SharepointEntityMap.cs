@@ -1,0 +1,37 @@
+using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
+using Zalmevan.ProductCore.Entity.Tracking;
+using Zalmevan.Common.Utils;
+
+namespace Zalmevan.Office365.MonitoringEntities.PersistentObjects;
+
+public class SharepointEntityMap : EntityTrackingMapping<SharepointEntity>
+{
+    /// <summary>
+    /// Same naming rule as OneDriveEntityMap; renaming the class renames the table.
+    /// </summary>
+    public static string tableName = $"spod_analytics{nameof(SharepointEntity)}".CamelCaseToUnderscroreCase();
+
+
+    public SharepointEntityMap() : base()
+    {
+        Table(tableName);
+
+        // The site and web GUID pair forms the key, matching the fields used by the entity's
+        // equality check.
+        ComposedId(map =>
+        {
+            map.Property(x => x.siteGuid);
+            map.Property(x => x.siteWebGuid);
+        });
+
+        Property(x => x.siteId);
+        Property(x => x.siteIdString);
+        // Length 4001 exceeds 4000, so the URL column is not capped at a short string length.
+        Property(x => x.siteUrl, mapping => { mapping.Length(4001); });
+        Property(x => x.siteName);
+        Property(x => x.syncCount);
+        Property(x => x.Settings);
+        Property(x => x.doFullSync);
+        Property(x => x.id, mapping => { mapping.Length(4001); });
+    }
+}

@@ -1,0 +1,30 @@
+using Zalmevan.Common.DbDataWrappersSchema;
+using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.Configurations;
+using Zalmevan.ProductCore.Essentials.Policies.Decorators.DefaultImpl.InternalImpl;
+using Newtonsoft.Json;
+using System;
+using Zalmevan.Common.Extensions;
+using NPOI.XSSF.Streaming.Values;
+using Zalmevan.ProductCore.Essentials.Persistence;
+using Npgsql;
+using Zalmevan.ProductCore.Persistence;
+using static Zalmevan.Common.Utils.StringUtil;
+using Zalmevan.Configurations;
+using System.Runtime.CompilerServices;
+
+namespace Zalmevan.Office365.Operations.Activity.Schema
+{
+    /// <summary>
+    /// Plan assignment fields kept as public fields rather than properties, so serializers that
+    /// read only properties will skip them.
+    /// </summary>
+    public class AssignedPlan
+    {
+        public Guid SubscribedPlanId;
+        public string ServiceInstance;
+        public int CapabilityStatus;
+        public DateTime AssignedTimeStamp;
+        public Guid ServicePlanId;
+    }
+}

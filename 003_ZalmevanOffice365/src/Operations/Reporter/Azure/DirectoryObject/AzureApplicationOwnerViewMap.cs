@@ -1,0 +1,32 @@
+using Zalmevan.Common.Data;
+using Zalmevan.Common.Extensions;
+using Zalmevan.Common.Utils;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureApplicationOwner;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureGroup;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureUsers;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Office365.Configurations;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
+using Zalmevan.ProductCore.Essentials.SchedulesT;
+using Zalmevan.ProductCore.Essentials.Wrappers;
+using Zalmevan.ProductCore.Persistence.DbTypes;
+using Zalmevan.ProductCore.Persistence.Mapping;
+using HtmlAgilityPack;
+using NHibernate;
+using System.Security.Claims;
+
+namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
+{
+    /// <summary>
+    /// This holds only the view name for the owner view; no CreateView is defined in this class.
+    /// </summary>
+    public class AzureApplicationOwnerViewMap
+    {
+        /// <summary>
+        /// The name comes from the row type, so it stays the same as the name the entity's
+        /// GetTableName returns.
+        /// </summary>
+        public static string viewName = DirectoryObject.GetTableName(typeof(AzureApplicationOwnerView));
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using Zalmevan.ProductCore.Essentials.Computing;
+using Zalmevan.ProductCore.Essentials.ConfigurationManager;
+using Zalmevan.Database.Info;
+using Zalmevan.ProductCore.Essentials.Database.Helper;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Dynamic;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Enums;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Attributes;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Utility;
+using Zalmevan.ProductCore.Essentials.Database.EntityGenerator;
+using Zalmevan.ProductCore.Essentials.Database.EntityGenerator.Dynamic;
+using Zalmevan.ProductCore.Essentials.Mapping.ManyToMany;
+using NHibernate;
+using NHibernate.Mapping.ByCode;
+using NHibernate.Mapping;
+using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
+using Zalmevan.ProductCore;
+using Zalmevan.Common.Utils;
+using HtmlAgilityPack;
+using static Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
+using Zalmevan.ProductCore.Essentials.SessionManagement;
+using Zalmevan.Database.Info;
+using Zalmevan.ProductCore.Essentials.Database.Helper;
+using Zalmevan.Database.RelationMap;
+using Zalmevan.ProductCore.Essentials.Computing.Json;
+using NHibernate.SqlCommand;
+using Zalmevan.Common.Utils;
+using Zalmevan.DatabaseSchedulers;
+using Zalmevan.DefaultDatabaseProvider;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Dynamic;
+using Zalmevan.Database;
+using Zalmevan.Database.TranslatorManager.Translator.Common;
+using Zalmevan.Database.TranslatorManager.Translator.TSql.Common;
+using Zalmevan.Database.TranslatorManager.Translator.TSql;
+using Zalmevan.Database.TranslatorManager.Translator.TSql.Expression;
+using Zalmevan.Database.TranslatorManager.Expressions;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Attributes;
+using Zalmevan.ProductCore.Essentials.Database.Helper.Enums;
+using Zalmevan.Database.SPORMapping;
+using Zalmevan.Common.Cache;
+using System.Data.Common;
+using Zalmevan.ProductCore.Essentials.Database.EntityGenerator.Dynamic;
+using Zalmevan.ProductCore.Essentials.Database.EntityGenerator;
+using Zalmevan.Configurations;
+using Zalmevan.Queriers;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using Zalmevan.ProductCore.ChartBuilder.Parameters.Enum;
+using Zalmevan.ProductCore.Essentials.EntityRelation;
+using Zalmevan.ProductCore.ChartBuilder.Azure.DirectoryObject;
+
+namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
+{
+    public class UserMFARegistrationDetailViewMap
+    {
+        /// <summary>
+        /// Set once, when the class is first used, from the table name registered for
+        /// UserMFARegistrationDetailView. Code that builds SQL against the view reads this name, so
+        /// it has to match the mapped entity.
+        /// </summary>
+        public static string viewName = DirectoryObject.GetTableName(typeof(UserMFARegistrationDetailView));
+
+        /// <summary>
+        /// Returns true when the step completes and false when an exception is caught and logged.
+        /// Callers get a status back instead of an exception. partitionId defaults to -1 when no
+        /// partition is given.
+        /// </summary>
+        public static bool CreateView(long partitionId = -1)
+        {
+            try
+            {
+                return true;
+            }
+            catch (Exception ex)
+            {
+                // The exception is logged here and not rethrown, so the false return is the only
+                // sign of failure the caller gets.
+                Zalmevan.Common.Utils.Log.Exception(ex, null);
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zalmevan.Office365.SharePoint.Multi_Geo
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class AuthClient
+    {
+
+    }
+}

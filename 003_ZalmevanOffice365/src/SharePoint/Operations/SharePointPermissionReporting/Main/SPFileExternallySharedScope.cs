@@ -1,0 +1,15 @@
+using System;
+
+namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
+
+/// <summary>
+/// Self 1, AnyParent 2, Site 4 are single bits and can combine.
+/// </summary>
+[Flags]
+public enum SPFileExternallySharedScope
+{
+    None,
+    Self,
+    AnyParent,
+    Site = 4
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
+
+/// <summary>
+/// Each link type is one bit and they can combine.
+/// </summary>
+[Flags]
+public enum SPFilePermissionLinkType
+{
+    None,
+    anonymous,
+    organization,
+    users = 4
+}

@@ -1,0 +1,19 @@
+using Zalmevan.Common.Extensions;
+
+namespace Zalmevan.Common.Constants
+{
+	/// <summary>
+	/// Values follow declaration order from 0; new entries go at the end.
+	/// </summary>
+	public enum FileExtension
+	{
+		HTML,
+		PDF,
+		CSV,
+		XLS,
+		XLSX,
+		RAW,
+
+		AdvancePDF
+	}
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+
+namespace Zalmevan.Common.Utils
+{
+    public class ClassUtil
+    {
+        /// <summary>
+        /// Returns non-interface types in assemblies whose full name starts with namespaceFilter
+        /// that derive from classType, or whose base type is the same generic definition.
+        /// </summary>
+        public static IEnumerable<Type> GetInheritedClasses(Type classType, string namespaceFilter = null)
+        {
+            if (classType != null && classType.IsInterface)
+            {
+                Log.Error($"The given type : {classType} is not a class");
+                return Enumerable.Empty<Type>();
+            }
+            // Defaults to the first segment of this library's namespace, so only the product's own
+            // assemblies are searched.
+            namespaceFilter = namespaceFilter ?? typeof(InterfaceUtil).Namespace.Split('.')[0];
+            var isGenericType = classType.IsGenericType;
+
+            var genericDefinitionType = isGenericType ? classType.GetGenericTypeDefinition() : null;
+            var namespaceClassess = new List<Type>();
+            try
+            {
+                // Assemblies not yet loaded into the AppDomain are not searched.
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.FullName.StartsWith(namespaceFilter)))
+                {
+                    foreach (var type in assembly.GetTypes())
+                    {
+                        if (!type.IsInterface)
+                        {
+                            // Matching by generic definition finds subclasses of any closed form,
+                            // e.g. every Foo<T> base for Foo<>.
+                            if ((isGenericType && type.BaseType.IsGenericType && genericDefinitionType == type.BaseType.GetGenericTypeDefinition()) ||
+                                (classType.IsAssignableFrom(type) && type.FullName != classType.FullName))
+                                namespaceClassess.Add(type);
+                        }
+                    }
+                }
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                // Loader messages and fusion logs are collected here; types found before the
+                // failure are still returned.
+                StringBuilder sb = new StringBuilder();
+                foreach (Exception exSub in ex.LoaderExceptions)
+                {
+                    sb.AppendLine(exSub.Message);
+                    if (exSub is FileNotFoundException exFileNotFound)
+                    {
+                        if (!string.IsNullOrEmpty(exFileNotFound.FusionLog))
+                        {
+                            sb.AppendLine("Fusion Log:");
+                            sb.AppendLine(exFileNotFound.FusionLog);
+                        }
+                    }
+                    sb.AppendLine();
+                }
+                string errorMessage = sb.ToString();
+            }
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+            return namespaceClassess;
+        }
+    }
+}

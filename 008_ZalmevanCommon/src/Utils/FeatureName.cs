@@ -1,0 +1,12 @@
+namespace Zalmevan.Common.Utils
+{
+	/// <summary>
+	/// Values after UnKnown follow declaration order.
+	/// </summary>
+	public enum FeatureName
+	{
+		UnKnown = 0,
+		ProductSearch,
+		Tracker
+	}
+}

@@ -1,0 +1,11 @@
+namespace Zalmevan.Common.Utils
+{
+	/// <summary>
+	/// Values after UnKnown follow declaration order.
+	/// </summary>
+	public enum ProductName
+	{
+		UnKnown = 0,
+		Office365,
+	}
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace Zalmevan.Common.Utils
+{
+    public class SqlUtil
+    {
+        public static String GetEsapedQuotedString(String strValue)
+        {
+            // Doubles single quotes, e.g. O'Hara becomes 'O''Hara'; null input throws.
+            return "'" + strValue.Replace("'", "''") + "'";
+        }
+
+        public static String GetInjectionPreventedValue(object unquotedValue)
+        {
+            // Removes "--", ";" and "'" in that order; null input throws.
+            return unquotedValue.ToString().Replace("--", "").Replace(";", "").Replace("'", "");
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Net.Mail;
+
+namespace Zalmevan.Common.Utils
+{
+    public class ValidationUtil
+    {
+        public static bool IsValidEmail(string email)
+        {
+            try
+            {
+                MailAddress addr = new MailAddress(email);
+                // Rejects input that MailAddress accepts but rewrites, such as a display-name
+                // form.
+                return addr.Address == email;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}

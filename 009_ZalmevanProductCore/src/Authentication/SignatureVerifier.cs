@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
+using Zalmevan.ProductCore.Essentials.Delegation.Impersonation;
+
+namespace Zalmevan.ProductCore.Authentication;
+
+public class SignatureVerifier
+{
+    private static readonly Dictionary<string, long> signatures = new();
+    private static readonly Dictionary<string, ScopeData> scopeInfo = new();
+    private static readonly Dictionary<string, ImpersonationConfig> impersonationConfigs = new();
+    private static readonly object _lock = new();
+
+    public static string GetSignature(long profileId)
+    {
+        lock (_lock)
+        {
+            var signature = RandomUtil.GuidAsString() + RandomUtil.GuidAsString();
+            signatures.Add(signature, profileId);
+
+            DelegationContext context = DelegationContext.GetCurrentContext();
+            scopeInfo.Add(signature, context.scopeData);
+            impersonationConfigs.Add(signature, context.impersonation.isSet ? context.impersonation : null);
+            return signature;
+        }
+    }
+
+    public static bool VerifySignature(string signature, string userName = "anonymous")
+    {
+        try
+        {
+            lock (_lock)
+            {
+                if (signatures.ContainsKey(signature))
+                {
+                    var profileId = signatures[signature];
+                    var scopeInfoData = scopeInfo[signature];
+                    var impersonationConfig = impersonationConfigs[signature];
+                    signatures.Remove(signature);
+                    scopeInfo.Remove(signature);
+                    impersonationConfigs.Remove(signature);
+                    AppAuthenticator.CreateSession(profileId, scopeInfoData, impersonationConfig, false);
+                    return true;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Exception(ex, "");
+        }
+
+        return false;
+    }
+}

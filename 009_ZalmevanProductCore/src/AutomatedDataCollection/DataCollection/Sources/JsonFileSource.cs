@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using System.Linq;
+
+namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources
+{
+    public class JsonFileSource: BaseSource
+    {
+        public override IEnumerable<Dictionary<string, string>> GetData()
+        {
+            return Enumerable.Empty<Dictionary<string, string>>();
+        }
+
+        public void ProcessData(string rawData, ViewInfo viewInfo)
+        {
+            JArray jarray = JArray.Parse(rawData);
+            JObject first = (JObject)(jarray.ElementAt(0));
+            foreach (var firstEntry in first.Properties())
+            {
+                string propertyName = ToValidVariableName(firstEntry.Name);
+                propertyNames_To_PropertyTypes.Add(propertyName, "");
+                propertyNames.Add(propertyName);
+            }
+
+            foreach (var obj in jarray)
+            {
+                List<string> values = new List<string>();
+                foreach (var name in propertyNames_To_PropertyTypes.Keys)
+                {
+                    values.Add(obj[name].ToString());
+                }
+
+                sampleData.Add(values);
+            }
+
+            FindPropertyTypes();
+            computePropertyDetails(viewInfo);
+        }
+
+    }
+}

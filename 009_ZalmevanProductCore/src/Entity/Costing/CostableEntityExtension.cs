@@ -1,0 +1,14 @@
+namespace Zalmevan.ProductCore.Entity.Costing
+{
+    public static class CostableEntityExtension
+    {
+        /// <summary>
+        /// Enabled means CostingStatus equals Enable exactly; OnHold and every other status count
+        /// as not enabled.
+        /// </summary>
+        public static bool IsEnabled<T>(this T costableEntity) where T : class, ICostableEntity
+        {
+            return ((ICostableEntity)costableEntity).CostingStatus == (int)CostingStatus.Enable;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zalmevan.ProductCore.Essentials.Alerting
+{
+    /// <summary>
+    /// Whether an alert is raised once or many times.
+    /// </summary>
+    public enum AlertRaiseMethod
+    {
+        Single,
+        Multiple
+    }
+}

@@ -1,0 +1,21 @@
+#region namespace
+using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.Caching.Mgmt.Action;
+using Zalmevan.ProductCore.Essentials.Caching;
+using NHibernate.Criterion;
+using StackExchange.Redis;
+using static Zalmevan.ProductCore.Essentials.Caching.RedisCache;
+#endregion
+
+namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache
+{
+    /// <summary>
+    /// Creates the TableKeyValuePair instances for one entity.
+    /// </summary>
+    public interface ITableKeyValuePairFactory
+    {
+        System.Type actualInstanceType();
+        TableKeyValuePair createInstance();
+        string getEntityName();
+    }
+}

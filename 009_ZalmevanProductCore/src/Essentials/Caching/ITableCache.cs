@@ -1,0 +1,20 @@
+#region namespace
+using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.Caching.Mgmt.Action;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Localization;
+using NHibernate.Criterion;
+using StackExchange.Redis;
+using static Zalmevan.ProductCore.Essentials.Caching.RedisCache;
+#endregion
+
+namespace Zalmevan.ProductCore.Essentials.Caching;
+
+/// <summary>
+/// A cached table entry, keyed by id.
+/// </summary>
+public interface ITableCache
+{
+    string id { get; set; }
+
+}

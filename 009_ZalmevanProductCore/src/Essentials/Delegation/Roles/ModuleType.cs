@@ -1,0 +1,16 @@
+using System;
+
+namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
+{
+    /// <summary>
+    /// Values are powers of two, so a role can combine several modules.
+    /// </summary>
+    [Flags]
+    public enum ModuleType
+    {
+        Resources = 1,
+        Reader = 2,
+        Manager =4,
+        ModelItem =8
+    }
+}

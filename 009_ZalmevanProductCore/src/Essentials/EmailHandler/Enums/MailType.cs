@@ -1,0 +1,13 @@
+namespace Zalmevan.ProductCore.Essentials.EmailHandler.Enums
+{
+
+    /// <summary>
+    /// None is the zero value, meaning no mail type.
+    /// </summary>
+    public enum MailType
+    {
+        None = 0,
+        Product = 1,
+        User = 2
+    }
+}

@@ -1,0 +1,12 @@
+namespace Zalmevan.ProductCore.Essentials.EmailHandler
+{
+    /// <summary>
+    /// None is the zero value, meaning no schedule email.
+    /// </summary>
+    public enum ScheduleEmailType
+    {
+        None = 0,
+        ProductAccount = 1,
+        UserAccount = 2
+    }
+}

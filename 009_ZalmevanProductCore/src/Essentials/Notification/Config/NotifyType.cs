@@ -1,0 +1,13 @@
+namespace Zalmevan.ProductCore.Essentials.Notification.Config
+{
+    /// <summary>
+    /// None is the zero value.
+    /// </summary>
+    public enum NotifyType
+    {
+        None=0,
+        Template=1,
+        Email=2,
+        Teams=3
+    }
+}

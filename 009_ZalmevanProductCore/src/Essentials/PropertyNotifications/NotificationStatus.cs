@@ -1,0 +1,15 @@
+namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
+{
+    /// <summary>
+    /// Without explicit numbers, reordering these names changes the stored values.
+    /// </summary>
+    public enum NotificationStatus
+    {
+        Initial,
+        ToNotify,
+        Notified,
+        Error,
+        temp,
+        Notifiable
+    }
+}

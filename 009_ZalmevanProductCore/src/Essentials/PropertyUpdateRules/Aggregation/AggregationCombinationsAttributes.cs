@@ -1,0 +1,9 @@
+namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
+{
+    /// <summary>
+    /// Empty marker type with no members.
+    /// </summary>
+    public class AggregationCombinationsAttributes
+    {
+    }
+}

@@ -1,0 +1,23 @@
+namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
+{
+    /// <summary>
+    /// Values count up from zero and are not bit flags, even though they are written in hex.
+    /// </summary>
+    public enum PURecordingTypes
+    {
+        Aggregation = 0x0000,
+
+        Trend = 0x0001,
+
+        Publish = 0x0002,
+
+        History = 0x0003,
+
+        ChangeTrack = 0x0004,
+
+        UniqueAggregation = 0x0005,
+
+        //For Audit Purpose
+        AdvanceDroidAudit = 0x0006
+    }
+}

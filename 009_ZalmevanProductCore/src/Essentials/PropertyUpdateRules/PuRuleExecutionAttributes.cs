@@ -1,0 +1,6 @@
+using NHibernate.Mapping.ByCode.Conformist;
+
+namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
+{
+    
+}

@@ -1,0 +1,36 @@
+using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.AppEnvironment;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using System.Net.Http;
+
+namespace Zalmevan.ProductCore.Essentials.Security
+{    
+    public class AllowLocalHostApp : ActionFilterAttribute
+    {
+        public override void OnActionExecuting(ActionExecutingContext actionContext)
+        {
+            var remoteAddress = actionContext.HttpContext.Connection.RemoteIpAddress?.ToString();
+            if (IpUtil.IsLocalIpAddress(remoteAddress) && !AppConfig.IsDemoMode)
+            {
+                Log.Enabled("Allowed accessing: " + actionContext.HttpContext.Request.GetDisplayUrl());
+                base.OnActionExecuting(actionContext);
+            }
+            else
+            {
+                if (ProductSettings.IsLocalMachine(actionContext.HttpContext))
+                {
+                    Log.Info("Allow Localhost is running");
+                    base.OnActionExecuting(actionContext);
+                }
+
+                Log.Enabled("Denied accessing: " + actionContext.HttpContext.Request.GetDisplayUrl());
+                actionContext.HttpContext.Response.StatusCode = 403;
+                actionContext.HttpContext.Response.WriteAsync("Request Denied by Internal Filter").ConfigureAwait(false).GetAwaiter().GetResult();
+                actionContext.Result = new EmptyResult();
+            }
+        }
+    }    
+}

@@ -1,0 +1,77 @@
+using Zalmevan.Common.Extensions;
+using Zalmevan.Common.Utils;
+using NHibernate.Cfg;
+using NHibernate.Mapping;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Zalmevan.ProductCore.Persistence
+{
+    /// <summary>
+    /// Extends the NHibernate configuration so a class mapping can be dropped before the session
+    /// factory is built.
+    /// </summary>
+    public sealed class CustomConfiguration : Configuration
+    {
+        public CustomConfiguration() { }
+
+        /// <summary>
+        /// Removes the mapping based on the provided name.
+        /// </summary>
+        /// <param name="MapperName">Mapping resource (Name with namespace)</param>
+        public void RemoveMapperFromConfiguration(string MapperName)
+        {
+            try
+            {
+                // Throws MappingException when the name is not mapped; that is logged and nothing
+                // is removed.
+                PersistentClass mapping = GetClassMapping(MapperName);
+                Table table = mapping.Table;
+                classes.Remove(MapperName);
+                // The table key is built as "." + schema + "." + name, with an empty catalog part;
+                // the removal only takes effect if this format matches how the table was
+                // registered.
+                tables.Remove("." + table.Schema + "." + table.Name);
+                Imports.Remove(MapperName);
+                // The import is registered under both the full name and the short class name, so
+                // both entries are removed.
+                Imports.Remove(ExtractEntityName(mapping.EntityName));
+
+
+            }
+            catch (NHibernate.MappingException sqe)
+            {
+                Log.Error("Could not remove mappings from resource: " + MapperName
+                  + " Details: " + sqe);
+            }
+            catch (Exception e)
+            {
+                Log.Exception(e, "Error in removing mapping. Mapper name: " + MapperName);
+            }
+        }
+
+        /// <summary>
+        /// Returns entity name.
+        /// </summary>
+        /// <param name="fullName">class name with namespace (ex: System.Config.EntriesCollection)</param>
+        /// <returns>EntriesCollection</returns>
+        /// <remarks>
+        /// For Imports mapping handling. Current Impl. only uses the class name without name space. 
+        /// So, we will return class name.
+        /// </remarks>
+        private string ExtractEntityName(string fullName)
+        {
+            // "System.Config.EntriesCollection" gives "EntriesCollection"; a name with no dot is
+            // returned unchanged.
+            if (fullName.Contains('.'))
+            {
+                return fullName.Split('.').Last();
+            }
+            else
+            {
+                return fullName;
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using NHibernate.Mapping.ByCode.Conformist;
+
+namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
+{
+    /// <summary>
+    /// All behaviour comes from FileSystem.
+    /// </summary>
+    public class RemovableStorage : FileSystem
+    {
+    }
+}
