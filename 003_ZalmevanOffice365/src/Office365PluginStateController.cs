@@ -71,7 +71,7 @@ using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.CustomAttributeValues;
-using Zalmevan.ProductCore.Essentials.CustomAttributeValues.GlobalAttributeValue;
+using Zalmevan.ProductCore.Essentials.CustomAttributeValues;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.Dashboard;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -110,7 +110,6 @@ using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.AggregationFrameWork;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource;
 using Zalmevan.ProductCore.MicroserviceManagement;
-using Zalmevan.ProductCore.NewDBperformance.IndexCreator.DynamicTableIndexCreator;
 using Zalmevan.ProductCore.Persistence.Utils;
 
 /// <summary>

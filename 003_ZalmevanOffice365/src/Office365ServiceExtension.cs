@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.EntityRouting;
 using Zalmevan.Office365.PersistentObjects;
 using Microsoft.AspNetCore.Builder;
 using System;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalmevan.Common.Application;
 using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.Configurations

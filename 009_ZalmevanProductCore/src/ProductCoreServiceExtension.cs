@@ -2,8 +2,6 @@ using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.CommonHandler;
-using Zalmevan.Configurations.DBHandler;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.Extensions.FileProviders;
 using System;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Zalmevan.ProductCore.Filters;
-using Zalmevan.ProductCore.Filters.Decode;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Newtonsoft.Json;

@@ -6,7 +6,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.RowSchema;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 
 namespace Zalmevan.Office365.Configurations

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Database.Services.DatabaseExecution;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 
 namespace Zalmevan.Office365.Configurations

@@ -11,7 +11,6 @@ using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Essentials.Configurations;
-using Zalmevan.Common.Entity;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;

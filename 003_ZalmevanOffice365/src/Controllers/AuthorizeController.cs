@@ -18,8 +18,6 @@ using Microsoft.AspNetCore.Authorization;
 using Zalmevan.ProductCore.Essentials.Results;
 using Zalmevan.Configurations;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp.Config;
-using Zalmevan.Office365.Util.DelegatedApp;
 using Zalmevan.Office365.Operations.LocalCache;
 using Microsoft.AspNetCore.Http.Extensions;
 

@@ -3,7 +3,6 @@ using NHibernate;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Replication;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;

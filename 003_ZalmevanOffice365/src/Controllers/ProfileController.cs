@@ -7,7 +7,6 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.Configurations.Entities;
 using System.Threading.Tasks;
-using Zalmevan.Office365.DALs;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;

@@ -9,15 +9,13 @@ using Zalmevan.Common.Utils;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Zalmevan.Office365.Operations.Exporting;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Common.Constants;
 using Zalmevan;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.DataSync;
-using Zalmevan.Configurations.ReportConfigs;
-using Zalmevan.ProductCore.Essentials.Reporting.Configration;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 namespace Zalmevan.Office365.Controllers
 {

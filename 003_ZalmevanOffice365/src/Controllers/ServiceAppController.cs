@@ -1,10 +1,8 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.Configurations.Interfaces;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Office365Microservices.Data;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.Setup.UsersAndGroup;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 using Zalmevan.ProductCore.Essentials.Security;
 using Microsoft.AspNetCore.Mvc;

@@ -1,10 +1,7 @@
-using Zalmevan.Office365.Azure.DataSource;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint;
-using Zalmevan.Office365.Mgmt.Functions.SharePoint.Managements;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings;
 using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
-using Zalmevan.ProductCore.Essentials.Monetization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using System.Diagnostics.CodeAnalysis;

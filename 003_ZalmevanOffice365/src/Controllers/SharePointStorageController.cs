@@ -1,14 +1,11 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Enums.Stats;
-using Zalmevan.Configurations.Interfaces;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings;
 using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Operations;
-using Zalmevan.ProductCore.Essentials.DateAndTime;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.ProductCore.Essentials.Tracking;

@@ -1,11 +1,7 @@
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Interfaces;
-using Zalmevan.Office365.Azure.DataSource;
-using Zalmevan.Office365.Azure.PersistentObjects;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.DRA.ApplyPolicy;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;

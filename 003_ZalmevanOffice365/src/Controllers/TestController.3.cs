@@ -15,31 +15,16 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.Usecases.Eligibility;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.Office365.Database;
-using Zalmevan.ProductCore.Operations.Logs;
-using Zalmevan.Office365.Operations.Logs;
-using Zalmevan.Office365.Operations.Setup.Tenant.Authentication;
-using Zalmevan.ProductCore.ArsUpgrade.V2;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Logs;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using static Zalmevan.ProductCore.Essentials.ReportBoard.SidebarLinks;
 using AttributeReportService = Zalmevan.ProductCore.Essentials.ReportBoard.DrillDowns.LhsLinkReportService;
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.Office365.Operations.Auth.Helpers;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
-using Zalmevan.Office365.Operations.Common.Helpers;
 using Microsoft.Graph;
-using Azure.ApplicationId;
-using Zalmevan.Office365.Operations.LocalCache.ServicePrincipal;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.Office365.Operations.Common;
-using Zalmevan.Office365.Operations.PersistenceCollectors;
-using Azure.ApplicationId.Entities;
-using Azure.ApplicationId.Enums;
 
 
 namespace Zalmevan.Office365.Controllers

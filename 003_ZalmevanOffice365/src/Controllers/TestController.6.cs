@@ -8,43 +8,26 @@ using NHibernate.Criterion;
 using NHibernate.SqlTypes;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Security;
-using Zalmevan.Interface.LogRecords;
-using Zalmevan.Interface.MetaData;
 using Zalmevan.Office365.Helpers;
 using Zalmevan.Office365.Helpers.Patch;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.Office365.Operations.Setup.Sync.ChangeProcessor.Directory;
-using Zalmevan.Office365.Operations.Teams;
-using Zalmevan.Office365.Operations.Setup.EntityMetaData.Profiles;
-using Zalmevan.Office365.Operations.Setup.AzureDirectory;
-using Zalmevan.Office365.Operations.Setup.Sync;
-using Zalmevan.Office365.Operations.Setup.Teams;
-using Zalmevan.Office365.Operations.Validator;
 using Zalmevan.Office365.PersistentObjects;
-using Zalmevan.Office365.Operations.Insights;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.Statistics.EsModels;
-using Zalmevan.Office365.Report;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.CommonSettings;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence;
-using Zalmevan.ProductCore.Essentials.Directory.Entity;
 using Zalmevan.ProductCore.Essentials.Maintenance;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.Security;
-using Zalmevan.ProductCore.Essentials.Setup.AzureAdditional;
 using Zalmevan.ProductCore.Filters.Encode;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.ViewManager;
-using Zalmevan.Office365.Operations.Upgrade;
+using Zalmevan.ProductCore.Persistence;
 using Microsoft.AspNetCore.Http;
 
 namespace Zalmevan.Office365.Controllers
@@ -139,13 +122,13 @@ namespace Zalmevan.Office365.Controllers
                 foreach (var sourceType in allTypes)
                 {
                     var properties =
-                    NHibernatePersistentManager.GetProperties(sourceType) ?? Enumerable.Empty<string>();
+                    PersistentManager.GetProperties(sourceType) ?? Enumerable.Empty<string>();
                     // Id properties are listed separately from ordinary mapped properties, so both
                     // are merged to cover every column; a null from either lookup counts as empty.
-                    var propertiesList = properties.Concat(NHibernatePersistentManager.GetIdProperties(sourceType) ?? Enumerable.Empty<string>()).ToList();
+                    var propertiesList = properties.Concat(PersistentManager.GetIdProperties(sourceType) ?? Enumerable.Empty<string>()).ToList();
                     foreach (var propertyName in propertiesList)
                     {
-                        SqlType sqlType = NHibernatePersistentManager.GetSqlTypeForProperty(sourceType, propertyName);
+                        SqlType sqlType = PersistentManager.GetSqlTypeForProperty(sourceType, propertyName);
                         // A string column mapped with length 0 carries no declared bound, so this
                         // flags it as unbounded text; the method only logs and still reports
                         // success when matches are found.

@@ -6,7 +6,6 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Operations.EmailAnalytics;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject;
-using Zalmevan.Office365.Operations.Shared.O365DataCollection.Security;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
@@ -18,18 +17,13 @@ using Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.ProductAutoUpdate;
-using Zalmevan.ProductCore.Essentials.Property;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;
-using Zalmevan.ProductCore.Essentials.Reporting.Notification;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.Security;
-using Zalmevan.ProductCore.Extensions;
 using Zalmevan.ProductCore.Filters.Encode;
 using Zalmevan.ProductCore.Helpers.Patch.Hotfix;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.Services;
-using Zalmevan.ProductCore.Sessions;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.AspNetCore.Mvc;
 using NHibernate.Criterion;
@@ -235,7 +229,7 @@ namespace Zalmevan.Office365.Controllers
         public string UpdateSchema()
         {
             // Runs on a background task and returns without waiting for the schema update.
-            var task1 = Task.Run(() => NHibernatePersistentManager.UpdateSchema());
+            var task1 = Task.Run(() => PersistentManager.UpdateSchema());
             return "Schema Updation Completed";
         }
 

@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Entities.Token;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

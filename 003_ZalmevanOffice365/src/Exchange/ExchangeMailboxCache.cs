@@ -1,12 +1,10 @@
 namespace Zalmevan.Office365.Exchange;
 
-using Zalmevan.Common.Database.Dapper;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
-using Zalmevan.ProductCore.Essentials.Reporting.Client;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;

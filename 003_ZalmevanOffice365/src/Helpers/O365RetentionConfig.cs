@@ -2,7 +2,6 @@ using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.DataBase.Retention;
 using Zalmevan.ProductCore.Essentials;
-using Zalmevan.ProductCore.JwtAuthorization;
 using System;
 using System.Collections.Generic;
 

@@ -2,7 +2,6 @@ using System.Web;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Intune.Compliance;
 using Zalmevan.Office365.Intune.Devices;
-using Zalmevan.Office365.Intune.EndpointAnalytics;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.ProductCore.Persistence;

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Data.Exchange;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.Operations.Reporter.MicrosoftGraph;
 using Zalmevan.Office365.Operations.Sync;

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.Dal;
 
 namespace Zalmevan.Office365.MessageCenter
 {

@@ -1,19 +1,17 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Helper;
 using Zalmevan.ProductCore;
-using Zalmevan.ProductCore.DefaultSettings;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Entity;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Alerting;
-using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Persistence;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MicrosoftTeam;
 using Zalmevan.Office365.MicrosoftTeam.Call;
 using Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject;
@@ -60,7 +58,7 @@ namespace Zalmevan.Office365.MicrosoftTeam
                 {
                     // Only mapped entities yield a persister; for unmapped types nothing runs and
                     // the method returns false.
-                    if (NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) is AbstractEntityPersister entityPersister)
+                    if (PersistentManager.GetSessionFactory().GetClassMetadata(entityType) is AbstractEntityPersister entityPersister)
                     {
 
                         Log.Info($"Patching reaction types in '{entityPersister.TableName}' table.");

@@ -5,7 +5,7 @@ using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using DotLiquid.Util;
 using System;
 using System.Collections.Generic;
@@ -67,7 +67,7 @@ public class TrackedEntityFilter
                     objectRef = instanceCache[filteringType];
                 }
 
-                foreach (var iproperty in NHibernatePersistentManager.GetIdProperties(filteringType))
+                foreach (var iproperty in PersistentManager.GetIdProperties(filteringType))
                 {
                     Attributes fromMonitoringModel = AttributesCache.Exists(filteringType.FullName, iproperty);
                     var monModelPropertyInfo = filteringType.GetProperty(iproperty);

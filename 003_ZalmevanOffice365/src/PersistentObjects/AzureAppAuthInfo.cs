@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.Office365.Merger;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.PersistentObjects;
@@ -15,7 +14,6 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Common.BaseClasses;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Essentials.CommonSettings;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;

@@ -1,4 +1,3 @@
-using Zalmevan.Common.Definitions;
 using System;
 
 namespace Zalmevan.Office365.PersistentObjects

@@ -3,7 +3,6 @@ using System.Linq;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Companion;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;

@@ -8,8 +8,6 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Managers.Database;
-using CommonTenantLibrary;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;

@@ -11,7 +11,7 @@ using Zalmevan.ProductCore.Essentials.MailTemplates;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Settings;
-using Zalmevan.ProductCore.Essentials.Settings.Proxy;
+using Zalmevan.ProductCore.Essentials.Settings;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Exchange.Operations.Reporting;

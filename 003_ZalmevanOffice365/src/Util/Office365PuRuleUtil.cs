@@ -1,28 +1,17 @@
 using System.Reflection;
-using Zalmevan.Office365.SharePoint.Configuration.Main;
-using Zalmevan.Office365.SharePoint.Monitoring.MonitoringEntities.PersistentObjects;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.RuleInvoker;
-using Zalmevan.Common.FileOperations;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.MonitoringEngine.AlertAndGroup;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.ThreadManagement;
-using Zalmevan.ProductCore.Essentials.ThreadManagement.ThreadQueues;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Core.Common;
 using Microsoft.SharePoint.Client;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.SharePoint.Configuration.SiteManagement;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.Common.CredentialManagement;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
-using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationForEntities;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using System.Linq;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
@@ -32,16 +21,11 @@ using System;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Office365.MonitoringEntities;
-using Zalmevan.ProductCore.AutomatedDataCollection.Utils;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.Essentials.AlertReporting;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.OfficeTrend.Domain;
-using Zalmevan.ProductCore.Essentials.OfficeTrend.Domain.OfficeTrendsUpdater;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
-using Zalmevan.ProductCore.Essentials.Reporting.Visualization;
 using Zalmevan.ProductCore.Entity.Costing;
 using DotLiquid.Util;
 using System.Threading;
@@ -323,7 +307,7 @@ namespace Zalmevan.Office365.Util
                 }
                 
                 
-                foreach (var idPropName in NHibernatePersistentManager.GetIdProperties(param.entityType))
+                foreach (var idPropName in PersistentManager.GetIdProperties(param.entityType))
                 {
                     // The trend key is built from every NHibernate id property. Composite ids
                     // contribute one entry each.
@@ -565,7 +549,7 @@ namespace Zalmevan.Office365.Util
                     TrendPuRule.restrictRawDataDeletion.Add(source.ToString());
                 }
 
-                foreach (var idPropName in NHibernatePersistentManager.GetIdProperties(param.entityType))
+                foreach (var idPropName in PersistentManager.GetIdProperties(param.entityType))
                 {
                     var property = param.entityType.GetProperty(idPropName).GetValue(param.entity);
                     resyncContext.trendEntityKeyProperties.Add(idPropName, property);

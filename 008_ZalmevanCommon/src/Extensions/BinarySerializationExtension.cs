@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Reflection;
-using ZalmeVan.Essentials.Converter;
 using MessagePack;
 using MessagePack.Resolvers;
 using Newtonsoft.Json;

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ZalmeVan.Essentials.Converter;
 using Log = Zalmevan.Common.Utils.Log;
 
 namespace Zalmevan.Common.Extensions;

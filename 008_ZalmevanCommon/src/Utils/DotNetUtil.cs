@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using Zalmevan.Common.Exceptions.CredentialExceptions;
 using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.Common.Utils;

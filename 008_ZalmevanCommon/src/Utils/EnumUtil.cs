@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using Zalmevan.Common.Diagnostics;
 using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.Common.Utils;

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using Zalmevan.Common.Extensions;
-using ZalmeVan.Logger;
 
 #endregion
 

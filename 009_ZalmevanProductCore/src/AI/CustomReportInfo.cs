@@ -1,4 +1,3 @@
-using Zalmevan.Common.Storage;
 using System;
 
 namespace Zalmevan.ProductCore.AI

@@ -5,33 +5,26 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Zalmevan.Common;
-using Zalmevan.Common.AppEnvironment;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.Collections;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.ReportBuildingBlocks;
-using Zalmevan.ProductCore.Caching;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Constants;
-using Zalmevan.ProductCore.Essentials.Configurations.GlobalSearch;
 using Zalmevan.ProductCore.Essentials.Constants;
-using Zalmevan.ProductCore.Essentials.Monitoring.Core.License;
-using Zalmevan.ProductCore.Essentials.PropertyBindings;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ResourceManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
@@ -166,7 +159,7 @@ namespace Zalmevan.ProductCore.AI
                             if (JoinedSubClassPersistentNameToViewName.ContainsKey(persistentModelType.FullName))
                             {
                                 var newModel = JoinedSubClassPersistentNameToViewName[persistentModelType.FullName].ToLower();
-                                var tableNameOfModel = NHibernatePersistentManager.GetTableName(persistentModelType).ToLower();
+                                var tableNameOfModel = PersistentManager.GetTableName(persistentModelType).ToLower();
                                 tempRawSql = tempRawSql.Replace(tableNameOfModel, newModel);
                             }
                             
@@ -334,7 +327,7 @@ namespace Zalmevan.ProductCore.AI
 
             if (properties.Count == 0) return sqlquery;
             var getEnums = (
-                $"select property_name,enum_type,is_Enum from {NHibernatePersistentManager.GetTableName(typeof(AIEnumConfig))} where property_name IN(:propertyNames) and persistent_model=:persistentModel");
+                $"select property_name,enum_type,is_Enum from {PersistentManager.GetTableName(typeof(AIEnumConfig))} where property_name IN(:propertyNames) and persistent_model=:persistentModel");
                 
                 var session = DBService.GetSession(false);
                 var enumPropertiesList = session.CreateSQLQuery(getEnums)
@@ -764,8 +757,8 @@ namespace Zalmevan.ProductCore.AI
             string distinctPart = string.Join(", ", normalColumnInfo.Where(c => c.isDistinct).Select(c => c.name));
             string distinctClausePart = string.IsNullOrEmpty(distinctPart) ? "" : "DISTINCT ON(" + distinctPart + ") ";
 
-            properties.AddRange(NHibernatePersistentManager.GetIdProperties(type).ToList());
-            properties.AddRange(NHibernatePersistentManager.GetProperties(type).ToList());
+            properties.AddRange(PersistentManager.GetIdProperties(type).ToList());
+            properties.AddRange(PersistentManager.GetProperties(type).ToList());
 
             foreach (string property in properties)
             {
@@ -874,7 +867,7 @@ namespace Zalmevan.ProductCore.AI
                                 id = ++productId,
                                 fullname = report.persistentModel,
                                 className = report.classType.Name,
-                                name = NHibernatePersistentManager.GetTableName(report.classType).ToLower(),
+                                name = PersistentManager.GetTableName(report.classType).ToLower(),
                                 category = Enum.GetName(typeof(WorkloadType), report.workloadType)
                             };
 

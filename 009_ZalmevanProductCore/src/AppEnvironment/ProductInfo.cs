@@ -4,7 +4,6 @@ using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Essentials.Utils;
 using Zalmevan.ProductCore.Essentials.Settings;
 using Microsoft.AspNetCore.Http.Extensions;
 using System.Net.Sockets;

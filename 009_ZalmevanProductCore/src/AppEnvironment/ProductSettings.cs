@@ -7,7 +7,6 @@ using Zalmevan.ProductCore.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.Essentials.Services;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.AspNetCore.Http;

@@ -1,5 +1,4 @@
 using Zalmevan.Common;
-using Zalmevan.ProductCore.Essentials.JobAction;
 
 namespace Zalmevan.ProductCore.AppEnvironment
 {

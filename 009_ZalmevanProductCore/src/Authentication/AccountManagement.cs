@@ -4,11 +4,9 @@ using System;
 using System.Linq;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore;
-using Zalmevan.Configurations.Constants;
 using Zalmevan.Common.Constants;
 using System.Collections.Generic;
 using Zalmevan.Common.Utils;
-using Zalmevan.Configurations.Constants.Messages;
 using Zalmevan.Configurations.Enums;
 
 namespace Zalmevan.ProductCore.Authentication

@@ -6,25 +6,17 @@ using Zalmevan.Configurations.Entities;
 using System.ComponentModel;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
-using ZalmeVan.Licensing;
-using Zalmevan.Authenticate;
-using Zalmevan.Authenticate.Configurations;
-using Zalmevan.ProductCore.Extensions;
 using Zalmevan.ProductCore.Authentication.Models;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Auditing;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
 using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
-using Zalmevan.Common.Utils.Oauth;
 using Zalmevan.Common.Extensions;
 using NHibernate;
 using NHibernate.Criterion;
-using Zalmevan.ProductCore.Essentials.Caching.Customization;
-using Zalmevan.Common.Utils.DiagnosticsHelper;
 namespace Zalmevan.ProductCore.Authentication
 {
     public class AccountManager

@@ -11,7 +11,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.Delegation.Impersonation;
 using Zalmevan.ProductCore.Essentials.Settings;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.RequestScope;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;

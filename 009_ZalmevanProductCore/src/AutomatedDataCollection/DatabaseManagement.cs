@@ -5,7 +5,6 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
-using Zalmevan.ProductCore.Licensing;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection
 {

@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection;
-using Zalmevan.ProductCore.Licensing;
 using NHibernate.Mapping;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection

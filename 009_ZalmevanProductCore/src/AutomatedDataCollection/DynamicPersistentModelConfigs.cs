@@ -1,7 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
@@ -250,7 +250,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (generatedAssembly != null)
                 {
                     PluginManager.LoadedAssemblies.Add(generatedAssembly);
-                    NHibernatePersistentManager.Update(generatedAssembly);
+                    PersistentManager.Update(generatedAssembly);
                     DBService.BulkSaveOrUpdate(dynamicTableMetaDataList);
 
                 }

@@ -13,7 +13,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Environment = Zalmevan.Common.Environment;
 using Type = System.Type;
-using Zalmevan.Common.Utils.Collections;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection
 {

@@ -11,44 +11,22 @@ using Zalmevan.Common.Extensions;
 using MessagePack;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.Plugins.Extensions;
-using Zalmevan.ProductCore.AppEnvironment.Configuration;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Security;
-using Zalmevan.ProductCore.Essentials.Session;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Infrastructure.Team;
-using Zalmevan.ProductCore.Infrastructure.Tenant;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Essentials.Reporting.EmailComponent;
-using Zalmevan.ProductCore.Essentials.Reporting.PDF;
-using Zalmevan.ProductCore.Essentials.Reporting.SqlConnectorComponent;
-using Zalmevan.ProductCore.Dashboard;
-using Zalmevan.ProductCore.Download;
-using Zalmevan.Plugins.Attributes;
-using Zalmevan.Plugins.PluginComponents;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.Configurations;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using NHibernate.Util;
-using Zalmevan.ProductCore.Essentials.Audit;
-using Zalmevan.ProductCore.Essentials.Reporting.XlsxFilter;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Persistence.Tables;
-using Zalmevan.ProductCore.Essentials.Configuration.Server;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Persistence.Tables.Utils;
-using Zalmevan.ProductCore.SchedulerModule;
-using Zalmevan.ProductCore.SchedulerModule.Quartz;
-using Zalmevan.ProductCore.AlertComponent;
-using Zalmevan.ProductCore.Essentials.Reporting.MassActionComponent;
-using Zalmevan.ProductCore.Essentials.Reporting.SortRules;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection
 {
@@ -184,7 +162,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     // the new types can be resolved when schema is built.
                     PluginManager.LoadedAssemblies.Add(assembly);
 
-                    if (initialization) PersistentManager.NHibernatePersistentManager.Update(assembly, true);
+                    if (initialization) PersistentManager.PersistentManager.Update(assembly, true);
                     if (executeUpdateSchema)
                     {
                         var types = new List<Type>();
@@ -212,7 +190,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                                     }
                                 }
 
-                                PersistentManager.NHibernatePersistentManager.UpdateSchema(new List<Assembly>() { assembly },
+                                PersistentManager.PersistentManager.UpdateSchema(new List<Assembly>() { assembly },
                             null);
                             }
                             );

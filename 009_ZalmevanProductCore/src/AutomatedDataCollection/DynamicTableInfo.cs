@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.AppEnvironment.Configuration;
 using Zalmevan.ProductCore.DataBase;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection

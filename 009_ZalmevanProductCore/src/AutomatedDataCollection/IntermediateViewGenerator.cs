@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Data;
 using System.Dynamic;
 using Zalmevan.Common.Constants;
-using Zalmevan.ProductCore.Entity.Extensions;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
@@ -14,29 +13,18 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.ConnectionOffline;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Dashboard;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
-using Zalmevan.ProductCore.Essentials.Exceptions;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.Keys;
-using Zalmevan.ProductCore.Essentials.Reporting.PresetReport;
-using Zalmevan.ProductCore.Essentials.Reporting.Common;
-using Zalmevan.ProductCore.CsvAPi;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.ScopeManagement;
-using Zalmevan.ProductCore.Essentials.RBACEngine;
-using Zalmevan.ProductCore.DataBase.XorQueryBuilder.Core;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Model;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Interfaces;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Npgsql;
 using static Zalmevan.ProductCore.Persistence.DBService;
 using NHibernate;
@@ -44,20 +32,15 @@ using NHibernate.Criterion;
 using NHibernate.Transform;
 using NHibernate.Impl;
 using NHibernate.Util;
-using Zalmevan.ProductCore.SecurityManagement;
 using static Zalmevan.ProductCore.DataBase.XorQueryBuilder.Core.XorOptimiser;
 using static Zalmevan.ProductCore.Persistence.EntityEnvironment;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
-using Zalmevan.ProductCore.Essentials.Reporting.Monitoring;
 using static Zalmevan.ProductCore.Persistence.EntityEnvironment.EntityConstants;
-using Zalmevan.ProductCore.DataBase.Transaction;
 using Zalmevan.ProductCore.Persistence.Extensions;
 using System.Threading;
 using MasterDb = Zalmevan.ProductCore.Entity.MasterDb;
-using Zalmevan.ProductCore.Essentials.PostActionServices;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Reporting.Workflow;
 using Zalmevan.Common.Extensions;
 using System.Collections.Concurrent;
 
@@ -723,8 +706,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 {
                     DBService.RebuildViewsOnTable(new List<Type> { ReportConfigCache.GetPersistentModelType(intermediatePersistentModel) }, () =>
                     {
-                        if (DBService.CheckViewExists(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel))))
-                            DBService.DropView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel)));
+                        if (DBService.CheckViewExists(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel))))
+                            DBService.DropView(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel)));
                     });
                 }
             }
@@ -976,7 +959,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     }
                     else
                     {
-                        if (!ipm.IsNullOrEmpty() && DBService.CheckViewExists(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(ipm))).Equals(false)){
+                        if (!ipm.IsNullOrEmpty() && DBService.CheckViewExists(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(ipm))).Equals(false)){
                             RecreateViewOfIntermediatePersistentModel(ipm);
                         }
                     }
@@ -1000,7 +983,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         if (!mergedPersistentModel.IsNullOrEmpty())
                         {
                             if (!DBService.CheckViewExists(
-                                PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(mergedPersistentModel))))
+                                PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(mergedPersistentModel))))
                                 DynamicPersistentModelHelper.RecreateViewOfMergePersistentModel(mergedPersistentModel);
 
                             if (IntermediateViewTrackerCache.intermediateViewNames[reports[0]].Equals(ipm) && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reports[0]))

@@ -2,13 +2,11 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.DataMethods;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using System;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.Models;
 using System.Data.Common;
 using CSVDataTable = System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>;
 

@@ -4,7 +4,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.AppEnvironment.Registries.DynamicTypes;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection;
 using Zalmevan.ProductCore.DataBase.Pgsql.Backup;
 using Zalmevan.ProductCore.Entity.Costing;
@@ -19,7 +18,6 @@ using Zalmevan.ProductCore.Essentials.Constants;
 using Zalmevan.ProductCore.Essentials.Dashboard;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.FileHandler;
 using Zalmevan.ProductCore.Essentials.Followups;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
@@ -34,7 +32,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -105,12 +103,12 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public static string GetColumnName(string persistentModelName, string propertyName)
         {
             Type persistentModel = ReportConfigCache.GetPersistentModelTypeForFullName(persistentModelName, raiseException: true);
-            String[] idProperties = NHibernatePersistentManager.GetIdProperties(persistentModel);
+            String[] idProperties = PersistentManager.GetIdProperties(persistentModel);
             if (idProperties.Length == 1 && idProperties[0] == propertyName)
             {
                 return GetIdColumns(persistentModel)[0];
             }
-            var sf = NHibernatePersistentManager.GetSessionFactory();
+            var sf = PersistentManager.GetSessionFactory();
             var meta = persistentModel != null && sf != null ? sf.GetClassMetadata(persistentModel) as AbstractEntityPersister : null;
             if (meta != null && Array.IndexOf(meta.PropertyNames, propertyName) >= 0)
             {
@@ -138,7 +136,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public static string GetActualColumnName(string persistentModelName, string propertyName)
         {
             Type persistentModel = ReportConfigCache.GetPersistentModelTypeForFullName(persistentModelName, raiseException: true);
-            String[] idProperties = NHibernatePersistentManager.GetIdProperties(persistentModel);
+            String[] idProperties = PersistentManager.GetIdProperties(persistentModel);
             if (idProperties.Length == 1 && idProperties[0] == propertyName)
             {
                 return GetIdColumns(persistentModel)[0];
@@ -301,8 +299,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     // picks up its mappings, and the schema is updated before any of its types are
                     // used.
                     PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                    NHibernatePersistentManager.Initialize(PluginManager.LoadedAssemblies);
-                    NHibernatePersistentManager.UpdateSchema();
+                    PersistentManager.Initialize(PluginManager.LoadedAssemblies);
+                    PersistentManager.UpdateSchema();
                     foreach (var type in dynamicAssembly.GetTypes())
                     {
                         if (type.IsInterface)
@@ -358,11 +356,11 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             if (dynamicAssembly != null)
             {
                 PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                NHibernatePersistentManager.Update(dynamicAssembly, replacingDllApproach: false);
+                PersistentManager.Update(dynamicAssembly, replacingDllApproach: false);
             }
 
             // The session factory is rebuilt even when compilation returns null.
-            NHibernatePersistentManager.InitializeSessionFactory();
+            PersistentManager.InitializeSessionFactory();
         }
 
         public static void DynamicAssemblyInitWithoutDLLApproach()
@@ -407,7 +405,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         /// </summary>
         public static string[] GetIdColumns(Type type)
         {
-            var meta = NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
+            var meta = PersistentManager.GetSessionFactory().GetClassMetadata(type);
             AbstractEntityPersister meta2 = (AbstractEntityPersister)meta;
             return meta2.KeyColumnNames;
         }
@@ -460,7 +458,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (dynamicAssembly != null)
                 {
                     PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                    NHibernatePersistentManager.Update(dynamicAssembly, replacingDllApproach: true);
+                    PersistentManager.Update(dynamicAssembly, replacingDllApproach: true);
 
                     timer2.Stop();
 
@@ -487,7 +485,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 return dyncmiPersistentModelNameToView[type.FullName];
             }
-            return NHibernatePersistentManager.GetTableName(type);
+            return PersistentManager.GetTableName(type);
         }
 
         public static void AddGlobalAttributeReferenceForDynamicPersistentModels(string persistentModel)
@@ -715,7 +713,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 return new Dictionary<string, string>();
             }
-            string[] idProperties = NHibernatePersistentManager.GetIdProperties(type);
+            string[] idProperties = PersistentManager.GetIdProperties(type);
 
             if (idProperties != null)
             {

@@ -1,8 +1,6 @@
 using System;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
-using Zalmevan.ProductCore.DataFilter.IntermediateView;
-using Zalmevan.ProductCore.Api;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common;

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
-using Zalmevan.ProductCore.DataFilter.IntermediateView;
-using Zalmevan.ProductCore.Api;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common;
-using Zalmevan.ProductCore.DataFilter;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection{
     public class PersistentModelRelationCache{

@@ -2,7 +2,6 @@ using System.Linq;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.DataFilter.IntermediateView;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials;
 using NHibernate;
@@ -9,7 +8,7 @@ using NHibernate.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Configurations;
@@ -17,17 +16,10 @@ using System.Linq.Expressions;
 using System.Text;
 using System.Reflection;
 using NHibernate.Cfg;
-using Zalmevan.ProductCore.Essentials.Configurations.ProductSettings;
-using Zalmevan.ProductCore.Essentials.Configurations.General;
-using Zalmevan.ProductCore.Essentials.Configurations.Project;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Settings;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Reporting.Viewer.AbstractClasses;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Internal;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
-using Zalmevan.ProductCore.Essentials.TranslationMetaDataCenter;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection
 {
@@ -75,7 +67,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public void Compute(ViewInfo viewInfo, bool idPropetyAsNormalProperty = false, List<int> attributeIds = null)
         {
             bool isPartitionModel = typeof(IPartitionRecord).IsAssignableFrom(persistentModelType);
-            string[] properties = PersistentManager.NHibernatePersistentManager.GetProperties(persistentModelType);
+            string[] properties = PersistentManager.PersistentManager.GetProperties(persistentModelType);
             PropertyInfo propertyInfo = null;
             Dictionary<string, int> attributesWithIds = new Dictionary<string, int>();
             // Dictionary.Add throws if two attribute ids resolve to the same attribute name for
@@ -102,7 +94,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 }
             }
 
-            string[] ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(persistentModelType);
+            string[] ids = PersistentManager.PersistentManager.GetIdProperties(persistentModelType);
 
             foreach (string i in ids)
             {

@@ -1,9 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Common;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.Essentials.AdAttributes;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using NHibernate.Criterion;
@@ -93,7 +91,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     string baseTableAssemblyName = "";
                     if (!string.IsNullOrEmpty(baseTableName))
                     {
-                        baseTableAssemblyName = NHibernatePersistentManager.GetClassForTableName(baseTableName);
+                        baseTableAssemblyName = PersistentManager.GetClassForTableName(baseTableName);
                         attributesMap = AttributesCache.GetAttributesesByNameMap(baseTableAssemblyName);
                     }
                     globalReferenceName = LocalUtil.GetFirstGlobalReference(attributes, persistentModel);
@@ -217,7 +215,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         }
                     }
                     else if (idPropertiesDetails.Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase) || normalPropertiesDetails.Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase) || attributeIncSpecialChar.Contains(attributes.attributeName)
-                        || IntermediateViewTrackerCache.IsIntermediatePersistentModel(NHibernatePersistentManager.GetClassForTableName(baseTableName)) && AttributesCache.GetAttributesesByNameMap(NHibernatePersistentManager.GetClassForTableName(baseTableName)).Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase))
+                        || IntermediateViewTrackerCache.IsIntermediatePersistentModel(PersistentManager.GetClassForTableName(baseTableName)) && AttributesCache.GetAttributesesByNameMap(PersistentManager.GetClassForTableName(baseTableName)).Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase))
                     {
                         propertyDetails.aliasName = attributes.attributeName + attributes.attributeId.ToString();
                         if (!idPropertiesDetails.ContainsKey(propertyDetails.aliasName))

@@ -3,7 +3,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Generic;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.ProductCore.Persistence;
 

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore.Essentials.Audit.Configuration;
 
 namespace Zalmevan.ProductCore.Entity
 {

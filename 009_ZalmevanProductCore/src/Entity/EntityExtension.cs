@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 
@@ -36,7 +36,7 @@ namespace Zalmevan.ProductCore.Entity
                     _entityPropertyDescriptorCollectionCache.ContainsKey(entityType) == false &&
                     _entityTypesWithoutIdPropertiesCache.Contains(entityType) == false)
             {
-                string[] idProps = NHibernatePersistentManager.GetIdProperties(entityType);
+                string[] idProps = PersistentManager.GetIdProperties(entityType);
 
                 if(idProps != null && idProps.Count() > 0)
                 {

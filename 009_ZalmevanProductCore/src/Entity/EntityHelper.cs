@@ -5,10 +5,8 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using System.Reflection;
-using Zalmevan.ProductCore.Entity.BindingListExtended;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore.Essentials.HibernateExtension.Filter;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 
 namespace Zalmevan.ProductCore.Entity

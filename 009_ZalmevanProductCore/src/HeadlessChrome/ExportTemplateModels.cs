@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.JobExecution;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;

@@ -1,6 +1,5 @@
 using System.Reflection;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Excpetions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator;
@@ -10,7 +9,6 @@ using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.QueryTransFormer;
 using NHibernate.Criterion;
 
 namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine;

@@ -2,7 +2,6 @@ using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.Delegation.Entities;
 using System;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.AppEnvironment;
@@ -11,7 +10,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.MicroserviceManagement.Configs;
 using Log = Zalmevan.Common.Utils.Log;
 
 namespace Zalmevan.ProductCore.MicroserviceManagement

@@ -16,7 +16,7 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.Configurations;
 using System.IO;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.Essentials.ExcelToTable.ExcelLoader;
+using Zalmevan.ProductCore.Essentials.ExcelToTable;
 
 namespace Zalmevan.ProductCore.MicroserviceManagement
 {

@@ -1,10 +1,8 @@
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Basic;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Security;
-using Zalmevan.ProductCore.MicroserviceManagement.Configs;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel;
 using Zalmevan.ProductCore.Persistence;
@@ -12,7 +10,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.Configurations.Entities.NetApp.Microservices;
 using Zalmevan.Common.Extensions;
 using Log = Zalmevan.Common.Utils.Log;
 

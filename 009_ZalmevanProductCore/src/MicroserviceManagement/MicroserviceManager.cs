@@ -1,17 +1,13 @@
-using Zalmevan.Common.Api.FilterAttribute.ExceptionFilter;
 using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.AppEnvironment.AppFile;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
-using Zalmevan.ProductCore.Essentials.Mgmt.Resource;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel;
 using Zalmevan.ProductCore.MicroserviceManagement.Resource;
-using Zalmevan.ProductCore.MicroServiceManagement.Resources;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;

@@ -1,10 +1,4 @@
-using Zalmevan.Common.IO.CSV;
 using Zalmevan.Configurations;
-using Zalmevan.Domain.Systems;
-using Zalmevan.Domain.Tasks;
-using Zalmevan.ProductCore.Persistence.AuditLog;
-using Zalmevan.ProductCore.Persistence.DBFilters;
-using Zalmevan.ProductCore.Persistence.Expressions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;

@@ -1,18 +1,12 @@
-using Zalmevan.Common.IO.CSV;
 using Quartz;
 using System.Collections.Generic;
 using CsvHelper.Configuration.Attributes;
-using Zalmevan.Domain.Systems;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Mapping.ByCode;
-using Zalmevan.ProductCore.Persistence.DBFilters;
-using Zalmevan.ProductCore.Persistence.Expressions;
-using Zalmevan.ProductCore.Persistence.AuditLog;
 using CsvHelper;
-using Zalmevan.Domain.Tasks;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 namespace Zalmevan.ProductCore.NewDBperformance

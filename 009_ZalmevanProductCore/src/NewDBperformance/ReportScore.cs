@@ -11,7 +11,6 @@ using CsvHelper;
 
 
 
-using Zalmevan.Common.Persistence;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Configurations;

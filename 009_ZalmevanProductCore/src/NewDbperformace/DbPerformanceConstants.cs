@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Models.DbPerformance;
 using System.Data.Common;
 
 namespace Zalmevan.ProductCore.NewDbperformace

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Models.DbPerformance;
 
 namespace Zalmevan.ProductCore.NewDbperformace;
 

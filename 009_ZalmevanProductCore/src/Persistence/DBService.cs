@@ -1,4 +1,3 @@
-using Zalmevan.Common.Utils.DBUtils;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -6,11 +5,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping;
 using Zalmevan.ProductCore.DataBase.Pgsql;
-using Zalmevan.ProductCore.Exceptions;
-using Zalmevan.ProductCore.Persistence.Cache;
-using Zalmevan.ProductCore.Essentials.Attributes;
 using Zalmevan.ProductCore.DataBase.Pgsql.Debugger;
-using Zalmevan.ProductCore.Essentials.QueryDownLoad;
 using Zalmevan.ProductCore.Persistence.Extensions;
 using Zalmevan.ProductCore.Persistence.Extensions.DynamicUpdate;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
@@ -18,21 +13,15 @@ using Zalmevan.ProductCore.Persistence.Utils;
 using Zalmevan.Common.CustomDataStructures;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.Cursor.Impl;
 using Zalmevan.ProductCore.Cursor.Interface;
 using Zalmevan.ProductCore.DataBase;
-using Zalmevan.ProductCore.DataBase.Pgsql.Building;
 using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.CommonSettings;
-using Zalmevan.ProductCore.Essentials.Core.App;
-using Zalmevan.ProductCore.Essentials.Plugins.Quartz.Jobs.Abstract;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Roles.WorkspaceInfo;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine;
-using Zalmevan.ProductCore.Persistence.Services;
 using Npgsql;
 using NHibernate;
 using NHibernate.Criterion;
@@ -49,7 +38,6 @@ using NHibernate.Transaction;
 using NHibernate.Tuple;
 using NHibernate.Type;
 using NHibernate.Util;
-using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance.Abstract;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -61,17 +49,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.ExceptionUtils;
-using Zalmevan.ProductCore.AutomatedDataCollection.LookupHandler;
-using Zalmevan.ProductCore.Essentials.Configurations.Application;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.Jobs;
-using Zalmevan.ProductCore.Essentials.Roles.WorkspaceInfo.Abstract;
 using System.Threading;
-using Zalmevan.ProductCore.Essentials.Scheduler.Job;
-using Zalmevan.ProductCore.DataBase.Pgsql.Information;
-using Zalmevan.ProductCore.Essentials.Tracking.Models;
-using Zalmevan.Common.Utils.StorageUtil;
-using Zalmevan.ProductCore.AutomatedDataCollection.JService;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 
@@ -127,7 +105,7 @@ namespace Zalmevan.ProductCore.Persistence
         }
         public static ISession GetSession(bool isForceUncancellable = false)
         {
-            ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession();
+            ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession();
             //only allow NHibernate to run queries and avoid put operation in memory cache.
             session.CacheMode = CacheMode.Ignore;
 
@@ -155,7 +133,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         public ISession getConnection(IDbConnection dbConnection)
         {
-            return PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession((DbConnection)dbConnection);
+            return PersistentManager.PersistentManager.GetSessionFactory().OpenSession((DbConnection)dbConnection);
         }
         public static bool InsertPartitionRecord<T>(T obj, bool dontLogDuplicateKeyExceptionInDetail = false) where T : IPartitionRecord
         {
@@ -174,7 +152,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -211,7 +189,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -250,7 +228,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 PartitionRecordManager.CheckAndConvertSinglePartitionToSubPartition<T>();
                 bool ChangeInPartition = false;
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -295,7 +273,7 @@ namespace Zalmevan.ProductCore.Persistence
                 batchSize = (batchSize == 0 ? obj.Count : batchSize);
                 for (int i = 0; i < obj.Count; i += batchSize)
                 {
-                    using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                    using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                     {
                         using (ITransaction trans = session.BeginTransaction())
                         {
@@ -361,7 +339,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -422,7 +400,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -469,7 +447,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -511,7 +489,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -540,7 +518,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -591,7 +569,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -709,7 +687,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -836,7 +814,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         public static bool checkIsView(Type type)
         {
-            var metadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type) as AbstractEntityPersister;
+            var metadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(type) as AbstractEntityPersister;
             var tableName = metadata.TableName;
             if (isViewClass.ContainsKey(tableName))
             {
@@ -890,7 +868,7 @@ namespace Zalmevan.ProductCore.Persistence
         /// </summary>
         static void addIdPropertiesToWhereCondition<T>(ICriteria criteria, T value)
         {
-            AbstractEntityPersister metadata = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T));
+            AbstractEntityPersister metadata = (AbstractEntityPersister)PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T));
             List<string> idProperities = new List<string>();
             List<Type> idTypes = new List<Type>();
             IdentifierProperty idMetadata = metadata.EntityMetamodel.IdentifierProperty;
@@ -928,7 +906,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static void addPrimaryKeyInSortAddOrder<T>(ICriteria criteira)
         {
             Type currentType = typeof(T);
-            string[] idColumns = PersistentManager.NHibernatePersistentManager.GetIdProperties(currentType);
+            string[] idColumns = PersistentManager.PersistentManager.GetIdProperties(currentType);
 
             foreach (string column in idColumns)
             {
@@ -961,7 +939,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static IEnumerable<T> FetchDataBaseItemsPrimaryKeyAsOffset<T>(ICriterion criterion = null, int pageSize = 1000) where T : class
         {
             Type persistantModelType = typeof(T);
-            var idColumnNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(persistantModelType);
+            var idColumnNames = PersistentManager.PersistentManager.GetIdProperties(persistantModelType);
             int offset = 0;
 
             T lastResult = default(T);
@@ -1423,8 +1401,8 @@ namespace Zalmevan.ProductCore.Persistence
                 if (propertyNames == null && joinedTableColumns.Count > 0) //in case selected properties are null, all mapped properties would be selected for base and joined entity.
                 {
                     Dictionary<string, PropertyInfo> propInfos = entityType.GetProperties().ToDictionary(p => p.Name);
-                    foreach (string mappedProperty in PersistentManager.NHibernatePersistentManager.GetIdProperties(entityType)
-                        .Concat(PersistentManager.NHibernatePersistentManager.GetProperties(entityType)))
+                    foreach (string mappedProperty in PersistentManager.PersistentManager.GetIdProperties(entityType)
+                        .Concat(PersistentManager.PersistentManager.GetProperties(entityType)))
                     {
                         propertyList.Add(propInfos[mappedProperty]);
                         propertyProjectionList.Add(Projections.Property(mappedProperty));
@@ -1596,7 +1574,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static string GetDynamicUpdateString<T>(List<string> columnsToUpate, ICriteria customWhereConditionCriteria,  string paramterToken = ":p", int batchCount = 1, string tableName = "")
         {
             StringBuilder stringBuilder = new StringBuilder();
-            if (tableName.IsNullOrEmpty()) tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(T));
+            if (tableName.IsNullOrEmpty()) tableName = PersistentManager.PersistentManager.GetTableName(typeof(T));
             int count = 0;
             // One UPDATE statement per batch slot, separated by ";", so a single round trip can
             // carry several rows.
@@ -1653,10 +1631,10 @@ namespace Zalmevan.ProductCore.Persistence
             try
             {
                 AbstractEntityPersister persister =
-                        PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+                        PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
                 string tableName = persister.TableName;
-                string[] idPropNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
-                string[] propertieNames = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T));
+                string[] idPropNames = PersistentManager.PersistentManager.GetIdProperties(typeof(T));
+                string[] propertieNames = PersistentManager.PersistentManager.GetProperties(typeof(T));
                 var whereColumnsMap = idPropNames.Select(x =>
                 {
                     // The exact-case property lookup is tried first; the case-insensitive one is
@@ -1764,9 +1742,9 @@ namespace Zalmevan.ProductCore.Persistence
             bool isInherit = false;
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
-                    AbstractEntityPersister persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+                    AbstractEntityPersister persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
                     isInherit = persister.IsInherited;
                     var tableName = persister.TableName;
 
@@ -1775,7 +1753,7 @@ namespace Zalmevan.ProductCore.Persistence
 
                         var properities = new List<string>();
 
-                        var allProperites = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T)).ToList();
+                        var allProperites = PersistentManager.PersistentManager.GetProperties(typeof(T)).ToList();
 
                         if (isInherit)
                         {
@@ -1790,7 +1768,7 @@ namespace Zalmevan.ProductCore.Persistence
                         else
                             properities = allProperites;
 
-                        var ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
+                        var ids = PersistentManager.PersistentManager.GetIdProperties(typeof(T));
                         // Column order is ids then properties; the values written per row must
                         // follow exactly this order.
                         string selectedColumnNames = String.Join(",",
@@ -1864,16 +1842,16 @@ namespace Zalmevan.ProductCore.Persistence
         ///<summary> Should fail only when passing wrong data </summary>
         public static string PrepareInsertQuery<T>(out IEnumerable<PropertyInfo> propertyNameColumnOder) where T : class
         {
-            AbstractEntityPersister persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+            AbstractEntityPersister persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
             var tableName = persister.TableName;
 
-            var properties = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T)).ToList();
+            var properties = PersistentManager.PersistentManager.GetProperties(typeof(T)).ToList();
 
             var propertySubclassNames = persister.GetType().GetProperty("PropertySubclassNames", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(persister) as string[];
 
 
             properties = properties.Where((property, index) => propertySubclassNames[index] == typeof(T).FullName).ToList();
-            var ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
+            var ids = PersistentManager.PersistentManager.GetIdProperties(typeof(T));
             string selectedColumnNames = String.Join(",",
                     String.Join(",", persister.IdentifierColumnNames),
                     String.Join(",", properties.Select(x => persister.GetPropertyColumnNames(x).First()))
@@ -1895,11 +1873,11 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
-                        AbstractEntityPersister persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+                        AbstractEntityPersister persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
 
 
                         ISQLQuery isqlquery = session.CreateSQLQuery(sql);
@@ -1956,7 +1934,7 @@ namespace Zalmevan.ProductCore.Persistence
             int modifiedItem = -1;
             try
             {
-                using (var session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (var session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     var query = session.CreateCriteria<T>();
                     if (criteria != null) query = query.Add(criteria);
@@ -1998,7 +1976,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -2639,7 +2617,7 @@ namespace Zalmevan.ProductCore.Persistence
             // dependent views at once.
             lock (lockObj)
             {
-                string viewName = PersistentManager.NHibernatePersistentManager.GetTableName(persisitentClass);
+                string viewName = PersistentManager.PersistentManager.GetTableName(persisitentClass);
                 try
                 {
                     ExecuteViewSql(viewName, sqlString, false);
@@ -2684,7 +2662,7 @@ namespace Zalmevan.ProductCore.Persistence
                 List<string> tableNames = new();
                 foreach (Type type in types)
                 {
-                    tableNames.Add(PersistentManager.NHibernatePersistentManager.GetTableName(type));
+                    tableNames.Add(PersistentManager.PersistentManager.GetTableName(type));
                 }
                 return RebuildViewsOnTable(tableNames, func);
             }
@@ -2702,7 +2680,7 @@ namespace Zalmevan.ProductCore.Persistence
                 // Rebuild strategy depends on origin: joined-subclass views, Excel-defined models,
                 // dynamic merged or intermediate models, and otherwise the mapping class's own
                 // CreateView.
-                string actualClassName = PersistentManager.NHibernatePersistentManager.GetClassForTableName(view);
+                string actualClassName = PersistentManager.PersistentManager.GetClassForTableName(view);
                 if (view.StartsWith("joinedsubclass")) new JoinedSubClassMappingSqlGenerator().CreateViewsForAllJoinedSubClasses();
                 else if (DynamicPersistentModelConfigs.allExcelBasedDpmInputs.ContainsKey(actualClassName)) DynamicPersistentModelConfigs.RecreateViewDefinedInexcel(actualClassName);
                 else
@@ -2729,12 +2707,12 @@ namespace Zalmevan.ProductCore.Persistence
                     }
                     else
                     {
-                        PersistentClass? classType = PersistentManager.NHibernatePersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Equals(view, StringComparison.OrdinalIgnoreCase));
+                        PersistentClass? classType = PersistentManager.PersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Equals(view, StringComparison.OrdinalIgnoreCase));
                         if (classType == null)
                         {
                             // Postgres cuts identifiers to 63 characters, so a mapping whose table
                             // name is longer can only be matched on its first 63 characters.
-                            classType = PersistentManager.NHibernatePersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Length > 63 && x.Table.Name.Substring(0, 63).Equals(view, StringComparison.OrdinalIgnoreCase));
+                            classType = PersistentManager.PersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Length > 63 && x.Table.Name.Substring(0, 63).Equals(view, StringComparison.OrdinalIgnoreCase));
                             if (classType != null)
                             {
                                 Log.Error("Found mapping class for view when it is trimmed to 63 chars. View : " + view);
@@ -3002,7 +2980,7 @@ namespace Zalmevan.ProductCore.Persistence
             if (!attributeSource.ContainsKey(viewType) || !(attributeSource[viewType].ContainsKey(attributeName)))
             {
                 //fill this tableName Vs ClassType dictionary, whenver this method triggers
-                string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(viewType);//table name aas view name works for view tables
+                string tableName = PersistentManager.PersistentManager.GetTableName(viewType);//table name aas view name works for view tables
 
                 using (var session = GetSession())
                 {
@@ -3211,15 +3189,15 @@ namespace Zalmevan.ProductCore.Persistence
             try
             {
                 Type objType = obj.GetType();
-                List<string> propertyNames = PersistentManager.NHibernatePersistentManager.GetProperties(objType)
-                .Concat(PersistentManager.NHibernatePersistentManager.GetIdProperties(objType)).ToList();
+                List<string> propertyNames = PersistentManager.PersistentManager.GetProperties(objType)
+                .Concat(PersistentManager.PersistentManager.GetIdProperties(objType)).ToList();
 
                 foreach (string propertyName in propertyNames)
                 {
                     Attributes attrributeData = AttributesCache.GetAttributeInfoByName(objType.FullName, propertyName);
                     if (attrributeData.sqlType == null)
                     {
-                        attrributeData.sqlType = PersistentManager.NHibernatePersistentManager.GetSqlTypeForProperty(objType, propertyName);
+                        attrributeData.sqlType = PersistentManager.PersistentManager.GetSqlTypeForProperty(objType, propertyName);
                         // Only attributes with a non-zero id are cached, so ad-hoc properties do
                         // not fill the cache.
                         if (attrributeData.attributeId != 0) //Not cache non data model attributes.
@@ -3264,13 +3242,13 @@ namespace Zalmevan.ProductCore.Persistence
 
         public static bool BulkStreamWriter(string filepath, string tableName, Type tableType)
         {
-            tableName = PersistentManager.NHibernatePersistentManager.GetTableName(tableType);
+            tableName = PersistentManager.PersistentManager.GetTableName(tableType);
             char delimiter = '\x07';
             try
             {
-                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
                 {
-                    var persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
+                    var persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
 
                     var session_conn = (NpgsqlConnection)session.Connection;
 
@@ -3297,14 +3275,14 @@ namespace Zalmevan.ProductCore.Persistence
             try
             {
                 char delimiter = '\x07';
-                var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(tableType);
+                var tableName = PersistentManager.PersistentManager.GetTableName(tableType);
 
                 // A per-call random name keeps concurrent imports from sharing a staging table. A
                 // TEMP table disappears with the connection.
                 var tempTableName = $"staging_{Guid.NewGuid():N}";
-                var idProps = PersistentManager.NHibernatePersistentManager.GetIdProperties(tableType).ToList();
+                var idProps = PersistentManager.PersistentManager.GetIdProperties(tableType).ToList();
                 idProps = idProps.Select(x => StringUtil.CamelCaseToUnderscroreCase(x)).ToList();
-                var properties = PersistentManager.NHibernatePersistentManager.GetProperties(tableType).ToList();
+                var properties = PersistentManager.PersistentManager.GetProperties(tableType).ToList();
                 properties = properties.Select(x => StringUtil.CamelCaseToUnderscroreCase(x)).ToList();
                 // Union puts ordinary properties first and removes any name that is both an id and
                 // a property.
@@ -3325,7 +3303,7 @@ namespace Zalmevan.ProductCore.Persistence
 
                 using (ISession session = GetSession())
                 {
-                    var persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
+                    var persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
                     var session_conn = (NpgsqlConnection)session.Connection;
                     var queryString = $@"
                                 CREATE TEMP TABLE {tempTableName} AS

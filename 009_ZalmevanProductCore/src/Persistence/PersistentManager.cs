@@ -24,7 +24,6 @@ using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.DataBase.Pgsql.Debugger;
-using NHibernate.MiniSessionFactory;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using NHibernate.Mapping;
 using NHibernate.Tuple;
@@ -39,7 +38,7 @@ namespace Zalmevan.ProductCore.Persistence
         private static int sessionFactoryErrorCount;
         private ISessionFactory sessionFactory;
         private static int sessionFactoryReinitializeStep = 5;
-        public static ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract.INHibernatePersistentManager NHibernatePersistentManager { get; set; }
+        public static ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract.INHibernatePersistentManager PersistentManager { get; set; }
 
         public static bool updateSchemaIsOnError = false;
 
@@ -51,7 +50,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         public static void RegisterPersistentManager(ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract.INHibernatePersistentManager nHibernatePersistentManager)
         {
-            NHibernatePersistentManager = nHibernatePersistentManager;
+            PersistentManager = nHibernatePersistentManager;
         }
 
         private static int connectionTimeout = 300;
@@ -619,15 +618,15 @@ namespace Zalmevan.ProductCore.Persistence
             UpdateLoadProgress("Initializing Data Analytics Engine...");
             Zalmevan.ProductCore.AutomatedDataCollection.LocalUtil.StartUpInit();
 
-            PersistentManager.NHibernatePersistentManager.Initialize(PluginManager.LoadedAssemblies);
+            PersistentManager.PersistentManager.Initialize(PluginManager.LoadedAssemblies);
             try
             {
                 // In development mode the schema is updated on every start, not only after a
                 // patch.
-                if (AppConfig.IsDevMode) PersistentManager.NHibernatePersistentManager.UpdateSchema();
+                if (AppConfig.IsDevMode) PersistentManager.PersistentManager.UpdateSchema();
                 // A null factory after initialization marks the database service as on error for
                 // the rest of startup.
-                DBService.isOnError = PersistentManager.NHibernatePersistentManager.GetSessionFactory() == null;
+                DBService.isOnError = PersistentManager.PersistentManager.GetSessionFactory() == null;
 
                 if (AppConfig.HasConfig("tenantRegionSubScope"))
                 {
@@ -663,7 +662,7 @@ namespace Zalmevan.ProductCore.Persistence
             // the tables are exported.
             OnApplicationStart();
             UpdateLoadProgress("Creating Data Classifiers...");
-            PersistentManager.NHibernatePersistentManager.CreateTables();
+            PersistentManager.PersistentManager.CreateTables();
         }
 
         public override void DailyMaintenance()

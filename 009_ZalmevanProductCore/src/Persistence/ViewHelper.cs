@@ -1,10 +1,8 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Framework.v1.V1.DataModel;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Helpers.ReportHelper;
 using NHibernate.Criterion;
 using System.Linq;
 
@@ -85,7 +83,7 @@ namespace Zalmevan.ProductCore.Persistence
                 {
                     return failedViewList;
                 }
-                var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModelName));
+                var tableName = PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModelName));
                 if (softCreationMode)
                 {
                     // In soft mode an existing view counts as done, and its parents are not
@@ -164,9 +162,9 @@ namespace Zalmevan.ProductCore.Persistence
                     //Added to ensure all table's views are dropped first.
                     Zalmevan.Common.Utils.ExceptionUtil.Try(() =>
                     {
-                        DBService.CascadeDropTable(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
-                        DBService.CascadeDropView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
-                        DBService.CascadDropMaterilaizedView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
+                        DBService.CascadeDropTable(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
+                        DBService.CascadeDropView(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
+                        DBService.CascadDropMaterilaizedView(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
                     });
                 }
             }

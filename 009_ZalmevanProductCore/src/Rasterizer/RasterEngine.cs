@@ -2,12 +2,10 @@ using System;
 using System.IO;
 using System.Security;
 using System.Threading;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Configurations;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.Common.Application;
 
 namespace Zalmevan.ProductCore.Rasterizer
 {

@@ -1,7 +1,7 @@
 using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.ActiveDirectory.Operations.Activity.Helper;
 using Zalmevan.ActiveDirectory.Operations.Helper;
-using Zalmevan.ActiveDirectory.Operations.Helper.AdObjectFlagAttributes;
+using Zalmevan.ActiveDirectory.Operations.Helper;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Caching;

@@ -2,15 +2,10 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.DirectoryServices.AccountManagement;
-using Zalmevan.ActiveDirectory.Data.Entities;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.HttpServer;
-using Zalmevan.Common.ErrorHandler;
 using Zalmevan.ActiveDirectory.ActiveDirectoryMicroservices.Data;
-using Zalmevan.Common.Authorization;
 using Zalmevan.ActiveDirectory.Helpers.Enums;
 using Zalmevan.Configurations;
-using Zalmevan.Common.ManageEngine;
 using Zalmevan.ActiveDirectory.AD;
 
 namespace Zalmevan.ActiveDirectory.Controllers

@@ -6,7 +6,6 @@ namespace Zalmevan.ActiveDirectory.Controllers
     using Zalmevan.ActiveDirectory.Constants;
     using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
     using Zalmevan.Common.Utils;
-    using Zalmevan.ProductCore.Essentials.Mgmt.Request;
 
     [Route("ActiveDirectory/serviceApps")]
     [ApiController]

@@ -6,12 +6,7 @@ using Zalmevan.ProductCore.DataBase.Retention;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ActiveDirectory.Reports.ReportMap;
-using Zalmevan.ProductCore.ConfigManagement;
-using Zalmevan.ProductCore.Essentials.Cdm;
-using Zalmevan.LifecycleManagement.EnrollmentMgmt;
 using static Zalmevan.Models.ConfigModels;
-using Zalmevan.CDM;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ActiveDirectory.Operations.Activity.Schema;
 

@@ -1,18 +1,12 @@
 using System.Collections.Generic;
 using Zalmevan.ActiveDirectory.Helpers;
-using Zalmevan.ActiveDirectory.Reports.ReportMap;
-using Zalmevan.ActiveDirectory.Reports.UserReports;
 using Zalmevan.Common;
-using Zalmevan.Common.Cache;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Authorization;
 using Zalmevan.ProductCore.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.MicroserviceManagement;
-using Zalmevan.ProductCore.RemoteRequest;
-using Zalmevan.SaaSConfig;
 using NHibernate;
 using static Zalmevan.ProductCore.MicroserviceManagement.AppSettingsConfig;
 using static Zalmevan.ProductCore.NativeScriptConfigurations.NativeScriptSearch;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ActiveDirectory.Constants;
-using ActiveDirectory.Persistence;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;

@@ -3,7 +3,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Audit;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.Office365.Operations.Activity.Schema.Collection.CollectionType;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Newtonsoft.Json;
 using System.Reflection;

@@ -4,7 +4,6 @@ using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Audit;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.SpecialHandling;
 using Zalmevan.Office365.ChangeManagement.AzureAD;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Newtonsoft.Json;

@@ -1,6 +1,4 @@
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Auth;
-using Zalmevan.Office365.Azure.Graph.GenericInstance;
-using Zalmevan.Office365.Azure.GraphServices;
 using Zalmevan.Office365.ChangeNotificationInstance.Data;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;

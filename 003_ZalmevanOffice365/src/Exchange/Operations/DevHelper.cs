@@ -1,15 +1,10 @@
 using Zalmevan.Common;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange.PersistentObjects;
-using Zalmevan.Office365.Operations.Enums;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.CoreData.Tenants;
-using Zalmevan.ProductCore.Essentials.QueryPreferenceManagement;
-using Zalmevan.ProductCore.Essentials.Reporting.Search;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using System;
 using System.Collections.Generic;

@@ -5,12 +5,8 @@ using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.ProductCore.Entity;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
-using Zalmevan.ProductCore.Essentials.Reporting.Mapping;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Utility.Extension;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.Utils;
-using Zalmevan.Utils.Extensions;
 
 namespace Zalmevan.Office365.Exchange.PersistentObjects
 {

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Tenant;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -1,6 +1,5 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Tenant;
 using System;
 using System.Net.Mail;
 using NHibernate.Mapping.ByCode.Conformist;

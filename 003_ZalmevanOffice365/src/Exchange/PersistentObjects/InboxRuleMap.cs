@@ -1,4 +1,3 @@
-using Zalmevan.Common.Dao;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange.Operations;
 using NHibernate.Mapping.ByCode.Conformist;

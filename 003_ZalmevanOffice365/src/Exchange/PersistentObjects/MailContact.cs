@@ -4,7 +4,7 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.Office365.Exchange.PersistentObjects
 {

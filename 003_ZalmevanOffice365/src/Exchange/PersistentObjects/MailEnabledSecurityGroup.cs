@@ -2,11 +2,9 @@ using Zalmevan.ProductCore.Essentials;
 using Newtonsoft.Json;
 using System;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Globals.LogUtil;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Reporting.Util.GlobalData;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.Office365.Exchange.PersistentObjects
 {

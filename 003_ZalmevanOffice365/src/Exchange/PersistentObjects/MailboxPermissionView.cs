@@ -1,10 +1,6 @@
 using System;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
-using Zalmevan.ProductCore.Essentials.Derived;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.Persistence.Attributes;
-using Zalmevan.ProductCore.Persistence.GenericConstructs.AbstractPersistentObjects;
-using Zalmevan.ProductCore.Persistence.PersistentObjects;
 using NHibernate;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Office365.Configurations;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalmevan.Office365.BasePersistentObject;
 
 namespace Zalmevan.Office365.Exchange.PersistentObjects
 {

@@ -1,6 +1,5 @@
 using System;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.BasePersistentObject;
 using Zalmevan.Office365.Exchange.Operations;
 using NHibernate.Mapping.ByCode.Conformist;
 

@@ -1,12 +1,10 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Globals.LogUtil;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using Zalmevan.Configurations.Core.DB;
 
 namespace Zalmevan.Office365.Exchange.PersistentObjects
 {

@@ -1,5 +1,4 @@
-using Zalmevan.Office365.ExchangeAnalytics.ExchangeDatabase;
-using Zalmevan.Office365.ExchangeAnalytics.HelperClasses.ExchAnalyticsLogger;
+using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using System;

@@ -1,8 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
-using Zalmevan.ProductCore.Communication.Rest;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

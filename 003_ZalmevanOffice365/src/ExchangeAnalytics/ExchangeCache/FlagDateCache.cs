@@ -1,10 +1,8 @@
 using Zalmevan.Office365.ExchangeAnalytics.DataControllingUnit;
 using Zalmevan.Office365.ExchangeAnalytics.EntityTracking;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
-using Zalmevan.Office365.ExchangeAnalytics.ExchangeDatabase;
-using Zalmevan.Office365.ExchangeAnalytics.HelperClasses.ExchAnalyticsLogger;
+using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects;
-using Zalmevan.Office365.ExchangeAnalytics.Utility;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Utils;
 using System;

@@ -2,7 +2,7 @@ using Zalmevan.Common.Utils;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Engine;
 using NHibernate.Metadata;
 using NHibernate.Persister.Entity;
@@ -94,7 +94,7 @@ public class updateToDb
         // Any loaded assembly is enough for DotNetUtil.LoadType to find the type by name.
         var assembly = PluginManager.LoadedAssemblies.First(); // Enough to pass at least 1 assembly.
         var type = DotNetUtil.LoadType(assembly, ClassName);
-        var Properties = PersistentManager.NHibernatePersistentManager.GetProperties(type);
+        var Properties = PersistentManager.PersistentManager.GetProperties(type);
         var Id = GetIdProperties(type);
 
         string[] ids = new string[Properties.Length + Id.Length];
@@ -105,7 +105,7 @@ public class updateToDb
     }
     public static string[] GetIdProperties(System.Type type)
     {
-        var classMetadata = (AbstractEntityPersister)NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
+        var classMetadata = (AbstractEntityPersister)PersistentManager.GetSessionFactory().GetClassMetadata(type);
 
         // A single identifier property is returned when it has a name; otherwise the identifier is
         // taken as composite and its component property names are returned.

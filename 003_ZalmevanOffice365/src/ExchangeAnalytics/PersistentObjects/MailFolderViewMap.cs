@@ -2,7 +2,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
-using Zalmevan.ProductCore.Essentials.EPOs.CommandListeners;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.Graph;

@@ -6,7 +6,6 @@ using System.Data;
 using System.Linq;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.ProductCore.Essentials.Reporting;
-using Zalmevan.Common.Utils.Authorization;
 
 namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 {

@@ -1,10 +1,8 @@
 namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 {
-    using Zalmevan.ProductCore.ConfigMan;
     using Zalmevan.ProductCore;
     using System;
     using System.ComponentModel.DataAnnotations;
-    using Zalmevan.ProductCore.DBEngine;
     using Zalmevan.ProductCore.Essentials;
     using System.Collections.Generic;
     using Newtonsoft.Json;
@@ -18,7 +16,6 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
     using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
     using System.Net;
     using System.Text;
-    using Zalmevan.ProductCore.DatabaseEntity;
     using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
     using Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects;
     using Zalmevan.Office365.ExchangeAnalytics.Data;

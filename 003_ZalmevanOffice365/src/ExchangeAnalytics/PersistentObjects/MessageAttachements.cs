@@ -7,26 +7,18 @@ using System.ComponentModel.DataAnnotations;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Zalmevan.Office365.Operations.MailboxLog;
 using Zalmevan.Common.Extensions;
 using Microsoft.Graph.Models;
 using NHibernate.Dialect.Schema;
 using Zalmevan.Common;
 using System.Linq.Expressions;
 using MessageRecipient = Microsoft.Graph.Models.Recipient;
-using Zalmevan.Office365.O365Graph;
-using Zalmevan.Common.Utils.Security;
 using Microsoft.Graph.Communications;
 using Zalmevan.Office365.Operations.LocalCache;
-using Zalmevan.Common.Exceptions;
 using Newtonsoft.Json.Bson;
-using Zalmevan.Office365.ExchangeAnalytics.MetricsAggregators;
-using Zalmevan.Office365.ExchangeAnalytics.Models;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
-using Zalmevan.Office365.ExchangeAnalytics.DataCollectors;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.Office365.Operations.LocalCache.AcceptedDomains;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 
 namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects

@@ -9,24 +9,19 @@ using System.ComponentModel.DataAnnotations;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Zalmevan.Office365.Operations.MailboxLog;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Configuration;
-using Zalmevan.Common.Utils.Security;
 using Microsoft.Graph.Models;
 using NHibernate.Dialect.Schema;
 using Zalmevan.Common;
 using System.Linq.Expressions;
 using static Zalmevan.Office365.Operations.MailboxLog.Constants;
 using MessageRecipient = Microsoft.Graph.Models.Recipient;
-using Zalmevan.Office365.O365Graph;
 using NHibernate.Tool.hbm2ddl;
 using IBool = NPOI.SS.Formula.Functions.IBooleanFunction;
 using Microsoft.Graph.Communications;
 using Microsoft.Graph.Models.Security;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
-using Zalmevan.Office365.Operations.LocalCache.AcceptedDomains;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 
 namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects

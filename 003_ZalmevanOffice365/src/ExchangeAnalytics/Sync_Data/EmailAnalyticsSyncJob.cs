@@ -1,6 +1,5 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Core.Common.Constants;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using Zalmevan.Office365.Operations.Delegation;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Controller;
-using Zalmevan.ProductCore.Controller.LogController.LogTracking;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;

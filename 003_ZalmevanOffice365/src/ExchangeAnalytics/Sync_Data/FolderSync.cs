@@ -1,8 +1,6 @@
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
-using Zalmevan.Office365.ExchangeAnalytics.SearchFilter.Queryconditions;
-using Zalmevan.Office365.ExchangeAnalytics.SearchFilter.Queryconditions.Operationsv3;
 using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Graph;
@@ -26,7 +24,6 @@ using Microsoft.Graph;
 using Zalmevan.Office365.ExchangeAnalytics.StatsCollection;
 using Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects;
 using Zalmevan.Office365.ExchangeAnalytics.Data;
-using Microsoft.Office365.Admin.Core.Rest.Soap.Admin.Extended.KeyOps;
 
 
 namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data

@@ -13,7 +13,6 @@ using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.DynamicUpdate;
-using Zalmevan.ProductCore.Persistence.Extensions.SQLPagination;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

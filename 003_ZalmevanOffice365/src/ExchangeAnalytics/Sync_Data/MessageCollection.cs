@@ -2,14 +2,11 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.Office365.ExchangeAnalytics.DataControllingUnit;
 using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using Zalmevan.Office365.Operations.Graph;
-using Zalmevan.Office365.Operations.HttpOperations.Http;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.ObjectModelMapper.Entity;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
 using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
-using Zalmevan.Office365.ExchangeAnalytics.WorkerFramework.RetryPolicy;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -17,13 +14,10 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.Common.Http.PersistentObject;
 
 using System.Text.Json;
-using Zalmevan.Office365.ExchangeAnalytics.EmailAnalytics.EmailHandler;
 using Zalmevan.Common.Constants;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
 using Zalmevan.ProductCore.AppEnvironment;
 

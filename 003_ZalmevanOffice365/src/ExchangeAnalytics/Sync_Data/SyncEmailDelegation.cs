@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using Zalmevan.Common.DataUtilities;
-using Zalmevan.Common.Utils.Log;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.DynamicUpdate;

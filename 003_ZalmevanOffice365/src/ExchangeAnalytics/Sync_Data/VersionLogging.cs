@@ -4,7 +4,6 @@ using NHibernate.Criterion;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
 using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Models;
 using NHibernate.Util;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
 using static Zalmevan.Office365.ExchangeAnalytics.PersistentObjects.MailboxMessages;

@@ -20,7 +20,6 @@ using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.Office365.Config;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Authentication.Models;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;

@@ -1,41 +1,19 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Connect.Handlers;
-using Zalmevan.Multipurpose;
-using Zalmevan.Multipurpose.FormsV2.Model;
-using Zalmevan.Multipurpose.FormsV2.Views;
-using Zalmevan.Multipurpose.OutlookReminder;
-using Zalmevan.Multipurpose.OutlookReminder.PersistentObjects;
-using Zalmevan.Multipurpose.Workflow;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Deprecated;
-using Zalmevan.Office365.ExchangeOnline.RequestHandlers;
-using Zalmevan.Office365.ExchangeOnline.ScheduledReports;
-using Zalmevan.Office365.Groups.PersistentObjects;
 using Zalmevan.Office365.MicrosoftTeam;
-using Zalmevan.Office365.MicrosoftTeam.Call.Model;
 using Zalmevan.Office365.MicrosoftTeam.Call.View;
-using Zalmevan.Office365.MicrosoftTeam.Call.Views;
 using Zalmevan.Office365.MicrosoftTeam.Chat;
-using Zalmevan.Office365.MicrosoftTeam.Chat.Model;
-using Zalmevan.Office365.MicrosoftTeam.Chat.ScheduledReports;
-using Zalmevan.Office365.MicrosoftTeam.Chat.View;
 using Zalmevan.Office365.MicrosoftTeam.Chat.Views;
 using Zalmevan.Office365.MicrosoftTeam.Presence.PersistentObjects;
-using Zalmevan.Office365.Operations.Classification.Sensitivity;
-using Zalmevan.Office365.Operations.Classification.Sensitivity.PersistentObjects;
-using Zalmevan.Office365.Operations.Setup.Domains.Handlers;
 using Zalmevan.Office365.PersistentObjects;
-using Zalmevan.Office365.ProductToUser;
-using Zalmevan.Office365.RequestHandlers;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Cache;
-using Zalmevan.ProductCore.DataBase.FileView;
 using Zalmevan.ProductCore.DataBase.Retention;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Essentials;
@@ -44,32 +22,16 @@ using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
-using Zalmevan.ProductCore.Essentials.Configurations.Module;
-using Zalmevan.ProductCore.Essentials.Configurations.PopulatingSource;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
-using Zalmevan.ProductCore.Essentials.Tenant;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.EventProcessing;
 using Zalmevan.ProductCore.Helpers;
-using Zalmevan.ProductCore.MicrosoftGraph;
-using Zalmevan.ProductCore.MicrosoftGraph.PersistentObjects;
-using Zalmevan.ProductCore.MicrosoftGraph.RequestHandlers;
-using Zalmevan.ProductCore.Multipurpose.LogSearch;
-using Zalmevan.ProductCore.Multipurpose.LogSearch.Exporting;
-using Zalmevan.ProductCore.Multipurpose.LogSearch.Persistence;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Models;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.Persistence.Queries;
-using Zalmevan.ProductCore.Persistence.Query;
-using Zalmevan.ProductCore.Reporting;
-using Zalmevan.ProductCore.Reporting.ScheduledReporting;
-using Zalmevan.ProductTool.PersistentObjects;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
@@ -79,7 +41,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Network = Zalmevan.Office365.Deprecated.Network;
 using Sensitivity = Zalmevan.Office365.Common.SensitivityLabels.Model;
-using Zalmevan.Office365.Operations.Classification.Sensitivity.RequestHandlers;
 
 namespace Zalmevan.Office365.Helpers.Patch
 {
@@ -365,7 +326,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                             string TEMP = "tempid";
                             // The swap is gated on the tenantid type, so a table that was already
                             // swapped or never needed it is left alone.
-                            var TENTUPPER = DbPatchHelper.CheckColumnType(NHibernatePersistentManager.GetTableName(entityType).ToLower(), TENT, new List<string> { "uuid" });
+                            var TENTUPPER = DbPatchHelper.CheckColumnType(PersistentManager.GetTableName(entityType).ToLower(), TENT, new List<string> { "uuid" });
 
                             if (TENTUPPER)
                             {
@@ -411,7 +372,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
         public static bool UpdateSchema()
         {
-            NHibernatePersistentManager.UpdateSchema();
+            PersistentManager.UpdateSchema();
             return true;
         }
 
@@ -566,7 +527,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // current mappings, so their data is lost.
                 DBService.DropTable("productcore_version_manager");
                 DBService.DropTable("productcore_delegation_intra_source_role");
-                NHibernatePersistentManager.UpdateSchema();  
+                PersistentManager.UpdateSchema();  
                 return true;
             }
             catch (Exception e)
@@ -633,7 +594,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             {
                 // The table is rebuilt empty by UpdateSchema from the current mapping.
                 DBService.DropTable("productcore_delegation_configuration_profile_delegation");
-                NHibernatePersistentManager.UpdateSchema();  
+                PersistentManager.UpdateSchema();  
                 return true;
             }
             catch (Exception)

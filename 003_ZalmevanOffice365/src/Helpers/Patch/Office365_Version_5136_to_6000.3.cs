@@ -13,7 +13,7 @@ using Zalmevan.ProductCore.Essentials.Delegation.Roles;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.Office365.Operations.EmailAnalytics;
@@ -33,7 +33,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         {
             try
             {
-                var tableName = NHibernatePersistentManager.GetTableName(typeof(ManagementProfileDetail));
+                var tableName = PersistentManager.GetTableName(typeof(ManagementProfileDetail));
 
                 var primaryKeys = DbPatchHelper.GetPrimaryKeyColumns(tableName);
                 var profileType = StringUtil.CamelCaseToUnderscroreCase(nameof(ManagementProfileDetail.profileType));
@@ -135,7 +135,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 {
                     DBService.DropView(AllTenantsViewMap.viewName);
 
-                    var tenantTableName = NHibernatePersistentManager.GetTableName(typeof(TenantInfo)).ToLower();
+                    var tenantTableName = PersistentManager.GetTableName(typeof(TenantInfo)).ToLower();
 
                     // Returns early when neither the underscore TenantGuid column nor the
                     // lowercase TenantId column exists. The view dropped above is still recreated

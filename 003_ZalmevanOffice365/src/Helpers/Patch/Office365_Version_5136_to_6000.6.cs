@@ -2,7 +2,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Azure.Msol.PersistentObjects;
-using Zalmevan.Office365.Common.Utils;
 using Zalmevan.Office365.Exchange.Operations;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using Zalmevan.ProductCore.AutomatedDataCollection;
@@ -18,7 +17,7 @@ using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
@@ -556,7 +555,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
                 // Recreates the dropped tables from the current mappings. The in-memory board
                 // cache is then reset so stale boards are not served.
-                Zalmevan.ProductCore.Persistence.PersistentManager.NHibernatePersistentManager.UpdateSchema();
+                Zalmevan.ProductCore.Persistence.PersistentManager.PersistentManager.UpdateSchema();
                 ReportBoard.BoardTableCache = new Dictionary<int, Dictionary<int, Board>>();
                 return true;
             }

@@ -12,7 +12,6 @@ using Zalmevan.Office365.MicrosoftTeam;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
-using Zalmevan.Default.TeamsManagementTemplate;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.DataBase.Retention;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
@@ -21,7 +20,6 @@ using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.PersistentObjects;
-using Zalmevan.Office365.Exchange.Configurations;
 using Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Authentication;
@@ -40,10 +38,8 @@ using Zalmevan.ProductCore.Helpers.Patch;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MicrosoftTeam.Call.View;
 using Zalmevan.Office365.Extensions;
-using Zalmevan.ProductCore.AutomatedDataCollection.BatchExecution;
 using System.Threading.Tasks;
 using NHibernate;
-using Zalmevan.Office365.MicrosoftTeam.TeamsManagement;
 
 namespace Zalmevan.Office365.Helpers.Patch
 {

@@ -10,17 +10,13 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Linq;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.Office365.Operations.Reporter.Exchange.Mailbox;
 using System.Linq;
 using System.Collections.Concurrent;
 using Zalmevan.ProductCore.Helpers.Patch;
 using System.Data.SqlTypes;
 using System.Security.Policy;
-using Zalmevan.ProductCore.Persistence.NHibernateMapping.ProductCore;
 using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
-using Zalmevan.Office365.Operations.Controller.Overview.Operations;
-using Zalmevan.ProductCore.Essentials.Excel;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Tracking;
@@ -28,12 +24,9 @@ using Zalmevan.Office365.Azure.AzureApplicationInstance;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.EventLogging;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.Office365.Operations.EventLogging.Office365;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;
-using Zalmevan.Office365.Operations.Sync.DirectoryObjectManagement.AADObjectSynchronization;
 namespace Zalmevan.Office365.Helpers.Patch
 {
     /// <summary>
@@ -210,7 +203,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         {
             try
             {
-                string groupsDetailstableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(GroupsDetails));
+                string groupsDetailstableName = PersistentManager.PersistentManager.GetTableName(typeof(GroupsDetails));
 
                 List<string> columnNames = DbPatchHelper.GetPrimaryKeyColumns(groupsDetailstableName);
                 if (columnNames.Contains("partition_id".ToLower()))

@@ -3,16 +3,12 @@ using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.Office365.SharePoint.Helpers.DataBase.Pgsql;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
-using Zalmevan.Office365.Helpers.DataBase.Pgsql;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Datatype;
-using Zalmevan.ProductCore.Essentials.Expressions;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Helpers.Patch;
@@ -29,7 +25,6 @@ using Zalmevan.Office365.Operations.Activity.Schema;
 using System.Diagnostics;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
-using Zalmevan.Office365.Operations.Reporter.ExchangeOnline;
 using Zalmevan.Office365.MessageCenter;
 
 namespace Zalmevan.Office365.Helpers.Patch

@@ -9,31 +9,21 @@ using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.AutomatedDataCollection.Operations;
-using Zalmevan.ProductCore.Essentials.Audit;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.MigrationHandler;
-using Zalmevan.ProductCore.Essentials.Persistence;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.Views;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-using Zalmevan.ProductCore.Essentials.Rfd;
-using Zalmevan.ProductCore.Essentials.Scheduling;
-using Zalmevan.ProductCore.Essentials.Utils;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Alerting;
-using Zalmevan.ProductCore.Assessment;
-using Zalmevan.ProductCore.External.Api.Graph;
-using Zalmevan.ProductCore.AutomatedDataCollection.Operations.Dynamic;
-using Zalmevan.ProductCore.Essentials.AuditLogConnector;
 using Zalmevan.Common;
 
 namespace Zalmevan.Office365.Helpers.Patch
@@ -102,7 +92,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                     }
                 }
             }
-            NHibernatePersistentManager.UpdateSchema();
+            PersistentManager.UpdateSchema();
             return true;
         }
 
@@ -125,7 +115,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // Cascade also removes dependent views, so the schema is updated first and the
             // detailed view is recreated afterwards.
             DBService.CascadeDropTable("productcore_notifier_template");
-            NHibernatePersistentManager.UpdateSchema();
+            PersistentManager.UpdateSchema();
             NotificationDetailedViewMap.CreateView();
             return true;
         }

@@ -6,7 +6,6 @@ using Zalmevan.Office365.Operations.Activity.Statistics;
 using Zalmevan.Office365.Operations.Reporter.Azure;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
-using Zalmevan.ProductCore.AppEnvironment.Build;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;

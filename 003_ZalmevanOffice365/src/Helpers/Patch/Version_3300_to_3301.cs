@@ -5,12 +5,10 @@ using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Activity.Statistics;
 using Zalmevan.Office365.Operations.Reporter.Azure;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.ProductCore.AppEnvironment.Build;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Essentials.Virtualization.Cloud;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 

@@ -4,17 +4,12 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Constants = Zalmevan.ProductCore.Constants;
-using Zalmevan.Office365.UI;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.ProductCore.UI.Dashboard;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.UI.Executive.ActiveReport;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.Office365.Insight;
 using Config = Zalmevan.Configurations.InstallationConfig;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-using Zalmevan.Office365.ApiLicense;
 using Zalmevan.ProductCore.Essentials.Caching;
 
 namespace Zalmevan.Office365.Helpers.Patch

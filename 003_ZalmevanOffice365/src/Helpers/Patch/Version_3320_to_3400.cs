@@ -9,24 +9,15 @@ using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
-using Zalmevan.ProductCore.Essentials.Schedular;
 using Zalmevan.ProductCore.Essentials.Scheduler;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
-using Zalmevan.ProductCore.Logging;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.UI.Accounts;
-using Zalmevan.ProductCore.UI.Configuration;
-using Zalmevan.ProductCore.UI.Executive.ActiveReport;
-using Zalmevan.ProductCore.UI.Executive.Encryption;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.DataContracts;
-using Zalmevan.Office365.Insight;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Constants = Zalmevan.ProductCore.Essentials.Constants;
 using CacheManager = Zalmevan.ProductCore.Essentials.Caching.CacheManager;
-using Zalmevan.Office365.Auth;
-using Zalmevan.ProductCore.Logging.Nlog;
 using Newtonsoft.Json;
 using Quartz;
 using Quartz.Impl;
@@ -314,7 +305,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             DBService.DeleteTableData(typeof(SubscriptionToUser));
             DBService.DropTable(LicenseAssignedMap.tableName);
 
-            NHibernatePersistentManager.UpdateSchema();
+            PersistentManager.UpdateSchema();
 
             var projectionList = NHibernate.Criterion.Projections.ProjectionList()
               .Add(NHibernate.Criterion.Projections.Property("objectId"))

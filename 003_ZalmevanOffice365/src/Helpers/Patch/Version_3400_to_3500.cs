@@ -1,6 +1,5 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Office365.Ad;
 using Zalmevan.Office365.Azure;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
@@ -13,10 +12,6 @@ using static Zalmevan.Configurations.InstallationConfig;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using System.Net.Mail;
 using Zalmevan.Office365.Operations.Graph.Photo;
-using Zalmevan.Persistence.DbObject.Manager.Admin;
-using Zalmevan.ProductCore.Core.ScheduleExecutor;
-using Zalmevan.ProductCore.Essentials.Configuration;
-using Zalmevan.ProductCore.Essentials.Mailing;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Tracking;

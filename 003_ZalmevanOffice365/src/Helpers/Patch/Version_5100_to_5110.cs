@@ -20,15 +20,12 @@ using Zalmevan.ProductCore.Essentials.Settings;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.Alerting;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.PersistentObjectManagement.Schema;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Client.Policy;
-using Zalmevan.ProductCore.Essentials.Alerting.Alert;
-using Zalmevan.ProductCore.Essentials.ProductManagement.GroupApiSwitch;
 using Zalmevan.Office365.Operations.Activity.Schema;
 
 #endregion

@@ -7,10 +7,8 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Setup;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.Office365.Operations.ChangeManagement.Aggregation;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.ProductCore.Essentials.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Configurations;
 

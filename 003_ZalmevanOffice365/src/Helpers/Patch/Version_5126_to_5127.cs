@@ -1,7 +1,7 @@
 using Zalmevan.Configurations;
 using Zalmevan.Office365.Operations.EmailAnalytics;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using System;
 using Zalmevan.Common.Utils;
@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 Log.Info("Updating AggregatedEmailDataWithUserDetail view...");
                 // The schema is updated before the view is created, so the view can rely on the
                 // current tables.
-                NHibernatePersistentManager.UpdateSchema();
+                PersistentManager.UpdateSchema();
                 AggregatedEmailDataWithUserDetailMap.CreateView();
                 Log.Info("Updated AggregatedEmailDataWithUserDetail view Successfully...");
                 return true;

@@ -4,7 +4,6 @@ using Zalmevan.ProductCore.Essentials.Tracking;
 using Newtonsoft.Json;
 using System;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Enums;
 using System.Collections.Generic;
 
 namespace Zalmevan.Office365.Helpers.Patch

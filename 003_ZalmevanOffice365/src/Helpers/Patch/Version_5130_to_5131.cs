@@ -1,6 +1,5 @@
 using System;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.Common.Configuration.V2;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Common;
@@ -8,8 +7,6 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Newtonsoft.Json;
-using Zalmevan.ProductCore.Persistence.OracleDB11g;
-using Zalmevan.ProductCore.Persistence.SchemaCreation;
 using Zalmevan.ProductCore.Essentials.Tracking;
 
 namespace Zalmevan.Office365.Helpers.Patch

@@ -1,12 +1,10 @@
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Essentials.Batch.Task;
 using Zalmevan.Configurations;
 using Zalmevan.Common.Utils;
 using System.Linq;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.Common.Utils.Client;
 using Newtonsoft.Json;
 using System;
 using Zalmevan.ProductCore.Helpers.Patch;

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Azure.Msol.Data;
-using Zalmevan.Office365.Azure.Operations.Services;
 using Zalmevan.Office365.Mgmt.Utils;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Util;

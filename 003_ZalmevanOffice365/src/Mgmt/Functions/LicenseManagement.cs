@@ -5,18 +5,13 @@ using Nito.AsyncEx;
 using Microsoft.Identity.Client;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
-using Zalmevan.ProductCore.Essentials.Config;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
-using Zalmevan.ProductCore.Essentials.Data.Scope.Data;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
-using Zalmevan.Office365.Common.Data;
-using Zalmevan.Office365.Azure.Operations.Services;
 
 using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions;
-using Zalmevan.Office365.Common.Cache;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Users.Item.LicenseDetails;
 using Zalmevan.Office365.Util;

@@ -2,17 +2,12 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
-using Zalmevan.ProductCore.Essentials.Schema.Mgmt;
-using Zalmevan.ProductCore.Essentials.Schema.Mgmt.Security;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot;
-using Zalmevan.ProductCore.Essentials.Utils;
 using Zalmevan.Office365.Mgmt.Utils;
-using Zalmevan.Office365.Utils;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Nito.AsyncEx;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.Essentials.Schema.Mgmt.UserMgmt;
 
 namespace Zalmevan.Office365.Mgmt.Functions
 {

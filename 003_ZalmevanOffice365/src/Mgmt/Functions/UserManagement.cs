@@ -1,15 +1,9 @@
 using Zalmevan.Common;
-using Zalmevan.ProductCore.Essentials.Schema.Common;
-using Zalmevan.Exceptions;
 using Zalmevan.Office365.Mgmt.Utils;
-using Zalmevan.ProductCore.Essentials.Mgmt.Constants;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
-using Zalmevan.ProductCore.Essentials.Schema.Mgmt;
-using Zalmevan.ProductCore.Essentials.Schema.Mgmt.UserMgmt;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot;
-using Zalmevan.Office365.Utils;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Nito.AsyncEx;

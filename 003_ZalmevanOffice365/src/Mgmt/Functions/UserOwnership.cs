@@ -1,6 +1,5 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Exchange.PersistentObjects;
-using Zalmevan.Office365.Exchange.Response;
 using Zalmevan.Office365.Mgmt.Functions.Exchange;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint;
 using Zalmevan.ProductCore.Authentication;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using System.Text.Json;
-using Microsoft.Graph.Models.Reports;
 using Asyncc = Nito.AsyncEx.AsyncContext;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;

@@ -4,7 +4,6 @@ using Zalmevan.Configurations.Entities;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.InternalSettings;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Newtonsoft.Json;
 using System;

@@ -2,14 +2,11 @@ using System.Collections.Generic;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Office365.MicrosoftTeam.Call;
 using Zalmevan.Office365.ChangeNotificationInstance;
 using Zalmevan.Office365.ChangeNotificationInstance.SubscriptionList;
 using Zalmevan.Office365.Webhook.AzureFunction;
-using Zalmevan.Office365.Webhook.ServiceBus;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.InternalSettings;
 using Newtonsoft.Json;
 using Zalmevan.Common.Utils;
 

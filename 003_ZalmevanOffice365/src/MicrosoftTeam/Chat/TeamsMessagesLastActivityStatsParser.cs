@@ -7,15 +7,12 @@ using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using System.Text.Json;
 using Task = System.Threading.Tasks.Task;
-using Zalmevan.ProductCore.Essentials.Reporting.PersistentObjects;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Zalmevan.Configurations;
 using Team = Zalmevan.Office365.MicrosoftTeam.PersistentObjects.Team;
 using TeamsChannels = Zalmevan.Office365.MicrosoftTeam.PersistentObjects.TeamsChannels;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Microsoft.Graph;
-using Zalmevan.Common.Utils.Csv;
-using Zalmevan.Common.Utils.HTTP;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat
 {

@@ -1,10 +1,7 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.MicrosoftTeam.MailRetention.PersistentObjects;
-using Zalmevan.Office365.Operations.PersistentObjects;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Reports;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Newtonsoft.Json;

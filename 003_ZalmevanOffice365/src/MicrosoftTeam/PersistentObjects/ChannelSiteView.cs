@@ -1,9 +1,6 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.MicrosoftTeam.Inventory.Get.PersistentObjects;
-using Zalmevan.Office365.MicrosoftTeam.MailRetention.PersistentObjects;
 using Zalmevan.Office365.SharePoint.PersistentObjects;
-using Zalmevan.Office365.Users.Get.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,6 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.MicrosoftTeam.Inventory.Get.PersistentObjects;
-using Zalmevan.Office365.MicrosoftTeam.MailRetention.PersistentObjects;
-using Zalmevan.Office365.Operations.PersistentObjects;
-using Zalmevan.Office365.Users.Get.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Newtonsoft.Json;
 using NHibernate;

@@ -1,10 +1,8 @@
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.ProductCore.Essentials.Filters.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
-using NHibernate.Mapping.ByCode.ModelInspector;
 using System;
 using Zalmevan.Common.Utils;
 

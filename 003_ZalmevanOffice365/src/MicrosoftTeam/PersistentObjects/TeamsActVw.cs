@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Common.Cache.Core;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;

@@ -5,7 +5,6 @@ using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Reporting.Reports;
 using ReportsAPI = Zalmevan.Office365.Reports.ReportsAPI;
 using CommonAPIs = Zalmevan.Office365.Helpers.CommonAPIs;
 using AbstractObjects = Zalmevan.Office365.AbstractObjects;

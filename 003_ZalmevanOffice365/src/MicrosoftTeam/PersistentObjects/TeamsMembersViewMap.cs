@@ -1,21 +1,13 @@
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
-using NHibernate.Mapping.ByCode.ModelInspector;
 
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Reporting.QueryProcessor;
-using Zalmevan.ProductCore.Essentials.ScopeManagement;
 using Zalmevan.ProductCore.Essentials.Wrappers;
-using Zalmevan.ProductCore.Essentials.Reporting.Query;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Models;
 using NHibernate;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Office365.Operations.Reports.Tenant.Users;
 using static Zalmevan.ProductCore.Essentials.Reporting.Util.PartitionRecordManager;
-using Zalmevan.Office365.MicrosoftTeam.Cmdlets;
-using Zalmevan.Office365.Database.Query.QueryFilterGenerators;
 
 namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
 {

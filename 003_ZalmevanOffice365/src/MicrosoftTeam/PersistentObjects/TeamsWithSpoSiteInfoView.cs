@@ -9,7 +9,6 @@ using Quartz;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Common.Cache.Core;
 using Zalmevan.Common.Constants;
 using Zalmevan.Office365.SharePoint.PersistentObjects;
 

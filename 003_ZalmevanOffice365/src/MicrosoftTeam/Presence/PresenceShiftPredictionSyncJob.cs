@@ -11,7 +11,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
-using Zalmevan.Office365.Util.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;

@@ -5,7 +5,6 @@ namespace Zalmevan.Office365.MicrosoftTeam.Reporting
     using Zalmevan.Office365.MicrosoftTeam.Settings;
     using System;
     using System.Collections.Generic;
-    using Zalmevan.Common.DatabaseUtils;
     using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
     using System.Collections.Concurrent;
     using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;

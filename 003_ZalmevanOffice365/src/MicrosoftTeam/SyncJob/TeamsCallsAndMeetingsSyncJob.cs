@@ -11,7 +11,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Newtonsoft.Json;
-using Zalmevan.Common.Utils.Rest;
 using static Zalmevan.Common.Utils.AzureRest.AzureApiHelper;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Util;
@@ -21,7 +20,6 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.Office365Microservices.Data;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.Office365.MicrosoftTeam.Channel;
 
 
 namespace Zalmevan.Office365.MicrosoftTeam.SyncJob

@@ -1,15 +1,12 @@
 namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
 {
-    using Zalmevan.Common.Badges;
     using Zalmevan.Common.Constants;
     using Zalmevan.Common.Utils;
     using Zalmevan.Office365.MicrosoftTeam.Chat;
     using Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation;
     using static Zalmevan.Office365.MicrosoftTeam.Chat.ChatDatCollector;
     using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
-    using Zalmevan.Office365.Operations.Caching.DataActivityAlerts;
     using Zalmevan.Office365.Operations.LocalCache;
-    using Zalmevan.Office365.Operations.Reporting.AccessControl.Position;
     using Zalmevan.Office365.Operations.Sync.Scheduling;
     using Zalmevan.Office365.PersistentObjects;
     using Zalmevan.ProductCore.Entity.Tracking;

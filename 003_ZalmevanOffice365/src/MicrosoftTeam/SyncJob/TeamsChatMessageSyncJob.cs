@@ -1,6 +1,5 @@
 namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
 {
-    using Zalmevan.Common.Badges;
     using Zalmevan.Common.Constants;
     using Zalmevan.Common.Utils;
     using Zalmevan.Office365.MicrosoftTeam.Chat;
@@ -8,9 +7,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
     using static Zalmevan.Office365.MicrosoftTeam.Chat.ChatDatCollector;
     using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
     using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
-    using Zalmevan.Office365.Operations.Caching.Distributed;
     using Zalmevan.Office365.Operations.LocalCache;
-    using Zalmevan.Office365.Operations.Reporting.AccessControl.Position;
     using Zalmevan.Office365.Operations.Sync.Scheduling;
     using Zalmevan.Office365.PersistentObjects;
     using Zalmevan.ProductCore.Entity.Tracking;
@@ -26,7 +23,6 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
     using System.Diagnostics;
     using System.Threading.Tasks;
     using Zalmevan.Office365.MicrosoftTeam.Settings;
-    using Zalmevan.Office365.Operations.Caching.Tasks;
 
     /// <summary>
     /// Quartz job that collects Teams chat messages for each user entity of a tenant and aggregates

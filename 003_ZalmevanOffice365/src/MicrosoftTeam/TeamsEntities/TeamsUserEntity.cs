@@ -6,7 +6,6 @@ using Zalmevan.Office365.MicrosoftTeam.Settings;
 using Zalmevan.Office365.MicrosoftTeam.SyncJob;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
-using Zalmevan.ProductCore.Essentials.CustomLicense;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;

@@ -15,7 +15,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Transaction;
 using Zalmevan.ProductCore.Essentials;
-using Zalmevan.Common.Async;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode;

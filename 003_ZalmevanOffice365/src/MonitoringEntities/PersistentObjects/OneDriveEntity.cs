@@ -1,12 +1,9 @@
-using Zalmevan.Office365.SharePoint.MonitoringEntities.SharePoint.OneDrive.FactData;
 using Zalmevan.Office365.SharePoint.Operations;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cache;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Common;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.ReportsGenerator;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SyncJob;
 using Zalmevan.Office365.SharePoint.PersistentObjects;
 using Zalmevan.ProductCore.Entity.Tracking;

@@ -8,7 +8,6 @@ using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Col
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SyncJob;
 using Zalmevan.Office365.SharePoint.PersistentObjects;
-using Zalmevan.Office365.SharePoint.SharePointToolset10;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Essentials.Caching;

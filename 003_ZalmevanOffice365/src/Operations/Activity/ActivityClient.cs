@@ -12,7 +12,6 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Management;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using static System.TimeSpan;
 using static System.Threading.Thread;

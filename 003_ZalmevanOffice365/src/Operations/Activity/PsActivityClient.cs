@@ -1,26 +1,18 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Helpers;
-using Zalmevan.Common.Pagination;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.Office365.Errors;
 using Zalmevan.Office365.Exchange.Operations.Reporting;
 using Zalmevan.Office365.ExchangeAnalytics.Sync_Data;
 using Zalmevan.Office365.MonitoringEntities;
 using Zalmevan.Office365.Operations;
 using Zalmevan.Office365.Operations.Activity.Configurations;
-using Zalmevan.Office365.Operations.Activity.Export;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Activity.Statistics;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.Office365.Operations.Sync.Entities;
-using Zalmevan.Office365.Promotion.Constants.Office36;
-using Zalmevan.Office365.Security.Common.Schema.Entities;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects;
@@ -29,9 +21,7 @@ using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Services.FileAccessControlService;
 using Zalmevan.ProductCore.Utils;
-using Zalmevan.ProductCore.Utils.Trend;
 using log4net.Core;
 using NHibernate.Mapping;
 using NHibernate.Util;
@@ -51,9 +41,7 @@ using System.Management.Automation;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Zalmevan.ProductCore.Essentials.FeatureAnalytics.Application;
 using Microsoft.Graph;
-using Zalmevan.Office365.Configurations.Api.Response;
 
 namespace Zalmevan.Office365.Operations.Activity
 {

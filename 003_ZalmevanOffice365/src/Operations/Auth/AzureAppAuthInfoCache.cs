@@ -34,7 +34,7 @@ namespace Zalmevan.Office365.Operations.Auth
                 // again.
                 Items = new HashSet<AzureAppAuthInfo>();
                 Log.Info("Initializing AzureAppAuthInfoCache...");
-                if (!PersistentManager.NHibernatePersistentManager.IsActive)
+                if (!PersistentManager.PersistentManager.IsActive)
                 {
                     Log.Info("PersistentManager Not Yet Prepared");
                     return;

@@ -9,8 +9,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
-using Zalmevan.ProductCore.GenericUtilities.Redis.Interface;
-using Zalmevan.ProductCore.Essentials.Conversion;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using NHibernate.Criterion;
 using NHibernate;
@@ -153,7 +151,7 @@ namespace Zalmevan.Office365.Operations.Auth
                 // later call can retry. Load errors set the flag neither.
                 if (!hasClientAppsLoaded)
                 {
-                    if (!PersistentManager.NHibernatePersistentManager.IsActive)
+                    if (!PersistentManager.PersistentManager.IsActive)
                     {
                         Log.Info("PersistentManager Not Yet Prepared");
                         return;

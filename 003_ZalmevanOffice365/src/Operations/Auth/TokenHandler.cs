@@ -46,7 +46,6 @@ using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.Office365.Operations.Delegation;
-using Zalmevan.ProductCore.Essentials.CommonSettings.Application;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Extensions;
 

@@ -4,7 +4,6 @@ using System;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Search;
 
 using Zalmevan.Office365.PersistentObjects;
 

@@ -1,6 +1,5 @@
-using Zalmevan.Office365.Common.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Cfg.MappingSchema;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
@@ -22,7 +21,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
         /// Resolved once when the type is first used; CreateView uses this same name, so the
         /// mapping and the created view stay in step.
         /// </summary>
-        public static string viewName = NHibernatePersistentManager.GetTableNameFormat("office365", typeof(AggregatedEmailDataWithUserDetail));
+        public static string viewName = PersistentManager.GetTableNameFormat("office365", typeof(AggregatedEmailDataWithUserDetail));
         public AggregatedEmailDataWithUserDetailMap() {
             this.Table(viewName);
             // The schema tool must not create or alter this object, because CreateView builds it

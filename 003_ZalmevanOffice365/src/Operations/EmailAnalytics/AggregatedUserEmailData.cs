@@ -1,8 +1,7 @@
 using System;
 using NHibernate.Mapping.ByCode;
-using Zalmevan.Office365.Common.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Cfg.MappingSchema;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.ProductCore.Persistence;
@@ -61,7 +60,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
         /// The user-details view selects from this table by name, so renaming it also changes that
         /// view.
         /// </summary>
-        public static string tableName = NHibernatePersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailData));
+        public static string tableName = PersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailData));
         public AggregatedUserEmailDataMap()
         {
             this.Table(tableName);

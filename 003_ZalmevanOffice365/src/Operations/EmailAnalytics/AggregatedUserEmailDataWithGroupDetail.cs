@@ -1,6 +1,5 @@
-using Zalmevan.Office365.Common.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Cfg.MappingSchema;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
@@ -8,7 +7,6 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Extensions;
 using System.Data.Common;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.LicenseManagement.PersistentObjects;
 
 namespace Zalmevan.Office365.Operations.EmailAnalytics
 {
@@ -85,7 +83,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
     /// </summary>
     public class AggregatedUserEmailDataWithGroupDetailMap
     {
-        public static string viewName = NHibernatePersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailDataWithGroupDetail));
+        public static string viewName = PersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailDataWithGroupDetail));
 
         /// <summary>
         /// Always reports success without running any SQL.

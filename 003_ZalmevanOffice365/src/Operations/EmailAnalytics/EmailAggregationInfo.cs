@@ -1,7 +1,6 @@
 using Zalmevan.Configurations.Enums;
-using Zalmevan.GenericTasks;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using System;
 
 namespace Zalmevan.Office365.Operations.EmailAnalytics

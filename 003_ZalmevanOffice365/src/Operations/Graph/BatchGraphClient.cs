@@ -8,17 +8,12 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Util;
 using Zalmevan.Office365.Operations.LocalCache;
 using System.Threading;
-using Zalmevan.ProductCore.Essentials.Cache.Interface;
-using Zalmevan.ProductCore.Essentials.Cache;
 using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
-using Zalmevan.Office365.Operations.RESTClient;
-using Zalmevan.Common.PersistentObjects;
 using System.Linq;
 using System.Numerics;
 using System.Net.NetworkInformation;
-using Zalmevan.Configurations.Constants;
 
 namespace Zalmevan.Office365.Operations.Graph
 {

@@ -1,8 +1,6 @@
 using System;
-using Zalmevan.Common.APIErrorHandling;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Graph.Organization;
-using Zalmevan.Office365.Operations.RemoteExecution.RemoteExchangeExectutors;
 using Zalmevan.ProductCore.Essentials.Security;
 using Microsoft.AspNetCore.Mvc;
 

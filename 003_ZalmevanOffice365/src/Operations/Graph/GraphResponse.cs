@@ -1,10 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.GenericMapper;
 using Zalmevan.Office365.Util;
-using Zalmevan.ProductCore.Essentials.Reporting.ExportToExcel;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Util;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;

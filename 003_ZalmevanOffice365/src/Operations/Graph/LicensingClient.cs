@@ -2,7 +2,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Util;
-using Zalmevan.ProductCore.Essentials.UserInterface.TopBar;
 using Zalmevan.ProductCore.Persistence;
 using HtmlAgilityPack;
 using Microsoft.Graph;

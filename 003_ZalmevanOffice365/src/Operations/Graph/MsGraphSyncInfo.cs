@@ -1,6 +1,5 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.SyncTable;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;

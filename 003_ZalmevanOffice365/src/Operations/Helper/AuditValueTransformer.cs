@@ -1,17 +1,13 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.ConnectorServices;
 using Zalmevan.ProductCore.Essentials.OnDemandAction;
-using Zalmevan.ProductCore.Essentials.ThreadManagement;
-using Zalmevan.ProductCore.Essentials.ThreadManagement.Tasks;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Zalmevan.Office365.Operations.Activity.Configurations;
-using Zalmevan.Office365.Operations.Activity.ReportBase;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using System;
 using System.Collections.Generic;

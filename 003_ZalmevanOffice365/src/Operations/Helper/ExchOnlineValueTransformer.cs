@@ -1,5 +1,4 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.ViewManagement.Model.List;
 using Zalmevan.Office365.Operations.Helper;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using System;

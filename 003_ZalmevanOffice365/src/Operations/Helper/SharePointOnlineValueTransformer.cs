@@ -1,4 +1,3 @@
-using Zalmevan.Office365.Operations.Collector;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Microsoft.SharePoint.Client;
 using System;

@@ -5,7 +5,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.Configurations.Essentials;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
 using Zalmevan.Office365.Operations.LocalCache;

@@ -13,20 +13,11 @@ using Microsoft.Graph.Models;
 using System;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
-using Zalmevan.ProductCore.Essentials.Authentication;
-using Zalmevan.ProductCore.Essentials.PeriodicTaskReport.TaskUtil;
-using Zalmevan.ProductCore.Essentials.ExportFormGen;
-using Zalmevan.Office365.Functions.Schedule.ScheduleConfiguration;
-using Zalmevan.Common.Configurations;
-using Zalmevan.ProductCore.Exceptions;
-using Zalmevan.Common.Evaluators;
 using System.Net.NetworkInformation;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using Zalmevan.Office365.Configurations.Migration;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.DynamicScheduler;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 
 namespace Zalmevan.Office365.Operations.Mailing

@@ -1,14 +1,10 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Mailing.Models;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Essentials.Mailing;
-using Zalmevan.ProductCore.Essentials.Preferences;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Security.Encryption;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Zalmevan.Office365.PersistentObjects;

@@ -1,5 +1,3 @@
-using Zalmevan.Common.Configurations;
-using Zalmevan.Common.Evaluators;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
@@ -17,7 +15,6 @@ using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.DynamicScheduler;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.Operations.Setup.Tenant;

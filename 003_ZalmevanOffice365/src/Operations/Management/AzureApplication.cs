@@ -6,13 +6,10 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Util;
-using Zalmevan.Office365.Object;
 using System.Linq;
-using Zalmevan.Configurations.AzureApp;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using Zalmevan.Configurations.Essentials;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Nito.AsyncEx;
 

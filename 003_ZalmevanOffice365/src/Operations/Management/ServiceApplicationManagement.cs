@@ -5,7 +5,6 @@ using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Certificate;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.License;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,7 +17,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Configuration;
 using Zalmevan.ProductCore;
-using System.Web.UI;
 
 namespace Zalmevan.Office365.Operations.Management
 {

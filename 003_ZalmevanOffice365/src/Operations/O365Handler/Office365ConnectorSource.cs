@@ -1,10 +1,7 @@
-using Zalmevan.Office365.Logistics;
-using Zalmevan.Office365.MicrosoftTeam.Chat.Extensions;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Zalmevan.Office365.Mgmt.Functions;
-using Zalmevan.Office365.MicrosoftTeam.Chat.Utilities;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
@@ -12,19 +9,14 @@ using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.TeamsBot.Authenticator;
 using Zalmevan.Office365.Operations.TeamsBot.Config;
-using Zalmevan.Office365.Operations.TeamsBot.Config.Updator;
-using Zalmevan.Office365.Operations.TeamsBot.Register;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Util;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Notification;
 using Zalmevan.ProductCore.Essentials.Notification.Schema;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Payload;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.TeamsApp;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Services;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Utility;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using NHibernate.Criterion;
 using NHibernate.Mapping;
@@ -35,12 +27,8 @@ using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Management.Automation;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Action;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger.ServiceMessageInteractions;
-using Zalmevan.ProductCore.Logistics.ServicePlan;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.Graph.Models;
-using Zalmevan.ProductCore.Essentials.CustomFields;
 
 namespace Zalmevan.Office365.Operations.O365Handler
 {

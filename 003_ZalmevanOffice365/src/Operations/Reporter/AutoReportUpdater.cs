@@ -1,6 +1,5 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Enums;
 using Zalmevan.Office365.Exchange.Operations.Reporting;
 using Zalmevan.Office365.Operations.Reporter.Azure;
 using Zalmevan.Office365.Operations.Reporter.MicrosoftGraph;

@@ -5,7 +5,7 @@ namespace Zalmevan.Office365.Operations.Reporting
     using Common.Extensions;
     using Common.Utils;
     using ProductCore.Essentials.Configurations.Attributes;
-    using ProductCore.Essentials.Reporting.Configration;
+    using ProductCore.Essentials.Reporting.Configuration;
     using NHibernate;
     using NHibernate.Criterion;
     using NHibernate.Transform;
@@ -19,7 +19,7 @@ namespace Zalmevan.Office365.Operations.Reporting
     using System.Reflection;
     using PersistentObjects;
     using ProductCore.Essentials.Caching;
-    using ProductCore.Essentials.Reporting.Configration.Tabular;
+    using ProductCore.Essentials.Reporting.Configuration.Tabular;
 
     /// <summary>
     /// This is the payload sent to the client for one report page. GetReport always sets searchStr,

@@ -1,6 +1,5 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Enums;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Newtonsoft.Json.Linq;
@@ -9,7 +8,6 @@ using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Management.Automation;
-using Zalmevan.Office365.PersistentObjects.Enums;
 using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.Office365.Operations.ReportingPowerShell

@@ -6,9 +6,6 @@ using NHibernate.Criterion;
 using NHibernate.Util;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.Datasource;
-using Zalmevan.ProductCore.Essentials.Reporting.QueryBuilder;
-using Zalmevan.ProductCore.Essentials.Reporting.Datasource.SQL;
 using Zalmevan.Office365.Operations.Delegation;
 using static Zalmevan.Office365.Operations.Delegation.Office365DelegationControl;
 using Zalmevan.Office365.Constants;
@@ -18,16 +15,11 @@ using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.DataSync;
-using Zalmevan.ProductCore.Essentials.Services;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.Office365.Operations.Reporter.Azure.Group;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.Office365.Operations.Reporter.Azure.User;
-using Zalmevan.Office365.Azure.AppConfig;
 using Zalmevan.Office365.Azure.Msol.PersistentObjects;
 using static Zalmevan.Office365.Operations.Delegation.Office365Delegate;
 using static Zalmevan.Office365.Azure.Msol.MsolConstants;
-using Zalmevan.Office365.Azure.FirstPartyApp;
 using Zalmevan.Configurations;
 
 namespace Zalmevan.Office365.Operations.Statistics

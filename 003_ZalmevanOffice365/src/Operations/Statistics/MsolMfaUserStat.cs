@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 
 using Zalmevan.ProductCore.Essentials.StatMapping;
-using Zalmevan.Common.Attributes;
 
 namespace Zalmevan.Office365.Operations.Statistics
 {

@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.Essentials.StatMapping;
-using Zalmevan.Common.Attributes;
 
 namespace Zalmevan.Office365.Operations.Statistics
 {

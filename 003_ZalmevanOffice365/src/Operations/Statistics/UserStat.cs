@@ -2,13 +2,7 @@ namespace Zalmevan.Office365.Operations.Statistics
 {
     using Common.Extensions;
     using Common.Utils;
-    using Common.Utils.Azure;
     using Microsoft.Azure.ActiveDirectory.GraphClient;
-    using ProductCore.Essentials.Arguments;
-    using ProductCore.Essentials.O365;
-    using ProductCore.Essentials.O365.Connection;
-    using Support.UI.Views;
-    using Support.UI.Widgets;
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 

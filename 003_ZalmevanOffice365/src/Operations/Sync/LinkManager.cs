@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Constants;
-using Zalmevan.Office365.Model.MailBox;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Statistics;
 using Zalmevan.Office365.Util;

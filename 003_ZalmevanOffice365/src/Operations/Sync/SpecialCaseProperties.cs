@@ -6,8 +6,6 @@ using Zalmevan.Common.Utils;
 using static Zalmevan.Office365.Constants.DirectoryObjectType.User.Properties;
 using static Zalmevan.Office365.Constants.DirectoryObjectType;
 using System.Reflection;
-using Zalmevan.Office365.DataContracts.Request.Reporter;
-using Zalmevan.Common.Helper;
 using System.Text.RegularExpressions;
 using Zalmevan.Common.Extensions;
 using static Zalmevan.Office365.Constants.DirectoryObjectType.Device.Properties;

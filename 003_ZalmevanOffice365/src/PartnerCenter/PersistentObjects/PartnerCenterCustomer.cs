@@ -1,8 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.ProductCore.Essentials.Collections;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Persistence.Configuration;
 using System;
 namespace Zalmevan.Office365.PartnerCenter.PersistentObjects
 {

@@ -1,6 +1,5 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Entities;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Mapping.ByCode;

@@ -1,6 +1,5 @@
 using System;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Reporting.Persistentce;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using NHibernate.Mapping.ByCode;

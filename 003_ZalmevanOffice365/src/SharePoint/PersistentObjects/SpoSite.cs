@@ -1,11 +1,8 @@
-using Zalmevan.Common.DataStructures;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.SharePoint.Configuration;
-using Zalmevan.Office365.SharePoint.Operations.Reporting.DataCollector;
+using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Integration;
-using Zalmevan.ProductCore.Managements;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using Microsoft.Online.SharePoint.TenantAdministration;

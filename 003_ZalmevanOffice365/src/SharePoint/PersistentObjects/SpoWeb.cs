@@ -6,7 +6,6 @@ using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Mai
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Domain.Metadata;
 using Zalmevan.ProductCore.Entity;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;

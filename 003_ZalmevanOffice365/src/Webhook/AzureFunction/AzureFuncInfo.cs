@@ -1,7 +1,5 @@
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.PersistentObjects.TenantObjects;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

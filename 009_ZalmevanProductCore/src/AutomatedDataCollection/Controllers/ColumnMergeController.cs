@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using NPOI.SS.UserModel;
-using Zalmevan.Common.Configurations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Zalmevan.Common.Extensions;
@@ -16,15 +15,12 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection.Controllers;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.AutomatedDataCollection.PreProcessor;
-using Zalmevan.ProductCore.Essentials.Profile.CommonProfile;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
-using Zalmevan.ProductCore.Essentials.Workflow.StateTransition;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection.Controllers
 {

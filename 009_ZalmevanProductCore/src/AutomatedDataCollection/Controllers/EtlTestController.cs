@@ -7,26 +7,18 @@ using Zalmevan.Common.Utils;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Staging.PostingProcessor;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection;
 using System.IO;
-using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Crawler.ErrorPublish;
-using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Crawler.Job;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.ETLProcessor;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
-using Zalmevan.ProductCore.Essentials.Staging;
-using Zalmevan.Common.Services.Database;
-using Zalmevan.Logging;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
-using Zalmevan.ProductCore.Essentials.Workflow.StateTransition;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection.Controllers
 {

@@ -24,7 +24,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using CsvHelper;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -101,8 +101,8 @@ public class ReportManagerController : ControllerBase
     {
         var type = ReportConfigCache.GetPersistentModelType(persistentModelName);
         string[] normalProperDetails =
-            NHibernatePersistentManager.GetProperties(type);
-        string[] iddProperDetails = NHibernatePersistentManager.GetIdProperties(type);
+            PersistentManager.GetProperties(type);
+        string[] iddProperDetails = PersistentManager.GetIdProperties(type);
 
         var result = new string[normalProperDetails.Length + iddProperDetails.Length];
         normalProperDetails.CopyTo(result, 0);
@@ -143,7 +143,7 @@ public class ReportManagerController : ControllerBase
     {
         try
         {
-            LocalUtil.PrintUpdateSchemaGeneratedQueries(NHibernatePersistentManager.GetConfiguration());
+            LocalUtil.PrintUpdateSchemaGeneratedQueries(PersistentManager.GetConfiguration());
         }
         catch (Exception e)
         {
@@ -435,7 +435,7 @@ public class ReportManagerController : ControllerBase
             }
         }
 
-        NHibernatePersistentManager.Initialize(PluginManager.LoadedAssemblies);
+        PersistentManager.Initialize(PluginManager.LoadedAssemblies);
 
         foreach (var (reportId, persitentName) in successMergedReports)
         {
@@ -998,9 +998,9 @@ public class ReportManagerController : ControllerBase
                                            t.BaseType.Name == "JoinedSubclassMapping`1") && t.BaseType.IsGenericType)
                     {
                         if (!DBService.DropView(
-                                NHibernatePersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0])))
+                                PersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0])))
                             DBService.DropTable(
-                                NHibernatePersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0]));
+                                PersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0]));
                     }
                 }
             }

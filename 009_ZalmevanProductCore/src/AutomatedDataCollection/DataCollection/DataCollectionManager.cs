@@ -2,15 +2,11 @@ using Zalmevan.Common;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Models;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.AutomatedDataCollection.ReportBuildingBlocks;
-using Zalmevan.ProductCore.Essentials.ConfigProfiles;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.SiteProvisioning;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Monitoring.EventLog;
 using Zalmevan.ProductCore.Essentials.Mgmt;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Enum;
@@ -18,23 +14,20 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
-using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
-using Zalmevan.ProductCore.Models.Essentials.API.Reporting;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Zalmevan.ProductCore.Essentials.Monitoring;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 {
@@ -375,9 +368,9 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
             if (deleteDBTablesAndViews)
             {
-                DBService.DropView(NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelOfViews)));
-                DBService.DropTable(NHibernatePersistentManager.GetTableName(outputType));
-                DBService.DropTable(NHibernatePersistentManager.GetTableName(inputType));
+                DBService.DropView(PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelOfViews)));
+                DBService.DropTable(PersistentManager.GetTableName(outputType));
+                DBService.DropTable(PersistentManager.GetTableName(inputType));
             }
         }
 
@@ -581,7 +574,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
                         // The session factory is rebuilt after both tables are compiled and before
                         // the view is created, so the new types are mapped.
-                        NHibernatePersistentManager.InitializeSessionFactory(true);
+                        PersistentManager.InitializeSessionFactory(true);
 
                         dataCollectionManager.ViewDPMCreation(new List<string>() { WorkflowProfile.GetOutputDPM(workflowProfile.profileId), WorkflowProfile.GetInputDPM(workflowProfile.profileId), typeof(ManagementSubTask).FullName!, typeof(JobScheduleInfo).FullName! });
                     }

@@ -1,9 +1,5 @@
-using Zalmevan.ProductCore.DataAccess.Records;
-using Zalmevan.ProductCore.Essentials.Mgmt.DataCollectionManagement.Units.ActionUnit;
-using Zalmevan.ProductCore.Essentials.Mgmt.DataCollectionManagement.Units.ValidationUnit.base_styles.dateUnitStyle;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting;
-using Zalmevan.ProductCore.PersistementModel.CSVOperationInfo;
 using Zalmevan.ProductCore.Persistence;
 using Nager.PublicSuffix.RuleParsers;
 using NHibernate.Properties;
@@ -12,11 +8,10 @@ using System;
 using static Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units.ActionUnit.ContextParam;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units.ActionUnit;
+using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using NPOI.SS.Formula.PTG;
-using Zalmevan.ProductCore.Extensions;
 using NHibernate.Criterion;
 using Newtonsoft.Json;
 

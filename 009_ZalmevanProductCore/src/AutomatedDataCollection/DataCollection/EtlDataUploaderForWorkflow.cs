@@ -1,6 +1,6 @@
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units.ActionUnit;
+using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;

@@ -2,14 +2,10 @@ using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Persistence;
 using System;
-using Zalmevan.ProductCore.PersistementModel.CSVOperationInfo;
 using System.Linq.Expressions;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting;
-using Zalmevan.ProductCore.DataAccess.Records;
-using Zalmevan.ProductCore.Essentials.Core.Cache;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
-using Zalmevan.ProductCore.Essentials.Mgmt.Units;
 using System.Collections.Generic;
 using Zalmevan.Common.Constants;
 using System.Collections;
@@ -21,7 +17,6 @@ using Newtonsoft.Json;
 using Zalmevan.Common.Extensions;
 using System.Data.Common;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
-using Zalmevan.ProductCore.Essentials.Logger;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
@@ -76,19 +76,19 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
             if (joinedSubClassViewsByClassName.ContainsKey(type.FullName))
                 return;
 
-            NHibernate.ISessionFactory sf = NHibernatePersistentManager.GetSessionFactory();
+            NHibernate.ISessionFactory sf = PersistentManager.GetSessionFactory();
             NHibernate.Persister.Entity.IEntityPersister persister = sf.GetClassMetadata(type) as NHibernate.Persister.Entity.IEntityPersister;
 
             System.Type baseType = persister.EntityMetamodel.SuperclassType;
             if (joinedSubClassMappingPersistentModel.Contains(baseType.FullName) && !joinedSubClassViewsByClassName.ContainsKey(baseType.FullName))
                 CreateView(baseType);
-            string[] baseTypeIdPropNames = NHibernatePersistentManager.GetIdProperties(type);
-            string[] typeIdPropNames = NHibernatePersistentManager.GetIdProperties(baseType);
+            string[] baseTypeIdPropNames = PersistentManager.GetIdProperties(type);
+            string[] typeIdPropNames = PersistentManager.GetIdProperties(baseType);
 
-            string typeTableName = NHibernatePersistentManager.GetTableName(type);
+            string typeTableName = PersistentManager.GetTableName(type);
             // A parent with a view is joined through it, so inherited columns from the whole chain
             // are reachable.
-            string baseTypeSqlName = joinedSubClassViewsByClassName.ContainsKey(baseType.FullName) ? joinedSubClassViewsByClassName[baseType.FullName] :NHibernatePersistentManager.GetTableName(baseType);
+            string baseTypeSqlName = joinedSubClassViewsByClassName.ContainsKey(baseType.FullName) ? joinedSubClassViewsByClassName[baseType.FullName] :PersistentManager.GetTableName(baseType);
 
             ViewInfo viewInfo = new ViewInfo();
             viewInfo.baseTableName = typeTableName;
@@ -98,9 +98,9 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
             viewInfo.secondaryPersistetModelJoinTypes[baseTypeSqlName] = SqlJoinsEnum.innerJoin;
 
 
-            NHibernate.Persister.Entity.AbstractEntityPersister persister1 = (NHibernate.Persister.Entity.AbstractEntityPersister)(NHibernatePersistentManager.GetSessionFactory()).GetClassMetadata(type);
+            NHibernate.Persister.Entity.AbstractEntityPersister persister1 = (NHibernate.Persister.Entity.AbstractEntityPersister)(PersistentManager.GetSessionFactory()).GetClassMetadata(type);
             int i = 0;
-            foreach (string propertyName in NHibernatePersistentManager.GetProperties(type))
+            foreach (string propertyName in PersistentManager.GetProperties(type))
             {
                 string columnName = "";
                 // The persister's subclass property index follows the same order as GetProperties,
@@ -121,7 +121,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
 
             i = 0;
 
-            foreach (string idPropertyName in NHibernatePersistentManager.GetIdProperties(type))
+            foreach (string idPropertyName in PersistentManager.GetIdProperties(type))
             {
                 bool ignoreCase = LocalUtil.IsString(type.FullName, idPropertyName);
 

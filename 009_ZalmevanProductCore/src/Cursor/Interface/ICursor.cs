@@ -1,7 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Configurations.Base;
-using Zalmevan.ProductCore.Essentials.Mgmt.ConfigurationFlow.Activity;
-using Zalmevan.ProductCore.Essentials.Utils;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.AutomatedDataCollection.Base;
 using Zalmevan.ProductCore.Persistence;
 using Npgsql;
 using System;

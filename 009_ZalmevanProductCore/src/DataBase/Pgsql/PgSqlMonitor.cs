@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.Logger;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using System.Threading.Tasks;

@@ -1,12 +1,9 @@
-using Zalmevan.Common.Utils.Logger;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.DataBase.Pgsql.Backup;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
-using Zalmevan.ProductCore.Essentials.ScheduledJobs;
-using Zalmevan.ProductCore.Essentials.ScheduledJobs.Management;
 
 namespace Zalmevan.ProductCore.DataBase.Pgsql;
 

@@ -1,10 +1,8 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Quartz;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance;
 using Zalmevan.ProductCore.Essentials.CallContext;
-using Zalmevan.ProductCore.Master;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Cfg.MappingSchema;

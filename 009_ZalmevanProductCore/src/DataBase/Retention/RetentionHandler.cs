@@ -1,11 +1,10 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance;
-using Zalmevan.ProductCore.DataBase.Store.Model.Maintenance;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Npgsql.PostgresTypes;
 using NHibernate;
 using NPOI.Util;
@@ -302,7 +301,7 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                         DBService.Insert(retentionStat, saveFlush:false);
                         // Reads the ID back from the sequence, since the insert is not flushed.
                         // Another insert in between could return a different ID.
-                        retentionStat.Id = PersistentManager.NHibernatePersistentManager.GetLatestSequenceValue(typeof(RetentionOperationHistory), "Id");
+                        retentionStat.Id = PersistentManager.PersistentManager.GetLatestSequenceValue(typeof(RetentionOperationHistory), "Id");
                         RetentionStatsCache[configId] = retentionStat;
                         deletedRecords = ClearPostRetentionData(tableColsMap, config.RetentionDays, config.DaysPerDeletionBatch);
                     }

@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
-using Zalmevan.ProductCore.AutomatedDataCollection.Retention;
 using NHibernate.Mapping.ByCode.Conformist;
 using System.Collections.Generic;
 

@@ -1,10 +1,7 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Delegation.Manager;
-using Zalmevan.ProductCore.Essentials.Delegation.Model;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.GUI.Controller;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using System.Reflection;

@@ -5,8 +5,6 @@ using System;
 using Zalmevan.ProductCore.Entity.Tracking;
 using System.Collections.Generic;
 using System.Reflection;
-using Zalmevan.ProductCore.Essentials.ZalmeVanAgent;
-using Zalmevan.ProductCore.Essentials.Scope;
 
 namespace Zalmevan.ProductCore.Entity.Monitoring
 {

@@ -1,15 +1,8 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Entity.Costing;
-using Zalmevan.ProductCore.Entity.Customization.Records;
-using Zalmevan.ProductCore.Entity.EntityConfig;
-using Zalmevan.ProductCore.Entity.EntityConfig.MapperOptions;
-using Zalmevan.ProductCore.Entity.EntityConfig.PropertyOption;
-using Zalmevan.ProductCore.Entity.GUI;
-using Zalmevan.ProductCore.Entity.License;
 using Zalmevan.ProductCore.Entity.Sync;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
-using Zalmevan.ProductCore.Essentials.Delegation.Manager;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Mgmt;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
@@ -17,7 +10,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using System.Reflection;
 
@@ -269,8 +262,8 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
 
             foreach (var monitoringEntity in MonitoringEntity.Types.Values)
             {
-                var idPropertyNames = NHibernatePersistentManager.GetIdProperties(monitoringEntity);
-                var propertyNames = NHibernatePersistentManager.GetProperties(monitoringEntity);
+                var idPropertyNames = PersistentManager.GetIdProperties(monitoringEntity);
+                var propertyNames = PersistentManager.GetProperties(monitoringEntity);
 
                 // Assert: id properties count
                 if (idPropertyNames.Count() != GetIdProperties(monitoringEntity).Count())

@@ -1,5 +1,5 @@
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore.Entity.Sync.SyncQueue;
+using Zalmevan.ProductCore.Entity.Sync;
 using System;
 
 namespace Zalmevan.ProductCore.Entity.Sync;

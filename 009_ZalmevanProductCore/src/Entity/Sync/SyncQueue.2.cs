@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Criteria;
 using NHibernate;
 using NHibernate.Criterion;
 using System;

@@ -7,7 +7,6 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Controllers;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Entity.Sync;
 using Zalmevan.ProductCore.Essentials.Delegation;

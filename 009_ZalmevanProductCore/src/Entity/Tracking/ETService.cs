@@ -1,16 +1,10 @@
 using Zalmevan.ProductCore.Entity.Sync;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Entity.Monitoring;
-using Zalmevan.ProductCore.Essentials.Licensing;
 using Zalmevan.ProductCore.Essentials.Maintenance;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Essentials.Tenancy;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.Configurations.Base.RawConfiguration;
-using Zalmevan.Configurations.Base.RawConfiguration.Extensions;
-using Zalmevan.Configurations.Base.Extensions;
-using Zalmevan.Configurations.Datatypes.Json.Extensions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Zalmevan.Common.Cache;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
@@ -29,12 +28,9 @@ using Zalmevan.ProductCore.Persistence.Utils;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Entity.Costing;
-using Zalmevan.ProductCore.Persistence.Trigger;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Essentials.Caching;
 using System.Linq.Expressions;
-using Zalmevan.Configurations.FeatureLicense;
-using Zalmevan.ProductCore.Essentials.Lookup;
 using Expression = System.Linq.Expressions.Expression;
 
 namespace Zalmevan.ProductCore.Entity.Tracking

@@ -27,7 +27,6 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Filters.Auth;
 using Zalmevan.ProductCore.Filters.Encode;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.AspNetCore.Mvc;

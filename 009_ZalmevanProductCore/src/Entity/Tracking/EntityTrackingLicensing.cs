@@ -5,7 +5,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.ProductCore.Configurations.Constant;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;

@@ -1,8 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
-using Zalmevan.ProductCore.Essentials.CsvParser;
-using Zalmevan.ProductCore.Essentials.HttpChannel;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;

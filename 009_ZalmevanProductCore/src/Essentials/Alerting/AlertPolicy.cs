@@ -15,7 +15,6 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Constants = Zalmevan.ProductCore.Essentials.Reporting.Configuration.Constants;
-using Zalmevan.ProductCore.Essentials.HelperClasses;
 
 namespace Zalmevan.ProductCore.Essentials.Alerting
 {

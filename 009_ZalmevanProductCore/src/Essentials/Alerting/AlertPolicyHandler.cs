@@ -31,7 +31,6 @@ using NHibernate.Criterion;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
-using Zalmevan.ProductCore.Essentials.ApiHandler;
 using Zalmevan.ProductCore.Essentials.Alerting.PolicyExecution;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Scheduler;
@@ -39,7 +38,6 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
-using Zalmevan.ProductCore.Essentials.EmailHandler.HtmlTemplateObjects;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 

@@ -4,13 +4,8 @@ using NHibernate.Mapping.ByCode;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Enum;
-using Zalmevan.Common.RequestManager;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Config;
 using Newtonsoft.Json;
-using Zalmevan.Common.Constants.Microsoft;
-using Zalmevan.Common.Models.Request;
 using Zalmevan.Common;
 
 namespace Zalmevan.ProductCore.Essentials.Alerting

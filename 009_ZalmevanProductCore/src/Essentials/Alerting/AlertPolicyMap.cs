@@ -4,16 +4,9 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Notification.Templates;
-using Zalmevan.ProductCore.AutomatedDataCollection.NhibernateMapExtension;
-using ZalmeVan.Logging;
-using Zalmevan.ProductCore.AutomatedDataCollection.SQL;
 using System.Linq.Expressions;
-using Zalmevan.ProductCore.Essentials.PerformanceAndStablity;
-using Zalmevan.ProductCore.Essentials.DisplaySettings;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
-using Zalmevan.ProductCore.Essentials.ExportReports;
 using NHibernate.Mapping.ByCode;
 
 namespace  Zalmevan.ProductCore.Essentials.Alerting

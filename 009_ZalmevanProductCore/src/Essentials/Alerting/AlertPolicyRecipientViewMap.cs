@@ -1,7 +1,5 @@
 using System;
-using Zalmevan.Common.ConfigurationHelper;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.EmailHandler.Config;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode.Conformist;
 

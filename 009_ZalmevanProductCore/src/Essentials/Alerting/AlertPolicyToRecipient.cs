@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Alerting.Config;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Persistence;

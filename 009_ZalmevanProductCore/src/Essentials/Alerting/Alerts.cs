@@ -1,11 +1,8 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.API.Core.Common;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Essentials.Alerting.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Utility;
 using Newtonsoft.Json;
 using Quartz;
 using System;

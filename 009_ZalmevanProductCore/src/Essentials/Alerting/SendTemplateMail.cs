@@ -3,7 +3,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.CallContext;
 using Zalmevan.ProductCore.Essentials.Alerting.PolicyExecution;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;

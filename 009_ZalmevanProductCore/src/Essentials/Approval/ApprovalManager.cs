@@ -5,7 +5,6 @@ using Zalmevan.ProductCore.Essentials.Approval;
 using Zalmevan.ProductCore.Essentials.Approval.Config;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -19,7 +18,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Persistence.Extensions.Reporting;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 
 namespace Zalmevan.ProductCore.Essentials.Approval

@@ -1,8 +1,6 @@
 #region namespace
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Caching.Mgmt.Action;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Localization;
 using NHibernate.Criterion;
 using StackExchange.Redis;
 using static Zalmevan.ProductCore.Essentials.Caching.RedisCache;

@@ -13,7 +13,6 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Authentication;
 using NHibernate;
 using NHibernate.Transform;
-using Zalmevan.Configurations.Schema.Common.Scripts;
 using System.Runtime.CompilerServices;
 
 namespace Zalmevan.ProductCore.Essentials.Caching

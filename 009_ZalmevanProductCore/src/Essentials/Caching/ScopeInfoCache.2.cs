@@ -1,10 +1,8 @@
 #region Imports
 
-using Zalmevan.Common.Constant;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore.Constants;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;

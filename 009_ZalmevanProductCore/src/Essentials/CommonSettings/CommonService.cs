@@ -10,9 +10,7 @@ using NHibernate.Criterion;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using ZalmeVan.Essentials.Core.TableConfigurations.MigrationJobs;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Attributes;
-using Zalmevan.ProductCore.Persistence.NodeOptimizations;
 
 namespace Zalmevan.ProductCore.Essentials.CommonSettings;
 
@@ -371,7 +369,7 @@ public class CommonService
             DBService.DropTable(EssentialsParams.GetTableName<DataSource>());
             DBService.DropTable(EssentialsParams.GetTableName<ProductUser>());
             // Recreates the dropped tables from the current mappings.
-            PersistentManager.NHibernatePersistentManager.UpdateSchema();
+            PersistentManager.PersistentManager.UpdateSchema();
 
         }
         catch (Exception ex) { Log.Exception(ex); }
@@ -427,7 +425,7 @@ public class CommonService
         if (IdenticalTypes.Contains(type.FullName!))
             return false;
         // Only sources mapped by NHibernate can be fetched from the database.
-        if (PersistentManager.NHibernatePersistentManager
+        if (PersistentManager.PersistentManager
                 .GetSessionFactory()
                 .GetClassMetadata(type) is { })
         {

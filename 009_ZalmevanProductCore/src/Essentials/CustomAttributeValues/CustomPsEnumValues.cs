@@ -6,7 +6,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.CustomAttributeValues.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.NhConstraints;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Delegation;

@@ -11,7 +11,7 @@ using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -244,8 +244,8 @@ namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
             Type globalType = ReportConfigCache.GetPersistentModelType(globalPersistantModel);
             Type localType = ReportConfigCache.GetPersistentModelType(persistantModel);
 
-            string[] globalPrimaryKeys = NHibernatePersistentManager.GetIdProperties(globalType);
-            string[] localPrimaryKeys = NHibernatePersistentManager.GetIdProperties(localType);
+            string[] globalPrimaryKeys = PersistentManager.GetIdProperties(globalType);
+            string[] localPrimaryKeys = PersistentManager.GetIdProperties(localType);
 
             List<string> globalKeysList = new List<string>();
 
@@ -429,7 +429,7 @@ namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
                 // attribute count as a non-key column.
                 string attributeName = attributes.attributeName;
                 Type clazz = ReportConfigCache.GetPersistentModelType(persistentModel);
-                string[] identityProperties = NHibernatePersistentManager.GetIdProperties(clazz);
+                string[] identityProperties = PersistentManager.GetIdProperties(clazz);
                 bool temp = identityProperties.Contains(attributeName);
                 return temp;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.NewDbperformace.DbPerformance;
+using Zalmevan.ProductCore.NewDbperformace;
 
 namespace Zalmevan.ProductCore.Essentials.Dashboard;
 

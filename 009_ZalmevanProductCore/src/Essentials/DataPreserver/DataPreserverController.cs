@@ -1,8 +1,5 @@
 using Zalmevan.Configurations.Entities;
-using Zalmevan.Configurations.Entities.Mapper;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.ProductCore.Essentials.Domain;
-using Zalmevan.ProductCore.Essentials.UrlShortenerService;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Zalmevan.ProductCore.Essentials.DataPreserver

@@ -6,7 +6,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.Delegation.GlobalFilter;
 using Zalmevan.ProductCore.Essentials.Delegation.Impersonation;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
-using Zalmevan.ProductCore.Essentials.logging;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using System;

@@ -1,10 +1,7 @@
 using Zalmevan.Configurations.Enums;
-using Zalmevan.ProductCore.Microservice.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.DataSource;
-using Zalmevan.Common.Entity;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;

@@ -10,9 +10,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation.Impersonation;
-using Zalmevan.Logging;
 using System;
-using Zalmevan.ProductCore.Alerts.CPI.Persistence;
 
 namespace Zalmevan.ProductCore.Essentials.Delegation
 {

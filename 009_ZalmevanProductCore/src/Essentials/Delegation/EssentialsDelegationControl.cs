@@ -8,9 +8,7 @@ using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
-using Zalmevan.ProductCore.Settings;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using ZalmeVan.Essentials.Core.Configurations;
 
 namespace Zalmevan.ProductCore.Essentials.Delegation
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.Common.Events;
 using System.Xml.Serialization;
 using Zalmevan.Common.Utils;
 using ZalmeVan.Essentials.Core.TableConfigurations;

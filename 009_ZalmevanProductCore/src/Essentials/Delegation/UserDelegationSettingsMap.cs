@@ -8,7 +8,6 @@ using NHibernate.Id;
 using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Type;
-using ZalmeVan.Essentials.Core.ModelBindManager.HBM;
 using NHibernate.Mapping;
 using NHibernate;
 using Zalmevan.Common.Utils;

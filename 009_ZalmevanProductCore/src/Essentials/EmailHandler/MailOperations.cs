@@ -4,13 +4,9 @@ using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Essentials.ReportExport;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.CompanyInfo;
-using Zalmevan.ProductCore.Essentials.Microsoft365Product;
-using Zalmevan.ProductCore.Essentials.SecurityProduct;
 using Zalmevan.Common.Utils;
 
 namespace Zalmevan.ProductCore.Essentials.EmailHandler

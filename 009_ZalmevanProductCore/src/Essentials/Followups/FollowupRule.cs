@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Essentials.Configuration;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode.Conformist;

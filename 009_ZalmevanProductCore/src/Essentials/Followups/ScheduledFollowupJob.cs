@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using Quartz;
 using System.Threading.Tasks;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.Mail;
 using Quartz.Util;
 
 namespace Zalmevan.ProductCore.Essentials.Followups

@@ -1,16 +1,13 @@
 using System.Data;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Payload;
 using Zalmevan.Common.Utils;
 using Newtonsoft.Json;
 using ZalmeVan.Essentials.Core;
-using Zalmevan.ProductCore.Configuration;
 using Zalmevan.ProductCore.Configurations;
 using Zalmevan.ProductCore.Entity;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Entity.Tracking;
-using Zalmevan.ProductCore.Essentials.Licensing;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.DataSync;

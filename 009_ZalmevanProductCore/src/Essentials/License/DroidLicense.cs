@@ -3,7 +3,6 @@ namespace Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore.Essentials.Blasty;
 
 public class DroidLicense
 {

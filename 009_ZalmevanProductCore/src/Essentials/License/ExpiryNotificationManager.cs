@@ -1,15 +1,12 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Common.Sync;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 using Zalmevan.ProductCore.Essentials.CallContext;
-using Zalmevan.ProductCore.Essentials.Cryptography;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
-using Zalmevan.ProductCore.Essentials.License.LicenseUpdateManager;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Schema;

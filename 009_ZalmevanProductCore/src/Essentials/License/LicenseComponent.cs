@@ -3,7 +3,6 @@ using System;
 using Newtonsoft.Json;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.Essentials.License;
-using ZalmeVan.Essentials.Core.Common.Connector.Services.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.Common.Extensions;

@@ -13,7 +13,6 @@ using Attributes = Zalmevan.ProductCore.Essentials.Configurations.Attributes.Att
 using Newtonsoft.Json;
 using Quartz;
 using NHibernate;
-using Zalmevan.ProductCore.Essentials.Exceptions;
 using System.Data;
 using CsvHelper;
 using CsvHelper.Configuration;
@@ -22,7 +21,7 @@ using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.Alerting;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Caching;
 
 namespace Zalmevan.ProductCore.Essentials.MigrationHandler
@@ -883,7 +882,7 @@ namespace Zalmevan.ProductCore.Essentials.MigrationHandler
                                         string tablename = propertyDetailsObj.matchingColumnName.Split('.')[0];
                                         int attributeId = 0;
 
-                                        string clazz = NHibernatePersistentManager.GetClassForTableName(tablename);
+                                        string clazz = PersistentManager.GetClassForTableName(tablename);
                                         // Tables without an NHibernate mapping are resolved first
                                         // through the cached joined-subclass view names, then
                                         // through the static table-to-class map. clazz may still

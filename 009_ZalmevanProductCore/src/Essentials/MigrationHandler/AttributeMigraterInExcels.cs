@@ -3,17 +3,13 @@ using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.ProductEnvironment;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.ProductEnvironment;
-using AutomatedDataCollection.Tables.Reports;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using NPOI.POIFS.FileSystem;
-using Zalmevan.ProductCore.Essentials.ProductEnvironment.Services.Helpers;
 using System.Net.NetworkInformation;
 
 namespace Zalmevan.ProductCore.Essentials.MigrationHandler;

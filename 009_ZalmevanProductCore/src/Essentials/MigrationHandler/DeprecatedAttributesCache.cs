@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.ProductEnvironment;
-using Zalmevan.ProductCore.Essentials.ProductEnvironment.Services.Helpers.PersistentModels;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using System.Linq;
@@ -14,7 +12,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.POIFS.FileSystem;
 using NPOI.SS.UserModel;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Essentials.ProductEnvironment.Services.Helpers;
 
 namespace Zalmevan.ProductCore.Essentials.MigrationHandler;
 

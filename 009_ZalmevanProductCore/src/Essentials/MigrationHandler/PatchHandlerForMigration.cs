@@ -2,26 +2,14 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Essentials.Common.Models;
-using Zalmevan.ProductCore.Essentials.Models;
-using Zalmevan.ProductCore.Essentials.REST;
 using Newtonsoft.Json.Linq;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Utils;
-using Zalmevan.ProductCore.Essentials.Core.Mgmt.Assets;
-using Zalmevan.ProductCore.Essentials.REST.Filters;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.Product.Connection;
-using Zalmevan.ProductCore.Essentials.Common.Models.Core;
-using Zalmevan.ProductCore.Essentials.Product.mgmt.Licese;
-using Zalmevan.ProductCore.AppEnvironment.Media;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.AppEnvironment.Media.Multitenancy;
-using Zalmevan.ProductCore.DataProvider;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 
 namespace Zalmevan.ProductCore.Essentials.MigrationHandler

@@ -2,7 +2,6 @@ using NHibernate;
 using NHibernate.Transform;
 using NHibernate.Linq;
 using NHibernate.Criterion;
-using Zalmevan.Common.Utils.CSV;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;

@@ -3,8 +3,6 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Constants;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.Common.Utils.CSV;
-using Zalmevan.Common.Enums;
 using Zalmevan.Configurations;
 using Zalmevan.Common.Extensions;
 

@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Maps;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using NHibernate;

@@ -2,12 +2,10 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.Services.MicroService;
 using Newtonsoft.Json;
 using System;
 using System.Text.Json.Serialization;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Constants;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Utils;
 

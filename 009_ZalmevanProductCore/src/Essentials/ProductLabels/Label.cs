@@ -21,7 +21,6 @@ using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Security;
-using Zalmevan.ProductCore.Essentials.Services;
 using Microsoft.AspNetCore.Mvc;
 using NHibernate.Util;
 using NHibernate.Type;

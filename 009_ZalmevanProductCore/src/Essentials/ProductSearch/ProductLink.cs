@@ -3,11 +3,7 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Models;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Core.Controllers;
-using Zalmevan.Core.Services;
-using Zalmevan.Core.Services.ScheduleJobs;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics;
-using ZalmeVan.Essentials.Product;
 
 namespace Zalmevan.ProductCore.Essentials.ProductSearch
 {

@@ -4,7 +4,6 @@ using Zalmevan.ProductCore.Essentials.FeatureAnalytics;
 using Zalmevan.ProductCore.Essentials.ProductSearch.Controllers;
 using Zalmevan.ProductCore.AppEnvironment;
 using System.Collections.Generic;
-using Zalmevan.ProductCore.Essentials.ProductLinks;
 using Zalmevan.Common.Extensions;
 using NHibernate;
 using System;

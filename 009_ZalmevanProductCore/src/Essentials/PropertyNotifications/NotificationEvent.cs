@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Zalmevan.ProductCore.AutomatedDataCollection.DbActions;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 using NHibernate;
@@ -10,11 +9,9 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.Followups;
-using Zalmevan.ProductCore.Essentials.PropertyNotifications.Triggers;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Utilities;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
 using System.Reflection;

@@ -5,21 +5,14 @@ using System.Collections.Generic;
 using System.Reflection;
 using NHibernate.Criterion;
 using Microsoft.Extensions.Logging;
-using Usermanagement_Ad4;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.DataBase;
-using Zalmevan.ProductCore.Essentials.Tasks;
 using Newtonsoft.Json.Linq;
-using Zalmevan.ProductCore.Services;
-using Zalmevan.ProductCore.Serverconfig;
 using System.Reflection.Emit;
-using Zalmevan.Mail;
-using Zalmevan.Events.Tasks;
-using Zalmevan.ProductCore.AdDatabase;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 {

@@ -4,12 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Linq.Expressions;
-using Zalmevan.Common.Configuration;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.ServiceExecution;
 using Zalmevan.Common.Utils;
-using Zalmevan.ComponentModel.TypeConverters;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
@@ -18,7 +15,6 @@ using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.FileSystem;
 using Zalmevan.ProductCore.Essentials.Followups;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
@@ -33,10 +29,7 @@ using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;
-using Zalmevan.Common.HttpService;
-using Zalmevan.ProductCore.Essentials.ConfigurationLoader;
 using Newtonsoft.Json.Linq;
-using Zalmevan.ProductCore.Essentials.UserSetting;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 {

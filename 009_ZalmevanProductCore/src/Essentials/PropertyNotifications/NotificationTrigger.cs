@@ -11,20 +11,16 @@ using System.Linq.Expressions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Logs;
 
 using Zalmevan.Common.Extensions;
 
 using Quartz;
 
 
-using Zalmevan.ProductCore.Essentials.AutoActions;
-using Zalmevan.ProductCore.Essentials.ReportCache;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using System.Security.Cryptography;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Followups;
-using Zalmevan.ProductCore.Essentials.UI;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Essentials.License;
 using Newtonsoft.Json;

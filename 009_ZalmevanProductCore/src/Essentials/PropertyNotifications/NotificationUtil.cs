@@ -1,11 +1,9 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.SchemaModels;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Followups;
-using Zalmevan.ProductCore.Essentials.MailTemplates.Constants;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Zalmevan.ProductCore.Essentials.Notification.Schema;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.TaskScheduling;
 using Zalmevan.Common.Utils;
 using NHibernate.Util;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zalmevan.Common.Entities;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 

@@ -7,7 +7,6 @@ using System.Reflection;
 
 using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PropertyUpdateMetadata;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.TaskEngine;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.Common.Utils;
 using NHibernate.Type;
@@ -17,7 +16,6 @@ using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using PropertyDescriptor = System.ComponentModel.PropertyDescriptor;
 using System.Dynamic;
-using Zalmevan.ProductCore.Essentials.PropertyRollupRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
 using NHibernate;

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.AutomatedDataCollection.AzureADL.ClientManager.Jobs;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;

@@ -1,7 +1,5 @@
-using Zalmevan.Common.Dtos;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Dtos;
 using Zalmevan.ProductCore.AutomatedDataCollection; 
 using Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache;
 using Newtonsoft.Json;
@@ -15,23 +13,15 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Npgsql;
-using Zalmevan.ProductCore.Essentials.Models.ChangeTrackTables;
-using Zalmevan.ProductCore.Essentials.Persistence;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Utils;
 using static Zalmevan.ProductCore.Essentials.Reporting.Reports;
 using NHibernate.Cfg;
-using Zalmevan.Common.Extensions.AssemblyUtil;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Helpers;
-using Zalmevan.Common.Exceptions;
 using MessagePack;
 using static MessagePack.MessagePackSerializer;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.UniqueAggregation;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
-using Zalmevan.Common.Utils.migration;
-using Zalmevan.Common.Dtos.Security;
 using Newtonsoft.Json.Linq;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Dtos;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 {

@@ -1,16 +1,9 @@
-using Zalmevan.Common.Constants.Enums;
-using Zalmevan.Common.HighAvailability;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.CollectorCore;
-using Zalmevan.ProductCore.CustomConverters;
-using Zalmevan.ProductCore.Essentials.Caching.Data.Entity.BackgroundJobs;
 using Zalmevan.ProductCore.Essentials.Caching.HybridCache;
 using Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Audit;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
-using Zalmevan.ProductCore.Essentials.Scheduler.Jobs;
 using MessagePack;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Fields;
-using Zalmevan.ProductCore.Essentials.Permissions.FieldPermissions;
-using Zalmevan.ProductCore.Essentials.Permissions.ReportPermissions;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules

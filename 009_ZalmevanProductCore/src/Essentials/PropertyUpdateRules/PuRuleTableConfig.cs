@@ -6,11 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.DataSources;
-using Token;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Restore;
 using Zalmevan.ProductCore.Essentials.Caching;
 
 

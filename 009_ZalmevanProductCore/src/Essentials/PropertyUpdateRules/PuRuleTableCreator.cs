@@ -16,32 +16,17 @@ using Extensions = Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
-using Zalmevan.ProductCore.Essentials.Logging;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
-using Zalmevan.ProductCore.Essentials.Datasources;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.AutomatedDataCollection.LocalDataHandlerUtil;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.PostExecutionActions;
-using ZalmeVan.Essentials.Cache;
-using ZalmeVan.Essentials.Configurations.CommonConfigs;
 using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditRuleCache;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.UIRelated;
-using Zalmevan.Common.Logger;
 using Microsoft.Kiota.Abstractions.Extensions;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Quartz.Impl;
 using Quartz;
 using PuRuleJobConfig = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PuRuleJobConfig;
-using Zalmevan.ProductCore.Essentials.JobSchedule;
-using Zalmevan.ProductCore.AutomatedDataCollection.BackupAndRestore;
-using Zalmevan.ProductCore.Essentials.Configurations.Service;
-using Zalmevan.ProductCore.AppEnvironment.OrchestrationLock;
-using Zalmevan.ProductCore.Essentials.Cron;
-using Zalmevan.ProductCore.Essentials.Module;
 using Notcher = Zalmevan.ProductCore.Essentials.QueryClauseBuilder.Notcher;
-using Zalmevan.ProductCore.Essentials.Models;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 {

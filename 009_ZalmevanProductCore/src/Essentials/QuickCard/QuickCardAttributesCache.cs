@@ -1,29 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.Common.Connections.SpiceQL;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Models.Scripting.Interpreter;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Services.Common;
 using Newtonsoft.Json.Linq;
-using Zalmevan.ProductCore.Essentials.Common;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.ReportChart.Util;
-using Zalmevan.ProductCore.Essentials.AD;
-using Zalmevan.ProductCore.Essentials.ZalmeVanTaskScheduler;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.Essentials.MiscControlPanelSettings;
-using Zalmevan.ProductCore.Essentials.Reporting.Common;
-using Zalmevan.ProductCore.Essentials.Reporting.ReportFilter;
-using Zalmevan.ProductCore.Essentials.Subscription;
 using Zalmevan.ProductCore.Essentials.QuickCard.Configuration;
-using Zalmevan.ProductCore.Essentials.ReportChart.QuickView;
 
 namespace Zalmevan.ProductCore.Essentials.QuickCard {
     public class QuickCardAttributesCache {

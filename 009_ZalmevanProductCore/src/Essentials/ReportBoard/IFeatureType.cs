@@ -1,4 +1,3 @@
-using Zalmevan.Configurations.Content.FeatureProfile;
 using Zalmevan.Configurations.Enums;
 
 namespace Zalmevan.ProductCore.Essentials.ReportBoard

@@ -20,7 +20,6 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Exports;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -38,7 +37,7 @@ using System.Data.Common;
 using System.Reflection;
 using System.Data;
 using Npgsql;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine;
 using static Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer;
@@ -454,8 +453,8 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 var query = DBService.GetSession().CreateSQLQuery(querySql);
                 if (config.conditionClause != null)
                     query.setPrameters(config.parameters!, "p{0}");
-                var idProperties = NHibernatePersistentManager.GetIdProperties(typeof(T));
-                var properties = NHibernatePersistentManager.GetProperties(typeof(T));
+                var idProperties = PersistentManager.GetIdProperties(typeof(T));
+                var properties = PersistentManager.GetProperties(typeof(T));
                 var j = 0;
                 // Scalars are registered by position using aliases y0_, y1_ and so on, which are
                 // meant to match the column aliases in the generated SQL. A projected property
@@ -467,7 +466,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     var aliasNameinQuery = $"y{j++}_";
                     if ((idProperties.Concat(properties).Contains(eachColumnsInOrder)))
                     {
-                        var propertyType = NHibernatePersistentManager.GetPropertyType(typeof(T), (String)eachColumnsInOrder);
+                        var propertyType = PersistentManager.GetPropertyType(typeof(T), (String)eachColumnsInOrder);
                         if (propertyType is NHibernate.Type.CustomType propertyType2)
                         {
                             if (propertyType2.UserType is BitArrayUserType)

@@ -4,7 +4,6 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.ReportChart.Util;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.Reporting.Generation.Tabular.Data;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,12 +1,8 @@
 using System.Text.RegularExpressions;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Connector;
-using Zalmevan.ProductCore.Essentials.Database;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.ReportChart.ChartDataProvider;
 using Zalmevan.ProductCore.Essentials.ReportChart.Util;
-using Zalmevan.ProductCore.Essentials.Utilities;
 using Microsoft.Web.Administration;
 using Zalmevan.Common.Utils;
 using NHibernate;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.Cron;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.PersistentClasses;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.Configurations;
 using JsonArray = System.Text.Json.JsonElement;
@@ -17,12 +15,9 @@ using NHibernate.Type;
 using Npgsql;
 using System.Reflection;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.ProductCore.Essentials.ReportChart;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.Audit;
 using System.Globalization;
-using Zalmevan.DataBase.PrimaryDataSource.PostgreSQL;
 using Zalmevan.ProductCore.Essentials.ReportChart.Util;
 using Zalmevan.ProductCore.DataBase.Pgsql;
 

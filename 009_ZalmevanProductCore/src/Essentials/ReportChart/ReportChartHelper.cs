@@ -8,17 +8,11 @@ using Microsoft.AspNetCore.Mvc;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Database.Persistence;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ReportChart.Util;
-using Zalmevan.ProductCore.Essentials.ReportUi;
-using Zalmevan.ProductCore.Essentials.ReportUi.UiControllerFilters;
-using Zalmevan.ProductCore.Essentials.Util;
-using ZalmeVan.Essentials.Core.Data.DataModifiers;
 using ZalmeVan.Essentials.Core;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.Essentials.Util.Dictionaries.CommonDictionaries;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 

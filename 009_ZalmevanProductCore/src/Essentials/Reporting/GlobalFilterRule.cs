@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using Zalmevan.ProductCore.Entities;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.Common.Logger;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;
 

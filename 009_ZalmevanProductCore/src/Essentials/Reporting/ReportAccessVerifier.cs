@@ -13,13 +13,11 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
-using Zalmevan.ProductCore.Essentials.Telemetry;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Util;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc;
@@ -30,7 +28,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Zalmevan.ProductCore.RestApi.Controllers.UpdateResource;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting

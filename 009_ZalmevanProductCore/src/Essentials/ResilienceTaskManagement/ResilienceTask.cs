@@ -2,7 +2,6 @@ using System;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Entities;
 
 
 namespace Zalmevan.ProductCore.Essentials.ResilienceTaskManagement

@@ -1,7 +1,6 @@
 using System;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Entities;
 
 namespace Zalmevan.ProductCore.Essentials.ResilienceTaskManagement
 {

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.AuditLogging;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;

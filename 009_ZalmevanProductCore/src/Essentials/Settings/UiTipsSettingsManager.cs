@@ -6,7 +6,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations;
-using ZalmeVan.Essentials.Core.AppEnvironment;
 using Newtonsoft.Json.Linq;
 using static Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 

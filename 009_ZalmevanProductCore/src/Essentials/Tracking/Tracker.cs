@@ -6,10 +6,8 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Google;
-using Zalmevan.ProductCore.Environment.BaseWorkflow;
 using Zalmevan.Common.Internal.Injectors;
 
 namespace Zalmevan.ProductCore.Essentials.Tracking

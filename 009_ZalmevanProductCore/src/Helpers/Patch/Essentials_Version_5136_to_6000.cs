@@ -4,7 +4,6 @@ using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.ArgumentUtility;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Authentication.Models;
 using Zalmevan.ProductCore.AutomatedDataCollection;
@@ -27,7 +26,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.RolesExpand;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects;
-using Zalmevan.ProductCore.Essentials.HeirarchyRole;
 using Zalmevan.ProductCore.Essentials.Mgmt.Template;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
 using Zalmevan.ProductCore.Essentials.MigrationHandler;
@@ -46,10 +44,8 @@ using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.TeamsApp;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Helpers;
-using Zalmevan.ProductCore.License;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.ConfigurationWatcher;
 using Microsoft.Web.Administration;
 using Newtonsoft.Json;
 using NHibernate;
@@ -737,7 +733,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		{
 			try
 			{
-				string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(Account));
+				string tableName = PersistentManager.PersistentManager.GetTableName(typeof(Account));
 				// An Account key already on objectid means the step has run, so it returns at
 				// once.
 				if (DbPatchHelper.GetPrimaryKeyColumns(tableName).Contains("objectId".ToLower())) return true;
@@ -748,7 +744,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					SequenceIdGenerator.SetCustom<Account>(session.CreateSQLQuery($"SELECT last_value FROM {tableName}_{nameof(Account.id).ToLower()}_seq").List<long>()[0]);
 				}
 
-				var commonSettingsModelsTable = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(ProductUser));
+				var commonSettingsModelsTable = PersistentManager.PersistentManager.GetTableName(typeof(ProductUser));
 
 				var dropPreviousObjectIdSQL = $"ALTER TABLE {tableName} DROP COLUMN IF EXISTS {nameof(Account.objectId).ToLower()}";
 				// Ids whose accountStatus is true are read before any columns change. The read

@@ -9,35 +9,23 @@ using static NPOI.HSSF.Util.HSSFColor;
 using static System.Net.Mime.MediaTypeNames;
 using Zalmevan.ProductCore.Essentials.Maintenance;
 using Zalmevan.Common.Extensions;
-using Quartz.Job;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using NPOI.SS.Formula.Functions;
 using NHibernate.Hql.Ast;
 using NHibernate.Exceptions;
 using Npgsql;
-using Zalmevan.ProductCore.Essentials.Maintenance.Patch;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.Essentials.AccessControl;
-using Zalmevan.ProductCore.Tenants;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.DataBase.Pgsql.Dashboard.Data;
 using Zalmevan.ProductCore.Configurations;
-using Zalmevan.ProductCore.Essentials.Reporting.Helpers.Report;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using MathNet.Numerics;
-using Zalmevan.ProductCore.Essentials.AccessControl.Configuration;
-using Zalmevan.ProductCore.Services.EssentialsNotifier.Notifier;
-using Zalmevan.ProductCore.Configurations.Essentials;
-using Essentials.BIL.Delegation;
-using Zalmevan.ProductCore.Essentials.DataPurge;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using System.Security.Cryptography;
-using Zalmevan.ProductCore.Essentials.ScriptUtil;
 using Quartz;
 using Zalmevan.ProductCore.Essentials.Alerting;
 using Quartz.Impl;
@@ -47,12 +35,10 @@ using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.DataBase.Pgsql.Backup;
 using Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.App;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.ScriptUtil;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using NHibernate;
 using Microsoft.Graph;
@@ -65,11 +51,8 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency;
 using static Zalmevan.ProductCore.Essentials.Tracking.ExecutionTask;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.App;
-using Zalmevan.ProductCore.Helpers.MonitorFiles;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
-using Zalmevan.ProductCore.Essentials.BackendMessages.Provider.BackEndMessages;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data;
 
 namespace Zalmevan.ProductCore.Helpers.Patch
@@ -759,7 +742,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
         {
             try
             {
-                string table = NHibernatePersistentManager.GetTableName(typeof(ProductDriveConsumption));
+                string table = PersistentManager.GetTableName(typeof(ProductDriveConsumption));
                 string groupColumn = "collectedDate";
                 ProductDriveConsumption item = null;
                 using (ISession session = DBService.GetSession())

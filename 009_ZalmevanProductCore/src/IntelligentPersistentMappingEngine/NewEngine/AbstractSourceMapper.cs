@@ -5,7 +5,6 @@ using System.Linq;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.DataBase.Models.Persistence;
 using Zalmevan.ProductCore.DataBase.Retention;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Delegation;

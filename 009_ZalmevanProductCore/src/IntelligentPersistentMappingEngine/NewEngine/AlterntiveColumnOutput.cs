@@ -1,4 +1,3 @@
-using ZalmeVan.ProductCore.Model;
 
 namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
 {

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils.nHibernate;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Models;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
@@ -934,7 +933,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
             {
                 IdentifierEqExpression identifierEqExpression = (IdentifierEqExpression)(object)criterionInput.criterion;
 
-                var idProperties = NHibernatePersistentManager.GetIdProperties(criterionInput.criteriaTransformer.sourceClassType);
+                var idProperties = PersistentManager.GetIdProperties(criterionInput.criteriaTransformer.sourceClassType);
                 var projection = typeof(IdentifierEqExpression).GetField("_projection", bindingFlags).GetValue(identifierEqExpression);
                 var value = typeof(IdentifierEqExpression).GetField("value", bindingFlags).GetValue(identifierEqExpression);
                 

@@ -12,7 +12,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources;
 
@@ -209,7 +209,7 @@ public class CommonUtils
             {
                 return columnsNameWithTableNameForViewColumnName[className][attributeName];
             }
-            string viewTableAliasName = NHibernatePersistentManager.GetTableName(baseViewClassType).ToLower();
+            string viewTableAliasName = PersistentManager.GetTableName(baseViewClassType).ToLower();
             var viewsAliasColumnNamesWithTableNameAndRealColumnName = MetadataCollector.viewsAliasColumnNamesWithTableNameAndRealColumnName[viewTableAliasName];
             string attributeNameInViewColumn = LocalUtil.GetActualColumnName(baseViewClassType.FullName, attributeName);
             if (viewsAliasColumnNamesWithTableNameAndRealColumnName.ContainsKey(attributeNameInViewColumn))
@@ -358,7 +358,7 @@ public class CommonUtils
         }
         else
         {
-            string tableName = NHibernatePersistentManager.GetTableName(persistentClassType)?.ToLower();
+            string tableName = PersistentManager.GetTableName(persistentClassType)?.ToLower();
             return MetadataCollector.getTableStatistics(tableName);
         }
     }

@@ -1,5 +1,5 @@
 using System;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using System.Collections.Generic;
 using static Zalmevan.ProductCore.NewDbperformace.DbPerformanceConstants;
 using static Zalmevan.ProductCore.NewDbperformace.DbPerformance;
@@ -22,7 +22,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
         {
             loadMetadataForViews();
 
-            actualTableName = NHibernatePersistentManager.GetTableName(entityType).ToLower();
+            actualTableName = PersistentManager.GetTableName(entityType).ToLower();
             // Each view column maps to an entry whose first element is the source table alias;
             // only columns from that alias are accepted later.
             uniqueTableName = viewAliasColumnDictionary[actualTableName][ConvertIntoColumnName(priorityPropertyName)][0];

@@ -7,7 +7,6 @@ using Zalmevan.Common.Utils;
 using System.Linq;
 using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.ActiveDirectory.Constants;
-using Zalmevan.ProductCore.Cache;
 using Zalmevan.ProductCore.Essentials.Caching;
 using NHibernate;
 using NHibernate.Util;

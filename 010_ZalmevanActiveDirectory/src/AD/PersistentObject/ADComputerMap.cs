@@ -1,7 +1,6 @@
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
-using Zalmevan.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Configurations;

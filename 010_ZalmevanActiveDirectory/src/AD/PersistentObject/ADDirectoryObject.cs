@@ -1,9 +1,5 @@
 using System;
 using System.Security.Principal;
-using Zalmevan.ActiveDirectory.AD.Common;
-using Zalmevan.ActiveDirectory.AD.DirectoryApi;
-using Zalmevan.ActiveDirectory.AD.DirectoryServices;
-using Zalmevan.ActiveDirectory.AD.Provider;
 using Zalmevan.ActiveDirectory.SyncJob;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Models;
@@ -12,7 +8,6 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting;
-using Zalmevan.ProductCore.Essentials.Reporting.Meta;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using NHibernate;
 using NHibernate.Criterion;

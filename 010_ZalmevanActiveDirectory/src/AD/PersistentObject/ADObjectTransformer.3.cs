@@ -1,4 +1,3 @@
-using Zalmevan.ActiveDirectory.Monitoring;
 using Zalmevan.ActiveDirectory.Operations.Helper;
 using System;
 using System.Collections.Concurrent;

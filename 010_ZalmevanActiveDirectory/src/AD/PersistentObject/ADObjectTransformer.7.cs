@@ -1,7 +1,4 @@
-using Zalmevan.ActiveDirectory.AD.ADModel.ADObject;
 using Zalmevan.ActiveDirectory.Constants;
-using Zalmevan.ActiveDirectory.PersistentObject;
-using Zalmevan.Common.Configuration.AD;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NHibernate.Mapping.Attributes;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;

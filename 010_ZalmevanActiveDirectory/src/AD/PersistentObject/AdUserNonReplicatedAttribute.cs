@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.ProductCore.AD.Objects.Interface;
 using System.DirectoryServices;
 using System.Reflection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;

@@ -3,7 +3,6 @@ using Zalmevan.ActiveDirectory.AD.Operations;
 using Zalmevan.ActiveDirectory.Operations.Helper;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Cache;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;

@@ -1,15 +1,9 @@
-using Zalmevan.Common.Utilities;
 using Zalmevan.Configurations;
 using System;
 using System.Collections.Concurrent;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.ErrorHandler;
-using Zalmevan.ActiveDirectory.Common.Messages;
 using Zalmevan.Common;
 using System.Timers;
-using Zalmevan.ActiveDirectory.Events;
-using Zalmevan.Common.EventsData;
-using Zalmevan.Common.Messages;
 using Enum = System.Enum;
 
 namespace Zalmevan.ActiveDirectory.ActiveDirectoryMicroservices.Data

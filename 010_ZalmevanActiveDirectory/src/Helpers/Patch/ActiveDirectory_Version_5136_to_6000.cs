@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.DataBase.Patch;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using System;
 using Zalmevan.Configurations;

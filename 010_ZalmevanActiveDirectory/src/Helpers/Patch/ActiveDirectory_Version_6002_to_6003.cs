@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Zalmevan.ActiveDirectory.Operations.Activity.Schema;
-using Zalmevan.Common.Extentions;
-using Zalmevan.Common.Helpers;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;

@@ -1,5 +1,4 @@
 using System;
-using Zalmevan.Common.Helpers;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;

@@ -2,7 +2,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.AppEnvironment.Startup;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Helpers.Patch;
 using Newtonsoft.Json;

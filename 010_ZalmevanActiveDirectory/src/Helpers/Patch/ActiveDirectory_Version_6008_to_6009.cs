@@ -1,7 +1,6 @@
 using System;
 using Zalmevan.ActiveDirectory.ADEntities;
 using Zalmevan.ActiveDirectory.AD.PersistentObject;
-using Zalmevan.ActiveDirectory.AdminDriods;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;

@@ -1,19 +1,13 @@
 using System;
-using Zalmevan.ActiveDirectory.AdminDriods;
-using Zalmevan.ActiveDirectory.EventsController;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Conf;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Entity.Patch;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 
 using Zalmevan.ProductCore.Helpers.Patch;
-using Zalmevan.ProductCore.PluginCore;
-using Zalmevan.ProductCore.PluginCore.Personality;
 using Newtonsoft.Json;
 
 

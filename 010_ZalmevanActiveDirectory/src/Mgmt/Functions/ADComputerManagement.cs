@@ -4,12 +4,8 @@ using Zalmevan.ActiveDirectory.Controllers;
 using Zalmevan.ActiveDirectory.Mgmt.Functions.Common;
 using Zalmevan.ActiveDirectory.Mgmt.Utils;
 using Zalmevan.ActiveDirectory.Operations.Helper;
-using Zalmevan.ActiveDirectory.Operations.PasswordHelper;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
-using Zalmevan.ActiveDirectory.RealTime.Persistent.ADUser;
-using Zalmevan.ActiveDirectory.Scripts;
 using Zalmevan.Common.Utils;
-using Zalmevan.Essentials.Core;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
@@ -20,7 +16,6 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
 using System.Net;
-using Zalmevan.ActiveDirectory.AD.Persistent;
 
 namespace Zalmevan.ActiveDirectory.Mgmt.Functions
 {

@@ -9,7 +9,6 @@ using Zalmevan.ActiveDirectory.Controllers;
 using Zalmevan.ActiveDirectory.Mgmt.Functions.Common;
 using Zalmevan.ActiveDirectory.Mgmt.Utils;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
-using Zalmevan.ActiveDirectory.Scope.Tenant;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;

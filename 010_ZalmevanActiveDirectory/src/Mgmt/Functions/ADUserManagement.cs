@@ -4,7 +4,6 @@ using System.Linq;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using Zalmevan.ProductCore.Essentials.Security;
-using Zalmevan.Common.Helper;
 using Zalmevan.Common.Utils;
 using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.Common;

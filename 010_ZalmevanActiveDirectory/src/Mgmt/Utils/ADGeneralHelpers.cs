@@ -4,7 +4,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Mgmt.Authentication;
 using Zalmevan.ProductCore.Essentials.Mgmt.Enum;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;

@@ -2,7 +2,6 @@ using Zalmevan.ActiveDirectory.ADEntities;
 using Zalmevan.ActiveDirectory.Operations.Activity.Configurations;
 using Zalmevan.ActiveDirectory.Operations.Sync;
 using Zalmevan.Common;
-using Zalmevan.Common.Constants.Enums;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Entity.Costing;

@@ -1,6 +1,5 @@
 using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Async;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using System;

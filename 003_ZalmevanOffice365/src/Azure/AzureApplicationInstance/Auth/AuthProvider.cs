@@ -1,6 +1,5 @@
 using Zalmevan.Common;
 using Zalmevan.Configurations;
-using Zalmevan.Office365.ExceptionsNew;
 using Zalmevan.Office365.PersistentObjects;
 using System.Collections.Concurrent;
 

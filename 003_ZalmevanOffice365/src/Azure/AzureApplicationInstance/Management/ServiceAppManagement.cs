@@ -2,7 +2,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Requests;
-using Zalmevan.Office365.Azure.AzurePersistence.Authorization;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.AppEnvironment;

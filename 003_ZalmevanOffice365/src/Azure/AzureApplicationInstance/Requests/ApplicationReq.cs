@@ -8,7 +8,6 @@ using Microsoft.Kiota.Abstractions.Authentication;
 using System.Net.Http;
 using Microsoft.Kiota.Abstractions;
 using Nito.AsyncEx;
-using Zalmevan.Product.IO.Utils;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using System.Security.Cryptography;
@@ -19,7 +18,6 @@ using Microsoft.Graph.Applications.Item.RemovePassword;
 using Microsoft.Graph.Applications.Item.AddPassword;
 using Microsoft.Graph.Applications.Item.AddKey;
 using Microsoft.Graph.Applications.Item.RemoveKey;
-using Zalmevan.Product.IO.Utils.Api.Graph;
 using Microsoft.Graph.DirectoryRoles;
 
 namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Requests

@@ -1,5 +1,3 @@
-using Zalmevan.Office365.Azure.AzureApplicationInstance.DataProvider;
-using Zalmevan.office365.ExportPermission.Office365.Base.Model;
 using Newtonsoft.Json;
 using System;
 

@@ -9,7 +9,6 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Linq;
 
-using Zalmevan.Office365.Operations.User.Data.PwdPolicy;
 
 namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
 {

@@ -6,7 +6,6 @@ using Zalmevan.Office365.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.Essentials.Support;
 using Newtonsoft.Json.Linq;
 
 namespace Zalmevan.Office365.Azure.Msol.PersistentObjects;

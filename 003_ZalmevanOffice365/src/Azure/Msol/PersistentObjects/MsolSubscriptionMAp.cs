@@ -1,5 +1,4 @@
 using Zalmevan.Office365.Azure.Msol.PersistentObjects;
-using Zalmevan.ProductCore.Essentials.Reporting.Util.PersistentObjects;
 
 namespace Zalmevan.Office365.Azure.Msol.PersistentObjects;
 

@@ -1,6 +1,5 @@
 using System;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
-using Zalmevan.ProductCore.ModelMapping.PersistentObjects;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;

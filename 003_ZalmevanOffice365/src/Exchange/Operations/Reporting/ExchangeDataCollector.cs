@@ -1,17 +1,11 @@
-using Zalmevan.Data;
-using Zalmevan.Data.Localization;
 using Zalmevan.Office365.Exchange.Data;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.ProductCore.Essentials.Scripts;
 using Zalmevan.ProductCore.Essentials;
-using Zalmevan.ProductCore.Logging;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.Office365.O365;
-using Zalmevan.Common.PowerShellManager;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

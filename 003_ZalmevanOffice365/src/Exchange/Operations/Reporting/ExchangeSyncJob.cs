@@ -4,7 +4,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
-using Zalmevan.Office365.ScopeObject;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;

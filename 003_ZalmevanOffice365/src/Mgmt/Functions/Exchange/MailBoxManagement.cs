@@ -4,10 +4,8 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
-using Zalmevan.ProductCore.Essentials.Mgmt.Function.Grid;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.TrialLimit;
 using Zalmevan.Office365.Exchange;
 using Zalmevan.Office365.Exchange.Data;
 using Zalmevan.Office365.Exchange.PersistentObjects;
@@ -19,7 +17,6 @@ using System.Linq;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.Office365.Operations.Outlook;
-using Zalmevan.Office365.Exchange.Grid;
 
 namespace Zalmevan.Office365.Mgmt.Functions.Exchange
 {

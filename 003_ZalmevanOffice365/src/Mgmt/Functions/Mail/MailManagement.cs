@@ -1,10 +1,8 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange;
-using Zalmevan.Office365.Mgmt.Attributes;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
 using Zalmevan.Office365.Mgmt.ManagementObjects;
-using Zalmevan.Office365.Mgmt.Operations;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Mailing;
@@ -19,7 +17,6 @@ using Zalmevan.Office365.Exchange.PersistentObjects;
 using Nito.AsyncEx;
 using System.Net;
 using Zalmevan.ProductCore.Essentials.EmailHandler.DataContract;
-using Zalmevan.Office365.MicrosoftTeam.Attributes;
 using FileInfo = Zalmevan.ProductCore.Utils.FileInfo;
 using AttachmentItem = Zalmevan.ProductCore.Essentials.EmailHandler.DataContract.AttachmentItem;
 

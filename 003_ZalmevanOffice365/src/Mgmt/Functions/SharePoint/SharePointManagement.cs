@@ -2,8 +2,6 @@ using System.Data;
 using System.Reflection;
 using Zalmevan.Common;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Helper;
-using Zalmevan.Configurations.Helpers;
 using Zalmevan.Office365.Mgmt.ManagementObjects;
 using Zalmevan.Office365.Mgmt.Utils;
 using Microsoft.Online.SharePoint.TenantAdministration;
@@ -14,14 +12,10 @@ using Zalmevan.Office365.Operations;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint.Helper;
-using Zalmevan.Office365.Task;
-using Zalmevan.Office365.TaskFactory.SpoTaskFactory;
-using Zalmevan.ProductCore.Essentials.Mgmt.Annotations;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
-using Zalmevan.ProductCore.Essentials.Mgmt.Messages;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Utils;
@@ -35,10 +29,8 @@ using System.Net.Http.Headers;
 using RoleDefinitionCreationInformation = Microsoft.SharePoint.Client.RoleDefinitionCreationInformation;
 using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Office365.Helper;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
-using Zalmevan.Office365.Mgmt.Request.CSOMRequest;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

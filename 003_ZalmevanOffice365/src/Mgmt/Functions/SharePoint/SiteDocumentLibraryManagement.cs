@@ -1,4 +1,3 @@
-using Zalmevan.Office365.Mgmt.MgmtObjects.SharePoint;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Utils;
-using Zalmevan.ProductCore.Essentials.Mgmt.Exceptions;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;

@@ -6,17 +6,13 @@ using System.Collections.Generic;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
 using Zalmevan.Office365.Util;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.Common.Helpers;
 using Zalmevan.ProductCore.Utils;
-using Zalmevan.Common.Utils.Query;
-using Zalmevan.Office365.MicrosoftGroup.Utils;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Mgmt.Utils;
 using Generic = System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
-using Zalmevan.Office365.Mgmt.Objects.Core;
 using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint

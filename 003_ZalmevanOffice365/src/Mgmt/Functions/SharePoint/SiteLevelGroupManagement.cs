@@ -17,7 +17,6 @@ using Microsoft.SharePoint.Client.Utilities;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using System.ComponentModel;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
-using Zalmevan.Office365.Mgmt.OperationDescriptions;
 using ManagementFunctionHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint

@@ -16,7 +16,6 @@ using Newtonsoft.Json.Linq;
 using Field = Microsoft.SharePoint.Client.Field;
 using Zalmevan.Office365.Mgmt.ManagementObjects;
 using Zalmevan.ProductCore.Utils;
-using Zalmevan.Office365.Mgmt.Functions.ModernServices.Alpha;
 using static Nancy.SimpleAuthentication.RequestExtensions;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using System.Reflection;
-using Zalmevan.Office365.MicrosoftTeam.Constants;
 using Zalmevan.Common.Utils;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Essentials.Caching;

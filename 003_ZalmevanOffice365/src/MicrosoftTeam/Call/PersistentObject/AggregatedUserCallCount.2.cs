@@ -1,5 +1,4 @@
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Enums;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode;

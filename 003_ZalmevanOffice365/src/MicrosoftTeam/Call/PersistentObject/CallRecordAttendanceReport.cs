@@ -1,6 +1,5 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Call.Data;
 using Zalmevan.Office365.MicrosoftTeam.Call.Data;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.Operations.Setup.Tenant;

@@ -3,7 +3,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Office365.MicrosoftTeam.Call.Data;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Entity.Context;
 using Zalmevan.ProductCore.Persistence;
 using System;
 using System.Collections.Generic;

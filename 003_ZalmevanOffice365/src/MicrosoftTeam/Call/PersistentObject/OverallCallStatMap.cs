@@ -1,6 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Common;
-using Zalmevan.ProductCore.Permission;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using NHibernate.Mapping.ByCode;

@@ -1,4 +1,3 @@
-using Zalmevan.Common.Extensions.ReflectionExtension;
 using System;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Call.View

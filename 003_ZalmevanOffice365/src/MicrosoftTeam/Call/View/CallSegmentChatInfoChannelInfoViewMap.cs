@@ -8,7 +8,6 @@ using NHibernate;
 using NHibernate.Mapping.ByCode;
 using System;
 using System.Linq;
-using Zalmevan.Common.Utils.Network;
 using NHibernate.Mapping.ByCode.Conformist;
 
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;

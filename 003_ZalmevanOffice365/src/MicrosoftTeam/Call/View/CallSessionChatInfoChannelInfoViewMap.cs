@@ -1,7 +1,6 @@
 using System;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Persistence;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;

@@ -7,7 +7,6 @@ using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
 using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
-using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDelegates;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Toolkit.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;

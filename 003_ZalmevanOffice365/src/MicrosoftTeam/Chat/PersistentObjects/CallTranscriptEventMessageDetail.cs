@@ -1,4 +1,3 @@
-using Zalmevan.Office365.LogHandler;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;

@@ -10,8 +10,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode.Conformist;
-using TeamsChatDeviceResponseParser;
-using UI.CacheContainer;
 using System.Linq.Expressions;
 using NHibernate.Mapping;
 using NHibernate.Mapping.ByCode;

@@ -3,8 +3,6 @@ using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.Office365.Operations.TeamsSnapShotOperation;
-using Zalmevan.Office365.PersistentObjects.AdvancedReportDataCollectionCase;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Essentials.Caching;
@@ -17,7 +15,6 @@ using Zalmevan.Common.Utils;
 using System.Reflection;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.ProductCore.Common;
 using Zalmevan.Office365.Operations.Graph;
 using Newtonsoft.Json;
 

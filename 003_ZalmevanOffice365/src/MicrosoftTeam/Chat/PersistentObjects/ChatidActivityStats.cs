@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Distributor.Clerk;
-using Zalmevan.Common.Messages;
-using Zalmevan.ProductCore.Persistent;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Analyzer;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;

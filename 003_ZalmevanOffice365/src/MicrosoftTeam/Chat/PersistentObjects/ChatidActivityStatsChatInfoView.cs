@@ -1,12 +1,7 @@
 using System;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Extension;
-using Zalmevan.Common.Messages;
-using Zalmevan.ProductCore.Persistent;
-using Zalmevan.ProductCore.Analyzer;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.ObjectJoiner;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
 using JStatus = Zalmevan.ProductCore.Persistent.JoinerAttributes;
 

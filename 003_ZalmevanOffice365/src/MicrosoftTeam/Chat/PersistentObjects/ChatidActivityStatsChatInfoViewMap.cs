@@ -7,8 +7,6 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects {
 	using NHibernate.Mapping.ByCode;
 	using NHibernate.Type;
 	using NHibernate;
-	using Zalmevan.ProductCore.HibernateBase;
-	using Zalmevan.Persistent;
 	using System.Linq.Expressions;
 	using Zalmevan.Common.Utils;
 	using Zalmevan.Common.Extensions;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.Common.PersistenceHelpers;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 {

@@ -1,16 +1,11 @@
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Essentials.ReportFramework.Mapping.ByDataSource;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Essentials.UsageAnalytics.UsageDataFieldFilter.Mapping.ByDecoration;
-using Zalmevan.ProductCore.Essentials.UsageAnalytics.UsageDataProcessor.Mapping.ByDecoration;
-using Zalmevan.ProductCore.Essentials.DataPurging.Mapping.ByDecoration;
 using NHibernate.Mapping.ByCode;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.MicrosoftTeam.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;

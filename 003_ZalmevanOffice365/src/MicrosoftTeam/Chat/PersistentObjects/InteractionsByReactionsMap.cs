@@ -1,11 +1,7 @@
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Essentials.DataPurging.Mapping.ByDecoration;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
-using Zalmevan.ProductCore.Essentials.UsageAnalytics.UsageDataFieldFilter.Mapping.ByDecoration;
-using Zalmevan.ProductCore.Essentials.UsageAnalytics.UsageDataProcessor.Mapping.ByDecoration;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.MicrosoftTeam.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using NHibernate.Mapping.ByCode;

@@ -7,11 +7,9 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using System.Runtime.CompilerServices;
 using static Zalmevan.Common.BaseModel.DependencyFactories;
-using Zalmevan.ProductCore.Essentials.Logging;
 using Zalmevan.Common;
 using System.Linq.Expressions;
 using NHibernate.Mapping.ByCode;
-using Zalmevan.ProductCore.Monitors.Onpremise.SystemActivity.PersistentObjects;
 
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects

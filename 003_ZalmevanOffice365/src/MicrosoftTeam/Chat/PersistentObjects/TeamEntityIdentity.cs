@@ -1,4 +1,3 @@
-using Zalmevan.Common.Error;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Sync;

@@ -1,6 +1,5 @@
 using System;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Report;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 {

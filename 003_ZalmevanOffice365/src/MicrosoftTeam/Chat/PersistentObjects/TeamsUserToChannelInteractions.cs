@@ -1,6 +1,5 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Object.SqlGenerator;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 using FluentNHibernate.Mapping;

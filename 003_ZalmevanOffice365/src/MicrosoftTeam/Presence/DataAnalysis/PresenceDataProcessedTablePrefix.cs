@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Settings;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Presence.DataAnalysis
 {

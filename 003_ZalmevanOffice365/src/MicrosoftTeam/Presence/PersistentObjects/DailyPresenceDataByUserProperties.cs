@@ -4,8 +4,6 @@ using System.Linq.Expressions;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Delegation;
-using Zalmevan.Office365.Operations.Reporter.Azure.PresenceReport;
-using Zalmevan.Office365.Reporter;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator;
 using NHibernate.Criterion;
 

@@ -13,17 +13,9 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Audit;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Office365.Operations.Activity.Utils;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Helper;
-using Zalmevan.Common.Utils.Service;
-using Zalmevan.ProductCore.Essentials.UserPreferences;
-using Zalmevan.Configurations.Caching.UserPreference;
-using Zalmevan.Common.Validators;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.Configurations.UserPreference;
-using Zalmevan.ProductCore.Persistence.Query.Paging;
-using Zalmevan.ProductCore.Persistence.Manager;
 using Zalmevan.ProductCore.Essentials.DataSync.DefaultStores;
 
 namespace Zalmevan.Office365.Operations.Activity.Configurations

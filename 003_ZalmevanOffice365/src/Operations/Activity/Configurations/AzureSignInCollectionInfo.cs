@@ -1,9 +1,6 @@
 using Zalmevan.Configurations.Enums;
 using System;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Interfaces.Caching;
-using Zalmevan.ProductCore.Extensions;
-using Zalmevan.ProductCore.Logging.LogSchema;
 
 namespace Zalmevan.Office365.Operations.Activity.Configurations
 {

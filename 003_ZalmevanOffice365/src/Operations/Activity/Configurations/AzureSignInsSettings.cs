@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Essentials.Interfaces.Caching;
 using Zalmevan.Common.Utils;
 using System.Collections.Generic;
 using Zalmevan.Office365.Operations.Setup.Tenant;

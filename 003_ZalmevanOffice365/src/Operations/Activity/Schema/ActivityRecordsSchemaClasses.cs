@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.Configurations.Common;
-using Zalmevan.Configurations.Reports.Office365;
-using Zalmevan.Office365.Common.PowerShell;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using System.Management.Automation;

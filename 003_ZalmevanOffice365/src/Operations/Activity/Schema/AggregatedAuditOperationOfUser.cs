@@ -1,9 +1,7 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operations.ErrorConstants;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.ProductCore.Error;
 
 namespace Zalmevan.Office365.Operations.Activity.Schema;
     

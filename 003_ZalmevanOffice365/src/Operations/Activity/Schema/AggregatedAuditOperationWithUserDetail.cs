@@ -4,7 +4,6 @@ using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Configurations;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Essentials.Extensions.ODataExtensions;
 using Zalmevan.Common.Utils;
 using static Zalmevan.Common.Utils.StringUtil;
 using System.Collections.Generic;

@@ -1,12 +1,9 @@
-using Zalmevan.Common.DbDataWrappersSchema;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Configurations;
-using Zalmevan.ProductCore.Essentials.Policies.Decorators.DefaultImpl.InternalImpl;
 using Newtonsoft.Json;
 using System;
 using Zalmevan.Common.Extensions;
 using NPOI.XSSF.Streaming.Values;
-using Zalmevan.ProductCore.Essentials.Persistence;
 using Npgsql;
 using Zalmevan.ProductCore.Persistence;
 using static Zalmevan.Common.Utils.StringUtil;

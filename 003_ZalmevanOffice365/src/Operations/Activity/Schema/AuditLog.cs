@@ -1,8 +1,6 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Models.Mailer.Smtp;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Microsoft.Graph.Drives.Item.Items.Item.Workbook.Functions.Vardp;
 using Microsoft.Graph.Security.AuditLog.Queries.Item.Records;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;

@@ -1,13 +1,10 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Security;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Utils.nHibernate.Attributes;
 using Zalmevan.Office365.Operations.Activity.Configurations;
-using Zalmevan.Office365.Operations.Analytics.Statistics;
 using Zalmevan.Office365.Operations.Helper;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.Office365.Operations.Utils;
 using Zalmevan.ProductCore.Configurations;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;

@@ -1,9 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Collector.Processor;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Queryable;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -1,12 +1,10 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.ProductCore.AutomatedDataCollection.Users;
 using Zalmevan.ProductCore.Configurations;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Queryable;
 using Microsoft.Graph.Models;
 using NHibernate;
 using NHibernate.Criterion;

@@ -1,8 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.ProductCore.ModelBinding.Attributes;
-using Zalmevan.ProductCore.QueryBuilder;
 using Newtonsoft.Json.Linq;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,7 +10,6 @@ using Zalmevan.Office365.Operations.Activity.Schema;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Utils.LoggingUtil;
 using System.Linq.Expressions;
 using System.Text.Json;
 

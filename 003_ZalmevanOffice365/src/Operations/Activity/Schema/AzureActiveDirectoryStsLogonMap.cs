@@ -5,7 +5,6 @@ using NHibernate.Dialect;
 using NHibernate.Type;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.DbModel.Schema.Office365;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using static Zalmevan.Common.Utils.CatchIt;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.Office365.Utils;
 using Zalmevan.Common;
 using NHibernate;
 using NHibernate.Type;
@@ -9,9 +8,6 @@ using NHibernate.Mapping.ByCode;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.DbModel.Schema.Office365;
-using Zalmevan.ProductCore.Processor.Office365;
-using Zalmevan.ProductCore.Essentials.Office365;
 using System.Collections.Concurrent;
 
 namespace Zalmevan.Office365.Operations.Activity.Schema

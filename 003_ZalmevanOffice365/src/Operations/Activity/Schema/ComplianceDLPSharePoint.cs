@@ -1,9 +1,6 @@
-using Zalmevan.Common.Configurations;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Configurations;
-using Zalmevan.ProductCore.Data;
-using Zalmevan.ProductCore.Data.NHibernateMappings;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

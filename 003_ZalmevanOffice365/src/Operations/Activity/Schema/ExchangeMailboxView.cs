@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operations.Helpers;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;

@@ -14,7 +14,6 @@ using NPOI.XSSF.UserModel;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.API;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.PowerBI;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

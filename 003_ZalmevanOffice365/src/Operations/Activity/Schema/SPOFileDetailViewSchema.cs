@@ -6,7 +6,6 @@ using Zalmevan.Common.Utils;
 using NHibernate;
 using Npgsql;
 using SFC = Zalmevan.ProductCore.DerivedClasses.NHibernate.SessionFactoryConfig;
-using Zalmevan.ProductCore.DerivedClasses.NHibernate;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;

@@ -1,9 +1,6 @@
-using Zalmevan.Api;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Office365.GraphApi.SchemaClasses.Schema;
-using Zalmevan.Office365.Operations.Users.Schema;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using System;
 using System.Collections.Generic;

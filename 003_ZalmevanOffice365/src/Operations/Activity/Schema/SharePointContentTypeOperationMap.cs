@@ -1,8 +1,5 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Core.Common.Schema;
-using Zalmevan.Core.Schema;
-using Zalmevan.Core.SqlServer;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
 using System.Text.Json.Serialization;

@@ -1,7 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Core.Common.Schema;
-using Zalmevan.Core.Schema;
-using Zalmevan.Core.SqlServer;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,6 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Core.Common.Schema;
-using Zalmevan.Core.Schema;
-using Zalmevan.Core.SqlServer;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -7,16 +7,9 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Licensing.Core.Common;
-using Zalmevan.Licensing.Core.GenericConstants;
-using Zalmevan.Office365.ExchangeOnline.Operations.TenantSettingsChanges.Main.PermissionScopeReporting.CLI;
-using Zalmevan.Office365.Operations.PermissionScopeReporting;
-using Zalmevan.Office365.ExchangeOnline.Operations.RecipientConfigurationChanges.Main.CSA;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Newtonsoft.Json;
-using Zalmevan.ProductCore.DerivedClasses.NHibernate;
 using Zalmevan.ProductCore.Essentials;
-using Zalmevan.Office365.Operations.Auditing.Main;
 
 namespace Zalmevan.Office365.Operations.Activity.Schema
 {

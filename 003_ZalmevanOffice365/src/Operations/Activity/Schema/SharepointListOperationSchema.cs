@@ -1,7 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
-using Zalmevan.ProductCore.DerivedClasses.NHibernate;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Newtonsoft.Json;

@@ -1,22 +1,14 @@
 using System;
 using System.Collections.Generic;
-using Zalmevan.Common.Network.Http;
 using Zalmevan.Common.Utils;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode;
 using Zalmevan.Common;
-using Zalmevan.Common.Json;
-using Zalmevan.Common.Logger;
-using Zalmevan.ProductCore.Users;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using Quartz;
 using Zalmevan.Configurations;
-using Zalmevan.Office365.Common;
-    using Zalmevan.ProductCore.Essentials.Exceptions;
-    using Zalmevan.ProductCore.Essentials.Extensions;
-using Zalmevan.Office365.Manage;
 using Microsoft.Online.SharePoint.TenantAdministration;
 
 namespace Zalmevan.Office365.Operations.Activity.Schema

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.Miscellaneous;
 using System;
 using System.Collections.Generic;
 using System.Linq;

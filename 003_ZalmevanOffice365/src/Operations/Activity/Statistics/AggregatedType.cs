@@ -3,7 +3,6 @@ using Zalmevan.Office365.Constants;
 using Nito.AsyncEx;
 using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.Office365.Operations.Events;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Common.Utils;
 

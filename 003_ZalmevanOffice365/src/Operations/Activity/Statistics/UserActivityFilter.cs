@@ -3,7 +3,6 @@ using System.Globalization;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Enums;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -12,7 +11,6 @@ using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-using Zalmevan.ProductCore.Essentials.Reporting.Schema;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.AggregationFrameWork;
 

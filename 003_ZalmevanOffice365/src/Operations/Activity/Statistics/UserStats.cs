@@ -13,17 +13,13 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Operations.AzureGraph;
 using System.Linq;
 using System.ComponentModel;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.CoreHttpContext;
 using Newtonsoft.Json.Linq;
-using Zalmevan.ProductCore.Essentials.Configurations.Reports;
 using Zalmevan.ProductCore.Essentials.CustomAttributeValues;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Essentials.Persistence;
-using Zalmevan.Common.Operations;
 
 namespace Zalmevan.Office365.Operations.Activity.Statistics {
     public class UserStats {

@@ -1,11 +1,9 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Configurations.PersistentObjectConfigurations;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentObjectConfigurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.PartnerCenter;
 using NHibernate.Criterion;

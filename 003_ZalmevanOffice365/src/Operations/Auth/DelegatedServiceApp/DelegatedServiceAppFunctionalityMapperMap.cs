@@ -1,10 +1,8 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Configurations.PersistentObjectConfigurations;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentObjectConfigurations;
 using NHibernate.Cfg.MappingSchema;
 using NHibernate.Criterion;
 using NHibernate.Dialect.Schema;

@@ -1,16 +1,10 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.PersistentObjectConfigurations;
-using Zalmevan.Office365.Operations.GraphApiRequest;
 using Zalmevan.Office365.Operations.LocalCache;
-using Zalmevan.Office365.Operations.Login;
-using Zalmevan.Office365.Operations.Setup.ExchangePowerShellScript;
-using Zalmevan.Office365.Operations.Setup.FunctionalModules;
 using Zalmevan.Office365.Operations.TeamsBot.Setup;
 using Zalmevan.Office365.PartnerCenter;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.HibernateSession;
 using NHibernate.Mapping.ByCode;
 using System;
 using System.Collections.Generic;

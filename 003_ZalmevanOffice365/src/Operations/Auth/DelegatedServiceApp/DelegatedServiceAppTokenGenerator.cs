@@ -1,6 +1,5 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.LocalCache;
-using Zalmevan.Office365.Operations.R;
 using Zalmevan.Office365.PersistentObjects;
 using Microsoft.Graph;
 

@@ -2,7 +2,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.Office365.Operations.Reporter.Exchange.Mailbox;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using NHibernate.Cfg.MappingSchema;

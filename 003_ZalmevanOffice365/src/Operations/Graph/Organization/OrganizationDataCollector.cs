@@ -16,7 +16,6 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.Office365.Util;
-using Zalmevan.ProductCore.Persistence.FlushManager.BulkFlushTaskManager;
 
 
 

@@ -5,7 +5,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Reporting;
-using Zalmevan.Office365.Operations.SyncConfiguration;
 using Zalmevan.Office365.Util;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Microsoft.Azure.ActiveDirectory.GraphClient.Extensions;

@@ -6,7 +6,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Constants;
-using Zalmevan.Office365.Exceptions;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.ProductCore.Essentials.Caching;

@@ -5,7 +5,6 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.ObjectPersistor.Persistors;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 using Zalmevan.Office365.Operations.Sync;
 using System;

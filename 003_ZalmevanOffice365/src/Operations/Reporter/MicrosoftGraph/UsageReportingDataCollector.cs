@@ -21,7 +21,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
 {
@@ -118,7 +118,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
                                 var deleteThreshold = todayDate.AddDays(-(reportSettings.validity - 2));
 
                                 var idProp =
-                                        NHibernatePersistentManager.GetIdProperties(type);
+                                        PersistentManager.GetIdProperties(type);
                                 var dateProp = "reportRefreshDate";
                                 // Reports keyed by reportRefreshDate are cut on that column. All
                                 // others are cut on reportDate.

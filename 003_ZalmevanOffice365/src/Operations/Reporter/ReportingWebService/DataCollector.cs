@@ -21,7 +21,6 @@ using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.DataTransformer;
 using log4net.Core;
 using Zalmevan.Office365.Operations.Outlook;
 

@@ -3,30 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-using Zalmevan.Common.Extensions.Binder;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Cache;
-using Zalmevan.Common.Data.Sql;
-using Zalmevan.Common.CloudConstants;
 using Quartz.Core;
-using Zalmevan.Office365.Operations.CommonLib.Config;
-using Zalmevan.Common.CloudwiseAuditLog;
-using Zalmevan.ProductCore.Constants;
-using Zalmevan.ProductCore.Settings;
-using Zalmevan.ProductCore.Settings.Model;
 using Zalmevan.Common;
-using Zalmevan.Configurations.Settings.Entity;
-using Zalmevan.ProductCore.Persistence.Entity;
-using Zalmevan.ProductCore.OAuth.Service;
-using Zalmevan.ProductCore.Licensing;
-using Zalmevan.ProductCore.UserManagement.Entity;
-using Zalmevan.ProductCore.UserManagement.Service;
-using Zalmevan.ProductCore.Persistence.Entity.Zalmevan;
 
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService.Config;
 using static Zalmevan.Office365.Operations.CommonLib.Config.Office365Constants;

@@ -1,6 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Reporter.Customization;
-using Zalmevan.ProductCore.Customization.Models;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using System;

@@ -5,7 +5,6 @@ using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
-using Zalmevan.Office365.Types;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials;

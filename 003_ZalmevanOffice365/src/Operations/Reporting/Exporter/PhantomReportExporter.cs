@@ -1,19 +1,14 @@
 using System;
 using System.Collections.Generic;
-using Zalmevan.Office365.ReportRule.GlobalFilter.RuleOperation;
 using Zalmevan.Common.Constants;
-using Zalmevan.ProductCore.Essentials.Reporting.Configration;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Rasterizer;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Common.Extensions;
 using System.Web;
-using System.Web.SessionState;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using log4net;
 using Zalmevan.Configurations;
-using Zalmevan.Queryables.FilterConfig;
-using System.Web.Hosting;
-using Zalmevan.ProductCore.ModuleImplemention.Web.SSO;
 
 namespace Zalmevan.Office365.Operations.Reporting.Exporter {
     /// <summary>

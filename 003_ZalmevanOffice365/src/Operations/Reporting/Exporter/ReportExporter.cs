@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.ReportRule.GlobalFilter.RuleOperation;
 using Zalmevan.Common.Extensions;
 using System.Reflection;
-using Zalmevan.ProductCore.Essentials.Reporting.Configration;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.Office365.PersistentObjects;
 

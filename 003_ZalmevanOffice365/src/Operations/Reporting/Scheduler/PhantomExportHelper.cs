@@ -2,7 +2,7 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Operations.Reporting.Exporter;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.Essentials.Reporting.Configration;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Authentication;
 using System.Collections.Generic;
 using System.Web;

@@ -6,8 +6,7 @@ using Zalmevan.Office365.PartnerCenter.PersistentObjects;
 using Zalmevan.ProductCore.Entity;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.Persistence.PersistentObjects;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Util;
@@ -79,7 +78,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
 +"                        COALESCE({1}.tenant_id, 0) AS id,\r\n"
 +"                        COALESCE({1}.tenant_friendly_name, {2}.company_name) AS friendly_name,\r\n"
 +"                        COALESCE({1}.tenant_name, {2}.domain) AS name\r\n"
-+"                        FROM {1} FULL JOIN {2} ON {1}.tenantguid = {2}.customer_guid").FormatWith(viewName, NHibernatePersistentManager.GetTableName(typeof(TenantInfo)), NHibernatePersistentManager.GetTableName(typeof(PartnerCenterCustomer)));
++"                        FROM {1} FULL JOIN {2} ON {1}.tenantguid = {2}.customer_guid").FormatWith(viewName, PersistentManager.GetTableName(typeof(TenantInfo)), PersistentManager.GetTableName(typeof(PartnerCenterCustomer)));
                 DBService.CreateView(typeof(AllTenantsView), createViewQuery);
                 return true;
             }

@@ -10,78 +10,48 @@ using NHibernate.Criterion;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Settings;
-using Zalmevan.ProductCore.Essentials.Reporting.Quartz;
-using Zalmevan.ProductCore.Essentials.Reporting.DataSource;
 using Zalmevan.ProductCore.Essentials.Reporting;
-using Zalmevan.ProductCore.Entity.Monitoring.BackGround.PreLoader;
 using Zalmevan.ProductCore.Entity.Monitoring;
-using Zalmevan.ProductCore.DBService;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.Entity.Monitoring.BackGround.PreLoader.V2;
-using Zalmevan.ProductCore.Dynamic.Generator;
-using Zalmevan.ProductCore.Entity.Monitoring.BackGround.PreLoader.Components;
 using Zalmevan.ProductCore.Essentials.Mgmt.Action;
-using Zalmevan.ProductCore.BackGround.Framework;
-using Zalmevan.ProductCore.Essentials.Mgmt.Action.ProductSpecific;
 using Log = Zalmevan.Common.Utils.Log;
 using Zalmevan.Common.Extensions;
 using Credentials = Zalmevan.Common.Settings.AppCredentials;
 using System.IO;
 using Newtonsoft.Json;
-using Zalmevan.Office365.Util.Initializer;
 using Zalmevan.Office365.Operations.LocalCache;
-using Zalmevan.Office365.Operations.Auth.AzureApp;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.ProductCore.Essentials.Caching;
 using System.Threading.Tasks;
 using Zalmevan.Office365.Operations.Delegation;
-using Zalmevan.ProductCore.Authentication.Roles;
 using Zalmevan.Office365.Operations.Mailing;
-using Zalmevan.ProductCore.Essentials.ExportReport;
-using Zalmevan.Office365.Operations.Visualization;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
-using Zalmevan.Office365.Azure.PermissionSpecification;
-using Zalmevan.Office365.Azure.AadB2c;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.Office365.Office365Microservices.Data;
 using Zalmevan.ProductCore.Essentials.CommonSettings;
-using Zalmevan.ProductCore.Essentials.InAppNotification;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.ProductCore.Essentials.Caching.ConfigurationsCache;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.Office365.Operations.LocalCache.ProfileTypeTenant;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.ProductCore.Essentials.License.CopyLicense;
 using Zalmevan.Office365.MicrosoftTeam.Presence;
 using Zalmevan.Office365.MicrosoftTeam.SyncJob;
 using Zalmevan.Office365.MicrosoftTeam.Presence.TeamsPresenceSync_test;
-using Zalmevan.Common.Extensions.DateExtension;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.ProductCore.Essentials.Configurations.WebAPI;
-using Zalmevan.Configurations.Features.Office365;
-using Zalmevan.ProductCore.Zalmevan.TenantGuid;
-using Zalmevan.ProductCore.Essentials.Scope;
 using Zalmevan.Office365.Util;
 using Zalmevan.Common;
-using Zalmevan.ProductCore.Essentials.SysAccount;
 using System.Net.Mail;
-using Zalmevan.Common.Settings;
-using Zalmevan.Common.Utils.CryptoUtil;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.Office365.Operations.Sync.Deprecated.TrialActivation;
-using Zalmevan.ProductCore.Essentials.Caching.Permissions;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
@@ -91,21 +61,12 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence;
 using ManagementProfileDetail = Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileDetail;
-using Zalmevan.ProductCore.Essentials.Reporting.Archieve;
-using Zalmevan.ProductCore.FunctionalityQuotas;
-using Zalmevan.Configurations.Features;
-using Zalmevan.Configurations.Enums.Features;
-using Zalmevan.ProductCore.Essentials.Reporting.ColumnData;
-using Zalmevan.Office365.Report.Usage;
-using Zalmevan.Office365.Report.Usage.Model;
-using Zalmevan.Office365.Report.Usage.DataProcessor;
-using Zalmevan.Office365.Entities.Accessers;
 using NHibernate;
 using Zalmevan.Office365.Operations.Activity;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.DataBase.Pgsql.Backup;
 using Zalmevan.ProductCore.Entity.Costing;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 
 namespace Zalmevan.Office365.Operations.Setup.Tenant
@@ -581,7 +542,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                                 continue;
                             }
 
-                            tableName = NHibernatePersistentManager.GetTableName(key.Key);
+                            tableName = PersistentManager.GetTableName(key.Key);
                             if (tableName.IsNullOrEmpty())
                                 continue;
                             // Subclasses of product base types are skipped when the base type has
@@ -592,7 +553,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                                 // this check is added to avoid table deletion for common base classes which will be having one child class accessing it
                                 try
                                 {
-                                    if (!NHibernatePersistentManager.GetTableName(key.Key.BaseType).IsNullOrEmpty())
+                                    if (!PersistentManager.GetTableName(key.Key.BaseType).IsNullOrEmpty())
                                     {
                                         // for classes which parent class table also exist we are skiping
                                         continue;
@@ -733,7 +694,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
         }
         public static bool deleteAuditData(int tenantId, int limit = 50000)
         {
-            var tableName = NHibernatePersistentManager.GetTableName(typeof(AuditRecord));
+            var tableName = PersistentManager.GetTableName(typeof(AuditRecord));
             var idcol = "Id".CamelCaseToUnderscroreCase();
             var tidcol = "TenantId".CamelCaseToUnderscroreCase();
             int returnvalue = limit;
@@ -799,7 +760,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
             {
                 // Walks every id from the latest sequence value down to 1. Any id with no tenant
                 // row is marked for audit cleanup. Nothing is marked when no tenants exist at all.
-                var tenant_id = NHibernatePersistentManager.GetLatestSequenceValue(typeof(TenantInfo), "TenantId");
+                var tenant_id = PersistentManager.GetLatestSequenceValue(typeof(TenantInfo), "TenantId");
                 var AvailableTenantIDs = DBService.GetSession().QueryOver<TenantInfo>().Select(x => x.TenantId).List<int>().ToList(); ;
                 // foreach tenant check if its data is cleared.
                 while (tenant_id > 0)

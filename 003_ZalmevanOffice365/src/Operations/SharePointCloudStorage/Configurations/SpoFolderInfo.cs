@@ -4,7 +4,6 @@ using Zalmevan.Office365.Operations.SharePointCloudStorage.Operations;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Map;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Persistence.PersistentObjects;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

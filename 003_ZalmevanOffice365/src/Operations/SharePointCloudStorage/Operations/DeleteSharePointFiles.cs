@@ -1,18 +1,15 @@
 using Microsoft.SharePoint.Client;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Messages.Types;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
 using System;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.Setup.Tenant.TenantEntitlements;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using System.Globalization;
 using System.Linq;
 using System.Security;
-using Zalmevan.Office365.Operations.SharePointCloudStorage.Auth;
 
 namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
 {

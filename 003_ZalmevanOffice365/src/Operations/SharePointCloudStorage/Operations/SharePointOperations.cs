@@ -1,13 +1,9 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operation.SharePoint.Reporting.AccessCheck.Configuration;
-using Zalmevan.Office365.Operation.SharePoint.Reporting.ServiceReport.Schema;
-using Zalmevan.Office365.Operations.Essentials.Extension;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
 using Zalmevan.ProductCore.Essentials.CloudStorage;
 using Zalmevan.ProductCore.Essentials.Notification.Schema;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Essentials.Setup.DatabaseService;
 using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config;
 using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Operation;
 using Zalmevan.ProductCore.Persistence;

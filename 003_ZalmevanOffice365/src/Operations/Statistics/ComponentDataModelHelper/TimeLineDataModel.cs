@@ -3,18 +3,10 @@ using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Mgmt;
-using Zalmevan.Office365.Mgmt.AuditLogManagementHelper;
-using Zalmevan.Office365.Mgmt.Functions.Mailbox;
 using Zalmevan.Office365.Operations.Statistics.AzureAD;
-using Zalmevan.Office365.Operations.Statistics.AzureAD.HelperClasses;
-using Zalmevan.Office365.Operations.Statistics.Mailbox;
-using Zalmevan.ProductCore.Essentials.OrganizationSettings;
-using Zalmevan.ProductCore.SqlOperations;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
 using System.Linq.Expressions;
 using System.Reflection;
-using Zalmevan.Common.Essentials.Json;
-using Zalmevan.ProductCore.Enums;
 
 namespace Zalmevan.Office365.Operations.Statistics.ComponentDataModelHelper
 {

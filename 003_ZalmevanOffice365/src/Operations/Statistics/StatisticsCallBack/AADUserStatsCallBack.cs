@@ -12,20 +12,16 @@ using Zalmevan.Common.Extensions;
 
 
 using Zalmevan.ProductCore.Essentials.StatMapping;
-using Zalmevan.ProductCore.Essentials.Configuration.Base;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
-using Zalmevan.Office365.Operations.Demonstration;
 using Zalmevan.Office365.Constants;
 using System.Linq.Expressions;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using static Zalmevan.Office365.Constants.Office365ServiceType;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.Common.Attributes;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.Office365.Essentials.CustomUserTypes;
 
 namespace Zalmevan.Office365.Operations.Statistics.StatisticsCallBack
 {

@@ -11,7 +11,6 @@ using Zalmevan.Office365.Util;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Zalmevan.Office365.Operations.Sync.Graph.V1.UserEntities;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management;
 
 namespace Zalmevan.Office365.Operations.Sync.Scheduling

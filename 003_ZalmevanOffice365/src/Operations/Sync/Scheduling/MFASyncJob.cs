@@ -1,10 +1,8 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Objects.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Failure;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -13,7 +11,6 @@ using Zalmevan.Office365.Util;
 using System.Diagnostics;
 using System;
 using System.Collections.Generic;
-using Zalmevan.ProductCore.Essentials.AuditSettings;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Utils;
 using System.Threading.Tasks;

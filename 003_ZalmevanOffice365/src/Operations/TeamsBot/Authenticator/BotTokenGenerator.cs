@@ -1,6 +1,5 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.TeamsBot.Config;
-using Zalmevan.Office365.Operations.Users.UserProperties;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Config;

@@ -1,5 +1,4 @@
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
-using Zalmevan.Office365.Operations.Users.UserProperties;
 using Newtonsoft.Json.Linq;
 
 namespace Zalmevan.Office365.Operations.TeamsBot.Authenticator

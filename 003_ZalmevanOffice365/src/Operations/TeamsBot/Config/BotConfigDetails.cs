@@ -1,17 +1,13 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Location;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
-using Zalmevan.Office365.Operations.Auth.Helper;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.Users.UserProperties;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Config;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Utils;
-using Zalmevan.Utils;
 using Microsoft.Kiota.Abstractions.Serialization;
 
 namespace Zalmevan.Office365.Operations.TeamsBot.Config

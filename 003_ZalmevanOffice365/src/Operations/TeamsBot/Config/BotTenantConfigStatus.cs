@@ -5,7 +5,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Config;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Utils.ResourceString;
 
 namespace Zalmevan.Office365.Operations.TeamsBot.Config
 {

@@ -20,7 +20,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Utils;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Requests;
 using DirectoryObject = Microsoft.Graph.Models.DirectoryObject;
-using Zalmevan.Office365.Azure.AzureSharePoint.Requests;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Data;
 
 namespace Zalmevan.Office365.Operations.TeamsBot.Setup

@@ -5,7 +5,7 @@ using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.Office365.SharePoint.Extensions;
 using Zalmevan.Office365.SharePoint.Multi_Geo;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodLogger;
+using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.Office365.SharePoint.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Util;
 using Zalmevan.Office365.Util;

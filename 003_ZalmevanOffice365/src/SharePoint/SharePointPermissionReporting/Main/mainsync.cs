@@ -1,15 +1,11 @@
 using Zalmevan.Configurations;
-using Zalmevan.Office365.MonitoringEntities.Spoddatacollection;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.DataCollectionManager;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodLogger;
+using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.ProductCore.Persistence;
 using System;
-using Zalmevan.Configurations.constants;
-using Zalmevan.ProductCore.Persistence.Transaction;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SyncJob;
 using static Zalmevan.Common.Utils.Log;
-using AD.ErrorCode.Sharepoint;
 using Permission = Zalmevan.Office365.SharePoint.PersistentObjects.Permission;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;

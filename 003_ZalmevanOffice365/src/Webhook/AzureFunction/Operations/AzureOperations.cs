@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Net;
 
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.Office365.Operations.Constants;
-using Zalmevan.Office365.Operations.Functional;
 using Zalmevan.Office365.Operations.LocalCache;
 
-using Zalmevan.Office365.Graph.Utils;
 
 using SkuName = Zalmevan.Office365.Graph.Utils.SkuName;
 using System.Management.Automation.Language;
@@ -16,8 +13,6 @@ using System.Management.Automation.Language;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Requests;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Data;
 using System.Linq;
-using Zalmevan.Office365.Azure.Models;
-using Zalmevan.Office365.Azure.Requests;
 using Zalmevan.Office365.Util;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
@@ -25,18 +20,10 @@ using Zalmevan.Configurations;
 using Zalmevan.Common.Constants;
 using Newtonsoft.Json.Linq;
 using Zalmevan.Office365.PersistentObjects;
-using Zalmevan.Office365.Azure.AzureApplicationInstance.Entity;
 using Zalmevan.Office365.Operations.Graph;
 using Newtonsoft.Json;
-using Zalmevan.Common.Configurations;
-using Zalmevan.Office365.Operations.Internal;
-using Zalmevan.Office365.Operations.LocalCache.CacheKeys;
 using System.Net.Http;
-using Zalmevan.Process;
-using Zalmevan.Common.Onboarding;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Office365.SPNotification.Utils;
-using Zalmevan.Office365.Operations.Internal.Services;
 using Zalmevan.Office365.Webhook.AzureFunction.Resources;
 
 namespace Zalmevan.Office365.Webhook.AzureFunction.Operations

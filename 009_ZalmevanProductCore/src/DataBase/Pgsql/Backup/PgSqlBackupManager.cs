@@ -7,7 +7,7 @@ using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Notification;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Npgsql;
 using System.Reflection;
 using System.Text;
@@ -64,7 +64,7 @@ public class PgsqlBackupManager : PgsqlProgressTracker
             foreach (var table in tablesList)
             {
                 //HACK: To get the table Name in NhibernatePersistentManager Format!
-                tablesToExclude.Append($" -t {PersistentManager.NHibernatePersistentManager.GetTableName(table)}");
+                tablesToExclude.Append($" -t {PersistentManager.PersistentManager.GetTableName(table)}");
             }
             tablesToInclude = tablesToExclude.ToString();
         }

@@ -10,18 +10,13 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.PgsqlDefinitions;
 
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.AppEnvironment.SqlWriters;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.DataBase.Pgsql.Backup.DataBackup;
 
-using Zalmevan.ProductCore.DataBase.Pgsql.Backup.ProductInfo;
-using Zalmevan.ProductCore.AppEnvironment.Plugins.Startups;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 
 namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup

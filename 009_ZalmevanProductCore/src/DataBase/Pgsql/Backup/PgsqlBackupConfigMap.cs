@@ -1,6 +1,5 @@
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
-using Zalmevan.ProductCore.Geo.DataBase.GeoLocation;
 using NHibernate.Mapping.ByCode.Conformist;
 
 namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup;

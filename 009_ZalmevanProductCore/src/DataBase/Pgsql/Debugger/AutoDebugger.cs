@@ -12,7 +12,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 using Newtonsoft.Json;
 

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.EntityModel;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

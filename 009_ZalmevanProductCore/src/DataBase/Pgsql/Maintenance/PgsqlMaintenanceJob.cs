@@ -1,6 +1,5 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.Logger;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Quartz;
 using System;

@@ -10,7 +10,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.DataBase.Pgsql.ProgressReporting;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 using NHibernate;
 
@@ -35,7 +35,7 @@ public class QueryMonitor : IDisposable
         _query = query.QueryString;
         _currentSession = DBService.GetSession();
         _connection = _currentSession.Connection as NpgsqlConnection;
-        _productQueryTimeoutInSeconds = NHibernatePersistentManager.GetConnectionTimeout();
+        _productQueryTimeoutInSeconds = PersistentManager.GetConnectionTimeout();
         _progressReportDelayInSeconds = 300;
     }
 

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.Logger;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.HeadlessChrome;

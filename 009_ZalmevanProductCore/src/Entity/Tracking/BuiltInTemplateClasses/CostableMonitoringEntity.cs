@@ -1,17 +1,11 @@
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Licensing;
-using Zalmevan.Configurations.Base.RawConfiguration;
-using Zalmevan.Configurations.Base.RawConfiguration.Extensions;
-using Zalmevan.Configurations.Base.Extensions;
-using Zalmevan.Configurations.Datatypes.Json.Extensions;
 using Zalmevan.Common.Utils;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using Zalmevan.ProductCore.Entity.Costing;
-using Zalmevan.ProductCore.Essentials.Costing;
 using Zalmevan.Configurations.Entities;
 using Newtonsoft.Json;
 

@@ -1,12 +1,7 @@
 using Zalmevan.ProductCore.Persistence.Extensions.DynamicUpdate;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Entity.Sync;
-using Zalmevan.ProductCore.Essentials.Licensing;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.Configurations.Base.RawConfiguration;
-using Zalmevan.Configurations.Base.RawConfiguration.Extensions;
-using Zalmevan.Configurations.Base.Extensions;
-using Zalmevan.Configurations.Datatypes.Json.Extensions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Configurations.Entities;
 using Newtonsoft.Json;

@@ -4,7 +4,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.Essentials.Alerting;
-using Zalmevan.ProductCore.Essentials.Common;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;

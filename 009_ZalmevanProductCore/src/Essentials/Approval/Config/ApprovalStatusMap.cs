@@ -1,25 +1,11 @@
 using System;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.PolicyTemplate.DataResult;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.PolicyTemplate;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.ActionTemplate.EmployeeOnboardTemplate;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.ActionTemplate;
-using Zalmevan.ProductCore.Essentials.MonitoringAction;
-using Zalmevan.ProductCore.Essentials.Approval.Memberships;
-using Zalmevan.ProductCore.Essentials.BulkActions;
-using Zalmevan.ProductCore.AutomatedDataCollection.Connector;
-using Zalmevan.ProductCore.AutomatedDataCollection.CSV.CSVCore;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Reports.AdvancedQueryBuilder;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Essentials.Migrator;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
-using Zalmevan.ProductCore.ProductModules.GoogleWorkspace.Essentials.BulkActions.MonitoringActions;
-using Zalmevan.ProductCore.ProductModules.GoogleWorkspace.Essentials.BulkActions;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Essentials.Approval.Logs;
-using Zalmevan.ProductCore.Essentials.MonitoringAction2;
 
 namespace Zalmevan.ProductCore.Essentials.Approval.Config
 {

@@ -1,18 +1,9 @@
 using System;
 using NHibernate;
 using NHibernate.Criterion;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.PolicyTemplate;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.PolicyTemplate.DataResult;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.ActionTemplate;
-using Zalmevan.ProductCore.UIWidgets.ActionWidgets.Templates.ActionTemplate.ZoomNotificationTemplate;
-using Zalmevan.ProductCore.Essentials.FavoriteObject.CustomMigration;
-using Zalmevan.ProductCore.Essentials.FavoriteObject;
-using Zalmevan.ProductCore.Essentials.Conditions;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
-using Zalmevan.ProductCore.ProductModules.Zoom.Essentials.BulkActions;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Approval.Workflow;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Persistence;
 

@@ -4,11 +4,9 @@ using System.Collections.ObjectModel;
 using System.Management.Automation;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Compression;
 using System.ComponentModel;
 using Zalmevan.Common.Extensions;
 using Newtonsoft.Json;
-using Zalmevan.Common.Utils.EasyIO;
 using Zalmevan.ProductCore.AppEnvironment;
 
 namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes;

@@ -1,6 +1,4 @@
-using Zalmevan.Common.Drive;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.JsonHelps;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.Delegation.RolesExpand;

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using System.Collections.Generic;
-using Zalmevan.Common.Exceptions;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Extensions;
 using System;

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
-using Zalmevan.ProductCore.DataIO;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Persistence;

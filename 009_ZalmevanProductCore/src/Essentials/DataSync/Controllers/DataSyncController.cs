@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication.Controllers;
-using Zalmevan.ProductCore.Configurations.CustomConfigs;
-using Zalmevan.ProductCore.Configurations.Enums;
+using Zalmevan.Configurations.Enums;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;

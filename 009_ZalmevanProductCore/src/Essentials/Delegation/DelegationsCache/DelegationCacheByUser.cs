@@ -5,7 +5,6 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache
 {
     using Zalmevan.Common.Extensions;
     using Zalmevan.Common.Utils;
-    using Zalmevan.Configurations.Config;
     using Zalmevan.ProductCore.Authentication;
     using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
     using Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems;
@@ -17,7 +16,6 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache
     using System.ComponentModel;
     using System.Linq;
     using Zalmevan.ProductCore.Essentials.CallContext;
-    using Zalmevan.ProductCore.Essentials.Configurations.Config;
 
     // manages roles  ,groupobject of each user ,manageProfile per each roleId
     public class DelegationCacheByUser

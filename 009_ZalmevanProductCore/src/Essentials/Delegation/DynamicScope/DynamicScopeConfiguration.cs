@@ -9,7 +9,6 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate.Transform;
 using NHibernate;
 using NHibernate.Type;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.Models;
 
 namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
 {

@@ -3,7 +3,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.Models;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;

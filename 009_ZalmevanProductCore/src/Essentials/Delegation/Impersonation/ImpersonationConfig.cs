@@ -1,20 +1,15 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Prod.Common.Extensions;
-using Zalmevan.Common.Types;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Authentication.Models;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.Authentication.Managers;
-using Zalmevan.ProductCore.Essentials.Authentication.ScopeAccess.Utils;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
-using Zalmevan.ProductCore.Essentials.Issues;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
 using System.ComponentModel;
 

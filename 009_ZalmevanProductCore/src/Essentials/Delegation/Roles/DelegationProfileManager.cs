@@ -17,7 +17,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation.RolesExpand;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
-using Zalmevan.ProductCore.Essentials.Delegation.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.Alerting.Delegation;

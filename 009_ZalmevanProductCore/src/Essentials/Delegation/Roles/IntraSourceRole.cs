@@ -10,7 +10,6 @@ using System.Linq;
 using Zalmevan.ProductCore.Essentials.Delegation.RolesExpand;
 using Zalmevan.ProductCore.Persistence;
 using static Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileInfo;
-using Zalmevan.ProductCore.Enums;
 
 
 namespace Zalmevan.ProductCore.Essentials.Delegation.Roles

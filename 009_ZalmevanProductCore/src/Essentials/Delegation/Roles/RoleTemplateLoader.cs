@@ -5,8 +5,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.Persistence;
-using Zalmevan.ProductCore.Essentials.Reporting.Persistence.ExcelAccess;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;

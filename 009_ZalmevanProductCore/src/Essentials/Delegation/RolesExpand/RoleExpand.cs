@@ -1,14 +1,9 @@
-using Zalmevan.Common.Entity;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.DelegationInterfaces.IndirectItemsExpand;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems;
-using Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems.ItemsBypasses;
-using Zalmevan.ProductCore.Essentials.Delegation.Exceptions;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Extensions.Cacheable;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using NHibernate;
 using NHibernate.Criterion;

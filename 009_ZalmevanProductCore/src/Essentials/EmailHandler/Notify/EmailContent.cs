@@ -2,7 +2,6 @@ using Zalmevan.ProductCore.Essentials.Notification.Interfaces;
 
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.ReportExport;
 using static Zalmevan.ProductCore.Essentials.EnumSpecificConfig.EnumSpecificConfiguration;
 
 namespace Zalmevan.ProductCore.Essentials.EmailHandler.Notify

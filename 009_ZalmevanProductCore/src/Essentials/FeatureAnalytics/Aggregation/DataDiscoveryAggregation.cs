@@ -3,7 +3,6 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 using NHibernate.Criterion;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.PeriodicAggregator.PersistentObjects;
 using NHibernate;
 using System;
 using System.Collections.Generic;

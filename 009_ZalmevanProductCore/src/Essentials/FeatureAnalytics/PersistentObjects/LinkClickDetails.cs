@@ -7,7 +7,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.ProductSearch;
 using Zalmevan.ProductCore.Essentials.TableSync;
-using Zalmevan.ProductCore.Essentials.TableSync.Attributes;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Impl;

@@ -1,4 +1,3 @@
-using Zalmevan.BaseModels.UD.Delegation;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Common;
@@ -17,7 +16,6 @@ using System.Linq;
 using NHibernate.Transform;
 
 using Newtonsoft.Json;
-using Zalmevan.ProductCore.Persistence.ArchiveDB;
 using Zalmevan.ProductCore.Essentials.ProductSearch;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects;

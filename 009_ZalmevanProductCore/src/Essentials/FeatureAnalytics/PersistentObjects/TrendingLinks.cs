@@ -1,11 +1,9 @@
-using Zalmevan.BaseModels.UD.Delegation;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Essentials.CachedTable;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.ProductSearch;

@@ -1,10 +1,7 @@
 using ZalmeVan.Essentials.Core;
 using ZalmeVan.Essentials.Core.TableConfigurations;
-using Zalmevan.ProductCore.Utils.Report;
-using Zalmevan.ProductCore.Essentials.ChangeModels;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
-using Zalmevan.ProductCore.Essentials.Data.Models;
 using NHibernate;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;

@@ -1,9 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.AppEnvironment.Plugins.Standard.Office365.PersitClasses;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Data.MicroDBOps;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 using Newtonsoft.Json;

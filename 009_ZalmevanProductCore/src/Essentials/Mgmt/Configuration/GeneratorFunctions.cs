@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.SqlExtension;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.DeveloperUtil;
-using ZalmeVan.Essentials.Core.PostgreSQLUtils;
+using Zalmevan.Common.Utils;
 using Npgsql;
 using NpgsqlTypes;
 

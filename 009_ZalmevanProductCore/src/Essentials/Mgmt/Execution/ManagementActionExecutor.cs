@@ -1,10 +1,7 @@
-using Zalmevan.ProductCore.Essentials.Mgmt.Validation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
-using Zalmevan.ProductCore.Essentials.Mgmt.Org;
-using Zalmevan.ProductCore.Essentials.Mgmt.Org.Configuration;
 using System.Reflection;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Persistence;
@@ -16,9 +13,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 
 using System.Runtime.InteropServices;
-using Zalmevan.Configurations.Attributes.Management;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Messages.Validation;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 
@@ -27,12 +22,9 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 
 using Zalmevan.ProductCore.Essentials.License;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Essentials.Permission.Authorization.State.Data;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations;
-using Zalmevan.Configurations.ErrorHandling;
-using Zalmevan.AuditCore.Configuration.LogComponents.FoundationComponents;
 using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 

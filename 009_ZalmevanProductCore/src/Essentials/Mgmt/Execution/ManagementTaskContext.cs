@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using Zalmevan.ProductCore.Essentials.Delegation.Enums;
-using Zalmevan.ProductCore.Essentials.Mgmt.Output;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection;
 using Zalmevan.ProductCore.Persistence;

@@ -3,7 +3,6 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.CallContext;
-using Zalmevan.ProductCore.Essentials.Common;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution

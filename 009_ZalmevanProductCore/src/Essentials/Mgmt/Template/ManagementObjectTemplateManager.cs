@@ -2,19 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Json;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
-using Zalmevan.ProductCore.Essentials.Configurations.DataAccess;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
-using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects.Enums;
 using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Template

@@ -4,7 +4,6 @@ using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
-using Zalmevan.ProductCore.Essentials.Mgmt.Configuration.Permission;
 using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate.Criterion;

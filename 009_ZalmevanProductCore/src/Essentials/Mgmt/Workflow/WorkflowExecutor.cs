@@ -30,14 +30,12 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ResilienceTaskManagement;
 using Zalmevan.ProductCore.Essentials.ResourceManagement;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.Mgmt.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
 using System.Text.Json.Serialization;
 using System;
 using System.Threading.Tasks;
-using Zalmevan.ProductCore.Essentials.Delegation.DependencyService;
 using Zalmevan.Configurations.Enums;
 using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 

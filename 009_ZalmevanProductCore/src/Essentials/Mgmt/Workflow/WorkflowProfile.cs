@@ -1,19 +1,13 @@
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Approval.Config;
-using Zalmevan.ProductCore.Essentials.Blob;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
-using Zalmevan.ProductCore.Essentials.Engine.ExpressionEvaluator;
-using Zalmevan.ProductCore.Essentials.Helpers;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.Essentials.Mgmt.Action.Config;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
-using Zalmevan.ProductCore.Essentials.Mgmt.Query;
-using Zalmevan.ProductCore.Essentials.Mgmt.Report;
 using Zalmevan.ProductCore.Essentials.Mgmt.Template;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
@@ -31,18 +25,11 @@ using System.Runtime.CompilerServices;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Llm.Config;
-using Zalmevan.ProductCore.Essentials.Workflow;
 using NHibernate.Criterion;
 using Nodes = System.Collections.Generic.Dictionary<string, Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units.WorkflowNode>;
 using Inputs = System.Collections.Generic.Dictionary<string, Zalmevan.ProductCore.Essentials.Mgmt.Input.InputFieldInfo>;
-using Zalmevan.ProductCore.Essentials.Mgmt.Action.Data;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Essentials.Workflow.Cache;
-using Zalmevan.ProductCore.Essentials.Workflow.Logs;
-using Zalmevan.ProductCore.Essentials.Workflow.Logs.PersistentObjects;
-using Zalmevan.ProductCore.WorkflowEngine.Store.PersistentObjects;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 {

@@ -6,7 +6,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Action;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
-using Zalmevan.ProductCore.Essentials.User;
 using Zalmevan.ProductCore.Persistence.Extensions;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow

@@ -1,7 +1,4 @@
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Requests;
-using Zalmevan.ProductCore.Essentials.MailTemplates.ContextSchema;
-using Zalmevan.ProductCore.Essentials.Notification.Implement;
 using Zalmevan.ProductCore.Essentials.Notification.Interfaces;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;

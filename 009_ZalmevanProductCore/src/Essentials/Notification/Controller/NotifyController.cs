@@ -8,7 +8,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
-using Zalmevan.ProductCore.Essentials.CommonSettings.Models.Users;
 using Zalmevan.ProductCore.Essentials.Notification.Schema;
 using Zalmevan.ProductCore.Essentials.Notification.Execution;
 using Zalmevan.Common.Extensions;

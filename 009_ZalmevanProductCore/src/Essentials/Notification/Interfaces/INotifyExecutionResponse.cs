@@ -1,4 +1,3 @@
-using Zalmevan.Common.Requests;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using System.Collections.Generic;
 

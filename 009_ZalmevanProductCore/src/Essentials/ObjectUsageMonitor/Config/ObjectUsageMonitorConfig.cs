@@ -1,5 +1,3 @@
-using Zalmevan.Common.BusinessServices;
-using Zalmevan.Common.BusinessServices.FileSystemServices;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
@@ -7,11 +5,9 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.ReportBuildingBlocks;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Data.Config;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration.Select;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;

@@ -7,7 +7,6 @@ using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.LocalizationMessages;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
 

@@ -4,12 +4,9 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Persistence.Util;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.IntegrationSys.Models;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
-using Zalmevan.ProductCore.Essentials.Util;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 
 namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config

@@ -1,7 +1,7 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Extensions;
 using NHibernate.Criterion;
 using System;
@@ -15,7 +15,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data
         public static HashSet<PropertyInfo> GetObjectIdsPropertyInfo(Type type)
         {
             HashSet<PropertyInfo> propertyInfos = new HashSet<PropertyInfo>();
-            var ids = NHibernatePersistentManager.GetIdProperties(type);
+            var ids = PersistentManager.GetIdProperties(type);
             if (ids != null)
             {
                 foreach (var id in ids)

@@ -3,7 +3,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json.Linq;
 using NHibernate.Criterion;
 using System;

@@ -3,7 +3,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions;
-using ZalmeVan.Invariant.Essential.DTOs;
 using System;
 using System.Collections.Generic;
 using System.Linq;

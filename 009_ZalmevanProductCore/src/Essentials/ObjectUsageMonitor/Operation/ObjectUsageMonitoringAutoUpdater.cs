@@ -1,6 +1,5 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.Enums;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using System;

@@ -1,7 +1,5 @@
-using Zalmevan.Common.Enums;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data;
-using ZalmeVan.Invariant.Essential.TypeData;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
-using ZalmeVan.Invariant.Essential.TypeData;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Enums;
 
 namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema
 {

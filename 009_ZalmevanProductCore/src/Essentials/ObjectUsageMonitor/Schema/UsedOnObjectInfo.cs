@@ -1,7 +1,5 @@
-using Zalmevan.Common.Enums;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using ZalmeVan.Invariant.Essential.TypeData;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,8 +6,6 @@ using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
-using Zalmevan.ProductCore.Essentials.Preferences;
-using Zalmevan.ProductCore.Essentials.ProductLicense;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;

@@ -6,7 +6,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Essentials.AppUsage.Controllers;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.Security;

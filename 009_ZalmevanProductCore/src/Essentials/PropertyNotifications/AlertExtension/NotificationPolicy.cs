@@ -12,10 +12,8 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.@internal;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Tasks.Scheduler;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Zalmevan.ProductCore.Essentials.License;
-using Zalmevan.ProductCore.ZalmeVan.Essentials;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.AlertExtension
 {

@@ -5,20 +5,14 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Caching;
-using Zalmevan.ProductCore.Common;
-using Zalmevan.ProductCore.Core;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Permissions;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Followups;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.Views;
 using Zalmevan.ProductCore.Essentials.ProductLabels;
-using Zalmevan.ProductCore.Essentials.QueryParser.V3;
-using Zalmevan.ProductCore.Essentials.Reporting.Base.Localized;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Microsoft.AspNetCore.Mvc;
@@ -33,11 +27,6 @@ using static Zalmevan.ProductCore.Essentials.QueryParser.V3.Terms;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using System.Reflection;
-using Zalmevan.ProductCore.Essentials.MailTemplates.Models;
-using Zalmevan.ProductCore.Essentials.MailTemplates.Delivery;
-using Zalmevan.ProductCore.Essentials.Filters.O365Filters;
-using Zalmevan.ProductCore.Essentials.FilterProvider;
-using Zalmevan.ProductCore.Essentials.SearchProvider;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller {
     [Route("notification")]

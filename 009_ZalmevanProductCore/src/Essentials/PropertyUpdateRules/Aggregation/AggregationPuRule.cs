@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.CommonEnums;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common;
 using Zalmevan.ProductCore.Essentials.AdvancedZalmeVanAuditData;

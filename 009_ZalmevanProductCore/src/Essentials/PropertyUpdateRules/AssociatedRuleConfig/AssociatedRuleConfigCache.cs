@@ -4,11 +4,7 @@ using System.Collections.Generic;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Cache.CacheManagers;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Attributes.AttributeRelation;
-using Zalmevan.ProductCore.Essentials.Configurations.Provider;
-using Zalmevan.ProductCore.Essentials.Reporting.BulkImportConfiguration;
 using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AssociatedRuleConfig

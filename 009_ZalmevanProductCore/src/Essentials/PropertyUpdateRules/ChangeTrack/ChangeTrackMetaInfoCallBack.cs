@@ -6,7 +6,6 @@ using System.Reflection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
-using Zalmevan.ProductCore.Essentials.MetaInfo.AttributeCallBackImplementation;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.Common.Utils;
 

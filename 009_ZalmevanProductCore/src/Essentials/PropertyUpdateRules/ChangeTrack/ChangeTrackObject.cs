@@ -3,7 +3,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Models;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Essentials.ChangeTrack;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.Mgmt.AuditHandler;
@@ -11,7 +10,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using System;
@@ -22,7 +21,6 @@ using System.ComponentModel;
 using System.Text;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.Essentials.DynamicTable.Snapshot;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
 {
@@ -453,7 +451,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                     {
                        continue;
                     }
-                    string tableName = NHibernatePersistentManager.GetTableName(objectModelType);
+                    string tableName = PersistentManager.GetTableName(objectModelType);
                     List<string> pKeys = new List<string>();
                     //Getting the primary keys of that table except 'versionId'
                     foreach (Attributes attributes in AttributesCache.GetPrimaryKeyAttributeList(objectTable))
@@ -519,7 +517,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
             {
                 // Connections are released only on close, so the temp table, which lives only on
                 // its connection, stays visible across the per-batch transactions.
-                using (ISession session = NHibernatePersistentManager.GetSessionFactory().WithOptions().ConnectionReleaseMode(NHibernate.ConnectionReleaseMode.OnClose).OpenSession())
+                using (ISession session = PersistentManager.GetSessionFactory().WithOptions().ConnectionReleaseMode(NHibernate.ConnectionReleaseMode.OnClose).OpenSession())
                 {
                     //Make sure that the query is execued with the same session and all the sessions share the same transaction - because the traction with temp table should be available in other sessions also
                     session.CreateSQLQuery(createTempMemoryTable).SetTimeout(0).ExecuteUpdate();
@@ -738,7 +736,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
 
         public static string[] GetColumnNames(string tableName) 
         {
-            using (ISession session = NHibernatePersistentManager.GetSessionFactory().OpenSession())
+            using (ISession session = PersistentManager.GetSessionFactory().OpenSession())
             {
                 string sqlQuery = @"
                                 SELECT column_name

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Zalmevan.Common;
 using Zalmevan.Common.CustomDataStructures;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Json;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Caching;

@@ -6,12 +6,9 @@ using System.Text;
 using DotLiquid.Tags;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Configurations.ProductDataFlow;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.ProductDataFlow;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
-using Zalmevan.Common.Configurations;
 using NHibernate;
 using NHibernate.SqlCommand;
 

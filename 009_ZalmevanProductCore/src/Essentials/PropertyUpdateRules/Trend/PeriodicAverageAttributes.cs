@@ -1,7 +1,5 @@
-using Zalmevan.ProductCore.Essentials.ADICache;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.SecurityIncidents.Records;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;

@@ -1,10 +1,9 @@
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Uba;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.Common.Utils;
 using Newtonsoft.Json.Linq;
@@ -32,8 +31,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
             List<string> columns = periodicAvgConfig.primaryAttributes.Select(pk => StringUtil.CamelCaseToUnderscroreCase(pk)).ToList();
 
             // Pu rule table(ad_dc_pu) to system table
-            string puRuleTableSystemName = NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
-            string combinationPersistentModelSystemName = NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(periodicAvgConfig.tableName));
+            string puRuleTableSystemName = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
+            string combinationPersistentModelSystemName = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(periodicAvgConfig.tableName));
             // Delete from combination table before Aggregate data
             DBService.Delete(combinationPersistentModelSystemName, null);
 

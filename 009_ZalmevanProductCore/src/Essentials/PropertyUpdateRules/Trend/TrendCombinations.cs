@@ -1,10 +1,9 @@
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Attributes.Data;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
@@ -225,9 +224,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                 {
 
                     Type puRuleType = ReportConfigCache.GetPersistentModelType(priKeyComboConfig.tableName);
-                    string trendTableName = NHibernatePersistentManager.GetTableName(puRuleType);
+                    string trendTableName = PersistentManager.GetTableName(puRuleType);
                     // puTable to persistentModel name 
-                    string puTableName = NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
+                    string puTableName = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
                     // get method 
                     var methodReference = method.MakeGenericMethod(puRuleType);
                     // Parameters

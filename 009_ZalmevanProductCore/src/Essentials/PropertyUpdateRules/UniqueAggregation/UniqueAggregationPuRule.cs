@@ -1,9 +1,7 @@
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Essentials.ADICache;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;

@@ -2,8 +2,6 @@ using Zalmevan.Configurations;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Reporting.Configuration;
-using Zalmevan.ProductCore.PersistentClasses;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 
 namespace Zalmevan.ProductCore.Essentials.ReportChart.Util

@@ -1,4 +1,3 @@
-using Zalmevan.Common.Utils.Date;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using System;

@@ -1,6 +1,6 @@
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -17,7 +17,7 @@ public class ExtendedReportDetails : ReportDetails
         string serializeContent = JsonConvert.SerializeObject(reportDetails);
         ExtendedReportDetails extendedReportDetails = JsonConvert.DeserializeObject<ExtendedReportDetails>(serializeContent);
         DBService.Insert(extendedReportDetails);
-        int id = NHibernatePersistentManager.GetLatestSequenceValue(typeof(ExtendedReportDetails), "Id");
+        int id = PersistentManager.GetLatestSequenceValue(typeof(ExtendedReportDetails), "Id");
         return ApiResponse.Success("OK", id);
     }
     /// <summary>

@@ -6,7 +6,6 @@ using System.Linq;
 
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.ElasticModels;
 using Zalmevan.ProductCore.AppEnvironment;
 using System.Runtime.Caching;
 

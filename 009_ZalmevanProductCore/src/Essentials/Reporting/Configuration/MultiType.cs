@@ -2,7 +2,6 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {
     using System.Collections.Concurrent;
     using System.Collections.Generic;
-    using Zalmevan.ProductCore.Exceptions;
 
     /// <summary>
     /// Holds keyed lookup tables at two and three levels of nesting, each keyed first by a string

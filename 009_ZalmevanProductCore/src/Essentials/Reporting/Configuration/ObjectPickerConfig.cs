@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Newtonsoft.Json;
-using Zalmevan.ProductCore.Essentials.Environment;
-using Zalmevan.ProductCore.RestApi.Query;
-using Zalmevan.ProductCore.Essentials.ElasticModels;
 using apilicationModels = Zalmevan.Common.ElasticEngine.ElasticModel.Applications.Models;
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {

@@ -3,16 +3,11 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.Common.Utils;
 
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Attributes;
-using Zalmevan.ProductCore.Persistence.Reporting;
-using Zalmevan.ProductCore.Persistence.Reporting.Settings;
 
-using Zalmevan.ProductCore.Essentials.Reporting.ListView.Pagination;
 
 using Newtonsoft.Json;
 using Zalmevan.Configurations.Enums;
 using ExceptionUtil = Zalmevan.Common.Utils.ExceptionUtil;
-using Zalmevan.ProductCore.Essentials.Attributes;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;

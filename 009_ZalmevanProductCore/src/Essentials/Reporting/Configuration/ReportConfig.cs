@@ -1,31 +1,22 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
-using Zalmevan.ProductCore.Essentials.Configurations.DataGeneration.Executor;
-using Zalmevan.ProductCore.Essentials.Configurations.DataGeneration;
-using Zalmevan.ProductCore.Essentials.DataAccess.Modal;
-using Zalmevan.ProductCore.Essentials.DataAccess.Modals;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.Configurations.Enums;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Zalmevan.ProductCore.Essentials.DataAccess;
 using Zalmevan.ProductCore.DataBase;
 using Newtonsoft.Json;
-using Zalmevan.Common.DBModel;
 using static Zalmevan.Common.Constants.APIConstants;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.Common.Constants;
 using Accessor = Zalmevan.ProductCore.Essentials.DataAccess.Modals.Accessor;
 using static Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfigCache;
 using static Zalmevan.Common.Constants.APIConstants.ProductConstants;
-using Zalmevan.ProductCore.Essentials.Configurations.DataGeneration.Custom;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using static Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfig;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.UserManagement;
-using Zalmevan.ProductCore.Essentials.BackgroundThreadOperations.Executor;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {

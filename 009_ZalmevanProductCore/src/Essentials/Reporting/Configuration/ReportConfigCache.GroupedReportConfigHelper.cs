@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Settings;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;

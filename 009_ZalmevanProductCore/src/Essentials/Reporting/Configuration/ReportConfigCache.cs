@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.WatchDog;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Authentication;
@@ -24,8 +23,6 @@ using Zalmevan.ProductCore.NewDbperformace;
 using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using NPOI.SS.UserModel;
-using Zalmevan.ProductCore.Essentials.ReportBoard.SecondaryFilters;
-using Zalmevan.Configurations.Instance;
 using System.Runtime.Caching;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration

@@ -5,7 +5,6 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
     using System.Collections.Generic;
     using System.Dynamic;
     using System.Linq;
-    using Zalmevan.BackEnd.Models;
     using Zalmevan.Common.Constants;
     using Zalmevan.Common.Extensions;
     using Zalmevan.Common.Utils;
@@ -14,10 +13,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
     using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
     using Zalmevan.ProductCore.Essentials.QueryBuilder;
     using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-    using Zalmevan.ProductCore.Essentials.Reporting.Installer;
-    using Zalmevan.ProductCore.Exceptions;
     using Zalmevan.ProductCore.Persistence;
-    using Zalmevan.ProductCore.RequestModels;
     using MessagePack;
     using Microsoft.AspNetCore.Builder;
     using NHibernate.Criterion;

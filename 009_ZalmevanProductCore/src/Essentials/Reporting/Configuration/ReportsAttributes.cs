@@ -4,11 +4,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
     using System.Dynamic;
     using Zalmevan.Common.Constants;
     using Zalmevan.Common.Extensions;
-    using Zalmevan.Common.Security;
     using Zalmevan.Common.Utils;
     using Zalmevan.ProductCore;
     using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-    using Zalmevan.ProductCore.Essentials.Configurations.ReportModuleConfigurations;
     using Zalmevan.ProductCore.Persistence;
     using NHibernate.Criterion;
     /// <summary>

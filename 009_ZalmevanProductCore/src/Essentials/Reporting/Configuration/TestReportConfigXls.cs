@@ -1,11 +1,8 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Serialization;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.SystemDefinedEntities;
-using Zalmevan.Query.Model;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Mapping;
@@ -140,7 +137,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                     AttributesCache.GetAttributesesByNameMap();
                 var reportData = (ReportConfigCache.reportsById[0]);
                 var persistentModelItems = PersistentModelInfo.Items;
-                var config = PersistentManager.NHibernatePersistentManager.GetConfiguration();
+                var config = PersistentManager.PersistentManager.GetConfiguration();
                 foreach (var atttributesById in attributesByIdMap)
                 {
                     foreach (var attribute in atttributesById.Value)

@@ -2,7 +2,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.ProductCore.Persistence.SearchParser;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
@@ -17,8 +16,6 @@ using Zalmevan.Configurations;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.connection;
-using Zalmevan.Infrastructure.Actions;
 using System.Threading.Tasks;
 using Zalmevan.Configurations.Enums;
 using Newtonsoft.Json;
@@ -26,18 +23,12 @@ using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.Common.Utils.Csv;
-using Zalmevan.Common.Atrributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Exporter;
 using System.Web;
 using Zalmevan.ProductCore.Essentials.Security;
 using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
-using ZalmeVan.Common.ModelFramework.DisplayMetadata;
-using Zalmevan.Common.ModelFramework.Metadata;
-using Zalmevan.Common.ModelFramework.ModelBinding;
-using Zalmevan.ProductCore.Helper;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 using Zalmevan.ProductCore.AI;
 
@@ -45,7 +36,6 @@ using Zalmevan.ProductCore.Cursor;
 
 using Zalmevan.ProductCore.Cursor.Interface;
 
-using Zalmevan.ProductCore.Essentials.API;
 
 using Zalmevan.ProductCore.Essentials.Caching;
 
@@ -53,7 +43,6 @@ using Zalmevan.ProductCore.Essentials.DataSync;
 
 using Zalmevan.ProductCore.Essentials.License;
 
-using Zalmevan.ProductCore.Essentials.Logging;
 
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 
@@ -67,7 +56,6 @@ using System.Collections;
 
 using System.Diagnostics.CodeAnalysis;
 
-using Zalmevan.ProductCore.Essentials.ModelView;
 
 using Zalmevan.ProductCore.Essentials.CallContext;
 
@@ -75,9 +63,7 @@ using Zalmevan.ProductCore.Filters.Encode;
 
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 
-using Zalmevan.ProductCore.Essentials.Reporting.CustomReport;
 
-using Zalmevan.ProductCore.Essentials.UnifiedReporting;
 
 using Zalmevan.ProductCore.Essentials.QuickCard;
 
@@ -87,15 +73,10 @@ using ZalmeVan.Essentials.Core;
 
 using PdfSharp.Pdf;
 
-using Zalmevan.ProductCore.Essentials.Feedback;
 
 using DotLiquid;
 
 using System.ComponentModel.DataAnnotations;
-using Zalmevan.Common.ModelFramework.Editors;
-using Zalmevan.Sdk.Commands;
-using Zalmevan.Sdk.MetaData;
-using Zalmevan.Common.ModelFramework.Commands;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 {
@@ -283,7 +264,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                         if (ReportConfigCache.GetPersistentModelType(viewToUse, true) != null)
                         {
-                            var tableNameInDb = NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewToUse, true));
+                            var tableNameInDb = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewToUse, true));
 
                             if (!DBService.CheckViewExists(tableNameInDb))
                                 IntermediateViewGenerator.RecreateViewOfIntermediatePersistentModel(viewToUse);
@@ -300,7 +281,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                             {
                                 if (ReportConfigCache.GetPersistentModelType(persistentModelQR, true) != null)
                                 {
-                                    var tableNameInDb = NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelQR, true));
+                                    var tableNameInDb = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelQR, true));
                                     if (!DBService.CheckViewExists(tableNameInDb))
                                         DynamicPersistentModelHelper.RecreateViewOfMergePersistentModel(persistentModelQR, SqlJoinsEnum.leftOuterJoin);
                                 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.Dynamo;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
 using Microsoft.AspNetCore.Mvc;

@@ -5,11 +5,9 @@ using System.Reflection;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Essentials.DataSummary;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine;
 using Zalmevan.ProductCore.Essentials.DataSync;
-using Zalmevan.ProductCore.Queue;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -60,7 +58,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
         public static void Initialize() {
             Log.Info("Initializing...");
             try {
-                var sessionFactory = (SessionFactoryImpl)PersistentManager.NHibernatePersistentManager.GetSessionFactory();
+                var sessionFactory = (SessionFactoryImpl)PersistentManager.PersistentManager.GetSessionFactory();
                 foreach (var type in sessionFactory.GetImplementors(typeof(ICrunchedStat).FullName)) {
                     var instanceType = ReflectHelper.ClassForFullNameOrNull(type);
                     // Existing entries are kept, so calling Initialize again does not overwrite a

@@ -4,23 +4,16 @@ using System.Reflection;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Essentials.DataSummary;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.DataSync;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Common;
-using Zalmevan.ProductCore.Configurations.Preferences;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource;
 using Zalmevan.ProductCore.Persistence.Extensions;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.ProductCore.Essentials.EntityExtension;
-using Zalmevan.ProductCore.Queue;
 using static Zalmevan.ProductCore.Essentials.Caching.ScopeInfoCache;
 using Microsoft.AspNetCore.SignalR;
-using Zalmevan.ProductCore.SignalR.Hubs;
-using Zalmevan.ProductCore.ServiceCode.Essentails.Caching.Preference;
-using Zalmevan.ProductCore.Events;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {

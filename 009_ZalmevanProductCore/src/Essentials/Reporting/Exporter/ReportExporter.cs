@@ -1,31 +1,22 @@
 using Zalmevan.Common.Constants;
-using Zalmevan.ProductCore.Persistence.Extensions.Sorting;
-using Zalmevan.ProductCore.PersistentModelsConfig.Audit;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.Essentials.Configurations.Attributes.EnumAttribute;
-using Zalmevan.ProductCore.Essentials.Cache;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
-using Zalmevan.ProductCore.Transaction;
 using System.Reflection.Metadata;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.PersistentModelsConfig.Common;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Utils.Cleaners;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials;
-using AD360.Models.Filter;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.HeadlessChrome;
 

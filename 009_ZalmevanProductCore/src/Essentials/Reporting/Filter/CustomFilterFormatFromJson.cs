@@ -14,7 +14,6 @@ using ExcelToTable;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Persistence;
-using PluginConfigLoader;
 using Microsoft.AspNetCore.Mvc;
 using Essentials.Reporting.Configuration;
 using NHibernate.Criterion;

@@ -12,7 +12,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.Columns;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;

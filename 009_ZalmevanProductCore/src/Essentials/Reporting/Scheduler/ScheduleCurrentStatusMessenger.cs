@@ -7,7 +7,6 @@ using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;
-using Zalmevan.ProductCore.Messenger.Utils;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

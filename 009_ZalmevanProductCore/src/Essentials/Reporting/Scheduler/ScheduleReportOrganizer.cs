@@ -1,15 +1,12 @@
 using System.Linq;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.DataTransferObject;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.Data;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.ITrend.Domain.Products.BackupRestore;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;

@@ -1,19 +1,8 @@
-using Zalmevan.ProductCore.Essentials.Command.Schema.Execute.Info;
-using Zalmevan.ProductCore.Essentials.Entity.HelperClasses;
 using Zalmevan.ProductCore.Essentials.Notification.Interfaces;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.SharePoint;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Config;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Db.Helpers;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.ProductOptions;
-using Zalmevan.ProductCore.Essentials.Utils.Logging;
 using System.Collections.Generic;
-using Zalmevan.ProductCore.Db.Helpers;
-using Zalmevan.ProductCore.Essentials.RetentionPolicy.Schema;
-using Zalmevan.ProductCore.Essentials.Db.Entity;
-using Zalmevan.ProductCore.Essentials.TeamsBot.DTO.Report;
-using Zalmevan.ProductCore.Essentials.ColumnDefinition.Processors;
-using Zalmevan.ProductCore.Essentials.Db.DtoGenericCacher;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Notify

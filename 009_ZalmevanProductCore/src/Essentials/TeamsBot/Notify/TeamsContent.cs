@@ -1,11 +1,8 @@
-using Zalmevan.ProductCore.Essentials.Command.Schema.Execute.Info;
-using Zalmevan.ProductCore.Essentials.Entity.HelperClasses;
 using Zalmevan.ProductCore.Essentials.Notification.Interfaces;
 using Zalmevan.ProductCore.Essentials.Notification.Schema;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;
 using System;
 using System.Collections.Generic;
-using Zalmevan.ProductCore.Essentials.Db.Helpers;
 using Zalmevan.ProductCore.Essentials.Notification;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Notify

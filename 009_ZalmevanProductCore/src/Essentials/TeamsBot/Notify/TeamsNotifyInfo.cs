@@ -1,14 +1,8 @@
 using Zalmevan.ProductCore.Essentials.Office365Handler;
-using Zalmevan.ProductCore.Essentials.Command.Schema.Execute.Info;
-using Zalmevan.ProductCore.Essentials.Configuration.PropertyConfig;
-using Zalmevan.ProductCore.Essentials.Db.Helpers;
-using Zalmevan.ProductCore.Essentials.Entity.HelperClasses;
 using Zalmevan.ProductCore.Essentials.Notification;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Interfaces;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Config;
-using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.ProductOptions;
-using Zalmevan.ProductCore.Essentials.Utils.Logging;
 using Zalmevan.Common.Extensions;
 using System;
 using System.Collections.Generic;

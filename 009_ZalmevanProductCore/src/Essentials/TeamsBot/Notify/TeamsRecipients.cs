@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.Command.Schema.Execute.Info;
 using Zalmevan.ProductCore.Essentials.Notification.Interfaces;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;

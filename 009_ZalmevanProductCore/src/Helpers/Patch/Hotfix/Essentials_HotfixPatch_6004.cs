@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel;
-using Zalmevan.ProductCore.Essentials.Tenant;
 using NHibernate;
 using Zalmevan.Common.Utils;
 

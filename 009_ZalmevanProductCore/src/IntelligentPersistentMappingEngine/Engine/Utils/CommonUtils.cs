@@ -3,7 +3,6 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.PersistentManager;
 using NHibernate.Criterion;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +11,7 @@ using System.Data;
 using Zalmevan.Common.Utils;
 
 using System.Reflection;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils
 {
@@ -255,7 +254,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils
         }
         public static Type getTableClassTypeFromTableName(string tableName)
         {
-                string persistentName = NHibernatePersistentManager.GetClassForTableName(tableName);
+                string persistentName = PersistentManager.GetClassForTableName(tableName);
                 if (!persistentName.IsNullOrEmpty())
                       return ReportConfigCache.GetPersistentModelTypeForFullName(persistentName);
 

@@ -9,7 +9,7 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 
 using NHibernate.Criterion;
 
@@ -193,10 +193,10 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                     Type sourceClassType = ReportConfigCache.GetPersistentModelType(actualBaseTableName, true);
                     Type targetClassType = targetType;
                     string tableColumnName = "";
-                    string targetTableName = NHibernatePersistentManager.GetTableName(targetType).ToLower();
+                    string targetTableName = PersistentManager.GetTableName(targetType).ToLower();
 
-                    Dictionary<string, List<string>> viewToRealColumnNames = MetadataCollector.viewsAliasColumnNamesWithTableNameAndRealColumnName[NHibernatePersistentManager.GetTableName(targetType).ToLower()];
-                    string sourceTableName = NHibernatePersistentManager.GetTableName(sourceClassType).ToLower();
+                    Dictionary<string, List<string>> viewToRealColumnNames = MetadataCollector.viewsAliasColumnNamesWithTableNameAndRealColumnName[PersistentManager.GetTableName(targetType).ToLower()];
+                    string sourceTableName = PersistentManager.GetTableName(sourceClassType).ToLower();
 
                     string sourceColumnNameInSnake = LocalUtil.GetActualColumnName(sourceClassType.FullName, realSourceColumnName);
                     // Entries hold [table, realColumn]. The match only counts when the column
@@ -229,9 +229,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                     foreach (string? aggregationClassName in viewsTableNames)
                     {
                         Type aggregationClassType = ReportConfigCache.GetPersistentModelType(aggregationClassName, true);
-                        string aggregationTableName = NHibernatePersistentManager.GetTableName(aggregationClassType).ToLower();
+                        string aggregationTableName = PersistentManager.GetTableName(aggregationClassType).ToLower();
                         string tempAggregationColumnKey = PeriodicAggregationSourceMapperProvider.getKeyFromBaseAndAggregationClassType(sourceClassType, aggregationClassType);
-                        string viewTableName = NHibernatePersistentManager.GetTableName(targetType).ToLower();
+                        string viewTableName = PersistentManager.GetTableName(targetType).ToLower();
                         IAlterntiveColumn? alterntiveColumn = null;
                         AggregationType alternativeAggregationType = AggregationType.None;
                         if (baseToAggregationColumnNamesWithGroupIds[tempAggregationColumnKey].ContainsKey(realSourceColumnName))

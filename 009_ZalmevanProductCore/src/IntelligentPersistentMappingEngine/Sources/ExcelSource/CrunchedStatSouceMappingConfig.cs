@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Database.Connectors;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using MessagePack;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.CustomColumn;
 
 namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource
 {

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Logging;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
-using Zalmevan.ProductCore.Database;
-using Zalmevan.ProductCore.Database.Connectors;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
-using Zalmevan.ProductCore.Database.Connectors.PostgreSQL;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using NHibernate;
@@ -18,13 +14,8 @@ using NHibernate.Impl;
 using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using System.ComponentModel.Design;
-using Zalmevan.ProductCore.Essentials.Delegation.Metadata;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.EntityInitializer;
-using Zalmevan.ProductCore.Database.Interceptors;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.Service.Reporting.ReportRule;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.CustomColumn;
 
 namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource
 {

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Persistence.DBFilters;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Impl;

@@ -10,8 +10,6 @@ using NHibernate.Engine.Query.Sql;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.NewDBperformance.IndexCreator;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.AuditTrail.Generated;
-using Zalmevan.ProductCore.Essentials.Configurations.AuditTrail;
 using Zalmevan.ProductCore.Essentials.Constants;
 
 namespace Zalmevan.ProductCore.Persistence.Extensions.Paging

@@ -6,7 +6,6 @@ using System.Linq;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.AutomatedDataCollection.Fetch;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using System.Text.Json.Serialization;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -14,8 +13,7 @@ using Zalmevan.ProductCore.Essentials.Constants;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.NewDbperformace.DbPerformance;
-using Zalmevan.ProductCore.AuditTrail.Generated;
+using Zalmevan.ProductCore.NewDbperformace;
 
 namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
 {

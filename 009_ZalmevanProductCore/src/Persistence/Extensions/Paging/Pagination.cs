@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Utils.nHibernate;
 using Zalmevan.ProductCore.AI;
-using Zalmevan.ProductCore.Cursor.Impl;
 using Zalmevan.ProductCore.Cursor.Interface;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -14,8 +13,6 @@ using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
-using Zalmevan.ProductCore.PersistentManager;
-using Zalmevan.ProductCore.Essentials.Reporting.PartitionHelper;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials;
 using NHibernate;
@@ -28,11 +25,8 @@ using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.DataSync.DefaultStores;
 using Zalmevan.Common.Utils.nHibernate.Cursor;
-using Zalmevan.ProductCore.Cursor.Impl.UILoaded;
 using Npgsql;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Properties;
-using Zalmevan.ProductCore.AI.DynamicProxyGenerator.Impl;
 using System.Collections.Concurrent;
 namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
 {

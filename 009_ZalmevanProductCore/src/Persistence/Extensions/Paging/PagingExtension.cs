@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Utils.nHibernate;
 using Zalmevan.ProductCore.AI;
-using Zalmevan.ProductCore.Cursor.Impl;
 using Zalmevan.ProductCore.Cursor.Interface;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -15,8 +14,6 @@ using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
-using Zalmevan.ProductCore.PersistentManager;
-using Zalmevan.ProductCore.Essentials.Reporting.PartitionHelper;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials;
 using NHibernate;
@@ -32,13 +29,10 @@ using NHibernate.Type;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.DataSync.DefaultStores;
 using Zalmevan.Common.Utils.nHibernate.Cursor;
-using Zalmevan.ProductCore.Cursor.Impl.UILoaded;
 using System.Diagnostics;
 using Npgsql;
 using System.Linq;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.Properties;
-using Zalmevan.ProductCore.AI.DynamicProxyGenerator.Impl;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -415,15 +409,15 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                             }
                             else
                             {
-                                var identityProperties = NHibernatePersistentManager.GetIdProperties(typeof(T));
-                                var properties = NHibernatePersistentManager.GetProperties(typeof(T));
+                                var identityProperties = PersistentManager.GetIdProperties(typeof(T));
+                                var properties = PersistentManager.GetProperties(typeof(T));
 
                                 // Scalars are declared for every id and mapped property so the
                                 // alias transformer can fill T. Custom types other than
                                 // BitArrayUserType are left undeclared.
                                 foreach (var property in identityProperties.Concat(properties))
                                 {
-                                    var type = NHibernatePersistentManager.GetPropertyType(typeof(T), property);
+                                    var type = PersistentManager.GetPropertyType(typeof(T), property);
                                     if (type is CustomType customType)
                                     {
                                         if (customType.UserType is BitArrayUserType)

@@ -15,11 +15,9 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Extensions;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Utils.ModelManagement;
 using Newtonsoft.Json;
 using NHibernate.Linq;
 

@@ -3,7 +3,6 @@ using Zalmevan.ActiveDirectory.Constants;
 using Zalmevan.ActiveDirectory.Helpers;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
 using Zalmevan.ActiveDirectory.Operations.Statistics;
-using Zalmevan.ProductCore.AppEnvironment.Tenant;
 using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Caching;
@@ -114,7 +113,6 @@ using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADDirectoryReport;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADGroupPolicyReport;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADFineGrainedpwdReport;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADProtectedUsers;
-using Zalmevan.ProductCore.Essentials.Tenant;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADReplicationSummary;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADReplicationPartner;
 

@@ -2,7 +2,6 @@ using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.ActiveDirectory.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Reporting.ResultObject;
 using Zalmevan.ProductCore.Essentials.Caching;
 using System;
 using System.DirectoryServices;

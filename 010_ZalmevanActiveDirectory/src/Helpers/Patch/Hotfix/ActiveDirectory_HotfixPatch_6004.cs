@@ -2,10 +2,8 @@ using System;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.Configurations.Conf;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.ProductCore.PluginCore.Personality;
 using Zalmevan.ProductCore.Helpers.Patch;
 using Zalmevan.ProductCore.Helpers.Patch.Hotfix;
 

@@ -6,8 +6,6 @@ using Zalmevan.Configurations;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Zalmevan.Configurations.Conf;
-using Zalmevan.ProductCore.PluginCore.Personality;
 using Zalmevan.ProductCore.Helpers.Patch;
 using Zalmevan.ProductCore.Helpers.Patch.Hotfix;
 

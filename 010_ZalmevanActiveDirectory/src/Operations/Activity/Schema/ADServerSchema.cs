@@ -1,8 +1,4 @@
 using System;
-using Zalmevan.ActiveDirectory.Events;
-using Zalmevan.ActiveDirectory.Logs.MachineReports;
-using Zalmevan.Common.ErrorHandler;
-using Zalmevan.Common.Reports;
 
 namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 {

@@ -1,9 +1,5 @@
 using Zalmevan.ActiveDirectory.Operations.Activity.Helper;
-using Zalmevan.ActiveDirectory.Sids;
-using Zalmevan.ActiveDirectory.SubAudit;
-using Zalmevan.Common.Logger;
 using Zalmevan.Common.Utils;
-using Zalmevan.Domain;
 using Zalmevan.ProductCore;
 using NHibernate;
 using NHibernate.Mapping.ByCode;

@@ -1,4 +1,3 @@
-using Zalmevan.ActiveDirectory.SubAudit;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore;
 using System;

@@ -1,5 +1,4 @@
 using Zalmevan.ActiveDirectory.Operations.Activity.Schema;
-using Zalmevan.Common.Database.Mapping;
 using Zalmevan.Common.Utils;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;

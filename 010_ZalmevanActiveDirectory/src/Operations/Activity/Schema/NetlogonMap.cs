@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common;
-using Zalmevan.Common.Database;
 using Zalmevan.Common.Utils;
 using Zalmevan.ActiveDirectory.Operations.Activity.Helper;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Utils;
-using Zalmevan.ActiveDirectory.Operations.Activity.Api;
 using NHibernate.Mapping.ByCode;
 using NHibernate;
 using Zalmevan.ActiveDirectory.Operations.Activity.Helper;

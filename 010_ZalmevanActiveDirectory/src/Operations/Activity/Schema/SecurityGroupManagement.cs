@@ -1,6 +1,5 @@
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Utils;
-using Zalmevan.ActiveDirectory.Operations.Activity.Api;
 
 namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 {

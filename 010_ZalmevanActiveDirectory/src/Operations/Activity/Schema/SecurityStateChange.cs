@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Utils;
-using Zalmevan.ActiveDirectory.Operations.Activity.Api;
 using Zalmevan.ActiveDirectory.Operations.Activity.Helper;
 namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using NHibernate.Mapping.ByCode.Conformist;
 using System.Xml.Serialization;
 using Zalmevan.Common.Utils;
-using Zalmevan.ActiveDirectory.Operations.Activity.Api;
 using Zalmevan.ActiveDirectory.Operations.Activity.Helper;
 namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 {

@@ -17,7 +17,6 @@ using ActiveDirectory.Operations.Delegation;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.MicroserviceManagement;
-using Zalmevan.ProductCore.MicroserviceManagement.Core;
 using Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
@@ -28,7 +27,6 @@ using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Essentials.Alerting.Delegation;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.CommonSettings;
-using Zalmevan.ProductCore.Essentials.Cronjob;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.License;
@@ -37,7 +35,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.DynamicUpdate;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;
@@ -612,7 +610,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                         var tablename = "";
                         try
                         {
-                            tablename = NHibernatePersistentManager.GetTableName(kvp.Key);
+                            tablename = PersistentManager.GetTableName(kvp.Key);
 
                             // Types whose base type belongs to a zalmevan namespace and already
                             // has its own mapped table are skipped. Their rows are taken to live
@@ -622,7 +620,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                             {
                                 try
                                 {
-                                    if (!NHibernatePersistentManager.GetTableName(kvp.Key.BaseType).IsNullOrEmpty())
+                                    if (!PersistentManager.GetTableName(kvp.Key.BaseType).IsNullOrEmpty())
                                     {
                                         continue;
                                     }
@@ -722,7 +720,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
 
         public static bool deleteAuditData(int tenantId, int limit = 50000)
 {
-    var tableName = NHibernatePersistentManager.GetTableName(typeof(ADDirectoryObject));
+    var tableName = PersistentManager.GetTableName(typeof(ADDirectoryObject));
     var id = "Id".CamelCaseToUnderscroreCase();
                     var tenant_id = "TenantId".CamelCaseToUnderscroreCase();
                     int countToDelete = limit;
@@ -786,7 +784,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
         {
             try
             {
-                var maxTenantid = NHibernatePersistentManager.GetLatestSequenceValue(typeof(AdTenantInfo), "TenantId");
+                var maxTenantid = PersistentManager.GetLatestSequenceValue(typeof(AdTenantInfo), "TenantId");
                 var ids = DBService.GetSession().QueryOver<AdTenantInfo>().Select(x => x.TenantId).List<int>();
 
                 while (maxTenantid > 0)

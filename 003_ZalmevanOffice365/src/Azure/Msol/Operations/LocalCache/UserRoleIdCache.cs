@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.RelationshipDataMapping;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;

@@ -6,16 +6,9 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Azure.Msol.Operations.LocalCache;
 using Zalmevan.Office365.Azure.Msol.PersistentObjects;
 using Zalmevan.Office365.Exchange.Operations.Reporting;
-using Zalmevan.Office365.Exchange.PersistentObjects.ExchangeOnline.Recipient;
-using Zalmevan.Office365.Operations.LogManager;
-using Zalmevan.Office365.Operations.Reporter.LocalCache;
 using Zalmevan.Office365.Operations.Statistics;
-using Zalmevan.Office365.Operations.Tasks;
-using Zalmevan.ProductCore.Customs.Expression;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.ProductCore.GenericF.Communicator;
-using Zalmevan.ProductCore.Localizer;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 

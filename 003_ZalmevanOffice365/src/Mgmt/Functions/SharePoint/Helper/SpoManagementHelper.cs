@@ -8,7 +8,6 @@ using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
-using Zalmevan.Reportings.ReportObjects;
 using System;
 using System.Linq;
 using System.Text;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Security.Cryptography;
-using Zalmevan.Office365.EntraID.Operations.BaseObjects;
 using Zalmevan.Office365.Mgmt.ManagementObjects;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
@@ -17,8 +16,6 @@ using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Newtonsoft.Json;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
-using Zalmevan.Office365.Mgmt.ManagementObjects.SPO;
-using Zalmevan.Office365.Mgmt.Functions.SharePoint.LibActions;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 

@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.TimeZoneAdapter;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;

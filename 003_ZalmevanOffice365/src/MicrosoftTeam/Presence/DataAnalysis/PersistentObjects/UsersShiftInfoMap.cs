@@ -3,7 +3,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.Extensions;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using static Zalmevan.Office365.MicrosoftTeam.Presence.DataAnalysis.PersistentObjects.ShiftWeekSummary;

@@ -1,4 +1,3 @@
-using Zalmevan.Office365.Operations.Reporter.WatchContents;
 using System;
 using System.Collections.Generic;
 using Zalmevan.Configurations;

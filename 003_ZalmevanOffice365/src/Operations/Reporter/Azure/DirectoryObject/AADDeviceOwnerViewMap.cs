@@ -1,11 +1,8 @@
-using Zalmevan.ProductCore.CustomExceptions;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.Upgradation.GridView;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.Common;
 using static Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.DirectoryObject;
-using Zalmevan.ProductCore.Persistence.Transformers;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
-using Microsoft.Graph.DeviceManagement.ManagedDevices.ManagedDevice;
 using Microsoft.Graph;
 using System.Collections.Concurrent;
 using Zalmevan.Office365.Operations.Graph;

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.Reporting.Context;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

@@ -6,7 +6,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
-using Zalmevan.ProductCore.Essentials.Logger.Action;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode.Conformist;

@@ -1,6 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureApplicationClaims;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.Graph;
 using Newtonsoft.Json;

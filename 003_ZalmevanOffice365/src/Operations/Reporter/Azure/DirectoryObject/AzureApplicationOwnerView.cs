@@ -2,20 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureApplicationOwner;
 using System.Text.Json.Serialization;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.Mapping;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureUsers;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.ProductCore.Persistence.DbTypes;
-using Zalmevan.ProductCore.Essentials.SchedulesT;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

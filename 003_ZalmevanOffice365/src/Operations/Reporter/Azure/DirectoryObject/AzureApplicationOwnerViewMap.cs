@@ -1,17 +1,10 @@
-using Zalmevan.Common.Data;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureApplicationOwner;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureGroup;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AzureUsers;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
-using Zalmevan.ProductCore.Essentials.SchedulesT;
 using Zalmevan.ProductCore.Essentials.Wrappers;
-using Zalmevan.ProductCore.Persistence.DbTypes;
-using Zalmevan.ProductCore.Persistence.Mapping;
 using HtmlAgilityPack;
 using NHibernate;
 using System.Security.Claims;

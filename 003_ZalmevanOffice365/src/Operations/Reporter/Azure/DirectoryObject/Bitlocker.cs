@@ -1,6 +1,5 @@
 using Zalmevan.Common;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data;
-using Zalmevan.ProductCore.Essentials.Reporting.Context;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using System;
 using NHibernate;
@@ -8,7 +7,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using System.IO.Compression;
 using Microsoft.Graph;
 using Newtonsoft.Json;
-using Microsoft.Graph.DeviceManagement.ManagedDevices.ManagedDevice;
 using System.Collections.Concurrent;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject

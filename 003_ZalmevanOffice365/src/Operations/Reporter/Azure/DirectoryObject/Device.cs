@@ -14,8 +14,6 @@ using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Newtonsoft.Json;
 using NHibernate.Linq;
-using Zalmevan.ProductCore.Env;
-using Zalmevan.ProductCore.Factory;
 using Newtonsoft.Json.Linq;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 

@@ -2,8 +2,6 @@ using System;
 using Zalmevan.Configurations;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Configurations.ModulesInfo.Azure.DirectoryObject;
-using Zalmevan.Persistence;
 
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
@@ -14,10 +12,7 @@ using NHibernate.Dialect;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.Configurations.ModulesInfo.Azure;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
-using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryRole;
-using Zalmevan.ProductCore.Services.DataHandler.DataProcessor;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

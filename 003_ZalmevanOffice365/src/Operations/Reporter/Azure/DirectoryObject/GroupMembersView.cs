@@ -1,5 +1,4 @@
 using Zalmevan.Office365.Configurations;
-using Zalmevan.ProductCore.Essentials.Config;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers;

@@ -3,7 +3,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.Migrations;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;

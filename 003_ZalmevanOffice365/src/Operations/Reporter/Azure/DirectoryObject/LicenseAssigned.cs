@@ -7,7 +7,6 @@ using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.PersistentObjects;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
-using Nancy.Routing;
 using Newtonsoft.Json;
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

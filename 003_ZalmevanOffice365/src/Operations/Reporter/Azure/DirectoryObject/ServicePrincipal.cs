@@ -4,7 +4,6 @@ using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Constants;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.Office365.Operations.Connectivity.Office365;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data;
 using Zalmevan.Office365.Operations.Setup.Tenant;

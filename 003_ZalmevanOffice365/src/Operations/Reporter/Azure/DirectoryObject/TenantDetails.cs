@@ -6,7 +6,6 @@ using System.Linq;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
-using Zalmevan.Common.Http.Models;
 using Newtonsoft.Json;
 using Npgsql;
 using NHibernate.Mapping.ByCode.Conformist;

@@ -2,7 +2,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.Essentials.Wrappers.DynamicPropertyWrapper;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.Graph;
 using NHibernate;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.AutomatedDataCollection.Manager;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;
@@ -13,8 +12,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.Platform;
-using Zalmevan.ProductCore.Persistence.ORMMappingSpecifications;
 
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject

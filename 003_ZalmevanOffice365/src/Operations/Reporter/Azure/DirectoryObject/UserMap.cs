@@ -7,7 +7,6 @@ using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;
-using Define;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Common.Utils;

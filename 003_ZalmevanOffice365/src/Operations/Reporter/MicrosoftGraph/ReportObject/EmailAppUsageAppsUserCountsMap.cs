@@ -1,11 +1,7 @@
 using NHibernate;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.Office365.Operations.Generic;
 using System.Data.Common;
-using Zalmevan.UI.Models.Zkill;
 using Zalmevan.Common.Utils;
-using Zalmevan.Models;
-using Zalmevan.SDK.Enum;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {

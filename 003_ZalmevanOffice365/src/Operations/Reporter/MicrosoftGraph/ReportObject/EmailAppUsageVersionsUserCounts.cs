@@ -3,12 +3,8 @@ using NHibernate.Mapping.ByCode.Conformist;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalmevan.Office365.Operations.Generic;
 using System.Data.Common;
-using Zalmevan.UI.Models.Zkill;
 using Zalmevan.Common.Utils;
-using Zalmevan.Models;
-using Zalmevan.SDK.Enum;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {

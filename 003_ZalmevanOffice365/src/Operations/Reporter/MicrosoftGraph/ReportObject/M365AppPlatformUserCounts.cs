@@ -1,9 +1,6 @@
-using Zalmevan.Client.Web.Helpers;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.DBConfig;
-using Zalmevan.Office365.Operations.Generic;
 using Zalmevan.Office365.Operations.Graph;
 using NHibernate;
 using NHibernate.Mapping.ByCode.Conformist;

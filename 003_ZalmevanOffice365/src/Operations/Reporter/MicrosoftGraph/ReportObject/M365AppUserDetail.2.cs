@@ -1,10 +1,6 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operations.Models;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.ProductCore.CsvEngine;
-using Zalmevan.ProductCore.DbService;
-using Zalmevan.ProductCore.DbService.Models;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.Identity.Client;
 using Microsoft.Online.SharePoint.TenantAdministration;

@@ -1,4 +1,3 @@
-using Zalmevan.Common.ScheduledTaskInfra.Task.Objects;
 using Zalmevan.Common.Utils;
 using System;
 using System.Collections.Generic;

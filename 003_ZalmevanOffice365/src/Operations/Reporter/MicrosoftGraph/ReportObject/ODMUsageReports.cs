@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.Common.Model;
 using System.Runtime.Serialization;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject

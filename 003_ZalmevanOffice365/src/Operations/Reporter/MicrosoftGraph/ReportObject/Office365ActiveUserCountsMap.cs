@@ -2,7 +2,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Mapping.ByCode;
 using System.Data.Common;
 using System.Linq.Expressions;
-using Zalmevan.Common.Models.Dapper;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using FluentMigrator;

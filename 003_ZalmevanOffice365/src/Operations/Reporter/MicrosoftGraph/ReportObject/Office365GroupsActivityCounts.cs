@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
 using Npgsql;
-using Zalmevan.Common.Models.Dapper;
 using Zalmevan.Common;
 using System;
 using Zalmevan.Common.Utils;

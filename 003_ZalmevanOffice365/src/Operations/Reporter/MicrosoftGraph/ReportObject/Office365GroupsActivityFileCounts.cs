@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
-using Zalmevan.Common.Models.Dapper;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using FluentMigrator;

@@ -4,7 +4,6 @@ using NHibernate.Mapping.ByCode;
 using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
-using Zalmevan.Common.Models.Dapper;
 using Zalmevan.Common;
 using System;
 using Zalmevan.Common.Utils;

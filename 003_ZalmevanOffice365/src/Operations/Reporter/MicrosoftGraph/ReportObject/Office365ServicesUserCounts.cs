@@ -1,7 +1,6 @@
 using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Mapping.ByCode;
 using System.Collections.Generic;
-using Zalmevan.Common.Models.Dapper;
 using Zalmevan.Common;
 using NHibernate.Dialect;
 using System.Data.Common;

@@ -1,5 +1,4 @@
 using Zalmevan.Common;
-using Zalmevan.Common.Models.Dapper;
 using Zalmevan.Common.Utils;
 using FluentMigrator;
 using NHibernate.Mapping.ByCode.Conformist;

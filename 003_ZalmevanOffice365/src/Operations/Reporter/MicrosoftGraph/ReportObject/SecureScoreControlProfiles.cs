@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.Common.Model;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;

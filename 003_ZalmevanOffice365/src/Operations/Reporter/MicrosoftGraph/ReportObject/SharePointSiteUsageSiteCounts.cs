@@ -7,7 +7,6 @@ using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Utils;
 using System.Net.Http;
-using Zalmevan.Common.Entity;
 using Newtonsoft.Json;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject

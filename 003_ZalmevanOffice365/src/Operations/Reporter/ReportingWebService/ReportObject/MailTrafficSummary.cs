@@ -4,8 +4,6 @@ using System.Linq;
 using Zalmevan.Common.Utils;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Extensions;
-using Zalmevan.ProductCore.Persistence.Domain;
 using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Extensions;
 
 
 namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject

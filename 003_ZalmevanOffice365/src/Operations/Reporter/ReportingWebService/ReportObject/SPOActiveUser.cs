@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.ProductCore.Reporting.ReportingService.Core.Reporting.Utils;
 
 namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject
 {

@@ -1,5 +1,4 @@
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Reporting.ReportingService.Core.Reporting.Utils;
 using NHibernate.Criterion;
 
 

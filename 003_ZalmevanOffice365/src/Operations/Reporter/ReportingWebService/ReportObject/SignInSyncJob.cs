@@ -9,7 +9,6 @@ using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Nancy;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.Office365.Operations.Activity;

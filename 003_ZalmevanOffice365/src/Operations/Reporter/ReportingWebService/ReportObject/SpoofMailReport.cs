@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Reporting.ReportingService.Core.Reporting.Utils;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using NHibernate.Criterion;

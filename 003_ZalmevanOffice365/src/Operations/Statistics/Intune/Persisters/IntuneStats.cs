@@ -6,16 +6,13 @@ using Zalmevan.ProductCore.Essentials;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
-using Zalmevan.ProductCore.Essentials.Auth;
 using NHibernate.Transform;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Dashboard.Stat;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.Office365.Intune.Devices;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Office365.Intune.Compliance;
 using Zalmevan.Office365.Operations.Delegation;
 

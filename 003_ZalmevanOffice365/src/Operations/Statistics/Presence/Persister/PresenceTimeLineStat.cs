@@ -25,7 +25,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Newtonsoft.Json;
-using Zalmevan.ProductCore.LazyExtension;
 using Zalmevan.Office365.MicrosoftTeam.Presence.PersistentObjects;
 using NHibernate.Util;
 using System.Runtime.CompilerServices;
@@ -34,7 +33,6 @@ using Zalmevan.Office365.MicrosoftTeam.Presence.DataAnalysis.PersistentObjects;
 using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
 using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.Office365.Operations.Backstage.Building.ComponentHelpers.EntityReference.Tenant;
 namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collector;
 using Zalmevan.ProductCore.Persistence;
 using Microsoft.Graph;
 using NHibernate;

@@ -1,4 +1,3 @@
-using Zalmevan.Office365.Collections;
 using System;
 using System.Collections.Generic;
 using System.Net;

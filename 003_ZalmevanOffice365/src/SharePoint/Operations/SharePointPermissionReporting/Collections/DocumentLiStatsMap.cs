@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
-using Zalmevan.DataDescriptors.Descriptors;
 using System.Collections.Generic;
 using NHibernate.Mapping.ByCode.Conformist;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using Zalmevan.Office365.SharePoint.Operations.Common;
-using Zalmevan.Office365.IntelligentReportItems;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.Common.Extensions;

@@ -1,4 +1,3 @@
-using Zalmevan.Office365.SharePoint.Utils;
 using Zalmevan.Common.Utils;
 using HtmlAgilityPack;
 using NHibernate.Mapping.ByCode;

@@ -1,4 +1,3 @@
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.Extraction;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.StatsUpdater;
 using System;

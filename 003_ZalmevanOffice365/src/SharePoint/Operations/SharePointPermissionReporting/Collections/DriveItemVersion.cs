@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.DataBase.Tables;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
 

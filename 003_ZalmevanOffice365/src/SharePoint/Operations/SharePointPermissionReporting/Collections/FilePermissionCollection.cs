@@ -1,12 +1,10 @@
 using Zalmevan.Common;
-using Zalmevan.Common.DataBaseAcess;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cache;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
-using Zalmevan.ProductCore.LogicHelper;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using System;

@@ -1,4 +1,3 @@
-using Zalmevan.Office365.SharePoint.Operations.SharepointPermissionReporting.DataCollector.Analytics;
 using Microsoft.Graph;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -4,8 +4,6 @@ using System.Reflection.Emit;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.DataCollectionManager.SpodStatCruncher;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
-using Zalmevan.ProductCore.BigDataModule.DBManager.FilterProperties;
-using Zalmevan.ProductCore.Utilities;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 

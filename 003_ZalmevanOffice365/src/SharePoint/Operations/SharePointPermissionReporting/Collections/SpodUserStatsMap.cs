@@ -1,8 +1,6 @@
 using System.Reflection.Emit;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.DataCollectionManager.SpodStatCruncher;
-using Zalmevan.ProductCore.BigDataModule.DBManager.FilterProperties;
-using Zalmevan.ProductCore.Utilities;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using NHibernate.Mapping.ByCode;

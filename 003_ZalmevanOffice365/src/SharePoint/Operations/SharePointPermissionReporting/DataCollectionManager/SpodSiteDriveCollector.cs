@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using Zalmevan.ProductCore.Essentials.Caching;
-using Zalmevan.Office365.Common;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.Common.Tools;
-using Zalmevan.Common.Configurations;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Office365.PersistentObjects;
@@ -17,14 +14,12 @@ using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cac
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
-using Zalmevan.Office365.TenantAdmin.PowerShellOps;
 using NHibernate.Criterion;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.DriveDataCollector;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.MsGraphSharepointConstants;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodLogger;
 using ParameterCollection = Zalmevan.Common.Tools.ParameterCollection;
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.Office365.Powershell;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.DataCollectionManager
 {

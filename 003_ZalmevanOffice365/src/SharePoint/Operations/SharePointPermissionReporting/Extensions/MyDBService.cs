@@ -2,7 +2,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Persister.Entity;
@@ -85,7 +85,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             #region props
             var assembly = PluginManager.LoadedAssemblies.First();
             var type = DotNetUtil.LoadType(assembly, className, null, true);
-            var SimpleProps = NHibernatePersistentManager.GetProperties(type);
+            var SimpleProps = PersistentManager.GetProperties(type);
             var idProperties = GetIdProperties(type);
             var arr = new string[SimpleProps.Length + idProperties.Length];
             SimpleProps.CopyTo(arr, 0);
@@ -96,7 +96,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
         public static string[] GetIdProperties(Type type)
         {
-            AbstractEntityPersister cm = (AbstractEntityPersister)NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
+            AbstractEntityPersister cm = (AbstractEntityPersister)PersistentManager.GetSessionFactory().GetClassMetadata(type);
             if (cm.EntityMetamodel.IdentifierProperty.Name != null)
             {
                 return new string[] { cm.EntityMetamodel.IdentifierProperty.Name };

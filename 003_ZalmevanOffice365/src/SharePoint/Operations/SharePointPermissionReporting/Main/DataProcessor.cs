@@ -1,7 +1,6 @@
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Office365.NotificationService;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cache;

@@ -6,24 +6,13 @@ using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.Office365.Operations.Tenant;
-using Zalmevan.Office365.Operations.ThreadPool;
 using Zalmevan.Office365.PersistentObjects;
-using Zalmevan.Office365.PersistentObjects.TenantServiceCredentials;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
-using Zalmevan.Office365.Special.User;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore;
-using Zalmevan.ProductCore.AppConfig;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
-using Zalmevan.ProductCore.LogProvider;
-using Zalmevan.ProductCore.Logging;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.DbContext;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
-using Zalmevan.ProductCore.Util.Core;
-using Zalmevan.ProductCore.Util.DataType;
-using Zalmevan.ProductCore.Util.ReflectionUtil;
+using Zalmevan.ProductCore.Persistence;
 using Microsoft.Azure.ActiveDirectory.GraphClient.Extensions;
 using Microsoft.Graph.Models;
 using Microsoft.Identity.Client;
@@ -861,8 +850,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                         if (startTime != default)
                         {
 
-                            var audirRecordMetaData = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(AuditRecord)) as AbstractEntityPersister;
-                            var spoAuditRecordMetaData = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(sourcePeristentType) as AbstractEntityPersister;
+                            var audirRecordMetaData = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(AuditRecord)) as AbstractEntityPersister;
+                            var spoAuditRecordMetaData = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(sourcePeristentType) as AbstractEntityPersister;
                             // Audit rows are joined on both tenant id and id. Column names on the
                             // audit side are converted to underscore case to match its table.
                             var fromQuery = $"FROM {spoAuditRecordMetaData.TableName} as spod JOIN {audirRecordMetaData.TableName} as audit ON spod.{nameof(SharepointEntity.TenantId)} = audit.{StringUtil.CamelCaseToUnderscroreCase(nameof(AuditRecord.TenantId))} AND spod.{nameof(SharepointEntity.Id)} = audit.{nameof(AuditRecord.Id)}";

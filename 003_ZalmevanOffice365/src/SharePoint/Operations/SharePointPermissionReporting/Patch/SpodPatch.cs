@@ -1,10 +1,8 @@
 using System;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Patch.SpPatchingUtil;
 using Zalmevan.Office365.PersistentObjects;
 using NHibernate;
-using Zalmevan.Office365.Operations.Sharepoint;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodLogger;
 

@@ -4,7 +4,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;

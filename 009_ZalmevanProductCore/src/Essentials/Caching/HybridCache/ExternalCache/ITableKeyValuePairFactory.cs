@@ -1,6 +1,5 @@
 #region namespace
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Caching.Mgmt.Action;
 using Zalmevan.ProductCore.Essentials.Caching;
 using NHibernate.Criterion;
 using StackExchange.Redis;

@@ -3,9 +3,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Persistence.Cache;
-using Zalmevan.ProductCore.Essentials.Reporting.Message;
-using Zalmevan.ProductCore.Essentials.Delegation.DelegatedItems;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence;
 
 using System;

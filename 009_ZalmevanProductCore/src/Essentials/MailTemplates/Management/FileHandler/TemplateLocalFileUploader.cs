@@ -1,4 +1,4 @@
-using Zalmevan.Configurations.AppHostedEnvironment;
+using Zalmevan.Configurations;
 using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;

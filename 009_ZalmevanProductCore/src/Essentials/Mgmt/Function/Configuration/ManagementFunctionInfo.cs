@@ -1,4 +1,3 @@
-using Zalmevan.Common.Attributes;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.CallContext;

@@ -1,6 +1,4 @@
-using Zalmevan.Common.Exceptions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Configurations.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

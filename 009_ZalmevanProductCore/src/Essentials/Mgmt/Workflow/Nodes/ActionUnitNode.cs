@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.Dto.Export;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
-using Zalmevan.ProductCore.Essentials.Mgmt.Management.Parameter;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Nodes

@@ -6,8 +6,6 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 using Zalmevan.ProductCore.Essentials.ResourceManagement;
-using Zalmevan.ProductCore.Notification.Template.AttributeParser.DotLiquidTemplateRenderer.Essentials;
-using Zalmevan.ProductCore.Services;
 using Newtonsoft.Json;
 using ValueType = Zalmevan.ProductCore.Essentials.Mgmt.Input.ValueType;
 

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.AI.MgmtActions.Intelligence.Essentials.Comparison;
 using Zalmevan.ProductCore.Essentials.Approval.Config;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
@@ -7,8 +6,6 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Nodes;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.States;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
-using Zalmevan.ProductCore.Notification.Template.AttributeParser.DotLiquidTemplateRenderer.Essentials;
-using Zalmevan.ProductCore.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;

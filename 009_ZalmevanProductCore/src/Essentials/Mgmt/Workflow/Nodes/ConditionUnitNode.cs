@@ -1,10 +1,8 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.AI.MgmtActions.Intelligence.Essentials.Comparison;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
-using Zalmevan.ProductCore.Notification.Template.AttributeParser.DotLiquidTemplateRenderer.Essentials;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,10 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
-using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Tasks;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
-using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.WorkFlowManagement;
-using Zalmevan.ProductCore.Essentials.Mgmt.WorkFlowManagement;
 
 using System;
 using System.Collections.Generic;

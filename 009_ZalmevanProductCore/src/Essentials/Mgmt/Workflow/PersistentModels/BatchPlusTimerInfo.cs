@@ -6,7 +6,7 @@ using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Mgmt.Action;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
-using Zalmevan.ProductCore.Essentials.Mgmt.WorkflowImplicitBatch.Config;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.States;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using System.Linq;
-using Zalmevan.ProductCore.Essentials.Mgmt.WorkflowImplicitBatch.Enumeration;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Mgmt.Action;
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
-using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.DataHandler;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.States;
 using Zalmevan.ProductCore.Persistence;
 

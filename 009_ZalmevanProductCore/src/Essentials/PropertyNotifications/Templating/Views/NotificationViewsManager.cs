@@ -10,8 +10,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems.Enums;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
-using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.MailerMessages;
-using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.Notification;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;

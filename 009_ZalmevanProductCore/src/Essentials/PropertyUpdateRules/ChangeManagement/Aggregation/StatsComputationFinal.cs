@@ -4,7 +4,6 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Rules;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelSource;
 using Zalmevan.ProductCore.Persistence;

@@ -14,14 +14,10 @@ using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.Mgmt.AuditHandler;
 using Zalmevan.Configurations.Enums;
 using System.Collections.Concurrent;
-using Zalmevan.ProductCore.Essentials.WorkerRoles;
-using Zalmevan.ProductCore.Essentials.WorkerRoles.Backend;
-using Zalmevan.Essentials.SqlBuilder;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using System.Data;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Configurations.PropertyUpdateRules.ConfigAttributes;
 using Newtonsoft.Json;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Audit

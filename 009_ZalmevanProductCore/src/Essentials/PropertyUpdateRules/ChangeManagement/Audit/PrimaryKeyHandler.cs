@@ -4,7 +4,6 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Mgmt.AuditHandler;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Audit.AuditHandler;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Text;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.Common.Utils.Gist;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.DynamicTable;
@@ -16,7 +15,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using ZalmeVan.Essentials.Core;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
@@ -106,7 +105,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
             string scopeName, int scopeId, string operation, string auditDataModule)
         {
             string targetTableName =
-                NHibernatePersistentManager.GetTableName(sourceType);
+                PersistentManager.GetTableName(sourceType);
 
             List<string> primaryKeys = new List<string>();
             
@@ -149,7 +148,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
             }
 
             string targetTableName =
-                NHibernatePersistentManager.GetTableName(objectTypeName);
+                PersistentManager.GetTableName(objectTypeName);
 
             try
             {

@@ -1,4 +1,3 @@
-using Zalmevan.ProductCore.Essentials.CoreBlocks;
 using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Report;
@@ -10,7 +9,6 @@ using System.Linq;
 using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation.UpdateStatsInfo;
 using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack.ChangeTrackObject;
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Essentials.NgsqlCommand;
 using Microsoft.Extensions.Logging;
 using Zalmevan.Common.Utils;
 

@@ -10,8 +10,6 @@ using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Model;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Model.ReportHelpers;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources;
 using Zalmevan.ProductCore.Persistence;
 using ZalmeVan.Essentials.Core;

@@ -1,22 +1,14 @@
 using Zalmevan.Common.Extensions;
-using Zalmevan.ProductCore.Common.Extensions;
-using Zalmevan.ProductCore.DBOperations.OperationHandlers.Model;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
-using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.EntityAttributeCache;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-using Zalmevan.ProductCore.Essentials.Reporting.Models;
-using Zalmevan.ProductCore.Essentials.Reporting.Query;
-using Zalmevan.ProductCore.Essentials.ServiceInstance.ServiceInfo;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.ViewMapper;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Extractor.MappingQueryGenerator;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.ProductCore.Persistence.PersistentManager;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Utils;
 using NHibernate;
 using System;
@@ -24,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Zalmevan.ProductCore.Essentials.BackgroundProcess;
 using PropertyDescriptorCollectionCache = Zalmevan.ProductCore.Essentials.Reporting.Configuration.PropertyDescriptorCollectionCache;
 using CommonUtils = Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils.CommonUtils;
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Report
@@ -135,7 +126,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                         var type = ReportConfigCache.GetPersistentModelType(objTableName, true);
                         if (type == null)
                             continue;
-                        var classTableName = NHibernatePersistentManager.GetTableName(type);
+                        var classTableName = PersistentManager.GetTableName(type);
                         // The same WHERE clause is reused for every table, with only the SELECT
                         // list changed, so each table returns its own rows of the joined result.
                         var sqlQuery = GetSelectCriteria(classTableName) + " " + queryString;
@@ -536,7 +527,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                     if (type == null)
                         continue;
 
-                    var snapshotTable = NHibernatePersistentManager.GetTableName(type);
+                    var snapshotTable = PersistentManager.GetTableName(type);
                     // The live table name is swapped for the snapshot table name in four spacing
                     // forms, for both qualified columns and table references. A bare substring
                     // inside another name is left alone.
@@ -573,7 +564,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
             foreach (var entry in objsToGet)
             {
                 var type = ReportConfigCache.GetPersistentModelType(entry.Key, true);
-                var tableName = NHibernatePersistentManager.GetTableName(type);
+                var tableName = PersistentManager.GetTableName(type);
                 int totalPkCount = entry.Value.Count;
                 int pkCount = 0;
                 queryBuilder.Append("(");

@@ -1,15 +1,8 @@
 using System;
 using Zalmevan.ProductCore.Persistence;
-using Zalmevan.Azure.BusinessModel;
 using Zalmevan.Common.Utils;
-using Zalmevan.DalObject;
 using NHibernate;
-using Zalmevan.Azure.DalService;
 using System.Transactions;
-using Zalmevan.ProductCore.Extensions.DataFilter.IT;
-using Zalmevan.ProductCore.Extensions.DataQueryDescriptor;
-using Zalmevan.Office365.DirectoryObjectAudit.Common;
-using Zalmevan.Configurations.AppConfigs;
 
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.ObjectHandlerViaCM

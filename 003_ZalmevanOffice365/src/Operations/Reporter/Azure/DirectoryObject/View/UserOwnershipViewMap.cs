@@ -10,7 +10,6 @@ using NHibernate;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.Office365.Domain.Azure;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.View
 {

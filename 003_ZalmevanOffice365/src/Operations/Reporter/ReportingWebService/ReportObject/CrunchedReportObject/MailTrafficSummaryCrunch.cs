@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Constants;
-using Zalmevan.ProductCore.Essentials.Ucf.LoginData;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 
 namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject.CrunchedReportObject;

@@ -7,7 +7,6 @@ using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Essentials.ObjectPersistor.Mapping;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 
 namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject.CrunchedReportObject

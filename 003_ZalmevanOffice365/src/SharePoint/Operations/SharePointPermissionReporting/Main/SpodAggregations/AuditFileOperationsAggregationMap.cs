@@ -2,7 +2,6 @@ using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
-using Zalmevan.Office365.Operations.Activity.Defaults;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodAggregations
 {

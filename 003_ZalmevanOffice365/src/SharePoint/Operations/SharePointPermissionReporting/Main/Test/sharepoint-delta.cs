@@ -1,11 +1,8 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.Office365.Operations.DeltaCache;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Schma;
-using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Wrappers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
