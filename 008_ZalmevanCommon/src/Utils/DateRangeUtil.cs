@@ -85,9 +85,7 @@ namespace Zalmevan.Common.Utils
             duration[DatePeriod.TomorrowInNext180Days] = new List<DateTime>{today.AddDays(1), today.AddDays(180).AddTicks(-1)};
             duration[DatePeriod.NextMonth] = new List<DateTime>{firstDayOfThisMonth.AddMonths(1), firstDayOfThisMonth.AddMonths(2).AddTicks(-1)};
             duration[DatePeriod.Next7Days] = new List<DateTime>{firstDayOfThisWeek.AddDays(7), firstDayOfThisWeek.AddDays(14).AddTicks(-1)};
-            // This range starts 9 days back, unlike IncludingToday14 which starts 13 back for 14
-            // days.
-            duration[DatePeriod.IncludingToday7] = new List<DateTime>{today.AddDays(-9), today.AddDays(1).AddTicks(-1)};
+            duration[DatePeriod.IncludingToday7] = new List<DateTime>{today.AddDays(-6), today.AddDays(1).AddTicks(-1)};
             duration[DatePeriod.IncludingToday14] = new List<DateTime>{today.AddDays(-13), today.AddDays(1).AddTicks(-1)};
             // A default start means no lower bound; the end is midnight at the start of the day
             // that many days ago.
