@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalmevan.Common.Extensions;
+using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection

@@ -51,7 +51,7 @@ namespace Zalmevan.Installer
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 // This temp log is set up before arguments are parsed. Some actions later redirect
                 // logging to their own files.
-                LoggerUtil.SetupFileLogger("{0}\\adm-installer-{1}.txt".FormatWith(Path.GetTempPath(), DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
+                LogUtil.SetupFileLogger("{0}\\adm-installer-{1}.txt".FormatWith(Path.GetTempPath(), DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
                 // Portal settings arguments carry a certificate password, so only the first two
                 // (the switch and the action name) are logged. Every other action logs all its
                 // arguments.
@@ -141,12 +141,12 @@ namespace Zalmevan.Installer
                         case "/install":
                             InitializeInstallationRoot("\\..\\..\\");
                             Console.WriteLine(ProductFolder.installedRoot);
-                            LoggerUtil.SetupConsoleLogger(ProductFolder.logRoot + "\\installer.log");
+                            LogUtil.SetupConsoleLogger(ProductFolder.logRoot + "\\installer.log");
                             Installer.RemoveCloudFiles();
                             Installer.Proceed();
                             break;
                         case "/uninstall":
-                            LoggerUtil.SetupConsoleLogger("{0}\\adm-uninstall{1}.txt".FormatWith(Path.GetTempPath(), DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
+                            LogUtil.SetupConsoleLogger("{0}\\adm-uninstall{1}.txt".FormatWith(Path.GetTempPath(), DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
                             Uninstaller.Proceed();
                             break;
 
@@ -160,7 +160,7 @@ namespace Zalmevan.Installer
                                 {
                                     Directory.CreateDirectory(updateLogRoot);
                                 }
-                                LoggerUtil.SetupFileLogger("{0}updater-{1}-{2}.txt".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
+                                LogUtil.SetupFileLogger("{0}updater-{1}-{2}.txt".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
                                 Log.Info(ProductFolder.installedRoot);
                                 // Expected order: args[1] is the start version, args[2] the old
                                 // version, args[3] the zip path. Fewer than four arguments throws
@@ -207,7 +207,7 @@ namespace Zalmevan.Installer
                             // The one-second pause gives the splash screen time to appear before
                             // work starts.
                             Thread.Sleep(1000);
-                            LoggerUtil.SetupConsoleLogger(ProductFolder.logRoot + "\\reinstall.log");
+                            LogUtil.SetupConsoleLogger(ProductFolder.logRoot + "\\reinstall.log");
                             Installer.IsReinstall = true;
                             Installer.Proceed();
                             break;
@@ -216,7 +216,7 @@ namespace Zalmevan.Installer
                             Console.WriteLine(ProductFolder.installedRoot);
                             SplashUpdater.InvokeSplashScreen();
                             Thread.Sleep(1000);
-                            LoggerUtil.SetupConsoleLogger(ProductFolder.logRoot + "\\installer.log");
+                            LogUtil.SetupConsoleLogger(ProductFolder.logRoot + "\\installer.log");
                             Installer.HandleIISError();
                             SplashUpdater.CloseSplash();
                             break;
@@ -266,7 +266,7 @@ namespace Zalmevan.Installer
                         {
                             Directory.CreateDirectory(updateLogRoot);
                         }
-                        LoggerUtil.SetupConsoleLogger("{0}patch-{1}-{2}.txt".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
+                        LogUtil.SetupConsoleLogger("{0}patch-{1}-{2}.txt".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
                         Log.Info("No arguments found. but patch mode detected");
                         // Patch mode passes no zip path and no old version.
                         AutoUpdater.Proceed(null, null, isPatchMode: true);
@@ -361,7 +361,7 @@ namespace Zalmevan.Installer
             {
                 Directory.CreateDirectory(updateLogRoot);
             }
-            LoggerUtil.SetupConsoleLogger("{0}fileReplace-{1}-{2}.log".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
+            LogUtil.SetupConsoleLogger("{0}fileReplace-{1}-{2}.log".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
             AutoUpdater.UpdateFiles(resumeEndpoint, oldVersion);
         }
 
