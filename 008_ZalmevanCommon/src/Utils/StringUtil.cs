@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Zalmevan.Common.Extensions;
 using Newtonsoft.Json;
 
 namespace Zalmevan.Common.Utils
@@ -84,7 +83,9 @@ namespace Zalmevan.Common.Utils
 
         public static string FirstCharToUpper(this string str)
         {
-            return str.FirstCharacterToUpper();
+            if (string.IsNullOrEmpty(str) || char.IsUpper(str, 0))
+                return str;
+            return char.ToUpperInvariant(str[0]) + str.Substring(1);
         }
 
         public static string Format(string format, params object[] args)
