@@ -42,7 +42,7 @@ namespace Zalmevan.ProductCore
         /// <param name="AddAuthorizeCheck">Determines whether the authenticated user should be authorized for accessing an MVC action.</param>
         /// <param name="assemblies">Required assemblies for controller service</param>
         /// <returns>Collection of service</returns>
-        public static IServiceCollection AddMvcService(this IServiceCollection services, bool AddAuthorizeCheck = true, Assembly[] assemblies = null)
+        public static IServiceCollection AddMvcService(this IServiceCollection services, bool AddAuthorizeCheck = true, params Assembly[] assemblies)
         {
 
             try

@@ -122,13 +122,13 @@ namespace Zalmevan.Office365.Controllers
                 foreach (var sourceType in allTypes)
                 {
                     var properties =
-                    PersistentManager.GetProperties(sourceType) ?? Enumerable.Empty<string>();
+                    PersistentManager.NHibernatePersistentManager.GetProperties(sourceType) ?? Enumerable.Empty<string>();
                     // Id properties are listed separately from ordinary mapped properties, so both
                     // are merged to cover every column; a null from either lookup counts as empty.
-                    var propertiesList = properties.Concat(PersistentManager.GetIdProperties(sourceType) ?? Enumerable.Empty<string>()).ToList();
+                    var propertiesList = properties.Concat(PersistentManager.NHibernatePersistentManager.GetIdProperties(sourceType) ?? Enumerable.Empty<string>()).ToList();
                     foreach (var propertyName in propertiesList)
                     {
-                        SqlType sqlType = PersistentManager.GetSqlTypeForProperty(sourceType, propertyName);
+                        SqlType sqlType = PersistentManager.NHibernatePersistentManager.GetSqlTypeForProperty(sourceType, propertyName);
                         // A string column mapped with length 0 carries no declared bound, so this
                         // flags it as unbounded text; the method only logs and still reports
                         // success when matches are found.

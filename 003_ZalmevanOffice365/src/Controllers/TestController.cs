@@ -229,7 +229,7 @@ namespace Zalmevan.Office365.Controllers
         public string UpdateSchema()
         {
             // Runs on a background task and returns without waiting for the schema update.
-            var task1 = Task.Run(() => PersistentManager.UpdateSchema());
+            var task1 = Task.Run(() => PersistentManager.NHibernatePersistentManager.UpdateSchema());
             return "Schema Updation Completed";
         }
 

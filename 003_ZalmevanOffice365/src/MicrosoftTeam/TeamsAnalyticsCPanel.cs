@@ -58,7 +58,7 @@ namespace Zalmevan.Office365.MicrosoftTeam
                 {
                     // Only mapped entities yield a persister; for unmapped types nothing runs and
                     // the method returns false.
-                    if (PersistentManager.GetSessionFactory().GetClassMetadata(entityType) is AbstractEntityPersister entityPersister)
+                    if (PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) is AbstractEntityPersister entityPersister)
                     {
 
                         Log.Info($"Patching reaction types in '{entityPersister.TableName}' table.");

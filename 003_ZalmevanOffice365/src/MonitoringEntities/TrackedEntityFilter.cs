@@ -67,7 +67,7 @@ public class TrackedEntityFilter
                     objectRef = instanceCache[filteringType];
                 }
 
-                foreach (var iproperty in PersistentManager.GetIdProperties(filteringType))
+                foreach (var iproperty in PersistentManager.NHibernatePersistentManager.GetIdProperties(filteringType))
                 {
                     Attributes fromMonitoringModel = AttributesCache.Exists(filteringType.FullName, iproperty);
                     var monModelPropertyInfo = filteringType.GetProperty(iproperty);

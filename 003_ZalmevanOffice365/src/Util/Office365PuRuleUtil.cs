@@ -307,7 +307,7 @@ namespace Zalmevan.Office365.Util
                 }
                 
                 
-                foreach (var idPropName in PersistentManager.GetIdProperties(param.entityType))
+                foreach (var idPropName in PersistentManager.NHibernatePersistentManager.GetIdProperties(param.entityType))
                 {
                     // The trend key is built from every NHibernate id property. Composite ids
                     // contribute one entry each.
@@ -549,7 +549,7 @@ namespace Zalmevan.Office365.Util
                     TrendPuRule.restrictRawDataDeletion.Add(source.ToString());
                 }
 
-                foreach (var idPropName in PersistentManager.GetIdProperties(param.entityType))
+                foreach (var idPropName in PersistentManager.NHibernatePersistentManager.GetIdProperties(param.entityType))
                 {
                     var property = param.entityType.GetProperty(idPropName).GetValue(param.entity);
                     resyncContext.trendEntityKeyProperties.Add(idPropName, property);

@@ -233,14 +233,14 @@ namespace Zalmevan.ProductCore.AI {
                 // table. tableName is switched for those columns so the information_schema lookup
                 // finds them.
                 if (IntelligentSqlComposer.JoinedSubClassPersistentNameToViewName.ContainsKey(item.fullname)) {
-                    tableNameWhereColumnExists = PersistentManager.GetTableName(t.BaseType);
+                    tableNameWhereColumnExists = PersistentManager.NHibernatePersistentManager.GetTableName(t.BaseType);
                     properties = t.BaseType.GetProperties().Select(p => p.Name).ToList();
                 }
 
 
 
                 var attributesById = AttributesCache.GetAttributesesByIdMap(item.fullname);
-                var modelProperties = PersistentManager.GetProperties(t).Concat(PersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelTypeForFullName(item.fullname)));
+                var modelProperties = PersistentManager.NHibernatePersistentManager.GetProperties(t).Concat(PersistentManager.NHibernatePersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelTypeForFullName(item.fullname)));
 
 
 
@@ -585,7 +585,7 @@ namespace Zalmevan.ProductCore.AI {
                         // insert still uses up its id.
                         tableConfiguration.id = ++startValue;
                         tableConfiguration.className = item;
-                        tableConfiguration.name = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(item)).ToLower();
+                        tableConfiguration.name = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(item)).ToLower();
                         DBService.Insert(tableConfiguration, false);
                     });
 

@@ -159,7 +159,7 @@ namespace Zalmevan.ProductCore.AI
                             if (JoinedSubClassPersistentNameToViewName.ContainsKey(persistentModelType.FullName))
                             {
                                 var newModel = JoinedSubClassPersistentNameToViewName[persistentModelType.FullName].ToLower();
-                                var tableNameOfModel = PersistentManager.GetTableName(persistentModelType).ToLower();
+                                var tableNameOfModel = PersistentManager.NHibernatePersistentManager.GetTableName(persistentModelType).ToLower();
                                 tempRawSql = tempRawSql.Replace(tableNameOfModel, newModel);
                             }
                             
@@ -327,7 +327,7 @@ namespace Zalmevan.ProductCore.AI
 
             if (properties.Count == 0) return sqlquery;
             var getEnums = (
-                $"select property_name,enum_type,is_Enum from {PersistentManager.GetTableName(typeof(AIEnumConfig))} where property_name IN(:propertyNames) and persistent_model=:persistentModel");
+                $"select property_name,enum_type,is_Enum from {PersistentManager.NHibernatePersistentManager.GetTableName(typeof(AIEnumConfig))} where property_name IN(:propertyNames) and persistent_model=:persistentModel");
                 
                 var session = DBService.GetSession(false);
                 var enumPropertiesList = session.CreateSQLQuery(getEnums)
@@ -757,8 +757,8 @@ namespace Zalmevan.ProductCore.AI
             string distinctPart = string.Join(", ", normalColumnInfo.Where(c => c.isDistinct).Select(c => c.name));
             string distinctClausePart = string.IsNullOrEmpty(distinctPart) ? "" : "DISTINCT ON(" + distinctPart + ") ";
 
-            properties.AddRange(PersistentManager.GetIdProperties(type).ToList());
-            properties.AddRange(PersistentManager.GetProperties(type).ToList());
+            properties.AddRange(PersistentManager.NHibernatePersistentManager.GetIdProperties(type).ToList());
+            properties.AddRange(PersistentManager.NHibernatePersistentManager.GetProperties(type).ToList());
 
             foreach (string property in properties)
             {
@@ -867,7 +867,7 @@ namespace Zalmevan.ProductCore.AI
                                 id = ++productId,
                                 fullname = report.persistentModel,
                                 className = report.classType.Name,
-                                name = PersistentManager.GetTableName(report.classType).ToLower(),
+                                name = PersistentManager.NHibernatePersistentManager.GetTableName(report.classType).ToLower(),
                                 category = Enum.GetName(typeof(WorkloadType), report.workloadType)
                             };
 

@@ -42,6 +42,7 @@ using Zalmevan.ProductCore.Essentials.Alerting.Delegation;
 using Zalmevan.ProductCore.Essentials.DataSync;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 using Zalmevan.ProductCore.Essentials.CallContext;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Authentication
 {

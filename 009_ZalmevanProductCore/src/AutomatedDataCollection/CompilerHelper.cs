@@ -65,11 +65,11 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 // it.
                 if (ReportConfigCache.persistentModelTypes.ContainsKey(className) && className != null)
                 {
-                    CustomConfiguration config = (CustomConfiguration)PersistentManager.PersistentManager.GetConfiguration();
+                    CustomConfiguration config = (CustomConfiguration)PersistentManager.NHibernatePersistentManager.GetConfiguration();
                     config.RemoveMapperFromConfiguration(className);
                 }
                 if (!skipMapping)
-                    PersistentManager.PersistentManager.LatestUpdateablePersistentModel.Enqueue(className);
+                    PersistentManager.NHibernatePersistentManager.LatestUpdateablePersistentModel.Enqueue(className);
 
                 ReportConfigCache.AddPersitentModelType(className, modelType);
 
@@ -198,10 +198,10 @@ CSharpCompilation.Create("Zalmevan." + AssemblyName, new[] { syntaxTree }, refer
                         PluginManager.LoadedAssemblies.Add(dynamicAssembly);
 
                         if (!skipMapping)
-                            PersistentManager.PersistentManager.Update(dynamicAssembly, initialization);
+                            PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly, initialization);
 
                         if (executeUpdateSchema)
-                            PersistentManager.PersistentManager.UpdateSchema(new() { dynamicAssembly });
+                            PersistentManager.NHibernatePersistentManager.UpdateSchema(new() { dynamicAssembly });
 
                         watch.Stop();
                         LocalUtil.PrintTimeSpan(watch.Elapsed);

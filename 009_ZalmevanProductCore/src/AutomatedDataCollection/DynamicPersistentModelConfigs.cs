@@ -250,7 +250,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (generatedAssembly != null)
                 {
                     PluginManager.LoadedAssemblies.Add(generatedAssembly);
-                    PersistentManager.Update(generatedAssembly);
+                    PersistentManager.NHibernatePersistentManager.Update(generatedAssembly);
                     DBService.BulkSaveOrUpdate(dynamicTableMetaDataList);
 
                 }

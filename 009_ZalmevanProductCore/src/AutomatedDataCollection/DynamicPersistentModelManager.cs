@@ -162,7 +162,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     // the new types can be resolved when schema is built.
                     PluginManager.LoadedAssemblies.Add(assembly);
 
-                    if (initialization) PersistentManager.PersistentManager.Update(assembly, true);
+                    if (initialization) PersistentManager.NHibernatePersistentManager.Update(assembly, true);
                     if (executeUpdateSchema)
                     {
                         var types = new List<Type>();
@@ -190,7 +190,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                                     }
                                 }
 
-                                PersistentManager.PersistentManager.UpdateSchema(new List<Assembly>() { assembly },
+                                PersistentManager.NHibernatePersistentManager.UpdateSchema(new List<Assembly>() { assembly },
                             null);
                             }
                             );

@@ -706,8 +706,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 {
                     DBService.RebuildViewsOnTable(new List<Type> { ReportConfigCache.GetPersistentModelType(intermediatePersistentModel) }, () =>
                     {
-                        if (DBService.CheckViewExists(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel))))
-                            DBService.DropView(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel)));
+                        if (DBService.CheckViewExists(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel))))
+                            DBService.DropView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(intermediatePersistentModel)));
                     });
                 }
             }
@@ -959,7 +959,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     }
                     else
                     {
-                        if (!ipm.IsNullOrEmpty() && DBService.CheckViewExists(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(ipm))).Equals(false)){
+                        if (!ipm.IsNullOrEmpty() && DBService.CheckViewExists(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(ipm))).Equals(false)){
                             RecreateViewOfIntermediatePersistentModel(ipm);
                         }
                     }
@@ -983,7 +983,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         if (!mergedPersistentModel.IsNullOrEmpty())
                         {
                             if (!DBService.CheckViewExists(
-                                PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(mergedPersistentModel))))
+                                PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelTypeForFullName(mergedPersistentModel))))
                                 DynamicPersistentModelHelper.RecreateViewOfMergePersistentModel(mergedPersistentModel);
 
                             if (IntermediateViewTrackerCache.intermediateViewNames[reports[0]].Equals(ipm) && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reports[0]))

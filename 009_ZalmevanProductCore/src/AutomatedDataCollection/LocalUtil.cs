@@ -103,12 +103,12 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public static string GetColumnName(string persistentModelName, string propertyName)
         {
             Type persistentModel = ReportConfigCache.GetPersistentModelTypeForFullName(persistentModelName, raiseException: true);
-            String[] idProperties = PersistentManager.GetIdProperties(persistentModel);
+            String[] idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(persistentModel);
             if (idProperties.Length == 1 && idProperties[0] == propertyName)
             {
                 return GetIdColumns(persistentModel)[0];
             }
-            var sf = PersistentManager.GetSessionFactory();
+            var sf = PersistentManager.NHibernatePersistentManager.GetSessionFactory();
             var meta = persistentModel != null && sf != null ? sf.GetClassMetadata(persistentModel) as AbstractEntityPersister : null;
             if (meta != null && Array.IndexOf(meta.PropertyNames, propertyName) >= 0)
             {
@@ -136,7 +136,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public static string GetActualColumnName(string persistentModelName, string propertyName)
         {
             Type persistentModel = ReportConfigCache.GetPersistentModelTypeForFullName(persistentModelName, raiseException: true);
-            String[] idProperties = PersistentManager.GetIdProperties(persistentModel);
+            String[] idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(persistentModel);
             if (idProperties.Length == 1 && idProperties[0] == propertyName)
             {
                 return GetIdColumns(persistentModel)[0];
@@ -299,8 +299,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     // picks up its mappings, and the schema is updated before any of its types are
                     // used.
                     PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                    PersistentManager.Initialize(PluginManager.LoadedAssemblies);
-                    PersistentManager.UpdateSchema();
+                    PersistentManager.NHibernatePersistentManager.Initialize(PluginManager.LoadedAssemblies);
+                    PersistentManager.NHibernatePersistentManager.UpdateSchema();
                     foreach (var type in dynamicAssembly.GetTypes())
                     {
                         if (type.IsInterface)
@@ -356,11 +356,11 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             if (dynamicAssembly != null)
             {
                 PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                PersistentManager.Update(dynamicAssembly, replacingDllApproach: false);
+                PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly, replacingDllApproach: false);
             }
 
             // The session factory is rebuilt even when compilation returns null.
-            PersistentManager.InitializeSessionFactory();
+            PersistentManager.NHibernatePersistentManager.InitializeSessionFactory();
         }
 
         public static void DynamicAssemblyInitWithoutDLLApproach()
@@ -405,7 +405,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         /// </summary>
         public static string[] GetIdColumns(Type type)
         {
-            var meta = PersistentManager.GetSessionFactory().GetClassMetadata(type);
+            var meta = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
             AbstractEntityPersister meta2 = (AbstractEntityPersister)meta;
             return meta2.KeyColumnNames;
         }
@@ -458,7 +458,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (dynamicAssembly != null)
                 {
                     PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                    PersistentManager.Update(dynamicAssembly, replacingDllApproach: true);
+                    PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly, replacingDllApproach: true);
 
                     timer2.Stop();
 
@@ -485,7 +485,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 return dyncmiPersistentModelNameToView[type.FullName];
             }
-            return PersistentManager.GetTableName(type);
+            return PersistentManager.NHibernatePersistentManager.GetTableName(type);
         }
 
         public static void AddGlobalAttributeReferenceForDynamicPersistentModels(string persistentModel)
@@ -713,7 +713,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 return new Dictionary<string, string>();
             }
-            string[] idProperties = PersistentManager.GetIdProperties(type);
+            string[] idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(type);
 
             if (idProperties != null)
             {

@@ -67,7 +67,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public void Compute(ViewInfo viewInfo, bool idPropetyAsNormalProperty = false, List<int> attributeIds = null)
         {
             bool isPartitionModel = typeof(IPartitionRecord).IsAssignableFrom(persistentModelType);
-            string[] properties = PersistentManager.PersistentManager.GetProperties(persistentModelType);
+            string[] properties = PersistentManager.NHibernatePersistentManager.GetProperties(persistentModelType);
             PropertyInfo propertyInfo = null;
             Dictionary<string, int> attributesWithIds = new Dictionary<string, int>();
             // Dictionary.Add throws if two attribute ids resolve to the same attribute name for
@@ -94,7 +94,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 }
             }
 
-            string[] ids = PersistentManager.PersistentManager.GetIdProperties(persistentModelType);
+            string[] ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(persistentModelType);
 
             foreach (string i in ids)
             {

@@ -127,11 +127,11 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     Type type = conformistType.BaseType.GenericTypeArguments[0];
                     if (conformistType.GetMethod("CreateView") != null)
                     {
-                        string tableName = PersistentManager.PersistentManager.GetTableName(type).ToLower();
+                        string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(type).ToLower();
                         List<string> parentTableNames = new List<string>();
                         List<string> classNames = new List<string>();
                         parentTableNames = DBService.GetParentTablesOrViews(tableName);
-                        parentTableNames.ForEach(x => classNames.Add(PersistentManager.PersistentManager.GetClassForTableName(x)));
+                        parentTableNames.ForEach(x => classNames.Add(PersistentManager.NHibernatePersistentManager.GetClassForTableName(x)));
 
                         // The check uses the table name, but the store uses the type full name. So
                         // on repeated runs an existing entry is overwritten rather than skipped.
@@ -234,15 +234,15 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         {
                             throw new Exception($"Mapping type is null for persistent model entry: {psModel}. Should update the mapping type of {psModel} in {viewFullName}");
                         }
-                        if (PersistentManager.PersistentManager.GetTableName(mappingType) != null)
+                        if (PersistentManager.NHibernatePersistentManager.GetTableName(mappingType) != null)
                         {
-                            string viewName = PersistentManager.PersistentManager.GetTableName(mappingType).ToLower();
+                            string viewName = PersistentManager.NHibernatePersistentManager.GetTableName(mappingType).ToLower();
                             psModelViewNameDict[psModel] = viewName;
                             viewNamePsModelDict[viewName] = psModel;
                         }
                         else
                         {
-                            throw new Exception($"PersistentManager.PersistentManager.GetTableName is null for mappingType: {mappingType}");
+                            throw new Exception($"PersistentManager.NHibernatePersistentManager.GetTableName is null for mappingType: {mappingType}");
                         }
 
                     }

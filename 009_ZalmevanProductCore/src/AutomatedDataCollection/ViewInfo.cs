@@ -91,7 +91,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     string baseTableAssemblyName = "";
                     if (!string.IsNullOrEmpty(baseTableName))
                     {
-                        baseTableAssemblyName = PersistentManager.GetClassForTableName(baseTableName);
+                        baseTableAssemblyName = PersistentManager.NHibernatePersistentManager.GetClassForTableName(baseTableName);
                         attributesMap = AttributesCache.GetAttributesesByNameMap(baseTableAssemblyName);
                     }
                     globalReferenceName = LocalUtil.GetFirstGlobalReference(attributes, persistentModel);
@@ -215,7 +215,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         }
                     }
                     else if (idPropertiesDetails.Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase) || normalPropertiesDetails.Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase) || attributeIncSpecialChar.Contains(attributes.attributeName)
-                        || IntermediateViewTrackerCache.IsIntermediatePersistentModel(PersistentManager.GetClassForTableName(baseTableName)) && AttributesCache.GetAttributesesByNameMap(PersistentManager.GetClassForTableName(baseTableName)).Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase))
+                        || IntermediateViewTrackerCache.IsIntermediatePersistentModel(PersistentManager.NHibernatePersistentManager.GetClassForTableName(baseTableName)) && AttributesCache.GetAttributesesByNameMap(PersistentManager.NHibernatePersistentManager.GetClassForTableName(baseTableName)).Keys.Contains(attributes.attributeName, StringComparer.OrdinalIgnoreCase))
                     {
                         propertyDetails.aliasName = attributes.attributeName + attributes.attributeId.ToString();
                         if (!idPropertiesDetails.ContainsKey(propertyDetails.aliasName))

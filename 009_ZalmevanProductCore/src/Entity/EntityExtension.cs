@@ -36,7 +36,7 @@ namespace Zalmevan.ProductCore.Entity
                     _entityPropertyDescriptorCollectionCache.ContainsKey(entityType) == false &&
                     _entityTypesWithoutIdPropertiesCache.Contains(entityType) == false)
             {
-                string[] idProps = PersistentManager.GetIdProperties(entityType);
+                string[] idProps = PersistentManager.NHibernatePersistentManager.GetIdProperties(entityType);
 
                 if(idProps != null && idProps.Count() > 0)
                 {

@@ -126,9 +126,9 @@ public class EssentialsPluginStateController : PluginStateController
             // null for either list, the check is skipped for that type rather than failing it.
             foreach (var type in InterfaceUtil.GetImplementedClasses(typeof(ITableCache)))
             {
-                var idProperties = PersistentManager.PersistentManager.GetIdProperties(type);
+                var idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(type);
                 var hasId = idProperties != null && idProperties.Contains("id");
-                var properties = PersistentManager.PersistentManager.GetProperties(type);
+                var properties = PersistentManager.NHibernatePersistentManager.GetProperties(type);
                 var hasIdInProps = properties != null && properties.Contains("id");
                 if (idProperties != null && properties != null && (!hasId && !hasIdInProps))
                 {

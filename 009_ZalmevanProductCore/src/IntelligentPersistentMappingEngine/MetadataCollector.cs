@@ -362,7 +362,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
             {
                 string key = metaDataViewNames[c];
                 Dictionary<string, string> activeAliasNames = tableNamesWithTheirAliasNames[key];
-                var viewType = PersistentManager.GetClassForTableName(key) ?? key;
+                var viewType = PersistentManager.NHibernatePersistentManager.GetClassForTableName(key) ?? key;
                 Dictionary<string, List<string>> tempColumnMapping = new();
                 HashSet<string> tempTableNamesUsed = new();
                 // Splitting on SELECT also splits nested subselects, so each select list is
@@ -704,7 +704,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
             try
             {
                 string viewName = view_pair.Key;
-                string viewType = PersistentManager.GetClassForTableName(viewName);
+                string viewType = PersistentManager.NHibernatePersistentManager.GetClassForTableName(viewName);
                 // Views with no mapped class are skipped.
                 if (viewType.IsNullOrEmpty())
                 {

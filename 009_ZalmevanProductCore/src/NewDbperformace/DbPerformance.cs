@@ -697,7 +697,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
             {
                 ReportConfig reportConfig = ReportConfigCache.Get(reportId);
 
-                string tableName = PersistentManager.PersistentManager.GetTableName(reportConfig.classType).ToLower();
+                string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(reportConfig.classType).ToLower();
 
                 DbPerformance dbPerformance = new DbPerformance(reportId);
 
@@ -1069,7 +1069,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
 
             // GetClassMetadata must return an AbstractEntityPersister. For an unmapped type the
             // cast yields null and TableName throws.
-            actualTableName = (PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(classType) as AbstractEntityPersister).TableName.ToLower();
+            actualTableName = (PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(classType) as AbstractEntityPersister).TableName.ToLower();
 
             // PostgreSQL truncates identifiers to 63 bytes, so the mapped name is cut the same way
             // to match catalog lookups.
@@ -1282,7 +1282,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
         {
             foreach (var entityName in tableNames)
             {
-                string modelName = PersistentManager.PersistentManager.GetClassForTableName(entityName);
+                string modelName = PersistentManager.NHibernatePersistentManager.GetClassForTableName(entityName);
 
                 if (!modelName.IsNullOrEmpty() && (checkIsPuRuleTale(modelName) || checkIsPeriodicAggregationClass(modelName) || checkIsCrunchedStatsTable(modelName))) return true;
             }
@@ -1557,7 +1557,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
 
                 string className = reportConfig.persistentModel;
 
-                actualTableName = (PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(t) as AbstractEntityPersister).TableName.ToLower();
+                actualTableName = (PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(t) as AbstractEntityPersister).TableName.ToLower();
 
                 Log.Info("the entity name is" + actualTableName);
 
@@ -4355,7 +4355,7 @@ ORDER BY b.relname,k.n;";
             // entity spans. It stops at the first unmapped base type.
             while (true)
             {
-                AbstractEntityPersister tempTableMetadata = (PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(classType) as AbstractEntityPersister);
+                AbstractEntityPersister tempTableMetadata = (PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(classType) as AbstractEntityPersister);
                 if (tempTableMetadata != null)
                 {
                     tableName.Add(tempTableMetadata.TableName.ToLower());

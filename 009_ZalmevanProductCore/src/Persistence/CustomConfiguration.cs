@@ -73,5 +73,20 @@ namespace Zalmevan.ProductCore.Persistence
                 return fullName;
             }
         }
+
+        /// <summary>
+        /// Brings the queued persistent models into a session factory. A built NHibernate factory
+        /// cannot take new mappings, so a new factory is built from this configuration, which
+        /// already holds them; the queue is emptied and the old factory is disposed.
+        /// </summary>
+        public NHibernate.ISessionFactory AddPersistentClassesIntoSessionFactory(NHibernate.ISessionFactory sessionFactory, RecentUpdateQueue<string> persistentModels)
+        {
+            var added = new List<string>();
+            while (persistentModels.TryDequeue(out var persistentModel)) added.Add(persistentModel);
+            Log.Info("Adding persistent models into session factory: " + string.Join(",", added));
+            var updatedSessionFactory = BuildSessionFactory();
+            sessionFactory?.Dispose();
+            return updatedSessionFactory;
+        }
     }
 }

@@ -321,7 +321,7 @@ namespace Zalmevan.ProductCore.Persistence
                 flag = true;
             }
             // Unit is seconds, given by the "s" suffix inside the quoted value.
-            sessionImpl.CreateSQLQuery($"set statement_timeout to '" + $"{PersistentManager.PersistentManager.GetConnectionTimeout()}" + "s';").List();
+            sessionImpl.CreateSQLQuery($"set statement_timeout to '" + $"{PersistentManager.NHibernatePersistentManager.GetConnectionTimeout()}" + "s';").List();
 
         }
         /// <summary>
@@ -457,7 +457,7 @@ namespace Zalmevan.ProductCore.Persistence
         /// </summary>
         public static ISession CreateSessionWithEntityMode(EntityMode entityMode)
         {
-            ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession();
+            ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession();
             return session.GetSession(entityMode);
         }
 

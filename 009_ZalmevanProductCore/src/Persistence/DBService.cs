@@ -105,7 +105,7 @@ namespace Zalmevan.ProductCore.Persistence
         }
         public static ISession GetSession(bool isForceUncancellable = false)
         {
-            ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession();
+            ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession();
             //only allow NHibernate to run queries and avoid put operation in memory cache.
             session.CacheMode = CacheMode.Ignore;
 
@@ -133,7 +133,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         public ISession getConnection(IDbConnection dbConnection)
         {
-            return PersistentManager.PersistentManager.GetSessionFactory().OpenSession((DbConnection)dbConnection);
+            return PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession((DbConnection)dbConnection);
         }
         public static bool InsertPartitionRecord<T>(T obj, bool dontLogDuplicateKeyExceptionInDetail = false) where T : IPartitionRecord
         {
@@ -152,7 +152,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -189,7 +189,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -228,7 +228,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 PartitionRecordManager.CheckAndConvertSinglePartitionToSubPartition<T>();
                 bool ChangeInPartition = false;
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -273,7 +273,7 @@ namespace Zalmevan.ProductCore.Persistence
                 batchSize = (batchSize == 0 ? obj.Count : batchSize);
                 for (int i = 0; i < obj.Count; i += batchSize)
                 {
-                    using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                    using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                     {
                         using (ITransaction trans = session.BeginTransaction())
                         {
@@ -339,7 +339,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -400,7 +400,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -447,7 +447,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -489,7 +489,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -518,7 +518,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -569,7 +569,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -687,7 +687,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -814,7 +814,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         public static bool checkIsView(Type type)
         {
-            var metadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(type) as AbstractEntityPersister;
+            var metadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type) as AbstractEntityPersister;
             var tableName = metadata.TableName;
             if (isViewClass.ContainsKey(tableName))
             {
@@ -868,7 +868,7 @@ namespace Zalmevan.ProductCore.Persistence
         /// </summary>
         static void addIdPropertiesToWhereCondition<T>(ICriteria criteria, T value)
         {
-            AbstractEntityPersister metadata = (AbstractEntityPersister)PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T));
+            AbstractEntityPersister metadata = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T));
             List<string> idProperities = new List<string>();
             List<Type> idTypes = new List<Type>();
             IdentifierProperty idMetadata = metadata.EntityMetamodel.IdentifierProperty;
@@ -906,7 +906,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static void addPrimaryKeyInSortAddOrder<T>(ICriteria criteira)
         {
             Type currentType = typeof(T);
-            string[] idColumns = PersistentManager.PersistentManager.GetIdProperties(currentType);
+            string[] idColumns = PersistentManager.NHibernatePersistentManager.GetIdProperties(currentType);
 
             foreach (string column in idColumns)
             {
@@ -939,7 +939,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static IEnumerable<T> FetchDataBaseItemsPrimaryKeyAsOffset<T>(ICriterion criterion = null, int pageSize = 1000) where T : class
         {
             Type persistantModelType = typeof(T);
-            var idColumnNames = PersistentManager.PersistentManager.GetIdProperties(persistantModelType);
+            var idColumnNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(persistantModelType);
             int offset = 0;
 
             T lastResult = default(T);
@@ -1401,8 +1401,8 @@ namespace Zalmevan.ProductCore.Persistence
                 if (propertyNames == null && joinedTableColumns.Count > 0) //in case selected properties are null, all mapped properties would be selected for base and joined entity.
                 {
                     Dictionary<string, PropertyInfo> propInfos = entityType.GetProperties().ToDictionary(p => p.Name);
-                    foreach (string mappedProperty in PersistentManager.PersistentManager.GetIdProperties(entityType)
-                        .Concat(PersistentManager.PersistentManager.GetProperties(entityType)))
+                    foreach (string mappedProperty in PersistentManager.NHibernatePersistentManager.GetIdProperties(entityType)
+                        .Concat(PersistentManager.NHibernatePersistentManager.GetProperties(entityType)))
                     {
                         propertyList.Add(propInfos[mappedProperty]);
                         propertyProjectionList.Add(Projections.Property(mappedProperty));
@@ -1574,7 +1574,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static string GetDynamicUpdateString<T>(List<string> columnsToUpate, ICriteria customWhereConditionCriteria,  string paramterToken = ":p", int batchCount = 1, string tableName = "")
         {
             StringBuilder stringBuilder = new StringBuilder();
-            if (tableName.IsNullOrEmpty()) tableName = PersistentManager.PersistentManager.GetTableName(typeof(T));
+            if (tableName.IsNullOrEmpty()) tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(T));
             int count = 0;
             // One UPDATE statement per batch slot, separated by ";", so a single round trip can
             // carry several rows.
@@ -1631,10 +1631,10 @@ namespace Zalmevan.ProductCore.Persistence
             try
             {
                 AbstractEntityPersister persister =
-                        PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+                        PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
                 string tableName = persister.TableName;
-                string[] idPropNames = PersistentManager.PersistentManager.GetIdProperties(typeof(T));
-                string[] propertieNames = PersistentManager.PersistentManager.GetProperties(typeof(T));
+                string[] idPropNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
+                string[] propertieNames = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T));
                 var whereColumnsMap = idPropNames.Select(x =>
                 {
                     // The exact-case property lookup is tried first; the case-insensitive one is
@@ -1742,9 +1742,9 @@ namespace Zalmevan.ProductCore.Persistence
             bool isInherit = false;
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
-                    AbstractEntityPersister persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+                    AbstractEntityPersister persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
                     isInherit = persister.IsInherited;
                     var tableName = persister.TableName;
 
@@ -1753,7 +1753,7 @@ namespace Zalmevan.ProductCore.Persistence
 
                         var properities = new List<string>();
 
-                        var allProperites = PersistentManager.PersistentManager.GetProperties(typeof(T)).ToList();
+                        var allProperites = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T)).ToList();
 
                         if (isInherit)
                         {
@@ -1768,7 +1768,7 @@ namespace Zalmevan.ProductCore.Persistence
                         else
                             properities = allProperites;
 
-                        var ids = PersistentManager.PersistentManager.GetIdProperties(typeof(T));
+                        var ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
                         // Column order is ids then properties; the values written per row must
                         // follow exactly this order.
                         string selectedColumnNames = String.Join(",",
@@ -1842,16 +1842,16 @@ namespace Zalmevan.ProductCore.Persistence
         ///<summary> Should fail only when passing wrong data </summary>
         public static string PrepareInsertQuery<T>(out IEnumerable<PropertyInfo> propertyNameColumnOder) where T : class
         {
-            AbstractEntityPersister persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+            AbstractEntityPersister persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
             var tableName = persister.TableName;
 
-            var properties = PersistentManager.PersistentManager.GetProperties(typeof(T)).ToList();
+            var properties = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T)).ToList();
 
             var propertySubclassNames = persister.GetType().GetProperty("PropertySubclassNames", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(persister) as string[];
 
 
             properties = properties.Where((property, index) => propertySubclassNames[index] == typeof(T).FullName).ToList();
-            var ids = PersistentManager.PersistentManager.GetIdProperties(typeof(T));
+            var ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
             string selectedColumnNames = String.Join(",",
                     String.Join(",", persister.IdentifierColumnNames),
                     String.Join(",", properties.Select(x => persister.GetPropertyColumnNames(x).First()))
@@ -1873,11 +1873,11 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
-                        AbstractEntityPersister persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
+                        AbstractEntityPersister persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T)) as AbstractEntityPersister;
 
 
                         ISQLQuery isqlquery = session.CreateSQLQuery(sql);
@@ -1934,7 +1934,7 @@ namespace Zalmevan.ProductCore.Persistence
             int modifiedItem = -1;
             try
             {
-                using (var session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (var session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     var query = session.CreateCriteria<T>();
                     if (criteria != null) query = query.Add(criteria);
@@ -1976,7 +1976,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
                     using (ITransaction trans = session.BeginTransaction())
                     {
@@ -2617,7 +2617,7 @@ namespace Zalmevan.ProductCore.Persistence
             // dependent views at once.
             lock (lockObj)
             {
-                string viewName = PersistentManager.PersistentManager.GetTableName(persisitentClass);
+                string viewName = PersistentManager.NHibernatePersistentManager.GetTableName(persisitentClass);
                 try
                 {
                     ExecuteViewSql(viewName, sqlString, false);
@@ -2662,7 +2662,7 @@ namespace Zalmevan.ProductCore.Persistence
                 List<string> tableNames = new();
                 foreach (Type type in types)
                 {
-                    tableNames.Add(PersistentManager.PersistentManager.GetTableName(type));
+                    tableNames.Add(PersistentManager.NHibernatePersistentManager.GetTableName(type));
                 }
                 return RebuildViewsOnTable(tableNames, func);
             }
@@ -2680,7 +2680,7 @@ namespace Zalmevan.ProductCore.Persistence
                 // Rebuild strategy depends on origin: joined-subclass views, Excel-defined models,
                 // dynamic merged or intermediate models, and otherwise the mapping class's own
                 // CreateView.
-                string actualClassName = PersistentManager.PersistentManager.GetClassForTableName(view);
+                string actualClassName = PersistentManager.NHibernatePersistentManager.GetClassForTableName(view);
                 if (view.StartsWith("joinedsubclass")) new JoinedSubClassMappingSqlGenerator().CreateViewsForAllJoinedSubClasses();
                 else if (DynamicPersistentModelConfigs.allExcelBasedDpmInputs.ContainsKey(actualClassName)) DynamicPersistentModelConfigs.RecreateViewDefinedInexcel(actualClassName);
                 else
@@ -2707,12 +2707,12 @@ namespace Zalmevan.ProductCore.Persistence
                     }
                     else
                     {
-                        PersistentClass? classType = PersistentManager.PersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Equals(view, StringComparison.OrdinalIgnoreCase));
+                        PersistentClass? classType = PersistentManager.NHibernatePersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Equals(view, StringComparison.OrdinalIgnoreCase));
                         if (classType == null)
                         {
                             // Postgres cuts identifiers to 63 characters, so a mapping whose table
                             // name is longer can only be matched on its first 63 characters.
-                            classType = PersistentManager.PersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Length > 63 && x.Table.Name.Substring(0, 63).Equals(view, StringComparison.OrdinalIgnoreCase));
+                            classType = PersistentManager.NHibernatePersistentManager.GetConfiguration().ClassMappings.FirstOrDefault(x => x.Table.Name.Length > 63 && x.Table.Name.Substring(0, 63).Equals(view, StringComparison.OrdinalIgnoreCase));
                             if (classType != null)
                             {
                                 Log.Error("Found mapping class for view when it is trimmed to 63 chars. View : " + view);
@@ -2980,7 +2980,7 @@ namespace Zalmevan.ProductCore.Persistence
             if (!attributeSource.ContainsKey(viewType) || !(attributeSource[viewType].ContainsKey(attributeName)))
             {
                 //fill this tableName Vs ClassType dictionary, whenver this method triggers
-                string tableName = PersistentManager.PersistentManager.GetTableName(viewType);//table name aas view name works for view tables
+                string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(viewType);//table name aas view name works for view tables
 
                 using (var session = GetSession())
                 {
@@ -3189,15 +3189,15 @@ namespace Zalmevan.ProductCore.Persistence
             try
             {
                 Type objType = obj.GetType();
-                List<string> propertyNames = PersistentManager.PersistentManager.GetProperties(objType)
-                .Concat(PersistentManager.PersistentManager.GetIdProperties(objType)).ToList();
+                List<string> propertyNames = PersistentManager.NHibernatePersistentManager.GetProperties(objType)
+                .Concat(PersistentManager.NHibernatePersistentManager.GetIdProperties(objType)).ToList();
 
                 foreach (string propertyName in propertyNames)
                 {
                     Attributes attrributeData = AttributesCache.GetAttributeInfoByName(objType.FullName, propertyName);
                     if (attrributeData.sqlType == null)
                     {
-                        attrributeData.sqlType = PersistentManager.PersistentManager.GetSqlTypeForProperty(objType, propertyName);
+                        attrributeData.sqlType = PersistentManager.NHibernatePersistentManager.GetSqlTypeForProperty(objType, propertyName);
                         // Only attributes with a non-zero id are cached, so ad-hoc properties do
                         // not fill the cache.
                         if (attrributeData.attributeId != 0) //Not cache non data model attributes.
@@ -3242,13 +3242,13 @@ namespace Zalmevan.ProductCore.Persistence
 
         public static bool BulkStreamWriter(string filepath, string tableName, Type tableType)
         {
-            tableName = PersistentManager.PersistentManager.GetTableName(tableType);
+            tableName = PersistentManager.NHibernatePersistentManager.GetTableName(tableType);
             char delimiter = '\x07';
             try
             {
-                using (ISession session = PersistentManager.PersistentManager.GetSessionFactory().OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
                 {
-                    var persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
+                    var persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
 
                     var session_conn = (NpgsqlConnection)session.Connection;
 
@@ -3275,14 +3275,14 @@ namespace Zalmevan.ProductCore.Persistence
             try
             {
                 char delimiter = '\x07';
-                var tableName = PersistentManager.PersistentManager.GetTableName(tableType);
+                var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(tableType);
 
                 // A per-call random name keeps concurrent imports from sharing a staging table. A
                 // TEMP table disappears with the connection.
                 var tempTableName = $"staging_{Guid.NewGuid():N}";
-                var idProps = PersistentManager.PersistentManager.GetIdProperties(tableType).ToList();
+                var idProps = PersistentManager.NHibernatePersistentManager.GetIdProperties(tableType).ToList();
                 idProps = idProps.Select(x => StringUtil.CamelCaseToUnderscroreCase(x)).ToList();
-                var properties = PersistentManager.PersistentManager.GetProperties(tableType).ToList();
+                var properties = PersistentManager.NHibernatePersistentManager.GetProperties(tableType).ToList();
                 properties = properties.Select(x => StringUtil.CamelCaseToUnderscroreCase(x)).ToList();
                 // Union puts ordinary properties first and removes any name that is both an id and
                 // a property.
@@ -3303,7 +3303,7 @@ namespace Zalmevan.ProductCore.Persistence
 
                 using (ISession session = GetSession())
                 {
-                    var persister = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
+                    var persister = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(tableType) as AbstractEntityPersister;
                     var session_conn = (NpgsqlConnection)session.Connection;
                     var queryString = $@"
                                 CREATE TEMP TABLE {tempTableName} AS

@@ -32,7 +32,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 using (var session = DBService.GetSession(checkCache:false))
                 {
-                     var entityMetadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
+                     var entityMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
                     // The statement is built even when the metadata is null, but it only runs
                     // inside the non-null branch.
                     string sql = $"alter table {entityMetadata?.TableName}";
@@ -92,7 +92,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 using (var session = DBService.GetSession(checkCache: false))
                 {
-                    var entityMetadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
+                    var entityMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
                     var columnName = propertyName.CamelCaseToUnderscroreCase();
 
 
@@ -144,7 +144,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 using (var session = DBService.GetSession(checkCache: false))
                 {
-                    var entityMetadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
+                    var entityMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
 
                     if (entityMetadata != null)
                     {
@@ -298,7 +298,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 using (var session = DBService.GetSession(checkCache: false))
                 {
-                    var entityMetadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
+                    var entityMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
                     string tableName = entityMetadata.TableName;
                     var response = session.CreateSQLQuery("alter table " + tableName + " rename column " + oldName + " to " + newName)
                         .ExecuteUpdate();
@@ -320,7 +320,7 @@ namespace Zalmevan.ProductCore.Persistence
             {
                 using (var session = DBService.GetSession(checkCache: false))
                 {
-                    var entityMetadata = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
+                    var entityMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType) as AbstractEntityPersister;
                     string tableName = entityMetadata.TableName;
                     var response = session.CreateSQLQuery("alter table " + tableName + " drop column if exists " + columnName)
                         .ExecuteUpdate();
@@ -397,7 +397,7 @@ namespace Zalmevan.ProductCore.Persistence
         public static bool EnsureJsonbColumnForProperty(Type entityType, string jsonPropertyName)
         {
             var entityMetadata =
-                PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType)
+                PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType)
                     as AbstractEntityPersister;
 
             if (entityMetadata == null)
@@ -460,7 +460,7 @@ namespace Zalmevan.ProductCore.Persistence
                 }
 
                 var entityMetadata =
-                    PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType)
+                    PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType)
                         as AbstractEntityPersister;
                 // entityMetadata is assumed to be non-null here, because
                 // EnsureJsonbColumnForProperty already returned false when there was no mapping.
@@ -758,7 +758,7 @@ namespace Zalmevan.ProductCore.Persistence
 
                 // entityMetadata is looked up here but not used afterwards.
                 var entityMetadata =
-                    PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(tableName)
+                    PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(tableName)
                         as AbstractEntityPersister;
                 
                 using (var session = DBService.GetSession(checkCache: false))
@@ -890,7 +890,7 @@ namespace Zalmevan.ProductCore.Persistence
                 {
                     foreach (var type in types)
                     {
-                        string tableName = PersistentManager.PersistentManager.GetTableName(type).ToLower();
+                        string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(type).ToLower();
                         Dictionary<string, string> typesToChange = new Dictionary<string, string>();
                         // Every column whose maximum length is 255 becomes text. Columns are keyed
                         // by their database name and pass through the underscore-case conversion

@@ -38,7 +38,7 @@ namespace Zalmevan.ProductCore.Persistence
         private static int sessionFactoryErrorCount;
         private ISessionFactory sessionFactory;
         private static int sessionFactoryReinitializeStep = 5;
-        public static ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract.INHibernatePersistentManager PersistentManager { get; set; }
+        public static ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract.INHibernatePersistentManager NHibernatePersistentManager { get; set; }
 
         public static bool updateSchemaIsOnError = false;
 
@@ -50,7 +50,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         public static void RegisterPersistentManager(ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract.INHibernatePersistentManager nHibernatePersistentManager)
         {
-            PersistentManager = nHibernatePersistentManager;
+            NHibernatePersistentManager = nHibernatePersistentManager;
         }
 
         private static int connectionTimeout = 300;
@@ -618,15 +618,15 @@ namespace Zalmevan.ProductCore.Persistence
             UpdateLoadProgress("Initializing Data Analytics Engine...");
             Zalmevan.ProductCore.AutomatedDataCollection.LocalUtil.StartUpInit();
 
-            PersistentManager.PersistentManager.Initialize(PluginManager.LoadedAssemblies);
+            PersistentManager.NHibernatePersistentManager.Initialize(PluginManager.LoadedAssemblies);
             try
             {
                 // In development mode the schema is updated on every start, not only after a
                 // patch.
-                if (AppConfig.IsDevMode) PersistentManager.PersistentManager.UpdateSchema();
+                if (AppConfig.IsDevMode) PersistentManager.NHibernatePersistentManager.UpdateSchema();
                 // A null factory after initialization marks the database service as on error for
                 // the rest of startup.
-                DBService.isOnError = PersistentManager.PersistentManager.GetSessionFactory() == null;
+                DBService.isOnError = PersistentManager.NHibernatePersistentManager.GetSessionFactory() == null;
 
                 if (AppConfig.HasConfig("tenantRegionSubScope"))
                 {
@@ -662,7 +662,7 @@ namespace Zalmevan.ProductCore.Persistence
             // the tables are exported.
             OnApplicationStart();
             UpdateLoadProgress("Creating Data Classifiers...");
-            PersistentManager.PersistentManager.CreateTables();
+            PersistentManager.NHibernatePersistentManager.CreateTables();
         }
 
         public override void DailyMaintenance()

@@ -83,7 +83,7 @@ namespace Zalmevan.ProductCore.Persistence
                 {
                     return failedViewList;
                 }
-                var tableName = PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModelName));
+                var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModelName));
                 if (softCreationMode)
                 {
                     // In soft mode an existing view counts as done, and its parents are not
@@ -162,9 +162,9 @@ namespace Zalmevan.ProductCore.Persistence
                     //Added to ensure all table's views are dropped first.
                     Zalmevan.Common.Utils.ExceptionUtil.Try(() =>
                     {
-                        DBService.CascadeDropTable(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
-                        DBService.CascadeDropView(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
-                        DBService.CascadDropMaterilaizedView(PersistentManager.PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
+                        DBService.CascadeDropTable(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
+                        DBService.CascadeDropView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
+                        DBService.CascadDropMaterilaizedView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewPersistentModel)));
                     });
                 }
             }

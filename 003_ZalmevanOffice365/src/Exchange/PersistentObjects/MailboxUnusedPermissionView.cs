@@ -118,7 +118,7 @@ public class MailboxUnusedPermissionViewMap : ClassMapping<MailboxUnusedPermissi
                                 OR {1}.effective_access_rights & 64 = 64 
                                 OR {1}.effective_access_rights & 128 = 128 ) 
                                 and {1}.partition_id_exchange_user_view = {3} and {1}.partition_id_mailbox_permission_one_to_one = {4}"
-                                .FormatWith(viewName, MailboxPermissionOneToOneViewMap.viewName, PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType("DynamicallyCreatedClasses.EmailAuditPermissionUsageAgg", true)), PartitionRecordManager.GetUpdatedPartitionId<ExchangeUserView>(), PartitionRecordManager.GetUpdatedPartitionId<MailboxPermissionOneToOne>());
+                                .FormatWith(viewName, MailboxPermissionOneToOneViewMap.viewName, PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType("DynamicallyCreatedClasses.EmailAuditPermissionUsageAgg", true)), PartitionRecordManager.GetUpdatedPartitionId<ExchangeUserView>(), PartitionRecordManager.GetUpdatedPartitionId<MailboxPermissionOneToOne>());
 
                 // DDL runs through a plain SQL query; nothing is returned, only the update
                 // executed.

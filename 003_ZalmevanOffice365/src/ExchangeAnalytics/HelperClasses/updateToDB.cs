@@ -94,7 +94,7 @@ public class updateToDb
         // Any loaded assembly is enough for DotNetUtil.LoadType to find the type by name.
         var assembly = PluginManager.LoadedAssemblies.First(); // Enough to pass at least 1 assembly.
         var type = DotNetUtil.LoadType(assembly, ClassName);
-        var Properties = PersistentManager.PersistentManager.GetProperties(type);
+        var Properties = PersistentManager.NHibernatePersistentManager.GetProperties(type);
         var Id = GetIdProperties(type);
 
         string[] ids = new string[Properties.Length + Id.Length];
@@ -105,7 +105,7 @@ public class updateToDb
     }
     public static string[] GetIdProperties(System.Type type)
     {
-        var classMetadata = (AbstractEntityPersister)PersistentManager.GetSessionFactory().GetClassMetadata(type);
+        var classMetadata = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
 
         // A single identifier property is returned when it has a name; otherwise the identifier is
         // taken as composite and its component property names are returned.

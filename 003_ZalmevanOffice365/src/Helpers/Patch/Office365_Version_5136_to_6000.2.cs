@@ -326,7 +326,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                             string TEMP = "tempid";
                             // The swap is gated on the tenantid type, so a table that was already
                             // swapped or never needed it is left alone.
-                            var TENTUPPER = DbPatchHelper.CheckColumnType(PersistentManager.GetTableName(entityType).ToLower(), TENT, new List<string> { "uuid" });
+                            var TENTUPPER = DbPatchHelper.CheckColumnType(PersistentManager.NHibernatePersistentManager.GetTableName(entityType).ToLower(), TENT, new List<string> { "uuid" });
 
                             if (TENTUPPER)
                             {
@@ -372,7 +372,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
         public static bool UpdateSchema()
         {
-            PersistentManager.UpdateSchema();
+            PersistentManager.NHibernatePersistentManager.UpdateSchema();
             return true;
         }
 
@@ -527,7 +527,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // current mappings, so their data is lost.
                 DBService.DropTable("productcore_version_manager");
                 DBService.DropTable("productcore_delegation_intra_source_role");
-                PersistentManager.UpdateSchema();  
+                PersistentManager.NHibernatePersistentManager.UpdateSchema();  
                 return true;
             }
             catch (Exception e)
@@ -594,7 +594,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             {
                 // The table is rebuilt empty by UpdateSchema from the current mapping.
                 DBService.DropTable("productcore_delegation_configuration_profile_delegation");
-                PersistentManager.UpdateSchema();  
+                PersistentManager.NHibernatePersistentManager.UpdateSchema();  
                 return true;
             }
             catch (Exception)

@@ -33,7 +33,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         {
             try
             {
-                var tableName = PersistentManager.GetTableName(typeof(ManagementProfileDetail));
+                var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(ManagementProfileDetail));
 
                 var primaryKeys = DbPatchHelper.GetPrimaryKeyColumns(tableName);
                 var profileType = StringUtil.CamelCaseToUnderscroreCase(nameof(ManagementProfileDetail.profileType));
@@ -135,7 +135,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 {
                     DBService.DropView(AllTenantsViewMap.viewName);
 
-                    var tenantTableName = PersistentManager.GetTableName(typeof(TenantInfo)).ToLower();
+                    var tenantTableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(TenantInfo)).ToLower();
 
                     // Returns early when neither the underscore TenantGuid column nor the
                     // lowercase TenantId column exists. The view dropped above is still recreated

@@ -555,7 +555,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
                 // Recreates the dropped tables from the current mappings. The in-memory board
                 // cache is then reset so stale boards are not served.
-                Zalmevan.ProductCore.Persistence.PersistentManager.PersistentManager.UpdateSchema();
+                Zalmevan.ProductCore.Persistence.PersistentManager.NHibernatePersistentManager.UpdateSchema();
                 ReportBoard.BoardTableCache = new Dictionary<int, Dictionary<int, Board>>();
                 return true;
             }

@@ -203,7 +203,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         {
             try
             {
-                string groupsDetailstableName = PersistentManager.PersistentManager.GetTableName(typeof(GroupsDetails));
+                string groupsDetailstableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(GroupsDetails));
 
                 List<string> columnNames = DbPatchHelper.GetPrimaryKeyColumns(groupsDetailstableName);
                 if (columnNames.Contains("partition_id".ToLower()))

@@ -92,7 +92,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                     }
                 }
             }
-            PersistentManager.UpdateSchema();
+            PersistentManager.NHibernatePersistentManager.UpdateSchema();
             return true;
         }
 
@@ -115,7 +115,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // Cascade also removes dependent views, so the schema is updated first and the
             // detailed view is recreated afterwards.
             DBService.CascadeDropTable("productcore_notifier_template");
-            PersistentManager.UpdateSchema();
+            PersistentManager.NHibernatePersistentManager.UpdateSchema();
             NotificationDetailedViewMap.CreateView();
             return true;
         }

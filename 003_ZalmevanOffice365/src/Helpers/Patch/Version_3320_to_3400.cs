@@ -305,7 +305,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             DBService.DeleteTableData(typeof(SubscriptionToUser));
             DBService.DropTable(LicenseAssignedMap.tableName);
 
-            PersistentManager.UpdateSchema();
+            PersistentManager.NHibernatePersistentManager.UpdateSchema();
 
             var projectionList = NHibernate.Criterion.Projections.ProjectionList()
               .Add(NHibernate.Criterion.Projections.Property("objectId"))

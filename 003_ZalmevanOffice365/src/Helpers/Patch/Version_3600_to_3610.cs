@@ -111,7 +111,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 {
                     // The schema update must come first so the HasDonePostDataCollectionJob column
                     // exists before its default is set and the HQL update uses it.
-                    PersistentManager.PersistentManager.UpdateSchema();
+                    PersistentManager.NHibernatePersistentManager.UpdateSchema();
                     DbPatchHelper.UpdateDefaultValueForColumn(typeof(Mailbox), "HasDonePostDataCollectionJob", false);
 
                     using (ISession session = DBService.GetSession())

@@ -200,7 +200,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // The table is dropped and then recreated from the current mappings by
                 // UpdateSchema, so any rows in it are lost.
                 DBService.DropTable("office365_tenant_info");
-                PersistentManager.PersistentManager.UpdateSchema();
+                PersistentManager.NHibernatePersistentManager.UpdateSchema();
                 // Appending a timestamp gives the tracker a new id, so every named task counts as
                 // pending again and the whole patch reruns while the 4000DbPatch flag is set.
                 patchId = "Patch-4.0.0.0-" + DateTime.Now.ToString("O");
@@ -938,7 +938,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             {
                 using (ISession session = DBService.GetSession())
                 {
-                    AbstractEntityPersister aep = (AbstractEntityPersister)PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(entityType);
+                    AbstractEntityPersister aep = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityType);
                     // There is no WHERE clause, so every row gets the value. Here that means every
                     // profiled attribute row is marked as config type 10.
                     var strQuery = $"update {aep.TableName} set {columnName}={columnValue}";
@@ -970,7 +970,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
                 using (ISession session = DBService.GetSession())
                 {
-                    AbstractEntityPersister aep = (AbstractEntityPersister)PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(ScheduledReportInfo));
+                    AbstractEntityPersister aep = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(ScheduledReportInfo));
                     var strQuery = $"select id,report_ids,filter from {aep.TableName}";
 
                     var result = session.CreateSQLQuery(strQuery).List<object>();

@@ -194,7 +194,7 @@ public class Version_5001_to_5002
 
             Log.Info("Exchange User View is Dropped..");
             // Update properties from xml to db
-            PersistentManager.UpdateSchema();
+            PersistentManager.NHibernatePersistentManager.UpdateSchema();
             // Recreate the exchange materialized view
             CacheManager.Put("exchange-materialized-view-created", false);
             ExchangeUserViewMap.CreateView();

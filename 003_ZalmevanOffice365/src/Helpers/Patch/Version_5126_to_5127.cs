@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 Log.Info("Updating AggregatedEmailDataWithUserDetail view...");
                 // The schema is updated before the view is created, so the view can rely on the
                 // current tables.
-                PersistentManager.UpdateSchema();
+                PersistentManager.NHibernatePersistentManager.UpdateSchema();
                 AggregatedEmailDataWithUserDetailMap.CreateView();
                 Log.Info("Updated AggregatedEmailDataWithUserDetail view Successfully...");
                 return true;

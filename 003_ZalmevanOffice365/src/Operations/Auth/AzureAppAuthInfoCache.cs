@@ -34,7 +34,7 @@ namespace Zalmevan.Office365.Operations.Auth
                 // again.
                 Items = new HashSet<AzureAppAuthInfo>();
                 Log.Info("Initializing AzureAppAuthInfoCache...");
-                if (!PersistentManager.PersistentManager.IsActive)
+                if (!PersistentManager.NHibernatePersistentManager.IsActive)
                 {
                     Log.Info("PersistentManager Not Yet Prepared");
                     return;

@@ -151,7 +151,7 @@ namespace Zalmevan.Office365.Operations.Auth
                 // later call can retry. Load errors set the flag neither.
                 if (!hasClientAppsLoaded)
                 {
-                    if (!PersistentManager.PersistentManager.IsActive)
+                    if (!PersistentManager.NHibernatePersistentManager.IsActive)
                     {
                         Log.Info("PersistentManager Not Yet Prepared");
                         return;

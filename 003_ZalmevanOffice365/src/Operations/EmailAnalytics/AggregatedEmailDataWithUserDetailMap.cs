@@ -21,7 +21,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
         /// Resolved once when the type is first used; CreateView uses this same name, so the
         /// mapping and the created view stay in step.
         /// </summary>
-        public static string viewName = PersistentManager.GetTableNameFormat("office365", typeof(AggregatedEmailDataWithUserDetail));
+        public static string viewName = PersistentManager.NHibernatePersistentManager.GetTableNameFormat("office365", typeof(AggregatedEmailDataWithUserDetail));
         public AggregatedEmailDataWithUserDetailMap() {
             this.Table(viewName);
             // The schema tool must not create or alter this object, because CreateView builds it

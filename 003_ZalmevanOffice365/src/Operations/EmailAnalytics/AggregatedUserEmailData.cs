@@ -60,7 +60,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
         /// The user-details view selects from this table by name, so renaming it also changes that
         /// view.
         /// </summary>
-        public static string tableName = PersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailData));
+        public static string tableName = PersistentManager.NHibernatePersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailData));
         public AggregatedUserEmailDataMap()
         {
             this.Table(tableName);

@@ -83,7 +83,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
     /// </summary>
     public class AggregatedUserEmailDataWithGroupDetailMap
     {
-        public static string viewName = PersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailDataWithGroupDetail));
+        public static string viewName = PersistentManager.NHibernatePersistentManager.GetTableNameFormat("office365", typeof(AggregatedUserEmailDataWithGroupDetail));
 
         /// <summary>
         /// Always reports success without running any SQL.

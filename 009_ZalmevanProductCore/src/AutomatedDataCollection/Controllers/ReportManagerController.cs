@@ -101,8 +101,8 @@ public class ReportManagerController : ControllerBase
     {
         var type = ReportConfigCache.GetPersistentModelType(persistentModelName);
         string[] normalProperDetails =
-            PersistentManager.GetProperties(type);
-        string[] iddProperDetails = PersistentManager.GetIdProperties(type);
+            PersistentManager.NHibernatePersistentManager.GetProperties(type);
+        string[] iddProperDetails = PersistentManager.NHibernatePersistentManager.GetIdProperties(type);
 
         var result = new string[normalProperDetails.Length + iddProperDetails.Length];
         normalProperDetails.CopyTo(result, 0);
@@ -143,7 +143,7 @@ public class ReportManagerController : ControllerBase
     {
         try
         {
-            LocalUtil.PrintUpdateSchemaGeneratedQueries(PersistentManager.GetConfiguration());
+            LocalUtil.PrintUpdateSchemaGeneratedQueries(PersistentManager.NHibernatePersistentManager.GetConfiguration());
         }
         catch (Exception e)
         {
@@ -435,7 +435,7 @@ public class ReportManagerController : ControllerBase
             }
         }
 
-        PersistentManager.Initialize(PluginManager.LoadedAssemblies);
+        PersistentManager.NHibernatePersistentManager.Initialize(PluginManager.LoadedAssemblies);
 
         foreach (var (reportId, persitentName) in successMergedReports)
         {
@@ -998,9 +998,9 @@ public class ReportManagerController : ControllerBase
                                            t.BaseType.Name == "JoinedSubclassMapping`1") && t.BaseType.IsGenericType)
                     {
                         if (!DBService.DropView(
-                                PersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0])))
+                                PersistentManager.NHibernatePersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0])))
                             DBService.DropTable(
-                                PersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0]));
+                                PersistentManager.NHibernatePersistentManager.GetTableName(t.BaseType.GenericTypeArguments[0]));
                     }
                 }
             }

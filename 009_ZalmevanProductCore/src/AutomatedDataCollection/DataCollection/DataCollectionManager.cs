@@ -368,9 +368,9 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
             if (deleteDBTablesAndViews)
             {
-                DBService.DropView(PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelOfViews)));
-                DBService.DropTable(PersistentManager.GetTableName(outputType));
-                DBService.DropTable(PersistentManager.GetTableName(inputType));
+                DBService.DropView(PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelOfViews)));
+                DBService.DropTable(PersistentManager.NHibernatePersistentManager.GetTableName(outputType));
+                DBService.DropTable(PersistentManager.NHibernatePersistentManager.GetTableName(inputType));
             }
         }
 
@@ -574,7 +574,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
                         // The session factory is rebuilt after both tables are compiled and before
                         // the view is created, so the new types are mapped.
-                        PersistentManager.InitializeSessionFactory(true);
+                        PersistentManager.NHibernatePersistentManager.InitializeSessionFactory(true);
 
                         dataCollectionManager.ViewDPMCreation(new List<string>() { WorkflowProfile.GetOutputDPM(workflowProfile.profileId), WorkflowProfile.GetInputDPM(workflowProfile.profileId), typeof(ManagementSubTask).FullName!, typeof(JobScheduleInfo).FullName! });
                     }

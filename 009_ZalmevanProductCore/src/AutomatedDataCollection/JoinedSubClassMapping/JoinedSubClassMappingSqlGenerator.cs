@@ -76,19 +76,19 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
             if (joinedSubClassViewsByClassName.ContainsKey(type.FullName))
                 return;
 
-            NHibernate.ISessionFactory sf = PersistentManager.GetSessionFactory();
+            NHibernate.ISessionFactory sf = PersistentManager.NHibernatePersistentManager.GetSessionFactory();
             NHibernate.Persister.Entity.IEntityPersister persister = sf.GetClassMetadata(type) as NHibernate.Persister.Entity.IEntityPersister;
 
             System.Type baseType = persister.EntityMetamodel.SuperclassType;
             if (joinedSubClassMappingPersistentModel.Contains(baseType.FullName) && !joinedSubClassViewsByClassName.ContainsKey(baseType.FullName))
                 CreateView(baseType);
-            string[] baseTypeIdPropNames = PersistentManager.GetIdProperties(type);
-            string[] typeIdPropNames = PersistentManager.GetIdProperties(baseType);
+            string[] baseTypeIdPropNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(type);
+            string[] typeIdPropNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(baseType);
 
-            string typeTableName = PersistentManager.GetTableName(type);
+            string typeTableName = PersistentManager.NHibernatePersistentManager.GetTableName(type);
             // A parent with a view is joined through it, so inherited columns from the whole chain
             // are reachable.
-            string baseTypeSqlName = joinedSubClassViewsByClassName.ContainsKey(baseType.FullName) ? joinedSubClassViewsByClassName[baseType.FullName] :PersistentManager.GetTableName(baseType);
+            string baseTypeSqlName = joinedSubClassViewsByClassName.ContainsKey(baseType.FullName) ? joinedSubClassViewsByClassName[baseType.FullName] :PersistentManager.NHibernatePersistentManager.GetTableName(baseType);
 
             ViewInfo viewInfo = new ViewInfo();
             viewInfo.baseTableName = typeTableName;
@@ -98,9 +98,9 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
             viewInfo.secondaryPersistetModelJoinTypes[baseTypeSqlName] = SqlJoinsEnum.innerJoin;
 
 
-            NHibernate.Persister.Entity.AbstractEntityPersister persister1 = (NHibernate.Persister.Entity.AbstractEntityPersister)(PersistentManager.GetSessionFactory()).GetClassMetadata(type);
+            NHibernate.Persister.Entity.AbstractEntityPersister persister1 = (NHibernate.Persister.Entity.AbstractEntityPersister)(PersistentManager.NHibernatePersistentManager.GetSessionFactory()).GetClassMetadata(type);
             int i = 0;
-            foreach (string propertyName in PersistentManager.GetProperties(type))
+            foreach (string propertyName in PersistentManager.NHibernatePersistentManager.GetProperties(type))
             {
                 string columnName = "";
                 // The persister's subclass property index follows the same order as GetProperties,
@@ -121,7 +121,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.JoinedSubClassMapping
 
             i = 0;
 
-            foreach (string idPropertyName in PersistentManager.GetIdProperties(type))
+            foreach (string idPropertyName in PersistentManager.NHibernatePersistentManager.GetIdProperties(type))
             {
                 bool ignoreCase = LocalUtil.IsString(type.FullName, idPropertyName);
 

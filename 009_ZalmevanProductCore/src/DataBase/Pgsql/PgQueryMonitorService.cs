@@ -111,7 +111,7 @@ public class PgQueryMonitorService
 			try
 			{
 				DateTime now = DateTime.UtcNow;
-				int      timeout = PersistentManager.PersistentManager.GetConnectionTimeout();
+				int      timeout = PersistentManager.NHibernatePersistentManager.GetConnectionTimeout();
 				List<PgStatActivity> result = PgsqlStatsRetriever.GetStatActivity();
 				foreach (var activityEntry in result)
 				{

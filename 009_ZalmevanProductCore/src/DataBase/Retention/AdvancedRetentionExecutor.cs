@@ -145,7 +145,7 @@ WHERE
             }
             // Drop constraint which are dependent on that table           
 
-            DBService.RebuildViewsOnTable(childs.Select(item => TypeUtil.GetType(Zalmevan.ProductCore.Persistence.PersistentManager.PersistentManager.GetClassForTableName(item.tableName))).ToList(), () => 
+            DBService.RebuildViewsOnTable(childs.Select(item => TypeUtil.GetType(Zalmevan.ProductCore.Persistence.PersistentManager.NHibernatePersistentManager.GetClassForTableName(item.tableName))).ToList(), () => 
             {
                 // Creating temporary table
                 foreach (var child in childs)

@@ -301,7 +301,7 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                         DBService.Insert(retentionStat, saveFlush:false);
                         // Reads the ID back from the sequence, since the insert is not flushed.
                         // Another insert in between could return a different ID.
-                        retentionStat.Id = PersistentManager.PersistentManager.GetLatestSequenceValue(typeof(RetentionOperationHistory), "Id");
+                        retentionStat.Id = PersistentManager.NHibernatePersistentManager.GetLatestSequenceValue(typeof(RetentionOperationHistory), "Id");
                         RetentionStatsCache[configId] = retentionStat;
                         deletedRecords = ClearPostRetentionData(tableColsMap, config.RetentionDays, config.DaysPerDeletionBatch);
                     }

@@ -262,8 +262,8 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
 
             foreach (var monitoringEntity in MonitoringEntity.Types.Values)
             {
-                var idPropertyNames = PersistentManager.GetIdProperties(monitoringEntity);
-                var propertyNames = PersistentManager.GetProperties(monitoringEntity);
+                var idPropertyNames = PersistentManager.NHibernatePersistentManager.GetIdProperties(monitoringEntity);
+                var propertyNames = PersistentManager.NHibernatePersistentManager.GetProperties(monitoringEntity);
 
                 // Assert: id properties count
                 if (idPropertyNames.Count() != GetIdProperties(monitoringEntity).Count())

@@ -32,6 +32,7 @@ using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Essentials.Caching;
 using System.Linq.Expressions;
 using Expression = System.Linq.Expressions.Expression;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Entity.Tracking
 {

@@ -33,6 +33,7 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using NHibernate.Criterion;
 using ConfigurationProfileType = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 #endregion
 

@@ -4,6 +4,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.Configurations;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Essentials.Caching
 {

@@ -472,8 +472,8 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
             // A type can be saved only if "id" is mapped, either as an identifier or as a plain
             // column.
-            bool idPropertyFound = PersistentManager.PersistentManager.GetIdProperties(type).Contains("id");
-            bool normalPropertyId = PersistentManager.PersistentManager.GetProperties(type).Contains("id");
+            bool idPropertyFound = PersistentManager.NHibernatePersistentManager.GetIdProperties(type).Contains("id");
+            bool normalPropertyId = PersistentManager.NHibernatePersistentManager.GetProperties(type).Contains("id");
             if (!idPropertyFound && !normalPropertyId)
             {
                 Log.Error($"The record is not saved as the ID column is not preserved in the SQL table. {type}");

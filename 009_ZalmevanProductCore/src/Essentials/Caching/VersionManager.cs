@@ -32,7 +32,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
             try
             {
-                AbstractEntityPersister persiter = (AbstractEntityPersister)PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(T));
+                AbstractEntityPersister persiter = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(T));
 
                 bool HasCascades = persiter.HasCascades;
 

@@ -369,7 +369,7 @@ public class CommonService
             DBService.DropTable(EssentialsParams.GetTableName<DataSource>());
             DBService.DropTable(EssentialsParams.GetTableName<ProductUser>());
             // Recreates the dropped tables from the current mappings.
-            PersistentManager.PersistentManager.UpdateSchema();
+            PersistentManager.NHibernatePersistentManager.UpdateSchema();
 
         }
         catch (Exception ex) { Log.Exception(ex); }
@@ -425,7 +425,7 @@ public class CommonService
         if (IdenticalTypes.Contains(type.FullName!))
             return false;
         // Only sources mapped by NHibernate can be fetched from the database.
-        if (PersistentManager.PersistentManager
+        if (PersistentManager.NHibernatePersistentManager
                 .GetSessionFactory()
                 .GetClassMetadata(type) is { })
         {

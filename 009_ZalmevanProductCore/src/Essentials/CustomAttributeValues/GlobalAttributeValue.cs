@@ -244,8 +244,8 @@ namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
             Type globalType = ReportConfigCache.GetPersistentModelType(globalPersistantModel);
             Type localType = ReportConfigCache.GetPersistentModelType(persistantModel);
 
-            string[] globalPrimaryKeys = PersistentManager.GetIdProperties(globalType);
-            string[] localPrimaryKeys = PersistentManager.GetIdProperties(localType);
+            string[] globalPrimaryKeys = PersistentManager.NHibernatePersistentManager.GetIdProperties(globalType);
+            string[] localPrimaryKeys = PersistentManager.NHibernatePersistentManager.GetIdProperties(localType);
 
             List<string> globalKeysList = new List<string>();
 
@@ -429,7 +429,7 @@ namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
                 // attribute count as a non-key column.
                 string attributeName = attributes.attributeName;
                 Type clazz = ReportConfigCache.GetPersistentModelType(persistentModel);
-                string[] identityProperties = PersistentManager.GetIdProperties(clazz);
+                string[] identityProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(clazz);
                 bool temp = identityProperties.Contains(attributeName);
                 return temp;
 

@@ -17,7 +17,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Zalmevan.ProductCore.Essentials.Delegation.DelegationManager;
 using static Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager;
-using static Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
+using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 namespace Zalmevan.ProductCore.Essentials.Delegation
 {
     public class ConfigurationProfileDelegation

@@ -882,7 +882,7 @@ namespace Zalmevan.ProductCore.Essentials.MigrationHandler
                                         string tablename = propertyDetailsObj.matchingColumnName.Split('.')[0];
                                         int attributeId = 0;
 
-                                        string clazz = PersistentManager.GetClassForTableName(tablename);
+                                        string clazz = PersistentManager.NHibernatePersistentManager.GetClassForTableName(tablename);
                                         // Tables without an NHibernate mapping are resolved first
                                         // through the cached joined-subclass view names, then
                                         // through the static table-to-class map. clazz may still

@@ -20,7 +20,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using MaxMind.Db;
 using File = System.IO.File;
-using IPersistentManagerNH = Zalmevan.ProductCore.Persistence.PersistentManager.PersistentManager;
+using IPersistentManagerNH = Zalmevan.ProductCore.Persistence.PersistentManager.NHibernatePersistentManager;
 using System.Threading;
 using System.Threading.Tasks;
 using NHibernate.Criterion;

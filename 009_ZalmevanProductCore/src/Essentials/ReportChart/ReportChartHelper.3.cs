@@ -453,8 +453,8 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 var query = DBService.GetSession().CreateSQLQuery(querySql);
                 if (config.conditionClause != null)
                     query.setPrameters(config.parameters!, "p{0}");
-                var idProperties = PersistentManager.GetIdProperties(typeof(T));
-                var properties = PersistentManager.GetProperties(typeof(T));
+                var idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
+                var properties = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T));
                 var j = 0;
                 // Scalars are registered by position using aliases y0_, y1_ and so on, which are
                 // meant to match the column aliases in the generated SQL. A projected property
@@ -466,7 +466,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     var aliasNameinQuery = $"y{j++}_";
                     if ((idProperties.Concat(properties).Contains(eachColumnsInOrder)))
                     {
-                        var propertyType = PersistentManager.GetPropertyType(typeof(T), (String)eachColumnsInOrder);
+                        var propertyType = PersistentManager.NHibernatePersistentManager.GetPropertyType(typeof(T), (String)eachColumnsInOrder);
                         if (propertyType is NHibernate.Type.CustomType propertyType2)
                         {
                             if (propertyType2.UserType is BitArrayUserType)

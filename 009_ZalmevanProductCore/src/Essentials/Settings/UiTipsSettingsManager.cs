@@ -7,7 +7,7 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Newtonsoft.Json.Linq;
-using static Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
+using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Essentials.Settings
 {

@@ -733,7 +733,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		{
 			try
 			{
-				string tableName = PersistentManager.PersistentManager.GetTableName(typeof(Account));
+				string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(Account));
 				// An Account key already on objectid means the step has run, so it returns at
 				// once.
 				if (DbPatchHelper.GetPrimaryKeyColumns(tableName).Contains("objectId".ToLower())) return true;
@@ -744,7 +744,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					SequenceIdGenerator.SetCustom<Account>(session.CreateSQLQuery($"SELECT last_value FROM {tableName}_{nameof(Account.id).ToLower()}_seq").List<long>()[0]);
 				}
 
-				var commonSettingsModelsTable = PersistentManager.PersistentManager.GetTableName(typeof(ProductUser));
+				var commonSettingsModelsTable = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(ProductUser));
 
 				var dropPreviousObjectIdSQL = $"ALTER TABLE {tableName} DROP COLUMN IF EXISTS {nameof(Account.objectId).ToLower()}";
 				// Ids whose accountStatus is true are read before any columns change. The read

@@ -742,7 +742,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
         {
             try
             {
-                string table = PersistentManager.GetTableName(typeof(ProductDriveConsumption));
+                string table = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(ProductDriveConsumption));
                 string groupColumn = "collectedDate";
                 ProductDriveConsumption item = null;
                 using (ISession session = DBService.GetSession())

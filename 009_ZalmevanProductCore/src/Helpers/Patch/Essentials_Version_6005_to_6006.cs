@@ -324,9 +324,9 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 // data stays as it is.
                 if(restoreCreator)
                 {
-                    setClauses.Add($"{nameof(DelegationProfile.createdBy)}=:createdBy");
-                    setClauses.Add($"{nameof(DelegationProfile.creationTime)}=:creationTime");
-                    setClauses.Add($"{nameof(DelegationProfile.updateTime)}=:updateTime");
+                    setClauses.Add($"{nameof(ManagementProfileInfo.createdBy)}=:createdBy");
+                    setClauses.Add($"{nameof(ManagementProfileInfo.creationTime)}=:creationTime");
+                    setClauses.Add($"{nameof(ManagementProfileInfo.updateTime)}=:updateTime");
                 }
 
                 // profileType, profileId and draftId are put into the HQL text as numbers, while
@@ -335,8 +335,8 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 // 1.
                 IQuery roleUpdateQuery = session.CreateQuery(
                     $"update {nameof(ManagementProfileInfo)} set {String.Join(", ", setClauses)} " +
-                    $"where {nameof(DelegationProfile.profileType)}={role.profileType} and {nameof(DelegationProfile.profileId)}={profileId} " +
-                    $"and {nameof(DelegationProfile.version)}=0 and {nameof(DelegationProfile.draftId)}={role.draftId}");
+                    $"where {nameof(ManagementProfileInfo.profileType)}={role.profileType} and {nameof(ManagementProfileInfo.profileId)}={profileId} " +
+                    $"and {nameof(ManagementProfileInfo.version)}=0 and {nameof(ManagementProfileInfo.draftId)}={role.draftId}");
 
                 if(restoreCreator)
                 {
@@ -356,9 +356,9 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 
                 // Bring the details along to the new version.
                 int editorDetailsUpdated = session.CreateQuery(
-                    $"update {nameof(ManagementProfileDetail)} set {nameof(DelegationProfile.version)}=1 " +
-                    $"where {nameof(DelegationProfile.profileType)}={role.profileType} and {nameof(DelegationProfile.profileId)}={profileId} " +
-                    $"and {nameof(DelegationProfile.version)}=0 and {nameof(DelegationProfile.draftId)}={role.draftId}")
+                    $"update {nameof(ManagementProfileDetail)} set {nameof(ManagementProfileInfo.version)}=1 " +
+                    $"where {nameof(ManagementProfileInfo.profileType)}={role.profileType} and {nameof(ManagementProfileInfo.profileId)}={profileId} " +
+                    $"and {nameof(ManagementProfileInfo.version)}=0 and {nameof(ManagementProfileInfo.draftId)}={role.draftId}")
                     .ExecuteUpdate();
 
                 // Resources roles skip the BoardItemsByRoles update. For every other module type,
@@ -369,9 +369,9 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 if(!isResourcesRole)
                 {
                     boardItemsByRolesUpdatedCount = session.CreateQuery(
-                        $"update {nameof(BoardItemsByRoles)} set {nameof(DelegationProfile.version)}=1 " +
-                        $"where {nameof(DelegationProfile.profileType)}={role.profileType} and {nameof(DelegationProfile.profileId)}={profileId} " +
-                        $"and {nameof(DelegationProfile.version)}=0")
+                        $"update {nameof(BoardItemsByRoles)} set {nameof(ManagementProfileInfo.version)}=1 " +
+                        $"where {nameof(ManagementProfileInfo.profileType)}={role.profileType} and {nameof(ManagementProfileInfo.profileId)}={profileId} " +
+                        $"and {nameof(ManagementProfileInfo.version)}=0")
                         .ExecuteUpdate();
                 }
 

@@ -933,7 +933,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
             {
                 IdentifierEqExpression identifierEqExpression = (IdentifierEqExpression)(object)criterionInput.criterion;
 
-                var idProperties = PersistentManager.GetIdProperties(criterionInput.criteriaTransformer.sourceClassType);
+                var idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(criterionInput.criteriaTransformer.sourceClassType);
                 var projection = typeof(IdentifierEqExpression).GetField("_projection", bindingFlags).GetValue(identifierEqExpression);
                 var value = typeof(IdentifierEqExpression).GetField("value", bindingFlags).GetValue(identifierEqExpression);
                 

@@ -209,7 +209,7 @@ public class CommonUtils
             {
                 return columnsNameWithTableNameForViewColumnName[className][attributeName];
             }
-            string viewTableAliasName = PersistentManager.GetTableName(baseViewClassType).ToLower();
+            string viewTableAliasName = PersistentManager.NHibernatePersistentManager.GetTableName(baseViewClassType).ToLower();
             var viewsAliasColumnNamesWithTableNameAndRealColumnName = MetadataCollector.viewsAliasColumnNamesWithTableNameAndRealColumnName[viewTableAliasName];
             string attributeNameInViewColumn = LocalUtil.GetActualColumnName(baseViewClassType.FullName, attributeName);
             if (viewsAliasColumnNamesWithTableNameAndRealColumnName.ContainsKey(attributeNameInViewColumn))
@@ -358,7 +358,7 @@ public class CommonUtils
         }
         else
         {
-            string tableName = PersistentManager.GetTableName(persistentClassType)?.ToLower();
+            string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(persistentClassType)?.ToLower();
             return MetadataCollector.getTableStatistics(tableName);
         }
     }

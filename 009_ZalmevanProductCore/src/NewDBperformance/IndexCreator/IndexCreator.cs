@@ -91,7 +91,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
             string indexName = guid.ToString();
             // The index name is double-quoted because a GUID contains hyphens, which are not legal
             // in an unquoted identifier.
-            string prefixString = $"Create Index {("\"" + guid.ToString() + "\"")} on{" "}{PersistentManager.GetTableName(classTypeComparer.getEntityType())} ";
+            string prefixString = $"Create Index {("\"" + guid.ToString() + "\"")} on{" "}{PersistentManager.NHibernatePersistentManager.GetTableName(classTypeComparer.getEntityType())} ";
             query = "";
             string sortColumnKeys = "(";
             foreach (KeyValuePair<string, int> keyValuePair in columnsToBeIndexed)
@@ -159,7 +159,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
                     id = guid,
                     indexName = guid.ToString(),
                     createdTime = DateTime.Now,
-                    actualTableName = PersistentManager.GetTableName(classTypeComparer.getEntityType()).ToLower(),
+                    actualTableName = PersistentManager.NHibernatePersistentManager.GetTableName(classTypeComparer.getEntityType()).ToLower(),
                     // this will be helpful to identify since the same report can have different indexes based on the different sort options user have given
                     // hence clearing all the indexes associated with one reports
                     // we can identify the associated index by searching the index data with report id from table
@@ -234,7 +234,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
         {
             StringBuilder indexQuery = new StringBuilder();
             indexQuery.Append(getPrefixIndexQuery(indexName));
-            indexQuery.Append(PersistentManager.GetTableName(entityPropertyComaparer.getEntityType()));
+            indexQuery.Append(PersistentManager.NHibernatePersistentManager.GetTableName(entityPropertyComaparer.getEntityType()));
             indexQuery.Append(getSortKeysForBtree(sortColumns));
             if (reportRules != null) indexQuery.Append(getWhereCondition(reportRules, entityPropertyComaparer));
             return indexQuery.ToString();

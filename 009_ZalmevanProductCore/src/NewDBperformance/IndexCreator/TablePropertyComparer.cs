@@ -20,14 +20,14 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
         /// </summary>
         public static (int,int, Type) getStarAnd(Type type, string propertyName = "")
         {
-            var classMetadata = PersistentManager.GetSessionFactory().GetClassMetadata(type);
+            var classMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
             var abstractPersisteter = classMetadata as NHibernate.Persister.Entity.AbstractEntityPersister;
             var entityMetamodel = abstractPersisteter.EntityMetamodel;
             var entityPersister = abstractPersisteter;
             var startIndex = 0;
             while (entityMetamodel.Superclass != null)
             {
-                var superClassMetadata = PersistentManager.GetSessionFactory().GetClassMetadata(entityMetamodel.Superclass);
+                var superClassMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(entityMetamodel.Superclass);
                 var superPersisteter = superClassMetadata as NHibernate.Persister.Entity.AbstractEntityPersister;
                
                 if (!superPersisteter.PropertyNames.Contains(propertyName))
@@ -50,7 +50,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
          
         public static string[] getPropertyNames(Type type)
         {
-            var classMetadata = PersistentManager.GetSessionFactory().GetClassMetadata(type);
+            var classMetadata = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
             return classMetadata.PropertyNames;
         }
 

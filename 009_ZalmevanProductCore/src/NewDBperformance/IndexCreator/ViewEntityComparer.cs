@@ -22,7 +22,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
         {
             loadMetadataForViews();
 
-            actualTableName = PersistentManager.GetTableName(entityType).ToLower();
+            actualTableName = PersistentManager.NHibernatePersistentManager.GetTableName(entityType).ToLower();
             // Each view column maps to an entry whose first element is the source table alias;
             // only columns from that alias are accepted later.
             uniqueTableName = viewAliasColumnDictionary[actualTableName][ConvertIntoColumnName(priorityPropertyName)][0];

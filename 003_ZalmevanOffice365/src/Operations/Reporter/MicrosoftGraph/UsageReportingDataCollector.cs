@@ -118,7 +118,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
                                 var deleteThreshold = todayDate.AddDays(-(reportSettings.validity - 2));
 
                                 var idProp =
-                                        PersistentManager.GetIdProperties(type);
+                                        PersistentManager.NHibernatePersistentManager.GetIdProperties(type);
                                 var dateProp = "reportRefreshDate";
                                 // Reports keyed by reportRefreshDate are cut on that column. All
                                 // others are cut on reportDate.

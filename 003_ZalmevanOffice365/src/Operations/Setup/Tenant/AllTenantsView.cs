@@ -78,7 +78,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
 +"                        COALESCE({1}.tenant_id, 0) AS id,\r\n"
 +"                        COALESCE({1}.tenant_friendly_name, {2}.company_name) AS friendly_name,\r\n"
 +"                        COALESCE({1}.tenant_name, {2}.domain) AS name\r\n"
-+"                        FROM {1} FULL JOIN {2} ON {1}.tenantguid = {2}.customer_guid").FormatWith(viewName, PersistentManager.GetTableName(typeof(TenantInfo)), PersistentManager.GetTableName(typeof(PartnerCenterCustomer)));
++"                        FROM {1} FULL JOIN {2} ON {1}.tenantguid = {2}.customer_guid").FormatWith(viewName, PersistentManager.NHibernatePersistentManager.GetTableName(typeof(TenantInfo)), PersistentManager.NHibernatePersistentManager.GetTableName(typeof(PartnerCenterCustomer)));
                 DBService.CreateView(typeof(AllTenantsView), createViewQuery);
                 return true;
             }

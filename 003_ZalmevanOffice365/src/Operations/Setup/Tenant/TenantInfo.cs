@@ -542,7 +542,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                                 continue;
                             }
 
-                            tableName = PersistentManager.GetTableName(key.Key);
+                            tableName = PersistentManager.NHibernatePersistentManager.GetTableName(key.Key);
                             if (tableName.IsNullOrEmpty())
                                 continue;
                             // Subclasses of product base types are skipped when the base type has
@@ -553,7 +553,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                                 // this check is added to avoid table deletion for common base classes which will be having one child class accessing it
                                 try
                                 {
-                                    if (!PersistentManager.GetTableName(key.Key.BaseType).IsNullOrEmpty())
+                                    if (!PersistentManager.NHibernatePersistentManager.GetTableName(key.Key.BaseType).IsNullOrEmpty())
                                     {
                                         // for classes which parent class table also exist we are skiping
                                         continue;
@@ -694,7 +694,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
         }
         public static bool deleteAuditData(int tenantId, int limit = 50000)
         {
-            var tableName = PersistentManager.GetTableName(typeof(AuditRecord));
+            var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(AuditRecord));
             var idcol = "Id".CamelCaseToUnderscroreCase();
             var tidcol = "TenantId".CamelCaseToUnderscroreCase();
             int returnvalue = limit;
@@ -760,7 +760,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
             {
                 // Walks every id from the latest sequence value down to 1. Any id with no tenant
                 // row is marked for audit cleanup. Nothing is marked when no tenants exist at all.
-                var tenant_id = PersistentManager.GetLatestSequenceValue(typeof(TenantInfo), "TenantId");
+                var tenant_id = PersistentManager.NHibernatePersistentManager.GetLatestSequenceValue(typeof(TenantInfo), "TenantId");
                 var AvailableTenantIDs = DBService.GetSession().QueryOver<TenantInfo>().Select(x => x.TenantId).List<int>().ToList(); ;
                 // foreach tenant check if its data is cleared.
                 while (tenant_id > 0)

@@ -11,7 +11,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Zalmevan.ProductCore.Essentials.License;
-using static Zalmevan.Common.Constants;
+using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 

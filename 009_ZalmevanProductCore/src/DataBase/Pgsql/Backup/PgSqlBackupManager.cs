@@ -64,7 +64,7 @@ public class PgsqlBackupManager : PgsqlProgressTracker
             foreach (var table in tablesList)
             {
                 //HACK: To get the table Name in NhibernatePersistentManager Format!
-                tablesToExclude.Append($" -t {PersistentManager.PersistentManager.GetTableName(table)}");
+                tablesToExclude.Append($" -t {PersistentManager.NHibernatePersistentManager.GetTableName(table)}");
             }
             tablesToInclude = tablesToExclude.ToString();
         }

@@ -35,7 +35,7 @@ public class QueryMonitor : IDisposable
         _query = query.QueryString;
         _currentSession = DBService.GetSession();
         _connection = _currentSession.Connection as NpgsqlConnection;
-        _productQueryTimeoutInSeconds = PersistentManager.GetConnectionTimeout();
+        _productQueryTimeoutInSeconds = PersistentManager.NHibernatePersistentManager.GetConnectionTimeout();
         _progressReportDelayInSeconds = 300;
     }
 

@@ -1653,7 +1653,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 {
                     primaryKeyList[objectTypeName] = new SortedList<int, int>();
                     int pos = 1;
-                    var props = PersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelType(objectTypeName, true));
+                    var props = PersistentManager.NHibernatePersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelType(objectTypeName, true));
                     foreach (string prop in props)
                     {
                         Attributes attrib = GetAttributeInfo(objectTypeName, prop);
@@ -2032,8 +2032,8 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
             foreach (var localObjectTypeName in localObjectTypeNameList)
             {
                 Dictionary<long, Attributes> map = new Dictionary<long, Attributes>();
-                HashSet<string> allAttributes = new HashSet<string>(PersistentManager.GetProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true)));
-                foreach (var idAttribute in PersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true))) //in for eg xls persistent class there is no id property. so no attributeInfo available for that
+                HashSet<string> allAttributes = new HashSet<string>(PersistentManager.NHibernatePersistentManager.GetProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true)));
+                foreach (var idAttribute in PersistentManager.NHibernatePersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true))) //in for eg xls persistent class there is no id property. so no attributeInfo available for that
                 {
                     allAttributes.Add(idAttribute);
                 }
@@ -2156,10 +2156,10 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 }
 
                 Dictionary<long, Attributes> map = new Dictionary<long, Attributes>();
-                HashSet<string> allAttributes = new HashSet<string>(PersistentManager.GetProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true)));
+                HashSet<string> allAttributes = new HashSet<string>(PersistentManager.NHibernatePersistentManager.GetProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true)));
                 // Id properties are not always listed among the mapped properties, so they are
                 // added here, or id attributes would be skipped by the allAttributes check.
-                foreach (var idAttribute in PersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true))) //in for eg xls persistent class there is no id property. so no attributeInfo available for that
+                foreach (var idAttribute in PersistentManager.NHibernatePersistentManager.GetIdProperties(ReportConfigCache.GetPersistentModelType(localObjectTypeName, true))) //in for eg xls persistent class there is no id property. so no attributeInfo available for that
                 {
                     allAttributes.Add(idAttribute);
                 }
@@ -2919,7 +2919,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 int position = 0;
                 var attributesByName = GetAttributesesByNameMap(persistentModel);
 
-                foreach (var idProperty in PersistentManager.GetIdProperties(ReportConfigCache.persistentModelTypes[persistentModel]))
+                foreach (var idProperty in PersistentManager.NHibernatePersistentManager.GetIdProperties(ReportConfigCache.persistentModelTypes[persistentModel]))
                 {
                     if (attributesByName != null && attributesByName.ContainsKey(idProperty))
                     {
@@ -2935,8 +2935,8 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 foreach (String localObjectTypeName in localObjectTypeNameList)
                 {
                     Type modelType = ReportConfigCache.GetPersistentModelType(localObjectTypeName, true);
-                    HashSet<string> persistentModelProps = new HashSet<string>(PersistentManager.GetProperties(modelType));
-                    foreach (var prop in PersistentManager.GetIdProperties(modelType))
+                    HashSet<string> persistentModelProps = new HashSet<string>(PersistentManager.NHibernatePersistentManager.GetProperties(modelType));
+                    foreach (var prop in PersistentManager.NHibernatePersistentManager.GetIdProperties(modelType))
                     {
                         persistentModelProps.Add(prop);
                     }

@@ -14,6 +14,7 @@ using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using static System.Net.Mime.MediaTypeNames;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Essentials.Delegation.GlobalFilter
 {

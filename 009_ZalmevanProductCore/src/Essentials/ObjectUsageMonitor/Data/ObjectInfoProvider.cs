@@ -15,7 +15,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Data
         public static HashSet<PropertyInfo> GetObjectIdsPropertyInfo(Type type)
         {
             HashSet<PropertyInfo> propertyInfos = new HashSet<PropertyInfo>();
-            var ids = PersistentManager.GetIdProperties(type);
+            var ids = PersistentManager.NHibernatePersistentManager.GetIdProperties(type);
             if (ids != null)
             {
                 foreach (var id in ids)

@@ -451,7 +451,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                     {
                        continue;
                     }
-                    string tableName = PersistentManager.GetTableName(objectModelType);
+                    string tableName = PersistentManager.NHibernatePersistentManager.GetTableName(objectModelType);
                     List<string> pKeys = new List<string>();
                     //Getting the primary keys of that table except 'versionId'
                     foreach (Attributes attributes in AttributesCache.GetPrimaryKeyAttributeList(objectTable))
@@ -517,7 +517,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
             {
                 // Connections are released only on close, so the temp table, which lives only on
                 // its connection, stays visible across the per-batch transactions.
-                using (ISession session = PersistentManager.GetSessionFactory().WithOptions().ConnectionReleaseMode(NHibernate.ConnectionReleaseMode.OnClose).OpenSession())
+                using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().WithOptions().ConnectionReleaseMode(NHibernate.ConnectionReleaseMode.OnClose).OpenSession())
                 {
                     //Make sure that the query is execued with the same session and all the sessions share the same transaction - because the traction with temp table should be available in other sessions also
                     session.CreateSQLQuery(createTempMemoryTable).SetTimeout(0).ExecuteUpdate();
@@ -736,7 +736,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
 
         public static string[] GetColumnNames(string tableName) 
         {
-            using (ISession session = PersistentManager.GetSessionFactory().OpenSession())
+            using (ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession())
             {
                 string sqlQuery = @"
                                 SELECT column_name

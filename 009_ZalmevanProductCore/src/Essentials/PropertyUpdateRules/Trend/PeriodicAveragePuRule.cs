@@ -31,8 +31,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
             List<string> columns = periodicAvgConfig.primaryAttributes.Select(pk => StringUtil.CamelCaseToUnderscroreCase(pk)).ToList();
 
             // Pu rule table(ad_dc_pu) to system table
-            string puRuleTableSystemName = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
-            string combinationPersistentModelSystemName = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(periodicAvgConfig.tableName));
+            string puRuleTableSystemName = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
+            string combinationPersistentModelSystemName = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(periodicAvgConfig.tableName));
             // Delete from combination table before Aggregate data
             DBService.Delete(combinationPersistentModelSystemName, null);
 

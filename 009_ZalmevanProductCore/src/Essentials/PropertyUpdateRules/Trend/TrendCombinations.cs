@@ -224,9 +224,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                 {
 
                     Type puRuleType = ReportConfigCache.GetPersistentModelType(priKeyComboConfig.tableName);
-                    string trendTableName = PersistentManager.GetTableName(puRuleType);
+                    string trendTableName = PersistentManager.NHibernatePersistentManager.GetTableName(puRuleType);
                     // puTable to persistentModel name 
-                    string puTableName = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
+                    string puTableName = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(tableConfig.puRuleTableName));
                     // get method 
                     var methodReference = method.MakeGenericMethod(puRuleType);
                     // Parameters

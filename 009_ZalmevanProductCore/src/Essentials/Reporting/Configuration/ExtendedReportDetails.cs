@@ -17,7 +17,7 @@ public class ExtendedReportDetails : ReportDetails
         string serializeContent = JsonConvert.SerializeObject(reportDetails);
         ExtendedReportDetails extendedReportDetails = JsonConvert.DeserializeObject<ExtendedReportDetails>(serializeContent);
         DBService.Insert(extendedReportDetails);
-        int id = PersistentManager.GetLatestSequenceValue(typeof(ExtendedReportDetails), "Id");
+        int id = PersistentManager.NHibernatePersistentManager.GetLatestSequenceValue(typeof(ExtendedReportDetails), "Id");
         return ApiResponse.Success("OK", id);
     }
     /// <summary>

@@ -137,7 +137,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                     AttributesCache.GetAttributesesByNameMap();
                 var reportData = (ReportConfigCache.reportsById[0]);
                 var persistentModelItems = PersistentModelInfo.Items;
-                var config = PersistentManager.PersistentManager.GetConfiguration();
+                var config = PersistentManager.NHibernatePersistentManager.GetConfiguration();
                 foreach (var atttributesById in attributesByIdMap)
                 {
                     foreach (var attribute in atttributesById.Value)

@@ -264,7 +264,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                         if (ReportConfigCache.GetPersistentModelType(viewToUse, true) != null)
                         {
-                            var tableNameInDb = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewToUse, true));
+                            var tableNameInDb = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(viewToUse, true));
 
                             if (!DBService.CheckViewExists(tableNameInDb))
                                 IntermediateViewGenerator.RecreateViewOfIntermediatePersistentModel(viewToUse);
@@ -281,7 +281,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                             {
                                 if (ReportConfigCache.GetPersistentModelType(persistentModelQR, true) != null)
                                 {
-                                    var tableNameInDb = PersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelQR, true));
+                                    var tableNameInDb = PersistentManager.NHibernatePersistentManager.GetTableName(ReportConfigCache.GetPersistentModelType(persistentModelQR, true));
                                     if (!DBService.CheckViewExists(tableNameInDb))
                                         DynamicPersistentModelHelper.RecreateViewOfMergePersistentModel(persistentModelQR, SqlJoinsEnum.leftOuterJoin);
                                 }

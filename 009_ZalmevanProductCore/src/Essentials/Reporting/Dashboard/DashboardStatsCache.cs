@@ -58,7 +58,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
         public static void Initialize() {
             Log.Info("Initializing...");
             try {
-                var sessionFactory = (SessionFactoryImpl)PersistentManager.PersistentManager.GetSessionFactory();
+                var sessionFactory = (SessionFactoryImpl)PersistentManager.NHibernatePersistentManager.GetSessionFactory();
                 foreach (var type in sessionFactory.GetImplementors(typeof(ICrunchedStat).FullName)) {
                     var instanceType = ReflectHelper.ClassForFullNameOrNull(type);
                     // Existing entries are kept, so calling Initialize again does not overwrite a

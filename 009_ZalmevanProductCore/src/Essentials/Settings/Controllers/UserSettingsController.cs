@@ -3,6 +3,7 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Filters.Encode;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Configurations;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 
 namespace Zalmevan.ProductCore.Essentials.Settings.Controllers

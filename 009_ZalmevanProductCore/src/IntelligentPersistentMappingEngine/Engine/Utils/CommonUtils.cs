@@ -254,7 +254,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils
         }
         public static Type getTableClassTypeFromTableName(string tableName)
         {
-                string persistentName = PersistentManager.GetClassForTableName(tableName);
+                string persistentName = PersistentManager.NHibernatePersistentManager.GetClassForTableName(tableName);
                 if (!persistentName.IsNullOrEmpty())
                       return ReportConfigCache.GetPersistentModelTypeForFullName(persistentName);
 

@@ -193,10 +193,10 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                     Type sourceClassType = ReportConfigCache.GetPersistentModelType(actualBaseTableName, true);
                     Type targetClassType = targetType;
                     string tableColumnName = "";
-                    string targetTableName = PersistentManager.GetTableName(targetType).ToLower();
+                    string targetTableName = PersistentManager.NHibernatePersistentManager.GetTableName(targetType).ToLower();
 
-                    Dictionary<string, List<string>> viewToRealColumnNames = MetadataCollector.viewsAliasColumnNamesWithTableNameAndRealColumnName[PersistentManager.GetTableName(targetType).ToLower()];
-                    string sourceTableName = PersistentManager.GetTableName(sourceClassType).ToLower();
+                    Dictionary<string, List<string>> viewToRealColumnNames = MetadataCollector.viewsAliasColumnNamesWithTableNameAndRealColumnName[PersistentManager.NHibernatePersistentManager.GetTableName(targetType).ToLower()];
+                    string sourceTableName = PersistentManager.NHibernatePersistentManager.GetTableName(sourceClassType).ToLower();
 
                     string sourceColumnNameInSnake = LocalUtil.GetActualColumnName(sourceClassType.FullName, realSourceColumnName);
                     // Entries hold [table, realColumn]. The match only counts when the column
@@ -229,9 +229,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                     foreach (string? aggregationClassName in viewsTableNames)
                     {
                         Type aggregationClassType = ReportConfigCache.GetPersistentModelType(aggregationClassName, true);
-                        string aggregationTableName = PersistentManager.GetTableName(aggregationClassType).ToLower();
+                        string aggregationTableName = PersistentManager.NHibernatePersistentManager.GetTableName(aggregationClassType).ToLower();
                         string tempAggregationColumnKey = PeriodicAggregationSourceMapperProvider.getKeyFromBaseAndAggregationClassType(sourceClassType, aggregationClassType);
-                        string viewTableName = PersistentManager.GetTableName(targetType).ToLower();
+                        string viewTableName = PersistentManager.NHibernatePersistentManager.GetTableName(targetType).ToLower();
                         IAlterntiveColumn? alterntiveColumn = null;
                         AggregationType alternativeAggregationType = AggregationType.None;
                         if (baseToAggregationColumnNamesWithGroupIds[tempAggregationColumnKey].ContainsKey(realSourceColumnName))

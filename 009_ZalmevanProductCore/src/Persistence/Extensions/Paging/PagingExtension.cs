@@ -409,15 +409,15 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                             }
                             else
                             {
-                                var identityProperties = PersistentManager.GetIdProperties(typeof(T));
-                                var properties = PersistentManager.GetProperties(typeof(T));
+                                var identityProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
+                                var properties = PersistentManager.NHibernatePersistentManager.GetProperties(typeof(T));
 
                                 // Scalars are declared for every id and mapped property so the
                                 // alias transformer can fill T. Custom types other than
                                 // BitArrayUserType are left undeclared.
                                 foreach (var property in identityProperties.Concat(properties))
                                 {
-                                    var type = PersistentManager.GetPropertyType(typeof(T), property);
+                                    var type = PersistentManager.NHibernatePersistentManager.GetPropertyType(typeof(T), property);
                                     if (type is CustomType customType)
                                     {
                                         if (customType.UserType is BitArrayUserType)

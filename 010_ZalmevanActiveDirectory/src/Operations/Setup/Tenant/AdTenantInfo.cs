@@ -610,7 +610,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                         var tablename = "";
                         try
                         {
-                            tablename = PersistentManager.GetTableName(kvp.Key);
+                            tablename = PersistentManager.NHibernatePersistentManager.GetTableName(kvp.Key);
 
                             // Types whose base type belongs to a zalmevan namespace and already
                             // has its own mapped table are skipped. Their rows are taken to live
@@ -620,7 +620,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                             {
                                 try
                                 {
-                                    if (!PersistentManager.GetTableName(kvp.Key.BaseType).IsNullOrEmpty())
+                                    if (!PersistentManager.NHibernatePersistentManager.GetTableName(kvp.Key.BaseType).IsNullOrEmpty())
                                     {
                                         continue;
                                     }
@@ -720,7 +720,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
 
         public static bool deleteAuditData(int tenantId, int limit = 50000)
 {
-    var tableName = PersistentManager.GetTableName(typeof(ADDirectoryObject));
+    var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(typeof(ADDirectoryObject));
     var id = "Id".CamelCaseToUnderscroreCase();
                     var tenant_id = "TenantId".CamelCaseToUnderscroreCase();
                     int countToDelete = limit;
@@ -784,7 +784,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
         {
             try
             {
-                var maxTenantid = PersistentManager.GetLatestSequenceValue(typeof(AdTenantInfo), "TenantId");
+                var maxTenantid = PersistentManager.NHibernatePersistentManager.GetLatestSequenceValue(typeof(AdTenantInfo), "TenantId");
                 var ids = DBService.GetSession().QueryOver<AdTenantInfo>().Select(x => x.TenantId).List<int>();
 
                 while (maxTenantid > 0)

@@ -85,7 +85,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             #region props
             var assembly = PluginManager.LoadedAssemblies.First();
             var type = DotNetUtil.LoadType(assembly, className, null, true);
-            var SimpleProps = PersistentManager.GetProperties(type);
+            var SimpleProps = PersistentManager.NHibernatePersistentManager.GetProperties(type);
             var idProperties = GetIdProperties(type);
             var arr = new string[SimpleProps.Length + idProperties.Length];
             SimpleProps.CopyTo(arr, 0);
@@ -96,7 +96,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
         public static string[] GetIdProperties(Type type)
         {
-            AbstractEntityPersister cm = (AbstractEntityPersister)PersistentManager.GetSessionFactory().GetClassMetadata(type);
+            AbstractEntityPersister cm = (AbstractEntityPersister)PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(type);
             if (cm.EntityMetamodel.IdentifierProperty.Name != null)
             {
                 return new string[] { cm.EntityMetamodel.IdentifierProperty.Name };

@@ -850,8 +850,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                         if (startTime != default)
                         {
 
-                            var audirRecordMetaData = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(typeof(AuditRecord)) as AbstractEntityPersister;
-                            var spoAuditRecordMetaData = PersistentManager.PersistentManager.GetSessionFactory().GetClassMetadata(sourcePeristentType) as AbstractEntityPersister;
+                            var audirRecordMetaData = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(typeof(AuditRecord)) as AbstractEntityPersister;
+                            var spoAuditRecordMetaData = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(sourcePeristentType) as AbstractEntityPersister;
                             // Audit rows are joined on both tenant id and id. Column names on the
                             // audit side are converted to underscore case to match its table.
                             var fromQuery = $"FROM {spoAuditRecordMetaData.TableName} as spod JOIN {audirRecordMetaData.TableName} as audit ON spod.{nameof(SharepointEntity.TenantId)} = audit.{StringUtil.CamelCaseToUnderscroreCase(nameof(AuditRecord.TenantId))} AND spod.{nameof(SharepointEntity.Id)} = audit.{nameof(AuditRecord.Id)}";

@@ -105,7 +105,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
             string scopeName, int scopeId, string operation, string auditDataModule)
         {
             string targetTableName =
-                PersistentManager.GetTableName(sourceType);
+                PersistentManager.NHibernatePersistentManager.GetTableName(sourceType);
 
             List<string> primaryKeys = new List<string>();
             
@@ -148,7 +148,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
             }
 
             string targetTableName =
-                PersistentManager.GetTableName(objectTypeName);
+                PersistentManager.NHibernatePersistentManager.GetTableName(objectTypeName);
 
             try
             {

@@ -126,7 +126,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                         var type = ReportConfigCache.GetPersistentModelType(objTableName, true);
                         if (type == null)
                             continue;
-                        var classTableName = PersistentManager.GetTableName(type);
+                        var classTableName = PersistentManager.NHibernatePersistentManager.GetTableName(type);
                         // The same WHERE clause is reused for every table, with only the SELECT
                         // list changed, so each table returns its own rows of the joined result.
                         var sqlQuery = GetSelectCriteria(classTableName) + " " + queryString;
@@ -527,7 +527,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                     if (type == null)
                         continue;
 
-                    var snapshotTable = PersistentManager.GetTableName(type);
+                    var snapshotTable = PersistentManager.NHibernatePersistentManager.GetTableName(type);
                     // The live table name is swapped for the snapshot table name in four spacing
                     // forms, for both qualified columns and table references. A bare substring
                     // inside another name is left alone.
@@ -564,7 +564,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
             foreach (var entry in objsToGet)
             {
                 var type = ReportConfigCache.GetPersistentModelType(entry.Key, true);
-                var tableName = PersistentManager.GetTableName(type);
+                var tableName = PersistentManager.NHibernatePersistentManager.GetTableName(type);
                 int totalPkCount = entry.Value.Count;
                 int pkCount = 0;
                 queryBuilder.Append("(");
