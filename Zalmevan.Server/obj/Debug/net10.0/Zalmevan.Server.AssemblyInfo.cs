@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Zalmevan.Server")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+8b0822b020c35687b6d8b181f7f7e4d89a59f1da")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+5c23734c1530e0000e9421e63a9cefb220a85837")]
 [assembly: System.Reflection.AssemblyProductAttribute("Zalmevan.Server")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Zalmevan.Server")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
