@@ -61,7 +61,8 @@ namespace Zalmevan.Configurations
         {
             get
             {
-                string fromEnvironment = Environment.GetEnvironmentVariable(ProductFolder.installedRootMacroName);
+                // The variable ProductFolder sets to the install root (ProductFolder.installedRootMacroName).
+                string fromEnvironment = Environment.GetEnvironmentVariable("ZalmeVan_Installation_Folder");
                 if (!string.IsNullOrEmpty(fromEnvironment))
                     return Path.GetFullPath(fromEnvironment);
                 return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));

@@ -13,11 +13,11 @@ namespace Zalmevan.Common.Utils
     {
         /// <summary>
         /// The earliest next fire time (UTC) of the triggers of the job; DateTime.MinValue when
-        /// the scheduler is missing or the job has no trigger that fires again.
+        /// the scheduler is missing or shut down, or the job has no trigger that fires again.
         /// </summary>
         public static DateTime GetNextFireTime(IScheduler scheduler, string jobName, string groupName)
         {
-            if (scheduler == null)
+            if (scheduler == null || scheduler.IsShutdown)
                 return DateTime.MinValue;
 
             var triggers = scheduler.GetTriggersOfJob(new JobKey(jobName, groupName)).GetAwaiter().GetResult();

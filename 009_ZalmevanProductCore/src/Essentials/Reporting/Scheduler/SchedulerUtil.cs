@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Cronos;
 using Quartz;
 using Quartz.Impl;
 using Quartz.Impl.Calendar;
@@ -305,10 +304,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
             return string.Join(" ", fields);
         }
 
-        private static CronExpression ParseCron(string cronExpression)
+        private static Cronos.CronExpression ParseCron(string cronExpression)
         {
             var fieldCount = cronExpression.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
-            return CronExpression.Parse(cronExpression, fieldCount == 6 ? CronFormat.IncludeSeconds : CronFormat.Standard);
+            return Cronos.CronExpression.Parse(cronExpression, fieldCount == 6 ? Cronos.CronFormat.IncludeSeconds : Cronos.CronFormat.Standard);
         }
 
         /// <summary>
