@@ -85,10 +85,11 @@ namespace Zalmevan.Common.Utils
         /// <summary>
         /// fatal writes the entry at the Fatal level; isEnvReq adds the machine and runtime the entry
         /// was written on; memberLog adds the calling member's file and line; isNotifyErrorToAppsTech
-        /// also hands the error to the tracker, as TrackException does.
+        /// also hands the error to the tracker, as TrackException does; printBeforeText false writes the
+        /// message after the exception, in the same entry, instead of on a line of its own before it.
         /// </summary>
         public static void Exception(Exception exception, string errorMessage = null, bool writeStackFrame = true, bool fatal = false,
-            bool isEnvReq = false, bool memberLog = false, bool isNotifyErrorToAppsTech = false)
+            bool isEnvReq = false, bool memberLog = false, bool isNotifyErrorToAppsTech = false, bool printBeforeText = true)
         {
             if (isEnvReq)
                 errorMessage = $"{errorMessage} [machine:{Environment.MachineName} os:{Environment.OSVersion} runtime:{Environment.Version} process:{Environment.ProcessId}]";
@@ -99,6 +100,8 @@ namespace Zalmevan.Common.Utils
             }
             if (fatal)
                 Logger.Main.Fatal($"{GetMethodInfo(1)} {errorMessage}", exception);
+            else if (!printBeforeText)
+                Service.Error($"{exception?.Message} {errorMessage}\n{(writeStackFrame ? exception?.ToString() : null)}");
             else
                 Service.Exception(exception, errorMessage, writeStackFrame);
             if (isNotifyErrorToAppsTech)
