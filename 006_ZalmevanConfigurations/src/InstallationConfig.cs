@@ -49,8 +49,8 @@ namespace Zalmevan.Configurations
         /// IIS "serviceAutoStartProvider" type that the installer registers: the class whose
         /// Perform runs the product start.
         /// </summary>
-        public static string autoStatClassName = "Zalmevan.WebPortal.AutoStart";
-        public static string autoStatAssemblyName = "Zalmevan.WebPortal";
+        public static string autoStatClassName = "Zalmevan.ProductCore.AutoStart";
+        public static string autoStatAssemblyName = "Zalmevan.Server";
 
         /// <summary>
         /// Install root used when no other source gives one: the folder named by the

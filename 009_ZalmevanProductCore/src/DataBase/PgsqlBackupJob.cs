@@ -65,8 +65,7 @@ namespace Zalmevan.ProductCore.DataBase
 
                 int hour, minute;
                 ScheduleReportOrganizer.ParseTime(config.frequency.time, out hour, out minute);
-                // The trigger is always built with timezone offset 0 and firstWeekDayIndex 24, so
-                // a config's time is read without a local offset.
+                // The trigger repeats every 24 hours at second 0 of the configured time.
                 var trigger = SchedulerUtil.PrepareTrigger("{0}_trigger".FormatWith(config.configId),
                     jobName,
                     (PeriodType)config.frequency.type,
@@ -74,8 +73,8 @@ namespace Zalmevan.ProductCore.DataBase
                     minute,
                     config.frequency.date,
                     config.frequency.day,
-                    firstWeekDayIndex: 24,
-                    timezoneOffset: 0,
+                    repeatInterval: 24,
+                    seconds: 0,
                     cronExpression: config.frequency.cronExpression);
 
                 // The config object is stored in the job data, so Execute sees this snapshot; a
