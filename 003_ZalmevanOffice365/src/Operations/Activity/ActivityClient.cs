@@ -16,7 +16,6 @@ using Zalmevan.ProductCore.Persistence;
 using static System.TimeSpan;
 using static System.Threading.Thread;
 using static Zalmevan.Common.Utils.HttpUtil;
-using static Zalmevan.Common.Constants.Constants;
 
 namespace Zalmevan.Office365.Operations.Activity
 {

@@ -18,8 +18,6 @@ using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Quartz;
-using static Zalmevan.Common.Constants.Constants;
-using static Zalmevan.Common.Extensions.ExceptionExtension;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;

@@ -20,7 +20,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.ResilienceTaskManagement;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Entity.Tracking;
-using Zalmevan.ProductCore.Filters;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MicrosoftTeam;
 using Zalmevan.Office365.MicrosoftTeam.Data;

@@ -15,7 +15,6 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using static Zalmevan.Office365.Operations.Activity.ReportBase.AuditLogReport;
 
 namespace Zalmevan.Office365.Operations.Helper
 {

@@ -24,7 +24,6 @@ using Newtonsoft.Json.Linq;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Azure.Core;
-using ListItem = Zalmevan.Office365.Operations.Sync.ListItem;
 using AssignedLicense = Microsoft.Azure.ActiveDirectory.GraphClient.AssignedLicense;
 using Msol = Zalmevan.Office365.Azure.Msol;
 using Microsoft.Online.SharePoint.TenantAdministration;

@@ -3,7 +3,6 @@ using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Zalmevan.Office365.Office365Constants;
 
 namespace Zalmevan.Office365.Operations.Helper
 {

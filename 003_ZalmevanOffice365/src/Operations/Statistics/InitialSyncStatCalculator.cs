@@ -18,8 +18,6 @@ using Zalmevan.ProductCore.Essentials.DataSync;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Azure.Msol.PersistentObjects;
-using static Zalmevan.Office365.Operations.Delegation.Office365Delegate;
-using static Zalmevan.Office365.Azure.Msol.MsolConstants;
 using Zalmevan.Configurations;
 
 namespace Zalmevan.Office365.Operations.Statistics

@@ -3,7 +3,6 @@ using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
 using System.Linq.Expressions;
-using AppContext = Zalmevan.Utility.AppContext;
 
 namespace Zalmevan.Office365.Operations.Activity.Schema
 {

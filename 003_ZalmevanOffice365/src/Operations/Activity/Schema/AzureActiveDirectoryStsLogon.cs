@@ -4,8 +4,6 @@ using Zalmevan.Office365.Configurations;
 using Newtonsoft.Json.Linq;
 using System.Collections;
 using System.Collections.Generic;
-using static Zalmevan.Common.Constants.SecurityAndComplianceMessageConstants;
-using ObjectType = Zalmevan.ProductCore.QueryBuilder.ObjectType;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

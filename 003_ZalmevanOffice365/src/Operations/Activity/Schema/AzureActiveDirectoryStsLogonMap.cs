@@ -7,7 +7,6 @@ using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
-using static Zalmevan.Common.Utils.CatchIt;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -5,7 +5,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Utils;
 using NHibernate;
 using Npgsql;
-using SFC = Zalmevan.ProductCore.DerivedClasses.NHibernate.SessionFactoryConfig;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;

@@ -4,7 +4,6 @@ using Zalmevan.Common.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Zalmevan.Office365.Operations.Activity.Statistics.AggregatedOperationTypeMetaData;
 
 namespace Zalmevan.Office365.Operations.Activity.Statistics
 {

@@ -16,7 +16,6 @@ using Zalmevan.ProductCore.Utils;
 using System.Threading.Tasks;
 using static Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskManager;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement;
-using static Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskVerifier;
 using Quartz;
 
 namespace Zalmevan.Office365.Operations.Sync.Scheduling

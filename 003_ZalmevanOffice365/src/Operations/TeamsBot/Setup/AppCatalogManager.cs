@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Zalmevan.Office365.Operations.Graph;
-using static Zalmevan.Office365.MicrosoftTeam.Extensions.ListExtension;
+using static Zalmevan.Common.Extensions.ListExtensions;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Office365Microservices.Data;
 using Zalmevan.Office365.PersistentObjects;

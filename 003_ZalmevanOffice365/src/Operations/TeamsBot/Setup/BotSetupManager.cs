@@ -14,7 +14,7 @@ using Zalmevan.ProductCore.Essentials.TeamsBot.Config;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.TeamsApp;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot;
-using static Zalmevan.Configurations.Enums;
+using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Azure;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Utils;

@@ -14,9 +14,7 @@ using NHibernate.Util;
 using Polly;
 using System.Data;
 using System.Dynamic;
-using InfluencerService = Zalmevan.Office365.Operations.Statistics.Influencer.Service.InfluencerService;
 using Policy = Microsoft.SharePoint.Client.Policy;
-using Schedule = Zalmevan.QuartzScheduler.Schedule;
 
 namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
 {
