@@ -65,7 +65,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
             try
             {
                 // Reading time is recorded only for channel posts; other chat types leave here.
-                if (msg.chatType != (int)TeamsChatDataType.TeamChannel)
+                if (msg.chatType != (int)ChatType.channel)
                     return;
 
                 // Reacting users count as readers too; the set removes duplicates, so a user who
@@ -125,7 +125,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
                     target.isFromUserIsExternal = member.isExternalUser;
                     target.isFromUserIsGuest = member.IsGuestUser;
                 }
-                else if (source.chatTypeInt == (int) TeamsChatDataType.UserChat)
+                else if (source.chatTypeInt == (int) ChatType.oneOnOne)
                 {
                     IToUserInfo toUserInfo = target;
                     toUserInfo.toUserId = member.userId;
@@ -850,13 +850,13 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
                 // RowCountInt64 counts messages in the group, so MessageCount is the number of
                 // messages this sender posted in this chat on this day.
                 pivot.MessageCount = Convert.ToInt64(values[i++]);
-                if (pivot.chatType == (int)TeamsChatDataType.UserChat)
+                if (pivot.chatType == (int)ChatType.oneOnOne)
                     pivot.oneToOneTotalMessageCount = pivot.MessageCount;
 
                 // A received-message record is written for the recipient only for one-to-one chats
                 // that know the other member; both its counts equal the sender's count for the
                 // day, for example 4 sent gives 4 received.
-                if (!toUserId.IsNullOrEmpty() && pivot.chatType == (int)TeamsChatDataType.UserChat)
+                if (!toUserId.IsNullOrEmpty() && pivot.chatType == (int)ChatType.oneOnOne)
                 {
                     // An unparsable recipient id gives Guid.Empty instead of throwing, so the
                     // record is still written.

@@ -5,9 +5,6 @@ using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using ReportsAPI = Zalmevan.Office365.Reports.ReportsAPI;
-using CommonAPIs = Zalmevan.Office365.Helpers.CommonAPIs;
-using AbstractObjects = Zalmevan.Office365.AbstractObjects;
 using Configurations = Zalmevan.Office365.Configurations;
 using System;
 using System.Collections.Generic;
@@ -26,6 +23,7 @@ using Npgsql;
 
 namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
 {
+#if OLDER_TEAMSCHANNELS_ENTITY // An older copy of the entity: TeamsChannels.cs holds the one that is built; this file adds its Map and TreeView.
     public class TeamsChannels
     {
         public virtual int TenantId { get; set; }
@@ -64,6 +62,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
         public virtual int InternalTeamCount { get; set; }
         public virtual int ExternalTeamCount { get; set; }
     }
+#endif
 
     public class TeamsChannelsMap : ClassMapping<TeamsChannels>
     {

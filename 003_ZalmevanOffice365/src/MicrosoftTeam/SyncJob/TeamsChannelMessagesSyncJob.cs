@@ -4,6 +4,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
     using Zalmevan.Common.Utils;
     using Zalmevan.Office365.MicrosoftTeam.Chat;
     using Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation;
+    using Zalmevan.Office365.MicrosoftTeam.Chat.Data;
     using static Zalmevan.Office365.MicrosoftTeam.Chat.ChatDatCollector;
     using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
     using Zalmevan.Office365.Operations.LocalCache;
@@ -164,7 +165,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                     Log.Info($"T:{taskId} Syncjob starting..");
                     //Preparing for the fill historical data.
                     if (((((taskData as Dictionary<string, object>)?.ContainsKey("isFullSync")) ?? false) && ((bool)(taskData as Dictionary<string, object>)["isFullSync"])))
-                        ChatDatCollector.PrepareFullSync(taskId, (int)DataFor.Channel);
+                        ChatDatCollector.PrepareFullSync(taskId, (int)TeamsAnalyticsSyncType.channel);
                     // When the previous run was interrupted, its collected but unaggregated data
                     // is aggregated first.
                     if (TaskContext.GetCurrent().isPreviousTaskInterrupted)
@@ -172,7 +173,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                         // The stopwatch is started, and each aggregation starts and stops it, so
                         // Elapsed adds up aggregation time for the whole run.
                         timer.Start();
-                        TeamsMessageDataAggregator.AggregateData<TeamsChannelEntity>(taskId, (int)DataFor.Channel, "InterruptedSync");
+                        TeamsMessageDataAggregator.AggregateData<TeamsChannelEntity>(taskId, (int)TeamsAnalyticsSyncType.channel, "InterruptedSync");
                         timer.Stop();
                     }
                 }
@@ -192,7 +193,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 // included.
                 ChatDatCollector.Collect(entity, syncLevelCache);
                 timer.Start();
-                TeamsMessageDataAggregator.AggregateData<TeamsChannelEntity>(taskId, (int)DataFor.Channel, entity.GetEntitySyncingMessageFormat("-"));
+                TeamsMessageDataAggregator.AggregateData<TeamsChannelEntity>(taskId, (int)TeamsAnalyticsSyncType.channel, entity.GetEntitySyncingMessageFormat("-"));
                 timer.Stop();
             }
         }

@@ -4,6 +4,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
     using Zalmevan.Common.Utils;
     using Zalmevan.Office365.MicrosoftTeam.Chat;
     using Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation;
+    using Zalmevan.Office365.MicrosoftTeam.Chat.Data;
     using static Zalmevan.Office365.MicrosoftTeam.Chat.ChatDatCollector;
     using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
     using Zalmevan.Office365.MicrosoftTeam.TeamsEntities;
@@ -161,7 +162,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 // even though entities are users.
                 ChatDatCollector.Collect(entity, syncLevelCache);
                 timer.Start();
-                TeamsMessageDataAggregator.AggregateData<ChatWindow>(taskId, (int)DataFor.Chat, entity.GetEntitySyncingMessageFormat("-"));
+                TeamsMessageDataAggregator.AggregateData<ChatWindow>(taskId, (int)TeamsAnalyticsSyncType.user, entity.GetEntitySyncingMessageFormat("-"));
                 timer.Stop();
             }
         }
@@ -193,7 +194,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                     Log.Info($"T:{taskId} Syncjob starting..");
                     //Preparing for the fill historical data.
                     if (((((taskData as Dictionary<string, object>)?.ContainsKey("isFullSync")) ?? false) && ((bool)(taskData as Dictionary<string, object>)["isFullSync"])))
-                        ChatDatCollector.PrepareFullSync(taskId, (int)DataFor.Chat);
+                        ChatDatCollector.PrepareFullSync(taskId, (int)TeamsAnalyticsSyncType.user);
                     // Data left unaggregated by an interrupted previous run is aggregated before
                     // new collection starts.
                     if (TaskContext.GetCurrent().isPreviousTaskInterrupted)
@@ -201,7 +202,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                         // The stopwatch is started and stopped around each aggregation, so Elapsed
                         // adds up aggregation time across the run.
                         timer.Start();
-                        TeamsMessageDataAggregator.AggregateData<ChatWindow>(taskId, (int)DataFor.Chat, "InterruptedSync");
+                        TeamsMessageDataAggregator.AggregateData<ChatWindow>(taskId, (int)TeamsAnalyticsSyncType.user, "InterruptedSync");
                         timer.Stop();
                     }
                 }

@@ -430,32 +430,32 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
                 // A rating of 0 means no feedback rating and is not counted.
                 case 0:
                     break;
-                case (int)FeedBackRating.Not_Rated:
+                case (int)UserFeedbackRating.NotRated:
                     {
                         this.notRatedFeedbackRatingCount++;
                         break;
                     }
-                case (int)FeedBackRating.Bad:
+                case (int)UserFeedbackRating.Bad:
                     {
                         this.badFeedbackRatingCount++;
                         break;
                     }
-                case (int)FeedBackRating.Poor:
+                case (int)UserFeedbackRating.Poor:
                     {
                         this.poorFeedbackRatingCount++;
                         break;
                     }
-                case (int)FeedBackRating.Fair:
+                case (int)UserFeedbackRating.Fair:
                     {
                         this.fairFeedbackRatingCount++;
                         break;
                     }
-                case (int)FeedBackRating.Good:
+                case (int)UserFeedbackRating.Good:
                     {
                         this.goodFeedbackRatingCount++;
                         break;
                     }
-                case (int)FeedBackRating.Excellent:
+                case (int)UserFeedbackRating.Excellent:
                     {
                         this.excellentFeedbackRatingCount++;
                         break;
@@ -465,7 +465,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
 
         public virtual void CacheUserAgentstatsOfSession(CallSession session)
         {
-            if (session.serviceAgentRole == (int)ServiceAgentRole.Voicemail)
+            if (session.serviceAgentRole == (int)ServiceRole.VoiceMail)
                 this.voiceMailSessionCount++;
             if (session.isMissedCall != 0)
             {
@@ -473,7 +473,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             }
             // Only client user agents with an id are tracked. The sets keep each platform and
             // product family once per user.
-            if (session.userId != null && session.userType == (int)ParticipantType.ClientUserAgent)
+            if (session.userId != null && session.userType == (int)CallEntityIdentity.user)
             {
                 if (this.userWithPlatform.NotContainsKey(session.userId))
                     this.userWithPlatform.Add(session.userId, new HashSet<int>());
@@ -495,51 +495,51 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
                 foreach (var plastform in user.Value)
                     switch (plastform)
                     {
-                        case (int)Platform.Unknown:
+                        case (int)ClientPlatform.Unknown:
                             {
                                 break;
                             }
-                        case (int)Platform.Windows:
+                        case (int)ClientPlatform.Windows:
                             {
                                 this.windowsClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.Macintosh:
+                        case (int)ClientPlatform.MacOS:
                             {
                                 this.macosClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.IOS:
+                        case (int)ClientPlatform.IOS:
                             {
                                 this.iosClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.Android:
+                        case (int)ClientPlatform.Android:
                             {
                                 this.androidClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.Web:
+                        case (int)ClientPlatform.Web:
                             {
                                 this.webClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.IpPhone:
+                        case (int)ClientPlatform.IpPhone:
                             {
                                 this.ipphoneClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.RoomSystem:
+                        case (int)ClientPlatform.RoomSystem:
                             {
                                 this.roomsystemClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.SurfaceHub:
+                        case (int)ClientPlatform.SurfaceHub:
                             {
                                 this.surfacehubClientPlatformCount++;
                                 break;
                             }
-                        case (int)Platform.HoloLens:
+                        case (int)ClientPlatform.HoloLens:
                             {
                                 this.hololensClientPlatformCount++;
                                 break;

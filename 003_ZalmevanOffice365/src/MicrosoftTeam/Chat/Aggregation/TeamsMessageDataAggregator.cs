@@ -15,7 +15,7 @@ using log4net.Core;
 using NHibernate;
 using NHibernate.Criterion;
 using static Zalmevan.Common.Utils.Log.LogContext;
-using static Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;
+using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation
 

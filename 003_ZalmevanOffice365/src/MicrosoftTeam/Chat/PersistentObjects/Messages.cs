@@ -34,6 +34,7 @@ using Microsoft.Graph;
 using Zalmevan.ProductCore.Persistence;
 using System.Runtime.InteropServices;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;
+using Zalmevan.Office365.MicrosoftTeam.Chat.Data;
 using Zalmevan.Office365.Operations.Sync;
 using NHibernate;
 using Zalmevan.Office365.Operations.Auth;
@@ -452,7 +453,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
                 if (channelIdentity != null)
                 {
-                    this.chatType = (int)TeamsChatType.channel;
+                    this.chatType = (int)ChatType.channel;
                     channelIdentity_channelId = this.channelIdentity.channelId;
                     // teamId must be a Guid string here, or the constructor throws and the catch
                     // below skips the rest of this block.
@@ -462,7 +463,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                     this.chatId = GetChatId(this.channelIdentity.teamId, this.channelIdentity.channelId);
                 }
 
-                if (chatType == (int)TeamsChatType.channel)
+                if (chatType == (int)ChatType.channel)
                     syncType = (int)GraphSelectMode.Delta;
                 else
                     syncType = (int)GraphSelectMode.NonDelta;
@@ -609,7 +610,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                 hasReferenceAttachment = this.referenceAttachmentCount > 0;
 
                 // Announcement attachments are looked for in channel messages only.
-                if (chatType == (int)TeamsChatType.channel)
+                if (chatType == (int)ChatType.channel)
                 {
                     isAnnouncement = attachments.Any(x => announcementContentTypes.Contains(x.contentType));
                 }
@@ -685,7 +686,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
             // Only top-level posts in a channel count as posts. Replies, and all non-channel
             // messages, keep 0.
-            if(chatType == (int)TeamsChatType.channel && !isReplyMessage)
+            if(chatType == (int)ChatType.channel && !isReplyMessage)
             {
                 this.isPostMessage = 1;
             }

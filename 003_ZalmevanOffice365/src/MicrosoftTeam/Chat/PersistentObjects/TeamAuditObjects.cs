@@ -89,9 +89,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             var auditObj = EventMessageAudit.GetObject(initiator, msg);
              
 
-            // Team events are stored as GroupEventType values, while app events use ChatEventType.
+            // Team events, like app events, are stored as ChatEventType values.
             // The enum is cast to int because the column holds the numeric value.
-            auditObj.EventType = (int)GroupEventType.TeamRenamed;
+            auditObj.EventType = (int)ChatEventType.TeamRenamed;
             // Only the new name is recorded, so the previous name is not kept in this row.
             auditObj.operationDetails = "Renamed To " + teamDisplayName;
             DBService.Insert(auditObj);
@@ -114,7 +114,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             var auditObj = EventMessageAudit.GetObject(initiator, msg); 
 
 
-            auditObj.EventType = (int)GroupEventType.TeamJoiningEnabled;
+            auditObj.EventType = (int)ChatEventType.TeamJoiningEnabled;
             // The initiator is resolved to a displayable id through the audit object, so the text
             // matches how other reports show that user.
             auditObj.operationDetails = "Teams joining enabled by " + auditObj.GetDisplayableId(initiator);
@@ -136,7 +136,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             var eventMsg = obj.msg;
             Messages msg = eventMsg;
             var auditObj = EventMessageAudit.GetObject(initiator, msg);  
-            auditObj.EventType = (int)GroupEventType.TeamJoiningDisabled;
+            auditObj.EventType = (int)ChatEventType.TeamJoiningDisabled;
             auditObj.operationDetails = "Teams joining disabled by " + auditObj.GetDisplayableId(initiator);
             DBService.Insert(auditObj);
 
@@ -161,7 +161,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
             // A null description gives "Description changed to " with nothing after it.
             auditObj.operationDetails = "Description changed to " + teamDescription;
-            auditObj.EventType = (int)GroupEventType.TeamDescriptionUpdated;
+            auditObj.EventType = (int)ChatEventType.TeamDescriptionUpdated;
 
             DBService.Insert(auditObj);
             
@@ -188,7 +188,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             // plans" give "Team created; Team name:Sales;Description:Q3 plans". A null part
             // becomes empty.
             auditObj.operationDetails = "Team created; Team name:" + teamDisplayName + ";Description:" + teamDescription;
-            auditObj.EventType = (int)GroupEventType.TeamCreated;
+            auditObj.EventType = (int)ChatEventType.TeamCreated;
             DBService.Insert(auditObj);
             
             return true;
@@ -211,7 +211,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             // The team id is not added to this text, so the details alone do not identify which
             // team was archived.
             auditObj.operationDetails = "Team Archived";
-            auditObj.EventType = (int)GroupEventType.TeamArchived;
+            auditObj.EventType = (int)ChatEventType.TeamArchived;
             DBService.Insert(auditObj);
              
             return true;
@@ -234,7 +234,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
              
             // EventType and the other fields must be set before Insert, because Insert stores the
             // object as it stands at that moment.
-            auditObj.EventType = (int)GroupEventType.TabUpdated;
+            auditObj.EventType = (int)ChatEventType.TabUpdated;
             // The chat id and tab id are joined with no separator, so the same tab in different
             // chats gives different strings.
             auditObj.tempOpagueUniqueString = msg.chatId + tabId;

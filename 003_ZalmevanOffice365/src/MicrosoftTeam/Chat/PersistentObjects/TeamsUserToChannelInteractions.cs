@@ -73,12 +73,12 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             if (obj.from.user != null)
             {
                 this.EntityId = obj.from.user.id;
-                this.teamsEntityType = (int)TeamMessageEntityType.User;
+                this.teamsEntityType = (int)TeamsEntityType.user;
             }
             else if (obj.from.application != null)
             {
                 this.EntityId = obj.from.application.id;
-                this.teamsEntityType = (int)TeamMessageEntityType.Application;
+                this.teamsEntityType = (int)TeamsEntityType.app;
             }
             this.tenantId = obj.TenantId;
             this.date = obj.createdDateTime;

@@ -72,12 +72,12 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             if (msg.from.user != null)
             {
                 this.EntityId = msg.from.user.id;
-                this.teamsEntityType = (int)TeamMessageEntityType.User;
+                this.teamsEntityType = (int)TeamsEntityType.user;
             }
             else if (msg.from.application != null)
             {
                 this.EntityId = msg.from.application.id;
-                this.teamsEntityType = (int)TeamMessageEntityType.Application;
+                this.teamsEntityType = (int)TeamsEntityType.app;
             }
             // The period starts at 0. The aggregator computes it per period type.
             this.period = 0;

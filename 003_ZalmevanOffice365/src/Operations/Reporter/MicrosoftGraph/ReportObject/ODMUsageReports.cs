@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {
     #region [Table] One Drive Activity - File counts
+#if OLDER_ONEDRIVEFILECOUNTS_ENTITY // An older copy of the entity: OneDriveActivityFileCounts.cs holds the one that is built; this file adds its Map.
     /// <summary>
     /// Holds the four file counts for one tenant and report date. It has no Equals or Transform
     /// override, so null counts are stored as they arrive.
@@ -20,6 +21,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual int? sharedInternally { get; set; }
         public virtual int? sharedExternally { get; set; }
     }
+#endif
     public class OneDriveActivityFileCountsMap : ClassMapping<OneDriveActivityFileCounts>
     {
         /// <summary>

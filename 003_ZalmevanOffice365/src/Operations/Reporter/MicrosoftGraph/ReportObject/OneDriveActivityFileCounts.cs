@@ -11,7 +11,7 @@ using System.Linq.Expressions;
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {
 	/// <summary>
-	/// Personal cloud-drive file activity counts; no mapping class is shown alongside it.
+	/// Personal cloud-drive file activity counts; mapped by OneDriveActivityFileCountsMap in ODMUsageReports.cs.
 	/// </summary>
 	public class OneDriveActivityFileCounts : UsageReport
     {

@@ -3,6 +3,7 @@ using Zalmevan.Common.Utils;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {
+#if OLDER_SKYPEUSERCOUNTS_ENTITY // Another copy of the entity: SkypeForBusinessActivityUserCounts.cs holds the one that is built; this file adds its Map.
     /// <summary>
     /// Per-tenant daily counts of users by activity type; the table is keyed by tenant and report
     /// date.
@@ -13,6 +14,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual int? organized { get; set; }
         public virtual int? participated { get; set; }
     }
+#endif
 
     public class SkypeForBusinessActivityUserCountsMap : ClassMapping<SkypeForBusinessActivityUserCounts>
     {

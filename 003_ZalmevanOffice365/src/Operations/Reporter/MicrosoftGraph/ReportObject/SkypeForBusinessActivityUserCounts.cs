@@ -6,8 +6,8 @@ using System;
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {
     /// <summary>
-    /// Same shape and rules as SkypeForBusinessActivityCounts. No mapping class for this type
-    /// appears here.
+    /// Same shape and rules as SkypeForBusinessActivityCounts. Its mapping class is in
+    /// SkypeForBusinessActivityUserCounts.2.cs.
     /// </summary>
     public class SkypeForBusinessActivityUserCounts : UsageReport
     {
