@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using static Zalmevan.Common.Extensions.GenericExtension;
 using static Zalmevan.Common.Extensions.StringExtensions;
 
 namespace Zalmevan.Office365.ChangeNotificationInstance

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using System.Reflection;
 using System;
 using System.Collections.Generic;
-using static Zalmevan.Office365.Operations.O365OpManager;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 
 namespace Zalmevan.Office365.ChangeManagement.AzureAD

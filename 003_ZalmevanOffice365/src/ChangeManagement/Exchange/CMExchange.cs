@@ -14,8 +14,6 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using System.IO;
 using Newtonsoft.Json;
-using DataTransferModel = Zalmevan.Office365.Exchange.PSBridge.Parameters.DataTransferModel;
-using GroupAliasUpdateUserPrincipalNameModel = Zalmevan.Office365.Exchange.PSBridge.Parameters.GroupAliasUpdateUserPrincipalNameModel;
 
 namespace Zalmevan.Office365.ChangeManagement.Exchange
 {

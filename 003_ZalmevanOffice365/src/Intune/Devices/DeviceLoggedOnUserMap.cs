@@ -7,7 +7,7 @@ namespace Zalmevan.Office365.Intune.Devices
     /// Maps signed-in users of a device to their own table; one row per tenant, partition, device
     /// and user, so a user appears at most once per device.
     /// </summary>
-    public class DeviceLoggedOnUserMap : Conformist.ClassMapping<DeviceLoggedOnUser>
+    public class DeviceLoggedOnUserMap : NHibernate.Mapping.ByCode.Conformist.ClassMapping<DeviceLoggedOnUser>
     {
         /// <summary>
         /// Table name is the reports prefix plus the class name run through

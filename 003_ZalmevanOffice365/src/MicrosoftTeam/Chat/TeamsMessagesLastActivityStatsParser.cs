@@ -9,7 +9,6 @@ using System.Text.Json;
 using Task = System.Threading.Tasks.Task;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Zalmevan.Configurations;
-using Team = Zalmevan.Office365.MicrosoftTeam.PersistentObjects.Team;
 using TeamsChannels = Zalmevan.Office365.MicrosoftTeam.PersistentObjects.TeamsChannels;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Microsoft.Graph;

@@ -9,8 +9,6 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers;
-using Microsoft.Office.Client.Policy;
-using Microsoft.Office.Client.Policy.Policies;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Sharing;
 using NHibernate;

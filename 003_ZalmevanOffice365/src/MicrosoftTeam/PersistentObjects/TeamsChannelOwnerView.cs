@@ -9,13 +9,11 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
-using Zalmevan.Office365.Services.ZalmeVanGraphAPI;
 using Zalmevan.Office365.PersistentObjects;
 using System.Dynamic;
 using System.Linq.Expressions;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using Microsoft.SharePoint.Client;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 

@@ -11,8 +11,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;
 using CustomUserTypes = Zalmevan.ProductCore.Essentials.CustomUserTypes;
-using CommonAPIs = Zalmevan.Office365.Helpers.CommonAPIs;
-using ReportsAPI = Zalmevan.Office365.Reports.ReportsAPI;
 
 
 namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects

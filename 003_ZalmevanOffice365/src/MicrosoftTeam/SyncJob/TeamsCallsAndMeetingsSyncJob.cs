@@ -11,7 +11,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Newtonsoft.Json;
-using static Zalmevan.Common.Utils.AzureRest.AzureApiHelper;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Util;
 using Zalmevan.Office365.MicrosoftTeam.Call;

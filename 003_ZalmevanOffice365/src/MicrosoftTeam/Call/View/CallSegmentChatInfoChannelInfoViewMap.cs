@@ -3,7 +3,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject;
-using Nancy.Json;
 using NHibernate;
 using NHibernate.Mapping.ByCode;
 using System;

@@ -17,6 +17,7 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Graph;
 using Newtonsoft.Json;
+using TeamworkOnlineMeetingInfo = Microsoft.Graph.Models.TeamworkOnlineMeetingInfo;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 {

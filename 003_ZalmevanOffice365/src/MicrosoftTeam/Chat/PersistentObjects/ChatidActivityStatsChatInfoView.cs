@@ -3,7 +3,6 @@ using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects;
-using JStatus = Zalmevan.ProductCore.Persistent.JoinerAttributes;
 
 
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;

@@ -26,7 +26,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         /// <summary>
         /// The row timestamp, projected as localDate.
         /// </summary>
-        [PeriodicAggregation(ProjectionType.Timestamp, nameof(localDate))]
+        [PeriodicAggregation(ProjectionType.Timestamp, nameof(Reactions.localDate))]
         public virtual DateTime date { get; set; }
 
         #region chat-props

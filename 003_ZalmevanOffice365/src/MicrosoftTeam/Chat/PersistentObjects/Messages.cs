@@ -31,6 +31,7 @@ using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Microsoft.Graph;
+using ChatMessagePolicyViolation = Microsoft.Graph.Models.ChatMessagePolicyViolation;
 using Zalmevan.ProductCore.Persistence;
 using System.Runtime.InteropServices;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;

@@ -6,7 +6,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using System.Runtime.CompilerServices;
-using static Zalmevan.Common.BaseModel.DependencyFactories;
 using Zalmevan.Common;
 using System.Linq.Expressions;
 using NHibernate.Mapping.ByCode;

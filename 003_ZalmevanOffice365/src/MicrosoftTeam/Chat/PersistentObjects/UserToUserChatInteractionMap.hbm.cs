@@ -1,4 +1,3 @@
-using PersistentObjects;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 {

@@ -16,7 +16,6 @@ using System.Dynamic;
 using System.Reflection.Metadata.Ecma335;
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
-using static Zalmevan.ProductCore.ModuleReport;
 using Microsoft.AspNetCore.Http.Features;
 using System.Transactions;
 using Zalmevan.Configurations;

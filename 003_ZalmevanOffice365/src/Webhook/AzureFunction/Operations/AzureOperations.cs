@@ -7,7 +7,6 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.LocalCache;
 
 
-using SkuName = Zalmevan.Office365.Graph.Utils.SkuName;
 using System.Management.Automation.Language;
  using HtmlAgilityPack;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Requests;

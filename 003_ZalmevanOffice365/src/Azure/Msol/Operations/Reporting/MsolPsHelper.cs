@@ -1,7 +1,7 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Azure.Msol.Operations.LocalCache;
 using Zalmevan.Office365.Azure.Msol.PersistentObjects;
-using Zalmevan.Office365.Azure.Office365.Azure.AzureApplicationInstance.Management.Config;
+using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Operations.Reporter;
 using Zalmevan.Office365.PersistentObjects;

@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
-using static Zalmevan.Office365.MicrosoftTeam.Presence.DataAnalysis.PersistentObjects.ShiftWeekSummary;
 
 namespace Zalmevan.Office365.MicrosoftTeam.Presence.DataAnalysis.PersistentObjects
 {

@@ -1,4 +1,4 @@
-namespace Zalmevan.Office365.Azure.Office365.Azure.AzureApplicationInstance.Management.Config
+namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config
 {
     using Zalmevan.Office365.PersistentObjects;
     using System;
