@@ -813,7 +813,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
             var messages = session.CreateCriteria<PivotEntity>()
                 .Add(Restrictions.Eq("TenantId", info.tenantId))
                 .Add(Restrictions.Not(Restrictions.Eq("fromEntityType",
-                    (int) TeamsEntityType.unknown)))
+                    (int) TeamsEntityType.UnKnown)))
                 .Add(Restrictions.Ge("createdLocalDateTime", info.previousAggregationDateTime))
                 .Add(Restrictions.Eq("syncType", syncType))
                 .SetProjection(properties);

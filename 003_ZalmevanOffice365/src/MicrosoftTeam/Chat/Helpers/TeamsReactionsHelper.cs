@@ -46,7 +46,7 @@ public static class TeamsReactionsHelper
             }
             else
             {
-                return data.intEnumParser<TeamsChatReactions>(TeamsChatReactions.other);
+                return data.EnumParser<TeamsChatReactions>(TeamsChatReactions.other);
             }
         }
         catch (Exception ex)
@@ -75,7 +75,7 @@ public static class TeamsReactionsHelper
             Log.Exception(ex);
         }
         
-        return data.intEnumParser<TeamsChatReactions>(TeamsChatReactions.other);
+        return data.EnumParser<TeamsChatReactions>(TeamsChatReactions.other);
     }
 
     /// <summary>

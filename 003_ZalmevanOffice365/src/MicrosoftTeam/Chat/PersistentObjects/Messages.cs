@@ -587,7 +587,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             }
             // Placeholders are used only when no text was derived, so word counts and reading time
             // still apply to them.
-            if (readable_body_content.IsNullOrEmpty() && messageTypeInt == (int)ChatMessageType.systemEventMessage)
+            if (readable_body_content.IsNullOrEmpty() && messageTypeInt == (int)ChatMessageType.SystemEventMessage)
                 readable_body_content = "[SystemEventMessage]";
 
             if (readable_body_content.IsNullOrEmpty() && isDeletedMessage)
@@ -852,7 +852,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                         this.engagedUsersDistinct.Add(reply.from);
                 }
 
-                replyMessagesCount += replies.Where(x => x.messageTypeInt != (int)ChatMessageType.systemEventMessage).Count();
+                replyMessagesCount += replies.Where(x => x.messageTypeInt != (int)ChatMessageType.SystemEventMessage).Count();
 
                 if (replyMessagesCount > 0)
                 {
@@ -926,7 +926,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
             if (chatWindow != null)
             {
-                if (this.messageTypeInt != (int)ChatMessageType.systemEventMessage)
+                if (this.messageTypeInt != (int)ChatMessageType.SystemEventMessage)
                 {
                     if (fromEntityType == (int)TeamsEntityType.user && fromUserGuid != Guid.Empty)
                     {
