@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Zalmevan.Common.Utils;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 namespace Zalmevan.ProductCore.MiddleWare;
 
 /// <summary>

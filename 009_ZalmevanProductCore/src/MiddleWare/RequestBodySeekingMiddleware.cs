@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 namespace Zalmevan.ProductCore.MiddleWare;
 
 /// <summary>

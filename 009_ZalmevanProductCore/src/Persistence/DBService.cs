@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Persistence.Utils;
 using Zalmevan.Common.CustomDataStructures;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.AppEnvironment;
+using Zalmevan.ProductCore.Cursor.Impl;
 using Zalmevan.ProductCore.Cursor.Interface;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance;

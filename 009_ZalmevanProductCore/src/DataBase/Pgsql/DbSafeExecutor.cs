@@ -69,7 +69,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
                     case "23503":
                         // The foreign key columns and tables are read from the failing SQL
                         // statement, not from the error fields.
-                        foreignKeyDef = PgsqlUtil.ParseForeignKeyDef(postgresEx.Statement.SQL);
+                        foreignKeyDef = PgsqlUtil.ParseForeignKeyDef(postgresEx.BatchCommand.CommandText);
 
 
                         var tableName = foreignKeyDef.referencingTable;

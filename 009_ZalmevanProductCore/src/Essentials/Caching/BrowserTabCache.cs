@@ -16,6 +16,12 @@ namespace Zalmevan.ProductCore.Essentials.Caching {
 
         public static TimeSpan StaleTimeConfig = TimeSpan.FromHours(2);
 
+        // Keys of a tab's entries, as ReportExporter puts them.
+        public const string REPORT_DETAILS = "ReportDetails";
+        public const string PROFILE_ID = "ProfileId";
+        public const string TASK_INFO = "TaskInfo";
+        public const string CURSOR = "Cursor";
+
         private static object lockObject = new object();
 
         /// <summary>

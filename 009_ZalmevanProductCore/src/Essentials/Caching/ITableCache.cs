@@ -3,7 +3,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Caching;
 using NHibernate.Criterion;
 using StackExchange.Redis;
-using static Zalmevan.ProductCore.Essentials.Caching.RedisCache;
 #endregion
 
 namespace Zalmevan.ProductCore.Essentials.Caching;

@@ -1,14 +1,14 @@
 using log4net;
 using log4net.Core;
-using Npgsql.Logging;
+using Microsoft.Extensions.Logging;
 using System;
 
 namespace Zalmevan.ProductCore.DataBase.Pgsql.Logging
 {
     /// <summary>
-    /// Custom Log4NetNpgsqlLoggingProvider class for Npgsql log redirection.
+    /// Custom Log4NetNpgsqlLoggingProvider class for Npgsql log redirection (NpgsqlLoggingConfiguration.InitializeLogging).
     /// </summary>
-    public class Log4NetNpgsqlLoggingProvider : INpgsqlLoggingProvider
+    public class Log4NetNpgsqlLoggingProvider : ILoggerProvider
     {
         public string DefaultLoggerName { get; }
         public string CommandLoggerName { get; set; }
@@ -26,7 +26,9 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Logging
             DefaultLoggerName = defaultLoggerName;
         }
 
-        public NpgsqlLogger CreateLogger(string name)
+        public void Dispose() { }
+
+        public Microsoft.Extensions.Logging.ILogger CreateLogger(string name)
         {
             // Npgsql command logs can go to a separate logger. If none is set, they use the
             // default one.
@@ -42,7 +44,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Logging
     /// <summary>
     /// Custom Log4NetNpgsqlLogger class for Npgsql log redirection.
     /// </summary>
-    public class Log4NetNpgsqlLogger : NpgsqlLogger
+    public class Log4NetNpgsqlLogger : Microsoft.Extensions.Logging.ILogger
     {
         private readonly ILog _log;
 
@@ -51,35 +53,36 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Logging
             _log = LogManager.GetLogger(name);
         }
 
-        public override bool IsEnabled(NpgsqlLogLevel level)
+        public IDisposable BeginScope<TState>(TState state) => null;
+
+        public bool IsEnabled(LogLevel level)
         {
             // Npgsql uses this check to skip building messages for levels log4net would discard.
             return _log.Logger.IsEnabledFor(GetLog4NetLevelFromNpgsqlLogLevel(level));
         }
 
-        public override void Log(NpgsqlLogLevel level, int connectorId, string msg, Exception exception = null)
+        public void Log<TState>(LogLevel level, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
-            // Passing NpgsqlLogger as the boundary type makes log4net report the caller location
-            // outside this wrapper. The connector id prefixes the message, for example "7: Opening
-            // connection".
-            _log.Logger.Log(typeof(NpgsqlLogger), GetLog4NetLevelFromNpgsqlLogLevel(level), $"{connectorId}: {msg}", exception);
+            // Passing this logger as the boundary type makes log4net report the caller location
+            // outside this wrapper.
+            _log.Logger.Log(typeof(Log4NetNpgsqlLogger), GetLog4NetLevelFromNpgsqlLogLevel(level), formatter(state, exception), exception);
         }
 
-        protected Level GetLog4NetLevelFromNpgsqlLogLevel(NpgsqlLogLevel level)
+        protected Level GetLog4NetLevelFromNpgsqlLogLevel(LogLevel level)
         {
             switch (level)
             {
                 // log4net has no Trace level here, so Trace and Debug both map to Debug.
-                case NpgsqlLogLevel.Trace:
-                case NpgsqlLogLevel.Debug:
+                case LogLevel.Trace:
+                case LogLevel.Debug:
                     return Level.Debug;
-                case NpgsqlLogLevel.Info:
+                case LogLevel.Information:
                     return Level.Info;
-                case NpgsqlLogLevel.Warn:
+                case LogLevel.Warning:
                     return Level.Warn;
-                case NpgsqlLogLevel.Error:
+                case LogLevel.Error:
                     return Level.Error;
-                case NpgsqlLogLevel.Fatal:
+                case LogLevel.Critical:
                     return Level.Fatal;
                 default:
                     // Any level added later by Npgsql throws instead of being logged silently at a

@@ -156,20 +156,20 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
             return true;
         }
 
-        public abstract bool InitialSetup(dynamic obj, bool isClone = false); // must
+        public virtual bool InitialSetup(dynamic obj, bool isClone = false) { Log.Warn("InitialSetup not implemented in your class"); return true; } // must
 
-        public abstract dynamic Update(dynamic obj); // optional
+        public virtual dynamic Update(dynamic obj) { Log.Warn("Update not implemented in your class"); return obj; } // optional
 
-        public abstract bool UpdatePropertyValue(dynamic obj, string propertyName, dynamic propertyValue); // optional
+        public virtual bool UpdatePropertyValue(dynamic obj, string propertyName, dynamic propertyValue) { Log.Warn("UpdatePropertyValue not implemented in your class"); return false; } // optional
 
-        public abstract dynamic Insert(dynamic obj); // must
+        public virtual dynamic Insert(dynamic obj) { Log.Warn("Insert not implemented in your class"); return obj; } // must
 
         // delete source dependants or other stuffs.
-        public abstract bool DeleteDependencies(dynamic deletedObject); // optional in some cases
+        public virtual bool DeleteDependencies(dynamic deletedObject) { Log.Warn("DeleteDependencies not implemented in your class"); return true; } // optional in some cases
 
-        public abstract dynamic UpdateSourceDependency(dynamic sourceObject); // optional
+        public virtual dynamic UpdateSourceDependency(dynamic sourceObject) { Log.Warn("UpdateSourceDependency not implemented in your class"); return sourceObject; } // optional
 
-        public abstract bool VerifyLowLevelAccess(dynamic sourceObject, long userId); // optional
+        public virtual bool VerifyLowLevelAccess(dynamic sourceObject, long userId) { Log.Warn("VerifyLowLevelAccess not implemented in your class"); return true; } // optional
 
 
         // ==================================

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Utils.nHibernate;
 using Zalmevan.ProductCore.AI;
+using Zalmevan.ProductCore.Cursor.Impl;
 using Zalmevan.ProductCore.Cursor.Interface;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
