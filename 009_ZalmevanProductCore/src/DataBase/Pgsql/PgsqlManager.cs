@@ -98,7 +98,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 
 
 
-        public static void Initialize(PgsqlPluginStateController pluginController, bool toInitialize)
+        public static void Initialize(PgsqlPluginStateController pluginController, bool toInitialize = false)
         {
             try
             {

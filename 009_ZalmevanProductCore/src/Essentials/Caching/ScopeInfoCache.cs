@@ -45,7 +45,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
         {
             // Unknown scope types yield an empty sequence instead of throwing.
             if (_scopeTypeIdWithType.ContainsKey(scopeType))
-                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, _scopeTypeIdWithType[scopeType]);
+                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, _scopeTypeIdWithType[scopeType], null);
             return Enumerable.Empty<IScope>();
         }
 

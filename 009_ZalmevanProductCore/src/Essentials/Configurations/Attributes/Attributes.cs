@@ -133,7 +133,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
 
         public virtual string sampleInputValueAsString { get; set; }
 
-        public virtual ValueInfo valueInfo { get; set; } = null;
+        public virtual ValueInfo? valueInfo { get; set; } = null;
 
         // if attribute is at least 1 attribute that will be used in Across Entity Notifications
         public virtual List<NotificationType>? notificationTypes { get; set; } = null;
