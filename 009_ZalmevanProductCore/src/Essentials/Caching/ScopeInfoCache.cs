@@ -52,7 +52,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
         public static IEnumerable<IScope> GetEnumerator(Type scopeType)
         {
             if (_typeWithScopeTypeId.ContainsKey(scopeType))
-                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, scopeType);
+                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, scopeType, null);
             return Enumerable.Empty<IScope>();
         }
 
