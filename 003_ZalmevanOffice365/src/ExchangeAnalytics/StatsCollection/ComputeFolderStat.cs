@@ -97,7 +97,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
 
             // Anything not Focused, including an unset value, lands in othersItems, so focused
             // plus others always equals the number of messages counted.
-            if (messObj.emailInferenceClassification == (int) Inference_Classification.Focused)
+            if (messObj.emailInferenceClassification == (int) InferenceClassification.Focused)
             {
                 thisFolderStat.focusedItems += Op;
                 thisMailboxStat.focusedItems += Op;
@@ -151,7 +151,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
             // received messages; sent and draft messages never touch them. Anything that subtracts
             // these counters for a message must apply the same Received test, or the counts drift
             // negative.
-            if (messObj.deliveryStatus == (int) DeliveryState.Received)
+            if (messObj.deliveryStatus == (int)DeliveryStatus.Received)
             {
                 if (messObj.spf == (int)Header_SpfResult.SpfPass)
                 {
@@ -453,12 +453,12 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
 
             // sent and received are mutually exclusive here; a draft falls into neither and is
             // counted separately below.
-            if (messObj.deliveryStatus == (int)DeliveryState.Sent)
+            if (messObj.deliveryStatus == (int)DeliveryStatus.Sent)
             {
                 thisFolderStat.sent += Op;
                 thisMailboxStat.sentItems += Op;
             }
-            else if (messObj.deliveryStatus == (int)DeliveryState.Received)
+            else if (messObj.deliveryStatus == (int)DeliveryStatus.Received)
             {
                 thisFolderStat.received += Op;
                 thisMailboxStat.receivedItems += Op;
@@ -489,7 +489,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                 thisMailboxStat.receivedExternally += Op;
             }
 
-            if (messObj.deliveryStatus == (int)DeliveryState.Draft)
+            if (messObj.deliveryStatus == (int)DeliveryStatus.Draft)
             {
                 thisFolderStat.drafted += Op;
                 thisMailboxStat.drafted += Op;
@@ -553,7 +553,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
 
                 // The attachment total always equals sent plus received plus the share of drafts
                 // and other states, which get no split counter.
-                if (messObj.deliveryStatus == (int)DeliveryState.Sent)
+                if (messObj.deliveryStatus == (int)DeliveryStatus.Sent)
                 {
                     thisFolderStat.sentAttachmentsCount += Op * messObj.allAttachmentsCount;
                     thisMailboxStat.sentAttachmentsCount += Op * messObj.allAttachmentsCount;
@@ -562,7 +562,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     thisMailboxStat.sentAttachmentsSize += Op * messObj.allAttachmentSize;
 
                 }
-                else if (messObj.deliveryStatus == (int)DeliveryState.Received)
+                else if (messObj.deliveryStatus == (int)DeliveryStatus.Received)
                 {
                     thisFolderStat.receivedAttachmentsCount += Op * messObj.allAttachmentsCount;
                     thisMailboxStat.receivedAttachmentsCount += Op * messObj.allAttachmentsCount;
@@ -747,7 +747,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                             {
                                 // Moving between Focused and others keeps their sum constant: one
                                 // side gains exactly what the other loses.
-                                if (fetchedMessage.emailInferenceClassification == (int) Inference_Classification.Focused)
+                                if (fetchedMessage.emailInferenceClassification == (int) InferenceClassification.Focused)
                                 {
                                     thisFolderStat.othersItems += 1;
                                     thisFolderStat.focusedItems -= 1;
@@ -1014,11 +1014,11 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     // A missing size counts as 0, the same default used when the size was added.
                     thisMailboxStat.folderSizeOnlyComputed -= FetchedObj.EmailSize.GetValueOrDefault();
 
-                    if (FetchedObj.deliveryStatus == (int)DeliveryState.Sent)
+                    if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Sent)
                     {
                         thisMailboxStat.sentItems--;
                     }
-                    else if (FetchedObj.deliveryStatus == (int)DeliveryState.Received)
+                    else if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Received)
                     {
                         thisMailboxStat.receivedItems--;
                     }
@@ -1040,7 +1040,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     {
                         thisMailboxStat.receivedExternally--;
                     }
-                    else if (FetchedObj.deliveryStatus == (int)DeliveryState.Draft)
+                    else if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Draft)
                     {
                         thisMailboxStat.drafted--;
                     }
@@ -1109,7 +1109,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                         thisMailboxStat.complete--;
                     }
 
-                    if (FetchedObj.emailInferenceClassification == (int)Inference_Classification.Focused)
+                    if (FetchedObj.emailInferenceClassification == (int)InferenceClassification.Focused)
                     {
                         thisMailboxStat.focusedItems--;
                     }

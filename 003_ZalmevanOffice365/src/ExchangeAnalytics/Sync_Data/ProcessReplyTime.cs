@@ -259,7 +259,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
         public void ProcessInfo(string convId, Dictionary<string, ConversationStats> allConvStats, List<MailboxMessages> allConvMessage)
         {
 
-            var count = allConvMessage.Where(x => x.deliveryStatus != (int)EmailStatus.Draft).Count();
+            var count = allConvMessage.Where(x => x.deliveryStatus != (int)DeliveryStatus.Draft).Count();
             if (count > 1)
             {
                 ExchAnalyticsLogger.ExchLog.Troubleshoot($"Count in current group : {allConvMessage.Count()}");
@@ -320,13 +320,13 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                     message.replyType = (int)MailboxMessages.ReplyTypeFlags.NONE;
                     message.replyCount = 0;
 
-                    if (message.deliveryStatus != (int)EmailStatus.Draft)
+                    if (message.deliveryStatus != (int)DeliveryStatus.Draft)
                     {
 
                         if (curConvStat.convoThreadTopic == null) curConvStat.convoThreadTopic = message.convoThreadTopic;
                         curConvStat.convoTotalItems++;
 
-                        if (message.deliveryStatus == (int)EmailStatus.Sent)
+                        if (message.deliveryStatus == (int)DeliveryStatus.Sent)
                         {
                             curConvStat.convoSentItems++;
                             convoSentMailSenders.Add(message.senderAddress);
@@ -423,9 +423,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                             // Only a direction change counts as a reply: sent after received, or
                             // received after sent. Two messages in the same direction are tagged
                             // FollowOnMails and are not counted as responses.
-                            if (message.deliveryStatus == (int)EmailStatus.Sent)
+                            if (message.deliveryStatus == (int)DeliveryStatus.Sent)
                             {
-                                if (prevMessage.deliveryStatus == (int)EmailStatus.Received)
+                                if (prevMessage.deliveryStatus == (int)DeliveryStatus.Received)
                                 {
                                     // A reply to a duplicated old copy inherits the duplicate flag
                                     // and is kept out of rule processing. It still counts toward
@@ -491,10 +491,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                                     curConvStat.convoFollowOnMailsSent++;
                                 }
                             }
-                            else if (message.deliveryStatus == (int)EmailStatus.Received)
+                            else if (message.deliveryStatus == (int)DeliveryStatus.Received)
                             {
 
-                                if (prevMessage.deliveryStatus == (int)EmailStatus.Sent)
+                                if (prevMessage.deliveryStatus == (int)DeliveryStatus.Sent)
                                 {
 
                                     message.EmailType |= (int)EmailType.IsReply;
@@ -580,7 +580,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                     UpdateReplyType(allConvMessage,
                         m => m.sentDateTime,
                         curConvStat.convoFirstSentResponseDateTime,
-                        (int)EmailStatus.Sent,
+                        (int)DeliveryStatus.Sent,
                         (int)MailboxMessages.ReplyTypeFlags.FIRST_SENT);
                 }
                 if (curConvStat.convoFirstReceivedResponseDateTime != null)
@@ -588,7 +588,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                     UpdateReplyType(allConvMessage,
                         m => m.receivedDateTime,
                         curConvStat.convoFirstReceivedResponseDateTime,
-                        (int)EmailStatus.Received,
+                        (int)DeliveryStatus.Received,
                         (int)MailboxMessages.ReplyTypeFlags.FRIST_RECE);
                 }
                 // Shortest and longest are marked only when there are at least two responses in
@@ -601,7 +601,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         UpdateReplyType(allConvMessage,
                         m => m.AnsweredAfter,
                         curConvStat.convoShortestSentResponseTime,
-                        (int)EmailStatus.Sent,
+                        (int)DeliveryStatus.Sent,
                         (int)MailboxMessages.ReplyTypeFlags.SHORT_SENT);
                     }
                     if (curConvStat.convoLongestSentResponseTime != null)
@@ -609,7 +609,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         UpdateReplyType(allConvMessage,
                         m => m.AnsweredAfter,
                        curConvStat.convoLongestSentResponseTime,
-                       (int)EmailStatus.Sent,
+                       (int)DeliveryStatus.Sent,
                        (int)MailboxMessages.ReplyTypeFlags.LONG_SENT);
                     }
                 }
@@ -620,7 +620,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         UpdateReplyType(allConvMessage,
                         m => m.AnsweredAfter,
                         curConvStat.convoShortestReceivedResponseTime,
-                        (int)EmailStatus.Received,
+                        (int)DeliveryStatus.Received,
                         (int)MailboxMessages.ReplyTypeFlags.SHORT_RECE);
                     }
 
@@ -629,7 +629,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         UpdateReplyType(allConvMessage,
                         m => m.AnsweredAfter,
                         curConvStat.convoLongestReceivedResponseTime,
-                        (int)EmailStatus.Received,
+                        (int)DeliveryStatus.Received,
                         (int)MailboxMessages.ReplyTypeFlags.LONG_RECE);
                     }
                 }
@@ -703,27 +703,27 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             MailboxMessages? output = null;
             foreach (MailboxMessages item in allSameLevelMessages)
             {
-                if (thisMessage.deliveryStatus == (int)EmailStatus.Sent && item.deliveryStatus == (int)EmailStatus.Received && item.isOriginalMessage == true)
+                if (thisMessage.deliveryStatus == (int)DeliveryStatus.Sent && item.deliveryStatus == (int)DeliveryStatus.Received && item.isOriginalMessage == true)
                 {
                     return item;
                 }
-                else if (thisMessage.deliveryStatus == (int)EmailStatus.Received && item.deliveryStatus == (int)EmailStatus.Sent && item.isOriginalMessage == true)
+                else if (thisMessage.deliveryStatus == (int)DeliveryStatus.Received && item.deliveryStatus == (int)DeliveryStatus.Sent && item.isOriginalMessage == true)
                 {
                     return item;
                 }
             }
 
-            if (thisMessage.deliveryStatus == (int)EmailStatus.Sent)
+            if (thisMessage.deliveryStatus == (int)DeliveryStatus.Sent)
             {
-                List<MailboxMessages>? ReceivedItems = allSameLevelMessages.Where(x => x.deliveryStatus == (int)EmailStatus.Received).ToList();
+                List<MailboxMessages>? ReceivedItems = allSameLevelMessages.Where(x => x.deliveryStatus == (int)DeliveryStatus.Received).ToList();
 
                 if (ReceivedItems.Count > 0)
                     output = ReceivedItems.Where(x => x.receivedDateTime == ReceivedItems.Min(a => a.receivedDateTime)).FirstOrDefault();
 
             }
-            else if (thisMessage.deliveryStatus == (int)EmailStatus.Received)
+            else if (thisMessage.deliveryStatus == (int)DeliveryStatus.Received)
             {
-                List<MailboxMessages>? SentItems = allSameLevelMessages.Where(x => x.deliveryStatus == (int)EmailStatus.Sent).ToList();
+                List<MailboxMessages>? SentItems = allSameLevelMessages.Where(x => x.deliveryStatus == (int)DeliveryStatus.Sent).ToList();
                 if (SentItems.Count > 0)
                     output = SentItems.Where(x => x.sentDateTime == SentItems.Min(a => a.sentDateTime)).FirstOrDefault();
             }
@@ -731,7 +731,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             // This fallback return does not mark the chosen message as original, unlike the
             // branches above.
             if (output == null)
-                return allSameLevelMessages.Where(thisMessage.deliveryStatus == (int)EmailStatus.Sent ? x => x.sentDateTime == allSameLevelMessages.Min(a => a.sentDateTime) : x => x.receivedDateTime == allSameLevelMessages.Min(a => a.receivedDateTime)).FirstOrDefault();
+                return allSameLevelMessages.Where(thisMessage.deliveryStatus == (int)DeliveryStatus.Sent ? x => x.sentDateTime == allSameLevelMessages.Min(a => a.sentDateTime) : x => x.receivedDateTime == allSameLevelMessages.Min(a => a.receivedDateTime)).FirstOrDefault();
             output.isOriginalMessage = true;
             return output;
 
@@ -743,25 +743,25 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
         /// </summary>
         public long? GetResponseTime(MailboxMessages thisMessage, MailboxMessages PreviousMessage)
         {
-            if (thisMessage.deliveryStatus == (int)EmailStatus.Received && PreviousMessage.deliveryStatus == (int)EmailStatus.Sent)
+            if (thisMessage.deliveryStatus == (int)DeliveryStatus.Received && PreviousMessage.deliveryStatus == (int)DeliveryStatus.Sent)
             {
 
                 return (long)(thisMessage.receivedDateTime.Subtract(PreviousMessage.sentDateTime).TotalSeconds);
 
             }
-            else if (thisMessage.deliveryStatus == (int)EmailStatus.Sent && PreviousMessage.deliveryStatus == (int)EmailStatus.Received)
+            else if (thisMessage.deliveryStatus == (int)DeliveryStatus.Sent && PreviousMessage.deliveryStatus == (int)DeliveryStatus.Received)
             {
 
                 return (long)(thisMessage.sentDateTime.Subtract(PreviousMessage.receivedDateTime).TotalSeconds);
 
             }
-            else if (thisMessage.deliveryStatus == (int)EmailStatus.Sent && PreviousMessage.deliveryStatus == (int)EmailStatus.Sent)
+            else if (thisMessage.deliveryStatus == (int)DeliveryStatus.Sent && PreviousMessage.deliveryStatus == (int)DeliveryStatus.Sent)
             {
 
                 return (long)(thisMessage.sentDateTime.Subtract(PreviousMessage.sentDateTime).TotalSeconds);
 
             }
-            else if (thisMessage.deliveryStatus == (int)EmailStatus.Received && PreviousMessage.deliveryStatus == (int)EmailStatus.Received)
+            else if (thisMessage.deliveryStatus == (int)DeliveryStatus.Received && PreviousMessage.deliveryStatus == (int)DeliveryStatus.Received)
             {
 
                 return (long)(thisMessage.receivedDateTime.Subtract(PreviousMessage.receivedDateTime).TotalSeconds);

@@ -366,7 +366,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                         : taskInfo.lastSucccessTime.AddDays(-1);
                     }
 
-                    var resyncTimeColumn = StringUtil.CamelCaseToUnderscroreCase(nameof(MailboxMonitoringEntity.delegationResyncDateTime));
+                    var resyncTimeColumn = StringUtil.CamelCaseToUnderscroreCase(nameof(ExchangeMailboxEntity.delegationResyncDateTime));
                     // The "is null" condition keeps times already set, so rerunning this step
                     // changes only entities that still have no resync time.
                     var updateSQLQuery = $@"update {MailboxMonitoringEntityMap.tableName} set {resyncTimeColumn} = :timeToSet where {StringUtil.CamelCaseToUnderscroreCase("ScopeId")} = :scopeId and {resyncTimeColumn} is null;";
@@ -395,8 +395,8 @@ namespace Zalmevan.Office365.Helpers.Patch
             {
                 using (ISession session = DBService.GetSession())
                 {
-                    var doFullSyncColumn = StringUtil.CamelCaseToUnderscroreCase(nameof(MailboxMonitoringEntity.doFullSync));
-                    var syncInfoColumn = StringUtil.CamelCaseToUnderscroreCase(nameof(MailboxMonitoringEntity.syncInfo));
+                    var doFullSyncColumn = StringUtil.CamelCaseToUnderscroreCase(nameof(ExchangeMailboxEntity.doFullSync));
+                    var syncInfoColumn = StringUtil.CamelCaseToUnderscroreCase(nameof(ExchangeMailboxEntity.syncInfo));
 
                     // Entities whose syncInfo is 3 are moved to the doFullSync flag and syncInfo
                     // reset to 0; rows already moved no longer match, so a rerun changes nothing.

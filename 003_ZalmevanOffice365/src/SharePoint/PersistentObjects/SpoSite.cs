@@ -9,7 +9,6 @@ using Microsoft.Online.SharePoint.TenantAdministration;
 using Polly;
 using Microsoft.SharePoint.Client;
 using Quartz;
-using Site = Microsoft.SharePoint.Client.Site;
 using System;
 using Zalmevan.Common.Extensions;
 using System.Linq;
@@ -18,6 +17,8 @@ using System.Linq.Expressions;
 
 namespace Zalmevan.Office365.SharePoint.PersistentObjects
 {
+    using Site = Microsoft.SharePoint.Client.Site;
+
     public class SpoSite: IPartitionRecord
     {
 

@@ -1,6 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange;
+using Zalmevan.Office365.Exchange.Data;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.Office365.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -113,19 +114,19 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
         {
             // Enabling reuses targetObject's start and end time, or null if no target has been
             // loaded.
-            UpdateAutomaticReply((int)AutoReplyState.Enabled, targetObject?.StartTime, targetObject?.EndTime, internalMessage, externalAudience, externalMessage);
+            UpdateAutomaticReply((int)AutoReplyStateEnum.Enabled, targetObject?.StartTime, targetObject?.EndTime, internalMessage, externalAudience, externalMessage);
         }
 
         public void ScheduleAutomaticReply(DateTime startTime, DateTime endTime, string internalMessage, int externalAudience, string externalMessage)
         {
-            UpdateAutomaticReply((int)AutoReplyState.Scheduled, startTime, endTime, internalMessage, externalAudience, externalMessage);
+            UpdateAutomaticReply((int)AutoReplyStateEnum.Scheduled, startTime, endTime, internalMessage, externalAudience, externalMessage);
         }
 
         public void DisableAutomaticReply()
         {
             // Only the state changes here; the times, messages and audience are sent back from
             // targetObject. If targetObject is null, nulls are sent for them.
-            UpdateAutomaticReply((int)AutoReplyState.Disabled, targetObject?.StartTime, targetObject?.EndTime, targetObject?.InternalMessage, targetObject?.ExternalAudience, targetObject?.ExternalMessage);
+            UpdateAutomaticReply((int)AutoReplyStateEnum.Disabled, targetObject?.StartTime, targetObject?.EndTime, targetObject?.InternalMessage, targetObject?.ExternalAudience, targetObject?.ExternalMessage);
         }
 
         public void UpdateAutomaticReply(int autoReplyState, DateTime? startTime, DateTime? endTime, string internalMessage, int? externalAudience, string externalMessage)
@@ -148,7 +149,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             propertiesToBeUpdated = new Dictionary<string, object>();
             // Declining meetings always forces the Scheduled state, whatever the current state is,
             // so the start and end window applies.
-            propertiesToBeUpdated.Add("O365.MailboxAutoReplyConfiguration:AutoReplyState".ToLower(), (int)AutoReplyState.Scheduled);
+            propertiesToBeUpdated.Add("O365.MailboxAutoReplyConfiguration:AutoReplyState".ToLower(), (int)AutoReplyStateEnum.Scheduled);
             propertiesToBeUpdated.Add("O365.MailboxAutoReplyConfiguration:StartTime".ToLower(), startTime);
             propertiesToBeUpdated.Add("O365.MailboxAutoReplyConfiguration:EndTime".ToLower(), endTime);
             propertiesToBeUpdated.Add("O365.MailboxAutoReplyConfiguration:DeclineAllEventsForScheduledOOF".ToLower(), DeclineAcceptedMeeting);

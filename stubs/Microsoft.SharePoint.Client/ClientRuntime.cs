@@ -1,0 +1,309 @@
+// Stands in for Microsoft.SharePoint.Client.Runtime (SharePoint Online CSOM runtime: ClientContext, ClientObject,
+// collections, Load/LoadQuery/ExecuteQuery), which is not served. Only the members the callers use. The objects live
+// in memory in SharePointOnlineFarm (one per process): loads read them, queries run over them, updates write them.
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Net;
+using System.Threading.Tasks;
+
+namespace Microsoft.SharePoint.Client
+{
+    public class ClientObject
+    {
+        public ClientRuntimeContext Context { get; internal set; }
+
+        public object Tag { get; set; }
+
+        public bool? ServerObjectIsNull => Context == null ? (bool?)null : false;
+
+        public bool IsPropertyAvailable(string propertyName) => GetType().GetProperty(propertyName) != null;
+
+        public bool IsObjectPropertyInstantiated(string propertyName) => GetType().GetProperty(propertyName)?.GetValue(this) != null;
+
+        internal T Bind<T>(T child) where T : ClientObject
+        {
+            if (child != null && child.Context == null)
+                child.Context = Context;
+            return child;
+        }
+    }
+
+    public class ClientObjectCollection<T> : ClientObject, IQueryable<T> where T : ClientObject
+    {
+        internal readonly List<T> Items = new List<T>();
+
+        public int Count => Items.Count;
+
+        public T this[int index] => Bind(Items[index]);
+
+        public bool AreItemsAvailable => true;
+
+        internal T AddItem(T item)
+        {
+            Items.Add(Bind(item));
+            return item;
+        }
+
+        internal bool RemoveItem(T item) => Items.Remove(item);
+
+        public IEnumerator<T> GetEnumerator() => Items.Select(i => Bind(i)).ToList().GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        Type IQueryable.ElementType => typeof(T);
+
+        Expression IQueryable.Expression => Items.AsQueryable().Expression;
+
+        IQueryProvider IQueryable.Provider => Items.AsQueryable().Provider;
+    }
+
+    public static class ClientObjectQueryableExtension
+    {
+        /// <summary>Names the properties to load for every item; the items are in memory, so every retrieval is evaluated once to check it.</summary>
+        public static IQueryable<T> Include<T>(this IQueryable<T> clientObjects, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
+        {
+            var items = clientObjects.ToList();
+            foreach (var item in items)
+                foreach (var retrieval in retrievals)
+                    retrieval.Compile()(item);
+            return items.AsQueryable();
+        }
+
+        /// <summary>Loads the default properties and the named ones; the object is in memory, so the named ones are evaluated once.</summary>
+        public static T IncludeWithDefaultProperties<T>(this T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
+            => clientObject.Include(retrievals);
+
+        /// <summary>Names the properties of one object to load, evaluated once to check them.</summary>
+        public static T Include<T>(this T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
+        {
+            foreach (var retrieval in retrievals)
+                retrieval.Compile()(clientObject);
+            return clientObject;
+        }
+    }
+
+    public class ClientResult<T>
+    {
+        public T Value { get; internal set; }
+
+        public ClientResult() { }
+
+        internal ClientResult(T value)
+        {
+            Value = value;
+        }
+    }
+
+    public class WebRequestExecutor
+    {
+        public WebHeaderCollection RequestHeaders { get; } = new WebHeaderCollection();
+    }
+
+    public class WebRequestEventArgs : EventArgs
+    {
+        public WebRequestExecutor WebRequestExecutor { get; }
+
+        public WebRequestEventArgs(WebRequestExecutor executor)
+        {
+            WebRequestExecutor = executor;
+        }
+    }
+
+    public class ServerException : Exception
+    {
+        public int ServerErrorCode { get; }
+
+        public string ServerErrorTypeName { get; }
+
+        public ServerException(string message, int serverErrorCode = -1, string serverErrorTypeName = null) : base(message)
+        {
+            ServerErrorCode = serverErrorCode;
+            ServerErrorTypeName = serverErrorTypeName;
+        }
+    }
+
+    public class ServerUnauthorizedAccessException : ServerException
+    {
+        public ServerUnauthorizedAccessException(string message) : base(message, -2147024891, "System.UnauthorizedAccessException") { }
+    }
+
+    public class PropertyOrFieldNotInitializedException : InvalidOperationException
+    {
+        public PropertyOrFieldNotInitializedException(string message) : base(message) { }
+    }
+
+    public class CollectionNotInitializedException : InvalidOperationException
+    {
+        public CollectionNotInitializedException(string message) : base(message) { }
+    }
+
+    public class ClientRuntimeContext : IDisposable
+    {
+        readonly List<Action> pending = new List<Action>();
+
+        public string Url { get; }
+
+        public ICredentials Credentials { get; set; }
+
+        public int RequestTimeout { get; set; } = 180000;
+
+        /// <summary>The bearer token the last query was sent with (set by the ExecutingWebRequest handlers).</summary>
+        internal string LastAuthorization { get; private set; }
+
+        public event EventHandler<WebRequestEventArgs> ExecutingWebRequest;
+
+        public ClientRuntimeContext(string webFullUrl)
+        {
+            if (string.IsNullOrEmpty(webFullUrl))
+                throw new ArgumentNullException(nameof(webFullUrl));
+            Url = webFullUrl;
+        }
+
+        public void Load<T>(T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
+        {
+            if (clientObject == null)
+                throw new ArgumentNullException(nameof(clientObject));
+            if (clientObject.Context == null)
+                clientObject.Context = this;
+            Enqueue(() =>
+            {
+                foreach (var retrieval in retrievals)
+                    retrieval.Compile()(clientObject);
+            });
+        }
+
+        public IEnumerable<T> LoadQuery<T>(IQueryable<T> clientObjects) where T : ClientObject
+        {
+            var result = new List<T>();
+            Enqueue(() => result.AddRange(clientObjects.ToList()));
+            return result;
+        }
+
+        /// <summary>Work that a real context sends with the next ExecuteQuery.</summary>
+        internal void Enqueue(Action action)
+        {
+            lock (pending)
+                pending.Add(action);
+        }
+
+        public virtual void ExecuteQuery()
+        {
+            var args = new WebRequestEventArgs(new WebRequestExecutor());
+            ExecutingWebRequest?.Invoke(this, args);
+            LastAuthorization = args.WebRequestExecutor.RequestHeaders["Authorization"];
+
+            List<Action> batch;
+            lock (pending)
+            {
+                batch = pending.ToList();
+                pending.Clear();
+            }
+            foreach (var action in batch)
+                action();
+        }
+
+        public Task ExecuteQueryAsync() => Task.Run(ExecuteQuery);
+
+        public void Dispose()
+        {
+            lock (pending)
+                pending.Clear();
+        }
+    }
+
+    public class ClientContext : ClientRuntimeContext
+    {
+        Web web;
+        Site site;
+
+        public ClientContext(string webFullUrl) : base(webFullUrl) { }
+
+        public ClientContext(Uri webFullUrl) : base(webFullUrl.AbsoluteUri) { }
+
+        public Site Site => site ??= Bound(SharePointOnlineFarm.FindSite(Url), "site");
+
+        public Web Web => web ??= Bound(SharePointOnlineFarm.FindWeb(Url), "web");
+
+        T Bound<T>(T clientObject, string what) where T : ClientObject
+        {
+            if (clientObject == null)
+                throw new ServerException($"No {what} at {Url}", -2147024894, "System.IO.FileNotFoundException");
+            return clientObject;
+        }
+    }
+
+    /// <summary>
+    /// The SharePoint Online tenants of this process: site collections by url. Sites come in through
+    /// Tenant.CreateSite and webs through Web.Webs.Add, as on the real service.
+    /// </summary>
+    internal static class SharePointOnlineFarm
+    {
+        static readonly ConcurrentDictionary<string, Site> sites = new ConcurrentDictionary<string, Site>(StringComparer.OrdinalIgnoreCase);
+        static readonly ConcurrentDictionary<string, Site> deletedSites = new ConcurrentDictionary<string, Site>(StringComparer.OrdinalIgnoreCase);
+
+        internal static string Normalize(string url) => url?.Trim().TrimEnd('/').ToLowerInvariant();
+
+        /// <summary>contoso-admin.sharepoint.com and contoso-my.sharepoint.com belong to the tenant contoso.</summary>
+        internal static string TenantName(string url)
+        {
+            var host = new Uri(url).Host.ToLowerInvariant();
+            var name = host.Split('.')[0];
+            foreach (var suffix in new[] { "-admin", "-my" })
+                if (name.EndsWith(suffix))
+                    name = name.Substring(0, name.Length - suffix.Length);
+            return name;
+        }
+
+        internal static void AddSite(Site site)
+        {
+            if (!sites.TryAdd(Normalize(site.Url), site))
+                throw new ServerException($"A site already exists at url {site.Url}.", -2147024713, "Microsoft.SharePoint.SPException");
+        }
+
+        internal static IEnumerable<Site> SitesOf(string tenantName) => sites.Values.Where(s => TenantName(s.Url) == tenantName).OrderBy(s => s.Url);
+
+        internal static Site GetSite(string url) => sites.TryGetValue(Normalize(url), out var s) ? s : null;
+
+        internal static Site GetDeletedSite(string url) => deletedSites.TryGetValue(Normalize(url), out var s) ? s : null;
+
+        internal static bool DeleteSite(string url)
+        {
+            if (!sites.TryRemove(Normalize(url), out var s))
+                return false;
+            deletedSites[Normalize(url)] = s;
+            return true;
+        }
+
+        internal static bool RestoreSite(string url)
+        {
+            if (!deletedSites.TryRemove(Normalize(url), out var s))
+                return false;
+            sites[Normalize(url)] = s;
+            return true;
+        }
+
+        internal static bool PurgeSite(string url) => deletedSites.TryRemove(Normalize(url), out _);
+
+        /// <summary>The site collection whose url is the longest prefix of the given url.</summary>
+        internal static Site FindSite(string url)
+        {
+            var n = Normalize(url);
+            return sites.Values.Where(s => n == Normalize(s.Url) || n.StartsWith(Normalize(s.Url) + "/"))
+                .OrderByDescending(s => s.Url.Length).FirstOrDefault();
+        }
+
+        internal static Web FindWeb(string url)
+        {
+            var site = FindSite(url);
+            if (site == null)
+                return null;
+            var n = Normalize(url);
+            return site.AllWebs().Where(w => n == Normalize(w.Url) || n.StartsWith(Normalize(w.Url) + "/"))
+                .OrderByDescending(w => w.Url.Length).FirstOrDefault();
+        }
+    }
+}
