@@ -193,6 +193,8 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public string Title { get; set; }
         public string Description { get; set; }
         public string LogoUrl { get; set; }
+
+        public HubSiteProperties Update() => this;
     }
 
     public class SPOTenantInstance : ClientObject

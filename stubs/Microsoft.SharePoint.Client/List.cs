@@ -59,6 +59,10 @@ namespace Microsoft.SharePoint.Client
         public List GetByTitle(string title) => Bind(Items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)))
             ?? throw new ServerException($"List '{title}' does not exist at site with URL '{ParentWeb?.Url}'.", -2130575322);
 
+        /// <summary>The "Site Assets" library of the web, created the first time.</summary>
+        public List EnsureSiteAssetsLibrary() =>
+            Bind(Items.FirstOrDefault(l => l.IsSiteAssetsLibrary)) ?? AddItem(Add(new ListCreationInformation { Title = "Site Assets", Url = "SiteAssets", TemplateType = (int)ListTemplateType.DocumentLibrary }).MarkSiteAssets());
+
         public List GetById(Guid id) => Bind(Items.FirstOrDefault(l => l.Id == id))
             ?? throw new ServerException($"List does not exist at site with URL '{ParentWeb?.Url}'.", -2130575322);
     }
@@ -152,6 +156,12 @@ namespace Microsoft.SharePoint.Client
 
         internal override Web OwnerWeb => ParentWeb;
 
+        internal List MarkSiteAssets()
+        {
+            IsSiteAssetsLibrary = true;
+            return this;
+        }
+
         public void Update()
         {
             LastItemModifiedDate = DateTime.UtcNow;
@@ -159,11 +169,23 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject() => Context?.Enqueue(() => ParentWeb.Lists.RemoveItem(this));
 
-        public Guid Recycle()
+        public ClientResult<Guid> Recycle()
         {
-            Context?.Enqueue(() => ParentWeb.Lists.RemoveItem(this));
-            return Guid.NewGuid();
+            var result = new ClientResult<Guid>();
+            Context?.Enqueue(() =>
+            {
+                ParentWeb.Lists.RemoveItem(this);
+                var item = new RecycleBinItem { ItemType = RecycleBinItemType.List, ItemState = RecycleBinItemState.FirstStageRecycleBin, Title = Title, DirName = ParentWeb.ServerRelativeUrl, LeafName = RootFolder.Name, DeletedDate = DateTime.UtcNow, Tag = this };
+                ParentWeb.RecycleBin.AddItem(item);
+                result.Value = item.Id;
+            });
+            return result;
         }
+
+        public ViewCollection Views { get; } = new ViewCollection();
+
+        /// <summary>The view marked default; a list starts with "All Items".</summary>
+        public View DefaultView => Bind(Views.Items.FirstOrDefault(v => v.DefaultView) ?? Views.AddItem(new View { Title = "All Items", DefaultView = true }));
 
         public ListItem AddItem(ListItemCreationInformation parameters)
         {
@@ -198,6 +220,39 @@ namespace Microsoft.SharePoint.Client
         }
 
         public ListItem GetItemById(int id) => Bind(items.FirstOrDefault(i => i.Id == id)) ?? throw new ServerException("Item does not exist. It may have been deleted by another user.", -2147024809);
+    }
+
+    public class ViewFieldCollection : ClientObject
+    {
+        internal readonly List<string> names = new List<string>();
+
+        public void Add(string strField)
+        {
+            if (!names.Contains(strField))
+                names.Add(strField);
+        }
+
+        public void Remove(string strField) => names.Remove(strField);
+    }
+
+    public class View : ClientObject
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public string Title { get; set; }
+        public bool DefaultView { get; set; }
+        public ViewFieldCollection ViewFields { get; } = new ViewFieldCollection();
+        public uint RowLimit { get; set; } = 30;
+
+        /// <summary>The view as CAML: its fields and row limit.</summary>
+        public string ListViewXml => new XElement("View",
+            new XElement("ViewFields", ViewFields.names.Select(n => new XElement("FieldRef", new XAttribute("Name", n)))),
+            new XElement("RowLimit", RowLimit)).ToString(SaveOptions.DisableFormatting);
+
+        public void Update() { }
+    }
+
+    public class ViewCollection : ClientObjectCollection<View>
+    {
     }
 
     public class ListItemCreationInformation
@@ -263,6 +318,8 @@ namespace Microsoft.SharePoint.Client
         public string InternalName { get; set; }
         public string Title { get; set; }
         public FieldType FieldTypeKind { get; set; }
+        public string TypeAsString => FieldTypeKind.ToString();
+        public bool Required { get; set; }
         public string SchemaXml { get; set; }
         internal FieldCollection Owner { get; set; }
 
@@ -328,11 +385,7 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject() => Context?.Enqueue(() => ParentFolder?.Folders.RemoveItem(this));
 
-        public Guid Recycle()
-        {
-            DeleteObject();
-            return Guid.NewGuid();
-        }
+        public void AddSubFolder(string leafName, ListItemUpdateParameters parameters) => Folders.Add(leafName);
 
         public void MoveTo(string newUrl)
         {
@@ -379,12 +432,6 @@ namespace Microsoft.SharePoint.Client
         internal Folder ParentFolder { get; set; }
 
         public void DeleteObject() => Context?.Enqueue(() => ParentFolder?.Files.RemoveItem(this));
-
-        public Guid Recycle()
-        {
-            DeleteObject();
-            return Guid.NewGuid();
-        }
 
         public void MoveTo(string newUrl, MoveOperations flags)
         {
@@ -520,7 +567,17 @@ namespace Microsoft.SharePoint.Client
 
     public class RecycleBinItemCollection : ClientObjectCollection<RecycleBinItem>
     {
-        public void RestoreAll() => Items.Clear();
+        /// <summary>Puts every recycled list back in its web and empties the bin.</summary>
+        public void RestoreAll() => Context?.Enqueue(() =>
+        {
+            foreach (var item in Items.ToList())
+                if (item.Tag is List list)
+                {
+                    list.ParentWeb.Lists.AddItem(list);
+                    list.ParentWeb.RecycleBin.RemoveItem(item);
+                }
+            Items.Clear();
+        });
     }
 
     public enum ChangeQueryType { }

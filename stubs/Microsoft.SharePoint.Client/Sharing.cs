@@ -1,8 +1,8 @@
-// Stands in for Microsoft.SharePoint.Client.Sharing (SharePoint Online CSOM sharing results), which is not served.
+// Stands in for Microsoft.SharePoint.Client (SharePoint Online CSOM sharing results: SharingResult, UserSharingResult), which is not served.
 // Only the members the callers use; Web.ShareObject fills them from the in-memory sites.
 using System;
 
-namespace Microsoft.SharePoint.Client.Sharing
+namespace Microsoft.SharePoint.Client
 {
     public class UserSharingResult : ClientObject
     {

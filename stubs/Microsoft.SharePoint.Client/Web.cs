@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.SharePoint.Client.Sharing;
 
 namespace Microsoft.SharePoint.Client
 {
@@ -115,6 +114,7 @@ namespace Microsoft.SharePoint.Client
         public int AuditLogTrimmingRetention { get; set; }
         public bool TrimAuditLog { get; set; }
         public FeatureCollection Features { get; } = new FeatureCollection();
+        public RecycleBinItemCollection RecycleBin => Bind(AllWebs().Aggregate(new RecycleBinItemCollection(), (all, w) => { all.Items.AddRange(w.RecycleBin.Items); return all; }));
         public bool AllowCreateDeclarativeWorkflow { get; set; }
         public bool AllowDesigner { get; set; }
         public bool AllowMasterPageEditing { get; set; }

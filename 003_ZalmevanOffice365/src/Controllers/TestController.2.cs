@@ -60,7 +60,6 @@ using ClientContext = Microsoft.SharePoint.Client.ClientContext;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.Graph.Photo;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Microsoft.SharePoint.Client.UserProfiles;
 using Constants = Zalmevan.ProductCore.AutomatedDataCollection.Constants;
 using Microsoft.Graph.Models;
 

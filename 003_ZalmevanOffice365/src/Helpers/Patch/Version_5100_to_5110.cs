@@ -25,7 +25,6 @@ using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Office.Client.Policy;
 using Zalmevan.Office365.Operations.Activity.Schema;
 
 #endregion

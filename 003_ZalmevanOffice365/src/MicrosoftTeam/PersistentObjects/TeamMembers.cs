@@ -9,10 +9,7 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers;
-using Microsoft.Office.Client.Policy;
-using Microsoft.Office.Client.Policy.Policies;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Sharing;
 using NHibernate;
 
 namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects

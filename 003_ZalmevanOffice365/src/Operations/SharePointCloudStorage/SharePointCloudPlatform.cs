@@ -12,7 +12,6 @@ using Zalmevan.Office365.Operations.SharePointCloudStorage.Operations;
 using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config;
 using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Operation;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Utilities;
 using File = Microsoft.SharePoint.Client.File;
 using SharingLinkInfo = Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config.SharingLinkInfo;
 using Zalmevan.ProductCore.Essentials.Delegation;

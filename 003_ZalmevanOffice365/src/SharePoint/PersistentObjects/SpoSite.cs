@@ -9,6 +9,7 @@ using Microsoft.Online.SharePoint.TenantAdministration;
 using Polly;
 using Microsoft.SharePoint.Client;
 using Quartz;
+using Site = Microsoft.SharePoint.Client.Site;
 using System;
 using Zalmevan.Common.Extensions;
 using System.Linq;
@@ -17,12 +18,10 @@ using System.Linq.Expressions;
 
 namespace Zalmevan.Office365.SharePoint.PersistentObjects
 {
-    using Site = Microsoft.SharePoint.Client.Site;
-
     public class SpoSite: IPartitionRecord
     {
 
-        public static Expression<Func<Site, object>>[] Properties = new Expression<Func<Site, object>>[]{
+        public static Expression<Func<Microsoft.SharePoint.Client.Site, object>>[] Properties = new Expression<Func<Microsoft.SharePoint.Client.Site, object>>[]{
 			s => s.AllowCreateDeclarativeWorkflow,
 			s => s.AllowDesigner,
 			s => s.AllowMasterPageEditing,
@@ -81,7 +80,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 		/// These are the entries of Properties that reach into Owner, SecondaryContact or Audit.
 		/// getPropertiesForReadOnly strips them out.
 		/// </summary>
-		public static Expression<Func<Site, object>>[] ExcludedProperties = new Expression<Func<Site, object>>[]
+		public static Expression<Func<Microsoft.SharePoint.Client.Site, object>>[] ExcludedProperties = new Expression<Func<Microsoft.SharePoint.Client.Site, object>>[]
 		{
 			s => s.Audit.AuditFlags,
 			s => s.Owner.LoginName,
@@ -92,7 +91,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 			s => s.SecondaryContact.Title
 		};
 
-		public static Expression<Func<Site, object>>[] getPropertiesForReadOnly()
+		public static Expression<Func<Microsoft.SharePoint.Client.Site, object>>[] getPropertiesForReadOnly()
 		{
 			// Keeps only the properties whose expression text contains none of the excluded
 			// expressions. For example, "s => s.Owner.Email" is dropped, while "s => s.Url" is
@@ -224,7 +223,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 		/// Copies a loaded client Site into a new record for the given tenant. Members that may be
 		/// unloaded or null are guarded individually.
 		/// </summary>
-		public SpoSite(int tenantId, Site source) {
+		public SpoSite(int tenantId, Microsoft.SharePoint.Client.Site source) {
 			this.tenantId = tenantId;
 			this.allowCreateDeclarativeWorkflow = source.AllowCreateDeclarativeWorkflow;
 			this.allowDesigner = source.AllowDesigner;

@@ -8,7 +8,6 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Sharing;
 
 namespace Zalmevan.Office365.Mgmt.Functions.OneDrive
 {

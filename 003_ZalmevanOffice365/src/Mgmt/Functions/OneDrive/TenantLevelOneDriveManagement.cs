@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Microsoft.SharePoint.ApplicationPages.ClientPickerQuery;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Utilities;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using Zalmevan.Office365.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;

@@ -6,7 +6,6 @@ using Zalmevan.Office365.Mgmt.ManagementObjects;
 using Zalmevan.Office365.Mgmt.Utils;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Publishing;
 using Newtonsoft.Json;
 using Zalmevan.Office365.Operations;
 using Zalmevan.Office365.Operations.LocalCache;

@@ -13,7 +13,6 @@ using Microsoft.SharePoint.Client;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Microsoft.SharePoint.ApplicationPages.ClientPickerQuery;
 using System.Text.Json;
-using Microsoft.SharePoint.Client.Utilities;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using System.ComponentModel;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;

@@ -6,7 +6,6 @@ using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
 using Zalmevan.Office365.Util;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Sharing;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Utils;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Taxonomy;
 using System;
 using System.Linq;
 using System.Text;

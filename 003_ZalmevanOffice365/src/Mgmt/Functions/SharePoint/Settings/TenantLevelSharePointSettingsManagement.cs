@@ -13,7 +13,6 @@ using Zalmevan.ProductCore.Utils;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using Microsoft.Online.SharePoint.TenantManagement;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Taxonomy;
 using Newtonsoft.Json;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Common;
