@@ -93,6 +93,12 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    public class SensitivityLabelInfo
+    {
+        public string DisplayName { get; set; }
+        public string Id { get; set; }
+    }
+
     public class Site : ClientObject
     {
         public Site()
@@ -103,7 +109,7 @@ namespace Microsoft.SharePoint.Client
         public Guid Id { get; set; } = Guid.NewGuid();
         public string Url { get; set; }
         public string ServerRelativeUrl => new Uri(Url).AbsolutePath;
-        public Uri PrimaryUri => new Uri(Url);
+        public string PrimaryUri => Url;
         public Web RootWeb { get; }
         public User Owner { get; set; }
         public User SecondaryContact { get; set; }
@@ -137,9 +143,9 @@ namespace Microsoft.SharePoint.Client
         public bool ReadOnly { get; set; }
         public string RequiredDesignerVersion { get; set; }
         public int SandboxedCodeActivationCapability { get; set; }
-        public string SensitivityLabel { get; set; }
-        public Guid SensitivityLabelId { get; set; }
-        public string SensitivityLabelInfo { get; set; }
+        public Guid SensitivityLabel { get; set; }
+        public string SensitivityLabelId { get; set; }
+        public SensitivityLabelInfo SensitivityLabelInfo { get; set; } = new SensitivityLabelInfo();
         public bool ShareByEmailEnabled { get; set; }
         public bool ShareByLinkEnabled { get; set; }
         public bool ShowPeoplePickerSuggestionsForGuestUsers { get; set; }

@@ -24,6 +24,13 @@ namespace Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 public class SharepointEntity : CostableAndSyncQueueableMonitoringEntity<SpoWeb>, ISharepointAndOneDriveEntity, ITableCache,
     IPuRuleCostableEntity
 {
+    /// <summary>The user kinds SpodUtil.ClassifyUser returns: the SPUserType values.</summary>
+    public const int L_UserType_Internal = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.Internal;
+    public const int L_UserType_System = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.System;
+    public const int L_UserType_External = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.External;
+    public const int L_UserType_Anonymous = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.Anonymous;
+    public const int L_UserType_Unknown = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.Unknown;
+
     public virtual int siteId { get; set; }
 
     /// <summary>

@@ -385,7 +385,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 		/// storagePercentageUsedInTenant is rounded to five decimals. Returns this, so the call can
 		/// be chained.
 		/// </summary>
-		public virtual SpoSite UpdateStats(SiteStats siteStats, int siteLevel, long teantStorageQuota) {
+		public virtual SpoSite UpdateStats(DataCollector.SiteStats siteStats, int siteLevel, long teantStorageQuota) {
 			this.child = siteStats.subsiteCount;
 			this.immediateChild = siteStats.immediateSubsiteCount;
 			this.depth = siteStats.siteDepth;

@@ -4,6 +4,8 @@ using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.SharePoint.Configuration;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
+using static Zalmevan.Office365.SharePoint.Data.SpoProperties;
+using DataCollector = Zalmevan.Office365.SharePoint.Operations.Reporting.DataCollector;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Entity;

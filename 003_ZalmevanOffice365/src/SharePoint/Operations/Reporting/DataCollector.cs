@@ -870,8 +870,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
 
             var blockedMethodsAll = blockedMethodsList.Union(blockedMethods).ToList();
 
-            DeveloperUtil.GeneratePersistantClass(typeof(Site), true, "Site",blockedMethodsAll);
-            DeveloperUtil.GenerateLamdaExpressionForAllProperties(typeof(Site), true, "s", blockedMethodsAll);
+            DeveloperUtil.GeneratePersistantClass(typeof(Microsoft.SharePoint.Client.Site), true, "Site",blockedMethodsAll);
+            DeveloperUtil.GenerateLamdaExpressionForAllProperties(typeof(Microsoft.SharePoint.Client.Site), true, "s", blockedMethodsAll);
         }
 
         /// <summary>

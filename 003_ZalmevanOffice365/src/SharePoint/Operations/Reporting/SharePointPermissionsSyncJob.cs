@@ -27,7 +27,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
     /// Weekly entity sync of SharePoint permission data; each entity whose ScopeId matches the task
     /// id is passed to MainSync in non-sites-and-drives mode.
     /// </summary>
-    public class SharePointPermissionsSyncJob : AbstractEntitySyncJob<PersistentObjects.SharepointEntity>
+    public class SharePointPermissionsSyncJob : AbstractEntitySyncJob<MonitoringEntities.PersistentObjects.SharepointEntity>
     {
         static ITrigger trigger;
         static IScheduler scheduler;
@@ -107,7 +107,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
 
         public static TaskInfo Normalize(TaskInfo taskInfo, long userId, out bool isNormalized)
         {
-            return AbstractEntitySyncJob<PersistentObjects.SharepointEntity>.Normalizer(Office365DelegationControl.Tenant.id, Office365DelegationControl.Site.id, taskInfo, userId, out isNormalized, AbstractEntitySyncJob<PersistentObjects.SharepointEntity>.Normalize);
+            return AbstractEntitySyncJob<MonitoringEntities.PersistentObjects.SharepointEntity>.Normalizer(Office365DelegationControl.Tenant.id, Office365DelegationControl.Site.id, taskInfo, userId, out isNormalized, AbstractEntitySyncJob<MonitoringEntities.PersistentObjects.SharepointEntity>.Normalize);
         }
 
         public override Func<int, DateTime> RegisterNextScheduleTimeGetter()
@@ -142,7 +142,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             result.isSuccess = true;
             return result;
         }
-        protected override void Sync(PersistentObjects.SharepointEntity entity)
+        protected override void Sync(MonitoringEntities.PersistentObjects.SharepointEntity entity)
         {
             new MainSync(entity.ScopeId, false).Start(entity);
         }

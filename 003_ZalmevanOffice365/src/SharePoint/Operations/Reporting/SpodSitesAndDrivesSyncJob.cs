@@ -153,10 +153,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             task.Start();
             // A blank entity is passed because in sites-and-drives mode the sync works from the
             // task id, not from an existing entity.
-            new MainSync(taskId, true).Start<PersistentObjects.SharepointEntity>(new PersistentObjects.SharepointEntity());
+            new MainSync(taskId, true).Start<MonitoringEntities.PersistentObjects.SharepointEntity>(new MonitoringEntities.PersistentObjects.SharepointEntity());
 
             task.Finish(new TaskResult(true, 1, task.progressInfo.ToString()));
-            EntityTracker.ExecuteRule<PersistentObjects.SharepointEntity>(Office365DelegationControl.Tenant.id, taskId);
+            EntityTracker.ExecuteRule<MonitoringEntities.PersistentObjects.SharepointEntity>(Office365DelegationControl.Tenant.id, taskId);
             EntityTracker.ExecuteRule<PersistentObjects.OneDriveEntity>(Office365DelegationControl.Tenant.id, taskId);
         }
 
