@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Wrappers;
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Sharing;
 using NHibernate;
 
 namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
