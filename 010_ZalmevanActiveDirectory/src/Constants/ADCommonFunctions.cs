@@ -581,7 +581,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                     {
                         try
                         {
-                            NullHandlingOject(nameof(AdUsersDetails.memberOf), entityOne, null, result, domainId);
+                            NullHandlingOject(nameof(ADUsers.memberOf), entityOne, null, result, domainId);
 
                         }
                         catch (Exception ex)
@@ -736,13 +736,13 @@ namespace Zalmevan.ActiveDirectory.Constants
             {
 
                 case "logonhours":
-                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName: nameof(AdUsersDetails.decodeStrLogonHours), propertyValue: "Logon Any Time");
+                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName: nameof(ADUsers.decodeStrLogonHours), propertyValue: "Logon Any Time");
                     break;
                 case "memberof":
                     var memberDetails = ADObjectTransformer.NonReplicaMemberCount(result, propertyName,null,domainId,null);
                     ADObjectTransformer.AdDbUpdate(entityOne, propertyName, propertyValue: memberDetails?.count);
                     ADObjectTransformer.AdDbUpdate(entityOne, propertyName + "Names", propertyValue: memberDetails?.name);
-                    ADObjectTransformer.AdDbUpdate(entityOne, nameof(AdUsersDetails.isInAnyGroup), propertyValue: (memberDetails?.count == 0) ? false : true);
+                    ADObjectTransformer.AdDbUpdate(entityOne, nameof(ADUsers.isInAnyGroup), propertyValue: (memberDetails?.count == 0) ? false : true);
                     break;
                 default:
                     break;

@@ -6,7 +6,6 @@ using Zalmevan.ProductCore.DataBase.Retention;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.Common.Extensions;
-using static Zalmevan.Models.ConfigModels;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ActiveDirectory.Operations.Activity.Schema;
 

@@ -9,7 +9,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using NHibernate;
 using static Zalmevan.ProductCore.MicroserviceManagement.AppSettingsConfig;
-using static Zalmevan.ProductCore.NativeScriptConfigurations.NativeScriptSearch;
 
 namespace Zalmevan.ActiveDirectory.Helpers
 {

@@ -7,8 +7,6 @@ using System.Xml.Linq;
 using Zalmevan.ActiveDirectory.Operations.Helper;
 using Newtonsoft.Json;
 using Zalmevan.Common.Utils;
-using static Zalmevan.Common.Extensions.GenericExtension;
-using static Zalmevan.Common.Engine.SessionExceptionHandler;
 
 namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Security.Principal;
 using System.Transactions;
-using static Zalmevan.ActiveDirectory.Global.Constants;
 using Zalmevan.Common.Utils;
 
 namespace Zalmevan.ActiveDirectory.AD.PersistentObject

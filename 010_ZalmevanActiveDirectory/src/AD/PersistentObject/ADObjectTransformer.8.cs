@@ -22,10 +22,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using static Zalmevan.ActiveDirectory.Constants.ADCommonFunctions;
-using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADCommnGpoPermission;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADObjectTransformer;
-using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADUserTemplates;
-using static Zalmevan.ActiveDirectory.AD.PersistentObject.AdsPrinters;
 using System.Net.Mail;
 
 

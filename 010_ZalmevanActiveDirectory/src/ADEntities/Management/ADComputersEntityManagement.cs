@@ -1,5 +1,4 @@
 using Zalmevan.ActiveDirectory.ADEntities;
-using static Zalmevan.ProductCore.Essentials.Alerts.MonitoringDataAlert;
 using NHibernate.Criterion;
 using System;
 using System.Reflection;

@@ -22,8 +22,6 @@ using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
-using static Zalmevan.ActiveDirectory.Mgmt.Functions.Operation.ObjectOperation.ADObjectCommands;
-using static Zalmevan.ActiveDirectory.Mgmt.Functions.Operation.ObjectOperation.ADObjectUpdates;
 
 namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
 {
