@@ -5,7 +5,6 @@ using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Console = Zalmevan.Common.Extensions.ConsoleExtension;
 using System.Text.Json;
 using Npgsql.NameTranslation;
 using Zalmevan.ProductCore.Entity.Monitoring;

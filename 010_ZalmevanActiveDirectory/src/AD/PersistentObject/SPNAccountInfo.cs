@@ -214,7 +214,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 			}
 		}
 	}
-	public class SPNAccountInfoMap : Conformist.ClassMapping<SPNAccountInfo>
+	public class SPNAccountInfoMap : NHibernate.Mapping.ByCode.Conformist.ClassMapping<SPNAccountInfo>
 	{
 		public static string tableName = ADDirectoryObject.GetTableName(typeof(SPNAccountInfo));
 		public SPNAccountInfoMap() {

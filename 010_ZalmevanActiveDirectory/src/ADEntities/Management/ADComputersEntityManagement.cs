@@ -4,7 +4,6 @@ using System;
 using System.Reflection;
 using System.Linq;
 using System.Linq.Expressions;
-using Console = Zalmevan.Common.Extensions.ConsoleExtension;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using NHibernate;
