@@ -57,7 +57,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 
 
         // member LockoutCheck
-        public static bool IsLockedOut(ADDomains domain, Guid objectGuid, string objectType, Operations.Setup.Tenant.AdTenantInfo adTenantInfo, SearchResult result = null)
+        public static bool IsLockedOut(ADDomains domain, Guid objectGuid, string objectType, Zalmevan.ActiveDirectory.Operations.Setup.Tenant.AdTenantInfo adTenantInfo, SearchResult result = null)
         {
             try
             {
@@ -341,7 +341,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             int intValue = (int)result.Properties[propertyname][0];
             // The client text is expected as "<type> - <scope>". Splitting on " - " puts the type
             // in res[0] and the scope in res[1].
-            string[] res = Operations.Helper.ActiveDirectoryClientTransform.GroupType_ClientTransfer(intValue).Split(new string[] { " - " }, StringSplitOptions.None);
+            string[] res = Zalmevan.ActiveDirectory.Operations.Helper.ActiveDirectoryClientTransform.GroupType_ClientTransfer(intValue).Split(new string[] { " - " }, StringSplitOptions.None);
             if (res.Length == 2)
                 AdDbUpdate(objname, "GroupTypeStr", res[0]);
             AdDbUpdate(objname, "GroupScopeStr", res[1]);

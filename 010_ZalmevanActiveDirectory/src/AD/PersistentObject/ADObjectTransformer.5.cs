@@ -31,7 +31,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             {
                 // Hyphens are replaced so the attribute name matches the nested enum name; if no
                 // such type exists, t is null and GetValues throws.
-                Type t = typeof(Operations.Helper.AdObjectFlagAttributes).GetNestedType(propertyname.Replace('-','_'));
+                Type t = typeof(Zalmevan.ActiveDirectory.Operations.Helper.AdObjectFlagAttributes).GetNestedType(propertyname.Replace('-','_'));
                 foreach (var uac in Enum.GetValues(t))
                 {
                     // A member counts as set only when all of its bits are present, so a
@@ -97,7 +97,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 
         public static void TSattributeTransformer(SearchResult result, string propertyname, dynamic objname, int DomainId, string WhichObject = null)
         {
-            Operations.Helper.RDCSUserAttributes.GetTsServies(result,objname,propertyname); 
+            Zalmevan.ActiveDirectory.Operations.Helper.RDCSUserAttributes.GetTsServies(result,objname,propertyname); 
 			ADObjectTransformer.stringTransformer(result,propertyname,objname,DomainId);
         }
         public static void BoolTransformer(SearchResult result, string propertyname, dynamic objname, int DomainId, string WhichObject = null)
