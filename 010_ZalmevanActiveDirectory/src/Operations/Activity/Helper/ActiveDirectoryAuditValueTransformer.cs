@@ -376,12 +376,11 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Helper
             return FlagNames(ParseNumber(source), names, source);
         }
 
-        public static string StartType(string source)
+        public static string StartType(int? startType)
         {
             var names = new[] { "Boot Start", "System Start", "Auto Start", "Demand Start", "Disabled" };
-            long? value = ParseNumber(source);
-            if (value == null) return IsEmpty(source) ? null : MessageTable_Transformer(source);
-            return value >= 0 && value < names.Length ? names[value.Value] : source.Trim();
+            if (startType == null) return null;
+            return startType >= 0 && startType < names.Length ? names[startType.Value] : startType.Value.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -400,25 +399,25 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Helper
             return string.Join(", ", rights.Select(r => userRights.TryGetValue(r, out string name) ? name : r));
         }
 
-        public static string TrustedForestEntryType(string source, object obj = null)
+        public static string TrustedForestEntryType(int? entryType, object obj = null)
         {
             var names = new[] { "Top Level Name", "Top Level Name Exclusion", "Domain Info" };
-            long? value = ParseNumber(source);
-            if (value == null) return IsEmpty(source) ? null : source.Trim();
-            return value >= 0 && value < names.Length ? names[value.Value] : source.Trim();
+            if (entryType == null) return null;
+            return entryType >= 0 && entryType < names.Length ? names[entryType.Value] : entryType.Value.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
         /// The flag bits mean different things for a top level name (entry type 0 or 1) and for
         /// domain info (entry type 2), so the record's EntryType is read to pick the names.
         /// </summary>
-        public static string TrustedForestEntryFlags(string source, object obj)
+        public static string TrustedForestEntryFlags(int? flags, object obj)
         {
+            if (flags == null) return null;
             long? entryType = ParseNumber(obj?.GetType().GetProperty("EntryType")?.GetValue(obj)?.ToString());
             var names = entryType == 2
                 ? new Dictionary<int, string> { { 0x1, "SID disabled by admin" }, { 0x2, "SID disabled by conflict" }, { 0x4, "NetBIOS name disabled by admin" }, { 0x8, "NetBIOS name disabled by conflict" } }
                 : new Dictionary<int, string> { { 0x1, "Disabled (new)" }, { 0x2, "Disabled by admin" }, { 0x4, "Disabled by conflict" } };
-            return FlagNames(ParseNumber(source), names, source);
+            return FlagNames(flags, names, null);
         }
 
         /// <summary>

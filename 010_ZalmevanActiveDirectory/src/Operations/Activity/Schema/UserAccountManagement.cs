@@ -22,6 +22,16 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
             NoChanges
         }
 
+        /// <summary>
+        /// Task category numbers of the events (the Task field of the record) that Transform
+        /// tells apart.
+        /// </summary>
+        public enum TaskCategory
+        {
+            ComputerAccountManagement = 13825,
+            DirectoryServiceChanges = 14081
+        }
+
         // Event Id 4781, 5137, 5141
         public virtual string TargetSid { get; set; }
         public virtual string TargetUserName { get; set; }
@@ -234,7 +244,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
             // Directory-service change events take this branch. All other account-management
             // events take the else branch, which handles account attributes.
-            if (Task == (int)UserAccountManagement.Task.DirectoryServiceChanges)
+            if (Task == (int)UserAccountManagement.TaskCategory.DirectoryServiceChanges)
             {
 
                 if (OldValue == null && NewValue == null)
@@ -410,7 +420,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
                     // Outside the enable, reset and disable events, the type follows the task
                     // category alone: computer account management gives 2, and everything else
                     // gives 1.
-                    ObjectType = Task == (int)Zalmevan.ActiveDirectory.Operations.Activity.Schema.UserAccountManagement.Task.ComputerAccountManagement ? 2 : 1;
+                    ObjectType = Task == (int)Zalmevan.ActiveDirectory.Operations.Activity.Schema.UserAccountManagement.TaskCategory.ComputerAccountManagement ? 2 : 1;
                 }
             }
         }
