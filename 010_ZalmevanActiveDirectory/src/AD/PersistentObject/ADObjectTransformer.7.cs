@@ -36,6 +36,12 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             }
         }
 
+        /// <summary>
+        /// The form the transformers call, naming the calling class first; it sets the property
+        /// as above.
+        /// </summary>
+        public static void AdDbUpdate(Type caller, dynamic objname, string propertyname, dynamic propertyvalue) => AdDbUpdate(objname, propertyname, propertyvalue);
+
         #endregion
 
         #region Global Dictionary Mapping Arrays

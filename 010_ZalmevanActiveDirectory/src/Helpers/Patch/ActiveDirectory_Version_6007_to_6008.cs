@@ -78,9 +78,9 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
                 // Update pwd rotation status for all trust accounts
                 string updateSql = $@"update ad_ad_users
                                    set trust_pwd_rotation_status = case
-                                         when pwd_lastset is null then {(int)PwdRotationStatus.Ignored}
-                                         when pwd_lastset_in_days_count > {45} then {(int)PwdRotationStatus.Old}
-                                         else {(int)PwdRotationStatus.Successful} end
+                                         when pwd_lastset is null then {(int)Operations.Helper.TrustPwdRotationStatusEnum.NotApplicable}
+                                         when pwd_lastset_in_days_count > {45} then {(int)Operations.Helper.TrustPwdRotationStatusEnum.Unhealthy}
+                                         else {(int)Operations.Helper.TrustPwdRotationStatusEnum.Healthy} end
                                  where inter_domain_trust_account = true;";
                 using (var session = Zalmevan.ProductCore.Persistence.DBService.GetSession())
                 {

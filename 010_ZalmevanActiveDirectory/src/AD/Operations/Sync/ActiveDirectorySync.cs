@@ -22,7 +22,6 @@ using ActiveDirectory.Operations.Delegation;
 using System.Collections.Concurrent;
 using Zalmevan.ProductCore.AppEnvironment;
 using System.Runtime.InteropServices;
-using System.Reflection.PortableExecutable;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADComputers;
