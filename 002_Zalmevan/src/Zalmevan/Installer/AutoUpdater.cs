@@ -4,7 +4,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Installer.Updater;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.ProductAutoUpdate;
-using Zalmevan.ProductCore.Installer;
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,12 +1,13 @@
 namespace Zalmevan.Installer
 {
     /// <summary>
-    /// The value 2 is not used; code that checks for Success should compare with 1.
+    /// Code that checks for Success should compare with 1.
     /// </summary>
     public enum ExeBundleInstallationStatus
     {
         ExeFileNotFound=0,
         Success=1,
+        FipsBasedHashGenerationException=2,
         UnknownError=3
     }
 }

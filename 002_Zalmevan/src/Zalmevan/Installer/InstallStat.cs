@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using ZalmeVan.Essentials.Core;
-using ZalmeVan.Essentials.DbLayer;
-using Zalmevan.DbLayer;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;

@@ -650,6 +650,34 @@ namespace Zalmevan.Installer
                 return true;
             }
         }
+        /// <summary>
+        /// Finds the IIS worker process (w3wp.exe) that serves the pool: its command line names the
+        /// pool after "-ap". False when no such process runs or the process list cannot be read.
+        /// </summary>
+        private static bool TryGetw3wpProcessIdFromAppPoolName(string appPoolName, out int processId)
+        {
+            processId = 0;
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name = 'w3wp.exe'"))
+                {
+                    foreach (ManagementObject process in searcher.Get())
+                    {
+                        string commandLine = process["CommandLine"]?.ToString();
+                        if (commandLine != null && commandLine.Contains($"-ap \"{appPoolName}\"", StringComparison.OrdinalIgnoreCase))
+                        {
+                            processId = Convert.ToInt32(process["ProcessId"]);
+                            return true;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+            return false;
+        }
         public static bool RemoveOldAutoStartConfiguration()
         {
             try

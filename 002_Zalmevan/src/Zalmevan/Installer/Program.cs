@@ -1,7 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
-using Zalmevan.ProductCore.Essentials.Versioning;
 using System;
 using System.Configuration;
 using System.Diagnostics;
@@ -15,14 +14,12 @@ using System.Threading;
 using System.Reflection;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.AppEnvironment;
-using Zalmevan.ProductCore.AppEnvironment.Common;
 using ZalmeVan.Essentials.Core;
 using Zalmevan.ProductCore.Essentials.Settings;
 using Polly;
 using System.Runtime.InteropServices;
 using Microsoft.Web.Administration;
 using Zalmevan.ProductCore.Essentials.Google;
-using Zalmevan.ProductCore.Extensions;
 
 namespace Zalmevan.Installer
 {
@@ -169,7 +166,7 @@ namespace Zalmevan.Installer
                                 var startVersion = args[1];
                                 var zipPath = args[3];
                                 var oldVersion = args[2];
-                                AutoUpdater.Proceed(zipPath, oldVersion);
+                                AutoUpdater.Proceed(zipPath, oldVersion, false);
                                 break;
                             }
                         case "/updatefiles":
@@ -269,7 +266,7 @@ namespace Zalmevan.Installer
                         LoggerUtil.SetupConsoleLogger("{0}patch-{1}-{2}.txt".FormatWith(updateLogRoot, InstallationConfig.productVersion, DateTime.Now.ToString("MMM-dd-yyyy-HH-mm-ss")));
                         Log.Info("No arguments found. but patch mode detected");
                         // Patch mode passes no zip path and no old version.
-                        AutoUpdater.Proceed(null, null, isPatchMode: true);
+                        AutoUpdater.Proceed(null, null, isPatch: true);
                     }
                     else
                     {

@@ -1,5 +1,4 @@
 using System;
-using Zalmevan.Installer.Models;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore;
