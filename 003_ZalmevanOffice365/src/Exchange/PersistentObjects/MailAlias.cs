@@ -8,6 +8,7 @@ using NHibernate.Criterion;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Exchange;
+using Zalmevan.Office365.Exchange.Data;
 using Zalmevan.Office365.Exchange.Operations;
 
 namespace Zalmevan.Office365.Exchange.PersistentObjects
@@ -29,7 +30,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
 
                 // Only mailboxes not marked for deletion and having a directory object id are
                 // recorded; others are left untouched here.
-                if (mailbox.MailboxDeletionType == MailboxDeletionType.None && !mailbox.ExternalDirectoryObjectId.IsNullOrEmpty())
+                if (mailbox.MailboxDeletionType == (int)MailboxDeletionType.None && !mailbox.ExternalDirectoryObjectId.IsNullOrEmpty())
                 {
                     foreach (string address in mailbox.FormattedEmailAddresses)
                     {

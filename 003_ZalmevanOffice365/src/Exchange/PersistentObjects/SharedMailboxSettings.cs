@@ -99,7 +99,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         /// The response always carries the mailbox address and a validation status list. That list
         /// may be empty after an unexpected error.
         /// </summary>
-        public static Configurations.Entities.ApiResponse CheckSharedMailboxValidation(string sharedMailboxEmail, int userTenantId, bool enableAdvancedReporting)
+        public static Zalmevan.Configurations.Entities.ApiResponse CheckSharedMailboxValidation(string sharedMailboxEmail, int userTenantId, bool enableAdvancedReporting)
         {
             var response = new Dictionary<string, List<object>>();
             var validationStatus = new List<object>();
@@ -189,7 +189,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             // Only SMBX_FOUND returns Success. SMBX_NOT_FOUND returns Error even though the
             // mailbox will be created while authorizing, so callers must read validationStatus,
             // not just the success flag.
-            return apiStatus ? Configurations.Entities.ApiResponse.Success(message, response) : Configurations.Entities.ApiResponse.Error(message, response);
+            return apiStatus ? Zalmevan.Configurations.Entities.ApiResponse.Success(message, response) : Zalmevan.Configurations.Entities.ApiResponse.Error(message, response);
         }
 
 

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Data.Common;
 using System.Linq;
 using Zalmevan.Configurations;
+using Zalmevan.Office365.Exchange.Data;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Caching;
@@ -151,11 +152,11 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                     // A disable takes precedence over a remove when both flags are set.
                     if (mailboxInfo.IsSoftDeletedByDisable)
                 {
-                    mailboxInfo.MailboxDeletionType = (int)MailboxDeletionType.SoftDeleteByDisable;
+                    mailboxInfo.MailboxDeletionType = (int)MailboxDeletionType.SoftDeletedByDisable;
                 }
                 else if (mailboxInfo.IsSoftDeletedByRemove)
                 {
-                    mailboxInfo.MailboxDeletionType = (int)MailboxDeletionType.SoftDeleteByRemove;
+                    mailboxInfo.MailboxDeletionType = (int)MailboxDeletionType.SoftDeletedByRemove;
                 }
 
                 scanInfo.SetStatus(
@@ -165,7 +166,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                 UpdateProgress(MailboxCount);
                 // Forwarding is only worked out for mailboxes that are not deleted; deleted ones
                 // keep any forwarding fields unchanged.
-                if (mailboxInfo.MailboxDeletionType == (int)MailboxDeletionType.NotDeleted)
+                if (mailboxInfo.MailboxDeletionType == (int)MailboxDeletionType.None)
                 {
                     mailboxInfo.ForwardingEmailsSet = new HashSet<string>();
                     mailboxInfo.ExtForwardingEmailsSet = new HashSet<string>();

@@ -3,6 +3,7 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Configurations.Enums;
+using Zalmevan.Office365.Exchange.Data;
 using Zalmevan.Office365.Exchange.PersistentObjects;
 using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
 using Zalmevan.Office365.Operations.Reporting;
@@ -657,7 +658,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                         mailbox.GrantSendOnBehalfTo = tempArrayList.ToJsonString();
                     }
 
-                    bool isSoftDeleted = mailbox.MailboxDeletionType != MailboxDeletionType.NotSoftDeleted;
+                    bool isSoftDeleted = mailbox.MailboxDeletionType != (int)MailboxDeletionType.None;
 
                     ExchLog.Info($"T:{this.tenantId} Processing MailboxStatistics for {mailbox.DisplayName} - {mailbox.Guid}");
 
