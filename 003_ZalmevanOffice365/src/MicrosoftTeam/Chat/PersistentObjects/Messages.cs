@@ -31,9 +31,11 @@ using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Microsoft.Graph;
+using ChatMessagePolicyViolation = Microsoft.Graph.Models.ChatMessagePolicyViolation;
 using Zalmevan.ProductCore.Persistence;
 using System.Runtime.InteropServices;
 using Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects.CommonProperty;
+using Zalmevan.Office365.MicrosoftTeam.Chat.Data;
 using Zalmevan.Office365.Operations.Sync;
 using NHibernate;
 using Zalmevan.Office365.Operations.Auth;
@@ -452,7 +454,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
                 if (channelIdentity != null)
                 {
-                    this.chatType = (int)TeamsChatType.channel;
+                    this.chatType = (int)ChatType.channel;
                     channelIdentity_channelId = this.channelIdentity.channelId;
                     // teamId must be a Guid string here, or the constructor throws and the catch
                     // below skips the rest of this block.
@@ -462,7 +464,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                     this.chatId = GetChatId(this.channelIdentity.teamId, this.channelIdentity.channelId);
                 }
 
-                if (chatType == (int)TeamsChatType.channel)
+                if (chatType == (int)ChatType.channel)
                     syncType = (int)GraphSelectMode.Delta;
                 else
                     syncType = (int)GraphSelectMode.NonDelta;
@@ -585,7 +587,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             }
             // Placeholders are used only when no text was derived, so word counts and reading time
             // still apply to them.
-            if (readable_body_content.IsNullOrEmpty() && messageTypeInt == (int)ChatMessageType.systemEventMessage)
+            if (readable_body_content.IsNullOrEmpty() && messageTypeInt == (int)ChatMessageType.SystemEventMessage)
                 readable_body_content = "[SystemEventMessage]";
 
             if (readable_body_content.IsNullOrEmpty() && isDeletedMessage)
@@ -609,7 +611,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                 hasReferenceAttachment = this.referenceAttachmentCount > 0;
 
                 // Announcement attachments are looked for in channel messages only.
-                if (chatType == (int)TeamsChatType.channel)
+                if (chatType == (int)ChatType.channel)
                 {
                     isAnnouncement = attachments.Any(x => announcementContentTypes.Contains(x.contentType));
                 }
@@ -685,7 +687,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
             // Only top-level posts in a channel count as posts. Replies, and all non-channel
             // messages, keep 0.
-            if(chatType == (int)TeamsChatType.channel && !isReplyMessage)
+            if(chatType == (int)ChatType.channel && !isReplyMessage)
             {
                 this.isPostMessage = 1;
             }
@@ -850,7 +852,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                         this.engagedUsersDistinct.Add(reply.from);
                 }
 
-                replyMessagesCount += replies.Where(x => x.messageTypeInt != (int)ChatMessageType.systemEventMessage).Count();
+                replyMessagesCount += replies.Where(x => x.messageTypeInt != (int)ChatMessageType.SystemEventMessage).Count();
 
                 if (replyMessagesCount > 0)
                 {
@@ -924,7 +926,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
             if (chatWindow != null)
             {
-                if (this.messageTypeInt != (int)ChatMessageType.systemEventMessage)
+                if (this.messageTypeInt != (int)ChatMessageType.SystemEventMessage)
                 {
                     if (fromEntityType == (int)TeamsEntityType.user && fromUserGuid != Guid.Empty)
                     {
