@@ -233,14 +233,14 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
 
         void Set<T>(string name, T value) => s.values[name] = value;
 
-        public bool AllowSelectSGsInODBListInTenant { get => Get<bool>(nameof(AllowSelectSGsInODBListInTenant)); set => Set(nameof(AllowSelectSGsInODBListInTenant), value); }
+        public IList<string> AllowSelectSGsInODBListInTenant { get => Get<IList<string>>(nameof(AllowSelectSGsInODBListInTenant)); set => Set(nameof(AllowSelectSGsInODBListInTenant), value); }
         public SPOConditionalAccessPolicyType ConditionalAccessPolicy { get => Get<SPOConditionalAccessPolicyType>(nameof(ConditionalAccessPolicy)); set => Set(nameof(ConditionalAccessPolicy), value); }
         public bool CoreRequestFilesLinkEnabled { get => Get<bool>(nameof(CoreRequestFilesLinkEnabled)); set => Set(nameof(CoreRequestFilesLinkEnabled), value); }
         public int CoreRequestFilesLinkExpirationInDays { get => Get<int>(nameof(CoreRequestFilesLinkExpirationInDays)); set => Set(nameof(CoreRequestFilesLinkExpirationInDays), value); }
         public SharingPermissionType DefaultLinkPermission { get => Get<SharingPermissionType>(nameof(DefaultLinkPermission)); set => Set(nameof(DefaultLinkPermission), value); }
         public SharingLinkType DefaultSharingLinkType { get => Get<SharingLinkType>(nameof(DefaultSharingLinkType)); set => Set(nameof(DefaultSharingLinkType), value); }
         public bool EnableAutoExpirationVersionTrim { get => Get<bool>(nameof(EnableAutoExpirationVersionTrim)); private set => Set(nameof(EnableAutoExpirationVersionTrim), value); }
-        public string ExcludedFileExtensionsForSyncClient { get => Get<string>(nameof(ExcludedFileExtensionsForSyncClient)); set => Set(nameof(ExcludedFileExtensionsForSyncClient), value); }
+        public IList<string> ExcludedFileExtensionsForSyncClient { get => Get<IList<string>>(nameof(ExcludedFileExtensionsForSyncClient)); set => Set(nameof(ExcludedFileExtensionsForSyncClient), value); }
         public int ExpireVersionsAfterDays { get => Get<int>(nameof(ExpireVersionsAfterDays)); private set => Set(nameof(ExpireVersionsAfterDays), value); }
         public AnonymousLinkType FileAnonymousLinkType { get => Get<AnonymousLinkType>(nameof(FileAnonymousLinkType)); set => Set(nameof(FileAnonymousLinkType), value); }
         public AnonymousLinkType FolderAnonymousLinkType { get => Get<AnonymousLinkType>(nameof(FolderAnonymousLinkType)); set => Set(nameof(FolderAnonymousLinkType), value); }

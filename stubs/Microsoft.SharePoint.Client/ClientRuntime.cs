@@ -16,13 +16,13 @@ namespace Microsoft.SharePoint.Client
     {
         public ClientRuntimeContext Context { get; internal set; }
 
-        public object Tag { get; set; }
+        internal object Tag { get; set; }
 
-        public bool? ServerObjectIsNull => Context == null ? (bool?)null : false;
+        /// <summary>Set on the stand-in objects that a real server answers with a null object (an absent feature, the parent of a root web).</summary>
+        internal bool IsNullObject { get; set; }
 
-        public bool IsPropertyAvailable(string propertyName) => GetType().GetProperty(propertyName) != null;
-
-        public bool IsObjectPropertyInstantiated(string propertyName) => GetType().GetProperty(propertyName)?.GetValue(this) != null;
+        /// <summary>Null until the object is bound to a context; true for an object the server has not got.</summary>
+        public bool? ServerObjectIsNull => Context == null ? (bool?)null : IsNullObject;
 
         internal T Bind<T>(T child) where T : ClientObject
         {
@@ -176,13 +176,6 @@ namespace Microsoft.SharePoint.Client
             });
         }
 
-        public IEnumerable<T> LoadQuery<T>(IQueryable<T> clientObjects) where T : ClientObject
-        {
-            var result = new List<T>();
-            Enqueue(() => result.AddRange(clientObjects.ToList()));
-            return result;
-        }
-
         /// <summary>Work that a real context sends with the next ExecuteQuery.</summary>
         internal void Enqueue(Action action)
         {
@@ -205,8 +198,6 @@ namespace Microsoft.SharePoint.Client
             foreach (var action in batch)
                 action();
         }
-
-        public Task ExecuteQueryAsync() => Task.Run(ExecuteQuery);
 
         public void Dispose()
         {

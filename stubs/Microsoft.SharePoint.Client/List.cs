@@ -263,12 +263,6 @@ namespace Microsoft.SharePoint.Client
 
     public class ListItemCollection : ClientObjectCollection<ListItem>
     {
-        public ListItemCollectionPosition ListItemCollectionPosition { get; set; }
-    }
-
-    public class ListItemCollectionPosition : ClientObject
-    {
-        public string PagingInfo { get; set; }
     }
 
     public class ListItemUpdateParameters
@@ -307,9 +301,6 @@ namespace Microsoft.SharePoint.Client
     {
         public string ViewXml { get; set; }
         public string FolderServerRelativeUrl { get; set; }
-        public ListItemCollectionPosition ListItemCollectionPosition { get; set; }
-
-        public static CamlQuery CreateAllItemsQuery() => new CamlQuery { ViewXml = "<View Scope=\"RecursiveAll\"><Query></Query></View>" };
     }
 
     public class Field : ClientObject
@@ -427,8 +418,6 @@ namespace Microsoft.SharePoint.Client
         public string ServerRelativeUrl { get; set; }
         public Guid UniqueId { get; } = Guid.NewGuid();
         public long Length => content.Length;
-        public DateTime TimeCreated { get; set; } = DateTime.UtcNow;
-        public DateTime TimeLastModified { get; set; } = DateTime.UtcNow;
         internal Folder ParentFolder { get; set; }
 
         public void DeleteObject() => Context?.Enqueue(() => ParentFolder?.Files.RemoveItem(this));
@@ -463,7 +452,6 @@ namespace Microsoft.SharePoint.Client
             stream.CopyTo(buffer);
             uploads.Remove(uploadId);
             content = new MemoryStream(buffer.ToArray());
-            TimeLastModified = DateTime.UtcNow;
             return this;
         }
 
@@ -476,7 +464,6 @@ namespace Microsoft.SharePoint.Client
             return buffer;
         }
 
-        public ClientResult<Stream> OpenBinaryStream() => new ClientResult<Stream>(new MemoryStream(content.ToArray()));
     }
 
     public class FileCollection : ClientObjectCollection<File>
@@ -495,7 +482,6 @@ namespace Microsoft.SharePoint.Client
                 file.content.Write(parameters.Content, 0, parameters.Content.Length);
             else
                 parameters.ContentStream?.CopyTo(file.content);
-            file.TimeLastModified = DateTime.UtcNow;
             return Bind(file);
         }
 
@@ -580,5 +566,4 @@ namespace Microsoft.SharePoint.Client
         });
     }
 
-    public enum ChangeQueryType { }
 }

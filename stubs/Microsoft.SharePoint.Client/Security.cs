@@ -12,30 +12,8 @@ namespace Microsoft.SharePoint.Client
     [Flags]
     public enum PrincipalSource { None = 0, UserInfoList = 1, Windows = 2, MembershipProvider = 4, RoleProvider = 8, All = 15 }
 
-    public enum PermissionKind
-    {
-        EmptyMask = 0, ViewListItems = 1, AddListItems = 2, EditListItems = 3, DeleteListItems = 4, ApproveItems = 5, OpenItems = 6,
-        ViewVersions = 7, DeleteVersions = 8, CancelCheckout = 9, ManagePersonalViews = 10, ManageLists = 12, ViewFormPages = 13,
-        Open = 17, ViewPages = 18, AddAndCustomizePages = 19, ApplyThemeAndBorder = 20, ApplyStyleSheets = 21, ViewUsageData = 22,
-        CreateSSCSite = 23, ManageSubwebs = 24, CreateGroups = 25, ManagePermissions = 26, BrowseDirectories = 27, BrowseUserInfo = 28,
-        AddDelPrivateWebParts = 29, UpdatePersonalWebParts = 30, ManageWeb = 31, FullMask = 65
-    }
-
     public class BasePermissions
     {
-        readonly HashSet<PermissionKind> kinds = new HashSet<PermissionKind>();
-
-        public void Set(PermissionKind perm)
-        {
-            if (perm == PermissionKind.FullMask)
-                foreach (PermissionKind k in Enum.GetValues(typeof(PermissionKind)))
-                    kinds.Add(k);
-            kinds.Add(perm);
-        }
-
-        public void Clear(PermissionKind perm) => kinds.Remove(perm);
-
-        public bool Has(PermissionKind perm) => kinds.Contains(perm);
     }
 
     public class Principal : ClientObject
@@ -111,9 +89,6 @@ namespace Microsoft.SharePoint.Client
         public User GetByEmail(string emailAddress) => Bind(Items.FirstOrDefault(u => string.Equals(u.Email, emailAddress, StringComparison.OrdinalIgnoreCase)))
             ?? throw new ServerException("User cannot be found.", -2146232832);
 
-        public User GetByLoginName(string loginName) => Bind(Items.FirstOrDefault(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase)))
-            ?? throw new ServerException("User cannot be found.", -2146232832);
-
         public User GetById(int id) => Bind(Items.FirstOrDefault(u => u.Id == id)) ?? throw new ServerException("User cannot be found.", -2146232832);
 
         public void Remove(User user) => Context?.Enqueue(() => RemoveItem(user));
@@ -169,7 +144,6 @@ namespace Microsoft.SharePoint.Client
 
         public void Remove(Group group) => Context?.Enqueue(() => RemoveItem(group));
 
-        public void RemoveById(int id) => Context?.Enqueue(() => Items.RemoveAll(g => g.Id == id));
     }
 
     public class RoleDefinition : ClientObject
@@ -265,8 +239,6 @@ namespace Microsoft.SharePoint.Client
         public RoleAssignment GetByPrincipal(Principal principalToFind) => Bind(Items.FirstOrDefault(a => a.Member == principalToFind))
             ?? throw new ServerException("Can not find the principal with id: " + principalToFind?.Id, -2146232832);
 
-        public RoleAssignment GetByPrincipalId(int principalId) => Bind(Items.FirstOrDefault(a => a.PrincipalId == principalId))
-            ?? throw new ServerException("Can not find the principal with id: " + principalId, -2146232832);
     }
 
     /// <summary>An object with its own role assignments or the ones it inherits from its parent.</summary>

@@ -79,7 +79,8 @@ namespace Microsoft.SharePoint.Client
                 RemoveItem(feature);
         }
 
-        public Feature GetById(Guid featureId) => Items.FirstOrDefault(f => f.DefinitionId == featureId);
+        /// <summary>The activated feature, or a null object (ServerObjectIsNull) when it is not active.</summary>
+        public Feature GetById(Guid featureId) => Bind(Items.FirstOrDefault(f => f.DefinitionId == featureId) ?? new Feature { DefinitionId = featureId, IsNullObject = true });
     }
 
     public class PropertyValues : ClientObject
@@ -103,7 +104,7 @@ namespace Microsoft.SharePoint.Client
     {
         public Site()
         {
-            RootWeb = new Web { Site = this, ParentWeb = null };
+            RootWeb = new Web { Site = this };
         }
 
         public Guid Id { get; set; } = Guid.NewGuid();
@@ -233,7 +234,7 @@ namespace Microsoft.SharePoint.Client
             var web = new Web
             {
                 Site = Parent.Site,
-                ParentWeb = Parent,
+                Parent = Parent,
                 Url = url,
                 Title = parameters.Title,
                 Description = parameters.Description,
@@ -255,12 +256,6 @@ namespace Microsoft.SharePoint.Client
         public string WebTemplate { get; set; }
     }
 
-    public class WebInformation : ClientObject
-    {
-        public string Title { get; set; }
-        public string ServerRelativeUrl { get; set; }
-    }
-
     public class Web : SecurableObject
     {
         public Web()
@@ -278,7 +273,9 @@ namespace Microsoft.SharePoint.Client
         string url;
 
         public Site Site { get; internal set; }
-        public Web ParentWeb { get; internal set; }
+        internal Web Parent { get; set; }
+        /// <summary>The parent web; for a root web a null object (ServerObjectIsNull), as the server answers.</summary>
+        public Web ParentWeb => Bind(Parent ?? new Web { IsNullObject = true });
         public string Url { get => url ?? Site?.Url; set => url = value; }
         public string ServerRelativeUrl => new Uri(Url).AbsolutePath;
         public Guid Id { get; } = Guid.NewGuid();
@@ -352,7 +349,7 @@ namespace Microsoft.SharePoint.Client
         public bool UIVersionConfigurationEnabled { get; set; }
         public bool UseAccessRequestDefault { get; set; }
 
-        protected override SecurableObject ParentSecurable => ParentWeb;
+        protected override SecurableObject ParentSecurable => Parent;
 
         internal override Web OwnerWeb => this;
 
@@ -360,9 +357,9 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject()
         {
-            if (ParentWeb == null)
+            if (Parent == null)
                 throw new ServerException("The root web of a site collection can not be deleted.");
-            Context?.Enqueue(() => ParentWeb.Webs.RemoveItem(this));
+            Context?.Enqueue(() => Parent.Webs.RemoveItem(this));
         }
 
         public void SetUseAccessRequestDefaultAndUpdate(bool useAccessRequestDefault)
@@ -444,6 +441,7 @@ namespace Microsoft.SharePoint.Client
             if (role == null && group == null)
             {
                 result.ErrorMessage = $"{roleValue} not found";
+                result.StatusCode = -1;
                 return result;
             }
             foreach (var login in PeoplePicker.Keys(peoplePickerInput))
@@ -457,7 +455,6 @@ namespace Microsoft.SharePoint.Client
                     bindings.Add(role);
                     web.RoleAssignments.Add(user, bindings);
                 }
-                result.UniquelyPermissionedUsers.AddItem(new UserSharingResult { User = user, IsUserKnown = true, Status = true });
             }
             result.StatusCode = 0;
             return result;

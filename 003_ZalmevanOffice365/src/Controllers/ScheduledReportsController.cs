@@ -39,7 +39,6 @@ using Quartz.Impl.Calendar;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
-using static Microsoft.SharePoint.Client.ChangeQueryType;
 using static Zalmevan.ProductCore.Essentials.Reporting.ReportAccessVerifier;
 using NHibernate.Linq;
 using Microsoft.AspNetCore.Http.Features;

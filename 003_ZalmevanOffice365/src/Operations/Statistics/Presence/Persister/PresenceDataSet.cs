@@ -14,7 +14,6 @@ using NHibernate.Util;
 using Polly;
 using System.Data;
 using System.Dynamic;
-using Policy = Microsoft.SharePoint.Client.Policy;
 
 namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
 {
