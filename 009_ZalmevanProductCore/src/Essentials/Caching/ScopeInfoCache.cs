@@ -45,14 +45,14 @@ namespace Zalmevan.ProductCore.Essentials.Caching
         {
             // Unknown scope types yield an empty sequence instead of throwing.
             if (_scopeTypeIdWithType.ContainsKey(scopeType))
-                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, _scopeTypeIdWithType[scopeType]);
+                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, _scopeTypeIdWithType[scopeType], null);
             return Enumerable.Empty<IScope>();
         }
 
         public static IEnumerable<IScope> GetEnumerator(Type scopeType)
         {
             if (_typeWithScopeTypeId.ContainsKey(scopeType))
-                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, scopeType);
+                return (IEnumerable<IScope>)GenericUtil.InvokeGenericMethod(GetEnumeratorMethodInfo, scopeType, null);
             return Enumerable.Empty<IScope>();
         }
 
