@@ -77,6 +77,12 @@ namespace Microsoft.Web.Administration
 
         public ApplicationCollection Applications { get; } = new();
 
+        public ObjectState State { get; private set; } = ObjectState.Started;
+
+        public ObjectState Start() => State = ObjectState.Started;
+
+        public ObjectState Stop() => State = ObjectState.Stopped;
+
         public Configuration GetWebConfiguration()
         {
             return webConfiguration;
@@ -173,9 +179,24 @@ namespace Microsoft.Web.Administration
         public ApplicationPool this[string name] => pools.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
+    public enum ObjectState
+    {
+        Starting = 0,
+        Started = 1,
+        Stopping = 2,
+        Stopped = 3,
+        Unknown = 4
+    }
+
     public class ApplicationPool
     {
         public string Name { get; set; }
+
+        public ObjectState State { get; private set; } = ObjectState.Started;
+
+        public ObjectState Start() => State = ObjectState.Started;
+
+        public ObjectState Stop() => State = ObjectState.Stopped;
 
         /// <summary>
         /// Nothing to restart: no pool runs here.
