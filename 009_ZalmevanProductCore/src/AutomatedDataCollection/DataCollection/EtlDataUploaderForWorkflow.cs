@@ -1,3 +1,4 @@
+using ContextParam = Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units.ActionUnit.ContextParam;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;

@@ -11,6 +11,7 @@ using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.DataSync;
+using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
