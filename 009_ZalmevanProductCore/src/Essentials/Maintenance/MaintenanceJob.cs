@@ -51,7 +51,7 @@ namespace Zalmevan.ProductCore.Essentials.Maintenance
             {
                 // A scheduling failure is only logged; the application keeps starting without the
                 // daily job.
-                Log.Exception(ex, enableStackTrace: true);
+                Log.Exception(ex, writeStackFrame: true);
             }
         }
 

@@ -37,7 +37,7 @@ namespace Zalmevan.ProductCore.Essentials.Maintenance
             }
             catch (Exception ex)
             {
-                Log.Exception(ex, enableStackTrace: true);
+                Log.Exception(ex, writeStackFrame: true);
             }
         }
 

@@ -1,6 +1,7 @@
 using Zalmevan.Common.Utils;
 using System;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace Zalmevan.ProductCore.Essentials.TableSync
 {
