@@ -21,7 +21,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
     public class SpoSite: IPartitionRecord
     {
 
-        public static Expression<Func<Site, object>>[] Properties = new Expression<Func<Site, object>>[]{
+        public static Expression<Func<Microsoft.SharePoint.Client.Site, object>>[] Properties = new Expression<Func<Microsoft.SharePoint.Client.Site, object>>[]{
 			s => s.AllowCreateDeclarativeWorkflow,
 			s => s.AllowDesigner,
 			s => s.AllowMasterPageEditing,
@@ -80,7 +80,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 		/// These are the entries of Properties that reach into Owner, SecondaryContact or Audit.
 		/// getPropertiesForReadOnly strips them out.
 		/// </summary>
-		public static Expression<Func<Site, object>>[] ExcludedProperties = new Expression<Func<Site, object>>[]
+		public static Expression<Func<Microsoft.SharePoint.Client.Site, object>>[] ExcludedProperties = new Expression<Func<Microsoft.SharePoint.Client.Site, object>>[]
 		{
 			s => s.Audit.AuditFlags,
 			s => s.Owner.LoginName,
@@ -91,7 +91,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 			s => s.SecondaryContact.Title
 		};
 
-		public static Expression<Func<Site, object>>[] getPropertiesForReadOnly()
+		public static Expression<Func<Microsoft.SharePoint.Client.Site, object>>[] getPropertiesForReadOnly()
 		{
 			// Keeps only the properties whose expression text contains none of the excluded
 			// expressions. For example, "s => s.Owner.Email" is dropped, while "s => s.Url" is
@@ -223,7 +223,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 		/// Copies a loaded client Site into a new record for the given tenant. Members that may be
 		/// unloaded or null are guarded individually.
 		/// </summary>
-		public SpoSite(int tenantId, Site source) {
+		public SpoSite(int tenantId, Microsoft.SharePoint.Client.Site source) {
 			this.tenantId = tenantId;
 			this.allowCreateDeclarativeWorkflow = source.AllowCreateDeclarativeWorkflow;
 			this.allowDesigner = source.AllowDesigner;
@@ -385,7 +385,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 		/// storagePercentageUsedInTenant is rounded to five decimals. Returns this, so the call can
 		/// be chained.
 		/// </summary>
-		public virtual SpoSite UpdateStats(SiteStats siteStats, int siteLevel, long teantStorageQuota) {
+		public virtual SpoSite UpdateStats(DataCollector.SiteStats siteStats, int siteLevel, long teantStorageQuota) {
 			this.child = siteStats.subsiteCount;
 			this.immediateChild = siteStats.immediateSubsiteCount;
 			this.depth = siteStats.siteDepth;
