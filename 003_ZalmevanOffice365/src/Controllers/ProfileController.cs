@@ -11,7 +11,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.Common.Constants;
-using System.Web.Http.Results;
 using Zalmevan.ProductCore.Essentials.License;
 using System.Net.Http;
 using Zalmevan.Office365.Operations.Management;

@@ -1,6 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Constants;
+using Zalmevan.Office365.Operations.CommonLib.Config;
 using Zalmevan.Office365.Operations.Auth;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Nito.AsyncEx;

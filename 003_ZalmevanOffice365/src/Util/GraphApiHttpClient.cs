@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Constants;
+using Zalmevan.Office365.Operations.CommonLib.Config;
 using Zalmevan.Office365.Operations.Auth;
 
 namespace Zalmevan.Office365.Util

@@ -11,6 +11,7 @@ using Microsoft.SharePoint.Client;
 using Nito.AsyncEx;
 using System;
 using System.Collections.Generic;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.OneDrive
 {

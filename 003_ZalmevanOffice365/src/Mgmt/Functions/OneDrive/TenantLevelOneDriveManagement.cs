@@ -12,6 +12,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Microsoft.Online.SharePoint.TenantManagement;
 using Zalmevan.Common.Utils;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.OneDrive {
   /// <summary>

@@ -30,6 +30,7 @@ using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

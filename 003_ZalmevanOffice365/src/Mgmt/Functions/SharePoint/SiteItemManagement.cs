@@ -27,6 +27,7 @@ using File = System.IO.File;
 using CoreGeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 using Newtonsoft.Json.Serialization;
 using Nito.AsyncEx;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

@@ -7,6 +7,7 @@ using Microsoft.SharePoint.Client;
 using Zalmevan.Office365.Mgmt.Utils;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using System.IO;
+using Zalmevan.Office365.SharePoint.Util;
 
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint

@@ -17,6 +17,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using System.ComponentModel;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using ManagementFunctionHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 using Field = Microsoft.SharePoint.Client.Field;
 using Zalmevan.Office365.Mgmt.ManagementObjects;
 using Zalmevan.ProductCore.Utils;
-using static Nancy.SimpleAuthentication.RequestExtensions;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

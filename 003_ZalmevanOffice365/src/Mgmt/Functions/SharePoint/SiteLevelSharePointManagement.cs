@@ -24,6 +24,7 @@ using NHibernate.Util;
 using Zalmevan.ProductCore.Utils;
 using Zalmevan.Common.Utils;
 using FileInfo = Zalmevan.ProductCore.Utils.FileInfo;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 {

@@ -17,6 +17,7 @@ using Newtonsoft.Json;
 using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.Common;
 using Zalmevan.Common.Utils;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
 {
@@ -605,7 +606,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             // VersionPolicyTrimMode: No Expiration - 0 , Explicit - 1 , AutoExpiration - 2
-            limitDays = policyType == VersionPolicyTrimMode.No_Expiration ? 0 : (limitDays ?? targetObject?.ExpireVersionsAfterDays ?? 30);
+            limitDays = policyType == VersionPolicyTrimMode.NoExpiration ? 0 : (limitDays ?? targetObject?.ExpireVersionsAfterDays ?? 30);
             // The version limit falls back to the tenant's current limit, then to 500.
             versionLimit = versionLimit ?? targetObject?.MajorVersionLimit ?? 500;
 
@@ -635,7 +636,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
                 // limits both turn it off, with days of 0 or the given count.
                 if (policyType == VersionPolicyTrimMode.AutoExpiration)
                     tenant.SetFileVersionPolicy(true, (int)versionLimit, (int)limitDays);
-                else if (policyType == VersionPolicyTrimMode.No_Expiration)
+                else if (policyType == VersionPolicyTrimMode.NoExpiration)
                     tenant.SetFileVersionPolicy(false, (int)versionLimit, 0);
                 else
                     tenant.SetFileVersionPolicy(false, (int)versionLimit, (int)limitDays);
