@@ -581,7 +581,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 // of its day and one at the start of its month. Each copy gets a
                                 // distinct identifier.
                                 var uaTrendData = puTableRow.DeepCopy();
-                                var uaDate = DateTimeExtension.GetStartingOrEndingTimeOfPeriodType(DateTimeExtension.TimeType.Start, date, unit);
+                                var uaDate = DateTimeExtension.GetStartingOrEndingTimeOfPeriodType(DateTimeExtension.TimeType.StartingTime, date, unit);
                                 datePropertyInfo.SetValue(uaTrendData, uaDate);
                                 if (UAUnitProp != null)
                                 {

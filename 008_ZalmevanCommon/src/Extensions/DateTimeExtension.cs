@@ -1,0 +1,76 @@
+using System;
+using Zalmevan.Common.Constants;
+using System.Globalization;
+
+namespace Zalmevan.Common.Extensions
+{
+    public static class DateTimeExtension
+    {
+        public enum TimeType
+        {
+            StartingTime,
+            EndingTime
+        }
+
+        /// <summary>
+        /// Moves the time to the start of the period of the given type that holds it, or to the last
+        /// tick of that period. Weeks start on the current culture's first day. Types that are
+        /// no calendar period (None, Custom, Cron, ...) leave the time as it is.
+        /// </summary>
+        public static DateTime GetStartingOrEndingTimeOfPeriodType(TimeType timeType, DateTime dateTime, PeriodType periodType)
+        {
+            DateTime start;
+            DateTime next;
+            switch (periodType)
+            {
+                case PeriodType.Second:
+                    start = dateTime.RoundDown(TimeSpan.FromSeconds(1));
+                    next = start.AddSeconds(1);
+                    break;
+                case PeriodType.Minute:
+                    start = dateTime.RoundDown(TimeSpan.FromMinutes(1));
+                    next = start.AddMinutes(1);
+                    break;
+                case PeriodType.HalfHourly:
+                    start = dateTime.RoundDown(TimeSpan.FromMinutes(30));
+                    next = start.AddMinutes(30);
+                    break;
+                case PeriodType.Hourly:
+                    start = dateTime.RoundDown(TimeSpan.FromHours(1));
+                    next = start.AddHours(1);
+                    break;
+                case PeriodType.Daily:
+                    start = dateTime.Date;
+                    next = start.AddDays(1);
+                    break;
+                case PeriodType.Weekly:
+                    int daysBack = ((int)dateTime.DayOfWeek - (int)CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek + 7) % 7;
+                    start = dateTime.Date.AddDays(-daysBack);
+                    next = start.AddDays(7);
+                    break;
+                case PeriodType.Monthly:
+                    start = new DateTime(dateTime.Year, dateTime.Month, 1, 0, 0, 0, dateTime.Kind);
+                    next = start.AddMonths(1);
+                    break;
+                case PeriodType.Yearly:
+                    start = new DateTime(dateTime.Year, 1, 1, 0, 0, 0, dateTime.Kind);
+                    next = start.AddYears(1);
+                    break;
+                default:
+                    return dateTime;
+            }
+            return timeType == TimeType.StartingTime ? start : next.AddTicks(-1);
+        }
+
+        /// <summary>
+        /// Rounds the time down to a whole multiple of the interval, e.g. 10:47 with 10 minutes gives
+        /// 10:40. The kind of the time is kept.
+        /// </summary>
+        public static DateTime RoundDown(this DateTime dateTime, TimeSpan interval)
+        {
+            if (interval.Ticks <= 0)
+                return dateTime;
+            return new DateTime(dateTime.Ticks - dateTime.Ticks % interval.Ticks, dateTime.Kind);
+        }
+    }
+}
