@@ -12,7 +12,6 @@ using NHibernate.Criterion;
 using Newtonsoft.Json;
 using NPOI.HSSF.UserModel;
 using NPOI.XSSF.Streaming;
-using static Zalmevan.ProductCore.Essentials.Mgmt.MgmtFunction;
 
 namespace Zalmevan.ProductCore.AI.MgmtActions
 {

@@ -5,7 +5,6 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using System.Data;
-using static Zalmevan.ProductCore.Essentials.Caching.RedisCacheBase;
 
 namespace Zalmevan.ProductCore.AI.MgmtActions;
 /// <summary>

@@ -6,6 +6,7 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
+using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
@@ -130,9 +131,9 @@ namespace Zalmevan.ProductCore.Essentials.Approval
                 // Non-Action contexts, or all contexts when allowAllContext is set, are taken once
                 // per context node across the whole flow. Action contexts are taken once per
                 // branch, and only while allowCreateType holds.
-                if (node.workflowUnitType == (int)UnitType.Action && (((node.actionUnit.contextParams.functionType != (int)FunctionType.Action || allowAllContext) &&
+                if (node.workflowUnitType == (int)WorkflowUnitType.ActionUnit && (((node.actionUnit.contextParams.functionType != (int)FunctionTypes.Create || allowAllContext) &&
                                                                       !contextKeys.Contains(node.actionUnit.contextParams.nodeId)) ||
-                                                                      (allowCreateType && !subContextKey.Contains(node.actionUnit.contextParams.nodeId) && node.actionUnit.contextParams.functionType == (int)FunctionType.Action)))
+                                                                      (allowCreateType && !subContextKey.Contains(node.actionUnit.contextParams.nodeId) && node.actionUnit.contextParams.functionType == (int)FunctionTypes.Create)))
                 {
 
                     ManagementFunctionInfo functions = ManagementFunctionInfo.Get(node.actionUnit.actionId);
@@ -185,7 +186,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
                             rtUser.className = functions.className;
                             rtUser.contextColor = node.actionUnit.contextParams.contextColor;
                             rtUser.itemIconClass = classInfo.icon ?? "custom-icon-run-time-user";
-                            if ((node.actionUnit.contextParams.functionType != (int)FunctionType.Action) || allowAllContext)
+                            if ((node.actionUnit.contextParams.functionType != (int)FunctionTypes.Create) || allowAllContext)
                             {
                                 // Add throws if the id already exists. The catch below logs it and
                                 // skips the rest of this node, including its successors.
@@ -197,7 +198,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
                             }
                         }
                     }
-                    if ((node.actionUnit.contextParams.functionType != (int)FunctionType.Action) || allowAllContext)
+                    if ((node.actionUnit.contextParams.functionType != (int)FunctionTypes.Create) || allowAllContext)
                     {
                         contextKeys.Add(node.actionUnit.contextParams.nodeId);
                     }
@@ -226,13 +227,13 @@ namespace Zalmevan.ProductCore.Essentials.Approval
                 {
                     PrepareList(workFlow, workFlow.nodes[node.nextNode], currentNode, subContextKey, subRuntimeObjects, allNodeIds, isNew, allowAllContext);
                 }
-                if (node.workflowUnitType == (int)UnitType.Condition)
+                if (node.workflowUnitType == (int)WorkflowUnitType.ConditionUnit)
                 {
                     if (node.onSuccess != null && !allNodeIds.Contains(node.onSuccess)) PrepareList(workFlow, workFlow.nodes[node.onSuccess], currentNode, subContextKey, subRuntimeObjects, allNodeIds, isNew, allowAllContext);
                     if (node.onFailure != null && !allNodeIds.Contains(node.onFailure)) PrepareList(workFlow, workFlow.nodes[node.onFailure], currentNode, subContextKey, subRuntimeObjects, allNodeIds, isNew, allowAllContext);
 
                 }
-                if (node.workflowUnitType == (int)UnitType.Switch)
+                if (node.workflowUnitType == (int)WorkflowUnitType.SwitchUnit)
                 {
 
                     // Each case is a dictionary whose first value is the target node id.
@@ -245,7 +246,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
 
                 }
 
-                if (node.workflowUnitType == (int)UnitType.ProfileUnit)
+                if (node.workflowUnitType == (int)WorkflowUnitType.ApprovalUnit)
                 {
                     if (node.onSuccess != null && !allNodeIds.Contains(node.onSuccess)) PrepareList(workFlow, workFlow.nodes[node.onSuccess], currentNode, subContextKey, subRuntimeObjects, allNodeIds, isNew, allowAllContext);
                     if (node.onFailure != null && !allNodeIds.Contains(node.onFailure)) PrepareList(workFlow, workFlow.nodes[node.onFailure], currentNode, subContextKey, subRuntimeObjects, allNodeIds, isNew, allowAllContext);
@@ -313,7 +314,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
 
             foreach (KeyValuePair<string, WorkflowNode> workflowNode in workFlow.nodes)
             {
-                if (workflowNode.Value.workflowUnitType == (int)UnitType.Action)
+                if (workflowNode.Value.workflowUnitType == (int)WorkflowUnitType.ActionUnit)
                 {
                     string classname = workflowNode.Value.actionUnit.contextParams.className.ToLower().Trim();
                     string nodeId = workflowNode.Value.actionUnit.contextParams.nodeId;

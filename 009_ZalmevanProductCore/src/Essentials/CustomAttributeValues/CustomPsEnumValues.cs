@@ -13,7 +13,6 @@ using Zalmevan.ProductCore.Persistence;
 using System;
 using System.Linq;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using static Zalmevan.Common.Constants.CacheConstants;
 
 namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
 {

@@ -13,7 +13,6 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using NPOI.SS.Formula.Functions;
-using static Zalmevan.Common.Constants.Constants;
 using Zalmevan.Common.Constants;
 using Microsoft.Kiota.Abstractions.Extensions;
 using Zalmevan.Common.Extensions;

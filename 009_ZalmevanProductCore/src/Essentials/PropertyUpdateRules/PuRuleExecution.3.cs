@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 
-using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PropertyUpdateMetadata;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.Common.Utils;

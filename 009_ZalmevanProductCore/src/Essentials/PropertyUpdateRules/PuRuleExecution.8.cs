@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Npgsql;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using static Zalmevan.ProductCore.Essentials.Reporting.Reports;
 using NHibernate.Cfg;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation;
 using MessagePack;

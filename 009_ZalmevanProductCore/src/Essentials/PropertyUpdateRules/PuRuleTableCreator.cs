@@ -1,5 +1,6 @@
 using Zalmevan.Configurations;
 using Zalmevan.Common;
+using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Newtonsoft.Json;
@@ -20,13 +21,10 @@ using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.Common.Extensions;
-using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditRuleCache;
 using Microsoft.Kiota.Abstractions.Extensions;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Quartz.Impl;
 using Quartz;
-using PuRuleJobConfig = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PuRuleJobConfig;
-using Notcher = Zalmevan.ProductCore.Essentials.QueryClauseBuilder.Notcher;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 {
@@ -881,13 +879,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                         {
                                             // The condition starts from code 0, remapped for the
                                             // input type. Multi-valued attributes switch to
-                                            // ContainsUniqueMultiple so that a single value
+                                            // ArrayContains so that a single value
                                             // matches inside the stored set.
                                             int conditionKey = GetMappedConditionForInputType(actualSourceAttribute, 0);
                                             if (actualSourceAttribute.valueInfo == ValueInfo.UniqueMultiple)
                                             {
-                                                conditionKey = (int)OperatorType.ContainsUniqueMultiple;
-                                                conditionKey = GetMappedConditionForInputType(actualSourceAttribute, (int)OperatorType.ContainsUniqueMultiple);
+                                                conditionKey = (int)ComparisonOperator.ArrayContains;
+                                                conditionKey = GetMappedConditionForInputType(actualSourceAttribute, (int)ComparisonOperator.ArrayContains);
                                             }
                                             // A global identifier, when present, is used as the
                                             // filter id instead of the numeric attribute id. This
@@ -985,7 +983,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 Dictionary<string, Object> attrConfig = new Dictionary<string, Object>();
                                 string destinationId = sourceAttributes.attributeId.ToString();
                                 attrConfig["id"] = id;
-                                attrConfig["condition"] = GetMappedConditionForInputType(sourceAttributes, (int)OperatorType.ContainsUniqueMultiple);
+                                attrConfig["condition"] = GetMappedConditionForInputType(sourceAttributes, (int)ComparisonOperator.ArrayContains);
                                 if (sourceAttributes.globalIdentifier != null && sourceAttributes.globalIdentifier.Count > 0)
                                 {
                                     destinationId = sourceAttributes.globalIdentifier[0];
@@ -1183,7 +1181,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                     {
                         value2 = ConvertBoolToInt(value2);
                     }
-                    else if (conditionKey == (int)OperatorType.In && !value2.ToString().Contains('['))
+                    else if (conditionKey == (int)ComparisonOperator.IN && !value2.ToString().Contains('['))
                     {
                         value2 = $"[{value2}]";
                     }
@@ -1306,7 +1304,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 {
                     value = ConvertBoolToInt(value);
                 }
-                else if (conditionKey == (int)OperatorType.In && !value.ToString().Contains('['))
+                else if (conditionKey == (int)ComparisonOperator.IN && !value.ToString().Contains('['))
                 {
                     value = $"[{value}]";
                 }
@@ -1392,7 +1390,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                         ReportRule columnFilter = new ReportRule
                         {
                             id = dataScopePurule.attributeId,
-                            condition = (int)OperatorType.In,
+                            condition = (int)ComparisonOperator.IN,
                             objectName = tableConfig.puRuleTableName ?? "",
                             propertyName = dataScopePurule.attributeName ?? "",
                             value = curDataScope.ToJsonString()

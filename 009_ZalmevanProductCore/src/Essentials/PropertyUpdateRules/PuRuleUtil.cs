@@ -20,7 +20,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using MaxMind.Db;
 using File = System.IO.File;
-using IPersistentManagerNH = Zalmevan.ProductCore.Persistence.PersistentManager.NHibernatePersistentManager;
 using System.Threading;
 using System.Threading.Tasks;
 using NHibernate.Criterion;
@@ -346,7 +345,7 @@ public class PuRuleUtil
                 context.resync = true;
                 context.auditDataSource = auditDataSource;
 
-                string[] idProperties = IPersistentManagerNH.GetIdProperties(param.entityType);
+                string[] idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(param.entityType);
                 foreach (string idProperty in idProperties)
                 {
                     context.trendEntityKeyProperties.Add(idProperty, param.entityType.GetProperty(idProperty).GetValue(param.entity));

@@ -98,11 +98,11 @@ namespace Zalmevan.ProductCore.Essentials.Approval.Config
             this.response = ApprovalStatusCode.NotResponded;
             if (approvalStageConfig.deadlineUnit != -1)
             {
-                if (approvalStageConfig.deadlineUnit == (int) ApprovalStageDeadline.Days)
+                if (approvalStageConfig.deadlineUnit == (int) ApprovalDurationUnit.Day)
                     dueTime = DateTime.UtcNow.AddDays(approvalStageConfig.deadline);
-                else if (approvalStageConfig.deadlineUnit == (int) ApprovalStageDeadline.Hours)
+                else if (approvalStageConfig.deadlineUnit == (int) ApprovalDurationUnit.Hours)
                     dueTime = DateTime.UtcNow.AddHours(approvalStageConfig.deadline);
-                else if (approvalStageConfig.deadlineUnit == (int) ApprovalStageDeadline.Minutes)
+                else if (approvalStageConfig.deadlineUnit == (int) ApprovalDurationUnit.Minutes)
                     dueTime = DateTime.UtcNow.AddMinutes(approvalStageConfig.deadline);
             }
             this.priority = approvalStageConfig.priority;

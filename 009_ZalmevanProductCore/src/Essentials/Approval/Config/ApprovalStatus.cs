@@ -1,6 +1,7 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Approval.Const;
 using Zalmevan.ProductCore.Essentials.Approval.Logs;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -331,7 +332,7 @@ public class ApprovalStatus
         {
             Log.Info("Approval is completed");
             isExecuted = true;
-            completionStatus = (int)CompletionStatus.Approved;
+            completionStatus = (int)CompletionStatus.Succeeded;
             completionPercentage = 100;
         }
         else if (!approvalConfig.isParallelStage)
@@ -348,7 +349,7 @@ public class ApprovalStatus
 
     public virtual void updateSuccessStatusofStage(int stageIndex)
     {
-        completionStatusOfStages[stageIndex] = (int)CompletionStatus.Approved;
+        completionStatusOfStages[stageIndex] = (int)CompletionStatus.Succeeded;
         // In sequential mode the next stage becomes Pending. In parallel mode every stage is
         // already running.
         if (stageIndex + 1 < stages.Count && !approvalConfig.isParallelStage)
@@ -362,7 +363,7 @@ public class ApprovalStatus
         Log.Info("Approval is failed");
         isExecuted = true;
         completionPercentage = 100;
-        completionStatusOfStages[stageIndex] = (int)CompletionStatus.Declined;
+        completionStatusOfStages[stageIndex] = (int)CompletionStatus.Failed;
         //Expected to abandon the approval if any single stage is failed in AnyoneApprove.
         //For AllApprove all the stages should complete.
         //If any single approval fails abandon the approval.
@@ -389,7 +390,7 @@ public class ApprovalStatus
             completionPercentOfStages[stageIndex] = 100;
         }
         // The request always ends as Declined, including in parallel mode.
-        completionStatus = (int)CompletionStatus.Declined;
+        completionStatus = (int)CompletionStatus.Failed;
     }
 
     /// <summary>

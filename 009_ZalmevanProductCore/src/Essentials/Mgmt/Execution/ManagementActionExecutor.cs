@@ -1,5 +1,7 @@
 using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
+using Zalmevan.ProductCore.Essentials.Mgmt.Enum;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using System.Reflection;

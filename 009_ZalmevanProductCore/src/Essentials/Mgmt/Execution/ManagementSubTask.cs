@@ -423,7 +423,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                 {
                     // FirstOrDefault on a dictionary returns a default pair with a null Value when
                     // nothing matches, so the comparison with default detects "no error log".
-                    var errorKvp = executedItemLog.FirstOrDefault(kvp => kvp.Value.executionStatus == (int)ActionExecutionStatus.error);
+                    var errorKvp = executedItemLog.FirstOrDefault(kvp => kvp.Value.executionStatus == (int)ActionExecutionStatus.failed);
                     if (!errorKvp.Equals(default(KeyValuePair<string, ManagementTaskExecutionLog>)))
                         failureMessage = errorKvp.Value.errorMessage;
                 }
@@ -454,9 +454,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             {
                 // Any error together with any success counts as partial success; errors alone
                 // count as failure.
-                if (actions.Any(action => action.executionStatus == (int)ActionExecutionStatus.error))
+                if (actions.Any(action => action.executionStatus == (int)ActionExecutionStatus.failed))
                 {
-                    if (actions.Any(action => action.executionStatus == (int)ActionExecutionStatus.success))
+                    if (actions.Any(action => action.executionStatus == (int)ActionExecutionStatus.succeeded))
                     {
                         status = SubTaskStatus.PartiallySucceeded;
                     }
@@ -465,7 +465,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                         status = SubTaskStatus.Failed;
                     }
                 }
-                else if (actions.All(action => action.executionStatus == (int)ActionExecutionStatus.success || action.executionStatus == (int)ActionExecutionStatus.none))
+                else if (actions.All(action => action.executionStatus == (int)ActionExecutionStatus.succeeded || action.executionStatus == (int)ActionExecutionStatus.none))
                 {
                     status = SubTaskStatus.Succeeded;
                 }
@@ -475,7 +475,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             {
                 if (actions.Count > 0)
                 {
-                    var errorKvp = actions.FirstOrDefault(kvp => kvp.executionStatus == (int)ActionExecutionStatus.error);
+                    var errorKvp = actions.FirstOrDefault(kvp => kvp.executionStatus == (int)ActionExecutionStatus.failed);
                     if (errorKvp != null && !errorKvp.Equals(default(KeyValuePair<int, ManagementTaskExecutionLog>)))
                         failureMessage = errorKvp.errorMessage;
                 }
@@ -487,7 +487,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
 
             // Only successful actions of the action unit type that are marked revertable are
             // counted; the count is not persisted.
-            revertableActionCount = actions.Where(action => action.executionStatus == (int)ActionExecutionStatus.success && action.workflowUnitType == (int)WorkflowUnitType.action && action.isRevertable).Count();
+            revertableActionCount = actions.Where(action => action.executionStatus == (int)ActionExecutionStatus.succeeded && action.workflowUnitType == (int)WorkflowUnitType.ActionUnit && action.isRevertable).Count();
         }
 
         public virtual void UpdateActionExecutionStatus(int sequenceId, int subSequenceId, ActionExecutionStatus status) //For MultiOb
@@ -518,7 +518,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                 if (executedItemLog.ContainsKey(seqId))
                 {
                     actionObj = executedItemLog[seqId];
-                    actionObj.executionStatus = (int)ActionExecutionStatus.success;
+                    actionObj.executionStatus = (int)ActionExecutionStatus.succeeded;
                     if (msg != null)
                         actionObj.executionMessage = msg;
                     // Filed logs are written back at once; the current log is saved later by
@@ -527,7 +527,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                 }
                 else if (currentExecutionLog.sequenceId == sequenceId && currentExecutionLog.subSequenceId == subSequenceId)
                 {
-                    currentExecutionLog.executionStatus = (int)ActionExecutionStatus.success;
+                    currentExecutionLog.executionStatus = (int)ActionExecutionStatus.succeeded;
                 }
 
                 TemplateObjectInfo.UpdateChangeInfo();
@@ -569,9 +569,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
 
                 // Only logs still in progress are marked successful and counted, so logs already
                 // in error or success stay as they are.
-                if (actionObj.executionStatus == (int)ActionExecutionStatus.progress)
+                if (actionObj.executionStatus == (int)ActionExecutionStatus.inProgress)
                 {
-                    actionObj.executionStatus = (int)ActionExecutionStatus.success;
+                    actionObj.executionStatus = (int)ActionExecutionStatus.succeeded;
                     succeededCount++;
 
                     DBService.Update(actionObj);
@@ -583,9 +583,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                 if (updateWarningMsg)
                     currentExecutionLog.warningMessage = warningMsg;
 
-                if (currentExecutionLog.executionStatus == (int)ActionExecutionStatus.progress)
+                if (currentExecutionLog.executionStatus == (int)ActionExecutionStatus.inProgress)
                 {
-                    currentExecutionLog.executionStatus = (int)ActionExecutionStatus.success;
+                    currentExecutionLog.executionStatus = (int)ActionExecutionStatus.succeeded;
                     succeededCount++;
                 }
             }
@@ -603,7 +603,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             }
             else
             {
-                currentExecutionLog.executionStatus = (int)ActionExecutionStatus.error;
+                currentExecutionLog.executionStatus = (int)ActionExecutionStatus.failed;
                 currentExecutionLog.errorMessage = errorMsg;
                 failedActions.Add(currentExecutionLog.nodeName);
             }
@@ -621,7 +621,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                 if (executedItemLog.ContainsKey(seqId))
                 {
                     ManagementTaskExecutionLog actionObj = executedItemLog[seqId];
-                    actionObj.executionStatus = (int)ActionExecutionStatus.error;
+                    actionObj.executionStatus = (int)ActionExecutionStatus.failed;
                     // Failures are counted once per action: an action that already has an error
                     // message is not counted again, though its message is replaced.
                     if (actionObj.errorMessage.IsNullOrEmpty())
@@ -644,7 +644,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                     }
 
                     currentExecutionLog.errorMessage = msg;
-                    currentExecutionLog.executionStatus = (int)ActionExecutionStatus.error;
+                    currentExecutionLog.executionStatus = (int)ActionExecutionStatus.failed;
                 }
             }
             msg = null;

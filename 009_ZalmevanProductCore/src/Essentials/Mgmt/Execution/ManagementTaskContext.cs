@@ -297,7 +297,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             this.workflowUnitType = workflowUnitType;
             this.sequenceId = sequenceId;
             this.subSequenceId = subSequenceId;
-            subTask.AddExecutionLog(sequenceId, nodeId, nodeName, workflowUnitType, (int)ExecutionStatus.inprogress, false, subSequenceId);
+            subTask.AddExecutionLog(sequenceId, nodeId, nodeName, workflowUnitType, (int)ActionExecutionStatus.inProgress, false, subSequenceId);
 
             UpdateProgress();
         }
@@ -316,7 +316,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             }
 
             ManagementSubTask subTask = executionProgress.subTaskDetail[executionProgress.ongoingSubTaskId];
-            subTask.AddExecutionLog(sequenceId, this.nodeId, this.nodeName, this.workflowUnitType, (int)ExecutionStatus.inprogress, false, subSequenceId, false, dependencyExecution);
+            subTask.AddExecutionLog(sequenceId, this.nodeId, this.nodeName, this.workflowUnitType, (int)ActionExecutionStatus.inProgress, false, subSequenceId, false, dependencyExecution);
 
 
             UpdateProgress();
@@ -329,7 +329,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             subSequenceId++;
 
             ManagementSubTask subTask = executionProgress.subTaskDetail[executionProgress.ongoingSubTaskId];
-            subTask.AddExecutionLog(sequenceId, nodeId, nodeName, workflowUnitType, (int)ExecutionStatus.inprogress, false, subSequenceId, isFromAction);
+            subTask.AddExecutionLog(sequenceId, nodeId, nodeName, workflowUnitType, (int)ActionExecutionStatus.inProgress, false, subSequenceId, isFromAction);
             if (isRevertable)
                 updateRevertable();
         }
@@ -354,9 +354,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
         {
             // A zero response while the step is still marked in progress counts as a failure; any
             // other response or status only records the execution time.
-            if(executionProgress.onGoingSubTask.currentExecutionLog.executionStatus == (int)ExecutionStatus.inprogress && response == 0)
+            if(executionProgress.onGoingSubTask.currentExecutionLog.executionStatus == (int)ActionExecutionStatus.inProgress && response == 0)
             {
-                executionProgress.onGoingSubTask.currentExecutionLog.executionStatus = (int)ExecutionStatus.failed;
+                executionProgress.onGoingSubTask.currentExecutionLog.executionStatus = (int)ActionExecutionStatus.failed;
                 executionProgress.onGoingSubTask.failureCount++;
                 executionProgress.onGoingSubTask.failedActions.Add(this.executionProgress.onGoingSubTask.currentExecutionLog.nodeName);
                 executionProgress.onGoingSubTask.currentExecutionLog.errorMessage = "Unexpected error happened ";

@@ -989,7 +989,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 
 
 
-        public string GetExtractedValue(Dictionary<string, object> sourceData, string uniqueKey, Dictionary<string, object> sourceToCheck, bool needValueTransform = false, Dictionary<string, object> transformedDataSource = null, bool isOperationsMacro = false, int loopCount = 0, bool isInitial = false, ModulesEnum module = ModulesEnum.CommonProducts, List<string> warningList = null)
+        public string GetExtractedValue(Dictionary<string, object> sourceData, string uniqueKey, Dictionary<string, object> sourceToCheck, bool needValueTransform = false, Dictionary<string, object> transformedDataSource = null, bool isOperationsMacro = false, int loopCount = 0, bool isInitial = false, ModulesEnum module = ModulesEnum.ProductCore, List<string> warningList = null)
         {
             // Caps nested macro expansion at 20 levels so self-referencing macros end. Past the
             // cap, null is returned and that macro's value becomes empty.
@@ -1113,7 +1113,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             return baseVal;
         }
 
-        public object GetValueFromSource(Dictionary<string, object> sourceData, string uniqueKey, ModulesEnum module = ModulesEnum.CommonProducts, List<string> warningList = null)
+        public object GetValueFromSource(Dictionary<string, object> sourceData, string uniqueKey, ModulesEnum module = ModulesEnum.ProductCore, List<string> warningList = null)
         {
             string[] splitArr = uniqueKey.Split('|');
             string nodeId = splitArr.Length > 1 ? splitArr.First() : "";
@@ -1312,7 +1312,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         /// runs again on every enumeration.
         /// </summary>
         public IEnumerable<RunTimeUserDetails> GetDynamicUsersList(List<RunTimeUserInfo> dynamicUserConfig,
-            Dictionary<string, object> sourceData, ModulesEnum module = ModulesEnum.CommonProducts)
+            Dictionary<string, object> sourceData, ModulesEnum module = ModulesEnum.ProductCore)
         {
 
             foreach (RunTimeUserInfo runTimeUserInfo in dynamicUserConfig)

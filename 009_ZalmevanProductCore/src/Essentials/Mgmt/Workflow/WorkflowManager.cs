@@ -343,7 +343,7 @@ public class WorkflowManager
             FunctionManager functionManager = new FunctionManager();
             foreach (var workflowNode in workflowNodes.Values)
             {
-                if (workflowNode.workflowUnitType == WorkflowUnitType.ACTION)
+                if (workflowNode.workflowUnitType == WorkflowUnitType.ActionUnit)
                 {
                     var actionUnit = workflowNode.actionUnit;
                     ManagementFunctionInfo functionInfo =
@@ -638,7 +638,7 @@ public class WorkflowManager
                 workflowProfile.nodes_json.DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             foreach (var workflowNode in workflowNodes.Values)
             {
-                if (workflowNode.workflowUnitType == WorkflowUnitType.APPROVAL)
+                if (workflowNode.workflowUnitType == WorkflowUnitType.ApprovalUnit)
                 {
                     result[workflowNode.id] = workflowNode.name;
                 }

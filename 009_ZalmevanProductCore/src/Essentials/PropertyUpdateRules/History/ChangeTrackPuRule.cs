@@ -31,7 +31,7 @@ using Zalmevan.ProductCore.Persistence;
 using MessagePack;
 using NHibernate;
 using NHibernate.Criterion;
-using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
+using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
 {

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.Reflection;
-using static Zalmevan.ProductCore.Essentials.ADICache.ADICache;
 using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PuRuleExecution;
 
 

@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Input;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.States;
 using Zalmevan.ProductCore.Persistence;
 using static Zalmevan.ProductCore.Essentials.Approval.Config.ApprovalConfig;
-using static Zalmevan.ProductCore.Essentials.Mgmt.Action.ActionOutput;
 using Zalmevan.ProductCore.Essentials.Approval.Config;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units
