@@ -1,12 +1,13 @@
 namespace Zalmevan.ProductCore.Persistence
 {
     /// <summary>
-    /// The write a row needed: none yet, an insert of a new row, or an update of an existing one.
+    /// What a write did to a row: DBService.TryInsertOrUpdateUsingEntityState tells an insert from
+    /// an update, and the rule engines keep, per table, which of the two a dump has done.
     /// </summary>
     public enum DBOperation
     {
-        None = 0,
-        Insert = 1,
-        Update = 2
+        None,
+        Insert,
+        Update
     }
 }
