@@ -15,6 +15,7 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.AutomatedDataCollection.ReportBuildingBlocks;
 using Zalmevan.ProductCore.DataBase;
+using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations;
