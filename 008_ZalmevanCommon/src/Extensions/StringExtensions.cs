@@ -166,6 +166,11 @@ namespace Zalmevan.Common.Extensions
             return String.IsNullOrEmpty(str);
         }
 
+        public static bool IsNotNullOrEmpty(this string? str)
+        {
+            return !String.IsNullOrEmpty(str);
+        }
+
         public static bool IsNullOrWhiteSpace(this string? str)
         {
             return String.IsNullOrWhiteSpace(str);

@@ -7,6 +7,7 @@ namespace Zalmevan.Common.Utils
 	{
 		UnKnown = 0,
 		ProductSearch,
-		Tracker
+		Tracker,
+		ADMIN_AUDIT
 	}
 }

@@ -7,5 +7,6 @@ namespace Zalmevan.Common.Utils
 	{
 		UnKnown = 0,
 		Office365,
+		ZALMEVAN,
 	}
 }

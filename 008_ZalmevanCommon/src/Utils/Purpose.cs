@@ -12,5 +12,6 @@ namespace Zalmevan.Common.Utils
 		NewAttribute,
 		NewService,
 		NewSubscription,
+		PERIODIC_SYNC,
 	}
 }

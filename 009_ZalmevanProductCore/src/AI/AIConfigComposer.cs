@@ -132,11 +132,11 @@ namespace Zalmevan.ProductCore.AI {
                                     FileUtil.WriteText($"{folderPath}\\{report.Value.reportId}.txt", report.Value.reportDescription, false);
                             }
 
-                            // AzureAD reports filter on OperationId and use product id 1. Every
+                            // Office 365 (Azure AD) reports filter on OperationId and use product id 1. Every
                             // other module filters on EventID and uses product id 101.
-                            var module = report.Value.module.Equals(ModulesEnum.AzureAD) ? "OperationId" : "EventID";
+                            var module = report.Value.module.Equals(ModulesEnum.Office365) ? "OperationId" : "EventID";
 
-                            int ProductId = (report.Value.module.Equals(ModulesEnum.AzureAD)) ? 1 : 101;
+                            int ProductId = (report.Value.module.Equals(ModulesEnum.Office365)) ? 1 : 101;
                             if (report.Value.filters != null && report.Value.filters.ContainsKey(module)) {
 
                                 List<object> operationPair = report.Value.filters[module];

@@ -225,7 +225,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         {
             // The path must match what ProcessedDataBackupToFile wrote: directory, "/", name,
             // ".txt".
-            var filePath = Constants.PuRuleCacheBackupPath + "/" + dictionaryName + ".txt";
+            var filePath = AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "/" + dictionaryName + ".txt";
             // A missing file yields a default-constructed T rather than null, which is why T must
             // have a parameterless constructor.
             if (!File.Exists(filePath))
@@ -253,14 +253,14 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 PuRuleOrganizer.engineOff = true;
                 #region ProcessedData / Only In Process Data Needs to be stored
                 // store as dictionaries
-                ProcessedDataBackupToFile("contextCache", (PuRulesCache.contextCache.Count > 1 ? PuRulesCache.contextCache : null), Constants.PuRuleCacheBackupPath);
+                ProcessedDataBackupToFile("contextCache", (PuRulesCache.contextCache.Count > 1 ? PuRulesCache.contextCache : null), AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
                 // Waits for running rule tasks only after engineOff is set and contextCache is
                 // saved, so no new work starts while tasks drain; the contextCache snapshot may
                 // predate their final updates.
                 await Task.WhenAll(PuRuleOrganizer.puRuleTasks.Values.ToArray());
                 #endregion
 
-                var queueFile = Constants.PuRuleCacheBackupPath + "\\PuRuleQueue.txt";
+                var queueFile = AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "\\PuRuleQueue.txt";
 
                 PuRuleUtil.DoBackUp();
                 var directory = Path.GetDirectoryName(queueFile);
@@ -321,8 +321,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 #region NoNeedToStoreThatData
                 // cache will be rebuild on restart if its value is null
                 Dictionary<int, string> puRuleFileTracker = PuRuleOrganizer.puRuleQueueFileTracker.ToDictionary(kv => kv.Key, kv => kv.Value);
-                ProcessedDataBackupToFile("puRuleQueueFileTracker", (puRuleFileTracker.Count > 0 ? puRuleFileTracker : null), Constants.PuRuleCacheBackupPath);
-                ProcessedDataBackupToFile("AddToCache", PuRulesCache.addToCacheQueue.Count > 0 ? PuRulesCache.addToCacheQueue.ToList() : null, Constants.PuRuleCacheBackupPath);
+                ProcessedDataBackupToFile("puRuleQueueFileTracker", (puRuleFileTracker.Count > 0 ? puRuleFileTracker : null), AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
+                ProcessedDataBackupToFile("AddToCache", PuRulesCache.addToCacheQueue.Count > 0 ? PuRulesCache.addToCacheQueue.ToList() : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
                 #endregion
                 Log.PuruleDebug("Backup Ended");
             }

@@ -155,9 +155,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 // replayed through AddToQueue.
                 PuRuleOrganizer.InitializeCheckDump();
                 Log.PuruleInfo("Started PuRuleQueue BackUp Process");
-                if (File.Exists(Constants.PuRuleCacheBackupPath + "\\" + "PuRuleQueue.txt") == true)
+                if (File.Exists(AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "\\" + "PuRuleQueue.txt") == true)
                 {
-                    var puRuleQueueBytes = File.ReadAllBytes(Constants.PuRuleCacheBackupPath + "\\" + "PuRuleQueue.txt");
+                    var puRuleQueueBytes = File.ReadAllBytes(AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "\\" + "PuRuleQueue.txt");
                     List<PuRuleTriggerParams> puRuleQueue = MessagePackSerializer.Deserialize<List<PuRuleTriggerParams>>(puRuleQueueBytes, options);
                     Log.Info($"Total Queue data count {puRuleQueue.Count}");
                     foreach(var item in puRuleQueue)
@@ -180,7 +180,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 }  
                 // Runs whether or not the file existed or held entries, so a saved queue is
                 // replayed at most once; entries already enqueued above are the only copy left.
-                FileUtil.DeleteFile(Constants.PuRuleCacheBackupPath + "\\" + "PuRuleQueue.txt");
+                FileUtil.DeleteFile(AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "\\" + "PuRuleQueue.txt");
                 PuRuleOrganizer.puRuleQueueFileTracker = new ConcurrentDictionary<int, string>(ReadFromFile<ConcurrentDictionary<int, string>>("puRuleQueueFileTracker"));
                 Log.PuruleInfo("Ended PuRuleQueue BackUp Process");
                 PuRuleUtil.ProcessBackUp();

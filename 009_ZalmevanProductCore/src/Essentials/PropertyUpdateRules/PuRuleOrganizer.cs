@@ -421,7 +421,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                     var option = MessagePackSerializerOptions.Standard.WithResolver(CustomMessagePackResolver.Instance);
                     var bytes = MessagePackSerializer.Serialize(paramsForFile, option);
-                    System.IO.File.WriteAllBytes(Constants.PuRuleCacheBackupPath + "/" + currentQueueFile + ".txt", bytes);
+                    System.IO.File.WriteAllBytes(AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "/" + currentQueueFile + ".txt", bytes);
                     puRuleQueueFileTracker = new ConcurrentDictionary<int, string>() { [1] = currentQueueFile };
 
                 }
@@ -433,7 +433,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                     var option = MessagePackSerializerOptions.Standard.WithResolver(CustomMessagePackResolver.Instance);
                     var bytes = MessagePackSerializer.Serialize(paramsForFile, option);
-                    System.IO.File.WriteAllBytes(Constants.PuRuleCacheBackupPath + "/" + currentQueueFile + ".txt", bytes);
+                    System.IO.File.WriteAllBytes(AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "/" + currentQueueFile + ".txt", bytes);
                     puRuleQueueFileTracker[puRuleQueueFileTracker.Keys.Max() + 1] = currentQueueFile;
                 }
             }
@@ -486,7 +486,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                     {
                         break;
                     }
-                    string path = Constants.PuRuleCacheBackupPath + "/" + file.Value + ".txt";
+                    string path = AutomatedDataCollection.Constants.PuRuleCacheBackupPath + "/" + file.Value + ".txt";
                     if (!File.Exists(path))
                     {
                         Log.Error($"This PuRule backUp File is Not Present {path}");

@@ -91,6 +91,9 @@ public class PuRuleTableConfig
     // Provisioning for Any other Settings
     
     public virtual Dictionary<string, Object> otherSettings { get; set; }
+
+    // otherSettings key naming the details table of a unique aggregation rule.
+    public const string UniqueAggregationDetailsTableName = nameof(UniqueAggregationDetailsTableName);
     
     /// <summary>
     /// Returns null when there are no settings or the key is absent; an exception during lookup is

@@ -122,7 +122,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             }
 
 
-            string cachePath = Constants.PuRuleCacheBackupPath;
+            string cachePath = AutomatedDataCollection.Constants.PuRuleCacheBackupPath;
             if (!Directory.Exists(cachePath))
             {
                 Directory.CreateDirectory(cachePath);

@@ -755,7 +755,7 @@ public class PuRuleUtil
             // A null list is written when the queue is empty.
             PuRuleExecution.ProcessedDataBackupToFile("trendEntityQueue",
                 trendEntityQueue.Count > 0 ? trendEntityQueue.ToList<DataAnalyticsContext>() : null,
-                Constants.PuRuleCacheBackupPath);
+                AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
             MethodInfo? persistCache =
                 ReportConfigCache.GetPersistentModelType("Zalmevan.Office365.Util.Office365PuRuleUtil")
                     .GetMethod("Office365PuRuleBackUp");

@@ -140,7 +140,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             }
             catch (Exception e)
             {
-                Log.Exception(e, throwOnDebug: true);
+                Log.Exception(e);
                 throw;
             }
         }

@@ -14,6 +14,14 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 {
     public class InputFieldInfo
     {
+        /// <summary>
+        /// How an input field is given: Key is a field set by its id.
+        /// </summary>
+        public enum InputType
+        {
+            Key
+        }
+
         public string id { get; set; }
         public string name { get; set; }
         public string globalId { get; set; }

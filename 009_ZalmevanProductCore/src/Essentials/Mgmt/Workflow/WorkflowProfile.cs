@@ -376,17 +376,17 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         /// </summary>
         public static string GetOutputTableName(int workflowId)
         {
-            return StringUtil.CamelCaseToUnderscroreCase(Constants.DynamicClassesNamespace + ".DynamicWorkflowOut" + workflowId);
+            return StringUtil.CamelCaseToUnderscroreCase(AutomatedDataCollection.Constants.DynamicClassesNamespace + ".DynamicWorkflowOut" + workflowId);
         }
 
         public static string GetOutputDPM(int workflowId)
         {
-            return Constants.DynamicClassesNamespace + ".DynamicWorkflowOut" + workflowId;
+            return AutomatedDataCollection.Constants.DynamicClassesNamespace + ".DynamicWorkflowOut" + workflowId;
         }
 
         public static string GetInputDPM(int workflowId)
         {
-            return Constants.DynamicClassesNamespace + ".DynamicWorkflowIn" + workflowId;
+            return AutomatedDataCollection.Constants.DynamicClassesNamespace + ".DynamicWorkflowIn" + workflowId;
         }
 
         public override bool VerifyLowLevelAccess(object sourceObject, long userId)

@@ -160,8 +160,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
             }
             // Passes null when nothing is pending, so the file is written with no data rather than
             // skipped.
-            PuRuleExecution.ProcessedDataBackupToFile("processed", aggCacheData.Count > 0 ? aggCacheData : null, Constants.PuRuleCacheBackupPath);
-            PuRuleExecution.ProcessedDataBackupToFile("executedRules", aggExecutedRules.Count > 0 ? aggExecutedRules : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("processed", aggCacheData.Count > 0 ? aggCacheData : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("executedRules", aggExecutedRules.Count > 0 ? aggExecutedRules : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
         }
         /// <summary>
         /// Replays each saved snapshot through CheckAndDump, then puts back the cache that was live

@@ -421,7 +421,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
             String suffixTableName = GetSuffixTableName(snapshot);
             // Example: module M365 and model "A.B.Users" with no mapping give
             // "<DynamicClassesNamespace>.M365_Users_AttributeSnapshotHistory".
-            return $"{Constants.DynamicClassesNamespace}.{module}_{GetCombinedPersistentModelName(persistenModelFullName, module.ToString())}_{suffixTableName}";
+            return $"{AutomatedDataCollection.Constants.DynamicClassesNamespace}.{module}_{GetCombinedPersistentModelName(persistenModelFullName, module.ToString())}_{suffixTableName}";
         }
 
         public static string GetSnapshotTableBySnapshot(string snapshotTableName, SnapshotTable snapshot)

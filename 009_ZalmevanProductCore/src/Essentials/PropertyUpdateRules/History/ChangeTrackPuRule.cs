@@ -1750,9 +1750,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                 backUpCacheData["processedCache"] = PuRulesCache.changeTrackData;
             }
 
-            PuRuleExecution.ProcessedDataBackupToFile("changeTrackHistoryData", backUpCacheData.Count > 0 ? backUpCacheData : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("changeTrackHistoryData", backUpCacheData.Count > 0 ? backUpCacheData : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
-            PuRuleExecution.ProcessedDataBackupToFile("dataToChangeTrack", dataToChangeTrack.Count > 0 ? dataToChangeTrack : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("dataToChangeTrack", dataToChangeTrack.Count > 0 ? dataToChangeTrack : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
         public static List<object> updateList = new List<object>();
         public static List<object> insertList = new List<object>();
 
-        public static CustomLogger trendLog = new("trendLog", Constants.ADC_GeneratedFolderPath + "\\Trend.txt");
+        public static CustomLogger trendLog = new("trendLog", AutomatedDataCollection.Constants.ADC_GeneratedFolderPath + "\\Trend.txt");
 
         public static HashSet<string> restrictRawDataDeletion = new();
 
@@ -1128,27 +1128,27 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
             // Empty sections are passed as null, which lets the backup writer leave them out.
             PuRuleExecution.ProcessedDataBackupToFile("trendPeriodicColumnDetailsCache",
                 trendStartTimes.Count > 0 ? trendStartTimes : null,
-                Constants.PuRuleCacheBackupPath);
+                AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
             PuRuleExecution.ProcessedDataBackupToFile("entityStartTime",
                 entityStartTimes.Count > 0 ? entityStartTimes : null,
-                Constants.PuRuleCacheBackupPath);
+                AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
             PuRuleExecution.ProcessedDataBackupToFile("trendData",
                 trendData.Count > 0 ? trendData : null,
-                Constants.PuRuleCacheBackupPath);
+                AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
             PuRuleExecution.ProcessedDataBackupToFile("trendExecutedRules",
                 trendPuRules.Count > 0 ? trendPuRules : null,
-                Constants.PuRuleCacheBackupPath);
+                AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
             PuRuleExecution.ProcessedDataBackupToFile("trendEntityLevelData",
                 entityLevelData.Count > 0 ? entityLevelData : null,
-                Constants.PuRuleCacheBackupPath);
+                AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
             PuRuleExecution.ProcessedDataBackupToFile("TrendPuRuletableDumpStatus",
                   tableDumpStatus.Count > 0 ? tableDumpStatus : null,
-                  Constants.PuRuleCacheBackupPath);
+                  AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
         }
 
         /// <summary>

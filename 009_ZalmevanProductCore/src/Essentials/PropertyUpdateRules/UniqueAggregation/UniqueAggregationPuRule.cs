@@ -181,7 +181,7 @@ public class UniqueAggregationPuRule : IPuRuleBackUp
         catch (Exception ex)
         {
             Log.PuruleError(ex.ToJsonString());
-            Log.Exception(ex, trace: true);
+            Log.Exception(ex, writeStackFrame: true);
         }
         finally
         {
@@ -304,8 +304,8 @@ public class UniqueAggregationPuRule : IPuRuleBackUp
         }
         // A null payload is passed when there is nothing to save, so no stale backup is left for
         // the next start.
-        PuRuleExecution.ProcessedDataBackupToFile($"{nameof(PuRulesCache.UAData)}", backupData.Count > 0 ? backupData : null, Constants.PuRuleCacheBackupPath);
-        PuRuleExecution.ProcessedDataBackupToFile($"{nameof(PuRulesCache.UAExecutedRules)}", executedRules.Count > 0 ? executedRules : null, Constants.PuRuleCacheBackupPath);
+        PuRuleExecution.ProcessedDataBackupToFile($"{nameof(PuRulesCache.UAData)}", backupData.Count > 0 ? backupData : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
+        PuRuleExecution.ProcessedDataBackupToFile($"{nameof(PuRulesCache.UAExecutedRules)}", executedRules.Count > 0 ? executedRules : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
     }
 
     /// <summary>

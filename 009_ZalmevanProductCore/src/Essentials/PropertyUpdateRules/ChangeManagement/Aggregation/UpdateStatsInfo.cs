@@ -1004,7 +1004,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                 bkpTask["storedCache"] = statProviderInfos;
             }
 
-            PuRuleExecution.ProcessedDataBackupToFile("statProviderInfos", bkpTask.Count > 0 ? bkpTask : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("statProviderInfos", bkpTask.Count > 0 ? bkpTask : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
         }
 
         public void ProcessPuRuleBackUpData()

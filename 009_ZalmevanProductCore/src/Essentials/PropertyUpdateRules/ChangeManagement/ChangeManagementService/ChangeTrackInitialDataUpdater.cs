@@ -381,10 +381,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
                         primaryKeysDescRef[attributes.attributeName] = descriptor[attributes.attributeName];
                 }
 
-                string insertPatchFilePath = Constants.ADC_GeneratedFolderPath + "\\" +
+                string insertPatchFilePath = AutomatedDataCollection.Constants.ADC_GeneratedFolderPath + "\\" +
                                              persistentModelType.Name + "-" + scopeId + ".csv";
 
-                string updatePatchFilePath = Constants.ADC_GeneratedFolderPath + "\\" +
+                string updatePatchFilePath = AutomatedDataCollection.Constants.ADC_GeneratedFolderPath + "\\" +
                                              persistentModelType.Name + "-" + scopeId + "sum.csv";
 
                 // Three separators in a row are written after the typed-value block. They leave
