@@ -191,7 +191,9 @@ namespace Zalmevan.Configurations.Enums
         /// </summary>
         EntityTracking = 20,
         Explorer = 21,
-        ReportGroup = 23
+        ReportGroup = 23,
+        CustomReport, AnomalyDashboard, MonitoringActivityConfig, ReportWithDrillDown, ReportView, ExplorerView, ObjectExplorer, ReportId, MONITORING_BULK_GROUP,
+        None = Undefined, REPORT = Report, REPORT_TYPE = Report, DASHBOARD_TYPE = Dashboard, Board = ReportBoard, BOARD_TYPE = ReportBoard, EXPLORER_TYPE = Explorer, REPORT_GROUP_TYPE = ReportGroup, ManagementActions = ManagementAction, MANAGEMENT_TOOL_TYPE = ManagementAction, EntityTrackingBoardItem = EntityTracking
     }
 }
 

@@ -19,6 +19,7 @@ namespace Zalmevan.Common.Constants
 		Date,
 		Period,
 		Scope,
-		Custom
+		Custom,
+		BY, CUSTOM_PROJECTION, Calculate, Calculation, CountByReport, DDMax, DateTimePeriod, Distinct, GROUP, GroupByReport, GroupedColumn, Local, LocalDate, MaxDate, None, PERIODIC, PERIOD_DATE, PeriodType, ScopeCombinations, Timeframe, Timestamp, UngroupedColumn, AVG = Avg, COUNT = Count, COUNT_DISTINCT = CountDistinct, GROUPBY = GroupBy, MAX = Max, MIN = Min, PERIOD = Period, ROWCOUNT = RowCount, ROWCOUNTINT64 = RowCountInt64, SUM = Sum
 	}
 }

@@ -6,7 +6,7 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using static Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
+using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 
 namespace Zalmevan.ProductCore.Essentials.ReportBoard
 {

@@ -7,7 +7,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Reporting;
-using static Zalmevan.ProductCore.Essentials.Hub.SidebarHub;
+using ItemType = Zalmevan.ProductCore.Essentials.ReportBoard.BoardItemType;
 using System.Web;
 using Newtonsoft.Json.Linq;
 using NHibernate.Criterion;

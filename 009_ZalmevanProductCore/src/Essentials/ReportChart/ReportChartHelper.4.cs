@@ -15,7 +15,6 @@ using NHibernate;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Diagnostics;
-using static Zalmevan.ProductCore.AppEnvironment.AppConstant.ApplicationConstants;
 namespace Zalmevan.ProductCore.Essentials.ReportChart
 {
     public partial class ReportChartHelper

@@ -9,10 +9,8 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Util;
 using static Zalmevan.ProductCore.Essentials.Configurations.Attributes.Attributes;
-using static Zalmevan.ProductCore.Essentials.Database.NonMappingDataMapping;
 using static Zalmevan.ProductCore.Essentials.ReportChart.Util.AttributesUtil;
 using Action = System.Action;
-using static Zalmevan.ProductCore.Essentials.Database.DBConstant;
 
 namespace Zalmevan.ProductCore.Essentials.ReportChart
 {

@@ -81,7 +81,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
         /// <summary>
         /// Gets grouped geo data list.
         /// </summary>
-        public static Dictionary<string, List<Dictionary<string, object>>> GetGroupedGeoData(List<Dictionary<string, object>> geoDataList, ProductCore.IO.MapLevel mapLevel)
+        public static Dictionary<string, List<Dictionary<string, object>>> GetGroupedGeoData(List<Dictionary<string, object>> geoDataList, MapLevel mapLevel)
         {
             var groupedGeoDataDict = new Dictionary<string, List<Dictionary<string, object>>>();
 
@@ -90,7 +90,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
             {
                 // The grouping key is the name of the map level one step above the requested one,
                 // so each row must hold an entry named after that level or the lookup throws.
-                var groupedKey = Enum.GetName(typeof(ProductCore.IO.MapLevel), mapLevel - 1);
+                var groupedKey = Enum.GetName(typeof(MapLevel), mapLevel - 1);
                 foreach (var geoData in geoDataList)
                 {
                     // Convert.ToString turns a null value into an empty string, so rows without a
@@ -118,7 +118,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
         }
 
         private static List<Dictionary<string, object>> GetMapData(int reportId, ReportConfig reportInfo, IList<object[]> aggregatedRawData, Dictionary<string, int> geoPropertyNameIndex, Attributes valueAttribute, out Dictionary<string, Dictionary<string, object>> rawAggregatedDataDict, out string valueUnit, string valueAggregation = "count",
-                                                                ProductCore.IO.MapLevel mapLevel = IO.MapLevel.Country, Attributes subKeyAttribute = null, int valueIndex = -1, ReportDetails reportDetails = null)
+                                                                MapLevel mapLevel = MapLevel.Country, Attributes subKeyAttribute = null, int valueIndex = -1, ReportDetails reportDetails = null)
         {
             rawAggregatedDataDict = new Dictionary<string, Dictionary<string, object>>();
             valueUnit = "";
@@ -145,13 +145,13 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 var countryIndex = tempGeoPropIndex["Country"];
                 tempGeoPropIndex.Remove("Country");
                 string geoName;
-                if (mapLevel == IO.MapLevel.State)
+                if (mapLevel == MapLevel.State)
                 {
                     // Remove City
                     tempGeoPropIndex.Remove("City");
                     geoName = "State";
                 }
-                else if (mapLevel == IO.MapLevel.Country)
+                else if (mapLevel == MapLevel.Country)
                 {
                     // Remove State and City
                     tempGeoPropIndex.Remove("State");

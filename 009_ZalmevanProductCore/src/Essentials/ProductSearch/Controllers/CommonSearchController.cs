@@ -26,7 +26,6 @@ using Zalmevan.ProductCore.Persistence;
 using System.Reflection;
 using System.Web;
 using Zalmevan.ProductCore.Utils;
-using static Zalmevan.ProductCore.Essentials.Configurations.UserPreferences.ConfigModel;
 
 
 using Zalmevan.ProductCore.Essentials.CallContext;

@@ -1,8 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
-using static Zalmevan.ProductCore.Essentials.ValueTransformer.TransformerDetails;
-using static Zalmevan.ProductCore.Essentials.ReportChart.Config.ReportChartConfig;
 
 namespace Zalmevan.ProductCore.Essentials.ReportChart.Util
 {

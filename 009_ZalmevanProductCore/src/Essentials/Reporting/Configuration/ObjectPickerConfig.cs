@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Newtonsoft.Json;
-using apilicationModels = Zalmevan.Common.ElasticEngine.ElasticModel.Applications.Models;
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {
     /// <summary>

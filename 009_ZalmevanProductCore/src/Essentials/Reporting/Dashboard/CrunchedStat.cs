@@ -6,7 +6,6 @@ using Zalmevan.ProductCore.Persistence;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using static Zalmevan.Configurations.Constants.Microsoft.Microsoft365;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard
 {

@@ -12,8 +12,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Zalmevan.Configurations.Constants.Microsoft.Microsoft365;
-using Microsoft = Zalmevan.Configurations.Constants.Microsoft.Microsoft365;
 namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard
 {
     public class DashboardConfig : IFeatureType

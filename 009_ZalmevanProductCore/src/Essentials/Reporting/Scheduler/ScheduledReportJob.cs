@@ -12,6 +12,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Exporter;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
+using Zalmevan.ProductCore.Essentials.Scheduler;
 using Zalmevan.Common.Constants;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
@@ -47,8 +48,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Reflection;
 using Cronos;
 using System.Linq.Expressions;
-using static Zalmevan.ProductCore.Essentials.Reporting.Common.Exporter.OutputSettingsPropertyHandler;
-using static Zalmevan.ProductCore.AutomatedDataCollection.FieldsProcessingManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quartz;
@@ -72,7 +71,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                 var scheduledReportInfo = (ScheduledReportInfo)dataMap["data"];
                 // Schedules that are paused or incorrectly configured are rejected as failed
                 // Quartz executions and are not queued as tasks.
-                if (scheduledReportInfo.status.EqualsAnyOf((int)ReportSchedulerStatus.paused, (int)ReportSchedulerStatus.incorrectConfig))
+                if (scheduledReportInfo.status.EqualsAnyOf((int)SchedulerStatus.paused, (int)SchedulerStatus.incorrectConfig))
                 {
                     string exceptionMsg = " Scheduler named " + scheduledReportInfo.name + " is in paused state so it will not be executed.";
                     Log.Error(exceptionMsg);
@@ -267,7 +266,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                     Log.Info($"Scheduler named {scheduledReportInfo.name} is in OnHoldSate and the reason is {scheduledReportInfo.scheduleOnHoldReason}");
                     // The on-hold mail goes out only for the two on-hold statuses, and only when
                     // notifications are on and some user has mail-send permission.
-                    if ((scheduledReportInfo.status == (int)SchedulerHealthStatus.OnHoldActive || scheduledReportInfo.status == (int)ReportSchedulerStatus.scheduledOnHoldTriggered) && Notify.IsNotifyEnabled(scheduledReportInfo))
+                    if ((scheduledReportInfo.status == (int)SchedulerStatus.OnHoldActive || scheduledReportInfo.status == (int)SchedulerStatus.scheduledOnHoldTriggered) && Notify.IsNotifyEnabled(scheduledReportInfo))
                     {
                         var mailSendAllowedUser = MailOperations.GetMailSendingUser();
 

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Reflection;
 
 namespace Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode
