@@ -14,6 +14,7 @@ namespace Zalmevan.Common.Constants
 		XLSX,
 		RAW,
 
-		AdvancePDF
+		AdvancePDF,
+		XLSXRAW = RAW, PDFV2 = AdvancePDF
 	}
 }

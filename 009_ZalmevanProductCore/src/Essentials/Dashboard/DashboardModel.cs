@@ -107,6 +107,6 @@ public static class DashboardCacheHelper {
     }
 
     public static void Persist(int version) {
-        CacheManager.Put(cacheKey, new DashboardCache(version), distributed:true);
+        CacheManager.Put(cacheKey, new DashboardCache(version), isPersistent:true);
     }
 }

@@ -5,6 +5,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
         /// <summary>
         /// Simple is zero, with AND at 1 and OR at 2, by position.
         /// </summary>
-        Simple,AND,OR
+        Simple,AND,OR,
+        SIMPLE = Simple
     }
 }

@@ -30,6 +30,7 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using NHibernate;
+using ISession = NHibernate.ISession;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using Microsoft.AspNetCore.Http;

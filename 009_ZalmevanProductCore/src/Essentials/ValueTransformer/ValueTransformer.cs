@@ -71,7 +71,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
         public static readonly Dictionary<string, MemoryUnitSize> StorageTypeClientTransformers =
             new Dictionary<string, MemoryUnitSize> {
                 { "MemoryUnitTransformer_fromByteToKbMbGb", MemoryUnitSize.Byte },
-                { "MemoryUnitTransformer_fromMbToGbTb", MemoryUnitSize.Mb },
+                { "MemoryUnitTransformer_fromMbToGbTb", MemoryUnitSize.MB },
 				{ "MemoryUnitTransformer_fromByteToMB", MemoryUnitSize.Byte },
                 { "MemoryUnitTransformer_fromByteToGB", MemoryUnitSize.Byte },
             };
@@ -1518,7 +1518,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
         /// </summary>
         private static string GlobalSettings_MemoryUnitTransformer(dynamic value, string globalStorageUnit, dynamic obj = null)
         {
-            if (globalStorageUnit == MemoryUnitSize.Mb.ToString())
+            if (globalStorageUnit == MemoryUnitSize.MB.ToString())
             {
                 return MemoryUnitTransformer_fromByteToMB(value, obj);
             }
@@ -1535,7 +1535,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             try
             {
                 long propertyValue = Convert.ToInt64(value);
-                return MemoryUnitConverterExtension.ConvertByteToSpecificUnit(propertyValue, 2, Convert.ToString(MemoryUnitSize.Mb));
+                return MemoryUnitConverterExtension.ConvertByteToSpecificUnit(propertyValue, 2, Convert.ToString(MemoryUnitSize.MB));
             }
             catch (Exception ex)
             {

@@ -25,7 +25,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoardTypes
             {
                 if (boardItem.type == (int)GetFeatureType())
                 {
-                    var explorer = Explorer.GetExplorer(boardItem.id);
+                    var explorer = Explorer.Explorer.GetExplorer(boardItem.id);
                     if (explorer == null)
                     {
                         Log.Error($"BoardItemId:{boardItem.id} liked explorer config not exists.");

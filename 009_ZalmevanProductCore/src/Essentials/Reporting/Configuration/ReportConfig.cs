@@ -114,7 +114,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 
         public virtual bool isRetiring { get; set; }
         public virtual bool isSubReport { get; set; }
-        public virtual ConfigurationProfile.ConfigurationProfileType createFromConfigurationProfileType { get; set; }
+        public virtual ConfigurationProfileType createFromConfigurationProfileType { get; set; }
         public virtual string globalSearchConfig { get; set; }  
         public virtual List<string> sampleQueries { get; set; }
         public virtual bool hideEditOption { get; set; }

@@ -30,7 +30,7 @@ public class ScopeController : ControllerBase
                 FeatureType.Report or FeatureType.CustomReport => ReportConfigCache.Get(reportId: featureId).scopeType,
                 FeatureType.Dashboard or FeatureType.AnomalyDashboard => DashboardConfigCache.Get(featureId).scopeType,
                 FeatureType.Board => ReportBoard.ReportBoard.GetBoardFromCache(featureId).scopeType,
-                FeatureType.Explorer => Explorer.Explorer.GetExplorer(featureExplorerId: featureId).scopeType,
+                FeatureType.Explorer => Explorer.Explorer.GetExplorer(featureId).scopeType,
                 FeatureType.MonitoringActivityConfig => MonitoringEntityConfig.Get(featureId).scopeType,
                 FeatureType.ReportWithDrillDown => ReportConfigCache.Get(reportId: featureId).scopeType,
                 _ => null

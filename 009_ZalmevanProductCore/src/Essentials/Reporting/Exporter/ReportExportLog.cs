@@ -125,7 +125,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
         public static void UpdateStatusOnCurrentRunningLog(bool status, string statusMessage)
         {
             var reportLog = GetCurrentLog();
-            reportLog.Status = status ? ExecutionLogStatus.Success : ExecutionLogStatus.Error;
+            reportLog.Status = status ? ExecutionLogStatus.Success : ExecutionLogStatus.Failed;
             reportLog.StatusMessage = statusMessage; 
         }
 
