@@ -1,11 +1,9 @@
 using Zalmevan.ActiveDirectory.ADEntities;
-using static Zalmevan.ProductCore.Essentials.Alerts.MonitoringDataAlert;
 using NHibernate.Criterion;
 using System;
 using System.Reflection;
 using System.Linq;
 using System.Linq.Expressions;
-using Console = Zalmevan.Common.Extensions.ConsoleExtension;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using NHibernate;
