@@ -8,12 +8,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Zalmevan.ProductCore.DataBase;
 using Newtonsoft.Json;
-using static Zalmevan.Common.Constants.APIConstants;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
 using Zalmevan.Common.Constants;
-using Accessor = Zalmevan.ProductCore.Essentials.DataAccess.Modals.Accessor;
 using static Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfigCache;
-using static Zalmevan.Common.Constants.APIConstants.ProductConstants;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using static Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfig;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -117,7 +114,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 
         public virtual bool isRetiring { get; set; }
         public virtual bool isSubReport { get; set; }
-        public virtual ConfigurationProfile.ConfigurationProfileType createFromConfigurationProfileType { get; set; }
+        public virtual ConfigurationProfileType createFromConfigurationProfileType { get; set; }
         public virtual string globalSearchConfig { get; set; }  
         public virtual List<string> sampleQueries { get; set; }
         public virtual bool hideEditOption { get; set; }
