@@ -19,6 +19,7 @@ namespace Zalmevan.Common.Constants
 		Date,
 		Period,
 		Scope,
-		Custom
+		Custom,
+		Distinct
 	}
 }

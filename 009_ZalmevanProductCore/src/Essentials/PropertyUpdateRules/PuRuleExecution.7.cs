@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 {
-    public class PuRuleExecution
+    public partial class PuRuleExecution
     {
         /// <summary>
         /// Walks a three-level cache (four with change tracking) and replaces each innermost entry

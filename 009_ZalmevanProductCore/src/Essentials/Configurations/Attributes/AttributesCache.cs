@@ -284,6 +284,10 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
             }
         }
 
+        public void StaticInitializer()
+        {
+        }
+
         public void Initialize(OnDemandInitializerContextProfile context)
         {
             try

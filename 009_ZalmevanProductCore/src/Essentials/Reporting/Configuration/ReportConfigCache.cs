@@ -112,6 +112,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         {
         }
 
+        void IOnDemandInitializer.StaticInitializer()
+        {
+        }
+
         void IOnDemandInitializer.Initialize(OnDemandInitializerContextProfile context)
         {
             var data = (LoadParameters)context.data;

@@ -43,6 +43,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			}
 		}
 
+		void ProductCore.Essentials.OnDemandAction.IOnDemandInitializer.StaticInitializer() {
+		}
+
 		void ProductCore.Essentials.OnDemandAction.IOnDemandInitializer.Initialize(ProductCore.Essentials.OnDemandAction.OnDemandInitializerContextProfile context) {
 			var data = (object[])context.data;
 			Load((string)data[0], (string)data[1]);

@@ -35,7 +35,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
         public Dictionary<string, dynamic> QueryPlanItems { get; set; }
         public long? timeTakenInMs { get; set; }
 
-        public PerformanceStats performanceStats { get; set; }
+        public DbPerformance.PerformanceStats performanceStats { get; set; }
         /// <summary>
         /// Uses the ShouldSerialize&lt;PropertyName&gt; naming convention, so serializers that
         /// honor it emit these members only in dev mode.
