@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.Common.Extensions;
-using QueryHelper = Zalmevan.Common.Encryption.QueryHelper;
 using NHibernate.Criterion;
 using NHibernate;
 using Zalmevan.ProductCore.Persistence;

@@ -9,12 +9,10 @@ using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using RelationshipConstants = Zalmevan.Common.Constants.RelationshipConstants;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
-using Constants = Zalmevan.ProductCore.Essentials.Reporting.Configuration.Constants;
 
 namespace Zalmevan.ProductCore.Essentials.Alerting
 {

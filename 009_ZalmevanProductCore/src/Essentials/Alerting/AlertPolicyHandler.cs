@@ -23,8 +23,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.AlertExtension;
 using Zalmevan.ProductCore.Essentials.ProductLabels;
-using static Zalmevan.Common.Constants.DelegationMessages;
-using static Zalmevan.Common.Constants.AuditMessages;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;

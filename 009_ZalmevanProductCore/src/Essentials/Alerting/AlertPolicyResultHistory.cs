@@ -10,9 +10,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Quartz;
 using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode.Conformist;
-using SingleValueCommandData = Zalmevan.Domain.Common.System.Api.Cmd.SingleValueCommandData;
-using static Zalmevan.Common.ConfigurationHelper.AppConstants;
-using static Zalmevan.ProductCore.Persistence.AppSession;
 
 namespace Zalmevan.ProductCore.Essentials.Alerting
 {

@@ -14,6 +14,7 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Utils;
 using NHibernate.Criterion;
 using Projections = NHibernate.Criterion.Projections;
+using LicenseResouceName = Zalmevan.ProductCore.Essentials.PropertyNotifications.ReminderLicenseResource;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications;
 

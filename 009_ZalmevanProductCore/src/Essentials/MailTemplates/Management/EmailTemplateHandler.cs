@@ -33,9 +33,9 @@ using Zalmevan.ProductCore.HeadlessChrome;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Persistence;
 using NPOI.HSSF.Util;
-using static Zalmevan.ProductCore.Essentials.Websites.ZalmeVanLinks.DatabaseFirstLink;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
+using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 
 namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management

@@ -84,10 +84,10 @@ public class NotifyExecutor
                 if (baseProfile.Notifies.ContainsKey(notifyType))
                 {
                     var profile = baseProfile.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType);
-                    var profileRecipients = GenericUtil.InvokeMethod(nameof(NotifyInfoBase.GetRecipients), notifyInfoType, profile);
+                    var profileRecipients = GenericUtil.InvokeMethod(nameof(DummyNotifyInfo.GetRecipients), notifyInfoType, profile);
                     // Must run after Initialize, since notifyInfos has to already hold an entry
                     // for every info type.
-                    GenericUtil.InvokeMethod(nameof(NotifyInfoBase.AddRecipients), notifyInfoType, notifyInfos[notifyInfoType], profileRecipients);
+                    GenericUtil.InvokeMethod(nameof(DummyNotifyInfo.AddRecipients), notifyInfoType, notifyInfos[notifyInfoType], profileRecipients);
                 }
             }
         }
@@ -184,9 +184,9 @@ public class NotifyExecutor
                 object notifyInfoObject = notifyInfos[notiyInfoType];
                 // A disabled channel is skipped without recording a status, so GetExecutionStatus
                 // returns null for it and it does not lower overall success.
-                if ((bool)notifyInfoObject.GetType().GetProperty(nameof(NotifyInfoBase.IsEnabled)).GetValue(notifyInfoObject))
+                if ((bool)notifyInfoObject.GetType().GetProperty(nameof(DummyNotifyInfo.IsEnabled)).GetValue(notifyInfoObject))
                 {
-                    int totalRecipients = (int)GenericUtil.InvokeMethod(nameof(NotifyInfoBase.TotalRecipients), notiyInfoType, notifyInfoObject, null);
+                    int totalRecipients = (int)GenericUtil.InvokeMethod(nameof(DummyNotifyInfo.TotalRecipients), notiyInfoType, notifyInfoObject, null);
                     // Channel progress is tracked per recipient only when the client is shown
                     // progress; otherwise just the visibility flags pass through.
                     InternalTaskExecutionLogInfo subTaskExecutionLogInfo = taskExecutionLogInfo.ShowExecutionProgressToClient ?
@@ -197,8 +197,8 @@ public class NotifyExecutor
                     executionLog.Update($"Processing {notifyType} notify");
                     // Channel implementations read the profile id from the info object, so it is
                     // written before Execute.
-                    notifyInfoObject.GetType().GetProperty(nameof(NotifyInfoBase.NotifyId)).SetValue(notifyInfoObject,notify.profileId);
-                    INotifyRecipients recipients = (INotifyRecipients) notifyInfoObject.GetType().GetProperty(nameof(NotifyInfoBase.Recipients)).GetValue(notifyInfoObject);
+                    notifyInfoObject.GetType().GetProperty(nameof(DummyNotifyInfo.NotifyId)).SetValue(notifyInfoObject,notify.profileId);
+                    INotifyRecipients recipients = (INotifyRecipients) notifyInfoObject.GetType().GetProperty(nameof(DummyNotifyInfo.Recipients)).GetValue(notifyInfoObject);
                     if(recipients != null)
                     {
                         // E-mail addresses are taken from stored users at send time; recipients
@@ -212,13 +212,13 @@ public class NotifyExecutor
                             }
                         }
                     }
-                    var outputResponse = GenericUtil.InvokeMethod(nameof(NotifyInfoBase.Execute), notiyInfoType, notifyInfoObject, null);
+                    var outputResponse = GenericUtil.InvokeMethod(nameof(DummyNotifyInfo.Execute), notiyInfoType, notifyInfoObject, null);
                     // Add throws if the response type is already present, for example when two
                     // channels share a response type; the catch then marks the channel failed.
                     outputResponses.Add(outputResponseType,outputResponse);
                     bool status = ((INotifyExecutionResponse)outputResponse).IsSuccessfullExecution;
                     UpdateExecutionStatus(notifyType, status);
-                    object executionLogMetaData = GenericUtil.InvokeMethod(nameof(NotifyInfoBase.GetMetaData), notiyInfoType, notifyInfoObject, null);
+                    object executionLogMetaData = GenericUtil.InvokeMethod(nameof(DummyNotifyInfo.GetMetaData), notiyInfoType, notifyInfoObject, null);
                     executionLog.End((string)outputResponse.GetType().GetProperty(nameof(INotifyExecutionResponse.StatusMessage)).GetValue(outputResponse), executionLogMetaData);
                     Log.Info($"{notifyType} notify execution completed.");
                 }

@@ -23,7 +23,6 @@ using Zalmevan.ProductCore.Persistence;
 using static Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.DefaultNotifierTemplateLoader;
 using System.Linq;
 using Zalmevan.ProductCore.Authentication;
-using static Zalmevan.ProductCore.Essentials.QueryParser.V3.Terms;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using System.Reflection;

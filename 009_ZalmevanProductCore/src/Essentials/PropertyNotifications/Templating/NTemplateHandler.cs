@@ -977,7 +977,7 @@ else
                     TeamsNotifyInfo teamsNotifyInfo = new TeamsNotifyInfo
                     {
                         IsEnabled = true,
-                        TemplateId = (int)TeamsBotMessageTemplates.ReminderSummary,
+                        TemplateId = (int)TeamsBotMessageTemplate.ReminderSummary,
                         Recipients = new TeamsRecipients { RecipientsInfo = GetTeamsRecipientInfoFromRecipients(emails) },
                         Content = new TeamsContent
                         {

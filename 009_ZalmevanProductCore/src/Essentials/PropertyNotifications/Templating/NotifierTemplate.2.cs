@@ -4,6 +4,7 @@ using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using NHibernate.Mapping.ByCode.Conformist;
 using System.Collections.Generic;
+using JsonCustomNhibernateType = Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 

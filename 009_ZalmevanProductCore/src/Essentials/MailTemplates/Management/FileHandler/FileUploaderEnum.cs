@@ -1,7 +1,6 @@
 using Zalmevan.Common.Constants;
 using Zalmevan.Configurations.Entities;
 using Microsoft.AspNetCore.Http;
-using static Zalmevan.ProductCore.Essentials.MailTemplates.Management.Constants.Constant.EmailTemplateConstants;
 
 namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management.FileHandler
 {

@@ -1,6 +1,7 @@
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.CardElements;
+using Action = Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions.Action;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.AdaptiveCard.CardElements
 {

@@ -1,5 +1,6 @@
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions;
+using Action = Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions.Action;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.AdaptiveCard.CardElements
 {

@@ -3,6 +3,7 @@ using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Types;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Action = Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions.Action;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard
 {

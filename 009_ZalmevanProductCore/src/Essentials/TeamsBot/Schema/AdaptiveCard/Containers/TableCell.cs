@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.CardElements;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Types;
+using Action = Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions.Action;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Containers
 {

@@ -1,6 +1,5 @@
 using Zalmevan.ProductCore.Essentials.Notification.Schema;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.TeamsApp;
-using SenderCore = Zalmevan.ProductCore.Tasks;
 using System.Collections.Generic;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
+
+namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard
+{
+    /// <summary>
+    /// Look of an input. Written as its camel-case name, as the card schema reads it.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter), typeof(CamelCaseNamingStrategy))]
+    public enum InputStyle
+    {
+        Default,
+        RevealOnHover,
+    }
+}

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
+
+namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard
+{
+    /// <summary>
+    /// Style of a text block; Default is the zero value and is left out. Written as its camel-case name, as the card schema reads it.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter), typeof(CamelCaseNamingStrategy))]
+    public enum TextBlockStyle
+    {
+        Default,
+        Heading,
+    }
+}
