@@ -34,7 +34,7 @@ namespace Zalmevan.ProductCore.Essentials.EmailHandler
         }
         public static void Set(MailAppSettings mailAppSettings)
         {
-            CacheManager.Put("MailAppSettings", mailAppSettings, isStatic:true);
+            CacheManager.Put("MailAppSettings", mailAppSettings, isPersistent:true);
         }
         /// <summary>
         /// Only a super admin can change the type; for anyone else, or on error, this returns null

@@ -44,7 +44,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 
         public virtual ReportConfig reportConfig { get; set; }
 
-        public virtual Attributes.Attributes property { get; set; }
+        public virtual Configurations.Attributes.Attributes property { get; set; }
 
         public virtual List<string> suffixes { get; set; }
 

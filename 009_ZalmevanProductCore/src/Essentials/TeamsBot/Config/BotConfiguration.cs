@@ -11,7 +11,7 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Config
         /// <summary>
         /// Ends with a separator so the file names below can be appended directly.
         /// </summary>
-        public static readonly string TeamsBotConfigDirectory = Configurations.ProductFolder.configRoot + "\\office365\\lib\\TeamsBot\\";
+        public static readonly string TeamsBotConfigDirectory = Zalmevan.Configurations.ProductFolder.configRoot + "\\office365\\lib\\TeamsBot\\";
         public static readonly string BotConfigFileLocation = TeamsBotConfigDirectory + "botconfigdetails.config";
         public static readonly string BotColorIconLocation = TeamsBotConfigDirectory + "Branding/color-icon.png";
         public static readonly string BotOutlineIconLocation = TeamsBotConfigDirectory + "Branding/outline-icon.png";

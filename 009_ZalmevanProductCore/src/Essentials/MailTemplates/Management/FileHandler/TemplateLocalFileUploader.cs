@@ -1,4 +1,5 @@
 using Zalmevan.Configurations;
+using static Zalmevan.Configurations.AppHostedEnvironment;
 using Microsoft.AspNetCore.Http;
 using System;
 using System.Collections.Generic;
