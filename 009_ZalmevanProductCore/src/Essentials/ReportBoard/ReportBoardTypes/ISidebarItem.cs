@@ -4,11 +4,13 @@ using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 namespace Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoardTypes
 {
     /// <summary>
-    /// Decides whether a board item of one feature type may be added for a user; BoardItemAccessChecker keys the handlers by GetFeatureType.
+    /// Handler of one kind of sidebar (board) item: the feature type it answers for, and whether a
+    /// user may see an item of that type. BoardItemAccessChecker registers every implementation.
     /// </summary>
     public interface ISidebarItem
     {
         FeatureType GetFeatureType();
+
         bool CanAddItem(long userId, BoardItem boardItem);
     }
 }

@@ -1,7 +1,7 @@
 namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
 {
     /// <summary>
-    /// One page of rows, whatever its item type.
+    /// A page of report rows (PagedList&lt;T&gt;).
     /// </summary>
     public interface IPagedList
     {
