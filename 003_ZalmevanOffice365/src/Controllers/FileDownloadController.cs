@@ -1,6 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.PersistentObjects;
+using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
