@@ -109,7 +109,7 @@ namespace Zalmevan.Office365.Persistence.DBMappings {
             Table(tableName);
             // The schema tool must not create or alter this object because it is a view built by
             // CreateView.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             ComposedId(map =>
             {
                 map.Property(x => x.TenantId);
