@@ -48,7 +48,7 @@ namespace Zalmevan.Office365.Configurations
             if (!InfosById.ContainsKey(servicePlanId))
             {
                 var servicePlanIdValue = servicePlanId.ToString();
-                DataDiscoveryHandler.SaveDiscoveredData(typeof(ServicePlansInfo).FullName ?? "", servicePlanIdValue, Purpose.ServicePlanInfo, ProductName.Office365.ToString(), FeatureName.Common.ToString());
+                DataDiscoveryHandler.SaveDiscoveredData(typeof(ServicePlansInfo).FullName ?? "", servicePlanIdValue, Purpose.NewService, ProductName.Office365.ToString(), FeatureName.Common.ToString());
                 return servicePlanIdValue;
             }
             return InfosById[servicePlanId].servicePlanFriendlyName;

@@ -45,7 +45,7 @@ namespace Zalmevan.Office365.Configurations
             if (!infoById.ContainsKey(subscriptionId))
             {
                 var subscriptionIdValue = subscriptionId.ToString();
-                DataDiscoveryHandler.SaveDiscoveredData(typeof(SubscriptionInfo).FullName ?? "", subscriptionIdValue, Purpose.SubscriptionInfo, ProductName.Office365.ToString(), FeatureName.Common.ToString());
+                DataDiscoveryHandler.SaveDiscoveredData(typeof(SubscriptionInfo).FullName ?? "", subscriptionIdValue, Purpose.NewSubscription, ProductName.Office365.ToString(), FeatureName.Common.ToString());
                 return subscriptionIdValue;
             }
             return infoById[subscriptionId].SubscriptionFriendlyName;
