@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using Newtonsoft.Json;
 
 namespace Zalmevan.Common.Extensions
@@ -11,6 +13,91 @@ namespace Zalmevan.Common.Extensions
         {
             return JsonConvert.SerializeObject(obj, isPrettyFormat ? Formatting.Indented : Formatting.None,
                 new JsonSerializerSettings { NullValueHandling = serializeNull ? NullValueHandling.Include : NullValueHandling.Ignore });
+        }
+            /// <summary>
+        /// A copy of the whole object graph: every object reachable from obj is copied once (shared and
+        /// cyclic references stay shared and cyclic in the copy); strings and delegates are shared.
+        /// </summary>
+        public static T DeepCopy<T>(this T obj)
+        {
+            return (T)DeepCopyObject(obj, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
+        }
+
+        private static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static object DeepCopyObject(object source, Dictionary<object, object> copies)
+        {
+            if (source == null) return null;
+            var type = source.GetType();
+            if (type.IsPrimitive || type.IsEnum || source is string || source is Delegate || source is Type || source is decimal || source is DateTime) return source;
+            if (copies.TryGetValue(source, out var done)) return done;
+            if (source is Array array)
+            {
+                var arrayCopy = (Array)array.Clone();
+                copies[source] = arrayCopy;
+                if (!type.GetElementType().IsPrimitive)
+                {
+                    for (long i = 0; i < array.Length; i++)
+                    {
+                        var indices = new int[array.Rank];
+                        long rest = i;
+                        for (int d = array.Rank - 1; d >= 0; d--)
+                        {
+                            indices[d] = (int)(rest % array.GetLength(d)) + array.GetLowerBound(d);
+                            rest /= array.GetLength(d);
+                        }
+                        arrayCopy.SetValue(DeepCopyObject(array.GetValue(indices), copies), indices);
+                    }
+                }
+                return arrayCopy;
+            }
+            var copy = memberwiseClone.Invoke(source, null);
+            copies[source] = copy;
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.FieldType.IsPrimitive || field.FieldType.IsEnum) continue;
+                    field.SetValue(copy, DeepCopyObject(field.GetValue(source), copies));
+                }
+            }
+            return copy;
+        }
+
+        /// <summary>
+        /// A copy made by writing the object as JSON and reading it back as its own type, so only what
+        /// JSON carries is copied.
+        /// </summary>
+        public static T CloneByJson<T>(this T obj)
+        {
+            if (obj == null) return default;
+            return (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(obj), obj.GetType());
+        }
+
+        /// <summary>
+        /// The object's public properties by name; a dictionary gives its own entries.
+        /// </summary>
+        public static Dictionary<string, object> ObjectToDictionary(this object obj)
+        {
+            if (obj == null) return null;
+            if (obj is IDictionary<string, object> stringDictionary) return new Dictionary<string, object>(stringDictionary);
+            var result = new Dictionary<string, object>();
+            if (obj is IDictionary dictionary)
+            {
+                foreach (DictionaryEntry entry in dictionary) result[entry.Key.ToString()] = entry.Value;
+                return result;
+            }
+            foreach (var property in obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (property.GetIndexParameters().Length == 0 && property.CanRead)
+                    result[property.Name] = property.GetValue(obj);
+            }
+            return result;
+        }
+
+        public static bool EqualsAnyOf<T>(this T value, params T[] values)
+        {
+            return values != null && values.Contains(value);
         }
     }
 }
