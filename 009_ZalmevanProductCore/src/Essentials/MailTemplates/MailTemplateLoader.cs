@@ -45,13 +45,13 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates
                 templateContent = templateContent.Replace("{"+content.Key+"}", content.Value);
             }
 
-            return templateContent.ReplaceProductName();
+            return ProductConfig.ReplaceProductName(templateContent);
         }
 
         public static string Get(string fileName)
         {
             if (AllTemplates.ContainsKey(fileName))
-                return AllTemplates[fileName].ReplaceProductName();
+                return ProductConfig.ReplaceProductName(AllTemplates[fileName]);
             // An unknown name gives an empty string instead of throwing.
             return "";
         }
