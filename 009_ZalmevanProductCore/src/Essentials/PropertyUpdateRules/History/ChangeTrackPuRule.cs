@@ -31,7 +31,7 @@ using Zalmevan.ProductCore.Persistence;
 using MessagePack;
 using NHibernate;
 using NHibernate.Criterion;
-using static Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
+using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
 {
@@ -1750,9 +1750,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                 backUpCacheData["processedCache"] = PuRulesCache.changeTrackData;
             }
 
-            PuRuleExecution.ProcessedDataBackupToFile("changeTrackHistoryData", backUpCacheData.Count > 0 ? backUpCacheData : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("changeTrackHistoryData", backUpCacheData.Count > 0 ? backUpCacheData : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
 
-            PuRuleExecution.ProcessedDataBackupToFile("dataToChangeTrack", dataToChangeTrack.Count > 0 ? dataToChangeTrack : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("dataToChangeTrack", dataToChangeTrack.Count > 0 ? dataToChangeTrack : null, AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
         }
 
         /// <summary>
