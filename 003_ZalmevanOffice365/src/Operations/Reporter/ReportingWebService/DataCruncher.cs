@@ -332,35 +332,35 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                     Dictionary<string, object> values = new();
 
                     var summaryProjection = Projections.ProjectionList()
-                        .Add(Projections.Max(nameof(MailUsageReportUserCounts.reportDate)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.mailForMac)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.outlookForMac)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.outlookForWindows)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.outlookForWeb)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.outlookForMobile)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.otherForMobile)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.pop3App)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.imap4App)))
-                        .Add(Projections.Sum(nameof(MailUsageReportUserCounts.smtpApp)));
+                        .Add(Projections.Max(nameof(EmailAppUsageUserCounts.reportDate)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.mailForMac)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.outlookForMac)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.outlookForWindows)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.outlookForWeb)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.outlookForMobile)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.otherForMobile)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.pop3App)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.imap4App)))
+                        .Add(Projections.Sum(nameof(EmailAppUsageUserCounts.smtpApp)));
 
                     var trendProjection = Projections.ProjectionList()
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.reportDate)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.mailForMac)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.outlookForMac)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.outlookForWindows)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.outlookForWeb)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.outlookForMobile)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.otherForMobile)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.pop3App)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.imap4App)))
-                        .Add(Projections.Property(nameof(MailUsageReportUserCounts.smtpApp)));
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.reportDate)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.mailForMac)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.outlookForMac)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.outlookForWindows)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.outlookForWeb)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.outlookForMobile)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.otherForMobile)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.pop3App)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.imap4App)))
+                        .Add(Projections.Property(nameof(EmailAppUsageUserCounts.smtpApp)));
 
                     using (var session = DBService.GetSession())
                     {
                         var criteria = session.CreateCriteria<EmailAppUsageUserCounts>()
-                            .Add(Restrictions.Ge(nameof(MailUsageReportUserCounts.reportDate), startDate))
-                            .Add(Restrictions.Le(nameof(MailUsageReportUserCounts.reportDate), endDate))
-                            .Add(Restrictions.Eq(nameof(MailUsageReportUserCounts.tenantId), tenantId));
+                            .Add(Restrictions.Ge(nameof(EmailAppUsageUserCounts.reportDate), startDate))
+                            .Add(Restrictions.Le(nameof(EmailAppUsageUserCounts.reportDate), endDate))
+                            .Add(Restrictions.Eq(nameof(EmailAppUsageUserCounts.tenantId), tenantId));
 
                         // The same criteria object is reused; calling SetProjection again replaces
                         // the summary projection with the trend projection for the second query.
@@ -434,20 +434,20 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 Log.Info("Crunching Outlook Versions Usage...");
 
                 var projectionList = Projections.ProjectionList()
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.outlook2016)))
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.outlook2013)))
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.outlook2010)))
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.outlook2007)))
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.outlookM365)))
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.outlook2019)))
-                    .Add(Projections.Property(nameof(MailUsageReportCountVersions.undetermined)));
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.outlook2016)))
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.outlook2013)))
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.outlook2010)))
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.outlook2007)))
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.outlookM365)))
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.outlook2019)))
+                    .Add(Projections.Property(nameof(EmailAppUsageVersionsUserCounts.undetermined)));
 
                 using (var session = DBService.GetSession())
                 {
                     var data = session.CreateCriteria<EmailAppUsageVersionsUserCounts>()
                         .SetProjection(projectionList)
-                        .Add(Restrictions.Eq(nameof(MailUsageReportCountVersions.tenantId), tenantId))
-                        .Add(Restrictions.Eq(nameof(MailUsageReportCountVersions.reportDate), date))
+                        .Add(Restrictions.Eq(nameof(EmailAppUsageVersionsUserCounts.tenantId), tenantId))
+                        .Add(Restrictions.Eq(nameof(EmailAppUsageVersionsUserCounts.reportDate), date))
                         .List<object>();
 
                     if (data.Count > 0)
@@ -639,7 +639,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                     // mailboxes with real, non-zero inactivity are kept, longest first.
                     IList<object> data = session.CreateCriteria<Mailbox>()
                             .SetProjection(projectionList)
-                            .Add(Restrictions.Eq(nameof(MailboxEvent.TenantId), tenantId))
+                            .Add(Restrictions.Eq(nameof(Mailbox.TenantId), tenantId))
                             .Add(Restrictions.Not(Restrictions.Eq(nameof(Mailbox.InactiveDays), int.MaxValue)))
                             .Add(Restrictions.Not(Restrictions.Eq(nameof(Mailbox.InactiveDays),0)))
                             .Add(PartitionRecordManager.GetPartitionRestriction<Mailbox>())
@@ -675,7 +675,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 {
                     IList<object> data = session.CreateCriteria<Mailbox>()
                             .SetProjection(projectionList)
-                            .Add(Restrictions.Eq(nameof(MailboxEvent.TenantId), tenantId))
+                            .Add(Restrictions.Eq(nameof(Mailbox.TenantId), tenantId))
                             .Add(PartitionRecordManager.GetPartitionRestriction<Mailbox>())
                             .AddOrder(Order.Desc(nameof(Mailbox.MailboxSize)))
                             .SetMaxResults(10)
@@ -696,7 +696,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                     // Mailboxes with zero size are excluded before ranking by used percentage.
                     IList<object> data = session.CreateCriteria<Mailbox>()
                             .SetProjection(projectionList)
-                            .Add(Restrictions.Eq(nameof(MailboxEvent.TenantId), tenantId))
+                            .Add(Restrictions.Eq(nameof(Mailbox.TenantId), tenantId))
                             .Add(Restrictions.Gt(nameof(Mailbox.MailboxSize), 0L))
                             .Add(PartitionRecordManager.GetPartitionRestriction<Mailbox>())
                             .AddOrder(Order.Desc(nameof(Mailbox.UsedPercentage)))

@@ -8,7 +8,6 @@ using NHibernate.Persister.Entity;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using NHibernate.Exceptions;
-using Nancy.Json;
 using System.Text.Json;
 using Zalmevan.Office365.Operations.Graph;
 

@@ -246,7 +246,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     foreach (var userInfo in reguUsers) {
                         // Each entry is handled on its own; a bad entry is logged inside
                         // HandleDeviceUser and the rest continue.
-                        HandleDeviceUser(userInfo, id, tenantId, isInitialSync, (int)AssociationType.RegisteredUser);
+                        HandleDeviceUser(userInfo, id, tenantId, isInitialSync, (int)DirectoryLinkType.AssociationType.registeredUsers);
                     }
 
                 }
@@ -256,7 +256,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     var regOwners = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(
                         changes["registeredOwners@delta"].ToJsonString());
                     foreach (var userInfo in regOwners) {
-                        HandleDeviceUser(userInfo, id, tenantId, isInitialSync, (int)AssociationType.RegisteredOwner);
+                        HandleDeviceUser(userInfo, id, tenantId, isInitialSync, (int)DirectoryLinkType.AssociationType.owner);
                     }
                 }
                 

@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using NHibernate.Criterion;
 using DBService = Zalmevan.ProductCore.Persistence.DBService;
 using AzureAppInfo = Zalmevan.Office365.Operations.Auth.AzureAppInfo;
+using RoleType = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data.APIPermissionType;
 using System.Collections;
 using System.Linq.Expressions;
 using Zalmevan.Office365.Configurations;
@@ -512,7 +513,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     // Deserializing a null change value yields null, so .Count below throws and
                     // the outer catch skips the remaining credential work.
                     var keyCredentials = JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(changes["keyCredentials"]?.ToJsonString());
-                    UpdateAppCredentialsData(tenantId, keyCredentials, (int)CredentialType.Certification, newDirectoryObject);
+                    UpdateAppCredentialsData(tenantId, keyCredentials, (int)AzureAppCredentialType.Certificate, newDirectoryObject);
                     // The stored field holds the number of credentials, not the credential data
                     // itself.
                     DirectoryObjectType.AzureApplication.properties["keyCredentials"].SetValue(newDirectoryObject, keyCredentials.Count);
@@ -521,7 +522,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 if (changes.ContainsKey("passwordCredentials"))
                 {
                     var passwordCredentials = JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(changes["passwordCredentials"]?.ToJsonString());
-                    UpdateAppCredentialsData(tenantId, passwordCredentials, (int)CredentialType.Secret, newDirectoryObject);
+                    UpdateAppCredentialsData(tenantId, passwordCredentials, (int)AzureAppCredentialType.ClientSecret, newDirectoryObject);
                     DirectoryObjectType.AzureApplication.properties["passwordCredentials"].SetValue(newDirectoryObject, passwordCredentials.Count);
                     propertyValueChanged = true;
                 }
@@ -557,10 +558,10 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         endDateTime = (DateTime)item["endDateTime"],
                         displayName = item["displayName"]?.ToString(),
                         customKeyIdentifier = item["customKeyIdentifier"]?.ToString(),
-                        certificateType = credentialType == (int)CredentialType.Certification ? item["type"]?.ToString() : null,
-                        usage = credentialType == (int)CredentialType.Certification ? item["usage"]?.ToString() : null,
-                        hint = credentialType == (int)CredentialType.Secret ? item["hint"]?.ToString() : null,
-                        secretText = credentialType == (int)CredentialType.Secret ? item["secretText"]?.ToString() : null,
+                        certificateType = credentialType == (int)AzureAppCredentialType.Certificate ? item["type"]?.ToString() : null,
+                        usage = credentialType == (int)AzureAppCredentialType.Certificate ? item["usage"]?.ToString() : null,
+                        hint = credentialType == (int)AzureAppCredentialType.ClientSecret ? item["hint"]?.ToString() : null,
+                        secretText = credentialType == (int)AzureAppCredentialType.ClientSecret ? item["secretText"]?.ToString() : null,
                         isExpired = ((DateTime)item["endDateTime"] < DateTime.UtcNow),
                         expiredDays = DateTime.UtcNow.Date > (DateTime)item["endDateTime"] ? ((DateTime.UtcNow.Date - (DateTime)item["endDateTime"]).Days) + 1 : 0,
                         expiringDays = DateTime.UtcNow.Date <= (DateTime)item["endDateTime"] ? ((DateTime)item["endDateTime"] - DateTime.UtcNow.Date).Days : 0
@@ -583,7 +584,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 // unchanged.
                 if (dirObject.objectType == DirectoryObjectType.AzureApplication.id)
                 {
-                    if (credentialType == (int)CredentialType.Certification)
+                    if (credentialType == (int)AzureAppCredentialType.Certificate)
                     {
                         DirectoryObjectType.AzureApplication.properties["activeCertificatesCount"].SetValue(dirObject, activeCredentialsCount);
                         DirectoryObjectType.AzureApplication.properties["expiredCertificatesCount"].SetValue(dirObject, expiredCredentialsCount);
@@ -742,7 +743,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         DirectoryLink directoryLinkObj = new DirectoryLink
                         {
                             tenantId = tenantId,
-                            associationType = (int)AssociationType.Owner,
+                            associationType = (int)DirectoryLinkType.AssociationType.owner,
                             sourceObjectId = newDirectoryObject.id,
                             targetObjectId = ownerId,
                             sourceObjectType = DirectoryObjectType.AzureApplication.id,

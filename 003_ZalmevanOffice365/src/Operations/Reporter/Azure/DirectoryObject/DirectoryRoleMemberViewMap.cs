@@ -26,7 +26,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         /// The view name comes from the same naming rule as the tables, so the mapping and the
         /// CREATE statement always agree on it.
         /// </summary>
-        public static string viewName = DirectoryObjectReporter.GetTableName(typeof(DirectoryRoleMemberView));
+        public static string viewName = DirectoryObject.GetTableName(typeof(DirectoryRoleMemberView));
         public DirectoryRoleMemberViewMap()
         {
             // The view is built by CreateView as raw SQL; schema export must not try to create or
@@ -166,7 +166,7 @@ from {1}_member
                     // Placeholders: {0} the view, {1} the directory role table (its membership
                     // table is that name plus "_member"), {2} users, {3} service principals, {4}
                     // groups.
-                    script = @script.FormatWith(viewName, DirectoryObjectReporter.GetTableName(typeof(DirectoryRole)), DirectoryObjectReporter.GetTableName(typeof(User)), DirectoryObjectReporter.GetTableName(typeof(ServicePrincipal)), DirectoryObjectReporter.GetTableName(typeof(Group)));
+                    script = @script.FormatWith(viewName, DirectoryObject.GetTableName(typeof(DirectoryRole)), DirectoryObject.GetTableName(typeof(User)), DirectoryObject.GetTableName(typeof(ServicePrincipal)), DirectoryObject.GetTableName(typeof(Group)));
                     // The script is plain DDL with no parameters; table names come only from the
                     // naming rule above, never from input.
                     session.CreateSQLQuery(@script).ExecuteUpdate();

@@ -430,7 +430,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             // Counts live (not deleted) GroupMember links to users that exist in the user table
             // flagged as guests, grouped per group. Groups with no guest members produce no row,
             // which is why callers use coalesce to turn that into 0.
-            return $"select l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")}, l.{StringUtil.CamelCaseToUnderscroreCase("sourceObjectId")} as group_id, count(*) as c\r\n                from {GetTableName(typeof(DirectoryLink))} l\r\n                where {groupScope}\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")} = :tenantId\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("associationType")} = {(int)DirectoryLinkAssociationType.GroupMember}\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("aad_isDeleted")} = false\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("targetObjectType")} = {DirectoryObjectType.User.id}\r\n                  and exists (select 1 from {GetTableName(typeof(User))} u\r\n                      where u.{StringUtil.CamelCaseToUnderscroreCase("tenantId")} = l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")}\r\n                        and u.{StringUtil.CamelCaseToUnderscroreCase("objectId")} = l.{StringUtil.CamelCaseToUnderscroreCase("targetObjectId")}\r\n                        and u.{StringUtil.CamelCaseToUnderscroreCase("isGuestUser")} = true)\r\n                group by l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")}, l.{StringUtil.CamelCaseToUnderscroreCase("sourceObjectId")}";
+            return $"select l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")}, l.{StringUtil.CamelCaseToUnderscroreCase("sourceObjectId")} as group_id, count(*) as c\r\n                from {GetTableName(typeof(DirectoryLink))} l\r\n                where {groupScope}\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")} = :tenantId\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("associationType")} = {(int)DirectoryLinkType.AssociationType.member}\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("aad_isDeleted")} = false\r\n                  and l.{StringUtil.CamelCaseToUnderscroreCase("targetObjectType")} = {DirectoryObjectType.User.id}\r\n                  and exists (select 1 from {GetTableName(typeof(User))} u\r\n                      where u.{StringUtil.CamelCaseToUnderscroreCase("tenantId")} = l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")}\r\n                        and u.{StringUtil.CamelCaseToUnderscroreCase("objectId")} = l.{StringUtil.CamelCaseToUnderscroreCase("targetObjectId")}\r\n                        and u.{StringUtil.CamelCaseToUnderscroreCase("isGuestUser")} = true)\r\n                group by l.{StringUtil.CamelCaseToUnderscroreCase("tenantId")}, l.{StringUtil.CamelCaseToUnderscroreCase("sourceObjectId")}";
         }
 
         /// <summary>
@@ -658,7 +658,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     List<Dictionary<string, object>> owners = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(changes["owners@delta"].ToJsonString(false));
                     foreach (var owner in owners)
                     {
-                        HandleGroupMembership(owner, id, tenantId, isInitialSync, (int)DirectoryLinkAssociationType.GroupOwner);
+                        HandleGroupMembership(owner, id, tenantId, isInitialSync, (int)DirectoryLinkType.AssociationType.owner);
                     }
                 }
                 if (changes.ContainsKey("members@delta"))
@@ -666,7 +666,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     List<Dictionary<string, object>> members = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(changes["members@delta"].ToJsonString(false));
                     foreach (var member in members)
                     {
-                        HandleGroupMembership(member, id, tenantId, isInitialSync, (int)DirectoryLinkAssociationType.GroupMember);
+                        HandleGroupMembership(member, id, tenantId, isInitialSync, (int)DirectoryLinkType.AssociationType.member);
                     }
                 }
 
@@ -846,7 +846,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                 $"                                    select {colTenant}, {colSourceObjectId} as group_id, count(*) as c\r\n" +
                                 $"                                    from {tblLink}\r\n" +
                                 $"                                    where {StringUtil.CamelCaseToUnderscroreCase("tenantId")} = :tenantId\r\n" +
-                                $"                                      and {StringUtil.CamelCaseToUnderscroreCase("associationType")} = {(int)DirectoryLinkAssociationType.GroupMember}\r\n" +
+                                $"                                      and {StringUtil.CamelCaseToUnderscroreCase("associationType")} = {(int)DirectoryLinkType.AssociationType.member}\r\n" +
                                 $"                                      and {StringUtil.CamelCaseToUnderscroreCase("aad_isDeleted")} = false\r\n" +
                                 $"                                      and {StringUtil.CamelCaseToUnderscroreCase("targetObjectType")} = {targetType}" +
                                 linkFilter + "\r\n" +

@@ -26,7 +26,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             Table(viewName);
             // The view is made by CreateView, so schema export must not try to create or change it
             // as a table.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
             // The four columns match the unique index built in CreateView. member_type must be
             // part of the key because a member id alone is not assumed to be unique across the

@@ -83,7 +83,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             this.Table(viewName);
             // Keeps NHibernate schema export and update from touching this name. The view is
             // created only by CreateView.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             // A view has no key column, so the id is composed of the same fields Equals uses.
             // Leaving one out would merge distinct rows in the session cache.
             this.ComposedId(map =>

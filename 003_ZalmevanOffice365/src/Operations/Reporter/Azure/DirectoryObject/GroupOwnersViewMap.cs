@@ -7,6 +7,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.Office365.Configurations;

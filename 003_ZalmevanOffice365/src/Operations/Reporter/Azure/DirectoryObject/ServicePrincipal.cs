@@ -24,6 +24,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using AppRoleType = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data.APIPermissionType;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {
@@ -389,7 +390,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         var dLink = new DirectoryLink()
                         {
                             tenantId = tenantId,
-                            associationType = (int)AssociationType.ServicePrincipalOwnerLink,
+                            associationType = (int)DirectoryLinkType.AssociationType.owner,
                             sourceObjectId = newDirectoryObject.id,
                             targetObjectId = ownerObjectId,
                             sourceObjectType = DirectoryObjectType.ServicePrincipal.id,
@@ -417,7 +418,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             try
             {
                 if (changes.ContainsKey("appRoles"))
-                    UpdateRolesAndScopesData(tenantId, changes["appRoles"], newDirectoryObject, objectType, (int)AppRoleType.AppRole);
+                    UpdateRolesAndScopesData(tenantId, changes["appRoles"], newDirectoryObject, objectType, (int)AppRoleType.Role);
 
 
                 if (changes.ContainsKey("publishedPermissionScopes"))
@@ -587,9 +588,9 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 {
                     // App roles use description and displayName; scopes use their admin consent
                     // fields.
-                    var description = roleType == (int)AppRoleType.AppRole ? jsonElem["description"]?.ToString() : jsonElem["adminConsentDescription"]?.ToString();
+                    var description = roleType == (int)AppRoleType.Role ? jsonElem["description"]?.ToString() : jsonElem["adminConsentDescription"]?.ToString();
 
-                    var displayName = roleType == (int)AppRoleType.AppRole ? jsonElem["displayName"]?.ToString() : jsonElem["adminConsentDisplayName"]?.ToString();
+                    var displayName = roleType == (int)AppRoleType.Role ? jsonElem["displayName"]?.ToString() : jsonElem["adminConsentDisplayName"]?.ToString();
 
                     Guid roleId = new Guid(jsonElem["id"].ToString());
 
@@ -601,7 +602,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
                     String allowedTypes = null;
 
-                    if (roleType == (int)AppRoleType.AppRole)
+                    if (roleType == (int)AppRoleType.Role)
                     {
                         var allowedMemberTypes = jsonElem["allowedMemberTypes"]?.ToJsonString();
                         List<string> allowedTypeList = JsonConvert.DeserializeObject<List<string>>(allowedMemberTypes);
@@ -626,11 +627,11 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         }
                     }
 
-                    var userConsentDisplayName = roleType == (int)AppRoleType.AppRole ? null : jsonElem["userConsentDisplayName"]?.ToString();
+                    var userConsentDisplayName = roleType == (int)AppRoleType.Role ? null : jsonElem["userConsentDisplayName"]?.ToString();
 
-                    var userConsentDescription = roleType == (int)AppRoleType.AppRole ? null : jsonElem["userConsentDescription"]?.ToString();
+                    var userConsentDescription = roleType == (int)AppRoleType.Role ? null : jsonElem["userConsentDescription"]?.ToString();
 
-                    var origin = roleType == (int)AppRoleType.AppRole ? jsonElem["origin"]?.ToString() : null;
+                    var origin = roleType == (int)AppRoleType.Role ? jsonElem["origin"]?.ToString() : null;
 
                     AzureApplicationRolesandScopes rolesandScopesData = new AzureApplicationRolesandScopes()
                     {
@@ -658,7 +659,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     Restrictions.And(Restrictions.Eq("appObjectId", newDirectoryObject.id), Restrictions.Eq("roleType", roleType))));
             }
 
-            if (roleType == (int)AppRoleType.AppRole)
+            if (roleType == (int)AppRoleType.Role)
                 objectType.properties["totalAppRoles"].SetValue(newDirectoryObject, count);
 
             else if (roleType == (int)AppRoleType.Scope)

@@ -1,4 +1,5 @@
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;

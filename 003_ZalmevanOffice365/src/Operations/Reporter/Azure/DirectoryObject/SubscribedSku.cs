@@ -189,15 +189,15 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         if (!(subscription.NextLifecycleDate.HasValue && !skuPartNumber.Contains("FREE")) ||
                             SubscriptionInfo.GetFriendlyName(skuPartNumber).ToLower().Contains("free"))
                         {
-                            subscription.SubscriptionType = (int)CommerceSubscriptionType.Free;
+                            subscription.SubscriptionType = (int)Data.SubscriptionType.Free;
                         }
                         else if (subscription.IsTrial)
                         {
-                            subscription.SubscriptionType = (int)CommerceSubscriptionType.Trial;
+                            subscription.SubscriptionType = (int)Data.SubscriptionType.Trial;
                         }
                         else
                         {
-                            subscription.SubscriptionType = (int)CommerceSubscriptionType.Regular;
+                            subscription.SubscriptionType = (int)Data.SubscriptionType.Purchased;
                         }
 
                         // An unknown status string falls back to Other.

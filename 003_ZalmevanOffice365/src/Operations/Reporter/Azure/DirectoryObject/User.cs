@@ -1261,7 +1261,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     else
                     {
                         PasswordExpiryDate = Zalmevan.ProductCore.Essentials.ValueTransformer.ValueTransformer.DefaultDate;
-                        PasswordNeverExpiresSource |= (int)PasswordExpiryType.NoPasswordExpiry;
+                        PasswordNeverExpiresSource |= (int)Data.PasswordNeverExpiresSource.UserProfile;
                     }
                     // A validity period of int.MaxValue or more means the domain's policy never
                     // expires passwords. The user is then marked as never expiring, and the source
@@ -1269,7 +1269,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     if (validityPeriod >= int.MaxValue && !noPasswordExpiry)
                     {
                         noPasswordExpiry = true;
-                        PasswordNeverExpiresSource |= (int)PasswordExpiryType.MaximumPasswordAge;
+                        PasswordNeverExpiresSource |= (int)Data.PasswordNeverExpiresSource.PasswordPolicy;
                         PasswordExpiryDate = Zalmevan.ProductCore.Essentials.ValueTransformer.ValueTransformer.DefaultDate;
                     }
                     RealPasswordNeverExpires = noPasswordExpiry;
@@ -1594,7 +1594,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                     ExpiredSubscriptions = ExpiredSubscriptions ?? "";
                                     ExpiredSubscriptions += (ExpiredSubscriptions.Length > 0 ? ", " : "") + subscription.SubscriptionFriendlyName;
 
-                                    if (subscription.Status == (int)SubscriptionLifecycleStatus.Grace)
+                                    if (subscription.Status == (int)Data.SubscriptionStatus.Warning)
                                         HasWarningSubscriptions = true;
                                     else
                                         HasSuspendedSubscriptions = true;
@@ -1608,11 +1608,11 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                         EarlyExpiredSubscriptionAction = subscription.NextLifecycleDate;
                                     }
 
-                                    if (subscription.SubscriptionType == (int)LisenceType.Paid)
+                                    if (subscription.SubscriptionType == (int)Data.SubscriptionType.Purchased)
                                     {
                                         expiredPaidSubscrptionNames.Add(subscription.SubscriptionFriendlyName);
                                     }
-                                    else if (subscription.SubscriptionType == (int)LisenceType.Trial)
+                                    else if (subscription.SubscriptionType == (int)Data.SubscriptionType.Trial)
                                     {
                                         expiredTrialSubscriptionNames.Add(subscription.SubscriptionFriendlyName);
                                     }
@@ -1620,7 +1620,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
                                 switch (subscription.SubscriptionType)
                                 {
-                                    case (int)LisenceType.Paid:
+                                    case (int)Data.SubscriptionType.Purchased:
                                         availableSubscriptions.Add(GetSubscriptionWithNextStatus(subscription));
 
 
@@ -1641,7 +1641,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                             else if (result == 0) subscriptionExpiryDates.Add(subscription.SubscriptionFriendlyName);
                                         }
                                         break;
-                                    case (int)LisenceType.Trial:
+                                    case (int)Data.SubscriptionType.Trial:
                                         trialLicenseSubscriptionNames.Add(subscription.SubscriptionFriendlyName);
                                         trialLicenseSubscriptions.Add(GetSubscriptionWithNextStatus(subscription));
                                         if (!subscription.HasExpired)
@@ -1658,13 +1658,13 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                             else if (result == 0) trialSubscriptionExpiryDates.Add(subscription.SubscriptionFriendlyName);
                                         }
                                         break;
-                                    case (int)LisenceType.Free:
+                                    case (int)Data.SubscriptionType.Free:
                                         freeLicenseSubNames.Add(subscription.SubscriptionFriendlyName);
                                         freeLicenseSubs.Add(subscription.SubscriptionFriendlyName);
                                         break;
                                 }
 
-                                if (subscription.Status == (int)SubscriptionLifecycleStatus.Suspended)
+                                if (subscription.Status == (int)Data.SubscriptionStatus.Suspended)
                                 {
                                     SuspendedSubscriptions = SuspendedSubscriptions + (SuspendedSubscriptions.Length > 0 ? ", " : "") + subscription.SubscriptionFriendlyName;
                                     int result = -1;

@@ -27,7 +27,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             this.Table(viewName);
             // The view is built by CreateView, so schema export and update must leave it alone;
             // without this, schema tools would try to create a table with this name.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             // A user row is identified by tenant plus object id together; the same object id can
             // appear under several tenants, so either key alone could collapse distinct rows.
             this.ComposedId(map =>

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore;
 using Zalmevan.Common.Utils;
-using static Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using NHibernate.SqlCommand;
 using Zalmevan.Common.Utils;

@@ -6,7 +6,7 @@ using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore;
 using Zalmevan.Common.Utils;
 using HtmlAgilityPack;
-using static Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using NHibernate.SqlCommand;
 using Zalmevan.Common.Utils;
 using System.Data.Common;

@@ -4,7 +4,7 @@ using Zalmevan.Office365.Configurations;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

@@ -27,7 +27,7 @@ public class UserSponsorRelationshipViewMap : ClassMapping<UserSponsorRelationsh
         Table(viewName);
         // The schema tool must not create or alter this object, because it is a view and not a
         // table. CreateView builds it from raw SQL instead.
-        SchemaAction(SchemaAction.None);
+        SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
         // A user can have several sponsors, so userId alone repeats across rows. The tenant, user
         // and sponsor ids together identify one row.

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Nancy.Json;
 using NHibernate.Mapping.ByCode.Conformist;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject

@@ -103,7 +103,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.ObjectHan
                     User oldUser = user.DeepCopy();
                     string domainName = user.userPrincipalName?.Substring(user.userPrincipalName.IndexOf('@') + 1);
 
-                    user.PasswordNeverExpiresSource = (int)PasswordNeverExpiresUpdatedUsingGraphMetadata.None; // From Domain/Tenant
+                    user.PasswordNeverExpiresSource = (int)Data.PasswordNeverExpiresSource.No; // From Domain/Tenant
 
                     // The domain is taken from the text after '@' in the UPN, lowercased; an
                     // unknown domain or a missing UPN falls back to the tenant default, and a
@@ -152,7 +152,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.ObjectHan
                     else
                     {
                         user.PasswordExpiryDate = ValueTransformer.DefaultDate;
-                        user.PasswordNeverExpiresSource |= (int)PasswordNeverExpiresUpdatedUsingGraphMetadata.PasswordPolicyProperty;
+                        user.PasswordNeverExpiresSource |= (int)Data.PasswordNeverExpiresSource.UserProfile;
                     }
 
                     // Runs after the expiry branch, so a validity period of int.MaxValue overrides
@@ -161,7 +161,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.ObjectHan
                     if (passwordDays >= 2147483647 && !user.noPasswordExpiry)  // Never expires
                     {
                         user.noPasswordExpiry = true;
-                        user.PasswordNeverExpiresSource |= (int)PasswordNeverExpiresUpdatedUsingGraphMetadata.ExpirationIsMaxInt32_OldWay;
+                        user.PasswordNeverExpiresSource |= (int)Data.PasswordNeverExpiresSource.PasswordPolicy;
                         user.PasswordExpiryDate = ValueTransformer.DefaultDate;
                     }
                     user.RealPasswordNeverExpires = user.noPasswordExpiry;

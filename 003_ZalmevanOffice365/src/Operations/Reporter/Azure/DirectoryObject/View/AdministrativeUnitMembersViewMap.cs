@@ -8,6 +8,7 @@ using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 

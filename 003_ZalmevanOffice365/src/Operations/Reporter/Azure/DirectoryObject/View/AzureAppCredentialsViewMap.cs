@@ -20,7 +20,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.View
             this.Table(viewName);
             // The view is created by raw SQL in CreateView; schema export must not try to create
             // or alter it as a table.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
             // A credential is identified by tenant, owning object, key and credential type
             // together, so the same key id may appear once per type.

@@ -107,7 +107,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.View
         {
             this.Table(viewName);
             // The view is created by raw SQL in CreateView, so schema tools must leave it alone.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
             this.ComposedId(map =>
             {

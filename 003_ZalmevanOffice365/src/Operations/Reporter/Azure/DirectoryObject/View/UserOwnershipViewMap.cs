@@ -25,7 +25,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.View
             Table(viewName);
             // The view is built by CreateView with hand-written SQL, so schema export must never
             // create or alter a table under this name.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
             // The three columns together identify a row: one user can own many objects, and each
             // owned object can have several owners. NHibernate needs the triple to be unique
