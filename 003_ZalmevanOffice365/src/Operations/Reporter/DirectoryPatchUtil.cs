@@ -9,7 +9,7 @@ using System.Linq;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.Common.Utils;
-using static Zalmevan.Common.Constants;
+using Zalmevan.Common.Constants;
 
 namespace Zalmevan.Office365.Operations.Reporter
 {

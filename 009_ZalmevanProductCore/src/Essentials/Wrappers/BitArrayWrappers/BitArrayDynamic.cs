@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Reflection;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 
 namespace Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers
 {
