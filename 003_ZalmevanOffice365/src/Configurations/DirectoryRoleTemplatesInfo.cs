@@ -5,6 +5,7 @@ using System.Linq;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 
