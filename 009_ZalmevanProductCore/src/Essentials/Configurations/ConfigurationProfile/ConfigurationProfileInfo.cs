@@ -169,7 +169,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
 
         public virtual dynamic UpdateSourceDependency(dynamic sourceObject) { Log.Warn("UpdateSourceDependency not implemented in your class"); return sourceObject; } // optional
 
-        public virtual bool VerifyLowLevelAccess(dynamic sourceObject, long userId) { Log.Warn("VerifyLowLevelAccess not implemented in your class"); return true; } // optional
+        public virtual bool VerifyLowLevelAccess(dynamic sourceObject, long userId) { Log.Warn("VerifyLowLevelAccess not implemented in your class"); return false; } // optional: without its own check, no low-level access
 
 
         // ==================================
