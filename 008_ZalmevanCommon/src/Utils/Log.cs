@@ -1,12 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using log4net;
-using log4net.Appender;
 using log4net.Core;
-using log4net.Layout;
-using log4net.Repository.Hierarchy;
 using Zalmevan.Common.Internal.Injectors;
 using ZalmeVan.Essentials.Core.Logging.Abstract;
 
@@ -136,11 +134,7 @@ namespace Zalmevan.Common.Utils
         /// <summary>
         /// Names the method skipFrame frames above the caller, as "Type.Method".
         /// </summary>
-        public static string GetMethodInfo(int skipFrame = 0)
-        {
-            var method = new StackTrace().GetFrame(skipFrame + 1)?.GetMethod();
-            return method?.ReflectedType?.Name + "." + method?.Name;
-        }
+        public static string GetMethodInfo(int skipFrame = 0) => CustomLogger.GetMethodInfo(skipFrame + 1);
 
         /// <summary>
         /// Pairs the calling method's parameter names with the given values, in declared order.
@@ -293,8 +287,6 @@ namespace Zalmevan.Common.Utils
     /// </summary>
     public static class Logger
     {
-        private static readonly object configureLock = new object();
-
         public static ILog Main => Get("Zalmevan", "webapp/ZalmevanLog.txt");
 
         public static ILog Util => Get("Util", "webapp/Util.txt");
@@ -305,39 +297,10 @@ namespace Zalmevan.Common.Utils
 
         public static string LogFolder = Path.Combine(AppContext.BaseDirectory, "log");
 
-        private static ILog Get(string name, string file)
-        {
-            var log = LogManager.GetLogger(typeof(Logger).Assembly, name);
-            var logger = (log4net.Repository.Hierarchy.Logger)log.Logger;
-            if (logger.Appenders.Count == 0)
-            {
-                lock (configureLock)
-                {
-                    if (logger.Appenders.Count == 0)
-                    {
-                        var layout = new PatternLayout("%date [%thread] %-5level - %message%newline");
-                        layout.ActivateOptions();
-                        var appender = new RollingFileAppender
-                        {
-                            File = Path.Combine(LogFolder, file),
-                            AppendToFile = true,
-                            RollingStyle = RollingFileAppender.RollingMode.Size,
-                            MaxSizeRollBackups = 5,
-                            MaximumFileSize = "10MB",
-                            StaticLogFileName = true,
-                            LockingModel = new FileAppender.MinimalLock(),
-                            Layout = layout
-                        };
-                        appender.ActivateOptions();
-                        logger.AddAppender(appender);
-                        logger.Additivity = false;
-                        logger.Level = Level.All;
-                        logger.Repository.Configured = true;
-                    }
-                }
-            }
-            return log;
-        }
+        private static readonly ConcurrentDictionary<string, ILog> logs = new ConcurrentDictionary<string, ILog>();
+
+        private static ILog Get(string name, string file) =>
+            logs.GetOrAdd(name, _ => new CustomLogger(name, Path.Combine(LogFolder, file), 5, conversionPattern: "%date [%thread] %-5level - %message%newline").CustomLog);
 
         public static void Exception(Exception exception, string errorMessage = null) => Log.Exception(exception, errorMessage);
 
