@@ -117,7 +117,9 @@ namespace Zalmevan.Configurations.Enums
         ManagementSingleAction,
         ManagementBulkAction,
         ManagementRevertAction,
-        ManagementWorkflow
+        ManagementWorkflow,
+        AdministratorReports,
+        SecurityAlerts
     }
 
     public enum WorkloadType

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Flurl.Http;
-using static ZalmeVan.Logger.Log;
 
 #endregion
 

@@ -18,7 +18,6 @@ using System.Linq.Expressions;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.Configurations.Entities;
 using ZalmeVan.Essentials.Core;
-using static Zalmevan.ProductCore.Essentials.Configurations.Enums;
 
 namespace Zalmevan.ProductCore.Authentication
 {

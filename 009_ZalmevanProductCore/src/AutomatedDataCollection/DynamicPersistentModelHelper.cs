@@ -11,7 +11,6 @@ using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
-using Environment = Zalmevan.Common.Environment;
 using Type = System.Type;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection

@@ -7,7 +7,6 @@ using Zalmevan.Common;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence;
 

@@ -1,7 +1,6 @@
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Persistence;
-using Nager.PublicSuffix.RuleParsers;
 using NHibernate.Properties;
 using NPOI.HSSF.Record.Chart;
 using System;

@@ -22,7 +22,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using static Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileDetail;
-using static Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportFilterType;
 using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 namespace Zalmevan.ProductCore.Entity.Monitoring;
 public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> where M : class, IMonitoringEntity, new()

@@ -64,7 +64,7 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
 
         public static void RegisterType<M, E>()
             where M : IMonitoringEntity
-            where E : Configurations.Entities.IEntity
+            where E : global::Zalmevan.Configurations.Entities.IEntity
         {
             RegisterType(typeof(M), typeof(E));
         }

@@ -1,3 +1,4 @@
+using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Entity.Sync;
 using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Entity.Monitoring;

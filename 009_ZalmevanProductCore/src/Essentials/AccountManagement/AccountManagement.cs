@@ -126,6 +126,11 @@ namespace Zalmevan.ProductCore.Essentials.AccountManagement
         public object GetUser() => InvokeFunction(nameof(GetUser));
 
         public object GetUserManager() => InvokeFunction(nameof(GetUserManager));
+
+        // The account functions only read (GetUser, GetUserManager): there is no object to fetch and no update to run.
+        public AccountManagement Get() => null;
+
+        public bool Execute() => false;
     }
 
     /// <summary>

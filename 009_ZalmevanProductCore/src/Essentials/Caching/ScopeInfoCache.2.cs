@@ -12,7 +12,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using static Zalmevan.ProductCore.Constants.FeatureConstants;
 
 #endregion
 

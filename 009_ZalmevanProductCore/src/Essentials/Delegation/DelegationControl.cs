@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
-using static Zalmevan.ProductCore.Utils.JDynamicClass;
 using NHibernate.Criterion;
 using Newtonsoft.Json;
 using Zalmevan.Configurations.Enums;

@@ -28,7 +28,6 @@ using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 using Zalmevan.ProductCore.Essentials.Delegation.GlobalFilter;
 using Zalmevan.ProductCore.Essentials.Delegation.Roles;
 using GenericExtension = Zalmevan.Common.Extensions.GenericExtension;
-using Table = Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache.Model.Table;
 using Zalmevan.ProductCore.MicroserviceManagement;
 
 namespace Zalmevan.ProductCore.Essentials.Delegation

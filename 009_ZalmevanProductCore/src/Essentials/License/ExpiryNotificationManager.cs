@@ -19,7 +19,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using static Zalmevan.ProductCore.Essentials.License.LicenseManager;
 using static Zalmevan.ProductCore.Essentials.Notification.Config.Notify;
 using static Zalmevan.ProductCore.Essentials.License.LicenseManagement;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;

@@ -1,7 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics;
-using Zalmevan.ProductCore.Essentials.ProductSearch.Controllers;
 using Zalmevan.ProductCore.AppEnvironment;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;

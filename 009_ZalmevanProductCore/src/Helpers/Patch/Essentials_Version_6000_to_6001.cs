@@ -48,7 +48,6 @@ using System.Threading.Tasks;
 using static Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache.DelegationCacheByRoles;
 using static Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileDetail;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency;
-using static Zalmevan.ProductCore.Essentials.Tracking.ExecutionTask;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;

@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;

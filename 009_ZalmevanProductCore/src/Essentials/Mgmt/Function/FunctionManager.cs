@@ -10,7 +10,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
-using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.Essentials.AccountManagement;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;

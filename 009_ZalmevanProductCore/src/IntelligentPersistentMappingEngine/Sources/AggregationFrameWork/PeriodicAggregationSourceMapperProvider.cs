@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 using Zalmevan.ProductCore.AutomatedDataCollection;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator;
 

@@ -5,7 +5,6 @@ using Zalmevan.ProductCore.Essentials.DynamicTable;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
 using System;
