@@ -72,7 +72,37 @@ namespace Zalmevan.Configurations.Enums
     /// <summary>
     /// Values come from position, so inserting a member renumbers every member after it.
     /// </summary>
-    public enum ModulesEnum { ProductCore, Office365, WebPortal, ActiveDirectory /*Don't disturb the order*/ }
+    public enum ModulesEnum { ProductCore, Office365, WebPortal, ActiveDirectory /*Don't disturb the order*/,
+        ADMIN_SECURITY,
+        AccessControl,
+        AccountMgmt,
+        Active_Directory,
+        Administrator,
+        Alert,
+        Alerting,
+        Common,
+        Config,
+        ConfigurationManagement,
+        Core,
+        DEFAULT,
+        DNASL,
+        Dashboard,
+        Essentials,
+        Maintenance,
+        ManageAlert,
+        OTHERS,
+        Product,
+        REPORTS,
+        ReportViewer,
+        Reporting,
+        Reports,
+        SAM_CLOUD,
+        Settings,
+        System,
+        USER_MANAGEMENT,
+        Users,
+        Workflow,
+        essentials, }
     public enum SubModulesEnum 
     { 
         None = -1,
@@ -119,7 +149,40 @@ namespace Zalmevan.Configurations.Enums
         ManagementRevertAction,
         ManagementWorkflow,
         AdministratorReports,
-        SecurityAlerts
+        SecurityAlerts,
+        Account_Policy = 1,
+        Admin = 2,
+        Alert = 3,
+        AlertRecord = 4,
+        BulkManagementTask = 5,
+        Common = 6,
+        ConfigurationEntityTracking = 7,
+        CustomReports = 8,
+        DBUPGRADE = 9,
+        DatabaseBackupandRestore = 10,
+        DatabaseRestore = 11,
+        Delegations = 12,
+        DiskWatchDog = 13,
+        IntimationMails = 14,
+        ManagementTask = 15,
+        ProductSelection = 16,
+        REPORTBOARD = 17,
+        REPORT_NOTIFICATION = 18,
+        REPORT_SCHEDULING = 19,
+        REPORT_SCHEDULING_BACKUP = 20,
+        REVERT_EXECUTION = 21,
+        ROLES = 22,
+        ReportViewer = 23,
+        Role = 24,
+        Roles = 25,
+        SESSION = 26,
+        Scope = 27,
+        Technician = 28,
+        TempAlertPolicy = 29,
+        VirtualScope = 30,
+        WORKFLOW_AUTOMATION = 31,
+        WORKFLOW_EXECUTIONS = 32,
+        alerts = 33,
     }
 
     public enum WorkloadType
@@ -137,7 +200,9 @@ namespace Zalmevan.Configurations.Enums
         /// </summary>
         Intune = 40,
         ActiveDirectory = 50,
-        ActiveDirectoryAudit = 51
+        ActiveDirectoryAudit = 51,
+        SharepointOnline = 52,
+        SkypeForBusiness = 53,
     }
 
     public enum ActionName
@@ -182,7 +247,54 @@ namespace Zalmevan.Configurations.Enums
         /// Bulk actions start at 10000 so that any value at or above 10000 marks a bulk operation.
         /// </summary>
         BulkDelete = 10000,/*Kept more than 10000 to distinguish bulk and single operation*/
-        BulkUpdate
+        BulkUpdate,
+        ADD = 10001,
+        Account = 10002,
+        Account_Policy_addLabel = 10003,
+        AddResource = 10004,
+        AddToProduct = 10005,
+        BulkDeletedAlert = 10006,
+        BulkUpdatedAlertStatus = 10007,
+        Cloned = 10008,
+        Created = 10009,
+        DELETE = 10010,
+        DISABLE = 10011,
+        DOWNLOADED = 10012,
+        DelegateScope = 10013,
+        DelegateScopeRemove = 10014,
+        DeleteFromProduct = 10015,
+        DeletedAlert = 10016,
+        Disabled = 10017,
+        EDIT = 10018,
+        EMAILED = 10019,
+        ENABLE = 10020,
+        Edited = 10021,
+        Enabled = 10022,
+        ExecutedAction = 10023,
+        Exexcute = 10024,
+        Invite = 10025,
+        Modify = 10026,
+        NONE = 10027,
+        New = 10028,
+        ON_HOLD = 10029,
+        PausedAction = 10030,
+        REVERT = 10031,
+        RemoveFromTracking = 10032,
+        RemoveResource = 10033,
+        ResumedAction = 10034,
+        Run = 10035,
+        RunTest = 10036,
+        SIGN_OUT = 10037,
+        SaveCriticalNotificationConfig = 10038,
+        SaveWarningNotificationConfig = 10039,
+        TrackMonitoringEntity = 10040,
+        Trigger = 10041,
+        UPDATE = 10042,
+        UpdateRole = 10043,
+        Updated = 10044,
+        UpdatedAlertStatus = 10045,
+        View = 10046,
+        Viewed = 10047,
     }
 
     public enum FeatureType
@@ -195,7 +307,15 @@ namespace Zalmevan.Configurations.Enums
         Explorer = 21,
         ReportGroup = 23,
         CustomReport, AnomalyDashboard, MonitoringActivityConfig, ReportWithDrillDown, ReportView, ExplorerView, ObjectExplorer, ReportId, MONITORING_BULK_GROUP,
-        None = Undefined, REPORT = Report, REPORT_TYPE = Report, DASHBOARD_TYPE = Dashboard, Board = ReportBoard, BOARD_TYPE = ReportBoard, EXPLORER_TYPE = Explorer, REPORT_GROUP_TYPE = ReportGroup, ManagementActions = ManagementAction, MANAGEMENT_TOOL_TYPE = ManagementAction, EntityTrackingBoardItem = EntityTracking
+        None = Undefined, REPORT = Report, REPORT_TYPE = Report, DASHBOARD_TYPE = Dashboard, Board = ReportBoard, BOARD_TYPE = ReportBoard, EXPLORER_TYPE = Explorer, REPORT_GROUP_TYPE = ReportGroup, ManagementActions = ManagementAction, MANAGEMENT_TOOL_TYPE = ManagementAction, EntityTrackingBoardItem = EntityTracking,
+        ACTION_BOARD_ITEM = 24,
+        ACTION_FEATURE = 25,
+        Alerts = 26,
+        CPI = 27,
+        MGMT_OBJECT = 28,
+        PredefinedReport = 29,
+        REPORT_BOARD = 30,
+        Workflow = 31,
     }
 }
 
@@ -230,7 +350,11 @@ namespace Zalmevan.Configurations.Entities
         /// mean a higher tier.
         /// </summary>
         Custom = 49,
-        Trial = 99
+        Trial = 99,
+        DIRECTORY_STANDARD = 100,
+        ENTERPRISE = 101,
+        Enterprise = 102,
+        Premium = 103,
     }
 
     public enum LicenseErrorCode
@@ -246,7 +370,9 @@ namespace Zalmevan.Configurations.Entities
     {
         Discover = 1, 
         Management, 
-        Report 
+        Report,
+        Alert = 2,
+        None = 3, 
     }
     public enum PackType
     {

@@ -182,6 +182,23 @@ namespace Zalmevan.Common.Constants
 		/// Over 180 days ago
 		/// </summary>
 		[Description("Last 180 days date range")]
-		Over180DaysAgo=26
+		Over180DaysAgo=26,
+		All = 27,
+		IncludingToday14 = 28,
+		IncludingToday7 = 29,
+		Last15Days = 30,
+		LastNWeeks = 31,
+		Last_12_Months = 32,
+		MonthToDate = 33,
+		NONE = 34,
+		ThisQuarter = 35,
+		ThisYear = 36,
+		TomorrowInNext120Days = 37,
+		TomorrowInNext180Days = 38,
+		TomorrowInNext30Days = 39,
+		TomorrowInNext60Days = 40,
+		TomorrowInNext90Days = 41,
+		TomorrowInNextWeek = 42,
+		TomorrowOnwards = 43,
 	}
 }

@@ -15,6 +15,8 @@ namespace Zalmevan.Common.Constants
 		RAW,
 
 		AdvancePDF,
-		XLSXRAW = RAW, PDFV2 = AdvancePDF
+		XLSXRAW = RAW, PDFV2 = AdvancePDF,
+		excel,
+		xlsx,
 	}
 }

@@ -51,6 +51,11 @@ namespace Zalmevan.Common.Constants
 		/// <summary>
 		/// Consumed Units
 		/// </summary>
-		ConsumedUnits
+		ConsumedUnits,
+		InActive,
+		LicenseChange,
+		LicenseExceeded,
+		OldLicense,
+		TrialExpired,
 	}
 }

@@ -15,7 +15,14 @@ namespace Zalmevan.Common.Extensions
 		KB = 3,
 		MB = 4,
 		GB= 5,
-		TB =6
+		TB =6,
+		BYTES = 7,
+		Bit = 8,
+		Gb = 9,
+		GigaByte = 10,
+		KiloByte = 11,
+		MegaByte = 12,
+		TeraByte = 13,
 	}
 
 	/// <summary>
@@ -28,6 +35,10 @@ namespace Zalmevan.Common.Extensions
 		Minute=2,
 		Second=3,
 		MilliSecond=4,
-		Tick=5
+		Tick=5,
+		DAY = 6,
+		HOURS = 7,
+		MINUTES = 8,
+		SECONDS = 9,
 	}
 }

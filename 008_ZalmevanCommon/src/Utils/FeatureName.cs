@@ -8,6 +8,8 @@ namespace Zalmevan.Common.Utils
 		UnKnown = 0,
 		ProductSearch,
 		Tracker,
-		ADMIN_AUDIT
+		ADMIN_AUDIT,
+		ADMPStringLimitExceeded = 1,
+		DeserializerFailureFeature = 2,
 	}
 }

@@ -8,5 +8,7 @@ namespace Zalmevan.Common.Utils
 		UnKnown = 0,
 		Office365,
 		ZALMEVAN,
+		ADMP = 1,
+		ZalmeVan = 2,
 	}
 }

@@ -13,5 +13,7 @@ namespace Zalmevan.Common.Utils
 		NewService,
 		NewSubscription,
 		PERIODIC_SYNC,
+		AddProductSupport = 1,
+		DeserializedToFailed = 2,
 	}
 }

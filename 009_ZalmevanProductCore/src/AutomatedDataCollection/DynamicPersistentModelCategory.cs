@@ -40,6 +40,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
 
         WorkflowOutputParamsBasedOld = 2,
 
-        OthersOld = 100
+        OthersOld = 100,
+        ColumnsBased = 101,
     }
 }

@@ -1,5 +1,6 @@
 using Zalmevan.Common.Extensions;
 using NHibernate;
+using NHibernate.Criterion;
 using NHibernate.Engine;
 using NHibernate.Impl;
 using NHibernate.Loader.Criteria;

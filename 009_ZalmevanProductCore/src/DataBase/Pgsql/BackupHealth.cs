@@ -28,6 +28,8 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
         /// <summary>
         /// The backup is expired and no longer valid for use.
         /// </summary>
-        Expired
+        Expired,
+        Deleted,
+        NotFound,
     }
 }

@@ -1,4 +1,5 @@
 using Zalmevan.Configurations;
+using Enums = Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.ProductCore.Entity.Costing

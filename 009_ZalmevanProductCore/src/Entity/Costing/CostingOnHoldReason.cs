@@ -8,5 +8,8 @@ public enum CostingOnHoldReason
     None,
     LicenseExpiry,
     LicenseUnavailable,
-    RemovedFromTracking
+    RemovedFromTracking,
+    HasNotEnoughTokensToEnable,
+    NO_LICENSE,
+    NotOnHold,
 }

@@ -10,7 +10,13 @@ public enum CostingStatus
 {
     Disabled = 0,
     Enabled,
-    OnHold
+    OnHold,
+    COSTING_ENABLED = 1,
+    COSTING_INITIATED = 2,
+    COSTING_ON_HOLD = 3,
+    COSTING_REMOVED = 4,
+    ENABLED = 5,
+    Enable = 6,
 }
 
 /// <summary>

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using static ZalmeVan.Essentials.Core.OperatorDescriptor;
 using Restrictions = NHibernate.Criterion.Restrictions;
 
 namespace Zalmevan.ProductCore.Entity.Sync

@@ -6,6 +6,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
     public enum AlertRaiseMethod
     {
         Single,
-        Multiple
+        Multiple,
+        Default,
     }
 }

@@ -22,6 +22,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         /// <summary>
         /// Notification type.
         /// </summary>
-        Notification
+        Notification,
+        Default,
+        Simple,
     }
 }

@@ -47,7 +47,7 @@ public class ChartAPIResponseToClient
 
     public object individualValuesInfo;
 
-    public PerformanceStats performanceStats;
+    public DbPerformance.PerformanceStats performanceStats;
     /// <summary>
     /// Newtonsoft.Json calls this by naming convention, so performance stats are sent only in dev
     /// mode.

@@ -8,6 +8,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         UnKnown = 0,
         Role = 1,
         Scope = 2,
-        VirtualScope = 3
+        VirtualScope = 3,
+        Admin = 4,
     }
 }

@@ -10,6 +10,8 @@ namespace Zalmevan.ProductCore.Essentials.License
         O365_ManageFree = 100010200, O365_ManageStandard = 100010201, O365_ManagePro = 100010202, O365_ManageProPlus = 100010203, O365_ManageTrial = 100010299,
         AD_AuditFree = 101010100, AD_AuditStandard = 101010101, AD_AuditPro = 101010102, AD_AuditPlus = 101010103, AD_AuditTrial = 101010199,
         AD_ManageFree = 101010200, AD_ManageStandard = 101010201, AD_ManagePro = 101010202, AD_ManageProPlus = 101010203, AD_ManageTrial = 101010299,
-        AD_ReportFree = 101010300, AD_ReportStandard = 101010301, AD_ReportPro = 101010302, AD_ReportProPlus = 101010303, AD_ReportTrial = 101010399
+        AD_ReportFree = 101010300, AD_ReportStandard = 101010301, AD_ReportPro = 101010302, AD_ReportProPlus = 101010303, AD_ReportTrial = 101010399,
+        Enterprise = 101010400,
+        FreePack = 101010401,
     }
 }

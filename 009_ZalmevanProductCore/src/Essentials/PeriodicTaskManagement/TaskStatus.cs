@@ -34,6 +34,9 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
         Background = 6,
         Preparation=7,
         Completed =8,
-        PreparingToPause=9
+        PreparingToPause=9,
+        Error = 10,
+        PauseTriggered = 11,
+        Stopped = 12,
     }
 }

@@ -10,6 +10,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
         Notified,
         Error,
         temp,
-        Notifiable
+        Notifiable,
+        Ignored,
+        Missedout,
+        Pending,
+        Unnotified,
     }
 }

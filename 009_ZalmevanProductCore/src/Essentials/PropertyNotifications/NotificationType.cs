@@ -12,6 +12,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
         Info = 4,
         Onchange=5,
         Onincrement=6,
-        Ondecrement=7
+        Ondecrement=7,
+        AttributeChange = 8,
     }
 }

@@ -16,6 +16,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         AzureAD,
         SPO,
         Teams,
-        EXO
+        EXO,
+        None,
     }
 }

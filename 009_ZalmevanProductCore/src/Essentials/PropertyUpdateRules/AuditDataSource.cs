@@ -15,6 +15,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         AzureSyncJobForUser = 4,
         AzureSyncJobForMsolUser = 5,
         AzureSignIns = 6,
-        GraphModuleExchange = 7
+        GraphModuleExchange = 7,
+        AuditLog = 8,
     }
 }

@@ -18,6 +18,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         UniqueAggregation = 0x0005,
 
         //For Audit Purpose
-        AdvanceDroidAudit = 0x0006
+        AdvanceDroidAudit = 0x0006,
+        AggregateStats = 7,
+        Realtime = 8,
+        Summary = 9,
+        UniqueCount = 10,
     }
 }

@@ -63,6 +63,11 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
             return null;
         }
 
+        public override bool checkIntegrity()
+        {
+            return true;
+        }
+
         public override List<ICriterion> getFiltersShouldBePresent()
         {
             return null;

@@ -275,6 +275,11 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources
             return sourceType;
         }
 
+        public override List<ICriterion> getFilersTobeRemoved()
+        {
+            return new List<ICriterion>();
+        }
+
         /// <summary>
         /// Trend rules store several granularities. Only rows with units 2 and one unit are used;
         /// other rules add no filters.

@@ -16,6 +16,8 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Performance
         /// <summary>
         /// Minimalistic. Reserve lesser resources.
         /// </summary>
-        Dev
+        Dev,
+        Max,
+        Moderate,
     }
 }

@@ -25,7 +25,7 @@ public abstract class CostableAndSyncQueueableMonitoringEntity<T>:CostableMonito
 	/// <summary>
 	/// The base implementation does nothing and reports failure; subclasses supply the real sync.
 	/// </summary>
-	public virtual (bool success, string message) SyncNow() => (false, "");
+	public virtual (bool, string) SyncNow() => (false, "");
 
 	virtual public bool BeforeFullSync() => false;
 

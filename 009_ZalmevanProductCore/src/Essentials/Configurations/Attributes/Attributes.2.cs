@@ -24,7 +24,8 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
         Case = 3,
         DynamicValue = 4,
         BitMask = 5, //attribute value will be handled as bitmask
-        UniqueMultiple = 6 // In unique items handler, instead of single / string value, we will get array of string as display value. Eg: UnInstalled Application
+        UniqueMultiple = 6, // In unique items handler, instead of single / string value, we will get array of string as display value. Eg: UnInstalled Application
+        Text = 7,
     }
     /// <summary>
     /// How a value stored as a JSON string is represented in the front end.

@@ -28,7 +28,13 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
         /// Values from 17 up are listed after the note that these profile types do not exist.
         /// </summary>
         ZalmeVanSend = 18,
-        Label = 19
+        Label = 19,
+        ClientSettings = 20,
+        EntityTracking = 21,
+        IT = 22,
+        PortalUiTipsSettings = 23,
+        ROLE_PROFILE = 24,
+        VirtualScopeInfo = 25,
 
     }
 }

@@ -12,7 +12,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence
         /// ignored.
         /// </summary>
         ActionIncluder = 3, //Includer filters MUST contain only actions, no other property is considered in this filter category
-        ActionExcluder = 4 //Excluder filters MUST contain only actions, no other property is considered in this filter category
+        ActionExcluder = 4, //Excluder filters MUST contain only actions, no other property is considered in this filter category
+        HandpickedObjects = 5,
+        TrackedAutomatically = 6,
         
     }
 }

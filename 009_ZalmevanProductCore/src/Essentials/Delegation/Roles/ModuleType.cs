@@ -11,6 +11,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
         Resources = 1,
         Reader = 2,
         Manager =4,
-        ModelItem =8
+        ModelItem =8,
+        AdvancedDelegation = 16,
+        TenantScopingMigration = 32,
     }
 }

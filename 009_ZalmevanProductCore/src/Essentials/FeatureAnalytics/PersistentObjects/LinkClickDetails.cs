@@ -13,7 +13,7 @@ using NHibernate.Impl;
 
 namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
 {
-    public class LinkClickDetails : TableSync.ISyncTable
+    public class LinkClickDetails : ISyncTable
     {
         /// <summary>
         /// Shared lock object exposed for callers; nothing in this class takes it.

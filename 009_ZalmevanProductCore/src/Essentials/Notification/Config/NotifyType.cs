@@ -8,6 +8,8 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
         None=0,
         Template=1,
         Email=2,
-        Teams=3
+        Teams=3,
+        onError = 4,
+        onSuccess = 5,
     }
 }

@@ -10,7 +10,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
         Resolved =2,
         TriggerChanged=3,
         PolicyOnHold=4,
-        ForceCloseByAdmin=5
+        ForceCloseByAdmin=5,
+        Created = 6,
+        RealizedResolved = 7,
+        RealizedWillResolve = 8,
         
 
     }

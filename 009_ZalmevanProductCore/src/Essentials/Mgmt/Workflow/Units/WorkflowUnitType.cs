@@ -11,6 +11,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units
         SwitchUnit = 3,
         ApprovalUnit = 4,
         EmailUnit = 5 ,
-        AiNode = 6
+        AiNode = 6,
+        Action = 7,
     }
 }
