@@ -104,7 +104,7 @@ namespace Zalmevan.ProductCore.Persistence
                 }
             });
         }
-        public static ISession GetSession(bool isForceUncancellable = false)
+        public static ISession GetSession(bool isForceUncancellable = false, bool checkCache = true)
         {
             ISession session = PersistentManager.NHibernatePersistentManager.GetSessionFactory().OpenSession();
             //only allow NHibernate to run queries and avoid put operation in memory cache.
@@ -112,7 +112,7 @@ namespace Zalmevan.ProductCore.Persistence
 
 
             // Sessions forced uncancellable are never registered for cancellation.
-            if (isForceUncancellable is false)
+            if (isForceUncancellable is false && checkCache)
             {
                 var contextId = DatabaseQueryIdContext.getCurrentContextId();
                 // The context id is checked with Guid.Parse, so an id that is not a GUID throws
@@ -918,12 +918,12 @@ namespace Zalmevan.ProductCore.Persistence
         /// This alogorith has been given a serious rework to avoid all kind of errors that arises using @Zalmevan.ProductCore.Persistence.DBService.FetchDataBaseItems which includes
         /// but not limited to (throwing session close exception etc)
         /// </summary>
-        public static IEnumerable<object> FetchDatabaseItemsForType(Type type, ICriterion criteria = null, List<Order> sortOption = null, int pageSize = 1000)
+        public static IEnumerable<object> FetchDatabaseItemsForType(Type type, ICriterion criteria = null, List<Order> sortOption = null, int pageSize = 1000, int top = 0)
         {
             try
             {
                 var method = FetchDatabaseItemsMethodInfo.MakeGenericMethod(type);
-                object[] param = { criteria, sortOption, pageSize };
+                object[] param = { criteria, sortOption, pageSize, top };
                 return (IEnumerable<object>)method.Invoke(null, param);
             }
             catch (Exception e)
@@ -1112,10 +1112,12 @@ namespace Zalmevan.ProductCore.Persistence
             criteria.Add(new TupleGreaterThanCriterion(columnNames.ToArray(), idArray));
         }
         public static IEnumerable<T> FetchDatabaseItems<T>(ICriterion criterion = null, List<Order> sortOption = null,
-            int pageSize = 1000) where T : class
+            int pageSize = 1000, int top = 0) where T : class
         {
             try
             {
+                // top > 0 returns at most that many rows; no page is fetched larger than the limit.
+                if (top > 0) return FetchDatabaseItems<T>(criterion, sortOption, Math.Min(pageSize, top))?.Take(top);
                 // Switch to primary key offset fetch if sort option null and view not used
                 if (sortOption == null && !checkIsView(typeof(T)))
                 {
@@ -1184,13 +1186,15 @@ namespace Zalmevan.ProductCore.Persistence
 
         static readonly MethodInfo FetchDatabaseItemsByProjectionMethodInfo = typeof(DBService).GetMethod(nameof(FetchDatabaseItemsByProjection), BindingFlags.Static | BindingFlags.Public);
         public static IEnumerable<object> FetchDatabaseItemsByProjectionForType(Type type, ICriterion criteria = null, ProjectionList projectionList = null, List<Order> orderby = null,
-            int pageSize = 1000) => (IEnumerable<object>)FetchDatabaseItemsByProjectionMethodInfo.InvokeGenericMethod(type, null, criteria, projectionList, orderby, pageSize);
+            int pageSize = 1000, int top = 0) => (IEnumerable<object>)FetchDatabaseItemsByProjectionMethodInfo.InvokeGenericMethod(type, null, criteria, projectionList, orderby, pageSize, top);
 
         public static IEnumerable<object> FetchDatabaseItemsByProjection<T>(ICriterion criteria = null, ProjectionList projectionList = null, List<Order> orderby = null,
-            int pageSize = 1000) where T : class
+            int pageSize = 1000, int top = 0) where T : class
         {
             try
             {
+                // top > 0 returns at most that many rows; no page is fetched larger than the limit.
+                if (top > 0) return FetchDatabaseItemsByProjection<T>(criteria, projectionList, orderby, Math.Min(pageSize, top))?.Take(top);
                 if (!CursorContext.isReachedMaximumActiveCursorCount())
                 {
                     return FetchDataBaseItemByProjecionUsingCursorProjection<T>(criteria, orderby, pageSize, true, projectionList);

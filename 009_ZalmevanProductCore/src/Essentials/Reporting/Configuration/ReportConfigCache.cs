@@ -327,7 +327,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
             return null;
         }
 
-        public static Type GetPersistentModelTypeForFullName(string persistentfullName, bool searchInAllAssemblyIfNotFoundInCache = true)
+        public static Type GetPersistentModelTypeForFullName(string persistentfullName, bool searchInAllAssemblyIfNotFoundInCache = true, bool raiseException = false)
         {
             try
             {
@@ -367,9 +367,12 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
             catch (Exception e)
             {
                 Log.Exception(e);
+                if (raiseException) throw;
                 return null;
             }
 
+            // raiseException makes a name that no assembly holds an error for the caller.
+            if (raiseException) throw new TypeLoadException("Unable to load persistent model type " + persistentfullName);
             return null;
         }
 
