@@ -192,7 +192,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
             dataSourceIdToReportIdInDashboard = new Dictionary<Guid, Dictionary<long, long>>();
             easyFiltersForDashboard = new();
             // Reads at most 1000 dashboards; any beyond that are not scored in this run.
-            foreach (DashboardModel dashboardModel in DBService.FetchDatabaseItems<DashboardModel>(limit: 1000))
+            foreach (DashboardModel dashboardModel in DBService.FetchDatabaseItems<DashboardModel>(top: 1000))
             {
                 // The key is a fresh random Guid, not the dashboard's own id. It only links the
                 // three maps within this run, and rows stored by different runs share no key.

@@ -287,7 +287,7 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                     var deletedRecords = -1L;
                     if (config != null)
                     {
-                        var tableColsMap = config.TableNameVsColumns.DeserializeFromJson<Dictionary<string, string>>(overrideAttr:false);
+                        var tableColsMap = config.TableNameVsColumns.DeserializeFromJson<Dictionary<string, string>>();
                         var retentionStat = new RetentionOperationHistory
                         {
                             ConfigId = configId,

@@ -51,7 +51,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                 cache = new HashSet<ProfileSettingsCache>();
                 try
                 {
-                    using(var session = DBService.GetSession(isThreadSafe: false))
+                    using(var session = DBService.GetSession())
                     {
                         profileSettingsCacheList = session.CreateCriteria<ProfileSettingsCache>().List<ProfileSettingsCache>();
                     }

@@ -435,7 +435,7 @@ public class CommonService
             var tableMetaData = CommonTableMetaData[type.FullName!];
 
             var items = DBService.FetchDatabaseItemsForType( type,
-                batchSize: 1000) ?? [];
+                pageSize: 1000) ?? [];
             if (validate == false)
             {
                 var tasks = new List<Task>();

@@ -458,7 +458,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				Dictionary<string, int> PersistentModelInputInfoHash = new Dictionary<string, int>();
 				var criterion = Restrictions.Conjunction()
 							.Add(Restrictions.Not(Restrictions.Like("persistentModel", "%.%")));
-				var needToRemoveDBListItems = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(criterion, numberOfElement: 1000).ToList();
+				var needToRemoveDBListItems = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(criterion, top: 1000).ToList();
 				foreach (var needToRemoveDBListItem in needToRemoveDBListItems)
 				{
 					var modelName = needToRemoveDBListItem.persistentModel;
@@ -486,10 +486,10 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		#region UpdateDelegationSettings
 		public static bool UpdateInternalRolesInUserDelegationSettings()
 		{
-			var superAdmins = DBService.FetchDatabaseItems<Account>(numberOfElement: 1000).Where(x => x.isSuperAdmin);
+			var superAdmins = DBService.FetchDatabaseItems<Account>(top: 1000).Where(x => x.isSuperAdmin);
 			foreach (var superAdmin in superAdmins)
 			{
-				foreach (var delegationSetting in DBService.FetchDatabaseItems<UserDelegationSettings>(Restrictions.Where<UserDelegationSettings>(x => x.userProfileId == superAdmin.id), numberOfElement: 1000))
+				foreach (var delegationSetting in DBService.FetchDatabaseItems<UserDelegationSettings>(Restrictions.Where<UserDelegationSettings>(x => x.userProfileId == superAdmin.id), top: 1000))
 				{
 					delegationSetting.ruleType = 0;
 					DBService.Update(delegationSetting);
@@ -603,8 +603,8 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					if (DBService.CheckTableExists("productcore_label")) 
 					{
 						var actionName = AccountManager.GetAuditActionName(ModulesEnum.Alerting, SubModulesEnum.Account_Policy, ActionName.Account_Policy_addLabel);
-						var labelsAudit = DBService.FetchDatabaseItems<AccountAudit>(Restrictions.Eq("actionName", actionName), numberOfElement: 1000).ToList();
-						var customLabels = DBService.FetchDatabaseItems<AlertLabel>(Restrictions.Eq("userDefined", true), numberOfElement: 1000).ToList();
+						var labelsAudit = DBService.FetchDatabaseItems<AccountAudit>(Restrictions.Eq("actionName", actionName), top: 1000).ToList();
+						var customLabels = DBService.FetchDatabaseItems<AlertLabel>(Restrictions.Eq("userDefined", true), top: 1000).ToList();
 
 						foreach (var label in customLabels)
 						{
@@ -759,7 +759,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				DbPatchHelper.DropColumn(typeof(Account), "quick_role_info");
 				DbPatchHelper.UpdatePrimaryKey(tableName, new List<string> { nameof(Account.objectId).ToLower() });
 
-				var allProductUsers = DBService.FetchDatabaseItems<Account>(numberOfElement:1000).ToList();
+				var allProductUsers = DBService.FetchDatabaseItems<Account>(top:1000).ToList();
 				TableCache.Initialize<Account>();
 				foreach (var productUser in allProductUsers)
 				{
@@ -921,7 +921,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				orderTypes.Add(profileOrderByVersion);
 
 				const int size = 1000;
-				IEnumerable<ManagementProfileInfo> items = DBService.FetchDatabaseItems<ManagementProfileInfo>(numberOfElement: size, orderTypes: orderTypes);
+				IEnumerable<ManagementProfileInfo> items = DBService.FetchDatabaseItems<ManagementProfileInfo>(top: size, orderTypes: orderTypes);
 
 				foreach (var item in items)
 				{
@@ -940,7 +940,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 						cr.Add(Restrictions.Eq(nameof(ManagementProfileDetail.profileType), 1));
 						cr.Add(Restrictions.Eq(nameof(ManagementProfileDetail.profileId), item.profileId));
 
-						var mpdlist = DBService.FetchDatabaseItems<ManagementProfileDetail>(cr, numberOfElement: size).ToList();
+						var mpdlist = DBService.FetchDatabaseItems<ManagementProfileDetail>(cr, top: size).ToList();
 
 						foreach (var mpd in mpdlist)
 						{
@@ -1046,7 +1046,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 			try
 			{
 				PatchHandlerForMigration.Initialize();
-				var managementProfileDetails = DBService.FetchDatabaseItems<ManagementProfileDetail>(numberOfElement: 1000);
+				var managementProfileDetails = DBService.FetchDatabaseItems<ManagementProfileDetail>(top: 1000);
 				foreach (var item in managementProfileDetails)
 				{
 					// A saved filter is copied inline and filterId is set to 0. A rerun then takes
@@ -1145,7 +1145,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 							var enabledRoleListPatchInfo = new HashSet<int>();
 							var onlyWorkloadsRolesAssigned = true;
 
-							foreach (var existingDelegation in DBService.FetchDatabaseItems<UserDelegationSettings>(Restrictions.Where<UserDelegationSettings>(x => x.userProfileId == account.id && x.ruleType == (int)RuleType.ManagementProfileInfo), numberOfElement: 1000))
+							foreach (var existingDelegation in DBService.FetchDatabaseItems<UserDelegationSettings>(Restrictions.Where<UserDelegationSettings>(x => x.userProfileId == account.id && x.ruleType == (int)RuleType.ManagementProfileInfo), top: 1000))
 							{
 								// A delegation with a non-empty container id exists only after
 								// this patch has run for the user. Finding one skips the user, so
@@ -1424,7 +1424,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					}
 					// Despite the name, this set holds profile ids referenced by migrated
 					// delegations. Any non-default role outside it is marked deprecated.
-					var usedRoleContainers = new HashSet<int>(DBService.FetchDatabaseItems<UserDelegationSettings>(numberOfElement: 1000).Where(x => x.containerId != Guid.Empty).Select(x => x.profileId).ToList());
+					var usedRoleContainers = new HashSet<int>(DBService.FetchDatabaseItems<UserDelegationSettings>(top: 1000).Where(x => x.containerId != Guid.Empty).Select(x => x.profileId).ToList());
 					var cr = new Conjunction();
 					cr.Add(Restrictions.Eq(nameof(ManagementProfileInfo.isDefault), false));
 					// The NOT IN is added only when the set is non-empty. With no migrated
@@ -1432,7 +1432,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					if (usedRoleContainers.Any())
 						cr.Add(Restrictions.Not(Restrictions.In(nameof(ManagementProfileInfo.profileId), usedRoleContainers.ToArray())));
 
-					foreach (var item in DBService.FetchDatabaseItems<ManagementProfileInfo>(cr, numberOfElement: 1000))
+					foreach (var item in DBService.FetchDatabaseItems<ManagementProfileInfo>(cr, top: 1000))
 					{
 						item.isDeprecated = true;
 						DBService.Update(item);
@@ -1619,7 +1619,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 						BoardItemsWithDependentItems.AfterReportBoardInitialization();
 					}
 					// Only custom, non-deprecated management roles are expanded.
-					var profilesForPatch = DBService.FetchDatabaseItems<ManagementProfileInfo>(numberOfElement: 1000).Where(x => x.profileType == (int)ConfigurationProfileType.ManagementProfile && !x.isDefault && !x.isDeprecated).Select(x => x.profileId).ToHashSet();
+					var profilesForPatch = DBService.FetchDatabaseItems<ManagementProfileInfo>(top: 1000).Where(x => x.profileType == (int)ConfigurationProfileType.ManagementProfile && !x.isDefault && !x.isDeprecated).Select(x => x.profileId).ToHashSet();
 					foreach (var profileId in profilesForPatch)
 					{
 						var cusProfile = ConfigurationProfileInfo.Get<ManagementProfileInfo>(profileId);
@@ -1669,7 +1669,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					dependentItemCondition.Add(conjunctionCondition);
 
 				}
-				var list = DBService.FetchDatabaseItems<BoardItemsByRoles>(dependentItemCondition, numberOfElement: 1000)?.ToList() ?? new List<BoardItemsByRoles>();
+				var list = DBService.FetchDatabaseItems<BoardItemsByRoles>(dependentItemCondition, top: 1000)?.ToList() ?? new List<BoardItemsByRoles>();
 				if (list.Count > 0)
 				{
 					// The rows are deleted before reinsert because itemId changes. A failed
@@ -1984,7 +1984,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		{
 			try
 			{
-				IEnumerable<Notify> notifies = DBService.FetchDatabaseItems<Notify>(numberOfElement: 1000);
+				IEnumerable<Notify> notifies = DBService.FetchDatabaseItems<Notify>(top: 1000);
 				if (notifies is null || !notifies.Any())
 				{
 					Log.Info("No notifications found.");
@@ -2043,7 +2043,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		{
 			try
 			{
-				IEnumerable<Notify> notifies = DBService.FetchDatabaseItems<Notify>(numberOfElement: 1000);
+				IEnumerable<Notify> notifies = DBService.FetchDatabaseItems<Notify>(top: 1000);
 				if (notifies is null || !notifies.Any())
 				{
 					Log.Info("No notifications found.");
@@ -2100,7 +2100,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		{
 			try
 			{
-				IEnumerable<Notify> notifies = DBService.FetchDatabaseItems<Notify>(numberOfElement: 1000);
+				IEnumerable<Notify> notifies = DBService.FetchDatabaseItems<Notify>(top: 1000);
 				if (notifies is null || !notifies.Any())
 				{
 					Log.Info("No notifications found.");

@@ -155,7 +155,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
             {
                 // Only the first 1000 scheduled reports are fetched, so rows beyond that keep
                 // their old export path.
-                foreach (var scheduledReportInfo in DBService.FetchDatabaseItems<ScheduledReportInfo>(limit: 1000))
+                foreach (var scheduledReportInfo in DBService.FetchDatabaseItems<ScheduledReportInfo>(top: 1000))
                 {
                     // The installed-root macro is swapped first, then each plain "Office365" or
                     // "ActiveDirectory" anywhere in the path becomes the product-name macro

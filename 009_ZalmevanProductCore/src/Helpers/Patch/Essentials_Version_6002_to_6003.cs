@@ -218,7 +218,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 var tableInfos =
                     DBService.FetchDatabaseItems<AutomatedDataCollection.DynamicTableMetaDataInfo>(
                         NHibernate.Criterion.Restrictions.Eq("dynamicPersistentModelCategory",
-                            AutomatedDataCollection.DynamicPersistentModelCategory.IntermediateView), limit : 1000);
+                            AutomatedDataCollection.DynamicPersistentModelCategory.IntermediateView), top : 1000);
                 foreach (var tableInfo in tableInfos)
                 {
                     // The existence check stops a missing table from throwing, which would

@@ -163,7 +163,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 // The query is capped at 1000 rows, so report attributes beyond that are not
                 // rewritten by this run.
                 List<ProfiledReportAttributes> reportAttributes = DBService
-                    .FetchDatabaseItems<ProfiledReportAttributes>(criterion, limit: 1000).ToList();
+                    .FetchDatabaseItems<ProfiledReportAttributes>(criterion, top: 1000).ToList();
 
                 List<ProfiledReportAttributes> modifiedReportAttributes = new List<ProfiledReportAttributes>();
                 
@@ -225,7 +225,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 
                 List<Attributes> modifiedAttributes = new List<Attributes>();
 
-                foreach (var attribute in DBService.FetchDatabaseItems<Attributes>(criterion, limit: 1000))
+                foreach (var attribute in DBService.FetchDatabaseItems<Attributes>(criterion, top: 1000))
                 {
                     // The null-conditional "== true" skips null fields instead of throwing.
                     if (attribute.clientTransformer?.StartsWith(targetKey) == true && !attribute.clientTransformer.Contains(":"))
@@ -297,7 +297,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 {
                     using (DelegationContext.App)
                     {
-                        foreach (var WorkflowProfile in DBService.FetchDatabaseItems<WorkflowProfile>(limit: 1000))
+                        foreach (var WorkflowProfile in DBService.FetchDatabaseItems<WorkflowProfile>(top: 1000))
                         {
                             // The ServiceId is read directly from the lookup result, so a profile
                             // with no mapping throws and ends the run with false.
@@ -310,7 +310,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 
                         // Notifier templates are processed the same way as workflow profiles; each
                         // fetch is capped at 1000 rows.
-                        foreach (var emailNotifierTemplate in DBService.FetchDatabaseItems<NotifierTemplate>(limit: 1000))
+                        foreach (var emailNotifierTemplate in DBService.FetchDatabaseItems<NotifierTemplate>(top: 1000))
                         {
                             var serviceId = ConfigurationProfileServiceIdMap.GetProductIdForCPI(emailNotifierTemplate.profileType, emailNotifierTemplate.profileId).ServiceId;
                             using (MicroserviceContext.ForProduct(serviceId))

@@ -165,7 +165,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
             conditions.Add(Restrictions.Eq("version", sourceObject.version));
             conditions.Add(Restrictions.Eq("draftId", sourceObject.draftId));
             // At most 1000 filter rows are returned; any beyond that are not loaded.
-            var gpolevel = DBService.FetchDatabaseItems<ManagementProfileDetail>(conditions, limit: 1000).ToList();
+            var gpolevel = DBService.FetchDatabaseItems<ManagementProfileDetail>(conditions, top: 1000).ToList();
             return gpolevel;
 
         }

@@ -157,7 +157,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.RolesExpand
                 return true;
             // Any single existing row for this profile type and id is enough to count as already
             // expanded.
-            if (DBService.FetchDatabaseItemsForType(expandTableType,strWhere: Restrictions.And(Restrictions.Eq("profileType", profileInfo.profileType), Restrictions.Eq("profileId", profileInfo.profileId))).FirstOrDefault()==null)
+            if (DBService.FetchDatabaseItemsForType(expandTableType,criteria: Restrictions.And(Restrictions.Eq("profileType", profileInfo.profileType), Restrictions.Eq("profileId", profileInfo.profileId))).FirstOrDefault()==null)
             {
                 return true;
             }

@@ -141,7 +141,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
                 _additionalDataString = value;
                 // Bad JSON is skipped rather than thrown, so a malformed stored value can leave
                 // the dictionary null or partial.
-                _additionalData = value == null ? null : value.DeserializeFromJson<Dictionary<string, object>>(skipErrors: true);
+                _additionalData = value == null ? null : value.DeserializeFromJson<Dictionary<string, object>>();
             }
         }
         private Dictionary<string, object> _additionalData { get; set; }
@@ -151,7 +151,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
             {
                 //lazy loading;
                 if (_additionalData == null)
-                    _additionalData = _additionalDataString == null ? null : _additionalDataString.DeserializeFromJson<Dictionary<string, object>>(skipErrors: true);
+                    _additionalData = _additionalDataString == null ? null : _additionalDataString.DeserializeFromJson<Dictionary<string, object>>();
                 return _additionalData;
             }
             set
@@ -212,7 +212,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
 
         public static List<ReportRule> ParseAndUpdateValueMask(string filterRule, PropertyDescriptorCollection objectProps, object obj)
         {
-            var rules = filterRule.DeserializeFromJson<List<ReportRule>>(skipErrors: true);
+            var rules = filterRule.DeserializeFromJson<List<ReportRule>>();
             // Without an object, rules are returned with their value masks left unfilled.
             if (obj != null)
             {
