@@ -67,7 +67,7 @@ namespace Zalmevan.ProductCore
                                             .AddNewtonsoftJson(options =>
                                             {
                                                 options.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
-                                                var contractResolver = new Configurations.Serializers.IgnoreNullAndMissingResolver();
+                                                var contractResolver = new Zalmevan.Configurations.Serializers.IgnoreNullAndMissingResolver();
                                                 options.SerializerSettings.ContractResolver = contractResolver;
                                             })
                                             .ConfigureApiBehaviorOptions(options =>
@@ -96,7 +96,7 @@ namespace Zalmevan.ProductCore
                                            })
                                            .AddNewtonsoftJson(options =>
                                            {
-                                               var contractResolver = new Configurations.Serializers.IgnoreNullAndMissingResolver();
+                                               var contractResolver = new Zalmevan.Configurations.Serializers.IgnoreNullAndMissingResolver();
                                                options.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
                                                options.SerializerSettings.ContractResolver = contractResolver;
                                            })

@@ -37,12 +37,12 @@ namespace Zalmevan.Common.Utils
             }
             catch (SocketException ex)
             {
-                Info($"{GetMethodInfo()} Port {portNumber} under use. ({ex.Message})");
+                Log.Info($"{Log.GetMethodInfo()} Port {portNumber} under use. ({ex.Message})");
                 return false;
             }
             catch (Exception e)
             {
-                Exception(e, "portNumber : " + portNumber);
+                Log.Exception(e, "portNumber : " + portNumber);
                 return false;
             }
         }
@@ -119,14 +119,14 @@ namespace Zalmevan.Common.Utils
                     }
                     catch (Exception ex)
                     {
-                        Error(ex.Message + $" - Unable to reach '{siteName}'. It will be retried.");
+                        Log.Error(ex.Message + $" - Unable to reach '{siteName}'. It will be retried.");
                         throw ex;
                     }
                 });
             }
             catch (Exception e)
             {
-                Exception(e, $"Unable to reach '{siteName}'");
+                Log.Exception(e, $"Unable to reach '{siteName}'");
                 return false;
             }
         }
@@ -146,7 +146,7 @@ namespace Zalmevan.Common.Utils
             }
             catch (Exception e)
             {
-                Exception(e);
+                Log.Exception(e);
                 return null;
             }
         }

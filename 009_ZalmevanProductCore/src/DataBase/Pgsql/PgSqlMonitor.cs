@@ -47,7 +47,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
             var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(10000));
             try
             {
-                Util.Info("Pgsql monitor is starting...");
+                Log.Info("Pgsql monitor is starting...");
 
                 using var checker = new SystemResourceChecker();
 
@@ -61,11 +61,11 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
                     {
                         if (!File.Exists(filePath))
                         {
-                            Util.Error("Pgsql is not running...");
+                            Log.Error("Pgsql is not running...");
                             // The marker file records that the start below is an automatic restart
                             // rather than a normal startup.
                             Plugin.Database.CreateInitFile("autoRestart.info", null, true);
-                            Util.Info("Restarting Pgsql Server");
+                            Log.Info("Restarting Pgsql Server");
                             PgsqlManager.Start(false, false);
                         }
 
@@ -90,14 +90,14 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
                 }
                 catch (OperationCanceledException)
                 {
-                    Util.Info("Pgsql monitor cancelled.");
+                    Log.Info("Pgsql monitor cancelled.");
                 }
                 catch (Exception e)
                 {
                     Log.Exception(e);
                 }
                 
-                Util.Info("Pgsql monitor has been terminated");
+                Log.Info("Pgsql monitor has been terminated");
             }
             finally
             {

@@ -57,7 +57,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 				Environment.Exit(0);
 			});
 
-			return Configurations.Entities.ApiResponse.Success();
+			return Zalmevan.Configurations.Entities.ApiResponse.Success();
 		}
 		
 		[HttpGet]
@@ -85,12 +85,12 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 
 				PgsqlUpdateManager.UpdateLastNotifyInfo(AppAuthenticator.GetLoggedInUserId());
 
-				return Configurations.Entities.ApiResponse.Success("Successfully notified to all super admins");
+				return Zalmevan.Configurations.Entities.ApiResponse.Success("Successfully notified to all super admins");
 			}
 			catch (Exception e)
 			{
 				Log.Exception(e, "Error occurred while notify super admins regarding dbupgrade");
-				return Configurations.Entities.ApiResponse.Error("Failed to  notify super admins");
+				return Zalmevan.Configurations.Entities.ApiResponse.Error("Failed to  notify super admins");
 			}
 		}
 		
@@ -111,7 +111,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 			
 			Restart();
 			
-			return Configurations.Entities.ApiResponse.Success();
+			return Zalmevan.Configurations.Entities.ApiResponse.Success();
 		}
 
 		[HttpPost]

@@ -55,7 +55,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 
         internal static void InitializeClassVariables()
         {
-            dbRoot = Configurations.ProductFolder.installedRoot + "\\pgsql";
+            dbRoot = Zalmevan.Configurations.ProductFolder.installedRoot + "\\pgsql";
             dbSettingsFile = Plugin.Database.configDirectory + "\\database.config";
             LoadSettings();
             ClearCachedPgVersion();
@@ -143,7 +143,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
             map["dbUserName"] = dbUserName;
             map["dbName"] = dbName;
             map["dbDataDirName"] = dbDataDirName;
-            if (!dbRoot.Equals(Configurations.ProductFolder.installedRoot + "\\pgsql"))
+            if (!dbRoot.Equals(Zalmevan.Configurations.ProductFolder.installedRoot + "\\pgsql"))
             {
                 map["dbRoot"] = dbRoot;
             }

@@ -73,7 +73,7 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                 var config = RetentionConfig.GetConfig(configId);
                 // The audit entry uses the delegation context's user, while runNow uses the
                 // authenticated user Id.
-                AccountAuditTracker.AddAccountAuditTrack(DelegationContext.GetCurrentContext().userId, Configurations.Enums.ModulesEnum.Settings, Configurations.Enums.SubModulesEnum.DBLibrary, !shouldEnable ? Configurations.Enums.ActionName.DISABLE : Configurations.Enums.ActionName.ENABLE, config.ConfigName, config.ConfigId, config);
+                AccountAuditTracker.AddAccountAuditTrack(DelegationContext.GetCurrentContext().userId, Zalmevan.Configurations.Enums.ModulesEnum.Settings, Zalmevan.Configurations.Enums.SubModulesEnum.DBLibrary, !shouldEnable ? Zalmevan.Configurations.Enums.ActionName.DISABLE : Zalmevan.Configurations.Enums.ActionName.ENABLE, config.ConfigName, config.ConfigId, config);
                 
                 // The next run time is only mentioned when enabling and when a schedule exists; it
                 // is shown in server local time.

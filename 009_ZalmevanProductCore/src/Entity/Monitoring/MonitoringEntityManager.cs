@@ -82,7 +82,7 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
         public static bool RegisterType(Type monitoringEntityType, Type entityType)
         {
             if (monitoringEntityType.IsClass && monitoringEntityType.IsAbstract == false && typeof(IMonitoringEntity).IsAssignableFrom(monitoringEntityType) &&
-                typeof(Configurations.Entities.IEntity).IsAssignableFrom(entityType))
+                typeof(Zalmevan.Configurations.Entities.IEntity).IsAssignableFrom(entityType))
             {
                 if (EntityByMonitoringEntity.ContainsKey(monitoringEntityType) == false)
                 {
@@ -365,7 +365,7 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
             // The entity name is exposed under IEntity.Name only when the monitored type reports a
             // name property. Dictionary.Add throws if that key was already mapped.
             if (entityPropertyName != null)
-                mappedProperties.Add(typeof(Configurations.Entities.IEntity).GetProperty("Name"), entityPropertyName);
+                mappedProperties.Add(typeof(Zalmevan.Configurations.Entities.IEntity).GetProperty("Name"), entityPropertyName);
 
             return mappedProperties;
         }

@@ -16,7 +16,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
             long userId = context.impersonation.isSet ? context.impersonation.accountId : context.userId;
             var response = UserScopeCache.GetDisplayList(userId);
             var filteredListBasedOnApp = new Dictionary<int,Dictionary<string,object>>();
-            if(appname == Configurations.ProductNameConstants.ProductNameActiveDirectory)
+            if(appname == Zalmevan.Configurations.ProductNameConstants.ProductNameActiveDirectory)
             {
                 filteredListBasedOnApp[50] = new();
                 filteredListBasedOnApp[50] = response[50];

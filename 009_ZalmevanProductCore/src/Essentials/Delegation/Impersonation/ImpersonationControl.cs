@@ -40,14 +40,14 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Impersonation
         public object Perform(string targetItem, string action, int id)
         {
             long userId = DelegationContext.GetCurrentContext().userId;
-            Configurations.Enums.ActionName actionName;
+            Zalmevan.Configurations.Enums.ActionName actionName;
             if (action.Equals("signin"))
             {
-                actionName = Configurations.Enums.ActionName.IMPERSONATION_SIGNIN;
+                actionName = Zalmevan.Configurations.Enums.ActionName.IMPERSONATION_SIGNIN;
             }
             else if (action.Equals("signout"))
             {
-                actionName = Configurations.Enums.ActionName.IMPERSONATION_SIGNOUT;
+                actionName = Zalmevan.Configurations.Enums.ActionName.IMPERSONATION_SIGNOUT;
             }
             else
             {
@@ -58,16 +58,16 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Impersonation
             if (targetItem.Equals("account"))
             {
                 Account account = AccountManager.GetTechnicianById(id);
-                AccountAuditTracker.AddAccountAuditTrack(userId, Configurations.Enums.ModulesEnum.Common,
-                    Configurations.Enums.SubModulesEnum.COMMON_IMPERSONATION_ACCOUNT, actionName,
+                AccountAuditTracker.AddAccountAuditTrack(userId, Zalmevan.Configurations.Enums.ModulesEnum.Common,
+                    Zalmevan.Configurations.Enums.SubModulesEnum.COMMON_IMPERSONATION_ACCOUNT, actionName,
                     account.loginName, account.id);
                 return true;
             }
             else if (targetItem.Equals("role"))
             {
                 var role = DelegationProfileManager.RoleCache[id];
-                AccountAuditTracker.AddAccountAuditTrack(userId, Configurations.Enums.ModulesEnum.Common,
-                    Configurations.Enums.SubModulesEnum.COMMON_IMPERSONATION_ROLE, actionName,
+                AccountAuditTracker.AddAccountAuditTrack(userId, Zalmevan.Configurations.Enums.ModulesEnum.Common,
+                    Zalmevan.Configurations.Enums.SubModulesEnum.COMMON_IMPERSONATION_ROLE, actionName,
                     role.name, role.profileId);
                 return true;
             }
