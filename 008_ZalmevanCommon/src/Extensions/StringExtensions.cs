@@ -448,7 +448,7 @@ namespace Zalmevan.Common.Extensions
         /// <param name="strBuilder">The string builder in which to search.</param>
         /// <param name="str">The string to seek.</param>
         /// <returns>The zero-based index of the occurrence of value if found; otherwise, -1.</returns>
-        public static int IndexOf(StringBuilder strBuilder, string str)
+        public static int IndexOf(this StringBuilder strBuilder, string str)
         {
             // An empty search string returns -1, unlike string.IndexOf, which returns 0.
             if (string.IsNullOrEmpty(str)) return -1;

@@ -393,7 +393,7 @@ public class EssentialsPluginStateController : PluginStateController
             IPUtil.Load(Plugin.Essentials.configDirectory + "/country.mmdb");
             
 
-            DelegationsCache.DelegationCacheByRoles.Initialize();
+            Delegation.DelegationsCache.DelegationCacheByRoles.Initialize();
             // The profiles are reloaded from the sheet when patching or in dev mode. Failures are
             // swallowed.
             ExceptionUtil.Try(() =>
@@ -514,7 +514,7 @@ public class EssentialsPluginStateController : PluginStateController
 
         if (ProductBase.IsInitialSetup() || AppConfig.IsDevMode || isPatch)
         {
-            DelegationDependentItems.BoardItemsWithDependentItems.AfterReportBoardInitialization();
+            Delegation.DelegationDependentItems.BoardItemsWithDependentItems.AfterReportBoardInitialization();
         }
         
         // The followups, notifications and templates share one sheet from the Office365 plugin
@@ -610,7 +610,7 @@ public class EssentialsPluginStateController : PluginStateController
 
         // The delegation cache is rebuilt here, after the rule and profile updates above. Default
         // roles are expanded before custom roles.
-        DelegationsCache.DelegationCacheByRoles.Initialize();
+        Delegation.DelegationsCache.DelegationCacheByRoles.Initialize();
         if (isPatch || ProductBase.IsInitialSetup()) ManagementProfileInfo.ExpandDefaultRoles();
         
         if (isPatch) ManagementProfileInfo.ExpandCustomRoles();

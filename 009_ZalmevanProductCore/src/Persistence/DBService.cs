@@ -1186,7 +1186,7 @@ namespace Zalmevan.ProductCore.Persistence
 
         static readonly MethodInfo FetchDatabaseItemsByProjectionMethodInfo = typeof(DBService).GetMethod(nameof(FetchDatabaseItemsByProjection), BindingFlags.Static | BindingFlags.Public);
         public static IEnumerable<object> FetchDatabaseItemsByProjectionForType(Type type, ICriterion criteria = null, ProjectionList projectionList = null, List<Order> orderby = null,
-            int pageSize = 1000, int top = 0) => (IEnumerable<object>)FetchDatabaseItemsByProjectionMethodInfo.InvokeGenericMethod(type, null, criteria, projectionList, orderby, pageSize, top);
+            int pageSize = 1000, int top = 0) => (IEnumerable<object>)GenericUtil.InvokeGenericMethod(FetchDatabaseItemsByProjectionMethodInfo, type, null, criteria, projectionList, orderby, pageSize, top);
 
         public static IEnumerable<object> FetchDatabaseItemsByProjection<T>(ICriterion criteria = null, ProjectionList projectionList = null, List<Order> orderby = null,
             int pageSize = 1000, int top = 0) where T : class
@@ -1317,7 +1317,7 @@ namespace Zalmevan.ProductCore.Persistence
         #region JOIN based fetch
         public static IEnumerable<(object baseTableModel, Dictionary<Type, object> joinedTableModels)> FetchDBItemsOnlyForPropertiesForType(Type type, List<string> propertyNames, Dictionary<Type, (Dictionary<string, string>, List<ReportRule>)> joins = null, ICriterion criterion = null,
             List<Order>? orders = null, int pageSize = 1000) =>
-            FetchDBItemsOnlyForPropertiesMethodInfo.InvokeGenericMethod(type, null, propertyNames, joins, criterion, orders, pageSize);
+            (IEnumerable<(object baseTableModel, Dictionary<Type, object> joinedTableModels)>)GenericUtil.InvokeGenericMethod(FetchDBItemsOnlyForPropertiesMethodInfo, type, null, propertyNames, joins, criterion, orders, pageSize);
 
         public static readonly MethodInfo FetchDBItemsOnlyForPropertiesMethodInfo = typeof(DBService).GetMethod(nameof(FetchDBItemsOnlyForProperties), BindingFlags.Static | BindingFlags.Public);
 

@@ -1,4 +1,5 @@
 using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 
 namespace Zalmevan.ProductCore.DataBase.AzureSql

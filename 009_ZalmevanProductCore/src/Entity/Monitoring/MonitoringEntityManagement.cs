@@ -24,6 +24,7 @@ using System.Reflection;
 using static Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileDetail;
 using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 namespace Zalmevan.ProductCore.Entity.Monitoring;
+using SyncQueue = Zalmevan.ProductCore.Entity.Sync.SyncQueue;
 public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> where M : class, IMonitoringEntity, new()
 {
     #region Properties and Variables

@@ -19,6 +19,7 @@ using NHibernate.Transform;
 
 namespace Zalmevan.ProductCore.Entity.Tracking
 {
+    using SyncQueue = Zalmevan.ProductCore.Entity.Sync.SyncQueue;
     /// <summary>
     /// Abstract Job to schedule synchronization job for specific Monitored Entity type.
     /// Synchronizes collected data of monitored entity.

@@ -38,6 +38,7 @@ using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.Conf
 #endregion
 
 namespace Zalmevan.ProductCore.Entity.Tracking;
+using SyncQueue = Zalmevan.ProductCore.Entity.Sync.SyncQueue;
 
 [ApiController]
 [SkipResponseTransform]

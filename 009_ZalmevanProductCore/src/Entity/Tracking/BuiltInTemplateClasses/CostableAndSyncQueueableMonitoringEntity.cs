@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 
 namespace Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
+using SyncQueue = Zalmevan.ProductCore.Entity.Sync.SyncQueue;
 
 /// <summary>
 /// Adds sync queue state to a costable monitoring entity and routes enable and disable events to
