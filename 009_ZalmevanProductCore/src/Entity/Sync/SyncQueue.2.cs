@@ -1,3 +1,4 @@
+using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
@@ -202,7 +203,7 @@ namespace Zalmevan.ProductCore.Entity.Sync
                                     .SetMaxResults(1);
                 // Limits the query to the current partition before the optional extra criterion is
                 // added.
-                crit.UpdatePartitionIdInCriteria<T>();
+                PartitionRecordManager.UpdatePartitionIdInCriteria<T>(crit);
                 if (criterion != null)
                     crit.Add(criterion);
 

@@ -1,3 +1,4 @@
+using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -205,7 +205,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                     if (viewToRealColumnNames.ContainsKey(sourceColumnNameInSnake) && viewToRealColumnNames[sourceColumnNameInSnake][0].Equals(sourceTableName))
                     {
                         sourceColumnName = viewToRealColumnNames[sourceColumnNameInSnake][1];
-                        string? targetColumnName1 = sourceColumnName.getFieldNameFromColumnName(targetClassType);
+                        string? targetColumnName1 = CommonUtils.getFieldNameFromColumnName(sourceColumnName, targetClassType);
                         if (targetColumnName1 == null) return null;
                         return new AlterntiveColumnOutput() { baseClassType = sourceClassType, targetColumnName = targetColumnName1, alternativeAggregationType = alternativeColumnInput.getAggregationType() };
                     }
@@ -218,7 +218,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                         if (MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[targetTableName].ContainsKey(sourceColumnNameInSnakeAliasName))
                         {
                             sourceColumnName = MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[targetTableName][sourceColumnNameInSnakeAliasName];
-                            string? targetColumnName = sourceColumnName.getFieldNameFromColumnName(targetClassType);
+                            string? targetColumnName = CommonUtils.getFieldNameFromColumnName(sourceColumnName, targetClassType);
                             if (targetColumnName == null) return null;
                             return new AlterntiveColumnOutput() { baseClassType = sourceClassType, targetColumnName = targetColumnName, alternativeAggregationType = alternativeColumnInput.getAggregationType() };
                         }
@@ -257,9 +257,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                                     restrictedGroupsIds = pair.Value.Where(x => eligibleGroupsIds[tempAggregationColumnKey].Contains(x)).ToList();
                                     alterntiveColumn = new AlterntiveColumnOutput() { alternativeAggregationType = alternativeAggregationType, baseClassType = aggregationClassType, sourceAggregationType = alternativeColumnInput.getAggregationType(), sourceColumnName = alternativeColumnInput.getColumnName(), targetColumnName = targetColumn.attributeName };
                                 }
-                                else if (viewToRealColumnNames.ContainsKey(sourceColumnName) && viewToRealColumnNames[sourceColumnName][0].Equals(aggregationTableName) && viewToRealColumnNames[sourceColumnName][1].getFieldNameFromColumnName(targetClassType) != null && checkAggregation(tableColumnName, alternativeColumnInput.getAggregationType(), out alternativeAggregationType))
+                                else if (viewToRealColumnNames.ContainsKey(sourceColumnName) && viewToRealColumnNames[sourceColumnName][0].Equals(aggregationTableName) && CommonUtils.getFieldNameFromColumnName(viewToRealColumnNames[sourceColumnName][1], targetClassType) != null && checkAggregation(tableColumnName, alternativeColumnInput.getAggregationType(), out alternativeAggregationType))
                                 {
-                                    sourceColumnName = viewToRealColumnNames[sourceColumnName][1].getFieldNameFromColumnName(targetClassType);
+                                    sourceColumnName = CommonUtils.getFieldNameFromColumnName(viewToRealColumnNames[sourceColumnName][1], targetClassType);
                                     if (eligibleGroupsIds.NotContainsKey(tempAggregationColumnKey)) eligibleGroupsIds[tempAggregationColumnKey] = pair.Value;
                                     restrictedGroupsIds = pair.Value.Where(x => eligibleGroupsIds[tempAggregationColumnKey].Contains(x)).ToList();
                                     alterntiveColumn = new AlterntiveColumnOutput() { alternativeAggregationType = alternativeAggregationType, baseClassType = aggregationClassType, sourceAggregationType = alternativeColumnInput.getAggregationType(), sourceColumnName = alternativeColumnInput.getColumnName(), targetColumnName = sourceColumnName };
@@ -267,9 +267,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                                 else if (MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName.ContainsKey(viewTableName))
                                 {
                                     string columnNameWithTableName1 = aggregationClassName + sourceColumnName;
-                                    if (MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[viewTableName].ContainsKey(columnNameWithTableName1) && MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[viewTableName][columnNameWithTableName1].getFieldNameFromColumnName(targetClassType) != null && checkAggregation(tableColumnName, alternativeColumnInput.getAggregationType(), out alternativeAggregationType))
+                                    if (MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[viewTableName].ContainsKey(columnNameWithTableName1) && CommonUtils.getFieldNameFromColumnName(MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[viewTableName][columnNameWithTableName1], targetClassType) != null && checkAggregation(tableColumnName, alternativeColumnInput.getAggregationType(), out alternativeAggregationType))
                                     {
-                                        sourceColumnName = MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[viewTableName][columnNameWithTableName1].getFieldNameFromColumnName(targetClassType);
+                                        sourceColumnName = CommonUtils.getFieldNameFromColumnName(MetadataCollector.viewRealColumnNamesWithTheirAliasColumnName[viewTableName][columnNameWithTableName1], targetClassType);
                                         if (eligibleGroupsIds.NotContainsKey(tempAggregationColumnKey)) eligibleGroupsIds[tempAggregationColumnKey] = pair.Value;
                                         restrictedGroupsIds = pair.Value.Where(x => eligibleGroupsIds[tempAggregationColumnKey].Contains(x)).ToList();
                                         alterntiveColumn = new AlterntiveColumnOutput() { alternativeAggregationType = alternativeAggregationType, baseClassType = aggregationClassType, sourceAggregationType = alternativeColumnInput.getAggregationType(), sourceColumnName = alternativeColumnInput.getColumnName(), targetColumnName = sourceColumnName };

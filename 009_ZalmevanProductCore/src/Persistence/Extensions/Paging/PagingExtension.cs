@@ -77,8 +77,8 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
 
                     // Partition and delegation restrictions go in before cloning so that the count
                     // query and the page query filter identically.
-                    criteria.UpdatePartitionIdInCriteria<T>();
-                    criteria.UpdateDelegationRules();
+                    PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteria);
+                    DelegationRuleManager.UpdateDelegationRules(criteria);
                     criteria = ICriteriaTransFormer.getTranformedCriteria(criteria, true);
 
                     PagedList<T> pagedList;
@@ -180,8 +180,8 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
             {
                 using (FeatureContext.Create(FeatureType.Report, reportId))
                 {
-                    criteria.UpdatePartitionIdInCriteria<T>();
-                    criteria.UpdateDelegationRules();
+                    PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteria);
+                    DelegationRuleManager.UpdateDelegationRules(criteria);
 
                     ICriteria countCriteria = (ICriteria)((ICloneable)criteria).Clone();
                     // Page 0 leaves the first result unset, and pageSize -1 leaves the row limit
@@ -233,7 +233,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                 if (pageIndex < 0)
                     pageIndex = 0;
 
-                criteria.UpdatePartitionIdInCriteria<T>();
+                PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteria);
                 // This cast assumes the criteria is a CriteriaImpl with a root entity type
                 // available.
                 var criteriaImpl = criteria as CriteriaImpl;
@@ -249,7 +249,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                         Projections.Property(propertyName)
                     )
                 );
-                criteria.UpdateDelegationRules();
+                DelegationRuleManager.UpdateDelegationRules(criteria);
 
                 // For strings, the lower-cased value is also grouped on, because ORDER BY lower(x)
                 // together with GROUP BY x needs that expression in the grouping. Each row then
@@ -359,8 +359,8 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                     if (pageIndex < 0)
                         pageIndex = 0;
 
-                    criteria.UpdatePartitionIdInCriteria<T>();
-                    criteria.UpdateDelegationRules();
+                    PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteria);
+                    DelegationRuleManager.UpdateDelegationRules(criteria);
                     // This clone is taken before any paging is applied, so the background count
                     // covers all rows.
                     saveCriteriaForCount = (ICriteria)((ICloneable)criteria).Clone();
