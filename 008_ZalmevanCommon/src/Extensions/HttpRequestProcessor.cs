@@ -50,7 +50,7 @@ namespace Zalmevan.Common.Extensions
             {
                 // Any failure, including a null request, is logged and turned into default(T), so
                 // callers never see the exception.
-                Log.Exception(ex, handle: true);
+                Log.Exception(ex);
                 return default(T);
 
             }

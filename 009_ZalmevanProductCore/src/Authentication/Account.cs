@@ -421,7 +421,7 @@ namespace Zalmevan.ProductCore.Authentication
                         foreach (ReportsFilter rFilter in filters)
                         {
                             DelegationProfileManager.ManageFilterRelation(rFilter.filterId, true, true);
-                            DynamicPersistentModelUsageTracker.updateUsageInfo("filterId:" + rFilter.filterId.ToString(), rFilter.persistentModel);
+                            DynamicPersistentModelUsageTracker.updateUsageInfo("filterId:" + rFilter.filterId.ToString(), new List<string> { rFilter.persistentModel });
                         }
                     }
                     // Each removed schedule reports its old report details against an empty new
@@ -650,7 +650,7 @@ namespace Zalmevan.ProductCore.Authentication
             {
                 account.ManagerId = managerDetail.DroidId.ToString();
                 account.UpdatedDate = DateTime.UtcNow;
-                DBService.InsertOrUpdate(account);
+                DBService.InsertOrUpdate(account, true);
             }
         }
 
@@ -734,9 +734,9 @@ namespace Zalmevan.ProductCore.Authentication
                                 new ReportRule
                                 {
                                     id = 835000 + 1,
-                                    condition = (int)ReportFieldCondition.Equals,
+                                    condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                                     value = new List<Guid>(){
-                                        DBService.FetchDatabaseFirstItem<ProductUser>().DroidId
+                                        DBService.FetchDatabaseFirstItem<ProductUser>(null).DroidId
                                     }.ToJsonString()
                                 }
                             }.ToJsonString();
@@ -751,7 +751,7 @@ namespace Zalmevan.ProductCore.Authentication
                                 new ReportRule
                                 {
                                     id = 835000 + 1,
-                                    condition = (int)ReportFieldCondition.Equals,
+                                    condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                                     value = allAccounts.Where(x => x.id == 1).Select(x => x.objectId).ToList().ToJsonString()
                                 }
                             }.ToJsonString();
@@ -762,7 +762,7 @@ namespace Zalmevan.ProductCore.Authentication
                     ReportRule customReportRule = new ReportRule
                     {
                         id = 835000 + 1,
-                        condition = (int)ReportFieldCondition.Equals,
+                        condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                         value = allAccounts.Where(x => x.id != 1).Select(x => x.objectId).ToList().ToJsonString()
                     };
                     ManagementProfileDetail CustomerTrackingRule = new ManagementProfileDetail
@@ -787,7 +787,7 @@ namespace Zalmevan.ProductCore.Authentication
             {
                 monitoringEntityConfigId = entityConfig.Id
             };
-            entityTrackingProfileInfo.PrepareNew(Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType.EntityTrackingProfile, false);
+            entityTrackingProfileInfo.PrepareNew<EntityTrackingProfileInfo>(Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType.EntityTrackingProfile, false);
             // Every existing account is marked as tracked. The tracking and update dates are
             // back-dated to the account's addedOn, so tracking appears to start when the account
             // was added.
