@@ -49,7 +49,7 @@ namespace Zalmevan.Common.Utils
         /// number, Guids from text, simple values through Convert.ChangeType and anything else
         /// through JSON.
         /// </summary>
-        public static object ConvertToType(object value, Type type)
+        public static object ConvertToType(this object value, Type type)
         {
             if (type == null) return value;
             Type targetType = Nullable.GetUnderlyingType(type) ?? type;

@@ -236,7 +236,7 @@ namespace Zalmevan.ProductCore.Persistence
                     var query = session.CreateSQLQuery(sql);
                     if (setInfiniteTimeout)
                     {
-                        query = query.SetTimeout(0);
+                        query.SetTimeout(0);
                     }
                     var result = query.ExecuteUpdate();
                 }
@@ -253,7 +253,7 @@ namespace Zalmevan.ProductCore.Persistence
 
                     if (setInfiniteTimeout)
                     {
-                        query = query.SetTimeout(0);
+                        query.SetTimeout(0);
                     }
                     
                     var result = query.ExecuteUpdate();

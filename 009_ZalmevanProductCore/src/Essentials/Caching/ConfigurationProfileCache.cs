@@ -265,7 +265,7 @@ public class ConfigurationProfileCache
                     {"groupId", groupId},
                 };
                 reportConfig.persistentModel = "";
-                ReportConfigCache.Put(reportConfig, createNew:false);
+                ReportConfigCache.Put(reportConfig);
             }
         }
         catch (Exception e)
@@ -316,9 +316,7 @@ public class ConfigurationProfileCache
             
                 var viewInfo = new DynamicTableInfo(profileBaseInfo.classType, constraints
                 , persistentModel
-                , true
-                , ignoreInactives: true
-                , preferTransformer: true);
+                , true);
                 
                 // If the model type exists and the view is unchanged, only the caches are
                 // re-persisted. Otherwise the type and view are recreated, and the caches are
@@ -339,7 +337,7 @@ public class ConfigurationProfileCache
                         {
                             primaryParent = profileBaseInfo.classType, constraints = constraints,
                             persistentModel = viewInfo.viewInfo.persistentModelName
-                        }, qprimaryParentTable: null, forced:false,persistentModelCategory: DynamicPersistentModelCategory.MergedView, true);
+                        }, null, false, DynamicPersistentModelCategory.MergedView, true);
                 }
 
            
@@ -415,7 +413,7 @@ public class ConfigurationProfileCache
             GlobalAttributeReference.Add(typeof(ConfigurationProfileDelegation), attr_profiletype.globalIdentifier.First(), profileTypeDel.attributeId);
         }
 
-        DelegationManager.RegisterDelegationControl(delegation);
+        DelegationManager.RegisterDelegationControl(delegation, Zalmevan.Configurations.Enums.ModulesEnum.ProductCore);
         foreach (string key in rowAffected)
         {
             DelegationMapping.Add(delegation.dataSource, key);

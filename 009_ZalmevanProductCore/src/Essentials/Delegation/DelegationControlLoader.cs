@@ -12,7 +12,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void Load(string configFile, ModulesEnum module)
         {
-            ExcelLoader.LoadExcelSheet1(configFile, "DelegationControls", delegationConfig => {
+            ExcelLoader.LoadExcelSheet1<DelegationControl>(configFile, "DelegationControls", delegationConfig => {
                 // Each row is registered with microservice mapping on; a null result (rejected
                 // row) is discarded and loading continues.
                 DelegationControl config = DelegationManager.RegisterDelegationControl(delegationConfig,module, true);
@@ -21,7 +21,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
 
             });
 
-            ExcelLoader.LoadExcelSheet1(configFile, "DependentKeys", dependentKeyConfig => {
+            ExcelLoader.LoadExcelSheet1<DependentKeys>(configFile, "DependentKeys", dependentKeyConfig => {
 
                 DelegationManager.RegisterDependentKeys(dependentKeyConfig.delegationKey, dependentKeyConfig.dependentKeys);
 

@@ -95,12 +95,12 @@ namespace Zalmevan.ProductCore.Persistence.Utils
                 // the same mapped columns.
                 if (subquery.GetRootEntityTypeIfAvailable().Equals(criterionInput.criteriaTransformer.abstractSourceMapper.getSourceType()))
                 {
-                    subquery = (NHibernate.Impl.CriteriaImpl)Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer.getTranformedCriteria(subquery, enableCache: true);
+                    subquery = (NHibernate.Impl.CriteriaImpl)Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer.getTranformedCriteria(subquery);
                 }
 
                 // Built before the subquery is reassigned above? No: after it, so the wrapper uses
                 // the transformed subquery.
-                var criteria = new ConvertedDetachedCriteria(subquery);
+                var criteria = new Zalmevan.ProductCore.Persistence.Extensions.Paging.ConvertedDetachedCriteria(subquery);
                 foreach (var prop in propertyNames)
                 {
                     AlternativeColumnInput alterntiveInput = new AlternativeColumnInput(prop.ToString(), AggregationType.Filter, false, true, "");
@@ -161,14 +161,14 @@ namespace Zalmevan.ProductCore.Persistence.Utils
                 Type rootEntityType = subquery.GetRootEntityTypeIfAvailable();
                 // This wrapper is built from the subquery before it may be replaced below, so the
                 // new expression uses the original, untransformed subquery.
-                var criteria = new ConvertedDetachedCriteria(subquery);
+                var criteria = new Zalmevan.ProductCore.Persistence.Extensions.Paging.ConvertedDetachedCriteria(subquery);
                 var value = ((CaseInsensitiveIn)criterion).GetType().GetField("_propertyName;", publicBindingFlags).GetValue(criterion);
                 AlternativeColumnInput alterntiveInput = new AlternativeColumnInput(value.ToString(), AggregationType.Filter, false, true, "");
                 var validPropertyName = criterionInput.criteriaTransformer.abstractSourceMapper.getALternativeColumn(alterntiveInput);
 
                 if (subquery.GetRootEntityTypeIfAvailable().Equals(criterionInput.criteriaTransformer.abstractSourceMapper.getSourceType()))
                 {
-                    subquery = (NHibernate.Impl.CriteriaImpl)Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer.getTranformedCriteria(subquery, enableCache: true);
+                    subquery = (NHibernate.Impl.CriteriaImpl)Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer.getTranformedCriteria(subquery);
                 }
 
                 if (validPropertyName != null)

@@ -198,7 +198,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
             {
                 if (globalAttributeConfig == null || globalAttributeConfig.Count == 0)
                 {
-                    IList<GlobalAttributes> resultList = DBService.FetchDatabaseItems<GlobalAttributes>(null);
+                    IList<GlobalAttributes> resultList = DBService.FetchDatabaseItems<GlobalAttributes>(null).ToList();
                     foreach (GlobalAttributes attributeConfig in resultList)
                     {
                         if (globalAttributeConfig != null && globalAttributeConfig.NotContainsKey(attributeConfig.sourceGlobalIdentifer))
@@ -957,7 +957,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
 
             using (var session = DBService.GetSession(false))
             {
-                ICriteria attributesCriteria = session.CreateCriteria<Attributes>();
+                NHibernate.ICriteria attributesCriteria = session.CreateCriteria<Attributes>();
                 attributesCriteria.Add(Restrictions.Eq("persistentModel", persistentName));
                 var fetchedAttributes = attributesCriteria.List<Attributes>();
                 foreach (var attributesInfo in fetchedAttributes)
@@ -1258,7 +1258,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 {
                     DBService.DeleteDatabaseItems<Attributes>(Restrictions.Eq("persistentModel", _objectTypeName));
                     DBService.DeleteDatabaseItems<AIEnumConfig>(Restrictions.Eq("persistentModel", _objectTypeName));
-                    ExcelLoader.LoadExcelSheet1<Attributes>(path, sheetName, null, prepareAttributesCacheProps<Attributes>, excelUtil: excelUtil, dropDownChecker: true);
+                    ExcelLoader.LoadExcelSheet1<Attributes>(path, sheetName, null, prepareAttributesCacheProps<Attributes>, excelUtil: excelUtil);
                     Persist();
 
                 }

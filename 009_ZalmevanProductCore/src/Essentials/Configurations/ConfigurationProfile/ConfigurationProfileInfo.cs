@@ -491,7 +491,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
 
                     if (cloneObj != null)
                     {
-                        ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack((ConfigurationProfileType)cloneObj.profileType, ActionName.Cloned, cloneObj.name, cloneObj.profileId, remarks: $"Cloned - {cloneObj.name}");
+                        ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack((ConfigurationProfileType)cloneObj.profileType, ActionName.Cloned, cloneObj.name, cloneObj.profileId, taskDescription: $"Cloned - {cloneObj.name}");
 
                         cloneObj = cloneObj.UpdateSourceDependency(cloneObj);
                     }
@@ -541,7 +541,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
                         cloneObj.name += $" ({maxNameSuffix})";
                     }
 
-                    ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack((ConfigurationProfileType)cloneObj.profileType, ActionName.Cloned, cloneObj.name, cloneObj.profileId, remarks: $"Cloned from {previousObjectName}");
+                    ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack((ConfigurationProfileType)cloneObj.profileType, ActionName.Cloned, cloneObj.name, cloneObj.profileId, taskDescription: $"Cloned from {previousObjectName}");
 
                     DBService.Insert(cloneObj);
 
@@ -683,7 +683,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
         {
             foreach (var userId in userIds)
             {
-                var conjunction = Restrictions.And(Restrictions.Eq("userProfileId", userId), Restrictions.Eq("ruleType", (int)DelegationRuleType.UserBased));
+                var conjunction = Restrictions.And(Restrictions.Eq("userProfileId", userId), Restrictions.Eq("ruleType", (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.RuleType.InternalRole));
                 var userBasedRule = DBService.FetchDatabaseItems<UserDelegationSettings>(conjunction, null, 1000).FirstOrDefault();
 
                 if (userBasedRule != null)
@@ -1018,7 +1018,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
                 {
                     history_names.Add(item.draftName);
                 }
-                ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(sourceObject, sourceObject.version == 1 ? ActionName.New : ActionName.Edited, historyData: history_names);
+                ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(sourceObject, sourceObject.version == 1 ? ActionName.New : ActionName.Edited, draftNames: history_names);
             }
             catch (Exception e)
             {
@@ -1194,7 +1194,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
 
             if (persistantModelInfo.mainReport != 0)
                 scheduledReportInfo.reportsDetailsObject[persistantModelInfo.mainReport].unSavedFilterRules.Add
-                    (ReportRule.CreateWithType(persistantModelInfo.PersistentTypeAsType, nameof(ConfigurationProfileInfo.createdBy), ComparisonOperator.Equals, scheduledReportInfo.addedBy));
+                    (ReportRule.CreateWithType(persistantModelInfo.PersistentTypeAsType, nameof(ConfigurationProfileInfo.createdBy), ComparisonOperator.Equal, scheduledReportInfo.addedBy));
         }
 
         public static bool IsUserSpecificReport(int reportId) => ReportConfigCache.Get(reportId).createFromConfigurationProfileType == ConfigurationProfileType.WorkflowProfile;

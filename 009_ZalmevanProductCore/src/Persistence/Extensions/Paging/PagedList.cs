@@ -274,15 +274,15 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
 	                                }
 	                                else if (propRawValue.GetType() == typeof(BitArray128))
                                     {
-                                        rawCompactItem.Add(attribute.Value.attributeId, (propRawValue as BitArray128)?.ToBitString().BitStringToInt64String());
+                                        rawCompactItem.Add(attribute.Value.attributeId, (propRawValue as BitArray128)?.bitArray.ToBitString().BitStringToInt64String());
                                     }
                                     else if (propRawValue.GetType() == typeof(BitArray256))
                                     {
-                                        rawCompactItem.Add(attribute.Value.attributeId, (propRawValue as BitArray256)?.ToBitString().BitStringToInt64String());
+                                        rawCompactItem.Add(attribute.Value.attributeId, (propRawValue as BitArray256)?.bitArray.ToBitString().BitStringToInt64String());
                                     }
                                     else if (propRawValue.GetType() == typeof(BitArray512))
                                     {
-                                        rawCompactItem.Add(attribute.Value.attributeId, (propRawValue as BitArray512)?.ToBitString().BitStringToInt64String());
+                                        rawCompactItem.Add(attribute.Value.attributeId, (propRawValue as BitArray512)?.bitArray.ToBitString().BitStringToInt64String());
                                     }
                                     else if (propRawValue.GetType().IsGenericType && (propRawValue.GetType().GetGenericTypeDefinition() == typeof(BitArrayEnum<>) || propRawValue.GetType().GetGenericTypeDefinition() == typeof(BitArrayDynamic<>)))
                                     {
