@@ -183,6 +183,9 @@ namespace Zalmevan.Configurations.Enums
         WORKFLOW_AUTOMATION = 31,
         WORKFLOW_EXECUTIONS = 32,
         alerts = 33,
+        COMMON_IMPERSONATION_ACCOUNT = 34,
+        COMMON_IMPERSONATION_ROLE = 35,
+        DBLibrary = 36,
     }
 
     public enum WorkloadType
@@ -295,6 +298,8 @@ namespace Zalmevan.Configurations.Enums
         UpdatedAlertStatus = 10045,
         View = 10046,
         Viewed = 10047,
+        IMPERSONATION_SIGNIN = 10048,
+        IMPERSONATION_SIGNOUT = 10049,
     }
 
     public enum FeatureType

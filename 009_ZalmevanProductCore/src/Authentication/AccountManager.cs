@@ -52,7 +52,7 @@ namespace Zalmevan.ProductCore.Authentication
                 // The using scope ends with the method's remaining code. Because this is an
                 // iterator, that only happens once enumeration finishes or the enumerator is
                 // disposed.
-                using var userContext = DelegationContext.User(scopeEntityCheck: false);
+                using var userContext = DelegationContext.User(applyDynamicScope: false);
                 accounts = DBService.FetchDatabaseItems<Account>();
             }
             // Iterator method: nothing above runs until the result is enumerated, so the

@@ -198,7 +198,7 @@ namespace Zalmevan.ProductCore.Entity.Sync
             using (ISession session = DBService.GetSession(false))
             {
                 ICriteria crit = session.CreateCriteria(eType)
-                                    .Add(Restrictions.Eq(nameof(ISyncQueueEntity.SyncStatus), (int)SyncStatus.INQUEUE_DIRTY))
+                                    .Add(Restrictions.Eq(nameof(ISyncQueueEntity.SyncStatus), (int)SyncStatus.InQueue))
                                     .SetProjection(Projections.ProjectionList().Add(Projections.Property(nameof(ISyncQueueEntity.SyncId))))
                                     .SetMaxResults(1);
                 // Limits the query to the current partition before the optional extra criterion is

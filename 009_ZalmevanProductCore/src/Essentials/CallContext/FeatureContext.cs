@@ -94,7 +94,7 @@ namespace Zalmevan.ProductCore.Essentials.CallContext
             // one.
             return new FeatureContext(MicroserviceContext.GetCurrentContext().GetCurrentProductId(), featureType, itemId);
         }
-        public static FeatureContext CanSkipFeatureValidation(bool canSkipFeatureValidation)
+        public static FeatureContext CanSkipFeatureValidation(bool canSkipFeatureValidation = true)
         {
             return new FeatureContext(canSkipFeatureValidation);
         }

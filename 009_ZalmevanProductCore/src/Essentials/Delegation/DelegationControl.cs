@@ -69,7 +69,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation {
                 foreach (var filterRule in _filterRule) {
                     // Each rule is rebuilt against the child type so property references resolve
                     // on the subclass.
-                    child._filterRule.Add(ReportRule.CreateWithType(type, filterRule.propertyName, filterRule.condition, filterRule.value));
+                    child._filterRule.Add(ReportRule.CreateWithType(type, filterRule.propertyName, (Zalmevan.Common.Constants.ComparisonOperator)filterRule.condition, filterRule.value));
                 }
                 child.filterRule = child._filterRule.ToJsonString();
 

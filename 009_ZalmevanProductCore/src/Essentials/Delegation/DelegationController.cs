@@ -246,16 +246,16 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                             {
                                 new GroupedOptions()
                                 {
-                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Default.key,
-                                        RoleDropdownTabOptions.Default.header_sub_text),
+                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Default.Id,
+                                        RoleDropdownTabOptions.Default.Label),
                                     options = ObjectUtil
                                         .ConvertToType<List<Dictionary<string, object>>>(
                                             defaultManagerRoleDict[service.ServiceId])
                                 },
                                 new GroupedOptions()
                                 {
-                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Custom.key,
-                                        RoleDropdownTabOptions.Custom.header_sub_text),
+                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Custom.Id,
+                                        RoleDropdownTabOptions.Custom.Label),
                                     options = ObjectUtil.ConvertToType<List<Dictionary<string, object>>>(
                                         customDefaultManagerRoleDict[service.ServiceId])
                                 }
@@ -264,20 +264,20 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                             {
                                 new GroupedOptions()
                                 {
-                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Reader.key,
-                                        RoleDropdownTabOptions.Reader.header_sub_text),
+                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Reader.Id,
+                                        RoleDropdownTabOptions.Reader.Label),
                                     options = permissionsDict[service.ServiceId]
                                 },
                                 new GroupedOptions()
                                 {
-                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Manager.key,
-                                        RoleDropdownTabOptions.Manager.header_sub_text),
+                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Manager.Id,
+                                        RoleDropdownTabOptions.Manager.Label),
                                     options = defaultManagerDict[service.ServiceId]
                                 },
                                 new GroupedOptions()
                                 {
-                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Custom.key,
-                                        RoleDropdownTabOptions.Custom.header_sub_text),
+                                    tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Custom.Id,
+                                        RoleDropdownTabOptions.Custom.Label),
                                     options = customRoleDict[service.ServiceId]
                                 },
                             }

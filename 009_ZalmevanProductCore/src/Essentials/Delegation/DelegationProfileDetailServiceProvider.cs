@@ -172,9 +172,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                         DelegationContext.GetCurrentContext().impersonation.roleId != 0)
                     {
                         ruleList.Add(ReportRule.Create<ConfigurationProfileDelegation>("id",
-                            ComparisonOperator.Equals, DelegationContext.GetCurrentContext().impersonation.roleId));
+                            ComparisonOperator.Equal, DelegationContext.GetCurrentContext().impersonation.roleId));
                         ruleList.Add(ReportRule.Create<ConfigurationProfileDelegation>("isUser",
-                            ComparisonOperator.Equals, false));
+                            ComparisonOperator.Equal, false));
                     }
                     else
                     {
@@ -182,9 +182,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                             ? DelegationContext.GetCurrentContext().impersonation.accountId
                             : DelegationContext.GetCurrentContext().userId;
                         ruleList.Add(ReportRule.Create<ConfigurationProfileDelegation>("id",
-                            ComparisonOperator.Equals, userIdForFilter));
+                            ComparisonOperator.Equal, userIdForFilter));
                         ruleList.Add(ReportRule.Create<ConfigurationProfileDelegation>("isUser",
-                            ComparisonOperator.Equals, true));
+                            ComparisonOperator.Equal, true));
                     }
                     // profileId is the negated delegation id, so it is negative throughout this
                     // range. For example, delegation 1005 gives profileId -1005.

@@ -231,7 +231,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
 
                     // setDelegationIdToZero makes the listing run for the user without a narrower
                     // delegation id applying.
-                    using (profileId == 0 ? DelegationContext.App : DelegationContext.User(profileId, setDelegationIdToZero: true))
+                    using (profileId == 0 ? DelegationContext.App : DelegationContext.User(profileId))
                     {
                         var retObj = DynamicScopeManager.List();
                         foreach (int scopeType in retObj.Keys)

@@ -18,6 +18,14 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
 {
     public class ManagementProfileInfo : ConfigurationProfileInfo, IRoleExpand
     {
+        /// <summary>
+        /// Profile type of the roles (a profile type of 0 defaults to it): the management profile.
+        /// </summary>
+        public enum ManagementProfileType
+        {
+            ModuleDomainProfile = ConfigurationProfileType.ManagementProfile
+        }
+
         public virtual List<ManagementProfileDetail>? managementProfiles { get; set; }
 
         public virtual ModuleType moduleType { get; set; }
@@ -127,7 +135,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
         {
             try
             {
-                var profileIds = DBService.FetchDatabaseItems<ManagementProfileInfo>(null).Where(x => x.profileType == ConfigurationProfileType.ManagementProfile &&
+                var profileIds = DBService.FetchDatabaseItems<ManagementProfileInfo>(null).Where(x => x.profileType == (int)ConfigurationProfileType.ManagementProfile &&
                                                                                                 x.isDefault == isDefaultRoles && !x.isDeprecated)
                     .Select(x => x.profileId).ToHashSet();
                 DBService.DeleteDatabaseItems<BoardItemsByRoles>(Restrictions.And(Restrictions.Eq("profileType", ConfigurationProfileType.ManagementProfile),
@@ -149,7 +157,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
 
         public virtual void UpdateRoleType()
         {
-            if (profileType == ConfigurationProfileType.ManagementProfile && !moduleType.HasFlag(ModuleType.Resources))
+            if (profileType == (int)ConfigurationProfileType.ManagementProfile && !moduleType.HasFlag(ModuleType.Resources))
             {
                 if (BoardItemsByRoles.DoesRoleHasAccessToManagementActions(this))
                     moduleType |= ModuleType.Manager;
