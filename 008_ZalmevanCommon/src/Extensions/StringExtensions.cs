@@ -84,6 +84,14 @@ namespace Zalmevan.Common.Extensions
             return source is not null && list.Any(source.StartsWith);
         }
 
+        /// <summary>
+        /// Returns true if the source string contains any of the supplied list entries
+        /// </summary>
+        public static bool ContainsAnyOf(this string source, params string[] list)
+        {
+            return source is not null && list.Any(source.Contains);
+        }
+
         /// <param name="printMissedMember">wether to print missing members in json response</param>
         public static T? DeserializeFromJson<T>(this string? str, bool printMissedMember = true, bool throwExceptionOnError = false)
         {

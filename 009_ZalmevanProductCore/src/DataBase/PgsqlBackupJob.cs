@@ -1,3 +1,4 @@
+using Zalmevan.Common.Constants;
 using Zalmevan.Common;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;

@@ -17,6 +17,16 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 {
     public class PgsqlManager
     {
+        /// <summary>
+        /// Disk kinds that the performance settings are tuned for (SystemSettings.HdType).
+        /// </summary>
+        public enum HDDTypes
+        {
+            HDD,
+            SSD,
+            SAN
+        }
+
         public static string dbRoot;
         public static string dbName;
         public static int dbPort;
@@ -454,7 +464,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
             return true;
         }
 
-        public static bool RemoveKeysFromPostgreSQLConf(string[] keysToRemove)
+        public static bool RemoveKeysFromPostgreSQLConf(params string[] keysToRemove)
         {
             try
             {

@@ -291,14 +291,14 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                         var retentionStat = new RetentionOperationHistory
                         {
                             ConfigId = configId,
-                            ConfigJson = config.ToJsonString(escape:false),
+                            ConfigJson = config.ToJsonString(),
                             StartedTime = operationStartTime,
                             FinishedTime = DateTime.Now,
                             PerformedBy = adminId,
                             RecordsDeleted = deletedRecords,
                             TableWiseRecordsDeleted = tableColsMap.ToDictionary(x => x.Key, x => 0L)
                         };
-                        DBService.Insert(retentionStat, saveFlush:false);
+                        DBService.Insert(retentionStat);
                         // Reads the ID back from the sequence, since the insert is not flushed.
                         // Another insert in between could return a different ID.
                         retentionStat.Id = PersistentManager.NHibernatePersistentManager.GetLatestSequenceValue(typeof(RetentionOperationHistory), "Id");
@@ -343,7 +343,7 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                 // same table replaces its count and does not add to it.
                 retentionStat.RecordsDeleted = retentionStat.TableWiseRecordsDeleted.Values.Sum();
                 RetentionStatsCache[tableConfig.ConfigId] = retentionStat;
-                DBService.Update(retentionStat, saveFlush: true);
+                DBService.Update(retentionStat);
                 PgsqlTableStat.UpdateOldestRecordDate(tName, oldestRecordDate);
                 RetentionConfig.UpdateExecutionStatus(tableConfig.ConfigId, (int)retentionStat.OverallTiming, retentionStat.StartedTime);
                 return true;

@@ -19,6 +19,28 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
 {
     public class BackupHelper
     {
+        /// <summary>
+        /// Ids of the mail templates that ExecuteNotify sends for backups (3002 and 3003 are the
+        /// encryption key mails that BackupRestoreController sends).
+        /// </summary>
+        public enum MailTemplates
+        {
+            RestoreSyncKeyRequested = 3002,
+            RestoreSyncKeyChangeRequested = 3003,
+            BackupSuccess = 3005,
+            BackupFailed = 3006
+        }
+
+        /// <summary>
+        /// PgsqlBackupConfig.onHoldReason: 1 and 2 as for alert policies (trial, licence).
+        /// </summary>
+        public enum OnHoldReason
+        {
+            Clear = 0,
+            Trial = 1,
+            Unknown = 2
+        }
+
         public static long approxDumpSize()
         {
             try
@@ -60,7 +82,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
                                     .Add(Projections.Property("lastVerified"))
                             ).Add(Restrictions.Eq("resultStatus", true))
                             .Add(Restrictions.Eq("backupType", config.configId))
-                            .Add(Restrictions.Eq("fileHealth", (int)FileHealth.Ok))
+                            .Add(Restrictions.Eq("fileHealth", (int)BackupHealth.Healthy))
                             .AddOrder(Order.Desc("reportDate")).List<object[]>();
 
                         // Array positions follow the projection order above, so adding or
@@ -95,7 +117,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
                         .CreateCriteria<PgsqlBackupStat>()
                         .Add(Restrictions.Eq("resultStatus", true))
                         .Add(Restrictions.Eq("backupType", config.configId))
-                        .Add(Restrictions.Eq("fileHealth", (int)FileHealth.Ok))
+                        .Add(Restrictions.Eq("fileHealth", (int)BackupHealth.Healthy))
                         .AddOrder(Order.Desc("id")).List<PgsqlBackupStat>();
 
                     foreach (var pgsqlBackupStat in pgsqlBackupStats)
@@ -103,7 +125,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
                         // Backups kept by duration are judged only by their expiry date and never
                         // count toward the retention limit, so a mix of both methods can keep more
                         // than retentionLimit files in total.
-                        if (pgsqlBackupStat.backupMethod == (int)BackupRetentionType.Duration)
+                        if (pgsqlBackupStat.backupMethod == (int)BackupMethod.Manual)
                         {
                             if (pgsqlBackupStat.expiryDate <= DateTime.UtcNow)
                                 pgsqlBackupStat.DeleteBackup();

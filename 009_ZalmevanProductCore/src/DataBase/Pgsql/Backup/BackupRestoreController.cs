@@ -177,7 +177,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
 
                 Tracker.UpdateUserEvent("DatabaseBackup-Create", $"id:{backupConfig.configId}");
                 AccountAuditTracker.AddAccountAuditTrack(user.id, Zalmevan.Configurations.Enums.ModulesEnum.System, Zalmevan.Configurations.Enums.SubModulesEnum.DatabaseBackupandRestore,
-                    Zalmevan.Configurations.Enums.ActionName.Create, backupConfig.configName, backupConfig.configId, state: backupConfig);
+                    Zalmevan.Configurations.Enums.ActionName.Create, backupConfig.configName, backupConfig.configId, detail: backupConfig);
 
 
                 Notify.UpdateObjectUsageMonitoring((ProductCore.Essentials.Notification.Config.INotify)config, Essentials.ObjectUsageMonitor.Schema.ChangeType.Added);
@@ -210,7 +210,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
             {
                 long LoggedInUserId = AppAuthenticator.GetLoggedInUserId();
                 AccountAuditTracker.AddAccountAuditTrack(LoggedInUserId, Zalmevan.Configurations.Enums.ModulesEnum.System, Zalmevan.Configurations.Enums.SubModulesEnum.DatabaseBackupandRestore,
-                    !status ? Zalmevan.Configurations.Enums.ActionName.Disable : Zalmevan.Configurations.Enums.ActionName.Enable, config.configName, config.configId, state: config);
+                    !status ? Zalmevan.Configurations.Enums.ActionName.Disable : Zalmevan.Configurations.Enums.ActionName.Enable, config.configName, config.configId, detail: config);
                 return ApiResponse.Success("Backup is " + (status ? "enabled" : "disabled") + " successfully.");
             }
 
@@ -276,13 +276,13 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
                     Zalmevan.Configurations.Enums.SubModulesEnum.DatabaseBackupandRestore,
                     Zalmevan.Configurations.Enums.ActionName.Modify,
                     config.configName,
-                    config.configId, state: config);
+                    config.configId, detail: config);
 
 
                 // The on-hold validator runs only after the update has been saved, so it sees the
                 // new settings.
                 if (config.onHold)
-                    BackupHelper.ExecuteOnHoldValidator();
+                    BackupHelper.ExecuteOnHoldValidator(config.onHoldReason == (int)BackupHelper.OnHoldReason.Trial);
 
                 // The old and new configs are both passed so usage monitoring can compare them.
                 Notify.UpdateObjectUsageMonitoring((ProductCore.Essentials.Notification.Config.INotify)config, (ProductCore.Essentials.Notification.Config.INotify)existingConfig);
@@ -335,7 +335,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
 
             Tracker.UpdateUserEvent("DatabaseBackup-TriggerNow", $"id:{config.configId}");
             AccountAuditTracker.AddAccountAuditTrack(userId, Zalmevan.Configurations.Enums.ModulesEnum.System, Zalmevan.Configurations.Enums.SubModulesEnum.DatabaseBackupandRestore,
-                Zalmevan.Configurations.Enums.ActionName.Trigger, BackupType.Full.ToString(), config.configId, state: config);
+                Zalmevan.Configurations.Enums.ActionName.Trigger, BackupType.Full.ToString(), config.configId, detail: config);
 
             return result.isSuccess ? ApiResponse.Success("Backup triggered Successfully") : ApiResponse.Error(result.message);
         }

@@ -202,7 +202,7 @@ public class PgsqlBackupManager : PgsqlProgressTracker
             var notifType = isEncryptionSuccessful ? NotifyType.onSuccess : NotifyType.onError;
             // With sendMailOnlyForFailure set, mail goes out only when the backup failed.
             if (!backupConfig.sendMailOnlyForFailure || !isEncryptionSuccessful)
-                BackupHelper.ExecuteNotify(backupConfig, notifType,
+                BackupHelper.ExecuteNotify(backupConfig, notifType == NotifyType.onSuccess ? (int)BackupHelper.MailTemplates.BackupSuccess : (int)BackupHelper.MailTemplates.BackupFailed,
                     new Dictionary<string, object>
                     {
                         { "backupReportUrl", GetBackupUrl() },

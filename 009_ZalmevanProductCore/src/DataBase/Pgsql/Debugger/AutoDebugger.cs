@@ -107,7 +107,7 @@ public class AutoDebugger
                 if (pgEx.Detail != null && pgEx.Detail.Contains("PG_VERSION"))
                 {
                     //PGVersion file handling
-                    File.Copy(PgsqlManager.dbDataDirectory + "\\PG_VERSION", Path.Combine(PgsqlManager.dbDataDirectory, (pgEx.Detail.GetTextInsideQuotes())));
+                    File.Copy(PgsqlManager.dbDataDirectory + "\\PG_VERSION", Path.Combine(PgsqlManager.dbDataDirectory, (RegExUtil.GetTextInsideQuotes(pgEx.Detail))));
                     Log.Info("Replacing missing PgVersion file");
                     Tracker.UpdateAppEvent("PgsqlDebugger", "Process: PgVersion file replaced");
                 }
@@ -115,7 +115,7 @@ public class AutoDebugger
                 else if (pgEx.SqlState.Equals("58P01"))
                 {
                     //PGSystem file handling
-                    var filename = systemFilesHandling(pgEx.Message.GetTextInsideQuotes());
+                    var filename = systemFilesHandling(RegExUtil.GetTextInsideQuotes(pgEx.Message));
                     if (filename != null)
                     {
                         Log.Info("Replacing missing PgSystem file:" + filename);
@@ -179,7 +179,7 @@ public class AutoDebugger
         else if (pgException.SqlState.Equals("XX002"))
         {
             //Reindex
-            var index = pgException.MessageText.GetTextInsideQuotes();
+            var index = RegExUtil.GetTextInsideQuotes(pgException.MessageText);
             Log.Info("Corruption - Type:Index ,Name:"+index);
             DBService.ReIndex(index);
         }

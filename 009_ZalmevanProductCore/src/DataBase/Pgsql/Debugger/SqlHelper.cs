@@ -34,7 +34,7 @@ public class SqlHelper
         {
             var dialect = NHibernate.Dialect.Dialect.GetDialect();
 
-            foreach (DbType dbType in Enum.GetValues(typeof(DbType)))
+            foreach (System.Data.DbType dbType in Enum.GetValues(typeof(System.Data.DbType)))
             {
                 var sqlType = dialect.GetTypeName(new SqlType(dbType));
                 sqlTypes.Add(sqlType);

@@ -461,7 +461,7 @@ public class PgsqlMaintenanceManager
                     {
                         // A full vacuum rewrites the table into a new file, so free space must at
                         // least equal its current total size.
-                        var available = ProductFolder.GetProductInstalledDrive().GetDriveFreeSpace();
+                        var available = WindowsUtil.GetDriveFreeSpace(ProductFolder.GetProductInstalledDrive());
                         var required = PgsqlStatsRetriever.GetTableSize(tbl);
 
                         if (available < required)

@@ -404,7 +404,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Performance
                     if (dbversionF >= 11)
                         pgsqlConfigProperties["max_parallel_maintenance_workers"] = maintenanceParallelWorkersValue;
 
-                    Log.Info("PostgreSQL.conf settings to update: " + pgsqlConfigProperties.ToJsonString(indentJson: true));
+                    Log.Info("PostgreSQL.conf settings to update: " + pgsqlConfigProperties.ToJsonString(isPrettyFormat: true));
 
                     // UpdatePostgreSqlConfFile receives systemSettings, and a later run reads it
                     // back through GetSystemSettingsFromPgsqlConf to decide whether to skip.
