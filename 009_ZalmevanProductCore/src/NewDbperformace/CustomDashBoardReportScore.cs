@@ -1,3 +1,4 @@
+using Zalmevan.ProductCore.DataBase;
 using System;
 using System.Collections.Generic;
 using System.Linq;
