@@ -20,8 +20,8 @@ namespace Zalmevan.ProductCore.Entity.Costing
         /// </summary>
         internal static ICriterion EnabledAndOnholdEntitiesCriteria = Restrictions.Where<ICostableEntity>(c => c.CostingStatus == (int)CostingStatus.Enable ||
                                                                                                                (c.CostingStatus == (int)CostingStatus.OnHold &&
-                                                                                                                (c.CostingOnHoldReason == (int)OnHoldReason.Deleted ||
-                                                                                                                 c.CostingOnHoldReason == (int)OnHoldReason.TokenLimitExceeded)));
+                                                                                                                (c.CostingOnHoldReason == (int)CostingOnHoldReason.RemovedFromTracking ||
+                                                                                                                 c.CostingOnHoldReason == (int)CostingOnHoldReason.HasNotEnoughTokensToEnable)));
 
         /// <summary>
         /// Throws NullReferenceException if no add-on is registered for the type's full name.

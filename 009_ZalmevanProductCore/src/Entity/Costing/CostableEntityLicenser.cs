@@ -128,7 +128,7 @@ namespace Zalmevan.ProductCore.Entity.Costing {
             int maxEdition = 1;
             foreach(int productId in GlobalProductItems.RootProductIds) {
                 int edition = LicenseManagement.GetActiveProductPack(MicroserviceConfigCache.GetMicroserviceById(productId).productNameIdentifier).edition;
-                if(edition != (int)MsEdition.MS_EDITION_FREE && edition > maxEdition)
+                if(edition != (int)Zalmevan.Configurations.Entities.LicenseEdition.Free && edition > maxEdition)
                     maxEdition = edition;
             }
             return maxEdition;
@@ -207,11 +207,11 @@ namespace Zalmevan.ProductCore.Entity.Costing {
         /// </summary>
         public static int GetFreeUnitsCount<T>() where T : class, ICostableEntity {
             if(!_isInitialized) {
-                var m = Expression.Parameter(typeof(T), "m");
+                var m = System.Linq.Expressions.Expression.Parameter(typeof(T), "m");
                 return EntityHelper.GetCount<T>(
                     Restrictions.Where<T>(
-                        Expression.Lambda<Func<T, bool>>(
-                            Expression.Property(
+                        System.Linq.Expressions.Expression.Lambda<Func<T, bool>>(
+                            System.Linq.Expressions.Expression.Property(
                                 m,
                                 typeof(ICostableEntity).GetMethod("get_IsFreeUnit", new Type[] { })
                             ),

@@ -88,7 +88,7 @@ namespace Zalmevan.ProductCore.Entity.Management
 
                                 (status, message) = CostableEntityLicenser.AllocateTokens(entityTrackingProfileInfo, tokensToBeAllocated);
                                 if (status)
-                                    EntityTrackingStatistics.UpdateClients();
+                                    EntityTrackingStatistics.UpdateClients(false);
                                 break;
                             }
                     }

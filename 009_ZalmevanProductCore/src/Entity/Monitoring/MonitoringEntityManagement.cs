@@ -148,7 +148,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
     /// <summary>
     /// Selects the profile details of the entity tracking profile with the given id.
     /// </summary>
-    private static Func<int, ICriterion> _profileDetailRestriction = profileId => Restrictions.Where<ManagementProfileDetail>(mpd => mpd.profileType == (int)ProfileType.EntityTracking && mpd.profileId == profileId);
+    private static Func<int, ICriterion> _profileDetailRestriction = profileId => Restrictions.Where<ManagementProfileDetail>(mpd => mpd.profileType == (int)Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType.EntityTrackingProfile && mpd.profileId == profileId);
     public (bool,string) AddEntities()
     {
         Func<string, MultiPropertiesSubqueryExpression> getMonitoredEntityCriteria = (string op) => new MultiPropertiesSubqueryExpression(MonitoringEntityManager.GetMappedIdProperties<M>().Values.Select(p => p.Name).ToArray(), op, EntityTracker.GetMonitoringEntityDetachedCriteria<M>(ScopeType, ScopeId));
@@ -179,7 +179,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
         ReportRule entityFilterRule = new ReportRule
         {
             id = _entityIdAttribute.attributeId,
-            condition = (int)RelationType.IsIn
+            condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IN
         };
         var modelConfig = PersistentModelInfo.Get(_config.MonitoringEntityModel);
         string name = modelConfig.itemNamePlural;
@@ -195,7 +195,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
             delegationId = pickerTemplate.delegationId, 
             templateId = pickerTemplate.templateId, 
             isPickerMode = true, 
-            filterType = (int)ProfileFilter.AnyEntityHaving, 
+            filterType = (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects, 
             refId = Guid.NewGuid(),
             _filterObj = new() { entityFilterRule }
         };
@@ -215,7 +215,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
         else
         {
             mpdetails = DBService.FetchDatabaseItems<ManagementProfileDetail>(_profileDetailRestriction(mec.profileId)).ToList();
-            var existingIncludeProfileDetail = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude && mpd.filterType == (int)ProfileFilter.AnyEntityHaving).FirstOrDefault();
+            var existingIncludeProfileDetail = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude && mpd.filterType == (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects).FirstOrDefault();
             if(existingIncludeProfileDetail == default)
             {
                 mpdetails.Add(mpdInclude);
@@ -226,13 +226,13 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
             else
             {
                 
-                mpdInclude = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude && mpd.filterType == (int)ProfileFilter.AnyEntityHaving).First();
+                mpdInclude = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude && mpd.filterType == (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects).First();
                 mpdInclude._filterObj = mpdInclude.filter.DeserializeFromJson<List<ReportRule>>(true);
                 // The stored include detail's first rule is taken as the id list to merge into;
                 // this assumes the detail holds at least one rule.
                 entityFilterRule = mpdInclude._filterObj[0];
             }
-            var mpdExclude = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude == false && mpd.filterType == (int)ProfileFilter.EntityNotIn).FirstOrDefault();
+            var mpdExclude = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude == false && mpd.filterType == (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects).FirstOrDefault();
             if(mpdExclude != default)
             {
                 mpdExclude._filterObj = mpdExclude.filter.DeserializeFromJson<List<ReportRule>>(true);
@@ -388,7 +388,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
                 ManagementProfileDetail mpdExclude;
                 // A single exclusion detail per picker template is kept; the first removal creates
                 // it and later removals append to its first rule.
-                if (mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && !mpd.toInclude && mpd.filterType == (int)ProfileFilter.EntityNotIn).FirstOrDefault() == default)
+                if (mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && !mpd.toInclude && mpd.filterType == (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects).FirstOrDefault() == default)
                 {/// Creating a new profile detail for exclusion filter
                     mpdExclude = new ManagementProfileDetail
                     {
@@ -401,14 +401,14 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
                         delegationId = pickerTemplate.delegationId,
                         templateId = pickerTemplate.templateId,
                         isPickerMode = true,
-                        filterType = (int)ProfileFilter.EntityNotIn,
+                        filterType = (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects,
                         refId = Guid.NewGuid(),
                         _filterObj = new List<ReportRule>
                         {
                             new ()
                             {
                                 id = entityIdAttribute.attributeId,
-                                condition = (int)RelationType.IsIn,
+                                condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IN,
                                 value = new List<object>{meId}.ToJsonString()
                             }
                         }
@@ -418,7 +418,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
                 else
                 {
                     ///modify
-                    mpdExclude = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && !mpd.toInclude && mpd.filterType == (int)ProfileFilter.EntityNotIn).First();
+                    mpdExclude = mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && !mpd.toInclude && mpd.filterType == (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects).First();
                     mpdExclude._filterObj = mpdExclude.filter.DeserializeFromJson<List<ReportRule>>(true);
                     var entityIdsInExcludeFilterList = new List<object>();
                     DeserializeAndSetUsingType(entityIdPropertyType, mpdExclude._filterObj[0].value, entityIdsInExcludeFilterList);
@@ -429,7 +429,7 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
                 mpdExclude.filter = mpdExclude._filterObj.ToJsonString();
                 // The removed id is also taken out of every picker-mode include list, so the
                 // entity does not end up both included and excluded.
-                foreach(var ip in mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude && mpd.filterType != (int)ProfileFilter.EntityNotIn).ToList())
+                foreach(var ip in mpdetails.Where(mpd => mpd.tabId == pickerTemplate.tabId && mpd.delegationId == pickerTemplate.delegationId && mpd.templateId == pickerTemplate.templateId && mpd.isPickerMode && mpd.toInclude && mpd.filterType != (int)Zalmevan.ProductCore.Essentials.Delegation.Persistence.FilterType.HandpickedObjects).ToList())
                     if(ip != null)
                     {
                         ip._filterObj = ip.filter.DeserializeFromJson<List<ReportRule>>(true);

@@ -95,7 +95,7 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
                     // RegisterMappedProperty later uses these names to decide whether a mapping
                     // goes to MappedIds or MappedProperties.
                     IdProperties[monitoringEntityType] = new Dictionary<string, PropertyInfo>();
-                    foreach (var item in monitoringEntityType.GetIdProperties())
+                    foreach (var item in EntityExtension.GetIdProperties(monitoringEntityType))
                         IdProperties[monitoringEntityType][item] = monitoringEntityType.GetProperty(item);
 
                     MappedIds[monitoringEntityType] = new Dictionary<PropertyInfo, PropertyInfo>();
@@ -361,7 +361,7 @@ namespace Zalmevan.ProductCore.Entity.Monitoring
             mappedProperties.Add(GetMappedProperties<M>());
 
             // Exceptional property mapping
-            PropertyInfo entityPropertyName = GetMonitoredEntityTypeOf(typeof(M)).GetNamePropertyInfo();
+            PropertyInfo entityPropertyName = EntityManager.GetNamePropertyInfo(GetMonitoredEntityTypeOf(typeof(M)));
             // The entity name is exposed under IEntity.Name only when the monitored type reports a
             // name property. Dictionary.Add throws if that key was already mapped.
             if (entityPropertyName != null)

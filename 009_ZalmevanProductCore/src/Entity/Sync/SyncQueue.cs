@@ -92,7 +92,7 @@ public class SyncQueue<M>
 			}
 			else if (this._upcoming != null)
 			{
-				_upcoming.SyncStatus = (int)SyncState.InQueue;
+				_upcoming.SyncStatus = (int)SyncStatus.InQueue;
 				_upcoming.DynamicUpdate();
 			}
 
@@ -105,7 +105,7 @@ public class SyncQueue<M>
 				DynamicUpdateExtension.Load(ref _current);
 				Log.Info($"Syncing {this._current.Name} ({type.Name})");
 				this._current.SyncId = this.SyncId;
-				this._current.SyncStatus = (int)SyncState.Syncing;
+				this._current.SyncStatus = (int)SyncStatus.OnProgress;
 				this._current.DynamicUpdate();
 				DateTime started = DateTime.UtcNow;
 				_syncingMEntityCount++;
@@ -117,7 +117,7 @@ public class SyncQueue<M>
 
 				// Ready to move to the next...
 				SyncQueueEntityAudit.Add(this._current, SyncId, started);
-				_current.SyncStatus = (int)SyncState.Complete;
+				_current.SyncStatus = (int)SyncStatus.Finished;
 				_current.LastSyncTime = DateTime.UtcNow;
 				_current.DynamicUpdate();
 				_current.UnLoad(true);

@@ -31,7 +31,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
         /// Its presence as a key in taskData, whatever its value, marks an initial sync run.
         /// </summary>
         public static readonly string IsInitialSync = "InitialSyncCallbackFromEntityTracker";
-        private static readonly ICriterion _costableEntityCriteria = Restrictions.Eq("CostingStatus", CostableEntityCostingState.ReadyForCosting);
+        private static readonly ICriterion _costableEntityCriteria = Restrictions.Eq("CostingStatus", (int)CostingStatus.Enabled);
         /// <summary>
         /// An unset LastSyncTime equals default(DateTime), which picks out entities that have never
         /// been synced.
@@ -157,7 +157,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
             if (taskInfo.progressInfo?.info is ScanInfo info && info.mainMessage.Contains(", Syncing "))
             {
                 var message = info.mainMessage.Substring(0, info.mainMessage.IndexOf(", Syncing "));
-                clone.progressInfo = new TaskProgress {info = new ScanInfo(message)};
+                clone.progressInfo = new TaskProgress {info = new ScanInfo(message, null, null)};
                 clone.message = message;
             }
 

@@ -99,7 +99,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
 
         internal static bool IsAlreadyRunning(EntityTrackingProfileInfo profile)
         {
-            var isRunning = TaskInfo.Get(taskType, profile.GetHashCode()).runStatus == (int)RunStatus.RUNNING;
+            var isRunning = TaskInfo.Get(taskType, profile.GetHashCode()).runStatus == TaskRunStatus.RUNNING;
             if (isRunning)
             {
                 Log.Info($"Entity tracking is already running for {profile.monitoringEntityConfigId}|{profile.ScopeType}|{profile.ScopeId}");
@@ -169,7 +169,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                             // started for this scope as an initial sync.
                             if (queueJobType.IsAssignableFrom(entSyncType))
                             {
-                                TaskManager.Run(entSyncType.Name, profile.ScopeId, initialParams: new Dictionary<string, object>()
+                                TaskManager.Run(entSyncType.Name, profile.ScopeId, DelegationContext.GetCurrentContext().userId, taskData: new Dictionary<string, object>()
                                 {
                                     {AbstractEntitySyncJob<ISyncQueueEntity>.IsInitialSync, null}
                                 });
@@ -236,7 +236,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                 var mainDisplayColumnName = totalProperties.Values.Select(p => p.Name).ToList();
                 // Fetch profile details with management actions
                 var profileDetails = DBService.FetchDatabaseItems<ManagementProfileDetail>(Restrictions.Where<ManagementProfileDetail>(
-                        mpd => mpd.profileType == (int)ManageProfileType.EntityTrackingProfile && mpd.profileId == profileInfo.profileId)).ToList();
+                        mpd => mpd.profileType == (int)ConfigurationProfile.ConfigurationProfileType.EntityTrackingProfile && mpd.profileId == profileInfo.profileId)).ToList();
                 foreach (var profile in profileDetails)
                 {
                     profile.Parse();
@@ -517,7 +517,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                             // the entity will not have any token provisioned/reserved record.
                             if (mEntity is ICostableEntity costable)
                             {
-                                if (isNewEntity || (costable.CostingStatus == CostingStatus.ENABLED && costable.CostingOnHoldReason == CostingOnHoldReason.NO_LICENSE))
+                                if (isNewEntity || (costable.CostingStatus == (int)CostingStatus.ENABLED && costable.CostingOnHoldReason == (int)CostingOnHoldReason.NO_LICENSE))
                                     CostableEntityLicenser.Enable(ref costable);
                                 else
                                     CostableEntityLicenser.ComputeAndUpdateTotalTokensRequired(ref costable, false);

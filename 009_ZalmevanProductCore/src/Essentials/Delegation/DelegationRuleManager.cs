@@ -296,7 +296,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// Skip restricted rules in grouping - other matching delegation rules found 
         /// </summary>
         public static bool CanSkipGroupRestriction(long userId, int delegationId,
-            List<int> availableDelegationControlIdsInClass)
+            List<int> availableDelegationControlIdsInClass = null)
         {
             // Controls in the same group count as alternatives. If the user holds any other
             // control of the group that also applies to the class, the deny for this one can be

@@ -191,7 +191,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
         /// Builds the rule list from the filter JSON and resolves the class the filter applies to.
         /// When filterId is set and its class is found, that class wins over filterPersistentModel.
         /// </summary>
-        public virtual void Parse(PropertyDescriptorCollection userProps, object user)
+        public virtual void Parse(PropertyDescriptorCollection userProps = null, object user = null)
         {
             if (!filter.IsNullOrEmpty())
             {
