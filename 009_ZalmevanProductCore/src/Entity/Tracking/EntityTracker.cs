@@ -602,7 +602,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                 var profileId = objDetailsByProfileId.Keys.FirstOrDefault();
                 var entityDetailsPerProfile = objDetailsByProfileId[profileId];
                 foreach (var action in actionsByProfileId[profileId])
-                    new ManagementActionExecutor(action.Key, action.Value, implyAtomicExecution: true).Execute(reportId, entityDetailsPerProfile);
+                    new ManagementActionExecutor(action.Key, action.Value, runSynchronously: true).Execute(reportId, entityDetailsPerProfile);
                 objDetailsByProfileId.Remove(profileId);
             }
             return DateTime.Now - minStart;
@@ -698,7 +698,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                                     if (mainDisplayColumnName.Contains(property.Key)) val = $"Removed {val}";
                                     objDetails[property.Key] = val;
                                 }
-                                executionContext.NewItem<M>(objDetails);
+                                executionContext.NewItem<M>(objDetails, null);
                                 executionContext.UpdateSubTaskStatus();
                             }
                             // Mgmt end
@@ -899,7 +899,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                 if (reportConfig.sortBy != null && reportConfig.sortBy.Count > 0)
                 {
                     foreach (var pair in reportConfig.sortBy)
-                        sortedList.Add(pair.Value == (int)SortOrder.ASC ? Order.Asc(pair.Key) : Order.Desc(pair.Key));
+                        sortedList.Add(pair.Value == (int)Essentials.ReportChart.SortOrder.Asc ? Order.Asc(pair.Key) : Order.Desc(pair.Key));
                 }
             }
             return sortedList;

@@ -162,7 +162,7 @@ public class EntityTrackerController : ControllerBase
 			return (false, failedRule);
 
 		var filter                 = Restrictions.Where<EntityTrackingProfileInfo>(info => info.ScopeType == profileInfo.ScopeType && info.ScopeId == profileInfo.ScopeId && info.monitoringEntityConfigId == profileInfo.monitoringEntityConfigId);
-		var oldConfigProfileInfo   = filter.FetchDatabaseFirstItem<EntityTrackingProfileInfo>();
+		var oldConfigProfileInfo   = DBService.FetchDatabaseFirstItem<EntityTrackingProfileInfo>(filter);
 		var isNew                  = oldConfigProfileInfo == null;
 		TaskInfo taskInfo          = null;
 
@@ -178,7 +178,7 @@ public class EntityTrackerController : ControllerBase
 
 				var mgmtContext = new ManagementTaskContext(0, taskInfo.taskDetail.executionId, 0);
 				mgmtContext.SetAuditDetails(MicroserviceContext.GetCurrentContext().GetCurrentProductId(), 0, DelegationContext.GetCurrentContext().userId);
-				mgmtContext.SetCpiDetails(cpiType: ConfigurationProfileType.EntityTrackingProfile);
+				mgmtContext.SetCpiDetails(0, ConfigurationProfileType.EntityTrackingProfile, profileInfo.profileId);
 
 				Task.Run(() =>
 				{
@@ -210,7 +210,7 @@ public class EntityTrackerController : ControllerBase
 	{
 		if (isNew)
 		{
-			profileInfo.PrepareNew(ConfigurationProfileType.EntityTrackingProfile);
+			profileInfo.PrepareNew<EntityTrackingProfileInfo>(ConfigurationProfileType.EntityTrackingProfile);
 			DBService.Insert(profileInfo);
 			DelegationProfileManager.PersistManagementProfileDetail(ConfigurationProfileType.EntityTrackingProfile, profileInfo.profileId, managementProfiles);
 		}
@@ -264,12 +264,12 @@ public class EntityTrackerController : ControllerBase
 	public object GetRule(int scopeType, int scopeId, int monitoringEntityConfigId)
 	{
 		var filter = Restrictions.Where<EntityTrackingProfileInfo>(p => p.ScopeType == scopeType && p.ScopeId == scopeId && p.monitoringEntityConfigId == monitoringEntityConfigId);
-		var profileInfo = filter.FetchDatabaseFirstItem<EntityTrackingProfileInfo>();
+		var profileInfo = DBService.FetchDatabaseFirstItem<EntityTrackingProfileInfo>(filter);
 
 		if (profileInfo != null)
 		{
 			var filterManagementProfileDetail = Restrictions.Where<ManagementProfileDetail>(mpd => mpd.profileType == (int) ConfigurationProfileType.EntityTrackingProfile && mpd.profileId == profileInfo.profileId);
-			var profileResult = filterManagementProfileDetail.FetchDatabaseItems<ManagementProfileDetail>().ToList();
+			var profileResult = DBService.FetchDatabaseItems<ManagementProfileDetail>(filterManagementProfileDetail).ToList();
 			return profileResult.Count() > 0 ? profileResult : null;
 		}
 		Log.Info($"There is no rule found for monitoring entity config : {monitoringEntityConfigId}");
@@ -439,7 +439,7 @@ public class EntityTrackerController : ControllerBase
 		if(edition <= 0) // if edition <= 0 then entity doesn't have option to filter with edition
 			edition = null;
 		
-		var (canTryEnable, remainingTokens, response, recommendations) = AddOn.CanAutoEnableAddOns(selectedAddOnLst, currentlyPurchasedTokens, Restrictions.Where<ICostableEntity>(e => e.IsFreeUnit || e.CostingOnHoldReason == CostingOnHoldReason.HasNotEnoughTokensToEnable), edition);
+		var (canTryEnable, remainingTokens, response, recommendations) = AddOn.CanAutoEnableAddOns(selectedAddOnLst, currentlyPurchasedTokens, Restrictions.Where<ICostableEntity>(e => e.IsFreeUnit || e.CostingOnHoldReason == (int)CostingOnHoldReason.HasNotEnoughTokensToEnable), edition);
 
 		Log.Info("canAutoEnable" + " => " + canTryEnable + " | " +
 		         nameof(remainingTokens) + " => " + remainingTokens + " | " +

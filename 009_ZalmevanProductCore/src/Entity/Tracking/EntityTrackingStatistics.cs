@@ -1,3 +1,4 @@
+using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.Common;
 using Zalmevan.Common.Constants;
@@ -252,7 +253,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                 idPropertiesDetails = _idProperties.ToDictionary(idp => idp.Key, idp => new PropertyDetails(idp.Key, idp.Value.Name)),
                 normalPropertiesDetails = _properties.ToDictionary(p => p.Key, p => new PropertyDetails(p.Key, p.Value.Name))
             };
-            DynamicPersistentModelManager.GeneratePersistentModels(viewInfo, force: true, saveSource: true, useDBModelOnly: true);
+            DynamicPersistentModelManager.GeneratePersistentModels(viewInfo, executeUpdateSchema: true);
             return true;
         }
         /// <summary>
