@@ -552,7 +552,7 @@ namespace Zalmevan.ProductCore.Persistence
                 DynamicUpdateExtension.Load(ref obj);
                 action(obj);
                 obj.DynamicUpdate();
-                obj.UnLoad(doDisposeValuesOfNonUpdatedProxies: true);
+                obj.UnLoad();
                 return true;
             }
             catch (Exception ex)
@@ -1394,8 +1394,7 @@ namespace Zalmevan.ProductCore.Persistence
                             }
                         }
                         Disjunction joinedColumnDisjunction = new Disjunction();
-                        CustomFilterHelper.SetCustomFilterCriteria(join.Value.Item2, PropertyDescriptorCollectionCache.Get(join.Key), joinedColumnDisjunction,
-                            timeZone: null, ruleRequestModel: null, fetchForExport: true);
+                        CustomFilterHelper.SetCustomFilterCriteria(join.Value.Item2, PropertyDescriptorCollectionCache.Get(join.Key), joinedColumnDisjunction);
                         onCondition.Add(joinedColumnDisjunction!);
                         joinConfig[alias] = (onCondition, join.Key.FullName);
                     }
@@ -2701,7 +2700,7 @@ namespace Zalmevan.ProductCore.Persistence
                         {
                             try
                             {
-                                IntermediateViewGenerator.RecreateViewOfIntermediatePersistentModel(actualClassName, skipIntermediateViewRebuild: allowRebuild);
+                                IntermediateViewGenerator.RecreateViewOfIntermediatePersistentModel(actualClassName, allowRebuild: allowRebuild);
                             }
                             catch (Exception eex)
                             {

@@ -144,7 +144,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                 // exception, including an unregistered type, denies access.
                 if (context.isSystemScope || context.user.isSuperAdmin)
                     return true;
-                else return DynamicScope.UserScopeCache.CheckAllowed(context.user.id, (int)_typeWithScopeTypeId[typeof(T)], scopeId);
+                else return Delegation.DynamicScope.UserScopeCache.CheckAllowed(context.user.id, (int)_typeWithScopeTypeId[typeof(T)], scopeId);
 
                 
             }

@@ -81,7 +81,7 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
             eventParams.Add("event_action", action);
             
             //Application version
-            eventParams.Add("app_name", MicroserviceContext.GetCurrentContext().GetCurrentProductId(Zalmevan.Configurations.Enums.ModulesEnum.SAM_CLOUD));
+            eventParams.Add("app_name", MicroserviceContext.GetCurrentContext().GetCurrentProductId((int)Zalmevan.Configurations.Enums.ModulesEnum.SAM_CLOUD));
 
             eventParams.Add("app_version", InstallationConfig.productVersion);
             //For some reason, adding installationid under "user_properties" want work, so we add it as an event params too
