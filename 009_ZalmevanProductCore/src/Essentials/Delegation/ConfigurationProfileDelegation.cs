@@ -47,7 +47,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
             this.filtersList = filtersList;
             // roleSource keeps the JSON form of filtersList, so the dictionary can be cleared
             // before storing while the role-to-item map survives in this string.
-            this.roleSource = filtersList.ToNonNullJson(false);
+            this.roleSource = filtersList.ToJsonString(false, serializeNull: false);
             this.accessRule = accessRule;
             intraRole = intraSourceRoleIds;
         }

@@ -104,7 +104,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                     order.Add(Order.Asc(Projections.Property("userProfileId")));
 
                     var matchingRuleCondition = new Conjunction();
-                    matchingRuleCondition.Add(Restrictions.Eq("profileType", ProfileType.User));
+                    matchingRuleCondition.Add(Restrictions.Eq("profileType", (int)Configurations.ConfigurationProfile.ConfigurationProfileType.ManagementProfile));
                     matchingRuleCondition.Add(Restrictions.Eq("ruleType", 0));
                     // Excludes the common row already handled above, so its rules are not filed
                     // under user id 0.
@@ -614,7 +614,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                                         // rules are used in place of the inline rules.
                                         if (filter.filterId > 0)
                                         {
-                                            ReportsFilter filterSetting = ReportHelper.GetFilter(filter.filterId);
+                                            ReportsFilter filterSetting = Reporting.ReportHelper.GetFilter(filter.filterId);
                                             rule = filterSetting.filters.DeserializeFromJson<List<ReportRule>>();
                                         }
 
@@ -966,9 +966,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                         DelegationControl subDc = DelegationManager.GetDelegationControl(find.delegationId);
                         Dictionary<string, string> sourcetoTargetPropertyMap =
                             DelegationManager.GetMatchingProperty(subDc, source, find._filterClassType);
-                        AbstractCriterion result =
+                        AbstractCriterion subResult =
                             GetRule(subDc, sourcetoTargetPropertyMap, reportRules, source, find._filterClassType);
-                        clonedCriteria.Add(result);
+                        clonedCriteria.Add(subResult);
                         isEmpty = (List<object>) clonedCriteria.List<object>();
                     }
 

@@ -86,7 +86,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
             ReportRule reportRule_scopeId = new ReportRule()
             {
                 id = 806002,
-                condition = ConditionType.Is,
+                condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                 value = context.impersonation.isSet ? context.impersonation.accountId.ToString() : context.user.id.ToString()
             };
             yield return new ManagementProfileDetail()
@@ -108,7 +108,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
             ReportRule reportRule_scopeId = new ReportRule()
             {
                 id = 800102,
-                condition = ConditionType.Is,
+                condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                 value = userId.ToString()
             };
             return new ManagementProfileDetail()
@@ -130,7 +130,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
             ReportRule reportRule_loggedInUserObjectId = new ReportRule()
             {
                 id = 835001,
-                condition = ConditionType.Is,
+                condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                 value = account.objectId.ToString()
             };
             return new ManagementProfileDetail()

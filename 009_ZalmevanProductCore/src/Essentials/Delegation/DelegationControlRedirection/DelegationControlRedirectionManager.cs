@@ -95,7 +95,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationControlRedirectio
             List<int> associatedDelegationControlIds = GetAssociatedDelegationControlIds(passiveDelegationControlId);
 
             // get the all the filters
-            List<DelegationControl> applicableDelegationControls = DelegationMapping.GetApplicableDelegationControlsForType(targetType);
+            List<DelegationControl> applicableDelegationControls = DelegationMapping.GetApplicableDelegationControlsForType(targetType).ToList();
 
             // if any of the all the filters found
             foreach (var control in applicableDelegationControls)

@@ -73,7 +73,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
                 this.dependentItemId = generatedItem.dependentItemId;
                 // Profile fields are not copied from the source item, so profileId, profileType
                 // and version must already be set on this instance before Insert is called.
-                DBService.Insert(this, createTable: false);
+                DBService.Insert(this);
             }
             return this;
         }
@@ -238,7 +238,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
                         .SetProjection(Projections.ProjectionList()
                                 .Add(Projections.Property("profileType"))
                                 .Add(Projections.Property("profileId")))
-                        .Add(Restrictions.Eq("ruleType", (int)RuleType.AUTHORIZATION))
+                        .Add(Restrictions.Eq("ruleType", (int)Persistence.RuleType.ManagementProfileInfo))
                         .Add(Restrictions.Eq("userProfileId", userId));
                     MultiPropertiesSubqueryExpression querySubQuery = new(new[] { "profileType", "profileId" }, "in", subQuery, false);
                     condition.Add(querySubQuery);

@@ -104,12 +104,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
                         reportRule = new ReportRule();
                         if (data.Contains(","))
                         {
-                            reportRule.condition = ReportPropertyCondition.IN;
+                            reportRule.condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IN;
                             reportRule.value = "[" + data + "]";
                         }
                         else
                         {
-                            reportRule.condition = ReportPropertyCondition.EQUAL;
+                            reportRule.condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal;
                             reportRule.value = data;
                         }
 

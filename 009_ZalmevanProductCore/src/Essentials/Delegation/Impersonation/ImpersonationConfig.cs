@@ -41,7 +41,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Impersonation
                     if (config.roleId != 0)
                     {
                         config.accountId = loggedInUser.id;
-                        var uds = new UserDelegationSettings { userProfileId = config.accountId, profileId = config.roleId, profileType = ConfigurationProfileType.ManagementProfile, ruleType = UserDelegationRuleType.Direct };
+                        var uds = new UserDelegationSettings { userProfileId = config.accountId, profileId = config.roleId, profileType = (int)ConfigurationProfileType.ManagementProfile, ruleType = (int)Persistence.RuleType.ManagementProfileInfo };
                         uds.LoadLinkedProfiles();
 
                         config.delegation = new Dictionary<int, List<ManagementProfileDetail>>();

@@ -54,11 +54,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
                 RoleRestrictionInfo = new Dictionary<int, HashSet<int>>(); // RoleId => DelegationIds[]
                 UserMap = new Dictionary<long, Dictionary<int, List<UserDelegationSettings>>>();
 
-                var criterion = new Conjunction
-                    {
-                        Restrictions.Eq("profileType", (int) ConfigurationProfile.ConfigurationProfileType.ManagementProfile),
-                        Restrictions.Eq("isDraft", false)
-                    };
+                var criterion = (Conjunction)new Conjunction().Add(Restrictions.Eq("profileType", (int) ConfigurationProfile.ConfigurationProfileType.ManagementProfile)).Add(Restrictions.Eq("isDraft", false));
 
                 var order = Order.Desc(Projections.Property("version"));
                 // Rows are ordered by version descending, so the first row seen per profileId is
@@ -70,10 +66,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
                         RoleCache[roleInfo.profileId] = roleInfo;
                 }
 
-                criterion = new Conjunction
-                    {
-                        Restrictions.Eq("draftId", 0)
-                    };
+                criterion = (Conjunction)new Conjunction().Add(Restrictions.Eq("draftId", 0));
 
                 const string keyFieldVersion = "version";
 

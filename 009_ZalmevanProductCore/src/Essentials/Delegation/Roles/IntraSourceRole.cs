@@ -95,7 +95,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
         {
             // The profile type is forced so the saved role and its management profile always carry
             // the same type.
-            sourceObject.profileType = (int)ProfileType.IntraSourceSpecification;
+            sourceObject.profileType = (int)Configurations.ConfigurationProfile.ConfigurationProfileType.IntraSourceRole;
 
             // Prepare the Management Profile
             var profile = new ManagementProfileInfo()
@@ -129,7 +129,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
         /// <returns> Returns profiled id </returns>
         public static int UpdateIntraRole(IntraSourceRole sourceObject)
         {
-            sourceObject.profileType = (int)ProfileType.IntraSourceSpecification;
+            sourceObject.profileType = (int)Configurations.ConfigurationProfile.ConfigurationProfileType.IntraSourceRole;
             // Prepare management profile
             var profile = new ManagementProfileInfo()
             {
@@ -145,7 +145,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
             sourceObject.roleId = (int)roleId;
 
             // Prepare IntraSourceRole values for update
-            AbstractCriterion conditions = Restrictions.And(Restrictions.Eq("profileType", (int)ProfileType.IntraSourceSpecification),
+            AbstractCriterion conditions = Restrictions.And(Restrictions.Eq("profileType", (int)Configurations.ConfigurationProfile.ConfigurationProfileType.IntraSourceRole),
                                                             Restrictions.Eq("profileId", sourceObject.profileId));
 
             // Replace the existing IntraSourceRole entry

@@ -149,7 +149,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.RolesExpand
                 Log.Error(expandTableType.FullName + " should implement IConfigurationProfileInfoBasic");
                 return false;
             }
-            if (profileInfo.profileType != (int)ConfigProfile.Role)
+            if (profileInfo.profileType != (int)Configurations.ConfigurationProfile.ConfigurationProfileType.ManagementProfile)
                 return true;
             if (profileInfo.isInternal)
                 return true;
