@@ -120,7 +120,7 @@ namespace Zalmevan.ProductCore.Authentication
                     // Full access needs a ProductManagerRole configured on the microservice; the
                     // exception escapes to DelegateScopes, which logs it and returns false. Rows
                     // already deleted for earlier services in the request stay deleted.
-                    if (MicroserviceConfigCache.GetMicroserviceById(serviceId).ProductManagerRole == ProductManagerRole.Empty)
+                    if (MicroserviceConfigCache.GetMicroserviceById(serviceId).ProductManagerRole == 0)
                     {
                         throw new NotImplementedException($"To assign ProductManagerRole role, Microservice should be configured with ProductManagerRole in the xls. serviceId : {serviceId}");
                     }
@@ -296,14 +296,14 @@ namespace Zalmevan.ProductCore.Authentication
                                                         attr => attr.globalIdentifier?.FirstOrDefault()?.ToLower() == delegationEntity.delegationPropIds.ElementAt(0)).attributeId;
 
 
-            var condition = (int)DynamicScopeCondition.IsAnyOf;
+            var condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IsAnyOf;
 
             // The single-element list [0] is the "all scopes" marker, as Track also reads it; it
             // is stored with the Empty condition instead of IsAnyOf so the rule is not a match
             // against id 0.
             if (scopes.Count == 1 && scopes[0] == 0)
             {
-                condition = (int)FilterCondition.Empty;
+                condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Empty;
             }
 
             var rule = new ReportRule

@@ -407,7 +407,7 @@ namespace Zalmevan.ProductCore.Authentication
                         context.Response.Cookies.Append(EnvironmentConstants.GetSessionKey(), string.Empty);
 
                         context.SignOutAsync().GetAwaiter().GetResult();
-                        Tracker.SignOut(usePreviousLoginDetail: true, userLoggedFromTimestamp: userLoggedInTime);
+                        Tracker.SignOut(!internalInvalidateSession, userLoggedInTime);
                     }
 
                     return true;

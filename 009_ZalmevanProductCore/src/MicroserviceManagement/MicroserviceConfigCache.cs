@@ -250,7 +250,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement
 			// The allowed-products restriction applies to a non-super-admin user acting as
 			// themselves or under account impersonation. Other impersonation types and system
 			// scope keep the full list.
-			if(dcontext.isUserScope && (!dcontext.impersonation.isSet || dcontext.impersonation.impersonationType == Impersonation.ImpersonationType.Account) && 
+			if(dcontext.isUserScope && (!dcontext.impersonation.isSet || dcontext.impersonation.impersonationType == Essentials.Delegation.Impersonation.ImpersonationType.Account) && 
 				!AccountManager.GetTechnicianById(dcontext.impersonation.isSet ? dcontext.impersonation.accountId : dcontext.userId).isSuperAdmin )
 			{
 				var allowedProducts = AccountManager.GetTechnicianById(dcontext.impersonation.isSet ? dcontext.impersonation.accountId : dcontext.userId).allowedProducts ?? new List<int>();
@@ -268,7 +268,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement
 			{
 				id = GlobalAttributeReference.GetAttributeId(DelegationManager.GetDelegationControl(delegationId).dataSource.FullName,
 					EssentialsDelegationControl.Microservice.name + ":id"),
-				condition = (int)AdFilterConditionType.InList,
+				condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IN,
 				value = services.ToJsonString()
 			};
 
@@ -390,7 +390,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement
 		{
 			return ReportRule.CreateReportRule(GlobalAttributeReference.GetAttributeId(DelegationManager.GetDelegationControl(delegationId).dataSource.FullName,
 				EssentialsDelegationControl.Microservice.name + ":id"),
-				(int)AdFilterConditionType.InList, productIds.ToJsonString());
+				(int)Zalmevan.Common.Constants.ComparisonOperator.IN, productIds.ToJsonString());
 		}
 
 		public static int GetMicroserviceIdByProductNameIdentifier(string productNameIdentifier)

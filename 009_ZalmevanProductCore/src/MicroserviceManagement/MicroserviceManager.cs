@@ -78,7 +78,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement
 
         private static void UpdateMicroserviceLicenses(MicroserviceLicenseDetail cache)
         {
-            CacheManager.Put<MicroserviceLicenseDetail>(cacheKey, cache, true);
+            CacheManager.Put(cacheKey, cache, true);
         }
 
         private static void ExcecutePostLicenseupdate(int scopeType, int scopeId, List<MicroserviceInfo> services, bool enabled)

@@ -203,7 +203,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.Data
             var context = MicroserviceContext.GetCurrentContext();
             if (context.IsSet && context.productIds.Count == 1)
             {
-                criteria.Add(Restrictions.Eq(nameof(Alert.policyPortalId), context.productIds[0]));
+                criteria.Add(Restrictions.Eq(nameof(Essentials.Alerting.Alerts.policyPortalId), context.productIds[0]));
             }
         }
 
