@@ -567,7 +567,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 var quantifier = typeof(SubqueryExpression).GetField("quantifier", bindingFlags).GetValue(subqueryExpression);
                 var op = typeof(SubqueryExpression).GetField("op", bindingFlags).GetValue(subqueryExpression);
 
-                var _detachedCriteria = new ConvertedDetachedCriteria(_criteriaImpl);
+                var _detachedCriteria = new Zalmevan.ProductCore.Persistence.Extensions.Paging.ConvertedDetachedCriteria(_criteriaImpl);
                 // A subquery rooted at the same entity as the outer source is itself transformed
                 // recursively.
                 if (_criteriaImpl.GetRootEntityTypeIfAvailable().Equals(criterionInput.criteriaTransformer.abstractSourceMapper.getSourceType()))
@@ -629,7 +629,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
 
                 var quantifier = typeof(SubqueryExpression).GetField("quantifier", bindingFlags).GetValue(subqueryExpression);
                 var op = typeof(SubqueryExpression).GetField("op", bindingFlags).GetValue(subqueryExpression);
-                var _detachedCriteria = new ConvertedDetachedCriteria(_criteriaImpl);
+                var _detachedCriteria = new Zalmevan.ProductCore.Persistence.Extensions.Paging.ConvertedDetachedCriteria(_criteriaImpl);
                 var propertyName = typeof(PropertySubqueryExpression).GetField("propertyName", bindingFlags).GetValue(subqueryExpression);
 
                 AlternativeColumnInput alternativeInput = new AlternativeColumnInput(propertyName.ToString(), AggregationType.Filter, false, true);

@@ -123,7 +123,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 // by translating the nested projection instead.
                 if (propertyName != null && propertyName.ToString() != "")
                 {
-                    IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), AggregationType.Avg, isExecute: true, isFromCriteria: projectionInput.isFromCriteria)
+                    IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), AggregationType.Avg, isAggregate: true, isFilter: projectionInput.isFromCriteria)
                     {
                         filter = projectionInput.filter?.setPropertyName(propertyName.ToString())
                     };
@@ -319,7 +319,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
 
                 // With no aggregation in force the lookup uses Filter, meaning the property is
                 // only read or compared and not aggregated.
-                IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), projectionInput.aggreationType == AggregationType.None ? AggregationType.Filter : projectionInput.aggreationType, isExecute: true, isFromCriteria: projectionInput.isFromCriteria)
+                IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), projectionInput.aggreationType == AggregationType.None ? AggregationType.Filter : projectionInput.aggreationType, isAggregate: true, isFilter: projectionInput.isFromCriteria)
                 {
                     filter = projectionInput.filter?.setPropertyName(propertyName.ToString()),
                     value = projectionInput.value
@@ -376,7 +376,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 IProjection projection = tempProjectionInput.projection;
                 // Row counts are looked up under the property name "*" with Count, so a mapper can
                 // answer with a precomputed count column.
-                IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput("*", AggregationType.Count, isExecute: true, isFromCriteria: tempProjectionInput.isFromCriteria);
+                IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput("*", AggregationType.Count, isAggregate: true, isFilter: tempProjectionInput.isFromCriteria);
                 IAlterntiveColumn alterntiveColumnRequest = tempProjectionInput.abstractSourceMapper.getALternativeColumn(alternativeColumnValidator);
                 if (alterntiveColumnRequest != null)
                 {
@@ -509,7 +509,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 // translated instead.
                 if (propertyName != null)
                 {
-                    IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), aggregationType, isExecute: true, isFromCriteria: projectionInput.isFromCriteria, functionName: projectionInput.functionName)
+                    IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), aggregationType, isAggregate: true, isFilter: projectionInput.isFromCriteria, functionName: projectionInput.functionName)
                     {
                         filter = projectionInput?.filter?.setPropertyName(propertyName.ToString())
                     };
@@ -628,7 +628,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 AggregationType aggregationType = getAggregationType(aggregate.ToString());
                 if (propertyName != null)
                 {
-                    IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), aggregationType, isExecute: true, isFromCriteria: projectionInput.isFromCriteria)
+                    IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput(propertyName.ToString(), aggregationType, isAggregate: true, isFilter: projectionInput.isFromCriteria)
                     {
                         filter = projectionInput.filter?.setPropertyName(propertyName.ToString()),
                         value = projectionInput.value
@@ -759,7 +759,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 // list, in the same order. If any lookup gives no name, the whole identifier
                 // projection fails.
                 string[] idColumns = Zalmevan.ProductCore.AutomatedDataCollection.LocalUtil.GetIdColumns(projectionInput.criteriaTransformer.sourceClassType);
-                IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput("", AggregationType.None, isExecute: false, isFromCriteria: projectionInput.isFromCriteria, functionName: projectionInput.functionName);
+                IAlternativeColumnInput alternativeColumnValidator = new AlternativeColumnInput("", AggregationType.None, isAggregate: false, isFilter: projectionInput.isFromCriteria, functionName: projectionInput.functionName);
                 List<string> alternativePropertyNames = new List<string>();
                 foreach (string property in idColumns)
                 {

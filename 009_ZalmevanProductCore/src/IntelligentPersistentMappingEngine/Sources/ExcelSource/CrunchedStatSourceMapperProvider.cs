@@ -338,7 +338,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                     for (int i = 0; i < reportRules.Count; i++)
                     {
                         ReportRule z = reportRules[i];
-                        if (z.condition == Constants.NotEqualTo)
+                        if (z.condition == (int)Zalmevan.Common.Constants.ComparisonOperator.NotEqual)
                         {
                             string propertyName = z.propertyName;
 
@@ -355,7 +355,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                                     {
                                         id = z.id,
                                         propertyName = z.propertyName,
-                                        condition = Objects.EqualTo,
+                                        condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                                         value = (!isTrue).ToString(),
                                         displayValue = z.displayValue,
                                         objectName = z.objectName,
