@@ -16,6 +16,16 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 /// </summary>
 public class PowerShellDataParser
 {
+    /// <summary>
+    /// The type strings (attribute dataTransformationType) that pick the conversion of a PowerShell
+    /// property value; compared by name.
+    /// </summary>
+    public enum DataTransformationType
+    {
+        String, JsonArray, JsonObject, TrueJsonObject, TrueJsonArray, Guid, Boolean, Bool, Int, Int32, Int64,
+        UInt, UInt32, DateTime, Flag, ByteQuantifiedSize, EnhancedTimeSpan, BaseObject, BaseObject_EmptyList, SKIP
+    }
+
     static MethodInfo CollectMethodInfo;
     static MethodInfo ParseEnumFlagMethodInfo;
     static MethodInfo ParseLongEnumFlagMethodInfo;
