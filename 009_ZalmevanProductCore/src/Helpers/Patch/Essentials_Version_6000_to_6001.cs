@@ -1,3 +1,4 @@
+using Log = Zalmevan.Common.Utils.Log;
 using Zalmevan.Common.Utils;
 using System;
 using System.Collections.Generic;
