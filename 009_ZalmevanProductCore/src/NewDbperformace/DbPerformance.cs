@@ -597,7 +597,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
                 {
                     // Columns without a sort value are skipped. Later columns overwrite earlier
                     // ones with the same name.
-                    if (column.sortValue != SortOption.none) sortOptions[AttributesCache.GetAttributeseName(column.attributeId, persistentModelName)] = (int)column.sortValue;
+                    if (column.sortValue != Essentials.ReportChart.SortOrder.None) sortOptions[AttributesCache.GetAttributeseName(column.attributeId, persistentModelName)] = (int)column.sortValue;
                 }
             }
         }

@@ -93,7 +93,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel
 
             // A new handler instance is created for each notification, so handlers must have a
             // public parameterless constructor and keep no state between calls.
-            var updaters = typeof(IServiceUpdateEvent).GetImplementedClasses();
+            var updaters = InterfaceUtil.GetImplementedClasses(typeof(IServiceUpdateEvent));
             foreach (var updater in updaters)
             {
                 ((IServiceUpdateEvent)Activator.CreateInstance(updater)).OnActivatingServices(serviceIds);
@@ -106,7 +106,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.InstallationLevel
             // about the deactivation.
             if (serviceIds.Any(x => MicroserviceConfigCache.GetMicroserviceById(x).isPreLoadEnabled == false))
             {
-                var updaters = typeof(IServiceUpdateEvent).GetImplementedClasses();
+                var updaters = InterfaceUtil.GetImplementedClasses(typeof(IServiceUpdateEvent));
                 foreach (var updater in updaters)
                 {
                     ((IServiceUpdateEvent)Activator.CreateInstance(updater)).OnDeActivatingServices(serviceIds);
