@@ -106,6 +106,16 @@ namespace Zalmevan.Common.Utils
                 Tracker.Update(GetMethodInfo(1), "errInfo:" + errorMessage + " " + exception?.Message);
         }
 
+        /// <summary>
+        /// As Exception, with the values in args filled into the {0}, {1}… places of errorMessage.
+        /// </summary>
+        public static void Exception(Exception exception, string errorMessage, bool writeStackFrame, params object[] args)
+        {
+            if (errorMessage != null && args != null && args.Length > 0)
+                errorMessage = string.Format(errorMessage, args);
+            Exception(exception, errorMessage, writeStackFrame);
+        }
+
         public static void TrackException(Exception exception, string errorMessage = null, bool writeStackFrame = true)
         {
             Service.TrackException(exception, errorMessage, writeStackFrame);
