@@ -72,7 +72,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		static Essentials_Version_5136_to_6000()
 		{
 			patchId = "Patch-" + InstallationConfig.productVersion + "-" + Plugin.Essentials.name;
-			_batchExecutionTracker = new BatchExecutionTracker(patchId, enforcePatch: true);
+			_batchExecutionTracker = new BatchExecutionTracker(patchId);
 		}
 
 		public static void NoPatch()
@@ -183,7 +183,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				{
 					// Done is called in finally, so it runs even after an exception. It always
 					// reports isTaskSuccessful as false.
-					_batchExecutionTracker.Done(isTaskSuccessful: false);
+					_batchExecutionTracker.Done();
 				}
 			}
 		}
@@ -921,7 +921,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				orderTypes.Add(profileOrderByVersion);
 
 				const int size = 1000;
-				IEnumerable<ManagementProfileInfo> items = DBService.FetchDatabaseItems<ManagementProfileInfo>(top: size, orderTypes: orderTypes);
+				IEnumerable<ManagementProfileInfo> items = DBService.FetchDatabaseItems<ManagementProfileInfo>(top: size, sortOption: orderTypes);
 
 				foreach (var item in items)
 				{
@@ -1420,7 +1420,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					InsertNewFullAccessRole();
 					foreach (var item in TableCache.Get<Account>().Where(x => !x.isSuperAdmin))
 					{
-						DelegationsCache.DelegationCacheByUser.RecomputeCacheForUser(item.id);
+						Essentials.Delegation.DelegationsCache.DelegationCacheByUser.RecomputeCacheForUser(item.id);
 					}
 					// Despite the name, this set holds profile ids referenced by migrated
 					// delegations. Any non-default role outside it is marked deprecated.
@@ -1614,7 +1614,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 						DbPatchHelper.UpdatePrimaryKey("productcore_reportboard_board_item", new List<string> { "service_id", "board_id", "category_id", "tab_id", "id", "type", "seq_id" });
 					}
 
-					if (!AppConfig.IsDevMode || DBService.FetchDatabaseFirstItem<BoardItemsByRoles>() == null)
+					if (!AppConfig.IsDevMode || DBService.FetchDatabaseFirstItem<BoardItemsByRoles>(null) == null)
 					{
 						BoardItemsWithDependentItems.AfterReportBoardInitialization();
 					}

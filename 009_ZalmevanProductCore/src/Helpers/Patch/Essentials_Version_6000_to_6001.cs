@@ -528,7 +528,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                             // exactly what the old rules allowed.
                             HashSet<int> itemsIds = new();
                             using (DelegationContext.App)
-                            using (DelegationContext.ImpersonatedContext(0, temp, Impersonation.ImpersonationType.Logic))
+                            using (DelegationContext.ImpersonatedContext(0, temp, Essentials.Delegation.Impersonation.ImpersonationType.Logic))
                             {
                                 var items = DBService.FetchDatabaseItemsForType(dataSource)?.OfType<IScope>().ToList();
                                 itemsIds = items?.Select(x => x.ScopeId).ToHashSet();

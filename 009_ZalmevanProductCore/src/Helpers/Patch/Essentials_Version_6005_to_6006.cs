@@ -369,7 +369,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 if(!isResourcesRole)
                 {
                     boardItemsByRolesUpdatedCount = session.CreateQuery(
-                        $"update {nameof(BoardItemsByRoles)} set {nameof(ManagementProfileInfo.version)}=1 " +
+                        $"update {nameof(Essentials.Delegation.DelegationDependentItems.BoardItemsByRoles)} set {nameof(ManagementProfileInfo.version)}=1 " +
                         $"where {nameof(ManagementProfileInfo.profileType)}={role.profileType} and {nameof(ManagementProfileInfo.profileId)}={profileId} " +
                         $"and {nameof(ManagementProfileInfo.version)}=0")
                         .ExecuteUpdate();
@@ -378,7 +378,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 // Nothing is committed until all three updates have succeeded. An exception before
                 // this point rolls back everything when the transaction is disposed.
                 transaction.Commit();
-                Log.Info($"RepairRole: profileId {profileId} - version 0 -> 1 cascade bumped {editorDetailsUpdated} {nameof(ManagementProfileDetail)} row(s){(isResourcesRole ? "; no BoardItemsByRoles update - virtual tenant scope" : $" and {boardItemsByRolesUpdatedCount} {nameof(BoardItemsByRoles)} row(s)")}.");
+                Log.Info($"RepairRole: profileId {profileId} - version 0 -> 1 cascade bumped {editorDetailsUpdated} {nameof(ManagementProfileDetail)} row(s){(isResourcesRole ? "; no BoardItemsByRoles update - virtual tenant scope" : $" and {boardItemsByRolesUpdatedCount} {nameof(Essentials.Delegation.DelegationDependentItems.BoardItemsByRoles)} row(s)")}.");
             }
 
             Log.Info($"RepairRole: profileId {profileId} repaired - version 0 -> 1, isLatestVersion set true{(restoreCreator ? $", createdBy {sourceMetadata.createdBy} and creationTime {sourceMetadata.creationTime:u} restored from the source role" : ", original creation info not found - left as-is")}.");

@@ -30,7 +30,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch.Hotfix
         foreach (var assembly in PluginManager.LoadedAssemblies)
         {
           // Load class from assembly
-          var hotfixPatchType = DotNetUtil.LoadType(assembly, hotfixPatchClassName, null, throwIfNotFound: false);
+          var hotfixPatchType = DotNetUtil.LoadType(assembly, hotfixPatchClassName, null);
 
           // if IHoftixPatch interface is inherited, then create dictionary entry for plugin 
           if (hotfixPatchType != null && typeof(IHotfixPatch).IsAssignableFrom(hotfixPatchType))
