@@ -517,10 +517,10 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 		{
 			try
 			{
-				DbPatchHelper.UpdateDefaultValueForColumn(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.TargetId), 0);
-				DbPatchHelper.UpdateColumnType(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.TargetId), "int");
-				DbPatchHelper.UpdateDefaultValueForColumn(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.TargetIdType), 0);
-				DbPatchHelper.UpdateColumnType(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.TargetIdType), "int");
+				DbPatchHelper.UpdateDefaultValueForColumn(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.targetId), 0);
+				DbPatchHelper.UpdateColumnType(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.targetId), "int");
+				DbPatchHelper.UpdateDefaultValueForColumn(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.targetIdType), 0);
+				DbPatchHelper.UpdateColumnType(typeof(ConfigurationProfileAudit), nameof(ConfigurationProfileAudit.targetIdType), "int");
 				return true;
 			}
 			catch (Exception exceptionInstance)

@@ -321,7 +321,7 @@ public class TemplateLoader
                 var reportRule = new ReportRule
                 {
                     id = (int)ReportList.id.R_ID,
-                    condition = (int)ReportRule.ReportRuleCondition.LinkedIn,
+                    condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IN,
                     value = $"[{String.Join(",", boards[boardId])}]"
                 };
                 var profileDetail = new ManagementProfileDetail()
@@ -348,7 +348,7 @@ public class TemplateLoader
                 var reportRuleAll = new ReportRule
                 {
                     id = (int)ReportList.id.R_IS_DISPLAYABLE,
-                    condition = (int)ReportRule.ReportRuleCondition.Equals,
+                    condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                     value = $"{1}"
                     
                 };
@@ -364,7 +364,7 @@ public class TemplateLoader
                 var reportRule = new ReportRule
                 {
                     id = (int)ReportList.id.R_ID,
-                    condition = (int)ReportRule.ReportRuleCondition.LinkedIn,
+                    condition = (int)Zalmevan.Common.Constants.ComparisonOperator.IN,
                     value = $"[{String.Join(",", restrictedReports)}]"
                 };
                 var profileDetail = new ManagementProfileDetail()
