@@ -84,6 +84,14 @@ namespace Zalmevan.Common.Extensions
             return source is not null && list.Any(source.StartsWith);
         }
 
+        /// <summary>
+        /// Returns true if the source string contains any of the supplied list entries
+        /// </summary>
+        public static bool ContainsAnyOf(this string source, params string[] list)
+        {
+            return source is not null && list.Any(source.Contains);
+        }
+
         /// <param name="printMissedMember">wether to print missing members in json response</param>
         public static T? DeserializeFromJson<T>(this string? str, bool printMissedMember = true, bool throwExceptionOnError = false)
         {
@@ -448,7 +456,7 @@ namespace Zalmevan.Common.Extensions
         /// <param name="strBuilder">The string builder in which to search.</param>
         /// <param name="str">The string to seek.</param>
         /// <returns>The zero-based index of the occurrence of value if found; otherwise, -1.</returns>
-        public static int IndexOf(StringBuilder strBuilder, string str)
+        public static int IndexOf(this StringBuilder strBuilder, string str)
         {
             // An empty search string returns -1, unlike string.IndexOf, which returns 0.
             if (string.IsNullOrEmpty(str)) return -1;

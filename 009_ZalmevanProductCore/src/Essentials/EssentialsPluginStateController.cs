@@ -393,7 +393,7 @@ public class EssentialsPluginStateController : PluginStateController
             IPUtil.Load(Plugin.Essentials.configDirectory + "/country.mmdb");
             
 
-            DelegationsCache.DelegationCacheByRoles.Initialize();
+            Delegation.DelegationsCache.DelegationCacheByRoles.Initialize();
             // The profiles are reloaded from the sheet when patching or in dev mode. Failures are
             // swallowed.
             ExceptionUtil.Try(() =>
@@ -478,13 +478,13 @@ public class EssentialsPluginStateController : PluginStateController
         if (AppConfig.IsDevMode)
         {
             DbPatchHelper.DropColumn(typeof(EditionPacks), "pack_info");
-            GlobalEditionPacks.ClearAndReloadPacks();
+            GlobalEditionPacks.ClearAndReloadPacks(false);
         }
 
         // The license items are built in dependency order. Packs and features come first, then
         // items per pack, then product, model and feature packs, and the computed license details
         // last.
-        GlobalEditionPacks.Initialize(firstTimeSetUp: true);
+        GlobalEditionPacks.Initialize(forcefulInit: true);
         FeatureConfig.Initialize();
         LicenseManagement.StoreAvailableItemsByPack();
         GlobalProductItems.Initialize();
@@ -510,11 +510,11 @@ public class EssentialsPluginStateController : PluginStateController
         // The account sync runs in the app delegation context, so it is not limited by any user's
         // scope. isForced is false, so it is not a forced full sync.
         using (DelegationContext.App)
-            EntityTracker.SyncFor<Account>(isForced: false);
+            EntityTracker.SyncFor<Account>();
 
         if (ProductBase.IsInitialSetup() || AppConfig.IsDevMode || isPatch)
         {
-            DelegationDependentItems.BoardItemsWithDependentItems.AfterReportBoardInitialization();
+            Delegation.DelegationDependentItems.BoardItemsWithDependentItems.AfterReportBoardInitialization();
         }
         
         // The followups, notifications and templates share one sheet from the Office365 plugin
@@ -539,7 +539,7 @@ public class EssentialsPluginStateController : PluginStateController
 
         ExceptionUtil.Try(() => AlertPolicyLabelViewMap.CreateView());
 
-        ManagementFunctionInfo.Persist(isInitialSetup: ProductBase.IsInitialSetup() || AppConfig.IsDevMode ||
+        ManagementFunctionInfo.Persist(persist: ProductBase.IsInitialSetup() || AppConfig.IsDevMode ||
                                                        isPatch);
 
         ExceptionUtil.Try(() => ReportBoard.ReportBoard.PrepareBoardData());
@@ -610,7 +610,7 @@ public class EssentialsPluginStateController : PluginStateController
 
         // The delegation cache is rebuilt here, after the rule and profile updates above. Default
         // roles are expanded before custom roles.
-        DelegationsCache.DelegationCacheByRoles.Initialize();
+        Delegation.DelegationsCache.DelegationCacheByRoles.Initialize();
         if (isPatch || ProductBase.IsInitialSetup()) ManagementProfileInfo.ExpandDefaultRoles();
         
         if (isPatch) ManagementProfileInfo.ExpandCustomRoles();
@@ -685,7 +685,7 @@ public class EssentialsPluginStateController : PluginStateController
         CacheManager.Put("Setup", DateTime.UtcNow, true);
         Plugin.Essentials.CreateInitFile();
         DiskWatcher.InsertEmptyProductSubscriptionInfo();
-        DiskWatcher.VerifyFreeSpace(readFromCache: true, initialSetup: false);
+        DiskWatcher.VerifyFreeSpace();
         ReportInfoMap.CreateView();
         new JoinedSubClassMappingSqlGenerator().CreateViewsForAllJoinedSubClasses();
         

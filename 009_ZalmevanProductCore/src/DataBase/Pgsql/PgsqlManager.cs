@@ -17,6 +17,16 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 {
     public class PgsqlManager
     {
+        /// <summary>
+        /// Disk kinds that the performance settings are tuned for (SystemSettings.HdType).
+        /// </summary>
+        public enum HDDTypes
+        {
+            HDD,
+            SSD,
+            SAN
+        }
+
         public static string dbRoot;
         public static string dbName;
         public static int dbPort;
@@ -55,7 +65,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 
         internal static void InitializeClassVariables()
         {
-            dbRoot = Configurations.ProductFolder.installedRoot + "\\pgsql";
+            dbRoot = Zalmevan.Configurations.ProductFolder.installedRoot + "\\pgsql";
             dbSettingsFile = Plugin.Database.configDirectory + "\\database.config";
             LoadSettings();
             ClearCachedPgVersion();
@@ -143,7 +153,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
             map["dbUserName"] = dbUserName;
             map["dbName"] = dbName;
             map["dbDataDirName"] = dbDataDirName;
-            if (!dbRoot.Equals(Configurations.ProductFolder.installedRoot + "\\pgsql"))
+            if (!dbRoot.Equals(Zalmevan.Configurations.ProductFolder.installedRoot + "\\pgsql"))
             {
                 map["dbRoot"] = dbRoot;
             }
@@ -454,7 +464,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
             return true;
         }
 
-        public static bool RemoveKeysFromPostgreSQLConf(string[] keysToRemove)
+        public static bool RemoveKeysFromPostgreSQLConf(params string[] keysToRemove)
         {
             try
             {

@@ -1,3 +1,4 @@
+using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
@@ -197,12 +198,12 @@ namespace Zalmevan.ProductCore.Entity.Sync
             using (ISession session = DBService.GetSession(false))
             {
                 ICriteria crit = session.CreateCriteria(eType)
-                                    .Add(Restrictions.Eq(nameof(ISyncQueueEntity.SyncStatus), (int)SyncStatus.INQUEUE_DIRTY))
+                                    .Add(Restrictions.Eq(nameof(ISyncQueueEntity.SyncStatus), (int)SyncStatus.InQueue))
                                     .SetProjection(Projections.ProjectionList().Add(Projections.Property(nameof(ISyncQueueEntity.SyncId))))
                                     .SetMaxResults(1);
                 // Limits the query to the current partition before the optional extra criterion is
                 // added.
-                crit.UpdatePartitionIdInCriteria<T>();
+                PartitionRecordManager.UpdatePartitionIdInCriteria<T>(crit);
                 if (criterion != null)
                     crit.Add(criterion);
 

@@ -141,7 +141,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
                 _additionalDataString = value;
                 // Bad JSON is skipped rather than thrown, so a malformed stored value can leave
                 // the dictionary null or partial.
-                _additionalData = value == null ? null : value.DeserializeFromJson<Dictionary<string, object>>(skipErrors: true);
+                _additionalData = value == null ? null : value.DeserializeFromJson<Dictionary<string, object>>();
             }
         }
         private Dictionary<string, object> _additionalData { get; set; }
@@ -151,7 +151,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
             {
                 //lazy loading;
                 if (_additionalData == null)
-                    _additionalData = _additionalDataString == null ? null : _additionalDataString.DeserializeFromJson<Dictionary<string, object>>(skipErrors: true);
+                    _additionalData = _additionalDataString == null ? null : _additionalDataString.DeserializeFromJson<Dictionary<string, object>>();
                 return _additionalData;
             }
             set
@@ -191,7 +191,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
         /// Builds the rule list from the filter JSON and resolves the class the filter applies to.
         /// When filterId is set and its class is found, that class wins over filterPersistentModel.
         /// </summary>
-        public virtual void Parse(PropertyDescriptorCollection userProps, object user)
+        public virtual void Parse(PropertyDescriptorCollection userProps = null, object user = null)
         {
             if (!filter.IsNullOrEmpty())
             {
@@ -212,7 +212,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
 
         public static List<ReportRule> ParseAndUpdateValueMask(string filterRule, PropertyDescriptorCollection objectProps, object obj)
         {
-            var rules = filterRule.DeserializeFromJson<List<ReportRule>>(skipErrors: true);
+            var rules = filterRule.DeserializeFromJson<List<ReportRule>>();
             // Without an object, rules are returned with their value masks left unfilled.
             if (obj != null)
             {
