@@ -51,7 +51,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.Controllers
             if (HttpContext.Request.Form.Files.Count == 1)
             {
                 IFormFile formFile = HttpContext.Request.Form.Files[0];
-                CsvFileSource etlDataSourceUploadedFromWorkflow = new CsvFileSource(formFile, new Dictionary<string, string>());
+                CsvFileSource etlDataSourceUploadedFromWorkflow = new CsvFileSource(formFile, new Dictionary<string, object>());
                 long noOfRows = 0;
 
                 foreach (Dictionary<string, string> rowData in etlDataSourceUploadedFromWorkflow.GetData())

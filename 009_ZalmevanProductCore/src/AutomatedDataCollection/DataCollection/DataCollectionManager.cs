@@ -2,6 +2,7 @@ using Zalmevan.Common;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.AutomatedDataCollection.ReportBuildingBlocks;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
+using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.AccountManagement;
