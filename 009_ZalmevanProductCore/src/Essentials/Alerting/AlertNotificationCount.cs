@@ -12,6 +12,15 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
     /// </summary>
     public class AlertNotificationCount
     {
+        /// <summary>
+        /// Property names, for criteria and projections.
+        /// </summary>
+        public static class Fields
+        {
+            public const string generatedDate = nameof(AlertNotificationCount.generatedDate);
+            public const string isLimitReached = nameof(AlertNotificationCount.isLimitReached);
+        }
+
         public virtual int policyPortalId { get; set; }
         public virtual long policyId { get; set; }
 

@@ -22,6 +22,14 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
     /// </summary>
     public class AlertPolicy :ITableCache, INotify
     {
+        /// <summary>
+        /// Property names, for criteria and projections.
+        /// </summary>
+        public static class Fields
+        {
+            public const string id = nameof(AlertPolicy.id);
+        }
+
         #region R : REQUIRED PROPERTIES
 
         /// <summary>

@@ -17,6 +17,17 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
     /// </summary>
     public class Alerts
     {
+        /// <summary>
+        /// Property names, for criteria and projections.
+        /// </summary>
+        public static class Fields
+        {
+            public const string alertPolicyId = nameof(Alerts.alertPolicyId);
+            public const string generatedTime = nameof(Alerts.generatedTime);
+            public const string severity = nameof(Alerts.severity);
+            public const string status = nameof(Alerts.status);
+        }
+
         public virtual long alertId { get; set; }
         public virtual int status { get; set; }
         public virtual long alertPolicyId { get; set; }

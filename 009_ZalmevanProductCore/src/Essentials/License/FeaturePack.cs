@@ -228,7 +228,7 @@ public class GlobalFeaturePacks
                     foreach (var includedPackPair in defaultpack.Value.includedPacks)
                     {
                         LicenseCapabilityPack includedPack = includedPackPair.Value;
-                        FeaturePack? featurePackInIncludedPack = includedPack.GetFeatureFromPack(keyToCheck, isChildCall: false);
+                        FeaturePack? featurePackInIncludedPack = includedPack.GetFeatureFromPack(keyToCheck);
 
                         if (featurePackInIncludedPack != null)
                         {

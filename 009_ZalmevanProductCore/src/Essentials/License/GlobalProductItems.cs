@@ -156,7 +156,7 @@ namespace Zalmevan.ProductCore.Essentials.License
                     return;
                 }
 
-                _ = CacheManager.Put(persistentCacheKey, Get());
+                CacheManager.Put(persistentCacheKey, Get());
                 if (printDetailedLog)
                 {
                     Log.Info($" CacheManager put GlobalProductItems");

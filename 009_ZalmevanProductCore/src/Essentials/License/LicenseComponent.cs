@@ -104,7 +104,7 @@ namespace Zalmevan.ProductCore.Essentials.License
         }
         public LicenseComponent(string packName, Func<Object, Object> onActivate, Func<Object, Object> onExpiry,
                                 Func<Object, Object> onRenew, Func<Object, Object> onTrialExtend,
-                                Func<Object, Object> onUpgrade, Func<Object, Object> onDowngrade, LicenseEdition edition,
+                                Func<Object, Object> onUpgrade, Func<Object, Object> onDowngrade, LicenseEdition edition = LicenseEdition.Trial,
                                int freeLimit = 0, List<String> inclusivePacks = null)
         {
             this.packName = packName;

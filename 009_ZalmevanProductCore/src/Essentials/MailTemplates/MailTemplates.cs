@@ -40,6 +40,33 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates
         public static string emptyColumnHeight10 = MailTemplateLoader.AllTemplates["EmptyColumnHeight10"];
         public static string SubHeader = MailTemplateLoader.AllTemplates["SubHeader"];
 
+        /// <summary>
+        /// Names of the template files (as MailTemplateLoader keys them) that the alert mails read
+        /// through MailTemplateLoader.Get.
+        /// </summary>
+        public static string AlertCompareTo = nameof(AlertCompareTo);
+        public static string AlertCount = nameof(AlertCount);
+        public static string AlertCountWithDuration = nameof(AlertCountWithDuration);
+        public static string AlertNotification = nameof(AlertNotification);
+        public static string AlertPercentageDecrement = nameof(AlertPercentageDecrement);
+        public static string AlertPercentageIncrement = nameof(AlertPercentageIncrement);
+        public static string AlertPolicyLabel = nameof(AlertPolicyLabel);
+        public static string AlertPolicyLabelExternalLayer = nameof(AlertPolicyLabelExternalLayer);
+        public static string AlertPolicyRow = nameof(AlertPolicyRow);
+        public static string AlertPolicyRowCount = nameof(AlertPolicyRowCount);
+        public static string AlertSuccessSummary = nameof(AlertSuccessSummary);
+        public static string AlertSummary = nameof(AlertSummary);
+        public static string AlertSummaryHeaderCount = nameof(AlertSummaryHeaderCount);
+        public static string ExternalLayer = nameof(ExternalLayer);
+        public static string InvestigatingAlertImage = nameof(InvestigatingAlertImage);
+        public static string OpenAlertImage = nameof(OpenAlertImage);
+        public static string ScheduleHeader = nameof(ScheduleHeader);
+        public static string TableCellWithGrayText = nameof(TableCellWithGrayText);
+        public static string TableHeaderCell = nameof(TableHeaderCell);
+        public static string TableHeaderCellWithAsterisk = nameof(TableHeaderCellWithAsterisk);
+        public static string TotalAlertImage = nameof(TotalAlertImage);
+        public static string ZalmeVanHeader = nameof(ZalmeVanHeader);
+
         public static string NotesContent { get => @$"<i>Note: This email was automatically generated. <span style=""color: darkgray;"">({ProductConfig.companyName} has authorized {ProductConfig.productName} to send emails.)</span></i>"; }
         public static string FeelFreeToContactSupport { get => @$"Feel free to contact {ProductConfig.companyName} <a href=""{WebSiteLink.supportUrl}"" style=""color: #006d35""> <b>support</b></a> for any queries."; }
 
