@@ -34,7 +34,7 @@ namespace Zalmevan.ProductCore.Essentials
                 string filePath = Plugin.Essentials.configDirectory + "/TopLevelDomainData.xls";
                 Log.Info("TopLevelDomainData is Initializing...");
                 TLDInfo = new Dictionary<string, TopLevelDomainData>();
-                bool sucess = ExcelLoader.LoadExcelSheet1<TopLevelDomainData>(filePath, "TopLevelDomainData", prepare);
+                ExcelLoader.LoadExcelSheet1<TopLevelDomainData>(filePath, "TopLevelDomainData", prepare);
                 Log.Info("TopLevelDomainData is Initialized");
             }
             catch (Exception e)

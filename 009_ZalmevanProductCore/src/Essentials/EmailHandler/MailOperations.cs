@@ -1,5 +1,6 @@
 using Zalmevan.ProductCore.Essentials.EmailHandler.DataContract;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
+using SendMessageStatusEnum = Zalmevan.ProductCore.Essentials.EmailHandler.DataContract.SendMessageStatusEnum;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Execution;

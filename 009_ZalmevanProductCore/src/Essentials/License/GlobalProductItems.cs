@@ -4,6 +4,7 @@ using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.ProductSearch;
+using FeatureName = Zalmevan.ProductCore.Essentials.ProductSearch.FeatureName;
 using Zalmevan.ProductCore.Essentials.ReportBoard.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.MicroserviceManagement;

@@ -70,7 +70,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             packRule = editionPackItem.packRule.DeserializeFromJson<List<List<Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportRule>>>();
         }
 
-        public static LicenseCapabilityPack GetPack(int packType, int editionId, string productName)
+        public static LicenseCapabilityPack GetPack(int packType, LicensePacksEnums editionId, string productName)
         {
             var thisPack = new LicenseCapabilityPack();
             try

@@ -14,4 +14,13 @@ namespace Zalmevan.ProductCore.Essentials.License
         Enterprise = 101010400,
         FreePack = 101010401,
     }
+
+    /// <summary>
+    /// The packType of an edition pack: 0 for the plan (core) pack of an edition, which includes
+    /// the capability packs.
+    /// </summary>
+    public enum LicensePackType
+    {
+        planPack = 0,
+    }
 }

@@ -266,7 +266,7 @@ namespace Zalmevan.ProductCore.Essentials.License
         /// <summary>
         /// Trial packs are always looked up as plan packs for the given edition.
         /// </summary>
-        public static ProductLicensePack GetTrialPack(int editionId, string productName)
+        public static ProductLicensePack GetTrialPack(LicensePacksEnums editionId, string productName)
         {
             var thisPack = new ProductLicensePack();
             try

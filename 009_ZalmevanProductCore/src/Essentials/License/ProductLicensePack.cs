@@ -83,10 +83,10 @@ namespace Zalmevan.ProductCore.Essentials.License
             {              
                 // Only pack type 0 for this product, excluding edition 99.
                 var restrictions = new NHibernate.Criterion.Conjunction()
-                     .Add(NHibernate.Criterion.Restrictions.Eq(nameof(ProductLicensePack.productId), productId))
-                     .Add(NHibernate.Criterion.Restrictions.Eq(nameof(ProductLicensePack.packType), 0))
+                     .Add(NHibernate.Criterion.Restrictions.Eq(nameof(EditionPacks.productId), productId))
+                     .Add(NHibernate.Criterion.Restrictions.Eq(nameof(EditionPacks.packType), 0))
                      .Add(NHibernate.Criterion.Restrictions.Not(NHibernate.Criterion.Restrictions.Eq("editionId", 99)));
-                Dictionary<string, ProductLicensePack> collection = GlobalProductItems.GetEditionPacksFromTable(restrictions);
+                Dictionary<string, ProductLicensePack> collection = GlobalProductItems.GetEditionPacksFromTable((NHibernate.Criterion.Conjunction)restrictions);
 
                 if (!_this.DefaultEditionPacksByProduct.ContainsKey(productId))
                 {

@@ -139,7 +139,7 @@ namespace Zalmevan.ProductCore.Essentials.MigrationHandler
             // already contain a dot are left unchanged.
             if (!reportDetails.tempPeristentModel.IsNullOrEmpty() && !reportDetails.tempPeristentModel.Contains('.'))
             {
-                reportDetails.tempPeristentModel = $"{Constants.DynamicClassesNamespace}.{reportDetails.tempPeristentModel}";
+                reportDetails.tempPeristentModel = $"{AutomatedDataCollection.Constants.DynamicClassesNamespace}.{reportDetails.tempPeristentModel}";
             }
 
             string persistentModelForAttribute = ReportConfigCache.GetByReportDetails(reportDetails).persistentModel;

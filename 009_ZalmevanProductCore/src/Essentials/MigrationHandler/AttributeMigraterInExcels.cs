@@ -44,7 +44,7 @@ public class AttributeMigraterInExcels
     /// </summary>
     public void MigrateDetailedViewConfig(string destFolder)
     {
-        var excelUtil = new ExcelUtil(Office365.configDirectory + "/detailedViewConfig.xls");
+        var excelUtil = new ExcelUtil(Plugin.Office365.configDirectory + "/detailedViewConfig.xls");
         var excelWorkBook = excelUtil.getExcelWorkBook();
         excelUtil.ReadSheet("BoardItem", PrepareBoardItem);
 
@@ -59,7 +59,7 @@ public class AttributeMigraterInExcels
     }
     public void MigrateReportAttributesConfig(string destFolder)
     {
-        var excelUtil = new ExcelUtil(Office365.configDirectory + "/reportAttributesConfig.xls");
+        var excelUtil = new ExcelUtil(Plugin.Office365.configDirectory + "/reportAttributesConfig.xls");
         var excelWorkBook = excelUtil.getExcelWorkBook();
         for (var s = 0; s < excelWorkBook.Count; s++)
         {
@@ -156,7 +156,7 @@ public class AttributeMigraterInExcels
 
     public void MigrateReportAttributesConstraint(string destFolder)
     {
-        var excelUtil = new ExcelUtil(Office365.configDirectory + "/reportAttributesConstraint.xls");
+        var excelUtil = new ExcelUtil(Plugin.Office365.configDirectory + "/reportAttributesConstraint.xls");
         var excelWorkBook = excelUtil.getExcelWorkBook();
         for (var s = 0; s < excelWorkBook.Count; s++)
         {
@@ -242,7 +242,7 @@ public class AttributeMigraterInExcels
         foreach (var excel in excelList)
         {
             isAttributeFileModified = false;
-            var configName = Office365.configDirectory + "/" + excel;
+            var configName = Plugin.Office365.configDirectory + "/" + excel;
 
             var excelUtil = new ExcelUtil(configName);
             var excelWorkBook = excelUtil.getExcelWorkBook();

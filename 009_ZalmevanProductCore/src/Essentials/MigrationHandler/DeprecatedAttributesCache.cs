@@ -88,8 +88,8 @@ public class DeprecatedAttributesCache
     public bool AddMetaConfig(MetaConfig metaConfig)
     {
         // Sheet names map to fully qualified names, e.g. model "Foo" becomes
-        // Constants.DynamicClassesNamespace + ".Foo".
-        sheetName_TO_PersistentModelName[metaConfig.sheetName] = Constants.DynamicClassesNamespace + "." + metaConfig.persistentModelName;
+        // AutomatedDataCollection.Constants.DynamicClassesNamespace + ".Foo".
+        sheetName_TO_PersistentModelName[metaConfig.sheetName] = AutomatedDataCollection.Constants.DynamicClassesNamespace + "." + metaConfig.persistentModelName;
         return true;
     }
 

@@ -125,11 +125,11 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
                 {
                     var isSuccess = false;
 
-                    if (taskInfo.runStatus == TaskStatus.Paused)
+                    if (taskInfo.runStatus == (int)TaskStatus.Paused)
                     {
                         message = "Execution paused while processing " + finishedSubTasks + " of " + totalSubTasks + " items.";
                         isSuccess = false;
-                    } else if(taskInfo.runStatus == TaskStatus.Interrupted)
+                    } else if(taskInfo.runStatus == (int)TaskStatus.Interrupted)
                     {
                         if(finishedSubTasks == 0)
                             message = "Error while initializing the task. Please check and retry.";

@@ -92,7 +92,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
             try
             {
                 isSuccess = taskResult.isSuccess;
-                status = taskInfo.runStatus == TaskStatus.Stopped ? TaskStatus.Completed : taskInfo.runStatus;
+                status = taskInfo.runStatus == (int)TaskStatus.Stopped ? (int)TaskStatus.Completed : taskInfo.runStatus;
                 message = taskResult.message;
                 result = taskResult.result;
                 endTime = DateTime.UtcNow;
@@ -133,7 +133,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
                     var query = session.CreateCriteria<TaskDetail>();
                     query.Add(Restrictions.Ge(nameof(startTime), lastPersistentDate));
                     query.Add(Restrictions.Not(Restrictions.In(nameof(status),
-                        new List<int> { TaskStatus.Completed, TaskStatus.Paused })));
+                        new List<int> { (int)TaskStatus.Completed, (int)TaskStatus.Paused })));
 
                     var statusKey = StringUtil.CamelCaseToUnderscroreCase(nameof(status));
                     var isSuccessKey = StringUtil.CamelCaseToUnderscroreCase(nameof(isSuccess));

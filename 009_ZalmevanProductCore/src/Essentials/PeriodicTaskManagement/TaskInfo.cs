@@ -484,7 +484,7 @@ public class TaskInfo : IDataSyncObject, ITableCache
         }
         catch (Exception e)
         {
-            Log.Exception(e, ToJsonString());
+            Log.Exception(e, this.ToJsonString());
             Log.Info(Environment.StackTrace);
             // If finishing fails, the task is still forced Idle and marked unsuccessful so it does
             // not stay stuck in Running.
@@ -558,7 +558,7 @@ public class TaskInfo : IDataSyncObject, ITableCache
         }
         catch (Exception e)
         {
-            Log.Exception(e, ToJsonString());
+            Log.Exception(e, this.ToJsonString());
         }
         return false;
     }

@@ -57,7 +57,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductLabels
         {
             var filePath = Plugin.Office365.configDirectory + "/Labels.xls";
             var labels = new List<Label>();
-            ExcelLoader.LoadExcelSheet<Label>(filePath, "Label", (label) =>
+            ExcelLoader.LoadExcelSheet1<Label>(filePath, "Label", (label) =>
             {
                 try
                 {

@@ -213,7 +213,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
                 // The name is the dynamic classes namespace plus the lower-cased type name and a
                 // suffix. For example, a type named User gives
                 // "<namespace>.user_objectusage_record".
-                CreateOrUpdateTable(Constants.DynamicClassesNamespace + "." + config.TypeName.ToLower() + "_objectusage_record",
+                CreateOrUpdateTable(AutomatedDataCollection.Constants.DynamicClassesNamespace + "." + config.TypeName.ToLower() + "_objectusage_record",
                                     (metaInfo.InfoType == ObjectUsageMonitorMetaInfo.MetaInfoType.New),
                                     () => ObjectUsageMonitoringInfo.GetRecordTableIdProperties(config.Type),
                                     () => ObjectUsageMonitoringInfo.GetRecordTableNormalProperties(),
@@ -250,7 +250,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
                     // The summary table is rebuilt both when the meta info is New and when it is
                     // Updated. An update also deletes the old attribute rows first, because the
                     // summary columns depend on the used-on types and categories.
-                    CreateOrUpdateTable(Constants.DynamicClassesNamespace + "." + config.TypeName.ToLower() + "_objectusage_summary",
+                    CreateOrUpdateTable(AutomatedDataCollection.Constants.DynamicClassesNamespace + "." + config.TypeName.ToLower() + "_objectusage_summary",
                                     (metaInfo.InfoType == ObjectUsageMonitorMetaInfo.MetaInfoType.New || metaInfo.InfoType == ObjectUsageMonitorMetaInfo.MetaInfoType.Updated),
                                     () => ObjectUsageMonitoringInfo.GetSummaryTableIdProperties(config.Type),
                                     () => ObjectUsageMonitoringInfo.GetSummaryTableNormalProperties(config, true),
@@ -278,7 +278,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
                         // "<namespace>.user_group_objectusage_idmapper", with everything
                         // lower-cased.
                         var tableName = config.TypeName + "_" + PersistentModelInfo.GetClassNameFromPersistentModelFullName(usedOnObjectType) + "_objectusage_idmapper";
-                        tableName = Constants.DynamicClassesNamespace + "." + tableName.ToLower();
+                        tableName = AutomatedDataCollection.Constants.DynamicClassesNamespace + "." + tableName.ToLower();
                         // A mapper table is created for a New type. For an Updated type it is
                         // created only after startup, and only for used-on types that were newly
                         // added. In that case the old attributes for that table are deleted first.

@@ -133,7 +133,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
         public static Dictionary<string, PropertyDetails> GetSummaryTableIdProperties(Type type)
         {
             Dictionary<string, PropertyDetails> summaryTableIdColumns = new();
-            List<Schema.PropertyInfo>? objIdPropInfos = ObjectInfoProvider.GetObjectIdsPropertyInfo(type);
+            HashSet<Schema.PropertyInfo>? objIdPropInfos = ObjectInfoProvider.GetObjectIdsPropertyInfo(type);
 
             foreach (var propInfo in objIdPropInfos)
             {
@@ -213,7 +213,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
             }
 
             Dictionary<string, PropertyDetails> idMapperIdColumns = new();
-            List<Schema.PropertyInfo>? objIdPropInfos = ObjectInfoProvider.GetObjectIdsPropertyInfo(type);
+            HashSet<Schema.PropertyInfo>? objIdPropInfos = ObjectInfoProvider.GetObjectIdsPropertyInfo(type);
 
             foreach (Schema.PropertyInfo objIdPropInfo in objIdPropInfos)
             {
@@ -243,7 +243,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
             }
 
             Dictionary<string, PropertyDetails> idMapperIdColumns = new();
-            List<Schema.PropertyInfo>? objIdPropInfos = ObjectInfoProvider.GetObjectIdsPropertyInfo(usedOnType);
+            HashSet<Schema.PropertyInfo>? objIdPropInfos = ObjectInfoProvider.GetObjectIdsPropertyInfo(usedOnType);
             foreach (Schema.PropertyInfo objIdPropInfo in objIdPropInfos)
             {
                 List<string> globalIdentifier = GetGlobalIdentifierOfAttributes(usedOnType.FullName, objIdPropInfo.PropertyName);

@@ -430,7 +430,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 NotifierTemplate template = (NotifierTemplate)obj;
                 // The property is looked up by name through reflection; an unknown name changes
                 // nothing but the template is still written to the cache.
-                PropertyInfo prop = template.GetType().GetProperty(propertyName);
+                System.Reflection.PropertyInfo prop = template.GetType().GetProperty(propertyName);
                 if (prop != null)
                 {
                     prop.SetValue(template, propertyValue);
