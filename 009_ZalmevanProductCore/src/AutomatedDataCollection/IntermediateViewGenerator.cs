@@ -39,6 +39,7 @@ using System.Threading;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.Common.Extensions;
 using System.Collections.Concurrent;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection
 

@@ -430,7 +430,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             int dilligent = 0;
             allDynamicSourcesBuilder.Append(Constants.GetUsingHeaderString());
             AbstractCriterion criterion = persistentModels != null ? Restrictions.In(nameof(DynamicTableMetaDataInfo.persistentModel), persistentModels) : null;
-            var toBeCreatedDpms = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(criterion: criterion, batchSize: 1000).ToList();
+            var toBeCreatedDpms = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(criterion: criterion, pageSize: 1000).ToList();
             foreach (DynamicTableMetaDataInfo toBeCreatedDpm in toBeCreatedDpms)
             {
                 ViewInfo viewInfo = toBeCreatedDpm.viewInfo;

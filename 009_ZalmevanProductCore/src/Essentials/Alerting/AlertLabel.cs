@@ -69,7 +69,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 enumItem.name = item.name;
                 enumItem.displayName = item.name;
                 enumItem.color = item.color;
-                CommonEnums.Add(Constants.Enums.AlertLabel.ToString(), enumItem);
+                CommonEnums.Add(nameof(AlertLabel), enumItem);
             }
         }
 
@@ -145,7 +145,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 long nextId = CacheManager.Get<long>("AlertPolicyLabelId");
 
                 alertLabel.id = nextId >= 100 ? nextId + 1 : 100;
-                isAltered = DBService.Insert<AlertLabel>(alertLabel);
+                isAltered = DBService.Insert(alertLabel);
 
                 // The cache is only moved forward after the insert call returns. A throw from
                 // Insert leaves it unchanged, and the same id is tried again next time.
@@ -155,9 +155,9 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     ModulesEnum.Reports,
                     SubModulesEnum.AlertLabel,
                     ActionName.Add,
-                    fieldName: alertLabel.name,
-                    fieldValue: alertLabel.color,
-                    data: alertLabel);
+                    targetName: alertLabel.name,
+                    targetId: alertLabel.color,
+                    detail: alertLabel);
             }
             catch (Exception ex)
             {
@@ -183,9 +183,9 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                       ModulesEnum.Reports,
                       SubModulesEnum.AlertLabel,
                       ActionName.Update,
-                      fieldName: alertLabel.name,
-                      fieldValue: alertLabel.color,
-                      data: alertLabel);
+                      targetName: alertLabel.name,
+                      targetId: alertLabel.color,
+                      detail: alertLabel);
                 }
             }
             catch (Exception ex)

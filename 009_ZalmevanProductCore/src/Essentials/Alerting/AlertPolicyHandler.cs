@@ -38,11 +38,32 @@ using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.Alerting
 {
     public class AlertPolicyHandler
     {
+        /// <summary>
+        /// AlertPolicy.status (AlertPolicyStatus) under the names this class uses: a created policy
+        /// runs, a disabled one is paused, and either can be on hold.
+        /// </summary>
+        public enum Status
+        {
+            Created = (int)AlertPolicyStatus.Enabled,
+            Disabled = (int)AlertPolicyStatus.Disabled,
+            OnHoldCreated = (int)AlertPolicyStatus.EnabledOnHold,
+            OnHoldDisabled = (int)AlertPolicyStatus.DisabledOnHold
+        }
+
+        /// <summary>
+        /// AlertPolicy.status values as plain numbers: a policy in use runs.
+        /// </summary>
+        public static class AlertPolicyStatusEnum
+        {
+            public const int InUse = (int)AlertPolicyStatus.Enabled;
+        }
+
         public static int OnlyPositiveAlertsReportId = 100000;
         public static int AllAlertPolicyReportId = 100001;
         public static int AllAlertsReportId = 100002;

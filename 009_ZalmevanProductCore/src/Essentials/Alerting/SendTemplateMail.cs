@@ -1025,7 +1025,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 Dictionary<string, List<long>> teamsToAlertIds = new Dictionary<string, List<long>>();
 
                 Dictionary<long, AlertPolicy> alertPolicyDict = new Dictionary<long, AlertPolicy>();
-                foreach (AlertPolicy alertPolicy in DBService.FetchDatabaseItems<AlertPolicy>(Restrictions.Ge(AlertPolicy.Fields.id, AlertEngine.CUSTOM_ALERT_POLICY_START_RANGE), limit: 1000))
+                foreach (AlertPolicy alertPolicy in DBService.FetchDatabaseItems<AlertPolicy>(Restrictions.Ge(AlertPolicy.Fields.id, AlertEngine.CUSTOM_ALERT_POLICY_START_RANGE), top: 1000))
                 {
                     Notification.Config.Notify notify = Notification.Config.Notify.Get(alertPolicy);
                     if (notify != null && notify.SendNotication)

@@ -1273,6 +1273,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             if (CostableEntityLicenser.IsFreeUnitAvailable(CostableEntityType.FullName))
             {
                 IList<ICostableEntity> entities;
+                int limit;
                 const int maxResultCount = 1000;
                 var onHoldByLicenseUnavailableCriterion = Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int)CostingStatus.OnHold && (e.CostingOnHoldReason == (int)CostingOnHoldReason.LicenseUnavailable || e.CostingOnHoldReason == (int)CostingOnHoldReason.LicenseExpiry));
                 var onHoldByLicenseUnavailableCriterion4Monitoring = typeof(IMonitoringEntity).IsAssignableFrom(CostableEntityType) ? Restrictions.And(onHoldByLicenseUnavailableCriterion, Restrictions.Where<IMonitoringEntity>(e => e.IsUnderTracking)) : onHoldByLicenseUnavailableCriterion;
@@ -1281,7 +1282,7 @@ namespace Zalmevan.ProductCore.Essentials.License
                 {
                     // Example: a limit of 20 with 15 free units in use gives limit 5. With
                     // unlimited trial units the limit is always the 1000 cap.
-                    var limit = HasUnlimitedTrialUnits
+                    limit = HasUnlimitedTrialUnits
                         ? maxResultCount
                         : GetFreeAndTrialLimit() - CostableEntityLicenser.GetFreeUnitsCountForType(CostableEntityType);
                     limit = limit < maxResultCount ? limit : maxResultCount;
@@ -1369,7 +1370,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             Log.Info($"Invoked for {packName} ({CostableEntityType.Name})");
             using (DelegationContext.App)
             {
-                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.OnHold && e.ConsumedTokens > 0), maxResults: 1))
+                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.OnHold && e.ConsumedTokens > 0), top: 1))
                     RevertTokensFromUnusedEntities((ICostableEntity) entity);
             }
         }
@@ -1379,7 +1380,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             Log.Info($"Invoked for {packName} ({CostableEntityType.Name})");
             using (DelegationContext.App)
             {
-                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.Disabled && e.ConsumedTokens > 0), maxResults: 1))
+                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.Disabled && e.ConsumedTokens > 0), top: 1))
                 {
                     var e = (ICostableEntity) entity;
                     CostableEntityLicenser.RevertTokensIfNotEnabled(ref e);
@@ -1392,7 +1393,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             Log.Info($"Invoked for {packName} ({CostableEntityType.Name})");
             using (DelegationContext.App)
             {
-                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.Enabled && e.ConsumedTokens > 0), maxResults: 1))
+                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.Enabled && e.ConsumedTokens > 0), top: 1))
                     RevertTokensFromUnusedEntities((ICostableEntity) entity);
             }
         }
@@ -1439,7 +1440,7 @@ namespace Zalmevan.ProductCore.Essentials.License
 
             using (DelegationContext.App)
             {
-                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.OnHold && e.CostingOnHoldReason == (int) CostingOnHoldReason.LicenseUnavailable), maxResults: 1))
+                foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.OnHold && e.CostingOnHoldReason == (int) CostingOnHoldReason.LicenseUnavailable), top: 1))
                 {
                     var e = (ICostableEntity) entity;
                     CostableEntityLicenser.Enable(ref e);
@@ -1519,7 +1520,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             {
                 //Update RequiredTokens for all premium entities as it depends on addon pack and edition.
                 foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, 
-                    Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.Enabled && !e.IsFreeUnit), maxResults: 1000))
+                    Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int) CostingStatus.Enabled && !e.IsFreeUnit), top: 1000))
                 {
                     var e = (ICostableEntity) entity;
                     CostableEntityLicenser.ComputeAndUpdateTotalTokensRequired(ref e, true);
@@ -1563,7 +1564,7 @@ namespace Zalmevan.ProductCore.Essentials.License
             var entityNames = new List<string>();
             foreach (var entity in DBService.FetchDatabaseItemsForType(CostableEntityType, 
                 Restrictions.Eq("CostingStatus", (int)CostingStatus.Enabled),
-                maxResults: 1000))
+                top: 1000))
             {
                 var e = (ICostableEntity)entity;
                 CostableEntityLicenser.OnHold(ref e, CostingOnHoldReason.LicenseUnavailable, true);

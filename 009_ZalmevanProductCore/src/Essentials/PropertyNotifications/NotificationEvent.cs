@@ -73,7 +73,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
         {
             // Runs once on first use of the type, so a database failure here makes every later use
             // of NotificationEvent throw a type initialization error.
-            eventCache = DBService.FetchDatabaseItems<NotificationEvent>(maxResults: 1000).ToList().ToDictionary(key => key.eventId);
+            eventCache = DBService.FetchDatabaseItems<NotificationEvent>(top: 1000).ToList().ToDictionary(key => key.eventId);
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using NHibernate.Criterion;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications;
 

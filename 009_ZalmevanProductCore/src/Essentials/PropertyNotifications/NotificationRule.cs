@@ -25,7 +25,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 			// Loaded once when the type is first touched; only up to 1000 rules are preloaded, and
 			// the rest are pulled in on demand by GetRule. A duplicate ruleId in the fetched rows
 			// would make ToDictionary throw and fail the type initializer.
-			ruleCache = DBService.FetchDatabaseItems<NotificationRule>(null,null,maxlimit:1000).ToList().ToDictionary(key=>key.ruleId);
+			ruleCache = DBService.FetchDatabaseItems<NotificationRule>(null,null,top:1000).ToList().ToDictionary(key=>key.ruleId);
 
 		}
 

@@ -30,6 +30,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using Newtonsoft.Json.Linq;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 {

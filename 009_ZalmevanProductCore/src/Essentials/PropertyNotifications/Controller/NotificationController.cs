@@ -303,7 +303,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller {
 
                 // The status and resolve status are written in one update, after both have been
                 // set on the fetched object.
-                DBService.Update<TemplateNotification>(tmp, true);
+                DBService.Update(tmp, true);
                 return ApiResponse.Success("Reminder " + id + " status update - " + status);
             } catch { }
 

@@ -57,6 +57,26 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
 {
     public class NTemplateHandler
     {
+        /// <summary>
+        /// The NHibernate conjunction, taking its criteria in a collection initializer as this
+        /// class writes them (new Conjunction { criterion, ... }).
+        /// </summary>
+        private class Conjunction : NHibernate.Criterion.Conjunction, IEnumerable<ICriterion>
+        {
+            private readonly List<ICriterion> criteria = new List<ICriterion>();
+
+            public new Conjunction Add(ICriterion criterion)
+            {
+                base.Add(criterion);
+                criteria.Add(criterion);
+                return this;
+            }
+
+            public IEnumerator<ICriterion> GetEnumerator() => criteria.GetEnumerator();
+
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        }
+
 
         public static int SAMPLE_NOTIFS_REPORT_ID = 120006;
 
@@ -98,6 +118,19 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 }
             }
             else return 0;
+        }
+
+        /// <summary>
+        /// For an attribute whose tag is not set: the template of the untagged (None) row.
+        /// </summary>
+        public static int GetDefaultMailTemplateId(MailTemplateType mailType, NotificationType type, AttributeTag? tag)
+        {
+            return GetDefaultMailTemplateId(mailType, type, tag ?? AttributeTag.None);
+        }
+
+        public static Dictionary<string, string> GetDefaultMailContent(NotificationType notificationType, AttributeTag? attributeTag, MailTemplateType mailType, int templateId)
+        {
+            return GetDefaultMailContent(notificationType, attributeTag ?? AttributeTag.None, mailType, templateId);
         }
 
         public static Dictionary<string, string> GetDefaultMailContent(NotificationType notificationType, AttributeTag attributeTag, MailTemplateType mailType, int templateId)

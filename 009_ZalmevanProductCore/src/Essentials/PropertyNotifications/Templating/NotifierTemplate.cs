@@ -24,6 +24,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
 {
