@@ -450,8 +450,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                 reportConfig.createFromConfigurationProfileType = ConfigurationProfile.ConfigurationProfileType.WorkflowProfile;
                 // The filters dictionary comes from a JSON clone, so adding these keys does not
                 // change the cached template.
-                reportConfig.filters.Add("workFlowId", new List<object>() { Common.Constants.ComparisonOperator.Equals, workflowProfile.profileId});
-                reportConfig.filters.Add("isFromBulkFlow", new List<object>() { Common.Constants.ComparisonOperator.Equals, true });
+                reportConfig.filters.Add("workFlowId", new List<object>() { Common.Constants.ComparisonOperator.Equal, workflowProfile.profileId});
+                reportConfig.filters.Add("isFromBulkFlow", new List<object>() { Common.Constants.ComparisonOperator.Equal, true });
 
                 ReportConfigCache.Put(reportConfig);
 
@@ -529,7 +529,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                         filterIdToRuleType.Add(EtlTableMetaDataInfo.FindAttributeIdofBatchID(persistentModelOfViews).ToString(), "819008");
                         if (statusList.ElementAt(index) != SubTaskStatus.Unknown)
                         {
-                            filterIdToRuleType.Add("filters", new List<ReportRule>() { ReportRule.CreateWithType(ReportConfigCache.GetPersistentModelType(persistentModelOfViews), "status", ComparisonOperator.Equals, statusList.ElementAt(index)) });
+                            filterIdToRuleType.Add("filters", new List<ReportRule>() { ReportRule.CreateWithType(ReportConfigCache.GetPersistentModelType(persistentModelOfViews), "status", ComparisonOperator.Equal, statusList.ElementAt(index)) });
                         }
                         filterIdToRuleList.Add(workflowProfile.outputReportId.ToString(), filterIdToRuleType);
                         ReportsAttributesCache.AddReportBasedAttributesConfig(10, reportConfig.reportId, filterUniqueIds.ElementAt(index), "interLinks", new List<object> { filterIdToRuleList });

@@ -217,8 +217,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         public virtual void refresh()
         {
             Type persistentType = ReportConfigCache.GetPersistentModelType(this.persistentModel);
-            this.totalItems = DBService.GetCount(persistentType, new List<ReportRule> { ReportRule.CreateWithType(persistentType, "batchId", ComparisonOperator.Equals, this.batchId) });
-            this.errorItems = DBService.GetCount(persistentType, new List<ReportRule> { ReportRule.CreateWithType(persistentType, "batchId", ComparisonOperator.Equals, this.batchId), ReportRule.CreateWithType(persistentType, "doesRowHasError", ComparisonOperator.Equals , true) });
+            this.totalItems = DBService.GetCount(persistentType, new List<ReportRule> { ReportRule.CreateWithType(persistentType, "batchId", ComparisonOperator.Equal, this.batchId) });
+            this.errorItems = DBService.GetCount(persistentType, new List<ReportRule> { ReportRule.CreateWithType(persistentType, "batchId", ComparisonOperator.Equal, this.batchId), ReportRule.CreateWithType(persistentType, "doesRowHasError", ComparisonOperator.Equal , true) });
         }
     }
 

@@ -1587,9 +1587,9 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             try
             {
                 Conjunction conjunction = new Conjunction();
-                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equals, alertId));
+                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equal, alertId));
                 // The lookup is limited to the current product's alerts.
-                conjunction.Add(ReportHelper.GetRestriction("policyPortalId", ComparisonOperator.Equals, MicroserviceContext.GetCurrentContext().GetCurrentProductId()));
+                conjunction.Add(ReportHelper.GetRestriction("policyPortalId", ComparisonOperator.Equal, MicroserviceContext.GetCurrentContext().GetCurrentProductId()));
                 
                 var alert = DBService.FetchDatabaseFirstItem<Alerts>(conjunction);
                 return alert;
@@ -1607,8 +1607,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             try
             {
                 Conjunction conjunction = new Conjunction();
-                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equals, alertId));
-                conjunction.Add(ReportHelper.GetRestriction("alertPolicyId", ComparisonOperator.Equals, alertPolicyId));
+                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equal, alertId));
+                conjunction.Add(ReportHelper.GetRestriction("alertPolicyId", ComparisonOperator.Equal, alertPolicyId));
 
                 return DBService.FetchDatabaseItems<SubAlerts>(conjunction).ToList();
             }

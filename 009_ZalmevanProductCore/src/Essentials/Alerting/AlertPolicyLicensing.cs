@@ -206,7 +206,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             {
                 Log.Info($"Disabled alert policies count : {disabledPolicies.Count}");
                 ExpiryNotificationManager.AddNotificationEntryForSuperAdmin(serviceId,
-                    nameof(ExpiryNotificationManager.PrepareMacroDataForFeaturePacks),
+                    nameof(License.Mailing.LicenseNotification.PrepareMacroDataForFeaturePacks),
                     new Dictionary<string, List<string>>()
                     {
                         [typeof(AlertPolicy).FullName] = disabledPolicies.Select(s => s.name).ToList()
@@ -214,7 +214,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 foreach (var result in userWiseDisabledPolicies)
                 {
                     ExpiryNotificationManager.AddNotificationEntryForAdmin(serviceId, result.Key,
-                        nameof(ExpiryNotificationManager.PrepareMacroDataForFeaturePacks),
+                        nameof(License.Mailing.LicenseNotification.PrepareMacroDataForFeaturePacks),
                         typeof(AlertPolicy).FullName, result.Value.Select(p => p.name).ToList());
                 }
                 Tracker.UpdateAppEvent("AlertPolicy-PackExpiry", $"Alert policies {disabledPolicies.Count} is changed to OnHold and notification sent");

@@ -216,7 +216,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
 
             var exportConfig = new ExportConfiguration(FileExtension.xlsx, null);
 
-            ScopeData userScopeData = policy.dynamicScope.ParseScopeString() ??
+            ScopeData userScopeData = DynamicScopeManager.ParseScopeString(policy.dynamicScope) ??
                                       DelegationContext.GetCurrentContext().scopeData;
 
             var spreadSheetIds = new List<string>();
@@ -458,7 +458,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 else
                 {
                     exportFileName = fileNameTemplate
-                        .Replace("{FileName}", exportReportName.ToSafeFileNames())
+                        .Replace("{FileName}", FileUtil.ToSafeFileNames(exportReportName))
                         .Replace("{FileExtension}", exportExtension);
                     exportFileName = exportFileName.Replace("{filterInfo}", "");
                 }
@@ -469,7 +469,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 MethodInfo method = typeof(ReportExporter).GetMethod("ExportXls",
                     BindingFlags.Public | BindingFlags.Static);
 
-                method.InvokeGenericMethod(info.classType, null, profileId, info, exportFileName, reportDetails);
+                GenericUtil.InvokeGenericMethod(method, info.classType, null, profileId, info, exportFileName, reportDetails);
                 exportResultFiles.Add(exportFileName);
             }
 

@@ -837,7 +837,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     conjunction.Add(ReportHelper.GetRestriction(AlertNotificationCount.Fields.generatedDate, ComparisonOperator.LesserThan, dateValue["endDate"], null));
                     if (includeOnlyExceeded)
                     {
-                        conjunction.Add(ReportHelper.GetRestriction(AlertNotificationCount.Fields.isLimitReached, ComparisonOperator.Equals, true, null));
+                        conjunction.Add(ReportHelper.GetRestriction(AlertNotificationCount.Fields.isLimitReached, ComparisonOperator.Equal, true, null));
                         Dictionary<long, AlertNotificationCount> limitexceededPolicies = new Dictionary<long, AlertNotificationCount>();
                         // Set limit to 1000 for safeguard.
                         IEnumerable<AlertNotificationCount> exceededAlertNotificationPolicies = DBService.FetchDatabaseItems<AlertNotificationCount>(conjunction, null, 1000);

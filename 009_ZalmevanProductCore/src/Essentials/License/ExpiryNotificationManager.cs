@@ -145,7 +145,7 @@ namespace Zalmevan.ProductCore.Essentials.License
 					Zalmevan.Common.Internal.Injectors.Tracker.Update("ExpiryNotification", $"{isDowngrade}|{isTrial}",(int)RunStatus.Success);
 					// One report info object is shared across every product and every admin mail
 					// in this run; later steps overwrite its fields rather than starting fresh.
-					var scheduledReportInfo = new ScheduledReportInfo {name = $"IntimationMail", exportFormat = (int)ExportFormat.HTML, mailReportAs = MailReportAs.DownloadableLink, storageType = StorageType.local, ScheduledRunModule = SubModulesEnum.IntimationMails};
+					var scheduledReportInfo = new ScheduledReportInfo {name = $"IntimationMail", exportFormat = (int)Zalmevan.Common.Constants.FileExtension.HTML, mailReportAs = MailReportAs.DownloadableLink, storageType = StorageType.local, ScheduledRunModule = SubModulesEnum.IntimationMails};
 
 					foreach (var licenseModifiedProductName in licenseModifiedProduct)
 					{

@@ -62,7 +62,7 @@ public class FreeUpgradeInfo
     {
         try
         {
-            CacheManager.Put(freeUpgradeInfoCacheKey, info, duplicate: true);
+            CacheManager.Put(freeUpgradeInfoCacheKey, info, isPersistent: true);
             if(printDetailedLog) { 
                 Log.Info($" CacheManager put FreeUpgradeInfo " + info.ToJsonString(false));
             }
@@ -104,7 +104,7 @@ public class FreeUpgradeInfo
                     if (!freeUpgradeInfo.isUpgraded)
                     {
                         freeUpgradeInfo.isConverted = true;
-                        PurchaseUnits CompatibleLicensePacks = PurchaseUnits.GetFromExistingLCs(licenseDetails, isV3: true);
+                        PurchaseUnits CompatibleLicensePacks = PurchaseUnits.GetFromExistingLCs(licenseDetails, isForFreeUpgrade: true);
                         // Throws KeyNotFoundException, which is caught and logged below, when the
                         // licensed packs lack the compatible product.
                         PurchaseUnits ExistingLicensedPacks = licensedProductPacks[CompatibleLicensePacks.productName];

@@ -145,7 +145,7 @@ namespace Zalmevan.ProductCore.Essentials.License
                                             // rows of their own, so each one is added as a copy of
                                             // the group item with only the id changed. A failure
                                             // here is logged and skips just that group's reports.
-                                            if (item.type == (int)BoardItem.ItemType.REPORT && Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfigCache.isGroupedReport(item.id))
+                                            if (item.type == (int)Zalmevan.ProductCore.Essentials.ReportBoard.BoardItemType.Report && Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfigCache.isGroupedReport(item.id))
                                             {
                                                 var reportGroupReports = Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportConfigCache.GetReportsInsideReportGroupForReportId(item.id);
                                                 foreach (int reportId in reportGroupReports)

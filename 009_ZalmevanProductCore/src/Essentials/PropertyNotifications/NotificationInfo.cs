@@ -74,7 +74,7 @@ public class NotificationInfo
         {
             // An unknown or null stored string falls back to Equals.
             if ( Enum.TryParse(triggerOperatorString, out ComparisonOperator result) ) return result;
-            else return ComparisonOperator.Equals;
+            else return ComparisonOperator.Equal;
         }
     }
 

@@ -148,7 +148,7 @@ namespace Zalmevan.ProductCore.Essentials.License.Controllers
                 }
 
                 int enbaledEntitiesCount = EntityHelper.GetCountForType(add.CostableEntityType,
-                            Restrictions.Where<ICostableEntity>(e => e.CostingStatus == CostingStatus.Enabled));
+                            Restrictions.Where<ICostableEntity>(e => e.CostingStatus == (int)CostingStatus.Enabled));
                 Log.Info($"Total enabled entities in '{add.packName}' with free limit: {add.freeLimit} => {enbaledEntitiesCount}");
                 if (enbaledEntitiesCount > add.freeLimit)
                 {

@@ -151,9 +151,9 @@ namespace Zalmevan.ProductCore.Essentials.License.Mailing
                     reportId = modelInfo.mainReport,
 
                     unSavedFilterRules = new List<ReportRule> {
-                    ReportRule.CreateWithType(type: modelInfo.PersistentTypeAsType, reportColumn: "status", queryOperator: ComparisonOperator.In,
+                    ReportRule.CreateWithType(type: modelInfo.PersistentTypeAsType, propertyName: "status", condition: ComparisonOperator.In,
                     value: new List<int> { (int)PersistentModelInfo.PersistentItemRetentionStatus.Paused, (int)PersistentModelInfo.PersistentItemRetentionStatus.Archived}.ToJsonString(false)),
-                       ReportRule.CreateWithType(type: modelInfo.PersistentTypeAsType, reportColumn: "onHoldReason", queryOperator: ComparisonOperator.Equal,
+                       ReportRule.CreateWithType(type: modelInfo.PersistentTypeAsType, propertyName: "onHoldReason", condition: ComparisonOperator.Equal,
                             value: (licenseDetails?.licenseActivated == false && duration == default(DateTime) ? 1 : 2) )
                     }
                 };
@@ -176,7 +176,7 @@ namespace Zalmevan.ProductCore.Essentials.License.Mailing
             {
 
                 var item_onhold_forAdmin = scheduledReportInfo.reportsDetailsObject[modelInfo.mainReport];
-                item_onhold_forAdmin.unSavedFilterRules.Add(ReportRule.CreateWithType(type: modelInfo.PersistentTypeAsType, reportColumn: "addedBy", queryOperator: ComparisonOperator.Equal, value: scheduledReportInfo.addedBy));
+                item_onhold_forAdmin.unSavedFilterRules.Add(ReportRule.CreateWithType(type: modelInfo.PersistentTypeAsType, propertyName: "addedBy", condition: ComparisonOperator.Equal, value: scheduledReportInfo.addedBy));
 
             }
         }
