@@ -478,13 +478,13 @@ public class EssentialsPluginStateController : PluginStateController
         if (AppConfig.IsDevMode)
         {
             DbPatchHelper.DropColumn(typeof(EditionPacks), "pack_info");
-            GlobalEditionPacks.ClearAndReloadPacks();
+            GlobalEditionPacks.ClearAndReloadPacks(false);
         }
 
         // The license items are built in dependency order. Packs and features come first, then
         // items per pack, then product, model and feature packs, and the computed license details
         // last.
-        GlobalEditionPacks.Initialize(firstTimeSetUp: true);
+        GlobalEditionPacks.Initialize(forcefulInit: true);
         FeatureConfig.Initialize();
         LicenseManagement.StoreAvailableItemsByPack();
         GlobalProductItems.Initialize();

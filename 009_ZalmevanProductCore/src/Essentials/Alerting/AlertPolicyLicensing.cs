@@ -55,7 +55,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 var serviceId = MicroserviceContext.GetCurrentContext().GetCurrentProductId();
                 if ((serviceId == 1 && m365Pack == null) || (serviceId == 101 && adPack == null))
                     Initialize(LicenseManagement.GetFeaturePack(FeatureNames.AlertsFeature,
-                        serviceId: serviceId), serviceId);
+                        productId: serviceId), serviceId);
 
                 switch (serviceId)
                 {

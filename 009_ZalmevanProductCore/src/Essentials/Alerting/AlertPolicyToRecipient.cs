@@ -55,12 +55,12 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 }
                 // The delete above runs even when notification is off, so disabling notification
                 // clears the recipients.
-                if (!alertPolicy.IsNotifyEnabled())
+                if (!Notification.Config.Notify.IsNotifyEnabled(alertPolicy))
                 {
                     return false;
                 }
                 List<AlertPolicyToRecipient> recipients = new List<AlertPolicyToRecipient>();
-                EmailNotifyInfo notifyInfo = alertPolicy.GetNotifyInfo<EmailNotifyInfo>();
+                EmailNotifyInfo notifyInfo = Notification.Config.Notify.GetNotifyInfo<EmailNotifyInfo>(alertPolicy);
                 if (notifyInfo != null)
                 {
                     // Duplicate e-mails in the recipient list would give duplicate composite keys

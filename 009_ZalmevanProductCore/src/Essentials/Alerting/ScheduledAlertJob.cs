@@ -458,7 +458,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 else
                 {
                     exportFileName = fileNameTemplate
-                        .Replace("{FileName}", FileUtil.ToSafeFileNames(exportReportName))
+                        .Replace("{FileName}", Zalmevan.Common.Utils.FileUtil.ToSafeFileNames(exportReportName))
                         .Replace("{FileExtension}", exportExtension);
                     exportFileName = exportFileName.Replace("{filterInfo}", "");
                 }

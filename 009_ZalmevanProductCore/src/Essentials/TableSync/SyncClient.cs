@@ -39,15 +39,15 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
             Log.Info("Table Sync Started...");
             // Loaded for each run and unloaded at the end, including after an exception, because
             // the catch sits inside.
-            TableSyncSettings.LoadSyncConfiguration();
+            Config.TableSyncSettings.LoadSyncConfiguration();
             try
             {
-                string[] keys = TableSyncSettings.GetSyncTablesKeys();
+                string[] keys = Config.TableSyncSettings.GetSyncTablesKeys();
                 Dictionary<string, DateTime> syncTableInfo = new Dictionary<string, DateTime>();
                 Dictionary<string, string> updateToResult = new Dictionary<string, string>();
                 for (int i = 0; i < keys.Length; i++)
                 {
-                    TableSyncConfiguration config = TableSyncSettings.GetTableSyncConfig(keys[i]);
+                    TableSyncConfiguration config = Config.TableSyncSettings.GetTableSyncConfig(keys[i]);
                     if (config.SyncNow)
                     {
                         // GetDataList adds an entry only when rows exist, so updateToResult can
@@ -61,7 +61,7 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
                 if (updateToResult.Count != 0)
                 {
                     Log.Info($"{updateToResult.Count} tables are ready to sync...");
-                    string response = HttpUtil.Post(tableSyncEndpoint, data: updateToResult);
+                    string response = HttpUtil.Post(tableSyncEndpoint, postData: updateToResult);
                     if (response != null)
                     {
                         Log.Info("TableSync Response: " + response + ".");
@@ -71,7 +71,7 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
                             Dictionary<string, bool> syncResultTables = JsonConvert.DeserializeObject<Dictionary<string, bool>>(webResponse.data.ToJsonString());
                             for (int i = 0; i < keys.Length; i++)
                             {
-                                TableSyncConfiguration config = TableSyncSettings.GetTableSyncConfig(keys[i]);
+                                TableSyncConfiguration config = Config.TableSyncSettings.GetTableSyncConfig(keys[i]);
                                 // Only tables that the server reports as true are deleted or
                                 // timestamped. Missing or false tables are left for the next run.
                                 if (syncResultTables.ContainsKey(keys[i]) && syncResultTables[keys[i]])
@@ -113,7 +113,7 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
             {
                 Log.Exception(ex);
             }
-            TableSyncSettings.UnLoadSyncConfig();
+            Config.TableSyncSettings.UnLoadSyncConfig();
             Log.Info("Table Sync finished.");
         }
 

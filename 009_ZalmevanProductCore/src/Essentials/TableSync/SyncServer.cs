@@ -24,7 +24,7 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
         /// </summary>
         public static ApiResponse Sync(Dictionary<string, string> allData)
         {
-            var syncKeys = TableSyncSettings.GetSyncTablesKeys();
+            var syncKeys = Config.TableSyncSettings.GetSyncTablesKeys();
             var resultResponse = new Dictionary<string, bool>();
             var immediateTaskList = new Dictionary<string, Task<bool>>();
             try
@@ -36,7 +36,7 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
                         continue;
                     }
 
-                    var syncConfig = TableSyncSettings.GetTableSyncConfig(keyName);
+                    var syncConfig = Config.TableSyncSettings.GetTableSyncConfig(keyName);
                     // Immediate tables are awaited so their real outcome is reported; async tables
                     // are fired and reported true at once, so a later failure there never reaches
                     // the caller.

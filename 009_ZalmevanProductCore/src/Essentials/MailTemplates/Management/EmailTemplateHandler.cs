@@ -550,7 +550,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
                 emailTemplateInfo.adminName = account.displayName;
                 emailTemplateInfo.isLatestVersion = true;
                 emailTemplateInfo.isPrivate = true;
-                emailTemplateInfo.profileType = ProfileType.EMAIL_TEMPLATE;
+                emailTemplateInfo.profileType = (int)ConfigurationProfileType.EmailTemplateInfo;
 
                 ConfigurationProfileDelegation.UpdateFilterWiseRecordForUsers(emailTemplateInfo);
                 DBService.Insert(emailTemplateInfo, false);

@@ -61,7 +61,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
             this.name = name;
             this.description = description;
             this.isInternal = isInternal;
-            profileType = ProfileType.Notify;
+            profileType = (int)ConfigurationProfileType.Notify;
         }
         #endregion
 
@@ -159,7 +159,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
             NotifyType type = NotifyTypeRegister.GetNotifyType(typeof(T));
             if (this.Notifies.ContainsKey(type))
             {
-                return this.Notifies[type].ToJsonString().DeserializeFromJson<T>(handleException: true);
+                return this.Notifies[type].ToJsonString().DeserializeFromJson<T>();
             }
             return null;
         }

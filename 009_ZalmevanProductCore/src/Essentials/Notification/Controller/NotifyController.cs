@@ -219,7 +219,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Controller
         /// </summary>
         private static List<RecipientIdentity> TryGetRecipients(string json, Type type, out object notifyInfo, bool includeUsersOnly)
         {
-            notifyInfo = json.DeserializeFromJsonUsingType(type, handleException: true);
+            notifyInfo = json.DeserializeFromJsonUsingType(type);
 
             var recipientsProperty = type.GetProperty("Recipients");
             var recipientsObject = recipientsProperty?.GetValue(notifyInfo);

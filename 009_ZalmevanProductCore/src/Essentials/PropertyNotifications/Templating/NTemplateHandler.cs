@@ -611,7 +611,7 @@ else
                 string fileName = $"{triggerDisplayName}_{template.name}_{templateNotifs[0].recentlyNotified}_{DateTime.Now}";
                 List<ReportRule> rules = new List<ReportRule>()
                 {
-                        new ReportRule(){id = NOTIF_TRIGGERID_ATTR_ID, condition = (int)SearchCondition.Like, value = $"{triggerId}"}
+                        new ReportRule(){id = NOTIF_TRIGGERID_ATTR_ID, condition = (int)ComparisonOperator.Like, value = $"{triggerId}"}
                 };
                 ReportDetails reportDetails = new ReportDetails()
                 {
@@ -982,7 +982,7 @@ else
                     emailNotifyInfo.Recipients = new EmailRecipients { ToRecipients = emails };
                     emailNotifyInfo.IsEnabled = true;
                     // A known earlier message id turns the send into a reply in the same thread.
-                    if (!emailNotifyInfo.MessageId.IsNullOrEmpty()) emailNotifyInfo.MessageType = (int)MessageType.Reply;
+                    if (!emailNotifyInfo.MessageId.IsNullOrEmpty()) emailNotifyInfo.MessageType = (int)EmailHandler.Enums.MailMessageType.Reply;
 
                     notifyConfig.Notifies.Add(NotifyType.Email, emailNotifyInfo);
                     notifyConfig.SendNotifyOn.Add(NotifyType.Email);
@@ -1422,7 +1422,7 @@ else
                         if (callbackArguments.isResolved)
                         {
                             templateNotif.resolveStatus = (int)ReminderResolutionType.Resolved;
-                            templateNotif.status = (int)ReminderStatus.Closed;
+                            templateNotif.status = (int)TemplateNotificationStatus.Closed;
                         }
                         // Resolved takes precedence over a trigger change.
                         if (templateNotif.resolveStatus != (int)ReminderResolutionType.Resolved)
@@ -1430,7 +1430,7 @@ else
                             if (callbackArguments.isTriggerChanged)
                             {
                                 templateNotif.resolveStatus = (int)ReminderResolutionType.TriggerConditionChanged;
-                                templateNotif.status = (int)ReminderStatus.Closed;
+                                templateNotif.status = (int)TemplateNotificationStatus.Closed;
                             }
                         }
                     }

@@ -39,7 +39,7 @@ public class ScheduledNotifExecutionJob : IJob
             var periodicTask = TaskInfo.Get<NotificationService>(NotificationService.MORNING_JOB_TASK_ID);
             // While the morning task or notification generation is running, this run is skipped
             // and the schedule is left as is, so a later hourly run sends the summary.
-            if (periodicTask.runStatus == (int)TaskState.Executing || NTemplateHandler.isGeneratingNotifications)
+            if (periodicTask.runStatus == TaskRunStatus.Running || NTemplateHandler.isGeneratingNotifications)
             {
                 return Task.CompletedTask; 
             }

@@ -59,7 +59,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
 
                 // The cache is written back even when nothing was removed, which creates the entry
                 // on first use.
-                CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isLongLife: true);
+                CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
 
                 // Deletes every stored row for the template, across all mail types and dates.
                 DBService.DeleteDatabaseItems<TemplateNotificationCount>(Restrictions.Eq($"templateId", templateId));
@@ -88,7 +88,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                     // The date is stored as "dd-MM-yyyy" text and later compared as text, so both
                     // sides must use this exact format.
                     notificationCountDictionary.Add(template.profileId, new Dictionary<string, string>() { { "count", count.ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } });
-                    CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isLongLife: true);
+                    CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
                     // DateTime.Now.Date drops the time, so all rows for one day share the
                     // generatedDate part of the composite key.
                     DBService.Insert(new TemplateNotificationCount(template, mailType, count, DateTime.Now.Date));
@@ -104,7 +104,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                         // the database.
                         int existingCount = int.Parse(notificationCountDictionary[template.profileId]["count"]);
                         notificationCountDictionary[template.profileId] = new Dictionary<string, string>() { { "count", (count + existingCount).ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } };
-                        CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isLongLife: true);
+                        CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
                         // An update matched on template, mail type and today's date; it relies on
                         // that row already being in the database.
                         DBService.Update(new TemplateNotificationCount(template, mailType,count + existingCount, DateTime.Now.Date));
@@ -116,7 +116,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                         // readable here.
                         Log.Preview($"{template.profileId} Notification Count initialized for {template.profileId} to {count} on {DateTime.Now.Date} and cleared for {notificationCountDictionary[template.profileId]["date"]}");
                         notificationCountDictionary[template.profileId] = new Dictionary<string, string>() { { "count", count.ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } };
-                        CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isLongLife: true);
+                        CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
                         // Previous days' rows are left in place; a new row is added for today.
                         DBService.Insert(new TemplateNotificationCount(template, mailType, count, DateTime.Now.Date));
                     }

@@ -81,7 +81,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.Views
 
         public static void LoadColumnConfigsForReminders()
         {
-            List<DynamicTableMetaDataInfo> reminderViews = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(Restrictions.Like("persistentModel", Constants.DynamicClassesNamespace + ".NotificationDetailedView"+"%"))
+            List<DynamicTableMetaDataInfo> reminderViews = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(Restrictions.Like("persistentModel", AutomatedDataCollection.Constants.DynamicClassesNamespace + ".NotificationDetailedView"+"%"))
                                     .ToList();
 
             // Column configs are restored for every persisted reminder merged view, with parents
@@ -266,7 +266,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating.Views
             // The merged model name is derived from the client type name, e.g. ProductUser gives
             // the NotificationDetailedViewProductUser class under the dynamic namespace, which
             // LoadColumnConfigsForReminders later matches by prefix.
-            string dpmPersistentModel = Constants.DynamicClassesNamespace + ".NotificationDetailedView" + clientPersistentType.Name;
+            string dpmPersistentModel = AutomatedDataCollection.Constants.DynamicClassesNamespace + ".NotificationDetailedView" + clientPersistentType.Name;
 
             Dictionary<string, List<int>> columnsConfig = PopulateColumnViewConfig(persistentModels, dpmPersistentModel);
 
