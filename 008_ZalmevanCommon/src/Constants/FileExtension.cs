@@ -18,5 +18,6 @@ namespace Zalmevan.Common.Constants
 		XLSXRAW = RAW, PDFV2 = AdvancePDF,
 		excel,
 		xlsx,
+		Empty,
 	}
 }

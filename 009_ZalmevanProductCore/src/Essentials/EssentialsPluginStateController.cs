@@ -510,7 +510,7 @@ public class EssentialsPluginStateController : PluginStateController
         // The account sync runs in the app delegation context, so it is not limited by any user's
         // scope. isForced is false, so it is not a forced full sync.
         using (DelegationContext.App)
-            EntityTracker.SyncFor<Account>(isForced: false);
+            EntityTracker.SyncFor<Account>();
 
         if (ProductBase.IsInitialSetup() || AppConfig.IsDevMode || isPatch)
         {
@@ -539,7 +539,7 @@ public class EssentialsPluginStateController : PluginStateController
 
         ExceptionUtil.Try(() => AlertPolicyLabelViewMap.CreateView());
 
-        ManagementFunctionInfo.Persist(isInitialSetup: ProductBase.IsInitialSetup() || AppConfig.IsDevMode ||
+        ManagementFunctionInfo.Persist(persist: ProductBase.IsInitialSetup() || AppConfig.IsDevMode ||
                                                        isPatch);
 
         ExceptionUtil.Try(() => ReportBoard.ReportBoard.PrepareBoardData());
@@ -685,7 +685,7 @@ public class EssentialsPluginStateController : PluginStateController
         CacheManager.Put("Setup", DateTime.UtcNow, true);
         Plugin.Essentials.CreateInitFile();
         DiskWatcher.InsertEmptyProductSubscriptionInfo();
-        DiskWatcher.VerifyFreeSpace(readFromCache: true, initialSetup: false);
+        DiskWatcher.VerifyFreeSpace();
         ReportInfoMap.CreateView();
         new JoinedSubClassMappingSqlGenerator().CreateViewsForAllJoinedSubClasses();
         

@@ -599,7 +599,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     {
                         // Temporary policies are not audited or labelled. Their access is recorded
                         // only as a delegated-item permission for the creator.
-                        DelegatedItemPermissionInfo delegatedInfo = new DelegatedItemPermissionInfo(SubModulesEnum.TempAlertPolicy, alertPolicy.id, createdBy);
+                        DelegatedItemPermissionInfo delegatedInfo = new DelegatedItemPermissionInfo((int)SubModulesEnum.TempAlertPolicy, alertPolicy.id, createdBy);
                         DBService.Insert(delegatedInfo);
                     }
 
@@ -1128,7 +1128,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             else if(int.TryParse(value?.Split(":")[0], out int j) && Enum.IsDefined(typeof(DynamicNValue), j))
             {
                 // A value with no ":" makes Split return one element, so reading [1] throws.
-                List<DateTime> durationMap = DateRangeUtil.GetDynamicNValues((DynamicNValue)j, int.TryParse(value?.Split(":")[1], out int k) ? k : 1);
+                List<DateTime> durationMap = DateRangeUtil.GetDynamicNValues(j, int.TryParse(value?.Split(":")[1], out int k) ? k : 1);
                 startDate = durationMap[0];
                 endDate = durationMap[1];
             }
@@ -1204,8 +1204,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     // counted once each, on the first row seen for each policy.
                     projectionCriteria.AddOrder(Order.Desc(Projections.Count("alertPolicyId")));
                     projectionCriteria.SetProjection(projectionList);
-                    IList<object> results = projectionCriteria.List<object>();
-                    foreach (object obj in results)
+                    IList<object> projectedRows = projectionCriteria.List<object>();
+                    foreach (object obj in projectedRows)
                     {
                         object[] obs = (object[]) obj;
 

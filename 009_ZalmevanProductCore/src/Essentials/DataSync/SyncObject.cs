@@ -44,7 +44,7 @@ namespace Zalmevan.ProductCore.Essentials.DataSync
             if (dataSyncObject != null)
             {
                 type = dataSyncObject?.GetType();
-                data = (IDataSyncObject)dataSyncObject?.CloneByJsonUsingType(type);
+                data = (IDataSyncObject)dataSyncObject?.ToJsonString().DeserializeFromJsonUsingType(type);
             }
 
             this.version = version;

@@ -99,11 +99,11 @@ namespace Zalmevan.ProductCore.Essentials.EmailHandler.Notify
             foreach (var mail in emails)
             {
                 if(recipientType == EmailRecipientsType.To)
-                    Recipients.ToRecipients.Add(new RecipientIdentity(mail, emailValid: true));
+                    Recipients.ToRecipients.Add(new RecipientIdentity(mail));
                 else if (recipientType == EmailRecipientsType.Cc)
-                    Recipients.CcRecipients.Add(new RecipientIdentity(mail, emailValid: true));
+                    Recipients.CcRecipients.Add(new RecipientIdentity(mail));
                 else if (recipientType == EmailRecipientsType.Bcc)
-                    Recipients.BccRecipients.Add(new RecipientIdentity(mail, emailValid: true));
+                    Recipients.BccRecipients.Add(new RecipientIdentity(mail));
            }
         }
         /// <summary>

@@ -67,7 +67,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
         /// InitializeObjectUsageMonitoring. Every other monitoring type must have a mapper entry
         /// for each UsedOn type, or the type is left out of the cache.
         /// </summary>
-        public bool RequiredMapperConfig => MonitoringType != MonitoringType.Unknown && MonitoringType != MonitoringType.Manual;
+        public bool RequiredMapperConfig => MonitoringType != MonitoringType.None && MonitoringType != MonitoringType.Manual;
 
         public const string ConfigFileName = "ObjectUsageMonitoring.xls";
 
