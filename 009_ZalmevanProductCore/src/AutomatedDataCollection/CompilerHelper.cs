@@ -69,7 +69,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     config.RemoveMapperFromConfiguration(className);
                 }
                 if (!skipMapping)
-                    PersistentManager.NHibernatePersistentManager.LatestUpdateablePersistentModel.Enqueue(className);
+                    ((PersistentManager)PersistentManager.NHibernatePersistentManager).LatestUpdateablePersistentModel.Enqueue(className);
 
                 ReportConfigCache.AddPersitentModelType(className, modelType);
 
@@ -138,7 +138,7 @@ CSharpCompilation.Create("Zalmevan." + AssemblyName, new[] { syntaxTree }, refer
         /// mappings and the schema as the flags ask.
         /// </summary>
         public Assembly? Compile(string ClassName,
-           string CurrentSourceCode, string AllSourceCode, bool executeUpdateSchema = true,
+           string CurrentSourceCode, string AllSourceCode = "", bool executeUpdateSchema = true,
             bool initialization = true, bool skipMapping = false)
         {
             Assembly? dynamicAssembly = null;

@@ -4,6 +4,7 @@ using System.Linq;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.DataBase;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection
 {

@@ -215,7 +215,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         if (IntermediateViewTrackerCache.intermediateViewNames == null || !IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportConfig.reportId))//It is first intermediate view generation
                             create = true;
                         else if (IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportConfig.reportId)) {
-                            var commonPartCondition = DBService.andCondition()
+                            var commonPartCondition = Restrictions.Conjunction()
                             .Add(Restrictions.Like("persistentModel", IntermediateViewTrackerCache.intermediateViewNames[reportConfig.reportId]));
                             dynamicTableMetaDataInfo = DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
 
@@ -269,7 +269,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                                 if (persistentModelVsIpm.NotContainsKey(reportConfig.reportId))
                                     persistentModelVsIpm.Add(reportConfig.reportId, IntermediateViewTrackerCache.intermediateViewNames[reportConfig.reportId]);
                                 if (dynamicTableMetaDataInfo == null) {
-                                    var commonPartCondition = DBService.andCondition()
+                                    var commonPartCondition = Restrictions.Conjunction()
                                     .Add(Restrictions.Like("persistentModel", IntermediateViewTrackerCache.intermediateViewNames[reportConfig.reportId]));
                                     dynamicTableMetaDataInfo = DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
                                 }
@@ -305,7 +305,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             if (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.Count > 0)
                 persistentModels.AddRange(IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.Values);
             var sort = Order.Asc("dynamicPersistentModelCategory");
-            var commonCondition = DBService.andCondition().Add(Restrictions.In("persistentModel", persistentModels))
+            var commonCondition = Restrictions.Conjunction().Add(Restrictions.In("persistentModel", persistentModels))
                 .Add(Restrictions.IsNotNull("usageInfo"));
 
             var dynamicTables = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(commonCondition, [sort]).ToList();
@@ -940,7 +940,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                             // making a lock to synchronize the column merging part.
                             lock (LockUtil.GetLockObject("columnMergingCorePartLockKey"))
                             {
-                                var commonPartCondition = DBService.andCondition()
+                                var commonPartCondition = Restrictions.Conjunction()
                                 .Add(Restrictions.Like("persistentModel", ipm));
                                 var dt = DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
                                 //create new class With a new assembly.
@@ -1005,7 +1005,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public static string RecreateViewOfIntermediatePersistentModel(string intermediatePersistentModelName,
             List<ReportRule> allReportRule = null, string scopeDataStr = null, bool allowRebuild = false)
         {
-            var commonPartCondition = DBService.andCondition()
+            var commonPartCondition = Restrictions.Conjunction()
                     .Add(Restrictions.Eq("persistentModel", intermediatePersistentModelName));
             DynamicTableMetaDataInfo intermediatePersistentModelMetaData = (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
             IntermediateViewTracker intermediateViewInfo = IntermediateViewTrackerCache.GetIntermediatePersistentModelInfo(intermediatePersistentModelName);
@@ -1079,7 +1079,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
 
             if (!intermediatePersistentModelName.IsNullOrEmpty())
             {
-                var commonPartCondition = DBService.andCondition()
+                var commonPartCondition = Restrictions.Conjunction()
                     .Add(Restrictions.Like("persistentModel", intermediatePersistentModelName));
                 DynamicTableMetaDataInfo dynamicTableMetaDataInfo = (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
 

@@ -167,7 +167,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 HashSet<string> _hashSet = new HashSet<string>();
                 foreach (Type type in GetTypeArray())
                 {
-                    _hashSet.Add(TableInfo.GetPropertyType(null, type, isNullable: false));
+                    _hashSet.Add(TableInfo.GetPropertyType(null, type, notNullable: true));
                 }
                 _jsonTypesInDPMFormat = _hashSet;
             }
@@ -607,7 +607,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     try
                     {
                         var workflowProfile = WorkflowProfile.Get(wfId);
-                        DataCollectionManager dataCollectionManager = new DataCollectionManager(workflowProfile, executePhase: false);
+                        DataCollectionManager dataCollectionManager = new DataCollectionManager(workflowProfile);
                         if (workflowProfile.inputReportId != 0)
                         {
                             dataCollectionManager.ReportConfigPreparing();

@@ -113,7 +113,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection{
                 order.Add(Order.Asc("persistentModel"));
                 order.Add(Order.Asc("parentOrder"));
 
-                var allData = DBService.FetchDatabaseItems<PersistentModelRelation>(order : order);
+                var allData = DBService.FetchDatabaseItems<PersistentModelRelation>(sortOption: order);
                 foreach (var item in allData){
                     Put(item, false);
                 }

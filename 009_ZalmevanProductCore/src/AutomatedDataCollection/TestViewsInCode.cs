@@ -1,6 +1,7 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence;
 using CsvHelper;

@@ -200,7 +200,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.Controllers
                     batchId = batchId,
                     uploadedBy = DelegationContext.GetCurrentContext().userId,
                     uploadedTime = DateTime.UtcNow,
-                    currentStage = (int)WorkflowState.Processed,
+                    currentStage = (int)EtlDataStages.Draft,
                     message = fileName,
                     totalItems = totalItems,
                     propertiesGivenInFile = etlDataSourceUploadedFromWorkflow.propertyNames,

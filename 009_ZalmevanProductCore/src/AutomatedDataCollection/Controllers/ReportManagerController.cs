@@ -1084,7 +1084,7 @@ public class ReportManagerController : ControllerBase
                         Log.Info("creating intermediate view: " + persistentModel);
 
                         IntermediateViewTracker result = DBService.FetchDatabaseFirstItem<IntermediateViewTracker>(
-                            whereClause: Restrictions.Eq("persistentModel", persistentModel));
+                            criteria: Restrictions.Eq("persistentModel", persistentModel));
                         try
                         {
                             if (!DBService.CheckViewExists(tableInfo.viewInfo.tableName))

@@ -487,7 +487,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                             string itemsType = "Items";
                             // Index 1 holds the plural form. The value comes from
                             // FindSingularPlural in SchemaFinding.
-                            if (workflowProfile.itemTypes != null && workflowProfile.itemTypes[1].IsNotEmpty())
+                            if (workflowProfile.itemTypes != null && workflowProfile.itemTypes[1].IsNotNullOrEmpty())
                             {
                                 itemsType = workflowProfile.itemTypes[1];
                             }
@@ -561,7 +561,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
                     // This is read before InputTableCreation, which fills tableName, so the first
                     // run is still treated as a create.
-                    bool updateMode = workflowProfile.tableName.IsNotEmpty();
+                    bool updateMode = workflowProfile.tableName.IsNotNullOrEmpty();
 
                     DataCollectionManager dataCollectionManager = new DataCollectionManager(workflowProfile);
                     dataCollectionManager.inputReportSelectedColumnOrder = new List<string>();
@@ -604,7 +604,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         {
             this.workflowProfile = workflowProfile;
 
-            updateMode = workflowProfile.tableName.IsNotEmpty();
+            updateMode = workflowProfile.tableName.IsNotNullOrEmpty();
         }
 
         public DataCollectionManager(WorkflowProfile workflowProfile, bool updateMode)
@@ -693,7 +693,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                 // at all the flag stays true, so the report is hidden.
                 bool allNodesHaveSource = true;
 
-                List<BoardItem>? inputNodes = WorkflowManager.GetRequiredInputDetailsForWorkflow(workflowProfile);
+                List<BoardItem>? inputNodes = WorkflowManager.GetRequiredInputDetailsForWorkflow(workflowProfile)?.ToList();
 
                 // Check if all inputs start with virtual
                 foreach (var input in inputNodes)
@@ -1314,7 +1314,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
             foreach (WorkflowNode node in workflowProfile.nodes.Values)
             {
-                if (node.workflowUnitType == WorkflowUnitType.Action && node.actionUnit.outputParams != null)
+                if (node.workflowUnitType == (int)WorkflowUnitType.Action && node.actionUnit.outputParams != null)
                 {
                     foreach (var opParam in node.actionUnit.outputParams)
                     {
