@@ -696,7 +696,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 {
                     alertPolicy.isTemporary = true;
                     alertPolicy.id = AlertEngine.GetNextTempAlertPolicyId();
-                    var result = AlertEngine.TempTriggerNow(alertPolicy, alertPolicy.addedBy);
+                    var result = AlertEngine.TempTriggerNow(alertPolicy, alertPolicy.addedBy, false);
                     tempPolicyId = alertPolicy.id;
                     isEmptyReport = (bool)result["EmptyReport"];
                 }

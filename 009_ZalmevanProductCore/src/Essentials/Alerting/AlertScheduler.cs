@@ -116,12 +116,12 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     Log.PreviewDetail("Alert policy is not scheduled since its created for temp purpose");
                     return;
                 }
-                else if (alertPolicy.status == (int)CollectionStatus.Paused)
+                else if (alertPolicy.status == (int)AlertPolicyStatus.Disabled)
                 {
                     Log.Preview("Alert Policy is not scheduled since its paused");
                     return;
                 }
-                else if (alertPolicy.status == (int)CollectionStatus.HoldAsyncOpNotAllowed || alertPolicy.status == (int)CollectionStatus.HoldAlertsNotAllowed)
+                else if (alertPolicy.status == (int)AlertPolicyStatus.EnabledOnHold || alertPolicy.status == (int)AlertPolicyStatus.DisabledOnHold)
                 {
                     Log.PreviewDetail("Alert policy is not scheduled since its on hold");
                     return;
@@ -320,7 +320,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 {
                     ReportConfig config = ReportConfigCache.Get(policy.reportId, 0);
                     string entityName = SyncSourceConfig.ItemsByWorkLoad[config.workloadType];
-                    List<int> dynamicScopes = Delegation.DynamicScope.DynamicScopeManager.GetExpandedScopeData(policy.dynamicScope, policy.addedBy);
+                    List<int> dynamicScopes = Essentials.Delegation.DynamicScope.DynamicScopeManager.GetExpandedScopeData(policy.dynamicScope, policy.addedBy);
                     if (dynamicScopes != null)
                     {
                         //get nextschedule for those scopes through task info

@@ -938,7 +938,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                                     new TeamsRecipientsInfo
                                     {
                                         TenantId = int.Parse(recipientsDetails[0]),
-                                        RecipientType = EnumUtil.EnumParser<TeamsRecipientType>(recipientsDetails[1]),
+                                        RecipientType = EnumUtil.EnumParser<TeamsRecipientType>(recipientsDetails[1], TeamsRecipientType.None),
                                         Recipients = new HashSet<RecipientIdentity>
                                         {
                                             new RecipientIdentity

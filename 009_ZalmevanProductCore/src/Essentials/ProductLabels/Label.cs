@@ -125,7 +125,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductLabels
             callBacksDic[objectClassName]["updateLabelStrAction"] = updateLabelStrActionMethodInfo.Name;
 
             // Cached without a database copy, so registrations must be repeated after a restart.
-            CacheManager.Put(callBacksCacheKey, callBacksDic, saveToDatabase: false);
+            CacheManager.Put(callBacksCacheKey, callBacksDic, isPersistent: false);
         }
 
         public static void UpdateLabelUsageTrack(string labelsString, object clientObject, string oldLabelsString = null)

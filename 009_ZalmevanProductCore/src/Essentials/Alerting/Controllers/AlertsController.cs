@@ -138,7 +138,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting.Controllers
                 alertPolicy.modifiedDate = DateTime.UtcNow;
                 alertPolicy.isInternal = false;
 
-                var apiResponse = AlertPolicyHandler.Update(oldPolicy.addedBy, alertPolicy, old: oldPolicy);
+                var apiResponse = AlertPolicyHandler.Update(oldPolicy.addedBy, alertPolicy, oldPolicy: oldPolicy);
                 if (apiResponse == null)
                     return ApiResponse.Error("Failed to update alert policy.");
 

@@ -103,7 +103,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting.PolicyExecution
                 {
                     Log.Preview(alertPolicy.idForLog + " Simple Multiple alert policy ");
                     Log.Preview($"{alertPolicy.idForLog}-{alertPolicy.name} ReportDetails : {alertPolicy.reportDetails.ToJsonString()}");
-                    object reportResult = AlertEngine.GetReport(alertPolicy, alertPolicy.reportDetails);
+                    object reportResult = AlertEngine.GetReport(alertPolicy, alertPolicy.reportDetails, null);
                     // The report result type is read through reflection. RawCompactItems and
                     // CompactItems are expected to line up by index, one entry per row.
                     List<Dictionary<int, object>> rawCompactItems = (List<Dictionary<int, object>>)reportResult.GetType().GetProperty("RawCompactItems").GetValue(reportResult);

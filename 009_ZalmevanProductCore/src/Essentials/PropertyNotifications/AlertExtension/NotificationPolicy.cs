@@ -369,7 +369,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.AlertExtension
             {
                 // One IS filter is built per rule id, listing every value collected for it, so the
                 // client can refetch all affected records.
-                fetchFilters.Add(new ReportRule() { id = keyValPair.Key, condition = (int)Condition.IS, value = keyValPair.Value.ToJsonString() });
+                fetchFilters.Add(new ReportRule() { id = keyValPair.Key, condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Is, value = keyValPair.Value.ToJsonString() });
             }
             return new Dictionary<string, object>
             {
