@@ -172,10 +172,21 @@ namespace Zalmevan.ProductCore.Essentials.License
             return LCsByProduct.TryGetValue(productName, out var productLCs) ? productLCs.Values.ToList() : new List<LicenseComponent>();
         }
 
+        /// <summary>
+        /// Each component reads its dates again, and so do the add-ons of a component, which run
+        /// their own expiry work as they do.
+        /// </summary>
         private void RefreshComponents(string productName)
         {
             foreach (var licenseComponent in GetComponents(productName))
+            {
                 RefreshComponent(licenseComponent);
+                if (licenseComponent.hasAddOn)
+                {
+                    foreach (var addOn in licenseComponent.addOns.ToList())
+                        RefreshComponent(addOn);
+                }
+            }
         }
 
         /// <summary>

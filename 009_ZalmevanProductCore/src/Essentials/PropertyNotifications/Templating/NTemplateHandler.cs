@@ -638,7 +638,7 @@ else
                 delegationContext?.Dispose();
                 List<string> fileNameList = fileLogs.Keys.ToList();
                 // Only the first exported file is recorded.
-                var attachmentFile = new ScheduledReportFileInfo(fileNameList[0], DateTime.Now);
+                var attachmentFile = new ScheduledReportFileInfo(fileNameList[0], DateTime.Now, fileNameList[0].EndsWith(".zip", StringComparison.OrdinalIgnoreCase));
                 DBService.Insert(attachmentFile);
                 return attachmentFile;
             }
