@@ -417,7 +417,7 @@ public class ReportManagerController : ControllerBase
 
                 Log.Error($"Report id: {reportId}, Persitent Models {persistentModels.ToJsonString()}");
                 persitentModel =
-                    DynamicPersistentModelHelper.MergePersistentModel(persistentModels: persistentModels,
+                    DynamicPersistentModelHelper.MergePersistentModel(allParentPersistentModels: persistentModels,
                         reportId: reportId);
                 if (persitentModel == null)
                 {
@@ -502,7 +502,7 @@ public class ReportManagerController : ControllerBase
             }
 
             var inputConstraints = LocalUtil.PredictIntelligentComparissionConstraint(persistentModels[0], item,
-                persistentModelType: null);
+                currentContextPersistentModel: null);
 
             if (inputConstraints != null && inputConstraints.Keys.Count > 1)
                 persistentModels.Add(item);
