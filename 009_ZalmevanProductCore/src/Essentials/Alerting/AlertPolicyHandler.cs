@@ -1380,7 +1380,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     AccountAuditTracker.AddAccountAuditTrack(AppAuthenticator.GetLoggedInUserId(), ModulesEnum.Alert, SubModulesEnum.Alert,
                                                             ActionName.BulkUpdatedAlertStatus, alertStatus.ToString(), recordsUpdated, 
                                                             new Dictionary<string, object>{{"dateComponentSelectedValue", dateComponentSelectedValue}, {"easyFilter", easyFilter}, {"alertStatus", alertStatus}},
-                                                            recordsUpdated.CountTransformer("alert", "alerts")+" marked as "+alertStatus.ToString().ToLower());
+                                                            ValueTransformer.ValueTransformer.CountTransformer(recordsUpdated, "alert", "alerts")+" marked as "+alertStatus.ToString().ToLower());
                     return true;
                 }
             }
@@ -1463,7 +1463,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 if(recordsUpdated>0)
                 {
                     AccountAuditTracker.AddAccountAuditTrack(AppAuthenticator.GetLoggedInUserId(), ModulesEnum.Alert, SubModulesEnum.Alert,
-                                                            ActionName.BulkDeletedAlert, recordsUpdated.CountTransformer("alert", "alerts")+" deleted", recordsUpdated,
+                                                            ActionName.BulkDeletedAlert, ValueTransformer.ValueTransformer.CountTransformer(recordsUpdated, "alert", "alerts")+" deleted", recordsUpdated,
                                                             new Dictionary<string, object>{{"dateComponentSelectedValue", dateComponentSelectedValue}, {"easyFilter", easyFilter}});
                     return true;
                 }
@@ -1513,7 +1513,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                             long objectId = alertList.Count == 1 ? alertList[0] : result;
                             string objectName = alert == null ? "#"+string.Join(", #",alertList) : alert.alertMessage;
                             AccountAuditTracker.AddAccountAuditTrack(accountId, ModulesEnum.Alert, SubModulesEnum.Alert,
-                                                                action, result.CountTransformer("alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertList}},
+                                                                action, ValueTransformer.ValueTransformer.CountTransformer(result, "alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertList}},
                                                                 objectName);
                         }
 
@@ -1566,7 +1566,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                             // delete records the deleted row count.
                             long objectId = alertPolicyArray.Length == 1 ? alertPolicyArray[0] : result;
                             AccountAuditTracker.AddAccountAuditTrack(accountId, ModulesEnum.Alert, SubModulesEnum.Alert,
-                                                                action, result.CountTransformer("alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertPolicyArray}});
+                                                                action, ValueTransformer.ValueTransformer.CountTransformer(result, "alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertPolicyArray}});
                         }
 
                         return true;
