@@ -167,7 +167,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 HashSet<string> _hashSet = new HashSet<string>();
                 foreach (Type type in GetTypeArray())
                 {
-                    _hashSet.Add(TableInfo.GetPropertyType(null, type, isNullable: false));
+                    _hashSet.Add(TableInfo.GetPropertyType(null, type, notNullable: true));
                 }
                 _jsonTypesInDPMFormat = _hashSet;
             }
@@ -430,7 +430,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             int dilligent = 0;
             allDynamicSourcesBuilder.Append(Constants.GetUsingHeaderString());
             AbstractCriterion criterion = persistentModels != null ? Restrictions.In(nameof(DynamicTableMetaDataInfo.persistentModel), persistentModels) : null;
-            var toBeCreatedDpms = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(criterion: criterion, batchSize: 1000).ToList();
+            var toBeCreatedDpms = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(criterion: criterion, pageSize: 1000).ToList();
             foreach (DynamicTableMetaDataInfo toBeCreatedDpm in toBeCreatedDpms)
             {
                 ViewInfo viewInfo = toBeCreatedDpm.viewInfo;
@@ -607,7 +607,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     try
                     {
                         var workflowProfile = WorkflowProfile.Get(wfId);
-                        DataCollectionManager dataCollectionManager = new DataCollectionManager(workflowProfile, executePhase: false);
+                        DataCollectionManager dataCollectionManager = new DataCollectionManager(workflowProfile);
                         if (workflowProfile.inputReportId != 0)
                         {
                             dataCollectionManager.ReportConfigPreparing();

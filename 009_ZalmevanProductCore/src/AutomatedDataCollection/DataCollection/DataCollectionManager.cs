@@ -2,6 +2,7 @@ using Zalmevan.Common;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
+using Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources;
 using Zalmevan.ProductCore.AutomatedDataCollection.ReportBuildingBlocks;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
@@ -449,8 +450,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                 reportConfig.createFromConfigurationProfileType = ConfigurationProfile.ConfigurationProfileType.WorkflowProfile;
                 // The filters dictionary comes from a JSON clone, so adding these keys does not
                 // change the cached template.
-                reportConfig.filters.Add("workFlowId", new List<object>() { Common.Constants.ComparisonOperator.Equals, workflowProfile.profileId});
-                reportConfig.filters.Add("isFromBulkFlow", new List<object>() { Common.Constants.ComparisonOperator.Equals, true });
+                reportConfig.filters.Add("workFlowId", new List<object>() { Common.Constants.ComparisonOperator.Equal, workflowProfile.profileId});
+                reportConfig.filters.Add("isFromBulkFlow", new List<object>() { Common.Constants.ComparisonOperator.Equal, true });
 
                 ReportConfigCache.Put(reportConfig);
 
@@ -486,7 +487,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                             string itemsType = "Items";
                             // Index 1 holds the plural form. The value comes from
                             // FindSingularPlural in SchemaFinding.
-                            if (workflowProfile.itemTypes != null && workflowProfile.itemTypes[1].IsNotEmpty())
+                            if (workflowProfile.itemTypes != null && workflowProfile.itemTypes[1].IsNotNullOrEmpty())
                             {
                                 itemsType = workflowProfile.itemTypes[1];
                             }
@@ -528,7 +529,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                         filterIdToRuleType.Add(EtlTableMetaDataInfo.FindAttributeIdofBatchID(persistentModelOfViews).ToString(), "819008");
                         if (statusList.ElementAt(index) != SubTaskStatus.Unknown)
                         {
-                            filterIdToRuleType.Add("filters", new List<ReportRule>() { ReportRule.CreateWithType(ReportConfigCache.GetPersistentModelType(persistentModelOfViews), "status", ComparisonOperator.Equals, statusList.ElementAt(index)) });
+                            filterIdToRuleType.Add("filters", new List<ReportRule>() { ReportRule.CreateWithType(ReportConfigCache.GetPersistentModelType(persistentModelOfViews), "status", ComparisonOperator.Equal, statusList.ElementAt(index)) });
                         }
                         filterIdToRuleList.Add(workflowProfile.outputReportId.ToString(), filterIdToRuleType);
                         ReportsAttributesCache.AddReportBasedAttributesConfig(10, reportConfig.reportId, filterUniqueIds.ElementAt(index), "interLinks", new List<object> { filterIdToRuleList });
@@ -560,7 +561,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
                     // This is read before InputTableCreation, which fills tableName, so the first
                     // run is still treated as a create.
-                    bool updateMode = workflowProfile.tableName.IsNotEmpty();
+                    bool updateMode = workflowProfile.tableName.IsNotNullOrEmpty();
 
                     DataCollectionManager dataCollectionManager = new DataCollectionManager(workflowProfile);
                     dataCollectionManager.inputReportSelectedColumnOrder = new List<string>();
@@ -603,7 +604,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         {
             this.workflowProfile = workflowProfile;
 
-            updateMode = workflowProfile.tableName.IsNotEmpty();
+            updateMode = workflowProfile.tableName.IsNotNullOrEmpty();
         }
 
         public DataCollectionManager(WorkflowProfile workflowProfile, bool updateMode)
@@ -692,7 +693,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                 // at all the flag stays true, so the report is hidden.
                 bool allNodesHaveSource = true;
 
-                List<BoardItem>? inputNodes = WorkflowManager.GetRequiredInputDetailsForWorkflow(workflowProfile);
+                List<BoardItem>? inputNodes = WorkflowManager.GetRequiredInputDetailsForWorkflow(workflowProfile)?.ToList();
 
                 // Check if all inputs start with virtual
                 foreach (var input in inputNodes)
@@ -1313,7 +1314,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
             foreach (WorkflowNode node in workflowProfile.nodes.Values)
             {
-                if (node.workflowUnitType == WorkflowUnitType.Action && node.actionUnit.outputParams != null)
+                if (node.workflowUnitType == (int)WorkflowUnitType.Action && node.actionUnit.outputParams != null)
                 {
                     foreach (var opParam in node.actionUnit.outputParams)
                     {

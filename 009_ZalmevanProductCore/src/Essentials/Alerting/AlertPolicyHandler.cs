@@ -38,11 +38,32 @@ using Zalmevan.ProductCore.Essentials.TeamsBot.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 using Zalmevan.ProductCore.MicroserviceManagement.Data;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.Alerting
 {
     public class AlertPolicyHandler
     {
+        /// <summary>
+        /// AlertPolicy.status (AlertPolicyStatus) under the names this class uses: a created policy
+        /// runs, a disabled one is paused, and either can be on hold.
+        /// </summary>
+        public enum Status
+        {
+            Created = (int)AlertPolicyStatus.Enabled,
+            Disabled = (int)AlertPolicyStatus.Disabled,
+            OnHoldCreated = (int)AlertPolicyStatus.EnabledOnHold,
+            OnHoldDisabled = (int)AlertPolicyStatus.DisabledOnHold
+        }
+
+        /// <summary>
+        /// AlertPolicy.status values as plain numbers: a policy in use runs.
+        /// </summary>
+        public static class AlertPolicyStatusEnum
+        {
+            public const int InUse = (int)AlertPolicyStatus.Enabled;
+        }
+
         public static int OnlyPositiveAlertsReportId = 100000;
         public static int AllAlertPolicyReportId = 100001;
         public static int AllAlertsReportId = 100002;
@@ -578,7 +599,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     {
                         // Temporary policies are not audited or labelled. Their access is recorded
                         // only as a delegated-item permission for the creator.
-                        DelegatedItemPermissionInfo delegatedInfo = new DelegatedItemPermissionInfo(SubModulesEnum.TempAlertPolicy, alertPolicy.id, createdBy);
+                        DelegatedItemPermissionInfo delegatedInfo = new DelegatedItemPermissionInfo((int)SubModulesEnum.TempAlertPolicy, alertPolicy.id, createdBy);
                         DBService.Insert(delegatedInfo);
                     }
 
@@ -1107,7 +1128,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             else if(int.TryParse(value?.Split(":")[0], out int j) && Enum.IsDefined(typeof(DynamicNValue), j))
             {
                 // A value with no ":" makes Split return one element, so reading [1] throws.
-                List<DateTime> durationMap = DateRangeUtil.GetDynamicNValues((DynamicNValue)j, int.TryParse(value?.Split(":")[1], out int k) ? k : 1);
+                List<DateTime> durationMap = DateRangeUtil.GetDynamicNValues(j, int.TryParse(value?.Split(":")[1], out int k) ? k : 1);
                 startDate = durationMap[0];
                 endDate = durationMap[1];
             }
@@ -1183,8 +1204,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     // counted once each, on the first row seen for each policy.
                     projectionCriteria.AddOrder(Order.Desc(Projections.Count("alertPolicyId")));
                     projectionCriteria.SetProjection(projectionList);
-                    IList<object> results = projectionCriteria.List<object>();
-                    foreach (object obj in results)
+                    IList<object> projectedRows = projectionCriteria.List<object>();
+                    foreach (object obj in projectedRows)
                     {
                         object[] obs = (object[]) obj;
 
@@ -1359,7 +1380,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     AccountAuditTracker.AddAccountAuditTrack(AppAuthenticator.GetLoggedInUserId(), ModulesEnum.Alert, SubModulesEnum.Alert,
                                                             ActionName.BulkUpdatedAlertStatus, alertStatus.ToString(), recordsUpdated, 
                                                             new Dictionary<string, object>{{"dateComponentSelectedValue", dateComponentSelectedValue}, {"easyFilter", easyFilter}, {"alertStatus", alertStatus}},
-                                                            recordsUpdated.CountTransformer("alert", "alerts")+" marked as "+alertStatus.ToString().ToLower());
+                                                            ValueTransformer.ValueTransformer.CountTransformer(recordsUpdated, "alert", "alerts")+" marked as "+alertStatus.ToString().ToLower());
                     return true;
                 }
             }
@@ -1442,7 +1463,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 if(recordsUpdated>0)
                 {
                     AccountAuditTracker.AddAccountAuditTrack(AppAuthenticator.GetLoggedInUserId(), ModulesEnum.Alert, SubModulesEnum.Alert,
-                                                            ActionName.BulkDeletedAlert, recordsUpdated.CountTransformer("alert", "alerts")+" deleted", recordsUpdated,
+                                                            ActionName.BulkDeletedAlert, ValueTransformer.ValueTransformer.CountTransformer(recordsUpdated, "alert", "alerts")+" deleted", recordsUpdated,
                                                             new Dictionary<string, object>{{"dateComponentSelectedValue", dateComponentSelectedValue}, {"easyFilter", easyFilter}});
                     return true;
                 }
@@ -1492,7 +1513,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                             long objectId = alertList.Count == 1 ? alertList[0] : result;
                             string objectName = alert == null ? "#"+string.Join(", #",alertList) : alert.alertMessage;
                             AccountAuditTracker.AddAccountAuditTrack(accountId, ModulesEnum.Alert, SubModulesEnum.Alert,
-                                                                action, result.CountTransformer("alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertList}},
+                                                                action, ValueTransformer.ValueTransformer.CountTransformer(result, "alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertList}},
                                                                 objectName);
                         }
 
@@ -1545,7 +1566,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                             // delete records the deleted row count.
                             long objectId = alertPolicyArray.Length == 1 ? alertPolicyArray[0] : result;
                             AccountAuditTracker.AddAccountAuditTrack(accountId, ModulesEnum.Alert, SubModulesEnum.Alert,
-                                                                action, result.CountTransformer("alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertPolicyArray}});
+                                                                action, ValueTransformer.ValueTransformer.CountTransformer(result, "alert", "alerts")+" deleted", objectId, new Dictionary<string, object>{{"alertList", alertPolicyArray}});
                         }
 
                         return true;
@@ -1566,9 +1587,9 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             try
             {
                 Conjunction conjunction = new Conjunction();
-                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equals, alertId));
+                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equal, alertId));
                 // The lookup is limited to the current product's alerts.
-                conjunction.Add(ReportHelper.GetRestriction("policyPortalId", ComparisonOperator.Equals, MicroserviceContext.GetCurrentContext().GetCurrentProductId()));
+                conjunction.Add(ReportHelper.GetRestriction("policyPortalId", ComparisonOperator.Equal, MicroserviceContext.GetCurrentContext().GetCurrentProductId()));
                 
                 var alert = DBService.FetchDatabaseFirstItem<Alerts>(conjunction);
                 return alert;
@@ -1586,8 +1607,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             try
             {
                 Conjunction conjunction = new Conjunction();
-                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equals, alertId));
-                conjunction.Add(ReportHelper.GetRestriction("alertPolicyId", ComparisonOperator.Equals, alertPolicyId));
+                conjunction.Add(ReportHelper.GetRestriction("alertId", ComparisonOperator.Equal, alertId));
+                conjunction.Add(ReportHelper.GetRestriction("alertPolicyId", ComparisonOperator.Equal, alertPolicyId));
 
                 return DBService.FetchDatabaseItems<SubAlerts>(conjunction).ToList();
             }

@@ -837,7 +837,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     conjunction.Add(ReportHelper.GetRestriction(AlertNotificationCount.Fields.generatedDate, ComparisonOperator.LesserThan, dateValue["endDate"], null));
                     if (includeOnlyExceeded)
                     {
-                        conjunction.Add(ReportHelper.GetRestriction(AlertNotificationCount.Fields.isLimitReached, ComparisonOperator.Equals, true, null));
+                        conjunction.Add(ReportHelper.GetRestriction(AlertNotificationCount.Fields.isLimitReached, ComparisonOperator.Equal, true, null));
                         Dictionary<long, AlertNotificationCount> limitexceededPolicies = new Dictionary<long, AlertNotificationCount>();
                         // Set limit to 1000 for safeguard.
                         IEnumerable<AlertNotificationCount> exceededAlertNotificationPolicies = DBService.FetchDatabaseItems<AlertNotificationCount>(conjunction, null, 1000);
@@ -938,7 +938,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                                     new TeamsRecipientsInfo
                                     {
                                         TenantId = int.Parse(recipientsDetails[0]),
-                                        RecipientType = EnumUtil.EnumParser<TeamsRecipientType>(recipientsDetails[1]),
+                                        RecipientType = EnumUtil.EnumParser<TeamsRecipientType>(recipientsDetails[1], TeamsRecipientType.None),
                                         Recipients = new HashSet<RecipientIdentity>
                                         {
                                             new RecipientIdentity
@@ -1025,7 +1025,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 Dictionary<string, List<long>> teamsToAlertIds = new Dictionary<string, List<long>>();
 
                 Dictionary<long, AlertPolicy> alertPolicyDict = new Dictionary<long, AlertPolicy>();
-                foreach (AlertPolicy alertPolicy in DBService.FetchDatabaseItems<AlertPolicy>(Restrictions.Ge(AlertPolicy.Fields.id, AlertEngine.CUSTOM_ALERT_POLICY_START_RANGE), limit: 1000))
+                foreach (AlertPolicy alertPolicy in DBService.FetchDatabaseItems<AlertPolicy>(Restrictions.Ge(AlertPolicy.Fields.id, AlertEngine.CUSTOM_ALERT_POLICY_START_RANGE), top: 1000))
                 {
                     Notification.Config.Notify notify = Notification.Config.Notify.Get(alertPolicy);
                     if (notify != null && notify.SendNotication)

@@ -9,6 +9,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using NHibernate.Criterion;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications;
 
@@ -73,7 +74,7 @@ public class NotificationInfo
         {
             // An unknown or null stored string falls back to Equals.
             if ( Enum.TryParse(triggerOperatorString, out ComparisonOperator result) ) return result;
-            else return ComparisonOperator.Equals;
+            else return ComparisonOperator.Equal;
         }
     }
 

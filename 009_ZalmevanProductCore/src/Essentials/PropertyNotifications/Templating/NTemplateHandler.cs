@@ -57,6 +57,26 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
 {
     public class NTemplateHandler
     {
+        /// <summary>
+        /// The NHibernate conjunction, taking its criteria in a collection initializer as this
+        /// class writes them (new Conjunction { criterion, ... }).
+        /// </summary>
+        private class Conjunction : NHibernate.Criterion.Conjunction, IEnumerable<ICriterion>
+        {
+            private readonly List<ICriterion> criteria = new List<ICriterion>();
+
+            public new Conjunction Add(ICriterion criterion)
+            {
+                base.Add(criterion);
+                criteria.Add(criterion);
+                return this;
+            }
+
+            public IEnumerator<ICriterion> GetEnumerator() => criteria.GetEnumerator();
+
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        }
+
 
         public static int SAMPLE_NOTIFS_REPORT_ID = 120006;
 
@@ -98,6 +118,19 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 }
             }
             else return 0;
+        }
+
+        /// <summary>
+        /// For an attribute whose tag is not set: the template of the untagged (None) row.
+        /// </summary>
+        public static int GetDefaultMailTemplateId(MailTemplateType mailType, NotificationType type, AttributeTag? tag)
+        {
+            return GetDefaultMailTemplateId(mailType, type, tag ?? AttributeTag.None);
+        }
+
+        public static Dictionary<string, string> GetDefaultMailContent(NotificationType notificationType, AttributeTag? attributeTag, MailTemplateType mailType, int templateId)
+        {
+            return GetDefaultMailContent(notificationType, attributeTag ?? AttributeTag.None, mailType, templateId);
         }
 
         public static Dictionary<string, string> GetDefaultMailContent(NotificationType notificationType, AttributeTag attributeTag, MailTemplateType mailType, int templateId)
@@ -578,7 +611,7 @@ else
                 string fileName = $"{triggerDisplayName}_{template.name}_{templateNotifs[0].recentlyNotified}_{DateTime.Now}";
                 List<ReportRule> rules = new List<ReportRule>()
                 {
-                        new ReportRule(){id = NOTIF_TRIGGERID_ATTR_ID, condition = (int)SearchCondition.Like, value = $"{triggerId}"}
+                        new ReportRule(){id = NOTIF_TRIGGERID_ATTR_ID, condition = (int)ComparisonOperator.Like, value = $"{triggerId}"}
                 };
                 ReportDetails reportDetails = new ReportDetails()
                 {
@@ -605,7 +638,7 @@ else
                 delegationContext?.Dispose();
                 List<string> fileNameList = fileLogs.Keys.ToList();
                 // Only the first exported file is recorded.
-                var attachmentFile = new ScheduledReportFileInfo(fileNameList[0], DateTime.Now);
+                var attachmentFile = new ScheduledReportFileInfo(fileNameList[0], DateTime.Now, fileNameList[0].EndsWith(".zip", StringComparison.OrdinalIgnoreCase));
                 DBService.Insert(attachmentFile);
                 return attachmentFile;
             }
@@ -949,7 +982,7 @@ else
                     emailNotifyInfo.Recipients = new EmailRecipients { ToRecipients = emails };
                     emailNotifyInfo.IsEnabled = true;
                     // A known earlier message id turns the send into a reply in the same thread.
-                    if (!emailNotifyInfo.MessageId.IsNullOrEmpty()) emailNotifyInfo.MessageType = (int)MessageType.Reply;
+                    if (!emailNotifyInfo.MessageId.IsNullOrEmpty()) emailNotifyInfo.MessageType = (int)EmailHandler.Enums.MailMessageType.Reply;
 
                     notifyConfig.Notifies.Add(NotifyType.Email, emailNotifyInfo);
                     notifyConfig.SendNotifyOn.Add(NotifyType.Email);
@@ -1389,7 +1422,7 @@ else
                         if (callbackArguments.isResolved)
                         {
                             templateNotif.resolveStatus = (int)ReminderResolutionType.Resolved;
-                            templateNotif.status = (int)ReminderStatus.Closed;
+                            templateNotif.status = (int)TemplateNotificationStatus.Closed;
                         }
                         // Resolved takes precedence over a trigger change.
                         if (templateNotif.resolveStatus != (int)ReminderResolutionType.Resolved)
@@ -1397,7 +1430,7 @@ else
                             if (callbackArguments.isTriggerChanged)
                             {
                                 templateNotif.resolveStatus = (int)ReminderResolutionType.TriggerConditionChanged;
-                                templateNotif.status = (int)ReminderStatus.Closed;
+                                templateNotif.status = (int)TemplateNotificationStatus.Closed;
                             }
                         }
                     }

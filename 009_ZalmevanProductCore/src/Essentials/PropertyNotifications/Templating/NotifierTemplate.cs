@@ -24,6 +24,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
 {
@@ -430,7 +431,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 NotifierTemplate template = (NotifierTemplate)obj;
                 // The property is looked up by name through reflection; an unknown name changes
                 // nothing but the template is still written to the cache.
-                PropertyInfo prop = template.GetType().GetProperty(propertyName);
+                System.Reflection.PropertyInfo prop = template.GetType().GetProperty(propertyName);
                 if (prop != null)
                 {
                     prop.SetValue(template, propertyValue);
