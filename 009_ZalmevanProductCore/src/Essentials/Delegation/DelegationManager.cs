@@ -299,5 +299,16 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
            var highLevelDC = LowLevelDelegationControlMapping.Keys.FirstOrDefault(dc => dc.name == name);
             return highLevelDC;
         }
+
+        public class EntityTracking
+        {
+            public class EntityTrackingDelegationManager
+            {
+                public enum BuiltinProfilesFlag
+                {
+                    LimitedUserTracking
+                }
+            }
+        }
     }
 }

@@ -13,6 +13,18 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
 
       public bool not { get; set; }
 
+      /// <summary>
+      /// Kinds of rule that the mapping engine tells apart in type: a leaf report rule, which is
+      /// a Simple rule, and a condition group, which no CriteriaType value stands for.
+      /// </summary>
+      public static class RuleType
+      {
+         public const int RULE = (int)CriteriaType.Simple;
+         public const int REPORT_RULE = RULE;
+         public const int GROUP = 3;
+         public const int CONDITION_GROUP = GROUP;
+      }
+
       public QueryRule() { }
 
       // constructor only for or and and

@@ -29,11 +29,11 @@ public class CommonUtils
         bool success = true;
         foreach (QueryRule queryRule in queryRules)
         {
-            if (queryRule.type==RuleType.CONDITION_GROUP)
+            if (queryRule.type==QueryRule.RuleType.CONDITION_GROUP)
             {
                 return false;
             }
-            if (queryRule.type.Equals(RuleType.REPORT_RULE))
+            if (queryRule.type.Equals(QueryRule.RuleType.REPORT_RULE))
             {
                 // The expression is round-tripped through JSON to turn the loosely typed payload
                 // into a ReportRule.

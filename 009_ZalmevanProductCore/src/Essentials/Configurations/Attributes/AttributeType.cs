@@ -9,6 +9,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
         //used in the feature reports
         Analytics = 1,
 
-        Insights = 2
+        Insights = 2,
+        Attribute = 3
     }
 }

@@ -243,7 +243,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
 
                                 // Masking happens after transformation, so both outputs show the
                                 // mask. Columns of type Attribute are never masked.
-                                if (Zalmevan.ProductCore.Essentials.Configurations.Attributes.AttributesCache.IsPremiumAttribute(attribute.Value, reportId) && attribute.Value.columnType != DataType.Attribute)
+                                if (Zalmevan.ProductCore.Essentials.Configurations.Attributes.AttributesCache.IsPremiumAttribute(attribute.Value, reportId) && attribute.Value.columnType != Zalmevan.ProductCore.Essentials.Configurations.Attributes.AttributeType.Attribute)
                                 {
                                     propValue = "******";
                                     propRawValue = "******";

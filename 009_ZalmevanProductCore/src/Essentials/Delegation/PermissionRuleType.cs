@@ -1,0 +1,7 @@
+namespace Zalmevan.ProductCore.Essentials.Delegation
+{
+    public enum PermissionRuleType
+    {
+        Allow
+    }
+}

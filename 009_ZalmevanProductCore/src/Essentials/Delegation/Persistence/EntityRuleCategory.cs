@@ -1,0 +1,7 @@
+namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence
+{
+    public enum EntityRuleCategory
+    {
+        Automated
+    }
+}

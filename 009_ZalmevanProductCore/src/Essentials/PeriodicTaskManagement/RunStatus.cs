@@ -1,0 +1,8 @@
+namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
+{
+    public enum RunStatus
+    {
+        NoAction,
+        Success
+    }
+}

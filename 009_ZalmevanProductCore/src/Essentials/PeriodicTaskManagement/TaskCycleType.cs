@@ -1,0 +1,7 @@
+namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
+{
+    public enum TaskCycleType
+    {
+        OneTime
+    }
+}
