@@ -37,6 +37,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.Configurations.Serializers;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.DataBase.Pgsql.Performance;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 namespace Zalmevan.ProductCore.HeadlessChrome;
 public class ChromeExporter

@@ -14,6 +14,7 @@ using static Zalmevan.ProductCore.AI.MgmtActions.GetResponse;
 
 namespace Zalmevan.ProductCore.AI.MgmtActions
 {
+    using Configurations = Zalmevan.Configurations;
     public class GetResponse
     {
         /// <summary>

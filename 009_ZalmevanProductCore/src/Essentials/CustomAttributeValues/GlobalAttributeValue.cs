@@ -15,6 +15,7 @@ using Zalmevan.ProductCore.Persistence;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
 {

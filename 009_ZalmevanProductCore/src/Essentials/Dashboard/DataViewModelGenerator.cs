@@ -23,6 +23,7 @@ using Zalmevan.ProductCore.Persistence.Utils;
 using Humanizer;
 using NHibernate;
 using NHibernate.Criterion;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.Dashboard;
 

@@ -11,6 +11,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Util;
 
 namespace Zalmevan.ProductCore.Essentials.ProductSearch
 {
+    using Configurations = Zalmevan.Configurations;
     public class ProductSearchConfig
     {
         public Dictionary<string, ProductSearchContainer> container;

@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using NPOI.SS.Formula.Functions;
+using Log = Zalmevan.Common.Utils.Log;
 using Zalmevan.Common.Constants;
 using Microsoft.Kiota.Abstractions.Extensions;
 using Zalmevan.Common.Extensions;

@@ -22,6 +22,7 @@ using NHibernate.Criterion;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 {
+    using Utils = Zalmevan.Common.Utils;
     public partial class PuRuleExecution
     {
         /// <summary>

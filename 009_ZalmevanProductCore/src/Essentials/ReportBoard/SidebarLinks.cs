@@ -40,6 +40,8 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
+using FeatureName = Zalmevan.ProductCore.Essentials.ProductSearch.FeatureName;
 
 namespace Zalmevan.ProductCore.Essentials.ReportBoard
 {

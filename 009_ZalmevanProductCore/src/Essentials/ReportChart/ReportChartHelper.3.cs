@@ -41,6 +41,7 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine;
 using static Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 
 namespace Zalmevan.ProductCore.Essentials.ReportChart

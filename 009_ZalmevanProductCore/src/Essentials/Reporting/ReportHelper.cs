@@ -39,6 +39,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Zalmevan.Common.Extensions;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting
 {

@@ -34,6 +34,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
+using StringExtensions = Zalmevan.Common.Extensions.StringExtensions;
 
 namespace Zalmevan.ProductCore.Essentials.ValueTransformer
 {

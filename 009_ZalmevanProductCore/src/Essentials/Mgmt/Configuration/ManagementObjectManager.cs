@@ -423,8 +423,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
                 {
                     // For example, a long 2 for an enum backed by int is first changed to int 2,
                     // because Enum.ToObject needs the underlying type.
-                    if (Enum.GetUnderlyingType(type) != value1) value = Convert.ChangeType(value, Enum.GetUnderlyingType(type));
-                    return Enum.ToObject(type, value);
+                    if (System.Enum.GetUnderlyingType(type) != value1) value = Convert.ChangeType(value, System.Enum.GetUnderlyingType(type));
+                    return System.Enum.ToObject(type, value);
                 }
                 if (type == typeof(Guid) && value1 == typeof(string))
                     return new Guid((string)value);

@@ -29,6 +29,7 @@ using Zalmevan.ProductCore.Utils;
 
 
 using Zalmevan.ProductCore.Essentials.CallContext;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
 {

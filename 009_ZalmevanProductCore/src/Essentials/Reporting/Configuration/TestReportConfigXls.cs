@@ -22,6 +22,7 @@ using NHibernate.Cfg;
 using System;
 using System.Collections;
 using System.Data;
+using Environment = System.Environment;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 

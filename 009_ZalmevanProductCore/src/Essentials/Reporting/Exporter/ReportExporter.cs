@@ -19,6 +19,7 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.HeadlessChrome;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
 {

@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Essentials.Delegation.Persistence;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
@@ -161,7 +162,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                     // throws and is caught by the caller's per-account handler.
                     boardId = short.Parse(scheduleReportInfo.additionalInfo["boardId"].ToString());
                     // Schedules on the alert board are never allowed for delegated admins.
-                    if (boardId == ReportBoard.AlertBoard)
+                    if (boardId == ReportBoard.ReportBoard.AlertBoard)
                     {
                         Log.Enabled($"{account.loginName}|{account.id} Allowed:{false} Reason:BoardPermission|AlertBoard");
                         return false;

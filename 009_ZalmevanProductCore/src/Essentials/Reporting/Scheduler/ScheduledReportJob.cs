@@ -374,7 +374,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                             bool isNeedToLockAndProceed = true;
                             if (!agg.Value.tempPeristentModel.IsNullOrEmpty())
                             {
-                                if (PersistentModelRelationCache.IsDynamicallyCreatedPersistentModel(agg.Value.tempPeristentModel) && PersistentModelRelationCache.GetParentPersistentModels(agg.Value.tempPeristentModel).Contains(Constants.UserDetails))
+                                if (PersistentModelRelationCache.IsDynamicallyCreatedPersistentModel(agg.Value.tempPeristentModel) && PersistentModelRelationCache.GetParentPersistentModels(agg.Value.tempPeristentModel).Contains(AutomatedDataCollection.Constants.UserDetails))
                                     isNeedToLockAndProceed = true;
                                 else
                                     isNeedToLockAndProceed = false;
