@@ -203,7 +203,7 @@ public class ChromeExporter
                 if (profileLevelConfig != null)
                 {
                     exportConfig = profileLevelConfig;
-                    exportConfig.SecurePassword(includeOriginalInPayload: false);
+                    exportConfig.SecurePassword();
                 }
                 else
                 {
@@ -215,7 +215,7 @@ public class ChromeExporter
             else
             {
 
-                exportConfig.SecurePassword(includeOriginalInPayload: false);
+                exportConfig.SecurePassword();
 
                 if (overrideConfigFromUrl)
                 {

@@ -293,7 +293,7 @@ namespace Zalmevan.ProductCore.Essentials.Dashboard
                 var criteria = DBService.GetSession().CreateCriteria<DashboardModel>();
                 // The list is limited by the caller's delegation rules before being projected.
                 // Results are ordered with the most recently used boards first.
-                criteria.UpdateDelegationRules();
+                DelegationRuleManager.UpdateDelegationRules(criteria);
                 criteria.AddOrder(Order.Desc("lastUsedTime"));
                 criteria.SetProjection(GetProjectionListForBoardDetails());
                 // The aliases in the projection list must match the property names of

@@ -2489,7 +2489,7 @@ public class DataViewModelGenerator
                         DelegationRuleManager.UpdateDelegationRules(criteriaWithProjection);
                         PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteriaWithProjection);
 
-                        criteriaWithProjection = criteriaWithProjection.getTranformedCriteria();
+                        criteriaWithProjection = ICriteriaTransFormer.getTranformedCriteria(criteriaWithProjection);
                         // A single group-by column with no simple aggregates comes back as
                         // scalars, not arrays, and nothing else needs to be queried.
                         if (doGetSimpleAggr || projectionsObj.groupByList.Length > 1)
@@ -2515,7 +2515,7 @@ public class DataViewModelGenerator
                             criteriaWithProjectionForMultiVal);
 
                         criteriaWithProjectionForMultiVal =
-                            criteriaWithProjectionForMultiVal.getTranformedCriteria();
+                            ICriteriaTransFormer.getTranformedCriteria(criteriaWithProjectionForMultiVal);
                         multiFacetResultDbObject.multiValTransformerResult =
                             criteriaWithProjectionForMultiVal.List<object[]>();
                     }
@@ -2535,12 +2535,12 @@ public class DataViewModelGenerator
 
                         if (projectionsObj.simpleAggregateList.Length > 1)
                         {
-                            criteriaWithProjection = criteriaWithProjection.getTranformedCriteria();
+                            criteriaWithProjection = ICriteriaTransFormer.getTranformedCriteria(criteriaWithProjection);
                             simpleAggregationResult = criteriaWithProjection.List<object[]>();
                         }
                         else if (projectionsObj.simpleAggregateList.Length == 1)
                         {
-                            criteriaWithProjection = criteriaWithProjection.getTranformedCriteria();
+                            criteriaWithProjection = ICriteriaTransFormer.getTranformedCriteria(criteriaWithProjection);
                             // A single projection is read with UniqueResult and wrapped so callers
                             // always get one row of object[].
                             simpleAggregationResult.Add(new[]
@@ -2565,7 +2565,7 @@ public class DataViewModelGenerator
                         // This query has no group-by, so it gives a single aggregate row built
                         // from all the raw value pairs.
                         criteriaWithProjectionForMultiVal =
-                            criteriaWithProjectionForMultiVal.getTranformedCriteria();
+                            ICriteriaTransFormer.getTranformedCriteria(criteriaWithProjectionForMultiVal);
                         var multiValAggregationResult= criteriaWithProjectionForMultiVal.List<object[]>();
                         var mergedResult = MergeAggregationOnlyResults(multiValAggregationResult, groupByAggregationObject,
                             reportInfo, reportDetails);

@@ -117,10 +117,10 @@ namespace Zalmevan.ProductCore.Essentials.DataPreserver
                         data.usageCount = data.usageCount + 1;
                         DBService.Update(data);
 
-                        var method = typeof(JsonConvert).GetMethod("DeserializeObject", isRefreshCache: true);
+                        var method = typeof(JsonConvert).GetMethod("DeserializeObject", generic: true);
                         var type = Type.GetType(data.type);
 
-                        var result = GenericUtil.InvokeGenericMethod(method, type, param: new object[] { data.data });
+                        var result = GenericUtil.InvokeGenericMethod(method, type, parameters: new object[] { data.data });
 
                         return (T)result;
                     }
@@ -203,10 +203,10 @@ namespace Zalmevan.ProductCore.Essentials.DataPreserver
                                 DBService.Update(item);
                             }
 
-                            var method = typeof(JsonConvert).GetMethod("DeserializeObject", isRefreshCache: true);
+                            var method = typeof(JsonConvert).GetMethod("DeserializeObject", generic: true);
                             var type = Type.GetType(item.type);
 
-                            var result = GenericUtil.InvokeGenericMethod(method, type, param: new object[] { item.data });
+                            var result = GenericUtil.InvokeGenericMethod(method, type, parameters: new object[] { item.data });
                             kvp.Add(item.id, (object)item.data);
                         });
                         return kvp;

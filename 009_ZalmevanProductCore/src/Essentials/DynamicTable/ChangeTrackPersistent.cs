@@ -54,7 +54,7 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
                 /*
                  * Load the sheet meta and load the sheet name as map key for futher process
                  */
-                ExcelLoader.LoadExcelSheet1<ChangeTrackPersistent>(fileLocation, SheetName: "Meta", newLoadRule: (changeTrackPersistent) =>
+                ExcelLoader.LoadExcelSheet1<ChangeTrackPersistent>(fileLocation, sheetName: "Meta", callBack: (changeTrackPersistent) =>
                 {
                     try
                     {
@@ -75,7 +75,7 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
                     }
                     return false;
                 },
-                    uploadExcelFile: excelUtil);
+                    excelUtil: excelUtil);
 
                 // Every sheet other than Meta and PersistentAttributes is treated as a field
                 // mapper sheet for the Meta row of the same name.
@@ -91,22 +91,22 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
                         // Rows here go only through the extra-properties rule, which reads the
                         // persistentModelNameSpace and isPrimaryAttribute columns.
                         ExcelLoader.LoadExcelSheet1<Attributes>(
-                             excelFile: fileLocation,
-                             SheetName: "PersistentAttributes",
-                             newLoadRule: null,
-                             newExtraPropRule: (attribute, extraProps) =>
+                             fileLocation: fileLocation,
+                             sheetName: "PersistentAttributes",
+                             callBack: null,
+                             callbackWithMissingProps: (attribute, extraProps) =>
                              {
                                  AddPeristentAttributes(attribute, extraProps, auditDataModule);
                                  return true;
                              },
-                             uploadExcelFile: excelUtil);
+                             excelUtil: excelUtil);
                     }
                     else
                     {
                         ExcelLoader.LoadExcelSheet1<CMAttributeMapper>(
-                             excelFile: fileLocation,
-                             SheetName: currentSheetName,
-                             newLoadRule: (attribute) =>
+                             fileLocation: fileLocation,
+                             sheetName: currentSheetName,
+                             callBack: (attribute) =>
                              {
                                  try
                                  {
@@ -124,7 +124,7 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
                                  }
                                  return false;
                              },
-                             uploadExcelFile: excelUtil);
+                             excelUtil: excelUtil);
                     }
 
                 }

@@ -41,7 +41,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
             {
                 string excelPath = $"{configDirectory}/explorer.xls";
 
-                ExcelLoader.LoadExcelSheet1<SubCategoryConfig>(excelPath, featureName: "SubCategoryConfig", onComplete: (subConfig, metaprops) =>
+                ExcelLoader.LoadExcelSheet1<SubCategoryConfig>(excelPath, sheetName: "SubCategoryConfig", callbackWithMissingProps: (subConfig, metaprops) =>
                 {
                     try
                         {
@@ -117,7 +117,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                 // These view sheets match by lhsId across every explorer, so an lhsId shared by
                 // several explorers gets the same config object. lhsType records the view kind: 1
                 // tree, 2 object, 3 drill-down, 4 quick view.
-                ExcelLoader.LoadExcelSheet1<LhsConfigTreeView>(excelPath, featureName: "LhsConfigTreeView", onComplete: (treeViewConfig, metaProps) =>
+                ExcelLoader.LoadExcelSheet1<LhsConfigTreeView>(excelPath, sheetName: "LhsConfigTreeView", callbackWithMissingProps: (treeViewConfig, metaProps) =>
                 {
  
 
@@ -240,7 +240,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                     }
                     return false;
                 });
-                ExcelLoader.LoadExcelSheet1<ActivityConfig>(excelPath, featureName: "ActivityConfig", onComplete: (activityConfig, metaProps) =>
+                ExcelLoader.LoadExcelSheet1<ActivityConfig>(excelPath, sheetName: "ActivityConfig", callbackWithMissingProps: (activityConfig, metaProps) =>
                 {
 
 
@@ -278,7 +278,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                     }
                     return false;
                 });
-                ExcelLoader.LoadExcelSheet1<StatMapping>(excelPath, featureName: "StatMapping", onComplete: (statConfig, metaProps) =>
+                ExcelLoader.LoadExcelSheet1<StatMapping>(excelPath, sheetName: "StatMapping", callbackWithMissingProps: (statConfig, metaProps) =>
                 {
                     try
                     {
@@ -296,7 +296,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                     }
                     return false;
                 }); 
-                ExcelLoader.LoadExcelSheet1<TableMapping>(excelPath, featureName: "TableMapping", onComplete: (tableConfig, metaProps) =>
+                ExcelLoader.LoadExcelSheet1<TableMapping>(excelPath, sheetName: "TableMapping", callbackWithMissingProps: (tableConfig, metaProps) =>
                 {
                     try
                     {

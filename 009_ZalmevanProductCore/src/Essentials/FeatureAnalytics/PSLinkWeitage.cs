@@ -65,15 +65,15 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics
         /// The two relevancy modes only collect counts, which UpdateRelevancyWeitage turns into a
         /// score later. Every other case adds the given weight straight away.
         /// </summary>
-        public void Add(string matchedText, int weitage, string matchingAlgorithm, string weitageCalculation = "")
+        public void Add(string matchedText, int weitage, string searchTextStatus, string weightAgeCalculation = "")
         {
-            if (matchingAlgorithm == "Equals" && weitageCalculation == ProductSearch.ProductSearch.RELEVANCY_WEITAGE_CALCULATION)
+            if (searchTextStatus == "Equals" && weightAgeCalculation == ProductSearch.ProductSearch.RELEVANCY_WEITAGE_CALCULATION)
             {
                 summary += $" [{matchedText}:{matchedText.Length}]";
                 matchedLetterCount += matchedText.Length;
                 matchedWordsCount += 1;
             }
-            else if (matchingAlgorithm == "StartsWith" && weitageCalculation == ProductSearch.ProductSearch.RELEVANCY_WEITAGE_CALCULATION)
+            else if (searchTextStatus == "StartsWith" && weightAgeCalculation == ProductSearch.ProductSearch.RELEVANCY_WEITAGE_CALCULATION)
             {
                 if (matchedText != null)
                 {
@@ -85,7 +85,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics
                 }
                 matchedWordsCount += 0.75f;
             }
-            else if (matchingAlgorithm == "Equals" && weitageCalculation == ProductSearch.ProductSearch.RELEVANCY_WEITAGE_CALCULATION_BY_HALF)
+            else if (searchTextStatus == "Equals" && weightAgeCalculation == ProductSearch.ProductSearch.RELEVANCY_WEITAGE_CALCULATION_BY_HALF)
             {
                 if (matchedText != null)
                 {
@@ -98,7 +98,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics
             else
             {
                 this.weitage += weitage;
-                summary += $" [{matchedText}({matchingAlgorithm}):{weitage}]";
+                summary += $" [{matchedText}({searchTextStatus}):{weitage}]";
             }
         }
 

@@ -25,7 +25,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             {
                 Log.PuruleInfo(
                     "Processing puRuleAttributeMapping " +
-                    puRuleAttributeMapping.ToJsonString(prettyPrint: false));
+                    puRuleAttributeMapping.ToJsonString(isPrettyFormat: false));
 
 
                 // Add puRuleIdMapping;

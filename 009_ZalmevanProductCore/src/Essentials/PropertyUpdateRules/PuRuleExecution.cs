@@ -315,7 +315,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                     if (recordingType == PURecordingTypes.Publish)
                     {
-                        PublishPuRule.Notify(puRule, new NotificationData(Params.AuditRowObject, Params.AuditLogRecordType, sourceAttributeName: ""), null);
+                        PublishPuRule.Notify(puRule, new NotificationData(Params.AuditRowObject, Params.AuditLogRecordType, attributeName: ""), null);
                     }
                     else
                     {
@@ -477,7 +477,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                         }
                                     }
                                     var contextInfo = Params.TaskContextInfo;
-                                    PuRulesCache.AddToProcessedData(puTableRow, puRule, recordingType, identifierValue, tableName, contextInfo: contextInfo);
+                                    PuRulesCache.AddToProcessedData(puTableRow, puRule, recordingType, identifierValue, tableName, taskContextInfo: contextInfo);
                                 }
                                 else
                                 {

@@ -1219,7 +1219,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                 // The high-level condition of the rule and of its sub-rule become one AND rule
                 // here. It is used below only when value holds at least one filter.
-                QueryRule baseQueryRule = QueryGenerator.CreateQueryRuleFromReportRulesList(value, CriteriaType.AND, notOperator: false);
+                QueryRule baseQueryRule = QueryGenerator.CreateQueryRuleFromReportRulesList(value, CriteriaType.AND, not: false);
 
                 // These filters come from PrepareInterLinksForPuRule. They are recorded for rules
                 // whose execution attribute maps to a different source column than the table
@@ -1227,16 +1227,16 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 // drill-down only shows rows that satisfy that rule's mapping.
                 if (queryRuleFiltersByRuleId.ContainsKey(puRuleId))
                 {
-                    var finalQueryRule = QueryGenerator.CreateQueryRuleFromReportRuleDictionaryList(queryRuleFiltersByRuleId[puRuleId], CriteriaType.AND, notOperator: false);
+                    var finalQueryRule = QueryGenerator.CreateQueryRuleFromReportRuleDictionaryList(queryRuleFiltersByRuleId[puRuleId], CriteriaType.AND, not: false);
                     if (queryRules.Count > 0)
-                        queryRules[0] = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { finalQueryRule, queryRules[0] }, CriteriaType.AND, notOperator: false);
+                        queryRules[0] = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { finalQueryRule, queryRules[0] }, CriteriaType.AND, not: false);
                     else
                         queryRules.Add(finalQueryRule);
 
                 }
                 if (queryRules.Count > 0 && value.Count > 0)
                 {
-                    queryRules[0] = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { baseQueryRule, queryRules[0] }, CriteriaType.AND, notOperator: false);
+                    queryRules[0] = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { baseQueryRule, queryRules[0] }, CriteriaType.AND, not: false);
                 }
                 else if (value.Count > 0)
                 {
@@ -1248,7 +1248,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                     // applicable rule adds one alternative branch. This line indexes
                     // queryRules[0], so it relies on the current rule having added at least one
                     // entry.
-                    queryRule = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { queryRule, queryRules[0] }, CriteriaType.OR, notOperator: false);
+                    queryRule = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { queryRule, queryRules[0] }, CriteriaType.OR, not: false);
                 }
                 else if (queryRules.Count > 0)
                 {
@@ -1327,7 +1327,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                     // Once a second matching condition is present, the list is collapsed into a
                     // single AND rule. This keeps the invariant the caller relies on:
                     // queryRules[0] holds the whole condition for this rule.
-                    queryRules = new List<QueryRule> { QueryGenerator.CombineQueryRulesListToSingleQueryRule(queryRules, CriteriaType.AND, notOperator: false) };
+                    queryRules = new List<QueryRule> { QueryGenerator.CombineQueryRulesListToSingleQueryRule(queryRules, CriteriaType.AND, not: false) };
                 }
                 else
                 {

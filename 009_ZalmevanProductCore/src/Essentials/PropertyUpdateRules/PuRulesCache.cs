@@ -202,7 +202,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             // Rules registered for the record type or any of its parent types apply. The HashSet
             // removes rules found along more than one path.
             var AuditLogRecordTypeNames = new List<string>() { AuditLogRecordType.FullName };
-            AuditLogRecordType.GetParentClassNames(AuditLogRecordTypeNames);
+            DotNetUtil.GetParentClassNames(AuditLogRecordType, AuditLogRecordTypeNames);
 
             foreach (var typeName in AuditLogRecordTypeNames)
             {

@@ -243,7 +243,7 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
 
                         if (persistentModel.IsNullOrEmpty() || (ReportAccessVerifier.Verify() && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reportInfo.reportId))) {
                             lock (LockUtil.GetLockObject(reportInfo.reportId.ToString())) {
-                                persistentModel = (IntermediateViewGenerator.GenerateIntermediatePersistentModel(new List<int> { reportInfo.reportId }, customization: "default", usePutAPI: true));
+                                persistentModel = (IntermediateViewGenerator.GenerateIntermediatePersistentModel(new List<int> { reportInfo.reportId }, usageInfo: "default"));
                             }
                         }
                     }

@@ -130,7 +130,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
 
                 var restriction = new Conjunction();
 
-                restriction.Add(Reporting.ReportHelper.GetRestriction("boardId", ComparisonOperator.In, rhs: ReportBoard.Getlhs(serviceId).Cast<object>().ToArray()));
+                restriction.Add(Reporting.ReportHelper.GetRestriction("boardId", ComparisonOperator.In, value: ReportBoard.Getlhs(serviceId).Cast<object>().ToArray()));
                 var sortingOrder = new List<Order>() { Order.Asc("seqId") };
                 restriction.Add(MicroserviceManager.GetMicroserviceDelegationRuleAsCriterion<BoardItem>());
                 // Items come sorted by seqId, so each board, tab and category is created in the

@@ -26,15 +26,24 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
     }
 
     /// <summary>
-    /// Aggregations a chart attribute is computed with (ChartAttribute.aggregationType holds the name).
+    /// Aggregations a chart attribute is computed with; ChartAttribute.aggregationType holds the name,
+    /// so callers compare and pass these as strings.
     /// </summary>
-    public enum AttributeAggregation
+    public static class AttributeAggregation
     {
-        select,
-        count,
-        avg,
-        groupBy,
-        groupByCount
+        public const string select = "select";
+        public const string count = "count";
+        public const string avg = "avg";
+        public const string groupBy = "groupBy";
+        public const string groupByCount = "groupByCount";
+    }
+
+    /// <summary>
+    /// Input types of an attribute (Attributes.inputType) that the charts look for.
+    /// </summary>
+    public static class AttributeInputType
+    {
+        public const string psenums = "ps-enums";
     }
 
     /// <summary>

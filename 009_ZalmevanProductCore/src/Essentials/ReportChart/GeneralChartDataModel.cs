@@ -73,6 +73,11 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
         
         public int reportId { get; set; }
 
+        /// <summary>
+        /// Attribute id of a geo chart's country attribute; the label pass matches geo charts by it.
+        /// </summary>
+        public int id { get; set; }
+
         public bool interLink { get; set; }
 
         public bool isPremium { get; set; }
@@ -112,7 +117,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
             string valueUnit,
             ReportConfig reportInfo,
             ReportDetails reportDetails,
-            ReportRule auditChartFilter,
+            ReportRule auditChartFilter = null,
             bool isDataAvailable = true,
             bool interLink = false,
             bool hasQueryTimedOut = false)

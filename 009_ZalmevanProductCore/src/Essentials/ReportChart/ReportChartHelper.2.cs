@@ -306,8 +306,8 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     // validity check.
                     if (!ChartUtil.IsValidChart(transformedRawData, !(allAttributesArray[i].inputType.IsDateTimeInputType())) || ChartUtil.IsAllValuesAreSame(transformedRawData)) continue;
                     includedAttributesNameList.Add(allAttributesArray[i].attributeName);
-                    transformedRawData = TransformAggregatedRawData(reportId, transformedRawData, out Dictionary<string, Dictionary<string, object>> headerMinMaxDetails, ref attributeHeaderToCalcMinMax, attrForAxis1: allAttributesArray[0], attrForAxis2: allAttributesArray[i], attrListForAxis2: attrListToShowInGraph[1], reportDetails: reportDetails);
-                    chartDataModelList.Add(new GeneralChartDataModel(reportId, ChartType.DonutChart, attrListToShowInGraph, transformedRawData, headerMinMaxDetails, attributesArray, attributeHeaderToCalcMinMax, reportInfo, reportDetails, withInterLink: withInterLink));
+                    transformedRawData = TransformAggregatedRawData(reportId, transformedRawData, out Dictionary<string, Dictionary<string, object>> headerMinMaxDetails, ref attributeHeaderToCalcMinMax, keyAttributeInfo: allAttributesArray[0], valueAttributeInfo: allAttributesArray[i], valueAttribute: attrListToShowInGraph[1], reportDetails: reportDetails);
+                    chartDataModelList.Add(new GeneralChartDataModel(reportId, ChartType.DonutChart, attrListToShowInGraph, transformedRawData, headerMinMaxDetails, attributesArray, attributeHeaderToCalcMinMax, reportInfo, reportDetails, interLink: withInterLink));
                 }
                 return (chartDataModelList, false);
             }

@@ -354,7 +354,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                         else
                         {
                             // The criteria is transformed just before the non-AI query runs.
-                            criteria = criteria.getTranformedCriteria();
+                            criteria = Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine.ICriteriaTransFormer.getTranformedCriteria(criteria);
                             using (var transaction = session.BeginTransaction())
                             {
                                 // SET LOCAL lasts only until the surrounding transaction ends, so
@@ -380,7 +380,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
             {
                 // Cancelled queries are handled by isCancelQueryException and are neither logged
                 // here nor reported as a timeout.
-                if (!session.isCancelQueryException(ex, $"for chart for  reportId {reportInfo?.reportId}"))
+                if (!PagingExtension.isCancelQueryException(session, ex, $"for chart for  reportId {reportInfo?.reportId}"))
                 {
                     Log.Exception(ex, " reportMandatoryFilters:{0} customFilters:{1}".FormatWith(reportInfo?.filters?.ToJsonString(), (rulesAppliedToCalculatingAggregations != null ? rulesAppliedToCalculatingAggregations.ToJsonString() : null)));
                     // SQLSTATE 57014 is query_canceled, the error PostgreSQL raises when

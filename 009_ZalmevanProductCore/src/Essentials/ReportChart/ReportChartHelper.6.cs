@@ -529,7 +529,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
 
                             resultInfo.Add(new GeneralChartDataModel(reportId, ChartType.GeoMap, chartAttributesList,
                                 mapData, rawAggregatedData, customAttributesList, valueUnit,
-                                reportInfo, reportDetails, auditChartPreparedFilter, isGeoReport: true));
+                                reportInfo, reportDetails, auditChartPreparedFilter) { id = countryAttr.attributeId });
                                 
                             // The first pass is always the plain country map. When the value is a
                             // count, one more pass runs grouped by the first psenums attribute. A

@@ -274,7 +274,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 }
 
                 if (isSubKeyExists)
-                    mapChartData = TransformAggregatedRawData(reportId, mapChartData, out rawAggregatedDataDict, ref valueUnit, primaryAttributeInfoOnGroupBy: subKeyAttribute, filterAttributeInfo: valueAttribute, valueAttribute: new ChartAttribute(valueAggregation, valueAttribute.attributeName), reportDetails: reportDetails);
+                    mapChartData = TransformAggregatedRawData(reportId, mapChartData, out rawAggregatedDataDict, ref valueUnit, keyAttributeInfo: subKeyAttribute, valueAttributeInfo: valueAttribute, valueAttribute: new ChartAttribute(valueAggregation, valueAttribute.attributeName), reportDetails: reportDetails);
 
                 if (valueUnit.IsNullOrEmpty())
                     valueUnit = reportInfo.displayPersistentModelName;
@@ -415,7 +415,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                 IProjection propertyProjection;
                                 // UTC columns are converted to local time before truncation, so
                                 // that day or hour buckets follow local time.
-                                if (!AttributesUtil.IsUtcDateTimeAttribute(reportId: reportId, attributeInfo: attributes[i]))
+                                if (!AttributesUtil.IsUtcDateTimeAttribute(reportId: reportId, attribute: attributes[i]))
                                 {
                                     IProjection prop = Projections.Property(attributes[i].attributeName);
                                     propertyProjection = prop;

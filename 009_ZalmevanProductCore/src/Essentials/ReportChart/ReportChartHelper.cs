@@ -302,7 +302,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                             new ChartAttribute("sum", valueAttr.attributeName)
                                         };
                                     (GeneralChartDataModel chart, bool queryTimedOut) = GetCustomChart(reportId, reportInfo, reportDetails,
-                                        customchartAttributes, ChartType.DonutChart, 20, backgroundRefresh: true);
+                                        customchartAttributes, ChartType.DonutChart, 20);
                                     if (queryTimedOut)
                                         return (new List<GeneralChartDataModel>(), true);
                                     if (chartList == null && chart != null && ChartUtil.IsValidChart(chart.chartData))

@@ -535,13 +535,13 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
 
                     if (projectionListArgs != null)
                     {
-                        matchRecords = (IList<Object>)subQuery.GetResultList<T>(sessionFactory, reportConfig.reportId, pageIndex, pageSize, reportProjectionList);
+                        matchRecords = (IList<Object>)PagingExtension.GetResultList<T>(subQuery, sessionFactory, reportConfig.reportId, pageIndex, pageSize, reportProjectionList);
                         return matchRecords;
                     }
                     else
                     {
                         var resultList = new PagedList<T>();
-                        resultList = (PagedList<T>) subQuery.GetResultList<T>(sessionFactory, reportConfig.reportId, pageIndex, pageSize);
+                        resultList = (PagedList<T>) PagingExtension.GetResultList<T>(subQuery, sessionFactory, reportConfig.reportId, pageIndex, pageSize);
                         return resultList;
                     }
 

@@ -301,7 +301,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
         {
             try
             {
-                var trackerLastSyncedTime = TableSyncConfiguration.GetLastSyncedTime(typeof(DataDiscovery));
+                var trackerLastSyncedTime = TableSync.Config.TableSyncConfiguration.GetLastSyncedTime(typeof(DataDiscovery));
 
                 return Restrictions.Eq("IsGlobalData", true) &
                     Restrictions.Ge("AddedDateTime", trackerLastSyncedTime.Date) &

@@ -225,7 +225,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
         }
         public static Attributes GetManagementAttributeInfo(string nameSpace,string attributeName)
         {
-            string fullName = nameSpace.GetBaseTypeFromClassName().FullName;
+            string fullName = ExcelLoader.GetBaseTypeFromClassName(nameSpace).FullName;
             try
             {
                 return ItemsByAttributeName[fullName][attributeName];
@@ -241,7 +241,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
         /// </summary>
         public static int GetManagementAttributeCount(string nameSpace)
         {
-            string fullName = nameSpace.GetBaseTypeFromClassName().FullName;
+            string fullName = ExcelLoader.GetBaseTypeFromClassName(nameSpace).FullName;
             try
             {
                 return ItemsByAttributeName[fullName].Count;

@@ -144,7 +144,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             Task executionTask;
             using (TaskContext.SetTaskContext(taskInfo))
             {
-                taskInfo.PrepareNew(initiatorId, taskName, on: true, isHiddenInActivityHistory: GetIsHiddenInActivityHistory(reportId), singularPluralForm: singularPluralForms);
+                taskInfo.PrepareNew(initiatorId, taskName, updateTaskDetail: true, hideInActivityHistory: GetIsHiddenInActivityHistory(reportId), itemTypes: singularPluralForms);
                 taskInfo.Start();
 
                 executionTask = Task.Run(() =>
@@ -368,7 +368,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                         RemoveRequiredPropertyIfCreate<T>(mainFunctionInfo.requiredParams);
                 }
 
-                functionManager.FinalExecute(publishTaskMessageEvents: false);
+                functionManager.FinalExecute();
                 functionManager.PersistDependency();
                 
                 // Each item ends with a checkpoint, so a pause or resume continues from the next

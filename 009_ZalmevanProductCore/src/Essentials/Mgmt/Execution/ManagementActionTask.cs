@@ -213,7 +213,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
                 taskNames,
                 "Revert execution"
             );
-            executionContext.SetAuditDetails(productId, auditId: cpiTracker?.id ?? 0, userId: userId);
+            executionContext.SetAuditDetails(productId, auditId: cpiTracker?.id ?? 0, executedBy: userId);
         }
         else
         {
@@ -230,7 +230,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
                 taskNames
             );
 
-            executionContext.SetAuditDetails(productId, auditId: accountAudit?.id ?? 0, userId: userId);
+            executionContext.SetAuditDetails(productId, auditId: accountAudit?.id ?? 0, executedBy: userId);
         }
 
         executionContext.SetCpiDetails(execProgress.executionSource, (ConfigurationProfileType)execProgress.cpiType,

@@ -60,7 +60,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
                         ReportBoard.ReportBoard.TempXlsLoaded = new Dictionary<int, Dictionary<int, ReportBoard.PersistentObjects.Board>>();
                         ReportBoard.ReportBoard.InitializingBoard = "managementFunctions";
                         ReportBoard.ReportBoard.LoadTableValueInCache(false);
-                        ExcelLoader.LoadExcelSheet1<ReportBoard.PersistentObjects.Board>(path, "Board", (board) => ReportBoard.ReportBoard.loadedValueFromXls(board, moduleId, scopeType), excludeSheets: new List<string>() { "Board" });
+                        ExcelLoader.LoadExcelSheet1<ReportBoard.PersistentObjects.Board>(path, "Board", (board) => ReportBoard.ReportBoard.loadedValueFromXls(board, moduleId, scopeType), optionalSheets: new List<string>() { "Board" });
                         ReportBoard.ReportBoard.CheckXlsChanges();
                         if(ReportBoard.ReportBoard.UpdateBoardID.Count > 0) 
                         {
@@ -280,7 +280,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
                     return false;
                 }
             },
-            excludeSheets: new List<String>() { "AccountManagementFunctionMapper" });
+            optionalSheets: new List<String>() { "AccountManagementFunctionMapper" });
         }
 
         public bool Execute(string function, object source, string sourcePersistentModel, Dictionary<string, object> toUpdate, string nodeId)

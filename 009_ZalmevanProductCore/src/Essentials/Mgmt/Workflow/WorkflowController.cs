@@ -229,7 +229,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         public HttpResponseMessageResult GetCsvSamples(int workflowId , bool shouldIncludeSampleRow)
         {
             var workflow = WorkflowProfile.Get(workflowId);
-            var csvFileName = $"sample_{workflow.profileId}_{workflow.name}.csv".ToSafeFileNames();
+            var csvFileName = FileUtil.ToSafeFileNames($"sample_{workflow.profileId}_{workflow.name}.csv");
             var path = ProductFolder.installedRoot + "\\exports\\" + csvFileName;
             var fields = new Dictionary<long, List<string>>();
             int index = 1;

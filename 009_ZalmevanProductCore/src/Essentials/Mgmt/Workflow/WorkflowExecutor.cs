@@ -393,9 +393,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     bool hasManagerAccess = AccountManager.IsLoggedInAdminHasManagementAccess();
                     // The || short-circuits, so usage is not incremented when manager access is
                     // missing.
-                    if (!hasManagerAccess || !ResourceManager.UpdateResourceUsage<WorkflowProfile>(id: 0,
-                            productId: MicroserviceContext.GetCurrentContext().GetCurrentProductId(),
-                            addValue: 1))
+                    if (!hasManagerAccess || !ResourceManager.UpdateResourceUsage<WorkflowProfile>(sourceId: 0,
+                            serviceId: MicroserviceContext.GetCurrentContext().GetCurrentProductId(),
+                            usageCount: 1))
                     {
                         var mgmtContext = ManagementTaskContext.GetCurrentContext();
 

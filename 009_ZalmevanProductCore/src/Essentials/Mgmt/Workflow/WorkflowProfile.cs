@@ -237,7 +237,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     }
                     else if (unit_nodeType == WorkflowUnitType.EmailUnit)
                     {
-                        var emailUnit = node.Value.emailUnit.GetNotifyInfo<EmailNotifyInfo>();
+                        var emailUnit = Notification.Config.Notify.GetNotifyInfo<EmailNotifyInfo>(node.Value.emailUnit);
                         unitType = "emailUnit";
 
                         if (emailUnit.MailContentType == MailContentType.Advanced)

@@ -377,8 +377,8 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                 restrictions.Add(Restrictions.In(keyAttribute.attributeName, itemsToSearch));
                 criteria.Add(restrictions);
                 criteria.AddOrder(new Order(valueAttribute.attributeName, true));
-                criteria.UpdatePartitionIdInCriteria<Essentials.Alerting.AlertPolicy>();
-                criteria.UpdateDelegationRules(true);
+                PartitionRecordManager.UpdatePartitionIdInCriteria<Essentials.Alerting.AlertPolicy>(criteria);
+                DelegationRuleManager.UpdateDelegationRules(criteria, true);
                 // pageIndex is 0-based: page 1 with size 100 starts at row 100.
                 var items = criteria.SetFirstResult(pageIndex * pageSize).SetMaxResults(pageSize).List<object>();
                 var pagedList = new PagedList<Essentials.Alerting.AlertPolicy>(items, pageIndex, pageSize, keyAttribute, valueAttribute);

@@ -418,7 +418,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                                 foreach (var query in queries)
                                 {
 
-                                    var snapShotSummaryRows = snapshotSummaryType.FetchDatabaseItemsForType(query);
+                                    var snapShotSummaryRows = DBService.FetchDatabaseItemsForType(snapshotSummaryType, query);
 
                                     foreach (object snapShotSummaryRow in snapShotSummaryRows)
                                     {
@@ -1525,7 +1525,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                 var propCol = PropertyDescriptorCollectionCache.Get(objectType);
                 var taskInfo = TaskContext.GetCurrent();
 
-                foreach (object summaryObj in objectType.FetchDatabaseItemsForType(query))
+                foreach (object summaryObj in DBService.FetchDatabaseItemsForType(objectType, query))
                 {
                     if (taskInfo != null)
                     {

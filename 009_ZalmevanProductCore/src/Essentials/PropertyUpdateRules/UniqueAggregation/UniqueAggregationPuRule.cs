@@ -134,9 +134,9 @@ public class UniqueAggregationPuRule : IPuRuleBackUp
                             PuRuleTableConfig tableConfig = PuRulesCache.puRuleTableConfigs[puRule.puRuleTableName];
                             object uaDetailsRow = rowTuple[0].Item1;
                             string uaDetailsTableName = tableConfig.GetOtherSettings<string>(nameof(PuRuleTableConfig.UniqueAggregationDetailsTableName));
-                            Type uaDetailsTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(uaDetailsTableName, configDefaultPackage: true));
+                            Type uaDetailsTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(uaDetailsTableName));
                             string puRuleTableName = puRule.puRuleTableName;
-                            Type puTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(puRuleTableName, configDefaultPackage: true));
+                            Type puTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(puRuleTableName));
                             Dictionary<string, System.ComponentModel.PropertyDescriptor> primaryKeyDescriptor = GetPrimaryKeysReference(puRuleTableName, puTableType);
                             string identifiersValue = "";
                             PropertyInfo? splitValuesToRowsPropInfo = null;
@@ -402,9 +402,9 @@ public class UniqueAggregationPuRule : IPuRuleBackUp
                     PuRuleTableConfig tableConfig = PuRulesCache.puRuleTableConfigs[puRule.puRuleTableName];
                     object uaDetailsRow = rowTuple[0].Item1;
                     string uaDetailsTableName = tableConfig.GetOtherSettings<string>(nameof(PuRuleTableConfig.UniqueAggregationDetailsTableName));
-                    Type uaDetailsTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(uaDetailsTableName, configDefaultPackage: true));
+                    Type uaDetailsTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(uaDetailsTableName));
                     string puRuleTableName = puRule.puRuleTableName;
-                    Type puTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(puRuleTableName, configDefaultPackage: true));
+                    Type puTableType = ExceptionUtil.Try(() => ReportConfigCache.GetPersistentModelTypeForFullName(puRuleTableName));
                     Dictionary<string, System.ComponentModel.PropertyDescriptor> primaryKeyDescriptor = GetPrimaryKeysReference(puRuleTableName, puTableType);
                     string identifiersValue = "";
                     PropertyInfo? splitValuesToRowsPropInfo = null;

@@ -23,7 +23,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart.Util
         /// </summary>
         public static string[] UtcDateTimeTypeTransformerNames = new string[] { "DateTransformer_toLocalTime", "DateTimeTransformer_withRelativeNumberOfDays", "DateTransformer_LogIn", "DateTransformer_LogOff", "DateTransformer_PasswordExpiryDate", "DateTransformer_SubscriptionDeletionDetails", "DateTransformer_EarlyExpiredLifeCycleDetails", "NeverExpires_ClientTransfer", "DateTimeTransformer_ExpiryWithRelativeNumberOfDays" };
 
-        public static bool IsDateTimeInputType(string inputType)
+        public static bool IsDateTimeInputType(this string inputType)
         {
             if (inputType.EqualsAnyOf(DateTimeInputTypeNames)) return true;
             return false;

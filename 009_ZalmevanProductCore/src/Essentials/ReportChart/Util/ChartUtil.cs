@@ -9,9 +9,9 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart.Util
     /// <summary>
     /// Helpers that check chart data and attributes before a chart or card is shown.
     /// </summary>
-    public class ChartUtil
+    public static class ChartUtil
     {
-        public static bool IsGeoAttribute(Attributes attribute)
+        public static bool IsGeoAttribute(this Attributes attribute)
         {
             // Geo attributes are marked by "geo:" anywhere in attributeInfo, in any letter case.
             return !string.IsNullOrEmpty(attribute.attributeInfo) && attribute?.attributeInfo.ToLower().IndexOf("geo:") >= 0 ? true : false;

@@ -1190,7 +1190,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                         {
                             count++;
 
-                            var EnumValue = type.StaticTypeToDictinary();
+                            var EnumValue = SerializationUtil.StaticTypeToDictinary(type);
 
                             // Values are compared only when the counts match; otherwise a single
                             // count mismatch is logged for the sheet.

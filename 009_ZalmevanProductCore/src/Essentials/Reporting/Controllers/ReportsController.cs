@@ -533,7 +533,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                 formatSettings.transform = transform;
                 formatSettings.returnPagedListAlone = false;
 
-                var res = ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId, null, profileId, reportDetails, formatSettings, countSettings, manageAccess: skipRulesValidation, skipIntermediateView: skipIntermediateView);
+                var res = ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId, null, profileId, reportDetails, formatSettings, countSettings, skipIntermediateView: skipIntermediateView);
 
                 if (taskInfo != null)
                 {
@@ -827,7 +827,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
         {
             var res = new Dictionary<string, object>();
             res["ScheduledReport"] = ReportHelper.VerifyUsage(filterId);
-            res["Roles"] = DelegationProfileManager.ManageFilterRelation(filterId, getReference: false);
+            res["Roles"] = DelegationProfileManager.ManageFilterRelation(filterId);
             res["AlertPolicy"] = ReportHelper.VerifyUsageFromAlertPolicy(filterId);
             return res;
         }
@@ -929,7 +929,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                 else
                 {
                     Tracker.UpdateUserEvent("Report-Download", "{0}-{1}".FormatWith(reportName, (FileExtension)scheduledReportInfo.exportFormat), scheduledReportInfo.exportFormat);
-                    AccountAuditTracker.AddReportOperationAuditTrack(profileId, ModulesEnum.REPORTS, SubModulesEnum.Common, ActionName.DOWNLOADED, reportDetails.reportId, outputFormat: ((FileExtension)scheduledReportInfo.exportFormat).ToString());
+                    AccountAuditTracker.AddReportOperationAuditTrack(profileId, ModulesEnum.REPORTS, SubModulesEnum.Common, ActionName.DOWNLOADED, reportDetails.reportId, extraInfo: ((FileExtension)scheduledReportInfo.exportFormat).ToString());
                 }
                 
                 // Capture user related props

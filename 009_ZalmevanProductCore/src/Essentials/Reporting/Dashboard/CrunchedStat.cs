@@ -77,7 +77,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard
                     Transform();
                 if (scopeName == null)
                     scopeName = GetScopeName(scopeType, scopeId);
-                var isNewStat = DashboardStatsCache.PushItem(this, inMemory: true, isUpdating: isUpdating);
+                var isNewStat = DashboardStatsCache.PushItem(this, pushToStore: true, isUpdating: isUpdating);
                 // Under impersonation the stat is kept only in the cache and not written to the
                 // database.
                 if (!DelegationContext.GetCurrentContext().impersonation.isSet)

@@ -355,7 +355,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
         {
             int profiledAttributesConfigType = (int)ProfiledAttributesConfigTypes.ReportPreferred;
             List<Dictionary<string, dynamic>> profiledAttributes = ProfiledReportAttributesCache.GetProfiledAttributes(profileId, profiledAttributesConfigType,
-                reportId, reportDetails, paginationAttributesFlag: false);
+                reportId, reportDetails);
 
             // Attributes are keyed and ordered by priority. Those with priority 0 or below are
             // dropped, and for a repeated priority only the first attribute is kept, because Add

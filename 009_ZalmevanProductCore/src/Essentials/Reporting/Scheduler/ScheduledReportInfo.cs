@@ -169,7 +169,7 @@ public class ScheduledReportInfo : INotify, ISpoStorageConfig
         if (!exportSettings.IsNullOrEmpty())
         {
             var settings = JsonConvert.DeserializeObject<ExportSettings>(exportSettings);
-            settings.SecurePassword(instanceBased: true);
+            settings.SecurePassword();
             exportSettings = settings.ToJsonString();
         }
     }

@@ -483,7 +483,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                     conjunction.Add(Restrictions.Eq(pair.Key, value));
                 }catch(Exception e)
                 {
-                    Log.Exception(e, $"Exception Thrown for the type {type.FullName} : property {pair.Key} : {keyValuePairs.ToJsonString(isPrettyPrint:true)}");
+                    Log.Exception(e, $"Exception Thrown for the type {type.FullName} : property {pair.Key} : {keyValuePairs.ToJsonString(isPrettyFormat:true)}");
                 }
             }
             return conjunction;
