@@ -120,7 +120,7 @@ namespace Zalmevan.ProductCore.Essentials.DataPreserver
                         var method = typeof(JsonConvert).GetMethod("DeserializeObject", generic: true);
                         var type = Type.GetType(data.type);
 
-                        var result = GenericUtil.InvokeGenericMethod(method, type, parameters: new object[] { data.data });
+                        var result = GenericUtil.InvokeGenericMethod(method, type, null, new object[] { data.data });
 
                         return (T)result;
                     }
@@ -206,7 +206,7 @@ namespace Zalmevan.ProductCore.Essentials.DataPreserver
                             var method = typeof(JsonConvert).GetMethod("DeserializeObject", generic: true);
                             var type = Type.GetType(item.type);
 
-                            var result = GenericUtil.InvokeGenericMethod(method, type, parameters: new object[] { item.data });
+                            var result = GenericUtil.InvokeGenericMethod(method, type, null, new object[] { item.data });
                             kvp.Add(item.id, (object)item.data);
                         });
                         return kvp;

@@ -921,7 +921,7 @@ public class ReportBoardHelper
                     // A board counts as a report board only when it is cached and its data_json
                     // has a boardType equal to ReportBoard. Missing data or a parse error gives
                     // false.
-                    return jsonObject.ContainsKey("boardType") && Convert.ToInt32(jsonObject["boardType"]) == (int)BoardType.ReportBoard;
+                    return jsonObject.ContainsKey("boardType") && Convert.ToInt32(jsonObject["boardType"]) == (int)BoardItemType.ReportBoard;
                 }
 
             }

@@ -558,6 +558,13 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     {
                         valueAttribute = null;
                     }
+                    // Turns one group of fetched rows into a chart row: the group's label as "Key"
+                    // and the group's value column, aggregated, as "Value".
+                    Func<IGrouping<object, object[]>, Dictionary<string, object>> ExtractData() => group => new Dictionary<string, object>
+                    {
+                        ["Key"] = group.Key,
+                        ["Value"] = AggregateValue(reportId, group.ToList(), valueIndex, valueAttribute, valueAggregateType, reportDetails)
+                    };
                     List<int> geoAttributeList;
                     List<GeneralChartDataModel> geoCharts = GetGeoCharts(reportInfo, reportDetails, result1, labelAttributesArray, out geoAttributeList, valueAttribute, valueIndex, valueAggregateType, auditFilterRule);
                     for (int labelAttributeArrayCounter = 0; labelAttributeArrayCounter < labelAttributeArrayLength; labelAttributeArrayCounter++)
@@ -668,7 +675,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                             {
                                 // A geo chart is added only if some point has a non-null "view"
                                 // value. It is removed either way so it is not checked again.
-                                if (geoCharts[geoChartIndex].chartData.Any(val => !ObjectUtility.IsNull(val["view"])))
+                                if (geoCharts[geoChartIndex].chartData.Any(val => val["view"] != null))
                                 {
                                     charts.Add(geoCharts[geoChartIndex]);
                                 }

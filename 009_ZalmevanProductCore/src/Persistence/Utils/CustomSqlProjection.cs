@@ -16,9 +16,9 @@ namespace Zalmevan.ProductCore.Persistence.Utils
     public class CustomSqlProjection : IProjection
     {
         public string propertyName;
-        public SQLProjection sqlProjection;
+        public IProjection sqlProjection;
 
-        public CustomSqlProjection(string propertyName, SQLProjection sqlProjection)
+        public CustomSqlProjection(string propertyName, IProjection sqlProjection)
         {
             this.propertyName = propertyName;
             this.sqlProjection = sqlProjection;

@@ -203,7 +203,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                         foreach (var boardItem in ReportBoard.ReportBoard.boardItems[reportBoardId])
                         {
                             // If item is report
-                            if (boardItem.type == (int)ReportBoardItemTypes.Report && ReportConfigCache.Get(boardItem.id, 0L) != null)
+                            if (boardItem.type == (int)ReportBoard.BoardItemType.Report && ReportConfigCache.Get(boardItem.id, 0L) != null)
                             {
                                 string pmReportBoard = ReportConfigCache.Get(boardItem.id, 0L).persistentModel;
 
@@ -248,7 +248,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                                 }
                             }
                             // If item is a dashboard
-                            else if (boardItem.type == (int)ReportBoardItemTypes.Dashboard && DashboardConfigCache.dashboards[(int)boardItem.serviceId].ContainsKey(boardItem.id))
+                            else if (boardItem.type == (int)ReportBoard.BoardItemType.Dashboard && DashboardConfigCache.dashboards[(int)boardItem.serviceId].ContainsKey(boardItem.id))
                             {
                                 LoadEnumData("dashboards", boardItem.id, DashboardConfigCache.dashboards[(int)boardItem.serviceId][boardItem.id], enumData);
                             }
@@ -729,7 +729,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 var productId = MicroserviceContext.GetCurrentContext().GetCurrentProductId();
                 int boardId = MicroserviceConfigCache.GetMicroserviceById(productId).boardId;
 
-                var key = $"{boardId}/{(int)ReportBoardItemTypes.Report}/{reportConfig.reportId}";
+                var key = $"{boardId}/{(int)ReportBoard.BoardItemType.Report}/{reportConfig.reportId}";
                 string idForLhsConfig = SidebarLinks.GetCurrentIdForGetLhsConfig();
 
                 if (SidebarLinks.IsLhsConfigPrepared(idForLhsConfig))

@@ -22,6 +22,16 @@ public class SchedulerOperation
 {
     public static readonly int SCHEDULER_VERSION = 100;
 
+    /// <summary>
+    /// Masks over the sum that GetScheduleOnHoldReason returns: HasRestrictedFeatures covers every
+    /// ScheduleOnHoldReason flag, so any premium feature found stops the process.
+    /// </summary>
+    [Flags]
+    public enum ScheduleProcessStopReason
+    {
+        HasRestrictedFeatures = ~(int)ScheduleOnHoldReason.NoHolding
+    }
+
     private static List<int> MovedReportIds = new()
     {
         10301, 10302, 10303, 10304, 10305,
@@ -254,8 +264,8 @@ public class SchedulerOperation
                 }
 
                 // point out if cron shcedule type
-                if ((schedule.scheduleType == (int)ScheduleType.CRON ||
-                     schedule.scheduleType == (int)ScheduleType.ADVANCED) &&
+                if ((schedule.scheduleType == (int)Zalmevan.Common.Constants.PeriodType.Cron ||
+                     schedule.scheduleType == (int)Zalmevan.Common.Constants.PeriodType.CustomExpression) &&
                     !LicenseManagement.CheckIsFeatureAllowed(scheduleFeature,
                         $"{FeatureNames.Frequency}.{FeatureNames.Cron}"))
                 {
@@ -296,8 +306,8 @@ public class SchedulerOperation
             
             // Both automatic holds and admin holds are candidates.
             AbstractCriterion setStatusHoldness = Restrictions.Or(
-                Restrictions.Eq("status", (int)ScheduleStatus.OnHold),
-                Restrictions.Eq("status", (int)ScheduleStatus.OnHoldByAdmin));
+                Restrictions.Eq("status", (int)SchedulerStatus.OnHoldActive),
+                Restrictions.Eq("status", (int)SchedulerStatus.scheduledOnHoldTriggered));
             
             AbstractCriterion schedulesCriteria = Restrictions.And(
                 onHoldSchedulersCriteria,
@@ -388,8 +398,8 @@ public class SchedulerOperation
             // Schedules already on hold, automatically or by an admin, are skipped, so their
             // existing reasons are not overwritten.
             var criteria = session.CreateCriteria<ScheduledReportInfo>()
-                .Add(Restrictions.Not(Restrictions.Eq("status", (int)ScheduleStatus.OnHold)))
-                .Add(Restrictions.Not(Restrictions.Eq("status", (int)ScheduleStatus.OnHoldByAdmin)))
+                .Add(Restrictions.Not(Restrictions.Eq("status", (int)SchedulerStatus.OnHoldActive)))
+                .Add(Restrictions.Not(Restrictions.Eq("status", (int)SchedulerStatus.scheduledOnHoldTriggered)))
                 .Add(Restrictions.Eq("addedFromPortal", currentAppId));
             
             var allSchedulers = criteria.List<ScheduledReportInfo>();
