@@ -9,7 +9,9 @@ namespace Zalmevan.Common.Extensions
         public enum TimeType
         {
             StartingTime,
-            EndingTime
+            EndingTime,
+            start = StartingTime,
+            end = EndingTime
         }
 
         /// <summary>

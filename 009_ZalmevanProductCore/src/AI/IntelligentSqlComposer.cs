@@ -526,7 +526,7 @@ namespace Zalmevan.ProductCore.AI
                 foreach (var columnInfo in DynamicColumnInfo)
                 {
                     var attribute =
-                        AttributesCache.GetAttributeType(TableInfo.GetPropertyType(dataType: columnInfo.dataType));
+                        AttributesCache.GetAttributeType(TableInfo.GetPropertyType(null, tmpPropertyType: columnInfo.dataType), null);
                     Attributes attributes = new Attributes()
                     {
                         attributeId = (int)AttributeAssigner.getAttributeId(dynamicClassFullName,columnInfo.name),

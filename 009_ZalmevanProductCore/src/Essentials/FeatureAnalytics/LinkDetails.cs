@@ -31,10 +31,10 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics
         {
             if (ProductSearchSettings.ProductLinksUsage.Equals(topProductLinks.featureName, StringComparison.OrdinalIgnoreCase))
             {
-                LinkClickedPlaces linkClickedPlaces = topProductLinks.details.DeserializeFromJson<LinkClickedPlaces>(caseInsensitive: true);
+                LinkClickedPlaces linkClickedPlaces = topProductLinks.details.DeserializeFromJson<LinkClickedPlaces>();
                 // The two sets of counts are added field by field and the result is written back
                 // as JSON, replacing the stored details.
-                linkClickedPlaces.Merge(details.DeserializeFromJson<LinkClickedPlaces>(caseInsensitive: true));
+                linkClickedPlaces.Merge(details.DeserializeFromJson<LinkClickedPlaces>());
                 topProductLinks.details = linkClickedPlaces.ToJsonString(false);
             }
         }
@@ -45,8 +45,8 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics
             // destination.
             if (ProductSearchSettings.ProductLinksUsage.Equals(source.featureName, StringComparison.OrdinalIgnoreCase))
             {
-                LinkClickedPlaces linkClickedPlaces = source.details.DeserializeFromJson<LinkClickedPlaces>(caseInsensitive: true);
-                linkClickedPlaces.Merge(destination.details.DeserializeFromJson<LinkClickedPlaces>(caseInsensitive: true));
+                LinkClickedPlaces linkClickedPlaces = source.details.DeserializeFromJson<LinkClickedPlaces>();
+                linkClickedPlaces.Merge(destination.details.DeserializeFromJson<LinkClickedPlaces>());
                 destination.details = linkClickedPlaces.ToJsonString(false);
             }
         }

@@ -55,7 +55,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 return;
 
             PuRuleTriggerParams Params = new PuRuleTriggerParams(auditRowObject: auditRowObject, auditDataSource: auditDataSource, auditDataModule: auditDataModule,
-                auditDataSubModule: auditDataSubModule, auditLogRecordType: auditLogRecordType, sourceDataModelIdentifier: sourceDataModelIdentifier, applicablePuRules: applicablePuRules.ToHashSet());
+                auditDataSubModule: auditDataSubModule, auditLogRecordType: auditLogRecordType, sourceDataModelIdentifier: sourceDataModelIdentifier, applicableRules: applicablePuRules.ToHashSet());
             Executor(Params);
         }
 
@@ -67,7 +67,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             if (AppConfig.ReadConfig<bool>(DATA_ANALYTICS_ENGINE_OFF) || auditDataSource != AuditDataSource.AuditLog || primaryIdentifier.IsNullOrEmpty() || changedAttributes.IsNullOrEmpty())
                 return;
 
-            var Params = new PuRuleTriggerParams(auditDataSource: auditDataSource, auditDataModule: auditDataModule, persistentType: persistentType, sourceDataModelIdentifier: sourceIdentifier, changedAttributes: changedAttributes, primaryIdentifiers: primaryIdentifier);
+            var Params = new PuRuleTriggerParams(auditDataSource: auditDataSource, auditDataModule: auditDataModule, auditRecordType: persistentType, sourceDataModelIdentifier: sourceIdentifier, changedAttributes: changedAttributes, primaryIdentifier: primaryIdentifier);
             Executor(Params);
         }
 

@@ -758,7 +758,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                             }
                         }
                         
-                        PersistentModelInfo.Add(new PersistentModelInfo { name = persistentModel, displayName = StringUtil.CamelCaseToSpaceSeparated(PersistentModelInfo.GetClassNameFromPersistentModelFullName(persistentModel)) }, addToDB: false);
+                        PersistentModelInfo.Add(new PersistentModelInfo { name = persistentModel, displayName = StringUtil.CamelCaseToSpaceSeparated(PersistentModelInfo.GetClassNameFromPersistentModelFullName(persistentModel)) }, persist: false);
                         AttributesCache.LoadAttributeFromDb(PersistentModelType.FullName, Reporting.Configuration.ReportConfigCache.GetPersistentModelType(persistentModel));
                     }
                     catch (Exception e)

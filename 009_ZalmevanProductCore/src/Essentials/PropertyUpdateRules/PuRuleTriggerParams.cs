@@ -43,7 +43,7 @@ public class PuRuleTriggerParams
     /// Leaves changedAttributesWithValues and primaryIdentifiers null; optional lists stay null
     /// when omitted, not empty.
     /// </summary>
-    public PuRuleTriggerParams(object auditRowObject, AuditDataSource auditDataSource, AuditDataModule auditDataModule, string auditDataSubModule, Type auditLogRecordType, string sourceDataModelIdentifier, int operationId,  List<string> changedAttributes = null, HashSet<int> applicableRules= null, List<PURecordingTypes> excludeRecordTypes = null)
+    public PuRuleTriggerParams(object auditRowObject, AuditDataSource auditDataSource, AuditDataModule auditDataModule, string auditDataSubModule, Type auditLogRecordType, string sourceDataModelIdentifier, int operationId = 0,  List<string> changedAttributes = null, HashSet<int> applicableRules= null, List<PURecordingTypes> excludeRecordTypes = null)
     {
         AuditRowObject = auditRowObject;
         AuditDataSource = auditDataSource;

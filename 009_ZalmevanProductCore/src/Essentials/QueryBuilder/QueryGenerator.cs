@@ -206,7 +206,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                 {
                                     // The period table is computed from default dates and read as
                                     // UTC, then shifted by the server's local offset below.
-                                    var dateRanges = DateRangeUtil.Compute(new DateTime(), new DateTime(), isutctime: true);
+                                    var dateRanges = DateRangeUtil.Compute(new DateTime(), new DateTime(), isUtc: true);
                                     var startDate = dateRanges.duration[(DatePeriod)datePeriod][0];
                                     var endDate = dateRanges.duration[(DatePeriod)datePeriod][1];
 
@@ -1450,7 +1450,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                             {
                                 if (datePeriod != (int)DatePeriod.NONE)
                                 {
-                                    var dateRanges = DateRangeUtil.Compute(new DateTime(), new DateTime(), isutctime: true);
+                                    var dateRanges = DateRangeUtil.Compute(new DateTime(), new DateTime(), isUtc: true);
                                     var startDate = dateRanges.duration[(DatePeriod)datePeriod][0];
                                     var endDate = dateRanges.duration[(DatePeriod)datePeriod][1];
 

@@ -401,7 +401,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
             if (loadForAll)
             {
                 List<Board> BoardTableList = DBService.FetchDatabaseItems<Board>(criteria, sortOrder,
-                    retrieveCount: 1000).ToList();
+                    pageSize: 1000).ToList();
                 foreach (Board board in BoardTableList)
                 {
                     if (BoardTableCache.NotContainsKey(board.serviceId)) BoardTableCache[board.serviceId] = new Dictionary<int, Board>();
@@ -494,7 +494,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                 List<Order> sortOrder = new List<Order> {Order.Asc("seqId")};
                 SimpleExpression expression = Restrictions.Lt("boardId", Board.CustomProfileIdStartRange);
 
-                List<Board> boardList = DBService.FetchDatabaseItems<Board>(expression, sortOrder, retrieveCount: 1000).ToList();
+                List<Board> boardList = DBService.FetchDatabaseItems<Board>(expression, sortOrder, pageSize: 1000).ToList();
                 // The cache is cleared only after rows were found, so an empty table leaves the
                 // previous cache in place.
                 if (boardList != null && boardList.Count > 0)
@@ -508,7 +508,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                     }
 
                     foreach (BoardTab boardTabItem in DBService
-                        .FetchDatabaseItems<BoardTab>(expression, sortOrder, retrieveCount: 1000).ToList())
+                        .FetchDatabaseItems<BoardTab>(expression, sortOrder, pageSize: 1000).ToList())
                         SetBoardTab(boardTabItem, true);
 
                     // Categories and items are sorted by board, tab, category and then seqId.
@@ -520,11 +520,11 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                         Order.Asc("boardId"), Order.Asc("tabId"), Order.Asc("categoryId"), Order.Asc("seqId")
                     };
                     foreach (BoardCategory boardCategory in DBService
-                        .FetchDatabaseItems<BoardCategory>(expression, sortOrder, retrieveCount: 1000).ToList())
+                        .FetchDatabaseItems<BoardCategory>(expression, sortOrder, pageSize: 1000).ToList())
                         SetBoardCategory(boardCategory, true);
 
 
-                    foreach (BoardItem boardItem in DBService.FetchDatabaseItems<BoardItem>(expression, sortOrder, retrieveCount: 1000).ToList())
+                    foreach (BoardItem boardItem in DBService.FetchDatabaseItems<BoardItem>(expression, sortOrder, pageSize: 1000).ToList())
                     {
                         try
                         {
@@ -681,7 +681,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                     boardTabConjuction = criteria;
                 }
                 foreach (BoardTab tab in DBService.FetchDatabaseItems<BoardTab>(boardTabConjuction, sortOrder,
-                    retrieveCount: 1000).ToList())
+                    pageSize: 1000).ToList())
                 {
                     board.tabs.Add(tab);
                     tab.categoryList = new List<BoardCategory>();
@@ -689,7 +689,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                 }
 
                 foreach (BoardCategory cate in DBService.FetchDatabaseItems<BoardCategory>(boardTabConjuction, sortOrder,
-                    retrieveCount: 1000).ToList())
+                    pageSize: 1000).ToList())
                 {
                     tabMap[cate.tabId].categoryList.Add(cate);
                     cate.subMenu = new List<BoardItem>();
@@ -697,7 +697,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                 }
 
                 foreach (BoardItem item in DBService.FetchDatabaseItems<BoardItem>(boardTabConjuction, sortOrder,
-                    retrieveCount: 1000).ToList())
+                    pageSize: 1000).ToList())
                 {
                     cateMap[item.categoryId].subMenu.Add(item);
 
@@ -2361,7 +2361,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                 if(nodeCache.Any()){ // caching node id by path
                     nodeCache.Clear();
                 }
-                foreach (SidebarNodes _node in DBService.FetchDatabaseItems<SidebarNodes>(null, null, retrieveCount: 1000).ToList()){
+                foreach (SidebarNodes _node in DBService.FetchDatabaseItems<SidebarNodes>(null, null, pageSize: 1000).ToList()){
                     if(nodeCache.NotContainsKey(_node.path)){
                         nodeCache.Add(_node.path,_node);
                     }

@@ -48,7 +48,7 @@ namespace Zalmevan.ProductCore.Essentials.ResilienceTaskManagement
 
             try
             {
-                foreach (var resumableTaskInfo in DBService.FetchDatabaseItems<ResumableTasksInfo>(null,orders,maxObjCount:1000))
+                foreach (var resumableTaskInfo in DBService.FetchDatabaseItems<ResumableTasksInfo>(null,orders,top:1000))
                 {
                     try
                     {

@@ -1173,7 +1173,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 Dictionary<string, int> jsonObject = new Dictionary<string, int>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>();
                 if ((jsonObject.Count == 1) & noTextForSingleItem)
                 {
                     return string.Join(" , ", jsonObject.Select(kv => $"{GetTransformedValue(keyTransformer, kv.Key)} : {GetTransformedValue(valueTransformer, kv.Value)}"));
@@ -1373,7 +1373,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
 
 
                 if (val.IsNullOrEmpty()) return "-";
-                var result = val.Trim().DeserializeFromJson<List<dynamic>>(needInvariant: true);
+                var result = val.Trim().DeserializeFromJson<List<dynamic>>();
                 if (result != null && result.Count == 0) return "-";
 
                 return string.Join(joinString, result);
@@ -2028,7 +2028,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             {
                 if (value == null || value.ToString().IsNullOrEmpty()) return empty;
                 List<dynamic> jsonObject = null;
-                jsonObject = value != null ? value.ToString().DeserializeFromJson<List<dynamic>>(needInvariant: true) : null;
+                jsonObject = value != null ? value.ToString().DeserializeFromJson<List<dynamic>>() : null;
                 if (jsonObject.Count == 1 & noTextForSingleItem) return jsonObject[0].ToString();
                 if (jsonObject.Count == 0) return empty;
                 var samples = string.Join(", ", jsonObject);
@@ -2053,7 +2053,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 List<dynamic> jsonObject = new List<dynamic>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<List<dynamic>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<List<dynamic>>();
                 if (jsonObject.Count == 1 & noTextForSingleItem)
                 {
                     if (jsonObject[0] == null) return empty;
@@ -2090,7 +2090,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 Dictionary<string, int> jsonObject = new Dictionary<string, int>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>();
                 if ((jsonObject.Count == 1) & noTextForSingleItem)
                 {
                     return jsonObject.ToJsonString();
@@ -2123,7 +2123,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 Dictionary<string, int> jsonObject = new Dictionary<string, int>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>();
                 if ((jsonObject.Count == 1) & noTextForSingleItem)
                 {
                     return string.Join(" , ", jsonObject.Select(kv => $"{EnumTransformer(enumCategory, enumType, kv.Key)} : {kv.Value}"));
@@ -2154,7 +2154,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
         public static string MultiValueStringTransformerUPN(object value, string singular, string plural, string empty = "-", bool noTextForSingleItem = true)
         {
             if (value == null || value.ToString().IsNullOrEmpty()) return empty;
-            var jsonObject = value.ToString().DeserializeFromJson<List<Dictionary<dynamic, dynamic>>>(needInvariant: true);
+            var jsonObject = value.ToString().DeserializeFromJson<List<Dictionary<dynamic, dynamic>>>();
             if (jsonObject.Count == 1 & noTextForSingleItem) return jsonObject[0]["UPN"].ToString();
             if (jsonObject.Count == 0) return empty;
             var userNameList = jsonObject.Where(x => x.ContainsKey("UPN")).Select(x => x["UPN"]).ToList();
@@ -2309,7 +2309,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             try
             {
                 List<string> result = new List<string>();
-                foreach (string rule in ((string)value).DeserializeFromJson<List<string>>(needInvariant: true))
+                foreach (string rule in ((string)value).DeserializeFromJson<List<string>>())
                 {
                     string[] tokens = rule.Split('|');
                     if (tokens.Count() == 3)
@@ -2463,7 +2463,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             List<string> output = new List<string>();
             try
             {
-                Dictionary<string, WorkflowNode> actions = value.ToString().DeserializeFromJson<Dictionary<string, WorkflowNode>>(needInvariant: true);
+                Dictionary<string, WorkflowNode> actions = value.ToString().DeserializeFromJson<Dictionary<string, WorkflowNode>>();
 
                 foreach (var action in actions)
                 {

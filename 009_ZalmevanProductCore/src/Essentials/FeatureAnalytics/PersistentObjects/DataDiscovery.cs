@@ -268,7 +268,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             try
             {
                 return DBService.FetchDatabaseItems<DataDiscovery>(Restrictions.Eq("Purpose", purpose) &
-                        Restrictions.Eq("ProductName", productName) & Restrictions.Eq("FeatureName", featureName), limit: 1000).ToList();
+                        Restrictions.Eq("ProductName", productName) & Restrictions.Eq("FeatureName", featureName), top: 1000).ToList();
             }
             catch (Exception ex)
             {

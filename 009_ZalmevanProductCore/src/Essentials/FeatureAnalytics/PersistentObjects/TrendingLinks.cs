@@ -82,7 +82,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                 var result = session.CreateCriteria(nameof(TrendingLinks))
                                              .Add(Restrictions.Eq("productName", productName))
                                              .Add(Restrictions.Eq("featureName", featureName))
-                                             .AddOrder(new Order("priority", isAscending: true))
+                                             .AddOrder(new Order("priority", ascending: true))
                                              .SetFirstResult(pageIndex * 20)
                                              .SetMaxResults(20)
                                              .List<TrendingLinks>();

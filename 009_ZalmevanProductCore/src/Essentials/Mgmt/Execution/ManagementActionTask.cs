@@ -343,11 +343,11 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
                 DBService.Update(log);
 
                 executionContext.NewSequenceForRevertExecution(log.sequenceId, log.subSequenceId,
-                    revertFunctionInfo.functionId.ToString(), "Reverting - " + actionInfo.displayName);
+                    revertFunctionInfo.functionId.ToString(), "Reverting - " + actionInfo.displayName, log.workflowUnitType);
 
                 // functionId passes the original action's id, not the revert function's id.
                 functionManager.Execute(revertFunctionInfo.functionName, sourceInfo, arguments,
-                    functionId: actionInfo.functionId);
+                    revertMainActionId: actionInfo.functionId);
             }
             else if (unitType == WorkflowUnitType.ApprovalUnit)
             {

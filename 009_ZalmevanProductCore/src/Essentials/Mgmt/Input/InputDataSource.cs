@@ -392,7 +392,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
                     var input = reportResult.CompactItems[i].Concat(reportResult.RawCompactItems[i]).GroupBy(kvp => kvp.Key).ToDictionary(g => g.Key, g => g.Last().Value);
                     // A JSON round trip turns the values into plain JSON-shaped objects before
                     // dynamic values are computed.
-                    var fromInput = input.ToJsonString().DeserializeFromJson<Dictionary<string, object>>(throwOnError:false);
+                    var fromInput = input.ToJsonString().DeserializeFromJson<Dictionary<string, object>>(throwExceptionOnError:false);
 
                     var dynamicDataComputed = DynamicValue.ComputeNestedLevelValue(dynamicData, fromInput);
 

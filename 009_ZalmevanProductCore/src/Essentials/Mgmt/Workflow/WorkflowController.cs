@@ -191,7 +191,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     if (noOfErrorRows > 0) return Zalmevan.Configurations.Entities.ApiResponse.Error($"Unable to execute as {noOfErrorRows} row(s) in this batch contain errors");
                     persistentModel = ReportConfigCache.GetPersistentModel(reportDetails.reportId);
                 }
-                var executor = new WorkflowExecutor(workflowId, workflow.version, isDraft: isDraftExecution, draftId: draftId);
+                var executor = new WorkflowExecutor(workflowId, workflow.version, includeDraft: isDraftExecution, draftId: draftId);
                 var modelType = ReportConfigCache.GetPersistentModelType(persistentModel);
                 if (workFlowObject.ContainsKey("scheduleTime") && !( workFlowObject["scheduleTime"].ToString().IsNullOrEmpty() ) )
                 {

@@ -1344,7 +1344,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                         userDetails.classRef = Activator.CreateInstance(managementClassInfo.classRef, module, DelegationContext.GetCurrentContext().user.objectId);
                         // User delegation is turned off for the lookup, so it runs without the
                         // delegated user context.
-                        using (DelegationContext.User(userDelegation: false))
+                        using (DelegationContext.User(applyDynamicScope: false))
                         {
                             userDetails = DynamicUser.GetDynamicUsers(userDetails);
                         }

@@ -87,7 +87,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                 {
                     using (DelegationContext.App)
                     {
-                        _layoutInfo = ConfigurationProfileInfo.Get<ManagementObjectTemplate>(layoutId, throwErrorIfNotFound: false);
+                        _layoutInfo = ConfigurationProfileInfo.Get<ManagementObjectTemplate>(layoutId);
                     }
                 }
                 return _layoutInfo;
@@ -131,7 +131,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         public override object Update(object obj)
         {
             var workflow = (WorkflowProfile)obj;
-            return WorkflowManager.UpdateCustomWorkflow(workflow, isPublish: false);
+            return WorkflowManager.UpdateCustomWorkflow(workflow);
         }
 
         public override object Insert(object obj)

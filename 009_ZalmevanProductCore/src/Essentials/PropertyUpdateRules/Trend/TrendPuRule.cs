@@ -798,7 +798,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                                     $" Execution called for  TABLE:{trendConfig.keyName} entity: {entityKey.Split(splitter)[1]}  dateTime : {trendConfig.startTime}");
                                 trendConfig.entityStartTime[entityKey] =
                                 PuRuleExecution.TriggerPeriodicAggregation(
-                                    trendConfig, trendUpdateDumpType, fromType, puTable, currentContext.module, onlyAggregate: true, dataAnalyticsContext: currentContext);
+                                    trendConfig, trendUpdateDumpType, fromType, puTable, currentContext.module, isEntityLevelTrendAnalysis: true, context: currentContext);
                             }
                             else
                             {

@@ -103,7 +103,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart.BirdsEye
                     // "-1" and unknown numbers fall through to the range check.
                     if(value!="-1"&&int.TryParse(value,out int val)&&Enum.IsDefined(typeof(DatePeriod),val))
                     {
-                        DateRangeUtil dateRangeUtil = DateRangeUtil.Compute(DateTime.Now, default(DateTime), calculateDefaultTimeDiff: true);
+                        DateRangeUtil dateRangeUtil = DateRangeUtil.Compute(DateTime.Now, default(DateTime));
                         var durationDiff=dateRangeUtil.duration[(DatePeriod)val][0]-dateRangeUtil.duration[(DatePeriod)val][1];
                         // Both ends count, hence the +1. Months are taken as 30 days, so a 59-day
                         // span gives 59/30 + 1 = 2 months.

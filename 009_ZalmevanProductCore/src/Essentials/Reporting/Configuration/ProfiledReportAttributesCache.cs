@@ -52,7 +52,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                     orders.Add(Order.Asc("configType"));
                     orders.Add(Order.Asc("configTypeId"));
                     orders.Add(Order.Asc("attributeId"));
-                    foreach (var info in DBService.FetchDatabaseItems<ProfiledReportAttributes>(fetchCount: 1000, orders: orders))
+                    foreach (var info in DBService.FetchDatabaseItems<ProfiledReportAttributes>(pageSize: 1000, sortOption: orders))
                     {
                         Put(info, false);
                     }

@@ -10,7 +10,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
         /// throws if there are no rows.
         /// </summary>
         public static object Get(string statType) {
-            using(DelegationContext.User(elevated: true, isForce: true)) {
+            using(DelegationContext.User()) {
 
             var session = Persistence.DBService.GetSession();
             var stat = session.CreateCriteria(statType).List()[0];

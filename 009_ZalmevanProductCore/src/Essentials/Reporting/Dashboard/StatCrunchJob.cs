@@ -51,10 +51,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard
             string statType = taskData["statType"].ToString();
             CrunchedStat stat = taskData["stat"] as CrunchedStat;
             bool isImpersonatedContext = Convert.ToBoolean(taskData["isImpersonatedContext"]);
-            ImpersonationConfig impersonation = ExceptionUtil.JustTry(() => taskData["impersonation"].ToString().DeserializeFromJson<ImpersonationConfig>(isClass: true), null);
+            ImpersonationConfig impersonation = ExceptionUtil.JustTry(() => taskData["impersonation"].ToString().DeserializeFromJson<ImpersonationConfig>(), null);
             using (isImpersonatedContext 
-                ? DelegationContext.ImpersonatedContext(stat.profileId, impersonation, isBackgroundWorker:true) 
-                : stat.profileId == 0L ? DelegationContext.App : DelegationContext.User(stat.profileId, isBackgroundWorker: true))
+                ? DelegationContext.ImpersonatedContext(stat.profileId, impersonation, byInteractiveMode: false) 
+                : stat.profileId == 0L ? DelegationContext.App : DelegationContext.User(stat.profileId, byInteractiveMode: false))
             {
                 //custom computation logic might be defined for some stats (eg CMDB)
                 MethodInfo customCompute = DashboardStatsCache.TypeMap[statType].GetMethod("Compute");

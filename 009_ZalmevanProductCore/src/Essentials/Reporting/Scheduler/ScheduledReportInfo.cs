@@ -408,7 +408,7 @@ public class ScheduledReportInfo : INotify, ISpoStorageConfig
 
         var now = scheduledRunTimeNow;
 
-        var dateRange = DateRangeUtil.Compute(now, default(DateTime), dateTimeBased: true);
+        var dateRange = DateRangeUtil.Compute(now, default(DateTime));
 
         // Each period type picks a window from dateRange, which is computed from the run time.
         // Input types that allow future dates take the current period, and other input types take

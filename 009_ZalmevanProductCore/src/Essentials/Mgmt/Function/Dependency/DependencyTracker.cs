@@ -143,7 +143,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
             foreach (var x in dependencyOrgin)
             {
                 if (depentOrginMap[x.Value.dependencyName].Count > 0)
-                    DBService.Insert(x.Value, insertDB: false);
+                    DBService.Insert(x.Value);
             }
 
             foreach (var map in dependentMap.Values)

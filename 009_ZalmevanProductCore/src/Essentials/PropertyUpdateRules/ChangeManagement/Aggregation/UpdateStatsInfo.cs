@@ -966,7 +966,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         /// <returns>List of AssignedManagementProfiles object for the delegation</returns>
         public static List<ManagementProfileDetail> GetManagementProfileDetail(int delegationId)
         {
-            var validationFilters = DBService.FetchDatabaseItems<ManagementProfileDetail>(Restrictions.Eq("delegationId", delegationId), maxResults: 1000).ToList();
+            var validationFilters = DBService.FetchDatabaseItems<ManagementProfileDetail>(Restrictions.Eq("delegationId", delegationId), top: 1000).ToList();
             return validationFilters;
         }
 
