@@ -476,7 +476,7 @@ namespace Zalmevan.ProductCore.AI
                 string dynamicClassFullName = Constants.DynamicClassesNamespace + ".DynamicClass" +
                                               SequenceIdGenerator.GetNext<PersistentModelRelation>().ToString();
                 ViewInfo viewInfo = new ViewInfo("mytable", dynamicClassFullName);
-                PropertyInfo[] properties = persistentModelType.GetProperties(
+                PropertyInfo[] properties = this.persistentModelType.GetProperties(
                     BindingFlags.Public | BindingFlags.Instance);
                 int idProperties = 0;
 
@@ -501,7 +501,7 @@ namespace Zalmevan.ProductCore.AI
                 viewInfo.normalPropertiesDetails = normalPropertiesDetails;
                 Log.Info("Call from ISC"+dynamicClassFullName);
 
-                var attributesDetails = AttributesCache.GetAttributesesByIdMap(persistentModelType.FullName).Values;
+                var attributesDetails = AttributesCache.GetAttributesesByIdMap(this.persistentModelType.FullName).Values;
                 foreach (var attributeInfo in attributesDetails)
                 {
                     string propertyNameInDb = attributeInfo.attributeName.CamelCaseToUnderscroreCase();

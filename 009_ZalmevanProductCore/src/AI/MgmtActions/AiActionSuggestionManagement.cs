@@ -738,7 +738,7 @@ namespace Zalmevan.ProductCore.AI.MgmtActions
                                     List<string> results = ((IEnumerable<object>)conditionValue).Cast<object>()
                                     .Select(x => TypeDescriptor.GetConverter(propertyType).ConvertFromInvariantString(x.ToString())) // Convert to original type
                                     .Select(val => val is long ? (int)(long)val : val) // Convert `long` to `int`, keep others unchanged
-                                    .Select(val => ValueTransformer.Transform(ReportInfo.reportId, attributeInfo.attributeId, val)?.ToString() ?? val?.ToString() ?? string.Empty) // Apply transformation
+                                    .Select<object, string>(val => ValueTransformer.Transform(ReportInfo.reportId, attributeInfo.attributeId, val)?.ToString() ?? val?.ToString() ?? string.Empty) // Apply transformation
                                     .Select(result => result == "-" ? string.Empty : result) // Remove unwanted results
                                     .Where(result => !string.IsNullOrEmpty(result)) // Remove null/empty values
                                     .ToList(); // Convert back to List<string>

@@ -62,7 +62,7 @@ namespace Zalmevan.ProductCore.Essentials.DataPreserver
             dataPreserverRepo.updatedBy = source;
             dataPreserverRepo.category = name;
 
-            if (DBService.Insert<DataPreserver>(dataPreserverRepo))
+            if (DBService.Insert(dataPreserverRepo))
             {
                 return dataPreserverRepo.id;
             }

@@ -256,7 +256,7 @@ j++;
 public void WriteCombinedPuRuleToExcel(CombinedPuRule combinedPuRule)
 {
 var excelFilePath = Plugin.Essentials.configDirectory + "/PuRuleModification.xls";
-if (!File.Exists(excelFilePath))
+if (!System.IO.File.Exists(excelFilePath))
 {
 createXls();
 }

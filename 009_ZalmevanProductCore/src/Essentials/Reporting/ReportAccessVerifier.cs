@@ -443,7 +443,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 // high-level checking alone is requested, only high-level scope controls on the
                 // context values are applied. The first failing control denies, and no matching
                 // control allows.
-                if (doHighLevelDelgAlone || (!DelegationRuleManager.UserHasDelegation(context.user.id, DelegationId) && !DelegationRuleManager.CanSkipGroupRestriction(context.user.id, DelegationId)))
+                if (doHighLevelDelgAlone || (!DelegationRuleManager.UserHasDelegation(context.user.id, DelegationId) && !DelegationRuleManager.CanSkipGroupRestriction(context.user.id, DelegationId, null)))
                 {
                     var hasAccess = true;
                     var attributeFilter = new Dictionary<string, object>();

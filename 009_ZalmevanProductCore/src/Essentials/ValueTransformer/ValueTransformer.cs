@@ -505,7 +505,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(0);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<transformerDetail>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<transformerDetail>(excelPath, worksheet.SheetName,
                   transform =>
                   {
                       if (transform is not null)
@@ -545,7 +545,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(1);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<booleanTransformers>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<booleanTransformers>(excelPath, worksheet.SheetName,
                 obj =>
                 {
                     if (obj != null) booleanTransformeres[obj.booleanAttribute] = new List<string>(3) { obj.trueValue, obj.falseValue, obj.nullValue };
@@ -571,7 +571,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(0);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<loadCountTransformers>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<loadCountTransformers>(excelPath, worksheet.SheetName,
                 obj =>
                 {
                     if (obj != null)
@@ -600,7 +600,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(2);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<stringCountTransformers>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<stringCountTransformers>(excelPath, worksheet.SheetName,
                 obj =>
                 {
                     if (obj != null)
@@ -796,7 +796,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
         /// Uses the converter cached for a management attribute, and otherwise the normal lookup
         /// with report id 0. Null results are shown as "-".
         /// </summary>
-        public static object MgmtChangeDataTransform(int attributeId, object value, object obj)
+        public static object MgmtChangeDataTransform(int attributeId, object value, object obj = null)
         {
             if (MgmtAttributeTransformer.ContainsKey(attributeId))
                 value = MgmtAttributeTransformer[attributeId](value, obj);

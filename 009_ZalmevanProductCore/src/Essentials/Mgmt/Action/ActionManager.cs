@@ -265,7 +265,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
                                 if (mgmtFunctionInfo.functionType == FunctionTypes.Create)
                                 {
                                     if (AccountManager.isUserAssignedWithFullAccessRole(user.id))
-                                        if (DelegationRuleManager.UserHasDelegation(user.id, lowLevelDelegationId) || DelegationRuleManager.CanSkipGroupRestriction(user.id, lowLevelDelegationId))
+                                        if (DelegationRuleManager.UserHasDelegation(user.id, lowLevelDelegationId) || DelegationRuleManager.CanSkipGroupRestriction(user.id, lowLevelDelegationId, null))
                                             continue;
                                 }
 

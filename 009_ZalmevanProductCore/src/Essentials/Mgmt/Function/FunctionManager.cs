@@ -1047,7 +1047,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
             if ((!delegationContext.user.isSuperAdmin || delegationContext.impersonation.isSet) && functionInfo.functionType == FunctionTypes.Create)
             {
                 Account account = delegationContext.GetImpersonatedOrLoggedInAccountObject();
-                if (AccountManager.isUserAssignedWithFullAccessRole(account.id) && (DelegationRuleManager.UserHasDelegation(account.id, lldRoleId) || DelegationRuleManager.CanSkipGroupRestriction(account.id, lldRoleId)))
+                if (AccountManager.isUserAssignedWithFullAccessRole(account.id) && (DelegationRuleManager.UserHasDelegation(account.id, lldRoleId) || DelegationRuleManager.CanSkipGroupRestriction(account.id, lldRoleId, null)))
                     return false;
 
             }

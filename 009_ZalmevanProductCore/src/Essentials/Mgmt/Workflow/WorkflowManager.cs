@@ -36,7 +36,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using WorkflowExecutor = Zalmevan.ProductCore.Essentials.Mgmt.Workflow.WorkflowExecutor;
 using DelegationControl = Zalmevan.ProductCore.Essentials.Delegation.DelegationControl;
 
 public class WorkflowManager
@@ -343,7 +342,7 @@ public class WorkflowManager
             FunctionManager functionManager = new FunctionManager();
             foreach (var workflowNode in workflowNodes.Values)
             {
-                if (workflowNode.workflowUnitType == WorkflowUnitType.ActionUnit)
+                if (workflowNode.workflowUnitType == (int)WorkflowUnitType.ActionUnit)
                 {
                     var actionUnit = workflowNode.actionUnit;
                     ManagementFunctionInfo functionInfo =
@@ -638,7 +637,7 @@ public class WorkflowManager
                 workflowProfile.nodes_json.DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             foreach (var workflowNode in workflowNodes.Values)
             {
-                if (workflowNode.workflowUnitType == WorkflowUnitType.ApprovalUnit)
+                if (workflowNode.workflowUnitType == (int)WorkflowUnitType.ApprovalUnit)
                 {
                     result[workflowNode.id] = workflowNode.name;
                 }

@@ -304,7 +304,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 
             if (nodes == null || nodes.Count == 0)
                 nodes = nodes_json
-                    .DeserializeFromJson<Nodes>();
+                    .DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             foreach (var node in nodes.Values) 
             {
                 if (node.approvalUnit != null)
@@ -341,7 +341,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         /// </summary>
         public virtual void ReloadFromComputedProperties()
         {
-            nodes = nodes_json.DeserializeFromJson<Nodes>();
+            nodes = nodes_json.DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             inputs = inputs_json.DeserializeFromJson<Inputs>();
         }
 

@@ -328,7 +328,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                             var temp = res.ToLowerInvariant();
                             // TryAdd keeps the first raw item for values that differ only in case.
                             if (searchString.IsNullOrEmpty() || temp.Contains(searchString))
-                                result.TryAdd(res, tempResult.RawItems[i]);
+                                result.TryAdd((string)res, (object)tempResult.RawItems[i]);
                         }
                     }
                

@@ -102,7 +102,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 }
                 // When a value or name repeats, the first row wins in each map on its own, so the
                 // two maps can disagree.
-                if (enumsObjectByEnumName[tempSheetName].NotContainsKey(enumConfig.value))
+                if (enumsObjectByEnumName[tempSheetName].NotContainsKey((object)enumConfig.value))
                     enumsObjectByEnumName[tempSheetName].Add(enumConfig.value, enumConfig);
                 if (enumsByEnumName[tempSheetName].NotContainsKey(enumConfig.name))
                     enumsByEnumName[tempSheetName].Add(enumConfig.name, enumConfig.value);

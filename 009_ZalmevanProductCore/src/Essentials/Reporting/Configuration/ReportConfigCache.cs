@@ -1029,9 +1029,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 {
                     if (reportConfig.groupBy != null)
                     {
-                        foreach (var groupBy in reportConfig.groupBy)
+                        foreach (var groupByColumn in reportConfig.groupBy)
                         {
-                            var attributeId = AttributesCache.GetAttributeInfo(reportConfig.persistentModel, groupBy).attributeId;
+                            var attributeId = AttributesCache.GetAttributeInfo(reportConfig.persistentModel, groupByColumn).attributeId;
                             ReportAttributesConstraintCache.Add(reportConfig.reportId, attributeId, true);
                         }
                     }

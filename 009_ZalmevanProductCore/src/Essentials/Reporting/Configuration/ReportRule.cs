@@ -230,18 +230,18 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         public static ComparisonOperator GetEqualConditionByDataType(Zalmevan.ProductCore.Essentials.Configurations.Attributes.Attributes attribute, string filterValue) {
             string dataType = attribute.dataType;
             string inputType = attribute.inputType;
-            Dictionary<string, int> cond = new Dictionary<string, int>{{ "string", (int) ComparisonOperator.Equals },
-                                                                        {"int", (int) ComparisonOperator.Equals }, 
-                                                                        {"guid", (int) ComparisonOperator.Equals }, 
-                                                                        {"guid-input", (int) ComparisonOperator.Equals }, 
-                                                                        {"bool", (int) ComparisonOperator.Equals }, 
+            Dictionary<string, int> cond = new Dictionary<string, int>{{ "string", (int) ComparisonOperator.Equal },
+                                                                        {"int", (int) ComparisonOperator.Equal }, 
+                                                                        {"guid", (int) ComparisonOperator.Equal }, 
+                                                                        {"guid-input", (int) ComparisonOperator.Equal }, 
+                                                                        {"bool", (int) ComparisonOperator.Equal }, 
                                                                         {"bit-mask", (int) ComparisonOperator.BitWiseAndOnValuesNotEmpty  }, 
                                                                         {"bit-mask-long", (int) ComparisonOperator.BitWiseAndOnValuesNotEmpty }, 
                                                                         {"bit-mask-bitarray", (int) ComparisonOperator.BitWiseAndOnValuesNotEmpty }, 
                                                                         {"datetime", (int) ComparisonOperator.DateRange }, 
                                                                         {"datetime-local", (int) ComparisonOperator.DateRange },
-                                                                        {"ps-enums", (int) ComparisonOperator.Equals},
-                                                                        {"ps-ds", (int) ComparisonOperator.Equals},
+                                                                        {"ps-enums", (int) ComparisonOperator.Equal},
+                                                                        {"ps-ds", (int) ComparisonOperator.Equal},
                                                                     }; 
             try{
                 // An empty filter on a text input, a ps-ds input or a date-time type is tested
@@ -259,10 +259,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 if(cond.ContainsKey(inputType)){
                     return (ComparisonOperator) cond[inputType];
                 }
-                return ComparisonOperator.Equals;
+                return ComparisonOperator.Equal;
             }
             catch(Exception){
-                return ComparisonOperator.Equals;
+                return ComparisonOperator.Equal;
             }
         }
 
@@ -392,7 +392,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			switch (operation)
 
 			{
-				case ComparisonOperator.Equals:
+				case ComparisonOperator.Equal:
 					return bitArrayCloned.CheckBitArrayEquality(matchingBitStr);
 				case ComparisonOperator.NotEquals:
 					return !bitArrayCloned.CheckBitArrayEquality(matchingBitStr);
@@ -443,7 +443,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			if (value == null)
 			{
 				object conditionEnum = Enum.Parse(typeof(ComparisonOperator), condition.ToString());
-				if (conditionEnum.EqualsAnyOf(ComparisonOperator.Equals, ComparisonOperator.Contains)) condition = (int)ComparisonOperator.IsNull;
+				if (conditionEnum.EqualsAnyOf(ComparisonOperator.Equal, ComparisonOperator.Contains)) condition = (int)ComparisonOperator.IsNull;
 			}
 
 			// The mask is cleared so that later calls keep the value resolved here.

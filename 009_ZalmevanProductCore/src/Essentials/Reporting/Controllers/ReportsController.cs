@@ -524,7 +524,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                 if (profileId == 0)
                 {
-                    profileId = BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
+                    profileId = (int)BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
                 }
 
                 var countSettings = new ResultCountSettings { getCount = getCount, sendCountInResponse = sendCountInResponse };
@@ -590,7 +590,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                 if (profileId == 0)
                 {
-                    profileId = BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
+                    profileId = (int)BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
                 }
                 ReportsResult res = (ReportsResult)ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId, null, profileId, reportDetails);
 

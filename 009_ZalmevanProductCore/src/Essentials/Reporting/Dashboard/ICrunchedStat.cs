@@ -18,5 +18,20 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard
         void Persist();
         void Persist(bool transform, bool isUpdating = false);
         Object GetSubId();
+
+        /// <summary>
+        /// True when the other stat is of the same type and holds the same data; the time of the
+        /// last sync update is left out of the comparison.
+        /// </summary>
+        bool IsEqual(ICrunchedStat other)
+        {
+            if (other == null || other.GetType() != GetType())
+                return false;
+            var mine = Newtonsoft.Json.Linq.JObject.FromObject(this);
+            var theirs = Newtonsoft.Json.Linq.JObject.FromObject(other);
+            mine.Remove(nameof(syncDataUpdateTime));
+            theirs.Remove(nameof(syncDataUpdateTime));
+            return Newtonsoft.Json.Linq.JToken.DeepEquals(mine, theirs);
+        }
     }
 }

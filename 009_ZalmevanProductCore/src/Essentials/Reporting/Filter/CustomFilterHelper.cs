@@ -117,7 +117,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
                                     restriction = ReportHelper.GetRestriction(columnName, comparison, dt, valuePropertyName);
                                     conjunctCriteria.Add(restriction);
                                 }
-                                else if(filterRule_.condition == (int)ComparisonOperator.IsBetween)
+                                else if(filterRule_.condition == (int)ComparisonOperator.BETWEEN)
                                 {
                                     // A between value may be a plain DatePeriod number, a
                                     // "period:n" dynamic range, or two dates split by a comma;
