@@ -546,7 +546,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                             if (reportExportLog.FileExtension != FileExtension.CSV)
                             {
                                 ReportsResult result = (ReportsResult)res;
-                                ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog(result?.pagedList.CompactItems.Count); // Estimation
+                                ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog((result?.pagedList as IPagedList)?.CompactItems.Count ?? 0); // Estimation
                                 taskInfo.UpdateClients(reportExportLog.ToString());
                             }
                         }
@@ -596,7 +596,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                 if (taskInfo != null)
                 {
-                    ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog(res?.pagedList.CompactItems.Count); // Estimation
+                    ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog((res?.pagedList as IPagedList)?.CompactItems.Count ?? 0); // Estimation
                 }
                 return res;
             }

@@ -5,5 +5,9 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
     /// </summary>
     public interface IPagedList
     {
+        /// <summary>
+        /// The page's rows, each keyed by attribute id.
+        /// </summary>
+        List<Dictionary<int, dynamic>> CompactItems { get; }
     }
 }
