@@ -31,6 +31,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Impl;
 using NHibernate.Linq;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.AI
 {

@@ -550,13 +550,13 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch
         {
             switch (value)
             {
-                case (int)PoliciesMenu.Report:
+                case (int)Zalmevan.Configurations.Enums.FeatureType.Report:
                     return "Reports";
-                case (int)PoliciesMenu.Dashboard:
+                case (int)Zalmevan.Configurations.Enums.FeatureType.Dashboard:
                     return "Dashboards";
-                case (int)PoliciesMenu.ManagementActions:
+                case (int)Zalmevan.Configurations.Enums.FeatureType.ManagementActions:
                     return "ManagementActions";
-                case (int)PoliciesMenu.Explorer:
+                case (int)Zalmevan.Configurations.Enums.FeatureType.Explorer:
                     return "Explorer";
             }
 

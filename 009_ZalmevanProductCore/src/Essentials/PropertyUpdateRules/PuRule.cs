@@ -620,7 +620,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         {
             try
             {
-                List<PuRule> puRuleList = DBService.FetchDatabaseItems<PuRule>(Restrictions.Gt("id", 0));
+                List<PuRule> puRuleList = DBService.FetchDatabaseItems<PuRule>(Restrictions.Gt("id", 0))?.ToList();
                 foreach (PuRule item in puRuleList)
                 {
                     // Add throws on an id already present, so loadedFromTable must be empty when

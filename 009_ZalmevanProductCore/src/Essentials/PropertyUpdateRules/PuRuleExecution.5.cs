@@ -134,7 +134,7 @@ public partial class PuRuleExecution
     /// or the record value with an optional transformer. On any exception the partly filled row is
     /// returned, or null if creation itself failed.
     /// </summary>
-    public static object PreparePuTableRow(Type puTableType, Type auditLogRecordType, object auditRowObject, PuRule puRule, PURecordingTypes puRuleDataRecordingType, ref Dictionary<int, bool> subPuRuleStatus, out PropertyInfo splitValuesToRowsPropInfo, string attributeName, PuRule originalPuRule = null)
+    public static object PreparePuTableRow(Type puTableType, Type auditLogRecordType, object auditRowObject, PuRule puRule, PURecordingTypes puRuleDataRecordingType, ref Dictionary<int, bool> subPuRuleStatus, out PropertyInfo splitValuesToRowsPropInfo, string attributeName = null, PuRule originalPuRule = null)
     {
         object puTableRow = null;
         splitValuesToRowsPropInfo = null;

@@ -277,7 +277,7 @@ public class PuRuleUtil
         if (customCritieria != null)
             criteria.Add(customCritieria);
 
-        List<object> result = DBService.FetchDatabaseItemsForType(persistentType, criteria);
+        List<object> result = DBService.FetchDatabaseItemsForType(persistentType, criteria)?.ToList();
         foreach (var item in result)
         {
             PuRuleExecution.Execute(item, source, module, "", persistentType, persistentType.FullName, 0, null, null, true);
@@ -626,7 +626,7 @@ public class PuRuleUtil
                     // The same conjunction is reused across iterations, so each model adds another
                     // tenant restriction on top of the earlier ones.
                     conjCriteria.Add(Restrictions.Eq(tenantIdAttribute.attributeName, tenantId));
-                    List<object> result = DBService.FetchDatabaseItemsForType(source, conjCriteria);
+                    List<object> result = DBService.FetchDatabaseItemsForType(source, conjCriteria)?.ToList();
                     foreach (var item in result)
                     {
                         bool trackingAllowed = (bool)method.Invoke(null, new object[] { item, source, default(DateTime) });
@@ -705,7 +705,7 @@ public class PuRuleUtil
                                 {
                                     Dictionary<Type, List<ICriterion>> fromModelCriteria = new Dictionary<Type, List<ICriterion>>();
                                     historyData.startTime = PuRuleExecution.ExecutePeriodicDataCruncher(historyData, fromModel, constructed, 
-                                        t, fromModelCriteria, criteria);
+                                        t, fromModelCriteria, criteria, AuditDataModule.M365);
                                 }
                             }
                             else
@@ -718,7 +718,7 @@ public class PuRuleUtil
                                 {
                                     Dictionary<Type, List<ICriterion>> fromModelCriteria = new Dictionary<Type, List<ICriterion>>();
                                     historyData.startTime = PuRuleExecution.ExecutePeriodicDataCruncher(historyData, fromModel, constructed, 
-                                        t, fromModelCriteria, criteria);
+                                        t, fromModelCriteria, criteria, AuditDataModule.M365);
                                 }
                             }
                         }

@@ -105,7 +105,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             try
             {
                 ICriterion criterion = Restrictions.Eq("module", auditDataModule);
-                List<SubPuRule> puRulesList = DBService.FetchDatabaseItems<SubPuRule>(criterion);
+                List<SubPuRule> puRulesList = DBService.FetchDatabaseItems<SubPuRule>(criterion)?.ToList();
                 foreach (SubPuRule p in puRulesList)
                 {
                     SubPuRule.Add(p);
@@ -149,7 +149,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             {
                 // Only rows with a positive parent id are compared; rows with parent id 0 or below
                 // are never listed for update or delete.
-                List<SubPuRule> subPuRulesTable = DBService.FetchDatabaseItems<SubPuRule>(Restrictions.Gt("parentPuRuleId", 0));
+                List<SubPuRule> subPuRulesTable = DBService.FetchDatabaseItems<SubPuRule>(Restrictions.Gt("parentPuRuleId", 0))?.ToList();
 
                 foreach (SubPuRule p in subPuRulesTable)
                 {

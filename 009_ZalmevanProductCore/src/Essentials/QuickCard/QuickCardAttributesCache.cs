@@ -239,9 +239,9 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                         // preferred when access verifies, then the intermediate view; if neither
                         // exists, or access verifies without a merged model, one is generated
                         // under a per-report lock so concurrent requests do not build it twice.
-                        persistentModel = (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.ContainsKey(reportInfo.reportId) && ReportAccessVerifier.Verify()) ? IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports[reportInfo.reportId] : IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportInfo.reportId) ? IntermediateViewTrackerCache.intermediateViewNames[reportInfo.reportId] : null;
+                        persistentModel = (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.ContainsKey(reportInfo.reportId) && ReportAccessVerifier.Verify(reportInfo.reportId)) ? IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports[reportInfo.reportId] : IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportInfo.reportId) ? IntermediateViewTrackerCache.intermediateViewNames[reportInfo.reportId] : null;
 
-                        if (persistentModel.IsNullOrEmpty() || (ReportAccessVerifier.Verify() && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reportInfo.reportId))) {
+                        if (persistentModel.IsNullOrEmpty() || (ReportAccessVerifier.Verify(reportInfo.reportId) && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reportInfo.reportId))) {
                             lock (LockUtil.GetLockObject(reportInfo.reportId.ToString())) {
                                 persistentModel = (IntermediateViewGenerator.GenerateIntermediatePersistentModel(new List<int> { reportInfo.reportId }, usageInfo: "default"));
                             }

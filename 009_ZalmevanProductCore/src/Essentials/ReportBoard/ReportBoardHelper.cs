@@ -642,7 +642,7 @@ public class ReportBoardHelper
     /// <param name="subParentId"></param>
     /// <param name="childTabId"></param>
     /// <returns>urlWithOutScope,queryParams</returns>
-    public static Dictionary<string, Object>? GetReportGroupUrlObject(BoardItem item, int parentTabId, int subParentId, int childTabId)
+    public static Dictionary<string, Object>? GetReportGroupUrlObject(BoardItem item, int parentTabId, int subParentId = 0, int childTabId = 0)
     {
         string url = "";
 

@@ -1662,7 +1662,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                                     {
                                         foreach (var tab in ReportConfigCache.GetReportGroupTabs(item.id).Values.OrderBy(tab => tab.priority))
                                         {
-                                            if (tab.configType == DashboardTabContenttype.ReportConfigType &&
+                                            if (tab.configType == (int)ReportConfig.ConfigTypeGroup.ConfigId &&
                                             DelegatedItemCache.HasCache(userId, componentDelegationid, tab.configTypeId) &&
                                             DelegatedItemCache.VerifyAccess(userId, componentDelegationid, tab.configTypeId))
                                             {

@@ -81,7 +81,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
         /// generator.
         /// </summary>
         public static object PasswordGenerate(Dictionary<string, object> settings) {
-            return RandomPasswordGenerator.GeneratePassword(settings);
+            return DeveloperUtil.RandomPasswordGenerator.GeneratePassword(settings);
         }
     }
 }

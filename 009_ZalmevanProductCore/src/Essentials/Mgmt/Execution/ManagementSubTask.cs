@@ -9,6 +9,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.ValueTransformer;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Common.Extensions;
+using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
 {

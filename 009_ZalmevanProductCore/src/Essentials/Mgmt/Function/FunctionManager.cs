@@ -1053,7 +1053,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
             }
             // eg: viewAlert function
             int actionBoardId = MicroserviceManagement.MicroserviceConfigCache.GetMicroserviceById(serviceId).actionBoardId;
-            bool isAccessible = ReportAccessVerifier.VerifyReportBoardItem(actionBoardId, functionId);
+            bool isAccessible = ReportAccessVerifier.VerifyReportBoardItem(actionBoardId, functionId, (int)ReportBoard.BoardItemType.MANAGEMENT_FUNCTION);
             if (!isAccessible)
                 ManagementTaskContext.GetCurrentContext().UpdateErrorMessage("Access denied because you don't have permission to perform the " + functionInfo.displayName + " action");
             return isAccessible;

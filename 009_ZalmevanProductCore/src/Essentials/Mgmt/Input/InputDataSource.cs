@@ -19,6 +19,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Configurations;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 {

@@ -178,7 +178,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                                 else
                                 {
                                     // update inserted or overridden rows which have not been created from this (source)run
-                                    List<AttributeClone> columns = DBService.FetchDatabaseItems<AttributeClone>(Restrictions.Eq("persistentModel", puTable));
+                                    List<AttributeClone> columns = DBService.FetchDatabaseItems<AttributeClone>(Restrictions.Eq("persistentModel", puTable))?.ToList();
                                     foreach (AttributeClone attributeClone in columns)
                                     {
 

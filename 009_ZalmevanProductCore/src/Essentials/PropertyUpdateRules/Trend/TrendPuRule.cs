@@ -299,7 +299,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                 var primaryColumnDetailList =
                     PuRulesCache.trendPeriodicColumnDetailsCache.Values.SelectMany(list => list)
                         .ToList();
-                DBService.BulkInsertOrUpdate(primaryColumnDetailList, alter: false);
+                DBService.BulkInsertOrUpdate(primaryColumnDetailList);
 
             }, "trendPeriodicColumnDetailsCache");
         }
@@ -712,7 +712,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                     var periodicColumnDetailsList =
                         PuRulesCache.trendPeriodicColumnDetailsCache.Values.SelectMany(list => list)
                             .ToList();
-                    DBService.BulkInsertOrUpdate(periodicColumnDetailsList, alter: false);
+                    DBService.BulkInsertOrUpdate(periodicColumnDetailsList);
                 }
             }
             catch (Exception e)
@@ -838,7 +838,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                         PuRulesCache.trendPeriodicColumnDetailsCache.Values.SelectMany(list =>
                                 list)
                             .ToList();
-                    DBService.BulkInsertOrUpdate(periodicColumnDetailsList, alter: false);
+                    DBService.BulkInsertOrUpdate(periodicColumnDetailsList);
 
                 }, "trendPeriodicColumnDetailsCache");
             }
@@ -1051,7 +1051,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                             PuRulesCache.trendPeriodicColumnDetailsCache.Values.SelectMany(list =>
                                     list)
                                 .ToList();
-                        DBService.BulkInsertOrUpdate(periodicColumnDetailsList, alter: false);
+                        DBService.BulkInsertOrUpdate(periodicColumnDetailsList);
 
                     }, "trendPeriodicColumnDetailsCache");
                 }
@@ -1303,7 +1303,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
 
             }
 
-            DBService.BulkInsert(primaryColumnDetailList, alter: false);
+            DBService.BulkInsert(primaryColumnDetailList);
         }
 
         /// <summary>

@@ -20,6 +20,16 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {
     public class ReportConfig
     {
+        /// <summary>
+        /// What a report group tab's configTypeId holds (ReportGroupTab.configType): a report config
+        /// id (10) or a default filter id (20).
+        /// </summary>
+        public enum ConfigTypeGroup
+        {
+            ConfigId = 10,
+            FilterId = 20
+        }
+
         public virtual Zalmevan.Configurations.Enums.ModulesEnum  module { get; set; }   
         public virtual int? scopeType { get; set; }
         public virtual long profileId { get; set; }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
+using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
 {

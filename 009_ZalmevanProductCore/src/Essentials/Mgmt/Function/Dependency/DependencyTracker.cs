@@ -279,7 +279,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
                 Order.Asc("subSequenceId")
             };
 
-            List<DependencyInfo> allDependencyOrginInfo = DBService.FetchDatabaseItems<DependencyInfo>(queryRestrictions, sortingQuery);
+            List<DependencyInfo> allDependencyOrginInfo = DBService.FetchDatabaseItems<DependencyInfo>(queryRestrictions, sortingQuery)?.ToList();
             foreach (var dependencyInfo in allDependencyOrginInfo)
             {
 

@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using System.Reflection;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Newtonsoft.Json;
+using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Nodes;
 

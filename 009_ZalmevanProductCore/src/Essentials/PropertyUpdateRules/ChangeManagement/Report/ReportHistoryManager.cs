@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ISession = NHibernate.ISession;
+using CommonUtils = Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils.CommonUtils;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Report
 {
