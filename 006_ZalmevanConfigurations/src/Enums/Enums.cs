@@ -295,6 +295,7 @@ namespace Zalmevan.Configurations.Enums
         UpdatedAlertStatus = 10045,
         View = 10046,
         Viewed = 10047,
+        ExportSample = 10048,
     }
 
     public enum FeatureType

@@ -303,7 +303,7 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                                 // filtered field stay on the card unless the condition is
                                 // CONTAINS; the empty branch exists only to keep them out of the
                                 // removal below.
-                                if ((Convert.ToInt64(columnDetails["attributeId"]) == filterRule.id) && ((attrInfo.inputType.EqualsAnyOf("number-input", "storage-input", "time-duration")) && (filterRule.condition != Condition.CONTAINS))) {
+                                if ((Convert.ToInt64(columnDetails["attributeId"]) == filterRule.id) && ((attrInfo.inputType.EqualsAnyOf("number-input", "storage-input", "time-duration")) && (filterRule.condition != (int)Zalmevan.Common.Constants.ComparisonOperator.Contains))) {
                                 } else if  (notSuitableAttributes.Contains(Convert.ToInt64(columnDetails["attributeId"])) || ((Convert.ToInt64(columnDetails["attributeId"]) == filterRule.id) && !AttributeDetailUtil.IsUniqueAttribute(attrInfo.attributeDetailFlag) && !IsDateTimeDataType(attrInfo.dataType))) {
                                     alteredSelectedColumnList.Remove(columnDetails);
                                     if (!notSuitableAttributes.Contains(Convert.ToInt64(columnDetails["attributeId"]))) {

@@ -178,7 +178,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                 // An IN rule holding a JSON array is split into one rule per
                                 // element. If the value is not valid JSON, the rule is kept as it
                                 // was. Null elements are skipped.
-                                if (rule.condition == (int)FilterCondition.IN)
+                                if (rule.condition == (int)ComparisonOperator.IN)
                                 {
                                     try
                                     {

@@ -388,11 +388,11 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                                 }
                                 if ((reportDetails.sortOptions == null || reportDetails.sortOptions.Count == 0) && reportDetails.filterId != 0)
                                 {
-                                  reportDetails.sortOptions = GetSortedOptionFromColumns(ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)AppModule.Reports, reportId, reportDetails, false), classType.FullName);
+                                  reportDetails.sortOptions = GetSortedOptionFromColumns(ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)DefaultModules.Reports, reportId, reportDetails, false), classType.FullName);
                                 }
                                 if ((reportDetails.sortOptions == null || reportDetails.sortOptions.Count == 0) &&  ( !(reportDetails.filterIdList.IsNullOrEmpty())&& reportDetails.filterIdList.Count != 0))
                                 {
-                                  reportDetails.sortOptions = GetSortedOptionFromViewColumns(ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)AppModule.Reports, reportId, reportDetails, false), classType.FullName);
+                                  reportDetails.sortOptions = GetSortedOptionFromViewColumns(ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)DefaultModules.Reports, reportId, reportDetails, false), classType.FullName);
                                 }
                                 if (reportDetails.sortOptions == null || reportDetails.sortOptions.Count == 0)
                                 {
@@ -458,10 +458,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                         ReportsResult reportData = new ReportsResult();
                         reportData.reportId = reportId;
                         reportData.searchStr = reportDetails?.searchStr;
-                        reportData.selectedColumnList = ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)AppModule.Reports, reportId, reportDetails, false);
+                        reportData.selectedColumnList = ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)DefaultModules.Reports, reportId, reportDetails, false);
                         reportData.dynamicColumnList = DynamicColumnsCache.GetDynamicColumnsByReportId(reportId);
                         reportData.mergedColumnList = MergedHeadersCache.GetMergedColumnsByReportId(reportId);
-                        reportData.defaultSelectedColumnList = ProfiledReportAttributesCache.GetDefaultSelectedColumnsList((int)AppModule.Reports, ProfiledAttributesConfigTypes.Report, reportId) ?? new List<ProfiledReportAttributes>();
+                        reportData.defaultSelectedColumnList = ProfiledReportAttributesCache.GetDefaultSelectedColumnsList((int)DefaultModules.Reports, ProfiledAttributesConfigTypes.Report, reportId) ?? new List<ProfiledReportAttributes>();
                         reportData.reportsToFiltersForClient = GetReportsToFilters(profileId, reportId, "", true);
                         reportData.reportDetails = reportDetails;
                         reportData.filters = reportRules;
@@ -2191,7 +2191,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     objectClassFilter.filterId = reportsFilter.filterId;
                     DBService.Delete(objectClassFilter);
                 }
-                ProfiledReportAttributesCache.RemoveViewConfig((int)AppModule.Reports, reportsFilter.filterId,
+                ProfiledReportAttributesCache.RemoveViewConfig((int)DefaultModules.Reports, reportsFilter.filterId,
                     ProfiledAttributesConfigTypes.View, false);
                 // Usage is released for the filter on the tracker that matches its model kind.
                 if(!reportsFilter.persistentModel.IsNullOrEmpty() && !PersistentModelRelationCache.IsDynamicallyCreatedPersistentModel(reportsFilter.persistentModel))IntermediateViewTrackerCache.RemoveUsageInfo(new List<string>() {"filterId:" + filterId.ToString()});
@@ -2325,7 +2325,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                         var loggedInUserId = AppAuthenticator.GetLoggedInUserId();
                         var viewConfig = ProfiledReportAttributesCache.GetRawProfiledAttributes(
                             loggedInUserId,
-                            (int)AppModule.Reports,
+                            (int)DefaultModules.Reports,
                             ProfiledAttributesConfigTypes.View,
                             reportsFilter.filterId);
                         var tempPeristentModel = reportsFilter.persistentModel;

@@ -2253,7 +2253,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             ///clientTransformer name for profile spefific configured, else initial clientTransformer for attribute, else set it as empty
             /// ProfileType 1 for Report
             ///</summary>
-            int profileType = (int)ProfileType.Report;
+            int profileType = (int)Reporting.DefaultModules.Reports;
             long currentuserId = AppAuthenticator.GetLoggedInUserId();
             Dictionary<int, string> userBasedTransformers = ValueTransformer.GetUserBasedClientTransformer(reportDetails);
             ProfiledReportAttributes profiledAttribute = ProfiledReportAttributesCache.GetProfiledAttributesObject(currentuserId, profileType, reportId, 0, attributeInfo.attributeId, 0);

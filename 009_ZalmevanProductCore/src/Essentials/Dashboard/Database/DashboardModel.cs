@@ -44,7 +44,7 @@ public class DashboardModel : ConfigurationProfileInfo
 
     public static int GetProfileType()
     {
-        return  (int) ProfileType.Dashboard;
+        return  (int) ConfigurationProfileType.DashboardModel;
     }
 
     /// <summary>

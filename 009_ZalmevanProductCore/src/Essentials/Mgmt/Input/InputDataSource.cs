@@ -201,7 +201,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 
                     if (taskContext != null)
                     {
-                        taskContext.NewItem<T>(sourceDataItem);
+                        taskContext.NewItem<T>(sourceDataItem, new Dictionary<string, object>());
                     }
 
                     yield return sourceDataItem;
@@ -266,7 +266,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 
                     if (taskContext != null)
                     {
-                        taskContext.NewItem<T>(sourceDataItem);
+                        taskContext.NewItem<T>(sourceDataItem, new Dictionary<string, object>());
                     }
 
                     yield return sourceDataItem;
@@ -284,7 +284,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
             // Skips key computation when nothing was processed, as on a fresh run.
             if (processedItems.Any())
             {
-                var uniqueKey = ManagementSubTask.GetUniqueKey(typeof(T).FullName, sourceDataItem);
+                var uniqueKey = ManagementSubTask.GetUniqueKey(typeof(T).FullName, sourceDataItem, new Dictionary<string, object>(), null);
                 if (processedItems.Contains(uniqueKey))
                 {
                     processedItems.Remove(uniqueKey);
@@ -379,7 +379,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
             {
                 EtlDataUploaderForWorkflow etlDataUploaderForWorkflow = new EtlDataUploaderForWorkflow(workflowId);
 
-                PagedList<T> reportResult = (PagedList<T>)ReportHelper.GetReportResult<T>(reportDetails);
+                PagedList<T> reportResult = (PagedList<T>)ReportHelper.GetReportResult<T>(reportDetails, null, 0);
 
                 etlDataUploaderForWorkflow.batchMessage = "Report Trigger with " + reportResult.CompactItems.Count + " records ";
 
@@ -401,7 +401,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 
                 }
                 ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(ConfigurationProfile.ConfigurationProfileType.WorkflowProfile, ActionName.Exexcute, "workflow name", workflowId, "Created Report Draft " + etlDataUploaderForWorkflow.batchMessage + " for execution");
-                etlDataUploaderForWorkflow.finish();
+                etlDataUploaderForWorkflow.finish(false);
 
                 return etlDataUploaderForWorkflow.batchId;
             }

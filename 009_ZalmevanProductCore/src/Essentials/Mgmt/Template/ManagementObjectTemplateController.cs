@@ -42,7 +42,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                     easyFilters.Add(new ReportRule()
                     {
                         id = templateCategory.attributeId,
-                        condition = (int)ConditionEnum.EQUAL,
+                        condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                         value = category.ToString()
                     });
                 // actionId is accepted but does not filter the listing.
@@ -50,7 +50,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                     easyFilters.Add(new ReportRule()
                     {
                         id =sourceIdAttribute.attributeId,
-                        condition = (int)ConditionEnum.EQUAL,
+                        condition = (int)Zalmevan.Common.Constants.ComparisonOperator.Equal,
                         value = classId.ToString()
                     });
                 reportDetails.easyFilterForServer = easyFilters;

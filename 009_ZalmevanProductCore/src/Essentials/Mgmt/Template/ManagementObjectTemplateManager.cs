@@ -59,7 +59,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                                 {
                                     ConfigurationProfileInfo.Delete<ManagementObjectTemplate>(mgmtObjectTemplate.profileId);
                                 }
-                                ReportBoard.ReportBoard.CreateOrUpdate(mgmtObjectLayout);
+                                ReportBoard.ReportBoard.CreateOrUpdate(mgmtObjectLayout, false);
                                 // detailsId is overwritten with the persisted board id. After this
                                 // it no longer holds the sheet key.
                                 mgmtObjectTemplate.detailsId = mgmtObjectLayout.boardId;
@@ -104,7 +104,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                 ReportBoard.ReportBoard.Create(mgmtBoard,FeatureType.MGMT_OBJECT);
                 mgmtObjectTemplateInfo.detailsId = mgmtBoard.boardId;
                 mgmtObjectTemplateInfo.numberOfPros = mgmtBoard.totalItems;
-                mgmtObjectTemplateInfo.PrepareNew(ConfigurationProfileType.ManagementObjectTemplate,false);
+                mgmtObjectTemplateInfo.PrepareNew<ManagementObjectTemplate>(ConfigurationProfileType.ManagementObjectTemplate,false);
                 DBService.Insert(mgmtObjectTemplateInfo);
                 return mgmtObjectTemplateInfo.profileId;
             }

@@ -262,7 +262,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             {
                 Csv.Write(new List<Dictionary<int, object>>() { sampleRow });
             }
-            ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(ConfigurationProfileType.WorkflowProfile, Enums.ActionName.ExportSample, workflow.name, workflow.profileId,
+            ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(ConfigurationProfileType.WorkflowProfile, Zalmevan.Configurations.Enums.ActionName.ExportSample, workflow.name, workflow.profileId,
                 $"Downloaded the template CSV of Workflow - {workflow.name} {(shouldIncludeSampleRow ? "with sample data" : "")}");
             Csv.Finish();
             return new HttpResponseMessageResult(HttpUtil.SendDownloadFile(path, csvFileName));

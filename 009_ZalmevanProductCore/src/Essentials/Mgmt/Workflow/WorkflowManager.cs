@@ -199,7 +199,7 @@ public class WorkflowManager
             BindingFlags.Public | BindingFlags.Static);
         ReportRule boardSearchRule =
             (ReportRule)(object)GenericUtil.InvokeGenericMethod(reportRuleCreateMethod, dataSource, null, "boardId",
-                FilterOperatorTypes.EQUALS, reportBoardId); // Cast to ReportRule
+                Zalmevan.Common.Constants.ComparisonOperator.Equal, reportBoardId); // Cast to ReportRule
         filterSettings._filterObj = new List<ReportRule> { boardSearchRule };
         filterSettings.filter = filterSettings._filterObj.ToJsonString();
         filterSettings.toInclude = true;
@@ -207,7 +207,7 @@ public class WorkflowManager
         // non-internal role, so copies are never picked up again as templates on later publishes.
         List<IntraSourceRole> allIntraRoles = DBService.FetchDatabaseItems<IntraSourceRole>(
             Restrictions.And(Restrictions.Eq(nameof(IntraSourceRole.isInternal), true),
-                Restrictions.Eq(nameof(IntraSourceRole.sourceProfileType), (int)LicenseProfileType.Workflow))).ToList();
+                Restrictions.Eq(nameof(IntraSourceRole.sourceProfileType), (int)Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType.WorkflowProfile))).ToList();
         foreach (IntraSourceRole role in allIntraRoles)
         {
             // Setting profileId to 0 makes PreserveObject store a new row instead of overwriting
@@ -359,7 +359,7 @@ public class WorkflowManager
                     if (actionUnit.contextParams.paramsList != null)
                     {
                         functionManager.VerifyClassObjectReference(classInfo,
-                            actionUnit.contextParams.paramsList);
+                            actionUnit.contextParams.paramsList, new Dictionary<string, object>());
                         AddInputParam(inputParams, classInfo.className, workflowNode.id);
                     }
 
@@ -677,7 +677,7 @@ public class WorkflowManager
             
         // The expanded and dependent board item tables are filled from the in-memory view, so they
         // must be written after the board is saved and before the id is returned.
-        var createdView = Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoard.CreateOrUpdate(view);
+        var createdView = Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoard.CreateOrUpdate(view, false);
         ExpandedBoardItem.InsertDynamicBoardItems(view.serviceId, view);
         BoardItemsWithDependentItems.InsertDynamicBoardItems(view.serviceId, view);
         Log.Info($"WorkflowBoard created {createdView.boardId}");

@@ -90,7 +90,7 @@ public class EmailUnitNode : IWorkflowNode
 
                     if (hasDependency)
                     {
-                        flowContext.GetDependencyTracker().Verify(dependency, node.id, "EmailUnitNode", parameterValue.AddRange(ManagementTaskContext.GetCurrentContext().outputParamValues));
+                        flowContext.GetDependencyTracker().Verify(dependency, node.id, "EmailUnitNode", parameterValue.AddRange(ManagementTaskContext.GetCurrentContext().outputParamValues), new Dictionary<string, object>());
                         // The dependency tracker registers the node to run later once the
                         // dependencies resolve; until then the workflow waits here.
                         return NodeResponse.Wait(node.onSuccess);
