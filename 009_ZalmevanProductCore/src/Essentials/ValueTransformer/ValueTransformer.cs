@@ -1622,7 +1622,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             {
                 return zeroText ?? "-";
             }
-            return "{0} {1}".FormatWith(value, isGreaterThan_1 ? suffixPlural : suffixSingular).Trim();
+            return StringExtensions.FormatWith("{0} {1}", value, isGreaterThan_1 ? suffixPlural : suffixSingular).Trim();
         }
         /// <summary>
         /// Numeric values map by zero or non-zero, and negative numbers give nullValue. A value

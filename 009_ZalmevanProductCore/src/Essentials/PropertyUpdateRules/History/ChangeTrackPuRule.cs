@@ -32,6 +32,7 @@ using MessagePack;
 using NHibernate;
 using NHibernate.Criterion;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
+using BitArrayWrappers = Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 
 namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
 {

@@ -11,6 +11,7 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Newtonsoft.Json;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {
@@ -280,6 +281,120 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			object objValue = props[propertyName].GetValue(obj);
 
 			return Satisfies(objValue, propertyType);
+		}
+
+		/// <summary>
+		/// Whether objValue, a value of propertyType, meets this rule. The rule's value is read as
+		/// the property's type; list operators read it as a JSON array and bit-array wrappers are
+		/// compared bit by bit. A value that can't be read, and an operator not handled here, fail.
+		/// </summary>
+		public bool Satisfies(object objValue, Type propertyType)
+		{
+			ComparisonOperator operation = (ComparisonOperator)condition;
+			try
+			{
+				if (typeof(Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers.BitArrayX).IsAssignableFrom(propertyType))
+					return CompareBitArrays(objValue, value, operation);
+
+				switch (operation)
+				{
+					case ComparisonOperator.IsNull:
+						return objValue == null;
+					case ComparisonOperator.IsNotNull:
+						return objValue != null;
+					case ComparisonOperator.IsEmpty:
+						return objValue == null || objValue.ToString().Length == 0;
+					case ComparisonOperator.IsNotEmpty:
+						return objValue != null && objValue.ToString().Length > 0;
+				}
+
+				// A missing value meets only the negative operators.
+				if (objValue == null)
+					return operation.EqualsAnyOf(ComparisonOperator.NotEqual, ComparisonOperator.NotEquals, ComparisonOperator.NotEqualInSensitive,
+						ComparisonOperator.NotContains, ComparisonOperator.NotContainsInSensitive, ComparisonOperator.NotIn,
+						ComparisonOperator.NotInInsensitive, ComparisonOperator.NotEndsWith, ComparisonOperator.IsNot);
+
+				Type type = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
+				string text = objValue.ToString();
+				switch (operation)
+				{
+					case ComparisonOperator.IN:
+						return Contains(type, value, objValue);
+					case ComparisonOperator.NotIn:
+						return !Contains(type, value, objValue);
+					case ComparisonOperator.InInsensitive:
+						return Contains(typeof(string), value, text, StringComparer.OrdinalIgnoreCase);
+					case ComparisonOperator.NotInInsensitive:
+						return !Contains(typeof(string), value, text, StringComparer.OrdinalIgnoreCase);
+					case ComparisonOperator.Contains:
+						return text.Contains(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.ContainsInSensitive:
+						return text.Contains(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.NotContains:
+						return !text.Contains(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.NotContainsInSensitive:
+						return !text.Contains(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.StartsWith:
+						return text.StartsWith(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.StartsWithInSensitive:
+						return text.StartsWith(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.EndsWith:
+						return text.EndsWith(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.EndsWithInSensitive:
+						return text.EndsWith(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.NotEndsWith:
+						return !text.EndsWith(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.EqualInSensitive:
+						return string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.NotEqualInSensitive:
+						return !string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
+				}
+
+				object ruleValue = ReadValueAs(type);
+				switch (operation)
+				{
+					case ComparisonOperator.Equal:
+					case ComparisonOperator.Is:
+						return Equals(objValue, ruleValue);
+					case ComparisonOperator.NotEqual:
+					case ComparisonOperator.NotEquals:
+					case ComparisonOperator.IsNot:
+						return !Equals(objValue, ruleValue);
+					case ComparisonOperator.GreaterThan:
+						return Comparer.Default.Compare(objValue, ruleValue) > 0;
+					case ComparisonOperator.GreaterThanEqual:
+						return Comparer.Default.Compare(objValue, ruleValue) >= 0;
+					case ComparisonOperator.LessThan:
+						return Comparer.Default.Compare(objValue, ruleValue) < 0;
+					case ComparisonOperator.LessThanEqual:
+						return Comparer.Default.Compare(objValue, ruleValue) <= 0;
+					default:
+						return false;
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Exception(ex, $"rule id:{id} condition:{condition} value:{value}");
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// The rule's value as the given type: enums by number or name, dates in round-trip form.
+		/// </summary>
+		private object ReadValueAs(Type type)
+		{
+			if (value == null)
+				return null;
+			if (type == typeof(string))
+				return value;
+			if (type.IsEnum)
+				return long.TryParse(value, out long number) ? Enum.ToObject(type, number) : Enum.Parse(type, value, true);
+			if (type == typeof(Guid))
+				return Guid.Parse(value);
+			if (type == typeof(DateTime))
+				return DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+			return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>

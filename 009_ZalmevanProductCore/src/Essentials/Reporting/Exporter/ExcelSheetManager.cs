@@ -357,7 +357,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
             try
             {
                 // The hex string colours the font, not the cell fill.
-                XSSFColor fillColor = new XSSFColor(ColorTranslator.FromHtml(hexColor)); // argb represented colour
+                XSSFColor fillColor = new XSSFColor(ColorTranslator.FromHtml(hexColor) is var color ? new[] { color.R, color.G, color.B } : null); // argb represented colour
                 XSSFFont xlsx_font = (XSSFFont)_xlsxWorkBook.CreateFont();
                 // Font size is fixed at 11 pt, not taken from the default font like the header is.
                 xlsx_font.FontHeightInPoints = 11d;

@@ -19,6 +19,7 @@ using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using NHibernate.Criterion;
 
 using NHibernate;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Filter

@@ -14,7 +14,7 @@ public class ExportResponse
     public string statusMessage= "Success";
   public EmailMessageResponse emailResponse = new()
   {
-    Status = Zalmevan.ProductCore.Essentials.EmailHandler.Enums.SendMessageStatusEnum.NotSent
+    Status = SendMessageStatusEnum.NotSent
   };
   public BotMessengerResponse teamsResponse = new();
 }
