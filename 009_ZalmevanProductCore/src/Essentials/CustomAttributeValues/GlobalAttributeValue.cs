@@ -55,7 +55,7 @@ namespace Zalmevan.ProductCore.Essentials.CustomAttributeValues
              * addition of the key word isLower condition to check the label 'VALUE' (ex : label : ToLower ,VALUE) , 
              * if user provides the condition then it would apply the label accordingly
              */
-            if (uniqueValues != null && attInfo != null && attInfo.attributeSettings != null && attInfo.attributeSettings.ContainsKey("CustomSettings") && attInfo.attributeSettings["CustomSettings"] != null && attInfo.attributeSettings["CustomSettings"].ContainsKey("isLower"))
+            if (uniqueValues != null && attInfo != null && attInfo.attributeSettings != null && attInfo.attributeSettings.ContainsKey("CustomSettings") && attInfo.attributeSettings["CustomSettings"] != null && ((dynamic)attInfo.attributeSettings["CustomSettings"]).ContainsKey("isLower"))
             {
 
                 try

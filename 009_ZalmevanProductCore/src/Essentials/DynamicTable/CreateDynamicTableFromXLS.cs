@@ -148,7 +148,7 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
             viewInfo.persistentModelName = table.PersistentModel;
             if (InheritType != null)
                 viewInfo.TypeToInherit.Add(InheritType);
-            viewInfo.FillNormalAndIdPropertiesDetails(table.commonTableAttribute, table.primaryTableAttribute);
+            viewInfo.FillNormalAndIdPropertiesDetails(table.commonTableAttribute, table.primaryTableAttribute, viewInfo.persistentModelName);
             DynamicPersistentModelManager.queueDpm(viewInfo, addPrefix);
         }
     }

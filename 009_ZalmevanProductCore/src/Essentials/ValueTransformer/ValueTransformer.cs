@@ -1023,13 +1023,13 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                     {
                         switch (Convert.ToInt32(resStatus))
                         {
-                            case (int)SystemResolution.Miscategorized:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.TriggerChanged:
                                 return "Closed - Reclassified";
-                            case (int)SystemResolution.PolicyApplied:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.ForceCloseByAdmin:
                                 return "Closed - by Admin";
-                            case (int)SystemResolution.PolicyHold:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.PolicyOnHold:
                                 return "Closed - policy Hold";
-                            case (int)SystemResolution.Resolved:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.Resolved:
                                 return "Closed - Resolved";
                         }
                     }

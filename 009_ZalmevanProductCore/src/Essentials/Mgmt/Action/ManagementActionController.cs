@@ -333,7 +333,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
                     var savedFilterPattern = rule.filterId > 0 ? ReportHelper.GetFilter(rule.filterId)?.filters : rule.filter;
                     // A pre-parsed filter object on the rule takes precedence. An empty or missing
                     // pattern gives no conditions, so that rule adds nothing.
-                    var conditions = (rule._filterObj ?? (savedFilterPattern?.IsNullOrEmpty() ?? true ? new() : ManagementProfileDetail.ParseAndUpdateValueMask(savedFilterPattern))).ToList();
+                    var conditions = (rule._filterObj ?? (savedFilterPattern?.IsNullOrEmpty() ?? true ? new() : ManagementProfileDetail.ParseAndUpdateValueMask(savedFilterPattern, null, null))).ToList();
                     var filterType = rule._filterClassType ?? entityType.dataSource;
                     // A condition counts as a domain condition when its attribute name, looked up
                     // in the cache and falling back to the condition's own propertyName, equals

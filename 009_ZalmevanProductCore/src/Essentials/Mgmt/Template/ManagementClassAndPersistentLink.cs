@@ -20,7 +20,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
         {
             // Each row is added on its own; a failing row is logged and reported as false without
             // stopping the load.
-            ExcelLoader.LoadExcelSheet1(path, "TemplateInfo", (classPersistentInfo) =>
+            ExcelLoader.LoadExcelSheet1<ManagementClassAndPersistentLink>(path, "TemplateInfo", (classPersistentInfo) =>
             {
                 try
                 {

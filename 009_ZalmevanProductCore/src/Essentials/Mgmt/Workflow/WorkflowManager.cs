@@ -121,7 +121,7 @@ public class WorkflowManager
             if (workflowProfile.version > 1)
             {
                 if ((!workflowProfile.isDefault || !DelegationContext.GetCurrentContext().isSystemScope) &&
-                    !AccessRuleVerifier.VerifyAccessRule(workflowProfile, 2L))
+                    !AccessRuleVerifier.VerifyAccessRule<WorkflowProfile>(workflowProfile, 2L))
                     return -2;
             }
 

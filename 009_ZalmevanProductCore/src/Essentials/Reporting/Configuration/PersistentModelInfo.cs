@@ -137,7 +137,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         {
             try
             {
-                ExcelLoader.LoadExcelSheet1(path, "PersistentModelInfo", persistentModelInfo =>
+                ExcelLoader.LoadExcelSheet1<PersistentModelInfo>(path, "PersistentModelInfo", persistentModelInfo =>
                 {
                     Add(persistentModelInfo);
                     return true;
