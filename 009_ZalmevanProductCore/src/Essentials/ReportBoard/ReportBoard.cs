@@ -2471,7 +2471,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                 // The first object to claim a nodeId keeps its chain in parentNodesCache; later
                 // objects that share the node id do not replace it.
                 if(parentNodesCache.NotContainsKey(sourceObject.nodeId)){
-                    Dictionary<string, object> tempparentNodesWithStringLevel = tempParentNodes.ToDictionary(kvp => kvp.Key.ToString(), kvp => kvp.Value);
+                    Dictionary<string, object> tempparentNodesWithStringLevel = tempParentNodes.ToDictionary(kvp => kvp.Key.ToString(), kvp => (object)kvp.Value);
                     parentNodesCache.Add(sourceObject.nodeId, tempparentNodesWithStringLevel); // caching data based on node id
                 }
             }catch(Exception e){

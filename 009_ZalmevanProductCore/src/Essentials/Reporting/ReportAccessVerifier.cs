@@ -597,7 +597,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 // The function is described as a BoardItem of type FUNCTION on the product's
                 // action board, keyed by attribute global identifiers, so the sub-delegation
                 // checker can match it against rules.
-                sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("type").globalIdentifier.ElementAt(0), ReportBoard.ReportBoard.AppItemType.FUNCTION);
+                sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("type").globalIdentifier.ElementAt(0), (int)ReportBoard.BoardItemType.MANAGEMENT_FUNCTION);
                 sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("boardId").globalIdentifier.ElementAt(0), boardId);
                 sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("id").globalIdentifier.ElementAt(0), functionId);
 

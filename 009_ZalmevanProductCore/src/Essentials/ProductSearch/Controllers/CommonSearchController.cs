@@ -272,7 +272,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                 List<ReportRule> criterions = new List<ReportRule>();
                 // Default path: an ILIKE rule on the column itself, so an empty search string is
                 // still passed as a rule.
-                criterions.Add(ReportRule.CreateReportRule(uniqueResultForAttributeId, ComparisonOperator.ILIKE, searchStr));
+                criterions.Add(ReportRule.CreateReportRule(uniqueResultForAttributeId, (int)ComparisonOperator.ILIKE, searchStr));
                 var items = ReportHelper.GetUniqueValueInColumn(pageIndex - 1, pageSize, criterions, uniqueResultForAttributeId, reportId, persistentClass, optionType);
                 return items;
             }

@@ -153,7 +153,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                 if(statsClass == null) continue;
                 int scopeType = PostCollectionConfig.GetScopeType(statsClass.FullName);
 
-                DashboardStatsCache.DeleteForType(statsClass, scopeType, taskInfo.taskId);
+                DashboardStatsCache.DeleteForType(statsClass, scopeType, taskInfo.taskId, 0L);
             }
         }
     }
