@@ -354,7 +354,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                         Type snapshotType = null;
                         if (recordingType == PURecordingTypes.ChangeTrack)
                         {
-                            ChangeManagementService.ChangeTrackSyncInfo.AddSyncInfo(Params.TaskContextInfo);
+                            ChangeManagement.ChangeManagementService.ChangeTrackSyncInfo.AddSyncInfo(Params.TaskContextInfo);
                             snapshotType = SnapshotConfig.GetSnapshotType(puTableType.FullName, SnapshotTable.ObjectSummary, true);
                             // When no changed attribute is also tracked, trackedColumns stays
                             // empty and no row is built. changeTrackObject is then still null and

@@ -135,7 +135,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             var apiResult = reportBoardDetailsJSON.DeserializeFromJson<ApiResponse>();
 
 
-            if (apiResult.statusCode == (int)ApiStatusCode.OK)
+            if (apiResult.statusCode == ApiResponse.SUCCESS_CODE)
             {
                 var list = JsonConvert.DeserializeObject<List<TrendingLinks>>(apiResult.data.ToJsonString());
 

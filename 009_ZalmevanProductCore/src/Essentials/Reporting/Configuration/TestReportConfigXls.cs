@@ -91,7 +91,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 ReportsAttributesCache.reportBasedAttributesConfig;
             foreach (var item in items)
             {
-                if (item.type == (int)ItemTypes.Report && item.id > 0)
+                if (item.type == (int)ReportBoard.BoardItemType.Report && item.id > 0)
                 {
                     if (!reportIds.Contains(item.id))
                     {

@@ -50,7 +50,7 @@ public class ScopeController : ControllerBase
             Log.Exception(ex);
             // Errors come back to the client as a response object holding the exception message,
             // not as an HTTP error status.
-            return new ar<string>(ex.Message);
+            return Zalmevan.Configurations.Entities.ApiResponse.Error(ex.Message);
         }
     }
 
@@ -70,7 +70,7 @@ public class ScopeController : ControllerBase
         catch (Exception ex)
         {
             Log.Exception(ex);
-            return new ar<string>(ex.Message);
+            return Zalmevan.Configurations.Entities.ApiResponse.Error(ex.Message);
         }
     }
 }
