@@ -27,6 +27,14 @@ namespace Zalmevan.Common.Extensions
             CopyProperties(source, target, (sourceValue, targetValue, type) => !IsDefault(sourceValue, type));
         }
 
+        /// <summary>
+        /// Copies every property of source onto target, whatever either side holds.
+        /// </summary>
+        public static void CopyPropertiesTo<TSource, TTarget>(this TSource source, TTarget target)
+        {
+            CopyProperties(source, target, (sourceValue, targetValue, type) => true);
+        }
+
         private static bool IsDefault(object value, Type type)
         {
             return value == null || Equals(value, type.GetDefaultValue());

@@ -147,7 +147,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                         return DelegatedItemCache.VerifyReportAccessWithFullAccessRole(reportId);
 
                     if (!hasAccess)
-                        hasAccess = DelegationDependentItems.BoardItemsByRoles.VerifyAccess(Zalmevan.Configurations.Enums.FeatureType.REPORT, reportId);
+                        hasAccess = Delegation.DelegationDependentItems.BoardItemsByRoles.VerifyAccess(Zalmevan.Configurations.Enums.FeatureType.REPORT, reportId);
                 }
                 if (hasAccess)
                 {

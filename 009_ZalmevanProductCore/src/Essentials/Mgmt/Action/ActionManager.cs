@@ -252,7 +252,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
                     var recommendedActionTabId = 0;
                     var maxFuctionEntries = 0;
 
-                    foreach (BoardItem boardItem in DelegationDependentItems.BoardItemsByRoles.FetchBoardItems(conjunction))
+                    foreach (BoardItem boardItem in Delegation.DelegationDependentItems.BoardItemsByRoles.FetchBoardItems(conjunction))
                     {
                         try
                         {
