@@ -791,7 +791,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                     {
                         productLink.queryParams["source"] = JsonConvert.SerializeObject(new Dictionary<string, int>() { { "boardId", item.boardId } });
                     }
-                    productLink.urlModuleType = (int)UrlModuleTypes.ExplorerModule;
+                    productLink.urlModuleType = (int)Zalmevan.Configurations.Enums.FeatureType.Explorer;
                     reportConfig.labels = labels;
                 }
                 productLink.labels = reportConfig.labels;

@@ -313,7 +313,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             bool status = false;
             try
             {
-                if (obj.productLink.urlModuleType != UrlModuleType.None)
+                if (obj.productLink.urlModuleType != (int)Zalmevan.Configurations.Enums.FeatureType.None)
                 {
                     int delegationId = DelegatedItemCache.GetDelegationId(obj.productLink.urlModuleType);
 
