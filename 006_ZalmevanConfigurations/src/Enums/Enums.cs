@@ -183,6 +183,9 @@ namespace Zalmevan.Configurations.Enums
         WORKFLOW_AUTOMATION = 31,
         WORKFLOW_EXECUTIONS = 32,
         alerts = 33,
+        COMMON_IMPERSONATION_ACCOUNT = 34,
+        COMMON_IMPERSONATION_ROLE = 35,
+        DBLibrary = 36,
     }
 
     public enum WorkloadType
@@ -295,7 +298,9 @@ namespace Zalmevan.Configurations.Enums
         UpdatedAlertStatus = 10045,
         View = 10046,
         Viewed = 10047,
-        ExportSample = 10048,
+        IMPERSONATION_SIGNIN = 10048,
+        IMPERSONATION_SIGNOUT = 10049,
+        ExportSample = 10050,
     }
 
     public enum FeatureType
