@@ -300,6 +300,7 @@ namespace Zalmevan.Configurations.Enums
         Viewed = 10047,
         IMPERSONATION_SIGNIN = 10048,
         IMPERSONATION_SIGNOUT = 10049,
+        ExportSample = 10050,
     }
 
     public enum FeatureType

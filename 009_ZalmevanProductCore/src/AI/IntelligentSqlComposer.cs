@@ -31,6 +31,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Impl;
 using NHibernate.Linq;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.AI
 {
@@ -476,7 +477,7 @@ namespace Zalmevan.ProductCore.AI
                 string dynamicClassFullName = Constants.DynamicClassesNamespace + ".DynamicClass" +
                                               SequenceIdGenerator.GetNext<PersistentModelRelation>().ToString();
                 ViewInfo viewInfo = new ViewInfo("mytable", dynamicClassFullName);
-                PropertyInfo[] properties = persistentModelType.GetProperties(
+                PropertyInfo[] properties = this.persistentModelType.GetProperties(
                     BindingFlags.Public | BindingFlags.Instance);
                 int idProperties = 0;
 
@@ -501,7 +502,7 @@ namespace Zalmevan.ProductCore.AI
                 viewInfo.normalPropertiesDetails = normalPropertiesDetails;
                 Log.Info("Call from ISC"+dynamicClassFullName);
 
-                var attributesDetails = AttributesCache.GetAttributesesByIdMap(persistentModelType.FullName).Values;
+                var attributesDetails = AttributesCache.GetAttributesesByIdMap(this.persistentModelType.FullName).Values;
                 foreach (var attributeInfo in attributesDetails)
                 {
                     string propertyNameInDb = attributeInfo.attributeName.CamelCaseToUnderscroreCase();
@@ -526,7 +527,7 @@ namespace Zalmevan.ProductCore.AI
                 foreach (var columnInfo in DynamicColumnInfo)
                 {
                     var attribute =
-                        AttributesCache.GetAttributeType(TableInfo.GetPropertyType(dataType: columnInfo.dataType));
+                        AttributesCache.GetAttributeType(TableInfo.GetPropertyType(null, tmpPropertyType: columnInfo.dataType), null);
                     Attributes attributes = new Attributes()
                     {
                         attributeId = (int)AttributeAssigner.getAttributeId(dynamicClassFullName,columnInfo.name),

@@ -37,6 +37,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.Configurations.Serializers;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.DataBase.Pgsql.Performance;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 namespace Zalmevan.ProductCore.HeadlessChrome;
 public class ChromeExporter
@@ -202,7 +203,7 @@ public class ChromeExporter
                 if (profileLevelConfig != null)
                 {
                     exportConfig = profileLevelConfig;
-                    exportConfig.SecurePassword(includeOriginalInPayload: false);
+                    exportConfig.SecurePassword();
                 }
                 else
                 {
@@ -214,7 +215,7 @@ public class ChromeExporter
             else
             {
 
-                exportConfig.SecurePassword(includeOriginalInPayload: false);
+                exportConfig.SecurePassword();
 
                 if (overrideConfigFromUrl)
                 {

@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Persistence;
 using NHibernate;
 using NHibernate.Criterion;
 using NPOI.SS.Formula.Functions;
+using Log = Zalmevan.Common.Utils.Log;
 using Zalmevan.Common.Constants;
 using Microsoft.Kiota.Abstractions.Extensions;
 using Zalmevan.Common.Extensions;
@@ -619,7 +620,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         {
             try
             {
-                List<PuRule> puRuleList = DBService.FetchDatabaseItems<PuRule>(Restrictions.Gt("id", 0));
+                List<PuRule> puRuleList = DBService.FetchDatabaseItems<PuRule>(Restrictions.Gt("id", 0))?.ToList();
                 foreach (PuRule item in puRuleList)
                 {
                     // Add throws on an id already present, so loadedFromTable must be empty when

@@ -55,7 +55,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 return;
 
             PuRuleTriggerParams Params = new PuRuleTriggerParams(auditRowObject: auditRowObject, auditDataSource: auditDataSource, auditDataModule: auditDataModule,
-                auditDataSubModule: auditDataSubModule, auditLogRecordType: auditLogRecordType, sourceDataModelIdentifier: sourceDataModelIdentifier, applicablePuRules: applicablePuRules.ToHashSet());
+                auditDataSubModule: auditDataSubModule, auditLogRecordType: auditLogRecordType, sourceDataModelIdentifier: sourceDataModelIdentifier, applicableRules: applicablePuRules.ToHashSet());
             Executor(Params);
         }
 
@@ -67,7 +67,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             if (AppConfig.ReadConfig<bool>(DATA_ANALYTICS_ENGINE_OFF) || auditDataSource != AuditDataSource.AuditLog || primaryIdentifier.IsNullOrEmpty() || changedAttributes.IsNullOrEmpty())
                 return;
 
-            var Params = new PuRuleTriggerParams(auditDataSource: auditDataSource, auditDataModule: auditDataModule, persistentType: persistentType, sourceDataModelIdentifier: sourceIdentifier, changedAttributes: changedAttributes, primaryIdentifiers: primaryIdentifier);
+            var Params = new PuRuleTriggerParams(auditDataSource: auditDataSource, auditDataModule: auditDataModule, auditRecordType: persistentType, sourceDataModelIdentifier: sourceIdentifier, changedAttributes: changedAttributes, primaryIdentifier: primaryIdentifier);
             Executor(Params);
         }
 
@@ -315,7 +315,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                     if (recordingType == PURecordingTypes.Publish)
                     {
-                        PublishPuRule.Notify(puRule, new NotificationData(Params.AuditRowObject, Params.AuditLogRecordType, sourceAttributeName: ""), null);
+                        PublishPuRule.Notify(puRule, new NotificationData(Params.AuditRowObject, Params.AuditLogRecordType, attributeName: ""), null);
                     }
                     else
                     {
@@ -354,7 +354,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                         Type snapshotType = null;
                         if (recordingType == PURecordingTypes.ChangeTrack)
                         {
-                            ChangeManagementService.ChangeTrackSyncInfo.AddSyncInfo(Params.TaskContextInfo);
+                            ChangeManagement.ChangeManagementService.ChangeTrackSyncInfo.AddSyncInfo(Params.TaskContextInfo);
                             snapshotType = SnapshotConfig.GetSnapshotType(puTableType.FullName, SnapshotTable.ObjectSummary, true);
                             // When no changed attribute is also tracked, trackedColumns stays
                             // empty and no row is built. changeTrackObject is then still null and
@@ -477,7 +477,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                         }
                                     }
                                     var contextInfo = Params.TaskContextInfo;
-                                    PuRulesCache.AddToProcessedData(puTableRow, puRule, recordingType, identifierValue, tableName, contextInfo: contextInfo);
+                                    PuRulesCache.AddToProcessedData(puTableRow, puRule, recordingType, identifierValue, tableName, taskContextInfo: contextInfo);
                                 }
                                 else
                                 {

@@ -239,11 +239,11 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                         // preferred when access verifies, then the intermediate view; if neither
                         // exists, or access verifies without a merged model, one is generated
                         // under a per-report lock so concurrent requests do not build it twice.
-                        persistentModel = (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.ContainsKey(reportInfo.reportId) && ReportAccessVerifier.Verify()) ? IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports[reportInfo.reportId] : IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportInfo.reportId) ? IntermediateViewTrackerCache.intermediateViewNames[reportInfo.reportId] : null;
+                        persistentModel = (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.ContainsKey(reportInfo.reportId) && ReportAccessVerifier.Verify(reportInfo.reportId)) ? IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports[reportInfo.reportId] : IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportInfo.reportId) ? IntermediateViewTrackerCache.intermediateViewNames[reportInfo.reportId] : null;
 
-                        if (persistentModel.IsNullOrEmpty() || (ReportAccessVerifier.Verify() && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reportInfo.reportId))) {
+                        if (persistentModel.IsNullOrEmpty() || (ReportAccessVerifier.Verify(reportInfo.reportId) && IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.NotContainsKey(reportInfo.reportId))) {
                             lock (LockUtil.GetLockObject(reportInfo.reportId.ToString())) {
-                                persistentModel = (IntermediateViewGenerator.GenerateIntermediatePersistentModel(new List<int> { reportInfo.reportId }, customization: "default", usePutAPI: true));
+                                persistentModel = (IntermediateViewGenerator.GenerateIntermediatePersistentModel(new List<int> { reportInfo.reportId }, usageInfo: "default"));
                             }
                         }
                     }
@@ -303,7 +303,7 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                                 // filtered field stay on the card unless the condition is
                                 // CONTAINS; the empty branch exists only to keep them out of the
                                 // removal below.
-                                if ((Convert.ToInt64(columnDetails["attributeId"]) == filterRule.id) && ((attrInfo.inputType.EqualsAnyOf("number-input", "storage-input", "time-duration")) && (filterRule.condition != Condition.CONTAINS))) {
+                                if ((Convert.ToInt64(columnDetails["attributeId"]) == filterRule.id) && ((attrInfo.inputType.EqualsAnyOf("number-input", "storage-input", "time-duration")) && (filterRule.condition != (int)Zalmevan.Common.Constants.ComparisonOperator.Contains))) {
                                 } else if  (notSuitableAttributes.Contains(Convert.ToInt64(columnDetails["attributeId"])) || ((Convert.ToInt64(columnDetails["attributeId"]) == filterRule.id) && !AttributeDetailUtil.IsUniqueAttribute(attrInfo.attributeDetailFlag) && !IsDateTimeDataType(attrInfo.dataType))) {
                                     alteredSelectedColumnList.Remove(columnDetails);
                                     if (!notSuitableAttributes.Contains(Convert.ToInt64(columnDetails["attributeId"]))) {

@@ -40,6 +40,8 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
+using FeatureName = Zalmevan.ProductCore.Essentials.ProductSearch.FeatureName;
 
 namespace Zalmevan.ProductCore.Essentials.ReportBoard
 {
@@ -128,7 +130,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
 
                 var restriction = new Conjunction();
 
-                restriction.Add(Reporting.ReportHelper.GetRestriction("boardId", ComparisonOperator.In, rhs: ReportBoard.Getlhs(serviceId).Cast<object>().ToArray()));
+                restriction.Add(Reporting.ReportHelper.GetRestriction("boardId", ComparisonOperator.In, value: ReportBoard.Getlhs(serviceId).Cast<object>().ToArray()));
                 var sortingOrder = new List<Order>() { Order.Asc("seqId") };
                 restriction.Add(MicroserviceManager.GetMicroserviceDelegationRuleAsCriterion<BoardItem>());
                 // Items come sorted by seqId, so each board, tab and category is created in the
@@ -789,7 +791,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                     {
                         productLink.queryParams["source"] = JsonConvert.SerializeObject(new Dictionary<string, int>() { { "boardId", item.boardId } });
                     }
-                    productLink.urlModuleType = (int)UrlModuleTypes.ExplorerModule;
+                    productLink.urlModuleType = (int)Zalmevan.Configurations.Enums.FeatureType.Explorer;
                     reportConfig.labels = labels;
                 }
                 productLink.labels = reportConfig.labels;
@@ -1660,7 +1662,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                                     {
                                         foreach (var tab in ReportConfigCache.GetReportGroupTabs(item.id).Values.OrderBy(tab => tab.priority))
                                         {
-                                            if (tab.configType == DashboardTabContenttype.ReportConfigType &&
+                                            if (tab.configType == (int)ReportConfig.ConfigTypeGroup.ConfigId &&
                                             DelegatedItemCache.HasCache(userId, componentDelegationid, tab.configTypeId) &&
                                             DelegatedItemCache.VerifyAccess(userId, componentDelegationid, tab.configTypeId))
                                             {

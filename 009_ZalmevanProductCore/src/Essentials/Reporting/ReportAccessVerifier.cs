@@ -147,7 +147,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                         return DelegatedItemCache.VerifyReportAccessWithFullAccessRole(reportId);
 
                     if (!hasAccess)
-                        hasAccess = DelegationDependentItems.BoardItemsByRoles.VerifyAccess(Zalmevan.Configurations.Enums.FeatureType.REPORT, reportId);
+                        hasAccess = Delegation.DelegationDependentItems.BoardItemsByRoles.VerifyAccess(Zalmevan.Configurations.Enums.FeatureType.REPORT, reportId);
                 }
                 if (hasAccess)
                 {
@@ -443,7 +443,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 // high-level checking alone is requested, only high-level scope controls on the
                 // context values are applied. The first failing control denies, and no matching
                 // control allows.
-                if (doHighLevelDelgAlone || (!DelegationRuleManager.UserHasDelegation(context.user.id, DelegationId) && !DelegationRuleManager.CanSkipGroupRestriction(context.user.id, DelegationId)))
+                if (doHighLevelDelgAlone || (!DelegationRuleManager.UserHasDelegation(context.user.id, DelegationId) && !DelegationRuleManager.CanSkipGroupRestriction(context.user.id, DelegationId, null)))
                 {
                     var hasAccess = true;
                     var attributeFilter = new Dictionary<string, object>();
@@ -597,7 +597,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 // The function is described as a BoardItem of type FUNCTION on the product's
                 // action board, keyed by attribute global identifiers, so the sub-delegation
                 // checker can match it against rules.
-                sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("type").globalIdentifier.ElementAt(0), ReportBoard.ReportBoard.AppItemType.FUNCTION);
+                sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("type").globalIdentifier.ElementAt(0), (int)ReportBoard.BoardItemType.MANAGEMENT_FUNCTION);
                 sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("boardId").globalIdentifier.ElementAt(0), boardId);
                 sourceDictionary.Add(AttributesCache.GetAttributeInfo<BoardItem>("id").globalIdentifier.ElementAt(0), functionId);
 

@@ -34,6 +34,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
+using StringExtensions = Zalmevan.Common.Extensions.StringExtensions;
 
 namespace Zalmevan.ProductCore.Essentials.ValueTransformer
 {
@@ -504,7 +505,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(0);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<transformerDetail>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<transformerDetail>(excelPath, worksheet.SheetName,
                   transform =>
                   {
                       if (transform is not null)
@@ -544,7 +545,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(1);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<booleanTransformers>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<booleanTransformers>(excelPath, worksheet.SheetName,
                 obj =>
                 {
                     if (obj != null) booleanTransformeres[obj.booleanAttribute] = new List<string>(3) { obj.trueValue, obj.falseValue, obj.nullValue };
@@ -570,7 +571,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(0);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<loadCountTransformers>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<loadCountTransformers>(excelPath, worksheet.SheetName,
                 obj =>
                 {
                     if (obj != null)
@@ -599,7 +600,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 ExcelUtil excelUtil = new ExcelUtil(excelPath);
                 var workbook = excelUtil.getExcelWorkBook();
                 var worksheet = workbook.GetSheetAt(2);
-                _ = ExcelToTable.ExcelLoader.LoadExcelSheet1<stringCountTransformers>(excelPath, worksheet.SheetName,
+                ExcelToTable.ExcelLoader.LoadExcelSheet1<stringCountTransformers>(excelPath, worksheet.SheetName,
                 obj =>
                 {
                     if (obj != null)
@@ -795,7 +796,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
         /// Uses the converter cached for a management attribute, and otherwise the normal lookup
         /// with report id 0. Null results are shown as "-".
         /// </summary>
-        public static object MgmtChangeDataTransform(int attributeId, object value, object obj)
+        public static object MgmtChangeDataTransform(int attributeId, object value, object obj = null)
         {
             if (MgmtAttributeTransformer.ContainsKey(attributeId))
                 value = MgmtAttributeTransformer[attributeId](value, obj);
@@ -1022,13 +1023,13 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                     {
                         switch (Convert.ToInt32(resStatus))
                         {
-                            case (int)SystemResolution.Miscategorized:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.TriggerChanged:
                                 return "Closed - Reclassified";
-                            case (int)SystemResolution.PolicyApplied:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.ForceCloseByAdmin:
                                 return "Closed - by Admin";
-                            case (int)SystemResolution.PolicyHold:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.PolicyOnHold:
                                 return "Closed - policy Hold";
-                            case (int)SystemResolution.Resolved:
+                            case (int)PropertyNotifications.Templating.ReminderResolveStatus.Resolved:
                                 return "Closed - Resolved";
                         }
                     }
@@ -1172,7 +1173,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 Dictionary<string, int> jsonObject = new Dictionary<string, int>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>();
                 if ((jsonObject.Count == 1) & noTextForSingleItem)
                 {
                     return string.Join(" , ", jsonObject.Select(kv => $"{GetTransformedValue(keyTransformer, kv.Key)} : {GetTransformedValue(valueTransformer, kv.Value)}"));
@@ -1372,7 +1373,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
 
 
                 if (val.IsNullOrEmpty()) return "-";
-                var result = val.Trim().DeserializeFromJson<List<dynamic>>(needInvariant: true);
+                var result = val.Trim().DeserializeFromJson<List<dynamic>>();
                 if (result != null && result.Count == 0) return "-";
 
                 return string.Join(joinString, result);
@@ -1621,7 +1622,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             {
                 return zeroText ?? "-";
             }
-            return "{0} {1}".FormatWith(value, isGreaterThan_1 ? suffixPlural : suffixSingular).Trim();
+            return StringExtensions.FormatWith("{0} {1}", value, isGreaterThan_1 ? suffixPlural : suffixSingular).Trim();
         }
         /// <summary>
         /// Numeric values map by zero or non-zero, and negative numbers give nullValue. A value
@@ -2027,7 +2028,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             {
                 if (value == null || value.ToString().IsNullOrEmpty()) return empty;
                 List<dynamic> jsonObject = null;
-                jsonObject = value != null ? value.ToString().DeserializeFromJson<List<dynamic>>(needInvariant: true) : null;
+                jsonObject = value != null ? value.ToString().DeserializeFromJson<List<dynamic>>() : null;
                 if (jsonObject.Count == 1 & noTextForSingleItem) return jsonObject[0].ToString();
                 if (jsonObject.Count == 0) return empty;
                 var samples = string.Join(", ", jsonObject);
@@ -2052,7 +2053,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 List<dynamic> jsonObject = new List<dynamic>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<List<dynamic>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<List<dynamic>>();
                 if (jsonObject.Count == 1 & noTextForSingleItem)
                 {
                     if (jsonObject[0] == null) return empty;
@@ -2089,7 +2090,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 Dictionary<string, int> jsonObject = new Dictionary<string, int>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>();
                 if ((jsonObject.Count == 1) & noTextForSingleItem)
                 {
                     return jsonObject.ToJsonString();
@@ -2122,7 +2123,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
                 if (value == null) return empty;
                 Dictionary<string, int> jsonObject = new Dictionary<string, int>();
                 string json = JsonConvert.SerializeObject(value);
-                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>(needInvariant: true);
+                jsonObject = json.DeserializeFromJson<Dictionary<string, int>>();
                 if ((jsonObject.Count == 1) & noTextForSingleItem)
                 {
                     return string.Join(" , ", jsonObject.Select(kv => $"{EnumTransformer(enumCategory, enumType, kv.Key)} : {kv.Value}"));
@@ -2153,7 +2154,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
         public static string MultiValueStringTransformerUPN(object value, string singular, string plural, string empty = "-", bool noTextForSingleItem = true)
         {
             if (value == null || value.ToString().IsNullOrEmpty()) return empty;
-            var jsonObject = value.ToString().DeserializeFromJson<List<Dictionary<dynamic, dynamic>>>(needInvariant: true);
+            var jsonObject = value.ToString().DeserializeFromJson<List<Dictionary<dynamic, dynamic>>>();
             if (jsonObject.Count == 1 & noTextForSingleItem) return jsonObject[0]["UPN"].ToString();
             if (jsonObject.Count == 0) return empty;
             var userNameList = jsonObject.Where(x => x.ContainsKey("UPN")).Select(x => x["UPN"]).ToList();
@@ -2252,7 +2253,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             ///clientTransformer name for profile spefific configured, else initial clientTransformer for attribute, else set it as empty
             /// ProfileType 1 for Report
             ///</summary>
-            int profileType = (int)ProfileType.Report;
+            int profileType = (int)Reporting.DefaultModules.Reports;
             long currentuserId = AppAuthenticator.GetLoggedInUserId();
             Dictionary<int, string> userBasedTransformers = ValueTransformer.GetUserBasedClientTransformer(reportDetails);
             ProfiledReportAttributes profiledAttribute = ProfiledReportAttributesCache.GetProfiledAttributesObject(currentuserId, profileType, reportId, 0, attributeInfo.attributeId, 0);
@@ -2308,7 +2309,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             try
             {
                 List<string> result = new List<string>();
-                foreach (string rule in ((string)value).DeserializeFromJson<List<string>>(needInvariant: true))
+                foreach (string rule in ((string)value).DeserializeFromJson<List<string>>())
                 {
                     string[] tokens = rule.Split('|');
                     if (tokens.Count() == 3)
@@ -2462,7 +2463,7 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
             List<string> output = new List<string>();
             try
             {
-                Dictionary<string, WorkflowNode> actions = value.ToString().DeserializeFromJson<Dictionary<string, WorkflowNode>>(needInvariant: true);
+                Dictionary<string, WorkflowNode> actions = value.ToString().DeserializeFromJson<Dictionary<string, WorkflowNode>>();
 
                 foreach (var action in actions)
                 {

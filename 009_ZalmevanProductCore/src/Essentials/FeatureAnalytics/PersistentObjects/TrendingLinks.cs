@@ -82,7 +82,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                 var result = session.CreateCriteria(nameof(TrendingLinks))
                                              .Add(Restrictions.Eq("productName", productName))
                                              .Add(Restrictions.Eq("featureName", featureName))
-                                             .AddOrder(new Order("priority", isAscending: true))
+                                             .AddOrder(new Order("priority", ascending: true))
                                              .SetFirstResult(pageIndex * 20)
                                              .SetMaxResults(20)
                                              .List<TrendingLinks>();
@@ -135,7 +135,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             var apiResult = reportBoardDetailsJSON.DeserializeFromJson<ApiResponse>();
 
 
-            if (apiResult.statusCode == (int)ApiStatusCode.OK)
+            if (apiResult.statusCode == ApiResponse.SUCCESS_CODE)
             {
                 var list = JsonConvert.DeserializeObject<List<TrendingLinks>>(apiResult.data.ToJsonString());
 

@@ -252,7 +252,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
                     var recommendedActionTabId = 0;
                     var maxFuctionEntries = 0;
 
-                    foreach (BoardItem boardItem in DelegationDependentItems.BoardItemsByRoles.FetchBoardItems(conjunction))
+                    foreach (BoardItem boardItem in Delegation.DelegationDependentItems.BoardItemsByRoles.FetchBoardItems(conjunction))
                     {
                         try
                         {
@@ -265,7 +265,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
                                 if (mgmtFunctionInfo.functionType == FunctionTypes.Create)
                                 {
                                     if (AccountManager.isUserAssignedWithFullAccessRole(user.id))
-                                        if (DelegationRuleManager.UserHasDelegation(user.id, lowLevelDelegationId) || DelegationRuleManager.CanSkipGroupRestriction(user.id, lowLevelDelegationId))
+                                        if (DelegationRuleManager.UserHasDelegation(user.id, lowLevelDelegationId) || DelegationRuleManager.CanSkipGroupRestriction(user.id, lowLevelDelegationId, null))
                                             continue;
                                 }
 

@@ -61,7 +61,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
                         ReportBoard.ReportBoard.TempXlsLoaded = new Dictionary<int, Dictionary<int, ReportBoard.PersistentObjects.Board>>();
                         ReportBoard.ReportBoard.InitializingBoard = "managementFunctions";
                         ReportBoard.ReportBoard.LoadTableValueInCache(false);
-                        ExcelLoader.LoadExcelSheet1<ReportBoard.PersistentObjects.Board>(path, "Board", (board) => ReportBoard.ReportBoard.loadedValueFromXls(board, moduleId, scopeType), excludeSheets: new List<string>() { "Board" });
+                        ExcelLoader.LoadExcelSheet1<ReportBoard.PersistentObjects.Board>(path, "Board", (board) => ReportBoard.ReportBoard.loadedValueFromXls(board, moduleId, scopeType), optionalSheets: new List<string>() { "Board" });
                         ReportBoard.ReportBoard.CheckXlsChanges();
                         if(ReportBoard.ReportBoard.UpdateBoardID.Count > 0) 
                         {
@@ -281,7 +281,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
                     return false;
                 }
             },
-            excludeSheets: new List<String>() { "AccountManagementFunctionMapper" });
+            optionalSheets: new List<String>() { "AccountManagementFunctionMapper" });
         }
 
         public bool Execute(string function, object source, string sourcePersistentModel, Dictionary<string, object> toUpdate, string nodeId)
@@ -1048,13 +1048,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
             if ((!delegationContext.user.isSuperAdmin || delegationContext.impersonation.isSet) && functionInfo.functionType == FunctionTypes.Create)
             {
                 Account account = delegationContext.GetImpersonatedOrLoggedInAccountObject();
-                if (AccountManager.isUserAssignedWithFullAccessRole(account.id) && (DelegationRuleManager.UserHasDelegation(account.id, lldRoleId) || DelegationRuleManager.CanSkipGroupRestriction(account.id, lldRoleId)))
+                if (AccountManager.isUserAssignedWithFullAccessRole(account.id) && (DelegationRuleManager.UserHasDelegation(account.id, lldRoleId) || DelegationRuleManager.CanSkipGroupRestriction(account.id, lldRoleId, null)))
                     return false;
 
             }
             // eg: viewAlert function
             int actionBoardId = MicroserviceManagement.MicroserviceConfigCache.GetMicroserviceById(serviceId).actionBoardId;
-            bool isAccessible = ReportAccessVerifier.VerifyReportBoardItem(actionBoardId, functionId);
+            bool isAccessible = ReportAccessVerifier.VerifyReportBoardItem(actionBoardId, functionId, (int)ReportBoard.BoardItemType.MANAGEMENT_FUNCTION);
             if (!isAccessible)
                 ManagementTaskContext.GetCurrentContext().UpdateErrorMessage("Access denied because you don't have permission to perform the " + functionInfo.displayName + " action");
             return isAccessible;

@@ -19,6 +19,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Configurations;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 {
@@ -200,7 +201,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 
                     if (taskContext != null)
                     {
-                        taskContext.NewItem<T>(sourceDataItem);
+                        taskContext.NewItem<T>(sourceDataItem, new Dictionary<string, object>());
                     }
 
                     yield return sourceDataItem;
@@ -265,7 +266,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 
                     if (taskContext != null)
                     {
-                        taskContext.NewItem<T>(sourceDataItem);
+                        taskContext.NewItem<T>(sourceDataItem, new Dictionary<string, object>());
                     }
 
                     yield return sourceDataItem;
@@ -283,7 +284,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
             // Skips key computation when nothing was processed, as on a fresh run.
             if (processedItems.Any())
             {
-                var uniqueKey = ManagementSubTask.GetUniqueKey(typeof(T).FullName, sourceDataItem);
+                var uniqueKey = ManagementSubTask.GetUniqueKey(typeof(T).FullName, sourceDataItem, new Dictionary<string, object>(), null);
                 if (processedItems.Contains(uniqueKey))
                 {
                     processedItems.Remove(uniqueKey);
@@ -378,7 +379,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
             {
                 EtlDataUploaderForWorkflow etlDataUploaderForWorkflow = new EtlDataUploaderForWorkflow(workflowId);
 
-                PagedList<T> reportResult = (PagedList<T>)ReportHelper.GetReportResult<T>(reportDetails);
+                PagedList<T> reportResult = (PagedList<T>)ReportHelper.GetReportResult<T>(reportDetails, null, 0);
 
                 etlDataUploaderForWorkflow.batchMessage = "Report Trigger with " + reportResult.CompactItems.Count + " records ";
 
@@ -392,7 +393,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
                     var input = reportResult.CompactItems[i].Concat(reportResult.RawCompactItems[i]).GroupBy(kvp => kvp.Key).ToDictionary(g => g.Key, g => g.Last().Value);
                     // A JSON round trip turns the values into plain JSON-shaped objects before
                     // dynamic values are computed.
-                    var fromInput = input.ToJsonString().DeserializeFromJson<Dictionary<string, object>>(throwOnError:false);
+                    var fromInput = input.ToJsonString().DeserializeFromJson<Dictionary<string, object>>(throwExceptionOnError:false);
 
                     var dynamicDataComputed = DynamicValue.ComputeNestedLevelValue(dynamicData, fromInput);
 
@@ -400,7 +401,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
 
                 }
                 ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(ConfigurationProfile.ConfigurationProfileType.WorkflowProfile, ActionName.Exexcute, "workflow name", workflowId, "Created Report Draft " + etlDataUploaderForWorkflow.batchMessage + " for execution");
-                etlDataUploaderForWorkflow.finish();
+                etlDataUploaderForWorkflow.finish(false);
 
                 return etlDataUploaderForWorkflow.batchId;
             }

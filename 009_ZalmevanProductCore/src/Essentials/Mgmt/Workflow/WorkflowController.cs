@@ -191,7 +191,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     if (noOfErrorRows > 0) return Zalmevan.Configurations.Entities.ApiResponse.Error($"Unable to execute as {noOfErrorRows} row(s) in this batch contain errors");
                     persistentModel = ReportConfigCache.GetPersistentModel(reportDetails.reportId);
                 }
-                var executor = new WorkflowExecutor(workflowId, workflow.version, isDraft: isDraftExecution, draftId: draftId);
+                var executor = new WorkflowExecutor(workflowId, workflow.version, includeDraft: isDraftExecution, draftId: draftId);
                 var modelType = ReportConfigCache.GetPersistentModelType(persistentModel);
                 if (workFlowObject.ContainsKey("scheduleTime") && !( workFlowObject["scheduleTime"].ToString().IsNullOrEmpty() ) )
                 {
@@ -229,7 +229,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         public HttpResponseMessageResult GetCsvSamples(int workflowId , bool shouldIncludeSampleRow)
         {
             var workflow = WorkflowProfile.Get(workflowId);
-            var csvFileName = $"sample_{workflow.profileId}_{workflow.name}.csv".ToSafeFileNames();
+            var csvFileName = FileUtil.ToSafeFileNames($"sample_{workflow.profileId}_{workflow.name}.csv");
             var path = ProductFolder.installedRoot + "\\exports\\" + csvFileName;
             var fields = new Dictionary<long, List<string>>();
             int index = 1;
@@ -262,7 +262,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             {
                 Csv.Write(new List<Dictionary<int, object>>() { sampleRow });
             }
-            ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(ConfigurationProfileType.WorkflowProfile, Enums.ActionName.ExportSample, workflow.name, workflow.profileId,
+            ConfigurationProfileAuditTracker.AddConfigurationProfileAuditTrack(ConfigurationProfileType.WorkflowProfile, Zalmevan.Configurations.Enums.ActionName.ExportSample, workflow.name, workflow.profileId,
                 $"Downloaded the template CSV of Workflow - {workflow.name} {(shouldIncludeSampleRow ? "with sample data" : "")}");
             Csv.Finish();
             return new HttpResponseMessageResult(HttpUtil.SendDownloadFile(path, csvFileName));

@@ -36,7 +36,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using WorkflowExecutor = Zalmevan.ProductCore.Essentials.Mgmt.Workflow.WorkflowExecutor;
 using DelegationControl = Zalmevan.ProductCore.Essentials.Delegation.DelegationControl;
 
 public class WorkflowManager
@@ -122,7 +121,7 @@ public class WorkflowManager
             if (workflowProfile.version > 1)
             {
                 if ((!workflowProfile.isDefault || !DelegationContext.GetCurrentContext().isSystemScope) &&
-                    !AccessRuleVerifier.VerifyAccessRule(workflowProfile, 2L))
+                    !AccessRuleVerifier.VerifyAccessRule<WorkflowProfile>(workflowProfile, 2L))
                     return -2;
             }
 
@@ -200,7 +199,7 @@ public class WorkflowManager
             BindingFlags.Public | BindingFlags.Static);
         ReportRule boardSearchRule =
             (ReportRule)(object)GenericUtil.InvokeGenericMethod(reportRuleCreateMethod, dataSource, null, "boardId",
-                FilterOperatorTypes.EQUALS, reportBoardId); // Cast to ReportRule
+                Zalmevan.Common.Constants.ComparisonOperator.Equal, reportBoardId); // Cast to ReportRule
         filterSettings._filterObj = new List<ReportRule> { boardSearchRule };
         filterSettings.filter = filterSettings._filterObj.ToJsonString();
         filterSettings.toInclude = true;
@@ -208,7 +207,7 @@ public class WorkflowManager
         // non-internal role, so copies are never picked up again as templates on later publishes.
         List<IntraSourceRole> allIntraRoles = DBService.FetchDatabaseItems<IntraSourceRole>(
             Restrictions.And(Restrictions.Eq(nameof(IntraSourceRole.isInternal), true),
-                Restrictions.Eq(nameof(IntraSourceRole.sourceProfileType), (int)LicenseProfileType.Workflow))).ToList();
+                Restrictions.Eq(nameof(IntraSourceRole.sourceProfileType), (int)Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType.WorkflowProfile))).ToList();
         foreach (IntraSourceRole role in allIntraRoles)
         {
             // Setting profileId to 0 makes PreserveObject store a new row instead of overwriting
@@ -343,7 +342,7 @@ public class WorkflowManager
             FunctionManager functionManager = new FunctionManager();
             foreach (var workflowNode in workflowNodes.Values)
             {
-                if (workflowNode.workflowUnitType == WorkflowUnitType.ActionUnit)
+                if (workflowNode.workflowUnitType == (int)WorkflowUnitType.ActionUnit)
                 {
                     var actionUnit = workflowNode.actionUnit;
                     ManagementFunctionInfo functionInfo =
@@ -360,7 +359,7 @@ public class WorkflowManager
                     if (actionUnit.contextParams.paramsList != null)
                     {
                         functionManager.VerifyClassObjectReference(classInfo,
-                            actionUnit.contextParams.paramsList);
+                            actionUnit.contextParams.paramsList, new Dictionary<string, object>());
                         AddInputParam(inputParams, classInfo.className, workflowNode.id);
                     }
 
@@ -638,7 +637,7 @@ public class WorkflowManager
                 workflowProfile.nodes_json.DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             foreach (var workflowNode in workflowNodes.Values)
             {
-                if (workflowNode.workflowUnitType == WorkflowUnitType.ApprovalUnit)
+                if (workflowNode.workflowUnitType == (int)WorkflowUnitType.ApprovalUnit)
                 {
                     result[workflowNode.id] = workflowNode.name;
                 }
@@ -678,7 +677,7 @@ public class WorkflowManager
             
         // The expanded and dependent board item tables are filled from the in-memory view, so they
         // must be written after the board is saved and before the id is returned.
-        var createdView = Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoard.CreateOrUpdate(view);
+        var createdView = Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoard.CreateOrUpdate(view, false);
         ExpandedBoardItem.InsertDynamicBoardItems(view.serviceId, view);
         BoardItemsWithDependentItems.InsertDynamicBoardItems(view.serviceId, view);
         Log.Info($"WorkflowBoard created {createdView.boardId}");

@@ -87,7 +87,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                 {
                     using (DelegationContext.App)
                     {
-                        _layoutInfo = ConfigurationProfileInfo.Get<ManagementObjectTemplate>(layoutId, throwErrorIfNotFound: false);
+                        _layoutInfo = ConfigurationProfileInfo.Get<ManagementObjectTemplate>(layoutId);
                     }
                 }
                 return _layoutInfo;
@@ -131,7 +131,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         public override object Update(object obj)
         {
             var workflow = (WorkflowProfile)obj;
-            return WorkflowManager.UpdateCustomWorkflow(workflow, isPublish: false);
+            return WorkflowManager.UpdateCustomWorkflow(workflow);
         }
 
         public override object Insert(object obj)
@@ -237,7 +237,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     }
                     else if (unit_nodeType == WorkflowUnitType.EmailUnit)
                     {
-                        var emailUnit = node.Value.emailUnit.GetNotifyInfo<EmailNotifyInfo>();
+                        var emailUnit = Notification.Config.Notify.GetNotifyInfo<EmailNotifyInfo>(node.Value.emailUnit);
                         unitType = "emailUnit";
 
                         if (emailUnit.MailContentType == MailContentType.Advanced)
@@ -304,7 +304,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 
             if (nodes == null || nodes.Count == 0)
                 nodes = nodes_json
-                    .DeserializeFromJson<Nodes>();
+                    .DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             foreach (var node in nodes.Values) 
             {
                 if (node.approvalUnit != null)
@@ -341,7 +341,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         /// </summary>
         public virtual void ReloadFromComputedProperties()
         {
-            nodes = nodes_json.DeserializeFromJson<Nodes>();
+            nodes = nodes_json.DeserializeFromJson<Dictionary<string, WorkflowNode>>();
             inputs = inputs_json.DeserializeFromJson<Inputs>();
         }
 

@@ -29,6 +29,7 @@ using Zalmevan.ProductCore.Utils;
 
 
 using Zalmevan.ProductCore.Essentials.CallContext;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 
 namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
 {
@@ -271,7 +272,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                 List<ReportRule> criterions = new List<ReportRule>();
                 // Default path: an ILIKE rule on the column itself, so an empty search string is
                 // still passed as a rule.
-                criterions.Add(ReportRule.CreateReportRule(uniqueResultForAttributeId, ComparisonOperator.ILIKE, searchStr));
+                criterions.Add(ReportRule.CreateReportRule(uniqueResultForAttributeId, (int)ComparisonOperator.ILIKE, searchStr));
                 var items = ReportHelper.GetUniqueValueInColumn(pageIndex - 1, pageSize, criterions, uniqueResultForAttributeId, reportId, persistentClass, optionType);
                 return items;
             }
@@ -327,7 +328,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                             var temp = res.ToLowerInvariant();
                             // TryAdd keeps the first raw item for values that differ only in case.
                             if (searchString.IsNullOrEmpty() || temp.Contains(searchString))
-                                result.TryAdd(res, tempResult.RawItems[i]);
+                                result.TryAdd((string)res, (object)tempResult.RawItems[i]);
                         }
                     }
                
@@ -376,8 +377,8 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                 restrictions.Add(Restrictions.In(keyAttribute.attributeName, itemsToSearch));
                 criteria.Add(restrictions);
                 criteria.AddOrder(new Order(valueAttribute.attributeName, true));
-                criteria.UpdatePartitionIdInCriteria<Essentials.Alerting.AlertPolicy>();
-                criteria.UpdateDelegationRules(true);
+                PartitionRecordManager.UpdatePartitionIdInCriteria<Essentials.Alerting.AlertPolicy>(criteria);
+                DelegationRuleManager.UpdateDelegationRules(criteria, true);
                 // pageIndex is 0-based: page 1 with size 100 starts at row 100.
                 var items = criteria.SetFirstResult(pageIndex * pageSize).SetMaxResults(pageSize).List<object>();
                 var pagedList = new PagedList<Essentials.Alerting.AlertPolicy>(items, pageIndex, pageSize, keyAttribute, valueAttribute);

@@ -11,6 +11,7 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Newtonsoft.Json;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 {
@@ -230,18 +231,18 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         public static ComparisonOperator GetEqualConditionByDataType(Zalmevan.ProductCore.Essentials.Configurations.Attributes.Attributes attribute, string filterValue) {
             string dataType = attribute.dataType;
             string inputType = attribute.inputType;
-            Dictionary<string, int> cond = new Dictionary<string, int>{{ "string", (int) ComparisonOperator.Equals },
-                                                                        {"int", (int) ComparisonOperator.Equals }, 
-                                                                        {"guid", (int) ComparisonOperator.Equals }, 
-                                                                        {"guid-input", (int) ComparisonOperator.Equals }, 
-                                                                        {"bool", (int) ComparisonOperator.Equals }, 
+            Dictionary<string, int> cond = new Dictionary<string, int>{{ "string", (int) ComparisonOperator.Equal },
+                                                                        {"int", (int) ComparisonOperator.Equal }, 
+                                                                        {"guid", (int) ComparisonOperator.Equal }, 
+                                                                        {"guid-input", (int) ComparisonOperator.Equal }, 
+                                                                        {"bool", (int) ComparisonOperator.Equal }, 
                                                                         {"bit-mask", (int) ComparisonOperator.BitWiseAndOnValuesNotEmpty  }, 
                                                                         {"bit-mask-long", (int) ComparisonOperator.BitWiseAndOnValuesNotEmpty }, 
                                                                         {"bit-mask-bitarray", (int) ComparisonOperator.BitWiseAndOnValuesNotEmpty }, 
                                                                         {"datetime", (int) ComparisonOperator.DateRange }, 
                                                                         {"datetime-local", (int) ComparisonOperator.DateRange },
-                                                                        {"ps-enums", (int) ComparisonOperator.Equals},
-                                                                        {"ps-ds", (int) ComparisonOperator.Equals},
+                                                                        {"ps-enums", (int) ComparisonOperator.Equal},
+                                                                        {"ps-ds", (int) ComparisonOperator.Equal},
                                                                     }; 
             try{
                 // An empty filter on a text input, a ps-ds input or a date-time type is tested
@@ -259,10 +260,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 if(cond.ContainsKey(inputType)){
                     return (ComparisonOperator) cond[inputType];
                 }
-                return ComparisonOperator.Equals;
+                return ComparisonOperator.Equal;
             }
             catch(Exception){
-                return ComparisonOperator.Equals;
+                return ComparisonOperator.Equal;
             }
         }
 
@@ -280,6 +281,120 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			object objValue = props[propertyName].GetValue(obj);
 
 			return Satisfies(objValue, propertyType);
+		}
+
+		/// <summary>
+		/// Whether objValue, a value of propertyType, meets this rule. The rule's value is read as
+		/// the property's type; list operators read it as a JSON array and bit-array wrappers are
+		/// compared bit by bit. A value that can't be read, and an operator not handled here, fail.
+		/// </summary>
+		public bool Satisfies(object objValue, Type propertyType)
+		{
+			ComparisonOperator operation = (ComparisonOperator)condition;
+			try
+			{
+				if (typeof(Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers.BitArrayX).IsAssignableFrom(propertyType))
+					return CompareBitArrays(objValue, value, operation);
+
+				switch (operation)
+				{
+					case ComparisonOperator.IsNull:
+						return objValue == null;
+					case ComparisonOperator.IsNotNull:
+						return objValue != null;
+					case ComparisonOperator.IsEmpty:
+						return objValue == null || objValue.ToString().Length == 0;
+					case ComparisonOperator.IsNotEmpty:
+						return objValue != null && objValue.ToString().Length > 0;
+				}
+
+				// A missing value meets only the negative operators.
+				if (objValue == null)
+					return operation.EqualsAnyOf(ComparisonOperator.NotEqual, ComparisonOperator.NotEquals, ComparisonOperator.NotEqualInSensitive,
+						ComparisonOperator.NotContains, ComparisonOperator.NotContainsInSensitive, ComparisonOperator.NotIn,
+						ComparisonOperator.NotInInsensitive, ComparisonOperator.NotEndsWith, ComparisonOperator.IsNot);
+
+				Type type = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
+				string text = objValue.ToString();
+				switch (operation)
+				{
+					case ComparisonOperator.IN:
+						return Contains(type, value, objValue);
+					case ComparisonOperator.NotIn:
+						return !Contains(type, value, objValue);
+					case ComparisonOperator.InInsensitive:
+						return Contains(typeof(string), value, text, StringComparer.OrdinalIgnoreCase);
+					case ComparisonOperator.NotInInsensitive:
+						return !Contains(typeof(string), value, text, StringComparer.OrdinalIgnoreCase);
+					case ComparisonOperator.Contains:
+						return text.Contains(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.ContainsInSensitive:
+						return text.Contains(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.NotContains:
+						return !text.Contains(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.NotContainsInSensitive:
+						return !text.Contains(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.StartsWith:
+						return text.StartsWith(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.StartsWithInSensitive:
+						return text.StartsWith(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.EndsWith:
+						return text.EndsWith(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.EndsWithInSensitive:
+						return text.EndsWith(value ?? "", StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.NotEndsWith:
+						return !text.EndsWith(value ?? "", StringComparison.Ordinal);
+					case ComparisonOperator.EqualInSensitive:
+						return string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
+					case ComparisonOperator.NotEqualInSensitive:
+						return !string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
+				}
+
+				object ruleValue = ReadValueAs(type);
+				switch (operation)
+				{
+					case ComparisonOperator.Equal:
+					case ComparisonOperator.Is:
+						return Equals(objValue, ruleValue);
+					case ComparisonOperator.NotEqual:
+					case ComparisonOperator.NotEquals:
+					case ComparisonOperator.IsNot:
+						return !Equals(objValue, ruleValue);
+					case ComparisonOperator.GreaterThan:
+						return Comparer.Default.Compare(objValue, ruleValue) > 0;
+					case ComparisonOperator.GreaterThanEqual:
+						return Comparer.Default.Compare(objValue, ruleValue) >= 0;
+					case ComparisonOperator.LessThan:
+						return Comparer.Default.Compare(objValue, ruleValue) < 0;
+					case ComparisonOperator.LessThanEqual:
+						return Comparer.Default.Compare(objValue, ruleValue) <= 0;
+					default:
+						return false;
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Exception(ex, $"rule id:{id} condition:{condition} value:{value}");
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// The rule's value as the given type: enums by number or name, dates in round-trip form.
+		/// </summary>
+		private object ReadValueAs(Type type)
+		{
+			if (value == null)
+				return null;
+			if (type == typeof(string))
+				return value;
+			if (type.IsEnum)
+				return long.TryParse(value, out long number) ? Enum.ToObject(type, number) : Enum.Parse(type, value, true);
+			if (type == typeof(Guid))
+				return Guid.Parse(value);
+			if (type == typeof(DateTime))
+				return DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+			return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
@@ -392,7 +507,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			switch (operation)
 
 			{
-				case ComparisonOperator.Equals:
+				case ComparisonOperator.Equal:
 					return bitArrayCloned.CheckBitArrayEquality(matchingBitStr);
 				case ComparisonOperator.NotEquals:
 					return !bitArrayCloned.CheckBitArrayEquality(matchingBitStr);
@@ -443,7 +558,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 			if (value == null)
 			{
 				object conditionEnum = Enum.Parse(typeof(ComparisonOperator), condition.ToString());
-				if (conditionEnum.EqualsAnyOf(ComparisonOperator.Equals, ComparisonOperator.Contains)) condition = (int)ComparisonOperator.IsNull;
+				if (conditionEnum.EqualsAnyOf(ComparisonOperator.Equal, ComparisonOperator.Contains)) condition = (int)ComparisonOperator.IsNull;
 			}
 
 			// The mask is cleared so that later calls keep the value resolved here.

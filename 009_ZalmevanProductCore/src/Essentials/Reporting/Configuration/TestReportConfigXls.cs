@@ -22,6 +22,7 @@ using NHibernate.Cfg;
 using System;
 using System.Collections;
 using System.Data;
+using Environment = System.Environment;
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 
@@ -90,7 +91,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 ReportsAttributesCache.reportBasedAttributesConfig;
             foreach (var item in items)
             {
-                if (item.type == (int)ItemTypes.Report && item.id > 0)
+                if (item.type == (int)ReportBoard.BoardItemType.Report && item.id > 0)
                 {
                     if (!reportIds.Contains(item.id))
                     {
@@ -1189,7 +1190,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                         {
                             count++;
 
-                            var EnumValue = type.StaticTypeToDictinary();
+                            var EnumValue = SerializationUtil.StaticTypeToDictinary(type);
 
                             // Values are compared only when the counts match; otherwise a single
                             // count mismatch is logged for the sheet.

@@ -524,7 +524,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                 if (profileId == 0)
                 {
-                    profileId = BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
+                    profileId = (int)BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
                 }
 
                 var countSettings = new ResultCountSettings { getCount = getCount, sendCountInResponse = sendCountInResponse };
@@ -533,7 +533,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                 formatSettings.transform = transform;
                 formatSettings.returnPagedListAlone = false;
 
-                var res = ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId, null, profileId, reportDetails, formatSettings, countSettings, manageAccess: skipRulesValidation, skipIntermediateView: skipIntermediateView);
+                var res = ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId, null, profileId, reportDetails, formatSettings, countSettings, skipIntermediateView: skipIntermediateView);
 
                 if (taskInfo != null)
                 {
@@ -546,7 +546,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                             if (reportExportLog.FileExtension != FileExtension.CSV)
                             {
                                 ReportsResult result = (ReportsResult)res;
-                                ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog(result?.pagedList.CompactItems.Count); // Estimation
+                                ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog((result?.pagedList as IPagedList)?.CompactItems.Count ?? 0); // Estimation
                                 taskInfo.UpdateClients(reportExportLog.ToString());
                             }
                         }
@@ -590,13 +590,13 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
 
                 if (profileId == 0)
                 {
-                    profileId = BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
+                    profileId = (int)BrowserTabCache.Get<long>(reportDetailsId, BrowserTabCache.PROFILE_ID);
                 }
                 ReportsResult res = (ReportsResult)ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId, null, profileId, reportDetails);
 
                 if (taskInfo != null)
                 {
-                    ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog(res?.pagedList.CompactItems.Count); // Estimation
+                    ReportExportLog.UpdateExportDataCountOnCurrentlyRunningLog((res?.pagedList as IPagedList)?.CompactItems.Count ?? 0); // Estimation
                 }
                 return res;
             }
@@ -827,7 +827,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
         {
             var res = new Dictionary<string, object>();
             res["ScheduledReport"] = ReportHelper.VerifyUsage(filterId);
-            res["Roles"] = DelegationProfileManager.ManageFilterRelation(filterId, getReference: false);
+            res["Roles"] = DelegationProfileManager.ManageFilterRelation(filterId);
             res["AlertPolicy"] = ReportHelper.VerifyUsageFromAlertPolicy(filterId);
             return res;
         }
@@ -929,7 +929,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                 else
                 {
                     Tracker.UpdateUserEvent("Report-Download", "{0}-{1}".FormatWith(reportName, (FileExtension)scheduledReportInfo.exportFormat), scheduledReportInfo.exportFormat);
-                    AccountAuditTracker.AddReportOperationAuditTrack(profileId, ModulesEnum.REPORTS, SubModulesEnum.Common, ActionName.DOWNLOADED, reportDetails.reportId, outputFormat: ((FileExtension)scheduledReportInfo.exportFormat).ToString());
+                    AccountAuditTracker.AddReportOperationAuditTrack(profileId, ModulesEnum.REPORTS, SubModulesEnum.Common, ActionName.DOWNLOADED, reportDetails.reportId, extraInfo: ((FileExtension)scheduledReportInfo.exportFormat).ToString());
                 }
                 
                 // Capture user related props

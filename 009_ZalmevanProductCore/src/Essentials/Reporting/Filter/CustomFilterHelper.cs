@@ -19,6 +19,7 @@ using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using NHibernate.Criterion;
 
 using NHibernate;
+using BitArrayCustomUserType = Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 
 
 namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
@@ -117,7 +118,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
                                     restriction = ReportHelper.GetRestriction(columnName, comparison, dt, valuePropertyName);
                                     conjunctCriteria.Add(restriction);
                                 }
-                                else if(filterRule_.condition == (int)ComparisonOperator.IsBetween)
+                                else if(filterRule_.condition == (int)ComparisonOperator.BETWEEN)
                                 {
                                     // A between value may be a plain DatePeriod number, a
                                     // "period:n" dynamic range, or two dates split by a comma;

@@ -143,7 +143,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
             foreach (var x in dependencyOrgin)
             {
                 if (depentOrginMap[x.Value.dependencyName].Count > 0)
-                    DBService.Insert(x.Value, insertDB: false);
+                    DBService.Insert(x.Value);
             }
 
             foreach (var map in dependentMap.Values)
@@ -279,7 +279,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
                 Order.Asc("subSequenceId")
             };
 
-            List<DependencyInfo> allDependencyOrginInfo = DBService.FetchDatabaseItems<DependencyInfo>(queryRestrictions, sortingQuery);
+            List<DependencyInfo> allDependencyOrginInfo = DBService.FetchDatabaseItems<DependencyInfo>(queryRestrictions, sortingQuery)?.ToList();
             foreach (var dependencyInfo in allDependencyOrginInfo)
             {
 

@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using System.Reflection;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Newtonsoft.Json;
+using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 
 namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Nodes;
 
@@ -89,7 +90,7 @@ public class EmailUnitNode : IWorkflowNode
 
                     if (hasDependency)
                     {
-                        flowContext.GetDependencyTracker().Verify(dependency, node.id, "EmailUnitNode", parameterValue.AddRange(ManagementTaskContext.GetCurrentContext().outputParamValues));
+                        flowContext.GetDependencyTracker().Verify(dependency, node.id, "EmailUnitNode", parameterValue.AddRange(ManagementTaskContext.GetCurrentContext().outputParamValues), new Dictionary<string, object>());
                         // The dependency tracker registers the node to run later once the
                         // dependencies resolve; until then the workflow waits here.
                         return NodeResponse.Wait(node.onSuccess);
