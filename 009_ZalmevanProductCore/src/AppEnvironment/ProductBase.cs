@@ -51,8 +51,6 @@ namespace Zalmevan.ProductCore.AppEnvironment
                     PluginManager.Register<PgsqlPluginStateController>(Plugin.Database);
                     PluginManager.Register<PersistentPluginStateController>(Plugin.Persistence);
                     PluginManager.Register<EssentialsPluginStateController>(Plugin.Essentials);
-                    PluginManager.Register<Zalmevan.Office365.Office365PluginStateController>(Plugin.Office365);
-                    PluginManager.Register<Zalmevan.ActiveDirectory.ActiveDirectoryPluginStateController>(Plugin.ActiveDirectory);
 
                     // Runs before plugin initialization, and is told when this is the first run.
                     PatchClient.Patcher(isFirstRun: !hasInitialSetupDone);
