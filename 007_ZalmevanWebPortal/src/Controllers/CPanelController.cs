@@ -1,5 +1,5 @@
 using System.IO;
-using Zalmevan.Configurations.AppHostedEnvironment;
+using static Zalmevan.Configurations.AppHostedEnvironment;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 

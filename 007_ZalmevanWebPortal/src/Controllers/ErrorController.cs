@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using System;
 using System.IO;
-using Zalmevan.Configurations.AppHostedEnvironment;
+using static Zalmevan.Configurations.AppHostedEnvironment;
 
 namespace Zalmevan.WebPortal.Controllers
 {

@@ -16,7 +16,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
-using Zalmevan.ProductCore.Essentials.Delegation.File;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
@@ -48,8 +47,7 @@ using Zalmevan.ProductCore.Essentials.ReportBoard;
 using System.Text;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore.Essentials.Settings.PortalSetting;
-using Zalmevan.Configurations.Auth;
+using Zalmevan.ProductCore.Essentials.Settings;
 
 #pragma warning disable 1591
 namespace Zalmevan.WebPortal.Controllers
