@@ -5,6 +5,7 @@ using Zalmevan.Office365.Configurations;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.ProductCore.AppEnvironment;
+using AppEnvironment = Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Tracking;

@@ -11,6 +11,9 @@ using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Common;
 using Zalmevan.ProductCore.AppEnvironment;
+using AppEnvironment = Zalmevan.ProductCore.AppEnvironment;
+using CoreHttpContext = Zalmevan.Common.CoreHttpContext;
+using UserInfo = Zalmevan.Office365.Operations.Auth.UserInfo;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.DataBase.Pgsql.Backup;
@@ -109,7 +112,7 @@ namespace Zalmevan.WebPortal.Controllers
                 ViewBag.errorMsg = LanguageContent.error_genneral_signin_title;
                 ViewBag.errorDesc = LanguageContent.error_database_desc;
                 ViewBag.errorHint = LanguageContent.error_hint_restart;
-                var latestBackup = PgsqlBackupStat.GetLatestBackupStat(BackupType.Scheduled);
+                var latestBackup = PgsqlBackupStat.GetLatestBackupStat(BackupType.Full);
 
                 if (AppConfig.IsRecoveryMode && latestBackup != null)
                 {

@@ -34,6 +34,7 @@ using Zalmevan.Office365.Util;
 using NHibernate.Criterion;
 using Newtonsoft.Json;
 using ProductConfig = Zalmevan.ProductCore.AppEnvironment.ProductConfig;
+using AppSettings = Zalmevan.ProductCore.AppEnvironment.AppSettings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
@@ -140,7 +141,7 @@ namespace Zalmevan.WebPortal.Controllers
                         // While impersonating, the impersonated account's id replaces the
                         // signed-in id. Every lookup below then runs for the impersonated account.
                         // If no account is found, the signed-in id is kept.
-                        loggedInAccountId = ExceptionUtil.Try(() => impersonateAccount?.id ?? loggedInAccountId);
+                        loggedInAccountId = ExceptionUtil.Try(() => (int?)impersonateAccount?.id ?? loggedInAccountId);
                         profileData["photo"] = ExceptionUtil.Try(() => impersonateAccount.thumbnail);
                     }
                     else
@@ -201,7 +202,7 @@ namespace Zalmevan.WebPortal.Controllers
                 profileData["superAdminUPN"] = ExceptionUtil.Try(() => account?.loginName);
                 profileData["productVersion"] = InstallationConfig.productVersion;
                 profileData["hotfixPatchVersion"] = InstallationConfig.hotfixPatchVersion;
-                profileData["mailConfigured"] = ExceptionUtil.Try(() => MailOperations.IsEmailConfigured());
+                profileData["mailConfigured"] = ExceptionUtil.Try(() => MailOperations.IsEmailConfigured(MailType.Product));
                 profileData["mailUpdateEnabled"] = ExceptionUtil.Try(() => MailAppSettingsHelper.CanUserUpdateEmail());
                 profileData["installedRoot"] = ProductFolder.installedRoot;
                 profileData["installedRootMacro"] = ProductFolder.installedRootMacro;
@@ -344,7 +345,7 @@ namespace Zalmevan.WebPortal.Controllers
                         }
                         profileData["reportMsg"] =
                             "Though you have access to more reports and dashboard, We are showing only the reports and dashboards related to " +
-                            prodDelControls.ArrayTransformer_withCommaPlusAnd() + ". This limitation is based on the Microsoft 365 delegation assigned to you.";
+                            ValueTransformer.ArrayTransformer_withCommaPlusAnd(prodDelControls) + ". This limitation is based on the Microsoft 365 delegation assigned to you.";
                     }
                 });
 
@@ -583,8 +584,7 @@ namespace Zalmevan.WebPortal.Controllers
                     var trialInfoValue = ((trialInfo == null
                         ? null
                         : trialInfo.ToJsonString())?.
-                            DeserializeFromJson<Dictionary<string, List<DateTime>>>(canThrowException: true,
-                                convertStringToDateTime: false))
+                            DeserializeFromJson<Dictionary<string, List<DateTime>>>(throwExceptionOnError: true))
                                             ?? new Dictionary<string, List<DateTime>>();
                     // The trial window is stored as [start, end] in UTC, and the end is 15 days
                     // after the start. For example, a start on day 1 gives an end on day 16.

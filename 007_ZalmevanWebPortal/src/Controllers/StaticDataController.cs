@@ -436,7 +436,7 @@ namespace Zalmevan.WebPortal.Controllers
                 val["globaIdentifiers"] = GlobalAttributeReference.persistentModelToGlobalId;
                 // The indexer throws when the Property group is missing. No entry is stored for
                 // the key then, so the next call tries again.
-                val["propGroupList"] = AttributesCache.attributesGroupMappingList[GroupClassificationType.Property];
+                val["propGroupList"] = AttributesCache.attributesGroupMappingList[GroupClassificationType.PropGroup];
                 val["persistentModelInfo"] = PersistentModelInfo.Items;
                 // As with static data, any product other than Active Directory takes the office365
                 // audit list. Those products all share one key, so the first caller's product
