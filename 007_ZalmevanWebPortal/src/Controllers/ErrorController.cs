@@ -66,11 +66,11 @@ namespace Zalmevan.WebPortal.Controllers
 				var isAuthenticated = HttpContext.User != null && HttpContext.User.Identity.IsAuthenticated;
 				if (isAuthenticated)
 				{
-					var mainFile = Path.Combine(HostEnvironment.ContentRootPath, "index.html");
+					var mainFile = Path.Combine(HostEnvironment.ContentRootPath, "wwwroot", "index.html");
 					ViewBag.file = mainFile;
 					return View("../Home/Index");
 				}
-				else return RedirectToAction("Retry", "Login", new { retry = 3 }); ;
+				else return RedirectToAction("Retry", "Login", new { errorId = 3 }); ;
 			}
 			return this.Redirect("/#/");
 		}
