@@ -157,7 +157,7 @@ namespace Zalmevan.ActiveDirectory.ADEntities
 
                 // Skips the sync when the task's run status is 3, 6 or 7, or when the job refuses
                 // to start for this task id.
-                if ((!taskInfo.runStatus.EqualsAnyOf(3, 7, 6)) && syncJob.CanStart(MachineId * -1).isSuccess)
+                if ((!taskInfo.runStatus.EqualsAnyOf(3, 7, 6)) && syncJob.CanStart(MachineId * -1, null).isSuccess)
                 {
                     var taskName = taskInfo.taskName;
                     taskInfo.PrepareNew(0, taskName, 0, true);
@@ -179,7 +179,7 @@ namespace Zalmevan.ActiveDirectory.ADEntities
                         ADComputersEntity adComputersEntity = DBService.GetSession().CreateCriteria<ADComputersEntity>().Add(Restrictions.Eq("MachineId", MachineId)).List<ADComputersEntity>()[0];
 
                         //Fetching Events
-                        return ActiveDirectoryActivityClient.FetchEvents(adComputersEntity, true).isSuccess;
+                        return ActiveDirectoryActivityClient.FetchEvents(adComputersEntity, true).StatusFlag;
                     }
                 }
                 return false;

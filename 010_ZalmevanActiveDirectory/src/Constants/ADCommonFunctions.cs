@@ -507,7 +507,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                             domain.skip = 2;
                         }
                     var v = DBService.Update(domain);
-                    TableCache.Put(domain, updateCache: true);
+                    TableCache.Put(domain, true);
                 }
                 catch(Exception ex)
                 {
@@ -643,7 +643,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                             { "BadPwdCount", null },
                             { "LogonCount", null },
                             { "memberOf", "memberOfNames" },
-                            { "msDS-User-Account-Control-Computed", typeof(msDS_User_Account_Control_Computed) },
+                            { "msDS-User-Account-Control-Computed", typeof(AdObjectFlagAttributes.msDS_User_Account_Control_Computed) },
                             { "msDS-SiteName",null}
 
 
@@ -736,13 +736,13 @@ namespace Zalmevan.ActiveDirectory.Constants
             {
 
                 case "logonhours":
-                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName: nameof(ADUsers.decodeStrLogonHours), propertyValue: "Logon Any Time");
+                    ADObjectTransformer.AdDbUpdate(entityOne, nameof(ADUsers.decodeStrLogonHours), "Logon Any Time");
                     break;
                 case "memberof":
                     var memberDetails = ADObjectTransformer.NonReplicaMemberCount(result, propertyName,null,domainId,null);
-                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName, propertyValue: memberDetails?.count);
-                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName + "Names", propertyValue: memberDetails?.name);
-                    ADObjectTransformer.AdDbUpdate(entityOne, nameof(ADUsers.isInAnyGroup), propertyValue: (memberDetails?.count == 0) ? false : true);
+                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName, memberDetails?.count);
+                    ADObjectTransformer.AdDbUpdate(entityOne, propertyName + "Names", memberDetails?.name);
+                    ADObjectTransformer.AdDbUpdate(entityOne, nameof(ADUsers.isInAnyGroup), (memberDetails?.count == 0) ? false : true);
                     break;
                 default:
                     break;
@@ -760,7 +760,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                 DateTime? completeTime = (prop.PropertyType == typeof(DateTime?)) ? DateTime.Now : DateTime.Now;
                 prop.SetValue(domain, completeTime);
                 var v = DBService.Update(domain);
-                TableCache.Put(domain, updateCache: true);
+                TableCache.Put(domain, true);
                 return true;
             }
             catch (System.Runtime.InteropServices.COMException e)
@@ -1111,7 +1111,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                 {
                     session.nETBIOSName = netBios;
                     DBService.Update(session);
-                    TableCache.Put(session, updateCache: true);
+                    TableCache.Put(session, true);
                 }
             }
             catch (Exception ex)

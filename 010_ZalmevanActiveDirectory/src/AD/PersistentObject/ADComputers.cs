@@ -256,7 +256,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             return default;
         }
 
-        public static void updateComputer(List<SearchResult> results, int domainid, Dictionary<string, Attributes> attributeDetails, bool bitlookerFlow, bool isCookiesFlow)
+        public static void updateComputer(List<SearchResult> results, int domainid, Dictionary<string, Attributes> attributeDetails, bool bitlookerFlow = false, bool isCookiesFlow = false)
         {
             var domBase = TableCache.Get<ADDomains>(domainid.ToString()).DeepCopy();
             var tenantFilter = ScopeInfoCache<AdTenantInfo>.Get(domainid, false);

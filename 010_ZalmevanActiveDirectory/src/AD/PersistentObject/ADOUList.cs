@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
+using Attributes = Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 
 
 

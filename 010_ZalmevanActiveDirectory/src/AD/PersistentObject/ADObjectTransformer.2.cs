@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Zalmevan.ActiveDirectory.Operations.Helper;
 using Newtonsoft.Json;
 using Zalmevan.Common.Utils;
+using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 {
@@ -23,7 +24,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 
             bool is_spl_handled_properties = splchecked.Contains(propertyname);
 
-            enumObject eo = new enumObject() { valueToUpdate = null, modPropertyName = "" };
+            enumObject eo = new enumObject() { valueToUpdate = 0, modPropertyName = "" };
             try
             {
                 string propertykey = propertyname.Replace('-', '_');
@@ -169,6 +170,15 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             string osVersion = result.Properties[propertyname][0].ToString();
             AdDbUpdate(typeof(ADObjectTransformer), objname, keyname, osVersion);
             AdDbUpdate(typeof(ADObjectTransformer), objname, "osMajorVersion", splitOsVersion(osVersion));
+        }
+
+        /// <summary>
+        /// The major number of an operatingSystemVersion value such as "10.0 (19045)": the text
+        /// before the first dot, space or bracket.
+        /// </summary>
+        public static string splitOsVersion(string osVersion)
+        {
+            return osVersion?.Split(new[] { '.', ' ', '(' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
         }
 
         /// <summary>

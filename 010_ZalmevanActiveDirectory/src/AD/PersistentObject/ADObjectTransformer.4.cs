@@ -10,7 +10,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 {
     public partial class ADObjectTransformer : ADDirectoryObject
     {
-        public static int memberTypeTransformer(SearchResult result, string propertyname, dynamic objname, int DomainId, string WhichObject = null)
+        public static int memberTypeTransformer(SearchResult result, string propertyname, dynamic objname = null, int DomainId = 0, string WhichObject = null)
         {
             // The last value of the property is used, so for a multi-valued attribute such as
             // objectClass the final entry decides the type. The property must hold at least one
@@ -35,7 +35,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             // the method returns 0 instead of the type.
             if (objname != null)
             {
-                stringTransformer(typeof(ADObjectTransformer), result, propertyname, objname, DomainId);
+                stringTransformer(result, propertyname, objname, DomainId);
                 AdDbUpdate(typeof(ADObjectTransformer), objname, "MemberType", intValue);
                 return 0;
             }

@@ -151,7 +151,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                         ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "CreateComputer", childEntry);
                         GeneralHelpers.FormActionSequenceIdLink("CreateComputer", actionSequenceIdLink);
                         ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADComputers>(nameof(ADComputers.SamAccountName), null, SamAccountName);
-                        ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADComputers>(nameof(ADComputers.ComputerOUPath), null, path);
+                        ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADComputers>("ComputerOUPath", null, path);
                     }
                 }
                 catch (Exception E)
@@ -248,7 +248,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
             if (!isUpdateAction)
                 GeneralHelpers.FormActionSequenceIdLink("updateTabProperties", actionSequenceIdLink);
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("activedirectory.computer:managedby", computer.Properties["managedby"].Value?.ToString(), UserPath);
-            ADCommonMgmtFunctions.AddManager(UserPath, computer);
+            ADCommonMgmtFunctions.AddManager(UserPath, computer, true);
             ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", computer);
         }
         
@@ -270,7 +270,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
             // The sequence ids for member changes are replaced here as a whole map instead of
             // being appended with FormActionSequenceIdLink. This lets each group get its own id
             // for per-group success reporting.
-            actionSequenceIdLink = ADGeneralHelpers.UpdateMemberSequenceId(attributeName: "memberOf", query: new Dictionary<string, List<string>>() { { "activedirectory.group:groupslist", UserPath } }, $"Attempted to add computer '{computer.Properties["sAMAccountName"]?.Value}' to given {UserPath.Count} group's. See below for more details.", actionSequenceIdLink);
+            actionSequenceIdLink = ADGeneralHelpers.UpdateMemberSequenceId("memberOf", new Dictionary<string, List<string>>() { { "activedirectory.group:groupslist", UserPath } }, $"Attempted to add computer '{computer.Properties["sAMAccountName"]?.Value}' to given {UserPath.Count} group's. See below for more details.", actionSequenceIdLink);
             // New group entries are placed before the existing ones, and ToDictionary throws on a
             // duplicate group DN. Adding to the same group twice before Execute therefore fails
             // here instead of merging.
@@ -448,7 +448,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
         
         public void RemoveFromGroup(List<string> groupDnList)
         {                    
-            this.actionSequenceIdLink = ADGeneralHelpers.UpdateMemberSequenceId(attributeName: "memberOf", query: new Dictionary<string, List<string>>() { { "activedirectory.group:groupslist", groupDnList } }, $"Attempted to remove computer '{computer.Properties["sAMAccountName"]?.Value}' from given {groupDnList.Count} group's. See below for more details.", actionSequenceIdLink);
+            this.actionSequenceIdLink = ADGeneralHelpers.UpdateMemberSequenceId("memberOf", new Dictionary<string, List<string>>() { { "activedirectory.group:groupslist", groupDnList } }, $"Attempted to remove computer '{computer.Properties["sAMAccountName"]?.Value}' from given {groupDnList.Count} group's. See below for more details.", actionSequenceIdLink);
             // Same merge as in AddToGroup. A group already queued by an earlier add or remove call
             // makes ToDictionary throw on the duplicate key.
             groupToUpdate = ADCommonMgmtFunctions.removeMemberof(computer.Properties["distinguishedName"].Value.ToString(), directoryEntry, groupDnList).Concat(groupToUpdate).ToDictionary(x => x.Key, x => x.Value);

@@ -331,7 +331,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
             // The previous manager DN is read before it is overwritten, so that the audit records
             // old against new.
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADContact>("Manager", this.contact.Properties["manager"].Value?.ToString(), UserPath);
-            ADCommonMgmtFunctions.AddManager(UserPath, this.contact);
+            ADCommonMgmtFunctions.AddManager(UserPath, this.contact, false);
             ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", contact);
         }
 

@@ -763,7 +763,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                 }
                 DriveNames drive = (DriveNames)driveInt;
                 // Choosing no drive also clears homeDirectory, because the two are kept as a pair.
-                if (drive != DriveNames.none) user.Properties["homeDrive"].Value = drive.ToString() + ":"; else { user.Properties["homeDrive"].Clear(); user.Properties["homeDirectory"].Clear(); }
+                if (drive != DriveNames.noDrive) user.Properties["homeDrive"].Value = drive.ToString() + ":"; else { user.Properties["homeDrive"].Clear(); user.Properties["homeDirectory"].Clear(); }
                 ADCommonMgmtFunctions.ActionToExecute(actionToExecute, ActionToTake.updateTabProperties.ToString(), user);
                 ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADUsers>("HomeDrive", oldValue, driveInt);
             }

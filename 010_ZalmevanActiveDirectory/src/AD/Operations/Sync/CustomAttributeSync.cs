@@ -5,7 +5,6 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials.Caching;
 using System;
 using System.DirectoryServices;
-using Constants = Zalmevan.ActiveDirectory.Constants.Constants;
 
 namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
 {

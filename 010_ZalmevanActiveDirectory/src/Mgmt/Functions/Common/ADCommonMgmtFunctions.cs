@@ -614,7 +614,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
         /// <param name="directoryEntity">direcotryEntity</param>
         /// <param name="classType">Class </param>
         /// <returns>Return respective classType</returns>
-        public static object ConvertDirectoryEntryToPersistentClass(SearchResult searchResult, Type classType)
+        public static dynamic ConvertDirectoryEntryToPersistentClass(SearchResult searchResult, Type classType)
         {
 
             // For these attributes an int property is not read as a binary number. "c" maps to
@@ -805,7 +805,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
                 // directly with the stored user name and the decrypted password.
                 if (domainData.dcName != null)
                 {
-                    return ADCommonFunctions.rootEntry(domainData, path: validPath);
+                    return ADCommonFunctions.rootEntry(domainData, ldapName: validPath);
                 }
                 else
                     return ADCommonFunctions.directoryEntry(validPath, domainData.UserName, SecurityHelper.Decrypt(domainData.PassWord));

@@ -207,7 +207,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
 
         public static void ModifySecurityDescriptor(ADDomains domain, string objectSearchNamingContext, List<ActiveDirectoryAuditRule> newSacl)
         {
-            using (var domainEntry = ADCommonFunctions.rootEntry(domain, version: default, objectSearchNamingContext))
+            using (var domainEntry = ADCommonFunctions.rootEntry(domain, null, objectSearchNamingContext))
             {
                 domainEntry.Options.SecurityMasks = SecurityMasks.Sacl;
                 foreach (var auditRule in newSacl)
@@ -342,7 +342,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
             {
                 try
                 {
-                    using (var gpoDirectoryEntry = ADCommonFunctions.rootEntry(domain, version: default, distinguishedName: "CN=" + gpoId + ",CN=Policies,CN=System," + domain.DefaultNamingContext))
+                    using (var gpoDirectoryEntry = ADCommonFunctions.rootEntry(domain, null, "CN=" + gpoId + ",CN=Policies,CN=System," + domain.DefaultNamingContext))
                     {
                         gpoDirectoryEntry.Properties["versionNumber"].Value = Convert.ToInt32(gpoDirectoryEntry.Properties["versionNumber"].Value) + 1;
                         gpoDirectoryEntry.CommitChanges();
@@ -432,7 +432,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
             {
                 try
                 {
-                    using (var gpoDirectoryEntry = ADCommonFunctions.rootEntry(domain, version: default, distinguishedName: "CN=" + gpoGuid + ",CN=Policies,CN=System," + domain.DefaultNamingContext))
+                    using (var gpoDirectoryEntry = ADCommonFunctions.rootEntry(domain, null, "CN=" + gpoGuid + ",CN=Policies,CN=System," + domain.DefaultNamingContext))
                     {
                         gpoDirectoryEntry.Properties["gPCMachineExtensionNames"].Value = @"[{F3CCC681-B74C-4060-9F26-CD84525DCA2A}{0F3F3735-573D-9804-99E4-AB2A69BA5FD4}]";
                         gpoDirectoryEntry.CommitChanges();
@@ -498,7 +498,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
             {
                 return dicDn["distinguishedName"][0].ToString();
             }
-            using (var rootDirectoryEntry = ADCommonFunctions.rootEntry(domain, version: default, domain.DefaultNamingContext))
+            using (var rootDirectoryEntry = ADCommonFunctions.rootEntry(domain, null, domain.DefaultNamingContext))
             {
                 using (var gpoOuDirectoryEntry = rootDirectoryEntry.Children.Add("CN=" + samAccountName, "group"))
                 {
@@ -516,7 +516,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
             DirectoryEntry groupDirectoryEntry = null;
             try
             {
-                groupDirectoryEntry = ADCommonFunctions.rootEntry(domain, version: default, groupDistinguishedName);
+                groupDirectoryEntry = ADCommonFunctions.rootEntry(domain, null, groupDistinguishedName);
 
                 foreach (string member in membersDN)
                 {
@@ -535,7 +535,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
                             error1 = string.Empty;
                             return false;
                         }
-                        groupDirectoryEntry = ADCommonFunctions.rootEntry(domain, version: default, groupDistinguishedName);
+                        groupDirectoryEntry = ADCommonFunctions.rootEntry(domain, null, groupDistinguishedName);
                     }
                 }
 

@@ -10,7 +10,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// static field is public and writable, so any reassignment must happen before the mapping
         /// is built.
         /// </summary>
-        public static string tableName = "ad_audit_" + CamelCaseToUnderscroreCase(nameof(SecuritySystemExtension));
+        public static string tableName = "ad_audit_" + nameof(SecuritySystemExtension).CamelCaseToUnderscroreCase();
         public SecuritySystemExtensionMap() : base()
         {
             Table(tableName);
