@@ -86,7 +86,7 @@ namespace Zalmevan.ActiveDirectory
             {
                 "/CustomDashboards"
             };
-            DashboardHelper.Initialize(Plugin.ActiveDirectory.configDirectory, dashboardFolders, Plugin.ActiveDirectory);
+            DashboardHelper.Initialize(Plugin.ActiveDirectory.configDirectory, dashboardFolders, Plugin.ActiveDirectory, MicroserviceContext.GetCurrentContext().GetCurrentOrDefaultInstallationProductId());
 
             Explorer.LoadExplorer(ModulesEnum.ActiveDirectory, ActiveDirectoryDelegationControl.Tenant.id, Plugin.ActiveDirectory.configDirectory);
 
@@ -178,7 +178,7 @@ namespace Zalmevan.ActiveDirectory
                 var productId = MicroserviceContext.GetCurrentContext().GetCurrentOrDefaultInstallationProductId();
 
                 ProductSearchSettings.AddConfiguration("TopProductLinks", ProductSearchSettings.ProductLinksUsage,
-                        AppSettingsConfig.AppsettingsConfigData[productId].AppName, default, 100, true);
+                        AppSettingsConfig.AppsettingsConfigData[productId].AppName, default, 100, true, false);
 
                 var assemblyRef = GetType().Assembly;
 
@@ -200,7 +200,7 @@ namespace Zalmevan.ActiveDirectory
 
                 StatsInfo.Initialize(Plugin.ActiveDirectory.configDirectory+ "/statObjects.xls", ProductNameConstants.ProductNameAD);
 
-                ChangeTrackPersistent.Initialize(Plugin.ActiveDirectory.configDirectory+"/ChangeMangement/ChangeTrackPersistent.xls", AuditDataModule.ActiveDirectory);
+                ChangeTrackPersistent.Initialize(Plugin.ActiveDirectory.configDirectory+"/ChangeMangement/ChangeTrackPersistent.xls", AuditDataModule.AD);
 
                 // Runs after StatsInfo.Initialize and ChangeTrackPersistent.Initialize above.
                 StatsInfo.AddAttributesToCache();
@@ -367,7 +367,7 @@ namespace Zalmevan.ActiveDirectory
                 {
                     DefaultRolesLoader.Initialize(Plugin.ActiveDirectory.configDirectory + "/delegationProfiles.xls", isPatch);
                     DefaultRolesLoader.Initialize(Plugin.ActiveDirectory.configDirectory + "/virtualScope.xls", isPatch);
-                    TemplateLoader.Load(Plugin.ActiveDirectory.configDirectory + "/delegationTemplates.xls", TemplateType.DelegationTemplate);
+                    TemplateLoader.Load(Plugin.ActiveDirectory.configDirectory + "/delegationTemplates.xls", TemplateType.Roles);
                     TemplateLoader.Load(Plugin.ActiveDirectory.configDirectory + "/entityTrackingTemplates.xls", TemplateType.EntityTracking);
                     DelegationProfileManager.Initialize();
                 });

@@ -246,7 +246,8 @@ namespace Zalmevan.Configurations.Entities
     {
         Discover = 1, 
         Management, 
-        Report 
+        Report, 
+        Audit
     }
     public enum PackType
     {

@@ -72,6 +72,19 @@ namespace Zalmevan.ActiveDirectory.ADEntities
         /// current.
         /// </summary>
         public virtual int IsPreviousSyncSuccess { get; set; } // 1 indicates success, 2 indicates partial success, 3 indicates failure, 4 indicates sync error 
+
+        /// <summary>
+        /// The IsPreviousSyncSuccess numbers that the audit collection writes by name: 1 for a
+        /// good run, 2 while a run is going on (the collection progress picks these machines up
+        /// first, and disabling keeps their message), 3 for a run that ended with an error.
+        /// It hides the inherited SyncStatus queue number only as a name inside this class.
+        /// </summary>
+        public new enum SyncStatus
+        {
+            SUCCESS = 1,
+            IN_PROCESS = 2,
+            FAILED = 3
+        }
         public virtual long MaximumLogSize { get; set; }
         public virtual bool? IsLogFull { get; set; }
         public virtual string LogMode { get; set; }

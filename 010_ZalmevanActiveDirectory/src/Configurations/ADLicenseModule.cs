@@ -51,42 +51,42 @@ namespace Zalmevan.ActiveDirectory.Configurations
             // them, against 1 for tenant and token packs.
             ReportPack = new LicenseComponent(ReportPackName, "Report Pack Standard",
                                    "Licensed Users", "Licensed User",
-                                   LicenseEdition.STANDARD, "User", "Users", "zmdi-file-text", 0);
+                                   LicenseEdition.Standard, "User", "Users", "zmdi-file-text", 0);
 
             AuditPack = new LicenseComponent(AuditPackName, "Audit Pack Standard",
                                    "Licensed Users", "Licensed User",
-                                   LicenseEdition.STANDARD, "User", "Users", "zmdi-search-in-file", 0);
+                                   LicenseEdition.Standard, "User", "Users", "zmdi-search-in-file", 0);
 
             TenantPack = new LicenseComponent(TenantPackName, "Tenant Pack Standard",
                                    "Tenants", "Tenant",
-                                   LicenseEdition.STANDARD, "Tenant", "Tenants", "zmdi-globe-alt", 1);
+                                   LicenseEdition.Standard, "Tenant", "Tenants", "zmdi-globe-alt", 1);
 
             AddOnPack = new LicenseComponent(AddOnPackName, "Add-on Pack",
                                     "Tokens", "Token",
-                                    LicenseEdition.STANDARD, "Token", "Tokens", "zmdi-accounts-alt", 1);
+                                    LicenseEdition.Standard, "Token", "Tokens", "zmdi-accounts-alt", 1);
 
             // Each pro pack names its standard pack in the trailing list, linking the two
             // editions.
             ReportPackPro = new LicenseComponent(ReportPackProName, "Report Pack Pro",
                                   "Licensed Users", "Licensed User",
-                                  LicenseEdition.PROFESSIONAL, "User", "Users", "zmdi-file-text", 0, new List<string> { ReportPackName });
+                                  LicenseEdition.Pro, "User", "Users", "zmdi-file-text", 0, new List<string> { ReportPackName });
 
             AuditPackPro = new LicenseComponent(AuditPackProName, "Audit Pack Pro",
                                     "Licensed Users", "Licensed User",
-                                    LicenseEdition.PROFESSIONAL, "User", "Users", "zmdi-search-in-file", 0, new List<string> { AuditPackName });
+                                    LicenseEdition.Pro, "User", "Users", "zmdi-search-in-file", 0, new List<string> { AuditPackName });
 
             TenantPackPro = new LicenseComponent(TenantPackProName, "Tenant Pack Pro",
                                     "Tenants", "Tenant",
-                                    LicenseEdition.PROFESSIONAL, "Tenant", "Tenants", "zmdi-globe-alt", 1, new List<string> { TenantPackName });
+                                    LicenseEdition.Pro, "Tenant", "Tenants", "zmdi-globe-alt", 1, new List<string> { TenantPackName });
 
             AddOnPackPro = new LicenseComponent(AddOnPackProName, "Add-on Pack Pro",
                                     "Tokens", "Token",
-                                    LicenseEdition.PROFESSIONAL, "Token", "Tokens", "zmdi-accounts-alt", 1, new List<string> { AddOnPackName });
+                                    LicenseEdition.Pro, "Token", "Tokens", "zmdi-accounts-alt", 1, new List<string> { AddOnPackName });
 
             // The insight packs count enabled users; only the report pack passes true in its last
             // argument.
             InsightsReportPack = new LicenseComponent(InsightsReportPackName, "Report",
-                PackCapability.Reports, "users", "Enabled Users", true);
+                PackCapability.Report, "users", "Enabled Users", true);
 
             InsightsAuditPack = new LicenseComponent(InsightsAuditPackName, "Audit",
                 PackCapability.Audit, "users", "Enabled Users", false);

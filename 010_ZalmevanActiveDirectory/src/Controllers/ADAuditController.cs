@@ -45,7 +45,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
                             var AuditRecords = DBService.GetSession().CreateCriteria<ActiveDirectoryAuditRecord>().
                                 Add(Restrictions.Eq("MachineId", MachineId)).Add(Restrictions.Eq("Task", TaskId))
                                 .List<ActiveDirectoryAuditRecord>();
-                            bool status = DBService.BulkDelete(AuditRecords);
+                            bool status = DBService.BulkDelete(AuditRecords.ToList());
                             malObj.TotalEventsCollected -= AuditRecords.Count;
                             status = status && DBService.Update(malObj);
                             if (status)

@@ -32,7 +32,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
                 if (AccountManager.GetLoggedInUserAccount().isSuperAdmin)
                 {
                     var tenantlist = DBService
-                       .FetchDatabaseItems<AdTenantInfo>(limit: 1000)
+                       .FetchDatabaseItems<AdTenantInfo>(pageSize: 1000)
                        .ToList();
                     string errormsg = "";
                     if (tenantlist.Count != 0 && !ADCommonFunctions.IsUserAdministrator(adExecutioParams.DomainName,
@@ -152,7 +152,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
 
                 var domainExists =
                  DBService.FetchDatabaseItems<AdTenantInfo>(
-                                 Restrictions.InsensitiveLike("TenantName", adExecution.DomainName, MatchMode.Exact), limit: 1000)
+                                 Restrictions.InsensitiveLike("TenantName", adExecution.DomainName, MatchMode.Exact), pageSize: 1000)
                                  .FirstOrDefault();
                 if (domainExists != null)
                 {

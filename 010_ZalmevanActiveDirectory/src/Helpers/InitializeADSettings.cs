@@ -6,6 +6,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Configurations;
 using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.MicroserviceManagement;
 using NHibernate;
 using static Zalmevan.ProductCore.MicroserviceManagement.AppSettingsConfig;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ActiveDirectory.Constants;
+using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Persistence;

@@ -326,7 +326,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                     adaccMach.Add(updated);
 
                     // For audit log
-                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), oldComputer, computer, typeof(ADComputers), AuditDataModule.ActiveDirectory, isNew);
+                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), oldComputer, computer, typeof(ADComputers), AuditDataModule.AD, isNew);
                 }
                 // Changes are written in one bulk call after the loop, so an exception mid-loop
                 // leaves earlier computers unsaved, except for rows already inserted as new.
@@ -405,7 +405,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                     else
                     {
                         // Deleted objects are classed as Deleted regardless of their trust flags.
-                        com.MachineTypeId = (int)ComputerMachineType.Deleted;
+                        com.MachineTypeId = (int)ComputerMachineType.DeletedObject;
                     }
                     if (comPersistent != null)
                     {

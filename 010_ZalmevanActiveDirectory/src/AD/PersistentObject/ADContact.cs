@@ -165,7 +165,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                     // Runs once per contact after all fields are set. The empty dictionary means
                     // no extra context is passed, and the delta is logged under the Active
                     // Directory audit module.
-                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), prevRecord, user, typeof(ADContact), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.ACTIVE_DIRECTORY, isNewRecord);
+                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), prevRecord, user, typeof(ADContact), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AD, isNewRecord);
                 }
                 // Everything is saved in one bulk call after the loop. If any result throws inside
                 // the loop, nothing from that batch reaches the bulk save.
@@ -273,8 +273,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                 return true;
             }
             // A case-insensitive index on the underscore form of Name, for example lower(name).
-            // Threshold 0 is passed to the tracker as is.
-            tracker.Execute(tableName + "_name", () => DBService.CreateIndex(tableName, value: new List<string> { "lower(" + StringUtil.CamelCaseToUnderscroreCase("Name") + ")" }, indexName: "indx_4_name_lower"), threshold: 0);
+            tracker.Execute(tableName + "_name", () => DBService.CreateIndex(tableName, columnData: new List<string> { "lower(" + StringUtil.CamelCaseToUnderscroreCase("Name") + ")" }, indexName: "indx_4_name_lower"));
 
             tracker.Done();
             // The result is re-read after Done, so a task that failed and is still pending makes

@@ -190,7 +190,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject {
             TableCache.Put(searchData);
 
             ADCommonFunctions.GetNetBiosNameFromDnsDomain(searchData.id);
-            TaskManager.Run<ActiveDirectorySyncJob>(searchData.id);
+            TaskManager.Run<ActiveDirectorySyncJob>(searchData.id, 0);
 
           return "OK";
         }
@@ -258,7 +258,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject {
                         // saved but does not trigger a sync.
                         if (!isNormalUser)
                         {
-                            TaskManager.Run<ActiveDirectorySyncJob>(domain.id);
+                            TaskManager.Run<ActiveDirectorySyncJob>(domain.id, 0);
                         }
                     }
 

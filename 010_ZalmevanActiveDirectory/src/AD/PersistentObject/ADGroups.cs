@@ -168,7 +168,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                     resultantObj.isManager = false;
                     resultantObj.isManaged = false;
                     objInsertList.Add(resultantObj);
-                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), Obj2, Obj, typeof(ADGroups), ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.ADGroups, user);
+                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), Obj2, Obj, typeof(ADGroups), ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AD, user);
                 }
 
                 // The single bulk write happens only after every result has been processed. An

@@ -402,7 +402,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                                     {
                                         { "Member", members.Count }
                                     };
-                                    Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History.ChangeTrackPuRule.AddToChangeTrack(AuditDataModule.ActiveDirectory, typeof(ADGroups), pValue, change);
+                                    Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History.ChangeTrackPuRule.AddToChangeTrack(AuditDataModule.AD, typeof(ADGroups), pValue, change);
                                 }
                                 catch (Exception ex)
                                 {

@@ -312,7 +312,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                             // exception anywhere in the loop goes to the outer catch, so nothing
                             // from this call is written.
                             objectList.Add(forestlist);
-                            ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, dynamic>(), beforeunnormalizationObjectclone, Objec, typeof(ADOUList), AuditDataModule.forest, isnewobject );
+                            ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, dynamic>(), beforeunnormalizationObjectclone, Objec, typeof(ADOUList), AuditDataModule.AD, isnewobject );
                         }
                     }
 

@@ -239,7 +239,7 @@ public class ADPrinters : ADDirectoryObject
                     // Audit tracking runs per object inside the loop, before the batch is saved,
                     // so a change can be recorded even if the bulk write later fails. isNew marks
                     // it as a creation.
-                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), oldObj, old, typeof(ADPrinters), AuditDataModule.ADManagement, isNew);
+                    ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), oldObj, old, typeof(ADPrinters), AuditDataModule.AD, isNew);
                 }
                 catch (Exception ex)
                 {

@@ -432,7 +432,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                         siObj.Add(siDetails);
 
                         ////tracking history - start
-                        ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), previousUserSnapshot, storedUser, typeof(ADUsers), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.ActiveDirectory, isFirstTime);
+                        ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), previousUserSnapshot, storedUser, typeof(ADUsers), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AD, isFirstTime);
                         ////tracking history - end
                     }
                     catch (Exception ex)

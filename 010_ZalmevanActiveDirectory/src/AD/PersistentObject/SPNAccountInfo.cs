@@ -192,7 +192,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 										// rather than a field-by-field change for rows first seen
 										// in this run.
 										ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(),
-											old, detailToPersis, typeof(SPNAccountInfo), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AD_Servicepricipalname, isNewObject);
+											old, detailToPersis, typeof(SPNAccountInfo), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AD, isNewObject);
 									}
 								}
 							}

@@ -172,7 +172,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 
                         // Called for inserts as well as updates; isInsert tells the tracker which
                         // kind of change to record.
-                        ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), olduser, newuser, typeof(TrustedDomainDetails), AuditDataModule.Cookies, isInsert);
+                        ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), olduser, newuser, typeof(TrustedDomainDetails), AuditDataModule.AD, isInsert);
                     }
                     catch (Exception ex)
                     {

@@ -337,7 +337,7 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
                 // earlier type had.
                 Dictionary<string, string> columnNameAndType = new Dictionary<string, string>() { { "proxy_addresses", "text" } };
 
-                DBService.RebuildViewsOnTable(types, () => { DbPatchHelper.UpdateColumnType(typeof(ADUsers), columnNameAndType, safeToRecreateTableData: true); });
+                DBService.RebuildViewsOnTable(types, () => { DbPatchHelper.UpdateColumnType(typeof(ADUsers), columnNameAndType); });
 
                 Log.Info("UpdateColumTypeForProxyAddress is Done");
                 return true;

@@ -21,6 +21,7 @@ using NHibernate.Criterion;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using NHibernate.Transform;
+using DynamicScope = Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 
 namespace Zalmevan.ActiveDirectory.Helpers.Patch
 {

@@ -17,6 +17,7 @@ using Quartz;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using AppEnvironment = Zalmevan.ProductCore.AppEnvironment;
 
 namespace Zalmevan.ActiveDirectory.Operations.Activity
 {
@@ -40,7 +41,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
             {
                 if (!IsInitialized)
                 {
-                    trigger = SchedulerUtil.PrepareTrigger(null, null, Constants.PeriodType.Day, -1, -1, -1, -1, 30, 0, null, null);
+                    trigger = SchedulerUtil.PrepareTrigger(null, null, Zalmevan.Common.Constants.PeriodType.Day, -1, -1, -1, -1, 30, 0, null, null);
                     scheduler = SchedulerUtil.ScheduleJob<ActiveDirectoryAuditSyncJob>(jobName, groupName, null, trigger);
                     int concurrentTaskCount = AppEnvironment.AppConfig.HasConfig("computerADSyncJob") ? AppEnvironment.AppConfig.ReadConfig<int>("computerADSyncJob") : 1;
                     TaskSettings.For<ActiveDirectoryAuditSyncJob>().maxConcurrentTasks = concurrentTaskCount;
@@ -125,7 +126,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                         DBService.DynamicUpdate(computer[0], (entity) =>
                         {
                             entity.StatusMessage = "Configuring advanced audit policy and remote event log management inbound firewall rules.";
-                            entity.IsPreviousSyncSuccess = (int)TaskStatus.Success;
+                            entity.IsPreviousSyncSuccess = (int)ADComputersEntity.SyncStatus.SUCCESS;
                         });
 
                         (computer[0].IsPreconfigured, string message) = ADAuditPreConfiguration.ConfigureAdvAuditPolicies1(computer[0].ScopeId, computer[0]);
@@ -135,7 +136,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                             DBService.DynamicUpdate(computer[0], (entity) =>
                             {
                                 entity.StatusMessage = "Configuring advanced audit policy and firewall rules failed.";
-                                entity.IsPreviousSyncSuccess = (int)TaskStatus.Failed;
+                                entity.IsPreviousSyncSuccess = (int)ADComputersEntity.SyncStatus.FAILED;
                             });
 
                             result.message = message;
@@ -146,7 +147,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                     DBService.DynamicUpdate(computer[0], (entity) =>
                     {
                         entity.StatusMessage = "Preparing for audit collection.";
-                        entity.IsPreviousSyncSuccess = (int)TaskStatus.Success;
+                        entity.IsPreviousSyncSuccess = (int)ADComputersEntity.SyncStatus.SUCCESS;
                     });
                     result.isSuccess = true;
 
@@ -206,7 +207,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                 DBService.DynamicUpdate(computer[0], (entity) =>
                 {
                     entity.StatusMessage = $"Your disk storage is below warning percent {DiskWatcherConfig.GetWarningNotificationConfig().NotifyPercent}%. So, the sync has been stopped.";
-                    entity.IsPreviousSyncSuccess = (int)TaskStatus.Failed;
+                    entity.IsPreviousSyncSuccess = (int)ADComputersEntity.SyncStatus.FAILED;
                 });
             }
         }

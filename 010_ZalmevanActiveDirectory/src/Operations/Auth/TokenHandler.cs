@@ -18,6 +18,7 @@ using Zalmevan.ProductCore.Persistence;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using System.DirectoryServices;
+using AppEnvironment = Zalmevan.ProductCore.AppEnvironment;
 
 namespace Zalmevan.ActiveDirectory.Operations.Auth
 {

@@ -17,30 +17,29 @@ namespace Zalmevan.ActiveDirectory.Operations.Helper
             #region Client-side Transformers
             // These names are the keys other code uses to look converters up, so renaming a string
             // here breaks every lookup by the old name, even if the method keeps its name.
-            ValueTransform.RegisterTransformer(name: "AccountExpires_ClientTransfer", transformer: AccountExpires_ClientTransfer);
-            ValueTransform.RegisterTransformer(name: "TimeNotSet_ClientTransfer", transformer: TimeNotSet_ClientTransfer);
-            ValueTransform.RegisterTransformer(name: "Pwdlastset_ClientTransfer", transformer: Pwdlastset_ClientTransfer);
-            ValueTransform.RegisterTransformer(name: "Ipv4_ClientTransfer", transformer: Ipv4_ClientTransfer);
-            ValueTransform.RegisterTransformer(name: "EmptytoNotSet_Transformer", transformer: EmptytoNotSet_Transformer);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_MembersCount", transformer: ArrayTransformer_MembersCount);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_UsersCount", transformer: ArrayTransformer_UsersCount);
-            ValueTransform.RegisterTransformer(name: "Connectiontime_Transformer", transformer: Connectiontime_Transformer);
-            ValueTransform.RegisterTransformer(name: "WhenlimitReach_Transformer", transformer: WhenlimitReach_Transformer);
-            ValueTransform.RegisterTransformer(name: "AllowReconection_Transformer", transformer: AllowReconection_Transformer);
-            ValueTransform.RegisterTransformer(name: "RDSLogonpermission_Transformer", transformer: RDSLogonpermission_Transformer);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_SecurityCount", transformer: ArrayTransformer_SecurityCount);
-            // Only this registration passes disallowRouteOutBinding.
-            ValueTransform.RegisterTransformer(name: "ActiveDirectoryTenantIdTransformer", transformer: ActiveDirectoryTenantIdTransformer, disallowRouteOutBinding: true);
-            ValueTransform.RegisterTransformer(name: "DistinguishNameIntoName_Transformer", transformer: DistinguishNameIntoName_Transformer);
-            ValueTransform.RegisterTransformer(name: "LocalDateTimeTransformer_withRelativeNumberOfDays", transformer: LocalDateTimeTransformer_withRelativeNumberOfDays);
-            ValueTransform.RegisterTransformer(name: "NeverExpires_ClientTransfer", transformer: NeverExpires_ClientTransfer);
-            ValueTransform.RegisterTransformer(name: "GroupType_ClientTransfer", transformer: GroupType_ClientTransfer);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_ComputersCount", transformer: ArrayTransformer_ComputersCount);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_ContactsCount", transformer: ArrayTransformer_ContactsCount);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_OUsCount", transformer: ArrayTransformer_OUsCount);
-            ValueTransform.RegisterTransformer(name: "FlagValueTransform_AdAdminRoles", transformer: FlagValueTransform_AdAdminRoles);
-            ValueTransform.RegisterTransformer(name: "ArrayTransformer_AdminsCount", transformer: ArrayTransformer_AdminsCount);
-            ValueTransform.RegisterTransformer(name: "NestedLevel_ClientTransfer", transformer: NestedLevel_ClientTransfer);
+            ValueTransform.RegisterTransformer("AccountExpires_ClientTransfer", AccountExpires_ClientTransfer);
+            ValueTransform.RegisterTransformer("TimeNotSet_ClientTransfer", TimeNotSet_ClientTransfer);
+            ValueTransform.RegisterTransformer("Pwdlastset_ClientTransfer", Pwdlastset_ClientTransfer);
+            ValueTransform.RegisterTransformer("Ipv4_ClientTransfer", Ipv4_ClientTransfer);
+            ValueTransform.RegisterTransformer("EmptytoNotSet_Transformer", EmptytoNotSet_Transformer);
+            ValueTransform.RegisterTransformer("ArrayTransformer_MembersCount", ArrayTransformer_MembersCount);
+            ValueTransform.RegisterTransformer("ArrayTransformer_UsersCount", ArrayTransformer_UsersCount);
+            ValueTransform.RegisterTransformer("Connectiontime_Transformer", Connectiontime_Transformer);
+            ValueTransform.RegisterTransformer("WhenlimitReach_Transformer", WhenlimitReach_Transformer);
+            ValueTransform.RegisterTransformer("AllowReconection_Transformer", AllowReconection_Transformer);
+            ValueTransform.RegisterTransformer("RDSLogonpermission_Transformer", RDSLogonpermission_Transformer);
+            ValueTransform.RegisterTransformer("ArrayTransformer_SecurityCount", ArrayTransformer_SecurityCount);
+            ValueTransform.RegisterTransformer("ActiveDirectoryTenantIdTransformer", ActiveDirectoryTenantIdTransformer);
+            ValueTransform.RegisterTransformer("DistinguishNameIntoName_Transformer", DistinguishNameIntoName_Transformer);
+            ValueTransform.RegisterTransformer("LocalDateTimeTransformer_withRelativeNumberOfDays", LocalDateTimeTransformer_withRelativeNumberOfDays);
+            ValueTransform.RegisterTransformer("NeverExpires_ClientTransfer", NeverExpires_ClientTransfer);
+            ValueTransform.RegisterTransformer("GroupType_ClientTransfer", GroupType_ClientTransfer);
+            ValueTransform.RegisterTransformer("ArrayTransformer_ComputersCount", ArrayTransformer_ComputersCount);
+            ValueTransform.RegisterTransformer("ArrayTransformer_ContactsCount", ArrayTransformer_ContactsCount);
+            ValueTransform.RegisterTransformer("ArrayTransformer_OUsCount", ArrayTransformer_OUsCount);
+            ValueTransform.RegisterTransformer("FlagValueTransform_AdAdminRoles", FlagValueTransform_AdAdminRoles);
+            ValueTransform.RegisterTransformer("ArrayTransformer_AdminsCount", ArrayTransformer_AdminsCount);
+            ValueTransform.RegisterTransformer("NestedLevel_ClientTransfer", NestedLevel_ClientTransfer);
             #endregion
         }
 
@@ -79,33 +78,33 @@ namespace Zalmevan.ActiveDirectory.Operations.Helper
             object value, 
             object obj = null /* Can Avoid this Param*/)
         {
-            return ValueTransform.CountTransformer(value, singular: "Trustee", plural: "trustees", emptyValue: EmptyString());
+            return ValueTransform.CountTransformer(value, "Trustee", "trustees", EmptyString());
             
         }        
 
         public static string ArrayTransformer_MembersCount(object value, object obj = null)
         {
-            return ValueTransform.CountTransformer(value, singular: "Member", plural: "Members", emptyValue: EmptyString());
+            return ValueTransform.CountTransformer(value, "Member", "Members", EmptyString());
         }
 
         public static string ArrayTransformer_ContactsCount(object value, object obj = null)
         {
-            return ValueTransform.CountTransformer(value, singular: "Contact", plural: "Contacts", emptyValue: EmptyString());
+            return ValueTransform.CountTransformer(value, "Contact", "Contacts", EmptyString());
         }
 
         public static string ArrayTransformer_OUsCount(object value, object obj = null)
         {
-            return ValueTransform.CountTransformer(value, singular: "OU", plural: "OUs", emptyValue: EmptyString());
+            return ValueTransform.CountTransformer(value, "OU", "OUs", EmptyString());
         }
 
         public static string ArrayTransformer_ComputersCount(object value, object obj = null)
         {
-            return ValueTransform.CountTransformer(value, singular: "Computer", plural: "Computers", emptyValue: EmptyString());
+            return ValueTransform.CountTransformer(value, "Computer", "Computers", EmptyString());
         }
 
         public static string ArrayTransformer_AdminsCount(object value, object obj = null)
         {
-            return ValueTransform.CountTransformer(value, singular: "Admin", plural: "Admins", emptyValue: EmptyString());
+            return ValueTransform.CountTransformer(value, "Admin", "Admins", EmptyString());
         }
 
         public static string ArrayTransformer_UsersCount(

@@ -282,7 +282,7 @@ namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
                             updateValues[attrName] = prop.GetValue(m);
 
                         ChangeTrackPuRule.AddToChangeTrack(
-                            Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.ACTIVE_DIRECTORY,
+                            Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AD,
                             typeof(T),
                             dbConditions,
                             updateValues);

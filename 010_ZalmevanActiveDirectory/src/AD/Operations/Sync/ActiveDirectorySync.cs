@@ -36,6 +36,7 @@ using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADOuGpoLinks;
 using static Zalmevan.ActiveDirectory.AD.PersistentObject.ADDomains;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement;
 using Zalmevan.ActiveDirectory.Operations;
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 
 namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
 {

@@ -26,7 +26,7 @@ namespace ActiveDirectory.Operations.Delegation
 		public static void Initialize()
 		{
 			Log.Info("Initializing...");
-			DelegationControlLoader.Load(Plugin.ActiveDirectory.configDirectory + "/delegationControls.xls", ModulesEnum.ZalmeVan);
+			DelegationControlLoader.Load(Plugin.ActiveDirectory.configDirectory + "/delegationControls.xls", ModulesEnum.ActiveDirectory);
 			Tenant = DelegationManager.GetDelegationControl("ActiveDirectory.Tenant");
 			User = DelegationManager.GetDelegationControl("ActiveDirectory.User");
 			Group = DelegationManager.GetDelegationControl("ActiveDirectory.Group");

@@ -52,7 +52,7 @@ namespace ActiveDirectory.Operations.Statistics
 			{
 				if (isInitialSync && totalChanges > 0)
 				{
-					Task.Run(() => HttpUtil.Get(WebSiteLink.installationLogUrl + "activedirectorySyncStat", new Dictionary<string, string>() { { "id", Tracker.installationId } }, null, async: false));
+					Task.Run(() => HttpUtil.Get(WebSiteLink.installationLogUrl + "activedirectorySyncStat", new Dictionary<string, string>() { { "id", Tracker.installationId } }, null));
 					UpdateActiveDirectoryDataToBrowser();
 				}
 			}
@@ -85,12 +85,12 @@ namespace ActiveDirectory.Operations.Statistics
 			TaskResult taskResult;
 			if (message.IsNullOrEmpty())
 			{
-				taskResult = new TaskResult(success: true, totalChanges);
+				taskResult = new TaskResult(true, totalChanges);
 			}
 			else
 			{
 				Log.Error("Error in Sync : " + message);
-				taskResult = new TaskResult(success: false, totalChanges, message);
+				taskResult = new TaskResult(false, totalChanges, message);
 			}
 			// With isToEndTask false, the caller gets the result but the task stays open.
 			if (isToEndTask)

@@ -461,7 +461,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
                 ADDomains domainData = TableCache.Get<ADDomains>(tenantId.ToString());
                 var restructSearchResult = GetObjectDetails(directoryEntry, "ADUsers", userId, "user", isGuid);
                 userValue = (ADUsers)ConvertDirectoryEntryToPersistentClass(restructSearchResult.searchResultValue, typeof(ADUsers));
-                string[] ouStructure = ADCommonFunctions.PrepereOUwithADSPathHelp(userValue.DistinguishedName, domainData.DistinguishedName);
+                string[] ouStructure = (string[])ADCommonFunctions.PrepereOUwithADSPathHelp(userValue.DistinguishedName, domainData.DistinguishedName);
                 userValue.OU = ouStructure[0];
                 userValue.OUParent = ouStructure[1];
                 return userValue;

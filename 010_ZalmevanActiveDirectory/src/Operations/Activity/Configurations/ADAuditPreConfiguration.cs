@@ -23,6 +23,7 @@ using System.Management.Automation;
 using System.Management.Automation.Language;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
+using AppEnvironment = Zalmevan.ProductCore.AppEnvironment;
 
 namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
 {

@@ -61,7 +61,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         MemberServer,
         Workstation,
         DeletedObject,
-        TestComputer
+        TestComputer,
+        Unknown
     }
 
     public enum ObjectType

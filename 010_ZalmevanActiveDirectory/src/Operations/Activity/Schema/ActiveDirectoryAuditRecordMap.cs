@@ -94,7 +94,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
             // It gets an explicit index name rather than the tracker key.
             batchTracker.Execute(tableName + "_computer",
                 () => DBService.CreateIndex(tableName, new List<string> { "lower(" + nameof(ActiveDirectoryAuditRecord.Computer).CamelCaseToUnderscroreCase() + ")" },
-                                            idxName: "indx_1_computer"));
+                                            indexName: "indx_1_computer"));
 
             // Done is called before the pending check, so the returned status reflects this run.
             batchTracker.Done();

@@ -41,6 +41,9 @@ using NHibernate.Criterion;
 using NHibernate.Linq;
 
 using System.Reflection;
+using Zalmevan.ActiveDirectory.ActiveDirectoryMicroservices.Data;
+using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
+using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
 
 
 namespace Zalmevan.ActiveDirectory.Operations.Setup.Tenant
@@ -232,7 +235,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Setup.Tenant
 
             ExceptionUtil.Try(() =>
             {
-                using (MicroserviceContext.ForProduct((int)ProductModules.ActiveDirectory))
+                using (MicroserviceContext.ForProduct((int)WellKnownADMicroservice.ActiveDirectory))
                 {
                     // Notifies every non-super-admin account that is active, or that was never
                     // disabled and has logged in at least once.
@@ -244,7 +247,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Setup.Tenant
 // Checks again that the tenant row still exists before each notification, so nothing is queued for
 // a tenant deleted meanwhile.
 if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInfo>(t=>t.TenantId== this.TenantId))is not null)
-                            ExpiryNotificationManager.AddNotificationEntryForAdmin((int)ProductModules.ActiveDirectory,acc.id, "PrepareMacroDataForAddOnPacks",
+                            ExpiryNotificationManager.AddNotificationEntryForAdmin((int)WellKnownADMicroservice.ActiveDirectory,acc.id, "PrepareMacroDataForAddOnPacks",
                                 typeof(AdTenantInfo).FullName, new List<string> { TenantName });
                         }
                     }
@@ -358,17 +361,17 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                         Log.Exception(ex);
                     }
 
-                    if (!ServiceStatus.IsEnabled((int)ProductModules.ActiveDirectory))
+                    if (!ServiceStatus.IsEnabled((int)WellKnownADMicroservice.ActiveDirectory))
                     {
                         MicroserviceManager.ServicesInstallRequest(new List<int>()
                         {
-                            (int)ProductModules.ActiveDirectory
+                            (int)WellKnownADMicroservice.ActiveDirectory
                         });
                     }
 
 
                     MicroserviceManager.EnableMicroserviceItems(0, tenantInfo.TenantId,
-                           new List<int>() { (int)ProductModules.ActiveDirectory});
+                           new List<int>() { (int)WellKnownADMicroservice.ActiveDirectory});
 
 
                     // Admin credentials raise the mode to AdvancedReporting unless ManagementMode

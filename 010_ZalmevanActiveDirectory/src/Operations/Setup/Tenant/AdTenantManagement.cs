@@ -17,6 +17,7 @@ using Zalmevan.ProductCore.Persistence;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DynamicScope = Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
 
 
 namespace Zalmevan.ActiveDirectory.Operations.Setup.Tenant
@@ -420,7 +421,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Setup.Tenant
                             List<string> tenantsDeletedByTenant;
                             // The query runs in each non-super-admin's own scope, so each only
                             // sees the expired tenants that user can access.
-                            using (DelegationContext.User(user.id, loadChildDataForFirstLazyLoad: false))
+                            using (DelegationContext.User(user.id))
                                 tenantsDeletedByTenant = ScopeInfoCache<AdTenantInfo>.GetEnumerator().Where(t => t.TenantId.EqualsAnyOf(tenantIdsToDelete.ToArray())).Select(t => MailTemplates.FormatSubText(t.TenantFriendlyName, t.TenantName)).ToList();
                             Log.Info("TenantExpiry Mail for Admins: " + user.displayName + " " + tenantsDeletedByTenant.ToJsonString());
                         }
