@@ -246,8 +246,7 @@ namespace Zalmevan.Configurations.Entities
     {
         Discover = 1, 
         Management, 
-        Report, 
-        Audit
+        Report 
     }
     public enum PackType
     {
