@@ -11,6 +11,7 @@ using Zalmevan.ActiveDirectory.Operations.Delegation;
 using Zalmevan.ActiveDirectory.Operations.Helper;
 using Zalmevan.ActiveDirectory.SyncJob;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
+using Zalmevan.ActiveDirectory.ActiveDirectoryMicroservices.Data;
 using Zalmevan.ProductCore.Essentials.Alerting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Dashboard;
@@ -86,7 +87,7 @@ namespace Zalmevan.ActiveDirectory
             {
                 "/CustomDashboards"
             };
-            DashboardHelper.Initialize(Plugin.ActiveDirectory.configDirectory, dashboardFolders, Plugin.ActiveDirectory, MicroserviceContext.GetCurrentContext().GetCurrentOrDefaultInstallationProductId());
+            DashboardHelper.Initialize(Plugin.ActiveDirectory.configDirectory, dashboardFolders, Plugin.ActiveDirectory, (int)WellKnownADMicroservice.ActiveDirectory);
 
             Explorer.LoadExplorer(ModulesEnum.ActiveDirectory, ActiveDirectoryDelegationControl.Tenant.id, Plugin.ActiveDirectory.configDirectory);
 
