@@ -72,6 +72,19 @@ namespace Zalmevan.ActiveDirectory.ADEntities
         /// current.
         /// </summary>
         public virtual int IsPreviousSyncSuccess { get; set; } // 1 indicates success, 2 indicates partial success, 3 indicates failure, 4 indicates sync error 
+
+        /// <summary>
+        /// The IsPreviousSyncSuccess numbers that the audit collection writes by name: 1 for a
+        /// good run, 2 while a run is going on (the collection progress picks these machines up
+        /// first, and disabling keeps their message), 3 for a run that ended with an error.
+        /// It hides the inherited SyncStatus queue number only as a name inside this class.
+        /// </summary>
+        public new enum SyncStatus
+        {
+            SUCCESS = 1,
+            IN_PROCESS = 2,
+            FAILED = 3
+        }
         public virtual long MaximumLogSize { get; set; }
         public virtual bool? IsLogFull { get; set; }
         public virtual string LogMode { get; set; }
@@ -157,7 +170,7 @@ namespace Zalmevan.ActiveDirectory.ADEntities
 
                 // Skips the sync when the task's run status is 3, 6 or 7, or when the job refuses
                 // to start for this task id.
-                if ((!taskInfo.runStatus.EqualsAnyOf(3, 7, 6)) && syncJob.CanStart(MachineId * -1).isSuccess)
+                if ((!taskInfo.runStatus.EqualsAnyOf(3, 7, 6)) && syncJob.CanStart(MachineId * -1, null).isSuccess)
                 {
                     var taskName = taskInfo.taskName;
                     taskInfo.PrepareNew(0, taskName, 0, true);
@@ -179,7 +192,7 @@ namespace Zalmevan.ActiveDirectory.ADEntities
                         ADComputersEntity adComputersEntity = DBService.GetSession().CreateCriteria<ADComputersEntity>().Add(Restrictions.Eq("MachineId", MachineId)).List<ADComputersEntity>()[0];
 
                         //Fetching Events
-                        return ActiveDirectoryActivityClient.FetchEvents(adComputersEntity, true).isSuccess;
+                        return ActiveDirectoryActivityClient.FetchEvents(adComputersEntity, true).StatusFlag;
                     }
                 }
                 return false;

@@ -461,7 +461,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
                 ADDomains domainData = TableCache.Get<ADDomains>(tenantId.ToString());
                 var restructSearchResult = GetObjectDetails(directoryEntry, "ADUsers", userId, "user", isGuid);
                 userValue = (ADUsers)ConvertDirectoryEntryToPersistentClass(restructSearchResult.searchResultValue, typeof(ADUsers));
-                string[] ouStructure = ADCommonFunctions.PrepereOUwithADSPathHelp(userValue.DistinguishedName, domainData.DistinguishedName);
+                string[] ouStructure = (string[])ADCommonFunctions.PrepereOUwithADSPathHelp(userValue.DistinguishedName, domainData.DistinguishedName);
                 userValue.OU = ouStructure[0];
                 userValue.OUParent = ouStructure[1];
                 return userValue;
@@ -614,7 +614,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
         /// <param name="directoryEntity">direcotryEntity</param>
         /// <param name="classType">Class </param>
         /// <returns>Return respective classType</returns>
-        public static object ConvertDirectoryEntryToPersistentClass(SearchResult searchResult, Type classType)
+        public static dynamic ConvertDirectoryEntryToPersistentClass(SearchResult searchResult, Type classType)
         {
 
             // For these attributes an int property is not read as a binary number. "c" maps to
@@ -805,7 +805,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
                 // directly with the stored user name and the decrypted password.
                 if (domainData.dcName != null)
                 {
-                    return ADCommonFunctions.rootEntry(domainData, path: validPath);
+                    return ADCommonFunctions.rootEntry(domainData, ldapName: validPath);
                 }
                 else
                     return ADCommonFunctions.directoryEntry(validPath, domainData.UserName, SecurityHelper.Decrypt(domainData.PassWord));
