@@ -1,3 +1,4 @@
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -8,6 +9,7 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Util;

@@ -14,6 +14,7 @@ using Zalmevan.Office365.Operations.Activity.Statistics;
 using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Util;
+using ExchPsClient = Zalmevan.Office365.Util.ExchPsClient;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
@@ -1143,7 +1144,7 @@ namespace Zalmevan.Office365.Operations.Activity
                     if (!response.IsSuccessStatusCode)
                         break;
 
-                    GraphResponse<AuditLogRecord> graphResponse = response.Content.ReadAsStringAsync().Result.DeserializeFromJson<GraphResponse<AuditLogRecord>>();
+                    Graph.GraphResponse<AuditLogRecord> graphResponse = response.Content.ReadAsStringAsync().Result.DeserializeFromJson<Graph.GraphResponse<AuditLogRecord>>();
                     if (graphResponse?.value != null)
                     {
                     

@@ -208,7 +208,7 @@ public class AzureAppAuthenticator
                 }
                 else
                 {
-                    _ = Tracker.UpdateAppEvent("GetAccessTokenByRefreshToken-Err", errorMessage);
+                    Tracker.UpdateAppEvent("GetAccessTokenByRefreshToken-Err", errorMessage);
                 }
 
                 // Thrown so the outer catch logs it; the caller gets null.

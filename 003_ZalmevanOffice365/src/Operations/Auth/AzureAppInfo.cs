@@ -247,7 +247,7 @@ namespace Zalmevan.Office365.Operations.Auth
         {
             // When this config is set and a service app exists, it is used without checking its
             // permissions.
-            if(AppEnvironment.AppConfig.HasConfig("useServiceAppForEntraSync"))
+            if(ProductCore.AppEnvironment.AppConfig.HasConfig("useServiceAppForEntraSync"))
             {
                 ServiceAppInfo serviceApp = ServiceApplicationInfoCache.Get(tenantId, ServiceApplicationName.ZalmeVanServiceApplication);
                 if (serviceApp != null)

@@ -493,7 +493,7 @@ namespace Zalmevan.Office365.Operations.Auth
         private static bool ProcessAccessRequestCheck(MSALAuthenticationResultV2 authResult)
         {
             bool isRequestAccessAvailable = ScopeInfoCache<TenantInfo>.HasScopeGuid(new Guid(authResult.TenantId))
-                                            && MailOperations.IsEmailConfigured(MailType.ProductMail);
+                                            && MailOperations.IsEmailConfigured(MailType.Product);
             if (isRequestAccessAvailable)
             {
                 var context = HttpContextAccessorProxy.GetCurrentContext();
@@ -1057,7 +1057,7 @@ namespace Zalmevan.Office365.Operations.Auth
 
                 AccountAuditTracker.AddAccountAuditTrack(DelegationContext.GetCurrentContext().userId, ModulesEnum.Mailing, SubModulesEnum.Send, ActionName.Authorize,
                     sharedMailboxEmail.IsNotNullOrNonEmpty() ? sharedMailboxEmail : appAuthInfo_sync_token.userEmail, appAuthInfo_sync_token.authorizerProfileId, MailAppSettings.Get(),
-                        "Authorized to send email from " + appAuthInfo_sync_token.userEmail + " for the " + (MailAppSettings.Get().scheduleEmailType == ScheduleEmailType.Product ? "product" : "user"));
+                        "Authorized to send email from " + appAuthInfo_sync_token.userEmail + " for the " + (MailAppSettings.Get().scheduleEmailType == ScheduleEmailType.ProductAccount ? "product" : "user"));
             }
             Tracker.UpdateUserEvent($"ServiceApp-{ServiceApplicationName.ZalmeVanDelegatedService}-Success", (authResult != null).ToString());
 

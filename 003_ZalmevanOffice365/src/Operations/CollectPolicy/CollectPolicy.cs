@@ -1,3 +1,4 @@
+using Module = Zalmevan.Office365.Operations.Auth.DelegatedServiceApp.Module;
 using System.ComponentModel;
 using System.Net;
 using System.Reflection;

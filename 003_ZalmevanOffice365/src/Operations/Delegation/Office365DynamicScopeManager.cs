@@ -23,7 +23,7 @@ public class Office365DynamicScopeManager
             // Matches rows whose TenantId is in the subquery of enabled, not delete-scheduled
             // tenant ids.
             return NHibernate.Criterion.Subqueries.PropertyIn(
-                nameof(Office365DelegationControl.TenantId),
+                nameof(TenantInfo.TenantId),
                 NHibernate.Criterion.DetachedCriteria
                     .For<TenantInfo>()
                     .SetProjection(NHibernate.Criterion.Projections.Property(nameof(TenantInfo.TenantId)))
@@ -34,8 +34,8 @@ public class Office365DynamicScopeManager
         DynamicScopeManager.RegisterScope(
             Office365DelegationControl.Tenant,
             nameof(Office365DelegationControl.Tenant),
-            nameof(Office365DelegationControl.TenantFriendlyName),
-            nameof(Office365DelegationControl.TenantName),
+            nameof(TenantInfo.TenantFriendlyName),
+            nameof(TenantInfo.TenantName),
             criteriaProvider
         );
     }

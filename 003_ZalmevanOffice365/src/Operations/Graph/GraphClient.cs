@@ -1375,13 +1375,13 @@ namespace Zalmevan.Office365.Operations.Graph
         /// Iterate the next link for collection fetching.
         /// </summary>
         /// <param name="graphSyncInfo">If not null, the next page uri is persisted during each iteration</param>
-        public static IEnumerable<T> GetWithNextLink<T>(int id, string uri, Dictionary<String, String> query, Dictionary<string, string> headers, string resource, IDeltalink graphSyncInfo = null, ServiceApplicationName appName = ServiceApplicationName.ZalmeVanServiceApplication, bool isAppContext = true, int retryCount = 5, DelegatedServiceApp.Module module = DelegatedServiceApp.Module.None) where T : class
+        public static IEnumerable<T> GetWithNextLink<T>(int tenantId, string uri, Dictionary<String, String> query, Dictionary<string, string> headers, string resource, IDeltalink graphSyncInfo = null, ServiceApplicationName appName = ServiceApplicationName.ZalmeVanServiceApplication, bool isAppContext = true, int retryCount = 5, DelegatedServiceApp.Module module = DelegatedServiceApp.Module.None) where T : class
         {
-            resource = FormatResource(id, resource);
+            resource = FormatResource(tenantId, resource);
 
             if (headers == null)
             {
-                string accessToken = ServiceApplicationInfoCache.GetAuthToken(id, resource, NewToken, appName, isAppContext, module);
+                string accessToken = ServiceApplicationInfoCache.GetAuthToken(tenantId, resource, NewToken, appName, isAppContext, module);
                 headers = new Dictionary<string, string> { { "Authorization", "Bearer " + accessToken } };
             }
 
@@ -1392,7 +1392,7 @@ namespace Zalmevan.Office365.Operations.Graph
             {
                 try
                 {
-                    graphresponse = GraphClient.GetWithRetry<T>(id, uri, query, headers, true, true, retryCount, false, 0, appName, isAppContext, resource, module);
+                    graphresponse = GraphClient.GetWithRetry<T>(tenantId, uri, query, headers, true, true, retryCount, false, 0, appName, isAppContext, resource, module);
                     // If the link has expired, the stored sync info gives a link to resume from.
                     // Without sync info, the 410 response goes on and ends the loop, since it has
                     // no value.
@@ -1405,7 +1405,7 @@ namespace Zalmevan.Office365.Operations.Graph
                         if (graphSyncInfo != null)
                         {
                             uri = graphSyncInfo.GetResumableLinkWhenNextLinkOnError();
-                            graphresponse = GraphClient.GetWithRetry<T>(id, uri, query, headers, true, true, retryCount, false, 0, appName, isAppContext, resource, module);
+                            graphresponse = GraphClient.GetWithRetry<T>(tenantId, uri, query, headers, true, true, retryCount, false, 0, appName, isAppContext, resource, module);
                         }
 
                     }
@@ -1469,10 +1469,10 @@ namespace Zalmevan.Office365.Operations.Graph
         }
 
         /// <summary>
-        /// Iterates all pages using the default Graph resource.
+        /// Iterates all pages, with the token of the given scope (else the default Graph resource).
         /// </summary>
-        public static IEnumerable<T> GetWithNextLink<T>(int id, string uri, Dictionary<String, String> query, Dictionary<string, string> headers, IDeltalink graphSyncInfo = null, ServiceApplicationName appName = ServiceApplicationName.ZalmeVanServiceApplication, bool isAppContext = true, DelegatedServiceApp.Module module = DelegatedServiceApp.Module.None) where T : class
-        => GetWithNextLink<T>(id, uri, query, headers, (string)null, graphSyncInfo, appName, isAppContext, 5, module);
+        public static IEnumerable<T> GetWithNextLink<T>(int tenantId, string uri, Dictionary<String, String> query = null, Dictionary<string, string> preferHeader = null, IDeltalink graphSyncInfo = null, ServiceApplicationName app = ServiceApplicationName.ZalmeVanServiceApplication, bool isAppContext = true, DelegatedServiceApp.Module module = DelegatedServiceApp.Module.None, string scope = null) where T : class
+        => GetWithNextLink<T>(tenantId, uri, query, preferHeader, scope, graphSyncInfo, app, isAppContext, 5, module);
 
 
         #region V4 function

@@ -1,3 +1,4 @@
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -173,8 +174,8 @@ namespace Zalmevan.Office365.Operations.Graph {
 
                 TeamsLog.Info("Entering into UpdatePostCollection in Teams");
                 ChangeManagementService.ChangeTrackPostCollection.UpdatePostCollection(false, AuditDataModule.Azure);
-                StatsComputationFinal.ComputeStats(tenantId, Constants.DynamicClassesNamespace + ".TeamsSettingsStat",true);
-                StatsComputationFinal.ComputeStats(tenantId, Constants.DynamicClassesNamespace + ".ChannelSettingsStats",true);
+                StatsComputationFinal.ComputeStats(tenantId, ProductCore.AutomatedDataCollection.Constants.DynamicClassesNamespace + ".TeamsSettingsStat",true);
+                StatsComputationFinal.ComputeStats(tenantId, ProductCore.AutomatedDataCollection.Constants.DynamicClassesNamespace + ".ChannelSettingsStats",true);
 
                 TeamsLog.Info("Existing From UpdatePostCollection in Teams");
 

@@ -198,14 +198,14 @@ namespace Zalmevan.Office365.Operations.Helper
             string enumValue = "";
             // Each source is a separate bit tested on its own, so both can be set at once. With
             // both bits set the result is "User's Password Profile, Domain Password Policy".
-            if ((methodsRegistered & (int) PasswordNeverExpiresSource.UserPasswordProfile) ==
-                (int) PasswordNeverExpiresSource.UserPasswordProfile)
+            if ((methodsRegistered & (int) PasswordNeverExpiresSource.UserProfile) ==
+                (int) PasswordNeverExpiresSource.UserProfile)
             {
                 enumValue = enumValue + "User's Password Profile";
             }
 
-            if ((methodsRegistered & (int) PasswordNeverExpiresSource.DomainPasswordExpiration) ==
-                (int) PasswordNeverExpiresSource.DomainPasswordExpiration)
+            if ((methodsRegistered & (int) PasswordNeverExpiresSource.PasswordPolicy) ==
+                (int) PasswordNeverExpiresSource.PasswordPolicy)
             {
                 enumValue = $"{enumValue}{(enumValue.Length > 0 ? ", " : "")}Domain Password Policy";
             }

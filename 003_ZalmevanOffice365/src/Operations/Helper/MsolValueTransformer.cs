@@ -164,11 +164,11 @@ public class MsolValueTransformer
         string returnValue = "";
         // Both sources can be set at once, giving "User's Password Profile, Domain Password
         // Policy". When neither bit is set, the result is "-".
-        if ((nvalue & (int)MsolPasswordNTPNESourceType.PasswordProfile) == (int)MsolPasswordNTPNESourceType.PasswordProfile)
+        if ((nvalue & (int)MsolPasswordNeverExpiresSource.UserProfile) == (int)MsolPasswordNeverExpiresSource.UserProfile)
         {
             returnValue += $"User's Password Profile";
         }
-        if ((nvalue & (int)MsolPasswordNTPNESourceType.DomainPasswordPolicy) == (int)MsolPasswordNTPNESourceType.DomainPasswordPolicy)
+        if ((nvalue & (int)MsolPasswordNeverExpiresSource.PasswordPolicy) == (int)MsolPasswordNeverExpiresSource.PasswordPolicy)
         {
             returnValue += (returnValue.Length > 0 ? ", " : "") + $"Domain Password Policy";
         }
@@ -276,18 +276,18 @@ public class MsolValueTransformer
 
         switch (status)
         {
-            case (int)SubscriptionFlags.Warning:
+            case (int)SubscriptionStatus.Warning:
                 return "Will Expire " + day;
-            case (int)SubscriptionFlags.Suspended:
+            case (int)SubscriptionStatus.Suspended:
                 return "Will be Suspended " + day;
-            case (int)SubscriptionFlags.LockedOut:
+            case (int)SubscriptionStatus.LockedOut:
                 return "Will be Deleted " + day;
-            case (int)SubscriptionFlags.Enabled:
+            case (int)SubscriptionStatus.Enabled:
                 // Keeps the result non-null when the date formatter returns null.
                 return day ?? "";
-            case (int)SubscriptionFlags.Deleted:
+            case (int)SubscriptionStatus.Deleted:
                 return "Will be Deleted " + day;
-            case (int)SubscriptionFlags.MovedToLockBox:
+            case (int)SubscriptionStatus.MovedToLockBox:
                 return day ?? "";
         }
         return "-";

@@ -45,7 +45,7 @@ namespace Zalmevan.Office365.Operations.Mailing
                     // Product mail always uses the product account's app; other types use it only
                     // when schedules are set to send from the product account, otherwise the
                     // current delegated user's own app.
-                    if (mailAppSettings.scheduleEmailType == ScheduleEmailType.fromProductAccount || mailType == MailType.ProductMail)
+                    if (mailAppSettings.scheduleEmailType == ScheduleEmailType.ProductAccount || mailType == MailType.Product)
                         mailAuthInfoObj = GetAuthInfoObject(MailAppSettings.ProductAccountProfileId);
                     else mailAuthInfoObj = GetAuthInfoObject(DelegationContext.GetCurrentContext().userId);
                     // A null result here means the chosen profile has no mail app, so the settings
@@ -71,7 +71,7 @@ namespace Zalmevan.Office365.Operations.Mailing
         /// </summary>
         public override string GetMailSendingAccount()
         {
-            ServiceAppAuthInfo obj = GetMailApp(MailType.Notification);
+            ServiceAppAuthInfo obj = GetMailApp(MailType.None);
             if(obj != null)
                 return obj.userEmail;
 
@@ -109,7 +109,7 @@ namespace Zalmevan.Office365.Operations.Mailing
                 {
                     // For the product account, only super admins see its app unless schedules send
                     // from the product account.
-                    if(account.isSuperAdmin || mailAppSettings.scheduleEmailType == ScheduleEmailType.fromProductAccount)
+                    if(account.isSuperAdmin || mailAppSettings.scheduleEmailType == ScheduleEmailType.ProductAccount)
                     {
                         app = GetAuthInfoObject(MailAppSettings.ProductAccountProfileId);
                     }
@@ -235,7 +235,7 @@ namespace Zalmevan.Office365.Operations.Mailing
                 return serviceAppAuthInfo;
             }
 
-            AzureAppAuthInfo azureAppAuthInfo = AzureAppAuthInfoCache.GetByUser(profileId: profileId, azureAppInfoName: AzureAppInfo.MailSend.name);
+            AzureAppAuthInfo azureAppAuthInfo = AzureAppAuthInfoCache.GetByUser(profileId: profileId, appName: AzureAppInfo.MailSend.name);
 
             if (azureAppAuthInfo != null)
             {

@@ -1,5 +1,6 @@
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
+using Zalmevan.ProductCore.Essentials.EmailHandler.DataContract;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Quartz;
 using System.Threading.Tasks;
-using static Zalmevan.Office365.Operations.Sync.AzureSyncOperation;
 
 namespace Zalmevan.Office365.Operations.Reporter
 {

@@ -132,7 +132,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 TaskInfo.Get<Scheduling.AzureSyncJob>(),
                 TaskInfo.Get<Scheduling.AzureSyncJob>(tenantId)
             };
-            if (syncTasks.Any(syncTask => syncTask != null && syncTask.runStatus.EqualsAnyOf(TaskStatuses.Running)))
+            if (syncTasks.Any(syncTask => syncTask != null && syncTask.runStatus.EqualsAnyOf((int)ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Running)))
             {
                 Log.Warn($"Skipping directory object link recomputation for tenant {tenantId} because an Azure sync is running; retry after the sync completes.");
                 return false;
@@ -166,7 +166,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 TaskInfo.Get<Scheduling.AzureSyncJob>(),
                 TaskInfo.Get<Scheduling.AzureSyncJob>(tenantId)
             };
-            if (syncTasks.Any(syncTask => syncTask != null && syncTask.runStatus.EqualsAnyOf(TaskStatuses.Running)))
+            if (syncTasks.Any(syncTask => syncTask != null && syncTask.runStatus.EqualsAnyOf((int)ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Running)))
             {
                 Log.Warn($"Skipping directory object link recomputation for tenant {tenantId} because an Azure sync is running; retry after the sync completes.");
                 return false;

@@ -4,6 +4,7 @@ using Zalmevan.Office365.DataContracts;
 using Newtonsoft.Json.Linq;
 using Zalmevan.Common.Utils;
 using ThisPropId = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.User;
+using Zalmevan.Office365.Constants;
 using static Zalmevan.Office365.Constants.DirectoryObjectType;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -402,7 +403,7 @@ namespace Zalmevan.Office365.Operations.Sync
                     if (serviceProvisioningErrors.Count > 0)
                     {
                         isErrorPresent = true;
-                        errorType = errorType | (int)PossibleServiceErrors.Service;
+                        errorType = errorType | (int)UserErrorTypes.serviceProvisioningErrors;
                         // Only the first service error is summarised. Its time is converted to the
                         // server's local zone, and its description is taken from the first
                         // <ErrorDescription> element, with a fixed fallback text if there is none.
@@ -422,7 +423,7 @@ namespace Zalmevan.Office365.Operations.Sync
                     if (onPremisesProvisioningErrors.Count > 0)
                     {
                         isErrorPresent = true;
-                        errorType = errorType | (int)PossibleServiceErrors.OnPrem;
+                        errorType = errorType | (int)UserErrorTypes.onPremisesProvisioningErrors;
                         DirectoryObjectType.User.properties["onPremisesProvisioningErrors"].SetValue(newObject, changes["onPremisesProvisioningErrors"].ToJsonString());
                     }
                 }
@@ -455,7 +456,7 @@ namespace Zalmevan.Office365.Operations.Sync
                                 if (licAssignment.ContainsKey("error") && licAssignment["error"]?.ToString() != "None")
                                 {
 
-                                    errorType = errorType | (int)PossibleServiceErrors.IndirectLicense;
+                                    errorType = errorType | (int)UserErrorTypes.IndirectLicenseError;
 
                                     if (!indirectLicenseErrors.ContainsKey(subscriptionName))
                                     {

@@ -10,6 +10,7 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         Suspended = 2,
         Deleted = 3,
         LockedOut = 4,
-        Other = 5
+        Other = 5,
+        MovedToLockBox = 6
     }
 }

@@ -350,7 +350,7 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                 if (tenantInfo.AdvancedReporting)
                 {
                     // Falls back to 90 days when no retention config is present.
-                    int auditRetentionDays = AppEnvironment.AppConfig.HasConfig("auditRetentionDays") ? AppEnvironment.AppConfig.ReadConfig<int>("auditRetentionDays") : 90;
+                    int auditRetentionDays = ProductCore.AppEnvironment.AppConfig.HasConfig("auditRetentionDays") ? ProductCore.AppEnvironment.AppConfig.ReadConfig<int>("auditRetentionDays") : 90;
                     // The opt-in day minus one day. The earlier of this date and the retention
                     // date is used.
                     var oldestEligibleAuditDate = AuditStatusInfo.GetAuditStatus(tenantId).optInTime.ToUniversalTime().Date.AddDays(-1);
@@ -422,10 +422,10 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                     auditBackgroundSyncInfoByTenantId.Remove(tenantId);
                     PersistAuditBackgroundSyncCache(tenantId, true);
 
-                    return "Audit background syncs cleared for tenant:" + TenantInfo.GetFriendlyName(tenantId) + ".";
+                    return "Audit background syncs cleared for tenant:" + ScopeInfoCache<TenantInfo>.GetFriendlyName(tenantId) + ".";
                 }
 
-                return "Audit background syncs not found for tenant:" + TenantInfo.GetFriendlyName(tenantId) + ".";
+                return "Audit background syncs not found for tenant:" + ScopeInfoCache<TenantInfo>.GetFriendlyName(tenantId) + ".";
             }
             catch (Exception ex)
             {

@@ -120,7 +120,7 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
         public static bool IsAuditUserStatsReady(int tenantId)
         {
             var jobDetail = ScopeInfoCache<TenantInfo>.Get(tenantId);
-            if (jobDetail.IsEnabled && jobDetail.SyncStatus == (int)Status.READY && !jobDetail.IsDeleteScheduled && jobDetail.IsConfigured)
+            if (jobDetail.IsEnabled && jobDetail.SyncStatus == (int)SysAccountSetupSate.SYSACC_SETUP_INITIATED && !jobDetail.IsDeleteScheduled && jobDetail.IsConfigured)
                 return UserIdCache.HasLoaded(tenantId) && !UserIdCache.HasPendingExecution(tenantId);
             return !TaskInfo.Get<AuditSyncJob>(tenantId).isFirstExecution;
         }

@@ -12,6 +12,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.Common.Extensions;
 using System.Threading.Tasks;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 namespace Zalmevan.Office365.Operations.Activity.Statistics
 {
@@ -75,7 +76,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
                 isBackgroundSync = false;
                 // The task is started only when it is not already running, so an instance created
                 // inside a running task does not restart it.
-                if (syncInfo.runStatus != TaskState.RUNNING)
+                if (syncInfo.runStatus != (int)TaskStatus.Running)
                     syncInfo.Start();
                 progressText = "Connecting to Microsoft 365...";
                 UpdateStatus(TaskStatus.IN_PROGRESS);

@@ -22,5 +22,14 @@ namespace Zalmevan.Office365.Operations.CommonLib.Config
         {
             public static string graphApiVersion => AzureAppSettings.graphApiVersion;
         }
+
+        /// <summary>
+        /// The kind of policy a mail traffic policy row counts (MailTrafficPolicyTransform.PolicyType).
+        /// </summary>
+        public static class enReportingPolicyType
+        {
+            public const int DLP = 0;
+            public const int TransportRule = 1;
+        }
     }
 }

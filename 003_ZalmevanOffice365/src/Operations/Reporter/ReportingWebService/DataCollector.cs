@@ -1,3 +1,4 @@
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using System.ComponentModel;
 using System.Management.Automation;
 using System.Net;

@@ -77,9 +77,9 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
             dateSettings = DateRangeUtil.Compute(DateTime.UtcNow.Date.AddTicks(-1)).duration;
             // The day-level and current-month ranges are dropped, so only the remaining longer
             // closed periods are crunched and cached.
-            dateSettings.Remove(DatePeriod.YESTERDAY);
-            dateSettings.Remove(DatePeriod.TODAY);
-            dateSettings.Remove(DatePeriod.CURRENT_MONTH);
+            dateSettings.Remove(DatePeriod.Yesterday);
+            dateSettings.Remove(DatePeriod.Today);
+            dateSettings.Remove(DatePeriod.ThisMonth);
         }
 
         public static void Initialize()
@@ -730,7 +730,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                     // At most 180 rows are kept, newest date first.
                     var data = session.CreateCriteria<ReportObject.GroupActivity>()
                         .SetProjection(projectionList)
-                        .Add(Restrictions.Eq(nameof(DomainActivity.TenantId), tenantId))
+                        .Add(Restrictions.Eq(nameof(ReportObject.GroupActivity.TenantId), tenantId))
                         .AddOrder(Order.Desc(nameof(ReportObject.GroupActivity.Date)))
                         .SetMaxResults(180)
                         .List<object>();

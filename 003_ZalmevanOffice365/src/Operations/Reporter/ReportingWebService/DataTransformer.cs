@@ -11,6 +11,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 using Quartz.Core;
 using Zalmevan.Common;
+using Zalmevan.Common.Constants;
 
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService.Config;
 using static Zalmevan.Office365.Operations.CommonLib.Config.Office365Constants;
@@ -79,7 +80,7 @@ public class DataTransformer
 
 				if (addedItem == null)
 				{
-					addedItem = new() { TenantId = tenantId, Period =enPeriod.Monthly, Name = item.Name, Date = item.Date };
+					addedItem = new() { TenantId = tenantId, Period =(int)PeriodType.Monthly, Name = item.Name, Date = item.Date };
 				}
 
 				var type = item.DirectionId == 0 ? "Ib" : "Ob";
@@ -251,7 +252,7 @@ public class DataTransformer
 
 				if (addedItem == null)
 				{
-					addedItem = new ReportRecord.MailTrafficTransform() { TenantId = tenantId, Period = enPeriod.Monthly, Date = item.Date };
+					addedItem = new ReportRecord.MailTrafficTransform() { TenantId = tenantId, Period = (int)PeriodType.Monthly, Date = item.Date };
 				}
 
 				// Dashes are removed before camel casing here, while the ATP transform turns them

@@ -32,6 +32,7 @@ using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Office365.Util;
+using ExchPsClient = Zalmevan.Office365.Util.ExchPsClient;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Tracking;

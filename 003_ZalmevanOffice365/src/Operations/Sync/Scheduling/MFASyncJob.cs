@@ -1,3 +1,4 @@
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;

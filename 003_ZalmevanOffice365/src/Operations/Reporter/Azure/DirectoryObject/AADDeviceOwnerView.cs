@@ -10,7 +10,6 @@ using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using NHibernate;
 using NHibernate.SqlCommand;
 using static Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.DirectoryObject;
-using static Zalmevan.Configurations.ObjectRefClasses.LocationAlterer;
 using static Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.AADDevices;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject

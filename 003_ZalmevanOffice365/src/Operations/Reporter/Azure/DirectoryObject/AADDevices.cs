@@ -17,9 +17,7 @@ using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
 using NHibernate;
 using NHibernate.Criterion;
 using Newtonsoft.Json;
-using PostBackContainer = Zalmevan.Office365.Operations.Sync.PostBackContainer;
 using static Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.DirectoryObject;
-using MapAlterer = Zalmevan.Configurations.ObjectRefClasses.LocationAlterer.MapAlterer;
 using StringExtensions = Zalmevan.Common.Extensions.StringExtensions;
 using Zalmevan.Office365.Operations.Statistics;
 using System.Collections.Concurrent;
@@ -127,7 +125,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                         out double version)) {
                                 osVersionCode = Convert.ToInt32(version);
                             }
-                        } else if (osCode == (int)OperatingSystemType.Windows) {
+                        } else if (osCode == (int)OperatingSystemType.windows) {
                             // Windows versions other than 10 use the first two characters the same
                             // way, e.g. "6.3.9600" gives "6." and 6.
                             var versionStr = operatingSystemVersion.Substring(0, Math.Min(2, operatingSystemVersion.Length));

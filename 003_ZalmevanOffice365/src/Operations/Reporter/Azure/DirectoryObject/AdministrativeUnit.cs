@@ -169,11 +169,11 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
         public static int ToMemberType(Constants.DirectoryObjectType objectType)
         {
-            if (objectType == Constants.DirectoryObjectType.User) return (int)Data.MemberType.User;
-            if (objectType == Constants.DirectoryObjectType.Group) return (int)Data.MemberType.Group;
-            if (objectType == Constants.DirectoryObjectType.AADDevices) return (int)Data.MemberType.Device;
+            if (objectType == Constants.DirectoryObjectType.User) return (int)Constants.GroupMemberType.User;
+            if (objectType == Constants.DirectoryObjectType.Group) return (int)Constants.GroupMemberType.Group;
+            if (objectType == Constants.DirectoryObjectType.AADDevices) return (int)Constants.GroupMemberType.Device;
             Log.Info("Unsupported administrative unit member type '" + objectType?.name + "'");
-            return (int)Data.MemberType.Unknown;
+            return (int)Constants.GroupMemberType.Unknown;
         }
 
         /// <summary>

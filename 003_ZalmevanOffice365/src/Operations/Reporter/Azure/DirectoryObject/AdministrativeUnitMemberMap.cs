@@ -13,7 +13,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
     /// </summary>
     public class AdministrativeUnitMemberMap : ClassMapping<AdministrativeUnitMember>
     {
-        public static readonly string tableName = Zalmevan.Office365.PersistentObjects.DirectoryObject.GetTableName(typeof(AdministrativeUnitMember));
+        public static readonly string tableName = DirectoryObject.GetTableName(typeof(AdministrativeUnitMember));
 
         public AdministrativeUnitMemberMap()
         {

@@ -40,16 +40,16 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             {
                 // Only assignments scoped to a tracked administrative unit are relevant.
                 ProjectionList columns = Projections.ProjectionList()
-                    .Add(Projections.Property(nameof(Zalmevan.Office365.PersistentObjects.AdministrativeUnit.objectId)));
+                    .Add(Projections.Property(nameof(AdministrativeUnit.objectId)));
                 // Deleted units are excluded, so their assignments are no longer refreshed by this
                 // sync.
                 AbstractCriterion criteria = Restrictions.And(
-                    Restrictions.Eq(nameof(Zalmevan.Office365.PersistentObjects.AdministrativeUnit.tenantId), tenantId),
+                    Restrictions.Eq(nameof(AdministrativeUnit.tenantId), tenantId),
                     Restrictions.Eq("aad_isDeleted", false));
                 // Projection of a single column yields the raw objectId values, which are parsed
                 // back into Guids here.
                 var administrativeUnitIds = DBService
-                    .FetchDatabaseItemsByProjection<Zalmevan.Office365.PersistentObjects.AdministrativeUnit>(
+                    .FetchDatabaseItemsByProjection<AdministrativeUnit>(
                         criteria, columns, null, 1000)
                     .Select(id => new Guid(id.ToString()))
                     .ToList();

@@ -8,7 +8,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
     /// </summary>
     public class AdministrativeUnitRoleAssignmentMap : ClassMapping<AdministrativeUnitRoleAssignment>
     {
-        public static readonly string tableName = Zalmevan.Office365.PersistentObjects.DirectoryObject.GetTableName(typeof(AdministrativeUnitRoleAssignment));
+        public static readonly string tableName = DirectoryObject.GetTableName(typeof(AdministrativeUnitRoleAssignment));
 
         public AdministrativeUnitRoleAssignmentMap()
         {

@@ -662,9 +662,9 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         }
         public static void GetAPIPermissions(int tenantId, string Uri)
         {
-            IDictionary<string, string> requestHeaders = new Dictionary<string, string>
+            Dictionary<string, string> requestHeaders = new Dictionary<string, string>
             {
-                ["Authorization"] = "Bearer " + AzureAppInfo.GetTokenForMicrosoftGraphApp(tenantId, onlyAccessToken: false),
+                ["Authorization"] = "Bearer " + AzureAppInfo.GetTokenForMicrosoftGraphApp(tenantId),
             };
             var graphResponse=GraphClient.GetWithRetry<Dictionary<string, Object>>(tenantId, Uri, null, requestHeaders);
             foreach (var result in graphResponse.value)
@@ -773,7 +773,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     conjunction.Add(Restrictions.Eq("appId", changes["appId"].ToString()));
                     conjunction.Add(Restrictions.Eq("aad_isDeleted", false));
                     var servicePrincipal = DBService.FetchDatabaseFirstItem<ServicePrincipal>(conjunction, null);                    
-                    DirectoryObject servicePrincipalObject = servicePrincipal != null ? O365ObjectsUtil.GetDirectoryObject(tenantId, servicePrincipal.objectId, DirectoryObjectType.ServicePrincipal) : null;
+                    DirectoryObject servicePrincipalObject = servicePrincipal != null ? (DirectoryObject)O365ObjectsUtil.GetDirectoryObject(tenantId, servicePrincipal.objectId, DirectoryObjectType.ServicePrincipal) : null;
                     if (changes.ContainsKey("appRoles"))
                     {
                         // The application's own rows are written first, outside the inner try. If

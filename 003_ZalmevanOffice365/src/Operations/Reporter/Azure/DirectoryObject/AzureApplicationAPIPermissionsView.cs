@@ -157,7 +157,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                       "{1}.legal_age_group_rule,\n" +
                       "{1}.accept_mapped_claims\n" +
                       "from {2} join {1} on {1}.tenant_id = {2}.tenant_id and {1}.object_id = {2}.app_object_id";
-                    var cmd = session.CreateSQLQuery(Print.FormatWith(viewName, DirectoryObject.GetTableName(typeof(AzureApplication)), AzureApplicationAPIPermissionsMap.tableName));
+                    var cmd = session.CreateSQLQuery(Print.FormatWith(viewName, DirectoryObject.GetTableName(typeof(AzureApplication)), AzureApplicationAPIPermissions.AzureApplicationAPIPermissionsMap.tableName));
                     cmd.ExecuteUpdate();
                 }
 

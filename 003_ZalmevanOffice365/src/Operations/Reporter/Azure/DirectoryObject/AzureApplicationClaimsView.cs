@@ -151,7 +151,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                       "{1}.accept_mapped_claims\n" +
                       "from {2} join {1} on {1}.tenant_id = {2}.tenant_id and {1}.object_id = {2}.app_object_id " +
                       "where {1}.aad_is_deleted = false";
-                    var cmd = session.CreateSQLQuery(Print.FormatWith(viewName, DirectoryObject.GetTableName(typeof(AzureApplication)), AzureApplicationClaimsMap.tableName));
+                    var cmd = session.CreateSQLQuery(Print.FormatWith(viewName, DirectoryObject.GetTableName(typeof(AzureApplication)), AzureApplicationClaims.AzureApplicationClaimsMap.tableName));
                     cmd.ExecuteUpdate();
                 }
 

@@ -227,7 +227,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             {
                 // Failures are logged here, not rethrown. The false return is the only signal to
                 // the caller.
-                Log.Exception(ex, customMsg: null, isUnable: true);
+                Log.Exception(ex);
                 return false;
             }
 

@@ -148,7 +148,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                             continue;
                         }
 
-                        if (!Guid.TryParse(deletedContactId.ToString(), out var contactGuid))
+                        if (!Guid.TryParse(deletedContactId.ToString(), out Guid contactGuid))
                         {
                             Log.Warn($"Invalid contact id format: {deletedContactId}");
                             continue;

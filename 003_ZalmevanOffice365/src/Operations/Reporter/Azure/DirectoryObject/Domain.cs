@@ -130,11 +130,11 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     {
                         // Cache keys are lower-case, so the name is lowered before lookup; users
                         // of an unknown domain are counted against the default domain.
-                        var d = tenantDomains.GetValue(dom.Key.DomainName.ToLower());
+                        var d = tenantDomains.GetValueOrDefault(dom.Key.DomainName.ToLower());
                         d = d == null ? domain : d;
                         // A user whose never-expires flag includes the ConfiguredForUser bit
                         // bypasses the domain policy; every other user counts as following it.
-                        if ((dom.Key.PasswordNeverExpiresSource & (int)SourceType.ConfiguredForUser) == (int)SourceType.ConfiguredForUser)
+                        if ((dom.Key.PasswordNeverExpiresSource & (int)Data.PasswordNeverExpiresSource.UserProfile) == (int)Data.PasswordNeverExpiresSource.UserProfile)
                         {
                             d.PolicyBypassedUsers += dom.Count;
                         }

@@ -1,6 +1,7 @@
 using Zalmevan.ProductCore.Essentials.CommonSettings.Impl;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
 using Microsoft.Graph.Models;
+using User = Microsoft.Graph.Models.User;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {

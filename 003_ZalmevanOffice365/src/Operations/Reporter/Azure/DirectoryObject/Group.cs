@@ -488,7 +488,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     $"select d.group_id, d.tenant_id, count(*) as c " +
                     $"from (select {colDataGuid} as group_id, {colTenant} as tenant_id, {colPolicyId} as policy_id " +
                     $"      from {ConditionalAccessPoliciesByCategoryMap.tableName} " +
-                    $"      where {colTenant} = {tenantId} and {colConditionalEntity} = {(int)ConditionalEntityEnum.group} " +
+                    $"      where {colTenant} = {tenantId} and {colConditionalEntity} = {(int)Zalmevan.Office365.Azure.Msol.Data.ConditionalSetEntity.Groups} " +
                     $"      group by {colDataGuid}, {colTenant}, {colPolicyId}) d " +
                     $"group by d.group_id, d.tenant_id";
 

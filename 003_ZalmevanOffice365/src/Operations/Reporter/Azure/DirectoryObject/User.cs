@@ -21,6 +21,7 @@ using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.Office365.Azure.Msol.Data;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data;
+using UserSourceType = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data.UserSourceType;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCache;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CustomJsonConverters;
@@ -1374,12 +1375,12 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                     List<Guid> disabledServiceIds = JsonConvert.DeserializeObject<List<Guid>>(licenseDetails["disabledPlans"].ToJsonString());
                                     if (assignedByGroup == Guid.Empty) //Direct license
                                     {
-                                        isGroupLicensing |= (int)LicenseAssignment.Direct;
+                                        isGroupLicensing |= (int)LicenseAssigningType.Direct;
                                         directLicenses.Add(licenseSkuPartNumber);
                                     }
                                     else
                                     {
-                                        isGroupLicensing |= (int)LicenseAssignment.GroupBased;
+                                        isGroupLicensing |= (int)LicenseAssigningType.Inherited;
                                         groupAssignment.Add(assignedByGroup);
                                         if (!inheritedLicensesInfo.ContainsKey(licenseSkuPartNumber)) inheritedLicensesInfo[licenseSkuPartNumber] = new List<string>();
                                         inheritedLicensesInfo[licenseSkuPartNumber].Add(assignedByGroup.ToString());

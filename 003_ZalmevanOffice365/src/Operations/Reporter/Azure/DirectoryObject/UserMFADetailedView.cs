@@ -8,6 +8,7 @@ using Zalmevan.ProductCore.Entity;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.Office365.Operations.Delegation;
+using static Zalmevan.Office365.Operations.Delegation.Office365DelegationControl;
 using Zalmevan.Office365.Configurations;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject

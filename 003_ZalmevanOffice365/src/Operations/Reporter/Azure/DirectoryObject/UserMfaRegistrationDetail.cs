@@ -91,7 +91,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             // AllMFAMethods and the preferred-method mask are reset so a repeated call does not
             // keep bits from an earlier run; recommendations are not reset and keep accumulating.
             AllMFAMethods = 0;
-            DefaultMFAMethod = EnumUtil.longEnumParser(defaultMfaMethod, MFARegisteredMethods.None, ignoreCase: true);
+            DefaultMFAMethod = EnumUtil.longEnumParser(defaultMfaMethod, MFARegisteredMethods.None);
             T_systemPreferredAuthenticationMethods = 0;
 
             foreach (var method in methodsRegistered)
@@ -99,7 +99,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 // Enum.TryParse here is case-sensitive, unlike the defaultMfaMethod parse; unknown
                 // names and methods outside mfaMethods are skipped silently. Example:
                 // ["mobilePhone","email"] sets only the mobilePhone bit.
-                if (method != nameof(MFARegisteredMethods.email) && Enum.TryParse(method, out MFARegisteredMethods parsedMethod) && mfaMethods.HasFlag(parsedMethod))
+                if (method != "email" && Enum.TryParse(method, out MFARegisteredMethods parsedMethod) && mfaMethods.HasFlag(parsedMethod))
                     AllMFAMethods = AllMFAMethods | (long)parsedMethod;
             }
 
@@ -116,7 +116,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             // Each name ORs one bit into the mask; unparseable names fall back to unknownValue
             // instead of being dropped.
             foreach (string ispaMethod in systemPreferredAuthenticationMethods)
-                T_systemPreferredAuthenticationMethods |= EnumUtil.intEnumParser(ispaMethod, SystemPreferredAuthenticationMethods.unknownValue, ignoreCase: true, increaseDefaultValue: false);
+                T_systemPreferredAuthenticationMethods |= EnumUtil.intEnumParser(ispaMethod, SystemPreferredAuthenticationMethods.unknownValue);
 
             // True only when at least one counted method is registered, so email-only users stay
             // false while IsMethodRegistered is true.

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
-using static Zalmevan.Office365.Job.WigetHelper;
 
 namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {

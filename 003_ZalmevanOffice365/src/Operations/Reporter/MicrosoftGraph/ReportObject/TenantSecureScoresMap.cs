@@ -5,7 +5,6 @@ using Zalmevan.Common.Utils;
 using System.Text.Json;
 using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Persistence;
-using static Zalmevan.Office365.Products.Management.ManagementDataCollector;
 using NHibernate;
 
 

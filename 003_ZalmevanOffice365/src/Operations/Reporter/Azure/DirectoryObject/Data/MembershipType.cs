@@ -6,6 +6,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data
     public enum MembershipType
     {
         Assigned,
-        Dynamic
+        Dynamic,
+        Unknown
     }
 }

@@ -13,6 +13,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data
         Printer,
         linux,
         windowsServer,
+        Android,
         UnknownFutureValue=int.MaxValue
     }
 }

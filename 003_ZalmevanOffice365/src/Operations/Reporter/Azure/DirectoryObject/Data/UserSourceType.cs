@@ -9,6 +9,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data
         MicrosoftAccount,
         ExternalAzureAD,
         InvitedUser,
-        WindowsServerAD
+        WindowsServerAD,
+        Cloud,
+        ExtAzure
     }
 }

@@ -7,13 +7,7 @@ using NHibernate.Criterion;
 using NHibernate;
 using static Zalmevan.Common.Utils.StringUtil;
 using Zalmevan.Office365.Operations.Graph;
-using static Zalmevan.Office365.Constants.Constants;
-using static Zalmevan.Office365.Constants.GraphConstants;
 using Zalmevan.Office365.Constants;
-using static Zalmevan.Office365.Businessview.BusinessviewConstants;
-using QueryPart = Zalmevan.Common.REST.QueryPart;
-using static Zalmevan.Common.Utils.Constants.Logger;
-using static Zalmevan.ProductCore.Constants.ProductName;
 using ApplicationDbService = Zalmevan.ProductCore.Persistence.DBService;
 using Zalmevan.Office365.Util;
 

@@ -23,31 +23,31 @@ public class MailTrafficSummaryCrunch : BaseReportObject
     [PeriodicAggregation(ProjectionType.DateTimePeriod)]
     public virtual int Period { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopMailSender))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopMailSender))]
     public virtual int SentMailCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopMailRecipient))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopMailRecipient))]
     public virtual int ReceivedMailCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopMalware))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopMalware))]
     public virtual int TotalMalwaresCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopSpamSender))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopSpamSender))]
     public virtual int SentSpamCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopSpamRecipient))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopSpamRecipient))]
     public virtual int ReceivedSpamCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopPhishSender))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopPhishSender))]
     public virtual int SentPhishCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopPhishRecipient))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopPhishRecipient))]
     public virtual int ReceivedPhishCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopMalwareSender))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopMalwareSender))]
     public virtual int SentMalwareCount { get; set; }
 
-    [PeriodicAggregation(ProjectionType.Sum, nameof(TopMalwareRecipient))]
+    [PeriodicAggregation(ProjectionType.Sum, nameof(MailTrafficSummaryTransform.TopMalwareRecipient))]
     public virtual int ReceivedMalwareCount { get; set; }
 
     /// <summary>
