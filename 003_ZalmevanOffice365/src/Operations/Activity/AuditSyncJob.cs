@@ -9,7 +9,6 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.Operations.Sync.Scheduling;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.Util;
@@ -119,7 +118,7 @@ namespace Zalmevan.Office365.Operations.Activity
 
             if (tenantId == 0) return TenantInfo.Start<AuditSyncJob>(TaskContext.GetCurrent().executedBy, taskData);
 
-            var tenantInfo = TenantInfoCache.Get(tenantId);
+            var tenantInfo = ScopeInfoCache<TenantInfo>.Get(tenantId);
             if (!tenantInfo.AdvancedReporting)
             {
                 Log.Info($"Skipping Audit data collection as advancedReporting not enabled for tenant {tenantInfo.TenantId}");

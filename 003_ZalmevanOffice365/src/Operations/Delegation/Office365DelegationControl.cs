@@ -26,7 +26,7 @@ namespace Zalmevan.Office365.Operations.Delegation
             Log.Info("Initializing...");
             // The controls must be loaded before the lookups below. If a name below is missing
             // from the file, the id comparisons later fail.
-            DelegationControlLoader.Load(Plugin.Office365.configDirectory + "/delegationControls.xls", Configurations.Enums.ModulesEnum.Office365);
+            DelegationControlLoader.Load(Plugin.Office365.configDirectory + "/delegationControls.xls", Zalmevan.Configurations.Enums.ModulesEnum.Office365);
 
             Tenant = DelegationManager.GetDelegationControl("O365.Tenant");
             User = DelegationManager.GetDelegationControl("O365.User");

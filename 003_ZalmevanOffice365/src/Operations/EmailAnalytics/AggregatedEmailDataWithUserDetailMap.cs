@@ -26,7 +26,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
             this.Table(viewName);
             // The schema tool must not create or alter this object, because CreateView builds it
             // as a view.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             // The key matches the underlying per-mailbox table, so each row is one mailbox in one
             // tenant for one period and date.
             this.ComposedId(map => { map.Property(x => x.Period); map.Property(x=>x.TenantId); map.Property(x => x.Date); map.Property(x => x.UserMailId); });

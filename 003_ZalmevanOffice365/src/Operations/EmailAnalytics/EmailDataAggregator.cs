@@ -244,7 +244,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
                 }
                 else
                 {
-                    var dbFunctionReturnType = (periodType == PeriodType.Daily) ? NHibernateUtil.Int32 : NHibernateUtil.Date;
+                    var dbFunctionReturnType = (periodType == PeriodType.Daily) ? (NHibernate.Type.IType)NHibernateUtil.Int32 : NHibernateUtil.Date;
                     
                     var sqlFunction = (periodType == PeriodType.Daily) ?
                         Projections.SqlFunction("date",dbFunctionReturnType, Projections.GroupProperty("Date"))

@@ -35,7 +35,7 @@ namespace Zalmevan.Office365.Operations.EmailAnalytics
                     var criterion = Restrictions.And(Restrictions.Eq("TenantId",
                         tenantId), Restrictions.Eq("partitionId",
                         PartitionRecordManager.GetUpdatedPartitionId<AcceptedDomain>()));
-                    var domainList = DBService.FetchDatabaseItems<AcceptedDomain>(criterion, take:1000);
+                    var domainList = DBService.FetchDatabaseItems<AcceptedDomain>(criterion, null, 1000);
                     foreach (var domain in domainList) domains[tenantId].Add(domain.DomainName.ToLower());
                     if (domains[tenantId].Count == 0)
                     {

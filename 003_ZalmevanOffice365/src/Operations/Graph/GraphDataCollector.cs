@@ -15,7 +15,7 @@ namespace Zalmevan.Office365.Operations.Graph
     /// </summary>
     public class GraphDataCollector
     {
-        public static List<T> CollectData<T>(int tenantId, string endPoint, object obj, object subObj, bool canCommit = false, Dictionary<string, string> headers = null)
+        public static List<T> CollectData<T>(int tenantId, string endPoint, object obj = null, object subObj = null, bool canCommit = false, Dictionary<string, string> headers = null)
             where T : ReportsAPI, IPartitionRecord
         {
             Log.Info($"T:{tenantId}  EndPoint : {endPoint}");
@@ -39,7 +39,7 @@ namespace Zalmevan.Office365.Operations.Graph
                     // With canCommit each item is written as it is read, so a failure on a later
                     // page leaves earlier pages stored.
                     if (canCommit)
-                        item.InsertPartitionRecord();
+                        DBService.InsertPartitionRecord(item);
                 }
 
                 if (graphResponse.nextLink != null)

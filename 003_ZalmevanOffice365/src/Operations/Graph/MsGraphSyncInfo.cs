@@ -81,7 +81,7 @@ namespace Zalmevan.Office365.Operations.Graph
 
                     // Update first, insert if nothing matched, so repeated calls for the same
                     // tenant and URL keep one row.
-                    syncInfo.InsertIfUpdateFails();
+                    DBService.InsertIfUpdateFails(syncInfo);
                 }
 
             }

@@ -36,7 +36,7 @@ namespace Zalmevan.Office365.Operations.LocalCache
             {
                 Log.Info("Initializing AcceptedDomain Cache");
                 Dictionary<int, HashSet<string>> acceptedDomainCache = new Dictionary<int, HashSet<string>>();
-                IList<AcceptedDomain> allAcceptedDomains = DBService.FetchDatabaseItems<AcceptedDomain>();
+                IList<AcceptedDomain> allAcceptedDomains = DBService.FetchDatabaseItems<AcceptedDomain>().ToList();
                 foreach (var acceptedDomain in allAcceptedDomains)
                 {
                     if (!acceptedDomainCache.ContainsKey(acceptedDomain.TenantId))

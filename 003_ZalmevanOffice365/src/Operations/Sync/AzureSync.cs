@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using File = System.IO.File;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -356,7 +357,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 newObject.tenantId = tenantId;
 
                 objectType = DirectoryObjectType.ItemsById[newObject.objectType];
-                oldObject = isInitialSync ? null : O365ObjectsUtil.GetObject(tenantId, newObject.objectId, objectType);
+                oldObject = isInitialSync ? null : (Reporter.Azure.DirectoryObject.DirectoryObject)O365ObjectsUtil.GetObject(tenantId, newObject.objectId, objectType);
                 
                 newObject = ObjectDeserializer.PrepareSubObjectInfo(newObject, change, objectType, oldObject);
 
@@ -609,7 +610,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 // Ownership links are stored with the owner as target and the owned object as
                 // source, which is the reverse of the membership criteria used in
                 // UpdateDirectoryLink.
-                AbstractCriterion criteria = Restrictions.And(Restrictions.Eq("associationType", AssociationType.Ownership)
+                AbstractCriterion criteria = Restrictions.And(Restrictions.Eq("associationType", DirectoryLinkType.AssociationType.owner)
                     , Restrictions.And(Restrictions.Eq("targetObjectId", newDirectoryObject.id)
                     , Restrictions.Eq("sourceObjectId", membershipId)));
 
@@ -636,7 +637,7 @@ namespace Zalmevan.Office365.Operations.Sync
         {
             // Do not update ownership links in that case
             if (criteria == null)
-                criteria = Restrictions.And(Restrictions.Not(Restrictions.Eq("associationType", AssociationType.Ownership))
+                criteria = Restrictions.And(Restrictions.Not(Restrictions.Eq("associationType", DirectoryLinkType.AssociationType.owner))
                 , Restrictions.And(Restrictions.Eq("targetObjectId", newDirectoryObject.id)
                 , Restrictions.Eq("sourceObjectId", membershipId)));
 

@@ -81,7 +81,7 @@ namespace Zalmevan.Office365.Operations.Sync
             }
 
             // Any status other than Enabled refuses the sync.
-            if (ScopeInfoCache<TenantInfo>.Get(tenantId)?.SyncStatus != SyncStatus.Enabled)
+            if (ScopeInfoCache<TenantInfo>.Get(tenantId)?.SyncStatus != (int)SysAccountSetupSate.SYSACC_SETUP_INITIATED)
             {
                 taskResult = new TaskResult(false, "They sync for the tenant '" + tenant.TenantFriendlyName + "' is disabled.");
 

@@ -1,4 +1,5 @@
 #nullable enable
+using Log = Zalmevan.Common.Utils.Log;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Configurations;
 using NHibernate;

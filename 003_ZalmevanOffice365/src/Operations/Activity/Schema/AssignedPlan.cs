@@ -23,5 +23,15 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         public int CapabilityStatus;
         public DateTime AssignedTimeStamp;
         public Guid ServicePlanId;
+
+        /// <summary>
+        /// CapabilityStatus numbers as the audit record gives them (the numbering of
+        /// Msol.Data.SubscriptionStatus).
+        /// </summary>
+        public static class CapabilityStatusType
+        {
+            public const int Enabled = 0;
+            public const int Suspended = 2;
+        }
     }
 }

@@ -72,7 +72,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// </summary>
         public static void persistToTable(List<string> auditProcessedData, int tenantId, string recordType, bool doUpdate = false, int state = 0)
         {
-            string filePath = $"{Constants.PuRuleCacheBackupPath}\\{tenantId}_{recordType}_{state}" + ".csv";
+            string filePath = $"{ProductCore.AutomatedDataCollection.Constants.PuRuleCacheBackupPath}\\{tenantId}_{recordType}_{state}" + ".csv";
 
             try
             {

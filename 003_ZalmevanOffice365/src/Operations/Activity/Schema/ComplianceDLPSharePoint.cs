@@ -271,11 +271,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 // every other URL counts as SharePoint. With no URL, siteType stays 0.
                 if (SiteCollectionUrl.ToLower().Contains("-my.sharepoint.com/personal/"))
                 {
-                    siteType = (int)OneDriveForO365SiteType.Onedrive;
+                    siteType = (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.OneDriveSite;
                 }
                 else
                 {
-                    siteType = (int)OneDriveForO365SiteType.Sharepoint;
+                    siteType = (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.SharepointSite;
                 }
             }
         }

@@ -96,7 +96,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 ClientApplication = ApplicationNameCollection.Get(ClientApplicationId);
                 // Null or missing details leave every extracted field unset, and base.Transform is
                 // then never called either.
-                var data = OperationDetails?.DeserializeFromJson<Dictionary<string, object>>(ignoreCase: true);
+                var data = OperationDetails?.DeserializeFromJson<Dictionary<string, object>>();
                 if(data != null) {
                     if (data.ContainsKey("EmailAddresses")) EmailAddresses = data["EmailAddresses"].ToString();
                     if (data.ContainsKey("PrivacyMode")) PrivacyMode = data["PrivacyMode"].ToString();
@@ -108,7 +108,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                         if (data.ContainsKey("Added"))
                         {
                             Added = data["Added"].ToString();
-                            var addedList = data["Added"]?.ToString().DeserializeFromJson<List<Dictionary<string, object>>>(ignoreCase: true);
+                            var addedList = data["Added"]?.ToString().DeserializeFromJson<List<Dictionary<string, object>>>();
                             // Only the first entry of the Added array is read; later entries are
                             // ignored.
                             if (addedList.Count != 0)
@@ -120,7 +120,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                                     // other role is stored in Role alone.
                                     if (addedList[0].ContainsKey("Role") && addedList[0].ContainsKey("PrincipalIds") && Role == "Viewer")
                                     {
-                                        foreach (var principal in addedList[0]["PrincipalIds"].ToString().DeserializeFromJson<List<System.Guid>>(ignoreCase: true))
+                                        foreach (var principal in addedList[0]["PrincipalIds"].ToString().DeserializeFromJson<List<System.Guid>>())
                                         {
                                             // A principal with no cached user name is recorded as
                                             // the whole raw PrincipalIds string, not as that one
@@ -137,7 +137,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                                     }
                                     else if (addedList[0].ContainsKey("Role") && addedList[0].ContainsKey("PrincipalIds") && Role == "Owner")
                                     {
-                                        foreach (var principal in addedList[0]["PrincipalIds"].ToString().DeserializeFromJson<List<System.Guid>>(ignoreCase: true))
+                                        foreach (var principal in addedList[0]["PrincipalIds"].ToString().DeserializeFromJson<List<System.Guid>>())
                                         {
                                             var upn = UserIdCache.getUpn(this.TenantId, new System.Guid(principal.ToString()));
                                             if(upn != null)
@@ -164,7 +164,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                     if (data.ContainsKey("General")) General = data["General"].ToString();
                     // The System value is parsed twice; a missing Notifications key leaves the
                     // field unset.
-                    if (data.ContainsKey("System") && data["System"].ToString().DeserializeFromJson<Dictionary<string, object>>(ignoreCase: true).ContainsKey("Notifications")) Notifications = data["System"].ToString().DeserializeFromJson<Dictionary<string, object>>(ignoreCase: true)["Notifications"].ToString();
+                    if (data.ContainsKey("System") && data["System"].ToString().DeserializeFromJson<Dictionary<string, object>>().ContainsKey("Notifications")) Notifications = data["System"].ToString().DeserializeFromJson<Dictionary<string, object>>()["Notifications"].ToString();
                     if (data.ContainsKey("Before")) Before = data["Before"].ToString();
                     if (data.ContainsKey("After")) After = data["After"].ToString();
                     if (data.ContainsKey("Description")) Description = data["Description"].ToString();

@@ -262,7 +262,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 else
                     isExternalUser = false;
 
-                if (new int[] { 22005, 22007 }.EqualsAnyOf(OperationId))
+                if (OperationId.EqualsAnyOf(22005, 22007))
                 {
                     // Joins all URLs with " , ". For example, ["a", "b"] gives "a , b".
                     // MessageURLs must not be null for these two operations, or the outer catch

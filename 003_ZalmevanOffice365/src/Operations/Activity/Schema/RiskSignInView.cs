@@ -215,6 +215,6 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// Resolved once, during static initialisation, from the ReportsAPI table naming for this
         /// type.
         /// </summary>
-        public static string viewName = PersistentObjects.ReportsAPI.GetTableName(typeof(RiskSignInView));
+        public static string viewName = MicrosoftTeam.PersistentObjects.ReportsAPI.GetTableName(typeof(RiskSignInView));
     }
 }

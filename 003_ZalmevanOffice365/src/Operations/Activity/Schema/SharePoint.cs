@@ -416,7 +416,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
             try {
                 // Any workload other than "OneDrive" is treated as a document site; a null
                 // Workload throws here.
-                SiteType = this.Workload.Equals("OneDrive") ? (int)SiteTypeEnum.OneDrive: (int)SiteTypeEnum.SharePointSite;
+                SiteType = this.Workload.Equals("OneDrive") ? (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.OneDriveSite: (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.SharepointSite;
                 IsActivityByOneDriveOwner = false;
                 UserVisibility = SpodUtil.ClassifyUser(TenantId, UserId);
                 // The domain is looked up only for identities that contain '@'.

@@ -255,7 +255,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
             try
             {
                 // A null Workload throws here and skips every classification below.
-                SiteType = Workload.Equals("OneDrive") ? (int)SiteTemplate.OneDrive : (int)SiteTemplate.SharePointSite;
+                SiteType = Workload.Equals("OneDrive") ? (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.OneDriveSite : (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.SharepointSite;
                 IsActivityByOneDriveOwner = SpodUtil.isActivityByOneDriveOwner(UserId, SiteUrl, Workload);
                 UserVisibility = (int)SpodUtil.ClassifyUser(TenantId, UserId);
                 UserDomainName = SpodUtil.getDomainName(TenantId, UserId);

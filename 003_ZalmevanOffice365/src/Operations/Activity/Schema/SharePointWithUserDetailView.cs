@@ -7,6 +7,7 @@ using System.Security.Claims;
 using Zalmevan.Office365.Configurations;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 
 namespace Zalmevan.Office365.Operations.Activity.Schema
 {

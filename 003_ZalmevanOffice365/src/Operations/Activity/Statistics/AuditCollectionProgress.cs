@@ -79,7 +79,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
                 if (syncInfo.runStatus != (int)TaskStatus.Running)
                     syncInfo.Start();
                 progressText = "Connecting to Microsoft 365...";
-                UpdateStatus(TaskStatus.IN_PROGRESS);
+                UpdateStatus(TaskStatus.Running);
                 PushProgressToBrowser();
                 // Without the setting, multithreading is assumed. A value of 1 or less switches to
                 // sequential mode, where each module rewrites the progress text.

@@ -61,7 +61,7 @@ namespace Zalmevan.Office365.Operations.Graph.Organization
 
                 Dictionary<string, string> headers = new Dictionary<string, string>()
                         {
-                            { "Authorization", "Bearer " + AzureAppInfo.GetTokenForAzureSync(tenantId, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId),retryTokenLimitExceed:false) }
+                            { "Authorization", "Bearer " + AzureAppInfo.GetTokenForAzureSync(tenantId, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId)) }
                         };
 
                
@@ -115,7 +115,7 @@ namespace Zalmevan.Office365.Operations.Graph.Organization
                 // collector.
                 Dictionary<string, string> headers = new Dictionary<string, string>()
                         {
-                            { "Authorization", "Bearer " + AzureAppInfo.GetTokenForAzureSync(tenantId, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId),retryTokenLimitExceed:false) }
+                            { "Authorization", "Bearer " + AzureAppInfo.GetTokenForAzureSync(tenantId, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId)) }
                         };
 
                

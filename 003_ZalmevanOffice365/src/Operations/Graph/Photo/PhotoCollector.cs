@@ -105,7 +105,7 @@ namespace Zalmevan.Office365.Operations.Graph.Photo
                     try
                     {
                         List<TenantInfo> tenantList = null;
-                        tenantList = TenantInfo.GetTenantsForSync(tenantId, false);
+                        tenantList = TenantInfo.GetTenantsForSync(tenantId, false).ToList();
 
                         foreach (var tenant in tenantList)
                         {
@@ -165,7 +165,7 @@ namespace Zalmevan.Office365.Operations.Graph.Photo
 
                 // At most 1000 users per tenant are read here, which caps how many are checked in
                 // one run.
-                List<User> list = DBService.FetchDatabaseItems<User>(tenantIdCriterion, null, 1000);
+                List<User> list = DBService.FetchDatabaseItems<User>(tenantIdCriterion, null, 1000).ToList();
                 foreach (User user in list)
                 {
                     try
@@ -239,7 +239,7 @@ namespace Zalmevan.Office365.Operations.Graph.Photo
                                     .SetParameter("photo48", imgString48 ?? "")
                                     .SetParameter("photo96", imgString96 ?? "")
                                     .SetParameter("tenantId", tenantId)
-                                    .SetParameter("objectId", user.objectId ?? "")
+                                    .SetParameter("objectId", user.objectId)
                                     .ExecuteUpdate();
 
                                 ProductUser.UpdateUserProfilePicture(user.objectId, tenantId, ModulesEnum.office365, hasPhoto, imgString48, imgString96);

@@ -113,7 +113,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
             Log.Info($"T:{tenantId} displayConcealedName Change detected. Old: {tenantInfo.IsUsageReportSendsAnonymousData} New: {displayConcealedNamesState}");
             tenantInfo.IsUsageReportSendsAnonymousData = (bool)displayConcealedNamesState;
             ScopeInfoCache<TenantInfo>.Update(tenantInfo);
-            AdvancedReportingInfo.Initialize(tenantId, isRefreshCache: false); // To refresh advanced reporting tenant info in cache
+            AdvancedReportingInfo.Initialize(tenantId); // To refresh advanced reporting tenant info in cache
         }
 
     }

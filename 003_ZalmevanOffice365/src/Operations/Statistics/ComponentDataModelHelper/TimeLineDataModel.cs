@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
+using Zalmevan.Common.Constants;
 using Zalmevan.Office365.Mgmt;
 using Zalmevan.Office365.Operations.Statistics.AzureAD;
 using Zalmevan.Office365.Mgmt.ManagementEnums;
@@ -109,7 +110,7 @@ namespace Zalmevan.Office365.Operations.Statistics.ComponentDataModelHelper
             // Includes abstract subclasses too, so a name can resolve to a type that cannot be
             // instantiated.
             var classes =
-                InterfaceUtil.GetImplementedClasses(typeof(TimeLineDataModel), null, null, nonAbstractOnly: false);
+                InterfaceUtil.GetImplementedClasses(typeof(TimeLineDataModel), null, null);
 
             foreach (var type in classes)
             {

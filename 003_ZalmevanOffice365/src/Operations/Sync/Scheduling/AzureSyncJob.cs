@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
@@ -251,13 +252,11 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 						// searches 11 to 13 and takes the highest.
 						var previousExecutionId = task.lastTaskExecutionId;
 
-						var conjunction1 = new Conjunction
-						{
-							Restrictions.Eq("taskId", task.taskId),
-							Restrictions.Eq("taskType", task.taskType),
-							Restrictions.Gt("executionId", previousExecutionId),
-							Restrictions.Lt("executionId", task.taskDetail.executionId)
-						};
+						var conjunction1 = (Conjunction)new Conjunction()
+							.Add(Restrictions.Eq("taskId", task.taskId))
+							.Add(Restrictions.Eq("taskType", task.taskType))
+							.Add(Restrictions.Gt("executionId", previousExecutionId))
+							.Add(Restrictions.Lt("executionId", task.taskDetail.executionId));
 
 						var order = new List<Order>() { Order.Desc("executionId") };
 						var item = DBService.FetchDatabaseFirstItem<TaskDetail>(conjunction1, order);
@@ -291,11 +290,9 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 					{
 						if (!task.isFullSync)
 						{
-							var conjunction2 = new Conjunction
-							{
-								Restrictions.Eq("tenantId", tenantId),
-								Restrictions.Eq("isInitialSyncInterrupted", true),
-							};
+							var conjunction2 = (Conjunction)new Conjunction()
+								.Add(Restrictions.Eq("tenantId", tenantId))
+								.Add(Restrictions.Eq("isInitialSyncInterrupted", true));
 
 							// At most 1000 object types are read for resuming an interrupted
 							// initial sync.

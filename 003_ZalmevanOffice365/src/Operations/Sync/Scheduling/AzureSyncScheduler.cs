@@ -18,7 +18,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
             // sync schedule.
             try
             {
-                scheduler = new StdSchedulerFactory().GetScheduler();
+                scheduler = new StdSchedulerFactory().GetScheduler().Result;
                 scheduler.Start();
                 var job = JobBuilder.Create<AzureSyncJob>().WithIdentity(jobName, groupName).Build();
                 // Fires every 10 minutes on every day. The first run is delayed 15 seconds after

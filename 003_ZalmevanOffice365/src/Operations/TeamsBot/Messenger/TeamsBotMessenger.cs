@@ -1,3 +1,4 @@
+using Activity = Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Activity;
 using System;
 using System.Collections.Generic;
 using System.IO;

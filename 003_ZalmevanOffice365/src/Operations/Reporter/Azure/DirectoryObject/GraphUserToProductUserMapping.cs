@@ -1,7 +1,6 @@
 using Zalmevan.ProductCore.Essentials.CommonSettings.Impl;
 using Zalmevan.ProductCore.Essentials.CommonSettings.Models;
 using Microsoft.Graph.Models;
-using User = Microsoft.Graph.Models.User;
 
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 {
@@ -9,7 +8,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
     /// Maps a Graph user onto the product's user model, one destination property per source
     /// property.
     /// </summary>
-    public class GraphUserToProductUserMapping : ObjectMapping<ProductUser, User>
+    public class GraphUserToProductUserMapping : ObjectMapping<ProductUser, Microsoft.Graph.Models.User>
     {
         public GraphUserToProductUserMapping()
         {

@@ -8,6 +8,7 @@ using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Statistics.ComponentDataModelHelper;
 using Zalmevan.Office365.MicrosoftTeam.Presence;
 using Microsoft.AspNetCore.Http;
+using ISession = NHibernate.ISession;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Engine;

@@ -18,6 +18,24 @@ public static class MSGraphApiHttpClient
     private const int batchSize = 20;
     private const int maxRetries = 5;
 
+    /// <summary>
+    /// Sends the urls as keyed requests (keys "0", "1", ... in list order) and gathers every
+    /// sub-response; the ids answered with a non-success status are listed in failedIds.
+    /// </summary>
+    public static BatchResponse<T> GetBatch<T>(int tenantId, HttpMethod method, string url, List<string> urls, Dictionary<string, string> headers)
+    {
+        var result = new BatchResponse<T>();
+        var requests = urls.Select((requestUrl, index) => new KeyValuePair<string, string>(index.ToString(), requestUrl)).ToList();
+        foreach (var response in GetBatchWithPaging<T>(tenantId, method, url, requests, headers, 0))
+        {
+            result.responses.Add(response);
+            if (response.status < 200 || response.status > 299)
+                result.failedIds.Add(response.id);
+            result.highestRetryTime = Math.Max(result.highestRetryTime, response.retryAfter);
+        }
+        return result;
+    }
+
     public static IEnumerable<Response<T>> GetBatchWithPagingV2<T>(int tenantId, HttpMethod method, string url, List<KeyValuePair<string, string>> requests, Dictionary<string, string> headers = null)
         => GetBatchWithPaging<T>(tenantId, method, url, requests, headers, 0);
 
