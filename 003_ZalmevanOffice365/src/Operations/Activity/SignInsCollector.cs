@@ -254,7 +254,7 @@ namespace Zalmevan.Office365.Operations.Activity
                     }
 
                     Log.Info($"T:{tenantId}  EndPoint : {endPoint}");
-                    graphResponse = GraphClient.GetGraphData<T>(tenantId, endPoint, preferHeader: preferHeader);
+                    graphResponse = GraphClient.GetGraphData<T>(tenantId, endPoint, headers: preferHeader);
                     // This Forbidden error marks a tenant without the needed licence; the check
                     // time is stored so the next probe waits 24 hours.
                     if (graphResponse != null && graphResponse.status == (int)HttpStatusCode.Forbidden
@@ -277,7 +277,7 @@ namespace Zalmevan.Office365.Operations.Activity
                             azureSignInCollectionInfo.ToCollectUpto.AddSeconds(1).ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ", CultureInfo.InvariantCulture),
                             currentBatchEndTime.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ", CultureInfo.InvariantCulture));
 
-                        graphResponse = GraphClient.GetGraphData<T>(tenantId, endPoint, preferHeader: preferHeader);
+                        graphResponse = GraphClient.GetGraphData<T>(tenantId, endPoint, headers: preferHeader);
                     }
                     else
                         azureSignInCollectionInfo.isSignInsRetrieved = true;

@@ -41,8 +41,7 @@ namespace Zalmevan.Office365.Operations.Reporter
         /// </summary>
         private static void UsageReportingDataCollector(int tenantId, SyncType syncType)
         {
-            var obj = new MicrosoftGraph.UsageReportingDataCollector(tenantId);
-            obj.CollectByCategory(syncType);
+            MicrosoftGraph.UsageReportingDataCollector.CollectByCategory(tenantId, syncType);
         }
     }
 }

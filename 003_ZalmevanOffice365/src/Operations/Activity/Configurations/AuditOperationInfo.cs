@@ -67,7 +67,7 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                 // ItemsById and the category items are the per-product dictionaries themselves, so
                 // anything added below also changes AuditOperation.itemsById and
                 // AuditOperationCategory.items for this product.
-                int productId = CallContext.MicroserviceContext.GetCurrentContext().GetCurrentProductId();
+                int productId = ProductCore.Essentials.CallContext.MicroserviceContext.GetCurrentContext().GetCurrentProductId();
                 AuditOperation.InitData(productId);
                 AuditOperationCategory.InitData(productId);
 

@@ -52,7 +52,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 if (!IsInitialized)
                 {
                     // Fires at second 0 of minutes 5, 20, 35 and 50 of every hour.
-                    trigger = SchedulerUtil.PrepareTrigger(period: PeriodType.Custom, cronExpression: "0 5/15 * * * ?");
+                    trigger = SchedulerUtil.PrepareTrigger(type: PeriodType.Custom, cronExpression: "0 5/15 * * * ?");
                     scheduler = SchedulerUtil.ScheduleJob<EmailATPSyncJob>(jobName, groupName, trigger: trigger);
 
                     // Caps the task manager at three of these tasks running at once.
@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 Log.Info($"ATPSyncJob Invoked");
                 // Tenant id 0 with a non-tenant-specific task name runs the job once for all
                 // tenants rather than per tenant.
-                TaskManager.Run<EmailATPSyncJob>(0, 0, SyncSourceConfig.GetTaskName<EmailATPSyncJob>(isTenantSpecific: false), 0, null);
+                TaskManager.Run<EmailATPSyncJob>(0, 0, SyncSourceConfig.GetTaskName<EmailATPSyncJob>(), 0, null);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

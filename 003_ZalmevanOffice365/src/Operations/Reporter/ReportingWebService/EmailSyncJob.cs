@@ -42,7 +42,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 {
                     // Fires at second 0 of minutes 5 and 35 of every hour, half as often as the
                     // threat-protection job.
-                    trigger = SchedulerUtil.PrepareTrigger(period: PeriodType.Custom, cronExpression: "0 5/30 * * * ?");
+                    trigger = SchedulerUtil.PrepareTrigger(type: PeriodType.Custom, cronExpression: "0 5/30 * * * ?");
                     scheduler = SchedulerUtil.ScheduleJob<EmailSyncJob>(jobName, groupName, trigger: trigger);
 
                     // At most three of these tasks run at once.
@@ -73,7 +73,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 Log.Info($"EmailSyncJob Invoked");
                 // Tenant id 0 starts the all-tenants run, which fans out through CanStart and
                 // TenantInfo.Start.
-                TaskManager.Run<EmailSyncJob>(0, 0, SyncSourceConfig.GetTaskName<EmailSyncJob>(isTenantSpecific: false), 0, null);
+                TaskManager.Run<EmailSyncJob>(0, 0, SyncSourceConfig.GetTaskName<EmailSyncJob>(), 0, null);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

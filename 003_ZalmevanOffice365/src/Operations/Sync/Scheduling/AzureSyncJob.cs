@@ -70,7 +70,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 			{
 				if (!IsInitialized)
 				{
-					trigger = SchedulerUtil.PrepareTrigger(null, null, Common.Constants.PeriodType.Weekly, -1, -1, -1, -1, 10, secondInput: 15);
+					trigger = SchedulerUtil.PrepareTrigger(null, null, Common.Constants.PeriodType.Weekly, -1, -1, -1, -1, 10, seconds: 15);
 					scheduler = SchedulerUtil.ScheduleJob<AzureSyncJob>(jobName, groupName, null, trigger);
 					// No more than three tenant syncs of this task may run at once.
 					TaskSettings.For<AzureSyncJob>().maxConcurrentTasks = 3;

@@ -349,7 +349,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                 {
                     switch (p)
                     {
-                        case PresenceDataSet.DataPointer.AggregatedStat:
+                        case PresenceDataSet.DataPointer.AggregatedCount:
                             statData = null;
                             if (periodType == PeriodType.None)
                             {
@@ -410,7 +410,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                                     ret[TenantId][Date].firstSeenWithoutIntelliPrediction.userCount = Convert.ToInt64(row[statStartIndex++]) / 1;
                             }
                             break;
-                        case PresenceDataSet.DataPointer.ThumbnailUserStat:
+                        case PresenceDataSet.DataPointer.ThumbnailUsers:
                             statData = null;
                             if (periodType == PeriodType.None)
                             {
@@ -487,7 +487,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                                 config.Store(userInfo, TenantId, ret[TenantId][Date].firstSeenWithoutIntelliPrediction.AddFirstSeenData(userInfo, 0));
                             }
                             break;
-                        case PresenceDataSet.DataPointer.ShiftPredictionStat:
+                        case PresenceDataSet.DataPointer.shiftPrediction:
                             // Shift predictions only apply to the no-period timeline.
                             if ((PeriodType)periodType != PeriodType.None)
                                 break;

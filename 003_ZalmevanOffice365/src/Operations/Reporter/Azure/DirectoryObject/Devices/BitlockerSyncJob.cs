@@ -43,7 +43,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Devices
                 // succeeded, so a failed attempt can be retried.
                 if (!IsInitialized)
                 {
-                    trigger = SchedulerUtil.PrepareTrigger(period: PeriodType.Daily, periodStartHour: 23, periodStartMinutes: 0);
+                    trigger = SchedulerUtil.PrepareTrigger(type: PeriodType.Daily, hour: 23, minute: 0);
                     scheduler = SchedulerUtil.ScheduleJob<BitlockerSyncJob>(jobName, groupName, null, trigger);
                     // At most three tenants are collected at the same time.
                     TaskSettings.For<BitlockerSyncJob>().maxConcurrentTasks = 3;
