@@ -1,7 +1,6 @@
 #nullable enable
 using Log = Zalmevan.Common.Utils.Log;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Configurations;
 using NHibernate;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;

@@ -1,7 +1,6 @@
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
-using Zalmevan.ProductCore.Configurations;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Zalmevan.Common.Utils;

@@ -1,5 +1,4 @@
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Configurations;
 using Newtonsoft.Json;
 using System;
 using Zalmevan.Common.Extensions;

@@ -5,7 +5,7 @@ using Zalmevan.Office365.Operations.Activity.Configurations;
 using Zalmevan.Office365.Operations.Helper;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.Sync;
-using Zalmevan.ProductCore.Configurations;
+using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Utils;

@@ -1,7 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Configurations;
-using Zalmevan.ProductCore.Configurations;
+using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Zalmevan.ProductCore.Configurations;
+using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
