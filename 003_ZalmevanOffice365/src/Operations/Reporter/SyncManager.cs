@@ -8,7 +8,6 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Quartz;
 using System.Threading.Tasks;
-using static Zalmevan.Office365.Operations.Sync.AzureSyncOperation;
 
 namespace Zalmevan.Office365.Operations.Reporter
 {
@@ -42,8 +41,7 @@ namespace Zalmevan.Office365.Operations.Reporter
         /// </summary>
         private static void UsageReportingDataCollector(int tenantId, SyncType syncType)
         {
-            var obj = new MicrosoftGraph.UsageReportingDataCollector(tenantId);
-            obj.CollectByCategory(syncType);
+            MicrosoftGraph.UsageReportingDataCollector.CollectByCategory(tenantId, syncType);
         }
     }
 }

@@ -1,6 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
-using Zalmevan.ProductCore.Configurations;
+using Zalmevan.Configurations;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
@@ -271,11 +271,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 // every other URL counts as SharePoint. With no URL, siteType stays 0.
                 if (SiteCollectionUrl.ToLower().Contains("-my.sharepoint.com/personal/"))
                 {
-                    siteType = (int)OneDriveForO365SiteType.Onedrive;
+                    siteType = (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.OneDriveSite;
                 }
                 else
                 {
-                    siteType = (int)OneDriveForO365SiteType.Sharepoint;
+                    siteType = (int)Zalmevan.Office365.SharePoint.PersistentObjects.spoSiteType.SharepointSite;
                 }
             }
         }

@@ -12,6 +12,7 @@ using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.Common.Extensions;
 using System.Threading.Tasks;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 
 namespace Zalmevan.Office365.Operations.Activity.Statistics
 {
@@ -75,10 +76,10 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
                 isBackgroundSync = false;
                 // The task is started only when it is not already running, so an instance created
                 // inside a running task does not restart it.
-                if (syncInfo.runStatus != TaskState.RUNNING)
+                if (syncInfo.runStatus != (int)TaskStatus.Running)
                     syncInfo.Start();
                 progressText = "Connecting to Microsoft 365...";
-                UpdateStatus(TaskStatus.IN_PROGRESS);
+                UpdateStatus(TaskStatus.Running);
                 PushProgressToBrowser();
                 // Without the setting, multithreading is assumed. A value of 1 or less switches to
                 // sequential mode, where each module rewrites the progress text.

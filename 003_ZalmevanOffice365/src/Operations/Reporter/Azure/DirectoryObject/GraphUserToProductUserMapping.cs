@@ -8,7 +8,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
     /// Maps a Graph user onto the product's user model, one destination property per source
     /// property.
     /// </summary>
-    public class GraphUserToProductUserMapping : ObjectMapping<ProductUser, User>
+    public class GraphUserToProductUserMapping : ObjectMapping<ProductUser, Microsoft.Graph.Models.User>
     {
         public GraphUserToProductUserMapping()
         {

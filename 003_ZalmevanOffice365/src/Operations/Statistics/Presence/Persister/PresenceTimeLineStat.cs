@@ -8,6 +8,7 @@ using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Statistics.ComponentDataModelHelper;
 using Zalmevan.Office365.MicrosoftTeam.Presence;
 using Microsoft.AspNetCore.Http;
+using ISession = NHibernate.ISession;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Engine;
@@ -348,7 +349,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                 {
                     switch (p)
                     {
-                        case PresenceDataSet.DataPointer.AggregatedStat:
+                        case PresenceDataSet.DataPointer.AggregatedCount:
                             statData = null;
                             if (periodType == PeriodType.None)
                             {
@@ -409,7 +410,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                                     ret[TenantId][Date].firstSeenWithoutIntelliPrediction.userCount = Convert.ToInt64(row[statStartIndex++]) / 1;
                             }
                             break;
-                        case PresenceDataSet.DataPointer.ThumbnailUserStat:
+                        case PresenceDataSet.DataPointer.ThumbnailUsers:
                             statData = null;
                             if (periodType == PeriodType.None)
                             {
@@ -486,7 +487,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                                 config.Store(userInfo, TenantId, ret[TenantId][Date].firstSeenWithoutIntelliPrediction.AddFirstSeenData(userInfo, 0));
                             }
                             break;
-                        case PresenceDataSet.DataPointer.ShiftPredictionStat:
+                        case PresenceDataSet.DataPointer.shiftPrediction:
                             // Shift predictions only apply to the no-period timeline.
                             if ((PeriodType)periodType != PeriodType.None)
                                 break;
