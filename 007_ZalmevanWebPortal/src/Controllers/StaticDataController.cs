@@ -3,20 +3,13 @@ using Zalmevan.Common;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Configurations.SystemTasks;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.EnumSpecificConfig;
-using Zalmevan.ProductCore.Essentials.Licensing;
 using Zalmevan.ProductCore.Essentials.ProductLabels;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Filter;
-using Zalmevan.ProductCore.Essentials.Reporting.Template;
-using Zalmevan.ProductCore.Finding;
-using Zalmevan.ProductCore.Server;
-using Zalmevan.ProductCore.WebPortalHelpers;
-using Zalmevan.WebPortal.Bases;
 using Akka.Actor;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -37,7 +30,6 @@ using Zalmevan.ProductCore.Essentials.Settings.Config;
 using Zalmevan.ActiveDirectory.Controllers;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
-using Zalmevan.ProductCore.Essentials.Reporting.Localications;
 using Newtonsoft.Json;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using Zalmevan.Configurations.Entities;
@@ -444,7 +436,7 @@ namespace Zalmevan.WebPortal.Controllers
                 val["globaIdentifiers"] = GlobalAttributeReference.persistentModelToGlobalId;
                 // The indexer throws when the Property group is missing. No entry is stored for
                 // the key then, so the next call tries again.
-                val["propGroupList"] = AttributesCache.attributesGroupMappingList[GroupClassificationType.Property];
+                val["propGroupList"] = AttributesCache.attributesGroupMappingList[GroupClassificationType.PropGroup];
                 val["persistentModelInfo"] = PersistentModelInfo.Items;
                 // As with static data, any product other than Active Directory takes the office365
                 // audit list. Those products all share one key, so the first caller's product

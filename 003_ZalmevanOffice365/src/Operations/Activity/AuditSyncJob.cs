@@ -1,3 +1,4 @@
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -117,7 +118,7 @@ namespace Zalmevan.Office365.Operations.Activity
 
             if (tenantId == 0) return TenantInfo.Start<AuditSyncJob>(TaskContext.GetCurrent().executedBy, taskData);
 
-            var tenantInfo = TenantInfoCache.Get(tenantId);
+            var tenantInfo = ScopeInfoCache<TenantInfo>.Get(tenantId);
             if (!tenantInfo.AdvancedReporting)
             {
                 Log.Info($"Skipping Audit data collection as advancedReporting not enabled for tenant {tenantInfo.TenantId}");

@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
+using Attributes = Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 
 
 
@@ -311,7 +312,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                             // exception anywhere in the loop goes to the outer catch, so nothing
                             // from this call is written.
                             objectList.Add(forestlist);
-                            ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, dynamic>(), beforeunnormalizationObjectclone, Objec, typeof(ADOUList), AuditDataModule.forest, isnewobject );
+                            ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, dynamic>(), beforeunnormalizationObjectclone, Objec, typeof(ADOUList), AuditDataModule.AD, isnewobject );
                         }
                     }
 
