@@ -1,13 +1,20 @@
 #!/usr/bin/env bash
-# Starts the server on this machine: PostgreSQL through scripts/pg-start.sh (which installs and starts it
-# only when it is not running), then the web portal (007, src/Program.cs) under Kestrel with `dotnet run`.
+# Starts the server on this machine: the web portal (007, src/Program.cs) under Kestrel. The product takes the
+# parent of its output folder (007_ZalmevanWebPortal/bin/Debug) for its install root, as on an installed machine;
+# this script puts there what the installer would: the PostgreSQL programs (scripts/pgsql-bin.sh; the server
+# sets up, starts and stops its own PostgreSQL cluster with them at first start, like the one it ships) and
+# config\app.config (007_ZalmevanWebPortal/app.config) when there is none yet.
 # Kestrel listens where 007_ZalmevanWebPortal/appsettings.json's "Urls" says (http://localhost:5000);
 # ASPNETCORE_URLS or `--urls URL` change it. Arguments go to the program.
 #   usage: scripts/start.sh [program arguments]
-# The server connects to localhost:40000 as role zalmevan, database productone (its defaults when it has no
-# database settings file; it creates the database at first start), which is what pg-start.sh serves.
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+WEB="$ROOT/007_ZalmevanWebPortal"
+INSTALL="$WEB/bin/Debug"
 
-bash "$ROOT/scripts/pg-start.sh" start
-exec dotnet run --project "$ROOT/007_ZalmevanWebPortal/ZalmevanWebPortal.csproj" -- "$@"
+dotnet build "$WEB/ZalmevanWebPortal.csproj" -v:q -nologo
+bash "$ROOT/scripts/pgsql-bin.sh" "$INSTALL"
+mkdir -p "$INSTALL\\config"
+[ -f "$INSTALL\\config\\app.config" ] || cp "$WEB/app.config" "$INSTALL\\config\\app.config"
+export ZalmeVan_Installation_Folder="$INSTALL"
+exec dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- "$@"
