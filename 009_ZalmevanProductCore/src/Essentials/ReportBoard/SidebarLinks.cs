@@ -2445,7 +2445,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
         {
             try
             {
-                var profiles = DBService.FetchDatabaseItems<ManagementProfileInfo>().Where(x => x.profileType == (int)ProfileTypes.DELEGATION_PROFILE && !x.isDeprecated && !x.isDefault).Select(x => x.profileId).ToList();
+                var profiles = DBService.FetchDatabaseItems<ManagementProfileInfo>().Where(x => x.profileType == (int)ConfigurationProfileType.ManagementProfile && !x.isDeprecated && !x.isDefault).Select(x => x.profileId).ToList();
                 var delegationIdsInvolvedInLHS = new List<int>() { 101, 102, 103, 210 };
                 foreach (int profileId in profiles)
                 {
@@ -2477,7 +2477,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                                 foreach (var rule in mgmProfileDetails)
                                 {
                                     rule.profileId = profileInfo.profileId;
-                                    rule.profileType = (int)ProfileTypes.DELEGATION_PROFILE;
+                                    rule.profileType = (int)ConfigurationProfileType.ManagementProfile;
                                     rule.categoryId = 4;
                                     rule.version = profileInfo.version;
                                     rule.itemId = ++itemId;
@@ -2494,7 +2494,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                                 // The delete removes every rule with delegation id above 100,
                                 // including the kept ones, which are inserted again with the new
                                 // rules.
-                                var conjunction = Restrictions.And(Restrictions.And(Restrictions.Eq("profileType", (int)ProfileTypes.DELEGATION_PROFILE), Restrictions.Eq("profileId", profileInfo.profileId)), Restrictions.Gt("delegationId", 100));
+                                var conjunction = Restrictions.And(Restrictions.And(Restrictions.Eq("profileType", (int)ConfigurationProfileType.ManagementProfile), Restrictions.Eq("profileId", profileInfo.profileId)), Restrictions.Gt("delegationId", 100));
                                 DBService.DeleteDatabaseItems<ManagementProfileDetail>(conjunction);
                                 DBService.BulkInsertStreamWriter<ManagementProfileDetail>(mgmProfileToInsert);
                             }
