@@ -283,6 +283,10 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         /// </summary>
         public static string VersionBasedDpmMidPart = "_Version_";
         /// <summary>
+        /// Prefix of the product core's own tables, as the rule and summary tables name theirs.
+        /// </summary>
+        public static string tablePrefix = "productcore_";
+        /// <summary>
         /// Keys are matched exactly. GetDataType lowercases its lookup, so only lowercase keys are
         /// reached from there.
         /// </summary>
