@@ -497,5 +497,6 @@ namespace Zalmevan.Common.Constants
 		STRICT_NOT_IN_LIST_INSENSITIVE = 201,
 		WAS_RESET = 202,
 		eq = 203,
+		GroupByAll = 204,
 	}
 }

@@ -600,7 +600,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             {
                 return true;
             }
-            if (LicenseManagement.CheckIsProductItemAllowed(actionId, (int)ProductItemType.Management))
+            if (LicenseManagement.CheckIsProductItemAllowed(actionId, (int)Zalmevan.ProductCore.Essentials.ReportBoard.BoardItemType.MANAGEMENT_FUNCTION))
                 return true;
             Log.Error($"Action ID '{actionId}/{functionInfo?.functionName}' does not have the required license to execute.");
             return false;

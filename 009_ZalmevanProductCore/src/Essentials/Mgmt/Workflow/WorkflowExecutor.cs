@@ -1254,7 +1254,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                 {
                     // Entries that are not ProductUser already are converted through Prepare. The
                     // cast throws if that result is not a ProductUser either.
-                    var user = item is ProductUser productUser ? productUser : (ProductUser)item.Prepare();
+                    var user = item is ProductUser productUser ? productUser : (ProductUser)((dynamic)item).Prepare();
                     var mail = user.GetMail().ToString();
                     if (mail != null)
                     {
@@ -1287,7 +1287,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 
                     foreach (var item in contexDetail.SourceList)
                     {
-                        var user = item is ProductUser productUser ? productUser : (ProductUser)item.Prepare();
+                        var user = item is ProductUser productUser ? productUser : (ProductUser)((dynamic)item).Prepare();
                         ApproverInfo approverInfo = new ApproverInfo()
                         {
                             approverEmail = user.GetMail().ToString(),

@@ -148,6 +148,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
     }
     public partial class ReportRule
     {
+        /// <summary>
+        /// A single rule with this condition takes the first bucket that passes instead of summing them.
+        /// </summary>
+        public static class Condition
+        {
+            public const int GroupByAll = (int)Zalmevan.Common.Constants.ComparisonOperator.GroupByAll;
+        }
+
         public static readonly MethodInfo CreateMethodInfo =
             typeof(ReportRule).GetMethod("Create", BindingFlags.Static | BindingFlags.Public);
 

@@ -1,0 +1,7 @@
+namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
+{
+    public enum ReportModuleType
+    {
+        MGMT
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zalmevan.ProductCore.Essentials.ReportChart
+{
+    public class DatesInAndQuery
+    {
+        public enum DateDuration
+        {
+            CustomDays
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zalmevan.ProductCore.Essentials.ReportChart
+{
+    public class PersistentModelColumnInfo
+    {
+        public enum InputType
+        {
+            CustomTimeInterval
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Zalmevan.ProductCore.Essentials.ReportChart
+{
+    public enum RelationalOp
+    {
+        is_,
+        last
+    }
+}

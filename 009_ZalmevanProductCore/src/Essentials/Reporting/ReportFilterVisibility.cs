@@ -1,0 +1,9 @@
+namespace Zalmevan.ProductCore.Essentials.Reporting
+{
+    public enum ReportFilterVisibility
+    {
+        Private,
+        Public,
+        Shared
+    }
+}
