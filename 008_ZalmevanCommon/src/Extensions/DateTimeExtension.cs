@@ -72,5 +72,45 @@ namespace Zalmevan.Common.Extensions
                 return dateTime;
             return new DateTime(dateTime.Ticks - dateTime.Ticks % interval.Ticks, dateTime.Kind);
         }
+
+        /// <summary>
+        /// Rounds the time up to a whole multiple of the interval, e.g. 10:41 with 30 minutes gives
+        /// 11:00; a time already on a multiple stays. The kind of the time is kept.
+        /// </summary>
+        public static DateTime RoundUp(this DateTime dateTime, TimeSpan interval)
+        {
+            if (interval.Ticks <= 0)
+                return dateTime;
+            var remainder = dateTime.Ticks % interval.Ticks;
+            return remainder == 0 ? dateTime : new DateTime(dateTime.Ticks - remainder + interval.Ticks, dateTime.Kind);
+        }
+
+        /// <summary>
+        /// The week of the month that holds the date, counted from 1; weeks start on Sunday, so the
+        /// days before the month's first Sunday are week 1.
+        /// </summary>
+        public static int WeekOfMonth(this DateTime dateTime)
+        {
+            var firstDay = new DateTime(dateTime.Year, dateTime.Month, 1);
+            return (dateTime.Day + (int)firstDay.DayOfWeek - 1) / 7 + 1;
+        }
+
+        /// <summary>
+        /// The date as "Dec_13_2026", fit for file and folder names.
+        /// </summary>
+        public static string ToMMM_DD_YYYY(this DateTime dateTime)
+            => dateTime.ToString("MMM_dd_yyyy", CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// The time of day as "03_15_20_PM", fit for file and folder names.
+        /// </summary>
+        public static string ToHH_MM_SS_TT(this DateTime dateTime)
+            => dateTime.ToString("hh_mm_ss_tt", CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// The date as "13 Dec 2026", for messages shown to the user.
+        /// </summary>
+        public static string ToDD_MMM_YYYY(this DateTime dateTime)
+            => dateTime.ToString("dd MMM yyyy", CultureInfo.InvariantCulture);
     }
 }

@@ -43,4 +43,12 @@ public static class EnumerableExtension
             yield return bucket;
         }
     }
+
+    /// <summary>
+    /// The item as a sequence of one.
+    /// </summary>
+    public static IEnumerable<T> ToEnumerable<T>(this T item)
+    {
+        yield return item;
+    }
 }

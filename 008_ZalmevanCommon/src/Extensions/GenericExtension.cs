@@ -99,5 +99,52 @@ namespace Zalmevan.Common.Extensions
         {
             return values != null && values.Contains(value);
         }
+
+        /// <summary>
+        /// The object as compact JSON with null-valued members left out.
+        /// </summary>
+        public static string ToNonNullJson<T>(this T obj) => obj.ToJsonString(false, false);
+
+        /// <summary>
+        /// Copies every public property value of source to the target's public property of the same
+        /// name, where the target has a setter and the value fits its type.
+        /// </summary>
+        public static void CopyPropertiesTo<TSource, TTarget>(this TSource source, TTarget target)
+            => CopyProperties(source, target, (sourceValue, targetValue) => true);
+
+        /// <summary>
+        /// Like CopyPropertiesTo, but only fills the target's properties that still hold their
+        /// default (null, 0, false, ...); values already set on the target stay.
+        /// </summary>
+        public static void CopyPropertiesIfDefault<TSource, TTarget>(this TSource source, TTarget target)
+            => CopyProperties(source, target, (sourceValue, targetValue) => IsDefault(targetValue));
+
+        /// <summary>
+        /// Like CopyPropertiesTo, but only copies the source's values that are neither null nor their
+        /// type's default; the target keeps its value for the others.
+        /// </summary>
+        public static void CopyPropertiesIfNotNullAndDefault<TSource, TTarget>(this TSource source, TTarget target)
+            => CopyProperties(source, target, (sourceValue, targetValue) => !IsDefault(sourceValue));
+
+        private static void CopyProperties(object source, object target, Func<object, object, bool> shouldCopy)
+        {
+            if (source == null || target == null) return;
+            var targetType = target.GetType();
+            foreach (var sourceProperty in source.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (!sourceProperty.CanRead || sourceProperty.GetIndexParameters().Length != 0) continue;
+                var targetProperty = targetType.GetProperty(sourceProperty.Name, BindingFlags.Instance | BindingFlags.Public);
+                if (targetProperty == null || !targetProperty.CanWrite || targetProperty.GetSetMethod() == null
+                    || targetProperty.GetIndexParameters().Length != 0) continue;
+                var sourceValue = sourceProperty.GetValue(source);
+                if (sourceValue == null ? targetProperty.PropertyType.IsValueType && Nullable.GetUnderlyingType(targetProperty.PropertyType) == null
+                                        : !targetProperty.PropertyType.IsInstanceOfType(sourceValue)) continue;
+                if (shouldCopy(sourceValue, targetProperty.CanRead ? targetProperty.GetValue(target) : null))
+                    targetProperty.SetValue(target, sourceValue);
+            }
+        }
+
+        private static bool IsDefault(object value)
+            => value == null || (value.GetType().IsValueType && value.Equals(Activator.CreateInstance(value.GetType())));
     }
 }

@@ -261,6 +261,18 @@ namespace Zalmevan.Common.Extensions
         }
 
         /// <summary>
+        /// Pascal case: each word's first character upper case, the rest kept, and the spaces,
+        /// underscores and hyphens between words dropped, e.g. "allowGuest delete_channels" gives
+        /// "AllowGuestDeleteChannels".
+        /// </summary>
+        public static string ToPascalCase(this string str)
+        {
+            if (String.IsNullOrEmpty(str))
+                return str;
+            return String.Concat(Regex.Split(str, @"[\s_\-]+").Where(word => word.Length > 0).Select(word => word.FirstCharacterToUpper()));
+        }
+
+        /// <summary>
         /// Trim start of string using values in string
         /// </summary>
         public static string TrimStart(this string str, string sStartValue)

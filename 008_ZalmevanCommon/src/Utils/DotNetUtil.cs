@@ -9,7 +9,7 @@ using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.Common.Utils;
 
-public class DotNetUtil
+public static class DotNetUtil
 {
 	/// <summary>
 	/// Gets an Assembly name in full syntax
@@ -115,7 +115,7 @@ public class DotNetUtil
 	/// It will repeatedly get the parent till the root class 'Object'
 	/// </summary>
 	/// <param name="classType"></param>
-	public static void GetParentClassNames(Type classType, List<string> typeName, bool removeObjectClass = true)
+	public static void GetParentClassNames(this Type classType, List<string> typeName, bool removeObjectClass = true)
 	{
 		var baseType = classType.BaseType;
 		if (baseType != null && baseType.IsClass)

@@ -4,7 +4,7 @@ using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.Common.Utils;
 
-public class EnumUtil
+public static class EnumUtil
 {
 	/// <summary>
 	/// This method returns the default value if the input data is null, empty or can't be parsed.
@@ -49,7 +49,7 @@ public class EnumUtil
 	/// <summary>
 	/// This method returns the default value if the input data is null, empty or can't be parsed.
 	/// </summary>
-	public static long longEnumParser<T>(string data, T defaultUnknownValue, bool printException = true)
+	public static long longEnumParser<T>(this string data, T defaultUnknownValue, bool printException = true)
 	{
 		try
 		{

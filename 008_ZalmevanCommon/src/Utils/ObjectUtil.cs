@@ -21,6 +21,20 @@ namespace Zalmevan.Common.Utils
         }
 
         /// <summary>
+        /// The named public properties of the object as "name: value" pairs joined by ", ", e.g.
+        /// "initUrl: https://..., isDeltaLink: True"; a name the object has no property for is left out.
+        /// </summary>
+        public static string GetAsString(this object source, string propertyName, params string[] propertyNames)
+        {
+            if (source == null) return null;
+            var type = source.GetType();
+            return string.Join(", ", new[] { propertyName }.Concat(propertyNames)
+                .Select(name => (name, property: type.GetProperty(name)))
+                .Where(x => x.property != null && x.property.GetIndexParameters().Length == 0)
+                .Select(x => $"{x.name}: {GetAsString(x.property.GetValue(source))}"));
+        }
+
+        /// <summary>
         /// The value under key in a query string, query collection, name-value collection or
         /// dictionary, as text; null when the key is not there.
         /// </summary>

@@ -72,7 +72,7 @@ namespace Zalmevan.Common.Utils
         public DroidException() { }
         public DroidException(string message) : base(message) { }
     }
-    public class FileUtil
+    public static class FileUtil
     {
         private static readonly string _tempFileNamePrefix = "temp_";
 
@@ -208,7 +208,7 @@ namespace Zalmevan.Common.Utils
         /// Each invalid character or comma is replaced by one underscore, e.g. "a,b:c" becomes
         /// "a_b_c" on platforms where ':' is invalid.
         /// </summary>
-        public static string ToSafeFileNames(string fileName)
+        public static string ToSafeFileNames(this string fileName)
         {
             var invalidChars = Path.GetInvalidFileNameChars().Concat(new char[] { ',' }).ToArray();
             var result = string.Join("_", fileName.Split(invalidChars));

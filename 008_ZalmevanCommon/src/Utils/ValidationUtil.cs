@@ -2,9 +2,9 @@ using System.Net.Mail;
 
 namespace Zalmevan.Common.Utils
 {
-    public class ValidationUtil
+    public static class ValidationUtil
     {
-        public static bool IsValidEmail(string email)
+        public static bool IsValidEmail(this string email)
         {
             try
             {

@@ -1,3 +1,4 @@
+using Humanizer;
 using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;

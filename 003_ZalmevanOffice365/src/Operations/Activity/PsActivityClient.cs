@@ -995,19 +995,19 @@ namespace Zalmevan.Office365.Operations.Activity
                 // given its properties.
                 if(recordType.enumType == AuditLogRecordType.ComplianceDLPExchange)
                 {
-                    var dlpRecord = auditData.DeserializationFromJson<DLP>();
+                    var dlpRecord = auditData.DeserializeFromJson<DLP>();
                     record = new ComplianceDLPExchange(dlpRecord);
                     dlpRecord.CopyPropertiesTo(record);
                 } 
                 else if(recordType.enumType == AuditLogRecordType.ComplianceDLPSharePoint)
                 {
-                    var dlpRecord = auditData.DeserializationFromJson<DLP>();
+                    var dlpRecord = auditData.DeserializeFromJson<DLP>();
                     record = new ComplianceDLPSharePoint(dlpRecord);
                     dlpRecord.CopyPropertiesTo(record);                
                 }
                 else
                 {
-                    record = (AuditRecord) auditData.DeserializationFromJsonUsingType(recordType.classType);
+                    record = (AuditRecord) auditData.DeserializeFromJsonUsingType(recordType.classType);
                 }
                 
                 
@@ -1015,7 +1015,7 @@ namespace Zalmevan.Office365.Operations.Activity
             else
             {
                 // A record type with no class keeps the raw JSON in Details.
-                record = auditData.DeserializationFromJson<AuditRecord>();  
+                record = auditData.DeserializeFromJson<AuditRecord>();  
                 record.Details = auditData;
             }
 

@@ -501,7 +501,7 @@ namespace Zalmevan.Office365.Operations.Auth
                 {
                     HttpOnly = true,
                 };
-                context.Response.Cookies.Append("RequestAccess", authResult.userInfo.ToJsonString().EncryptToString(), options);
+                context.Response.Cookies.Append("RequestAccess", Zalmevan.ProductCore.Essentials.Security.SecurityHelper.EncryptToString(authResult.userInfo.ToJsonString()), options);
             }
             return isRequestAccessAvailable;
         }

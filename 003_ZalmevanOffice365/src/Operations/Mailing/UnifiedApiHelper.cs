@@ -1,4 +1,5 @@
 using Zalmevan.Common.Utils;
+using Zalmevan.Common.Extensions;
 using Zalmevan.Configurations;
 using Newtonsoft.Json;
 using System;

@@ -2552,7 +2552,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
             ReportConfigCache.GroupConfig reportGroupConfig= ReportConfigCache.GetReportGroupConfigForGroupId(groupId);
             int reportId = parentReportId; // iterative reportId finder
             string linkName = ""; // this represents the text to display in the LHS
-            if(reportGroupConfig.tabs.IsPopulated()){
+            if(reportGroupConfig.tabs.NotNullAndHasAny()){
                 foreach(var _tab in reportGroupConfig.tabs.Values)
                 {
                     // The reset happens only per top tab. Between the children of one top tab,
@@ -2561,13 +2561,13 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                     if(_tab.id!=0 && _tab.configType == (int)ProfiledAttributesConfigTypes.Report){
                         reportId = _tab.configTypeId;
                     }
-                    if(_tab.tabs.IsPopulated()){
+                    if(_tab.tabs.NotNullAndHasAny()){
                         foreach(var childTab in _tab.tabs.Values)
                         {
                             if(childTab.id!=0 && childTab.configType == (int)ProfiledAttributesConfigTypes.Report){
                                 reportId = childTab.configTypeId;
                             }
-                            if(childTab.tabs.IsPopulated()){
+                            if(childTab.tabs.NotNullAndHasAny()){
                                 foreach(var subChildTab in childTab.tabs.Values)
                                 {
                                     if(subChildTab.id!=0 && subChildTab.configType == (int)ProfiledAttributesConfigTypes.Report){
@@ -2639,7 +2639,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
             ReportConfigCache.GroupConfig reportGroupConfig= ReportConfigCache.GetReportGroupConfigForGroupId(groupId);
             int reportId = parentReportId; // iterative reportId finder
             string linkName = ""; // this represents the text to display in the LHS
-            if(reportGroupConfig.tabs.IsPopulated()){
+            if(reportGroupConfig.tabs.NotNullAndHasAny()){
                 foreach(var _tab in reportGroupConfig.tabs.Values)
                 {
                     linkName = (_tab.id!=0)?_tab.name:""; //if tabId is 0 we are taking report name only
@@ -2648,7 +2648,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                         reportId = _tab.configTypeId;
                         if(ReportConfigCache.Get(_tab.configTypeId) !=null) linkName = ReportConfigCache.Get(_tab.configTypeId).reportName;
                     }
-                    if(_tab.tabs.IsPopulated()){
+                    if(_tab.tabs.NotNullAndHasAny()){
                         foreach(var childTab in _tab.tabs.Values)
                         {
                             string childLinkName = linkName;
@@ -2665,7 +2665,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                             if(childTab.id!=0 && childTab.configType == (int)ProfiledAttributesConfigTypes.Report){
                                 reportId = childTab.configTypeId;
                             }
-                            if(childTab.tabs.IsPopulated()){
+                            if(childTab.tabs.NotNullAndHasAny()){
                                 foreach(var subChildTab in childTab.tabs.Values)
                                 {
                                     string subChildLinkName = childLinkName;
@@ -2731,7 +2731,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
         /// </summary>
         public static IEnumerable<Dictionary<string, int>> GetOnlyReportDynamicSegmentsOfGroupId(int groupId, int parentReportId){
             ReportConfigCache.GroupConfig reportGroupConfig= ReportConfigCache.GetReportGroupConfigForGroupId(groupId);
-            if(reportGroupConfig.tabs.IsPopulated()){
+            if(reportGroupConfig.tabs.NotNullAndHasAny()){
                 foreach(var tab in reportGroupConfig.tabs.Values){
                     if(tab.id!=0 && tab.configType == (int)ProfiledAttributesConfigTypes.Report){ 
                         yield return new Dictionary<string, int>(){

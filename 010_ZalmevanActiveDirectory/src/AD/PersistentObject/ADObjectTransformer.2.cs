@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Zalmevan.ActiveDirectory.Operations.Helper;
 using Newtonsoft.Json;
 using Zalmevan.Common.Utils;
+using Zalmevan.Common.Extensions;
 
 namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 {

@@ -1,3 +1,4 @@
+using Humanizer;
 using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;

@@ -511,7 +511,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// </summary>
         public static bool CreateIndexes()
         {
-            var indexTracker = new BatchExecutionTracker(nameof(DBIndex) + "_" + nameof(AuditRecord), false);
+            var indexTracker = new BatchExecutionTracker("DBIndex" + "_" + nameof(AuditRecord), false);
             if (!indexTracker.HasAnyPendingTask())
                 return true;
 

@@ -1,5 +1,6 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
+using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using Zalmevan.ProductCore.Configurations;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
