@@ -308,7 +308,7 @@ public class DirectoryUtil
 	/// <param name="path"></param>
 	/// <param name="maxRetryCount"></param>
 	/// <returns></returns>
-	public static bool DeleteDirectoryWithRetry(string path, int maxRetryCount = 3, bool deleteContentAlone = false)
+	public static bool DeleteDirectoryWithRetry(string path, int maxRetryCount = 3, bool deleteContentAlone = false, bool catchException = true)
 	{
 		try
 		{
@@ -339,6 +339,7 @@ public class DirectoryUtil
 		catch (Exception exception)
 		{
 			Log.Exception(exception, "path : " + path, false);
+			if (!catchException) throw;
 			return false;
 		}
 

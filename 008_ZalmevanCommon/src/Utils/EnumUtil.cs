@@ -49,12 +49,12 @@ public static class EnumUtil
 	/// <summary>
 	/// This method returns the default value if the input data is null, empty or can't be parsed.
 	/// </summary>
-	public static long longEnumParser<T>(this string data, T defaultUnknownValue, bool printException = true)
+	public static long longEnumParser<T>(this string data, T defaultUnknownValue = default, bool printException = true, bool ignoreCase = true)
 	{
 		try
 		{
 			if (data.IsNullOrEmpty()) flagEnumValue = Convert.ToInt64(defaultUnknownValue);
-			else flagEnumValue = (long)Enum.Parse(typeof(T), Regex.Replace(data.ToString(), "[^0-9a-zA-Z]+", ""), true);
+			else flagEnumValue = (long)Enum.Parse(typeof(T), Regex.Replace(data.ToString(), "[^0-9a-zA-Z]+", ""), ignoreCase);
 		}
 		catch (Exception e)
 		{

@@ -10,7 +10,7 @@ namespace Zalmevan.Common.Utils;
 public class InterfaceUtil
 {
     public static IEnumerable<Type> GetImplementedClasses(Type interfaceType, string assemblyFilter = null,
-        string namespaceFilter = null, bool getOnlyDirectImplementedTypes = false)
+        string namespaceFilter = null, bool getOnlyDirectImplementedTypes = false, bool nonAbstractOnly = true)
     {
         if (assemblyFilter == null)
         {
@@ -33,7 +33,7 @@ public class InterfaceUtil
                         continue;
                     }
 
-                    if (!type.IsInterface && !type.IsAbstract && type.FullName != interfaceType.FullName)
+                    if (!type.IsInterface && (!nonAbstractOnly || !type.IsAbstract) && type.FullName != interfaceType.FullName)
                     {
                         // Normal case: check if type implements the interface
                         if (interfaceType.IsAssignableFrom(type))
