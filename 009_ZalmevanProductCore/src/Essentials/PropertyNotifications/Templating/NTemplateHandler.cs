@@ -406,7 +406,7 @@ else
                     // 120001.
                     ReportConfig reportConfig = ReportConfigCache.Get(120001);
                     List<ReportRule> rules = JsonConvert.DeserializeObject<List<ReportRule>>(easyFilter);
-                    rules.SetCustomFilterCriteria(reportConfig.propertyInfo, crit);
+                    CustomFilterHelper.SetCustomFilterCriteria(rules, reportConfig.propertyInfo, crit);
                 }
             });
 
