@@ -129,13 +129,16 @@ namespace Zalmevan.Common.Utils
         /// <param name="exception"></param>
         /// <param name="errorMessage">Message of log</param>
         /// <param name="writeStackFrame">To writes the stackframe information such as file:line:type:method names along with it's message</param>
-        public void Exception(Exception exception, string errorMessage = null, bool writeStackFrame = true)
+        /// <param name="displayErrorInConsole">Also writes the message and the exception's message to the console</param>
+        public void Exception(Exception exception, string errorMessage = null, bool writeStackFrame = true, bool displayErrorInConsole = false)
         {
             try
             {
                 StackTrace st = new StackTrace(true);
                 StackFrame sf = st.GetFrame(1);
                 var methodInfo = GetMethodInfo(1);
+                if (displayErrorInConsole)
+                    Console.Error.WriteLine($"{methodInfo} {errorMessage} {exception?.Message}");
                 if (writeStackFrame)
                 {
                     if (errorMessage != null)
