@@ -271,7 +271,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
             try
             {
                 var sqlquery = @"";
-                var session = HibernateHelper.OpenSession();
+                var session = DBService.GetSession();
                 session.CreateSQLQuery(sqlquery).ExecuteUpdate();
                 session.Flush();
                 session.Close();

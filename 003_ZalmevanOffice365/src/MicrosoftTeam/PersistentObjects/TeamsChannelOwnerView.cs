@@ -204,7 +204,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
                 }
                 // The session is closed only on success; a failing statement is logged and false
                 // is returned.
-                var session = HibernateHelper.OpenSession();
+                var session = DBService.GetSession();
                 session.CreateSQLQuery(sqlquery).ExecuteUpdate();
                 session.Flush();
                 session.Close();
