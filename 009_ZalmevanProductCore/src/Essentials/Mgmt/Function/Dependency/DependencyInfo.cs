@@ -67,7 +67,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
             this.dependencyName = dependencyName;
             var currentMGMTContext = ManagementTaskContext.GetCurrentContext();
             var currentMgmtLog = currentMGMTContext.GetCurrentExecutionLog();
-            workflowId = currentMgmtLog.cpiType == (int)Zalmevan.Common.models.CPIType.WORKFLOW ? currentMgmtLog.cpiId : 0;
+            workflowId = currentMgmtLog.cpiType == (int)Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileType.WorkflowProfile ? currentMgmtLog.cpiId : 0;
             sequenceId = currentMGMTContext.sequenceId;
             taskDetailId = currentMGMTContext.taskDetailId;
             subTaskId = currentMGMTContext.subTaskId;
