@@ -129,12 +129,15 @@ namespace Zalmevan.Common.Extensions
         private static void CopyProperties(object source, object target, Func<object, object, bool> shouldCopy)
         {
             if (source == null || target == null) return;
-            var targetType = target.GetType();
-            foreach (var sourceProperty in source.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            // A property hidden by one of the same name ("new") in a derived class is listed twice;
+            // the derived one, listed first, is used.
+            var targetProperties = target.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
+                .GroupBy(property => property.Name).ToDictionary(group => group.Key, group => group.First());
+            foreach (var sourceProperty in source.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
+                         .GroupBy(property => property.Name).Select(group => group.First()))
             {
                 if (!sourceProperty.CanRead || sourceProperty.GetIndexParameters().Length != 0) continue;
-                var targetProperty = targetType.GetProperty(sourceProperty.Name, BindingFlags.Instance | BindingFlags.Public);
-                if (targetProperty == null || !targetProperty.CanWrite || targetProperty.GetSetMethod() == null
+                if (!targetProperties.TryGetValue(sourceProperty.Name, out var targetProperty) || !targetProperty.CanWrite || targetProperty.GetSetMethod() == null
                     || targetProperty.GetIndexParameters().Length != 0) continue;
                 var sourceValue = sourceProperty.GetValue(source);
                 if (sourceValue == null ? targetProperty.PropertyType.IsValueType && Nullable.GetUnderlyingType(targetProperty.PropertyType) == null
