@@ -1,4 +1,5 @@
 using Zalmevan.Common.Utils;
+using Zalmevan.Common.Extensions;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore.Essentials.EmailHandler.DataContract;
 using Newtonsoft.Json;

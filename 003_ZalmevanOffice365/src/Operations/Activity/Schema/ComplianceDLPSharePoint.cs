@@ -1,6 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
+using Zalmevan.Office365.MicrosoftTeam.Extensions;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;
