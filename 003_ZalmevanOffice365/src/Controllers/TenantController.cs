@@ -21,8 +21,6 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
-using ControllerExtension = Zalmevan.Configurations.Entities.ControllerExtension;
-using StringExtensions = Zalmevan.Configurations.Entities.StringExtensions;
 
 namespace Zalmevan.Office365.Controllers
 {

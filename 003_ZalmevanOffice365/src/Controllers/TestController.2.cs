@@ -34,8 +34,6 @@ using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
 using Npgsql;
-using ClientPageContext = Zalmevan.ProductCore.Filters.Return.ClientPageContext;
-using User = Zalmevan.ProductCore.AutomatedDataCollection.Model.User;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using Npgsql.Internal;
 

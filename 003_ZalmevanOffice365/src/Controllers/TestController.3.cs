@@ -20,7 +20,6 @@ using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.ReportBoard;
 using static Zalmevan.ProductCore.Essentials.ReportBoard.SidebarLinks;
-using AttributeReportService = Zalmevan.ProductCore.Essentials.ReportBoard.DrillDowns.LhsLinkReportService;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
 using Microsoft.Graph;

@@ -5,6 +5,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Office365.Exchange.Operations.Reporting;
 using Zalmevan.Office365.Operations.Outlook;
 using Zalmevan.Office365.Util;
+using ExchPsClient = Zalmevan.Office365.Util.ExchPsClient;
 using Zalmevan.ProductCore.AppEnvironment;
 using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;

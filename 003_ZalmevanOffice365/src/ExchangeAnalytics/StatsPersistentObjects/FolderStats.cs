@@ -1,7 +1,6 @@
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
 using System;
-using static Zalmevan.Common.FSEnums;
 
 namespace Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects
 {

@@ -39,8 +39,6 @@ using NHibernate.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Network = Zalmevan.Office365.Deprecated.Network;
-using Sensitivity = Zalmevan.Office365.Common.SensitivityLabels.Model;
 
 namespace Zalmevan.Office365.Helpers.Patch
 {

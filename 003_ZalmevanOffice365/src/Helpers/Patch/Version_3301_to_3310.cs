@@ -17,7 +17,6 @@ using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Util;
 using Constants = Zalmevan.ProductCore.Essentials.Constants;
-using TrackerInfo = Zalmevan.ProductCore.Essentials.Tracking.TrackerInfo;
 using CacheManager = Zalmevan.ProductCore.Essentials.Caching.CacheManager;
 
 namespace Zalmevan.Office365.Helpers.Patch

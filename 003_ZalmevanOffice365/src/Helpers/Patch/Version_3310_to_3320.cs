@@ -3,7 +3,6 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Tracking;
-using Constants = Zalmevan.ProductCore.Constants;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Authentication;

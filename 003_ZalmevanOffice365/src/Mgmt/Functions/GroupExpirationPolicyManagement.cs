@@ -8,7 +8,7 @@ using Zalmevan.Office365.Util;
 using Zalmevan.Common.Extensions;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
-using static Zalmevan.Office365.Mgmt.ManagementEnums;
+using Zalmevan.Office365.Mgmt.ManagementEnums;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Quartz.Util;
 using Zalmevan.Common.Utils;

@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 namespace Zalmevan.Office365.Mgmt.Functions
 {
     /// <summary>

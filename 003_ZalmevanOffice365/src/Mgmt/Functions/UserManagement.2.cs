@@ -22,7 +22,6 @@ using Zalmevan.Office365.Operations.Auth.DelegatedServiceApp;
 using Microsoft.Graph.Users.Item.RevokeSignInSessions;
 using PersistentObjects = Zalmevan.Office365.Exchange.PersistentObjects;
 using AzureOperations = Zalmevan.Office365.Operations;
-using AzureExchangeOperations = Zalmevan.Office365.Operations.Exchange;
 using AzureDirectoryObject = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using AzureMsol = Zalmevan.Office365.Azure.Msol;
 using MgmtHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;

@@ -40,8 +40,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Management.Automation;
 using Microsoft.SharePoint.Client;
-using GroupSyncInfo = Zalmevan.Office365.Operations.Sync.GroupSyncInfo;
-using UserSyncInfo = Zalmevan.Office365.Operations.Sync.UserSyncInfo;
 using System.Text.Json;
 using Microsoft.Graph;
 using Microsoft.Online.SharePoint.TenantAdministration;

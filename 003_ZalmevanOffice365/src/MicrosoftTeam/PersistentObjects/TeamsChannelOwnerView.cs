@@ -7,6 +7,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CustomUserTypes;
+using Zalmevan.ProductCore.Essentials.CustomUserTypes.GenericT;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.Office365.PersistentObjects;

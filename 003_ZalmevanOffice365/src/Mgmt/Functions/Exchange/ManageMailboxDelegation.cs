@@ -20,7 +20,6 @@ using System.Collections.Concurrent;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units;
 using System;
 using Quartz;
-using static Zalmevan.Office365.Exchange.AuditConfigHandler;
 using System.Linq;
 using System.Text.RegularExpressions;
 using GeneralHelpers = Zalmevan.Office365.Mgmt.Utils.GeneralHelpers;

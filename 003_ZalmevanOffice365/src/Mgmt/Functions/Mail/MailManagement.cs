@@ -19,6 +19,7 @@ using System.Net;
 using Zalmevan.ProductCore.Essentials.EmailHandler.DataContract;
 using FileInfo = Zalmevan.ProductCore.Utils.FileInfo;
 using AttachmentItem = Zalmevan.ProductCore.Essentials.EmailHandler.DataContract.AttachmentItem;
+using Message = Zalmevan.Office365.Mgmt.ManagementObjects.Message;
 
 namespace Zalmevan.Office365.Mgmt.Functions.Mail
 {

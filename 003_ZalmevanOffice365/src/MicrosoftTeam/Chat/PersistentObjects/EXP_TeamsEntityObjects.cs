@@ -3,6 +3,7 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Office365.ExchangeAnalytics.EntityTracking;
 using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoration;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Linq.Expressions;
 
@@ -27,6 +28,18 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         public virtual DateTime lastFetchedMessageDateTime { get; set; }
 
         public virtual string GetTableName() { return EXP_TeamsEntityObjectsMap.tableName; }
+
+        /// <summary>
+        /// Appends this team's values in declaration order.
+        /// </summary>
+        public override List<object> AddValueToObject(List<object> list)
+        {
+            list.Add(TenantId);
+            list.Add(TeamId);
+            list.Add(TeamDisplayName);
+            list.Add(lastFetchedMessageDateTime);
+            return list;
+        }
 
         public override bool Equals(object obj)
         {

@@ -36,7 +36,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
 
     class SyncJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -48,6 +48,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             {
                 Log.Exception(ex);
             }
+            return Task.CompletedTask;
         }
     }
 }

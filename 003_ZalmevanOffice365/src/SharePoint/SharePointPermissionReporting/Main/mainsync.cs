@@ -6,7 +6,6 @@ using Zalmevan.ProductCore.Persistence;
 using System;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SyncJob;
 using static Zalmevan.Common.Utils.Log;
-using Permission = Zalmevan.Office365.SharePoint.PersistentObjects.Permission;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using Zalmevan.Office365.Mgmt.ManagementObjects;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections
 {

@@ -10,6 +10,7 @@ using Zalmevan.Office365.SharePoint.Operations;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Extensions;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.Office365.SharePoint.PersistentObjects;
+using Zalmevan.Office365.Mgmt.ManagementObjects;
 using Zalmevan.ProductCore.Persistence;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections

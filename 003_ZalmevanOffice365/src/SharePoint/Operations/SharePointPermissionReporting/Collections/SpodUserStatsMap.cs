@@ -5,8 +5,6 @@ using NHibernate.Criterion;
 using NHibernate.Linq;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
-using static Zalmevan.ProductCore.Reporting.StableProperties.QueryParameters.FilterFactory;
-using FliterElement = Zalmevan.ProductCore.Reporting.StableProperties.QueryParameters.FilterElement;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
 

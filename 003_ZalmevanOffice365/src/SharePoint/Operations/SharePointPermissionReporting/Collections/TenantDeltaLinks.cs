@@ -2,7 +2,6 @@ using System;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cache;
 using Zalmevan.Common.Utils;
 using NHibernate.Mapping.ByCode.Conformist;
-using static Zalmevan.Common.AppConstants.AuditConstants;
 using Zalmevan.Office365.Operations.Graph;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;

@@ -18,7 +18,6 @@ using NHibernate.Criterion;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.DriveDataCollector;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.MsGraphSharepointConstants;
 using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodLogger;
-using ParameterCollection = Zalmevan.Common.Tools.ParameterCollection;
 using Zalmevan.Office365.Operations.Auth;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.DataCollectionManager

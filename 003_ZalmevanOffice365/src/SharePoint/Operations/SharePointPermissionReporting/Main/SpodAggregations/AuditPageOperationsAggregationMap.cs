@@ -6,7 +6,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode;
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodAggregations
 {
     // Map definition
-    public class AuditPageOperationsAggregationMap : ProjectionMapping<SharePoint, AggregatedDriveItemStats>
+    public class AuditPageOperationsAggregationMap : ProjectionMapping<Zalmevan.Office365.Operations.Activity.Schema.SharePoint, AggregatedDriveItemStats>
     {
         public AuditPageOperationsAggregationMap()
         {
