@@ -16,8 +16,8 @@ public class O365ReportsController : ControllerBase
     {
         try
         {
-            var UsageReportingSettings = new UsageReportingSettings(tenantId);
-            return UsageReportingSettings.DisableDisplayConcealedName();
+            var usageReportingSettings = new UsageReportingSettings(tenantId);
+            return usageReportingSettings.DisableDisplayConcealedName();
         }
         catch (Exception e)
         {

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace Zalmevan.Common.Utils
 {
-    public class ParseUtil
+    public static class ParseUtil
     {
         /// <summary>
         /// Text after the last match of the character, or the whole text when it has none. For
@@ -33,7 +33,7 @@ namespace Zalmevan.Common.Utils
         /// Part after the '@' of an address, e.g. "jo@contoso.com" gives "contoso.com"; null when
         /// the text has no '@'.
         /// </summary>
-        public static string GetDomainNameFromEmail(string email)
+        public static string GetDomainNameFromEmail(this string email)
         {
             if (email == null || !email.Contains('@'))
                 return null;

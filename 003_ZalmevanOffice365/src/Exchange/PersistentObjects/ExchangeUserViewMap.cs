@@ -44,7 +44,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             Table(viewName);
             
             //Set the scheme mode
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             //By default the same column name will be used
             ComposedId(map =>
             {

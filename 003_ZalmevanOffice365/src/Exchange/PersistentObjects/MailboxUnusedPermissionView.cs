@@ -57,7 +57,7 @@ public class MailboxUnusedPermissionViewMap : ClassMapping<MailboxUnusedPermissi
         Table(viewName);
         // The view is built by CreateView, never by schema export, so NHibernate must not create
         // or alter it.
-        SchemaAction(SchemaAction.None);
+        SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
         // The view has no single key column; these four columns together identify a row.
         ComposedId(map =>
         {

@@ -28,7 +28,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
             // No schema action, so NHibernate schema generation never creates or alters this
             // object. The view exists only through CreateView, and the mapping can only read from
             // it.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             // A row is identified by tenant, mailbox and folder rest id together. A rest id on its
             // own is treated as unique only within one mailbox of one tenant.
             ComposedId(map =>

@@ -128,11 +128,11 @@ namespace Zalmevan.Office365.Intune.Compliance
             // The names returned for Android variants do not match the enum member names, so they
             // are remapped by hand before the generic parse.
             if (this.platform.ToLower() == "aospdeviceowner")
-                this.platformCode = (int)CompliancePolicyPlatform.Android;
+                this.platformCode = (int)CompliancePolicyPlatform.androidAOSP;
             else if (this.platform.ToLower() == "androidworkprofile" || this.platform.ToLower() == "androiddeviceowner")
-                this.platformCode = (int)CompliancePolicyPlatform.AndroidForWork;
+                this.platformCode = (int)CompliancePolicyPlatform.androidEnterprise;
             else if (this.platform.ToLower() == "android")
-                this.platformCode = (int)CompliancePolicyPlatform.DeviceAdministrator;
+                this.platformCode = (int)CompliancePolicyPlatform.androidDeviceAdministrator;
             else this.platformCode = (int)Enum.Parse(typeof(CompliancePolicyPlatform), this.platform, true);
         }
         

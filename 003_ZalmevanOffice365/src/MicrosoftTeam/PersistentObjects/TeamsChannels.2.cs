@@ -188,7 +188,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
         {
             // The view is created by CreateView, so NHibernate schema export must not create or
             // alter it.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
             Table(viewName);
             // uniqueId is unique per tenant across both halves of the union: a team uses its id as

@@ -112,7 +112,7 @@ public class SpoGroupMemberExpandedViewMap : ClassMapping<SpoGroupMemberExpanded
     {
         Table(viewName);
         // The database object is built by CreateView, so NHibernate must not create or alter it.
-        SchemaAction(SchemaAction.None);
+        SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
 
         // There is no single key column, so these eight columns together identify a row;
         // memberDisplayName and nestedLevel are needed because one site member can expand to many

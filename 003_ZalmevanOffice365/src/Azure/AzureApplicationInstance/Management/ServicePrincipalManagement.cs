@@ -9,6 +9,7 @@ using Zalmevan.Office365.Azure.AzureApplicationInstance.Requests;
 using Zalmevan.Office365.PersistentObjects;
 using Microsoft.Graph.Models;
 using ServicePrincipal = Zalmevan.Office365.Azure.AzureApplicationInstance.Data.ServicePrincipal;
+using PasswordCredential = Microsoft.Graph.Models.PasswordCredential;
 using Zalmevan.ProductCore.Essentials.Tracking;
 namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management
 {

@@ -9,6 +9,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Newtonsoft.Json;
+using ConditionalAccessPolicyState = Zalmevan.Office365.Azure.Msol.Data.ConditionalAccessPolicyState;
 
 namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
 {

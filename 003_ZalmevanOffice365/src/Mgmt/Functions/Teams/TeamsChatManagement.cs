@@ -229,12 +229,12 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                 {
                     case "CreateChat":
                         OutputObject = HttpClientUtil.Post<ManagementObjects.Chat>(chatEndPoint, tenantId,
-                            objectToUpdate, expectingResponse: true);
+                            objectToUpdate);
                         break;
 
                     case "UpdateGroupChatName":
                         OutputObject = HttpClientUtil.Patch<ManagementObjects.Chat>(chatEndPoint, tenantId,
-                            objectToUpdate, expectingResponse: true);
+                            objectToUpdate);
                         break;
 
                     case "DeleteChat":

@@ -196,7 +196,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.Data
 			{
 				// Each modality string is ORed into a flag set. Unrecognised names fall back to
 				// UnKnown. A null modalities list throws.
-				_topLevelModalities |= _modality.EnumParser(Modality.UnKnown, ignoreCase: true);
+				_topLevelModalities |= _modality.EnumParser(Modality.UnKnown);
 			}
 		
 			return _topLevelModalities;
@@ -300,7 +300,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.Data
 
 		public virtual CallType GetCallType()
 		{
-			CallType callTypeEnumValue = type.EnumParser(CallType.Unknown, ignoreCase: true); //1:1 call or Group call or peerToPeer
+			CallType callTypeEnumValue = type.EnumParser(CallType.Unknown); //1:1 call or Group call or peerToPeer
 			if (callTypeEnumValue == CallType.GroupCall && joinWebUrl != null)//more than 2 participants
 			{
 				Uri teamJoinWebUrl = new Uri(joinWebUrl);

@@ -30,7 +30,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
         {
             // The schema tool must not create or alter this object, because it is a view built by
             // CreateView and not a table.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             this.Table(viewName);
             // The key is the full composite of the aggregated row's key columns; NHibernate needs
             // it to tell rows apart, since the view has no id column of its own.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Zalmevan.Common.Constants;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.MicrosoftTeam.Call.Data;
@@ -120,7 +121,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
         {
             var participantList = call.participants_v2;
             CallDataInteraction callInteractionData = new CallDataInteraction(tenantId, call);
-            callInteractionData.period = (int)Period.Daily;
+            callInteractionData.period = (int)PeriodType.Daily;
             // Converting to local time moves calls near midnight onto the server's local calendar
             // day.
             callInteractionData.date = call.startDateTime.ToLocalTime();

@@ -14,7 +14,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
         /// Static, so createIndex can use the same table name without a map instance. It is the
         /// fixed prefix plus the entity's class name run through CamelCaseToUnderscroreCase.
         /// </summary>
-        public static string tableName = "o365_call_record_" + CamelCaseToUnderscroreCase(typeof(OverallCallStat).Name);
+        public static string tableName = "o365_call_record_" + StringUtil.CamelCaseToUnderscroreCase(typeof(OverallCallStat).Name);
 
         public OverallCallStatMap()
         {
@@ -148,7 +148,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             // The first argument is the tracker's task key and also the index name. &= keeps
             // isSuccess false once any step fails.
             isSuccess &= tracker.Execute(tableName + "_startDateTime",
-                () => DBService.CreateIndex(tableName, new List<string>() { CamelCaseToUnderscroreCase("startDateTime") + " desc"}
+                () => DBService.CreateIndex(tableName, new List<string>() { StringUtil.CamelCaseToUnderscroreCase("startDateTime") + " desc"}
                     , tableName + "_startDateTime"));
             // Reached whatever Execute returned, after the index step has been tried.
             tracker.Done();

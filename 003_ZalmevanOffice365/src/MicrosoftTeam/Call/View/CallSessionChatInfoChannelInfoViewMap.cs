@@ -24,7 +24,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.View
         {
             // The schema tool must not create or alter this object. It is a view built by
             // CreateView, not a table.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             Table(viewName);
             // The view has no single key column. These six columns together identify one
             // participant session row, and NHibernate treats rows with equal values as the same

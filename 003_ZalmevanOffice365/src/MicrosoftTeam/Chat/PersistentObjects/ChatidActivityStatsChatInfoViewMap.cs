@@ -37,12 +37,12 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects {
 				
 				// A view has no single key, so these five columns together identify a row; any two
 				// rows sharing all five would be treated as the same entity.
-				ComposedId(map =>map.Property(x => x.period)
-				.Property(x =>x.TenantId)
-				.Property(x =>x.chatId)
-				.Property(x =>x.chatType)
-				.Property(x =>x.date)
-				);
+				ComposedId(map =>{map.Property(x => x.period);
+				map.Property(x =>x.TenantId);
+				map.Property(x =>x.chatId);
+				map.Property(x =>x.chatType);
+				map.Property(x =>x.date);
+				});
 	
 				Property(x => x.TeamName); 
 				Property(x => x.ChannelName); 

@@ -38,7 +38,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         {
             // SchemaAction.None stops NHibernate schema export from creating a table under the
             // view's name; the view is built by CreateView instead.
-            SchemaAction(SchemaAction.None);
+            SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             Table(viewName);
             // A view has no single key, so the grouping columns together act as the identity. Two
             // rows with equal values in all seven would be loaded as one entity.

@@ -153,7 +153,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.Views
         {
             // SchemaAction None keeps NHibernate schema export and update from treating the view
             // as a table.
-            this.SchemaAction(SchemaAction.None);
+            this.SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             this.Table(viewName);
             // Rows are identified by these eight columns; Equals compares the same set. Two view
             // rows agreeing on all of them would be loaded as one entity.

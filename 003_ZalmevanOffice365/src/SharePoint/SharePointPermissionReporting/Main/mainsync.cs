@@ -6,6 +6,7 @@ using Zalmevan.ProductCore.Persistence;
 using System;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SyncJob;
 using static Zalmevan.Common.Utils.Log;
+using static Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodLogger;
 using Zalmevan.Common.Utils;
 using Zalmevan.Common.Extensions;
 

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Zalmevan.Common.Utils;
+using Zalmevan.Office365.Operations.Graph;
+using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 
@@ -17,6 +19,22 @@ public static class MSGraphApiHttpClient
 {
     private const int batchSize = 20;
     private const int maxRetries = 5;
+
+    /// <summary>
+    /// One $batch call for the given request urls; response ids are their 1-based positions.
+    /// </summary>
+    public static BatchResponse<T> GetBatch<T>(int tenantId, HttpMethod method, string url, List<string> requestUrls, Dictionary<string, string> headers)
+        => new Batch<T>(tenantId).CallAsync(method, url, requestUrls, null, headers);
+
+    /// <summary>
+    /// One Graph GET page through the Graph client's retrying GET.
+    /// </summary>
+    public static GraphResponse<T> GetV2<T>(int tenantId, string url, Dictionary<string, string> queryParams = null, Dictionary<string, string> headers = null) where T : class
+        => GraphClient.GetWithRetry<T>(tenantId, url, queryParams, headers);
+
+    public static GraphResponse<T> GetWithRetryV3<T>(int tenantId, string url, Dictionary<string, string> queryParams = null, Dictionary<string, string> headers = null, bool logUri = true, bool isJsonResponse = true, int retryCount = 5,
+        bool singleObjectResponse = false, int PageSize = 0, ServiceApplicationName appName = ServiceApplicationName.ZalmeVanServiceApplication, bool isAppContext = true, string resource = null) where T : class
+        => GraphClient.GetWithRetry<T>(tenantId, url, queryParams, headers, logUri, isJsonResponse, retryCount, singleObjectResponse, PageSize, appName, isAppContext, resource);
 
     public static IEnumerable<Response<T>> GetBatchWithPagingV2<T>(int tenantId, HttpMethod method, string url, List<KeyValuePair<string, string>> requests, Dictionary<string, string> headers = null)
         => GetBatchWithPaging<T>(tenantId, method, url, requests, headers, 0);
