@@ -1835,5 +1835,240 @@ namespace Zalmevan.Office365.Mgmt.Functions
             actionToExecute[action] = null;
             MgmtHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
         }
+
+        /// <summary>
+        /// Runs the queued actions in the order they were queued, each through Graph for this
+        /// user. A failing action marks its sequence ids failed and makes the result false, and
+        /// the rest still run. Actions that report per item (roles, queued group and team
+        /// removals) record their own results. Nothing queued returns false.
+        /// </summary>
+        public bool Execute()
+        {
+            bool status = true;
+            foreach (string action in actionToExecute.Keys)
+            {
+                bool sequenceValueUpdated = false;
+                actionSequenceIdLink.TryGetValue(action, out List<string> sequenceIds);
+                try
+                {
+                    // Without management mode for the action's sequence ids, the action is skipped
+                    // and counts as failed.
+                    if (sequenceIds != null && !GeneralHelpers.IsManagementModeEnabled(tenantId, sequenceIds))
+                    {
+                        status = false;
+                        continue;
+                    }
+                    object value = actionToExecute[action];
+                    switch (action)
+                    {
+                        case "CreateUser":
+                            var createdUser = AsyncContext.Run(() => graphClient.Users.PostAsync((Microsoft.Graph.Models.User)value));
+                            targetObject = createdUser;
+                            updateOutputProps(createdUser);
+                            break;
+                        case "DeleteUser":
+                            AsyncContext.Run(() => graphClient.Users[userId].DeleteAsync());
+                            break;
+                        case "RestoreUser":
+                            AsyncContext.Run(() => graphClient.Directory.DeletedItems[userId].Restore.PostAsync(null));
+                            // The new password was queued through the function manager and runs
+                            // once the user is back.
+                            if (value is FunctionManager restorePasswordManager)
+                                restorePasswordManager.FinalExecute(false);
+                            break;
+                        case "PermanentlyDeleteUser":
+                            AsyncContext.Run(() => graphClient.Directory.DeletedItems[userId].DeleteAsync());
+                            break;
+                        case "AssignManager":
+                            string managerId = GetId(((Microsoft.Graph.Models.User)value).UserPrincipalName);
+                            AsyncContext.Run(() => graphClient.Users[userId].Manager.Ref.PutAsync(new ReferenceUpdate { OdataId = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + managerId }));
+                            break;
+                        case "RemoveManager":
+                            AsyncContext.Run(() => graphClient.Users[userId].Manager.Ref.DeleteAsync());
+                            break;
+                        case "DisconnectExistingSessions":
+                            AsyncContext.Run(() => graphClient.Users[userId].RevokeSignInSessions.PostAsRevokeSignInSessionsPostResponseAsync());
+                            break;
+                        case "UpdateProperties":
+                            AsyncContext.Run(() => graphClient.Users[userId].PatchAsync((Microsoft.Graph.Models.User)value));
+                            break;
+                        case "RemoveProperties":
+                            // Each queued property is sent as null, which clears it.
+                            AsyncContext.Run(() => graphClient.Users[userId].PatchAsync(new Microsoft.Graph.Models.User { AdditionalData = ((Dictionary<string, object>)value).ToDictionary(x => x.Key.FirstCharacterToLower(), x => (object)null) }));
+                            break;
+                        case "updateaboutme":
+                        case "updatebirthday":
+                        case "updateemployeehiredate":
+                        case "updateinterests":
+                        case "updatemysite":
+                        case "updatepastprojects":
+                        case "updateresponsibilities":
+                        case "updateschools":
+                        case "updateskills":
+                        case "updateemployeeleavedate":
+                            // These profile properties are sent one per request.
+                            AsyncContext.Run(() => graphClient.Users[userId].PatchAsync(SeparateExecutionUser(action, value)));
+                            break;
+                        case "UpdateProfilePhoto":
+                            if (value == null)
+                                AsyncContext.Run(() => graphClient.Users[userId].Photo.DeleteAsync());
+                            else
+                                AsyncContext.Run(() => graphClient.Users[userId].Photo.Content.PutAsync(new MemoryStream(Convert.FromBase64String((string)value))));
+                            break;
+                        case "ConvertToInternalUser":
+                            HttpClientUtil.Post(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "users/" + userId + "/convertExternalToInternalMemberUser", tenantId, value);
+                            break;
+                        case "RemoveUserFromAllGroups":
+                        case "RemoveUserAsOwnerFromAllGroups":
+                        case "RemoveUserAsMemberFromAllGroups":
+                        case "RemoveUserFromAllTeams":
+                        case "RemoveUserAsMemberFromAllTeam":
+                        case "RemoveUserAsOwnerFromAllTeam":
+                            // The removals were queued through the function manager under their
+                            // own sequence ids, which record their own results.
+                            sequenceValueUpdated = true;
+                            ((FunctionManager)value).FinalExecute(false);
+                            break;
+                        case "UpdateUserEmptyProperties":
+                            // Nothing to send; the message was recorded when it was queued.
+                            sequenceValueUpdated = true;
+                            break;
+                        case "UpdateLicense":
+                        case "AddLicense":
+                        case "RemoveLicense":
+                            var licenses = (Dictionary<string, object>)value;
+                            // A license needs a usage location, so a new one is set first.
+                            if (licenses.TryGetValue("location", out object location) && location != null)
+                                AsyncContext.Run(() => graphClient.Users[userId].PatchAsync(new Microsoft.Graph.Models.User { UsageLocation = (string)location }));
+                            var licenseRequestBody = new AssignLicensePostRequestBody
+                            {
+                                AddLicenses = (List<Microsoft.Graph.Models.AssignedLicense>)licenses["licenseToAdd"] ?? new List<Microsoft.Graph.Models.AssignedLicense>(),
+                                RemoveLicenses = (List<Guid?>)licenses["licenseToRemove"] ?? new List<Guid?>()
+                            };
+                            licenseRequestBody.AddLicenses.ForEach(license => license.OdataType = "microsoft.graph.assignedLicense");
+                            var licensedUser = AsyncContext.Run(() => graphClient.Users[userId].AssignLicense.PostAsync(licenseRequestBody));
+                            updateOutputProps(licensedUser);
+                            break;
+                        case "AssignDirectoryRole":
+                        case "RemoveDirectoryRole":
+                        case "RemoveAllDirectoryRole":
+                            sequenceValueUpdated = true;
+                            if (value == null)
+                            {
+                                status = false;
+                                break;
+                            }
+                            List<string> roleTemplateIds = (List<string>)value;
+                            if (roleTemplateIds.Count == 0)
+                            {
+                                ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(sequenceIds, "No directory role assigned to this User.");
+                                status = false;
+                                break;
+                            }
+                            // Graph takes directory role object ids, so template ids are mapped to
+                            // this tenant's role ids first.
+                            var roleIdMap = GeneralHelpers.GetRoleId(roleTemplateIds, tenantId);
+                            for (int roleIndex = 0; roleIndex < roleTemplateIds.Count; roleIndex++)
+                            {
+                                // One role was queued under one sequence id; several each under
+                                // their own.
+                                var roleSequenceIds = new List<string> { sequenceIds[Math.Min(roleIndex, sequenceIds.Count - 1)] };
+                                try
+                                {
+                                    string roleId = roleIdMap[roleTemplateIds[roleIndex]];
+                                    if (action == "AssignDirectoryRole")
+                                        AsyncContext.Run(() => graphClient.DirectoryRoles[roleId].Members.Ref.PostAsync(new ReferenceCreate { OdataId = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "directoryObjects/" + userId }));
+                                    else
+                                        AsyncContext.Run(() => graphClient.DirectoryRoles[roleId].Members[userId].Ref.DeleteAsync());
+                                    ManagementTaskContext.GetCurrentContext()?.UpdateSuccess(roleSequenceIds);
+                                }
+                                catch (Exception ex)
+                                {
+                                    status = false;
+                                    ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(roleSequenceIds, ex.Message);
+                                }
+                            }
+                            break;
+                        case "AddPhoneNumber":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.PhoneMethods.PostAsync((Microsoft.Graph.Models.PhoneAuthenticationMethod)value));
+                            break;
+                        case "UpdatePhoneNumber":
+                            var phoneMethod = (Microsoft.Graph.Models.PhoneAuthenticationMethod)value;
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.PhoneMethods[phoneMethod.Id].PatchAsync(phoneMethod));
+                            break;
+                        case "DeletePhoneNumber":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.PhoneMethods[(string)value].DeleteAsync());
+                            break;
+                        case "AddEmailAddress":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.EmailMethods.PostAsync((Microsoft.Graph.Models.EmailAuthenticationMethod)value));
+                            break;
+                        case "UpdateEmailAddress":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.EmailMethods[EmailAuthenticationMethodId].PatchAsync((Microsoft.Graph.Models.EmailAuthenticationMethod)value));
+                            break;
+                        case "DeleteEmailAddress":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.EmailMethods[EmailAuthenticationMethodId].DeleteAsync());
+                            break;
+                        case "UpdateMFAStatus":
+                            HttpClientUtil.Patch(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "users/" + userId + "/authentication/requirements", tenantId, value);
+                            break;
+                        case "EnableSms":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.PhoneMethods[GetPhoneTypeId(0)].EnableSmsSignIn.PostAsync());
+                            break;
+                        case "DisableSms":
+                            AsyncContext.Run(() => graphClient.Users[userId].Authentication.PhoneMethods[GetPhoneTypeId(0)].DisableSmsSignIn.PostAsync());
+                            break;
+                        default:
+                            AsyncContext.Run(() => graphClient.Users[userId].PatchAsync(objectToUpdate));
+                            break;
+                    }
+                    if (!sequenceValueUpdated && sequenceIds != null)
+                        ManagementTaskContext.GetCurrentContext()?.UpdateSuccess(sequenceIds);
+                }
+                catch (Exception ex)
+                {
+                    status = false;
+                    GeneralHelpers.UpdateExectutionError(ex, sequenceIds ?? new List<string>());
+                }
+            }
+            if (actionToExecute.IsNullOrEmpty())
+                status = false;
+            return status;
+        }
+
+        /// <summary>
+        /// The one email authentication method a user has.
+        /// </summary>
+        private const string EmailAuthenticationMethodId = "3ddfcfc8-9383-446f-83cc-3ab9be4be18f";
+
+        /// <summary>
+        /// A user carrying only the profile property that a separately sent update names; a null
+        /// value clears it.
+        /// </summary>
+        private static Microsoft.Graph.Models.User SeparateExecutionUser(string functionName, object value)
+        {
+            var user = new Microsoft.Graph.Models.User();
+            string propertyName = functionName switch
+            {
+                "updateaboutme" => nameof(user.AboutMe),
+                "updatebirthday" => nameof(user.Birthday),
+                "updateemployeehiredate" => nameof(user.EmployeeHireDate),
+                "updateinterests" => nameof(user.Interests),
+                "updatemysite" => nameof(user.MySite),
+                "updatepastprojects" => nameof(user.PastProjects),
+                "updateresponsibilities" => nameof(user.Responsibilities),
+                "updateschools" => nameof(user.Schools),
+                "updateskills" => nameof(user.Skills),
+                _ => nameof(user.EmployeeLeaveDateTime),
+            };
+            if (value == null)
+            {
+                user.AdditionalData = new Dictionary<string, object> { { propertyName.FirstCharacterToLower(), null } };
+                return user;
+            }
+            if (value is DateTime dateTime)
+                value = new DateTimeOffset(dateTime, TimeSpan.Zero);
+            typeof(Microsoft.Graph.Models.User).GetProperty(propertyName).SetValue(user, value);
+            return user;
+        }
     }
 }
