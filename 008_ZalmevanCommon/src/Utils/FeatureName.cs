@@ -8,6 +8,7 @@ namespace Zalmevan.Common.Utils
 		UnKnown = 0,
 		ProductSearch,
 		Tracker,
-		ADMIN_AUDIT
+		ADMIN_AUDIT,
+		Common
 	}
 }
