@@ -159,13 +159,13 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             if (grantControls != null)
                 UpdateGrantControls();
 
-            // Access is Block only when the combined built-in code equals Block exactly. Block
+            // Access is Blocked only when the combined built-in code equals Block exactly. Block
             // combined with any other control bit, such as terms of use or authentication
-            // strength, is recorded as Allow.
+            // strength, is recorded as Granted.
             if (grantControlsBuiltInControlsCode == (long)BuiltInControls.Block)
-                accessStateCode = (int)AccessState.Block;
+                accessStateCode = (int)AccessState.Blocked;
             else
-                accessStateCode = (int)AccessState.Allow;
+                accessStateCode = (int)AccessState.Granted;
 
             if (sessionControls != null)
                 UpdateSessionControls();
