@@ -442,7 +442,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
         {
             try
             {
-                List<PersistentObjects.Recipient> dynamicGroupData = GeneralHelpers.GetGroupManagedBy(tenantId, new List<string> { UserDomainName }, "Get-DistributionGroup");
+                List<Zalmevan.Office365.Exchange.PersistentObjects.Recipient> dynamicGroupData = GeneralHelpers.GetGroupManagedBy(tenantId, new List<string> { UserDomainName }, "Get-DistributionGroup");
 
                 return dynamicGroupData.Where(r => !string.IsNullOrEmpty(r.ExternalDirectoryObjectId))
                     .Select(r => new Microsoft.Graph.Models.Group{ Id = r.ExternalDirectoryObjectId, DisplayName = r.DisplayName })
@@ -455,7 +455,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             }
         }
 
-        public List<PersistentObjects.Recipient> GetGroupFromDDl()
+        public List<Zalmevan.Office365.Exchange.PersistentObjects.Recipient> GetGroupFromDDl()
         {
             try
             {
@@ -467,13 +467,13 @@ namespace Zalmevan.Office365.Mgmt.Functions
                 }
                 else
                 {
-                    return new List<PersistentObjects.Recipient>();
+                    return new List<Zalmevan.Office365.Exchange.PersistentObjects.Recipient>();
                 }
             }
             catch (Exception e)
             {
                 Log.Error(e.Message);
-                return new List<PersistentObjects.Recipient>();
+                return new List<Zalmevan.Office365.Exchange.PersistentObjects.Recipient>();
             }
         }
 

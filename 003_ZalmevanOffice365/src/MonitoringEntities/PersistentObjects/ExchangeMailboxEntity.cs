@@ -30,7 +30,7 @@ namespace Zalmevan.Office365.MonitoringEntities.PersistentObjects
     /// </summary>
     public class ExchangeMailboxEntity : CostableAndSyncQueueableMonitoringEntity<ExchangeUserView>
     {
-        [MapFromEntity("Guid", isUniqueKey: true)]
+        [MapFromEntity("Guid", true)]
         public virtual Guid Guid { get; set; }
 
         public virtual int TenantId
@@ -153,7 +153,7 @@ namespace Zalmevan.Office365.MonitoringEntities.PersistentObjects
         /// Queues the analytics sync job for this tenant, narrowed by the criterion to this one
         /// mailbox, under the current user with invoker 0.
         /// </summary>
-        public override (bool status, string message) SyncNow()
+        public override (bool, string) SyncNow()
         {
             var tenantId = ScopeId;
             var userId = DelegationContext.GetCurrentContext().user.id;

@@ -105,7 +105,7 @@ namespace Zalmevan.Office365.MonitoringEntities.PersistentObjects
         /// Queues the permission sync job for this tenant, narrowed to the one site and web pair,
         /// with invoker 0.
         /// </summary>
-        public override (bool status, string message) SyncNow()
+        public override (bool, string) SyncNow()
         {
             var context = new Dictionary<string, object>
             {
