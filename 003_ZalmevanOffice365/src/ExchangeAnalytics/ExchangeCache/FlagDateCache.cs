@@ -2,6 +2,7 @@ using Zalmevan.Office365.ExchangeAnalytics.DataControllingUnit;
 using Zalmevan.Office365.ExchangeAnalytics.EntityTracking;
 using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
 using Zalmevan.Office365.ExchangeAnalytics.HelperClasses;
+using static Zalmevan.Office365.ExchangeAnalytics.HelperClasses.ExchAnalyticsLogger;
 using Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Utils;

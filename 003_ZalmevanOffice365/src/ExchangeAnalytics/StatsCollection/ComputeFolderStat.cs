@@ -262,7 +262,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
 
                 // header_cat is compared as uint, so the enum members are cast to match; a
                 // category with no case here is silently skipped.
-                switch (messObj.header_cat)
+                switch ((uint)messObj.header_cat)
                 {
                     case (uint) ASF_CAT.CAT_Amp:
                         thisFolderStat.catAmp += Op;
@@ -330,7 +330,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                         break;
                 }
 
-                switch (messObj.header_sfv)
+                switch ((uint)messObj.header_sfv)
                 {
                     case (uint) ASF_SFV.SFV_Block:
                         thisFolderStat.sfvBlk += Op;
@@ -1242,7 +1242,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                         thisMailboxStat.ipvCal--;
                     }
 
-                    switch (FetchedObj.header_cat)
+                    switch ((uint)FetchedObj.header_cat)
                     {
                         case (uint)ASF_CAT.CAT_Amp:
                             thisMailboxStat.catAmp--;
@@ -1309,7 +1309,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                             break;
                     }
 
-                    switch (FetchedObj.header_sfv)
+                    switch ((uint)FetchedObj.header_sfv)
                     {
                         case (uint)ASF_SFV.SFV_Block:
                             thisMailboxStat.sfvBlk--;

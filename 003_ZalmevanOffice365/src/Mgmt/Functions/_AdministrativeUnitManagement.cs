@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
+using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 using Zalmevan.Office365.Mgmt.Utils;
 using Zalmevan.Office365.Util;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
@@ -143,13 +144,13 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
                     return adminUnit;
                 });
-                GeneralHelpers.updateCurrentExecutionStatus(true, actionId, API: "graphapi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(true, actionId, API: "graphapi");
                 return reqUnit;
             }
             catch (Exception ex){
                 // A failed read is recorded and returned as null rather than thrown, so callers
                 // must handle null.
-                GeneralHelpers.updateCurrentExecutionStatus(false, actionId, ex, API: "graphapi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(false, actionId, ex, API: "graphapi");
                 return null;
             }
         }
@@ -233,7 +234,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                 actionToExecute[action] = objectToUpdate.DeepCopy();
                 GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
             }
-            else GeneralHelpers.UpdateEmptyProperties("UpdateAdministrativeUnitEmptyProperties", $"No input values were provided to update the properties of the AdministrativeUnit'{targetObject?.DisplayName}'", actionSequenceIdLink);
+            else Office365.Mgmt.Utils.GeneralHelpers.UpdateEmptyProperties("UpdateAdministrativeUnitEmptyProperties", $"No input values were provided to update the properties of the AdministrativeUnit'{targetObject?.DisplayName}'", actionSequenceIdLink);
         }
 
         /// <summary>
@@ -517,7 +518,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     operationSuccessful = false;
                     // An error in any action is recorded against all of that action's sequence
                     // ids.
-                    GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], API: "graphapi");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], API: "graphapi");
                 }
 
             }

@@ -5,6 +5,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
+using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
@@ -222,7 +223,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                 catch (Exception e)
                 {
                     operationSuccessful = false;
-                    GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], API: "graphapi");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], API: "graphapi");
                 }
             }
             return operationSuccessful;

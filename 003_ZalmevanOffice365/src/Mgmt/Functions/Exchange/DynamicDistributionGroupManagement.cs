@@ -11,6 +11,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
+using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
@@ -100,7 +101,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             {
                 cmdlet = "Set-DynamicDistributionGroup";
                 GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
-                toUpdate = GeneralHelpers.UpdateExchangeProperties(toUpdate, this);
+                toUpdate = Office365.Mgmt.Utils.GeneralHelpers.UpdateExchangeProperties(toUpdate, this);
                 foreach (var item in toUpdate)
                 {
                     try
@@ -118,7 +119,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             }
             else
             {
-                GeneralHelpers.UpdateEmptyProperties("UpdateDDLEmptyProperties", $"No input values were provided to update the properties of the dynamic distribution list '{this.targetObject?.DisplayName ?? dlUpn}'", cmdletSequenceIdLink);
+                Office365.Mgmt.Utils.GeneralHelpers.UpdateEmptyProperties("UpdateDDLEmptyProperties", $"No input values were provided to update the properties of the dynamic distribution list '{this.targetObject?.DisplayName ?? dlUpn}'", cmdletSequenceIdLink);
             }
 
         }
@@ -133,7 +134,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             cmdlet = "Set-DynamicDistributionGroup";
 
             GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
-            toUpdate = GeneralHelpers.ExistingExchangeProperties(toUpdate, this, action, NeedCustomHandler);
+            toUpdate = Office365.Mgmt.Utils.GeneralHelpers.ExistingExchangeProperties(toUpdate, this, action, NeedCustomHandler);
 
             foreach (var item in toUpdate)
             {
@@ -451,7 +452,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             this.cmdlet = "Set-DynamicDistributionGroup";
             GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             GeneralHelpers.AddRequiredParams(this.cmdletprop, this.cmdlet, "Confirm", false);
-            var oldmanagedBy = GeneralHelpers.ReturnUserinExchange(tenantId, new List<string> { memberUpn });
+            var oldmanagedBy = Office365.Mgmt.Utils.GeneralHelpers.ReturnUserinExchange(tenantId, new List<string> { memberUpn });
             if (oldmanagedBy.Count() == 0)
             {
                 oldmanagedBy = new List<Recipient>()
@@ -463,7 +464,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                     }
                 };
             }
-            var newmanagedBy = GeneralHelpers.ReturnUserinExchange(tenantId, new List<string> { targetObject?.ManagedBy });
+            var newmanagedBy = Office365.Mgmt.Utils.GeneralHelpers.ReturnUserinExchange(tenantId, new List<string> { targetObject?.ManagedBy });
             if (newmanagedBy.Count() == 0)
             {
                 newmanagedBy = new List<Recipient>()
@@ -494,17 +495,17 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 // Only the first returned object is used. An empty result throws, which is caught
                 // below and yields null.
                 var dllObj = PowerShellDataParser.ProcessObject<DynamicDistributionGroup>(PropertyDescriptorCollectionCache.Get(typeof(DynamicDistributionGroup)), result[0], false);
-                GeneralHelpers.updateCurrentExecutionStatus(true, functionManagement, null, "graphapi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(true, functionManagement, null, "graphapi");
                 return dllObj;
             }
             catch (OutlookClientException err)
             {
-                GeneralHelpers.updateCurrentExecutionStatus(false, functionManagement, err, "restApi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(false, functionManagement, err, "restApi");
                 return null;
             }
             catch (Exception err)
             {
-                GeneralHelpers.updateCurrentExecutionStatus(false, functionManagement, err, "powershell");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(false, functionManagement, err, "powershell");
                 return null;
             }
 
@@ -519,7 +520,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 // A cmdlet with a sequence link is skipped when management mode is off for that
                 // link. The overall result is marked failed, but the remaining cmdlets still run.
                 // A cmdlet without a link is never checked here.
-                if (cmdletSequenceIdLink.ContainsKey(item) && !GeneralHelpers.IsManagementModeEnabled(tenantId, cmdletSequenceIdLink[item]))
+                if (cmdletSequenceIdLink.ContainsKey(item) && !Office365.Mgmt.Utils.GeneralHelpers.IsManagementModeEnabled(tenantId, cmdletSequenceIdLink[item]))
                 {
                     executionStatus = false;
                     continue;
@@ -556,12 +557,12 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 catch (OutlookClientException err)
                 {
                     executionStatus = false;
-                    GeneralHelpers.UpdateExectutionError(err, cmdletSequenceIdLink[item], "restApi");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(err, cmdletSequenceIdLink[item], "restApi");
                 }
                 catch (Exception err)
                 {
                     executionStatus = false;
-                    GeneralHelpers.UpdateExectutionError(err, cmdletSequenceIdLink[item], "powershell");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(err, cmdletSequenceIdLink[item], "powershell");
                 }
             }
 

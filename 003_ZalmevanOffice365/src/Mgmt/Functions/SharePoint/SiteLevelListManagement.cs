@@ -7,6 +7,7 @@ using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Utils;
+using GeneralHelpers = Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers;
 using Microsoft.SharePoint.Client;
 using System.Text;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint.Helper;
@@ -176,13 +177,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                     );
                 getterClientContext.ExecuteQuery();
 
-                GeneralHelpers.updateCurrentExecutionStatus(true, functionId, null, "graphapi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(true, functionId, null, "graphapi");
 
                 return list;
             }
             catch (Exception e)
             {
-                GeneralHelpers.updateCurrentExecutionStatus(false, functionId, e, "csom");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(false, functionId, e, "csom");
 
                 return null;
             }
@@ -1104,7 +1105,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                     // When management mode is off for an action's sequence ids, nothing is sent
                     // and that action is neither marked successful nor failed, but the overall
                     // result becomes false.
-                    if (actionSequenceIdLink.ContainsKey(action) && GeneralHelpers.IsManagementModeEnabled(tenantId, actionSequenceIdLink[action]) == false)
+                    if (actionSequenceIdLink.ContainsKey(action) && Office365.Mgmt.Utils.GeneralHelpers.IsManagementModeEnabled(tenantId, actionSequenceIdLink[action]) == false)
                     {
                         isManaged = false;
                         continue;
@@ -1219,7 +1220,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                     executionErrorMessage = e.Message;
                     // Without a current task context, the error is reported against an empty id
                     // list.
-                    GeneralHelpers.UpdateExectutionError(e, ManagementTaskContext.GetCurrentContext() != null ? actionSequenceIdLink[action] : new List<string>(), "csom");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, ManagementTaskContext.GetCurrentContext() != null ? actionSequenceIdLink[action] : new List<string>(), "csom");
                     isManaged = false;
                 }
 

@@ -73,7 +73,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             // The old value is cast to int, so targetObject must already be set when this is
             // called.
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:SharingCapability".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:SharingCapability".ToLower(),
                         oldValue: (int)targetObject?.SharingCapability,
                         newValue: (int)sharingCapability
                 );
@@ -97,7 +97,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:DefaultSharingLinkType".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:DefaultSharingLinkType".ToLower(),
                         oldValue: (int)targetObject?.DefaultSharingLinkType,
                         newValue: (int)defaultLinkType
                 );
@@ -120,7 +120,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:DefaultLinkPermission".ToLower(),
+            globalIdentifier: "O365.SpoTenant:DefaultLinkPermission".ToLower(),
             oldValue: (int)targetObject?.DefaultLinkPermission,
             newValue: (int)deafultLinkPermission
 );
@@ -156,13 +156,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                            propertyName: "O365.SpoTenant:ExpireAnonymousLink".ToLower(),
+                            globalIdentifier: "O365.SpoTenant:ExpireAnonymousLink".ToLower(),
                             oldValue: expireChange,
                             newValue: expire
                     );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:RequireAnonymousLinksExpireInDays".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:RequireAnonymousLinksExpireInDays".ToLower(),
                         oldValue: (int)targetObject?.RequireAnonymousLinksExpireInDays,
                         newValue: (int)expireDays
                 );
@@ -186,13 +186,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:FileAnonymousLinkType".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:FileAnonymousLinkType".ToLower(),
                         oldValue: (int)targetObject?.FileAnonymousLinkType,
                         newValue: filesLinkType
                 );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:FolderAnonymousLinkType".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:FolderAnonymousLinkType".ToLower(),
                         oldValue: (int)targetObject?.FolderAnonymousLinkType,
                         newValue: folderLinkType
                 );
@@ -224,12 +224,12 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             }
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                propertyName: "O365.SpoTenant:DomainRestrictionMode".ToLower(),
+                globalIdentifier: "O365.SpoTenant:DomainRestrictionMode".ToLower(),
                 oldValue: targetObject?.SharingDomainRestrictionMode,
                 newValue: SharingDomainRestrictionModes.AllowList
              );
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:Domains".ToLower(),
+            globalIdentifier: "O365.SpoTenant:Domains".ToLower(),
             oldValue: targetObject?.SharingAllowedDomainList,
             newValue: domains
          );
@@ -261,12 +261,12 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             }
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                propertyName: "O365.SpoTenant:DomainRestrictionMode".ToLower(),
+                globalIdentifier: "O365.SpoTenant:DomainRestrictionMode".ToLower(),
                 oldValue: targetObject?.SharingDomainRestrictionMode,
                 newValue: SharingDomainRestrictionModes.BlockList
              );
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-           propertyName: "O365.SpoTenant:Domains".ToLower(),
+           globalIdentifier: "O365.SpoTenant:Domains".ToLower(),
            oldValue: targetObject?.SharingBlockedDomainList,
            newValue: domains
         );
@@ -294,7 +294,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             domains = domains ?? string.Empty;
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                       propertyName: "O365.SpoTenant:DomainRestrictionMode".ToLower(),
+                       globalIdentifier: "O365.SpoTenant:DomainRestrictionMode".ToLower(),
                        oldValue: targetObject?.SharingDomainRestrictionMode,
                        newValue: mode
                     );
@@ -325,19 +325,19 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
         {
             if (targetObject?.SharingDomainRestrictionMode == SharingDomainRestrictionModes.AllowList)
                 ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                    propertyName: "O365.SpoTenant:Domains".ToLower(),
+                    globalIdentifier: "O365.SpoTenant:Domains".ToLower(),
                     oldValue: targetObject?.SharingAllowedDomainList?.ToLower(),
                     newValue: domains?.ToLower()
                  );
             else if (targetObject?.SharingDomainRestrictionMode == SharingDomainRestrictionModes.BlockList)
                 ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                    propertyName: "O365.SpoTenant:Domains".ToLower(),
+                    globalIdentifier: "O365.SpoTenant:Domains".ToLower(),
                     oldValue: targetObject?.SharingBlockedDomainList?.ToLower(),
                     newValue: domains?.ToLower()
                  );
             else
                 ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                    propertyName: "O365.SpoTenant:Domains".ToLower(),
+                    globalIdentifier: "O365.SpoTenant:Domains".ToLower(),
                     oldValue: null,
                     newValue: domains?.ToLower()
                  );
@@ -351,7 +351,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                propertyName: "O365.SpoTenant:PreventExternalUsersFromResharing".ToLower(),
+                globalIdentifier: "O365.SpoTenant:PreventExternalUsersFromResharing".ToLower(),
                 oldValue: targetObject?.PreventExternalUsersFromResharing,
                 newValue: status
              );
@@ -374,7 +374,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:ConditionalAccessPolicy".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:ConditionalAccessPolicy".ToLower(),
                         oldValue: targetObject?.ConditionalAccessPolicy,
                         newValue: accessType
                 );
@@ -396,13 +396,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:IPAddressEnforcement".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:IPAddressEnforcement".ToLower(),
                         oldValue: targetObject?.IPAddressEnforcement,
                         newValue: accessType
                 );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:IPAddressAllowList".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:IPAddressAllowList".ToLower(),
                         oldValue: targetObject?.IPAddressAllowList,
                         newValue: ipAddress
                 );
@@ -462,7 +462,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:PublicCdnEnabled".ToLower(),
+            globalIdentifier: "O365.SpoTenant:PublicCdnEnabled".ToLower(),
             oldValue: targetObject?.PublicCdnEnabled,
             newValue: state
             );
@@ -497,7 +497,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
 
             // The storage mode is recorded as 1 when automatic quota is on and 0 when it is off.
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:StorageMode".ToLower(),
+            globalIdentifier: "O365.SpoTenant:StorageMode".ToLower(),
             oldValue: existingTenantStoragConfig.AutoQuotaEnabled.Value ? 1 : 0,
             newValue: value ? 1 : 0
             );
@@ -532,7 +532,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             var getresult = clientResult.Value.Split(',');
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                       propertyName: "O365.SpoTenant:IdleSessionSignOut".ToLower(),
+                       globalIdentifier: "O365.SpoTenant:IdleSessionSignOut".ToLower(),
                        oldValue: Convert.ChangeType(getresult[0], typeof(bool)),
                        newValue: status
                     );
@@ -551,13 +551,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             }
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                       propertyName: "O365.SpoTenant:SignOutTime".ToLower(),
+                       globalIdentifier: "O365.SpoTenant:SignOutTime".ToLower(),
                        oldValue: curWarningTime,
                        newValue: signOutTime
                     );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                       propertyName: "O365.SpoTenant:WarningTime".ToLower(),
+                       globalIdentifier: "O365.SpoTenant:WarningTime".ToLower(),
                        oldValue: difference,
                        newValue: warningTime
                     );
@@ -582,7 +582,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                        propertyName: "O365.SpoTenant:LegacyAuthProtocolsEnabled".ToLower(),
+                        globalIdentifier: "O365.SpoTenant:LegacyAuthProtocolsEnabled".ToLower(),
                         oldValue: targetObject?.LegacyAuthProtocolsEnabled,
                         newValue: status
                 );
@@ -613,19 +613,19 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             // This dereferences targetObject directly, so it must be loaded before this method is
             // called.
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:EnableAutoExpirationVersionTrim".ToLower(),
+            globalIdentifier: "O365.SpoTenant:EnableAutoExpirationVersionTrim".ToLower(),
             oldValue: targetObject.EnableAutoExpirationVersionTrim ? 2 : (targetObject.ExpireVersionsAfterDays == 0 ? 0 : 1), // As it doesn't have any explicit flag to respond as a Explicit or NoExpiration either, so it needs to resolve with the combination of both (EnableAutoExpirationVersionTrim & ExpireVersionsAfterDays)
             newValue: (int)policyType
          );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                       propertyName: "O365.SpoTenant:MajorVersionLimit".ToLower(),
+                       globalIdentifier: "O365.SpoTenant:MajorVersionLimit".ToLower(),
                        oldValue: targetObject?.MajorVersionLimit,
                        newValue: versionLimit
                     );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-                       propertyName: "O365.SpoTenant:ExpireVersionsAfterDays".ToLower(),
+                       globalIdentifier: "O365.SpoTenant:ExpireVersionsAfterDays".ToLower(),
                        oldValue: targetObject?.ExpireVersionsAfterDays,
                        newValue: limitDays
                     );
@@ -663,13 +663,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             var archievedSiteUrl = oldSiteUrl + "/sites/archive-" + DateTime.UtcNow.ToString("yyyy-MM-ddTHHmmssZ");
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:ExistingRootSiteUrl".ToLower(),
+            globalIdentifier: "O365.SpoTenant:ExistingRootSiteUrl".ToLower(),
             oldValue: oldSiteUrl,
             newValue: archievedSiteUrl
          );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:NewRootSiteUrl".ToLower(),
+            globalIdentifier: "O365.SpoTenant:NewRootSiteUrl".ToLower(),
             oldValue: newRootSite,
             newValue: oldSiteUrl
          );
@@ -687,13 +687,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings
             GeneralHelpers.FormActionSequenceIdLink("ChangeDomainName", actionSequenceIdLink);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:NewDomainPrefix".ToLower(),
+            globalIdentifier: "O365.SpoTenant:NewDomainPrefix".ToLower(),
             oldValue: spoClientContext.HostName,
             newValue: newDomainPrefix
          );
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo(
-            propertyName: "O365.SpoTenant:ScheduledDateTime".ToLower(),
+            globalIdentifier: "O365.SpoTenant:ScheduledDateTime".ToLower(),
             oldValue: null,
             newValue: scheduledTime
          );

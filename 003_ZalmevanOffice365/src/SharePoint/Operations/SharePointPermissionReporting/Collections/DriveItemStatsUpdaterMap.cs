@@ -1,6 +1,7 @@
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.StatsUpdater;
 using System;
+using Zalmevan.Common.Utils;
 using System.Collections.Generic;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections
