@@ -8,7 +8,6 @@ namespace Zalmevan.Common.Utils
 		UnKnown = 0,
 		ProductSearch,
 		Tracker,
-		ADMIN_AUDIT,
-		Common
+		ADMIN_AUDIT
 	}
 }
