@@ -60,6 +60,7 @@ using Zalmevan.Office365.Operations.Graph.Photo;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Constants = Zalmevan.ProductCore.AutomatedDataCollection.Constants;
 using Microsoft.Graph.Models;
+using DataCollector = Zalmevan.Office365.Operations.Reporter.ReportingWebService.DataCollector;
 
 namespace Zalmevan.Office365.Controllers
 {

@@ -37,6 +37,7 @@ using Zalmevan.ProductCore.Persistence;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Npgsql;
+using ExchPsClient = Zalmevan.Office365.Util.ExchPsClient;
 
 namespace Zalmevan.Office365.Controllers
 {

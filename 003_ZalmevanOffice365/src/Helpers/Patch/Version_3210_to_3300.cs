@@ -12,6 +12,7 @@ using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
+using DataCollector = Zalmevan.Office365.Operations.Reporter.ReportingWebService.DataCollector;
 
 namespace Zalmevan.Office365.Helpers.Patch
 {

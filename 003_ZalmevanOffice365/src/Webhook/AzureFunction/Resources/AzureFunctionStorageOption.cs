@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using File = System.IO.File;
 
 namespace Zalmevan.Office365.Webhook.AzureFunction.Resources
 {

@@ -28,6 +28,7 @@ using Zalmevan.Office365.Operations.Reporting;
 using System.Text.Json;
 using System.Reflection;
 using System.Threading;
+using ExchPsClient = Zalmevan.Office365.Util.ExchPsClient;
 
 namespace Zalmevan.Office365.Azure.Msol.Operations.Reporting
 {
