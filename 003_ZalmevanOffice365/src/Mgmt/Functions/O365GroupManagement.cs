@@ -396,7 +396,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     // The manager may already exist from GetGroupOwner or an earlier call; reusing
                     // it keeps all queued changes in one Execute run.
                     if (distributionlist == null)
-                        distributionlist = new DistributionListManagement(tenantId, groupId: groupId);
+                        distributionlist = new DistributionListManagement(tenantId, groupId);
                     // The group's mail address is preferred as the identity; the Graph id is used
                     // only when the target has no mail value.
                     distributionlist?.AddMemberSubToDL(members, GlobalId, targetObject?.Mail ?? groupId);
@@ -406,7 +406,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "DistributionGroupOwner";
                     actionToExecute[action] = null;
                     if (distributionlist == null)
-                        distributionlist = new DistributionListManagement(tenantId, groupId: groupId);
+                        distributionlist = new DistributionListManagement(tenantId, groupId);
                     distributionlist.AddOwnerSubtoDL(members, GlobalId, targetObject?.Mail ?? groupId);
                 }
             }
@@ -417,7 +417,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "MailEnabledSecurityGroupMember";
                     actionToExecute[action] = null;
                     if (mailenabledsecuritygroup == null)
-                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId: groupId);
+                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId);
                     mailenabledsecuritygroup?.AddMemberSubtoMESG(members, GlobalId, targetObject?.Mail ?? groupId);
                 }
                 else if (role == "owners")
@@ -425,7 +425,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "MailEnabledSecurityGroupOwner";
                     actionToExecute[action] = null;
                     if (mailenabledsecuritygroup == null)
-                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId: groupId);
+                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId);
                     mailenabledsecuritygroup.AddOwnerSubtoMESG(members, GlobalId, targetObject?.Mail ?? groupId);
                 }
             }
@@ -518,7 +518,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "DistributionGroupMember";
                     actionToExecute[action] = null;
                     if (distributionlist == null)
-                        distributionlist = new DistributionListManagement(tenantId, groupId: groupId);
+                        distributionlist = new DistributionListManagement(tenantId, groupId);
                     distributionlist?.RemoveMemberSubFromDL(MembersList, globalId, targetObject?.Mail ?? groupId);
                 }
                 else if (role == "owners")
@@ -526,7 +526,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "DistributionGroupOwner";
                     actionToExecute[action] = null;
                     if (distributionlist == null)
-                        distributionlist = new DistributionListManagement(tenantId, groupId: groupId);
+                        distributionlist = new DistributionListManagement(tenantId, groupId);
                     distributionlist.RemoveOwnerSubFromDL(MembersList, globalId, targetObject?.Mail ?? groupId);
                 }
             }
@@ -537,7 +537,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "MailEnabledSecurityGroupMember";
                     actionToExecute[action] = null;
                     if (mailenabledsecuritygroup == null)
-                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId: groupId);
+                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId);
                     mailenabledsecuritygroup?.RemoveMemberSubFromMESG(MembersList, globalId, targetObject?.Mail ?? groupId);
                 }
                 else if (role == "owners")
@@ -545,7 +545,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     action = "MailEnabledSecurityGroupOwner";
                     actionToExecute[action] = null;
                     if (mailenabledsecuritygroup == null)
-                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId: groupId);
+                        mailenabledsecuritygroup = new MailEnabledSecurityGroupManagement(tenantId, groupId);
                     mailenabledsecuritygroup.RemoveOwnerSubFromMESG(MembersList, globalId, targetObject?.Mail ?? groupId);
                 }
             }
