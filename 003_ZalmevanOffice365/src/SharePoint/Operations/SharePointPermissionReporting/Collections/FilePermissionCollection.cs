@@ -83,6 +83,15 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
         public virtual int linkType { get; set; } //anonymous,organization,specific
         [Obsolete]
         public virtual int linkRole { get; set; } //read,write,review
+        /// <summary>
+        /// The link roles under the names the permission statistics read: the values of SPFileRole.
+        /// </summary>
+        public enum SPLinkPermission
+        {
+            Read = SPFileRole.Read,
+            Write = SPFileRole.Write,
+            Review = SPFileRole.Review
+        }
         [Obsolete]
         public virtual string File_Id { get; set; }
         public virtual string displayName { get; set; }

@@ -12,5 +12,10 @@ public enum SPFilePermissionLinkRole
     view,
     edit,
     review = 4,
-    blocksDownload = 8
+    blocksDownload = 8,
+    // The same roles under the names the permission statistics use.
+    View = view,
+    Read = view,
+    Write = edit,
+    Review = review
 }

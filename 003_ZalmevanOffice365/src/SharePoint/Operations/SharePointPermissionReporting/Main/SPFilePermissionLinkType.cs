@@ -11,5 +11,10 @@ public enum SPFilePermissionLinkType
     None,
     anonymous,
     organization,
-    users = 4
+    users = 4,
+    // The same scopes under the names the permission statistics use.
+    none = None,
+    Anonymous = anonymous,
+    Organization = organization,
+    Users = users
 }
