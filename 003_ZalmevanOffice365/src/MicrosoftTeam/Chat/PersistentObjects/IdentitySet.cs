@@ -1,71 +1,49 @@
-using Newtonsoft.Json;
-using System.Collections.Generic;
-
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 {
     /// <summary>
-    /// A mention target. It adds conversation and tag to the application, device and user
-    /// identities.
+    /// An identity of a chat message or event as Graph sends it: an id and a display name.
+    /// </summary>
+    public class Identity
+    {
+        public virtual string id { get; set; }
+        public virtual string displayName { get; set; }
+    }
+
+    /// <summary>
+    /// The application that sent a message or is mentioned in one.
+    /// </summary>
+    public class ApplicationIdentitySet : Identity
+    {
+        public virtual string applicationIdentityType { get; set; }
+    }
+
+    /// <summary>
+    /// Who sent a message or started an event: a user, an application or a device. Two sets are
+    /// equal when they name the same identities, so a set of senders counts each once.
+    /// </summary>
+    public class IdentitySet
+    {
+        public virtual TeamworkUserIdentity user { get; set; }
+        public virtual ApplicationIdentitySet application { get; set; }
+        public virtual Identity device { get; set; }
+
+        public override bool Equals(object obj)
+        {
+            return obj is IdentitySet other && other.user?.id == user?.id && other.application?.id == application?.id && other.device?.id == device?.id;
+        }
+
+        public override int GetHashCode()
+        {
+            return $"{user?.id}|{application?.id}|{device?.id}".GetHashCode();
+        }
+    }
+
+    /// <summary>
+    /// What a mention names: an identity as above, or a conversation (team, channel) or a tag.
     /// </summary>
     public class MentionsIdentitySet : IdentitySet
     {
         public virtual TeamworkConversationIdentity conversation { get; set; }
         public virtual Identity tag { get; set; }
-    }
-    public class IdentitySet
-    {
-        public virtual ApplicationIdentitySet application { get; set; }
-        public virtual Identity device { get; set; }
-        public virtual TeamworkUserIdentity user { get; set; }
-
-        [JsonIgnore]
-        [JsonExtensionData]
-        public virtual IDictionary<string, object> AdditionalData { get; set; }
-        [JsonIgnore]
-        [JsonProperty("@odata.type")]
-        public string ODataType { get; set; }
-
-        public override bool Equals(object obj)
-        {
-            if (obj == null)
-                return false;
-
-            if (!(obj is IdentitySet))
-                return false;
-
-            IdentitySet id = ((IdentitySet)obj);
-
-            // Equal when the application, device and user ids all match. A missing part equals a
-            // missing part, so two empty sets are equal.
-            if ((id?.application?.id == this.application?.id) && (id?.device?.id == this.device?.id) && (id?.user?.id == this.user?.id))
-                return true;
-
-            return false;
-        }
-
-        public override int GetHashCode()
-        {
-            // Hashes the application id when present, otherwise "|" plus the device id. User id is
-            // left out, so sets differing only by user share a hash, which Equals still tells
-            // apart.
-            return (application?.id ?? "|" + device?.id).GetHashCode();
-        }
-    }
-    public class ApplicationIdentitySet : Identity
-    {
-        public virtual string applicationIdentityType { get; set; }
-    }
-    public class Identity
-    {
-        public virtual string id { get; set; }
-        public virtual string displayName { get; set; }
-        public virtual dynamic thumbnails { get; set; }
-
-        [JsonIgnore]
-        [JsonExtensionData]
-        public virtual IDictionary<string, object> AdditionalData { get; set; }
-        [JsonIgnore]
-        [JsonProperty("@odata.type")]
-        public string ODataType { get; set; }
     }
 }
