@@ -34,8 +34,6 @@ using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
 using Npgsql;
-using ClientPageContext = Zalmevan.ProductCore.Filters.Return.ClientPageContext;
-using User = Zalmevan.ProductCore.AutomatedDataCollection.Model.User;
 using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
 using Npgsql.Internal;
 
@@ -62,6 +60,7 @@ using Zalmevan.Office365.Operations.Graph.Photo;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Constants = Zalmevan.ProductCore.AutomatedDataCollection.Constants;
 using Microsoft.Graph.Models;
+using DataCollector = Zalmevan.Office365.Operations.Reporter.ReportingWebService.DataCollector;
 
 namespace Zalmevan.Office365.Controllers
 {
