@@ -58,7 +58,8 @@ namespace Zalmevan.Configurations.Enums
         /// </summary>
         NotSet = -1,
         Off = 0,
-        On = 1
+        On = 1,
+        Enabled = 2,
     }
 
     public enum AdminTypeEnum
@@ -102,7 +103,38 @@ namespace Zalmevan.Configurations.Enums
         USER_MANAGEMENT,
         Users,
         Workflow,
-        essentials, }
+        essentials,
+        ADProvision,
+        AccountProfileManagement,
+        AdSetup,
+        Audit,
+        Azure,
+        Configurations,
+        Email,
+        Exchange,
+        General,
+        Home,
+        Mailing,
+        ManageEngine,
+        O365,
+        O365AzureActiveDirectory,
+        O365Modules,
+        OFFICE365,
+        OFFICE_365_RELATED,
+        ONEDRIVE_FOR_BUSINESS,
+        ProductSettings,
+        SHAREPOINT_ONLINE,
+        SITE,
+        Search,
+        SetUp,
+        Teams,
+        TeamsActivity,
+        TeamsBotReport,
+        Tools,
+        UserManagement,
+        UserSetting,
+        o365,
+        office365, }
     public enum SubModulesEnum 
     { 
         None = -1,
@@ -186,6 +218,25 @@ namespace Zalmevan.Configurations.Enums
         COMMON_IMPERSONATION_ACCOUNT = 34,
         COMMON_IMPERSONATION_ROLE = 35,
         DBLibrary = 36,
+        Account = 37,
+        Audit_Settings = 38,
+        Email = 39,
+        Product = 40,
+        REPORT_BOARD = 41,
+        SHAREPOINT_CLOUD_STORAGE = 42,
+        SHAREPOINT_ONLINE_CLOUD_STORAGE = 43,
+        SHAREPOINT_ONLINE_SUMMARY_REPORT = 44,
+        SHAREPOINT_ONLINE_TRACKS = 45,
+        SHAREPOINT_SITE_MANAGEMENT = 46,
+        Scheduler = 47,
+        Send = 48,
+        Settings_DirectoryProfile = 49,
+        Setup = 50,
+        SharePointCloudStorage = 51,
+        TeamsBotReports = 52,
+        TeamsBotUpload = 53,
+        Tenant = 54,
+        account = 55,
     }
 
     public enum WorkloadType
@@ -301,6 +352,37 @@ namespace Zalmevan.Configurations.Enums
         IMPERSONATION_SIGNIN = 10048,
         IMPERSONATION_SIGNOUT = 10049,
         ExportSample = 10050,
+        ADDED = 10051,
+        ADD_TENANT = 10052,
+        ActiveTenant = 10053,
+        Authorize = 10054,
+        DELETED = 10055,
+        DeactiveTenant = 10056,
+        Default = 10057,
+        DeleteTenant = 10058,
+        DeleteTenantNow = 10059,
+        DisableSync = 10060,
+        DisableTenant = 10061,
+        DisableTenantSync = 10062,
+        EnableSync = 10063,
+        EnableTenant = 10064,
+        EnableTenantSync = 10065,
+        LoginFailed = 10066,
+        RESUMED = 10067,
+        Report = 10068,
+        RetainTenant = 10069,
+        Switch = 10070,
+        Sync_Start = 10071,
+        TRIGGERED_TO_EXECUTE = 10072,
+        UPDATED = 10073,
+        UnauthorizedLogin = 10074,
+        UpdatedEmailSendingType = 10075,
+        VIEW_REPORT_BOARD = 10076,
+        create = 10077,
+        delete = 10078,
+        disable = 10079,
+        enable = 10080,
+        invite = 10081,
     }
 
     public enum FeatureType
@@ -329,7 +411,9 @@ namespace Zalmevan.Configurations
 {
     public enum GraphVersion
     { 
-        Version1, Beta 
+        Version1, Beta,
+        V10,
+        v1, 
     }
 }
 
@@ -361,6 +445,7 @@ namespace Zalmevan.Configurations.Entities
         ENTERPRISE = 101,
         Enterprise = 102,
         Premium = 103,
+        PRO = 104,
     }
 
     public enum LicenseErrorCode
@@ -378,7 +463,9 @@ namespace Zalmevan.Configurations.Entities
         Management, 
         Report,
         Alert = 2,
-        None = 3, 
+        None = 3,
+        Action = 4,
+        Audit = 5, 
     }
     public enum PackType
     {

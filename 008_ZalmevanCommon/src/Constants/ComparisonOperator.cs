@@ -498,5 +498,10 @@ namespace Zalmevan.Common.Constants
 		WAS_RESET = 202,
 		eq = 203,
 		GroupByAll = 204,
+		GreaterThanOrEqualsTo = 205,
+		LessThanOrEqualsTo = 206,
+		OneOfThese = 207,
+		contains_one_of_multiple = 208,
+		equal = 209,
 	}
 }

@@ -200,5 +200,7 @@ namespace Zalmevan.Common.Constants
 		TomorrowInNext90Days = 41,
 		TomorrowInNextWeek = 42,
 		TomorrowOnwards = 43,
+		Monthly = 44,
+		undefined = 45,
 	}
 }

@@ -57,5 +57,7 @@ namespace Zalmevan.Common.Constants
 		LicenseExceeded,
 		OldLicense,
 		TrialExpired,
+		license,
+		renew,
 	}
 }

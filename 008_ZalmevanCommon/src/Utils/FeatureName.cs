@@ -11,5 +11,7 @@ namespace Zalmevan.Common.Utils
 		ADMIN_AUDIT,
 		ADMPStringLimitExceeded = 1,
 		DeserializerFailureFeature = 2,
+		AuditOperations = 3,
+		Common = 4,
 	}
 }

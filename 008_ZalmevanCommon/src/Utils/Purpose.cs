@@ -15,5 +15,6 @@ namespace Zalmevan.Common.Utils
 		PERIODIC_SYNC,
 		AddProductSupport = 1,
 		DeserializedToFailed = 2,
+		Activity = 3,
 	}
 }

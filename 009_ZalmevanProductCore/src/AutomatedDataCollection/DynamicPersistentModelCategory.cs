@@ -42,5 +42,16 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
 
         OthersOld = 100,
         ColumnsBased = 101,
+        AUDIT_TABLE = 102,
+        CHILD_TABLE = 103,
+        CHILD_TABLE_HISTORIC = 104,
+        DATABASE = 105,
+        DATABASE_INHERIT_DATABASE = 106,
+        Default = 107,
+        DirectoryGroupMember = 108,
+        Member = 109,
+        REPORT = 110,
+        REPORT_INHERIT_DATABASE = 111,
+        UserCreated = 112,
     }
 }

@@ -9,6 +9,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         Deleted = 1,
         SoftDeleted = 2,
         HardDeleted = 3,
-        PermanentlyDeleted = 4
+        PermanentlyDeleted = 4,
+        FullyDeleted = 5,
+        NonDeleted = 6,
+        Suspected = 7,
     }
 }

@@ -14,6 +14,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         InsufficientDetails = 8,
         RecoveredOrDuplicatedOldEmailCopies = 16,
         RecoveredOrDuplicatedOldReplyEmailCopies = 32,
-        Others = 64
+        Others = 64,
+        NotSyncedAndOld = 128,
     }
 }

@@ -20,6 +20,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         ReportSubmissions = 1024,
         Subscribed = 2048,
         Reply = 4096,
-        followOn = 8192
+        followOn = 8192,
+        FollowOnMails = 16384,
+        IsReply = 32768,
     }
 }

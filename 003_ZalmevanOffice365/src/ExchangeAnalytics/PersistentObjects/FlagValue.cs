@@ -7,6 +7,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
     {
         flagged = 1,
         notFlagged,
-        completed
+        completed,
+        Completed = 2,
     }
 }

@@ -9,6 +9,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         SystemFolder,
         UserFolder,
         HiddenFolder,
-        RecoverableFolder
+        RecoverableFolder,
+        IncludeSubFolder = 2,
+        OnlyThisFolder = 3,
     }
 }

@@ -8,6 +8,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
     public enum MessageAttachmentContext
     {
         Independent = 1,
-        Inline = 2
+        Inline = 2,
+        File_As_Link_or_Copy = 4,
+        InLine_Embeded = 8,
     }
 }

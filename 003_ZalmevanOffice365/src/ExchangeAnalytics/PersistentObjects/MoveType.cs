@@ -7,6 +7,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
     {
         None = 0,
         RestoreMoveId,
-        FullChangeId
+        FullChangeId,
+        ManuallyDeleted = 1,
     }
 }

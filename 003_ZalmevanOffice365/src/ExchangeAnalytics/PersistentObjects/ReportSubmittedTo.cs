@@ -6,6 +6,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
     public enum ReportSubmittedTo
     {
         Microsoft = 1,
-        ConfiguredMailbox
+        ConfiguredMailbox,
+        ReporttoFm = 2,
     }
 }

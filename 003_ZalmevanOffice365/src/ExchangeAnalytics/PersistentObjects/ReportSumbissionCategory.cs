@@ -7,6 +7,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
     {
         Junk = 1,
         NotJunk,
-        Phish
+        Phish,
+        Not_Junk = 2,
+        Phishing = 3,
     }
 }

@@ -8,6 +8,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         normal = 1,
         personal,
         Private,
-        confidential
+        confidential,
+        Confidential = 2,
+        Normal = 3,
+        Personal = 4,
     }
 }

@@ -11,7 +11,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.Data
 	{
 		unknown,
 		hostedChannel,
-		incomingChannel
+		incomingChannel,
+		HOST,
+		HOSTED,
 	}
 
 	/// <summary>
@@ -90,7 +92,10 @@ namespace Zalmevan.Office365.MicrosoftTeam.Data
 		Unknown = 0,
 		Private,
 		Standard,
-		Shared
+		Shared,
+		SHARED = 1,
+		SHAREDWITHTEAM = 2,
+		UNKNOWN = 3,
 	}
 
 	//https://docs.microsoft.com/en-us/previous-versions/office/developer/exchange-server-interoperability-guidance/hh354809(v=exchg.141)

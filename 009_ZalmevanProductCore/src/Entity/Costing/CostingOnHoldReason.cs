@@ -12,4 +12,6 @@ public enum CostingOnHoldReason
     HasNotEnoughTokensToEnable,
     NO_LICENSE,
     NotOnHold,
+    InsufficientStock,
+    Manual,
 }

@@ -9,6 +9,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         Yesterday,
         SameDayInPreviousWeek,
         LastWeek,
-        LastMonth
+        LastMonth,
+        pastTimeSLoT,
+        pastWeek,
     }
 }

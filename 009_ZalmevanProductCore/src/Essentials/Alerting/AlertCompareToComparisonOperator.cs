@@ -16,6 +16,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         /// <summary>
         /// Creates alert when the value decreased from the provided factor.
         /// </summary>
-        DecreasedFrom
+        DecreasedFrom,
+        comparedTo,
+        increased,
     }
 }

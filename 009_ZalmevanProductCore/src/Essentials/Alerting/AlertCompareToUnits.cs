@@ -16,6 +16,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         /// <summary>
         /// Percentage.
         /// </summary>
-        Percentage
+        Percentage,
+        percent,
+        specificValue,
     }
 }

@@ -8,5 +8,6 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         Single,
         Multiple,
         Default,
+        OncePerObject,
     }
 }

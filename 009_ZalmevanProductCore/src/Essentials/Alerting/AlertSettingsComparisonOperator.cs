@@ -16,6 +16,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         /// <summary>
         /// Indicates that the alert should be created when the specified threshold is less than the threshold. In the UI, this is denoted by the "<" operator.
         /// </summary>
-        LessThan
+        LessThan,
+        EqualTo,
     }
 }

@@ -25,5 +25,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         Notification,
         Default,
         Simple,
+        FetchedData,
+        Licensing,
     }
 }

@@ -17,5 +17,7 @@ namespace Zalmevan.ProductCore.Essentials.CloudStorage
         AWS,
 
         GoogleWorkspace,
+        SHAREPOINT,
+        SPO,
     }
 }

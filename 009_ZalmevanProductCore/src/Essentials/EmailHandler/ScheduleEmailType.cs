@@ -7,6 +7,9 @@ namespace Zalmevan.ProductCore.Essentials.EmailHandler
     {
         None = 0,
         ProductAccount = 1,
-        UserAccount = 2
+        UserAccount = 2,
+        Populate = 3,
+        ProductEmail = 4,
+        SpecificAccount = 5,
     }
 }

@@ -5,6 +5,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicAggregator
     /// </summary>
     public enum PeriodicDataCruncherRunTime
     {
-        NotSelected = 0, PgSql = 1
+        NotSelected = 0, PgSql = 1,
+        Incremental = 2,
     }
 }

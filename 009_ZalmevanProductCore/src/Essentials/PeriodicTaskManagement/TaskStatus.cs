@@ -38,5 +38,6 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
         Error = 10,
         PauseTriggered = 11,
         Stopped = 12,
+        Cancelled = 13,
     }
 }

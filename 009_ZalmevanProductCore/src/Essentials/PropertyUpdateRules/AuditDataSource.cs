@@ -17,5 +17,15 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         AzureSignIns = 6,
         GraphModuleExchange = 7,
         AuditLog = 8,
+        AADMgtApi = 9,
+        ActivityLogApi = 10,
+        AuditLogs = 11,
+        AzureLog = 12,
+        Backend = 13,
+        Cloud = 14,
+        EntityLevel = 15,
+        Exchange = 16,
+        Office365Portal = 17,
+        Report = 18,
     }
 }

@@ -19,7 +19,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         SecurityAndCompliance,
         OneDrive,
         Messages,
-        Attachments
+        Attachments,
+        App,
+        Report,
+        SignIn,
 
     }
 }

@@ -23,5 +23,11 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         Realtime = 8,
         Summary = 9,
         UniqueCount = 10,
+        ALERT_INCIDENT_RECORDING = 11,
+        GROUPING_RECORDING = 12,
+        OFFICE_TREND_RECORDING = 13,
+        PersistentModelUpdate = 14,
+        TREND_RECORDING = 15,
+        period_cumulative_pu_records = 16,
     }
 }

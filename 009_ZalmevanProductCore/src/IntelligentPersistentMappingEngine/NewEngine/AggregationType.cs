@@ -16,6 +16,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
         Min,
         Max,
         SqlFunc,
-        All
+        All,
+        SimpleGroupBy,
     }
 }

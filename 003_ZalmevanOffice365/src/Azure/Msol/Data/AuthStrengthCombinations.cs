@@ -46,6 +46,7 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// UnknownFutureValue is bit 27 (134217728); a new member needs an unused bit to stay a
         /// distinct flag.
         /// </summary>
-        [EnumMember(Value = "unknownFutureValue")]UnknownFutureValue = 134217728
+        [EnumMember(Value = "unknownFutureValue")]UnknownFutureValue = 134217728,
+        mfa = 268435456,
     }
 }

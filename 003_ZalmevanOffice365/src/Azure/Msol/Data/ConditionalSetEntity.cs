@@ -29,6 +29,13 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// Unknown is 2^62 in a long and overlaps none of the entity bits, which end at 262144
         /// (2^18).
         /// </summary>
-        Unknown = 4611686018427387904
+        Unknown = 4611686018427387904,
+        ExcludeApplications = 9223372036854775808,
+        ExcludeRoles = 18446744073709551616,
+        ExcludeUsers = 36893488147419103232,
+        ExternalTenants = 73786976294838206464,
+        ExternalTenantsExclude = 147573952589676412928,
+        IncludeRoles = 295147905179352825856,
+        IncludeUsers = 590295810358705651712,
     }
 }

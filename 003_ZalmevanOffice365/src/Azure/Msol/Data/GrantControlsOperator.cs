@@ -6,6 +6,8 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// The values start at 1, so 0 names neither operator.
         /// </summary>
         RequireAllTheAccessControls = 1,
-        RequireOneOfTheAccessControls = 2
+        RequireOneOfTheAccessControls = 2,
+        And = 3,
+        Or = 4,
     }
 }

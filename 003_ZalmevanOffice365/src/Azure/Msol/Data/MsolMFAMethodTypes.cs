@@ -15,6 +15,7 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// <summary>
         /// Unknown is 256, a bit above the methods, which run from 1 to 32. NA is 0.
         /// </summary>
-        Unknown = 256
+        Unknown = 256,
+        UnknownFutureValue = 512,
     }
 }

@@ -8,6 +8,8 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// <summary>
         /// Unknown is 100, well apart from the ordered states 0 to 2.
         /// </summary>
-        Unknown = 100
+        Unknown = 100,
+        UNKNOWN = 101,
+        UNKNOWN_FUTURE_VALUE = 102,
     }
 }

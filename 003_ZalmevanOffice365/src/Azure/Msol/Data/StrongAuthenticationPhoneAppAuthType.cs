@@ -11,6 +11,7 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// <summary>
         /// Unknown is 256, clear of the Notification and OTP bits.
         /// </summary>
-        Unknown = 256
+        Unknown = 256,
+        UnknownFutureValue = 512,
     }
 }

@@ -9,5 +9,6 @@ public enum CallType
     GroupCall,
     PeerToPeer,
     Meeting1,
-    ChannelMeeting1
+    ChannelMeeting1,
+    ONE_TO_ONE,
 }

@@ -11,5 +11,6 @@ public enum UserFeedbackRating
     Poor = 4,
     Fair = 8,
     Good = 16,
-    Excellent = 32
+    Excellent = 32,
+    UnRated = 33,
 }

@@ -96,7 +96,23 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         CallStarted = 19,
         CallParticipated = 20,
         readingTime = 21,
-        writeTime = 22
+        writeTime = 22,
+        mentionCount = 23,
+        receivedAngryReactions = 24,
+        receivedHeartReactions = 25,
+        receivedLaughReactions = 26,
+        receivedLikeReactions = 27,
+        receivedOtherReactions = 28,
+        receivedSadReactions = 29,
+        receivedSurprisedReactions = 30,
+        sentAngryReactions = 31,
+        sentHeartReactions = 32,
+        sentLaughReactions = 33,
+        sentLikeReactions = 34,
+        sentMessageCount = 35,
+        sentOtherReactions = 36,
+        sentSadReactions = 37,
+        sentSurprisedReactions = 38,
     }
 
     /// <summary>
@@ -136,7 +152,16 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         ChannelRenamed = 29,
         ChannelDescriptionUpdated = 30,
         ChannelDeleted = 31,
-        ChannelAdded = 32
+        ChannelAdded = 32,
+        CallEnded = 33,
+        CallRecordingAvailable = 34,
+        CallStarted = 35,
+        CallTranscriptAvailable = 36,
+        ChangeFavouritedByDefault = 37,
+        MemberRoleChanged = 38,
+        NameChange = 39,
+        SetFavouritedByDefault = 40,
+        _meetingChatEnabled = 41,
     }
 
     /// <summary>

@@ -67,6 +67,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Presence.PersistentObjects
         /// <summary>
         /// This bit is set locally and never comes from the source data.
         /// </summary>
-        firstAvailableRecord = (1 << 18), // Used as an internal marking for the 'first record' as we are not receiving it from Graph for 'performance improvement' propupose.
+        firstAvailableRecord = (1 << 18), // Used as an internal marking for the 'first record' as we are not receiving it from Graph for 'performance improvement' propupose.,
+        Focusing,
     }
 }

@@ -35,6 +35,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
         PortalUiTipsSettings = 23,
         ROLE_PROFILE = 24,
         VirtualScopeInfo = 25,
+        ENTITY_TRACKER = 26,
 
     }
 }

@@ -14,5 +14,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
         ModelItem =8,
         AdvancedDelegation = 16,
         TenantScopingMigration = 32,
+        Azure = 64,
+        Exchange = 128,
     }
 }

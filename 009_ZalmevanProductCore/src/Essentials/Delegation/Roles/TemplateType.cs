@@ -6,6 +6,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
     public enum TemplateType
     {
         Roles=1,
-        EntityTracking=2
+        EntityTracking=2,
+        DelegationTemplates = 3,
+        TrackingTemplates = 4,
     }
 }

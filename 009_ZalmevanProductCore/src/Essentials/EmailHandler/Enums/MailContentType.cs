@@ -7,6 +7,8 @@ namespace Zalmevan.ProductCore.Essentials.EmailHandler.Enums
     {
         None = 0,
         Simple = 1,
-        Advanced = 2
+        Advanced = 2,
+        HtmlWithReportAttachment = 3,
+        HtmlWithReportData = 4,
     }
 }

@@ -8,6 +8,10 @@ namespace Zalmevan.ProductCore.Essentials.EmailHandler.Enums
     {
         None = 0,
         Product = 1,
-        User = 2
+        User = 2,
+        ADMIN_CONTACT_MAIL = 3,
+        NOTIFICATION = 4,
+        SDP = 5,
+        Scheduled = 6,
     }
 }

@@ -10,6 +10,11 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Enum
         succeeded = 2,
         failed = 3,
         waitingForDepedency = 4,
-        succeededWithWarning = 5
+        succeededWithWarning = 5,
+        EXECUTED = 6,
+        PARTIAL = 7,
+        SUCCESS = 8,
+        Skipped = 9,
+        Success = 10,
     }
 }

@@ -11,5 +11,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
         Teams=3,
         onError = 4,
         onSuccess = 5,
+        Mail = 6,
+        TeamsMessage = 7,
     }
 }

@@ -8,6 +8,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
         AttributeHistory=0,
         AttributeSummary=1,
         ObjectHistory=2,
-        ObjectSummary=3
+        ObjectSummary=3,
+        OFFICE365 = 4,
+        SourceObject = 5,
     }
 }

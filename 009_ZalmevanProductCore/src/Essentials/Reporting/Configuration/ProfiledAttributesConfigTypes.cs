@@ -28,6 +28,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         GenerationSample,
         HideFromUser,
         UIRead,
-        ReportAttribute
+        ReportAttribute,
+        LastMod,
+        TenantId,
+        V2,
     }
 }

@@ -5,6 +5,8 @@ namespace Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config
     /// </summary>
     public enum SharingLinkPermissionType
     {
-        view
+        view,
+        Download,
+        View,
     }
 }

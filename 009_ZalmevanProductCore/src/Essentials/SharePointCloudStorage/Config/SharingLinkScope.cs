@@ -5,6 +5,11 @@ namespace Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config
     /// </summary>
     public enum SharingLinkScope
     {
-        users
+        users,
+        AllUsers,
+        Anyone,
+        Organization,
+        Specific,
+        SpecificPeople,
     }
 }

@@ -16,5 +16,6 @@ public enum SPFilePermissionLinkType
     none = None,
     Anonymous = anonymous,
     Organization = organization,
-    Users = users
+    Users = users,
+    anonymous_users = 8,
 }

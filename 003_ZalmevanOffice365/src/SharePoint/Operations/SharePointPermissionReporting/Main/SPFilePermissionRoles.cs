@@ -11,5 +11,6 @@ public enum SPFilePermissionRoles
     None,
     read,
     write,
-    owner = 4
+    owner = 4,
+    Owner = 8,
 }

@@ -12,6 +12,8 @@ public enum SPFilePermissionType
     Link,
     DirectAccess,
     Group = 4,
-    User = 8
+    User = 8,
+    Direct = 16,
+    SharingLink = 32,
     
 }

@@ -12,5 +12,6 @@ public enum SPFileSharedScope
     None,
     Self,
     AnyParent,
-    Site = 4
+    Site = 4,
+    users = 8,
 }

@@ -7,5 +7,6 @@ public enum SPSiteType
 {
     Unknown,
     OneDrive,
-    SharePoint
+    SharePoint,
+    SharepointSite,
 }

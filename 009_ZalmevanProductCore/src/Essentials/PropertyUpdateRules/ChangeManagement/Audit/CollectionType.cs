@@ -6,6 +6,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
     public enum CollectionType
     {
         PostInsert,
-        PreInsert
+        PreInsert,
+        Organization_Wide,
     }
 }
