@@ -303,12 +303,12 @@ public class DirectoryUtil
 	}
 
 	/// <summary>
-	/// Attempts to delete a directory, with retry logic and exponential backoff for handling exceptions. In the event of an exception, the function logs the error message and returns false. Returns false if the "path" has a length of 8 chars or less. 
+	/// Attempts to delete a directory, with retry logic and exponential backoff for handling exceptions. In the event of an exception, the function logs the error message and returns false (with catchException false it throws instead). Returns false if the "path" has a length of 8 chars or less. 
 	/// </summary>
 	/// <param name="path"></param>
 	/// <param name="maxRetryCount"></param>
 	/// <returns></returns>
-	public static bool DeleteDirectoryWithRetry(string path, int maxRetryCount = 3, bool deleteContentAlone = false)
+	public static bool DeleteDirectoryWithRetry(string path, int maxRetryCount = 3, bool deleteContentAlone = false, bool catchException = true)
 	{
 		try
 		{
@@ -336,7 +336,7 @@ public class DirectoryUtil
 				if (deleteContentAlone) Directory.CreateDirectory(path);
 			});
 		}
-		catch (Exception exception)
+		catch (Exception exception) when (catchException)
 		{
 			Log.Exception(exception, "path : " + path, false);
 			return false;

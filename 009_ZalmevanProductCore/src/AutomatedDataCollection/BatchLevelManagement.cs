@@ -112,7 +112,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessage(response.text);
                 return false;
             }
-            else if (!AccessRuleVerifier.VerifyAccessRule(wf, (int)WorkflowProfile.AccessType.ExecuteAutomation))
+            else if (!AccessRuleVerifier.VerifyAccessRule<WorkflowProfile>(wf, 4L))
             {
                 // Unlike the calls above, this one has no null check on the context.
                 ManagementTaskContext.GetCurrentContext().UpdateErrorMessage("You don't have access to execute this flow.");

@@ -92,7 +92,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 var assembly = helper.Compile(viewInfo.GetLatestAssemblyName(),
                     generator.GenerateCurrentSourceCode(), "", executeUpdateSchema: executeUpdateSchema,
-                    initialization, persistAssembly: false);
+                    initialization);
                 DBService.ForceInsertOrUpdate(new DynamicTableMetaDataInfo(viewInfo,
                     new Dictionary<string, List<string>> { { "OtherDpm", new List<string> { "Some dependents" } } },
                     DynamicPersistentModelCategory.Others));

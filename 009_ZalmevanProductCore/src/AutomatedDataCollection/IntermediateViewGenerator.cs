@@ -237,7 +237,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                             ipm = CreateIntermediateView(reports, null, "default:" + reports.ToJsonString(), Constants.DynamicClassesNamespace + ".IntermediateView" + report.ToString() + "D", true);
                             if (ipm != null) {
                                 persistentModelVsIpm.Add(reportConfig.reportId, ipm);
-                                IntermediateViewTrackerCache.InsertUsageInfo(ipm, "default:" + reports.ToJsonString(), skipCheckAtCoordinatorNode: true);
+                                IntermediateViewTrackerCache.InsertUsageInfo(ipm, "default:" + reports.ToJsonString());
                             } else
                                 //Export in webAPI used GetIpm in intermediateViewTrackerCache, If ipm is null then exeption is thrwon from here and called GetIpm
                                 if (ipm.IsNullOrEmpty() && IntermediateViewTrackerCache.intermediateViewNames != null && IntermediateViewTrackerCache.intermediateViewNames.ContainsKey(reportConfig.reportId))
@@ -597,7 +597,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (ReportConfigCache.Get(reportId).groupBy != null) {
                     if (dashboardId > 0) {
                         //needs to verify licence for chart
-                        var dashboardPersistentItem = LicenseManagement.GetReportItem((int)KeyConstant.PersistentItemCategory.DASHBOARD, dashboardId);
+                        var dashboardPersistentItem = LicenseManagement.GetReportItem((int)Zalmevan.Configurations.Enums.FeatureType.Dashboard, dashboardId);
                         if (dashboardPersistentItem != null && !dashboardPersistentItem.isAllowed) {
                             return;
                         }
@@ -964,7 +964,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     if (!ipm.IsNullOrEmpty() && IntermediateViewTrackerCache.intermediateViewNames.NotContainsKey(reports[0]))
                     {
                         //insert new usage info
-                        IntermediateViewTrackerCache.InsertUsageInfo(ipm, usageInfo, skipCheckAtCoordinatorNode: true);
+                        IntermediateViewTrackerCache.InsertUsageInfo(ipm, usageInfo);
                         IntermediateViewTrackerCache.intermediateViewNames.Add(reports[0], ipm);
                         //Adding ipm Names to sync between hosts 
                         intelliParams = LocalUtil.PredictIntelligentComparissionConstraint(IntermediateViewTrackerCache.intermediateViewNames[reportInfo.reportId],
@@ -1037,7 +1037,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             if (!persistentModel.IsNullOrEmpty() )
             {
                 IntermediateViewTrackerCache.InsertUsageInfo(intermediatePersistentModelName,
-                    usageInfo, skipCheckAtCoordinatorNode: true);
+                    usageInfo);
             }
             return persistentModel;
         }
@@ -1167,7 +1167,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                             }
                         }
 
-                        projectionList = ReportHelper.GetProjectionList(reportConfig, null, isIdRequired: idProperties.Count == 1);
+                        projectionList = ReportHelper.GetProjectionList(reportConfig, null);
                         if (projectionList != null)
                             criteria.SetProjection(projectionList).SetResultTransformer(Transformers.AliasToBean(persistentModelType));
                     }

@@ -356,7 +356,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             if (dynamicAssembly != null)
             {
                 PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly, replacingDllApproach: false);
+                PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly);
             }
 
             // The session factory is rebuilt even when compilation returns null.
@@ -458,7 +458,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (dynamicAssembly != null)
                 {
                     PluginManager.LoadedAssemblies.Add(dynamicAssembly);
-                    PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly, replacingDllApproach: true);
+                    PersistentManager.NHibernatePersistentManager.Update(dynamicAssembly);
 
                     timer2.Stop();
 

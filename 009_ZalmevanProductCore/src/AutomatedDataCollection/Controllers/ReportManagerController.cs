@@ -79,8 +79,7 @@ public class ReportManagerController : ControllerBase
         Log.Info("getting classes from o365 dll.");
         Type test = DotNetUtil.LoadType(
             ReportConfigCache.persistentModelTypes["ExchangeMailbox"].Assembly,
-            "ExchangeMailboxMap",
-            loadAssemblyIfNotExists: true);
+            "ExchangeMailboxMap");
         var assembly = ReportConfigCache.persistentModelTypes["AuditRecord"].Assembly;
         Type[] types = assembly.GetTypes();
         List<string> temp = new List<string>();
@@ -536,8 +535,7 @@ public class ReportManagerController : ControllerBase
             var format = new ResultFormatSettings { transform = transform, returnPagedListAlone = false };
             var result = ReportHelper.GetReport(pageIndex - 1, ref pageSize, reportId,
                 profileId: profileId, reportDetails: reportDetails, resultFormatSettings: format,
-                resultCountSettings: count,
-                isExport: true);
+                resultCountSettings: count);
             return result;
         }
         catch (Exception e)
@@ -703,10 +701,10 @@ public class ReportManagerController : ControllerBase
             filterRules, profileId, reportId, filterInfo.objectClass, filterInfo.saveToOtherReports,
             filterInfo.visibility, 0, filterInfo.persistentModel);
 
-        ProfiledReportAttributesCache.Put(profileId: newFilter.addedBy, productId: 1,
+        ProfiledReportAttributesCache.Put(profileId: newFilter.addedBy, moduleId: 1,
             configType: columnsInfo.configType,
             filterId: newFilter.filterId,
-            columnConfig: columnsInfo.columnConfig,
+            compactData: columnsInfo.columnConfig,
             reportId: reportId,
             configTypeId: newFilter.filterId,
             scheduledReportId: columnsInfo.scheduledReportId);

@@ -28,6 +28,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 {
@@ -987,7 +988,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
             columnRelation.Add(persistentModels[1], new Dictionary<string, string>() { { "inputId", "id" } });
             columnRelation.Add(typeof(ManagementSubTask).FullName!, new Dictionary<string, string>() { { "subTaskId", "subTaskId" }, { "executionId", "executionId" } });
             columnRelation.Add(typeof(JobScheduleInfo).FullName!, new Dictionary<string, string>() { { Constants.triggerId, "id" } });
-            DynamicTableInfo dynamicTableInfo = new DynamicTableInfo(persistentModels[0], columnRelation, null, supportSyncAPI: true, restrictDynamicViewCreation: true, enableInboundFilters: true);
+            DynamicTableInfo dynamicTableInfo = new DynamicTableInfo(persistentModels[0], columnRelation, null);
             bool isSchemaChanged = DynamicPersistentModelHelper.CreateTypeAndView(dynamicTableInfo.viewInfo);
             DynamicPersistentModelHelper.PersistDynamicPersistentModelCaches(persistentModels, dynamicTableInfo.viewInfo, new DynamicTableInputInfo() { primaryParent = persistentModels[0], constraints = columnRelation, persistentModel = dynamicTableInfo.viewInfo.persistentModelName }, null, false, DynamicPersistentModelCategory.MergedView);
             persistentModelOfViews = dynamicTableInfo.viewInfo.persistentModelName;
@@ -1135,7 +1136,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
                     ReportsFilter reportsFilter;
                     if (!updateMode)
                     {
-                        reportsFilter = ReportHelper.createReportFilter(innerReportNames.ElementAt(i), "", ruleForAllSubtasks.ElementAt(i), 1, workflowProfile.outputReportId, persistentModels[0], false, 0, 0, persistentModelOfViews, clientTransformer: "", saveDefaultFilter: true);
+                        reportsFilter = ReportHelper.createReportFilter(innerReportNames.ElementAt(i), "", ruleForAllSubtasks.ElementAt(i), 1, workflowProfile.outputReportId, persistentModels[0], false, 0, 0, persistentModelOfViews);
 
                         if (workflowProfile.relatedViews == null)
                             workflowProfile.relatedViews = new Dictionary<string, int>();

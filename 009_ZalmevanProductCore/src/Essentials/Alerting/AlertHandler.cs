@@ -1500,7 +1500,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 // The start date is moved one day later and the operator name is appended as the
                 // third part.
                 parameters["duration"] =
-                    $"{dateValue["startDate"].AddDays(1).ToString("yyyy-MM-dd")},{dateValue["endDate"].ToString("yyyy-MM-dd")},{ComparisonOperator.IsBetween}";
+                    $"{dateValue["startDate"].AddDays(1).ToString("yyyy-MM-dd")},{dateValue["endDate"].ToString("yyyy-MM-dd")},IsBetween";
             }
 
             if (status != -1)

@@ -671,7 +671,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 else if (emailNotifyInfo.IsEnabled && emailNotifyInfo.MailContentType == MailContentType.Advanced)
                 {
                     return LicenseManagement.CheckIsFeatureAllowed(AlertPolicyLicensing.Pack,
-                        emailNotifyInfo.TemplateId != (int)TemplateType.DefaultTemplate
+                        emailNotifyInfo.TemplateId != (int)DefaultTemplate.DefaultAlertPolicyTemplate
                             ? $"{FeatureNames.MailEditor}.{FeatureNames.CustomizeTemplate}"
                             : $"{FeatureNames.MailEditor}.{FeatureNames.DefaultTemplate}") && isProPlusCheckPassed;
                 }

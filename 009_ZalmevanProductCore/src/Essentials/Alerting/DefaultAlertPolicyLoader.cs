@@ -82,7 +82,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                         policy.alertSettings = alertSetting;
                         policy.isInternal = true;
                         policy.status = AlertPolicyHandler.AlertPolicyStatusEnum.InUse;
-                        TableCache.Put(policy, firstLevelOnly: true);
+                        TableCache.Put(policy);
                     }
                 }
                 catch (Exception e)

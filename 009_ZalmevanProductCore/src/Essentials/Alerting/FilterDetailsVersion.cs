@@ -58,9 +58,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     }
                     else
                     {
-                        // Not auto-committed, so the row is stored only if an enclosing
-                        // transaction commits.
-                        DBService.Insert(prepared, autoCommit: false);
+                        DBService.Insert(prepared);
                         return prepared;
                     }
                 }

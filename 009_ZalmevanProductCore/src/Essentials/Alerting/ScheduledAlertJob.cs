@@ -301,7 +301,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                         profileId,"",
                         spreadSheetIds,
                         speadSheetNames,
-                        logInfo: new (scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.ReportExport][0],reportDetailsInfo.Count)
+                        internalTaskExecutionLogInfo: new (scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.ReportExport][0],reportDetailsInfo.Count)
                     );
                    
                     // The delegation is disposed manually rather than with using. If
@@ -510,7 +510,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     ? $"{newLine}{newLine}<div style=\"color: gray;\">Note: Please <a href=\"{scheduledReportPage}\" style=\"color: #006d35\"> <b>login</b></a> to the {ProductConfig.companyName} application if you want to change the alert policy settings.</div>"
                     : "";
 
-                NotifyExecutor notifyExecutor = new NotifyExecutor(scheduledReportInfo, logInfo: new(scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.Notify].Values.Sum(),0));
+                NotifyExecutor notifyExecutor = new NotifyExecutor(scheduledReportInfo, taskExecutionLogInfo: new(scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.Notify].Values.Sum(),0));
                 EmailNotifyInfo emailNotifyObj = notifyExecutor.GetNotifyObject<EmailNotifyInfo>();
 
                 var defaultMacroBodyContent =
@@ -566,7 +566,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     SpoUploader uploader = new SpoUploader(
                         storageConfig,
                         scheduledReportInfo.name, scheduledReportInfo.localFilesContainer,
-                        true, logInfo: new InternalTaskExecutionLogInfo(scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.FileUpload][0],reportFiles.Count));
+                        true, taskExecutionLogInfo: new InternalTaskExecutionLogInfo(scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.FileUpload][0],reportFiles.Count));
 
                     spoUploaderResponse = uploader.Upload();
                     if (spoUploaderResponse.IsSuccess)

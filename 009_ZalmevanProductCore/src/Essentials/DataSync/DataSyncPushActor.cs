@@ -25,7 +25,7 @@ namespace Zalmevan.ProductCore.Essentials.DataSync {
                 foreach (var userId in users) {
                     if (!UserScopeCache.HasProfile(userId)) continue;
                     
-                    using (DelegationContext.User(userId, executeWithPriority: true, featureOverride: true)) {
+                    using (DelegationContext.User(userId)) {
                         // Throws if the object is not in the diff; the outer catch then stops the
                         // push for all remaining users.
                         if (diff[storeType][objectId].InvokeCanPush(userId))

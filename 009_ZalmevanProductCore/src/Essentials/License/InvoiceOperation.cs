@@ -99,8 +99,8 @@ namespace Zalmevan.ProductCore.Essentials.License
 
             // The payload is stored and its id is passed to the pricing page as urlId. The PDF is
             // named after the serial, for example "Invoice15.pdf".
-            string id = DataPreserver.DataPreserver.Put(tmp, "Invoice").ToString();
-            ExportArguments exportArguments = new ExportArguments("/pricing/#/?urlId=" + id, $"Invoice{tmp["serialNumber"]}.pdf");
+            string id = DataPreserver.DataPreserver.Put(tmp, "Invoice", nameof(InvoiceOperation)).ToString();
+            ExportArguments exportArguments = new ExportArguments("/pricing/#/?urlId=" + id, $"Invoice{tmp["serialNumber"]}.pdf", (int)Zalmevan.Common.Constants.FileExtension.PDF, "");
             ChromeExporter.DownloadWebPage(exportArguments, 0);
             // The returned path joins the export location and file name with a backslash.
             return exportArguments.exportLocation + "\\" + exportArguments.fileName;

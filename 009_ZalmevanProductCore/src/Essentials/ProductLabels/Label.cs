@@ -414,7 +414,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductLabels
                             }
                         }
 
-                        rs = DBService.Update(labelObj, skipUpdateTimeCheck: true);
+                        rs = DBService.Update(labelObj);
                         // Removal uses the old label so an entry keyed by the previous product or
                         // mask is cleared before the new one is added.
                         CheckAndAddOrRemoveLabelEnumConfig(oldLabel, doRemove: true);

@@ -159,7 +159,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
                             // The error list starts with one header line, so a count above one
                             // after this call means AddRule or the else branch appended real
                             // errors.
-                            rule.AddRule<NotificationRule>(error: error); //Error list is created to log errors if it happens, if success then this list is ignored
+                            rule.AddRule<NotificationRule>(null, null, 0, isDefault: true, errorMsg: error); //Error list is created to log errors if it happens, if success then this list is ignored
                         }
                         else
                         {

@@ -20,6 +20,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack;
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using Zalmevan.ProductCore.Essentials.QueryBuilder;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -191,7 +192,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 
                 if (!isSameDay || isForced)
                 {
-                    taskInfo = taskInfo.PrepareNew(userId, $"DailyDateNotificationCheck", 0, executedInBackground: true);
+                    taskInfo = taskInfo.PrepareNew(userId, $"DailyDateNotificationCheck", 0);
                     using (TaskContext.SetTaskContext(taskInfo))
                     {
                         try
@@ -420,7 +421,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
                                             rd.unsavedQueryRules = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { rd.unsavedQueryRules, trigger.restriction }, CriteriaType.AND, false);
 
                                         // This gets -> objectValue + Presistent Identifier
-                                        var reportGeneratedValues = (List<dynamic>)ReportHelper.GetReport(rd, projections, limit: limit);
+                                        var reportGeneratedValues = (List<dynamic>)ReportHelper.GetReport(rd, projections, pageSize: limit);
                                         if (reportGeneratedValues != null)
                                         {
                                             Log.Preview($"Receive {reportGeneratedValues.Count} report objects with filter - {notifRule.reportDetails.unSavedFilterRules?.ToJsonString(false)}");
@@ -975,6 +976,24 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
                     preferredOperator(operatorGroup);
                 }
             }
+        }
+
+        /// <summary>
+        /// Orders the triggers of one operator so that the first match is the one to raise: Before
+        /// windows nearest first; After windows and "more than" levels from the largest value down;
+        /// "less than" levels from the smallest value up. Other groups keep their order.
+        /// </summary>
+        public static List<NotificationTrigger> SortTriggersInOperatorGroup(NotificationType notificationType, KeyValuePair<int, List<NotificationTrigger>> operatorGroup)
+        {
+            var op = (ComparisonOperator)operatorGroup.Key;
+            bool descending = notificationType == NotificationType.After ||
+                (notificationType != NotificationType.Before && op.EqualsAnyOf(ComparisonOperator.GreaterThan, ComparisonOperator.GreaterThanEqual, ComparisonOperator.GreaterThanOrEqualTo));
+            bool ascending = notificationType == NotificationType.Before ||
+                (notificationType != NotificationType.After && op.EqualsAnyOf(ComparisonOperator.LessThan, ComparisonOperator.LessThanEqual, ComparisonOperator.LessThanOrEqualTo));
+            Func<NotificationTrigger, double> numericValue = t => double.TryParse(t.value?.ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
+            if (descending) return operatorGroup.Value.OrderByDescending(numericValue).ToList();
+            if (ascending) return operatorGroup.Value.OrderBy(numericValue).ToList();
+            return operatorGroup.Value.ToList();
         }
 
         public static void ForEachNotifiGroupByPreferenceOrder(Dictionary<int, Dictionary<int, List<NotificationTrigger>>> notifTypeGroups, Func<KeyValuePair<int, Dictionary<int, List<NotificationTrigger>>>, bool> preferredNotifType)

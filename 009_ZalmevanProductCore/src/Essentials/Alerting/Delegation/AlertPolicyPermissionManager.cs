@@ -82,7 +82,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting.Delegation
                         // instead of adding to it; if the insert fails after this, the rows stay
                         // deleted because the catch only logs.
                         DBService.DeleteTableData(typeof(DelegatedItemPermissionInfo), criteria);
-                        DBService.BulkInsert(mappedList, ignoreDuplicateErrors: false);
+                        DBService.BulkInsert(mappedList);
                     }
                     catch (Exception exception)
                     {

@@ -759,7 +759,7 @@ public class ComparePolicy
         // comparePreviousRange is set, so the Yesterday, LastWeek and LastMonth entries describe
         // the period before start, and callers can chain calls to step backwards one period at a
         // time.
-        var dateRange=  DateRangeUtil.Compute(dateTime: start, comparePreviousRange:true);
+        var dateRange=  DateRangeUtil.Compute(startTime: start);
         if (alertPolicy.alertSettings.alertCompareTo == AlertCompareTo.Yesterday)
         {
             startTime = dateRange.duration[DatePeriod.Yesterday][0];

@@ -245,7 +245,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller {
 
                 // Macros are resolved against the same single-entry map shape that
                 // GetTriggerMacros returns, keyed by the ReminderEventInfo type name.
-                return EmailTemplateHandler.DynamicContentChange(mailContent, new Dictionary<string, object> { { typeof(ReminderEventInfo).FullName, reminderEventInfo } }, isEqualMacroresolve:true);
+                return EmailTemplateHandler.DynamicContentChange(mailContent, new Dictionary<string, object> { { typeof(ReminderEventInfo).FullName, reminderEventInfo } });
             } else
                 return null;
          }

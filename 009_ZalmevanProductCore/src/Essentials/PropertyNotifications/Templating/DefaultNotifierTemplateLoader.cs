@@ -40,7 +40,7 @@ public class DefaultNotifierTemplateLoader
                             // Usage count carries over from the replaced row so reloading a
                             // template does not reset it.
                             template.numberOfTimesUsed = existingTemplate != null ? existingTemplate.numberOfTimesUsed : 0;
-                            template.profileType = (int)ProductModule.ReminderTemplate;
+                            template.profileType = (int)Configurations.ConfigurationProfile.ConfigurationProfileType.NotifierTemplate;
                             template.isDefault = true;
                             template.isTemplate = true;
                             template.notificationControlType = template.templateControlType;

@@ -1021,7 +1021,7 @@ else
                     };
                     // Teams replies follow the email message id, not a separate Teams id.
                     if (!emailNotifyInfo.MessageId.IsNullOrEmpty())
-                        teamsNotifyInfo.MessageType = (int)MessageType.Reply;
+                        teamsNotifyInfo.MessageType = (int)TeamsMessageType.Reply;
                     teamsNotifyInfo.IsEnabled = true;
                     notifyConfig.Notifies.Add(NotifyType.Teams, teamsNotifyInfo);
                     notifyConfig.SendNotifyOn.Add(NotifyType.Teams);
@@ -1757,7 +1757,7 @@ else
                     if (templateIds.Count == 0) break;
                     Conjunction crit = new Conjunction();
 
-                    DateRangeUtil dates = DateRangeUtil.Compute(mFromDate: default, mToDate: default);
+                    DateRangeUtil dates = DateRangeUtil.Compute(startTime: default, endTime: default);
                     crit.Add(Restrictions.Ge("generatedDate", dates.duration[datePeriod][0]));
                     crit.Add(Restrictions.Le("generatedDate", dates.duration[datePeriod][1]));
                     crit.Add(Restrictions.In("templateId", templateIds.Keys.ToList<int>().Cast<object>().ToArray()));
@@ -1800,7 +1800,7 @@ else
                 {
                     Restrictions.Eq("mailType", (int)MailTemplateType.user)
                 };
-                DateRangeUtil dates = DateRangeUtil.Compute(mFromDate: default, mToDate: default);
+                DateRangeUtil dates = DateRangeUtil.Compute(startTime: default, endTime: default);
                 crit.Add(Restrictions.Ge("generatedDate", dateValue["startDate"]));
                 crit.Add(Restrictions.Le("generatedDate", dateValue["endDate"]));
                 crit.Add(Restrictions.Eq("templateId", templateId));

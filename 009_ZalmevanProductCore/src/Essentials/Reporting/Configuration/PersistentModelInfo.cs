@@ -22,6 +22,15 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
     public class PersistentModelInfo
     {
         /// <summary>
+        /// Status values of an item put on hold (see ScheduledReportInfo.SetOnHoldStatus: 0 to 2, 1 to 3).
+        /// </summary>
+        public enum PersistentItemRetentionStatus
+        {
+            Paused = 2,
+            Archived = 3
+        }
+
+        /// <summary>
         /// Shared process-wide dictionaries with no locking; concurrent Add or LoadFromDb calls can
         /// race on them.
         /// </summary>

@@ -6,5 +6,6 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger
     public enum TeamsMessageType
     {
         DirectMessage,
+        Reply,
     }
 }
