@@ -30,12 +30,12 @@ namespace Zalmevan.Office365.Azure.Msol.Data
         /// (2^18).
         /// </summary>
         Unknown = 4611686018427387904,
-        ExcludeApplications = 9223372036854775808,
-        ExcludeRoles = 18446744073709551616,
-        ExcludeUsers = 36893488147419103232,
-        ExternalTenants = 73786976294838206464,
-        ExternalTenantsExclude = 147573952589676412928,
-        IncludeRoles = 295147905179352825856,
-        IncludeUsers = 590295810358705651712,
+        ExcludeApplications = 524288,
+        ExcludeRoles = 1048576,
+        ExcludeUsers = 2097152,
+        ExternalTenants = 4194304,
+        ExternalTenantsExclude = 8388608,
+        IncludeRoles = 16777216,
+        IncludeUsers = 33554432,
     }
 }
