@@ -10,7 +10,7 @@ public static class ZipArchiveExtensions
     /// <summary>
     /// creates or overwrites zip archive
     /// </summary>
-    public static void ExtractToDirectory(string archiveName, string destinationDirectoryName, bool overwrite)
+    public static void ExtractToDirectory(this string archiveName, string destinationDirectoryName, bool overwrite)
     {
         using ZipArchive archive = ZipFile.OpenRead(archiveName);
         ExtractToDirectory(archive, destinationDirectoryName, overwrite);

@@ -53,7 +53,7 @@ namespace Zalmevan.Installer
                 AddMetric("label", Tracker.installationId);
                 // Serialised before the request so the finally block can still record the metrics
                 // when the request throws.
-                statString = stat.ToJsonString(indent: false);
+                statString = stat.ToJsonString(isPrettyFormat: false);
                 if (sendMail)
                 {
                     string mailSubject = $"{type}:\n\n{JsonConvert.SerializeObject(stat, Formatting.Indented)}";

@@ -5,6 +5,7 @@ using Zalmevan.ProductCore;
 using Zalmevan.Configurations;
 using Zalmevan.Common.Extensions;
 using Zalmevan.Installer.Updater;
+using Zalmevan.ProductCore.Essentials.ProductAutoUpdate;
 
 namespace Zalmevan.Installer
 {
