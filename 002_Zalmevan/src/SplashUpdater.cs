@@ -119,8 +119,9 @@ public class SplashUpdater
 
             try
             {
-                // leaveOpen keeps the shared pipe open when this per-call writer is disposed.
-                using var writer = new StreamWriter(_pipeClient!, UTF8Encoding.UTF8, 1024, leaveOpen: true);
+                // leaveOpen keeps the shared pipe open when this per-call writer is disposed. No
+                // byte-order mark: each writer would send one before its line, mid-stream.
+                using var writer = new StreamWriter(_pipeClient!, new UTF8Encoding(false), 1024, leaveOpen: true);
                 writer.AutoFlush = true;
                 writer.WriteLine(content);
                 Log.Info("Sent to splash: " + content);
