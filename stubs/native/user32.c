@@ -1,6 +1,6 @@
 /* Stands in for the Windows user32.dll exports that the installer calls through DllImport
    (Program.cs: ShowWindow; Installer.cs and RetryOrCancelPopup.cs: MessageBox). Built by
-   002_Zalmevan/installer.csproj into libuser32.so. There is no window system: ShowWindow changes
+   002_Zalmevan/installer.csproj into libuser32.dll.so. There is no window system: ShowWindow changes
    nothing, and MessageBox writes the caption and text to stderr and reads the answer from stdin. */
 #include <stdio.h>
 

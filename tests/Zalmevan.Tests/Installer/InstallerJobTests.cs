@@ -1,0 +1,191 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Zalmevan.Tests.Installer
+{
+    /// <summary>
+    /// Runs the installer exe as a child process from a temporary tree: its build output sits in
+    /// tree/webapp, where an install keeps it, so the install root it derives from its own
+    /// location lies in the tree. TMPDIR points at tree/tmp, which holds the installer's temp log
+    /// and the pipe "AdInstlSplash", served here as the splash (005) would.
+    /// </summary>
+    public sealed class InstallerTree : IDisposable
+    {
+        public string Root { get; } = Path.Combine(Path.GetTempPath(), "zinst-" + Guid.NewGuid().ToString("N")[..12]);
+        public string WebApp => Path.Combine(Root, "webapp");
+        public string Temp => Path.Combine(Root, "tmp");
+        public ConcurrentQueue<string> SplashLines { get; } = new();
+
+        public InstallerTree()
+        {
+            Directory.CreateDirectory(Temp);
+            Directory.CreateDirectory(WebApp);
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+                File.Copy(file, Path.Combine(WebApp, Path.GetFileName(file)));
+            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "runtimes"), Path.Combine(WebApp, "runtimes"));
+        }
+
+        /// <summary>
+        /// The root the installer works out: its own path with the relative part appended, as
+        /// Program.InitializeInstallationRoot does.
+        /// </summary>
+        public string InstallRoot(string subDirectoryDepth) => Path.GetFullPath(Path.Combine(WebApp, "installer.dll") + subDirectoryDepth);
+
+        public int Run(params string[] args)
+        {
+            using var stop = new CancellationTokenSource();
+            var splash = Task.Run(() => ServeSplash(stop.Token));
+            var startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                WorkingDirectory = Root,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            startInfo.ArgumentList.Add(Path.Combine(WebApp, "installer.dll"));
+            foreach (var arg in args)
+                startInfo.ArgumentList.Add(arg);
+            startInfo.Environment["TMPDIR"] = Temp;
+            using var process = Process.Start(startInfo);
+            process.StandardInput.Close();
+            var output = process.StandardOutput.ReadToEndAsync();
+            var error = process.StandardError.ReadToEndAsync();
+            Assert.True(process.WaitForExit(120_000), "installer did not end");
+            Task.WaitAll(output, error);
+            stop.Cancel();
+            ExceptionIgnored(() => splash.Wait());
+            return process.ExitCode;
+        }
+
+        /// <summary>The temp log that Main sets up before it reads the arguments.</summary>
+        public string TempLog() => File.ReadAllText(Directory.GetFiles(Temp, "*adm-installer-*").Single());
+
+        private async Task ServeSplash(CancellationToken stop)
+        {
+            string pipePath = Path.Combine(Temp, "CoreFxPipe_AdInstlSplash");
+            while (!stop.IsCancellationRequested)
+            {
+                using var server = new NamedPipeServerStream(pipePath, PipeDirection.InOut, 5, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await server.WaitForConnectionAsync(stop);
+                using var reader = new StreamReader(server);
+                string line;
+                while ((line = await reader.ReadLineAsync(stop)) != null)
+                    SplashLines.Enqueue(line);
+            }
+        }
+
+        private static void ExceptionIgnored(Action action)
+        {
+            try { action(); } catch (Exception) { }
+        }
+
+        private static void CopyDirectory(string source, string target)
+        {
+            foreach (var directory in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(directory.Replace(source, target));
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                File.Copy(file, file.Replace(source, target));
+        }
+
+        public void Dispose()
+        {
+            ExceptionIgnored(() => Directory.Delete(Root, true));
+        }
+    }
+
+    public class InstallerJobTests
+    {
+        private const string InstallDepth = "\\..\\..\\";
+        private const string BootstrapDepth = "\\..\\..\\..\\";
+
+        [Fact]
+        public void InstallExtractsTheFrontEndAndWritesTheConfig()
+        {
+            using var tree = new InstallerTree();
+            string root = tree.InstallRoot(InstallDepth);
+            string page = Path.Combine(tree.Root, "page");
+            Directory.CreateDirectory(page);
+            File.WriteAllText(Path.Combine(page, "index.html"), "<html></html>");
+            ZipFile.CreateFromDirectory(page, root + @"\packages\webapp\ember.zip");
+
+            Assert.Equal(0, tree.Run("/install"));
+
+            Assert.True(File.Exists(Path.Combine(root + @"\webapp\wwwroot", "index.html")));
+            var config = JObject.Parse(File.ReadAllText(root + @"\config" + @"\app.config"));
+            Assert.Equal(root, (string)config["root"]);
+            Assert.Equal("http", (string)config["protocol"]);
+            Assert.Equal("endprocess", tree.SplashLines.Last());
+        }
+
+        [Fact]
+        public void BootstrapMovesPostgresAndCopiesThePackagesOverTheRoot()
+        {
+            using var tree = new InstallerTree();
+            string root = tree.InstallRoot(BootstrapDepth);
+            Directory.CreateDirectory(Path.Combine(root + "\\pgsql-", "bin"));
+            File.WriteAllText(Path.Combine(root + "\\pgsql-", "bin", "pg_ctl"), "");
+            Directory.CreateDirectory(Path.Combine(root + "\\packages", "webapp"));
+            File.WriteAllText(Path.Combine(root + "\\packages", "webapp", "web.config"), "");
+
+            // The last step starts the unpacked installer.exe with /install, which this tree lacks.
+            Assert.Equal(0, tree.Run("/bootstrap"));
+
+            Assert.True(File.Exists(Path.Combine(root + "\\pgsql", "bin", "pg_ctl")));
+            Assert.False(Directory.Exists(root + "\\pgsql-"));
+            Assert.True(File.Exists(Path.Combine(root, "webapp", "web.config")));
+            Assert.Equal("Downloading Plugins", tree.SplashLines.First());
+        }
+
+        [Fact]
+        public void TestActionRunsAndAnUnknownActionIsOnlyLogged()
+        {
+            using var tree = new InstallerTree();
+
+            Assert.Equal(0, tree.Run("/test"));
+            Assert.Equal(0, tree.Run("/NoSuchAction"));
+
+            string log = string.Join("\n", Directory.GetFiles(tree.Temp, "*adm-installer-*").Select(File.ReadAllText));
+            Assert.Contains("Ver Latest", log);
+            Assert.Contains("Invalid action '/nosuchaction' provided.", log);
+        }
+
+        [Fact]
+        public void PortalSettingsLogsOnlyTheSwitchAndTheActionName()
+        {
+            using var tree = new InstallerTree();
+
+            Assert.Equal(0, tree.Run("/portalsettings", "enableHttps", "site", "443", "cert.pfx", "pfx-secret"));
+
+            string log = tree.TempLog();
+            Assert.Contains("/portalsettings || enableHttps", log);
+            Assert.Contains("Insufficient arguments for EnableHttps.", log);
+            Assert.DoesNotContain("pfx-secret", log);
+        }
+
+        [Fact]
+        public void UninstallRemovesTheProductFolders()
+        {
+            using var tree = new InstallerTree();
+            string root = tree.InstallRoot(InstallDepth);
+            Directory.CreateDirectory(root + "\\config");
+            Directory.CreateDirectory(root + "\\pgsql");
+            Directory.CreateDirectory(root + "\\packages");
+
+            tree.Run("/uninstall");
+
+            Assert.False(Directory.Exists(root + "\\config"));
+            Assert.False(Directory.Exists(root + "\\pgsql"));
+            Assert.False(Directory.Exists(root + "\\packages"));
+        }
+    }
+}
