@@ -147,6 +147,22 @@ namespace Zalmevan.Tests.Installer
         }
 
         [Fact]
+        public void UpdateFilesArchivesTheOldLogsUnderTheOldVersion()
+        {
+            using var tree = new InstallerTree();
+            string root = tree.InstallRoot(BootstrapDepth);
+            Directory.CreateDirectory(root + "\\log" + "/webapp/");
+            File.WriteAllText(root + "\\log" + "/webapp/ZalmevanLog.txt", "old");
+
+            // args: the version being replaced, then the resume endpoint ("null": none given).
+            Assert.Equal(0, tree.Run("/updatefiles", "5.9.0.0", "null"));
+
+            string archive = Directory.GetFiles(root + "\\log" + "/archive", "log-5.9.0.0-*.zip").Single();
+            using var zip = ZipFile.OpenRead(archive);
+            Assert.Contains(zip.Entries, e => e.FullName.EndsWith("ZalmevanLog.txt"));
+        }
+
+        [Fact]
         public void TestActionRunsAndAnUnknownActionIsOnlyLogged()
         {
             using var tree = new InstallerTree();
