@@ -163,16 +163,19 @@ namespace Zalmevan.Tests.Installer
         }
 
         [Fact]
-        public void TestActionRunsAndAnUnknownActionIsOnlyLogged()
+        public void TestActionRunsAndOtherArgumentsAreOnlyLogged()
         {
             using var tree = new InstallerTree();
 
             Assert.Equal(0, tree.Run("/test"));
             Assert.Equal(0, tree.Run("/NoSuchAction"));
+            // No arguments and no AutoUpdater marker: not patch mode.
+            Assert.Equal(0, tree.Run());
 
             string log = string.Join("\n", Directory.GetFiles(tree.Temp, "*adm-installer-*").Select(File.ReadAllText));
             Assert.Contains("Ver Latest", log);
             Assert.Contains("Invalid action '/nosuchaction' provided.", log);
+            Assert.Contains("No argumentns found", log);
         }
 
         [Fact]
