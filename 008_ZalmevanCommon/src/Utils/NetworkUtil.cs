@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Flurl.Http;
+using static Zalmevan.Common.Utils.Log;
 
 #endregion
 
