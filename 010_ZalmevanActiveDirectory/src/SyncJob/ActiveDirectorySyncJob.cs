@@ -81,7 +81,7 @@ namespace Zalmevan.ActiveDirectory.SyncJob
                 var adTennants = DBService.FetchDatabaseItems<AdTenantInfo>().ToList();
                 foreach (var adTenant in adTennants)
                 {
-                    if (adTenant.SyncStatus == SyncStatus.Enabled && adTenant.IsDeleteScheduled == false)
+                    if (adTenant.SyncStatus == (int)ScopeSyncStatus.Enabled && adTenant.IsDeleteScheduled == false)
                     {
                         TaskManager.Run<ActiveDirectorySyncJob>(adTenant.TenantId, TaskContext.GetCurrent().executedBy, SyncSourceConfig.GetTaskName<ActiveDirectorySyncJob>());
                     }

@@ -55,7 +55,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Sync
 
             var syncStatus = ScopeInfoCache<AdTenantInfo>.Get(tenantId)?.SyncStatus;
 
-            if(syncStatus != SyncStatus.Enabled)
+            if(syncStatus != (int)ScopeSyncStatus.Enabled)
             {
                 taskResult = new TaskResult(false, $"They sync for the domain '{tenant.TenantFriendlyName}' is disabled.");
                 return false;

@@ -882,7 +882,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                 var enableManagementMode = tenant.AdvancedReporting;
                 if (modules == ADModuleType.ManagementMode)
                 {
-                    ActionConfig.UpdateMgmtActionsOnADAdminSetting(ActiveDirectoryDelegationControl.Tenant.id, tenantId, "Administrator");
+                    ActionConfig.UpdateMgmtActionsOnADAdminSetting(ActiveDirectoryDelegationControl.Tenant.id, tenantId, "Administrator", false);
                 }
                 if (modules == ADModuleType.AdvancedReporting || modules == ADModuleType.ManagementMode)
                 {
