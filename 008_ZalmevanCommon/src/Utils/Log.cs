@@ -307,10 +307,12 @@ namespace Zalmevan.Common.Utils
 
         public static string LogFolder = Path.Combine(AppContext.BaseDirectory, "log");
 
-        private static readonly ConcurrentDictionary<string, ILog> logs = new ConcurrentDictionary<string, ILog>();
+        // Lazy: GetOrAdd may run its factory on two threads at once, and a second appender on the same file
+        // replaces the first while the first still holds the file, so the log stays empty.
+        private static readonly ConcurrentDictionary<string, Lazy<ILog>> logs = new ConcurrentDictionary<string, Lazy<ILog>>();
 
         private static ILog Get(string name, string file) =>
-            logs.GetOrAdd(name, _ => new CustomLogger(name, Path.Combine(LogFolder, file), 5, conversionPattern: "%date [%thread] %-5level - %message%newline").CustomLog);
+            logs.GetOrAdd(name, _ => new Lazy<ILog>(() => new CustomLogger(name, Path.Combine(LogFolder, file), 5, conversionPattern: "%date [%thread] %-5level - %message%newline").CustomLog)).Value;
 
         public static void Exception(Exception exception, string errorMessage = null) => Log.Exception(exception, errorMessage);
 

@@ -199,6 +199,10 @@ namespace Zalmevan.Tests.Installer
             Directory.CreateDirectory(root + "\\config");
             Directory.CreateDirectory(root + "\\pgsql");
             Directory.CreateDirectory(root + "\\packages");
+            // PostgreSQL is stopped first, and PgsqlManager reads its version with pgsql\bin\psql.exe on first use:
+            // without the programs the install ships, Proceed ends in its catch and deletes nothing.
+            string repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+            Process.Start("bash", new[] { Path.Combine(repo, "scripts", "pgsql-bin.sh"), root }).WaitForExit();
 
             tree.Run("/uninstall");
 
