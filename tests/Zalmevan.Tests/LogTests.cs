@@ -9,7 +9,9 @@ namespace Zalmevan.Tests
     {
         private static readonly string logFolder = Path.Combine(Path.GetTempPath(), "zalmevan-log-tests-" + Guid.NewGuid().ToString("N"));
 
-        static LogTests()
+        // Before any test of the assembly logs: the tests run in parallel and Logger opens each log once.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseTestLogFolder()
         {
             Logger.LogFolder = logFolder;
             Log.RegisterLoggingService(new Log());
