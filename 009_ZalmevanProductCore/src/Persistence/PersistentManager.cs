@@ -199,9 +199,9 @@ namespace Zalmevan.ProductCore.Persistence
                 configuration.DataBaseIntegration(configProperties =>
                 {
                     // The timeout is passed as the Npgsql command timeout in seconds; infinity
-                    // date conversion is turned off so infinite timestamps are not mapped to
-                    // DateTime.MinValue or MaxValue.
-                    configProperties.ConnectionString = string.Format("server=localhost;port={0};database={1};user id={2};password={3};command timeout={4};application name={5};include error detail={6};Convert Infinity DateTime=false", PgsqlManager.dbPort, PgsqlManager.dbName, PgsqlManager.dbUserName, PgsqlManager.dbP, connectionTimeout, InstallationConfig.productName, "true");
+                    // date conversion is turned off (PgsqlManager) so infinite timestamps are
+                    // not mapped to DateTime.MinValue or MaxValue.
+                    configProperties.ConnectionString = string.Format("server=localhost;port={0};database={1};user id={2};password={3};command timeout={4};application name={5};include error detail={6}", PgsqlManager.dbPort, PgsqlManager.dbName, PgsqlManager.dbUserName, PgsqlManager.dbP, connectionTimeout, InstallationConfig.productName, "true");
                     configProperties.Driver<NHibernate.Driver.NpgsqlDriver>();
                     configProperties.Dialect<MyPostgreSQL82Dialect>();
                     configProperties.AutoCommentSql = true;

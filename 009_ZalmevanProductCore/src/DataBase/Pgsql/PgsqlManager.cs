@@ -58,6 +58,11 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
             };
             defaultPgVersion = "9.6";
             authMethod = "scram-sha-256";
+            // Npgsql 6 and later: timestamps are read and written as Npgsql 5 did, and infinity
+            // values are not turned into DateTime.MinValue/MaxValue (before Npgsql 6, "Convert
+            // Infinity DateTime=false" in the connection string).
+            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+            AppContext.SetSwitch("Npgsql.DisableDateTimeInfinityConversions", true);
             Log.Info("Initializing Static Constructor");
             InitializeClassVariables();
             IsPgsqlActionConfigured = IsAnyPgsqlActionConfigured();
