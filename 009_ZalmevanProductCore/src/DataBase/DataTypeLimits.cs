@@ -15,9 +15,9 @@ namespace Zalmevan.ProductCore.DataBase
     public static class PostgresDataTypeLimits
     {
         /// <summary>
-        /// The largest string length that the PostgreSQL dialect maps to varchar(n) (1 GB, the
-        /// largest field value PostgreSQL stores); a longer one is mapped to text.
+        /// The largest string length that the PostgreSQL dialect maps to varchar(n); a longer one
+        /// is mapped to text.
         /// </summary>
-        public const int MAX_VARCHAR_LENGTH = 1073741823;
+        public const int MAX_VARCHAR_LENGTH = 4000;
     }
 }

@@ -123,11 +123,11 @@ namespace Zalmevan.ProductCore.Persistence
                 };
                 mapper.BeforeMapClass += delegate(IModelInspector insp, Type type, IClassAttributesMapper map)
                 {
-                    map.Table(GetTableNameFormat(assemblyPrefix, type));
+                    map.Table(GetTableNameFormat(PartPrefix(type, assemblyPrefix), type));
                 };
                 mapper.BeforeMapJoinedSubclass += delegate(IModelInspector insp, Type type, IJoinedSubclassAttributesMapper map)
                 {
-                    map.Table(GetTableNameFormat(assemblyPrefix, type));
+                    map.Table(GetTableNameFormat(PartPrefix(type, assemblyPrefix), type));
                 };
                 mapper.BeforeMapIdBag += delegate(IModelInspector insp, PropertyPath prop, IIdBagPropertiesMapper map)
                 {
@@ -235,11 +235,11 @@ namespace Zalmevan.ProductCore.Persistence
                 };
                 mapper.BeforeMapClass += delegate(IModelInspector insp, Type type, IClassAttributesMapper map)
                 {
-                    map.Table(GetTableNameFormat(assemblyPrefix, type));
+                    map.Table(GetTableNameFormat(PartPrefix(type, assemblyPrefix), type));
                 };
                 mapper.BeforeMapJoinedSubclass += delegate(IModelInspector insp, Type type, IJoinedSubclassAttributesMapper map)
                 {
-                    map.Table(GetTableNameFormat(assemblyPrefix, type));
+                    map.Table(GetTableNameFormat(PartPrefix(type, assemblyPrefix), type));
                 };
                 mapper.BeforeMapIdBag += delegate(IModelInspector insp, PropertyPath prop, IIdBagPropertiesMapper map)
                 {
@@ -401,6 +401,16 @@ namespace Zalmevan.ProductCore.Persistence
                 }
             }
             return sessionFactory;
+        }
+
+        /// <summary>
+        /// The parts (ProductCore, Office365, ActiveDirectory, ...) are built into one library here, so the
+        /// part that each table's prefix names is read from the type's namespace ("Zalmevan.Office365...").
+        /// </summary>
+        private static string PartPrefix(Type type, string assemblyPrefix)
+        {
+            var names = type.Namespace?.Split('.');
+            return names != null && names.Length > 1 && names[0] == "Zalmevan" ? names[1] : assemblyPrefix;
         }
 
         public string GetTableNameFormat(string assemblyPrefix, Type type)

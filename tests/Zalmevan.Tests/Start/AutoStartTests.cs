@@ -7,8 +7,8 @@ using Zalmevan.Common.Utils;
 using Zalmevan.Configurations;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
+using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.DataBase;
-using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
@@ -20,7 +20,10 @@ namespace Zalmevan.Tests.Start
         [Fact]
         public void AutoStartSetsUpDatabaseSchemaAndPersistence()
         {
-            // The install root is the parent of the output folder; laid out as scripts/start.sh does.
+            // The install root is the parent of the output folder, laid out as scripts/start.sh does. The first
+            // run is the product's first-time setup: its own PostgreSQL cluster (initdb, pg_ctl start on the
+            // next free port from 40000), the database and the schema. The product leaves its PostgreSQL
+            // running when it stops, and stops it itself at the next start.
             var root = Directory.GetParent(AppContext.BaseDirectory.TrimEnd('/')).FullName;
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
@@ -32,6 +35,7 @@ namespace Zalmevan.Tests.Start
             File.WriteAllText(root + "\\config\\essentials\\skip_XLSDecryption.txt", "");
             Environment.SetEnvironmentVariable(ProductFolder.installedRootMacroName, root);
 
+            // What 007 Program.cs does before AutoStart.Perform.
             Log.RegisterLoggingService(new Log());
             using (DelegationContext.App)
             {
@@ -44,13 +48,30 @@ namespace Zalmevan.Tests.Start
 
                 AutoStart.Perform();
 
-                try
+                foreach (var plugin in new[] { Plugin.Database, Plugin.Persistence, Plugin.Essentials })
+                    Assert.True(File.Exists(plugin.configDirectory + "\\init.info"), plugin.name);
+                Assert.False(DBService.isOnError);
+
+                // Tables are named after the part of the product that holds the class.
+                var manager = PersistentManager.NHibernatePersistentManager;
+                Assert.Equal("ProductCore_persistent_model_relation", manager.GetTableName(typeof(PersistentModelRelation)));
+
+                // A value longer than a plain varchar column holds (the cache's columns are unbounded).
+                var key = "autostart-test-" + Guid.NewGuid();
+                var value = new string('v', 1000);
+                using (var session = manager.GetSessionFactory().OpenSession())
+                using (var transaction = session.BeginTransaction())
                 {
-                    Assert.Contains(Plugin.Database.name, PluginManager.InitializedPlugins);
+                    Assert.Equal(1L, Convert.ToInt64(session.CreateSQLQuery("select count(*) from information_schema.tables where table_name = :name")
+                        .SetParameter("name", "productcore_persistent_model_relation").UniqueResult()));
+                    session.Save(new PersistentCache(key, value));
+                    transaction.Commit();
                 }
-                finally
+                using (var session = manager.GetSessionFactory().OpenSession())
                 {
-                    PgsqlManager.Stop();
+                    var stored = session.Get<PersistentCache>(key);
+                    Assert.Equal(value, Newtonsoft.Json.JsonConvert.DeserializeObject<string>(stored.value));
+                    Assert.Equal(typeof(string).AssemblyQualifiedName, stored.type);
                 }
             }
         }

@@ -99,11 +99,12 @@ namespace Zalmevan.ProductCore.Cursor.Impl
 
         private static string GetParameterName(Parameter parameter, IDictionary<string, TypedValue> values)
         {
-            // A back track is the parameter name, followed by "_" and the column index.
+            // A back track is "crnh-", the parameter name, "_span" and the column index.
             var backTrack = parameter.BackTrack?.ToString() ?? throw new QueryException("criteria parameter without a name");
             if (values.ContainsKey(backTrack)) return backTrack;
-            int cut = backTrack.LastIndexOf('_');
-            var name = cut > 0 ? backTrack.Substring(0, cut) : backTrack;
+            var name = backTrack.StartsWith("crnh-") ? backTrack.Substring(5) : backTrack;
+            int cut = name.LastIndexOf("_span");
+            name = cut > 0 ? name.Substring(0, cut) : name;
             if (!values.ContainsKey(name)) throw new QueryException($"no value for criteria parameter {backTrack}");
             return name;
         }

@@ -613,7 +613,10 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                 // cancelled on the server.
                 pid = ((NpgsqlConnection)session.Connection).ProcessID;
 
-                session.CreateSQLQuery("Commit").List();
+                // Ends the transaction before the declaration (a cursor "with hold" outlives it).
+                // Npgsql 6 and later refuse commands in a transaction ended by a plain "Commit"
+                // statement, so it is ended through the transaction itself.
+                transaction.Commit();
                 stopwatch.Start();
                 Log.Info("the cursor creation is stared");
                 // Running query declares the cursor under the timeout. Each loader fetch
