@@ -99,10 +99,11 @@ namespace Zalmevan.ProductCore.Cursor.Impl
 
         private static string GetParameterName(Parameter parameter, IDictionary<string, TypedValue> values)
         {
-            // A back track is "crnh-", the parameter name, "_span" and the column index.
+            // A back track is "<crnh-", the parameter name, "_span", the column index and ">".
             var backTrack = parameter.BackTrack?.ToString() ?? throw new QueryException("criteria parameter without a name");
             if (values.ContainsKey(backTrack)) return backTrack;
-            var name = backTrack.StartsWith("crnh-") ? backTrack.Substring(5) : backTrack;
+            var name = backTrack.Trim('<', '>');
+            name = name.StartsWith("crnh-") ? name.Substring(5) : name;
             int cut = name.LastIndexOf("_span");
             name = cut > 0 ? name.Substring(0, cut) : name;
             if (!values.ContainsKey(name)) throw new QueryException($"no value for criteria parameter {backTrack}");
@@ -149,7 +150,7 @@ namespace Zalmevan.ProductCore.Cursor.Impl
             var customQuery = new SQLCustomQuery(specification.SqlQueryReturns, specification.QueryString,
                 specification.QuerySpaces, sessionImpl.Factory);
             fetchLoader = new CursorLoader(customQuery, sessionImpl, loader.metaDataForCursor, loader.processId,
-                loader.transaction, fetchQuery.GetQueryParameters(namedParameters));
+                loader.transaction, new QueryParameters());
             fetchLoaders[size] = fetchLoader;
             return fetchLoader;
         }

@@ -637,9 +637,11 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                         sessionImpl.Factory
                     );
 
+                // The fetch takes no parameters (NHibernate 5.4 and later compute a query's
+                // parameters only when it runs, so GetQueryParameters fails here).
                 return new CursorLoader(
                     customQuery, sessionImpl, metaDataForCursor, pid, transaction,
-                    myQuery.GetQueryParameters(namedParameters)
+                    new QueryParameters()
                 );
             }
             catch (Exception e)
