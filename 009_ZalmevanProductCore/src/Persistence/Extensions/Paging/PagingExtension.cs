@@ -615,8 +615,10 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
 
                 // Ends the transaction before the declaration (a cursor "with hold" outlives it).
                 // Npgsql 6 and later refuse commands in a transaction ended by a plain "Commit"
-                // statement, so it is ended through the transaction itself.
+                // statement, so it is ended through the transaction itself, and a new one keeps
+                // the session on this connection, where the cursor lives, until the cursor closes.
                 transaction.Commit();
+                transaction = session.BeginTransaction();
                 stopwatch.Start();
                 Log.Info("the cursor creation is stared");
                 // Running query declares the cursor under the timeout. Each loader fetch
