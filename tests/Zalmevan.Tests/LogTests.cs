@@ -7,11 +7,12 @@ namespace Zalmevan.Tests
 {
     public class LogTests
     {
-        private static readonly string logFolder = Path.Combine(Path.GetTempPath(), "zalmevan-log-tests-" + Guid.NewGuid().ToString("N"));
+        // The product's own log folder: the loggers keep the folder they were first used with, and
+        // other tests (the start) may use them first.
+        private static readonly string logFolder = Logger.LogFolder;
 
         static LogTests()
         {
-            Logger.LogFolder = logFolder;
             Log.RegisterLoggingService(new Log());
         }
 
