@@ -613,7 +613,12 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                 // cancelled on the server.
                 pid = ((NpgsqlConnection)session.Connection).ProcessID;
 
-                session.CreateSQLQuery("Commit").List();
+                // Ends the transaction before the declaration (a cursor "with hold" outlives it).
+                // Npgsql 6 and later refuse commands in a transaction ended by a plain "Commit"
+                // statement, so it is ended through the transaction itself, and a new one keeps
+                // the session on this connection, where the cursor lives, until the cursor closes.
+                transaction.Commit();
+                transaction = session.BeginTransaction();
                 stopwatch.Start();
                 Log.Info("the cursor creation is stared");
                 // Running query declares the cursor under the timeout. Each loader fetch
@@ -634,9 +639,11 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                         sessionImpl.Factory
                     );
 
+                // The fetch takes no parameters (NHibernate 5.4 and later compute a query's
+                // parameters only when it runs, so GetQueryParameters fails here).
                 return new CursorLoader(
                     customQuery, sessionImpl, metaDataForCursor, pid, transaction,
-                    myQuery.GetQueryParameters(namedParameters)
+                    new QueryParameters()
                 );
             }
             catch (Exception e)
