@@ -16,5 +16,7 @@ dotnet build "$WEB/ZalmevanWebPortal.csproj" -v:q -nologo
 bash "$ROOT/scripts/pgsql-bin.sh" "$INSTALL"
 mkdir -p "$INSTALL\\config"
 [ -f "$INSTALL\\config\\app.config" ] || cp "$WEB/app.config" "$INSTALL\\config\\app.config"
+# The product's encrypted XLS/JSON configuration is not in this source: its development layout (plain files) is used.
+touch "$INSTALL\\config\\essentials\\skip_XLSDecryption.txt"
 export ZalmeVan_Installation_Folder="$INSTALL"
 exec dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- "$@"
