@@ -147,12 +147,12 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
     public override void AfterApplicationStart()
     {
         SidebarLinks.PrepareO365Links(ModulesEnum.Office365, Office365DelegationControl.Tenant.id, Plugin.Office365.configDirectory, isFirstTimeSetup, true);
-        ManagementObjectTemplateManager.Load(ModulesEnum.Office365, Office365DelegationControl.Tenant.id, Plugin.Office365.configDirectory, checkIfLoadingIsRequired: false);
+        ManagementObjectTemplateManager.Load(ModulesEnum.Office365, Office365DelegationControl.Tenant.id, Plugin.Office365.configDirectory);
         // The same spreadsheet feeds two caches, each reading its own sheet.
         var dynamicColumnsFilePath = Plugin.Office365.configDirectory + @"/DynamicColumns.xls";
         DynamicColumnsCache.Load(dynamicColumnsFilePath, "DynamicColumnsConfig", ProductNameConstants.ProductNameOffice365);
         MergedHeadersCache.Load(dynamicColumnsFilePath, "MergeColumnConfig", ProductNameConstants.ProductNameOffice365);
-        SharePointCloudSiteStatusUpdater.StartIfSpoStorageIsSetup();
+        Mgmt.Functions.SharePointCloudSiteStatusUpdater.StartIfSpoStorageIsSetup();
         TeamsReactionsHelper.Initialize();
 
         // Logs only. The ReportBoard and product LHS steps below run whether or not this is a
@@ -216,7 +216,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             // Registered after ServiceApplicationInfoCache.Initialize, so the provider is backed
             // by a filled cache.
             Services.RegisterTokenProvider(new ServiceApplicationInfoCache());
-            ExchPsClient.SetExecutionPolicy();
+            Util.ExchPsClient.SetExecutionPolicy();
             InitializeO365Settings.Initialize();
             O365LicenseModule.Initialize();
             O365LicenseComponents.DefineLicenseRequirement();
@@ -235,7 +235,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             SharePointOnlineValueTransformer.PreInitializer();
 
             //initialize product search
-            ProductSearchSettings.AddConfiguration("TopProductLinks", ProductSearchSettings.ProductLinksUsage, InstallationConfig.ProductNameOffice365, maxResult: 100);
+            ProductSearchSettings.AddConfiguration("TopProductLinks", ProductSearchSettings.ProductLinksUsage, InstallationConfig.ProductNameOffice365, default, 100, true, false);
             //siteManagement object
             ManagementObjectManager.AddGeneralDefinition("O365.Tenant:Id", typeof(int));
             // Global identifiers registered here are read by the management function and template
@@ -300,14 +300,14 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             //PuRule
             if (AppConfig.ReadConfig<bool>("dev"))
             {
-                PuRule.DeleteAllPuRuleStuff(false, ruleAndTablesToo: false);
+                PuRule.DeleteAllPuRuleStuff(false, forceDeleteAll: false);
             }
             // A full reload of the rule definitions happens only on first-time setup or in dev
             // mode. Otherwise the stored rules are kept, and only the attribute info below is
             // re-read.
             if (isFirstTimeSetup || AppConfig.ReadConfig<bool>("dev"))
             {
-                PuRule.LoadRuleAlone(Plugin.Office365.configDirectory + @"/PuRules.xls");
+                PuRule.LoadRuleAlone(Plugin.Office365.configDirectory + @"/PuRules.xls", nameof(PuRule));
                 //sharepoint
                 OnDemandInitializer.Load<OnDemandInitializerDefaultLoader>(new OnDemandInitializerDefaultLoaderContextProfile("o365_purule_sharepoint_config", typeof(PuRule).GetMethod("SyncFromXlsByModule"), new object[] { AuditDataModule.Office365, Plugin.Office365.configDirectory + @"/PuRules.xls", "SharePointPuRule", "SharePointSubPuRule", Plugin.Office365.configDirectory + @"/SharePointPuRuleTableAttributes.xls" }));
                 //exchange
@@ -441,9 +441,9 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
                 IntermediateViewTrackerCache.Initialize();
             DynamicPersistentModelUsageTracker.cleanUnusedPersistentModels();
 
-            BitArrayCustomUserType.BitArrayLength.Initialize();
+            ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType.BitArrayLength.Initialize();
 
-            TempAuditRecordViewMap.CreateView();
+            Persistence.DBMappings.TempAuditRecordViewMap.CreateView();
 
             // A failure while registering the mappers or transformers is logged, and startup goes
             // on without the registrations that did not complete.
@@ -526,7 +526,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             MailOperations.RegisterMailOperationsHandler(new Mailer());
 
             // Sharepoint cloud upload handle
-            SpoUploadOperationHandler.RegisterSpoUploadOperationHandler(new SharePointOperations());
+            SpoUploadOperationHandler.RegisterSpoUploadOperationHandler(new Operations.SharePointCloudStorage.Operations.SharePointOperations());
             SpoCloudPlatformInstanceCreator.RegisterSpoCloudPlatformInstanceCreator(new Operations.SharePointCloudStorage.SpoCloudStorageRegister());
             
             //TeamsBot Messenger
@@ -577,7 +577,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             });
 
             //initialize and load data change tracking
-            EntityManager.Initialize(pagedEntityAssemblies: typeof(Office365PluginStateController));
+            EntityManager.Initialize(pluginStateController: typeof(Office365PluginStateController));
 
             // Tenant sync runs under the app delegation context, which is disposed straight after.
             using (var context = DelegationContext.App)
@@ -602,7 +602,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             MailFolderViewMap.CreateView();
 
             // These three loaders read the same CustomAttributesValues spreadsheet.
-            GlobalAttributesOverrideCache.LoadGlobalAttributesOverrideCache(Plugin.Office365.configDirectory + @"\CustomAttributesValues.xls");
+            GlobalAttributeValue.GlobalAttributesOverrideCache.LoadGlobalAttributesOverrideCache(Plugin.Office365.configDirectory + @"\CustomAttributesValues.xls");
             CustomPsEnumValues.initialize(Plugin.Office365.configDirectory + @"\CustomAttributesValues.xls");
             GlobalIdenfierToPsEnumIdentifer.initialize(Plugin.Office365.configDirectory + @"\CustomAttributesValues.xls");
 
@@ -616,7 +616,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
                     UiTipsSettingsManager.ResetDonotShowForUiTips("", "ProductTips");
                     UiTipsSettingsManager.ResetDonotShowForUiTips("O365", "PatchUpgradePopup");
                     Log.Info("Reseted don't show settings for patch upgrade popup");
-                    Tracker.UpdateAppEvent("Patch-" + InstallationConfig.productVersion);
+                    Tracker.UpdateAppEvent("Patch-" + InstallationConfig.productVersion, DateTime.Now.ToString("s"));
                 }
                 catch (Exception e)
                 {
@@ -873,7 +873,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             {
                 // The rule definitions are loaded first. The per-module syncs below use the same
                 // PuRules.xls file.
-                PuRule.LoadRuleAlone(Plugin.Office365.configDirectory + @"/PuRules.xls");
+                PuRule.LoadRuleAlone(Plugin.Office365.configDirectory + @"/PuRules.xls", nameof(PuRule));
                 //sharepoint
                 OnDemandInitializer.Load<OnDemandInitializerDefaultLoader>(new OnDemandInitializerDefaultLoaderContextProfile("o365_purule_sharepoint_config", typeof(PuRule).GetMethod("SyncFromXlsByModule"), new object[] { AuditDataModule.Office365, Plugin.Office365.configDirectory + @"/PuRules.xls", "SharePointPuRule", "SharePointSubPuRule", Plugin.Office365.configDirectory + @"/SharePointPuRuleTableAttributes.xls" }));
                 //exchange

@@ -52,7 +52,7 @@ namespace Zalmevan.Office365.Controllers
             }
             catch(Exception ex) 
             {
-                Utils.Log.Exception(ex);
+                Common.Utils.Log.Exception(ex);
             }
             return ProductCore.AppEnvironment.AppConfig.azureEnvironment;
         }
@@ -440,7 +440,7 @@ namespace Zalmevan.Office365.Controllers
             }
             catch (Exception ex)
             {
-                Utils.Log.Error("Error"+ex,Array.Empty<object>());
+                Common.Utils.Log.Error("Error"+ex,Array.Empty<object>());
                 return new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest);
             }
         }
