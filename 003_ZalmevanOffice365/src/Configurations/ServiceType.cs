@@ -112,7 +112,7 @@ namespace Zalmevan.Office365.Configurations
         public static List<ServiceType> GetServiceTypes(BitArray serviceTypeIdMask)
         {
             List<ServiceType> list = new List<ServiceType>();
-            int length = BitArrayCustomUserType.BitArrayLength.GetBitArrayLength(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName);
+            int length = ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType.BitArrayLength.GetBitArrayLength(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName);
             foreach (var entry in AllServiceTypes)
             {
                 if(serviceTypeIdMask.Get(length-entry.id-1))

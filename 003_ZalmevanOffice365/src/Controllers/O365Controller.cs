@@ -355,7 +355,7 @@ public class O365Controller : ControllerBase
         try
         {
             // The bit-array length setup runs before the cached data below is read.
-            BitArrayCustomUserType.BitArrayLength.Initialize();
+            ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType.BitArrayLength.Initialize();
             var controller = new O365Controller();
             // Only the dashboards under key 1 are sent.
             staticData["dashboards"] = DashboardConfigCache.dashboards[1];

@@ -122,7 +122,7 @@ namespace Zalmevan.Office365.Controllers
             if (tenantId == 0)
                 tenantId = SpoStorageHelper.GetProductLevelSiteCloudStorageId();
 
-            SharePointCloudSiteStatusUpdater.CheckAndUpdateSharePointCloudSiteStateBytenant(tenantId);
+            Mgmt.Functions.SharePointCloudSiteStatusUpdater.CheckAndUpdateSharePointCloudSiteStateBytenant(tenantId);
             return "UpdateSharePointCloudSiteStatus triggered";
         }
 

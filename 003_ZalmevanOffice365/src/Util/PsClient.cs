@@ -222,7 +222,7 @@ namespace Zalmevan.Office365.Util
                 });
 
                 isInvalidRunspaceStateException = false;
-                if (isRetry) Tracker.UpdateAppEvent("PsExecuteRetry-Success");
+                if (isRetry) Tracker.UpdateAppEvent("PsExecuteRetry-Success", DateTime.Now.ToString("s"));
 
                 return collection;
             }
@@ -282,7 +282,7 @@ namespace Zalmevan.Office365.Util
                 });
 
                 isInvalidRunspaceStateException = false;
-                if (isBeingRetried) Tracker.UpdateAppEvent("PsExecuteAsyncErrorRetry-Success");
+                if (isBeingRetried) Tracker.UpdateAppEvent("PsExecuteAsyncErrorRetry-Success", DateTime.Now.ToString("s"));
 
                 return psAsync;
             }

@@ -162,7 +162,7 @@ namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management
                 // An app found under oldName is renamed here, so later lookups by appDisplayName
                 // find it.
                 app.DisplayName = serviceApptype.appDisplayName;
-                app.Web = new WebApplication();
+                app.Web = new Microsoft.Graph.Models.WebApplication();
                 app.Web.RedirectUris = serviceApptype.replyUrls;
                 app.RequiredResourceAccess = serviceApptype.requiredResourceAccess.ToList();
                 app.SignInAudience = serviceApptype.applicationType;
@@ -324,7 +324,7 @@ namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management
                     app.SignInAudience = "AzureADMultipleOrgs";
                     Log.Warn($"T:{tenantId} MSP:{isMspTenant} App:{serviceApptype.appDisplayName}");
                 }
-                app.Web = new WebApplication();
+                app.Web = new Microsoft.Graph.Models.WebApplication();
                 app.Web.RedirectUris = serviceApptype.replyUrls;
 
                 app.Web.HomePageUrl = serviceApptype.homePageUrl;

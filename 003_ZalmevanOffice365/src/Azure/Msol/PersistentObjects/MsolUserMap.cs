@@ -175,10 +175,10 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             // property names through the camel-to-underscore conversion, so TenantId becomes the
             // column the mapping produced for it. Renaming the property renames the indexed column
             // too. This index covers the lookup by tenant and object together.
-            tracker.Execute(tableName + "_tenant_object_id", () => Persistence.DBService.CreateIndex(tableName, new List<string>() { Utils.StringUtil.CamelCaseToUnderscroreCase(nameof(MsolUser.TenantId)), Utils.StringUtil.CamelCaseToUnderscroreCase(nameof(MsolUser.ObjectId)) }));
+            tracker.Execute(tableName + "_tenant_object_id", () => ProductCore.Persistence.DBService.CreateIndex(tableName, new List<string>() { Utils.StringUtil.CamelCaseToUnderscroreCase(nameof(MsolUser.TenantId)), Utils.StringUtil.CamelCaseToUnderscroreCase(nameof(MsolUser.ObjectId)) }));
             // A single-column index on the creation time, used for ordering or filtering users by
             // when they were created.
-            tracker.Execute(tableName + "_when_created", () => Persistence.DBService.CreateIndex(tableName, new List<string>() { Utils.StringUtil.CamelCaseToUnderscroreCase(nameof(MsolUser.WhenCreated)) }));
+            tracker.Execute(tableName + "_when_created", () => ProductCore.Persistence.DBService.CreateIndex(tableName, new List<string>() { Utils.StringUtil.CamelCaseToUnderscroreCase(nameof(MsolUser.WhenCreated)) }));
 
             // Done is called before the pending check so that tasks finished in this run are
             // recorded. Without it, the check below could still report them as pending.

@@ -59,7 +59,7 @@ namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config
             // With the useServiceAppBeta setting the display name becomes, for example, "ZalmeVan
             // Agent Beta". The name matching against the directory then differs from the plain
             // name.
-            if (AppEnvironment.AppConfig.HasConfig("useServiceAppBeta")) 
+            if (ProductCore.AppEnvironment.AppConfig.HasConfig("useServiceAppBeta")) 
             {
                 appDisplayName += " Beta";
             }
