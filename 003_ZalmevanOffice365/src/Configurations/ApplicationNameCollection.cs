@@ -58,7 +58,7 @@ public class ApplicationNameCollection
 
 	internal static void Load(string fileLocation, string sheetName)
 	{
-		ExcelLoader.LoadExcelSheet1(fileLocation, sheetName, Prepare);
+		ExcelLoader.LoadExcelSheet1<ApplicationNameCollection>(fileLocation, sheetName, Prepare);
 	}
 
 	private static bool Prepare(ApplicationNameCollection ApplicationNames)

@@ -49,7 +49,7 @@ public class AzureAPIPermissionsInfo
 		try
 		{
 			string fileLocation = Plugin.Office365.configDirectory + "/AzureAPIPermissionsInfo.xls";
-			ExcelLoader.LoadExcelSheet1(fileLocation, "AzureAPIPermissionsInfo", Prepare);
+			ExcelLoader.LoadExcelSheet1<AzureAPIPermissionsInfo>(fileLocation, "AzureAPIPermissionsInfo", Prepare);
 		}
 		catch (Exception exception)
 		{

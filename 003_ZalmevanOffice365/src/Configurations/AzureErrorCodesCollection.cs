@@ -36,7 +36,7 @@ public class AzureErrorCodesCollection
 
 	internal static void Load(string fileLocation, string sheetName)
 	{
-		ExcelLoader.LoadExcelSheet1(fileLocation, sheetName, Prepare);
+		ExcelLoader.LoadExcelSheet1<AzureErrorCodesCollection>(fileLocation, sheetName, Prepare);
 	}
 
 	private static bool Prepare(AzureErrorCodesCollection azureErrorCodesCollection)

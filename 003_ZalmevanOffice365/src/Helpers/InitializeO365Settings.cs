@@ -113,7 +113,7 @@ namespace Zalmevan.Office365.Helpers
 
             // Settings are stored per installation product, so the id is taken from the current
             // microservice context or its default.
-            int productId = CallContext.MicroserviceContext.GetCurrentContext().GetCurrentOrDefaultInstallationProductId();
+            int productId = ProductCore.Essentials.CallContext.MicroserviceContext.GetCurrentContext().GetCurrentOrDefaultInstallationProductId();
             new AppSettingsConfig().SetAppConfigData(activeProductConfig, productId);
         }
     }

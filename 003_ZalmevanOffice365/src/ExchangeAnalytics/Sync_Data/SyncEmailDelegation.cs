@@ -88,7 +88,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
         {
             Task.Run(() =>
             {
-                using (LogContext.PrintLogsUsing(ExchAnalyticsLogger.ExchLog.CustomLog))
+                using (Log.LogContext.PrintLogsUsing(ExchAnalyticsLogger.ExchLog.CustomLog))
                 {
                     try
                     {

@@ -112,7 +112,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 string response = DbPatchHelper.UpdateColumnType(typeof(MessageTrace), columnData);
                 // The result text from UpdateColumnType is reported under its own SQLPatch event
                 // name, apart from the batch status event.
-                Tracker.UpdateAppEvent(productVersion: "SQLPatch-" + InstallationConfig.productVersion + "-MessageTrace", status: response);
+                Tracker.UpdateAppEvent(category: "SQLPatch-" + InstallationConfig.productVersion + "-MessageTrace", action: response);
                 Log.Info("Finished Updating column type for MessageTrace");
                 return true;
             }

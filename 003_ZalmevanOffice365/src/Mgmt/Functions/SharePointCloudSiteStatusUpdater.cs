@@ -139,7 +139,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     double storagePercentageUsed = 0;
                     try
                     {
-                        Site site = sharePointManagement.GetSite();
+                        Microsoft.SharePoint.Client.Site site = sharePointManagement.GetSite();
                         if (site != null)
                         {
                             storagePercentageUsed = site.Usage.StoragePercentageUsed;

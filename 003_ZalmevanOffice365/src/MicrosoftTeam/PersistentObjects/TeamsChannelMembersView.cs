@@ -56,7 +56,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
         /// resolve through the TeamsChannels partition record, so both share the same partition
         /// layout.
         /// </summary>
-        static TeamsChannelMembersView() => PartitionRecordInfo.RegisterAlias<TeamsChannels, TeamsChannelMembersView>();
+        static TeamsChannelMembersView() => ProductCore.Essentials.Reporting.Util.PartitionRecordManager.PartitionRecordInfo.RegisterAlias<TeamsChannels, TeamsChannelMembersView>();
 
         /// <summary>
         /// Each row is one channel joined with one user, so the channel columns repeat for every

@@ -31,7 +31,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
         /// Registers this view as an alias of TeamsChannels so owner rows resolve partitions the
         /// same way as channel rows.
         /// </summary>
-        static TeamsChannelOwnerView() => PartitionRecordInfo.RegisterAlias<TeamsChannels, TeamsChannelOwnerView>();
+        static TeamsChannelOwnerView() => ProductCore.Essentials.Reporting.Util.PartitionRecordManager.PartitionRecordInfo.RegisterAlias<TeamsChannels, TeamsChannelOwnerView>();
 
         /// <summary>
         /// Each row is one channel joined with one owner; the column set is the same as the member

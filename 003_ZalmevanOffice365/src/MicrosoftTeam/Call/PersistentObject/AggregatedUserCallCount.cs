@@ -161,7 +161,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
                         auccd.participationCountByExternalPresence = 1;
                         // Unlike the other time fields, this one uses the session's
                         // callDurationInSecs, not userCallDurationInSecs.
-                        auccd.participatedinExternalTimeInSecs = lastSegment?.callDurationInSecs ?? 0;
+                        auccd.participatedinExternalTimeInSecs = (long)(lastSegment?.callDurationInSecs ?? 0);
                     }
                     // Identity type 1 is excluded here and again for the organizer row below, so
                     // both checks must change together.

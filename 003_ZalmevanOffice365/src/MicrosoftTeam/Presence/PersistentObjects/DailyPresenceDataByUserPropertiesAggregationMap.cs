@@ -21,7 +21,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Presence.PersistentObjects
             {
                 RunTime(ProductCore.Essentials.PeriodicAggregator.PeriodicDataCruncherRunTime.Incremental);
 
-                PeriodTypes(Constants.PeriodType.Daily);
+                PeriodTypes(Common.Constants.PeriodType.Daily);
 
                 Period(f => f.period);
 

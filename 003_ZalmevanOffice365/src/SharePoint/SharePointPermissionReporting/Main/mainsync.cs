@@ -35,7 +35,7 @@ namespace Zalmevan.Office365.SharePoint.SharePointPermissionReporting.Main
         /// </summary>
         public Boolean Start<T>(T specificSite) where T : class, ISharepointAndOneDriveEntity
         {
-            using (LogContext.PrintLogsUsing(SpodLog.CustomLog))
+            using (Log.LogContext.PrintLogsUsing(SpodLog.CustomLog))
             {
                 try
                 {

@@ -93,9 +93,9 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.Reporting
 
                 // Records the failure as an app event as well as in the log, under category
                 // "MSOL-AppDomain" with id -2000.
-                ProductCore.Essentials.Tracking.Tracker.UpdateAppEvent(EventCategory: "MSOL-AppDomain",
-                                             EventMessage: "Unable to create Object with AppDomain. Error: " + ex.ToString(),
-                                             EventId: -2000);
+                ProductCore.Essentials.Tracking.Tracker.UpdateAppEvent(category: "MSOL-AppDomain",
+                                             action: "Unable to create Object with AppDomain. Error: " + ex.ToString(),
+                                             value: -2000);
 
                 // Falls back to an in-process client instead of rethrowing, so a failed domain
                 // setup never stops report collection.
