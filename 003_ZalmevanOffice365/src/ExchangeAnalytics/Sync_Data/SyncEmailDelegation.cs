@@ -88,7 +88,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
         {
             Task.Run(() =>
             {
-                using (Log.LogContext.PrintLogsUsing(ExchAnalyticsLogger.ExchLog.CustomLog))
+                using (Common.Utils.Log.LogContext.PrintLogsUsing(ExchAnalyticsLogger.ExchLog.CustomLog))
                 {
                     try
                     {
