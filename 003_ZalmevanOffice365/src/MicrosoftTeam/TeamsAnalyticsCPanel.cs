@@ -225,7 +225,7 @@ namespace Zalmevan.Office365.MicrosoftTeam
         /// </summary>
         public static void RunDevPatch()
         {
-            if(AppEnvironment.AppConfig.IsDevMode)
+            if(ProductCore.AppEnvironment.AppConfig.IsDevMode)
             {
                 Log.Info("Applying dev patch");
                 TeamsChannelsTreeViewMap.CreateView(true);

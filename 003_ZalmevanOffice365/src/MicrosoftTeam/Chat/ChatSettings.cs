@@ -58,9 +58,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
         public ChatSettings ApplyServiceAppInfo()
         {
             tenantGuid = ScopeInfoCache<TenantInfo>.GetScopeGuid(TenantId);
-            serviceAppDisplayName = LocalCache.ServiceApplicationInfoCache.Get(TenantId, ServiceApplicationName.ZalmeVanServiceApplication)?.displayName;
+            serviceAppDisplayName = ServiceApplicationInfoCache.Get(TenantId, ServiceApplicationName.ZalmeVanServiceApplication)?.displayName;
             // Falls back to Guid.Empty when the tenant has no service application entry.
-            serviceAppId = LocalCache.ServiceApplicationInfoCache.Get(TenantId, ServiceApplicationName.ZalmeVanServiceApplication)?.clientId ?? Guid.Empty;
+            serviceAppId = ServiceApplicationInfoCache.Get(TenantId, ServiceApplicationName.ZalmeVanServiceApplication)?.clientId ?? Guid.Empty;
             return this;
         }
     }
