@@ -48,7 +48,7 @@ namespace Zalmevan.Tests.Start
 
                 AutoStart.Perform();
 
-                foreach (var plugin in new[] { Plugin.Database, Plugin.Persistence, Plugin.Essentials })
+                foreach (var plugin in new[] { Plugin.Database, Plugin.Persistence, Plugin.Essentials, Plugin.ActiveDirectory })
                     Assert.True(File.Exists(plugin.configDirectory + "\\init.info"), plugin.name);
                 Assert.False(DBService.isOnError);
 
