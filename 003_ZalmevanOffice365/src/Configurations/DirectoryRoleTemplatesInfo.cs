@@ -61,9 +61,9 @@ namespace Zalmevan.Office365.Configurations
                         MaskIdsSortedByPriority[w.priority - 1] = w.maskIndex;
                     }
 
-                    // saveOnlyIfNotExists keeps an existing report enum entry rather than
+                    // Add keeps an existing report enum entry rather than
                     // overwriting it.
-                    Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportEnums.Add("directoryRoleMaskType", GetEnumConfig(w), saveOnlyIfNotExists: true);
+                    Zalmevan.ProductCore.Essentials.Reporting.Configuration.ReportEnums.Add("directoryRoleMaskType", GetEnumConfig(w));
                 }
             }
             catch (Exception e)

@@ -184,19 +184,19 @@ namespace Zalmevan.Office365.Operations.Activity
                 }
                 else SubTaskManager.InspectInstance<AuditSyncJob>(x => x
                     .SetSubTaskConcurrency(3).SetTotalAllowedConcurrency(TaskSettings.For<AuditSyncJob>().maxConcurrentTasks * 3)
-                    .Queue<AzureActiveDirectoryWorkloadSyncJob>(tenantId, taskData: taskData)
-                    .Queue<ExchangeWorkloadSyncJob>(tenantId, taskData: taskData)
-                    .Queue<SharePointWorkloadSyncJob>(tenantId, taskData: taskData)
-                    .Queue<MicrosoftTeamsWorkloadSyncJob>(tenantId, taskData: taskData)
-                    .Queue<MicrosoftStreamWorkloadSyncJob>(tenantId, taskData: taskData)
-                    .Queue<PowerBIWorkloadSyncJob>(tenantId, taskData: taskData)
-                    .Queue<SecurityComplianceCenterWorkloadSyncJob>(tenantId, taskData: taskData)
+                    .Queue<AzureActiveDirectoryWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
+                    .Queue<ExchangeWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
+                    .Queue<SharePointWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
+                    .Queue<MicrosoftTeamsWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
+                    .Queue<MicrosoftStreamWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
+                    .Queue<PowerBIWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
+                    .Queue<SecurityComplianceCenterWorkloadSyncJob>(tenantId, TaskContext.GetCurrent().executedBy, taskData)
                     .ExecuteQueuedTask());
                 
                 // Runs after collection, whichever path was taken, so change tracking and trends
                 // reflect this sync.
                 ChangeManagementService.ChangeTrackPostCollection.UpdatePostCollection(false);
-                TrendPuRule.TriggerTrendForSync(AuditDataSource.ActivityLogApi.ToString());                
+                TrendPuRule.TriggerTrendForSync(AuditDataSource.ActivityLogApi.ToString(), AuditDataModule.M365);                
             }
         }
     }

@@ -844,11 +844,11 @@ namespace Zalmevan.Office365.Operations.Activity
 
                                             if (isBackgroundSync && auditBackgroundSyncInfo.SyncType == AuditBackgroundSyncInfo.AuditBackgroundSyncType.CPanel)
                                             {
-                                                PuRuleExecution.Execute(auditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, auditRecord.Workload, recordType.classType, recordType.enumName, auditRecord.OperationId, additionalInfo: null, new List<PURecordingTypes> { PURecordingTypes.period_cumulative_pu_records }, isAllowedToTrack);
+                                                PuRuleExecution.Execute(auditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, auditRecord.Workload, recordType.classType, recordType.enumName, auditRecord.OperationId, changedAttributes: null, new List<PURecordingTypes> { PURecordingTypes.period_cumulative_pu_records }, isAllowedToTrack);
                                             }
                                             else
                                             {
-                                                PuRuleExecution.Execute(auditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, auditRecord.Workload, recordType.classType, recordType.enumName, auditRecord.OperationId, additionalInfo: null, null, isAllowedToTrack);
+                                                PuRuleExecution.Execute(auditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, auditRecord.Workload, recordType.classType, recordType.enumName, auditRecord.OperationId, changedAttributes: null, null, isAllowedToTrack);
                                             }
                                             moduleInfo.ReceivedEvent(auditRecord);
                                         }

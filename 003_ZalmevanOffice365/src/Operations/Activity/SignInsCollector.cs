@@ -334,7 +334,7 @@ namespace Zalmevan.Office365.Operations.Activity
                                 if (cloudLogin.GetType().Name == typeof(AzureSignIns).Name.ToString())
                                 {
                                     PuRuleExecution.Execute(cloudLogin, AuditDataSource.Cloud, AuditDataModule.Signins, AuditDataSubModule.SignIn.ToString(), typeof(T),
-                                        typeof(T).Name, int.Parse(PuRulesCache.ALL_OPERATION_ID), null, null, assignLoggedBy: true);
+                                        typeof(T).Name, int.Parse(PuRulesCache.ALL_OPERATION_ID), null, null);
                                 }
                             }
                         }

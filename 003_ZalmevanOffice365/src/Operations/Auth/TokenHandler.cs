@@ -626,7 +626,7 @@ namespace Zalmevan.Office365.Operations.Auth
                         {
                             EntityTracker.SyncFor<Account>();
                         }
-                        Account superAdmin = DBService.FetchDatabaseFirstItem<Account>();
+                        Account superAdmin = DBService.FetchDatabaseFirstItem<Account>(null);
                         superAdmin.lastLoginTime = DateTime.UtcNow;
                         superAdmin.noOfLogin = 1;
                         superAdmin.addedByObjectId = objectId;
@@ -971,7 +971,7 @@ namespace Zalmevan.Office365.Operations.Auth
                 var shouldUpdateAuthInfoForUserAccount = userAccountAuthInfo is null;
                 if (!shouldUpdateAuthInfoForUserAccount)
                 {
-                    var connectedProfiles = ProfileTypeAccountManager.Get<List<string>>(MailAppSettingsHelper.ProductAndUserAccountLinkerCacheKey, forUser: user.id);
+                    var connectedProfiles = ProfileTypeAccountManager.Get<List<string>>(MailAppSettingsHelper.ProductAndUserAccountLinkerCacheKey, ModulesEnum.Essentials, user.id);
                     if (!connectedProfiles.IsNullOrEmpty())
                     {
                         var mailBoxPrimaryEmail = connectedProfiles.FirstOrDefault() ?? string.Empty;  // acknowledged by client, this should be primary email or shared mailbox email
@@ -987,7 +987,7 @@ namespace Zalmevan.Office365.Operations.Auth
             else if (DelegationContext.GetCurrentContext().user.isSuperAdmin)
             {
                 //removing the account linking if product account is not altered
-                ProfileSettingsManager.Delete(MailAppSettingsHelper.ProductAndUserAccountLinkerCacheKey, forUser: DelegationContext.GetCurrentContext().user.id);
+                ProfileSettingsManager.Delete(MailAppSettingsHelper.ProductAndUserAccountLinkerCacheKey, ModulesEnum.Essentials, ProfileTypeAccountManager.profileType, DelegationContext.GetCurrentContext().user.id);
             }
 
             ServiceAppAuthInfo appAuthInfo_sync_token = new ServiceAppAuthInfo(authResult, ServiceApplicationInfoCache.Get(Convert.ToInt32(requestData["tenant"]), ServiceApplicationName.ZalmeVanDelegatedService), moduleScope);

@@ -86,7 +86,7 @@ public class CollectPolicy
 
             foreach (var row in rows)
             {
-                ChangeTrackPuRule.AddToChangeTrack(row, row.GetType());
+                ChangeTrackPuRule.AddToChangeTrack(row, row.GetType(), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AzureAD);
             }
         }
     }

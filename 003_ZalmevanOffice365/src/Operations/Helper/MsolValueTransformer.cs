@@ -272,7 +272,7 @@ public class MsolValueTransformer
         int status = (int)obj?.GetType().GetProperty("Status")?.GetValue(obj);
         // The date text is computed once and prefixed according to the subscription status.
         // Statuses not listed below give "-".
-        string day = ValueTransformer._DateTimeTransformer_withRelativeNumberOfDays(value, obj: obj, andTime: false, hasSign: true, withPrefixText: true, withMonths: false);
+        string day = ValueTransformer._DateTimeTransformer_withRelativeNumberOfDays(value, obj: obj, includeTime: false);
 
         switch (status)
         {
@@ -301,7 +301,7 @@ public class MsolValueTransformer
         SubscribedSku msolAccountSku = (SubscribedSku)obj;
         int status = msolAccountSku.Status;
         // Same prefixing as the non-Graph variant, but keyed on subscribedSkuSkuStatus values.
-        string day = ValueTransformer._DateTimeTransformer_withRelativeNumberOfDays(value, obj: obj, andTime: false, hasSign: true, withPrefixText: true, withMonths: false);
+        string day = ValueTransformer._DateTimeTransformer_withRelativeNumberOfDays(value, obj: obj, includeTime: false);
 
         switch (status)
         {
@@ -359,7 +359,7 @@ public class MsolValueTransformer
 
         // Passes a fresh object instead of the report row, so the date formatting cannot pick up
         // row-specific properties.
-        string day = ValueTransformer._DateTimeTransformer_withRelativeNumberOfDays(value, obj: new object(), andTime: false, hasSign: true, withPrefixText: true, withMonths: false);
+        string day = ValueTransformer._DateTimeTransformer_withRelativeNumberOfDays(value, obj: new object(), includeTime: false);
 
         // Only the Suspended and Deleted statuses produce text that names the subscription. Any
         // other status gives "-".

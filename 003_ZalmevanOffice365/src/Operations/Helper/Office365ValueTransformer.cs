@@ -108,17 +108,17 @@ namespace Zalmevan.Office365.Operations.Helper
 
         private static object MultiValueTransformer_Policy(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Policy", "Policies", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Policy", "Policies");
         }
 
         private static object MultiValueTransformer_TOU(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Term of Use", "Terms of Use", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Term of Use", "Terms of Use");
         }
 
         private static object MultiValueTransformer_Locations(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Location", "Locations", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Location", "Locations");
         }
 
         private static object MultiValueTransformer_LocationsCount(object value, object obj = null)
@@ -137,7 +137,7 @@ namespace Zalmevan.Office365.Operations.Helper
 
         private static object MultiValueTransformer_Applications(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Application", "Applications", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Application", "Applications");
         }
 
         private static object MultiValueTransformer_ApplicationsCount(object value, object obj = null)
@@ -152,7 +152,7 @@ namespace Zalmevan.Office365.Operations.Helper
 
         private static object MultiValueTransformer_Roles(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Role", "Roles", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Role", "Roles");
         }
 
         private static object MultiValueTransformer_RolesCount(object value, object obj = null)
@@ -177,7 +177,7 @@ namespace Zalmevan.Office365.Operations.Helper
 
         private static object MultiValueTransformer_Groups(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Group", "Groups", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Group", "Groups");
         }
 
         private static object MultiValueTransformer_GroupsCount(object value, object obj = null)
@@ -222,7 +222,7 @@ namespace Zalmevan.Office365.Operations.Helper
             {
                 allSkuDescriptions = null;
             }
-            var result = ValueTransformer.MultiValueStringTransformer(allSkuDescriptions.ToJsonString(), "Lisense", "Lisenses", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            var result = ValueTransformer.MultiValueStringTransformer(allSkuDescriptions.ToJsonString(), "Lisense", "Lisenses");
             return result;
         }
 
@@ -249,7 +249,7 @@ namespace Zalmevan.Office365.Operations.Helper
                 allRoleName = null;
             }
 
-            return ValueTransformer.MultiValueStringTransformer(allRoleName.ToJsonString(), "Role", "Roles", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(allRoleName.ToJsonString(), "Role", "Roles");
         }
 
         private static object MultivalueTransformer_OwnersUpnCount(object value, object obj = null)
@@ -285,7 +285,7 @@ namespace Zalmevan.Office365.Operations.Helper
                 allUpn = null;
             }
 
-            return ValueTransformer.MultiValueStringTransformer(allUpn.ToJsonString(), "Owner", "Owners", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(allUpn.ToJsonString(), "Owner", "Owners");
         }
 
         private static object TenantIdTransformer(object value, object obj = null)
@@ -349,12 +349,12 @@ namespace Zalmevan.Office365.Operations.Helper
 
         private static object MultiValueTransformer_License(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "License", "Licenses", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "License", "Licenses");
         }
 
         private static object MultiValueTransformer_Plan(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Plan", "Plans", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Plan", "Plans");
         }
 
         public static string ArrayTransformer_UsersCount(object value, object obj = null)
@@ -424,7 +424,7 @@ namespace Zalmevan.Office365.Operations.Helper
 
         public static string MultiValueTransformer_DevicesCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Device", "Devices", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Device", "Devices");
         }
         public static string MultiValueTransformer_CAPolicyDevicesCount(object value, object obj = null)
         {
@@ -438,24 +438,24 @@ namespace Zalmevan.Office365.Operations.Helper
 
         public static string MultiValueTransformer_UsersCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "User", "Users", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "User", "Users");
         }
         public static string MultiValueTransformer_TopUsersCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueTransformerForJson(value, "User", "Users", hyphenForEmptyArray: true);
+            return ValueTransformer.MultiValueTransformerForJson(value, "User", "Users");
         }
 
         public static string MultiValueTransformer_TopGroupsWithCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueTransformerForJson(value, "Group", "Groups", hyphenForEmptyArray: true);
+            return ValueTransformer.MultiValueTransformerForJson(value, "Group", "Groups");
         }
         public static string MultiValueTransformer_TopDomainsWithCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueTransformerForJson(value, "Domain", "Domains", hyphenForEmptyArray: true);
+            return ValueTransformer.MultiValueTransformerForJson(value, "Domain", "Domains");
         }
         public static string MultiValueTransformer_TopDictValueWithCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueTransformerForJsonDictionary(value, "Item", "Items", hyphenForEmptyArray: true);
+            return ValueTransformer.MultiValueTransformerForJsonDictionary(value, "Item", "Items");
         }
         public static string DateTransformer_ExpiryDate(object value, object obj = null)
         {
@@ -476,7 +476,7 @@ namespace Zalmevan.Office365.Operations.Helper
 
         public static string MultiValueTransformer_ServicePrincipals(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Service Principal", "Service Principals", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Service Principal", "Service Principals");
         }
         private static object MultiValueTransformer_ServicePrincipalsCount(object value, object obj = null)
         {
@@ -489,22 +489,22 @@ namespace Zalmevan.Office365.Operations.Helper
         }
         public static string MultiValueTransformer_UsersCountByUPN(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformerUPN(value, "User", "Users", hyphenForEmptyArray: true);
+            return ValueTransformer.MultiValueStringTransformerUPN(value, "User", "Users");
         }
 
         public static string MultiValueTransformer_RecipientsCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Recipient", "Recipients", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Recipient", "Recipients");
         }
 
         public static string MultiValueTransformer_MembersCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Member", "Members", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Member", "Members");
         }
 
         public static string MultiValueTransformer_OwnersCount(object value, object obj = null)
         {
-            return ValueTransformer.MultiValueStringTransformer(value, "Owner", "Owners", hyphenForEmptyArray: true, isOnlyForCSV: false);
+            return ValueTransformer.MultiValueStringTransformer(value, "Owner", "Owners");
         }
 
         public static string MaskTransformer_Role(object value, object obj = null)
@@ -717,7 +717,7 @@ namespace Zalmevan.Office365.Operations.Helper
         public static string MultiValueTransformer_CommaSeperatedValue(object value, object obj = null)
         {
             // No labels are passed, and the output is meant for CSV only.
-            return ValueTransformer.MultiValueStringTransformer(value, "", "", hyphenForEmptyArray: true, isOnlyForCSV: true);
+            return ValueTransformer.MultiValueStringTransformer(value, "", "");
         }
     }
 }

@@ -322,7 +322,7 @@ namespace Zalmevan.Office365.Operations.Sync
             objectSyncInfo?.FinalizeStat(errorMsg);
 
 
-            TrendPuRule.TriggerTrendForSync(AuditDataSource.AADMgtApi.ToString());
+            TrendPuRule.TriggerTrendForSync(AuditDataSource.AADMgtApi.ToString(), AuditDataModule.AzureAD);
 
 
             // Update collected attempt and success time instance

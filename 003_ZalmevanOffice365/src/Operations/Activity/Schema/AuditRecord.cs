@@ -525,11 +525,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
             indexTracker.Execute(tableName + "_local_time", () => DBService.CreateIndex(tableName, new List<string> { nameof(AuditRecord.LocalTime).CamelCaseToUnderscroreCase() }));
             // This is a partial index over rows that have a session id, keyed by tenant first for
             // per-tenant session lookups.
-            indexTracker.Execute(tableName + "_aad_session_id", () => DBService.CreateIndex(tableName, new List<string> { nameof(AuditRecord.TenantId).CamelCaseToUnderscroreCase(), nameof(AuditRecord.AadSessionId).CamelCaseToUnderscroreCase() }, whereClause: (nameof(AuditRecord.AadSessionId).CamelCaseToUnderscroreCase() + " IS NOT NULL")));
+            indexTracker.Execute(tableName + "_aad_session_id", () => DBService.CreateIndex(tableName, new List<string> { nameof(AuditRecord.TenantId).CamelCaseToUnderscroreCase(), nameof(AuditRecord.AadSessionId).CamelCaseToUnderscroreCase() }, whereCondition: (nameof(AuditRecord.AadSessionId).CamelCaseToUnderscroreCase() + " IS NOT NULL")));
 
-            // With stopOnException false, one failing index does not block the others; any
+            // One failing index does not block the others; any
             // failures remain pending and make the result false.
-            indexTracker.Done(stopOnException: false, resumeTask: false);
+            indexTracker.Done();
 
             var status = !indexTracker.HasAnyPendingTask();
             Log.Info($"DBIndex Status: {status}");

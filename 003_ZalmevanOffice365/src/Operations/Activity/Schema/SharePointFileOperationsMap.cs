@@ -93,7 +93,7 @@ public class SharePointFileOperationsMap : JoinedSubclassMapping<SharePointFileO
     }
 
     public static bool CreateIndexes() {
-        var tracker = new BatchExecutionTracker(tableName: "DBIndex_SharePointFileOperation");
+        var tracker = new BatchExecutionTracker("DBIndex_SharePointFileOperation");
 
         // A tracker with nothing pending has already built the index, so this returns true without
         // touching the database again.
@@ -102,7 +102,7 @@ public class SharePointFileOperationsMap : JoinedSubclassMapping<SharePointFileO
 
         // The task key is the table name plus "_item_type". The column name has to pass through
         // the same conversion the table name uses so it matches the mapped ItemType column.
-        tracker.Execute(tableName: tableName + "_item_type", taskAction: () => DBService.CreateIndex(tableName, new List<string> { StringUtil.CamelCaseToUnderscroreCase("ItemType") }));
+        tracker.Execute(tableName + "_item_type", () => DBService.CreateIndex(tableName, new List<string> { StringUtil.CamelCaseToUnderscroreCase("ItemType") }));
 
         tracker.Done();
 

@@ -328,7 +328,7 @@ public class UserActivityFilter
             {
                 // Any status other than 1 is mapped to 0, so only success (1) or other (0) can be
                 // matched.
-                reportRules.Add(new ReportRule{id=resultStatusAttribute.attributeId, condition=(int)ComparisonOperator.Equals, value=(resultStatusId == 1 ? 1 : 0).ToString()});
+                reportRules.Add(new ReportRule{id=resultStatusAttribute.attributeId, condition=(int)ComparisonOperator.Equal, value=(resultStatusId == 1 ? 1 : 0).ToString()});
             }
 
             if (userNames.Any())
@@ -377,7 +377,7 @@ public class UserActivityFilter
                 conditions.Add(ReportRule.CreateWithType(type, logonTimeAttribute, ComparisonOperator.LessThanOrEqualsTo, endTime));
             }
 
-            if (resultStatusId != 0) conditions.Add(ReportRule.CreateWithType(type, "ResultStatusId", ComparisonOperator.Equals, resultStatusId == 1 ? 1 : 0));
+            if (resultStatusId != 0) conditions.Add(ReportRule.CreateWithType(type, "ResultStatusId", ComparisonOperator.Equal, resultStatusId == 1 ? 1 : 0));
             if (targetName != null) conditions.Add(ReportRule.CreateWithType(type, "ObjectId", ComparisonOperator.Contains, targetName));
             if (userNames.Any()) conditions.Add(ReportRule.CreateWithType(type, "userPrincipalName", ComparisonOperator.OneOfThese, userNames));
             if (targetNames.Any()) conditions.Add(ReportRule.CreateWithType(type, "ObjectId", ComparisonOperator.OneOfThese, targetNames));

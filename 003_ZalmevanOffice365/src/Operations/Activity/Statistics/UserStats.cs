@@ -502,17 +502,17 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics {
                                 });
                             } else {
                                 QueryRule queryRule = new QueryRule() {
-                                    type = (int)QueryRuleType.GROUP_TYPE,
+                                    type = QueryRule.RuleType.GROUP,
                                     expression = new List<QueryRule>() {
                                         new QueryRule() {
-                                            type = (int)QueryRuleType.RULE_TYPE,
+                                            type = QueryRule.RuleType.RULE,
                                             expression = new ReportRule() {
                                                 id = AttributesCache.GetAttributeInfo(typeof(UserMFADetailedView).FullName, propertyName).attributeId,propertyName=propertyName,
                                                 condition = (int)ComparisonOperator.equal,value=null,
                                             }
                                         },
                                         new QueryRule() {
-                                            type=(int)QueryRuleType.RULE_TYPE,
+                                            type=QueryRule.RuleType.RULE,
                                             expression= new ReportRule() {
                                                 id = AttributesCache.GetAttributeInfo(typeof(UserMFADetailedView).FullName, propertyName).attributeId,propertyName=propertyName,
                                                 condition=(int)ComparisonOperator.contains_one_of_multiple,value=values.ToJsonString(false)

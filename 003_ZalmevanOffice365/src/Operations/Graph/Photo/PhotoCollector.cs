@@ -242,7 +242,7 @@ namespace Zalmevan.Office365.Operations.Graph.Photo
                                     .SetParameter("objectId", user.objectId)
                                     .ExecuteUpdate();
 
-                                ProductUser.UpdateUserProfilePicture(user.objectId, tenantId, ModulesEnum.office365, hasPhoto, imgString48, imgString96);
+                                ProductUser.UpdateUserProfilePicture(user.objectId, tenantId, Zalmevan.Office365.Operations.Delegation.Office365DelegationControl.Tenant.id, hasPhoto, imgString48, imgString96);
                             }
                         }
                         // Stopping is checked after each user, so a stop request ends this

@@ -399,11 +399,11 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Messenger
             }
         }
 
-        private static Activity PrepareMessageActivity(TeamsNotifyInfo teamsNotifyInfo,
+        private static Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Activity PrepareMessageActivity(TeamsNotifyInfo teamsNotifyInfo,
             List<SPOFileInfo> spoFileInfoList)
         {
             var attachmentGenerator = new AttachmentGenerator(teamsNotifyInfo, spoFileInfoList);
-            var msg = new Activity();
+            var msg = new Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Activity();
             var botAttachments = new List<Attachment>();
 
             // The default template builds HTML text from the subject and messages and attaches the

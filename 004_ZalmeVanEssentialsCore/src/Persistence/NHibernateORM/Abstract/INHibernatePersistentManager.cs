@@ -58,5 +58,7 @@ namespace ZalmeVan.Essentials.Core.Persistence.NHibernateORM.Abstract {
         int GetLatestSequenceValue(Type type, string columnName);
 
         Configuration GetConfiguration();
+
+        bool IsActive { get; }
     }
 }

@@ -208,7 +208,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         // Suspended.
                         subscription.HasExpired = subscription.NextLifecycleDate != null && new List<int> { (int)Data.SubscriptionStatus.Warning, (int)Data.SubscriptionStatus.Suspended }.Contains(subscription.Status);
                         DBService.Update(subscription);
-                        ChangeTrackPuRule.AddToChangeTrack(subscription, typeof(SubscribedSku));
+                        ChangeTrackPuRule.AddToChangeTrack(subscription, typeof(SubscribedSku), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AzureAD);
                     }
                 }
                 catch (Exception ex)

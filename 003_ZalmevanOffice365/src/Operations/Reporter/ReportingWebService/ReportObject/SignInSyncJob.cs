@@ -134,7 +134,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
 			using (DataAnalyticsContext.SetTaskContext(dataAnalyticsContext))
             {
 				SignInsCollector.FetchAzureSignIns(tenantId);
-				Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend.TrendPuRule.TriggerTrendForSync(AuditDataSource.AzureSignIns.ToString());
+				Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend.TrendPuRule.TriggerTrendForSync(AuditDataSource.AzureSignIns.ToString(), Zalmevan.ProductCore.Essentials.PropertyUpdateRules.AuditDataModule.AzureAD);
 			}
 		}
 
