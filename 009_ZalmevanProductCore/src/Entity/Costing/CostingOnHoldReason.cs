@@ -14,4 +14,5 @@ public enum CostingOnHoldReason
     NotOnHold,
     InsufficientStock,
     Manual,
+    STATIC_LICENSE_EXCEEDED,
 }

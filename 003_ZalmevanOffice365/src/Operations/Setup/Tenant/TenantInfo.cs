@@ -198,7 +198,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                 LicenseStatus = status;
             // A tenant over a static license limit is still allowed to enable. The license status
             // recorded above is kept, and an empty message is returned.
-            if (!canenable && CostingOnHoldReason == CostingOnHoldReason.STATIC_LICENSE_EXCEEDED)
+            if (!canenable && CostingOnHoldReason == (int)Zalmevan.ProductCore.Entity.Costing.CostingOnHoldReason.STATIC_LICENSE_EXCEEDED)
             {
                 // tenant is beloning to a static license and got exceeded
                 // this is happening only during patch, so we have to allow enabling
@@ -223,7 +223,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
             // 45 days otherwise. DeleteInitiatedBy 0 marks the deletion as system initiated.
             ScheduledDeleteTime = DateTime.Now.AddDays(executeOnTrialExpiry ? 30 : 45);
             DeleteInitiatedBy = 0;
-            if (CostingOnHoldReason == CostingOnHoldReason.INSUFFICIENT_TOKENS)
+            if (CostingOnHoldReason == (int)Zalmevan.ProductCore.Entity.Costing.CostingOnHoldReason.HasNotEnoughTokensToEnable)
                 LicenseStatus = "The added tenant is scheduled for deletion because your purchased license does not have enough tokens available.";
             // The cache is updated before notifications go out, so the scheduled-delete state is
             // already visible while each admin is handled.
@@ -244,7 +244,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                         var settings = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Where<TenantInfo>(t => t.TenantId == TenantId));
                         if (settings != null)
                             ExpiryNotificationManager.AddNotificationEntryForAdmin(
-                            ExpiryNotificationType.DataCollectionInvalid, acc.id,
+                            (int)Zalmevan.Office365.Office365Microservices.Data.WellKnownOffice365Microservice.Office365, acc.id,
                             "PrepareMacroDataForAddOnPacks", typeof(TenantInfo).FullName, new List<string> { TenantName });
                     }
                 }
@@ -276,7 +276,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                                     TenantId = SequenceIdGenerator.GetNextInt<TenantInfo>();
                                     ScopeInfoCache<TenantInfo>.Update(this);
                                 }
-                                TenantManagement.ConsentDirWritePermissionCore(TenantId, keepSyncSuspended: false);
+                                TenantManagement.ConsentDirWritePermissionCore(TenantId, true);
                                 // enable sync in case of copy license scenarios
                                 // enabling sync only making sure if the write permission consent is completed
                                 var copyStatus = ScopeInfoCache<TenantInfo>.Get(TenantId, false);
@@ -399,12 +399,12 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
             // We cannot simply invoke Enable function as it will cause cyclic reference to be added as the license helpers updated updated tenant info
             bool canBeEnabled = tenantInfo.CanEnable().Item1;
             ScopeInfoCache<TenantInfo>.Update(tenantInfo);
-            // When the license check fails, the tenant is put on hold with TOKEN_EXHOUSTED, which
+            // When the license check fails, the tenant is put on hold with HasNotEnoughTokensToEnable, which
             // schedules its deletion through OnOnHold.
             if (canBeEnabled)
                 CostableEntityLicenser.Enable<TenantInfo>(ref tenantInfo);
             else
-                CostableEntityLicenser.OnHold<TenantInfo>(ref tenantInfo, CostingOnHoldReason.TOKEN_EXHOUSTED);
+                CostableEntityLicenser.OnHold<TenantInfo>(ref tenantInfo, Zalmevan.ProductCore.Entity.Costing.CostingOnHoldReason.HasNotEnoughTokensToEnable);
 
             // the below code used to sync for tenant initial name only, to initial name now we can handle all the details in v2 where we are collecting tenant-details object
             var azureSync = new AzureSync(tenantInfo.TenantId);
@@ -865,7 +865,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
         {
             // Graph needs the ConsistencyLevel eventual header and $count=true for this filtered
             // count query. The result comes from @odata.count.
-            Dictionary<string, dynamic> result = Zalmevan.Common.Utils.HttpUtil.Get(tenantId.GetMicrosoftGraphEndpoint() + @"/v1.0/users?$filter=assignedLicenses/$count+ne+0&$count=true", headers: new Dictionary<string, string>
+            Dictionary<string, dynamic> result = Zalmevan.Common.Utils.HttpUtil.Get(Zalmevan.Office365.Util.MicrosoftEndpointUtil.GetMicrosoftGraphEndpoint(tenantId) + @"/v1.0/users?$filter=assignedLicenses/$count+ne+0&$count=true", headers: new Dictionary<string, string>
             {
                 {"Authorization", $"Bearer {AzureAppInfo.GetTokenForMicrosoftGraphApp(tenantId)}"},
                 {"ConsistencyLevel", "eventual"}
@@ -995,7 +995,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
         {
             bool status = true;
             Log.Info($"T:{tenantId} updating permissions");
-            status &= new ServiceAppManagement(tenantId, ServiceApplicationType.Get(ServiceApplicationName.ZalmeVanServiceApplication)).UpdatePermissons();
+            status &= new ServiceAppManagement(tenantId, ServiceApplicationType.Get((int)ServiceApplicationName.ZalmeVanServiceApplication)).UpdatePermissons();
             // The cached service app info is cleared so the next read picks up the updated
             // permissions.
             ServiceApplicationInfoCache.ClearCache(tenantId, ServiceApplicationName.ZalmeVanServiceApplication);
@@ -1068,8 +1068,8 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                                 break;
                             case Office365ModuleType.ManagementMode:
                                 {
-                                    ActionConfig.UpdateMgmtActionsOnGlobalAdminSetting(Office365DelegationControl.Tenant.id, tenantId);
-                                    ActionConfig.UpdateExecutionConfig(Office365DelegationControl.Tenant.id, tenantId);
+                                    ActionConfig.UpdateMgmtActionsOnGlobalAdminSetting(Office365DelegationControl.Tenant.id, tenantId, false);
+                                    ActionConfig.UpdateExecutionConfig(Office365DelegationControl.Tenant.id, tenantId, false);
                                     status &= TenantManagement.EnablingModeActivation(tenantId);
                                     break;
                                 }

@@ -60,7 +60,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
 
         }
 
-        public TenantManagement(int tenantId) : base(tenantId)
+        public TenantManagement(int tenantId) : base()
         {
             // The target and the object to update are the same cached instance.
             targetObject = objectToUpdate = ScopeInfoCache<TenantInfo>.Get(tenantId);
@@ -712,7 +712,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                 {
                     // Dashboard pushes are best-effort. Their errors are swallowed so that task
                     // state is still pushed.
-                    foreach (ICrunchedStat stat in DashboardStatsCache.Get(Office365DelegationControl.Tenant.id, tenantId))
+                    foreach (ICrunchedStat stat in DashboardStatsCache.Get(Office365DelegationControl.Tenant.id, tenantId, 0))
                     {
                         DashboardStatsCache.PushToStore(stat);
                     }

@@ -71,7 +71,7 @@ namespace Zalmevan.Office365.Operations.Statistics.StatisticsCallBack
             {
                 ICriteria query = session.CreateCriteria<Office365.Operations.Reporter.Azure.DirectoryObject.User>();
                 // The query is run under delegation rules, so only users within scope are counted.
-                query.UpdateDelegationRules(true);
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(query, true);
                 query.SetProjection(pl);
                 query.Add(Restrictions.Eq("tenantId", tenantId));
                 IList<object> recordList = query.List<object>();

@@ -42,7 +42,7 @@ namespace Zalmevan.Office365.Operations.Statistics.StatisticsCallBack
                                 .Add(Projections.GroupProperty("webTemplate"))
                                 .Add(Projections.Count("id"));
                 q.SetProjection(pl);
-                q.UpdateDelegationRules(true);
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(q, true);
                 Dictionary<string, int> builtinWebTemplates = new Dictionary<string, int>();
                 var list = q.List<object>();
                 foreach (var record in list)

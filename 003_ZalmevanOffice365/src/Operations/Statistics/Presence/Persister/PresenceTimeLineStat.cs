@@ -231,11 +231,11 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                 }
                 // Delegation rules are applied to every criteria before the filters below, so all
                 // five queries see the same visible data.
-                aggCriteria.UpdateDelegationRules();
-                thumbnailUsersCriteria.UpdateDelegationRules();
-                shiftPredictionCriteria.UpdateDelegationRules();
-                _aggCriteriaPeriodNone.UpdateDelegationRules();
-                _thumbnailUsersCriteriaPeriodNone.UpdateDelegationRules();
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(aggCriteria);
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(thumbnailUsersCriteria);
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(shiftPredictionCriteria);
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(_aggCriteriaPeriodNone);
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(_thumbnailUsersCriteriaPeriodNone);
 
                 HttpContext context = HttpContextAccessorProxy.GetCurrentContext();
                 // The report filter is read from the current request. Without one, the date filter
@@ -591,7 +591,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                 var criteria = sess.CreateCriteria<TeamsUserEntity>()
                    .Add(Restrictions.Eq("ScopeId", scopeId))
                 .Add(ETService.enabledEntitiesCriteria);
-                criteria.UpdateDelegationRules();
+                Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(criteria);
                 criteria.SetProjection(NHibernate.Criterion.Projections.RowCountInt64());
                 // Counts enabled Teams users of the scope as the tenant total, independent of the
                 // date filter. The row count is a long narrowed to int.
