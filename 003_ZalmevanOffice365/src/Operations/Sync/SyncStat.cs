@@ -34,7 +34,7 @@ namespace Zalmevan.Office365.Operations.Sync
         public bool CanPush(long profileId)
         {
             using (DelegationContext.User(profileId, true, true)) {
-                return DynamicScope.UserScopeCache.CheckAllowed(profileId, Office365DelegationControl.Tenant.id, tenantId);
+                return Zalmevan.ProductCore.Essentials.Delegation.DynamicScope.UserScopeCache.CheckAllowed(profileId, Office365DelegationControl.Tenant.id, tenantId);
             }
         }
 

@@ -134,7 +134,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 					if (context.user.isSuperAdmin) return true;
 					return false;
 				}
-				return DynamicScope.UserScopeCache.CheckAllowed(userId, Office365DelegationControl.Tenant.id, tenantId);
+				return Zalmevan.ProductCore.Essentials.Delegation.DynamicScope.UserScopeCache.CheckAllowed(userId, Office365DelegationControl.Tenant.id, tenantId);
 			}
 			catch (Exception ex)
 			{
@@ -187,7 +187,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 		{
 			var result = new TaskResult();
 
-			if (!Office365SyncControl.HasAccessToRun<AzureSyncJob>(tenantId, ref result)) return result;
+			if (!Office365SyncControl.HasAccessToRun<AzureSyncJob>(tenantId, ref result, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId))) return result;
 
 			// A run for tenant 0 is only dispatched here. It is expanded into one task per tenant
 			// for whoever started it.

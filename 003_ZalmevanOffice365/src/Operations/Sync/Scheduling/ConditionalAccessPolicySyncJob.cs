@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 		{
 			var result = new TaskResult();
 			// The access check asks for the full Microsoft Graph scope for this tenant.
-			if (!Office365SyncControl.HasAccessToRun<ConditionalAccessPolicySyncJob>(tenantId, ref result, scope: MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId))) return result;
+			if (!Office365SyncControl.HasAccessToRun<ConditionalAccessPolicySyncJob>(tenantId, ref result, resource: MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId))) return result;
 
 			// Unlike AzureSyncJob, the fan-out here takes the user from the delegation context,
 			// not the task context.

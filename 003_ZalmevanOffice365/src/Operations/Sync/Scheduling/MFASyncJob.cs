@@ -78,7 +78,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
             try
             {
                 Log.Info($"MFA Sync Job Invoked at {DateTime.Now}");
-                TaskManager.Run<MFASyncJob>(0, 0, SyncSourceConfig.GetTaskName<MFASyncJob>(), data: null);
+                TaskManager.Run<MFASyncJob>(0, 0, SyncSourceConfig.GetTaskName<MFASyncJob>(), taskData: null);
                 return System.Threading.Tasks.Task.CompletedTask;
             }
             catch (Exception ex)
