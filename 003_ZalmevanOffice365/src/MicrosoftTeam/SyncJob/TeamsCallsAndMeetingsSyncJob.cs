@@ -76,7 +76,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
             {
                 // Hands the work to TaskManager and returns at once, so the Quartz job completes
                 // before the sync itself has run; failures inside the sync do not surface here.
-                TaskManager.Run<TeamsCallsAndMeetingsSyncJob>(data: null, taskName: SyncSourceConfig.GetTaskName<TeamsCallsAndMeetingsSyncJob>());
+                TaskManager.Run<TeamsCallsAndMeetingsSyncJob>(0, 0, taskData: null, taskName: SyncSourceConfig.GetTaskName<TeamsCallsAndMeetingsSyncJob>());
                 return Task.CompletedTask;
             }
             catch (Exception e)

@@ -55,7 +55,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 if (!IsInitialized)
                 {
                     trigger = SchedulerUtil
-                    .PrepareTrigger(periodType: PeriodType.Day, repeat: 30);
+                    .PrepareTrigger(type: PeriodType.Day, repeatInterval: 30);
                     scheduler = SchedulerUtil.ScheduleJob<TeamsChannelMessagesSyncJob>(jobName, groupName, trigger: trigger);
                     // Only one instance of this task may run at a time.
                     TaskSettings.For<TeamsChannelMessagesSyncJob>().maxConcurrentTasks = 1;

@@ -78,7 +78,7 @@ namespace Zalmevan.Office365.Operations.Outlook
 			try
 			{
 				OutlookClientUtil.AddRequiredHeaders(headers, tenantId, GetAnchorMailbox(tenantId));
-				OutlookResponse response = HttpUtil.Post(requestUrl ?? EndPoints[tenantId], headers: headers, postData: postData, timeOut: requestTimeOut).DeserializeFromJson<OutlookResponse>();
+				OutlookResponse response = HttpUtil.Post(requestUrl ?? EndPoints[tenantId], headers: headers, postData: postData, requestTimeOut: requestTimeOut).DeserializeFromJson<OutlookResponse>();
 				// An error with no values is raised as an exception; an error that comes with
 				// values is returned to the caller.
 				if (response?.error != null && response.value.IsNullOrEmpty())
@@ -249,7 +249,7 @@ namespace Zalmevan.Office365.Operations.Outlook
 				var postData = new Dictionary<string, object> { { "CmdletInput", new Dictionary<string, object> { { "CmdletName", "Get-Mailbox" }, { "Parameters", new Dictionary<string, object> { { "ResultSize", "Unlimited" }, { "IncludeInactiveMailbox", true } } } } } };
 				var headers = new Dictionary<string, string> { { "X-CmdletName", "Get-Mailbox" }, { "Prefer", "odata.maxpagesize=1" } };
 				AddRequiredHeaders(headers, tenantInfo.TenantId, "SystemMailbox{bb558c35-97f1-4cb9-8ff7-d53741dc928c}@" + domain);
-				OutlookResponse response = HttpUtil.Post($"{MicrosoftEndpointUtil.GetOutlookAdminEndpoint(tenantInfo.TenantId)}/{tenantInfo.TenantGuid}/InvokeCommand", null, headers, postData, contentType, timeOut: 600).DeserializeFromJson<OutlookResponse>();
+				OutlookResponse response = HttpUtil.Post($"{MicrosoftEndpointUtil.GetOutlookAdminEndpoint(tenantInfo.TenantId)}/{tenantInfo.TenantGuid}/InvokeCommand", null, headers, postData, contentType, requestTimeOut: 600).DeserializeFromJson<OutlookResponse>();
 				if(response == null)
 				{
 					Log.Error($"Null response returned for tenant:{tenantInfo.TenantId} with domain:{domain}");
@@ -258,7 +258,7 @@ namespace Zalmevan.Office365.Operations.Outlook
 				string nextLink = response.nextLink;
 				if (!nextLink.IsNullOrEmpty())
 				{
-					response = HttpUtil.Post(nextLink, null, headers, postData, contentType, timeOut: 600).DeserializeFromJson<OutlookResponse>();
+					response = HttpUtil.Post(nextLink, null, headers, postData, contentType, requestTimeOut: 600).DeserializeFromJson<OutlookResponse>();
 					if (response.error != null && response.error != null)
 					{
 						Log.Info($"Mailbox data collection for tenant:{tenantInfo.TenantId} with domain:{domain} fails with below error");

@@ -82,8 +82,8 @@ namespace Zalmevan.Office365.Operations.Reporter
 
         public static void Update(int tenantId)
         {
-            TaskManager.Run<ExchangeSyncJob>(tenantId);
-            TaskManager.Run<UsageReportingSyncJob>(tenantId);
+            TaskManager.Run<ExchangeSyncJob>(tenantId, 0);
+            TaskManager.Run<UsageReportingSyncJob>(tenantId, 0);
         }
 
         /// <summary>

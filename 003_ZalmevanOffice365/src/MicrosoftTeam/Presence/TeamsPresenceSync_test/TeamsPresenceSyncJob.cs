@@ -38,7 +38,7 @@ public class TeamsPresenceSyncJob : IJob,IPeriodicTask
     private static IScheduler scheduler;
 
     private static string jobName = $"Zalmevan.Office365.MicrosoftTeam.Presence.TeamsPresenceSync_test.TeamsPresenceMinutelySyncJob";
-    private static string groupName = SyncSourceConfig.GroupName.secondGroup;
+    private static string groupName = "secondGroup";
     private static bool IsInitialized;
    
     /// <summary>

@@ -93,7 +93,7 @@ public class ReportingWebServiceSetup
 	{
 		try
 		{
-			using ISession session = DBService.GetSession(exceptionOnReadOnlyMode: false);
+			using ISession session = DBService.GetSession();
 			// -1 is reported when the mailbox counts could not be read. The event is still sent
 			// with that value.
 			int active = -1;
@@ -139,21 +139,21 @@ public class ReportingWebServiceSetup
     public static void PostServiceAccountUpdated(int tenantId)
     {
         // Every job is queued before any is run, so the runs started below find work waiting.
-        TaskInfo.Get<ExchangeSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<ExchangeSyncJob>()).Queue();
-        TaskInfo.Get<SharePointSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<SharePointSyncJob>()).Queue();
-        TaskInfo.Get<TeamsSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<TeamsSyncJob>()).Queue();
+        TaskInfo.Get<ExchangeSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<ExchangeSyncJob>()).Queue(0);
+        TaskInfo.Get<SharePointSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<SharePointSyncJob>()).Queue(0);
+        TaskInfo.Get<TeamsSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<TeamsSyncJob>()).Queue(0);
         
-        TaskInfo.Get<EmailSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<EmailSyncJob>()).Queue();
-        TaskInfo.Get<EmailATPSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<EmailATPSyncJob>()).Queue();
+        TaskInfo.Get<EmailSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<EmailSyncJob>()).Queue(0);
+        TaskInfo.Get<EmailATPSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<EmailATPSyncJob>()).Queue(0);
         
-        TaskInfo.Get<AuditSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<AuditSyncJob>()).Queue();
+        TaskInfo.Get<AuditSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<AuditSyncJob>()).Queue(0);
         
-        TaskInfo.Get<SignInSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<SignInSyncJob>()).Queue();
-        TaskInfo.Get<MessageCenterSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<MessageCenterSyncJob>()).Queue();
+        TaskInfo.Get<SignInSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<SignInSyncJob>()).Queue(0);
+        TaskInfo.Get<MessageCenterSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<MessageCenterSyncJob>()).Queue(0);
         
-        TaskInfo.Get<ConditionalAccessPolicySyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<ConditionalAccessPolicySyncJob>()).Queue();
-        TaskInfo.Get<MFASyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<MFASyncJob>()).Queue();
-        TaskInfo.Get<BitlockerSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<BitlockerSyncJob>()).Queue();
+        TaskInfo.Get<ConditionalAccessPolicySyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<ConditionalAccessPolicySyncJob>()).Queue(0);
+        TaskInfo.Get<MFASyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<MFASyncJob>()).Queue(0);
+        TaskInfo.Get<BitlockerSyncJob>(tenantId).PrepareNew(0, SyncSourceConfig.GetTaskName<BitlockerSyncJob>()).Queue(0);
 
         UsageReportingDataCollector.QueueAllModules(tenantId,0);
 

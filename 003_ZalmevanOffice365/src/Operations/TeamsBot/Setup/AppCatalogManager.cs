@@ -124,19 +124,19 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
                         uri = MicrosoftEndpointUtil.GetTeamApps(tenantId);
                     }
 
-                    HttpResponseMessage httpResponse = HttpClientUtil.Post(uri, file: file, headers: requestHeader);
+                    HttpResponseMessage httpResponse = HttpClientUtil.Post(uri, fileInfo: file, headers: requestHeader);
                     // The body is read once here for the empty check and again below; an empty
                     // body is treated as a failure whatever the status code.
                     if (httpResponse == null || httpResponse.Content.ReadAsStringAsync().Result.IsNullOrEmpty())
                     {
-                        botTenantConfigStatus.UpdateCompletedConfigStatus("Unexpected error occurred while uploading " + BotConfiguration.Name + ", Received null or empty HTTP response message", error: true);
+                        botTenantConfigStatus.UpdateCompletedConfigStatus("Unexpected error occurred while uploading " + BotConfiguration.Name + ", Received null or empty HTTP response message", isReSetupRequired: true);
                         return false;
                     }
                     string responseResult = httpResponse.Content.ReadAsStringAsync().Result;
                     JObject jsonObject = responseResult.DeserializeFromJson<JObject>();
                     Func<bool> unexpectedJSONResponse = () =>
                     {
-                        botTenantConfigStatus.UpdateCompletedConfigStatus("Unexpected json response received", error: true);
+                        botTenantConfigStatus.UpdateCompletedConfigStatus("Unexpected json response received", isReSetupRequired: true);
                         Log.Error($"Unexpected json response received while uploading " + BotConfiguration.Name + ", Json: " + jsonObject.ToString());
                         return false;
                     };
@@ -176,7 +176,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
                                 botTenantConfigStatus.UpdateCompletedConfigStatus(BotConfiguration.Name + " is already up to date");
                                 return true;
                             }
-                            botTenantConfigStatus.UpdateCompletedConfigStatus($"Unexcepted error occur while uploading " + BotConfiguration.Name + ", Response Error code:" + error?.Code + ", InnerError:" + error?.InnerError?.ToJsonString(), error: true);
+                            botTenantConfigStatus.UpdateCompletedConfigStatus($"Unexcepted error occur while uploading " + BotConfiguration.Name + ", Response Error code:" + error?.Code + ", InnerError:" + error?.InnerError?.ToJsonString(), isReSetupRequired: true);
                             return false;
                         }
                         else
@@ -188,14 +188,14 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
                 }
                 else
                 {
-                    botTenantConfigStatus.UpdateCompletedConfigStatus(BotConfiguration.Name + " manifest file not found", error: true);
+                    botTenantConfigStatus.UpdateCompletedConfigStatus(BotConfiguration.Name + " manifest file not found", isReSetupRequired: true);
                     return false;
                 }
             }
             catch (Exception ex)
             {
                 Log.Exception(ex);
-                botTenantConfigStatus.UpdateCompletedConfigStatus("Unexcepted error, ErrorMessage:" + ex.Message, error: true);
+                botTenantConfigStatus.UpdateCompletedConfigStatus("Unexcepted error, ErrorMessage:" + ex.Message, isReSetupRequired: true);
                 return false;
             }
         }
@@ -228,7 +228,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
             }
             else
             {
-                botTenantConfigStatus.UpdateCompletedConfigStatus("Unexcepted error occured while adding TeamsAppInstallation permission in ZalmeVan Service Application", error: true);
+                botTenantConfigStatus.UpdateCompletedConfigStatus("Unexcepted error occured while adding TeamsAppInstallation permission in ZalmeVan Service Application", isReSetupRequired: true);
                 return false;
             }
         }

@@ -27,7 +27,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
                 // catalog upload.
                 if (existingApp == null)
                 {
-                    teamsAppManagement.AddApp(botAppId: BotTenantConfigStatus.Get(recipientDetail.TenantId).AppId);
+                    teamsAppManagement.AddApp(teamsAppId: BotTenantConfigStatus.Get(recipientDetail.TenantId).AppId);
                     return teamsAppManagement.Execute() ?
                         new BotInstallationResponse(BotInstallationStatus.Installed, "Successfully Installed") :
                         new BotInstallationResponse(BotInstallationStatus.Failed, teamsAppManagement.errorMessage);
@@ -108,7 +108,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
             {
                 TeamsRecipientType.Person => TeamsAppScope.User,
                 TeamsRecipientType.Channel => TeamsAppScope.Team,
-                TeamsRecipientType.Group => TeamsAppScope.Chat,
+                TeamsRecipientType.Chat => TeamsAppScope.Chat,
                 _ => TeamsAppScope.None
             };
         }

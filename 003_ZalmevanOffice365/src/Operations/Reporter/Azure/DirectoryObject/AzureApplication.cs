@@ -301,7 +301,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         {
             try
             {
-                using (var session = DBService.GetSession(isolated: false))
+                using (var session = DBService.GetSession())
                 {
                     IList<AzureApplication> apps = session.CreateCriteria<AzureApplication>()
                 .Add(NHibernate.Criterion.Restrictions.Eq("tenantId", tenantId))
@@ -348,7 +348,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         {
             try
             {
-                using (var session = DBService.GetSession(isolated: false))
+                using (var session = DBService.GetSession())
                 {
                     IList<AzureApplication> apps = session.CreateCriteria<AzureApplication>()
                 .Add(NHibernate.Criterion.Restrictions.Eq("tenantId", tenantId))
