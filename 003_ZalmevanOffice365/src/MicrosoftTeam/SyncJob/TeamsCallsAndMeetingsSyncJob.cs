@@ -139,7 +139,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
             {
                 var copy = _taskInfo.DeepCopy();
                 var progressInfo = copy.progressInfo;
-                var info = progressInfo.info;
+                dynamic info = progressInfo.info;
 
                 info["progressText"] = info["progressDetail"] = null;
 

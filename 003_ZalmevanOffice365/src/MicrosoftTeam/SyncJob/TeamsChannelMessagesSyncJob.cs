@@ -82,7 +82,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 Log.Info($"TeamsChannelMessagesSyncJob Invoked");
                 // Tenant id 0 starts the tenant-level task, which CanStart fans out to the
                 // individual tenants.
-                TaskManager.Run<TeamsChannelMessagesSyncJob>(0);
+                TaskManager.Run<TeamsChannelMessagesSyncJob>(0, 0);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

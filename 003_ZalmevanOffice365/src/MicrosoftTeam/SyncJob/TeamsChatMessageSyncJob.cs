@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 Log.Info($"TeamsChatMessageSyncJob Invoked");
                 // Tenant id 0 starts the tenant-level task, which CanStart fans out to the
                 // individual tenants.
-                TaskManager.Run<TeamsChatMessageSyncJob>(0);
+                TaskManager.Run<TeamsChatMessageSyncJob>(0, 0);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

@@ -62,7 +62,7 @@ public class TeamsPresenceSyncJob : IJob,IPeriodicTask
             {
                 Log.Info("TeamsPresenceSync initialize");
                
-                trigger = SchedulerUtil.PrepareTrigger(intervalInMinutes: 5);
+                trigger = SchedulerUtil.PrepareTrigger(type: PeriodType.MINUTE, repeatInterval: 5);
 
                 scheduler = SchedulerUtil.ScheduleJob<TeamsPresenceSyncJob>(jobName, groupName, null, trigger);
 
