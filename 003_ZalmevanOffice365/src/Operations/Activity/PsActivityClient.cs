@@ -788,10 +788,10 @@ namespace Zalmevan.Office365.Operations.Activity
                                                 // period-cumulative results.
                                                 if (isBackgroundSync && auditBackgroundSyncInfo.SyncType == AuditBackgroundSyncInfo.AuditBackgroundSyncType.CPanel)
                                                 {
-                                                    PuRuleExecution.Execute(direAuditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, direAuditRecord.Workload, recordType.classType, recordType.enumName, direAuditRecord.OperationId, additionalInfo: null, new List<PURecordingTypes> { PURecordingTypes.period_cumulative_pu_records }, isNewlyInserted);
+                                                    PuRuleExecution.Execute(direAuditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, direAuditRecord.Workload, recordType.classType, recordType.enumName, direAuditRecord.OperationId, changedAttributes: null, new List<PURecordingTypes> { PURecordingTypes.period_cumulative_pu_records }, isNewlyInserted);
                                                 }else
                                                 {
-                                                    PuRuleExecution.Execute(direAuditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, direAuditRecord.Workload, recordType.classType, recordType.enumName, direAuditRecord.OperationId, additionalInfo: null, null, isNewlyInserted);
+                                                    PuRuleExecution.Execute(direAuditRecord, AuditDataSource.AuditLogs, AuditDataModule.Office365, direAuditRecord.Workload, recordType.classType, recordType.enumName, direAuditRecord.OperationId, changedAttributes: null, null, isNewlyInserted);
                                                 }      
                                             }
                                         }

@@ -106,7 +106,7 @@ public class SharePointSharingMap : JoinedSubclassMapping<SharePointSharingOpera
       batchExecutionTracker.Execute(tableName + "_site_url", () => DBService.CreateIndex(tableName, new List<string>()
       {
         StringUtil.CamelCaseToUnderscroreCase("SiteUrl")
-      }, null, false, null, "BTree", false), Priority.Default);
+      }, null, false, null, "BTree", false));
       batchExecutionTracker.Done(false, false);
       // The result is true only when the tracker reports no pending task after the run, so a
       // failed index build makes this return false and leaves the task pending.
