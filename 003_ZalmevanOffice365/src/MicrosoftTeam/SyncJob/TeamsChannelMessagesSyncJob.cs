@@ -55,7 +55,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 if (!IsInitialized)
                 {
                     trigger = SchedulerUtil
-                    .PrepareTrigger(periodType: PeriodType.Day, repeat: 30);
+                    .PrepareTrigger(type: PeriodType.Day, repeatInterval: 30);
                     scheduler = SchedulerUtil.ScheduleJob<TeamsChannelMessagesSyncJob>(jobName, groupName, trigger: trigger);
                     // Only one instance of this task may run at a time.
                     TaskSettings.For<TeamsChannelMessagesSyncJob>().maxConcurrentTasks = 1;
@@ -82,7 +82,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 Log.Info($"TeamsChannelMessagesSyncJob Invoked");
                 // Tenant id 0 starts the tenant-level task, which CanStart fans out to the
                 // individual tenants.
-                TaskManager.Run<TeamsChannelMessagesSyncJob>(0);
+                TaskManager.Run<TeamsChannelMessagesSyncJob>(0, 0);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

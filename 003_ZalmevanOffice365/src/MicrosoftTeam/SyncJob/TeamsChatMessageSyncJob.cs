@@ -57,7 +57,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 if (!IsInitialized)
                 {
                     trigger = SchedulerUtil
-                    .PrepareTrigger(periodType: PeriodType.Day, repeat: 30);
+                    .PrepareTrigger(type: PeriodType.Day, repeatInterval: 30);
                     scheduler = SchedulerUtil.ScheduleJob<TeamsChatMessageSyncJob>(jobName, groupName, trigger: trigger);
                     // Only one instance of this task may run at a time.
                     TaskSettings.For<TeamsChatMessageSyncJob>().maxConcurrentTasks = 1;
@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 Log.Info($"TeamsChatMessageSyncJob Invoked");
                 // Tenant id 0 starts the tenant-level task, which CanStart fans out to the
                 // individual tenants.
-                TaskManager.Run<TeamsChatMessageSyncJob>(0);
+                TaskManager.Run<TeamsChatMessageSyncJob>(0, 0);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

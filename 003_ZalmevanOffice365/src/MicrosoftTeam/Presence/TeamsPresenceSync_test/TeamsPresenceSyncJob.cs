@@ -38,7 +38,7 @@ public class TeamsPresenceSyncJob : IJob,IPeriodicTask
     private static IScheduler scheduler;
 
     private static string jobName = $"Zalmevan.Office365.MicrosoftTeam.Presence.TeamsPresenceSync_test.TeamsPresenceMinutelySyncJob";
-    private static string groupName = SyncSourceConfig.GroupName.secondGroup;
+    private static string groupName = "secondGroup";
     private static bool IsInitialized;
    
     /// <summary>
@@ -62,7 +62,7 @@ public class TeamsPresenceSyncJob : IJob,IPeriodicTask
             {
                 Log.Info("TeamsPresenceSync initialize");
                
-                trigger = SchedulerUtil.PrepareTrigger(intervalInMinutes: 5);
+                trigger = SchedulerUtil.PrepareTrigger(type: PeriodType.MINUTE, repeatInterval: 5);
 
                 scheduler = SchedulerUtil.ScheduleJob<TeamsPresenceSyncJob>(jobName, groupName, null, trigger);
 
