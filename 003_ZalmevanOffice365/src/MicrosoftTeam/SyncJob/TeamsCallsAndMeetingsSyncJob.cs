@@ -157,7 +157,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
                 taskInfo.Start();
 
             bool isSucceeded = true;
-            Log.RegisterLogContextForCurrentThread(builder => TeamsAnalyticsCPanel.logger.CustomLog(builder));
+            Log.RegisterLogContextForCurrentThread(TeamsAnalyticsCPanel.logger.CustomLog);
 
             Log.Info($"T:{tenantId} TeamsCallsAndMeetingsSyncJob Sync Job");
 

@@ -2,6 +2,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
 {
     using Zalmevan.Common.Constants;
     using Zalmevan.Common.Utils;
+    using Zalmevan.Configurations.Entities;
     using Zalmevan.Office365.MicrosoftTeam.Chat;
     using Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation;
     using Zalmevan.Office365.MicrosoftTeam.Chat.Data;
@@ -170,7 +171,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
         protected override ICriterion Criterion()
         {
             var junction = Restrictions.Conjunction();
-            junction.Add(Restrictions.Eq(nameof(Entity.ScopeId), taskId));
+            junction.Add(Restrictions.Eq(nameof(IEntity.ScopeId), taskId));
 
             // A value under CriterionKey that is not an ICriterion is ignored.
             if (taskData != null && ((Dictionary<string, object>)taskData).ContainsKey(CriterionKey) && ((Dictionary<string, object>)taskData)[CriterionKey] is ICriterion)

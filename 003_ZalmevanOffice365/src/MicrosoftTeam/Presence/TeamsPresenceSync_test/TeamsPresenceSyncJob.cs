@@ -159,7 +159,7 @@ public class TeamsPresenceSyncJob : IJob,IPeriodicTask
         TaskResult taskResult = new TaskResult();
         // Access is checked before the tenant 0 branch, so the all-tenant run also needs Microsoft
         // Graph access.
-        if (!Office365SyncControl.HasAccessToRun<TeamsPresenceSyncJob>(tenantId, ref taskResult, $"{MicrosoftEndpointUtil.MicrosoftGraph}/.default")) return taskResult;
+        if (!Office365SyncControl.HasAccessToRun<TeamsPresenceSyncJob>(tenantId, ref taskResult, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId))) return taskResult;
         if (tenantId == 0)
         {
             // Tenant 0 only fans out to per-tenant starts and returns that result without the
