@@ -397,6 +397,23 @@ namespace Microsoft.SharePoint.Client
 
         public File GetFileByUrl(string fileUrl) => GetFileByServerRelativeUrl(fileUrl);
 
+        public List GetListByTitle(string title) => Lists.GetByTitle(title);
+
+        /// <summary>The composed look last applied to the web: color palette, font scheme and background image urls.</summary>
+        internal string[] AppliedTheme { get; private set; }
+
+        /// <summary>Applies the .spcolor palette and .spfont scheme (server-relative urls of files in the web) at the next query; a missing file fails it.</summary>
+        public void ApplyTheme(string colorPaletteUrl, string fontSchemeUrl, string backgroundImageUrl, bool shareGenerated)
+        {
+            Context?.Enqueue(() =>
+            {
+                foreach (var url in new[] { colorPaletteUrl, fontSchemeUrl, backgroundImageUrl }.Where(u => !string.IsNullOrEmpty(u)))
+                    GetFileByServerRelativeUrl(url);
+                AppliedTheme = new[] { colorPaletteUrl, fontSchemeUrl, backgroundImageUrl };
+                ThemedCssFolderUrl = ServerRelativeUrl.TrimEnd('/') + "/_catalogs/theme/Themed/" + Math.Abs(string.Join("|", AppliedTheme).GetHashCode()).ToString("X8");
+            });
+        }
+
         public Folder GetFolderByServerRelativeUrl(string serverRelativeUrl)
         {
             var path = ToServerRelative(serverRelativeUrl).TrimEnd('/');

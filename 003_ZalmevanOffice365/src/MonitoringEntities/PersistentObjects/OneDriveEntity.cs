@@ -1,5 +1,6 @@
 using Zalmevan.Office365.SharePoint.Operations;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
+using Zalmevan.Office365.SharePoint.Operations.OneDrivePermissionReporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cache;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Collections;

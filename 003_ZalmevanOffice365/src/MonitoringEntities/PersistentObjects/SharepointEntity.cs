@@ -30,6 +30,9 @@ public class SharepointEntity : CostableAndSyncQueueableMonitoringEntity<SpoWeb>
     public const int L_UserType_External = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.External;
     public const int L_UserType_Anonymous = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.Anonymous;
     public const int L_UserType_Unknown = (int)SharePoint.Operations.SharePointPermissionReporting.Main.SPUserType.Unknown;
+    /// <summary>The site kinds of the SharePoint audit records: the spoSiteType values.</summary>
+    public const int L_SiteType_Personal = (int)spoSiteType.OneDriveSite;
+    public const int L_SiteType_OfficeSites = (int)spoSiteType.SharepointSite;
 
     public virtual int siteId { get; set; }
 

@@ -148,7 +148,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage
             {
                 // Keeps uploading after a failure; the result is true only when every file
                 // succeeds, and true for an empty list.
-                isSuccess &= SiteItemManagement.UploadFile(filePath, uploadLocation, retryCount:3);
+                isSuccess &= SiteItemManagement.UploadFile(filePath, uploadLocation, 3);
             }
 
             return isSuccess;

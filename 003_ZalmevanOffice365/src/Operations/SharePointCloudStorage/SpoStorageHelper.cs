@@ -316,7 +316,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage
                 CloudStorageManager.RemoveCloudStorage(CloudPlatform.SHAREPOINT, spoInfo.SiteTenantId);
             }
             SpoStorageInfo.SetProductLevelSiteCloudStorageId(0);
-            SharePointCloudSiteStatusUpdater.Stop();
+            Zalmevan.Office365.Mgmt.Functions.SharePointCloudSiteStatusUpdater.Stop();
         }
 
         public static bool IsOldProductLevelSpoStorageInfoFoundOnCache()

@@ -39,6 +39,5 @@ namespace Zalmevan.Office365.SharePoint.Data
             SiteVisitor = 8
         }
 
-        public static UserType ClassifyUser(int tenantId, string email) => (UserType)SpodUtil.ClassifyUser(tenantId, email);
     }
 }

@@ -104,7 +104,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
                 if (source.Email != null && source.Email.Contains('@'))
                 {
                     domainName = ParseUtil.GetDomainNameFromEmail(source.Email);
-                    UserType userType = ClassifyUser(tenantId, source.Email);
+                    UserType userType = (UserType)ClassifyUser(tenantId, source.Email);
                     if(userType == UserType.SYSTEM)
                         isSystemAccount = true;
                     else if(userType == UserType.EXTERNAL)

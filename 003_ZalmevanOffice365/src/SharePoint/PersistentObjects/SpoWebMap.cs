@@ -184,7 +184,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
             {
                 return DBService.CreateIndex(
                     tableName: tableName,
-                    indexCols: new List<string> { $"lower({StringUtil.CamelCaseToUnderscroreCase(nameof(SpoWeb.title))})" },
+                    columnData: new List<string> { $"lower({StringUtil.CamelCaseToUnderscroreCase(nameof(SpoWeb.title))})" },
                     indexName: tableName + "_lower_title"
                 );
             });

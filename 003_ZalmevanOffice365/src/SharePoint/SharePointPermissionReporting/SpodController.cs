@@ -1,5 +1,6 @@
 using Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using Zalmevan.Office365.Util;
+using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Entity.Monitoring;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Security;

@@ -179,14 +179,14 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                 GrantPermissionChangeInfoSetter(sendMail, subject, message);
                 // The current ids are saved before NewSubSequence changes them, so the parent
                 // action can be marked EXECUTED afterwards with a summary message.
-                int sequenceId = ManagementTaskContext.GetCurrentContext()?.sequenceId.Value ?? default, existingSubSequenceId = ManagementTaskContext.GetCurrentContext()?.subSequenceId.Value ?? default;
+                int sequenceId = ManagementTaskContext.GetCurrentContext()?.sequenceId ?? default, existingSubSequenceId = ManagementTaskContext.GetCurrentContext()?.subSequenceId ?? default;
                 foreach (string member in members)
                 {
                     ManagementTaskContext.GetCurrentContext().NewSubSequence();
                     ManagementFunctionHelpers.FormActionSequenceIdLink("GrantPermission", actionSequenceIdLink);
                     ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.SpoSite:Group.Members".ToLower(), null, new List<string>() { member });
                 }
-                ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessageForExecutedAction(id: sequenceId, subSequenceId: existingSubSequenceId, message: "Granted Access for the Users to " + (targetObject?.Title ?? groupName) + " Site Group. Please see below for more details.", status: ActionExecutionStatus.EXECUTED);
+                ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessageForExecutedAction(sequenceId: sequenceId, subSequenceId: existingSubSequenceId, msg: "Granted Access for the Users to " + (targetObject?.Title ?? groupName) + " Site Group. Please see below for more details.", executionStatus: ActionExecutionStatus.EXECUTED);
             }
 
             // Repeated calls only append members. The sendMail, subject and message values stay
@@ -260,14 +260,14 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             }
             else
             {
-                int sequenceId = ManagementTaskContext.GetCurrentContext()?.sequenceId.Value ?? default, existingSubSequenceId = ManagementTaskContext.GetCurrentContext()?.subSequenceId.Value ?? default;
+                int sequenceId = ManagementTaskContext.GetCurrentContext()?.sequenceId ?? default, existingSubSequenceId = ManagementTaskContext.GetCurrentContext()?.subSequenceId ?? default;
                 foreach (string member in members)
                 {
                     ManagementTaskContext.GetCurrentContext().NewSubSequence();
                     ManagementFunctionHelpers.FormActionSequenceIdLink("AddUserToSiteGroup", actionSequenceIdLink);
                     ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.SpoSite:Group.Members".ToLower(), null, new List<string>() { member });
                 }
-                ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessageForExecutedAction(id: sequenceId, subSequenceId: existingSubSequenceId, message: "Added Users to " + (targetObject?.Title ?? groupName) + " Site Group. Please see below for more details.", status: ActionExecutionStatus.EXECUTED);
+                ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessageForExecutedAction(sequenceId: sequenceId, subSequenceId: existingSubSequenceId, msg: "Added Users to " + (targetObject?.Title ?? groupName) + " Site Group. Please see below for more details.", executionStatus: ActionExecutionStatus.EXECUTED);
             }
 
             // Members from several calls are merged into one list, in the same order as the action
@@ -291,14 +291,14 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             }
             else
             {
-                int sequenceId = ManagementTaskContext.GetCurrentContext()?.sequenceId.Value ?? default, existingSubSequenceId = ManagementTaskContext.GetCurrentContext()?.subSequenceId.Value ?? default;
+                int sequenceId = ManagementTaskContext.GetCurrentContext()?.sequenceId ?? default, existingSubSequenceId = ManagementTaskContext.GetCurrentContext()?.subSequenceId ?? default;
                 foreach (string member in members)
                 {
                     ManagementTaskContext.GetCurrentContext().NewSubSequence();
                     ManagementFunctionHelpers.FormActionSequenceIdLink("RemoveUserFromSiteGroup", actionSequenceIdLink);
                     ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.SpoSite:Group.Members".ToLower(), null, new List<string>() { member });
                 }
-                ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessageForExecutedAction(id: sequenceId, subSequenceId: existingSubSequenceId, message: "Removed Users from " + (targetObject?.Title ?? groupName) + " Site Group. Please see below for more details.", status: ActionExecutionStatus.EXECUTED);
+                ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessageForExecutedAction(sequenceId: sequenceId, subSequenceId: existingSubSequenceId, msg: "Removed Users from " + (targetObject?.Title ?? groupName) + " Site Group. Please see below for more details.", executionStatus: ActionExecutionStatus.EXECUTED);
             }
 
             if (clientContexts.ContainsKey("RemoveUserFromSiteGroup"))

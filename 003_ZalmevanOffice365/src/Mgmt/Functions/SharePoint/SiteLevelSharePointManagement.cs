@@ -20,6 +20,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using System.Net;
 using System.Text.RegularExpressions;
+using Group = Microsoft.SharePoint.Client.Group;
 using NHibernate.Util;
 using Zalmevan.ProductCore.Utils;
 using Zalmevan.Common.Utils;
@@ -342,8 +343,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             {
                 // The parent ids are captured before NewSubSequence moves the context on. The
                 // summary message then attaches to the parent entry.
-                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                 foreach (string admin in admins)
                 {
                     ManagementTaskContext.GetCurrentContext()?.NewSubSequence();
@@ -384,8 +385,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             }
             else
             {
-                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                 foreach (string admin in adminsToRemove)
                 {
                     ManagementTaskContext.GetCurrentContext()?.NewSubSequence();
@@ -497,8 +498,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             {
                 SecretMembersChangeInfoSetter(permissoionLevel, sendMail, subject, message);
 
-                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                 foreach (string member in members)
                 {
                     ManagementTaskContext.GetCurrentContext()!.NewSubSequence();
@@ -529,11 +530,11 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             }
             else
             {
-                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                 foreach (string member in members)
                 {
-                    ManagementTaskContext.GetCurrentContext()!.NewSubSequence(isEntryNeed: false);
+                    ManagementTaskContext.GetCurrentContext()!.NewSubSequence();
                     GeneralHelpers.FormActionSequenceIdLink("RemoveSecretMembers", actionSequenceIdLink);
                     ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.SpoWeb:Members".ToLower(), null, new List<string> { member});
 
@@ -641,8 +642,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             }
             else
             {
-                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                 foreach (string upn in users)
                 {
                     ManagementTaskContext.GetCurrentContext()!.NewSubSequence();
@@ -677,8 +678,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             }
             else
             {
-                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                 foreach (string upn in users)
                 {
                     ManagementTaskContext.GetCurrentContext()!.NewSubSequence();
@@ -950,8 +951,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                 }
                 else
                 {
-                    var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId.Value;
-                    var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId.Value;
+                    var sequenceId = ManagementTaskContext.GetCurrentContext()!.sequenceId;
+                    var subSequenceId = ManagementTaskContext.GetCurrentContext()!.subSequenceId;
                     foreach (var kv in toUpdate)
                     {
                         ManagementTaskContext.GetCurrentContext()!.NewSubSequence();

@@ -8,6 +8,7 @@ using Zalmevan.Office365.Mgmt.Functions.SharePoint.Helper;
 using Zalmevan.Office365.Mgmt.Functions.SharePoint.Settings;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
+using Zalmevan.Office365.SharePoint.Util;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using System.Text.RegularExpressions;
@@ -268,7 +269,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                 // context is disposed as soon as Start returns.
                 using (DelegationContext.App)
                 {
-                    SharePointCloudSiteStatusUpdater.Start();
+                    Zalmevan.Office365.Mgmt.Functions.SharePointCloudSiteStatusUpdater.Start();
                 }
 
                 // UpdatedTime is set before the Completed status is saved, so the stored record
@@ -376,7 +377,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
             // written.
             if (isInitialSetup)
             {
-                return sharePointListDataManager.Insert<SpoStorageProductLevelSites>(spoStorageProductLevelSiteToInsert);
+                return sharePointListDataManager.Insert(spoStorageProductLevelSiteToInsert);
             }
             else
             {

@@ -52,7 +52,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
 
                 //Create the reports folder if it doesn't exist
                 if (!sharePointCloud.FolderExists(objectFolderUrl))
-                    sharePointCloud.CreateFolder(name, parentFolderUrl: moduleNameFolderUrl);
+                    sharePointCloud.CreateFolder(name, path: moduleNameFolderUrl);
 
                 // Prefixed to the folder URL to build the full path of each uploaded file for its
                 // sharing link.
@@ -81,7 +81,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
 
                     // A failed folder creation is only logged. The uploads below still go ahead
                     // and report their own failures.
-                    if (!sharePointCloud.CreateFolder(subFolder, parentFolderUrl: objectFolderUrl))
+                    if (!sharePointCloud.CreateFolder(subFolder, path: objectFolderUrl))
                         Log.Error($"Failed to create the folder {dataStoreFolderUrl}, ErrorReason:{sharePointCloud.SiteItemManagement.executionErrorMessage}");
                 }
 
@@ -189,7 +189,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
         {
             try
             {
-                Log.Info("Creating sharinglink... SharingLinkSettings:" + sharingLinkSettings.ToJsonString(logJobOutput: true));
+                Log.Info("Creating sharinglink... SharingLinkSettings:" + sharingLinkSettings.ToJsonString());
                 var sharingLinkCreationResponseDict = new Dictionary<string, SharingLinkCreationResponse>();
                 var sharePointCloud = new SharePointCloudPlatform(siteTenantId);
                 var spoServerRelativeUrl = SpoStorageHelper.GetSpoStorageInfo(siteTenantId).SiteUrl;
@@ -257,7 +257,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
             {
                 FolderUrl = storageInfo.SiteUrl + "/" + folderUrl,
                 FolderName = folderName,
-                SiteTenantName = new Office365.SharePoint.Operations.Reporting.SPOClientContext(storageInfo.SiteTenantId).HostName,
+                SiteTenantName = new Office365.SharePoint.Util.SPOClientContext(storageInfo.SiteTenantId).HostName,
                 SiteTenantId = siteTenantId,
                 SiteTenantGuid = ScopeInfoCache<TenantInfo>.GetScopeGuid(storageInfo.SiteTenantId),
                 SiteUrl = storageInfo.SiteUrl,

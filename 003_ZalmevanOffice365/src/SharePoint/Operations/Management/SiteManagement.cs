@@ -6,6 +6,7 @@ using Microsoft.Online.SharePoint.TenantAdministration;
 
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
+using Zalmevan.Office365.SharePoint.Util;
 
 namespace Zalmevan.Office365.SharePoint.Operations.Management
 {

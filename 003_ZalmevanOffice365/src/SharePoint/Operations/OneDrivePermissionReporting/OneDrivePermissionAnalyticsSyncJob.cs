@@ -12,6 +12,7 @@ using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using NHibernate.Criterion;
 using Quartz;
 using System;
@@ -68,7 +69,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.OneDrivePermissionReporting
             try
             {
                 Log.Info("OneDrivePermissionAnalyticsSyncJob Invoked");
-                TaskManager.Run<OneDrivePermissionAnalyticsSyncJob>();
+                TaskManager.Run<OneDrivePermissionAnalyticsSyncJob>(0, 0, SyncSourceConfig.GetTaskName<OneDrivePermissionAnalyticsSyncJob>());
                 return Task.CompletedTask;
             }
             catch (Exception ex)

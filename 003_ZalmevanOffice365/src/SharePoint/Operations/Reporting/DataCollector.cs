@@ -102,6 +102,13 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
         }
 
         /// <summary>
+        /// Collects the SharePoint (or OneDrive) sites of the tenant with a new collector.
+        /// </summary>
+        public static TaskResult Start(int tenantId, bool isOneDriveSync) {
+            return new DataCollector(tenantId).Collect(isOneDriveSync);
+        }
+
+        /// <summary>
         /// On resume, SharePointSyncProgressInfo must already be set, as Resume does, because its
         /// DataUpdater is reused here. A fresh sync instead starts from index "0" with an empty
         /// completion map and a new updater.
@@ -882,7 +889,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
         }
 
         public override void Resume(string taskState) {
-            using (Log.LogContext.PrintLogsUsing(x => SpodCsomLog.CustomLog(x))) {
+            using (Log.LogContext.PrintLogsUsing(SharePointPermissionReporting.Main.SpodLogger.SpodCsomLog.CustomLog)) {
                 try {
                     // Resilience defaults to on when the spoResilience key is missing. When it is
                     // off, the interrupted task finishes as failed instead of resuming.

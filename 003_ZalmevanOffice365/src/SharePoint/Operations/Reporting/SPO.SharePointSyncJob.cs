@@ -116,7 +116,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
         {
             TaskResult result = new TaskResult();
 
-            if (!Office365SyncControl.HasAccessToRun<SharePointSyncJob>(tenantId, ref result))
+            if (!Office365SyncControl.HasAccessToRun<SharePointSyncJob>(tenantId, ref result, null))
                 return result;
 
             // Tenant 0 means all tenants, so the task is started for each tenant instead of
@@ -153,7 +153,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
 
                 dataCollector.MarkInitialization();
 
-                dataCollector.Collect();
+                dataCollector.Collect(false);
 
                 dataCollector.MarkCompletion();
 

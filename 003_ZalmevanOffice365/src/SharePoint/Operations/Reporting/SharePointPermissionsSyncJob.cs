@@ -17,8 +17,10 @@ using Zalmevan.ProductCore.Entity.Tracking.BuiltInTemplateClasses;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using PersistentObjects = Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using LocalCache = Zalmevan.Office365.Operations.LocalCache;
+using Caching = Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.Office365.PersistentObjects;
 
 namespace Zalmevan.Office365.SharePoint.Operations.Reporting
@@ -60,7 +62,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
                 {
                     // Fires every ten weeks at hour 10; GetNextSyncTime reads the next fire time
                     // from this same scheduler.
-                    trigger = SchedulerUtil.PrepareTrigger(interval: 10, intervalType: Common.Constants.PeriodType.Week, hour: 10);
+                    trigger = SchedulerUtil.PrepareTrigger(type: Common.Constants.PeriodType.Week, hour: 10, repeatInterval: 10);
                     scheduler = SchedulerUtil.ScheduleJob<SharePointPermissionsSyncJob>(jobName, groupName, trigger: trigger);
 
                     // Only one instance of this task may run at a time across tenants.
@@ -82,7 +84,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             {
                 Log.Info($"{jobName} Invoked");
 
-                TaskManager.Run<SharePointPermissionsSyncJob>();
+                TaskManager.Run<SharePointPermissionsSyncJob>(0, 0, SyncSourceConfig.GetTaskName<SharePointPermissionsSyncJob>());
                 return Task.CompletedTask;
             }
             catch (Exception ex)

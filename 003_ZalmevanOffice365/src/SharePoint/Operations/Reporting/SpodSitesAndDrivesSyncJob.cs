@@ -15,8 +15,10 @@ using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using PersistentObjects = Zalmevan.Office365.MonitoringEntities.PersistentObjects;
 using LocalCache = Zalmevan.Office365.Operations.LocalCache;
+using Caching = Zalmevan.ProductCore.Essentials.Caching;
 
 namespace Zalmevan.Office365.SharePoint.Operations.Reporting
 {
@@ -52,7 +54,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
                 if (!IsInitialized)
                 {
                     // Same ten-week, hour-10 schedule as the permissions job.
-                    trigger = SchedulerUtil.PrepareTrigger(interval: 10, intervalType: Common.Constants.PeriodType.Week, hour: 10);
+                    trigger = SchedulerUtil.PrepareTrigger(type: Common.Constants.PeriodType.Week, hour: 10, repeatInterval: 10);
                     scheduler = SchedulerUtil.ScheduleJob<SpodSitesAndDrivesSyncJob>(jobName, groupName, trigger: trigger);
 
                     // Limits the task to a single concurrent run.
@@ -70,7 +72,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             {
                 Log.Info($"{jobName} Invoked");
 
-                TaskManager.Run<SpodSitesAndDrivesSyncJob>();
+                TaskManager.Run<SpodSitesAndDrivesSyncJob>(0, 0, SyncSourceConfig.GetTaskName<SpodSitesAndDrivesSyncJob>());
                 return Task.CompletedTask;
             }
             catch (Exception ex)
@@ -101,7 +103,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             {
                 var copiedTaskInfo = _taskInfo.DeepCopy();
                 var progressInfo = copiedTaskInfo.progressInfo;
-                var info = progressInfo.info;
+                var info = (Dictionary<string, object>)progressInfo.info;
 
                 info["progressText"] = info["progressDetail"] = null;
 
@@ -121,7 +123,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
             TaskResult result = new TaskResult();
 
             // Unlike the permissions job, no Graph scope is required here.
-            if (!Office365SyncControl.HasAccessToRun<SpodSitesAndDrivesSyncJob>(tenantId, ref result))
+            if (!Office365SyncControl.HasAccessToRun<SpodSitesAndDrivesSyncJob>(tenantId, ref result, null))
                 return result;
             // Tenant id zero fans out to a run per tenant.
             if (tenantId == 0)
@@ -157,7 +159,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting
 
             task.Finish(new TaskResult(true, 1, task.progressInfo.ToString()));
             EntityTracker.ExecuteRule<MonitoringEntities.PersistentObjects.SharepointEntity>(Office365DelegationControl.Tenant.id, taskId);
-            EntityTracker.ExecuteRule<PersistentObjects.OneDriveEntity>(Office365DelegationControl.Tenant.id, taskId);
+            EntityTracker.ExecuteRule<MonitoringEntities.PersistentObjects.OneDriveEntity>(Office365DelegationControl.Tenant.id, taskId);
         }
 
     }

@@ -71,7 +71,7 @@ namespace Zalmevan.Office365.SharePoint.SharePointPermissionReporting.Main
                 }
                 catch (Exception ex)
                 {
-                    Log.Exception(ex, isNoCaching: true);
+                    Log.Exception(ex);
                     return false;
                 }
             }

@@ -38,20 +38,20 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                 IList<DocumentLibStats> resultCache;
 
                 // IN QUERY [We only need to load the caches that will be processed in ids]
-                Conjunction inQuery = Restrictions.Conjunction()
+                Junction inQuery = Restrictions.Conjunction()
                 .Add(Restrictions.In("id", cacheIdsToBeLoaded))
                 .Add(Restrictions.Eq("tenantIdPk", tenantId))
                 .Add(Restrictions.Eq("siteIdPk", siteId))
                 .Add(Restrictions.Eq("driveIdPk", driveId));
 
                 // ROOT QUERY - [We need the root folder for each run to maintain the highest level historical data]
-                Conjunction rootFolderOwner = Restrictions.Conjunction()
+                Junction rootFolderOwner = Restrictions.Conjunction()
                 .Add(Restrictions.Eq("tenantIdPk", tenantId))
                 .Add(Restrictions.Eq("siteIdPk", siteId))
                 .Add(Restrictions.Eq("driveIdPk", 0));
 
                 // ROOT QUERY FALLBACK FOR API
-                Conjunction apiHasParentPathNull = Restrictions.Conjunction()
+                Junction apiHasParentPathNull = Restrictions.Conjunction()
                 .Add(Restrictions.Eq("tenantIdPk", tenantId))
                 .Add(Restrictions.Eq("siteIdPk", siteId))
                 .Add(Restrictions.Eq("parentIdPk", "0"));

@@ -4,6 +4,7 @@ using System.Linq.Expressions;
 using Zalmevan.Common.Utils;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main;
 using Zalmevan.ProductCore.AutomatedDataCollection;
+using JsonCustomNhibernateType = Zalmevan.ProductCore.AutomatedDataCollection.JsonCustomNhibernateType;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Essentials.Tracking;
 using NHibernate.Mapping.ByCode.Conformist;

@@ -62,6 +62,13 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
     public class Shared
     {
         public string scope { get; set; }
+        public static System.Action<IComponentMapper<Shared>> GetComponentMapAction(string prefix = "Shared")
+        {
+            return y =>
+            {
+                y.Property(x => x.scope, x => { x.Column(StringUtil.CamelCaseToUnderscroreCase(prefix + StringUtil.FirstCharToUpper("scope"))); x.Length(4001); });
+            };
+        }
     }
     /// <summary>
     /// Present when the item was found to contain malware; only its presence is read.

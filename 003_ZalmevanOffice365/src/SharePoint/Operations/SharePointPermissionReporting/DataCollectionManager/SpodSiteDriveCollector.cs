@@ -44,7 +44,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             // A full sync is forced when asked for, when no delta or next link is stored
             // (including when no record exists), or when the last run recorded that a full site
             // and drive sync is needed.
-            this._doFullSync = doFullSync || (_tenantDeltaLinkObject?.odataDeltaLink == null && _tenantDeltaLinkObject?.odataNextLink == null) || _tenantDeltaLinkObject?.lastSyncStatus == (int)SyncType.SiteDriveFullSync;
+            this._doFullSync = doFullSync || (_tenantDeltaLinkObject?.odataDeltaLink == null && _tenantDeltaLinkObject?.odataNextLink == null) || _tenantDeltaLinkObject?.lastSyncStatus == (int)LastSyncStatus.dofullSync;
 
             this._syncDateUpdater = SyncInfoUpdater;
 
@@ -155,7 +155,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                     // flagged to do a full sync.
                     if ( ex.Message == ((int)HttpStatusCode.Gone).ToString() )
                     {
-                        this._tenantDeltaLinkObject.lastSyncStatus = (int)SyncType.SiteDriveFullSync;
+                        this._tenantDeltaLinkObject.lastSyncStatus = (int)LastSyncStatus.dofullSync;
                     }
 
                     if ( this._tenantDeltaLinkObject.Update( true ) ) { Log.Info( "Tenant Delta Updated Successfully, But Sync failed" ); }
@@ -296,7 +296,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                             Log.Info( "-------------" + site.webUrl + "-------------" );
                             site.transform( this._tenantId );
                             site.lastUpdatedTime = this._syncDateTime;
-                            allSiteObjects.Put( site , storeInDatabase: true );
+                            allSiteObjects.Put( site , persist: true );
 
                             partialSiteIds.Add( site.id );
                             totalSitesConverted++;

@@ -68,7 +68,7 @@ public class ProcessFilePermissions
             permission.HashUsers.Add(userOrGroup?.user?.email ?? userOrGroup?.user?.displayName);
             if (aliasMatcherForGroup && aliasMatcherForSPGroup)
             {
-                newPermission.memberType = (int) PermissionAssigneeType.User;
+                newPermission.memberType = (int) SPMemberType.User;
                 // addUserToFileStat gates every file-level counter, so one assignee seen through
                 // several permissions is only counted on the file when this flag is set.
                 if (permission.addUserToFileStat)
@@ -110,7 +110,7 @@ public class ProcessFilePermissions
         if (userOrGroup?.group is not null)
         {
             permission.GroupsCount++;
-            newPermission.memberType = (int) PermissionAssigneeType.Group;
+            newPermission.memberType = (int) SPMemberType.Group;
             newPermission.email = userOrGroup.group.email;
             newPermission.displayname = userOrGroup.group.displayName;
             newPermission.loginName = userOrGroup.group.loginName;
@@ -155,7 +155,7 @@ public class ProcessFilePermissions
 
             if (aliasMatcherForGroup && aliasMatcherForSPGroup)
             {
-                newPermission.memberType = (int) PermissionAssigneeType.User;
+                newPermission.memberType = (int) SPMemberType.User;
                 if (permission.addUserToFileStat)
                 {
                     file.hashUsers.Add(userOrGroup?.siteUser?.email ?? userOrGroup?.siteUser?.displayName ?? "Unknown");
@@ -195,7 +195,7 @@ public class ProcessFilePermissions
         if (userOrGroup?.siteGroup is not null)
         {
             permission.GroupsCount++;
-            newPermission.memberType = (int) PermissionAssigneeType.SharepointGroup;
+            newPermission.memberType = (int) SPMemberType.SharepointGroup;
             file.EsharedWithMemberType |= SPMemberType.SharepointGroup;
             newPermission.email = userOrGroup.siteGroup.email;
             newPermission.displayname = userOrGroup.siteGroup.displayName;
@@ -314,7 +314,7 @@ public class ProcessFilePermissions
         // The row type starts from a link bit or a direct bit, then gets a User or Group bit; a
         // link shared with a user gives 1 | User.
         newPermission._permissionType = (SPFilePermissionType) (permission.isLink ? 1 : 2);
-        if (newPermission.memberType == (int) PermissionAssigneeType.User)
+        if (newPermission.memberType == (int) SPMemberType.User)
         {
             newPermission._permissionType |= SPFilePermissionType.User;
         }

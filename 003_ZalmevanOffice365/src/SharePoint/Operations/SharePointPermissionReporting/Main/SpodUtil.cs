@@ -45,6 +45,16 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 {
     public class SpodUtil
     {
+        /// <summary>
+        /// The file types DriveItem gives a folder: a plain folder is SPFileTypes.Folders, and a
+        /// folder that is a OneNote notebook package is a shortcut to the notebook, counted as OneNote.
+        /// </summary>
+        public enum fileType
+        {
+            Folder = SPFileTypes.Folders,
+            InternetShortcut = SPFileTypes.Ms_OneNote
+        }
+
 
 
         /// <summary>
@@ -854,7 +864,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                             var spoAuditRecordMetaData = PersistentManager.NHibernatePersistentManager.GetSessionFactory().GetClassMetadata(sourcePeristentType) as AbstractEntityPersister;
                             // Audit rows are joined on both tenant id and id. Column names on the
                             // audit side are converted to underscore case to match its table.
-                            var fromQuery = $"FROM {spoAuditRecordMetaData.TableName} as spod JOIN {audirRecordMetaData.TableName} as audit ON spod.{nameof(SharepointEntity.TenantId)} = audit.{StringUtil.CamelCaseToUnderscroreCase(nameof(AuditRecord.TenantId))} AND spod.{nameof(SharepointEntity.Id)} = audit.{nameof(AuditRecord.Id)}";
+                            var fromQuery = $"FROM {spoAuditRecordMetaData.TableName} as spod JOIN {audirRecordMetaData.TableName} as audit ON spod.{nameof(AuditRecord.TenantId)} = audit.{StringUtil.CamelCaseToUnderscroreCase(nameof(AuditRecord.TenantId))} AND spod.{nameof(AuditRecord.Id)} = audit.{nameof(AuditRecord.Id)}";
                             whereClause += $" and  audit.{StringUtil.CamelCaseToUnderscroreCase(nameof(AuditRecord.InsertTime))} > '{newInsertTime}' ";
                             whereClause = $"{fromQuery} WHERE {whereClause}";
                         }
@@ -865,7 +875,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                         // This sets SiteType to office sites for SharePoint entities and to
                         // personal for OneDrive entities, on the rows selected by the where
                         // clause.
-                        DbPatchHelper.UpdateDefaultValueForColumn(sourcePeristentType, nameof(SharepointEntity.SiteType), siteType, whereClause: whereClause);
+                        DbPatchHelper.UpdateDefaultValueForColumn(sourcePeristentType, nameof(SharePointFileOperation.SiteType), siteType, conditionInString: whereClause);
                     }
                 }
             }

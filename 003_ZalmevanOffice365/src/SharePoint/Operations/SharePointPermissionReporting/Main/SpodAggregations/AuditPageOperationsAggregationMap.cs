@@ -5,6 +5,8 @@ using Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByCode;
 
 namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Main.SpodAggregations
 {
+    using SharePoint = Zalmevan.Office365.Operations.Activity.Schema.SharePoint;
+
     // Map definition
     public class AuditPageOperationsAggregationMap : ProjectionMapping<Zalmevan.Office365.Operations.Activity.Schema.SharePoint, AggregatedDriveItemStats>
     {
