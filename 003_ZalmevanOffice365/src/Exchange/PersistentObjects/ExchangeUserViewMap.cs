@@ -137,11 +137,11 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             
             // The license masks are stored as bit arrays typed by LicenseHoldingType. The role
             // flags below use DirectoryRoleTemplatesInfo instead.
-            Property(x => x.licenseMask, mapping => mapping.Type<BitArrayUserType>(new TypedParameter<string>(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName)));
+            Property(x => x.licenseMask, mapping => mapping.Type<BitArrayUserType>(new GenericClassParameter<string>(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName)));
 
-            Property(x => x.disabledLicenseMask, mapping => mapping.Type<BitArrayUserType>(new TypedParameter<string>(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName)));
+            Property(x => x.disabledLicenseMask, mapping => mapping.Type<BitArrayUserType>(new GenericClassParameter<string>(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName)));
 
-            Property(x => x.suspendedLicenseMask, mapping => mapping.Type<BitArrayUserType>(new TypedParameter<string>(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName)));
+            Property(x => x.suspendedLicenseMask, mapping => mapping.Type<BitArrayUserType>(new GenericClassParameter<string>(typeof(BitArrayDynamic<LicenseHoldingType>).AssemblyQualifiedName)));
 
             Property(x => x.licenseCount);
 
@@ -152,11 +152,11 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             Property(x => x.aad_originalUserPrincipalName);
                         
 
-            Property(x => x.roleFlags, mapping => mapping.Type<BitArrayUserType>(new TypedParameter<string>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName)));
+            Property(x => x.roleFlags, mapping => mapping.Type<BitArrayUserType>(new GenericClassParameter<string>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName)));
 
-            Property(x => x.managementRoleFlags, mapping => mapping.Type<BitArrayUserType>(new TypedParameter<string>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName)));
+            Property(x => x.managementRoleFlags, mapping => mapping.Type<BitArrayUserType>(new GenericClassParameter<string>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName)));
 
-            Property(x => x.nonManagementRoleFlags, mapping => mapping.Type<BitArrayUserType>(new TypedParameter<string>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName)));
+            Property(x => x.nonManagementRoleFlags, mapping => mapping.Type<BitArrayUserType>(new GenericClassParameter<string>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName)));
 
             // isLicensed is the only property mapped as not nullable. Because the view left-joins
             // users, a mailbox with no matching user gives a null here.
@@ -1349,7 +1349,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                                     // Each tenant is wrapped in its own try block so one tenant
                                     // with bad or missing stats is logged and skipped while the
                                     // others still count toward the total.
-                                    foreach (var temp in TenantInfo.GetTenantsForSync(productId: 0))
+                                    foreach (var temp in TenantInfo.GetTenantsForSync())
                                     {
                                         try
                                         {

@@ -34,6 +34,31 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             inboxRuleExceptionConfiguration = GetMask<InboxRuleExceptionConfigurations>();
             inboxRuleActionConfiguration = GetMask<InboxRuleActionConfigurations>();
             inboxForwardingProps = (int)GetMask<InboxRuleForwardingConfigurations>();
+            T_fromAddress = JoinAddresses(From);
+            T_forwardTo = JoinAddresses(ForwardTo);
+            T_forwardAsAttachmentTo = JoinAddresses(ForwardAsAttachmentTo);
+            T_redirectTo = JoinAddresses(RedirectTo);
+            T_sentTo = JoinAddresses(SentTo);
+            T_exceptIfFrom = JoinAddresses(ExceptIfFrom);
+            T_exceptIfSentTo = JoinAddresses(ExceptIfSentTo);
+        }
+
+        /// <summary>
+        /// The plain addresses of a recipient field, comma separated as in ForwardEmail; null when
+        /// the field names none.
+        /// </summary>
+        public virtual string T_fromAddress { get; set; }
+        public virtual string T_forwardTo { get; set; }
+        public virtual string T_forwardAsAttachmentTo { get; set; }
+        public virtual string T_redirectTo { get; set; }
+        public virtual string T_sentTo { get; set; }
+        public virtual string T_exceptIfFrom { get; set; }
+        public virtual string T_exceptIfSentTo { get; set; }
+
+        private static string JoinAddresses(string value)
+        {
+            var addresses = ParseRecipients(value);
+            return addresses.Count > 0 ? string.Join(",", addresses) : null;
         }
 
         private long GetMask<T>() where T : struct, Enum

@@ -369,8 +369,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         public virtual List<string> FormattedEmailAddresses {
             get {
                 var multiProxyEmailAddressList = new List<string>();
-                foreach (string eachEmailAddress in this.EmailAddresses.DeserializeFromJson<List<string>>(
-                    defaultVal: true)) {
+                foreach (string eachEmailAddress in this.EmailAddresses.DeserializeFromJson<List<string>>() ?? new List<string>()) {
                     var formattedEmailAddress = "";
                     if (eachEmailAddress.Contains(":")) {
                         // If parsing throws, formattedEmailAddress stays empty and the entry is

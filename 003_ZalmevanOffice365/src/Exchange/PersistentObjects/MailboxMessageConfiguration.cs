@@ -200,13 +200,13 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                 // Signature bits are only ever OR-ed in, never cleared, so a signature that is
                 // later removed keeps its bit until DefinedSignatures is reset elsewhere. Global
                 // is set whenever either the Outlook or the Mobile text is present.
-                DefinedSignatures |= EmailSignature.Outlook.ToInt();
-                DefinedSignatures |= EmailSignature.Global.ToInt();
+                DefinedSignatures |= (int)EmailSignature.Outlook;
+                DefinedSignatures |= (int)EmailSignature.Global;
             }
             if (!SignatureTextOnMobile.IsNullOrEmpty())
             {
-                DefinedSignatures |= EmailSignature.Mobile.ToInt();
-                DefinedSignatures |= EmailSignature.Global.ToInt();
+                DefinedSignatures |= (int)EmailSignature.Mobile;
+                DefinedSignatures |= (int)EmailSignature.Global;
             }
         }
 

@@ -191,7 +191,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects{
 
             // Only the split copies are stored; the original combined rows are not inserted. If no
             // right matched, the list is empty.
-            DBService.BulkInsertOrUpdatePartitionRecord(permissions, insert: true);
+            DBService.BulkInsertOrUpdatePartitionRecord(permissions);
 
             // The per-right counts come from the one-to-one map, not from the stored rows. That
             // map also holds entries added by the recipient and send-on-behalf passes for the same
@@ -351,7 +351,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects{
                 }
                 // Send-as rows are inserted one by one and are not split by right, unlike the bulk
                 // insert of mailbox rights.
-                DBService.InsertPartitionRecord(mailboxPermission, insertMode: true);
+                DBService.InsertPartitionRecord(mailboxPermission);
             }
             // When nobody has send-as, both SendAs and SendAsRights are left unchanged rather than
             // reset to zero.
@@ -384,7 +384,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects{
                     // Here the row is inserted before the one-to-one update, the reverse of the
                     // send-as pass. If that update throws, the row is already stored but the user
                     // is not counted.
-                    DBService.InsertPartitionRecord(permission, insertMode: true);
+                    DBService.InsertPartitionRecord(permission);
                     new MailboxPermissionOneToOne().UpdateProps(oneToOnePermissions, permission);
                     if (!permission.IsInbuiltAccount)
                     {

@@ -42,11 +42,11 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         /// </summary>
         public static SharedMailBoxInfo Get(long profileId)
         {
-            return ProfileTypeAccountManager.Get<SharedMailBoxInfo>(nameof(SharedMailBoxInfo), Zalmevan.Configurations.Enums.ModulesEnum.CacheAll, profileId);
+            return ProfileTypeAccountManager.Get<SharedMailBoxInfo>(nameof(SharedMailBoxInfo), Zalmevan.Configurations.Enums.ModulesEnum.Office365, profileId);
         }
         public static void Put(SharedMailBoxInfo sharedMailBoxInfo)
         {
-            ProfileTypeAccountManager.Put(sharedMailBoxInfo, nameof(SharedMailBoxInfo), Zalmevan.Configurations.Enums.ModulesEnum.CacheAll, sharedMailBoxInfo.profileId);
+            ProfileTypeAccountManager.Put(sharedMailBoxInfo, nameof(SharedMailBoxInfo), Zalmevan.Configurations.Enums.ModulesEnum.Office365, sharedMailBoxInfo.profileId);
         }
     }
 }

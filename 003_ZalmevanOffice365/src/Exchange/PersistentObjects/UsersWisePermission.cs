@@ -193,42 +193,42 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                         // Each right is a flag, so one permission can raise several counters.
                         // Counters go up on every call while the sets drop repeats, so processing
                         // one mailbox twice makes a count exceed its list length.
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.SendAs))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.SendAs))
                         {
                             usersWisePermission.SendAs++;
                             usersWisePermission.SendAsRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.SendOnBehalf))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.SendOnBehalf))
                         {
                             usersWisePermission.SendOnBehalfOf++;
                             usersWisePermission.SendOnBehalfOfRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.DeleteItem))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.DeleteItem))
                         {
                             usersWisePermission.DeleteItem++;
                             usersWisePermission.DeleteItemRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.ReadPermission))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.ReadPermission))
                         {
                             usersWisePermission.ReadPermission++;
                             usersWisePermission.ReadPermissionRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.ChangePermission))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.ChangePermission))
                         {
                             usersWisePermission.ChangePermission++;
                             usersWisePermission.ChangePermissionRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.ChangeOwner))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.ChangeOwner))
                         {
                             usersWisePermission.ChangeOwner++;
                             usersWisePermission.ChangeOwnerRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.FullAccess))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.FullAccess))
                         {
                             usersWisePermission.FullAccess++;
                             usersWisePermission.FullAccessRightsList.Add(permission.UserPrincipalName);
                         }
-                        if (permission.EffectiveAccessRights.HasFlag(MailboxRights.ExternalAccount))
+                        if (((MailboxRights)permission.EffectiveAccessRights).HasFlag(MailboxRights.ExternalAccount))
                         {
                             usersWisePermission.ExternalAccount++;
                             usersWisePermission.ExternalAccountRightsList.Add(permission.UserPrincipalName);

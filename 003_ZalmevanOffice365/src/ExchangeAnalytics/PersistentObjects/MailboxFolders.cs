@@ -83,7 +83,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         /// </summary>
         public virtual String maskedFolderReference
         {
-            get { return displayName.simpleWordMask() + "-" + id.Substring(id.Length - 12); }
+            get { return MicrosoftTeam.Extensions.StringExtension.simpleWordMask(displayName) + "-" + id.Substring(id.Length - 12); }
             set { }
         }
 

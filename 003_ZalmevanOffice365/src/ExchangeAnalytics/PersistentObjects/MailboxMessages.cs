@@ -423,7 +423,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     // This must run after Base_Transform and before classifyEmailStatusandType,
                     // because the direction rules read senderDomainType.
-                    this.senderDomainType = AcceptedDomainCache.ClassifyDomainTypeFromAddressOrHostDomain(this.tenantId, this.senderAddress);
+                    this.senderDomainType = AcceptedDomainCache.ClassifyDomainTypeFromAddressOrHostDomain(this.tenantId, this.senderAddress, false);
 
                     // if we get uniqueBody_contentType to be 'text' for some mailbox, we should not process it - as per MS
                     uniqueBody_contentType = uniqueBody?.contentType;
@@ -2372,5 +2372,25 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
             }
         }
         #endregion
+
+        /// <summary>
+        /// The reply bits (OR-ed into replyType) under the names ProcessReplyTime uses; each member is
+        /// the ReplyEmailType bit of that name. The first, shortest and longest marks are one bit each
+        /// for both directions: ProcessReplyTime sets them only on messages of the direction named.
+        /// </summary>
+        public enum ReplyTypeFlags
+        {
+            NONE = ReplyEmailType.None,
+            SENT = ReplyEmailType.ReplySent,
+            RECE = ReplyEmailType.ReplyReceived,
+            EXTERNAL = ReplyEmailType.ExternalReply,
+            INTERNAL = ReplyEmailType.InternalReply,
+            FIRST_SENT = ReplyEmailType.FirstReply,
+            FRIST_RECE = ReplyEmailType.FirstReply,
+            SHORT_SENT = ReplyEmailType.FastestReply,
+            SHORT_RECE = ReplyEmailType.FastestReply,
+            LONG_SENT = ReplyEmailType.slowestReply,
+            LONG_RECE = ReplyEmailType.slowestReply
+        }
     }
 }

@@ -465,25 +465,25 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
             }
 
             // EmailType
-            if (messObj.EmailType.HasFlag(EmailType.SentInternally))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.SentInternally))
             {
                 thisFolderStat.sentInternally += Op;
                 thisMailboxStat.sentInternally += Op;
             }
 
-            if (messObj.EmailType.HasFlag(EmailType.SentExternally))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.SentExternally))
             {
                 thisFolderStat.sentExternally += Op;
                 thisMailboxStat.sentExternally += Op;
             }
 
-            if (messObj.EmailType.HasFlag(EmailType.ReceivedInternally))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.ReceivedInternally))
             {
                 thisFolderStat.receivedInternally += Op;
                 thisMailboxStat.receivedInternally += Op;
             }
 
-            if (messObj.EmailType.HasFlag(EmailType.ReceivedExternally))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.ReceivedExternally))
             {
                 thisFolderStat.receivedExternally += Op;
                 thisMailboxStat.receivedExternally += Op;
@@ -495,20 +495,20 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                 thisMailboxStat.drafted += Op;
             }
 
-            if (messObj.EmailType.HasFlag(EmailType.Self))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.Self))
             {
                 thisFolderStat.selfSentReceived += Op;
                 thisMailboxStat.selfSentReceived += Op;
             }
 
-            if (messObj.EmailType.HasFlag(EmailType.Rss))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.Rss))
             {
                 thisFolderStat.RSS_count += Op;
                 thisMailboxStat.RSS_count += Op;
             }
 
             // if email is zaped due to email auth failure
-            if (messObj.EmailType.HasFlag(EmailType.ZAP))
+            if (((EmailType)messObj.EmailType).HasFlag(EmailType.ZAP))
             {
                 thisFolderStat.zapped += Op;
                 thisMailboxStat.zapped += Op;
@@ -1024,19 +1024,19 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     }
 
                     // EmailType
-                    if (FetchedObj.EmailType.HasFlag(EmailType.SentInternally))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.SentInternally))
                     {
                         thisMailboxStat.sentInternally--;
                     }
-                    else if (FetchedObj.EmailType.HasFlag(EmailType.SentExternally))
+                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.SentExternally))
                     {
                         thisMailboxStat.sentExternally--;
                     }
-                    else if (FetchedObj.EmailType.HasFlag(EmailType.ReceivedInternally))
+                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ReceivedInternally))
                     {
                         thisMailboxStat.receivedInternally--;
                     }
-                    else if (FetchedObj.EmailType.HasFlag(EmailType.ReceivedExternally))
+                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ReceivedExternally))
                     {
                         thisMailboxStat.receivedExternally--;
                     }
@@ -1044,16 +1044,16 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     {
                         thisMailboxStat.drafted--;
                     }
-                    else if (FetchedObj.EmailType.HasFlag(EmailType.Self))
+                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.Self))
                     {
                         thisMailboxStat.selfSentReceived--;
                     }
-                    else if (FetchedObj.EmailType.HasFlag(EmailType.Rss))
+                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.Rss))
                     {
                         thisMailboxStat.RSS_count--;
                     }
 
-                    if (FetchedObj.EmailType.HasFlag(EmailType.ZAP))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ZAP))
                     {
                         thisMailboxStat.zapped--;
                     }
@@ -1077,8 +1077,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     // The attachment test here uses messageAttachmentContext, not
                     // allAttachmentsCount as UpdateStats does. Attachment counts and sizes are not
                     // subtracted at all; only itemWithAttachment drops.
-                    if (FetchedObj.messageAttachmentContext.HasFlag(MessageAttachmentContext.Inline) ||
-                        FetchedObj.messageAttachmentContext.HasFlag(MessageAttachmentContext.Independent))
+                    if (((MessageAttachmentContext)FetchedObj.messageAttachmentContext).HasFlag(MessageAttachmentContext.Inline) ||
+                        ((MessageAttachmentContext)FetchedObj.messageAttachmentContext).HasFlag(MessageAttachmentContext.Independent))
                         // attachement exists
                     {
                         thisMailboxStat.itemWithAttachment--;

@@ -48,7 +48,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             {
                 if (!IsInitialized)
                 {
-                    trigger = SchedulerUtil.PrepareTrigger(periodType: PeriodType.DAILY);
+                    trigger = SchedulerUtil.PrepareTrigger(type: PeriodType.DAILY);
                     scheduler = SchedulerUtil.ScheduleJob<EmailAnalyticsSyncJob>(jobName, groupName, null, trigger);
                     // Only one run of this task may execute at a time.
                     TaskSettings.For<EmailAnalyticsSyncJob>().maxConcurrentTasks = 1;
@@ -71,7 +71,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 ExchAnalyticsLogger.ExchLog.Info("EmailAnalyticsSyncJob Invoked");
                 // The Quartz fire only queues a run through TaskManager, where CanStart decides
                 // per tenant whether it proceeds.
-                TaskManager.Run<EmailAnalyticsSyncJob>();
+                TaskManager.Run<EmailAnalyticsSyncJob>(0, 0);
                 return Task.CompletedTask;
             }
             catch (Exception ex)

@@ -87,7 +87,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 {
                     // An empty result is treated as a failed or timed-out call. It is never
                     // treated as a mailbox with no folders.
-                    folderStatisticsCollection = ExchRestApiClient.Collect<MailboxFolderStatistics>(thisMailbox.TenantId, requestUri, parameters, 500, requestHeaders: header);
+                    folderStatisticsCollection = ExchRestApiClient.Collect<MailboxFolderStatistics>(thisMailbox.TenantId, requestUri, parameters, 500, customHeaders: header);
                     if (folderStatisticsCollection.Count > 0)
                     {
                         // The first non-empty response is used as it is, with no further retries.
@@ -226,7 +226,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             }
             foreach (FolderStats aggregatedFolderStat in allFolderStatDict.Values)
             {
-                bool isPrimaryMailBox = aggregatedFolderStat.folderVisibility == (int)folderVisibility.PrimaryMailbox;
+                bool isPrimaryMailBox = aggregatedFolderStat.folderVisibility == (int)FolderTypes.Primary;
                 MailFolderView matchingView = null;
                 try
                 {

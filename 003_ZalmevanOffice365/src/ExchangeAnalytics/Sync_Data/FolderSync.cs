@@ -839,7 +839,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
 
                     var requests = getJsonBody(idsToCheck, n);
                     int expectedResponses = requests.requests.Count;
-                    var r = GraphApi.PostGraphData<FolderResponse>(tenantId, url, null, headers, JsonConvert.SerializeObject(requests), throwErrorIfNotSuccess: false);
+                    var r = GraphApi.PostGraphData<FolderResponse>(tenantId, url, null, headers, JsonConvert.SerializeObject(requests));
                     int receivedResponses = r?.responses?.Count ?? 0;
 
                     if (expectedResponses > 0 && receivedResponses < expectedResponses)

@@ -78,7 +78,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             string initialDomain = TenantInfo.GetInitialDomain(tenantId);
             string mailboxUpn = thisMailbox.mailboxUpn;
             Guid mailboxId = thisMailbox.Id;
-            string authToken = ServiceApplicationInfoCache.GetAuthToken(tenantId, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), sso: true, ServiceApplicationName.ZalmeVanServiceApplication, hitCloudMgmt: true);
+            string authToken = ServiceApplicationInfoCache.GetAuthToken(tenantId, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), false, ServiceApplicationName.ZalmeVanServiceApplication);
 
             Dictionary<string, string> headers = new Dictionary<string, string>() {
                 { "Authorization", "Bearer " + authToken },
@@ -183,7 +183,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                   // folder's page size and re-serialize the envelope. It mutates the same
                   // MailboxFolders objects held in batchFolders, so a reduced size also carries
                   // into later iterations.
-                  BatchStreamResult<MailboxMessages> post_response = GraphClient.PostWithRetryv4<MailboxMessages>(tenantId, "https://graph.microsoft.com/v1.0/$batch", null, ref headers, JsonConvert.SerializeObject(batchRequests), httpMethod: "POST", recallTokenIfExpiry: true, streamContent: true, pageSize: thisMailbox.pageSize, serviceApplicationName: ServiceApplicationName.ZalmeVanServiceApplication, hitCloudMgmt: true, responseExtension: "application/json", delegated: Module.None, rebuildRequestBody: () => RebuildBatchBodyWithReducedPageSize(thisMailbox, batchFolders, headers), streamTimeouts: batchStreamTimeouts);
+                  BatchStreamResult<MailboxMessages> post_response = GraphClient.PostWithRetryv4<MailboxMessages>(tenantId, "https://graph.microsoft.com/v1.0/$batch", null, ref headers, JsonConvert.SerializeObject(batchRequests), method: "POST", PageSize: thisMailbox.pageSize, appName: ServiceApplicationName.ZalmeVanServiceApplication, contentType: "application/json", module: Module.None, rebuildBatchBodyOnTimeout: () => RebuildBatchBodyWithReducedPageSize(thisMailbox, batchFolders, headers), timeouts: batchStreamTimeouts);
 
                         // Status 0 is accepted alongside 200 as a usable envelope. Any other
                         // status, or no response, stops the collection.
@@ -546,7 +546,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
         public BatchRequestCollection GenerateBatchRequestBody(ExchangeMailboxEntity thisMailbox, List<MailboxFolders> batchFoldersList, Dictionary<string, string> headers)
         {
 
-            BatchRequestCollection batchRequests = new BatchRequestCollection() { requests = new List<BatchRequest>() };
+            BatchRequestCollection batchRequests = new BatchRequestCollection() { requests = new List<Operations.Graph.BatchRequest>() };
 
             var idx = 0;
             foreach (var thisFolder in batchFoldersList)
@@ -560,7 +560,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 Dictionary<string, string> thisFolderheaders = new Dictionary<string, string>(headers);
                 thisFolderheaders["Prefer"] = BuildPreferHeader(thisMailbox, pageSize);
 
-                batchRequests.requests.Add(BatchRequest.Create($"{idx}-{thisFolder.cacheId}", "GET", GetMessageEndpointRelativeUrl(thisMailbox, thisFolder), null, thisFolderheaders));
+                batchRequests.requests.Add(Operations.Graph.BatchRequest.Create($"{idx}-{thisFolder.cacheId}", "GET", GetMessageEndpointRelativeUrl(thisMailbox, thisFolder), null, thisFolderheaders));
 
                 ++idx;
 

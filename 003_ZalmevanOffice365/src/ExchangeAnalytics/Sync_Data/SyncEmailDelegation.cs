@@ -264,7 +264,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                     // An empty list still goes through the update, so updatedRows and the list
                     // count can both be zero and the batch counts as a success.
                     updatedRecords = DBService.BulkDynamicUpdate(updateMailBoxMessages,
-                        new List<string> { "delegationEventAuditId", "delegateType", "delegateUpn" }, ref updatedRows, false);
+                        new List<string> { "delegationEventAuditId", "delegateType", "delegateUpn" }, out updatedRows, false);
                     sw.Stop();
                     long updateMs = sw.ElapsedMilliseconds;
                     totalUpdateTimeMs += updateMs;

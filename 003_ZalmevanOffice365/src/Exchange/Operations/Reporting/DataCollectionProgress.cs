@@ -415,8 +415,8 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
             {
                 Type statType = crunchedStat.GetType();
                 PropertyDescriptorCollection props = Zalmevan.ProductCore.Essentials.Reporting.Configuration.PropertyDescriptorCollectionCache.Get(statType);
-                PropertyDescriptor averageStorageUsedProp = props.Find(nameof(CrunchedStat.averageStorageUsed), false);
-                PropertyDescriptor totalProp = props.Find(nameof(CrunchedStat.total), false);
+                PropertyDescriptor averageStorageUsedProp = props.Find("averageStorageUsed", false);
+                PropertyDescriptor totalProp = props.Find("total", false);
                 // Values are round-tripped through strings so that any numeric property type can
                 // be parsed; a failure is only logged and leaves the stat unchanged.
                 long averageStorageUsed = long.Parse(averageStorageUsedProp.GetValue(crunchedStat).ToString());

@@ -588,7 +588,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                         int totalPermissionCount = 0;
                         // Per-mailbox sub-collections and trends apply only to mailboxes that are
                         // not deleted. Every mailbox is still counted, updated and saved below.
-                        if (mailbox.MailboxDeletionType == EntryDeleteType.None)
+                        if (mailbox.MailboxDeletionType == (int)Data.MailboxDeletionType.None)
                         {
                             #region Storing MailboxTrends 
 

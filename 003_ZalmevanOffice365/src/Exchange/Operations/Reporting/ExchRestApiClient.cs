@@ -35,9 +35,9 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                 string nextLink = null;
                 do
                 {
-                    // returnNullonFailure makes a failed page come back as null, which is reported
-                    // as a partial collection.
-                    var outlookResponse = OutlookClient.Get(tenantId, nextLink, customHeaders, cmdletJson, retryCount: retryCount, throwException: throwException, returnNullonFailure: true);
+                    // A null page is retried retryCount times; a page that still fails comes back as
+                    // null, which is reported as a partial collection.
+                    var outlookResponse = OutlookClient.Get(tenantId, nextLink, customHeaders, cmdletJson, retryCount: retryCount, throwException: throwException, retryForNullResponse: true);
                     if (outlookResponse == null)
                     {
                         ExchLog.Error($"Null response returned for '{config.cmdlet}' - '{config.parameters?.ToJsonString()}' , Collected response count = {responseCount} ");

@@ -182,7 +182,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                     // Progress is read after the delay, so any update made during the wait is what
                     // the collector resumes from.
                     var progressInfo = postDataCollectionProgress[tenantId];
-                    new ExchangeDataProcessor(tenantId).Collect(progressInfo);
+                    new ExchangeDataProcessor(tenantId, Convert.ToInt64(progressInfo.GetValueOrDefault("initiator") ?? 0L)).Collect(progressInfo);
                 }
                 catch (Exception ex)
                 {

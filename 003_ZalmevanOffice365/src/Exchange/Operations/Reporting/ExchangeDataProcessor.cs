@@ -15,6 +15,7 @@ using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;
+using ChangeManagementService = Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.ChangeManagementService;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History;
 using Zalmevan.ProductCore.Essentials.Reporting.Util;
 using Zalmevan.ProductCore.Essentials.Tracking;
@@ -439,7 +440,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                         Restrictions.And(
                             Restrictions.And(
                                 Restrictions.Eq(nameof(Mailbox.TenantId), tenantId),
-                                    Restrictions.Eq($"{nameof(PartitionRecord.partitionId)}", MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId))
+                                    Restrictions.Eq($"{nameof(IPartitionRecord.partitionId)}", MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId))
                             ),
                             Restrictions.IsNotNull(nameof(Mailbox.ExtForwardingEmails))
                         ),
@@ -483,7 +484,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                 using (var session = DBService.GetSession(false))
                 {
                     var criteria = session.CreateCriteria<Mailbox>()
-                        .Add(Restrictions.Eq(nameof(PartitionRecord.partitionId), MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId)))
+                        .Add(Restrictions.Eq(nameof(IPartitionRecord.partitionId), MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId)))
                         .Add(Restrictions.Eq(nameof(Mailbox.TenantId), tenantId))
                         .Add(Restrictions.Eq(nameof(Mailbox.HasDonePostDataCollectionJob), false))
                         .SetProjection(Projections.RowCount());
@@ -628,7 +629,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                         .AddOrder(Order.Asc(nameof(Mailbox.Guid)))
                         .SetFirstResult(this.pageSize * pageNo)
                         .SetMaxResults(this.pageSize)
-                        .Add(Restrictions.Eq(nameof(PartitionRecord.partitionId), MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId)))
+                        .Add(Restrictions.Eq(nameof(IPartitionRecord.partitionId), MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId)))
                         .Add(Restrictions.Eq(nameof(Mailbox.TenantId), tenantId))
                         .Add(Restrictions.Eq(nameof(Mailbox.HasDonePostDataCollectionJob), false));
 
@@ -673,14 +674,13 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                 { "IncludeSoftDeletedRecipients", true } //Bug 148789 - soft deleted mailbox traceability
                             }
                         ),
-                        3,
-                        canRetry: false
+                        3
                     );
 
                     MailboxStatistics? mailboxStatistics = arrMailboxStatistics.Count > 0 ? arrMailboxStatistics[0] : null;
                     // The second argument is false when no statistics came back, so the update
                     // still runs with a null result.
-                    mailbox.UpdateMailboxStatistics(mailboxStatistics, mailboxStatistics is not null);
+                    mailbox.UpdateMailboxStatistics(mailboxStatistics, mailboxStatistics is not null, false);
 
                     int totalPermissionCount = 0;
 
@@ -728,7 +728,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                         typeof(MailboxPermission),
                                         parameters
                                     ),
-                                    canRetry: true
+                                    retryCount: exoRetryForNullResponse
                                 );
 
                                 MailboxPermission.Analyze(mailboxPermissionsTemp, mailbox, oneToOnePermissions);
@@ -753,7 +753,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                         typeof(RecipientPermission),
                                         new Dictionary<string, object?> { { "Identity", mailbox.Guid.ToString() } }
                                     ),
-                                    canRetry: true
+                                    retryCount: exoRetryForNullResponse
                                 );
 
                                 RecipientPermission.Analyze(recipientPermissions, mailbox, oneToOnePermissions);
@@ -775,7 +775,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                         // A user who holds several rights on one mailbox is counted once, because
                         // the lists are merged into a set. For example, FullAccess for A plus
                         // SendAs for A gives a count of 1.
-                        if (mailbox.SendAs != default(MailboxSendAsStatus) || mailbox.SendOnBehalfOf != MailboxSendOnBehalfOfStatus.NoSendOnBehalfOf)
+                        if (mailbox.SendAs != 0 || mailbox.SendOnBehalfOf != 0)
                         {
                             /*Rules
                             each user shoutd be counter only once with access/perm
@@ -805,7 +805,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                             || !mailbox.FullAccessRights.IsNullOrEmpty()
                             || !mailbox.ReadPermissionRights.IsNullOrEmpty()
                             || !mailbox.SendAsRights.IsNullOrEmpty()
-                            || mailbox.SendOnBehalfOf != MailboxSendOnBehalfOfStatus.NoSendOnBehalfOf
+                            || mailbox.SendOnBehalfOf != 0
                             || !mailbox.ExternalAccountRights.IsNullOrEmpty())
                             mailbox.isMailboxHaveDelegatedPermission = true;
 
@@ -831,8 +831,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                         {
                                             { "Mailbox", mailbox.Guid.ToString() }
                                         }
-                                    ),
-                                    canRetry: false
+                                    )
                                 );
 
                                 ExchLog.Troubleshoot($"T:{tenantId} Mobile Devices Count {mobileDevices.Count}- {mailbox.Alias} {mailbox.Guid.ToString()}: Found");
@@ -851,8 +850,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                             {
                                             { "Mailbox", mailbox.Guid.ToString() }
                                             }
-                                        ),
-                                        canRetry: false
+                                        )
                                     );
 
                                     var newMobileDevices = MobileDevice.Analyze(mobileDevices, mailbox);
@@ -911,8 +909,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                         {
                                             { "Mailbox", mailbox.Guid.ToString() }
                                         }
-                                    ),
-                                    canRetry: false
+                                    )
                                 );
 
                                 // These values are captured before Analyze so the progress update
@@ -1008,7 +1005,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                     // An active archive, or a non-empty archive database together with a non-empty
                     // archive GUID, counts as an archive mailbox. Its statistics are queried by
                     // OwnerADGuid with the Archive switch.
-                    if (mailbox.ArchiveStatus == MailboxArchiveStatus.Active || (!mailbox.ArchiveDatabase.IsNullOrEmpty() && mailbox.ArchiveGuid != Guid.Empty))
+                    if (mailbox.ArchiveStatus == (int)ArchiveStatusFlags.Active || (!mailbox.ArchiveDatabase.IsNullOrEmpty() && mailbox.ArchiveGuid != Guid.Empty))
                     {
                         mailbox.isArchiveMailboxInternal = true;
 
@@ -1022,8 +1019,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                                     { "Archive", true },
                                     { "IncludeSoftDeletedRecipients", true } //Bug 148789 - soft deleted mailbox traceability
                                 }
-                            ),
-                            canRetry: false
+                            )
                         );
 
                         MailboxStatistics? mailboxArchiveStatistics = arrMailboxArchiveStatistics.Count > 0 ? arrMailboxArchiveStatistics[0] : null;
@@ -1101,7 +1097,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
             using (var session = DBService.GetSession(false))
             {
                 var queryStr =
-                    $"update {nameof(Mailbox)} set {nameof(Mailbox.HasDonePostDataCollectionJob)}=true where {nameof(PartitionRecord.partitionId)}={MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId)} and {nameof(Mailbox.HasDonePostDataCollection)}=true and {nameof(RecordConstants.TenantId)}={tenantId}";
+                    $"update {nameof(Mailbox)} set {nameof(Mailbox.HasDonePostDataCollectionJob)}=true where {nameof(IPartitionRecord.partitionId)}={MultiTenantTableManager.GetUpdatingPartitionId<Mailbox>(tenantId)} and {nameof(Mailbox.HasDonePostDataCollection)}=true and {nameof(Mailbox.TenantId)}={tenantId}";
                 var updateStatusQuery = session.CreateQuery(queryStr);
 
                 int totalUpdated = updateStatusQuery.ExecuteUpdate();

@@ -53,8 +53,8 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                     // A 23-hour repeat starting at hour 0 fires slightly earlier each day; the
                     // once-per-day check in CanStart keeps the extra firings from running a second
                     // full sync.
-                    trigger = SchedulerUtil.PrepareTrigger(repeatInterval: 23, repeatIntervalUnit: PeriodType.Hour,
-                        startAtHour: 0);  //IntervalHours=23 => 1day-1hour => Runs at same previous time
+                    trigger = SchedulerUtil.PrepareTrigger(repeatInterval: 23, type: PeriodType.Hour,
+                        hour: 0);  //IntervalHours=23 => 1day-1hour => Runs at same previous time
                     scheduler = SchedulerUtil.ScheduleJob<ExchangeSyncJob>(jobName, groupName, trigger: trigger);
                     TaskSettings.For<ExchangeSyncJob>().maxConcurrentTasks = 4;
                     TaskSettings.For<ExchangeSyncJob>().isInterruptHandled = true;
@@ -77,7 +77,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                 Log.Info("ExchangeSyncJob is Invoked");
                 // Hands the work to the task manager, which calls CanStart and Start per tenant;
                 // this method only queues it and returns.
-                TaskManager.Run<ExchangeSyncJob>(executingManner: ExecutingManner.autoTask, taskName:SyncSourceConfig.GetTaskName<ExchangeSyncJob>());
+                TaskManager.Run<ExchangeSyncJob>(0, 0, taskName:SyncSourceConfig.GetTaskName<ExchangeSyncJob>());
                 return Task.CompletedTask;
             }
             catch (Exception e)

@@ -20,6 +20,8 @@ using Zalmevan.ProductCore.Essentials.EmailHandler.DataContract;
 using FileInfo = Zalmevan.ProductCore.Utils.FileInfo;
 using AttachmentItem = Zalmevan.ProductCore.Essentials.EmailHandler.DataContract.AttachmentItem;
 using Message = Zalmevan.Office365.Mgmt.ManagementObjects.Message;
+using Recipient = Zalmevan.Office365.Mgmt.ManagementObjects.Recipient;
+using SendMessageStatusEnum = Zalmevan.ProductCore.Essentials.EmailHandler.DataContract.SendMessageStatusEnum;
 
 namespace Zalmevan.Office365.Mgmt.Functions.Mail
 {
@@ -590,7 +592,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
 
         private string GetFromEmailId(long profileId, ServiceAppAuthInfo serviceAppAuthInfo = null)
         {
-            var featureAllowed = LicenseManagement.CheckIsFeatureAllowed(FeatureNames.Mail, FeatureNames.SharedMailbox);
+            var featureAllowed = global::Zalmevan.ProductCore.Essentials.License.LicenseManagement.CheckIsFeatureAllowed(FeatureNames.Mail, FeatureNames.SharedMailbox);
             SharedMailBoxInfo serviceMailbox = SharedMailBoxInfo.Get(profileId);
             // The shared mailbox is used as the sender only when it is licensed, fully set up and
             // has not failed. Otherwise the account's own address is used, or an empty string when
@@ -615,7 +617,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
             if (httpResponseMessage == null)
             {
                 EmailMessageResponse.StatusCode = HttpStatusCode.NoContent;
-                EmailMessageResponse.Status = SendMessageStatusEnum.Failed;
+                EmailMessageResponse.Status = SendMessageStatusEnum.Fail;
                 EmailMessageResponse.StatusMessage = "Error: No response received while sending the email.";
                 // With no response at all, every recipient is marked failed with the same message.
                 EmailMessageResponse.FailedRecipientsWithStatusMessage = recipientsList.ToDictionary(recipient => recipient, _ => EmailMessageResponse.StatusMessage);
@@ -636,7 +638,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                 }
                 else if (action.Equals(nameof(TriggerMail)))
                 {
-                    EmailMessageResponse.Status = SendMessageStatusEnum.Passed;
+                    EmailMessageResponse.Status = SendMessageStatusEnum.Sent;
                     EmailMessageResponse.StatusMessage = $"Email successfully sent to {recipientsCount} recipient{(recipientsCount == 1 ? "" : "s")}.";
                 }
                 // This is also set after a successful draft creation, before anything has actually
@@ -645,7 +647,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
             }
             else
             {
-                EmailMessageResponse.Status = SendMessageStatusEnum.Failed;
+                EmailMessageResponse.Status = SendMessageStatusEnum.Fail;
                 EmailMessageResponse.StatusMessage = $"Error: Failed to send the email. Reason: " + httpResponseMessage.ReasonPhrase + ".";
                 EmailMessageResponse.FailedRecipientsWithStatusMessage = recipientsList.ToDictionary(recipient => recipient, _ => EmailMessageResponse.StatusMessage);
             }
@@ -705,7 +707,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                         case nameof(CreateAttachmentUploadSession):
                             // The session reply is read only for its UploadUrl, and that URL is
                             // what the chunk PUTs target.
-                            attachmentUploadUrl = HttpClientUtil.Post<MailAttachmentUploadSession>(uploadSessionEndpoint, tenantId, currentMailAttachment, wantUnsafeResponse: !useZalmeVanMailApp, requestHeaders: requestHeaders, wantVariantObject: true).UploadUrl;
+                            attachmentUploadUrl = HttpClientUtil.Post<MailAttachmentUploadSession>(uploadSessionEndpoint, tenantId, currentMailAttachment, null, null, !useZalmeVanMailApp, requestHeaders).UploadUrl;
                             break;
                     }
                     // This is reached only for the upload-session action or an unknown action, and
