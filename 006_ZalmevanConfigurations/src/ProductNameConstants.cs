@@ -10,5 +10,6 @@ namespace Zalmevan.Configurations
         public readonly static string ProductNameAD = "ad";
         public readonly static string ProductNameOffice365 = "office365";
         public readonly static string ProductNameO365 = "O365";
+        public readonly static int ProductEssentialsId = 1; // service id of the O365 product (GlobalProductItems.GetAppName(1))
     }
 }

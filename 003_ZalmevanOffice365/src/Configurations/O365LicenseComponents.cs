@@ -31,6 +31,7 @@ using Zalmevan.ProductCore.AI;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate.Criterion;
+using ConfigurationProfile = Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 
 namespace Zalmevan.Office365.Configurations
 {
@@ -203,9 +204,9 @@ namespace Zalmevan.Office365.Configurations
             try
             {
                 if(packName == InsightsPack.packName)
-                    InsightsPack.StartTrialV2(false, trialDuration: 15);
+                    InsightsPack.StartTrialV2(false, daysToExtend: 15);
                 if(packName == ManagementPack.packName)
-                    ManagementPack.StartTrialV2(false, trialDuration: 15);
+                    ManagementPack.StartTrialV2(false, daysToExtend: 15);
             }
             catch (Exception e)
             {
@@ -250,7 +251,7 @@ namespace Zalmevan.Office365.Configurations
                     var scheduleFeature = LicenseManagement.GetFeaturePack(FeatureNames.ScheduleFeature, productId: ProductNameConstants.ProductEssentialsId);
                     // Scheduling and alerts receive the on-hold flag together with their feature
                     // pack.
-                    SchedulerOperation.OnLicenseChange(scheduleFeature, licenseOnHold: onHold);
+                    SchedulerOperation.OnLicenseChange(scheduleFeature, onHold);
                     var alertFeature = LicenseManagement.GetFeaturePack(FeatureNames.AlertsFeature, productId: ProductNameConstants.ProductEssentialsId);
                     AlertPolicyLicensing.OnLicenseChange(alertFeature, onHold, ProductNameConstants.ProductEssentialsId);
                     ReminderLicensing.OnLicenseActivate(ProductNameConstants.ProductEssentialsId);
@@ -275,7 +276,7 @@ namespace Zalmevan.Office365.Configurations
                                 // OnHoldTime.renew is used when the license is on hold, and
                                 // OnHoldTime.license otherwise. The same choice is made in the two
                                 // other disable calls.
-                                ProfileManagement.DisableAdminWithRoles(roleDelegation.freeLimit, onHold ? OnHoldTime.renew : OnHoldTime.license, onHold);
+                                ProfileManagement.DisableAdminWithRoles(roleDelegation.freeLimit, onHold ? OnHoldTime.renew : OnHoldTime.license, onHold, false);
                             } 
                             else
                             {
@@ -284,7 +285,7 @@ namespace Zalmevan.Office365.Configurations
                         }
                         else
                         {
-                            ProfileManagement.DisableAdminWithRoles(delegationFeature.freeLimit, onHold ? OnHoldTime.renew : OnHoldTime.license, onHold);
+                            ProfileManagement.DisableAdminWithRoles(delegationFeature.freeLimit, onHold ? OnHoldTime.renew : OnHoldTime.license, onHold, false);
                             Log.Info($"Executed Disabling Admins - {productPack.packName}");
                         }
 
@@ -295,7 +296,7 @@ namespace Zalmevan.Office365.Configurations
                         // With no delegation feature at all, the limit is zero, so every admin
                         // with roles is disabled.
                         var delegationLimit = 0; // all admins should be disabled.
-                        ProfileManagement.DisableAdminWithRoles(delegationLimit, onHold ? OnHoldTime.renew : OnHoldTime.license, onHold);
+                        ProfileManagement.DisableAdminWithRoles(delegationLimit, onHold ? OnHoldTime.renew : OnHoldTime.license, onHold, false);
                         Log.Info($"Executed Disabling Admins");
                     }
                     #endregion
@@ -980,9 +981,9 @@ namespace Zalmevan.Office365.Configurations
         public static void StartProductTrial()
         {
             var productPack = ComputedLicenseDetails.Get().LCsByProduct[ProductNameConstants.ProductNameO365][ProductLicenseComponents.ProductTrialPackName];
-            productPack.StartTrialV2(false, trialDuration: 15);
-            InsightsPack.StartTrialV2(false, trialDuration: 15);
-            AddOnPack.StartTrialV2(false, trialDuration: 15);
+            productPack.StartTrialV2(false, daysToExtend: 15);
+            InsightsPack.StartTrialV2(false, daysToExtend: 15);
+            AddOnPack.StartTrialV2(false, daysToExtend: 15);
         }
 
         /// <summary>
@@ -1042,7 +1043,7 @@ namespace Zalmevan.Office365.Configurations
                 // key, or the indexer throws.
                 ReportDetails reportDetails = scheduledReportInfo.reportsDetailsObject[monitoringEntity.IntimationMailReport];
 
-                reportDetails.unSavedFilterRules.Add(ReportRule.CreateWithType(BuiltInTemplateClasses.MonitoringEntity.Types[entityName],
+                reportDetails.unSavedFilterRules.Add(ReportRule.CreateWithType(ProductCore.Entity.Tracking.BuiltInTemplateClasses.MonitoringEntity.Types[entityName],
                     nameof(TenantInfo.TenantName), ComparisonOperator.In, ((List<string>)item).ToJsonString()));
 
                 scheduledReportInfo.reportsDetailsObject.Add(monitoringEntity.IntimationMailReport, reportDetails);

@@ -110,8 +110,8 @@ namespace Zalmevan.Office365.Deprecated
                     {
                         //Keeping the report onhold as reports is deprecated and no equivalent new report.
                         Log.Info($"Keeping onhold the policy \"{policy.name}\" as the report:{policy.reportId} is deprecated and does not have new equivalent report.");
-                        policy.status = PolicyStatus.OnHold;
-                        policy.onHoldReason = OnHoldReasons.OnDeprecatedReportsHold;
+                        policy.status = (int)AlertPolicyStatus.EnabledOnHold;
+                        policy.onHoldReason = (int)OnHoldReason.Deprecated;
                         // The hold is saved through TableCache. The policy is added to the mail
                         // only when Put returns true, so failed holds are logged but not reported.
                         if (TableCache.Put(policy))
@@ -128,8 +128,8 @@ namespace Zalmevan.Office365.Deprecated
                         if (HasAnyfilterOrCustomizedColumns(policy.reportDetails) || policy.ContainsScopeColumn())
                         {
                             Log.Info($"Keeping onhold the policy \"{policy.name}\" as the report:{policy.reportId} is deprecated and having filter customization or scope column.");
-                            policy.status = PolicyStatus.OnHold;
-                            policy.onHoldReason = OnHoldReasons.OnDeprecatedReportsHold;
+                            policy.status = (int)AlertPolicyStatus.EnabledOnHold;
+                            policy.onHoldReason = (int)OnHoldReason.Deprecated;
                             if (TableCache.Put(policy))
                             {
                                 
@@ -227,7 +227,7 @@ namespace Zalmevan.Office365.Deprecated
             var mailContent = MailTemplateLoader.ReplaceContents(MailTemplates.MailInfoForDeprecatedAlertsAndScheduledReports, contents);
             // The recipients are joined with commas above and split again here. If there are no
             // enabled admins, the list may be empty.
-            MailOperations.SendMail(MailType.NOTIFICATION, email.ToList(','), subject, mailContent, productBaseAsInlineAttachment: ProductConfig.imageAsinlineAttachment);
+            MailOperations.SendMail(MailType.NOTIFICATION, email.ToList(','), subject, mailContent, inlineAttachments: ProductConfig.imageAsinlineAttachment);
        }
 
         public static async Task MailReportsInfoForDeprecatedAlertPolicies(Dictionary<int, int> newIdByDeprecatedId, List<DeprecatedAlertPolicy> policies, string mailSendAppConfiguredEmail)
@@ -264,7 +264,7 @@ namespace Zalmevan.Office365.Deprecated
             contents["paragraph4"] = $"{MailTemplates.NotesContent.FormatWith(by)}";
             contents["machineName"] = machineName;
             var mailContent = MailTemplateLoader.ReplaceContents(MailTemplates.MailInfoForDeprecatedAlertsAndScheduledReports, contents);
-            MailOperations.SendMail(MailType.NOTIFICATION, email.ToList(','), subject, mailContent, productBaseAsInlineAttachment: ProductConfig.imageAsinlineAttachment);
+            MailOperations.SendMail(MailType.NOTIFICATION, email.ToList(','), subject, mailContent, inlineAttachments: ProductConfig.imageAsinlineAttachment);
         }
         /// <summary>
         /// Any of these counts as customisation: view columns, a saved filter id, ad-hoc filters,

@@ -4,6 +4,8 @@ using Zalmevan.ProductCore.DataBase.Retention;
 using Zalmevan.ProductCore.Essentials;
 using System;
 using System.Collections.Generic;
+using CallContext = Zalmevan.ProductCore.Essentials.CallContext;
+using Utils = Zalmevan.Common.Utils;
 
 namespace Zalmevan.Office365.Helpers
 {

@@ -78,7 +78,7 @@ namespace Zalmevan.Office365.Intune
                 MultiTenantTableManager.DeleteOldPartition<DeviceComplianceUserStatus>(tenantId);
 
                 Log.Info($"T:{tenantId} Ending Intune Sync");
-                taskInfo.Finish(new TaskResult(success: true, -99));
+                taskInfo.Finish(new TaskResult(isSuccess: true, -99));
             }
             catch (Exception ex)
             {

@@ -42,7 +42,7 @@ namespace Zalmevan.Office365.Intune
                 if(!IsInitialized)
                 {
                     // Daily trigger whose next run is at hour 23.
-                    trigger = SchedulerUtil.PrepareTrigger(type: Common.Constants.PeriodType.daily, nextRunHour: 23);
+                    trigger = SchedulerUtil.PrepareTrigger(type: Common.Constants.PeriodType.daily, hour: 23);
                     scheduler = SchedulerUtil.ScheduleJob<IntuneSyncJob>(jobName: jobName, groupName: groupName, trigger: trigger);
                     // At most three tenants are synced at the same time by the task manager.
                     TaskSettings.For<IntuneSyncJob>().maxConcurrentTasks = 3;

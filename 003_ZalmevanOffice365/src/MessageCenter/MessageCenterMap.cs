@@ -151,12 +151,12 @@ namespace Zalmevan.Office365.MessageCenter
             // The tracker key is table name plus "_startDateTime"; changing it makes the tracker
             // see a new pending task and try to create the index again.
             tracker.Execute(tableName + "_startDateTime", () => DBService.CreateIndex(tableName,
-                new List<string>() { "StartDateTime".CamelCaseToUnderscroreCase() + " DESC" }, null, false, asReport: false,
+                new List<string>() { "StartDateTime".CamelCaseToUnderscroreCase() + " DESC" }, null, false,
                 indexType: "BTree"));
 
             // Called with persist false and showErrorLog false, so the pending check right after
             // decides the result.
-            tracker.Done(persist: false, showErrorLog: false);
+            tracker.Done(false, false);
 
             var indexStatus = !tracker.HasAnyPendingTask();
             Log.Info($"DBIndex Status: {indexStatus}");

@@ -103,7 +103,7 @@ public class Office365DelegatedFeaturesLookup : MicroServiceDelegatedFeaturesLoo
         {
             // The lookup throws KeyNotFoundException if an allowed workload has no entry in the
             // input map.
-            auditWorkLoads[workload.GetAuditWorkLoadNameByEnum()] = auditWorkLoadsWithRecordTypes[workload.GetAuditWorkLoadNameByEnum()];
+            auditWorkLoads[GetAuditLogWorkLoad.GetAuditWorkLoadNameByEnum(workload)] = auditWorkLoadsWithRecordTypes[GetAuditLogWorkLoad.GetAuditWorkLoadNameByEnum(workload)];
         }
 
         return auditWorkLoads;

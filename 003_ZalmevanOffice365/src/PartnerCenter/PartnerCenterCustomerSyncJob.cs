@@ -98,7 +98,7 @@ namespace Zalmevan.Office365.PartnerCenter
         public TaskResult CanStart(int tenantId, Dictionary<string, object> taskData = null)
         {
             TaskResult taskResult = new TaskResult();
-            if (!Office365SyncControl.HasAccessToRun<PartnerCenterCustomerSyncJob>(tenantId, ref taskResult))
+            if (!Office365SyncControl.HasAccessToRun<PartnerCenterCustomerSyncJob>(tenantId, ref taskResult, null))
                 return taskResult;
 
             // A run for tenant 0 starts a new run for the MSP tenant with the current user and
@@ -137,7 +137,7 @@ namespace Zalmevan.Office365.PartnerCenter
         {
             Log.Info($"PartnerCenterCustomerSyncJob started T:{tenantId}");
             PartnerCenterServiceProvider serviceProvider = PartnerCenterServiceProvider.GetServiceProvider();
-            serviceProvider.CollectCustomers();
+            serviceProvider.CollectCustomers(true, true);
           
              Log.Info($"PartnerCenterCustomerSyncJob Ended T:{tenantId}");
             

@@ -265,7 +265,7 @@ namespace Zalmevan.Office365.PartnerCenter
                 if (ServiceApplicationInfoCache.Get(customer.customerIdInt, ServiceApplicationName.ZalmeVanServiceApplication) != null)
                 {
                     customer.serviceAppCreated = true;
-                    var customerAccessTokenHeader = ServiceApplicationInfoCache.GetAuthHeader(ScopeInfoCache<TenantInfo>.Get(new Guid(customer.customerId)).TenantId, AzureAppSettings.microsoftGrpahFullScope, annonymousErrorHandling: true, ServiceApplicationName.ZalmeVanServiceApplication);
+                    var customerAccessTokenHeader = ServiceApplicationInfoCache.GetAuthHeader(ScopeInfoCache<TenantInfo>.Get(new Guid(customer.customerId)).TenantId, AzureAppSettings.microsoftGrpahFullScope, false, ServiceApplicationName.ZalmeVanServiceApplication);
 
                     var response = HttpUtil.Get(apiRequestUri, null, customerAccessTokenHeader);
                     // A null response leaves serviceAppAuthorized at its previous value.

@@ -355,7 +355,7 @@ namespace Zalmevan.Office365.Util
             PSSessionOption sOption = new PSSessionOption();
             try
             {
-                ProxySettings proxySettings = Proxy.Get();
+                Proxy.ProxySettings proxySettings = Proxy.Get();
                 // A proxy is applied only when it is enabled in settings and the smart proxy
                 // configuration also allows it. Basic proxy credentials are added only when proxy
                 // authentication is on.
@@ -624,7 +624,7 @@ namespace Zalmevan.Office365.Util
                 // WinHttp keys.
                 if(ex.Message.Contains("AADSTS1002016"))
                 {
-                    CacheManager.Put("config-ps-use-tls12", true, writeWhenUpdating: false);
+                    CacheManager.Put("config-ps-use-tls12", true, false);
                 }
 
                 if (ex.Message.Contains("The SSL connection cannot be established"))

@@ -64,7 +64,7 @@ namespace Zalmevan.Office365.Util
             }
             catch (Exception e)
             {
-                Log.Exception(e, ignoreWriteExceptionToFile: true);
+                Log.Exception(e);
                 return new List<Domain>();
             }
         }

@@ -684,8 +684,8 @@ namespace Zalmevan.Office365.Util
                 }
             }
             // An empty map is written as null.
-            PuRuleExecution.ProcessedDataBackupToFile("backupResyncQueueSPO", backupResyncQueueSPO.Count > 0 ? backupResyncQueueSPO : null, Constants.PuRuleCacheBackupPath);
-            PuRuleExecution.ProcessedDataBackupToFile("backupResyncQueueOD", backupResyncQueueODB.Count > 0 ? backupResyncQueueODB : null, Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("backupResyncQueueSPO", backupResyncQueueSPO.Count > 0 ? backupResyncQueueSPO : null, ProductCore.AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
+            PuRuleExecution.ProcessedDataBackupToFile("backupResyncQueueOD", backupResyncQueueODB.Count > 0 ? backupResyncQueueODB : null, ProductCore.AutomatedDataCollection.Constants.PuRuleCacheBackupPath);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace Zalmevan.Office365.ChangeManagement.AzureAD
 
                     // PreInsertFunction and CollectionType come from the same per-operation
                     // settings as the callback.
-                    CreateAuditSnapshotRow createAuditSnapshotRow = new CreateAuditSnapshotRow(puRule: puRule, currentRow: auditRowObject, tableName: persistentModel, modulesEnum: ModulesEnum.O365AzureActiveDirectory, auditRowObject.UserId, operationId, auditRowObject.Operation, auditRowObject.CreationTime, auditInfo.CollectionType, auditInfo.PreInsertFunction);
+                    CreateAuditSnapshotRow createAuditSnapshotRow = new CreateAuditSnapshotRow(puRule: puRule, auditRowObject: auditRowObject, persistent: persistentModel, modulesEnum: ModulesEnum.O365AzureActiveDirectory, auditRowObject.UserId, operationId, auditRowObject.Operation, auditRowObject.CreationTime, auditInfo.CollectionType, auditInfo.PreInsertFunction);
                     if (auditInfo.defaultValueCM?.Count > 0)
                     {
                         foreach (var kvPair in auditInfo.defaultValueCM)
@@ -92,9 +92,9 @@ namespace Zalmevan.Office365.ChangeManagement.AzureAD
                     else if (isMultiValuedProperty)
                     {
                         if (modifiedProperties.ContainsKey("add"))
-                            createAuditSnapshotRow.Create(modifiedProperties["add"].ToString());
+                            createAuditSnapshotRow.Create(modifiedProperties["add"].ToString(), null);
                         else if (modifiedProperties.ContainsKey("remove"))
-                            createAuditSnapshotRow.Create(oldValue: modifiedProperties["remove"].ToString());
+                            createAuditSnapshotRow.Create(null, modifiedProperties["remove"].ToString());
                     }
                 }
                 catch (Exception ex)

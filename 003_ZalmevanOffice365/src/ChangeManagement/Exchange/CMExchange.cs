@@ -66,7 +66,7 @@ namespace Zalmevan.Office365.ChangeManagement.Exchange
                         // example when DelegationTransform finds neither "User" nor "Trustee", and
                         // ContainsKey would throw. The catch below logs that exception.
                         if (modifiedParams.ContainsKey("add"))
-                            createAuditSnapshotRow.Create(modifiedParams["add"].ToString());
+                            createAuditSnapshotRow.Create(modifiedParams["add"].ToString(), null);
                         else if (modifiedParams.ContainsKey("remove"))
                             createAuditSnapshotRow.Create(null, modifiedParams["remove"].ToString());
                     }

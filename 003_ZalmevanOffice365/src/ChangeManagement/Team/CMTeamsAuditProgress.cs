@@ -64,7 +64,7 @@ namespace Zalmevan.Office365.ChangeManagement.Team
                     // channels snapshot table and model.
                     if (microsoftTeamsObj.ChannelGuid != null && auditInfo.persistentModel == typeof(Zalmevan.Office365.MicrosoftTeam.PersistentObjects.Teams).FullName)
                     { // As per the requirement need to store the value in both team's and team's channel table, so we are assigning the destination table name as Team's channel. 
-                        puRule.destinationTableNameManual = SnapshotConfig.GetSnapshotTableName(typeof(TeamsChannels).FullName);
+                        puRule.destinationTableNameManual = SnapshotConfig.GetSnapshotTableName(typeof(TeamsChannels).FullName, SnapshotTable.AttributeHistory);
                         calculationModelNameManual = typeof(TeamsChannels).FullName;
                     }
 

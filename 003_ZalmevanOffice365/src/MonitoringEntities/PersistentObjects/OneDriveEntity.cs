@@ -1,4 +1,5 @@
 using Zalmevan.Office365.SharePoint.Operations;
+using Zalmevan.Office365.SharePoint.Operations.OneDrivePermissionReporting;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting;
 using Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting.Cache;

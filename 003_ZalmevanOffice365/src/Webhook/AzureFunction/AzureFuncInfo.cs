@@ -101,7 +101,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction
             string key = getKey();
             var azureFunctionInfo = GetSubcriptionIdWithAzureFunctionInfo(data.tenantId) ?? new Dictionary<string, AzureFuncInfo>();
             azureFunctionInfo[data.AzureSubscriptionId] = data;
-            ProfileTypeTenantManager.Put(key, ModulesEnum.General, azureFunctionInfo, tenantId: data.tenantId);
+            ProfileTypeTenantManager.Put(key, ModulesEnum.General, azureFunctionInfo, profileId: data.tenantId);
         }
 
         public void Put()
@@ -118,7 +118,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction
             try
             {
                 string key = getKey();
-                ProfileTypeTenantManager.Put(key, ModulesEnum.General, data,tenantId: data.FirstOrDefault().Value.tenantId);
+                ProfileTypeTenantManager.Put(key, ModulesEnum.General, data,profileId: data.FirstOrDefault().Value.tenantId);
             }
             catch (Exception ex)
             {

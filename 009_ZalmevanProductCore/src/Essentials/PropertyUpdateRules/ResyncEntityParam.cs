@@ -13,6 +13,7 @@ public class ResyncEntityParam{
     /// </summary>
     public DateTime endDateTime { get; set; }
     public Type entityType { get; set; }
+    public bool partialProcess { get; set; }
 
     public ResyncEntityParam(ICostableEntity entity, DateTime endDateTime, Type entityType){
         this.entity = entity;

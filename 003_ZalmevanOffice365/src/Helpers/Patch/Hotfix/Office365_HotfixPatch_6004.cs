@@ -149,7 +149,7 @@ namespace Zalmevan.Office365.Helpers.Patch.Hotfix
                     // This string goes to CreateQuery, so it is parsed as a mapped entity query,
                     // not raw SQL; the map's table and key names must resolve as entity and
                     // property names.
-                    string sql = $"UPDATE {ProfileSettingsCacheMap.tableName} SET {ProfileSettingsCacheMap.key}='{CORRECT_KEY}' WHERE {ProfileSettingsCacheMap.key} IN ('{OLD_KEY_1}','{OLD_KEY_2}')";
+                    string sql = $"UPDATE {nameof(ProfileSettingsCache)} SET {nameof(ProfileSettingsCache.key)}='{CORRECT_KEY}' WHERE {nameof(ProfileSettingsCache.key)} IN ('{OLD_KEY_1}','{OLD_KEY_2}')";
                     var query = session.CreateQuery(sql);
                     var rowsAffected = query.ExecuteUpdate();
                     // Zero rows is logged but not treated as failure, so a rerun after the keys

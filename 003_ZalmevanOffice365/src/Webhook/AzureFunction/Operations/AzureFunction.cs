@@ -39,8 +39,8 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             Dictionary<string, string> headers = new Dictionary<string, string>();
             headers.Add("x-ms-date", DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss") + "GMT");
             headers.Add("x-ms-version","2014-02-14");
-            GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateDirectory, parameters: null,
-                                                                                           headers: headers, body: null, addAuthorization: true, applicationName: ServiceApplicationName.ZalmeVanDelegatedService, addApiVersion: false, "https://management.azure.com/.default",contentType: "text/plain",Module.None);
+            GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateDirectory, param: null,
+                                                                                           headers: headers, postData: null, appName: ServiceApplicationName.ZalmeVanDelegatedService, resource: "https://management.azure.com/.default",contentType: "text/plain",module: Module.None);
             Log.Info("Response : " + response?.ToJsonString());
             // 409 counts as success so an existing directory is not an error. A null response
             // throws here, despite the null-safe log line.
@@ -88,9 +88,9 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             headers.Add("x-ms-write", "update");
             headers.Add("x-ms-version","2014-02-14");
             headers.Add("x-ms-range", range);
-            GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateFile, parameters: null,
+            GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateFile, param: null,
                                                                                  headers,file.fileAsByteArray,
-                                                                                 addAuthorization: true, applicationName: ServiceApplicationName.ZalmeVanDelegatedService, addApiVersion: false, "https://management.azure.com/.default",contentType: "text/plain",Module.None);
+                                                                                 appName: ServiceApplicationName.ZalmeVanDelegatedService, resource: "https://management.azure.com/.default",contentType: "text/plain",module: Module.None);
             Log.Info("response from update file :" + response?.ToJsonString());
             if (response.httpStatus == 200 || response.httpStatus == 409 || response.httpStatus == 201) return true;
             else return false;
@@ -109,9 +109,9 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             headers.Add("x-ms-content-length", file.fileAsByteArray.Length.ToString());
             headers.Add("x-ms-version","2018-11-09");
 
-            GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateFile, parameters:null,
-                                                                                 headers: headers, body: null,
-                                                                                 addAuthorization: true, applicationName: ServiceApplicationName.ZalmeVanDelegatedService, addApiVersion: false, "https://management.azure.com/.default", contentType: "application/json",Module.None);
+            GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateFile, param: null,
+                                                                                 headers: headers, postData: null,
+                                                                                 appName: ServiceApplicationName.ZalmeVanDelegatedService, resource: "https://management.azure.com/.default", contentType: "application/json",module: Module.None);
 
             Log.Info("response for create file: " + response?.ToJsonString());
             if (response.httpStatus == 200 || response.httpStatus == 409 || response.httpStatus == 201) return true;

@@ -501,7 +501,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
                 var finalUrl = url + name + "/register" + apiVersion;
                 // Registration responses are only logged, and this step always reports success.
                 // Providers that are already registered need no special handling here.
-                var response = HttpUtil.Post(finalUrl, headers: header, bodyString: null);
+                var response = HttpUtil.Post(finalUrl, headers: header, postData: null);
                 Log.Info("resorce " + name + " registeration response : " + response);
             }
 
@@ -523,7 +523,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             Body.Add("location", location);
 
             var Header = getHeaderTemplate();
-            GraphResponse<JObject> result =  GraphClient.PostGraphData<JObject>("PUT", tenantId, targetUrl, Header: Header,bodyContent: Body,appName:appName, resource: resource);
+            GraphResponse<JObject> result =  GraphClient.PostGraphData<JObject>("PUT", tenantId, targetUrl, headers: Header,postData: Body,appName:appName, resource: resource);
             Log.Info("response from creating resource group:" + result?.ToJsonString());
             // 200 or 201, or any parsed body, counts as created. PUT on an existing group returns
             // 200, so this step can be repeated safely.
@@ -560,7 +560,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
                     name = name,
                 };
 
-                var result = GraphClient.PostGraphData<JObject>(tenantId, resourceAccess.checkNameAvailabilityUrl, Header: getHeaderTemplate(), bodyContent: jsonBody.ToJsonString(), appName: appName, resource: resource);
+                var result = GraphClient.PostGraphData<JObject>(tenantId, resourceAccess.checkNameAvailabilityUrl, headers: getHeaderTemplate(), postData: jsonBody.ToJsonString(), appName: appName, resource: resource);
                 // Only an explicit nameAvailable of true counts as available; an error or
                 // exception is treated as not available, so GenerateIfNotAvailable keeps retrying.
                 if (Convert.ToBoolean(result.value[0]["nameAvailable"]))
@@ -585,7 +585,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
 
             var Header = getHeaderTemplate();
 
-            GraphResponse<JObject> result = GraphClient.PostGraphData<JObject>("PUT", tenantId, UrlBag.storageAccountUrl, Header: getHeaderTemplate(), bodyContent: body, appName: appName, resource: resource);
+            GraphResponse<JObject> result = GraphClient.PostGraphData<JObject>("PUT", tenantId, UrlBag.storageAccountUrl, headers: getHeaderTemplate(), postData: body, appName: appName, resource: resource);
 
             Log.Info("response from creating storage account name:" + result?.ToJsonString() + " ");
             if (result.httpStatus == 200 || result.value != null && result.value.Count > 0) 
@@ -656,7 +656,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             var Header = getHeaderTemplate();
 
            
-            GraphResponse<JObject> result = GraphClient.PostGraphData<JObject>("PUT", tenantId, UrlBag.functionAppUrl, Header: Header, bodyContent: body, appName: appName, resource: resource);
+            GraphResponse<JObject> result = GraphClient.PostGraphData<JObject>("PUT", tenantId, UrlBag.functionAppUrl, headers: Header, postData: body, appName: appName, resource: resource);
             ExceptionUtil.JustTry(() =>
             {
                 JObject responseObject = result.value[0];
@@ -699,7 +699,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
                
 
 
-                    var response = HttpUtil.Post(UrlBag.StorageAcountconnectionKeyUrl, headers: Header, bodyString: "");
+                    var response = HttpUtil.Post(UrlBag.StorageAcountconnectionKeyUrl, headers: Header, postData: "");
 
                     JObject jsonToken = JObject.Parse(response);
                     var storageKeyToken = jsonToken["keys"][0]["value"]?.ToString() ?? "" ;
@@ -735,7 +735,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
   ""signedExpiry"": """ + signedExpiry + @""",
   ""keyToSign"": ""key1""
 }";
-            var result = GraphClient.PostGraphData<JObject>(tenantId, UrlBag.sasKeyUrl, Header: getHeaderTemplate(), bodyContent: body, appName: appName, resource: resource);
+            var result = GraphClient.PostGraphData<JObject>(tenantId, UrlBag.sasKeyUrl, headers: getHeaderTemplate(), postData: body, appName: appName, resource: resource);
             Log.Info("response from getStorageAccountSAS : " + result?.httpStatus + "\n ");
             return result.value[0]["accountSasToken"]?.ToString() ?? "";
         }
@@ -799,7 +799,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
   ""files"":""""
 }
 }";
-            var result = GraphClient.PostGraphData<JObject>("PUT", tenantId, UrlBag.functionUrl, Header: getHeaderTemplate(), bodyContent: body, appName: appName, resource: resource);
+            var result = GraphClient.PostGraphData<JObject>("PUT", tenantId, UrlBag.functionUrl, headers: getHeaderTemplate(), postData: body, appName: appName, resource: resource);
 
 
 
@@ -811,7 +811,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
 
         public string getAzureFunctionUrl()
         {
-            var response = GraphClient.PostGraphData<JObject>(tenantId, UrlBag.FunctionKeyUrl, Header: getHeaderTemplate(), bodyContent: null, appName: appName, resource: resource);
+            var response = GraphClient.PostGraphData<JObject>(tenantId, UrlBag.FunctionKeyUrl, headers: getHeaderTemplate(), postData: null, appName: appName, resource: resource);
             return ExceptionUtil.Try(() =>
             {
                 Log.Info($"AzureOperation - {{session:{sessionId}}} "+$"https://{functionAppName}.azurewebsites.net/api/{functionName}");
