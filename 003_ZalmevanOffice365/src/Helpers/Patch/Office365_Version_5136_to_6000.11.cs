@@ -435,7 +435,7 @@ public partial class Office365_Version_5136_to_6000
             // on the query layer.
             var deletedTenantsServiceAppData = DBService.FetchDatabaseItems<ServiceAppInfo>(
                 Restrictions.Not(Restrictions.In(nameof(ServiceAppInfo.tenantId), (ICollection)existingTenantIds)),
-                batchSize: 1000);
+                pageSize: 1000);
             
             // Rows are deleted one at a time; a failure partway leaves earlier deletions in place
             // and returns false.

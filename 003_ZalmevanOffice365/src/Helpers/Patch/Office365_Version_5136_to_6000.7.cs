@@ -146,30 +146,15 @@ namespace Zalmevan.Office365.Helpers.Patch
                 var result = DBService.GetSession().CreateSQLQuery(query).SetResultTransformer(Transformers.AliasToEntityMap).List();
                 // Raw SQL is used because the mail_to, mail_subject and mail_body columns may no
                 // longer be mapped on the entity. Each column is cast directly, so a NULL in id, a
-                // flag or retention_in_days throws, and the whole method returns false.
+                // flag or append_report_in_mail throws, and the whole method returns false.
                 List<ScheduledReportInfo> scheduledReports = result.Cast<IDictionary>()
                                  .Select(x => new ScheduledReportInfo { 
                                      id = (int)x["id"],
-                                     reportProfileIdList = x["report_profile_id_list"] as string,
-                                     reportProfileNames = x["report_profile_names"] as string,
-                                     timeZoneId = x["time_zone_id"] as string,
-                                     timeZoneName = x["time_zone_name"] as string,
                                      mailTo = x["mail_to"] as string,
                                      mailSubject = x["mail_subject"] as string,
                                      mailBody = x["mail_body"] as string,
-                                     reportSchedule = x["report_schedule"] as string,
                                      exportLocation = x["export_location"] as string,
-                                     exportPrefix = x["export_prefix"] as string,
-                                     days = x["days"] as string,
-                                     timeInterval = x["time_interval"] as string,
-                                     reportTimeSpan = x["report_time_span"] as string,
                                      appendReportInMail = (bool)x["append_report_in_mail"],
-                                     isEnabled = (bool)x["is_enabled"],
-                                     deliverToSlack = (bool)x["deliver_to_slack"],
-                                     deliverToTeams = (bool)x["deliver_to_teams"],
-                                     deleteUsingRetentionInDays = (bool)x["delete_using_retention_in_days"],
-                                     retentionInDays = (int)x["retention_in_days"],
-                                     cleanupBackedupReports = (bool)x["cleanup_backedup_reports"]
                                  }).ToList();
                 foreach (var scheduleReport in scheduledReports)
                 {
@@ -283,16 +268,10 @@ namespace Zalmevan.Office365.Helpers.Patch
                                  .Select(x => new AlertPolicy
                                  {
                                      id = (int)x["id"],
-                                     notificationId = (int)x["notification_id"],
-                                     alertidList = x["alertid_list"] as string,
-                                     alertNames = x["alert_names"] as string,
                                      description = x["description"] as string,
-                                     mailSubject = x["mail_subject"] as string,
-                                     mailBody = x["mail_body"] as string,
                                      recipients = x["recipients"] as string,
                                      severity = (int)x["severity"],
                                      sendNotification = (bool)x["send_notification"],
-                                     listType = x["list_type"] as string,
                                      name = x["name"] as string
                                  }).ToList();
                 foreach (var alertPolicy in alertPolicies)

@@ -367,7 +367,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
                 // The rule table attributes for the same three models are removed too, so no
                 // attribute is left without its rule.
-                criterion = Restrictions.In(nameof(ZalmeVanCollationColumns.puRuleTableName), memberTables);
+                criterion = Restrictions.In(nameof(PuRuleTableAttributes.puRuleTableName), memberTables);
                 DBService.DeleteDatabaseItems<PuRuleTableAttributes>(criterion);
                 return true;
             }
@@ -431,7 +431,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 {
                     foreach (var reportTableName in reportTableNames)
                     {
-                        var persistentModelName = Constants.DynamicClassesNamespace + "." + reportTableName;
+                        var persistentModelName = ProductCore.AutomatedDataCollection.Constants.DynamicClassesNamespace + "." + reportTableName;
                         StatsComputationFinal.ComputeStats(scopeId, persistentModelName, true);
                     }
                 }
@@ -516,9 +516,9 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // the database, so they must be set again on every load.
                 foreach (var account in TableCache.Get<Account>().Where(x => x.isSuperAdmin))
                 {
-                    account.AdminType = (int)AdminType.SuperAdmin;
-                    account.UserRoleType = (int)AccountRoleType.Administrator;
-                    TableCache.Put(account, cacheOnly: true);
+                    account.AdminType = (int)AdminTypes.SuperAdmin;
+                    account.UserRoleType = (int)UserRoleTypes.Admin;
+                    TableCache.Put(account, false);
                 }
                 return true;
             }
@@ -649,7 +649,7 @@ WHERE (activity_type & 16384) <> 0;";
                     }
                 }
                 // refreshing cache, updating Tables in DB is not enough
-                ProfileSettingsManager.Initialize(onlyCacheManager: true);
+                ProfileSettingsManager.Initialize(true);
                 return true;
             }
             catch (Exception ex)

@@ -156,7 +156,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                     // Renames both older message-trace keys to one key. This is passed to
                     // CreateQuery, so the names are resolved as HQL entity and property names, not
                     // as raw SQL table names.
-                    string sqlQuery = $"UPDATE {ProfileSettingsManager.profileSettingsTable} SET {ProfileSettingsManager.profileSettingsTableKeyColumnName}='{PsMessageTrace}' WHERE {ProfileSettingsManager.profileSettingsTableKeyColumnName} IN ('{OldRwsOldMessageTrace}','{RwsOldMessageTrace}')";
+                    string sqlQuery = $"UPDATE {nameof(ProfileSettingsCache)} SET {nameof(ProfileSettingsCache.key)}='{PsMessageTrace}' WHERE {nameof(ProfileSettingsCache.key)} IN ('{OldRwsOldMessageTrace}','{RwsOldMessageTrace}')";
                     var query = session.CreateQuery(sqlQuery);
                     int queryResult = query.ExecuteUpdate();
                     // Finding no rows is only logged; the step still succeeds, so a rerun after
@@ -217,7 +217,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 foreach ( var tenantId in tenantIdsWithDeletedContacts)
                 {
                     // The links are refreshed before the empty flag is recomputed.
-                    LinkManager.UpdateLinks(tenantId);
+                    LinkManager.UpdateLinks(tenantId, null, true);
                     Group.UpdateIsEmptyProperty(tenantId);
                 }
                 return true;

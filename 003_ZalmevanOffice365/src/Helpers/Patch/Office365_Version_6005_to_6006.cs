@@ -104,7 +104,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 {
                     // The update runs one tenant at a time, which keeps each statement bounded and
                     // lets the log show a count per tenant.
-                    foreach (int tenantId in TenantInfo.GetEnumerator().Select(t => t.TenantId).ToList())
+                    foreach (int tenantId in ScopeInfoCache<TenantInfo>.GetEnumerator().Select(t => t.TenantId).ToList())
                     {
                         // Links to anything other than a user are set to is_disabled_user = true;
                         // rows already true are skipped, so running this again changes nothing.
@@ -178,7 +178,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // is saved before any work starts.
                 if (pendingTenantIds == null)
                 {
-                    pendingTenantIds = TenantInfo.GetEnumerator().Select(t => t.TenantId).ToHashSet();
+                    pendingTenantIds = ScopeInfoCache<TenantInfo>.GetEnumerator().Select(t => t.TenantId).ToHashSet();
                     CacheManager.Put(pendingTenantsCacheKey, pendingTenantIds);
                 }
 

@@ -305,7 +305,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // Partial index: only rows still waiting for reply time are indexed, which keeps
                 // the index small as messages get processed.
                 var isNeedToAddReplyTimePredicate = $"{StringUtil.CamelCaseToUnderscroreCase(nameof(MailboxMessages.isNeedToAddReplyTime))} = true";
-                flag = DBService.CreateIndex(MailboxMessagesMap.tableName, replyTimeIndexColumns, isNullPredicate : isNeedToAddReplyTimePredicate);
+                flag = DBService.CreateIndex(MailboxMessagesMap.tableName, replyTimeIndexColumns, whereCondition: isNeedToAddReplyTimePredicate);
                 Log.Info((flag ? "successfully added" : "failed to add") + " index for table " + MailboxMessagesMap.tableName);
                 // The old three-column helper index is dropped only after the partial replacement
                 // exists, so queries on isNeedToAddReplyTime always have an index to use.
@@ -339,7 +339,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             try
             {
                 var filter = (Junction)Restrictions.Conjunction()
-                                                    .Add(Restrictions.Eq("taskType", TaskType.AuditSyncJob.ToString()))
+                                                    .Add(Restrictions.Eq("taskType", nameof(Operations.Activity.AuditSyncJob)))
                                                     .Add(Restrictions.Not(Restrictions.Eq("taskId", 0)));
 
                 var taskInfos = DBService.FetchDatabaseItems<TaskInfo>(filter);
@@ -529,7 +529,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 var sessionIdPredicate = $"{sessionIdColumn} IS NOT NULL";
 
                 var flag = DBService.CreateIndex(AzureSignInsMap.tableName, new List<string> { StringUtil.CamelCaseToUnderscroreCase("TenantId"), sessionIdColumn },
-                    isNullPredicate: sessionIdPredicate);
+                    whereCondition: sessionIdPredicate);
 
                 Log.Info("Session Investigation : " + (flag ? "successfully added" : "failed to add") + " session index for table " + AzureSignInsMap.tableName);
                 return flag;
@@ -548,7 +548,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 var sessionIdPredicate = $"{sessionIdColumn} IS NOT NULL";
 
                 var flag = DBService.CreateIndex(AuditRecordMap.tableName, new List<string> { StringUtil.CamelCaseToUnderscroreCase("TenantId"), sessionIdColumn },
-                    isNullPredicate: sessionIdPredicate);
+                    whereCondition: sessionIdPredicate);
 
                 Log.Info("Session Investigation : " + (flag ? "successfully added" : "failed to add") + " session index for table " + AuditRecordMap.tableName);
                 return flag;

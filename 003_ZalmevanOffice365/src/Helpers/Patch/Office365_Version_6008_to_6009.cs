@@ -32,8 +32,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
         static Office365_Version_6008_to_6009()
         {
-            // requireAtomicity is set to true for this tracker.
-            _batchExecutionTracker = new BatchExecutionTracker(patchId, requireAtomicity: true);
+            _batchExecutionTracker = new BatchExecutionTracker(patchId);
         }
 
         public static void NoPatch()

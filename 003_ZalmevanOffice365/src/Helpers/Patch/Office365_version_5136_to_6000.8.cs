@@ -25,6 +25,7 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials.Alerting;
 using Zalmevan.Common;
+using AutomatedDataCollection = Zalmevan.ProductCore.AutomatedDataCollection;
 
 namespace Zalmevan.Office365.Helpers.Patch
 {

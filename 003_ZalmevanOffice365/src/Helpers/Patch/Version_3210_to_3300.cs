@@ -339,7 +339,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                     // Only day-period rows supply the distinct operation ids, but the updates
                     // below then apply to all periods, to user aggregates and to raw audit
                     // records.
-                    criteria.Add(Restrictions.Eq("Period", (int)AggregationPeriod.Day));
+                    criteria.Add(Restrictions.Eq("Period", (int)Zalmevan.Common.Constants.PeriodType.DAILY));
                     operationIds = criteria.List<object>().ToList();
                 }
                 perfTracker.UpdateAction($"OperationIdRetrival-{operationIds.Count}");

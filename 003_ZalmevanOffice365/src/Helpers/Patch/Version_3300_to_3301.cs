@@ -128,7 +128,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                     var projectionList = Projections.ProjectionList();
                     projectionList.Add(Projections.GroupProperty("OperationId"));
                     criteria.SetProjection(projectionList);
-                    criteria.Add(Restrictions.Eq("Period", (int)AggregationPeriod.Day));
+                    criteria.Add(Restrictions.Eq("Period", (int)Zalmevan.Common.Constants.PeriodType.DAILY));
                     // Operation id 0 and rows that already have a category are excluded, so a
                     // second run only touches uncategorized operations.
                     criteria.Add(Restrictions.Not(Restrictions.Eq("OperationId", 0)));

@@ -111,7 +111,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         }
         private static bool UpdateServiceAppPermission()
         {
-            return AzureApplicationInstance.Management.ServiceAppManagement.GetZalmevanServiceApplicationManagement().UpdatePermissons();
+            return Azure.AzureApplicationInstance.Management.ServiceAppManagement.GetZalmevanServiceApplicationManagement(1).UpdatePermissons();
         }
         private static bool ReCreateAuditRecordWithUserDetailView()
         {
@@ -189,7 +189,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 DataCollector.Start(1, RwsCategory.Exchange);
 
                 Log.Info($"Invoking Photo Sync");
-                PhotoCollector.Start();
+                PhotoCollector.Start(1);
 
                 Log.Info($"Refreshing GroupMembersView");
                 // Runs after the view was recreated earlier in DoPatch, which is why

@@ -198,7 +198,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         }
         private static bool SecureScoreSync()
         {
-            TaskManager.Run<O365UsageSyncJob>();
+            TaskManager.Run<O365UsageSyncJob>(0, 0);
             return true;
         }
 

@@ -228,7 +228,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 }
 
                 // An expired license is labelled LicenseExpired even if it is also activated.
-                if (ciDeatils.licenseExpired)
+                if (ciDeatils.isExpired)
                 {
                     action = "LicenseExpired - " + action;
                 }
@@ -308,7 +308,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // An activated license that has expired takes precedence over an expired trial. In
                 // that case isTrial is false and the expired state is written back through
                 // Set(true).
-                if (licDetails.licenseActivated == true && licDetails.licenseExpired == true)
+                if (licDetails.licenseActivated == true && licDetails.isExpired == true)
                 {
                     isTrial = false;
                     doCall = true;

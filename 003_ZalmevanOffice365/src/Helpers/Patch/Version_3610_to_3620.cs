@@ -185,7 +185,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             }
 
             // Starts the usage sync that refills the deleted range.
-            TaskManager.Run<O365UsageSyncJob>(1);
+            TaskManager.Run<O365UsageSyncJob>(1, 0);
             return true;
         }
 
@@ -244,7 +244,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // Only audits with operation ids 25001 to 25003 are changed, and at most 1000 rows are
             // read.
             var memberJoinRestrictions = NHibernate.Criterion.Restrictions.In("OperationId", new List<int>() { 25001, 25002, 25003 });
-            var allMemberJoins = DBService.FetchDatabaseItems<MicrosoftTeams>(memberJoinRestrictions, maximumItems: 1000);
+            var allMemberJoins = DBService.FetchDatabaseItems<MicrosoftTeams>(memberJoinRestrictions, top: 1000);
             var modifiedTeamsAudits = new List<MicrosoftTeams>();
             foreach (var allMemberJoin in allMemberJoins)
             {
@@ -366,7 +366,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                     NHibernate.Criterion.Restrictions.Eq("isLicensed", true)
                 );
                 // Only licensed users of tenant 1 are read, up to 1000.
-                var users = DBService.FetchDatabaseItems<User>(filterCriterion, maximumItems: 1000);
+                var users = DBService.FetchDatabaseItems<User>(filterCriterion, top: 1000);
 
 
                 foreach (var user in users)

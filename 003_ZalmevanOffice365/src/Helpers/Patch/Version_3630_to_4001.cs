@@ -308,7 +308,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             if (ScopeInfoCache<TenantInfo>.Get(TenantInfo.FirstTenantId).AdvancedReporting)
             {
                 Log.Info("Starting SPO Sync...");
-                TaskManager.Run<SharePointSyncJob>(TenantInfo.FirstTenantId);
+                TaskManager.Run<SharePointSyncJob>(TenantInfo.FirstTenantId, 0);
             }
             return true;
         }
@@ -441,7 +441,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             Log.Info("Updating External User status and Domain ...");
             Tracker.UpdateAppEvent(patchId + "-" + nameof(TeamsIndexCreation), "Start");
             TeamsMap.CreateIndexes();
-            TaskManager.Run<TeamsSyncJob>(TenantInfo.FirstTenantId);
+            TaskManager.Run<TeamsSyncJob>(TenantInfo.FirstTenantId, 0);
 
             return true;
         }
@@ -852,7 +852,7 @@ namespace Zalmevan.Office365.Helpers.Patch
 
             TenantInfo.AddNewTenant(azureApp);
 
-            ServiceAccountInfo serviceAccountInfo = DBService.FetchDatabaseFirstItem<ServiceAccountInfo>();
+            ServiceAccountInfo serviceAccountInfo = DBService.FetchDatabaseFirstItem<ServiceAccountInfo>(null);
             TenantInfo addedTenant = ScopeInfoCache<TenantInfo>.Get(1);
             if (serviceAccountInfo != null)
             {

@@ -432,8 +432,8 @@ namespace Zalmevan.Office365.Helpers.Patch
                     taskInfo.Queue();
                 }
                 
-                TaskManager.Run<ConditionalAccessPolicySyncJob>();
-                TaskManager.Run<O365UsageSyncJob>();
+                TaskManager.Run<ConditionalAccessPolicySyncJob>(0, 0);
+                TaskManager.Run<O365UsageSyncJob>(0, 0);
                 return true;
             }
             catch (Exception ex)
@@ -687,7 +687,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // "007-msol-dataCollection". The pending flag key below uses the unpadded id.
                 CacheManager.Put(tenantInfo.TenantId.ToString("D3")+"-msol-dataCollection",DateTime.Now.AddHours(-1));
                 CacheManager.Put($"{tenantInfo.TenantId}-HasPendingMSOLSync", true, false);
-                TaskManager.Run<AzureSyncJob>(tenantInfo.TenantId);
+                TaskManager.Run<AzureSyncJob>(tenantInfo.TenantId, 0);
             }
             
             return true;

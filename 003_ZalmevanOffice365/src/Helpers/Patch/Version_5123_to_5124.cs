@@ -29,7 +29,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // The id is built from the running product version, not from the class name, so every
             // patch class loaded in the same build shares this id.
             patchId = "Patch-" + InstallationConfig.productVersion;
-            _batchExecutionTracker = new BatchExecutionTracker(patchId, supportAutoUpdate: false);
+            _batchExecutionTracker = new BatchExecutionTracker(patchId);
         }
 
         public static void NoPatch()

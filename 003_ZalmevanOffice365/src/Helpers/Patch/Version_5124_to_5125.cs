@@ -19,7 +19,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             patchId = "Patch-" + InstallationConfig.productVersion;
             // The id comes from the running product version, so this shares a tracker id with
             // every other patch class in the build.
-            _batchExecutionTracker = new BatchExecutionTracker(patchId, supportAutoUpdate: false);
+            _batchExecutionTracker = new BatchExecutionTracker(patchId);
         }
 
         public static void NoPatch()

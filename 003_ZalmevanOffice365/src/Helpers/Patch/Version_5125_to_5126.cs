@@ -28,7 +28,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // Built from the running version, so this id matches every other patch class in the
             // same build.
             patchId = "Patch-" + InstallationConfig.productVersion;
-            _batchExecutionTracker = new BatchExecutionTracker(patchId, supportAutoUpdate: false);
+            _batchExecutionTracker = new BatchExecutionTracker(patchId);
         }
 
         public static void NoPatch()

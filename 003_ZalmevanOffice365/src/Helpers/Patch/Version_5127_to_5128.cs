@@ -22,7 +22,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // The id comes from the running version, so it matches the other patch classes in the
             // same build.
             patchId = "Patch-" + InstallationConfig.productVersion;
-            _batchExecutionTracker = new BatchExecutionTracker(patchId, supportAutoUpdate: false);
+            _batchExecutionTracker = new BatchExecutionTracker(patchId);
         }
 
         public static void NoPatch()

@@ -20,7 +20,7 @@ namespace Zalmevan.Office365.Helpers.Patch
             // Built from the running version, so this id is shared with every other patch class in
             // the build.
             patchId = "Patch-" + InstallationConfig.productVersion;
-            _batchExecutionTracker = new BatchExecutionTracker(patchId, supportAutoUpdate: false);
+            _batchExecutionTracker = new BatchExecutionTracker(patchId);
         }
 
         public static void NoPatch()

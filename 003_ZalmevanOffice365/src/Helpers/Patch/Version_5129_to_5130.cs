@@ -8,6 +8,7 @@ using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.Essentials;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Tracking;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Newtonsoft.Json;
 using static Zalmevan.ProductCore.Essentials.Reporting.Configuration.ProfiledReportAttributesCache;
 using NHibernate.Linq;
