@@ -118,10 +118,10 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // left out of every count below; internal profiles are dropped before any
                 // counting.
                 List<ManagementProfileInfo> managementProfileInfos = DBService.FetchDatabaseItems<ManagementProfileInfo>(
-                    pageSize: 1000
+                    top: 1000
                     ).Where(x => !x.isInternal).ToList();
                 List<ManagementProfileDetail> managementProfileDetail = DBService.FetchDatabaseItems<ManagementProfileDetail>(
-                    pageSize: 1000
+                    top: 1000
                     ).ToList();
 
                 List<ManagementProfileInfo> outOfPatterns = new List<ManagementProfileInfo>();
