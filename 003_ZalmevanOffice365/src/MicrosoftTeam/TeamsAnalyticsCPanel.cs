@@ -147,7 +147,7 @@ namespace Zalmevan.Office365.MicrosoftTeam
             // is returned.
             foreach (var tenant in TenantInfo.GetTenantsForSync(tenantId, false))
             {
-                TaskManager.Run(syncJobType.Name, tenant.TenantId, 0, SyncSourceConfig.GetTaskName(syncJobType.Name, false), taskExtraDetails: extraDetails);
+                TaskManager.Run(syncJobType.Name, tenant.TenantId, 0, SyncSourceConfig.GetTaskName(syncJobType.Name, false), taskData: extraDetails);
             }
         }
 

@@ -328,7 +328,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
             // Members are re-synced only on the initial sync or when lastUpdatedDateTime differs
             // at whole-second precision.
             if (isInitialSync || !(EqualsUptoSeconds(chat.lastUpdatedDateTime, lastSyncChatInfo.lastUpdatedDateTime)))
-                lastSyncChatInfo.StartMemberSync(UsageChatMemberEndpoint.FormatWith(lastSyncChatInfo.id), isInitialSync: isInitialSync, ConsiderLastModifiedDateTimeOnly: false); //By default alwasy considering member changes with Id, Others are very less important
+                lastSyncChatInfo.StartMemberSync(UsageChatMemberEndpoint.FormatWith(lastSyncChatInfo.id), isInitialSync: isInitialSync); //By default alwasy considering member changes with Id, Others are very less important
             lastSyncChatInfo.populateUserTypesStats();
             // Messages are collected only for chats whose tenant GUID matches this tenant. Other
             // chats still get their member sync and Persist.
@@ -491,7 +491,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
 
         public void CollectUserMessages_EXP()
         {
-            foreach (TeamsUserEntity user in DBService.FetchDatabaseItems<TeamsUserEntity>(Restrictions.And(Restrictions.Eq("ScopeId", tenantId), Restrictions.Eq("CostingStatus", (int)CostingStatus.Costed))))
+            foreach (TeamsUserEntity user in DBService.FetchDatabaseItems<TeamsUserEntity>(Restrictions.And(Restrictions.Eq("ScopeId", tenantId), Restrictions.Eq("CostingStatus", (int)ProductCore.Entity.Costing.CostingStatus.Enabled))))
             {
                 Collect(user, UsageUserGetAllMessage.FormatWith(user.userId));
             }
@@ -499,7 +499,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
 
         public void TeamsMessages_EXP()
         {
-            foreach (var entity in DBService.FetchDatabaseItems<EXP_TeamsEntityObjects>(Restrictions.And(Restrictions.Eq("ScopeId", tenantId), Restrictions.Eq("CostingStatus", (int)CostingStatus.Costed))))
+            foreach (var entity in DBService.FetchDatabaseItems<EXP_TeamsEntityObjects>(Restrictions.And(Restrictions.Eq("ScopeId", tenantId), Restrictions.Eq("CostingStatus", (int)ProductCore.Entity.Costing.CostingStatus.Enabled))))
             {
                 // Counts are kept per team. Keys are the replyToId of each reply, and values are
                 // the number of replies seen.

@@ -198,7 +198,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
                 stat.lastMentionedEntityDisplayName = mention.MentionedEntityDisplayName;
                 // Only users are looked up for a UPN; this call is not wrapped, so a non-GUID id
                 // or a failed lookup throws out of the parse.
-                if (mention.MentionedTeamsEntityType == (int)TeamsEntityTypes.USER)
+                if (mention.MentionedTeamsEntityType == (int)TeamsEntityType.user)
                     stat.lastMentionedEntityUpn = UserIdCache.getUpn(msg.TenantId, new Guid(stat.lastMentionedEntityId));
                 stat.lastMentionedMessageId = msg.id;
                 stat.lastMentionedEntityType = mention.MentionedTeamsEntityType;

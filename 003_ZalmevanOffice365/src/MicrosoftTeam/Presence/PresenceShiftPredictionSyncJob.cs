@@ -47,7 +47,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Presence
                 {
                     Log.Info("Initializing PresenceShiftPredictionSyncJob");
                     //Fires once a day.   
-                    trigger = SchedulerUtil.PrepareTrigger(null, null, PeriodType.day, hourOfDay: 23, minOfHour: 0);
+                    trigger = SchedulerUtil.PrepareTrigger(null, null, PeriodType.day, hour: 23, minute: 0);
                     scheduler = SchedulerUtil.ScheduleJob<PresenceShiftPredictionSyncJob>(jobName, groupName, null, trigger);
                     IsInitialized = true;
                 }

@@ -90,8 +90,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Presence
             HttpContext.Items["payload"] = reportDetails;
             int loggedInUserId = AppAuthenticator.GetLoggedInUserId();
             int scopeId = DynamicScopeManager.GetScopeId(1);
-            var data = ComponentDataModelHelper.TimeLineDataModelStaticOperation.GetTimeLineOperationObject(99, scopeId, loggedInUserId, DateTime.MinValue, DateTime.MinValue);
-            data?.Compute(dataSources, periodType, ThumbnailUserPageSize, dataPointer, date?.Date ?? DateTime.MinValue);
+            var data = Operations.Statistics.ComponentDataModelHelper.TimeLineDataModelStaticOperation.GetTimeLineOperationObject(99, scopeId, loggedInUserId, DateTime.MinValue, DateTime.MinValue);
+            data?.Compute(dataSources, new { periodType, thumbnailUserPageSize = ThumbnailUserPageSize, dataPointer, constantDate = date?.Date ?? DateTime.MinValue });
 
             return data?.CustomResponseBag;
         }

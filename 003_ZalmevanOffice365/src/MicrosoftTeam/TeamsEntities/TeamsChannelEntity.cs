@@ -152,7 +152,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.TeamsEntities
                 { TeamsChannelMessagesSyncJob.CriterionKey, Restrictions.Where<TeamsChannelEntity>(t => t.TeamId == TeamId && t.ChannelId == ChannelId) }
             };
 
-            var res = TaskManager.Run<TeamsChannelMessagesSyncJob>(ScopeId, DelegationContext.GetCurrentContext().user.id, SyncSourceConfig.GetTaskName<TeamsChannelMessagesSyncJob>(false), taskExtraDetails: criterions);
+            var res = TaskManager.Run<TeamsChannelMessagesSyncJob>(ScopeId, DelegationContext.GetCurrentContext().user.id, SyncSourceConfig.GetTaskName<TeamsChannelMessagesSyncJob>(false), taskData: criterions);
 
             return (res.isSuccess, res.isSuccess ? $"Sync started successfully for '{Name}'." : res.message);
         }

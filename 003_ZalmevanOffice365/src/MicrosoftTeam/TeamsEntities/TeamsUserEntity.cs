@@ -384,7 +384,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.TeamsEntities
         public override (bool, string) SyncNow()
         {
             Dictionary<string, dynamic> additionalParams = new Dictionary<string, object>() { { TeamsChatMessageSyncJob.CriterionKey, Restrictions.Where<TeamsUserEntity>(u => u.userId == this.userId) } };
-            var taskResult = TaskManager.Run<TeamsChatMessageSyncJob>(this.ScopeId, DelegationContext.GetCurrentContext().user.id, SyncSourceConfig.GetTaskName<TeamsChatMessageSyncJob>(), additionalParams: additionalParams);
+            var taskResult = TaskManager.Run<TeamsChatMessageSyncJob>(this.ScopeId, DelegationContext.GetCurrentContext().user.id, SyncSourceConfig.GetTaskName<TeamsChatMessageSyncJob>(), taskData: additionalParams);
             return (taskResult.isSuccess, taskResult.isSuccess ? $"Sync started successfully for '{this.Name}'." : taskResult.message);
         }
 

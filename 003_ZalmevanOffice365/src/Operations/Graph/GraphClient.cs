@@ -1777,7 +1777,7 @@ namespace Zalmevan.Office365.Operations.Graph
         public static IEnumerable<T> GetWithNextLinkForBatch<T>(int tenantId, String uri, Dictionary<String, String> query,
             Dictionary<string, string> headers, string resource, GraphResponse<T> forDeltaLink = null,
             ServiceApplicationName appName = ServiceApplicationName.ZalmeVanServiceApplication,
-            bool isAppContext = true, int retryCount = 5) where T : class
+            bool isAppContext = true, int retryCount = 5, int maxLimit = -1) where T : class
         {
             resource = FormatResource(tenantId, resource);
 
@@ -1816,7 +1816,7 @@ namespace Zalmevan.Office365.Operations.Graph
                 // the previous response in place.
                 uri = graphresponse?.nextLink;
 
-            } while (graphresponse?.hasMorePages ?? false);
+            } while ((graphresponse?.hasMorePages ?? false) && maxLimit-- != 0);
 
         }
     }

@@ -14,7 +14,7 @@ using Zalmevan.Office365.Util;
 using Microsoft.Azure.ActiveDirectory.GraphClient;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
-using Zalmevan.ProductCore.Essentials.Tracking;
+using Zalmevan.Common.Internal.Injectors;
 using Nito.AsyncEx;
 using Quartz.Util;
 
@@ -175,7 +175,7 @@ namespace Zalmevan.Office365.Operations.Management
             user.GivenName = upnPrefix;
             // AsyncContext.Run blocks until the add completes, so the returned user already exists
             // in the directory when the caller continues.
-            AsyncContext.Run(() => AzureGraphUtil.GetADClientForGraph(appToUse).Users.AddUserAsync(user, false));
+            AsyncContext.Run(() => AzureGraphUtil.GetADClientForGraph(AzureAppAuthInfoCache.GetByAppName(appToUse.name).tenantSequenceId).Users.AddUserAsync(user, false));
 
 
             return user;
@@ -226,7 +226,7 @@ namespace Zalmevan.Office365.Operations.Management
             bool hasRole = false;
             try
             {
-                var adClient = AzureGraphUtil.GetADClientForGraph(AzureAppInfo.DirectoryReadPermission);
+                var adClient = AzureGraphUtil.GetADClientForGraph(AzureAppAuthInfoCache.GetByAppName(AzureAppInfo.DirectoryReadPermission.name).tenantSequenceId);
                 // Only the first page of directory roles is searched; if the role is absent,
                 // globalAdminRole is null and the lookup below throws, which ends up as false.
                 var globalAdminRole = adClient.DirectoryRoles.ExecuteAsync().Result.CurrentPage.
@@ -258,7 +258,7 @@ namespace Zalmevan.Office365.Operations.Management
         {
             try
             {
-                var adClient = AzureGraphUtil.GetADClientForGraph(appToUse);
+                var adClient = AzureGraphUtil.GetADClientForGraph(AzureAppAuthInfoCache.GetByAppName(appToUse.name).tenantSequenceId);
                 var getRoles = adClient.DirectoryRoles.ExecuteAsync();
 
                 var adminRole = getRoles.Result.CurrentPage.
@@ -295,7 +295,7 @@ namespace Zalmevan.Office365.Operations.Management
             {
                 // ExecuteSingleAsync returns null when no user has this UPN, which leads to a
                 // false return.
-                var user = AzureGraphUtil.GetADClientForGraph(appToUse).Users.Where(u => u.UserPrincipalName == upn).ExecuteSingleAsync().Result;
+                var user = AzureGraphUtil.GetADClientForGraph(AzureAppAuthInfoCache.GetByAppName(appToUse.name).tenantSequenceId).Users.Where(u => u.UserPrincipalName == upn).ExecuteSingleAsync().Result;
                 if (user != null)
                 {
                     await ((User)user).DeleteAsync();
@@ -313,7 +313,7 @@ namespace Zalmevan.Office365.Operations.Management
         {
             // Throws (through Result) on lookup failure instead of returning null; callers catch
             // it higher up.
-            var user = AzureGraphUtil.GetADClientForGraph(appToUse).Users.Where(u => u.UserPrincipalName == upn).ExecuteSingleAsync().Result;
+            var user = AzureGraphUtil.GetADClientForGraph(AzureAppAuthInfoCache.GetByAppName(appToUse.name).tenantSequenceId).Users.Where(u => u.UserPrincipalName == upn).ExecuteSingleAsync().Result;
             if (user != null)
             {
                 LogUtil.DebugWriter(Logger.Util, $"Found User - {upn}");
@@ -343,7 +343,7 @@ namespace Zalmevan.Office365.Operations.Management
             string response;
             try
             {
-                var adClient = AzureGraphUtil.GetADClientForGraph(AzureAppInfo.DirectoryReadPermission);
+                var adClient = AzureGraphUtil.GetADClientForGraph(AzureAppAuthInfoCache.GetByAppName(AzureAppInfo.DirectoryReadPermission.name).tenantSequenceId);
 
                 IUser serviceAccountResponse;
                 try

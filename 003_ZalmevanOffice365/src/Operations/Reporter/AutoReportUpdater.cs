@@ -44,8 +44,8 @@ namespace Zalmevan.Office365.Operations.Reporter
                 {
                     Log.Info("Auto Report Updater Initializing...");
 
-                    // Fires daily at 06:00 with up to 3 attempts.
-                    ITrigger reportSchedulerDailyTrigger = SchedulerUtil.PrepareTrigger("office365_report_updater_dailyTrigger", periodType: Constants.PeriodType.Daily, hourOfDay: 6, minuteOfDay: 0, attempts: 3);
+                    // Fires daily at 06:00.
+                    ITrigger reportSchedulerDailyTrigger = SchedulerUtil.PrepareTrigger("office365_report_updater_dailyTrigger", type: Zalmevan.Common.Constants.PeriodType.Daily, hour: 6, minute: 0);
                     scheduler = SchedulerUtil.ScheduleJob<AutoReportUpdater>(scheduleJobName, groupName, trigger: reportSchedulerDailyTrigger);
                     Office365.Operations.Reporter.ReportingWebService.ReportingWebServiceConfig.Initialize();
                     Log.Enabled("Schedule Time: " + GetNextSyncTime(0).ToLocalTime());

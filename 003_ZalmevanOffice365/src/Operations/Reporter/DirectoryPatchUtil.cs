@@ -71,7 +71,7 @@ namespace Zalmevan.Office365.Operations.Reporter
                 {
                     // Masks are written as varbit literals and the row is matched by tenant and
                     // object id; column names are converted from camel case to underscore form.
-                    string x = $"update {UserMap.tableName} set {StringUtil.CamelCaseToUnderscroreCase("licenseMask")} = {assignedPlansDetailObject.licenseValueMask.ToVarbit()}, {StringUtil.CamelCaseToUnderscroreCase("disabledLicenseMask")} = {assignedPlansDetailObject.disabledLicenses.ToVarbit()} where {StringUtil.CamelCaseToUnderscroreCase("tenantId")} ={tenantId} and {StringUtil.CamelCaseToUnderscroreCase("objectId")} ='{userId}';";
+                    string x = $"update {UserMap.tableName} set {StringUtil.CamelCaseToUnderscroreCase("licenseMask")} = {((System.Collections.BitArray)assignedPlansDetailObject.licenseValueMask).ToVarbit()}, {StringUtil.CamelCaseToUnderscroreCase("disabledLicenseMask")} = {((System.Collections.BitArray)assignedPlansDetailObject.disabledLicenses).ToVarbit()} where {StringUtil.CamelCaseToUnderscroreCase("tenantId")} ={tenantId} and {StringUtil.CamelCaseToUnderscroreCase("objectId")} ='{userId}';";
                     ISQLQuery query = session.CreateSQLQuery(x);
                     int updated = query.ExecuteUpdate();
                     Log.Info("Updated : " + updated + " :" + userId);

@@ -124,7 +124,7 @@ namespace Zalmevan.Office365.Operations.Statistics
                     userStat.withoutMgr =
                         session.Query<User>().Count(x => x.manager == 0 && x.aad_isDeleted == false);
                     userStat.unlicensed =
-                        session.Query<User>().Count(x => x.licenseMask == 0 && x.aad_isDeleted == false);
+                        session.Query<User>().Count(x => x.licenseMask == User._zeroLicenses && x.aad_isDeleted == false);
                     // Derived rather than queried. Both terms exclude deleted users, so with all
                     // 120 and unlicensed 20, licensed is 100.
                     userStat.licensed = userStat.all - userStat.unlicensed;

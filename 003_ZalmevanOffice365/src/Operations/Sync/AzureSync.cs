@@ -464,7 +464,7 @@ namespace Zalmevan.Office365.Operations.Sync
                                 var nextLinkUrl = fetched.body.OdataNextLink.ToString();                                
 
                                 foreach (Dictionary<string, dynamic> restoredObj in GraphClient.GetWithNextLinkForBatch<Dictionary<string, dynamic>>(
-                                    tenantId, nextLinkUrl, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), null, ServiceApplicationName.ZalmeVanServiceApplication, isBetaVersion: true,
+                                    tenantId, nextLinkUrl, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), null, ServiceApplicationName.ZalmeVanServiceApplication,
                                     maxLimit: 5))
                                 {
                                     RestoreObject(tenantId, objectType, oldObject, newObject, restoredObj, fetched.id);
@@ -785,7 +785,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 else if (ServiceApplicationInfoCache.GetAuthInfo(tenantId, DelegatedServiceApp.Module.FullAccess, DelegatedServiceApp.AuthScope.Tenant) == null && (isForceAADFullSyncCall || initialSync))
                 {
                     //Remove local sync fail Notification - avoid duplicate entry
-                    if (!tenant.isAddedByMsp && !tenant.AdvancedReporting) TenantManagement.SyncStatus(tenantId);
+                    if (!tenant.isAddedByMsp && !tenant.AdvancedReporting) TenantManagement.SyncStatus(tenantId, true, true);
                 }
             }
         }

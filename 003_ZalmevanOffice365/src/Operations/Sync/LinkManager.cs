@@ -129,7 +129,7 @@ namespace Zalmevan.Office365.Operations.Sync
         {
             var syncTasks = new[]
             {
-                TaskInfo.Get<Scheduling.AzureSyncJob>(),
+                TaskInfo.Get<Scheduling.AzureSyncJob>(0),
                 TaskInfo.Get<Scheduling.AzureSyncJob>(tenantId)
             };
             if (syncTasks.Any(syncTask => syncTask != null && syncTask.runStatus.EqualsAnyOf((int)ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Running)))
@@ -163,7 +163,7 @@ namespace Zalmevan.Office365.Operations.Sync
         {
             var syncTasks = new[]
             {
-                TaskInfo.Get<Scheduling.AzureSyncJob>(),
+                TaskInfo.Get<Scheduling.AzureSyncJob>(0),
                 TaskInfo.Get<Scheduling.AzureSyncJob>(tenantId)
             };
             if (syncTasks.Any(syncTask => syncTask != null && syncTask.runStatus.EqualsAnyOf((int)ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Running)))

@@ -28,7 +28,7 @@ public class ServicePrincipalReq
         // Both token calls block on .Result; the cached graph token is tried only when the app
         // token comes back null. If neither yields a token, callers get null headers rather than
         // an exception.
-        var token = AzureAppInfo.GetTokenForMicrosoftGraphAppAsync(tenantId, isLogging: false, isExceptionEnabled: true).Result ?? ServiceApplicationInfoCache.GetTokenForGraph(tenantId).Result;
+        var token = AzureAppInfo.GetTokenForMicrosoftGraphAppAsync(tenantId).Result ?? ServiceApplicationInfoCache.GetTokenForGraph(tenantId).Result;
         if (token.IsNullOrEmpty())
             return null;
         return new Dictionary<string, string>
@@ -153,7 +153,7 @@ public class ServicePrincipalReq
 
     internal static ServicePrincipal Create(int tenantId, Microsoft.Graph.Models.Application application)
     {
-        Log.Enabled(application.ToJsonString(pretty: true));
+        Log.Enabled(application.ToJsonString(isPrettyFormat: true));
         return Create(tenantId, application.AppId, application.DisplayName);
     }
 

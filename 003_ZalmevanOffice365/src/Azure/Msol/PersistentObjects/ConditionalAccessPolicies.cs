@@ -10,6 +10,7 @@ using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Office365.MicrosoftTeam.PersistentObjects;
 using Newtonsoft.Json;
 using ConditionalAccessPolicyState = Zalmevan.Office365.Azure.Msol.Data.ConditionalAccessPolicyState;
+using AuthenticationFlow = Zalmevan.Office365.Azure.Msol.Data.AuthenticationFlow;
 
 namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
 {
@@ -865,7 +866,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
                         var IncludeGuestsData = T_includeGuestsOrExternalUsersData.Split(',').ToList();
                         conditionalFlag |= 1 << 19;
 
-                        IncludeGuestCount = SetConditionalAccessPoliciesByCategory(data: ref data, conditionalAttribute: ConditionalAttributes.IncludedGuestsOrExternalUsers, dataStrings: IncludeGuestsData, includeExcludeFlag: int.MaxValue - 3, conditionalSetEntity: ConditionalSetEntity.GuestsOrExternalUsers, grantControlsBuiltInControlsCode: grantControlsBuiltInControlsCode, sessionControlsFlag: sessionControlFlags);
+                        IncludeGuestCount = SetConditionalAccessPoliciesByCategory(guidData: ref data, conditionalAttribute: ConditionalAttributes.IncludedGuestsOrExternalUsers, dataStrings: IncludeGuestsData, includeExcludeFlag: int.MaxValue - 3, conditionalSetEntity: ConditionalSetEntity.GuestsOrExternalUsers, grantControlsBuiltInControlsCode: grantControlsBuiltInControlsCode, sessionControlsFlag: sessionControlFlags);
                         foreach (var IncludeGuest in IncludeGuestsData)
                         {
                             IncludeGuestUserTypeFlag |= EnumUtil.intEnumParser<ConditionalAccessGuestOrExternalUserTypes>(IncludeGuest, ConditionalAccessGuestOrExternalUserTypes.UnknownFutureValue);
@@ -886,7 +887,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
                         var ExcludeGuestsData = T_excludeGuestsOrExternalUsersData.Split(',').ToList();
                         conditionalFlag |= 1 << 20;
 
-                        ExcludeGuestCount = SetConditionalAccessPoliciesByCategory(data: ref data, conditionalAttribute: ConditionalAttributes.ExcludedGuestsOrExternalUsers, dataStrings: ExcludeGuestsData, includeExcludeFlag: int.MaxValue - 2, conditionalSetEntity: ConditionalSetEntity.GuestsOrExternalUsers, grantControlsBuiltInControlsCode: grantControlsBuiltInControlsCode, sessionControlsFlag: sessionControlFlags);
+                        ExcludeGuestCount = SetConditionalAccessPoliciesByCategory(guidData: ref data, conditionalAttribute: ConditionalAttributes.ExcludedGuestsOrExternalUsers, dataStrings: ExcludeGuestsData, includeExcludeFlag: int.MaxValue - 2, conditionalSetEntity: ConditionalSetEntity.GuestsOrExternalUsers, grantControlsBuiltInControlsCode: grantControlsBuiltInControlsCode, sessionControlsFlag: sessionControlFlags);
                         foreach (var ExcludeGuest in ExcludeGuestsData)
                         {
                             ExcludeGuestUserTypeFlag |= EnumUtil.intEnumParser<ConditionalAccessGuestOrExternalUserTypes>(ExcludeGuest, ConditionalAccessGuestOrExternalUserTypes.UnknownFutureValue);

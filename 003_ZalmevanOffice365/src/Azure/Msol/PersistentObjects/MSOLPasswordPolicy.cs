@@ -162,7 +162,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
 
             // The cache is reloaded first so counts are added to freshly loaded policies;
             // otherwise repeated runs could add to totals already counted.
-            MsolPasswordPolicyCache.UpdateCache(tenantId, loadCustomPwdPolices: true);
+            MsolPasswordPolicyCache.UpdateCache(tenantId, force: true);
             var compiledPasswordPolicies = MsolPasswordPolicyCache.GetAllPwdPolicies(tenantId);
             var defaultPolicy = GetDefaultDomainPasswordPolicy(tenantId);
             foreach (var msolUserResultRowRecord in msolUserResults)
@@ -196,7 +196,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             // Saves every cached policy, including ones with no users, before pushing the same
             // objects back into the cache.
             DBService.BulkInsertOrUpdate(compiledPasswordPolicies.Values.ToList<MsolPasswordPolicy>());
-            MsolPasswordPolicyCache.UpdateCache(tenantId, loadCustomPwdPolices: true, compiledPasswordPolicies);
+            MsolPasswordPolicyCache.UpdateCache(tenantId, force: true, compiledPasswordPolicies);
         }
 
         public static MsolPasswordPolicy GetDefaultDomainPasswordPolicy(int tenantId)

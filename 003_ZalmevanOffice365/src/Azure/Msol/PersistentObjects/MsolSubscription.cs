@@ -120,15 +120,15 @@ public class MsolSubscription : MsolDirectoryObject, IPartitionRecord, ITransfor
     /// </summary>
     public virtual bool UpdateAccountSkuDetails(PSObject accountSkuPsObject)
     {
-        AccountName = accountSkuPsObject.GetValueAsT<string>("AccountName");
-        AccountObjectId = accountSkuPsObject.GetValueAsT<Guid>("AccountObjectId");
-        AccountSkuId = accountSkuPsObject.GetValueAsT<string>("AccountSkuId");
-        ActiveUnits = accountSkuPsObject.GetValueAsT<int>("ActiveUnits");
-        ConsumedUnits = accountSkuPsObject.GetValueAsT<int>("ConsumedUnits");
-        LockedOutUnits = accountSkuPsObject.GetValueAsT<int>("LockedOutUnits");
-        SuspendedUnits = accountSkuPsObject.GetValueAsT<int>("SuspendedUnits");
-        WarningUnits = accountSkuPsObject.GetValueAsT<int>("WarningUnits");
-        TargetClass = accountSkuPsObject.GetValueAsT<int>("TargetClass");
+        AccountName = PowerShellDataParser.GetValueAsT<string>(accountSkuPsObject, "AccountName");
+        AccountObjectId = PowerShellDataParser.GetValueAsT<Guid>(accountSkuPsObject, "AccountObjectId");
+        AccountSkuId = PowerShellDataParser.GetValueAsT<string>(accountSkuPsObject, "AccountSkuId");
+        ActiveUnits = PowerShellDataParser.GetValueAsT<int>(accountSkuPsObject, "ActiveUnits");
+        ConsumedUnits = PowerShellDataParser.GetValueAsT<int>(accountSkuPsObject, "ConsumedUnits");
+        LockedOutUnits = PowerShellDataParser.GetValueAsT<int>(accountSkuPsObject, "LockedOutUnits");
+        SuspendedUnits = PowerShellDataParser.GetValueAsT<int>(accountSkuPsObject, "SuspendedUnits");
+        WarningUnits = PowerShellDataParser.GetValueAsT<int>(accountSkuPsObject, "WarningUnits");
+        TargetClass = PowerShellDataParser.GetValueAsT<int>(accountSkuPsObject, "TargetClass");
         return true;
     }
 

@@ -400,12 +400,12 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             if (userTenantIdString != null && tenantGuid != new Guid(userTenantIdString))
             {
                 isExternalUser = 1;
-                userIdentityType = (int) IdentityType.AAD;
+                userIdentityType = (int) UserIdentityType.External;
                 isExternalUserParticipatedinacall = 1;
             }
             else if (userTenantIdString.IsNullOrEmpty())
             {
-                userIdentityType = (int) IdentityType.Anonymous;
+                userIdentityType = (int) UserIdentityType.Unknown;
             }
         }
 

@@ -285,11 +285,11 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             if (this.organizerTenantIdString != null && this.tenantGuid != new Guid(this.organizerTenantIdString))
             {
                 this.isOrganizerIsExternal = 1;
-                this.organizerUserIdentityType = (int)Operations.Setup.Subscriber.IdentityType.GuestUser;
+                this.organizerUserIdentityType = (int)UserIdentityType.External;
             }
             else if (organizerTenantIdString.IsNullOrEmpty())
             {
-                this.organizerUserIdentityType = (int)Operations.Setup.Subscriber.IdentityType.AppUser;
+                this.organizerUserIdentityType = (int)UserIdentityType.Unknown;
             }
         }
 
@@ -372,16 +372,16 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             this.failedSessionCount += session.isFailedSession;
             switch (session.failureInfoStage)
             {
-                case (int)FailureInfoStage.NotApplicable:
+                case (int)FailureStage.Unknown:
                     {
                         break;
                     }
-                case (int)FailureInfoStage.CallSetup:
+                case (int)FailureStage.CallSetup:
                     {
                         this.callSetupFailedSessionCount++;
                         break;
                     }
-                case (int)FailureInfoStage.MidCall:
+                case (int)FailureStage.Midcall:
                     {
                         this.midCallFailedSessionCount++;
                         break;

@@ -205,7 +205,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation
             Dictionary<Type, List<ICriterion>> Restrictions = new Dictionary<Type, List<ICriterion>>();
             // Each call returns a fresh dictionary and lists, so callers can add entries without
             // affecting one another.
-            Restrictions[typeof(UserToChatidActivityStats)] = new List<ICriterion> { NHibernate.Criterion.Restrictions.Eq("period", (int)PeriodUnit.DAY), NHibernate.Criterion.Restrictions.Eq("syncType", syncType) };
+            Restrictions[typeof(UserToChatidActivityStats)] = new List<ICriterion> { NHibernate.Criterion.Restrictions.Eq("period", (int)Zalmevan.Common.Constants.PeriodType.Daily), NHibernate.Criterion.Restrictions.Eq("syncType", syncType) };
             return Restrictions;
             }
 
@@ -219,18 +219,18 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation
         }
 
         /// <summary>
-        /// In decoration we use subquery of period = PeriodUnit.DAY. For other period to powerbi visibilty (directly hits to DB ) provided only subquery
+        /// In decoration we use subquery of period = PeriodType.Daily. For other period to powerbi visibilty (directly hits to DB ) provided only subquery
         /// </summary>
         public ICriterion UniqueUsersInChatRestriction(DateTime startTime)
         {
             DetachedCriteria distinctEntityTypeAndIdCriteria = (DetachedCriteria)DetachedCriteria.For<UserToChatidActivityStats>().SetProjection(Projections.ProjectionList().Add(Projections.Property("EntityType")).Add(Projections.Property("EntityId"))).
                                     Add(Restrictions.Eq("TenantId", tenantId)).
-                                    Add(Restrictions.Eq("period", (int)PeriodUnit.DAY)).
+                                    Add(Restrictions.Eq("period", (int)Zalmevan.Common.Constants.PeriodType.Daily)).
                                     Add(Restrictions.Ge("date", startTime)).
                                     Add(PrepareRestrictionsForChatTypeChatIds());
             // Matches rows whose (EntityType, EntityId) pair appears in the daily rows of these
             // chats since startTime.
-            return new MultiPropertiesSubqueryExpression(new[] { "EntityType", "EntityId" }, "in", distinctEntityTypeAndIdCriteria, unionQuery : false);
+            return new MultiPropertiesSubqueryExpression(new[] { "EntityType", "EntityId" }, "in", distinctEntityTypeAndIdCriteria);
         }
 
 

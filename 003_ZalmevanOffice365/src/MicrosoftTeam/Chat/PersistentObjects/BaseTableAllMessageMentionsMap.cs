@@ -57,14 +57,14 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         /// </summary>
         public static bool createIndex()
         {
-            BatchExecutionTracker indexCreationTsak = new BatchExecutionTracker("DBIndex_" + nameof(Mentions), throwException: false);
+            BatchExecutionTracker indexCreationTsak = new BatchExecutionTracker("DBIndex_" + nameof(Mentions));
             if (!indexCreationTsak.HasAnyPendingTask()) return true;
             // Column is sorted descending, so the newest mentions come first in the index.
             List<string> colums = new List<string> { nameof(Mentions.date).CamelCaseToUnderscroreCase() + " desc" };
             bool result = indexCreationTsak.Execute(tableName + "_" + nameof(Mentions.date), () => DBService.CreateIndex(tableName, colums, tableName + "_" + nameof(Mentions.date)));
-            // The task is marked done even when creation failed; the tracker was built with
-            // throwException false, so failures surface only through the returned result.
-            indexCreationTsak.Done(removeDoneTask: false);
+            // A failed creation leaves the batch pending, so it is tried again on a later call;
+            // the tracker does not throw, so failures surface only through the returned result.
+            indexCreationTsak.Done();
             return result;
         }
     }

@@ -167,7 +167,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                                                                         )
                                                                     ,param)),
                                                             NHibernate.Criterion.Restrictions.In(nameof(TeamsUserEntity.userId), memberGuids)),
-                                                    maxRecord: 1000);
+                                                    top: 1000);
 
                             foreach (var item in itemList)
                             {
@@ -276,7 +276,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             // without a Graph call; in every other case the member list is fetched again.
             if (members == null || !isInitialSync)
             {
-                var refreshedMembers = GraphClient.GetWithNextLink<ChatWindowMember>(TenantId, uri, null, preferHeader: ChatDatCollector.preferHeader, scopeGuid: MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(TenantId)).ToList();
+                var refreshedMembers = GraphClient.GetWithNextLink<ChatWindowMember>(TenantId, uri, null, preferHeader: ChatDatCollector.preferHeader, scope: MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(TenantId)).ToList();
                 if (refreshedMembers == null)
                     return;
                 if (members == null)

@@ -27,7 +27,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             // obj is read dynamically. It must expose a msg member castable to Messages, or the
             // call throws at runtime.
             EventMessageAudit evenetMessageAudit = EventMessageAudit.GetObject(initiator, (Messages)((dynamic)obj).msg);
-            evenetMessageAudit.EventType = (int)ActionType.TeamUnarchived;
+            evenetMessageAudit.EventType = (int)ChatEventType.TeamUnArchieved;
             evenetMessageAudit.operationDetails = "Team UnArchived";
             // The audit row is inserted immediately, on every call.
             DBService.Insert(evenetMessageAudit);

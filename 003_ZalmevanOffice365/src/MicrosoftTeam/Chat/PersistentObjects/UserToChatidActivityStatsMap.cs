@@ -122,9 +122,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             // name goes through the same underscore conversion as the mapped property, so it
             // matches the generated column.
             var status = tracker.Execute(tableName + "_date", () => Zalmevan.ProductCore.Persistence.DBService.CreateIndex(tableName, new List<string>() { StringUtil.CamelCaseToUnderscroreCase("date") + "  desc" }, tableName + "_date", false));
-            // Marks the batch done even when status is false, so a failed index attempt is not
-            // retried through the pending-task check.
-            tracker.Done(unique: false, isConcurrent: false);
+            // A failed index attempt leaves the batch pending, so the pending-task check retries it.
+            tracker.Done();
             return status;
         }
     }

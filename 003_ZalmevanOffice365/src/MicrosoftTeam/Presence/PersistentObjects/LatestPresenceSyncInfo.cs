@@ -273,7 +273,7 @@ public class UserPresenceAggregationMap : Zalmevan.ProductCore.Essentials.Period
                 // matching snapshots of 300 give 900. The alias r{ind} is built before ind++ in
                 // the same call, so the SQL alias and the result column name always match, and
                 // each call gets a fresh index.
-                SQLProjectionP($"sum(case when {StringUtil.CamelCaseToUnderscroreCase("ActivityType")} = ({StringUtil.CamelCaseToUnderscroreCase("ActivityType")} | {subObj}) then {UserPresenceEntry.perUnitTimeAssumption} else 0 end) as r{ind}", new[] { $"r{ind++}" }, new[] { NHibernateUtil.Int64 }, toObj);
+                SQLProjectionP($"sum(case when {StringUtil.CamelCaseToUnderscroreCase("ActivityType")} = ({StringUtil.CamelCaseToUnderscroreCase("ActivityType")} | {subObj}) then {UserPresenceEntry.perUnitTimeAssumption} else 0 end) as r{ind}", new[] { $"r{ind++}" }, new[] { NHibernateUtil.Int64 }, toObj, false, true);
                 Sum(toObj);
             }
         });

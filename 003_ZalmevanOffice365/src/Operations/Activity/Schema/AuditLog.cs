@@ -146,7 +146,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// An unknown name is logged and yields 0, which callers cannot tell apart from an enum
         /// member whose value is 0.
         /// </summary>
-        public static int GetId(string name)
+        public static int GetId(this string name)
         {
             try
             {

@@ -136,7 +136,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 if (UserId == "app@sharepoint")
                     IsSystemEvents = true;
 
-                if (OperationId.EqualsAnyOf(new[] { (int)SharePointOperations.AddedToSecureLink }))
+                if (string.Equals(Operation, "AddedToSecureLink", StringComparison.OrdinalIgnoreCase))
                     EventDataGroup = ObjectId.Substring(ObjectId.LastIndexOf("/") + 1, ObjectId.Length - ObjectId.LastIndexOf("/") - 1);
 
                 // EventData is treated as a run of simple tags, split on "><" so

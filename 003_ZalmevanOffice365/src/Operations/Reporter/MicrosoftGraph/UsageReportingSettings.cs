@@ -68,7 +68,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
                 {
                     Log.Info($"T:{tenantId} displayConcealedNames is set to false");
                     // The full resync runs before the cache update, so it still sees the old flag.
-                    UsageReportingDataCollector.FullSync(tenantId, isEmptyAnonymizedFolder: true);
+                    UsageReportingDataCollector.FullSync(tenantId);
                     // The tenant record is read again after the full resync, so the update applies
                     // to the record the resync left in the cache.
                     TenantInfo tenantInfo = ScopeInfoCache<TenantInfo>.Get(tenantId); // To avoid the affects of fullsync manipulate the tenantInfo in ScopeInfoCache

@@ -76,9 +76,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
                 UsageReportingSettings usageReportingSettings = new UsageReportingSettings(tenantId);
                 if (usageReportingSettings.VerifyDisplayConcealedNameChanges())
                 {
-                    // The anonymized folder is kept here (false). Only an explicit disable through
-                    // the settings class asks for it to be emptied.
-                    UsageReportingDataCollector.FullSync(tenantId, isEmptyAnonymizedFolder: false);
+                    UsageReportingDataCollector.FullSync(tenantId);
                     return;
                 }
   

@@ -68,9 +68,9 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
 
                     Log.Info($"Initializing '{category}' category...");
                     ReportsByCategory[category] = new List<int>();
-                    // Each category is its own sheet in one workbook; ActualValidityDays is passed
-                    // as a rule exception for defaults.
-                    ExcelLoader.LoadExcelSheet1<ReportingWebServiceConfig>(filePath, category, Prepare, ruleExcepDefaults: new List<string> { "ActualValidityDays" });
+                    // Each category is its own sheet in one workbook; the ActualValidityDays column is
+                    // skipped without an error.
+                    ExcelLoader.LoadExcelSheet1<ReportingWebServiceConfig>(filePath, category, Prepare, skipColumns: new List<string> { "ActualValidityDays" });
                 }
                 // Set only after every category sheet has loaded without throwing.
                 IsInitalize = true;

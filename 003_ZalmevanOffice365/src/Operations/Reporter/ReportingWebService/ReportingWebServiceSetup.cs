@@ -343,7 +343,7 @@ public class ReportingWebServiceSetup
             {
                 Log.Info($"T:{tenantId} CSOM Validation Try: {actualIterationCount - iterationCount}");
 				
-				var output = DataCollector.TestSites(tenantId);
+				var output = Office365.SharePoint.Operations.Reporting.DataCollector.TestSites(tenantId);
 				// A result of 0 means the sites are reachable, and -2 stops at once without
 				// further tries. Any other value is retried after a 5 second sleep.
 				if (output == 0)

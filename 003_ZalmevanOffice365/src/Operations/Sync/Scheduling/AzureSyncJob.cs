@@ -163,7 +163,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 
 				if (taskInfo.progressInfo != null)
 				{
-					var allowedTenants = DynamicScope.UserScopeCache.GetAllowedItems(Office365DelegationControl.Tenant.id, userId);
+					var allowedTenants = ProductCore.Essentials.Delegation.DynamicScope.UserScopeCache.GetAllowedItems(Office365DelegationControl.Tenant.id, userId);
 					// Normalize when the tenant is outside the user's allowed tenants, or when the
 					// user has delegation on this control. Normalize in every case where the group
 					// restriction can be skipped.

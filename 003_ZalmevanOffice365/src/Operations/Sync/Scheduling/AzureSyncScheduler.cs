@@ -2,7 +2,6 @@ using System;
 using Zalmevan.Common.Utils;
 using Quartz;
 using Quartz.Impl;
-using AzureSyncOperation = Zalmevan.Office365.Operations.Sync.AzureSyncOperation;
 
 namespace Zalmevan.Office365.Operations.Sync.Scheduling
 {

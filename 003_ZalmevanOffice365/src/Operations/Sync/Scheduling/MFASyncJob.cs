@@ -128,7 +128,7 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 
             // If the task was killed during MFA collection, authentication data is skipped. Its
             // call still receives whether all MFA users were computed.
-            if (task.runStatus != TaskAsyncRunStatus.AsyncThreadKilled)
+            if (task.runStatus != (int)Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Cancelled)
             {
                  AuthenticationDataRetriever.GetAuthenticationData(tenantId, computedAllMfaUsers);
             }
@@ -143,8 +143,8 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
             ChangeManagementService.ChangeTrackPostCollection.UpdatePostCollection();
 
             // A killed run is never marked successful.
-            if (task.runStatus != TaskAsyncRunStatus.AsyncThreadKilled)
-                task.Finish(new TaskResult(true, procStatus.success, null));
+            if (task.runStatus != (int)Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Cancelled)
+                task.Finish(new TaskResult(true));
 
             sw.Stop();
             Log.Info($"MFA sync completed:: ");

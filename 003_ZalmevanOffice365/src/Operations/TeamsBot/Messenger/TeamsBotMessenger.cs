@@ -13,6 +13,7 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.TeamsBot.Config;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
+using Zalmevan.Office365.SharePoint.Util;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Notification.Config;
 using Zalmevan.ProductCore.Essentials.Notification.Execution;
@@ -124,7 +125,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Messenger
                             // A reply uses the recipient's stored MessageId. A new message goes to
                             // the recipient directly.
                             detailedBotResponse.BotResponse = SendMessageWithRetry(() =>
-                                teamsNotifyInfo.MessageType == TeamsMessageTypes.NewMessage
+                                teamsNotifyInfo.MessageType == (int)TeamsMessageType.DirectMessage
                                     ? botConnectorClient.ActivityHandler.SendMessage(recipientDetail, activity)
                                     : botConnectorClient.ActivityHandler.SendReplyMessage(teamsRecipient.MessageId, recipientDetail, activity),
                                 "Bot Expired Token Code");

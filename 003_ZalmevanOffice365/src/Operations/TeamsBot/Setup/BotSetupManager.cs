@@ -20,6 +20,7 @@ using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Utils;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Requests;
 using DirectoryObject = Microsoft.Graph.Models.DirectoryObject;
+using PasswordCredential = Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Azure.PasswordCredential;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Data;
 
 namespace Zalmevan.Office365.Operations.TeamsBot.Setup
@@ -337,11 +338,11 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
             {
                 string passwordJson = passwordResult.Content.ReadAsStringAsync().Result;
                 PasswordCredential password = passwordJson.DeserializeFromJson<PasswordCredential>();
-                botConfigDetails.PasswordId = password.Id;
+                botConfigDetails.PasswordId = password.KeyId;
                 // Only the encrypted form of the secret is kept in the configuration.
-                botConfigDetails.Password = SecurityHelper.EncryptToString(password.Value);
+                botConfigDetails.Password = SecurityHelper.EncryptToString(password.SecretText);
                 // The cast throws when the response has no end date, and the setup then stops.
-                botConfigDetails.PasswordExpireTime = (DateTime)password.EndDate;
+                botConfigDetails.PasswordExpireTime = (DateTime)password.EndDateTime;
             }
             else
             {

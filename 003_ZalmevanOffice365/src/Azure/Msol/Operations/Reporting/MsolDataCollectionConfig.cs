@@ -126,7 +126,7 @@ $retObj
                     // Keys are lowercased GUID strings so they match the lowercased
                     // SubscriptionIds from Get-MsolAccountSKU. The list and the map hold the same
                     // instances, so changes made through the map are saved from the list.
-                    foreach (var subscription in DBService.FetchDatabaseItems<MsolSubscription>(criteria, null, batchSize: 1000))
+                    foreach (var subscription in DBService.FetchDatabaseItems<MsolSubscription>(criteria, null, pageSize: 1000))
                     {
                         subIdSubsMap[subscription.ObjectId.ToString().ToLower()] = subscription;
                         subscriptions.Add(subscription);

@@ -574,7 +574,7 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.Reporting
             }
             catch (Exception e)
             {
-                Tracker.UpdateAppEvent("Msol-PSExecute-Failed");
+                Tracker.UpdateAppEvent("Msol-PSExecute-Failed", null);
                 Log.Enabled("Error when fetching MSOL objects: " + e.Message + Environment.NewLine + e.ToString());
 
                 // The same PowerShell instance is invoked once more. A second failure returns
@@ -627,13 +627,13 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.Reporting
                 // Async invocation is used because exceptions are not caught when using synchronous methods like Invoke().
                 IAsyncResult asyncResult = RetryUtil.internetConnectivityRetryPolicy.Execute(() => powerShell.BeginInvoke<PSObject, PSObject>(input: null, output: psDataCollection));
 
-                if (isBeingRetried) Tracker.UpdateAppEvent("Msol-PSExecuteAsync-RetrySuccess");
+                if (isBeingRetried) Tracker.UpdateAppEvent("Msol-PSExecuteAsync-RetrySuccess", null);
 
                 return asyncResult;
             }
             catch (Exception e)
             {
-                Tracker.UpdateAppEvent("Msol-PSExecuteAsync-Failed");
+                Tracker.UpdateAppEvent("Msol-PSExecuteAsync-Failed", null);
                 Log.Enabled("Error when fetching MSOL objects: " + e.Message + Environment.NewLine + e.ToString());
                 // A failure that gets past the connectivity policy rebuilds this tenant's runspace
                 // and retries once. A second failure returns null, which CollectByConfig treats as
