@@ -1,5 +1,6 @@
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Common.Utils;
+using Zalmevan.Common.Extensions;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
@@ -36,11 +37,11 @@ namespace Zalmevan.Office365.Operations.Management
                 ComputedLicenseDetails licenseDetails = ComputedLicenseDetails.Get();
                 // Expired trial and expired licensed cases return "Error" even though the account
                 // was inserted.
-                if (licenseDetails.isExpired && licenseDetails.isTrial)
+                if (licenseDetails.isExpired && licenseDetails.activeLicensePack.isTrial)
                 {
                     result = new ApiResponse("Error", string.Format("{0}  added with disabled state. Purchase admin pack to enable it.", account.loginName), account);
 
-                } else if (licenseDetails.isExpired && licenseDetails.isLicensed)
+                } else if (licenseDetails.isExpired && licenseDetails.activeLicensePack.isLicensed)
                 {
                     result = new ApiResponse("Error", string.Format("{0}  added with disabled state. Purchase admin pack to enable it.", account.loginName), account);
                 }
@@ -137,9 +138,9 @@ namespace Zalmevan.Office365.Operations.Management
             ComputedLicenseDetails licenseDetails = ComputedLicenseDetails.Get();
             if (!licenseDetails.isExpired)
             {
-                if (licenseDetails.isLicensed)
+                if (licenseDetails.activeLicensePack.isLicensed)
                 {
-                    allowedCount = licenseDetails.AdminCountInAdminPack();
+                    allowedCount = licenseDetails.details.licenseComponents.DeserializeFromJson<LicenseComponents>(true).GetAdminPackCount();
                 }
                 else
                 {
