@@ -36,7 +36,7 @@ namespace Zalmevan.Office365.Controllers
             {
                 AuditLogRecordType recordType = (AuditLogRecordType) type;
                 
-                AuditClassInfo auditClassInfo = AuditLogRecordClasses.Items[recordType];
+                var auditClassInfo = AuditLogRecordClasses.Items[recordType];
                 
                 MethodInfo genericMethodInfo =
                     GetPagedListMethodInfo.MakeGenericMethod(new Type[] {auditClassInfo.classType});
@@ -117,7 +117,7 @@ namespace Zalmevan.Office365.Controllers
             {
                 ICriteria c = s.CreateCriteria<T>().Add(Restrictions.Eq("Id", id));
                 
-                var result = c.PagedList<T>(s);
+                var result = c.PagedList<T>(s, 0, 0, 1);
 
                 return ((List<Dictionary<int, object>>) result.CompactItems)[0];
             }

@@ -54,7 +54,7 @@ namespace Zalmevan.Office365.Controllers
             {
                 // Any failure, including a file missing from disk, becomes a bare 500 with no
                 // detail in the body.
-                LogUtil.ExceptionWriter(Logger.Util, ex, isIgnore: true);
+                LogUtil.ExceptionWriter(Logger.Util, ex);
                 return Request.CreateResponse(HttpStatusCode.InternalServerError);
             }
 

@@ -79,8 +79,8 @@ namespace Zalmevan.Office365.Controllers
                 // A customer sync job is queued before the authorization endpoint is returned, so
                 // it is queued even when the caller never completes consent.
                 TaskInfo.Get<PartnerCenterCustomerSyncJob>(tenantId)
-                    .PrepareNew(taskName: SyncSourceConfig.GetTaskName<PartnerCenterCustomerSyncJob>(true))
-                    .Queue();
+                    .PrepareNew(0, taskName: SyncSourceConfig.GetTaskName<PartnerCenterCustomerSyncJob>(true))
+                    .Queue(0);
 
                 // On success the caller receives the authorization endpoint. On any exception the
                 // caller gets returnUrl back unchanged.

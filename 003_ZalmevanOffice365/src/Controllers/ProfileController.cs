@@ -14,9 +14,12 @@ using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Essentials.License;
 using System.Net.Http;
 using Zalmevan.Office365.Operations.Management;
+using ProfileManagement = Zalmevan.Office365.Operations.Management.ProfileManagement;
 using Newtonsoft.Json.Linq;
 using Zalmevan.Configurations.Enums;
 using Nito.AsyncEx;
+using Zalmevan.ProductCore.Essentials.EmailHandler;
+using Zalmevan.ProductCore.Essentials.EmailHandler.Enums;
 
 namespace Zalmevan.Office365.Controllers
 {
@@ -34,7 +37,7 @@ namespace Zalmevan.Office365.Controllers
         [AcceptVerbs("GET"), Route("account/updateStatus")]
         public ApiResponse updateStatus(long id, bool status)
         {
-            Tracker.Update("AdminMgmt", "updateAccountStatus");
+            Tracker.UpdateAppEvent("AdminMgmt", "updateAccountStatus");
             LogUtil.InfoWriter(Zalmevan.Common.Utils.Logger.Util, $"Update account  id {id} to  Status {status}");
             ApiResponse response;
             // The error text depends on the requested status, so callers see whether enabling or
@@ -42,7 +45,7 @@ namespace Zalmevan.Office365.Controllers
             if (!ProfileManagement.IsSuperAdmin())
             {
                 response = status ? new ApiResponse("Error", "Only SuperAdmin can enable an account.") : new ApiResponse("Error", "Only SuperAdmin can disbale an account.");
-                Tracker.Update("AdminMgmt-Error", "Enable/Disable - " + response.text);
+                Tracker.UpdateAppEvent("AdminMgmt-Error", "Enable/Disable - " + response.text);
                 return response;
             }
 
@@ -60,11 +63,11 @@ namespace Zalmevan.Office365.Controllers
                 LogUtil.ErrorWriter(Zalmevan.Common.Utils.Logger.Util, $" There is not matching accounts for the requested id {id} in updateAccountStatus");
                 response = new ApiResponse("Error", "Administrator does not exists !");
             }
-            else if (status && licenserDetails.isExpired && licenserDetails.isTrial)
+            else if (status && licenserDetails.isExpired && licenserDetails.activeLicensePack.isTrial)
             {
                 response = new ApiResponse("Error", "Purchase admin pack to have more than one administrator.", account);
             }
-            else if (status && licenserDetails.isExpired && licenserDetails.isLicensed)
+            else if (status && licenserDetails.isExpired && licenserDetails.activeLicensePack.isLicensed)
             {
                 response = new ApiResponse("Error", "Purchase admin pack to have more than one administrator.", account);
             }
@@ -72,13 +75,13 @@ namespace Zalmevan.Office365.Controllers
             {
                 LogUtil.InfoWriter(Zalmevan.Common.Utils.Logger.Util, $" Update account status - License Exceeded enabledAccountCount={currentEnabledCount} and allowedProfieCount {allowedAccountCount}");
                 response = new ApiResponse("Error", string.Format("Upgrade admin pack to have more than {0} administrators.", allowedAccountCount));
-                Tracker.Update("AdminMgmt", "Enable - License exceeded");
+                Tracker.UpdateAppEvent("AdminMgmt", "Enable - License exceeded");
             }
             else if (adminId == id)
             {
                 LogUtil.InfoWriter(Zalmevan.Common.Utils.Logger.Util, $" Login Id from cookie {adminId} and account to be enabled/disabled {id}");
                 response = new ApiResponse("Error", " You can't enable/disable your own account");
-                Tracker.Update("AdminMgmt", "Enable/Disable - Own account");
+                Tracker.UpdateAppEvent("AdminMgmt", "Enable/Disable - Own account");
             }
             else
             {
@@ -90,7 +93,7 @@ namespace Zalmevan.Office365.Controllers
                     var datas = new Dictionary<string, object> { { "accounts", account } };
                     string res = status ? "enabled" : "disabled";
                     response = new ApiResponse("Success", string.Format("{0} {1} successfully", account.loginName, res), datas);
-                    Tracker.Update("AdminMgmt", res);
+                    Tracker.UpdateAppEvent("AdminMgmt", res);
                     ActionName actionName = status ? ActionName.enable : ActionName.disable;
                     // The audit entry is written only after a successful update.
                     AccountAuditTracker.AddAccountAuditTrack(adminId, ModulesEnum.AccountProfileManagement, SubModulesEnum.account, actionName, account);
@@ -99,7 +102,7 @@ namespace Zalmevan.Office365.Controllers
                 else
                 {
                     response = new ApiResponse("Error", "Error occurred ", account);
-                    Tracker.Update("AdminMgmt", "Enable/disable error");
+                    Tracker.UpdateAppEvent("AdminMgmt", "Enable/disable error");
                 }
             }
             return response;
@@ -119,7 +122,7 @@ namespace Zalmevan.Office365.Controllers
                 if (!ProfileManagement.IsSuperAdmin())
                 {
                     response = new ApiResponse("Error", "Only SuperAdmin can create an account.");
-                    Tracker.Update("AdminMgmt", $"Error -{response.text}");
+                    Tracker.UpdateAppEvent("AdminMgmt", $"Error -{response.text}");
                     return response;
                 }
 
@@ -150,7 +153,7 @@ namespace Zalmevan.Office365.Controllers
                                 WebSiteLink.installationLogUrl + "setTrialStartDate",
                                 new Dictionary<string, string> { { "id", Tracker.installationId } }));
                 }
-                Tracker.Update("Accounts", "Create");
+                Tracker.UpdateAppEvent("Accounts", "Create");
                 AccountAuditTracker.AddAccountAuditTrack(adminId, ModulesEnum.AccountProfileManagement, SubModulesEnum.account, ActionName.create, account);
             }
             catch (Exception ex)
@@ -159,7 +162,7 @@ namespace Zalmevan.Office365.Controllers
                 // response carrying the exception message.
                 LogUtil.ExceptionWriter(Zalmevan.Common.Utils.Logger.Util, ex, " Error occurred in account add method. it should be related to activating admin pack");
                 response = new ApiResponse("Error", $"Error occurred - {ex.Message}");
-                Tracker.Update("AdminMgmt-Error", $"Create - {ex.Message} ");
+                Tracker.UpdateAppEvent("AdminMgmt-Error", $"Create - {ex.Message} ");
             }
             return response;
         }
@@ -176,7 +179,7 @@ namespace Zalmevan.Office365.Controllers
                 if (!ProfileManagement.IsSuperAdmin())
                 {
                     response = new ApiResponse("Error", "Only SuperAdmin can delete an account.");
-                    Tracker.Update("AdminMgmt", $"Error -{response.text}");
+                    Tracker.UpdateAppEvent("AdminMgmt", $"Error -{response.text}");
                     return response;
                 }
                 long adminId = AppAuthenticator.GetValueFromCookie<long>("id");
@@ -187,27 +190,27 @@ namespace Zalmevan.Office365.Controllers
                 {
                     LogUtil.InfoWriter(Zalmevan.Common.Utils.Logger.Util, $" Login Id from cookie {adminId} and account to be deleted {id}");
                     response = new ApiResponse("Error", " You can't delete your own account");
-                    Tracker.Update("AdminMgmt", "Delete - Own account");
+                    Tracker.UpdateAppEvent("AdminMgmt", "Delete - Own account");
                 }
                 else if (account != null)
                 {
                     ProfileManagement.Delete(id);
-                    Tracker.Update("Accounts", "Delete");
+                    Tracker.UpdateAppEvent("Accounts", "Delete");
                     response = new ApiResponse("Success", "removed successfully", id);
-                    Tracker.Update("AdminMgmt", "Delete");
+                    Tracker.UpdateAppEvent("AdminMgmt", "Delete");
                     AccountAuditTracker.AddAccountAuditTrack(adminId, ModulesEnum.AccountProfileManagement, SubModulesEnum.account, ActionName.delete, account);
                 }
                 else
                 {
                     response = new ApiResponse("Error", "already deleted.");
-                    Tracker.Update("AdminMgmt", "Error Delete - already deleted");
+                    Tracker.UpdateAppEvent("AdminMgmt", "Error Delete - already deleted");
                 }
             }
             catch (Exception ex)
             {
                 LogUtil.ExceptionWriter(Zalmevan.Common.Utils.Logger.Util, ex);
                 response = new ApiResponse("Error", $"Error while removing administrator. {ex.Message}");
-                Tracker.Update("AdminMgmt-Error", $"Delete {ex.Message}");
+                Tracker.UpdateAppEvent("AdminMgmt-Error", $"Delete {ex.Message}");
             }
             // Logged on every path, whether the delete succeeded, failed or was refused.
             LogUtil.InfoWriter(Zalmevan.Common.Utils.Logger.Util, " AccountId " + id);
@@ -229,7 +232,7 @@ namespace Zalmevan.Office365.Controllers
                 if (!ProfileManagement.IsSuperAdmin())
                 {
                     response = new ApiResponse("Error", "Only SuperAdmin can invite an account.");
-                    Tracker.Update("AdminMgmt", $"Error -{response.text}");
+                    Tracker.UpdateAppEvent("AdminMgmt", $"Error -{response.text}");
                     return response;
                 }
                 var account = AccountManagement.GetTechnicianById(id);
@@ -240,7 +243,7 @@ namespace Zalmevan.Office365.Controllers
                 {
                     LogUtil.ErrorWriter(Zalmevan.Common.Utils.Logger.Util, $" There is not matching accounts for the requested id {id} in sendInvite");
                     response = new ApiResponse("Error", "Administrator does not exists");
-                    Tracker.Update("AdminMgmt-Error", "Invite- Administrator does not exists");
+                    Tracker.UpdateAppEvent("AdminMgmt-Error", "Invite- Administrator does not exists");
                 }
                 else
                 {
@@ -277,9 +280,9 @@ namespace Zalmevan.Office365.Controllers
                     // without encoding.
                     string mailHtmlBodyTemplate = $@"<table align=""center"" border=""0"" cellpadding=""0"" cellspacing=""0"" style=""background-color: rgb(240,240,240);""> <tbody> <tr> <td> <div style=""width: 800.0px;border: 1.0px solid rgb(240,240,240);""> <div style=""background-color: rgb(240,240,240);padding: 33.0px;width: 731.0px;""> <table border=""0"" cellpadding=""0"" cellspacing=""0"" style=""width: 731.0px;border-bottom: 4.0px solid rgb(223,223,223);"" width=""731px""> <tbody> <tr> <td> <div style=""background-color: rgb(255,255,255);padding: 22.0px 31.0px 27.0px;width: 669.0px;""> <div style=""margin: 15.0px 0 2.0px;color: gray;font-size: 16px;""> Hello {To}, </div> <div style=""margin: 15.0px 0 20px;color: gray;font-size: 14px;display:{invitationTemplate}""> {message} </div> <div style=""margin: 15.0px 0 20px;color: gray;font-size: 14px;display:{licenseTemplate}""> {inviteBody} </div> <div style=""margin: 15.0px 0 20px;color: gray;font-size: 14px;display:{remainder}""> {orderId} </div> <div style=""padding-bottom: 10px;font-size: 15px;display:{toLicenser}""> <table align=""center""> <tbody> <tr style=""color: gray;""> <td style=""color: 	rgba(0, 150, 136, 0.89)"">Order ID</td> <td>:</td> <td>&nbsp;<b>{validity}</b></td> </tr> <tr style=""color: gray;margin: 10.0px 0 2.0px""> <td style=""color: rgba(0, 150, 136, 0.89)"">Admin Pack</td> <td>:</td> <td>&nbsp;<b>{validityExpired}</b> Admins</td> </tr> <tr style=""color: gray;margin: 10.0px 0 2.0px""> <td style=""color: rgba(0, 150, 136, 0.89)"">License Validity</td> <td>:</td> <td>&nbsp;<b>1 Year</b> (Expires on {validityNote})</td> </tr> </tbody> </table> </div> <div style=""padding: 12px;border:1px  solid lightgray;border-style: dashed;margin-top: 5px;display:{toLicenser_fresh}""> <div style=""margin: 0.0px 0 0.0px 10px;color:gray;font-style:bold;font-size: 16px;padding-top: 5px""> Steps to activate the license: </div> <ul style=""color: gray;font-size: 12px""> <li style=""margin: 10.0px 0 2.0px;"">Login to ZalmeVan Office 365 Reporter.</li> <li style=""margin: 10.0px 0 2.0px;"">Expand the <b>'Settings'</b> from the left navigation bar and select <b>'License'</b>. </li> <li style=""margin: 10.0px 0 2.0px;"">In the license details page, click the <b> [Have an Order-ID?]</b> link. Now the popup will ask for an order-id.</li> <li style=""margin: 10.0px 0 2.0px;"">Copy and paste the order-id in the text box and press the activate button. </li> <li style=""margin: 10.0px 0 2.0px;"">Now ZalmeVan will validate the order-id and activate the product license</li> </ul> <div style=""margin: 15.0px 0 20px;color: gray;font-size: 14px;display:block""> If you have any doubts or issues in activating the license you can contact our free support by emailing {fromemail}</div> </div> <div style=""padding: 12px;border:1px  solid lightgray;border-style: dashed;margin-top: 5px; display:{supportMail}""> <div style=""margin: 0.0px 0 0.0px 10px;color:gray;font-style:bold;font-size: 16px;padding-top: 5px""> Note: </div> <ul style=""color: gray;font-size: 12px""> <li style=""margin: 10.0px 0 2.0px;"">To access the product you need to be on the same network as in {hostname} machine.</li> <li style=""margin: 10.0px 0 2.0px;"">Make sure that the machine {hostname}'s firewall doesn't block incoming HTTP requests. </li> </ul> </div> <div style=""margin: 5.0px 0 5.0px;padding-top:0px""> <div> <table style=""width: 100.0%;""> <tbody> <tr> <td> <div style=""color: rgb(130,130,130);font-size: 13.0px;padding: 25.0px 0 2.0px;""> Regards, </div> <div style=""color: rgb(130,130,130);font-size: 13.0px;padding-top: 3.0px;""> {from} </div> <div style=""color: rgb(130,130,130);font-size: 13.0px;padding-top: 3.0px;""> {fromemail} </div> </td> </tr> </tbody> </table> </div> </div> </div> </td> </tr> </tbody> </table> </div> </div> </td> </tr> </tbody> </table>";
 
-                    // AsyncContext.Run blocks this request thread until the send finishes and
-                    // returns its boolean result.
-                    if (AsyncContext.Run(() => Operations.Mailing.Mailer.Send(email, subject, mailHtmlBodyTemplate)))
+                    // The invitation goes out from the product mail account; only a Sent status
+                    // counts as success.
+                    if (MailOperations.SendMail(MailType.Product, new List<string> { email }, subject, mailHtmlBodyTemplate)?.IsSuccessfullExecution == true)
                     {
                         account.id = id;
                         account.objectId = objectGuid;
@@ -292,13 +295,13 @@ namespace Zalmevan.Office365.Controllers
                         AccountManagement.UpdateTechnician(account);
                         var datas = new Dictionary<string, object> { { "accounts", account } };
                         response = new ApiResponse("Success", string.Format("Invitation mail has been sent to {0}.", account.loginName), datas);
-                        Tracker.Update("AdminMgmt", isReinvited ? "Reinvite" : "invite");
+                        Tracker.UpdateAppEvent("AdminMgmt", isReinvited ? "Reinvite" : "invite");
                     }
                     else
                     {
                         var datas = new Dictionary<string, object> { { "accounts", account } };
                         response = new ApiResponse("Error", String.Format("Invitation mail has not been sent to {0}.", account.loginName), datas);
-                        Tracker.Update("AdminMgmt-Error", account.isInvited ? "Reinvite" : "invite");
+                        Tracker.UpdateAppEvent("AdminMgmt-Error", account.isInvited ? "Reinvite" : "invite");
                     }
                     // The audit entry is written whether or not the mail was sent.
                     AccountAuditTracker.AddAccountAuditTrack(loginid, ModulesEnum.AccountProfileManagement, SubModulesEnum.account, ActionName.invite, account);
@@ -310,7 +313,7 @@ namespace Zalmevan.Office365.Controllers
             {
                 LogUtil.ExceptionWriter(Zalmevan.Common.Utils.Logger.Util, ex);
                 response = new ApiResponse("Error", $"Error occurred while inviting Administrators {ex.Message}");
-                Tracker.Update("AdminMgmt-Error", $"Invite {ex.Message} ");
+                Tracker.UpdateAppEvent("AdminMgmt-Error", $"Invite {ex.Message} ");
             }
             return response;
         }

@@ -187,7 +187,7 @@ namespace Zalmevan.Office365.Controllers
 				string boardName = scheduledReportInfo.additionalInfo != null && scheduledReportInfo.additionalInfo.ContainsKey("boardId") ? ReportBoardHelper.GetBoardName(int.Parse(scheduledReportInfo.additionalInfo["boardId"].ToString())) : null;
 				AccountAuditTracker.AddAccountAuditTrack(account.id, ModulesEnum.Reporting, SubModulesEnum.Scheduler, ActionName.ADDED, scheduledReportInfo.name, scheduledReportInfo.id, scheduledReportInfo, boardName);
 				scheduledReportInfo.UpdateIntelligentFilters(DateTime.Now);
-				Zalmevan.ProductCore.Essentials.Notification.Config.Notify.UpdateObjectUsageMonitoring(scheduledReportInfo, ChangeType.INSERT, true);
+				Zalmevan.ProductCore.Essentials.Notification.Config.Notify.UpdateObjectUsageMonitoring(scheduledReportInfo, ChangeType.Added, true);
 				return ApiResponse.Success("Scheduler created successfully.", scheduledReportInfo);
 			}
 			catch (Exception ex)
@@ -259,7 +259,7 @@ namespace Zalmevan.Office365.Controllers
 				Tracker.UpdateUserEvent("Schedule-Deleted", $"id:{scheduledReportInfoObj.id}-{scheduledReportInfoObj.name} - {scheduledReportInfoObj.description} - {(PeriodType)scheduledReportInfoObj.scheduleType}-{scheduledReportInfoObj.date}-{scheduledReportInfoObj.days}-{scheduledReportInfoObj.time}-{scheduledReportInfoObj.mailReportAs}-{scheduledReportInfoObj.status}");
 				string boardName = scheduledReportInfoObj.additionalInfo != null && scheduledReportInfoObj.additionalInfo.ContainsKey("boardId") ? ReportBoardHelper.GetBoardName(int.Parse(scheduledReportInfoObj.additionalInfo["boardId"].ToString())) : null;
 				AccountAuditTracker.AddAccountAuditTrack(loggedInUserId, ModulesEnum.Reporting, SubModulesEnum.Scheduler, ActionName.DELETED, scheduledReportInfoObj.name, scheduledReportInfoObj.id, scheduledReportInfoObj, boardName);
-                Zalmevan.ProductCore.Essentials.Notification.Config.Notify.UpdateObjectUsageMonitoring(scheduledReportInfoObj, ChangeType.DELETE, true);
+                Zalmevan.ProductCore.Essentials.Notification.Config.Notify.UpdateObjectUsageMonitoring(scheduledReportInfoObj, ChangeType.Removed, true);
                 return ApiResponse.Success("Scheduler deleted successfully.");
 			}
 			catch (Exception ex)
@@ -434,7 +434,7 @@ namespace Zalmevan.Office365.Controllers
 				EmailMessageResponse sendMailResponse;
 				sendMailResponse = AsyncContext.Run(() => Zalmevan.Office365.Operations.Mailing.SendTemplateMail.SubscribeSchedulerResult(schedulerInfoObj, schedulerOwnerAccount, requestedUserAccount.loginName, requestedUserAccount.displayName, subscribeRequestId));
 
-				if (sendMailResponse.Status == Zalmevan.ProductCore.Essentials.EmailHandler.Enums.SendMessageStatusEnum.SUCCESS)
+				if (sendMailResponse.IsSuccessfullExecution)
 				{
 					resultObj = ApiResponse.Success("Subscription request has been sent to " + schedulerOwnerAccount.loginName + ".");
 					Tracker.UpdateUserEvent("Schedule-SubscribeRequest", "Mail sent");

@@ -39,7 +39,7 @@ namespace Zalmevan.Office365.Controllers
         public object List()
         {
             var lists = ServiceAccountInfoCache.GetWithoutPassword();
-            Tracker.Update("ServiceAccounts-List", $"{lists.Count}");
+            Tracker.UpdateAppEvent("ServiceAccounts-List", $"{lists.Count}");
             return lists;
         }
 
@@ -47,7 +47,7 @@ namespace Zalmevan.Office365.Controllers
         [Route("update")]
         public string Update(string accountName, string password)
         {
-            var result = Office365.Operations.Reporter.ReportingWebService.ReportingWebServiceSetup.Start((int)(Configurations.Enums.ServiceAccountTypeEnum.ExchangeReporting), accountName, password);
+            var result = ServiceAccountManagement.UpdateServiceAccountInfo(1, accountName, password);
             return result;
         }
     }

@@ -38,7 +38,7 @@ namespace Zalmevan.Office365.Controllers
         [Route("moduleStatus")]
         public bool ModuleStatus(int tenantId, long module)
         {
-            var status = (Office365ModuleType)TenantInfo.Get(tenantId).enabledModules;
+            var status = (Office365ModuleType)Zalmevan.ProductCore.Essentials.Caching.ScopeInfoCache<TenantInfo>.Get(tenantId).enabledModules;
 
             return status.HasFlag((Office365ModuleType)module);
         }

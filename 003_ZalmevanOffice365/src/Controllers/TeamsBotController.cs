@@ -321,7 +321,7 @@ namespace Zalmevan.Office365.Controllers
             {
                 if (!isGlobal)
                 {
-                    return BotTokenManager.GetProductBotAccessToken(forceUpdate: false);
+                    return BotTokenManager.GetProductBotAccessToken(forceNewToken: false);
                 }
                 else
                 {

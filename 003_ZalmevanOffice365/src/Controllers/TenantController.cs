@@ -145,7 +145,7 @@ namespace Zalmevan.Office365.Controllers
             {
                 if (!toEnable && ScopeInfoCache<TenantInfo>.GetEnumerator().Count(t => t.IsEnabled && !t.IsDeleteScheduled) == 1) return ApiResponse.Error("At least one tenant need to be enabled!", null);
                 TenantInfo tenant = ScopeInfoCache<TenantInfo>.Get(tenantId);
-                bool enabled = toEnable ? CostableEntityLicenser.Enable(ref tenant).isProcessed : CostableEntityLicenser.Disable(ref tenant).isProcessed;
+                bool enabled = toEnable ? CostableEntityLicenser.Enable(ref tenant).Item1 : CostableEntityLicenser.Disable(ref tenant).Item1;
                 if (enabled)
                 {
                     return ApiResponse.Success($"{(toEnable ? "Enabled" : "Disabled")} the tenant '{tenant.TenantFriendlyName}' successfully.",
@@ -288,7 +288,7 @@ namespace Zalmevan.Office365.Controllers
                     return ApiResponse.Success("Retained the tenant '" + info.TenantFriendlyName + "' successfully.",
                         info.ToClient());
                 // Check insufficient token and operation on hold condition
-                if (info.CostingStatus == (int) CostingStatusEnums.OnHold && (info.CostingOnHoldReason == (int)CostingOnHoldReasonEnums.NoLicense || info.CostingOnHoldReason == (int)CostingOnHoldReasonEnums.InsufficientLicense))
+                if (info.CostingStatus == (int) CostingStatus.OnHold && (info.CostingOnHoldReason == (int)CostingOnHoldReason.LicenseUnavailable || info.CostingOnHoldReason == (int)CostingOnHoldReason.HasNotEnoughTokensToEnable))
                     return ApiResponse.Error(
                         "Please purchase tokens to manage more tenants.", new KeyValuePair<string, string>("NextStep", "Upgrade"));
                 return ApiResponse.Error(

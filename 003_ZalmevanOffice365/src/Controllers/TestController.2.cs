@@ -1,4 +1,5 @@
 using System;
+using ISession = NHibernate.ISession;
 using Zalmevan.Common;
 using System.Linq;
 using Zalmevan.Common.Utils;
@@ -64,6 +65,7 @@ using DataCollector = Zalmevan.Office365.Operations.Reporter.ReportingWebService
 
 namespace Zalmevan.Office365.Controllers
 {
+    using Constants = Zalmevan.ProductCore.AutomatedDataCollection.Constants;
     public partial class TestController: ControllerBase
     {
 		[AcceptVerbs("GET")]
@@ -289,7 +291,7 @@ namespace Zalmevan.Office365.Controllers
 			// sync runs against the current setting.
 			usageReportingSettings.VerifyDisplayConcealedNameChanges();
 
-			return UsageReportingDataCollector.FullSync(tenantId, isFullSync: true);
+			return UsageReportingDataCollector.FullSync(tenantId, isUserTask: true);
 		}
 		[AcceptVerbs("GET")]
 		[Route("signInFullSync")]

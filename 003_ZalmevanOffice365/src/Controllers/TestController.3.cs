@@ -202,7 +202,7 @@ namespace Zalmevan.Office365.Controllers
                 }
                 string defaultPersistentModel = reportConfig.persistentModel;
                 ReportsController reportsController = new ReportsController();
-                Dictionary<string, object> reportDetails = reportsController.GetSelectedColumnsList(reportId);
+                Dictionary<string, object> reportDetails = reportsController.GetSelectedColumnsList(reportId, null);
                 string currentPersistentModel = (string)reportDetails["persistentModel"];
                 // The report's selected persistent model is used if it is set. Otherwise the model
                 // from the report config is used.

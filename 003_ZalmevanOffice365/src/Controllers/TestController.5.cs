@@ -373,7 +373,7 @@ namespace Zalmevan.Office365.Controllers
 
             try
             {
-                return new PartnerCenterController().Authorize(tenantId);
+                return new PartnerCenterController().Authorize(tenantId, null);
             }
             catch (Exception ex)
             {

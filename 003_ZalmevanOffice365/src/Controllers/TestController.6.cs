@@ -153,7 +153,7 @@ namespace Zalmevan.Office365.Controllers
         {
             // The outcome is reported only as a success or failure string, with no detail on what
             // was expanded.
-            if (Persistence.ManagementProfileInfo.ExpandDefaultRoles()) return "Default Role Expanded Successfully";
+            if (ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileInfo.ExpandDefaultRoles()) return "Default Role Expanded Successfully";
             return "Default Role Expansion Failed";
         }
 
@@ -163,7 +163,7 @@ namespace Zalmevan.Office365.Controllers
         [AllowSuperAdminOnly]
         public string ExpandCustomRole()
         {
-            if (Persistence.ManagementProfileInfo.ExpandCustomRoles()) return "Custom Role Expanded Successfully";
+            if (ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileInfo.ExpandCustomRoles()) return "Custom Role Expanded Successfully";
             return "Custom Role Expansion Failed";
         }
 

@@ -35,6 +35,7 @@ using System.Threading.Tasks;
 using Constants = Zalmevan.ProductCore.AutomatedDataCollection.Constants;
 namespace Zalmevan.Office365.Controllers
 {
+    using Constants = Zalmevan.ProductCore.AutomatedDataCollection.Constants;
     public partial class TestController : ControllerBase
     {
         [AcceptVerbs("GET")]
@@ -291,14 +292,14 @@ namespace Zalmevan.Office365.Controllers
                 ProfileTypeTenantManager.Delete(EmailAggregationInfo.GetKey(), tenantId, ModulesEnum.Office365);
 
                 // Recompute Aggregated Tenant Num
-                int numOfTenantSummaryRowDeleted = DBService.DeleteDatabaseItems(
+                int numOfTenantSummaryRowDeleted = DBService.DeleteDatabaseItems<AggregatedTenantEmailData>(
                     Restrictions.Where<AggregatedTenantEmailData>(x =>
                         x.TenantId == tenantId && x.Date >= startDate && x.Date <= endDate));
                 emailLogger.Info(
                     $"T:{tenantId} AggregatedTenantEmailData records deleted from {startDate} to {endDate} : {numOfTenantSummaryRowDeleted}");
 
                 // Recompute Aggregated User Num
-                int numOfUserSummaryRowDeleted = DBService.DeleteDatabaseItems(
+                int numOfUserSummaryRowDeleted = DBService.DeleteDatabaseItems<AggregatedUserEmailData>(
                     Restrictions.Where<AggregatedUserEmailData>(x =>
                         x.TenantId == tenantId && x.Date >= startDate && x.Date <= endDate));
                 emailLogger.Info(
@@ -388,9 +389,9 @@ namespace Zalmevan.Office365.Controllers
         {
             // Only these five report types are accepted. Any other value returns without doing any
             // work.
-            if (dataSourceType.EqualsAnyOf(ReportObjectType.MailDetailATP.ToString(),
-                    ReportObjectType.MailTrafficATP.ToString(), ReportObjectType.MailflowStatus.ToString(),
-                    ReportObjectType.SpoofMailReport.ToString(), ReportObjectType.MailTrafficPolicy.ToString()))
+            if (dataSourceType.EqualsAnyOf(nameof(MailDetailATP),
+                    nameof(MailTrafficATP), nameof(MailflowStatus),
+                    nameof(SpoofMailReport), nameof(MailTrafficPolicy)))
                 ExceptionUtil.Try(delegate
                 {
                     // The transform runs before the crunch for the same source, tenant and start

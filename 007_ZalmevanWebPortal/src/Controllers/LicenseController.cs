@@ -184,7 +184,7 @@ namespace Zalmevan.WebPortal.Controllers
             {
 
                 {"type", type }
-            }, includeProductSource: true);
+            });
             Log.Info("getserialNumber" +response);
             return response;
         }
@@ -1047,7 +1047,7 @@ namespace Zalmevan.WebPortal.Controllers
         [Route("getProductFeatures")]
         public Object GetGlobalFeaturesInApp()
         {
-            var globalFeaturesInApp = LicenseManagement.GetAllFeaturesInActiveApp();
+            var globalFeaturesInApp = GlobalFeaturePacks.GlobalFeaturesByProduct.GetValueOrDefault(GlobalProductItems.GetActiveAppId());
             return globalFeaturesInApp;
         }
         [AcceptVerbs("POST", "OPTIONS")]

@@ -175,7 +175,7 @@ namespace Zalmevan.WebPortal.Controllers
                 UserInfo userInfo = userJson.DeserializeFromJson<UserInfo>();
                 var enabledSuperAdminsList = AccountManager.GetEnabledAdmins(true);
 
-                return AsyncContext.Run(() => SendTemplateMail.RequestAccess(enabledSuperAdminsList, userInfo.Username, userName: ParseUtil.GetUserNameFromEmail(userInfo.Username)));
+                return AsyncContext.Run(() => SendTemplateMail.RequestAccess(enabledSuperAdminsList, userInfo.Username, requesterName: ParseUtil.GetUserNameFromEmail(userInfo.Username)));
             }
             return false;
         }

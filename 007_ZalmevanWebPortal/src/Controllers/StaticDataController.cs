@@ -209,7 +209,7 @@ namespace Zalmevan.WebPortal.Controllers
                 foreach (var type in new List<Type>
                 {
                     typeof(SchedulerStatus),
-                    typeof(OnHoldReason),
+                    typeof(Zalmevan.ProductCore.Essentials.Alerting.OnHoldReason),
                     typeof(ScheduleOnHoldReason),
                     typeof(LicenseActivationTypes),
                     typeof(Severity),

@@ -312,7 +312,7 @@ namespace Zalmevan.ProductCore.Authentication
             }
         }
 
-        private static T GetValueFromCookie<T>(string key, bool RaiseErrorForKeyNotFound = true)
+        public static T GetValueFromCookie<T>(string key, bool RaiseErrorForKeyNotFound = true)
         {
             object value = null;
 

@@ -208,7 +208,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                 var directoryObject = GetGroup("AssignedLicenses");
                 var assignedLicenses = directoryObject?.AssignedLicenses.ToList();
                 var actionManager = new ManagementActionController();
-                var param1 = actionManager.GetSubscribedSkus(new List<int>() { tenantId });
+                object param1 = actionManager.GetSubscribedSkus(new List<int>() { tenantId });
                 var result1 = JsonConvert.DeserializeObject<List<Operations.Reporter.Azure.DirectoryObject.SubscribedSku>>(param1.ToJsonString());
                 if (assignedLicenses != null)
                 {

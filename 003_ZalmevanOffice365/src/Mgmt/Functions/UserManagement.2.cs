@@ -316,7 +316,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/directReports/microsoft.graph.user";
-                var directReports = GraphClient.GetWithNextLink<Microsoft.Graph.Models.User>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var directReports = GraphClient.GetWithNextLink<Microsoft.Graph.Models.User>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return directReports?.ToList();
             }
             catch (Exception e)
@@ -334,7 +334,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/ownedObjects";
-                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return ownedObjects?.ToList();
             }
             catch (Exception e)
@@ -352,7 +352,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/registeredDevices";
-                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return ownedObjects?.ToList();
             }
             catch (Exception e)
@@ -370,7 +370,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/ownedDevices";
-                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return ownedObjects?.ToList();
             }
             catch (Exception e)
@@ -388,7 +388,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/createdObjects";
-                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var ownedObjects = GraphClient.GetWithNextLink<DirectoryObject>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return ownedObjects?.ToList();
             }
             catch (Exception e)
@@ -406,7 +406,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/ownedObjects/microsoft.graph.group";
-                var ownedGroups = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Group>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var ownedGroups = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Group>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return ownedGroups?.ToList();
             }
             catch (Exception e)
@@ -485,7 +485,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/ownedObjects/microsoft.graph.application";
-                var ownedGroups = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Application>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var ownedGroups = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Application>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return ownedGroups?.ToList();
             }
             catch (Exception e)
@@ -503,7 +503,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/memberOf/microsoft.graph.group";
-                var memberOfGroups = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Group>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var memberOfGroups = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Group>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return memberOfGroups?.ToList();
             }
             catch (Exception e)
@@ -521,7 +521,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/memberOf/microsoft.graph.directoryRole";
-                var memberOfDirectoryRole = GraphClient.GetWithNextLink<Microsoft.Graph.Models.DirectoryRole>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var memberOfDirectoryRole = GraphClient.GetWithNextLink<Microsoft.Graph.Models.DirectoryRole>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return memberOfDirectoryRole?.ToList();
             }
             catch (Exception e)
@@ -559,7 +559,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/memberOf/microsoft.graph.administrativeUnit";
-                var memberOfAdministrativeUnit = GraphClient.GetWithNextLink<Microsoft.Graph.Models.AdministrativeUnit>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var memberOfAdministrativeUnit = GraphClient.GetWithNextLink<Microsoft.Graph.Models.AdministrativeUnit>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return memberOfAdministrativeUnit?.ToList();
             }
             catch (Exception e)
@@ -577,7 +577,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/memberOf";
-                var memberOfAdministrativeUnit = GraphClient.GetWithNextLink<Microsoft.Graph.Models.DirectoryObject>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var memberOfAdministrativeUnit = GraphClient.GetWithNextLink<Microsoft.Graph.Models.DirectoryObject>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return memberOfAdministrativeUnit?.ToList();
             }
             catch (Exception e)
@@ -595,7 +595,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             try
             {
                 string endPoint = MicrosoftEndpointUtil.GetMicrosoftGraphV10(tenantId) + "users/" + userId + "/joinedTeams";
-                var teams = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Team>(id: tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
+                var teams = GraphClient.GetWithNextLink<Microsoft.Graph.Models.Team>(tenantId, endPoint, null, null, MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId));
                 return teams?.ToList();
             }
             catch (Exception e)
@@ -736,7 +736,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
         {
             try
             {
-                var ResponseBody = ProductCore.Utils.HttpClientUtil.Get<string>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "users/" + userId + "/authentication/requirements", tenantId, includeAccessToken:true);
+                var ResponseBody = ProductCore.Utils.HttpClientUtil.Get<string>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "users/" + userId + "/authentication/requirements", tenantId, isAccessTokenRequired:true);
                 return JObject.Parse(ResponseBody)["perUserMfaState"].ToString();
             }
             catch (Exception)

@@ -144,13 +144,13 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
                     return adminUnit;
                 });
-                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(true, actionId, API: "graphapi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(true, actionId, executionPlatform: "graphapi");
                 return reqUnit;
             }
             catch (Exception ex){
                 // A failed read is recorded and returned as null rather than thrown, so callers
                 // must handle null.
-                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(false, actionId, ex, API: "graphapi");
+                Office365.Mgmt.Utils.GeneralHelpers.updateCurrentExecutionStatus(false, actionId, ex, executionPlatform: "graphapi");
                 return null;
             }
         }
@@ -186,9 +186,9 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
             // The change info is recorded before the object is filled; a create has no current
             // value, so each entry passes null.
-            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.AdministrativeUnit:displayName".ToLower(), currentValue: null, updatedValue: displayName);
-            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.AdministrativeUnit:description".ToLower(), currentValue: null, updatedValue: description);
-            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.AdministrativeUnit:isMemberManagementRestricted".ToLower(), currentValue: null, updatedValue: isMemberManagementRestricted);
+            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.AdministrativeUnit:displayName".ToLower(), oldValue: null, newValue: displayName);
+            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.AdministrativeUnit:description".ToLower(), oldValue: null, newValue: description);
+            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.AdministrativeUnit:isMemberManagementRestricted".ToLower(), oldValue: null, newValue: isMemberManagementRestricted);
 
             objectToUpdate.DisplayName = displayName;
             objectToUpdate.Description = description;
@@ -518,7 +518,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     operationSuccessful = false;
                     // An error in any action is recorded against all of that action's sequence
                     // ids.
-                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], API: "graphapi");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], executionPlatform: "graphapi");
                 }
 
             }

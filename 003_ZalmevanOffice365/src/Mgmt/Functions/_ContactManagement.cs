@@ -190,7 +190,11 @@ namespace Zalmevan.Office365.Mgmt.Functions
                         case "CreateContact":
                             OrgContact partialContact = Nito.AsyncEx.AsyncContext.Run(async () =>
                             {
-                                return await graphClient.Contacts.PostAsync((OrgContact)actionToExecute[action]);
+                                // The Graph library offers no POST on /contacts: the request is built from its GET form.
+                                var postInfo = graphClient.Contacts.ToGetRequestInformation();
+                                postInfo.HttpMethod = Microsoft.Kiota.Abstractions.Method.POST;
+                                postInfo.SetContentFromParsable(graphClient.RequestAdapter, "application/json", (OrgContact)actionToExecute[action]);
+                                return await graphClient.RequestAdapter.SendAsync(postInfo, OrgContact.CreateFromDiscriminatorValue);
 
                             });
                             updateOutputProps(partialContact);
@@ -223,7 +227,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                 catch (Exception e)
                 {
                     operationSuccessful = false;
-                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], API: "graphapi");
+                    Office365.Mgmt.Utils.GeneralHelpers.UpdateExectutionError(e, actionSequenceIdLink[action], executionPlatform: "graphapi");
                 }
             }
             return operationSuccessful;

@@ -490,13 +490,13 @@ namespace Zalmevan.Office365.Mgmt.Utils
         public static List<T> GetData<T>(string endPoint, int tenantId) where T : class
         {
             List<T> result = new List<T>();
-            GraphResponse<T> item = null;
+            Operations.Graph.GraphResponse<T> item = null;
             try
             {
                 do
                 {
                     if (item != null && item.nextLink != null) endPoint = item.nextLink;
-                    item = GraphClient.GetGraphData<T>(tenantId, endPoint, app: ServiceApplicationName.ZalmeVanServiceApplication);
+                    item = GraphClient.GetGraphData<T>(tenantId, endPoint, appName: ServiceApplicationName.ZalmeVanServiceApplication);
                     if (item != null && item.value != null) result.AddRange(item.value);
                 } while (item.nextLink != null);
                 return result;
@@ -1379,7 +1379,7 @@ namespace Zalmevan.Office365.Mgmt.Utils
         {
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
             ManagementTaskContext.GetCurrentContext()?.UpdateExecutionMessage(executionMsg);
-            ManagementTaskContext.GetCurrentContext()?.UpdateActionExecutionStatus(ManagementTaskContext.GetCurrentContext()!.sequenceId, ManagementTaskContext.GetCurrentContext()!.subSequenceId);
+            ManagementTaskContext.GetCurrentContext()?.UpdateActionExecutionStatus(ManagementTaskContext.GetCurrentContext()!.sequenceId, ManagementTaskContext.GetCurrentContext()!.subSequenceId, ActionExecutionStatus.none);
             return actionSequenceIdLink;
         }
 

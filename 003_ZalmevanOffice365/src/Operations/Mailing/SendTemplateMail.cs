@@ -71,9 +71,9 @@ namespace Zalmevan.Office365.Operations.Mailing
 
                 string mailContent = MailTemplateLoader.ReplaceContents(MailTemplates.RequestAccess, contents);
 
-                EmailMessageResponse result = MailOperations.SendMail(MailType.ProductMail, email.ToList(','), subject, mailContent, null, 
+                EmailMessageResponse result = MailOperations.SendMail(MailType.Product, email.ToList(','), subject, mailContent, null, 
                     ProductConfig.imageAsinlineAttachment);
-                bool mailSentStatus = result.Status == SendMessageStatusEnum.Success;
+                bool mailSentStatus = result.IsSuccessfullExecution;
                 // Overwritten on each pass, so the result reflects only the last admin's send; an
                 // empty list returns false.
                 resultStatusTasks = mailSentStatus;
@@ -197,9 +197,9 @@ namespace Zalmevan.Office365.Operations.Mailing
 
             string mailContent = MailTemplateLoader.ReplaceContents(MailTemplates.SubscribeRequest, contents);
 
-            EmailMessageResponse result = MailOperations.SendMail(MailType.ProductMail, email.ToList(','), subject, mailContent, null, ProductConfig.imageAsinlineAttachment);
+            EmailMessageResponse result = MailOperations.SendMail(MailType.Product, email.ToList(','), subject, mailContent, null, ProductConfig.imageAsinlineAttachment);
 
-            bool mailSentStatus = result.Status == SendMessageStatusEnum.Success;
+            bool mailSentStatus = result.IsSuccessfullExecution;
             // The full response is returned so callers can read the failure details, not just
             // success.
             return result;

@@ -189,7 +189,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                         OutputObject = HttpClientUtil.Post<TeamsApp>(addAppEndpoint, tenantId, objectToUpdate);
                         break;
                     case "UpgradeApp":
-                        HttpClientUtil.Post<String>(upgradeAppEndpoint, tenantId, null);
+                        HttpClientUtil.Post<String>(upgradeAppEndpoint, tenantId, requestBody: null);
                         break;
                     case "DeleteApp":
                         HttpClientUtil.Delete<String>(installedAppEndpoint, tenantId);
