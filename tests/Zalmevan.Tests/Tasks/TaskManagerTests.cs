@@ -1,0 +1,53 @@
+using System;
+using System.Threading;
+using Xunit;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Tasks
+{
+    [Collection("Product start")]
+    public class TaskManagerTests
+    {
+        public TaskManagerTests(ProductStart start) { }
+
+        // api/task/pause, execute and resume as a super admin calls them, on the product's own test task
+        // (TestTaskJob, which TaskInfo registers with every IPeriodicTask): a paused type is refused,
+        // a resumed one runs in the background and its task info goes back to idle with one more run.
+        [Fact]
+        public void PausedTaskTypeIsRefusedAndRunsOnceResumed()
+        {
+            var admin = new Account
+            {
+                id = 7001, objectId = Guid.NewGuid(), displayName = "Task Admin", loginName = "task.admin@example.com",
+                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            using (DelegationContext.App)
+                Assert.True(AccountManager.UpdateTechnician(admin));
+
+            using (DelegationContext.User(admin.id))
+            {
+                var controller = new TaskController();
+                const string type = "TestTaskJob";
+                const int taskId = 4;
+
+                Assert.True((bool)controller.Pause(type, 0));
+                var refused = (TaskResult)controller.Execute(type, taskId);
+                Assert.False(refused.isSuccess);
+                Assert.Equal("The sync has been paused for running maintenance job", refused.message);
+                var before = TaskInfo.Get(type, taskId).triggerCount;
+
+                Assert.True((bool)controller.Resume(type, 0));
+                Assert.True(((TaskResult)controller.Execute(type, taskId)).isSuccess);
+
+                var info = TaskInfo.Get(type, taskId);
+                for (var i = 0; i < 100 && info.triggerCount == before; i++) Thread.Sleep(100);
+                Assert.Equal(before + 1, info.triggerCount);
+                Assert.Equal((int)Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Idle, info.runStatus);
+                Assert.Equal(admin.id, info.executedBy);
+            }
+        }
+    }
+}
