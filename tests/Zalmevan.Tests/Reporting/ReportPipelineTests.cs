@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using Zalmevan.Common.Constants;
+using Zalmevan.Office365.Controllers;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Dashboard;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Reporting;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.ProductCore.Persistence.Extensions.Paging;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Reporting
+{
+    [Collection("Product start")]
+    public class ReportPipelineTests
+    {
+        public ReportPipelineTests(ProductStart start) { }
+
+        // The report query that api/reports/default runs (ReportHelper.GetReport: the report's model, its
+        // filter rules, one page), then the dashboard's group-by data view (dashboard/dataView/getGroupByData)
+        // on the same rows. With no licence every column of a report row shows masked.
+        [Fact]
+        public void ReportPagesTheFilteredRowsAndTheDataViewCountsThem()
+        {
+            AdminAuditReport.Define();
+            var target = "report-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                for (var i = 0; i < 5; i++)
+                    Assert.True(DBService.Insert(new AccountAudit
+                    {
+                        actionName = i % 2 == 0 ? "Enable" : "Disable", targetName = target, whatTime = DateTime.UtcNow.AddMinutes(-i)
+                    }));
+
+                long pageSize = 2;
+                var page = (PagedList<AccountAudit>)ReportHelper.GetReport(0, ref pageSize, AdminAuditReport.ReportId, null, 0,
+                    new ReportDetails
+                    {
+                        easyFilterForServer = new List<ReportRule>
+                        {
+                            ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, target),
+                            ReportRule.Create<AccountAudit>("actionName", ComparisonOperator.EQ, "Enable")
+                        }
+                    },
+                    new ResultFormatSettings { returnPagedListAlone = true, transform = true },
+                    new ResultCountSettings { getCount = true, sendCountInResponse = true });
+
+                Assert.Equal(3, pageSize);
+                Assert.Equal(2, page.CompactItems.Count);
+                Assert.Equal(2, page.TotalPages);
+                Assert.True(page.HasNextPage);
+                Assert.All(page.CompactItems, row => Assert.Equal("******", row[AdminAuditReport.TargetName]));
+
+                var view = (ChartAPIResponseToClient)new DashboardDataViewController().GetGroupByData(new GroupByAggregationRequestBodyFormat
+                {
+                    reportDetails = new ReportDetails
+                    {
+                        reportId = AdminAuditReport.ReportId,
+                        easyFilterForServer = new List<ReportRule> { ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, target) }
+                    },
+                    groupByAggregation = new CustomGroupByAggregationObject
+                    {
+                        groupByColumns = new List<GroupByAggregationAttrObject> { new GroupByAggregationAttrObject { attributeId = AdminAuditReport.ActionName, aggregationType = "groupBy" } },
+                        aggregateColumns = new List<GroupByAggregationAttrObject> { new GroupByAggregationAttrObject { attributeId = AdminAuditReport.WhatTime, aggregationType = "count" } },
+                        limit = 10
+                    }
+                }, AdminAuditReport.ReportId, 0);
+                var counts = ((IEnumerable<Dictionary<string, object>>)view.data).ToDictionary(
+                    row => (string)((Dictionary<string, object>)row[AdminAuditReport.ActionName.ToString()])["Key"],
+                    row => Convert.ToInt32(row[$"count({AdminAuditReport.WhatTime})"]));
+                Assert.Equal(new Dictionary<string, int> { { "Disable", 2 }, { "Enable", 3 } }, counts);
+            }
+        }
+    }
+}
