@@ -295,7 +295,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             Log.Preview($"{this.idForLog} Preparing Interval Filter for startDateTime:{startDateTime:o} endDateTime:{endDateTime:o}");
             // alertSettings must not be null here. For other setting types rules stays null, and
             // null is returned to the caller.
-            if (this.alertSettings.type == AlertSettingsType.Simple || alertSettings.type == AlertSettingsType.Threshold)
+            if (this.alertSettings.type == AlertSettingsType.NewEvents || alertSettings.type == AlertSettingsType.Threshold)
             {
                 rules = new List<ReportRule>();
 
@@ -307,13 +307,13 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 // Both bounds are strict, so rows exactly at the start or end time are left out.
                 // The times are relabelled as UTC without conversion, so they must already hold
                 // UTC values.
-                rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportDetails.intelligentFilterColumnName, ComparisonOperator.Greater_Than, $"{DateTime.SpecifyKind(startDateTime, DateTimeKind.Utc):o}" });
+                rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportDetails.intelligentFilterColumnName, ComparisonOperator.GT, $"{DateTime.SpecifyKind(startDateTime, DateTimeKind.Utc):o}" });
                 rules.Add(rule);
 
                 // With no end time given, the filter is open-ended and has only the lower bound.
                 if (endDateTime != default(DateTime))
                 {
-                    rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportDetails.intelligentFilterColumnName, ComparisonOperator.Less_Than, $"{DateTime.SpecifyKind(endDateTime, DateTimeKind.Utc):o}" });
+                    rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportDetails.intelligentFilterColumnName, ComparisonOperator.LT, $"{DateTime.SpecifyKind(endDateTime, DateTimeKind.Utc):o}" });
                     rules.Add(rule);
                 }
             }
@@ -360,10 +360,10 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             string intelligentFilterColumn = reportInfo.GetIntelligentFilterColumn();
 
             var ruleCreationMethod = ReportRule.CreateMethodInfo.MakeGenericMethod(reportInfo.classType);
-            var rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportInfo.intelligentFilterColumnName, ComparisonOperator.Greater_Than, $"{start:o}" });
+            var rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportInfo.intelligentFilterColumnName, ComparisonOperator.GT, $"{start:o}" });
             rules.Add(rule);
 
-            rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportInfo.intelligentFilterColumnName, ComparisonOperator.Less_Than, $"{end:o}" });
+            rule = (ReportRule)ruleCreationMethod.Invoke(null, new object[] { reportInfo.intelligentFilterColumnName, ComparisonOperator.LT, $"{end:o}" });
             rules.Add(rule);
 
             return rules;
