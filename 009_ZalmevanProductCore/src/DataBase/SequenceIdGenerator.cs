@@ -56,6 +56,11 @@ namespace Zalmevan.ProductCore.DataBase
         }
 
         /// <summary>
+        /// Ids below it are temporary task ids (TaskInfo.CreateTempTask counts down from -1).
+        /// </summary>
+        public const int SPECIAL_IDENTIFIER = 0;
+
+        /// <summary>
         /// These static entry points forward to the registered service and throw
         /// NullReferenceException until RegisterSequenceIdGenerator has been called.
         /// </summary>

@@ -616,7 +616,7 @@ WHERE (activity_type & 16384) <> 0;";
         {
             try
             {
-                return Essentials_Version_5136_to_6000.UpdateTeamsTemplateId((int)TeamsTemplateId.CollaborationWithSharedContent);
+                return Essentials_Version_5136_to_6000.UpdateTeamsTemplateId((int)ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger.TeamsBotMessageTemplate.CollaborationWithSharedContent);
             }
             catch (Exception ex)
             {

@@ -10,5 +10,6 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         Scope = 2,
         VirtualScope = 3,
         Admin = 4,
+        ExpandRoles = 5,
     }
 }

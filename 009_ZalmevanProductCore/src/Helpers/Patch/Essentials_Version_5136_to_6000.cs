@@ -419,7 +419,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				// Only selected-column entries with profile 0 are deleted.
 				DBService.DeleteDatabaseItems<ProfiledReportAttributes>(Restrictions.Conjunction()
 																				   .Add(Restrictions.Eq("profileId", 0L))
-																				   .Add(Restrictions.Eq("configType", (int)AttributesSettings.SelectedColumns)));
+																				   .Add(Restrictions.Eq("configType", (int)ProfiledAttributesConfigTypes.SelectedColumns)));
 				return true;
 			}
 			catch
@@ -1545,7 +1545,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					x.version =  NewRole.version;
 					x.tabId = x.delegationId;
 					x.categoryId = 1;
-					x.filterType = (int)PrimaryFilter.AndOr;
+					x.filterType = (int)FilterType.AndOr;
 					return x;
 				}).ToList();
 			managementProfiles.Add(GetTenantRule(NewRole, tenantId));
@@ -1592,7 +1592,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				filter = new List<ReportRule>() { new ReportRule() { condition = filterProperyName, id = 810100, value = new List<int>() { tenantId }.ToJsonString(false) } }.ToJsonString(false),
 				itemId = -1,
 				toInclude = true,
-				filterType = (int)PrimaryFilter.AndOr,
+				filterType = (int)FilterType.AndOr,
 				isPickerMode = isPickerMode,
 				filterPersistentModel = "Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo",
 				refId = Guid.NewGuid()
@@ -1610,7 +1610,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					if (!DbPatchHelper.GetPrimaryKeyColumns("productcore_reportboard_board_item").Contains("service_id"))
 					{
 						DbPatchHelper.UpdateDefaultValueForColumn(typeof(BoardItem), "service_id", 1);
-						DbPatchHelper.UpdateDefaultValueForColumn(typeof(BoardItem), nameof(BoardItem.delegationType).CamelCaseToUnderscroreCase(), (int)DelegationFeatureType.ExpandRoles);
+						DbPatchHelper.UpdateDefaultValueForColumn(typeof(BoardItem), nameof(BoardItem.delegationType).CamelCaseToUnderscroreCase(), (int)DelegationType.ExpandRoles);
 						DbPatchHelper.UpdatePrimaryKey("productcore_reportboard_board_item", new List<string> { "service_id", "board_id", "category_id", "tab_id", "id", "type", "seq_id" });
 					}
 
@@ -1661,9 +1661,9 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 				{
 					// Only rows where the report is its own dependent item are matched.
 					var conjunctionCondition = Restrictions.Conjunction()
-						.Add(Restrictions.Eq("featureType", (int)FeatureTypeId.ReportFeature))
+						.Add(Restrictions.Eq("featureType", (int)FeatureType.Report))
 						.Add(Restrictions.Eq("itemId", reportId))
-						.Add(Restrictions.Eq("dependentItemFeatureType", (int)FeatureTypeId.ReportFeature))
+						.Add(Restrictions.Eq("dependentItemFeatureType", (int)FeatureType.Report))
 						.Add(Restrictions.Eq("dependentItemId", reportId));
 
 					dependentItemCondition.Add(conjunctionCondition);
@@ -1902,8 +1902,8 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 					{
 						try
 						{
-							Log.Info("columnName =" + nameof(Constants.productName).CamelCaseToUnderscroreCase());
-							var columnName = nameof(Constants.productName).CamelCaseToUnderscroreCase();
+							Log.Info("columnName =" + nameof(ISyncTable.productName).CamelCaseToUnderscroreCase());
+							var columnName = nameof(ISyncTable.productName).CamelCaseToUnderscroreCase();
 							// The column update commits on its own. The uniqueString rewrite below
 							// is a separate write and is not rolled back with it.
 							int count = session.CreateSQLQuery($"update {tableName} set {columnName} = :newProductName where {columnName} = :oldProductName")
@@ -1919,11 +1919,11 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 						}
 					}
 				}
-				PropertyInfo uniqueStringProp = typeof(T).GetProperty(nameof(ISyncTable.uniqueString));
+				PropertyInfo uniqueStringProp = typeof(T).GetProperty(nameof(LinkClickDetails.uniqueString));
 				// Only types with a writable uniqueString have it rewritten.
 				if (uniqueStringProp != null && uniqueStringProp.CanWrite)
 				{
-					criterion = Restrictions.Eq(nameof(Constants.productName), newProductName);
+					criterion = Restrictions.Eq(nameof(ISyncTable.productName), newProductName);
 					IEnumerable<T> data = DBService.FetchDatabaseItems<T>(criterion, null, 1000);
 					return UpdateProductNameAndSave<T>(data, uniqueStringProp);
 				}

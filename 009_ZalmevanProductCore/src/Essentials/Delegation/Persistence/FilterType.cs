@@ -15,6 +15,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence
         ActionExcluder = 4, //Excluder filters MUST contain only actions, no other property is considered in this filter category
         HandpickedObjects = 5,
         TrackedAutomatically = 6,
+        AndOr = 7,
         
     }
 }

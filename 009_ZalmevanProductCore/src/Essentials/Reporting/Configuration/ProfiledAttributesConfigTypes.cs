@@ -32,5 +32,6 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         LastMod,
         TenantId,
         V2,
+        SelectedColumns,
     }
 }

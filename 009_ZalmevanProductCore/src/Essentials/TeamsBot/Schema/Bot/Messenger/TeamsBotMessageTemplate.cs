@@ -11,5 +11,6 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger
         AdaptiveCardDesign2,
         AdaptiveCardDesign3,
         ReminderSummary,
+        CollaborationWithSharedContent,
     }
 }
