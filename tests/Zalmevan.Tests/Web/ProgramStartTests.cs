@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Web
+{
+    /// <summary>
+    /// The real start: 007 Program.Main in its own process, from its output folder, on the install root that
+    /// scripts/start.sh lays out (007_ZalmevanWebPortal/bin/Debug, its own PostgreSQL cluster).
+    /// </summary>
+    [Collection("Product start")]
+    public class ProgramStartTests
+    {
+        public ProgramStartTests(ProductStart start) { }
+
+        [Fact]
+        public void ProgramAnswersHealthAndRefusesAnAnonymousCallToASignedInRoute()
+        {
+            var repo = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
+            var output = Directory.GetDirectories(Path.Combine(repo, "007_ZalmevanWebPortal/bin/Debug"), "net*")[0];
+            var root = Directory.GetParent(output).FullName;
+
+            // What scripts/start.sh puts in the install root before it runs the program.
+            Process.Start("bash", new[] { Path.Combine(repo, "scripts/pgsql-bin.sh"), root }).WaitForExit();
+            Directory.CreateDirectory(root + "\\config");
+            if (!File.Exists(root + "\\config\\app.config"))
+                File.Copy(Path.Combine(repo, "007_ZalmevanWebPortal/app.config"), root + "\\config\\app.config");
+            Directory.CreateDirectory(root + "\\config\\essentials");
+            File.WriteAllText(root + "\\config\\essentials\\skip_XLSDecryption.txt", "");
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = output, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(output, "Zalmevan.WebPortal.dll"));
+            start.ArgumentList.Add("--urls");
+            start.ArgumentList.Add(url);
+            start.Environment["ZalmeVan_Installation_Folder"] = root;
+            using var program = Process.Start(start);
+            try
+            {
+                using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(url) };
+                HttpResponseMessage health = null;
+                // The first start sets up its PostgreSQL cluster and schema before Kestrel listens.
+                for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromMinutes(10) && !program.HasExited; Thread.Sleep(2000))
+                {
+                    try { health = client.GetAsync("/health").Result; break; }
+                    catch (AggregateException) { }
+                }
+                Assert.False(program.HasExited, "the program stopped");
+                Assert.Equal(HttpStatusCode.OK, health.StatusCode);
+                Assert.Equal("Healthy", health.Content.ReadAsStringAsync().Result);
+
+                // Every MVC action sits behind the global AuthorizeFilter; without the sign-in cookie the call is
+                // sent to the login page (or refused) and never reaches the action.
+                var anonymous = client.GetAsync("/api/reports/default?reportId=1").Result;
+                Assert.True(anonymous.StatusCode == HttpStatusCode.Unauthorized
+                    || anonymous.StatusCode == HttpStatusCode.Found && anonymous.Headers.Location.AbsolutePath == "/",
+                    anonymous.StatusCode + " " + anonymous.Headers.Location);
+            }
+            finally
+            {
+                if (!program.HasExited) program.Kill(true);
+            }
+        }
+    }
+}
