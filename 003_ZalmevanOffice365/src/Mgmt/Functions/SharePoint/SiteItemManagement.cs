@@ -213,7 +213,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                 var itemPath = targetObject.ParentReference.Path ?? "/drives/" + driveId + "/" + targetObject.ParentReference.Id;
                 // The parent's web URL is looked up only for change reporting. Failure is logged
                 // and leaves webUrl null.
-                var item = HttpClientUtil.Get<SiteItem>($"https://graph.microsoft.com/beta/sites/{siteId}{itemPath.Trim(':')}", tenantId, true, onBehalfOfUpn: true);
+                var item = HttpClientUtil.Get<SiteItem>($"https://graph.microsoft.com/beta/sites/{siteId}{itemPath.Trim(':')}", tenantId, true);
                 webUrl = item.WebUrl;
             }
             catch (Exception ex)
@@ -245,7 +245,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 
             try
             {
-                Dictionary<string, object> siteInfo = HttpClientUtil.Get<Dictionary<string, object>>($"https://graph.microsoft.com/v1.0/sites/{siteId}", tenantId, true, onBehalfOfUpn: true);
+                Dictionary<string, object> siteInfo = HttpClientUtil.Get<Dictionary<string, object>>($"https://graph.microsoft.com/v1.0/sites/{siteId}", tenantId, true);
                 // The restore endpoint is built from the site's webUrl. If this lookup fails, the
                 // endpoint keeps its earlier value, or null.
                 restoreItemSPOEndpoint = $"{siteInfo["webUrl"]}/_api/site/RecycleBin/RestoreByIds";
@@ -272,7 +272,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 
             try
             {
-                var items = HttpClientUtil.Get<GraphResponse<DeletedItem>>($"https://graph.microsoft.com/beta/sites/{siteId}/recyclebin/items", tenantId, true, onBehalfOfUpn: true).value;
+                var items = HttpClientUtil.Get<GraphResponse<DeletedItem>>($"https://graph.microsoft.com/beta/sites/{siteId}/recyclebin/items", tenantId, true).value;
                 // A match on either name or title is accepted, because recycle bin entries may
                 // carry the file name in either field.
                 var deletedItemList = items.FindAll((DeletedItem item) => item.name == itemName || item.title == itemName);
@@ -290,7 +290,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                         }
                     }
                 }
-                Dictionary<string, object> siteInfo = HttpClientUtil.Get<Dictionary<string, object>>($"https://graph.microsoft.com/v1.0/sites/{siteId}", tenantId, true, onBehalfOfUpn: true);
+                Dictionary<string, object> siteInfo = HttpClientUtil.Get<Dictionary<string, object>>($"https://graph.microsoft.com/v1.0/sites/{siteId}", tenantId, true);
                 restoreItemSPOEndpoint = $"{siteInfo["webUrl"]}/_api/site/RecycleBin/RestoreByIds";
             }
             catch (Exception ex)
@@ -316,7 +316,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             try
             {
                 var itemPath = targetObject.ParentReference.Path ?? "/drives/" + driveId + "/" + targetObject.ParentReference.Id;
-                var item = HttpClientUtil.Get<SiteItem>($"https://graph.microsoft.com/beta/sites/{siteId}{itemPath.Trim(':')}", tenantId, true, onBehalfOfUpn: true);
+                var item = HttpClientUtil.Get<SiteItem>($"https://graph.microsoft.com/beta/sites/{siteId}{itemPath.Trim(':')}", tenantId, true);
                 webUrl = item.WebUrl;
             }
             catch (Exception ex)
@@ -467,7 +467,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                         };
                     fileContentInfo.ByteRange = new KeyValuePair<int, int>(offset, end);
                     fileContentInfo.ContentHeaders = chunkFileHeaders;
-                    spoFileUploadStatusInfo = HttpClientUtil.Put<SPOFileUploadStatusInfo>(uploadUrl, tenantId, fileContentInfo: fileContentInfo, onBehalfOfUpn: true);
+                    spoFileUploadStatusInfo = HttpClientUtil.Put<SPOFileUploadStatusInfo>(uploadUrl, tenantId, fileInfo: fileContentInfo);
                 }
                 return spoFileUploadStatusInfo;
             }
@@ -484,7 +484,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             var functionId = ManagementFunctionInfo.Get("SiteItemManagement.Get").functionId;
             try
             {
-                var siteItem = HttpClientUtil.Get<SiteItem>(itemEndpoint, tenantId, true, onBehalfOfUpn: true);
+                var siteItem = HttpClientUtil.Get<SiteItem>(itemEndpoint, tenantId, true);
                 GeneralHelpers.updateCurrentExecutionStatus(true, functionId, null, "graphapi");
                 return siteItem;
             }
@@ -564,7 +564,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                         // The session must be created before the upload runs. It sets uploadUrl,
                         // which ExecuteUploadFiles PUTs to.
                         case "CreateFileUploadSession":
-                            SpoFileUploadSessionData = HttpClientUtil.Post<SPOFileUploadSessionData>(createUploadSessionEndpoint, tenantId, SpoFileUploadSessionData, onBehalfOfUpn: true);
+                            SpoFileUploadSessionData = HttpClientUtil.Post<SPOFileUploadSessionData>(createUploadSessionEndpoint, tenantId, SpoFileUploadSessionData);
                             UpdateUploadSessionObject();
                             break;
 
@@ -574,17 +574,17 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                             break;
 
                         case "CreateFolder":
-                            OutputItem = HttpClientUtil.Post<SiteItem>(createFolderEndpoint, tenantId, actionToExecute[action], onBehalfOfUpn: true);
+                            OutputItem = HttpClientUtil.Post<SiteItem>(createFolderEndpoint, tenantId, actionToExecute[action]);
                             UpdateOutputItemData();
                             break;
 
                         case "RenameItem":
-                            OutputItem = HttpClientUtil.Patch<SiteItem>(itemEndpoint, tenantId, actionToExecute[action], onBehalfOfUpn: true);
+                            OutputItem = HttpClientUtil.Patch<SiteItem>(itemEndpoint, tenantId, actionToExecute[action]);
                             UpdateOutputItemData();
                             break;
 
                         case "DeleteItem":
-                            var response = HttpClientUtil.Delete(itemEndpoint, tenantId, onBehalfOfUpn: true);
+                            var response = HttpClientUtil.Delete(itemEndpoint, tenantId);
                             // DELETE returns a raw response and does not throw by itself. The
                             // service's error message is surfaced when it has one.
                             if (!response.IsSuccessStatusCode)
@@ -595,13 +595,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                             break;
 
                         case "DeleteItemPermanently":
-                            HttpClientUtil.Post<string>(deleteItemPermentlyEndpoint, tenantId, onBehalfOfUpn: true);
+                            HttpClientUtil.Post<string>(deleteItemPermentlyEndpoint, tenantId);
                             break;
 
                         case "RestoreItem":
                             // The SharePoint recycle bin restore goes to the site's own REST
                             // endpoint. It uses a certificate token for the admin scope instead of
-                            // the Graph on-behalf-of token.
+                            // the service app token of the Graph calls.
                             HttpClientUtil.Post<string>(restoreItemSPOEndpoint, tenantId, actionToExecute[action], null, null, false, new Dictionary<string,object>()
                             {
                                 {"Authorization", $"Bearer {ServiceApplicationInfoCache.FetchAccessTokenByCert(tenantId, spoClientContext.AdminSiteFullScope, false)}" },
@@ -610,21 +610,19 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                             break;
 
                         case "MoveItem":
-                            OutputItem = HttpClientUtil.Patch<SiteItem>(itemEndpoint, tenantId, actionToExecute[action], onBehalfOfUpn: true);
+                            OutputItem = HttpClientUtil.Patch<SiteItem>(itemEndpoint, tenantId, actionToExecute[action]);
                             UpdateOutputItemProps();
                             break;
 
                         case "CopyItem":
-                            var copyResponse = HttpClientUtil.Post(copyItemEndpoint, tenantId, actionToExecute[action], onBehalfOfUpn: true);
+                            var copyResponse = HttpClientUtil.Post(copyItemEndpoint, tenantId, actionToExecute[action]);
                             // Copy runs asynchronously. The Location header holds a monitor URL
                             // that is polled every 2 seconds.
                             var monitorUrl = copyResponse.Headers.Location.AbsoluteUri;
                             while (true)
                             {
                                 Thread.Sleep(2000);
-                                // The monitor URL is polled without on-behalf-of auth, unlike the
-                                // other Graph calls.
-                                var monitorResponse = HttpClientUtil.Get(monitorUrl, tenantId, onBehalfOfUpn: false, extraHeaders: new Dictionary<string, object>() {
+                                var monitorResponse = HttpClientUtil.Get(monitorUrl, tenantId, headers: new Dictionary<string, object>() {
                                     {"Accept", "application/json" }
                                 });
                                 JObject monitorResponseResult = JObject.Parse(monitorResponse.Content.ReadAsStringAsync().Result);
@@ -635,7 +633,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                     // The new item lives in the target drive, so it is fetched
                                     // through the target location's drive endpoint using the
                                     // returned resourceId.
-                                    OutputItem = HttpClientUtil.Get<SiteItem>(targetLocationHelper.GetDriveEndpoint() + $"/items/{monitorResponseResult["resourceId"]}", tenantId, true, onBehalfOfUpn: true);
+                                    OutputItem = HttpClientUtil.Get<SiteItem>(targetLocationHelper.GetDriveEndpoint() + $"/items/{monitorResponseResult["resourceId"]}", tenantId, true);
                                     break;
                                 }
                                 else if (monitorResponseResult?["status"]?.ToString()?.ToLower() != "inprogress")
@@ -645,7 +643,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                             break;
 
                         case "DownloadItem":
-                            var httpResponse = HttpClientUtil.Get(downloadItemEndpoint, tenantId, onBehalfOfUpn: true);
+                            var httpResponse = HttpClientUtil.Get(downloadItemEndpoint, tenantId);
                             // The content stream is read synchronously through AsyncContext so
                             // this blocking method does not deadlock on a captured context.
                             Stream stream = AsyncContext.Run(() => httpResponse.Content.ReadAsStreamAsync());
