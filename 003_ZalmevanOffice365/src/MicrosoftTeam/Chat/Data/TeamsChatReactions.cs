@@ -1,17 +1,17 @@
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.Data;
 
 /// <summary>
-/// The basic Teams reactions, numbered 1 to 6 as the reaction type names that Graph sends
-/// (like, heart, laugh, angry, sad, surprised); every other reaction folds into other (7), as
-/// ChatMessageReaction.GetOnlyBasicReactionType does.
+/// The basic Teams reactions, parsed from the reaction type names that Graph sends, numbered as
+/// StatsUpdater counts them on a message (1 like, 2 angry, 3 sad, 4 laugh, 5 heart, 6 surprised);
+/// every other reaction folds into other (7), as ChatMessageReaction.GetOnlyBasicReactionType does.
 /// </summary>
 public enum TeamsChatReactions
 {
     like = 1,
-    heart = 2,
-    laugh = 3,
-    angry = 4,
-    sad = 5,
+    angry = 2,
+    sad = 3,
+    laugh = 4,
+    heart = 5,
     surprised = 6,
     other = 7
 }
