@@ -83,15 +83,13 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations
                     if (oldConfigSharePointSiteObject != null && SpoStorageHelper.IsOldConfigSite(oldConfigSharePointSiteObject.tenantId, oldConfigSharePointSiteObject.siteUrl))
                     {
                         ReportDetails reportDetails = new ReportDetails();
-                        int moduleId = ProductModulesProvider.GetProductModuleIdFromDisplayName(ModulesEnum.SHAREPOINT_ONLINE, true);
-                        int actionId = ModuleActionProvider.GetModuleActionIdFromDisplayName(moduleId, ActionEnum.REPORT);
                         // The value goes in by ref to the report call, which can overwrite it.
                         long totalRecordsCount = 1;
                         int businessRoleId = AppAuthenticator.GetLoggedInUserId();
                         reportDetails.globalFilters = new List<ReportRule>();
                         ReportRule reportRule = ReportRule.Create<SpoSite>(nameof(SpoSite.url), ComparisonOperator.Equal, oldConfigSharePointSiteObject.siteUrl);
                         reportDetails.globalFilters.Add(reportRule);
-                        var siteDetails = ReportHelper.GetReport(0, ref totalRecordsCount, actionId, null, businessRoleId, reportDetails, ResultFormatSettings.Default, null, -1, true, false, ReportHelper.RowFormat).ToJsonString().DeserializeFromJson<PagedList<SpoSite>>()._compactItems;
+                        var siteDetails = ReportHelper.GetReport(0, ref totalRecordsCount, 0, typeof(SpoSite), businessRoleId, reportDetails, ResultFormatSettings.Default, null, -1, true, false).ToJsonString().DeserializeFromJson<PagedList<SpoSite>>().CompactItems;
                         // Takes the first row only; the report is filtered on the exact site URL,
                         // so one match is expected. An empty result throws here and the catch
                         // returns the defaults.
@@ -135,8 +133,8 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations
             {
                 
                 long totalRecordsCount = 1;
-                // The report action id is fixed at 1 here, while the existing-site lookup resolves
-                // its action id by name.
+                // The report action id is fixed at 1 here, while the existing-site lookup queries the
+                // site class itself.
                 int actionId = 1;
                 int businessRoleId = AppAuthenticator.GetLoggedInUserId();
 
@@ -147,7 +145,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations
                 reportDetails.globalFilters.Add(reportRule1);
                 reportDetails.globalFilters.Add(reportRule2);
 
-                var configuredProductLevelOwnerDetails = ReportHelper.GetReport(0, ref totalRecordsCount, actionId, null, businessRoleId, reportDetails, ResultFormatSettings.Default, null, -1, true, false, ReportHelper.RowFormat).ToJsonString().DeserializeFromJson<PagedList<MsolUserView>>()._compactItems[0];
+                var configuredProductLevelOwnerDetails = ReportHelper.GetReport(0, ref totalRecordsCount, actionId, null, businessRoleId, reportDetails, ResultFormatSettings.Default, null, -1, true, false).ToJsonString().DeserializeFromJson<PagedList<MsolUserView>>().CompactItems[0];
                 return configuredProductLevelOwnerDetails;
             }
             catch (Exception ex)
