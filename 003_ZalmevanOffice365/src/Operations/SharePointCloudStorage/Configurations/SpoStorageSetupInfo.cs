@@ -17,6 +17,7 @@ using NHibernate.Criterion;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using Newtonsoft.Json;
+using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using System;
 using System.Collections.Generic;
 
