@@ -51,6 +51,7 @@ namespace Zalmevan.ProductCore.AppEnvironment
                     PluginManager.Register<PgsqlPluginStateController>(Plugin.Database);
                     PluginManager.Register<PersistentPluginStateController>(Plugin.Persistence);
                     PluginManager.Register<EssentialsPluginStateController>(Plugin.Essentials);
+                    PluginManager.Register<Zalmevan.Office365.Office365PluginStateController>(Plugin.Office365);
                     PluginManager.Register<Zalmevan.ActiveDirectory.ActiveDirectoryPluginStateController>(Plugin.ActiveDirectory);
 
                     // Runs before plugin initialization, and is told when this is the first run.
