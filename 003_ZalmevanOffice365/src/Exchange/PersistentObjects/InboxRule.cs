@@ -26,6 +26,19 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         }
 
         /// <summary>
+        /// Identity is the mapped key: partition, tenant, mailbox rule guid and rule id.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return obj is InboxRule rule && rule.partitionId == partitionId && rule.TenantId == TenantId && rule.Guid == Guid && rule.RuleId == RuleId;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(partitionId, TenantId, Guid, RuleId);
+        }
+
+        /// <summary>
         /// Sets a bit of each mask for every rule field of the same name that holds a value.
         /// </summary>
         public virtual void Transform()

@@ -57,6 +57,9 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         public MailboxUsageDetailMap()
         {
             Table(tableName);
+            // The Graph report's MailboxUsageDetail is mapped too: this one goes by an entity name of its own, so
+            // that the short name stays one class's.
+            EntityName("ReportingWebServiceMailboxUsageDetail");
 
             // One row per tenant, day and user: each daily usage record is keyed by these three
             // fields together.

@@ -66,9 +66,9 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             // Each role flag column is read through BitArrayUserType with BitArrayDynamic of
             // DirectoryRoleTemplatesInfo as its parameter, and this type must agree with how the
             // user table stores these flags.
-            Property(x => x.roleFlags, mapping => mapping.Type<BitArrayUserType>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName));
-            Property(x => x.managementRoleFlags, mapping => mapping.Type<BitArrayUserType>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName));
-            Property(x => x.nonManagementRoleFlags, mapping => mapping.Type<BitArrayUserType>(typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName));
+            Property(x => x.roleFlags, mapping => mapping.Type<BitArrayUserType>(new { type = typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName }));
+            Property(x => x.managementRoleFlags, mapping => mapping.Type<BitArrayUserType>(new { type = typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName }));
+            Property(x => x.nonManagementRoleFlags, mapping => mapping.Type<BitArrayUserType>(new { type = typeof(BitArrayDynamic<DirectoryRoleTemplatesInfo>).AssemblyQualifiedName }));
             Property(x => x.manager_city);
             Property(x => x.manager_companyName);
             Property(x => x.manager_country);
