@@ -473,7 +473,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             // Counted in whole calendar days; a change timestamp in the future gives a negative
             // count.
             DaysSincePasswordLastChanged = Convert.ToInt32((DateTime.UtcNow.Date - LastPasswordChangeTimestamp.Date).Days);
-            PasswordNeverExpiresSource = (int)PasswordNeverExpiresType.Not_Defined;
+            PasswordNeverExpiresSource = (int)Data.MsolPasswordNeverExpiresSource.No;
             MsolPasswordPolicy policy = Operations.LocalCache.MsolPasswordPolicyCache.GetPasswordPolicy(TenantId, DomainName.ToLower());
             policy = policy ?? MsolPasswordPolicy.GetDefaultDomainPasswordPolicy(TenantId);
 
@@ -498,7 +498,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             else
             {
                 PasswordExpiryDate = ProductCore.Essentials.ValueTransformer.ValueTransformer.DefaultDate;
-                PasswordNeverExpiresSource |= (int)PasswordNeverExpiresType.Powershell;
+                PasswordNeverExpiresSource |= (int)Data.MsolPasswordNeverExpiresSource.UserProfile;
             }
             // A period of int.MaxValue or more means the policy itself never expires passwords.
             // This overrides the user flag, and the source bits combine, so both Powershell and
@@ -506,7 +506,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             if (validityPeriod >= int.MaxValue)
             {
                 PasswordNeverExpires = 1;
-                PasswordNeverExpiresSource |= (int)PasswordNeverExpiresType.Policy;
+                PasswordNeverExpiresSource |= (int)Data.MsolPasswordNeverExpiresSource.PasswordPolicy;
                 PasswordExpiryDate = ProductCore.Essentials.ValueTransformer.ValueTransformer.DefaultDate;
             }
             RealPasswordNeverExpires = (PasswordNeverExpires == 1);
