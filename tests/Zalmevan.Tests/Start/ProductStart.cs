@@ -22,19 +22,14 @@ namespace Zalmevan.Tests.Start
     {
         public ProductStart()
         {
-            // The install root is the parent of the output folder, laid out as scripts/start.sh does. The first
+            // The install root is the parent of the output folder, laid out by scripts/install-root.sh. The first
             // run is the product's first-time setup: its own PostgreSQL cluster (initdb, pg_ctl start on the
             // next free port from 40000), the database and the schema. The product leaves its PostgreSQL
             // running when it stops, and stops it itself at the next start.
             var root = Directory.GetParent(AppContext.BaseDirectory.TrimEnd('/')).FullName;
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
-            Process.Start("bash", new[] { Path.Combine(repo, "scripts/pgsql-bin.sh"), root }).WaitForExit();
-            if (!File.Exists(root + "\\config\\app.config"))
-                File.Copy(Path.Combine(repo, "007_ZalmevanWebPortal/app.config"), root + "\\config\\app.config");
-            // The product's encrypted XLS/JSON configuration and its GUID bindings are not in this source: the
-            // development layout (plain files, here none) is used.
-            File.WriteAllText(root + "\\config\\essentials\\skip_XLSDecryption.txt", "");
+            Process.Start("bash", new[] { Path.Combine(repo, "scripts/install-root.sh"), root }).WaitForExit();
             Environment.SetEnvironmentVariable(ProductFolder.installedRootMacroName, root);
 
             // What 007 Program.cs does before AutoStart.Perform.

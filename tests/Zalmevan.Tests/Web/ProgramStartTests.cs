@@ -28,12 +28,7 @@ namespace Zalmevan.Tests.Web
             var root = Directory.GetParent(output).FullName;
 
             // What scripts/start.sh puts in the install root before it runs the program.
-            Process.Start("bash", new[] { Path.Combine(repo, "scripts/pgsql-bin.sh"), root }).WaitForExit();
-            Directory.CreateDirectory(root + "\\config");
-            if (!File.Exists(root + "\\config\\app.config"))
-                File.Copy(Path.Combine(repo, "007_ZalmevanWebPortal/app.config"), root + "\\config\\app.config");
-            Directory.CreateDirectory(root + "\\config\\essentials");
-            File.WriteAllText(root + "\\config\\essentials\\skip_XLSDecryption.txt", "");
+            Process.Start("bash", new[] { Path.Combine(repo, "scripts/install-root.sh"), root }).WaitForExit();
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
