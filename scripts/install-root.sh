@@ -2,7 +2,9 @@
 # Lays out an install root as the installer would: the PostgreSQL programs (scripts/pgsql-bin.sh),
 # config\app.config (007_ZalmevanWebPortal/app.config) when there is none yet, and the configuration
 # (workbooks, mail templates) of 007_ZalmevanWebPortal/config/<plugin>/. The code names a plugin's folder "<root>\config\<plugin>"
-# and a file or folder in it with "/", so each goes into the folder of that name (Linux keeps the "\").
+# and a file or folder in it with "/", so each goes into the folder of that name (Linux keeps the "\"); a file
+# that the code names with "\" is also put beside it under the name "<plugin>\<file>". The folders of custom
+# and portal dashboards and of default workflows start empty.
 # The product's release configuration is encrypted; this source ships its development layout (plain
 # workbooks), which the marker config\essentials\skip_XLSDecryption.txt selects.
 #   usage: scripts/install-root.sh INSTALL_ROOT
@@ -15,6 +17,7 @@ mkdir -p "$INSTALL\\config\\essentials"
 touch "$INSTALL\\config\\essentials\\skip_XLSDecryption.txt"
 for dir in "$ROOT"/007_ZalmevanWebPortal/config/*/; do
     plugin="$(basename "$dir")"
-    mkdir -p "$INSTALL\\config\\$plugin"
+    mkdir -p "$INSTALL\\config\\$plugin/CustomDashboards" "$INSTALL\\config\\$plugin/management/WorkflowJson" "$INSTALL\\config\\$plugin/management/portal"
     cp -r "$dir". "$INSTALL\\config\\$plugin/"
+    for file in "$dir"*; do [ -f "$file" ] && cp "$file" "$INSTALL\\config\\$plugin\\$(basename "$file")"; done
 done
