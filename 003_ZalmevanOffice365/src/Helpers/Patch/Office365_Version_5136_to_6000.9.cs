@@ -697,7 +697,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                         // depending on itself. Each such row is the seed for one profile, type and
                         // version, and is reused below as the template for that profile's report
                         // dependencies.
-                        var allDependentItemRecords = DBService.FetchDatabaseItems<BoardItemsByRoles>(NHibernate.Criterion.Restrictions.Where<BoardItemsByRoles>(x => x.featureType == (int)ConfigurationFunctionalityType.Dashboard && x.itemId == dashboardId && x.dependentItemFeatureType == (int)ConfigurationFunctionalityType.Dashboard && x.dependentItemId == dashboardId)).ToList();
+                        var allDependentItemRecords = DBService.FetchDatabaseItems<BoardItemsByRoles>(NHibernate.Criterion.Restrictions.Where<BoardItemsByRoles>(x => x.featureType == (int)FeatureType.Dashboard && x.itemId == dashboardId && x.dependentItemFeatureType == (int)FeatureType.Dashboard && x.dependentItemId == dashboardId)).ToList();
                         foreach (var ddItemByRole in allDependentItemRecords)
                         {
                             // Takes the per-profile lock from RoleExpand, so role expansion for
@@ -710,7 +710,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                                 // why the seed is inserted again on the next line. Running the
                                 // patch twice therefore gives the same set of rows instead of
                                 // adding to it.
-                                DBService.DeleteDatabaseItems<BoardItemsByRoles>(NHibernate.Criterion.Restrictions.Where<BoardItemsByRoles>(x => x.profileId == ddItemByRole.profileId && x.profileType == ddItemByRole.profileType && x.version == ddItemByRole.version && x.featureType == (int)ConfigurationFunctionalityType.Dashboard && x.itemId == dashboardId));
+                                DBService.DeleteDatabaseItems<BoardItemsByRoles>(NHibernate.Criterion.Restrictions.Where<BoardItemsByRoles>(x => x.profileId == ddItemByRole.profileId && x.profileType == ddItemByRole.profileType && x.version == ddItemByRole.version && x.featureType == (int)FeatureType.Dashboard && x.itemId == dashboardId));
                                 DBService.Insert(ddItemByRole, false);
 
                                 //store all dependent items
@@ -722,7 +722,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                                         // only the dependent feature type and dependent id change.
                                         // Profile, type, version and item id are carried over from
                                         // the seed row.
-                                        ddItemByRole.dependentItemFeatureType = (int)ConfigurationFunctionalityType.Report;
+                                        ddItemByRole.dependentItemFeatureType = (int)FeatureType.Report;
                                         ddItemByRole.dependentItemId = dependentItemId;
                                         ddItemByRole.Insert(ddItemByRole);
                                     }
