@@ -55,6 +55,11 @@ namespace Zalmevan.Tests.Web
                 Assert.Equal(HttpStatusCode.OK, health.StatusCode);
                 Assert.Equal("Healthy", health.Content.ReadAsStringAsync().Result);
 
+                // GET / is HomeController.Index, open to all: before the first Office 365 set-up it shows the welcome page.
+                var portal = client.GetAsync("/").Result;
+                Assert.Equal(HttpStatusCode.OK, portal.StatusCode);
+                Assert.Equal(File.ReadAllText(Path.Combine(output, "wwwroot/welcome-Office365.html")).Trim(), portal.Content.ReadAsStringAsync().Result.Trim());
+
                 // Every MVC action sits behind the global AuthorizeFilter; without the sign-in cookie the call is
                 // sent to the login page (or refused) and never reaches the action.
                 var anonymous = client.GetAsync("/api/reports/default?reportId=1").Result;
