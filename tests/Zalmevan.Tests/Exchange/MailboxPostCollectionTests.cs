@@ -21,15 +21,16 @@ namespace Zalmevan.Tests.Exchange
 
         // An interrupted Exchange sync resumes (ExchangeSyncJob.Start with saved progress) on the mailbox rows
         // already stored in the updating partition: the processor takes every mailbox of the tenant through
-        // the per-mailbox pass, stores it back marked done and on hold where a hold is set, writes the day's
-        // trend row of each, and keeps the new partition. The tenant has no Exchange Online access here, so
-        // each per-mailbox cmdlet returns nothing and a mailbox counts as never logged in.
+        // the per-mailbox pass, stores it back marked done and on hold where a hold is set, and writes the day's
+        // trend row of each. The tenant has no Exchange Online access here, so each per-mailbox cmdlet returns
+        // nothing and a mailbox counts as never logged in.
         [Fact]
         public void ResumedCollectionStoresEachMailboxDoneWithItsHoldAndTrend()
         {
             // A tenant of its own each run: the trend row is written on the tenant's first sync of the day only.
             int tenantId = Random.Shared.Next(100_000, 1_000_000);
             var held = new Mailbox { TenantId = tenantId, Guid = Guid.NewGuid(), Alias = "held", DisplayName = "Held Box", UserPrincipalName = "held@contoso.example", RecipientTypeDetails = (long)RecipientTypeDetails.UserMailbox, LitigationHoldEnabled = true, InPlaceHolds = "[]" };
+            var removed = new Mailbox { TenantId = tenantId, Guid = Guid.NewGuid(), Alias = "removed", DisplayName = "Removed Box", UserPrincipalName = "removed@contoso.example", RecipientTypeDetails = (long)RecipientTypeDetails.UserMailbox, LitigationHoldEnabled = true, InPlaceHolds = "[]", MailboxDeletionType = (int)MailboxDeletionType.SoftDeletedByRemove };
             var plain = new Mailbox { TenantId = tenantId, Guid = Guid.NewGuid(), Alias = "plain", DisplayName = "Plain Box", UserPrincipalName = "plain@contoso.example", RecipientTypeDetails = (long)RecipientTypeDetails.UserMailbox, InPlaceHolds = "[]" };
 
             var task = TaskInfo.Get<ExchangeSyncJob>(tenantId).PrepareInterrupted();
@@ -41,6 +42,7 @@ namespace Zalmevan.Tests.Exchange
                     MultiTenantTableManager.CreateNewPartitionForType(type, tenantId);
                 Assert.True(MultiTenantTableManager.Insert(held));
                 Assert.True(MultiTenantTableManager.Insert(plain));
+                Assert.True(MultiTenantTableManager.Insert(removed));
 
                 var progress = new Dictionary<string, object>
                 {
@@ -51,15 +53,16 @@ namespace Zalmevan.Tests.Exchange
                 task.Start();
                 new ExchangeDataProcessor(tenantId, 0).Collect(progress);
 
-                var guids = new[] { held.Guid, plain.Guid };
-                var stored = DBService.FetchDatabaseItems<Mailbox>(Restrictions.In(nameof(Mailbox.Guid), guids)).ToDictionary(m => m.Alias);
-                Assert.Equal(new[] { "held", "plain" }, stored.Keys.OrderBy(a => a));
+                var stored = DBService.FetchDatabaseItems<Mailbox>(Restrictions.In(nameof(Mailbox.Guid), new[] { held.Guid, plain.Guid, removed.Guid })).ToDictionary(m => m.Alias);
+                Assert.Equal(new[] { "held", "plain", "removed" }, stored.Keys.OrderBy(a => a));
                 Assert.All(stored.Values, m => Assert.True(m.HasDonePostDataCollection && m.HasDonePostDataCollectionJob && m.IsNeverLoggedIn));
                 Assert.True(stored["held"].OnHold);
                 Assert.False(stored["plain"].OnHold);
+                Assert.False(stored["removed"].OnHold);
 
-                var trends = DBService.FetchDatabaseItems<MailboxTrend>(Restrictions.In(nameof(MailboxTrend.Guid), guids));
-                Assert.Equal(guids.OrderBy(g => g), trends.Select(t => t.Guid).OrderBy(g => g));
+                // A soft-deleted mailbox gets neither a hold mark nor a trend row.
+                var trends = DBService.FetchDatabaseItems<MailboxTrend>(Restrictions.In(nameof(MailboxTrend.Guid), new[] { held.Guid, plain.Guid, removed.Guid }));
+                Assert.Equal(new[] { held.Guid, plain.Guid }.OrderBy(g => g), trends.Select(t => t.Guid).OrderBy(g => g));
             }
         }
     }
