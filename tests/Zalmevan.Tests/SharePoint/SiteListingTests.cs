@@ -10,8 +10,9 @@ namespace Zalmevan.Tests.SharePoint
     /// <summary>
     /// The first step of the SharePoint collector (DataCollector.TestSites/GetSites): the tenant's
     /// site collections are listed through the admin site with ExecuteQueryWithRetry, against the
-    /// in-memory SharePoint Online of the CSOM stand-in. The rest of DataCollector is not in the
-    /// build yet (it waits on TenantInfo and what hangs on it).
+    /// in-memory SharePoint Online of the CSOM stand-in. DataCollector itself can't run here: its
+    /// SPOClientContext asks Microsoft Graph for the tenant's SharePoint host, and every query it
+    /// sends first fetches a certificate token from Microsoft sign-in, neither of which this machine has.
     /// </summary>
     public class SiteListingTests
     {
