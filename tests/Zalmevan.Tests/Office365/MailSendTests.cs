@@ -6,7 +6,6 @@ using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.Office365.Operations.Auth;
-using Zalmevan.Office365.Operations.Mailing;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -24,11 +23,8 @@ namespace Zalmevan.Tests.Office365
     {
         private const string sender = "reports@contoso.example";
 
-        public MailSendTests(ProductStart start)
-        {
-            // As Office365PluginStateController registers it at start; the plugin's start stops before that line today.
-            MailOperations.RegisterMailOperationsHandler(new Mailer());
-        }
+        // The Office 365 plugin's start registers the Mailer as the product's mail handler.
+        public MailSendTests(ProductStart start) { }
 
         /// <summary>
         /// The requests that leave for Microsoft Graph, as the HTTP handler announces them; each is kept and stopped at
