@@ -35,6 +35,8 @@ namespace Zalmevan.Tests.Web
             var url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
+            var log = Path.Combine(output, "log/webapp/ZalmevanLog.txt");
+            var logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = output, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(output, "Zalmevan.WebPortal.dll"));
             start.ArgumentList.Add("--urls");
@@ -54,6 +56,15 @@ namespace Zalmevan.Tests.Web
                 Assert.False(program.HasExited, "the program stopped");
                 Assert.Equal(HttpStatusCode.OK, health.StatusCode);
                 Assert.Equal("Healthy", health.Content.ReadAsStringAsync().Result);
+
+                // AutoStart.Perform has run every plugin's start, the last one (ActiveDirectory) included, and none stopped.
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    reader.BaseStream.Seek(logStart, SeekOrigin.Begin);
+                    var thisRun = reader.ReadToEnd();
+                    Assert.Contains("Initializing Plugin:ActiveDirectory", thisRun);
+                    Assert.DoesNotContain("Unhandled Exception occurred in", thisRun);
+                }
 
                 // GET / is HomeController.Index, open to all: before the first Office 365 set-up it shows the welcome page.
                 var portal = client.GetAsync("/").Result;
