@@ -9,6 +9,7 @@ using Xunit;
 using Zalmevan.Office365.ChangeNotificationInstance.Controllers;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
 using Notification = Zalmevan.Office365.ChangeNotificationInstance.Data.ChangeNotification;
@@ -48,7 +49,9 @@ namespace Zalmevan.Tests.ChangeNotification
                     {{ ""subscriptionId"": ""{subscriptionId}"", ""changeType"": ""created"", ""clientState"": ""state-1"",
                        ""resource"": ""communications/callRecords/c2"", ""tenantId"": ""{Guid.NewGuid()}"" }} ] }}";
 
-                Assert.Equal("OK", Controller("", payload).Collect());
+                // The tenant is known to the scope cache, which the app context reads.
+                using (DelegationContext.App)
+                    Assert.Equal("OK", Controller("", payload).Collect());
 
                 var stored = DBService.FetchDatabaseItems<Notification>(Restrictions.Eq(nameof(Notification.subscriptionId), (Guid?)subscriptionId)).ToList();
                 var notification = Assert.Single(stored);

@@ -54,7 +54,7 @@ namespace Zalmevan.Tests.Office365
                 var email = claims["idToken/email"];
                 Assert.Equal("optionalClaims", email.claimsType);
                 Assert.Null(email.groupTypes);
-                Assert.Equal("True", email.essential);
+                Assert.Equal("true", email.essential);
             }
         }
     }

@@ -36,6 +36,7 @@ namespace Zalmevan.Office365.ChangeNotificationInstance.Data
         [JsonProperty("tenantId")]
         public virtual Guid? tenantGuid { get; set; }
 
+        [JsonIgnore]
         public virtual int tenantId { get; set; }
 
         /// <summary>

@@ -214,10 +214,10 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
                 // new Guid throws on ids that are not in GUID form; nothing here catches it.
                 stat.userId = new Guid(msg.from.user.id);
                 // Falls back to the chat window's member email when the cache has no UPN.
-                stat.userUpn = UserIdCache.getUpn(msg.TenantId, stat.userId) ??
+                stat.userUpn = UserIdCache.getUpn(msg.TenantId, stat.userId, null) ??
                                msg.chatWindow?.GetMemberEmail(msg.from.user.id);
                 stat.reactedUserId = new Guid(reaction.user.user.id);
-                stat.reactedUserUpn = UserIdCache.getUpn(msg.TenantId, stat.reactedUserId) ?? 
+                stat.reactedUserUpn = UserIdCache.getUpn(msg.TenantId, stat.reactedUserId, null) ?? 
                                       msg.chatWindow?.GetMemberEmail(reaction.user.user.id);
                 stat.reactionType = reaction.reactionTypeInt;
                 stat.basicReactionType = reaction.GetOnlyBasicReactionType();
