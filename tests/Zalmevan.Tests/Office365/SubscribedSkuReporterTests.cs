@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NHibernate.Criterion;
-using Newtonsoft.Json;
 using Xunit;
+using Zalmevan.Common.Extensions;
+using Zalmevan.Office365.Operations.Graph;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Reporting;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -19,7 +20,7 @@ namespace Zalmevan.Tests.Office365
         public SubscribedSkuReporterTests(ProductStart start) { }
 
         // The directory reporter's full load of the tenant's licences (AzureSync.Collect<SubscribedSku>, not delta) makes
-        // a row of each subscribedSku object Graph returns and inserts it into the tenant's new partition; the type's
+        // a row of each subscribedSku object of the Graph page and inserts it into the tenant's new partition; the type's
         // post-collection hook then stores the day's SUMMARY row: the units summed over the licences with enabled units.
         // A licence whose units are all in warning is stored as Warning and left out of the summary.
         [Fact]
@@ -29,7 +30,7 @@ namespace Zalmevan.Tests.Office365
             {
                 // A tenant of its own each run: the partition bookkeeping lives in memory, so rows of an earlier run stay.
                 var tenantId = Random.Shared.Next(1000, int.MaxValue);
-                var skus = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(@"[
+                var page = (@"{ ""value"": [
                     { ""accountName"": ""contoso"", ""accountId"": ""1c9b2e4a-1d0c-4f1e-9d2b-6f7e0f3a4b51"", ""appliesTo"": ""User"",
                       ""capabilityStatus"": ""Enabled"", ""consumedUnits"": 12, ""id"": ""1c9b2e4a_c42b9cae-ea4f-4ab7-9717-81576235ccac"",
                       ""skuId"": ""c42b9cae-ea4f-4ab7-9717-81576235ccac"", ""skuPartNumber"": ""DEVELOPERPACK_E5"",
@@ -46,13 +47,13 @@ namespace Zalmevan.Tests.Office365
                       ""skuId"": ""6fd2c87f-b296-42f0-b197-1e91e994b900"", ""skuPartNumber"": ""ENTERPRISEPACK"",
                       ""subscriptionIds"": [ ""3b4c5d6e-7f8a-4b9c-8d0e-2f3a4b5c6d7e"" ],
                       ""prepaidUnits"": { ""enabled"": 0, ""suspended"": 0, ""warning"": 5, ""lockedOut"": 0 }, ""servicePlans"": [] }
-                ]");
+                ] }").DeserializeFromJson<GraphResponse<Dictionary<string, dynamic>>>();
 
                 MultiTenantTableManager.CreateNewPartitionForType(typeof(SubscribedSku), tenantId);
-                foreach (var sku in skus)
+                foreach (var sku in page.value)
                     Assert.True(MultiTenantTableManager.Insert((IPartitionRecord)Activator.CreateInstance(typeof(SubscribedSku), tenantId, sku)));
                 MultiTenantTableManager.DeleteOldPartitionForType(typeof(SubscribedSku), tenantId);
-                SubscribedSku.HandleObjectBasedMethods(tenantId, null, false, new HashSet<Guid>(), skus.Count);
+                SubscribedSku.HandleObjectBasedMethods(tenantId, null, false, new HashSet<Guid>(), page.value.Count);
 
                 var rows = DBService.FetchDatabaseItems<SubscribedSku>(Restrictions.And(Restrictions.Eq("tenantId", tenantId), Restrictions.Eq("date", DateTime.Now.Date)))
                     .ToDictionary(row => row.SkuPartNumber);

@@ -672,7 +672,7 @@ namespace Zalmevan.Office365.Operations.Sync
             if (objectType == DirectoryObjectType.LicenseSku.classType.FullName)
             {
                 bool success = false;
-                foreach (GraphResponse<Dictionary<string, dynamic>> gr in Reporter.Azure.MSGraphdataRetriever.GetMsGraphData<Dictionary<string, dynamic>>(tenantId, objectType, false, version: "beta"))
+                foreach (GraphResponse<Dictionary<string, dynamic>> gr in Reporter.Azure.MSGraphdataRetriever.GetMsGraphData<Dictionary<string, dynamic>>(tenantId, objectType, false, version: "beta", hasPostAPICall: true))
                 {
                     foreach (var change in gr.value)
                     {
