@@ -30,7 +30,7 @@ namespace Zalmevan.Office365.Operations.Reporter
         {
             Task.Run(() =>
             {
-                ReportingWebService.DataCollector.Start(1, RwsCategory.Exchange, true, false, 0);
+                ReportingWebService.DataCollector.Start(1, RwsCategory.Exchange, 0);
                 UsageReportingDataCollector(tenantId, SyncType.exch);
             });
         }
