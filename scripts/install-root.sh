@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Lays out an install root as the installer would: the PostgreSQL programs (scripts/pgsql-bin.sh),
 # config\app.config (007_ZalmevanWebPortal/app.config) when there is none yet, and the configuration
-# workbooks of 007_ZalmevanWebPortal/config/<plugin>/. The code names a plugin's folder "<root>\config\<plugin>"
-# and a workbook in it with "/", so each workbook goes into the folder of that name (Linux keeps the "\").
+# workbooks of 007_ZalmevanWebPortal/config/<plugin>/ with their subfolders (such as essentials/MailTemplates).
+# The code names a plugin's folder "<root>\config\<plugin>" and a workbook in it with "/",
+# so each workbook goes into the folder of that name (Linux keeps the "\").
 # The product's release configuration is encrypted; this source ships its development layout (plain
 # workbooks), which the marker config\essentials\skip_XLSDecryption.txt selects.
 #   usage: scripts/install-root.sh INSTALL_ROOT
@@ -16,5 +17,5 @@ touch "$INSTALL\\config\\essentials\\skip_XLSDecryption.txt"
 for dir in "$ROOT"/007_ZalmevanWebPortal/config/*/; do
     plugin="$(basename "$dir")"
     mkdir -p "$INSTALL\\config\\$plugin"
-    cp "$dir"* "$INSTALL\\config\\$plugin/"
+    cp -r "$dir"* "$INSTALL\\config\\$plugin/"
 done

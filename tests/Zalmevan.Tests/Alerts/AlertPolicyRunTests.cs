@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using Xunit;
 using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Authentication;
@@ -22,10 +21,12 @@ namespace Zalmevan.Tests.Alerts
         public AlertPolicyRunTests(ProductStart start) { }
 
         // A "new events" policy created through api/alerts/policy/create on an unlicensed installation is put
-        // on hold. The window its run checks (GetIntervalFilter: after the last check, before the run's end)
-        // holds the audit rows stored after the policy and not the one stored before it.
+        // on hold, and its scheduled job (ScheduledAlertJob) refuses to start it. The window its run checks runs
+        // from the last check (set back as api/alerts/policy/updateLastCheckedTime sets it) to the audit
+        // collection delay (60 minutes) before the run: it holds the rows stored inside it, not the one before
+        // the last check nor the one still within the delay.
         [Fact]
-        public void NewEventsPolicyIsHeldForLicenceAndItsWindowHoldsTheRowsStoredAfterIt()
+        public void HeldPolicyIsRefusedAndItsWindowEndsAtTheAuditCollectionDelay()
         {
             AdminAuditReport.Define();
             var admin = new Account
@@ -34,18 +35,18 @@ namespace Zalmevan.Tests.Alerts
                 isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
             };
             var target = "alert-" + Guid.NewGuid().ToString("N");
-            Action<string> store = action =>
+            var now = DateTime.UtcNow;
+            Action<string, int> store = (action, minutesAgo) =>
             {
                 using (DelegationContext.App)
                     Assert.True(DBService.Insert(new AccountAudit
                     {
-                        actionName = action, whoDidAccountId = admin.id, targetName = target, whatTime = DateTime.UtcNow
+                        actionName = action, whoDidAccountId = admin.id, targetName = target, whatTime = now.AddMinutes(-minutesAgo)
                     }));
             };
             using (DelegationContext.App)
                 Assert.True(AccountManager.UpdateTechnician(admin));
 
-            store("Before policy");
             var policy = new AlertPolicy
             {
                 name = "Admin actions " + target, severity = 20,
@@ -56,15 +57,15 @@ namespace Zalmevan.Tests.Alerts
                 new AlertsController().create(policy);
             var stored = TableCache.Get<AlertPolicy>(policy.id.ToString());
             Assert.Equal((int)AlertPolicyHandler.Status.OnHoldCreated, stored.status);
-            // Times are stored and compared to the second.
-            Thread.Sleep(1100);
-            store("Create policy");
-            store("Edit policy");
-            Thread.Sleep(1100);
+            Assert.True(AlertPolicyHandler.UpdateLastCheckedTime(stored, now.AddHours(-3)));
+            store("Before last check", 200);
+            store("Create policy", 150);
+            store("Edit policy", 100);
+            store("Delete policy", 30);
 
-            var window = stored.GetIntervalFilter(DateTime.UtcNow);
-            Assert.Equal(2, window.Count);
-            Assert.All(window, rule => Assert.Equal(AdminAuditReport.WhatTime, rule.id));
+            Assert.False(new ScheduledAlertJob().CanStart((int)policy.id).isSuccess);
+
+            var window = stored.GetIntervalFilter(now.AddMinutes(-AlertScheduler.auditCollectionDelay));
             using (DelegationContext.App)
                 Assert.Equal(2, ReportHelper.GetCount(new ReportDetails
                 {

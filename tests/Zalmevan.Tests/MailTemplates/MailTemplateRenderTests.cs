@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Xunit;
+using Zalmevan.ProductCore.Essentials.Alerting;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management;
 using Zalmevan.Tests.Start;
 
@@ -25,6 +26,18 @@ namespace Zalmevan.Tests.MailTemplates
                 "<p>Hi \auserName|capitalize\a, from \asender.email\a about \apolicyName\a</p>", values);
 
             Assert.Equal("<p>Hi Ann, from reports@example.com about -</p>", body);
+        }
+
+        // The mail that tells an admin a policy went on hold is put together from the templates the start
+        // loads from config\essentials/MailTemplates (sub-header, text columns), its placeholders filled.
+        [Fact]
+        public void OnHoldMailFillsTheLoadedTemplatesWithThePolicy()
+        {
+            var mail = AlertPolicyLicensing.AlertDisable_ToAdmins(false, true, new List<string> { "Admin actions" });
+
+            Assert.Equal("<h3>The alert policy 'Admin actions' is on hold</h3>"
+                + "<p>The alert policy <b>Admin actions</b> which you created is disabled due to trial expiry and will not run."
+                + " To resume the policy, you need to buy required license.</p><p></p><div style=\"height:10px\"></div>", mail);
         }
     }
 }
