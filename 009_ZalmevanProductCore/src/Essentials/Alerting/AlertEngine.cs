@@ -166,9 +166,10 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             if(newAlertPolicyID <= 1)
             {
                 var idCollection = DBService.GetMaxMinValue(typeof(AlertPolicy), "id");
-                // Same fallback as alert IDs. An empty table gives 1, and a stored maximum of 9
-                // gives 10.
+                // Same fallback as alert IDs, on the stored ids less the custom range they were
+                // shifted into. An empty table gives 1, and a stored maximum of 100009 gives 10.
                 newAlertPolicyID = idCollection != null ? Convert.ToInt64($"{idCollection[0]}".IsNullOrEmpty() ? 0 : $"{idCollection[0]}") : 0;
+                newAlertPolicyID -= CUSTOM_ALERT_POLICY_START_RANGE;
                 newAlertPolicyID = newAlertPolicyID < 0 ? 1 : newAlertPolicyID + 1;
                 SequenceIdGenerator.SetCustom<AlertPolicy>(newAlertPolicyID);
             }
