@@ -78,9 +78,7 @@ namespace Zalmevan.Tests.Alerts
         // The job's run (Start, as the task manager calls it once CanStart passes) checks the window from the
         // last check (set back as api/alerts/policy/updateLastCheckedTime sets it) to the audit collection delay
         // (60 minutes) before now, and stores one alert for the audit rows in it: their count, first and last time.
-        [Fact(Skip = "The run's report query needs BoardItem in a delegation control (Droid.Report's delegationPropIds"
-            + " [\"Droid.Report:Id\"], config/essentials/delegationControls.xls) and the admin's user control with a data"
-            + " source (ActiveDirectory.User: ADUsers, config/activedirectory/delegationControls.xls)")]
+        [Fact]
         public void RunStoresOneAlertForTheRowsInItsWindow()
         {
             var target = "alert-" + Guid.NewGuid().ToString("N");
