@@ -25,52 +25,65 @@ namespace Zalmevan.Tests.Mgmt
 
         public ApprovalActionTests(ProductStart start) { }
 
-        // A one-stage request waits; the Approve action sent through api/management/action/selective by someone
-        // who is not the stage's approver is refused, the approver's own completes the request and runs the
-        // callback hook that the request guards.
+        // An account asks; a stage that everyone of its two approvers must answer guards a callback hook. The Approve action sent
+        // through api/management/action/selective for the first approver records the answer and the request
+        // keeps waiting; the second approver's Approve completes the request and runs the hook with "approved".
+        // The approvers are mail recipients without a product account, who answer in the application's context
+        // as the link route does.
         [Fact]
-        public void ApproveActionOfTheStageApproverReleasesTheGuardedCallback()
+        public void ApproveActionOfEveryStageApproverReleasesTheGuardedCallback()
         {
-            Account approver = StoreAccount(7101, "approver"), requester = StoreAccount(7102, "requester");
             ReportConfigCache.Put(new ReportConfig { reportId = ReportId, reportName = "Approval requests", packName = "Free", persistentModel = typeof(ApprovalRequestsInfo).FullName });
             var released = new TaskCompletionSource<int>();
             var hook = "Tests.Mgmt.Approval." + Guid.NewGuid().ToString("N");
             ApprovalEngine.Register(hook, (status, data, response) => released.TrySetResult(response));
 
+            var requester = new Account
+            {
+                id = 7121, objectId = Guid.NewGuid(), displayName = "Requester", loginName = "requester@example.com", mail = "requester@example.com",
+                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            using (DelegationContext.App)
+                Assert.True(AccountManager.UpdateTechnician(requester));
             var config = new ApprovalConfig();
             var stage = new ApprovalStageConfig(true);
-            stage.approvers.Add(new ApproverInfo(approver.id));
+            stage.AddApprover("First Approver", "first.approver@example.com");
+            stage.AddApprover("Second Approver", "second.approver@example.com");
             config.AddStage(stage);
             ApprovalStatus request;
-            using (DelegationContext.User(requester.id))
-            using (new ManagementTaskContext(0, 0))
+            List<ApprovalRequestsInfo> rows;
+            using (DelegationContext.App)
             {
-                DBService.Insert(config, false);
-                request = config.GenerateApprovalRequest(new ApproverInfo(requester.id), "Guarded action", hook, "{}", null, null, 0, "0");
+                using (new ManagementTaskContext(0, 0))
+                {
+                    DBService.Insert(config, false);
+                    request = config.GenerateApprovalRequest(new ApproverInfo(requester.id), "Guarded action", hook, "{}", null, null, 0, "0", new Dictionary<string, string>());
+                }
+                Assert.NotNull(request);
+                rows = new List<ApprovalRequestsInfo>(DBService.FetchDatabaseItems<ApprovalRequestsInfo>(Restrictions.Eq("approvalReqId", request.approvalReqId)));
             }
-            Assert.NotNull(request);
-            ApprovalRequestsInfo row;
-            using (DelegationContext.App)
-                row = DBService.FetchDatabaseFirstItem<ApprovalRequestsInfo>(Restrictions.Eq("approvalReqId", request.approvalReqId));
+            Assert.Equal(2, rows.Count);
 
-            Approve(requester.id, row);
-            Assert.False(released.Task.Wait(2000));
+            Approve(rows[0]);
+            Assert.False(released.Task.Wait(3000));
             using (DelegationContext.App)
-                Assert.False(ApprovalStatus.Get(request.approvalReqId).isExecuted);
+            {
+                var waiting = ApprovalStatus.Get(request.approvalReqId);
+                Assert.False(waiting.isExecuted);
+                Assert.Equal(1, waiting.responsedApproversOfStages[0]);
+            }
 
-            Approve(approver.id, row);
+            Approve(rows[1]);
             Assert.True(released.Task.Wait(20000));
             Assert.Equal(1, released.Task.Result);
             using (DelegationContext.App)
             {
-                var done = ApprovalStatus.Get(request.approvalReqId);
-                Assert.True(done.isExecuted);
-                Assert.Equal(1, done.responsedApproversOfStages[0]);
-                Assert.Equal("approved", DBService.FetchDatabaseFirstItem<ApprovalRequestsInfo>(Restrictions.Eq("approvalResponseId", row.approvalResponseId)).approverComment);
+                Assert.True(ApprovalStatus.Get(request.approvalReqId).isExecuted);
+                Assert.Equal("approved", DBService.FetchDatabaseFirstItem<ApprovalRequestsInfo>(Restrictions.Eq("approvalResponseId", rows[1].approvalResponseId)).approverComment);
             }
         }
 
-        static void Approve(long userId, ApprovalRequestsInfo row)
+        static void Approve(ApprovalRequestsInfo row)
         {
             var details = new Dictionary<string, object>
             {
@@ -83,20 +96,8 @@ namespace Zalmevan.Tests.Mgmt
                 objectDetails = new[] { details },
                 toUpdate = new Dictionary<string, object> { ["droid.approvalrequest:approvercomment"] = "approved" }
             });
-            using (DelegationContext.User(userId))
-                Assert.NotEqual(false, (object)new ManagementActionController().ActionOnSelectiveObjects(ApproveActionId, ReportId, body));
-        }
-
-        static Account StoreAccount(long id, string name)
-        {
-            var account = new Account
-            {
-                id = id, objectId = Guid.NewGuid(), displayName = name, loginName = name + "@example.com", mail = name + "@example.com",
-                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
-            };
             using (DelegationContext.App)
-                Assert.True(AccountManager.UpdateTechnician(account));
-            return account;
+                Assert.NotEqual(false, (object)new ManagementActionController().ActionOnSelectiveObjects(ApproveActionId, ReportId, body));
         }
     }
 }
