@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using NHibernate.Criterion;
@@ -23,45 +24,23 @@ namespace Zalmevan.Tests.Mgmt
         // configuration workbooks define them (settingsObjects.xls, management/managementFunctions.xls).
         const int ReportId = 110050, ApproveActionId = 1000102;
 
-        public ApprovalActionTests(ProductStart start) { }
+        public ApprovalActionTests(ProductStart start)
+        {
+            ReportConfigCache.Put(new ReportConfig { reportId = ReportId, reportName = "Approval requests", packName = "Free", persistentModel = typeof(ApprovalRequestsInfo).FullName });
+        }
 
-        // An account asks; a stage that everyone of its two approvers must answer guards a callback hook. The Approve action sent
-        // through api/management/action/selective for the first approver records the answer and the request
-        // keeps waiting; the second approver's Approve completes the request and runs the hook with "approved".
-        // The approvers are mail recipients without a product account, who answer in the application's context
-        // as the link route does.
+        // An account asks; a stage that both of its approvers must answer guards a callback hook. The Approve
+        // action sent through api/management/action/selective for the first approver records the answer and the
+        // request keeps waiting; the second approver's Approve completes the request and runs the hook with
+        // "approved". The approvers are mail recipients without a product account, who answer in the
+        // application's context as the link route does.
         [Fact]
         public void ApproveActionOfEveryStageApproverReleasesTheGuardedCallback()
         {
-            ReportConfigCache.Put(new ReportConfig { reportId = ReportId, reportName = "Approval requests", packName = "Free", persistentModel = typeof(ApprovalRequestsInfo).FullName });
-            var released = new TaskCompletionSource<int>();
-            var hook = "Tests.Mgmt.Approval." + Guid.NewGuid().ToString("N");
-            ApprovalEngine.Register(hook, (status, data, response) => released.TrySetResult(response));
-
-            var requester = new Account
-            {
-                id = 7121, objectId = Guid.NewGuid(), displayName = "Requester", loginName = "requester@example.com", mail = "requester@example.com",
-                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
-            };
-            using (DelegationContext.App)
-                Assert.True(AccountManager.UpdateTechnician(requester));
-            var config = new ApprovalConfig();
-            var stage = new ApprovalStageConfig(true);
-            stage.AddApprover("First Approver", "first.approver@example.com");
-            stage.AddApprover("Second Approver", "second.approver@example.com");
-            config.AddStage(stage);
-            ApprovalStatus request;
+            var (request, released) = Request();
             List<ApprovalRequestsInfo> rows;
             using (DelegationContext.App)
-            {
-                using (new ManagementTaskContext(0, 0))
-                {
-                    DBService.Insert(config, false);
-                    request = config.GenerateApprovalRequest(new ApproverInfo(requester.id), "Guarded action", hook, "{}", null, null, 0, "0", new Dictionary<string, string>());
-                }
-                Assert.NotNull(request);
-                rows = new List<ApprovalRequestsInfo>(DBService.FetchDatabaseItems<ApprovalRequestsInfo>(Restrictions.Eq("approvalReqId", request.approvalReqId)));
-            }
+                rows = DBService.FetchDatabaseItems<ApprovalRequestsInfo>(Restrictions.Eq("approvalReqId", request.approvalReqId)).ToList();
             Assert.Equal(2, rows.Count);
 
             Approve(rows[0]);
@@ -81,6 +60,58 @@ namespace Zalmevan.Tests.Mgmt
                 Assert.True(ApprovalStatus.Get(request.approvalReqId).isExecuted);
                 Assert.Equal("approved", DBService.FetchDatabaseFirstItem<ApprovalRequestsInfo>(Restrictions.Eq("approvalResponseId", rows[1].approvalResponseId)).approverComment);
             }
+        }
+
+        // One rejection through the mailed link (api/approval/approveById) ends the request at once, though the
+        // other approver has not answered: the hook runs with "rejected" and the other approver's link is gone.
+        [Fact]
+        public void RejectThroughTheMailedLinkEndsTheRequestAndExpiresTheOtherLink()
+        {
+            var (request, released) = Request();
+            List<ApprovalLinks> links;
+            using (DelegationContext.App)
+                links = DBService.FetchDatabaseItems<ApprovalLinks>(Restrictions.Eq("approvalReqId", request.approvalReqId)).ToList();
+            Assert.Equal(2, links.Count);
+
+            using (DelegationContext.App)
+                Assert.IsType<Dictionary<string, Guid>>(new ApprovalController().Approve(links[0].linkId, 0, "rejected"));
+            Assert.True(released.Task.Wait(20000));
+            Assert.Equal(0, released.Task.Result);
+            using (DelegationContext.App)
+            {
+                Assert.True(ApprovalStatus.Get(request.approvalReqId).isExecuted);
+                var late = Assert.IsType<Dictionary<string, string>>(new ApprovalController().Approve(links[1].linkId, 1, "approved"));
+                Assert.Contains("already been addressed", late["errorMessage"]);
+            }
+        }
+
+        static (ApprovalStatus, TaskCompletionSource<int>) Request()
+        {
+            var released = new TaskCompletionSource<int>();
+            var hook = "Tests.Mgmt.Approval." + Guid.NewGuid().ToString("N");
+            ApprovalEngine.Register(hook, (status, data, response) => released.TrySetResult(response));
+            var requester = new Account
+            {
+                id = 7121, objectId = Guid.NewGuid(), displayName = "Requester", loginName = "requester@example.com", mail = "requester@example.com",
+                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            var config = new ApprovalConfig();
+            var stage = new ApprovalStageConfig(true);
+            stage.AddApprover("First Approver", "first.approver@example.com");
+            stage.AddApprover("Second Approver", "second.approver@example.com");
+            config.AddStage(stage);
+            ApprovalStatus request;
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(requester));
+                using (new ManagementTaskContext(0, 0))
+                {
+                    DBService.Insert(config, false);
+                    request = config.GenerateApprovalRequest(new ApproverInfo(requester.id), "Guarded action", hook, "{}", null, null, 0, "0", new Dictionary<string, string>());
+                }
+            }
+            Assert.NotNull(request);
+            return (request, released);
         }
 
         static void Approve(ApprovalRequestsInfo row)
