@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using NHibernate.Criterion;
+using Xunit;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Approval;
+using Zalmevan.ProductCore.Essentials.Approval.Config;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Mgmt.Action;
+using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Mgmt
+{
+    [Collection("Product start")]
+    public class ApprovalActionTests
+    {
+        // The approval request list (ApprovalManager's report 110050) and its Approve action (1000102) as the
+        // configuration workbooks define them (settingsObjects.xls, management/managementFunctions.xls).
+        const int ReportId = 110050, ApproveActionId = 1000102;
+
+        public ApprovalActionTests(ProductStart start)
+        {
+            ReportConfigCache.Put(new ReportConfig { reportId = ReportId, reportName = "Approval requests", packName = "Free", persistentModel = typeof(ApprovalRequestsInfo).FullName });
+        }
+
+        // An account asks; a stage that both of its approvers must answer guards a callback hook. The Approve
+        // action sent through api/management/action/selective for the first approver records the answer and the
+        // request keeps waiting; the second approver's Approve completes the request and runs the hook with
+        // "approved". The approvers are mail recipients without a product account, who answer in the
+        // application's context as the link route does.
+        [Fact]
+        public void ApproveActionOfEveryStageApproverReleasesTheGuardedCallback()
+        {
+            var (request, released) = Request();
+            List<ApprovalRequestsInfo> rows;
+            using (DelegationContext.App)
+                rows = DBService.FetchDatabaseItems<ApprovalRequestsInfo>(Restrictions.Eq("approvalReqId", request.approvalReqId)).ToList();
+            Assert.Equal(2, rows.Count);
+
+            Approve(rows[0]);
+            Assert.False(released.Task.Wait(3000));
+            using (DelegationContext.App)
+            {
+                var waiting = ApprovalStatus.Get(request.approvalReqId);
+                Assert.False(waiting.isExecuted);
+                Assert.Equal(1, waiting.responsedApproversOfStages[0]);
+            }
+
+            Approve(rows[1]);
+            Assert.True(released.Task.Wait(20000));
+            Assert.Equal(1, released.Task.Result);
+            using (DelegationContext.App)
+            {
+                Assert.True(ApprovalStatus.Get(request.approvalReqId).isExecuted);
+                Assert.Equal("approved", DBService.FetchDatabaseFirstItem<ApprovalRequestsInfo>(Restrictions.Eq("approvalResponseId", rows[1].approvalResponseId)).approverComment);
+            }
+        }
+
+        // One rejection through the mailed link (api/approval/approveById) ends the request at once, though the
+        // other approver has not answered: the hook runs with "rejected" and the other approver's link is gone.
+        [Fact]
+        public void RejectThroughTheMailedLinkEndsTheRequestAndExpiresTheOtherLink()
+        {
+            var (request, released) = Request();
+            List<ApprovalLinks> links;
+            using (DelegationContext.App)
+                links = DBService.FetchDatabaseItems<ApprovalLinks>(Restrictions.Eq("approvalReqId", request.approvalReqId)).ToList();
+            Assert.Equal(2, links.Count);
+
+            using (DelegationContext.App)
+                Assert.IsType<Dictionary<string, Guid>>(new ApprovalController().Approve(links[0].linkId, 0, "rejected"));
+            Assert.True(released.Task.Wait(20000));
+            Assert.Equal(0, released.Task.Result);
+            using (DelegationContext.App)
+            {
+                Assert.True(ApprovalStatus.Get(request.approvalReqId).isExecuted);
+                var late = Assert.IsType<Dictionary<string, string>>(new ApprovalController().Approve(links[1].linkId, 1, "approved"));
+                Assert.Contains("already been addressed", late["errorMessage"]);
+            }
+        }
+
+        static (ApprovalStatus, TaskCompletionSource<int>) Request()
+        {
+            var released = new TaskCompletionSource<int>();
+            var hook = "Tests.Mgmt.Approval." + Guid.NewGuid().ToString("N");
+            ApprovalEngine.Register(hook, (status, data, response) => released.TrySetResult(response));
+            var requester = new Account
+            {
+                id = 7121, objectId = Guid.NewGuid(), displayName = "Requester", loginName = "requester@example.com", mail = "requester@example.com",
+                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            var config = new ApprovalConfig();
+            var stage = new ApprovalStageConfig(true);
+            stage.AddApprover("First Approver", "first.approver@example.com");
+            stage.AddApprover("Second Approver", "second.approver@example.com");
+            config.AddStage(stage);
+            ApprovalStatus request;
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(requester));
+                using (new ManagementTaskContext(0, 0))
+                {
+                    DBService.Insert(config, false);
+                    request = config.GenerateApprovalRequest(new ApproverInfo(requester.id), "Guarded action", hook, "{}", null, null, 0, "0", new Dictionary<string, string>());
+                }
+            }
+            Assert.NotNull(request);
+            return (request, released);
+        }
+
+        static void Approve(ApprovalRequestsInfo row)
+        {
+            var details = new Dictionary<string, object>
+            {
+                ["droid.approvalrequest:approvalreqid"] = row.approvalReqId,
+                ["droid.approvalrequest:approvalstageid"] = row.approvalStageId,
+                ["droid.approvalrequest:approvalresponseid"] = row.approvalResponseId
+            };
+            var body = JObject.FromObject(new
+            {
+                objectDetails = new[] { details },
+                toUpdate = new Dictionary<string, object> { ["droid.approvalrequest:approvercomment"] = "approved" }
+            });
+            using (DelegationContext.App)
+                Assert.NotEqual(false, (object)new ManagementActionController().ActionOnSelectiveObjects(ApproveActionId, ReportId, body));
+        }
+    }
+}
