@@ -1,0 +1,65 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Xunit;
+using Zalmevan.Configurations.Entities;
+using Zalmevan.Office365.Operations.Activity.Schema;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.DataBase.Retention;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Database
+{
+    [Collection("Product start")]
+    public class RetentionRunTests
+    {
+        public RetentionRunTests(ProductStart start) { }
+
+        // A super admin enables the "Analytics SignIns" retention schedule that the Office 365 setup creates and runs
+        // it now (api/dbRetConfig/toggleStatus, runNow): the background run deletes the sign-ins older than the
+        // schedule's retention period, keeps the recent ones, and stores its run in the retention history.
+        [Fact]
+        public void RunNowDeletesTheSignInsPastTheRetentionPeriod()
+        {
+            var admin = new Account
+            {
+                id = 7403, objectId = Guid.NewGuid(), displayName = "Database Admin", loginName = "database.admin@example.com",
+                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            var tenantId = 940000 + new Random().Next(10000);
+            var started = DateTime.Now.AddSeconds(-1);
+            RetentionConfig config;
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(admin));
+                config = RetentionConfig.GetConfigList().Single(c => c.ConfigName == "Analytics SignIns");
+                Assert.True(DBService.Insert(new AzureSignIns { TenantId = tenantId, id = "old", createdDateTime = DateTime.UtcNow.AddDays(-config.RetentionDays - 30) }));
+                Assert.True(DBService.Insert(new AzureSignIns { TenantId = tenantId, id = "recent", createdDateTime = DateTime.UtcNow.AddDays(-1) }));
+            }
+
+            using (DelegationContext.User(admin.id))
+            {
+                var controller = new DbRetentionController();
+                try
+                {
+                    Assert.Equal(ApiResponse.SUCCESS, controller.ToggleStatus(config.ConfigId, true).status);
+                    Assert.Equal(ApiResponse.SUCCESS, controller.PerformRetentionNow(config.ConfigId).status);
+
+                    RetentionOperationHistory run = null;
+                    for (var i = 0; i < 120 && run == null; i++)
+                    {
+                        Thread.Sleep(500);
+                        run = DBService.GetSession().QueryOver<RetentionOperationHistory>()
+                            .Where(h => h.ConfigId == config.ConfigId && h.StartedTime >= started && h.RecordsDeleted >= 1).List().FirstOrDefault();
+                    }
+                    Assert.NotNull(run);
+                    var left = DBService.GetSession().QueryOver<AzureSignIns>().Where(s => s.TenantId == tenantId).List().Select(s => s.id);
+                    Assert.Equal(new[] { "recent" }, left);
+                }
+                finally { controller.ToggleStatus(config.ConfigId, false); }
+            }
+        }
+    }
+}
