@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Xunit;
+using Zalmevan.Common.CoreHttpContext;
+using Zalmevan.ProductCore;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
+using Zalmevan.ProductCore.Essentials.Reporting.Controllers;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Reporting
+{
+    [Collection("Product start")]
+    public class ReportColumnsTests
+    {
+        public ReportColumnsTests(ProductStart start) { }
+
+        // A signed-in admin saves their own column layout of a report through api/reports/update/columns (the
+        // body as the JSON formatter reads it) and reads it back through get/columns: only the chosen columns,
+        // in the chosen order, with the width the admin set.
+        [Fact]
+        public void SignedInAdminSavesTheColumnsOfAReport()
+        {
+            AdminAuditReport.Define();
+            var admin = new Account
+            {
+                id = 7252, objectId = Guid.NewGuid(), sourceObjectId = Guid.NewGuid(), dataSourceType = 1, dataSourceTypeId = 1,
+                displayName = "Columns Admin", loginName = "columns.admin@example.com", isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            using (DelegationContext.App)
+                Assert.True(AccountManager.UpdateTechnician(admin));
+
+            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
+            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
+            Assert.True(AppAuthenticator.CreateSession(admin.id));
+            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
+            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
+            request.User = request.AuthenticateAsync().Result.Principal;
+            proxy.HttpContext = request;
+            try
+            {
+                var body = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(
+                    $"[{{\"attributeId\":{AdminAuditReport.TargetName},\"priority\":1,\"sortBy\":0,\"width\":320}},{{\"attributeId\":{AdminAuditReport.ActionName},\"priority\":2,\"sortBy\":0,\"width\":0}}]");
+                var controller = new ReportsController();
+                Assert.Equal((int)ProfiledAttributesConfigTypes.Report, controller.updateReportColumns((int)ProfiledAttributesConfigTypes.Report,
+                    AdminAuditReport.ReportId, AdminAuditReport.ReportId, body));
+
+                var columns = (List<Dictionary<string, dynamic>>)controller.getReportColumns(admin.id, AdminAuditReport.ReportId);
+                Assert.Equal(new long[] { AdminAuditReport.TargetName, AdminAuditReport.ActionName }, columns.Select(c => (long)c["attributeId"]));
+                Assert.Equal(320, (int)columns[0]["width"]);
+            }
+            finally { proxy.HttpContext = null; }
+        }
+    }
+}
