@@ -1,0 +1,66 @@
+using System;
+using ActiveDirectory.Operations.Delegation;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using Zalmevan.ActiveDirectory.Controllers;
+using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
+using Zalmevan.Common.CoreHttpContext;
+using Zalmevan.Configurations.Entities;
+using Zalmevan.ProductCore;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Entity.Costing;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Tenants
+{
+    [Collection("Product start")]
+    public class AdDomainManagementTests
+    {
+        public AdDomainManagementTests(ProductStart start) { }
+
+        // A signed-in super admin makes a stored domain the default one through
+        // ActiveDirectory/tenant/management/default/{tenantId}; management/default then answers that domain.
+        [Fact]
+        public void SignedInSuperAdminSetsTheDefaultDomain()
+        {
+            var id = 8600 + new Random().Next(1000);
+            var admin = new Account
+            {
+                id = 7163, objectId = Guid.NewGuid(), sourceObjectId = Guid.NewGuid(), dataSourceType = 1, dataSourceTypeId = 1,
+                displayName = "Domain Admin", loginName = "domain.admin@example.com", isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(admin));
+                Assert.True(DBService.Insert(new AdTenantInfo
+                {
+                    TenantId = id, TenantGuid = Guid.NewGuid(), TenantFriendlyName = "domain" + id + ".example.com", TenantName = "domain" + id + ".example.com",
+                    ScopeType = ActiveDirectoryDelegationControl.Tenant.id, CostingStatus = (int)CostingStatus.Enable,
+                    TenantConfigureTime = DateTime.UtcNow, ScheduledDeleteTime = DateTime.UtcNow
+                }));
+                ScopeInfoCache<AdTenantInfo>.Initialize();
+                UserScopeCache.Initialize();
+            }
+
+            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
+            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
+            Assert.True(AppAuthenticator.CreateSession(admin.id));
+            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
+            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
+            request.User = request.AuthenticateAsync().Result.Principal;
+            proxy.HttpContext = request;
+            try
+            {
+                Assert.Equal(ApiResponse.SUCCESS, new AdTenantController().Default(id).status);
+                Assert.Equal(id, new AdTenantController().Default());
+            }
+            finally { proxy.HttpContext = null; }
+        }
+    }
+}

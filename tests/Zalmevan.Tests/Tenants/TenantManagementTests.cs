@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using NHibernate.Criterion;
+using Xunit;
+using Zalmevan.Common.CoreHttpContext;
+using Zalmevan.Configurations.Entities;
+using Zalmevan.Office365.Controllers;
+using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.ProductCore;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Entity.Costing;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Tenants
+{
+    [Collection("Product start")]
+    public class TenantManagementTests
+    {
+        public TenantManagementTests(ProductStart start) { }
+
+        // A signed-in super admin schedules the deletion of one of two enabled tenants through
+        // office365/tenant/management/delete: the stored tenant is marked for deletion by that admin, and the
+        // tenant search (report/search) then finds both tenants by name, highest id first, only the scheduled one marked.
+        [Fact]
+        public void SignedInSuperAdminSchedulesTheDeletionOfATenant()
+        {
+            var id = 7600 + new Random().Next(1000);
+            var name = "tenant-" + Guid.NewGuid().ToString("N");
+            var admin = new Account
+            {
+                id = 7162, objectId = Guid.NewGuid(), sourceObjectId = Guid.NewGuid(), dataSourceType = 1, dataSourceTypeId = 1,
+                displayName = "Tenant Admin", loginName = "tenant.admin@example.com", isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(admin));
+                foreach (var tenantId in new[] { id, id + 1000 })
+                {
+                    var guid = Guid.NewGuid();
+                    Assert.True(DBService.Insert(new TenantInfo
+                    {
+                        TenantId = tenantId, ScopeId = tenantId, TenantGuid = guid, ScopeGuid = guid, TenantFriendlyName = name + tenantId, TenantName = name + tenantId,
+                        CostingStatus = (int)CostingStatus.Enable, TenantConfigureTime = DateTime.UtcNow, ScheduledDeleteTime = DateTime.UtcNow
+                    }));
+                }
+                ScopeInfoCache<TenantInfo>.Initialize();
+            }
+
+            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
+            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
+            Assert.True(AppAuthenticator.CreateSession(admin.id));
+            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
+            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
+            request.User = request.AuthenticateAsync().Result.Principal;
+            proxy.HttpContext = request;
+            try
+            {
+                var response = new TenantController().Delete(id);
+                Assert.Equal(ApiResponse.SUCCESS, response.status);
+                var found = (List<TenantInfo>)((Dictionary<string, object>)new TenantController().Search(name))["tenant"];
+                Assert.Equal(new[] { id + 1000, id }, found.ConvertAll(t => t.TenantId).ToArray());
+                Assert.Equal(new[] { false, true }, found.ConvertAll(t => t.IsDeleteScheduled).ToArray());
+            }
+            finally { proxy.HttpContext = null; }
+
+            using (DelegationContext.App)
+            {
+                var stored = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", id));
+                Assert.True(stored.IsDeleteScheduled);
+                Assert.Equal(admin.id, stored.DeleteInitiatedBy);
+                Assert.False(DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", id + 1000)).IsDeleteScheduled);
+            }
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+using Zalmevan.ProductCore.Entity.Tracking;
+using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Tracking
+{
+    [Collection("Product start")]
+    public class EntityTrackerRuleTests
+    {
+        public EntityTrackerRuleTests(ProductStart start) { }
+
+        // The tracking rule of one monitoring entity config on one scope is read through api/entity/tracker/getRule:
+        // it answers the management profiles stored under that rule's profile, and nothing for a scope with no rule.
+        [Fact]
+        public void GetRuleAnswersTheManagementProfilesOfTheStoredRule()
+        {
+            var scopeId = 9600 + new Random().Next(1000);
+            var profileId = 96000 + scopeId;
+            using (DelegationContext.App)
+            {
+                Assert.True(DBService.Insert(new EntityTrackingProfileInfo
+                {
+                    monitoringEntityConfigId = 1, ScopeType = 1, ScopeId = scopeId, profileId = profileId, profileType = (int)ConfigurationProfileType.EntityTrackingProfile,
+                    name = "Track licensed users", creationTime = DateTime.UtcNow, updateTime = DateTime.UtcNow
+                }));
+                foreach (var itemId in new[] { 1, 2 })
+                    Assert.True(DBService.Insert(new ManagementProfileDetail
+                    {
+                        profileType = (int)ConfigurationProfileType.EntityTrackingProfile, profileId = profileId, itemId = itemId, name = "filter " + itemId,
+                        filter = "[]", toInclude = true, createdTime = DateTime.UtcNow
+                    }));
+
+                var rule = Assert.IsType<List<ManagementProfileDetail>>(new EntityTrackerController().GetRule(1, scopeId, 1));
+                Assert.Equal(new[] { 1, 2 }, rule.ConvertAll(d => d.itemId).ToArray());
+                Assert.Null(new EntityTrackerController().GetRule(1, scopeId + 1000, 1));
+            }
+        }
+    }
+}
