@@ -10,6 +10,7 @@ using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -29,7 +30,7 @@ namespace Zalmevan.Tests.Tenants
         [Fact]
         public void SignedInSuperAdminSetsTheDefaultDomain()
         {
-            var id = 8600 + new Random().Next(1000);
+            int id;
             var admin = new Account
             {
                 id = 7163, objectId = Guid.NewGuid(), sourceObjectId = Guid.NewGuid(), dataSourceType = 1, dataSourceTypeId = 1,
@@ -38,6 +39,7 @@ namespace Zalmevan.Tests.Tenants
             using (DelegationContext.App)
             {
                 Assert.True(AccountManager.UpdateTechnician(admin));
+                id = SequenceIdGenerator.GetNextInt<AdTenantInfo>();
                 Assert.True(DBService.Insert(new AdTenantInfo
                 {
                     TenantId = id, TenantGuid = Guid.NewGuid(), TenantFriendlyName = "domain" + id + ".example.com", TenantName = "domain" + id + ".example.com",

@@ -11,6 +11,7 @@ using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -30,7 +31,7 @@ namespace Zalmevan.Tests.Tenants
         [Fact]
         public void SignedInSuperAdminSchedulesTheDeletionOfATenant()
         {
-            var id = 7600 + new Random().Next(1000);
+            int id, other;
             var name = "tenant-" + Guid.NewGuid().ToString("N");
             var admin = new Account
             {
@@ -40,7 +41,9 @@ namespace Zalmevan.Tests.Tenants
             using (DelegationContext.App)
             {
                 Assert.True(AccountManager.UpdateTechnician(admin));
-                foreach (var tenantId in new[] { id, id + 1000 })
+                id = SequenceIdGenerator.GetNextInt<TenantInfo>();
+                other = SequenceIdGenerator.GetNextInt<TenantInfo>();
+                foreach (var tenantId in new[] { id, other })
                 {
                     var guid = Guid.NewGuid();
                     Assert.True(DBService.Insert(new TenantInfo
@@ -64,7 +67,7 @@ namespace Zalmevan.Tests.Tenants
                 var response = new TenantController().Delete(id);
                 Assert.Equal(ApiResponse.SUCCESS, response.status);
                 var found = (List<TenantInfo>)((Dictionary<string, object>)new TenantController().Search(name))["tenant"];
-                Assert.Equal(new[] { id + 1000, id }, found.ConvertAll(t => t.TenantId).ToArray());
+                Assert.Equal(new[] { other, id }, found.ConvertAll(t => t.TenantId).ToArray());
                 Assert.Equal(new[] { false, true }, found.ConvertAll(t => t.IsDeleteScheduled).ToArray());
             }
             finally { proxy.HttpContext = null; }
@@ -74,7 +77,7 @@ namespace Zalmevan.Tests.Tenants
                 var stored = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", id));
                 Assert.True(stored.IsDeleteScheduled);
                 Assert.Equal(admin.id, stored.DeleteInitiatedBy);
-                Assert.False(DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", id + 1000)).IsDeleteScheduled);
+                Assert.False(DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", other)).IsDeleteScheduled);
             }
         }
     }

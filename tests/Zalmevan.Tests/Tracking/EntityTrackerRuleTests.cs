@@ -20,8 +20,8 @@ namespace Zalmevan.Tests.Tracking
         [Fact]
         public void GetRuleAnswersTheManagementProfilesOfTheStoredRule()
         {
-            var scopeId = 9600 + new Random().Next(1000);
-            var profileId = 96000 + scopeId;
+            var scopeId = new Random().Next(1_000_000, 1_000_000_000);
+            var profileId = scopeId;
             using (DelegationContext.App)
             {
                 Assert.True(DBService.Insert(new EntityTrackingProfileInfo
@@ -38,7 +38,7 @@ namespace Zalmevan.Tests.Tracking
 
                 var rule = Assert.IsType<List<ManagementProfileDetail>>(new EntityTrackerController().GetRule(1, scopeId, 1));
                 Assert.Equal(new[] { 1, 2 }, rule.ConvertAll(d => d.itemId).ToArray());
-                Assert.Null(new EntityTrackerController().GetRule(1, scopeId + 1000, 1));
+                Assert.Null(new EntityTrackerController().GetRule(1, scopeId + 1, 1));
             }
         }
     }
