@@ -1,0 +1,46 @@
+using System.Linq;
+using NHibernate.Criterion;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zalmevan.Configurations.Enums;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Settings.Controllers;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Navigation
+{
+    [Collection("Product start")]
+    public class UserSettingsTests
+    {
+        public UserSettingsTests(ProductStart start) { }
+
+        // api/user/settings/commonSettings/set with the JSON body the browser posts (Newtonsoft gives a JObject) stores
+        // the setting as a row of the profile's settings; commonSettings/get gives it back, also after the cache is
+        // loaded again from the table as at the next start.
+        [Fact]
+        public void CommonSettingIsStoredAndReadBackAfterReload()
+        {
+            const long profileId = 7301;
+            const string key = "navigation.sidebar";
+            var value = JObject.Parse("{\"collapsed\":true,\"pinned\":[110050,880101]}");
+            var controller = new UserSettingsController();
+            using (DelegationContext.User(profileId))
+            {
+                Assert.NotNull(controller.setSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, value, profileId));
+                using (DelegationContext.App)
+                {
+                    var row = DBService.FetchDatabaseItems<ProfileSettingsCache>(Restrictions.Eq("key", key)).Single(r => r.profileId == profileId);
+                    Assert.Equal((int)ConfigurationProfileType.Account, row.profileType);
+                    Assert.True(JToken.DeepEquals(value, JToken.Parse(row.value)));
+                }
+
+                ProfileSettingsManager.Initialize(true);
+                var read = (JToken)controller.getSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, (int)profileId);
+                Assert.True(JToken.DeepEquals(value, read));
+            }
+        }
+    }
+}
