@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.ProductCore.Authentication;
@@ -36,19 +38,20 @@ namespace Zalmevan.Tests.DataSync
             KeyValueStore.Add(key, "tour-finished", owner.id);
             var query = "{\"" + store + "\":" + before + "}";
 
-            // The route runs inside its HTTP request.
+            // The route runs inside its HTTP request, its controller built with the hub context that AddSignalR gives.
+            var hub = new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider().GetRequiredService<IHubContext<DataSyncHub>>();
             var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext() };
             try
             {
                 using (DelegationContext.User(owner.id))
                 {
-                    var diff = (Dictionary<int, Dictionary<string, object>>)new DataSyncController(null).Pull(query, false);
+                    var diff = (Dictionary<int, Dictionary<string, object>>)new DataSyncController(hub).Pull(query, false);
                     var pushed = (SyncObject)diff[store][key];
                     Assert.Equal("tour-finished", ((KeyValueStore.DataFormat)pushed.data).value);
                 }
                 using (DelegationContext.User(other.id))
                 {
-                    var diff = (Dictionary<int, Dictionary<string, object>>)new DataSyncController(null).Pull(query, false);
+                    var diff = (Dictionary<int, Dictionary<string, object>>)new DataSyncController(hub).Pull(query, false);
                     Assert.False(diff[store].ContainsKey(key));
                 }
             }
