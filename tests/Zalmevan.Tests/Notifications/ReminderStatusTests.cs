@@ -1,0 +1,54 @@
+using System;
+using NHibernate.Criterion;
+using Xunit;
+using Zalmevan.Configurations.Entities;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.CallContext;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller;
+using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Notifications
+{
+    [Collection("Product start")]
+    public class ReminderStatusTests
+    {
+        public ReminderStatusTests(ProductStart start) { }
+
+        // A sent reminder of the Office 365 portal (product 1) that will resolve is disabled through
+        // notification/reminder/updateStatus/{id}: it is stored disabled and moved back to Created, so that enabling
+        // it later restores it.
+        [Fact]
+        public void DisablingARealizedReminderStoresItDisabledAndBackInCreated()
+        {
+            var admin = new Account
+            {
+                id = 7281, objectId = Guid.NewGuid(), displayName = "Reminder Admin", loginName = "reminder.admin@example.com",
+                isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            var reminder = new TemplateNotification
+            {
+                productType = 1, id = Math.Abs(Guid.NewGuid().GetHashCode()) + 1L, templateId = 1, entityDisplayName = "Guest user",
+                notifiedTime = DateTime.UtcNow, status = 1, resolveStatus = (int)ReminderResolveStatus.RealizedWillResolve
+            };
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(admin));
+                Assert.True(DBService.Insert(reminder));
+            }
+
+            using (MicroserviceContext.ForProduct(1))
+            using (DelegationContext.User(admin.id))
+                Assert.Equal(ApiResponse.SUCCESS, new NotificationController().UpdateAtiveStatus(reminder.id, 0).status);
+
+            using (DelegationContext.App)
+            {
+                var stored = DBService.FetchDatabaseFirstItem<TemplateNotification>(Restrictions.And(Restrictions.Eq("productType", 1), Restrictions.Eq("id", reminder.id)));
+                Assert.Equal(0, stored.status);
+                Assert.Equal((int)ReminderResolveStatus.Created, stored.resolveStatus);
+            }
+        }
+    }
+}
