@@ -75,6 +75,21 @@ namespace Zalmevan.Tests.Scheduling
             }
         }
 
+        // reportschedules/nextFireTimes answers the next five runs of a cron expression (local time), one a day for a
+        // daily one.
+        [Fact]
+        public void NextFireTimesOfADailyCronAreTheNextFiveDays()
+        {
+            var answer = new ScheduledReportsController().getNextFireTime("0 30 21 ? * *", Owner.id);
+
+            Assert.Equal(ApiResponse.SUCCESS, answer.status);
+            var times = ((List<string>)answer.data).Select(DateTime.Parse).ToList();
+            Assert.Equal(5, times.Count);
+            Assert.All(times, t => Assert.Equal(new TimeSpan(21, 30, 0), t.TimeOfDay));
+            Assert.InRange(times[0] - DateTime.Now, TimeSpan.Zero, TimeSpan.FromDays(1));
+            Assert.All(times.Skip(1).Zip(times), pair => Assert.Equal(TimeSpan.FromDays(1), pair.First - pair.Second));
+        }
+
         // Another admin, signed in, asks to receive the schedule (reportschedules/subscribeRequest: the request is stored
         // before the mail to the owner goes out), the owner approves it (subscribe) and then drops the subscriber
         // (unsubscribe).
