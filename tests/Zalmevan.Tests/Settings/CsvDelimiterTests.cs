@@ -22,12 +22,12 @@ namespace Zalmevan.Tests.Settings
         {
             var admin = new Account
             {
-                id = 7401, objectId = Guid.NewGuid(), displayName = "Settings Admin", loginName = "settings.admin@example.com",
+                id = 7404, objectId = Guid.NewGuid(), displayName = "Settings Admin", loginName = "settings.admin@example.com",
                 isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
             };
             var technician = new Account
             {
-                id = 7402, objectId = Guid.NewGuid(), displayName = "Settings Technician", loginName = "settings.tech@example.com",
+                id = 7405, objectId = Guid.NewGuid(), displayName = "Settings Technician", loginName = "settings.tech@example.com",
                 isSuperAdmin = false, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
             };
             using (DelegationContext.App)
