@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Xunit;
-using Zalmevan.Common.CoreHttpContext;
-using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -36,14 +31,7 @@ namespace Zalmevan.Tests.Reporting
             using (DelegationContext.App)
                 Assert.True(AccountManager.UpdateTechnician(admin));
 
-            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
-            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
-            Assert.True(AppAuthenticator.CreateSession(admin.id));
-            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
-            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
-            request.User = request.AuthenticateAsync().Result.Principal;
-            proxy.HttpContext = request;
-            try
+            using (new SignedInRequest(admin.id))
             {
                 var body = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(
                     $"[{{\"attributeId\":{AdminAuditReport.TargetName},\"priority\":1,\"sortBy\":0,\"width\":320}},{{\"attributeId\":{AdminAuditReport.ActionName},\"priority\":2,\"sortBy\":0,\"width\":0}}]");
@@ -55,7 +43,6 @@ namespace Zalmevan.Tests.Reporting
                 Assert.Equal(new long[] { AdminAuditReport.TargetName, AdminAuditReport.ActionName }, columns.Select(c => (long)c["attributeId"]));
                 Assert.Equal(320, (int)columns[0]["width"]);
             }
-            finally { proxy.HttpContext = null; }
         }
     }
 }

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Zalmevan.Common.Constants;
-using Zalmevan.Common.CoreHttpContext;
-using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting;
@@ -47,14 +42,7 @@ namespace Zalmevan.Tests.Reporting
                     Assert.True(DBService.Insert(new AccountAudit { actionName = "Enable", targetName = target, whatTime = DateTime.UtcNow.AddMinutes(-i) }));
             }
 
-            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
-            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
-            Assert.True(AppAuthenticator.CreateSession(admin.id));
-            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
-            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
-            request.User = request.AuthenticateAsync().Result.Principal;
-            proxy.HttpContext = request;
-            try
+            using (new SignedInRequest(admin.id))
             {
                 Assert.Equal(admin.id, DelegationContext.GetCurrentContext().userId);
                 var result = (ReportsResult)new ReportsController().reports(AdminAuditReport.ReportId, 1, 10, new ReportDetails
@@ -63,7 +51,6 @@ namespace Zalmevan.Tests.Reporting
                 }, getCount: true);
                 Assert.Equal(3, ((IPagedList)result.pagedList).CompactItems.Count);
             }
-            finally { proxy.HttpContext = null; }
         }
     }
 }

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
-using Zalmevan.Common.CoreHttpContext;
-using Zalmevan.ProductCore;
 using Zalmevan.Common.Constants;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Office365.Controllers;
@@ -105,19 +100,11 @@ namespace Zalmevan.Tests.Scheduling
             using (DelegationContext.App)
                 Assert.True(AccountManager.UpdateTechnician(requester));
 
-            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
-            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
-            Assert.True(AppAuthenticator.CreateSession(requester.id));
-            var signedIn = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
-            signedIn.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
-            signedIn.User = signedIn.AuthenticateAsync().Result.Principal;
-            proxy.HttpContext = signedIn;
-            try
+            using (new SignedInRequest(requester.id))
             {
                 using (MicroserviceContext.ForProduct(1))
                     new ScheduledReportsController().SubscribeRequest(schedule.id);
             }
-            finally { proxy.HttpContext = null; }
             SchedulerSubscribeDetails request;
             using (DelegationContext.App)
                 request = Assert.Single(DBService.FetchDatabaseItems<SchedulerSubscribeDetails>(NHibernate.Criterion.Restrictions.Eq("schedulerId", schedule.id)));

@@ -1,14 +1,9 @@
 using System;
 using ActiveDirectory.Operations.Delegation;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Zalmevan.ActiveDirectory.Controllers;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
-using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Configurations.Entities;
-using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Entity.Costing;
@@ -50,19 +45,11 @@ namespace Zalmevan.Tests.Tenants
                 UserScopeCache.Initialize();
             }
 
-            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
-            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
-            Assert.True(AppAuthenticator.CreateSession(admin.id));
-            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
-            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
-            request.User = request.AuthenticateAsync().Result.Principal;
-            proxy.HttpContext = request;
-            try
+            using (new SignedInRequest(admin.id))
             {
                 Assert.Equal(ApiResponse.SUCCESS, new AdTenantController().Default(id).status);
                 Assert.Equal(id, new AdTenantController().Default());
             }
-            finally { proxy.HttpContext = null; }
         }
     }
 }

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using NHibernate.Criterion;
 using Xunit;
-using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Setup.Tenant;
-using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Entity.Costing;
@@ -55,14 +50,7 @@ namespace Zalmevan.Tests.Tenants
                 ScopeInfoCache<TenantInfo>.Initialize();
             }
 
-            var services = new ServiceCollection().AddLogging().AddFormsAuthentication().BuildServiceProvider();
-            var proxy = new HttpContextAccessorProxy { HttpContext = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider } };
-            Assert.True(AppAuthenticator.CreateSession(admin.id));
-            var request = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
-            request.Request.Headers.Cookie = proxy.HttpContext.Response.Headers.SetCookie.ToString().Split(';')[0];
-            request.User = request.AuthenticateAsync().Result.Principal;
-            proxy.HttpContext = request;
-            try
+            using (new SignedInRequest(admin.id))
             {
                 var response = new TenantController().Delete(id);
                 Assert.Equal(ApiResponse.SUCCESS, response.status);
@@ -70,7 +58,6 @@ namespace Zalmevan.Tests.Tenants
                 Assert.Equal(new[] { other, id }, found.ConvertAll(t => t.TenantId).ToArray());
                 Assert.Equal(new[] { false, true }, found.ConvertAll(t => t.IsDeleteScheduled).ToArray());
             }
-            finally { proxy.HttpContext = null; }
 
             using (DelegationContext.App)
             {
