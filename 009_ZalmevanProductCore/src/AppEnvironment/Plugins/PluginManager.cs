@@ -32,7 +32,8 @@ namespace Zalmevan.ProductCore.AppEnvironment.Plugins
             Log.Info("Registering plugin '"+plugin.name+"'...");
             var obj = new T();
             RegisterdPlugins.Add(plugin.name, obj);
-            if (plugin.hasPersistence) LoadedAssemblies.Add(obj.GetType().Assembly);
+            // Plugins built into one assembly share it: it is mapped once.
+            if (plugin.hasPersistence && !LoadedAssemblies.Contains(obj.GetType().Assembly)) LoadedAssemblies.Add(obj.GetType().Assembly);
         }
 
         public static void InitializePlugins(bool isInitialSetup, bool verifyInitInfoFiles = true, List<string> _pluginOrder = null)
