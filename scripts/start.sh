@@ -6,6 +6,9 @@
 # config\app.config and the configuration workbooks.
 # Kestrel listens where 007_ZalmevanWebPortal/appsettings.json's "Urls" says (http://localhost:5000);
 # ASPNETCORE_URLS or `--urls URL` change it. Arguments go to the program.
+# Microsoft's online services and the vendor hosts are reached through their stand-in (stubs/OnlineServices),
+# which scripts/online-services.sh starts first (its settings in .run/online-services.env) and this script stops
+# when the server ends.
 #   usage: scripts/start.sh [program arguments]
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -14,5 +17,8 @@ INSTALL="$WEB/bin/Debug"
 
 dotnet build "$WEB/ZalmevanWebPortal.csproj" -v:q -nologo
 bash "$ROOT/scripts/install-root.sh" "$INSTALL"
+bash "$ROOT/scripts/online-services.sh" "$ROOT/.run"
+trap 'kill "$(cat "$ROOT/.run/online-services.pid")" 2>/dev/null || true' EXIT
+source "$ROOT/.run/online-services.env"
 export ZalmeVan_Installation_Folder="$INSTALL"
-exec dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- "$@"
+dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- "$@"
