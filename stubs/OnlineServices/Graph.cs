@@ -166,7 +166,7 @@ namespace OnlineServices
                 var wanted = Literal(call.Groups[3].Value);
                 return call.Groups[1].Value.ToLower() == "startswith" ? value.StartsWith(wanted, StringComparison.OrdinalIgnoreCase) : value.EndsWith(wanted, StringComparison.OrdinalIgnoreCase);
             }
-            var compare = Regex.Match(f1, "^([\\w/]+)\\s+(eq|ne|in)\\s+(.+)$", RegexOptions.IgnoreCase);
+            var compare = Regex.Match(f1, "^([\\w/]+)\\s+(eq|ne|in)\\s*(.+)$", RegexOptions.IgnoreCase);
             if (compare.Success)
             {
                 var value = Value(item, compare.Groups[1].Value);
@@ -256,6 +256,7 @@ namespace OnlineServices
                         case "DELETE":
                             tenant[collection].Remove(item);
                             item["deletedDateTime"] = DateTime.UtcNow.ToString("o");
+                            item["@odata.type"] = "#microsoft.graph." + Types[collection];
                             tenant["deletedItems"].Add(item);
                             foreach (var group in tenant["groups"].OfType<JsonObject>())
                             {
@@ -283,12 +284,22 @@ namespace OnlineServices
                 ["name"] = (string)d["id"], ["isDefault"] = (bool?)d["isDefault"] ?? false, ["isInitial"] = (bool?)d["isInitial"] ?? false,
                 ["capabilities"] = "Email, OfficeCommunicationsOnline", ["type"] = "Managed"
             }).ToArray());
-            return new JsonObject
+            var organization = new JsonObject
             {
                 ["@odata.type"] = "#microsoft.graph.organization", ["id"] = tenant.Id, ["displayName"] = (string)tenant.Data["displayName"],
                 ["tenantType"] = "AAD", ["countryLetterCode"] = (string)tenant.Data["countryLetterCode"], ["createdDateTime"] = (string)tenant.Data["createdDateTime"],
                 ["verifiedDomains"] = domains, ["assignedPlans"] = new JsonArray(), ["technicalNotificationMails"] = new JsonArray()
             };
+            // Graph answers every property of the organization, null or [] where the tenant has none.
+            foreach (var name in new[] { "city", "country", "state", "street", "postalCode", "preferredLanguage", "defaultUsageLocation", "partnerTenantType", "privacyProfile", "directorySizeQuota", "onPremisesLastSyncDateTime", "onPremisesSyncEnabled", "isMultipleDataLocationsForServicesEnabled" })
+            {
+                organization[name] = tenant.Data[name]?.DeepClone();
+            }
+            foreach (var name in new[] { "businessPhones", "marketingNotificationEmails", "provisionedPlans", "securityComplianceNotificationMails", "securityComplianceNotificationPhones" })
+            {
+                organization[name] = tenant.Data[name]?.DeepClone() ?? new JsonArray();
+            }
+            return organization;
         }
 
         private static IResult Add(Tenant tenant, string collection, JsonObject body)

@@ -48,6 +48,10 @@ app.UseRouting();
 
 SignIn.Map(app, directory);
 Graph.Map(app, directory);
+GraphDelta.Map(app, directory);
+GraphDirectory.Map(app, directory);
+GraphBatch.Map(app, directory);
+GraphLicense.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();

@@ -20,7 +20,7 @@ namespace Zalmevan.ProductCore.Essentials.CustomUserTypes.BitArrayCustomUserType
 public class BitArrayUserType : IUserType, IParameterizedType
 {
     /// <summary>
-    /// Set from the "type" mapping parameter; empty leaves reads as plain BitArray or null.
+    /// Set from the mapping's parameter (its one value, whatever its name); empty leaves reads as plain BitArray or null.
     /// </summary>
     public String type = "";
 
@@ -163,11 +163,10 @@ public class BitArrayUserType : IUserType, IParameterizedType
 
     public void SetParameterValues(IDictionary<string, string> parameters)
     {
-        if (parameters is null)
+        // The mappings name their one parameter in several ways (type, cl, Type, Value, assemblyQualifiedName, …).
+        if (parameters is null || parameters.Count == 0)
             return;
-        if (!parameters.ContainsKey("type"))
-            return;
-        type = (string)parameters["type"];
+        type = parameters.ContainsKey("type") ? parameters["type"] : parameters.Values.First();
     }
 
     /// <summary>

@@ -1,0 +1,154 @@
+// Stand-in for Microsoft Graph's directory paths beside the plain collections (v1.0 and beta): deleted items by type
+// (directory/deletedItems/microsoft.graph.user, …), one of them, its restore and its permanent deletion; the
+// tenant's subscriptions (directory/subscriptions, from the tenant's "subscriptions" in the seed, with the service
+// plans of their SKU); subscribedSkus with the units its users consume and the subscriptions that bring each SKU;
+// the domains with the properties Graph gives every domain; administrative units under directory/; and the company branding localizations of the organization (from the
+// tenant's "brandingLocalizations", none when the seed has none) with their logos.
+using System.Text.Json.Nodes;
+
+namespace OnlineServices
+{
+    public static class GraphDirectory
+    {
+        private static readonly Dictionary<string, string> Collections = new Dictionary<string, string>
+        {
+            ["user"] = "users", ["group"] = "groups", ["device"] = "devices", ["servicePrincipal"] = "servicePrincipals",
+            ["application"] = "applications", ["administrativeUnit"] = "administrativeUnits"
+        };
+
+        public static void Map(WebApplication app, Directory directory)
+        {
+            var graph = Graph.Group(app);
+            foreach (var version in new[] { "v1.0", "beta" })
+            {
+                var v = "/" + version;
+                graph.MapGet(v + "/directory/deletedItems/microsoft.graph.{type}", (HttpContext c, string type) => Read(c, directory, t => Collections.ContainsKey(type)
+                    ? Graph.List(c, Collections[type], t["deletedItems"].OfType<JsonObject>().Where(d => (string)d["@odata.type"] == "#microsoft.graph." + type))
+                    : Graph.Error(400, "BadRequest", "Resource not found for the segment 'microsoft.graph." + type + "'.")));
+                graph.MapGet(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Read(c, directory, t => Deleted(t, id) is { } item
+                    ? Results.Json(Graph.Select(Graph.Shape(null, item), c.Request.Query["$select"])) : Graph.NotFound(id)));
+                graph.MapPost(v + "/directory/deletedItems/{id}/restore", (HttpContext c, string id) => Read(c, directory, t => Restore(t, id)));
+                graph.MapDelete(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Read(c, directory, t =>
+                {
+                    var item = Deleted(t, id);
+                    if (item == null)
+                    {
+                        return Graph.NotFound(id);
+                    }
+                    t["deletedItems"].Remove(item);
+                    return Results.NoContent();
+                }));
+                graph.MapGet(v + "/directory/subscriptions", (HttpContext c) => Read(c, directory, t => Graph.List(c, "companySubscriptions", t["subscriptions"].OfType<JsonObject>().Select(s => Subscription(t, s)))));
+                graph.MapGet(v + "/subscribedSkus", (HttpContext c) => Read(c, directory, t => Graph.List(c, "subscribedSkus", t["subscribedSkus"].OfType<JsonObject>().Select(s => Sku(t, s)))));
+                graph.MapGet(v + "/domains", (HttpContext c) => Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
+                graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
+                graph.MapGet(v + "/organization/{orgId}/branding/localizations", (HttpContext c, string orgId) => Read(c, directory, t => orgId != t.Id
+                    ? Graph.NotFound(orgId) : Graph.List(c, "organizationalBrandingLocalization", t["brandingLocalizations"].OfType<JsonObject>().Select(Branding))));
+                graph.MapGet(v + "/organization/{orgId}/branding/localizations/{id}/{image}", (HttpContext c, string orgId, string id, string image) => Read(c, directory, t =>
+                {
+                    var localization = t["brandingLocalizations"].OfType<JsonObject>().FirstOrDefault(l => (string)l["id"] == id);
+                    if (orgId != t.Id || localization == null || localization[image] is not JsonValue data)
+                    {
+                        return Graph.NotFound(id);
+                    }
+                    return Results.Bytes(Convert.FromBase64String((string)data), "image/png");
+                }));
+            }
+        }
+
+        /// <summary>Runs an answer over the caller's tenant under the directory's lock (401 without a token).</summary>
+        private static IResult Read(HttpContext context, Directory directory, Func<Tenant, IResult> answer)
+        {
+            var tenant = Graph.TenantOf(context, directory);
+            if (tenant == null)
+            {
+                return Graph.Unauthorized();
+            }
+            lock (directory.Sync)
+            {
+                return answer(tenant);
+            }
+        }
+
+        private static JsonObject Deleted(Tenant tenant, string id)
+        {
+            return tenant["deletedItems"].OfType<JsonObject>().FirstOrDefault(d => string.Equals((string)d["id"], id, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static IResult Restore(Tenant tenant, string id)
+        {
+            var item = Deleted(tenant, id);
+            var type = ((string)item?["@odata.type"])?.Replace("#microsoft.graph.", "");
+            if (item == null || type == null || !Collections.ContainsKey(type))
+            {
+                return Graph.NotFound(id);
+            }
+            var collection = Collections[type];
+            if (collection == "users" && tenant.Find("users", (string)item["userPrincipalName"]) != null)
+            {
+                return Graph.Error(400, "Request_BadRequest", "Another object with the same value for property userPrincipalName already exists.");
+            }
+            tenant["deletedItems"].Remove(item);
+            item.Remove("deletedDateTime");
+            item.Remove("@odata.type");
+            tenant[collection].Add(item);
+            return Results.Json(Graph.Shape(collection, item));
+        }
+
+        /// <summary>A subscription as directory/subscriptions answers it: the seed's record with its SKU's part number and service plans.</summary>
+        private static JsonObject Subscription(Tenant tenant, JsonObject subscription)
+        {
+            var sku = tenant["subscribedSkus"].OfType<JsonObject>().FirstOrDefault(s => (string)s["skuId"] == (string)subscription["skuId"]);
+            var answer = (JsonObject)subscription.DeepClone();
+            answer["skuPartNumber"] = (string)sku?["skuPartNumber"];
+            answer["ownerId"] = tenant.Id;
+            answer["ownerTenantId"] = tenant.Id;
+            answer["ownerType"] = "Company";
+            answer["serviceStatus"] = new JsonArray((sku?["servicePlans"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(p => (JsonNode)new JsonObject
+            {
+                ["servicePlanId"] = (string)p["servicePlanId"], ["servicePlanName"] = (string)p["servicePlanName"],
+                ["provisioningStatus"] = (string)p["provisioningStatus"], ["appliesTo"] = (string)p["appliesTo"]
+            }).ToArray());
+            return answer;
+        }
+
+        /// <summary>A subscribed SKU with the units its users hold (consumedUnits) and the subscriptions that bring it.</summary>
+        private static JsonObject Sku(Tenant tenant, JsonObject sku)
+        {
+            var answer = (JsonObject)sku.DeepClone();
+            var skuId = (string)sku["skuId"];
+            answer["accountId"] = tenant.Id;
+            answer["accountName"] = tenant["domains"].OfType<JsonObject>().Select(d => (string)d["id"]).FirstOrDefault(d => d.EndsWith(".onmicrosoft.com"))?.Split('.')[0];
+            answer["consumedUnits"] = tenant["users"].OfType<JsonObject>().Count(u => (u["assignedLicenses"] as JsonArray)?.Any(l => (string)l?["skuId"] == skuId) == true);
+            answer["subscriptionIds"] = new JsonArray(tenant["subscriptions"].OfType<JsonObject>().Where(s => (string)s["skuId"] == skuId).Select(s => (JsonNode)(string)s["id"]).ToArray());
+            return answer;
+        }
+
+        /// <summary>A domain with the properties Graph answers for every domain, its password policy the directory's default where the seed sets none.</summary>
+        private static JsonObject Domain(JsonObject domain)
+        {
+            var answer = (JsonObject)domain.DeepClone();
+            answer["authenticationType"] ??= "Managed";
+            answer["availabilityStatus"] ??= null;
+            answer["isAdminManaged"] ??= true;
+            answer["isRoot"] ??= true;
+            answer["isVerified"] ??= true;
+            answer["passwordNotificationWindowInDays"] ??= 14;
+            answer["passwordValidityPeriodInDays"] ??= int.MaxValue;
+            answer["supportedServices"] ??= new JsonArray();
+            answer["state"] ??= null;
+            return answer;
+        }
+
+        /// <summary>A branding localization without its images, which are read one by one.</summary>
+        private static JsonObject Branding(JsonObject localization)
+        {
+            var answer = (JsonObject)localization.DeepClone();
+            foreach (var image in new[] { "backgroundImage", "squareLogo", "bannerLogo", "headerLogo" })
+            {
+                answer.Remove(image);
+            }
+            return answer;
+        }
+    }
+}
