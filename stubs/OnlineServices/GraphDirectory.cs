@@ -2,7 +2,7 @@
 // (directory/deletedItems/microsoft.graph.user, …), one of them, its restore and its permanent deletion; the
 // tenant's subscriptions (directory/subscriptions, from the tenant's "subscriptions" in the seed, with the service
 // plans of their SKU); subscribedSkus with the units its users consume and the subscriptions that bring each SKU;
-// the domains with the properties Graph gives every domain; administrative units under directory/; and the company branding localizations of the organization (from the
+// the domains with the properties Graph gives every domain; users' photos (a user's "photo" in the seed); administrative units under directory/; and the company branding localizations of the organization (from the
 // tenant's "brandingLocalizations", none when the seed has none) with their logos.
 using System.Text.Json.Nodes;
 
@@ -42,6 +42,8 @@ namespace OnlineServices
                 graph.MapGet(v + "/subscribedSkus", (HttpContext c) => Read(c, directory, t => Graph.List(c, "subscribedSkus", t["subscribedSkus"].OfType<JsonObject>().Select(s => Sku(t, s)))));
                 graph.MapGet(v + "/domains", (HttpContext c) => Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
                 graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
+                graph.MapGet(v + "/users/{id}/photo/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
+                graph.MapGet(v + "/users/{id}/photos/{size}/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
                 graph.MapGet(v + "/organization/{orgId}/branding/localizations", (HttpContext c, string orgId) => Read(c, directory, t => orgId != t.Id
                     ? Graph.NotFound(orgId) : Graph.List(c, "organizationalBrandingLocalization", t["brandingLocalizations"].OfType<JsonObject>().Select(Branding))));
                 graph.MapGet(v + "/organization/{orgId}/branding/localizations/{id}/{image}", (HttpContext c, string orgId, string id, string image) => Read(c, directory, t =>
@@ -122,6 +124,17 @@ namespace OnlineServices
             answer["consumedUnits"] = tenant["users"].OfType<JsonObject>().Count(u => (u["assignedLicenses"] as JsonArray)?.Any(l => (string)l?["skuId"] == skuId) == true);
             answer["subscriptionIds"] = new JsonArray(tenant["subscriptions"].OfType<JsonObject>().Where(s => (string)s["skuId"] == skuId).Select(s => (JsonNode)(string)s["id"]).ToArray());
             return answer;
+        }
+
+        /// <summary>A user's photo (its "photo" in the seed, base64), or Graph's 404 when it has none.</summary>
+        private static IResult Photo(Tenant tenant, string id)
+        {
+            var user = tenant.Find("users", id);
+            if (user == null)
+            {
+                return Graph.NotFound(id);
+            }
+            return user["photo"] is JsonValue photo ? Results.Bytes(Convert.FromBase64String((string)photo), "image/jpeg") : Graph.Error(404, "ImageNotFound", "Exception of type 'Microsoft.Fast.Profile.Core.Exception.ImageNotFoundException' was thrown.");
         }
 
         /// <summary>A domain with the properties Graph answers for every domain, its password policy the directory's default where the seed sets none.</summary>

@@ -52,6 +52,7 @@ GraphDelta.Map(app, directory);
 GraphDirectory.Map(app, directory);
 GraphBatch.Map(app, directory);
 GraphLicense.Map(app, directory);
+GraphSignIns.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
