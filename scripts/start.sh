@@ -8,7 +8,8 @@
 # ASPNETCORE_URLS or `--urls URL` change it. Arguments go to the program.
 # Microsoft's online services and the vendor hosts are reached through their stand-in (stubs/OnlineServices),
 # which scripts/online-services.sh starts first (its settings in .run/online-services.env) and this script stops
-# when the server ends.
+# when the server ends; scripts/client-apps.sh stores the app registrations of its seed among the product's custom
+# apps once the server's database is up.
 #   usage: scripts/start.sh [program arguments]
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -21,4 +22,8 @@ bash "$ROOT/scripts/online-services.sh" "$ROOT/.run"
 trap 'kill "$(cat "$ROOT/.run/online-services.pid")" 2>/dev/null || true' EXIT
 source "$ROOT/.run/online-services.env"
 export ZalmeVan_Installation_Folder="$INSTALL"
-dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- "$@"
+# appsettings.json's "Urls" outranks ASPNETCORE_URLS, so the variable is handed on as --urls.
+dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- ${ASPNETCORE_URLS:+--urls "$ASPNETCORE_URLS"} "$@" &
+SERVER=$!
+bash "$ROOT/scripts/client-apps.sh" "$INSTALL" || echo "start.sh: the install's app registrations were not stored; sign-in will fail" >&2
+wait "$SERVER"

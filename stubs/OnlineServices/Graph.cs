@@ -166,7 +166,7 @@ namespace OnlineServices
                 var wanted = Literal(call.Groups[3].Value);
                 return call.Groups[1].Value.ToLower() == "startswith" ? value.StartsWith(wanted, StringComparison.OrdinalIgnoreCase) : value.EndsWith(wanted, StringComparison.OrdinalIgnoreCase);
             }
-            var compare = Regex.Match(f1, "^([\\w/]+)\\s+(eq|ne|in)\\s+(.+)$", RegexOptions.IgnoreCase);
+            var compare = Regex.Match(f1, "^([\\w/$]+)\\s+(eq|ne|in)\\s+(.+)$", RegexOptions.IgnoreCase);
             if (compare.Success)
             {
                 var value = Value(item, compare.Groups[1].Value);
@@ -195,7 +195,8 @@ namespace OnlineServices
             JsonNode node = item;
             foreach (var part in path.Split('/'))
             {
-                node = (node as JsonObject)?[part];
+                // list/$count: the number of the list's items (assignedLicenses/$count ne 0).
+                node = part == "$count" && node is JsonArray list ? JsonValue.Create(list.Count) : (node as JsonObject)?[part];
             }
             return node;
         }
@@ -397,7 +398,7 @@ namespace OnlineServices
                     return List(context, null, objects);
                 case "memberOf":
                 case "transitiveMemberOf":
-                    var groups = tenant["groups"].OfType<JsonObject>().Where(g => (g["members"] as JsonArray)?.Any(l => (string)l == id) == true).Select(g => Shape("groups", g));
+                    var groups = new[] { "groups", "directoryRoles" }.SelectMany(c => tenant[c].OfType<JsonObject>().Where(g => (g["members"] as JsonArray)?.Any(l => (string)l == id) == true).Select(g => Shape(c, g)));
                     return List(context, null, groups);
                 default:
                     return Error(400, "BadRequest", "Resource not found for the segment '" + rest[0] + "'.");

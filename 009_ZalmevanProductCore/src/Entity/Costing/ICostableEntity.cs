@@ -4,19 +4,20 @@ using System.Collections.Generic;
 namespace Zalmevan.ProductCore.Entity.Costing;
 
 /// <summary>
-/// Disabled is 0, Enabled 1 and OnHold 2.
+/// Disabled is 0, Enabled 1 and OnHold 2. The other names are the same states as CostableEntityLicenser
+/// sets them (COSTING_INITIATED: not yet enabled, or disabled) and as IsEnabled and the add-on counts read them.
 /// </summary>
 public enum CostingStatus
 {
     Disabled = 0,
     Enabled,
     OnHold,
-    COSTING_ENABLED = 1,
-    COSTING_INITIATED = 2,
-    COSTING_ON_HOLD = 3,
+    COSTING_ENABLED = Enabled,
+    COSTING_INITIATED = Disabled,
+    COSTING_ON_HOLD = OnHold,
     COSTING_REMOVED = 4,
-    ENABLED = 5,
-    Enable = 6,
+    ENABLED = Enabled,
+    Enable = Enabled,
 }
 
 /// <summary>

@@ -65,8 +65,9 @@ namespace Zalmevan.ProductCore.Entity.Tracking
         public override void PrepareNew<T>(ConfigurationProfileType profiletype, bool isTemporary = false)
         {
             profileId = GetNextProfileId<T>(null);
-            // The profile type is always EntityTracking, whatever profiletype is passed in.
-            profileType = (int)ConfigurationProfileType.EntityTracking;
+            // The profile type is always EntityTrackingProfile, whatever profiletype is passed in: the type
+            // EntityTracker reads the rule details under (MgmtProfileCache by profileType, then the details).
+            profileType = (int)ConfigurationProfileType.EntityTrackingProfile;
             createdBy = DelegationContext.GetCurrentContext().userId;
             isInternal = false;
             isDefault = false;
