@@ -48,6 +48,8 @@ app.UseRouting();
 
 SignIn.Map(app, directory);
 Graph.Map(app, directory);
+AuthRelay.Map(app, directory);
+GraphApps.Map(app, directory);
 GraphDelta.Map(app, directory);
 GraphDirectory.Map(app, directory);
 GraphBatch.Map(app, directory);
