@@ -1,7 +1,7 @@
 // Stand-in for Microsoft Graph's sign-in log and risk detections (auditLogs/signIns and
 // identityProtection/riskDetections, v1.0 and beta): a sign-in record for each sign-in that this program's Microsoft
-// sign-in issues (an account chosen on the sign-in page or a password grant: interactive; a refresh token:
-// non-interactive; an application's client credentials: service principal), kept in the tenant's "signIns" beside
+// sign-in and vendor auth relay issue (an account chosen on a sign-in page or a password grant: interactive; a refresh
+// token: non-interactive; an application's client credentials: service principal), kept in the tenant's "signIns" beside
 // any the seed holds, and the tenant's "riskDetections" of the seed. Lists are newest first, filtered by
 // signInEventTypes/any(…), by ranges (createdDateTime ge … and … lt …) and by plain comparisons, and paged by $top
 // (1000 by default) with @odata.nextLink.
@@ -30,7 +30,9 @@ namespace OnlineServices
         private static async Task Observe(HttpContext context, Func<Task> next, Directory directory)
         {
             var path = context.Request.Path.Value ?? "";
-            if (!context.Request.Host.Host.StartsWith("login.", StringComparison.OrdinalIgnoreCase) || context.Request.Method != "POST" || !Regex.IsMatch(path, "/oauth2/(v2\\.0/)?(token|authorize)$"))
+            var login = context.Request.Host.Host.StartsWith("login.", StringComparison.OrdinalIgnoreCase) && context.Request.Method == "POST" && Regex.IsMatch(path, "/oauth2/(v2\\.0/)?(token|authorize)$");
+            var relay = path.EndsWith("/authhost/auth/handler") || path.EndsWith("/authhost/auth/refreshToken");
+            if (!login && !relay)
             {
                 await next();
                 return;
@@ -51,11 +53,17 @@ namespace OnlineServices
             var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
             JsonObject claims = null;
             string kind = null, client = null;
-            if (path.EndsWith("/authorize") && context.Response.StatusCode == 302)
+            if ((path.EndsWith("/authorize") || path.EndsWith("/handler")) && context.Response.StatusCode == 302)
             {
                 var code = Regex.Match(context.Response.Headers.Location.ToString(), "[?&]code=([^&]+)");
                 claims = code.Success ? Tokens.Read(Uri.UnescapeDataString(code.Groups[1].Value)) : null;
                 (kind, client) = ("interactiveUser", "Browser");
+            }
+            else if (path.EndsWith("/refreshToken") && context.Response.StatusCode == 200)
+            {
+                var answer = JsonNode.Parse(Encoding.UTF8.GetString(buffer.ToArray())) as JsonObject;
+                claims = answer?["authResult"] is JsonValue result ? Tokens.Read((string)JsonNode.Parse((string)result)?["accessToken"]) : null;
+                (kind, client) = ("nonInteractiveUser", "Browser");
             }
             else if (path.EndsWith("/token") && context.Response.StatusCode == 200 && form != null)
             {
