@@ -251,6 +251,17 @@ namespace OnlineServices
                         case "PATCH":
                             foreach (var property in body ?? new JsonObject())
                             {
+                                if (property.Key.EndsWith("@odata.bind"))
+                                {
+                                    // members@odata.bind / owners@odata.bind add links, as POST {list}/$ref does.
+                                    var list = property.Key.Split('@')[0];
+                                    item[list] ??= new JsonArray();
+                                    foreach (var added in Links(body, property.Key).Where(l => !item[list].AsArray().Any(e => (string)e == (string)l)))
+                                    {
+                                        item[list].AsArray().Add(added);
+                                    }
+                                    continue;
+                                }
                                 item[property.Key] = property.Value?.DeepClone();
                             }
                             return Results.NoContent();
@@ -405,7 +416,8 @@ namespace OnlineServices
                         Unlink(item, rest[0], rest[1]);
                         return Results.NoContent();
                     }
-                    var objects = links.Select(l => tenant.FindObject((string)l)).Where(o => o.item != null).Select(o => Shape(o.collection, o.item));
+                    var objects = links.Select(l => tenant.FindObject((string)l)).Where(o => o.item != null)
+                        .Where(o => rest.Count != 2 || !rest[1].StartsWith("microsoft.graph.") || Types[o.collection] == rest[1].Substring(16)).Select(o => Shape(o.collection, o.item));
                     return List(context, null, objects);
                 case "memberOf":
                 case "transitiveMemberOf":
