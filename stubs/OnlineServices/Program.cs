@@ -55,6 +55,7 @@ GraphDirectory.Map(app, directory);
 GraphBatch.Map(app, directory);
 GraphLicense.Map(app, directory);
 GraphSignIns.Map(app, directory);
+GraphTeams.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
