@@ -34,10 +34,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration
         public virtual string dependencyToBeGenerated { get; set; }
         public virtual List<string> dependencyToBeAvoided { get; set; }
         /// <summary>
-        /// Round-trips methodRef through JSON, presumably for storage; a null value is passed to
-        /// the deserializer as is.
+        /// methodRef as JSON, presumably for storage: its name, class, assembly and signature (the
+        /// fields .NET Framework's serialization of a MethodInfo held; .NET serializes a MethodInfo
+        /// as its whole reflection graph, which loops, so methodRef itself stays out of JSON).
+        /// Reading it back gives null, as the deserializer makes no MethodInfo.
         /// </summary>
-        public virtual string methodInfoString { get => methodRef.ToJsonString(); set => methodRef = value.DeserializeFromJson<MethodInfo>(); }
+        public virtual string methodInfoString { get => methodRef == null ? null : new { methodRef.Name, AssemblyName = methodRef.DeclaringType?.Assembly.FullName, ClassName = methodRef.DeclaringType?.FullName, Signature = methodRef.ToString() }.ToJsonString(); set => methodRef = value.DeserializeFromJson<MethodInfo>(); }
+        [Newtonsoft.Json.JsonIgnore]
         public virtual MethodInfo methodRef { get; set; }
         public virtual FunctionTypes functionType { get; set; }
         public virtual string revertFunction { get; set; }
