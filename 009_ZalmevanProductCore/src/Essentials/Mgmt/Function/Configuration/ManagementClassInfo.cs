@@ -40,7 +40,11 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration
         public string _requiredParams { get; set; }
         public List<List<string>> requiredParams { get; set; }
 
+        // Reflection members stay out of JSON: .NET serializes a MethodInfo as its whole reflection
+        // graph, which loops (api/staticData/enum sends ManagementClassInfo.Items).
+        [Newtonsoft.Json.JsonIgnore]
         public MethodInfo executeMethod { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
         public MethodInfo getMethod { get; set; }
 
         public string relatedPersistentModel { get; set; }
