@@ -284,12 +284,20 @@ namespace OnlineServices
                 ["name"] = (string)d["id"], ["isDefault"] = (bool?)d["isDefault"] ?? false, ["isInitial"] = (bool?)d["isInitial"] ?? false,
                 ["capabilities"] = "Email, OfficeCommunicationsOnline", ["type"] = "Managed"
             }).ToArray());
-            return new JsonObject
+            var organization = new JsonObject
             {
                 ["@odata.type"] = "#microsoft.graph.organization", ["id"] = tenant.Id, ["displayName"] = (string)tenant.Data["displayName"],
                 ["tenantType"] = "AAD", ["countryLetterCode"] = (string)tenant.Data["countryLetterCode"], ["createdDateTime"] = (string)tenant.Data["createdDateTime"],
                 ["verifiedDomains"] = domains, ["assignedPlans"] = new JsonArray(), ["technicalNotificationMails"] = new JsonArray()
             };
+            // The other properties that the product reads (TenantDetail), from the seed's tenant when it has them.
+            foreach (var name in new[] { "city", "country", "street", "state", "postalCode", "preferredLanguage", "defaultUsageLocation", "businessPhones", "marketingNotificationEmails",
+                "securityComplianceNotificationMails", "securityComplianceNotificationPhones", "provisionedPlans", "onPremisesLastSyncDateTime", "onPremisesSyncEnabled",
+                "isMultipleDataLocationsForServicesEnabled", "partnerTenantType", "privacyProfile", "directorySizeQuota" })
+            {
+                organization[name] = tenant.Data[name]?.DeepClone();
+            }
+            return organization;
         }
 
         private static IResult Add(Tenant tenant, string collection, JsonObject body)

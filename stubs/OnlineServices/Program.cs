@@ -50,6 +50,7 @@ SignIn.Map(app, directory);
 Graph.Map(app, directory);
 AuthRelay.Map(app, directory);
 GraphApps.Map(app, directory);
+GraphSubscriptions.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();

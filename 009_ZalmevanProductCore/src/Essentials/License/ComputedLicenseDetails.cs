@@ -367,7 +367,9 @@ namespace Zalmevan.ProductCore.Essentials.License
         public static void UpdateLicensedAddOns(ProductLicensePack activePack, string productName)
         {
             if (activePack == null) return;
-            var otherPacks = GlobalLicenseDetails.Get()?.AllProductLicensePacks.Where(pack => pack.Key != activePack.productName).Select(pack => pack.Value).ToList() ?? new List<ProductLicensePack>();
+            // While GlobalLicenseDetails is being prepared (it calls this for each product) no pack of another product is
+            // known yet, and Get() would start its preparation again.
+            var otherPacks = (GlobalLicenseDetails.IsInitialized ? GlobalLicenseDetails.Get() : null)?.AllProductLicensePacks.Where(pack => pack.Key != activePack.productName).Select(pack => pack.Value).ToList() ?? new List<ProductLicensePack>();
             foreach (var licenseComponent in Get().GetComponents(productName).Where(lc => lc.hasAddOn))
             {
                 foreach (var addOn in licenseComponent.addOns)
