@@ -302,14 +302,12 @@ namespace OnlineServices
                 ["tenantType"] = "AAD", ["countryLetterCode"] = (string)tenant.Data["countryLetterCode"], ["createdDateTime"] = (string)tenant.Data["createdDateTime"],
                 ["verifiedDomains"] = domains, ["assignedPlans"] = new JsonArray(), ["technicalNotificationMails"] = new JsonArray()
             };
-            // Graph answers every property of the organization, null or [] where the tenant has none.
-            foreach (var name in new[] { "city", "country", "state", "street", "postalCode", "preferredLanguage", "defaultUsageLocation", "partnerTenantType", "privacyProfile", "directorySizeQuota", "onPremisesLastSyncDateTime", "onPremisesSyncEnabled", "isMultipleDataLocationsForServicesEnabled" })
+            // The other properties that the product reads (TenantDetail), from the seed's tenant when it has them.
+            foreach (var name in new[] { "city", "country", "street", "state", "postalCode", "preferredLanguage", "defaultUsageLocation", "businessPhones", "marketingNotificationEmails",
+                "securityComplianceNotificationMails", "securityComplianceNotificationPhones", "provisionedPlans", "onPremisesLastSyncDateTime", "onPremisesSyncEnabled",
+                "isMultipleDataLocationsForServicesEnabled", "partnerTenantType", "privacyProfile", "directorySizeQuota" })
             {
                 organization[name] = tenant.Data[name]?.DeepClone();
-            }
-            foreach (var name in new[] { "businessPhones", "marketingNotificationEmails", "provisionedPlans", "securityComplianceNotificationMails", "securityComplianceNotificationPhones" })
-            {
-                organization[name] = tenant.Data[name]?.DeepClone() ?? new JsonArray();
             }
             return organization;
         }

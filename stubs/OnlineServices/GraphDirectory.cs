@@ -1,9 +1,8 @@
 // Stand-in for Microsoft Graph's directory paths beside the plain collections (v1.0 and beta): deleted items by type
-// (directory/deletedItems/microsoft.graph.user, …), one of them, its restore and its permanent deletion; the
-// tenant's subscriptions (directory/subscriptions, from the tenant's "subscriptions" in the seed, with the service
-// plans of their SKU); subscribedSkus with the units its users consume and the subscriptions that bring each SKU;
-// the domains with the properties Graph gives every domain; users' photos (a user's "photo" in the seed); administrative units under directory/; and the company branding localizations of the organization (from the
-// tenant's "brandingLocalizations", none when the seed has none) with their logos.
+// (directory/deletedItems/microsoft.graph.user, …), one of them, its restore and its permanent deletion; the domains
+// with the properties Graph gives every domain; users' photos (a user's "photo" in the seed); administrative units
+// under directory/; and the company branding localizations of the organization (from the tenant's
+// "brandingLocalizations", none when the seed has none) with their logos.
 using System.Text.Json.Nodes;
 
 namespace OnlineServices
@@ -38,8 +37,6 @@ namespace OnlineServices
                     t["deletedItems"].Remove(item);
                     return Results.NoContent();
                 }));
-                graph.MapGet(v + "/directory/subscriptions", (HttpContext c) => Read(c, directory, t => Graph.List(c, "companySubscriptions", t["subscriptions"].OfType<JsonObject>().Select(s => Subscription(t, s)))));
-                graph.MapGet(v + "/subscribedSkus", (HttpContext c) => Read(c, directory, t => Graph.List(c, "subscribedSkus", t["subscribedSkus"].OfType<JsonObject>().Select(s => Sku(t, s)))));
                 graph.MapGet(v + "/domains", (HttpContext c) => Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
                 graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
                 graph.MapGet(v + "/users/{id}/photo/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
@@ -95,35 +92,6 @@ namespace OnlineServices
             item.Remove("@odata.type");
             tenant[collection].Add(item);
             return Results.Json(Graph.Shape(collection, item));
-        }
-
-        /// <summary>A subscription as directory/subscriptions answers it: the seed's record with its SKU's part number and service plans.</summary>
-        private static JsonObject Subscription(Tenant tenant, JsonObject subscription)
-        {
-            var sku = tenant["subscribedSkus"].OfType<JsonObject>().FirstOrDefault(s => (string)s["skuId"] == (string)subscription["skuId"]);
-            var answer = (JsonObject)subscription.DeepClone();
-            answer["skuPartNumber"] = (string)sku?["skuPartNumber"];
-            answer["ownerId"] = tenant.Id;
-            answer["ownerTenantId"] = tenant.Id;
-            answer["ownerType"] = "Company";
-            answer["serviceStatus"] = new JsonArray((sku?["servicePlans"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(p => (JsonNode)new JsonObject
-            {
-                ["servicePlanId"] = (string)p["servicePlanId"], ["servicePlanName"] = (string)p["servicePlanName"],
-                ["provisioningStatus"] = (string)p["provisioningStatus"], ["appliesTo"] = (string)p["appliesTo"]
-            }).ToArray());
-            return answer;
-        }
-
-        /// <summary>A subscribed SKU with the units its users hold (consumedUnits) and the subscriptions that bring it.</summary>
-        private static JsonObject Sku(Tenant tenant, JsonObject sku)
-        {
-            var answer = (JsonObject)sku.DeepClone();
-            var skuId = (string)sku["skuId"];
-            answer["accountId"] = tenant.Id;
-            answer["accountName"] = tenant["domains"].OfType<JsonObject>().Select(d => (string)d["id"]).FirstOrDefault(d => d.EndsWith(".onmicrosoft.com"))?.Split('.')[0];
-            answer["consumedUnits"] = tenant["users"].OfType<JsonObject>().Count(u => (u["assignedLicenses"] as JsonArray)?.Any(l => (string)l?["skuId"] == skuId) == true);
-            answer["subscriptionIds"] = new JsonArray(tenant["subscriptions"].OfType<JsonObject>().Where(s => (string)s["skuId"] == skuId).Select(s => (JsonNode)(string)s["id"]).ToArray());
-            return answer;
         }
 
         /// <summary>A user's photo (its "photo" in the seed, base64), or Graph's 404 when it has none.</summary>

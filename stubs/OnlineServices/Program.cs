@@ -50,6 +50,7 @@ SignIn.Map(app, directory);
 Graph.Map(app, directory);
 AuthRelay.Map(app, directory);
 GraphApps.Map(app, directory);
+GraphSubscriptions.Map(app, directory);
 GraphDelta.Map(app, directory);
 GraphDirectory.Map(app, directory);
 GraphBatch.Map(app, directory);
