@@ -49,5 +49,5 @@ namespace Zalmevan.Tests.Start
     }
 
     [CollectionDefinition("Product start")]
-    public class ProductStartCollection : ICollectionFixture<ProductStart> { }
+    public class ProductStartCollection : ICollectionFixture<ProductStart>, ICollectionFixture<RealStart> { }
 }

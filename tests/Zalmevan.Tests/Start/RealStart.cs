@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace Zalmevan.Tests.Start
+{
+    /// <summary>
+    /// The real start against the stand-in for the online services, as scripts/start.sh does it, at most once per test
+    /// run (on the first use of Url, Env or Client; stopped at the end of the "Product start" collection, whose fixture
+    /// this is, so that no two product starts pick their PostgreSQL port at once): scripts/online-services.sh on free
+    /// ports, 007 Program in its own process with the stand-in's variables, scripts/client-apps.sh. The product takes
+    /// the parent of the folder it runs from for its install root, so it runs from a copy of its output folder (hard
+    /// links) in a root of its own beside it (laid out by scripts/install-root.sh, removed at the end): the tenant it
+    /// adds stays out of the root that ProgramStartTests finds before its first set-up. Then the seed's global admin
+    /// signs in through /Login and the stand-in's sign-in page and adds the tenant on the welcome page: Client carries
+    /// that session.
+    /// </summary>
+    public sealed class RealStart : IDisposable
+    {
+        public const string Admin = "admin@example.org";
+
+        private readonly Lazy<bool> started;
+        private string folder, url;
+        private Process program;
+        private readonly Dictionary<string, string> env = new Dictionary<string, string>();
+        private HttpClient client;
+
+        public RealStart() => started = new Lazy<bool>(Start);
+
+        /// <summary>The server's address and the stand-in's settings (its online-services.env).</summary>
+        public string Url => started.Value ? url : null;
+        public Dictionary<string, string> Env => started.Value ? env : null;
+        /// <summary>Signed in as Admin, after adding the tenant.</summary>
+        public HttpClient Client => started.Value ? client : null;
+
+        private bool Start()
+        {
+            var repo = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
+            var output = Directory.GetDirectories(Path.Combine(repo, "007_ZalmevanWebPortal/bin/Debug"), "net*")[0];
+            folder = Path.Combine(Path.GetDirectoryName(output), "realstart-" + Guid.NewGuid().ToString("N"));
+            var root = Path.Combine(folder, "root");
+            var webapp = Path.Combine(root, "webapp");
+            Directory.CreateDirectory(root);
+            Process.Start("cp", new[] { "-al", output, webapp }).WaitForExit();
+            if (Directory.Exists(Path.Combine(webapp, "log"))) Directory.Delete(Path.Combine(webapp, "log"), true);
+
+            Run(repo, "scripts/online-services.sh", Path.Combine(folder, "run"), ("ONLINE_HTTP_PORT", FreePort()), ("ONLINE_PROXY_PORT", FreePort()), ("ONLINE_TLS_PORT", FreePort()));
+            foreach (Match m in Regex.Matches(File.ReadAllText(Path.Combine(folder, "run/online-services.env")), @"^export (\w+)=(.*)$", RegexOptions.Multiline))
+                env[m.Groups[1].Value] = m.Groups[2].Value;
+            Run(repo, "scripts/install-root.sh", root);
+
+            url = "http://localhost:" + FreePort();
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = webapp, UseShellExecute = false };
+            foreach (var argument in new[] { Path.Combine(webapp, "Zalmevan.WebPortal.dll"), "--urls", url }) start.ArgumentList.Add(argument);
+            start.Environment["ZalmeVan_Installation_Folder"] = root;
+            foreach (var variable in env) start.Environment[variable.Key] = variable.Value;
+            program = Process.Start(start);
+            Run(repo, "scripts/client-apps.sh", root);
+
+            client = Browser();
+            for (var wait = Stopwatch.StartNew(); !Healthy() && wait.Elapsed < TimeSpan.FromMinutes(10) && !program.HasExited; Thread.Sleep(2000)) { }
+            SignIn(client, Admin).EnsureSuccessStatusCode();
+            var setup = client.GetStringAsync("/office365/authorize/requestUrl/dirWrite?returnUrl=/").Result;
+            Login(client, setup, Admin).EnsureSuccessStatusCode();
+            return true;
+        }
+
+        /// <summary>A client of the server with cookies of its own, as a browser; the stand-in's pages are on localhost too.</summary>
+        public HttpClient NewClient() => started.Value ? Browser() : null;
+
+        private HttpClient Browser() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), UseProxy = false }) { BaseAddress = new Uri(url) };
+
+        /// <summary>Opens /Login, follows its "Sign in with office365" link and signs in there as the account.</summary>
+        public HttpResponseMessage SignIn(HttpClient browser, string account)
+        {
+            var link = Regex.Match(browser.GetStringAsync("/Login").Result, "href=\"([^\"]*/auth/handler\\?[^\"]*)\"").Groups[1].Value;
+            return Login(browser, WebUtility.HtmlDecode(link), account);
+        }
+
+        /// <summary>The account given on a sign-in page of the stand-in (its answer followed).</summary>
+        public static HttpResponseMessage Login(HttpClient browser, string page, string account) =>
+            browser.PostAsync(page, new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = account })).Result;
+
+        private bool Healthy()
+        {
+            try { return client.GetStringAsync("/health").Result == "Healthy"; }
+            catch (AggregateException) { return false; }
+        }
+
+        private static string FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port.ToString();
+        }
+
+        private static void Run(string repo, string script, string argument, params (string, string)[] environment)
+        {
+            var info = new ProcessStartInfo("bash") { WorkingDirectory = repo, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(repo, script));
+            info.ArgumentList.Add(argument);
+            foreach (var (name, value) in environment) info.Environment[name] = value;
+            using var process = Process.Start(info);
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new InvalidOperationException(script + " ended with " + process.ExitCode);
+        }
+
+        // The program, the stand-in and the PostgreSQL cluster that the program set up in its root, then the folder.
+        public void Dispose()
+        {
+            if (folder == null) return;
+            if (program is { HasExited: false }) program.Kill(true);
+            var pid = Path.Combine(folder, "run/online-services.pid");
+            if (File.Exists(pid)) Process.Start("kill", File.ReadAllText(pid).Trim()).WaitForExit();
+            var data = Path.Combine(folder, "root") + "\\pgsql\\data";
+            if (Directory.Exists(data)) Process.Start(Path.Combine(folder, "root") + "\\pgsql\\bin/pg_ctl.exe", new[] { "-D", data, "-m", "immediate", "stop" }).WaitForExit();
+            Process.Start("rm", new[] { "-rf", folder }).WaitForExit();
+        }
+    }
+}
