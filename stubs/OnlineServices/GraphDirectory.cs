@@ -1,6 +1,7 @@
 // Stand-in for Microsoft Graph's directory paths beside the plain collections (v1.0 and beta): deleted items by type
 // (directory/deletedItems/microsoft.graph.user, …), one of them, its restore and its permanent deletion; the domains
-// with the properties Graph gives every domain; users' photos (a user's "photo" in the seed); administrative units
+// with the properties Graph gives every domain; the application role assignments granted on a service principal
+// (appRoleAssignedTo, from the assignments its clients hold); users' photos (a user's "photo" in the seed); administrative units
 // under directory/; and the company branding localizations of the organization (from the tenant's
 // "brandingLocalizations", none when the seed has none) with their logos.
 using System.Text.Json.Nodes;
@@ -39,6 +40,10 @@ namespace OnlineServices
                 }));
                 graph.MapGet(v + "/domains", (HttpContext c) => Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
                 graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
+                graph.MapGet(v + "/servicePrincipals/{id}/appRoleAssignedTo", (HttpContext c, string id) => Read(c, directory, t => t.Find("servicePrincipals", id) is { } resource
+                    ? Graph.List(c, null, t["servicePrincipals"].OfType<JsonObject>().SelectMany(p => (p["appRoleAssignments"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                        .Where(a => string.Equals((string)a["resourceId"], (string)resource["id"], StringComparison.OrdinalIgnoreCase)).Select(a => (JsonObject)a.DeepClone()))
+                    : Graph.NotFound(id)));
                 graph.MapGet(v + "/users/{id}/photo/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
                 graph.MapGet(v + "/users/{id}/photos/{size}/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
                 graph.MapGet(v + "/organization/{orgId}/branding/localizations", (HttpContext c, string orgId) => Read(c, directory, t => orgId != t.Id
