@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Office365
+{
+    [Collection("Product start")]
+    public class DirectoryCollectionTests
+    {
+        private readonly RealStart start;
+
+        public DirectoryCollectionTests(RealStart start) => this.start = start;
+
+        /// <summary>The tenant that RealStart added.</summary>
+        internal static int TenantId(HttpClient client) =>
+            (int)JsonNode.Parse(client.GetStringAsync("/office365/tenant/report/list").Result)["tenant"][0]["TenantId"];
+
+        /// <summary>Runs a collection through api/task/execute and waits until its task info counts one more run.</summary>
+        internal static void Collect(HttpClient client, string type, int tenantId)
+        {
+            int Runs() => (int?)JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/{type}/{tenantId}").Result)?["triggerCount"] ?? 0;
+            var before = Runs();
+            Assert.True((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/execute/{type}/{tenantId}").Result)["isSuccess"]);
+            for (var i = 0; i < 300 && Runs() == before; i++) Thread.Sleep(1000);
+            Assert.Equal(before + 1, Runs());
+        }
+
+        /// <summary>The rows of a report of the tenant as api/reports/default answers them (their values are masked without a licence).</summary>
+        internal static JsonArray Rows(HttpClient client, int reportId, JsonObject reportDetails = null)
+        {
+            var page = client.PostAsync($"/api/reports/default?reportId={reportId}&pageIndex=1&pageSize=100", new StringContent((reportDetails ?? new JsonObject()).ToJsonString(), Encoding.UTF8, "application/json")).Result;
+            return JsonNode.Parse(page.Content.ReadAsStringAsync().Result)["pagedList"]["CompactItems"].AsArray();
+        }
+
+        /// <summary>A Graph read of the stand-in's directory, on its plain HTTP port, with the seed app's token.</summary>
+        internal static JsonNode Directory(RealStart start, string path)
+        {
+            var port = new Uri(start.Env["UrlConfig__hostURL"]).Port;
+            using var http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri("http://127.0.0.1:" + port) };
+            var token = new HttpRequestMessage(HttpMethod.Post, "/6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60/oauth2/v2.0/token")
+            {
+                Content = new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["grant_type"] = "client_credentials", ["client_id"] = "f6000000-0000-4000-8000-000000000001", ["client_secret"] = "portal-secret-1",
+                    ["scope"] = "https://graph.microsoft.com/.default"
+                })
+            };
+            token.Headers.Host = "login.microsoftonline.com";
+            var read = new HttpRequestMessage(HttpMethod.Get, "/v1.0/" + path);
+            read.Headers.Host = "graph.microsoft.com";
+            read.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
+                (string)JsonNode.Parse(http.SendAsync(token).Result.Content.ReadAsStringAsync().Result)["access_token"]);
+            return JsonNode.Parse(http.SendAsync(read).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        // The signed-in super admin runs the Entra collection of the tenant that RealStart added (api/task/execute/
+        // AzureSyncJob): it reads the stand-in's directory through its delta rounds, and the All Users, All Groups and
+        // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences.
+        [Fact]
+        public void CollectionBringsTheDirectoryIntoItsReports()
+        {
+            var client = start.Client;
+            Collect(client, "AzureSyncJob", TenantId(client));
+
+            Assert.Equal(Directory(start, "users").AsObject()["value"].AsArray().Count, Rows(client, 812501).Count);
+            Assert.Equal(Directory(start, "groups").AsObject()["value"].AsArray().Count, Rows(client, 812502).Count);
+            Assert.Equal(Directory(start, "subscribedSkus").AsObject()["value"].AsArray().Count, Rows(client, 812503).Count);
+        }
+    }
+}
