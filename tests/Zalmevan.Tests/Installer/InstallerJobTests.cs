@@ -5,6 +5,8 @@ using System.IO;
 using System.IO.Compression;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -176,6 +178,36 @@ namespace Zalmevan.Tests.Installer
             Assert.Contains("Ver Latest", log);
             Assert.Contains("Invalid action '/nosuchaction' provided.", log);
             Assert.Contains("No argumentns found", log);
+        }
+
+        [Fact]
+        public void TestActionPostsItsMetricsToTheLicenceHost()
+        {
+            using var tree = new InstallerTree();
+            var host = new TcpListener(IPAddress.Loopback, 0);
+            host.Start();
+            var requests = new ConcurrentQueue<string>();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    using var client = await host.AcceptTcpClientAsync();
+                    var reader = new StreamReader(client.GetStream());
+                    requests.Enqueue(await reader.ReadLineAsync());
+                    while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                    await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 4\r\nConnection: close\r\n\r\ntrue"u8.ToArray());
+                }
+            });
+            // The installer reads the licence host from its app.config ("licenseSite"); "site" builds the links on it anew.
+            string url = $"http://127.0.0.1:{((IPEndPoint)host.LocalEndpoint).Port}/";
+            File.WriteAllText(tree.InstallRoot(InstallDepth) + @"\config\app.config", $"{{\"licenseSite\":\"{url}\",\"site\":\"{url}\"}}");
+
+            Assert.Equal(0, tree.Run("/test"));
+            host.Stop();
+
+            var metrics = requests.Where(r => r?.StartsWith("GET /api/product/install?statType=Installation&") == true).ToList();
+            Assert.Contains(metrics, r => r.Contains("&metrics=one%3a"));
+            Assert.Contains(metrics, r => r.Contains("&metrics=two%3a"));
         }
 
         [Fact]
