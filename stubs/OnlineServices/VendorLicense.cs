@@ -63,7 +63,7 @@ namespace OnlineServices
             // Telemetry: Tracker.Notify and the installer's InstallStat (productRegistrationUrl), and the installation
             // log entries (installationLogUrl + appStart, machineInfo, officeSetup, setTrialStartDate, ...).
             host.MapGet("/api/product/install", (HttpContext c) => Kept(c, "install", null));
-            host.MapPost("/api/product/install", async (HttpContext c) => Kept(c, "install", await Body(c)));
+            host.MapPost("/api/product/install", async (HttpRequest r) => Kept(r.HttpContext, "install", await Body(r.HttpContext)));
             host.MapGet("/api/installationLog/{kind}", (HttpContext c, string kind) => Kept(c, kind, null));
             host.MapPost("/api/installationLog/{kind}", async (HttpContext c, string kind) => Kept(c, kind, await Body(c)));
         }
