@@ -1,8 +1,9 @@
 // Stand-in for the vendor's AI host (006 WebSiteLink.aiHost, UrlConfig:aiHostUrl), under /aihost: the calls of 009
 // IntelligentSqlComposer and ReportsController (api/reports/getReportDetails, updateFeedback). A question is answered
 // with the report of the catalogue (vendor.json "reports": id, name, description, persistent model, table and
-// columns) whose words it shares most, and SQL over that report's table: the columns the question names, else all of
-// the report's columns. A question that shares no word with any report gets report id 0.
+// columns, as the product's report configuration gives them: essentials reportConfig.xls, reportAttributesConfig.xls)
+// whose words it shares most, and SQL over that report's table: the columns the question names, else all of the
+// report's columns. A question that shares no word with any report gets report id 0.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
