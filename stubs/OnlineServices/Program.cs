@@ -51,6 +51,7 @@ Graph.Map(app, directory);
 AuthRelay.Map(app, directory);
 GraphApps.Map(app, directory);
 GraphSubscriptions.Map(app, directory);
+Vendor.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
