@@ -48,6 +48,7 @@ app.UseRouting();
 
 SignIn.Map(app, directory);
 Graph.Map(app, directory);
+Exchange.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
