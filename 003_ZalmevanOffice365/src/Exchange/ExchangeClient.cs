@@ -130,9 +130,13 @@ public class ExchangeClient : IDisposable
         return new();
     }
 
+    /// <summary>
+    /// A failing cmdlet throws on both paths: the REST path raises the service's
+    /// OutlookClientException, which the management functions catch to report its message.
+    /// </summary>
     public Collection<PSObject> Execute(string command, Dictionary<string, object?>? parameters = null) =>
         UsingExchRestApiClient ?
-        new Collection<PSObject>(ExchRestApiClient.Collect<PSObject>(tenantId, command, parameters)) :
+        new Collection<PSObject>(ExchRestApiClient.Collect<PSObject>(tenantId, command, parameters, throwException: true)) :
         ps.Execute(command, parameters);
 
     public IEnumerable<T?> ExecuteWithStreams<T>(string cmdlet, Dictionary<string, object?>? parameters = null, bool throwException = false)
