@@ -8,11 +8,13 @@ namespace Zalmevan.Common.Extensions
     {
         /// <summary>
         /// The object as JSON, indented unless isPrettyFormat is false; null-valued members are left out when serializeNull is false.
+        /// A member that refers back to an object being written is left out, so objects such as the PowerShell results that
+        /// callers log (a PSObject's methods refer to it) serialize instead of throwing.
         /// </summary>
         public static string ToJsonString<T>(this T obj, bool isPrettyFormat = true, bool serializeNull = true)
         {
             return JsonConvert.SerializeObject(obj, isPrettyFormat ? Formatting.Indented : Formatting.None,
-                new JsonSerializerSettings { NullValueHandling = serializeNull ? NullValueHandling.Include : NullValueHandling.Ignore });
+                new JsonSerializerSettings { NullValueHandling = serializeNull ? NullValueHandling.Include : NullValueHandling.Ignore, ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
         }
             /// <summary>
         /// A copy of the whole object graph: every object reachable from obj is copied once (shared and
