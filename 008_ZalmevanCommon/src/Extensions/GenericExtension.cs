@@ -18,7 +18,8 @@ namespace Zalmevan.Common.Extensions
         }
             /// <summary>
         /// A copy of the whole object graph: every object reachable from obj is copied once (shared and
-        /// cyclic references stay shared and cyclic in the copy); strings and delegates are shared.
+        /// cyclic references stay shared and cyclic in the copy); strings, delegates and reflection members (types, methods) are
+        /// shared.
         /// </summary>
         public static T DeepCopy<T>(this T obj)
         {
@@ -31,7 +32,7 @@ namespace Zalmevan.Common.Extensions
         {
             if (source == null) return null;
             var type = source.GetType();
-            if (type.IsPrimitive || type.IsEnum || source is string || source is Delegate || source is Type || source is decimal || source is DateTime) return source;
+            if (type.IsPrimitive || type.IsEnum || source is string || source is Delegate || source is MemberInfo || source is decimal || source is DateTime) return source;
             if (copies.TryGetValue(source, out var done)) return done;
             if (source is Array array)
             {
