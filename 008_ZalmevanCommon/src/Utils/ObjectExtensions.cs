@@ -12,23 +12,14 @@ namespace Zalmevan.Common.Utils
     public static class ObjectExtensions
     {
         /// <summary>
-        /// Round-trips the object through binary serialization, so every type in the graph must be
-        /// serializable.
+        /// A copy of the whole object graph (GenericExtension.DeepCopy): the runtime no longer has the
+        /// binary serialization that this copy once round-tripped through.
         /// </summary>
         public static T DeepClone<T>(this T obj)
             where T : class
         {
             if (obj == null) return default;
-            var formatter = new System.Runtime.Serialization.Formatters.Binary.
-                BinaryFormatter();
-            //Mark the unserializable objects with [NonSerialized]
-            using (var stream = new System.IO.MemoryStream())
-            {
-                formatter.Serialize(stream, obj);
-                stream.Seek(0, System.IO.
-                    SeekOrigin.Begin);
-                return (T)formatter.Deserialize(stream);
-            }
+            return Zalmevan.Common.Extensions.GenericExtension.DeepCopy(obj);
         }
 
         public static T ToObject<T>(this IDictionary<string, object> source)

@@ -51,8 +51,9 @@ public class TaskSettings
     }
 
     /// <summary>
-    /// Sync continues only if nothing is paused and the first IScope implementation in the task's
-    /// assembly has a scope that is enabled and not scheduled for deletion.
+    /// Sync continues only if nothing is paused and the IScope implementation of the task's plugin
+    /// (its assembly, and within it the task's root namespace, such as Zalmevan.Office365, since the
+    /// plugins share one library) has a scope that is enabled and not scheduled for deletion.
     /// </summary>
     public static bool ContinueSync(string taskType, int scopeId)
     {
@@ -66,7 +67,8 @@ public class TaskSettings
         var taskTypeTemp = TaskManager.TypeInfo[taskType];
         
         var assemblyString = taskTypeTemp.Assembly.FullName;
-        var scopeType = InterfaceUtil.GetImplementedClasses(typeof(Zalmevan.Configurations.Entities.IScope), assemblyString)
+        var pluginNamespace = string.Join(".", taskTypeTemp.Namespace.Split('.').Take(2)) + ".";
+        var scopeType = InterfaceUtil.GetImplementedClasses(typeof(Zalmevan.Configurations.Entities.IScope), assemblyString, pluginNamespace)
                                       .FirstOrDefault();
 
         if (scopeType == null)
