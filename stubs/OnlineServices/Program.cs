@@ -52,6 +52,7 @@ AuthRelay.Map(app, directory);
 GraphApps.Map(app, directory);
 GraphSubscriptions.Map(app, directory);
 Vendor.Map(app, directory);
+Exchange.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
