@@ -53,6 +53,12 @@ GraphApps.Map(app, directory);
 GraphSubscriptions.Map(app, directory);
 Vendor.Map(app, directory);
 Exchange.Map(app, directory);
+GraphDelta.Map(app, directory);
+GraphDirectory.Map(app, directory);
+GraphBatch.Map(app, directory);
+GraphLicense.Map(app, directory);
+GraphSignIns.Map(app, directory);
+GraphTeams.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
