@@ -48,6 +48,8 @@ app.UseRouting();
 
 SignIn.Map(app, directory);
 Graph.Map(app, directory);
+GraphMail.Map(app, directory);
+GraphSites.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
