@@ -169,9 +169,10 @@ namespace Microsoft.SharePoint.Client
                 throw new ArgumentNullException(nameof(clientObject));
             if (clientObject.Context == null)
                 clientObject.Context = this;
+            // No retrievals (an empty or null list) loads the object's default properties: nothing to evaluate here.
             Enqueue(() =>
             {
-                foreach (var retrieval in retrievals)
+                foreach (var retrieval in retrievals ?? Array.Empty<Expression<Func<T, object>>>())
                     retrieval.Compile()(clientObject);
             });
         }

@@ -113,7 +113,10 @@ namespace Microsoft.SharePoint.Client
         public string PrimaryUri => Url;
         public Web RootWeb { get; }
         public User Owner { get; set; }
-        public User SecondaryContact { get; set; }
+        User secondaryContact;
+
+        /// <summary>A site without a secondary contact answers with a null object, as the service does.</summary>
+        public User SecondaryContact { get => Bind(secondaryContact ?? new User { IsNullObject = true }); set => secondaryContact = value; }
         public Guid GroupId { get; set; }
         public UsageInfo Usage { get; set; } = new UsageInfo();
         public UpgradeInfo UpgradeInfo { get; set; } = new UpgradeInfo();

@@ -44,6 +44,11 @@ namespace OnlineServices
             {
                 return null;
             }
+            catch (InvalidOperationException)
+            {
+                // Another issuer's token (a client's signed assertion) may carry its times as strings.
+                return null;
+            }
         }
 
         /// <summary>The claims of the request's bearer token, or null.</summary>
