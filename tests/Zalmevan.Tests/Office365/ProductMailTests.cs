@@ -1,0 +1,62 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zalmevan.Office365.Operations.Auth;
+using Zalmevan.Office365.PersistentObjects;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.EmailHandler;
+using Zalmevan.ProductCore.Essentials.MailTemplates.Management.Controllers;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Office365
+{
+    /// <summary>
+    /// Product mail through the stand-in for Microsoft's online services: the product account signed in through its
+    /// sign-in page, the mail sent through its Graph, and read back from the recipient's mailbox there.
+    /// </summary>
+    [Collection("Product start")]
+    public class ProductMailTests : IClassFixture<OnlineServicesStart>
+    {
+        private const string Tenant = "exampleorg.onmicrosoft.com", Sender = "admin@example.org", Recipient = "bob.baker@example.org";
+        private readonly OnlineServicesStart online;
+
+        public ProductMailTests(ProductStart start, OnlineServicesStart online)
+        {
+            this.online = online;
+        }
+
+        // Job 29: the template screen's test mail (api/TemplateManagement/mailsend) goes out as the product account,
+        // whose "MailSend" sign-in (admin@example.org) holds the token, and arrives in Bob's inbox.
+        [Fact]
+        public void TestMailOfTheTemplatesArrivesInTheRecipientsMailbox()
+        {
+            var subject = "Template test " + Guid.NewGuid().ToString("N");
+            var app = new AzureAppAuthInfo
+            {
+                appName = AzureAppInfo.MailSend.name, authorizerProfileId = MailAppSettings.ProductAccountProfileId,
+                tenantId = Guid.Parse("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60"), appAuthorizerId = Guid.Parse("a1000000-0000-4000-8000-000000000001"),
+                tenantName = "example.org", userEmail = Sender, accessToken = online.UserToken(Tenant, Sender, "https://graph.microsoft.com/Mail.Send"),
+                refreshToken = "refresh", idToken = "id", tokenValidity = DateTimeOffset.UtcNow.AddMinutes(50).UtcTicks, updateTime = DateTime.UtcNow
+            };
+            var saved = MailAppSettings.Get();
+            AzureAppAuthInfoCache.Put(app);
+            MailAppSettings.Set(new MailAppSettings { productAccountId = ProfileManagement.SUPER_ADMIN_ID, productAccountEmail = Sender });
+            try
+            {
+                using (DelegationContext.App)
+                    new MailTemplateController().SampleMailSend(JObject.FromObject(new { to = Recipient, subject, mailcontent = "<p>Template body</p>" }));
+            }
+            finally
+            {
+                MailAppSettings.Set(saved);
+                AzureAppAuthInfoCache.RemoveOldAuthInfo(app);
+            }
+
+            var mail = Assert.Single(online.Inbox(online.AppToken(Tenant), Recipient).Where(m => (string)m["subject"] == subject));
+            Assert.Equal(Sender, (string)mail["from"]["emailAddress"]["address"]);
+            Assert.Equal("<p>Template body</p>", (string)mail["body"]["content"]);
+        }
+    }
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using Newtonsoft.Json.Linq;
+
+namespace Zalmevan.Tests.Start
+{
+    /// <summary>
+    /// The stand-in for Microsoft's online services (stubs/OnlineServices) started by scripts/online-services.sh, as
+    /// scripts/start.sh starts it, and this test process made its client the way start.sh makes the server one: its
+    /// proxy for Microsoft's hosts, its authority in the certificate bundle (SSL_CERT_FILE, read when the process
+    /// first checks a certificate). Ports: ONLINE_HTTP_PORT, ONLINE_PROXY_PORT, ONLINE_TLS_PORT (5133, 5233, 5333).
+    /// The stand-in ends with the test process.
+    /// </summary>
+    public sealed class OnlineServicesStart : IDisposable
+    {
+        [DllImport("libc", SetLastError = true)]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        private readonly int pid;
+        public readonly HttpClient Client;
+
+        public OnlineServicesStart()
+        {
+            var repo = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
+            var run = Path.Combine(AppContext.BaseDirectory, "online-services");
+            var start = new ProcessStartInfo("bash", new[] { Path.Combine(repo, "scripts/online-services.sh"), run });
+            foreach (var (name, port) in new[] { ("ONLINE_HTTP_PORT", "5133"), ("ONLINE_PROXY_PORT", "5233"), ("ONLINE_TLS_PORT", "5333") })
+                start.Environment[name] = Environment.GetEnvironmentVariable(name) ?? port;
+            start.Environment.Remove("SSL_CERT_FILE");
+            using (var script = Process.Start(start)) script.WaitForExit();
+            pid = int.Parse(File.ReadAllText(Path.Combine(run, "online-services.pid")).Trim());
+
+            var settings = new Dictionary<string, string>();
+            foreach (var line in File.ReadAllLines(Path.Combine(run, "online-services.env")))
+            {
+                var pair = line.Substring("export ".Length).Split('=', 2);
+                settings[pair[0]] = pair[1];
+                Environment.SetEnvironmentVariable(pair[0], pair[1]);
+                setenv(pair[0], pair[1], 1);
+            }
+            var proxy = new WebProxy(settings["HTTPS_PROXY"], true);
+            HttpClient.DefaultProxy = proxy;
+            WebRequest.DefaultWebProxy = proxy;
+            Client = new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = true });
+        }
+
+        /// <summary>An application token of the seeded reporting portal's registration in a tenant, from the stand-in's sign-in.</summary>
+        public string AppToken(string tenant)
+        {
+            var answer = Client.PostAsync($"https://login.microsoftonline.com/{tenant}/oauth2/v2.0/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "client_credentials", ["client_id"] = "f6000000-0000-4000-8000-000000000001",
+                ["client_secret"] = "portal-secret-1", ["scope"] = "https://graph.microsoft.com/.default"
+            })).Result;
+            return (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["access_token"];
+        }
+
+        /// <summary>A user's token through the stand-in's sign-in page (the account chosen on it) and the code it hands back.</summary>
+        public string UserToken(string tenant, string login, string scope)
+        {
+            const string client = "f6000000-0000-4000-8000-000000000001", back = "http://localhost/signed-in";
+            var handler = new HttpClientHandler { Proxy = HttpClient.DefaultProxy, AllowAutoRedirect = false };
+            using var browser = new HttpClient(handler);
+            var page = browser.PostAsync($"https://login.microsoftonline.com/{tenant}/oauth2/v2.0/authorize?client_id={client}&response_type=code&redirect_uri={Uri.EscapeDataString(back)}&scope={Uri.EscapeDataString(scope)}&state=1",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = login })).Result;
+            var code = System.Web.HttpUtility.ParseQueryString(page.Headers.Location.Query)["code"];
+            var answer = Client.PostAsync($"https://login.microsoftonline.com/{tenant}/oauth2/v2.0/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "authorization_code", ["client_id"] = client, ["client_secret"] = "portal-secret-1",
+                ["code"] = code, ["redirect_uri"] = back, ["scope"] = scope
+            })).Result;
+            return (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["access_token"];
+        }
+
+        /// <summary>What a mailbox received, read through Graph's users/{id}/messages with the given token.</summary>
+        public JArray Inbox(string token, string mailbox)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, $"https://graph.microsoft.com/v1.0/users/{mailbox}/messages?$filter=parentFolderId eq 'inbox'");
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            return (JArray)JObject.Parse(Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["value"];
+        }
+
+        public void Dispose()
+        {
+            try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+            Client.Dispose();
+        }
+    }
+}
