@@ -1,0 +1,109 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using NHibernate.Criterion;
+using Xunit;
+using Zalmevan.Configurations.Entities;
+using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
+using Zalmevan.Office365.Controllers;
+using Zalmevan.Office365.Operations.LocalCache;
+using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
+using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.Office365.PersistentObjects;
+using Zalmevan.Office365.SharePoint.Operations.Reporting;
+using Zalmevan.Office365.SharePoint.PersistentObjects;
+using Zalmevan.ProductCore.AppEnvironment.Plugins;
+using Zalmevan.ProductCore.DataBase;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.SharePoint
+{
+    /// <summary>
+    /// SharePoint through the stand-ins: the tenant of the stand-in's directory (Example Org, whose SharePoint is
+    /// exampleorg.sharepoint.com by Graph's sites/root) with its service application as the tenant set-up leaves it
+    /// (the seeded app registration, its secret and a certificate of its own for MSAL); the sites are the CSOM
+    /// stand-in's.
+    /// </summary>
+    [Collection("Product start")]
+    public class SharePointCollectorTests : IClassFixture<OnlineServicesStart>
+    {
+        public SharePointCollectorTests(ProductStart start, OnlineServicesStart online) { }
+
+        static int Tenant()
+        {
+            var guid = Guid.Parse("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60");
+            using (DelegationContext.App)
+            {
+                var tenant = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantGuid", guid));
+                var id = tenant?.TenantId ?? SequenceIdGenerator.GetNextInt<TenantInfo>();
+                if (tenant == null)
+                {
+                    Assert.True(DBService.Insert(new TenantInfo
+                    {
+                        TenantId = id, ScopeId = id, TenantGuid = guid, ScopeGuid = guid, TenantFriendlyName = "Example Org",
+                        TenantName = "exampleorg.onmicrosoft.com", TenantConfigureTime = DateTime.UtcNow
+                    }));
+                    ScopeInfoCache<TenantInfo>.Initialize();
+                }
+                using var key = RSA.Create(2048);
+                var certificate = new CertificateRequest("CN=appcert", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+                System.IO.File.WriteAllBytes(Plugin.Office365.configDirectory + "\\" + id + "\\" + ServiceApplicationType.ZalmevanServiceApplication.CertName + ".pfx", certificate.Export(X509ContentType.Pfx, "cert-key-1"));
+                ServiceApplicationInfoCache.Persist(new ServiceAppInfo
+                {
+                    tenantId = id, tenantName = "exampleorg.onmicrosoft.com", displayName = "Reporting portal", clientId = Guid.Parse("f6000000-0000-4000-8000-000000000001"),
+                    tenantGuid = guid, key = "portal-secret-1", certKey = "cert-key-1", keyValidity = DateTime.UtcNow.AddYears(1), status = "OK", version = "1",
+                    createdOn = DateTime.UtcNow, updatedOn = DateTime.UtcNow, serviceAppType = (int)ServiceApplicationName.ZalmeVanServiceApplication
+                });
+                return id;
+            }
+        }
+
+        // Jobs 23 and 14: the storage set-up (office365/spoStorage/setupSpoStorage, a new site) creates its site under
+        // the host that Graph names, through the CSOM stand-in; a collector run (its certificate token from the
+        // sign-in stand-in through MSAL) then writes that site into the SharePoint site rows.
+        [Fact]
+        public void SiteCreatedByTheStorageSetUpIsCollectedIntoTheSiteRows()
+        {
+            var id = Tenant();
+            var title = "Reports " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var setup = new SpoStorageObjects
+            {
+                SpoStorageInfo = new SpoStorageInfo { SiteTenantId = id, SiteTitle = title, SiteOwner = "admin@example.org" },
+                SpoStorageSetupProperties = new SpoStorageSetupProperties { SetupType = SetupType.CreateNew, IsInitialSetup = true }
+            };
+            using (DelegationContext.App)
+                Assert.Equal(ApiResponse.SUCCESS_CODE, ((ApiResponse)new SharePointStorageController().SetupSpoStorage(setup)).statusCode);
+            var url = "https://exampleorg.sharepoint.com/sites/" + title.Replace(" ", "");
+            Assert.Equal(url, setup.SpoStorageInfo.SiteUrl);
+
+            TaskResult result;
+            using (DelegationContext.App)
+            {
+                var task = TaskInfo.Get<SharePointSyncJob>(id, 0);
+                task.PrepareNew(0, "SharePoint");
+                using (TaskContext.SetTaskContext(task))
+                {
+                    // As SharePointSyncJob.Start runs the collector (the entity tracking rule that follows it is not
+                    // configured for SharePoint in monitoringEntityConfig.xls).
+                    var collector = new DataCollector(id);
+                    collector.MarkInitialization();
+                    result = collector.Collect(false);
+                    collector.MarkCompletion();
+                }
+            }
+
+            Assert.True(result.isSuccess);
+            using (DelegationContext.App)
+            {
+                var site = DBService.FetchDatabaseItems<SpoSite>(Restrictions.Eq("tenantId", id)).Last(s => s.url == url);
+                Assert.Equal(title, site.title);
+                Assert.Equal("admin@example.org", site.owner);
+            }
+        }
+    }
+}
