@@ -59,6 +59,8 @@ GraphBatch.Map(app, directory);
 GraphLicense.Map(app, directory);
 GraphSignIns.Map(app, directory);
 GraphTeams.Map(app, directory);
+GraphMail.Map(app, directory);
+GraphSites.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
