@@ -262,14 +262,15 @@ public class ConfigurationProfileController:ControllerBase
     #endregion
 
     /// <summary>
-    /// Accepts only types whose simple name is also a ConfigurationProfileType member. Type.GetType
-    /// needs a namespace-qualified name, and an assembly-qualified one for types outside the
-    /// calling or core assembly, otherwise it returns null and this throws ArgumentException.
+    /// Accepts only configuration profile types (ConfigurationProfileInfo and its subclasses; the simple
+    /// names of some, such as the roles' ManagementProfileInfo, differ from their ConfigurationProfileType
+    /// member). Type.GetType needs a namespace-qualified name, and an assembly-qualified one for types outside
+    /// the calling or core assembly, otherwise it returns null and this throws ArgumentException.
     /// </summary>
     private static Type ResolveProfileType(string classTypeInfo)
     {
         Type currentType = System.Type.GetType(classTypeInfo);
-        if (currentType == null || !Enum.IsDefined(typeof(ConfigurationProfileType), currentType.Name))
+        if (currentType == null || !typeof(ConfigurationProfileInfo).IsAssignableFrom(currentType))
             throw new ArgumentException("Unsupported configuration profile type.", nameof(classTypeInfo));
         return currentType;
     }

@@ -73,8 +73,8 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
         /// <returns></returns>
         public static List<NotifyType> GetNotifyTypes()
         {
-            //skip 'none' and 'all'
-            return Enum.GetValues(typeof(NotifyType)).Cast<NotifyType>().Skip(2).ToList();  //skip starts with 0
+            //skip 'none' and 'all', and kinds without a notify info class (onError, onSuccess, Mail, TeamsMessage)
+            return Enum.GetValues(typeof(NotifyType)).Cast<NotifyType>().Skip(2).Where(IsNotifyTypeImplemented).ToList();  //skip starts with 0
         }
         public static Type GetNotifyInfoType(NotifyType type)
         {
