@@ -11,8 +11,9 @@ using ZalmeVan.Essentials.Core.DI;
 namespace Zalmevan.ProductCore.DataBase
 {
     /// <summary>
-    /// Hands out per-type counters held in a dictionary that is written back to the cache after
-    /// each change. Keys are the type's full name, or "FullName_customSequence".
+    /// Hands out per-type counters held in a dictionary that is written back to the persistent cache
+    /// (the database) after each change, so the counters outlive a restart of the server as the rows
+    /// they number do. Keys are the type's full name, or "FullName_customSequence".
     /// </summary>
     public class SequenceIdGenerator : ISequenceIdGenerator
     {
@@ -94,7 +95,7 @@ namespace Zalmevan.ProductCore.DataBase
 
                 Items[key] = ++id;
 
-                CacheManager.Put(Key, Items);
+                CacheManager.Put(Key, Items, true);
 
                 return id;
             }
@@ -146,7 +147,7 @@ namespace Zalmevan.ProductCore.DataBase
 
                         Items.Remove(oldTypeName);
 
-                        CacheManager.Put(Key, Items);
+                        CacheManager.Put(Key, Items, true);
 
                         return true;
                     }
@@ -181,7 +182,7 @@ namespace Zalmevan.ProductCore.DataBase
 
                 Items[key] = --id;
 
-                CacheManager.Put(Key, Items);
+                CacheManager.Put(Key, Items, true);
 
                 return id;
             }
@@ -201,7 +202,7 @@ namespace Zalmevan.ProductCore.DataBase
 
                 Items[key] = customValue;
 
-                CacheManager.Put(Key, Items);
+                CacheManager.Put(Key, Items, true);
             }
         }
 
@@ -222,7 +223,7 @@ namespace Zalmevan.ProductCore.DataBase
 
                 Items[key] = 0;
 
-                CacheManager.Put(Key, Items);
+                CacheManager.Put(Key, Items, true);
             }
         }
     }
