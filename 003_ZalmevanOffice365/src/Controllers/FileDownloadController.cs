@@ -45,9 +45,9 @@ namespace Zalmevan.Office365.Controllers
                     }
                     // Only the first match is served if several rows share the fileId and sign.
                     ScheduledReportFileInfo fileInfo = fileInfos[0];
-                    // The path is location plus a backslash plus fileName, so location is expected
-                    // without a trailing separator.
-                    return HttpUtil.SendDownloadFile($"{fileInfo.location}\\{fileInfo.fileName}", fileInfo.fileName);
+                    // The path is location and fileName joined as ScheduledReportFileInfo split them
+                    // (Path.GetDirectoryName and Path.GetFileName).
+                    return HttpUtil.SendDownloadFile(System.IO.Path.Combine(fileInfo.location, fileInfo.fileName), fileInfo.fileName);
                 }
             }
             catch (Exception ex)

@@ -353,8 +353,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
 
         private static Dictionary<long, List<string>> GetReportColumns(long profileId, int reportId, ReportDetails reportDetails, ResultFormatSettings? resultFormatSettings = null)
         {
-            int profiledAttributesConfigType = (int)ProfiledAttributesConfigTypes.ReportPreferred;
-            List<Dictionary<string, dynamic>> profiledAttributes = ProfiledReportAttributesCache.GetProfiledAttributes(profileId, profiledAttributesConfigType,
+            List<Dictionary<string, dynamic>> profiledAttributes = ProfiledReportAttributesCache.GetProfiledAttributes(profileId, (int)DefaultModules.Reports,
                 reportId, reportDetails);
 
             // Attributes are keyed and ordered by priority. Those with priority 0 or below are
@@ -445,7 +444,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
                                     attInfo.dataType,
                                     profaAttrib.Value["width"].ToString()
                                 };
-                            if (customAttributeName != "")
+                            if (!customAttributeName.IsNullOrEmpty())
                             {
                                 columns[attributeId] = new List<string>
                                 {
