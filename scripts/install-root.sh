@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Lays out an install root as the installer would: the PostgreSQL programs (scripts/pgsql-bin.sh),
+# Lays out an install root as the installer would: the PostgreSQL programs (scripts/pgsql-bin.sh), the export
+# engine (scripts/export-engine.sh),
 # config\app.config (007_ZalmevanWebPortal/config/app.config) when there is none yet, and the configuration
 # (workbooks, mail templates) of 007_ZalmevanWebPortal/config/<plugin>/. The code names a plugin's folder "<root>\config\<plugin>"
 # and a file or folder in it with "/", so each goes into the folder of that name (Linux keeps the "\"); a file
@@ -12,6 +13,7 @@ set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 INSTALL="$1"
 bash "$ROOT/scripts/pgsql-bin.sh" "$INSTALL"
+bash "$ROOT/scripts/export-engine.sh" "$INSTALL"
 mkdir -p "$INSTALL\\config\\essentials"
 [ -f "$INSTALL\\config\\app.config" ] || cp "$ROOT/007_ZalmevanWebPortal/config/app.config" "$INSTALL\\config\\app.config"
 touch "$INSTALL\\config\\essentials\\skip_XLSDecryption.txt"

@@ -38,9 +38,9 @@ namespace Zalmevan.ProductCore.HeadlessChrome
         private static string CommonHeadlessExeCommand = "--headless=new ";
 
         /// <summary>
-        /// Common Headless Chrome exe commands
+        /// Common Headless Chrome exe commands. Chromium does not start as root on Linux without --no-sandbox.
         /// </summary>
-        private static readonly string CommonExeCommand = "--ignore-certificate-errors --disable-gpu";
+        private static readonly string CommonExeCommand = "--ignore-certificate-errors --disable-gpu" + (!OperatingSystem.IsWindows() && Environment.IsPrivilegedProcess ? " --no-sandbox" : "");
 
         public static string ChromeBinaryPath { get
             {
@@ -206,7 +206,7 @@ namespace Zalmevan.ProductCore.HeadlessChrome
 
                         // Prepare arguments for headless Chrome to convert the HTML file to a PNG
                         string args =
-                            $"{CommonHeadlessExeCommand} {CommonExeCommand} --hide-scrollbars --screenshot=\"{outputImagePath}\" \"file:///{htmlFilePath.Replace("\\", "/")}\" {instanceArgs.Trim()}";
+                            $"{CommonHeadlessExeCommand} {CommonExeCommand} --hide-scrollbars --screenshot=\"{outputImagePath}\" \"{new Uri(htmlFilePath).AbsoluteUri}\" {instanceArgs.Trim()}";
                         // Run headless Chrome to generate the PNG image
                         ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, ApplicationName, args);
 
