@@ -6,9 +6,7 @@ using System.Net;
 using System.Threading;
 using NHibernate.Criterion;
 using NPOI.HSSF.UserModel;
-using Microsoft.AspNetCore.Http;
 using Xunit;
-using Zalmevan.Common.CoreHttpContext;
 using Zalmevan.Common.Constants;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.ProductCore.Authentication;
@@ -28,11 +26,12 @@ namespace Zalmevan.Tests.Reporting
     {
         public ReportExportTests(ProductStart start) { }
 
-        // A signed-in super admin downloads the admin actions report, filtered to two stored rows, through
-        // api/reports/download/async as CSV and as XLS: the export runs in the background and stores the file's row,
-        // and api/fileDownload/scheduledReports hands out the file. A report id that doesn't exist gets no task.
+        // A signed-in super admin sends the admin actions report, filtered to two stored rows, as a download link
+        // through api/reports/notify/async, as CSV and as XLS: the export runs in the background and stores the file's
+        // row, and the link's route api/fileDownload/scheduledReports hands out the file. A report id that doesn't
+        // exist gets no task from api/reports/download/async.
         [Fact]
-        public void SignedInAdminDownloadsTheStoredRowsAsCsvAndXls()
+        public void StoredRowsExportedAsCsvAndXlsAreDownloadedThroughTheirLink()
         {
             AdminAuditReport.Define();
             var target = "export-" + Guid.NewGuid().ToString("N");
@@ -73,7 +72,7 @@ namespace Zalmevan.Tests.Reporting
 
         private static ScheduledReportInfo Info(int reportId, FileExtension format, string target) => new ScheduledReportInfo
         {
-            exportFormat = (int)format,
+            exportFormat = (int)format, mailReportAs = MailReportAs.DownloadableLink,
             reportsDetailsObject = new Dictionary<int, ReportDetails>
             {
                 { reportId, new ReportDetails { reportId = reportId, easyFilterForServer = new List<ReportRule> { ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, target) } } }
@@ -89,10 +88,7 @@ namespace Zalmevan.Tests.Reporting
             using (new SignedInRequest(accountId))
             using (MicroserviceContext.ForProduct(1))
             {
-                var request = HttpContextAccessorProxy.GetCurrentContext().Request;
-                request.Scheme = "http";
-                request.Host = new HostString("localhost");
-                var answer = (Dictionary<string, object>)new ReportsController().DownloadReportAsync(Info(reportId, format, target));
+                var answer = (Dictionary<string, object>)new ReportsController().NotifyReportAsync(Info(reportId, format, target));
                 Assert.NotEqual(0, answer["taskId"]);
             }
             ScheduledReportFileInfo stored = null;
