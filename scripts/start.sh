@@ -5,7 +5,7 @@
 # sets up, starts and stops its own PostgreSQL cluster with them at first start, like the one it ships),
 # config\app.config and the configuration workbooks.
 # Kestrel listens where 007_ZalmevanWebPortal/appsettings.json's "Urls" says (http://localhost:5000);
-# `--urls URL` changes it (appsettings.json's "Urls" wins over ASPNETCORE_URLS). Arguments go to the program.
+# ASPNETCORE_URLS or `--urls URL` change it. Arguments go to the program.
 # Microsoft's online services and the vendor hosts are reached through their stand-in (stubs/OnlineServices),
 # which scripts/online-services.sh starts first (its settings in .run/online-services.env) and this script stops
 # when the server ends; scripts/client-apps.sh stores the app registrations of its seed among the product's custom

@@ -36,14 +36,6 @@ namespace Zalmevan.Tests.Reporting
                         AttributesCache.Load(typeof(AccountAudit), Model);
                         AttributesCache.LoadAttributeFromDb(Model, typeof(AccountAudit));
                     }
-                    // The column names, as the reports-attributes sheet's columnName gives them to ReportsAttributesCache.
-                    var names = ReportsAttributesCache.reportsAttributesDisplayNames;
-                    if (!names.ContainsKey((int)ProfiledAttributesConfigTypes.Report))
-                        names[(int)ProfiledAttributesConfigTypes.Report] = new Dictionary<int, Dictionary<int, List<string>>>();
-                    names[(int)ProfiledAttributesConfigTypes.Report][ReportId] = new Dictionary<int, List<string>>
-                    {
-                        { WhatTime, new List<string> { "When", "" } }, { ActionName, new List<string> { "Action", "" } }, { TargetName, new List<string> { "Target", "" } }
-                    };
                     ReportConfigCache.Put(new ReportConfig
                     {
                         reportId = ReportId, reportName = "Admin actions", packName = "Free", persistentModel = Model,

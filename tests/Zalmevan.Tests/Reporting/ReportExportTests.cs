@@ -43,9 +43,6 @@ namespace Zalmevan.Tests.Reporting
             using (DelegationContext.App)
             {
                 Assert.True(AccountManager.UpdateTechnician(admin));
-                foreach (var column in new[] { AdminAuditReport.WhatTime, AdminAuditReport.ActionName, AdminAuditReport.TargetName })
-                    ProfiledReportAttributesCache.Put(new ProfiledReportAttributes(0, 1, ProfiledAttributesConfigTypes.Report,
-                        new ReportsAttributes { configTypeId = AdminAuditReport.ReportId, attributeId = column, priority = column - AdminAuditReport.WhatTime + 1 }));
                 Assert.True(DBService.Insert(new AccountAudit { actionName = "Disable", targetName = target, whatTime = DateTime.UtcNow }));
                 Assert.True(DBService.Insert(new AccountAudit { actionName = "Enable", targetName = target, whatTime = DateTime.UtcNow.AddMinutes(-1) }));
             }
@@ -57,9 +54,11 @@ namespace Zalmevan.Tests.Reporting
                 var rows = format == FileExtension.CSV
                     ? System.Text.Encoding.UTF8.GetString(file.Value).Split('\n').Select(line => line.Trim('\r', '\uFEFF')).Where(line => line != "").ToList()
                     : SheetRows(file.Value);
-                // The columns' names, then one line a stored row; with no licence pack (the licence stays in force) every
-                // column of the report is premium and its values are masked, in the file as in the report view.
-                Assert.Equal(new[] { "When,Action,Target", "******,******,******", "******,******,******" }, rows);
+                // The names of the report's columns (config/essentials/reportAttributesConfig.xls), then one line a stored
+                // row; with no licence pack (the licence stays in force) every column of the report is premium and its
+                // values are masked, in the file as in the report view.
+                var masked = "******,******,******,******,******";
+                Assert.Equal(new[] { "Time,Action,Target,Done by,Details", masked, masked }, rows);
             }
 
             using (new SignedInRequest(admin.id))
