@@ -59,6 +59,7 @@ GraphBatch.Map(app, directory);
 GraphLicense.Map(app, directory);
 GraphSignIns.Map(app, directory);
 GraphTeams.Map(app, directory);
+GraphAuthMethods.Map(app, directory);
 GraphMail.Map(app, directory);
 GraphSites.Map(app, directory);
 
