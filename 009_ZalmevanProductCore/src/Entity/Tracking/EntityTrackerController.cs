@@ -176,7 +176,8 @@ public class EntityTrackerController : ControllerBase
 				taskInfo.Start();
 				taskInfo.taskDetail.isPausable = false;
 
-				var mgmtContext = new ManagementTaskContext(0, taskInfo.taskDetail.executionId, 0);
+				// A new execution (named argument): the overload of three ints resumes a stored one.
+				var mgmtContext = new ManagementTaskContext(0, taskInfo.taskDetail.executionId, parentExecutionId: 0);
 				mgmtContext.SetAuditDetails(MicroserviceContext.GetCurrentContext().GetCurrentProductId(), 0, DelegationContext.GetCurrentContext().userId);
 				mgmtContext.SetCpiDetails(0, ConfigurationProfileType.EntityTrackingProfile, profileInfo.profileId);
 

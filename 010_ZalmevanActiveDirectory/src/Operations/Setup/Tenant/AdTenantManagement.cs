@@ -43,8 +43,10 @@ namespace Zalmevan.ActiveDirectory.Operations.Setup.Tenant
                 if (!toEnable && ScopeInfoCache<AdTenantInfo>.GetEnumerator().Count(t => t.IsEnabled && !t.IsDeleteScheduled) == 1) // tenant can not be disabled since its the only tenant remaining
                     return false;
                 AdTenantInfo tenant = ScopeInfoCache<AdTenantInfo>.Get(tenantId);
-                tenant.IsEnabled = toEnable;
-                ScopeInfoCache<AdTenantInfo>.Update(tenant);
+                // IsEnabled is computed from the costing status, so the licenser enables or disables
+                // the domain (it stores it and updates the cache).
+                if (!(toEnable ? CostableEntityLicenser.Enable(ref tenant) : CostableEntityLicenser.Disable(ref tenant)).Item1)
+                    return false;
 
                 // Rebuilt after the update so per-user scope lists pick up the new enabled state.
                 DynamicScope.UserScopeCache.Initialize();
