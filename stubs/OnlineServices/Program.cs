@@ -51,6 +51,16 @@ Graph.Map(app, directory);
 AuthRelay.Map(app, directory);
 GraphApps.Map(app, directory);
 GraphSubscriptions.Map(app, directory);
+Vendor.Map(app, directory);
+Exchange.Map(app, directory);
+GraphDelta.Map(app, directory);
+GraphDirectory.Map(app, directory);
+GraphBatch.Map(app, directory);
+GraphLicense.Map(app, directory);
+GraphSignIns.Map(app, directory);
+GraphTeams.Map(app, directory);
+GraphMail.Map(app, directory);
+GraphSites.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
