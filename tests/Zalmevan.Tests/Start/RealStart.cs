@@ -109,6 +109,8 @@ namespace Zalmevan.Tests.Start
             info.ArgumentList.Add(Path.Combine(repo, script));
             info.ArgumentList.Add(argument);
             foreach (var (name, value) in environment) info.Environment[name] = value;
+            // The stand-in's bundle is built from the machine's roots, not from a bundle that this test process may hold.
+            info.Environment.Remove("SSL_CERT_FILE");
             using var process = Process.Start(info);
             process.WaitForExit();
             if (process.ExitCode != 0) throw new InvalidOperationException(script + " ended with " + process.ExitCode);
