@@ -13,28 +13,34 @@ namespace Zalmevan.Tests.Start
     /// The stand-in for Microsoft's online services (stubs/OnlineServices) started by scripts/online-services.sh, as
     /// scripts/start.sh starts it, and this test process made its client the way start.sh makes the server one: its
     /// proxy for Microsoft's hosts, its authority in the certificate bundle (SSL_CERT_FILE, read when the process
-    /// first checks a certificate). Ports: ONLINE_HTTP_PORT, ONLINE_PROXY_PORT, ONLINE_TLS_PORT (5133, 5233, 5333).
-    /// The stand-in ends with the test process.
+    /// first checks a certificate). The stand-in takes free ports.
+    /// Started once per test run; the stand-in ends with the test process.
     /// </summary>
-    public sealed class OnlineServicesStart : IDisposable
+    public sealed class OnlineServicesStart
     {
         [DllImport("libc", SetLastError = true)]
         private static extern int setenv(string name, string value, int overwrite);
 
-        private readonly int pid;
-        public readonly HttpClient Client;
+        // Started once for the test run (a new authority at each start would not be taken: the process reads its
+        // certificate bundle once), stopped when the process ends.
+        private static readonly Lazy<HttpClient> started = new Lazy<HttpClient>(Start);
 
-        public OnlineServicesStart()
+        public HttpClient Client => started.Value;
+
+        public OnlineServicesStart() => _ = started.Value;
+
+        private static HttpClient Start()
         {
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
             var run = Path.Combine(AppContext.BaseDirectory, "online-services");
             var start = new ProcessStartInfo("bash", new[] { Path.Combine(repo, "scripts/online-services.sh"), run });
-            foreach (var (name, port) in new[] { ("ONLINE_HTTP_PORT", "5133"), ("ONLINE_PROXY_PORT", "5233"), ("ONLINE_TLS_PORT", "5333") })
-                start.Environment[name] = Environment.GetEnvironmentVariable(name) ?? port;
+            foreach (var name in new[] { "ONLINE_HTTP_PORT", "ONLINE_PROXY_PORT", "ONLINE_TLS_PORT" })
+                start.Environment[name] = FreePort();
             start.Environment.Remove("SSL_CERT_FILE");
             using (var script = Process.Start(start)) script.WaitForExit();
-            pid = int.Parse(File.ReadAllText(Path.Combine(run, "online-services.pid")).Trim());
+            var pid = int.Parse(File.ReadAllText(Path.Combine(run, "online-services.pid")).Trim());
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } };
 
             var settings = new Dictionary<string, string>();
             foreach (var line in File.ReadAllLines(Path.Combine(run, "online-services.env")))
@@ -47,7 +53,16 @@ namespace Zalmevan.Tests.Start
             var proxy = new WebProxy(settings["HTTPS_PROXY"], true);
             HttpClient.DefaultProxy = proxy;
             WebRequest.DefaultWebProxy = proxy;
-            Client = new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = true });
+            return new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = true });
+        }
+
+        private static string FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port.ToString();
         }
 
         /// <summary>An application token of the seeded reporting portal's registration in a tenant, from the stand-in's sign-in.</summary>
@@ -84,12 +99,6 @@ namespace Zalmevan.Tests.Start
             var request = new HttpRequestMessage(HttpMethod.Get, $"https://graph.microsoft.com/v1.0/users/{mailbox}/messages?$filter=parentFolderId eq 'inbox'");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             return (JArray)JObject.Parse(Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["value"];
-        }
-
-        public void Dispose()
-        {
-            try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
-            Client.Dispose();
         }
     }
 }
