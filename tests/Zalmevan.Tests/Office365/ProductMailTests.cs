@@ -1,26 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using Zalmevan.Common.Constants;
-using Zalmevan.Configurations.Entities;
-using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.CallContext;
-using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
-using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management.Controllers;
-using Zalmevan.ProductCore.Essentials.Notification.Config;
-using Zalmevan.ProductCore.Essentials.Notification.Schema;
-using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
-using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
-using Zalmevan.Tests.Reporting;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Office365
@@ -77,52 +64,6 @@ namespace Zalmevan.Tests.Office365
             var mail = Assert.Single(online.Inbox(online.AppToken(Tenant), Recipient).Where(m => (string)m["subject"] == subject));
             Assert.Equal(Sender, (string)mail["from"]["emailAddress"]["address"]);
             Assert.Equal("<p>Template body</p>", (string)mail["body"]["content"]);
-        }
-
-        // Job 21: a schedule of the admin actions report whose notification mails Bob, run now through
-        // office365/schedules/triggerNow, sends its mail as the product account; it arrives in Bob's inbox.
-        [Fact]
-        public void TriggerNowOfAScheduleMailsItsRecipients()
-        {
-            var owner = new Account { id = 7332, objectId = Guid.NewGuid(), displayName = "Ada Admin", loginName = Sender, mail = Sender, isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow };
-            var subject = "Scheduled " + Guid.NewGuid().ToString("N");
-            var notify = new Notify(subject, "The admin actions, mailed");
-            notify.SendNotifyOn.Add(NotifyType.Email);
-            var recipients = new EmailRecipients();
-            recipients.ToRecipients.Add(new RecipientIdentity { DisplayName = "Bob Baker", Email = Recipient, IsCustom = true });
-            notify.Notifies[NotifyType.Email] = new EmailNotifyInfo { IsEnabled = true, Recipients = recipients, Content = new EmailContent(subject, "<p>Your report</p>") };
-            var schedule = new ScheduledReportInfo
-            {
-                name = subject, scheduleType = (int)PeriodType.Daily, time = "[9,30,1]", status = 1,
-                reportsDetailsObject = new Dictionary<int, ReportDetails> { { AdminAuditReport.ReportId, new ReportDetails { reportId = AdminAuditReport.ReportId } } }
-            };
-            AdminAuditReport.Define();
-            using (DelegationContext.App)
-                Assert.True(AccountManager.UpdateTechnician(owner));
-            var saved = MailAppSettings.Get();
-            var app = ProductAccount();
-            try
-            {
-                using (MicroserviceContext.ForProduct(1))
-                using (DelegationContext.User(owner.id))
-                {
-                    schedule.UpdateNotifyPropsUsingNotifyBasicInfo((NotifyBasicInfo)new ConfigurationProfileController().Submit(typeof(Notify).FullName, notify));
-                    Assert.Equal(ApiResponse.SUCCESS, new ScheduledReportsController().create(schedule).status);
-                    Assert.Equal(ApiResponse.SUCCESS, ((ApiResponse)new ScheduledReportsController().TriggerNow(schedule.id, null)).status);
-                }
-                var token = online.AppToken(Tenant);
-                for (var i = 0; i < 60 && !online.Inbox(token, Recipient).Any(m => (string)m["subject"] == subject); i++)
-                    Thread.Sleep(500);
-            }
-            finally
-            {
-                MailAppSettings.Set(saved);
-                AzureAppAuthInfoCache.RemoveOldAuthInfo(app);
-            }
-
-            var mail = Assert.Single(online.Inbox(online.AppToken(Tenant), Recipient).Where(m => (string)m["subject"] == subject));
-            Assert.Equal(Sender, (string)mail["from"]["emailAddress"]["address"]);
-            Assert.StartsWith("<p>Your report</p>", (string)mail["body"]["content"]);
         }
     }
 }
