@@ -89,12 +89,12 @@ public class DiskWatcherConfig
 
     public static void SetWarningNotificationConfig(DiskWatcherConfig diskWatcherConfig)
     {
-        CacheManager.Put("maintenance-DiskUsageWarningNotificationSetting", diskWatcherConfig);
+        CacheManager.Put("maintenance-DiskUsageWarningNotificationSetting", diskWatcherConfig, true);
     }
 
     public static void SetCriticalNotificationConfig(DiskWatcherConfig diskWatcherConfig)
     {
-        CacheManager.Put("maintenance-DiskUsageCriticalNotificationSetting", diskWatcherConfig);
+        CacheManager.Put("maintenance-DiskUsageCriticalNotificationSetting", diskWatcherConfig, true);
     }
 
     public static DiskWatcherConfig GetWarningNotificationConfig()

@@ -964,8 +964,8 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
             }
             catch (Exception ex)
             {
+                // Logged only: rethrown from an async void method, the error ended the process.
                 Log.Exception(ex);
-                throw;
             }
         }
 
@@ -1082,8 +1082,9 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
             }
             catch (Exception ex)
             {
+                // Logged only: rethrown from an async void method (a template id that doesn't exist, say), the
+                // error ended the process.
                 Log.Exception(ex);
-                throw;
             }
         }
 
