@@ -12,8 +12,7 @@ namespace Zalmevan.ProductCore.DataBase
 {
     /// <summary>
     /// Hands out per-type counters held in a dictionary that is written back to the persistent cache
-    /// (the database) after each change, so the counters go on after a restart. Keys are the type's
-    /// full name, or "FullName_customSequence".
+    /// after each change, so Initialize finds them again after a restart. Keys are the type's full name, or "FullName_customSequence".
     /// </summary>
     public class SequenceIdGenerator : ISequenceIdGenerator
     {
