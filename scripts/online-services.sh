@@ -30,7 +30,7 @@ for _ in $(seq 1 100); do
 done
 ROOTS="${SSL_CERT_FILE:-/etc/ssl/certs/ca-certificates.crt}"
 [ "$ROOTS" = "$RUN/ca-bundle.pem" ] && ROOTS=/etc/ssl/certs/ca-certificates.crt
-cat "$ROOTS" "$RUN/authority.pem" >"$RUN/ca-bundle.pem.new" && mv "$RUN/ca-bundle.pem.new" "$RUN/ca-bundle.pem"
+{ cat "$ROOTS"; echo; cat "$RUN/authority.pem"; echo; } >"$RUN/ca-bundle.pem.new" && mv "$RUN/ca-bundle.pem.new" "$RUN/ca-bundle.pem"
 cat >"$RUN/online-services.env" <<ENV
 export HTTPS_PROXY=http://localhost:$PROXY_PORT
 export NO_PROXY=localhost,127.0.0.1
