@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http.Headers;
+using System.Text.Json.Nodes;
+using System.Threading;
+using NHibernate.Criterion;
+using Xunit;
+using Zalmevan.Office365.Office365Microservices.Data;
+using Zalmevan.Office365.Operations.Delegation;
+using Zalmevan.Office365.Operations.LocalCache;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
+using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.Office365.PersistentObjects;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.DataBase;
+using Zalmevan.ProductCore.Entity.Costing;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.CallContext;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
+using Zalmevan.ProductCore.Essentials.Mgmt.Action;
+using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
+using Zalmevan.ProductCore.MicroserviceManagement;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+using AzureUser = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.User;
+using Row = System.Collections.Generic.Dictionary<string, object>;
+
+namespace Zalmevan.Tests.Mgmt
+{
+    /// <summary>
+    /// The management functions that api/management/action/selective stops before at its licence check (job 31), run
+    /// where the route hands them on (its executor), on the tenant of the stand-in's directory: creating and licensing
+    /// a user, creating a group and adding the user to it change the stand-in's directory, and the next collection
+    /// brings the licensed user and the membership; licensing a user the directory doesn't hold ends in Graph's
+    /// not-found answer.
+    /// </summary>
+    [Collection("Product start")]
+    public class DirectoryManagementFunctionTests : IClassFixture<OnlineServicesStart>
+    {
+        private const string Sku = "c7df2760-2c81-4ef7-b578-5b5392b571df";
+        private readonly OnlineServicesStart online;
+
+        public DirectoryManagementFunctionTests(ProductStart start, OnlineServicesStart online) => this.online = online;
+
+        internal static readonly Account Admin = new Account
+        {
+            id = 7231, objectId = Guid.NewGuid(), displayName = "Directory Admin", loginName = "directory.admin@example.com",
+            isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+        };
+
+        internal static int Tenant()
+        {
+            var guid = Guid.Parse("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60");
+            using (DelegationContext.App)
+            {
+                Assert.True(AccountManager.UpdateTechnician(Admin));
+                var tenant = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantGuid", guid));
+                var id = tenant?.TenantId ?? SequenceIdGenerator.GetNextInt<TenantInfo>();
+                if (tenant == null)
+                    Assert.True(DBService.Insert(tenant = new TenantInfo
+                    {
+                        TenantId = id, ScopeId = id, TenantGuid = guid, ScopeGuid = guid, TenantFriendlyName = "Example Org",
+                        TenantName = "exampleorg.onmicrosoft.com", TenantConfigureTime = DateTime.UtcNow
+                    }));
+                // Configured and enabled, as adding a tenant leaves it: the admin's tenants and the collection's.
+                tenant.IsConfigured = true;
+                tenant.CostingStatus = (int)CostingStatus.Enable;
+                Assert.True(DBService.Update(tenant));
+                ScopeInfoCache<TenantInfo>.Initialize();
+                // The tenant's Office 365 service turned on, as adding a tenant does; the admin's tenants are those.
+                MicroserviceManager.EnableMicroserviceItems(Office365DelegationControl.Tenant.id, id,
+                    new List<int> { (int)MicroserviceType.O365 }, true);
+                var info = ScopeInfoCache<TenantInfo>.Get(id);
+                info.enabledModules |= (long)Office365ModuleType.ManagementMode;
+                ScopeInfoCache<TenantInfo>.Update(info);
+                ServiceApplicationInfoCache.Persist(new ServiceAppInfo
+                {
+                    tenantId = id, tenantName = "exampleorg.onmicrosoft.com", displayName = "Reporting portal", clientId = Guid.Parse("f6000000-0000-4000-8000-000000000001"),
+                    tenantGuid = guid, key = "portal-secret-1",
+                    // Directory.ReadWrite.All granted, which makes the collection take the service app's token.
+                    permissions = "[{\"resourceAppId\":\"00000003-0000-0000-c000-000000000000\",\"resourceAccess\":[{\"id\":\"19dbc75e-c2e2-444c-a770-ec69d8559fc7\",\"type\":\"Role\"}]}]",
+                    keyValidity = DateTime.UtcNow.AddYears(1), status = "OK", version = "1",
+                    createdOn = DateTime.UtcNow, updatedOn = DateTime.UtcNow, serviceAppType = (int)ServiceApplicationName.ZalmeVanServiceApplication
+                });
+                return id;
+            }
+        }
+
+        /// <summary>The action as the route's executor runs it for one row; the task's detail (isSuccess, message).</summary>
+        private static JsonNode Run(int actionId, int reportId, Row row, Row toUpdate)
+        {
+            var executorType = typeof(ManagementActionController).Assembly.GetType("Zalmevan.ProductCore.Essentials.Mgmt.Execution.ManagementActionExecutor");
+            using (new SignedInRequest(Admin.id))
+            using (MicroserviceContext.ForProduct(1))
+            {
+                var executor = Activator.CreateInstance(executorType, actionId, toUpdate, null, true);
+                var detail = executorType.GetMethod("Execute", new[] { typeof(int), typeof(List<Row>) }).Invoke(executor, new object[] { reportId, new List<Row> { row } });
+                return JsonNode.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(detail));
+            }
+        }
+
+        private JsonNode Directory(string path)
+        {
+            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + path);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", online.AppToken("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60"));
+            return JsonNode.Parse(online.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void CreatedLicensedUserJoinsACreatedGroupAndAnUnknownUserFails()
+        {
+            var tenantId = Tenant();
+            var name = "erin" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var upn = name + "@example.org";
+            var licence = new Row { ["o365.user:assignedlicenses"] = "[{\"skuId\":\"" + Sku + "\"}]", ["o365.user:usagelocation"] = "US" };
+
+            Assert.True((bool)Run(812611, 812501, new Row(), new Row
+            {
+                ["o365.tenant:id"] = tenantId, ["o365.user:upn"] = upn, ["o365.user:displayname"] = "Erin Evans", ["o365.user:mailnickname"] = name, ["o365.user:accountenabled"] = true,
+                ["o365.user:passwordprofile.forcechangepasswordnextsignin"] = true, ["o365.user:passwordprofile.password"] = "Pa55-word!"
+            })["isSuccess"]);
+            Assert.True((bool)Run(812612, 812501, new Row { ["812001"] = tenantId, ["812003"] = upn }, licence)["isSuccess"]);
+            Assert.True((bool)Run(812621, 812502, new Row(), new Row { ["o365.tenant:id"] = tenantId, ["o365.group:displayname"] = "Project " + name, ["o365.group:mailnickname"] = name })["isSuccess"]);
+            var groupId = (string)Directory("groups?$filter=displayName eq 'Project " + name + "'")["value"][0]["id"];
+            Assert.True((bool)Run(812622, 812502, new Row { ["812101"] = tenantId, ["812102"] = groupId }, new Row { ["o365.group:memberslist"] = new List<string> { upn } })["isSuccess"]);
+
+            var user = Directory("users/" + upn + "?$select=id,assignedLicenses,usageLocation");
+            Assert.Equal(Sku, (string)user["assignedLicenses"][0]["skuId"]);
+            Assert.Equal("US", (string)user["usageLocation"]);
+            Assert.Equal(upn, (string)Directory("groups/" + groupId + "/members?$select=userPrincipalName")["value"][0]["userPrincipalName"]);
+
+            // The next collection (the AzureSyncJob that adding a tenant queues) brings the user, licensed, and the membership.
+            // (The admin's tenants are computed again, the tenant being enabled since they were first computed.)
+            UserScopeCache.RemoveProfile(Admin.id);
+            using (DelegationContext.User(Admin.id))
+            {
+                var before = TaskInfo.Get("AzureSyncJob", tenantId)?.triggerCount ?? 0;
+                TaskManager.Run("AzureSyncJob", tenantId, Admin.id);
+                var info = TaskInfo.Get("AzureSyncJob", tenantId);
+                for (var i = 0; i < 600 && (info == null || info.runStatus != 1 || info.triggerCount == before); i++, Thread.Sleep(100)) info = TaskInfo.Get("AzureSyncJob", tenantId);
+            }
+            using (DelegationContext.App)
+            {
+                var row = DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", tenantId)).Single(r => r.userPrincipalName == upn);
+                Assert.True(row.isLicensed);
+                Assert.Single(DBService.FetchDatabaseItems<DirectoryLink>(Restrictions.Eq("tenantId", tenantId)), l => l.sourceObjectId == Guid.Parse(groupId) && l.targetObjectId == row.objectId);
+            }
+
+            var failed = Run(812612, 812501, new Row { ["812001"] = tenantId, ["812003"] = "nobody@example.org" }, licence);
+            Assert.False((bool)failed["isSuccess"]);
+            Assert.Equal("Resource 'nobody@example.org' does not exist or one of its queried reference-property objects are not present.", (string)failed["message"]);
+        }
+    }
+}
