@@ -15,7 +15,9 @@ namespace OnlineServices
         public Authority()
         {
             var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=Online services stand-in authority", key, HashAlgorithmName.SHA256);
+            // A name of its own at each start: a bundle that holds the authority of another stand-in too (one started
+            // with SSL_CERT_FILE naming that one's bundle) would otherwise offer two issuers of one name.
+            var request = new CertificateRequest("CN=Online services stand-in authority " + Guid.NewGuid().ToString("N").Substring(0, 8), key, HashAlgorithmName.SHA256);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));

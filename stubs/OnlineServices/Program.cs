@@ -23,7 +23,7 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 
 var directory = OnlineServices.Directory.Load(options["--seed"]);
 var authority = new Authority();
-File.WriteAllText(options["--ca-out"], authority.CertificatePem);
+File.WriteAllText(options["--ca-out"], authority.CertificatePem + "\n");
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);

@@ -89,7 +89,7 @@ namespace OnlineServices
             return Results.Json(new JsonObject
             {
                 ["error"] = error, ["error_description"] = description,
-                ["error_codes"] = new JsonArray(int.Parse(description.Substring(5, description.IndexOf(':') - 5))),
+                ["error_codes"] = new JsonArray(int.Parse(description.Substring(6, description.IndexOf(':') - 6))),
                 ["timestamp"] = DateTime.UtcNow.ToString("u"), ["trace_id"] = Guid.NewGuid().ToString()
             }, statusCode: status);
         }

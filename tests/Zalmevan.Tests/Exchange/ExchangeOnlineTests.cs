@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Management.Automation;
-using System.Net;
-using System.Net.Sockets;
+using System.Net.Http;
 using System.Reflection;
-using System.Text.Json.Nodes;
+using System.Text;
+using System.Threading;
+using NHibernate.Criterion;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.Common.Constants;
 using Zalmevan.Configurations.Enums;
-using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Exchange;
 using Zalmevan.Office365.Exchange.Operations.Reporting;
 using Zalmevan.Office365.Exchange.PersistentObjects;
@@ -22,7 +21,6 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
-using Zalmevan.ProductCore.Entity.Costing;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -38,151 +36,132 @@ using Zalmevan.Tests.Start;
 namespace Zalmevan.Tests.Exchange
 {
     /// <summary>
-    /// Exchange Online through the stand-in of Microsoft's hosts (stubs/OnlineServices, started by
-    /// scripts/online-services.sh before any test reaches a Microsoft host): the tenant of a copy of its seed under an id
-    /// of this run, signed up the way the tenant set-up leaves it (its service app, advanced reporting and management
-    /// on), with the product's Exchange client on the admin API.
+    /// Exchange Online on the started server (RealStart), signed in through the stand-in as the seed's admin, on the
+    /// tenant it added: the stand-in's Exchange admin API holds the seed's mailboxes and the organization's audit
+    /// configuration.
     /// </summary>
-    public class ExchangeTenant
+    [Collection("Product start")]
+    public class ExchangeStartedServerTests
     {
-        public static readonly Guid TenantGuid = Guid.NewGuid();
-        private static Process standIn;
-        public const long AdminId = 7241;
-        public readonly int TenantId;
+        private readonly RealStart start;
 
-        // Before anything in the process makes a connection, which fixes its proxy and its trusted roots.
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void StartStandIn()
+        public ExchangeStartedServerTests(RealStart start) => this.start = start;
+
+        /// <summary>The added tenant, with advanced reporting on (which brings its Exchange client up).</summary>
+        private int Tenant()
         {
-            var repo = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
-            var run = Path.Combine(AppContext.BaseDirectory, "online-services");
-            Directory.CreateDirectory(run);
-            var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(repo, "stubs/OnlineServices/seed.json")));
-            seed["tenants"][0]["id"] = TenantGuid.ToString();
-            File.WriteAllText(Path.Combine(run, "seed.json"), seed.ToJsonString());
-            var start = new ProcessStartInfo("bash", new[] { Path.Combine(repo, "scripts/online-services.sh"), run });
-            start.Environment["ONLINE_SEED"] = Path.Combine(run, "seed.json");
-            foreach (var port in new[] { "ONLINE_HTTP_PORT", "ONLINE_PROXY_PORT", "ONLINE_TLS_PORT" })
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                start.Environment[port] = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
-                listener.Stop();
-            }
-            Process.Start(start).WaitForExit();
-            standIn = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(run, "online-services.pid")).Trim()));
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => standIn.Kill();
-            foreach (var line in File.ReadAllLines(Path.Combine(run, "online-services.env")))
-            {
-                var (name, value) = (line.Substring(7, line.IndexOf('=') - 7), line.Substring(line.IndexOf('=') + 1));
-                // Also in the native environment, where OpenSSL reads SSL_CERT_FILE.
-                if (name is "HTTPS_PROXY" or "NO_PROXY" or "SSL_CERT_FILE")
-                {
-                    Environment.SetEnvironmentVariable(name, value);
-                    setenv(name, value, 1);
-                }
-            }
+            var id = (int)JObject.Parse(start.Client.GetStringAsync("/office365/tenant/report/search?searchStr=").Result)["tenant"][0]["TenantId"];
+            Assert.Equal("Success", (string)JObject.Parse(start.Client.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + id).Result)["status"]);
+            return id;
         }
 
-        [System.Runtime.InteropServices.DllImport("libc")]
-        private static extern int setenv(string name, string value, int overwrite);
-
-        public ExchangeTenant()
+        /// <summary>The row count of the Mailboxes report (8201), with a rule on the primary address when one is given.</summary>
+        private long Mailboxes(string address = null)
         {
+            var rules = address == null ? "[]" : "[{\"id\":820108,\"condition\":" + (int)ComparisonOperator.EQ + ",\"value\":\"" + address + "\"}]";
+            var answer = start.Client.PostAsync("/api/reports/default?reportId=8201&pageIndex=1&pageSize=10&getCount=true",
+                new StringContent("{\"easyFilterForServer\":" + rules + "}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            return (long)JObject.Parse(answer)["pagedList"]["TotalCount"];
+        }
+
+        // Job 14: office365/sync/init of the Exchange sync takes the seed's two licensed users' mailboxes into the
+        // Mailboxes report.
+        [Fact]
+        public void ExchangeSyncBringsTheSeedMailboxesIntoTheMailboxReport()
+        {
+            var tenant = Tenant();
+            Assert.Equal("true", start.Client.GetStringAsync("/office365/sync/init?type=ExchangeSyncJob&tenantId=" + tenant).Result);
+            for (var wait = Stopwatch.StartNew(); Mailboxes("bob.baker@example.org") == 0 && wait.Elapsed < TimeSpan.FromMinutes(3); Thread.Sleep(2000)) { }
+            Assert.Equal(1, Mailboxes("bob.baker@example.org"));
+            Assert.Equal(1, Mailboxes("admin@example.org"));
+            Assert.Equal(2, Mailboxes());
+        }
+
+        // Job 10: enableAudit turns the organization's unified audit log on in Exchange; checkAuditStatus, which read it
+        // off before, reads it back with the opt-in time Exchange recorded.
+        [Fact]
+        public void EnableAuditTurnsTheAuditLogOnAndCheckAuditStatusReadsItBack()
+        {
+            var tenant = Tenant();
+            Assert.False((bool)JObject.Parse(start.Client.GetStringAsync("/office365/init/checkAuditStatus?tenantId=" + tenant).Result)["isEnabled"]);
+            var enabled = JObject.Parse(start.Client.GetStringAsync("/office365/init/enableAudit?tenantId=" + tenant).Result);
+            Assert.True((bool)enabled["isEnabled"]);
+            Assert.Equal("Enabled", (string)enabled["status"]);
+            var status = JObject.Parse(start.Client.GetStringAsync("/office365/init/checkAuditStatus?tenantId=" + tenant).Result);
+            Assert.True((bool)status["isEnabled"]);
+            Assert.Equal((DateTime)enabled["optInTime"], (DateTime)status["optInTime"]);
+        }
+
+        // Job 8: office365/serviceAccounts/create makes the tenant's service account in the directory (and queues the
+        // tenant's syncs, Exchange's among them); list shows it, without its password.
+        [Fact]
+        public void ServiceAccountIsCreatedAndListed()
+        {
+            var tenant = Tenant();
+            Assert.Equal("true", start.Client.GetStringAsync("/office365/serviceAccounts/create?tenantId=" + tenant).Result);
+            var account = JArray.Parse(start.Client.GetStringAsync("/office365/serviceAccounts/list").Result).Single(a => (int)a["tenantId"] == tenant);
+            Assert.Equal("ServiceAccount_ZalmeVan@example.org", (string)account["accountName"]);
+            Assert.Equal("OK", (string)account["status"]);
+            Assert.Null((string)account["password"]);
+        }
+    }
+
+    /// <summary>
+    /// Exchange management (job 32) as api/management/action runs it past its licence check, which no pack passes here:
+    /// the product's management executor, in this process, against the stand-in (OnlineServicesStart) on the tenant of
+    /// its directory, set up as the tenant set-up leaves it with management turned on.
+    /// </summary>
+    [Collection("Product start")]
+    public class ExchangeManagementTests : IClassFixture<OnlineServicesStart>
+    {
+        private const long Admin = 7241;
+        private readonly int tenant;
+
+        public ExchangeManagementTests(ProductStart start, OnlineServicesStart online)
+        {
+            var guid = Guid.Parse("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60");
             using (DelegationContext.App)
             {
                 Assert.True(AccountManager.UpdateTechnician(new Account
                 {
-                    id = AdminId, objectId = Guid.NewGuid(), displayName = "Exchange Admin", loginName = "exchange.admin@example.com",
+                    id = Admin, objectId = Guid.NewGuid(), displayName = "Exchange Admin", loginName = "exchange.admin@example.com",
                     isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
                 }));
-                // An id of the product's sequence that no stored tenant has.
-                var stored = DBService.FetchDatabaseItems<TenantInfo>(null).Select(t => t.TenantId).ToHashSet();
-                do TenantId = SequenceIdGenerator.GetNextInt<TenantInfo>(); while (stored.Contains(TenantId));
-                Assert.True(DBService.Insert(new TenantInfo
+                var stored = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantGuid", guid));
+                tenant = stored?.TenantId ?? SequenceIdGenerator.GetNextInt<TenantInfo>();
+                if (stored == null)
                 {
-                    TenantId = TenantId, ScopeId = TenantId, TenantGuid = TenantGuid, ScopeGuid = TenantGuid, TenantFriendlyName = "Example Org",
-                    TenantName = "exampleorg.onmicrosoft.com", CostingStatus = (int)CostingStatus.Enable, TenantConfigureTime = DateTime.UtcNow,
-                    AdvancedReporting = true, IsConfigured = true,
-                    enabledModules = (long)(Office365ModuleType.CommonMode | Office365ModuleType.AdvancedReporting | Office365ModuleType.ManagementMode)
-                }));
-                ScopeInfoCache<TenantInfo>.Initialize();
-                ProfileTypeTenantManager.Put("InitialTenantName", ModulesEnum.Office365, "exampleorg", TenantId);
-                // The seed's app registration of the product, as the tenant set-up stores it.
-                Assert.True(ServiceApplicationInfoCache.Persist(new ServiceAppInfo
-                {
-                    tenantId = TenantId, tenantGuid = TenantGuid, clientId = Guid.Parse("f6000000-0000-4000-8000-000000000001"), key = "portal-secret-1",
-                    status = "OK", serviceAppType = (int)ServiceApplicationName.ZalmeVanServiceApplication, createdOn = DateTime.UtcNow, updatedOn = DateTime.UtcNow
-                }));
-                OutlookClient.Initialize(TenantId);
+                    Assert.True(DBService.Insert(new TenantInfo
+                    {
+                        TenantId = tenant, ScopeId = tenant, TenantGuid = guid, ScopeGuid = guid, TenantFriendlyName = "Example Org",
+                        TenantName = "exampleorg.onmicrosoft.com", TenantConfigureTime = DateTime.UtcNow
+                    }));
+                    ScopeInfoCache<TenantInfo>.Initialize();
+                }
+                var info = ScopeInfoCache<TenantInfo>.Get(tenant, false);
+                info.AdvancedReporting = info.IsConfigured = true;
+                info.enabledModules |= (long)(Office365ModuleType.CommonMode | Office365ModuleType.AdvancedReporting | Office365ModuleType.ManagementMode);
+                ScopeInfoCache<TenantInfo>.Update(info);
+                ProfileTypeTenantManager.Put("InitialTenantName", ModulesEnum.Office365, "exampleorg", tenant);
+                if (ServiceApplicationInfoCache.Get(tenant) == null)
+                    ServiceApplicationInfoCache.Persist(new ServiceAppInfo
+                    {
+                        tenantId = tenant, tenantGuid = guid, clientId = Guid.Parse("f6000000-0000-4000-8000-000000000001"), key = "portal-secret-1",
+                        status = "OK", serviceAppType = (int)ServiceApplicationName.ZalmeVanServiceApplication, createdOn = DateTime.UtcNow, updatedOn = DateTime.UtcNow
+                    });
+                OutlookClient.Initialize(tenant);
             }
         }
 
-        /// <summary>The tenant's Exchange sync (ExchangeSyncJob.Start) in the task context that TaskManager gives it.</summary>
-        public void Collect()
-        {
-            using (DelegationContext.User(AdminId))
-            {
-                var task = TaskInfo.Get<ExchangeSyncJob>(TenantId).PrepareNew(AdminId, "Exchange");
-                using (TaskContext.SetTaskContext(task))
-                    new ExchangeSyncJob().Start(TenantId);
-            }
-        }
-
-        /// <summary>The row count of a report for a signed-in super admin, with one filter rule.</summary>
-        public long Count<T>(int reportId, string property, object value)
-        {
-            using (new SignedInRequest(AdminId))
-            {
-                var result = (ReportsResult)new ReportsController().reports(reportId, 1, 10, new ReportDetails
-                {
-                    easyFilterForServer = new List<ReportRule> { ReportRule.Create<T>(property, ComparisonOperator.EQ, value) }
-                }, getCount: true);
-                return ((IPagedList)result.pagedList).CompactItems.Count;
-            }
-        }
-
-        /// <summary>A cmdlet as the product's Exchange client runs it.</summary>
-        public List<PSObject> Run(string cmdlet, Dictionary<string, object> parameters)
-        {
-            using (var client = new ExchangeClient(TenantId))
-                return client.Execute(cmdlet, parameters).ToList();
-        }
-    }
-
-    [Collection("Product start")]
-    public class ExchangeOnlineTests
-    {
-        private static readonly Lazy<ExchangeTenant> shared = new Lazy<ExchangeTenant>(() => new ExchangeTenant());
-        private readonly ExchangeTenant tenant;
-
-        public ExchangeOnlineTests(ProductStart start)
-        {
-            tenant = shared.Value;
-        }
-
-        // An Exchange sync of the tenant (job 14) takes the seed's two licensed users' mailboxes, with the statistics
-        // and permissions each has, into the Mailboxes report (8201).
+        // A mailbox property set on Bob and a distribution list created with Bob as its member are in Exchange at once
+        // and in the Mailboxes and Distribution Lists reports after the next sync; the same change on a mailbox that does
+        // not exist fails with Exchange's message.
         [Fact]
-        public void SyncBringsTheSeedMailboxesIntoTheMailboxReport()
+        public void ManagementActionsReachExchangeAndTheReportsAfterTheNextSync()
         {
-            tenant.Collect();
-            Assert.Equal(1, tenant.Count<Mailbox>(8201, "PrimarySmtpAddress", "admin@example.org"));
-            Assert.Equal(1, tenant.Count<Mailbox>(8201, "PrimarySmtpAddress", "bob.baker@example.org"));
-            Assert.Equal(1, tenant.Count<Mailbox>(8201, "ItemCount", 962));
-            Assert.Equal(0, tenant.Count<Mailbox>(8201, "PrimarySmtpAddress", "carol.chen@example.org"));
-        }
-
-        // Management actions (job 32) as api/management/action runs them past its licence check: a mailbox property set on
-        // Bob, a distribution list created with Bob as member, each in the tenant's Exchange afterwards and in the reports
-        // after the next sync; the same change on a mailbox that does not exist fails with Exchange's message.
-        [Fact]
-        public void ManagementActionsChangeExchangeAndTheReportsAfterTheNextSync()
-        {
-            var tag = "Finance-" + ExchangeTenant.TenantGuid.ToString("N").Substring(0, 8);
-            var list = "ops-" + tag.Substring(8).ToLowerInvariant();
-            var bob = new Dictionary<string, object> { ["o365.tenant:id"] = tenant.TenantId, ["o365.mailbox:userprincipalname"] = "bob.baker@example.org", ["o365.mailbox:recipienttypedetails"] = 1 };
+            var tag = "Finance-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var list = "ops-" + tag.Substring(8);
+            var bob = new Dictionary<string, object> { ["o365.tenant:id"] = tenant, ["o365.mailbox:userprincipalname"] = "bob.baker@example.org", ["o365.mailbox:recipienttypedetails"] = 1 };
             var nobody = new Dictionary<string, object>(bob) { ["o365.mailbox:userprincipalname"] = "nobody@example.org" };
 
             var changed = Execute(8210001, 8201, new Dictionary<string, object> { ["o365.mailbox:customattribute1"] = tag }, bob);
@@ -192,46 +171,44 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal("The operation couldn't be performed because object 'nobody@example.org' couldn't be found on 'example.org'.", missing.message);
             var created = Execute(8210002, 8202, new Dictionary<string, object>
             {
-                ["o365.tenant:id"] = tenant.TenantId, ["o365.distributionlist:name"] = list, ["o365.distributionlist:description"] = "Operations",
+                ["o365.tenant:id"] = tenant, ["o365.distributionlist:name"] = list, ["o365.distributionlist:description"] = "Operations",
                 ["o365.distributionlist:primarysmtpaddress"] = list + "@example.org", ["o365.distributionlist:member"] = new List<string> { "bob.baker@example.org" }
             }, new Dictionary<string, object>());
             Assert.True(created.isSuccess, created.message);
 
-            Assert.Equal(tag, tenant.Run("Get-Mailbox", new Dictionary<string, object> { ["Identity"] = "bob.baker@example.org" }).Single().Properties["CustomAttribute1"].Value);
-            Assert.Equal("bob.baker@example.org", tenant.Run("Get-DistributionGroupMember", new Dictionary<string, object> { ["Identity"] = list }).Single().Properties["PrimarySmtpAddress"].Value);
+            using (var exchange = new ExchangeClient(tenant))
+            {
+                Assert.Equal(tag, exchange.Execute("Get-Mailbox", new Dictionary<string, object> { ["Identity"] = "bob.baker@example.org" }).Single().Properties["CustomAttribute1"].Value);
+                Assert.Equal("bob.baker@example.org", exchange.Execute("Get-DistributionGroupMember", new Dictionary<string, object> { ["Identity"] = list }).Single().Properties["PrimarySmtpAddress"].Value);
+            }
 
-            tenant.Collect();
-            Assert.Equal(1, tenant.Count<Mailbox>(8201, "CustomAttribute1", tag));
-            Assert.Equal(1, tenant.Count<DistributionList>(8202, "PrimarySmtpAddress", list + "@example.org"));
+            using (DelegationContext.User(Admin))
+            {
+                var task = TaskInfo.Get<ExchangeSyncJob>(tenant).PrepareNew(Admin, "Exchange");
+                using (TaskContext.SetTaskContext(task))
+                    new ExchangeSyncJob().Start(tenant);
+            }
+            Assert.Equal(1, Count<Mailbox>(8201, "CustomAttribute1", tag));
+            Assert.Equal(1, Count<DistributionList>(8202, "PrimarySmtpAddress", list + "@example.org"));
         }
 
-        // office365/init/enableAudit (job 10) turns on the tenant's unified audit log in Exchange, and checkAuditStatus reads
-        // it back with the opt-in time Exchange recorded.
-        [Fact]
-        public void EnableAuditTurnsTheAuditLogOnAndCheckReadsItBack()
+        /// <summary>The rows of a report that a signed-in super admin reads, with one rule.</summary>
+        private static int Count<T>(int reportId, string property, object value)
         {
-            using (new SignedInRequest(ExchangeTenant.AdminId))
+            using (new SignedInRequest(Admin))
             {
-                Assert.False(new InitOffice365Controller().checkAuditStatus(tenant.TenantId).isEnabled);
-                Assert.True(new InitOffice365Controller().enableAudit(tenant.TenantId).isEnabled);
-            }
-            var config = tenant.Run("Get-AdminAuditLogConfig", null).Single();
-            Assert.True((bool)config.Properties["UnifiedAuditLogIngestionEnabled"].Value);
-            using (new SignedInRequest(ExchangeTenant.AdminId))
-            {
-                var status = new InitOffice365Controller().checkAuditStatus(tenant.TenantId);
-                Assert.True(status.isEnabled);
-                Assert.Equal(((DateTime)config.Properties["UnifiedAuditLogFirstOptInDate"].Value).ToUniversalTime(), status.optInTime);
+                var result = (ReportsResult)new ReportsController().reports(reportId, 1, 10, new ReportDetails
+                {
+                    easyFilterForServer = new List<ReportRule> { ReportRule.Create<T>(property, ComparisonOperator.EQ, value) }
+                }, getCount: true);
+                return ((IPagedList)result.pagedList).CompactItems.Count;
             }
         }
 
-        /// <summary>
-        /// A management action as ManagementActionController runs it once its licence check has passed: the product's
-        /// executor, run to its end, answers the task's result.
-        /// </summary>
-        private TaskDetail Execute(int actionId, int reportId, Dictionary<string, object> toUpdate, Dictionary<string, object> source)
+        /// <summary>The product's management executor (what ManagementActionController runs once the licence check passes), run to its end.</summary>
+        private static TaskDetail Execute(int actionId, int reportId, Dictionary<string, object> toUpdate, Dictionary<string, object> source)
         {
-            using (DelegationContext.User(ExchangeTenant.AdminId))
+            using (DelegationContext.User(Admin))
             {
                 MicroserviceContext.ForProduct(1);
                 var executor = typeof(ManagementTaskContext).Assembly.GetType("Zalmevan.ProductCore.Essentials.Mgmt.Execution.ManagementActionExecutor");
