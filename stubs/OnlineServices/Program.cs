@@ -23,7 +23,8 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 
 var directory = OnlineServices.Directory.Load(options["--seed"]);
 var authority = new Authority();
-File.WriteAllText(options["--ca-out"], authority.CertificatePem);
+// With its line end, so that a bundle made of certificate files keeps one PEM line a line.
+File.WriteAllText(options["--ca-out"], authority.CertificatePem + "\n");
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
