@@ -13,23 +13,55 @@ namespace Zalmevan.Tests.Start
     /// The stand-in for Microsoft's online services (stubs/OnlineServices) started by scripts/online-services.sh, as
     /// scripts/start.sh starts it, and this test process made its client the way start.sh makes the server one: its
     /// proxy for Microsoft's hosts, its authority in the certificate bundle (SSL_CERT_FILE, read when the process
-    /// first checks a certificate). The stand-in takes free ports.
+    /// first checks a certificate), for the tests of a class. The stand-in takes free ports.
     /// Started once per test run; the stand-in ends with the test process.
     /// </summary>
-    public sealed class OnlineServicesStart
+    public sealed class OnlineServicesStart : IDisposable
     {
         [DllImport("libc", SetLastError = true)]
         private static extern int setenv(string name, string value, int overwrite);
 
+        [DllImport("libc", SetLastError = true)]
+        private static extern int unsetenv(string name);
+
         // Started once for the test run (a new authority at each start would not be taken: the process reads its
         // certificate bundle once), stopped when the process ends.
-        private static readonly Lazy<HttpClient> started = new Lazy<HttpClient>(Start);
+        private static readonly Lazy<Dictionary<string, string>> started = new Lazy<Dictionary<string, string>>(Start);
 
-        public HttpClient Client => started.Value;
+        private readonly Dictionary<string, string> before = new Dictionary<string, string>();
+        private readonly IWebProxy proxyBefore = HttpClient.DefaultProxy, webProxyBefore = WebRequest.DefaultWebProxy;
+        public readonly HttpClient Client;
 
-        public OnlineServicesStart() => _ = started.Value;
+        /// <summary>Makes this process the stand-in's client for the tests of a class; Dispose gives back the settings it had.</summary>
+        public OnlineServicesStart()
+        {
+            foreach (var (name, value) in started.Value)
+            {
+                before[name] = Environment.GetEnvironmentVariable(name);
+                Set(name, value);
+            }
+            var proxy = new WebProxy(started.Value["HTTPS_PROXY"], true);
+            HttpClient.DefaultProxy = proxy;
+            WebRequest.DefaultWebProxy = proxy;
+            Client = new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = true });
+        }
 
-        private static HttpClient Start()
+        public void Dispose()
+        {
+            Client.Dispose();
+            foreach (var (name, value) in before)
+                Set(name, value);
+            HttpClient.DefaultProxy = proxyBefore;
+            WebRequest.DefaultWebProxy = webProxyBefore;
+        }
+
+        private static void Set(string name, string value)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+            if (value == null) unsetenv(name); else setenv(name, value, 1);
+        }
+
+        private static Dictionary<string, string> Start()
         {
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
@@ -47,13 +79,8 @@ namespace Zalmevan.Tests.Start
             {
                 var pair = line.Substring("export ".Length).Split('=', 2);
                 settings[pair[0]] = pair[1];
-                Environment.SetEnvironmentVariable(pair[0], pair[1]);
-                setenv(pair[0], pair[1], 1);
             }
-            var proxy = new WebProxy(settings["HTTPS_PROXY"], true);
-            HttpClient.DefaultProxy = proxy;
-            WebRequest.DefaultWebProxy = proxy;
-            return new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = true });
+            return settings;
         }
 
         private static string FreePort()
