@@ -71,7 +71,8 @@ namespace Zalmevan.Tests.Exchange
         {
             var tenant = Tenant();
             Assert.Equal("true", start.Client.GetStringAsync("/office365/sync/init?type=ExchangeSyncJob&tenantId=" + tenant).Result);
-            for (var wait = Stopwatch.StartNew(); Mailboxes("bob.baker@example.org") == 0 && wait.Elapsed < TimeSpan.FromMinutes(3); Thread.Sleep(2000)) { }
+            // An earlier sync's rows may stand while this one replaces them: wait until the report holds what this one brings.
+            for (var wait = Stopwatch.StartNew(); (Mailboxes("bob.baker@example.org") != 1 || Mailboxes() != 2) && wait.Elapsed < TimeSpan.FromMinutes(3); Thread.Sleep(2000)) { }
             Assert.Equal(1, Mailboxes("bob.baker@example.org"));
             Assert.Equal(1, Mailboxes("admin@example.org"));
             Assert.Equal(2, Mailboxes());

@@ -27,7 +27,8 @@ namespace Zalmevan.Tests.Office365
             var before = Runs();
             Assert.True((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/execute/{type}/{tenantId}").Result)["isSuccess"]);
             for (var i = 0; i < 300 && Runs() == before; i++) Thread.Sleep(1000);
-            Assert.Equal(before + 1, Runs());
+            // Other runs of the same collection (the set-up's, another test's) may count too.
+            Assert.True(Runs() > before);
         }
 
         /// <summary>The rows of a report of the tenant as api/reports/default answers them (their values are masked without a licence).</summary>
