@@ -7,6 +7,7 @@ using System.Threading;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Office365.Office365Microservices.Data;
+using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
@@ -25,6 +26,7 @@ using Zalmevan.ProductCore.MicroserviceManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
 using AzureUser = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.User;
+using TaskStatus = Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus;
 using Row = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Zalmevan.Tests.Mgmt
@@ -33,8 +35,7 @@ namespace Zalmevan.Tests.Mgmt
     /// The management functions that api/management/action/selective stops before at its licence check (job 31), run
     /// where the route hands them on (its executor), on the tenant of the stand-in's directory: creating and licensing
     /// a user, creating a group and adding the user to it change the stand-in's directory, and the next collection
-    /// brings the licensed user and the membership; licensing a user the directory doesn't hold ends in Graph's
-    /// not-found answer.
+    /// brings the licensed user and the membership. (A user the directory doesn't hold: DirectoryManagementTests.)
     /// </summary>
     [Collection("Product start")]
     public class DirectoryManagementFunctionTests : IClassFixture<OnlineServicesStart>
@@ -50,7 +51,12 @@ namespace Zalmevan.Tests.Mgmt
             isSuperAdmin = true, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
         };
 
-        internal static int Tenant()
+        /// <summary>
+        /// The tenant of the stand-in's directory as adding it leaves it: configured and enabled, Office 365 and
+        /// management turned on, the admin's sign-in of the first app (through the stand-in's sign-in page) and the
+        /// service application with its secret.
+        /// </summary>
+        internal static int Tenant(OnlineServicesStart online)
         {
             var guid = Guid.Parse("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60");
             using (DelegationContext.App)
@@ -75,6 +81,13 @@ namespace Zalmevan.Tests.Mgmt
                 var info = ScopeInfoCache<TenantInfo>.Get(id);
                 info.enabledModules |= (long)Office365ModuleType.ManagementMode;
                 ScopeInfoCache<TenantInfo>.Update(info);
+                AzureAppAuthInfoCache.Put(new AzureAppAuthInfo
+                {
+                    appName = AzureAppInfo.FirstApp.name, tenantId = guid, tenantSequenceId = id, tenantName = "exampleorg.onmicrosoft.com", authorizerProfileId = Admin.id,
+                    appClientId = Guid.Parse("f6000000-0000-4000-8000-000000000001"), appAuthorizerId = Guid.Parse("a1000000-0000-4000-8000-000000000001"), userEmail = "admin@example.org",
+                    accessToken = online.UserToken(guid.ToString(), "admin@example.org", "https://graph.microsoft.com/.default"), refreshToken = "refresh", idToken = "id",
+                    tokenValidity = DateTimeOffset.UtcNow.AddHours(1).UtcTicks, updateTime = DateTime.UtcNow
+                });
                 ServiceApplicationInfoCache.Persist(new ServiceAppInfo
                 {
                     tenantId = id, tenantName = "exampleorg.onmicrosoft.com", displayName = "Reporting portal", clientId = Guid.Parse("f6000000-0000-4000-8000-000000000001"),
@@ -101,6 +114,26 @@ namespace Zalmevan.Tests.Mgmt
             }
         }
 
+        /// <summary>
+        /// A run of a collection task for the tenant by the admin, once the one before it (or one another collection
+        /// started) has ended; it returns when this run has ended.
+        /// </summary>
+        internal static void RunTask(string job, int tenantId)
+        {
+            bool Ended(TaskInfo task) => task.runStatus is not ((int)TaskStatus.Running or (int)TaskStatus.Queued or (int)TaskStatus.Preparation);
+            // (The admin's tenants are computed again, the tenant being enabled since they were first computed.)
+            UserScopeCache.RemoveProfile(Admin.id);
+            using (DelegationContext.User(Admin.id))
+            {
+                // A run that an earlier test process ended midway is left in preparation (TaskInfo's start).
+                if (TaskInfo.Get(job, tenantId) is { runStatus: (int)TaskStatus.Preparation } left) left.SetIdleStatus();
+                for (var i = 0; i < 600 && TaskInfo.Get(job, tenantId) is { } running && !Ended(running); i++) Thread.Sleep(100);
+                var before = TaskInfo.Get(job, tenantId)?.triggerCount ?? 0;
+                Assert.True(TaskManager.Run(job, tenantId, Admin.id).isSuccess);
+                for (var i = 0; i < 600 && (TaskInfo.Get(job, tenantId) is not { } run || run.triggerCount == before || !Ended(run)); i++) Thread.Sleep(100);
+            }
+        }
+
         private JsonNode Directory(string path)
         {
             var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + path);
@@ -109,9 +142,9 @@ namespace Zalmevan.Tests.Mgmt
         }
 
         [Fact]
-        public void CreatedLicensedUserJoinsACreatedGroupAndAnUnknownUserFails()
+        public void CreatedLicensedUserJoinsACreatedGroup()
         {
-            var tenantId = Tenant();
+            var tenantId = Tenant(online);
             var name = "erin" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var upn = name + "@example.org";
             var licence = new Row { ["o365.user:assignedlicenses"] = "[{\"skuId\":\"" + Sku + "\"}]", ["o365.user:usagelocation"] = "US" };
@@ -132,25 +165,13 @@ namespace Zalmevan.Tests.Mgmt
             Assert.Equal(upn, (string)Directory("groups/" + groupId + "/members?$select=userPrincipalName")["value"][0]["userPrincipalName"]);
 
             // The next collection (the AzureSyncJob that adding a tenant queues) brings the user, licensed, and the membership.
-            // (The admin's tenants are computed again, the tenant being enabled since they were first computed.)
-            UserScopeCache.RemoveProfile(Admin.id);
-            using (DelegationContext.User(Admin.id))
-            {
-                var before = TaskInfo.Get("AzureSyncJob", tenantId)?.triggerCount ?? 0;
-                TaskManager.Run("AzureSyncJob", tenantId, Admin.id);
-                var info = TaskInfo.Get("AzureSyncJob", tenantId);
-                for (var i = 0; i < 600 && (info == null || info.runStatus != 1 || info.triggerCount == before); i++, Thread.Sleep(100)) info = TaskInfo.Get("AzureSyncJob", tenantId);
-            }
+            RunTask("AzureSyncJob", tenantId);
             using (DelegationContext.App)
             {
                 var row = DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", tenantId)).Single(r => r.userPrincipalName == upn);
                 Assert.True(row.isLicensed);
                 Assert.Single(DBService.FetchDatabaseItems<DirectoryLink>(Restrictions.Eq("tenantId", tenantId)), l => l.sourceObjectId == Guid.Parse(groupId) && l.targetObjectId == row.objectId);
             }
-
-            var failed = Run(812612, 812501, new Row { ["812001"] = tenantId, ["812003"] = "nobody@example.org" }, licence);
-            Assert.False((bool)failed["isSuccess"]);
-            Assert.Equal("Resource 'nobody@example.org' does not exist or one of its queried reference-property objects are not present.", (string)failed["message"]);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
@@ -7,8 +6,6 @@ using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
-using Zalmevan.ProductCore.Essentials.Delegation.DynamicScope;
-using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Mgmt;
 using Zalmevan.Tests.Start;
@@ -23,28 +20,14 @@ namespace Zalmevan.Tests.Office365
     [Collection("Product start")]
     public class MfaCollectionTests : IClassFixture<OnlineServicesStart>
     {
-        public MfaCollectionTests(ProductStart start, OnlineServicesStart online) { }
+        private readonly OnlineServicesStart online;
 
-        /// <summary>A run of the job for the tenant, once the one before it (or one the collection started) has ended.</summary>
-        private static void Run(string job, int tenantId)
-        {
-            UserScopeCache.RemoveProfile(DirectoryManagementFunctionTests.Admin.id);
-            using (DelegationContext.User(DirectoryManagementFunctionTests.Admin.id))
-            {
-                // A run that an earlier test process ended midway is left in preparation (TaskInfo's start).
-                if (TaskInfo.Get(job, tenantId) is { runStatus: (int)Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Preparation } left) left.SetIdleStatus();
-                for (var i = 0; i < 600 && TaskInfo.Get(job, tenantId) is { runStatus: not 1 }; i++) Thread.Sleep(100);
-                var before = TaskInfo.Get(job, tenantId)?.triggerCount ?? 0;
-                Assert.True(TaskManager.Run(job, tenantId, DirectoryManagementFunctionTests.Admin.id).isSuccess);
-                for (var i = 0; i < 600; i++, Thread.Sleep(100))
-                    if (TaskInfo.Get(job, tenantId) is { runStatus: 1 } info && info.triggerCount != before) break;
-            }
-        }
+        public MfaCollectionTests(ProductStart start, OnlineServicesStart online) => this.online = online;
 
         [Fact]
         public void RegistrationDetailsAndMethodsOfTheDirectoryUsersAreCollected()
         {
-            var tenantId = DirectoryManagementFunctionTests.Tenant();
+            var tenantId = DirectoryManagementFunctionTests.Tenant(online);
             using (DelegationContext.App)
             {
                 var tenant = DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", tenantId));
@@ -52,8 +35,8 @@ namespace Zalmevan.Tests.Office365
                 Assert.True(DBService.Update(tenant));
                 ScopeInfoCache<TenantInfo>.Initialize();
             }
-            Run("AzureSyncJob", tenantId);
-            Run("MFASyncJob", tenantId);
+            DirectoryManagementFunctionTests.RunTask("AzureSyncJob", tenantId);
+            DirectoryManagementFunctionTests.RunTask("MFASyncJob", tenantId);
 
             using (DelegationContext.App)
             {
