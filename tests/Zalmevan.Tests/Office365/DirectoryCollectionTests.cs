@@ -61,7 +61,9 @@ namespace Zalmevan.Tests.Office365
 
         // The signed-in super admin runs the Entra collection of the tenant that RealStart added (api/task/execute/
         // AzureSyncJob): it reads the stand-in's directory through its delta rounds, and the All Users, All Groups and
-        // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences.
+        // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences. The
+        // admin's product user row keeps its object id through the collection: a new sign-in through /Login ends on
+        // the portal.
         [Fact]
         public void CollectionBringsTheDirectoryIntoItsReports()
         {
@@ -71,6 +73,7 @@ namespace Zalmevan.Tests.Office365
             Assert.Equal(Directory(start, "users").AsObject()["value"].AsArray().Count, Rows(client, 812501).Count);
             Assert.Equal(Directory(start, "groups").AsObject()["value"].AsArray().Count, Rows(client, 812502).Count);
             Assert.Equal(Directory(start, "subscribedSkus").AsObject()["value"].AsArray().Count, Rows(client, 812503).Count);
+            Assert.Equal("/", start.SignIn(start.NewClient(), RealStart.Admin).RequestMessage.RequestUri.AbsolutePath);
         }
     }
 }

@@ -78,7 +78,7 @@ public class CommonService
                     var getter = new CompiledGetter(commonTable, commonTableMetaData.SourceProperties);
                     //records all external property attributes
                     ComputeExternalAttributes(commonTableMetaData);
-                    var setter = new CompiledSetter(commonTableMetaData.TargetType, commonTableMetaData.ReflectedProperties);
+                    var setter = new CompiledSetter(commonTableMetaData.TargetType, commonTableMetaData.ReflectedProperties, IsInitial: true);
                     var destinationGetter = new CompiledGetter(commonTableMetaData.TargetType, commonTableMetaData.ReflectedProperties);
                     
                     // Each identical type gets a copy of this table's metadata and is recorded in
