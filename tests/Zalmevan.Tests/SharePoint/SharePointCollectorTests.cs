@@ -1,5 +1,9 @@
 using System;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using NHibernate.Criterion;
@@ -19,6 +23,7 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Office365;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.SharePoint
@@ -88,8 +93,7 @@ namespace Zalmevan.Tests.SharePoint
                 task.PrepareNew(0, "SharePoint");
                 using (TaskContext.SetTaskContext(task))
                 {
-                    // As SharePointSyncJob.Start runs the collector (the entity tracking rule that follows it is not
-                    // configured for SharePoint in monitoringEntityConfig.xls).
+                    // As SharePointSyncJob.Start runs the collector (before its entity tracking step).
                     var collector = new DataCollector(id);
                     collector.MarkInitialization();
                     result = collector.Collect(false);
@@ -104,6 +108,60 @@ namespace Zalmevan.Tests.SharePoint
                 Assert.Equal(title, site.title);
                 Assert.Equal("admin@example.org", site.owner);
             }
+        }
+    }
+
+    [Collection("Product start")]
+    public class SharePointStartedServerTests
+    {
+        private readonly RealStart start;
+
+        public SharePointStartedServerTests(RealStart start) => this.start = start;
+
+        private int Sites(string title) => DirectoryCollectionTests.Rows(start.Client, 8301,
+            new JsonObject { ["easyFilterForServer"] = new JsonArray(new JsonObject { ["id"] = 830103, ["condition"] = 86, ["value"] = title }) }).Count;
+
+        /// <summary>Runs SharePoint collections (api/task/execute; one that a set-up queued may be running) until the site report holds the title.</summary>
+        private void CollectUntil(int tenantId, string title)
+        {
+            for (var i = 0; i < 60 && Sites(title) != 1; i++, Thread.Sleep(2000))
+                start.Client.GetStringAsync("/api/task/execute/SharePointSyncJob/" + tenantId).Wait();
+        }
+
+        // Jobs 23, 14 and 33 on the tenant that RealStart added, with advanced reporting and management turned on: the
+        // storage set-up's new site (office365/spoStorage/setupSpoStorage) is collected into the SharePoint Sites report
+        // (8301); renaming it through api/management/action/multiRowsEdit changes its title in the CSOM stand-in, which
+        // the next collection brings into the report.
+        [Fact]
+        public void SiteIsCollectedIntoTheSiteReportAndItsRenameAfterTheNextCollection()
+        {
+            var client = start.Client;
+            var tenantId = DirectoryCollectionTests.TenantId(client);
+            client.DefaultRequestHeaders.Remove("ZalmeVan-PortalData");
+            client.DefaultRequestHeaders.Add("ZalmeVan-PortalData", "{\"productIds\":[1]}");
+            Assert.Equal("Success", (string)JsonNode.Parse(client.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + tenantId).Result)["status"]);
+            Assert.Equal("true", client.GetStringAsync($"/office365/serviceApps/enableModule?tenantId={tenantId}&module=64").Result);
+            var title = "Board " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var setup = new JsonObject
+            {
+                ["SpoStorageInfo"] = new JsonObject { ["SiteTenantId"] = tenantId, ["SiteTitle"] = title, ["SiteOwner"] = RealStart.Admin },
+                ["SpoStorageSetupProperties"] = new JsonObject { ["SetupType"] = 0, ["IsInitialSetup"] = true }
+            };
+            var made = JsonNode.Parse(client.PostAsync("/office365/spoStorage/setupSpoStorage", new StringContent(setup.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var url = (string)made["data"]["SiteUrl"];
+
+            CollectUntil(tenantId, title);
+            Assert.Equal(1, Sites(title));
+
+            var rename = new JsonArray(new JsonObject
+            {
+                ["data"] = new JsonObject { ["830102"] = tenantId, ["830104"] = url },
+                ["toUpdate"] = new JsonObject { ["830103"] = new JsonObject { ["newValue"] = title + " renamed" } }
+            });
+            Assert.Equal("true", client.PostAsync("/api/management/action/multiRowsEdit?reportId=8301", new StringContent(rename.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            CollectUntil(tenantId, title + " renamed");
+            Assert.Equal(1, Sites(title + " renamed"));
+            Assert.Equal(0, Sites(title));
         }
     }
 }
