@@ -112,7 +112,7 @@ namespace Zalmevan.Office365.PersistentObjects
             idToken = tokenResult.IdToken;
             // Stored as UTC ticks so comparisons do not depend on the server's time zone.
             tokenValidity = tokenResult.ExpiresOn.UtcTicks;
-            this.authorizerProfileId = AppAuthenticator.GetLoggedInUserId();
+            this.authorizerProfileId = authResult.authorizerProfileId == -1 ? AppAuthenticator.GetLoggedInUserId() : authResult.authorizerProfileId;
             authenticationRequired = false;
             errorMsg = string.Empty;
             updateTime = DateTime.UtcNow;

@@ -35,9 +35,7 @@ public class MailAppSettingsHelper
             var userInfo = DelegationContext.GetCurrentContext().user;
             if (userInfo.isSuperAdmin)
             {
-                var productAccountAuthInfo =
-                    DelegatedServiceAppFunctionalityMapper.GetServiceAppAuthInfo(
-                        MailAppSettings.ProductAccountProfileId, Module.Mail);
+                var productAccountAuthInfo = Mailer.GetAuthInfoObject(MailAppSettings.ProductAccountProfileId);
                 if (productAccountAuthInfo != null)
                 {
                     var settings = MailAppSettings.Get();
