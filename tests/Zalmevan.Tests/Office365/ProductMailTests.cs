@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.Office365.Operations.Auth;
@@ -64,6 +66,40 @@ namespace Zalmevan.Tests.Office365
             var mail = Assert.Single(online.Inbox(online.AppToken(Tenant), Recipient).Where(m => (string)m["subject"] == subject));
             Assert.Equal(Sender, (string)mail["from"]["emailAddress"]["address"]);
             Assert.Equal("<p>Template body</p>", (string)mail["body"]["content"]);
+        }
+    }
+
+    /// <summary>
+    /// Product mail on the started server (RealStart): the product account set up from the mail settings' sign-in
+    /// (office365/authorize/requestUrl/mailSend, the stand-in's relay page) by the seed's admin, signed in through the
+    /// stand-in, on the tenant RealStart added.
+    /// </summary>
+    [Collection("Product start")]
+    public class ProductMailStartedServerTests
+    {
+        private readonly RealStart start;
+
+        public ProductMailStartedServerTests(RealStart start) => this.start = start;
+
+        // Jobs 7 and 29: with Advanced Reporting on and the accepted domains collected (the Exchange sync), the mailSend
+        // sign-in makes the admin the product account, and the template screen's test mail goes out as it and arrives
+        // in Bob's inbox at the stand-in.
+        [Fact]
+        public void MailAccountSetUpOnTheStartedServerSendsTheTemplatesTestMail()
+        {
+            var client = start.Client;
+            var tenant = DirectoryCollectionTests.TenantId(client);
+            Assert.Equal("Success", (string)JObject.Parse(client.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + tenant).Result)["status"]);
+            DirectoryCollectionTests.Collect(client, "ExchangeSyncJob", tenant);
+            var page = client.GetStringAsync("/office365/authorize/requestUrl/mailSend?returnUrl=/&obj=" + Uri.EscapeDataString("{\"tenant\":" + tenant + "}")).Result;
+            RealStart.Login(client, page, RealStart.Admin).EnsureSuccessStatusCode();
+            Assert.Equal(RealStart.Admin, (string)JObject.Parse(client.GetStringAsync("/office365/init/mailSettings/get").Result)["productAccountEmail"]);
+
+            var subject = "Template test " + Guid.NewGuid().ToString("N");
+            var mail = new JObject { ["to"] = "bob.baker@example.org", ["subject"] = subject, ["mailcontent"] = "<p>Template body</p>" };
+            Assert.Equal("success", client.PostAsync("/api/TemplateManagement/mailsend", new StringContent(mail.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+            var arrived = Assert.Single(DirectoryCollectionTests.Directory(start, "users/bob.baker@example.org/messages")["value"].AsArray(), m => (string)m["subject"] == subject);
+            Assert.Equal(RealStart.Admin, (string)arrived["from"]["emailAddress"]["address"]);
         }
     }
 }
