@@ -23,7 +23,7 @@ namespace Zalmevan.Tests.Web
             Assert.Equal("true", start.Client.GetStringAsync("/office365/init/hasSetupFinished").Result);
             Assert.Contains("\"loginEmail\": \"" + RealStart.Admin + "\"", start.Client.GetStringAsync("/api/Settings/profile").Result);
             // The admin actions report (880101) holds what the set-up wrote: the admin added and enabled, its login, the tenant added.
-            var report = start.Client.PostAsync("/api/reports/default?reportId=880101&pageIndex=1&pageSize=10", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
+            var report = start.Client.PostAsync("/api/reports/default?reportId=880101&pageIndex=1&pageSize=100", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.OK, report.StatusCode);
             Assert.Matches("\"TotalCount\":[1-9]", report.Content.ReadAsStringAsync().Result);
 
