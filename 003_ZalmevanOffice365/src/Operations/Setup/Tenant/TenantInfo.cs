@@ -408,7 +408,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
 
             // the below code used to sync for tenant initial name only, to initial name now we can handle all the details in v2 where we are collecting tenant-details object
             var azureSync = new AzureSync(tenantInfo.TenantId);
-            azureSync.Collect<TenantDetail>(false);
+            azureSync.Collect<TenantDetail>(false, false);
             // collecting tenant detail entity
             TenantDetail tenantdetail = DBService.FetchDatabaseFirstItem<TenantDetail>(Restrictions.Eq("tenantId", tenantInfo.TenantId));
             // The display name from the collected tenant detail is used with its first letter
