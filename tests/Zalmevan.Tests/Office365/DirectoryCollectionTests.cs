@@ -20,10 +20,16 @@ namespace Zalmevan.Tests.Office365
         internal static int TenantId(HttpClient client) =>
             (int)JsonNode.Parse(client.GetStringAsync("/office365/tenant/report/list").Result)["tenant"][0]["TenantId"];
 
-        /// <summary>Runs a collection through api/task/execute and waits until its task info counts one more run.</summary>
+        /// <summary>
+        /// Runs a collection through api/task/execute, once a run of it that is under way (the set-up's, another test's) has
+        /// ended, and waits until its task info counts one more run.
+        /// </summary>
         internal static void Collect(HttpClient client, string type, int tenantId)
         {
-            int Runs() => (int?)JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/{type}/{tenantId}").Result)?["triggerCount"] ?? 0;
+            JsonNode Info() => JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/{type}/{tenantId}").Result);
+            int Runs() => (int?)Info()?["triggerCount"] ?? 0;
+            // api/task/execute refuses a task that is queued, running or in preparation ("Already Running").
+            for (var i = 0; i < 300 && (int?)Info()?["runStatus"] is 2 or 3 or 7; i++) Thread.Sleep(1000);
             var before = Runs();
             Assert.True((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/execute/{type}/{tenantId}").Result)["isSuccess"]);
             for (var i = 0; i < 300 && Runs() == before; i++) Thread.Sleep(1000);
@@ -61,14 +67,15 @@ namespace Zalmevan.Tests.Office365
 
         // The signed-in super admin runs the Entra collection of the tenant that RealStart added (api/task/execute/
         // AzureSyncJob): it reads the stand-in's directory through its delta rounds, and the All Users, All Groups and
-        // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences. The
-        // admin's product user row keeps its object id through the collection: a new sign-in through /Login ends on
-        // the portal.
+        // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences, and the run
+        // ends successfully. The admin's product user row keeps its object id through the collection: a new sign-in
+        // through /Login ends on the portal.
         [Fact]
         public void CollectionBringsTheDirectoryIntoItsReports()
         {
             var client = start.Client;
             Collect(client, "AzureSyncJob", TenantId(client));
+            Assert.True((bool)JsonNode.Parse(client.GetStringAsync("/api/task/taskInfo/listByTask/AzureSyncJob/" + TenantId(client)).Result)["isLastRunSuccess"]);
 
             Assert.Equal(Directory(start, "users").AsObject()["value"].AsArray().Count, Rows(client, 812501).Count);
             Assert.Equal(Directory(start, "groups").AsObject()["value"].AsArray().Count, Rows(client, 812502).Count);
