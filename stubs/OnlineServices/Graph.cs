@@ -39,6 +39,20 @@ namespace OnlineServices
             return claims == null ? null : directory.Find((string)claims["tid"]);
         }
 
+        /// <summary>Runs an answer over the caller's tenant under the directory's lock (401 without a token).</summary>
+        public static IResult Read(HttpContext context, Directory directory, Func<Tenant, IResult> answer)
+        {
+            var tenant = TenantOf(context, directory);
+            if (tenant == null)
+            {
+                return Unauthorized();
+            }
+            lock (directory.Sync)
+            {
+                return answer(tenant);
+            }
+        }
+
         public static IResult Error(int status, string code, string message)
         {
             return Results.Json(new JsonObject

@@ -26,25 +26,25 @@ namespace OnlineServices
             foreach (var version in new[] { "v1.0", "beta" })
             {
                 var v = "/" + version;
-                graph.MapGet(v + "/users/{id}/authentication/methods", (HttpContext c, string id) => Read(c, directory, t => t.Find("users", id) is { } user
+                graph.MapGet(v + "/users/{id}/authentication/methods", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("users", id) is { } user
                     ? Results.Json(new JsonObject
                     {
                         ["@odata.context"] = "https://" + Graph.Host + v + "/$metadata#users('" + (string)user["id"] + "')/authentication/methods",
                         ["value"] = new JsonArray(Methods(t, user).Select(m => (JsonNode)m).ToArray())
                     })
                     : Graph.NotFound(id)));
-                graph.MapGet(v + "/users/{id}/authentication/requirements", (HttpContext c, string id) => Read(c, directory, t => t.Find("users", id) is { } user
+                graph.MapGet(v + "/users/{id}/authentication/requirements", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("users", id) is { } user
                     ? Results.Json(new JsonObject
                     {
                         ["@odata.context"] = "https://" + Graph.Host + v + "/$metadata#users('" + (string)user["id"] + "')/authentication/requirements",
                         ["perUserMfaState"] = (string)t["perUserMfa"].OfType<JsonObject>().FirstOrDefault(p => (string)p["userId"] == (string)user["id"])?["state"] ?? "disabled"
                     })
                     : Graph.NotFound(id)));
-                graph.MapGet(v + "/reports/authenticationMethods/userRegistrationDetails", (HttpContext c) => Read(c, directory, t =>
+                graph.MapGet(v + "/reports/authenticationMethods/userRegistrationDetails", (HttpContext c) => Graph.Read(c, directory, t =>
                     Graph.List(c, "userRegistrationDetails", t["users"].OfType<JsonObject>().Select(u => RegistrationDetails(t, u)))));
                 foreach (var (collection, link) in new[] { "directoryObjects", "users" }.SelectMany(c => new[] { "memberOf", "ownedObjects", "directReports", "registeredDevices", "ownedDevices" }.Select(l => (c, l))))
                 {
-                    graph.MapGet(v + "/" + collection + "/{id}/" + link, (HttpContext c, string id) => Read(c, directory, t =>
+                    graph.MapGet(v + "/" + collection + "/{id}/" + link, (HttpContext c, string id) => Graph.Read(c, directory, t =>
                     {
                         var (_, item) = t.FindObject(id);
                         item ??= t.Find("users", id);
@@ -58,18 +58,6 @@ namespace OnlineServices
             }
         }
 
-        private static IResult Read(HttpContext context, Directory directory, Func<Tenant, IResult> answer)
-        {
-            var tenant = Graph.TenantOf(context, directory);
-            if (tenant == null)
-            {
-                return Graph.Unauthorized();
-            }
-            lock (directory.Sync)
-            {
-                return answer(tenant);
-            }
-        }
 
         private static IEnumerable<JsonObject> Methods(Tenant tenant, JsonObject user)
         {

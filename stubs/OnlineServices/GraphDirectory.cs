@@ -22,13 +22,13 @@ namespace OnlineServices
             foreach (var version in new[] { "v1.0", "beta" })
             {
                 var v = "/" + version;
-                graph.MapGet(v + "/directory/deletedItems/microsoft.graph.{type}", (HttpContext c, string type) => Read(c, directory, t => Collections.ContainsKey(type)
+                graph.MapGet(v + "/directory/deletedItems/microsoft.graph.{type}", (HttpContext c, string type) => Graph.Read(c, directory, t => Collections.ContainsKey(type)
                     ? Graph.List(c, Collections[type], t["deletedItems"].OfType<JsonObject>().Where(d => (string)d["@odata.type"] == "#microsoft.graph." + type))
                     : Graph.Error(400, "BadRequest", "Resource not found for the segment 'microsoft.graph." + type + "'.")));
-                graph.MapGet(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Read(c, directory, t => Deleted(t, id) is { } item
+                graph.MapGet(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t => Deleted(t, id) is { } item
                     ? Results.Json(Graph.Select(Graph.Shape(null, item), c.Request.Query["$select"])) : Graph.NotFound(id)));
-                graph.MapPost(v + "/directory/deletedItems/{id}/restore", (HttpContext c, string id) => Read(c, directory, t => Restore(t, id)));
-                graph.MapDelete(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Read(c, directory, t =>
+                graph.MapPost(v + "/directory/deletedItems/{id}/restore", (HttpContext c, string id) => Graph.Read(c, directory, t => Restore(t, id)));
+                graph.MapDelete(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t =>
                 {
                     var item = Deleted(t, id);
                     if (item == null)
@@ -38,17 +38,17 @@ namespace OnlineServices
                     t["deletedItems"].Remove(item);
                     return Results.NoContent();
                 }));
-                graph.MapGet(v + "/domains", (HttpContext c) => Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
-                graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
-                graph.MapGet(v + "/servicePrincipals/{id}/appRoleAssignedTo", (HttpContext c, string id) => Read(c, directory, t => t.Find("servicePrincipals", id) is { } resource
+                graph.MapGet(v + "/domains", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
+                graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
+                graph.MapGet(v + "/servicePrincipals/{id}/appRoleAssignedTo", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("servicePrincipals", id) is { } resource
                     ? Graph.List(c, null, t["servicePrincipals"].OfType<JsonObject>().SelectMany(p => (p["appRoleAssignments"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
                         .Where(a => string.Equals((string)a["resourceId"], (string)resource["id"], StringComparison.OrdinalIgnoreCase)).Select(a => (JsonObject)a.DeepClone()))
                     : Graph.NotFound(id)));
-                graph.MapGet(v + "/users/{id}/photo/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
-                graph.MapGet(v + "/users/{id}/photos/{size}/$value", (HttpContext c, string id) => Read(c, directory, t => Photo(t, id)));
-                graph.MapGet(v + "/organization/{orgId}/branding/localizations", (HttpContext c, string orgId) => Read(c, directory, t => orgId != t.Id
+                graph.MapGet(v + "/users/{id}/photo/$value", (HttpContext c, string id) => Graph.Read(c, directory, t => Photo(t, id)));
+                graph.MapGet(v + "/users/{id}/photos/{size}/$value", (HttpContext c, string id) => Graph.Read(c, directory, t => Photo(t, id)));
+                graph.MapGet(v + "/organization/{orgId}/branding/localizations", (HttpContext c, string orgId) => Graph.Read(c, directory, t => orgId != t.Id
                     ? Graph.NotFound(orgId) : Graph.List(c, "organizationalBrandingLocalization", t["brandingLocalizations"].OfType<JsonObject>().Select(Branding))));
-                graph.MapGet(v + "/organization/{orgId}/branding/localizations/{id}/{image}", (HttpContext c, string orgId, string id, string image) => Read(c, directory, t =>
+                graph.MapGet(v + "/organization/{orgId}/branding/localizations/{id}/{image}", (HttpContext c, string orgId, string id, string image) => Graph.Read(c, directory, t =>
                 {
                     var localization = t["brandingLocalizations"].OfType<JsonObject>().FirstOrDefault(l => (string)l["id"] == id);
                     if (orgId != t.Id || localization == null || localization[image] is not JsonValue data)
@@ -60,19 +60,6 @@ namespace OnlineServices
             }
         }
 
-        /// <summary>Runs an answer over the caller's tenant under the directory's lock (401 without a token).</summary>
-        private static IResult Read(HttpContext context, Directory directory, Func<Tenant, IResult> answer)
-        {
-            var tenant = Graph.TenantOf(context, directory);
-            if (tenant == null)
-            {
-                return Graph.Unauthorized();
-            }
-            lock (directory.Sync)
-            {
-                return answer(tenant);
-            }
-        }
 
         private static JsonObject Deleted(Tenant tenant, string id)
         {

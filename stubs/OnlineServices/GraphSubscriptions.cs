@@ -26,15 +26,7 @@ namespace OnlineServices
 
         private static IResult Answer(HttpContext context, Directory directory, Func<Tenant, IEnumerable<JsonObject>> items)
         {
-            var tenant = Graph.TenantOf(context, directory);
-            if (tenant == null)
-            {
-                return Graph.Unauthorized();
-            }
-            lock (directory.Sync)
-            {
-                return Graph.List(context, null, items(tenant).ToList());
-            }
+            return Graph.Read(context, directory, tenant => Graph.List(context, null, items(tenant).ToList()));
         }
 
         /// <summary>The tenant's SKUs, each with the number of users that are assigned it.</summary>

@@ -33,8 +33,8 @@ namespace OnlineServices
                     MakeTeam(t, group, b);
                     return Results.Json(Shape(t, group), statusCode: 201);
                 })));
-                graph.MapGet(v + "/groups/{id}/team", (HttpContext c, string id) => Read(c, directory, t => Team(t, id) is { } team ? Results.Json(Shape(t, team)) : Graph.NotFound(id)));
-                graph.MapGet(v + "/teams/{id}", (HttpContext c, string id) => Read(c, directory, t => Team(t, id) is { } team ? Results.Json(Graph.Select(Shape(t, team), c.Request.Query["$select"])) : Graph.NotFound(id)));
+                graph.MapGet(v + "/groups/{id}/team", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) is { } team ? Results.Json(Shape(t, team)) : Graph.NotFound(id)));
+                graph.MapGet(v + "/teams/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) is { } team ? Results.Json(Graph.Select(Shape(t, team), c.Request.Query["$select"])) : Graph.NotFound(id)));
                 graph.MapPatch(v + "/teams/{id}", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
                 {
                     var team = Team(t, id);
@@ -55,11 +55,11 @@ namespace OnlineServices
                     }
                     return Results.NoContent();
                 })));
-                graph.MapPost(v + "/teams/{id}/archive", (HttpContext c, string id) => Read(c, directory, t => Archive(t, id, null, true)));
-                graph.MapPost(v + "/teams/{id}/unarchive", (HttpContext c, string id) => Read(c, directory, t => Archive(t, id, null, false)));
+                graph.MapPost(v + "/teams/{id}/archive", (HttpContext c, string id) => Graph.Read(c, directory, t => Archive(t, id, null, true)));
+                graph.MapPost(v + "/teams/{id}/unarchive", (HttpContext c, string id) => Graph.Read(c, directory, t => Archive(t, id, null, false)));
 
-                graph.MapGet(v + "/teams/{id}/members", (HttpContext c, string id) => Read(c, directory, t => Team(t, id) is { } team ? Graph.List(c, null, Members(t, team)) : Graph.NotFound(id)));
-                graph.MapGet(v + "/teams/{id}/members/{member}", (HttpContext c, string id, string member) => Read(c, directory, t =>
+                graph.MapGet(v + "/teams/{id}/members", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) is { } team ? Graph.List(c, null, Members(t, team)) : Graph.NotFound(id)));
+                graph.MapGet(v + "/teams/{id}/members/{member}", (HttpContext c, string id, string member) => Graph.Read(c, directory, t =>
                     Team(t, id) is { } team && Members(t, team).FirstOrDefault(m => (string)m["id"] == member) is { } found ? Results.Json(found) : Graph.NotFound(member)));
                 graph.MapPost(v + "/teams/{id}/members", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
                     Team(t, id) is { } team ? Add(t, team, b, out var added) is { } refusal ? refusal : Results.Json(added, statusCode: 201) : Graph.NotFound(id))));
@@ -92,7 +92,7 @@ namespace OnlineServices
                     SetRole(team, member, (b["roles"] as JsonArray)?.Any(r => (string)r == "owner") == true);
                     return Results.Json(Members(t, team).First(m => (string)m["id"] == member));
                 })));
-                graph.MapDelete(v + "/teams/{id}/members/{member}", (HttpContext c, string id, string member) => Read(c, directory, t =>
+                graph.MapDelete(v + "/teams/{id}/members/{member}", (HttpContext c, string id, string member) => Graph.Read(c, directory, t =>
                 {
                     var team = Team(t, id);
                     if (team == null || !Members(t, team).Any(m => (string)m["id"] == member))
@@ -104,7 +104,7 @@ namespace OnlineServices
                     return Results.NoContent();
                 }));
 
-                graph.MapGet(v + "/teams/{id}/channels", (HttpContext c, string id) => Read(c, directory, t => Team(t, id) != null ? Graph.List(c, null, Entry(t, id)["channels"].AsArray().OfType<JsonObject>().Select(Channel)) : Graph.NotFound(id)));
+                graph.MapGet(v + "/teams/{id}/channels", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) != null ? Graph.List(c, null, Entry(t, id)["channels"].AsArray().OfType<JsonObject>().Select(Channel)) : Graph.NotFound(id)));
                 graph.MapPost(v + "/teams/{id}/channels", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
                 {
                     var team = Team(t, id);
@@ -124,7 +124,7 @@ namespace OnlineServices
                     Entry(t, id)["channels"].AsArray().Add(channel);
                     return Results.Json(Channel(channel), statusCode: 201);
                 })));
-                graph.MapGet(v + "/teams/{id}/channels/{channel}", (HttpContext c, string id, string channel) => Read(c, directory, t => ChannelOf(t, id, channel) is { } ch ? Results.Json(Graph.Select(Channel(ch), c.Request.Query["$select"])) : Graph.NotFound(channel)));
+                graph.MapGet(v + "/teams/{id}/channels/{channel}", (HttpContext c, string id, string channel) => Graph.Read(c, directory, t => ChannelOf(t, id, channel) is { } ch ? Results.Json(Graph.Select(Channel(ch), c.Request.Query["$select"])) : Graph.NotFound(channel)));
                 graph.MapPatch(v + "/teams/{id}/channels/{channel}", (Func<HttpContext, string, string, Task<IResult>>)((c, id, channel) => WithBody(c, directory, (t, b) =>
                 {
                     var ch = ChannelOf(t, id, channel);
@@ -135,7 +135,7 @@ namespace OnlineServices
                     Merge(ch, b);
                     return Results.NoContent();
                 })));
-                graph.MapDelete(v + "/teams/{id}/channels/{channel}", (HttpContext c, string id, string channel) => Read(c, directory, t =>
+                graph.MapDelete(v + "/teams/{id}/channels/{channel}", (HttpContext c, string id, string channel) => Graph.Read(c, directory, t =>
                 {
                     var ch = ChannelOf(t, id, channel);
                     if (ch == null)
@@ -149,11 +149,11 @@ namespace OnlineServices
                     Entry(t, id)["channels"].AsArray().Remove(ch);
                     return Results.NoContent();
                 }));
-                graph.MapPost(v + "/teams/{id}/channels/{channel}/archive", (HttpContext c, string id, string channel) => Read(c, directory, t => Archive(t, id, channel, true)));
-                graph.MapPost(v + "/teams/{id}/channels/{channel}/unarchive", (HttpContext c, string id, string channel) => Read(c, directory, t => Archive(t, id, channel, false)));
-                graph.MapGet(v + "/teams/{id}/channels/{channel}/members", (HttpContext c, string id, string channel) => Read(c, directory, t =>
+                graph.MapPost(v + "/teams/{id}/channels/{channel}/archive", (HttpContext c, string id, string channel) => Graph.Read(c, directory, t => Archive(t, id, channel, true)));
+                graph.MapPost(v + "/teams/{id}/channels/{channel}/unarchive", (HttpContext c, string id, string channel) => Graph.Read(c, directory, t => Archive(t, id, channel, false)));
+                graph.MapGet(v + "/teams/{id}/channels/{channel}/members", (HttpContext c, string id, string channel) => Graph.Read(c, directory, t =>
                     ChannelOf(t, id, channel) is { } ch ? Graph.List(c, null, ChannelMembers(t, Team(t, id), ch)) : Graph.NotFound(channel)));
-                graph.MapGet(v + "/teams/{id}/channels/{channel}/members/{member}", (HttpContext c, string id, string channel, string member) => Read(c, directory, t =>
+                graph.MapGet(v + "/teams/{id}/channels/{channel}/members/{member}", (HttpContext c, string id, string channel, string member) => Graph.Read(c, directory, t =>
                     ChannelOf(t, id, channel) is { } ch && ChannelMembers(t, Team(t, id), ch).FirstOrDefault(m => (string)m["id"] == member) is { } found ? Results.Json(found) : Graph.NotFound(member)));
                 graph.MapPost(v + "/teams/{id}/channels/{channel}/members", (Func<HttpContext, string, string, Task<IResult>>)((c, id, channel) => WithBody(c, directory, (t, b) =>
                 {
@@ -181,7 +181,7 @@ namespace OnlineServices
                     entry["roles"] = b["roles"]?.DeepClone() ?? new JsonArray();
                     return Results.Json(ChannelMembers(t, Team(t, id), ch).First(m => (string)m["id"] == member));
                 })));
-                graph.MapDelete(v + "/teams/{id}/channels/{channel}/members/{member}", (HttpContext c, string id, string channel, string member) => Read(c, directory, t =>
+                graph.MapDelete(v + "/teams/{id}/channels/{channel}/members/{member}", (HttpContext c, string id, string channel, string member) => Graph.Read(c, directory, t =>
                 {
                     var entry = ChannelOf(t, id, channel)?["members"].AsArray().OfType<JsonObject>().FirstOrDefault(m => (string)m["userId"] == member);
                     if (entry == null)
@@ -194,23 +194,11 @@ namespace OnlineServices
             }
         }
 
-        private static IResult Read(HttpContext context, Directory directory, Func<Tenant, IResult> answer)
-        {
-            var tenant = Graph.TenantOf(context, directory);
-            if (tenant == null)
-            {
-                return Graph.Unauthorized();
-            }
-            lock (directory.Sync)
-            {
-                return answer(tenant);
-            }
-        }
 
         private static async Task<IResult> WithBody(HttpContext context, Directory directory, Func<Tenant, JsonObject, IResult> answer)
         {
             var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) as JsonObject : null;
-            return Read(context, directory, tenant => answer(tenant, body ?? new JsonObject()));
+            return Graph.Read(context, directory, tenant => answer(tenant, body ?? new JsonObject()));
         }
 
         /// <summary>The group of a team id, when it has a team.</summary>
