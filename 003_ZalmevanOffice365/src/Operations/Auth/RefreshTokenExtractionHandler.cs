@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,10 +18,7 @@ namespace Zalmevan.Office365.Operations.Auth
 
         public RefreshTokenExtractionHandler()
         {
-            InnerHandler = new HttpClientHandler
-            {
-                Proxy = new WebProxy()
-            };
+            InnerHandler = new HttpClientHandler();
         }
 
         protected async override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
