@@ -143,7 +143,13 @@ namespace Microsoft.SharePoint.Client
 
     public class ClientRuntimeContext : IDisposable
     {
-        readonly List<Action> pending = new List<Action>();
+        /// <summary>
+        /// The objects are the farm's own, shared by every context, and keep the context that first bound them; so what
+        /// is queued through any of them is sent by the next ExecuteQuery on this thread, as the context that asked
+        /// for the object (a real one gets its own copy) would send it.
+        /// </summary>
+        [ThreadStatic]
+        static List<Action> pending;
 
         public string Url { get; }
 
@@ -178,11 +184,7 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>Work that a real context sends with the next ExecuteQuery.</summary>
-        internal void Enqueue(Action action)
-        {
-            lock (pending)
-                pending.Add(action);
-        }
+        internal void Enqueue(Action action) => (pending ??= new List<Action>()).Add(action);
 
         public virtual void ExecuteQuery()
         {
@@ -190,21 +192,13 @@ namespace Microsoft.SharePoint.Client
             ExecutingWebRequest?.Invoke(this, args);
             LastAuthorization = args.WebRequestExecutor.RequestHeaders["Authorization"];
 
-            List<Action> batch;
-            lock (pending)
-            {
-                batch = pending.ToList();
-                pending.Clear();
-            }
+            var batch = pending ?? new List<Action>();
+            pending = null;
             foreach (var action in batch)
                 action();
         }
 
-        public void Dispose()
-        {
-            lock (pending)
-                pending.Clear();
-        }
+        public void Dispose() { }
     }
 
     public class ClientContext : ClientRuntimeContext

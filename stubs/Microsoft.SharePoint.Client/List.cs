@@ -40,7 +40,14 @@ namespace Microsoft.SharePoint.Client
         public List Add(ListCreationInformation parameters)
         {
             if (Items.Any(l => string.Equals(l.Title, parameters.Title, StringComparison.OrdinalIgnoreCase)))
-                throw new ServerException($"A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.", -2130575342);
+            {
+                // Refused when the query is sent, as the server refuses it.
+                var refused = new ServerException($"A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.", -2130575342);
+                if (Context == null)
+                    throw refused;
+                Context.Enqueue(() => throw refused);
+                return new List { ParentWeb = ParentWeb, Title = parameters.Title, Context = Context };
+            }
             var template = parameters.TemplateType == 0 ? (int)ListTemplateType.GenericList : parameters.TemplateType;
             var list = new List
             {
