@@ -132,7 +132,14 @@ namespace Microsoft.SharePoint.Client
         public Group Add(GroupCreationInformation parameters)
         {
             if (Items.Any(g => string.Equals(g.Title, parameters.Title, StringComparison.OrdinalIgnoreCase)))
-                throw new ServerException($"The specified name is already in use.", -2130575293);
+            {
+                // Refused when the query is sent, as the server refuses it.
+                var refused = new ServerException($"The specified name is already in use.", -2130575293);
+                if (Context == null)
+                    throw refused;
+                Context.Enqueue(() => throw refused);
+                return new Group { Title = parameters.Title, Context = Context };
+            }
             var web = ParentWeb?.Site?.RootWeb ?? ParentWeb;
             return AddItem(new Group { Id = web?.NextPrincipalId() ?? Items.Count + 1, Title = parameters.Title, LoginName = parameters.Title, Description = parameters.Description });
         }
