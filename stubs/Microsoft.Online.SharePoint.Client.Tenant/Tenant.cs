@@ -252,7 +252,13 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public bool OneDriveRequestFilesLinkEnabled { get => Get<bool>(nameof(OneDriveRequestFilesLinkEnabled)); set => Set(nameof(OneDriveRequestFilesLinkEnabled), value); }
         public int OneDriveRequestFilesLinkExpirationInDays { get => Get<int>(nameof(OneDriveRequestFilesLinkExpirationInDays)); set => Set(nameof(OneDriveRequestFilesLinkExpirationInDays), value); }
         public long OneDriveStorageQuota { get => Get<long>(nameof(OneDriveStorageQuota)); set => Set(nameof(OneDriveStorageQuota), value); }
-        public int OrphanedPersonalSitesRetentionPeriod { get => Get(nameof(OrphanedPersonalSitesRetentionPeriod), 30); set => Set(nameof(OrphanedPersonalSitesRetentionPeriod), value); }
+        /// <summary>Kept from 30 to 3650 days; another value is refused.</summary>
+        public int OrphanedPersonalSitesRetentionPeriod
+        {
+            get => Get(nameof(OrphanedPersonalSitesRetentionPeriod), 30);
+            set => Set(nameof(OrphanedPersonalSitesRetentionPeriod), value is >= 30 and <= 3650 ? value
+                : throw new ServerException("The retention period of orphaned personal sites must be between 30 and 3650 days.", -2146233086, "System.ArgumentOutOfRangeException"));
+        }
         public bool PreventExternalUsersFromResharing { get => Get<bool>(nameof(PreventExternalUsersFromResharing)); set => Set(nameof(PreventExternalUsersFromResharing), value); }
         public bool PublicCdnEnabled { get => Get<bool>(nameof(PublicCdnEnabled)); set => Set(nameof(PublicCdnEnabled), value); }
         public int RequireAnonymousLinksExpireInDays { get => Get(nameof(RequireAnonymousLinksExpireInDays), -1); set => Set(nameof(RequireAnonymousLinksExpireInDays), value); }
