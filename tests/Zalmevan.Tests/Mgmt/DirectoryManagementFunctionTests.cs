@@ -102,7 +102,7 @@ namespace Zalmevan.Tests.Mgmt
         }
 
         /// <summary>The action as the route's executor runs it for one row; the task's detail (isSuccess, message).</summary>
-        private static JsonNode Run(int actionId, int reportId, Row row, Row toUpdate)
+        internal static JsonNode Run(int actionId, int reportId, Row row, Row toUpdate)
         {
             var executorType = typeof(ManagementActionController).Assembly.GetType("Zalmevan.ProductCore.Essentials.Mgmt.Execution.ManagementActionExecutor");
             using (new SignedInRequest(Admin.id))

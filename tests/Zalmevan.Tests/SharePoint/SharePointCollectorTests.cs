@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -23,8 +24,13 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Mgmt;
 using Zalmevan.Tests.Office365;
 using Zalmevan.Tests.Start;
+using Csom = Microsoft.SharePoint.Client;
+using SpoTenant = Microsoft.Online.SharePoint.TenantAdministration.Tenant;
+using SiteCreationProperties = Microsoft.Online.SharePoint.TenantAdministration.SiteCreationProperties;
+using Row = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Zalmevan.Tests.SharePoint
 {
@@ -37,7 +43,9 @@ namespace Zalmevan.Tests.SharePoint
     [Collection("Product start")]
     public class SharePointCollectorTests : IClassFixture<OnlineServicesStart>
     {
-        public SharePointCollectorTests(ProductStart start, OnlineServicesStart online) { }
+        private readonly OnlineServicesStart online;
+
+        public SharePointCollectorTests(ProductStart start, OnlineServicesStart online) => this.online = online;
 
         static int Tenant()
         {
@@ -108,6 +116,61 @@ namespace Zalmevan.Tests.SharePoint
                 Assert.Equal(title, site.title);
                 Assert.Equal("admin@example.org", site.owner);
             }
+        }
+
+        // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list,
+        // a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
+        // and read back in the CSOM stand-in; what the stand-in refuses (a list or group title the site holds already, a
+        // retention outside 30-3650 days) ends in the task's error.
+        [Fact]
+        public void ListsGroupsAndOneDriveAreManagedThroughTheirRows()
+        {
+            var tenantId = DirectoryManagementFunctionTests.Tenant(online);
+            Tenant();
+            var name = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var url = "https://exampleorg.sharepoint.com/sites/team" + name;
+            var oneDrive = "https://exampleorg-my.sharepoint.com/personal/erin" + name + "_example_org";
+            var admin = new Csom.ClientContext("https://exampleorg-admin.sharepoint.com");
+            new SpoTenant(admin).CreateSite(new SiteCreationProperties { Url = url, Title = "Team " + name, Owner = "admin@example.org", Template = "STS#3" });
+            new SpoTenant(admin).CreateSite(new SiteCreationProperties { Url = oneDrive, Title = "Erin", Owner = "admin@example.org", Template = "SPSPERS" });
+            admin.ExecuteQuery();
+            Row On(string siteUrl, Row more) => new Row(more) { ["o365.tenant:id"] = tenantId, ["o365.sposite:url"] = siteUrl };
+            JsonNode Run(int functionId, Row toUpdate) => DirectoryManagementFunctionTests.Run(functionId, 8301, new Row(), toUpdate);
+            void Refused(string message, JsonNode detail)
+            {
+                Assert.False((bool)detail["isSuccess"]);
+                Assert.Equal(message, (string)detail["message"]);
+            }
+            var web = new Csom.ClientContext(url).Web;
+
+            var list = new Row { ["o365.spolist:title"] = "Tasks " + name, ["o365.spolist:basetemplate"] = 100, ["o365.spolist:description"] = "Open tasks" };
+            Assert.True((bool)Run(8310006, On(url, list))["isSuccess"]);
+            Assert.Equal("Open tasks", web.Lists.GetByTitle("Tasks " + name).Description);
+            Refused("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.", Run(8310006, On(url, list)));
+            Assert.True((bool)Run(8310007, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name, ["o365.spolist:hidden"] = true }))["isSuccess"]);
+            Assert.True(web.Lists.GetByTitle("Tasks " + name).Hidden);
+            Assert.True((bool)Run(8310008, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name }))["isSuccess"]);
+            Assert.DoesNotContain(web.Lists, l => l.Title == "Tasks " + name);
+
+            var group = new Row
+            {
+                ["o365.sposite:group.title"] = "Reviewers " + name, ["o365.sposite:group.description"] = "Review", ["o365.sposite:group.owner"] = "admin@example.org",
+                ["o365.sposite:group.members"] = new List<string> { "admin@example.org" }, ["o365.sposite:group.grouprole"] = 1
+            };
+            Assert.True((bool)Run(8310010, On(url, group))["isSuccess"]);
+            Refused("The specified name is already in use.", Run(8310010, On(url, group)));
+            Assert.True((bool)Run(8310011, On(url, new Row { ["o365.sposite:group.title"] = "Reviewers " + name, ["o365.sposite:group.members"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
+            Assert.Contains(web.SiteGroups.GetByName("Reviewers " + name).Users, u => u.Email == "bob@example.org");
+            Assert.True((bool)Run(8310012, On(url, new Row { ["o365.sposite:group.title"] = "Reviewers " + name }))["isSuccess"]);
+            Assert.DoesNotContain(web.SiteGroups, g => g.Title == "Reviewers " + name);
+
+            Assert.True((bool)Run(8310014, On(oneDrive, new Row { ["o365.spoweb:siteadmins"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
+            Assert.True(new Csom.ClientContext(oneDrive).Web.SiteUsers.Single(u => u.Email == "bob@example.org").IsSiteAdmin);
+
+            Assert.True((bool)Run(8310017, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:orphanedpersonalsitesretentionperiod"] = 90 })["isSuccess"]);
+            Assert.Equal(90, new SpoTenant(admin).OrphanedPersonalSitesRetentionPeriod);
+            Refused("The retention period of orphaned personal sites must be between 30 and 3650 days.", Run(8310017, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:orphanedpersonalsitesretentionperiod"] = 10 }));
+            Assert.Equal(90, new SpoTenant(admin).OrphanedPersonalSitesRetentionPeriod);
         }
     }
 
