@@ -119,8 +119,8 @@ namespace Zalmevan.Tests.SharePoint
         }
 
         // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list,
-        // a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
-        // and read back in the CSOM stand-in; what the stand-in refuses (a list or group title the site holds already, a
+        // a document library, a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
+        // and read back in the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a
         // retention outside 30-3650 days) ends in the task's error.
         [Fact]
         public void ListsGroupsAndOneDriveAreManagedThroughTheirRows()
@@ -151,6 +151,14 @@ namespace Zalmevan.Tests.SharePoint
             Assert.True(web.Lists.GetByTitle("Tasks " + name).Hidden);
             Assert.True((bool)Run(8310008, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.Lists, l => l.Title == "Tasks " + name);
+            var library = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:description"] = "Signed records" };
+            Assert.True((bool)Run(8310018, On(url, library))["isSuccess"]);
+            Assert.Equal(Csom.BaseType.DocumentLibrary, web.Lists.GetByTitle("Records " + name).BaseType);
+            Refused("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.", Run(8310018, On(url, library)));
+            Assert.True((bool)Run(8310019, On(url, new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:forcecheckout"] = true }))["isSuccess"]);
+            Assert.True(web.Lists.GetByTitle("Records " + name).ForceCheckout);
+            Assert.True((bool)Run(8310020, On(url, new Row { ["o365.spolist:title"] = "Records " + name }))["isSuccess"]);
+            Assert.DoesNotContain(web.Lists, l => l.Title == "Records " + name);
 
             var group = new Row
             {
