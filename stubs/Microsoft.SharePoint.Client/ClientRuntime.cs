@@ -218,6 +218,7 @@ namespace Microsoft.SharePoint.Client
         {
             if (clientObject == null)
                 throw new ServerException($"No {what} at {Url}", -2147024894, "System.IO.FileNotFoundException");
+            clientObject.Context ??= this;
             return clientObject;
         }
     }

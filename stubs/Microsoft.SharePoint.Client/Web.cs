@@ -426,7 +426,12 @@ namespace Microsoft.SharePoint.Client
                 if (folder != null)
                     return Bind(folder);
             }
-            throw new ServerException("File Not Found.", -2147024894, "System.IO.FileNotFoundException");
+            // A folder the web lacks is reported when the query is sent, as the server reports it.
+            var missing = new ServerException("File Not Found.", -2147024894, "System.IO.FileNotFoundException");
+            if (Context == null)
+                throw missing;
+            Context.Enqueue(() => throw missing);
+            return new Folder { Context = Context, ServerRelativeUrl = path };
         }
 
         public File GetFileByServerRelativeUrl(string serverRelativeUrl)

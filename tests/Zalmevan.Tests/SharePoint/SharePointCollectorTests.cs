@@ -119,9 +119,9 @@ namespace Zalmevan.Tests.SharePoint
         }
 
         // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list,
-        // a document library, a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
+        // a document library and a folder in it, a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
         // and read back in the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a
-        // retention outside 30-3650 days) ends in the task's error.
+        // retention outside 30-3650 days) ends in the task's error; so does a folder under a path the site lacks.
         [Fact]
         public void ListsGroupsAndOneDriveAreManagedThroughTheirRows()
         {
@@ -157,6 +157,12 @@ namespace Zalmevan.Tests.SharePoint
             Refused("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.", Run(8310018, On(url, library)));
             Assert.True((bool)Run(8310019, On(url, new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:forcecheckout"] = true }))["isSuccess"]);
             Assert.True(web.Lists.GetByTitle("Records " + name).ForceCheckout);
+            var folder = new Row { ["o365.driveitem:filename"] = "2026", ["o365.driveitem:weburl"] = "/sites/team" + name + "/Records " + name };
+            Assert.True((bool)Run(8310021, On(url, folder))["isSuccess"]);
+            Assert.Equal("2026", web.GetFolderByServerRelativeUrl("/sites/team" + name + "/Records " + name + "/2026").Name);
+            Refused("File Not Found.", Run(8310021, On(url, new Row(folder) { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Minutes" })));
+            Assert.True((bool)Run(8310022, On(url, new Row { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Records " + name + "/2026" }))["isSuccess"]);
+            Assert.Empty(web.Lists.GetByTitle("Records " + name).RootFolder.Folders);
             Assert.True((bool)Run(8310020, On(url, new Row { ["o365.spolist:title"] = "Records " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.Lists, l => l.Title == "Records " + name);
 

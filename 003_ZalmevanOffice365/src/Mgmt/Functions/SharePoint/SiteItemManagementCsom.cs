@@ -271,6 +271,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             // context. Nothing is sent until Execute is called. Recording the context under
             // "General" shows that this shared context has pending work.
             clientContexts["General"] = this.clientContext;
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             var folder = clientContext.Web.GetFolderByServerRelativeUrl(path);
             folder.Folders.Add(folderName);
             clientContext.Load(folder);
@@ -321,6 +322,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         public void DeleteFolder(string folderPath)
         {
             clientContexts["General"] = this.clientContext;
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             var folder = clientContext.Web.GetFolderByServerRelativeUrl(folderPath);
             folder.DeleteObject();
         }
