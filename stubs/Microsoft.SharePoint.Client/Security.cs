@@ -233,8 +233,20 @@ namespace Microsoft.SharePoint.Client
 
     public class RoleAssignmentCollection : ClientObjectCollection<RoleAssignment>
     {
+        /// <summary>Set on the assignments an object inherits: they are read through it and changed only on its parent.</summary>
+        internal bool Inherited { get; set; }
+
         public RoleAssignment Add(Principal principal, RoleDefinitionBindingCollection roleBindings)
         {
+            if (Inherited)
+            {
+                // Refused when the query is sent, as the server refuses it.
+                var refused = new ServerException("This operation is not allowed on an object that inherits permissions.", -2147024891, "System.UnauthorizedAccessException");
+                if (Context == null)
+                    throw refused;
+                Context.Enqueue(() => throw refused);
+                return new RoleAssignment { Member = principal, Owner = this };
+            }
             var assignment = Items.FirstOrDefault(a => a.Member == principal);
             if (assignment == null)
                 assignment = AddItem(new RoleAssignment { Member = principal, Owner = this });
@@ -266,7 +278,9 @@ namespace Microsoft.SharePoint.Client
             {
                 if (HasUniqueRoleAssignments || ParentSecurable == null)
                     return Bind(own ??= new RoleAssignmentCollection());
-                return Bind(ParentSecurable.RoleAssignments);
+                var inherited = new RoleAssignmentCollection { Inherited = true, Context = Context };
+                inherited.Items.AddRange(ParentSecurable.RoleAssignments.Items);
+                return inherited;
             }
         }
 

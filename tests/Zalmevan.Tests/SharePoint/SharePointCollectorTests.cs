@@ -119,9 +119,9 @@ namespace Zalmevan.Tests.SharePoint
         }
 
         // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list,
-        // a document library and a folder in it, a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
+        // a document library with a folder in it and its permissions, a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
         // and read back in the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a
-        // retention outside 30-3650 days) ends in the task's error; so does a folder under a path the site lacks.
+        // retention outside 30-3650 days) ends in the task's error; so do a folder under a path the site lacks and a permission on a library that inherits its site's.
         [Fact]
         public void ListsGroupsAndOneDriveAreManagedThroughTheirRows()
         {
@@ -163,6 +163,14 @@ namespace Zalmevan.Tests.SharePoint
             Refused("File Not Found.", Run(8310021, On(url, new Row(folder) { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Minutes" })));
             Assert.True((bool)Run(8310022, On(url, new Row { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Records " + name + "/2026" }))["isSuccess"]);
             Assert.Empty(web.Lists.GetByTitle("Records " + name).RootFolder.Folders);
+            var members = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spoweb:permissionlevel"] = 1, ["o365.spolist:members"] = new List<string> { "bob@example.org" } };
+            Refused("This operation is not allowed on an object that inherits permissions.", Run(8310023, On(url, members)));
+            Assert.True((bool)Run(8310025, On(url, new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spoweb:inheritfromparent"] = false }))["isSuccess"]);
+            Assert.True((bool)Run(8310023, On(url, members))["isSuccess"]);
+            var records = web.Lists.GetByTitle("Records " + name);
+            Assert.Equal("Contribute", records.RoleAssignments.Single(a => a.Member.Title == "bob@example.org").RoleDefinitionBindings.Single().Name);
+            Assert.True((bool)Run(8310024, On(url, new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:members"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
+            Assert.DoesNotContain(records.RoleAssignments, a => a.Member.Title == "bob@example.org");
             Assert.True((bool)Run(8310020, On(url, new Row { ["o365.spolist:title"] = "Records " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.Lists, l => l.Title == "Records " + name);
 
