@@ -1,6 +1,7 @@
 // Stand-in for Microsoft sign-in (login.microsoftonline.com, login.windows.net): the token endpoint (v1 and v2) for
 // client credentials (secret or certificate assertion), authorization codes, refresh tokens and passwords, and a
-// plain sign-in page that asks which account of the directory signs in and sends the browser back with a code.
+// plain sign-in page that asks which account of the directory signs in and sends the browser back with a code (or,
+// for an account it refuses, with the error).
 using System.Net;
 using System.Text.Json.Nodes;
 
@@ -197,20 +198,25 @@ namespace OnlineServices
 
         /// <summary>
         /// The sign-in page: asks which account signs in; a known account goes back to redirect_uri with a code (and
-        /// the state), any other is refused on the page.
+        /// the state), any other goes back with the error access_denied and why it was refused.
         /// </summary>
         private static async Task<IResult> Authorize(HttpContext context, Directory directory, string tenantName)
         {
             var query = context.Request.Query;
             var login = context.Request.HasFormContentType ? (string)(await context.Request.ReadFormAsync())["login"] : null;
             var (tenant, user, refusal) = Account(directory, tenantName, login);
+            var redirect = (string)query["redirect_uri"];
+            var separator = redirect?.Contains('?') == true ? "&" : "?";
+            if (refusal != null && !string.IsNullOrEmpty(redirect))
+            {
+                // A refused account goes back to the application with the error, as a declined consent does.
+                return Results.Redirect(redirect + separator + "error=access_denied&error_description=" + WebUtility.UrlEncode(refusal) + "&state=" + WebUtility.UrlEncode(query["state"]));
+            }
             if (user == null)
             {
                 return Page(context.Request.Path + context.Request.QueryString, refusal);
             }
-            var redirect = (string)query["redirect_uri"];
             var code = Code(tenant, user, query["client_id"], redirect, query["scope"].ToString() is { Length: > 0 } s ? s : query["resource"]);
-            var separator = redirect.Contains('?') ? "&" : "?";
             return Results.Redirect(redirect + separator + "code=" + WebUtility.UrlEncode(code) + "&state=" + WebUtility.UrlEncode(query["state"]) + "&session_state=" + Guid.NewGuid());
         }
 

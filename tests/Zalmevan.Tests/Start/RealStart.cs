@@ -75,6 +75,22 @@ namespace Zalmevan.Tests.Start
         /// <summary>A client of the server with cookies of its own, as a browser; the stand-in's pages are on localhost too.</summary>
         public HttpClient NewClient() => started.Value ? Browser() : null;
 
+        /// <summary>
+        /// A browser signed in as Admin that reaches Microsoft's pages (module consent) through the stand-in's proxy, as the
+        /// README's browser does; it takes the stand-in's certificates as they come.
+        /// </summary>
+        public HttpClient ProxiedBrowser()
+        {
+            if (!started.Value) return null;
+            var browser = new HttpClient(new HttpClientHandler
+            {
+                CookieContainer = new CookieContainer(), Proxy = new WebProxy(env["HTTPS_PROXY"], true),
+                ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+            }) { BaseAddress = new Uri(url) };
+            SignIn(browser, Admin).EnsureSuccessStatusCode();
+            return browser;
+        }
+
         private HttpClient Browser() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), UseProxy = false }) { BaseAddress = new Uri(url) };
 
         /// <summary>Opens /Login, follows its "Sign in with office365" link and signs in there as the account.</summary>
