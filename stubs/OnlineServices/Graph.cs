@@ -53,6 +53,13 @@ namespace OnlineServices
             }
         }
 
+        /// <summary>Runs an answer over the caller's tenant and the request's JSON body (an empty object when it has none).</summary>
+        public static async Task<IResult> WithBody(HttpContext context, Directory directory, Func<Tenant, JsonObject, IResult> answer)
+        {
+            var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) as JsonObject : null;
+            return Read(context, directory, tenant => answer(tenant, body ?? new JsonObject()));
+        }
+
         public static IResult Error(int status, string code, string message)
         {
             return Results.Json(new JsonObject

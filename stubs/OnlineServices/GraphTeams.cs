@@ -21,9 +21,9 @@ namespace OnlineServices
             foreach (var version in new[] { "v1.0", "beta" })
             {
                 var v = "/" + version;
-                graph.MapPost(v + "/teams", (Func<HttpContext, Task<IResult>>)(c => WithBody(c, directory, (t, b) => Create(t, b, null))));
-                graph.MapPost(v + "/teams/{id}/clone", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) => Team(t, id) is { } team ? Create(t, b, team) : Graph.NotFound(id))));
-                graph.MapPut(v + "/groups/{id}/team", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
+                graph.MapPost(v + "/teams", (Func<HttpContext, Task<IResult>>)(c => Graph.WithBody(c, directory, (t, b) => Create(t, b, null))));
+                graph.MapPost(v + "/teams/{id}/clone", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) => Team(t, id) is { } team ? Create(t, b, team) : Graph.NotFound(id))));
+                graph.MapPut(v + "/groups/{id}/team", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var group = t.Find("groups", id);
                     if (group == null)
@@ -35,7 +35,7 @@ namespace OnlineServices
                 })));
                 graph.MapGet(v + "/groups/{id}/team", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) is { } team ? Results.Json(Shape(t, team)) : Graph.NotFound(id)));
                 graph.MapGet(v + "/teams/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) is { } team ? Results.Json(Graph.Select(Shape(t, team), c.Request.Query["$select"])) : Graph.NotFound(id)));
-                graph.MapPatch(v + "/teams/{id}", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
+                graph.MapPatch(v + "/teams/{id}", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var team = Team(t, id);
                     if (team == null)
@@ -61,9 +61,9 @@ namespace OnlineServices
                 graph.MapGet(v + "/teams/{id}/members", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) is { } team ? Graph.List(c, null, Members(t, team)) : Graph.NotFound(id)));
                 graph.MapGet(v + "/teams/{id}/members/{member}", (HttpContext c, string id, string member) => Graph.Read(c, directory, t =>
                     Team(t, id) is { } team && Members(t, team).FirstOrDefault(m => (string)m["id"] == member) is { } found ? Results.Json(found) : Graph.NotFound(member)));
-                graph.MapPost(v + "/teams/{id}/members", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
+                graph.MapPost(v + "/teams/{id}/members", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
                     Team(t, id) is { } team ? Add(t, team, b, out var added) is { } refusal ? refusal : Results.Json(added, statusCode: 201) : Graph.NotFound(id))));
-                graph.MapPost(v + "/teams/{id}/members/add", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
+                graph.MapPost(v + "/teams/{id}/members/add", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var team = Team(t, id);
                     if (team == null)
@@ -82,7 +82,7 @@ namespace OnlineServices
                     }
                     return Results.Json(new JsonObject { ["value"] = results });
                 })));
-                graph.MapPatch(v + "/teams/{id}/members/{member}", (Func<HttpContext, string, string, Task<IResult>>)((c, id, member) => WithBody(c, directory, (t, b) =>
+                graph.MapPatch(v + "/teams/{id}/members/{member}", (Func<HttpContext, string, string, Task<IResult>>)((c, id, member) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var team = Team(t, id);
                     if (team == null || !Members(t, team).Any(m => (string)m["id"] == member))
@@ -105,7 +105,7 @@ namespace OnlineServices
                 }));
 
                 graph.MapGet(v + "/teams/{id}/channels", (HttpContext c, string id) => Graph.Read(c, directory, t => Team(t, id) != null ? Graph.List(c, null, Entry(t, id)["channels"].AsArray().OfType<JsonObject>().Select(Channel)) : Graph.NotFound(id)));
-                graph.MapPost(v + "/teams/{id}/channels", (Func<HttpContext, string, Task<IResult>>)((c, id) => WithBody(c, directory, (t, b) =>
+                graph.MapPost(v + "/teams/{id}/channels", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var team = Team(t, id);
                     if (team == null)
@@ -125,7 +125,7 @@ namespace OnlineServices
                     return Results.Json(Channel(channel), statusCode: 201);
                 })));
                 graph.MapGet(v + "/teams/{id}/channels/{channel}", (HttpContext c, string id, string channel) => Graph.Read(c, directory, t => ChannelOf(t, id, channel) is { } ch ? Results.Json(Graph.Select(Channel(ch), c.Request.Query["$select"])) : Graph.NotFound(channel)));
-                graph.MapPatch(v + "/teams/{id}/channels/{channel}", (Func<HttpContext, string, string, Task<IResult>>)((c, id, channel) => WithBody(c, directory, (t, b) =>
+                graph.MapPatch(v + "/teams/{id}/channels/{channel}", (Func<HttpContext, string, string, Task<IResult>>)((c, id, channel) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var ch = ChannelOf(t, id, channel);
                     if (ch == null)
@@ -155,7 +155,7 @@ namespace OnlineServices
                     ChannelOf(t, id, channel) is { } ch ? Graph.List(c, null, ChannelMembers(t, Team(t, id), ch)) : Graph.NotFound(channel)));
                 graph.MapGet(v + "/teams/{id}/channels/{channel}/members/{member}", (HttpContext c, string id, string channel, string member) => Graph.Read(c, directory, t =>
                     ChannelOf(t, id, channel) is { } ch && ChannelMembers(t, Team(t, id), ch).FirstOrDefault(m => (string)m["id"] == member) is { } found ? Results.Json(found) : Graph.NotFound(member)));
-                graph.MapPost(v + "/teams/{id}/channels/{channel}/members", (Func<HttpContext, string, string, Task<IResult>>)((c, id, channel) => WithBody(c, directory, (t, b) =>
+                graph.MapPost(v + "/teams/{id}/channels/{channel}/members", (Func<HttpContext, string, string, Task<IResult>>)((c, id, channel) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var ch = ChannelOf(t, id, channel);
                     var user = t.Find("users", UserOf(b));
@@ -170,7 +170,7 @@ namespace OnlineServices
                     ch["members"].AsArray().Add(new JsonObject { ["userId"] = (string)user["id"], ["roles"] = b["roles"]?.DeepClone() ?? new JsonArray() });
                     return Results.Json(ChannelMembers(t, Team(t, id), ch).First(m => (string)m["userId"] == (string)user["id"]), statusCode: 201);
                 })));
-                graph.MapPatch(v + "/teams/{id}/channels/{channel}/members/{member}", (Func<HttpContext, string, string, string, Task<IResult>>)((c, id, channel, member) => WithBody(c, directory, (t, b) =>
+                graph.MapPatch(v + "/teams/{id}/channels/{channel}/members/{member}", (Func<HttpContext, string, string, string, Task<IResult>>)((c, id, channel, member) => Graph.WithBody(c, directory, (t, b) =>
                 {
                     var ch = ChannelOf(t, id, channel);
                     var entry = ch?["members"].AsArray().OfType<JsonObject>().FirstOrDefault(m => (string)m["userId"] == member);
@@ -194,12 +194,6 @@ namespace OnlineServices
             }
         }
 
-
-        private static async Task<IResult> WithBody(HttpContext context, Directory directory, Func<Tenant, JsonObject, IResult> answer)
-        {
-            var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) as JsonObject : null;
-            return Graph.Read(context, directory, tenant => answer(tenant, body ?? new JsonObject()));
-        }
 
         /// <summary>The group of a team id, when it has a team.</summary>
         private static JsonObject Team(Tenant tenant, string id)
