@@ -3,7 +3,7 @@
 // with the properties Graph gives every domain; the application role assignments granted on a service principal
 // (appRoleAssignedTo, from the assignments its clients hold); users' photos (a user's "photo" in the seed); administrative units
 // under directory/; and the company branding localizations of the organization (from the tenant's
-// "brandingLocalizations", none when the seed has none) with their logos.
+// "brandingLocalizations", none when the seed has none) with their logos; invitations (a guest user of the address).
 using System.Text.Json.Nodes;
 
 namespace OnlineServices
@@ -39,6 +39,7 @@ namespace OnlineServices
                     return Results.NoContent();
                 }));
                 graph.MapGet(v + "/domains", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
+                graph.MapPost(v + "/invitations", (Func<HttpContext, Task<IResult>>)(c => Graph.WithBody(c, directory, Invite)));
                 graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
                 graph.MapGet(v + "/servicePrincipals/{id}/appRoleAssignedTo", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("servicePrincipals", id) is { } resource
                     ? Graph.List(c, null, t["servicePrincipals"].OfType<JsonObject>().SelectMany(p => (p["appRoleAssignments"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
@@ -60,6 +61,31 @@ namespace OnlineServices
             }
         }
 
+
+        /// <summary>POST invitations: a guest user for the address (its user principal name on the tenant's initial domain), answered as Graph's invitation.</summary>
+        private static IResult Invite(Tenant tenant, JsonObject body)
+        {
+            var address = (string)body["invitedUserEmailAddress"] ?? "";
+            var at = address.IndexOf('@');
+            if (at < 1 || at == address.Length - 1 || address.Contains(' '))
+            {
+                return Graph.Error(400, "BadRequest", "The invited user email address is invalid.");
+            }
+            var initial = (string)tenant["domains"].FirstOrDefault(d => (bool?)d["isInitial"] == true)?["id"] ?? tenant.DefaultDomain;
+            var user = new JsonObject
+            {
+                ["id"] = Guid.NewGuid().ToString(), ["userPrincipalName"] = address.Replace('@', '_') + "#EXT#@" + initial, ["mail"] = address,
+                ["displayName"] = address.Substring(0, at), ["userType"] = (string)body["invitedUserType"] ?? "Guest", ["accountEnabled"] = true, ["creationType"] = "Invitation",
+                ["externalUserState"] = "PendingAcceptance", ["createdDateTime"] = DateTime.UtcNow.ToString("o"), ["assignedLicenses"] = new JsonArray()
+            };
+            tenant["users"].Add(user);
+            return Results.Json(new JsonObject
+            {
+                ["id"] = Guid.NewGuid().ToString(), ["inviteRedeemUrl"] = "https://login.microsoftonline.com/redeem?rd=" + Uri.EscapeDataString((string)user["id"]),
+                ["invitedUserEmailAddress"] = address, ["inviteRedirectUrl"] = (string)body["inviteRedirectUrl"], ["sendInvitationMessage"] = (bool?)body["sendInvitationMessage"] ?? false,
+                ["invitedUserType"] = (string)user["userType"], ["status"] = "PendingAcceptance", ["invitedUser"] = new JsonObject { ["id"] = (string)user["id"] }
+            }, statusCode: 201);
+        }
 
         private static JsonObject Deleted(Tenant tenant, string id)
         {
