@@ -1,7 +1,8 @@
 // Stand-in for Microsoft Graph's authentication method paths that the MFA collection reads (v1.0 and beta): a user's
 // authentication/methods (the password every user has, and the methods of the tenant's "authenticationMethods" in
-// the seed, each naming its userId), authentication/requirements (its per-user MFA state, "disabled" unless the
-// tenant's "perUserMfa" names it), and reports/authenticationMethods/userRegistrationDetails computed from them; and
+// the seed, each naming its userId), the temporary access passes among them (read, created, deleted),
+// authentication/requirements (its per-user MFA state, "disabled" unless the tenant's "perUserMfa" names it), and
+// reports/authenticationMethods/userRegistrationDetails computed from them; and
 // the links of any directory object (directoryObjects/{id} and users/{id}: memberOf, ownedObjects, directReports,
 // registeredDevices, ownedDevices) that the restore of a deleted object reads.
 using System.Text.Json.Nodes;
@@ -12,6 +13,7 @@ namespace OnlineServices
     {
         // Graph's id of every user's password method.
         private const string PasswordMethodId = "28c10230-6103-485e-b985-444c60001490";
+        private const string TapType = "#microsoft.graph.temporaryAccessPassAuthenticationMethod";
 
         private static readonly Dictionary<string, string> Registered = new Dictionary<string, string>
         {
@@ -33,6 +35,39 @@ namespace OnlineServices
                         ["value"] = new JsonArray(Methods(t, user).Select(m => (JsonNode)m).ToArray())
                     })
                     : Graph.NotFound(id)));
+                graph.MapGet(v + "/users/{id}/authentication/temporaryAccessPassMethods", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("users", id) is { } user
+                    ? Graph.List(c, null, Methods(t, user).Where(m => (string)m["@odata.type"] == TapType)) : Graph.NotFound(id)));
+                graph.MapPost(v + "/users/{id}/authentication/temporaryAccessPassMethods", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
+                {
+                    var user = t.Find("users", id);
+                    if (user == null)
+                    {
+                        return Graph.NotFound(id);
+                    }
+                    var pass = new JsonObject
+                    {
+                        ["userId"] = (string)user["id"], ["@odata.type"] = TapType, ["id"] = Guid.NewGuid().ToString(), ["createdDateTime"] = DateTime.UtcNow.ToString("o"),
+                        ["startDateTime"] = (string)b["startDateTime"] ?? DateTime.UtcNow.ToString("o"), ["lifetimeInMinutes"] = (int?)b["lifetimeInMinutes"] ?? 60,
+                        ["isUsableOnce"] = (bool?)b["isUsableOnce"] ?? false, ["isUsable"] = true, ["methodUsabilityReason"] = "EnabledByPolicy"
+                    };
+                    t["authenticationMethods"].Add(pass);
+                    var answer = (JsonObject)pass.DeepClone();
+                    answer.Remove("userId");
+                    // The pass itself is given only in the answer to its creation.
+                    answer["temporaryAccessPass"] = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Substring(0, 8);
+                    return Results.Json(answer, statusCode: 201);
+                })));
+                graph.MapDelete(v + "/users/{id}/authentication/temporaryAccessPassMethods/{method}", (HttpContext c, string id, string method) => Graph.Read(c, directory, t =>
+                {
+                    var user = t.Find("users", id);
+                    var pass = t["authenticationMethods"].OfType<JsonObject>().FirstOrDefault(m => (string)m["id"] == method && (string)m["userId"] == (string)user?["id"] && (string)m["@odata.type"] == TapType);
+                    if (pass == null)
+                    {
+                        return Graph.NotFound(user == null ? id : method);
+                    }
+                    t["authenticationMethods"].Remove(pass);
+                    return Results.NoContent();
+                }));
                 graph.MapGet(v + "/users/{id}/authentication/requirements", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("users", id) is { } user
                     ? Results.Json(new JsonObject
                     {
