@@ -3,7 +3,8 @@
 // with the properties Graph gives every domain; the application role assignments granted on a service principal
 // (appRoleAssignedTo, from the assignments its clients hold); users' photos (a user's "photo" in the seed); administrative units
 // under directory/; and the company branding localizations of the organization (from the tenant's
-// "brandingLocalizations", none when the seed has none) with their logos; invitations (a guest user of the address).
+// "brandingLocalizations", none when the seed has none) with their logos; invitations (a guest user of the address) and
+// the tenant's group lifecycle policy (its "groupLifecyclePolicies": read, created once, updated, deleted).
 using System.Text.Json.Nodes;
 
 namespace OnlineServices
@@ -40,6 +41,28 @@ namespace OnlineServices
                 }));
                 graph.MapGet(v + "/domains", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "domains", t["domains"].OfType<JsonObject>().Select(Domain))));
                 graph.MapPost(v + "/invitations", (Func<HttpContext, Task<IResult>>)(c => Graph.WithBody(c, directory, Invite)));
+                graph.MapGet(v + "/groupLifecyclePolicies", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, null, t["groupLifecyclePolicies"].OfType<JsonObject>())));
+                graph.MapPost(v + "/groupLifecyclePolicies", (Func<HttpContext, Task<IResult>>)(c => Graph.WithBody(c, directory, (t, b) =>
+                {
+                    if (t["groupLifecyclePolicies"].Count > 0)
+                    {
+                        return Graph.Error(400, "Request_BadRequest", "A lifecycle policy already exists for this tenant.");
+                    }
+                    var policy = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["groupLifetimeInDays"] = 180, ["managedGroupTypes"] = "All", ["alternateNotificationEmails"] = "" };
+                    return Policy(t, policy, b) ?? Results.Json(t["groupLifecyclePolicies"].Last().DeepClone(), statusCode: 201);
+                })));
+                graph.MapPatch(v + "/groupLifecyclePolicies/{id}", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) =>
+                    t["groupLifecyclePolicies"].OfType<JsonObject>().FirstOrDefault(p => (string)p["id"] == id) is { } policy ? Policy(t, policy, b) ?? Results.Json(policy.DeepClone()) : Graph.NotFound(id))));
+                graph.MapDelete(v + "/groupLifecyclePolicies/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t =>
+                {
+                    var policy = t["groupLifecyclePolicies"].OfType<JsonObject>().FirstOrDefault(p => (string)p["id"] == id);
+                    if (policy == null)
+                    {
+                        return Graph.NotFound(id);
+                    }
+                    t["groupLifecyclePolicies"].Remove(policy);
+                    return Results.NoContent();
+                }));
                 graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
                 graph.MapGet(v + "/servicePrincipals/{id}/appRoleAssignedTo", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("servicePrincipals", id) is { } resource
                     ? Graph.List(c, null, t["servicePrincipals"].OfType<JsonObject>().SelectMany(p => (p["appRoleAssignments"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
@@ -85,6 +108,25 @@ namespace OnlineServices
                 ["invitedUserEmailAddress"] = address, ["inviteRedirectUrl"] = (string)body["inviteRedirectUrl"], ["sendInvitationMessage"] = (bool?)body["sendInvitationMessage"] ?? false,
                 ["invitedUserType"] = (string)user["userType"], ["status"] = "PendingAcceptance", ["invitedUser"] = new JsonObject { ["id"] = (string)user["id"] }
             }, statusCode: 201);
+        }
+
+        /// <summary>A group lifecycle policy set from a request's body (kept in the tenant's list), or Graph's refusal of a lifetime under 30 days.</summary>
+        private static IResult Policy(Tenant tenant, JsonObject policy, JsonObject body)
+        {
+            var lifetime = (int?)body["groupLifetimeInDays"] ?? (int)policy["groupLifetimeInDays"];
+            if (lifetime < 30)
+            {
+                return Graph.Error(400, "Request_BadRequest", "Invalid value specified for property 'groupLifetimeInDays' of resource 'GroupLifecyclePolicy'.");
+            }
+            foreach (var name in new[] { "groupLifetimeInDays", "managedGroupTypes", "alternateNotificationEmails" })
+            {
+                policy[name] = body[name]?.DeepClone() ?? policy[name]?.DeepClone();
+            }
+            if (!tenant["groupLifecyclePolicies"].Contains(policy))
+            {
+                tenant["groupLifecyclePolicies"].Add(policy);
+            }
+            return null;
         }
 
         private static JsonObject Deleted(Tenant tenant, string id)

@@ -88,6 +88,8 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
         public void UpdateGroupExpirationPolicy(int expireDays, List<string>? notificationUsers, GroupExpiryPolicyType expiryPolicyType)
         {
+            // The tenant's policy, when it has one (nothing else loads it).
+            targetObject ??= Get();
             // A missing targetObject always means create, even when expireDays is 0. Otherwise a
             // lifetime of 0 means delete.
             if (targetObject == null)
@@ -121,6 +123,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
         public void DeleteGroupExpirationPolicy() 
         {
+            targetObject ??= Get();
             action = "DeleteGroupExpirationPolicy";
 
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
