@@ -36,6 +36,8 @@ namespace Zalmevan.Tests.Mgmt
     /// where the route hands them on (its executor), on the tenant of the stand-in's directory: creating and licensing
     /// a user, creating a group and adding the user to it change the stand-in's directory, and the next collection
     /// brings the licensed user and the membership. (A user the directory doesn't hold: DirectoryManagementTests.)
+    /// The Teams, channel, domain, guest, temporary access pass and group expiration functions each make a change that
+    /// the stand-in holds, and a change that it refuses ends in the task's error, Graph's answer.
     /// </summary>
     [Collection("Product start")]
     public class DirectoryManagementFunctionTests : IClassFixture<OnlineServicesStart>
@@ -171,6 +173,85 @@ namespace Zalmevan.Tests.Mgmt
                 var row = DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", tenantId)).Single(r => r.userPrincipalName == upn);
                 Assert.True(row.isLicensed);
                 Assert.Single(DBService.FetchDatabaseItems<DirectoryLink>(Restrictions.Eq("tenantId", tenantId)), l => l.sourceObjectId == Guid.Parse(groupId) && l.targetObjectId == row.objectId);
+            }
+        }
+
+        /// <summary>An action's task detail when it ended in an error: Graph's message.</summary>
+        private static void Done(JsonNode detail) => Assert.True((bool)detail["isSuccess"], detail.ToJsonString());
+
+        /// <summary>An action's task detail when it ended in an error: Graph's message.</summary>
+        private static string Refused(JsonNode detail)
+        {
+            Assert.False((bool)detail["isSuccess"]);
+            return (string)detail["message"];
+        }
+
+        [Fact]
+        public void TeamsChannelsDomainsGuestsPassesAndExpirationChangeTheDirectory()
+        {
+            var tenantId = Tenant(online);
+            var name = "Project " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Row Of(params (string key, object value)[] values) => values.Append(("o365.tenant:id", tenantId)).ToDictionary(v => v.key, v => v.value);
+
+            // A team (of a new Microsoft 365 group), its description, a member and its archive state.
+            Done(Run(812631, 812502, new Row(), Of(("o365.teams:displayname", name), ("o365.teams:description", "Plans"), ("o365.teams:visibility", 1), ("o365.teams:owner", "admin@example.org"))));
+            var teamId = (string)Directory("groups?$filter=displayName eq '" + name + "'")["value"][0]["id"];
+            var team = Of(("o365.teams:id", teamId));
+            Done(Run(812632, 812502, team, new Row { ["o365.teams:description"] = "Plans for 2027" }));
+            Done(Run(812635, 812502, team, new Row { ["o365.teams:memberslist"] = new List<string> { "bob.baker@example.org" } }));
+            Done(Run(812633, 812502, team, new Row()));
+            Assert.Equal("Plans for 2027", (string)Directory("teams/" + teamId)["description"]);
+            Assert.True((bool)Directory("teams/" + teamId)["isArchived"]);
+            Assert.Contains(Directory("teams/" + teamId + "/members")["value"].AsArray(), m => (string)m["email"] == "bob.baker@example.org");
+            Assert.Equal("Resource 'c0ffee00-0000-4000-8000-000000000000' does not exist or one of its queried reference-property objects are not present.",
+                Refused(Run(812632, 812502, Of(("o365.teams:id", "c0ffee00-0000-4000-8000-000000000000")), new Row { ["o365.teams:description"] = "None" })));
+
+            // A channel of the team; a second one of the same name is refused.
+            var channel = Of(("o365.teams:id", teamId), ("o365.teams:channel.displayname", "Budget"), ("o365.teams:channel.description", "Numbers"));
+            Done(Run(812641, 812502, new Row(), channel));
+            Assert.Contains(Directory("teams/" + teamId + "/channels")["value"].AsArray(), c => (string)c["displayName"] == "Budget" && (string)c["description"] == "Numbers");
+            Assert.Equal("Channel name already existed, please use other name.", Refused(Run(812641, 812502, new Row(), channel)));
+
+            // A domain's password validity; a domain the tenant doesn't hold.
+            var validity = new Row { ["o365.domain:passwordvalidityperiodindays"] = 90 };
+            Done(Run(812651, 812502, Of(("o365.domain:id", "example.org")), validity));
+            Assert.Equal(90, (int)Directory("domains/example.org")["passwordValidityPeriodInDays"]);
+            Assert.Equal("Resource 'unknown.example.net' does not exist or one of its queried reference-property objects are not present.",
+                Refused(Run(812651, 812502, Of(("o365.domain:id", "unknown.example.net")), validity)));
+
+            // A guest invited; an address that is none.
+            var guest = "g" + Guid.NewGuid().ToString("N").Substring(0, 6) + "@partner.example";
+            Row Invitation(string address) => Of(("o365.invitation:inviteduseremailaddress", address), ("o365.invitation:sendinvitationmessage", false), ("o365.invitation:invitedusertype", 2));
+            Done(Run(812661, 812501, new Row(), Invitation(guest)));
+            Assert.Equal("Guest", (string)Directory("users?$filter=mail eq '" + guest + "'")["value"][0]["userType"]);
+            Assert.Equal("The invited user email address is invalid.", Refused(Run(812661, 812501, new Row(), Invitation("not-an-address"))));
+
+            // A temporary access pass of a user; of a user the directory doesn't hold.
+            var pass = new Row
+            {
+                ["o365.userauthenticationmethoddetail:startdatetime"] = DateTime.UtcNow, ["o365.userauthenticationmethoddetail:lifetimeinminutes"] = 120,
+                ["o365.userauthenticationmethoddetail:isusableonce"] = true
+            };
+            Done(Run(812671, 812501, new Row { ["812001"] = tenantId, ["812003"] = "carol.chen@example.org" }, pass));
+            Assert.Equal(120, (int)Directory("users/carol.chen@example.org/authentication/temporaryAccessPassMethods")["value"][0]["lifetimeInMinutes"]);
+            Assert.Equal("Resource 'nobody@example.org' does not exist or one of its queried reference-property objects are not present.",
+                Refused(Run(812671, 812501, new Row { ["812001"] = tenantId, ["812003"] = "nobody@example.org" }, pass)));
+
+            // The tenant's group expiration policy set, a lifetime under 30 days refused, and the policy deleted.
+            Row Expiration(int days) => Of(("o365.groupexpiration:grouplifetimeindays", days), ("o365.groupexpiration:alternatenotificationemails", new List<string> { "admin@example.org" }),
+                ("o365.groupexpiration:managedgrouptypes", 2));
+            Done(Run(812681, 812502, new Row(), Expiration(180)));
+            var policy = Directory("groupLifecyclePolicies")["value"][0];
+            Assert.Equal((180, "All", "admin@example.org"), ((int)policy["groupLifetimeInDays"], (string)policy["managedGroupTypes"], (string)policy["alternateNotificationEmails"]));
+            Assert.Equal("Invalid value specified for property 'groupLifetimeInDays' of resource 'GroupLifecyclePolicy'.", Refused(Run(812681, 812502, new Row(), Expiration(10))));
+            Done(Run(812682, 812502, new Row(), Of()));
+            Assert.Empty(Directory("groupLifecyclePolicies")["value"].AsArray());
+
+            // The next collection brings the guest into the users (the All Users report).
+            RunTask("AzureSyncJob", tenantId);
+            using (DelegationContext.App)
+            {
+                Assert.Single(DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", tenantId)), u => u.mail == guest);
             }
         }
     }
