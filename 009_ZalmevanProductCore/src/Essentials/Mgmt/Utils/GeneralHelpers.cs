@@ -9,14 +9,14 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Utils
     public class GeneralHelpers
     {
         /// <summary>
-        /// Creates the cmdlet entry on first use; otherwise overwrites any earlier value of the
-        /// parameter.
+        /// Creates the cmdlet entry on first use (empty when no parameter is named); otherwise
+        /// overwrites any earlier value of the parameter.
         /// </summary>
         public static void AddRequiredParams(Dictionary<string, Dictionary<string, object>> cmdletprop, string cmdlet, string param, object value)
         {
             if (!cmdletprop.ContainsKey(cmdlet))
-                cmdletprop[cmdlet] = new Dictionary<string, object> { { param, value} };
-            else
+                cmdletprop[cmdlet] = param != null ? new Dictionary<string, object> { { param, value} } : new Dictionary<string, object>();
+            else if (param != null)
                 cmdletprop[cmdlet][param] = value;
         }
         /// <summary>
