@@ -91,6 +91,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             // Maps each cmdlet name to the sequence ids used to check management mode and to
             // record success or errors for that cmdlet.
             cmdletSequenceIdLink = new Dictionary<string, List<string>>();
+            cmdletprop = new Dictionary<string, Dictionary<string, object>>();
         }
 
         public void CreateTransportRule(Dictionary<string, object> conditions, Dictionary<string, object> actions, string name)
