@@ -160,7 +160,7 @@ public class ExchangeClient : IDisposable
                 {
                     // The first request has no nextLink, so the cmdlet name travels in the
                     // X-CmdletName header and the body.
-                    oResult = OutlookClient.Get(tenantId, requestUrl:nextLink, headers:requestHeader, postData:reqBody);
+                    oResult = OutlookClient.Get(tenantId, requestUrl:nextLink, headers:requestHeader, postData:reqBody, throwException: true);
                 }
                 catch(OutlookClientException ex)
                 {

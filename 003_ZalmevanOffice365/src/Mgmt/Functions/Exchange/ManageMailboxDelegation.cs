@@ -710,7 +710,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                         {
                             // A failure for one member is caught here, so the remaining members
                             // still run.
-                            var createdMailboxPermission = exchClient.ExecuteWithStreams<MailboxPermission>(cmd, cmdletprop[cmd]);
+                            var createdMailboxPermission = exchClient.ExecuteWithStreams<MailboxPermission>(cmd, cmdletprop[cmd], throwException: true);
                             ManagementTaskContext.GetCurrentContext()?.UpdateSuccess(new List<string>() { cmdletSequenceIdLink[cmd][i] });
                             if (warningMessage && exchClient.WarningStream?.Count() > 0)
                             {
@@ -748,7 +748,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                         CoreHelpers.AddRequiredParams(cmdletprop, cmd, "Trustee", GeneralHelpers.GetRecipientForSubsequence(tenantId, mailboxTrustee[i]));
                         try
                         {
-                            var createdRecipientPermission = exchClient.ExecuteWithStreams<RecipientPermission>(cmd, cmdletprop[cmd]);
+                            var createdRecipientPermission = exchClient.ExecuteWithStreams<RecipientPermission>(cmd, cmdletprop[cmd], throwException: true);
                             ManagementTaskContext.GetCurrentContext()?.UpdateSuccess(new List<string>() { cmdletSequenceIdLink[cmd][i] });
                             if (warningMessage && exchClient.WarningStream?.Count() > 0)
                             {
