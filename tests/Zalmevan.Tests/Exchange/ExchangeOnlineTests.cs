@@ -156,7 +156,9 @@ namespace Zalmevan.Tests.Exchange
 
         // A mailbox property set on Bob and a distribution list created with Bob as its member are in Exchange at once
         // and in the Mailboxes and Distribution Lists reports after the next sync; the same change on a mailbox that does
-        // not exist fails with Exchange's message.
+        // not exist fails with Exchange's message. So do the rows of the other Exchange classes: a contact, Bob's full
+        // access, inbox rule, automatic reply and email apps, a transport rule, a mail-enabled security group (in the
+        // Distribution Lists report after the sync) and a dynamic distribution group, each refused where Exchange refuses.
         [Fact]
         public void ManagementActionsReachExchangeAndTheReportsAfterTheNextSync()
         {
@@ -183,6 +185,72 @@ namespace Zalmevan.Tests.Exchange
                 Assert.Equal("bob.baker@example.org", exchange.Execute("Get-DistributionGroupMember", new Dictionary<string, object> { ["Identity"] = list }).Single().Properties["PrimarySmtpAddress"].Value);
             }
 
+            // Job 32, the other Exchange classes: each change read back in Exchange, each refusal ending in its message.
+            var t = new Dictionary<string, object> { ["o365.tenant:id"] = tenant };
+            Dictionary<string, object> With(Dictionary<string, object> a, params (string, object)[] more) { var d = new Dictionary<string, object>(a); foreach (var (k, v) in more) d[k] = v; return d; }
+            object Read(string cmdlet, string identity, string property, string by = "Identity")
+            {
+                using (var exchange = new ExchangeClient(tenant))
+                    return exchange.Execute(cmdlet, new Dictionary<string, object> { [by] = identity }).First().Properties[property].Value;
+            }
+            void Refused(int actionId, int reportId, Dictionary<string, object> toUpdate, Dictionary<string, object> source, string message)
+            {
+                var refused = Execute(actionId, reportId, toUpdate, source);
+                Assert.False(refused.isSuccess);
+                Assert.Equal(message, refused.message);
+            }
+            var notFound = "The operation couldn't be performed because object 'nobody@example.org' couldn't be found on 'example.org'.";
+
+            var contact = With(t, ("o365.mailcontact:name", "Partner " + tag), ("o365.mailcontact:displayname", "Partner " + tag), ("o365.mailcontact:externalemailaddress", tag + "@partner.example"), ("o365.mailcontact:firstname", "Pat"));
+            Assert.True(Execute(8210008, 8202, contact, new Dictionary<string, object>()).isSuccess);
+            Assert.True(Execute(8210009, 8202, new Dictionary<string, object> { ["o365.mailcontact:displayname"] = "Pat " + tag }, With(t, ("o365.mailcontact:primarysmtpaddress", tag + "@partner.example"))).isSuccess);
+            Assert.Equal("Pat " + tag, Read("Get-MailContact", tag + "@partner.example", "DisplayName"));
+            Refused(8210008, 8202, contact, new Dictionary<string, object>(), $"The name \"Partner {tag}\" is already being used. Please try another name.");
+
+            Assert.True(Execute(8210012, 8201, new Dictionary<string, object> { ["o365.mailbox:userlist"] = new List<string> { "admin@example.org" } }, bob).isSuccess);
+            var admin = Read("Get-Mailbox", "admin@example.org", "Name");
+            using (var exchange = new ExchangeClient(tenant))
+                Assert.Contains(exchange.Execute("Get-MailboxPermission", new Dictionary<string, object> { ["Identity"] = "bob.baker@example.org" }), p => Equals(p.Properties["User"].Value, admin) && p.Properties["AccessRights"].Value.ToString().Contains("FullAccess"));
+            Refused(8210012, 8201, new Dictionary<string, object> { ["o365.mailbox:userlist"] = new List<string> { "admin@example.org" } }, nobody, notFound);
+
+            var rule = With(t, ("o365.inboxrule:mailboxguid", Read("Get-Mailbox", "bob.baker@example.org", "Guid").ToString()), ("o365.inboxrule:name", "Invoices " + tag),
+                ("o365.inboxrule:conditions", new Dictionary<string, object> { ["SubjectContainsWords"] = "invoice" }), ("o365.inboxrule:actions", new Dictionary<string, object> { ["MarkAsRead"] = true }));
+            Assert.True(Execute(8210017, 8201, rule, new Dictionary<string, object>()).isSuccess);
+            var ruleIdentity = (string)Read("Get-InboxRule", "bob.baker@example.org\\Invoices " + tag, "Identity");
+            Assert.True(Execute(8210020, 8201, new Dictionary<string, object>(), With(t, ("o365.inboxrule:identity", ruleIdentity))).isSuccess);
+            Assert.Equal(false, Read("Get-InboxRule", ruleIdentity, "Enabled"));
+            Refused(8210017, 8201, rule, new Dictionary<string, object>(), $"An Inbox rule with the name \"Invoices {tag}\" already exists.");
+
+            var reply = new Dictionary<string, object> { ["o365.mailboxautoreplyconfiguration:autoreplystate"] = 1, ["o365.mailboxautoreplyconfiguration:internalmessage"] = "Away " + tag, ["o365.mailboxautoreplyconfiguration:externalaudience"] = 0 };
+            Assert.True(Execute(8210029, 8201, reply, bob).isSuccess);
+            Assert.Equal("Away " + tag, Read("Get-MailboxAutoReplyConfiguration", "bob.baker@example.org", "InternalMessage"));
+            Refused(8210029, 8201, reply, nobody, notFound);
+
+            Assert.True(Execute(8210044, 8201, new Dictionary<string, object> { ["o365.casmailbox:owaenabled"] = false }, bob).isSuccess);
+            Assert.Equal(false, Read("Get-CASMailbox", "bob.baker@example.org", "OWAEnabled"));
+            Refused(8210044, 8201, new Dictionary<string, object> { ["o365.casmailbox:owaenabled"] = false }, nobody, notFound);
+
+            var transport = With(t, ("o365.transportrule:name", "Tag " + tag), ("o365.transportrule:conditions", new Dictionary<string, object> { ["o365.transportrule:subjectcontainswords"] = "secret" }),
+                ("o365.transportrule:actions", new Dictionary<string, object> { ["o365.transportrule:prependsubject"] = "[" + tag + "] " }));
+            Assert.True(Execute(8210023, 8202, transport, new Dictionary<string, object>()).isSuccess);
+            Assert.True(Execute(8210026, 8202, new Dictionary<string, object>(), With(t, ("o365.transportrule:identity", "Tag " + tag))).isSuccess);
+            Assert.Equal("[" + tag + "] ", Read("Get-TransportRule", "Tag " + tag, "PrependSubject"));
+            Assert.Equal("Disabled", Read("Get-TransportRule", "Tag " + tag, "State"));
+            Refused(8210023, 8202, transport, new Dictionary<string, object>(), $"The name \"Tag {tag}\" is already being used. Please try another name.");
+
+            var security = "sec-" + tag.Substring(8) + "@example.org";
+            var group = With(t, ("o365.mailenabledsecuritygroup:name", "Security " + tag), ("o365.mailenabledsecuritygroup:description", "Auditors"), ("o365.mailenabledsecuritygroup:primarysmtpaddress", security));
+            Assert.True(Execute(8210033, 8202, group, new Dictionary<string, object>()).isSuccess);
+            Assert.True(Execute(8210035, 8202, new Dictionary<string, object> { ["o365.mailenabledsecuritygroup:member"] = new List<string> { "bob.baker@example.org" } }, With(t, ("o365.mailenabledsecuritygroup:primarysmtpaddress", security))).isSuccess);
+            Assert.Equal("MailUniversalSecurityGroup", Read("Get-DistributionGroup", security, "RecipientTypeDetails"));
+            Assert.Equal("bob.baker@example.org", Read("Get-DistributionGroupMember", security, "PrimarySmtpAddress"));
+            Refused(8210033, 8202, group, new Dictionary<string, object>(), $"The name \"Security {tag}\" is already being used. Please try another name.");
+
+            var dynamicGroup = With(t, ("o365.dynamicdistributiongroup:name", "Everyone " + tag), ("o365.dynamicdistributiongroup:primarysmtpaddress", "all-" + tag.Substring(8) + "@example.org"), ("o365.dynamicdistributiongroup:includedrecipients", 1L));
+            Assert.True(Execute(8210039, 8202, dynamicGroup, new Dictionary<string, object>()).isSuccess);
+            Assert.Equal("MailboxUsers", Read("Get-DynamicDistributionGroup", "Everyone " + tag, "IncludedRecipients"));
+            Refused(8210039, 8202, dynamicGroup, new Dictionary<string, object>(), $"The name \"Everyone {tag}\" is already being used. Please try another name.");
+
             using (DelegationContext.User(Admin))
             {
                 var task = TaskInfo.Get<ExchangeSyncJob>(tenant).PrepareNew(Admin, "Exchange");
@@ -191,6 +259,7 @@ namespace Zalmevan.Tests.Exchange
             }
             Assert.Equal(1, Count<Mailbox>(8201, "CustomAttribute1", tag));
             Assert.Equal(1, Count<DistributionList>(8202, "PrimarySmtpAddress", list + "@example.org"));
+            Assert.Equal(1, Count<DistributionList>(8202, "PrimarySmtpAddress", "sec-" + tag.Substring(8) + "@example.org"));
         }
 
         /// <summary>The rows of a report that a signed-in super admin reads, with one rule.</summary>
