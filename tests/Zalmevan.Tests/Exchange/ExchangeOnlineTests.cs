@@ -188,10 +188,10 @@ namespace Zalmevan.Tests.Exchange
             // Job 32, the other Exchange classes: each change read back in Exchange, each refusal ending in its message.
             var t = new Dictionary<string, object> { ["o365.tenant:id"] = tenant };
             Dictionary<string, object> With(Dictionary<string, object> a, params (string, object)[] more) { var d = new Dictionary<string, object>(a); foreach (var (k, v) in more) d[k] = v; return d; }
-            object Read(string cmdlet, string identity, string property, string by = "Identity")
+            object Read(string cmdlet, string identity, string property)
             {
                 using (var exchange = new ExchangeClient(tenant))
-                    return exchange.Execute(cmdlet, new Dictionary<string, object> { [by] = identity }).First().Properties[property].Value;
+                    return exchange.Execute(cmdlet, new Dictionary<string, object> { ["Identity"] = identity }).First().Properties[property].Value;
             }
             void Refused(int actionId, int reportId, Dictionary<string, object> toUpdate, Dictionary<string, object> source, string message)
             {
