@@ -57,5 +57,18 @@ namespace Zalmevan.Tests
             SchedulerUtil.UnScheduleJob("daily_trigger", "daily");
             Assert.Equal(DateTime.MinValue, QuartzUtil.GetNextFireTime(scheduler, "daily", "daily"));
         }
+
+        [Fact]
+        public void MonthlyTriggerWithAWeekdayBitFiresOnThatWeekdayEveryWeek()
+        {
+            // As PgsqlMaintenanceJob schedules the VACUUM: monthly, no date, one bit per weekday (Wednesday 03:30).
+            var trigger = SchedulerUtil.PrepareTrigger("vacuum_trigger", null, PeriodType.Monthly, 3, 30, -1, 1 << (int)DayOfWeek.Wednesday, 24, 0, null, null);
+
+            var first = trigger.GetFireTimeAfter(DateTimeOffset.Now).Value.ToLocalTime().DateTime;
+            var second = trigger.GetFireTimeAfter(first).Value.ToLocalTime().DateTime;
+            Assert.Equal(DayOfWeek.Wednesday, first.DayOfWeek);
+            Assert.Equal(new TimeSpan(3, 30, 0), first.TimeOfDay);
+            Assert.Equal(first.AddDays(7), second);
+        }
     }
 }

@@ -9,6 +9,7 @@ using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.DataBase;
+using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
@@ -16,16 +17,17 @@ using Zalmevan.ProductCore.Persistence;
 namespace Zalmevan.Tests.Start
 {
     /// <summary>
-    /// The product started once, as 007 Program.cs starts it, for the tests that run on it.
+    /// The product started once, as 007 Program.cs starts it, for the tests that run on it; its PostgreSQL
+    /// cluster is stopped at the end.
     /// </summary>
-    public class ProductStart
+    public class ProductStart : IDisposable
     {
         public ProductStart()
         {
             // The install root is the parent of the output folder, laid out by scripts/install-root.sh. The first
             // run is the product's first-time setup: its own PostgreSQL cluster (initdb, pg_ctl start on the
             // next free port from 40000), the database and the schema. The product leaves its PostgreSQL
-            // running when it stops, and stops it itself at the next start.
+            // running when it stops, and stops it itself at the next start; the tests stop it when they end.
             var root = Directory.GetParent(AppContext.BaseDirectory.TrimEnd('/')).FullName;
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
@@ -46,6 +48,8 @@ namespace Zalmevan.Tests.Start
                 AutoStart.Perform();
             }
         }
+
+        public void Dispose() => PgsqlManager.Stop();
     }
 
     [CollectionDefinition("Product start")]

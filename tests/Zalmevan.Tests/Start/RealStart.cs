@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -123,9 +124,19 @@ namespace Zalmevan.Tests.Start
             if (program is { HasExited: false }) program.Kill(true);
             var pid = Path.Combine(folder, "run/online-services.pid");
             if (File.Exists(pid)) Process.Start("kill", File.ReadAllText(pid).Trim()).WaitForExit();
-            var data = Path.Combine(folder, "root") + "\\pgsql\\data";
-            if (Directory.Exists(data)) Process.Start(Path.Combine(folder, "root") + "\\pgsql\\bin/pg_ctl.exe", new[] { "-D", data, "-m", "immediate", "stop" }).WaitForExit();
+            StopClusters(Path.Combine(folder, "root"));
             Process.Start("rm", new[] { "-rf", folder }).WaitForExit();
+        }
+
+        /// <summary>
+        /// Stops the PostgreSQL clusters that the product set up in the install root with its pg_ctl: its data folder
+        /// (root\pgsql\data, or data-{guid} when a first set-up found one there already).
+        /// </summary>
+        public static void StopClusters(string root)
+        {
+            var pgsql = root + "\\pgsql\\";
+            foreach (var data in Directory.GetDirectories(Path.GetDirectoryName(root)).Where(d => d.StartsWith(pgsql + "data")))
+                Process.Start(pgsql + "bin/pg_ctl.exe", new[] { "-D", data, "-m", "immediate", "stop" }).WaitForExit();
         }
     }
 }

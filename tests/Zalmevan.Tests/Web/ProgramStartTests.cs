@@ -81,6 +81,7 @@ namespace Zalmevan.Tests.Web
             finally
             {
                 if (!program.HasExited) program.Kill(true);
+                RealStart.StopClusters(root);
             }
         }
     }

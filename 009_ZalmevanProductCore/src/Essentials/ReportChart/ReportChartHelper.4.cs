@@ -559,11 +559,13 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                         valueAttribute = null;
                     }
                     // Turns one group of fetched rows into a chart row: the group's label as "Key"
-                    // and the group's value column, aggregated, as "Value".
+                    // and the group's value column, aggregated, as "Value". With no value
+                    // attributes that column is each row's count, summed whatever the label's type
+                    // (a date label is not a date value).
                     Func<IGrouping<object, object[]>, Dictionary<string, object>> ExtractData() => group => new Dictionary<string, object>
                     {
                         ["Key"] = group.Key,
-                        ["Value"] = AggregateValue(reportId, group.ToList(), valueIndex, valueAttribute, valueAggregateType, reportDetails)
+                        ["Value"] = doNotUseExistingTrendCharts ? group.Sum(row => Convert.ToDouble(row[valueIndex])) : AggregateValue(reportId, group.ToList(), valueIndex, valueAttribute, valueAggregateType, reportDetails)
                     };
                     List<int> geoAttributeList;
                     List<GeneralChartDataModel> geoCharts = GetGeoCharts(reportInfo, reportDetails, result1, labelAttributesArray, out geoAttributeList, valueAttribute, valueIndex, valueAggregateType, auditFilterRule);

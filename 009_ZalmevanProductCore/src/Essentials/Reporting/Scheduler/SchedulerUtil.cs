@@ -130,7 +130,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
         /// minute and hour periods repeat every repeatInterval minutes or hours (1 when not given);
         /// daily, weekly, monthly and yearly periods fire at hour:minute:seconds local time, on
         /// weekday day (1 = Sunday) for weekly, on day date of the month for monthly and yearly
-        /// (the last day when date is past 28 for the months that are shorter); custom and cron
+        /// (the last day when date is past 28 for the months that are shorter), on the weekdays of
+        /// the bitmask day for monthly without a date; custom and cron
         /// periods use cronExpression, else customExpression.
         /// An hour below 0 starts the period now instead of at a time of day. A null name gets a
         /// unique one; a null group leaves the trigger to join the job's group in ScheduleJob.
@@ -183,6 +184,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                     return builder.WithCronSchedule($"{second} {minuteOfHour} {Math.Max(hour, 0)} ? * {dayOfWeek}", c => c.InTimeZone(timeZone)).Build();
                 case "MONTH":
                 case "MONTHLY":
+                    // With no date, day is a bitmask of weekdays (bit 0 = Sunday), as PgsqlMaintenanceJob gives it:
+                    // the trigger fires on those weekdays every week.
+                    if (date < 1 && day > 0)
+                        return builder.WithCronSchedule($"{second} {minuteOfHour} {Math.Max(hour, 0)} ? * {DaysOfWeek(day)}", c => c.InTimeZone(timeZone)).Build();
                     return builder.WithCronSchedule($"{second} {minuteOfHour} {Math.Max(hour, 0)} {DayOfMonth(date, day)} * ?", c => c.InTimeZone(timeZone)).Build();
                 case "YEAR":
                 case "YEARLY":
@@ -222,6 +227,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
         private static int Positive(int value)
         {
             return value > 0 ? value : 1;
+        }
+
+        /// <summary>
+        /// The cron weekdays (1 = Sunday) of a bitmask with one bit per weekday (bit 0 = Sunday).
+        /// </summary>
+        private static string DaysOfWeek(int dayBits)
+        {
+            return string.Join(",", Enumerable.Range(0, 7).Where(i => (dayBits & (1 << i)) != 0).Select(i => i + 1));
         }
 
         private static string DayOfMonth(int date, int day)
