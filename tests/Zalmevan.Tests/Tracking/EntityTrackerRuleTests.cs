@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.ProductCore.Entity.Tracking;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
@@ -13,7 +16,9 @@ namespace Zalmevan.Tests.Tracking
     [Collection("Product start")]
     public class EntityTrackerRuleTests
     {
-        public EntityTrackerRuleTests(ProductStart start) { }
+        private readonly RealStart real;
+
+        public EntityTrackerRuleTests(ProductStart start, RealStart real) => this.real = real;
 
         // The tracking rule of one monitoring entity config on one scope is read through api/entity/tracker/getRule:
         // it answers the management profiles stored under that rule's profile, and nothing for a scope with no rule.
@@ -40,6 +45,17 @@ namespace Zalmevan.Tests.Tracking
                 Assert.Equal(new[] { 1, 2 }, rule.ConvertAll(d => d.itemId).ToArray());
                 Assert.Null(new EntityTrackerController().GetRule(1, scopeId + 1, 1));
             }
+        }
+
+        // A tenants rule (monitoring entity config 2, over AllTenantsView) on the server that RealStart set up: its first
+        // start drops every view and makes again those of the plugins' ViewsInCode sheets, the tenants' view among them.
+        [Fact]
+        public void TenantsRuleValidatesAfterTheFirstStart()
+        {
+            var rule = "{\"configurationProfileInfo\":{\"monitoringEntityConfigId\":2,\"name\":\"Track all tenants\"},"
+                + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"all tenants\",\"filter\":\"[]\",\"toInclude\":true}]}";
+            var answer = real.Client.PostAsync("/api/entity/tracker/validateRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result;
+            Assert.Equal("Success", (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["status"]);
         }
     }
 }
