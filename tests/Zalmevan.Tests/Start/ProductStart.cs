@@ -32,6 +32,7 @@ namespace Zalmevan.Tests.Start
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
             Process.Start("bash", new[] { Path.Combine(repo, "scripts/install-root.sh"), root }).WaitForExit();
+            RealStart.KeepClusterPort(root);
             Environment.SetEnvironmentVariable(ProductFolder.installedRootMacroName, root);
 
             // What 007 Program.cs does before AutoStart.Perform.

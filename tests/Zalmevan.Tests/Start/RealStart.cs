@@ -8,6 +8,8 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
+using Zalmevan.Common.Utils;
 
 namespace Zalmevan.Tests.Start
 {
@@ -137,6 +139,21 @@ namespace Zalmevan.Tests.Start
             var pgsql = root + "\\pgsql\\";
             foreach (var data in Directory.GetDirectories(Path.GetDirectoryName(root)).Where(d => d.StartsWith(pgsql + "data")))
                 Process.Start(pgsql + "bin/pg_ctl.exe", new[] { "-D", data, "-m", "immediate", "stop" }).WaitForExit();
+        }
+
+        /// <summary>
+        /// Before a later start on an install root whose cluster the tests stopped: the product starts its cluster on the
+        /// port of its database settings only, so when another cluster of this machine took that port meanwhile, the
+        /// settings get the next free port from 40000, as the product's first set-up picks one.
+        /// </summary>
+        public static void KeepClusterPort(string root)
+        {
+            var settings = root + "\\config\\database\\database.config";
+            if (!File.Exists(settings)) return;
+            var config = JObject.Parse(File.ReadAllText(settings));
+            if (NetworkUtil.IsPortAvailable((int)config["dbPort"]) || File.Exists(root + "\\pgsql\\" + config["dbDataDirName"] + "/postmaster.pid")) return;
+            config["dbPort"] = NetworkUtil.GetNextAvailablePortStartingFrom(40000);
+            File.WriteAllText(settings, config.ToString());
         }
     }
 }

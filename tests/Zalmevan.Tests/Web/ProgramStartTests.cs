@@ -29,6 +29,7 @@ namespace Zalmevan.Tests.Web
 
             // What scripts/start.sh puts in the install root before it runs the program.
             Process.Start("bash", new[] { Path.Combine(repo, "scripts/install-root.sh"), root }).WaitForExit();
+            RealStart.KeepClusterPort(root);
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
