@@ -50,7 +50,12 @@ namespace Zalmevan.Tests.Start
             }
         }
 
-        public void Dispose() => PgsqlManager.Stop();
+        // As the uninstaller stops it: first the product's monitor, which starts a stopped cluster again.
+        public void Dispose()
+        {
+            PgSqlMonitor.Stop();
+            PgsqlManager.Stop();
+        }
     }
 
     [CollectionDefinition("Product start")]
