@@ -9,6 +9,7 @@ using Zalmevan.ProductCore;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.AutomatedDataCollection;
 using Zalmevan.ProductCore.DataBase;
+using Zalmevan.ProductCore.DataBase.Pgsql;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
@@ -16,20 +17,22 @@ using Zalmevan.ProductCore.Persistence;
 namespace Zalmevan.Tests.Start
 {
     /// <summary>
-    /// The product started once, as 007 Program.cs starts it, for the tests that run on it.
+    /// The product started once, as 007 Program.cs starts it, for the tests that run on it; its PostgreSQL
+    /// cluster is stopped at the end.
     /// </summary>
-    public class ProductStart
+    public class ProductStart : IDisposable
     {
         public ProductStart()
         {
             // The install root is the parent of the output folder, laid out by scripts/install-root.sh. The first
             // run is the product's first-time setup: its own PostgreSQL cluster (initdb, pg_ctl start on the
             // next free port from 40000), the database and the schema. The product leaves its PostgreSQL
-            // running when it stops, and stops it itself at the next start.
+            // running when it stops, and stops it itself at the next start; the tests stop it when they end.
             var root = Directory.GetParent(AppContext.BaseDirectory.TrimEnd('/')).FullName;
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "scripts"))) repo = Directory.GetParent(repo.TrimEnd('/')).FullName;
             Process.Start("bash", new[] { Path.Combine(repo, "scripts/install-root.sh"), root }).WaitForExit();
+            RealStart.KeepClusterPort(root);
             Environment.SetEnvironmentVariable(ProductFolder.installedRootMacroName, root);
 
             // What 007 Program.cs does before AutoStart.Perform.
@@ -45,6 +48,13 @@ namespace Zalmevan.Tests.Start
 
                 AutoStart.Perform();
             }
+        }
+
+        // As the uninstaller stops it: first the product's monitor, which starts a stopped cluster again.
+        public void Dispose()
+        {
+            PgSqlMonitor.Stop();
+            PgsqlManager.Stop();
         }
     }
 
