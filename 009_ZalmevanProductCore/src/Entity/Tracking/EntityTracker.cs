@@ -344,6 +344,9 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                         {
                             var entity = entityProfileDetails.Key;
                             var profiles = entityProfileDetails.Value;
+                            // An entity that no include rule matches is not tracked.
+                            if (profiles.Count == 0)
+                                continue;
                             var profilesAsString = new List<string>();
                             // When an entity matches several rule items, the one with the highest
                             // itemId decides which actions run.

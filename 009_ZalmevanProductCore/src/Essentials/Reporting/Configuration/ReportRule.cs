@@ -358,6 +358,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 						return !string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
 				}
 
+				// A JSON list (the tracking rules' object ids) is equalled by any of its members.
+				if (operation == ComparisonOperator.Equal && value != null && value.TrimStart().StartsWith("["))
+					return Contains(type, value, objValue);
 				object ruleValue = ReadValueAs(type);
 				switch (operation)
 				{
