@@ -69,7 +69,7 @@ namespace Zalmevan.Tests.Office365
         // AzureSyncJob): it reads the stand-in's directory through its delta rounds, and the All Users, All Groups and
         // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences, and the run
         // ends successfully. The admin's product user row keeps its object id through the collection: a new sign-in
-        // through /Login ends on the portal.
+        // through /Login ends on the portal; another user of the directory has no account and is refused (errorId 1).
         [Fact]
         public void CollectionBringsTheDirectoryIntoItsReports()
         {
@@ -81,6 +81,7 @@ namespace Zalmevan.Tests.Office365
             Assert.Equal(Directory(start, "groups").AsObject()["value"].AsArray().Count, Rows(client, 812502).Count);
             Assert.Equal(Directory(start, "subscribedSkus").AsObject()["value"].AsArray().Count, Rows(client, 812503).Count);
             Assert.Equal("/", start.SignIn(start.NewClient(), RealStart.Admin).RequestMessage.RequestUri.AbsolutePath);
+            Assert.StartsWith("/login/retry/?errorId=1&", start.SignIn(start.NewClient(), "carol.chen@example.org").RequestMessage.RequestUri.PathAndQuery);
         }
     }
 }
