@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
+using Zalmevan.Common.Utils;
 
 namespace Zalmevan.Tests.Start
 {
@@ -75,6 +78,22 @@ namespace Zalmevan.Tests.Start
         /// <summary>A client of the server with cookies of its own, as a browser; the stand-in's pages are on localhost too.</summary>
         public HttpClient NewClient() => started.Value ? Browser() : null;
 
+        /// <summary>
+        /// A browser signed in as Admin that reaches Microsoft's pages (module consent) through the stand-in's proxy, as the
+        /// README's browser does; it takes the stand-in's certificates as they come.
+        /// </summary>
+        public HttpClient ProxiedBrowser()
+        {
+            if (!started.Value) return null;
+            var browser = new HttpClient(new HttpClientHandler
+            {
+                CookieContainer = new CookieContainer(), Proxy = new WebProxy(env["HTTPS_PROXY"], true),
+                ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+            }) { BaseAddress = new Uri(url) };
+            SignIn(browser, Admin).EnsureSuccessStatusCode();
+            return browser;
+        }
+
         private HttpClient Browser() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), UseProxy = false }) { BaseAddress = new Uri(url) };
 
         /// <summary>Opens /Login, follows its "Sign in with office365" link and signs in there as the account.</summary>
@@ -123,9 +142,34 @@ namespace Zalmevan.Tests.Start
             if (program is { HasExited: false }) program.Kill(true);
             var pid = Path.Combine(folder, "run/online-services.pid");
             if (File.Exists(pid)) Process.Start("kill", File.ReadAllText(pid).Trim()).WaitForExit();
-            var data = Path.Combine(folder, "root") + "\\pgsql\\data";
-            if (Directory.Exists(data)) Process.Start(Path.Combine(folder, "root") + "\\pgsql\\bin/pg_ctl.exe", new[] { "-D", data, "-m", "immediate", "stop" }).WaitForExit();
+            StopClusters(Path.Combine(folder, "root"));
             Process.Start("rm", new[] { "-rf", folder }).WaitForExit();
+        }
+
+        /// <summary>
+        /// Stops the PostgreSQL clusters that the product set up in the install root with its pg_ctl: its data folder
+        /// (root\pgsql\data, or data-{guid} when a first set-up found one there already).
+        /// </summary>
+        public static void StopClusters(string root)
+        {
+            var pgsql = root + "\\pgsql\\";
+            foreach (var data in Directory.GetDirectories(Path.GetDirectoryName(root)).Where(d => d.StartsWith(pgsql + "data")))
+                Process.Start(pgsql + "bin/pg_ctl.exe", new[] { "-D", data, "-m", "immediate", "stop" }).WaitForExit();
+        }
+
+        /// <summary>
+        /// Before a later start on an install root whose cluster the tests stopped: the product starts its cluster on the
+        /// port of its database settings only, so when another cluster of this machine took that port meanwhile, the
+        /// settings get the next free port from 40000, as the product's first set-up picks one.
+        /// </summary>
+        public static void KeepClusterPort(string root)
+        {
+            var settings = root + "\\config\\database\\database.config";
+            if (!File.Exists(settings)) return;
+            var config = JObject.Parse(File.ReadAllText(settings));
+            if (NetworkUtil.IsPortAvailable((int)config["dbPort"]) || File.Exists(root + "\\pgsql\\" + config["dbDataDirName"] + "/postmaster.pid")) return;
+            config["dbPort"] = NetworkUtil.GetNextAvailablePortStartingFrom(40000);
+            File.WriteAllText(settings, config.ToString());
         }
     }
 }
