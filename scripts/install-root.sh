@@ -4,7 +4,7 @@
 # config\app.config (007_ZalmevanWebPortal/config/app.config) when there is none yet, and the configuration
 # (workbooks, mail templates) of 007_ZalmevanWebPortal/config/<plugin>/. The code names a plugin's folder "<root>\config\<plugin>"
 # and a file or folder in it with "/", so each goes into the folder of that name (Linux keeps the "\"); a file
-# that the code names with "\" is also put beside it under the name "<plugin>\<file>". The folders of custom
+# or folder that the code names with "\" (the HowTo workbooks) is also put beside it under the name "<plugin>\<name>". The folders of custom
 # and portal dashboards and of default workflows start empty.
 # The product's release configuration is encrypted; this source ships its development layout (plain
 # workbooks), which the marker config\essentials\skip_XLSDecryption.txt selects.
@@ -22,4 +22,5 @@ for dir in "$ROOT"/007_ZalmevanWebPortal/config/*/; do
     mkdir -p "$INSTALL\\config\\$plugin/CustomDashboards" "$INSTALL\\config\\$plugin/management/WorkflowJson" "$INSTALL\\config\\$plugin/management/portal"
     cp -r "$dir". "$INSTALL\\config\\$plugin/"
     for file in "$dir"*; do [ -f "$file" ] && cp "$file" "$INSTALL\\config\\$plugin\\$(basename "$file")"; done
+    if [ -d "$dir"HowTo ]; then mkdir -p "$INSTALL\\config\\$plugin\\HowTo"; cp -r "$dir"HowTo/. "$INSTALL\\config\\$plugin\\HowTo/"; fi
 done
