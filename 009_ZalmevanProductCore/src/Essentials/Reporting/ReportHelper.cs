@@ -1284,6 +1284,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
         {
             switch (operation)
             {
+                case ComparisonOperator.Equal:
                 case ComparisonOperator.EQ:
 
                     if (value == null && valueProperty == null)
@@ -1351,6 +1352,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                         return Restrictions.LeProperty(property, valueProperty);
                     else
                         return Restrictions.Le(property, value);
+                case ComparisonOperator.NotEqual:
                 case ComparisonOperator.NE:
                     if (value == null)
                     {
