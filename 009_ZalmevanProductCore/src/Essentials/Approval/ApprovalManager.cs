@@ -155,10 +155,10 @@ namespace Zalmevan.ProductCore.Essentials.Approval
 
             var _pageSize = pageSize;
 
-            // The report is always fetched with the class-wide reportId (110050), whatever
-            // reportDetails.reportId the caller set, and _pageSize is passed by ref so GetReport
-            // may change it without touching the shared pageSize.
-            return ReportHelper.GetReport(pageIndex, ref _pageSize, reportId, null, user.id, reportDetails);
+            // The report is the one the caller set (110050 for requests, 110060 for initiated
+            // approvals), and _pageSize is passed by ref so GetReport may change it without
+            // touching the shared pageSize.
+            return ReportHelper.GetReport(pageIndex, ref _pageSize, reportDetails.reportId, null, user.id, reportDetails);
         }
                 
         public static dynamic AggregatePendingRequests(int workflowId, int approvalUnitId)
