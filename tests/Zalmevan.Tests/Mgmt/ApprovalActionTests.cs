@@ -5,12 +5,14 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using NHibernate.Criterion;
 using Xunit;
+using Zalmevan.Common.Constants;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Approval;
 using Zalmevan.ProductCore.Essentials.Approval.Config;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Action;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
+using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
@@ -21,12 +23,31 @@ namespace Zalmevan.Tests.Mgmt
     public class ApprovalActionTests
     {
         // The approval request list (ApprovalManager's report 110050) and its Approve action (1000102) as the
-        // configuration workbooks define them (settingsObjects.xls, management/managementFunctions.xls).
+        // configuration workbooks define them (reportConfig.xls, settingsObjects.xls, management/managementFunctions.xls).
         const int ReportId = 110050, ApproveActionId = 1000102;
 
-        public ApprovalActionTests(ProductStart start)
+        public ApprovalActionTests(ProductStart start) { }
+
+        // The lists of api/approval: a new request's two pending approver rows are in the super admin's list of others'
+        // pending requests (requests/list/others/1, report 110050), and the request itself in its requester's initiated
+        // list (initiated/list/me/0, report 110060).
+        [Fact]
+        public void NewRequestIsListedForItsApproversAndItsRequester()
         {
-            ReportConfigCache.Put(new ReportConfig { reportId = ReportId, reportName = "Approval requests", packName = "Free", persistentModel = typeof(ApprovalRequestsInfo).FullName });
+            var (request, _) = Request();
+            long Count(ReportRule rule, Func<ReportDetails, object> list)
+            {
+                using (DelegationContext.User(7121))
+                {
+                    var paged = ((ReportsResult)list(new ReportDetails { unSavedFilterRules = new List<ReportRule> { rule } })).pagedList;
+                    return (long)paged.GetType().GetProperty("TotalCount").GetValue(paged);
+                }
+            }
+            var controller = new ApprovalController();
+            Assert.Equal(2, Count(ReportRule.Create<ApprovalRequestsInfo>("approvalReqId", ComparisonOperator.EQ, request.approvalReqId),
+                details => controller.ListApprovalRequests("others", 1, 0, details)));
+            Assert.Equal(1, Count(ReportRule.Create<ApprovalStatus>("approvalReqId", ComparisonOperator.EQ, request.approvalReqId),
+                details => controller.ListApprovalInitiated("me", 0, 0, details)));
         }
 
         // An account asks; a stage that both of its approvers must answer guards a callback hook. The Approve
