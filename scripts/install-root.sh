@@ -5,7 +5,8 @@
 # (workbooks, mail templates) of 007_ZalmevanWebPortal/config/<plugin>/. The code names a plugin's folder "<root>\config\<plugin>"
 # and a file or folder in it with "/", so each goes into the folder of that name (Linux keeps the "\"); a file
 # that the code names with "\" is also put beside it under the name "<plugin>\<file>". The folders of custom
-# and portal dashboards and of default workflows start empty.
+# and portal dashboards and of default workflows start empty. The folders of a plugin's lib are named with "\" down to
+# the last one ("<plugin>\lib\TeamsBot\Branding/color-icon.png"), so each is also put under that name.
 # The product's release configuration is encrypted; this source ships its development layout (plain
 # workbooks), which the marker config\essentials\skip_XLSDecryption.txt selects.
 #   usage: scripts/install-root.sh INSTALL_ROOT
@@ -22,4 +23,9 @@ for dir in "$ROOT"/007_ZalmevanWebPortal/config/*/; do
     mkdir -p "$INSTALL\\config\\$plugin/CustomDashboards" "$INSTALL\\config\\$plugin/management/WorkflowJson" "$INSTALL\\config\\$plugin/management/portal"
     cp -r "$dir". "$INSTALL\\config\\$plugin/"
     for file in "$dir"*; do [ -f "$file" ] && cp "$file" "$INSTALL\\config\\$plugin\\$(basename "$file")"; done
+    for sub in "$dir"lib/*/*/; do
+        [ -d "$sub" ] || continue
+        rel="${sub#"$dir"}"; rel="${rel%/}"; mkdir -p "$INSTALL\\config\\$plugin\\${rel//\//\\}"
+        cp -r "$sub". "$INSTALL\\config\\$plugin\\${rel//\//\\}/"
+    done
 done

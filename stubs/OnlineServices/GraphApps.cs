@@ -46,7 +46,7 @@ namespace OnlineServices
         }
 
         /// <summary>A new secret of the application (its keyId as the caller gives it, else a new one), answered once with its text.</summary>
-        private static IResult AddPassword(Tenant tenant, JsonObject application, JsonObject body)
+        public static IResult AddPassword(Tenant tenant, JsonObject application, JsonObject body)
         {
             var asked = body["passwordCredential"] as JsonObject ?? new JsonObject();
             var secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(30)).Replace('+', '~').Replace('/', '_');
@@ -66,7 +66,7 @@ namespace OnlineServices
             return Results.Json(credential.DeepClone());
         }
 
-        private static IResult RemovePassword(Tenant tenant, JsonObject application, JsonObject body)
+        public static IResult RemovePassword(Tenant tenant, JsonObject application, JsonObject body)
         {
             var credentials = application["passwordCredentials"] as JsonArray ?? new JsonArray();
             var credential = credentials.FirstOrDefault(p => string.Equals((string)p["keyId"], (string)body["keyId"], StringComparison.OrdinalIgnoreCase));

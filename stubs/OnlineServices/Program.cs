@@ -1,6 +1,7 @@
 // Stand-in for Microsoft's online services and the vendor hosts that the product reaches, none of which can be had
-// on this machine: Microsoft sign-in and Microsoft Graph (SignIn.cs, Graph*.cs), the Exchange admin API, and the
-// vendor hosts of 006 WebSiteLink. One in-memory directory per tenant, seeded from a JSON file (Directory.cs).
+// on this machine: Microsoft sign-in and Microsoft Graph (SignIn.cs, Graph*.cs), the Exchange admin API, the Teams
+// developer portal and the Bot Framework connector (TeamsDevPortal.cs, BotConnector.cs), and the vendor hosts of 006
+// WebSiteLink. One in-memory directory per tenant, seeded from a JSON file (Directory.cs).
 // Microsoft's hosts are reached through an HTTP proxy (ConnectProxy.cs, HTTPS_PROXY) whose tunnels end at a TLS
 // port with a certificate per host name from this program's own authority (Authority.cs), written to --ca-out at
 // start; the vendor hosts are plain HTTP on --http, where the product's UrlConfig settings point.
@@ -62,6 +63,9 @@ GraphTeams.Map(app, directory);
 GraphAuthMethods.Map(app, directory);
 GraphMail.Map(app, directory);
 GraphSites.Map(app, directory);
+TeamsDevPortal.Map(app, directory);
+GraphAppCatalog.Map(app, directory);
+BotConnector.Map(app, directory);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();
