@@ -16,11 +16,11 @@ namespace OnlineServices
         {
             var connector = Served.Group(app, "smba.trafficmanager.net");
             var conversations = "/{region}/v3/conversations";
-            connector.MapGet(conversations, (HttpContext c) => Call(c, directory, (t, bot, b) => Results.Json(new JsonObject
+            connector.MapGet(conversations, (HttpRequest r) => Call(r.HttpContext, directory, (t, bot, b) => Results.Json(new JsonObject
             {
                 ["conversations"] = new JsonArray(Conversations(t, bot).Select(v => (JsonNode)new JsonObject { ["id"] = (string)v["id"], ["members"] = v["members"].DeepClone() }).ToArray())
             })));
-            connector.MapPost(conversations, (HttpContext c) => Call(c, directory, Create));
+            connector.MapPost(conversations, (HttpRequest r) => Call(r.HttpContext, directory, Create));
             connector.MapGet(conversations + "/{id}/members", (HttpContext c, string id) => Call(c, directory, (t, bot, b) => WithConversation(t, bot, id, v => Results.Json(v["members"].DeepClone()))));
             connector.MapGet(conversations + "/{id}/activities", (HttpContext c, string id) => Call(c, directory, (t, bot, b) => WithConversation(t, bot, id, v => Results.Json(v["activities"].DeepClone()))));
             connector.MapPost(conversations + "/{id}/activities/{activityId?}", (HttpContext c, string id, string activityId) => Call(c, directory, (t, bot, b) => WithConversation(t, bot, id, v => Send(v, activityId, b))));

@@ -19,7 +19,7 @@ namespace OnlineServices
                 var catalog = "/" + version + "/appCatalogs/teamsApps";
                 graph.MapGet(catalog, (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, null, t["teamsApps"].OfType<JsonObject>().Select(a => Shape(c, a)))));
                 graph.MapGet(catalog + "/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("teamsApps", id) is { } a ? Results.Json(Shape(c, a)) : Graph.NotFound(id)));
-                graph.MapPost(catalog, (HttpContext c) => Publish(c, directory, null));
+                graph.MapPost(catalog, (HttpRequest r) => Publish(r.HttpContext, directory, null));
                 graph.MapPost(catalog + "/{id}/appDefinitions", (HttpContext c, string id) => Publish(c, directory, id));
                 var installed = "/" + version + "/users/{user}/teamwork/installedApps";
                 graph.MapGet(installed, (HttpContext c, string user) => Graph.Read(c, directory, t => t.Find("users", user) is { } u

@@ -22,11 +22,11 @@ namespace OnlineServices
         {
             var portal = Served.Group(app, Host);
             var api = "/{region}/api";
-            portal.MapPost(api + "/aadapp/v2", (HttpContext c) => Call(c, directory, CreateApp));
+            portal.MapPost(api + "/aadapp/v2", (HttpRequest r) => Call(r.HttpContext, directory, CreateApp));
             portal.MapPost(api + "/aadapp/{id}/passwords", (HttpContext c, string id) => Call(c, directory, (t, u, b) => WithApp(t, id, a => GraphApps.AddPassword(t, a, new JsonObject()))));
             portal.MapDelete(api + "/aadapp/{id}/passwords/{keyId}", (HttpContext c, string id, string keyId) => Call(c, directory, (t, u, b) => WithApp(t, id, a => GraphApps.RemovePassword(t, a, new JsonObject { ["keyId"] = keyId }))));
-            portal.MapGet(api + "/botframework", (HttpContext c) => Call(c, directory, (t, u, b) => Results.Json(new JsonArray(t["devPortalBots"].Select(x => x.DeepClone()).ToArray()))));
-            portal.MapPost(api + "/botframework", (HttpContext c) => Call(c, directory, CreateBot));
+            portal.MapGet(api + "/botframework", (HttpRequest r) => Call(r.HttpContext, directory, (t, u, b) => Results.Json(new JsonArray(t["devPortalBots"].Select(x => x.DeepClone()).ToArray()))));
+            portal.MapPost(api + "/botframework", (HttpRequest r) => Call(r.HttpContext, directory, CreateBot));
             portal.MapPost(api + "/botframework/{botId}", (HttpContext c, string botId) => Call(c, directory, (t, u, b) => WithBot(t, botId, bot =>
             {
                 foreach (var name in new[] { "name", "isSingleTenant", "messagingEndpoint", "description" })
@@ -43,8 +43,8 @@ namespace OnlineServices
                 t["devPortalBots"].Remove(bot);
                 return Results.Ok();
             })));
-            portal.MapGet(api + "/appdefinitions", (HttpContext c) => Call(c, directory, (t, u, b) => Results.Json(new JsonArray(t["devPortalApps"].OfType<JsonObject>().Select(Shape).ToArray()))));
-            portal.MapPost(api + "/appdefinitions", (HttpContext c) => Call(c, directory, CreateDefinition));
+            portal.MapGet(api + "/appdefinitions", (HttpRequest r) => Call(r.HttpContext, directory, (t, u, b) => Results.Json(new JsonArray(t["devPortalApps"].OfType<JsonObject>().Select(Shape).ToArray()))));
+            portal.MapPost(api + "/appdefinitions", (HttpRequest r) => Call(r.HttpContext, directory, CreateDefinition));
             portal.MapGet(api + "/appdefinitions/{id}", (HttpContext c, string id) => Call(c, directory, (t, u, b) => WithDefinition(t, id, d => Results.Json(Shape(d)))));
             portal.MapPost(api + "/appdefinitions/{id}", (HttpContext c, string id) => Call(c, directory, (t, u, b) => WithDefinition(t, id, d => Change(d, b, false))));
             portal.MapPost(api + "/appdefinitions/{id}/override", (HttpContext c, string id) => Call(c, directory, (t, u, b) => WithDefinition(t, id, d => Change(d, b, true))));
