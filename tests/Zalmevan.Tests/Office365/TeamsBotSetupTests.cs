@@ -1,0 +1,80 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Office365
+{
+    [Collection("Product start")]
+    public class TeamsBotSetupTests
+    {
+        private readonly RealStart start;
+
+        public TeamsBotSetupTests(RealStart start) => this.start = start;
+
+        /// <summary>A browser that reaches the stand-in's Microsoft sign-in page through its proxy and trusts its authority, signed in as the admin.</summary>
+        private HttpClient Browser()
+        {
+            var roots = new X509Certificate2Collection();
+            roots.ImportFromPemFile(start.Env["SSL_CERT_FILE"]);
+            var browser = new HttpClient(new HttpClientHandler
+            {
+                CookieContainer = new CookieContainer(), Proxy = new WebProxy(start.Env["HTTPS_PROXY"], true), UseProxy = true,
+                ServerCertificateCustomValidationCallback = (_, certificate, chain, _) =>
+                {
+                    chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                    chain.ChainPolicy.CustomTrustStore.AddRange(roots);
+                    return chain.Build(certificate);
+                }
+            }) { BaseAddress = new Uri(start.Url) };
+            start.SignIn(browser, RealStart.Admin).EnsureSuccessStatusCode();
+            return browser;
+        }
+
+        /// <summary>Module consent as the admin: the product's link, the stand-in's sign-in page, back to the product.</summary>
+        private static void Consent(HttpClient browser, int tenantId, int module)
+        {
+            var link = browser.GetStringAsync($"/office365/authorize/getDelegatedServiceAppAuthorizeEndpointForModules?tenantId={tenantId}&modulesString={module}").Result.Trim('"');
+            var page = browser.GetAsync(link.Replace(" ", "%20")).Result.RequestMessage.RequestUri.ToString();
+            // The page sends the browser back to the relay over plain HTTP, which HttpClient does not follow from HTTPS.
+            var back = RealStart.Login(browser, page, RealStart.Admin);
+            browser.GetAsync(back.Headers.Location).Result.EnsureSuccessStatusCode();
+        }
+
+        private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done)
+        {
+            JsonNode answer = null;
+            for (var i = 0; i < 60 && !(answer != null && done(answer)); i++, Thread.Sleep(1000))
+                answer = browser.GetStringAsync(path).Result is { Length: > 0 } text ? JsonNode.Parse(text) : null;
+            return answer;
+        }
+
+        // Job 30 on the tenant that RealStart added: without the Teams set-up module's consent the set-up is refused by
+        // the developer portal (false); the consent starts the set-up, which creates the bot's app, password, bot
+        // registration and Teams app in the portal stand-in and downloads its package; with advanced reporting (the
+        // service application) and the app catalog module's consent the package is uploaded to the tenant's catalog.
+        [Fact]
+        public void ConsentSetsUpTheBotAndUploadsItsAppToTheCatalog()
+        {
+            var browser = Browser();
+            var tenantId = DirectoryCollectionTests.TenantId(browser);
+            Assert.Equal("false", browser.PostAsync("/office365/teamsbot/setup?tenantId=" + tenantId, null).Result.Content.ReadAsStringAsync().Result);
+
+            Consent(browser, tenantId, 2);
+            var progress = Poll(browser, "/office365/teamsbot/getSetupProgressInfo", p => (bool?)p?["IsCompleted"] == true);
+            Assert.Equal("[1,2,3,4,5]", progress["CompletedStages"].ToJsonString());
+            var bot = JsonNode.Parse(browser.GetStringAsync("/office365/teamsbotConfigStatus/getBasicBotConfigDetails").Result);
+            Assert.True(Guid.TryParse((string)bot["Id"], out _));
+
+            browser.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + tenantId).Wait();
+            Consent(browser, tenantId, 3);
+            var status = Poll(browser, "/office365/teamsbotConfigStatus/getBotTenantConfigStatus?tenantId=" + tenantId, s => ((string)s?["UploadStatus"])?.EndsWith("uploaded") == true);
+            Assert.Equal("ZalmeVan Agent successfully uploaded", (string)status["UploadStatus"]);
+            Assert.True(Guid.TryParse((string)status["AppId"], out _));
+        }
+    }
+}
