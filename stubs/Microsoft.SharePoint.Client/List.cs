@@ -53,6 +53,8 @@ namespace Microsoft.SharePoint.Client
             list.RootFolder.Name = (parameters.Url ?? parameters.Title).Trim('/');
             list.RootFolder.ServerRelativeUrl = ParentWeb.ServerRelativeUrl.TrimEnd('/') + "/" + list.RootFolder.Name;
             list.RootFolder.ParentList = list;
+            // Every list has its Title column.
+            list.Fields.AddFieldAsXml("<Field Type=\"Text\" DisplayName=\"Title\" Name=\"Title\" />", true, AddFieldOptions.DefaultValue);
             return AddItem(list);
         }
 

@@ -444,7 +444,7 @@ namespace Microsoft.SharePoint.Client
 
         IEnumerable<List> AllLists() => Lists.Items;
 
-        string ToServerRelative(string url) => url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? Uri.UnescapeDataString(new Uri(url).AbsolutePath) : url;
+        string ToServerRelative(string url) => url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? Uri.UnescapeDataString(new Uri(url).AbsolutePath) : url.StartsWith("/") ? url : ServerRelativeUrl.TrimEnd('/') + "/" + url;
 
         /// <summary>Shares the site or document at url with the resolved people under the role "role:&lt;id&gt;".</summary>
         public static SharingResult ShareObject(ClientRuntimeContext context, string url, string peoplePickerInput, string roleValue, int groupId,
