@@ -1,7 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography.X509Certificates;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
@@ -16,32 +17,39 @@ namespace Zalmevan.Tests.Office365
 
         public TeamsBotSetupTests(RealStart start) => this.start = start;
 
-        /// <summary>A browser that reaches the stand-in's Microsoft sign-in page through its proxy and trusts its authority, signed in as the admin.</summary>
-        private HttpClient Browser()
+        /// <summary>A browser signed in as the admin, and one with its cookies that does not follow redirects.</summary>
+        private (HttpClient browser, HttpClient manual) Browser()
         {
-            var roots = new X509Certificate2Collection();
-            roots.ImportFromPemFile(start.Env["SSL_CERT_FILE"]);
-            var browser = new HttpClient(new HttpClientHandler
-            {
-                CookieContainer = new CookieContainer(), Proxy = new WebProxy(start.Env["HTTPS_PROXY"], true), UseProxy = true,
-                ServerCertificateCustomValidationCallback = (_, certificate, chain, _) =>
-                {
-                    chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-                    chain.ChainPolicy.CustomTrustStore.AddRange(roots);
-                    return chain.Build(certificate);
-                }
-            }) { BaseAddress = new Uri(start.Url) };
+            var cookies = new CookieContainer();
+            HttpClient Client(bool follow) => new HttpClient(new HttpClientHandler { CookieContainer = cookies, UseProxy = false, AllowAutoRedirect = follow }) { BaseAddress = new Uri(start.Url) };
+            var browser = Client(true);
             start.SignIn(browser, RealStart.Admin).EnsureSuccessStatusCode();
-            return browser;
+            return (browser, Client(false));
         }
 
-        /// <summary>Module consent as the admin: the product's link, the stand-in's sign-in page, back to the product.</summary>
-        private static void Consent(HttpClient browser, int tenantId, int module)
+        /// <summary>
+        /// Module consent as the admin: the product's link, the stand-in's Microsoft sign-in page, back to the product. The
+        /// page is asked for in plain HTTP on the stand-in's port of the relay, which serves its host name too: this
+        /// process checks no certificate of this stand-in, whose bundle it would otherwise keep for the tests of the
+        /// in-process stand-in.
+        /// </summary>
+        private void Consent(HttpClient browser, HttpClient manual, int tenantId, int module)
         {
             var link = browser.GetStringAsync($"/office365/authorize/getDelegatedServiceAppAuthorizeEndpointForModules?tenantId={tenantId}&modulesString={module}").Result.Trim('"');
-            var page = browser.GetAsync(link.Replace(" ", "%20")).Result.RequestMessage.RequestUri.ToString();
-            // The page sends the browser back to the relay over plain HTTP, which HttpClient does not follow from HTTPS.
-            var back = RealStart.Login(browser, page, RealStart.Admin);
+            var page = manual.GetAsync(link.Replace(" ", "%20")).Result.Headers.Location;
+            var port = new Uri(start.Env["UrlConfig__authHostUrl"]).Port;
+            using var stand = new HttpClient(new SocketsHttpHandler
+            {
+                AllowAutoRedirect = false, UseProxy = false,
+                ConnectCallback = async (_, token) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(IPAddress.Loopback, port, token);
+                    return new NetworkStream(socket, true);
+                }
+            });
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = RealStart.Admin });
+            var back = stand.PostAsync(new UriBuilder(page) { Scheme = "http", Port = -1 }.Uri, form).Result;
             browser.GetAsync(back.Headers.Location).Result.EnsureSuccessStatusCode();
         }
 
@@ -60,18 +68,18 @@ namespace Zalmevan.Tests.Office365
         [Fact]
         public void ConsentSetsUpTheBotAndUploadsItsAppToTheCatalog()
         {
-            var browser = Browser();
+            var (browser, manual) = Browser();
             var tenantId = DirectoryCollectionTests.TenantId(browser);
             Assert.Equal("false", browser.PostAsync("/office365/teamsbot/setup?tenantId=" + tenantId, null).Result.Content.ReadAsStringAsync().Result);
 
-            Consent(browser, tenantId, 2);
+            Consent(browser, manual, tenantId, 2);
             var progress = Poll(browser, "/office365/teamsbot/getSetupProgressInfo", p => (bool?)p?["IsCompleted"] == true);
             Assert.Equal("[1,2,3,4,5]", progress["CompletedStages"].ToJsonString());
             var bot = JsonNode.Parse(browser.GetStringAsync("/office365/teamsbotConfigStatus/getBasicBotConfigDetails").Result);
             Assert.True(Guid.TryParse((string)bot["Id"], out _));
 
             browser.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + tenantId).Wait();
-            Consent(browser, tenantId, 3);
+            Consent(browser, manual, tenantId, 3);
             var status = Poll(browser, "/office365/teamsbotConfigStatus/getBotTenantConfigStatus?tenantId=" + tenantId, s => ((string)s?["UploadStatus"])?.EndsWith("uploaded") == true);
             Assert.Equal("ZalmeVan Agent successfully uploaded", (string)status["UploadStatus"]);
             Assert.True(Guid.TryParse((string)status["AppId"], out _));
