@@ -289,7 +289,6 @@ namespace OnlineServices
                     ["entityId"] = (string)t["entityId"], ["name"] = (string)t["name"], ["contentUrl"] = (string)t["contentUrl"],
                     ["scopes"] = t["scopes"]?.DeepClone() ?? new JsonArray()
                 }).ToArray()),
-                ["permissions"] = new JsonArray("identity", "messageTeamMembers"),
                 ["validDomains"] = new JsonArray()
             };
             if ((string)definition["supportsChannelFeatures"] is { Length: > 0 } features)
