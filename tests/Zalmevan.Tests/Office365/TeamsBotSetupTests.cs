@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Office365
+{
+    [Collection("Product start")]
+    public class TeamsBotSetupTests
+    {
+        private readonly RealStart start;
+
+        public TeamsBotSetupTests(RealStart start) => this.start = start;
+
+        /// <summary>A browser signed in as the admin, and one with its cookies that does not follow redirects.</summary>
+        private (HttpClient browser, HttpClient manual) Browser()
+        {
+            var cookies = new CookieContainer();
+            HttpClient Client(bool follow) => new HttpClient(new HttpClientHandler { CookieContainer = cookies, UseProxy = false, AllowAutoRedirect = follow }) { BaseAddress = new Uri(start.Url) };
+            var browser = Client(true);
+            start.SignIn(browser, RealStart.Admin).EnsureSuccessStatusCode();
+            return (browser, Client(false));
+        }
+
+        /// <summary>
+        /// Module consent as the admin: the product's link, the stand-in's Microsoft sign-in page, back to the product. The
+        /// page is asked for in plain HTTP on the stand-in's port of the relay, which serves its host name too: this
+        /// process checks no certificate of this stand-in, whose bundle it would otherwise keep for the tests of the
+        /// in-process stand-in.
+        /// </summary>
+        private void Consent(HttpClient browser, HttpClient manual, int tenantId, int module)
+        {
+            var link = browser.GetStringAsync($"/office365/authorize/getDelegatedServiceAppAuthorizeEndpointForModules?tenantId={tenantId}&modulesString={module}").Result.Trim('"');
+            var page = manual.GetAsync(link.Replace(" ", "%20")).Result.Headers.Location;
+            var port = new Uri(start.Env["UrlConfig__authHostUrl"]).Port;
+            using var stand = new HttpClient(new SocketsHttpHandler
+            {
+                AllowAutoRedirect = false, UseProxy = false,
+                ConnectCallback = async (_, token) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(IPAddress.Loopback, port, token);
+                    return new NetworkStream(socket, true);
+                }
+            });
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = RealStart.Admin });
+            var back = stand.PostAsync(new UriBuilder(page) { Scheme = "http", Port = -1 }.Uri, form).Result;
+            browser.GetAsync(back.Headers.Location).Result.EnsureSuccessStatusCode();
+        }
+
+        private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done)
+        {
+            JsonNode answer = null;
+            for (var i = 0; i < 60 && !(answer != null && done(answer)); i++, Thread.Sleep(1000))
+                answer = browser.GetStringAsync(path).Result is { Length: > 0 } text ? JsonNode.Parse(text) : null;
+            return answer;
+        }
+
+        // Job 30 on the tenant that RealStart added: without the Teams set-up module's consent the set-up is refused by
+        // the developer portal (false); the consent starts the set-up, which creates the bot's app, password, bot
+        // registration and Teams app in the portal stand-in and downloads its package; with advanced reporting (the
+        // service application) and the app catalog module's consent the package is uploaded to the tenant's catalog.
+        [Fact]
+        public void ConsentSetsUpTheBotAndUploadsItsAppToTheCatalog()
+        {
+            var (browser, manual) = Browser();
+            var tenantId = DirectoryCollectionTests.TenantId(browser);
+            Assert.Equal("false", browser.PostAsync("/office365/teamsbot/setup?tenantId=" + tenantId, null).Result.Content.ReadAsStringAsync().Result);
+
+            Consent(browser, manual, tenantId, 2);
+            var progress = Poll(browser, "/office365/teamsbot/getSetupProgressInfo", p => (bool?)p?["IsCompleted"] == true);
+            Assert.Equal("[1,2,3,4,5]", progress["CompletedStages"].ToJsonString());
+            var bot = JsonNode.Parse(browser.GetStringAsync("/office365/teamsbotConfigStatus/getBasicBotConfigDetails").Result);
+            Assert.True(Guid.TryParse((string)bot["Id"], out _));
+
+            browser.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + tenantId).Wait();
+            Consent(browser, manual, tenantId, 3);
+            var status = Poll(browser, "/office365/teamsbotConfigStatus/getBotTenantConfigStatus?tenantId=" + tenantId, s => ((string)s?["UploadStatus"])?.EndsWith("uploaded") == true);
+            Assert.Equal("ZalmeVan Agent successfully uploaded", (string)status["UploadStatus"]);
+            Assert.True(Guid.TryParse((string)status["AppId"], out _));
+        }
+    }
+}
