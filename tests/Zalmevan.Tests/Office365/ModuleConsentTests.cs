@@ -1,5 +1,3 @@
-using System;
-using System.Net.Http;
 using Xunit;
 using Zalmevan.Tests.Start;
 
@@ -18,21 +16,14 @@ namespace Zalmevan.Tests.Office365
         [Fact]
         public void AModulesConsentIsStoredAndARefusedOneEndsOnTheErrorPage()
         {
-            var browser = start.ProxiedBrowser();
+            var (browser, manual) = start.ConsentBrowser();
             var tenant = DirectoryCollectionTests.TenantId(browser);
             var link = browser.GetStringAsync($"/office365/authorize/getDelegatedServiceAppAuthorizeEndpointForModule?tenantId={tenant}&module=5").Result;
-            var page = browser.GetAsync(link).Result.RequestMessage.RequestUri;
-            Assert.Equal("login.microsoftonline.com", page.Host);
-            Assert.Equal("/", SignInOn(browser, page, RealStart.Admin).AbsolutePath);
+            Assert.Equal("/", start.Consent(browser, manual, link, RealStart.Admin).RequestMessage.RequestUri.AbsolutePath);
             Assert.Equal("true", browser.GetStringAsync($"/office365/authorize/getDelegatedAppAuthStatus?id={tenant}&module=FullAccess").Result);
 
-            page = browser.GetAsync($"/office365/authorize/authorizeserviceapp?tenantId={tenant}&resource=https://graph.microsoft.com/.default&serviceAppNameInt=0").Result.RequestMessage.RequestUri;
-            Assert.Equal("/error?title=access_denied", SignInOn(browser, page, "nobody@example.org").PathAndQuery);
+            var refused = start.Consent(browser, manual, $"/office365/authorize/authorizeserviceapp?tenantId={tenant}&resource=https://graph.microsoft.com/.default&serviceAppNameInt=0", "nobody@example.org");
+            Assert.Equal("/error?title=access_denied", refused.RequestMessage.RequestUri.PathAndQuery);
         }
-
-        // The account given on Microsoft's sign-in page; its answer goes back from HTTPS to the relay's plain HTTP, which
-        // HttpClient doesn't follow by itself: the address where the browser ends.
-        private static Uri SignInOn(HttpClient browser, Uri page, string account) =>
-            browser.GetAsync(RealStart.Login(browser, page.AbsoluteUri, account).Headers.Location).Result.RequestMessage.RequestUri;
     }
 }

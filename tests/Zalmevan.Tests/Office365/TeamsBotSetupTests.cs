@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
@@ -17,40 +14,11 @@ namespace Zalmevan.Tests.Office365
 
         public TeamsBotSetupTests(RealStart start) => this.start = start;
 
-        /// <summary>A browser signed in as the admin, and one with its cookies that does not follow redirects.</summary>
-        private (HttpClient browser, HttpClient manual) Browser()
-        {
-            var cookies = new CookieContainer();
-            HttpClient Client(bool follow) => new HttpClient(new HttpClientHandler { CookieContainer = cookies, UseProxy = false, AllowAutoRedirect = follow }) { BaseAddress = new Uri(start.Url) };
-            var browser = Client(true);
-            start.SignIn(browser, RealStart.Admin).EnsureSuccessStatusCode();
-            return (browser, Client(false));
-        }
-
-        /// <summary>
-        /// Module consent as the admin: the product's link, the stand-in's Microsoft sign-in page, back to the product. The
-        /// page is asked for in plain HTTP on the stand-in's port of the relay, which serves its host name too: this
-        /// process checks no certificate of this stand-in, whose bundle it would otherwise keep for the tests of the
-        /// in-process stand-in.
-        /// </summary>
+        /// <summary>The consent of a module as the admin, from the product's link back to the product.</summary>
         private void Consent(HttpClient browser, HttpClient manual, int tenantId, int module)
         {
             var link = browser.GetStringAsync($"/office365/authorize/getDelegatedServiceAppAuthorizeEndpointForModules?tenantId={tenantId}&modulesString={module}").Result.Trim('"');
-            var page = manual.GetAsync(link.Replace(" ", "%20")).Result.Headers.Location;
-            var port = new Uri(start.Env["UrlConfig__authHostUrl"]).Port;
-            using var stand = new HttpClient(new SocketsHttpHandler
-            {
-                AllowAutoRedirect = false, UseProxy = false,
-                ConnectCallback = async (_, token) =>
-                {
-                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-                    await socket.ConnectAsync(IPAddress.Loopback, port, token);
-                    return new NetworkStream(socket, true);
-                }
-            });
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = RealStart.Admin });
-            var back = stand.PostAsync(new UriBuilder(page) { Scheme = "http", Port = -1 }.Uri, form).Result;
-            browser.GetAsync(back.Headers.Location).Result.EnsureSuccessStatusCode();
+            start.Consent(browser, manual, link, RealStart.Admin).EnsureSuccessStatusCode();
         }
 
         private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done)
@@ -68,7 +36,7 @@ namespace Zalmevan.Tests.Office365
         [Fact]
         public void ConsentSetsUpTheBotAndUploadsItsAppToTheCatalog()
         {
-            var (browser, manual) = Browser();
+            var (browser, manual) = start.ConsentBrowser();
             var tenantId = DirectoryCollectionTests.TenantId(browser);
             Assert.Equal("false", browser.PostAsync("/office365/teamsbot/setup?tenantId=" + tenantId, null).Result.Content.ReadAsStringAsync().Result);
 

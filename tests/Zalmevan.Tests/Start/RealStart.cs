@@ -78,20 +78,40 @@ namespace Zalmevan.Tests.Start
         /// <summary>A client of the server with cookies of its own, as a browser; the stand-in's pages are on localhost too.</summary>
         public HttpClient NewClient() => started.Value ? Browser() : null;
 
-        /// <summary>
-        /// A browser signed in as Admin that reaches Microsoft's pages (module consent) through the stand-in's proxy, as the
-        /// README's browser does; it takes the stand-in's certificates as they come.
-        /// </summary>
-        public HttpClient ProxiedBrowser()
+        /// <summary>A browser signed in as Admin, and a twin with its cookies that does not follow redirects.</summary>
+        public (HttpClient browser, HttpClient manual) ConsentBrowser()
         {
-            if (!started.Value) return null;
-            var browser = new HttpClient(new HttpClientHandler
-            {
-                CookieContainer = new CookieContainer(), Proxy = new WebProxy(env["HTTPS_PROXY"], true),
-                ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
-            }) { BaseAddress = new Uri(url) };
+            var cookies = new CookieContainer();
+            HttpClient Client(bool follow) => new HttpClient(new HttpClientHandler { CookieContainer = cookies, UseProxy = false, AllowAutoRedirect = follow }) { BaseAddress = new Uri(Url) };
+            var browser = Client(true);
             SignIn(browser, Admin).EnsureSuccessStatusCode();
-            return browser;
+            return (browser, Client(false));
+        }
+
+        /// <summary>
+        /// A consent (the product's link or route) as the browser goes through it: on to the stand-in's Microsoft sign-in
+        /// page, the account given there, and its answer followed back to the product, where the browser ends. The page is
+        /// asked for in plain HTTP on the stand-in's port of the relay, which serves its host name too: this process checks
+        /// no certificate of this stand-in, whose bundle it would otherwise keep for the tests of the in-process stand-in.
+        /// </summary>
+        public HttpResponseMessage Consent(HttpClient browser, HttpClient manual, string link, string account)
+        {
+            var page = new Uri(new Uri(url), link.Replace(" ", "%20"));
+            while (page.Host != "login.microsoftonline.com") page = new Uri(page, manual.GetAsync(page).Result.Headers.Location);
+            var port = new Uri(env["UrlConfig__authHostUrl"]).Port;
+            using var stand = new HttpClient(new SocketsHttpHandler
+            {
+                AllowAutoRedirect = false, UseProxy = false,
+                ConnectCallback = async (_, token) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(IPAddress.Loopback, port, token);
+                    return new NetworkStream(socket, true);
+                }
+            });
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = account });
+            var back = stand.PostAsync(new UriBuilder(page) { Scheme = "http", Port = -1 }.Uri, form).Result;
+            return browser.GetAsync(back.Headers.Location).Result;
         }
 
         private HttpClient Browser() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), UseProxy = false }) { BaseAddress = new Uri(url) };
