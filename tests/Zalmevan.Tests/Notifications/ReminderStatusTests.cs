@@ -17,6 +17,20 @@ namespace Zalmevan.Tests.Notifications
     {
         public ReminderStatusTests(ProductStart start) { }
 
+        // The default reminder rule of the Office 365 notification rules workbook (notificationRules.xls) is stored at
+        // start with its template, over the users report, as notification/templates answers it.
+        [Fact]
+        public void TheWorkbooksReminderRuleIsStoredWithItsTemplate()
+        {
+            using (MicroserviceContext.ForProduct(1))
+            using (DelegationContext.App)
+            {
+                var template = Assert.Single(NTemplateHandler.GetTemplates(), t => t.profileId == 1);
+                var rule = Assert.Single(template.notificationRules);
+                Assert.Equal((-1L, 812501), (rule.ruleId, rule.reportId));
+            }
+        }
+
         // A sent reminder of the Office 365 portal (product 1) that will resolve is disabled through
         // notification/reminder/updateStatus/{id}: it is stored disabled and moved back to Created, so that enabling
         // it later restores it.
