@@ -28,10 +28,15 @@ namespace Zalmevan.Tests.Office365
         {
             JsonNode Info() => JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/{type}/{tenantId}").Result);
             int Runs() => (int?)Info()?["triggerCount"] ?? 0;
-            // api/task/execute refuses a task that is queued, running or in preparation ("Already Running").
-            for (var i = 0; i < 300 && (int?)Info()?["runStatus"] is 2 or 3 or 7; i++) Thread.Sleep(1000);
-            var before = Runs();
-            Assert.True((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/execute/{type}/{tenantId}").Result)["isSuccess"]);
+            // api/task/execute refuses a task that is queued, running or in preparation ("Already Running"); a route such as
+            // enableAdvanceReporting may queue a run just after the wait, which is then waited for too.
+            var before = 0;
+            for (var attempt = 0; attempt < 30; attempt++, Thread.Sleep(1000))
+            {
+                for (var i = 0; i < 300 && (int?)Info()?["runStatus"] is 2 or 3 or 7; i++) Thread.Sleep(1000);
+                before = Runs();
+                if ((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/execute/{type}/{tenantId}").Result)["isSuccess"]) break;
+            }
             for (var i = 0; i < 300 && Runs() == before; i++) Thread.Sleep(1000);
             // Other runs of the same collection (the set-up's, another test's) may count too.
             Assert.True(Runs() > before);
