@@ -53,10 +53,16 @@ namespace OnlineServices
             }
         }
 
+        /// <summary>The request's JSON body, or null when it has none.</summary>
+        public static async Task<JsonNode> Body(HttpRequest request)
+        {
+            return request.ContentLength > 0 || request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(request.Body) : null;
+        }
+
         /// <summary>Runs an answer over the caller's tenant and the request's JSON body (an empty object when it has none).</summary>
         public static async Task<IResult> WithBody(HttpContext context, Directory directory, Func<Tenant, JsonObject, IResult> answer)
         {
-            var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) as JsonObject : null;
+            var body = await Body(context.Request) as JsonObject;
             return Read(context, directory, tenant => answer(tenant, body ?? new JsonObject()));
         }
 
@@ -229,7 +235,7 @@ namespace OnlineServices
             {
                 return Unauthorized();
             }
-            var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) as JsonObject : null;
+            var body = await Body(context.Request) as JsonObject;
             var method = context.Request.Method;
             var segments = (path ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries).ToList();
             lock (directory.Sync)

@@ -37,7 +37,7 @@ namespace OnlineServices
             {
                 return Graph.Unauthorized();
             }
-            var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) as JsonObject : null;
+            var body = await Graph.Body(context.Request) as JsonObject;
             lock (directory.Sync)
             {
                 var item = tenant.Find(collection, id);

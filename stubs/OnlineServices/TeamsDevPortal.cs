@@ -67,7 +67,7 @@ namespace OnlineServices
             {
                 return Error(401, "Authorization has been denied for this request.");
             }
-            var body = context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0 ? await JsonNode.ParseAsync(context.Request.Body) : null;
+            var body = await Graph.Body(context.Request);
             lock (directory.Sync)
             {
                 var tenant = directory.Find((string)claims["tid"]);
