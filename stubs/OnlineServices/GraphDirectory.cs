@@ -4,8 +4,10 @@
 // (appRoleAssignedTo, from the assignments its clients hold); users' photos (a user's "photo" in the seed); administrative units
 // under directory/; and the company branding localizations of the organization (from the tenant's
 // "brandingLocalizations", none when the seed has none) with their logos; invitations (a guest user of the address) and
-// the tenant's group lifecycle policy (its "groupLifecyclePolicies": read, created once, updated, deleted).
+// the tenant's group lifecycle policy (its "groupLifecyclePolicies": read, created once, updated, deleted; the groups added to
+// and removed from it, kept in "groupLifecyclePolicyGroups", and the policies of a group); a group's renewal.
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace OnlineServices
 {
@@ -28,7 +30,9 @@ namespace OnlineServices
                     : Graph.Error(400, "BadRequest", "Resource not found for the segment 'microsoft.graph." + type + "'.")));
                 graph.MapGet(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t => Deleted(t, id) is { } item
                     ? Results.Json(Graph.Select(Graph.Shape(null, item), c.Request.Query["$select"])) : Graph.NotFound(id)));
-                graph.MapPost(v + "/directory/deletedItems/{id}/restore", (HttpContext c, string id) => Graph.Read(c, directory, t => Restore(t, id)));
+                // A deleted item is also named after its type cast (microsoft.graph.group/{id}, the slash escaped).
+                graph.MapPost(v + "/directory/deletedItems/{id}/restore", (HttpContext c, string id) => Graph.Read(c, directory, t =>
+                    Restore(t, Regex.Replace(Uri.UnescapeDataString(id), "^microsoft\\.graph\\.\\w+/", ""))));
                 graph.MapDelete(v + "/directory/deletedItems/{id}", (HttpContext c, string id) => Graph.Read(c, directory, t =>
                 {
                     var item = Deleted(t, id);
@@ -61,6 +65,22 @@ namespace OnlineServices
                         return Graph.NotFound(id);
                     }
                     t["groupLifecyclePolicies"].Remove(policy);
+                    return Results.NoContent();
+                }));
+                graph.MapPost(v + "/groupLifecyclePolicies/{id}/addGroup", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) => Scope(t, id, b, true))));
+                graph.MapPost(v + "/groupLifecyclePolicies/{id}/removeGroup", (Func<HttpContext, string, Task<IResult>>)((c, id) => Graph.WithBody(c, directory, (t, b) => Scope(t, id, b, false))));
+                graph.MapGet(v + "/groups/{id}/groupLifecyclePolicies", (HttpContext c, string id) => Graph.Read(c, directory, t => t.Find("groups", id) is { } group
+                    ? Graph.List(c, null, t["groupLifecyclePolicies"].OfType<JsonObject>().Where(p => (string)p["managedGroupTypes"] == "All"
+                        || (string)p["managedGroupTypes"] == "Selected" && t["groupLifecyclePolicyGroups"].Any(g => (string)g["policyId"] == (string)p["id"] && (string)g["groupId"] == (string)group["id"])))
+                    : Graph.NotFound(id)));
+                graph.MapPost(v + "/groups/{id}/renew", (HttpContext c, string id) => Graph.Read(c, directory, t =>
+                {
+                    var group = t.Find("groups", id);
+                    if (group == null)
+                    {
+                        return Graph.NotFound(id);
+                    }
+                    group["renewedDateTime"] = DateTime.UtcNow.ToString("o");
                     return Results.NoContent();
                 }));
                 graph.MapGet(v + "/directory/administrativeUnits", (HttpContext c) => Graph.Read(c, directory, t => Graph.List(c, "administrativeUnits", t["administrativeUnits"].OfType<JsonObject>())));
@@ -127,6 +147,27 @@ namespace OnlineServices
                 tenant["groupLifecyclePolicies"].Add(policy);
             }
             return null;
+        }
+
+        /// <summary>addGroup and removeGroup: a group of the directory added to or removed from the groups a policy of Selected groups applies to.</summary>
+        private static IResult Scope(Tenant tenant, string id, JsonObject body, bool add)
+        {
+            var policy = tenant["groupLifecyclePolicies"].OfType<JsonObject>().FirstOrDefault(p => (string)p["id"] == id);
+            var group = tenant.Find("groups", (string)body["groupId"]);
+            if (policy == null || group == null)
+            {
+                return Graph.NotFound(policy == null ? id : (string)body["groupId"]);
+            }
+            var entry = tenant["groupLifecyclePolicyGroups"].FirstOrDefault(g => (string)g["policyId"] == id && (string)g["groupId"] == (string)group["id"]);
+            if (add && entry == null)
+            {
+                tenant["groupLifecyclePolicyGroups"].Add(new JsonObject { ["policyId"] = id, ["groupId"] = (string)group["id"] });
+            }
+            else if (!add && entry != null)
+            {
+                tenant["groupLifecyclePolicyGroups"].Remove(entry);
+            }
+            return Results.Json(new JsonObject { ["value"] = true });
         }
 
         private static JsonObject Deleted(Tenant tenant, string id)

@@ -5,7 +5,7 @@
 // does), groups/{id}/team (a team of an existing group), teams/{id} (read, settings update), clone, archive and
 // unarchive; the team's members (the group's members and owners, as conversation members with their roles) read,
 // added one by one or through members/add, their roles changed and removed; channels created, read, updated,
-// archived and deleted, and the members of private and shared channels.
+// archived and deleted (with the moderation settings of a standard channel), and the members of private and shared channels.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -244,7 +244,12 @@ namespace OnlineServices
             return new JsonObject
             {
                 ["id"] = "19:" + Guid.NewGuid().ToString("N") + "@thread.tacv2", ["displayName"] = name, ["description"] = description,
-                ["membershipType"] = membershipType, ["createdDateTime"] = DateTime.UtcNow.ToString("o"), ["isArchived"] = false, ["members"] = new JsonArray()
+                ["membershipType"] = membershipType, ["createdDateTime"] = DateTime.UtcNow.ToString("o"), ["isArchived"] = false, ["members"] = new JsonArray(),
+                // Moderation of a standard channel other than General (beta's moderationSettings), everyone posting and replying at first.
+                ["moderationSettings"] = membershipType != "standard" || name == "General" ? null : new JsonObject
+                {
+                    ["userNewMessageRestriction"] = "everyone", ["replyRestriction"] = "everyone", ["allowNewMessageFromBots"] = true, ["allowNewMessageFromConnectors"] = true
+                }
             };
         }
 
@@ -264,7 +269,7 @@ namespace OnlineServices
                 ["groupTypes"] = new JsonArray("Unified"), ["visibility"] = (string)body["visibility"] ?? (string)source?["visibility"] ?? "Private",
                 ["createdDateTime"] = DateTime.UtcNow.ToString("o"), ["members"] = new JsonArray(), ["owners"] = new JsonArray()
             };
-            var parts = ((string)body["partsToClone"] ?? "").Split(',', StringSplitOptions.TrimEntries);
+            var parts = ((string)body["partsToClone"] ?? "").ToLowerInvariant().Split(',', StringSplitOptions.TrimEntries);
             JsonArray channels = null;
             if (source != null && parts.Contains("channels"))
             {
@@ -415,16 +420,18 @@ namespace OnlineServices
         {
             foreach (var property in body)
             {
-                if (property.Value is JsonObject settings && target[property.Key] is JsonObject existing)
+                // Property names are matched whatever their case (a beta PATCH of a channel sends ModerationSettings).
+                var key = target.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, property.Key, StringComparison.OrdinalIgnoreCase)) ?? property.Key;
+                if (property.Value is JsonObject settings && target[key] is JsonObject existing)
                 {
                     foreach (var setting in settings)
                     {
                         existing[setting.Key] = setting.Value?.DeepClone();
                     }
                 }
-                else if (property.Key != "id" && property.Key != "members")
+                else if (key != "id" && key != "members")
                 {
-                    target[property.Key] = property.Value?.DeepClone();
+                    target[key] = property.Value?.DeepClone();
                 }
             }
         }

@@ -701,6 +701,8 @@ namespace Zalmevan.Office365.Mgmt.Functions
         {
             action = "UpdateChannelSetting";
             ProductCoreGeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
+            // The channel, for its membership type (nothing else loads it).
+            targetObject ??= Get();
             var channel_setting = GetChannelSettings();
             // Moderation settings are queued only for standard channels whose current settings
             // could be read. Otherwise a null payload makes Execute report an error.

@@ -134,7 +134,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
         public void AddGroupsInGroupExpirationPolicy(List<string> groups)
         {
-
+            targetObject ??= Get();
             action = "AddGroupsInGroupExpirationPolicy";
 
             this.UpdateSequenceId(groups, "Added a list of groups to the group expiration policy for the tenant '" + ScopeInfoCache<TenantInfo>.GetFriendlyName(tenantId) + "'. See below for more information.");
@@ -142,7 +142,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
         public void RemoveGroupsFromGroupExpirationPolicy(List<string> groups)
         {
-
+            targetObject ??= Get();
             action = "RemoveGroupsFromGroupExpirationPolicy";
 
             this.UpdateSequenceId(groups, "Removed the list of groups from the group expiration policy for the tenant '" + ScopeInfoCache<TenantInfo>.GetFriendlyName(tenantId) + "'. See below for more information.");

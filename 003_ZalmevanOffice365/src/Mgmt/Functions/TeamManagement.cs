@@ -282,7 +282,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 			clonePayload.Add("displayName", DisplayName);
 			clonePayload.Add("description", Description);
 			clonePayload.Add("mailNickname", MailNickname);
-			clonePayload.Add("visibility", visibility);
+			clonePayload.Add("visibility", visibility.ToString());
 			clonePayload.Add("partsToClone", partsToCloneStr);
 			this.actionToExecute[action] = clonePayload;
 			ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.Teams:DisplayName".ToLower(), null, DisplayName);
