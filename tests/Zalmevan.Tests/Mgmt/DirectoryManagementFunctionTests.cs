@@ -37,7 +37,9 @@ namespace Zalmevan.Tests.Mgmt
     /// a user, creating a group and adding the user to it change the stand-in's directory, and the next collection
     /// brings the licensed user and the membership. (A user the directory doesn't hold: DirectoryManagementTests.)
     /// The Teams, channel, domain, guest, temporary access pass and group expiration functions each make a change that
-    /// the stand-in holds, and a change that it refuses ends in the task's error, Graph's answer.
+    /// the stand-in holds (a team's settings, members, owners and roles, a team of a group, its clone, restore and renewal;
+    /// private channels, their members, archive and moderation; the groups of the expiration policy), and a change that
+    /// it refuses ends in the task's error, Graph's answer.
     /// </summary>
     [Collection("Product start")]
     public class DirectoryManagementFunctionTests : IClassFixture<OnlineServicesStart>
@@ -179,6 +181,9 @@ namespace Zalmevan.Tests.Mgmt
         /// <summary>An action's task detail when it ended in an error: Graph's message.</summary>
         private static void Done(JsonNode detail) => Assert.True((bool)detail["isSuccess"], detail.ToJsonString());
 
+        /// <summary>Graph's refusal of an id it doesn't hold.</summary>
+        private static string NotFound(string id) => "Resource '" + id + "' does not exist or one of its queried reference-property objects are not present.";
+
         /// <summary>An action's task detail when it ended in an error: Graph's message.</summary>
         private static string Refused(JsonNode detail)
         {
@@ -193,16 +198,33 @@ namespace Zalmevan.Tests.Mgmt
             var name = "Project " + Guid.NewGuid().ToString("N").Substring(0, 6);
             Row Of(params (string key, object value)[] values) => values.Append(("o365.tenant:id", tenantId)).ToDictionary(v => v.key, v => v.value);
 
-            // A team (of a new Microsoft 365 group), its description, a member and its archive state.
+            // A team (of a new Microsoft 365 group), its description and settings, members and its archive state.
             Done(Run(812631, 812502, new Row(), Of(("o365.teams:displayname", name), ("o365.teams:description", "Plans"), ("o365.teams:visibility", 1), ("o365.teams:owner", "admin@example.org"))));
             var teamId = (string)Directory("groups?$filter=displayName eq '" + name + "'")["value"][0]["id"];
             var team = Of(("o365.teams:id", teamId));
-            Done(Run(812632, 812502, team, new Row { ["o365.teams:description"] = "Plans for 2027" }));
-            Done(Run(812635, 812502, team, new Row { ["o365.teams:memberslist"] = new List<string> { "bob.baker@example.org" } }));
+            const string missing = "c0ffee00-0000-4000-8000-000000000000";
+            JsonArray Members(string path) => Directory(path + "/members")["value"].AsArray();
+            Done(Run(812632, 812502, team, new Row { ["o365.teams:description"] = "Plans for 2027", ["o365.teams:teammembersettings.allowdeletechannels"] = false,
+                ["o365.teams:teamguestsettings.allowguestdeletechannels"] = true, ["o365.teams:teamfunsettings.giphycontentrating"] = 0 }));
+            Done(Run(812635, 812502, team, new Row { ["o365.teams:memberslist"] = new List<string> { "bob.baker@example.org", "carol.chen@example.org" } }));
             Done(Run(812633, 812502, team, new Row()));
             Assert.Equal("Plans for 2027", (string)Directory("teams/" + teamId)["description"]);
             Assert.True((bool)Directory("teams/" + teamId)["isArchived"]);
             Assert.Contains(Directory("teams/" + teamId + "/members")["value"].AsArray(), m => (string)m["email"] == "bob.baker@example.org");
+            var settings = Directory("teams/" + teamId);
+            Assert.Equal((false, true, "strict"), ((bool)settings["memberSettings"]["allowDeleteChannels"], (bool)settings["guestSettings"]["allowDeleteChannels"], (string)settings["funSettings"]["giphyContentRating"]));
+            // Bob made an owner, then removed as one; Carol removed as a member, and a second time refused.
+            Done(Run(812691, 812502, team, new Row { ["o365.teams:userid"] = "bob.baker@example.org", ["o365.teams:roles"] = 1 }));
+            Assert.Contains(Members("teams/" + teamId), m => (string)m["email"] == "bob.baker@example.org" && (string)m["roles"][0] == "owner");
+            Done(Run(812690, 812502, team, new Row { ["o365.teams:ownerslist"] = new List<string> { "bob.baker@example.org" } }));
+            var carol = new Row { ["o365.teams:memberslist"] = new List<string> { "carol.chen@example.org" } };
+            Done(Run(812639, 812502, team, carol));
+            Assert.DoesNotContain(Members("teams/" + teamId), m => (string)m["email"] is "bob.baker@example.org" or "carol.chen@example.org");
+            Assert.Equal(NotFound("a1000000-0000-4000-8000-000000000003"), Refused(Run(812639, 812502, team, carol)));
+            // A team of an existing Microsoft 365 group; of a group the directory lacks.
+            Done(Run(812692, 812502, new Row(), Of(("o365.teams:groupid", "b2000000-0000-4000-8000-000000000001"))));
+            Assert.Equal("Finance Team", (string)Directory("teams/b2000000-0000-4000-8000-000000000001")["displayName"]);
+            Assert.Equal(NotFound(missing), Refused(Run(812692, 812502, new Row(), Of(("o365.teams:groupid", missing)))));
             Assert.Equal("Resource 'c0ffee00-0000-4000-8000-000000000000' does not exist or one of its queried reference-property objects are not present.",
                 Refused(Run(812632, 812502, Of(("o365.teams:id", "c0ffee00-0000-4000-8000-000000000000")), new Row { ["o365.teams:description"] = "None" })));
 
@@ -211,6 +233,42 @@ namespace Zalmevan.Tests.Mgmt
             Done(Run(812641, 812502, new Row(), channel));
             Assert.Contains(Directory("teams/" + teamId + "/channels")["value"].AsArray(), c => (string)c["displayName"] == "Budget" && (string)c["description"] == "Numbers");
             Assert.Equal("Channel name already existed, please use other name.", Refused(Run(812641, 812502, new Row(), channel)));
+            string ChannelId(string channelName) => (string)Directory("teams/" + teamId + "/channels")["value"].AsArray().First(c => (string)c["displayName"] == channelName)["id"];
+
+            // A private channel with its owner (a shared one of the same name refused), Dan added to it, made an owner and removed; the channel archived
+            // (one the team lacks refused); the moderation of Budget.
+            Done(Run(812645, 812502, new Row(), Of(("o365.teams:id", teamId), ("o365.teams:channel.displayname", "Board"), ("o365.teams:channel.description", "Private"),
+                ("o365.teams:channel.ownerslist", new List<string> { "admin@example.org" }))));
+            Assert.Equal("Channel name already existed, please use other name.", Refused(Run(812646, 812502, new Row(), Of(("o365.teams:id", teamId),
+                ("o365.teams:channel.displayname", "Board"), ("o365.teams:channel.ownerid", "admin@example.org")))));
+            var board = Of(("o365.teams:id", teamId), ("o365.teams:channel.id", ChannelId("Board")));
+            Done(Run(812647, 812502, board, new Row { ["o365.teams:channel.memberslist"] = new List<string> { "dan.diaz@example.org" } }));
+            Done(Run(812694, 812502, board, new Row { ["o365.teams:channel.userid"] = "dan.diaz@example.org", ["o365.teams:roles"] = 1 }));
+            Assert.Contains(Members("teams/" + teamId + "/channels/" + board["o365.teams:channel.id"]), m => (string)m["email"] == "dan.diaz@example.org" && (string)m["roles"][0] == "owner");
+            Done(Run(812650, 812502, board, new Row { ["o365.teams:channel.ownerslist"] = new List<string> { "dan.diaz@example.org" } }));
+            Assert.Equal("admin@example.org", (string)Members("teams/" + teamId + "/channels/" + board["o365.teams:channel.id"]).Single()["email"]);
+            Assert.Equal(NotFound("nobody@example.org"), Refused(Run(812647, 812502, board, new Row { ["o365.teams:channel.memberslist"] = new List<string> { "nobody@example.org" } })));
+            var archive = new Row { ["o365.teams:channel.shouldsetspositereadonlyformembers"] = true };
+            Done(Run(812695, 812502, board, archive));
+            Assert.True((bool)Directory("teams/" + teamId + "/channels/" + board["o365.teams:channel.id"])["isArchived"]);
+            Assert.Equal(NotFound("19:none@thread.tacv2"), Refused(Run(812695, 812502, Of(("o365.teams:id", teamId), ("o365.teams:channel.id", "19:none@thread.tacv2")), archive)));
+            Done(Run(812697, 812502, Of(("o365.teams:id", teamId), ("o365.teams:channel.id", ChannelId("Budget"))), new Row { ["o365.teams:channel.usernewmessagerestriction"] = 2,
+                ["o365.teams:channel.replyrestriction"] = 2, ["o365.teams:channel.allownewmessagefrombots"] = false, ["o365.teams:channel.allownewmessagefromconnectors"] = false }));
+            Assert.Equal("moderators", (string)Directory("teams/" + teamId + "/channels/" + ChannelId("Budget"))["moderationSettings"]["userNewMessageRestriction"]);
+
+            // A clone of the team with its settings and channels (of a team the directory lacks refused), deleted, restored and renewed; a team that isn't
+            // deleted isn't restored.
+            var clone = new Row { ["o365.teams:displayname"] = name + " copy", ["o365.teams:description"] = "Copy", ["o365.teams:mailnickname"] = "copy" + teamId.Substring(0, 6),
+                ["o365.teams:visibility"] = 1, ["o365.teams:partstoclone"] = 12L };
+            Done(Run(812693, 812502, team, clone));
+            Assert.Equal(NotFound(missing), Refused(Run(812693, 812502, Of(("o365.teams:id", missing)), clone)));
+            var copy = Of(("o365.teams:id", (string)Directory("groups?$filter=displayName eq '" + name + " copy'")["value"][0]["id"]));
+            Assert.Contains(Directory("teams/" + copy["o365.teams:id"] + "/channels")["value"].AsArray(), c => (string)c["displayName"] == "Board");
+            Done(Run(812637, 812502, copy, new Row()));
+            Done(Run(812698, 812502, copy, new Row()));
+            Done(Run(812699, 812502, copy, new Row()));
+            Assert.NotNull(Directory("groups/" + copy["o365.teams:id"])["renewedDateTime"]);
+            Assert.Equal(NotFound(teamId), Refused(Run(812698, 812502, team, new Row())));
 
             // A domain's password validity; a domain the tenant doesn't hold.
             var validity = new Row { ["o365.domain:passwordvalidityperiodindays"] = 90 };
@@ -238,12 +296,20 @@ namespace Zalmevan.Tests.Mgmt
                 Refused(Run(812671, 812501, new Row { ["812001"] = tenantId, ["812003"] = "nobody@example.org" }, pass)));
 
             // The tenant's group expiration policy set, a lifetime under 30 days refused, and the policy deleted.
-            Row Expiration(int days) => Of(("o365.groupexpiration:grouplifetimeindays", days), ("o365.groupexpiration:alternatenotificationemails", new List<string> { "admin@example.org" }),
-                ("o365.groupexpiration:managedgrouptypes", 2));
+            Row Expiration(int days, int types = 2) => Of(("o365.groupexpiration:grouplifetimeindays", days), ("o365.groupexpiration:alternatenotificationemails", new List<string> { "admin@example.org" }),
+                ("o365.groupexpiration:managedgrouptypes", types));
             Done(Run(812681, 812502, new Row(), Expiration(180)));
             var policy = Directory("groupLifecyclePolicies")["value"][0];
             Assert.Equal((180, "All", "admin@example.org"), ((int)policy["groupLifetimeInDays"], (string)policy["managedGroupTypes"], (string)policy["alternateNotificationEmails"]));
             Assert.Equal("Invalid value specified for property 'groupLifetimeInDays' of resource 'GroupLifecyclePolicy'.", Refused(Run(812681, 812502, new Row(), Expiration(10))));
+            // The team's group added to the policy of selected groups and removed again; a group the directory lacks refused.
+            Done(Run(812681, 812502, new Row(), Expiration(180, 1)));
+            Row Groups(string id) => Of(("o365.groupexpiration:grouplist", new List<string> { id }));
+            Done(Run(812683, 812502, new Row(), Groups(teamId)));
+            Assert.Single(Directory("groups/" + teamId + "/groupLifecyclePolicies")["value"].AsArray());
+            Done(Run(812685, 812502, new Row(), Groups(teamId)));
+            Assert.Empty(Directory("groups/" + teamId + "/groupLifecyclePolicies")["value"].AsArray());
+            Assert.Equal(NotFound(missing), Refused(Run(812683, 812502, new Row(), Groups(missing))));
             Done(Run(812682, 812502, new Row(), Of()));
             Assert.Empty(Directory("groupLifecyclePolicies")["value"].AsArray());
 
