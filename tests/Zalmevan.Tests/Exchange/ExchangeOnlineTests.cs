@@ -71,8 +71,10 @@ namespace Zalmevan.Tests.Exchange
         {
             var tenant = Tenant();
             Assert.Equal("true", start.Client.GetStringAsync("/office365/sync/init?type=ExchangeSyncJob&tenantId=" + tenant).Result);
-            // An earlier sync's rows may stand while this one replaces them: wait until the report holds what this one brings.
-            for (var wait = Stopwatch.StartNew(); (Mailboxes("bob.baker@example.org") != 1 || Mailboxes() != 2) && wait.Elapsed < TimeSpan.FromMinutes(3); Thread.Sleep(2000)) { }
+            // An earlier sync's rows may stand while this one (or the one enableAdvanceReporting queued) replaces them: wait
+            // until no run is queued, in preparation or running and the report holds what the sync brings.
+            bool Running() => (int?)JObject.Parse(start.Client.GetStringAsync("/api/task/taskInfo/listByTask/ExchangeSyncJob/" + tenant).Result)["runStatus"] is 2 or 3 or 7;
+            for (var wait = Stopwatch.StartNew(); (Running() || Mailboxes("bob.baker@example.org") != 1 || Mailboxes() != 2) && wait.Elapsed < TimeSpan.FromMinutes(3); Thread.Sleep(2000)) { }
             Assert.Equal(1, Mailboxes("bob.baker@example.org"));
             Assert.Equal(1, Mailboxes("admin@example.org"));
             Assert.Equal(2, Mailboxes());
