@@ -248,7 +248,18 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         public bool IPAddressEnforcement { get => Get<bool>(nameof(IPAddressEnforcement)); set => Set(nameof(IPAddressEnforcement), value); }
         public bool LegacyAuthProtocolsEnabled { get => Get(nameof(LegacyAuthProtocolsEnabled), true); set => Set(nameof(LegacyAuthProtocolsEnabled), value); }
         public int MajorVersionLimit { get => Get(nameof(MajorVersionLimit), 500); private set => Set(nameof(MajorVersionLimit), value); }
-        public SharingCapabilities ODBSharingCapability { get => Get<SharingCapabilities>(nameof(ODBSharingCapability)); set => Set(nameof(ODBSharingCapability), value); }
+        /// <summary>No more permissive than the tenant's SharePoint sharing; a wider one is refused.</summary>
+        public SharingCapabilities ODBSharingCapability
+        {
+            get => Get<SharingCapabilities>(nameof(ODBSharingCapability));
+            set => Set(nameof(ODBSharingCapability), Openness(value) <= Openness(SharingCapability) ? value
+                : throw new ServerException("The OneDrive sharing capability can't be more permissive than the SharePoint sharing capability.", -2147024809, "System.ArgumentException"));
+        }
+
+        static int Openness(SharingCapabilities c) => c switch
+        {
+            SharingCapabilities.Disabled => 0, SharingCapabilities.ExistingExternalUserSharingOnly => 1, SharingCapabilities.ExternalUserSharingOnly => 2, _ => 3
+        };
         public bool OneDriveRequestFilesLinkEnabled { get => Get<bool>(nameof(OneDriveRequestFilesLinkEnabled)); set => Set(nameof(OneDriveRequestFilesLinkEnabled), value); }
         public int OneDriveRequestFilesLinkExpirationInDays { get => Get<int>(nameof(OneDriveRequestFilesLinkExpirationInDays)); set => Set(nameof(OneDriveRequestFilesLinkExpirationInDays), value); }
         public long OneDriveStorageQuota { get => Get<long>(nameof(OneDriveStorageQuota)); set => Set(nameof(OneDriveStorageQuota), value); }
@@ -273,8 +284,7 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
 
         public void Update() { }
 
-        Site RequireSite(string url) => SharePointOnlineFarm.GetSite(url)
-            ?? throw new ServerException($"Cannot get site {url}.", -1, "Microsoft.Online.SharePoint.Common.SpoNoSiteException");
+        Site RequireSite(string url) => SharePointOnlineFarm.GetSite(url) ?? throw NoSite(url);
 
         SpoOperation Operation(Action action)
         {
@@ -351,14 +361,18 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
             site.Tag = p;
         });
 
+        /// <summary>A site the tenant lacks (a deleted one too) is refused when a query loads it, as the service refuses it.</summary>
         public Site GetSiteByUrl(string url)
         {
-            var site = SharePointOnlineFarm.GetSite(url) ?? throw new ServerException($"Cannot get site {url}.", -1, "Microsoft.Online.SharePoint.Common.SpoNoSiteException");
+            var site = SharePointOnlineFarm.GetSite(url) ?? new Site { Url = url.TrimEnd('/'), Missing = NoSite(url) };
             site.Context ??= Context;
             return site;
         }
 
-        public SiteProperties GetSitePropertiesByUrl(string url, bool includeDetail) => SiteProperties.Of(RequireSite(url), Context);
+        public SiteProperties GetSitePropertiesByUrl(string url, bool includeDetail) => SharePointOnlineFarm.GetSite(url) is { } site
+            ? SiteProperties.Of(site, Context) : new SiteProperties { Context = Context, Url = url, Missing = NoSite(url) };
+
+        static ServerException NoSite(string url) => new ServerException($"Cannot get site {url}.", -1, "Microsoft.Online.SharePoint.Common.SpoNoSiteException");
 
         public DeletedSiteProperties GetDeletedSitePropertiesByUrl(string siteUrl)
         {

@@ -24,6 +24,9 @@ namespace Microsoft.SharePoint.Client
         /// <summary>Null until the object is bound to a context; true for an object the server has not got.</summary>
         public bool? ServerObjectIsNull => Context == null ? (bool?)null : IsNullObject;
 
+        /// <summary>Set on an object the server lacks (a site asked for by url): the query that loads it fails with this.</summary>
+        internal ServerException Missing { get; set; }
+
         internal T Bind<T>(T child) where T : ClientObject
         {
             if (child != null && child.Context == null)
@@ -178,6 +181,8 @@ namespace Microsoft.SharePoint.Client
             // No retrievals (an empty or null list) loads the object's default properties: nothing to evaluate here.
             Enqueue(() =>
             {
+                if (clientObject.Missing != null)
+                    throw clientObject.Missing;
                 foreach (var retrieval in retrievals ?? Array.Empty<Expression<Func<T, object>>>())
                     retrieval.Compile()(clientObject);
             });

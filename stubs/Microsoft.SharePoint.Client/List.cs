@@ -171,9 +171,22 @@ namespace Microsoft.SharePoint.Client
             return this;
         }
 
+        int keptMajorVersionLimit;
+
+        /// <summary>A major version limit over 50000 is refused when the query is sent, and the list keeps its limit.</summary>
         public void Update()
         {
             LastItemModifiedDate = DateTime.UtcNow;
+            var limit = MajorVersionLimit;
+            Context?.Enqueue(() =>
+            {
+                if (limit is < 0 or > 50000)
+                {
+                    MajorVersionLimit = keptMajorVersionLimit;
+                    throw new ServerException("The major version limit must be between 0 and 50000.", -2146233086, "System.ArgumentOutOfRangeException");
+                }
+                keptMajorVersionLimit = limit;
+            });
         }
 
         public void DeleteObject() => Context?.Enqueue(() => ParentWeb.Lists.RemoveItem(this));

@@ -29,6 +29,7 @@ using Zalmevan.Tests.Office365;
 using Zalmevan.Tests.Start;
 using Csom = Microsoft.SharePoint.Client;
 using SpoTenant = Microsoft.Online.SharePoint.TenantAdministration.Tenant;
+using SharingCapabilities = Microsoft.Online.SharePoint.TenantManagement.SharingCapabilities;
 using SiteCreationProperties = Microsoft.Online.SharePoint.TenantAdministration.SiteCreationProperties;
 using Row = System.Collections.Generic.Dictionary<string, object>;
 
@@ -119,9 +120,11 @@ namespace Zalmevan.Tests.SharePoint
         }
 
         // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list,
-        // a document library with a folder in it and its permissions, a site group, a OneDrive's admins and the tenant's OneDrive retention are changed through their management rows
-        // and read back in the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a
-        // retention outside 30-3650 days) ends in the task's error; so do a folder under a path the site lacks and a permission on a library that inherits its site's.
+        // a document library with a folder in it, its permissions and version limits, a site group's members and owner, a site's and a OneDrive's admins, a site's sharing
+        // and hub, a site's deletion, restore and purge, and the tenant's OneDrive retention, sharing and quota are changed through their management rows and read back in
+        // the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a retention outside 30-3650 days, a version limit over
+        // 50000, a hub it lacks, a restore of a site not deleted, OneDrive sharing wider than SharePoint's) ends in the task's error; so do a folder under a path the
+        // site lacks, a permission on a library that inherits its site's, and a member or admin to remove that isn't one.
         [Fact]
         public void ListsGroupsAndOneDriveAreManagedThroughTheirRows()
         {
@@ -130,9 +133,11 @@ namespace Zalmevan.Tests.SharePoint
             var name = Guid.NewGuid().ToString("N").Substring(0, 8);
             var url = "https://exampleorg.sharepoint.com/sites/team" + name;
             var oneDrive = "https://exampleorg-my.sharepoint.com/personal/erin" + name + "_example_org";
+            var hub = "https://exampleorg.sharepoint.com/sites/hub" + name;
             var admin = new Csom.ClientContext("https://exampleorg-admin.sharepoint.com");
             new SpoTenant(admin).CreateSite(new SiteCreationProperties { Url = url, Title = "Team " + name, Owner = "admin@example.org", Template = "STS#3" });
             new SpoTenant(admin).CreateSite(new SiteCreationProperties { Url = oneDrive, Title = "Erin", Owner = "admin@example.org", Template = "SPSPERS" });
+            new SpoTenant(admin).CreateSite(new SiteCreationProperties { Url = hub, Title = "Hub " + name, Owner = "admin@example.org", Template = "SITEPAGEPUBLISHING#0" });
             admin.ExecuteQuery();
             Row On(string siteUrl, Row more) => new Row(more) { ["o365.tenant:id"] = tenantId, ["o365.sposite:url"] = siteUrl };
             JsonNode Run(int functionId, Row toUpdate) => DirectoryManagementFunctionTests.Run(functionId, 8301, new Row(), toUpdate);
@@ -171,6 +176,11 @@ namespace Zalmevan.Tests.SharePoint
             Assert.Equal("Contribute", records.RoleAssignments.Single(a => a.Member.Title == "bob@example.org").RoleDefinitionBindings.Single().Name);
             Assert.True((bool)Run(8310024, On(url, new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:members"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
             Assert.DoesNotContain(records.RoleAssignments, a => a.Member.Title == "bob@example.org");
+            var versions = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:versionhistorylimit"] = 1, ["o365.spolist:majorversionlimit"] = 100, ["o365.spolist:expireversionsafterdays"] = 60 };
+            Assert.True((bool)Run(8310070, On(url, versions))["isSuccess"]);
+            Assert.Equal((100, 60), (records.MajorVersionLimit, records.VersionPolicies.DefaultExpireAfterDays));
+            Refused("The major version limit must be between 0 and 50000.", Run(8310070, On(url, new Row(versions) { ["o365.spolist:majorversionlimit"] = 60000 })));
+            Assert.Equal(100, records.MajorVersionLimit);
             Assert.True((bool)Run(8310020, On(url, new Row { ["o365.spolist:title"] = "Records " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.Lists, l => l.Title == "Records " + name);
 
@@ -181,18 +191,55 @@ namespace Zalmevan.Tests.SharePoint
             };
             Assert.True((bool)Run(8310010, On(url, group))["isSuccess"]);
             Refused("The specified name is already in use.", Run(8310010, On(url, group)));
-            Assert.True((bool)Run(8310011, On(url, new Row { ["o365.sposite:group.title"] = "Reviewers " + name, ["o365.sposite:group.members"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
+            var bob = new Row { ["o365.sposite:group.title"] = "Reviewers " + name, ["o365.sposite:group.members"] = new List<string> { "bob@example.org" }, ["o365.sposite:group.owner"] = "bob@example.org" };
+            Assert.True((bool)Run(8310011, On(url, bob))["isSuccess"]);
             Assert.Contains(web.SiteGroups.GetByName("Reviewers " + name).Users, u => u.Email == "bob@example.org");
+            Assert.True((bool)Run(8310061, On(url, bob))["isSuccess"]);
+            Assert.Equal("bob@example.org", web.SiteGroups.GetByName("Reviewers " + name).OwnerTitle);
+            Assert.True((bool)Run(8310060, On(url, bob))["isSuccess"]);
+            Assert.DoesNotContain(web.SiteGroups.GetByName("Reviewers " + name).Users, u => u.Email == "bob@example.org");
+            Refused("User bob@example.org is not present in the site group", Run(8310060, On(url, bob)));
             Assert.True((bool)Run(8310012, On(url, new Row { ["o365.sposite:group.title"] = "Reviewers " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.SiteGroups, g => g.Title == "Reviewers " + name);
 
             Assert.True((bool)Run(8310014, On(oneDrive, new Row { ["o365.spoweb:siteadmins"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
             Assert.True(new Csom.ClientContext(oneDrive).Web.SiteUsers.Single(u => u.Email == "bob@example.org").IsSiteAdmin);
+            var admins = new Row { ["o365.spoweb:siteadmins"] = new List<string> { "bob@example.org" } };
+            Assert.True((bool)Run(8310062, On(url, admins))["isSuccess"]);
+            Assert.True(web.SiteUsers.Single(u => u.Email == "bob@example.org").IsSiteAdmin);
+            Assert.True((bool)Run(8310063, On(url, admins))["isSuccess"]);
+            Assert.False(web.SiteUsers.Single(u => u.Email == "bob@example.org").IsSiteAdmin);
+            Refused("The user bob@example.org is not an admin.", Run(8310063, On(url, admins)));
+
+            // The site's sharing, its hub, and the deletion, restore and purge of a site.
+            Assert.True((bool)Run(8310069, On(url, new Row { ["o365.spositeproperties:sharingcapability"] = 1 }))["isSuccess"]);
+            Assert.Equal(SharingCapabilities.ExternalUserSharingOnly, new SpoTenant(admin).GetSitePropertiesByUrl(url, true).SharingCapability);
+            Assert.True((bool)Run(8310067, On(hub, new Row { ["o365.spositeproperties:registerashubsite"] = true }))["isSuccess"]);
+            var hubId = new SpoTenant(admin).GetHubSitePropertiesByUrl(hub).ID;
+            var join = new Row { ["o365.spositeproperties:registerashubsite"] = true, ["o365.sposite:parenthubsiteid"] = hubId.ToString() };
+            Assert.True((bool)Run(8310068, On(url, join))["isSuccess"]);
+            Assert.Equal(hubId, new SpoTenant(admin).GetSitePropertiesByUrl(url, true).HubSiteId);
+            var stray = Guid.NewGuid();
+            Refused($"Hub site {stray} not found.", Run(8310068, On(url, new Row(join) { ["o365.sposite:parenthubsiteid"] = stray.ToString() })));
+            Assert.True((bool)Run(8310064, On(hub, new Row()))["isSuccess"]);
+            Assert.Equal("Recycled", new SpoTenant(admin).GetDeletedSitePropertiesByUrl(hub).Status);
+            Assert.True((bool)Run(8310065, On(hub, new Row()))["isSuccess"]);
+            Assert.Equal("Hub " + name, new Csom.ClientContext(hub).Web.Title);
+            Refused("Cannot find deleted site " + hub + ".", Run(8310065, On(hub, new Row())));
+            Assert.True((bool)Run(8310064, On(hub, new Row()))["isSuccess"] && (bool)Run(8310066, On(hub, new Row()))["isSuccess"]);
+            Assert.Throws<Csom.ServerException>(() => new SpoTenant(admin).GetDeletedSitePropertiesByUrl(hub));
 
             Assert.True((bool)Run(8310017, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:orphanedpersonalsitesretentionperiod"] = 90 })["isSuccess"]);
             Assert.Equal(90, new SpoTenant(admin).OrphanedPersonalSitesRetentionPeriod);
             Refused("The retention period of orphaned personal sites must be between 30 and 3650 days.", Run(8310017, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:orphanedpersonalsitesretentionperiod"] = 10 }));
             Assert.Equal(90, new SpoTenant(admin).OrphanedPersonalSitesRetentionPeriod);
+            // OneDrive's sharing, no wider than the tenant's SharePoint sharing, and its storage quota.
+            new SpoTenant(admin).SharingCapability = SharingCapabilities.ExternalUserSharingOnly;
+            Assert.True((bool)Run(8310071, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:odbsharingcapability"] = 3 })["isSuccess"]);
+            Assert.Equal(SharingCapabilities.ExistingExternalUserSharingOnly, new SpoTenant(admin).ODBSharingCapability);
+            Refused("The OneDrive sharing capability can't be more permissive than the SharePoint sharing capability.", Run(8310071, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:odbsharingcapability"] = 2 }));
+            Assert.True((bool)Run(8310072, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:onedrivestoragequota"] = 5368709120L })["isSuccess"]);
+            Assert.Equal(5120, new SpoTenant(admin).OneDriveStorageQuota);
         }
     }
 

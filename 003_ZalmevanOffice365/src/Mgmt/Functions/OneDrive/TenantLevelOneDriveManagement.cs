@@ -84,7 +84,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive {
     {
       action = "UpdateOneDriveExternalSharingSettings";
       Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
-      ManagementTaskContext.GetCurrentContext()?.AddChangeInfo($"O365.SpoTenant:{nameof(Tenant.ODBSharingCapability)}".ToLower(),(int)targetObject?.ODBSharingCapability, sharingCapability);
+      ManagementTaskContext.GetCurrentContext()?.AddChangeInfo($"O365.SpoTenant:{nameof(Tenant.ODBSharingCapability)}".ToLower(),(int?)targetObject?.ODBSharingCapability, sharingCapability);
       // The update is deferred. Execute invokes it against the shared tenant object and sends it
       // with clientContext.
       actionToExecute[action] = new Action(() =>
@@ -112,7 +112,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive {
       Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
       // The current quota is converted from megabytes to bytes so both logged values use the same
       // unit as the input.
-      ManagementTaskContext.GetCurrentContext()?.AddChangeInfo($"O365.SpoTenant:{nameof(Tenant.OneDriveStorageQuota)}".ToLower(), targetObject.OneDriveStorageQuota* 1048576, storageBytes);
+      ManagementTaskContext.GetCurrentContext()?.AddChangeInfo($"O365.SpoTenant:{nameof(Tenant.OneDriveStorageQuota)}".ToLower(), targetObject?.OneDriveStorageQuota* 1048576, storageBytes);
       actionToExecute[action] = new Action(() =>
       {
         // Input is in bytes and the tenant quota is in megabytes. Integer division truncates, so
