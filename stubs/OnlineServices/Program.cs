@@ -63,6 +63,7 @@ GraphTeams.Map(app, directory);
 GraphAuthMethods.Map(app, directory);
 GraphMail.Map(app, directory);
 GraphSites.Map(app, directory);
+GraphDrives.Map(app, directory);
 TeamsDevPortal.Map(app, directory);
 GraphAppCatalog.Map(app, directory);
 BotConnector.Map(app, directory);

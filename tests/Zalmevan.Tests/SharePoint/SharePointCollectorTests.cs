@@ -193,6 +193,28 @@ namespace Zalmevan.Tests.SharePoint
             Assert.Equal(90, new SpoTenant(admin).OrphanedPersonalSitesRetentionPeriod);
             Refused("The retention period of orphaned personal sites must be between 30 and 3650 days.", Run(8310017, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:orphanedpersonalsitesretentionperiod"] = 10 }));
             Assert.Equal(90, new SpoTenant(admin).OrphanedPersonalSitesRetentionPeriod);
+
+            // Drive items and their sharing links through Graph (the Graph stand-in's own drives), read back there.
+            JsonNode Graph(string path)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + path);
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", online.AppToken("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60"));
+                return JsonNode.Parse(online.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+            }
+            JsonNode Shared(string itemUrl, string part) => Graph("shares/u!" + Convert.ToBase64String(Encoding.UTF8.GetBytes(itemUrl)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + "/" + part);
+            Row Item(string itemUrl, Row more) => new Row(more) { ["o365.tenant:id"] = tenantId, ["o365.driveitem:weburl"] = itemUrl };
+            var docs = url + "/Shared Documents";
+            Assert.True((bool)Run(8310027, Item(docs, new Row { ["o365.driveitem:filename"] = "Plans" }))["isSuccess"]);
+            Assert.True((bool)Run(8310029, Item(docs + "/Plans", new Row { ["o365.driveitem:filename"] = "Plans 2026" }))["isSuccess"]);
+            Assert.Equal(0, (int)Shared(docs + "/Plans 2026", "driveItem")["folder"]["childCount"]);
+            var people = new Row { ["o365.permission:type"] = 1, ["o365.permission:recipients"] = new List<string> { "nobody@example.org" } };
+            Refused("The recipient 'nobody@example.org' could not be resolved to a user.", Run(8310033, Item(docs + "/Plans 2026", people)));
+            Assert.True((bool)Run(8310033, Item(docs + "/Plans 2026", new Row(people) { ["o365.permission:recipients"] = new List<string> { "carol.chen@example.org" } }))["isSuccess"]);
+            var shared = Shared(docs + "/Plans 2026", "driveItem");
+            var permissions = Graph("sites/" + shared["parentReference"]["siteId"] + "/drives/" + shared["parentReference"]["driveId"] + "/items/" + shared["id"] + "/permissions");
+            Assert.Equal("carol.chen@example.org", (string)permissions["value"].AsArray().Single()["grantedToIdentitiesV2"][0]["user"]["email"]);
+            Assert.True((bool)Run(8310041, Item("https://exampleorg-my.sharepoint.com/personal/bob_baker_example_org/Documents", new Row { ["o365.driveitem:filename"] = "Notes " + name }))["isSuccess"]);
+            Assert.Equal("Notes " + name, (string)Shared("https://exampleorg-my.sharepoint.com/personal/bob_baker_example_org/Documents/Notes " + name, "driveItem")["name"]);
         }
     }
 

@@ -20,6 +20,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive
         public OneDriveItemManagement(TenantMgmt tenantMgmt, string siteId, string driveId, string itemId) : base(tenantMgmt, siteId, driveId, itemId) { }
         public OneDriveItemManagement(TenantMgmt tenantInfo, string siteId, string subsiteId, string driveId, string itemId) : base(tenantInfo, siteId, subsiteId, driveId, itemId) { }
         public OneDriveItemManagement(TenantMgmt tenantInfo, string siteItemPath) : base(tenantInfo, siteItemPath) { }
+        public OneDriveItemManagement(int tenantId, string siteItemPath) : base(tenantId, siteItemPath) { }
 
         public OneDriveItemManagement(OneDriveItemManagement itemMgmt) : base(itemMgmt) { }
     }

@@ -18,6 +18,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive
     public class OneDriveItemPermissionManagement : SiteItemPermissionManagement
     {
         public OneDriveItemPermissionManagement(TenantMgmt tenantInfo, string siteItemPath) : base(tenantInfo, siteItemPath) { }
+        public OneDriveItemPermissionManagement(int tenantId, string siteItemPath) : base(tenantId, siteItemPath) { }
         public OneDriveItemPermissionManagement(TenantMgmt tenantInfo, string siteId, string driveId, string itemId) : base(tenantInfo, siteId, driveId, itemId) { }
 
         public OneDriveItemPermissionManagement(TenantMgmt tenantInfo, string siteId, string subsiteId, string driveId, string itemId) :
