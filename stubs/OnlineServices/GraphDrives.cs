@@ -244,7 +244,7 @@ namespace OnlineServices
                 return Invalid("An upload session needs a folder and a file name.");
             }
             var id = NewId();
-            drive["uploads"].AsArray().Add(new JsonObject { ["id"] = id, ["parentId"] = (string)folder["id"], ["name"] = name, ["received"] = 0 });
+            drive["uploads"].AsArray().Add(new JsonObject { ["id"] = id, ["parentId"] = (string)folder["id"], ["name"] = name, ["received"] = 0L });
             return Results.Json(new JsonObject
             {
                 ["uploadUrl"] = "https://" + Graph.Host + "/beta/sites/" + drive["siteId"] + "/drives/" + drive["id"] + "/uploads/" + id,
