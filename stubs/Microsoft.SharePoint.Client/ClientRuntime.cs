@@ -27,6 +27,13 @@ namespace Microsoft.SharePoint.Client
         /// <summary>Set on an object the server lacks (a site asked for by url): the query that loads it fails with this.</summary>
         internal ServerException Missing { get; set; }
 
+        /// <summary>A query that touches an object the server lacks fails with its error.</summary>
+        internal void ThrowIfMissing()
+        {
+            if (Missing != null)
+                throw Missing;
+        }
+
         internal T Bind<T>(T child) where T : ClientObject
         {
             if (child != null && child.Context == null)
@@ -181,8 +188,7 @@ namespace Microsoft.SharePoint.Client
             // No retrievals (an empty or null list) loads the object's default properties: nothing to evaluate here.
             Enqueue(() =>
             {
-                if (clientObject.Missing != null)
-                    throw clientObject.Missing;
+                clientObject.ThrowIfMissing();
                 foreach (var retrieval in retrievals ?? Array.Empty<Expression<Func<T, object>>>())
                     retrieval.Compile()(clientObject);
             });

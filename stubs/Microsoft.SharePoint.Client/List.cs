@@ -65,8 +65,19 @@ namespace Microsoft.SharePoint.Client
             return AddItem(list);
         }
 
-        public List GetByTitle(string title) => Bind(Items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)))
-            ?? throw new ServerException($"List '{title}' does not exist at site with URL '{ParentWeb?.Url}'.", -2130575322);
+        /// <summary>A list the web lacks is refused when a query loads or changes it, as the server refuses it.</summary>
+        public List GetByTitle(string title)
+        {
+            var list = Bind(Items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)));
+            if (list != null)
+                return list;
+            var missing = new ServerException($"List '{title}' does not exist at site with URL '{ParentWeb?.Url}'.", -2130575322);
+            if (Context == null)
+                throw missing;
+            list = new List { ParentWeb = ParentWeb, Title = title, Context = Context, Missing = missing };
+            list.RootFolder.Missing = missing;
+            return list;
+        }
 
         /// <summary>The "Site Assets" library of the web, created the first time.</summary>
         public List EnsureSiteAssetsLibrary() =>
@@ -180,6 +191,7 @@ namespace Microsoft.SharePoint.Client
             var limit = MajorVersionLimit;
             Context?.Enqueue(() =>
             {
+                ThrowIfMissing();
                 if (limit is < 0 or > 50000)
                 {
                     MajorVersionLimit = keptMajorVersionLimit;
@@ -189,13 +201,18 @@ namespace Microsoft.SharePoint.Client
             });
         }
 
-        public void DeleteObject() => Context?.Enqueue(() => ParentWeb.Lists.RemoveItem(this));
+        public void DeleteObject() => Context?.Enqueue(() =>
+        {
+            ThrowIfMissing();
+            ParentWeb.Lists.RemoveItem(this);
+        });
 
         public ClientResult<Guid> Recycle()
         {
             var result = new ClientResult<Guid>();
             Context?.Enqueue(() =>
             {
+                ThrowIfMissing();
                 ParentWeb.Lists.RemoveItem(this);
                 var item = new RecycleBinItem { ItemType = RecycleBinItemType.List, ItemState = RecycleBinItemState.FirstStageRecycleBin, Title = Title, DirName = ParentWeb.ServerRelativeUrl, LeafName = RootFolder.Name, DeletedDate = DateTime.UtcNow, Tag = this };
                 ParentWeb.RecycleBin.AddItem(item);

@@ -81,6 +81,7 @@ namespace Microsoft.SharePoint.Client
 
         public User AddUser(User user)
         {
+            ThrowIfMissing();
             if (!Items.Contains(user))
                 AddItem(user);
             return user;
@@ -116,7 +117,7 @@ namespace Microsoft.SharePoint.Client
         public bool OnlyAllowMembersViewMembership { get; set; }
         public string RequestToJoinLeaveEmailSetting { get; set; }
 
-        public void Update() { }
+        public void Update() => Context?.Enqueue(ThrowIfMissing);
     }
 
     public class GroupCreationInformation
@@ -144,8 +145,19 @@ namespace Microsoft.SharePoint.Client
             return AddItem(new Group { Id = web?.NextPrincipalId() ?? Items.Count + 1, Title = parameters.Title, LoginName = parameters.Title, Description = parameters.Description });
         }
 
-        public Group GetByName(string name) => Bind(Items.FirstOrDefault(g => string.Equals(g.Title, name, StringComparison.OrdinalIgnoreCase)))
-            ?? throw new ServerException("Group cannot be found.", -2146232832);
+        /// <summary>A group the site lacks is refused when a query loads or changes it (or its users), as the server refuses it.</summary>
+        public Group GetByName(string name)
+        {
+            var group = Bind(Items.FirstOrDefault(g => string.Equals(g.Title, name, StringComparison.OrdinalIgnoreCase)));
+            if (group != null)
+                return group;
+            var missing = new ServerException("Group cannot be found.", -2146232832);
+            if (Context == null)
+                throw missing;
+            group = new Group { Title = name, Context = Context, Missing = missing };
+            group.Users.Missing = missing;
+            return group;
+        }
 
         public Group GetById(int id) => Bind(Items.FirstOrDefault(g => g.Id == id)) ?? throw new ServerException("Group cannot be found.", -2146232832);
 
@@ -226,9 +238,13 @@ namespace Microsoft.SharePoint.Client
 
         internal RoleAssignmentCollection Owner { get; set; }
 
-        public void DeleteObject() => Context?.Enqueue(() => Owner?.RemoveItem(this));
+        public void DeleteObject() => Context?.Enqueue(() =>
+        {
+            ThrowIfMissing();
+            Owner?.RemoveItem(this);
+        });
 
-        public void Update() { }
+        public void Update() => Context?.Enqueue(ThrowIfMissing);
     }
 
     public class RoleAssignmentCollection : ClientObjectCollection<RoleAssignment>
@@ -255,8 +271,15 @@ namespace Microsoft.SharePoint.Client
             return assignment;
         }
 
-        public RoleAssignment GetByPrincipal(Principal principalToFind) => Bind(Items.FirstOrDefault(a => a.Member == principalToFind))
-            ?? throw new ServerException("Can not find the principal with id: " + principalToFind?.Id, -2146232832);
+        /// <summary>A principal without an assignment here is refused when a query changes or deletes its assignment.</summary>
+        public RoleAssignment GetByPrincipal(Principal principalToFind)
+        {
+            var assignment = Bind(Items.FirstOrDefault(a => a.Member == principalToFind));
+            if (assignment != null)
+                return assignment;
+            var missing = new ServerException("Can not find the principal with id: " + principalToFind?.Id, -2146232832);
+            return Context == null ? throw missing : new RoleAssignment { Member = principalToFind, Owner = this, Context = Context, Missing = missing };
+        }
 
     }
 

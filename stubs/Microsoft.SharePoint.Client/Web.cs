@@ -469,7 +469,15 @@ namespace Microsoft.SharePoint.Client
                 result.StatusCode = -1;
                 return result;
             }
-            foreach (var login in PeoplePicker.Keys(peoplePickerInput))
+            var logins = PeoplePicker.Keys(peoplePickerInput).ToList();
+            if (logins.Count == 0)
+            {
+                // Nobody the people picker resolved: the service shares with no one and says so.
+                result.ErrorMessage = "Please specify at least one user or group to share with.";
+                result.StatusCode = -1;
+                return result;
+            }
+            foreach (var login in logins)
             {
                 var user = web.EnsureUser(login);
                 if (group != null)

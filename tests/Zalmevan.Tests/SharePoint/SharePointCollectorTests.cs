@@ -119,12 +119,12 @@ namespace Zalmevan.Tests.SharePoint
             }
         }
 
-        // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list,
-        // a document library with a folder in it, its permissions and version limits, a site group's members and owner, a site's and a OneDrive's admins, a site's sharing
-        // and hub, a site's deletion, restore and purge, and the tenant's OneDrive retention, sharing and quota are changed through their management rows and read back in
-        // the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a retention outside 30-3650 days, a version limit over
-        // 50000, a hub it lacks, a restore of a site not deleted, OneDrive sharing wider than SharePoint's) ends in the task's error; so do a folder under a path the
-        // site lacks, a permission on a library that inherits its site's, and a member or admin to remove that isn't one.
+        // Job 33 behind the licence check (the executor that api/management/action/selective hands a function to): a list and its settings,
+        // a document library with a folder and files in it, its permissions and version limits, a site group's members, owner, settings and sharing, a site's and a OneDrive's admins, a site's sharing
+        // and hub, a site's deletion, restore and purge, its recycle bin, and the tenant's OneDrive retention, sharing, quota, blocked types, file requests and access groups are changed
+        // through their management rows and read back in the CSOM stand-in; what the stand-in refuses (a list, library or group title the site holds already, a retention outside 30-3650 days, a version limit over
+        // 50000, a hub it lacks, a restore of a site not deleted, OneDrive sharing wider than SharePoint's, a list or group it lacks, someone the people picker doesn't find) ends in the task's error;
+        // so do a folder under a path the site lacks, a permission on a library that inherits its site's, a member, admin, list user or access group to remove that isn't one, and file requests without anyone links.
         [Fact]
         public void ListsGroupsAndOneDriveAreManagedThroughTheirRows()
         {
@@ -154,7 +154,16 @@ namespace Zalmevan.Tests.SharePoint
             Refused("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.", Run(8310006, On(url, list)));
             Assert.True((bool)Run(8310007, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name, ["o365.spolist:hidden"] = true }))["isSuccess"]);
             Assert.True(web.Lists.GetByTitle("Tasks " + name).Hidden);
+            foreach (var (id, setting) in new[] { (8310073, "forcecheckout"), (8310074, "excludefromofflineclient"), (8310075, "disablegridediting"), (8310076, "enablemoderation") })
+                Assert.True((bool)Run(id, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name, ["o365.spolist:" + setting] = true }))["isSuccess"]);
+            var tasks = web.Lists.GetByTitle("Tasks " + name);
+            Assert.True(tasks.ForceCheckout && tasks.ExcludeFromOfflineClient && tasks.DisableGridEditing && tasks.EnableModeration);
+            Refused($"List 'Minutes' does not exist at site with URL '{url}'.", Run(8310076, On(url, new Row { ["o365.spolist:title"] = "Minutes", ["o365.spolist:enablemoderation"] = true })));
             Assert.True((bool)Run(8310008, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name }))["isSuccess"]);
+            Assert.DoesNotContain(web.Lists, l => l.Title == "Tasks " + name);
+            Assert.True((bool)Run(8310085, On(url, new Row()))["isSuccess"]);
+            Assert.Contains(web.Lists, l => l.Title == "Tasks " + name);
+            Assert.True((bool)Run(8310090, On(url, new Row { ["o365.spolist:title"] = "Tasks " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.Lists, l => l.Title == "Tasks " + name);
             var library = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:description"] = "Signed records" };
             Assert.True((bool)Run(8310018, On(url, library))["isSuccess"]);
@@ -166,6 +175,20 @@ namespace Zalmevan.Tests.SharePoint
             Assert.True((bool)Run(8310021, On(url, folder))["isSuccess"]);
             Assert.Equal("2026", web.GetFolderByServerRelativeUrl("/sites/team" + name + "/Records " + name + "/2026").Name);
             Refused("File Not Found.", Run(8310021, On(url, new Row(folder) { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Minutes" })));
+            // A file uploaded from the server's disk into the folder, renamed and deleted; one uploaded into the library's root, and every file of the root deleted.
+            var local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "minutes-" + name + ".txt");
+            System.IO.File.WriteAllText(local, "Minutes");
+            var upload = new Row { ["o365.permission:targetedpath"] = local, ["o365.driveitem:weburl"] = "/sites/team" + name + "/Records " + name + "/2026" };
+            Assert.True((bool)Run(8310080, On(url, upload))["isSuccess"]);
+            Assert.True((bool)Run(8310082, On(url, new Row { ["o365.driveitem:weburl"] = upload["o365.driveitem:weburl"] + "/minutes-" + name + ".txt", ["o365.driveitem:filename"] = "approved.txt" }))["isSuccess"]);
+            Assert.Equal(7, web.GetFileByServerRelativeUrl(upload["o365.driveitem:weburl"] + "/approved.txt").Length);
+            Assert.True((bool)Run(8310083, On(url, new Row { ["o365.driveitem:weburl"] = upload["o365.driveitem:weburl"] + "/approved.txt" }))["isSuccess"]);
+            Assert.Empty(web.GetFolderByServerRelativeUrl((string)upload["o365.driveitem:weburl"]).Files);
+            Refused("File Not Found.", Run(8310080, On(url, new Row(upload) { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Minutes" })));
+            Assert.True((bool)Run(8310081, On(url, new Row { ["o365.permission:targetedpath"] = local, ["o365.spolist:title"] = "Records " + name }))["isSuccess"]);
+            Assert.Single(web.Lists.GetByTitle("Records " + name).RootFolder.Files);
+            Assert.True((bool)Run(8310084, On(url, new Row { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Records " + name }))["isSuccess"]);
+            Assert.Empty(web.Lists.GetByTitle("Records " + name).RootFolder.Files);
             Assert.True((bool)Run(8310022, On(url, new Row { ["o365.driveitem:weburl"] = "/sites/team" + name + "/Records " + name + "/2026" }))["isSuccess"]);
             Assert.Empty(web.Lists.GetByTitle("Records " + name).RootFolder.Folders);
             var members = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spoweb:permissionlevel"] = 1, ["o365.spolist:members"] = new List<string> { "bob@example.org" } };
@@ -174,8 +197,12 @@ namespace Zalmevan.Tests.SharePoint
             Assert.True((bool)Run(8310023, On(url, members))["isSuccess"]);
             var records = web.Lists.GetByTitle("Records " + name);
             Assert.Equal("Contribute", records.RoleAssignments.Single(a => a.Member.Title == "bob@example.org").RoleDefinitionBindings.Single().Name);
+            var read = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spoweb:permissionlevel"] = 0, ["o365.spoweb:userid"] = "bob@example.org" };
+            Assert.True((bool)Run(8310077, On(url, read))["isSuccess"]);
+            Assert.Equal("Read", records.RoleAssignments.Single(a => a.Member.Title == "bob@example.org").RoleDefinitionBindings.Single().Name);
             Assert.True((bool)Run(8310024, On(url, new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:members"] = new List<string> { "bob@example.org" } }))["isSuccess"]);
             Assert.DoesNotContain(records.RoleAssignments, a => a.Member.Title == "bob@example.org");
+            Refused("Can not find the principal with id: " + web.SiteUsers.Single(u => u.Email == "bob@example.org").Id, Run(8310077, On(url, read)));
             var versions = new Row { ["o365.spolist:title"] = "Records " + name, ["o365.spolist:versionhistorylimit"] = 1, ["o365.spolist:majorversionlimit"] = 100, ["o365.spolist:expireversionsafterdays"] = 60 };
             Assert.True((bool)Run(8310070, On(url, versions))["isSuccess"]);
             Assert.Equal((100, 60), (records.MajorVersionLimit, records.VersionPolicies.DefaultExpireAfterDays));
@@ -199,6 +226,14 @@ namespace Zalmevan.Tests.SharePoint
             Assert.True((bool)Run(8310060, On(url, bob))["isSuccess"]);
             Assert.DoesNotContain(web.SiteGroups.GetByName("Reviewers " + name).Users, u => u.Email == "bob@example.org");
             Refused("User bob@example.org is not present in the site group", Run(8310060, On(url, bob)));
+            // Site access granted through the group (the people picker finds bob), and the group's description and settings.
+            Assert.True((bool)Run(8310079, On(url, bob))["isSuccess"]);
+            Assert.Contains(web.SiteGroups.GetByName("Reviewers " + name).Users, u => u.Email == "bob@example.org");
+            Refused("Please specify at least one user or group to share with.", Run(8310079, On(url, new Row(bob) { ["o365.sposite:group.members"] = new List<string> { "nobody@example.org" } })));
+            var settings = new Row { ["o365.sposite:group.title"] = "Reviewers " + name, ["o365.sposite:group.description"] = "Final review", ["o365.sposite:group.allowmemberseditmembership"] = true };
+            Assert.True((bool)Run(8310078, On(url, settings))["isSuccess"]);
+            Assert.True(web.SiteGroups.GetByName("Reviewers " + name) is { Description: "Final review", AllowMembersEditMembership: true });
+            Refused("Group cannot be found.", Run(8310078, On(url, new Row(settings) { ["o365.sposite:group.title"] = "Auditors " + name })));
             Assert.True((bool)Run(8310012, On(url, new Row { ["o365.sposite:group.title"] = "Reviewers " + name }))["isSuccess"]);
             Assert.DoesNotContain(web.SiteGroups, g => g.Title == "Reviewers " + name);
 
@@ -240,6 +275,20 @@ namespace Zalmevan.Tests.SharePoint
             Refused("The OneDrive sharing capability can't be more permissive than the SharePoint sharing capability.", Run(8310071, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:odbsharingcapability"] = 2 }));
             Assert.True((bool)Run(8310072, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:onedrivestoragequota"] = 5368709120L })["isSuccess"]);
             Assert.Equal(5120, new SpoTenant(admin).OneDriveStorageQuota);
+            // OneDrive's blocked file types, its file requests (only with sharing to anyone and anyone links that edit) and the groups its access is restricted to.
+            Assert.True((bool)Run(8310086, new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:excludedfileextensionsforsyncclient"] = "exe,bat" })["isSuccess"]);
+            Assert.Equal(new[] { "exe", "bat" }, new SpoTenant(admin).ExcludedFileExtensionsForSyncClient);
+            var requests = new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:corerequestfileslinkenabled"] = true, ["o365.spotenant:corerequestfileslinkexpirationindays"] = 7 };
+            Refused("File Requests can't be enabled due to the following issue(s):  External sharing setting: Not set to 'Anyone.'  Folder permissions: Must be set to 'View, Edit, and Upload.' Please ensure these settings are updated and try again.", Run(8310087, requests));
+            new SpoTenant(admin) { SharingCapability = SharingCapabilities.ExternalUserAndGuestSharing, FolderAnonymousLinkType = Microsoft.Online.SharePoint.TenantManagement.AnonymousLinkType.Edit };
+            Assert.True((bool)Run(8310087, requests)["isSuccess"]);
+            Assert.Equal((true, 7), (new SpoTenant(admin).OneDriveRequestFilesLinkEnabled, new SpoTenant(admin).OneDriveRequestFilesLinkExpirationInDays));
+            var securityGroup = Guid.NewGuid().ToString();
+            var restriction = new Row { ["o365.tenant:id"] = tenantId, ["o365.spotenant:securitygroup"] = new List<string> { securityGroup } };
+            Assert.True((bool)Run(8310088, restriction)["isSuccess"]);
+            Assert.Contains(securityGroup, new SpoTenant(admin).AllowSelectSGsInODBListInTenant);
+            Assert.True((bool)Run(8310089, restriction)["isSuccess"]);
+            Refused($"[\"Group {securityGroup} does not exist.\"]", Run(8310089, restriction));
 
             // Drive items and their sharing links through Graph (the Graph stand-in's own drives), read back there.
             JsonNode Graph(string path)

@@ -126,7 +126,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive {
     {
       action = "UpdateBlockedUploadFileTypes";
       Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
-      var blockedFileExtensions = string.Join(',', targetObject?.ExcludedFileExtensionsForSyncClient);
+      var blockedFileExtensions = targetObject == null ? null : string.Join(',', targetObject.ExcludedFileExtensionsForSyncClient);
       ManagementTaskContext.GetCurrentContext()?.AddChangeInfo($"O365.SpoTenant:{nameof(Tenant.ExcludedFileExtensionsForSyncClient)}".ToLower(), blockedFileExtensions, fileTypes);
       actionToExecute[action] = new Action(() =>
       {
@@ -145,8 +145,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive {
       action = "UpdateFileRequestFromAnyone";
       Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
       // Enabling file requests requires tenant sharing set to anyone and folder anonymous links
-      // set to edit. Otherwise a null entry is queued so Execute reports the failure message
-      // instead of applying it. Disabling is always queued.
+      // set to edit, read from the tenant (loaded here when it wasn't). Otherwise a null entry is
+      // queued so Execute reports the failure message instead of applying it. Disabling is always queued.
+      targetObject ??= Get();
       if (status && (targetObject.SharingCapability != SharingCapabilities.ExternalUserAndGuestSharing ||
         targetObject.FolderAnonymousLinkType != AnonymousLinkType.Edit)) {
           actionToExecute[action] = null;

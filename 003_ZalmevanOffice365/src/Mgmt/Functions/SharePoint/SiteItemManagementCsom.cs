@@ -446,6 +446,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         private void UploadContentToFolder (Byte[] content, string fileName, string spoFolderUrl)
         {
             clientContexts["General"] = this.clientContext;
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             // Overwrite replaces an existing file of the same name. All the content is held in
             // memory and sent in one request, with no chunking.
             var fileCreationInformation = new FileCreationInformation
@@ -485,6 +486,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         private void UploadDocToRootFolder(Byte[] content, string fileName, string listName)
         {
             clientContexts["General"] = this.clientContext;
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             var fileCreationInformation = new FileCreationInformation
             {
                 Content = content,
@@ -499,6 +501,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         //Rename file name with newFileName.
         public void RenameFile(string path, string newFileName)
         {
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             // A separate context is used because the file must be loaded and executed first to
             // read its URL. The original context is disposed after that execution, and the queued
             // MoveTo is left in the context stored under "RenameFile".
@@ -525,6 +528,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         public void DeleteFile(string itemPath)
         {
             clientContexts["General"] = this.clientContext;
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             var file = clientContext.Web.GetFileByServerRelativeUrl(itemPath);
             file.DeleteObject();
         }
@@ -532,18 +536,20 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         public void DeleteAllFiles(string path)
         {
             // GetFilesUsingPath returns null when the fetch fails, and ToList would then throw.
-            // The deletes are queued on the getter context, which has already been disposed by
-            // that successful fetch.
+            // The deletes are queued on the getter context, which Execute sends.
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             FileCollection fileCollection = GetFilesUsingPath(path);
             List<Microsoft.SharePoint.Client.File> fileList = fileCollection.ToList();
             foreach (Microsoft.SharePoint.Client.File file in fileList)
                 file.DeleteObject();
+            clientContexts["DeleteAllFiles"] = getterClientContext;
         }
 
         /* End of Delete File operations*/
 
         public void RestoreAllFiles()
         {
+            Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             ClientContext newClientContext = spoClientContext.GetSiteClientContext(siteUrl);
             RecycleBinItemCollection recycleBinItemCollection = newClientContext.Site.RecycleBin;
             newClientContext.Load(recycleBinItemCollection);
@@ -720,10 +726,14 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             return ExecuteClientContext(this.getterClientContext);
         }
 
-        //Execute default client context only
+        //Execute the default client context, then the ones functions kept apart (a rename, a restore of the recycle bin), until one fails
         public bool Execute()
         {
-            return ExecuteClientContext(this.clientContext);
+            bool executed = ExecuteClientContext(this.clientContext);
+            foreach (ClientContext kept in clientContexts.Values.OfType<ClientContext>().Where(c => c != clientContext).Distinct().ToList())
+                if (executed)
+                    executed = ExecuteClientContext(kept);
+            return executed;
         }
 
         //Execute given client context
