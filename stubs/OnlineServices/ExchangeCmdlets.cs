@@ -19,11 +19,18 @@ namespace OnlineServices
             "Password", "Members", "Type", "RoomList", "Archive"
         };
 
+        /// <summary>Parameters whose values name recipients: each must be one, and is kept by its name, as Exchange keeps them.</summary>
+        private static readonly HashSet<string> RecipientValued = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "ManagedBy", "GrantSendOnBehalfTo", "ForwardingAddress", "ModeratedBy", "AcceptMessagesOnlyFromSendersOrMembers",
+            "RejectMessagesFromSendersOrMembers", "BypassModerationFromSendersOrMembers"
+        };
+
         public static readonly Dictionary<string, Func<Call, IEnumerable<JsonObject>>> Cmdlets = new Dictionary<string, Func<Call, IEnumerable<JsonObject>>>(StringComparer.OrdinalIgnoreCase)
         {
             // Recipients
             ["Get-Mailbox"] = GetMailbox,
-            ["Set-Mailbox"] = c => Changed(c, Set(c, Mailbox(c, c.Identity()))),
+            ["Set-Mailbox"] = c => Changed(c, Set(c, ConvertMailbox(c, Mailbox(c, c.Identity())))),
             ["New-Mailbox"] = NewMailbox,
             ["Remove-Mailbox"] = c => Changed(c, SoftDelete(Mailbox(c, c.Identity()), "IsSoftDeletedByRemove")),
             ["Enable-Mailbox"] = EnableMailbox,
@@ -296,13 +303,18 @@ namespace OnlineServices
                     continue;
                 }
                 var name = item.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase)) ?? key;
+                Func<string, string> named = v => RecipientValued.Contains(key) ? (string)Member(call, v)["Name"] : v;
                 if (value is JsonObject change && (change["Add"] != null || change["Remove"] != null))
                 {
                     var list = item[name] as JsonArray ?? new JsonArray();
                     var current = list.Select(v => v?.ToString()).ToList();
-                    current.AddRange(Strings(change["Add"]).Where(v => !current.Contains(v, StringComparer.OrdinalIgnoreCase)));
-                    current.RemoveAll(v => Strings(change["Remove"]).Contains(v, StringComparer.OrdinalIgnoreCase));
+                    current.AddRange(Strings(change["Add"]).Select(named).Where(v => !current.Contains(v, StringComparer.OrdinalIgnoreCase)));
+                    current.RemoveAll(v => Strings(change["Remove"]).Select(named).Contains(v, StringComparer.OrdinalIgnoreCase));
                     item[name] = new JsonArray(current.Select(v => (JsonNode)v).ToArray());
+                }
+                else if (RecipientValued.Contains(key) && value != null)
+                {
+                    item[name] = value is JsonArray values ? new JsonArray(Strings(values).Select(v => (JsonNode)named(v)).ToArray()) : named(value.ToString());
                 }
                 else
                 {
@@ -326,6 +338,22 @@ namespace OnlineServices
             }
             item["WhenChanged"] = DateTime.UtcNow.ToString("o");
             return item;
+        }
+
+        /// <summary>Set-Mailbox -Type converts a mailbox to a user (Regular), shared, room or equipment mailbox.</summary>
+        private static JsonObject ConvertMailbox(Call call, JsonObject mailbox)
+        {
+            var type = call.Str("Type");
+            if (type != null)
+            {
+                if (!new[] { "Regular", "Shared", "Room", "Equipment" }.Contains(type, StringComparer.OrdinalIgnoreCase))
+                {
+                    throw new CmdletError("System.Management.Automation.ParameterBindingException", "Cannot process argument transformation on parameter 'Type'. Cannot convert value \"" + type
+                        + "\" to type \"Microsoft.Exchange.Management.RecipientTasks.ConvertibleMailboxSubType\".");
+                }
+                mailbox["RecipientTypeDetails"] = type.Equals("Regular", StringComparison.OrdinalIgnoreCase) ? "UserMailbox" : char.ToUpperInvariant(type[0]) + type.Substring(1).ToLowerInvariant() + "Mailbox";
+            }
+            return mailbox;
         }
 
         private static List<string> Strings(JsonNode node) => node switch
