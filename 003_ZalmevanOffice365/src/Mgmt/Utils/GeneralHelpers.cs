@@ -121,7 +121,7 @@ namespace Zalmevan.Office365.Mgmt.Utils
             {
                 // Multi-valued case: the old value is expected as a JSON array string; null gives
                 // an empty set and nothing is resolved.
-                HashSet<string> existingValueHashSet = JsonConvert.DeserializeObject<HashSet<string>>(oldvalue?.ToString()) ?? new HashSet<string>();
+                HashSet<string> existingValueHashSet = JsonConvert.DeserializeObject<HashSet<string>>(oldvalue?.ToString() ?? "null") ?? new HashSet<string>();
                 if (existingValueHashSet.Count > 0)
                 {
                     try
@@ -215,7 +215,7 @@ namespace Zalmevan.Office365.Mgmt.Utils
                         case "ps-ds":
                             // The old value is read as a JSON array so both sides of the change
                             // log are collections.
-                            oldvalue = JsonConvert.DeserializeObject<HashSet<string>>(oldvalue?.ToString()) ?? new HashSet<string>();
+                            oldvalue = JsonConvert.DeserializeObject<HashSet<string>>(oldvalue?.ToString() ?? "null") ?? new HashSet<string>();
                             if (IdentityToUpnHandler.Contains(attributes.attributeName))
                             {
                                 object newValue = ExchangeInputValueHandler(properties[property.Key], mgmtclass, attributes.attributeName, true);
@@ -355,7 +355,7 @@ namespace Zalmevan.Office365.Mgmt.Utils
 
                         case "ps-ds-object-wrap":
                         case "ps-ds":
-                            HashSet<string> existingValueHashSet = JsonConvert.DeserializeObject<HashSet<string>>(oldvalue?.ToString()) ?? new HashSet<string>();
+                            HashSet<string> existingValueHashSet = JsonConvert.DeserializeObject<HashSet<string>>(oldvalue?.ToString() ?? "null") ?? new HashSet<string>();
                             HashSet<string> proval = (properties[property.Key] as List<string>)?.ToHashSet() ?? new HashSet<string>();
                             if (IdentityToUpnHandler.Contains(attributes.attributeName))
                             {
