@@ -251,6 +251,48 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal("MailboxUsers", Read("Get-DynamicDistributionGroup", "Everyone " + tag, "IncludedRecipients"));
             Refused(8210039, 8202, dynamicGroup, new Dictionary<string, object>(), $"The name \"Everyone {tag}\" is already being used. Please try another name.");
 
+            // The mailbox, list and group rows of issue 36: a shared mailbox made and converted, its litigation hold,
+            // forwarding, quotas, send on behalf, address list and archive; the list's owners, members and address list;
+            // the dynamic group's owner. A recipient that is none is refused as Exchange refuses it.
+            var desk = "desk-" + tag.Substring(8) + "@example.org";
+            var deskBox = With(t, ("o365.mailbox:primarysmtpaddress", desk), ("o365.mailbox:displayname", "Desk " + tag), ("o365.mailbox:name", "Desk " + tag));
+            var onDesk = new Dictionary<string, object>(bob) { ["o365.mailbox:userprincipalname"] = desk, ["o365.mailbox:recipienttypedetails"] = 4 };
+            var ghost = "Couldn't find object \"ghost@example.org\". Please make sure that it was spelled correctly or specify a different object.";
+            var bobName = Read("Get-Mailbox", "bob.baker@example.org", "Name");
+            var dl = With(t, ("o365.distributionlist:primarysmtpaddress", list + "@example.org"));
+            var everyone = With(t, ("o365.dynamicdistributiongroup:primarysmtpaddress", "all-" + tag.Substring(8) + "@example.org"));
+            Assert.True(Execute(8210050, 8201, deskBox, new Dictionary<string, object>()).isSuccess);
+            Refused(8210050, 8201, deskBox, new Dictionary<string, object>(), $"The name \"Desk {tag}\" is already being used. Please try another name.");
+            foreach (var (id, toUpdate, source, cmdlet, identity, property, expected, refusedWith) in new (int, Dictionary<string, object>, Dictionary<string, object>, string, string, string, object, (string, object))[]
+            {
+                (8210057, new Dictionary<string, object>(), onDesk, "Get-Mailbox", desk, "RecipientTypeDetails", "EquipmentMailbox", default),
+                (8210058, new Dictionary<string, object> { ["o365.mailbox:litigationholdduration"] = TimeSpan.FromDays(365).Ticks }, onDesk, "Get-Mailbox", desk, "LitigationHoldEnabled", true, default),
+                (8210060, new Dictionary<string, object> { ["o365.mailbox:forwardingaddress"] = "bob.baker@example.org", ["o365.mailbox:delivertomailboxandforward"] = true }, onDesk, "Get-Mailbox", desk, "ForwardingAddress", bobName, ("o365.mailbox:forwardingaddress", "ghost@example.org")),
+                (8210063, new Dictionary<string, object> { ["o365.mailbox:prohibitsendquota"] = 2L << 30, ["o365.mailbox:issuewarningquota"] = 1L << 30, ["o365.mailbox:prohibitsendreceivequota"] = 3L << 30 }, onDesk, "Get-Mailbox", desk, "ProhibitSendQuota", "2 GB (2,147,483,648 bytes)", default),
+                (8210064, new Dictionary<string, object> { ["o365.mailbox:grantsendonbehalfto"] = new List<string> { "bob.baker@example.org" } }, onDesk, "Get-Mailbox", desk, "GrantSendOnBehalfTo", bobName, ("o365.mailbox:grantsendonbehalfto", new List<string> { "ghost@example.org" })),
+                (8210066, new Dictionary<string, object>(), onDesk, "Get-Mailbox", desk, "HiddenFromAddressListsEnabled", true, default),
+                (8210068, new Dictionary<string, object>(), onDesk, "Get-Mailbox", desk, "ArchiveStatus", "Active", default),
+                (8210072, new Dictionary<string, object> { ["o365.distributionlist:managedby"] = new List<string> { "bob.baker@example.org" } }, dl, "Get-DistributionGroup", list, "ManagedBy", bobName, ("o365.distributionlist:managedby", new List<string> { "ghost@example.org" })),
+                (8210076, new Dictionary<string, object> { ["o365.distributionlist:hiddenfromaddresslistsenabled"] = true }, dl, "Get-DistributionGroup", list, "HiddenFromAddressListsEnabled", true, default),
+                (8210082, new Dictionary<string, object> { ["o365.dynamicdistributiongroup:managedby"] = "bob.baker@example.org" }, everyone, "Get-DynamicDistributionGroup", "Everyone " + tag, "ManagedBy", bobName, ("o365.dynamicdistributiongroup:managedby", "ghost@example.org"))
+            })
+            {
+                var report = id < 8210070 ? 8201 : 8202;
+                var done = Execute(id, report, toUpdate, source);
+                Assert.True(done.isSuccess, id + ": " + done.message);
+                var read = Read(cmdlet, identity, property);
+                Assert.Equal(expected.ToString(), (read is System.Collections.IEnumerable many && read is not string ? many.Cast<object>().Single() : read).ToString());
+                if (refusedWith.Item1 != null)
+                    Refused(id, report, new Dictionary<string, object>(toUpdate) { [refusedWith.Item1] = refusedWith.Item2 }, source, ghost);
+                else
+                    Refused(id, report, toUpdate, id == 8210068 ? onDesk : (source == onDesk ? nobody : With(t, ("o365.distributionlist:primarysmtpaddress", "nobody@example.org"))),
+                        id == 8210068 ? $"The mailbox Desk {tag} is already enabled for archive." : notFound);
+            }
+            Assert.True(Execute(8210071, 8202, new Dictionary<string, object> { ["o365.distributionlist:member"] = new List<string> { "bob.baker@example.org" } }, dl).isSuccess);
+            using (var exchange = new ExchangeClient(tenant))
+                Assert.Empty(exchange.Execute("Get-DistributionGroupMember", new Dictionary<string, object> { ["Identity"] = list }));
+            Refused(8210071, 8202, new Dictionary<string, object> { ["o365.distributionlist:member"] = new List<string> { "bob.baker@example.org" } }, With(t, ("o365.distributionlist:primarysmtpaddress", "nobody@example.org")), notFound);
+
             using (DelegationContext.User(Admin))
             {
                 var task = TaskInfo.Get<ExchangeSyncJob>(tenant).PrepareNew(Admin, "Exchange");
@@ -260,6 +302,14 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal(1, Count<Mailbox>(8201, "CustomAttribute1", tag));
             Assert.Equal(1, Count<DistributionList>(8202, "PrimarySmtpAddress", list + "@example.org"));
             Assert.Equal(1, Count<DistributionList>(8202, "PrimarySmtpAddress", "sec-" + tag.Substring(8) + "@example.org"));
+            Assert.Equal(1, Count<Mailbox>(8201, "PrimarySmtpAddress", desk));
+
+            // Deleting the shared mailbox and the list: gone from Exchange, and a second delete finds nothing.
+            foreach (var (id, report, source, identity) in new[] { (8210053, 8201, onDesk, desk), (8210070, 8202, dl, list + "@example.org") })
+            {
+                Assert.True(Execute(id, report, new Dictionary<string, object>(), source).isSuccess);
+                Refused(id, report, new Dictionary<string, object>(), source, $"The operation couldn't be performed because object '{identity}' couldn't be found on 'example.org'.");
+            }
         }
 
         /// <summary>The rows of a report that a signed-in super admin reads, with one rule.</summary>
