@@ -34,6 +34,18 @@ namespace Microsoft.SharePoint.Client
                 throw Missing;
         }
 
+        /// <summary>
+        /// A child the server lacks, bound to this object's context so that the query that loads or changes it fails with
+        /// missing; without a context the error is thrown at once.
+        /// </summary>
+        internal T Lacking<T>(T placeholder, ServerException missing) where T : ClientObject
+        {
+            if (Context == null)
+                throw missing;
+            placeholder.Missing = missing;
+            return Bind(placeholder);
+        }
+
         internal T Bind<T>(T child) where T : ClientObject
         {
             if (child != null && child.Context == null)

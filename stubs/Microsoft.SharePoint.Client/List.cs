@@ -71,11 +71,8 @@ namespace Microsoft.SharePoint.Client
             var list = Bind(Items.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)));
             if (list != null)
                 return list;
-            var missing = new ServerException($"List '{title}' does not exist at site with URL '{ParentWeb?.Url}'.", -2130575322);
-            if (Context == null)
-                throw missing;
-            list = new List { ParentWeb = ParentWeb, Title = title, Context = Context, Missing = missing };
-            list.RootFolder.Missing = missing;
+            list = Lacking(new List { ParentWeb = ParentWeb, Title = title }, new ServerException($"List '{title}' does not exist at site with URL '{ParentWeb?.Url}'.", -2130575322));
+            list.RootFolder.Missing = list.Missing;
             return list;
         }
 

@@ -151,11 +151,8 @@ namespace Microsoft.SharePoint.Client
             var group = Bind(Items.FirstOrDefault(g => string.Equals(g.Title, name, StringComparison.OrdinalIgnoreCase)));
             if (group != null)
                 return group;
-            var missing = new ServerException("Group cannot be found.", -2146232832);
-            if (Context == null)
-                throw missing;
-            group = new Group { Title = name, Context = Context, Missing = missing };
-            group.Users.Missing = missing;
+            group = Lacking(new Group { Title = name }, new ServerException("Group cannot be found.", -2146232832));
+            group.Users.Missing = group.Missing;
             return group;
         }
 
@@ -272,14 +269,8 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>A principal without an assignment here is refused when a query changes or deletes its assignment.</summary>
-        public RoleAssignment GetByPrincipal(Principal principalToFind)
-        {
-            var assignment = Bind(Items.FirstOrDefault(a => a.Member == principalToFind));
-            if (assignment != null)
-                return assignment;
-            var missing = new ServerException("Can not find the principal with id: " + principalToFind?.Id, -2146232832);
-            return Context == null ? throw missing : new RoleAssignment { Member = principalToFind, Owner = this, Context = Context, Missing = missing };
-        }
+        public RoleAssignment GetByPrincipal(Principal principalToFind) => Bind(Items.FirstOrDefault(a => a.Member == principalToFind))
+            ?? Lacking(new RoleAssignment { Member = principalToFind, Owner = this }, new ServerException("Can not find the principal with id: " + principalToFind?.Id, -2146232832));
 
     }
 

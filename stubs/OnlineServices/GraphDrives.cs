@@ -327,7 +327,7 @@ namespace OnlineServices
             var users = new List<JsonObject>();
             foreach (var email in (recipients as JsonArray ?? new JsonArray()).Select(r => (string)r?["email"]))
             {
-                var user = tenant["users"].OfType<JsonObject>().FirstOrDefault(u => email != null && (email.Equals((string)u["userPrincipalName"], StringComparison.OrdinalIgnoreCase) || email.Equals((string)u["mail"], StringComparison.OrdinalIgnoreCase)));
+                var user = tenant.Find("users", email);
                 if (user == null)
                 {
                     return Invalid("The recipient '" + email + "' could not be resolved to a user.");

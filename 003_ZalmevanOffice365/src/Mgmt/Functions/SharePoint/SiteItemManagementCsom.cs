@@ -731,8 +731,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         {
             bool executed = ExecuteClientContext(this.clientContext);
             foreach (ClientContext kept in clientContexts.Values.OfType<ClientContext>().Where(c => c != clientContext).Distinct().ToList())
-                if (executed)
-                    executed = ExecuteClientContext(kept);
+                executed = executed && ExecuteClientContext(kept);
             return executed;
         }
 
