@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
 using System.Threading;
 using NHibernate.Criterion;
@@ -138,12 +137,7 @@ namespace Zalmevan.Tests.Mgmt
             }
         }
 
-        private JsonNode Directory(string path)
-        {
-            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + path);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", online.AppToken("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60"));
-            return JsonNode.Parse(online.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
-        }
+        private JsonNode Directory(string path) => online.Graph("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60", path);
 
         [Fact]
         public void CreatedLicensedUserJoinsACreatedGroup()

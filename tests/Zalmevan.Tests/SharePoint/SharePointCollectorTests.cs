@@ -291,12 +291,7 @@ namespace Zalmevan.Tests.SharePoint
             Refused($"[\"Group {securityGroup} does not exist.\"]", Run(8310089, restriction));
 
             // Drive items and their sharing links through Graph (the Graph stand-in's own drives), read back there.
-            JsonNode Graph(string path)
-            {
-                var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + path);
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", online.AppToken("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60"));
-                return JsonNode.Parse(online.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
-            }
+            JsonNode Graph(string path) => online.Graph("6b1f3c2e-4d5a-4e8b-9c07-1a2b3c4d5e60", path);
             JsonNode Shared(string itemUrl, string part) => Graph("shares/u!" + Convert.ToBase64String(Encoding.UTF8.GetBytes(itemUrl)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + "/" + part);
             Row Item(string itemUrl, Row more) => new Row(more) { ["o365.tenant:id"] = tenantId, ["o365.driveitem:weburl"] = itemUrl };
             var docs = url + "/Shared Documents";

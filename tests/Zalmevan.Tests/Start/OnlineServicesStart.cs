@@ -103,6 +103,14 @@ namespace Zalmevan.Tests.Start
             return (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["access_token"];
         }
 
+        /// <summary>A Graph read (v1.0) in a tenant, with the tenant's application token.</summary>
+        public System.Text.Json.Nodes.JsonNode Graph(string tenant, string path)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/" + path);
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AppToken(tenant));
+            return System.Text.Json.Nodes.JsonNode.Parse(Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
+        }
+
         /// <summary>A user's token through the stand-in's sign-in page (the account chosen on it) and the code it hands back.</summary>
         public string UserToken(string tenant, string login, string scope)
         {
