@@ -58,11 +58,14 @@ namespace Zalmevan.Tests
             Assert.Equal(DateTime.MinValue, QuartzUtil.GetNextFireTime(scheduler, "daily", "daily"));
         }
 
-        [Fact]
-        public void MonthlyTriggerWithAWeekdayBitFiresOnThatWeekdayEveryWeek()
+        // As PgsqlMaintenanceJob schedules the VACUUM (monthly, no date) and ScheduleReportOrganizer a weekly report:
+        // one bit per weekday (Wednesday 03:30).
+        [Theory]
+        [InlineData(PeriodType.Monthly)]
+        [InlineData(PeriodType.Weekly)]
+        public void MonthlyAndWeeklyTriggersWithAWeekdayBitFireOnThatWeekdayEveryWeek(PeriodType type)
         {
-            // As PgsqlMaintenanceJob schedules the VACUUM: monthly, no date, one bit per weekday (Wednesday 03:30).
-            var trigger = SchedulerUtil.PrepareTrigger("vacuum_trigger", null, PeriodType.Monthly, 3, 30, -1, 1 << (int)DayOfWeek.Wednesday, 24, 0, null, null);
+            var trigger = SchedulerUtil.PrepareTrigger("vacuum_trigger", null, type, 3, 30, -1, 1 << (int)DayOfWeek.Wednesday, 24, 0, null, null);
 
             var first = trigger.GetFireTimeAfter(DateTimeOffset.Now).Value.ToLocalTime().DateTime;
             var second = trigger.GetFireTimeAfter(first).Value.ToLocalTime().DateTime;

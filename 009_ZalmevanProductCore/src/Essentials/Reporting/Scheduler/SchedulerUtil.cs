@@ -129,9 +129,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
         /// Builds a trigger for a period:
         /// minute and hour periods repeat every repeatInterval minutes or hours (1 when not given);
         /// daily, weekly, monthly and yearly periods fire at hour:minute:seconds local time, on
-        /// weekday day (1 = Sunday) for weekly, on day date of the month for monthly and yearly
-        /// (the last day when date is past 28 for the months that are shorter), on the weekdays of
-        /// the bitmask day for monthly without a date; custom and cron
+        /// the weekdays of the bitmask day (bit 0 = Sunday; today when not given) for weekly, on day
+        /// date of the month for monthly and yearly (the last day when date is past 28 for the
+        /// months that are shorter), on the weekdays of the bitmask day for monthly without a
+        /// date; custom and cron
         /// periods use cronExpression, else customExpression.
         /// An hour below 0 starts the period now instead of at a time of day. A null name gets a
         /// unique one; a null group leaves the trigger to join the job's group in ScheduleJob.
@@ -180,8 +181,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                     return builder.WithCronSchedule($"{second} {minuteOfHour} {hour} * * ?", c => c.InTimeZone(timeZone)).Build();
                 case "WEEK":
                 case "WEEKLY":
-                    int dayOfWeek = day >= 1 && day <= 7 ? day : (int)TimeZoneInfo.ConvertTime(DateTime.UtcNow, timeZone).DayOfWeek + 1;
-                    return builder.WithCronSchedule($"{second} {minuteOfHour} {Math.Max(hour, 0)} ? * {dayOfWeek}", c => c.InTimeZone(timeZone)).Build();
+                    // day is a bitmask of weekdays (bit 0 = Sunday), as a weekly scheduled report keeps its days.
+                    string daysOfWeek = day > 0 ? DaysOfWeek(day) : ((int)TimeZoneInfo.ConvertTime(DateTime.UtcNow, timeZone).DayOfWeek + 1).ToString();
+                    return builder.WithCronSchedule($"{second} {minuteOfHour} {Math.Max(hour, 0)} ? * {daysOfWeek}", c => c.InTimeZone(timeZone)).Build();
                 case "MONTH":
                 case "MONTHLY":
                     // With no date, day is a bitmask of weekdays (bit 0 = Sunday), as PgsqlMaintenanceJob gives it:
