@@ -399,6 +399,9 @@ namespace Microsoft.SharePoint.Client
         public Folder ParentFolder { get; internal set; }
         internal List ParentList { get; set; }
 
+        /// <summary>On a folder the web lacks: makes it and the missing folders above it (null outside a library).</summary>
+        internal Func<Folder> Make { get; set; }
+
         internal Folder FindFolder(string serverRelativeUrl)
         {
             if (string.Equals(ServerRelativeUrl?.TrimEnd('/'), serverRelativeUrl?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
@@ -430,6 +433,8 @@ namespace Microsoft.SharePoint.Client
 
         public Folder Add(string url)
         {
+            if (Parent.Make?.Invoke() is Folder made)
+                return made.Folders.Add(url);
             var name = url.TrimEnd('/').Split('/').Last();
             var existing = Items.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
             if (existing != null)

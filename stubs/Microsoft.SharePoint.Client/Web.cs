@@ -420,18 +420,27 @@ namespace Microsoft.SharePoint.Client
         public Folder GetFolderByServerRelativeUrl(string serverRelativeUrl)
         {
             var path = ToServerRelative(serverRelativeUrl).TrimEnd('/');
-            foreach (var list in AllLists())
-            {
-                var folder = list.RootFolder.FindFolder(path);
-                if (folder != null)
-                    return Bind(folder);
-            }
-            // A folder the web lacks is reported when the query is sent, as the server reports it.
+            var folder = FindFolder(path);
+            if (folder != null)
+                return Bind(folder);
+            // A folder the web lacks is reported when the query is sent, as the server reports it, unless a folder
+            // added under it in that query made it: Folders.Add makes the missing folders of its url in their library.
             var missing = new ServerException("File Not Found.", -2147024894, "System.IO.FileNotFoundException");
             if (Context == null)
                 throw missing;
-            Context.Enqueue(() => throw missing);
-            return new Folder { Context = Context, ServerRelativeUrl = path };
+            Context.Enqueue(() => { if (FindFolder(path) == null) throw missing; });
+            return new Folder { Context = Context, ServerRelativeUrl = path, Make = () => MakeFolder(path) };
+        }
+
+        Folder FindFolder(string path) => AllLists().Select(l => l.RootFolder.FindFolder(path)).FirstOrDefault(f => f != null);
+
+        /// <summary>The folder at path with the missing folders above it, in the library that holds the path; null outside a library.</summary>
+        Folder MakeFolder(string path)
+        {
+            var folder = AllLists().Select(l => l.RootFolder).FirstOrDefault(r => path.StartsWith(r.ServerRelativeUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase));
+            foreach (var name in folder == null ? new string[0] : path.Substring(folder.ServerRelativeUrl.TrimEnd('/').Length).Split('/', StringSplitOptions.RemoveEmptyEntries))
+                folder = folder.Folders.Add(name);
+            return folder;
         }
 
         public File GetFileByServerRelativeUrl(string serverRelativeUrl)
