@@ -350,9 +350,9 @@ namespace Microsoft.SharePoint.Client
         public string SchemaXml { get; set; }
         internal FieldCollection Owner { get; set; }
 
-        public void Update() { }
+        public void Update() => Context?.Enqueue(ThrowIfMissing);
 
-        public void DeleteObject() => Context?.Enqueue(() => Owner?.RemoveItem(this));
+        public void DeleteObject() => Context?.Enqueue(() => { ThrowIfMissing(); Owner?.RemoveItem(this); });
     }
 
     public class FieldCollection : ClientObjectCollection<Field>
@@ -368,8 +368,13 @@ namespace Microsoft.SharePoint.Client
             return AddItem(new Field { InternalName = name, Title = (string)x.Attribute("DisplayName") ?? name, FieldTypeKind = type, SchemaXml = schemaXml, Owner = this });
         }
 
-        public Field GetByInternalNameOrTitle(string strName) => Bind(Items.FirstOrDefault(f => string.Equals(f.InternalName, strName, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Title, strName, StringComparison.OrdinalIgnoreCase)))
-            ?? throw new ServerException($"Column '{strName}' does not exist. It may have been deleted by another user.", -2147024809);
+        /// <summary>A column the list lacks is refused when a query loads or changes it, as the server refuses it.</summary>
+        public Field GetByInternalNameOrTitle(string strName)
+        {
+            Context ??= ParentList?.Context;
+            return Bind(Items.FirstOrDefault(f => string.Equals(f.InternalName, strName, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Title, strName, StringComparison.OrdinalIgnoreCase)))
+                ?? Lacking(new Field { Owner = this }, ParentList?.Missing ?? new ServerException($"Column '{strName}' does not exist. It may have been deleted by another user.", -2147024809));
+        }
 
         public Field GetByTitle(string title) => GetByInternalNameOrTitle(title);
     }
