@@ -348,8 +348,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                     // Non-overwriting schedules stamp each file name with the run date and time,
                     // so earlier outputs in the same folder are kept.
                     pattern = scheduledReportInfo.isOverWriting
-                        ? scheduledReportInfo.localFilesContainer + "\\{FileName}.{FileExtension}"
-                        : $"{scheduledReportInfo.localFilesContainer}\\{{FileName}}-{date}-{time}.{{FileExtension}}";
+                        ? Path.Combine(scheduledReportInfo.localFilesContainer, "{FileName}.{FileExtension}")
+                        : Path.Combine(scheduledReportInfo.localFilesContainer, $"{{FileName}}-{date}-{time}.{{FileExtension}}");
                 }
 
                 // Intelligent filters are resolved against this run's timestamp, the same one used
