@@ -1,6 +1,7 @@
 // Stands in for Microsoft.SharePoint.Client.Runtime (SharePoint Online CSOM runtime: ClientContext, ClientObject,
 // collections, Load/LoadQuery/ExecuteQuery), which is not served. Only the members the callers use. The objects live
 // in memory in SharePointOnlineFarm (one per process): loads read them, queries run over them, updates write them.
+// The stand-in program's Graph drives (stubs/OnlineServices/GraphDrives.cs) are told of each file added (RecordInGraph).
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -8,6 +9,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace Microsoft.SharePoint.Client
@@ -266,6 +269,25 @@ namespace Microsoft.SharePoint.Client
                 if (name.EndsWith(suffix))
                     name = name.Substring(0, name.Length - suffix.Length);
             return name;
+        }
+
+        static readonly HttpClient graph = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+
+        /// <summary>
+        /// Records a file stored here (its absolute url and size) in the stand-in program's Graph drives, through the
+        /// stand-ins' own channel and the process's proxy, so that Graph finds it as in the service's one store. Without
+        /// the program (in-process tests) the call fails and is ignored.
+        /// </summary>
+        internal static void RecordInGraph(string url, long size)
+        {
+            var share = "u!" + Convert.ToBase64String(Encoding.UTF8.GetBytes(url)).TrimEnd('=').Replace('/', '_').Replace('+', '-');
+            try
+            {
+                graph.Send(new HttpRequestMessage(HttpMethod.Post, $"https://graph.microsoft.com/standins/shares/{share}/file?size={size}")).Dispose();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         internal static void AddSite(Site site)

@@ -1,5 +1,6 @@
 // Stands in for Microsoft.SharePoint.Client (SharePoint Online CSOM lists, items, fields, folders and files), which is
-// not served. Only the members the callers use; the content is kept in memory.
+// not served. Only the members the callers use; the content is kept in memory, and a file added is recorded in the
+// stand-in program's Graph drives too (SharePointOnlineFarm.RecordInGraph), as the service keeps one store behind both.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -528,6 +529,7 @@ namespace Microsoft.SharePoint.Client
                 file.content.Write(parameters.Content, 0, parameters.Content.Length);
             else
                 parameters.ContentStream?.CopyTo(file.content);
+            Parent.Context?.Enqueue(() => SharePointOnlineFarm.RecordInGraph(new Uri(new Uri(Parent.ParentList?.ParentWeb.Url ?? Parent.Context.Url), file.ServerRelativeUrl).AbsoluteUri, file.Length));
             return Bind(file);
         }
 

@@ -3,10 +3,12 @@
 // through shares/{u!...}/site and /driveItem; a drive's items read, made (a folder under children, a file through an
 // upload session), renamed, moved and deleted; an item's sharing links made (createLink), read (its permissions,
 // shares/{u!...}/permission), granted to and revoked from people, their expiry changed and deleted.
-// The Graph drives are this program's own store (the tenant's "drives"), not the libraries of the CSOM stand-in,
-// which lives in the server's process: a site and its drive are computed from the URL the request names (the host of
-// the tenant's root site or its -my host; /sites/x, /teams/x, or /personal/x of a user of the directory, by the user
-// principal name with '@' and '.' as '_', as the product forms it; then the library's name), and made on first use.
+// The Graph drives are this program's own store (the tenant's "drives"): a site and its drive are computed from the URL
+// the request names (the host of the tenant's root site or its -my host; /sites/x, /teams/x, or /personal/x of a user
+// of the directory, by the user principal name with '@' and '.' as '_', as the product forms it; then the library's
+// name), and made on first use. The CSOM stand-in lives in the server's process; the service has one store behind both,
+// so each file it stores is recorded here too, through the stand-ins' own channel (not one of Graph's paths):
+// POST /standins/shares/{u!url}/file?size=N, which adds the file, and its missing folders, to the drive of the URL.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -39,6 +41,13 @@ namespace OnlineServices
                 graph.MapMethods(v + "/sites/{site}/drives/{drive}/{**rest}", new[] { "GET", "POST", "PATCH", "PUT", "DELETE" },
                     (Func<HttpContext, string, string, string, Task<IResult>>)((c, site, drive, rest) => Drive(c, directory, drive, rest)));
             }
+            graph.MapPost("/standins/shares/{share}/file", (string share, long size) =>
+            {
+                lock (directory.Sync)
+                {
+                    return directory.Tenants.FirstOrDefault(t => Shared(t, share) != null) is { } tenant ? Record(tenant, share, size) : NotFound();
+                }
+            });
         }
 
         private static IResult NotFound()
@@ -93,6 +102,23 @@ namespace OnlineServices
                 }
             }
             return (drive, item);
+        }
+
+        /// <summary>Records the file of a shared web URL (the stand-ins' own channel): adds it and its missing folders, or sets its size.</summary>
+        private static IResult Record(Tenant tenant, string share, long size)
+        {
+            var (drive, item) = Shared(tenant, share).Value;
+            var path = Uri.UnescapeDataString(new Uri(Decode(share)).AbsolutePath).Substring(Uri.UnescapeDataString(new Uri((string)drive["webUrl"]).AbsolutePath).Length);
+            var names = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            var parent = Root(drive);
+            foreach (var name in names.SkipLast(1))
+            {
+                parent = Children(drive, parent).FirstOrDefault(i => ((string)i["name"]).Equals(name, StringComparison.OrdinalIgnoreCase)) ?? Add(drive, parent, name, new JsonObject(), 0);
+            }
+            item ??= Add(drive, parent, names.Last(), null, size);
+            item["size"] = size;
+            item["lastModifiedDateTime"] = Now();
+            return Results.Json(Shape(drive, item));
         }
 
         /// <summary>The sharing link of a shared link URL (u!...) with its item and drive, or null.</summary>
