@@ -45,7 +45,7 @@ namespace OnlineServices
             {
                 lock (directory.Sync)
                 {
-                    return directory.Tenants.FirstOrDefault(t => Shared(t, share) != null) is { } tenant ? Record(tenant, share, size) : NotFound();
+                    return directory.Tenants.Select(t => Shared(t, share)).FirstOrDefault(s => s != null) is { } shared ? Record(shared.drive, shared.item, share, size) : NotFound();
                 }
             });
         }
@@ -105,9 +105,8 @@ namespace OnlineServices
         }
 
         /// <summary>Records the file of a shared web URL (the stand-ins' own channel): adds it and its missing folders, or sets its size.</summary>
-        private static IResult Record(Tenant tenant, string share, long size)
+        private static IResult Record(JsonObject drive, JsonObject item, string share, long size)
         {
-            var (drive, item) = Shared(tenant, share).Value;
             var path = Uri.UnescapeDataString(new Uri(Decode(share)).AbsolutePath).Substring(Uri.UnescapeDataString(new Uri((string)drive["webUrl"]).AbsolutePath).Length);
             var names = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
             var parent = Root(drive);
