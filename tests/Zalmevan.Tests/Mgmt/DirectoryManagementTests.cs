@@ -29,7 +29,8 @@ namespace Zalmevan.Tests.Mgmt
         // registers the service app in the stand-in's directory): creating a user through api/management/action/
         // selective stops at the licence check (false); a department changed through multiRowsEdit is in the stand-in's
         // directory, and in the All Users report after the next collection; the same change for a user that the
-        // directory doesn't hold ends in the management task's error, Graph's answer for that user.
+        // directory doesn't hold ends in the management task's error, Graph's answer for that user. A group's description
+        // (its global ids, on the All Groups report) likewise, in a task named after the report's item ("Updated Group").
         [Fact]
         public void ManagementChangesTheDirectoryAndAnUnknownUserFails()
         {
@@ -55,17 +56,35 @@ namespace Zalmevan.Tests.Mgmt
             string Department() => (string)DirectoryCollectionTests.Directory(start, "users/carol.chen@example.org?$select=department")["department"];
             for (var i = 0; i < 60 && Department() != "Marketing"; i++) Thread.Sleep(1000);
             Assert.Equal("Marketing", Department());
+            JsonArray Describe(string group) => new JsonArray(new JsonObject
+            {
+                ["data"] = new JsonObject { ["o365.tenant:id"] = tenantId, ["o365.group:id"] = group },
+                ["toUpdate"] = new JsonObject { ["o365.group:description"] = new JsonObject { ["newValue"] = "Finance and audit" } }
+            });
+            Assert.Equal("true", Post(client, "/api/management/action/multiRowsEdit?reportId=812502", Describe("b2000000-0000-4000-8000-000000000001")));
+            string Description() => (string)DirectoryCollectionTests.Directory(start, "groups/b2000000-0000-4000-8000-000000000001?$select=description")["description"];
+            for (var i = 0; i < 60 && Description() != "Finance and audit"; i++) Thread.Sleep(1000);
+            Assert.Equal("Finance and audit", Description());
             DirectoryCollectionTests.Collect(client, "AzureSyncJob", tenantId);
             var marketing = new JsonObject { ["easyFilterForServer"] = new JsonArray(new JsonObject { ["id"] = 812009, ["condition"] = 86, ["value"] = "Marketing" }) };
             Assert.Single(DirectoryCollectionTests.Rows(client, 812501, marketing));
+            var audit = new JsonObject { ["easyFilterForServer"] = new JsonArray(new JsonObject { ["id"] = 812104, ["condition"] = 86, ["value"] = "Finance and audit" }) };
+            Assert.Single(DirectoryCollectionTests.Rows(client, 812502, audit));
 
+            JsonNode Failed(string name)
+            {
+                JsonNode failed = null;
+                for (var i = 0; i < 60 && failed == null; i++, Thread.Sleep(1000))
+                    failed = Enumerable.Range(1, 20).Select(id => JsonNode.Parse(client.GetStringAsync("/api/task/taskInfo/listByTask/ManagementActionTask/" + id).Result)["taskDetail"])
+                        .FirstOrDefault(detail => ((string)detail?["message"])?.Contains(name) == true);
+                Assert.False((bool)failed["isSuccess"]);
+                Assert.Equal($"Resource '{name}' does not exist or one of its queried reference-property objects are not present.", (string)failed["message"]);
+                return failed;
+            }
             Assert.Equal("true", Post(client, "/api/management/action/multiRowsEdit?reportId=812501", Edit(tenantId, "nobody@example.org", "Marketing")));
-            JsonNode failed = null;
-            for (var i = 0; i < 60 && failed == null; i++, Thread.Sleep(1000))
-                failed = Enumerable.Range(1, 20).Select(id => JsonNode.Parse(client.GetStringAsync("/api/task/taskInfo/listByTask/ManagementActionTask/" + id).Result)["taskDetail"])
-                    .FirstOrDefault(detail => ((string)detail?["message"])?.Contains("nobody@example.org") == true);
-            Assert.False((bool)failed["isSuccess"]);
-            Assert.Equal("Resource 'nobody@example.org' does not exist or one of its queried reference-property objects are not present.", (string)failed["message"]);
+            Assert.Equal("Updated User", (string)Failed("nobody@example.org")["taskName"]);
+            Assert.Equal("true", Post(client, "/api/management/action/multiRowsEdit?reportId=812502", Describe("b2000000-0000-4000-8000-0000000000ff")));
+            Assert.Equal("Updated Group", (string)Failed("b2000000-0000-4000-8000-0000000000ff")["taskName"]);
         }
     }
 }
