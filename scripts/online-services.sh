@@ -5,11 +5,13 @@
 # authority, new at each start) and the product's UrlConfig settings for the vendor hosts. Its process id goes to
 # FOLDER/online-services.pid (a stand-in left from an earlier start is stopped first), its log beside it.
 # Ports: ONLINE_HTTP_PORT (vendor hosts, 5100), ONLINE_PROXY_PORT (5180), ONLINE_TLS_PORT (5143); ONLINE_SEED
-# names another seed file.
-#   usage: scripts/online-services.sh FOLDER
+# names another seed file. With --state FILE the stand-in saves what the product changed there to FILE and starts
+# from FILE when it is present (else from the seed); without it, each start begins from the seed and nothing is saved.
+#   usage: scripts/online-services.sh FOLDER [--state FILE]
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 RUN="$1"
+STATE=("${@:2}")
 HTTP_PORT="${ONLINE_HTTP_PORT:-5100}"
 PROXY_PORT="${ONLINE_PROXY_PORT:-5180}"
 TLS_PORT="${ONLINE_TLS_PORT:-5143}"
@@ -21,7 +23,7 @@ if [ -f "$RUN/online-services.pid" ]; then
     sleep 1
 fi
 rm -f "$RUN/authority.pem"
-nohup dotnet "$OUT/OnlineServices.dll" --seed "${ONLINE_SEED:-$OUT/seed.json}" --ca-out "$RUN/authority.pem" \
+nohup dotnet "$OUT/OnlineServices.dll" --seed "${ONLINE_SEED:-$OUT/seed.json}" "${STATE[@]}" --ca-out "$RUN/authority.pem" \
     --http "$HTTP_PORT" --proxy "$PROXY_PORT" --tls "$TLS_PORT" >"$RUN/online-services.log" 2>&1 &
 echo $! >"$RUN/online-services.pid"
 for _ in $(seq 1 100); do

@@ -7,8 +7,9 @@
 # Kestrel listens where 007_ZalmevanWebPortal/appsettings.json's "Urls" says (http://localhost:5000);
 # ASPNETCORE_URLS or `--urls URL` change it. Arguments go to the program.
 # Microsoft's online services and the vendor hosts are reached through their stand-in (stubs/OnlineServices),
-# which scripts/online-services.sh starts first (its settings in .run/online-services.env) and this script stops
-# when the server ends; scripts/client-apps.sh stores the app registrations of its seed among the product's custom
+# which scripts/online-services.sh starts first (its settings in .run/online-services.env; what the product changed
+# there kept in .run/online-services-state.json, from which its next start goes on) and this script stops when the
+# server ends; scripts/client-apps.sh stores the app registrations of its seed among the product's custom
 # apps once the server's database is up.
 #   usage: scripts/start.sh [program arguments]
 set -euo pipefail
@@ -18,7 +19,7 @@ INSTALL="$WEB/bin/Debug"
 
 dotnet build "$WEB/ZalmevanWebPortal.csproj" -v:q -nologo
 bash "$ROOT/scripts/install-root.sh" "$INSTALL"
-bash "$ROOT/scripts/online-services.sh" "$ROOT/.run"
+bash "$ROOT/scripts/online-services.sh" "$ROOT/.run" --state "$ROOT/.run/online-services-state.json"
 trap 'kill "$(cat "$ROOT/.run/online-services.pid")" 2>/dev/null || true' EXIT
 source "$ROOT/.run/online-services.env"
 export ZalmeVan_Installation_Folder="$INSTALL"

@@ -1,6 +1,8 @@
 // Stand-in for the directories behind Microsoft's online services: one in-memory directory per tenant, seeded from
 // a JSON file ({"tenants":[{"id", "displayName", "domains":[…], "users":[…], "groups":[…], …}]}), each collection
-// an array of objects in the shape Microsoft Graph answers. What the product writes changes it; nothing is saved.
+// an array of objects in the shape Microsoft Graph answers. What the product writes changes it; Save keeps it in a file
+// of the seed's shape, which Load reads at the next start in the seed's place, as the services keep what they were told.
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace OnlineServices
@@ -12,6 +14,8 @@ namespace OnlineServices
         /// <summary>Every read and write of the directory holds this lock.</summary>
         public readonly object Sync = new object();
 
+        private byte[] saved;
+
         public static Directory Load(string path)
         {
             var directory = new Directory();
@@ -20,7 +24,42 @@ namespace OnlineServices
             {
                 directory.Tenants.Add(new Tenant(tenant.AsObject()));
             }
+            directory.saved = directory.Text();
             return directory;
+        }
+
+        /// <summary>Writes the directory to a file (a new file, then renamed over it) when it changed since it was loaded or last written.</summary>
+        public void Save(string path)
+        {
+            lock (Sync)
+            {
+                var text = Text();
+                if (text.AsSpan().SequenceEqual(saved))
+                {
+                    return;
+                }
+                File.WriteAllBytes(path + ".new", text);
+                File.Move(path + ".new", path, true);
+                saved = text;
+            }
+        }
+
+        /// <summary>The directory as JSON in the seed's shape.</summary>
+        private byte[] Text()
+        {
+            using var buffer = new MemoryStream();
+            using (var writer = new Utf8JsonWriter(buffer, new JsonWriterOptions { Indented = true }))
+            {
+                writer.WriteStartObject();
+                writer.WriteStartArray("tenants");
+                foreach (var tenant in Tenants)
+                {
+                    tenant.Data.WriteTo(writer);
+                }
+                writer.WriteEndArray();
+                writer.WriteEndObject();
+            }
+            return buffer.ToArray();
         }
 
         /// <summary>The tenant of an id or of one of its domain names, or null.</summary>

@@ -1,11 +1,12 @@
 // Stand-in for Microsoft's online services and the vendor hosts that the product reaches, none of which can be had
 // on this machine: Microsoft sign-in and Microsoft Graph (SignIn.cs, Graph*.cs), the Exchange admin API, the Teams
 // developer portal and the Bot Framework connector (TeamsDevPortal.cs, BotConnector.cs), and the vendor hosts of 006
-// WebSiteLink. One in-memory directory per tenant, seeded from a JSON file (Directory.cs).
+// WebSiteLink. One in-memory directory per tenant, seeded from a JSON file (Directory.cs); with --state, what the
+// product changed there is saved to that file after each request that changed it and loaded from it at the next start.
 // Microsoft's hosts are reached through an HTTP proxy (ConnectProxy.cs, HTTPS_PROXY) whose tunnels end at a TLS
 // port with a certificate per host name from this program's own authority (Authority.cs), written to --ca-out at
 // start; the vendor hosts are plain HTTP on --http, where the product's UrlConfig settings point.
-//   usage: OnlineServices [--seed FILE] [--ca-out FILE] [--http PORT] [--proxy PORT] [--tls PORT]
+//   usage: OnlineServices [--seed FILE] [--state FILE] [--ca-out FILE] [--http PORT] [--proxy PORT] [--tls PORT]
 using System.Net;
 using OnlineServices;
 
@@ -22,7 +23,8 @@ for (var i = 0; i + 1 < args.Length; i += 2)
     options[args[i]] = args[i + 1];
 }
 
-var directory = OnlineServices.Directory.Load(options["--seed"]);
+options.TryGetValue("--state", out var state);
+var directory = OnlineServices.Directory.Load(File.Exists(state) ? state : options["--seed"]);
 var authority = new Authority();
 File.WriteAllText(options["--ca-out"], authority.CertificatePem + "\n");
 
@@ -45,6 +47,20 @@ app.Use((context, next) =>
     }
     return next(context);
 });
+if (state != null)
+{
+    app.Use(async (context, next) =>
+    {
+        try
+        {
+            await next(context);
+        }
+        finally
+        {
+            directory.Save(state);
+        }
+    });
+}
 app.UseRouting();
 
 SignIn.Map(app, directory);
