@@ -1,6 +1,6 @@
 // Stands in for Microsoft.Office.Client.Policy (SharePoint Online CSOM compliance policy: retention labels published to
 // sites, Microsoft.SharePoint.Client.CompliancePolicy), which is not served. Only the members the callers use; the
-// labels are kept in memory per tenant.
+// labels are kept per tenant, with the sites of the stand-in (FarmState.cs).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ namespace Microsoft.SharePoint.Client.CompliancePolicy
     public static class SPPolicyStoreProxy
     {
         /// <summary>Retention labels published in each tenant.</summary>
-        static readonly ConcurrentDictionary<string, List<ComplianceTag>> published = new ConcurrentDictionary<string, List<ComplianceTag>>();
+        internal static readonly ConcurrentDictionary<string, List<ComplianceTag>> published = new ConcurrentDictionary<string, List<ComplianceTag>>();
 
         internal static void Publish(string tenantName, ComplianceTag tag) => published.GetOrAdd(tenantName, _ => new List<ComplianceTag>()).Add(tag);
 

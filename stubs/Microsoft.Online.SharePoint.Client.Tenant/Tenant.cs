@@ -1,6 +1,7 @@
 // Stands in for Microsoft.Online.SharePoint.Client.Tenant (SharePoint Online tenant administration CSOM: Tenant,
 // SiteProperties, site enumeration, hub sites, sharing settings), which is not served. Only the members the callers
-// use. The tenant works on the in-memory sites of the stand-in: create, list, read, update and remove them.
+// use. The tenant works on the sites of the stand-in (SharePointOnlineFarm): create, list, read, update and remove them;
+// its settings and hub sites are kept with them (FarmState.cs).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -209,8 +210,8 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
     /// <summary>The tenant of the admin site the context points at (https://name-admin.sharepoint.com).</summary>
     public class Tenant : ClientObject
     {
-        static readonly ConcurrentDictionary<string, TenantSettings> settings = new ConcurrentDictionary<string, TenantSettings>();
-        static readonly ConcurrentDictionary<string, HubSiteProperties> hubSites = new ConcurrentDictionary<string, HubSiteProperties>(StringComparer.OrdinalIgnoreCase);
+        internal static readonly ConcurrentDictionary<string, TenantSettings> settings = new ConcurrentDictionary<string, TenantSettings>();
+        internal static readonly ConcurrentDictionary<string, HubSiteProperties> hubSites = new ConcurrentDictionary<string, HubSiteProperties>(StringComparer.OrdinalIgnoreCase);
 
         readonly string tenantName;
         readonly TenantSettings s;
@@ -223,7 +224,7 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
         }
 
         /// <summary>The tenant-wide settings, kept per tenant across contexts.</summary>
-        class TenantSettings
+        internal class TenantSettings
         {
             internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
             internal string idleSignOut = "False,00:00:00,00:00:00";

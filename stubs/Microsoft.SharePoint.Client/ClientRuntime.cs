@@ -1,6 +1,8 @@
 // Stands in for Microsoft.SharePoint.Client.Runtime (SharePoint Online CSOM runtime: ClientContext, ClientObject,
 // collections, Load/LoadQuery/ExecuteQuery), which is not served. Only the members the callers use. The objects live
 // in memory in SharePointOnlineFarm (one per process): loads read them, queries run over them, updates write them.
+// With SPO_STANDIN_STATE set (scripts/start.sh sets it), the farm is kept in that file (FarmState.cs) after the queries
+// and read from it at its first use, so the sites outlive a restart of the process, as on the service.
 // The stand-in program's Graph drives (stubs/OnlineServices/GraphDrives.cs) are told of each file added (RecordInGraph).
 using System;
 using System.Collections;
@@ -11,7 +13,10 @@ using System.Linq.Expressions;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Online.SharePoint.TenantAdministration;
+using Microsoft.SharePoint.Client.CompliancePolicy;
 
 namespace Microsoft.SharePoint.Client
 {
@@ -220,8 +225,15 @@ namespace Microsoft.SharePoint.Client
 
             var batch = pending ?? new List<Action>();
             pending = null;
-            foreach (var action in batch)
-                action();
+            try
+            {
+                foreach (var action in batch)
+                    action();
+            }
+            finally
+            {
+                SharePointOnlineFarm.Changed();
+            }
         }
 
         public void Dispose() { }
@@ -251,12 +263,59 @@ namespace Microsoft.SharePoint.Client
 
     /// <summary>
     /// The SharePoint Online tenants of this process: site collections by url. Sites come in through
-    /// Tenant.CreateSite and webs through Web.Webs.Add, as on the real service.
+    /// Tenant.CreateSite and webs through Web.Webs.Add, as on the real service. Kept in the file SPO_STANDIN_STATE
+    /// names, when it names one: read at the first use, written after the queries.
     /// </summary>
     internal static class SharePointOnlineFarm
     {
         static readonly ConcurrentDictionary<string, Site> sites = new ConcurrentDictionary<string, Site>(StringComparer.OrdinalIgnoreCase);
         static readonly ConcurrentDictionary<string, Site> deletedSites = new ConcurrentDictionary<string, Site>(StringComparer.OrdinalIgnoreCase);
+
+        static readonly string stateFile = Environment.GetEnvironmentVariable("SPO_STANDIN_STATE");
+        static readonly object writing = new object();
+        static int saveDue;
+
+        static SharePointOnlineFarm()
+        {
+            if (string.IsNullOrEmpty(stateFile))
+                return;
+            if (System.IO.File.Exists(stateFile))
+                FarmState.Read(stateFile, State());
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (saveDue == 1) Save(); };
+        }
+
+        static FarmState State() => new FarmState
+        {
+            Sites = sites,
+            DeletedSites = deletedSites,
+            TenantSettings = Tenant.settings,
+            HubSites = Tenant.hubSites,
+            RetentionLabels = SPPolicyStoreProxy.published,
+        };
+
+        /// <summary>After a query: the farm is written a second later, once for the queries of that second.</summary>
+        internal static void Changed()
+        {
+            if (!string.IsNullOrEmpty(stateFile) && Interlocked.Exchange(ref saveDue, 1) == 0)
+                Task.Delay(1000).ContinueWith(_ => Save());
+        }
+
+        static void Save()
+        {
+            lock (writing)
+            {
+                saveDue = 0;
+                try
+                {
+                    FarmState.Write(stateFile, State());
+                }
+                catch (InvalidOperationException)
+                {
+                    // A query changed the objects while they were written: write them again.
+                    Changed();
+                }
+            }
+        }
 
         internal static string Normalize(string url) => url?.Trim().TrimEnd('/').ToLowerInvariant();
 

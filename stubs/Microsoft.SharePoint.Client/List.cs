@@ -1,6 +1,7 @@
 // Stands in for Microsoft.SharePoint.Client (SharePoint Online CSOM lists, items, fields, folders and files), which is
-// not served. Only the members the callers use; the content is kept in memory, and a file added is recorded in the
-// stand-in program's Graph drives too (SharePointOnlineFarm.RecordInGraph), as the service keeps one store behind both.
+// not served. Only the members the callers use; the content is kept in memory (and across a restart: FarmState.cs),
+// and a file added is recorded in the stand-in program's Graph drives too (SharePointOnlineFarm.RecordInGraph), as the
+// service keeps one store behind both.
 using System;
 using System.Collections.Generic;
 using System.IO;

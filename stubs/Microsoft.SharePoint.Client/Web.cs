@@ -1,5 +1,6 @@
 // Stands in for Microsoft.SharePoint.Client (SharePoint Online CSOM object model: Site, Web, List, ListItem, users,
-// groups, roles, files, folders), which is not served. Only the members the callers use; objects live in memory.
+// groups, roles, files, folders), which is not served. Only the members the callers use; objects live in memory, in
+// SharePointOnlineFarm, which keeps them across a restart (FarmState.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
