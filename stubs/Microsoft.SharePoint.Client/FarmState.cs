@@ -56,7 +56,7 @@ namespace Microsoft.SharePoint.Client
         /// </summary>
         class Fields : DefaultContractResolver
         {
-            static bool Own(Type type) => type.Assembly == typeof(Site).Assembly && (type.Namespace ?? "").StartsWith("Microsoft.");
+            static bool Own(Type type) => type.IsClass && type.Assembly == typeof(Site).Assembly && (type.Namespace ?? "").StartsWith("Microsoft.");
 
             protected override JsonContract CreateContract(Type objectType) => Own(objectType) ? CreateObjectContract(objectType) : base.CreateContract(objectType);
 
@@ -103,7 +103,7 @@ namespace Microsoft.SharePoint.Client
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
                 writer.WriteStartArray();
-                writer.WriteValue(value.GetType().AssemblyQualifiedName);
+                writer.WriteValue(value.GetType().FullName + ", " + value.GetType().Assembly.GetName().Name);
                 serializer.Serialize(writer, value);
                 writer.WriteEndArray();
             }
