@@ -9,8 +9,7 @@
 # Microsoft's online services and the vendor hosts are reached through their stand-in (stubs/OnlineServices),
 # which scripts/online-services.sh starts first (its settings in .run/online-services.env) and this script stops
 # when the server ends; scripts/client-apps.sh stores the app registrations of its seed among the product's custom
-# apps once the server's database is up. The in-process SharePoint stand-in keeps its sites in .run/sharepoint.json
-# (SPO_STANDIN_STATE) across restarts; delete the file to start with none.
+# apps once the server's database is up.
 #   usage: scripts/start.sh [program arguments]
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -23,6 +22,7 @@ bash "$ROOT/scripts/online-services.sh" "$ROOT/.run"
 trap 'kill "$(cat "$ROOT/.run/online-services.pid")" 2>/dev/null || true' EXIT
 source "$ROOT/.run/online-services.env"
 export ZalmeVan_Installation_Folder="$INSTALL"
+# The in-process SharePoint stand-in keeps its sites in this file over a restart; deleting it starts it with none.
 export SPO_STANDIN_STATE="$ROOT/.run/sharepoint.json"
 # appsettings.json's "Urls" outranks ASPNETCORE_URLS, so the variable is handed on as --urls.
 dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- ${ASPNETCORE_URLS:+--urls "$ASPNETCORE_URLS"} "$@" &

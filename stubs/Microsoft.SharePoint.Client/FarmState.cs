@@ -26,7 +26,7 @@ namespace Microsoft.SharePoint.Client
         public ConcurrentDictionary<string, HubSiteProperties> HubSites;
         public ConcurrentDictionary<string, List<ComplianceTag>> RetentionLabels;
 
-        internal static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             ContractResolver = new Fields(),
             PreserveReferencesHandling = PreserveReferencesHandling.Objects,
@@ -34,12 +34,15 @@ namespace Microsoft.SharePoint.Client
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             MaxDepth = null,
             Converters = { new Content() },
-        });
+        };
+
+        /// <summary>A serializer of its own for each write and read, whose reference ids start at 1.</summary>
+        static JsonSerializer Serializer() => JsonSerializer.Create(settings);
 
         internal static void Write(string path, FarmState state)
         {
             using (var writer = new StreamWriter(path + ".new"))
-                Serializer.Serialize(writer, state);
+                Serializer().Serialize(writer, state);
             System.IO.File.Move(path + ".new", path, true);
         }
 
@@ -47,7 +50,7 @@ namespace Microsoft.SharePoint.Client
         internal static void Read(string path, FarmState state)
         {
             using var reader = new JsonTextReader(new StreamReader(path));
-            Serializer.Populate(reader, state);
+            Serializer().Populate(reader, state);
         }
 
         /// <summary>
