@@ -23,6 +23,8 @@ bash "$ROOT/scripts/online-services.sh" "$ROOT/.run" --state "$ROOT/.run/online-
 trap 'kill "$(cat "$ROOT/.run/online-services.pid")" 2>/dev/null || true' EXIT
 source "$ROOT/.run/online-services.env"
 export ZalmeVan_Installation_Folder="$INSTALL"
+# The in-process SharePoint stand-in keeps its sites in this file over a restart; deleting it starts it with none.
+export SPO_STANDIN_STATE="$ROOT/.run/sharepoint.json"
 # appsettings.json's "Urls" outranks ASPNETCORE_URLS, so the variable is handed on as --urls.
 dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- ${ASPNETCORE_URLS:+--urls "$ASPNETCORE_URLS"} "$@" &
 SERVER=$!
