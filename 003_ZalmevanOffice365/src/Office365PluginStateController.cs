@@ -577,7 +577,7 @@ public class Office365PluginStateController : PluginStateController, IMicroservi
             });
 
             //initialize and load data change tracking
-            EntityManager.Initialize(pluginStateController: typeof(Office365PluginStateController));
+            EntityManager.Initialize(true, typeof(Office365PluginStateController));
 
             // Tenant sync runs under the app delegation context, which is disposed straight after.
             using (var context = DelegationContext.App)
