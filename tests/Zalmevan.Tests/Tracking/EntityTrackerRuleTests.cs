@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.ProductCore.Entity.Tracking;
@@ -9,6 +11,7 @@ using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence;
 using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Office365;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Tracking
@@ -56,6 +59,31 @@ namespace Zalmevan.Tests.Tracking
                 + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"all tenants\",\"filter\":\"[]\",\"toInclude\":true}]}";
             var answer = real.Client.PostAsync("/api/entity/tracker/validateRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result;
             Assert.Equal("Success", (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["status"]);
+        }
+
+        // A mailbox rule (monitoring entity config 4, over ExchangeUserView) on the tenant that RealStart added, after its
+        // Exchange sync: api/entity/stats/get counts, on the tenant's scope, every mailbox of the Mailboxes report.
+        [Fact]
+        public void MailboxRuleTracksTheMailboxesOfTheExchangeSync()
+        {
+            var client = real.Client;
+            var tenant = DirectoryCollectionTests.TenantId(client);
+            Assert.Equal("Success", (string)JObject.Parse(client.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + tenant).Result)["status"]);
+            DirectoryCollectionTests.Collect(client, "ExchangeSyncJob", tenant);
+            var mailboxes = (int)JObject.Parse(client.PostAsync("/api/reports/default?reportId=8201&pageIndex=1&pageSize=10&getCount=true",
+                new StringContent("{}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["pagedList"]["TotalCount"];
+            Assert.Equal(2, mailboxes);
+
+            var rule = "{\"configurationProfileInfo\":{\"ScopeType\":1,\"ScopeId\":" + tenant + ",\"monitoringEntityConfigId\":4,\"name\":\"Track all mailboxes\"},"
+                + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"all mailboxes\",\"filter\":\"[]\",\"toInclude\":true,"
+                + "\"filterPersistentModel\":\"Zalmevan.Office365.Exchange.PersistentObjects.ExchangeUserView\"}]}";
+            var answer = client.PostAsync("/api/entity/tracker/createRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result;
+            Assert.Equal("Success", (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["status"]);
+            // The rule runs as a management task after the answer.
+            int? Tracked() => (int?)JArray.Parse(client.GetStringAsync("/api/entity/stats/get").Result)
+                .Single(a => (int)a["MonitoringEntityConfigId"] == 4)["TrackingEntities"]?["1"]?[tenant.ToString()];
+            for (var i = 0; i < 60 && Tracked() != mailboxes; i++) Thread.Sleep(1000);
+            Assert.Equal(mailboxes, Tracked());
         }
     }
 }
