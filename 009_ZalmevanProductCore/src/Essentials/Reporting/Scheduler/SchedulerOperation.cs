@@ -239,7 +239,7 @@ public class SchedulerOperation
                     // point out if templates are modified
                     var emailNotifyInfo = Notify.GetNotifyInfo<EmailNotifyInfo>(schedule);
                     var teamsNotifyInfo = Notify.GetNotifyInfo<TeamsNotifyInfo>(schedule);
-                    if (emailNotifyInfo.IsEnabled && emailNotifyInfo.MailContentType == MailContentType.Advanced)
+                    if (emailNotifyInfo != null && emailNotifyInfo.IsEnabled && emailNotifyInfo.MailContentType == MailContentType.Advanced)
                     {
                         // Any TemplateId other than 5000 is treated as a custom template. The two
                         // cases need different features and add different reasons.
@@ -256,7 +256,7 @@ public class SchedulerOperation
                     }
 
                     // point out if teams notify is on
-                    if (teamsNotifyInfo.IsEnabled &&
+                    if (teamsNotifyInfo != null && teamsNotifyInfo.IsEnabled &&
                         !LicenseManagement.CheckIsFeatureAllowed(scheduleFeature, FeatureNames.TeamsBot))
                     {
                         holdReason += (int)ScheduleOnHoldReason.TeamsNotify;
