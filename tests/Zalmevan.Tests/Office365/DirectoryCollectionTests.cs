@@ -73,14 +73,17 @@ namespace Zalmevan.Tests.Office365
         // The signed-in super admin runs the Entra collection of the tenant that RealStart added (api/task/execute/
         // AzureSyncJob): it reads the stand-in's directory through its delta rounds, and the All Users, All Groups and
         // Licenses reports then hold a row for each of the directory's users, groups and subscribed licences, and the run
-        // ends successfully. The admin's product user row keeps its object id through the collection: a new sign-in
-        // through /Login ends on the portal; another user of the directory has no account and is refused (errorId 1).
+        // ends successfully, named after its display name in config/office365/syncSource.xls ("Entra Data Sync"). The
+        // admin's product user row keeps its object id through the collection: a new sign-in through /Login ends on the
+        // portal; another user of the directory has no account and is refused (errorId 1).
         [Fact]
         public void CollectionBringsTheDirectoryIntoItsReports()
         {
             var client = start.Client;
             Collect(client, "AzureSyncJob", TenantId(client));
-            Assert.True((bool)JsonNode.Parse(client.GetStringAsync("/api/task/taskInfo/listByTask/AzureSyncJob/" + TenantId(client)).Result)["isLastRunSuccess"]);
+            var info = JsonNode.Parse(client.GetStringAsync("/api/task/taskInfo/listByTask/AzureSyncJob/" + TenantId(client)).Result);
+            Assert.True((bool)info["isLastRunSuccess"]);
+            Assert.Equal("Entra Data Sync", (string)info["taskName"]);
 
             Assert.Equal(Directory(start, "users").AsObject()["value"].AsArray().Count, Rows(client, 812501).Count);
             Assert.Equal(Directory(start, "groups").AsObject()["value"].AsArray().Count, Rows(client, 812502).Count);
