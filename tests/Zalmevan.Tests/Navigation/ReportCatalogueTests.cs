@@ -16,7 +16,10 @@ namespace Zalmevan.Tests.Navigation
 
         // On the started server the report catalogue (office365/o365/getO365Reports) lists this source's reports, the
         // catalogue's count (api/staticData/getTotalReportsCount) counts those outside the Internal pack, and the
-        // sidebar's node items (api/staticData/nodeItems) hold each report of the Office 365 board (1111).
+        // sidebar's node items (api/staticData/nodeItems) hold each report of the Office 365 board (1111). The static data
+        // the web client takes at its start (api/staticData/enum) holds the Office 365 section: its dashboards
+        // (config/office365/dashboardConfig.ads, without which the section is empty), the attributes of the recipient
+        // lists' model (report 111000) and the sync jobs' task info (syncSource.xls: the Entra sync, "Entra Data").
         [Fact]
         public void CatalogueAndSidebarListTheReports()
         {
@@ -31,6 +34,11 @@ namespace Zalmevan.Tests.Navigation
             var nodes = JsonNode.Parse(start.Client.GetStringAsync("/api/staticData/nodeItems").Result)["nodeIdForItem"].AsObject();
             foreach (var id in new[] { 812501, 812504, 8201, 8202, 8301, 880101 })
                 Assert.True(nodes.ContainsKey("1111/1/" + id), id.ToString());
+
+            var section = JsonNode.Parse(start.Client.GetStringAsync("/api/staticData/enum?appname=office365").Result)["office365"];
+            Assert.Equal(812501, (int)section["dashboards"]["1001"]["reportsUsed"][0]);
+            Assert.Equal("profileId", (string)section["attributes"]["Zalmevan.ProductCore.Essentials.Notification.Config.Notify"]["111000001"]["attributeName"]);
+            Assert.Equal("Entra Data", (string)section["syncTaskInfo"]["AzureSyncJob"]["DisplayName"]);
         }
     }
 }
