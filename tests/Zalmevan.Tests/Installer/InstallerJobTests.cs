@@ -44,8 +44,9 @@ namespace Zalmevan.Tests.Installer
 
         public int Run(params string[] args)
         {
-            using var stop = new CancellationTokenSource();
-            var splash = Task.Run(() => ServeSplash(stop.Token));
+            // The pipe listens before the installer starts, and what the installer wrote to it is read to its end after
+            // the installer has exited: the lines do not depend on how soon this process takes them.
+            var splash = ServeSplash(NewSplashServer());
             var startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
                 WorkingDirectory = Root,
@@ -64,25 +65,52 @@ namespace Zalmevan.Tests.Installer
             var error = process.StandardError.ReadToEndAsync();
             Assert.True(process.WaitForExit(120_000), "installer did not end");
             Task.WaitAll(output, error);
-            stop.Cancel();
-            ExceptionIgnored(() => splash.Wait());
+            // A last connection of this process, queued behind any the installer made, ends the reading.
+            using (var last = new NamedPipeClientStream(".", SplashPipe, PipeDirection.Out))
+            {
+                last.Connect(120_000);
+                using var writer = new StreamWriter(last);
+                writer.WriteLine(EndOfRun);
+            }
+            Assert.True(splash.Wait(120_000), "the splash pipe was not read to its end");
             return process.ExitCode;
         }
 
         /// <summary>The temp log that Main sets up before it reads the arguments.</summary>
         public string TempLog() => File.ReadAllText(Directory.GetFiles(Temp, "*adm-installer-*").Single());
 
-        private async Task ServeSplash(CancellationToken stop)
+        private string SplashPipe => Path.Combine(Temp, "CoreFxPipe_AdInstlSplash");
+
+        private const string EndOfRun = "end of the test's run";
+
+        private NamedPipeServerStream NewSplashServer() =>
+            new NamedPipeServerStream(SplashPipe, PipeDirection.InOut, 5, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+        /// <summary>
+        /// Takes the pipe's connections in turn, each read to its end, until the one that carries EndOfRun. The next
+        /// server is made before the last is closed, so a connection waiting behind the one being read is kept.
+        /// </summary>
+        private async Task ServeSplash(NamedPipeServerStream server)
         {
-            string pipePath = Path.Combine(Temp, "CoreFxPipe_AdInstlSplash");
-            while (!stop.IsCancellationRequested)
+            while (true)
             {
-                using var server = new NamedPipeServerStream(pipePath, PipeDirection.InOut, 5, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await server.WaitForConnectionAsync(stop);
-                using var reader = new StreamReader(server);
-                string line;
-                while ((line = await reader.ReadLineAsync(stop)) != null)
-                    SplashLines.Enqueue(line);
+                await server.WaitForConnectionAsync();
+                var next = NewSplashServer();
+                using (server)
+                using (var reader = new StreamReader(server))
+                {
+                    string line;
+                    while ((line = await reader.ReadLineAsync()) != null)
+                    {
+                        if (line == EndOfRun)
+                        {
+                            next.Dispose();
+                            return;
+                        }
+                        SplashLines.Enqueue(line);
+                    }
+                }
+                server = next;
             }
         }
 
