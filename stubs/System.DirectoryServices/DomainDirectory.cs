@@ -182,7 +182,7 @@ namespace System.DirectoryServices
             o.Values["distinguishedName"] = new List<string> { o.Dn };
             o.Values["name"] = new List<string> { Dn.Value(rdn) };
             var rdnAttr = rdn.Substring(0, rdn.IndexOf('='));
-            if (!o.Has(rdnAttr)) o.Values[rdnAttr.ToLowerInvariant() == "cn" ? "cn" : rdnAttr.ToLowerInvariant() == "ou" ? "ou" : rdnAttr.ToLowerInvariant()] = new List<string> { Dn.Value(rdn) };
+            if (!o.Has(rdnAttr)) o.Values[rdnAttr.ToLowerInvariant()] = new List<string> { Dn.Value(rdn) };
             if (!o.Has("objectGUID")) o.Values["objectGUID"] = new List<string> { Guid.NewGuid().ToString() };
             if (!o.Has("instanceType")) o.Values["instanceType"] = new List<string> { Dn.Equal(o.Dn, DomainDn) || NamingContexts().Any(nc => Dn.Equal(nc, o.Dn)) ? "5" : "4" };
             var cls = o.SchemaClass;
@@ -226,18 +226,16 @@ namespace System.DirectoryServices
         byte[] DefaultSecurity()
         {
             var admins = Sid(DomainSid + "-512");
-            var dacl = new DiscretionaryAcl(true, true, 4);
-            dacl.AddAccess(AccessControlType.Allow, admins, (int)ActiveDirectoryRights.GenericAll, InheritanceFlags.None, PropagationFlags.None);
-            dacl.AddAccess(AccessControlType.Allow, Sid("S-1-5-18"), (int)ActiveDirectoryRights.GenericAll, InheritanceFlags.None, PropagationFlags.None);
-            dacl.AddAccess(AccessControlType.Allow, Sid("S-1-5-11"), (int)ActiveDirectoryRights.GenericRead, InheritanceFlags.None, PropagationFlags.None);
-            var sd = new CommonSecurityDescriptor(true, true, ControlFlags.DiscretionaryAclPresent, admins, admins, null, dacl);
-            var bytes = new byte[sd.BinaryLength];
-            sd.GetBinaryForm(bytes, 0);
-            return bytes;
+            var security = new ActiveDirectorySecurity();
+            security.SetOwner(admins);
+            security.SetGroup(admins);
+            security.AddAccessRule(new ActiveDirectoryAccessRule(admins, ActiveDirectoryRights.GenericAll, AccessControlType.Allow));
+            security.AddAccessRule(new ActiveDirectoryAccessRule(Sid("S-1-5-18"), ActiveDirectoryRights.GenericAll, AccessControlType.Allow));
+            security.AddAccessRule(new ActiveDirectoryAccessRule(Sid("S-1-5-11"), ActiveDirectoryRights.GenericRead, AccessControlType.Allow));
+            return security.GetSecurityDescriptorBinaryForm();
         }
 
-        /// <summary>A SID from its string form ("S-1-5-21-..."), built from its parts.</summary>
-        internal static SecurityIdentifier Sid(string text) => new SecurityIdentifier(LdapSyntax.SidBytes(text), 0);
+        internal static SecurityIdentifier Sid(string text) => new SecurityIdentifier(text);
 
         public IEnumerable<string> NamingContexts() => RootDse.TryGetValue("namingContexts", out var v) ? v.Split(';') : Array.Empty<string>();
 
