@@ -25,6 +25,9 @@ source "$ROOT/.run/online-services.env"
 export ZalmeVan_Installation_Folder="$INSTALL"
 # The in-process SharePoint stand-in keeps its sites in this file over a restart; deleting it starts it with none.
 export SPO_STANDIN_STATE="$ROOT/.run/sharepoint.json"
+# The in-process Active Directory stand-in (stubs/System.DirectoryServices) keeps its domain in this file likewise;
+# deleting it starts the domain again from the stand-in's seed.
+export AD_STANDIN_STATE="$ROOT/.run/directory.json"
 # appsettings.json's "Urls" outranks ASPNETCORE_URLS, so the variable is handed on as --urls.
 dotnet run --no-build --project "$WEB/ZalmevanWebPortal.csproj" -- ${ASPNETCORE_URLS:+--urls "$ASPNETCORE_URLS"} "$@" &
 SERVER=$!
