@@ -1,0 +1,58 @@
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Zalmevan.Tests.Office365;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.ActiveDirectory
+{
+    /// <summary>
+    /// Adding a domain through api/ADUsnPws/values, as the portal's add-domain page does, against the domain stand-in
+    /// (stubs/System.DirectoryServices, seeded with corp.example.local), and its sync.
+    /// </summary>
+    [Collection("Product start")]
+    public class AddDomainTests
+    {
+        private readonly RealStart start;
+
+        public AddDomainTests(RealStart start) => this.start = start;
+
+        static string Post(HttpClient client, string path, string domain, string user, string password) =>
+            client.PostAsync(path, new StringContent(new JsonObject { ["DomainName"] = domain, ["UserName"] = user, ["password"] = password }.ToJsonString(), Encoding.UTF8, "application/json"))
+                .Result.Content.ReadAsStringAsync().Result;
+
+        /// <summary>The seed's administrator adds the domain; the sync then fills the AD users report with the seed's users.</summary>
+        [Fact]
+        public void AddsTheDomainAndSyncsItsUsers()
+        {
+            var client = start.Client;
+            var added = Post(client, "/api/ADUsnPws/values", "corp.example.local", "administrator", "Zalmevan#Admin1");
+            Assert.True(added == "true" || added.Contains("already Present"), added);
+            var tenants = JsonNode.Parse(client.GetStringAsync("/ActiveDirectory/tenant/report/list").Result)["tenant"].AsArray();
+            var tenantId = (int)tenants[0]["TenantId"];
+            Assert.Equal("corp.example.local", (string)tenants[0]["TenantName"]);
+
+            // A user who is no administrator of the domain may not add one once a domain exists.
+            Assert.Equal("Unable to add domain. Please enter credentials with administrative privileges.",
+                Post(client, "/api/ADUsnPws/values", "corp.example.local", "alice", "Alice#Pass1"));
+
+            DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
+            var info = JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/ActiveDirectorySyncJob/{tenantId}").Result);
+            Assert.True((bool)info["isLastRunSuccess"]);
+            // Administrator, alice, bob, carol and dave (disabled); the controller and WS01 are computers.
+            Assert.Equal(5, DirectoryCollectionTests.Rows(client, 201501).Count);
+            Assert.Equal(2, DirectoryCollectionTests.Rows(client, 201503).Count);
+        }
+
+        /// <summary>A wrong password answers the domain controller's logon failure and adds nothing.</summary>
+        [Fact]
+        public void RefusesAWrongPassword()
+        {
+            var answer = Post(start.Client, "/api/ADUsnPws/verify/domain", "corp.example.local", "administrator", "not-the-password");
+            Assert.Contains("The user name or password is incorrect.", answer);
+            Assert.Contains("0x8007052E", answer);
+        }
+    }
+}
