@@ -329,8 +329,9 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                     ChangeTrackPuRule.TriggerChangeTrackForDeltaPersistent(new Dictionary<string, object>(), oldComputer, computer, typeof(ADComputers), AuditDataModule.AD, isNew);
                 }
                 // Changes are written in one bulk call after the loop, so an exception mid-loop
-                // leaves earlier computers unsaved, except for rows already inserted as new.
-                DBService.BulkInsertOrUpdate(adaccMach);
+                // leaves earlier computers unsaved, except for rows already inserted as new. Each is
+                // an update of its stored row.
+                DBService.BulkInsertOrUpdate(adaccMach, true, true);
 
             }
             catch (Exception e)

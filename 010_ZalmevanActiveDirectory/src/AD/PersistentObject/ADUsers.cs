@@ -442,8 +442,9 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                         Log.Exception(ex);
                     }
                 }
-                // Every user gathered in this pass is written in one call after the loop.
-                DBService.BulkInsertOrUpdate(siObj);
+                // Every user gathered in this pass is written in one call after the loop, as an
+                // update of its stored row (an unseen user's row was inserted above).
+                DBService.BulkInsertOrUpdate(siObj, true, true);
             }
             catch (Exception ex)
             {
