@@ -741,13 +741,14 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
         public static DirectoryEntityData GetObjectDetails(DirectoryEntry directoryEntry, string persistentName, string objectToFind = null, string objectType = null, bool searchWithGuid = false)
         {
             // Finds one object either by objectGUID, when searchWithGuid is set and the text
-            // parses as a GUID, or by objectClass plus exact distinguishedName. In any other case
-            // the searcher keeps its default filter. FindOne returning null makes
+            // parses as a GUID, or else by objectClass plus exact distinguishedName (the DN that
+            // identifies a user or computer when its account is enabled or disabled). With no
+            // text the searcher keeps its default filter. FindOne returning null makes
             // GetDirectoryEntry throw here, so callers receive an exception rather than an empty
             // struct.
             using (DirectorySearcher adSearcher = new DirectorySearcher(directoryEntry))
             {
-                if (searchWithGuid)
+                if (searchWithGuid && Guid.TryParse(objectToFind, out _))
                 {
                     if (Guid.TryParse(objectToFind, out Guid result))
                     {
