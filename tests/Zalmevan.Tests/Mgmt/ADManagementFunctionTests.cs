@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using NHibernate.Criterion;
+using Xunit;
+using Zalmevan.ActiveDirectory.Constants;
+using Zalmevan.ActiveDirectory.Controllers;
+using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.CallContext;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Mgmt.Action;
+using Zalmevan.ProductCore.Persistence;
+using Zalmevan.Tests.Start;
+using Row = System.Collections.Generic.Dictionary<string, object>;
+
+namespace Zalmevan.Tests.Mgmt
+{
+    /// <summary>
+    /// AD management (job 34) on the domain stand-in's domain (corp.example.local), added as api/ADUsnPws/values adds
+    /// it and with management turned on: a user's department and title changed through multiRowsEdit on the AD users
+    /// report, and a computer disabled through the AD computers report, are at the domain controller; the functions that api/management/action/selective stops before at its
+    /// licence check, run where the route hands them on (its executor), create a group and a user, refuse a name in use,
+    /// move the user to another OU and delete the group.
+    /// </summary>
+    [Collection("Product start")]
+    public class ADManagementFunctionTests
+    {
+        private const string Domain = "DC=corp,DC=example,DC=local";
+        private static readonly Account Admin = DirectoryManagementFunctionTests.Admin;
+
+        public ADManagementFunctionTests(ProductStart start) { }
+
+        /// <summary>The domain as adding it leaves it, with management turned on (ActiveDirectory/serviceApps/enableModule).</summary>
+        private static int AddedDomain()
+        {
+            using (DelegationContext.App)
+                Assert.True(AccountManager.UpdateTechnician(Admin));
+            using (new SignedInRequest(Admin.id))
+            using (MicroserviceContext.ForProduct(101))
+            {
+                if (DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Eq("TenantName", "corp.example.local")) == null)
+                    Assert.Null(SignInController.SetDomainDetails(new AdExecutionParams { DomainName = "corp.example.local", UserName = "Administrator", password = "Zalmevan#Admin1", moduleMode = ADModuleType.CommonMode }));
+                var id = DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Eq("TenantName", "corp.example.local")).TenantId;
+                Assert.True(AdTenantInfo.EnableModule(id, ADModuleType.ManagementMode));
+                return id;
+            }
+        }
+
+        /// <summary>An object of the domain controller, read with the domain's administrator.</summary>
+        private static SearchResult Find(string filter)
+        {
+            using var root = new DirectoryEntry("LDAP://corp.example.local/" + Domain, "Administrator", "Zalmevan#Admin1");
+            using var searcher = new DirectorySearcher(root, filter, new[] { "distinguishedName", "department", "title", "userAccountControl" });
+            return searcher.FindOne();
+        }
+
+        /// <summary>The action as the route's executor runs it for one row; the task's detail (isSuccess, message).</summary>
+        private static JsonNode Run(int actionId, int reportId, Row row, Row toUpdate)
+        {
+            var executorType = typeof(ManagementActionController).Assembly.GetType("Zalmevan.ProductCore.Essentials.Mgmt.Execution.ManagementActionExecutor");
+            using (new SignedInRequest(Admin.id))
+            using (MicroserviceContext.ForProduct(101))
+            {
+                var executor = Activator.CreateInstance(executorType, actionId, toUpdate, null, true);
+                var detail = executorType.GetMethod("Execute", new[] { typeof(int), typeof(List<Row>) }).Invoke(executor, new object[] { reportId, new List<Row> { row } });
+                return JsonNode.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(detail));
+            }
+        }
+
+        [Fact]
+        public void MultiRowsEditChangesAUserAndDisablesAComputerAtTheDomain()
+        {
+            var domainId = AddedDomain();
+            var edit = new Dictionary<string, object>
+            {
+                ["data"] = new Row { ["201001"] = domainId, ["201014"] = "CN=Bob Stone,OU=Sales," + Domain, ["201003"] = "bob" },
+                ["toUpdate"] = new Row { ["201009"] = new Row { ["newValue"] = "Marketing" }, ["201010"] = new Row { ["newValue"] = "Account Director" } }
+            };
+            // A computer (reached by its distinguished name) disabled: its userAccountControl gets the disabled bit.
+            var disable = new Dictionary<string, object>
+            {
+                ["data"] = new Row { ["201201"] = domainId, ["201209"] = "CN=WS01,CN=Computers," + Domain, ["201204"] = "WS01$" },
+                ["toUpdate"] = new Row { ["201212"] = new Row { ["newValue"] = true } }
+            };
+            int Control() => Convert.ToInt32(Find("(sAMAccountName=WS01$)").Properties["userAccountControl"][0]);
+            using (new SignedInRequest(Admin.id))
+            using (MicroserviceContext.ForProduct(101))
+            {
+                Assert.True((bool)new ManagementActionController().MultiRowsEdit(201501, new List<Dictionary<string, object>> { edit }));
+                Assert.True((bool)new ManagementActionController().MultiRowsEdit(201503, new List<Dictionary<string, object>> { disable }));
+                for (var i = 0; i < 60 && ((string)Find("(sAMAccountName=bob)").Properties["department"][0] != "Marketing" || (Control() & 2) == 0); i++) Thread.Sleep(500);
+            }
+            var bob = Find("(sAMAccountName=bob)");
+            Assert.Equal("Marketing", (string)bob.Properties["department"][0]);
+            Assert.Equal("Account Director", (string)bob.Properties["title"][0]);
+            Assert.Equal(2, Control() & 2);
+        }
+
+        [Fact]
+        public void CreatedObjectsAreMovedAndDeletedAndANameInUseIsRefused()
+        {
+            var domainId = AddedDomain();
+            var name = "Project" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var sales = "LDAP://corp.example.local/OU=Sales," + Domain;
+
+            Assert.True((bool)Run(2016203, 201502, new Row(), new Row
+            {
+                ["activedirectory.tenant:id"] = domainId, ["activedirectory.group:name"] = name, ["activedirectory.group:samaccountname"] = name,
+                ["activedirectory.group:grouptype"] = -2147483646, ["activedirectory.group:groupoupath"] = sales
+            })["isSuccess"]);
+            var user = new Row
+            {
+                ["activedirectory.tenant:id"] = domainId, ["activedirectory.user:givenname"] = "Frank", ["activedirectory.user:displayname"] = "Frank " + name,
+                ["activedirectory.user:userprincipalname"] = "frank." + name + "@corp.example.local", ["activedirectory.user:samaccountname"] = "frank" + name,
+                ["activedirectory.user:password"] = "Frank#Pass1", ["activedirectory.user:useroupath"] = sales, ["activedirectory.user:accountdisabled"] = false
+            };
+            Assert.True((bool)Run(2016103, 201501, new Row(), user)["isSuccess"]);
+            Assert.Equal("CN=Frank " + name + ",OU=Sales," + Domain, (string)Find("(sAMAccountName=frank" + name + ")").Properties["distinguishedName"][0]);
+
+            // The same display name (the new user's CN) again in that OU is refused.
+            user["activedirectory.user:samaccountname"] = "frank2" + name;
+            var refused = Run(2016103, 201501, new Row(), user);
+            Assert.False((bool)refused["isSuccess"], refused.ToJsonString());
+            Assert.Contains("The object already exists.", (string)refused["message"]);
+            Assert.Null(Find("(sAMAccountName=frank2" + name + ")"));
+
+            // The user moved to the Engineering OU, the group deleted.
+            Assert.True((bool)Run(2016110, 201501, new Row { ["201001"] = domainId, ["201014"] = "CN=Frank " + name + ",OU=Sales," + Domain, ["201003"] = "frank" + name },
+                new Row { ["activedirectory.user:useroupath"] = "LDAP://corp.example.local/OU=Engineering," + Domain })["isSuccess"]);
+            Assert.Equal("CN=Frank " + name + ",OU=Engineering," + Domain, (string)Find("(sAMAccountName=frank" + name + ")").Properties["distinguishedName"][0]);
+            Assert.True((bool)Run(2016209, 201502, new Row { ["201101"] = domainId, ["201107"] = "CN=" + name + ",OU=Sales," + Domain }, new Row())["isSuccess"]);
+            Assert.Null(Find("(sAMAccountName=" + name + ")"));
+        }
+    }
+}
