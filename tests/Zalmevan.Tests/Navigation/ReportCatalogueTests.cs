@@ -28,7 +28,10 @@ namespace Zalmevan.Tests.Navigation
             Assert.Equal("Mailboxes", (string)reports["8201"]["reportName"]);
             Assert.Equal("Admin actions", (string)reports["880101"]["reportName"]);
 
-            var count = start.Client.PostAsync("/api/staticData/getTotalReportsCount?appname=office365", new StringContent("[]", Encoding.UTF8, "application/json")).Result;
+            // The count is of the web client's current product (its header), the Office 365 service's and the common reports.
+            var countRequest = new HttpRequestMessage(HttpMethod.Post, "/api/staticData/getTotalReportsCount?appname=office365") { Content = new StringContent("[]", Encoding.UTF8, "application/json") };
+            countRequest.Headers.Add("ZalmeVan-PortalData", "{\"productIds\":[1]}");
+            var count = start.Client.SendAsync(countRequest).Result;
             Assert.Equal(reports.Count(r => (string)r.Value["packName"] != "Internal"), (int)JsonNode.Parse(count.Content.ReadAsStringAsync().Result)["totalReportsWithoutInternal"]);
 
             var nodes = JsonNode.Parse(start.Client.GetStringAsync("/api/staticData/nodeItems").Result)["nodeIdForItem"].AsObject();
