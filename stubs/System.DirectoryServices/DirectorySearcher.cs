@@ -4,7 +4,8 @@
 // evaluates the filter (LdapSyntax.cs) and answers the attributes PropertiesToLoad names (all stored ones when it names
 // none), keyed in lower case as ADSI keys them, with ADsPath. A DirectorySynchronization search (DirSync) must start at
 // the naming context's head and answers the objects, deleted ones too, changed since its cookie's USN, each with the
-// attributes changed since then; its cookie then holds the controller's highest committed USN.
+// attributes changed since then and its distinguishedName, objectGUID and instanceType; its cookie then holds the
+// controller's highest committed USN.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -145,14 +146,14 @@ namespace System.DirectoryServices
                     {
                         if (name.Equals("ADsPath", StringComparison.OrdinalIgnoreCase)) continue;
                         if (sync != null && !(o.Stamps.TryGetValue(name, out var stamp) && stamp.Usn > since)
-                            && !name.Equals("objectGUID", StringComparison.OrdinalIgnoreCase) && !name.Equals("instanceType", StringComparison.OrdinalIgnoreCase))
+                            && !DirSyncAlways.Contains(name, StringComparer.OrdinalIgnoreCase))
                             continue;
                         if (name.Equals("nTSecurityDescriptor", StringComparison.OrdinalIgnoreCase) && names.Count == 0) continue;
                         var values = Values.Read(d, o, name);
                         if (values.Count > 0) props.Add(name, values.Select(v => LdapSyntax.SearchValue(name, v)).ToArray());
                     }
                     if (sync != null)
-                        foreach (var forced in new[] { "objectGUID", "instanceType" })
+                        foreach (var forced in DirSyncAlways)
                             if (!props.Contains(forced) && o.Has(forced)) props.Add(forced, new[] { LdapSyntax.SearchValue(forced, o.First(forced)) });
                     var path = root.Prefix + o.Dn;
                     props.Add("adspath", new object[] { path });
@@ -162,6 +163,9 @@ namespace System.DirectoryServices
             }
             return new SearchResultCollection(results, PropertiesToLoad.Cast<string>().ToArray());
         }
+
+        /// <summary>What every DirSync result carries, changed or not: the object's name, GUID and instance type.</summary>
+        static readonly string[] DirSyncAlways = { "distinguishedName", "objectGUID", "instanceType" };
     }
 
     public class SearchResult
