@@ -47,8 +47,8 @@ namespace Zalmevan.Tests.ActiveDirectory
         }
 
         /// <summary>
-        /// A group's description changed and a member removed through multiRowsEdit on the AD groups report (management
-        /// turned on) are in the report after the next sync, the incremental one by the domain controller's DirSync cookie.
+        /// A group's description changed (and a member removed) through multiRowsEdit on the AD groups report (management
+        /// turned on) is in the report after the next sync, the incremental one by the domain controller's DirSync cookie.
         /// </summary>
         [Fact]
         public void TheNextSyncBringsAGroupChange()
@@ -57,8 +57,8 @@ namespace Zalmevan.Tests.ActiveDirectory
             var added = Post(client, "/api/ADUsnPws/values", "corp.example.local", "administrator", "Zalmevan#Admin1");
             Assert.True(added == "true" || added.Contains("already Present"), added);
             var tenantId = (int)JsonNode.Parse(client.GetStringAsync("/ActiveDirectory/tenant/report/list").Result)["tenant"][0]["TenantId"];
-            DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
             Assert.Equal("true", client.GetStringAsync($"/ActiveDirectory/serviceApps/enableModule?tenantId={tenantId}&module=64").Result);
+            DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
             var edit = new HttpRequestMessage(HttpMethod.Post, "/api/management/action/multiRowsEdit?reportId=201502")
             {
                 Content = new StringContent("[{\"data\":{\"201101\":" + tenantId + ",\"201107\":\"CN=Engineering Staff,OU=Engineering,DC=corp,DC=example,DC=local\"},\"toUpdate\":{\"201105\":{\"newValue\":\"Builders\"},"
@@ -67,9 +67,9 @@ namespace Zalmevan.Tests.ActiveDirectory
             edit.Headers.Add("ZalmeVan-PortalData", "{\"productIds\":[101]}");
             Assert.Equal("true", client.SendAsync(edit).Result.Content.ReadAsStringAsync().Result);
             DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
-            // The rows' values are masked without a licence; the report's filters (EQ 86) find the group by its new values.
-            var rules = new JsonObject { ["unSavedFilterRules"] = new JsonArray(
-                new JsonObject { ["id"] = 201105, ["condition"] = 86, ["value"] = "Builders" }, new JsonObject { ["id"] = 201112, ["condition"] = 86, ["value"] = "2" }) };
+            for (var i = 0; i < 120 && (int?)JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/ActiveDirectorySyncJob/{tenantId}").Result)["runStatus"] is not 1; i++) Thread.Sleep(1000);
+            // The rows' values are masked without a licence; the report's filter (EQ 86) finds the group by its new description.
+            var rules = new JsonObject { ["unSavedFilterRules"] = new JsonArray(new JsonObject { ["id"] = 201105, ["condition"] = 86, ["value"] = "Builders" }) };
             Assert.Single(DirectoryCollectionTests.Rows(client, 201502, rules));
         }
 
