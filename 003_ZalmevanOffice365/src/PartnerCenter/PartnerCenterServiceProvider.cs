@@ -443,10 +443,7 @@ namespace Zalmevan.Office365.PartnerCenter
         private ServiceAppInfo _appInfo = null;
         public RefreshTokenExtractionHandler(string currentRefreshToken, ServiceAppInfo appInfo)
         {
-            InnerHandler = new HttpClientHandler
-            {
-                Proxy = new WebProxy()
-            };
+            InnerHandler = new HttpClientHandler();
             _currentRefreshToken = currentRefreshToken;
             _appInfo = appInfo;
         }
