@@ -145,6 +145,11 @@ namespace OnlineServices
                         {
                             return Error("invalid_grant", "AADSTS700082: The refresh token has expired due to inactivity.");
                         }
+                        if (tenant != null && tenant != refreshTenant)
+                        {
+                            // Another tenant's token endpoint: a partner's user in a customer tenant (PartnerCenter.cs), else refused.
+                            return PartnerCenter.CustomerTokens(directory, refreshTenant, refreshUser, tenant, application, audience);
+                        }
                         return Results.Json(UserTokens(refreshTenant, refreshUser, clientId, audience, form["scope"]));
                     case "password":
                         var (userTenant, account) = directory.FindUser(form["username"]);
