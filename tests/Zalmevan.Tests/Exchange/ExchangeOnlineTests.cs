@@ -31,7 +31,6 @@ using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Controllers;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
-using Zalmevan.Tests.Office365;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Exchange
@@ -51,7 +50,7 @@ namespace Zalmevan.Tests.Exchange
         /// <summary>The added tenant, with advanced reporting on (which brings its Exchange client up).</summary>
         private int Tenant()
         {
-            var id = DirectoryCollectionTests.TenantId(start.Client);
+            var id = (int)JObject.Parse(start.Client.GetStringAsync("/office365/tenant/report/search?searchStr=").Result)["tenant"][0]["TenantId"];
             Assert.Equal("Success", (string)JObject.Parse(start.Client.GetStringAsync("/office365/tenant/management/enableAdvanceReporting?tenantId=" + id).Result)["status"]);
             return id;
         }

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
-using Zalmevan.Common.Constants;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Office365
@@ -18,9 +16,9 @@ namespace Zalmevan.Tests.Office365
 
         public DirectoryCollectionTests(RealStart start) => this.start = start;
 
-        /// <summary>The tenant that RealStart added: the first (the list is newest first, and a test may add customer tenants).</summary>
+        /// <summary>The tenant that RealStart added.</summary>
         internal static int TenantId(HttpClient client) =>
-            JsonNode.Parse(client.GetStringAsync("/office365/tenant/report/list").Result)["tenant"].AsArray().Min(t => (int)t["TenantId"]);
+            (int)JsonNode.Parse(client.GetStringAsync("/office365/tenant/report/list").Result)["tenant"][0]["TenantId"];
 
         /// <summary>
         /// Runs a collection through api/task/execute, once a run of it that is under way (the set-up's, another test's) has
@@ -87,8 +85,7 @@ namespace Zalmevan.Tests.Office365
             Assert.True((bool)info["isLastRunSuccess"]);
             Assert.Equal("Entra Data Sync", (string)info["taskName"]);
 
-            var tenant = new JsonObject { ["easyFilterForServer"] = new JsonArray(new JsonObject { ["id"] = 812001, ["condition"] = (int)ComparisonOperator.EQ, ["value"] = TenantId(client).ToString() }) };
-            Assert.Equal(Directory(start, "users").AsObject()["value"].AsArray().Count, Rows(client, 812501, tenant).Count);
+            Assert.Equal(Directory(start, "users").AsObject()["value"].AsArray().Count, Rows(client, 812501).Count);
             Assert.Equal(Directory(start, "groups").AsObject()["value"].AsArray().Count, Rows(client, 812502).Count);
             Assert.Equal(Directory(start, "subscribedSkus").AsObject()["value"].AsArray().Count, Rows(client, 812503).Count);
             Assert.Equal("/", start.SignIn(start.NewClient(), RealStart.Admin).RequestMessage.RequestUri.AbsolutePath);

@@ -15,10 +15,6 @@ namespace Zalmevan.Tests.Office365
     {
         private const string HarborBakery = "7d2e4f60-8a1b-4c3d-9e5f-2b3c4d5e6f71";
 
-        private readonly RealStart start;
-
-        public PartnerCenterTests(RealStart start) => this.start = start;
-
         private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done)
         {
             JsonNode answer = null;
@@ -27,17 +23,20 @@ namespace Zalmevan.Tests.Office365
             return answer;
         }
 
-        // Job 9: msp/authorize makes the tenant that RealStart added the MSP's and answers the Partner Center module's
-        // consent (through the stand-in's sign-in page); refreshCustomerList then collects the partner's customers from the
-        // stand-in's Partner Center API, page by page, into `customer`. addcustomertenants with one customer's id consents
-        // the partner's delegated app in that customer's directory, takes the customer tenant's token through MSAL and the
-        // proxy (PartnerCenterServiceProvider's RefreshTokenExtractionHandler) and adds the tenant, added by the MSP, whose
-        // Entra sync brings its users into All Users (812501).
+        // Job 9, on a start of its own (the customer tenant it adds would be counted by the tests of the shared start):
+        // once the set-up's first Entra sync has ended, msp/authorize makes the added tenant the MSP's and answers the
+        // Partner Center module's consent (through the stand-in's sign-in page); refreshCustomerList then collects the
+        // partner's customers from the stand-in's Partner Center API, page by page, into `customer`. addcustomertenants
+        // with one customer's id consents the partner's delegated app in that customer's directory, takes the customer
+        // tenant's token through MSAL and the proxy (PartnerCenterServiceProvider's RefreshTokenExtractionHandler) and
+        // adds the tenant, added by the MSP, whose Entra sync brings its users into All Users (812501).
         [Fact]
         public void TheCustomersAreListedAndOneIsAddedAsATenant()
         {
+            using var start = new RealStart();
             var (browser, manual) = start.ConsentBrowser();
             var tenant = DirectoryCollectionTests.TenantId(browser);
+            Poll(browser, "/api/task/taskInfo/listByTask/AzureSyncJob/" + tenant, s => (bool?)s["isLastRunSuccess"] == true);
             var link = browser.GetStringAsync($"/office365/partner/msp/authorize?tenantId={tenant}&returnUrl=/").Result.Trim('"');
             Assert.StartsWith(start.Env["UrlConfig__authHostUrl"] + "auth/handler?", link);
             start.Consent(browser, manual, link, RealStart.Admin).EnsureSuccessStatusCode();
