@@ -6,10 +6,12 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using NHibernate.Criterion;
 using Xunit;
+using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.ActiveDirectory.Constants;
 using Zalmevan.ActiveDirectory.Controllers;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Action;
@@ -43,11 +45,34 @@ namespace Zalmevan.Tests.Mgmt
             using (MicroserviceContext.ForProduct(101))
             {
                 if (DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Eq("TenantName", "corp.example.local")) == null)
+                {
+                    AlignDomainIds();
                     Assert.Null(SignInController.SetDomainDetails(new AdExecutionParams { DomainName = "corp.example.local", UserName = "Administrator", password = "Zalmevan#Admin1", moduleMode = ADModuleType.CommonMode }));
+                }
                 var id = DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Eq("TenantName", "corp.example.local")).TenantId;
                 Assert.True(AdTenantInfo.EnableModule(id, ADModuleType.ManagementMode));
                 return id;
             }
+        }
+
+        /// <summary>
+        /// The product keeps a domain's id (AdTenantInfo's, from its sequence) and its ADDomains row's id (an identity) equal
+        /// by adding both together; other tests of this shared start store rows of either alone, so the one behind is
+        /// brought up to the other before the add.
+        /// </summary>
+        private static void AlignDomainIds()
+        {
+            int Spare()
+            {
+                var row = new ADDomains { DomainName = "spare.example.com" };
+                Assert.True(DBService.Insert(row));
+                DBService.Delete(row);
+                return row.id;
+            }
+            var tenantId = SequenceIdGenerator.GetNextInt<AdTenantInfo>();
+            var rowId = Spare();
+            while (rowId < tenantId) rowId = Spare();
+            while (tenantId < rowId) tenantId = SequenceIdGenerator.GetNextInt<AdTenantInfo>();
         }
 
         /// <summary>An object of the domain controller, read with the domain's administrator.</summary>
