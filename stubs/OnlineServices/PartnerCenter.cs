@@ -150,7 +150,7 @@ namespace OnlineServices
             {
                 return Error(400, 400, "Application " + appId + " is not an application of the partner's tenant.");
             }
-            var principal = customer["servicePrincipals"].OfType<JsonObject>().FirstOrDefault(p => string.Equals((string)p["appId"], appId, StringComparison.OrdinalIgnoreCase));
+            var principal = PrincipalOf(customer, appId);
             if (principal?["oauth2PermissionGrants"] is JsonArray { Count: > 0 })
             {
                 return Error(409, 409, "Permission entry already exists for application " + appId + ".");
@@ -185,10 +185,14 @@ namespace OnlineServices
             }, statusCode: 201);
         }
 
+        /// <summary>The application's service principal in a tenant's directory, if it has one.</summary>
+        private static JsonObject PrincipalOf(Tenant tenant, string appId) =>
+            tenant["servicePrincipals"].OfType<JsonObject>().FirstOrDefault(p => string.Equals((string)p["appId"], appId, StringComparison.OrdinalIgnoreCase));
+
         /// <summary>The application loses its grants and service principal in the customer's directory.</summary>
         private static IResult RemoveConsent(Tenant customer, string appId)
         {
-            var principal = customer["servicePrincipals"].OfType<JsonObject>().FirstOrDefault(p => string.Equals((string)p["appId"], appId, StringComparison.OrdinalIgnoreCase));
+            var principal = PrincipalOf(customer, appId);
             if (principal == null)
             {
                 return Error(404, 404, "No consent of application " + appId + " was found for the customer.");
@@ -212,7 +216,7 @@ namespace OnlineServices
                     + "/' does not exist in tenant '" + tenant.Data["displayName"] + "' and cannot access the application '" + appId + "'(" + application["displayName"]
                     + ") in that tenant. The account needs to be added as an external user in the tenant first. Sign out and sign in again with a different Azure Active Directory user account.");
             }
-            var principal = tenant["servicePrincipals"].OfType<JsonObject>().FirstOrDefault(p => string.Equals((string)p["appId"], appId, StringComparison.OrdinalIgnoreCase));
+            var principal = PrincipalOf(tenant, appId);
             var granted = (principal?["oauth2PermissionGrants"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
                 .Where(g => audience != "https://graph.microsoft.com" || (string)g["resourceAppId"] == GraphAppId)
                 .SelectMany(g => ((string)g["scope"] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)).Distinct().ToList();

@@ -23,16 +23,22 @@ namespace Zalmevan.Tests.ActiveDirectory
             client.PostAsync(path, new StringContent(new JsonObject { ["DomainName"] = domain, ["UserName"] = user, ["password"] = password }.ToJsonString(), Encoding.UTF8, "application/json"))
                 .Result.Content.ReadAsStringAsync().Result;
 
+        /// <summary>The domain added by the seed's administrator (or already there, by another test of this start); its id.</summary>
+        static int AddedDomain(HttpClient client)
+        {
+            var added = Post(client, "/api/ADUsnPws/values", "corp.example.local", "administrator", "Zalmevan#Admin1");
+            Assert.True(added == "true" || added.Contains("already Present"), added);
+            var tenant = JsonNode.Parse(client.GetStringAsync("/ActiveDirectory/tenant/report/list").Result)["tenant"][0];
+            Assert.Equal("corp.example.local", (string)tenant["TenantName"]);
+            return (int)tenant["TenantId"];
+        }
+
         /// <summary>The seed's administrator adds the domain; the sync then fills the AD users report with the seed's users.</summary>
         [Fact]
         public void AddsTheDomainAndSyncsItsUsers()
         {
             var client = start.Client;
-            var added = Post(client, "/api/ADUsnPws/values", "corp.example.local", "administrator", "Zalmevan#Admin1");
-            Assert.True(added == "true" || added.Contains("already Present"), added);
-            var tenants = JsonNode.Parse(client.GetStringAsync("/ActiveDirectory/tenant/report/list").Result)["tenant"].AsArray();
-            var tenantId = (int)tenants[0]["TenantId"];
-            Assert.Equal("corp.example.local", (string)tenants[0]["TenantName"]);
+            var tenantId = AddedDomain(client);
 
             // A user who is no administrator of the domain may not add one once a domain exists.
             Assert.Equal("Unable to add domain. Please enter credentials with administrative privileges.",
@@ -54,9 +60,7 @@ namespace Zalmevan.Tests.ActiveDirectory
         public void TheNextSyncBringsAGroupChange()
         {
             var client = start.Client;
-            var added = Post(client, "/api/ADUsnPws/values", "corp.example.local", "administrator", "Zalmevan#Admin1");
-            Assert.True(added == "true" || added.Contains("already Present"), added);
-            var tenantId = (int)JsonNode.Parse(client.GetStringAsync("/ActiveDirectory/tenant/report/list").Result)["tenant"][0]["TenantId"];
+            var tenantId = AddedDomain(client);
             Assert.Equal("true", client.GetStringAsync($"/ActiveDirectory/serviceApps/enableModule?tenantId={tenantId}&module=64").Result);
             DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
             var edit = new HttpRequestMessage(HttpMethod.Post, "/api/management/action/multiRowsEdit?reportId=201502")

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 using Xunit;
 using Zalmevan.Common.Constants;
 using Zalmevan.Tests.Start;
@@ -15,13 +14,7 @@ namespace Zalmevan.Tests.Office365
     {
         private const string HarborBakery = "7d2e4f60-8a1b-4c3d-9e5f-2b3c4d5e6f71";
 
-        private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done)
-        {
-            JsonNode answer = null;
-            for (var i = 0; i < 300 && !(answer != null && done(answer)); i++, Thread.Sleep(1000))
-                answer = browser.GetStringAsync(path).Result is { Length: > 0 } text ? JsonNode.Parse(text) : null;
-            return answer;
-        }
+        private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done) => TeamsBotSetupTests.Poll(browser, path, done, 300);
 
         // Job 9, on a start of its own (the customer tenant it adds would be counted by the tests of the shared start):
         // once the set-up's first Entra sync has ended, msp/authorize makes the added tenant the MSP's and answers the

@@ -21,10 +21,10 @@ namespace Zalmevan.Tests.Office365
             start.Consent(browser, manual, link, RealStart.Admin).EnsureSuccessStatusCode();
         }
 
-        private static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done)
+        internal static JsonNode Poll(HttpClient browser, string path, Func<JsonNode, bool> done, int seconds = 60)
         {
             JsonNode answer = null;
-            for (var i = 0; i < 60 && !(answer != null && done(answer)); i++, Thread.Sleep(1000))
+            for (var i = 0; i < seconds && !(answer != null && done(answer)); i++, Thread.Sleep(1000))
                 answer = browser.GetStringAsync(path).Result is { Length: > 0 } text ? JsonNode.Parse(text) : null;
             return answer;
         }

@@ -748,16 +748,13 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
             // struct.
             using (DirectorySearcher adSearcher = new DirectorySearcher(directoryEntry))
             {
-                if (searchWithGuid && Guid.TryParse(objectToFind, out _))
+                if (searchWithGuid && Guid.TryParse(objectToFind, out Guid result))
                 {
-                    if (Guid.TryParse(objectToFind, out Guid result))
-                    {
-                        // objectGUID is stored as the 16 bytes of Guid.ToByteArray, in which the
-                        // first three fields are little-endian. Each byte is written as a \xx
-                        // escape, so a GUID starting 01234567- produces \67\45\23\01 first.
-                        var bytes = result.ToByteArray();
-                        adSearcher.Filter = "((objectGuid=" + string.Concat(bytes.Select(eachByte => @"\" + eachByte.ToString("x2"))) + "))";
-                    }
+                    // objectGUID is stored as the 16 bytes of Guid.ToByteArray, in which the
+                    // first three fields are little-endian. Each byte is written as a \xx
+                    // escape, so a GUID starting 01234567- produces \67\45\23\01 first.
+                    var bytes = result.ToByteArray();
+                    adSearcher.Filter = "((objectGuid=" + string.Concat(bytes.Select(eachByte => @"\" + eachByte.ToString("x2"))) + "))";
                 }
                 else
                 {
