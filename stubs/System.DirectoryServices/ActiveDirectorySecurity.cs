@@ -103,6 +103,9 @@ namespace System.DirectoryServices
         readonly List<ActiveDirectoryAuditRule> audit = new List<ActiveDirectoryAuditRule>();
         bool saclPresent;
 
+        /// <summary>Changed since it was read: DirectoryEntry.CommitChanges then writes it.</summary>
+        internal bool Modified;
+
         public ActiveDirectorySecurity() { }
 
         public Type AccessRightType => typeof(ActiveDirectoryRights);
@@ -110,9 +113,9 @@ namespace System.DirectoryServices
         public Type AuditRuleType => typeof(ActiveDirectoryAuditRule);
 
         public IdentityReference GetOwner(Type targetType) => owner?.Translate(targetType);
-        public void SetOwner(IdentityReference identity) => owner = (SecurityIdentifier)identity.Translate(typeof(SecurityIdentifier));
+        public void SetOwner(IdentityReference identity) { owner = (SecurityIdentifier)identity.Translate(typeof(SecurityIdentifier)); Modified = true; }
         public IdentityReference GetGroup(Type targetType) => group?.Translate(targetType);
-        public void SetGroup(IdentityReference identity) => group = (SecurityIdentifier)identity.Translate(typeof(SecurityIdentifier));
+        public void SetGroup(IdentityReference identity) { group = (SecurityIdentifier)identity.Translate(typeof(SecurityIdentifier)); Modified = true; }
 
         public AuthorizationRuleCollection GetAccessRules(bool includeExplicit, bool includeInherited, Type targetType) => Rules(access, includeExplicit, includeInherited, targetType);
         public AuthorizationRuleCollection GetAuditRules(bool includeExplicit, bool includeInherited, Type targetType) => Rules(audit, includeExplicit, includeInherited, targetType);
@@ -148,6 +151,7 @@ namespace System.DirectoryServices
         public void AddAccessRule(ActiveDirectoryAccessRule rule)
         {
             rule = BySid(rule);
+            Modified = true;
             var i = access.FindIndex(a => SameAce(a, rule));
             if (i >= 0) access[i] = new ActiveDirectoryAccessRule(rule.IdentityReference, (int)(access[i].ActiveDirectoryRights | rule.ActiveDirectoryRights), rule.AccessControlType, rule.ObjectType, false, rule.InheritanceFlags, rule.PropagationFlags, rule.InheritedObjectType);
             else access.Insert(rule.AccessControlType == AccessControlType.Deny ? 0 : access.Count, rule);
@@ -173,6 +177,7 @@ namespace System.DirectoryServices
             rule = BySid(rule);
             var i = access.FindIndex(a => SameAce(a, rule));
             if (i < 0) return false;
+            Modified = true;
             var left = access[i].ActiveDirectoryRights & ~rule.ActiveDirectoryRights;
             if (left == 0) access.RemoveAt(i);
             else access[i] = new ActiveDirectoryAccessRule(rule.IdentityReference, (int)left, rule.AccessControlType, rule.ObjectType, false, rule.InheritanceFlags, rule.PropagationFlags, rule.InheritedObjectType);
@@ -182,13 +187,14 @@ namespace System.DirectoryServices
         public void RemoveAccessRuleSpecific(ActiveDirectoryAccessRule rule)
         {
             rule = BySid(rule);
-            access.RemoveAll(a => SameAce(a, rule) && a.ActiveDirectoryRights == rule.ActiveDirectoryRights);
+            Modified |= access.RemoveAll(a => SameAce(a, rule) && a.ActiveDirectoryRights == rule.ActiveDirectoryRights) > 0;
         }
 
         public void AddAuditRule(ActiveDirectoryAuditRule rule)
         {
             rule = BySid(rule);
             saclPresent = true;
+            Modified = true;
             var i = audit.FindIndex(a => SameAce(a, rule));
             if (i >= 0) audit[i] = new ActiveDirectoryAuditRule(rule.IdentityReference, (int)(audit[i].ActiveDirectoryRights | rule.ActiveDirectoryRights), rule.AuditFlags, rule.ObjectType, false, rule.InheritanceFlags, rule.PropagationFlags, rule.InheritedObjectType);
             else audit.Add(rule);
@@ -204,7 +210,9 @@ namespace System.DirectoryServices
         public bool RemoveAuditRule(ActiveDirectoryAuditRule rule)
         {
             rule = BySid(rule);
-            return audit.RemoveAll(a => SameAce(a, rule)) > 0;
+            var removed = audit.RemoveAll(a => SameAce(a, rule)) > 0;
+            Modified |= removed;
+            return removed;
         }
 
         /// <summary>Reads a self-relative security descriptor.</summary>
@@ -212,6 +220,7 @@ namespace System.DirectoryServices
         {
             access.Clear();
             audit.Clear();
+            Modified = false;
             var control = BitConverter.ToUInt16(binaryForm, 2);
             int Offset(int at) => BitConverter.ToInt32(binaryForm, at);
             owner = Offset(4) == 0 ? null : new SecurityIdentifier(binaryForm, Offset(4));

@@ -308,10 +308,11 @@ namespace System.DirectoryServices
                     }
                     Object = o;
                 }
-                if (securityChanged)
+                if (securityChanged || security?.Modified == true)
                 {
                     d.Write(Object, "nTSecurityDescriptor", new List<string> { Convert.ToBase64String(security.GetSecurityDescriptorBinaryForm()) });
                     securityChanged = false;
+                    security.Modified = false;
                 }
                 properties?.Clean();
                 d.Save();
