@@ -291,6 +291,8 @@ namespace System.DirectoryServices
                     d.Add(o);
                     Object = o;
                     Account = newParent.Account;
+                    // What the controller added (distinguishedName, objectGUID, ...) reads from the cache, as after ADSI's implicit GetInfo.
+                    Load(null);
                 }
                 else
                 {
