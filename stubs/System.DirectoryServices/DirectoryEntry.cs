@@ -298,6 +298,9 @@ namespace System.DirectoryServices
                 {
                     var o = d.FindByGuid(Object.Guid);
                     if (o == null || o.IsDeleted) throw DirectoryErrors.NoSuchObject();
+                    // An attribute holds a value once: adding one it has (a group's member again) is refused.
+                    if (properties?.Changed().Any(p => p.Texts().GroupBy(t => LdapSyntax.Of(p.PropertyName) switch { Syntax.Dn => Dn.Key(t), Syntax.Binary => t, _ => t.ToLowerInvariant() }).Any(g => g.Count() > 1)) == true)
+                        throw DirectoryErrors.AlreadyExists();
                     foreach (var p in properties?.Changed() ?? Enumerable.Empty<PropertyValueCollection>())
                     {
                         if (p.PropertyName.Equals("unicodePwd", StringComparison.OrdinalIgnoreCase))
