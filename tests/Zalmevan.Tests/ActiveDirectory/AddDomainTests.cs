@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -75,6 +76,27 @@ namespace Zalmevan.Tests.ActiveDirectory
             // The rows' values are masked without a licence; the report's filter (EQ 86) finds the group by its new description.
             var rules = new JsonObject { ["unSavedFilterRules"] = new JsonArray(new JsonObject { ["id"] = 201105, ["condition"] = 86, ["value"] = "Builders" }) };
             Assert.Single(DirectoryCollectionTests.Rows(client, 201502, rules));
+        }
+
+        /// <summary>
+        /// A tracking rule of the audit computers (monitoring entity config 8) on the domain's scope, over the computers of
+        /// the Domain Controllers OU, makes the controller an audit machine; the AD sync runs the rule again at its end.
+        /// </summary>
+        [Fact]
+        public void ATrackingRuleMakesTheControllerAnAuditMachine()
+        {
+            var client = start.Client;
+            var tenantId = AddedDomain(client);
+            DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
+            var rule = "{\"configurationProfileInfo\":{\"ScopeType\":50,\"ScopeId\":" + tenantId + ",\"monitoringEntityConfigId\":8,\"name\":\"Audit the domain controllers\"},"
+                + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"domain controllers\",\"filter\":\"[{\\\"id\\\":201210,\\\"condition\\\":6,\\\"value\\\":\\\"Domain Controllers\\\"}]\","
+                + "\"toInclude\":true,\"filterPersistentModel\":\"Zalmevan.ActiveDirectory.AD.PersistentObject.ADComputers\"}]}";
+            var answer = client.PostAsync("/api/entity/tracker/createRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Equal("Success", (string)JsonNode.Parse(answer)["status"]);
+            DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
+            Assert.True((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/ActiveDirectorySyncJob/{tenantId}").Result)["isLastRunSuccess"]);
+            var machines = JsonNode.Parse(client.GetStringAsync($"/activedirectory/audit/adAuditMachines?domainId={tenantId}").Result).AsObject();
+            Assert.Equal(new[] { "DC01" }, machines.Select(m => m.Key).ToArray());
         }
 
         /// <summary>A wrong password answers the domain controller's logon failure and adds nothing.</summary>

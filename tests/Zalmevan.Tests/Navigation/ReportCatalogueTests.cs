@@ -33,6 +33,15 @@ namespace Zalmevan.Tests.Navigation
             countRequest.Headers.Add("ZalmeVan-PortalData", "{\"productIds\":[1]}");
             var count = start.Client.SendAsync(countRequest).Result;
             Assert.Equal(reports.Count(r => (string)r.Value["packName"] != "Internal"), (int)JsonNode.Parse(count.Content.ReadAsStringAsync().Result)["totalReportsWithoutInternal"]);
+            // With the AD header the count is the Active Directory service's (MicroserviceConfig.ads names it as its reports
+            // are filed): leaving out the four directory reports 201501-201504 counts four fewer.
+            int AdCount(string leftOut)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, "/api/staticData/getTotalReportsCount?appname=ActiveDirectory") { Content = new StringContent(leftOut, Encoding.UTF8, "application/json") };
+                request.Headers.Add("ZalmeVan-PortalData", "{\"productIds\":[101]}");
+                return (int)JsonNode.Parse(start.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result)["totalReportsWithoutDepricated"];
+            }
+            Assert.Equal(4, AdCount("[]") - AdCount("[201501,201502,201503,201504]"));
 
             var nodes = JsonNode.Parse(start.Client.GetStringAsync("/api/staticData/nodeItems").Result)["nodeIdForItem"].AsObject();
             foreach (var id in new[] { 812501, 812504, 8201, 8202, 8301, 880101 })
