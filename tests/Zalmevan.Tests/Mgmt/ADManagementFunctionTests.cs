@@ -7,6 +7,7 @@ using System.Threading;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.ActiveDirectory.AD.PersistentObject;
+using Zalmevan.ActiveDirectory.ADEntities;
 using Zalmevan.ActiveDirectory.Constants;
 using Zalmevan.ActiveDirectory.Controllers;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
@@ -159,6 +160,25 @@ namespace Zalmevan.Tests.Mgmt
             Assert.Equal("CN=Frank " + name + ",OU=Engineering," + Domain, (string)Find("(sAMAccountName=frank" + name + ")").Properties["distinguishedName"][0]);
             Assert.True((bool)Run(2016209, 201502, new Row { ["201101"] = domainId, ["201107"] = "CN=" + name + ",OU=Sales," + Domain }, new Row())["isSuccess"]);
             Assert.Null(Find("(sAMAccountName=" + name + ")"));
+        }
+
+        /// <summary>
+        /// The audit computers' management class (ADComputersEntityManagement, job 13) as the route's executor runs it: an
+        /// audit computer of the domain, reached on report 201505 by its scope, machine and domain, is set to configure its
+        /// audit automatically.
+        /// </summary>
+        [Fact]
+        public void AnAuditComputerIsSetToConfigureItsAuditAutomatically()
+        {
+            var domainId = AddedDomain();
+            var machineId = new Random().Next(1_000_000, 2_000_000);
+            using (DelegationContext.App)
+                Assert.True(DBService.Insert(new ADComputersEntity { MachineId = machineId, TenantId = domainId, ScopeType = 50, ScopeId = domainId, Name = "DC01", MachineName = "DC01", IsUnderTracking = true }));
+            var detail = Run(2016603, 201505, new Row { ["201701"] = 50, ["201702"] = domainId, ["201703"] = machineId, ["201704"] = domainId },
+                new Row { ["activedirectory.auditcomputer:canconfigure"] = true });
+            Assert.True((bool)detail["isSuccess"], detail.ToJsonString());
+            using (DelegationContext.App)
+                Assert.True(DBService.FetchDatabaseFirstItem<ADComputersEntity>(Restrictions.Eq("MachineId", machineId)).IsAutomaticConfigEnabled);
         }
     }
 }
