@@ -1,7 +1,7 @@
 // Stand-in for Microsoft's online services and the vendor hosts that the product reaches, none of which can be had
 // on this machine: Microsoft sign-in and Microsoft Graph (SignIn.cs, Graph*.cs), the Exchange admin API, the Teams
 // developer portal and the Bot Framework connector (TeamsDevPortal.cs, BotConnector.cs), the Partner Center API
-// (PartnerCenter.cs), and the vendor hosts of 006 WebSiteLink. One in-memory directory per tenant, seeded from a JSON
+// (PartnerCenter.cs), the Microsoft 365 home page (OfficeHome.cs), and the vendor hosts of 006 WebSiteLink. One in-memory directory per tenant, seeded from a JSON
 // file (Directory.cs); with --state, what the product changed there is saved to that file after each request that
 // changed it and loaded from it at the next start.
 // Microsoft's hosts are reached through an HTTP proxy (ConnectProxy.cs, HTTPS_PROXY) whose tunnels end at a TLS
@@ -85,6 +85,7 @@ TeamsDevPortal.Map(app, directory);
 GraphAppCatalog.Map(app, directory);
 BotConnector.Map(app, directory);
 PartnerCenter.Map(app, directory);
+OfficeHome.Map(app);
 
 new ConnectProxy(int.Parse(options["--proxy"]), int.Parse(options["--tls"])).Start();
 app.Run();

@@ -153,6 +153,8 @@ public class EssentialsPluginStateController : PluginStateController
             LocalUtil.StartUpInit();
             PersistentModelRelationCache.Intialize();
             CacheManager.Initialize();
+            // The stored proxy setting (its bypass list is a cache entry) before the first outbound call.
+            Proxy.Initialize();
 
             // The hotfix handler must be set up before PrePatch at line 149 and the Patch and
             // PostPatch calls later on.

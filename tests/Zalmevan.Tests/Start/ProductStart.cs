@@ -34,6 +34,8 @@ namespace Zalmevan.Tests.Start
             Process.Start("bash", new[] { Path.Combine(repo, "scripts/install-root.sh"), root }).WaitForExit();
             RealStart.KeepClusterPort(root);
             Environment.SetEnvironmentVariable(ProductFolder.installedRootMacroName, root);
+            // netsh, which the product's proxy setting runs: its stand-in (stubs/netsh).
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(repo, "stubs/netsh") + ":" + Environment.GetEnvironmentVariable("PATH"));
 
             // What 007 Program.cs does before AutoStart.Perform.
             Log.RegisterLoggingService(new Log());

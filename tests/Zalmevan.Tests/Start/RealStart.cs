@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -36,7 +37,7 @@ namespace Zalmevan.Tests.Start
 
         public RealStart() => started = new Lazy<bool>(Start);
 
-        /// <summary>The server's address and the stand-in's settings (its online-services.env).</summary>
+        /// <summary>The server's address and the stand-in's settings (its online-services.env, and the netsh stand-in's NETSH_STATE).</summary>
         public string Url => started.Value ? url : null;
         public Dictionary<string, string> Env => started.Value ? env : null;
         /// <summary>Signed in as Admin, after adding the tenant.</summary>
@@ -63,12 +64,21 @@ namespace Zalmevan.Tests.Start
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = webapp, UseShellExecute = false };
             foreach (var argument in new[] { Path.Combine(webapp, "Zalmevan.WebPortal.dll"), "--urls", url }) start.ArgumentList.Add(argument);
             start.Environment["ZalmeVan_Installation_Folder"] = root;
+            env["NETSH_STATE"] = Path.Combine(folder, "run/winhttp-proxy");
             foreach (var variable in env) start.Environment[variable.Key] = variable.Value;
+            // The server reaches the stand-in through its own proxy setting (set below), not through the variables, and
+            // hands the setting to WinHTTP through netsh (stubs/netsh), which keeps it in NETSH_STATE.
+            start.Environment.Remove("HTTPS_PROXY");
+            start.Environment.Remove("NO_PROXY");
+            start.Environment["PATH"] = Path.Combine(repo, "stubs/netsh") + ":" + start.Environment["PATH"];
             program = Process.Start(start);
             Run(repo, "scripts/client-apps.sh", root);
 
             client = Browser();
             for (var wait = Stopwatch.StartNew(); !Healthy() && wait.Elapsed < TimeSpan.FromMinutes(10) && !program.HasExited; Thread.Sleep(2000)) { }
+            // The stand-in's proxy, set as an admin sets it on the welcome page before the first set-up.
+            var proxy = client.PostAsync("/api/product/settings/proxy/set", new StringContent(new JObject { ["isEnabled"] = true, ["server"] = env["HTTPS_PROXY"] }.ToString(), Encoding.UTF8, "application/json")).Result;
+            if (proxy.Content.ReadAsStringAsync().Result != "true") throw new InvalidOperationException("proxy/set answered " + proxy.StatusCode);
             SignIn(client, Admin).EnsureSuccessStatusCode();
             var setup = client.GetStringAsync("/office365/authorize/requestUrl/dirWrite?returnUrl=/").Result;
             Login(client, setup, Admin).EnsureSuccessStatusCode();

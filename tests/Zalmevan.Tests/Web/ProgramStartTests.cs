@@ -43,6 +43,7 @@ namespace Zalmevan.Tests.Web
             start.ArgumentList.Add("--urls");
             start.ArgumentList.Add(url);
             start.Environment["ZalmeVan_Installation_Folder"] = root;
+            start.Environment["PATH"] = Path.Combine(repo, "stubs/netsh") + ":" + start.Environment["PATH"];
             using var program = Process.Start(start);
             try
             {
