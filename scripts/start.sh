@@ -41,9 +41,11 @@ bash "$ROOT/scripts/client-apps.sh" "$INSTALL" || echo "start.sh: the install's 
 # While no proxy setting is stored, the stand-in's proxy is set as an admin sets it on the welcome page (anonymous
 # until the first set-up); the server keeps it over a restart.
 URL="${ASPNETCORE_URLS:-http://localhost:5000}"
+URL="${URL%%;*}"
+URL="${URL/\/\/[+*]:/\/\/localhost:}"
 if [ ! -f "$INSTALL\\config\\essentials\\proxy.config" ]; then
-    until curl -sf "${URL%%;*}/health" >/dev/null || ! kill -0 "$SERVER" 2>/dev/null; do sleep 2; done
-    curl -s -H 'Content-Type: application/json' -d "{\"isEnabled\":true,\"server\":\"$PROXY\"}" "${URL%%;*}/api/product/settings/proxy/set" | grep -qx true ||
+    until curl -sf "$URL/health" >/dev/null || ! kill -0 "$SERVER" 2>/dev/null; do sleep 2; done
+    curl -s -H 'Content-Type: application/json' -d "{\"isEnabled\":true,\"server\":\"$PROXY\"}" "$URL/api/product/settings/proxy/set" | grep -qx true ||
         echo "start.sh: the proxy setting was not stored; set it signed in (README, Proxy setting)" >&2
 fi
 wait "$SERVER"
