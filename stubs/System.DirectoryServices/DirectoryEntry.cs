@@ -4,7 +4,7 @@
 // password must log on (else the logon failure 0x8007052E), and the object must exist. Writes (CommitChanges, Children.Add,
 // Rename, MoveTo, DeleteTree, Children.Remove, Invoke("SetPassword"), ObjectSecurity) change the directory at once and
 // need an account of Domain Admins (or Enterprise Admins, Administrators); any other account is answered "Access is
-// denied.".
+// denied.". The writes to user accounts are logged in the controller's Security log (SecurityLog.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -291,22 +291,27 @@ namespace System.DirectoryServices
                     d.Add(o);
                     Object = o;
                     Account = newParent.Account;
+                    d.SecurityLog.Created(d, Account, o);
                 }
                 else
                 {
                     var o = d.FindByGuid(Object.Guid);
                     if (o == null || o.IsDeleted) throw DirectoryErrors.NoSuchObject();
+                    var before = ValuesOf(o);
+                    var passwordEvent = 0;
                     foreach (var p in properties?.Changed() ?? Enumerable.Empty<PropertyValueCollection>())
                     {
                         if (p.PropertyName.Equals("unicodePwd", StringComparison.OrdinalIgnoreCase))
                         {
                             var quoted = p.Value is byte[] b ? Text.Encoding.Unicode.GetString(b) : p.Value?.ToString();
                             d.SetPassword(o, quoted?.Trim('"'));
+                            passwordEvent = 4724;
                             continue;
                         }
                         d.Write(o, p.PropertyName, p.Texts());
                     }
                     Object = o;
+                    d.SecurityLog.Changed(d, Account, o, before, passwordEvent);
                 }
                 if (securityChanged)
                 {
@@ -327,15 +332,18 @@ namespace System.DirectoryServices
             lock (DomainDirectory.Sync)
             {
                 var o = d.FindByGuid(Object.Guid);
+                var before = ValuesOf(o);
                 switch (methodName.ToLowerInvariant())
                 {
                     case "setpassword":
                         CheckWrite();
                         d.SetPassword(o, args[0]?.ToString());
+                        d.SecurityLog.Changed(d, Account, o, before, 4724);
                         break;
                     case "changepassword":
                         if (o.Password != args[0]?.ToString()) throw new TargetInvocationException(DirectoryErrors.PasswordPolicy());
                         d.SetPassword(o, args[1]?.ToString());
+                        d.SecurityLog.Changed(d, Account, o, before, 4723);
                         break;
                     case "add":
                     case "remove":
@@ -412,6 +420,10 @@ namespace System.DirectoryServices
             }
         }
 
+        /// <summary>A copy of an object's values, to tell what a write changed.</summary>
+        static Dictionary<string, List<string>> ValuesOf(DirectoryObject o) =>
+            o.Values.ToDictionary(kv => kv.Key, kv => kv.Value.ToList(), StringComparer.OrdinalIgnoreCase);
+
         void Moved(DirectoryObject o)
         {
             path = Prefix + o.Dn;
@@ -426,6 +438,7 @@ namespace System.DirectoryServices
             lock (DomainDirectory.Sync)
             {
                 Directory.Delete(Directory.FindByGuid(Object.Guid), true);
+                Directory.SecurityLog.Deleted(Directory, Account, Directory.FindByGuid(Object.Guid));
                 Directory.Save();
             }
         }
@@ -436,6 +449,7 @@ namespace System.DirectoryServices
             lock (DomainDirectory.Sync)
             {
                 Directory.Delete(Directory.FindByGuid(Object.Guid), false);
+                Directory.SecurityLog.Deleted(Directory, Account, Directory.FindByGuid(Object.Guid));
                 Directory.Save();
             }
         }

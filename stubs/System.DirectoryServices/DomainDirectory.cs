@@ -3,7 +3,8 @@
 // (those packages throw PlatformNotSupportedException off Windows; the build takes this folder's types instead). This
 // file is the directory the domain controller holds: its objects by distinguished name with their attributes, the
 // update sequence numbers (USN) and per-attribute change stamps a controller keeps, the passwords, binding (a wrong
-// password answers the controller's logon failure, 0x8007052E) and the writes (add, modify, rename, move, delete to a
+// password answers the controller's logon failure, 0x8007052E; each bind is logged in the controller's Security log,
+// SecurityLog.cs) and the writes (add, modify, rename, move, delete to a
 // tombstone under CN=Deleted Objects). It starts from seed.json (one domain, compiled in), and with AD_STANDIN_STATE set
 // (scripts/start.sh sets it) is kept in that file after each change and read back at the next start of the process.
 using System;
@@ -85,6 +86,8 @@ namespace System.DirectoryServices
         public long NextRid;
         public Dictionary<string, string> RootDse = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, DirectoryObject> Objects = new Dictionary<string, DirectoryObject>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The controller's Security event log (SecurityLog.cs).</summary>
+        public SecurityLog SecurityLog = new SecurityLog();
 
         static readonly string stateFile = Environment.GetEnvironmentVariable("AD_STANDIN_STATE");
         static DomainDirectory current;
@@ -119,6 +122,7 @@ namespace System.DirectoryServices
                 objects[Dn.Key(o.Dn)] = o;
             }
             Objects = objects;
+            SecurityLog ??= new SecurityLog();
             return this;
         }
 
@@ -294,8 +298,8 @@ namespace System.DirectoryServices
             lock (Sync)
             {
                 var account = Account(userName);
-                if (account == null || account.Password == null) throw DirectoryErrors.LogonFailure();
-                if (IsLockedOut(account)) throw DirectoryErrors.LogonFailure();
+                if (account == null || account.Password == null) throw Refused(userName, account, SecurityLog.LogonFailure, SecurityLog.NoSuchUser);
+                if (IsLockedOut(account)) throw Refused(userName, account, SecurityLog.AccountLockedOut, 0);
                 if (account.Password != password)
                 {
                     var domain = Find(DomainDn);
@@ -303,15 +307,29 @@ namespace System.DirectoryServices
                     SetLocal(account, "badPwdCount", bad.ToString());
                     SetLocal(account, "badPasswordTime", DateTime.UtcNow.ToFileTimeUtc().ToString());
                     var threshold = domain.Number("lockoutThreshold");
+                    SecurityLog.Logon(this, userName, account, SecurityLog.LogonFailure, SecurityLog.WrongPassword);
                     if (threshold > 0 && bad >= threshold)
+                    {
                         Write(account, "lockoutTime", new List<string> { DateTime.UtcNow.ToFileTimeUtc().ToString() });
+                        SecurityLog.LockedOut(this, account);
+                    }
                     Save();
                     throw DirectoryErrors.LogonFailure();
                 }
-                if ((account.Number("userAccountControl") & 2) != 0) throw DirectoryErrors.LogonFailure();
-                if (account.Number("badPwdCount") != 0) { SetLocal(account, "badPwdCount", "0"); Save(); }
+                if ((account.Number("userAccountControl") & 2) != 0) throw Refused(userName, account, SecurityLog.AccountRestriction, SecurityLog.AccountDisabled);
+                if (account.Number("badPwdCount") != 0) SetLocal(account, "badPwdCount", "0");
+                SecurityLog.Logon(this, userName, account, 0, 0);
+                Save();
                 return account;
             }
+        }
+
+        /// <summary>A logon the controller refuses: its events are logged, the bind answers the logon failure.</summary>
+        Exception Refused(string userName, DirectoryObject account, uint status, uint subStatus)
+        {
+            SecurityLog.Logon(this, userName, account, status, subStatus);
+            Save();
+            return DirectoryErrors.LogonFailure();
         }
 
         /// <summary>Locked out: a lockoutTime within the policy's lockout duration (a duration of 0 locks until an
