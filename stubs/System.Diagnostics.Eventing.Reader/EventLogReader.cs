@@ -34,7 +34,7 @@ namespace System.Diagnostics.Eventing.Reader
         /// names, in the order written.</summary>
         public EventLogReader(EventLogQuery query)
         {
-            var machine = (query.Session ?? EventLogSession.Local).Connect();
+            var machine = (query.Session ?? EventLogSession.Local).Machine;
             var selects = new List<(string path, EventFilter filter)>();
             var text = query.Query?.Trim() ?? "*";
             if (text.StartsWith("<"))

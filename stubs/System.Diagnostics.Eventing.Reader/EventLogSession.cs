@@ -1,11 +1,11 @@
 // In-process stand-in for System.Diagnostics.Eventing.Reader (the Windows Event Log API, which throws
 // PlatformNotSupportedException off Windows): the event logs of the machines of the domain stand-in
 // (stubs/System.DirectoryServices). This file is the session to a machine and the log's configuration and information.
-// A session reaches the domain's controller or another computer of the domain by its DNS or computer name; it connects
-// at its first use, as Windows does: an unknown machine answers "The RPC server is unavailable.", and a logon the
+// A session reaches the domain's controller or another computer of the domain by its DNS or computer name, and logs on
+// there when it is made: an unknown machine answers EventLogException "The RPC server is unavailable.", and a logon the
 // controller refuses (wrong password, unknown or disabled account) or an account that may not read the Security log
-// (not an administrator) answers UnauthorizedAccessException. The connection's logon is a network logon at the
-// controller, logged there like a bind. The controller's Security log is SecurityLog.cs of the domain stand-in; its
+// (not an administrator) answers UnauthorizedAccessException ("Attempted to perform an unauthorized operation."). The
+// session's logon is a network logon at the controller, logged there like a bind. The controller's Security log is SecurityLog.cs of the domain stand-in; its
 // other logs, and the logs of the other computers, hold no events. Only the members the product calls are here.
 using System;
 using System.DirectoryServices;
@@ -64,58 +64,44 @@ namespace System.Diagnostics.Eventing.Reader
 
     public class EventLogSession : IDisposable
     {
-        readonly string server, domain, user;
-        readonly SecureString password;
-        EventLogMachine machine;
-        Exception refusal;
+        readonly EventLogMachine machine;
 
-        public EventLogSession(string server) { this.server = server; }
+        public EventLogSession(string server) : this(server, null, null, null, SessionAuthentication.Default) { }
 
         public EventLogSession(string server, string domain, string user, SecureString password, SessionAuthentication logOnType)
         {
-            this.server = server;
-            this.domain = domain;
-            this.user = user;
-            this.password = password;
+            machine = Connect(server, domain, user, password);
         }
 
         /// <summary>The session a query without one uses: this machine.</summary>
         internal static EventLogSession Local => new EventLogSession(null);
 
-        /// <summary>Reaches the machine and logs on, once: the machine, or the error its first use answered.</summary>
-        internal EventLogMachine Connect()
+        internal EventLogMachine Machine => machine;
+
+        /// <summary>Reaches the machine and logs on there.</summary>
+        static EventLogMachine Connect(string server, string domain, string user, SecureString password)
         {
-            if (machine != null) return machine;
-            if (refusal != null) throw refusal;
-            try
-            {
-                if (string.IsNullOrEmpty(server) || server == "." || server.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-                    || server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-                    return machine = new EventLogMachine();
-                var d = DomainDirectory.Current;
-                var host = server.Split('.')[0];
-                var isController = d.AnswersTo(server);
-                var computer = d.Objects.Values.FirstOrDefault(o => !o.IsDeleted && o.IsClass("computer")
-                    && (server.Equals(o.First("dNSHostName"), StringComparison.OrdinalIgnoreCase) || (!server.Contains('.') && host.Equals(o.First("cn"), StringComparison.OrdinalIgnoreCase))));
-                if (!isController && computer == null) throw EventLogException.ServerUnavailable();
-                // This process runs under no account of the domain: without credentials the machine refuses it.
-                if (user == null) throw new UnauthorizedAccessException();
-                DirectoryObject account;
-                try { account = d.Logon(domain == null ? user : domain + "\\" + user, password == null ? null : new NetworkCredential("", password).Password); }
-                catch (DirectoryServicesCOMException) { throw new UnauthorizedAccessException(); }
-                if (!d.IsAdministrator(account)) throw new UnauthorizedAccessException();
-                return machine = new EventLogMachine { Domain = d, IsController = isController };
-            }
-            catch (Exception e)
-            {
-                refusal = e;
-                throw;
-            }
+            if (string.IsNullOrEmpty(server) || server == "." || server.Equals("localhost", StringComparison.OrdinalIgnoreCase)
+                || server.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                return new EventLogMachine();
+            var d = DomainDirectory.Current;
+            var host = server.Split('.')[0];
+            var isController = d.AnswersTo(server);
+            var computer = d.Objects.Values.FirstOrDefault(o => !o.IsDeleted && o.IsClass("computer")
+                && (server.Equals(o.First("dNSHostName"), StringComparison.OrdinalIgnoreCase) || (!server.Contains('.') && host.Equals(o.First("cn"), StringComparison.OrdinalIgnoreCase))));
+            if (!isController && computer == null) throw EventLogException.ServerUnavailable();
+            // This process runs under no account of the domain: without credentials the machine refuses it.
+            if (user == null) throw new UnauthorizedAccessException();
+            DirectoryObject account;
+            try { account = d.Logon(domain == null ? user : domain + "\\" + user, password == null ? null : new NetworkCredential("", password).Password); }
+            catch (DirectoryServicesCOMException) { throw new UnauthorizedAccessException(); }
+            if (!d.IsAdministrator(account)) throw new UnauthorizedAccessException();
+            return new EventLogMachine { Domain = d, IsController = isController };
         }
 
         public EventLogInformation GetLogInformation(string logName, PathType pathType)
         {
-            Connect().Events(logName);
+            machine.Events(logName);
             return new EventLogInformation { IsLogFull = false };
         }
 
@@ -133,7 +119,7 @@ namespace System.Diagnostics.Eventing.Reader
     {
         public EventLogConfiguration(string logName, EventLogSession session)
         {
-            (session ?? EventLogSession.Local).Connect().Events(logName);
+            (session ?? EventLogSession.Local).Machine.Events(logName);
             LogName = logName;
         }
 

@@ -24,7 +24,7 @@ namespace Zalmevan.Tests.ActiveDirectory
                 .Result.Content.ReadAsStringAsync().Result;
 
         /// <summary>The domain added by the seed's administrator (or already there, by another test of this start); its id.</summary>
-        static int AddedDomain(HttpClient client)
+        internal static int AddedDomain(HttpClient client)
         {
             var added = Post(client, "/api/ADUsnPws/values", "corp.example.local", "administrator", "Zalmevan#Admin1");
             Assert.True(added == "true" || added.Contains("already Present"), added);

@@ -37,7 +37,7 @@ namespace Zalmevan.Tests.Mgmt
         public ADManagementFunctionTests(ProductStart start) { }
 
         /// <summary>The domain as adding it leaves it, with management turned on (ActiveDirectory/serviceApps/enableModule).</summary>
-        private static int AddedDomain()
+        internal static int AddedDomain()
         {
             using (DelegationContext.App)
                 Assert.True(AccountManager.UpdateTechnician(Admin));
