@@ -99,11 +99,13 @@ namespace Zalmevan.Tests.ActiveDirectory
             Assert.Equal(new[] { "DC01" }, machines.Select(m => m.Key).ToArray());
         }
 
-        /// <summary>A wrong password answers the domain controller's logon failure and adds nothing.</summary>
+        /// <summary>A wrong password answers the domain controller's logon failure (verify/credential of the added domain: once
+        /// a test of this start has added it, verify/domain answers "Your Domain is already Present").</summary>
         [Fact]
         public void RefusesAWrongPassword()
         {
-            var answer = Post(start.Client, "/api/ADUsnPws/verify/domain", "corp.example.local", "administrator", "not-the-password");
+            var body = new JsonObject { ["DomainName"] = "corp.example.local", ["UserName"] = "administrator", ["password"] = "not-the-password", ["TenantID"] = AddedDomain(start.Client) };
+            var answer = start.Client.PostAsync("/api/ADUsnPws/verify/credential", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
             Assert.Contains("The user name or password is incorrect.", answer);
             Assert.Contains("0x8007052E", answer);
         }
