@@ -6,7 +6,9 @@
 # and a file or folder in it with "/", so each goes into the folder of that name (Linux keeps the "\"); a file
 # or folder that the code names with "\" (the HowTo workbooks) is also put beside it under the name "<plugin>\<name>". The folders of custom
 # and portal dashboards and of default workflows start empty. The folders of a plugin's lib are named with "\" down to
-# the last one ("<plugin>\lib\TeamsBot\Branding/color-icon.png"), so each is also put under that name.
+# the last one ("<plugin>\lib\TeamsBot\Branding/color-icon.png"), so each is also put under that name. PowerShell reads
+# "\" as "/" off Windows, so a file that the in-process PowerShell writes into a plugin's folder (Export-Clixml of the
+# AD credential) goes into config/<plugin>, which is made too.
 # The product's release configuration is encrypted; this source ships its development layout (plain
 # workbooks), which the marker config\essentials\skip_XLSDecryption.txt selects.
 #   usage: scripts/install-root.sh INSTALL_ROOT
@@ -20,6 +22,7 @@ mkdir -p "$INSTALL\\config\\essentials"
 touch "$INSTALL\\config\\essentials\\skip_XLSDecryption.txt"
 for dir in "$ROOT"/007_ZalmevanWebPortal/config/*/; do
     plugin="$(basename "$dir")"
+    mkdir -p "$INSTALL/config/$plugin"
     mkdir -p "$INSTALL\\config\\$plugin/CustomDashboards" "$INSTALL\\config\\$plugin/management/WorkflowJson" "$INSTALL\\config\\$plugin/management/portal"
     cp -r "$dir". "$INSTALL\\config\\$plugin/"
     for file in "$dir"*; do [ -f "$file" ] && cp "$file" "$INSTALL\\config\\$plugin\\$(basename "$file")"; done
