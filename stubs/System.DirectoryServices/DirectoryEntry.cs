@@ -443,8 +443,9 @@ namespace System.DirectoryServices
             CheckWrite();
             lock (DomainDirectory.Sync)
             {
-                Directory.Delete(Directory.FindByGuid(Object.Guid), true);
-                Directory.SecurityLog.Deleted(Directory, Account, Directory.FindByGuid(Object.Guid));
+                var o = Directory.FindByGuid(Object.Guid);
+                Directory.Delete(o, true);
+                Directory.SecurityLog.Deleted(Directory, Account, o);
                 Directory.Save();
             }
         }
@@ -454,8 +455,9 @@ namespace System.DirectoryServices
             CheckWrite();
             lock (DomainDirectory.Sync)
             {
-                Directory.Delete(Directory.FindByGuid(Object.Guid), false);
-                Directory.SecurityLog.Deleted(Directory, Account, Directory.FindByGuid(Object.Guid));
+                var o = Directory.FindByGuid(Object.Guid);
+                Directory.Delete(o, false);
+                Directory.SecurityLog.Deleted(Directory, Account, o);
                 Directory.Save();
             }
         }

@@ -78,6 +78,17 @@ namespace Zalmevan.Tests.ActiveDirectory
             Assert.Single(DirectoryCollectionTests.Rows(client, 201502, rules));
         }
 
+        /// <summary>A tracking rule of the audit computers (config 8) on the domain's scope, over the Domain Controllers OU; its answer.</summary>
+        internal static string TrackDomainControllers(HttpClient client, int tenantId)
+        {
+            var rule = "{\"configurationProfileInfo\":{\"ScopeType\":50,\"ScopeId\":" + tenantId + ",\"monitoringEntityConfigId\":8,\"name\":\"Audit the domain controllers\"},"
+                + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"domain controllers\",\"filter\":\"[{\\\"id\\\":201210,\\\"condition\\\":6,\\\"value\\\":\\\"Domain Controllers\\\"}]\","
+                + "\"toInclude\":true,\"filterPersistentModel\":\"Zalmevan.ActiveDirectory.AD.PersistentObject.ADComputers\"}]}";
+            var answer = client.PostAsync("/api/entity/tracker/createRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result;
+            answer.EnsureSuccessStatusCode();
+            return answer.Content.ReadAsStringAsync().Result;
+        }
+
         /// <summary>
         /// A tracking rule of the audit computers (monitoring entity config 8) on the domain's scope, over the computers of
         /// the Domain Controllers OU, makes the controller an audit machine; the AD sync runs the rule again at its end.
@@ -88,11 +99,7 @@ namespace Zalmevan.Tests.ActiveDirectory
             var client = start.Client;
             var tenantId = AddedDomain(client);
             DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
-            var rule = "{\"configurationProfileInfo\":{\"ScopeType\":50,\"ScopeId\":" + tenantId + ",\"monitoringEntityConfigId\":8,\"name\":\"Audit the domain controllers\"},"
-                + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"domain controllers\",\"filter\":\"[{\\\"id\\\":201210,\\\"condition\\\":6,\\\"value\\\":\\\"Domain Controllers\\\"}]\","
-                + "\"toInclude\":true,\"filterPersistentModel\":\"Zalmevan.ActiveDirectory.AD.PersistentObject.ADComputers\"}]}";
-            var answer = client.PostAsync("/api/entity/tracker/createRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-            Assert.Equal("Success", (string)JsonNode.Parse(answer)["status"]);
+            Assert.Equal("Success", (string)JsonNode.Parse(TrackDomainControllers(client, tenantId))["status"]);
             DirectoryCollectionTests.Collect(client, "ActiveDirectorySyncJob", tenantId);
             Assert.True((bool)JsonNode.Parse(client.GetStringAsync($"/api/task/taskInfo/listByTask/ActiveDirectorySyncJob/{tenantId}").Result)["isLastRunSuccess"]);
             var machines = JsonNode.Parse(client.GetStringAsync($"/activedirectory/audit/adAuditMachines?domainId={tenantId}").Result).AsObject();

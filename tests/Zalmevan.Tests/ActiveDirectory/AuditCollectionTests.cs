@@ -46,10 +46,7 @@ namespace Zalmevan.Tests.ActiveDirectory
             JsonObject Machines() => JsonNode.Parse(client.GetStringAsync($"/activedirectory/audit/adAuditMachines?domainId={tenantId}").Result).AsObject();
             if (Machines().Count == 0)
             {
-                var rule = "{\"configurationProfileInfo\":{\"ScopeType\":50,\"ScopeId\":" + tenantId + ",\"monitoringEntityConfigId\":8,\"name\":\"Audit the domain controllers\"},"
-                    + "\"managementProfiles\":[{\"itemId\":1,\"name\":\"domain controllers\",\"filter\":\"[{\\\"id\\\":201210,\\\"condition\\\":6,\\\"value\\\":\\\"Domain Controllers\\\"}]\","
-                    + "\"toInclude\":true,\"filterPersistentModel\":\"Zalmevan.ActiveDirectory.AD.PersistentObject.ADComputers\"}]}";
-                client.PostAsync("/api/entity/tracker/createRule", new StringContent(rule, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+                AddDomainTests.TrackDomainControllers(client, tenantId);
                 for (var i = 0; i < 60 && Machines().Count == 0; i++) Thread.Sleep(1000);
             }
             Assert.True(Machines().ContainsKey("DC01"));
