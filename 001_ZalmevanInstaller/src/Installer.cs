@@ -312,7 +312,7 @@ namespace Zalmevan.Installer
                 // The site id comes from the IIS metabase scan below, starting at 15, and the port
                 // was picked just above; the physical path is the installed root with "webapp"
                 // appended, so it must match the folder ExtractFiles unpacks into.
-                string siteCreateCommand = "add site /name:\"{0}\" /id:{1} /physicalPath:\"{2}webapp\" /bindings:\"http/*:{3}:\"".FormatWith(InstallationConfig.siteName, siteId, ProductFolder.installedRoot, webAppPort);
+                string siteCreateCommand = "add site /name:\"{0}\" /id:{1} /physicalPath:\"{2}\\webapp\" /bindings:\"http/*:{3}:\"".FormatWith(InstallationConfig.siteName, siteId, ProductFolder.installedRoot, webAppPort);
                 string appPoolCreateCommand = "add apppool /name:{0} /managedRuntimeVersion:v4.0".FormatWith(InstallationConfig.appPoolName);
                 
                 string siteEditCommand = "set site /site.name:{0} /[path='/'].applicationPool:{1}".FormatWith(InstallationConfig.siteName, InstallationConfig.appPoolName);
