@@ -211,7 +211,9 @@ namespace Zalmevan.Installer
 
                             if (assemblyPath.IsNullOrEmpty())
                             {
-                                assemblyPath = AppDomain.CurrentDomain.BaseDirectory;
+                                // A file name is added so the same depth climbs from a file
+                                // path, as with the assembly locations above.
+                                assemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer.exe");
                                 LogUtil.InfoWriter(Logger.Util, $"Getting installation location using AppDomain.CurrentDomain.BaseDirectory : {assemblyPath}");
                             }
                         }

@@ -390,7 +390,7 @@ namespace Zalmevan.Installer
                             Log.Info("Getting installation location using Assembly.GetAssembly(typeof(Program)).Location : " + assemblyPath);
                             if (assemblyPath.IsNullOrEmpty())
                             {
-                                assemblyPath = AppDomain.CurrentDomain.BaseDirectory;
+                                assemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer.exe");
                                 Log.Info("Getting installation location using AppDomain.CurrentDomain.BaseDirectory : " + assemblyPath);
                             }
                         }
