@@ -46,9 +46,9 @@ namespace Zalmevan.Installer
                 if (wyUpdateCheckStatus == UpdateAvailableExitCode)
                 {
                     LogUtil.InfoWriter(Logger.Util, @"Update Found {0}".FormatWith(wyUpdateCheckStatus));
-                    // The second run repeats the check flags and adds /skipinfo to actually apply
+                    // The second run drops the check flags and adds /skipinfo to actually apply
                     // the update.
-                    wyUpdateCheckStatus = ProcessUtil.RunProcess(updaterLocation, "wyupdate.exe", updaterArguments + updateCheckParams + siteOnlyParam);
+                    wyUpdateCheckStatus = ProcessUtil.RunProcess(updaterLocation, "wyupdate.exe", updaterArguments + siteOnlyParam);
                     LogUtil.InfoWriter(Logger.Util, @"wyUpdate updater result: {0}".FormatWith(wyUpdateCheckStatus));
                     if (wyUpdateCheckStatus == UpdateCompletedExitCode)
                     {

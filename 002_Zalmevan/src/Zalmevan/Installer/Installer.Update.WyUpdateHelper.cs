@@ -38,9 +38,9 @@ namespace Zalmevan.Installer
                 if (outputValue == 2)
                 {
                     Log.Info($"Update Found {outputValue}");
-                    // The same arguments plus /skipinfo run the actual update; an exit code of 0
-                    // means it succeeded.
-                    outputValue = ProcessUtil.RunProcess(location, "wyupdate.exe", param + quickCheckLine + skipinfo);
+                    // The same arguments without the check flags, plus /skipinfo, run the actual
+                    // update; an exit code of 0 means it succeeded.
+                    outputValue = ProcessUtil.RunProcess(location, "wyupdate.exe", param + skipinfo);
                     Log.Info($"wyUpdate updater result: {outputValue}");
                     if (outputValue == 0)
                     {
