@@ -91,10 +91,9 @@ namespace Zalmevan.Installer {
                 if (oldVersion == null) { oldVersion = "prevTo" + InstallationConfig.productVersion; }
                 LogUtil.InfoWriter(Logger.Util, string.Format("old:{0} cur:{1}", oldVersion, InstallationConfig.productVersion));
 
-                // Here oldVersion has had its dots stripped by Proceed, while productVersion keeps
-                // them. A dotted current version therefore matches only when the caller passed a
-                // dotted value.
-                if (oldVersion == InstallationConfig.productVersion) {
+                // Here oldVersion has had its dots stripped by Proceed, so both sides are compared
+                // without dots.
+                if (oldVersion.Replace(".", "") == InstallationConfig.productVersion.Replace(".", "")) {
                     LogUtil.InfoWriter(Logger.Util, "Same Version Found Even After Update!. ");
                     if (resumeEndpoint != null) {
                         ResumeWebApp(resumeEndpoint);

@@ -113,7 +113,7 @@ namespace Zalmevan.Installer
 
                 // Matching versions mean the update delivered nothing new. The web app is resumed
                 // and the file replacement is skipped.
-                if (oldVersion == Configurations.InstallationConfig.productVersion)
+                if (oldVersion.Replace(".", "") == Configurations.InstallationConfig.productVersion.Replace(".", ""))
                 {
                     Common.Utils.Log.Info("Same Version Found Even After Update!. ");
                     if (resumeEndpoint != null) ResumeWebApp(resumeEndpoint);
