@@ -1532,6 +1532,7 @@ namespace Zalmevan.Installer
                 {
                     Log.Info($"Starting {serviceName}...");
                     service.Start();
+                    service.Refresh();
                 }
                 Log.Info($"{serviceName} Status : {service.Status}");
                 if (service.Status.Equals(ServiceControllerStatus.Running) || service.Status.Equals(ServiceControllerStatus.StartPending))
