@@ -190,6 +190,7 @@ namespace Zalmevan.Installer
                                 startInfo.Arguments = "/reinstall";
                                 // "runas" requests elevation. The child performs the reinstall,
                                 // and this process waits for it to exit.
+                                startInfo.UseShellExecute = true;
                                 startInfo.Verb = "runas";
                                 using (var exeProcess = Process.Start(startInfo))
                                 {
