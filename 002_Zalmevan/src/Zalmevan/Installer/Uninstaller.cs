@@ -86,7 +86,7 @@ namespace Zalmevan.Installer
                     file.Close();
                     var processStartInfo = new System.Diagnostics.ProcessStartInfo(Path.GetTempPath() + "\\" + cleanUpBatFileName, "");
                     processStartInfo.WorkingDirectory = Path.GetTempPath();
-                    System.Diagnostics.Process.Start(Path.GetTempPath() + "\\" + cleanUpBatFileName);
+                    System.Diagnostics.Process.Start(processStartInfo);
                     // Killing the current process releases its lock on binRoot so the cleanup
                     // batch can remove it; nothing after this line runs.
                     System.Diagnostics.Process.GetCurrentProcess().Kill();
