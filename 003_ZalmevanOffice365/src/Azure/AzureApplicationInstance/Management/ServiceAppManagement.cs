@@ -237,6 +237,8 @@ namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management
             ServiceAppInfo serviceAppInfo = ServiceApplicationInfoCache.Get(tenantId, serviceApptype.appName).DeepCopy();
             if (updateSecret)
                 serviceAppInfo = PassWordReset();
+            if (serviceAppInfo == null)
+                return;
             if (updateCert)
                 serviceAppInfo.certKey = UpdateKey();
             // Persisted only when a key is present, so a failed secret reset (null) or a missing
