@@ -47,7 +47,7 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.LocalCache
             }
             else
             {
-                // The passed list replaces the cache outright, without taking the tenant lock.
+                // The passed list replaces the cache outright, under the tenant lock.
                 Dictionary<string, MsolSubscription> subscriptionDetails = new Dictionary<string, MsolSubscription>();
 
                 foreach (var subscription in subscriptions)
@@ -57,7 +57,10 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.LocalCache
                     subscriptionDetails[subscription.SkuId.ToString().ToLower()] = subscription;
                 }
 
-                TenantIdVsSubscriptionDetails[tenantId] = subscriptionDetails;
+                lock (LockUtil.GetLockObject($"{tenantId}-{subscriptionDetailsSuffix}"))
+                {
+                    TenantIdVsSubscriptionDetails[tenantId] = subscriptionDetails;
+                }
             }
             // Each cache fill resets the unknown-ID list, so IDs that were missing before get
             // another refresh try.
@@ -87,9 +90,12 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.LocalCache
                 MsolDataCollector.CollectMsolSubscription(tenantId);
                 // The entry is dropped so the next line reloads from the database what the
                 // collector stored.
-                TenantIdVsSubscriptionDetails.Remove(tenantId);
+                lock (LockUtil.GetLockObject($"{tenantId}-{subscriptionDetailsSuffix}"))
+                {
+                    TenantIdVsSubscriptionDetails.Remove(tenantId);
 
-                subscriptionDetails = GetSubscriptionInfoForTenant(tenantId);
+                    subscriptionDetails = GetSubscriptionInfoForTenant(tenantId);
+                }
 
                 if (!subscriptionDetails.ContainsKey(skuIdInStringForm))
                 {
@@ -107,12 +113,15 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.LocalCache
         {
             //Ensure cache entry exist
 
-            if (!TenantIdVsSubscriptionDetails.ContainsKey(tenantId))
+            lock (LockUtil.GetLockObject($"{tenantId}-{subscriptionDetailsSuffix}"))
             {
-                CacheSubscriptions(tenantId);
-            }
+                if (!TenantIdVsSubscriptionDetails.ContainsKey(tenantId))
+                {
+                    CacheSubscriptions(tenantId);
+                }
 
-            return TenantIdVsSubscriptionDetails[tenantId];
+                return TenantIdVsSubscriptionDetails[tenantId];
+            }
         }
     }
 }
