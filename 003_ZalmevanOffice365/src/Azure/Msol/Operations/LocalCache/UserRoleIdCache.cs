@@ -69,10 +69,17 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.LocalCache
 
             // The query has no tenant filter, so this mapping holds whatever users the session
             // returns.
-            TenantVsUserRoleMapping[tenantId] = userObjectIdToRoleFlagsMapping;
+            lock (MappingWriteLock)
+            {
+                var updatedMapping = new Dictionary<int, Dictionary<Guid, BitArray>>(TenantVsUserRoleMapping);
+                updatedMapping[tenantId] = userObjectIdToRoleFlagsMapping;
+                TenantVsUserRoleMapping = updatedMapping;
+            }
         }
 
-        private static Dictionary<int, Dictionary<Guid, BitArray>> TenantVsUserRoleMapping = new Dictionary<int, Dictionary<Guid, BitArray>>();
+        private static readonly object MappingWriteLock = new object();
+
+        private static volatile Dictionary<int, Dictionary<Guid, BitArray>> TenantVsUserRoleMapping = new Dictionary<int, Dictionary<Guid, BitArray>>();
 
         public static bool HasAdminRole(int tenantId, Guid objectId)
         {
