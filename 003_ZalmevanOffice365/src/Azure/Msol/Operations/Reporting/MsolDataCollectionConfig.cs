@@ -43,9 +43,8 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.Reporting
             // details for each subscription after it is stored.
             dataCollectionConfigs.Add(new MsolDataCollectionConfig(tenantId, "Get-MsolSubscription", typeof(MsolSubscription), null, true));
             // Runs as a PowerShell script with no TenantId parameter added, because the GUID is
-            // placed inline in both cmdlets. $noti and $vali are computed but never written out.
-            // NotificationDays and ValidityPeriod read directly from $curPwdPolicy, so a domain
-            // without a policy yields nulls, not -1.
+            // placed inline in both cmdlets. NotificationDays and ValidityPeriod are written from
+            // $noti and $vali, so a domain without a policy yields -1.
             dataCollectionConfigs.Add(new MsolDataCollectionConfig(tenantId,
                 "Get-MsolDomain -TenantId " + ScopeInfoCache<Office365.Operations.Setup.Tenant.TenantInfo>.GetScopeGuid(tenantId) + @"  | ForEach-Object {
 $retObj = New-Object -TypeName psobject
@@ -53,8 +52,8 @@ Add-Member -InputObject $retObj -MemberType NoteProperty -Name ""DomainName"" -V
 $curPwdPolicy = Get-MsolPasswordPolicy -DomainName $_.Name -TenantId " + ScopeInfoCache<Office365.Operations.Setup.Tenant.TenantInfo>.GetScopeGuid(tenantId) + @" 
 $noti = if ($curPwdPolicy) { $curPwdPolicy.NotificationDays } else { -1 }
 $vali = if ($curPwdPolicy) { $curPwdPolicy.ValidityPeriod } else { -1 }
-Add-Member -InputObject $retObj -MemberType NoteProperty -Name ""NotificationDays"" -Value $curPwdPolicy.NotificationDays
-Add-Member -InputObject $retObj -MemberType NoteProperty -Name ""ValidityPeriod"" -Value $curPwdPolicy.ValidityPeriod
+Add-Member -InputObject $retObj -MemberType NoteProperty -Name ""NotificationDays"" -Value $noti
+Add-Member -InputObject $retObj -MemberType NoteProperty -Name ""ValidityPeriod"" -Value $vali
 $retObj
 }", typeof(MsolPasswordPolicy), null, true, true, true));
 
