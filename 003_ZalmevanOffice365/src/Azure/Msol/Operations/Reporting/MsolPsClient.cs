@@ -312,13 +312,12 @@ namespace Zalmevan.Office365.Azure.Msol.Operations.Reporting
                 }
             }
 
-            // This indexes executeStatus directly, so it throws KeyNotFoundException when no
-            // config in this run has MsolUser as its source type.
+            // When no config has MsolUser as its source type, false is passed as its status.
             MsolDataCollector.PerformPostCollectionActivities(tenantId, typesTobeCollected, new Dictionary<string, object>()
             {
                 { "InitialStateController", initialSyncStatController },
                 { "isFullSync", isFullSync }
-            }, executeStatus[typeof(MsolUser)]);
+            }, executeStatus.ContainsKey(typeof(MsolUser)) && executeStatus[typeof(MsolUser)]);
 
             Log.Info("MsolObjects data collections completed.");
 
