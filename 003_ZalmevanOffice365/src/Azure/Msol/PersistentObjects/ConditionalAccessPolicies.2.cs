@@ -256,7 +256,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
 
 
         /// <summary>
-        /// Matches the composite key fields except dataDisplayName, which the mapping includes in
+        /// Matches all the composite key fields, including dataDisplayName, which the mapping includes in
         /// the key; changing one side without the other makes NHibernate identity and equality
         /// disagree. A non-matching type throws InvalidCastException rather than returning false.
         /// </summary>
@@ -265,7 +265,8 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             var testObj = (ConditionalAccessPoliciesByCategory)obj;
             if (tenantId == testObj?.tenantId && partitionId == testObj.partitionId &&
                 policyId == testObj.policyId && includeExcludeFlag == testObj.includeExcludeFlag &&
-                conditionalEntity == testObj.conditionalEntity && dataGuid == testObj.dataGuid)
+                conditionalEntity == testObj.conditionalEntity && dataGuid == testObj.dataGuid &&
+                dataDisplayName == testObj.dataDisplayName)
                 return true;
             else
                 return false;
@@ -278,7 +279,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
         public override int GetHashCode()
         {
             return (tenantId.ToString() + partitionId + policyId + includeExcludeFlag + conditionalEntity +
-                    dataGuid).GetHashCode();
+                    dataGuid + dataDisplayName).GetHashCode();
         }
 
         /// <summary>
