@@ -735,8 +735,8 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
 
 
         /// <summary>
-        /// Records the user actions with an include flag of 1, not the include sentinel. Their
-        /// summary text therefore reads "Excluded". The count returned is not stored.
+        /// Records the user actions with the include sentinel, so their summary text reads
+        /// "Included". The count returned is not stored.
         /// </summary>
         private void UpdateUserActionConditions(string data)
         {
@@ -744,7 +744,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
             {
                 includeUserActionsList = conditions.applications.includeUserActions.ToJsonString();
 
-                SetConditionalAccessPoliciesByCategory(ConditionalAttributes.IncludedUserActions, conditions.applications.includeUserActions, 1, ConditionalSetEntity.UserActions, ref data, grantControlsBuiltInControlsCode, sessionControlFlags);
+                SetConditionalAccessPoliciesByCategory(ConditionalAttributes.IncludedUserActions, conditions.applications.includeUserActions, int.MaxValue - 3, ConditionalSetEntity.UserActions, ref data, grantControlsBuiltInControlsCode, sessionControlFlags);
 
                 hasConditionOn |= 0b1000000;
                 conditionalCount.Add("UserActions", conditions.applications.includeUserActions.Count.ToString());
