@@ -16,7 +16,7 @@ namespace Zalmevan.Office365.ChangeNotificationInstance.Controllers
     [ApiController]
     public class WebhookNotificationController : ControllerBase
     {
-        [AcceptVerbs("GET")]
+        [AcceptVerbs("GET", "POST")]
         [Route("Collect")]
         public string Collect()
         {
