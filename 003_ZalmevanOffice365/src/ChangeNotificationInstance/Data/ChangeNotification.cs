@@ -55,9 +55,9 @@ namespace Zalmevan.Office365.ChangeNotificationInstance.Data
 
         public override int GetHashCode()
         {
-            // The hash also includes id, which Equals ignores, so two objects that compare equal
-            // can have different hashes.
-            return (tenantId.ToString() + subscriptionId.ToString() + resource + id).GetHashCode();
+            // The hash uses the same three fields as Equals, so two objects that compare equal
+            // have the same hash.
+            return (tenantId.ToString() + subscriptionId.ToString() + resource).GetHashCode();
         }
     }
 
