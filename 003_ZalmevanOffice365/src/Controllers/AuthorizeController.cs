@@ -169,6 +169,7 @@ namespace Zalmevan.Office365.Controllers
                     appNameInt = int.Parse(arr[3]);
                     redirectUrl = arr[4];
                 });
+                if (redirectUrl != "/" && !IsLocalRedirect(redirectUrl)) redirectUrl = "/";
                 var serviceAppInfo = ServiceApplicationInfoCache.Get(tenantId, (ServiceApplicationName)appNameInt);
                 Log.Enabled($"from rediect response :{tenantId} {appNameInt} {state}");
                 if (replyAddress == "/") replyAddress = appUrl + "office365/authorize/collectauth/";
@@ -330,6 +331,7 @@ namespace Zalmevan.Office365.Controllers
         
         [AcceptVerbs("GET")]
         [Route("createapp")]
+        [AllowSuperAdminOnly]
         public ApiResponse createApp(int tenantId, string resource, int serviceAppNameInt)
         {
             var serviceAppInfo = ServiceApplicationInfoCache.Get(tenantId, (ServiceApplicationName)serviceAppNameInt);
@@ -347,6 +349,7 @@ namespace Zalmevan.Office365.Controllers
 
         [AcceptVerbs("GET")]
         [Route("recreate-test")]
+        [AllowSuperAdminOnly]
         public HttpResponseMessage recreate_test(int tenantId)
         {
             
@@ -377,7 +380,7 @@ namespace Zalmevan.Office365.Controllers
         {
             var isValid = SignatureVerifier.VerifySignature(signature, "anonymous");
             var response = new HttpResponseMessage(System.Net.HttpStatusCode.Moved);
-            if (isValid)
+            if (isValid && IsLocalRedirect(System.Web.HttpUtility.UrlDecode(redirectTo)))
             {
                 response.Headers.Location = new Uri(System.Web.HttpUtility.UrlDecode(redirectTo));
             }
@@ -398,6 +401,14 @@ namespace Zalmevan.Office365.Controllers
             return response;
         }
 
+        private bool IsLocalRedirect(string url)
+        {
+            var current = new Uri(HttpContext.Request.GetDisplayUrl());
+            return Uri.TryCreate(url, UriKind.Absolute, out var target)
+                && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps)
+                && string.Equals(target.Host, current.Host, StringComparison.OrdinalIgnoreCase);
+        }
+
         [AcceptVerbs("GET")]
         [Route("getAllDelgatedServiceAppModule")]
         public object GetAllDelgatedServiceAppModule()
@@ -413,7 +424,7 @@ namespace Zalmevan.Office365.Controllers
         public bool GetDelegatedAppReauthStatus(long id, Module module, AuthScope authScope = AuthScope.Tenant)
         {
             var functionalityMapper = DelegatedServiceAppFunctionalityMapper.GetFunctionalityMapper(id, module, authScope);
-            return functionalityMapper.AuthenticationRequired;
+            return functionalityMapper?.AuthenticationRequired ?? false;
         }
 
         [AcceptVerbs("GET")]
