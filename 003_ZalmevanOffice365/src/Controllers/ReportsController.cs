@@ -46,8 +46,9 @@ namespace Zalmevan.Office365.Controllers
                 else
                     sortOptionDic = sortOptions.DeserializeFromJson<Dictionary<string, int>>();
 
-                if (profileId == -1)
-                    profileId = AppAuthenticator.GetValueFromCookie<long>("id");
+                long cookieProfileId = AppAuthenticator.GetValueFromCookie<long>("id");
+                if (profileId == -1 || profileId != cookieProfileId)
+                    profileId = cookieProfileId;
 
                 object report = ReportHelper.GetReport((int)reportId, pageIndex - 1, ref pageSize, sortOptionDic, isAscending,
                     customFilters, filterId, usId, searchStr, false, true, profileId);
