@@ -121,7 +121,7 @@ namespace Zalmevan.Office365.Controllers
 			catch (Exception ex)
 			{
 				Log.Exception(ex);
-				return ApiResponse.Success("An error occurred while processing your request.");
+				return ApiResponse.Error("An error occurred while processing your request.");
 			}
 		}
 
@@ -167,7 +167,7 @@ namespace Zalmevan.Office365.Controllers
 				scheduledReportInfo.SecureExportSettings();
 
 				List<int> reportIds = scheduledReportInfo.reportsDetailsObject.Keys.ToList();
-				if (!ReportAccessVerifier.VerifyAny(reportIds))
+				if (!ReportAccessVerifier.VerifyAll(reportIds))
 				{
 					Log.Error("You don't have permission to create schedule reports with this report! " + reportIds.ToJsonString());
 					return ApiResponse.Error((reportIds.Count == 1 ? "You don't have permission to create schedule here!" : "Access Denied!. You have included one or more reports without permission."));
@@ -208,7 +208,7 @@ namespace Zalmevan.Office365.Controllers
 					return ApiResponse.Error("You don't have access!");
 
 				List<int> reportIds = scheduledReportInfo.reportsDetailsObject.Keys.ToList();
-				if (!ReportAccessVerifier.VerifyAny(reportIds))
+				if (!ReportAccessVerifier.VerifyAll(reportIds))
 				{
 					Log.Preview("You don't have permission to update alert policy with this report! " + reportIds.ToJsonString());
 					return ApiResponse.Error((reportIds.Count == 1 ? "You don't have permission to edit schedule here!" : "Access Denied!. You have included one or more reports without permission."));
@@ -356,7 +356,7 @@ namespace Zalmevan.Office365.Controllers
 				if (!scheduledReportInfo.VerifyWriteAccess())
 					return ApiResponse.Error("You don't have access!");
 
-				if (!ReportAccessVerifier.VerifyAny(scheduledReportInfo.reportsDetailsObject.Keys.ToList()))
+				if (!ReportAccessVerifier.VerifyAll(scheduledReportInfo.reportsDetailsObject.Keys.ToList()))
 				{
 					Log.Preview("You don't have permission to temp trigger schedule with this report! " + scheduledReportInfo.reportsDetailsObject.Keys.ToList().ToJsonString());
 					return ApiResponse.Error("Access Denied!. You have included one or more reports without permission.");
