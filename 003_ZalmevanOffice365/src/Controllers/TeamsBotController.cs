@@ -196,10 +196,13 @@ namespace Zalmevan.Office365.Controllers
         [Route("appCatalogAuthUsingMSPTenant")]
         public void AppCatalogAuthUsingMSPTenant(List<int> tenantIds)
         {
+            var failedTenantIds = new List<int>();
             try
             {
                 foreach (var tenantId in tenantIds)
                 {
+                    try
+                    {
                     // The partner consent flow runs only for tenants added by an MSP; other ids
                     // are skipped silently.
                     var tenantInfo = ProductCore.Essentials.Caching.ScopeInfoCache<Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo>.Get(tenantId);
@@ -216,10 +219,16 @@ namespace Zalmevan.Office365.Controllers
                             { "modules", new List<DelegatedServiceApp.Module> { DelegatedServiceApp.Module.TeamsBotAppCatalogSubmission } }
                         };
 
-                        // The exception handler covers the whole loop, so one failing tenant stops
-                        // processing for the tenants after it.
+                        // Each tenant has its own exception handler, so one failing tenant does not
+                        // stop processing for the tenants after it.
                         TokenHandler.ProcessZalmeVanDelegatedServiceAuthFlow(@params, acquiredConsent, Zalmevan.Office365.Operations.LocalCache.ServiceApplicationInfoCache.Get(Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo.mspTenantId, Zalmevan.Office365.PersistentObjects.ServiceApplicationName.ZalmeVanDelegatedService), string.Empty); // msp-tenantId was used, because this APP is registered as MSP application
                         
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        failedTenantIds.Add(tenantId);
+                        Log.Exception(ex);
                     }
                 }
 
@@ -228,6 +237,8 @@ namespace Zalmevan.Office365.Controllers
             {
                 Log.Exception(ex);
             }
+            if (failedTenantIds.Count > 0)
+                throw new InvalidOperationException("App catalog consent failed for tenants: " + string.Join(", ", failedTenantIds));
         }
 
 
