@@ -86,7 +86,7 @@ namespace Zalmevan.Office365.Controllers
                     .Where(x => x.IsEnabled && !x.IsDeleteScheduled).ToList();
                 tenants.Sort((i, j) =>
                     i.TenantFriendlyName.ToLower().CompareTo(j.TenantFriendlyName.ToLower()));
-                foreach (var tenant in tenants) dict.Add(tenant.TenantFriendlyName, tenant.TenantId);
+                foreach (var tenant in tenants) dict.TryAdd(tenant.TenantFriendlyName, tenant.TenantId);
             }
 
             return dict;
