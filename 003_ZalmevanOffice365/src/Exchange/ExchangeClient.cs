@@ -87,10 +87,10 @@ public class ExchangeClient : IDisposable
         catch (Exception ex)
         {
             // An expired pagination token is retried once from the start with no data collection;
-            // the recursive call passes canRetry true, so a repeating expiry recurses again.
+            // the recursive call passes canRetry false, so a repeating expiry is not retried again.
             if (ex is OutlookClientException && ((OutlookClientException)(ex)).innererror?.internalexception?.message is string message && message.Contains("Expired or Invalid pagination request") && canRetry)
             {
-                return CollectByConfig<T>(config, null, true);
+                return CollectByConfig<T>(config, null, false);
             }
             // PowerShell failures are left to the caller rather than being logged and turned into
             // false.
