@@ -135,18 +135,13 @@ public class ExchangeMailboxCache
 
                         string primarySmtpAddress = data[3]?.ToString();
                         string displayName = data[4]?.ToString();
-                        // A null UserId makes Guid.Parse throw, so that row is skipped by the
-                        // catch below and adds nothing to any map.
-                        Guid userId = Guid.Parse(data[5]?.ToString());
-                        // All four maps are created together when the SMTP map is missing; a
-                        // tenant present there is assumed to have the others too.
-                        if (guidToUpnCache.NotContainsKey(tenantId))
-                        {
-                            objectIdToGuidCache[tenantId] = new Dictionary<Guid, Guid>();
-                            guidToUpnCache[tenantId] = new Dictionary<Guid, string>();
-                            displayNameToGuid[tenantId] = new Dictionary<string, Guid>();
-                            identityToGuid[tenantId] = new Dictionary<string, Guid>();
-                        }
+                        // A null UserId leaves Guid.Empty, so only the user-id map skips that row.
+                        Guid.TryParse(data[5]?.ToString(), out Guid userId);
+                        // Each map that is missing for the tenant is created.
+                        if (objectIdToGuidCache.NotContainsKey(tenantId)) objectIdToGuidCache[tenantId] = new Dictionary<Guid, Guid>();
+                        if (guidToUpnCache.NotContainsKey(tenantId)) guidToUpnCache[tenantId] = new Dictionary<Guid, string>();
+                        if (displayNameToGuid.NotContainsKey(tenantId)) displayNameToGuid[tenantId] = new Dictionary<string, Guid>();
+                        if (identityToGuid.NotContainsKey(tenantId)) identityToGuid[tenantId] = new Dictionary<string, Guid>();
 
                         if (userId != Guid.Empty) objectIdToGuidCache[tenantId][userId] = guid;
 
@@ -180,13 +175,10 @@ public class ExchangeMailboxCache
         try
         {
             int tenantId = mailbox.TenantId;
-            if (guidToUpnCache.NotContainsKey(mailbox.TenantId))
-            {
-                objectIdToGuidCache[tenantId] = new Dictionary<Guid, Guid>();
-                guidToUpnCache[tenantId] = new Dictionary<Guid, string>();
-                displayNameToGuid[tenantId] = new Dictionary<string, Guid>();
-                identityToGuid[tenantId] = new Dictionary<string, Guid>();
-            }
+            if (objectIdToGuidCache.NotContainsKey(tenantId)) objectIdToGuidCache[tenantId] = new Dictionary<Guid, Guid>();
+            if (guidToUpnCache.NotContainsKey(tenantId)) guidToUpnCache[tenantId] = new Dictionary<Guid, string>();
+            if (displayNameToGuid.NotContainsKey(tenantId)) displayNameToGuid[tenantId] = new Dictionary<string, Guid>();
+            if (identityToGuid.NotContainsKey(tenantId)) identityToGuid[tenantId] = new Dictionary<string, Guid>();
 
             if (mailbox.UserId != Guid.Empty) objectIdToGuidCache[tenantId][mailbox.UserId] = mailbox.Guid;
 
