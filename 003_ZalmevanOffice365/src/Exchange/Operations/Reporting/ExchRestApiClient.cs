@@ -117,7 +117,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
             // tagged with an @odata.type so the service reads them as a generic hashtable.
             if ((cmdlet.ToLower() == "set-mailbox" || cmdlet.ToLower() == "set-distributiongroup" || cmdlet.ToLower() == "set-dynamicdistributiongroup") && parameters != null)
             {
-                foreach (var p in parameters.Keys)
+                foreach (var p in parameters.Keys.ToList())
                 {
                     if (p.ToLower().EqualsAnyOf(new string[] { "EmailAddresses".ToLower(), "ForwardingSmtpAddress".ToLower(), "ForwardingAddress".ToLower(), "AcceptMessagesOnlyFromSendersOrMembers".ToLower(), "RejectMessagesFromSendersOrMembers".ToLower(), "AuditDelegate".ToLower(), "AuditAdmin".ToLower(), "AuditOwner".ToLower(), "ManagedBy".ToLower(), "AcceptMessagesOnlyFrom".ToLower(), "AcceptMessagesOnlyFromDLMembers".ToLower(), "ModeratedBy".ToLower(), "RejectMessagesFromDLMembers".ToLower(), "RejectMessagesFrom".ToLower(), "GrantSendOnBehalfTo".ToLower(), "BypassModerationFromSendersOrMembers".ToLower() })) {
                             if (parameters[p] is Hashtable)
