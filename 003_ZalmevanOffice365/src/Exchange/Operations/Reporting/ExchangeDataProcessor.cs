@@ -174,6 +174,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                 return;
             }
 
+            bool isBackgroundJobStarted = false;
             try
             {
                 this.interruptedJobInfo = interruptedJobInfo;
@@ -209,6 +210,7 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                     ExchLog.Dev($"T:{tenantId} Time taken to finish Mailbox Sync: {DateTime.Now - initializingTime}");
                 }
 
+                isBackgroundJobStarted = true;
                 StartBackgroundJob();
             }
             catch (Exception exception)
@@ -218,6 +220,8 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
             }
             finally
             {
+                if (!isBackgroundJobStarted)
+                    this.exchClient.Dispose();
             }
         }
 
@@ -542,10 +546,30 @@ namespace Zalmevan.Office365.Exchange.Operations.Reporting
                     // claims the next page number until a short page is seen.
                     var tasks = new Task[maxPostMailboxDataCollectionTask];
                     for (int i = 0; i < maxPostMailboxDataCollectionTask; i++)
-                        tasks[i] = Task.Run(() => CollectPostMailboxData());
+                        tasks[i] = Task.Run(() =>
+                        {
+                            try
+                            {
+                                CollectPostMailboxData();
+                            }
+                            catch
+                            {
+                                this.isAllMailboxDataFetchedFromDb = true;
+                                throw;
+                            }
+                        });
 
-                    foreach (var task in tasks.Where(task => task is not null))
-                        task.Wait();
+                    try
+                    {
+                        Task.WaitAll(tasks);
+                    }
+                    catch (AggregateException aggregateException)
+                    {
+                        var psException = aggregateException.InnerExceptions.OfType<CustomPowerShellException>().FirstOrDefault();
+                        if (psException != null)
+                            throw psException;
+                        throw;
+                    }
                 }
                 else
                 {
