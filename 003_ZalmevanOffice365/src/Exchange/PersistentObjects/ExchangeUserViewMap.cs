@@ -1105,6 +1105,10 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                 // relation.
                 if(!DBService.CheckViewExists(viewName) && !DBService.CheckMaterializedViewExists(viewName)) 
                         CacheManager.Put("exchange-materialized-view-created", false, true);
+                // A materialized view already in place means the build is done, even if the
+                // cached flag was lost.
+                if (DBService.CheckMaterializedViewExists(viewName))
+                        CacheManager.Put("exchange-materialized-view-created", true, true);
 
                 //to remove table created previously
                 if (DBService.CheckTableExists(viewName))
@@ -1395,6 +1399,8 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                         // office365_do_user_mfa_detailed_view literally. Those literals must match
                         // what {1} and {2} resolve to, or the column qualifiers will not bind.
                         var useViewQueryInCreateMaterialized = exchangeUserViewQuery.FormatWith(new[] { viewName, MailboxMap.tableName , UserMFADetailedViewMap.viewName });
+                        // A _temp left by an earlier interrupted build is removed before building again.
+                        if (useMaterializedView) DBService.DropMaterilaizedView($"{viewName}_temp");
                         DBService.CreateView(typeof(ExchangeUserView), useViewQueryInCreateMaterialized);
                         if (useMaterializedView) {
                             
@@ -1444,7 +1450,8 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                                 Log.Info($"Renaming View {viewName}_temp to {viewName}");
                                 session.CreateSQLQuery($"alter materialized view {viewName}_temp rename to {viewName}").ExecuteUpdate();
                                 Log.Info($"Materialized View Created: {viewName}");
-                                // The flag is written only here and always as true. Every other
+                                // The flag is written as true here and when CreateView finds the
+                                // materialized view already in place. Every other
                                 // path in this class resets it to false. A later call that finds
                                 // it true and asks for a materialized view will refresh the view
                                 // instead of building it again.
