@@ -482,13 +482,12 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                         IsOverQuota = (ProhibitSendQuota > 0) && (MailboxSize > ProhibitSendQuota);
                         IsOverWarningQuota = (IssueWarningQuota > 0) && (MailboxSize > IssueWarningQuota);
 
-                        // This compares this object's current TotalDeletedItemSize, which is
-                        // overwritten from source only further down. The flag therefore uses the
-                        // value held before this merge.
+                        // This compares source.TotalDeletedItemSize, because this object's own
+                        // TotalDeletedItemSize is overwritten from source only further down.
                         IsOverRecoverableItemsQuota = (RecoverableItemsQuota > 0) &&
-                                                      (TotalDeletedItemSize > RecoverableItemsQuota);
+                                                      (source.TotalDeletedItemSize > RecoverableItemsQuota);
                         IsOverRecoverableItemsWarningQuota = (RecoverableItemsWarningQuota > 0) &&
-                                                             (TotalDeletedItemSize > RecoverableItemsWarningQuota);
+                                                             (source.TotalDeletedItemSize > RecoverableItemsWarningQuota);
 
                         // Plain copy of the primary statistics. Unlike the archive branch, it does
                         // not copy TablesTotalSize or the crawl blobs.
