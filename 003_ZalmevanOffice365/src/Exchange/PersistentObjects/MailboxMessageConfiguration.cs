@@ -161,7 +161,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                 UserId = mailbox.UserId;
                 UserPrincipalName = mailbox.UserPrincipalName;
                 EmailAddresses = mailbox.EmailAddresses;
-                Alias = mailbox.EmailAddresses;
+                Alias = mailbox.Alias;
                 RecipientType = mailbox.RecipientType;
                 RecipientTypeDetails = mailbox.RecipientTypeDetails;
                 IsMailboxEnabled = mailbox.IsMailboxEnabled;

@@ -108,7 +108,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects{
                 // self-match in the built-in check still works.
                 UserPrincipalName = mailbox.UserPrincipalName.IsNullOrEmpty() ? mailbox.PrimarySmtpAddress : mailbox.UserPrincipalName;
                 EmailAddresses = mailbox.EmailAddresses;
-                Alias = mailbox.EmailAddresses;
+                Alias = mailbox.Alias;
                 RecipientType = mailbox.RecipientType;
                 RecipientTypeDetails = mailbox.RecipientTypeDetails;
                 IsMailboxEnabled = mailbox.IsMailboxEnabled;

@@ -112,8 +112,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             UserId = mailbox.UserId;
             UserPrincipalName = mailbox.UserPrincipalName;
             EmailAddresses = mailbox.EmailAddresses;
-            // MailboxAlias takes the email addresses value, not an alias field.
-            MailboxAlias = mailbox.EmailAddresses;
+            MailboxAlias = mailbox.Alias;
             RecipientType = mailbox.RecipientType;
             RecipientTypeDetails = mailbox.RecipientTypeDetails;
             IsMailboxEnabled = mailbox.IsMailboxEnabled;
