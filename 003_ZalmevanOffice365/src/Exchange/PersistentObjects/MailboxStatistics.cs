@@ -307,6 +307,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             DatabaseProhibitSendQuota = source.DatabaseProhibitSendQuota;
             DatabaseProhibitSendReceiveQuota = source.DatabaseProhibitSendReceiveQuota;
             MapiIdentity = source.MapiIdentity;
+            IsValid = source.IsValid;
             // MailboxTypeDetail is a string, so this copy shares the same immutable value as the
             // source.
             IsEncrypted = source.IsEncrypted;
