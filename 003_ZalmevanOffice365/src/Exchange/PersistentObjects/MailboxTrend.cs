@@ -97,12 +97,12 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
             RecoverableItemsQuota = source.RecoverableItemsQuota;
             RecoverableItemsWarningQuota = source.RecoverableItemsWarningQuota;
 
-            // This counts whole 24-hour spans between Date and LastLogonTime. A logon at 23:00 the
-            // previous day, measured against 08:00 today, is 9 hours back, so it gives 0 days and
-            // counts as today. A LastLogonTime later than Date gives a negative span, which also
-            // truncates to 0 when it is under one day. A never-logged-in mailbox with MinValue
-            // gives a large day count and is false.
-            HadLogonToday = (Date.Subtract(LastLogonTime).Days == 0);
+            // This compares the calendar days of Date and LastLogonTime, the logon taken to local
+            // time as Mailbox does for InactiveDays. A logon at 23:00 the previous day, measured
+            // against 08:00 today, falls on another day, so it does not count as today. A
+            // LastLogonTime later than Date counts only when it falls on the same calendar day. A
+            // never-logged-in mailbox with MinValue is on another day and is false.
+            HadLogonToday = (Date.Date == LastLogonTime.ToLocalTime().Date);
         }
 
         /// <summary>
