@@ -267,7 +267,16 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                 // Put in AssignSharedMailbox then overwrites that progress text.
                 SharedMailBoxInfo.Put(new SharedMailBoxInfo(profileId, sharedMailboxEmail, "Creating SharedMailbox", false, false));
                 MailBoxManagement mngmtOpCreateMailbox = new MailBoxManagement(tenantId);
-                mngmtOpCreateMailbox.CreateSharedMailBox(sharedMailboxEmail, mailUserName, mailUserName);
+                try
+                {
+                    mngmtOpCreateMailbox.CreateSharedMailBox(sharedMailboxEmail, mailUserName, mailUserName);
+                }
+                catch
+                {
+                    // Execute disposes the client itself; only a failure before it leaves the client open.
+                    mngmtOpCreateMailbox.exchClient.Dispose();
+                    throw;
+                }
                 bool createNewSharedMBX = mngmtOpCreateMailbox.Execute();
                 if (createNewSharedMBX)
                 {
@@ -293,8 +302,17 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                 // Super Admin adding permissions
                 if (DelegationContext.GetCurrentContext().user.isSuperAdmin)
                 {
-                    mbxMngmtOpDelegation.AddFullAccess(new List<string>() { userEmail });
-                    mbxMngmtOpDelegation.AddSendAs(new List<string>() { userEmail });
+                    try
+                    {
+                        mbxMngmtOpDelegation.AddFullAccess(new List<string>() { userEmail });
+                        mbxMngmtOpDelegation.AddSendAs(new List<string>() { userEmail });
+                    }
+                    catch
+                    {
+                        // Execute disposes the client itself; only a failure before it leaves the client open.
+                        mbxMngmtOpDelegation.exchClient.Dispose();
+                        throw;
+                    }
                     // One Execute applies both queued grants, full access and send-as. A single
                     // bool reports them together.
                     bool addFullAccess = mbxMngmtOpDelegation.Execute();
@@ -311,6 +329,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                     // and send-as already both exist for that user.
                     bool isUserSBXAccessible = (mbxMngmtOpDelegation.IsFullAccessExists(userEmail) && mbxMngmtOpDelegation.IsSendAsAccessExists(userEmail));
                     mbxMngmtOpDelegation.exchClient.Dispose();
+                    mbxClient.exchClient.Dispose();
                     return isUserSBXAccessible ? (true, "SharedMailbox is ready to use") : (false, "You don’t have permission to access the selected shared mailbox. Please contact your Super Admin.");
                 }
             }
