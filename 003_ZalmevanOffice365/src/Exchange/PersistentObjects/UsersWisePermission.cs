@@ -164,7 +164,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
 
                     foreach (var permission in oneToOnePermissions)
                     {
-                        if (permission.IsInbuiltAccount)
+                        if (permission.IsInbuiltAccount || permission.UserPrincipal == null)
                             continue;
                         // A blank principal was left out of the query but is not skipped here, so
                         // it gets its own new row.
@@ -173,13 +173,11 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
                             usersWithPermission.Add(permission.UserPrincipal, new UsersWisePermission());
                             assignedMailboxPermissions++;
                         }
-                        // The check and add are outside the lock, so two threads meeting a new
-                        // tenant at once can each create a list and one replaces the other.
-                        if(distinctUsersWithDelegationAccess.NotContainsKey(tenantId)) distinctUsersWithDelegationAccess[tenantId] = new List<string>();
-                        // Locks on the tenant's list because several mailboxes may be processed in
-                        // parallel against the same static cache.
-                        lock (distinctUsersWithDelegationAccess[tenantId])
+                        // Locks on the shared cache because several mailboxes may be processed in
+                        // parallel, so a new tenant's list is created once and not replaced.
+                        lock (distinctUsersWithDelegationAccess)
                         {
+                            if(distinctUsersWithDelegationAccess.NotContainsKey(tenantId)) distinctUsersWithDelegationAccess[tenantId] = new List<string>();
                             if (distinctUsersWithDelegationAccess[tenantId].Contains(permission.UserPrincipal) == false && !permission.IsInbuiltAccount)
                             {
                                 mailbox.UsersWithDelegation++;
@@ -283,7 +281,10 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         /// </summary>
         public static void ClearDelegationAccessCache(int tenantId)
         {
-            if(distinctUsersWithDelegationAccess.ContainsKey(tenantId)) distinctUsersWithDelegationAccess[tenantId] = new List<string>();
+            lock (distinctUsersWithDelegationAccess)
+            {
+                if(distinctUsersWithDelegationAccess.ContainsKey(tenantId)) distinctUsersWithDelegationAccess[tenantId] = new List<string>();
+            }
         }
     }
 
