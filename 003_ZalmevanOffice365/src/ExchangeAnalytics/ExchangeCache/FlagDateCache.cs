@@ -115,11 +115,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.ExchangeCache
                     {
                         tmpValue.Add(flagDate.mailboxId, new Dictionary<DateTime, EmailFlagDateTime>());
                     }
-                    // Keys here use the full eventDate, not its date part as Update does, so a
-                    // stored value with a time of day is not found by a date-only lookup. A
-                    // duplicate mailbox and date throws and aborts the whole load, which is then
-                    // only logged.
-                    tmpValue[flagDate.mailboxId].Add(flagDate.eventDate, flagDate);
+                    // Keys here use the date part of eventDate, as Update does; a later row for
+                    // the same mailbox and date replaces an earlier one.
+                    tmpValue[flagDate.mailboxId][flagDate.eventDate.Date] = flagDate;
                 }
 
                 if (tmpValue.Count > 0)
