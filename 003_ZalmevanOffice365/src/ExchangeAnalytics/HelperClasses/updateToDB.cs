@@ -43,6 +43,7 @@ public class updateToDb
         //Update whole object as it is
         if(SProps != null)
             Properties = SProps.Split(',').ToList();
+        Properties ??= new List<string>();
            
         // When the list covers every mapped property, the whole entity is saved as well; the
         // partial update below still runs either way.
@@ -72,7 +73,7 @@ public class updateToDb
     public static void GetUpdateString(string property)
     {
         var value = type.GetProperty(property).GetValue(Object);
-            var type1 = type.GetProperty(property).PropertyType;
+            var type1 = Nullable.GetUnderlyingType(type.GetProperty(property).PropertyType) ?? type.GetProperty(property).PropertyType;
             // Null values are left out, so a property cannot be set to NULL this way.
             if (value != null)
             {
