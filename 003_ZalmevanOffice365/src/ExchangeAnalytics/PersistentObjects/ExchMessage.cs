@@ -269,6 +269,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects {
                 // Reply-to addresses are not part of allRecipients; they are collected after this
                 // point.
                 allRecipients = allRecipientsList.Count > 0 ? JsonConvert.SerializeObject(allRecipientsList) : null;
+                allRecipientsCount = allRecipientsList.Count;
                 allRecipientsDomains = allRecipientsDomainsList.Count > 0 ? JsonConvert.SerializeObject(allRecipientsDomainsList) : null;
 
                 //Reply To detals
