@@ -896,8 +896,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                                 {
                                     // The Date header is parsed with its own offset, so both the
                                     // UTC time and the sender's zone are kept. For example,
-                                    // "+0530" gives "UTC+05:30". A negative offset already formats
-                                    // with its sign, "UTC-08:00".
+                                    // "+0530" gives "UTC+05:30". A negative offset gets its sign
+                                    // added, "UTC-08:00".
                                     var originalDateTime = (header == null || header.value == null) ? DateTimeOffset.MinValue : DateTimeOffset.Parse(header.value);
 
                                     this.senderSentTime = originalDateTime.UtcDateTime == DateTime.MinValue ? null : originalDateTime.UtcDateTime;
@@ -907,7 +907,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                                     string offSetString = originalTimeZone.ToString(@"hh\:mm");
 
-                                    this.senderSentTimeoffset = originalTimeZone >= TimeSpan.Zero ? "UTC+" + offSetString : "UTC" + offSetString;
+                                    this.senderSentTimeoffset = originalTimeZone >= TimeSpan.Zero ? "UTC+" + offSetString : "UTC-" + offSetString;
 
 
 
@@ -2114,9 +2114,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         {
 
             // This keeps everything before the first x_Signature div. Groups[0] includes the div
-            // tag itself. Since '.' does not cross newlines, a body with a line break before the
-            // signature is returned whole.
-            Regex regex = new Regex(@"^(.*?)<div\s+id=\\*['""""']x_Signature['""""']?\\*[^>]*>", RegexOptions.IgnoreCase);
+            // tag itself. Since '.' also crosses newlines here, line breaks before the signature
+            // do not stop the match.
+            Regex regex = new Regex(@"^(.*?)<div\s+id=\\*['""""']x_Signature['""""']?\\*[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
             Match match = regex.Match(body);
 
