@@ -445,9 +445,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         /// </summary>
         public static bool CreateIndexesForConversation()
         {
-            // The tracker name matches the one in CreateIndexes, so both methods read and update
-            // the same set of pending tasks.
-            var tracker = new BatchExecutionTracker("DBIndex_MailboxMessages");
+            // The tracker name differs from the one in CreateIndexes, so each method reads and
+            // updates its own set of pending tasks.
+            var tracker = new BatchExecutionTracker("DBIndex_MailboxMessages_Conversation");
             // If nothing is pending, the method returns early, skips the logging and repeats no
             // index work.
             if (!tracker.HasAnyPendingTask())
