@@ -214,11 +214,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         ChildMode = ChildMode + $@"/{child.Mode.ToString()}";
                         ChildRandmos = ChildRandmos + $@"/{child.RandomNo.ToString()}";
                         ChildSequences = ChildSequences + $@"/{child.SequenceCount.ToString()}";
-                        // Substring(0, 8) takes the "hh:mm:ss" part of the TimeSpan text and
-                        // throws if that text is shorter than 8 characters; the outer catch then
-                        // makes the whole result null.
-                        ChildDiff = ChildDiff + $@"({child.TimeDifference.ToString().Substring(0, 8)})";
-                        ChildRawvalues = ChildRawvalues + $@"({child.Child} - {child.ChildTick} - {child.TimeDifference.ToString().Substring(0, 8)}){HeaderTimestamp.ToString()}   ";
+                        // Fractional seconds are dropped, leaving the "hh:mm:ss" TimeSpan text,
+                        // with a "d." day prefix when the difference is one day or more.
+                        ChildDiff = ChildDiff + $@"({new TimeSpan(child.TimeDifference.Ticks - child.TimeDifference.Ticks % TimeSpan.TicksPerSecond)})";
+                        ChildRawvalues = ChildRawvalues + $@"({child.Child} - {child.ChildTick} - {new TimeSpan(child.TimeDifference.Ticks - child.TimeDifference.Ticks % TimeSpan.TicksPerSecond)}){HeaderTimestamp.ToString()}   ";
                     }
 
                     // This is the digit count of the last sequence value, so the removal below
