@@ -372,10 +372,13 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
 
             // An empty set falls back to MaxValue for the newest date and MinValue for the oldest
             // date.
-            archiveMailboxStats.newestItemReceivedDateList = archiveMailboxNewestItemReceivedDateList.Any() ? archiveMailboxNewestItemReceivedDateList.Max(x => x) : DateTime.MaxValue;
-            archiveMailboxStats.oldestItemReceivedDateList = archiveMailboxOldestItemReceivedDateList.Any() ? archiveMailboxOldestItemReceivedDateList.Min(x => x) : DateTime.MinValue;
-            primaryMailboxStats.newestItemReceivedDateList = primaryMailboxNewestItemReceivedDateList.Any() ? primaryMailboxNewestItemReceivedDateList.Max(x => x) : DateTime.MaxValue;
-            primaryMailboxStats.oldestItemReceivedDateList = primaryMailboxOldestItemReceivedDateList.Any() ? primaryMailboxOldestItemReceivedDateList.Min(x => x) : DateTime.MinValue;
+            if (folderStatisticsUpdated)
+            {
+                archiveMailboxStats.newestItemReceivedDateList = archiveMailboxNewestItemReceivedDateList.Any() ? archiveMailboxNewestItemReceivedDateList.Max(x => x) : DateTime.MaxValue;
+                archiveMailboxStats.oldestItemReceivedDateList = archiveMailboxOldestItemReceivedDateList.Any() ? archiveMailboxOldestItemReceivedDateList.Min(x => x) : DateTime.MinValue;
+                primaryMailboxStats.newestItemReceivedDateList = primaryMailboxNewestItemReceivedDateList.Any() ? primaryMailboxNewestItemReceivedDateList.Max(x => x) : DateTime.MaxValue;
+                primaryMailboxStats.oldestItemReceivedDateList = primaryMailboxOldestItemReceivedDateList.Any() ? primaryMailboxOldestItemReceivedDateList.Min(x => x) : DateTime.MinValue;
+            }
 
             // The totals are stored only after every folder has been added in.
             exchangeDataCache.Put(archiveMailboxStats, false);
