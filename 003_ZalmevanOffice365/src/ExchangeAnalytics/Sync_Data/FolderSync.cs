@@ -232,7 +232,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                                             var parentFolder = TableCache.Get<MailboxFolders>(folder.parentCacheId); // fetch parent folder from latest cache 
                                             if (parentFolder?.displayName == null)
                                             {
-                                                parentFolder = exchangeDataCache.Get<MailboxFolders>(clonedFolder.parentCacheId); //fetch parent folder from updated cache 
+                                                parentFolder = exchangeDataCache.Get<MailboxFolders>(folder.parentCacheId); //fetch parent folder from updated cache 
                                             }
                                             // Moves into Deleted Items by a folder not already
                                             // deleted, and moves out of Deleted Items, are logged
