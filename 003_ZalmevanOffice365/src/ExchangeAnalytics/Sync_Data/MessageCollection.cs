@@ -130,6 +130,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                     taskInfo.UpdateClients(taskInfo.message, $"Collected for {refreshFolderCount} of {totalFolderCount} Folders ({(ushort)(refreshFolderCount / totalFolderCount * 100)} %)", "Email Data Collection is in progress");
 
                     // one at a time batch
+                    mre.Reset();
                     while (DataHandlingMediator.queueLevelCount(mailboxUpn) >= MaxQueueLevelLimit && !(newProcessObj.isInterrupted))
                     {
                         ExchAnalyticsLogger.ExchLog.Info($"======= Paused - Queue is Filled with Max Data ({MaxQueueLevelLimit}) - wait unitl process completes ======");
@@ -138,10 +139,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         {
                             ProcessThread = newProcessObj.TriggerProcess(thisMailbox, DataHandler, exchangeDataCache, this);
                         }
-                        // Reset comes before WaitOne so that a Set from an earlier pause cannot
-                        // release this wait at once.
-                        mre.Reset();
+                        // Reset comes before the queue check and after each wake, so a Set made
+                        // after the check is not lost and the loop re-checks the queue.
                         mre.WaitOne();
+                        mre.Reset();
                         ExchAnalyticsLogger.ExchLog.Info("======= Resuming Collection..... ======");
                     }
 
@@ -458,6 +459,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             {
                 ExchAnalyticsLogger.ExchLog.Info($"INFO : ColectMessage Message Completed - Total Collected {totalMsg}M & {totalAtt}A");
             }
+            mreFinal.Reset();
             while ((!isCompleted || DataHandlingMediator.queueCount(thisMailbox.mailboxUpn) != 0) && !(newProcessObj.isInterrupted))
             {
                 ExchAnalyticsLogger.ExchLog.Info("======== Paused --> Collection Done - Waiting for Processing to Complete ========");
@@ -465,10 +467,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 {
                     ProcessThread = newProcessObj.TriggerProcess(thisMailbox, DataHandler, exchangeDataCache, this);
                 }
-                // Same reset-then-wait order as the back-pressure loop. The loop re-checks the
+                // Same reset-before-check order as the back-pressure loop. The loop re-checks the
                 // queue after each mreFinalSet.
-                mreFinal.Reset();
                 mreFinal.WaitOne();
+                mreFinal.Reset();
                 ExchAnalyticsLogger.ExchLog.Info("======== Collection Done - Processing Done ========");
             }
             ExchAnalyticsLogger.ExchLog.Info($"Collected {totalMsg}M & {totalAtt}A");
