@@ -63,7 +63,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 Junction filterCriteria = Restrictions.Conjunction()
                         .Add(Restrictions.Eq("tenantId", Mailbox.TenantId))
                         .Add(Restrictions.Eq("mailboxId", Mailbox.Id))
-                        .Add(Restrictions.Eq(nameof(MailboxMessages.isNeedToAddReplyTime), true));
+                        .Add(Restrictions.Eq(nameof(MailboxMessages.isNeedToAddReplyTime), true))
+                        .Add(Restrictions.Or(Restrictions.IsNull(nameof(MailboxMessages.parentFolderWellKnownName)),
+                            Restrictions.Not(Restrictions.In(nameof(MailboxMessages.parentFolderWellKnownName), folderToIgnore))))
+                        .Add(Expression.Sql("(" + StringUtil.CamelCaseToUnderscroreCase("emailOwnership") + " & ? != ?)", new object[] { (int)EmailOwnership.RecoveredOrDuplicatedOldEmailCopies, (int)EmailOwnership.RecoveredOrDuplicatedOldEmailCopies }, new NHibernate.Type.IType[] { NHibernateUtil.Int32, NHibernateUtil.Int32 }));
 
                 double totalDbWritetime = 0d;
                 int innerloopCounter = 0;
@@ -157,6 +160,16 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
 
                     innerloopCounter++;
                 } while ((lastLoopConvid != 0 || conYusery != 0) && innerloopCounter < 1000);
+
+                if (processedConvoStats.Count > 0)
+                {
+                    if (!DBService.BulkSaveOrUpdate<ConversationStats>(processedConvoStats.ToList(), false))
+                    {
+                        ExchAnalyticsLogger.ExchLog.Error("Failed to update processed conversationStats");
+                        return false;
+                    }
+                    processedConvoStats.Clear();
+                }
 
                 fullStopwatch.Stop();
                 ExchAnalyticsLogger.ExchLog.Info($"DB Update - Total - {TimeSpan.FromSeconds(totalDbWritetime)}");
@@ -779,6 +792,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
             thisConvo.convoTotalAutoResponses = thisConvo.convoSentAutoResponses = thisConvo.convoReceAutoResponses = 0;
             thisConvo.convoTotalResponses = thisConvo.convoSentResponse = thisConvo.convoReceResponse = 0;
             thisConvo.convoAvgSentResponseTime = thisConvo.convoAvgReceResponseTime = 0;
+            thisConvo.convoFollowOnMailsSent = 0;
+            thisConvo.convoFollowOnMailsReceived = 0;
 
             return thisConvo;
         }
@@ -847,8 +862,9 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 var convoStatCount = consendingProcData.Count;
                 var convoWriteFlag = DBService.BulkSaveOrUpdate<ConversationStats>(consendingProcData, false);
                 replyTimeSw.Stop();
-                // A failed statistics save is only logged. The entries stay in the set and are
-                // retried with the next page's write.
+                // A failed statistics save is only logged here. The entries stay in the set and
+                // are retried with the next page's write, or after the last page, where a failure
+                // fails the run.
                 if (!convoWriteFlag)
                 {
                     ExchAnalyticsLogger.ExchLog.Error("Failed to update processed conversationStats");
