@@ -143,8 +143,11 @@ namespace Zalmevan.Office365.Helpers.Patch
                     _batchExecutionTracker.Execute(nameof(UpdateInitialStatsPatch) + 10, UpdateInitialStatsPatch);
                     _batchExecutionTracker.Execute(nameof(UpdateSpoStats), UpdateSpoStats);
                     // This step comes after UpdateSpoStats, so the copy from the old tables is
-                    // done before they are deleted.
-                    _batchExecutionTracker.Execute(nameof(DeleteStatTables) + 1, DeleteStatTables);
+                    // done before they are deleted. It is skipped when the copy failed in this run.
+                    if (!_spoStatsCopyFailed)
+                    {
+                        _batchExecutionTracker.Execute(nameof(DeleteStatTables) + 1, DeleteStatTables);
+                    }
 
                     _batchExecutionTracker.Execute(nameof(moduleTypePatch), moduleTypePatch);
                     _batchExecutionTracker.Execute(nameof(AddDependentItemsInBoardItemsByRoleTable), AddDependentItemsInBoardItemsByRoleTable);
@@ -203,6 +206,8 @@ namespace Zalmevan.Office365.Helpers.Patch
             }
         }
 
+        private static bool _spoStatsCopyFailed;
+
         /// <summary>
         /// Copies rows from the old SharePoint statistics tables into the new office365_stats_*
         /// tables. The constant 2 goes into site_type.
@@ -227,32 +232,37 @@ namespace Zalmevan.Office365.Helpers.Patch
 
                 using (var session = DBService.GetSession(false))
                 {
-                    // Each INSERT runs in its own transaction. A failure in one table is logged
-                    // and the other tables are still copied.
-                    foreach (var query in queries)
+                    // All INSERTs run in one transaction: a failure in one table copies none of
+                    // them, so the step's next run does not copy a table twice. An old table that
+                    // was never created has nothing to copy and is skipped.
+                    try
                     {
-                        try
+                        using (var transaction = session.BeginTransaction())
                         {
-                            using (var transaction = session.BeginTransaction())
+                            foreach (var query in queries)
                             {
+                                if (!DBService.CheckTableExists(query.Substring(query.LastIndexOf("FROM ") + 5).TrimEnd(';')))
+                                    continue;
                                 session.CreateSQLQuery(query).ExecuteUpdate();
-                                transaction.Commit();
                             }
+                            transaction.Commit();
                         }
-                        catch (Exception e)
-                        {
-                            Log.Exception(e);
-                        }
+                    }
+                    catch (Exception e)
+                    {
+                        _spoStatsCopyFailed = true;
+                        Log.Exception(e);
                     }
                 }
 
                 // The dashboard stats cache is rebuilt after the copy, so it reads the new rows.
-                // This step returns true even when some single INSERTs failed.
+                // This step returns false when the copy failed.
                 DashboardStatsCache.Initialize();
-                return true;
+                return !_spoStatsCopyFailed;
             }
             catch (Exception e)
             {
+                _spoStatsCopyFailed = true;
                 Log.Exception(e);
             }
             // Reached only when building the session or rebuilding the cache throws.
