@@ -161,10 +161,10 @@ namespace Zalmevan.Office365.Helpers.Patch
 
                     using (var session = DBService.GetSession())
                     {
-                        // Deletes only the lowest-TenantId row of each TenantGuid group that has
-                        // more than one row, so later rows survive. For example, ids 3, 8 and 11
-                        // sharing one guid leave 8 and 11. Groups of size one are never touched.
-                        string query = "WITH duplicates AS ( SELECT {1}, {2}, ROW_NUMBER() OVER (PARTITION BY {2} ORDER BY {1} ASC) AS RowNum, COUNT(*) OVER (PARTITION BY {2}) AS cnt FROM {0}) DELETE FROM {0} WHERE {1} IN (SELECT {1} FROM duplicates WHERE RowNum = 1 AND cnt > 1);";
+                        // Deletes every row except the highest-TenantId row of each TenantGuid group
+                        // that has more than one row, so only the latest row survives. For example, ids
+                        // 3, 8 and 11 sharing one guid leave 11. Groups of size one are never touched.
+                        string query = "WITH duplicates AS ( SELECT {1}, {2}, ROW_NUMBER() OVER (PARTITION BY {2} ORDER BY {1} DESC) AS RowNum, COUNT(*) OVER (PARTITION BY {2}) AS cnt FROM {0}) DELETE FROM {0} WHERE {1} IN (SELECT {1} FROM duplicates WHERE RowNum > 1 AND cnt > 1);";
 
                         session.CreateSQLQuery(query.FormatWith(tenantTableName, 
                             nameof(TenantInfo.TenantId).ToLower(), 
