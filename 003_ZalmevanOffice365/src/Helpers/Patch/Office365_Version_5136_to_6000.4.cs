@@ -324,9 +324,9 @@ namespace Zalmevan.Office365.Helpers.Patch
             catch (Exception ex)
             {
                 Log.Exception(ex, null, true, Array.Empty<object>());
+                return false;
             }
-            // This always returns true, even when the update or the type change threw. Callers
-            // cannot tell from the result whether the conversion happened.
+            // This returns true only when both the update and the type change completed.
             return true;
         }
 
