@@ -117,6 +117,11 @@ namespace Zalmevan.Office365.Helpers.Patch
                 // tenant of the final row.
                 var isFlagsUpdated = ComputeRoleFlags(adminRoleTemplatesDict, templateIdMaskIndex, templateIdMangagementRoleFlag, tenantId);
 
+                if (!isFlagsUpdated)
+                {
+                    return false;
+                }
+
                 // This saves the remaining users that did not fill a batch of 100 inside
                 // ComputeRoleFlags.
                 if (updatedUsersList.Count() > 0)
