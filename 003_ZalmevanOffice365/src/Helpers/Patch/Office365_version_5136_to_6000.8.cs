@@ -290,9 +290,8 @@ namespace Zalmevan.Office365.Helpers.Patch
                         if (persistentMetaData.viewInfo != null && !persistentMetaData.viewInfo.persistentModelName.Contains('.'))
                         {
                             // The view name is built from persistentModel, which already carries
-                            // the namespace by this point; a short view name therefore gets the
-                            // prefix applied a second time.
-                            persistentMetaData.viewInfo.persistentModelName = AutomatedDataCollection.Constants.DynamicClassesNamespace + "." + persistentMetaData.persistentModel;
+                            // the namespace by this point, so it is used as it is.
+                            persistentMetaData.viewInfo.persistentModelName = persistentMetaData.persistentModel;
                         }
                     }
                     catch (Exception ex)
