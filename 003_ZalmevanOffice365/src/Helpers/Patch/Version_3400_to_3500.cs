@@ -133,9 +133,8 @@ namespace Zalmevan.Office365.Helpers.Patch
             // The view is materialized, so it is dropped with the materialized-view call rather
             // than the plain DropView used for the audit view.
             success = Zalmevan.ProductCore.Persistence.DBService.DropMaterilaizedView(GroupMembersViewMap.viewName);
-            // The result is true when either the drop or the create reports success, so a failed
-            // drop alone does not fail this task.
-            success |= Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.GroupMembersViewMap.CreateView();
+            // The result follows the create, so a failed drop alone does not fail this task.
+            success = Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.GroupMembersViewMap.CreateView();
             return success;
         }
 
