@@ -868,8 +868,11 @@ namespace Zalmevan.Office365.Helpers.Patch
                             DBService.Insert(management);
                             // The user's delegation settings are pointed at the new profile id.
                             var userDelegationSettings = DBService.FetchDatabaseFirstItem<UserDelegationSettings>(Restrictions.Eq("profileId", profileId));
-                            userDelegationSettings.profileId = management.profileId;
-                            DBService.Update(userDelegationSettings);
+                            if (userDelegationSettings != null)
+                            {
+                                userDelegationSettings.profileId = management.profileId;
+                                DBService.Update(userDelegationSettings);
+                            }
                         }
                     }
                 }
