@@ -82,8 +82,8 @@ namespace Zalmevan.Office365.Helpers.Patch
 
         #region RecomputeDPMViews
         /// <summary>
-        /// Unlike the earlier steps, the delete and recompute results are ignored here; the task
-        /// returns true unless something throws.
+        /// The task returns false if the delete or recompute reports failure, or if something
+        /// throws.
         /// </summary>
         public static bool RecomputeDpmViews()
         {
@@ -94,7 +94,11 @@ namespace Zalmevan.Office365.Helpers.Patch
                 List<string> dynamicPersistentModelNames = new List<string>() { "MicrosoftTeams" };
 
                 //Deleting Views
-                DynamicPersistentModelHelper.DeleteViewsRelatedToDPMs(dynamicPersistentModelNames);
+                if (!DynamicPersistentModelHelper.DeleteViewsRelatedToDPMs(dynamicPersistentModelNames))
+                {
+                    Log.Info("patch function RecomputeDpmViews: deleting views failed");
+                    return false;
+                }
 
                 //Drop child table view (joinedSubclass view)
                 var viewNames= CacheManager.Get<Dictionary<string, string>>("JoinedSubClassPersistentNameToViewName");
@@ -103,7 +107,11 @@ namespace Zalmevan.Office365.Helpers.Patch
                 DBService.DropView(viewNames["MicrosoftTeams"]);
 
                 //Recomputing
-                DynamicPersistentModelHelper.RecomputingDynamicPersistentModels(dynamicPersistentModelNames);
+                if (!DynamicPersistentModelHelper.RecomputingDynamicPersistentModels(dynamicPersistentModelNames))
+                {
+                    Log.Info("patch function RecomputeDpmViews: recomputing failed");
+                    return false;
+                }
                 // The child view must be dropped before recomputing, otherwise the models would be
                 // rebuilt while it still exists.
                 Log.Info("patch function RecomputeDpmViews completed");
