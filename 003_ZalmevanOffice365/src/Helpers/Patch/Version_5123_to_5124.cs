@@ -233,13 +233,12 @@ namespace Zalmevan.Office365.Helpers.Patch
                                     {
                                         foreach (var filterBy in allFilters)
                                         {
-                                            // The counts use the original searcher, which still
-                                            // has the sync control attached, so without rights
-                                            // they may fail and return 0.
-                                            var resultCount = GetReusltCount(searcher, $"&(objectClass={filterBy})(objectCategory={filterBy})");
+                                            // The counts use the fallback searcher, which has no
+                                            // sync control attached.
+                                            var resultCount = GetReusltCount(udominSearcher, $"&(objectClass={filterBy})(objectCategory={filterBy})");
                                             Tracker.UpdateAppEvent(patchId + "-ActiveDirectoryTracking", $"{filterBy} Count", resultCount);
                                         }
-                                        var resultCount1 = GetReusltCount(searcher, "(&(objectClass=user)(objectCategory=person)(ms-DS-ConsistencyGUID=*))");
+                                        var resultCount1 = GetReusltCount(udominSearcher, "(&(objectClass=user)(objectCategory=person)(ms-DS-ConsistencyGUID=*))");
                                         Tracker.UpdateAppEvent(patchId + "-ActiveDirectoryTracking", $"SyncedUser Count", resultCount1);
                                     }
                                     catch (Exception ex)
@@ -324,7 +323,7 @@ namespace Zalmevan.Office365.Helpers.Patch
                             string[] propertiesToLoad = { "objectSid", "memberOf" };
                             using (DirectorySearcher searcher = new DirectorySearcher(de, filter, propertiesToLoad, SearchScope.Subtree))
                             {
-                                var groups = new List<string>();
+                                var groups = new List<string>(groupSids);
                                 foreach (SearchResult result in searcher.FindAll())
                                 {
                                     // The SID is stored as bytes in the directory and converted to
@@ -340,14 +339,19 @@ namespace Zalmevan.Office365.Helpers.Patch
                                         {
                                             if (grp.Properties["objectClass"].Contains("group") && grp.Properties["objectSid"].Count > 0)
                                             {
-                                                groups.Add(new SecurityIdentifier((byte[])grp.Properties["objectSid"][0], 0).ToString());
+                                                var parentSid = new SecurityIdentifier((byte[])grp.Properties["objectSid"][0], 0).ToString();
+                                                if (!groups.Contains(parentSid)) groups.Add(parentSid);
                                             }
                                         }
                                     }
                                 }
-                                // Recurses on parent groups; a cycle in memberOf nesting would
-                                // recurse without end, and the domain-controller check and event
-                                // are repeated at every level.
+                                // Recurses on the accumulated groups while new parent groups are
+                                // found, and the domain-controller check and event are repeated
+                                // at every level.
+                                if (groups.Count == groupSids.Count)
+                                {
+                                    return false;
+                                }
                                 return IsMemberOfEventLogReadersOrAdministrators(groups);
                             }
                         }
