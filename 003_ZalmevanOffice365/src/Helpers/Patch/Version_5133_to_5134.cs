@@ -455,9 +455,9 @@ namespace Zalmevan.Office365.Helpers.Patch
                     // the counts below are owners, not report rows.
                     projList.Add(Projections.GroupProperty("ownerDisplayName"));
                     projList.Add(Projections.Max("reportRefreshDate"));
-                    // Storage is summed over every report row for that owner inside the window,
-                    // not taken from the latest refresh alone.
-                    projList.Add(Projections.Sum("storageUsedInBytes"));
+                    // Storage is the largest daily snapshot for that owner inside the window, so
+                    // the daily rows are not added together.
+                    projList.Add(Projections.Max("storageUsedInBytes"));
 
                     criteria.SetProjection(projList);
                     IList<object> result = criteria.List<object>();
