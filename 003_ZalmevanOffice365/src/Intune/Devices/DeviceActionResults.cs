@@ -46,8 +46,7 @@ namespace Zalmevan.Office365.Intune.Devices
         }
 
         /// <summary>
-        /// Equality compares only tenant, partition and device, whereas the mapped key also
-        /// includes startDateTime.
+        /// Equality compares tenant, partition, device and startDateTime, matching the mapped key.
         /// </summary>
         public override bool Equals(Object obj)
         {
@@ -56,7 +55,7 @@ namespace Zalmevan.Office365.Intune.Devices
 
             DeviceActionResults otherObj = (DeviceActionResults)obj;
 
-            if (this.TenantId == otherObj.TenantId && partitionId == otherObj.partitionId && this.deviceId == otherObj.deviceId)
+            if (this.TenantId == otherObj.TenantId && partitionId == otherObj.partitionId && this.deviceId == otherObj.deviceId && this.startDateTime == otherObj.startDateTime)
                 return true;
             else
                 return false;
@@ -64,7 +63,7 @@ namespace Zalmevan.Office365.Intune.Devices
 
         public override int GetHashCode()
         {
-            return (this.partitionId.ToString() + this.TenantId.ToString() + this.deviceId.ToString()).GetHashCode();
+            return (this.partitionId.ToString() + this.TenantId.ToString() + this.deviceId.ToString() + this.startDateTime.Ticks.ToString()).GetHashCode();
         }
 
         public virtual string GetTableName()
