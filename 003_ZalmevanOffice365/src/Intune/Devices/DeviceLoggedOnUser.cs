@@ -29,8 +29,8 @@ namespace Zalmevan.Office365.Intune.Devices
 
             DeviceLoggedOnUser otherObj = (DeviceLoggedOnUser) obj;
 
-            // Equality ignores userId, so two users on one device compare as equal.
-            if (this.TenantId == otherObj.TenantId && partitionId == otherObj.partitionId && this.deviceId == otherObj.deviceId)
+            // Equality includes userId, so two users on one device compare as distinct.
+            if (this.TenantId == otherObj.TenantId && partitionId == otherObj.partitionId && this.deviceId == otherObj.deviceId && this.userId == otherObj.userId)
                 return true;
             else
                 return false;
