@@ -212,9 +212,14 @@ namespace Zalmevan.Office365.Intune.Devices
 			return ManagedDeviceMap.tableName;
 		}
 
+		private static int ParseCode(Type enumType, string? value)
+		{
+			return value == null ? 0 : (int)Enum.Parse(enumType, value, true);
+		}
+
 		/// <summary>
-		/// All steps run in one try block: the first failure, such as an unknown state text or a
-		/// null list, logs the error and leaves every later field at its previous value.
+		/// All steps run in one try block: the first failure, such as an unknown state text,
+		/// logs the error and leaves every later field at its previous value.
 		/// </summary>
 		public override void Transform(object object1, object object2)
 		{
@@ -222,38 +227,38 @@ namespace Zalmevan.Office365.Intune.Devices
 			{
 				// Parsing ignores case, so "Company" and "company" give the same code; text absent
 				// from the enum throws.
-				managedDeviceOwnerTypeCode = (int)Enum.Parse(typeof(DeviceOwnershipType), managedDeviceOwnerType, true);
+				managedDeviceOwnerTypeCode = ParseCode(typeof(DeviceOwnershipType), managedDeviceOwnerType);
 				t_deviceActionResults = deviceActionResults.ToJsonString();
-				complianceStateCode = (int)Enum.Parse(typeof(ComplianceState), complianceState, true);
-				managementAgentCode = (int)Enum.Parse(typeof(DeviceManagementChannel), managementAgent, true);
-				deviceEnrollmentTypeCode = (int)Enum.Parse(typeof(DeviceEnrollmentType), deviceEnrollmentType, true);
-				deviceRegistrationStateCode = (int)Enum.Parse(typeof(DeviceRegistrationState), deviceRegistrationState, true);
-				exchangeAccessStateCode = (int)Enum.Parse(typeof(DeviceMgmtExchangeAccessState), exchangeAccessState, true);
-				// A null exchangeAccessStateReason throws here and stops all later steps.
-				exchangeAccessStateReasonCode = (int)Enum.Parse(typeof(DeviceMgmtExchangeAccessStateReason), exchangeAccessStateReason, true);
+				complianceStateCode = ParseCode(typeof(ComplianceState), complianceState);
+				managementAgentCode = ParseCode(typeof(DeviceManagementChannel), managementAgent);
+				deviceEnrollmentTypeCode = ParseCode(typeof(DeviceEnrollmentType), deviceEnrollmentType);
+				deviceRegistrationStateCode = ParseCode(typeof(DeviceRegistrationState), deviceRegistrationState);
+				exchangeAccessStateCode = ParseCode(typeof(DeviceMgmtExchangeAccessState), exchangeAccessState);
+				// A null exchangeAccessStateReason gives code 0.
+				exchangeAccessStateReasonCode = ParseCode(typeof(DeviceMgmtExchangeAccessStateReason), exchangeAccessStateReason);
 				t_configurationManagerClientEnabledFeatures = configurationManagerClientEnabledFeatures.ToJsonString();
 				t_deviceHealthAttestationState = deviceHealthAttestationState.ToJsonString();
-				partnerReportedThreatStateCode = (int)Enum.Parse(typeof(PartnerReportedHealthState), partnerReportedThreatState, true);
+				partnerReportedThreatStateCode = ParseCode(typeof(PartnerReportedHealthState), partnerReportedThreatState);
 				t_hardwareInformation = hardwareInformation.ToJsonString();
-				managementStateCode = (int)Enum.Parse(typeof(ManagementState), managementState, true);
-				chassisTypeCode = (int)Enum.Parse(typeof(ChassisType), chassisType, true);
-				deviceTypeCode = (int)Enum.Parse(typeof(DeviceType), deviceType, true);
-				processorArchitectureCode = (int)Enum.Parse(typeof(ProcessorArchitecture), processorArchitecture, true);
+				managementStateCode = ParseCode(typeof(ManagementState), managementState);
+				chassisTypeCode = ParseCode(typeof(ChassisType), chassisType);
+				deviceTypeCode = ParseCode(typeof(DeviceType), deviceType);
+				processorArchitectureCode = ParseCode(typeof(ProcessorArchitecture), processorArchitecture);
 				t_chromeOSDeviceInfo = chromeOSDeviceInfo.ToJsonString();
 				// Any lostModeState other than "disabled", in any case, counts as lost mode; a
-				// null value throws.
-				if (lostModeState.ToLower() == "disabled")
+				// null value does not.
+				if (lostModeState == null || lostModeState.ToLower() == "disabled")
 					this.lostMode = false;
 				else
 					this.lostMode = true;
 				t_usersLoggedOn = usersLoggedOn.ToJsonString();
-				totalUsersLoggedOn = usersLoggedOn.Count();
+				totalUsersLoggedOn = usersLoggedOn?.Count() ?? 0;
 				t_roleScopeTagIds = roleScopeTagIds.ToJsonString();
-				joinTypeCode = (int)Enum.Parse(typeof(JoinType), joinType, true);
+				joinTypeCode = ParseCode(typeof(JoinType), joinType);
 				t_configurationManagerClientHealthState = configurationManagerClientHealthState.ToJsonString();
 				t_configurationManagerClientInformation = configurationManagerClientInformation.ToJsonString();
 				// Only the number of detected apps is kept, not their details.
-				t_detectedApps = detectedApps.Count;
+				t_detectedApps = detectedApps?.Count ?? 0;
 				t_deviceCategory = deviceCategory.ToJsonString();
 				t_deviceHealthScriptStates = deviceHealthScriptStates.ToJsonString();
 				t_logCollectionRequests = logCollectionRequests.ToJsonString();
