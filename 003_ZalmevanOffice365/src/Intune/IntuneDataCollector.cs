@@ -62,8 +62,8 @@ namespace Zalmevan.Office365.Intune
                 MultiTenantTableManager.CreateNewPartition<DeviceComplianceUserStatus>(tenantId);
 
 
-                // Both collectors catch their own exceptions, so a failed Graph call still falls
-                // through to deleting the old partitions.
+                // Both collectors log and rethrow their exceptions, so a failed run keeps the old
+                // partitions.
                 collectManagedDevice();
                 collectCompliancePolicies();
 
@@ -107,12 +107,14 @@ namespace Zalmevan.Office365.Intune
 
                     // Takes the first element of the single-device result; when ExceptionUtil.Try
                     // yields null the null-conditional gives null.
-                    ManagedDevice? managedDevice = ExceptionUtil.Try(() => GraphDataCollector.CollectData<ManagedDevice>(tenantId, managedDeviceEndpoint))?[0];
+                    ManagedDevice? managedDevice = ExceptionUtil.Try(() => GraphDataCollector.CollectData<ManagedDevice>(tenantId, managedDeviceEndpoint))?.FirstOrDefault();
+                    if (managedDevice == null) continue;
 
                     taskInfo.UpdateClients("Scanning Device '" + managedDevice.deviceName + "'...");
+                    DBService.InsertPartitionRecord(managedDevice);
 
                     // Collect Device ActionResults
-                    foreach (DeviceActionResults deviceActionResult in managedDevice.deviceActionResults)
+                    foreach (DeviceActionResults deviceActionResult in managedDevice.deviceActionResults ?? new List<DeviceActionResults>())
                     {
                         // Stamps each child with the device's tenant and id before insert, because
                         // those fields form part of the child's key.
@@ -121,14 +123,14 @@ namespace Zalmevan.Office365.Intune
                     }
 
                     // Collect Logged On Users
-                    foreach (DeviceLoggedOnUser loggedOnUser in managedDevice.usersLoggedOn)
+                    foreach (DeviceLoggedOnUser loggedOnUser in managedDevice.usersLoggedOn ?? new List<DeviceLoggedOnUser>())
                     {
                         loggedOnUser.Transform(managedDevice);
                         DBService.InsertPartitionRecord(loggedOnUser);
                     }
 
                     // Detected Apps
-                    foreach (DetectedApps detectedApps in managedDevice.detectedApps)
+                    foreach (DetectedApps detectedApps in managedDevice.detectedApps ?? new List<DetectedApps>())
                     {
                         detectedApps.Transform(managedDevice); // To update tenant Id and Device Id
                         DBService.InsertPartitionRecord(detectedApps);
@@ -141,6 +143,7 @@ namespace Zalmevan.Office365.Intune
                 // Any failure ends the whole device loop; devices not yet processed are skipped
                 // for this run.
                 Log.Info($"T:{tenantId} Intune Data Sync Exception Occured .. {ex.GetBaseException()}");
+                throw;
             }
         }
 
@@ -159,17 +162,23 @@ namespace Zalmevan.Office365.Intune
                 foreach (DeviceCompliancePolicies policy in policies)
                 {
                     taskInfo.UpdateClients("Scanning Compliance Policy '" + policy.displayName + "'...");
+                    DBService.InsertPartitionRecord(policy);
                     // Device Statues
                     deviceCompliancePolicyEndpoint = MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + $"deviceManagement/deviceCompliancePolicies/{policy.id}/deviceStatuses";
                     var deviceStatus = ExceptionUtil.Try(() => GraphDataCollector.CollectData<DeviceComplianceDeviceStatus>(tenantId, deviceCompliancePolicyEndpoint));
+                    foreach (DeviceComplianceDeviceStatus status in deviceStatus ?? new List<DeviceComplianceDeviceStatus>())
+                        DBService.InsertPartitionRecord(status);
 
                     deviceCompliancePolicyEndpoint = MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + $"deviceManagement/deviceCompliancePolicies/{policy.id}/userStatuses";
                     var userStatus = ExceptionUtil.Try(() => GraphDataCollector.CollectData<DeviceComplianceUserStatus>(tenantId, deviceCompliancePolicyEndpoint));
+                    foreach (DeviceComplianceUserStatus status in userStatus ?? new List<DeviceComplianceUserStatus>())
+                        DBService.InsertPartitionRecord(status);
                 }
             }
             catch (Exception ex)
             {
                 Log.Exception(ex);
+                throw;
             }
         }
     }
