@@ -465,9 +465,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                     }
                     else if (cmd == "Add-RecipientPermission" || cmd == "Remove-RecipientPermission")
                     {
-                        // This branch hands off to the delegation helper, which overwrites
-                        // success. An earlier failure from another command can be cleared here.
-                        success = mailboxDelegation.Execute();
+                        // This branch hands off to the delegation helper, whose result is
+                        // combined with success. An earlier failure from another command is kept.
+                        success &= mailboxDelegation.Execute();
                     }
                     else if (cmd == "Add-DistributionGroupOwner" || cmd == "Remove-DistributionGroupOwner")
                     {

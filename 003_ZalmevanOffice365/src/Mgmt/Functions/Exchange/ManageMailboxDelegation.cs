@@ -681,9 +681,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 if (cmd == "Get-MultiSequence")
                 {
                     // Runs the nested functions queued through FunctionManager. Its result is
-                    // assigned to execution rather than combined with it, so it replaces any
-                    // earlier outcome.
-                    execution = functionManager.FinalExecute(false);
+                    // combined with execution, so an earlier failure is kept.
+                    execution = functionManager.FinalExecute(false) && execution;
                     continue;
                 }
                 if (cmd == "Error")
