@@ -411,6 +411,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
         public void AddSendAsPermission(List<string> TrusteeList)
         {
             this.cmdlet = "Add-RecipientPermission";
+            GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             // These parameters are queued under the permission cmdlet's name so Execute routes
             // that key to the delegation helper.
             GeneralHelpers.AddRequiredParams(cmdletprop, this.cmdlet, "AccessRights", "SendAs");
@@ -423,6 +424,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
         public void RemoveSendAsPermission(List<string> TrusteeList)
         {
             this.cmdlet = "Remove-RecipientPermission";
+            GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             GeneralHelpers.AddRequiredParams(cmdletprop, this.cmdlet, "AccessRights", "SendAs");
             GeneralHelpers.AddRequiredParams(cmdletprop, this.cmdlet, "Confirm", false);
             if (mailboxDelegation == null) mailboxDelegation = new ManageMailboxDelegation(new MailBoxManagement(tenantId, dlUpn, 0L));
@@ -533,8 +535,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 try
                 {
                     // Send-as changes run through the delegation object, not through exchClient,
-                    // and its result replaces the running status.
-                    if (item == "Add-RecipientPermission" || item == "Remove-RecipientPermission") executionStatus = mailboxDelegation.Execute();
+                    // and its result is combined with the running status.
+                    if (item == "Add-RecipientPermission" || item == "Remove-RecipientPermission") executionStatus = mailboxDelegation.Execute() && executionStatus;
 
                     else
                     {
