@@ -225,7 +225,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             GeneralHelpers.AddRequiredParams(cmdletprop, cmdlet, "EmailAddresses", EmailAddresses);
 
-            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.Mailbox:EmailAddresses".ToLower(), JsonConvert.DeserializeObject<HashSet<string>>(targetObject?.EmailAddresses) ?? new HashSet<string>(), EmailAddresses);
+            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.Mailbox:EmailAddresses".ToLower(), JsonConvert.DeserializeObject<HashSet<string>>(targetObject?.EmailAddresses ?? "[]") ?? new HashSet<string>(), EmailAddresses);
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
 
             // The address list is stored as a JSON array string; with no target object the list
             // starts empty, so only the new primary is sent and every other address is replaced.
-            var emailAddresses = JsonConvert.DeserializeObject<HashSet<string>>(targetObject?.EmailAddresses) ?? new HashSet<string>();
+            var emailAddresses = JsonConvert.DeserializeObject<HashSet<string>>(targetObject?.EmailAddresses ?? "[]") ?? new HashSet<string>();
             var updateEmaildAddresses = new HashSet<string>();
             foreach (var emailAddress in emailAddresses)
             {
@@ -919,6 +919,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             if (requiredParam.ContainsKey("Identity"))  requiredParam.Remove("Identity");
             foreach (var param in toUpdate) requiredParam.Add(param.Key, param.Value);
+            if (!cmdletprop.ContainsKey(cmdlet)) cmdletprop.Add(cmdlet, new Dictionary<string, object>());
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.Mailbox:OutlookApps".ToLower(), toUpdate, toUpdate);
         }
 
@@ -928,6 +929,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             GeneralHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             if (requiredParam.ContainsKey("Identity")) requiredParam.Remove("Identity");
             foreach (var param in toUpdate) requiredParam.Add(param.Key, param.Value);
+            if (!cmdletprop.ContainsKey(cmdlet)) cmdletprop.Add(cmdlet, new Dictionary<string, object>());
             if (requiredParam.NotContainsKey("Confirm")) requiredParam.Add("Confirm", false);
             // AccessRights is removed after the merge because the removal cmdlet is given only the
             // user and the folder.
