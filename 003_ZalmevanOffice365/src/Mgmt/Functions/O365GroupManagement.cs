@@ -864,6 +864,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             // An empty queue returns false, so a call that queued nothing does not read as
             // success.
             bool status = true;
+            bool distributionListExecuted = false, mailEnabledSecurityGroupExecuted = false;
             foreach (string action in actionToExecute.Keys)
             {
                 bool sequenceValueUpdated = false;
@@ -1003,13 +1004,21 @@ namespace Zalmevan.Office365.Mgmt.Functions
                         case "DistributionGroupOwner":
                             sequenceValueUpdated = true;
                             // The mail-system manager queued its own work and records its own
-                            // results, so only its status is taken here.
-                            status = distributionlist.Execute();
+                            // results, so it runs once and only its status is combined here.
+                            if (!distributionListExecuted)
+                            {
+                                distributionListExecuted = true;
+                                status = distributionlist.Execute() && status;
+                            }
                             break;
                         case "MailEnabledSecurityGroupMember":
                         case "MailEnabledSecurityGroupOwner":
                             sequenceValueUpdated = true;
-                            status = mailenabledsecuritygroup.Execute();
+                            if (!mailEnabledSecurityGroupExecuted)
+                            {
+                                mailEnabledSecurityGroupExecuted = true;
+                                status = mailenabledsecuritygroup.Execute() && status;
+                            }
                             break;
                         case nameof(AssignDirectoryRole):
                             sequenceValueUpdated = true;

@@ -409,6 +409,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
         public bool Execute()
         {
             bool success = true;
+            bool delegationExecuted = false;
             foreach (string cmd in cmdletprop.Keys)
             {
                 // When management mode is off for the steps linked to this command, the command is
@@ -465,9 +466,14 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                     }
                     else if (cmd == "Add-RecipientPermission" || cmd == "Remove-RecipientPermission")
                     {
-                        // This branch hands off to the delegation helper, whose result is
-                        // combined with success. An earlier failure from another command is kept.
-                        success &= mailboxDelegation.Execute();
+                        // This branch hands off to the delegation helper, which runs once, and
+                        // its result is combined with success. An earlier failure from another
+                        // command is kept.
+                        if (!delegationExecuted)
+                        {
+                            delegationExecuted = true;
+                            success &= mailboxDelegation.Execute();
+                        }
                     }
                     else if (cmd == "Add-DistributionGroupOwner" || cmd == "Remove-DistributionGroupOwner")
                     {

@@ -516,6 +516,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
         public bool Execute()
         {
             var executionStatus = true;
+            var delegationExecuted = false;
 
             foreach (var item in cmdletprop.Keys)
             {
@@ -534,9 +535,16 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 cmdletprop[item].Add(requiredParam);
                 try
                 {
-                    // Send-as changes run through the delegation object, not through exchClient,
-                    // and its result is combined with the running status.
-                    if (item == "Add-RecipientPermission" || item == "Remove-RecipientPermission") executionStatus = mailboxDelegation.Execute() && executionStatus;
+                    // Send-as changes run through the delegation object, not through exchClient.
+                    // It runs once, and its result is combined with the running status.
+                    if (item == "Add-RecipientPermission" || item == "Remove-RecipientPermission")
+                    {
+                        if (!delegationExecuted)
+                        {
+                            delegationExecuted = true;
+                            executionStatus = mailboxDelegation.Execute() && executionStatus;
+                        }
+                    }
 
                     else
                     {

@@ -472,6 +472,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
         public bool Execute()
         {
             bool flag = true;
+            bool delegationExecuted = false;
             foreach (string cmdlet in cmdletprop.Keys)
             {
                 // A cmdlet whose linked sequence ids are not allowed by the tenant's management
@@ -528,10 +529,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                     }
                     else if (cmdlet == "Add-RecipientPermission" || cmdlet == "Remove-RecipientPermission")
                     {
-                        // Send-as changes are delegated. The result of the delegation replaces the
-                        // flag, so a failure recorded earlier in this loop can be overwritten by
-                        // its success.
-                        flag = mailboxDelegation.Execute();
+                        // Send-as changes are delegated. The shared delegation runs once, and its
+                        // result is combined with the flag.
+                        if (!delegationExecuted)
+                        {
+                            delegationExecuted = true;
+                            flag = mailboxDelegation.Execute() && flag;
+                        }
                     }
                     else if (cmdlet == "Add-DistributionGroupOwner" || cmdlet == "Remove-DistributionGroupOwner")
                     {
