@@ -220,9 +220,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 // Only the first returned object is parsed. No result throws, which is logged and
                 // turned into null.
                 var casMailbox = PowerShellDataParser.ProcessObject<CASMailbox>(PropertyDescriptorCollectionCache.Get(typeof(Zalmevan.Office365.Exchange.PersistentObjects.CASMailbox)), result[0], false);
-                // mailboxManagement is set only by the MailBoxManagement constructor. With any
-                // other constructor this line throws and Get returns null.
-                mailboxManagement.exchClient.Dispose();
+                // The instance's own client is released once the settings are read.
+                exchClient.Dispose();
                 return casMailbox;
             }
             catch (Exception e)
