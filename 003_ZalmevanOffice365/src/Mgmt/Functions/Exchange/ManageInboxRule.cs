@@ -193,13 +193,18 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             CoreHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             // Needs a mailbox-based instance, since GetAll filters by mailboxUpn.
             var getAllInboxrule = this.GetAll();
+            var clientDisposed = false;
             foreach (var rule in getAllInboxrule)
             {
+                // Execute disposes exchClient at its end, so each later rule gets a new client.
+                if (clientDisposed)
+                    exchClient = new ExchangeClient(tenantId, ExchangeClientType.Default, false, false);
+                // Start each rule from a fresh parameter set, since Execute merges the required
+                // parameters into it.
+                cmdletprop.Remove(cmdlet);
                 CoreHelpers.AddRequiredParams(cmdletprop, cmdlet, "Identity", rule.RuleIdentity);
-                // Execute disposes exchClient at its end, so a second rule may run on a disposed
-                // client. The shared parameter set also keeps the required parameters merged in on
-                // the first pass.
                 this.Execute();
+                clientDisposed = true;
             }
         }
         /// <summary>
