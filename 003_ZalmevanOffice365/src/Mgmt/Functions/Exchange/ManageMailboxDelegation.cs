@@ -352,7 +352,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                     var grantSendOnBehalfToResource = GeneralHelpers.GetMailbox(tenantId, UserUpn, (long)Enum.Parse(typeof(Office365.Exchange.Data.RecipientTypeDetails), recipientData.RecipientTypeDetails))?.GrantSendOnBehalfTo;
                     // GrantSendOnBehalfTo is stored as a JSON array of display names. Each name is
                     // resolved to a recipient before it can be granted.
-                    var displayNames = JsonConvert.DeserializeObject<HashSet<string>>(grantSendOnBehalfToResource);
+                    var displayNames = string.IsNullOrEmpty(grantSendOnBehalfToResource) ? new HashSet<string>() : JsonConvert.DeserializeObject<HashSet<string>>(grantSendOnBehalfToResource) ?? new HashSet<string>();
                     var recipientList = GeneralHelpers.GetRecipientInList(tenantId, displayNames);
                     // When some names do not resolve, the list is rebuilt by UpdateUnhandledData
                     // instead of using only the resolved GUIDs.
