@@ -108,7 +108,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
             // Stored notification emails are split on ";" so they can be compared with the new
             // list. Line 282 joins the new list back with the same separator.
-            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.GroupExpiration:AlternateNotificationEmails".ToLower(), targetObject?.AlternateNotificationEmails.Split(";").ToList(), notificationUsers!);
+            ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.GroupExpiration:AlternateNotificationEmails".ToLower(), targetObject?.AlternateNotificationEmails?.Split(";").ToList(), notificationUsers!);
 
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.GroupExpiration:ManagedGroupTypes".ToLower(), policyType!, expiryPolicyType);
 
