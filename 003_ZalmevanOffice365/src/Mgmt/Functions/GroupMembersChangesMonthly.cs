@@ -201,8 +201,9 @@ namespace Zalmevan.Office365.Mgmt.Functions
             // 00:00; AddMonths also carries December into January.
             DateTime nextInterval = new DateTime(currentTime.Year, currentTime.Month, 1).AddMonths(1);
             TimeSpan timeRemaining = nextInterval - currentTime;
-            // One-shot timer with an infinite period; each run schedules the next. The field is
-            // replaced, so only the newest timer is reachable by Stop.
+            // One-shot timer with an infinite period; each run schedules the next. Any earlier
+            // timer is disposed before the field is replaced, so only the newest one remains.
+            _timer?.Dispose();
             _timer = new Timer(Start, null, timeRemaining, Timeout.InfiniteTimeSpan);
             Log.Info($"Group member/owner monthly Snapshot successfuly scheduled at {nextInterval}");
         }
