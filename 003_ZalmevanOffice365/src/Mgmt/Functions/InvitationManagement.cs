@@ -102,9 +102,10 @@ namespace Zalmevan.Office365.Mgmt.Functions
             if (sendInvitationMessage)
             {
                 objectToUpdate.SendInvitationMessage = sendInvitationMessage;
-                // There is always exactly one copy recipient, even when CcRecipients is null, and
+                // There is at most one copy recipient, added only when CcRecipients is given, and
                 // a single address string is expected rather than a list.
                 var recipients = new List<Recipient>();
+                if (!string.IsNullOrEmpty(CcRecipients))
                  recipients.Add(new Recipient
                 {
                     EmailAddress = new EmailAddress
