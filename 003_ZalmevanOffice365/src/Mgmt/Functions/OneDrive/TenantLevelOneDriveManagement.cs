@@ -240,9 +240,10 @@ namespace Zalmevan.Office365.Mgmt.Functions.OneDrive {
                 }
                 catch (Exception ex)
                 {
-                  // A group that fails to resolve is logged and skipped without adding an error
-                  // note, so it does not mark the action as failed.
+                  // A group that fails to resolve is logged and skipped with an error note, so it
+                  // marks the action as failed.
                   Log.Exception(ex, $"Group id {guid} " + clientResult.Value);
+                  errorNote.Add($"Group {guid} could not be resolved.");
                 }
               }
               // Errors are reported, but the list is still written back with the groups that did
