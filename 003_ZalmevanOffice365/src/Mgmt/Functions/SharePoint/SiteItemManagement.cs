@@ -474,7 +474,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             catch (Exception ex)
             {
                 Log.Exception(ex);
-                return null;
+                throw;
             }
         }
 
@@ -636,7 +636,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                     OutputItem = HttpClientUtil.Get<SiteItem>(targetLocationHelper.GetDriveEndpoint() + $"/items/{monitorResponseResult["resourceId"]}", tenantId, true);
                                     break;
                                 }
-                                else if (monitorResponseResult?["status"]?.ToString()?.ToLower() != "inprogress")
+                                else if (monitorResponseResult?["status"]?.ToString()?.ToLower() is not ("inprogress" or "notstarted" or "waiting"))
                                     break;
                             }
                             UpdateOutputItemProps();
