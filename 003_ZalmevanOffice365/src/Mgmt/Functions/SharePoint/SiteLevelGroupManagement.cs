@@ -485,9 +485,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                 try
                                 {
                                     User user = clientContext1.Web.EnsureUser(memberToAdd[i]);
-                                    ExecuteClientContext(clientContext1);
+                                    clientContext1.ExecuteQuery();
                                     siteGroup1.Users.AddUser(user);
-                                    ExecuteClientContext(clientContext1);
+                                    clientContext1.ExecuteQuery();
                                     ManagementTaskContext.GetCurrentContext().UpdateSuccess(new List<string>() { actionSequenceIdLink[op][i] }, null);
                                 }
                                 catch (Exception ex)
@@ -497,6 +497,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                     ManagementTaskContext.GetCurrentContext().UpdateErrorMessage(new List<string>() { actionSequenceIdLink[op][i] }, ex.Message);
                                 }
                             }
+                            clientContext1.Dispose();
                             break;
                         case "RemoveUserFromSiteGroup":
                             hasSucceeded = true;
@@ -517,11 +518,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                         // The user is loaded and the query run first, because
                                         // RemoveByLoginName needs the resolved LoginName rather
                                         // than the name as typed.
-                                        if (ExecuteClientContext(clientContext2))
-                                        {
-                                            siteGroup2.Users.RemoveByLoginName(user.LoginName);
-                                        }
-                                        ExecuteClientContext(clientContext2);
+                                        clientContext2.ExecuteQuery();
+                                        siteGroup2.Users.RemoveByLoginName(user.LoginName);
+                                        clientContext2.ExecuteQuery();
                                         ManagementTaskContext.GetCurrentContext().UpdateSuccess(new List<string>() { actionSequenceIdLink[op][i] }, null);
                                     }
                                     catch (Exception ex)
@@ -538,6 +537,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                     continue;
                                 }
                             }
+                            clientContext2.Dispose();
                             break;
                         default:
                             ExecuteClientContext((ClientContext)clientContexts[op]);
