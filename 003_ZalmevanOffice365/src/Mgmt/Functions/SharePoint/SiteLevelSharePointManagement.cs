@@ -215,7 +215,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             ManagementTaskContext.GetCurrentContext()?.AddChangeInfo("O365.SpoWeb:InheritFromParent".ToLower(), null, isInherited);
 
             ManagementTaskContext.GetCurrentContext()?.setOutputValue(newSubSite, outputParams);
-            clientContexts["General"] = clientContext;
+            // The web creation is already queued on clientContext. An Action lets Execute send it
+            // without disposing the shared context.
+            clientContexts["General"] = new Action(() => { });
         }
 
         public void UpdateSiteName(string name)
@@ -770,15 +772,15 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             string groupName = GetDefaultGroupNameByType(groupType);
             var context = ManagementTaskContext.GetCurrentContext();
             context?.AddContextData(new Dictionary<string, object> { { "O365.SpoSite:Group.Title".ToLower(), groupName } });
-            // One SiteLevelGroupManagement is reused across calls for this action. A reused
-            // instance keeps the group it was created with, even if a later call names another
-            // group type.
-            if (clientContexts.ContainsKey(action))
-                siteGroupMgmt = (SiteLevelGroupManagement)clientContexts[action];
+            // One SiteLevelGroupManagement is reused across calls for this action and group, so
+            // each group collects only its own users.
+            string groupKey = action + "|" + groupName;
+            if (clientContexts.ContainsKey(groupKey))
+                siteGroupMgmt = (SiteLevelGroupManagement)clientContexts[groupKey];
             else
                 siteGroupMgmt = new SiteLevelGroupManagement(tenantId, siteUrl, groupName);
             siteGroupMgmt.AddUserToSiteGroup(users);
-            clientContexts[action] = siteGroupMgmt;
+            clientContexts[groupKey] = siteGroupMgmt;
         }
         public void RemoveUsersFromDefaultSiteGroup(int groupType, List<string> users)
         {
@@ -787,12 +789,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             var context = ManagementTaskContext.GetCurrentContext();
             context?.AddContextData(new Dictionary<string, object> { { "O365.SpoSite:Group.Title".ToLower(), groupName } });
 
-            if (clientContexts.ContainsKey(action))
-                siteGroupMgmt = (SiteLevelGroupManagement)clientContexts[action];
+            string groupKey = action + "|" + groupName;
+            if (clientContexts.ContainsKey(groupKey))
+                siteGroupMgmt = (SiteLevelGroupManagement)clientContexts[groupKey];
             else
                 siteGroupMgmt = new SiteLevelGroupManagement(tenantId, siteUrl, groupName);
             siteGroupMgmt.RemoveUserFromSiteGroup(users);
-            clientContexts[action] = siteGroupMgmt;
+            clientContexts[groupKey] = siteGroupMgmt;
         }
         public string GetDefaultGroupNameByType(int groupType)
         {
@@ -1096,7 +1099,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                         isBatchEnabled = true;
                         continue;
                     }
-                    switch (actionName)
+                    switch (actionName.Split('|')[0])
                     {
                         // detailsList is [tenant context, group id as string, new name], as built
                         // by UpdateSiteName.
@@ -1179,7 +1182,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                                                                                 new Dictionary<string, object>()
                                                                                 {
                                                                 { "aspect", 0 },
-                                                                { "relativeLogoUrl", UploadFileInSiteList("SiteAssets", "__siteIcon__", ".png", ((string)clientContexts[actionName]))}},
+                                                                { "relativeLogoUrl", Uri.UnescapeDataString(new Uri(UploadFileInSiteList("SiteAssets", "__siteIcon__", ".png", ((string)clientContexts[actionName]))).AbsolutePath)}},
                                                                 headers: new Dictionary<string, object>() { { "Authorization", $"Bearer {accessToken}" }, { "Accept", "application/json" } });
                             }
                             break;
@@ -1279,9 +1282,10 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
                             {
                                 isBatchEnabled = true;
                                 // The group management object has been collecting users across
-                                // calls, so the result of its single Execute replaces
-                                // responseResult. Any earlier false is overwritten here.
-                                responseResult = ((SiteLevelGroupManagement)clientContexts[actionName]).Execute();
+                                // calls, so its single Execute reports for all of them. Any
+                                // earlier false is kept.
+                                if (!((SiteLevelGroupManagement)clientContexts[actionName]).Execute())
+                                    responseResult = false;
                                 break;
                             }
 
