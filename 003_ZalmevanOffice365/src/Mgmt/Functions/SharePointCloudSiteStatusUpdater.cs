@@ -48,8 +48,15 @@ namespace Zalmevan.Office365.Mgmt.Functions
                             using (DelegationContext.User(spoStorageInfo.SetupBy, true, true))
                             {
                                 Log.Info($"SharePoint cloud storage setup is not completed, so continuing now. SpoStorageTenantId: {spoStorageInfo.SiteTenantId}, siteUrl:{spoStorageInfo.SiteUrl}");
-                                SharePointCloudSetupOperation sharePointCloudSetupOperation = new SharePointCloudSetupOperation(spoStorageInfo, (!SpoStorageHelper.IsOldProductLevelSpoStorageInfoFoundOnCache()), SpoStorageHelper.IsOldConfigSite(spoStorageInfo.SiteTenantId, spoStorageInfo.SiteUrl));
-                                sharePointCloudSetupOperation.ContinueSetup();
+                                try
+                                {
+                                    SharePointCloudSetupOperation sharePointCloudSetupOperation = new SharePointCloudSetupOperation(spoStorageInfo, (!SpoStorageHelper.IsOldProductLevelSpoStorageInfoFoundOnCache()), SpoStorageHelper.IsOldConfigSite(spoStorageInfo.SiteTenantId, spoStorageInfo.SiteUrl));
+                                    sharePointCloudSetupOperation.ContinueSetup();
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.Exception(ex);
+                                }
                             }
                         }
                     }
@@ -219,21 +226,27 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     SharePointListDataManager sharePointListDataManager = new SharePointListDataManager(spoStorageInfo.SiteTenantId);
                     List<SpoStorageProductLevelSites> siteWithTenantGuid= sharePointListDataManager.GetAllItems<SpoStorageProductLevelSites>();
                     List<SpoStorageProductLevelSites> notExistSites = new List<SpoStorageProductLevelSites>();
+                    List<SpoList> oldLists = new List<SpoList>();
                     foreach (SpoList spoList in spoLists)
                     {
                         // A site missing from the current list is copied in by URL and tenant
-                        // GUID, and its old list is deleted at once. The copy is bulk inserted
-                        // only after the loop, so a failed insert leaves those lists already gone.
+                        // GUID. Its old list is deleted only after the bulk insert succeeds.
                         if (!siteWithTenantGuid.Any(site => site.Siteurl.Equals(spoList.siteUrl, StringComparison.OrdinalIgnoreCase)))
                         {
                             notExistSites.Add(new SpoStorageProductLevelSites(spoList.siteUrl, ScopeInfoCache<Zalmevan.Office365.Operations.Setup.Tenant.TenantInfo>.Get(spoList.tenantId).TenantGuid));
-                            SiteLevelListManagement siteLevelList = new SiteLevelListManagement(spoList.tenantId, spoList.siteUrl);
-                            siteLevelList.DeleteList(SpoStorageProductLevelSites.GetListName());
-                            siteLevelList.Execute();
+                            oldLists.Add(spoList);
                         }
                     }
                     if (sharePointListDataManager.BulkInsert(notExistSites))
+                    {
+                        foreach (SpoList oldList in oldLists)
+                        {
+                            SiteLevelListManagement siteLevelList = new SiteLevelListManagement(oldList.tenantId, oldList.siteUrl);
+                            siteLevelList.DeleteList(SpoStorageProductLevelSites.GetListName());
+                            siteLevelList.Execute();
+                        }
                         Log.Info($"Successfully updated the old product level sites in list, SpoStorageTenantId:{spoStorageInfo.SiteTenantId}, SiteUrl:{spoStorageInfo.SiteUrl}");
+                    }
                     else
                         Log.Error($"Unexpected error occurred while updating the old product level sites to list, SpoStorageTenantId:{spoStorageInfo.SiteTenantId}, SiteUrl:{spoStorageInfo.SiteUrl}");
                 }
