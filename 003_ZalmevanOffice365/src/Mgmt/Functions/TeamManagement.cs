@@ -463,6 +463,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 					// objects.
 					objectToUpdate.Members = chunk[eachchunk];
 					this.actionToExecute[this.action] = new List<Microsoft.Graph.Models.Team>() { objectToUpdate.DeepCopy<Microsoft.Graph.Models.Team>() };
+					objectToUpdate.Members = null;
 				} 
 			}
 		}
@@ -647,7 +648,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 							// Setting this flag means the action reports its own per-item results,
 							// so the blanket success after the switch is skipped.
 							isThereAnyException = true;
-							status = ((O365GroupManagement)this.actionToExecute[action]).Execute();
+							status = ((O365GroupManagement)this.actionToExecute[action]).Execute() && status;
 							break;
 						case "AddOwner":
 							int members_index = 0;
@@ -689,7 +690,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 						case "AddMember":
 						case "RemoveMember":
 							isThereAnyException = true;
-							status = ((O365GroupManagement)this.actionToExecute[action]).Execute();
+							status = ((O365GroupManagement)this.actionToExecute[action]).Execute() && status;
 							break;
 						case "RemoveOwner":
 							isThereAnyException = true;
