@@ -142,11 +142,12 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
         {
             try
             {
-                action = "Get";
+                action = "GetById";
                 // Get reuses Execute, which swallows errors and returns false, so a failed request
-                // leaves OutputObject at its previous value instead of returning null.
+                // returns null.
                 getAppWithAppDefinitionEndpoint = installedAppEndpoint + "?$expand=teamsAppDefinition";
-                Execute();
+                if (!Execute())
+                    return null;
                 return OutputObject;
             }
             catch (Exception e)
@@ -184,6 +185,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                         // Only the first match is kept; an empty result gives null.
                         OutputObject = HttpClientUtil.Get<GraphResponse<TeamsApp>>
                             (getAppWithAppDefinitionEndpoint, tenantId).value.FirstOrDefault();
+                        break;
+                    case "GetById":
+                        OutputObject = HttpClientUtil.Get<TeamsApp>(getAppWithAppDefinitionEndpoint, tenantId);
                         break;
                     case "AddApp":
                         OutputObject = HttpClientUtil.Post<TeamsApp>(addAppEndpoint, tenantId, objectToUpdate);
