@@ -153,8 +153,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
             int days = 0)
         {
             action = "AddMemberInGroupChat";
-            // The role is the enum name, for example "Owner" or "Guest", and it is sent as given.
-            member = CreateMember(recipient, role.ToString());
+            // The role is the enum name in lowercase, for example "owner" or "guest", as used at chat creation.
+            member = CreateMember(recipient, role.ToString().ToLowerInvariant());
             // DateTime.MinValue asks for the whole history to be visible. With N days, the start
             // is now minus N; for example, days = 7 gives a start seven days before the current
             // UTC time. Any other option leaves the start unset.
