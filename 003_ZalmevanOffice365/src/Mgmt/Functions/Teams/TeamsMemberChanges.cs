@@ -68,7 +68,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                     }
                 }
                 // Owners are added before members, but an exception in the owner step skips the
-                // member step, and that exception is swallowed.
+                // member step, and that exception is passed to the caller.
                 try
                 {
                     if (ownerUpns.Count != 0)
@@ -82,7 +82,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                         teamOjb.Execute();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
             //Channels
             else
@@ -129,7 +129,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                         channelObj.Execute();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
         }
 
@@ -138,8 +138,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
         /// </summary>
         public void RemoveMember(Dictionary<string, object> toUpdate)
         {
-            // Every failure in this method is swallowed, so callers get no sign that a removal did
-            // not happen.
+            // A channel user that fails to resolve is skipped; other failures in this method are
+            // passed to the caller.
             try
             {
                 //Teams
@@ -193,7 +193,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                     // A single Execute follows all the queued role changes.
                     teamObj.Execute();
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
             //Channels
             else
@@ -274,7 +274,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Teams
                         channelObj.Execute();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
         }
 
