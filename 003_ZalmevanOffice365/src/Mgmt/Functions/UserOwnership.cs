@@ -27,6 +27,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
         public string Action;
         private UserManagement oldOwner;
         private UserManagement newOwner;
+        private List<UserManagement> NewOwners;
 
         private FunctionManager functionManager;
         private List<StringBuilder> EmailBody;
@@ -45,11 +46,12 @@ namespace Zalmevan.Office365.Mgmt.Functions
             tenantId = OldOwner.tenantId;
             oldOwner = OldOwner;
             functionManager = new FunctionManager();
-            // These three lists grow together, one entry per ReplaceOwnership call, and Execute
+            // These lists grow together, one entry per ReplaceOwnership call, and Execute
             // pairs them by index.
             EmailBody = new List<StringBuilder>();
             NotifyByMail = new List<bool>();
             HasOwnership = new List<bool>();
+            NewOwners = new List<UserManagement>();
         }
 
         private void triggerFunctionMangerExecute(ManagementFunctionInfo functionInfo, Dictionary<string, object> sourceData, Dictionary<string, object> toUpdate)
@@ -65,8 +67,8 @@ namespace Zalmevan.Office365.Mgmt.Functions
             int subSequenceId = (int)ManagementTaskContext.GetCurrentContext()?.subSequenceId;         
             StringBuilder UpdateEmailBody = new StringBuilder();
             bool HasOwnershipValue = false;
-            // The new owner is rebuilt on every call, so Execute mails only the owner given in the
-            // last call, even for summaries from earlier calls.
+            // The new owner is rebuilt on every call and stored with that call's summary, so
+            // Execute mails each summary to the owner given in its own call.
             this.newOwner = new UserManagement(tenantId, newOwner);
 
             tenantData = new Dictionary<string, object>()
@@ -303,6 +305,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             EmailBody.Add(UpdateEmailBody);
             NotifyByMail.Add(notifyByMail);
             HasOwnership.Add(HasOwnershipValue);
+            NewOwners.Add(this.newOwner);
 
             // Finding no ownership is reported as an error message but does not throw, and Action
             // is left unchanged.
@@ -339,7 +342,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                         {
                             if (status && HasOwnership[i] && NotifyByMail[i])
                             {
-                                Microsoft.Graph.Models.User user = newOwner.Get();
+                                Microsoft.Graph.Models.User user = NewOwners[i].Get();
                                 string body = "<html><body><p>Hello " + user.DisplayName + ",</p>" +
                                     "  <p>We are pleased to inform you that you have been assigned new roles within our organization:</p>";
                                 // The sign-off is appended to the stored builder, so calling
@@ -350,7 +353,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                                 MailOperations.SendMail(MailType.SDP, new List<string>() { user.UserPrincipalName }, null, null, "Your New Roles in Our Organization", body.ToString(), null, null);
                             }
                         }
-                        break;
+                        return status;
                     default:
                         break;
                 }
