@@ -503,9 +503,9 @@ namespace Zalmevan.Office365.Mgmt.Functions
                         case "RestoreAdministrativeUnit":
                             Asyncc.Run(async () =>
                             {
-                                // Deleted objects are addressed by type cast plus id under
+                                // Deleted objects are addressed by id under
                                 // deletedItems.
-                                await graphClient.Directory.DeletedItems["microsoft.graph.administrativeUnit/" + administrativeUnitId].Restore.PostAsync();
+                                await graphClient.Directory.DeletedItems[administrativeUnitId].Restore.PostAsync();
                             });
                             break;
                     }
