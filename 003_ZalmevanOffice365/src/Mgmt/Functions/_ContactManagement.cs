@@ -102,10 +102,14 @@ namespace Zalmevan.Office365.Mgmt.Functions
             {
                 var propertyName = ManagementObjectManager.GetPropertyName<Microsoft.Graph.Models.OrgContact>(propertyToUpdate.Key);
 
-                // Unlike the administrative unit version, nulls are kept under the property name
-                // as it stands, not the camelCase name, and are never attached to the object.
+                // Nulls are kept under the property name as it stands and are attached to the
+                // object's additional data under the camelCase name, so the patch clears them.
                 if (propertyToUpdate.Value != null) propertyDescriptors[propertyName].SetValue(objectToUpdate, propertyToUpdate.Value);
-                else propertiesToBeRemoved[propertyName] = null;
+                else
+                {
+                    propertiesToBeRemoved[propertyName] = null;
+                    objectToUpdate.AdditionalData[JsonNamingPolicy.CamelCase.ConvertName(propertyName)] = null;
+                }
 
                 // Keeps every requested change, nulls included, keyed by the resolved property
                 // name.
@@ -222,7 +226,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                     }
                     // Success is recorded against the action's sequence ids only after its call
                     // returns without an exception.
-                    if (groupedOperation == false) ManagementTaskContext.GetCurrentContext().UpdateSuccess(actionSequenceIdLink[action]);
+                    if (groupedOperation == false) ManagementTaskContext.GetCurrentContext()?.UpdateSuccess(actionSequenceIdLink[action]);
                 }
                 catch (Exception e)
                 {
