@@ -26,7 +26,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call
     {
         /// <summary>
         /// Profile key holding this tenant's collection watermark. It is always written as the
-        /// latest call start seen minus two days, so later runs re-list that overlap.
+        /// latest call start seen minus two days, never earlier than the previous value, so later
+        /// runs re-list that overlap.
         /// </summary>
         private static string GetLastCollectedDateCacheKey = "callrecord-endpoint-lastUpdatedDateTime";
 
@@ -85,6 +86,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call
                     () => Test(tenantId)
                     );
             var lastCollectedDateTime = CalculateStartTime(tenantId);
+            var collectionStartTime = lastCollectedDateTime;
 
             // Post-decrement from 50 means the watermark checkpoint is saved on the 51st listed
             // record, then every 51 after that. A failure part way through only repeats work since
@@ -145,8 +147,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call
                     if (refreshIntervalCounter-- == 0)
                     {
                         // Saved two days behind the newest start, so records that Graph publishes
-                        // late are still listed next run.
-                        ProfileTypeTenantManager.Put(GetLastCollectedDateCacheKey, ModulesEnum.TeamsActivity, lastCollectedDateTime.AddDays(-2), tenantId);
+                        // late are still listed next run. It never moves back past this run's start.
+                        ProfileTypeTenantManager.Put(GetLastCollectedDateCacheKey, ModulesEnum.TeamsActivity, lastCollectedDateTime.AddDays(-2) > collectionStartTime ? lastCollectedDateTime.AddDays(-2) : collectionStartTime, tenantId);
                         refreshIntervalCounter = 50;
                     }
                 }
@@ -158,7 +160,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call
 
             // Saved after the loop even when some records failed. Failed ids inside the overlap
             // are retried next run; failed ids older than it are not.
-            ProfileTypeTenantManager.Put(GetLastCollectedDateCacheKey, ModulesEnum.TeamsActivity, lastCollectedDateTime.AddDays(-2), tenantId);
+            ProfileTypeTenantManager.Put(GetLastCollectedDateCacheKey, ModulesEnum.TeamsActivity, lastCollectedDateTime.AddDays(-2) > collectionStartTime ? lastCollectedDateTime.AddDays(-2) : collectionStartTime, tenantId);
             AggregateStats(tenantId, isFullSync);
 
             Log.Info($"T:{tenantId} Syncjob ending..");
