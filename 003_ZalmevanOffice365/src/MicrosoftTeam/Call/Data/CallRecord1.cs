@@ -141,8 +141,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.Data
 						if (Guid.TryParse(id, out Guid _userIdGuid))
 						{
 							var _userUpn = UserIdCache.getUpn(tenantIdInt, _userIdGuid);
-							// This throws if the cache has no UPN for the id and returns null.
-							if (_userUpn.Contains("#EXT#", StringComparison.OrdinalIgnoreCase)) // may be guest (or) external user
+							// When the cache has no UPN for the id, the identity is not treated as a guest.
+							if (_userUpn != null && _userUpn.Contains("#EXT#", StringComparison.OrdinalIgnoreCase)) // may be guest (or) external user
 							{
 								return true;
 							}
