@@ -19,7 +19,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call
         /// </summary>
         public override bool Equals(object obj)
         {
-            DurationTime duration = (DurationTime)obj;
+            DurationTime duration = obj as DurationTime;
+            if (duration == null)
+                return false;
             if (duration.startTime == startTime &&
                 duration.endTime == endTime)
                 return true;
