@@ -233,8 +233,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
                 aggregatedUserCallCountdata[overallCallStat.organizerId] = Create(tenantId, call);
                 aggregatedUserCallCountdata[overallCallStat.organizerId].userId = overallCallStat.organizerId;
                 aggregatedUserCallCountdata[overallCallStat.organizerId].totalCallInitiated = 1;
-                // Stores the flag (1 or 0), not a duration, in the time-in-seconds field.
-                aggregatedUserCallCountdata[overallCallStat.organizerId].initiatedtoExternalTimeInSecs = overallCallStat.isExternalUserParticipatedinacall == 1 ? 1 : 0;
+                // Stores the flag (1 or 0) in the initiated-to-external call count field.
+                aggregatedUserCallCountdata[overallCallStat.organizerId].initiatedToExternalUsersCallCount = overallCallStat.isExternalUserParticipatedinacall == 1 ? 1 : 0;
             }
             // Rows are persisted in one batch. Equals and GetHashCode use only period, tenant,
             // user, type and date, so two rows with the same key count as equal.
