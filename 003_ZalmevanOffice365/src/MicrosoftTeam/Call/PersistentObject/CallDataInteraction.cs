@@ -213,13 +213,13 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
 
         /// <summary>
         /// Returns 1 or 0 so the result can be summed as a count of calls organised. An organizer
-        /// without a user identity throws here.
+        /// without a user identity gives 0.
         /// </summary>
         public virtual int IsOrganizer(Guid userId, CallType type)
         {
             if (type != this.thisType)
                 return 0;
-            return userId.ToString() == call.organizer_v2.identity.user.id ? 1 : 0;
+            return userId.ToString() == call.organizer_v2.identity.user?.id ? 1 : 0;
         }
 
         private static bool isUser(CallRecord1.IdentitySetV2 identitySet)
