@@ -236,16 +236,17 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             userDisplayName = identity.displayName;
             userType = (int)identitySet.GetIdentityType();
             userTenantIdString = identity.tenantId;
-            if (userTenantIdString != null) 
+            if (Guid.TryParse(userTenantIdString, out Guid userTenantGuid)) 
             {
-                // A foreign tenant not known to the cache is stored as -99.
-                userTenantId = ScopeInfoCache<TenantInfo>.HasScopeGuid(new Guid(userTenantIdString)) ? ScopeInfoCache<TenantInfo>.GetScopeId(new Guid(userTenantIdString)) : -99;
+                // A foreign tenant not known to the cache is stored as -99. A malformed or empty
+                // tenant string is treated as no tenant id.
+                userTenantId = ScopeInfoCache<TenantInfo>.HasScopeGuid(userTenantGuid) ? ScopeInfoCache<TenantInfo>.GetScopeId(userTenantGuid) : -99;
                 usertenantDomainName = identitySet.identity.GetUserDomainName();
             }
             // A user whose tenant differs from the owning tenant is external; the comparison is a
             // string match against the cached scope GUID's ToString form, so both sides must use
             // the same GUID format and casing or every user reads as external.
-            if (userTenantIdString != null && tenantidString != userTenantIdString)
+            if (userTenantIdString.IsNotNullOrNonEmpty() && tenantidString != userTenantIdString)
             {
                 isExternal = 1;
                 userIdentityType = 0;

@@ -566,13 +566,14 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             calleeDisplayName = idenity.displayName;
             calleeTenantIdString = idenity.tenantId;
             calleeUserType = (int)idenity.identityType;
-            if (calleeTenantIdString != null)
+            bool calleeTenantValid = Guid.TryParse(calleeTenantIdString, out Guid calleeTenantGuid);
+            if (calleeTenantValid)
             {
                 // A tenant id that the cache does not know is stored as -99 rather than 0. This
-                // keeps it apart from an unset tenant. new Guid throws FormatException for a
-                // malformed or empty string; the null check above does not guard against either.
-                calleeTenantId = ScopeInfoCache<TenantInfo>.HasScopeGuid(new Guid(calleeTenantIdString))
-                    ? ScopeInfoCache<TenantInfo>.GetScopeId(new Guid(calleeTenantIdString), false)
+                // keeps it apart from an unset tenant. A malformed or empty string is treated as
+                // no tenant id.
+                calleeTenantId = ScopeInfoCache<TenantInfo>.HasScopeGuid(calleeTenantGuid)
+                    ? ScopeInfoCache<TenantInfo>.GetScopeId(calleeTenantGuid, false)
                     : -99;
                 calleeTenantDomainName = idenity.GetUserDomainName();
             }
@@ -580,12 +581,12 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             // tenantIdGuid. If tenantId is not set yet, or the cache returns a different guid,
             // every callee with a tenant id is flagged external. A null tenant id leaves both the
             // external flag and the identity type at their defaults.
-            if (calleeTenantIdString != null && tenantIdGuid != new Guid(calleeTenantIdString))
+            if (calleeTenantValid && tenantIdGuid != calleeTenantGuid)
             {
                 iscalleeisExternal = 1;
                 calleeUserIdentityType = 0;
             }
-            else if (calleeTenantIdString.IsNotNullOrNonEmpty())
+            else if (calleeTenantValid)
                 calleeUserIdentityType = 1;
         }
 
@@ -603,23 +604,24 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             // The identity type enum is stored as its underlying int, so reordering that enum
             // would change the values already persisted.
             callerUserType = (int)identity.identityType;
-            if (callerTenantIdString != null)
+            bool callerTenantValid = Guid.TryParse(callerTenantIdString, out Guid callerTenantGuid);
+            if (callerTenantValid)
             {
                 // The caller side uses the same lookup. Tenants missing from the cache map to -99,
-                // and an unparseable tenant string throws before any assignment.
-                callerTenantId = ScopeInfoCache<TenantInfo>.HasScopeGuid(new Guid(callerTenantIdString))
-                    ? ScopeInfoCache<TenantInfo>.GetScopeId(new Guid(callerTenantIdString), false)
+                // and an unparseable tenant string is treated as no tenant id.
+                callerTenantId = ScopeInfoCache<TenantInfo>.HasScopeGuid(callerTenantGuid)
+                    ? ScopeInfoCache<TenantInfo>.GetScopeId(callerTenantGuid, false)
                     : -99;
                 callerTenantDomainName = identity.GetUserDomainName();
             }
             // The external rule is the same as for the callee. External callers get identity type
             // 0, same-tenant callers get 1, and callers without a tenant id keep the defaults.
-            if (callerTenantIdString != null && tenantIdGuid != new Guid(callerTenantIdString))
+            if (callerTenantValid && tenantIdGuid != callerTenantGuid)
             {
                 iscallerisExternal = 1;
                 callerUserIdentityType = 0;
             }
-            else if (callerTenantIdString.IsNotNullOrNonEmpty())
+            else if (callerTenantValid)
                 callerUserIdentityType = 1;
         }
 

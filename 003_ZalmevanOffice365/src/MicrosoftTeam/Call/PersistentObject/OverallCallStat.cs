@@ -272,17 +272,18 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             this.organizerDisplayName = identity.displayName;
             this.organizerUserType = (int)identitySet.GetIdentityType();
             this.organizerTenantIdString = identity.tenantId;
-            if (this.organizerTenantIdString != null)
+            bool organizerTenantValid = Guid.TryParse(this.organizerTenantIdString, out Guid organizerTenantGuid);
+            if (organizerTenantValid)
             {
                 // An organizer tenant that is not in the scope cache is stored as -99 instead of a
-                // scope id. new Guid throws on a malformed tenant string.
-                this.organizerTenantId = ScopeInfoCache<Operations.Setup.Tenant.TenantInfo>.HasScopeGuid(new Guid(this.organizerTenantIdString)) ? ScopeInfoCache<Operations.Setup.Tenant.TenantInfo>.GetScopeId(new Guid(this.organizerTenantIdString)) : -99;
+                // scope id. A malformed or empty tenant string is treated as no tenant id.
+                this.organizerTenantId = ScopeInfoCache<Operations.Setup.Tenant.TenantInfo>.HasScopeGuid(organizerTenantGuid) ? ScopeInfoCache<Operations.Setup.Tenant.TenantInfo>.GetScopeId(organizerTenantGuid) : -99;
                 this.organizerDomainName = identitySet.identity.GetUserDomainName();
             }
             
             // An organizer from another tenant is marked external and typed as a guest user. If
             // there is no tenant string, the organizer is typed as an app user.
-            if (this.organizerTenantIdString != null && this.tenantGuid != new Guid(this.organizerTenantIdString))
+            if (organizerTenantValid && this.tenantGuid != organizerTenantGuid)
             {
                 this.isOrganizerIsExternal = 1;
                 this.organizerUserIdentityType = (int)UserIdentityType.External;
