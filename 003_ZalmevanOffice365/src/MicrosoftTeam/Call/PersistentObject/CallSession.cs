@@ -353,7 +353,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
             // A voicemail session is counted as a client-agent session even when its user agent is
             // a service agent. Every matching participant on the shared call record gets flagged,
             // not only the first one.
-            if ((caller.userAgent.OdataType?.Contains("serviceUserAgent") ?? false) && isVoiceMail == 0)
+            if ((caller.userAgent?.OdataType?.Contains("serviceUserAgent") ?? false) && isVoiceMail == 0)
             {
                 isServiceAgentSession = true;
                 // This changes the shared callRecord. Every session of the call that has a service
