@@ -114,7 +114,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
                     {GetColumnNameFormat("participantId", MeetingWithParticipantInfoMap.tableName)},
                     {GetColumnNameFormat("participantUserType", MeetingWithParticipantInfoMap.tableName)},
                     {GetColumnNameFormat("participantTenantIdString", MeetingWithParticipantInfoMap.tableName)},
-                    {GetColumnNameFormat("isParticipantIsExternal", MeetingWithParticipantInfoMap.tableName)}
+                    {GetColumnNameFormat("isParticipantIsExternal", MeetingWithParticipantInfoMap.tableName)},
+                    {GetColumnNameFormat("participantTenantDomainName", MeetingWithParticipantInfoMap.tableName)}
                     ";
                     session.CreateSQLQuery(createView).ExecuteUpdate();
                 }
