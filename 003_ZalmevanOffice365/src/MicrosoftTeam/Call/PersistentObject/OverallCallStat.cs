@@ -168,6 +168,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
 
         public virtual void Populate(List<CallRecord1.IdentitySetV2> participants)
         {
+            participants = participants ?? new List<CallRecord1.IdentitySetV2>();
             this.participantCount = participants?.Count ?? 0;
             this.clientAgentParticipantCount = participants.Where(x => x.identity.isClientUserAgent).Count();
             this.serviceAgentParticipantCount = participants.Where(x => x.identity.isServiceUserAgent).Count();
@@ -194,17 +195,18 @@ namespace Zalmevan.Office365.MicrosoftTeam.Call.PersistentObject
                     var callDisplayName = this.GetCallDisplayName();
                     // ind is incremented only for named client agents other than the organizer,
                     // because the && stops at the name check. Only the first two such names pass
-                    // into the list. The suffix then reports clientAgentParticipantCount minus ind
-                    // as others. For example, with 6 named agents including the organizer, ind
-                    // ends at 5 and the suffix reads " & 1 others".
-                    var callDisplayParticipantsName = participants.Where(x => x != null && x.identity.user?.displayName.IsNullOrEmpty() == false && x.identity.isClientUserAgent).Select(x => x.identity.user.displayName).Where(x => x != this.organizerDisplayName && ++ind <= 2).Aggregate((x, y) => x + ',' + y) + (this.clientAgentParticipantCount - ind > 0 ? $" & {this.clientAgentParticipantCount - ind} others" : "");
+                    // into the list. The suffix then reports as others the client agents left after
+                    // the organizer and the names shown. For example, with 6 named agents including
+                    // the organizer, ind ends at 5, two names are shown and the suffix reads " & 3 others".
+                    var callDisplayParticipantsName = participants.Where(x => x != null && x.identity.user?.displayName.IsNullOrEmpty() == false && x.identity.isClientUserAgent).Select(x => x.identity.user.displayName).Where(x => x != this.organizerDisplayName && ++ind <= 2).Aggregate((x, y) => x + ',' + y) + (this.clientAgentParticipantCount - Math.Min(ind, 2) - 1 > 0 ? $" & {this.clientAgentParticipantCount - Math.Min(ind, 2) - 1} others" : "");
                     this.participantsDisplayNamesJson = $"{callDisplayName} By {organizerDisplayName} with {callDisplayParticipantsName}";
                 }
                 else
                 {
-                    // This lists up to the first three named client agents. Aggregate throws on an
-                    // empty sequence; the catch below then leaves the "UnKnown" text set above.
-                    this.participantsDisplayNamesJson = participants.Where(x => x != null && x.identity.user?.displayName.IsNullOrEmpty() == false && x.identity.isClientUserAgent && ++ind <= 3).Select(x => x.identity.user.displayName).Aggregate((x, y) => x + ',' + y) + (this.clientAgentParticipantCount - ind > 0 ? $" & {this.clientAgentParticipantCount - ind} others" : "");
+                    // This lists up to the first three named client agents; the client agents not
+                    // shown are reported as others. Aggregate throws on an empty sequence; the
+                    // catch below then leaves the "UnKnown" text set above.
+                    this.participantsDisplayNamesJson = participants.Where(x => x != null && x.identity.user?.displayName.IsNullOrEmpty() == false && x.identity.isClientUserAgent && ++ind <= 3).Select(x => x.identity.user.displayName).Aggregate((x, y) => x + ',' + y) + (this.clientAgentParticipantCount - Math.Min(ind, 3) > 0 ? $" & {this.clientAgentParticipantCount - Math.Min(ind, 3)} others" : "");
                 }
                 
             }
