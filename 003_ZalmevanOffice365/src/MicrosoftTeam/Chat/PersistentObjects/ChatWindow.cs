@@ -22,9 +22,8 @@ using TeamworkOnlineMeetingInfo = Microsoft.Graph.Models.TeamworkOnlineMeetingIn
 namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 {
     /// <summary>
-    /// Persisted chat record for one group or one-to-one chat; equality uses TenantId, id and
-    /// chatTypeInt, while the hash code uses id plus the two timestamps, so two equal instances can
-    /// hash differently once lastUpdatedDateTime changes.
+    /// Persisted chat record for one group or one-to-one chat; equality and the hash code both use
+    /// TenantId, id and chatTypeInt.
     /// </summary>
     public class ChatWindow: IGenericLastActivityStats, CommonProperty.IResilienceChatDataCollection
     {
@@ -222,7 +221,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
         public override int GetHashCode()
         {
-            return (this.id + "|" + this.lastUpdatedDateTime.ToString() + "|" + this.createdDateTime.ToString()).GetHashCode();
+            return (this.TenantId + "|" + this.id + "|" + this.chatTypeInt).GetHashCode();
         }
 
         public virtual void Transform(int tenantId)
@@ -307,9 +306,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                     }
                 }
 
-                // Members missing from the refresh are flagged removed on every pass, so an
-                // already-removed member decrements the guest or external counters again.
-                foreach (var m in members.Where(x => !refreshedMemberids.Contains(x.userId))) {
+                // Active members missing from the refresh are flagged removed, and the guest or
+                // external counters are decremented once for each.
+                foreach (var m in members.Where(x => !x.IsRemovedMember && !refreshedMemberids.Contains(x.userId))) {
                     m.IsRemovedMember = true;
                     m.actionType = ActionTypeToChatWindow.removed;
                     if (m.IsGuestUser)
