@@ -109,7 +109,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
 
         public override int GetHashCode()
         {
-            return (tenantId + "|" + TeamId + "|" + chatId + "|" + chatType + "|" + channelId + "|" + userId + "|" + reactionType + "|" + reactedUserId).GetHashCode();
+            return (tenantId + "|" + chatId + "|" + chatType + "|" + userId + "|" + reactionType + "|" + reactedUserId).GetHashCode();
         }
     }
 }
