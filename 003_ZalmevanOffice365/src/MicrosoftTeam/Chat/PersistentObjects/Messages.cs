@@ -373,7 +373,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         }
         public override int GetHashCode()
         {
-            return (id + "|" + chatId + "|" + createdDateTime.ToString()).GetHashCode();
+            return (id + "|" + chatId + "|" + TenantId.ToString()).GetHashCode();
         }
 
         /// <summary>
