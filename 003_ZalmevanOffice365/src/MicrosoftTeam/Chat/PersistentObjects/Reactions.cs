@@ -74,7 +74,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         {
             // Builds a single "|"-joined string from the fields and hashes it, so the result
             // depends on field order and separators.
-            return (this.TenantId.ToString() + "|" + this.chatId + "|" + this.userId.ToString() + "|" + this.messageId + "|" + this.reactionType.ToString() + "|" + this.reactedUserId.ToString()).GetHashCode();
+            return (this.TenantId.ToString() + "|" + this.chatId + "|" + this.chatType.ToString() + "|" + this.messageId + "|" + this.reactionType.ToString() + "|" + this.reactedUserId.ToString()).GetHashCode();
         }
 
        
