@@ -41,7 +41,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
             Table(viewName);
             // A view has no single key, so the grouping columns together act as the identity. Two
-            // rows with equal values in all seven would be loaded as one entity.
+            // rows with equal values in all eight would be loaded as one entity.
             ComposedId(map =>
             {
                 map.Property(x => x.TenantId);
@@ -51,10 +51,10 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
                 map.Property(x => x.chatType);
                 map.Property(x => x.EntityId);
                 map.Property(x => x.EntityType);
+                map.Property(x => x.targetUserId);
             });
 
             Property(x => x.userGuid);
-            Property(x => x.targetUserId);
             Property(x => x.targetUserUpn);
             Property(x => x.userDomain);
             Property(x => x.targetUserDomain);
