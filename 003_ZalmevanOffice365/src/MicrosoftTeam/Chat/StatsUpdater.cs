@@ -437,14 +437,21 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
 
         /// <summary>
         /// Runs the message, mention and reaction roll-ups in that order against one shared info
-        /// object; callers need to call beforeAggregation first and AfterAggregation after, since
-        /// the collectors only raise nextAggregationDateTime. info is taken from customScope alone,
-        /// so a null argument fails on first use.
+        /// object; callers passing customScope need to call beforeAggregation first and
+        /// AfterAggregation after, since the collectors only raise nextAggregationDateTime. With a
+        /// null customScope the stored info for the tenant and sync type is loaded or created, and
+        /// it is advanced and stored again after the run.
         /// </summary>
         public static void FirstLevelAggreationForScopedUserActivityTable(int tenantId, int syncType,
             FirstLevelAggreationForBaseTableScopedUserActivityInfo customScope = null)
         {
             var info = customScope;
+            if (customScope is null)
+            {
+                info = FirstLevelAggreationForBaseTableScopedUserActivityInfo.Get(tenantId, syncType)
+                       ?? new FirstLevelAggreationForBaseTableScopedUserActivityInfo(tenantId);
+                info.beforeAggregation();
+            }
 
             // InfoActivity
             // Only for message
@@ -458,6 +465,12 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
             // CollaborationActivity
             // Only for reaction (even message)
             CollectAllReactionsActivity(info, syncType);
+
+            if (customScope is null)
+            {
+                info.AfterAggregation();
+                FirstLevelAggreationForBaseTableScopedUserActivityInfo.Put(tenantId, syncType, info);
+            }
         }
 
         private static void CollectAllReactionsActivity(FirstLevelAggreationForBaseTableScopedUserActivityInfo info,
