@@ -59,9 +59,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
             // The check is on the JSON text, not on single list items, so any role containing
             // "owner" or "Owner" gives 1, otherwise "guest" gives 2, otherwise 3. Owner is checked
             // first.
-            if (T_roles.Contains("owner") || T_roles.Contains("Owner"))
+            if (T_roles != null && (T_roles.Contains("owner") || T_roles.Contains("Owner")))
                 roleFlags = 1;
-            else if (T_roles.Contains("guest"))
+            else if (T_roles != null && T_roles.Contains("guest"))
                 roleFlags = 2;
             else
                 roleFlags = 3;
@@ -74,8 +74,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
         }
 
         /// <summary>
-        /// Equality uses TenantId, partitionId and id but not channelId, although channelId is part
-        /// of the mapped key.
+        /// Equality uses TenantId, partitionId, id and channelId, matching the mapped key.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -88,7 +87,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
                 if (obj is ChannelMembers)
                 {
                     ChannelMembers t = (ChannelMembers)obj;
-                    if (TenantId == t.TenantId && this.partitionId == t.partitionId && this.id == t.id )
+                    if (TenantId == t.TenantId && this.partitionId == t.partitionId && this.id == t.id && this.channelId == t.channelId )
                         return true;
                 }
                 return false;
@@ -97,7 +96,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
 
         public override int GetHashCode()
         {
-            return ((this.partitionId).ToString() + TenantId.ToString() + id).GetHashCode();
+            return ((this.partitionId).ToString() + TenantId.ToString() + id + channelId).GetHashCode();
         }
 
     }

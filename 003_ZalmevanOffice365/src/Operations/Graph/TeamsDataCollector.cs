@@ -370,9 +370,9 @@ namespace Zalmevan.Office365.Operations.Graph {
                         foreach (var member in privateChannelMembers) {
                             // Roles are lower-cased before being compared with the enum name, so
                             // the match depends on the TeamsRoles member names being lower case.
-                            if (member.roles.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.owner.ToString()))
+                            if (member.roles?.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.owner.ToString()) == true)
                                 channel.ownerCount++;
-                            else if (member.roles.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.guest.ToString())) {
+                            else if (member.roles?.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.guest.ToString()) == true) {
                                 channel.guestCount++;
                                 channel.memberCount++;
                             } else
@@ -394,7 +394,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                         IEnumerable<ChannelMembers> sharedChannelMembers = ExceptionUtil.Try(() => (IEnumerable<ChannelMembers>)CollectDataEnumerable<ChannelMembers>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "teams/" + channel.HostTeamId.ToString() + "/channels/" + channel.id + "/members", team, channel, true));
                         if (sharedChannelMembers != null) {
                             foreach (var member in sharedChannelMembers) {
-                                if (member.roles.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.owner.ToString()))
+                                if (member.roles?.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.owner.ToString()) == true)
                                     channel.ownerCount++;
                                 else if (member.isExternalMember) {
                                     channel.externalMemberCount++;
