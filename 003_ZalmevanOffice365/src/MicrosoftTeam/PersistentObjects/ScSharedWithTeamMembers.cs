@@ -51,9 +51,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
             ExternalTeamName = ((ScSharedWithTeams)Externalteam).LinkedTeamdisplayName;
             // As in ChannelMembers, T_roles is null when roles is null, and owner wins over guest.
             T_roles = roles?.ToJsonString();
-            if (T_roles.Contains("owner") || T_roles.Contains("Owner"))
+            if (T_roles != null && (T_roles.Contains("owner") || T_roles.Contains("Owner")))
                 roleFlags = 1;
-            else if (T_roles.Contains("guest"))
+            else if (T_roles != null && T_roles.Contains("guest"))
                 roleFlags = 2;
             else
                 roleFlags = 3;
