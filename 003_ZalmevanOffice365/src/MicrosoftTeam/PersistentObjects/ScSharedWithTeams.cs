@@ -64,9 +64,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
 
         public override int GetHashCode()
         {
-            // Includes TeamId, which Equals does not compare, so two equal links that differ in
-            // TeamId give different hash codes.
-            return ((this.partitionId).ToString() + TenantId.ToString() +TeamId.ToString()+ ChannelId+LinkedTeamId.ToString()).GetHashCode();
+            // Uses the same fields that Equals compares.
+            return ((this.partitionId).ToString() + TenantId.ToString() + ChannelId+LinkedTeamId.ToString()).GetHashCode();
         }
 
     }
