@@ -47,16 +47,15 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
             displayName = appdef["displayName"].ToString();
         }
         /// <summary>
-        /// Equality uses tenant, partition and id only, while the table key also includes GroupId,
-        /// so two apps differing only by team compare equal. Casting a non-TeamsApp argument throws
-        /// instead of returning false.
+        /// Equality uses tenant, partition, GroupId and id, matching the table key. Casting a
+        /// non-TeamsApp argument throws instead of returning false.
         /// </summary>
         public override bool Equals(object obj)
         {
             if (obj == null)
                 return false;
             var tobj = (TeamsApp)obj;
-            if (TenantId == tobj.TenantId && partitionId == tobj.partitionId && id == tobj.id)
+            if (TenantId == tobj.TenantId && partitionId == tobj.partitionId && GroupId == tobj.GroupId && id == tobj.id)
                 return true;
 
             return false;
@@ -64,9 +63,9 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
 
         public override int GetHashCode()
         {
-            // The hash concatenates the same three fields used by Equals, keeping equal objects on
+            // The hash concatenates the same four fields used by Equals, keeping equal objects on
             // equal hashes.
-            return (partitionId.ToString() + TenantId.ToString() + id).GetHashCode();
+            return (partitionId.ToString() + TenantId.ToString() + GroupId.ToString() + id).GetHashCode();
         }
     }
 
