@@ -211,9 +211,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
             }
             catch (Exception exp)
             {
-                // membershipType may be null here, so this log call can itself throw and escape
-                // the method.
-                Log.Info("Missing Membership Type : " + membershipType.ToString());
+                // membershipType may be null here; concatenation logs it as empty text.
+                Log.Info("Missing Membership Type : " + membershipType);
                 Log.Warn($"Exception Occured : {exp.GetBaseException()}");
                 membershipTypeCode = (int)ChannelVisibility.UNKNOWN;
             }
