@@ -49,13 +49,16 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
             this.groupName = ((Teams)team).displayName;
             this.T_configuration = this.configuration?.ToJsonString(false);
             this.T_teamsApp = this.teamsApp?.ToJsonString(false);
-            // Unlike the lines above, this one has no null guard, so a tab without teamsApp is not
-            // handled here. The four keys read below must be present in the app data.
-            var teamsAppData = this.teamsApp.ToJsonString(false).DeserializeFromJson<Dictionary<object, string>>(true, false);
-            this.teamsAppId = teamsAppData["id"];
-            this.externalId = teamsAppData["externalId"];
-            this.teamsAppDisplayName = teamsAppData["displayName"];
-            this.distributionMethod = teamsAppData["distributionMethod"];
+            // A tab without teamsApp leaves the app fields unset. The four keys read below must be
+            // present in the app data.
+            if (this.teamsApp != null)
+            {
+                var teamsAppData = this.teamsApp.ToJsonString(false).DeserializeFromJson<Dictionary<object, string>>(true, false);
+                this.teamsAppId = teamsAppData["id"];
+                this.externalId = teamsAppData["externalId"];
+                this.teamsAppDisplayName = teamsAppData["displayName"];
+                this.distributionMethod = teamsAppData["distributionMethod"];
+            }
             // Tab names arrive URL-encoded, so "%20" becomes a space.
             this.displayName = System.Web.HttpUtility.UrlDecode(this.displayName);
         }
