@@ -127,9 +127,9 @@ public class TestTeamsPresence
         }
         foreach (var item in dates)
         {
-            // The same userStat instance is refilled and inserted for every slot, and fields set
-            // by an earlier slot are not reset, so the second insert argument and the mapping
-            // decide whether rows stay distinct.
+            // The same userStat instance is refilled and inserted for every slot, with its duration
+            // fields cleared first, so the second insert argument and the mapping decide whether
+            // rows stay distinct.
             ApplyAvailability(item);
             DBService.Insert(userStat, false);
         }
@@ -145,6 +145,23 @@ public class TestTeamsPresence
         userStat.UserId = userId;
         userStat.ActivityType = item.Value;
         userStat.TenantId = tenantId;
+        userStat.isAvailable = 0;
+        userStat.isAway = 0;
+        userStat.isBeRightBack = 0;
+        userStat.isBusy = 0;
+        userStat.isDoNotDisturb = 0;
+        userStat.isInACall = 0;
+        userStat.isInAConferenceCall = 0;
+        userStat.isInActive = 0;
+        userStat.isInAMeeting = 0;
+        userStat.isOffline = 0;
+        userStat.isOffWork = 0;
+        userStat.isOutOfOffice = 0;
+        userStat.isPerecenceUnknown = 0;
+        userStat.isPresenting = 0;
+        userStat.isUrgentInterruptionsOnly = 0;
+        userStat.isAvailableIdle = 0;
+        userStat.isBusyIdle = 0;
         switch (item.Value)
         {
 
