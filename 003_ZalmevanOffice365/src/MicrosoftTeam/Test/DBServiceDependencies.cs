@@ -56,8 +56,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Test
                 foreach (var property in properties)
                 {
                     
-                    // Compiles each expression on every call, and a null property value throws in
-                    // ParseObjectToSqlValueString.
+                    // Compiles each expression on every call; a null property value is written as
+                    // NULL by ParseObjectToSqlValueString.
                     string propertyValue = ParseObjectToSqlValueString(property.Compile().Invoke(obj));
 
                     query += property.ParseProperty().Name.CamelCaseToUnderscroreCase() + "=" + propertyValue + ",";
@@ -83,7 +83,8 @@ namespace Zalmevan.Office365.MicrosoftTeam.Test
 
             /// <summary>
             /// Builds "col='v' and col2='v2'" from the key properties that obj registers in
-            /// ComposedId. If it registers none, keyProperties stays null and the loop throws.
+            /// ComposedId; a null value gives "col is NULL". If it registers none, keyProperties
+            /// stays null and the loop throws.
             /// </summary>
             public static string GetWhereCondition<K>(K obj) where K : class, IAllowDBUpdateSpecificService<T>
             {
@@ -93,20 +94,22 @@ namespace Zalmevan.Office365.MicrosoftTeam.Test
                 foreach (var property in map.keyProperties)
                 {
                     string propertyValue = ParseObjectToSqlValueString(property.Compile().Invoke(obj));
-                    query += property.ParseProperty().Name.CamelCaseToUnderscroreCase() + "=" + propertyValue + " and ";
+                    query += property.ParseProperty().Name.CamelCaseToUnderscroreCase() + (propertyValue == "NULL" ? " is " : "=") + propertyValue + " and ";
                 }
                 query = query.TrimEnd(" and ");
                 return query;
             }
             /// <summary>
-            /// Every value is quoted as text. DateTime is written with seconds precision, so
+            /// Every non-null value is quoted as text; null becomes NULL. DateTime is written with seconds precision, so
             /// fractions of a second are lost, and single quotes are doubled: O'Neil becomes
             /// 'O''Neil'.
             /// </summary>
             public static string ParseObjectToSqlValueString(object propertyValue)
             {
                 string queryString = string.Empty;
-                if (propertyValue.GetType() == typeof(DateTime))
+                if (propertyValue == null)
+                    queryString = "NULL";
+                else if (propertyValue.GetType() == typeof(DateTime))
                     queryString = "'" + ((DateTime)propertyValue).ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 else
                     queryString = "'" + propertyValue.ToString().Replace("'", "''") + "'";
