@@ -21,8 +21,8 @@ public class TrackedEntityFilter
     }
 
     /// <summary>
-    /// A shared mutable instance per model type is reused across calls. The Dictionary has no
-    /// locking.
+    /// A shared mutable instance per model type is reused across calls. Use of the Dictionary and
+    /// its instances in isAllowedToTrack is guarded by a lock on the Dictionary.
     /// </summary>
     public static Dictionary<Type, object> instanceCache = new();
     /// <summary>
@@ -56,6 +56,9 @@ public class TrackedEntityFilter
                     return true;
                 }
 
+                object id;
+                lock (instanceCache)
+                {
                 object objectRef = null;
                 if (!instanceCache.TryGetValue(filteringType, out objectRef))
                 {
@@ -94,7 +97,8 @@ public class TrackedEntityFilter
                     }
                 }
 
-                var id = objectRef.GetPropertyValue("id");
+                id = objectRef.GetPropertyValue("id");
+                }
                 var tableInstance = TableCache.GetForType(filteringType, id.ToString());
 
                 // An enabled costable entity passes when it was enabled at or before insertTime,
