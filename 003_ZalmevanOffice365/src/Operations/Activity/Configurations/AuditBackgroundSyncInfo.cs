@@ -150,9 +150,8 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                 if (auditBackgroundSyncInfoByTenantId.ContainsKey(tenantId))
                 {
                     var existingSyncInfoList = auditBackgroundSyncInfoByTenantId[tenantId];
-                    // Max throws on an empty list. That can happen when a tenant is present with
-                    // no jobs left, and then the call returns 0.
-                    auditBackgroundSyncInfo.SyncId = existingSyncInfoList.Max(x => x.SyncId) + 1;
+                    // A tenant can be present with no jobs left; its ids then start again from 1.
+                    auditBackgroundSyncInfo.SyncId = existingSyncInfoList.Select(x => x.SyncId).DefaultIfEmpty(0).Max() + 1;
                     existingSyncInfoList.Add(auditBackgroundSyncInfo);
                     Log.Info($"Audit background sync count:{existingSyncInfoList.Count}, TenantId:{tenantId}");
                 }
@@ -291,6 +290,7 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
         {
             try
             {
+                bool allCreated = true;
                 if (endDate == default)
                     endDate = AuditRecord.GetOldestCreationTime(tenantId);
 
@@ -315,9 +315,13 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                             syncType
                         );
 
-                        CreateAuditBackgroundSync(auditBackgroundSyncInfo);
+                        if (CreateAuditBackgroundSync(auditBackgroundSyncInfo) == 0)
+                            allCreated = false;
                     }
                 }
+
+                if (!allCreated)
+                    return "Unexpected error occur.";
 
                 // For the Initial type the catch-up banner is switched off once the jobs exist.
                 if(syncType == AuditBackgroundSyncType.Initial)

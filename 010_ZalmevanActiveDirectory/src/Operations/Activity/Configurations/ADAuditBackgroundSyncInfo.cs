@@ -137,6 +137,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
         {
             try
             {
+                bool allCreated = true;
                 //get AD domain audit creation date
                 if (endDate == default)
                     endDate = ActiveDirectoryAuditRecord.GetOldestCreationTime(machineId);
@@ -160,9 +161,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
                         ADAuditBackgroundSyncInfo auditBackgroundSyncInfo = new ADAuditBackgroundSyncInfo(machineId, startDate, endDate, auditWorkLoad, recordType);
                         // Each call writes the machine's whole list to the cache, so a workload
                         // with many record types causes that many cache writes.
-                        CreateAuditBackgroundSync(auditBackgroundSyncInfo);
+                        if (CreateAuditBackgroundSync(auditBackgroundSyncInfo) == 0)
+                            allCreated = false;
                     }
                 }
+
+                if (!allCreated)
+                    return "Unexpected error occur.";
 
                 // Only an initial sync clears the dashboard banner flag; CPanel syncs leave it as
                 // is.
