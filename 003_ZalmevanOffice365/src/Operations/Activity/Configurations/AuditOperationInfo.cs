@@ -277,7 +277,18 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                 {
                     Log.Enabled("This should not be executed. It may due to tempOperationIdCollection initialization error. " + workload + ":" + operation);
                     DataDiscoveryHandler.SaveDiscoveredData(workload + ":" + operation, operation, Common.Utils.Purpose.Activity, ProductName.Office365.ToString(), FeatureName.AuditOperations.ToString());
-                    return tempOperationIdCollection[workload][operation];
+                    int cachedId = tempOperationIdCollection[workload][operation];
+                    if (!ItemsByWorkLoad.ContainsKey(workload))
+                        ItemsByWorkLoad[workload] = new Dictionary<string, AuditOperation>();
+                    ItemsByWorkLoad[workload][operation] = new AuditOperation
+                    {
+                        operationId = cachedId,
+                        operation = operation,
+                        friendlyName = operation
+                    };
+                    ItemsById[cachedId] = ItemsByWorkLoad[workload][operation];
+                    TempItemsById[cachedId] = ItemsByWorkLoad[workload][operation];
+                    return cachedId;
                 }
 
                 // The index is saved only after the duplicate check, so a returned existing id
