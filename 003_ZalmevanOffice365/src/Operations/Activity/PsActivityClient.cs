@@ -263,16 +263,15 @@ namespace Zalmevan.Office365.Operations.Activity
                         List<Task> recordTypeBasedCollectionTasks = new List<Task>();
 
                         // This helper picks which client slot the next task uses. When all slots
-                        // are busy, it blocks until one task finishes, removes that task, and
-                        // returns its slot so the idle client is reused. Otherwise it moves to the
-                        // next free slot. Task positions in auditTasks match client indexes
-                        // because each task is inserted at its client's index.
+                        // are busy, it blocks until one task finishes and returns its slot so the
+                        // idle client is reused; the next task replaces the finished one there.
+                        // Otherwise it moves to the next free slot. Task positions in auditTasks
+                        // match client indexes because each task is placed at its client's index.
                         Func<List<Task>, int, int> setTaskIndex = (tasks, index) =>
                         {
                             if (tasks.Count == maxAuditDataCollectionTaskCount)
                             {
                                 index = Task.WaitAny(tasks.ToArray());
-                                tasks.RemoveAt(index);
                                 return index;
                             }
 
@@ -337,6 +336,7 @@ namespace Zalmevan.Office365.Operations.Activity
                         else 
                         {
                         List<int> completedTaskIndexes = new List<int>();
+                        if (auditTasks.Count > 0)
                         do
                         {
                             // The index WaitAny returns is a position in the filtered list, so it
@@ -375,6 +375,13 @@ namespace Zalmevan.Office365.Operations.Activity
             catch (Exception e)
             {
                 AuditLog.Exception(e);
+            }
+            finally
+            {
+                // Every session is released once all tasks have ended.
+                Task.WaitAll(auditTasks.ToArray());
+                foreach (var activityClient in psActivityClients)
+                    activityClient.psClient?.Dispose();
             }
 
             return eventsFetchedTillNow;
@@ -458,7 +465,10 @@ namespace Zalmevan.Office365.Operations.Activity
             // setTaskIndex has freed its previous task.
             var auditLogRecordTypeTask = new Task((() => FetchEventsForRecordType()));
             recordTypeBasedCollectionTasks.Add(auditLogRecordTypeTask);
-            auditTasks.Insert(taskIndex, auditLogRecordTypeTask);
+            if (taskIndex < auditTasks.Count)
+                auditTasks[taskIndex] = auditLogRecordTypeTask;
+            else
+                auditTasks.Insert(taskIndex, auditLogRecordTypeTask);
             auditLogRecordTypeTask.Start();
 
             AuditLog.Info($"PsActivityClient object assigned. RecordType:{recordType.enumName}, PsActivityClientId:{id}");
@@ -564,9 +574,10 @@ namespace Zalmevan.Office365.Operations.Activity
                 
                 AuditLog.Info($"T:{tenantId}, startTime:{startTime} --> endTime:{endTime}, RecordType:{recordType.enumName}");
 
-                // The per-record-type counters and the retry-skip flag start fresh for each task
-                // run, because clients are reused.
+                // The per-record-type counters, the retry-skip flag and the fetch-error flag start
+                // fresh for each task run, because clients are reused.
                 ignoreDataLossRetry = false;
+                dataFetchError = false;
                 totalNumberOfRecordsProcessed = 0;
                 duplicateRecords = 0;
                 lostDataCount = 0;
@@ -576,6 +587,7 @@ namespace Zalmevan.Office365.Operations.Activity
                 if (useBulkStreamInsertForAudit && !useTryInsertOrUpdate)
                     GetParentClassTypes(recordType.classType, classTypes);
                 DateTime currentEndDate;
+                bool rangeCollected = false;
                 do
                 {
                     resultCountForOneDay = 0;
@@ -906,6 +918,7 @@ namespace Zalmevan.Office365.Operations.Activity
                         }
 
                     } while ((TaskSettings.ContinueSync(TaskContext.GetCurrent().taskType, tenantId)) && start != currentEndDate && (useExoV3RestApi || (psClient.isInitialized && !psErrorOccur)));
+                    rangeCollected = currentEndDate == endTime && start == currentEndDate;
 
                     if (currentEndDate == endTime)
                     {
@@ -940,8 +953,9 @@ namespace Zalmevan.Office365.Operations.Activity
                     AuditLogCollectionInfo.Put(auditCollectionInfo);
                 }
 
-                // Background sync is marked complete only when the session stayed healthy.
-                if (isBackgroundSync && (useExoV3RestApi || (psClient != null && psClient.isInitialized && !psErrorOccur)))
+                // Background sync is marked complete only when its whole range was collected and
+                // the session stayed healthy.
+                if (isBackgroundSync && rangeCollected && !dataFetchError && (useExoV3RestApi || (psClient != null && psClient.isInitialized && !psErrorOccur)))
                     AuditBackgroundSyncInfo.MarkAuditBackgroundSyncAsCompleted(tenantId, auditBackgroundSyncInfo.SyncId);
 
                 // Control-panel syncs also resync update rules for the collected range.
