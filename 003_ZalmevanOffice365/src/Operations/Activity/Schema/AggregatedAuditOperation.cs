@@ -127,13 +127,13 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Compares every key column except Period; a non-AggregatedAuditOperation argument throws
+        /// Compares every key column; a non-AggregatedAuditOperation argument throws
         /// on the cast.
         /// </summary>
         public override bool Equals(object obj)
         {
             var obj_record = (AggregatedAuditOperation)obj;
-            if (obj_record?.TenantId == this.TenantId && obj_record?.ResultStatusId == ResultStatusId && obj_record?.UserId == UserId && obj_record?.CreationTime == CreationTime
+            if (obj_record?.TenantId == this.TenantId && obj_record?.ResultStatusId == ResultStatusId && obj_record?.UserId == UserId && obj_record?.Period == Period && obj_record?.CreationTime == CreationTime
                 && obj_record?.WorkloadId == WorkloadId && obj_record?.CategoryId == CategoryId && obj_record?.OperationId == OperationId && obj_record?.RecordType == RecordType)
                 return true;
             else
@@ -141,11 +141,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Hashes the same eight fields as Equals, joined with "|", so equal records hash alike.
+        /// Hashes the same nine fields as Equals, joined with "|", so equal records hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return string.Join("|", new List<object>() { TenantId, ResultStatusId, UserId, CreationTime, WorkloadId, CategoryId, OperationId, RecordType }).GetHashCode();
+            return string.Join("|", new List<object>() { TenantId, ResultStatusId, UserId, Period, CreationTime, WorkloadId, CategoryId, OperationId, RecordType }).GetHashCode();
         }
 
         /// <summary>
