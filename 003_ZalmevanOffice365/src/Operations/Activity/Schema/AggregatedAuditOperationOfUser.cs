@@ -56,7 +56,7 @@ public class AggregatedAuditOperationOfUser : IAggregatedAuditOperation
     }
 
     /// <summary>
-    /// Period, Count and groupByColumn are left out, so two rows for the same key with different
+    /// Count and groupByColumn are left out, so two rows for the same key with different
     /// counts compare equal. The cast throws InvalidCastException for a non-null object of another
     /// type. A null argument returns false.
     /// </summary>
@@ -67,6 +67,7 @@ public class AggregatedAuditOperationOfUser : IAggregatedAuditOperation
         if (p?.TenantId == TenantId
             && p.ResultStatusId == ResultStatusId 
             && p.UserId == UserId 
+            && p.Period == Period
             && p.CreationTime == CreationTime
             && p.WorkloadId == WorkloadId 
             && p.CategoryId == CategoryId 
@@ -88,7 +89,7 @@ public class AggregatedAuditOperationOfUser : IAggregatedAuditOperation
     {
         List<object> values = new()
         {
-            TenantId, ResultStatusId, UserId, CreationTime, WorkloadId, CategoryId, OperationId, Name, UserGuid, RecordType
+            TenantId, ResultStatusId, UserId, Period, CreationTime, WorkloadId, CategoryId, OperationId, Name, UserGuid, RecordType
         };
         return string.Join("|", values).GetHashCode();
     }
