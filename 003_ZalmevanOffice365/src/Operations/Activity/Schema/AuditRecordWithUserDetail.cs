@@ -90,14 +90,14 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         public virtual string photo96 { get; set; }
 
         /// <summary>
-        /// Compares against an AuditRecord by casting, so an object of another type throws
-        /// InvalidCastException instead of returning false. A null argument makes the
+        /// Compares against another AuditRecordWithUserDetail; an object of another type
+        /// returns false. A null argument makes the
         /// null-conditional TenantId compare to an int and come out false, which short-circuits
         /// before the later member accesses.
         /// </summary>
         public override bool Equals(object obj)
         {
-            AuditRecord objAsPersonObj = (AuditRecord)obj;
+            AuditRecordWithUserDetail objAsPersonObj = obj as AuditRecordWithUserDetail;
 
             // Identity spans tenant, result status, user, creation time, workload, operation and
             // record id; user attributes play no part.
