@@ -265,7 +265,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                             string nameData;
                             // NewValue is preferred. OldValue is used when the object was removed
                             // or the value was cleared.
-                            if (modifiedProperty.ContainsKey("NewValue") && !modifiedProperty["NewValue"].ToString().IsNullOrEmpty())
+                            if (modifiedProperty.ContainsKey("NewValue") && !modifiedProperty["NewValue"].ToString().Trim('[', ']', ' ', '\r', '\n').IsNullOrEmpty())
                             {
                                 nameData = modifiedProperty["NewValue"].ToString();
                             }
