@@ -446,9 +446,9 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
             UpdateUserAppGuid();
             UpdateRiskDetails();
-            // appId has already been cleared when it parsed as a Guid, so this runs only when the
-            // raw value was empty, unparsable or non-null in some other way.
-            if (appId != null && appDisplayName != null)
+            // appId has already been cleared when it parsed as a Guid, so the check reads appGuid,
+            // which stays empty when the raw value was missing or unparsable.
+            if (appGuid != Guid.Empty && appDisplayName != null)
                 UpdateNewlySignedInApp();
 
             crossTenantAccessTypeCode = PowerShellDataParser.ParseEnumFlag<CrossTenantAccessType>(crossTenantAccessType);
@@ -841,17 +841,16 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 if (!found)
                 {
                     var aN = new SignInApplicationName();
-                    Log.Info("Added Application Name : " + appId + " : " + appDisplayName);
-                    // The all-zero id is logged but never added to the cache or the store, so it
-                    // is logged again on every sign-in.
-                    if (!appId.Equals("00000000-0000-0000-0000-000000000000"))
+                    Log.Info("Added Application Name : " + appGuid + " : " + appDisplayName);
+                    // The all-zero id is never added to the cache or the store.
+                    if (appGuid != Guid.Empty)
                     {
                         aN.addApplicationName(appGuid, appDisplayName);
                         // The entry is persisted first and then cached. Add throws on a duplicate
                         // key, and the catch below logs that.
                         ApplicationNameCollection.AppIdName.Add(appGuid, appDisplayName);
 
-                        Tracker.UpdateAppEvent("AzureSignInNewAppFound", appDisplayName + "|" + appId);
+                        Tracker.UpdateAppEvent("AzureSignInNewAppFound", appDisplayName + "|" + appGuid);
                     }
                 }
             }
@@ -951,8 +950,8 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 if (!appId.IsNullOrEmpty())
                 {
                     appGuid = new Guid(appId);
-                    // appId is cleared once parsed, and Transform later relies on this: only an
-                    // unparsed appId reaches the newly-seen-app step.
+                    // appId is cleared once parsed; the newly-seen-app step reads appGuid
+                    // instead.
                     appId = null; //since we are using this property to different purpose
                 }
             }
