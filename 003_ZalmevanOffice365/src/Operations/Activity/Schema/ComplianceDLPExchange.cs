@@ -73,13 +73,12 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
         /// <summary>
         /// Two records are equal when TenantId and Id match; the other columns are not compared.
-        /// Any object that is not this type throws on the cast, and a null argument compares its
-        /// missing keys against this record's keys.
+        /// Any object that is not this type, and a null argument, compare as not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            var e = (ComplianceDLPExchange)obj;
-            if (e?.TenantId == TenantId && e?.Id == Id)
+            var e = obj as ComplianceDLPExchange;
+            if (e != null && e.TenantId == TenantId && e.Id == Id)
                 return true;
             return false;
         }
