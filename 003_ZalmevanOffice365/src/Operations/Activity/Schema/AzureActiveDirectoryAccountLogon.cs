@@ -34,12 +34,12 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         public virtual string OS { get; set; }
         public virtual string DevicePlatform { get; set; }
         /// <summary>
-        /// Equality is by tenant and id only. A null argument returns false, but an argument of
-        /// another type throws on the cast.
+        /// Equality is by tenant and id only. A null argument or an argument of another type
+        /// returns false.
         /// </summary>
         public override bool Equals(object obj)
         {
-            var a = (AzureActiveDirectoryAccountLogon)obj;
+            var a = obj as AzureActiveDirectoryAccountLogon;
             return a?.TenantId == TenantId && a.Id == Id;
         }
 

@@ -286,7 +286,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            var sp = (ComplianceDLPSharePoint)obj;
+            var sp = obj as ComplianceDLPSharePoint;
             if (sp?.TenantId == TenantId && sp?.Id == Id)
                 return true;
             return false;

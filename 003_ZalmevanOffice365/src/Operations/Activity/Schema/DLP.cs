@@ -31,11 +31,10 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // A hard cast: a non-DLP argument throws InvalidCastException instead of returning
-            // false.
-            var audit = (DLP)obj;
-            // A null argument gives false, because audit?.TenantId is null.
-            return (audit?.TenantId == TenantId && audit.Id == Id);
+            // A safe cast: a non-DLP argument gives null instead of throwing.
+            var audit = obj as DLP;
+            // A null or non-DLP argument gives false, because audit is null.
+            return (audit != null && audit.TenantId == TenantId && audit.Id == Id);
         }
 
         public override int GetHashCode()

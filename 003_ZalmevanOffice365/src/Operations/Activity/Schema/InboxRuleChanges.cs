@@ -130,12 +130,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         #endregion
 
         /// <summary>
-        /// The hard cast throws InvalidCastException for a non-null object of another type. A null
-        /// obj returns false.
+        /// An object of another type, like a null obj, returns false.
         /// </summary>
         public override bool Equals(object obj)
         {
-            var that = (InboxRuleChanges)obj;
+            var that = obj as InboxRuleChanges;
             if (that?.TenantId == TenantId && that.Id == Id)
                 return true;
             return false;

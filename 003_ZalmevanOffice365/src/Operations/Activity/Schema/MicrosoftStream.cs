@@ -64,12 +64,12 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
              
 
         /// <summary>
-        /// Identity is the pair TenantId and Id; the cast throws if obj is another type, and a null
-        /// obj compares as equal only when this record's TenantId is null.
+        /// Identity is the pair TenantId and Id; an obj of another type is treated like a null obj,
+        /// which compares as equal only when this record's TenantId is null.
         /// </summary>
         public override bool Equals(object obj)
         {
-            MicrosoftStream other = (MicrosoftStream)obj;
+            MicrosoftStream other = obj as MicrosoftStream;
             if (other?.TenantId == this.TenantId && other.Id == this.Id)
                 return true;
             return false;

@@ -32,9 +32,9 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // A hard cast that throws on another type. When obj is null, the ?. makes the first
-            // test false, so _object.Id is never read.
-            var _object = (SecurityComplianceAlerts)obj;
+            // Another type gives null. When _object is null, the ?. makes the first test false,
+            // so _object.Id is never read.
+            var _object = obj as SecurityComplianceAlerts;
             if (_object?.TenantId == TenantId &&  _object.Id == Id)
             {
                 return true;

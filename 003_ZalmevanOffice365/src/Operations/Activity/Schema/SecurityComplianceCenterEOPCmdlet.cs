@@ -35,7 +35,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         
         public override bool Equals(object obj)
         {
-            var _object = (SecurityComplianceCenterEOPCmdlet)obj;
+            var _object = obj as SecurityComplianceCenterEOPCmdlet;
             if (_object?.TenantId == TenantId && _object.Id == Id)
             {
                 return true;

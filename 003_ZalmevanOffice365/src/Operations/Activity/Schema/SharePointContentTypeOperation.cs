@@ -28,9 +28,8 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            // This is a hard cast: an object of another type throws instead of returning false,
-            // while null passes through to the check below.
-            SharePointContentTypeOperation p = (SharePointContentTypeOperation)obj;
+            // An object of another type becomes null, which the check below turns into false.
+            SharePointContentTypeOperation p = obj as SharePointContentTypeOperation;
 
             if (p?.TenantId == this.TenantId && p.Id == this.Id)
                 return true;
