@@ -37,9 +37,9 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            // A hard cast: an argument of any other type throws InvalidCastException instead of
-            // returning false.
-            var p = (DataCenterSecurityCmdlet)obj;
+            // A safe cast: an argument of any other type becomes null and is treated like a null
+            // argument.
+            var p = obj as DataCenterSecurityCmdlet;
             // A null argument gives false here, because p?.TenantId is null while TenantId is
             // compared against it.
             return (p?.TenantId == TenantId && p.Id == Id);
