@@ -251,13 +251,13 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         public virtual Guid? TokenTenantId { get; set; }
 
         /// <summary>
-        /// The cast throws for an object of another type, and for null the comparison fails because
-        /// d?.TenantId is null.
+        /// Only another ExchangeItemGroup with the same TenantId and Id counts as equal. Null or any
+        /// other type returns false.
         /// </summary>
         public override bool Equals(object obj)
         {
-            ExchangeItemGroup d = (ExchangeItemGroup)obj;
-            if (d?.TenantId == TenantId && d.Id == Id)
+            ExchangeItemGroup d = obj as ExchangeItemGroup;
+            if (d != null && d.TenantId == TenantId && d.Id == Id)
                 return true;
             return false;
         }
