@@ -40,9 +40,9 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // A direct cast throws InvalidCastException for a non-ExchangeMailbox argument rather
-            // than returning false; a null argument returns false.
-            var record = (ExchangeMailbox)obj;
+            // A non-ExchangeMailbox argument returns false
+            // as does a null argument.
+            var record = obj as ExchangeMailbox;
             if (record != null && record.TenantId == TenantId &&
                 record.Id == Id
             )
