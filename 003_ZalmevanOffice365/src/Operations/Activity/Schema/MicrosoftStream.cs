@@ -94,8 +94,8 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 viewerRole =  new List<object> ();
                 ownerRole = new List<object> ();
                 ClientApplication = ApplicationNameCollection.Get(ClientApplicationId);
-                // Null or missing details leave every extracted field unset, and base.Transform is
-                // then never called either.
+                // Null or missing details leave every extracted field unset; base.Transform still
+                // runs in that case.
                 var data = OperationDetails?.DeserializeFromJson<Dictionary<string, object>>();
                 if(data != null) {
                     if (data.ContainsKey("EmailAddresses")) EmailAddresses = data["EmailAddresses"].ToString();
@@ -123,13 +123,12 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                                         foreach (var principal in addedList[0]["PrincipalIds"].ToString().DeserializeFromJson<List<System.Guid>>())
                                         {
                                             // A principal with no cached user name is recorded as
-                                            // the whole raw PrincipalIds string, not as that one
-                                            // id.
+                                            // its own id.
                                             var upn = UserIdCache.getUpn(this.TenantId, new System.Guid(principal.ToString()));
                                             if(upn != null)
                                                 viewerRole.Add(upn);
                                             else
-                                                viewerRole.Add(addedList[0]["PrincipalIds"].ToString());
+                                                viewerRole.Add(principal.ToString());
                                         }
                                         // The list is stored as JSON text because only the T_
                                         // columns are mapped to the table.
@@ -143,7 +142,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                                             if(upn != null)
                                                 ownerRole.Add(upn);
                                             else
-                                                ownerRole.Add(addedList[0]["PrincipalIds"].ToString());
+                                                ownerRole.Add(principal.ToString());
                                         }
                                         T_ownerRole =ownerRole.ToJsonString();
                                     }
@@ -188,6 +187,8 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                     }
 
                 }
+                else
+                    base.Transform();
                 
             }
             catch (Exception e)
