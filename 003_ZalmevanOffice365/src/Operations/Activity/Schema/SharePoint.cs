@@ -225,8 +225,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
                 T_appAccessContext = AppAccessContext?.ToJsonString();
        
-                // Enum.Parse throws on a null or unknown ItemType, which skips every step below.
-                ItemTypeCode = (int)Enum.Parse(typeof(SharePointItemType), ItemType);
+                // A null or unknown ItemType leaves ItemTypeCode at its default.
+                if (Enum.TryParse(ItemType, out SharePointItemType parsedItemType))
+                {
+                    ItemTypeCode = (int)parsedItemType;
+                }
 
                 if (ModifiedProperties != null)
                 {
@@ -266,11 +269,10 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                             if (tagKey == "BasePermissions")
                             {
                                 SitePermissions = tagValue;
-                                // Each comma-separated permission is parsed in turn and the code
-                                // is overwritten each time, so only the last entry's value is
-                                // kept.
+                                // Each comma-separated permission is parsed in turn and its bits
+                                // are combined into the code.
                                 foreach (var per in tagValue.Split(','))
-                                    BasePermissionsCode = EnumUtil.longEnumParser(per, SPBasePermissions.EmptyMask);
+                                    BasePermissionsCode |= EnumUtil.longEnumParser(per, SPBasePermissions.EmptyMask);
                             }
 
                             if (tagKey == "TenantSettings.UseCustomSiteCreationForm")

@@ -117,9 +117,11 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                 base.Transform();
                 T_appAccessContext = AppAccessContext.ToJsonString();
                 T_associatedAdminUnits = AssociatedAdminUnits?.ToJsonString();
-                // Throws for a null or unknown ItemType, which skips every later step of the
-                // transform and leaves those fields at defaults.
-                ItemTypeCode = (int)Enum.Parse(typeof(SharePointItemType), ItemType);
+                // A null or unknown ItemType leaves ItemTypeCode at its default.
+                if (Enum.TryParse(ItemType, out SharePointItemType parsedItemType))
+                {
+                    ItemTypeCode = (int)parsedItemType;
+                }
                 if (ItemTypeCode == (int)SharePointItemType.Folder)
                 {
                     // For folders the name is the last path segment, e.g. "sites/a/Shared/Docs"
