@@ -41,9 +41,9 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // The direct cast throws InvalidCastException when obj is another type, and b.Id is
-            // read even when obj is null.
-            var b = (SharePointFieldOperation)obj;
+            // The as-cast yields null when obj is null or another type, so the comparison below
+            // returns false.
+            var b = obj as SharePointFieldOperation;
             // Equality uses only TenantId and Id, which matches the composite key used in the
             // mapping.
             return (int?)b?.TenantId == TenantId && b.Id == Id;
