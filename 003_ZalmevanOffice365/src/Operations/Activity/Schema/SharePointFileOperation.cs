@@ -189,7 +189,7 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
                     this.T_listBaseType = ListBaseType.Value;
                     // Templates missing from ListServerTemplates, including null, are logged and
                     // stored as int.MaxValue.
-                    if (Enum.IsDefined(typeof(ListServerTemplates), ListServerTemplate))
+                    if (ListServerTemplate != null && Enum.IsDefined(typeof(ListServerTemplates), ListServerTemplate.Value))
                         this.T_listServerTemplate = ListServerTemplate.Value;
                     else
                     {
