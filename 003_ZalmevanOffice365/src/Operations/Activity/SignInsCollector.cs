@@ -295,6 +295,7 @@ namespace Zalmevan.Office365.Operations.Activity
                             // the second identical answer through.
                             dataLossCollectedPreviously = true; // to avoid data loss while collecting
                             azureSignInCollectionInfo.SignInsNextLink = "";
+                            azureSignInCollectionInfo.NewestSignInsFetchedTime = azureSignInCollectionInfo.ToCollectUpto;
                             continue;
                         }
                         dataLossCollectedPreviously = false;
@@ -354,12 +355,11 @@ namespace Zalmevan.Office365.Operations.Activity
                     AzureSignInCollectionInfo.Put(azureSignInCollectionInfo);
                     taskInfo.UpdateClients(azureSignInCollectionInfo.isBackground ? $"Proccessing SignIns on Period:{azureSignInCollectionInfo.ToCollectUpto} to {maxCreatedDate}"
                         : "Retrieved SignIns for the past " + minutesToFetch, $"Processed {signInsDataCollected} signIns");
-                    // The retry budget only shrinks while a next link exists and a response came
-                    // back without values; any page with values resets it to signInsDataLossRetry.
-                    remainingRetryCount = graphResponse != null && graphResponse.value == null && azureSignInCollectionInfo.SignInsNextLink.IsNotNullOrNonEmpty() ? remainingRetryCount - 1 : signInsDataLossRetry;
+                    // The retry budget only shrinks while a next link exists and no values came
+                    // back; any page with values resets it to signInsDataLossRetry.
+                    remainingRetryCount = (graphResponse == null || graphResponse.value == null) && azureSignInCollectionInfo.SignInsNextLink.IsNotNullOrNonEmpty() ? remainingRetryCount - 1 : signInsDataLossRetry;
                     // Keeps going while pages return records, or while a next link remains and
-                    // retries are left; a null response with a next link therefore loops until
-                    // ContinueSync or the next link stops it.
+                    // retries are left; a null response with a next link uses up a retry.
                     continueLoop = (TaskSettings.ContinueSync(TaskContext.GetCurrent().taskType, this.tenantId) && graphResponse != null && graphResponse.value != null && graphResponse.value.Count > 0)
                         || (azureSignInCollectionInfo.SignInsNextLink.IsNotNullOrNonEmpty() && remainingRetryCount != 0);
                 }
