@@ -99,7 +99,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
         }
 
         /// <summary>
-        /// RecordType, Period and Count are left out of equality and match GetHashCode; a
+        /// RecordType and Count are left out of equality and match GetHashCode; a
         /// non-AggregatedAuditOperation argument throws on the cast.
         /// </summary>
         public override bool Equals(object obj)
@@ -107,15 +107,16 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
             var auditAggData = (AggregatedAuditOperation)obj;
             if (auditAggData?.TenantId == TenantId && auditAggData.ResultStatusId.Equals(ResultStatusId)
                      && auditAggData.UserId.Equals(UserId) && auditAggData.CreationTime.Equals(CreationTime)
-                     && auditAggData.WorkloadId.Equals(WorkloadId) && auditAggData.OperationId.Equals(OperationId))
+                     && auditAggData.WorkloadId.Equals(WorkloadId) && auditAggData.OperationId.Equals(OperationId)
+                     && auditAggData.Period.Equals(Period))
                 return true;
             return false;
         }
 
         public override int GetHashCode()
         {
-            // Hashes the same six fields that Equals compares, so equal objects give equal hashes.
-            return string.Join("|", new List<object>() { TenantId, ResultStatusId, UserId, CreationTime, WorkloadId, OperationId }).GetHashCode();
+            // Hashes the same seven fields that Equals compares, so equal objects give equal hashes.
+            return string.Join("|", new List<object>() { TenantId, ResultStatusId, UserId, CreationTime, WorkloadId, OperationId, Period }).GetHashCode();
 
         }
     }
