@@ -154,9 +154,6 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
                     .Scope(aggregationInfo.tenantId, "TenantId")
                     .AddProjection(ProjectionType.GroupBy, "ResultStatusId")
                     .AddProjection(ProjectionType.GroupBy, "WorkloadId")
-                    .AddProjection(ProjectionType.GroupBy, "CategoryId")
-                    .AddProjection(ProjectionType.GroupBy, "OperationId")
-                    .AddProjection(ProjectionType.GroupBy, "RecordType")
                     .AddProjection(ProjectionType.Sum, "Count"));
                 periodicAggregatorBuilder.dontSaveCache = true;
                 // Each total is built from source rows of the same period type, so daily rows feed
