@@ -109,7 +109,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
 
                 if (datePeriod == PeriodType.Date)
                 {
-                    projectionList.Add(Projections.GroupProperty(Projections.SqlFunction("date", NHibernateUtil.Int32, Projections.GroupProperty(timeColumn))));
+                    projectionList.Add(Projections.GroupProperty(Projections.SqlFunction("date", NHibernateUtil.Date, Projections.GroupProperty(timeColumn))));
                     // Truncating to midnight makes a partial first day get rebuilt whole. For
                     // example, 10:30 on the 5th becomes 00:00 on the 5th.
                     startTime = startTime.Date;
@@ -132,7 +132,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
                 }
                 else if (datePeriod == PeriodType.Month)
                 {
-                    projectionList.Add(Projections.GroupProperty(Projections.SqlFunction("month", NHibernateUtil.Date, Projections.GroupProperty(timeColumn))));
+                    projectionList.Add(Projections.GroupProperty(Projections.SqlFunction("month", NHibernateUtil.Int32, Projections.GroupProperty(timeColumn))));
                     startTime = DateRangeUtil.Compute(startTime).firstDayOfThisMonth;
                 }
 
