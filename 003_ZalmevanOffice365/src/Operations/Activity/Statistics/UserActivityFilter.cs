@@ -102,9 +102,8 @@ public class UserActivityFilter
             if (!isBaseTableVerified)
             {
                 isBaseTableVerified = true;
-                // Returns true without setting isBaseTable. A later call therefore skips this
-                // block and returns the cached isBaseTable, which is still false.
-                if (UserHasOffice365Delegation()) return true;
+                // A delegation forces the base table, and that answer is cached like any other.
+                if (UserHasOffice365Delegation()) return isBaseTable = true;
                 
                 // The aggregated table is chosen only when there is no target filter and every
                 // rule maps to an aggregated column. Any target filter forces the base table.
