@@ -27,6 +27,7 @@ namespace Zalmevan.Office365.Operations.Auth
 
         public static void Initialize()
         {
+            lock (lockObject)
             try
             {
                 // The set is replaced before the persistence check, so a call made while the
@@ -72,6 +73,8 @@ namespace Zalmevan.Office365.Operations.Auth
 
         public static AzureAppAuthInfo GetByTenant(int tenantId, string appName)
         {
+            lock (lockObject)
+            {
             // Lazy reload: an empty cache is treated as never loaded, so each lookup reads the
             // database again while no records exist.
             if (Items == null || Items.Count == 0)
@@ -83,10 +86,13 @@ namespace Zalmevan.Office365.Operations.Auth
             // Cached records store the tenant GUID, so the numeric tenant id is mapped through the
             // tenant scope cache for every comparison.
             return Items.FirstOrDefault(appAuthInfo => appAuthInfo.appName == appName && appAuthInfo.tenantId == ScopeInfoCache<TenantInfo>.GetScopeGuid(tenantId));
+            }
         }
 
         public static AzureAppAuthInfo GetByUser(long profileId, string appName)
         {
+            lock (lockObject)
+            {
             if (Items == null || Items.Count == 0)
             {
                 Log.Info("Reinitializing AzureAppAuthInfoCache as list is Empty...");
@@ -94,10 +100,13 @@ namespace Zalmevan.Office365.Operations.Auth
             }
 
             return Items.FirstOrDefault(appAuthInfo => appAuthInfo.appName == appName && appAuthInfo.authorizerProfileId == profileId);
+            }
         }
 
         public static AzureAppAuthInfo GetByAppName(string appName)
         {
+            lock (lockObject)
+            {
             if (Items == null || Items.Count == 0)
             {
                 Log.Info("Reinitializing AzureAppAuthInfoCache as list is Empty...");
@@ -105,6 +114,7 @@ namespace Zalmevan.Office365.Operations.Auth
             }
 
             return Items.FirstOrDefault(appAuthInfo => appAuthInfo.appName == appName);
+            }
         }
 
         /// <summary>
