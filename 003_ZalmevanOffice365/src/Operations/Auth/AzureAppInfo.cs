@@ -208,7 +208,7 @@ namespace Zalmevan.Office365.Operations.Auth
 
             return
                 AzureAppAuthenticator.GetAccessToken(tenantId, AzureAppInfo.FirstApp,
-                    MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), false)
+                    MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), forceNewToken)
                 ;
         }
         
