@@ -719,7 +719,7 @@ namespace Zalmevan.Office365.Operations.Auth
             long AccessMode = 32;
             if (requestId != BrowserTabCache.GlobalCacheId.ToString())
             {
-                var requestData = ExceptionUtil.Try<Dictionary<string, object>>(() => BrowserTabCache.Get<string>(BrowserTabCache.GlobalCacheId, requestId).DeserializeFromJson<Dictionary<string, object>>(), null);
+                var requestData = ExceptionUtil.Try<Dictionary<string, object>>(() => BrowserTabCache.Get<string>(BrowserTabCache.GlobalCacheId, requestId).DeserializeFromJson<Dictionary<string, object>>(), null) ?? new Dictionary<string, object>();
                 {
                     advancedReporting = requestData.ContainsKey("AccessMode");
                     if (advancedReporting)
