@@ -93,7 +93,7 @@ namespace Zalmevan.Office365.Operations.Graph
 
             Dictionary<string, string> headers = new Dictionary<string, string>
             {
-                { "Authorization", GetGraphAccessTokenFromServiceApp(id) }
+                { "Authorization", "Bearer " + GetGraphAccessTokenFromServiceApp(id) }
             };
 
             // A full URL that already starts with the endpoint and version is used as given, for
@@ -107,7 +107,7 @@ namespace Zalmevan.Office365.Operations.Graph
                 MicrosoftEndpointUtil.GetMicrosoftGraphEndpoint(id) + "v1.0" + reportAPI;
 
 
-            // Uses the header from GetGraphAccessTokenFromServiceApp as given. GetWithRetry only
+            // Uses the "Bearer " header built above from GetGraphAccessTokenFromServiceApp. GetWithRetry only
             // fetches its own "Bearer " token when no Authorization key is present.
             var results = GetWithRetry<T>(id, uri, null, headers, true, true, 5, false, 0, ServiceApplicationName.ZalmeVanServiceApplication);
 
@@ -280,7 +280,7 @@ namespace Zalmevan.Office365.Operations.Graph
         {
             Dictionary<string, string> headers = new Dictionary<string, string>
             {
-                { "Authorization", GetGraphAccessTokenFromServiceApp(tenantId) }
+                { "Authorization", "Bearer " + GetGraphAccessTokenFromServiceApp(tenantId) }
             };
 
             var results = GetWithRetry<T>(tenantId, url, null, headers, true, false);
@@ -1518,10 +1518,10 @@ namespace Zalmevan.Office365.Operations.Graph
                         return response;
                     }
 
-                    // Any non-zero status on a response with neither deltaLink nor nextLink is
-                    // rewritten to 504. This sends it down the 504 retry path below, and for
+                    // Any non-zero status other than 410 or 401 on a response with neither deltaLink
+                    // nor nextLink is rewritten to 504. This sends it down the 504 retry path below, and for
                     // MailboxMessages that path also shrinks the page size.
-                    if (response?.status != null && response?.status != 0 && response.deltaLink == null && response.nextLink == null)
+                    if (response?.status != null && response?.status != 0 && !response.status.EqualsAnyOf(410, 401) && response.deltaLink == null && response.nextLink == null)
                     {
 
                         if (response.status == 504)
@@ -1598,9 +1598,9 @@ namespace Zalmevan.Office365.Operations.Graph
                         ExchLog.Info($"Retrying for {retryCount} times..Will be retried after {retryAfter} seconds.");
                         Thread.Sleep(retryAfter * 1000);
                         // The recursive call passes appName, isAppContext, resource and module as
-                        // their defaults, not as the values this call received.
+                        // the values this call received.
                         return GetWithRetryv4<T>(tenantId, uri, ref headers, queryParams, logUri, isJsonResponse, retryCount,
-                            singleObjectResponse, PageSize);
+                            singleObjectResponse, PageSize, appName, isAppContext, resource, module);
                     }
                     else
                     {
