@@ -174,6 +174,7 @@ namespace Zalmevan.Office365.Operations.Graph.Photo
                         bool hasPhoto = false;
                         string imgString48 = null, imgString96 = null;
                         string photo48UrlForErrorCheck = null, photo96UrlForErrorCheck = null;
+                        bool keepStored = false;
 
                         string photo48Url = String.Format(byPhotoApi, user.objectId, 48);
                         GraphResponse<dynamic> img48 = GraphClient.GetPhoto<dynamic>(tenantId, photo48Url);
@@ -203,10 +204,15 @@ namespace Zalmevan.Office365.Operations.Graph.Photo
                                 if (imgString96 == null) imgString96 = imgString48;
                                 if (imgString48 == null) imgString48 = imgString96;
                             }
+                            else
+                            {
+                                // Neither request returned data, so the stored photo is kept.
+                                keepStored = true;
+                            }
                         }
                         //Check Photo Available
 
-                        if (user.hasPhoto != hasPhoto || user.photo48 != imgString48 || user.photo96 != imgString96)
+                        if (!keepStored && (user.hasPhoto != hasPhoto || user.photo48 != imgString48 || user.photo96 != imgString96))
                         {
                             user.hasPhoto = hasPhoto;
                             user.photo48 = imgString48;
