@@ -159,6 +159,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                 }
                 // Old partitions are dropped only after every queued group has been processed.
                 // Readers see the previous data until the whole new set is in place.
+                if (!retainOldPartition) {
                 MultiTenantTableManager.DeleteOldPartition<Teams>(tenantId);
                 MultiTenantTableManager.DeleteOldPartition<TeamMembers>(tenantId);
                 MultiTenantTableManager.DeleteOldPartition<TeamsChannels>(tenantId);
@@ -167,6 +168,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                 MultiTenantTableManager.DeleteOldPartition<ChannelMembers>(tenantId);
                 MultiTenantTableManager.DeleteOldPartition<ScSharedWithTeams>(tenantId);
                 MultiTenantTableManager.DeleteOldPartition<ScSharedWithTeamMembers>(tenantId);
+                }
                 
                 TeamsLog.Info("Entering into TeamsAnalyticsCPanel View Creation");
                 TeamsAnalyticsCPanel.UpdatePartitionDependentViews();
