@@ -208,11 +208,21 @@ namespace Zalmevan.Office365.Operations.Helper
                 if (source.ToString() == "[]")
                     return "-";
                 var ar = ExceptionUtil.JustTry<List<object>>(
-                    () => ((JObject)source).ToString().DeserializeFromJson<List<object>>(), null);
+                    () => source.ToString().DeserializeFromJson<List<object>>(), null);
                 if (ar == null)
                 {
                     return source.ToString().TrimStartEnd("[", "]");
                 }
+                Dictionary<string, string> dict = new Dictionary<string, string>();
+                foreach (var item in ar)
+                {
+                    var entry = item as JObject;
+                    var name = entry?.Value<string>("Name") ?? entry?.Value<string>("key");
+                    if (name == null)
+                        continue;
+                    dict[StringUtil.CamelCaseToSpaceSeparated(name.TrimEnd(".").Replace(".", " - "))] = entry["Value"]?.ToString();
+                }
+                return dict.ToJsonString();
             }
             catch (Exception ex)
             {
