@@ -330,6 +330,10 @@ namespace Zalmevan.Office365.Operations.Helper
             {
                 return "-";
             }
+            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
+            {
+                return "-";
+            }
         }
         
         
@@ -543,6 +547,10 @@ namespace Zalmevan.Office365.Operations.Helper
                  return "-";
              }
              catch (NullReferenceException )
+             {
+                 return "-";
+             }
+             catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
              {
                  return "-";
              }

@@ -333,6 +333,10 @@ public class MsolValueTransformer
         {
             return "-";
         }
+        catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
+        {
+            return "-";
+        }
     }
 
     public static object DateTransformer_EarlyExpiredLifeCycleDetails(object value, object obj)
