@@ -183,7 +183,7 @@ namespace Zalmevan.Office365.Operations.LocalCache
                 int tenantId = auditRowObject.tenantId;
                 // An empty or "0" new value falls back to the row's split-values attribute. That
                 // attribute can hold either an address or a bare host.
-                if (newValue.ToString().IsNullOrEmpty() || newValue.ToString() == "0")
+                if (newValue == null || newValue.ToString().IsNullOrEmpty() || newValue.ToString() == "0")
                 {
                     var attribute = PuRulesCache.puRuleIdByRuleTableAttribute[puRule.id].Values.Where(x => x.splitValuesToRows).FirstOrDefault();
                     var puInfoPi = puTableRow.GetType().GetProperty(attribute.attributeName);
