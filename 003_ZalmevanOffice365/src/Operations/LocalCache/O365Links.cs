@@ -44,9 +44,10 @@ namespace Zalmevan.Office365.Operations.LocalCache
 
             foreach (var linkConfig in allLinksConfig)
             {
-                // A null "sub-menu" on a top-level entry leaves subMenu null, and the loop below
-                // then throws.
-                var subMenu = linkConfig["sub-menu"]?.ToJsonString().DeserializeFromJson<List<Dictionary<string, object>>>();
+                // A missing or null "sub-menu" on a top-level entry becomes an empty list, so the
+                // loop below is simply skipped.
+                linkConfig.TryGetValue("sub-menu", out object topSubMenuJSON);
+                var subMenu = (topSubMenuJSON == null) ? new List<Dictionary<string, object>>() : topSubMenuJSON.ToJsonString().DeserializeFromJson<List<Dictionary<string, object>>>();
                 /////////////////////////////////////////////////////////////////
                 // level 1.
                 /////////////////////////////////////////////////////////////////
@@ -147,9 +148,9 @@ namespace Zalmevan.Office365.Operations.LocalCache
                             var reportId = System.Convert.ToInt32(item["id"]);
                             var linkName = (string)item["link-name"];
                             var routeName = (string)item["route-name"];
-                            // Reads the icon of the level-3 entry, which may be inherited. The
-                            // entry must have one by now, or the indexer throws.
-                            var iconClassName = (string)subTabData["class-name"];
+                            // Reads the icon of the level-3 entry, which may be inherited. Without
+                            // one, the tab's icon is used, else no icon.
+                            var iconClassName = subTabData.TryGetValue("class-name", out object entryIconObj) ? (string)entryIconObj : (subTab.TryGetValue("class-name", out object tabIconObj) ? (string)tabIconObj : null);
                             // The unique key is "<product name>/Reports/<id>". For example id 12
                             // gives ".../Reports/12".
                             var uniqueString = string.Format("{0}/Reports/{1}", NameConstants.ProductNameOffice365, reportId);
