@@ -66,7 +66,10 @@ namespace Zalmevan.Office365.Operations.LocalCache
         {
             if (Items != null && Items.Count > 0)
             {
-                foreach (ServiceAppAuthInfo app in Items.Where(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName)))
+                List<ServiceAppAuthInfo> matches;
+                lock (lockObject)
+                    matches = Items.Where(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName)).ToList();
+                foreach (ServiceAppAuthInfo app in matches)
                 {
                     if (!app.authenticationRequired)
                         yield return app;
@@ -81,7 +84,10 @@ namespace Zalmevan.Office365.Operations.LocalCache
         {
             if (Items != null && Items.Count > 0)
             {
-                foreach (ServiceAppAuthInfo app in Items.Where(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName)))
+                List<ServiceAppAuthInfo> matches;
+                lock (lockObject)
+                    matches = Items.Where(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName)).ToList();
+                foreach (ServiceAppAuthInfo app in matches)
                 {
                     yield return app;
                 }
@@ -92,7 +98,10 @@ namespace Zalmevan.Office365.Operations.LocalCache
         {
             if (Items != null && Items.Count > 0)
             {
-                foreach (ServiceAppAuthInfo app in Items.Where(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName)))
+                List<ServiceAppAuthInfo> matches;
+                lock (lockObject)
+                    matches = Items.Where(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName)).ToList();
+                foreach (ServiceAppAuthInfo app in matches)
                 {
                     if (!app.authenticationRequired && app.authorizerProfileId == accountId)
                         yield return app;
@@ -104,7 +113,8 @@ namespace Zalmevan.Office365.Operations.LocalCache
         {
             if (Items != null && Items.Count > 0)
             {
-                return Items.FirstOrDefault(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName && app.appAuthorizerId == appAuthorizerId && app.authorizerProfileId == accountId));
+                lock (lockObject)
+                    return Items.FirstOrDefault(app => (app.tenantSequenceId == tenantId && app.appNameInt == (int)appName && app.appAuthorizerId == appAuthorizerId && app.authorizerProfileId == accountId));
             }
             return null;
         }
@@ -191,6 +201,7 @@ namespace Zalmevan.Office365.Operations.LocalCache
         /// </summary>
         public static void RemoveOldAuthObject(ServiceAppAuthInfo serviceAppAuthInfo)
         {
+            lock (lockObject)
             Items.RemoveWhere(item => (item.tenantId == serviceAppAuthInfo.tenantId &&
             item.appNameInt == serviceAppAuthInfo.appNameInt &&
             item.appAuthorizerId == serviceAppAuthInfo.appAuthorizerId &&
