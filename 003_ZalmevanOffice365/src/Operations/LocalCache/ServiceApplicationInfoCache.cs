@@ -45,21 +45,23 @@ namespace Zalmevan.Office365.Operations.LocalCache
 
         /// <summary>
         /// Per-user token cache. Entries are replaced by Remove then Add, so TokenInfoByUser
-        /// equality decides which entry is overwritten. It is a plain HashSet with no locking.
+        /// equality decides which entry is overwritten. It is a plain HashSet, so every access
+        /// takes TokenInfoByUsersLock.
         /// </summary>
         private static HashSet<TokenInfoByUser> TokenInfoByUsers = new HashSet<TokenInfoByUser>();
+        private static readonly object TokenInfoByUsersLock = new object();
         /// <summary>
         /// Rebuilds the app cache from the database and drops every cached token, tenant and user
-        /// alike. Any exception is logged and swallowed, which can leave the cache partly filled.
+        /// alike. Any exception is logged and swallowed, which leaves the previous app cache in place.
         /// </summary>
         public static void Initialize()
         {
             try
             {
                 Log.Info("Initializing ServiceApplicationInfoCache...");
-                // Fresh instances are assigned instead of cleared, so a reader holding the old
-                // dictionary keeps a complete snapshot while the reload runs.
-                AppInfo = new Dictionary<int, Dictionary<ServiceApplicationName, ServiceAppInfo>>();
+                // The app cache is built in a local dictionary and swapped in once complete, so a
+                // reader keeps the previous full snapshot while the reload runs.
+                var appInfoMap = new Dictionary<int, Dictionary<ServiceApplicationName, ServiceAppInfo>>();
                 TokenInfoByTenant = new ConcurrentDictionary<int, ConcurrentDictionary<ServiceApplicationName, ConcurrentDictionary<string, ConcurrentDictionary<string, object>>>>();
                 TokenInfoByUsers = new HashSet<TokenInfoByUser>();
 
@@ -81,13 +83,15 @@ namespace Zalmevan.Office365.Operations.LocalCache
                     if(appInfo.certKey!=null)
                         appInfo.certKey = SecurityHelper.Decrypt(appInfo.certKey);
 
-                    if (!AppInfo.ContainsKey(appInfo.tenantId))
-                        AppInfo.Add(appInfo.tenantId, new Dictionary<ServiceApplicationName, ServiceAppInfo>());
+                    if (!appInfoMap.ContainsKey(appInfo.tenantId))
+                        appInfoMap.Add(appInfo.tenantId, new Dictionary<ServiceApplicationName, ServiceAppInfo>());
 
-                    // Add throws on a second row for the same tenant and app type. That exception
-                    // lands in the outer catch and stops the loop, so later rows are not loaded.
-                    AppInfo[appInfo.tenantId].Add((ServiceApplicationName)appInfo.serviceAppType, appInfo);
+                    // A second row for the same tenant and app type is logged and skipped; the
+                    // first row is kept and later rows still load.
+                    if (!appInfoMap[appInfo.tenantId].TryAdd((ServiceApplicationName)appInfo.serviceAppType, appInfo))
+                        Log.Error($"Duplicate ServiceApp for tenantId:{appInfo.tenantId} app :{appInfo.serviceAppType}");
                 }
+                AppInfo = appInfoMap;
             }
             catch (Exception e)
             {
@@ -101,7 +105,8 @@ namespace Zalmevan.Office365.Operations.LocalCache
         public static void RemoveTokensInCache()
         {
             TokenInfoByTenant.Clear();
-            TokenInfoByUsers.Clear();
+            lock (TokenInfoByUsersLock)
+                TokenInfoByUsers.Clear();
         }
 
         /// <summary>
@@ -358,15 +363,13 @@ namespace Zalmevan.Office365.Operations.LocalCache
                 tokenInfo = FetchAccessToken(tenantId, scope, appName, isAppContext);
 
                 if (tokenInfo is null)
-                    if (TokenInfoByTenant[tenantId][appName].ContainsKey(GetResourceKey(scope,isAppContext)) && TokenInfoByTenant[tenantId][appName][GetResourceKey(scope, isAppContext)] != null)
-                        return TokenInfoByTenant[tenantId][appName][GetResourceKey(scope,isAppContext)]["access_token"]?.ToString();
+                    if (TokenInfoByTenant[tenantId][appName].ContainsKey(GetResourceKey(scope.ToLower(),isAppContext)) && TokenInfoByTenant[tenantId][appName][GetResourceKey(scope.ToLower(), isAppContext)] != null)
+                        return TokenInfoByTenant[tenantId][appName][GetResourceKey(scope.ToLower(),isAppContext)]["access_token"]?.ToString();
 
                 if(tokenInfo != null)
                 {
-                    // The key built here uses the scope's original casing, while the cache lookup
-                    // lowercases the scope. A mixed-case scope is therefore stored under a key the
-                    // lookup never reads, and each call fetches again.
-                    TokenInfoByTenant[tenantId][appName][GetResourceKey(scope,isAppContext)] = new ConcurrentDictionary<string, object>(tokenInfo);
+                    // The key built here uses the lowercased scope, matching the cache lookup.
+                    TokenInfoByTenant[tenantId][appName][GetResourceKey(scope.ToLower(),isAppContext)] = new ConcurrentDictionary<string, object>(tokenInfo);
                     return tokenInfo?["access_token"].ToString();
                 }
                 else
@@ -484,8 +487,11 @@ namespace Zalmevan.Office365.Operations.LocalCache
                     info.TokenInfo = tokenInfo;
                     // Remove before Add: HashSet.Add keeps an existing equal entry, so without the
                     // removal the old token would stay.
-                    TokenInfoByUsers.Remove(info);
-                    TokenInfoByUsers.Add(info);
+                    lock (TokenInfoByUsersLock)
+                    {
+                        TokenInfoByUsers.Remove(info);
+                        TokenInfoByUsers.Add(info);
+                    }
                     return tokenInfo["access_token"].ToString();
                 }
 
@@ -503,7 +509,9 @@ namespace Zalmevan.Office365.Operations.LocalCache
             if (!forceNewToken)
             {
                 // Linear scan over every user entry on each lookup.
-                var info = TokenInfoByUsers.Where(x => x.AccountId == accountId && x.TenantId == tenantId && x.AppAuthorizerId == appAuthorizerId && x.Scope == scope && x.ServiceApplicationName == appName).FirstOrDefault();
+                TokenInfoByUser info;
+                lock (TokenInfoByUsersLock)
+                    info = TokenInfoByUsers.Where(x => x.AccountId == accountId && x.TenantId == tenantId && x.AppAuthorizerId == appAuthorizerId && x.Scope == scope && x.ServiceApplicationName == appName).FirstOrDefault();
                 if (info != null)
                 {
                     var tokenInfo = info.TokenInfo;
@@ -843,7 +851,7 @@ namespace Zalmevan.Office365.Operations.LocalCache
             if (mapper != null)
             {
                 string scope = mapper.Scopes.Join(" ");
-                var resourceKey = GetResourceKey(scope, false);
+                var resourceKey = GetResourceKey(scope.ToLower(), false);
 
                 // This lookup must come before the final store: for tenant scope it creates the
                 // slots that the indexer write at the end depends on.
@@ -883,13 +891,15 @@ namespace Zalmevan.Office365.Operations.LocalCache
                 {
                     var info = new TokenInfoByUser(identifier, mapper.TenantId, ServiceApplicationName.ZalmeVanDelegatedService, mapper.AppAuthorizerId, scope);
                     info.TokenInfo = tokenInfo;
-                    TokenInfoByUsers.Remove(info);
-                    TokenInfoByUsers.Add(info);
+                    lock (TokenInfoByUsersLock)
+                    {
+                        TokenInfoByUsers.Remove(info);
+                        TokenInfoByUsers.Add(info);
+                    }
                     return tokenInfo["access_token"].ToString();
                 }
 
-                // Uses resourceKey built from the unlowered scope, while the lookup above
-                // lowercases it, so mixed-case scopes do not hit this entry.
+                // Uses resourceKey built from the lowercased scope, matching the lookup above.
                 TokenInfoByTenant[(int)identifier][appName][resourceKey] = new ConcurrentDictionary<string, object>(tokenInfo);
                 return tokenInfo?["access_token"].ToString();
             }
@@ -971,7 +981,8 @@ namespace Zalmevan.Office365.Operations.LocalCache
                 TokenInfoByTenant[tenantId].Remove(appName, out _);
             }
 
-            TokenInfoByUsers.RemoveWhere(x => x.TenantId == tenantId && x.ServiceApplicationName == appName);
+            lock (TokenInfoByUsersLock)
+                TokenInfoByUsers.RemoveWhere(x => x.TenantId == tenantId && x.ServiceApplicationName == appName);
         }
     }
 }
