@@ -133,9 +133,15 @@ namespace Zalmevan.Office365.Operations.LocalCache
             // loaded, Items is null.
             InitializeCache(1);
 
+            var items = Items;
+            if (items == null)
+            {
+                return false;
+            }
+
             // Linear scan of all tenants, because the dictionary is keyed by the int id, not the
             // Guid.
-            foreach (var item in Items.Values)
+            foreach (var item in items.Values)
             {
                 if (item.objectId == tenantGuid)
                 {
