@@ -193,6 +193,21 @@ namespace Zalmevan.Tests.Installer
         }
 
         [Fact]
+        public void UpdateFilesLeavesTheFilesWhenTheOldVersionIsTheCurrentOne()
+        {
+            using var tree = new InstallerTree();
+            string root = tree.InstallRoot(BootstrapDepth);
+            Directory.CreateDirectory(root + "\\log" + "/webapp/");
+            File.WriteAllText(root + "\\log" + "/webapp/ZalmevanLog.txt", "old");
+
+            // The old version as the update hands it over: its dots stripped.
+            Assert.Equal(0, tree.Run("/updatefiles", Zalmevan.Configurations.InstallationConfig.productVersion.Replace(".", ""), "null"));
+
+            Assert.True(File.Exists(root + "\\log" + "/webapp/ZalmevanLog.txt"));
+            Assert.False(Directory.Exists(root + "\\log" + "/archive"));
+        }
+
+        [Fact]
         public void TestActionRunsAndOtherArgumentsAreOnlyLogged()
         {
             using var tree = new InstallerTree();
