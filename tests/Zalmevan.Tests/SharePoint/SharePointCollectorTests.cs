@@ -298,6 +298,12 @@ namespace Zalmevan.Tests.SharePoint
             Assert.True((bool)Run(8310027, Item(docs, new Row { ["o365.driveitem:filename"] = "Plans" }))["isSuccess"]);
             Assert.True((bool)Run(8310029, Item(docs + "/Plans", new Row { ["o365.driveitem:filename"] = "Plans 2026" }))["isSuccess"]);
             Assert.Equal(0, (int)Shared(docs + "/Plans 2026", "driveItem")["folder"]["childCount"]);
+            // A file uploaded under the name of a folder there: Graph refuses the upload, and so does the task.
+            Assert.True((bool)Run(8310027, Item(docs, new Row { ["o365.driveitem:filename"] = "Minutes.txt" }))["isSuccess"]);
+            var clash = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "upload-" + name, "Minutes.txt");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(clash));
+            System.IO.File.WriteAllText(clash, "Plans");
+            Refused("The specified item name already exists.", Run(8310028, Item(docs, new Row { ["o365.permission:targetedpath"] = clash })));
             var people = new Row { ["o365.permission:type"] = 1, ["o365.permission:recipients"] = new List<string> { "nobody@example.org" } };
             Refused("The recipient 'nobody@example.org' could not be resolved to a user.", Run(8310033, Item(docs + "/Plans 2026", people)));
             Assert.True((bool)Run(8310033, Item(docs + "/Plans 2026", new Row(people) { ["o365.permission:recipients"] = new List<string> { "carol.chen@example.org" } }))["isSuccess"]);
