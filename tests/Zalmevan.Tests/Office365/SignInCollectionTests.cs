@@ -3,6 +3,9 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
+using Zalmevan.Office365.Configurations;
+using Zalmevan.Office365.Operations.Activity.Schema;
+using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Office365
@@ -12,7 +15,7 @@ namespace Zalmevan.Tests.Office365
     {
         private readonly RealStart start;
 
-        public SignInCollectionTests(RealStart start) => this.start = start;
+        public SignInCollectionTests(ProductStart product, RealStart start) => this.start = start;
 
         // With advanced reporting on (office365/tenant/management/enableAdvanceReporting), a background collection of
         // the last day's sign-ins (office365/audit/createAzureSignInsBackgroundSync) run through api/task/execute/
@@ -39,6 +42,19 @@ namespace Zalmevan.Tests.Office365
             Assert.NotEmpty(log);
             Assert.Equal(log.Count, DirectoryCollectionTests.Rows(client, 812504).Count);
             Assert.Equal("No AzureSignIns background sync found", client.GetStringAsync($"/office365/audit/getAzureSignInsBackgroundSync?tenantId={tenantId}").Result);
+        }
+
+        // A collected sign-in of an application the product has not seen yet (its app id a GUID, as Graph gives it)
+        // adds that application's name to the application names.
+        [Fact]
+        public void ASignInOfANewApplicationRecordsItsName()
+        {
+            var app = Guid.NewGuid();
+            using (DelegationContext.App)
+            {
+                new AzureSignIns { TenantId = 1, appId = app.ToString(), appDisplayName = "Sign-in test app", createdDateTime = DateTime.UtcNow }.Transform();
+            }
+            Assert.Equal("Sign-in test app", ApplicationNameCollection.Get(app));
         }
     }
 }
