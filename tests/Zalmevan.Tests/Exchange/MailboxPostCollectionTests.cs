@@ -65,5 +65,16 @@ namespace Zalmevan.Tests.Exchange
                 Assert.Equal(new[] { held.Guid, plain.Guid }.OrderBy(g => g), trends.Select(t => t.Guid).OrderBy(g => g));
             }
         }
+
+        // The per-mailbox pass merges each mailbox's statistics into it (Mailbox.UpdateMailboxStatistics): deleted items
+        // above the recoverable items quota, and above its warning quota, mark the mailbox over them.
+        [Fact]
+        public void DeletedItemsOverTheRecoverableItemsQuotaMarkTheMailboxOverIt()
+        {
+            var mailbox = new Mailbox { RecoverableItemsQuota = 100, RecoverableItemsWarningQuota = 80 };
+            mailbox.UpdateMailboxStatistics(new MailboxStatistics { TotalDeletedItemSize = 120 }, true, false);
+            Assert.True(mailbox.IsOverRecoverableItemsQuota);
+            Assert.True(mailbox.IsOverRecoverableItemsWarningQuota);
+        }
     }
 }

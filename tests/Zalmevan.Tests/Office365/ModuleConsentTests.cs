@@ -25,5 +25,14 @@ namespace Zalmevan.Tests.Office365
             var refused = start.Consent(browser, manual, $"/office365/authorize/authorizeserviceapp?tenantId={tenant}&resource=https://graph.microsoft.com/.default&serviceAppNameInt=0", "nobody@example.org");
             Assert.Equal("/error?title=access_denied", refused.RequestMessage.RequestUri.PathAndQuery);
         }
+
+        // Job 6: a module that the tenant never consented to has nothing to authenticate again.
+        [Fact]
+        public void AModuleNeverConsentedToNeedsNoReauthentication()
+        {
+            var (browser, _) = start.ConsentBrowser();
+            var tenant = DirectoryCollectionTests.TenantId(browser);
+            Assert.Equal("false", browser.GetStringAsync($"/office365/authorize/getDelegatedAppReauthStatus?id={tenant}&module=SkypeTeamsAPI").Result);
+        }
     }
 }
