@@ -268,6 +268,23 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
 
                 var tempOperationIdCollection = CacheManager.Get<Dictionary<string, Dictionary<string, int>>>(TempAuditOperationIdCollectionKey) ?? new Dictionary<string, Dictionary<string, int>>();
 
+                // Makes the id known to the lookups that Transform reads, by workload and by id.
+                void Register(int id)
+                {
+                    if (!ItemsByWorkLoad.ContainsKey(workload))
+                        ItemsByWorkLoad[workload] = new Dictionary<string, AuditOperation>();
+
+                    ItemsByWorkLoad[workload][operation] = new AuditOperation
+                    {
+                        operationId = id,
+                        operation = operation,
+                        friendlyName = operation
+                    };
+
+                    ItemsById[id] = ItemsByWorkLoad[workload][operation];
+                    TempItemsById[id] = ItemsByWorkLoad[workload][operation];
+                }
+
                 if (!tempOperationIdCollection.ContainsKey(workload))
                     tempOperationIdCollection[workload] = new Dictionary<string, int>();
 
@@ -278,16 +295,7 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                     Log.Enabled("This should not be executed. It may due to tempOperationIdCollection initialization error. " + workload + ":" + operation);
                     DataDiscoveryHandler.SaveDiscoveredData(workload + ":" + operation, operation, Common.Utils.Purpose.Activity, ProductName.Office365.ToString(), FeatureName.AuditOperations.ToString());
                     int cachedId = tempOperationIdCollection[workload][operation];
-                    if (!ItemsByWorkLoad.ContainsKey(workload))
-                        ItemsByWorkLoad[workload] = new Dictionary<string, AuditOperation>();
-                    ItemsByWorkLoad[workload][operation] = new AuditOperation
-                    {
-                        operationId = cachedId,
-                        operation = operation,
-                        friendlyName = operation
-                    };
-                    ItemsById[cachedId] = ItemsByWorkLoad[workload][operation];
-                    TempItemsById[cachedId] = ItemsByWorkLoad[workload][operation];
+                    Register(cachedId);
                     return cachedId;
                 }
 
@@ -298,18 +306,7 @@ namespace Zalmevan.Office365.Operations.Activity.Configurations
                 tempOperationIdCollection[workload][operation] = tempOperationId;
                 CacheManager.Put(TempAuditOperationIdCollectionKey, tempOperationIdCollection);
 
-                if (!ItemsByWorkLoad.ContainsKey(workload))
-                    ItemsByWorkLoad[workload] = new Dictionary<string, AuditOperation>();
-
-                ItemsByWorkLoad[workload][operation] = new AuditOperation
-                {
-                    operationId = tempOperationId,
-                    operation = operation,
-                    friendlyName = operation
-                };
-
-                ItemsById[tempOperationId] = ItemsByWorkLoad[workload][operation];
-                TempItemsById[tempOperationId] = ItemsByWorkLoad[workload][operation];
+                Register(tempOperationId);
 
                 KeyValueStore.Add(storeKeyName, TempItemsById, 0L, null, false);
 
