@@ -133,9 +133,8 @@ public class AzureApplication
                         }
                     }
 
-                    // The returned task is not awaited, so a failed update is not seen by the
-                    // catch.
-                    newServicePrincpal.UpdateAsync(false);
+                    // The update is waited on, so a failed update is seen by the catch.
+                    AsyncContext.Run(() => newServicePrincpal.UpdateAsync(false));
                 }
                 catch (Exception e)
                 {
@@ -244,7 +243,7 @@ public class AzureApplication
     }
 
     /// <summary>
-    /// Finds the service principal by display name on the first page only and adds role assignments
+    /// Finds the service principal by display name across all pages and adds role assignments
     /// to it locally. Nothing is saved, and it always returns "OK".
     /// </summary>
     public static string Retry(int tenantId)
@@ -282,10 +281,17 @@ public class AzureApplication
             }
         };
         ActiveDirectoryClient client = AzureGraphUtil.GetADClientForGraph(tenantId);
-        // Only CurrentPage is searched, so a principal on a later page is missed; sp is then null
-        // and the next line throws.
-        var sp = client.ServicePrincipals.ExecuteAsync().Result.CurrentPage
+        // Every page is searched; when no principal matches, nothing is assigned.
+        var spList = client.ServicePrincipals.ExecuteAsync().Result;
+        var sp = spList.CurrentPage
             .FirstOrDefault(m => m.DisplayName == "ZalmeVan Auto App2") as ServicePrincipal;
+        while (sp == null && spList.MorePagesAvailable)
+        {
+            spList = spList.GetNextPageAsync().Result;
+            sp = spList.CurrentPage
+                .FirstOrDefault(m => m.DisplayName == "ZalmeVan Auto App2") as ServicePrincipal;
+        }
+        if (sp == null) return "OK";
         Log.Info("Retrived SP : " + sp.ObjectId);
         foreach (var resource in requiredResourceAccess)
         {
