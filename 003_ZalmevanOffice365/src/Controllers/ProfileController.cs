@@ -194,7 +194,7 @@ namespace Zalmevan.Office365.Controllers
                 }
                 else if (account != null)
                 {
-                    ProfileManagement.Delete(id);
+                    if (!ProfileManagement.Delete(id)) throw new InvalidOperationException("The account was not deleted.");
                     Tracker.UpdateAppEvent("Accounts", "Delete");
                     response = new ApiResponse("Success", "removed successfully", id);
                     Tracker.UpdateAppEvent("AdminMgmt", "Delete");

@@ -108,10 +108,11 @@ namespace Zalmevan.Office365.Operations.Management
                             }
                             catch (Exception ex)
                             {
-                                // On any failure the transaction is rolled back and only logged;
-                                // the method still returns true.
+                                // On any failure the transaction is rolled back and logged;
+                                // the method returns false.
                                 transaction.Rollback();
                                 LogUtil.ExceptionWriter(Logger.Util, ex, " Rollback done due this exception");
+                                result = false;
                             }
                         }
                     }
