@@ -201,9 +201,9 @@ namespace Zalmevan.Office365.Operations.Management
                     user.AccountEnabled = true;
                 }
                 LogUtil.InfoWriter(Logger.Util, $"Updating the password");
-                // The update task is not awaited, so true is returned before the change is
-                // confirmed and a later server failure is not caught here.
-                user.UpdateAsync();
+                // AsyncContext.Run blocks until the update completes, so a server failure is
+                // caught here and false is returned.
+                AsyncContext.Run(() => user.UpdateAsync());
                 LogUtil.InfoWriter(Logger.Util, $"Password Updated for {user.UserPrincipalName}");
                 return true;
             }
