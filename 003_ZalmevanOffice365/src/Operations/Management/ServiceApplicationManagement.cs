@@ -384,9 +384,8 @@ namespace Zalmevan.Office365.Operations.Management
 					}
 				}
 
-				// The update task is neither run to completion nor awaited here, so errors from it
-				// do not reach the catch below.
-				newServicePrincpal.UpdateAsync();
+				// The update is run to completion here, so errors from it reach the catch below.
+				AsyncContext.Run(() => newServicePrincpal.UpdateAsync());
 			}
 			catch (Exception e)
 			{
@@ -454,7 +453,10 @@ namespace Zalmevan.Office365.Operations.Management
 				// update.
 				app = (Application)GetApplication(AppName);
 
-				AuthorizeServicePrincipal(app, sp);
+				if (!AuthorizeServicePrincipal(app, sp))
+				{
+					return false;
+				}
 
 				var info = ServiceApplicationInfoCache.Get(1);
 				info.permissions = requiredResourceAccess.ToJsonString();
