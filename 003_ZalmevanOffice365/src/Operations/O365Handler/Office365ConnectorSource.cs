@@ -93,13 +93,18 @@ namespace Zalmevan.Office365.Operations.O365Handler
 
                 // Blocks on the async read with .Result, so a slow Graph response holds the
                 // calling thread for each tenant scanned.
-                var tenantResponse = HttpClientUtil.Get(tenantDetailUri, tenantId).Content.ReadAsStringAsync().Result;
+                var tenantResponse = HttpClientUtil.Get(tenantDetailUri, tenantId)?.Content.ReadAsStringAsync().Result;
                 var tenantDetail = tenantResponse.DeserializeFromJson<Newtonsoft.Json.Linq.JObject>();
 
                 var verifiedDomains = new List<string>();
-                // Reads only the first organization entry in "value"; an empty array makes
-                // FirstOrDefault return null and the indexer then throws.
-                var verifiedDomain = tenantDetail["value"].FirstOrDefault()["verifiedDomains"];
+                // Reads only the first organization entry in "value"; a missing or empty array
+                // skips this tenant.
+                var firstOrganization = tenantDetail?["value"]?.FirstOrDefault();
+                if (firstOrganization == null)
+                {
+                    continue;
+                }
+                var verifiedDomain = firstOrganization["verifiedDomains"];
 
                 foreach (var verifiedDomainValue in verifiedDomain)
                 {
