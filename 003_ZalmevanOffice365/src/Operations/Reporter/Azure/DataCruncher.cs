@@ -43,6 +43,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure {
             .Add(Restrictions.Eq("tenantId", tenantId))
             .Add(Restrictions.Eq("date",date))
             .Add(Restrictions.Gt("ActiveUnits",0))
+            .Add(Restrictions.Or(Restrictions.IsNull("isSummaryValue"), Restrictions.Eq("isSummaryValue", false)))
             .SetResultTransformer(new AliasToBeanResultTransformer(typeof(SubscribedSku)))
             .List<SubscribedSku>();
           // This throws when the query returns no rows. The exception is caught below, so then
@@ -54,6 +55,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure {
           skuRecord.skuObjectId = new Guid().ToString();
           skuRecord.SkuPartNumber = skuRecord.SubscriptionFriendlyName = "SUMMARY";
           skuRecord.isSummaryValue = true;
+          session.CreateQuery("delete from SubscribedSku where tenantId = :t and date = :d and isSummaryValue = true")
+            .SetParameter("t", tenantId).SetParameter("d", date).ExecuteUpdate();
           DBService.Insert(skuRecord);
         }
         CacheSubscribedSku(tenantId, date);
@@ -349,7 +352,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure {
           }
           using (var transaction = session.BeginTransaction()) {
             Guid? lastUpdated = null;
-            var sql = $"update {"User"} set {"managementRoleFlags"}='{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}', {"nonManagementRoleFlags"} = '{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}', {"roleFlags"} = '{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}' where {"tenantId"}={tenantId} and {"roleFlags"} != '{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}'";
+            var sql = $"update {"User"} set {"isAdmin"} = {isFullAdmin}, {"managementRoleFlags"}='{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}', {"nonManagementRoleFlags"} = '{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}', {"roleFlags"} = '{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}' where {"tenantId"}={tenantId} and {"roleFlags"} != '{new BitArray(BitArrayDynamic<DirectoryRoleTemplatesInfo>.GetLength()).ToBitString()}'";
 
             var initialRecord = (BitArray)new BitArrayDynamic<DirectoryRoleTemplatesInfo>();
             // CreateQuery runs HQL, so entity and property names are used here instead of column
