@@ -33,7 +33,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             if (obj == null || obj.GetType() != typeof(AADDeviceOwner))
                 return false;
             AADDeviceOwner otherProp= (AADDeviceOwner)obj;
-            if (this.TenantId == otherProp.TenantId && this.id == otherProp.id)
+            if (this.TenantId == otherProp.TenantId && this.id == otherProp.id && this.deviceId == otherProp.deviceId)
                 return true;
             else
                 return false;
@@ -41,7 +41,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         }
         public override int GetHashCode()
         {
-            return (this.TenantId.ToString() + this.id.ToString()).GetHashCode();
+            return (this.TenantId.ToString() + this.id.ToString() + this.deviceId.ToString()).GetHashCode();
         }
 
         [JsonProperty("@removed")]
