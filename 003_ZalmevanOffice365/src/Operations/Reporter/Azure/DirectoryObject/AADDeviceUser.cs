@@ -47,8 +47,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         }
 
         /// <summary>
-        /// Equality uses only TenantId and id, so two links for the same user on different devices
-        /// compare equal even though deviceId is part of the database key.
+        /// Equality uses TenantId, id and deviceId, matching the composite database key.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -62,18 +61,19 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             AADDeviceUser deviceUser = (AADDeviceUser)obj;
             if (TenantId == deviceUser.TenantId
                 && this.id == deviceUser.id
+                && this.deviceId == deviceUser.deviceId
                 )
                 return true;
             return false;
         }
         
         /// <summary>
-        /// Hashes the same two fields as Equals, so equal objects always share a hash. For example,
-        /// tenant 12 hashes the string "12" followed by the user id Guid text.
+        /// Hashes the same three fields as Equals, so equal objects always share a hash. For example,
+        /// tenant 12 hashes the string "12" followed by the user id Guid text and the device id text.
         /// </summary>
         public override int GetHashCode()
         {
-            return (TenantId.ToString() + id.ToString()).GetHashCode();
+            return (TenantId.ToString() + id.ToString() + deviceId.ToString()).GetHashCode();
         }
 
         public virtual string GetTableName()
