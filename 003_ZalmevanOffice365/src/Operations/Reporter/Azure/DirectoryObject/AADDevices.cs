@@ -164,14 +164,14 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     var phyIdPairs= JsonConvert.DeserializeObject<List<string>>(physicalIds);
                     // Key is the text before the first colon with brackets trimmed; the value
                     // rejoins the remaining parts so colons inside it survive, and an entry with
-                    // no colon gets "-". A repeated key throws, leaving physicalIds and mdmAppName
-                    // unchanged.
+                    // no colon gets "-". Values sharing a repeated key are joined with commas.
                     filteredPhysicalIds = phyIdPairs
-                        .ToDictionary(
+                        .GroupBy(
                             item => item.Split(':')[0].Trim(new char[] { '[', ']' }),
                             item => { var keyValue = item.Split(':');
                                 return keyValue.Length > 1 ? String.Join(":",keyValue.Skip(1)) : "-"; }
-                        );
+                        )
+                        .ToDictionary(g => g.Key, g => String.Join(",", g));
                     
                     // Stored indented, e.g. ["[USER-GID]:abc:1"] becomes {"USER-GID": "abc:1"}.
                     physicalIds = JsonConvert.SerializeObject(filteredPhysicalIds,Formatting.Indented);
