@@ -469,10 +469,12 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                             string OptClaimsEssential = claims.essential;
                             string OptClaimsName = claims.name;
                             // A "groups" claim keeps the groupMembershipClaims value from this
-                            // change. Any other claim clears groupsType, so later claims in the
-                            // loop also lose it.
+                            // change. Any other claim is stored without a group setting.
                             if (OptClaimsName == "groups")
+                            {
                                 claimsType = "Group Membership Claims";
+                                groupsType = changes.ContainsKey("groupMembershipClaims") ? changes["groupMembershipClaims"]?.ToString() : null;
+                            }
                             else
                             {
                                 claimsType = "optionalClaims";
@@ -611,6 +613,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 bool propertyValueChanged = false;                
                 if (changes.ContainsKey("requiredResourceAccess"))
                 {
+                    propertyValueChanged = true;
                     var result = JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(changes["requiredResourceAccess"]?.ToJsonString());
                     DBService.DeleteDatabaseItems<AzureApplicationAPIPermissions>(Restrictions.And(Restrictions.Eq("tenantId", tenantId), Restrictions.Eq("appObjectId", (Guid)newDirectoryObject.id)));
                     foreach (var item in result)
@@ -647,9 +650,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         }                        
                     }                    
                 }
-                // The total is saved on every call. When requiredResourceAccess did not change, it
-                // is overwritten with 0.
-                if (!newDirectoryObject.aad_isDeleted)
+                // The total is saved only when requiredResourceAccess changed.
+                if (propertyValueChanged && !newDirectoryObject.aad_isDeleted)
                 {
                     objectType.properties["totalPermissions"].SetValue(newDirectoryObject, totalAppPermissions);
                     DBService.Update(newDirectoryObject);
