@@ -80,7 +80,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 surname = ContactObject["surname"]?.ToString();
                 // "addresses" arrives as JSON text; only the first entry is used. A null value
                 // yields a null list and the address fields stay null.
-                var addresses = JsonConvert.DeserializeObject<List<Dictionary<String, String>>>(ContactObject["addresses"]?.ToString());
+                var addresses = ContactObject["addresses"] == null ? null : JsonConvert.DeserializeObject<List<Dictionary<String, String>>>(ContactObject["addresses"].ToString());
                 var address = addresses?.FirstOrDefault();
                 if (address != null)
                 {
