@@ -96,8 +96,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         {
                             bool isDeletedMember = false;
                             Guid memberId = new Guid(member["id"].ToString());
-                            // A removed member is set to non-admin regardless of any other role it
-                            // may still hold; only the isAdmin column is written.
+                            // A removed member is set to non-admin only when it holds no other
+                            // role; only the isAdmin column is written.
                             if (member.ContainsKey("@removed"))
                             {
                                 isDeletedMember = true;
@@ -109,7 +109,14 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                         ICriteria criteria = session.CreateCriteria<User>();
                                         criteria.Add(NHibernate.Criterion.Restrictions.Eq("tenantId", this.tenantId));
                                         criteria.Add(NHibernate.Criterion.Restrictions.Eq("objectId", memberId));
-                                        MyDBService.UpdateData<User>(user, criteria, "isAdmin");
+                                        ICriteria otherRolesCriteria = session.CreateCriteria<DirectoryRoleMember>();
+                                        otherRolesCriteria.Add(NHibernate.Criterion.Restrictions.Eq("tenantId", this.tenantId));
+                                        otherRolesCriteria.Add(NHibernate.Criterion.Restrictions.Eq("memberId", memberId));
+                                        otherRolesCriteria.Add(NHibernate.Criterion.Restrictions.Eq("isDeleted", false));
+                                        otherRolesCriteria.Add(NHibernate.Criterion.Restrictions.Not(NHibernate.Criterion.Restrictions.Eq("roleId", this.id)));
+                                        otherRolesCriteria.SetProjection(NHibernate.Criterion.Projections.RowCount());
+                                        if (otherRolesCriteria.UniqueResult<int>() == 0)
+                                            MyDBService.UpdateData<User>(user, criteria, "isAdmin");
                                         tx.Commit();
                                     }
                                 }
