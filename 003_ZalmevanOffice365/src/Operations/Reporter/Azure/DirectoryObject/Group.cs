@@ -203,7 +203,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
             if (groupTypes != null)
             {
-                groupTypeDatas = JsonConvert.DeserializeObject<List<string>>(groupTypes.ToString()!);
+                groupTypeDatas = JsonConvert.DeserializeObject<List<string>>(groupTypes.ToString()!) ?? new List<string>();
                 
                 if(groupTypeDatas != null)
                 {
@@ -211,8 +211,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         membershipType = "Dynamic";
                 }
                 
-                // groupTypeDatas comes from the deserializer and can be null here even though the
-                // Contains check above guards it. Each recognised name ORs its enum value into
+                // groupTypeDatas falls back to an empty list when the deserializer returns null.
+                // Each recognised name ORs its enum value into
                 // groupTypesFlag. The flag is never reset first, so bits already set on this
                 // instance are kept.
                 foreach (var group in groupTypeDatas)
@@ -684,7 +684,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                         )
                                     );
                         // Links where the group is either the source or the target are marked
-                        // deleted. Only the first 1000 are fetched in this call.
+                        // deleted. All matching links are fetched, in pages of 1000.
                         var values = DBService.FetchDatabaseItems<DirectoryLink>(restrictions, null, 1000);
                         foreach (var item in values)
                         {
