@@ -20,8 +20,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         }
 
         /// <summary>
-        /// Equality uses only TenantId and id, while the mapped key also includes GroupId. Two
-        /// owner rows for different groups can therefore compare equal. The cast throws if obj is
+        /// Equality uses TenantId, GroupId and id, matching the mapped key. The cast throws if obj is
         /// not a GroupOwners.
         /// </summary>
         public override bool Equals(object obj)
@@ -32,6 +31,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             GroupOwners other = (GroupOwners)obj;
             if (this.TenantId != other.TenantId)
                 return false;
+            if (this.GroupId != other.GroupId)
+                return false;
             if (this.id != other.id)
                 return false;
 
@@ -40,9 +41,9 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
         public override int GetHashCode()
         {
-            // The hash is built from the same two fields Equals compares, which keeps the two
+            // The hash is built from the same three fields Equals compares, which keeps the two
             // methods consistent with each other.
-            return (this.TenantId.ToString() + this.id.ToString() ).GetHashCode();
+            return (this.TenantId.ToString() + this.GroupId.ToString() + this.id.ToString() ).GetHashCode();
         }
     }
 
