@@ -76,8 +76,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         }
 
         /// <summary>
-        /// Equality looks only at user and service type, while GetHashCode also mixes in
-        /// serviceGuid.
+        /// Equality looks at tenant, user, serviceGuid and service type, matching the composite key.
         /// </summary>
         public override bool Equals(Object obj)
         {
@@ -88,7 +87,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 // A non-LicenseAssigned argument throws InvalidCastException rather than returning
                 // false.
                 LicenseAssigned another = (LicenseAssigned)obj;
-                if (another.userId == this.userId && another.serviceTypeId == this.serviceTypeId)
+                if (another.tenantId == this.tenantId && another.userId == this.userId && another.serviceGuid == this.serviceGuid && another.serviceTypeId == this.serviceTypeId)
                     return true;
                 else
                     return false;
