@@ -20,6 +20,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
         private static Dictionary<int, Dictionary<string, SubscribedSku>> TenantIdVsSubscriptionDetails;
         private static Dictionary<int, List<Guid>> UnknownSubscriptionIds;
         private static readonly string subscriptionDetailsSuffix = "SubscriptionInfo";
+        private static readonly object cacheLock = new object();
 
         static SubscriptionCache()
         {
@@ -42,7 +43,10 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
                 {
                     // Checked again inside the lock because another thread may have filled the
                     // entry while this one waited.
-                    if (TenantIdVsSubscriptionDetails.ContainsKey(tenantId)) return;
+                    lock (cacheLock)
+                    {
+                        if (TenantIdVsSubscriptionDetails.ContainsKey(tenantId)) return;
+                    }
                     Dictionary<string, SubscribedSku> subscriptionInfo = new Dictionary<string, SubscribedSku>();
                     SimpleExpression criterion = Restrictions.Eq("tenantId", tenantId);
                     foreach (SubscribedSku subscription in DBService.FetchDatabaseItems<SubscribedSku>(criterion, null, 1000))
@@ -53,7 +57,10 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
                         subscriptionInfo[subscription.SkuId.ToString().ToLower()] = subscription;
                     }
 
-                    TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
+                    lock (cacheLock)
+                    {
+                        TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
+                    }
                 }
             }
             else
@@ -65,10 +72,16 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
                     subscriptionInfo[subscription.SkuId.ToString().ToLower()] = subscription;
                 }
 
-                TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
+                lock (cacheLock)
+                {
+                    TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
+                }
             }
 
-            UnknownSubscriptionIds[tenantId] = new List<Guid>();
+            lock (cacheLock)
+            {
+                UnknownSubscriptionIds[tenantId] = new List<Guid>();
+            }
         }
 
         /// <summary>
@@ -95,12 +108,21 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
         /// </summary>
         private static Dictionary<string, SubscribedSku> GetSubscriptionInfoForTenant(int tenantId)
         {
-            if (!TenantIdVsSubscriptionDetails.ContainsKey(tenantId))
+            bool cached;
+            lock (cacheLock)
+            {
+                cached = TenantIdVsSubscriptionDetails.ContainsKey(tenantId);
+            }
+
+            if (!cached)
             {
                 CacheSubscriptions(tenantId, null);
             }
 
-            return TenantIdVsSubscriptionDetails[tenantId];
+            lock (cacheLock)
+            {
+                return TenantIdVsSubscriptionDetails[tenantId];
+            }
         }
     }
 }
