@@ -450,6 +450,17 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     // given request list nothing is deleted and rows are only inserted or updated.
                     DBService.DeleteDatabaseItems<ServicePrincipalAppRoleAssignedTo>(Restrictions.Eq("tenantId", tenantId));
 
+                    // The stored counts are reset to 0 as well, so a principal whose assignments
+                    // are all gone does not keep its old count.
+                    string resetQuery = $"update {GetTableName(typeof(ServicePrincipal))} set {Zalmevan.Common.Utils.StringUtil.CamelCaseToUnderscroreCase("appRoleAssignedTo")} = 0 where {Zalmevan.Common.Utils.StringUtil.CamelCaseToUnderscroreCase("tenantId")} = :tenantId";
+
+                    using (var resetSession = DBService.GetSession())
+                    {
+                        var resetSqlQuery = resetSession.CreateSQLQuery(resetQuery);
+                        resetSqlQuery.SetParameter("tenantId", tenantId);
+                        resetSqlQuery.ExecuteUpdate();
+                    }
+
                     ProjectionList projection = Projections.ProjectionList()
                                            .Add(Projections.Property("objectId"));
 
@@ -495,8 +506,8 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                         }
 
                         DeltaCollection<ServicePrincipalAppRoleAssignedTo> content = response.body;
-                        // With no assignments the stored count is left untouched, because there is
-                        // no resourceId to find the row by.
+                        // With no assignments nothing is written here, because there is no
+                        // resourceId to find the row by; a full run has already reset the count to 0.
                         if (content?.value == null || content.value.Count == 0)
                         {
                             continue;
