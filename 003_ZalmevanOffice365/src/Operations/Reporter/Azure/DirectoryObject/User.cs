@@ -1502,7 +1502,10 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                                     }
                                     else if (svs.Key == "Disabled") disabledServicesInfo.Add(service.Key, svs.Value);
                                     else suspendedServicesInfo.Add(service.Key, svs.Value);
-                                    detailedprovisioningStatuses[sku.SubscriptionFriendlyName].Add(svs.Key, svs.Value.Select(service => ServicePlansInfo.GetFriendlyName(service)).ToList());
+                                    if (detailedprovisioningStatuses[sku.SubscriptionFriendlyName].TryGetValue(svs.Key, out List<string> existingServiceNames))
+                                        existingServiceNames.AddRange(svs.Value.Select(service => ServicePlansInfo.GetFriendlyName(service)));
+                                    else
+                                        detailedprovisioningStatuses[sku.SubscriptionFriendlyName].Add(svs.Key, svs.Value.Select(service => ServicePlansInfo.GetFriendlyName(service)).ToList());
                                 }
                             }
                             DetailedProvisioningStatus = detailedprovisioningStatuses.ToJsonString();
