@@ -84,7 +84,9 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             return
                 (other == null ? null : (long?)other.partitionId) == partitionId &&
                 (other == null ? null : (int?)other.tenantId) == tenantId &&
-                other.objectId == objectId;
+                other.objectId == objectId &&
+                other.id == id &&
+                other.authenticationMethod == authenticationMethod;
         }
 
         /// <summary>
