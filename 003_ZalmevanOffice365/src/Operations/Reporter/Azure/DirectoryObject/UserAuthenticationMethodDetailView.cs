@@ -88,23 +88,25 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
         public virtual bool isLicensed { get; set; }
 
         /// <summary>
-        /// Equality uses only tenantId and objectId. Two rows for different methods of the same
-        /// user therefore compare equal. The cast throws for a non-matching type.
+        /// Equality uses partitionId, tenantId, objectId, id and authenticationMethod. Two rows for
+        /// different methods of the same user therefore compare unequal. The cast throws for a non-matching type.
         /// </summary>
         public override bool Equals(object obj)
         {
             var that = (UserAuthenticationMethodDetailView)obj;
-            if (that?.tenantId == tenantId
-                && that?.objectId == objectId)
+            if (that?.partitionId == partitionId
+                && that?.tenantId == tenantId
+                && that?.objectId == objectId
+                && that?.id == id
+                && that?.authenticationMethod == authenticationMethod)
                 return true;
             else
                 return false;
         }
 
         /// <summary>
-        /// The hash also covers partitionId, id and authenticationMethod. Two rows that are equal
-        /// can therefore hash differently, for example two methods of one user. Hash-based
-        /// collections will keep both as separate entries.
+        /// The hash covers the same fields as Equals, so two rows that are equal hash alike. Two
+        /// methods of one user differ, and hash-based collections keep both as separate entries.
         /// </summary>
         public override int GetHashCode() =>
             string.Join("|",
