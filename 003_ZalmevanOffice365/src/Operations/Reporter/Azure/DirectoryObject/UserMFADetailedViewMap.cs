@@ -359,7 +359,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
                     from {1}
                         left join {2} on {1}.object_id = {2}.id and {1}.tenant_id = {2}.tenant_id and {2}.partition_id = {5}
-	                    left join {3} on {2}.id= {3}.object_id and {2}.tenant_id = {3}.tenant_id and {3}.partition_id = {6}
+	                    left join {3} on {1}.object_id= {3}.object_id and {1}.tenant_id = {3}.tenant_id and {3}.partition_id = {6}
 	                    left join {4} on {1}.object_id= {4}.user_id and {1}.tenant_id = {4}.tenant_id)
                 ").FormatWith(viewName,DirectoryObject.GetTableName(typeof(User)),DirectoryObject.GetTableName(typeof(UserMfaRegistrationDetail)),DirectoryObject.GetTableName(typeof (UserAuthenticationDetail)),DynamicPersistentModelManager.DPM_TABLE_NAME_PREFIX+"usersigninsinfo",partitionId1,partitionId2);
                     // Runs as raw SQL because NHibernate has no mapping-level way to define a
