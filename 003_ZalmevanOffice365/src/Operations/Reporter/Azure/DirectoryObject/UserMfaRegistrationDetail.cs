@@ -127,7 +127,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
         /// <summary>
         /// Rates the second-factor setup. Order matters: the strong-method check comes first, then
-        /// the phone check; a user passing both keeps the previous securityLevel.
+        /// the phone check applies to users without strong methods; the rest are rated strong.
         /// </summary>
         public virtual void SetSecurityLevel()
         {
@@ -156,15 +156,21 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     if(registeredMethods.HasFlag(MFARegisteredMethods.microsoftAuthenticatorPush) && 
                         !registeredMethods.HasFlag(MFARegisteredMethods.microsoftAuthenticatorPasswordless))
                         authenticationMethodsRecommendations |= (int)SuggestedAuthenticationChecks.DisablePush;
+
+                    if (!registeredMethods.HasFlag(MFARegisteredMethods.externalAuthMethod) &&
+                        ((!registeredMethods.HasFlag(MFARegisteredMethods.temporaryAccessPass) &&
+                        !registeredMethods.HasFlag(MFARegisteredMethods.officePhone) &&
+                        !registeredMethods.HasFlag(MFARegisteredMethods.alternateMobilePhone) &&
+                        !registeredMethods.HasFlag(MFARegisteredMethods.mobilePhone)) ||
+                        registeredMethods.HasFlag(MFARegisteredMethods.OneWaySMS)))
+                    {
+                        securityLevel = (int)SecurityLevel.weak;
+                        authenticationMethodsRecommendations |= (int)SuggestedAuthenticationChecks.ModerateMFAChange;
+                    }
                 }
-                else if ((!registeredMethods.HasFlag(MFARegisteredMethods.temporaryAccessPass) &&
-                    !registeredMethods.HasFlag(MFARegisteredMethods.officePhone) &&
-                    !registeredMethods.HasFlag(MFARegisteredMethods.alternateMobilePhone) &&
-                    !registeredMethods.HasFlag(MFARegisteredMethods.mobilePhone)) ||
-                    registeredMethods.HasFlag(MFARegisteredMethods.OneWaySMS))
+                else
                 {
-                    securityLevel = (int)SecurityLevel.weak;
-                    authenticationMethodsRecommendations |= (int)SuggestedAuthenticationChecks.ModerateMFAChange;
+                    securityLevel = (int)SecurityLevel.strong;
                 }
             }
             else
