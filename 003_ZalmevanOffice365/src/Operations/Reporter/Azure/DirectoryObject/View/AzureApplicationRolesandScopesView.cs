@@ -50,10 +50,10 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.View
         public virtual string verifiedPublisherName { get; set; }
         public virtual string verifiedPublisherId { get; set; }
         /// <summary>
-        /// Non-nullable, so a NULL in the view's verified_publisher_added_date_time column cannot
-        /// be loaded into it.
+        /// Nullable, so a NULL in the view's verified_publisher_added_date_time column loads as
+        /// null.
         /// </summary>
-        public virtual DateTime verifiedPublisherAddedDateTime { get; set; }
+        public virtual DateTime? verifiedPublisherAddedDateTime { get; set; }
 
 
         public virtual int servicePrinicpalClassification { get; set; }
