@@ -67,7 +67,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure
                 // With no stored link, or when forced, the request starts from the base URL. Only
                 // here are $select and $expand added, because nextLink already carries its own
                 // query.
-                if (forceInitialSync || nextLink == null)
+                if ((forceInitialSync && getObjectsResponse?.nextLink == null) || nextLink == null)
                 {
                     finalUrl = url;
                     attributes = hasPostAPICall ? attributes : AttributesCache.GetMsGraphAttributesForObject(objectTypeName);
