@@ -188,6 +188,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
             sendProhibited = sendProhibited ?? 0;
             sendReceiveProhibited = sendReceiveProhibited ?? 0;
             indeterminate = indeterminate ?? 0;
+            reportDate = reportDate ?? reportRefreshDate;
         }
     }
 
@@ -200,8 +201,8 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public MailboxUsageQuotaStatusMailboxCountsMap()
         {
             Table(tableName);
-            // The database key is tenant plus reportDate, and this Transform never fills a null
-            // reportDate.
+            // The database key is tenant plus reportDate, and Transform fills a null reportDate
+            // from reportRefreshDate.
             ComposedId(map =>
             {
                 map.Property(x => x.tenantId);
