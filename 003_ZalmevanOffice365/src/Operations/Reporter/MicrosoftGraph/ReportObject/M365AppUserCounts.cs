@@ -47,7 +47,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
                     return false;
                 }
                 var objToCompare = (M365AppUserCounts)obj;
-                return (objToCompare?.tenantId == this.tenantId && objToCompare?.reportRefreshDate == this.reportRefreshDate)
+                return (objToCompare?.tenantId == this.tenantId && objToCompare?.reportDate == this.reportDate)
                 ? true : false;
             }
             catch (Exception) { }
@@ -58,7 +58,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         {
             return string.Join("|", new List<dynamic> {
                 this.tenantId,
-                this.reportRefreshDate,
+                this.reportDate,
             }).GetHashCode();
         }
 
