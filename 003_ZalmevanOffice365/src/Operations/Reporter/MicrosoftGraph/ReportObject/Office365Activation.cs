@@ -53,10 +53,11 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         {
             try
             {
-                // Equality ignores productType, although productType is part of the database key.
+                // Equality includes productType, since productType is part of the database key.
                 Office365ActivationCounts office365ActivationCounts = (Office365ActivationCounts)obj;
                 if (office365ActivationCounts?.tenantId == tenantId &&
-                    office365ActivationCounts?.reportRefreshDate == reportRefreshDate) return true;
+                    office365ActivationCounts?.reportRefreshDate == reportRefreshDate &&
+                    office365ActivationCounts?.productType == productType) return true;
             }
             catch (Exception e) { }
             return false;
@@ -67,8 +68,8 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         /// </summary>
         public override int GetHashCode()
         {
-            // productType is left out here as well, consistent with Equals.
-            return string.Join("|", new List<object> { tenantId, reportRefreshDate }).GetHashCode();
+            // productType is included here as well, consistent with Equals.
+            return string.Join("|", new List<object> { tenantId, reportRefreshDate, productType }).GetHashCode();
         }
 
         /// <summary>
