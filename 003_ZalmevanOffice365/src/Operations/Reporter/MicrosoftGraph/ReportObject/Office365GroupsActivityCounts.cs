@@ -27,15 +27,15 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 
 
         /// <summary>
-        /// Equality uses tenantId and reportRefreshDate, not the mapped key of tenantId and
-        /// reportDate. A null or different-type argument falls to false instead of throwing.
+        /// Equality uses the mapped key of tenantId and reportDate. A null or different-type
+        /// argument falls to false instead of throwing.
         /// </summary>
         public override bool Equals(object obj)
         {
             try
             {
                 var other = (Office365GroupsActivityCounts)obj;
-                if (other?.tenantId == tenantId && other?.reportRefreshDate == reportRefreshDate)
+                if (other?.tenantId == tenantId && other?.reportDate == reportDate)
                     return true;
             }
             catch (Exception) { }
@@ -45,7 +45,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         {
             // Hash joins the same two fields equality uses, so equal records always hash alike; a
             // null field joins as an empty string.
-            return string.Join("|", new List<object>() { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<object>() { tenantId, reportDate }).GetHashCode();
         }
         
         /// <summary>
