@@ -29,9 +29,8 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual string ownerPrincipalName { get; set; }
 
         /// <summary>
-        /// Equality uses tenant, refresh date and owner display name, but not siteId, which is part
-        /// of the mapped key. Two rows for different sites with the same owner name compare equal
-        /// here.
+        /// Equality uses tenant, refresh date, siteId and owner display name, the same fields as
+        /// the mapped key.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -43,6 +42,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 
                 return other?.tenantId == this.tenantId
                     && other.reportRefreshDate == this.reportRefreshDate
+                    && other.siteId == this.siteId
                     && other.ownerDisplayName == this.ownerDisplayName;
             }
             catch (Exception ex) { }
@@ -52,12 +52,13 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 
         public override int GetHashCode()
         {
-            // The hash is built from the same three fields that Equals compares, so equal objects
+            // The hash is built from the same four fields that Equals compares, so equal objects
             // always hash alike.
             return String.Join("|", new List<object>
             {
                 this.tenantId,
                 this.reportRefreshDate,
+                this.siteId,
                 this.ownerDisplayName,
             }).GetHashCode();
         }
@@ -99,7 +100,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public OneDriveUsageAccountDetailMap()
         {
             Table(tableName);
-            // siteId is part of the database key even though Equals and GetHashCode leave it out.
+            // siteId is part of the database key, as it is in Equals and GetHashCode.
             ComposedId(map =>
             {
                 map.Property(x => x.tenantId);
