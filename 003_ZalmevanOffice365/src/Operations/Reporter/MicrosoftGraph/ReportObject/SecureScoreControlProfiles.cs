@@ -68,9 +68,9 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
                         // rows add to that same dictionary.
                         if (MaxScore.ContainsKey(TenantId))
                         {
-                            // Dictionary.Add throws on a duplicate recommendation id. The throw is
-                            // caught below, and the rows collected so far are returned.
-                            MaxScore[TenantId].Add(Score[0].ToString(), Convert.ToDouble(Score[1]));
+                            // A recommendation id seen again under another partition replaces the
+                            // earlier value.
+                            MaxScore[TenantId][Score[0].ToString()] = Convert.ToDouble(Score[1]);
                         }
                         else
                         {
