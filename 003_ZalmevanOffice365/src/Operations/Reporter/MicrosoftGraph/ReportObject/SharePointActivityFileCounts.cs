@@ -21,9 +21,9 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
                 // A cast failure or a null argument is swallowed and ends in false, so Equals
                 // never throws.
                 SharePointActivityFileCounts item = (SharePointActivityFileCounts)obj;
-                // Equality uses tenant and refresh date, while the mapped key is tenant and report
-                // date; reportPeriod is ignored in both.
-                if (item?.tenantId == tenantId && item.reportRefreshDate == reportRefreshDate)
+                // Equality uses tenant and report date, matching the mapped key; reportPeriod is
+                // ignored in both.
+                if (item?.tenantId == tenantId && item.reportDate == reportDate)
                 {
                     return true;
                 }
@@ -39,7 +39,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         {
             // Hashes the same two values Equals compares, joined with "|", so equal records hash
             // alike.
-            return (string.Join("|", new List<Object>() { tenantId, reportRefreshDate })).GetHashCode();
+            return (string.Join("|", new List<Object>() { tenantId, reportDate })).GetHashCode();
 
         }
 
