@@ -72,9 +72,9 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 
         public override void Transform()
         {
-            // Only the allocation is checked. A null storageUsedInBytes makes the ratio null, and
-            // the double cast below then throws.
-            if (storageAllocatedInBytes > 0)
+            // Both the allocation and the used storage are checked, so the ratio below is never
+            // null when it is cast to double.
+            if (storageAllocatedInBytes > 0 && storageUsedInBytes.HasValue)
             {
                 // Worked example: 512 used of 2048 allocated gives 0.25, which is stored as 25.
                 var storagePercent = storageUsedInBytes / (double?)storageAllocatedInBytes;
