@@ -21,8 +21,8 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual string reportPeriod { get; set; }
 
         /// <summary>
-        /// Equality uses tenant and refresh date, but the mapped key uses tenant and report date,
-        /// so two equal objects can still map to different rows.
+        /// Equality uses tenant and report date, the same fields as the mapped key,
+        /// so two equal objects always map to the same row.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -31,7 +31,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
                 // A cast of another type throws and is logged, and the result is false; a null
                 // argument gives false because tenantId is compared through the null-conditional.
                 var toCompare = (SkypeForBusinessParticipantActivityUserCounts)obj;
-                if (toCompare?.tenantId == tenantId && toCompare.reportRefreshDate == reportRefreshDate)
+                if (toCompare?.tenantId == tenantId && toCompare.reportDate == reportDate)
                     return true;
             }
             catch (Exception)
@@ -45,7 +45,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         {
             // The hash joins the same two fields that Equals compares, so equal objects always get
             // equal hashes.
-            return string.Join("|", new List<object> { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<object> { tenantId, reportDate }).GetHashCode();
         }
 
         /// <summary>
