@@ -18,14 +18,14 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual string reportPeriod { get; set; }
 
         /// <summary>
-        /// Matches on tenant and refresh date only; the minute values play no part.
+        /// Matches on tenant and report date only; the minute values play no part.
         /// </summary>
         public override bool Equals(object obj)
         {
             try
             {
                 var toCompare = (SkypeForBusinessPeerToPeerActivityMinuteCounts)obj;
-                if (toCompare?.tenantId == tenantId && toCompare.reportRefreshDate == reportRefreshDate)
+                if (toCompare?.tenantId == tenantId && toCompare.reportDate == reportDate)
                     return true;
             }
             catch (Exception)
@@ -39,7 +39,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         {
             // Joining with "|" puts both fields into one string, so the hash changes when either
             // field changes.
-            return string.Join("|", new List<object> { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<object> { tenantId, reportDate }).GetHashCode();
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public SkypeForBusinessPeerToPeerActivityMinuteCountsMap()
         {
             Table(tableName);
-            // The stored key is tenant and report date, not the refresh date used by Equals.
+            // The stored key is tenant and report date, the same fields used by Equals.
             ComposedId(map => { map.Property(x => x.tenantId); map.Property(x => x.reportDate); });
             this.Property(x => x.audio);
             this.Property(x => x.video);
