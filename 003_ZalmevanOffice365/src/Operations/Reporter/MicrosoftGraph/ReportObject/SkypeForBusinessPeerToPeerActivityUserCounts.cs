@@ -26,7 +26,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
             {
                 // A null or wrong-type argument never throws out of Equals; it gives false.
                 var toCompare = (SkypeForBusinessPeerToPeerActivityUserCounts)obj;
-                if (toCompare?.tenantId == tenantId && toCompare.reportRefreshDate == reportRefreshDate)
+                if (toCompare?.tenantId == tenantId && toCompare.reportDate == reportDate)
                     return true;
             }
             catch (Exception)
@@ -38,7 +38,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 
         public override int GetHashCode()
         {
-            return string.Join("|", new List<object> { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<object> { tenantId, reportDate }).GetHashCode();
         }
 
         /// <summary>
