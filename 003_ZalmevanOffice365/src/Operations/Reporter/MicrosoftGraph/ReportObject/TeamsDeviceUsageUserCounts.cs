@@ -42,7 +42,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         #region Overridden Methods
 
         /// <summary>
-        /// Equality is by tenant and refresh date. A cast failure or null yields false.
+        /// Equality is by tenant and report date. A cast failure or null yields false.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -51,7 +51,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
                 var that = (TeamsDeviceUsageUserCounts)obj;
 
                 if ((that is { tenantId: var tenantId } && tenantId == this.tenantId)
-                    && that.reportRefreshDate == this.reportRefreshDate)
+                    && that.reportDate == this.reportDate)
                 {
                     return true;
                 }
@@ -68,7 +68,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
             return string.Join("|", new List<object>
             {
                 tenantId,
-                reportRefreshDate
+                reportDate
             }).GetHashCode();
         }
 
