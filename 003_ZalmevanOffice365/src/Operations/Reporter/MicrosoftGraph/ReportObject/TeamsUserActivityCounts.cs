@@ -36,13 +36,13 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject {
         public virtual long T_screenShareDurationMinutes { get; set; }
         public virtual string reportPeriod { get; set; }
         /// <summary>
-        /// Identity is tenantId plus reportRefreshDate; a null or foreign-type argument throws
+        /// Identity is tenantId plus reportDate; a null or foreign-type argument throws
         /// inside the try and falls through to false.
         /// </summary>
         public override bool Equals(object obj) {
             try {
                 TeamsUserActivityCounts p = (TeamsUserActivityCounts)obj;
-                if (p?.tenantId == tenantId && p.reportRefreshDate == reportRefreshDate)
+                if (p?.tenantId == tenantId && p.reportDate == reportDate)
                     return true;
             } catch (Exception) {
 
@@ -53,7 +53,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject {
         /// Hashes the same two fields Equals compares, so equal objects share a hash code.
         /// </summary>
         public override int GetHashCode() {
-            return string.Join("|", new List<object>() { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<object>() { tenantId, reportDate }).GetHashCode();
         }
         /// <summary>
         /// Replaces null counts with 0 and converts the ISO 8601 duration strings into ticks and
@@ -89,8 +89,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject {
         public static string tableName = UsageReport.tablePrefix + StringUtil.CamelCaseToUnderscroreCase(typeof(TeamsUserActivityCounts).Name);
         public TeamsUserActivityCountsMap() {
             Table(tableName);
-            // The row key is tenantId plus reportDate, while Equals and GetHashCode use
-            // reportRefreshDate.
+            // The row key is tenantId plus reportDate, the same fields Equals and GetHashCode use.
             ComposedId(map => {
                 map.Property(x => x.tenantId);
                 map.Property(x => x.reportDate);
