@@ -16,13 +16,13 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject {
         public virtual int? otherActions { get; set; }
         public virtual string reportPeriod { get; set; }
         /// <summary>
-        /// Equal when tenantId and reportRefreshDate match; a null or foreign-type argument throws
+        /// Equal when tenantId and reportDate match; a null or foreign-type argument throws
         /// inside the try and returns false.
         /// </summary>
         public override bool Equals(object obj) {
             try {
                 TeamsUserActivityUserCounts p = (TeamsUserActivityUserCounts)obj;
-                if (p?.tenantId == tenantId && p.reportRefreshDate == reportRefreshDate)
+                if (p?.tenantId == tenantId && p.reportDate == reportDate)
                     return true;
             } catch (Exception) {
 
@@ -33,7 +33,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject {
         /// Hash built from the same fields Equals uses.
         /// </summary>
         public override int GetHashCode() {
-            return string.Join("|", new List<object>() { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<object>() { tenantId, reportDate }).GetHashCode();
         }
         /// <summary>
         /// Null counts become 0 so every mapped count column is written as a number.
