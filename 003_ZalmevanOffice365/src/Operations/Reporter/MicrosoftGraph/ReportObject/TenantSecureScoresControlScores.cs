@@ -38,7 +38,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual bool IsApplicable { get; set; }
         public virtual string controlState { get; set; }
         public virtual DateTime lastSynced { get; set; }
-        public virtual double scoreInPercentage { get; set; }
+        public virtual double? scoreInPercentage { get; set; }
         public virtual string State { get; set; }
         public virtual bool? on { get; set; }
         public virtual bool? NotScored { get; set; }
