@@ -37,7 +37,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
             
 
         /// <summary>
-        /// Two records are equal when tenantId and reportRefreshDate match. A null argument or an
+        /// Two records are equal when tenantId and reportDate match. A null argument or an
         /// object of another type returns false, because the failed cast is caught.
         /// </summary>
         public override bool Equals(Object obj)
@@ -45,7 +45,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
             try
             {
                 EmailActivityCounts a = (EmailActivityCounts) obj;
-                if (a?.tenantId == tenantId && a?.reportRefreshDate == reportRefreshDate)
+                if (a?.tenantId == tenantId && a?.reportDate == reportDate)
                 {
                     return true;
                 }
@@ -56,9 +56,9 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 
         public override int GetHashCode()
         {
-            // The hash joins the same two fields as Equals. For example, tenant 7 with refresh
+            // The hash joins the same two fields as Equals. For example, tenant 7 with report
             // date D hashes the string "7|D".
-            return string.Join("|", new List<Object>() { tenantId, reportRefreshDate }).GetHashCode();
+            return string.Join("|", new List<Object>() { tenantId, reportDate }).GetHashCode();
         }
 
         /// <summary>
@@ -81,8 +81,8 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public EmailActivityCountsMap()
         {
             Table(tableName);
-            // The table key is tenantId plus reportDate, while Equals and GetHashCode use
-            // reportRefreshDate, so the two notions of identity can differ.
+            // The table key is tenantId plus reportDate, and Equals and GetHashCode use
+            // the same two fields.
             ComposedId(map =>
             {
                 map.Property(x => x.tenantId);
