@@ -34,7 +34,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         public virtual string reportPeriod { get; set; }
 
         /// <summary>
-        /// Equality uses tenantId and reportRefreshDate, matching GetHashCode, so equal records
+        /// Equality uses tenantId and reportDate, matching GetHashCode, so equal records
         /// always hash alike.
         /// </summary>
         public override bool Equals(object obj)
@@ -44,7 +44,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
                 // A null or non-matching argument becomes null here; it then either fails the
                 // tenant comparison or throws on the dereference and is caught as false.
                 YammerActivityCounts objYammerActivityCounts = obj as YammerActivityCounts;
-                if (tenantId == objYammerActivityCounts?.tenantId && reportRefreshDate == objYammerActivityCounts.reportRefreshDate)
+                if (tenantId == objYammerActivityCounts?.tenantId && reportDate == objYammerActivityCounts.reportDate)
                     return true;
             }
             catch (Exception)
@@ -61,7 +61,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
         /// </summary>
         public override int GetHashCode()
         {
-            List<Object> keys = new List<Object> { tenantId, reportRefreshDate };
+            List<Object> keys = new List<Object> { tenantId, reportDate };
             string cacheKey = string.Join("|", keys);
 
             // String hash codes vary between process runs on .NET 6, so this value must not be
