@@ -179,6 +179,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph
                     if (ServiceApplicationInfoCache.Get(tenantId, ServiceApplicationName.ZalmeVanServiceApplication) == null)
                     {
                         Log.Info($"T:{tenantId} ServiceApp creation error for TenantId:{tenantId}. So Skipping Data Collection");
+                        current.Finish(TaskResult.Error);
                         return;
                     }
                 }
