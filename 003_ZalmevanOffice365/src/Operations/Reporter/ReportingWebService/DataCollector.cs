@@ -703,6 +703,7 @@ public class DataCollector
                 Thread.Sleep(TimeSpan.FromMinutes(4));
                 return Request<T>(reportName, filter);
             }
+            throw;
         }
         return new List<T>();
     }
