@@ -225,6 +225,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 {
                     var result = session.CreateCriteria<MailTrafficTransform>()
                             .SetProjection(projectionList_mailTraficTopSummary)
+                            .Add(Restrictions.Eq("TenantId", tenantId))
                             .Add(Restrictions.Ge("Date", startDate))
                             .Add(Restrictions.Le("Date", endDate))
                             .List<object>();
@@ -250,6 +251,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                 {
                     var result = session.CreateCriteria<MailTrafficTransform>()
                             .SetProjection(projectionList_mailTrafficTop10)
+                            .Add(Restrictions.Eq("TenantId", tenantId))
                             .Add(Restrictions.Ge("Date", startDate))
                             .Add(Restrictions.Le("Date", endDate))
                             .List<object>();
@@ -296,6 +298,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                     // renaming it breaks the sort.
                     var result = session.CreateCriteria<MailTrafficTopTransform>()
                         .SetProjection(projectionList)
+                        .Add(Restrictions.Eq("TenantId", tenantId))
                         .Add(Restrictions.Ge("Date", startDate))
                         .Add(Restrictions.Le("Date", endDate))
                         .Add(restriction)
