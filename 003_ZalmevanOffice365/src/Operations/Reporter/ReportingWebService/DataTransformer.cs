@@ -187,18 +187,18 @@ public class DataTransformer
 		using (var session = DBService.GetSession(false))
 		using (var transaction = session.BeginTransaction())
 		{
-			// Tenant id 0 means every tenant; the ordering below does not include TenantId, so
-			// grouping relies on Date and C1 alone.
+			// Tenant id 0 means every tenant; the ordering below starts with TenantId, so
+			// grouping uses tenant, Date and C1.
 			var criterion = tenantId == 0 ? Restrictions.Ge("SummaryDate", date) : Restrictions.And(Restrictions.Ge("SummaryDate", date), Restrictions.Eq("TenantId", tenantId));
 
-			var orderBy = new List<Order>() { Order.Asc("SummaryDate"), Order.Asc("C1"), Order.Asc("Category") };
+			var orderBy = new List<Order>() { Order.Asc("TenantId"), Order.Asc("SummaryDate"), Order.Asc("C1"), Order.Asc("Category") };
 
 			ReportRecord.MailTrafficSummaryTransform addedItem = null;
 			var propertyDescriptor = System.ComponentModel.TypeDescriptor.GetProperties(new ReportRecord.MailTrafficSummaryTransform());
 
 			foreach (var item in DBService.FetchDatabaseItems<ReportRecord.MailTrafficSummary>(criterion, orderBy))
 			{
-				if (addedItem != null && (item.SummaryDate != addedItem.Date || item.C1 != addedItem.Name))
+				if (addedItem != null && (item.TenantId != addedItem.TenantId || item.SummaryDate != addedItem.Date || item.C1 != addedItem.Name))
 				{
 					session.SaveOrUpdate(addedItem);
 					addedItem = null;
@@ -277,15 +277,15 @@ public class DataTransformer
 		{
 			var criterion = tenantId == 0 ? Restrictions.Ge("Date", date) : Restrictions.And(Restrictions.Eq("TenantId", tenantId), Restrictions.Ge("Date", date));
 
-			var orderBy = new List<Order>() { Order.Asc("Date"), Order.Asc("VerdictSourceId"), Order.Asc("EventType"), Order.Asc("DirectionId") };
+			var orderBy = new List<Order>() { Order.Asc("TenantId"), Order.Asc("Date"), Order.Asc("VerdictSourceId"), Order.Asc("EventType"), Order.Asc("DirectionId") };
 
 			ReportRecord.MailTrafficATPTransform addedItem = null;
 			var propertyDescriptor = System.ComponentModel.TypeDescriptor.GetProperties(new ReportRecord.MailTrafficATPTransform());
 			foreach (var item in DBService.FetchDatabaseItems<ReportRecord.MailTrafficATP>(criterion, orderBy))
 			{
-				// Grouped by date and verdict source; the ordering puts VerdictSourceId right
+				// Grouped by tenant, date and verdict source; the ordering puts VerdictSourceId right
 				// after Date so each group arrives contiguously.
-				if (addedItem != null && (item.Date != addedItem.Date || item.VerdictSourceId != addedItem.VerdictSourceId))
+				if (addedItem != null && (item.TenantId != addedItem.TenantId || item.Date != addedItem.Date || item.VerdictSourceId != addedItem.VerdictSourceId))
 				{
 					session.SaveOrUpdate(addedItem);
 					addedItem = null;
@@ -377,16 +377,16 @@ public class DataTransformer
 		{
 			var criterion = tenantId == 0 ? Restrictions.Ge("Date", date) : Restrictions.And(Restrictions.Eq("TenantId", tenantId), Restrictions.Ge("Date", date));
 
-			var orderBy = new List<Order>() { Order.Asc("Date"), Order.Asc("DlpPolicy"), Order.Asc("TransportRule"), Order.Asc(("EventType")), Order.Asc("DirectionId") };
+			var orderBy = new List<Order>() { Order.Asc("TenantId"), Order.Asc("Date"), Order.Asc("DlpPolicy"), Order.Asc("TransportRule"), Order.Asc(("EventType")), Order.Asc("DirectionId") };
 
 			ReportRecord.MailTrafficPolicyTransform addedItem = null;
 			var propertyDescriptor = System.ComponentModel.TypeDescriptor.GetProperties(new ReportRecord.MailTrafficPolicyTransform());
 			foreach (var item in DBService.FetchDatabaseItems<ReportRecord.MailTrafficPolicy>(criterion, orderBy))
 			{
-				// The && binds tighter than ||, so a new group starts on a new date, or when
-				// neither DlpPolicy nor TransportRule equals the current Name; a row matching
+				// The && binds tighter than ||, so a new group starts on a new tenant or date, or
+				// when neither DlpPolicy nor TransportRule equals the current Name; a row matching
 				// either one keeps filling the current group.
-				if (addedItem != null && (item.Date != addedItem.Date || item.DlpPolicy != addedItem.Name && item.TransportRule != addedItem.Name))
+				if (addedItem != null && (item.TenantId != addedItem.TenantId || item.Date != addedItem.Date || item.DlpPolicy != addedItem.Name && item.TransportRule != addedItem.Name))
 				{
 					session.SaveOrUpdate(addedItem);
 					addedItem = null;
@@ -426,14 +426,14 @@ public class DataTransformer
 		{
 			var criterion = tenantId == 0 ? Restrictions.Ge("Date", date) : Restrictions.And(Restrictions.Eq("TenantId", tenantId), Restrictions.Ge("Date", date));
 
-			var orderBy = new List<Order>() { Order.Asc("Date"), Order.Asc("EventType"), Order.Asc("DirectionId") };
+			var orderBy = new List<Order>() { Order.Asc("TenantId"), Order.Asc("Date"), Order.Asc("EventType"), Order.Asc("DirectionId") };
 
 			ReportRecord.MailflowStatusTransform addedItem = null;
 			var propertyDescriptor = System.ComponentModel.TypeDescriptor.GetProperties(new ReportRecord.MailflowStatusTransform());
 			foreach (var item in DBService.FetchDatabaseItems<ReportRecord.MailflowStatus>(criterion, orderBy))
 			{
-				// One status row per date holding all event types for both directions.
-				if (addedItem != null && (item.Date != addedItem.Date))
+				// One status row per tenant and date holding all event types for both directions.
+				if (addedItem != null && (item.TenantId != addedItem.TenantId || item.Date != addedItem.Date))
 				{
 					session.SaveOrUpdate(addedItem);
 					addedItem = null;
