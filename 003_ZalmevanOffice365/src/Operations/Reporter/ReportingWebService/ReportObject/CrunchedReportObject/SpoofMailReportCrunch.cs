@@ -66,18 +66,17 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         public override bool Equals(object obj)
         {
             SpoofMailReportCrunch otherObj = (SpoofMailReportCrunch)obj;
-            // Equality uses only tenant, date, TotalDomainCount and TotalMailCount. Period and the
-            // per-category counts are ignored.
-            if (otherObj?.TenantId == TenantId && otherObj.Date == Date && otherObj.TotalDomainCount == TotalDomainCount && otherObj.TotalMailCount == TotalMailCount)
+            // Equality uses only the composed key: tenant, date and period. The counts are ignored.
+            if (otherObj?.TenantId == TenantId && otherObj.Date == Date && otherObj.Period == Period)
                 return true;
             return false;
         }
 
         public override int GetHashCode()
         {
-            // The hash uses the same four fields as Equals, so equal objects hash alike. If a
+            // The hash uses the same three fields as Equals, so equal objects hash alike. If a
             // field is added to Equals, add it here too.
-            return String.Join("|", new List<object>() { this.TenantId, this.Date, this.TotalDomainCount, this.TotalMailCount }).GetHashCode();
+            return String.Join("|", new List<object>() { this.TenantId, this.Date, this.Period }).GetHashCode();
         }
 
         //
