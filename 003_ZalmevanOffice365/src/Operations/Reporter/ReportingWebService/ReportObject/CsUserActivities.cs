@@ -50,7 +50,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         #endregion
 
         /// <summary>
-        /// Equality uses TenantId and Date only, while the mapping below also keys on UserName.
+        /// Equality uses TenantId, Date and UserName, the same fields the mapping below keys on.
         /// </summary>
         public override bool Equals(System.Object obj)
         {
@@ -60,18 +60,17 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
             // When obj is null, compare?.TenantId and compare?.Date yield null, so the comparison
             // fails and the method returns false; when obj is another type, the cast above throws
             // first.
-            if (compare?.TenantId == this.TenantId && compare?.Date == this.Date) return true;
+            if (compare?.TenantId == this.TenantId && compare?.Date == this.Date && compare?.UserName == this.UserName) return true;
 
             return false;
         }
 
         /// <summary>
-        /// The hash covers the same two fields as Equals, TenantId and Date, and leaves out
-        /// UserName, so every user of one tenant on one day shares one hash value.
+        /// The hash covers the same three fields as Equals, TenantId, Date and UserName.
         /// </summary>
         public override int GetHashCode()
         {
-            return String.Join("|", new List<object>() { this.TenantId, this.Date }).GetHashCode();
+            return String.Join("|", new List<object>() { this.TenantId, this.Date, this.UserName }).GetHashCode();
         }
     }
 
