@@ -20,14 +20,14 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         public virtual Guid DeviceCompliancePolicy { get; set; }
         public virtual string DeviceUserName { get; set; }
         /// <summary>
-        /// Two summaries are equal whenever their TenantId matches, whatever the other fields hold.
+        /// Two summaries are equal whenever their TenantId and EndDate match, whatever the other fields hold.
         /// A null argument gives false, because the null-conditional TenantId never equals a set
         /// value.
         /// </summary>
         public override bool Equals(object obj)
         {
             DeviceComplianceSummary objValue = (DeviceComplianceSummary)obj;
-            if (objValue?.TenantId == TenantId) { return true; }
+            if (objValue?.TenantId == TenantId && objValue?.EndDate == EndDate) { return true; }
 
             return false;
         }
