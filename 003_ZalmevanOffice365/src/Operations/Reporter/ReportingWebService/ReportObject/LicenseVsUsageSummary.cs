@@ -23,17 +23,17 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
             // A direct cast, so passing an object of another type throws instead of returning
             // false.
             LicenseVsUsageSummary _object = (LicenseVsUsageSummary)obj;
-            // Equality compares only TenantId and Date, while the mapped key also includes
-            // TenantGuid and Workload. Two rows for different workloads on the same day therefore
-            // compare equal.
-            return _object != null && _object.TenantId == TenantId && _object.Date == Date;
+            // Equality compares all four columns of the mapped key: TenantId, Date, TenantGuid and
+            // Workload.
+            return _object != null && _object.TenantId == TenantId && _object.Date == Date
+                && _object.TenantGuid == TenantGuid && _object.Workload == Workload;
         }
 
         public override int GetHashCode()
         {
-            // The hash is built from the same two fields as Equals, keeping equal objects on equal
+            // The hash is built from the same four fields as Equals, keeping equal objects on equal
             // hashes.
-            return string.Join("|", new List<object> { TenantId, Date }).GetHashCode();
+            return string.Join("|", new List<object> { TenantId, Date, TenantGuid, Workload }).GetHashCode();
         }
     }
 
