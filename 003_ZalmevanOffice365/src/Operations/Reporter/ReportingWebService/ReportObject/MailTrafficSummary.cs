@@ -105,7 +105,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
                 // Rows must arrive grouped by date and name so that consecutive rows of one
                 // summary can be merged; the loop below only compares each row with the one kept
                 // from the previous row.
-                var sortOrders = new List<NHibernate.Criterion.Order>{ Order.Asc("Date"), Order.Asc("Name"), Order.Asc("EventTypeId") };
+                var sortOrders = new List<NHibernate.Criterion.Order>{ Order.Asc("Date"), Order.Asc("Name"), Order.Asc("EventTypeId"), Order.Asc("TenantId") };
                 // Only event types 12, 13, 14, 15 and 19 are read; any other type would produce a
                 // summary without a category and be dropped.
                 var exp = Restrictions.Or(
@@ -141,7 +141,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
                         // Further type 13 rows with the same date and name add their counts to the
                         // pending summary, e.g. C2 "40" plus a row count of 5 gives "45". C2 is
                         // parsed with Convert.ToInt32, so a non-numeric value throws.
-                        if (trafficSummary.SummaryDate == row.Date && trafficSummary.C1 == row.Name && row.EventTypeId == 13)
+                        if (trafficSummary.TenantId == row.TenantId && trafficSummary.SummaryDate == row.Date && trafficSummary.C1 == row.Name && row.EventTypeId == 13)
                         {
                             trafficSummary.C2 = Convert.ToString(Convert.ToInt32(trafficSummary.C2) + row.MessageCount);
                             continue;
