@@ -23,15 +23,15 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         public virtual string DeviceType { get; set; }
 
         /// <summary>
-        /// Equality looks only at TenantId, so two summaries for different platforms in the same
-        /// tenant are equal. An argument of another type throws on the cast, and a null argument
-        /// compares its TenantId as null.
+        /// Equality looks at TenantId and Platform, so two summaries for different platforms in the
+        /// same tenant differ. An argument of another type throws on the cast, and a null argument
+        /// compares its TenantId and Platform as null.
         /// </summary>
         public override bool Equals(Object obj)
         {
             MobileDeviceDashboardSummary row = (MobileDeviceDashboardSummary)obj;
 
-            if (row?.TenantId == this.TenantId)
+            if (row?.TenantId == this.TenantId && row?.Platform == this.Platform)
             {
                 return true;
             }
@@ -39,12 +39,12 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         }
 
         /// <summary>
-        /// Hashes the same single field that Equals uses, keeping equal rows in the same hash
+        /// Hashes the same fields that Equals uses, keeping equal rows in the same hash
         /// bucket.
         /// </summary>
         public override int GetHashCode()
         {
-            var type = new List<Object> { this.TenantId };
+            var type = new List<Object> { this.TenantId, this.Platform };
             return string.Join("|", type).GetHashCode();
         }
     }
