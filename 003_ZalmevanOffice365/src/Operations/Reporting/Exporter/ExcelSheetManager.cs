@@ -108,9 +108,9 @@ namespace Zalmevan.Office365.Operations.Reporting.Exporter {
                         row.CreateCell(this._columnNumber++).SetCellValue(value == null ? null : value.ToString());
                     }
                 }
-                // OpenOrCreate does not truncate the file. The workbook only grows between saves,
-                // so each write fully covers the previous one.
-                using (FileStream stream = new FileStream(this._fileLocation, FileMode.OpenOrCreate, FileAccess.Write)) {
+                // Create truncates any existing file, so each save fully replaces the previous
+                // content.
+                using (FileStream stream = new FileStream(this._fileLocation, FileMode.Create, FileAccess.Write)) {
                     _excelWorkBook.Write(stream);
                 }
                 return true;
@@ -140,7 +140,7 @@ namespace Zalmevan.Office365.Operations.Reporting.Exporter {
                         row.CreateCell(this._columnNumber++).SetCellValue(value == null ? null : value.ToString());
                     }
                 }
-                using (FileStream stream = new FileStream(this._fileLocation, FileMode.OpenOrCreate, FileAccess.Write)) {
+                using (FileStream stream = new FileStream(this._fileLocation, FileMode.Create, FileAccess.Write)) {
                     this._xlsxWorkBook.Write(stream);
                 }
                 return true;

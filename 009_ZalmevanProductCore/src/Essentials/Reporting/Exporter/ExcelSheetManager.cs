@@ -205,9 +205,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
                     }
                 }
 
-                // OpenOrCreate does not truncate, so writing a smaller workbook over a longer
-                // existing file can leave trailing bytes.
-                using (FileStream fs = new FileStream(_fileLocation, FileMode.OpenOrCreate, FileAccess.Write))
+                // Create truncates any existing file, so each save fully replaces the previous
+                // content.
+                using (FileStream fs = new FileStream(_fileLocation, FileMode.Create, FileAccess.Write))
                 {
                     _excelWorkBook.Write(fs);
                 }
@@ -266,7 +266,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
                     }
                 }
 
-                using (FileStream fs = new FileStream(_fileLocation, FileMode.OpenOrCreate, FileAccess.Write))
+                using (FileStream fs = new FileStream(_fileLocation, FileMode.Create, FileAccess.Write))
                 {
                     _xlsxWorkBook.Write(fs);
                 }
