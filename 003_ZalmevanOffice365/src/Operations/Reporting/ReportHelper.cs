@@ -617,7 +617,11 @@ namespace Zalmevan.Office365.Operations.Reporting
         public static ReportsFilter getFilter(int filterId)
         {
             ReportsFilter reportsFilter = null;
-            IList<ReportsFilter> filterList = DBService.GetSession().CreateCriteria<ReportsFilter>().Add(Restrictions.Eq("filterId", filterId)).List<ReportsFilter>();
+            IList<ReportsFilter> filterList;
+            using (var session = DBService.GetSession())
+            {
+                filterList = session.CreateCriteria<ReportsFilter>().Add(Restrictions.Eq("filterId", filterId)).List<ReportsFilter>();
+            }
             if (filterList != null && filterList.Count > 0)
             {
                 reportsFilter = filterList.First<ReportsFilter>();

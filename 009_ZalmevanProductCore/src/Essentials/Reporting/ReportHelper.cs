@@ -1882,8 +1882,12 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
         public static ReportsFilter GetFilter(int filterId)
         {
             ReportsFilter filterValues = null;
-            IList<ReportsFilter> filterList = DBService.GetSession().CreateCriteria<ReportsFilter>()
-                .Add(Restrictions.Eq("filterId", filterId)).List<ReportsFilter>();
+            IList<ReportsFilter> filterList;
+            using (ISession session = DBService.GetSession())
+            {
+                filterList = session.CreateCriteria<ReportsFilter>()
+                    .Add(Restrictions.Eq("filterId", filterId)).List<ReportsFilter>();
+            }
             if (filterList != null && filterList.Count > 0)
             {
                 filterValues = filterList.First();
