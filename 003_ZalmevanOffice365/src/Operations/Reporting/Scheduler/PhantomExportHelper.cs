@@ -20,17 +20,17 @@ namespace Zalmevan.Office365.Operations.Reporting.Scheduler
             string signature = SignatureVerifier.GetSignature();
 
             string efDomainName = ProductInfo.GetApplicationEndpoint(true);
-            // Only customFilters and the whole inner address are URL-encoded; the other values go
-            // in as given, so any that hold '&' or '=' change the query.
+            // The free-text values and the whole inner address are URL-encoded, so values that hold
+            // '&' or '=' stay within their own parameter.
             string url = @"{0}/reportExport.html?reportId={1}&name={2}&time={3}&searchStr={4}&customFilters={5}&filterId={6}&usId={7}&sortOptions={8}&profileId={9}".FormatWith(efDomainName,
                      info.reportId,
-                     info.reportName,
-                     System.DateTime.UtcNow.ToString("F"),
-                     searchStr,
+                     HttpUtility.UrlEncode(info.reportName),
+                     HttpUtility.UrlEncode(System.DateTime.UtcNow.ToString("F")),
+                     HttpUtility.UrlEncode(searchStr),
                      HttpUtility.UrlEncode(customFilters.ToJsonString()),
-                     filterId,
+                     HttpUtility.UrlEncode(filterId),
                      tabGUID, 
-                     sortOptions,
+                     HttpUtility.UrlEncode(sortOptions),
                      profileId);
 
             // The inner export address is encoded once more so it survives as a single redirectTo
