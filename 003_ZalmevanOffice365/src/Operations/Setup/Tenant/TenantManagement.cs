@@ -375,7 +375,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                     return false;
 
 
-                if (tenantInfo.IsEnabled())
+                if (tenantInfo.IsEnabled)
                 {
                     return Retain(tenantInfo);
                 }
