@@ -2,6 +2,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations.CamlQu
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Security;
     using System.Text;
@@ -98,7 +99,8 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations.CamlQu
         {
             // XML-escapes the value so characters such as < and & cannot break the query markup.
             // Field names are inserted without escaping.
-            return SecurityElement.Escape(value?.ToString() ?? string.Empty);
+            var text = value is DateTime date ? date.ToString("s", CultureInfo.InvariantCulture) : value?.ToString();
+            return SecurityElement.Escape(text ?? string.Empty);
         }
 
         public string BuildQuery()
