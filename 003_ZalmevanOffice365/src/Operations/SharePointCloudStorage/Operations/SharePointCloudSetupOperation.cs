@@ -73,7 +73,19 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
             // was saved, not that setup finished. The current-setup entry below is removed
             // straight away either way.
             if (apiResponse.statusCode == ApiResponse.SUCCESS_CODE)
-                Task.Run(() => GetRequiredProperties());
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        GetRequiredProperties();
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Exception(ex, $"Can't fetch SPO site info, SharePoint cloud storage setup failed. TenantId:{spoStorageInfo.SiteTenantId}, SiteUrl:{spoStorageInfo.SiteUrl}", true);
+                        spoStorageInfo.UpdateSpoStorageInfoStatus(SetupStatus.Failed, "Failed to fetch '" + spoStorageInfo.SiteTitle + "' SharePoint site info" + ", Please resetup SharePoint cloud storage again.");
+                        RemoveOldProductLevelSpoStorageInfo();
+                    }
+                });
             else
                 RemoveOldProductLevelSpoStorageInfo();
             RemoveCurrentSetupingSpoStorageInfo(spoStorageInfo.SiteTenantId);
@@ -301,36 +313,46 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
         /// in-progress entry, and a later update replaces the earlier one.
         /// </summary>
         static Dictionary<int, SpoStorageInfo> currentSetupingSpoStorageInfo =new Dictionary<int, SpoStorageInfo>();
+        static readonly object currentSetupingSpoStorageInfoLock = new object();
 
         public static SpoStorageInfo GetCurrentSetupingSpoStorageInfo(int tenantId)
         {
-            if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
-                return currentSetupingSpoStorageInfo[tenantId];
-            else
-                return null;
+            lock (currentSetupingSpoStorageInfoLock)
+            {
+                if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
+                    return currentSetupingSpoStorageInfo[tenantId];
+                else
+                    return null;
+            }
         }
         /// <summary>
         /// An existing entry for the tenant is replaced rather than duplicated.
         /// </summary>
         public static void UpdateCurrentSetupingSpoStorageInfo(int tenantId, SpoStorageInfo spoStorageInfo)
         {
-            if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
-                currentSetupingSpoStorageInfo[tenantId] = spoStorageInfo;
-            else
-                currentSetupingSpoStorageInfo.Add(tenantId, spoStorageInfo);
+            lock (currentSetupingSpoStorageInfoLock)
+            {
+                if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
+                    currentSetupingSpoStorageInfo[tenantId] = spoStorageInfo;
+                else
+                    currentSetupingSpoStorageInfo.Add(tenantId, spoStorageInfo);
+            }
         }
         /// <summary>
         /// This returns false when the tenant had no entry, and does not treat that as an error.
         /// </summary>
         public static bool RemoveCurrentSetupingSpoStorageInfo(int tenantId)
         {
-            if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
+            lock (currentSetupingSpoStorageInfoLock)
             {
-                currentSetupingSpoStorageInfo.Remove(tenantId);
-                return true;
+                if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
+                {
+                    currentSetupingSpoStorageInfo.Remove(tenantId);
+                    return true;
+                }
+                else 
+                    return false;
             }
-            else 
-                return false;
         }
 
         private void UpdateOldProductLevelSpoStorageInfo()
