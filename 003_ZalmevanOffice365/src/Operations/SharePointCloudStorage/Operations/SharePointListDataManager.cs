@@ -183,10 +183,9 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                 }
 
                 siteLevelListManagement.CreateListItem(listName, properties);
-                // Only when this call runs is the queued creation sent to the server; a failure
-                // there throws and is logged, returning false.
-                siteLevelListManagement.Execute();
-                return true;
+                // Only when this call runs is the queued creation sent to the server; its result
+                // is returned, and a thrown failure is logged, returning false.
+                return siteLevelListManagement.Execute();
             }
             catch (Exception e)
             {
@@ -209,13 +208,14 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
         {
             try
             {
+                bool status = true;
                 foreach (var item in obj)
                 {
-                    // Each item's result is discarded, so this returns true even when individual
-                    // updates fail or find no match.
-                    Update(item);
+                    // Keeps updating after a failure; the result is true only if every update
+                    // succeeded. An item with no match counts as success.
+                    status &= Update(item);
                 }
-                return true;
+                return status;
             }
             catch (Exception e)
             {
@@ -260,7 +260,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                     // Updates the first item matching the key properties; if several items share
                     // the same key values, the others are left unchanged.
                     siteLevelListManagement.UpdateListItem(listName, properties, item.Id);
-                    siteLevelListManagement.Execute();
+                    return siteLevelListManagement.Execute();
                 }
                 return true;
             }
@@ -307,7 +307,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                     }
 
                     siteLevelListManagement.UpdateListItem(listName, properties, item.Id);
-                    // Unlike Update, the result of executing the queued change is returned to the
+                    // As in Update, the result of executing the queued change is returned to the
                     // caller.
                     return siteLevelListManagement.Execute();
                 }
@@ -332,13 +332,14 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
         {
             try
             {
+                bool status = true;
                 foreach (var item in obj)
                 {
-                    // Each item's result is discarded; a missing item and a failed delete both
-                    // leave this returning true.
-                    Delete(item);
+                    // Keeps deleting after a failure; a missing item counts as success, and the
+                    // result is true only if every delete succeeded.
+                    status &= Delete(item);
                 }
-                return true;
+                return status;
             }
             catch (Exception e)
             {
