@@ -43,7 +43,8 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                 var filesInFolderDict = new Dictionary<string, SharingLinkCreationResponse>();
 
                 //If name contains any invalid characters that are not included in the below RegEx, remove it because it cannot be created as folder
-                name = Regex.Replace(name, @"[^a-zA-Z0-9 ()_-]", "");
+                var latinName = Regex.Replace(name, @"[^a-zA-Z0-9 ()_-]", "");
+                name = string.IsNullOrWhiteSpace(latinName) ? Regex.Replace(name, @"[^\p{L}\p{M}\p{Nd} ()_-]", "") : latinName;
 
                 // Folder layout is Data Store/module/submodule/name, with each non-overwrite
                 // upload in a timestamped subfolder beneath that.
