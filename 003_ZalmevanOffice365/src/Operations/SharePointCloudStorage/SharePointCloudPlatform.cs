@@ -290,11 +290,11 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage
         }
 
         /// <summary>
-        /// itemId is not passed on; 0 is always sent instead.
+        /// itemId is passed on as given.
         /// </summary>
         public bool CreateOrUpdateListItem(string listName, Dictionary<string, object> items, int itemId = 0)
         {
-            SiteListManagement.CreateOrUpdateListItem(listName, items, 0);
+            SiteListManagement.CreateOrUpdateListItem(listName, items, itemId);
             return SiteListManagement.Execute();
         }
 
