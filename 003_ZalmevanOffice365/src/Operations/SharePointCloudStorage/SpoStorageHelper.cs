@@ -143,9 +143,12 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage
                 if (spoStorageInfo != null)
                 {
                     spoStorageInfo.SharingLinkSettings = sharinkLinkInfo;
-                    // The result of this update is ignored, so true is returned and audited even
-                    // if the save fails.
-                    CloudStorageManager.UpdateCloudStorageInfo(CloudPlatform.SHAREPOINT, spoStorageInfo.SiteTenantId, spoStorageInfo);
+                    // Nothing is audited and false is returned when the save fails.
+                    if (!CloudStorageManager.UpdateCloudStorageInfo(CloudPlatform.SHAREPOINT, spoStorageInfo.SiteTenantId, spoStorageInfo))
+                    {
+                        Log.Error($"Error occured while updating sharing settings, T:{tenantId}");
+                        return false;
+                    }
                     AccountAuditTracker.AddAccountAuditTrack(DelegationContext.GetCurrentContext().userId, ModulesEnum.OFFICE365, SubModulesEnum.SHAREPOINT_CLOUD_STORAGE, ActionName.Report, spoStorageInfo.SiteTitle,
                                                     spoStorageInfo.SiteUrl, spoStorageInfo, "SPO cloud configuration updated successfully.");
                     return true;
