@@ -534,10 +534,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
 
                     PartitionRecordManager.UpdatePartitionId(criteria);
 
-                    // Maps a tenant id to its summary. Only the first grouped query adds entries.
-                    // Every later loop indexes into this map directly, so a tenant that appears
-                    // only in a later query throws KeyNotFoundException, which the outer catch
-                    // logs.
+                    // Maps a tenant id to its summary. The device queries index into this map
+                    // directly, while the compliance, policy and action loops add a summary for a
+                    // tenant that is not yet present.
                     var retVars = new Dictionary<int, IntuneStats>();
 
                     var criteriaCloned = CriteriaTransformer.Clone(criteria);
@@ -680,7 +679,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         else if (complianceState == 6)
                             retVars[onlyTenantId].CS_configManager += count;
 
-                        if (isJailbroken.ToLower() == "false")
+                        if (isJailbroken.ToLower() == "true")
                             retVars[onlyTenantId].jailBroken += count;
 
                         if (managementAgent == 1)
@@ -860,11 +859,12 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                     // The upper bound leaves out rows whose inactiveDays is int.MaxValue. Each
                     // threshold query counts every device at or above it, which is why the three
                     // counters nest.
-                    var allRecordsInactive7 = CriteriaTransformer.Clone(criteria)
+                    var criteriaInactive7 = CriteriaTransformer.Clone(criteria)
                         .SetProjection(projectionList)
                         .Add(Restrictions.Ge("inactiveDays", 7))
-                        .Add(Restrictions.Lt("inactiveDays", int.MaxValue))
-                        .List<object>();
+                        .Add(Restrictions.Lt("inactiveDays", int.MaxValue));
+                    DelegationRuleManager.UpdateDelegationRules(criteriaInactive7, true);
+                    var allRecordsInactive7 = criteriaInactive7.List<object>();
                     foreach (var row in allRecordsInactive7)
                     {
                         object[] rows = (object[])row;
@@ -872,10 +872,12 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         var count = Convert.ToInt32(rows[1]);
                         retVars[tenantId_].inactive7 = retVars[tenantId_].inactive7 + count;
                     }
-                    var allRecordsInactive30 = CriteriaTransformer.Clone(criteria)
+                    var criteriaInactive30 = CriteriaTransformer.Clone(criteria)
                         .SetProjection(projectionList)
                         .Add(Restrictions.Ge("inactiveDays", 30))
-                        .Add(Restrictions.Lt("inactiveDays", int.MaxValue)).List<object>();
+                        .Add(Restrictions.Lt("inactiveDays", int.MaxValue));
+                    DelegationRuleManager.UpdateDelegationRules(criteriaInactive30, true);
+                    var allRecordsInactive30 = criteriaInactive30.List<object>();
                     foreach (var row in allRecordsInactive30)
                     {
                         object[] rows = (object[])row;
@@ -883,11 +885,12 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         var count = Convert.ToInt32(rows[1]);
                         retVars[tenantId_].inactive30 = retVars[tenantId_].inactive30 + count;
                     }
-                    var allRecordsInactive180 = CriteriaTransformer.Clone(criteria)
+                    var criteriaInactive180 = CriteriaTransformer.Clone(criteria)
                         .SetProjection(projectionList)
                         .Add(Restrictions.Ge("inactiveDays", 180))
-                        .Add(Restrictions.Lt("inactiveDays", int.MaxValue))
-                        .List<object>();
+                        .Add(Restrictions.Lt("inactiveDays", int.MaxValue));
+                    DelegationRuleManager.UpdateDelegationRules(criteriaInactive180, true);
+                    var allRecordsInactive180 = criteriaInactive180.List<object>();
                     foreach (var row in allRecordsInactive180)
                     {
                         object[] rows = (object[])row;
@@ -940,6 +943,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         var count = Convert.ToInt32(dataRow[1]);
                         var wl = Convert.ToInt32(dataRow[2]);
 
+                        if (!retVars.ContainsKey(tenantId_))
+                            retVars[tenantId_] = new IntuneStats(Office365DelegationControl.Tenant.id, tenantId_, profileId);
+
                         if(wl == 0)
                             retVars[tenantId_].UCS_unknown += count;
                         else if(wl == 1)
@@ -980,6 +986,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         var tenantId_ = Convert.ToInt32(dataRow[0]);
                         var count = Convert.ToInt32(dataRow[1]);
                         var wl = Convert.ToInt32(dataRow[2]);
+
+                        if (!retVars.ContainsKey(tenantId_))
+                            retVars[tenantId_] = new IntuneStats(Office365DelegationControl.Tenant.id, tenantId_, profileId);
 
                         if(wl == 0)
                             retVars[tenantId_].DCS_unknown += count;
@@ -1023,6 +1032,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         var tenantId_ = Convert.ToInt32(dataRow[0]);
                         var count = Convert.ToInt32(dataRow[1]);
                         var wl = Convert.ToInt32(dataRow[2]);
+
+                        if (!retVars.ContainsKey(tenantId_))
+                            retVars[tenantId_] = new IntuneStats(Office365DelegationControl.Tenant.id, tenantId_, profileId);
 
                         if(wl == 0)
                             retVars[tenantId_].CP_unknown += count;
@@ -1071,6 +1083,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Intune.Persisters
                         var count = Convert.ToInt32(dataRow[1]);
                         var wl = Convert.ToInt32(dataRow[2]);
                         var state = Convert.ToInt32(dataRow[3]);
+
+                        if (!retVars.ContainsKey(tenantId_))
+                            retVars[tenantId_] = new IntuneStats(Office365DelegationControl.Tenant.id, tenantId_, profileId);
 
                         if (wl == 0)
                             retVars[tenantId_].RA_unknown += count;
