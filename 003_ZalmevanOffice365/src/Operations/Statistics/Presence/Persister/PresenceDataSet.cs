@@ -38,9 +38,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                 if (!UserId.IsNullOrEmpty())
                     ids.Add(Guid.Parse(UserId));
 
-                // If no name resolves and no UserId is given, no user restriction is added, so
-                // every user of the tenant matches.
-                if (ids.Any())
+                // If names are given but none resolves and no UserId is given, the empty restriction
+                // matches no user. With no names and no UserId, every user of the tenant matches.
+                if (ids.Any() || (userPrincipalName != null && userPrincipalName.Any()))
                     foreach (var criteria in criterias)
                     {
                         criteria.Add(Restrictions.In("UserId", ids));
@@ -128,7 +128,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
         [System.Text.Json.Serialization.JsonIgnore, JsonIgnore]
         public Func<UserActivity, long> activitySelectorByvalue;
         private PresenceActivityType activitySelectorByEnum;
-        public long TotalOrgSeconds => userCount;
+        public long TotalOrgSeconds => aggregatedCount;
         public List<ThumbnailUserInfo> ThumbnailUsers = new();
         public HashSet<string> thumbnailUserIds = new();
         public PresenceDataSet(Func<UserActivity, long> activitySelector, PresenceActivityType activitySelectorByEnum)
