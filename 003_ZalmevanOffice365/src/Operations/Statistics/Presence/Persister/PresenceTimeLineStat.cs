@@ -504,11 +504,10 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                                     ret.Add(tenantId, new Dictionary<DateTime, PresenceTimeLineStat>() { { userShift.startTime, new PresenceTimeLineStat(Office365DelegationControl.Tenant.id, tenantId, profileId) } });
 
                                 // Takes the first existing date key that lies less than five
-                                // minutes before the shift start. This also matches any key that
-                                // lies after the start, because a negative difference passes. Key
-                                // order is insertion order, so the earlier steps decide which key
-                                // wins.
-                                var nearestDate = ret[tenantId].Keys.Where(x => userShift.startTime.Subtract(x).TotalMinutes < 5).FirstOrDefault();
+                                // minutes before the shift start. Keys that lie after the start
+                                // are not matched. Key order is insertion order, so the earlier
+                                // steps decide which key wins.
+                                var nearestDate = ret[tenantId].Keys.Where(x => userShift.startTime.Subtract(x).TotalMinutes >= 0 && userShift.startTime.Subtract(x).TotalMinutes < 5).FirstOrDefault();
                                 // default(DateTime) from FirstOrDefault means no key matched. In
                                 // that case the shift start itself becomes a new date key.
                                 if (nearestDate == new DateTime())
@@ -589,8 +588,9 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
             using (var sess = DBService.GetSession())
             {
                 var criteria = sess.CreateCriteria<TeamsUserEntity>()
-                   .Add(Restrictions.Eq("ScopeId", scopeId))
                 .Add(ETService.enabledEntitiesCriteria);
+                if (scopeId != 0)
+                    criteria.Add(Restrictions.Eq("ScopeId", scopeId));
                 Zalmevan.ProductCore.Essentials.Delegation.DelegationRuleManager.UpdateDelegationRules(criteria);
                 criteria.SetProjection(NHibernate.Criterion.Projections.RowCountInt64());
                 // Counts enabled Teams users of the scope as the tenant total, independent of the
