@@ -71,13 +71,16 @@ namespace Zalmevan.Office365.Operations.Statistics.StatisticsCallBack
                 var descriptors = PropertyDescriptorCollectionCache.Get(type);
                 long UsedStorageBytes = long.Parse(descriptors["totalStorageQuotaUsed"]?.GetValue(crunchedStat).ToString() ?? "0");
                 double percentage = double.Parse(descriptors["storageUsedPercentage"]?.GetValue(crunchedStat).ToString() ?? "0");
-                // A percentage of 0 divides to infinity or NaN before the cast to long, so the
-                // result does not mean anything.
-                long TotalStorageBytes = (long)((UsedStorageBytes / percentage) * 100);
-                long StorageRemainingBytes = TotalStorageBytes - UsedStorageBytes;
+                // A percentage of 0 would divide to infinity or NaN before the cast to long, so
+                // the totals are only derived when the percentage is not zero.
+                if (percentage != 0)
+                {
+                    long TotalStorageBytes = (long)((UsedStorageBytes / percentage) * 100);
+                    long StorageRemainingBytes = TotalStorageBytes - UsedStorageBytes;
 
-                descriptors["totalStorageQuota"]?.SetValue(crunchedStat, TotalStorageBytes);
-                descriptors["storageRemaining"]?.SetValue(crunchedStat, StorageRemainingBytes);
+                    descriptors["totalStorageQuota"]?.SetValue(crunchedStat, TotalStorageBytes);
+                    descriptors["storageRemaining"]?.SetValue(crunchedStat, StorageRemainingBytes);
+                }
 
                 UpdateProgress(crunchedStat);
             }
