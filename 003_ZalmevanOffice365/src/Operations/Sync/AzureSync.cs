@@ -447,7 +447,7 @@ namespace Zalmevan.Office365.Operations.Sync
 
                         var fetchedSoftDeletedObjects = GetBatchResponse(tenantId, urlsToFetch, "v1.0");                     
 
-                        foreach (var fetched in fetchedSoftDeletedObjects)
+                        foreach (var fetched in fetchedSoftDeletedObjects ?? new List<Response<Dictionary<string, dynamic>>>())
                         {
                             if (fetched.body.value != null)
                             {
@@ -497,11 +497,10 @@ namespace Zalmevan.Office365.Operations.Sync
         public static void HandleDirectoryLink(DirectoryLink newLink, bool isInitialSync = false)
         {
             // Groups touched in a delta sync are recorded so that post-collection counts are
-            // recomputed only for them. The tenant's set must already exist, which Collect ensures
-            // only for types exposing HandleObjectBasedMethods.
+            // recomputed only for them. The tenant's set is created here if it does not exist yet.
             if(newLink.sourceObjectType == DirectoryObjectType.Group.id && !isInitialSync)
             {
-                if (!groupId[newLink.tenantId].Contains(newLink.sourceObjectId)) groupId[newLink.tenantId].Add(newLink.sourceObjectId); 
+                groupId.GetOrAdd(newLink.tenantId, _ => new HashSet<Guid>()).Add(newLink.sourceObjectId); 
             }
 
             var oldLink = O365ObjectsUtil.GetDirectoryLink(newLink.tenantId, newLink.associationType, newLink.sourceObjectId, newLink.targetObjectId);
