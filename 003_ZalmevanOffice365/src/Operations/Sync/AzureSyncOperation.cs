@@ -183,7 +183,7 @@ namespace Zalmevan.Office365.Operations.Sync
         {
             this.totalChanges = totalChanges;
             this.objectChanges = objectChanges;
-            timeTaken = DateTime.UtcNow.Subtract(startTime).Seconds;
+            timeTaken = (long) DateTime.UtcNow.Subtract(startTime).TotalSeconds;
             operationStatus = true;
             Update();
         }
