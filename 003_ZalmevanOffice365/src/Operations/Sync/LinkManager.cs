@@ -78,11 +78,11 @@ namespace Zalmevan.Office365.Operations.Sync
             {
                 // A link is retired when either its source or its target is a deleted user. Links
                 // already marked deleted are excluded so they are not counted again.
-                var query = $"update office365_do_directory_link set aad_is_deleted = true where (source_object_id in (SELECT object_id FROM public.office365_do_user where aad_is_deleted = true) or target_object_id in (SELECT object_id FROM public.office365_do_user where aad_is_deleted = true)) and aad_is_deleted = false";
-                count = session.CreateSQLQuery(query).ExecuteUpdate();
+                var query = $"update office365_do_directory_link set aad_is_deleted = true where (source_object_id in (SELECT object_id FROM public.office365_do_user where aad_is_deleted = true) or target_object_id in (SELECT object_id FROM public.office365_do_user where aad_is_deleted = true)) and aad_is_deleted = false and tenant_id = :tenantId";
+                count = session.CreateSQLQuery(query).SetParameter("tenantId", tenantId).ExecuteUpdate();
             }
 
-            UpdateLinks(tenantId, null, true, false);
+            UpdateLinks(tenantId, null, true, false, true);
 
             return count;
         }
