@@ -332,22 +332,20 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 							if (isFull)
 							{
 								Log.Info("Deleting Old values for Full Sync " + type.Name);
-								var deleteMethod = typeof(DBService).GetMethod(nameof(DBService.DeleteDatabaseItems), BindingFlags.Public | BindingFlags.Static);
-								// Null is passed as the condition parameter of the generic delete.
-								// The count is only logged.
-								var count = deleteMethod.MakeGenericMethod(type).Invoke(null, new object[] { null });
+								// Only this tenant's rows are deleted. The count is only logged.
+								var count = DBService.DeleteDatabaseItemsUsingType(type, Restrictions.Eq("tenantId", tenantId));
 								Log.Info($"Deleted -- {count} {type.Name}s.");
 
 								// The stored sync state for this type is dropped, so the next
 								// collect for it is not incremental.
-								MsGraphSyncInfo.DeleteSyncInfo(tenantId, type.Name, false);
+								MsGraphSyncInfo.DeleteSyncInfo(tenantId, type.FullName, false);
 							}
 
 							// Collect is looked up by name. An overload or a rename of Collect on
 							// AzureSync breaks this reflection call at runtime.
 							typeof(AzureSync).GetMethod("Collect")
 								  .MakeGenericMethod(type)
-								  .Invoke(azureSync, new object[] { true, "v1.0" });
+								  .Invoke(azureSync, new object[] { true, true, "v1.0" });
 							executeSpecificType = true;
 						}
 					}
