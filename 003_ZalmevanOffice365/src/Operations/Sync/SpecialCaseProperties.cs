@@ -60,7 +60,7 @@ namespace Zalmevan.Office365.Operations.Sync
         /// </summary>
         public static bool UserPrincipalName_Handler(Office365.Operations.Reporter.Azure.DirectoryObject.DirectoryObject oldObject, Office365.Operations.Reporter.Azure.DirectoryObject.DirectoryObject newObject, Dictionary<string, object> changes)
         {
-            if (changes.ContainsKey("userType"))
+            if (changes.ContainsKey("userType") && changes["userType"] != null)
             {
                 if (changes["userType"].ToString() == "Guest")
                 {
