@@ -467,9 +467,12 @@ namespace Zalmevan.Office365.Operations.Sync
         {
             try
             {
-                // This reset also clears the disabled list filled by LoadUserIds when both run, as
-                // Initialize does, so disabled flags from that load are lost.
+                // The disabled list filled by LoadUserIds is kept across this reset, and a tenant
+                // already loaded is marked loaded again even when it has no groups.
+                bool wasLoaded = IsLoaded.ContainsKey(tenantId) && IsLoaded[tenantId];
+                List<Guid> disabledUsers = DisabledUserCache.ContainsKey(tenantId) ? DisabledUserCache[tenantId] : new List<Guid>();
                 ResetLoadStatus(tenantId);
+                DisabledUserCache[tenantId] = disabledUsers;
                 GroupIdCache[tenantId] = new Dictionary<Guid, string>();
 
                 NHibernate.Criterion.ProjectionList projectionListGroup = NHibernate.Criterion.Projections.ProjectionList()
@@ -503,7 +506,7 @@ namespace Zalmevan.Office365.Operations.Sync
                     }
                 }
 
-                if (groupList.Count > 0) SetLoadStatus(tenantId);
+                if (groupList.Count > 0 || wasLoaded) SetLoadStatus(tenantId);
             }
             catch (Exception e)
             {
