@@ -855,6 +855,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
                     BotConfigDetails.Put(botConfigDetails);
                     // The app is updated after the tabs change so that its version is incremented
                     // and the manifest downloaded next includes the tab.
+                    teamsDevApp.StaticTabs = staticTabs;
                     UpdateTeamsDevApp(false);
                     DownloadTeamsDevAppManifest();
                 }
