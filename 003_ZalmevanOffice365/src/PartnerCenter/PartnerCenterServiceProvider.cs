@@ -57,10 +57,11 @@ namespace Zalmevan.Office365.PartnerCenter
         private static void Initialize()
         {
             // A missing config key keeps the built-in default. AppConsentAPI and
-            // AppConsentDeleteAPI are initialised before this constructor body runs, so they keep
-            // the default endpoint even when PartnerCenterAPI is configured.
+            // AppConsentDeleteAPI are rebuilt here, so they follow the configured endpoint.
             partnerCenterEndPoint = AppConfig.HasConfig("PartnerCenterAPI") ? AppConfig.ReadConfig<string>("PartnerCenterAPI") : partnerCenterEndPoint;
             GDAPEndPoint = AppConfig.HasConfig("GdapEndPoint") ? AppConfig.ReadConfig<string>("GdapEndPoint") : GDAPEndPoint;
+            AppConsentAPI = partnerCenterEndPoint + "customers/{0}/applicationconsents";
+            AppConsentDeleteAPI = partnerCenterEndPoint + "customers/{0}/applicationconsents/{1}";
         }
         /// <summary>
         /// Throws when the MSP tenant has not been set up. Without partnerAuthNeeded,
@@ -210,9 +211,9 @@ namespace Zalmevan.Office365.PartnerCenter
                         {
                             Log.Error($"AddNewTenant Failed: Token Empty. CustomerID:{customer.customerId}");
                             customer.partnerAppAuthError = true;
-                            // Returning here stops processing of every remaining customer in the
-                            // list. The finally block still runs for this customer.
-                            return;
+                            // Continuing here moves on to the remaining customers in the list.
+                            // The finally block still runs for this customer.
+                            continue;
                         }
                         else
                         {
