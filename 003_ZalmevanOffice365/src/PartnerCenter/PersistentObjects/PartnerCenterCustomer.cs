@@ -66,8 +66,8 @@ namespace Zalmevan.Office365.PartnerCenter.PersistentObjects
                 customerId = customer.id,
                 customerIdString = customer.companyProfile?.tenantId,
                 relationshipToPartner = customer.relationshipToPartner,
-                domain = customer.companyProfile.domain,
-                companyName = customer.companyProfile.companyName,
+                domain = customer.companyProfile?.domain,
+                companyName = customer.companyProfile?.companyName,
             };
         }
 
