@@ -140,8 +140,7 @@ namespace Zalmevan.Office365.PersistentObjects
             // Throws InvalidCastException for an object of another type.
             ServiceAppAuthInfo comparingObject = (ServiceAppAuthInfo)obj;
 
-            // Compares appNameInt while GetHashCode uses appClientId, so equal objects give the
-            // same hash only when they also share a client id.
+            // Compares the same fields that GetHashCode uses.
             if (this.tenantId == comparingObject.tenantId &&
                 this.appNameInt == comparingObject.appNameInt &&
                 this.appAuthorizerId == comparingObject.appAuthorizerId &&
@@ -152,7 +151,7 @@ namespace Zalmevan.Office365.PersistentObjects
 
         public override int GetHashCode()
         {
-            return (tenantId.ToString() + "|" + appClientId.ToString() + "|" + appAuthorizerId.ToString() + "|" + authorizerProfileId.ToString()).GetHashCode();
+            return (tenantId.ToString() + "|" + appNameInt.ToString() + "|" + appAuthorizerId.ToString() + "|" + authorizerProfileId.ToString()).GetHashCode();
         }
 
         public virtual void Put()
