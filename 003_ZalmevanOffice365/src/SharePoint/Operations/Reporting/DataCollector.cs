@@ -182,7 +182,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
                         MultiGeoTenant multiGeoTenant = new MultiGeoTenant(tenantId); List<SpoGeoTenant> instances = multiGeoTenant.GetInstances(); foreach (SpoGeoTenant instance in instances) {
                             Log.Info("Collecting SiteCollection under " + instance.TenantAdminUrl + " located at " + instance.DataLocation);
                             spoClientContext = new SPOClientContext(tenantId, instance.TenantAdminUrl, instance.TenantName);
-                            res = GetSites(isOneDriveSync);
+                            int geoRes = GetSites(isOneDriveSync);
+                            res = (res > 0 || instance == instances[0]) && geoRes > 0 ? res + geoRes : 0;
                         }
                     }
                     else {
@@ -195,8 +196,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
                 }
 
                 // If res is 0 or less, the old partitions are kept and the new ones are left
-                // alone. In multi-geo mode res holds only the last geo instance's count, since
-                // each loop pass overwrites it.
+                // alone. In multi-geo mode res is the total over all geo instances, or 0 when any
+                // instance returns 0 or less.
                 if (res > 0) {
                     MultiTenantTableManager.DeleteOldPartition<SpoSite>(tenantId);
                     MultiTenantTableManager.DeleteOldPartition<SpoWeb>(tenantId);
@@ -452,6 +453,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
                     int nonaccessResp = adminClientContext.ExecuteQueryWithRetry((Action<ClientContext>)(c => {
                         c.Load(siteProp_temp);
                     }));
+                    if (nonaccessResp != 0) {
+                        Log.Info("NoAccess site properties are not loaded : " + sitePropertiesInfo.Url);
+                        return sitePropertiesInfo.Url;
+                    }
                     SpoSite siteTemp = new SpoSite();
                     siteTemp.UpdateSiteProperties(tenantId, siteProp_temp, string.Empty);
                     dataUpdater.UpdateSite(siteTemp);
@@ -754,6 +759,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.Reporting {
                                 // fetched. They are looked up for the parent URL, not the child's.
                                 if (tempweb_context == null) {
                                     complianceTagsTemp = SPPolicyStoreProxy.GetAvailableTagsForSite(client, parentUrl);
+                                    client.ExecuteQueryWithRetry(c => { });
                                     ClientContext tmp = spoClientContext.GetSiteClientContext(childWeb.Url);
                                     tmp.ExecuteQuery();
                                 }
