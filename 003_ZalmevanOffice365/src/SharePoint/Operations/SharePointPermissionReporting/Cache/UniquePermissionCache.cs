@@ -92,7 +92,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
         {
             // Matching keys are copied to a list first, because removing entries from a dictionary
             // while enumerating it would throw.
-            List<string> matchedKeys = items.Keys.Where(currentKey => currentKey.StartsWith(folderPath)).ToList();
+            string folderPrefix = folderPath.Length == 0 || folderPath.EndsWith("/") ? folderPath : folderPath + "/";
+            List<string> matchedKeys = items.Keys.Where(currentKey => currentKey == folderPath || currentKey.StartsWith(folderPrefix)).ToList();
             foreach (string currentKey in matchedKeys)
             {
                 var currentItems = items[currentKey];
