@@ -94,9 +94,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
         public void DeletePermissionsFor(string folderPath)
         {
-            // Plain prefix match: "/A" also matches "/AB", and the comparison is
-            // culture-sensitive.
-            var files = items.Keys.Where(currentKey => currentKey.StartsWith(folderPath)).ToList();
+            // Matches the folder itself and the keys beneath it, using an ordinal comparison.
+            var files = items.Keys.Where(currentKey => currentKey == folderPath || currentKey.StartsWith(folderPath.TrimEnd('/') + "/", StringComparison.Ordinal)).ToList();
 
             foreach (var file in files)
             {
