@@ -148,14 +148,15 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             // The type pattern already rejects null, so driveStat is never null inside this block.
             if (obj is AggregatedDriveItemStats driveStat)
             {
-                // scopeKey is not compared, so two rows that differ only by scope key are equal
-                // here even though the database keeps them as separate rows.
+                // All seven composite key fields are compared, scopeKey included, so two rows that
+                // differ only by scope key are not equal here.
                 if (driveStat?.tenantId == tenantId &&
                     driveStat.siteId == siteId &&
                     driveStat.webId == webId &&
                     driveStat.listId == listId &&
                     driveStat.dateTime == dateTime &&
-                    driveStat.period == period)
+                    driveStat.period == period &&
+                    driveStat.scopeKey == scopeKey)
                     return true;
             }
             return false;
@@ -163,10 +164,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
         public override int GetHashCode()
         {
-            // The hash includes listItemUniqueId but not scopeKey, which is a different set of
-            // fields from the one Equals compares. The values are joined without separators, and
+            // The hash uses the same fields that Equals compares. The values are joined without separators, and
             // dateTime is formatted with the current culture.
-            return $"{tenantId}{siteId}{webId}{listId}{listItemUniqueId}{dateTime}{period}".GetHashCode();
+            return $"{tenantId}{siteId}{webId}{listId}{dateTime}{period}{scopeKey}".GetHashCode();
         }
     }
 }
