@@ -140,7 +140,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                 siteSummary.storageGrowthCalculated = siteSummary.storageUsedCalculated - prevDay.storageUsedCalculated;
 
             }
-            DBService.InsertIfUpdateFails(siteSummary);
+            if (siteSummary.reportDateTime != default(DateTime))
+                DBService.InsertIfUpdateFails(siteSummary);
             return true;
         }
 
