@@ -504,9 +504,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             if (!isNewFile && DbItem?.name != name)
                 RenamedCount++;
 
-            // isRoot is recomputed here from the path, overriding the value PreTransform derived
-            // from a missing parent id.
-            isRoot = parentReference?.path == null ? true : false;
+            // isRoot keeps the value PreTransform derived from a missing parent id, and is also
+            // set when the parent reference carries neither a path nor an id.
+            isRoot = isRoot || (parentReference?.path == null && parentReference?.id == null);
             driveName = driveObj.name;
             var fileDriveId = driveObj?.hexId;
             var siteHexId = driveObj?.siteHexId;
