@@ -18,9 +18,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
     /// </summary>
     public DriveItemStatsUpdaterMap() : base(GetIncrementalFields(), GetUpdateFields())
     {
-      // The parent key is driveId, then "_", then siteId, e.g. "d1_s1". If parentReference is
+      // The parent key is siteId, then "_", then driveId, e.g. "s1_d1". If parentReference is
       // null, both ?. parts concatenate as empty and the key is just "_".
-      ParentStatsSpecifier = item => item.parentReference?.driveId + "_" + item.parentReference?.siteId;
+      ParentStatsSpecifier = item => item.parentReference?.siteId + "_" + item.parentReference?.driveId;
       // The item's own key puts siteId first: siteId "s1" and driveId "d1" give "s1_d1".
       ItemStatsSpecifier = item => item.siteId + "_" + item.driveId;
     }
