@@ -23,8 +23,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
         public virtual IdentitySet lastModifiedBy { get; set; }
 
         /// <summary>
-        /// Compares tenantIdPk, siteIdPk, driveIdPk, parentId, itemId and id. siteType is left out
-        /// even though the composed id includes it.
+        /// Compares tenantIdPk, siteType, siteIdPk, driveIdPk, parentId, itemId and id, the same
+        /// columns as the composed id.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -32,7 +32,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             {
                 var otherVersion = (DriveItemVersion)obj;
 
-                if (otherVersion?.tenantIdPk == tenantIdPk && otherVersion.siteIdPk == siteIdPk && otherVersion.driveIdPk == driveIdPk && otherVersion.parentId == parentId && otherVersion.itemId == itemId && otherVersion.id == id)
+                if (otherVersion?.tenantIdPk == tenantIdPk && otherVersion.siteType == siteType && otherVersion.siteIdPk == siteIdPk && otherVersion.driveIdPk == driveIdPk && otherVersion.parentId == parentId && otherVersion.itemId == itemId && otherVersion.id == id)
                     return true;
             }
 
