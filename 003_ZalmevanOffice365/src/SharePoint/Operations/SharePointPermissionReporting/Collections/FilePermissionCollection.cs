@@ -462,11 +462,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             {
                 SharedScope = 0;
 
-                // uniquePermissionCache is dereferenced here with no null check even though the
-                // parameter defaults to null. A null cache throws, the catch logs it, and the
-                // item's statistics are left half-updated.
-                var isRootPermission = uniquePermissionCache.rootPermissions.Contains(this.id);
-                var isOwner = uniquePermissionCache.driveOwner == this.grantedTo_user_email;
+                // Without a cache the permission is treated as neither a root nor an owner
+                // permission.
+                var isRootPermission = uniquePermissionCache != null && uniquePermissionCache.rootPermissions.Contains(this.id);
+                var isOwner = uniquePermissionCache != null && uniquePermissionCache.driveOwner == this.grantedTo_user_email;
 
                 // Earlier stored state for this permission is found by Graph id only. The first
                 // match is used, and a new permission gets null.
@@ -506,9 +505,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                     {
                         int _sharedscope = 0;
                         // The cached scope only applies to items under the source path. For
-                        // example, a source of "/Docs" matches "/Docs/a.txt", and also
-                        // "/DocsOld/b.txt" because this is a plain prefix test.
-                        if (driveItem.filePath.StartsWith(source.Value))
+                        // example, a source of "/Docs" matches "/Docs/a.txt", but not
+                        // "/DocsOld/b.txt".
+                        if (driveItem.filePath == source.Value || driveItem.filePath.StartsWith(source.Value.EndsWith("/") ? source.Value : source.Value + "/"))
                             _sharedscope = (int)source.Key;
 
                         // The cache result wins whenever it differs from the stored value. When
@@ -558,8 +557,11 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                     // Overwrites whatever scope and source were worked out above with the cache
                     // entry for this permission. When the cache has no entry, SharedSource becomes
                     // null and SharedScope becomes the default key cast to int.
-                    SharedSource = uniquePermissionCache.GetSource(uniquePermissionCacheId).Value;
-                    SharedScope = (int)uniquePermissionCache.GetSource(uniquePermissionCacheId).Key;
+                    if (uniquePermissionCache is not null)
+                    {
+                        SharedSource = uniquePermissionCache.GetSource(uniquePermissionCacheId).Value;
+                        SharedScope = (int)uniquePermissionCache.GetSource(uniquePermissionCacheId).Key;
+                    }
                     driveItem.hasInheritedPermissions = true;
                     driveItem.hashInheritedPermissions.Add(id);
 
