@@ -227,8 +227,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             var sGroups = siteGroups.Where(x => x.ownerTitle != "System Account");
             var intersect = sGroups.Select(x => x.id).Intersect(groupIds);
             var externalSiteGroups = sGroups.Where(x => intersect.Contains(x.id)).Select(x => x.loginName).ToHashSet();
-            var linksId = sGroups.Where(x => x.ownerTitle == "System Account" && x.title.StartsWith("SharingLinks")).Select(x => x.id).Intersect(groupIds);
-            var linksWithExternalUserSet = sGroups.Where(x => linksId.Contains(x.id)).Select(x => x.loginName).ToHashSet();
+            var linksId = siteGroups.Where(x => x.ownerTitle == "System Account" && x.title.StartsWith("SharingLinks")).Select(x => x.id).Intersect(groupIds);
+            var linksWithExternalUserSet = siteGroups.Where(x => linksId.Contains(x.id)).Select(x => x.loginName).ToHashSet();
 
             // Counts come from the full sets, before they are trimmed to samples below.
             securityGroupsCount = temp_securityGroups.Count;
