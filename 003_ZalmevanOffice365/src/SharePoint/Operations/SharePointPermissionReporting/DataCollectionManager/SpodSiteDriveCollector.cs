@@ -242,7 +242,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
         /// <summary>
         /// Walks sites page by page and recurses into each site's subsites, which share the same
-        /// partialSiteIds batch. Returns the number of top-level sites converted, or -1 on error.
+        /// partialSiteIds batch. Returns the number of top-level sites converted, or -1 on error;
+        /// the outermost call rethrows errors other than 400 so the caller can record them.
         /// Only the outermost call (inRecursion false) stores delta links.
         /// </summary>
         private int GetSitesSubsitesAndDrives(string requestUrl, Dictionary<string, string>? queryParam, bool isNextLink, SiteCollectionCache allSiteObjects, List<string> partialSiteIds , string displayName, bool inRecursion = false, int depth = 1)
@@ -357,6 +358,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                     this._tenantDeltaLinkObject.message = "Failed - 400 Bad Request";
                     this._tenantDeltaLinkObject.fullSyncInfo = "Full Sync Needed due to 400 Bad Request";
                     this._tenantDeltaLinkObject.Update( true );
+                }
+                else if ( !inRecursion )
+                {
+                    throw;
                 }
 
                 return -1;
