@@ -161,15 +161,15 @@ public class Handler
                     {
                         using (var session = DBService.GetSession())
                         {
-                            // This check looks up file.id, so only the entry for the triggering
-                            // item gets its flags copied.
-                            if (updatedDriveItem.Items.ContainsKey(file.id)) //chekcing if the deleted item is already updated previously
+                            // This check looks up item.id, so each item's existing entry gets its
+                            // flags copied.
+                            if (updatedDriveItem.Items.ContainsKey(item.id)) //chekcing if the deleted item is already updated previously
                             {
-                                updatedDriveItem.Items[file.id].isDeleted = file.isDeleted;
-                                updatedDriveItem.Items[file.id].isMoved = file.isMoved;
-                                updatedDriveItem.Items[file.id].isRestrored = file.isRestrored;
-                                updatedDriveItem.Items[file.id].isMovedTo = file.isMovedTo;
-                                updatedDriveItem.Items[file.id].movedFrom = file.movedFrom;
+                                updatedDriveItem.Items[item.id].isDeleted = item.isDeleted;
+                                updatedDriveItem.Items[item.id].isMoved = item.isMoved;
+                                updatedDriveItem.Items[item.id].isRestrored = item.isRestrored;
+                                updatedDriveItem.Items[item.id].isMovedTo = item.isMovedTo;
+                                updatedDriveItem.Items[item.id].movedFrom = item.movedFrom;
                             }
                             else updatedDriveItem.Items[item.id] = item.DeepCopy();
                         }
