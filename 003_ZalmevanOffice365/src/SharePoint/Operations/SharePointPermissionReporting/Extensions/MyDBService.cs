@@ -68,11 +68,11 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             var propertyType = type.GetProperty(property).PropertyType;
             if (value != null)
             {
-                if (propertyType.Name.Equals(typeof(DateTime).Name) || propertyType.Name.Equals(typeof(DateTime?).Name))
+                if (propertyType == typeof(DateTime) || propertyType == typeof(DateTime?))
                     value = $" '{value:yyyy-MM-dd HH:mm:ss}'";
                 else if (propertyType.Name.Equals(typeof(string).Name))
                     value = $"'{value.ToString().Replace("'", "''")}'";
-                else if (propertyType.Name.Equals(typeof(Guid).Name))
+                else if (propertyType == typeof(Guid) || propertyType == typeof(Guid?))
                     value = $"'{value}'";
 
                 updateString += $"{StringUtil.CamelCaseToUnderscroreCase(property)} = {value}, ";
