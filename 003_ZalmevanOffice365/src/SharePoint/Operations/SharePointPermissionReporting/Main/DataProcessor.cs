@@ -511,7 +511,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             }
 
             // Remove the permissions that are deleted
-            if (permissionIdsFromDB.Count > 0)
+            if (graphResponse?.value != null && permissionIdsFromDB.Count > 0)
             {
                 foreach (var id in permissionIdsFromDB)
                     SpodObjectCache.MarkPermissionAsDeleted(driveItemObj.id, id);
@@ -692,6 +692,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                 bool result = true;
                 result &= DBService.BulkSaveOrUpdate(driveItemObjects);
                 result &= DBService.BulkSaveOrUpdate(driveItemPermissions);
+                result &= DBService.BulkSaveOrUpdate(driveItemPermissionsUser);
 
                 return result;
             }
