@@ -55,18 +55,18 @@ public class DriveItemStats
                 foreach (var item in infoTypeItems)
                 {
                     var info = (object[]) item;
-                    // info[8] is the count column, not the drive id, so this key ends with the
-                    // group count. Rows of one library with different counts get different keys,
-                    // and none matches the key Compute looks up.
-                    string driveLibIdentification = $"{info[0]}:{info[6]}:{info[7]}:{info[8]}";
+                    // The site and web Guids are not projected (siteIdPk is the stored int id),
+                    // so the requested siteId and siteWebId fill those parts of the key to match
+                    // the key Compute looks up; the drive id tells the libraries apart.
+                    string driveLibIdentification = $"{info[0]}:{siteId}:{siteWebId}:{info[7]}";
                     
                     var isFolder = Convert.ToBoolean(info[1]);
                     var isShared = Convert.ToBoolean(info[2]);
                     var isSharedExternally = Convert.ToBoolean(info[3]);
                     var hasUniquePermission = Convert.ToBoolean(info[4]);
                     var hasOnlyAnonymousLink = Convert.ToBoolean(info[5]);
-                    // info[9] is past the nine projected columns and is out of range.
-                    var groupByCount = Convert.ToInt32(info[9]);
+                    // info[8] is the count column, the last of the nine projected columns.
+                    var groupByCount = Convert.ToInt32(info[8]);
                     if (!sharedWithUsersCountStore.ContainsKey(driveLibIdentification))
                     {
                         sharedWithUsersCountStore[driveLibIdentification] =
