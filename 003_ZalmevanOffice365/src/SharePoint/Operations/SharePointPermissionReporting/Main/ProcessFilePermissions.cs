@@ -91,6 +91,7 @@ public class ProcessFilePermissions
                         file.externalUsersCount++;
                         file.hashExternalUsers.Add(userOrGroup?.user?.email ?? userOrGroup?.user?.displayName);
                         file.hashExternalDomains.Add(domain);
+                        if (domain is not null)
                         {
                             file.domainTypesStat ??= new();
                             // The per-domain value is set to 1 rather than incremented, so it
@@ -136,8 +137,9 @@ public class ProcessFilePermissions
             newPermission.email = userOrGroup.siteUser.email;
             newPermission.displayname = userOrGroup.siteUser.displayName;
             newPermission.loginName = userOrGroup.siteUser.loginName;
-            // int.Parse throws on a null or non-numeric site user id.
-            newPermission.siteUserorGroupId = int.Parse(userOrGroup.siteUser.id);
+            // int.Parse throws on a non-numeric site user id; a null id is skipped.
+            if (userOrGroup.siteUser.id is not null)
+                newPermission.siteUserorGroupId = int.Parse(userOrGroup.siteUser.id);
             
             var aliasMatcherForGroup =
                 userOrGroup.group == null ||
@@ -176,6 +178,7 @@ public class ProcessFilePermissions
                         file.externalUsersCount++;
                         file.hashExternalUsers.Add(userOrGroup?.siteUser?.email ?? userOrGroup?.siteUser?.displayName ?? "Unknown");
                         file.hashExternalDomains.Add(domain);
+                        if (domain is not null)
                         {
                             file.domainTypesStat ??= new();
                             if (file.domainTypesStat.ContainsKey(domain))
@@ -200,7 +203,8 @@ public class ProcessFilePermissions
             newPermission.email = userOrGroup.siteGroup.email;
             newPermission.displayname = userOrGroup.siteGroup.displayName;
             newPermission.loginName = userOrGroup.siteGroup.loginName;
-            newPermission.siteUserorGroupId = int.Parse(userOrGroup.siteGroup.id);
+            if (userOrGroup.siteGroup.id is not null)
+                newPermission.siteUserorGroupId = int.Parse(userOrGroup.siteGroup.id);
             
             if (permission.addUserToFileStat)
             {
