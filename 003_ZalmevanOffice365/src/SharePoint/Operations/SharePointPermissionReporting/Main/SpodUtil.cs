@@ -589,7 +589,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
         public static string Get__HttpResponse(Uri url,int tenantId)
         {
             string responseBody = null;
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             var acessToken = ServiceApplicationInfoCache.GetAuthToken(tenantId,
                 MicrosoftEndpointUtil.GetMicrosoftGraphFullScope(tenantId), false,
                 ServiceApplicationName.ZalmeVanServiceApplication, true);
@@ -601,6 +601,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             // This blocks on .Result until the request and body read finish. A response without
             // content returns null.
             var result = client.GetAsync(url);
+            using var response = result.Result;
 
             if (result.Result.Content != null)
             {
@@ -716,7 +717,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             try
             {
                 if (type == SharepointEntity.L_UserType_External && userId.ToLower().Contains("#ext#"))
-                    return userId.Split('_')[1].Split('#')[0].ToLower();
+                    return userId.Substring(0, userId.IndexOf("#ext#", StringComparison.OrdinalIgnoreCase)).Split('_').Last().ToLower();
                 else if (type == SharepointEntity.L_UserType_Anonymous || type == SharepointEntity.L_UserType_System)
                     return "Others";
 
