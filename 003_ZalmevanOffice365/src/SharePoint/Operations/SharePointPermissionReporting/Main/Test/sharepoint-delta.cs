@@ -212,8 +212,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
         /// <summary>
         /// Applies a random operation to every item that has a parent, moving into a random folder
         /// that has children. Runs synchronously despite the name. If no such folder exists,
-        /// Next(0) returns 0 and indexing the empty list throws, which the WebException handler
-        /// does not catch.
+        /// nothing is done.
         /// </summary>
         public static void doSomeOperationsAsync(List<DriveItem> allItems)
         {
@@ -223,6 +222,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             {
 
                 List<DriveItem> onlyFolders = allItems.Where(x => x.folder?.childCount > 0).ToList();
+                if (onlyFolders.Count == 0)
+                    return;
 
                 var allEditedFolders = new List<string>();
 
@@ -345,8 +346,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
         /// <summary>
         /// Picks uniformly at random, retrying while the pick matches the excluded id. With no id
-        /// given, the item named root is excluded. Loops forever if every item has the excluded id;
-        /// an empty list throws.
+        /// given, the item named root is excluded. Throws if every item has the excluded id or the
+        /// list is empty.
         /// </summary>
         public static DriveItem selectRandomItem(List<DriveItem> allItems, string doNotReturnThisItem = null)
         {
@@ -355,6 +356,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                 doNotReturnThisItem = allItems.Where(x => x.name == "root").FirstOrDefault()?.id;
 
             DriveItem returnValue = new DriveItem(); ;
+            if (!allItems.Any(x => x.id != (doNotReturnThisItem ?? String.Empty)))
+                throw new InvalidOperationException("No item other than the excluded one is available.");
             do
             {
                 if (doNotReturnThisItem == null)
