@@ -52,8 +52,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                     previousAclCollection = (HashSet<string>) propertyToCheck.GetValue(dbItem);
 
                 // Deductions are users present in the stored ACL but missing now; additions are
-                // the reverse. An add or delete below replaces one side with the whole current
-                // ACL.
+                // the reverse. An add below replaces additions with the whole current ACL, and a
+                // delete deducts every user in either ACL.
                 usersToDeduct = previousAclCollection.Except(aclCollection);
 
                 var usersToAdd = aclCollection.Except(previousAclCollection);
@@ -61,9 +61,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
                 if (operation == DriveItemOperations.Deleted)
                 {
-                    // On delete, every user currently holding access loses one, whatever the
-                    // earlier set was. The other set stays the plain difference.
-                    usersToDeduct = aclCollection;
+                    // On delete, every user in the current or stored ACL loses one. The other set
+                    // stays the plain difference, so users only in the current ACL net to zero.
+                    usersToDeduct = aclCollection.Union(previousAclCollection);
                 }
 
                 if (operation == DriveItemOperations.Added)
@@ -197,10 +197,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                         add = true;
                         conditionClauseOfPrevFile = property.Key.Compile().Invoke(dbItem);
 
-                        // The condition has just stopped holding, so the whole current value is
-                        // removed: item - item - item nets to -item.
+                        // The condition has just stopped holding, so the whole previous value is
+                        // removed: prev - prev - prev nets to -prev.
                         if (!conditionClause && conditionClauseOfPrevFile)
-                            amountToAdd = item;
+                            amountToAdd = item = itemToDeduct;
                     }
 
                     // A condition false both before and after means the item never counted towards
@@ -225,14 +225,14 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                                 // stat move by the difference between old and new values rather
                                 // than the whole value.
                                 if (prevItem > newItem)             // Deduct the difference if amount to deduct is higher than the amount added
-                                    deductItem = prevItem - newItem;// If newItem is greater, nothing to actually deduct. Check the last line below.
+                                    newItem = deductItem = prevItem - newItem;// If newItem is greater, nothing to actually deduct. Check the last line below.
                                 else
                                     newItem -= prevItem;
                             }
 
-                            // The deduction is applied twice, so a net decrease of d lowers the
-                            // stat by 2d. Example: previous 100, new 60 gives deductItem 40 and
-                            // newItem 60, so the stat moves by 60 - 40 - 40 = -20.
+                            // The deduction is applied twice against a newItem equal to it, so a
+                            // net decrease of d lowers the stat by d. Example: previous 100, new 60
+                            // gives deductItem 40 and newItem 40, so the stat moves by 40 - 40 - 40 = -40.
                             propToUpdate.SetValue(driveItemStats, (int) prop + newItem - deductItem - deductItem);
                         }
 
@@ -245,12 +245,12 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                             if (conditionClause && conditionClauseOfPrevFile)
                             {
                                 if (prevItem > newItem)             // Deduct the difference if amount to deduct is higher than the amount added
-                                    deductItem = prevItem - newItem;// If newItem is greater, nothing to actually deduct. Check the last line below.
+                                    newItem = deductItem = prevItem - newItem;// If newItem is greater, nothing to actually deduct. Check the last line below.
                                 else
                                     newItem -= prevItem;
                             }
                             // Same arithmetic as the int branch: a net decrease is subtracted
-                            // twice alongside the full new value.
+                            // twice alongside a newItem equal to it.
                             propToUpdate.SetValue(driveItemStats, (long) prop + newItem - deductItem - deductItem);
                         }
                     }
@@ -326,6 +326,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                         amountToAdd = amountToAdd;
                     else if (operation == DriveItemOperations.Deleted && conditionClause)
                         i = amountToAdd;
+                    else if (operation != DriveItemOperations.Modified)
+                        amountToAdd = type == typeof(long) ? (object) 0L : 0;
 
                     if (operation == DriveItemOperations.Modified)
                     {
@@ -336,9 +338,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                         }
                         else if (dbItemValue != null && fileValue != null)
                         {
-                            // Both values are cast to int, so a long property throws here and the
-                            // whole entry is skipped by the catch at the end of the loop.
-                            diff = (int) fileValue - (int) dbItemValue;
+                            // Both values are cast to the property's own type, int or long.
+                            diff = type == typeof(long)
+                                ? (object) ((long) fileValue - (long) dbItemValue)
+                                : (int) fileValue - (int) dbItemValue;
                         }
 
                         if (diff != null)
@@ -505,10 +508,10 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
 
             var operation = DriveItemOperations.None;
 
-            // Unlike GetChangedStatsForItemV2, any restored item counts as added here, even if the
-            // stored copy was already restored, so the two methods can classify the same change
-            // differently.
-            if (file.isNewFile || file.isRestrored) // item is a newly created file or item is restored from recyclebin
+            // As in GetChangedStatsForItemV2, a restored item counts as added only when the
+            // stored copy was not already restored, so both methods classify the same change
+            // alike.
+            if (file.isNewFile || (file.isRestrored && !dbItem.isRestrored)) // item is a newly created file or item is restored from recyclebin
                 operation = DriveItemOperations.Added;
             else if ((file.deleted != null || file.isDeleted || file.isMovedTo) && !dbItem.isDeleted) // item is a new deleted item, previously it was not deleted
                 operation = DriveItemOperations.Deleted;
