@@ -460,7 +460,7 @@ namespace Zalmevan.Office365.SharePoint.PersistentObjects
 
                         // Guest and anonymous-link accounts are counted by fixed fragments in the
                         // login name. A login that matches both rules adds to both counts.
-                        if (siteUser.LoginName.Contains("#ext#") && siteUser.LoginName.Contains("urn%3aspo%3aguest#"))
+                        if (siteUser.LoginName.Contains("#ext#") || siteUser.LoginName.Contains("urn%3aspo%3aguest#"))
                             this.guestUserCount++;
                         if (siteUser.LoginName.Contains("urn%3aspo%3aanon#"))
                             this.annonymousLinkCount++;
