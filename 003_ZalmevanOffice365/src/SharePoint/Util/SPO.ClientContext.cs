@@ -74,7 +74,7 @@ namespace Zalmevan.Office365.SharePoint.Util
 				if (AdminSiteUrl != null)
 				{
 					ClientContext ctx = new ClientContext(AdminSiteUrl);
-					using (var clientContext = new ClientContext(AdminSiteUrl))
+					var clientContext = new ClientContext(AdminSiteUrl);
 					{
 						clientContext.ExecutingWebRequest += (oSender, webRequestEventArgs) =>
 						{
