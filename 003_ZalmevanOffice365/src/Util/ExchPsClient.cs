@@ -405,6 +405,7 @@ namespace Zalmevan.Office365.Util
         public Runspace GetModernExchangeOnlineRunspace(string accountName = null, string password = null, string module = null)
         {
             Runspace runspace = null;
+            PowerShellProcessInstance instance = null;
             try
             {
                 var createOutOfProcessRunspace = true;
@@ -416,7 +417,7 @@ namespace Zalmevan.Office365.Util
                 if (createOutOfProcessRunspace)
                 {
                     //Start PowerShell process outside of the main process
-                    var instance = GetPowershellProcessInstance();
+                    instance = GetPowershellProcessInstance();
 
                     instance.Process.Start();
 
@@ -586,7 +587,7 @@ namespace Zalmevan.Office365.Util
                     Log.Info("Exchange Connection Result: " + results.ToJsonString());
                     // Any error record from Connect-ExchangeOnline makes this return null instead
                     // of throwing. Initialize turns that null into an exception. The runspace
-                    // opened here is not closed on this path.
+                    // opened here and its process are closed before returning.
                     if (powerShell.Streams.Error.Count > 0)
                     {
                         Log.Info("ERROR found when Connect-ExchangeOnline");
@@ -596,6 +597,11 @@ namespace Zalmevan.Office365.Util
                             fError += (fError.Length > 0 ? "\n" : "") + err.CategoryInfo.Reason;
                         }
                         PowerShellUtil.PrintStreamsAndClear(powerShell);
+                        ExceptionUtil.JustTry(() => runspace.Close());
+                        ExceptionUtil.JustTry(() => runspace.Dispose());
+                        ExceptionUtil.JustTry(() => instance?.Dispose());
+                        ExceptionUtil.JustTry(() => _initialRunspace?.Dispose());
+                        _psHost = null;
                         return null;
                     }
                     PowerShellUtil.PrintStreamsAndClear(powerShell);
@@ -1021,7 +1027,7 @@ namespace Zalmevan.Office365.Util
                     {
                         Log.Info($"T:{tenantId} {typeof(T)} Error occurred. Retrying once more.");
                         RecreateRunspace();
-                        return CollectByConfig<T>(config, default, true);
+                        return CollectByConfig<T>(config, dataCollection, false);
                     }
                     Log.Info($"T:{tenantId} {typeof(T)} Error occurred. Retry also failed. Returning back.");
                     return false;
