@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace Zalmevan.Office365.Util
 {
     /// <summary>
-    /// Logs HTTP calls that throw, then still returns a response to the caller.
+    /// Logs HTTP calls that throw, then passes the exception on to the caller.
     /// </summary>
     public class LoggingHandler : DelegatingHandler
     {
@@ -38,8 +38,9 @@ namespace Zalmevan.Office365.Util
                     await response.Content.ReadAsByteArrayAsync();
 
                 Log.Error($"{response}");
+                throw;
             }
-            // If sending threw, this returns null instead of rethrowing.
+            // Sending succeeded here, so the response is returned to the caller.
             return response;
         }
     }
