@@ -489,19 +489,21 @@ namespace Zalmevan.Office365.Util
                 {
                     var destinationType = ReportConfigCache.GetPersistentModelType(destinationModel);
                     var tenantAttribute = AttributesCache.GetMatchingAttributeForEntityUsingGlobalIdentifier(new List<string>() { "o365.tenant:id" }, destinationModel);
-                    defaultCriteria.Add(Restrictions.Eq(tenantAttribute.attributeName, tenantId));
+                    var modelCriteria = new Conjunction();
+                    modelCriteria.Add(defaultCriteria);
+                    modelCriteria.Add(Restrictions.Eq(tenantAttribute.attributeName, tenantId));
 
                     // The "cpanel" buffer is reset per destination model, so each persistToTable
                     // call carries only that model's ids.
                     auditProcessedData["cpanel"] = new List<string>();
-                    foreach (var source in DBService.FetchDatabaseItemsForType(destinationType, defaultCriteria))
+                    foreach (var source in DBService.FetchDatabaseItemsForType(destinationType, modelCriteria))
                     {
                         // Records the tracking filter rejects are neither replayed nor marked as
                         // processed.
                         var isUpdateRequiredForEntity = TrackedEntityFilter.isAllowedToTrack(source, destinationType);
                         if (isUpdateRequiredForEntity)
                         {
-                            var record = AuditRecordProcessStatus.PrepareAuditProcessData(tenantId, (Guid)idProp.GetValue(source), (DateTime)creationProp.GetValue(source));
+                            var record = AuditRecordProcessStatus.PrepareAuditProcessData(tenantId, (Guid)destinationType.GetProperty("Id").GetValue(source), (DateTime)destinationType.GetProperty("CreationTime").GetValue(source));
                             PuRuleExecution.Execute(source, dataAnalyticsContextInstance.auditDataSource, dataAnalyticsContextInstance.module, "", destinationType, destinationType.FullName, 0, null, new List<PURecordingTypes>() { PURecordingTypes.ALERT_INCIDENT_RECORDING, PURecordingTypes.GROUPING_RECORDING, PURecordingTypes.PersistentModelUpdate, PURecordingTypes.OFFICE_TREND_RECORDING}, true);
                             auditProcessedData["cpanel"].Add(record.ToString());
                         } 
