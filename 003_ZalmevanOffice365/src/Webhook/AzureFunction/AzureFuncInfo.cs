@@ -77,9 +77,8 @@ namespace Zalmevan.Office365.Webhook.AzureFunction
             var azureFunctionInfo = GetSubcriptionIdWithAzureFunctionInfo(tenantId);
             if(azureFunctionInfo.ContainsKey(subscriptionId))
             azureFunctionInfo.Remove(subscriptionId);
-            // If the removal empties the dictionary, Put(Dictionary) reads tenantId from its first
-            // entry, fails on the empty set, and only logs it, so the last entry stays stored.
-            Put(azureFunctionInfo);
+            // Written with the given tenantId, so an emptied dictionary is stored as well.
+            ProfileTypeTenantManager.Put(key, ModulesEnum.General, azureFunctionInfo, profileId: tenantId);
         }
         /// <summary>
         /// Returns null, not an empty dictionary, when the tenant has nothing stored; callers must
