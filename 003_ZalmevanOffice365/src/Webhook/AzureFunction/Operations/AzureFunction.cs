@@ -37,7 +37,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             // to the query.
             string urlToCreateDirectory = $"{wwwRootUrl}{relativePathAfterWWWRoot}?{sasToken}&restype=directory";
             Dictionary<string, string> headers = new Dictionary<string, string>();
-            headers.Add("x-ms-date", DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss") + "GMT");
+            headers.Add("x-ms-date", DateTime.UtcNow.ToString("R"));
             headers.Add("x-ms-version","2014-02-14");
             GraphResponse<JObject> response = GraphClient.PostGraphData<JObject>("PUT",azureFuncInfo.tenantId,urlToCreateDirectory, param: null,
                                                                                            headers: headers, postData: null, appName: ServiceApplicationName.ZalmeVanDelegatedService, resource: "https://management.azure.com/.default",contentType: "text/plain",module: Module.None);
