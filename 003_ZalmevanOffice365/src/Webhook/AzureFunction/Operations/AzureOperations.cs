@@ -56,10 +56,13 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             // The static progress maps are created lazily and shared by every session. A session
             // id passed in again has its progress reset to just "Started" and its completion set
             // back to 0.
-            ProgressInfo = ProgressInfo ?? new Dictionary<Guid, Dictionary<string, int>>();
-            ProgressInfo[sessionId] = new Dictionary<string, int> { { "Started", 1 } };
-            ProgressCompletionInfo = ProgressCompletionInfo ?? new Dictionary<Guid, int>();
-            ProgressCompletionInfo[sessionId] = 0;
+            lock (Lock)
+            {
+                ProgressInfo = ProgressInfo ?? new Dictionary<Guid, Dictionary<string, int>>();
+                ProgressInfo[sessionId] = new Dictionary<string, int> { { "Started", 1 } };
+                ProgressCompletionInfo = ProgressCompletionInfo ?? new Dictionary<Guid, int>();
+                ProgressCompletionInfo[sessionId] = 0;
+            }
             // The lock covers only construction, which may run CreateEnvironments and take the
             // same lock again on this thread. Monitor locks are re-entrant, so this does not
             // deadlock, but it does serialize setup for all tenants.
@@ -397,7 +400,7 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
                     azureFuncInfo.AzureFunctionUrl = functionUrl;
                     // The first probe records the "result" progress entry. The second sets
                     // isCreatedSusccessfully, so the function is called twice.
-                    ActionExecutor(() => testAzureFunctionWorkingFine(azureFuncInfo), "result", 100);
+                    ActionExecutor(() => testAzureFunctionWorkingFine(azureFuncInfo), "result", 100, stopOnFailure: false);
                     if(testAzureFunctionWorkingFine(azureFuncInfo))
                         azureFuncInfo.isCreatedSusccessfully = true;
 
@@ -422,7 +425,10 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
             percentage = percentageScore ?? percentage;
             if(progressText.IsNullOrEmpty())
             {
-                Log.Info($"AzureOperation - {{session:{sessionId}}} UnNamed action : Satus : {action()}");
+                Boolean unnamedStatus = action();
+                Log.Info($"AzureOperation - {{session:{sessionId}}} UnNamed action : Satus : {unnamedStatus}");
+                if (stopOnFailure && !unnamedStatus)
+                    throw new InvalidOperationException("AzureOperation unnamed action failed");
                 
             }
             else
@@ -437,6 +443,8 @@ namespace Zalmevan.Office365.Webhook.AzureFunction.Operations
                     ProgressInfo[sessionId][progressText] = status ? 1 : -1;
                     ProgressCompletionInfo[sessionId] = percentage;
                 }
+                if (stopOnFailure && !status)
+                    throw new InvalidOperationException($"AzureOperation step failed: {progressText}");
             }
 
         }
