@@ -85,9 +85,9 @@ namespace Zalmevan.Configurations
                 Log.Info("Exception in retrieving the Azure Environment based URLS ");
                 SetDefaultAzureEndPoints(tenantId);
 
-                // Retries after forcing "General". If the General lookup itself throws, for
-                // example for an unknown endpoint name, this recursion never ends.
-                return GetAzureEndPoint(tenantId,endpoint);
+                // Looks up the General settings after forcing "General". If the General lookup
+                // itself throws, for example for an unknown endpoint name, the exception reaches the caller.
+                return AzureAppSettings.LoadAzureEnvironmentSettings("General")[endpoint];
             }
         }
 
