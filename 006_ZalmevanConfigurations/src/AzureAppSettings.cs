@@ -35,8 +35,7 @@ namespace Zalmevan.Configurations
         public static string managementEndpoint = "";
         public static string microsoftGrpahEndpoint = "https://graph.microsoft.com";
         /// <summary>
-        /// Computed once from the initial literal, so switching environments leaves this on the
-        /// initial Graph host rather than the chosen cloud's.
+        /// Recomputed by LoadAzureEnvironmentSettings from the chosen cloud's Graph host.
         /// </summary>
         public static string microsoftGraphBetaEndPoint = microsoftGrpahEndpoint + "/beta";
         public static string sendMailByGraphEndpoint = "https://graph.microsoft.com/v1.0/me/microsoft.graph.sendmail";
@@ -58,7 +57,7 @@ namespace Zalmevan.Configurations
         }
         public static string microsoftGrpahFullScope
         {
-            get { return microsoftGrpahEndpoint + "/.default"; }
+            get { return microsoftGrpahEndpoint.TrimEnd('/') + "/.default"; }
         }
         /// <summary>
         /// The table must be cached before LoadAzureEnvironmentSettings indexes into it, or the
@@ -88,6 +87,7 @@ namespace Zalmevan.Configurations
             tokenEndpoint = azureEndpoints["tokenEndpoint"];
             graphEndpoint = azureEndpoints["graphEndpoint"];
             microsoftGrpahEndpoint = azureEndpoints["microsoftGrpahEndpoint"];
+            microsoftGraphBetaEndPoint = microsoftGrpahEndpoint.TrimEnd('/') + "/beta";
             sendMailByGraphEndpoint = azureEndpoints["sendMailByGraphEndpoint"];
             office365SignoutEndpoint = azureEndpoints["office365SignoutEndpoint"];
             outlookEndpoint = azureEndpoints["outlookEndpoint"];
