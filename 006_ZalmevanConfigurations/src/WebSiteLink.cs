@@ -87,7 +87,7 @@ namespace Zalmevan.Configurations
                 supportEmail = mailId;
                 foreach(var link in socialMediaLink)
                 {
-                    ((SocialMediaList)socialMediaLinks[link.Key]).link = socialMediaLink[link.Key]["link"].ToJsonString();
+                    ((SocialMediaList)socialMediaLinks[link.Key]).link = socialMediaLink[link.Key]["link"]?.ToString();
                 }
 
             });
