@@ -71,6 +71,7 @@ namespace Zalmevan.WebPortal.Controllers
         static Dictionary<string, string> data = new Dictionary<string, string>();
         static Dictionary<string, object> enumsData = new Dictionary<string, object>();
         static string oldAppName = null;
+        private static readonly object dataLock = new object();
 
         /// <summary>
         /// Method to get the Node items selected in the Home Page
@@ -98,7 +99,7 @@ namespace Zalmevan.WebPortal.Controllers
         /// This clears only the static-data string cache. The enum cache and the dummy-data cache
         /// are left as they are.
         /// </summary>
-        public static void ResetData() => data.Clear();
+        public static void ResetData() { lock (dataLock) data.Clear(); }
 
         /// <summary>
         /// Only the Active Directory product keeps its own key, and a null name keeps null as the
@@ -133,6 +134,8 @@ namespace Zalmevan.WebPortal.Controllers
                 // whole dictionary. The branch below decides between the AD and office365 payloads
                 // from the product name. The key decides which cached string a later caller
                 // receives.
+                lock (dataLock)
+                {
                 if (!data.ContainsKey(cacheKey) || data == null)
                 {
                     Log.Info("Preparing Static Data...");
@@ -155,6 +158,7 @@ namespace Zalmevan.WebPortal.Controllers
                     data[cacheKey] = $"{toParse.ToJsonString()}";
                 }
                 return data[cacheKey];
+                }
             }
             catch (Exception ex)
             {
@@ -394,6 +398,7 @@ namespace Zalmevan.WebPortal.Controllers
         #region dummy data
 
         private static Dictionary<string, Dictionary<string, object>> dummyData  = new Dictionary<string, Dictionary<string, object>>();
+        private static readonly object dummyDataLock = new object();
 
 
         /// <summary>
@@ -424,6 +429,8 @@ namespace Zalmevan.WebPortal.Controllers
             var cacheKey = GetProductCacheKey(AppName);
             // The entry is rebuilt when it is missing or has been emptied. Otherwise the
             // dictionary built first is reused for its key.
+            lock (dummyDataLock)
+            {
             if (dummyData.NotContainsKey(cacheKey) || dummyData[cacheKey].IsNullOrEmpty())
             {
                 Dictionary<string, object> val = new Dictionary<string, object>();
@@ -452,6 +459,7 @@ namespace Zalmevan.WebPortal.Controllers
                 dummyData[cacheKey] = val;
             }
             return dummyData[cacheKey];
+            }
         }
         #endregion
     }
