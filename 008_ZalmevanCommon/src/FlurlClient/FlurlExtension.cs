@@ -153,8 +153,7 @@ public static class InternalFlurlExtension {
         , ExceptionModels.InternalServerError>>
         ComputeResponseAsync<T>(this IFlurlResponse flurlResponse, bool verifySignatureAlso= false)
     {
-        // Status codes without a case here leave returnData as its default value, which is neither
-        // a CloudApiResponse nor an error model.
+        // Status codes without a case here are reported as an InternalServerError model.
         OneOf<Models.CloudApiResponse, ExceptionModels.UnAuthorizedAccessError, ExceptionModels.InternalServerError>
             returnData = new();
         switch (flurlResponse.StatusCode)
@@ -172,6 +171,9 @@ public static class InternalFlurlExtension {
                 break;
             case (int)HttpStatusCode.InternalServerError:
                 returnData = new ExceptionModels.InternalServerError("internal server error thrown in the api call this should be noticed...");
+                break;
+            default:
+                returnData = new ExceptionModels.InternalServerError("unexpected status code received in api call: " + flurlResponse.StatusCode);
                 break;
         }
 
