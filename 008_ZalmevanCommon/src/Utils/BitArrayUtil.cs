@@ -48,7 +48,7 @@ namespace Zalmevan.Common.Utils
             {
                 // Inserts a comma before each run of 63 digits counted from the right, so only the
                 // leftmost chunk can be shorter.
-                string pattern = @"(?=(\d{63})+(?!\d))";
+                string pattern = @"(?<=\d)(?=(\d{63})+(?!\d))";
                 string replacement = "$0,";
                 string result = Regex.Replace(value, pattern, replacement);
                 var resultArray = result.ToString().Split(',');
