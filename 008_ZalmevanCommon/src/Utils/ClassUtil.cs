@@ -64,6 +64,7 @@ namespace Zalmevan.Common.Utils
                     sb.AppendLine();
                 }
                 string errorMessage = sb.ToString();
+                Log.Error(errorMessage);
             }
             catch (Exception ex)
             {
