@@ -596,6 +596,10 @@ public class {className}
                             // A part of speech is picked uniformly at random for each word.
                             var pos_ = pos[RandomNumberGenerator.GetInt32(pos.Length)];
                             var word = wordGenerator.GetWord(pos_);
+                            if (capitalizeFirstCharacter && !string.IsNullOrEmpty(word))
+                            {
+                                word = char.ToUpper(word[0]) + word.Substring(1);
+                            }
                             if (includeNumber)
                             {
                                 // The upper bound is exclusive, so one digit from 0 to 9 is
@@ -705,7 +709,10 @@ public class {className}
                                 continue;
 
                             // Two earlier characters are needed before a run of three can form.
-                            if (avoidSequential && passwordChars.Count > 1)
+                            // When only one unused character is left, it is taken as is; the
+                            // shuffle below keeps runs out of the result.
+                            if (avoidSequential && passwordChars.Count > 1 &&
+                                !(excludeDuplicates && usedChars.Count >= validChars.ToString().Distinct().Count() - 1))
                             {
                                 char lastChar = passwordChars[passwordChars.Count - 1];
                                 char secondLastChar = passwordChars[passwordChars.Count - 2];
@@ -727,6 +734,8 @@ public class {className}
                         // end up at random positions. Each element gets a random key, and OrderBy
                         // sorts by those keys.
                         var rest = passwordChars.Skip(beginWithValue.Length).OrderBy(_ => RandomNumberGenerator.GetInt32(int.MaxValue)).ToList();
+                        while (avoidSequential && HasSequentialRun(rest))
+                            rest = rest.OrderBy(_ => RandomNumberGenerator.GetInt32(int.MaxValue)).ToList();
                         passwordChars = passwordChars.Take(beginWithValue.Length).ToList();
                         passwordChars.AddRange(rest);
                         password = new string(passwordChars.ToArray());
@@ -749,6 +758,18 @@ public class {className}
             private static char GetRandomCharacter(string charSet)
             {
                 return charSet[RandomNumberGenerator.GetInt32(charSet.Length)];
+            }
+
+            private static bool HasSequentialRun(List<char> chars)
+            {
+                for (int i = 2; i < chars.Count; i++)
+                {
+                    if ((chars[i] == chars[i - 1] + 1 && chars[i - 1] == chars[i - 2] + 1) ||
+                        (chars[i] == chars[i - 1] - 1 && chars[i - 1] == chars[i - 2] - 1))
+                        return true;
+                }
+
+                return false;
             }
         }
     }
