@@ -406,7 +406,7 @@ public class HttpUtil
                 request.Headers.Add(header.Key, header.Value);
             }
      
-            var response = httpClient.SendAsync(request).Result;
+            var response = httpClient.SendAsync(request).GetAwaiter().GetResult();
 
             if (response.IsSuccessStatusCode)
             {
