@@ -32,7 +32,7 @@ namespace Zalmevan.Common.Utils
                 // Assemblies not yet loaded into the AppDomain are not searched.
                 foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.FullName.StartsWith(namespaceFilter)))
                 {
-                    foreach (var type in assembly.GetTypes())
+                    foreach (var type in InterfaceUtil.GetLoadableTypes(assembly))
                     {
                         if (!type.IsInterface)
                         {

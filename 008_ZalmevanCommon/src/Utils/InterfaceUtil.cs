@@ -26,7 +26,7 @@ public class InterfaceUtil
 
             foreach (var assembly in filteredAssemblies)
             {
-                foreach (var type in assembly.GetTypes())
+                foreach (var type in GetLoadableTypes(assembly))
                 {
                     if (namespaceFilter != null && !type.FullName.StartsWith(namespaceFilter))
                     {
@@ -81,6 +81,20 @@ public class InterfaceUtil
         }
 
         return types;
+    }
+
+    internal static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            Log.Error(string.Join(Environment.NewLine,
+                ex.LoaderExceptions.Where(e => e != null).Select(e => e.Message)));
+            return ex.Types.Where(t => t != null);
+        }
     }
 
     private static void AddTypeIfAllowed(List<Type> types, Type type, Type interfaceType,
