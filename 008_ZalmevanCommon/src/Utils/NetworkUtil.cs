@@ -179,9 +179,17 @@ namespace Zalmevan.Common.Utils
                 IPAddress ipAddress = IPAddress.Parse(ipToCheck);
                 IPAddress startIPAddress = IPAddress.Parse(rangeSplit[0]);
                 IPAddress endIPAddress = IPAddress.Parse(rangeSplit[1]);
+                if (ipAddress.IsIPv4MappedToIPv6) ipAddress = ipAddress.MapToIPv4();
+                if (startIPAddress.IsIPv4MappedToIPv6) startIPAddress = startIPAddress.MapToIPv4();
+                if (endIPAddress.IsIPv4MappedToIPv6) endIPAddress = endIPAddress.MapToIPv4();
                 byte[] ipAddressBytes = ipAddress.GetAddressBytes();
                 byte[] startIPAddressBytes = startIPAddress.GetAddressBytes();
                 byte[] endIPAddressBytes = endIPAddress.GetAddressBytes();
+                if (ipAddressBytes.Length != startIPAddressBytes.Length ||
+                    ipAddressBytes.Length != endIPAddressBytes.Length)
+                {
+                    return false;
+                }
 
                 bool lowerBoundary = true, upperBoundary = true;
 
