@@ -13,7 +13,7 @@ namespace Zalmevan.Common.Utils
         public override string ReadJson(JsonReader reader, Type objectType, string? existingValue,
             bool hasExistingValue, JsonSerializer serializer)
         {
-            return reader.ReadAsString();
+            return Newtonsoft.Json.Linq.JToken.ReadFrom(reader).ToString(Formatting.None);
         }
 
         public override void WriteJson(JsonWriter writer, string? value, JsonSerializer serializer)
