@@ -124,7 +124,7 @@ public sealed class CompiledGetter : Getter
 
                     // Recursion registers getters for the nested property's declared type; a
                     // runtime subtype has a different FullName and so no entry.
-                    _ = new CompiledGetter(propertyInfo.PropertyType, newPropertyNames);
+                    _ = new CompiledGetter(propertyInfo.PropertyType, newPropertyNames, true);
                 }
 
                 // Unlike the nested check, this match against the requested names is
