@@ -116,7 +116,7 @@ public sealed class CompiledSetter : Setter
                     // compiled for the nested type.
                     var newPropertyNames = CompiledAccessorUtils.GetNestedClassProperties(SetterPropertyNames, propertyName);
 
-                    _ = new CompiledSetter(propertyInfo.PropertyType, newPropertyNames);
+                    _ = new CompiledSetter(propertyInfo.PropertyType, newPropertyNames, true);
                 }
                 else if (SetterPropertyNames != null &&
                          SetterPropertyNames.Contains(propertyInfo.Name))
