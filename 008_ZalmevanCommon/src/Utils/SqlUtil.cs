@@ -12,8 +12,8 @@ namespace Zalmevan.Common.Utils
 
         public static String GetInjectionPreventedValue(object unquotedValue)
         {
-            // Removes "--", ";" and "'" in that order; null input throws.
-            return unquotedValue.ToString().Replace("--", "").Replace(";", "").Replace("'", "");
+            // Removes ";" and "'", then "--"; null input throws.
+            return unquotedValue.ToString().Replace(";", "").Replace("'", "").Replace("--", "");
         }
     }
 }
