@@ -103,9 +103,9 @@ namespace Zalmevan.Common.Utils
             catch (Exception e)
             {
                 Log.Exception(e, pathToFile);
+                return false;
             }
-            // Returns true even when the write failed and was only logged, so the result can't be
-            // used to detect failure.
+            // Reached only when the write completed without an exception.
             return true;
         }
 
@@ -175,8 +175,9 @@ namespace Zalmevan.Common.Utils
             catch (Exception e)
             {
                 Log.Exception(e, pathToFile);
+                return false;
             }
-            // As with WriteText, true is returned whether or not the write succeeded.
+            // As with WriteText, true is returned only when the write succeeded.
             return true;
         }
 
