@@ -110,11 +110,10 @@ namespace Zalmevan.ProductCore.AI {
                                 Dictionary<int, string> alertActions = new Dictionary<int, string>();
                                 foreach (var action in report.Value.quickActions) {
                                     var function = DBService.FetchDatabaseFirstItem<Essentials.Mgmt.Function.Configuration.ManagementFunctionInfo>(Restrictions.Eq("functionId", action));
-                                    // Dictionary.Add throws on a repeated action id. It also
-                                    // throws a NullReferenceException when no function row
-                                    // matches. Either case aborts the whole prepareReportConfig
-                                    // run through the outer catch.
-                                    alertActions.Add(action, function.displayName);
+                                    // A repeated action id keeps a single entry, and an action
+                                    // with no matching function row is skipped.
+                                    if (function != null)
+                                        alertActions[action] = function.displayName;
                                 }
                                 reportConfiguration.managementActions = JsonConvert.SerializeObject(alertActions);
 
@@ -280,11 +279,13 @@ namespace Zalmevan.ProductCore.AI {
 
                                 var enumName = element.Value.clientTransformer.Split(':')[1].Split(',')[0];
                                 var enumType = TypeUtil.GetType(enumName);
-                                // Unlike the branch above, there is no null check here. An unknown
-                                // enum name throws, and the remaining attributes are skipped.
-                                values = "[" + string.Join(",", Enum.GetNames(enumType)) + "]";
-                                isEnum = true;
-                                dataType = "character varying";
+                                // As in the branch above, an unknown enum name leaves the
+                                // attribute without values.
+                                if (enumType != null) {
+                                    values = "[" + string.Join(",", Enum.GetNames(enumType)) + "]";
+                                    isEnum = true;
+                                    dataType = "character varying";
+                                }
                             } else if (element.Value.clientTransformer.StartsWithAnyOf("Flag") && element.Value.clientTransformer.Contains(":")) {
                                 var enumName = element.Value.clientTransformer.Split(':')[1].Split(',')[0];
                                 var enumType = TypeUtil.GetType(enumName);
@@ -543,12 +544,12 @@ namespace Zalmevan.ProductCore.AI {
                 Log.Exception(ex);
             }
             finally {
-                if (!onlyProcessNull) {
-                    // Runs once more with onlyProcessNull set, so that only properties whose
+                if (!onlyProcessNull && persist) {
+                    // When persisting, runs once more with onlyProcessNull set, so that only properties whose
                     // descriptionFromAI is still null are sent again. That second pass never
                     // recurses, because onlyProcessNull is true. The retry runs from finally, so
                     // it still happens when the first pass throws.
-                    GetPropertyDescription(tableInfo, persist, includeAllCol, true);
+                    GetPropertyDescription(tableInfo, persist, includeAllCol, true, propertyId);
                 }
             }
         }
