@@ -131,7 +131,7 @@ namespace Zalmevan.ProductCore.AI
                 using (var session = DBService.GetSession())
                 {
                     var tableConfigurations = session.CreateCriteria<TableConfiguration>().List<TableConfiguration>();
-                    var indexedConfigurations = tableConfigurations.ToDictionary(config => config.fullname, config => config);
+                    var indexedConfigurations = tableConfigurations.GroupBy(config => config.fullname).ToDictionary(group => group.Key, group => group.First());
 
                     var newTableConfigurations = new Dictionary<string, TableConfiguration>();
 
