@@ -278,7 +278,7 @@ namespace Zalmevan.ProductCore.AI
                 // Extract the nested query
                 string nestedQuery = match.Value;
                 
-                rawSql = regex.Replace(rawSql,"_SUBQUERY_");
+                rawSql = regex.Replace(rawSql,"_SUBQUERY_",1);
                 
                Guid id = Guid.NewGuid();
                 
@@ -344,6 +344,7 @@ namespace Zalmevan.ProductCore.AI
                     List<string> propertiesToBeReplacedWithFlags = new List<string>();
                     foreach (var value in kvp.Value)
                     {
+                        if (value == null) continue;
                         if (kvp.Key.Equals("tenant_id")) tenantValue = GetTenantId(value);
                         if (kvp.Key.EqualsAnyOf("operation_id","event_id")) eventId = GetEventId(value);
                         foreach (var dt in enumPropertiesList)
@@ -384,21 +385,21 @@ namespace Zalmevan.ProductCore.AI
                     string conditionValues = match.Groups[4].Success ? match.Groups[4].Value : null;
                     string propertyValue = match.Groups[5].Success ? match.Groups[5].Value : null;
                     //if exist in flag
-                    if (propertiesAfterReplaceFlag.ContainsKey(conditionValues))
+                    if (conditionValues != null && propertiesAfterReplaceFlag.ContainsKey(conditionValues))
                     {
                         return operatorr.Equals("=")
                             ? $"{propertyName} & {propertiesAfterReplaceFlag[conditionValues]} >= 1"
                             : $"{propertyName} & {propertiesAfterReplaceFlag[conditionValues]} = 0";
                     }
-                    else if (propertiesAfterReplaceEnum.ContainsKey(conditionValues))
+                    else if (conditionValues != null && propertiesAfterReplaceEnum.ContainsKey(conditionValues))
 
                         return $"{propertyName} {operatorr} {propertiesAfterReplaceEnum[conditionValues]}";
                     
-                    else if (tenantValue.HasValue)
+                    else if (tenantValue.HasValue && propertyName.Equals("tenant_id"))
                     {
                         return $"{propertyName} {operatorr} {tenantValue}";
                     }
-                    else if (eventId.HasValue)
+                    else if (eventId.HasValue && propertyName.EqualsAnyOf("operation_id","event_id"))
                     {
                         return $"{propertyName} {operatorr} {eventId}";
                     }
@@ -714,8 +715,8 @@ namespace Zalmevan.ProductCore.AI
            if (!obj.isSubQuery) obj.ApplyMappingQueryToSelect(ref baseQuery2);
            if(Regex.IsMatch(baseQuery2,@"\bWHERE\b",RegexOptions.IgnoreCase))
            {
-               var splittedQuery = baseQuery2.Split(new[] {"WHERE"},StringSplitOptions.RemoveEmptyEntries);
-               obj.conditionClause = baseQuery+" AND "+splittedQuery[1].Trim();
+               var splittedQuery = new Regex(@"\bWHERE\b", RegexOptions.IgnoreCase).Split(baseQuery2, 2);
+               obj.conditionClause = baseQuery+" AND ("+splittedQuery[1].Trim()+")";
                obj.modifiedSql = splittedQuery[0].Trim()+" "+obj.conditionClause+" ";
            }
            else
@@ -735,8 +736,8 @@ namespace Zalmevan.ProductCore.AI
         void ApplyMappingQueryToSelect(ref string sql)
         {
             string selectClausePattern = @"(?<=SELECT\s)(.*?)(?=\sFROM)";
-            Regex selectClauseRegex = new Regex(selectClausePattern);
-            sql = selectClauseRegex.Replace(sql, GenerateMappingQuery(persistentModelType));
+            Regex selectClauseRegex = new Regex(selectClausePattern, RegexOptions.IgnoreCase);
+            sql = selectClauseRegex.Replace(sql, GenerateMappingQuery(persistentModelType), 1);
         }
         static string ExtractAndRemoveClause(ref string sql, string clause)
         {
