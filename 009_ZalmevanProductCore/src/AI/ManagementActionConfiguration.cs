@@ -76,9 +76,14 @@ namespace Zalmevan.ProductCore.AI
                     MgmtActionConfiguration mgmt = DBService.FetchDatabaseFirstItem<MgmtActionConfiguration>(Restrictions.Eq(
                         "functionId", functionId), null);
 
-                    // The new object carries no detectedReports, suggestedReports or isVerified
-                    // values. An update therefore writes their defaults over whatever the existing
-                    // row held.
+                    // The existing row's detectedReports, suggestedReports and isVerified values are
+                    // carried over so an update keeps them.
+                    if (mgmt != null)
+                    {
+                        mgmtActionConfig.detectedReports = mgmt.detectedReports;
+                        mgmtActionConfig.suggestedReports = mgmt.suggestedReports;
+                        mgmtActionConfig.isVerified = mgmt.isVerified;
+                    }
                     DBService.TryInsertOrUpdate(mgmtActionConfig);
                 }
             }
