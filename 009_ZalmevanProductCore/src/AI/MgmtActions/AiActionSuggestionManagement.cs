@@ -754,9 +754,9 @@ namespace Zalmevan.ProductCore.AI.MgmtActions
                                         // to, but not including, the second. Each value is
                                         // transformed to its display text. The pair [3, 10, 5, 13]
                                         // lists the transformed values of 10, 11 and 12. This
-                                        // reads conditions[i + 2] and conditions[i + 3], so the
-                                        // list must hold a second full pair after the first.
-                                        if (Convert.ToInt32(conditions[i]) == 3 && Convert.ToInt32(conditions[i + 2]) == 5)
+                                        // reads conditions[i + 2] and conditions[i + 3], so it
+                                        // applies only when a second full pair follows the first.
+                                        if (Convert.ToInt32(conditions[i]) == 3 && i + 3 < conditions.Count && Convert.ToInt32(conditions[i + 2]) == 5)
                                         {
                                             var matchedValues = new List<string>();
                                             int start = Convert.ToInt32(conditions[i + 1]);
