@@ -290,7 +290,7 @@ public class AttributeManagement : IManagementFunction<PropertyConfiguration>
                     // failed ones stay eligible for the next run.
                     if (!failedSheets.Contains(persistentModel))
                     {
-                        int modelId = fileToUpdate.SelectMany(kvp => kvp.Value).Where(item => item.PersistedModel == persistentModel).Select(item => item.ModelId).FirstOrDefault();
+                        int modelId = fileToUpdate.SelectMany(kvp => kvp.Value).Where(item => sheeetColumnReference[item.PersistedModel] == persistentModel).Select(item => item.ModelId).FirstOrDefault();
                         var matchingModel = groupedProperties.FirstOrDefault(g => g.ModelId == modelId);
 
                         if (matchingModel != null)
