@@ -240,13 +240,13 @@ namespace Zalmevan.ProductCore.AI.MgmtActions
 
         }
         /// <summary>
-        /// The last '{' is used, so with nested objects only the innermost trailing object is
-        /// parsed. Keys are matched case-insensitively.
+        /// The span from the first '{' to the last '}' is used, so with nested objects the
+        /// outermost object is parsed. Keys are matched case-insensitively.
         /// </summary>
         public static Dictionary<string, object> ParseResponseToJson(string response)
         {
             Dictionary<string, object>? jsonResponse = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            int startIndex = response.LastIndexOf("{");
+            int startIndex = response.IndexOf("{");
             int endIndex = response.LastIndexOf("}");
             if (startIndex != -1 && endIndex != -1 && endIndex > startIndex)
             {
