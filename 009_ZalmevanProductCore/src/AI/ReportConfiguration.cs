@@ -41,8 +41,8 @@ namespace Zalmevan.ProductCore.AI
         /// </summary>
         public override bool Equals(object obj)
         {
-            // The cast throws for an argument of any other type.
-            ReportConfiguration that = (ReportConfiguration)obj;
+            // An argument of any other type gives null and compares unequal.
+            ReportConfiguration that = obj as ReportConfiguration;
 
             if (that?.reportId == reportId && that?.reportName == reportName)
                 return true;
