@@ -18,8 +18,8 @@ namespace Zalmevan.ProductCore.AppEnvironment.Plugins
         [AllowLocalhostOnly]
         public string PauseAllJobs()
         {
-            PluginManager.PauseAllJobs("The job has been paused by user '" + DelegationContext.GetCurrentContext().user.displayName + "'");
-            return "Paused all the background jobs.";
+            bool paused = PluginManager.PauseAllJobs("The job has been paused by user '" + DelegationContext.GetCurrentContext().user.displayName + "'");
+            return paused ? "Paused all the background jobs." : "Failed to pause all the background jobs.";
         }
 
         [Route("resumeAllBackgroundJobs")]
@@ -27,8 +27,8 @@ namespace Zalmevan.ProductCore.AppEnvironment.Plugins
         [AllowLocalhostOnly]
         public string ResumeAllJobs()
         {
-            PluginManager.ResumeAllJobs();
-            return "Resumed all the background jobs.";
+            bool resumed = PluginManager.ResumeAllJobs();
+            return resumed ? "Resumed all the background jobs." : "Failed to resume all the background jobs.";
         }
 
         [Route("checkAllBackgroundJobs")]
