@@ -52,7 +52,7 @@ namespace Zalmevan.ProductCore.AppEnvironment.Plugins
                 bool _isInitParentNewer = false;
                 bool skipSchemaUpdateFileExists = File.Exists(Plugin.Essentials.configDirectory + "/skip_schema_update.txt");
                 // Logging stays off for the whole start-up while this marker file exists, and is
-                // switched back on only after the loop ends without throwing.
+                // switched back on when the loop stops early or ends without throwing.
                 if (skipSchemaUpdateFileExists) Logger.Disable();
                 foreach (var pluginName in _pluginOrder)
                 {
@@ -60,7 +60,11 @@ namespace Zalmevan.ProductCore.AppEnvironment.Plugins
                     {
                         // A database or schema error stops all later plugins, and the after-start
                         // and post-start passes are skipped as well.
-                        if (DBService.isOnError || PersistentManager.updateSchemaIsOnError) return;
+                        if (DBService.isOnError || PersistentManager.updateSchemaIsOnError)
+                        {
+                            if (skipSchemaUpdateFileExists) Logger.Enable();
+                            return;
+                        }
                         using var ctx = MicroserviceContext.ForPlugin(pluginName);
 
                         if (cloneOfPlugins.ContainsKey(pluginName))
