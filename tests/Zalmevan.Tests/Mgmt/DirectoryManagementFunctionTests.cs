@@ -5,12 +5,14 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using NHibernate.Criterion;
 using Xunit;
+using Zalmevan.Office365.Constants;
 using Zalmevan.Office365.Office365Microservices.Data;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.Operations.Delegation;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.Office365.Operations.Sync;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
@@ -121,7 +123,7 @@ namespace Zalmevan.Tests.Mgmt
         /// A run of a collection task for the tenant by the admin, once the one before it (or one another collection
         /// started) has ended; it returns when this run has ended.
         /// </summary>
-        internal static void RunTask(string job, int tenantId)
+        internal static void RunTask(string job, int tenantId, Dictionary<string, object> taskData = null)
         {
             bool Ended(TaskInfo task) => task.runStatus is not ((int)TaskStatus.Running or (int)TaskStatus.Queued or (int)TaskStatus.Preparation);
             // (The admin's tenants are computed again, the tenant being enabled since they were first computed.)
@@ -132,7 +134,7 @@ namespace Zalmevan.Tests.Mgmt
                 if (TaskInfo.Get(job, tenantId) is { runStatus: (int)TaskStatus.Preparation } left) left.SetIdleStatus();
                 for (var i = 0; i < 600 && TaskInfo.Get(job, tenantId) is { } running && !Ended(running); i++) Thread.Sleep(100);
                 var before = TaskInfo.Get(job, tenantId)?.triggerCount ?? 0;
-                Assert.True(TaskManager.Run(job, tenantId, Admin.id).isSuccess);
+                Assert.True(TaskManager.Run(job, tenantId, Admin.id, null, 0, taskData).isSuccess);
                 for (var i = 0; i < 600 && (TaskInfo.Get(job, tenantId) is not { } run || run.triggerCount == before || !Ended(run)); i++) Thread.Sleep(100);
             }
         }
@@ -312,6 +314,48 @@ namespace Zalmevan.Tests.Mgmt
             using (DelegationContext.App)
             {
                 Assert.Single(DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", tenantId)), u => u.mail == guest);
+            }
+        }
+
+        // After a collection, a selective full collection of the users (taskData "type" and "isFull", as the 6000.10 patch
+        // starts it) clears the tenant's users and collects them all again; the users of another tenant stay.
+        [Fact]
+        public void SelectiveFullUserCollectionReplacesOnlyTheTenantsUsers()
+        {
+            var tenantId = Tenant(online);
+            RunTask("AzureSyncJob", tenantId);
+            var stale = new AzureUser { tenantId = tenantId, objectId = Guid.NewGuid() };
+            var other = new AzureUser { tenantId = tenantId + 100000, objectId = Guid.NewGuid() };
+            using (DelegationContext.App) Assert.True(DBService.Insert(stale) && DBService.Insert(other));
+
+            RunTask("AzureSyncJob", tenantId, new Dictionary<string, object> { ["type"] = typeof(AzureUser), ["isFull"] = true });
+            using (DelegationContext.App)
+            {
+                var users = DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", tenantId));
+                Assert.DoesNotContain(users, u => u.objectId == stale.objectId);
+                Assert.Contains(users, u => u.userPrincipalName == "admin@example.org");
+                Assert.Contains(DBService.FetchDatabaseItems<AzureUser>(Restrictions.Eq("tenantId", other.tenantId)), u => u.objectId == other.objectId);
+            }
+        }
+
+        // The recount of one tenant's links (TestController RecomputeGroupSize) retires and counts only that tenant's links
+        // to deleted users; another tenant's link to its deleted user stays live.
+        [Fact]
+        public void LinkRecountRetiresOnlyTheTenantsLinksToDeletedUsers()
+        {
+            var tenantId = Random.Shared.Next(700000, 800000);
+            using (DelegationContext.App)
+            {
+                foreach (var tenant in new[] { tenantId, tenantId + 1 })
+                {
+                    var user = new AzureUser { tenantId = tenant, objectId = Guid.NewGuid(), aad_isDeleted = true };
+                    Assert.True(DBService.Insert(user) && DBService.Insert(new DirectoryLink
+                    {
+                        tenantId = tenant, associationType = DirectoryLinkType.Member.id, sourceObjectId = Guid.NewGuid(), targetObjectId = user.objectId
+                    }));
+                }
+                Assert.Equal(1, LinkManager.RecomputeLinksAndCount(tenantId));
+                Assert.False(DBService.FetchDatabaseItems<DirectoryLink>(Restrictions.Eq("tenantId", tenantId + 1)).Single().aad_isDeleted);
             }
         }
     }
