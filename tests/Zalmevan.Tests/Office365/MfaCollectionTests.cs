@@ -1,7 +1,9 @@
 using System.Linq;
 using NHibernate.Criterion;
+using Newtonsoft.Json;
 using Xunit;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
+using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.Data;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.Caching;
@@ -47,6 +49,17 @@ namespace Zalmevan.Tests.Office365
                 var methods = DBService.FetchDatabaseItems<UserAuthenticationMethodDetail>(Restrictions.Eq("tenantId", tenantId)).GroupBy(m => m.partitionId).MaxBy(p => p.Key).ToList();
                 Assert.Equal("SoftwareTokenActivated", methods.Single(m => m.displayName == "Ada's phone").deviceTag);
             }
+        }
+
+        // A registration detail as Graph sends it for an MFA-capable user whose one method is the Authenticator app (push),
+        // as the directory's admin above: the app is a strong method, so the user is rated strong.
+        [Fact]
+        public void AnAuthenticatorPushUserIsRatedStrong()
+        {
+            var detail = JsonConvert.DeserializeObject<UserMfaRegistrationDetail>(@"{ ""isMfaCapable"": true, ""methodsRegistered"": [ ""microsoftAuthenticatorPush"" ],
+                ""defaultMfaMethod"": ""microsoftAuthenticatorPush"", ""systemPreferredAuthenticationMethods"": [] }");
+            detail.Transform();
+            Assert.Equal((int)SecurityLevel.strong, detail.securityLevel);
         }
     }
 }
