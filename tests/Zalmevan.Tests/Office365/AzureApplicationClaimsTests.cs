@@ -4,6 +4,7 @@ using System.Linq;
 using NHibernate.Criterion;
 using Newtonsoft.Json;
 using Xunit;
+using Zalmevan.Office365.Constants;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
@@ -55,6 +56,23 @@ namespace Zalmevan.Tests.Office365
                 Assert.Equal("optionalClaims", email.claimsType);
                 Assert.Null(email.groupTypes);
                 Assert.Equal("true", email.essential);
+            }
+        }
+
+        // A change of the application that leaves requiredResourceAccess alone (here its display name) keeps the stored
+        // count of its API permissions.
+        [Fact]
+        public void AChangeWithoutPermissionsKeepsThePermissionCount()
+        {
+            using (DelegationContext.App)
+            {
+                const int tenantId = 931;
+                var app = new AzureApplication { tenantId = tenantId, id = Guid.NewGuid(), totalPermissions = 3 };
+                Assert.True(DBService.Insert(app));
+
+                AzureApplication.HandlePermissionsData(tenantId, new Dictionary<string, object> { ["displayName"] = "Renamed" }, app, app, DirectoryObjectType.AzureApplication);
+
+                Assert.Equal(3, DBService.FetchDatabaseFirstItem<AzureApplication>(Restrictions.And(Restrictions.Eq("tenantId", tenantId), Restrictions.Eq("objectId", app.id))).totalPermissions);
             }
         }
     }
