@@ -15,6 +15,7 @@ using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Controllers;
+using Zalmevan.ProductCore.Essentials.Reporting.Exporter;
 using Zalmevan.ProductCore.Essentials.Reporting.Scheduler;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
@@ -67,6 +68,28 @@ namespace Zalmevan.Tests.Reporting
                 var answer = (Dictionary<string, object>)new ReportsController().DownloadReportAsync(Info(880199, FileExtension.CSV, target));
                 Assert.Equal(0, answer["taskId"]);
             }
+        }
+
+        // A scheduled export that overwrites its file (the same report name in the schedule's folder) writes a workbook
+        // smaller than the earlier run's: the file then holds the new workbook alone, which opens with its one row.
+        [Fact]
+        public void XlsxWrittenOverALongerEarlierExportOpensWithTheNewRowsAlone()
+        {
+            AdminAuditReport.Define();
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            var columns = new Dictionary<long, List<string>> { { AdminAuditReport.ActionName, new List<string> { "Action", "string", "0" } } };
+            foreach (var count in new[] { 500, 1 })
+            {
+                var sheet = new ExcelSheetManager();
+                sheet.Create(path, columns);
+                Assert.True(sheet.WriteXlsx(Enumerable.Range(0, count).Select(i => new Dictionary<int, object> { { AdminAuditReport.ActionName, "Disable " + i } }).ToList()));
+            }
+            var package = NPOI.OpenXml4Net.OPC.OPCPackage.Open(path, NPOI.OpenXml4Net.OPC.PackageAccess.READ);
+            var rows = new NPOI.XSSF.UserModel.XSSFWorkbook(package).GetSheetAt(0);
+            var cells = Enumerable.Range(0, rows.LastRowNum + 1).Select(i => rows.GetRow(i).GetCell(0).ToString()).ToList();
+            package.Revert();
+            System.IO.File.Delete(path);
+            Assert.Equal(new[] { "Action", "Disable 0" }, cells);
         }
 
         private static ScheduledReportInfo Info(int reportId, FileExtension format, string target) => new ScheduledReportInfo
