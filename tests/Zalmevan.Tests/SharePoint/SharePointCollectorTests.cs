@@ -10,10 +10,13 @@ using System.Security.Cryptography.X509Certificates;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Configurations.Entities;
+using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.LocalCache;
+using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
+using Zalmevan.Office365.Operations.SharePointCloudStorage.Operations;
 using Zalmevan.Office365.Operations.Setup.Tenant;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.Office365.SharePoint.Operations.Reporting;
@@ -21,6 +24,8 @@ using Zalmevan.Office365.SharePoint.PersistentObjects;
 using Zalmevan.ProductCore.AppEnvironment.Plugins;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.CloudStorage;
+using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
@@ -312,6 +317,37 @@ namespace Zalmevan.Tests.SharePoint
             Assert.Equal("carol.chen@example.org", (string)permissions["value"].AsArray().Single()["grantedToIdentitiesV2"][0]["user"]["email"]);
             Assert.True((bool)Run(8310041, Item("https://exampleorg-my.sharepoint.com/personal/bob_baker_example_org/Documents", new Row { ["o365.driveitem:filename"] = "Notes " + name }))["isSuccess"]);
             Assert.Equal("Notes " + name, (string)Shared("https://exampleorg-my.sharepoint.com/personal/bob_baker_example_org/Documents/Notes " + name, "driveItem")["name"]);
+        }
+
+        // A report's upload to the SharePoint storage (SpoUploader, with the schedule's name, overwriting): a name
+        // written wholly in another script ("\u041e\u0442\u0447\u0451\u0442", "\u0411\u044e\u0434\u0436\u0435\u0442") keeps a folder of its own, so the next such
+        // report's overwrite leaves its file.
+        [Fact]
+        public void ReportNamedInAnotherScriptKeepsItsOwnStorageFolder()
+        {
+            var id = Tenant();
+            var setup = new SpoStorageObjects
+            {
+                SpoStorageInfo = new SpoStorageInfo { SiteTenantId = id, SiteTitle = "Store " + Guid.NewGuid().ToString("N").Substring(0, 8), SiteOwner = "admin@example.org" },
+                SpoStorageSetupProperties = new SpoStorageSetupProperties { SetupType = SetupType.CreateNew, IsInitialSetup = true }
+            };
+            using (DelegationContext.App)
+            {
+                Assert.Equal(ApiResponse.SUCCESS_CODE, ((ApiResponse)new SharePointStorageController().SetupSpoStorage(setup)).statusCode);
+                Assert.True(CloudStorageManager.UpdateCloudStorageInfo(CloudPlatform.SHAREPOINT, id, setup.SpoStorageInfo));
+                Assert.True(new SharePointCloudPlatform(id).CreateList(SharePointCloudPlatform.DefaultZalmeVanLibraryName, Csom.ListTemplateType.DocumentLibrary));
+                string Upload(string name, string file)
+                {
+                    var folder = System.IO.Directory.CreateTempSubdirectory().FullName;
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(folder, file), "a,b");
+                    return new SharePointOperations().UploadFileWithSharingLink(id, name, folder, ModulesEnum.TeamsBotReport, SubModulesEnum.TeamsBotReports,
+                        DateTime.UtcNow, new SharingLinkInfo { Scope = SharingLinkScope.Specific }, true).UploadUrl;
+                }
+                var first = Upload("\u041e\u0442\u0447\u0451\u0442", "a.csv");
+                Upload("\u0411\u044e\u0434\u0436\u0435\u0442", "b.csv");
+                Assert.EndsWith("/\u041e\u0442\u0447\u0451\u0442", first);
+                Assert.Contains(new SharePointCloudPlatform(id).ListFiles(first).OfType<Csom.File>(), f => f.Name == "a.csv");
+            }
         }
     }
 
