@@ -59,5 +59,15 @@ namespace Zalmevan.Tests
             Assert.Equal("ORDER BY a DESC, b", StringUtil.CombineValuesAfterPrefix("ORDER BY", new List<string> { "ORDER BY a DESC", null, "order by b" }));
             Assert.Null(StringUtil.CombineValuesAfterPrefix("ORDER BY", new List<string> { null, null }));
         }
+
+        // A bit-array filter value of whole 63-bit chunks (63, 126 bits) becomes its Int64 CSV and back.
+        [Fact]
+        public void BitStringOfWholeChunksConvertsToInt64Csv()
+        {
+            Assert.Equal(long.MaxValue.ToString(), new string('1', 63).BitStringToInt64String());
+            var bits = new string('0', 62) + "1" + new string('0', 63);
+            Assert.Equal("1,0", bits.BitStringToInt64String());
+            Assert.Equal(bits, "1,0".Int64StringToBitString(126));
+        }
     }
 }
