@@ -479,8 +479,6 @@ namespace Zalmevan.Office365.Util
                 {
                     TrendPuRule.restrictRawDataDeletion.Add(auditDataSource.ToString());
                 }
-                var idProp = recordType.GetProperty("Id");
-                var creationProp = recordType.GetProperty("CreationTime");
                 // Old trend rows must be deleted before the replay, or the replayed records would
                 // be counted twice.
                 var dependentPersistentModels = removeDataFromPuRuleTables(tenantId, startDate, endDate, new List<string>() { recordType.FullName }, dateTimeAttribute);
@@ -488,6 +486,8 @@ namespace Zalmevan.Office365.Util
                 foreach (var destinationModel in dependentPersistentModels)
                 {
                     var destinationType = ReportConfigCache.GetPersistentModelType(destinationModel);
+                    var idProp = destinationType.GetProperty("Id");
+                    var creationProp = destinationType.GetProperty("CreationTime");
                     var tenantAttribute = AttributesCache.GetMatchingAttributeForEntityUsingGlobalIdentifier(new List<string>() { "o365.tenant:id" }, destinationModel);
                     var modelCriteria = new Conjunction();
                     modelCriteria.Add(defaultCriteria);
@@ -503,7 +503,7 @@ namespace Zalmevan.Office365.Util
                         var isUpdateRequiredForEntity = TrackedEntityFilter.isAllowedToTrack(source, destinationType);
                         if (isUpdateRequiredForEntity)
                         {
-                            var record = AuditRecordProcessStatus.PrepareAuditProcessData(tenantId, (Guid)destinationType.GetProperty("Id").GetValue(source), (DateTime)destinationType.GetProperty("CreationTime").GetValue(source));
+                            var record = AuditRecordProcessStatus.PrepareAuditProcessData(tenantId, (Guid)idProp.GetValue(source), (DateTime)creationProp.GetValue(source));
                             PuRuleExecution.Execute(source, dataAnalyticsContextInstance.auditDataSource, dataAnalyticsContextInstance.module, "", destinationType, destinationType.FullName, 0, null, new List<PURecordingTypes>() { PURecordingTypes.ALERT_INCIDENT_RECORDING, PURecordingTypes.GROUPING_RECORDING, PURecordingTypes.PersistentModelUpdate, PURecordingTypes.OFFICE_TREND_RECORDING}, true);
                             auditProcessedData["cpanel"].Add(record.ToString());
                         } 

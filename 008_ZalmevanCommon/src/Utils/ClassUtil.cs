@@ -64,7 +64,6 @@ namespace Zalmevan.Common.Utils
                     sb.AppendLine();
                 }
                 string errorMessage = sb.ToString();
-                Log.Error(errorMessage);
             }
             catch (Exception ex)
             {

@@ -695,6 +695,8 @@ public class {className}
                             usedChars.Add(mandatoryChar);
                         }
 
+                        int distinctValidCharCount = validChars.ToString().Distinct().Count();
+
                         // The begin-with characters and the mandatory characters count toward
                         // length. If they already reach length, no random characters are added,
                         // and the result can be longer than length.
@@ -712,7 +714,7 @@ public class {className}
                             // When only one unused character is left, it is taken as is; the
                             // shuffle below keeps runs out of the result.
                             if (avoidSequential && passwordChars.Count > 1 &&
-                                !(excludeDuplicates && usedChars.Count >= validChars.ToString().Distinct().Count() - 1))
+                                !(excludeDuplicates && usedChars.Count >= distinctValidCharCount - 1))
                             {
                                 char lastChar = passwordChars[passwordChars.Count - 1];
                                 char secondLastChar = passwordChars[passwordChars.Count - 2];

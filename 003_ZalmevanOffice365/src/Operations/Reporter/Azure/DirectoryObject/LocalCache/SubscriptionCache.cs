@@ -1,6 +1,7 @@
 namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCache
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
 
     using Zalmevan.Common.Utils;
@@ -17,15 +18,14 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
     /// </summary>
     public class SubscriptionCache
     {
-        private static Dictionary<int, Dictionary<string, SubscribedSku>> TenantIdVsSubscriptionDetails;
-        private static Dictionary<int, List<Guid>> UnknownSubscriptionIds;
+        private static ConcurrentDictionary<int, Dictionary<string, SubscribedSku>> TenantIdVsSubscriptionDetails;
+        private static ConcurrentDictionary<int, List<Guid>> UnknownSubscriptionIds;
         private static readonly string subscriptionDetailsSuffix = "SubscriptionInfo";
-        private static readonly object cacheLock = new object();
 
         static SubscriptionCache()
         {
-            TenantIdVsSubscriptionDetails = new Dictionary<int, Dictionary<string, SubscribedSku>>();
-            UnknownSubscriptionIds = new Dictionary<int, List<Guid>>();
+            TenantIdVsSubscriptionDetails = new ConcurrentDictionary<int, Dictionary<string, SubscribedSku>>();
+            UnknownSubscriptionIds = new ConcurrentDictionary<int, List<Guid>>();
         }
 
         /// <summary>
@@ -43,10 +43,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
                 {
                     // Checked again inside the lock because another thread may have filled the
                     // entry while this one waited.
-                    lock (cacheLock)
-                    {
-                        if (TenantIdVsSubscriptionDetails.ContainsKey(tenantId)) return;
-                    }
+                    if (TenantIdVsSubscriptionDetails.ContainsKey(tenantId)) return;
                     Dictionary<string, SubscribedSku> subscriptionInfo = new Dictionary<string, SubscribedSku>();
                     SimpleExpression criterion = Restrictions.Eq("tenantId", tenantId);
                     foreach (SubscribedSku subscription in DBService.FetchDatabaseItems<SubscribedSku>(criterion, null, 1000))
@@ -57,10 +54,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
                         subscriptionInfo[subscription.SkuId.ToString().ToLower()] = subscription;
                     }
 
-                    lock (cacheLock)
-                    {
-                        TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
-                    }
+                    TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
                 }
             }
             else
@@ -72,16 +66,10 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
                     subscriptionInfo[subscription.SkuId.ToString().ToLower()] = subscription;
                 }
 
-                lock (cacheLock)
-                {
-                    TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
-                }
+                TenantIdVsSubscriptionDetails[tenantId] = subscriptionInfo;
             }
 
-            lock (cacheLock)
-            {
-                UnknownSubscriptionIds[tenantId] = new List<Guid>();
-            }
+            UnknownSubscriptionIds[tenantId] = new List<Guid>();
         }
 
         /// <summary>
@@ -108,21 +96,12 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject.LocalCach
         /// </summary>
         private static Dictionary<string, SubscribedSku> GetSubscriptionInfoForTenant(int tenantId)
         {
-            bool cached;
-            lock (cacheLock)
-            {
-                cached = TenantIdVsSubscriptionDetails.ContainsKey(tenantId);
-            }
-
-            if (!cached)
+            if (!TenantIdVsSubscriptionDetails.ContainsKey(tenantId))
             {
                 CacheSubscriptions(tenantId, null);
             }
 
-            lock (cacheLock)
-            {
-                return TenantIdVsSubscriptionDetails[tenantId];
-            }
+            return TenantIdVsSubscriptionDetails[tenantId];
         }
     }
 }
