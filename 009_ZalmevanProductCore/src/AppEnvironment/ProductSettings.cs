@@ -224,11 +224,11 @@ namespace Zalmevan.ProductCore.AppEnvironment
                 {
                     string remoteIpAddress = context.Connection.RemoteIpAddress.ToString();
                     IPAddress.TryParse(remoteIpAddress, out var ipDetails);
-                    // An IPv6 caller address is resolved to its first IPv4 address through DNS;
-                    // First throws when there is none, which ends up as false.
-                    if (ipDetails.AddressFamily == AddressFamily.InterNetworkV6)
-                        ipDetails = Dns.GetHostEntry(ipDetails).AddressList.First(x => x.AddressFamily == AddressFamily.InterNetwork);
-                    localIp = ipDetails.ToString();
+                    // An IPv4-mapped IPv6 caller address is mapped back to IPv4; any other IPv6
+                    // caller address is pinged directly in bracketed form.
+                    if (ipDetails.AddressFamily == AddressFamily.InterNetworkV6 && ipDetails.IsIPv4MappedToIPv6)
+                        ipDetails = ipDetails.MapToIPv4();
+                    localIp = ipDetails.AddressFamily == AddressFamily.InterNetworkV6 ? $"[{ipDetails}]" : ipDetails.ToString();
                     int port = Plugin.Essentials.ReadConfigFile<Int32>("port.info",false);
                     // A port of 0 means no port.info was read, so the check is skipped and false
                     // is returned.
