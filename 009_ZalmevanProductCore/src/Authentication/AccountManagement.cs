@@ -42,9 +42,12 @@ namespace Zalmevan.ProductCore.Authentication
             bool status = true;
             try
             {
-                // Builds a fresh Account with only id, objectId and isInvited set, so every other
-                // mapped column is written with its default value, not the stored one.
-                DBService.Update(new Account { id = id, objectId = objectGuid, isInvited = isInvited });
+                // Loads the stored Account and changes only objectId and isInvited, so every other
+                // mapped column keeps its stored value.
+                Account account = GetTechnicianById(id);
+                account.objectId = objectGuid;
+                account.isInvited = isInvited;
+                DBService.Update(account);
             }
             catch (Exception exp)
             {
