@@ -161,23 +161,26 @@ namespace Zalmevan.ProductCore.Authentication
         }
 
         /// <summary>
-        /// Runs the cleanup first so that expired tabs do not count. Unlike the other writers, this
-        /// path reads and prunes OnlineUsers without taking Lock.
+        /// Runs the cleanup first so that expired tabs do not count. Like the other writers, this
+        /// path reads and prunes OnlineUsers while holding Lock.
         /// </summary>
         public static bool HasAnyActiveSession()
         {
-            StaleSessionStateIdCleanUp();
-
             bool isSessionExists = false;
-            var keys = OnlineUsers.Keys.ToArray();
-            foreach (var userId in keys)
+            lock (Lock)
             {
-                // An account key with an empty tab dictionary counts as no session, since cleanup
-                // removes tabs but leaves the account key.
-                if (OnlineUsers[userId].Count > 0)
+                StaleSessionStateIdCleanUp();
+
+                var keys = OnlineUsers.Keys.ToArray();
+                foreach (var userId in keys)
                 {
-                    isSessionExists = true;
-                    break;
+                    // An account key with an empty tab dictionary counts as no session, since cleanup
+                    // removes tabs but leaves the account key.
+                    if (OnlineUsers[userId].Count > 0)
+                    {
+                        isSessionExists = true;
+                        break;
+                    }
                 }
             }
 
