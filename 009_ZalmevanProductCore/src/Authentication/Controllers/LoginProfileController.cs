@@ -42,6 +42,7 @@ public class LoginProfileController : ControllerBase
                     result.Add("accounts", new List<Account>());
                 }
             }
+            Tracker.UpdateUserEvent("AdminMgmt", "List");
             return result;
         }
         catch (Exception exception)
