@@ -450,7 +450,7 @@ namespace Zalmevan.ProductCore.Authentication
     }
 
     /// <summary>
-    /// Refuses to remove the caller's own account or the only enabled super admin. Every item in
+    /// Refuses to remove the caller's own account or every remaining enabled super admin. Every item in
     /// objs must be an Account, or the cast throws.
     /// </summary>
     public static (bool canDisable, string errorMsg) ValidateAccountsToBeExcluded(
@@ -458,7 +458,8 @@ namespace Zalmevan.ProductCore.Authentication
     {
       long userId = Zalmevan.ProductCore.Essentials.Delegation.DelegationContext.GetCurrentContext().userId;
       Account technicianById = userId != 0L ? AccountManager.GetTechnicianById(userId) : (Account) null;
-      // Read once before the loop, so the count does not change as accounts in objs are checked.
+      // Read once before the loop and lowered for each enabled super admin in objs, so removing
+      // all of them in one request is refused.
       int superAdminCount = AccountManager.GetEnabledSuperAdminCount();
       foreach (Account obj in objs)
       {
@@ -468,7 +469,7 @@ namespace Zalmevan.ProductCore.Authentication
           Zalmevan.ProductCore.Essentials.Tracking.Tracker.UpdateUserEvent("AdminMgmt-Error", "Remove - Exclude own account");
           return (false, "You can't remove your own account!");
         }
-        if (obj.isSuperAdmin && superAdminCount == 1 && obj.accountStatus)
+        if (obj.isSuperAdmin && obj.accountStatus && --superAdminCount == 0)
         {
           string msg = "Product requires at least one SuperAdmin.";
           Zalmevan.ProductCore.Essentials.Tracking.Tracker.UpdateUserEvent("AdminMgmt-Error", "Remove - " + msg);
