@@ -114,8 +114,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             }
             else if (!AccessRuleVerifier.VerifyAccessRule<WorkflowProfile>(wf, 4L))
             {
-                // Unlike the calls above, this one has no null check on the context.
-                ManagementTaskContext.GetCurrentContext().UpdateErrorMessage("You don't have access to execute this flow.");
+                // Like the calls above, this one tolerates a missing context.
+                ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage("You don't have access to execute this flow.");
                 return false;
             }
             return true;
