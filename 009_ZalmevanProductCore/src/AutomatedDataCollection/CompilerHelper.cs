@@ -187,7 +187,7 @@ CSharpCompilation.Create("Zalmevan." + AssemblyName, new[] { syntaxTree }, refer
                             foreach (Assembly assembly in PluginManager.LoadedAssemblies)
                             {
                                 var loadedAssemblyName = assembly.GetName().Name;
-                                if (!loadedAssemblyName.StartsWith("Zalmevan." + str[0]))
+                                if (loadedAssemblyName != "Zalmevan." + str[0] && !loadedAssemblyName.StartsWith("Zalmevan." + str[0] + ViewInfo.VersionBasedDpmMidPart))
                                 {
                                     loadedAssemblies.Add(assembly);
                                 }
