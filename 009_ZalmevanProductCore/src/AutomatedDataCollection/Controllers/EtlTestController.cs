@@ -217,7 +217,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.Controllers
             {
                 Log.Error("error in etl controller");
                 Log.Exception(e);
-                toReturn.Add("unExpectedException", e);
+                toReturn.Add("unExpectedException", "Unable to upload the CSV data");
             }
             return toReturn;
 
