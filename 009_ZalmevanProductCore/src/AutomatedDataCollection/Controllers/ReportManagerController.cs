@@ -1203,8 +1203,8 @@ public class ReportManagerController : ControllerBase
                                         string[] array = (expression["propertyName"]).ToString()
                                             .Split(new char[1] { '.' });
                                         expression["propertyName"] =
-                                            (ReportConfigCache.GetPersistentModelType(array[0])
-                                                ?.ToString() + "." + array[1]);
+                                            ((ReportConfigCache.GetPersistentModelType(array[0])
+                                                ?.ToString() ?? array[0]) + "." + array[1]);
                                     }
                                 }
                             }
@@ -1214,7 +1214,7 @@ public class ReportManagerController : ControllerBase
                         else if (dataType == "functionName")
                         {
                             string[] list = cellValue.Split('.');
-                            cellValue = ReportConfigCache.GetPersistentModelType(list[0])?.ToString() +
+                            cellValue = (ReportConfigCache.GetPersistentModelType(list[0])?.ToString() ?? list[0]) +
                                         "." + list[1];
                             cell.SetCellValue(cellValue);
                         }
