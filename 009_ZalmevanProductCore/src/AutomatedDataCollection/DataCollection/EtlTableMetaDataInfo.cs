@@ -72,6 +72,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         {
             long batchId = FindBatchId(reportDetails);
             EtlTableMetaDataInfo entryToBeUpdated = DBService.FetchDatabaseFirstItem<EtlTableMetaDataInfo>(Restrictions.Eq("batchId", batchId));
+            if (entryToBeUpdated == null) return null;
             entryToBeUpdated.currentStage = 3;
             entryToBeUpdated.executionId = executionId;
             DBService.Update(entryToBeUpdated);
@@ -104,6 +105,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         {
             long batchId = FindBatchId(reportDetails);
             EtlTableMetaDataInfo entry = DBService.FetchDatabaseFirstItem<EtlTableMetaDataInfo>(Restrictions.Eq("batchId", batchId));
+            if (entry == null) return 0;
             return entry.errorItems;
         }
 
@@ -132,6 +134,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         public static void RemoveScheduleRelatedStuff(long batchId, int workflowProfileId)
         {
             EtlTableMetaDataInfo entryToBeUpdated = DBService.FetchDatabaseFirstItem<EtlTableMetaDataInfo>(Restrictions.Eq("batchId", batchId));
+            if (entryToBeUpdated == null) return;
             long TriggerId = entryToBeUpdated.associatedTriggerId;
             entryToBeUpdated.associatedTriggerId = 0;
             DBService.Update(entryToBeUpdated);
