@@ -15,9 +15,11 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources
         {
             JArray jarray = JArray.Parse(rawData);
             JObject first = (JObject)(jarray.ElementAt(0));
+            List<string> jsonNames = new List<string>();
             foreach (var firstEntry in first.Properties())
             {
                 string propertyName = ToValidVariableName(firstEntry.Name);
+                jsonNames.Add(firstEntry.Name);
                 propertyNames_To_PropertyTypes.Add(propertyName, "");
                 propertyNames.Add(propertyName);
             }
@@ -25,7 +27,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection.Sources
             foreach (var obj in jarray)
             {
                 List<string> values = new List<string>();
-                foreach (var name in propertyNames_To_PropertyTypes.Keys)
+                foreach (var name in jsonNames)
                 {
                     values.Add(obj[name].ToString());
                 }
