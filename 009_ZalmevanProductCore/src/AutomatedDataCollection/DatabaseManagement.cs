@@ -59,7 +59,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             switch (this.Action)
             {
                 case "Add":
-                    result = DBService.Insert(this.finalDBObject, false);
+                    // The row was already inserted by AddRecord; save its current state.
+                    result = DBService.Update(this.finalDBObject, true);
                     break;
 
                 case "Delete":
@@ -76,7 +77,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     break;
             }
             // The sequence ID list must already be stored under the current action name, or this
-            // lookup throws. Only UpdateRecord stores it here.
+            // lookup throws. AddRecord, UpdateRecord and DeleteRecord store it.
             if (result)
                 ManagementTaskContext.GetCurrentContext().UpdateSuccess(this.actionSequenceIdLink[Action], null);
             else
@@ -87,11 +88,12 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
 
         /// <summary>
         /// The row is inserted straight away, so the new id is known before Execute; Execute's
-        /// "Add" branch then inserts the same object a second time.
+        /// "Add" branch then saves the same object again.
         /// </summary>
         public void AddRecord(long batchId, Dictionary<string, object>? otherProperties  = null)
         {
             this.Action = "Add";
+            GeneralHelpers.FormActionSequenceIdLink(this.Action, this.actionSequenceIdLink);
             Type databaseModelType = ReportConfigCache.GetPersistentModelType(this.objectToUpdate.persistentModelName, true);
             this.finalDBObject = Activator.CreateInstance(databaseModelType);
             // The model type must expose batchId, errorInfoOfCurrentRecord and id properties,
@@ -109,6 +111,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         public void DeleteRecord()
         {
             this.Action = "Delete";
+            GeneralHelpers.FormActionSequenceIdLink(this.Action, this.actionSequenceIdLink);
         }
 
         /// <summary>
