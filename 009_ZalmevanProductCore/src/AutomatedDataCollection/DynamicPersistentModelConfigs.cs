@@ -220,13 +220,17 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                     DynamicTableMetaDataInfo dynamicTableMetaDataInfo = new DynamicTableMetaDataInfo(dynamicTableInfo.viewInfo, new Dictionary<string, List<string>> { { "ExcelBasedView", new List<string> { "Some dependents" } } }, DynamicPersistentModelCategory.ExcelBasedView);
                     dynamicTableMetaDataInfo.inputInfo = viewConfig;
                     dynamicTableMetaDataInfo.showSourceSeparation = showSourceSeparation;
-                    dynamicTableMetaDataList.Add(dynamicTableMetaDataInfo);
                     ViewQueryGenerator viewQueryGenerator = new ViewQueryGenerator(dynamicTableInfo.viewInfo, currentModuleInputs[viewConfig.persistentModel].whereCondition);
 
-                    CreateView(viewQueryGenerator.ConstructSQLQuery(), dynamicTableInfo.viewInfo.tableName, dynamicTableInfo.viewInfo.persistentModelName);
+                    if (!CreateView(viewQueryGenerator.ConstructSQLQuery(), dynamicTableInfo.viewInfo.tableName, dynamicTableInfo.viewInfo.persistentModelName))
+                    {
+                        DynamicTableMetaDataInfo.AddDpmReadyToUseCache(viewConfig.persistentModel, false);
+                        continue;
+                    }
                     PersistentModelSourceGenerator sourceGen = new PersistentModelSourceGenerator(dynamicTableInfo.viewInfo);
 
                     sourceCode += sourceGen.GenerateCurrentSourceCodeWithoutHeader();
+                    dynamicTableMetaDataList.Add(dynamicTableMetaDataInfo);
 
 
 
