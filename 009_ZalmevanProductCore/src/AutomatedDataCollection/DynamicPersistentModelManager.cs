@@ -78,7 +78,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         {
             if (viewInfo.tableName == null)
                 viewInfo.tableName = DPM_TABLE_NAME_PREFIX + PersistentModelInfo.GetClassNameFromPersistentModelFullName(viewInfo.persistentModelName).CamelCaseToUnderscroreCase();
-            else if (!viewInfo.tableName.StartsWith("dynamicclasses") && addPrefix)
+            else if (!viewInfo.tableName.StartsWith("dynamicclasses") && !viewInfo.tableName.StartsWith(DPM_TABLE_NAME_PREFIX) && addPrefix)
                 viewInfo.tableName = DPM_TABLE_NAME_PREFIX + viewInfo.tableName;
             // Setting this marks the model as table-backed rather than a view.
             viewInfo.isViewBasedPersistentModel = false;
@@ -219,7 +219,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         {
             string resul = viewInfo.tableName;
             if (viewInfo.tableName == null)
-                resul = DPM_TABLE_NAME_PREFIX + viewInfo.persistentModelName.CamelCaseToUnderscroreCase();
+                resul = DPM_TABLE_NAME_PREFIX + PersistentModelInfo.GetClassNameFromPersistentModelFullName(viewInfo.persistentModelName).CamelCaseToUnderscroreCase();
             else if (!viewInfo.tableName.StartsWith("dynamicclasses"))
                 resul = DPM_TABLE_NAME_PREFIX + viewInfo.tableName;
             return resul;
