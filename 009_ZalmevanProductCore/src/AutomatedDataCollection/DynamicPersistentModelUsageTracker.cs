@@ -131,7 +131,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
 
                             dTableInfoList = DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(junctionCondition).ToList();
 
-                            if (dTableInfoList != null && dTableInfoList.Count > 0 && dTableInfoList[0].usageInfo != null)
+                            if (dTableInfoList != null && dTableInfoList.Count > 0 && dTableInfoList[0].usageInfo != null && dTableInfoList[0].usageInfo.ContainsKey(split[0]))
                             {
                                 dTableInfoList[0].usageInfo[split[0]].Remove(split[1]);
                                 if(dTableInfoList[0].usageInfo[split[0]].Count == 0)
