@@ -82,7 +82,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 // The lookup key is the root entity's full type name, so cached names must match
                 // entity full names exactly or the filter never applies.
-                var entityName = criteria.GetRootEntityTypeIfAvailable().FullName;
+                var entityName = criteria.GetRootEntityTypeIfAvailable()?.FullName;
                 if (!entityName.IsNullOrEmpty() && dpmReadyToUseCache.ContainsKey(entityName) && !dpmReadyToUseCache[entityName])
                 {
                     // Adding an always-false SQL condition keeps the query valid but makes it
