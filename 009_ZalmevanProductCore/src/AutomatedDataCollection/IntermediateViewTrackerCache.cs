@@ -272,6 +272,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 // Only the first report id of a tracker is compared, so views for several reports
                 // are matched by their leading report alone.
                 if (intermediatePersistentModelToRelation.ContainsKey(persistentModel) &&
+                intermediatePersistentModelToRelation[persistentModel] != null &&
                 intermediatePersistentModelToRelation[persistentModel].reports.First() == reportId)
                     return persistentModel;
 
@@ -305,7 +306,8 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             // Null trackers cached by failed lookups are skipped.
             var possibilities = intermediatePersistentModelToRelation.Values
                   .Where(obj => obj != null && obj.reports.ListEquals(reports))
-                  .Select(dict => dict.persistentModel);
+                  .Select(dict => dict.persistentModel)
+                  .ToList();
             ReportConfig reportInfo = ReportConfigCache.Get(reports[0]);
             bool final;
             string selectedPersistentModel = null;
@@ -376,7 +378,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                         }
                         if (allReportRulesWithOutGroupBy.Count == 0)
                         {
-                            if (listOfReports.Count == 0)
+                            if (listOfReports == null || listOfReports.Count == 0)
                                 selectedPersistentModel = persistentModel;
                         }
                         // The comparison result overrides the two empty-list checks above, so a
@@ -502,10 +504,9 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             foreach (var rule in allReportRules)
             {
                 isReportRuleExists = false;
-                if (reportInfo.aggreagateColumns != null && reportInfo.aggreagateColumns.Any())
+                if (reportInfo.aggreagateColumns != null && reportInfo.aggreagateColumns.Any() && attributeCache.ContainsKey(rule.id))
                 {
-                    // Throws KeyNotFoundException if a rule id is missing from the attribute map.
-                    // This happens before the ContainsKey check further down.
+                    // Rules whose id is missing from the attribute map skip the aggregate check.
                     key = attributeCache[rule.id].attributeName;
                     foreach (var parts in reportInfo.aggreagateColumns)
                     {
