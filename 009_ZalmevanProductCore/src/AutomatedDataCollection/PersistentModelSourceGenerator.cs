@@ -59,7 +59,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection{
                         }
                     }
                 }
-                return inheritanceDetailBuilder.ToString();
+                return flag ? inheritanceDetailBuilder.ToString() : "";
             }
             else
                 return "";
@@ -70,7 +70,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection{
             var hasInheritance = new List<Type>();
             hasInheritance.AddRange( viewInfo.TypeToInherit.Where( item => !item.IsInterface ) );
             var interfaceProperties = new List<string>();
-            if ( hasInheritance.Count > 0 ){
+            if ( hasInheritance.Count == 1 ){
                 // Properties already declared by the base class are not emitted again, so the
                 // generated class does not hide them.
                 interfaceProperties = hasInheritance.FirstOrDefault()?.GetProperties()?.Select( item => item.Name )?.ToList();
