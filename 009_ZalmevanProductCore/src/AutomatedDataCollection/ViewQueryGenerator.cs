@@ -42,10 +42,11 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 addCommaFirst = true;
                 viewSQLQuery.Append(" " + normalProperty.GetColumnName());
             }
-            // Each id column is always prefixed with a comma, so it follows the normal columns.
+            // Each id column follows the normal columns, separated from any earlier column by a comma.
             foreach (PropertyDetails idProperty in viewInfo.idPropertiesDetails.Values)
             {
-                viewSQLQuery.Append(" ," + idProperty.GetColumnName());
+                viewSQLQuery.Append((addCommaFirst ? " ," : " ") + idProperty.GetColumnName());
+                addCommaFirst = true;
             }
 
             viewSQLQuery.Append(" from " + viewInfo.baseTableName + " ");
