@@ -45,7 +45,9 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
         {
             try
             {
-                long dbSize = (long)DBService.GetSession().CreateSQLQuery("SELECT pg_database_size(:dbName) ").SetParameter("dbName", PgsqlManager.dbName).UniqueResult();
+                long dbSize;
+                using (var session = DBService.GetSession())
+                    dbSize = (long)session.CreateSQLQuery("SELECT pg_database_size(:dbName) ").SetParameter("dbName", PgsqlManager.dbName).UniqueResult();
                 // The dump size is taken as 15% of the live database size. A 2,000,000,000 byte
                 // database gives an estimate of 300,000,000 bytes, rounded down.
                 long approxDumpSize = (long)Math.Floor(0.15 * dbSize);
