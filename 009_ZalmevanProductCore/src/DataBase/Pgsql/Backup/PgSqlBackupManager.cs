@@ -43,7 +43,9 @@ public class PgsqlBackupManager : PgsqlProgressTracker
     {
         var manualorscheduled = manual ? "OnDemand" : "Scheduled";
         backupDir = Path.Combine(backupConfig.getbackupLocation, "Backup",manualorscheduled, backupConfig.configName);
-        tempDir = Path.Combine(backupConfig.getbackupLocation, "Backup", "temp");
+        // One temp folder per config: a config runs once at a time (TaskManager), and its next run
+        // still clears what a failed run left behind.
+        tempDir = Path.Combine(backupConfig.getbackupLocation, "Backup", "temp", backupConfig.configId.ToString());
         // hh is 12-hour, so the tt suffix is needed to keep morning and evening runs apart; the
         // space after "yyyy-" ends up in the file name.
         fileName = backupConfig.configName + "Backup" + DateTime.Now.ToString("yyyy- MM-dd--hh-mm-ss-tt");
