@@ -42,7 +42,8 @@ public class QueryExecutor
     {
         try
         {
-            var values = contents.Split(';');
+            var separatorIndex = contents.LastIndexOf(';');
+            var values = new[] { contents.Substring(0, separatorIndex), contents.Substring(separatorIndex + 1) };
             var data = values[0];
 
             string pattern = Regex.Escape("---Begin Signature block---") + "(.*?)" + Regex.Escape("---End Signature block---");
