@@ -36,8 +36,15 @@ public class SqlHelper
 
             foreach (System.Data.DbType dbType in Enum.GetValues(typeof(System.Data.DbType)))
             {
-                var sqlType = dialect.GetTypeName(new SqlType(dbType));
-                sqlTypes.Add(sqlType);
+                try
+                {
+                    var sqlType = dialect.GetTypeName(new SqlType(dbType));
+                    sqlTypes.Add(sqlType);
+                }
+                catch (Exception)
+                {
+                    // The dialect has no mapping for this type; skip it.
+                }
             }
 
             isTypesRegistered = true;
