@@ -60,6 +60,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Maintenance
 
         public static void ModifySchedule(string time,string day)
         {
+            ParseSchedule(day, time, out _, out _, out _);
             PgsqlMaintenanceConfig db = PgsqlMaintenanceConfig.Get();
             db.Day = day;db.Time = time;
             db.IsPaused = false;
