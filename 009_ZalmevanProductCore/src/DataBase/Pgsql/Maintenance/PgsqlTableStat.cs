@@ -58,6 +58,8 @@ public class PgsqlTableStat
             {
                 var result = session.QueryOver<PgsqlTableStat>()
                     .Where(x => x.tableName == tableName)
+                    .OrderBy(x => x.tableOid).Desc
+                    .Take(1)
                     .SingleOrDefault();          
                 
                 return result;
@@ -98,6 +100,8 @@ public class PgsqlTableStat
             {
                 var stat = session.QueryOver<PgsqlTableStat>()
                     .Where(x => x.tableName == tableName)
+                    .OrderBy(x => x.tableOid).Desc
+                    .Take(1)
                     .SingleOrDefault();
 
                 if (stat != null)
