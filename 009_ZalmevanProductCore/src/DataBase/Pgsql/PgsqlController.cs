@@ -49,6 +49,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
 		
 		[HttpGet]
 		[Route("restart")]
+		[AllowSuperAdminOnly]
 		public object Restart()
 		{
 			Task.Run(() => { 
