@@ -9,7 +9,7 @@ internal static class PgsqlError
 {
 	public static int the_database_system_is_starting_up = -2147467259;
 
-	public static readonly RetryPolicy pgServerStartupRetryPolicy = Polly.Policy.Handle<NpgsqlException>(static ex => ex.ErrorCode == the_database_system_is_starting_up).WaitAndRetry(3, static retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)), static (exception, timeSpan, context) =>
+	public static readonly RetryPolicy pgServerStartupRetryPolicy = Polly.Policy.Handle<NpgsqlException>(static ex => ex is PostgresException pgEx && pgEx.SqlState == PostgresErrorCodes.CannotConnectNow).WaitAndRetry(3, static retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)), static (exception, timeSpan, context) =>
 	{
 		try
 		{
