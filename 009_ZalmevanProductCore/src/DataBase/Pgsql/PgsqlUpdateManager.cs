@@ -196,14 +196,22 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
                     }
                     
                     Log.Info("Renaming current Pgsql folder");
-                    // The old install becomes pgsql-old, and pg_upgrade later reads it as the old
-                    // data and binary directories.
-                    Directory.Move(PgsqlManager.dbRoot,
-                        Path.GetDirectoryName(PgsqlManager.dbRoot) + @"\pgsql-old");
-                    Log.Info("Extracting new Pgsql binaries.");
-                    System.IO.Compression.ZipFile.ExtractToDirectory(
-                        pgsqlPackageRoot + @"\db-package.zip", ProductFolder.installedRoot);
-                    PgsqlManager.InitDatabase();
+                    try
+                    {
+                        // The old install becomes pgsql-old, and pg_upgrade later reads it as the old
+                        // data and binary directories.
+                        Directory.Move(PgsqlManager.dbRoot,
+                            Path.GetDirectoryName(PgsqlManager.dbRoot) + @"\pgsql-old");
+                        Log.Info("Extracting new Pgsql binaries.");
+                        System.IO.Compression.ZipFile.ExtractToDirectory(
+                            pgsqlPackageRoot + @"\db-package.zip", ProductFolder.installedRoot);
+                        PgsqlManager.InitDatabase();
+                    }
+                    catch
+                    {
+                        isRunning = false;
+                        throw;
+                    }
                     try
                     {
                         //Change log directory of DB logger
@@ -232,6 +240,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
                 // passwords. The finally block reverses both switches.
                 UpdateHBAConfAuth(PgsqlManager.dbDataDirectory, preAuthMethod, "trust");
                 UpdateHBAConfAuth(reqDbDataDirectory, dbAuthMethod, "trust");
+                var newDbDataDirectory = PgsqlManager.dbDataDirectory;
 
                 try
                 {
@@ -286,7 +295,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql
                 }
                 finally
                 {
-                    UpdateHBAConfAuth(PgsqlManager.dbDataDirectory, "trust", preAuthMethod);
+                    UpdateHBAConfAuth(newDbDataDirectory, "trust", preAuthMethod);
                     UpdateHBAConfAuth(reqDbDataDirectory, "trust", dbAuthMethod);
                     isRunning = false;
                 }
