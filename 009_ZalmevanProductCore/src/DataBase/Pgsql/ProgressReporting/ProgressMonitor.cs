@@ -101,7 +101,7 @@ public class VacuumProgress : ProgressReport
         return @"
             SELECT pid AS ""ProcessId"",
                 datname AS ""DatabaseName"",
-                CAST(relid AS regclass) AS ""TableName"",
+                CAST(CAST(relid AS regclass) AS text) AS ""TableName"",
                 phase AS ""Phase"",
                 heap_blks_total AS ""HeapBlksTotal"",
                 heap_blks_scanned AS ""HeapBlksScanned"",
@@ -194,7 +194,7 @@ public class CopyProgress : ProgressReport
             SELECT pid AS ""ProcessId"",
                 datname AS ""DatabaseName"",
                 CAST(CAST(relid AS regclass) AS text) AS ""TableName"",
-                phase AS ""Phase"",
+                CAST(NULL AS text) AS ""Phase"",
                 bytes_processed  AS ""BytesProcessed"",
                 bytes_total  AS ""BytesTotal"",
                 tuples_processed AS ""TuplesProcessed"",
