@@ -194,9 +194,10 @@ WHERE
                     foreach (var index in child.indexList)
                     {
                         // Copied indexes carry temp-table names; primary keys swap the table name,
-                        // others are rebuilt as temp name plus suffix plus "_idx" so they can be
-                        // renamed back to the captured names.
-                        var newInd = index.Contains("pkey") ? index.Replace(child.tableName, temptable) : temptable + index.Split(new[] { child.tableName }, StringSplitOptions.None).Last() + "_idx";
+                        // others are rebuilt as temp name plus suffix plus "_idx" (unless the suffix
+                        // already ends with it) so they can be renamed back to the captured names.
+                        var indSuffix = index.Split(new[] { child.tableName }, StringSplitOptions.None).Last();
+                        var newInd = index.Contains("pkey") ? index.Replace(child.tableName, temptable) : temptable + indSuffix + (indSuffix.EndsWith("_idx") ? "" : "_idx");
                         DbPatchHelper.RenameIndex(newInd, index);
                     }
                 }
@@ -217,7 +218,15 @@ WHERE
                 {
                     if (child.foreignKeyDefinition != null)
                     {
-                        var ownupdateResult = DBService.GetSession().CreateSQLQuery(child.foreignKeyDefinition).ExecuteUpdate();
+                        try
+                        {
+                            var ownupdateResult = DBService.GetSession().CreateSQLQuery(child.foreignKeyDefinition).ExecuteUpdate();
+                        }
+                        catch (Exception fkEx)
+                        {
+                            Log.Exception(fkEx);
+                            execution = false;
+                        }
                     }
                 }
             });
