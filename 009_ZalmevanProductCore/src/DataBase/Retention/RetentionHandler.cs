@@ -38,10 +38,13 @@ namespace Zalmevan.ProductCore.DataBase.Retention
                 return -1;
             }
 
-            // An invalid batch range is only logged here. Ranges under one second are replaced
-            // later only when they come from the cache setting.
+            // An explicit batch range under one second is rejected here. Ranges under one second
+            // from the cache setting are replaced later.
             if (batchDeletionRange != null && ((TimeSpan)batchDeletionRange).TotalSeconds < 1)
+            {
                 Log.Info($"The given batch duration is not valid. ({batchDeletionRange?.TotalSeconds})");
+                return -1;
+            }
 
             var today = DateTime.Today;
             var fromDate = today.Subtract(retentionPeriod);
