@@ -70,6 +70,7 @@ namespace Zalmevan.ProductCore.Entity.Management
 
         public bool Execute()
         {
+            _finalExecutionStatus = true;
             while (_actionsToBeExecuted.Count > 0)
             {
                 var action = _actionsToBeExecuted.Dequeue();
@@ -102,13 +103,13 @@ namespace Zalmevan.ProductCore.Entity.Management
                     {
                         ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(_actionsSequenceIds[_actions[action]], message);
                         _actionsExecutionResult[action] = false;
+                        _finalExecutionStatus = false;
                     }
                 }
                 catch (Exception ex)
                 {
                     Log.Exception(ex);
-                    // _finalExecutionStatus is never set to true anywhere in this class, so
-                    // Execute returns false whatever the per-action results are.
+                    // Any action that fails or throws makes Execute return false.
                     _finalExecutionStatus = false;
                     ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(_actionsSequenceIds[_actions[action]], ex.Message);
                 }
