@@ -663,12 +663,13 @@ public abstract class MonitoringEntityManagement<M> :IManagementFunction<M> wher
                 {
                     ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(_actionsSequenceIds[_actions[actionId]], message);
                     _actionsExecutionResult[actionId] = false;
+                    _finalExecutionStatus = false;
                 }
             }
             catch (Exception ex)
             {
                 Log.Exception(ex);
-                // Only exceptions clear this flag; an action that returns failure does not, and
+                // Both exceptions and actions that return failure clear this flag, and
                 // the flag is never reset, so it stays false for later Execute calls on this
                 // instance.
                 _finalExecutionStatus = false; /// More than one actions added, overall status is false when 'One of them' fails
