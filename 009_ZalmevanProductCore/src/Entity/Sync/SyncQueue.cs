@@ -182,13 +182,15 @@ public class SyncQueue<M>
 
 	internal void UpdateProgress()
 	{
+		if (_current == null)
+			return;
 		// Remaining = matching count + enqueued - started. On an initial sync, started items are
 		// added back, e.g. 10 + 2 - 3 + 3 = 12.
 		int remainingMEntityCount = EntityHelper.GetCount<M>(_criterion) + TotalEnqueuedEntitiesCount;
 		if (_isInitialSync)
 			remainingMEntityCount += _syncingMEntityCount;
 		remainingMEntityCount -= _syncingMEntityCount;
-		// Expects _current to be set; the remaining-count suffix appears only when the count is
+		// Sends nothing until _current is set; the remaining-count suffix appears only when the count is
 		// positive.
 		string message = $"{_current.GetEntitySyncingMessageFormat(_persistentModelInfo.itemNameSingular)}{(remainingMEntityCount > 0 ? $", {remainingMEntityCount} more remaining" : "")}";
 		_taskInfo.UpdateClients(message);
