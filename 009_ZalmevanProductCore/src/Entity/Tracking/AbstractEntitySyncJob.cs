@@ -95,11 +95,14 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                     // A failure on one entity is logged and the loop moves on, so one bad entity
                     // does not stop the batch.
                     Sync(entity);
-                    taskInfo.RemoveCancellationToken(typeof(EntitySyncCancellationToken));
                 }
                 catch (Exception e)
                 {
                     Log.Exception(e);
+                }
+                finally
+                {
+                    taskInfo.RemoveCancellationToken(typeof(EntitySyncCancellationToken));
                 }
             }
             SyncJobEnding();
@@ -140,8 +143,10 @@ namespace Zalmevan.ProductCore.Entity.Tracking
             catch (Exception exception)
             {
                 Log.Exception(exception, $"TenantId:{tenantId} UserId:{userId}");
+                isNormalized = true;
+                return normalize(taskInfo.DeepCopy());
             }
-            // When an error occurs, the full task info is returned, not a trimmed one.
+            // When an error occurs, a trimmed task info is returned, not the full one.
             return taskInfo;
         }
 

@@ -179,6 +179,8 @@ namespace Zalmevan.Office365.Operations.Sync.Scheduling
 			catch (Exception e)
 			{
 				Log.Exception(e, $"TenantId:{tenantId} UserId:{userId}");
+				isNormalized = true;
+				return normalize(taskInfo.DeepCopy());
 			}
 			return taskInfo;
 		}
