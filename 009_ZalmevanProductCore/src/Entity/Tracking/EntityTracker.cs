@@ -319,9 +319,9 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                                 // When not running by management and an earlier phase already set
                                 // sub-tasks, for example removals, the task is renamed "Update"
                                 // and the totals are summed. For example, 3 removals and 5
-                                // additions give 8. The executionContext is dereferenced here
-                                // without a null check.
-                                if (!byMgmt && executionContext.executionProgress.totalSubTasks > 0)
+                                // additions give 8. Without an execution context, nothing is
+                                // summed.
+                                if (!byMgmt && executionContext?.executionProgress?.totalSubTasks > 0)
                                 {
                                     taskName = "Update ";
                                     updateTaskCount = executionContext.executionProgress.totalSubTasks + updateTaskCount;
@@ -675,9 +675,9 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                         if (taskContext != null && !delegationContext.isSystemScope)
                         {
                             // If sub-tasks were already counted, that total replaces the removal
-                            // count in the task name. The executionContext is dereferenced here
-                            // without a null check.
-                            taskCount = executionContext.executionProgress.totalSubTasks > 0 ? executionContext.executionProgress.totalSubTasks : taskCount;
+                            // count in the task name. Without an execution context, the removal
+                            // count is kept.
+                            taskCount = executionContext?.executionProgress?.totalSubTasks > 0 ? executionContext.executionProgress.totalSubTasks : taskCount;
                             var taskName = "Remove " + (taskCount > 1 ? profileInfo.Config.ItemNamePlural : profileInfo.Config.ItemNameSingular);
                             taskContext.taskName = taskName;
                             taskContext.taskDetail.taskName = taskName;
