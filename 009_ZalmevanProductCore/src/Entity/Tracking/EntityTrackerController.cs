@@ -185,9 +185,19 @@ public class EntityTrackerController : ControllerBase
 				{
 					using (mgmtContext)
 					{
-						Upsert(oldConfigProfileInfo, profileInfo, isNew, managementProfiles, preparer, false);
-						mgmtContext?.CompleteExecution();
-						ManagementTaskProgress.CompleteTask();
+						try
+						{
+							Upsert(oldConfigProfileInfo, profileInfo, isNew, managementProfiles, preparer, false);
+						}
+						catch (Exception e)
+						{
+							Log.Exception(e);
+						}
+						finally
+						{
+							mgmtContext?.CompleteExecution();
+							ManagementTaskProgress.CompleteTask();
+						}
 					}
 				});
 			}
