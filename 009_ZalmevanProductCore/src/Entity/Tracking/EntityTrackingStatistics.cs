@@ -279,7 +279,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                     // The boxed zero must match the property type, because the sums below unbox it
                     // as exactly int or float. For example, MonitoringEntities is the int sum of
                     // every Monitoring{0} column.
-                    object result = (pType == typeof(int)) ? 0 : 0f;
+                    object result = (pType == typeof(int)) ? (object)0 : 0f;
                     var propertyNameFormat = _projectedPropertiesOfFormattedProperty[propertyName].Value;
                     foreach (var formatter in _formatters1[propertyNameFormat])
                         if (pType == typeof(int))
