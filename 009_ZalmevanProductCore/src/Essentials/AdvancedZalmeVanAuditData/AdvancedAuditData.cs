@@ -579,10 +579,10 @@ namespace Zalmevan.ProductCore.Essentials.AdvancedZalmeVanAuditData
                     var primaryKeysReference = Essentials.PropertyUpdateRules.PuRuleExecution.GetPrimaryKeysReference(puRule.puRuleTableName, ReportConfigCache.GetPersistentModelTypeForFullName(puRule.puRuleTableName));
                     primaryKeysReference.ForEach(pk =>
                     {
-                        // When scope name is null only the local scopePropValue changes, which is
-                        // no longer read, so scopePropertyName stays null.
+                        // When scope name is null the first primary key name becomes the scope
+                        // name; later keys are appended.
                         if (droidAuditData.scopePropertyName == null)
-                            scopePropValue = pk.Key;
+                            droidAuditData.scopePropertyName = pk.Key;
                         else
                             droidAuditData.scopePropertyName = $"{droidAuditData.scopePropertyName}_{pk.Value}";
                     });
