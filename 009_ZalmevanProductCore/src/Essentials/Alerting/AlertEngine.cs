@@ -380,10 +380,16 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 // covers the whole report rather than a filtered or ordered slice. They are put
                 // back right after, because the same reportDetails object belongs to the policy
                 // that is cached and run again.
-                var minMaxResult = (List<Object>)GetReport(alertPolicy, alertPolicy.reportDetails, projectionList);
-
-                alertPolicy.reportDetails.sortOptions = backupSortOptions;
-                alertPolicy.reportDetails.intelligentFilters = backupIntelligentFilters;
+                List<Object> minMaxResult;
+                try
+                {
+                    minMaxResult = (List<Object>)GetReport(alertPolicy, alertPolicy.reportDetails, projectionList);
+                }
+                finally
+                {
+                    alertPolicy.reportDetails.sortOptions = backupSortOptions;
+                    alertPolicy.reportDetails.intelligentFilters = backupIntelligentFilters;
+                }
 
                 if (minMaxResult != null)
                 {
