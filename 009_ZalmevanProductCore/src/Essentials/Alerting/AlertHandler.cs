@@ -360,10 +360,9 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                         filterName += formattedValue + "-";
                         var attributeValue =
                             rawRow.ContainsKey(attribute.attributeId) ? rawRow[attribute.attributeId] : formattedValue;
-                        // A null attributeValue throws here. This happens when GetFormatValue
-                        // failed or the transformer returned null, and the exception ends the
-                        // whole view build.
-                        var condition = ReportRule.GetEqualConditionByDataType(attribute, attributeValue.ToString());
+                        // A null attributeValue is passed on as a null string. This happens when
+                        // GetFormatValue failed or the transformer returned null.
+                        var condition = ReportRule.GetEqualConditionByDataType(attribute, attributeValue?.ToString());
                         // ReportRule.Create is generic over the report's entity type, which is
                         // known only at run time, so it is invoked through reflection.
                         var createMethodInfo =
@@ -391,14 +390,14 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                         DateTime.Parse(rawRow[1].ToString(), CultureInfo.InvariantCulture,
                             DateTimeStyles.RoundtripKind);
                     rawEventSTime = rawEventSTime.ToLocalTime();
-                    // The "hh" specifier gives a 12-hour clock with no AM/PM marker. Morning and
-                    // evening times with the same digits produce the same text.
-                    var eventStartDateTime = rawEventSTime.ToString("ddMMyyyyThhmmssff");
+                    // The "HH" specifier gives a 24-hour clock, so morning and evening times
+                    // produce different text.
+                    var eventStartDateTime = rawEventSTime.ToString("ddMMyyyyTHHmmssff");
                     var rawEventETime =
                         DateTime.Parse(rawRow[2].ToString(), CultureInfo.InvariantCulture,
                             DateTimeStyles.RoundtripKind);
                     rawEventETime = rawEventETime.ToLocalTime();
-                    var eventEndDateTime = rawEventETime.ToString("ddMMyyyyThhmmssff");
+                    var eventEndDateTime = rawEventETime.ToString("ddMMyyyyTHHmmssff");
                     filterName += "-" + eventStartDateTime + "-" + eventEndDateTime;
                 }
                 else
@@ -410,11 +409,11 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                         DateTime.Parse(rawRow[10].ToString(), CultureInfo.InvariantCulture,
                             DateTimeStyles.RoundtripKind);
                     startDateTime = startDateTime.ToLocalTime();
-                    var rStartDateTime = startDateTime.ToString("ddMMyyyyThhmmssff");
+                    var rStartDateTime = startDateTime.ToString("ddMMyyyyTHHmmssff");
                     var endDateTime = DateTime.Parse(rawRow[11].ToString(), CultureInfo.InvariantCulture,
                         DateTimeStyles.RoundtripKind);
                     endDateTime = endDateTime.ToLocalTime();
-                    var rEndDateTime = endDateTime.ToString("ddMMyyyyThhmmssff");
+                    var rEndDateTime = endDateTime.ToString("ddMMyyyyTHHmmssff");
                     filterName += "-" + rStartDateTime + "-" + rEndDateTime;
                 }
                 List<ReportRule> filtersIF = PrepareAlertFiltersIFRules(alert, reportConfig);
@@ -1555,6 +1554,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             foreach (var key in attributeVsValue.Keys)
             {
                 var value = attributeVsValue[key];
+                if (value == null) continue;
                 var type = value.GetType();
                 if (value.GetType().BaseType == typeof(BitArrayX))
                 {
