@@ -230,8 +230,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
 
 
                     // Under an impersonated role, only policies whose report passes
-                    // ReportAccessVerifier are collected. If none pass, the empty list falls
-                    // through and the full list is returned instead.
+                    // ReportAccessVerifier are collected. If none pass, the empty list is
+                    // returned.
                     if(DelegationContext.GetCurrentContext().impersonation.isSet && delegationContext.impersonation.roleId != 0)
                     {
                         if(ReportAccessVerifier.Verify(policy.reportId))
@@ -239,9 +239,9 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     }
                 }
 
-                // A non-empty filtered list replaces the full list. Otherwise the method returns
-                // allAlertPolicies, which is still null if the fetch threw an exception.
-                if(temporalAlertPolicies.Count > 0)
+                // Under an impersonated role the filtered list replaces the full list. Otherwise the
+                // method returns allAlertPolicies, which is still null if the fetch threw an exception.
+                if(delegationContext.impersonation.isSet && delegationContext.impersonation.roleId != 0)
                     return temporalAlertPolicies;
             }
             catch (Exception e)
