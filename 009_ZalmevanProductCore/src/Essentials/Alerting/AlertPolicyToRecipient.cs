@@ -47,6 +47,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         /// </summary>
         public static bool Update(AlertPolicy alertPolicy, bool doUpdate = false)
         {
+            bool result = false;
             ExceptionUtil.Try(() =>
             {
                 if (doUpdate)
@@ -71,9 +72,10 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     }
                 }
                 DBService.BulkInsert(recipients);
+                result = true;
                 return true;
             });
-            return false;
+            return result;
         }
     }
 
