@@ -232,8 +232,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         {
             Dictionary<int, AlertStatProps> summaryByStatus = new Dictionary<int, AlertStatProps>();
             Dictionary<int, AlertStatProps> summaryBySeverity = new Dictionary<int, AlertStatProps>();
-            // To check involved polices are distinct in different severities
-            List<long> involvedPolicies = new List<long>();
+            // To check involved polices are distinct within each severity
+            List<Tuple<int, long>> involvedPolicies = new List<Tuple<int, long>>();
             try
             {
                 AlertStatProps total = new AlertStatProps();
@@ -276,12 +276,12 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                                     totalSeverity.count += severityCount;
                                     total.severityDict[eachSeverity.Value] = totalSeverity;
                                 }
-                                if (severityCount > 0 && !involvedPolicies.Contains(rd.alertPolicyId))
+                                if (severityCount > 0 && !involvedPolicies.Contains(Tuple.Create(eachSeverity.Value, rd.alertPolicyId)))
                                 {
                                     AlertStatProps involvedPoliciesSeverity = summaryBySeverity.ContainsKey(eachSeverity.Value) ? summaryBySeverity[eachSeverity.Value] : new AlertStatProps();
                                     involvedPoliciesSeverity.count += 1;
                                     summaryBySeverity[eachSeverity.Value] = involvedPoliciesSeverity;
-                                    involvedPolicies.Add(rd.alertPolicyId);
+                                    involvedPolicies.Add(Tuple.Create(eachSeverity.Value, rd.alertPolicyId));
                                 }
                             }
                             summaryByStatus[eachStatus.Value] = currentStatus;
