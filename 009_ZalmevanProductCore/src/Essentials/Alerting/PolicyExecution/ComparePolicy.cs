@@ -538,7 +538,8 @@ public class ComparePolicy
                 // 0), and the later rows attach to it as sub alerts. Ungrouped policies create an
                 // alert for every row.
                 if (alertPolicy.alertSettings.groupByAttributes == null || 
-                    (alertPolicy.alertSettings.alertRaiseMethod == AlertRaiseMethod.Default 
+                    ((alertPolicy.alertSettings.alertRaiseMethod == AlertRaiseMethod.Default 
+                      || alertPolicy.alertSettings.alertRaiseMethod == AlertRaiseMethod.Single)
                      && alertPolicy.alertSettings.groupByAttributes != null 
                      && alertId == 0))
                 {
@@ -878,7 +879,7 @@ public class ComparePolicy
                             // Bit array group values are stored as their Int64 string form, so the
                             // JSON group key compares equal between the two periods. A null bit
                             // array is stored as null.
-                            if (row[j + 1].GetType().BaseType == typeof(BitArrayX))
+                            if (row[j + 1] != null && row[j + 1].GetType().BaseType == typeof(BitArrayX))
                             {
                                 row[j + 1] = typeof(BitArrayX).GetProperty("bitArray").GetValue(row[j + 1]);
                                 if (row[j + 1] != null)
