@@ -1132,7 +1132,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting.PolicyExecution
             }
             else if (!alertPolicy.isTemporary)
             {
-                var previousAlertEndTime = batchStartDateTime;
+                var previousAlertEndTime = DateTime.MinValue;
                 if (alertTriggerParams.Count > 0)
                 {
                     previousAlertEndTime = alertTriggerParams.Last()[AlertEngine.END_DATE_TIME];
