@@ -72,9 +72,12 @@ namespace Zalmevan.ProductCore.Essentials.Approval
                         { "errorMessage", "You don’t have access to this approval. Please ensure you're logged into the correct account."}
                     };
                 }
-                // The manager's result is not checked, so the requester id is returned even when
-                // the response was not applied.
-                ApprovalManager.Approve(linkInfo.approvalReqId, linkInfo.approvalStageId, linkInfo.approvalResponseId, approvalResponse, approvalComment, false);
+                // The requester id is returned only when the manager applied the response.
+                if (!ApprovalManager.Approve(linkInfo.approvalReqId, linkInfo.approvalStageId, linkInfo.approvalResponseId, approvalResponse, approvalComment, false)) {
+                    return new Dictionary<string, string>(){
+                        { "errorMessage", "This response could not be recorded."}
+                    };
+                }
                 return new Dictionary<string, System.Guid>(){
                     { "approvalReqId", linkInfo.approvalReqId }
                 };
