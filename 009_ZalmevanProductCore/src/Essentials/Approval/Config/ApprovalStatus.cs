@@ -184,13 +184,14 @@ public class ApprovalStatus
         else
         {
 
+            bool isRepeatedApproval = (logStage.noOfResponses != 0) && (logStage.response == response) && (response != 0);
             // user has not responded yet.
             if (logStage.noOfResponses == 0)
             {
                 responsedApproversOfStages[stageIndex]++;
             }
             // user has updated the response
-            else if ((logStage.response != response) && (logStage.response != 0))
+            else if (logStage.response != 0)
             {
                 approvalStatusOfStages[stageIndex]--;
                 totalApprovals--;
@@ -220,7 +221,7 @@ public class ApprovalStatus
                 // The stage counts as approved only when the approvals reach the required count
                 // exactly. It then stops being partial, which undoes the increment made when the
                 // first approval arrived.
-                if (approvalStatusOfStages[stageIndex] == requirementStatusOfStages[stageIndex])
+                if (approvalStatusOfStages[stageIndex] == requirementStatusOfStages[stageIndex] && !isRepeatedApproval)
                 {
                     stagesPartial--;
                     ApprovalApproved(approvalStageId, stageIndex);
@@ -247,9 +248,9 @@ public class ApprovalStatus
                 }
             }
 
-            // Compares the required approvals with the number of responders, not with the
-            // approvals, so a stage counts as completed here once enough users have responded.
-            bool isStageCompleted = (requirementStatusOfStages[stageIndex] == responsedApproversOfStages[stageIndex]);
+            // Compares the required approvals with the approvals given, so a stage counts as
+            // completed here once enough users have approved.
+            bool isStageCompleted = (requirementStatusOfStages[stageIndex] == approvalStatusOfStages[stageIndex]);
             // Uses a non-short-circuit '&'. Both operands are already computed bools, so the
             // result is the same as with '&&'.
             if ((response == (int)ResponseType.APPROVE) & isStageCompleted) // Response = Approved 
@@ -285,9 +286,8 @@ public class ApprovalStatus
     {
         var stageIndex = stages.IndexOf(approvalStageId);
 
-        // A stage whose status is 1 (open after a rejection) still accepts a timer response even
-        // after the request has been executed.
-        if (isExecuted && completionStatusOfStages[stageIndex] != 1)
+        // A timer response is ignored once the request has been executed.
+        if (isExecuted)
         {
             Log.Info("Already Executed");
             return;
