@@ -26,6 +26,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
         private static bool? userObjectOnly = null;
         private static bool? multiObjectOnly = null;
         private static bool allowCreateType = true;
+        private static readonly object walkLock = new object();
 
         /// <summary>
         /// Returns the run-time values that a step can use: the executor entries first, then the
@@ -33,6 +34,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
         /// </summary>
         public static List<RunTimeUserInfo> GetExecutionTimeSource(int profileId, int version,int draftId, string currentNode, bool? getUserObjectOnly =null,bool? isMultiObjectOnly=null, bool isNew = false,bool allowAllContext = false)
         {
+            lock (walkLock)
             try
             {
                 // The reset order matters here. runtimeObjects must be empty before AddExecutor,
@@ -73,6 +75,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
 
         public static Dictionary<string, RunTimeUserInfo> GetExecutionTimeSource(WorkflowProfile workFlow, string currentNode, bool allowAllContext = false, bool? getUserObjectOnly = null, bool? isMultiObjectOnly = null, bool isNew = false)
         {
+            lock (walkLock)
             try
             {
                 userObjectOnly = getUserObjectOnly;
