@@ -64,8 +64,9 @@ namespace Zalmevan.ProductCore.Essentials.Caching {
         public static T Get<T>(Guid tabGUID, string key) {
             object result = null;
             try {
-                // The lookup and read happen outside the lock while Put and CleanUp may change the
-                // dictionaries.
+                // The lookup and read happen under the same lock that Put and CleanUp use to change
+                // the dictionaries.
+                lock (lockObject) {
                 if (browserTabCache.ContainsKey(tabGUID)) {
                     if (tabGUID !=  GlobalCacheId) {
                         lock (lockObject) {
@@ -77,6 +78,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching {
                     // default is returned.
                     if (browserTabCache[tabGUID].ContainsKey(key))
                         return  (T)browserTabCache[tabGUID][key];
+                }
                 }
             }
             catch (Exception e) {
@@ -92,6 +94,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching {
            DateTime now=DateTime.UtcNow;
             // Age is compared to the two hour limit: a tab last used 2h 1m ago is removed, one
             // used 1h 59m ago stays.
+            lock (lockObject) {
             foreach (var keyValuePair in LastAccessTime) {
                 if (now.Subtract(keyValuePair.Value) > StaleTimeConfig)
                     toBeCleanedUp.Add(keyValuePair.Key);
@@ -100,7 +103,6 @@ namespace Zalmevan.ProductCore.Essentials.Caching {
             }
 
             Log.Info($"Total Items: {browserTabCache.Count} ToBeCleanedUp:{toBeCleanedUp.Count}");
-            lock (lockObject) {
                 foreach (var key in toBeCleanedUp) {
                     browserTabCache.Remove(key);
                     LastAccessTime.Remove(key);
