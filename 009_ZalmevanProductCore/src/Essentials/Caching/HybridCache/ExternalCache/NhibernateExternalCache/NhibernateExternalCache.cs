@@ -119,10 +119,11 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 // overwritten in place; only when no row matched is a new entity saved. The column
                 // name is derived from the property name, for example objectIdentifer becomes its
                 // underscore form.
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
+                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
 
                 int count = session.CreateSQLQuery(updateQuery)
                     .SetParameter("data", hybridCache.value)
+                    .SetParameter("type", hybridCache.type)
                     .SetParameter("key", hybridCache.key)
                     .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
                     .ExecuteUpdate();
@@ -263,7 +264,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
             value = default(TValue);
             var conjuction = new Conjunction();
             conjuction.Add(Restrictions.Eq("objectIdentifer", objectIdentifier))
-           .Add(Restrictions.Eq("key", key));
+           .Add(Restrictions.Eq("key", keySerializer.serialize(key)));
 
             using (var cache = DBService.GetSession(false))
             {
@@ -345,10 +346,11 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 hybridCache.type = type.AssemblyQualifiedName;
                 // Same update-then-save sequence as the blocking insertOrUpdate, with size
                 // increased only when a new row is saved.
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
+                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
 
                 int count = await session.CreateSQLQuery(updateQuery)
                     .SetParameter("data", hybridCache.value)
+                    .SetParameter("type", hybridCache.type)
                     .SetParameter("key", hybridCache.key)
                     .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
                     .ExecuteUpdateAsync();
@@ -368,10 +370,11 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
         {
             using (ISession session = DBService.GetSession())
             {
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
+                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
 
                 return await session.CreateSQLQuery(updateQuery)
                     .SetParameter("data", hybridCache.value)
+                    .SetParameter("type", hybridCache.type)
                     .SetParameter("key", hybridCache.key)
                     .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
                     .ExecuteUpdateAsync();
@@ -398,10 +401,11 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
         {
             using (ISession session = DBService.GetSession())
             {
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
+                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
 
                 return session.CreateSQLQuery(updateQuery)
                     .SetParameter("data", hybridCache.value)
+                    .SetParameter("type", hybridCache.type)
                     .SetParameter("key", hybridCache.key)
                     .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
                     .ExecuteUpdate();
@@ -448,9 +452,9 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 deleteQuery += " and value = :value";
             }
             var query = session.CreateSQLQuery(deleteQuery);
-            query.SetParameter("key", key).SetParameter("identifier", objectIdentifier);
+            query.SetParameter("key", keySerializer.serialize(key)).SetParameter("identifier", objectIdentifier);
             if (addValueCheck)
-                query.SetParameter("value", value);
+                query.SetParameter("value", valueSerialiser.serialize(value));
             return query;
         }
         public async Task<bool> DeleteAsync(TKey key, bool addValueCheck, TValue value = default)
@@ -485,6 +489,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 string deleteQuery = getDeleteQueryPrefix() + "  where " + StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer)) + "  = :identifier";
                 await session.CreateSQLQuery(deleteQuery).SetParameter("identifier", this.objectIdentifier).ExecuteUpdateAsync();
             }
+            size = 0;
             return true;
         }
 
@@ -493,7 +498,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
             using (var session = DBService.GetSession())
             {
                 var value = await session.CreateCriteria(keyValuePairType)
-                       .Add(Restrictions.Eq("objectIdentifer", objectIdentifier)).Add(Restrictions.Eq("key", key))
+                       .Add(Restrictions.Eq("objectIdentifer", objectIdentifier)).Add(Restrictions.Eq("key", keySerializer.serialize(key)))
                              .SetProjection(Projections.RowCountInt64()).ListAsync<long>();
 
                 // The row count projection always returns one row, so First is defined; true only
@@ -642,7 +647,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
             using (var session = DBService.GetSession())
             {
                 var value = session.CreateCriteria(keyValuePairType)
-                  .Add(Restrictions.Eq("objectIdentifer", objectIdentifier)).Add(Restrictions.Eq("key", key))
+                  .Add(Restrictions.Eq("objectIdentifer", objectIdentifier)).Add(Restrictions.Eq("key", keySerializer.serialize(key)))
                      .SetProjection(Projections.RowCountInt64()).List<long>();
                 // Same as ContainsKeyAsync: one count row is returned, and true means exactly one
                 // match.
