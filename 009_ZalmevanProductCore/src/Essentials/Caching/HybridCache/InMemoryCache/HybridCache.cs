@@ -262,6 +262,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
                     updateCollisionCountForKey(key, false);
                     return externalCache.Remove(key);
                 }
+                return true;
             }
             else
             {
@@ -290,8 +291,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
             }
             else if (ContainsHash(key))
             {
-                value = externalCache.Get(key);
-                return true;
+                return externalCache.TryGetValue(key, out value);
             }
 
             return false;
@@ -320,10 +320,10 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
             if (array == null) throw new ArgumentNullException("array is null");
             if (array.Length == 0) throw new ArgumentException("array is Empty");
             if (arrayIndex < 0 || !(array.Length > arrayIndex)) throw new ArgumentOutOfRangeException("Index range out bounds");
-            // Entries from arrayIndex to the end of the array are added into this cache.
-            for (int i = arrayIndex; i < array.Length; i++)
+            // Entries of this cache are copied into the array starting at arrayIndex.
+            foreach (KeyValuePair<TKey, TValue> pair in this)
             {
-                Add(array[i].Key, array[i].Value);
+                array[arrayIndex++] = pair;
             }
         }
 
@@ -453,6 +453,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
                     updateCollisionCountForKey(key, false);
                     return await externalCache.RemoveAsync(key);
                 }
+                return true;
             }
             else
             {
