@@ -150,21 +150,21 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
     }
 
     /// <summary>
-    /// This reads entries out of the array into the cache, from arrayIndex to the end, instead of
-    /// writing cache entries into the array.
+    /// This writes cache entries into the array, starting at arrayIndex, without changing recency.
     /// </summary>
     public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex)
     {
       if (array == null)
         throw new ArgumentNullException("array is null");
-      if (array.Length == 0)
-        throw new ArgumentException("array is Empty");
-      if (arrayIndex < 0 || array.Length <= arrayIndex)
+      if (arrayIndex < 0 || array.Length < arrayIndex)
         throw new ArgumentOutOfRangeException("Index range out bounds of the  array");
-      // Each Add can evict, so copying more entries than capacity keeps only the last ones.
-      for (int idx = arrayIndex; idx < array.Length; idx += 1)
+      if (array.Length - arrayIndex < size)
+        throw new ArgumentException("array is too small");
+      // Entries are written in the same order the enumerator yields them.
+      int idx = arrayIndex;
+      foreach (KeyValuePair<TKey, LRUValue> kv in keyValuePairs)
       {
-        this.Add(array[idx].Key, array[idx].Value);
+        array[idx++] = new KeyValuePair<TKey, TValue>(kv.Key, kv.Value.value);
       }
     }
 
