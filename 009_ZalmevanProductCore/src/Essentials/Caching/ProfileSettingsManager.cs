@@ -45,7 +45,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                     Log.Info($"Initializing Profile Settings Manager...");
 
                 // Both structures are replaced with fresh, empty ones before the query runs. If
-                // loading fails, the cache stays empty and IsInitialized keeps its previous value.
+                // loading fails, the cache stays empty and IsInitialized is cleared.
                 settingsCache = new Dictionary<ModulesEnum, Dictionary<ConfigurationProfileType, Dictionary<long, Dictionary<string, object>>>>();
                 IList<ProfileSettingsCache> profileSettingsCacheList = null;
                 cache = new HashSet<ProfileSettingsCache>();
@@ -66,6 +66,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                 if(profileSettingsCacheList == null)
                 {
                     Log.Info(" Failed to initialize. There may be database is not ready to accept new connection and execute the query");
+                    IsInitialized = false;
                     return;
                 }
 
@@ -154,6 +155,8 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                 // The entry is built before the type check, so the value is serialized even when
                 // the check rejects it.
                 ProfileSettingsCache profileSettingsCache = new ProfileSettingsCache(key, value, (int)profileType, (int)moduleId, profileId, groupName);
+                if(!IsInitialized)
+                    Initialize();
                 if(CheckValueTypeWithGroup(value, groupName))
                 {
                     if(isPersistent)
@@ -164,8 +167,8 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                         DBService.TryInsertOrUpdate(profileSettingsCache);
                     }
 
-                    // Initialize runs after the database write, so a first-time load already reads
-                    // the row just stored. PrepareCache then writes the same value again.
+                    // Initialize is tried again here if the earlier load failed. PrepareCache then
+                    // writes the value into the cache.
                     if(!IsInitialized)
                     {
                         Initialize();
@@ -225,8 +228,8 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                 if (profileId == 0) {
                    profileId = AppAuthenticator.GetLoggedInUserId();
                 }
-                // The delete is filtered on profileType alone.
-                DBService.DeleteDatabaseItems<ProfileSettingsCache>(Restrictions.Eq(nameof(profileType), profileType));
+                // The delete is filtered on moduleId and profileType, for all profiles.
+                DBService.DeleteDatabaseItems<ProfileSettingsCache>(Restrictions.And(Restrictions.Eq(nameof(moduleId), moduleId), Restrictions.Eq(nameof(profileType), profileType)));
                 // The in-memory cache is rebuilt from the database after the delete, instead of
                 // being pruned entry by entry.
                 Initialize(true);
