@@ -172,21 +172,20 @@ namespace Zalmevan.ProductCore.Essentials.Caching
         public void InitializeForType(System.Type type, bool isService)
         {
 
-            // Closes Initialize<T> over the given runtime type. Passing isService as null works
-            // because bool is not otherwise used by Initialize.
-            Common.Utils.GenericUtil.InvokeGenericMethod(InitializeMethodInfo, type, this, null);
+            // Closes Initialize<T> over the given runtime type and passes isService through.
+            Common.Utils.GenericUtil.InvokeGenericMethod(InitializeMethodInfo, type, this, isService);
         }
 
 
         public void Initialize<T>(bool isService) where T : class, ITableCache
         {
+            var loaded = new ConcurrentDictionary<string, ITableCache>();
             try
             {
                 System.Type type = typeof(T);
 
                 // A reload replaces the whole dictionary for the type, so anything previously Put
                 // but not stored in the database is dropped.
-                Items[type] = new ConcurrentDictionary<string, ITableCache>();
                 using (DelegationContext.App)
                 {
 
@@ -197,9 +196,9 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                     {
                         // When ids repeat, the first row wins and each later duplicate is only
                         // logged.
-                        if (Items[type].NotContainsKey(item.id))
+                        if (loaded.NotContainsKey(item.id))
                         {
-                            Items[type].TryAdd(item.id, item);
+                            loaded.TryAdd(item.id, item);
                         }
                         else
                         {
@@ -208,12 +207,14 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
                     }
                 }
+                Items[type] = loaded;
             }
             catch (System.Exception ex)
             {
                 // On failure the type keeps whatever was added before the error, possibly an empty
                 // dictionary, so HasType still reports true.
                 Log.Exception(ex);
+                Items[typeof(T)] = loaded;
             }
         }
 
@@ -223,9 +224,9 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
             System.Type type = typeof(T);
 
-            // The dictionary is replaced before the fetch. If the query throws, the type is left
-            // empty, and the exception is swallowed without logging.
-            Items[type] = new ConcurrentDictionary<string, ITableCache>();
+            // The dictionary is replaced after the fetch. If the query throws, the type keeps
+            // the rows read so far, and the exception is swallowed without logging.
+            var loaded = new ConcurrentDictionary<string, ITableCache>();
 
             try
             {
@@ -234,12 +235,13 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
                     // Duplicate ids overwrite here, so the last row wins. Initialize keeps the
                     // first instead.
-                    Items[type][item.id] = item;
+                    loaded[item.id] = item;
                 }
             }
             catch
             {
             }
+            Items[type] = loaded;
         }
         public void KeepReference<T>(bool isService) where T : class, ITableCache
         {
