@@ -9,12 +9,13 @@ using NHibernate.Criterion;
 namespace Zalmevan.ProductCore.Essentials.Caching
 {
     /// <summary>
-    /// Not thread-safe, because it uses plain Dictionary instances without locks.
+    /// Access to the plain Dictionary instances is serialized through cacheLock.
     /// </summary>
     public class VersionManagerCache
     {
         // key:serviceID , value:(key:userId, value:( key:classTypeInfo,value:(key:profileId, value:versionmanager )))
         private static readonly Dictionary<int, Dictionary<long, Dictionary<string, KeyValuePair<int, VersionManager>>>> cacheByVersionId;
+        private static readonly object cacheLock = new object();
 
         static VersionManagerCache()
         {
@@ -23,6 +24,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
         public static void Initialize()
         {
+            lock (cacheLock)
             try
             {
                 foreach (VersionManager manager in DBService.FetchDatabaseItems<VersionManager>(null, null, 1000))
@@ -62,6 +64,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
         public static bool DeleteInCache(string clasType, int profileId)
         {
+            lock (cacheLock)
             try
             {
                 AbstractCriterion criterion = Restrictions.And(Restrictions.Eq("profileId", profileId), Restrictions.Eq("classType", clasType));
@@ -88,6 +91,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
         /// </summary>
         public static void UpdateRecordInCache<T>(T sourceObject) where T : ConfigurationProfileInfo, new()
         {
+            lock (cacheLock)
             try
             {
                 long userId = DelegationContext.GetCurrentContext().userId;
@@ -162,6 +166,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
         public static int GetUnsavedDraft(string classTypeInfo)
         {
+            lock (cacheLock)
             try
             {
                 long userId = DelegationContext.GetCurrentContext().userId;
