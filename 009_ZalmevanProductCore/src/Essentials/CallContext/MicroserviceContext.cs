@@ -107,7 +107,7 @@ namespace Zalmevan.ProductCore.Essentials.CallContext
             {
                 return new MicroserviceContext(rootProduct.ServiceId);
             }
-            return new MicroserviceContext();
+            return NotSet();
         }
 
         public static MicroserviceContext NotSet()
