@@ -72,8 +72,7 @@ public class CloudStorageManager
 
             // Saves every registered entry, not just the changed one, so the database matches the
             // whole in-memory registry.
-            PersistCloudStorages();
-            return true;
+            return PersistCloudStorages();
         }
         catch (Exception ex)
         {
@@ -87,8 +86,7 @@ public class CloudStorageManager
         try
         {
             var cloudStorageInfo = new CloudStorageInfo(cloudPlatform, id, additionalObject);
-            UpdateCloudStorageInfo(cloudStorageInfo);
-            return true;
+            return UpdateCloudStorageInfo(cloudStorageInfo);
         }
         catch (Exception ex)
         {
@@ -110,10 +108,10 @@ public class CloudStorageManager
         return false;
     }
 
-    private static void PersistCloudStorages()
+    private static bool PersistCloudStorages()
     {
         var cloudStorages = GetAllCloudStoragesInfo();
-        DBService.BulkSaveOrUpdate(cloudStorages);
+        return DBService.BulkSaveOrUpdate(cloudStorages);
     }
 
     /// <summary>
