@@ -48,9 +48,17 @@ namespace Zalmevan.ProductCore.Essentials.CollabServer
         public async Task CreateRoom()
         {
             var roomId = Guid.NewGuid().ToString();
-            if (!Rooms.ContainsKey(roomId))
+            bool created = false;
+            lock (Rooms)
             {
-                Rooms[roomId] = new List<string>();
+                if (!Rooms.ContainsKey(roomId))
+                {
+                    Rooms[roomId] = new List<string>();
+                    created = true;
+                }
+            }
+            if (created)
+            {
                 await Clients.Caller.SendAsync("RoomCreated", roomId);
             }
         }
@@ -59,15 +67,23 @@ namespace Zalmevan.ProductCore.Essentials.CollabServer
 
         public async Task JoinRoom(string roomId)
         {
-            if (Rooms.ContainsKey(roomId))
+            bool exists;
+            lock (Rooms)
             {
-                Rooms[roomId].Add(Context.ConnectionId);
+                exists = Rooms.TryGetValue(roomId, out var members);
+                if (exists)
+                {
+                    members.Add(Context.ConnectionId);
+                }
+            }
+            if (exists)
+            {
                 await Groups.AddToGroupAsync(Context.ConnectionId, roomId);
                 await Clients.Group(roomId).SendAsync("UserJoined", Context.ConnectionId);
             }
             else
             {
-                await Clients.Group(roomId).SendAsync("NoRoomWithId", Context.ConnectionId);
+                await Clients.Caller.SendAsync("NoRoomWithId", Context.ConnectionId);
             }
         }
 
