@@ -74,6 +74,8 @@ public class CommonService
                     // Dictionary.Add throws if the same full name is added again. Any exception is
                     // logged in the catch below and ends the loop, so later tables are not
                     // registered.
+                    if (IdenticalTypes.Remove(commonTable.FullName!))
+                        CommonTableMetaData.Remove(commonTable.FullName!);
                     CommonTableMetaData.Add(commonTable.FullName!, commonTableMetaData);
                     var getter = new CompiledGetter(commonTable, commonTableMetaData.SourceProperties);
                     //records all external property attributes
@@ -537,7 +539,7 @@ public class CommonService
         if (includeAdditionalProperties == false) return entity;
         //All additional property data will be from source table
         var additionalPropertyEntity = session.CreateCriteria(sourceType).Add(subCriterion).List<object>();
-        if (additionalPropertyEntity is null && !additionalPropertyEntity.Any())
+        if (additionalPropertyEntity is null || !additionalPropertyEntity.Any())
             throw new Exception("common data object not found please check criteria");
         return entity;
     }
