@@ -239,8 +239,10 @@ namespace Zalmevan.ProductCore.Essentials.CommonSettings.Models
 
         public static ProductUser GetManager(Guid droidId)
         {
-            string id = ProductUser.Get(droidId).ManagerId;
-            return DBService.FetchDatabaseFirstItem<ProductUser>(Restrictions.Eq("ObjectId", Guid.Parse(id)));
+            string id = ProductUser.Get(droidId)?.ManagerId;
+            if (!Guid.TryParse(id, out var managerObjectId))
+                return null;
+            return DBService.FetchDatabaseFirstItem<ProductUser>(Restrictions.Eq("ObjectId", managerObjectId));
 
         }
 
