@@ -842,10 +842,10 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 }
                 else if (infoKey.StartsWith("reportIdForPersistentGroup".ToLower()))
                 {
-                    // Reads the persistent-group name parsed from an earlier token, so the
-                    // persistentgroup token has to come before this one. Otherwise the dictionary
-                    // lookup throws.
-                    string persistentGroupName = parsed.groupName[GroupClassificationType.PersistentGroup];
+                    // Reads the persistent-group name parsed from an earlier token, or else finds
+                    // the persistentgroup token anywhere in the same cell.
+                    string persistentGroupName = parsed.groupName.TryGetValue(GroupClassificationType.PersistentGroup, out var parsedGroupName) ? parsedGroupName
+                        : parts.Select(p => p.Trim().ToLower()).Where(p => p.StartsWith("persistentgroup") && p.Contains(':')).Select(p => p.Split(':')[1].Trim()).FirstOrDefault();
                     if (!persistentGroupName.IsNullOrEmpty())
                     {
                         if (parsed.groupSettings.NotContainsKey(GroupClassificationType.PersistentGroup))
@@ -900,10 +900,11 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                 AddNonReplicatedAttributedDetails(persistentName, attribute.attributeName, attribute);
             else if (parsed.nonReplicated == "datetime")
                 AddNonReplicatedDateTimeAttributedDetails(persistentName, attribute.attributeName, attribute);
-            // Replaces the settings for the whole PersistentGroup classification with this
-            // attribute's settings, so the last attribute that has any wins.
+            // Sets the settings of each persistent group named by this attribute, so for the same
+            // group name the last attribute that has any wins.
             if (parsed.groupSettings.ContainsKey(GroupClassificationType.PersistentGroup))
-                attributeGroupSettings[GroupClassificationType.PersistentGroup] = parsed.groupSettings[GroupClassificationType.PersistentGroup];
+                foreach (var groupSetting in parsed.groupSettings[GroupClassificationType.PersistentGroup])
+                    attributeGroupSettings[GroupClassificationType.PersistentGroup][groupSetting.Key] = groupSetting.Value;
         }
 
         private static void RegisterPropAssociation(Attributes attribute, string persistentName, string assocValue, List<string> allAssocValues)
@@ -1063,7 +1064,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                             {
                                 Type propertyType = property.PropertyType;
                                 // Both values are converted to the property type, so the
-                                // comparisons below are made on like types. The comparisons use !=
+                                // comparisons below are made on like types. Some comparisons use !=
                                 // on boxed objects, which compares references.
                                 object valueFromAttribute = property.GetValue(attribute)?.ConvertToType(propertyType);
                                 object valueFromConfig = property.GetValue(globalAttributeConfig[value])?.ConvertToType(propertyType);
@@ -1105,10 +1106,10 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                                             {
                                                 res = rawValues[property.Name] == null && valueFromAttribute != valueFromConfig ? valueFromConfig : valueFromAttribute;
                                             }
-                                            else if (valueFromAttribute != valueFromConfig)
+                                            else
                                             {
                                                 object defaultValue = propertyType.IsValueType ? Activator.CreateInstance(propertyType) : null;
-                                                res = valueFromAttribute != defaultValue ? valueFromAttribute : valueFromConfig;
+                                                res = !Equals(valueFromAttribute, defaultValue) ? valueFromAttribute : valueFromConfig;
                                             }
                                         }
 
