@@ -944,9 +944,10 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
                 return false;
 
             var accessValue = GetAccessRule(profileId, typeof(T).FullName);
+            if (accessValue == -1) return false;
 
-            // Passes when any bit set in the user's rule equals the flag. Because GetAccessRule
-            // returns -1 on error, and -1 has every bit set, an error makes this check pass.
+            // Passes when any bit set in the user's rule equals the flag. GetAccessRule returns -1
+            // on error or a missing delegation row, and that refuses access.
             foreach (var bits in ((long)accessValue).GetEnabledPosition())
             {
                 if ((1L << bits) == flag)
