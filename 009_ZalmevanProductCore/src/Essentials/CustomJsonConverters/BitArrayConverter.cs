@@ -18,13 +18,17 @@ namespace Zalmevan.ProductCore.Essentials.CustomJsonConverters
         public override bool CanConvert(Type typeToConvert)
         {
             return (typeToConvert == typeof(BitArray) || (typeToConvert.IsGenericType &&
-                ((typeToConvert == typeof(BitArrayDynamic<>)) || (typeToConvert == typeof(BitArrayEnum<>)))));
+                ((typeToConvert.GetGenericTypeDefinition() == typeof(BitArrayDynamic<>)) || (typeToConvert.GetGenericTypeDefinition() == typeof(BitArrayEnum<>)))));
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             if (objectType.IsGenericType && ((objectType.GetGenericTypeDefinition() == typeof(BitArrayDynamic<>)) || (objectType.GetGenericTypeDefinition() == typeof(BitArrayEnum<>))))
             {
+                if (reader.TokenType == JsonToken.Null)
+                {
+                    return null;
+                }
                 if (reader.Value != "")
                 {
                     string hexString = reader.Value.ToString();
