@@ -46,7 +46,33 @@ public class BitArrayUserType : IUserType, IParameterizedType
             return true;
         if (x == null || y == null)
             return false;
-        return x.Equals(y);
+        var a = ToBitArray(x);
+        var b = ToBitArray(y);
+        if (a == b)
+            return true;
+        if (a == null || b == null || a.Length != b.Length)
+            return false;
+        for (int i = 0; i < a.Length; i++)
+        {
+            if (a[i] != b[i])
+                return false;
+        }
+        return true;
+    }
+
+    private static BitArray ToBitArray(object value)
+    {
+        if (value == null)
+            return null;
+        if (value.GetType() == typeof(BitArray128))
+            return (BitArray)(BitArray128)value;
+        if (value.GetType() == typeof(BitArray256))
+            return (BitArray)(BitArray256)value;
+        if (value.GetType() == typeof(BitArray512))
+            return (BitArray)(BitArray512)value;
+        if (value.GetType().IsGenericType && (value.GetType().GetGenericTypeDefinition() == typeof(BitArrayEnum<>) || value.GetType().GetGenericTypeDefinition() == typeof(BitArrayDynamic<>)))
+            return (BitArray)value.GetType().GetProperty("bitArray").GetValue(value);
+        return (BitArray)value;
     }
 
     public int GetHashCode(object x)
@@ -79,6 +105,10 @@ public class BitArrayUserType : IUserType, IParameterizedType
             else if (value.GetType() == typeof(BitArray256))
             {
                 iDataParameter.Value = (BitArray)(BitArray256)value;
+            }
+            else if (value.GetType() == typeof(BitArray512))
+            {
+                iDataParameter.Value = (BitArray)(BitArray512)value;
             }
             else if (value.GetType().IsGenericType && (value.GetType().GetGenericTypeDefinition() == typeof(BitArrayEnum<>) || value.GetType().GetGenericTypeDefinition() == typeof(BitArrayDynamic<>)))
             {
@@ -121,15 +151,15 @@ public class BitArrayUserType : IUserType, IParameterizedType
 
         if (value.GetType() == typeof(BitArray128))
         {
-            return new BitArray((BitArray)(BitArray128)value);
+            return new BitArray128(new BitArray((BitArray)(BitArray128)value));
         }
         else if (value.GetType() == typeof(BitArray256))
         {
-            return new BitArray((BitArray)(BitArray256)value);
+            return new BitArray256(new BitArray((BitArray)(BitArray256)value));
         }
         else if (value.GetType() == typeof(BitArray512))
         {
-            return new BitArray((BitArray)(BitArray512)value);
+            return new BitArray512(new BitArray((BitArray)(BitArray512)value));
         }
         else if (value.GetType().IsGenericType && (value.GetType().GetGenericTypeDefinition() == typeof(BitArrayEnum<>) || value.GetType().GetGenericTypeDefinition() == typeof(BitArrayDynamic<>)))
         {
@@ -138,7 +168,7 @@ public class BitArrayUserType : IUserType, IParameterizedType
             {
                 return null;
             }
-            return new BitArray(bitArray);
+            return Activator.CreateInstance(value.GetType(), args:new BitArray(bitArray));
         }
         else
         {
