@@ -1443,10 +1443,9 @@ public class DataViewModelGenerator
                             if (clientTransformationType
                                 .Equals("HourTransformer_From30Minutes")) /*Since not able to transform back to server unit*/
                             {
-                                // This unboxing cast only succeeds when data is a boxed int. Any
-                                // other type throws, and the catch below returns the raw data
-                                // unchanged.
-                                var val = (int)data;
+                                // The value is read as a whole number of half-hour slots, whatever
+                                // numeric type the database returns.
+                                var val = Convert.ToInt64(data);
                                 // The stored number is a count of half-hour slots, and the int
                                 // division drops the half before it is added back. For example, 5
                                 // becomes 2 + 0.5 = 2.5 hours, and 4 becomes 2 hours.
@@ -1986,12 +1985,12 @@ public class DataViewModelGenerator
                     else if (aggregationType == "groupBy:hour")
                     {
                         groupProjection = Projections.GroupProperty(
-                            Projections.SqlFunction("hour", NHibernateUtil.Date, projection));
+                            Projections.SqlFunction("hour", NHibernateUtil.Int32, projection));
                     }
                     else if (aggregationType == "groupBy:hourly")
                     {
                         groupProjection = Projections.GroupProperty(
-                            Projections.SqlFunction("date_trunc", NHibernateUtil.Date, Projections.Constant("hour"),
+                            Projections.SqlFunction("date_trunc", NHibernateUtil.DateTime, Projections.Constant("hour"),
                                 projection));
                     }
                     else if (aggregationType == "groupBy:monthly")
@@ -2003,7 +2002,7 @@ public class DataViewModelGenerator
                     else if (aggregationType == "groupBy:minute")
                     {
                         groupProjection = Projections.GroupProperty(
-                            Projections.SqlFunction("date_trunc", NHibernateUtil.Date, Projections.Constant("minute"),
+                            Projections.SqlFunction("date_trunc", NHibernateUtil.DateTime, Projections.Constant("minute"),
                                 projection));
                     }
 
