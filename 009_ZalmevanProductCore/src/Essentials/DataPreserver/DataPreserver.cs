@@ -207,7 +207,7 @@ namespace Zalmevan.ProductCore.Essentials.DataPreserver
                             var type = Type.GetType(item.type);
 
                             var result = GenericUtil.InvokeGenericMethod(method, type, null, new object[] { item.data });
-                            kvp.Add(item.id, (object)item.data);
+                            kvp.Add(item.id, result);
                         });
                         return kvp;
                     }
