@@ -31,8 +31,12 @@ namespace Zalmevan.ProductCore.Essentials.DataValidation
                         .Where(item => validatorFunc.Invoke(item))
                         .ToList();
 
+                    ICriterion restriction = Restrictions.Not(Restrictions.In(propertyName, itemsToReset.ToArray()));
+                    if (!itemsToReset.Contains(null))
+                        restriction = Restrictions.Or(restriction, Restrictions.IsNull(propertyName));
+
                     return UpdateValidationFlag<T>(
-                        /*restriction*/ Restrictions.Not(Restrictions.In(propertyName, itemsToReset.ToArray())),
+                        /*restriction*/ restriction,
                         flagPropertyName);
                 }
             }
