@@ -105,7 +105,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
             // Types with no delegation controls, or with no cache entry for the class name, are
             // skipped without deleting anything.
             if (avaibleDelegationControls == null) { return; }
-            if (ConfigurationProfileCache.GetConfigByClassType(typeof(T).ToString()) == null) { return; }
+            if (ConfigurationProfileCache.GetConfigByClassType(sourceObject.GetType().ToString()) == null) { return; }
 
             // Every stored intra source asset permission for this profileId is removed first,
             // whatever its user or profileType, so the per-user rebuild that follows starts from
@@ -649,23 +649,24 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                 var intraSourceRole = DBService.FetchDatabaseFirstItem<IntraSourceRole>(crit);
                 //Filter Details.
                 List<ManagementProfileDetail> intraSources = IntraSourceRole.GetRoleFilters(intraSourceRole);
-                // One role without filters ends the whole method and returns the rights gathered
-                // so far, so later roles are never processed.
+                // A role without filters is skipped and the remaining roles are still processed.
                 if (intraSources == null || intraSources.Count == 0)
-                    return accessRuleVal;
+                    continue;
                 var intraDelegations = ProcessFilterWiseRecord(typeof(BoardItem), intraSources, userId);
                 //Actual Record Creation.
                 foreach (var intraDelegation in intraDelegations)
                 {
                     var boardItem = (BoardItem)intraDelegation.Key;
                     //As part of the single board item adding all the permissions.
+                    long itemAccessRuleVal = 0b0;
                     foreach (var intraSource in intraSources)
                     {
-                        // The OR builds up over the roles and items, so each permission row holds
-                        // the rights gathered so far, not just its own role's.
-                        accessRuleVal |= intraSource.accessRule;
+                        // Each permission row holds only its own role's rights; the returned value
+                        // gathers the rights of all roles.
+                        itemAccessRuleVal |= intraSource.accessRule;
                     }
-                    IntraSourceAssetPermission intraSourceAssetPermisssion = new IntraSourceAssetPermission(userId, boardItem.id, cpi.profileId, cpi.profileType, boardItem.type, accessRuleVal);
+                    accessRuleVal |= itemAccessRuleVal;
+                    IntraSourceAssetPermission intraSourceAssetPermisssion = new IntraSourceAssetPermission(userId, boardItem.id, cpi.profileId, cpi.profileType, boardItem.type, itemAccessRuleVal);
                     DBService.Insert(intraSourceAssetPermisssion);
                 }
             }
@@ -717,7 +718,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                     // Drafts, defaults the user cannot reach at low level, and non-default sources
                     // owned by someone else get the public well-known role (2) rather than the
                     // owner one (1).
-                    if (sourceCPI.isDraft || (sourceCPI.isDefault && !ConfigurationProfileDelegation.VerifyLowLevelAccess(sourceCPI, id)) || (!sourceCPI.isDefault && sourceCPI.createdBy != id))
+                    if (sourceCPI.isDraft || (sourceCPI.isDefault && !ConfigurationProfileDelegation.VerifyLowLevelAccess(sourceCPI, id)) || (!sourceCPI.isDefault && (!isUser || sourceCPI.createdBy != id)))
                     {
                         privateOrPublicAccessValue = cachedInfo.publicRoleAccessValue;
                         wellknowId = 2;
