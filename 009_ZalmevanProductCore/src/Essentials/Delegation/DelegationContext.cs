@@ -312,9 +312,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation {
         /// actual logged in user...
         /// </summary>
         public long GetImpersonatedOrLoggedInAccountId() {
-            // With impersonation set this returns accountId even when it is 0, unlike the two
-            // methods below which fall back to user.
-            return impersonation.isSet ? impersonation.accountId : user.id;
+            // With impersonation set but no accountId this falls back to user, like the two
+            // methods below.
+            return impersonation.isSet && impersonation.accountId != 0 ? impersonation.accountId : user.id;
         }
 
         /// <summary>
