@@ -76,6 +76,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation {
                 child.delegationPropIds = delegationPropIds;
                 child.displayNameSingular = displayNameSingular;
                 child.displayNamePlural = displayNamePlural;
+                child.dataSourceUsedToExpandDelegationItems = dataSourceUsedToExpandDelegationItems;
+                child.expandedDelegationItemsDataSource = expandedDelegationItemsDataSource;
+                child.expandDelegationItems = expandDelegationItems;
+                child.DenyAccessIfRulesAreEmpty = DenyAccessIfRulesAreEmpty;
+                child.module = module;
+                child.updateDelegationForSelf = updateDelegationForSelf;
                 return child;
             } else {
                 Log.Error($"{type.Name} is not a child class of {dataSource.Name}");
