@@ -234,14 +234,15 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                     }
 
                     // Each enabled service becomes one categorized entry. Its scope, virtualScope
-                    // and roles lists are read by its own ServiceId from the buckets filled above.
+                    // and roles lists are read by its root product id from the buckets filled above.
                     foreach (var service in enabledMicroServices)
                     {
+                        var productId = service.isRootProduct ? service.ServiceId : service.RootProductId;
                         categorizedList.Add(new Dictionary<string, object>()
                         {
                             ["productId"] = service.ServiceId,
                             ["serviceDetails"] = service,
-                            ["scope"] = moduleTypeDict[service.ServiceId],
+                            ["scope"] = moduleTypeDict[productId],
                             ["virtualScope"] = new List<GroupedOptions>()
                             {
                                 new GroupedOptions()
@@ -250,14 +251,14 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                                         RoleDropdownTabOptions.Default.Label),
                                     options = ObjectUtil
                                         .ConvertToType<List<Dictionary<string, object>>>(
-                                            defaultManagerRoleDict[service.ServiceId])
+                                            defaultManagerRoleDict[productId])
                                 },
                                 new GroupedOptions()
                                 {
                                     tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Custom.Id,
                                         RoleDropdownTabOptions.Custom.Label),
                                     options = ObjectUtil.ConvertToType<List<Dictionary<string, object>>>(
-                                        customDefaultManagerRoleDict[service.ServiceId])
+                                        customDefaultManagerRoleDict[productId])
                                 }
                             },
                             ["roles"] = new List<GroupedOptions>()
@@ -266,19 +267,19 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                                 {
                                     tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Reader.Id,
                                         RoleDropdownTabOptions.Reader.Label),
-                                    options = permissionsDict[service.ServiceId]
+                                    options = permissionsDict[productId]
                                 },
                                 new GroupedOptions()
                                 {
                                     tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Manager.Id,
                                         RoleDropdownTabOptions.Manager.Label),
-                                    options = defaultManagerDict[service.ServiceId]
+                                    options = defaultManagerDict[productId]
                                 },
                                 new GroupedOptions()
                                 {
                                     tab = new AdvanceDropdownTab(RoleDropdownTabOptions.Custom.Id,
                                         RoleDropdownTabOptions.Custom.Label),
-                                    options = customRoleDict[service.ServiceId]
+                                    options = customRoleDict[productId]
                                 },
                             }
                         });
