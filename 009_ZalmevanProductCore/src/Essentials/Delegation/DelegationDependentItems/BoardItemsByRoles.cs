@@ -30,9 +30,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
         public virtual int dependentItemFeatureType { get; set; }
         public virtual int dependentItemId { get; set; }
         /// <summary>
-        /// Equality covers only the profile, version and board item, not the dependent item, so two
-        /// rows for one board item with different dependent items compare equal even though the
-        /// mapped composite id tells them apart.
+        /// Equality covers the profile, version, board item and dependent item, so two rows for
+        /// one board item with different dependent items compare unequal, as the mapped composite
+        /// id tells them apart.
         /// </summary>
         public override bool Equals(object? obj)
         {
@@ -44,7 +44,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
                         t.profileType == this.profileType &&
                         t.version == this.version &&
                         t.featureType == this.featureType &&
-                        t.itemId == this.itemId;
+                        t.itemId == this.itemId &&
+                        t.dependentItemFeatureType == this.dependentItemFeatureType &&
+                        t.dependentItemId == this.dependentItemId;
                 }
             return false;
 
@@ -52,10 +54,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
 
         public override int GetHashCode()
         {
-            // Hash is built from the same five fields Equals compares, so objects that are equal
-            // always hash alike; serviceId, partitionType and the dependent item are left out of
-            // both.
-            return string.Join("|", new int[] { profileId, profileType, version, featureType, itemId }).GetHashCode();
+            // Hash is built from the same seven fields Equals compares, so objects that are equal
+            // always hash alike; serviceId and partitionType are left out of both.
+            return string.Join("|", new int[] { profileId, profileType, version, featureType, itemId, dependentItemFeatureType, dependentItemId }).GetHashCode();
         }
 
         public virtual object Insert(object delegationItem)
@@ -175,13 +176,14 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
         {
             var delegationContext = DelegationContext.GetCurrentContext();
             Conjunction rules = new();
-            // A super admin who is not impersonating first gets every board item that matches the
-            // restrictions, then the rule-based items as well, so an item can be yielded twice.
+            // A super admin who is not impersonating gets every board item that matches the
+            // restrictions, and the rule-based items are not fetched again.
             if (!delegationContext.impersonation.isSet && delegationContext.user.isSuperAdmin)
             {
                 IEnumerable<BoardItem>? adminCore = DBService.FetchDatabaseItems<BoardItem>(restrictions);
                 foreach (var item in adminCore)
                     yield return item;
+                yield break;
             }
             UpdateRules(rules);
             var unionedRestriction = DetachedCriteria.For<BoardItemsByRoles>()
