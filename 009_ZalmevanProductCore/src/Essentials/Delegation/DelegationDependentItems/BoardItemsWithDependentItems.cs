@@ -273,6 +273,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
 				// Delete dependentItem if dependentItem is in dependentItemIds and conditions met
 				DBService.DeleteDatabaseItems<BoardItemsWithDependentItems>(
 						new Conjunction()
+							.Add(Restrictions.Eq("serviceId", serviceId))
 							.Add(Restrictions.Eq("partitionType", (int)type))
 							.Add(targetItemRestrictions)
 							.Add(valuePair));
