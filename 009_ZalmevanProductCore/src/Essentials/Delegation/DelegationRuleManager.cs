@@ -34,8 +34,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
 {
     /// <summary>
     /// Process-wide cache of internal role rules, keyed by user id, then by delegation id, holding
-    /// the management profile details for each pair. Only InitializeInternalRole takes
-    /// InitializationLock; the other members read and change the dictionaries without it.
+    /// the management profile details for each pair. InitializeInternalRole and the members that
+    /// change the dictionaries take InitializationLock; the readers do not.
     /// </summary>
     public class DelegationRuleManager
     {
@@ -145,9 +145,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void DeleteInternalRule(int profileId, int delegationId)
         {
-            foreach (var userProfileDictionaryPair in DelegationByUserInternalRole)
+            lock (InitializationLock)
             {
-                DeleteInternalRuleByUser(profileId,delegationId,userProfileDictionaryPair.Key);
+                foreach (var userProfileDictionaryPair in DelegationByUserInternalRole)
+                {
+                    DeleteInternalRuleByUser(profileId,delegationId,userProfileDictionaryPair.Key);
+                }
             }
         }
         /// <summary>
@@ -158,26 +161,29 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         {
             try
             {
-                if (
-                    DelegationByUserInternalRole.NotContainsKey(userId))
-                    InitializeInternalRole(userId);
-
-                if (
-                    DelegationByUserInternalRole[userId]
-                        .NotContainsKey(delegationId))
-                    DelegationByUserInternalRole[userId][
-                            delegationId] = new List<ManagementProfileDetail>();
-
-                // The loop runs over a JSON clone so that removing entries from the live list does
-                // not change the collection being enumerated.
-                List<ManagementProfileDetail> managementProfileDetails =
-                    DelegationByUserInternalRole[userId][delegationId]
-                        .CloneByJson() ?? new List<ManagementProfileDetail>();
-                foreach (ManagementProfileDetail detail in managementProfileDetails)
+                lock (InitializationLock)
                 {
-                    if (detail.itemId == itemId)
+                    if (
+                        DelegationByUserInternalRole.NotContainsKey(userId))
+                        InitializeInternalRole(userId);
+
+                    if (
+                        DelegationByUserInternalRole[userId]
+                            .NotContainsKey(delegationId))
                         DelegationByUserInternalRole[userId][
-                            delegationId].Remove(detail);
+                                delegationId] = new List<ManagementProfileDetail>();
+
+                    // The loop runs over a JSON clone so that removing entries from the live list does
+                    // not change the collection being enumerated.
+                    List<ManagementProfileDetail> managementProfileDetails =
+                        DelegationByUserInternalRole[userId][delegationId]
+                            .CloneByJson() ?? new List<ManagementProfileDetail>();
+                    foreach (ManagementProfileDetail detail in managementProfileDetails)
+                    {
+                        if (detail.itemId == itemId)
+                            DelegationByUserInternalRole[userId][
+                                delegationId].Remove(detail);
+                    }
                 }
             }
             catch (Exception e)
@@ -193,10 +199,13 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         {
             try
             {
-                if (
-                    DelegationByUserInternalRole.NotContainsKey(userId))
-                    return;
-                DelegationByUserInternalRole.Remove(userId);
+                lock (InitializationLock)
+                {
+                    if (
+                        DelegationByUserInternalRole.NotContainsKey(userId))
+                        return;
+                    DelegationByUserInternalRole.Remove(userId);
+                }
             }
             catch (Exception e)
             {
@@ -210,9 +219,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void AddInternalRuleFilter(int delegationId, ManagementProfileDetail managementProfileDetail)
         {
-            foreach (var userProfileDictionaryPair in DelegationByUserInternalRole)
+            lock (InitializationLock)
             {
-                AddInternalRuleFilterByUser(userProfileDictionaryPair.Key, delegationId, managementProfileDetail);
+                foreach (var userProfileDictionaryPair in DelegationByUserInternalRole)
+                {
+                    AddInternalRuleFilterByUser(userProfileDictionaryPair.Key, delegationId, managementProfileDetail);
+                }
             }
         }
         
@@ -222,18 +234,21 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void AddInternalRuleFilterByUser(long userId, int delegationId, ManagementProfileDetail managementProfileDetail)
         {
-            if (
-                DelegationByUserInternalRole.NotContainsKey(userId))
-                InitializeInternalRole(userId);
+            lock (InitializationLock)
+            {
+                if (
+                    DelegationByUserInternalRole.NotContainsKey(userId))
+                    InitializeInternalRole(userId);
 
-            if (
-                DelegationByUserInternalRole[userId]
-                    .NotContainsKey(delegationId))
-                DelegationByUserInternalRole[userId][
-                        delegationId] = new List<ManagementProfileDetail>();
+                if (
+                    DelegationByUserInternalRole[userId]
+                        .NotContainsKey(delegationId))
+                    DelegationByUserInternalRole[userId][
+                            delegationId] = new List<ManagementProfileDetail>();
             
-            DelegationByUserInternalRole[userId][
-                delegationId].Add(managementProfileDetail);
+                DelegationByUserInternalRole[userId][
+                    delegationId].Add(managementProfileDetail);
+            }
                
         }
         
@@ -948,6 +963,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                     continue; // only checking control that are used as rule
 
                 var value = Get(context.userId);
+                if (value.NotContainsKey(delegationControl.id))
+                    continue;
                 var filters = value.Values.SelectMany(list => list).ToList();
 
                 foreach (var filter in value[delegationControl.id])
