@@ -138,10 +138,11 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache
                 // Fetch distinct roleContainerIds based on FeatureContext.
                 foreach (var itemsByRole in itemsByRoles)
                 {
-                    // Throws KeyNotFoundException if the board item's role is not among this
-                    // user's delegations for the service; access was only checked at service level
-                    // above.
-                    foreach (var roleContainerId in productDelegationsOfUser.DelegationsByProductId[featureContext.serviceId].DelegationsByRoleIdAndUsedContainerId[(ConfigurationProfileType)itemsByRole.profileType][itemsByRole.profileId])
+                    // Board item roles that are not among this user's delegations for the service
+                    // are skipped; access was only checked at service level above.
+                    if (!productDelegationsOfUser.DelegationsByProductId[featureContext.serviceId].DelegationsByRoleIdAndUsedContainerId.TryGetValue((ConfigurationProfileType)itemsByRole.profileType, out var containerIdsByRoleId)
+                        || !containerIdsByRoleId.TryGetValue(itemsByRole.profileId, out var usedContainerIds)) continue;
+                    foreach (var roleContainerId in usedContainerIds)
                         roleContainerIds.Add(roleContainerId);
                 }
             }
