@@ -46,7 +46,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
                     {
                         Order.Asc(Projections.SqlFunction("lower", NHibernateUtil.String, Projections.Property(namePropertyRef)))
                     };
-                        foreach (object item in DBService.FetchDatabaseItemsForType(delegationControl.dataSource, defaultCriteria(), order)) 
+                        foreach (object item in DBService.FetchDatabaseItemsForType(delegationControl.dataSource, defaultCriteria?.Invoke(), order)) 
                         {
                             ExceptionUtil.Try(() =>
                             {
