@@ -15,8 +15,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
 {
     /// <summary>
     /// Static per-process cache of scope items keyed by profile id, where id 0 holds the
-    /// application-wide (non-delegated) view. The dictionaries are plain and unlocked, so
-    /// concurrent rebuilds and reads are not coordinated here.
+    /// application-wide (non-delegated) view. The dictionaries are plain and guarded by a
+    /// single lock, so concurrent rebuilds and reads are coordinated here.
     /// </summary>
     public class UserScopeCache
     {
@@ -32,10 +32,13 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
         /// </summary>
         static Dictionary<long, Dictionary<int, Dictionary<string, object>>> DisplayList = new Dictionary<long, Dictionary<int, Dictionary<string, object>>>();
 
+        static readonly object CacheLock = new object();
+
 
         public static void Initialize()
         {
             using (DelegationContext.App)
+            lock (CacheLock)
             {
                 // Fresh instances replace the old ones, so profiles that no longer exist drop out
                 // instead of lingering from an earlier build.
@@ -97,9 +100,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
                 if (profileId == 0)
                     profileId = AppAuthenticator.GetLoggedInUserId();
 
-                VerifyCache(profileId);
-                // Throws if Compute failed and left no entry; the catch then returns an empty map.
-                return DisplayList[profileId];
+                lock (CacheLock)
+                {
+                    VerifyCache(profileId);
+                    // Throws if Compute failed and left no entry; the catch then returns an empty map.
+                    return DisplayList[profileId];
+                }
             }
             catch (Exception ex)
             {
@@ -117,8 +123,11 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
                 if (profileId == 0)
                     profileId = AppAuthenticator.GetLoggedInUserId();
 
-                VerifyCache(profileId);
-                return AllowedItems[profileId][scopeType];
+                lock (CacheLock)
+                {
+                    VerifyCache(profileId);
+                    return AllowedItems[profileId][scopeType];
+                }
             }
             catch (Exception ex)
             {
@@ -148,6 +157,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
         {
             try
             {
+                lock (CacheLock)
                 if (VerifyCache(profileId))
                 {
                     // Contains relies on object equality, so the item must be the same runtime
@@ -165,7 +175,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
 
         public static List<long> GetProfileIds()
         {
-            return AllowedItems.Keys.ToList();
+            lock (CacheLock) return AllowedItems.Keys.ToList();
         }
 
 
@@ -173,8 +183,11 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
         {
             try
             {
-                DisplayList.Remove(profileId);
-                AllowedItems.Remove(profileId);
+                lock (CacheLock)
+                {
+                    DisplayList.Remove(profileId);
+                    AllowedItems.Remove(profileId);
+                }
                 return true;
             }
             catch (Exception ex)
@@ -189,13 +202,16 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
         {
             // An empty cache is treated as never initialized and triggers a full rebuild for every
             // technician.
-            if (AllowedItems.Keys.Count == 0)
+            lock (CacheLock)
             {
-                Log.Info("Requesting Initialize");
-                Initialize();
-            }
+                if (AllowedItems.Keys.Count == 0)
+                {
+                    Log.Info("Requesting Initialize");
+                    Initialize();
+                }
 
-            return AllowedItems.ContainsKey(profileId);
+                return AllowedItems.ContainsKey(profileId);
+            }
         }
 
 
@@ -213,6 +229,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DynamicScope
         {
             try
             {
+                lock (CacheLock)
                 using (MicroserviceContext.NotSet())
                 using (Essentials.CallContext.FeatureContext.CanSkipFeatureValidation(true))
                 {
