@@ -51,16 +51,19 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Impersonation
                                 config.delegation[dle.delegationId] = new List<ManagementProfileDetail>();
                             config.delegation[dle.delegationId].Add(dle);
                         }
-                        if (roleImpersonationMap.ContainsKey(loggedInUser.id))
+                        lock (roleImpersonationMap)
                         {
-                            if (roleImpersonationMap[loggedInUser.id] != config.roleId)
+                            if (roleImpersonationMap.ContainsKey(loggedInUser.id))
                             {
-                                DashboardStatsCache.DeleteStats(new() { loggedInUser.id });
-                                roleImpersonationMap[loggedInUser.id] = config.roleId;
+                                if (roleImpersonationMap[loggedInUser.id] != config.roleId)
+                                {
+                                    DashboardStatsCache.DeleteStats(new() { loggedInUser.id });
+                                    roleImpersonationMap[loggedInUser.id] = config.roleId;
+                                }
                             }
+                            else
+                                roleImpersonationMap[loggedInUser.id] = config.roleId;
                         }
-                        else
-                            roleImpersonationMap[loggedInUser.id] = config.roleId;
                         config.isSet = true;
                     }
                     else if (config.accountId != 0) //person
@@ -125,11 +128,10 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Impersonation
                                     delegation.AddManyValues(delegationId, managementProfileDetails.ToArray());
                                 }
                             }
-
-                            config.delegation = delegation;
-                            config.accountId = loggedInUser.id;
-                            config.isSet = true;
                         }
+                        config.delegation = delegation;
+                        config.accountId = loggedInUser.id;
+                        config.isSet = true;
                     }
                 }
             }
