@@ -49,7 +49,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
         public override object Insert(object obj)
         {
             var profileDetailInfo = JsonConvert.DeserializeObject<ManagementProfileInfo>(obj.ToJsonString());
-            var profiles = profileDetailInfo.managementProfiles.ToList();
+            var profiles = profileDetailInfo.managementProfiles?.ToList() ?? new List<ManagementProfileDetail>();
             for (var i = 0; i < profiles.Count; i++)
             {
                 profiles[i].profileId = profileDetailInfo.profileId;
