@@ -45,14 +45,14 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
         {
             lock (initializeLockObj)
             {
-                // All caches are replaced with new instances rather than cleared. Readers that
-                // hold the old references keep a consistent, if stale, view while the reload runs
-                // under the lock.
-                MgmtProfileCache = new Dictionary<int, Dictionary<int, Dictionary<int, ManagementProfileDetail>>>();
-                RoleCache = new Dictionary<int, ManagementProfileInfo>();
-                RoleAssignmentInfo = new Dictionary<int, HashSet<long>>();
-                RoleRestrictionInfo = new Dictionary<int, HashSet<int>>(); // RoleId => DelegationIds[]
-                UserMap = new Dictionary<long, Dictionary<int, List<UserDelegationSettings>>>();
+                // All caches are built into new local instances and published only once filled.
+                // Readers that hold the old references keep a consistent, if stale, view while the
+                // reload runs under the lock.
+                var MgmtProfileCache = new Dictionary<int, Dictionary<int, Dictionary<int, ManagementProfileDetail>>>();
+                var RoleCache = new Dictionary<int, ManagementProfileInfo>();
+                var RoleAssignmentInfo = new Dictionary<int, HashSet<long>>();
+                var RoleRestrictionInfo = new Dictionary<int, HashSet<int>>(); // RoleId => DelegationIds[]
+                var UserMap = new Dictionary<long, Dictionary<int, List<UserDelegationSettings>>>();
 
                 var criterion = (Conjunction)new Conjunction().Add(Restrictions.Eq("profileType", (int) ConfigurationProfile.ConfigurationProfileType.ManagementProfile)).Add(Restrictions.Eq("isDraft", false));
 
@@ -134,6 +134,11 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
                         RoleAssignmentInfo[accessProvider.profileId].Add(accessProvider.userProfileId);
                     }
                 }
+                DelegationProfileManager.MgmtProfileCache = MgmtProfileCache;
+                DelegationProfileManager.RoleCache = RoleCache;
+                DelegationProfileManager.RoleAssignmentInfo = RoleAssignmentInfo;
+                DelegationProfileManager.RoleRestrictionInfo = RoleRestrictionInfo;
+                DelegationProfileManager.UserMap = UserMap;
                 // DelegationCacheByRoles is rebuilt last, after every cache above has been
                 // reloaded.
                 DelegationCacheByRoles.Initialize();
@@ -148,10 +153,10 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
             if (!context.isUserScope) return false;
 
             var userId = context.impersonation.isSet ? (long)context.impersonation.accountId : context.userId;
-            // This throws KeyNotFoundException if the user has no delegation rows at all. Such a
-            // user is not treated as having no roles. When impersonation is set, the impersonated
-            // account's roles are checked rather than the caller's.
-            var availableRoles = UserMap[userId].Values.SelectMany(x => x).ToList();
+            // A user with no delegation rows at all is treated as having no roles. When
+            // impersonation is set, the impersonated account's roles are checked rather than the
+            // caller's.
+            var availableRoles = UserMap.TryGetValue(userId, out var userRoles) ? userRoles.Values.SelectMany(x => x).ToList() : new List<UserDelegationSettings>();
 
             // An empty roleIds list returns true, because All is vacuously satisfied.
             return roleIds.All(roleId => availableRoles.Any(x => x.profileType == (int) profileType && x.profileId == roleId));
@@ -399,7 +404,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
                 Tracker.UpdateUserEvent(accountAudit.actionName, accountAudit.targetName, managementProfiles.Count);
                 
                 // Update item details
-                UpdatePersistedManagementProfileDetail(ConfigurationProfile.ConfigurationProfileType.ManagementProfile, configurationProfileInfo.profileId, managementProfiles);
+                UpdatePersistedManagementProfileDetail((ConfigurationProfile.ConfigurationProfileType)mpInfo.profileType, configurationProfileInfo.profileId, managementProfiles);
 
                 Initialize();
                 DelegationRuleManager.Initialize(true);
