@@ -141,6 +141,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
 
             // Every update saves a fresh management profile and points the role at the new
             // identifier.
+            int previousRoleId = sourceObject.roleId;
             object roleId = PreserveObject(profile);
             sourceObject.roleId = (int)roleId;
 
@@ -154,6 +155,11 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
             // have changed.
             DBService.Insert(sourceObject);
 
+            if (previousRoleId > 0 && previousRoleId != sourceObject.roleId)
+            {
+                Delete<ManagementProfileInfo>(previousRoleId);
+            }
+
             RoleExpand.Begin(profile);
             return sourceObject.profileId;
         }
@@ -161,9 +167,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Roles
         public static List<ManagementProfileDetail> GetRoleFilters(IntraSourceRole sourceObject)
         {
             var conditions = new Conjunction();
-            conditions.Add(Restrictions.Eq("profileId", sourceObject.profileId));
-            conditions.Add(Restrictions.Eq("version", sourceObject.version));
-            conditions.Add(Restrictions.Eq("draftId", sourceObject.draftId));
+            // The filters carry the management profile's version and draft, not the role's.
+            conditions.Add(Restrictions.Eq("profileId", sourceObject.roleId));
             // At most 1000 filter rows are returned; any beyond that are not loaded.
             var gpolevel = DBService.FetchDatabaseItems<ManagementProfileDetail>(conditions, top: 1000).ToList();
             return gpolevel;
