@@ -134,10 +134,18 @@ namespace Zalmevan.ProductCore.Essentials.ExcelToTable
             {
                 methodInfo = callBack.GetMethodInfo();
             }
-            LoadExcelFile(fileLocation, nameSpace, callBackMethod: methodInfo, sheetCallBack: sheetCallBack);
+            if (methodInfo != null && !methodInfo.IsStatic)
+                LoadExcelFileCore(fileLocation, nameSpace, "", null, null, sheetCallBack, obj => callBack((T)obj));
+            else
+                LoadExcelFile(fileLocation, nameSpace, callBackMethod: methodInfo, sheetCallBack: sheetCallBack);
         }
 
         public static void LoadExcelFile(string fileLocation, string nameSpace, string methodName = "", Type type = null, MethodInfo callBackMethod = null, Func<string, Type, bool> sheetCallBack = null)
+        {
+            LoadExcelFileCore(fileLocation, nameSpace, methodName, type, callBackMethod, sheetCallBack, null);
+        }
+
+        private static void LoadExcelFileCore(string fileLocation, string nameSpace, string methodName, Type type, MethodInfo callBackMethod, Func<string, Type, bool> sheetCallBack, Func<object, bool> objCallBack)
         {
             try
             {
@@ -165,7 +173,10 @@ namespace Zalmevan.ProductCore.Essentials.ExcelToTable
                     // the sheet name and called by reflection. The argument array must match
                     // LoadExcelSheet1's parameter order and count.
                     MethodInfo method = typeof(ExcelLoader).GetMethod(nameof(LoadExcelSheet1)).MakeGenericMethod(typee);
-                    method.Invoke(null, new object[] { fileLocation, sheetName, null, null, callBackMethod, excelUtil, null, false, null });
+                    if (objCallBack != null)
+                        LoadExcelSheet1ForType(typee, fileLocation, sheetName, objCallBack, null, null, excelUtil, null, false, null);
+                    else
+                        method.Invoke(null, new object[] { fileLocation, sheetName, null, null, callBackMethod, excelUtil, null, false, null });
                 }
             }
             catch (Exception ex)
