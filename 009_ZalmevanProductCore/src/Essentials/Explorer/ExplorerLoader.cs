@@ -128,9 +128,8 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                             if (explorer.Value.lhsTabConfig == null) explorer.Value.lhsTabConfig = new Dictionary<int, object>();
 
                             // lhsTab is only set by the LhsMapping sheet. An explorer created from
-                            // the "Explorer" sheet alone has a null list here, and the row fails
-                            // into the catch.
-                            foreach (var lhsTab in explorer.Value.lhsTab)
+                            // the "Explorer" sheet alone has a null list here and is skipped.
+                            foreach (var lhsTab in explorer.Value.lhsTab ?? new List<ExplorerConfig.LHSTab>())
                             {
                                 if (lhsTab.lhsId == treeViewConfig.lhsId)
                                 {
@@ -159,7 +158,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                         {
                             if (explorer.Value.lhsTabConfig == null) explorer.Value.lhsTabConfig = new Dictionary<int, object>();
 
-                            foreach (var lhsTab in explorer.Value.lhsTab)
+                            foreach (var lhsTab in explorer.Value.lhsTab ?? new List<ExplorerConfig.LHSTab>())
                             {
                                 if (lhsTab.lhsId == psObjectConfig.lhsId)
                                 {
@@ -190,7 +189,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                         {
                             if (explorer.Value.lhsTabConfig == null) explorer.Value.lhsTabConfig = new Dictionary<int, object>();
 
-                            foreach (var lhsTab in explorer.Value.lhsTab)
+                            foreach (var lhsTab in explorer.Value.lhsTab ?? new List<ExplorerConfig.LHSTab>())
                             {
                                 if (lhsTab.lhsId == qvObjectConfig.lhsId)
                                 {
@@ -219,7 +218,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                         {
                             if (explorer.Value.lhsTabConfig == null) explorer.Value.lhsTabConfig = new Dictionary<int, object>();
 
-                            foreach (var lhsTab in explorer.Value.lhsTab)
+                            foreach (var lhsTab in explorer.Value.lhsTab ?? new List<ExplorerConfig.LHSTab>())
                             {
                                 if (lhsTab.lhsId == drillDownConfig.lhsId)
                                 {
@@ -332,8 +331,8 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
 
 
         /// <summary>
-        /// Copies the tabs of the explorer with explorerId 0 into a cache keyed by lhsId. Errors,
-        /// such as a tab with no view config, end the pass silently.
+        /// Copies the tabs of the explorer with explorerId 0 into a cache keyed by lhsId. A tab
+        /// with no view config gets no config entry; other errors are logged.
         /// </summary>
         public static void loadLhsConfig()
         {
@@ -343,7 +342,7 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                 {
                     if(explorer.Value.explorerId == 0)
                     {
-                        foreach (var lhsTab in explorer.Value.lhsTab)
+                        foreach (var lhsTab in explorer.Value.lhsTab ?? new List<ExplorerConfig.LHSTab>())
                         {
 
                             if (explorerLHSCache.NotContainsKey(lhsTab.lhsId))
@@ -359,13 +358,14 @@ namespace Zalmevan.ProductCore.Essentials.Explorer
                             }
 
                             if (explorerLHSCache[lhsTab.lhsId].lhsTabConfig == null) explorerLHSCache[lhsTab.lhsId].lhsTabConfig = new Dictionary<int, object>();
-                            explorerLHSCache[lhsTab.lhsId].lhsTabConfig[lhsTab.lhsId] = explorer.Value.lhsTabConfig[lhsTab.lhsId];
+                            if (explorer.Value.lhsTabConfig != null && explorer.Value.lhsTabConfig.TryGetValue(lhsTab.lhsId, out var tabConfig))
+                                explorerLHSCache[lhsTab.lhsId].lhsTabConfig[lhsTab.lhsId] = tabConfig;
                         }
                     }
                 }
-            }catch(Exception)
+            }catch(Exception ex)
             {
-
+                Log.Exception(ex);
             }
         }
         /// <summary>
