@@ -223,8 +223,8 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                     {
                         var firstRecord = item.Value.FirstOrDefault();
                         var dataDiscoveryList = item.Value;
-                        // Fetches at most 1000 rows; a match past that limit is treated as new and
-                        // goes to BulkInsert.
+                        // Fetches at most 1000 rows; when that limit is reached, a record with no
+                        // match among them is looked up by its composed id.
                         var existingDatas = GetDataDiscoveryByPurpose(firstRecord.Purpose, firstRecord.ProductName, firstRecord.FeatureName);
                         // A null result from a failed lookup falls through to a plain insert of
                         // the whole group.
@@ -236,7 +236,8 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                             {
                                 // A match also folds the stored count and AddedDateTime into the
                                 // outgoing row.
-                                if (data.IsExistsInTable(existingDatas))
+                                if (data.IsExistsInTable(existingDatas)
+                                    || (existingDatas.Count >= 1000 && data.IsExistsInTable(GetStoredMatch(data))))
                                     alreadyExistingList.Add(data);
                                 else
                                     notExistingList.Add(data);
@@ -261,6 +262,13 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             {
                 Log.Exception(ex, "Error occur while saving the discovered data to DB.");
             }
+        }
+
+        private static List<DataDiscovery> GetStoredMatch(DataDiscovery data)
+        {
+            return DBService.FetchDatabaseItems<DataDiscovery>(Restrictions.Eq("Purpose", data.Purpose) &
+                    Restrictions.Eq("ProductName", data.ProductName) & Restrictions.Eq("FeatureName", data.FeatureName) &
+                    Restrictions.Eq("Key", data.Key) & Restrictions.Eq("Data", data.Data), top: 1).ToList();
         }
 
         private static List<DataDiscovery> GetDataDiscoveryByPurpose(string purpose, string productName, string featureName)
