@@ -57,8 +57,8 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
         }
 
         /// <summary>
-        /// Matches on search paths, unique string and row position ignoring case. A null facets on
-        /// the incoming row never matches, and a stored null facets throws.
+        /// Matches on search paths, unique string and row position ignoring case, and on exact
+        /// facets, where two null facets match.
         /// </summary>
         public virtual ISyncTable IsExistsInTable<T>(ISyncTable incomingRow, Object tableResults)
         {
@@ -68,7 +68,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             {
                 if (prop.searchAttemptPaths.Equals(row.searchAttemptPaths, StringComparison.OrdinalIgnoreCase) &&
                     prop.uniqueString.Equals(row.uniqueString, StringComparison.OrdinalIgnoreCase) &&
-                    prop.displayedRowNo == row.displayedRowNo && row.facets != null && prop.facets.Equals(row.facets))
+                    prop.displayedRowNo == row.displayedRowNo && string.Equals(prop.facets, row.facets))
                 {
                     return prop;
                 }
@@ -125,8 +125,8 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
         public static void GetCriteria(CriteriaImpl criterion, LinkClickDetails linkClickDetails, SearchQueryParams searchQueryParams,
                                         string uniqueString, int displayedRowNo)
         {
-            // Eq with a null facets value matches no rows under SQL equality, so clicks without
-            // facets always insert a new row.
+            // A null facets value matches the stored rows whose facets are null, so clicks
+            // without facets count into the same row.
             criterion
                 .Add(Restrictions.Eq("facets", searchQueryParams.facets?.ToJsonString()))
                 .Add(Restrictions.Eq("productName", searchQueryParams.productName))

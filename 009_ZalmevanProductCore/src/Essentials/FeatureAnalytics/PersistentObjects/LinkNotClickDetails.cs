@@ -69,8 +69,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
 
         /// <summary>
         /// Used during sync to find the stored row that an incoming row merges into. The path match
-        /// ignores case, while the facet match is exact. An incoming row with null facets never
-        /// matches, so it is always treated as new.
+        /// ignores case, while the facet match is exact, where two null facets match.
         /// </summary>
         public virtual ISyncTable IsExistsInTable<T>(ISyncTable incomingRow, object tableResults)
         {
@@ -78,7 +77,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
             List<LinkNotClickDetails> tableResultsAfterCast = (List<LinkNotClickDetails>)tableResults;
             foreach (LinkNotClickDetails rowInTable in tableResultsAfterCast)
             {
-                if(rowInTable.searchAttemptPaths.Equals(incomingRowAfterCast.searchAttemptPaths,StringComparison.OrdinalIgnoreCase) && incomingRowAfterCast.facets!=null && incomingRowAfterCast.facets.Equals(rowInTable.facets))
+                if(rowInTable.searchAttemptPaths.Equals(incomingRowAfterCast.searchAttemptPaths,StringComparison.OrdinalIgnoreCase) && string.Equals(incomingRowAfterCast.facets, rowInTable.facets))
                     return rowInTable;
             }
             return null;
