@@ -203,8 +203,12 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                 {
                     foreach (var row in result)
                     {
-                        // The indexer throws if the key is missing from productLinks; the catch
-                        // then drops the whole page, not just that row.
+                        // A row whose key is missing from productLinks is skipped so the rest
+                        // of the page still loads.
+                        if (!ProductSearch.ProductSearch.productLinks.ContainsKey(row.uniqueString))
+                        {
+                            continue;
+                        }
                         var tempRow = new PSLinkClient(row.uniqueString, ProductSearch.ProductSearch.productLinks[row.uniqueString]);
 
                         if (user.isSuperAdmin || CheckLinkAccessByDelegation(user.id, tempRow, detegationItem, serviceID))
@@ -280,8 +284,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                             continue;
                         }
 
-                        // Unlike the recent-search method, a missing key here is logged and
-                        // skipped instead of aborting the page.
+                        // A missing key here is logged and skipped instead of aborting the page.
                         if (ProductSearch.ProductSearch.productLinks.ContainsKey(row[0].ToString()))
                         {
                             var tempRow = new PSLinkClient(row[0].ToString(), ProductSearch.ProductSearch.productLinks[row[0].ToString()]);
