@@ -70,7 +70,14 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                     // memory only, so it is not persisted from here.
                     if (DateRangeUtil.IsDaysCrossed(1, tableSyncSettings.lastUpdateTime))
                     {
-                        UpdateTrendLinks(productName, featureName, tableSyncSettings);
+                        try
+                        {
+                            UpdateTrendLinks(productName, featureName, tableSyncSettings);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Exception(ex);
+                        }
                         // Set even when the update returned early or failed, so a failed fetch is
                         // not retried until a day later.
                         tableSyncSettings.lastUpdateTime = DateTime.UtcNow;
@@ -119,7 +126,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
         public static void UpdateTrendLinks(string productName, string featureName, ProductSearchConfiguration tableSyncSettings)
         {
             // Can throw, for example on a missing statusCode; the caller catches and logs it, and
-            // the update time is then not advanced.
+            // the update time is still advanced.
             var reportBoardDetailsJSON = HttpUtil.Post(WebSiteLink.licenseHost + "api/productSearch/update/v1/getTrendingSearches", new Dictionary<string, string>()
             {
                 { "productName", productName },
