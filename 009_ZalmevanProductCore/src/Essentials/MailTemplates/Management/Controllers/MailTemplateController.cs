@@ -362,6 +362,7 @@ public class MailTemplateController : ControllerBase
     public async Task<HttpResponseMessageResult> UploadFiles(int location, string tenantName, int TemplateId, bool setAsAttachment,string urlPath)
     {
         HttpResponseMessage result = null!;
+        List<EmailTemplateAttachments> attachments = null;
         try
         {
             IFormFileCollection Files = HttpContext.Request.Form.Files;
@@ -376,7 +377,7 @@ public class MailTemplateController : ControllerBase
                     };
                     if (setAsAttachment)
                     {
-                        List<EmailTemplateAttachments> attachments = new List<EmailTemplateAttachments>();
+                        attachments = new List<EmailTemplateAttachments>();
                         foreach (var file in docfiles)
                         {
                             file.templateId = TemplateId;
@@ -394,7 +395,7 @@ public class MailTemplateController : ControllerBase
             }
             else if(urlPath != null){
                 string[] dynamicAttachments = urlPath.Split(',');
-                List<EmailTemplateAttachments> attachments = new List<EmailTemplateAttachments>();
+                attachments = new List<EmailTemplateAttachments>();
                 foreach (string attachment in dynamicAttachments) {
                     EmailTemplateAttachments emailTemplateAttachments = new EmailTemplateAttachments();
                     emailTemplateAttachments.templateId = TemplateId;
@@ -428,6 +429,9 @@ public class MailTemplateController : ControllerBase
         catch (Exception e)
         {
             Log.Exception(e);
+            // Attachments inserted before the failure are removed again.
+            attachments?.ForEach(x => DeleteTemplateAttachments(x.attachmentId, TemplateId));
+            result = new HttpResponseMessage(HttpStatusCode.InternalServerError) { Content = new StringContent("Files Upload failed") };
         }
 
         return new HttpResponseMessageResult(result);
@@ -552,7 +556,7 @@ public class MailTemplateController : ControllerBase
                     mapOfCondObjs.Add(PersistentModelInfo.Items[accountObject].name, result);
                     EmailTesting emailTesting = new();
                     emailTesting.listOfaccounts = mapOfCondObjs;
-                    mapOfObjs.Add(PersistentModelInfo.Items[emailtestingObject].name, result);
+                    mapOfObjs.Add(PersistentModelInfo.Items[emailtestingObject].name, emailTesting);
                 }
                 else if (types[i].Equals(PersistentModelInfo.Items[scheduledReportObject].displayName))
                 {
