@@ -130,10 +130,9 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
                     format = format.Replace("m", "M");
                     format = format.Replace("/", "'/'");
                 }
-                // The input must match exactly, with a 12-hour "hh" field. An hour such as 13
-                // fails to parse and gives "-". The same pattern is used by every date helper
-                // below.
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                // The input must match exactly, with a 24-hour "HH" field. The same pattern is
+                // used by every date helper below.
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
                 string newDateString = parsedDate.ToString(format);
                 return newDateString;
@@ -155,7 +154,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
                 {
                     format = format.Replace("XM", "tt");
                 }
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
                 string newDateString = parsedDate.ToString(format.ToLower());
                 return newDateString;
@@ -170,7 +169,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime newDate;
                 // Any interval other than "Days" or "Months" is treated as years. The result drops
                 // the time part, e.g. "31-01-2020 10:00:00" plus 1 Months gives "29-02-2020".
@@ -199,7 +198,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime newDate;
                 string newDateString = input;
                 // The default DateTime text is returned unchanged. count is added exactly as
@@ -233,7 +232,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
                 return parsedDate.Day.ToString();
             }
@@ -248,7 +247,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
                 // Gives the English DayOfWeek name, e.g. "Monday", whatever the culture.
                 return parsedDate.DayOfWeek.ToString();
@@ -263,7 +262,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
                 return parsedDate.Month.ToString();
             }
@@ -277,7 +276,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
                 return parsedDate.Year.ToString();
             }
@@ -294,9 +293,9 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         {
             try
             {
-                string inputFormat = "dd-MM-yyyy hh:mm:ss";
+                string inputFormat = "dd-MM-yyyy HH:mm:ss";
                 DateTime parsedDate = DateTime.ParseExact(input, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
-                // The output uses 24-hour "HH", unlike the 12-hour input pattern.
+                // The output uses 24-hour "HH", like the input pattern.
                 string newDateString = parsedDate.ToString("HH:mm:ss");
                 return newDateString;
             }
