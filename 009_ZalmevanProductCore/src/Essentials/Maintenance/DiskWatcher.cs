@@ -453,8 +453,9 @@ namespace Zalmevan.ProductCore.Essentials.Maintenance
                 return;
             }
 
-            _cts = new CancellationTokenSource();
-            var token = _cts.Token;
+            var cts = new CancellationTokenSource();
+            _cts = cts;
+            var token = cts.Token;
 
             // Start background monitoring task
             Task.Run(() =>
@@ -491,9 +492,12 @@ namespace Zalmevan.ProductCore.Essentials.Maintenance
                 }
                 finally
                 {
-                    // The finally block clears _cts so the monitor can be started again, whether
-                    // the loop broke, was cancelled, or threw.
-                    CleanupMonitor();
+                    // The finally block clears _cts, if it still belongs to this task, so the monitor
+                    // can be started again, whether the loop broke, was cancelled, or threw.
+                    if (ReferenceEquals(_cts, cts))
+                    {
+                        CleanupMonitor();
+                    }
                 }
             }, token);
         }
@@ -508,8 +512,8 @@ namespace Zalmevan.ProductCore.Essentials.Maintenance
             }
 
             _cts.Cancel();
-            // Cleanup runs here and again in the task's finally block. The second call finds _cts
-            // null and does nothing.
+            // Cleanup runs here. The task's finally block then finds _cts no longer its own and
+            // does nothing.
             CleanupMonitor();
             Log.Info("Disk usage monitor has been stopped.");
         }
