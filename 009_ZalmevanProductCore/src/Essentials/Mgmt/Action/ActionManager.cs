@@ -21,6 +21,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
         /// it.
         /// </summary>
         private static Dictionary<int, HashSet<String>> ReportsToManamentClasses = new Dictionary<int, HashSet<String>>();
+        private static Dictionary<int, HashSet<String>> SuperAdminReportsToManamentClasses = new Dictionary<int, HashSet<String>>();
         /// <summary>
         /// Returns lower-cased management class names that fit a report, using configured lists
         /// first and falling back to matching each class's required parameters.
@@ -45,9 +46,15 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
             var reportRecommendedClassList = new HashSet<string>();
             try
             {
-                if (ReportsToManamentClasses.ContainsKey(reportId))
+                var cacheContext = DelegationContext.GetCurrentContext();
+                var cacheUser = cacheContext.impersonation.isSet ? AccountManager.GetTechnicianById(cacheContext.impersonation.accountId) : cacheContext.user;
+                var classCache = cacheUser.isSuperAdmin ? SuperAdminReportsToManamentClasses : ReportsToManamentClasses;
+                lock (classCache)
                 {
-                    return ReportsToManamentClasses[reportId];
+                    if (classCache.ContainsKey(reportId))
+                    {
+                        return classCache[reportId];
+                    }
                 }
 
                 var report = ReportConfigCache.Get(reportId, 0L);
@@ -109,7 +116,10 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
 
                 // Add throws if another call cached the same report first; the catch then logs and
                 // returns the computed set uncached.
-                ReportsToManamentClasses.Add(reportId, reportRecommendedClassList);
+                lock (classCache)
+                {
+                    classCache.Add(reportId, reportRecommendedClassList);
+                }
             }
             catch (Exception e)
             {
@@ -129,9 +139,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
 
         public static void GetLinkedMgmtClassList(String managementClass, HashSet<String> updatedManagementClassNames)
         {
-            // The visited check stops cycles among linked classes; names are stored lower-cased,
-            // so a mixed-case name is not found here and is walked again.
-            if (updatedManagementClassNames.Contains(managementClass)) return;
+            // The visited check stops cycles among linked classes; names are stored and looked up
+            // lower-cased.
+            if (updatedManagementClassNames.Contains(managementClass.ToLower())) return;
             updatedManagementClassNames.Add(managementClass.ToLower());
             if (ManagementClassInfo.ClassLinkedRef.ContainsKey(managementClass.ToLower()))
             {
