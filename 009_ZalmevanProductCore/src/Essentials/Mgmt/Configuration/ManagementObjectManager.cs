@@ -106,7 +106,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
                 }
                 // Global identifiers are stored lower-cased and trimmed. The string lookup in
                 // GetInfo lower-cases too, but other lookups by global identifier do not.
-                attributes.managementGlobalIdentifier = attributes.managementGlobalIdentifier.ToLower().Trim();
+                attributes.managementGlobalIdentifier = attributes.managementGlobalIdentifier?.ToLower().Trim();
 
                 if (attributes.managementSourceModel != null)
                 {
@@ -125,7 +125,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
 
                 // The first attribute for a global identifier in a class wins. A global date
                 // source column always overwrites the existing entry.
-                if (parts != null && (Items[parts].NotContainsKey(attributes.managementGlobalIdentifier) || attributes.isGlobalDateSourceColumn))
+                if (parts != null && attributes.managementGlobalIdentifier != null && (Items[parts].NotContainsKey(attributes.managementGlobalIdentifier) || attributes.isGlobalDateSourceColumn))
                 {
                     Items[parts][attributes.managementGlobalIdentifier] = attributes;
 
@@ -136,7 +136,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
                 ItemsById[attributes.attributeId] = attributes;
                 // Same first-wins rule across all classes, keeping ItemsByGlobalId and
                 // GlobalIdToType paired.
-                if (GlobalIdToType.NotContainsKey(attributes.managementGlobalIdentifier) || attributes.isGlobalDateSourceColumn)
+                if (attributes.managementGlobalIdentifier != null && (GlobalIdToType.NotContainsKey(attributes.managementGlobalIdentifier) || attributes.isGlobalDateSourceColumn))
                 {
                     ItemsByGlobalId[attributes.managementGlobalIdentifier] = attributes;
                     GlobalIdToType[attributes.managementGlobalIdentifier] = managementType;
@@ -156,7 +156,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
             GeneralIdentifiers.Add(globalIdentifier.ToLower(), type);
         }
 
-        public static string GetPropertyName<T>(string globalIdentifier) => GetInfo(globalIdentifier).managementAttributeName;
+        public static string GetPropertyName<T>(string globalIdentifier) => GetInfo(globalIdentifier)?.managementAttributeName;
 
         public static string GetDisplayName(string globalIdentifier) => GetInfo(globalIdentifier)?.attributeDisplayName;
 
@@ -259,7 +259,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
         {
             try
             {
-                return Items[typeFullName][globalIdentifier].attributeName;
+                return Items[typeFullName][globalIdentifier].managementAttributeName;
             }
             catch (Exception e)
             {
