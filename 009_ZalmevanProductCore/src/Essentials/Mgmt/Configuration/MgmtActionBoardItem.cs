@@ -182,6 +182,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
                 var virtualManagementFunction = new ManagementFunctionInfo();
                 var virtualManagementCategoryId = 0;
                 var hasBulkSupport = true;
+                var wasPresent = false;
                 // When a function already exists under the negated id, it is taken out of
                 // ItemsById. Its category and bulk flag are kept so they can be re-registered by
                 // ManagementFunctionInfo.Add below.
@@ -189,6 +190,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
                 {
                     virtualManagementFunction = ManagementFunctionInfo.Get((-1) * managementFunction.functionId);
                     ManagementFunctionInfo.ItemsById.Remove((-1) * managementFunction.functionId);
+                    wasPresent = true;
                     virtualManagementCategoryId = virtualManagementFunction.boardCategoryId;
                     hasBulkSupport = virtualManagementFunction.hasBulkSupport;
                 }
@@ -226,11 +228,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Configuration
                 {
                     // Category 0 means no category of its own. The category is derived from the
                     // source function's category, and when that is also 0 the method returns
-                    // before ManagementFunctionInfo.Add is called, so nothing is registered.
+                    // early, so a new virtual function is not registered. An existing one is
+                    // registered again before returning.
                     if (virtualManagementFunction.boardCategoryId == 0)
                     {
                         if (managementFunction.boardCategoryId == 0)
                         {
+                            if (wasPresent) ManagementFunctionInfo.Add(virtualManagementFunction);
                             return;
                         }
                         virtualManagementFunction.boardCategoryId = GetVirtualManagementCategoryId(boardId, classInfo.boardTabId, managementFunction.boardCategoryId, classInfo2.boardTabId);
