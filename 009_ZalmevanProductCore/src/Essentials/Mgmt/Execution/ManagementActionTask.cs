@@ -21,6 +21,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
 {
     private HashSet<string> processedItems = new();
     private string state;
+    private bool paused;
 
     static ManagementActionTask()
     {
@@ -72,6 +73,9 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
                     Common.Utils.ExceptionUtil.Try(() => RevertOperation(executionId, taskId, sequenceId,
                         subSequenceId));
 
+                    // A paused revert is left in its Paused state for Resume to continue.
+                    if (paused) return;
+
                     // This is true whenever both taskId and sequenceId are non-zero, whatever
                     // subSequenceId is.
                     ManagementTaskProgress.CompleteTask(
@@ -93,6 +97,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
         // This pipe-separated state, made of the context execution id, the execution id and the
         // task id, is what Resume splits apart, so the field order must stay in step with Resume.
         state = $"{executionContext.executionId}|{executionId}|{taskId}";
+        paused = false;
 
         AbstractCriterion criterion = Restrictions.Eq("executionId", executionId);
 
@@ -266,6 +271,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
                         MarkInterruption();
 
                         taskInfo.UpdateStatus(PeriodicTaskManagement.TaskStatus.Paused);
+                        paused = true;
 
                         Common.Utils.Log.Info("Exiting current execution due to pause signal");
                         return;
@@ -443,6 +449,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
                 // The third saved field is passed as the task id, with no sequence filters, so the
                 // resumed revert covers either the whole execution or that one sub-task.
                 RevertOperation(executionId, subTaskId, 0, 0);
+                if (paused) return;
                 ManagementTaskProgress.CompleteTask();
             }
         }
