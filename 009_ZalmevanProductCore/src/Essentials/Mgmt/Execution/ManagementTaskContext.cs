@@ -193,7 +193,11 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
         /// static cache; if the id was removed by Dispose while the slot still holds it, the
         /// indexer throws rather than returning null.
         /// </summary>
-        public static ManagementTaskContext GetCurrentContext() => ManagementTaskContextTS.LogicalGetData() is string id ? cache[int.Parse(id)] : null;
+        public static ManagementTaskContext GetCurrentContext()
+        {
+            if (!(ManagementTaskContextTS.LogicalGetData() is string id)) return null;
+            lock (cache) return cache[int.Parse(id)];
+        }
 
         public void SetAuditDetails(int moduleId, long auditId, long executedBy)
         {
@@ -563,7 +567,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
         {
             // Registration overwrites any earlier context under the same execution id and makes
             // this one the current context for the calling async flow.
-            cache[executionId] = this;
+            lock (cache) cache[executionId] = this;
+            object currentScope = ManagementTaskContextTS.LogicalGetData();
+            if (!executionId.ToString().Equals(currentScope)) previousScope = currentScope;
             ManagementTaskContextTS.LogicalSetData(executionId.ToString());
         }
 
@@ -747,7 +753,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             Log.Enabled($"Removing progress data for executionId:{executionId}");
             // Removing the entry makes GetCurrentContext throw in any flow that still holds this
             // execution id.
-            cache.Remove(executionId);
+            lock (cache) cache.Remove(executionId);
             ManagementTaskContextTS.LogicalSetData(previousScope);
         }
     }
