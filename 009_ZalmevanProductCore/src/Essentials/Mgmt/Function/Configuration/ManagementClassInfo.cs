@@ -214,13 +214,14 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration
                                 if (contextParam.NotContainsKey(param))
                                     contextParam.Add(param, property);
                                 // The type name is the part before '/'; a param that fails is
-                                // logged and skipped, which shifts later constructor arguments.
+                                // logged and no object is built.
                                 ctorParams.Add(ManagementObjectManager.ConvertPropertyToType(param.Split('/')[0], property));
                             }
                         }
                         catch (Exception e)
                         {
                             Log.Exception(e, ("param: " + param));
+                            return null;
                         }
                     }
                     // Stops at the first satisfied alternative, so alternatives are tried in
