@@ -97,7 +97,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
         }
 
         /// <summary>
-        /// Equality compares only workflowId, subTaskId, sequenceId and executionId. Any exception
+        /// Equality compares only workflowId, subTaskId, sequenceId, executionId and subSequenceId. Any exception
         /// yields false.
         /// </summary>
         public override bool Equals(object obj)
@@ -112,7 +112,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
 
                 var dependencyInfo = (DependencyInfo)obj;
                 if (dependencyInfo?.workflowId == workflowId && dependencyInfo.subTaskId == subTaskId
-                      && dependencyInfo.sequenceId == sequenceId && dependencyInfo.executionId == executionId)
+                      && dependencyInfo.sequenceId == sequenceId && dependencyInfo.executionId == executionId
+                      && dependencyInfo.subSequenceId == subSequenceId)
                 {
                     return true;
                 }
@@ -128,8 +129,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function.Dependency
 
         public override int GetHashCode()
         {
-            // Hashes the same four fields as Equals joined with "|", e.g. "5|2|3|100".
-            return string.Join("|", new List<object>() { workflowId, subTaskId, sequenceId, executionId }).GetHashCode();
+            // Hashes the same five fields as Equals joined with "|", e.g. "5|2|3|100|1".
+            return string.Join("|", new List<object>() { workflowId, subTaskId, sequenceId, executionId, subSequenceId }).GetHashCode();
         }
 
     }
