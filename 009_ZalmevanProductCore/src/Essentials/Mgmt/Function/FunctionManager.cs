@@ -955,6 +955,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
                     catch (Exception e)
                     {
                         Log.Exception(e, "");
+                        ManagementTaskContext.GetCurrentContext().UpdateFailedTask(true);
+                        if (isStrictMode)
+                        {
+                            objectReference = new Dictionary<string, object>();
+                            ManagementTaskContext.GetCurrentContext().UpdateSubTaskStatus();
+                            return false;
+                        }
                     }
                 }
             }
@@ -970,7 +977,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
             Dictionary<string, Dictionary<string, object>> objectPreview = new Dictionary<string, Dictionary<string, object>>();
             foreach (string uniqueIdentifier in objectReference.Keys)
             {
-                ManagementClassInfo managementClassInfo = ManagementClassInfo.Get(uniqueIdentifier);
+                ManagementClassInfo managementClassInfo = ManagementClassInfo.Get(uniqueIdentifier.Split('|')[0]);
                 object classRef = objectReference[uniqueIdentifier];
                 Dictionary<string, object> propertiesToBeUpdated = (Dictionary<string, object>)managementClassInfo.classRef.GetProperty("propertiesToBeUpdated").GetValue(classRef);
                 objectPreview.Add(managementClassInfo.className, propertiesToBeUpdated);
