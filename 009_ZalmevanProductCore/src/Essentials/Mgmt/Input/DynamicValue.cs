@@ -217,7 +217,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
                                     // in transformedDataSource.
                                     if (attributeInfo != null && !transformedDataSource.ContainsKey(matchedValue))
                                     {
-                                        transformedValue = ManagementObjectManager.ConvertPropertyToType(uniqueIdentifier, sourceToCheck[matchedValue]);
+                                        transformedValue = ManagementObjectManager.ConvertPropertyToType(uniqueIdentifier, sourceToCheck[matchedValue]) ?? "";
                                     }
                                 }
 
