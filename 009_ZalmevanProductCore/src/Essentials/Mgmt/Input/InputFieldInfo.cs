@@ -62,7 +62,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Input
                         string[] sourceKey = (keyName.Split('|'));
                         keyName = sourceKey[sourceKey.Length - 1];
                     }
-                    var value = GetValue(inputData, ref keyName, key.Value);
+                    var value = GetValue(inputData, ref keyName, key.Value?.value);
                     result.Add(key.Key, value);
                 }
             }
