@@ -98,7 +98,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
             // attribute names.
             AttributesCache.GetPrimaryKeyAttributeList(persistent).ForEach(x => primaryKeys.Add(x.attributeName,x));
 
-            var attributeNameIdMap = new Dictionary<string, Attributes>(AttributesCache.GetAttributesesByNameMap(templateObjectInfo.Persistent).DeepCopy(),StringComparer.OrdinalIgnoreCase);
+            var attributeNameIdMap = new Dictionary<string, Attributes>(AttributesCache.GetAttributesesByNameMap(persistent).DeepCopy(),StringComparer.OrdinalIgnoreCase);
             foreach (var item in props)
             {
                 var pName = item.Name;
@@ -119,7 +119,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                     }
                 }
                 else if (primaryKeys.ContainsKey(pName))
-                    templateObjectInfo.ObjectInfo.Add(pName, attributeValue);
+                    templateObjectInfo.ObjectInfo.Add(pName, item.GetValue(snapshotRow));
             }
             var objectInformation = GetObject(templateObjectInfo.ObjectInfo,templateObjectInfo.changesByGlobalId.FirstOrDefault().Key).FirstOrDefault();
         }
@@ -156,8 +156,10 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                     MgmtAttributeSummary attrSummary = null;
                     if (existingList.ContainsKey(item.Key))
                     {
-                        existingList[item.Key].UpdateObject(templateObjectInfo, managementTemplateObject, item.Value.ToString(), templatedDict);
-                        attrSummary = existingList[item.Key];
+                        var previousVersionId = existingList[item.Key].versionId;
+                        existingList[item.Key].UpdateObject(templateObjectInfo, managementTemplateObject, item.Value?.ToString(), templatedDict);
+                        if (existingList[item.Key].versionId != previousVersionId)
+                            attrSummary = existingList[item.Key];
                     }
                     else
                     {
@@ -213,9 +215,10 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                 if (!insertList.TryGetValue(this.PreviousTemplateId, out previousTemplateObject))
                 {
                     previousTemplateObject = TemplatedObject.GetObject(this.PreviousTemplateId, templateObjectInfo.ObjectInfo);
-                    insertList.Add(previousTemplateObject.TemplateId, previousTemplateObject);
+                    if (previousTemplateObject != null)
+                        insertList.Add(previousTemplateObject.TemplateId, previousTemplateObject);
                 }
-                previousTemplateObject.AddOrRemovedAttributes(this, false);
+                previousTemplateObject?.AddOrRemovedAttributes(this, false);
                 managementTemplateObject.AddOrRemovedAttributes(this, true);
             }
         }
