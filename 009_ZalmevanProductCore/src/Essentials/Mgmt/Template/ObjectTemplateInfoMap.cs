@@ -30,8 +30,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
         public virtual DateTime LastUpdatedOn { get; set; }
 
         /// <summary>
-        /// Process-wide cache keyed by object key; filled only by GetTemplatedObjects and never
-        /// evicted here, so a deleted record stays cached.
+        /// Process-wide cache keyed by object key; filled only by GetTemplatedObjects and evicted
+        /// when RemoveTemplates deletes the record.
         /// </summary>
         public static Dictionary<string, ObjectTemplateInfo> templateAppliedObj = new Dictionary<string, ObjectTemplateInfo>();
 
@@ -93,7 +93,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                     templatedObject.AppliedTemplates.Remove(managementTemplateObjectInfo.TemplateId);
 
                 if (templatedObject.AppliedTemplates.Count == 0)
+                {
                     DBService.DeleteDatabaseItems<ObjectTemplateInfo>(Restrictions.Eq("ObjectInfo", managementTemplateObjectInfo.ObjectDetail));
+                    lock (templateAppliedObj)
+                    {
+                        templateAppliedObj.Remove(managementTemplateObjectInfo.ObjectDetail);
+                    }
+                }
                 else
                 {
                     DBService.Update(templatedObject, true);
@@ -105,14 +111,20 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
         {
             // Cache first; a miss queries the database and caches only a found record, so a null
             // result is looked up again next time.
-            if (templateAppliedObj.ContainsKey(objectInfo))
-                return templateAppliedObj[objectInfo];
+            lock (templateAppliedObj)
+            {
+                if (templateAppliedObj.ContainsKey(objectInfo))
+                    return templateAppliedObj[objectInfo];
+            }
             
             var templatedObjInfo = DBService.FetchDatabaseFirstItem<ObjectTemplateInfo>(Restrictions.Eq("ObjectInfo", objectInfo));
             
             if(templatedObjInfo!=null)
             {
-                templateAppliedObj[objectInfo] = templatedObjInfo;
+                lock (templateAppliedObj)
+                {
+                    templateAppliedObj[objectInfo] = templatedObjInfo;
+                }
             }
             return templatedObjInfo;
         }
