@@ -119,7 +119,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                     clone.changesByGlobalId = new Dictionary<string, object>();
                     // With ids {a,b,c} changed and a template listing {b,d}, this template gets
                     // only b, and a and c stay for the next templates.
-                    var changedIds = clonedChangedInfo.Keys.Intersect(tmpInfo.Value.Keys);
+                    var changedIds = clonedChangedInfo.Keys.Intersect(tmpInfo.Value.Keys).ToList();
                     foreach (var chId in changedIds)
                     {
                         clone.changesByGlobalId[chId] = tmpInfo.Value[chId];
