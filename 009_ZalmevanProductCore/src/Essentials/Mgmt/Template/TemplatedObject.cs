@@ -50,7 +50,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
 
         public static List<int> GetTemplateForObject(string objectKey)
         {
-            var tempObjs = DBService.FetchDatabaseItems<TemplatedObject>(Restrictions.Eq("ObjectInfo", objectKey));
+            var tempObjs = DBService.FetchDatabaseItems<TemplatedObject>(Restrictions.Eq("ObjectDetail", objectKey));
 
             List<int> templateIds = new List<int>();
             foreach (var tempObj in tempObjs)
@@ -163,9 +163,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Template
                 }
                 else
                 {
-                    // Deletion is filtered on ObjectInfo with the dictionary value, while the id
-                    // column is ObjectDetail.
-                    var criteria = Restrictions.And(Restrictions.Eq("TemplateId", managementTemplateObject.TemplateId), Restrictions.Eq("ObjectInfo", managementTemplateObject.ObjectInfo));
+                    // Deletion is filtered on the id columns, TemplateId and ObjectDetail.
+                    var criteria = Restrictions.And(Restrictions.Eq("TemplateId", managementTemplateObject.TemplateId), Restrictions.Eq("ObjectDetail", managementTemplateObject.ObjectDetail));
                     DBService.DeleteDatabaseItems<TemplatedObject>(criteria);
                     ObjectTemplateInfo.RemoveTemplates(managementTemplateObject);
                 }
