@@ -107,7 +107,7 @@ public class AiFlowNode : IWorkflowNode
         GetResponse.PromptConfig config = new GetResponse.PromptConfig();
         // The prompt is capped at 1000 characters; a 1500-character prompt sends only its first
         // 1000.
-        config.Prompt = aiNodeInfo.PromptKey.Length > 1000 ? aiNodeInfo.PromptKey.Substring(0, 1000) : aiNodeInfo.PromptKey;
+        config.Prompt = aiNodeInfo.PromptKey?.Length > 1000 ? aiNodeInfo.PromptKey.Substring(0, 1000) : aiNodeInfo.PromptKey;
         config.ResponseFormat = aiNodeInfo.ResponseFormat;
         config.SystemPrompt = aiNodeInfo.SystemPrompt;
         config.Temperature = aiNodeInfo.Temperature;
