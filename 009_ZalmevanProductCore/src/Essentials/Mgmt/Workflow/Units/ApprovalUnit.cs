@@ -54,9 +54,9 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units
         {
             // Metadata has info on current workflow.
             WorkflowExecutionState metdata = callBackData.DeserializeFromJson<WorkflowExecutionState>();
-            // Union over key-value pairs keeps only distinct pairs, so a key present in both with
-            // different values makes ToDictionary throw.
-            if (approvalStatus.additionalData != null) metdata.itemData = metdata.itemData.Union(approvalStatus.additionalData).ToDictionary(item => item.Key, item => item.Value);
+            // Merges additional data into item data; for a key present in both, the additional
+            // data value is kept.
+            if (approvalStatus.additionalData != null) metdata.itemData = metdata.itemData.Concat(approvalStatus.additionalData).GroupBy(item => item.Key).ToDictionary(group => group.Key, group => group.Last().Value);
 
             // Runs the resumed workflow under the original product and as the user who started it.
             using (MicroserviceContext.ForProduct(metdata.mgmtTaskContext.productId))
