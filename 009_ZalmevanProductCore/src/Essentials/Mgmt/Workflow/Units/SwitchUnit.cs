@@ -47,9 +47,10 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units
             // on it.
             if (props.ContainsKey("cases"))
                 switchUnit.cases = props["cases"]?.ToString().DeserializeFromJson<List<Dictionary<object, string>>>();
-            // defaultCase is taken from the "property" entry, so it holds the same string as
-            // property.
-            switchUnit.defaultCase = props["property"].ToString();
+            // defaultCase is taken from the "defaultCase" entry and holds the node id to run when
+            // no case matches.
+            if (props.ContainsKey("defaultCase"))
+                switchUnit.defaultCase = props["defaultCase"]?.ToString();
             return switchUnit;
         }
 
