@@ -81,11 +81,10 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         private static readonly string UniqueDelimiter = "⊠⊠";
 
         /// <summary>
-        /// Static, so it is shared by every executor in the process, and each constructor or
-        /// InitializeWorkflow call replaces it for all of them. Runtime lookups in
-        /// GetValueFromSource therefore use whichever workflow was loaded last.
+        /// Held per executor. Each constructor or InitializeWorkflow call fills it for this
+        /// executor's workflow, and runtime lookups in GetValueFromSource use it.
         /// </summary>
-        private static Dictionary<string, RunTimeUserInfo> runtimeContextInfo = new Dictionary<string, RunTimeUserInfo>();
+        private Dictionary<string, RunTimeUserInfo> runtimeContextInfo = new Dictionary<string, RunTimeUserInfo>();
 
         public WorkflowExecutor()
         {
@@ -277,9 +276,11 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 
                     // The run itself happens on a background task, and Process returns without
                     // waiting for it. The catch below only covers task setup. Exceptions inside
-                    // this lambda are handled by Start's own catch, or not at all.
+                    // this lambda are logged and finish the task as failed.
                     Task.Run(() =>
                     {
+                        try
+                        {
                         // The context has to be opened inside the background task, because the
                         // ManagementTaskContext.GetCurrentContext calls made later must find it on
                         // this thread of execution.
@@ -320,6 +321,12 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
 
                         //If dependency is generated for classRef this should be called to complete the missing dependency reference in other actions.
                         DependencyTracker.TryResolvingDependency();
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Exception(ex);
+                            taskInfo.Finish(new TaskResult(false, ((ManagementTaskProgress)taskInfo.progressInfo.info).CompleteProgress()));
+                        }
 
                     });
                 }
@@ -618,7 +625,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                 if (nodeIdToSkip != null && nodeIdToSkip.Contains(nodeId))
                 {
                     Log.Info("Skipped nodeID " + nodeId + " : " + nodeIdToSkip.ToJsonString());
-                    ProcessNode(workflowNode.onSuccess);
+                    if (!workflowNode.onSuccess.IsNullOrEmpty())
+                        ProcessNode(workflowNode.onSuccess);
                     return;
                 }
 
@@ -1239,8 +1247,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             List<RunTimeUserInfo> paramDataList = new List<RunTimeUserInfo>() { paramData };
             foreach (RunTimeUserDetails contexDetail in GetDynamicUsersList(paramDataList, sourceData))
             {
-                // No resolved users puts the item on hold and records the reason. The loop below
-                // then runs over an empty list, or throws when SourceList is null.
+                // No resolved users puts the item on hold and records the reason. The entry is
+                // then skipped.
                 if (contexDetail.SourceList == null || contexDetail.SourceList.Count == 0)
                 {
                     PrepareHold();
@@ -1248,6 +1256,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     {
                         errorList.Add(contexDetail.errorDetail);
                     }
+                    continue;
                 }
 
                 foreach (var item in contexDetail.SourceList)
@@ -1462,8 +1471,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                 object valDefault = val;
                 val = ManagementObjectManager.ConvertPropertyToType(inputField.Key, val);
                 // When conversion gives null for a List<string> attribute, the raw value is
-                // wrapped as a one-item list. A null raw value throws here.
-                if (val == null)
+                // wrapped as a one-item list. A null raw value stays null.
+                if (val == null && valDefault != null)
                 {
                     Type castType = ManagementObjectManager.GetInfo(inputField.Value.globalId).managementDataType;
                     if (castType == typeof(List<string>))
@@ -1504,7 +1513,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                     }
                 }
             }
-            for (int index = 0; index < contextParams.paramsList.Count; index++)
+            for (int index = 0; contextParams != null && index < contextParams.paramsList.Count; index++)
             {
                 var paramData = contextParams.paramsList.ElementAt(index);
                 // Keys without ':' are nested contexts. Each one gets its own sub-dictionary under
