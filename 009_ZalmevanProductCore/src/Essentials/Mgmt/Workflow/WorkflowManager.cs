@@ -531,7 +531,7 @@ public class WorkflowManager
                         var data = boardItem.data_json.DeserializeFromJson<Dictionary<string, object>>();
                         var globalId = (data["globalIdentifier"]?.ToString() ?? "");
                         int attributeId = GlobalAttributeReference.GetAttributeId(persistentModel, globalId);
-                        var defaultSetting = data["defaultSettings"].ToJsonString().DeserializeFromJson<Dictionary<string, object>>();
+                        var defaultSetting = data.ContainsKey("defaultSettings") ? data["defaultSettings"].ToJsonString().DeserializeFromJson<Dictionary<string, object>>() : new Dictionary<string, object>();
                         bool hasDynamicValueProp = defaultSetting.ContainsKey("dynamicValue") && MacroRegexHandler.HasMacroProp($"{defaultSetting["dynamicValue"]}");
                         // Only an explicit false for isExclude removes the field from the form; a
                         // missing or null value keeps it.
