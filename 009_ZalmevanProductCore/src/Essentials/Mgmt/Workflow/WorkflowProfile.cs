@@ -394,6 +394,8 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             try
             {
                 var workflow = (WorkflowProfile)sourceObject;
+                if ((workflow.nodes == null || workflow.nodes.Count == 0) && !string.IsNullOrEmpty(workflow.nodes_json))
+                    workflow.nodes = workflow.nodes_json.DeserializeFromJson<Dictionary<string, WorkflowNode>>();
                 // A draft that is the latest version and has no nodes yet grants access without
                 // the user or product checks, so an empty workflow being built can always be
                 // opened.
