@@ -58,7 +58,7 @@ namespace Zalmevan.ProductCore.Essentials.MigrationHandler
 
             // Rows arrive ordered by configTypeId, so each report's rows are contiguous; the batch
             // for the previous report is flushed when the id changes. The batch still pending
-            // after the loop ends is never flushed here.
+            // after the loop ends is flushed once the loop finishes.
             foreach (ProfiledReportAttributes profiledReportAttributeObject in DBService.FetchDatabaseItems<ProfiledReportAttributes>(profiledReportAttributeExpression, profiledReportAttributeOrders, 1000))
             {
                 // prevReportId starts at 0, so the first row always triggers a flush, and that
@@ -87,6 +87,8 @@ namespace Zalmevan.ProductCore.Essentials.MigrationHandler
                     newAttributesList.Add(profiledReportAttributeObject);
                 }
             }
+            DBService.BulkDelete<ProfiledReportAttributes>(oldAttributesList);
+            DBService.BulkInsert<ProfiledReportAttributes>(newAttributesList);
         }
 
         /// <summary>
@@ -337,6 +339,8 @@ namespace Zalmevan.ProductCore.Essentials.MigrationHandler
                 if(dpmsCreateBefore6k == null)
                 {
                     dpmsCreateBefore6k = new HashSet<string>();
+                    // The 6000 patch (UpdateDefaultValuesForDPMTables) stamps every model that
+                    // existed before it with exactly this createdTime.
                     foreach(var pm in DBService.FetchDatabaseItems<DynamicTableMetaDataInfo>(Restrictions.And(Restrictions.Eq("dynamicPersistentModelCategory", DynamicPersistentModelCategory.MergedView), Restrictions.Eq("createdTime", new DateTime(2025, 1, 1, 5, 0, 0, DateTimeKind.Utc))), null, 1000))
                     {
                         dpmsCreateBefore6k.Add(pm.persistentModel);
