@@ -48,9 +48,8 @@ public class AttributeMigraterInExcels
         var excelWorkBook = excelUtil.getExcelWorkBook();
         excelUtil.ReadSheet("BoardItem", PrepareBoardItem);
 
-        // OpenOrCreate does not truncate. If an existing target file is longer than the new
-        // workbook, the old trailing bytes stay in the file.
-        using (FileStream dataStream = new FileStream(destFolder + "/detailedViewConfig.xls", FileMode.OpenOrCreate, FileAccess.Write))
+        // Create truncates an existing target file, so no old trailing bytes stay in the file.
+        using (FileStream dataStream = new FileStream(destFolder + "/detailedViewConfig.xls", FileMode.Create, FileAccess.Write))
         {
             excelWorkBook.Write(dataStream);
         }
@@ -66,7 +65,7 @@ public class AttributeMigraterInExcels
             var sheet = excelWorkBook.GetSheetAt(s);
             excelUtil.ReadSheet(sheet.SheetName, Prepare);
         }
-        using (FileStream dataStream = new FileStream(destFolder + "/reportAttributesConfig.xls", FileMode.OpenOrCreate, FileAccess.Write))
+        using (FileStream dataStream = new FileStream(destFolder + "/reportAttributesConfig.xls", FileMode.Create, FileAccess.Write))
         {
             excelWorkBook.Write(dataStream);
         }
@@ -163,7 +162,7 @@ public class AttributeMigraterInExcels
             var sheet = excelWorkBook.GetSheetAt(s);
             excelUtil.ReadSheet(sheet.SheetName, PrepareReportConstraint);
         }
-        using (FileStream dataStream = new FileStream(destFolder + "/reportAttributesConstraint.xls", FileMode.OpenOrCreate, FileAccess.Write))
+        using (FileStream dataStream = new FileStream(destFolder + "/reportAttributesConstraint.xls", FileMode.Create, FileAccess.Write))
         {
             excelWorkBook.Write(dataStream);
         }
@@ -260,7 +259,7 @@ public class AttributeMigraterInExcels
             });
             if (isAttributeFileModified)
             {
-                using (FileStream dataStream = new FileStream((destFolder + "/" + excel), FileMode.OpenOrCreate,
+                using (FileStream dataStream = new FileStream((destFolder + "/" + excel), FileMode.Create,
                            FileAccess.Write))
                 {
                     excelWorkBook.Write(dataStream);
