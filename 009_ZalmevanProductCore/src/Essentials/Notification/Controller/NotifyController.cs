@@ -222,7 +222,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Controller
             notifyInfo = json.DeserializeFromJsonUsingType(type);
 
             var recipientsProperty = type.GetProperty("Recipients");
-            var recipientsObject = recipientsProperty?.GetValue(notifyInfo);
+            var recipientsObject = notifyInfo == null ? null : recipientsProperty?.GetValue(notifyInfo);
             var RecipientsWithIdentity = (recipientsObject as Essentials.Notification.Interfaces.INotifyRecipients)?.RecipientsWithIdentity;
 
             List<RecipientIdentity> users = null;
