@@ -88,14 +88,17 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
           bool enableRecordTable = true, bool enableSummaryTable = false, bool enableIdMapperTable = false, bool loadObjectConfig = true, Dictionary<ObjectType, List<string>> neglectedIdProps = null)
         {
             // An existing entry is extended rather than replaced. The new types are appended to
-            // UsedOn and also kept alone in NewlyAddedUsedOn, so only they are handled as
-            // additions. Types already listed are appended again.
+            // UsedOn and also collected in NewlyAddedUsedOn until the next load, so only they are
+            // handled as additions. Types already listed are appended again.
             if (allMetaInfos.ContainsKey(name))
             {
+                bool pendingLoad = toLoadMetaInfos.ContainsKey(name);
                 toLoadMetaInfos[name] = allMetaInfos[name];
-                toLoadMetaInfos[name].NewlyAddedUsedOn = string.Join(",", usedOnObjectTypes);
-                toLoadMetaInfos[name].UsedOn = $"{toLoadMetaInfos[name].UsedOn},{toLoadMetaInfos[name].NewlyAddedUsedOn}";
-                toLoadMetaInfos[name].InfoType = MetaInfoType.Updated;
+                string addedUsedOn = string.Join(",", usedOnObjectTypes);
+                toLoadMetaInfos[name].NewlyAddedUsedOn = pendingLoad && !string.IsNullOrEmpty(toLoadMetaInfos[name].NewlyAddedUsedOn) ? $"{toLoadMetaInfos[name].NewlyAddedUsedOn},{addedUsedOn}" : addedUsedOn;
+                toLoadMetaInfos[name].UsedOn = $"{toLoadMetaInfos[name].UsedOn},{addedUsedOn}";
+                if (!(pendingLoad && toLoadMetaInfos[name].InfoType == MetaInfoType.New))
+                    toLoadMetaInfos[name].InfoType = MetaInfoType.Updated;
                 if (neglectedIdProps != null)
                     toLoadMetaInfos[name].NeglectedIdProps = toLoadMetaInfos[name].NeglectedIdProps.AddRange(neglectedIdProps);
                 DBService.Update(toLoadMetaInfos[name], true);
