@@ -290,7 +290,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
 
         /// <summary>
         /// Copies each mapped key from the used-on object into the record and returns the same
-        /// values as the source lookup ids. A null mapped value throws at ToString.
+        /// values as the source lookup ids. A null mapped value is left out of the returned ids.
         /// </summary>
         private static HashSet<ObjectIdInfo> FillObjectUsageRecordPrimaryKeys(object sourceObjectUsageRecord, object usedOnObject, HashSet<ObjectIdMapperInfo> objectIdsMapperInfo)
         {
@@ -301,7 +301,8 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
             {
                 object value = usedOnObject.GetPropertyValue(objectIdMapperInfo.MapperPropertyInfo.PropertyName);
                 properties.Find(objectIdMapperInfo.PropertyInfo.PropertyName, true).SetValue(sourceObjectUsageRecord, value);
-                sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
+                if (value != null)
+                    sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
             }
 
             return sourceObjectIds;
@@ -322,7 +323,8 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
                     // Find may return null here, so record types without that key column are
                     // tolerated, unlike in the single-value overload.
                     properties.Find(objectIdMapperInfo.PropertyInfo.PropertyName, true)?.SetValue(sourceObjectUsageRecord, value);
-                    sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
+                    if (value != null)
+                        sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
                 }
                 else
                 {
@@ -343,7 +345,8 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
                 if (objectIdMapperInfo.MapperPropertyInfo.PropertyName != multiValueProperty)
                 {
                     object value = usedOnObject.GetPropertyValue(objectIdMapperInfo.MapperPropertyInfo.PropertyName);                    
-                    sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
+                    if (value != null)
+                        sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
                 }
                 else
                 {
@@ -360,7 +363,8 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
             foreach (ObjectIdMapperInfo objectIdMapperInfo in objectIdsMapperInfo)
             {
                 object value = usedOnObject.GetPropertyValue(objectIdMapperInfo.MapperPropertyInfo.PropertyName);
-                sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
+                if (value != null)
+                    sourceObjectIds.Add(new ObjectIdInfo(objectIdMapperInfo.PropertyInfo, value.ToString()));
             }
             return sourceObjectIds;
         }
@@ -429,7 +433,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
                 // A count that drops to zero or below deletes the summary row, unless the summary
                 // table is shared with change management rows, in which case the row is kept with
                 // its zero count.
-                if (totalAggregatedCountPropertyValue > 0)
+                if (totalAggregatedCountPropertyValue > 0 || usedCMTable)
                     DBService.InsertOrUpdate(sourceObjectSummary, !isNewObject);
                 else if(!usedCMTable)
                     DBService.Delete(sourceObjectSummary);
@@ -490,7 +494,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
         }
         
         /// <summary>
-        /// Rebuilds usage data from the database. Without isPatch, every Auto config has its tables
+        /// Rebuilds usage data from the database. Without isPatch, every Auto and PatchAndAuto config has its tables
         /// wiped and refilled. With isPatch, only the patch-enabled configs whose DoPatchOn equals
         /// the installed product version are processed, and nothing is wiped, so existing rows are
         /// added to, not replaced.
@@ -500,7 +504,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
             try
             {
                 foreach (ObjectUsageMonitorConfig config in isPatch? ObjectUsageMonitorConfig.GetConfigList().Where(x => (x.MonitoringType == MonitoringType.PatchAndManual || x.MonitoringType == MonitoringType.PatchAndAuto) && x.DoPatchOn.Equals(InstallationConfig.productVersion)):
-                    ObjectUsageMonitorConfig.GetConfigList().Where(x => x.MonitoringType == MonitoringType.Auto))
+                    ObjectUsageMonitorConfig.GetConfigList().Where(x => x.MonitoringType == MonitoringType.Auto || x.MonitoringType == MonitoringType.PatchAndAuto))
                 {
                     if(!isPatch)
                         CleanUpObjectUsageMonitoringData(config);
