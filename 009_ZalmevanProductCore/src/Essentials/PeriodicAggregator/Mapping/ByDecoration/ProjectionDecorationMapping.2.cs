@@ -171,10 +171,12 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicAggregator.Mapping.ByDecoratio
             try
             {
 
-                // A mapping is only valid with a date column and at least one projection. Note
-                // that only the container objects are null-checked here, not the entries for each
-                // type.
-                if (!(DatePropertyInfo != null && ProjectionList != null) || ProjectionList.Count == 0)
+                // A mapping is only valid with a date column and at least one projection. Both
+                // the container objects and the summary type's date entry and projections are
+                // checked here.
+                if (!(DatePropertyInfo != null && ProjectionList != null) || ProjectionList.Count == 0
+                    || !DatePropertyInfo.ContainsKey(toTableType) || DatePropertyInfo[toTableType] == null
+                    || !ProjectionList.Values.Any(list => list != null && list.Length > 0))
                     throw new ArgumentException("Not all required Aggregation.primaryKey('key') attributes are implemented\n" +
                         "possible value for key : 'DATE','TENANTID','PERIOD'");
 
