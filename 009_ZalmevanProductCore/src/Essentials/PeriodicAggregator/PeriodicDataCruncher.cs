@@ -512,12 +512,12 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicAggregator
                 {
                     // Moves back to the last Saturday. dow is 0 for Sunday through 6 for Saturday,
                     // so (dow+1)%7 is 0 on Saturday and 1 on Sunday.
-                    template = "?1 - interval '1 day' * ((extract(dow from ?1)::integer + 1) % 7)";
+                    template = "date_trunc('day', ?1) - interval '1 day' * ((extract(dow from ?1)::integer + 1) % 7)";
                 }
                 else
                 {
                     // Assuming any other day (e.g., Sunday) is the first day of the week
-                    template = $"?1 - interval '1 day' * extract(dow from ?1)";
+                    template = $"date_trunc('day', ?1) - interval '1 day' * extract(dow from ?1)";
                 }
             }
             else if (filter == "HalfHourly")
@@ -528,7 +528,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicAggregator
 
             }
             SQLFunctionTemplate sqlfuntion = new SQLFunctionTemplate(NHibernateUtil.Timestamp, template);
-            return Projections.SqlFunction(sqlfuntion, NHibernateUtil.Date, Projections.GroupProperty(dateFPropertyName));
+            return Projections.SqlFunction(sqlfuntion, NHibernateUtil.Timestamp, Projections.GroupProperty(dateFPropertyName));
         }
         /// <summary>
         /// Aggregates one period and returns the latest summary date it produced, which is stored
@@ -759,7 +759,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicAggregator
 
             var list = sqlQuery.List<object>();
             // When no row comes back, the caller's start time is kept.
-            if (list != null && list.Any())
+            if (list != null && list.Any() && list[0] != null)
                 return Convert.ToDateTime(list[0]);
             else
                 return startTime;
