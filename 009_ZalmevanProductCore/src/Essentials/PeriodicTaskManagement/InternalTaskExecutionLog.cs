@@ -189,7 +189,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
             // Update completed percentage
             if (TaskExecutionLogInfo.ShowExecutionProgressToClient && TaskExecutionLogInfo.SubExecutionLogCount == 0) taskInfo.completedPercentage += TaskExecutionLogInfo.TaskPercentageQuota;
             // Revert Current running Log
-            taskInfo.progressInfo.currentRunningLog = previousRunningLogId;
+            if (TaskExecutionLogInfo.ShowExecutionProgressToClient) taskInfo.progressInfo.currentRunningLog = previousRunningLogId;
 
             UpdateStatusToClient();
 
