@@ -29,7 +29,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
 
         
         private int itemLimit { get; set; }
-        private Queue<int> itemTracker;
+        private Queue<int> itemTracker = new Queue<int>();
 
         private string overallMessage;
 
