@@ -105,7 +105,7 @@ namespace Zalmevan.ProductCore.Essentials.PeriodicTaskManagement
                         dataType = ((TaskProgress)taskResult.data).type;
                     }
                     else
-                        dataType = taskInfo.progressInfo.GetType().AssemblyQualifiedName;
+                        dataType = taskResult.data.GetType().AssemblyQualifiedName;
                 }
                 DBService.Update(this, true);
             }
