@@ -28,8 +28,8 @@ public class TaskInfo : IDataSyncObject, ITableCache
     internal static Dictionary<string, Func<int, long, bool>> AccessCheckers = new Dictionary<string, Func<int, long, bool>>();
     private static Dictionary<string, Func<int, DateTime>> NextScheduleTimeChecker = new Dictionary<string, Func<int, DateTime>>();
     /// <summary>
-    /// Per-type counter of temporary negative task ids; plain Dictionary, so concurrent
-    /// CreateTempTask calls are not serialized here.
+    /// Per-type counter of temporary negative task ids; plain Dictionary, so CreateTempTask
+    /// locks on it while reading and updating the counter.
     /// </summary>
     private static Dictionary<string, int> TempTaskId = new Dictionary<string, int>();
     /// <summary>
@@ -202,12 +202,15 @@ public class TaskInfo : IDataSyncObject, ITableCache
         }
         else
         {
-            if (TempTaskId.NotContainsKey(taskName))
-                TempTaskId[taskName] = -1;
-            else
-                TempTaskId[taskName]--;
+            lock (TempTaskId)
+            {
+                if (TempTaskId.NotContainsKey(taskName))
+                    TempTaskId[taskName] = -1;
+                else
+                    TempTaskId[taskName]--;
 
-            taskId = TempTaskId[taskName];
+                taskId = TempTaskId[taskName];
+            }
         }
 
         return Get(taskName, taskId, subTaskType);
