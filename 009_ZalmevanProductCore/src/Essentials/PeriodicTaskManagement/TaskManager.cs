@@ -370,6 +370,14 @@ public class TaskManager
             lock (TaskExecutionLock)
             {
                 Log.Info($"Performing: {typeof(T).Name} {taskId} {executedBy}");
+                var currentStatus = TaskInfo.Get<T>(taskId, subTaskType).runStatus;
+                if (currentStatus == TaskRunStatus.Running || currentStatus == TaskRunStatus.Resume || currentStatus == TaskRunStatus.BackgroundQueued)
+                {
+                    Log.Info($"{taskInfo.taskType}/{taskInfo.taskId} Already Running - status:{currentStatus}");
+                    ret.isSuccess = false;
+                    ret.message = "Already Running";
+                    return ret;
+                }
                 if (taskData == null)
                     taskData = new Dictionary<string, object>();
 
@@ -607,10 +615,15 @@ public class TaskManager
 
         new Task(() =>
         {
-            ResilienceTaskManager.Resume(resumableTaskInfo);
-            // Not in a finally block, so an exception from Resume skips End and leaves the running
-            // count raised.
-            End(resumableTaskInfo.taskInfo);
+            try
+            {
+                ResilienceTaskManager.Resume(resumableTaskInfo);
+            }
+            finally
+            {
+                // Always reached, so the running count is released even if Resume throws.
+                End(resumableTaskInfo.taskInfo);
+            }
         })
             .Start();
     }
