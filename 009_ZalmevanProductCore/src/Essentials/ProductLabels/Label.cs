@@ -48,7 +48,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductLabels
 
         public static void Initialize()
         {
-            var dbItems = DBService.FetchDatabaseItems<Label>(Restrictions.IsNotEmpty("barrierId"));
+            var dbItems = DBService.FetchDatabaseItems<Label>(Restrictions.IsNotNull("barrierId"));
             if (dbItems is not null)
                 labelsByBarrier = dbItems.GroupBy(x => x.barrierId).ToDictionary(x => x.Key, x => x.ToList());
         }
@@ -365,7 +365,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductLabels
                 var labelObj = (Label)obj;
                 // The old label is read before the update so its displayName can be swapped out in
                 // using items and its enum entries removed.
-                Label oldLabel = GetProductLabel(labelObj.productType, labelObj.profileId);
+                Label oldLabel = DBService.FetchDatabaseItems<Label>(Restrictions.And(Restrictions.Eq("barrierId", labelObj.barrierId), Restrictions.Eq("profileId", labelObj.profileId))).FirstOrDefault();
                 var rs = false;
                 try
                 {
