@@ -232,7 +232,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                     var itemsForAlert = ReportHelper.GetUniqueValueInColumn(pageIndex - 1, pageSize, null, uniqueResultForAttributeId, reportId, persistentClass);
                     if (!searchStr.IsNullOrEmpty())
                     {
-                        var alertData = ((PagedList<Essentials.Alerting.Alerts>)itemsForAlert).RawItems.Values.ToArray();
+                        object[] alertData = Enumerable.ToArray<object>(((dynamic)itemsForAlert).RawItems.Values);
                         if (alertData.Any())
                         {
                             var spplResult = SplHandling<Essentials.Alerting.AlertPolicy>("Zalmevan.ProductCore.Essentials.Alerting.AlertPolicy", 800900, 800901, searchStr, alertData, pageIndex - 1);
