@@ -159,9 +159,8 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                     if (!dicProductSearchConfigCount[item.Key].searchTypes.IsNullOrEmpty())
                     {
                         // Only search types that produced results stay. For a feature shown only
-                        // through showAlways there is no map entry, so this indexer throws if that
-                        // feature has search types; the outer catch then returns null.
-                        dicProductSearchConfigCount[item.Key].searchTypes = dicProductSearchConfigCount[item.Key].searchTypes.Where(p => searchTypeForFeature[item.Key].Contains(p.searchType)).ToList();
+                        // through showAlways there is no map entry, so none of its search types stay.
+                        dicProductSearchConfigCount[item.Key].searchTypes = dicProductSearchConfigCount[item.Key].searchTypes.Where(p => searchTypeForFeature.ContainsKey(item.Key) && searchTypeForFeature[item.Key].Contains(p.searchType)).ToList();
 
                         foreach (var search in dicProductSearchConfigCount[item.Key].searchTypes)
                         {
