@@ -344,7 +344,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch
                     // A next page exists when the container holds more than pageIndex full pages.
                     // For example, 25 items with pageSize 10 gives 2.5. That is true for pageIndex
                     // 2 and false for pageIndex 3.
-                    result1[item.Key].hasNextPage = !container.data.IsNullOrEmpty() && (((double)container.data.Count / container.pageSize) > container.pageIndex);
+                    result1[item.Key].hasNextPage = !container.data.IsNullOrEmpty() && (((double)container.data.Count / (loadDataWithPageIndex ? searchQueryParams.pageSize : container.pageSize)) > container.pageIndex);
                     // The raw matches are dropped once they are counted and paged, so only the
                     // page in linkForClient goes back to the client.
                     result1[item.Key].data = null;
