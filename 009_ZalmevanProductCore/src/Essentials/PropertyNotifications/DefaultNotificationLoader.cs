@@ -149,10 +149,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
                     List<string> error = new List<string>() { $"Error loading reminder rule - {rule.ruleId}" };
                     try
                     {
-                        // Indexing throws KeyNotFoundException when no event row was grouped under
-                        // this rule id, which lands in the catch below, logs the rule and returns
-                        // false instead of reaching the null branch.
-                        rule.notificationEvents = defaultEvents[rule.ruleId];
+                        // When no event row was grouped under this rule id, no events are set and
+                        // the null branch below records the error for this rule.
+                        rule.notificationEvents = defaultEvents.ContainsKey(rule.ruleId) ? defaultEvents[rule.ruleId] : null;
                         rule.reportDetails = rule.reportDetails ?? new ReportDetails() { reportId = rule.reportId };
                         if (rule.notificationEvents != null)
                         {
