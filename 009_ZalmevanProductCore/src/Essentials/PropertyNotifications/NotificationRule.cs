@@ -20,6 +20,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 	{
 		//ruleId => event object
 		public static Dictionary<long, NotificationRule> ruleCache;
+		private static readonly object ruleCacheLock = new object();
 		static NotificationRule()
 		{
 			// Loaded once when the type is first touched; only up to 1000 rules are preloaded, and
@@ -322,11 +323,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 
 		public static void ClearFromCache(long ruleId)
 		{
-			// ruleCache is a plain Dictionary with no locking, so concurrent callers can corrupt
-			// it.
-			if(ruleCache.ContainsKey(ruleId))
+			// ruleCache is a plain Dictionary, so access to it is guarded by ruleCacheLock.
+			lock (ruleCacheLock)
 			{
-				ruleCache.Remove(ruleId);
+				if(ruleCache.ContainsKey(ruleId))
+				{
+					ruleCache.Remove(ruleId);
+				}
 			}
 		}
 
@@ -349,6 +352,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 			{
 				evt.Value.UnscheduleEvents(false);	
 			}
+			ClearFromCache(ruleId);
 			DBService.Update(this);
 			if (status)
 			{
@@ -366,19 +370,22 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
 		{
 			// Id 0 means an unsaved rule, so no lookup is made for it.
 			if (id == 0) return null;
-			if (!ruleCache.ContainsKey(id))
+			lock (ruleCacheLock)
 			{
-				NotificationRule rule = DBService.FetchDatabaseFirstItem<NotificationRule>(Restrictions.Eq("ruleId", id));
-				if (rule == null)
+				if (!ruleCache.ContainsKey(id))
 				{
-					Log.Error($"Notification rule with id - {id} not found.");
-					return null;
+					NotificationRule rule = DBService.FetchDatabaseFirstItem<NotificationRule>(Restrictions.Eq("ruleId", id));
+					if (rule == null)
+					{
+						Log.Error($"Notification rule with id - {id} not found.");
+						return null;
+					}
+					// Only rules that were found are cached. A missing id is queried again on every
+					// call.
+					ruleCache.Add(id, rule);
 				}
-				// Only rules that were found are cached. A missing id is queried again on every
-				// call.
-				ruleCache.Add(id, rule);
+				return ruleCache[id];
 			}
-			return ruleCache[id];
 		}
 		#endregion
 		public override bool Equals(object obj)
