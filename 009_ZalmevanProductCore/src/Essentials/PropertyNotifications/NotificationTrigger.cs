@@ -53,7 +53,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
         {
             get
             {
-                return value != null ? value.ToString() : null;
+                if (value == null) return null;
+                // A list is written as its JSON items, the same text a stored JArray gives.
+                return value is System.Collections.IList ? value.ToJsonString() : value.ToString();
             }
             set { }
         }
@@ -273,7 +275,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
         {
             string referenceStr = "";
             if (valueAttributeId != 0) referenceStr = string.Join("|", (int)notifType, triggerOperator, valueAttributeId);
-            else referenceStr = string.Join("|", (int)notifType, triggerOperator, value);
+            else referenceStr = string.Join("|", (int)notifType, triggerOperator, valueStr);
             return referenceStr;
         }
 
