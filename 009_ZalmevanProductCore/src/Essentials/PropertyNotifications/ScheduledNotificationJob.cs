@@ -18,9 +18,9 @@ internal class ScheduledNotificationJob : IJob
             // A buffered event older than five minutes is sent even if it is still marked as
             // processing.
             var isTimedout = (DateTime.UtcNow - scheduledEvents[eventId]).TotalMinutes > 5;
-            // The non-short-circuit | evaluates both operands, so the cache lookup runs even when
-            // timed out and throws if the event is absent from it.
-            if ((!NotificationService.eventProcessingCache[eventId]) | isTimedout) NotifyEvent(eventId);
+            // The timeout is checked first, so the cache lookup is skipped once the event is
+            // timed out.
+            if (isTimedout || (!NotificationService.eventProcessingCache[eventId])) NotifyEvent(eventId);
         }
         else
         {
