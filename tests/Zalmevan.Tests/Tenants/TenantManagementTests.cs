@@ -5,6 +5,7 @@ using Xunit;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.Office365.Operations.Setup.Tenant.Eums;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
 using Zalmevan.ProductCore.Entity.Costing;
@@ -65,6 +66,30 @@ namespace Zalmevan.Tests.Tenants
                 Assert.True(stored.IsDeleteScheduled);
                 Assert.Equal(admin.id, stored.DeleteInitiatedBy);
                 Assert.False(DBService.FetchDatabaseFirstItem<TenantInfo>(Restrictions.Eq("TenantId", other)).IsDeleteScheduled);
+            }
+        }
+
+        // A tenant in management mode is not taken back to report mode: TenantManagement refuses that mode
+        // change, and its Execute, whose answer FunctionManager.FinalExecute reports as the task's outcome, is false.
+        [Fact]
+        public void ARefusedModeChangeFailsTheExecution()
+        {
+            var name = "tenant-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                var id = SequenceIdGenerator.GetNextInt<TenantInfo>();
+                var guid = Guid.NewGuid();
+                Assert.True(DBService.Insert(new TenantInfo
+                {
+                    TenantId = id, ScopeId = id, TenantGuid = guid, ScopeGuid = guid, TenantFriendlyName = name, TenantName = name,
+                    CostingStatus = (int)CostingStatus.Enable, TenantConfigureTime = DateTime.UtcNow, ScheduledDeleteTime = DateTime.UtcNow,
+                    tenantMode = (long)(TenantMode.ReportMode | TenantMode.ManagementMode)
+                }));
+                ScopeInfoCache<TenantInfo>.Initialize();
+
+                var management = new TenantManagement(id);
+                management.UpdateTenantMode((long)TenantMode.ReportMode);
+                Assert.False(management.Execute());
             }
         }
     }
