@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Xunit;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.DataBase.Pgsql.Maintenance;
 using Zalmevan.ProductCore.DataBase.Retention;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
@@ -59,6 +61,27 @@ namespace Zalmevan.Tests.Database
                     Assert.Equal(new[] { "recent" }, left);
                 }
                 finally { controller.ToggleStatus(config.ConfigId, false); }
+            }
+        }
+
+        // A retention run records the oldest date left in a table on the table's stat row. When the table was
+        // dropped and recreated (two stat rows under its name, the new one with the higher oid), the date goes
+        // to the row of the current table.
+        [Fact]
+        public void OldestRecordDateIsStoredOnTheRecreatedTablesStat()
+        {
+            var tableName = "retention_stat_" + Guid.NewGuid().ToString("N");
+            var oldest = new DateTime(2024, 3, 5, 0, 0, 0, DateTimeKind.Utc);
+            using (DelegationContext.App)
+            {
+                Assert.True(DBService.Insert(new PgsqlTableStat { tableOid = 1001, tableName = tableName }));
+                Assert.True(DBService.Insert(new PgsqlTableStat { tableOid = 1002, tableName = tableName }));
+
+                PgsqlTableStat.UpdateOldestRecordDate(tableName, oldest);
+
+                var stats = PgsqlTableStat.GetByTableNames(new List<string> { tableName });
+                Assert.Equal(oldest, stats.Single(s => s.tableOid == 1002).oldestRecordDate);
+                Assert.Null(stats.Single(s => s.tableOid == 1001).oldestRecordDate);
             }
         }
     }
