@@ -1,8 +1,11 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Xunit;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Mgmt.Enum;
+using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.Tests.Start;
 
@@ -48,6 +51,20 @@ namespace Zalmevan.Tests.Tasks
                 Assert.Equal((int)Zalmevan.ProductCore.Essentials.PeriodicTaskManagement.TaskStatus.Idle, info.runStatus);
                 Assert.Equal(admin.id, info.executedBy);
             }
+        }
+
+        // A task's progress as read back from the database (parameterless constructor) and then given an item
+        // limit, as a resumed management run sets it: it keeps only the latest items and counts the finished ones.
+        [Fact]
+        public void ProgressGivenAnItemLimitLaterKeepsTheLatestItems()
+        {
+            var progress = new SubTaskProgress<ManagementSubTask> { totalSubTasks = 3, subTaskPercentageQuota = 0 };
+            progress.SetItemLimit(2);
+            for (var i = 1; i <= 3; i++)
+                progress.UpdateProgress(i, new ManagementSubTask { status = SubTaskStatus.Succeeded });
+
+            Assert.Equal(new[] { 2, 3 }, progress.subTaskDetail.Keys.OrderBy(k => k));
+            Assert.Equal(2, progress.succeededSubTasks);
         }
     }
 }
