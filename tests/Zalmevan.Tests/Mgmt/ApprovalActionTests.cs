@@ -83,6 +83,27 @@ namespace Zalmevan.Tests.Mgmt
             }
         }
 
+        // The first approver's Approve sent a second time counts once: the stage that both approvers must answer
+        // keeps waiting with one approval, and the hook does not run.
+        [Fact]
+        public void RepeatedApproveOfOneApproverCountsOnce()
+        {
+            var (request, released) = Request();
+            List<ApprovalRequestsInfo> rows;
+            using (DelegationContext.App)
+                rows = DBService.FetchDatabaseItems<ApprovalRequestsInfo>(Restrictions.Eq("approvalReqId", request.approvalReqId)).ToList();
+
+            Approve(rows[0]);
+            Approve(rows[0]);
+            Assert.False(released.Task.Wait(3000));
+            using (DelegationContext.App)
+            {
+                var waiting = ApprovalStatus.Get(request.approvalReqId);
+                Assert.False(waiting.isExecuted);
+                Assert.Equal(1, waiting.approvalStatusOfStages[0]);
+            }
+        }
+
         // One rejection through the mailed link (api/approval/approveById) ends the request at once, though the
         // other approver has not answered: the hook runs with "rejected" and the other approver's link is gone.
         [Fact]
