@@ -41,5 +41,23 @@ namespace Zalmevan.Tests.Caching
                 Assert.Equal("edited", stored.UserName);
             }
         }
+
+        // InitializeForType loads a type known only at run time from its table, as a tenant's setup does.
+        [Fact]
+        public void InitializeForTypeLoadsTheTypeFromItsTable()
+        {
+            using (DelegationContext.App)
+            {
+                var domain = new ADDomains { DomainName = "init-" + Guid.NewGuid().ToString("N") + ".example.com" };
+                Assert.True(TableCache.Put(domain));
+                var key = ((ITableCache)domain).id;
+                TableCache.ClearType<ADDomains>();
+
+                TableCache.InitializeForType(typeof(ADDomains));
+
+                Assert.True(TableCache.HasType(typeof(ADDomains)));
+                Assert.Equal(domain.DomainName, TableCache.Get<ADDomains>(key).DomainName);
+            }
+        }
     }
 }
