@@ -28,6 +28,18 @@ namespace Zalmevan.Tests.MailTemplates
             Assert.Equal("<p>Hi Ann, from reports@example.com about -</p>", body);
         }
 
+        // A date filter reads its value as "dd-MM-yyyy HH:mm:ss" on the 24-hour clock, so an afternoon time is
+        // printed in the filter's format rather than as "-".
+        [Fact]
+        public void DateFilterPrintsAnAfternoonValueInItsFormat()
+        {
+            var values = new Dictionary<string, dynamic> { { "dueDate", "15-12-2026 13:45:00" } };
+
+            var body = EmailTemplateHandler.DynamicContentChange("<p>Due \adueDate|newdate_function:\"DD/MM/YYYY\"\a</p>", values);
+
+            Assert.Equal("<p>Due 15/12/2026</p>", body);
+        }
+
         // The mail that tells an admin a policy went on hold is put together from the templates the start
         // loads from config\essentials/MailTemplates (sub-header, text columns), its placeholders filled.
         [Fact]
