@@ -1,5 +1,7 @@
 using Xunit;
+using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Delegation.Impersonation;
 
 namespace Zalmevan.Tests.Delegation
 {
@@ -18,6 +20,16 @@ namespace Zalmevan.Tests.Delegation
             Assert.Same(outer, DelegationContext.GetCurrentContext());
             outer.Dispose();
             Assert.Null(DelegationContext.LogicalGetData());
+        }
+
+        // An impersonation that names no account (a set of rules only) leaves the delegation to the signed-in
+        // user's account, as the account object and product user of the context do.
+        [Fact]
+        public void ImpersonationWithoutAccountGivesTheUsersAccountId()
+        {
+            var context = new DelegationContext { user = new Account { id = 7401 }, impersonation = new ImpersonationConfig { isSet = true } };
+            Assert.Equal(7401, context.GetImpersonatedOrLoggedInAccountId());
+            Assert.Same(context.user, context.GetImpersonatedOrLoggedInAccountObject());
         }
     }
 }
