@@ -31,5 +31,17 @@ namespace Zalmevan.Tests.Delegation
             list.Headers.Add("ZalmeVan-PortalData", "{\"productIds\":[1]}");
             Assert.Contains("\"id\":" + id + ",\"value\":" + id + ",\"name\":\"" + name + "\"", start.Client.SendAsync(list).Result.Content.ReadAsStringAsync().Result);
         }
+
+        // A role submitted without managementProfiles (no filters yet) is stored as well and gets an id of its own.
+        [Fact]
+        public void RoleWithoutFiltersIsSubmitted()
+        {
+            var type = Uri.EscapeDataString("Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence.ManagementProfileInfo, Zalmevan.Server");
+            var role = "{\"name\":\"Empty " + Guid.NewGuid().ToString("N") + "\",\"profileType\":1,\"moduleType\":2}";
+            var submit = new HttpRequestMessage(HttpMethod.Post, "/api/config/submit?classTypeInfo=" + type) { Content = new StringContent(role, Encoding.UTF8, "application/json") };
+            submit.Headers.Add("ZalmeVan-PortalData", "{\"productIds\":[1]}");
+            var id = start.Client.SendAsync(submit).Result.Content.ReadAsStringAsync().Result;
+            Assert.True(int.TryParse(id, out var profileId) && profileId > 1000000, id);
+        }
     }
 }
