@@ -143,10 +143,10 @@ namespace Zalmevan.ProductCore.Entity.Tracking
             catch (Exception exception)
             {
                 Log.Exception(exception, $"TenantId:{tenantId} UserId:{userId}");
+                // When an error occurs, a trimmed task info is returned, not the full one.
                 isNormalized = true;
                 return normalize(taskInfo.DeepCopy());
             }
-            // When an error occurs, a trimmed task info is returned, not the full one.
             return taskInfo;
         }
 

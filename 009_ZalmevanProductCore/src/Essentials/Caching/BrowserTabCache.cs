@@ -69,9 +69,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching {
                 lock (lockObject) {
                 if (browserTabCache.ContainsKey(tabGUID)) {
                     if (tabGUID !=  GlobalCacheId) {
-                        lock (lockObject) {
-                            LastAccessTime[tabGUID] = DateTime.UtcNow;
-                        }
+                        LastAccessTime[tabGUID] = DateTime.UtcNow;
                     }
 
                     // A stored value of another type makes the cast fail; that is logged and

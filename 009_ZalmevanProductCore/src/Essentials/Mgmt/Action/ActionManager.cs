@@ -46,9 +46,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
             var reportRecommendedClassList = new HashSet<string>();
             try
             {
-                var cacheContext = DelegationContext.GetCurrentContext();
-                var cacheUser = cacheContext.impersonation.isSet ? AccountManager.GetTechnicianById(cacheContext.impersonation.accountId) : cacheContext.user;
-                var classCache = cacheUser.isSuperAdmin ? SuperAdminReportsToManamentClasses : ReportsToManamentClasses;
+                // The impersonated technician's rights, not the caller's, decide
+                // super-admin-only classes, and so which cache holds the result.
+                var currentContext = DelegationContext.GetCurrentContext();
+                var user = currentContext.user;
+                if (currentContext.impersonation.isSet)
+                    user = AccountManager.GetTechnicianById(currentContext.impersonation.accountId);
+                var classCache = user.isSuperAdmin ? SuperAdminReportsToManamentClasses : ReportsToManamentClasses;
                 lock (classCache)
                 {
                     if (classCache.ContainsKey(reportId))
@@ -68,13 +72,6 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Action
 
                 foreach (var mgmtClassInfo in ManagementClassInfo.GetClassList())
                 {
-                    // The impersonated technician's rights, not the caller's, decide
-                    // super-admin-only classes.
-                    var currentContext = DelegationContext.GetCurrentContext();
-                    var user = currentContext.user;
-                    if (currentContext.impersonation.isSet)
-                        user = AccountManager.GetTechnicianById(currentContext.impersonation.accountId);
-
                     if (mgmtClassInfo.excludeAutoSuggestion ||
                         (mgmtClassInfo.isSuperAdminOnly && !user.isSuperAdmin))
                         continue;
