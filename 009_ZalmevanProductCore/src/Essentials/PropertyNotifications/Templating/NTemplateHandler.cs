@@ -186,10 +186,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 if (version != 0)
                     versionCrit.Add(Restrictions.Eq("version", version));
 
-                // The query filters on profileId only and orders by version descending, so the
-                // first row is the highest stored version. versionCrit is built above but not
-                // passed to this fetch.
-                var templateModel = DBService.FetchDatabaseItems<NotifierTemplate>(Restrictions.Eq("profileId", profileId), new List<Order>() { Order.Desc("version") }).ToList();
+                // The query filters on versionCrit and orders by version descending, so the
+                // first row is the highest matching version.
+                var templateModel = DBService.FetchDatabaseItems<NotifierTemplate>(versionCrit, new List<Order>() { Order.Desc("version") }).ToList();
 
                 if (templateModel != null && templateModel.Count > 0) template = templateModel[0];
             }
@@ -220,12 +219,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
         }
 
         /// <summary>
-        /// Filters only on isDefault, so every stored version and draft of a default template is
-        /// returned.
+        /// Filters only on isDefault being false, so every stored version and draft of a custom
+        /// template is returned.
         /// </summary>
         public static List<NotifierTemplate> GetCustomTemplates()
         {
-            var customTemplates = DBService.FetchDatabaseItems<NotifierTemplate>(Restrictions.Eq("isDefault", true)).ToList();
+            var customTemplates = DBService.FetchDatabaseItems<NotifierTemplate>(Restrictions.Eq("isDefault", false)).ToList();
 
             customTemplates.ForEach(x => x.Assemble());
             return customTemplates;
@@ -1555,7 +1554,7 @@ else
                                                                           templateType, followupInfo);
                                                                       // Every user who got a message is recorded as an
                                                                       // assignee.
-                                                                      foreach (var recipientMessageId in templateNotif.notifyMessageIds)
+                                                                      foreach (var recipientMessageId in templateNotif.notifyMessageIds ?? new Dictionary<string, Dictionary<int, Dictionary<int, string>>>())
                                                                       {
                                                                           if (recipientMessageId.Value != null)
                                                                           {
