@@ -160,7 +160,7 @@ public class DefaultNotifierTemplateLoader
     public static void SetNotifierModelsLinkForSearch()
     {
         var deployedPolicies = NTemplateHandler.GetDeployedPolicies();
-        foreach (var policy in deployedPolicies) NotificationSearch.AddProductLinkForTemplate(policy);
+        foreach (var policy in deployedPolicies) NotificationSearch.AddProductLinkForTemplate(policy, true);
         var templates = NTemplateHandler.GetTemplates();
         foreach (var item in templates) NotificationSearch.AddProductLinkForTemplate(item, false);
     }

@@ -63,9 +63,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
             {
                 string featureName = isPolicy ? NOTIFICATION_POLICY_SEARCH_NAME : NOTIFICATION_TEMPLATE_SEARCH_NAME;
                 string uri = $"NotificationSearch/template/{template.profileId}";
-                // Template and policy links share one uri per profileId, so whichever registers
-                // first wins and a later call with the other isPolicy value is skipped.
-                if (!(ProductSearch.ProductSearch.productLinks.ContainsKey(uri)))
+                // Template and policy links share one uri per profileId; a repeat call with the
+                // same isPolicy value is skipped, and a call with the other one replaces the link.
+                if (!(ProductSearch.ProductSearch.productLinks.ContainsKey(uri)) || ProductSearch.ProductSearch.productLinks[uri].featureName != featureName)
                 {
                     Dictionary<string, dynamic> dynamicSegment = new Dictionary<string, dynamic>
                         {
