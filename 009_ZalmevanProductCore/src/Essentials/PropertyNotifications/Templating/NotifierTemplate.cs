@@ -134,7 +134,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                     if (template.isDraft)
                     {
                         template.isActive = false;
-                        template.notificationRulesString = notificationRules.ToJsonString();
+                        template.notificationRulesString = template.notificationRules.ToJsonString();
                         bool draftSaved = NotifierTemplate.HandleDBCache(template);
                     }
                     else
@@ -176,8 +176,6 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                                 if (!template.isTemplate)
                                 {
                                     NotificationService.UpdateTenantGlobalFilter(template.dynamicScope, template.createdBy, rule.reportDetails);
-                                    //Update the derivedFromCount
-                                    template.UpdateParentTemplateDeployedCount();
                                 }
                                 // Rules start inactive so that adding them does not trigger a
                                 // first evaluation; only reminders (not templates) then take the
@@ -199,6 +197,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                                     ObjectUsageMonitor.Config.ObjectUsageMonitorMetaInfo.AddMetaInfo(typeof(NotificationDetailedView).FullName, new HashSet<string> { persistentModel }, new HashSet<string>());
                                 }
                             }
+                            //Update the derivedFromCount
+                            if (!template.isTemplate && template.notificationRules.Count > 0)
+                                template.UpdateParentTemplateDeployedCount();
                             // Filter keys collected by AddRule are joined with no separator, e.g.
                             // keys "a" and "b" become "ab".
                             template.easyReportFilterKey = string.Join("", filterKeys);
@@ -310,11 +311,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                     {
                         return ApiResponse.Error("Modifying permission is not available.");
                     }
-                    // The previous version is looked up from this instance's own profileId,
-                    // version and draftId, not from the template passed in; both must describe the
-                    // same policy for the lookup to hit. A missing previous version is reported as
+                    // The previous version is looked up from the passed template's profileId,
+                    // version and draftId. A missing previous version is reported as
                     // on hold and nothing is changed.
-                    NotifierTemplate oldTemplate = TableCache.Get<NotifierTemplate>(string.Join("|", this.profileId, this.version - 1, this.draftId));
+                    NotifierTemplate oldTemplate = TableCache.Get<NotifierTemplate>(string.Join("|", template.profileId, template.version - 1, template.draftId));
                     if (oldTemplate != null)
                     {
                         foreach (NotificationRule rule in template.notificationRules)
@@ -388,7 +388,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 if (template.parentId <= 0)
                     NotificationViewsManager.DeleteColumnConfigsForReport(template.templateReportId);
 
-                if (!isDefault)
+                if (!template.isDefault)
                 {
                     if (template.notificationRules != null)
                     {
