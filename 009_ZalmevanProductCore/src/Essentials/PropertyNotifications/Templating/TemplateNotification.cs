@@ -252,6 +252,7 @@ public class TemplateNotificationMap : ClassMapping<TemplateNotification>
         Property(x => x.resolveTime);
         Property(x => x.resolveTimeAvg); 
         Property(x => x.assignees);
+        Property(x => x.assigneeType);
         Property(x => x.assigneesInfo);
         // Stored as a JSON column through the custom JsonType.
         Property(x => x.notifyMessageIds, map =>
