@@ -143,9 +143,9 @@ var attr = AttributesCache.GetAttributeInfo(previousRule.puRuleTableName, item.a
 
 PuRuleTableCreator.columns[previousRule.puRuleTableName].Remove(attr.attributeName);
 });
-var rule = PuRulesCache.classified[puRule.dataSource][puRule.sourceDataModelIdentifier[0]].FirstOrDefault(item => puRule.id == item.id);
+var rule = PuRulesCache.classified[previousRule.dataSource][previousRule.sourceDataModelIdentifier[0]].FirstOrDefault(item => puRule.id == item.id);
 
-PuRulesCache.classified[puRule.dataSource][puRule.sourceDataModelIdentifier[0]].Remove(rule);
+PuRulesCache.classified[previousRule.dataSource][previousRule.sourceDataModelIdentifier[0]].Remove(rule);
 
 //Primary attributes
 
