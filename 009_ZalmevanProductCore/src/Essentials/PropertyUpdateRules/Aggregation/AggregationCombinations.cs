@@ -35,9 +35,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
         {
             try
             {
-                // Shared across all rows and all aggregation tables, so an identical key string
-                // for two different tables is treated as a duplicate of the first.
-                var primaryKeys = new List<string>();
+                // Shared across all rows and all aggregation tables; keys are tracked per table,
+                // so an identical key string for two different tables is kept for each.
+                var primaryKeys = new HashSet<Tuple<string, string>>();
                 foreach (var objInstance in puTableRows)
                 {
                     foreach (var config in aggregationCombinations)
@@ -66,7 +66,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
                         string primaryData = PuRuleExecution.GetIdentifiersValue(primaryKeyReference, aggModelInstance, "_");
                         // The first row with a given key wins; later rows with the same key are
                         // skipped and never overwrite it.
-                        if (primaryKeys.Contains(primaryData)) continue;
+                        if (primaryKeys.Contains(Tuple.Create(aggTableName, primaryData))) continue;
 
                         foreach (PropertyInfo property in properties)
                         {
@@ -84,7 +84,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
                             }
                         }
                         PuRulesCache.AddToProcessedData(aggModelInstance, puRule, PURecordingTypes.Aggregation, primaryData, aggTableName);
-                        primaryKeys.Add(primaryData);
+                        primaryKeys.Add(Tuple.Create(aggTableName, primaryData));
                     }
                 }
             }
