@@ -174,7 +174,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
                 Log.PuruleInfo("AggregationPuRule backup restore Start");
                 var aggCacheData = PuRuleExecution.ReadFromFile<ConcurrentDictionary<string, ConcurrentDictionary<string, ConcurrentDictionary<string, List<object>>>>>("processed", true);
                 var aggExecutedRules = PuRuleExecution.ReadFromFile<ConcurrentDictionary<string, ConcurrentDictionary<string, ConcurrentDictionary<string, HashSet<int>>>>>("executedRules", false);
-                LockUtil.LockStatements(async () =>
+                LockUtil.LockStatements(() =>
                 {
                     // Copies the current cache by JSON so work added before restore survives once
                     // the backup snapshots have been replayed.
@@ -184,7 +184,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
                     {
                         // Each snapshot waits for any running dump, otherwise CheckAndDump would
                         // return early and the restored data would be overwritten unwritten.
-                        bool result = await PuRuleExecution.WaitWhileDumpInProgress(() => dumpOnProgress, nameof(AggregationPuRule) + " dumpCache");
+                        bool result = PuRuleExecution.WaitWhileDumpInProgress(() => dumpOnProgress, nameof(AggregationPuRule) + " dumpCache").GetAwaiter().GetResult();
                         if (result)
                         {
                             PuRulesCache.processed = aggCacheData["dumpCache"];
@@ -196,7 +196,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Aggregation
                     }
                     if (aggCacheData.ContainsKey("processedCache") && aggExecutedRules.ContainsKey("processedCache"))
                     {
-                        bool result = await PuRuleExecution.WaitWhileDumpInProgress(() => dumpOnProgress, nameof(AggregationPuRule) + " processedCache");
+                        bool result = PuRuleExecution.WaitWhileDumpInProgress(() => dumpOnProgress, nameof(AggregationPuRule) + " processedCache").GetAwaiter().GetResult();
                         if (result)
                         {
                             PuRulesCache.processed = aggCacheData["processedCache"];
