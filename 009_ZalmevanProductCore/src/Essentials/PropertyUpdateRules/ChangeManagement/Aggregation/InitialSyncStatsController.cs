@@ -37,15 +37,18 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         /// most once per task until ClearQueue.
         /// </summary>
         static List<string> fullSyncJob = new List<string>();
+        /// <summary>
+        /// Guards every read and write of executorStatus.
+        /// </summary>
+        static readonly object statusLock = new object();
 
         /// <summary>
         /// Creates the queue and the InitialSyncStats cache only on the first call for a task id.
         /// </summary>
         public static void InitializeCache(string taskId)
         {
-            if(statsQueue.NotContainsKey(taskId))
+            if(statsQueue.TryAdd(taskId, new ConcurrentQueue<object>()))
             {
-                statsQueue[taskId] = new ConcurrentQueue<object>();
                 InitialSyncStats.InitializeCache(taskId);
             }
         }
@@ -82,11 +85,14 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         /// </summary>
         public static void CheckForExecutorStatus(string taskId)
         {
-            if(executorStatus.NotContainsKey(taskId)) executorStatus[taskId] = true;
-            if(executorStatus[taskId])
+            lock(statusLock)
             {
-                executorStatus[taskId] = false; 
-                Task.Run(() => Execute(taskId));
+                if(executorStatus.NotContainsKey(taskId)) executorStatus[taskId] = true;
+                if(executorStatus[taskId])
+                {
+                    executorStatus[taskId] = false; 
+                    Task.Run(() => Execute(taskId));
+                }
             }
         }
         
@@ -106,8 +112,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                     }
                 }
             }catch(Exception ex){ Log.Exception(ex); }
-            // Skipped when ClearQueue has already removed the task id.
-            if(executorStatus.ContainsKey(taskId)) executorStatus[taskId] = true;
+            lock(statusLock)
+            {
+                // Skipped when ClearQueue has already removed the task id.
+                if(executorStatus.ContainsKey(taskId)) executorStatus[taskId] = true;
+            }
+            if(statsQueue.TryGetValue(taskId, out var pending) && !pending.IsEmpty) CheckForExecutorStatus(taskId);
         }
 
         /// <summary>
@@ -117,15 +127,18 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         public static void ClearQueue(string taskId)
         {
             if(fullSyncJob.Contains(taskId)) fullSyncJob.Remove(taskId);
-            if(statsQueue.ContainsKey(taskId))
+            lock(statusLock)
             {
-                if(!executorStatus[taskId])
+                if(statsQueue.ContainsKey(taskId))
                 {
-                    statsQueue[taskId].Clear();
-                    executorStatus[taskId] = true;
+                    if(executorStatus.ContainsKey(taskId) && !executorStatus[taskId])
+                    {
+                        statsQueue[taskId].Clear();
+                        executorStatus[taskId] = true;
+                    }
+                    statsQueue.TryRemove(taskId, out _);
+                    executorStatus.Remove(taskId);
                 }
-                statsQueue.TryRemove(taskId, out _);
-                executorStatus.Remove(taskId);
             }
         }
 
