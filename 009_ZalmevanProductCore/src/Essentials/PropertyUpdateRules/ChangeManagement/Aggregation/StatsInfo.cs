@@ -119,7 +119,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                     {
                         // Primary attributes that CrunchedStat already declares are covered by the
                         // base key; only the rest become sub-ids.
-                        if (baseType.GetProperty(attribute.attributeName) == null)
+                        if (baseType.GetProperty(attribute.attributeName) == null && AdditionalPrimaryKeys.ContainsKey(tableType.FullName))
                             AdditionalPrimaryKeys[tableType.FullName].Add(attribute.attributeName);
                         attributeCollector.prepareAttributesCacheProps<Essentials.Configurations.Attributes.Attributes>(attribute, attributesMetaProps.ContainsKey(attribute.attributeId) ? attributesMetaProps[attribute.attributeId] : new Dictionary<string, object>());
                     }
