@@ -85,12 +85,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         {
             try
             { 
-                // The check and the set are two steps and are not atomic. If two threads race on a
-                // new task, one of them can replace the dictionary the other has just filled.
-                if (!statProviderInfos.ContainsKey(taskKey)) statProviderInfos[taskKey] = new ConcurrentDictionary<string, StatsPrepareInfo>();
+                // The task dictionary is created atomically, so threads racing on a new task share
+                // the same dictionary.
+                statProviderInfos.GetOrAdd(taskKey, _ => new ConcurrentDictionary<string, StatsPrepareInfo>());
                 // The List inside this entry is not thread-safe, so Contains and Add on one task
-                // must not run at the same time.
-                if (!processedAttributes.ContainsKey(taskKey)) processedAttributes[taskKey] = new List<string>();
+                // run under a lock on the list.
+                List<string> taskAttributes = processedAttributes.GetOrAdd(taskKey, _ => new List<string>());
 
                 Type sourceType = ReportConfigCache.GetPersistentModelTypeForFullName(persistentModel,true);
 
@@ -105,10 +105,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
 
                 // Each source type and attribute pair is queued once per task; later rows for the
                 // same pair in that task are skipped until PrepareStatsForTask clears the list.
-                if (processedAttributes[taskKey].Contains(identifierKey) || !CrunchedStatSourceMapperProvider.IsAttributeHasCrunchedStat(attributeName, sourceType.FullName) ) 
-                    return;
+                lock (taskAttributes)
+                {
+                    if (taskAttributes.Contains(identifierKey) || !CrunchedStatSourceMapperProvider.IsAttributeHasCrunchedStat(attributeName, sourceType.FullName) ) 
+                        return;
 
-                processedAttributes[taskKey].Add(identifierKey);
+                    taskAttributes.Add(identifierKey);
+                }
 
                 foreach (CrunchedStatSouceMappingConfig aggConfig in CrunchedStatSourceMapperProvider.GetAggInfoForAttribute(attributeName, sourceType.FullName))
                 {
@@ -226,10 +229,15 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         public static void PrepareStatsForTask(string taskId)
         {
             // statusCheck stops the same task from being processed twice at once. The check and
-            // the Add are separate steps on a plain List.
-            if (statProviderInfos.ContainsKey(taskId) && !statusCheck.Contains(taskId))
+            // the Add run together under a lock on the List.
+            bool shouldProcess;
+            lock (statusCheck)
             {
-                statusCheck.Add(taskId);
+                shouldProcess = statProviderInfos.ContainsKey(taskId) && !statusCheck.Contains(taskId);
+                if (shouldProcess) statusCheck.Add(taskId);
+            }
+            if (shouldProcess)
+            {
                 // The dedup list is dropped before processing, so changes that arrive during or
                 // after this run are queued again.
                 processedAttributes.Remove(taskId, out List<string> remove);
@@ -240,7 +248,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                 // If UpdateForTaskId threw, this line would not run and the task would stay
                 // blocked; UpdateForTaskId catches its own exceptions, so in practice it always
                 // runs.
-                statusCheck.Remove(taskId);
+                lock (statusCheck) statusCheck.Remove(taskId);
                 Log.Info("Processed the stats for the Task " + taskId + " and time taken to complete the process is " + stopwatch.Elapsed.FormatElapsedTime());
             }
         }
@@ -357,7 +365,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                 if (statProviderInfos.ContainsKey(taskId))
                 {
                     // Entries are removed one by one after they are processed. Entries that fail
-                    // stay in the dictionary until the whole task entry is removed below.
+                    // stay in the dictionary for a later run.
                     ConcurrentDictionary<string, StatsPrepareInfo> statsPrepareInfos = statProviderInfos[taskId];
                     var newStats = new List<dynamic>();
                     var updateStats = new List<dynamic>();
@@ -449,9 +457,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                         }
                     }
 
-                    // The task is removed even if some entries failed, so failed entries are lost
-                    // rather than retried.
-                    statProviderInfos.TryRemove(taskId, out _);
+                    // The task is removed only when no entries remain; entries queued meanwhile
+                    // are put back so they are kept for a later run.
+                    if (statsPrepareInfos.IsEmpty && statProviderInfos.TryRemove(taskId, out var removedInfos))
+                    {
+                        foreach (var pending in removedInfos)
+                            statProviderInfos.GetOrAdd(taskId, _ => new ConcurrentDictionary<string, StatsPrepareInfo>()).TryAdd(pending.Key, pending.Value);
+                    }
                 }
             }
             catch (Exception e)
@@ -677,7 +689,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                         deficit.SetProjection(projectionList);
                         IList<object[]> resultValues = deficit.List<object[]>();
 
-                        valueChange = SetGroupByValues(resultValues, CrunchedStatSourceMapperProvider.groupByColumns[crunchedStatSource.uniqueId], statObject, destinationType, sourceType, groupByColumnNameWithIndex,
+                        valueChange |= SetGroupByValues(resultValues, CrunchedStatSourceMapperProvider.groupByColumns[crunchedStatSource.uniqueId], statObject, destinationType, sourceType, groupByColumnNameWithIndex,
                             MultiValueProperties, callBackmethod);
                         anyChanges = true;
                     }
