@@ -268,6 +268,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                             auditLogProperties.Remove(attribute.attributeName);
                         }
                     }
+                    this.primaryIdentifiers = primaryIdentifiers;
                     Create(auditLogProperties, true);
                 }
             });
