@@ -128,7 +128,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                     // Convert.ChangeType converts the value, for example the string "42" to an int
                     // property.
                     if (value.GetType().Name != targetProperty.PropertyType.Name)
-                        value = Convert.ChangeType(value, targetProperty.PropertyType);
+                        value = Convert.ChangeType(value, Nullable.GetUnderlyingType(targetProperty.PropertyType) ?? targetProperty.PropertyType);
 
                     targetProperty?.SetValue(snapshotRow, value);
                 }
