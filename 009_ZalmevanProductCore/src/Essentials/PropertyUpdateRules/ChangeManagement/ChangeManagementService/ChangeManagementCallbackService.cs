@@ -113,7 +113,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
                         }
                     }
                 }
-                else if (IsCallbackAsked(persistentModel, attributeName, false))
+                if (IsCallbackAsked(persistentModel, attributeName, false))
                 {
                     // Check-then-set on the concurrent maps is not atomic, and the inner HashSet
                     // is not thread-safe, so changes for one task are expected to arrive from one
