@@ -215,6 +215,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                     List<string> keysSnapshot = toComputeCache.Keys.ToList();
                     int result = 0;
                     int totalReportBefore = toComputeCache.Keys.Count;
+                    var mergedSourceKeys = new HashSet<string>();
                     foreach (var key in keysSnapshot)
                     {
                         string[] keyProperties = key.Split("|", StringSplitOptions.RemoveEmptyEntries);
@@ -224,6 +225,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                                 continue;
                             string[] targetKeyProperties = targetKey.Split("|", StringSplitOptions.RemoveEmptyEntries);
                             Dictionary<int, int> mapping = new Dictionary<int, int>();
+                            result = 0;
 
                             // The merged key is the target's columns followed by the source
                             // columns the target lacks. For example, "a|b" merged into "b|c" gives
@@ -250,22 +252,24 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                             if (result > columnDifference)
                                 continue;
 
-                            // Builds an unanchored pattern with the source value placeholders in
-                            // target column order. For source "a|b" and target "b|c|a", the
-                            // template is ".*::1::.*\|.*\|::0::".
+                            // Builds an anchored pattern with the source value placeholders in
+                            // target column order, each matching a whole column value. For source
+                            // "a|b" and target "b|c|a", the template is
+                            // "^::1::(?![^|])[^|]*\|[^|]*\|::0::(?![^|])".
                             var sortedMapping = mapping.OrderBy(prop => prop.Value);
 
-                            StringBuilder regexString = new(".*");
+                            StringBuilder regexString = new("^");
                             var previousPosition = 0;
                             foreach (var entry in sortedMapping)
                             {
                                 var difference = entry.Value - previousPosition;
                                 for (var i = difference; i > 0; i--)
                                 {
-                                    regexString.Append(".*\\|");
+                                    regexString.Append("[^|]*\\|");
                                 }
 
-                                regexString.Append($"::{entry.Key}::");
+                                regexString.Append($"::{entry.Key}::(?![^|])");
+                                previousPosition = entry.Value;
                             }
                             string template = regexString.ToString();
 
@@ -306,9 +310,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                                     }
                                 }
                             }
-                            toComputeCache.Remove(key);
+                            mergedSourceKeys.Add(key);
                         }
                     }
+
+                    foreach (var mergedSourceKey in mergedSourceKeys)
+                        toComputeCache.Remove(mergedSourceKey);
 
                     columnDifference += 1;
 
@@ -405,10 +412,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                     {
                         var id = entry2.Key;
                         var value = entry2.Value;
-                        // Both start as true, so a side with no versions counts as passing. A
-                        // record seen only after the run start that passes its rules gives
-                        // true/true, and nothing is recorded for it.
-                        bool goldenValue = true;
+                        // The before-state starts as true only if a version older than the run
+                        // start exists, so a record seen only after the run start counts as
+                        // failing before. The after-state starts as true.
+                        bool goldenValue = value.Values.Any(versions => versions.Keys.Any(time => time < changeTrackSyncInfo.startDateTime));
                         bool silverValue = true;
 
                         if (reportHistories.NotContainsKey(id))
