@@ -124,7 +124,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                                         else if (savingRows.ContainsKey(key))
                                             ModifyRow(savingRows[key], snapshotObjectType, snapshotRowObj, persistentModel, changedAttribute);
                                         else if (existingRows.ContainsKey(key))
+                                        {
                                             ModifyRow(existingRows[key], snapshotObjectType, snapshotRowObj, persistentModel, changedAttribute);
+                                            updateNewRows.Add(key, existingRows[key]);
+                                        }
                                         else
                                         {
                                             // Create callback for add new object
@@ -155,8 +158,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                         objectsByPersistentModel.Clear();
                         if (savingRows.Count > 0)
                             DBService.BulkInsert(savingRows.Values.ToList<dynamic>(), true);
-                        // updateNewRows is never filled in this method, so this call does not run
-                        // here.
+                        // updateNewRows holds stored history rows modified in this call; they are
+                        // saved here.
                         if (updateNewRows.Count > 0)
                             DBService.BulkInsertOrUpdate(updateNewRows.Values.ToList<dynamic>(), true,true);
                         
