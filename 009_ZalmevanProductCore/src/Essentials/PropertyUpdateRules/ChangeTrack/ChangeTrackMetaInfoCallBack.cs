@@ -62,7 +62,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                                 // For version 1 the change type is always stored as 1, whatever is
                                 // configured. For later versions the configured name or value is
                                 // converted to its ChangeType number.
-                                if (value != null && Enum.IsDefined(typeof(ChangeType), value))
+                                if (value != null && (Enum.IsDefined(typeof(ChangeType), value) || (int.TryParse(((object)value).ToString(), out int changeTypeNumber) && Enum.IsDefined(typeof(ChangeType), Enum.ToObject(typeof(ChangeType), changeTypeNumber)))))
                                 {
                                     value = versionID != 1 ? (int)Enum.Parse(typeof(ChangeType), value.ToString()) : 1;
                                 }
