@@ -336,9 +336,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                 {
                     // Once a previous row has been retired, the version goes up by one for audit
                     // changes and for rows last modified before this run's time. A snapshot change
-                    // to a row already modified at or after that time resets the version to 1.
+                    // to a row already modified at or after that time keeps its current version.
                     if (byAudit || lastModifiedDate < commonTime) versionId.SetValue(currentObject, (int)(versionId.GetValue(currentObject)) + 1);
-                    else versionId.SetValue(currentObject, 1);
                 }
             }
             else
@@ -689,10 +688,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
                 // force, a flush needs two minutes to have passed and at least one queued row.
                 if (force || previousExecutedTime.AddMinutes(2) < DateTime.UtcNow && (ObjectRowInsertList.Count != 0 || ObjectRowUpdateList.Count != 0))
                 {
-                    // The buffers are not cleared after a flush, so rows already written stay
-                    // queued and are written again on the next flush.
+                    // The buffers are cleared after a flush, so rows already written are not
+                    // written again on the next flush.
                     if (ObjectRowInsertList.Count > 0) DBService.BulkInsert(ObjectRowInsertList.Values.ToList());
                     if (ObjectRowUpdateList.Count > 0) DBService.BulkInsertOrUpdate(ObjectRowUpdateList.Values.ToList(), true, true);
+                    ObjectRowInsertList.Clear();
+                    ObjectRowUpdateList.Clear();
 
                     previousExecutedTime = DateTime.UtcNow;
                 }
