@@ -428,12 +428,11 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
         {
             String suffixTableName = GetSuffixTableName(snapshot);
             String[] splitName = snapshotTableName.Split("_");
-            // Assumes the name has at least three "_" separated parts and that the third is the
-            // suffix. A name such as "Ns.M_Users_AttributeSnapshotHistory" becomes
-            // "Ns.M_Users_AttributeSummary"-style with its third part replaced; a combined or
-            // truncated name that itself contains "_" shifts the suffix to a later part, so the
-            // wrong part is overwritten. Fewer than three parts throws IndexOutOfRangeException.
-            splitName[2] = suffixTableName;
+            // Assumes the last "_" separated part is the suffix. A name such as
+            // "Ns.M_Users_AttributeSnapshotHistory" becomes "Ns.M_Users_AttributeSummary"-style
+            // with its last part replaced, so a combined or truncated name that itself contains
+            // "_" keeps its parts.
+            splitName[splitName.Length - 1] = suffixTableName;
             return string.Join("_", splitName);
         }
 
