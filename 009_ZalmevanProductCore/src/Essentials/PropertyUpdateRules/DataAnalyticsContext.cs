@@ -78,9 +78,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                         var separator = '\u0007';
 
                         List <string> primaryValues = new List<string>();
-                        // A null property value throws here, and the catch below returns an
-                        // unstored context.
-                        dataAnalyticsContext.trendEntityKeyProperties.Values.ForEach(value => primaryValues.Add(value.ToString()));
+                        // A null property value contributes an empty string to the key.
+                        dataAnalyticsContext.trendEntityKeyProperties.Values.ForEach(value => primaryValues.Add(value?.ToString() ?? string.Empty));
                         dataAnalyticsContext.trendEntityKey = primaryValues.Join(separator.ToString());
                         if (dataAnalyticsContext.syncLevelTrend)
                         {
