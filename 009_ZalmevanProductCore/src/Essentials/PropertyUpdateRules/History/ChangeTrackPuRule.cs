@@ -1629,8 +1629,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
 
                 //Comparing the values
                 Dictionary<string, object> finalChangedProperties = new Dictionary<string, dynamic>();
-                foreach (object[] obj in objList)
+                foreach (object row in objList)
                 {
+                    var obj = row as object[] ?? new object[] { row };
                     foreach (var attrib in changePropsValueCounter)
                     {
                         dynamic value = obj[attrib.Value];
@@ -1812,7 +1813,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                         {
                             //Backup data will be owerwritten after process done (checkandDump)
                             PuRulesCache.changeTrackData = changeTrackCacheData["dumpCache"];
-                            CheckAndDump(true);
+                            CheckAndDump();
                         }
                     }
                     if (changeTrackCacheData.ContainsKey("processedCache"))
@@ -1820,7 +1821,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                         if (await PuRuleExecution.WaitWhileDumpInProgress(() => dumpOnProgress, "ChangeTrackPuRule processedCache", 600))
                         {
                             PuRulesCache.changeTrackData = changeTrackCacheData["processedCache"];
-                            CheckAndDump(true);
+                            CheckAndDump();
                         }
                     }
 
