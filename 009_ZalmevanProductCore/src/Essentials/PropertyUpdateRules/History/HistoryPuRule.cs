@@ -102,26 +102,26 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
                 // TryAdd leaves an entry added concurrently in place, so the lookup below reads
                 // whichever dictionary won.
                 PuRulesCache.historyNotificationData.TryAdd(puRuleId, new ConcurrentDictionary<string, List<NotificationData>>());                
-                if (!PuRulesCache.historyNotificationData[puRuleId].ContainsKey(identifiersKeyValue))
-                {
-                    PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue] = new List<NotificationData>{notificationData};
-                }
-                else
+                if (!PuRulesCache.historyNotificationData[puRuleId].TryAdd(identifiersKeyValue, new List<NotificationData>{notificationData}))
                 {
                     // The plain List is not synchronized; concurrent Adds for the same identifier
-                    // are not serialized here.
-                    PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue].Add(notificationData);
+                    // are serialized by locking the list.
+                    var notifications = PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue];
+                    lock (notifications)
+                    {
+                        notifications.Add(notificationData);
+                    }
                 }
             }
             else
             {
-                if (!PuRulesCache.historyNotificationData[puRuleId].ContainsKey(identifiersKeyValue))
+                if (!PuRulesCache.historyNotificationData[puRuleId].TryAdd(identifiersKeyValue, new List<NotificationData> { notificationData }))
                 {
-                    PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue] = new List<NotificationData> { notificationData };
-                }
-                else
-                {
-                    PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue].Add(notificationData);
+                    var notifications = PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue];
+                    lock (notifications)
+                    {
+                        notifications.Add(notificationData);
+                    }
                 }
             }
            
