@@ -34,6 +34,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PuRuleApi
                 List<string> sourceDataModelIdentifier = null;
                 List<string> identifiers = null;
                 string destinationTableIdentifier = null;
+                List<PuRuleTableAttributes> puRuleTableAttributesWithoutPuRuleIdList = null;
 
 
 
@@ -47,7 +48,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PuRuleApi
                     subModule = AuditDataSubModule.AzureAD;
                     dataRecordingTypes = new List<PURecordingTypes>() { PURecordingTypes.History, PURecordingTypes.Publish };
 
-                    List<PuRuleTableAttributes> puRuleTableAttributesWithoutPuRuleIdList = new List<PuRuleTableAttributes>();
+                    puRuleTableAttributesWithoutPuRuleIdList = new List<PuRuleTableAttributes>();
 
 
                     // The User table is checked first. An attribute that exists in both User and
@@ -138,7 +139,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.PuRuleApi
                 string highLevelConditionValue = "";
                 string destinationTableNameManual = "";
 
-                var newPuRule = PreparePuRule(dataSource, module, subModule, dataRecordingTypes, sourceDataModelIdentifier, identifiers, updatePropertyConfigAutomatic, advancedAuditDataEntry, operationIdentifier_String, highLevelConditionKey, highLevelConditionValue, destinationTableIdentifier, destinationTableNameManual, subscriberCallbackClass, subscriberCallbackMethod);
+                var newPuRule = PreparePuRule(dataSource, module, subModule, dataRecordingTypes, sourceDataModelIdentifier, identifiers, updatePropertyConfigAutomatic, operationIdentifier_String, highLevelConditionKey, highLevelConditionValue, destinationTableNameManual, destinationTableIdentifier, advancedAuditDataEntry, subscriberCallbackClass, subscriberCallbackMethod, puRuleTableAttributesWithoutPuRuleIdList);
 
                 // A null result means rule creation threw before an instance existed. In that case
                 // nothing is initialised.
