@@ -207,9 +207,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 // chek inside any type of Ienumerable
                 if (splitValue is IEnumerable && splitValue.GetType().IsGenericType)
                 {
-                    // This cast succeeds only when the runtime object is a List<object>. Any other
-                    // generic collection throws and is logged by the catch below.
-                    splitValuesToRowList = (List<object>)splitValue;
+                    // The elements of any generic collection are copied into a list of objects.
+                    splitValuesToRowList = ((IEnumerable)splitValue).Cast<object>().ToList();
                 }
                 else
                 {
@@ -254,14 +253,14 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 if (UATrendUnits.Count > 0)
                                 {
                                     // Trend data and unique-aggregation combinations are built
-                                    // from the unsplit source row, not from the copy.
-                                    PrepareUATrendData(puRule, tableConfig, puTableRow, puTableType, UATrendUnits, primaryKeyDescriptor, puRuleTableName);
+                                    // from the split copy.
+                                    PrepareUATrendData(puRule, tableConfig, newTableRow, puTableType, UATrendUnits, primaryKeyDescriptor, puRuleTableName);
                                 }
                                 // When combinations exist, this copy is not cached directly. Only
                                 // the combination path handles it.
                                 if(UACombinations?.Count > 0)
                                 {
-                                    PrepareUACombinations(UACombinations,UATrendUnits,puTableRow,puRule,tableConfig, puRuleDataRecordingType,puTableType,primaryKeyDescriptor,puRuleTableName, Params.trendEntityKey);
+                                    PrepareUACombinations(UACombinations,UATrendUnits,newTableRow,puRule,tableConfig, puRuleDataRecordingType,puTableType,primaryKeyDescriptor,puRuleTableName, Params.trendEntityKey);
                                 }
                                 else
                                 {
@@ -271,9 +270,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                             else if (puRuleDataRecordingType == PURecordingTypes.AggregateStats && aggregationCombinations?.Count  > 0)
                             {
                                 // The copy is cached, and the aggregation combinations are built
-                                // from the unsplit source row.
+                                // from the copy.
                                 PuRulesCache.AddToProcessedData(newTableRow, puRule, puRuleDataRecordingType, identifiersValue, puRuleTableName, Params.trendEntityKey);
-                                AggregationCombinations.PrepareAggregationCombinationsData(puRule, puTableType, new List<object>() { puTableRow }, aggregationCombinations);
+                                AggregationCombinations.PrepareAggregationCombinationsData(puRule, puTableType, new List<object>() { newTableRow }, aggregationCombinations);
                             }
                             else PuRulesCache.AddToProcessedData(newTableRow, puRule, puRuleDataRecordingType, identifiersValue, puRuleTableName, Params.trendEntityKey);
                             
