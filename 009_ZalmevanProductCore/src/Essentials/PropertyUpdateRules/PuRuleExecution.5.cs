@@ -178,7 +178,6 @@ public partial class PuRuleExecution
                     string associatedAttributeName = AssociatedRuleAttributeMapping.Get(puTableAttribute.mappedSourceDataModelIdentifier, puTableAttribute.sourceAttributeName, originalPuRule.sourceDataModelIdentifier.First());
 
                     Log.PuruleInfo($"Associated Source Attribute Name: "+ associatedAttributeName);
-                    puTableAttribute.mappedSourceDataModelIdentifier = auditLogRecordType.Name;
                     if(!puTableAttribute.mappedSourceDataModelIdentifier.Equals(PuRuleTableCreator.PURULE_COMMON_ATTRIBUTES, StringComparison.OrdinalIgnoreCase))
                     {
                         puTableAttribute.mappedSourceDataModelIdentifier = auditLogRecordType.Name;
