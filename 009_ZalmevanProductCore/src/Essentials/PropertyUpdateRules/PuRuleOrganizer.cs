@@ -463,6 +463,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 // items.
                 if (queue.Count > maxQueueCount / 2)
                 {
+                    if (paramsForFile.Count > 0)
+                    {
+                        lock (lockObj)
+                        {
+                            puRuleParamsForFile.InsertRange(0, paramsForFile);
+                        }
+                    }
                     return;
                 }
                 if (puRuleQueueFileTracker.IsEmpty)
@@ -517,10 +524,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 deserializeMethod = deserializeMethod?.MakeGenericMethod(item.AuditLogRecordType);
                                 var instance = deserializeMethod.Invoke(null, new object[] { new ReadOnlyMemory<byte>(byteArray), option, null! });
                                 item.AuditRowObject = instance;
-
-                                queue.Enqueue(item);
                             }
 
+                            queue.Enqueue(item);
                         }
                         // The file is deleted and untracked only after all of its items are
                         // enqueued.
@@ -529,10 +535,14 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                         // Starts a worker after each file so the items just loaded begin
                         // processing while the remaining files are read.
-                        if (IsExecutorAvailable() >= 0)
+                        lock (lockObj)
                         {
-                            StartExecutor(IsExecutorAvailable());
-                            InitializeCheckDump();
+                            var availableTaskExecutorId = IsExecutorAvailable();
+                            if (availableTaskExecutorId >= 0)
+                            {
+                                StartExecutor(availableTaskExecutorId);
+                                InitializeCheckDump();
+                            }
                         }
                         fileRead = fileRead + 1;
                     }
