@@ -652,16 +652,18 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
         /// <summary>
         /// Decrements the shared custom id under a lock and stores it in the cache, so ids stay
-        /// unique after a restart. The value is read again after the lock is released.
+        /// unique after a restart. The new value is captured while the lock is held.
         /// </summary>
         public static int GetNextCustomAttributeId()
         {
+            int nextId;
             lock (LockUtil.GetLockObject("PuTableCreator-GetNextCustomAtributeId"))
             {
                 CUSTOM_ATTRIBUTE_ID--;
                 CacheManager.Put("CustomAttributeId", CUSTOM_ATTRIBUTE_ID, true);
+                nextId = CUSTOM_ATTRIBUTE_ID;
             }
-            return CUSTOM_ATTRIBUTE_ID;
+            return nextId;
         }
 
         /// <summary>
@@ -1242,11 +1244,11 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 {
                     queryRules.Add(baseQueryRule);
                 }
-                if (queryRule != null)
+                if (queryRule != null && queryRules.Count > 0)
                 {
                     // The running rule is ORed with this rule's combined condition, so each
                     // applicable rule adds one alternative branch. This line indexes
-                    // queryRules[0], so it relies on the current rule having added at least one
+                    // queryRules[0], so it runs only when the current rule has added at least one
                     // entry.
                     queryRule = QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { queryRule, queryRules[0] }, CriteriaType.OR, not: false);
                 }
@@ -1269,7 +1271,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         /// </summary>
         public static int GetMappedConditionForInputType(Attributes attribute, int condition)
         {
-            if (PuRulesCache.ConditionMapperForInputType.ContainsKey(attribute.inputType) && PuRulesCache.ConditionMapperForInputType[attribute.inputType].ContainsKey(condition))
+            if (attribute.inputType != null && PuRulesCache.ConditionMapperForInputType.ContainsKey(attribute.inputType) && PuRulesCache.ConditionMapperForInputType[attribute.inputType].ContainsKey(condition))
             {
                 return PuRulesCache.ConditionMapperForInputType[attribute.inputType][condition];
             }
@@ -1698,7 +1700,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
 
                         int number = 0;
-                        bool globalIdMatched = int.TryParse(jObject["id"].ToString(), out number) && number == attributeForPersistentModel.attributeId;
+                        bool globalIdMatched = int.TryParse(jObject["id"].ToString(), out number) && number == attributeForPersistentModel?.attributeId;
 
                         if (globalIdMatched || attribute.globalIdentifier.Contains(jObject["id"].ToString()))
                         {
