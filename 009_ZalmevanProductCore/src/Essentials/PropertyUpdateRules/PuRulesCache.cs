@@ -212,12 +212,11 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                     PuRules.UnionWith(puRuleDefs);
                 }
-                // The existence check looks up the wildcard key, but the rules are then read from
-                // the key ALL_OPERATION_ID. Both keys must be present for this to work. The check
+                // Rules registered under the wildcard key are read from that same key. The check
                 // repeats for every type name, but the union adds each rule only once.
                 if (classified.ContainsKey(AuditDataSource) && classified[AuditDataSource].ContainsKey(PuRulesCache.ALL_OPERATION_STRING))
                 {
-                    var temp = classified[AuditDataSource][PuRulesCache.ALL_OPERATION_ID];
+                    var temp = classified[AuditDataSource][PuRulesCache.ALL_OPERATION_STRING];
                     if (temp != null)
                         PuRules.UnionWith(temp);
                 }
@@ -484,10 +483,6 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                 {
                     processedDataRows.Add(newRow);
                     executedRulesByPuRuleTableColumn.Add(puRuleForNewRow.id);
-                    // A first trend row is added to the entity-level list a second time here, on
-                    // top of the unconditional add above.
-                    if (trendEntityKey != null)
-                        trendEntityLevelProcessedData[trendEntityKey][prasePutable].Add(newRow);
                 }
                 else
                 {
@@ -559,6 +554,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             {
                 // Counts rows queued per task context. A null context is skipped, so nothing is
                 // counted for such rows.
+                lock (LockUtil.GetLockObject(nameof(PuRuleQueueCountForSync)))
                 if (Params != null && Params?.TaskContextInfo != null)
                 {
 
