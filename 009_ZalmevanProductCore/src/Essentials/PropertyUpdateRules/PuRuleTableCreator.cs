@@ -1210,13 +1210,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                     _ = puRuleExecutionAttributes.subPuRuleId;
                     if (puRuleExecutionAttributes.subPuRuleId != 0)
                     {
-                        AddSubPuRuleFilterForInterLinks(SubPuRule.Get(0, puRuleExecutionAttributes.subPuRuleId), puRule, puTableConfig, filters, ref queryRules, ref value);
+                        AddSubPuRuleFilterForInterLinks(SubPuRule.Get(puRuleId, puRuleExecutionAttributes.subPuRuleId), puRule, puTableConfig, filters, ref queryRules, ref value);
                     }
                     
                 }
                 else if (puRuleAttribute.subPuRuleId != 0)
                 {
-                    AddSubPuRuleFilterForInterLinks(SubPuRule.Get(0, puRuleAttribute.subPuRuleId), puRule, puTableConfig, filters, ref queryRules, ref value);
+                    AddSubPuRuleFilterForInterLinks(SubPuRule.Get(puRuleId, puRuleAttribute.subPuRuleId), puRule, puTableConfig, filters, ref queryRules, ref value);
                 }
 
                 // The high-level condition of the rule and of its sub-rule become one AND rule

@@ -84,10 +84,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
         
         public static SubPuRule Get(int parentPuRuleId,int subPuRuleId)
         {
-            // The lookup is by subPuRuleId alone; parentPuRuleId is used only in the error
-            // message, so a sub id found under another parent is still returned.
-            if (list.ContainsKey(subPuRuleId))
-                return list[subPuRuleId];
+            // The lookup is by both parentPuRuleId and subPuRuleId, through the parent's list.
+            var subPuRule = master.ContainsKey(parentPuRuleId) ? master[parentPuRuleId].FirstOrDefault(s => s.subPuRuleId == subPuRuleId) : null;
+            if (subPuRule != null)
+                return subPuRule;
 
             else
             {
@@ -226,8 +226,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
             if (updatePuRuleList.Count > 0)
             {
                 Log.PuruleInfo($"UpdatePuRuleList. count {updatePuRuleList.Count} and {updatePuRuleList.ToJsonString(false)}");
-                // The lists are sent through BulkInsertOrUpdate and BulkInsert here and then
-                // passed to Insert again below, so each list goes to the database twice.
+                // The lists are sent through BulkInsertOrUpdate and BulkInsert here; below only
+                // their derived attributes are written.
                 DBService.BulkInsertOrUpdate(updatePuRuleList, true, false);
             }
 
@@ -252,10 +252,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
             Delete(toBeDeletePuRuleList);
 
-            // Insert catches its own exceptions, so a failure for the new rules does not stop the
-            // updated rules from being inserted.
-            Insert(toBeInsertPuRuleList);
-            Insert(updatePuRuleList);
+            // InsertDerivedAttributesFromSubPuRule catches its own exceptions, so a failure for
+            // the new rules does not stop the updated rules from being processed.
+            InsertDerivedAttributesFromSubPuRule(toBeInsertPuRuleList);
+            InsertDerivedAttributesFromSubPuRule(updatePuRuleList);
         }
 
 
