@@ -216,7 +216,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
             // dimension split : get all rowExpand = true
             var priKeyCombiConfigs = tableConfig.primaryKeyCombinationsTableConfig;
             priKeyCombiConfigs = priKeyCombiConfigs.Where(config => config.rowExpand).ToList();
-            var method = typeof(TrendCombinations).GetMethod("RemoveStatsForDimensions", BindingFlags.Static | BindingFlags.Public);
+            var method = typeof(TrendCombinations).GetMethod("DeleteStatsForDimensions", BindingFlags.Static | BindingFlags.NonPublic);
             using (ISession session = DBService.GetSession())
             using (ITransaction transaction=session.BeginTransaction())
             {
@@ -230,7 +230,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                     // get method 
                     var methodReference = method.MakeGenericMethod(puRuleType);
                     // Parameters
-                    methodReference.Invoke(null, new object[] { trendPeriodicColumnDetails });
+                    methodReference.Invoke(null, new object[] { session, trendPeriodicColumnDetails });
 
                     // Uses every rule attribute of the combination table as a column name, so each
                     // one must also exist in the source table.
@@ -256,7 +256,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                     }
                 }
                 // A single commit covers all combination tables, so a failure leaves none of their
-                // inserts applied, although the deletes already took effect.
+                // deletes or inserts applied.
                 transaction.Commit();
             }
         }
@@ -264,17 +264,21 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
         {
             using (ISession session = DBService.GetSession())
             {
-                foreach (PeriodType periodType in trendSettings.periodTypes)
-                {
-                    DateTime dateTime = DateTimeExtension.GetStartingOrEndingTimeOfPeriodType(DateTimeExtension.TimeType.StartingTime,
-                    trendSettings.startTime,
-                    periodType);
+                DeleteStatsForDimensions<U>(session, trendSettings);
+            }
+        }
+        private static void DeleteStatsForDimensions<U>(ISession session, TrendPeriodicColumnDetails trendSettings) where U : class
+        {
+            foreach (PeriodType periodType in trendSettings.periodTypes)
+            {
+                DateTime dateTime = DateTimeExtension.GetStartingOrEndingTimeOfPeriodType(DateTimeExtension.TimeType.StartingTime,
+                trendSettings.startTime,
+                periodType);
 
-                    ICriteria criteria = session.CreateCriteria<U>()
-                    .Add(Restrictions.And(Restrictions.Ge(trendSettings.dateColumn, dateTime),
-                    Restrictions.Ge(trendSettings.periodColumn, (int)periodType)));
-                    int count = criteria.Delete();
-                }
+                ICriteria criteria = session.CreateCriteria<U>()
+                .Add(Restrictions.And(Restrictions.Ge(trendSettings.dateColumn, dateTime),
+                Restrictions.Ge(trendSettings.periodColumn, (int)periodType)));
+                int count = criteria.Delete();
             }
         }
 
