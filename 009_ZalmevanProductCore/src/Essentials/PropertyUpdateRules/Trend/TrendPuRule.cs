@@ -38,6 +38,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
         public static SemaphoreSlim semaphoreSlim = new(initialCount: 1);
         public static SemaphoreSlim _semaphoreSlim = new(initialCount: 1);
 
+        private static int queueWaiters = 0;
+
         public static ConcurrentDictionary<string, ConcurrentDictionary<string, List<object>>> tempTrendData = new();
 
         public static ConcurrentDictionary<string, ConcurrentDictionary<string, HashSet<int>>> tempTrendExecutedRules = new();
@@ -147,8 +149,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
         }
 
         /// <summary>
-        /// Bulk-inserts each table's snapshot rows once per pass. A table already in the status map
-        /// is skipped whether its earlier write succeeded or not, and a failure in one table is
+        /// Bulk-inserts each table's snapshot rows once per pass. A table already marked as written
+        /// in the status map is skipped, and a failure in one table is
         /// logged without stopping the others.
         /// </summary>
         public static void TrendDataDump(ConcurrentDictionary<string, ConcurrentDictionary<string, List<dynamic>>> tempProcessed)
@@ -159,7 +161,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                 {
                     var tableName = trendEachTable.Key;
 
-                    if (tableDumpStatus.NotContainsKey(tableName))
+                    if (tableDumpStatus.NotContainsKey(tableName) || !tableDumpStatus[tableName])
                     {
                         var dumpType =
                             ReportConfigCache.GetPersistentModelTypeForFullName(tableName);
@@ -862,6 +864,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
             using PeriodicTimer timer2 = new PeriodicTimer(TimeSpan.FromMilliseconds(100));
             try
             {
+                Interlocked.Increment(ref queueWaiters);
                 long initialProcessedCount = PuRulesCache.processedCount;
                 // Each tracked queue file is counted as 5000 items, so the target is an estimate
                 // and the wait can end early or late.
@@ -873,9 +876,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                 {
                     if (PuRulesCache.processedCount >= initialProcessedCount + initialQueueCount)
                     {
-                        // Resetting the shared counter here also moves the baseline for every
-                        // other waiter that is running at the same time.
-                        PuRulesCache.processedCount = 0;
+                        // The shared counter is reset only while no other waiter is running,
+                        // because a reset would move their baselines too.
+                        if (Volatile.Read(ref queueWaiters) == 1)
+                            PuRulesCache.processedCount = 0;
                         break;
                     }
                 }
@@ -901,6 +905,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
             {
                 timer.Dispose();
                 timer2.Dispose();
+                Interlocked.Decrement(ref queueWaiters);
             }
         }
 
@@ -1007,9 +1012,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                     }
                     else
                     {
-                        // This wait is not awaited, so without sync the aggregation starts at
-                        // once.
-                        WaitUntilQueueProcessed();
+                        // Without sync the aggregation waits until the queued rule work has
+                        // been processed.
+                        await WaitUntilQueueProcessed();
                     }
 
                     if (deleteRawData)
@@ -1190,7 +1195,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                     var trendPuRules = PuRulesCache.trendExecutedRules.CloneByJson();
 
                     var entityLevelData = PuRulesCache.trendEntityLevelData.CloneByJson();
-                    // Either lookup throws if the matching file was missing and came back as null.
+                    // A missing file is read back empty, not null, so its section is skipped.
                     if (trendCacheData.ContainsKey("dumpCache") && trendExecutedRules.ContainsKey("dumpCache"))
                     {
                         // Each section waits up to 600 for any running dump to finish. It is
