@@ -334,9 +334,7 @@ public class UniqueAggregationPuRule : IPuRuleBackUp
                     {
                         PuRulesCache.UAData = UACacheData["dumpCache"];
                         PuRulesCache.UAExecutedRules = UAExecutedRules["dumpCache"];
-                        // CheckAndDump is not awaited, so the live cache can be restored while the
-                        // replay dump is still running.
-                        UniqueAggregationPuRule.CheckAndDump();
+                        await UniqueAggregationPuRule.CheckAndDump();
                     }
                 }
                 if (UACacheData.ContainsKey("processedCache") && UAExecutedRules.ContainsKey("processedCache"))
@@ -345,7 +343,7 @@ public class UniqueAggregationPuRule : IPuRuleBackUp
                     {
                         PuRulesCache.UAData = UACacheData["processedCache"];
                         PuRulesCache.UAExecutedRules = UAExecutedRules["processedCache"];
-                        UniqueAggregationPuRule.CheckAndDump();
+                        await UniqueAggregationPuRule.CheckAndDump();
                     }
                 }
                 #endregion
