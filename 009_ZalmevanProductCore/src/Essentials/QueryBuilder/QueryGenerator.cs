@@ -251,10 +251,10 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                 var endDate = dynamicRange[1];
 
                                 if (startDate != default(DateTime))
-                                    startDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(startDate));
+                                    startDate = startDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(startDate));
 
                                 if (endDate != default(DateTime))
-                                    endDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(endDate));
+                                    endDate = endDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(endDate));
 
                                 var startDateExpression = Expression.Constant(GetRestriction(objectValue, property, ComparisonOperator.GREAT_THAN_EQUALS, startDate), typeof(bool));
                                 var endDateExpression = Expression.Constant(GetRestriction(objectValue, property, ComparisonOperator.LESS_THAN_EQUALS, endDate), typeof(bool));
@@ -488,7 +488,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                 {
                     // For a nullable property, the value is converted to the underlying type and
                     // then wrapped as the nullable type by Expression.Constant.
-                    right = Expression.Constant(generic.Invoke(null, new object[] { value }), propertyType);
+                    right = Expression.Constant(value == null ? null : generic.Invoke(null, new object[] { value }), propertyType);
                 }
 
                 switch (operation)
@@ -1246,8 +1246,10 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                     Conjunction conjunction = new Conjunction();
                     foreach (var item in res)
                     {
-                        // Each child's result, null included, is added without a check.
-                        conjunction.Add(GenerateCriterionFromJsonObject(item.Value<JObject>(), reportInfo, criterion));
+                        // Null child results are skipped.
+                        ICriterion child = GenerateCriterionFromJsonObject(item.Value<JObject>(), reportInfo, criterion);
+                        if (child != null)
+                            conjunction.Add(child);
                     }
 
                     // notflag.Value throws if "not" is missing. The exception is caught below and
@@ -1269,7 +1271,9 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                     Disjunction disjunction = new Disjunction();
                     foreach (var item in res)
                     {
-                        disjunction.Add(GenerateCriterionFromJsonObject(item.Value<JObject>(), reportInfo, criterion));
+                        ICriterion child = GenerateCriterionFromJsonObject(item.Value<JObject>(), reportInfo, criterion);
+                        if (child != null)
+                            disjunction.Add(child);
                     }
 
                     if (notflag.Value)
@@ -1334,7 +1338,8 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
             {
                 ICriterion junction = GenerateCriterionFromJson(queryRule.ToJsonString(), reportInfo, criterion);
 
-                criterion.Add(junction);
+                if (junction != null)
+                    criterion.Add(junction);
             }
             return null;
         }
@@ -1378,7 +1383,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
         /// <summary>
         /// The JArray form of ParseExpressionForListQueryRule. There is no early exit, objectName
         /// is looked up directly in objectValues, and there is no managementAttributeName fallback.
-        /// On an exception it logs and returns the expression built so far, not null.
+        /// On an exception it logs and returns null.
         /// </summary>
         public static Expression ParseExpressionForListQueryRuleJArray(JArray querys, Dictionary<string, object> objectValues, CriteriaType operation = CriteriaType.AND)
         {
@@ -1484,10 +1489,10 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                 var endDate = dynamicRange[1];
 
                                 if (startDate != default(DateTime))
-                                    startDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(startDate));
+                                    startDate = startDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(startDate));
 
                                 if (endDate != default(DateTime))
-                                    endDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(endDate));
+                                    endDate = endDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(endDate));
 
                                 var startDateExpression = Expression.Constant(GetRestriction(objectValue, property, ComparisonOperator.GREAT_THAN_EQUALS, startDate), typeof(bool));
                                 var endDateExpression = Expression.Constant(GetRestriction(objectValue, property, ComparisonOperator.LESS_THAN_EQUALS, endDate), typeof(bool));
@@ -1548,7 +1553,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                     }
 
                     // A null result throws when it is made into a bool constant and is caught
-                    // below. The terms bound before the failing rule are returned.
+                    // below. The whole list then returns null.
                     Expression term = Expression.Constant(filterSimpleCondition, typeof(bool));
                     expression = bind(expression, term, operation);
                 }
@@ -1556,6 +1561,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
             catch (Exception e)
             {
                 Log.Exception(e);
+                return null;
             }
             return expression;
         }
@@ -1796,10 +1802,10 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                         if (!"datetime-local".Equals(attrebute.dataType, StringComparison.OrdinalIgnoreCase))
                                         {
                                             if (startDate != default(DateTime))
-                                                startDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(startDate));
+                                                startDate = startDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(startDate));
 
                                             if (endDate != default(DateTime))
-                                                endDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(endDate));
+                                                endDate = endDate.Subtract(TimeZoneInfo.Local.GetUtcOffset(endDate));
                                         }
                                         filterCondition = Restrictions.And(Restrictions.Ge(Projections.Cast(NHibernateUtil.DateTime,Projections.Property(propertyName)), startDate), Restrictions.Le(Projections.Cast(NHibernateUtil.DateTime,Projections.Property(propertyName)), endDate));
                                         return filterCondition;
@@ -1884,7 +1890,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                         if (propertyType == typeof(System.Guid))
                                         {
                                             values = value.DeserializeFromJson<List<object>>().
-                                                Select(x => System.ComponentModel.TypeDescriptor.GetConverter(typeof(Guid)).ConvertFromString(x.ToString())).ToArray();
+                                                Select(x => x == null ? null : System.ComponentModel.TypeDescriptor.GetConverter(typeof(Guid)).ConvertFromString(x.ToString())).ToArray();
                                         }
                                         else
                                         {
