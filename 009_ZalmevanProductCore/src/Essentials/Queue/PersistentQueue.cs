@@ -100,8 +100,15 @@ public class PersistentQueue
         try
         {
             // The handler's bool result is ignored; an item is removed once the handler returns,
-            // whether true or false.
-            Callbacks[typeName](value);
+            // whether true or false, or throws.
+            try
+            {
+                Callbacks[typeName](value);
+            }
+            catch (Exception ex)
+            {
+                Log.Exception(ex, "Error in PersistentQueue");
+            }
             lock (ExecutionLock)
             {
                 long id = Queue[typeName].Dequeue();
@@ -119,8 +126,7 @@ public class PersistentQueue
         }
         catch (Exception ex)
         {
-            // A throwing handler leaves its id at the head of the queue with no worker, so that
-            // type stops until restart.
+            // Errors while advancing the queue are logged.
             Log.Exception(ex, "Error in PersistentQueue");
         }
     }
