@@ -101,9 +101,9 @@ public static class QuickCardConfigCache
                         cardsNonOptionalPositionalPositions.Add(attrName, new List<int>());
                     }
 
-                    // Dictionary.Add throws on a repeated position, and this runs once per mode,
-                    // so a sheet with two modes throws on the second mode; the exception is logged
-                    // and the row returns false.
+                    // Dictionary.Add throws on a repeated position; this runs once per mode, so
+                    // a row already indexed by position under an earlier mode is skipped here.
+                    if (quickViewCardByPosition[attrName].TryGetValue(cardConfig.position, out var indexedConfig) && ReferenceEquals(indexedConfig, cardConfig)) continue;
                     quickViewCardByPosition[attrName].Add(cardConfig.position, cardConfig);
 
                     if (!cardConfig.isOptional)
