@@ -261,7 +261,7 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                 // survive; with 3 selected and 1 excluded, the unfiltered list is returned
                 // unchanged.
                 if (alteredSelectedColumnList.Count() > MINIMUM_COLUMNS_COUNT) {
-                    selectedColumns = alteredSelectedColumnList;
+                    selectedColumns = alteredSelectedColumnList.ToList();
                     if (reportDetails.mandatoryFilterRule != null && reportDetails.mandatoryFilterRule.Any()) {
                         if (excludedGroups.NotContainsKey(GroupClassificationType.PropGroup)) {
                             excludedGroups[GroupClassificationType.PropGroup] = new List<string>();
@@ -273,10 +273,9 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                         var notSuitableAttributes = new List<long>();
                         foreach (var filterRule in reportDetails.mandatoryFilterRule) {
                             var attrInfo = AttributesCache.GetAttributeInfo(persistentModel, filterRule.id);
-                            // A property group is acted on only when it is already in the excluded
-                            // list, while an entity group is acted on only the first time it is
-                            // seen; the two tests run in opposite directions.
-                            if ((attrInfo.groupName.ContainsKey(GroupClassificationType.PropGroup) && excludedGroups[GroupClassificationType.PropGroup].Contains(attrInfo.groupName[GroupClassificationType.PropGroup]))
+                            // A property group or an entity group is acted on only the first time
+                            // it is seen.
+                            if ((attrInfo.groupName.ContainsKey(GroupClassificationType.PropGroup) && !excludedGroups[GroupClassificationType.PropGroup].Contains(attrInfo.groupName[GroupClassificationType.PropGroup]))
                                 || (attrInfo.groupName.ContainsKey(GroupClassificationType.EntityGroup) && !excludedGroups[GroupClassificationType.EntityGroup].Contains(attrInfo.groupName[GroupClassificationType.EntityGroup]))) {
 
                                 var allFilteredColIdForPropGroup = new List<int>();
@@ -316,7 +315,7 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                             // remain, so a card never drops to two or fewer fields because of
                             // filtering.
                             if (alteredSelectedColumnList.Count() > MINIMUM_COLUMNS_COUNT) {
-                                selectedColumns = alteredSelectedColumnList;
+                                selectedColumns = alteredSelectedColumnList.ToList();
                                 attributeIdsFilteredByGroupName.AddRange(notSuitableAttributes);
                             } else {
                                 break;
@@ -493,16 +492,14 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard {
                 // An attribute with an association becomes one grouped card; all of the
                 // association's ids are marked as used so the loop does not add them again.
                 // Without an association, the card carries the single attribute.
-                if (qvParams.includeAssociationAttributes && attributeInfo.propAssoc.Count > 0) {
-                    var association = getAssociationForReport(attributeInfo.propAssoc, objectType);
-                    if (!association.IsNullOrEmpty()) {
-                        var associationObj = AttributesCache.GetAssociationObject(association);
-                        var associationIds = AttributesCache.GetAssociationAttributeIds(objectType, (string)associationObj["type"], (string)associationObj["name"]);
-                        associationIds.Sort(SortArrayOnSelectedColumnOrder);
-                        var groupedObj = AttributesCache.ArrangeAssociationObject(objectType, (string)associationObj["type"], (string)associationObj["name"], associationIds);
-                        cardDetails.groupedAttrs = groupedObj;
-                        selectedAttrIds.AddRange(associationIds);
-                    }
+                var association = (qvParams.includeAssociationAttributes && attributeInfo.propAssoc.Count > 0) ? getAssociationForReport(attributeInfo.propAssoc, objectType) : "";
+                if (!association.IsNullOrEmpty()) {
+                    var associationObj = AttributesCache.GetAssociationObject(association);
+                    var associationIds = AttributesCache.GetAssociationAttributeIds(objectType, (string)associationObj["type"], (string)associationObj["name"]);
+                    associationIds.Sort(SortArrayOnSelectedColumnOrder);
+                    var groupedObj = AttributesCache.ArrangeAssociationObject(objectType, (string)associationObj["type"], (string)associationObj["name"], associationIds);
+                    cardDetails.groupedAttrs = groupedObj;
+                    selectedAttrIds.AddRange(associationIds);
                 } else {
                     cardDetails.attributeId = attributeInfo.attributeId;
                     cardDetails.attributeDisplayName = attributeInfo.attributeDisplayName;
