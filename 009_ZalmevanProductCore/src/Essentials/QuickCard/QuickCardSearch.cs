@@ -740,7 +740,7 @@ namespace Zalmevan.ProductCore.Essentials.QuickCard
                         var obj = cardScores[name];
                         int score = obj.obtainedScore - obj.negativeScore;
 
-                        if (score > highestPriorityScore)
+                        if (selectedName == "" || score > highestPriorityScore)
                         {
                             selectedName = name;
                             highestPriorityScore = score;
