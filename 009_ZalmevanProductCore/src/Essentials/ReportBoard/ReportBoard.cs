@@ -2674,9 +2674,6 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                                     if(subChildTab.id!=0 && subChildTab.configType == (int)ProfiledAttributesConfigTypes.Report){
                                         reportId = subChildTab.configTypeId;
                                     }
-                                    if(subChildTab.id!=0){
-                                        linkName = linkName +"-"+ subChildTab.name;
-                                    }
                                     if(subChildTab.id!=_tab.id && subChildTab.id!=0){
                                         Dictionary<string, object> reportGroupUrlObject = ReportBoardHelper.GetReportGroupUrlObject(item, _tab.id, childTab.id, subChildTab.id);
                                         yield return new Dictionary<string,object>() {
