@@ -50,10 +50,12 @@ public class ReportBoardHelper
 
             foreach (var scheduleInfo in allSchedules)
             {
+                try
+                {
                 var additionalInfo = scheduleInfo.additionalInfo;
 
-                // The cast throws when "toUpdateBoard" is missing, and the outer catch then stops
-                // processing all remaining schedules.
+                // The cast throws when "toUpdateBoard" is missing; the error is logged and the
+                // remaining schedules are still processed.
                 if (additionalInfo != null && (bool)additionalInfo["toUpdateBoard"] && additionalInfo["boardRule"] != null)
                 {
                     List<List<ReportRule>> boardRules = JsonConvert.DeserializeObject<List<List<ReportRule>>>(additionalInfo["boardRule"].ToString());
@@ -90,6 +92,11 @@ public class ReportBoardHelper
                     DBService.Update(scheduleInfo);
 
                     Log.Info($"Schedule {scheduleInfo?.id} - {scheduleInfo?.name} reports count updated from {initialReportsDetailsObject.Count} to {updatedReportsDetailObject.Count} - {updatedReportsDetailObject.Keys?.ToJsonString()}");
+                }
+                }
+                catch (Exception e)
+                {
+                    Log.Exception(e, $"scheduleId:{scheduleInfo?.id}");
                 }
             }
         }
@@ -711,10 +718,9 @@ public class ReportBoardHelper
                                 childTabId = reportGroupTabsConfigCache[groupId].tabs[parentTabId].tabs[subParentId].tabs.Keys.First(); // auto select first child if not given 
                             }
 
-                            // At the third level a config id is applied only while configTypeId is
-                            // 0. configTypeId starts as item.id, so this branch takes effect only
-                            // when item.id is 0 or an earlier tab set it to 0.
-                            if ((configTypeId == 0) && reportGroupTabsConfigCache[groupId].tabs[parentTabId].tabs[subParentId].tabs[childTabId].configType == (int)ReportConfig.ConfigTypeGroup.ConfigId) // to apply last destination config id
+                            // At the third level a config id is applied in the same way and
+                            // overrides any picked at earlier levels.
+                            if (reportGroupTabsConfigCache[groupId].tabs[parentTabId].tabs[subParentId].tabs[childTabId].configType == (int)ReportConfig.ConfigTypeGroup.ConfigId) // to apply last destination config id
                             {
                                 configTypeId = reportGroupTabsConfigCache[groupId].tabs[parentTabId].tabs[subParentId].tabs[childTabId].configTypeId;
 
