@@ -22,11 +22,12 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoardTypes
             if (boardItem.type == (int)GetFeatureType())
             {
                 var dashboard = DashboardConfigCache.Get(boardItem.id, boardItem.serviceId);
-                // An unknown control name makes delegationControl null, and reading its id then
-                // throws; nothing here catches that.
+                // An unknown control name makes delegationControl null; such a name is skipped
+                // and grants nothing.
                 foreach (var delegationControlName in dashboard.delegationControls)
                 {
                     var delegationControl = DelegationManager.GetDelegationControl(delegationControlName.ToLower());
+                    if (delegationControl == null) continue;
                     if (DelegationRuleManager.GetAppliedManagementProfileForUser(userId, delegationControl.id).Any())
                     {
                         if (DelegationRuleManager.UserHasDelegation(userId, delegationControl.id)) return true;
