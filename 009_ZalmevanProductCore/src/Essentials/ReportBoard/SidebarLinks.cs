@@ -828,7 +828,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                     int reportId = Convert.ToInt32(dashboardTabConfig["reportId"]);
                     string reportLink = $"{productName}/Reports/{reportId}";
                     ReportConfig? associatedReport = ReportConfigCache.Get(reportId, 0);
-                    if (associatedReport.labels.IsNullOrEmpty())
+                    if (associatedReport != null && associatedReport.labels.IsNullOrEmpty())
                     {
                         associatedReport.labels = labels;
                     }
@@ -999,8 +999,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
         }
 
         /// <summary>
-        /// Throws when no link exists yet for the dashboard, because productLink is dereferenced
-        /// without a null check.
+        /// Logs and returns without changes when no link exists yet for the dashboard.
         /// </summary>
         public static void SetDashboardLink(BoardItem item, Board board, BoardCategory category, BoardTab? tab = null, string productName = null, List<string> labels = null, int sourceId = 0)
         {
@@ -1017,6 +1016,11 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                 }
 
                 ProductLink productLink = ProductSearch.ProductSearch.GetProductLink(link);
+                if (productLink is null)
+                {
+                    Log.Error($"Product link not found for the dashboard id: {item.id}");
+                    return;
+                }
                 if (string.IsNullOrEmpty(productLink.iconClassName))
                 {
                     if (!string.IsNullOrEmpty(category.icon))
@@ -1260,17 +1264,20 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
                         OtherThanO365ProductSw.Start();
                         dataToSend = PrepareLhsDataForDelegatedUser(sourceId, serviceID, ref initialUrl, requestParams.getDataForRoleEdit, usingSuperAdminAccess, requestParams.getLhsForDelegation);
                         OtherThanO365ProductSw.Stop();
-                        if (cache.NotContainsKey(cacheId))
+                        if (dataToSend != null)
                         {
-                            cache.Add(cacheId, new());
+                            if (cache.NotContainsKey(cacheId))
+                            {
+                                cache.Add(cacheId, new());
+                            }
+                            if (cache[cacheId].NotContainsKey(serviceID))
+                            {
+                                cache[cacheId].Add(serviceID, new());
+                            }
+                            initialUrl = GetInitialLandingUrl(false, initialUrl);
+                            cache[cacheId][serviceID].sidebarData = dataToSend;
+                            cache[cacheId][serviceID].initialLandingUrl = initialUrl;
                         }
-                        if (cache[cacheId].NotContainsKey(serviceID))
-                        {
-                            cache[cacheId].Add(serviceID, new());
-                        }
-                        initialUrl = GetInitialLandingUrl(false, initialUrl);
-                        cache[cacheId][serviceID].sidebarData = dataToSend;
-                        cache[cacheId][serviceID].initialLandingUrl = initialUrl;
                         // Role cache entries filled while computing are read first and then
                         // cleared, so the role's allowed item cache does not outlive this request.
                         if (context.impersonation.isSet && context.impersonation.roleId != 0)
