@@ -2369,7 +2369,7 @@ public class DataViewModelGenerator
                     var subQuery = new MultiPropertiesSubqueryExpression(listSubQueryColumns.ToArray(), "in",
                         dcQuery, false);
 
-                    var criteriaSubQuery = dcQuery.GetExecutableCriteria(DBService.GetSession());
+                    var criteriaSubQuery = dcQuery.GetExecutableCriteria(session);
                     PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteriaSubQuery);
 
                     //For Multi Tenant

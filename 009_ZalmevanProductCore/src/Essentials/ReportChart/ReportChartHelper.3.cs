@@ -162,9 +162,9 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
 
 
                             // This executable criteria is used only to add partition and
-                            // delegation restrictions to the detached subquery. It is opened on a
-                            // separate session, not the using session.
-                            var subCriteria = criteria1.GetExecutableCriteria(DBService.GetSession());
+                            // delegation restrictions to the detached subquery. It is bound to the
+                            // using session.
+                            var subCriteria = criteria1.GetExecutableCriteria(session);
                             PartitionRecordManager.UpdatePartitionIdInCriteria<T>(subCriteria!);
                             DelegationRuleManager.UpdateDelegationRules(subCriteria, true);
 
@@ -237,10 +237,11 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                 string? condition = null;
                                 if (reportInfo.propertyInfo[aggr] is not null)
                                 {
-                                    // Only string search columns get Contains. Other types are
-                                    // still added, with a null condition.
+                                    // Only string search columns get a case-insensitive contains,
+                                    // as in the report's own search. Other types are still added,
+                                    // with a null condition.
                                     if (reportInfo.propertyInfo[aggr].PropertyType == typeof(string))
-                                        condition = ((int)ComparisonOperator.Contains).ToString("D");
+                                        condition = ((int)ComparisonOperator.CONTAIN_IC).ToString("D");
                                     else
                                         Log.Error($"No Condition Operator Genarated for Default Filter '{aggr}(type:{reportInfo.propertyInfo[aggr].PropertyType})' in report '{reportInfo.reportName}' ");
 
@@ -263,10 +264,9 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                 reportInfo.persistentModel = oldClasstype.FullName!;
                             }
                             else
-                                ReportHelper.GetFilterCriteria(reportInfo, conjunction, searchString);
-                            // On old data the search terms go into a disjunction, meaning any
-                            // column may match. On the new path they are added into the
-                            // conjunction, and the disjunction stays empty.
+                                ReportHelper.GetFilterCriteria(reportInfo, disjunction, searchString);
+                            // The search terms go into a disjunction, meaning any column may
+                            // match.
                             criteria.Add((conjunction).Add(disjunction));
                         }
                         else
