@@ -361,6 +361,8 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     // element of that entry's value gives the aggregation, and an empty value
                     // means group-by.
                     var subQuery = reportInfo.subQuery.FirstOrDefault(x => x.Key == attribute.attributeName);
+                    if (subQuery.Value == null)
+                        return null;
                     if (subQuery.Value[0].ToString().IsNullOrEmpty())
                         aggregationType = "groupBy";
                     else
