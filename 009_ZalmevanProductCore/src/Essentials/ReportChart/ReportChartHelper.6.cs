@@ -635,7 +635,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                         // rawAggregatedDataDict and valueUnit keep their values from the first
                         // pass.
                         var groupedData = GetGroupedGeoData(GetMapData(reportId, reportInfo,
-                            aggregatedRawData, tempDict, customAttributes.Last(), out _, out _, attributes[1].aggregationType, mapLevel, subkeyAttribute,
+                            aggregatedRawData, tempDict, customAttributes.Last(), out _, out _, attributes[metricAttrIndex].aggregationType, mapLevel, subkeyAttribute,
                             -1, reportDetails), mapLevel);
                         // initialLevelKey stays fixed at the starting level, so each deeper pass
                         // attaches to the same top-level rows. Locations already given markers
