@@ -501,15 +501,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 if (sortingAlone)
                 {
                     // Delete the sorting params, need to delete rows which has priority 0 and sortBy 1/2, as those rows don't record to store any attributes or their width preference
-                    string whereClause = $"where profileId={0} and moduleId={moduleId} and configType={(int)configType} and configTypeId={configTypeId}";
-                    var viewConfigs = ExceptionUtil.JustTry(() => cache[DefaultProfileId][moduleId][(int)configType][configTypeId], null);
-                    // viewConfigs may be null here, and the last index into cache throws
-                    // KeyNotFoundException when profile 0 has no branch for this config type. The
-                    // method would then exit with an exception.
-                    Log.Info($"Resetting the report inside sorting reset {viewConfigs.ToJsonString()} - {configType} - {configTypeId} - {cache[DefaultProfileId][moduleId][(int)configType].ToJsonString()}");
+                    var sortingProfileId = configType == ProfiledAttributesConfigTypes.View ? DefaultProfileId : userProfileId;
+                    string whereClause = $"where profileId={sortingProfileId} and moduleId={moduleId} and configType={(int)configType} and configTypeId={configTypeId}";
+                    var viewConfigs = ExceptionUtil.JustTry(() => cache[sortingProfileId][moduleId][(int)configType][configTypeId], null);
+                    // viewConfigs may be null here.
+                    Log.Info($"Resetting the report inside sorting reset {viewConfigs.ToJsonString()} - {configType} - {configTypeId} - {ExceptionUtil.JustTry(() => cache[DefaultProfileId][moduleId][(int)configType], null).ToJsonString()}");
                     if (viewConfigs is not null && viewConfigs.Count() > 0)
                     {
-                        // Default rows with priority 0 only hold sorting, so they are deleted
+                        // Rows with priority 0 only hold sorting, so they are deleted
                         // outright. Visible rows keep their width and order and have only their
                         // sort fields zeroed in memory. The update below zeroes them in the
                         // database.
@@ -1067,7 +1066,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                         }
 
                         var reportConfig = ReportConfigCache.Get(reportId);
-                        if (reportConfig.groupBy is not null && addUserDetail)
+                        if (reportConfig.groupBy is not null && addUserDetail && attributesList is not null)
                             attributesList.AddRange(IntermediateViewGenerator.getMoreSelectedColumnForAggregateReport(profileId, moduleId, reportId, attributesList));
                     }
 
@@ -1425,7 +1424,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
             List<Dictionary<string, dynamic>> resultAttributes = new List<Dictionary<string, dynamic>>();
             var clientTransformerValues = ValueTransformer.ValueTransformer.GetUserBasedClientTransformer(reportDetails);
             // Output is ordered by priority. Dynamic columns are included only when asked for.
-            attributesInfo = attributesInfo.OrderBy(kvp => kvp.priority).ToList();
+            attributesInfo = (attributesInfo ?? new List<ProfiledReportAttributes>()).OrderBy(kvp => kvp.priority).ToList();
             foreach (var kvp in attributesInfo)
             {
                 bool isDynamicColumn = DynamicColumnsCache.IsAttributeExist(kvp.attributeId);
