@@ -115,7 +115,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 
                             if (groupId != 0 && reportGroupConfig != null)
                             {
-                                reportGroupConfigs.Add(groupId, reportGroupConfig);
+                                reportGroupConfigs[groupId] = reportGroupConfig;
                                 LoadConfigTypeIdFromReportGroup(reportGroupConfig, reportConfigIds, persistentModels, defaultFilters, enumData);
                             }
                         }
@@ -684,9 +684,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                                 if (loadData && enumData != null)
                                     LoadEnumData("mergedColumns", mergedColumns.columnId, mergedColumns, enumData);
 
-                                // Add throws if a header matches more than one attribute or also
-                                // matches a dynamic column. The catch then returns null for the
-                                // whole set.
+                                // Add throws if a header matches more than one attribute. The
+                                // catch then returns null for the whole set.
                                 includedColumns.Add(mergedColumns.columnId, mergedColumns);
                             }
                         }
@@ -701,7 +700,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                                 if (loadData && enumData != null)
                                     LoadEnumData("mergedColumns", mergedColumns.columnId, mergedColumns, enumData);
 
-                                includedColumns.Add(mergedColumns.columnId, mergedColumns);
+                                includedColumns[mergedColumns.columnId] = mergedColumns;
                             }
                         }
                     }
