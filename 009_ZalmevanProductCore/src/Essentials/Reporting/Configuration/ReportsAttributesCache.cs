@@ -337,9 +337,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 		public SortedList<int, Dictionary<string, string>> GetSelectedColumnList(int configType, int configTypeId) {
 			SortedList<int, Dictionary<string, string>> attributes = null;
 			try {
-				// If configType has no entry in reportsAttributes yet, this indexer throws, the
-				// catch logs it, and null is returned.
-				reportsAttributes[configType].TryGetValue(configTypeId, out attributes);
+				// If configType has no entry in reportsAttributes yet, the list is built below.
+				if (reportsAttributes.ContainsKey(configType))
+					reportsAttributes[configType].TryGetValue(configTypeId, out attributes);
 				if (attributes == null) {
 
 					attributes = new SortedList<int, Dictionary<string, string>>();
@@ -377,6 +377,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 		public string setReportsColumns(int reportId, SortedList<int, Dictionary<string, string>> selectedReportColumns) {
 			string response = "Success";
 			try {
+				if (reportsAttributes.NotContainsKey(10)) {
+					reportsAttributes[10] = new Dictionary<int, SortedList<int, Dictionary<string, string>>>();
+				}
 				reportsAttributes[10].Remove(reportId);
 				reportsAttributes[10].Add(reportId, selectedReportColumns);
 			} catch (Exception ex) {
