@@ -391,6 +391,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
         [AcceptVerbsAttribute("GET", "POST")]
         [Route("getCount")]
         [CancelableQuery]
+        [ReportAccessVerifier(Id = "reportId")]
         public long GetCount(int? reportId, string persistentModel, [FromBody] List<ReportRule> filter) {
             try {
                 if (persistentModel != null) {
@@ -1036,7 +1037,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                         taskInfo.Queue(profileId);
 
                         // Verify whether user have permission to send all reports
-                        if (!ReportAccessVerifier.VerifyAny(scheduledReportInfo.reportsDetailsObject.Keys.ToList()))
+                        if (!scheduledReportInfo.reportsDetailsObject.Keys.All(id => ReportAccessVerifier.Verify(id)))
                         {
                             Log.Preview("You don't have permission to email this report! " + scheduledReportInfo.reportsDetailsObject.Keys.ToList().ToJsonString());
                             taskInfo.SetTaskData("error", "You don't have access to this report!");
