@@ -24,7 +24,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard.ReportBoardTypes
                 var dashboard = DashboardConfigCache.Get(boardItem.id, boardItem.serviceId);
                 // An unknown control name makes delegationControl null; such a name is skipped
                 // and grants nothing.
-                foreach (var delegationControlName in dashboard.delegationControls)
+                foreach (var delegationControlName in dashboard.delegationControls ?? new List<string>())
                 {
                     var delegationControl = DelegationManager.GetDelegationControl(delegationControlName.ToLower());
                     if (delegationControl == null) continue;

@@ -159,8 +159,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard
                         }
 
                         persistentModelToDashboards[persistent].Add(config.id);
-                        // Throws if delegationControls is null while persistentClasses is set.
-                        foreach (var delegationControl in config.delegationControls)
+                        // A null delegationControls adds no delegation ids for this class.
+                        foreach (var delegationControl in config.delegationControls ?? new List<string>())
                         {
                             DelegationControl delegation = DelegationManager.GetDelegationControl(delegationControl.ToLower());
                             if(delegation != null && !DelegationMap[persistent].Contains(delegation.id)) 
