@@ -331,14 +331,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
                         var key = scope.Key;
                         foreach (var tenant in scope.Value) {
                             var tenantId = tenant.Key;
-                            // A tenant with no profile-0 entry throws KeyNotFoundException, which
-                            // ends the whole pass through the catch.
+                            // A tenant with no profile-0 entry has no shared stats to re-evaluate.
+                            if (tenant.Value.NotContainsKey(0))
+                                continue;
                             foreach (var stats in tenant.Value[0]) {
                                 var stat = (CrunchedStat)stats.Value;
                                 var syncObject = new DashboardSyncObject(stat);
                                 foreach (var userId in profileIds) {
-                                    if (contexts.NotContainsKey(userId))
-                                        contexts[userId] = DelegationContext.User(userId, true, true);
+                                    contexts[userId] = DelegationContext.User(userId, true, true);
                                     using (contexts[userId]) {
                                         syncObject.CanPush(userId);
                                     }
