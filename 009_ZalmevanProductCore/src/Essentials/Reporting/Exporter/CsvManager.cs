@@ -137,6 +137,7 @@ public class CsvManager<T>
         catch (Exception e)
         {
             Log.Exception(e, fileName);
+            throw;
         }
     }
 
