@@ -200,9 +200,10 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
             }
             catch (Exception e)
             {
-                // Any failure is only logged, and the rows counted so far are still returned.
-                // Finish is skipped in that case.
+                // Any failure is logged and marks the running log as failed, and the rows counted
+                // so far are still returned. Finish is skipped in that case.
                 Log.Exception(e, $"{reportInfo.reportId}  {filePath} {reportDetails.easyFilterForServer} {reportDetails.searchStr} {reportDetails.filterId} {reportDetails.unSavedFilterRules}");
+                ReportExportLog.UpdateStatusOnCurrentRunningLog(false, "Error while exporting");
             }
 
             return totalFetchedCount;
@@ -267,6 +268,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Exporter
             catch (Exception e)
             {
                 Log.Exception(e, $"{reportInfo?.reportId}  {filePath} {reportDetails?.easyFilterForServer} {reportDetails?.searchStr}");
+                ReportExportLog.UpdateStatusOnCurrentRunningLog(false, "Error while exporting");
             }
 
             return totalFetchedCount;
