@@ -267,7 +267,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
                                     object[] values;
                                     if(propertyType == typeof(Guid))
                                     {
-                                        values = value.DeserializeFromJson<List<object>>(true).Select(x => TypeDescriptor.GetConverter(typeof(Guid)).ConvertFromString(x.ToString())).ToArray();
+                                        values = value.DeserializeFromJson<List<object>>(true).Select(x => x == null ? null : TypeDescriptor.GetConverter(typeof(Guid)).ConvertFromString(x.ToString())).ToArray();
                                     }
                                     else
                                     {
@@ -415,8 +415,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
         /// <returns></returns>
         public static ICriteria UpdateCriteria(ICriteria criteria, List<ReportRule> customFilters, Type filterType, QueryRule queryRuleFilters = null)
         {
-            // Errors are logged and swallowed, so the caller gets the criteria back possibly
-            // without any filter added.
+            // Errors are logged and rethrown, so the caller never gets the criteria back
+            // without its filters.
             try
             {
                 Conjunction conjunctCriteria = new Conjunction();
@@ -426,6 +426,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
             catch(Exception ex)
             {
                 Log.Exception(ex, $"type:{filterType} filter:{customFilters}");
+                throw;
             }
 
             return criteria;
