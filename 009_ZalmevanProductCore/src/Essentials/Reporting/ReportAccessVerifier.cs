@@ -125,7 +125,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 // A cached decision, allowed or denied, is returned before the special lists are
                 // consulted, so changes to splReports after caching take effect only for entries
                 // not yet cached.
-                if (DelegatedItemCache.HasCache(user.id, EssentialsDelegationControl.Report.id, reportId))
+                if ((!context.impersonation.isSet || context.impersonation.roleId == 0) && DelegatedItemCache.HasCache(user.id, EssentialsDelegationControl.Report.id, reportId))
                     return DelegatedItemCache.VerifyAccess(user.id, EssentialsDelegationControl.Report.id, reportId);
                 if (splReportsForSuperAdmin.Contains(reportId) && user.isSuperAdmin)
                 {
@@ -313,13 +313,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
         public static bool VerifyClassAccess(long userId, Type classType)
         {
             var context = DelegationContext.GetCurrentContext();
-            // The cache is skipped for role impersonation to match Verify, yet the result is still
+            // The cache is skipped for role impersonation to match Verify, and the result is not
             // written to the cache below in that case.
             if(!(context.impersonation.isSet && context.impersonation.roleId != 0) && DelegatedItemCache.HasCache(userId, EssentialsDelegationControl.Dashboard.id, classType))
                 return DelegatedItemCache.VerifyAccess(userId, EssentialsDelegationControl.Dashboard.id, classType);
 
             var access = DelegationMapping.HasAccess(classType, userId);
-            DelegatedItemCache.AddAccessEntry(access, userId, EssentialsDelegationControl.Dashboard.id, classType);
+            if (!(context.impersonation.isSet && context.impersonation.roleId != 0))
+                DelegatedItemCache.AddAccessEntry(access, userId, EssentialsDelegationControl.Dashboard.id, classType);
             return access;
         }
         public static bool VerifyDashboard(string statType)
