@@ -20,7 +20,7 @@ public class PhantomExportHelper
         string signature = SignatureVerifier.GetSignature(profileId);
         string siteName = WebServerUtil.GetLocalHostEndPoint(InstallationConfig.siteName);
 
-        string url = $"{siteName}/reportExport.html?reportId={info.reportId}&name={info.reportName}&time={DateTime.UtcNow.ToString("F", CultureInfo.InvariantCulture)}&profileId={profileId}&reportDetailsId={reportDetailsId}";
+        string url = $"{siteName}/reportExport.html?reportId={info.reportId}&name={HttpUtility.UrlEncode(info.reportName)}&time={DateTime.UtcNow.ToString("F", CultureInfo.InvariantCulture)}&profileId={profileId}&reportDetailsId={reportDetailsId}";
 
         if (!isHtml)
         {
