@@ -488,7 +488,10 @@ public class ScheduledReportInfo : INotify, ISpoStorageConfig
 
         if (!attributeObject.dataType.IsNullOrEmpty() && "datetime".Equals(attributeObject.dataType,StringComparison.OrdinalIgnoreCase))
         {
-            startDate = startDate.Subtract(DateTimeOffset.Now.Offset);
+            if (startDate != DateTime.MinValue)
+            {
+                startDate = startDate.Subtract(DateTimeOffset.Now.Offset);
+            }
             endDate = endDate.Subtract(DateTimeOffset.Now.Offset);
         }
         Log.Info($"StartDate: {startDate:o} EndDate: {endDate:o}");
