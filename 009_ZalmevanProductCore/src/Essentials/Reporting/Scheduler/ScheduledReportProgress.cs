@@ -13,6 +13,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
     public class ScheduledReportProgress:SubTaskProgress<ScheduledReportProgress.ReportStatus>
     {
         public ScheduleProgressTaskInfo scheduleProgressTaskInfo;
+        private int? startedReportId;
         public ScheduledReportProgress(int totalReports,FileExtension exportFormat, int scheduleReportProgressPercentageQuota)
         {
             this.subTaskPercentageQuota = scheduleReportProgressPercentageQuota;
@@ -30,14 +31,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
             try
             {
                 // new report started
-                if(ongoingSubTaskId!=reportId)
+                if(startedReportId!=reportId)
                 {
-                    if(count!=0)
-                    {
-                        scheduleProgressTaskInfo.updateNonEmptyReportsCount(1);
-                    }
                     UpdateProgress(reportId, new ReportStatus(reportId));
-
+                    startedReportId=reportId;
+                }
+                if(subTaskDetail[reportId].count==0 && count!=0)
+                {
+                    scheduleProgressTaskInfo.updateNonEmptyReportsCount(1);
                 }
                 subTaskDetail[reportId].count += count;
             }
