@@ -141,7 +141,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Util
         {
             var type = typeof(T);
             if (subPartitionScopeInfo.ContainsKey(type))
-                return subPartitionScopeInfo[type].Name;
+                return subPartitionScopeInfo[type]?.Name;
             return null;
         }
 
@@ -497,9 +497,11 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Util
                     var result = query.ExecuteUpdate();
                     Log.Enabled($"Delete Count:{result}");
                     sql =
-                        $"update {typeof(T).Name} set {"partitionId"} =  0 where {GetSubPartitionColumnName<T>()}={TenantId} and {"partitionId"} = {TenantId} and {GetSubPartitionScopeColumnName<T>()}=:scopeValue";
+                        $"update {typeof(T).Name} set {"partitionId"} =  0 where {GetSubPartitionColumnName<T>()}={TenantId} and {"partitionId"} = {TenantId}"
+                        + (scopeValue != null ? $" and {GetSubPartitionScopeColumnName<T>()}=:scopeValue" : "");
                     query = session.CreateQuery(sql);
-                    query.SetParameter("scopeValue", Convert.ToString(scopeValue));
+                    if (scopeValue != null)
+                        query.SetParameter("scopeValue", Convert.ToString(scopeValue));
                     result = query.ExecuteUpdate();
                     Log.Enabled($"Update Count:{result}");
                 }
