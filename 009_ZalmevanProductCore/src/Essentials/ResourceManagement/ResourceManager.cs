@@ -72,7 +72,7 @@ namespace Zalmevan.ProductCore.Essentials.ResourceManagement
         public static bool AssignNewSourceUsage<T>(int sourceId,int sourceType,int resourceType, int limit) {
             var className = typeof(T).FullName;
 
-            ResourceInfo resourceInfo = Get(className, resourceType);
+            ResourceInfo resourceInfo = Get(className, resourceType: resourceType);
             ResourceUsageTracker resourceUsageTracker = new ResourceUsageTracker(sourceType, sourceId, resourceInfo.profileId, resourceInfo.resourceType, limit, 0);
             ResourceUsageTracker.AddUsageSource(resourceUsageTracker);
             return true;
