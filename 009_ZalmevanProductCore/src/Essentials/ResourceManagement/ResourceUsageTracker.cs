@@ -61,7 +61,7 @@ namespace Zalmevan.ProductCore.Essentials.ResourceManagement
 
         internal static void ResetOrUpdateUsage(ResourceInfo resourceInfo)
         {
-            var resourceUsageRecord = Get(resourceInfo.profileId);
+            var resourceUsageRecord = Get(resourceInfo.profileId, 0, resourceInfo.resourceType);
 
             if (resourceUsageRecord == null)
             {
@@ -177,6 +177,9 @@ namespace Zalmevan.ProductCore.Essentials.ResourceManagement
             criteria.Add(Restrictions.Eq("resourceType", resourceInfo.resourceType));
 
             var usageRecord = DBService.FetchDatabaseFirstItem<ResourceUsageTracker>(criteria);
+
+            if (usageRecord == null)
+                return true;
 
             usageRecord.usageCount -= usageCount;
 
