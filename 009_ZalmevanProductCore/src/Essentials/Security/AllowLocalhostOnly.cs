@@ -28,6 +28,7 @@ namespace Zalmevan.ProductCore.Essentials.Security
                 {
                     Log.Info("Allow Localhost is running");
                     base.OnActionExecuting(actionContext);
+                    return;
                 }
 
                 Log.Enabled("Denied accessing: " + actionContext.HttpContext.Request.GetDisplayUrl());
