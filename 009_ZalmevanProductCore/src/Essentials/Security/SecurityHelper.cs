@@ -59,7 +59,7 @@ namespace Zalmevan.ProductCore.Essentials.Security
             }
             catch (Exception e) {
                 Common.Utils.Log.Exception(e,"ERROR WHILE ENCRYPTING");
-                      return ASCIIEncoding.ASCII.GetBytes(plainText);
+                      throw;
             }
         }
 
@@ -74,7 +74,7 @@ namespace Zalmevan.ProductCore.Essentials.Security
             catch (Exception e)
             {
                 Common.Utils.Log.Exception(e, "String Conversion Error while Encryption");
-                return plainText;
+                throw;
             }
 
         }
