@@ -307,7 +307,26 @@ public class ProductSettingsController : ControllerBase
             using var handler = new SocketsHttpHandler
             {
                 AllowAutoRedirect = false,
-                ConnectTimeout = TimeSpan.FromSeconds(5)
+                ConnectTimeout = TimeSpan.FromSeconds(5),
+                ConnectCallback = async (connectContext, cancellationToken) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                    try
+                    {
+                        // A proxy endpoint is connected as given; the checked addresses are only
+                        // for the image host itself.
+                        if (string.Equals(connectContext.DnsEndPoint.Host, uri.IdnHost, StringComparison.OrdinalIgnoreCase))
+                            await socket.ConnectAsync(hostEntry, connectContext.DnsEndPoint.Port, cancellationToken);
+                        else
+                            await socket.ConnectAsync(connectContext.DnsEndPoint, cancellationToken);
+                        return new NetworkStream(socket, ownsSocket: true);
+                    }
+                    catch
+                    {
+                        socket.Dispose();
+                        throw;
+                    }
+                }
             };
 
             using var client = new HttpClient(handler);
@@ -676,6 +695,7 @@ public class ProductSettingsController : ControllerBase
     /// <param name="hostName"></param>
     /// <param name="currentUrl"></param>
     /// <returns></returns>
+    [NonAction]
     public ApiResponse UpdateCertificate(int port, string certificateFilePath, string certPassword, string hostName, string currentUrl)
     {
         var result = new Dictionary<string, object>();
