@@ -17,6 +17,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings.Controllers
         [SkipResponseTransform]
         public object GetUiTipsSettings(int moduleId, int profileType, string key, long profileId = 0)
         {
+            if (profileId != 0 && profileId != AppAuthenticator.GetLoggedInUserId()) { return StatusCode(403); }
             profileId = profileId != 0 ? profileId : AppAuthenticator.GetLoggedInUserId();
             return UiTipsSettingsManager.Get(profileId, key, (Zalmevan.Configurations.Enums.ModulesEnum)moduleId);
         }
@@ -25,6 +26,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings.Controllers
         [Route("uiTips/set")]
         public object SetUiTipsSettings(int moduleId, int profileType, string key, [FromBody] object value, string featureName = "", int profileId = 0)
         {
+            if (profileId != 0 && profileId != AppAuthenticator.GetLoggedInUserId()) { return StatusCode(403); }
             profileId = profileId != 0 ? profileId : AppAuthenticator.GetLoggedInUserId();
             return UiTipsSettingsManager.Put((Zalmevan.Configurations.Enums.ModulesEnum)moduleId, (ConfigurationProfile.ConfigurationProfileType)profileType, profileId, key, value, featureName);
         }
@@ -34,6 +36,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings.Controllers
         [SkipResponseTransform]
         public object GetAccountSettings(int moduleId, int profileType, string key, long profileId = 0)
         {
+            if (profileId != 0 && profileId != AppAuthenticator.GetLoggedInUserId()) { return StatusCode(403); }
             profileId = profileId != 0 ? profileId : AppAuthenticator.GetLoggedInUserId();
             return ProfileTypeAccountManager.Get(key, (Zalmevan.Configurations.Enums.ModulesEnum)moduleId, profileId);
         }
@@ -42,6 +45,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings.Controllers
         [Route("account/set")]
         public object SetAccountSettings(int moduleId, int profiletype, string key, [FromBody] object value, int profileId = 0)
         {
+            if (profileId != 0 && profileId != AppAuthenticator.GetLoggedInUserId()) { return StatusCode(403); }
             profileId = profileId != 0 ? profileId : AppAuthenticator.GetLoggedInUserId();
             return ProfileTypeAccountManager.Put(value, key, (Zalmevan.Configurations.Enums.ModulesEnum)moduleId, profileId);
         }
