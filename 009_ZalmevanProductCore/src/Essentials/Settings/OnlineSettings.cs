@@ -111,7 +111,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings
             try
             {
                 // Calls the object overload, which may trigger initialization.
-                var obj = Get(key, defaultValue);
+                var obj = Get(key, (object)defaultValue);
                 // Values not already of type T are converted, e.g. a number read from JSON into
                 // int; a failed conversion logs and returns the default.
                 if (obj is not null)
