@@ -166,7 +166,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings
                 if (certName.StartsWith("*."))
                 {
                     string domainName = certName.Substring(2);
-                    return (hostName.EndsWith(domainName) && hostName.Count(c => c == '.') == domainName.Count(c => c == '.') + 1);
+                    return (hostName.EndsWith("." + domainName) && hostName.Count(c => c == '.') == domainName.Count(c => c == '.') + 1);
                 }
                 #endregion
             }
@@ -537,7 +537,8 @@ namespace Zalmevan.ProductCore.Essentials.Settings
                     portalSettings.isPortalSettingsChanges = true;
 
                     // remove existing certificate from store
-                    RemoveCertificatefromStore(currentCertThumbprint);
+                    if (!string.Equals(currentCertThumbprint, cert.Thumbprint, StringComparison.OrdinalIgnoreCase))
+                        RemoveCertificatefromStore(currentCertThumbprint);
                     RemoveCertificateFromPath(pfxFilePath);
 
                     portalSettings.certificateUsed = CName;
@@ -557,9 +558,8 @@ namespace Zalmevan.ProductCore.Essentials.Settings
                 {
                     Log.Info($"Binding not found so creating binding on port:{port}");
                     // When no https binding exists on the port, creating one is delegated to
-                    // EnableHttps. That call writes its own settings, which the SetOnConfigFile
-                    // call below then overwrites with the settings built here.
-                    EnableHttps(siteName, port, pfxFilePath, certPassword, hostName, port, retryUrl);
+                    // EnableHttps. That call writes its own settings, and its result is returned.
+                    return EnableHttps(siteName, port, pfxFilePath, certPassword, hostName, port, retryUrl);
                 }
             }
             catch (Exception ex)
@@ -696,23 +696,23 @@ namespace Zalmevan.ProductCore.Essentials.Settings
                 isValidPort = true;
                 Site site = serverManager.Sites[siteName];
                 Binding binding = site.Bindings.FirstOrDefault(b => b.Protocol == "http" && b.EndPoint.Port == port);
-                // If an http binding on the port already exists, no https binding is removed and
-                // nothing is committed. Only the saved settings switch to HTTP.
+                // If an http binding on the port already exists, it is reused. The https
+                // bindings are removed and committed in either case.
                 if (binding == null)
                 {
                     Binding httpBinding = site.Bindings.CreateElement("binding");
                     httpBinding["protocol"] = "http";
                     httpBinding["bindingInformation"] = $"*:{port}:";
                     site.Bindings.Add(httpBinding);
-
-                    // The https bindings are removed in the same ServerManager before a single
-                    // CommitChanges. The new http binding and the removals are therefore applied
-                    // together.
-                    RemoveAllHttpsBindings(siteName, serverManager);
-
-                    serverManager.CommitChanges();
-                    portalSettings.isPortalSettingsChanges = true;
                 }
+
+                // The https bindings are removed in the same ServerManager before a single
+                // CommitChanges. The new http binding and the removals are therefore applied
+                // together.
+                RemoveAllHttpsBindings(siteName, serverManager);
+
+                serverManager.CommitChanges();
+                portalSettings.isPortalSettingsChanges = true;
                 portalSettings.isHttpsEnabled = false;
                 portalSettings.port = port;
                 portalSettings.appEndpoint = $"http://{hostName}:{port}";
