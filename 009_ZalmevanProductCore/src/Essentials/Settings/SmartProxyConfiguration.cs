@@ -35,7 +35,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings
                 networkListener = new AppNetworkListUser();
                 UseProxy = true;
             }
-            SmartProxySetup();
+            if (isEnabled) SmartProxySetup();
         }
 
         public static bool IsInitialized() {
@@ -80,7 +80,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings
             }
             isAviable = NetworkUtil.CheckForInternetConnection();
             Log.Enabled($"Auto ProxySetup > FinalStatus:{isAviable}");
-            if (!isAviable)
+            if (!isAviable && data.isEnabled)
             {
                 if (UseProxy)
                 {
