@@ -36,7 +36,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings
                 }
                 if (!ProfileSettingsManager.HasKey(moduleId, profileType, name, profileId))
                 {
-                    Put(moduleId, profileType, profileId, name, new UiTipsSettings { name = name, count = -1 });
+                    Put(moduleId, profileType, profileId, name, null);
                 }
                 res = ProfileSettingsManager.GetKeyValue(moduleId, profileType, name, profileId);
             }
