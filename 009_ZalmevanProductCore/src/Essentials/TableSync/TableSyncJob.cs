@@ -12,9 +12,16 @@ namespace Zalmevan.ProductCore.Essentials.TableSync
         {
             try
             {
-                // Syncs once at startup, then every interval; a failure of this first sync also
-                // stops the timer being set up.
-                SyncClient.Sync();
+                // Syncs once at startup, then every interval; a failure of this first sync is
+                // logged and the timer is still set up.
+                try
+                {
+                    SyncClient.Sync();
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex);
+                }
 
                 int intervalInDays = 1;
                 Log.Info($"Table sync job initialized. Interval:{intervalInDays} day");
