@@ -318,17 +318,16 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Builder
         }
 
         /// <summary>
-        /// Never returns null: a parse failure gives an empty BotResponse. Only the part before the
-        /// first ';' of Id is kept, so "a;b" becomes "a".
+        /// Never returns null: a body that is empty or does not parse gives a new BotResponse that
+        /// still gets the status fields. Only the part before the first ';' of Id is kept, so "a;b"
+        /// becomes "a".
         /// </summary>
         private BotResponse GetBotResponse(HttpResponseMessage response)
         {
             try
             {
                 string responseStr = response.Content.ReadAsStringAsync().Result;
-                BotResponse botResponse = responseStr.DeserializeFromJson<BotResponse>(true);
-                // Runs before the null-conditional check below, so a body that parses to null ends
-                // in the catch and returns an empty BotResponse.
+                BotResponse botResponse = responseStr.DeserializeFromJson<BotResponse>(true) ?? new BotResponse();
                 botResponse.TrackStatus = trackAudit;
                 if (!String.IsNullOrWhiteSpace(botResponse?.Id) && botResponse.Id.Contains(";"))
                 {
