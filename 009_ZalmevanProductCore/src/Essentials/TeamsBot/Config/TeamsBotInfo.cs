@@ -213,8 +213,7 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Config
         }
 
         /// <summary>
-        /// Equality ignores ConversationId, although the mapping below includes it in the composite
-        /// key.
+        /// Equality ignores ConversationId, matching the composite key in the mapping below.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -247,15 +246,15 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Config
         public BotConversationInfoMap()
         {
             this.Table(TableName);
-            // ConversationId is part of the key, so an update that changes it may not match the
-            // stored row.
+            // ConversationId is kept out of the key, so an update that sets or changes it still
+            // matches the stored row.
             ComposedId(map =>
             {
                 map.Property(x => x.TenantId);
                 map.Property(x => x.ObjectId);
                 map.Property(x => x.RecipientType);
-                map.Property(x => x.ConversationId);
             });
+            Property(x => x.ConversationId);
             Property(x => x.DisplayName);
             Property(x => x.AppAvailableStatus);
             Property(x => x.TotalMessageSent);
