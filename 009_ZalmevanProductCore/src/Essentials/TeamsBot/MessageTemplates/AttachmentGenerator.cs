@@ -43,11 +43,11 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.MessageTemplates
                 attachment.ContentType = "application/vnd.microsoft.teams.card.file.info";
                 attachment.ContentUrl = file.WebLocation;
                 // FileType is the extension without its dot, e.g. "report.pdf" gives "pdf". A name
-                // with no extension gives an empty extension, and Remove(0, 1) on it throws.
+                // with no extension gives an empty FileType.
                 attachment.Content = new Content
                 {
                     UniqueId = file.Id,
-                    FileType = Path.GetExtension(file.Name).Remove(0, 1)
+                    FileType = Path.GetExtension(file.Name).TrimStart('.')
                 };
                 attachments.Add(attachment);
             }
@@ -347,7 +347,7 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.MessageTemplates
                 {
                     Title = file.Name,
                     Url = new Uri(file.SharingLink ?? ""),
-                    IconUrl = new Uri(GetFileExtentionIconUrl(Path.GetExtension(file.Name)?.TrimStart('.').ToUpperInvariant())),
+                    IconUrl = GetFileExtentionIconUrl(Path.GetExtension(file.Name)?.TrimStart('.').ToUpperInvariant()) is string iconUrl ? new Uri(iconUrl) : null,
                     IsEnabled = true,
                 };
 
@@ -391,9 +391,8 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.MessageTemplates
         }
 
         /// <summary>
-        /// The switch has no default arm. An extension outside the listed ones, or null, throws
-        /// SwitchExpressionException, and that stops the whole card. Matching is case-sensitive, so
-        /// callers upper-case the extension first.
+        /// An extension outside the listed ones, or null, gives null, and the file button then has
+        /// no icon. Matching is case-sensitive, so callers upper-case the extension first.
         /// </summary>
         private static string GetFileExtentionIconUrl(string fileExtension)
         {
@@ -407,6 +406,7 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.MessageTemplates
                 "RAW" => WebSiteLink.staticAssetsHost + "/images/common-icon/raw-icon.png",
                 "AdvancePDF" => WebSiteLink.staticAssetsHost + "/images/common-icon/pdf-icon.png",
                 "ZIP" => WebSiteLink.staticAssetsHost + "/images/common-icon/zip-icon.png",
+                _ => null,
             };
             return icon;
         }
