@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using Newtonsoft.Json;
 
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions
@@ -31,10 +32,11 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Actions
         public string Style { get; set; }
 
         /// <summary>
-        /// IsEnabled is left out when false, because false is its default value.
+        /// IsEnabled is left out when true, because true is its default value.
         /// </summary>
+        [DefaultValue(true)]
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate)]
-        public bool IsEnabled { get; set; }
+        public bool IsEnabled { get; set; } = true;
 
         /// <summary>
         /// Mode is left out when it equals the enum's zero value.
