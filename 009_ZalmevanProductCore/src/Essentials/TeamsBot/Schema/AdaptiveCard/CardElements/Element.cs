@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 
@@ -44,9 +45,10 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.CardEleme
         public Dictionary<string, Version> Requires { get; set; }
 
         /// <summary>
-        /// IsVisible starts true, but only false equals the bool default and is dropped, so true is
-        /// always written.
+        /// IsVisible starts true, which equals its declared default and is dropped, so only false
+        /// is written.
         /// </summary>
+        [DefaultValue(true)]
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
         public bool IsVisible { get; set; } = true;
     }
