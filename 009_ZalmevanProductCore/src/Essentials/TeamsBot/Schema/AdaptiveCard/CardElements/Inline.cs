@@ -7,7 +7,7 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.CardEleme
     /// </summary>
     public class Inline
     {
-        public string type { get; set; } = "Text";
+        public string type { get; set; } = "TextRun";
 
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string text { get; set; }
