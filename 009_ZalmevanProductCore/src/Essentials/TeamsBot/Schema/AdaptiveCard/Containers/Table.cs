@@ -18,13 +18,12 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Container
         public List<TableRow> Rows { get; set; }
 
         /// <summary>
-        /// These bools start true, but the default-value rule drops only false, so true is always
-        /// written and false never is.
+        /// These bools start true and are always written, whether true or false.
         /// </summary>
-        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool FirstRowAsHeader { get; set; } = true;
 
-        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore, NullValueHandling = NullValueHandling.Ignore)]
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include, NullValueHandling = NullValueHandling.Ignore)]
         public bool ShowGridLines { get; set; } = true;
 
         /// <summary>
