@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Inputs
 {
     /// <summary>
-    /// Shared input properties; value-type fields default to false or 0 and may be serialized that
+    /// Shared input properties; most value-type fields default to false or 0 and may be serialized that
     /// way if not set.
     /// </summary>
     public class Input
@@ -21,9 +21,9 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Inputs
         public bool Separator { get; set; }
         public Spacing Spacing { get; set; }
         /// <summary>
-        /// Defaults to false, so the input may be hidden unless set to true.
+        /// Defaults to true, so the input is shown unless set to false.
         /// </summary>
-        public bool IsVisible { get; set; }
+        public bool IsVisible { get; set; } = true;
         public Dictionary<string, Version> Requires { get; set; }
     }
 }
