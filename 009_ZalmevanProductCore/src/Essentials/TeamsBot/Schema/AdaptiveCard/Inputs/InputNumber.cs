@@ -4,8 +4,8 @@ using System;
 namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Inputs
 {
     /// <summary>
-    /// Number input for a card. NullValueHandling has no effect on the double members, so Max, Min
-    /// and Value are always written, as 0 when unset.
+    /// Number input for a card. Max and Min are written only when set; NullValueHandling has no
+    /// effect on the double Value, so it is always written, as 0 when unset.
     /// </summary>
     public class InputNumber : Input
     {
@@ -18,13 +18,13 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.AdaptiveCard.Inputs
         /// The number input becomes invalid when its value exceeds this value
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-        public double Max { get; set; }
+        public double? Max { get; set; }
 
         /// <summary>
-        /// Unset Min serializes as 0, which with an unset Max of 0 gives a range of 0 to 0.
+        /// Unset Min is left out, so the input has no lower bound.
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-        public double Min { get; set; }
+        public double? Min { get; set; }
 
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string Placeholder { get; set; }
