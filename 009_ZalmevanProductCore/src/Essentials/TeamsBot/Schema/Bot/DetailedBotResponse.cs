@@ -32,9 +32,9 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot
         }
         public Dictionary<string, string> FailedRecipientsWithStatusMessage
         {
-            // Keyed by display name; two failures with the same name cannot both sit in one
-            // dictionary.
-            get => IsSuccessfullExecution ? new Dictionary<string, string>() : new Dictionary<string, string>() { { RecipientDisplayName, StatusMessage } };
+            // Keyed by display name, a missing name as an empty key; two failures with the same
+            // name cannot both sit in one dictionary.
+            get => IsSuccessfullExecution ? new Dictionary<string, string>() : new Dictionary<string, string>() { { RecipientDisplayName ?? string.Empty, StatusMessage } };
             set { }
         }
 

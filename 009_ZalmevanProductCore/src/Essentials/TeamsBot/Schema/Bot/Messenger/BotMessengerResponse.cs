@@ -36,8 +36,9 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger
         }
         public Dictionary<string, string> FailedRecipientsWithStatusMessage
         {
-            // ToDictionary throws if two failed recipients share a display name.
-            get => FailedBotResponses.ToDictionary(response => response.RecipientDisplayName, response => response.BotResponse.StatusMessage);
+            // Failed recipients sharing a display name keep the first status; a missing name becomes an empty key.
+            get => FailedBotResponses.GroupBy(response => response.RecipientDisplayName ?? string.Empty)
+                                     .ToDictionary(group => group.Key, group => group.First().BotResponse.StatusMessage);
             set { }
         }
         /// <summary>
@@ -56,10 +57,9 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger
         }
         public BotResponse GetBotResponse(int tenantId, string recipientId, TeamsRecipientType recipientType)
         {
-            // FirstOrDefault returns null when nothing matches, so reading .BotResponse then
-            // throws.
+            // Returns null when nothing matches.
             return BotResponses.Where(x => x.TenantId == tenantId && x.RecipientId == recipientId && x.RecipientType == recipientType)
-                               .FirstOrDefault().BotResponse;
+                               .FirstOrDefault()?.BotResponse;
         }
 
         /// <summary>
