@@ -144,8 +144,8 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
             List<object> currentEventList = null;
             lock (lockObject)
             {
-                // Only an exact count of 25 triggers a send; because each add is preceded by this
-                // check, the list never grows past 25.
+                // Only an exact count of 25 triggers a send; addEvents also sends a full list before
+                // adding to it, so the list never grows past 25.
                 if (eventsData == null || eventsData.Count != maxEventCount)
                     return;
                 //must stop time before flush data, 
@@ -163,9 +163,16 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
         }
         private void addEvents(Dictionary<string, object> eventData)
         {
+            List<object> fullEventList = null;
             //Allow only one thread access analytics object
             lock (lockObject)
             {
+                if (eventsData != null && eventsData.Count >= maxEventCount)
+                {
+                    stopTimer();
+                    fullEventList = eventsData;
+                    eventsData = null;
+                }
                 //When the first event is received, creates a list and start time to send current events
                 if (eventsData == null)
                 {
@@ -174,6 +181,8 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
                 }
                 eventsData.Add(eventData);
             }
+            if (fullEventList != null)
+                sendEvent(GetMeasurementData(fullEventList));
         }
 
         private void createTimer()
