@@ -43,6 +43,8 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
 
         private bool saveExecutionInfoWhenExecuting;
 
+        private readonly object taskLock = new object();
+
         /// <summary>
         /// Starts the execution
         /// </summary>
@@ -160,6 +162,7 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
             catch (Exception e)
             {
                 Log.Exception(e, moduleIdentifier);
+                Failure(moduleIdentifier);
             }
             return false;
         }
@@ -170,14 +173,17 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
             // through Track.
             Task.Run(() =>
             {
-                this.Execute(moduleIdentifier, module, maxRetry);
-                if (!isInitialized)
-                    Log.Info("BatchExecutionTracker not initialized!");
-                else if (!(AppConfig.IsDevMode && _executionInfo.isExecuted) || hasExecutedAnything)
+                lock (taskLock)
                 {
-                    if (anyFailure)
-                        _executionInfo.isExecuted = false;
-                    this.Track();
+                    this.Execute(moduleIdentifier, module, maxRetry);
+                    if (!isInitialized)
+                        Log.Info("BatchExecutionTracker not initialized!");
+                    else if (!(AppConfig.IsDevMode && _executionInfo.isExecuted) || hasExecutedAnything)
+                    {
+                        if (anyFailure)
+                            _executionInfo.isExecuted = false;
+                        this.Track();
+                    }
                 }
             });
             return true;
