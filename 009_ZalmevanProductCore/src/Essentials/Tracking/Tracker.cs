@@ -191,10 +191,10 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
 
                 int value = 0;
 
-                // The tick difference is cast to int, so it wraps once the interval exceeds
-                // int.MaxValue ticks, which is about 214 seconds. For example, 100 s is
-                // 1,000,000,000 ticks and fits, while 300 s does not.
-                value = (int)(DateTime.UtcNow.Ticks - signOutTimeInTicks);
+                // The tick difference is capped at int.MaxValue ticks, which is about 214
+                // seconds. For example, 100 s is 1,000,000,000 ticks and fits, while 300 s is
+                // capped.
+                value = (int)Math.Min(DateTime.UtcNow.Ticks - signOutTimeInTicks, int.MaxValue);
 
                 UpdateUserEvent("SignOut", manualSignOut ? "manual" : "timeout", value);
             }
@@ -237,9 +237,9 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
 
             try
             {
-                // Ticks since AppStart, cast to int, with the same wrap past about 214 seconds as
-                // in SignOut.
-                int value = (int)(DateTime.UtcNow.Ticks - appStartTime);
+                // Ticks since AppStart, capped at int.MaxValue as in SignOut. No value is sent
+                // when AppStart was never called.
+                int? value = appStartTime == 0 ? (int?)null : (int)Math.Min(DateTime.UtcNow.Ticks - appStartTime, int.MaxValue);
 
                 // A null stopReason throws here, and that is logged by the catch. Reasons longer
                 // than 500 characters also send a first-500-character copy, in addition to the
