@@ -1431,16 +1431,16 @@ namespace Zalmevan.ProductCore.Essentials.ValueTransformer
 
         /// <summary>
         /// Abbreviates with whole units before the dot and the next three digits after it,
-        /// zero-padded only as far as integer division gives. For example, 2,345,678 gives "2.345M"
+        /// zero-padded to three places. For example, 2,345,678 gives "2.345M"
         /// and 1,250,000,000 gives "1.250B". All three strings are built first, and the checks
         /// below pick the largest unit the count reaches. Counts under 1000, including negative
         /// ones, are returned as plain digits.
         /// </summary>
         public static string Count_Convertor(long count)
         {
-            var Billion = $"{count / 1000000000}.{count % 1000000000 / 1000000}B";
-            var Million = $"{count / 1000000}.{count % 1000000 / 1000}M";
-            var Thousand = $"{count / 1000}.{count % 1000}K";
+            var Billion = $"{count / 1000000000}.{count % 1000000000 / 1000000:D3}B";
+            var Million = $"{count / 1000000}.{count % 1000000 / 1000:D3}M";
+            var Thousand = $"{count / 1000}.{count % 1000:D3}K";
 
             if (count >= 1000000000) return Billion;
             else if (count >= 1000000) return Million;
