@@ -178,7 +178,7 @@ namespace Zalmevan.ProductCore.HeadlessChrome
 
             HeadlessChromeLog.Dev($"Starting ExportEngine Instance with {args.ToString()}");
 
-            return ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, ApplicationName, $"--headless --disable-gpu " + args.Trim());
+            return ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, string.IsNullOrEmpty(CustomApplicationName) ? ApplicationName : CustomApplicationName, $"--headless --disable-gpu " + args.Trim());
         }
 
         public static string ConvertHtmlToPngBase64(string htmlContent, string instanceArgs = "")
@@ -208,7 +208,7 @@ namespace Zalmevan.ProductCore.HeadlessChrome
                         string args =
                             $"{CommonHeadlessExeCommand} {CommonExeCommand} --hide-scrollbars --screenshot=\"{outputImagePath}\" \"{new Uri(htmlFilePath).AbsoluteUri}\" {instanceArgs.Trim()}";
                         // Run headless Chrome to generate the PNG image
-                        ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, ApplicationName, args);
+                        ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, string.IsNullOrEmpty(CustomApplicationName) ? ApplicationName : CustomApplicationName, args);
 
                         // Check if the output image was successfully created
                         if (File.Exists(outputImagePath))
