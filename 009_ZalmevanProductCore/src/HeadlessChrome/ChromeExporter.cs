@@ -49,7 +49,7 @@ public class ChromeExporter
     private static SecurityParams securityParams = null;
     private static int MAX_ExportJob_Id = 0;
 
-    private static Dictionary<long, ExportJobData> ExportJobs = new Dictionary<long, ExportJobData>();
+    private static System.Collections.Concurrent.ConcurrentDictionary<long, ExportJobData> ExportJobs = new System.Collections.Concurrent.ConcurrentDictionary<long, ExportJobData>();
 
     public static bool isJobExist(int jobId)
     {
@@ -182,7 +182,7 @@ public class ChromeExporter
             int taskId = taskInfo.taskId;
 
             int port = NetworkUtil.GetFancyUnoccupiedPortNumber();
-            int currentExportJobId = MAX_ExportJob_Id = MAX_ExportJob_Id + 1;
+            int currentExportJobId = System.Threading.Interlocked.Increment(ref MAX_ExportJob_Id);
 
             var queryString = HttpUtility.ParseQueryString(string.Empty);
             bool overrideConfigFromUrl = true;
@@ -248,7 +248,7 @@ public class ChromeExporter
                 url = GetProductUrlWithSignature(profileId, url);
             }
 
-            ExportJobs.Add(currentExportJobId, new ExportJobData(currentExportJobId, filePath, taskId, exportConfig));
+            ExportJobs.TryAdd(currentExportJobId, new ExportJobData(currentExportJobId, filePath, taskId, exportConfig));
             HeadlessChromeLog.Info($"Starting export {paperSize}, Orientation {orientation}, ${exportConfig.Get().ToJsonString(false)}");
 
             int jobId = ChromeEngine.StartRemoteInstance(url, port);
@@ -439,7 +439,7 @@ public class ChromeExporter
             if (isIndexPage)
             {
                 outPdf.Close();
-                ExportJobs.Remove(jobId);
+                ExportJobs.TryRemove(jobId, out _);
 
                 using (SystemResourceChecker sysResourceChecker = new())
                 {
