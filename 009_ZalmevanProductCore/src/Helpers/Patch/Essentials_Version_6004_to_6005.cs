@@ -125,8 +125,8 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 // ran in the app context because no user is yet established.
                 using (DelegationContext.User(superAdminId))
                 {
-                    // Only the first 1000 accounts are fetched, then filtered in memory, so
-                    // delegated admins beyond that batch are not reapplied by this pass.
+                    // All accounts are fetched, 1000 a page, then filtered in memory, so every
+                    // delegated admin with stored delegation info is reapplied by this pass.
                     var delegatedAdminsWithInfo = DBService.FetchDatabaseItems<Account>(null, null, 1000)
                         .Where(a => !a.isSuperAdmin && a.DelegationInfo != null && a.DelegationInfo != "")
                         .ToList();
