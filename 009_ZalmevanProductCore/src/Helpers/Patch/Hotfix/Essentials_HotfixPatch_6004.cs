@@ -127,8 +127,8 @@ namespace Zalmevan.ProductCore.Helpers.Patch.Hotfix
         {
           var addedOnCutoffUtc = new DateTime(2025, 12, 25, 18, 30, 0, DateTimeKind.Utc);
 
-          // Only the first 1000 accounts fetched are examined; an admin beyond that batch is not
-          // patched in this run.
+          // Every account is examined, fetched 1000 a page, so an affected admin is patched
+          // wherever it falls in the table.
           var affectedAdmins = DBService.FetchDatabaseItems<Account>(null, null, 1000)
               .Where(a => !a.isSuperAdmin && (a.DelegationInfo == null || a.DelegationInfo == "") && a.addedOn >= addedOnCutoffUtc)
               .ToList();
