@@ -342,17 +342,15 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine
                                 var dd =getAggreagationColumnNameFromBaseTableNameColumnNameForJoin(tableNameRightAlaised,aggregationViewTableLeft,rightColumnName);
                                 if(dd.IsNullOrEmpty())
                                 return false;
-                                replacedJoinCondtion.Replace("."+rightColumnName,"."+dd);
-                                replacedJoinCondtion.Replace(leftPartSplit[0]+".",aggregationViewTableLeft+".");
+                                replacedJoinCondtion= replacedJoinCondtion.Replace(leftPartSplit[0]+"."+rightColumnName,aggregationViewTableLeft+"."+dd.Split(':')[0]);
 
                             }
-                            else if(aggregationTablesName[tableNameRightAlaised].Contains(aggregationViewClassNameRight))
+                            else if(aggregationTablesName[rightClassName].Contains(aggregationViewClassNameRight))
                             {
                                 var dd =getAggreagationColumnNameFromBaseTableNameColumnNameForJoin(tableNameRightAlaised,aggregationViewTableRight,rightColumnName);
                                 if(dd.IsNullOrEmpty())
                                 return false;
-                                replacedJoinCondtion.Replace("."+rightColumnName,"."+dd);
-                                replacedJoinCondtion.Replace(leftPartSplit[0]+".",aggregationViewTableRight+".");
+                                replacedJoinCondtion= replacedJoinCondtion.Replace(leftPartSplit[0]+"."+rightColumnName,aggregationViewTableRight+"."+dd.Split(':')[0]);
 
                             }
                         }
