@@ -63,7 +63,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Engine.Utils
                 // A cache hit returns before the metadata below is read.
                 if (columnsNameWithTableNameForViewColumnName[baseViewClassName].ContainsKey(attributeName))
                     return columnsNameWithTableNameForViewColumnName[baseViewClassName][attributeName];
-                string baseViewTableName =  CommonUtils.getClassNameFromTableName(baseViewClassName);
+                string baseViewTableName =  CommonUtils.getTableNameFromClassName(baseViewClassName);
                 
                 // Each entry's list holds the source table or alias at index 0 and its real column
                 // at index 1.
