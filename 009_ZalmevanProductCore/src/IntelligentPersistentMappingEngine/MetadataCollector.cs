@@ -171,9 +171,9 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
         try
         {
             var viewName = "";
-            var viewQuery = "select view_definition from information_schema.views   where table_schema = 'public' and table_name !='office365_do_directory_role_member_view'";
+            var viewQuery = "select view_definition from information_schema.views   where table_schema = 'public' and table_name !='office365_do_directory_role_member_view' order by table_name";
             var metaDataResults = DBService.GetSession().CreateSQLQuery(viewQuery).List<string>().ToList();
-            viewQuery = "select table_name from information_schema.views   where table_schema = 'public' and table_name != 'office365_do_directory_role_member_view'";
+            viewQuery = "select table_name from information_schema.views   where table_schema = 'public' and table_name != 'office365_do_directory_role_member_view' order by table_name";
             var metaDataViewNames = DBService.GetSession().CreateSQLQuery(viewQuery).List<string>().ToList();
             string[] viewsToParse = new string[] { "FROM" };
             var count = 0;
@@ -353,6 +353,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
                 catch (Exception ex)
                 {
                     Log.Exception(ex);
+                    ++count;
                 }
             }
             var c = 0;
@@ -361,7 +362,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
             foreach (var data in metaDataResults)
             {
                 string key = metaDataViewNames[c];
-                Dictionary<string, string> activeAliasNames = tableNamesWithTheirAliasNames[key];
+                Dictionary<string, string> activeAliasNames = tableNamesWithTheirAliasNames.ContainsKey(key) ? tableNamesWithTheirAliasNames[key] : new();
                 var viewType = PersistentManager.NHibernatePersistentManager.GetClassForTableName(key) ?? key;
                 Dictionary<string, List<string>> tempColumnMapping = new();
                 HashSet<string> tempTableNamesUsed = new();
@@ -395,7 +396,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
                                 if (splitData.Length > 1)
                                 {
                                     var aliasName = splitData[1].Replace("\n", "").Replace(" ", "");
-                                    tempColumnMapping[aliasName] = new List<string> { tableName, aliasName };
+                                    tempColumnMapping[aliasName] = new List<string> { tableName, fieldName };
                                     if (!viewRealColumnNamesWithTheirAliasColumnName.ContainsKey(key))
                                     {
                                         viewRealColumnNamesWithTheirAliasColumnName[key] = new();
@@ -620,7 +621,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
             string att = Regex.Replace(value, colCondRegexPattern, "");
             if (tableAliasNames.ContainsKey(tableName))
             {
-                att.Replace(tableName, tableAliasNames[tableName]);
+                att = att.Replace(tableName + ".", tableAliasNames[tableName] + ".");
                 tableName = tableAliasNames[tableName];
             }
             // Each side of the comparison is recorded under its real table when the alias is
@@ -659,7 +660,7 @@ from pg_stat_user_tables where relname = :p1 ").SetParameter("p1", tableName);
                         if (conditionQuery.Contains(key.Key + "."))
                             conditionQuery = conditionQuery.Replace(key.Key + ".", key.Value + ".");
                         if (conditionQuery.Contains(" " + key.Key + " "))
-                            conditionQuery = conditionQuery.Replace(" " + key.Key + " ", key.Value + " ");
+                            conditionQuery = conditionQuery.Replace(" " + key.Key + " ", " " + key.Value + " ");
                     }
                     // The joined table's name is swapped for the other side's table in the text.
                     conditionQuery = conditionQuery.Replace(fromTable + " ", toTable + " ");

@@ -20,15 +20,14 @@ namespace Zalmevan.ProductCore.NewDbperformace
                 var viewName = "";
 
                
-                string viewsQuery = @"select view_definition from information_schema.views   where table_schema = 'public' and table_name !='office365_do_directory_role_member_view'";
+                string viewsQuery = @"select view_definition from information_schema.views   where table_schema = 'public' and table_name !='office365_do_directory_role_member_view' order by table_name";
 
       
 
-                // The two queries are matched purely by position, so both must return views in the
-                // same order; nothing here sorts them.
+                // The two queries are matched purely by position, so both sort the views by name.
                 List<string> viewDefinitionList = DbPerformance.getSqlQueryResults<string>(viewsQuery);
 
-                viewsQuery = @"select table_name from information_schema.views   where table_schema = 'public' and table_name != 'office365_do_directory_role_member_view'";
+                viewsQuery = @"select table_name from information_schema.views   where table_schema = 'public' and table_name != 'office365_do_directory_role_member_view' order by table_name";
 
                 List<string> viewNameList = DbPerformance.getSqlQueryResults<string>(viewsQuery);
 
