@@ -21,7 +21,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
     public abstract class AbstractSourceMapper : IColumnMapper,IFilterMapper
     {
         /// <summary>
-        /// Cache keyed by the JSON of the scope filter value, shared by every mapper subclass; each
+        /// Cache keyed by the target type and the JSON of the scope filter value, shared by every mapper subclass; each
         /// entry holds whether rows were found and when that was checked.
         /// </summary>
         protected static IDictionary<string, (bool, DateTime)> hasDataForTenant = new ConcurrentDictionary<string, (bool, DateTime)>();
@@ -194,7 +194,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
 
                 // A cached true is trusted with no expiry; a cached false is trusted for only ten
                 // minutes, after which the table is queried again.
-                if (hasDataForTenant.TryGetValue(value.ToJsonString(), out var tuple))
+                if (hasDataForTenant.TryGetValue(targetType.FullName + ":" + value.ToJsonString(), out var tuple))
                 {
                     if (tuple.Item1)
                         return true;
@@ -211,7 +211,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                         ReportRule reportRule = scopeData.filter;
                         ICriterion criterion = ReportHelper.GetRestriction(attrName, (ComparisonOperator)reportRule.condition, value);
                         bool result = checkDataExistsForCriteria(criterion);
-                        hasDataForTenant[value.ToJsonString()] = (result, DateTime.Now);
+                        hasDataForTenant[targetType.FullName + ":" + value.ToJsonString()] = (result, DateTime.Now);
                         return result;
                     }
                     else
@@ -229,7 +229,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                             if (columnName.IsNullOrEmpty()) return false; 
                             ICriterion criterion = ReportHelper.GetRestriction(columnName, (ComparisonOperator)reportRule.condition, value);
                             bool result = checkDataExistsForCriteria(criterion);
-                            hasDataForTenant[value.ToJsonString()] = (result, DateTime.Now);
+                            hasDataForTenant[targetType.FullName + ":" + value.ToJsonString()] = (result, DateTime.Now);
                             return result;
                         }
                     }
