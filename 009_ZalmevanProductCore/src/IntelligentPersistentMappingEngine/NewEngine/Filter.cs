@@ -153,9 +153,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
 
 
                     // Collection case: true when every item of the other value is in this value,
-                    // i.e. the other is a subset. Strings are IEnumerable too, so two strings
-                    // compare character by character here.
-                    if (other.value is IEnumerable && this.value is IEnumerable)
+                    // i.e. the other is a subset. Strings are IEnumerable too, but are left to
+                    // the plain equality below.
+                    if (other.value is IEnumerable && this.value is IEnumerable && !(other.value is String) && !(this.value is String))
                     {
                         IEnumerable otherIEnumerable = ((IEnumerable)other.value);
                         IEnumerable thisIEnumerable = ((IEnumerable)this.value);
