@@ -1,6 +1,7 @@
 using Zalmevan.Common.Utils.nHibernate;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 using Zalmevan.ProductCore.Persistence;
+using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion;
@@ -573,6 +574,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 if (_criteriaImpl.GetRootEntityTypeIfAvailable().Equals(criterionInput.criteriaTransformer.abstractSourceMapper.getSourceType()))
                 {
                     _criteriaImpl = (CriteriaImpl)(object)ICriteriaTransFormer.getTranformedCriteria(_criteriaImpl, true);
+                    _detachedCriteria = new ConvertedDetachedCriteria(_criteriaImpl);
                 }
                 string criteriaType = ((ICriterion)criterionInput.criterion).GetType().Name;
                 ConstructorInfo constructor = null; object[] parameters = null;
@@ -637,6 +639,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 if (_criteriaImpl.GetRootEntityTypeIfAvailable().Equals(criterionInput.criteriaTransformer.abstractSourceMapper.getSourceType()))
                 {
                     _criteriaImpl = (CriteriaImpl)(object)ICriteriaTransFormer.getTranformedCriteria(_criteriaImpl, true);
+                    _detachedCriteria = new ConvertedDetachedCriteria(_criteriaImpl);
                 }
                 Filter filter = new Filter { propertyName = propertyName.ToString(), criterionType = ((ICriterion)criterionInput.criterion).GetType(),@operator = op.ToString(),value = _criteriaImpl.GetType()};
 
@@ -876,13 +879,8 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                     ProjectionOutput projectionOutput = RegisterProjectionTransformerFunctions.projectionTransformers[projection.GetType().Name](projectionInput);
                     if (projectionOutput.isSucess)
                     {
-                        // The escape character is stored boxed, so it is unboxed into a nullable
-                        // char. It stays null when absent.
-                        char? _char = new char?();
-                        if (escapeChar != null)
-                            _char = (char)escapeChar;
-
-                        var alternativeCriteiron = new LikeExpression(projectionOutput.propertyName, value.ToString(), _char, ignoreCase);
+                        // A projection takes no escape character, so only the case rule is carried over.
+                        var alternativeCriteiron = ignoreCase ? new InsensitiveLikeExpression(projectionOutput.alternativeProjection, value.ToString(), MatchMode.Exact) : (AbstractCriterion)new LikeExpression(projectionOutput.alternativeProjection, value.ToString(), MatchMode.Exact);
 
                         return new CriterionOutput { isSucess = true, alternativePropertyName = projectionOutput.alternativePropertyName, Operator = "like", alternativeCriteiron = alternativeCriteiron, CriteiornType = _criterion.GetType(),value = value,actualAggregation=projectionOutput.propertyName};
                     }
