@@ -238,8 +238,8 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                         {
                             Dictionary<string, List<int>> aggregationColumns = baseToAggregationColumnNamesWithGroupIds[tempAggregationColumnKey][realSourceColumnName];
                             List<int> restrictedGroupsIds = new List<int>();
-                            // Only the first summary column entry is examined, because every path
-                            // through the loop body returns.
+                            // Summary column entries are examined in turn until one matches with
+                            // a non-empty set of group ids.
                             foreach (KeyValuePair<string, List<int>> pair in aggregationColumns)
                             {
                                 sourceColumnName = pair.Key;
@@ -276,10 +276,10 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                                     }
                                 }
                                 // Also reached when none of the three branches matched, so an
-                                // unmatched column yields null rather than a partial result.
+                                // unmatched column moves on to the next entry rather than a partial result.
                                 if (restrictedGroupsIds.Count == 0)
                                 {
-                                    return null;
+                                    continue;
                                 }
                                 eligibleGroupsIds[tempAggregationColumnKey] = restrictedGroupsIds;
                                 return alterntiveColumn;
@@ -292,8 +292,8 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                 {
                     // The row count can only be rewritten when exactly one source/target table
                     // pair has a row-count column. A second hit returns null as ambiguous.
-                    HashSet<string> targetTables = MetadataCollector.viewNameToTablesName[targetType.Name];
-                    HashSet<string> sourceTables = MetadataCollector.viewNameToTablesName[sourceType.Name];
+                    HashSet<string> targetTables = MetadataCollector.viewNameToTablesName[targetType.FullName];
+                    HashSet<string> sourceTables = MetadataCollector.viewNameToTablesName[sourceType.FullName];
                     string found = "";
                     foreach (string? targetTable in targetTables)
                     {
