@@ -725,8 +725,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                                 // against the summary table.
                                 if (mappedName.IsNullOrEmpty()) return false;
 
-                                convertedCOndition.Replace("." + Name, "." + mappedName);
-                                convertedCOndition.Replace(RHSSplit[0] + ".", aggregationViewTableLeft + ".");
+                                convertedCOndition = convertedCOndition.Replace(RHSSplit[0] + "." + Name, aggregationViewTableLeft + "." + mappedName.Split(':')[0]);
 
                             }
                             else if(aggregationTablesName[className].Contains(aggregationTableNameRightClassName))
@@ -735,8 +734,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
 
                                 if (mappedName.IsNullOrEmpty()) return false;
 
-                                convertedCOndition.Replace("." + Name, "." + mappedName );
-                                convertedCOndition.Replace(RHSSplit[0] + ".", aggregationViewTableRight + ".");
+                                convertedCOndition = convertedCOndition.Replace(RHSSplit[0] + "." + Name, aggregationViewTableRight + "." + mappedName.Split(':')[0]);
                             }
 
                         }
@@ -889,9 +887,8 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                     int groupId = -1;
                     foreach (var renameGroupInd in cols)
                     {
-                        // Max() over the lists picks the greatest list by comparer before its ids
-                        // are scanned.
-                        foreach (int id in renameGroupInd.Values.Max())
+                        // The ids of every list are scanned for the greatest.
+                        foreach (int id in renameGroupInd.Values.SelectMany(x => x))
                         {
                             if (groupId < id)
                             {
@@ -899,13 +896,13 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                             }
                         }
                     }
-                    currentGroupIdForKey[key] = groupId++;
+                    currentGroupIdForKey[key] = ++groupId;
                     return groupId;
                 }
                 else
                 {
-                    var toBeReturned = currentGroupIdForKey[key];
-                    currentGroupIdForKey[key] = currentGroupIdForKey[key]++;
+                    var toBeReturned = currentGroupIdForKey[key] + 1;
+                    currentGroupIdForKey[key] = toBeReturned;
                     return toBeReturned;
 
                 }
@@ -966,7 +963,8 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.Aggreg
                 if (criterions != null)
                 {
                     //rawrequestCriterionList
-                    filtersUsedDuringAggregation[key] = new Dictionary<int, List<Filter>>() { { groupId, new List<Filter>() } };
+                    if (!filtersUsedDuringAggregation.ContainsKey(key)) filtersUsedDuringAggregation[key] = new Dictionary<int, List<Filter>>();
+                    filtersUsedDuringAggregation[key][groupId] = new List<Filter>();
                     // Criteria are converted against the base class's persistent model type so
                     // that filters can be applied at report time.
                     foreach (var item in CommonUtils.convertICriterionToFilter(criterions, ReportConfigCache.GetPersistentModelType(baseClassName, true)))
