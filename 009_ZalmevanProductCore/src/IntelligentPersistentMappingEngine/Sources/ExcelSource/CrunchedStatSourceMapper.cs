@@ -140,7 +140,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
 
 
         /// <summary>
-        /// Records a filter from the input, then looks for a precomputed column whose key contains
+        /// Records a filter from the input, then looks for a precomputed column whose key's first part is
         /// the requested column name. If nothing matches, it falls back to the base mapping.
         /// </summary>
         public override IAlterntiveColumn getALternativeColumn(IAlternativeColumnInput alternativeColumnInput)
@@ -157,7 +157,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                 alternativeFilterColumns = CrunchedStatSourceMapperProvider.columnFiltersAsFilter[intendedType];
                 // Keys are split on ':' below, with index 1 as the target column and index 2 as
                 // the stored aggregation, so each key needs at least three parts.
-                var alternativeColumnsWithFilter = CrunchedStatSourceMapperProvider.columnFiltersAsFilter[intendedType].Where(x => x.Key.Contains(alternativeColumnInput.getColumnName())).ToList();
+                var alternativeColumnsWithFilter = CrunchedStatSourceMapperProvider.columnFiltersAsFilter[intendedType].Where(x => x.Key.Split(":")[0] == alternativeColumnInput.getColumnName()).ToList();
 
                 // Sorts in descending order of the filter count in the first group, so the most
                 // specific precomputed column is tried first.
@@ -194,8 +194,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                                 // Eligible groups narrow across calls to the intersection of every
                                 // matched column's groups. For example, {1,2,3} followed by
                                 // {2,3,4} leaves {2,3}.
-                                if (eligibleGroupsIds == null) eligibleGroupsIds = alternativeColumnWithFilter.Value.Keys.ToList().ToList();
-                                eligibleGroupsIds = eligibleGroupsIds.Where(x => alternativeColumnWithFilter.Value.Keys.ToList().Contains(x)).ToList();
+                                var narrowedGroupsIds = (eligibleGroupsIds ?? alternativeColumnWithFilter.Value.Keys.ToList()).Where(x => alternativeColumnWithFilter.Value.Keys.ToList().Contains(x)).ToList();
+                                if (narrowedGroupsIds.Count == 0) continue;
+                                eligibleGroupsIds = narrowedGroupsIds;
                                 eligibleGroupsIds.ForEach(x =>
                                 {
                                     // Conditions accumulate per group, so matching several columns
