@@ -218,7 +218,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                         }
                     }
                 }
-                else if (crunchedStatsMappingConfig.condition.Equals("AggWithCondition", StringComparison.OrdinalIgnoreCase) && crunchedStatsMappingConfig.groupById == 0)
+                else if (String.Equals(crunchedStatsMappingConfig.condition, "AggWithCondition", StringComparison.OrdinalIgnoreCase) && crunchedStatsMappingConfig.groupById == 0)
                 {
                     var rules = crunchedStatsMappingConfig.columnCondition;
                     if(!crunchedStatsMappingConfig.isPrimaryIdentifier)
@@ -262,7 +262,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                 // plain Excel branch, for example rows with a nonzero groupById. canSkip stops
                 // rows that were already registered in the branch above from being registered
                 // twice.
-                if (crunchedStatsMappingConfig.condition.Equals("AggWithCondition", StringComparison.OrdinalIgnoreCase) && !canSkip)
+                if (String.Equals(crunchedStatsMappingConfig.condition, "AggWithCondition", StringComparison.OrdinalIgnoreCase) && !canSkip)
                 {
                     addAggregationWithCondition(crunchedStatsMappingConfig);
                 }
