@@ -157,7 +157,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources
                     ICriteriaTransFormer transFormer = new ICriteriaTransFormer(sourceMapper);
                     for (int i = 0; i < projections.Length; i++)
                     {
-                        if ((projections[i].IsGrouped == false && projections.IsAggregate == false))
+                        if ((projections[i].IsGrouped == false && projections[i].IsAggregate == false))
                         {
 
                             // The transformer is picked by the projection's runtime type name, so
