@@ -27,9 +27,12 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.Data
             var productData = Get(context);
             if (productData != null)
             {
-                if (productData.ContainsKey(serviceId))
+                lock (productData)
                 {
-                    return productData[serviceId];
+                    if (productData.ContainsKey(serviceId))
+                    {
+                        return productData[serviceId];
+                    }
                 }
             }
             return null;
@@ -41,10 +44,13 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.Data
         /// </summary>
         public static void Set(string context,int serviceId, object _data)
         {
-            // The inner Dictionary is not thread-safe even though the outer map is.
-            if (!Data.ContainsKey(context)) Data[context] = new Dictionary<int, object>();
-            if ((Data[context]).NotContainsKey(serviceId)) Data[context][serviceId] = null;
-            Data[context][serviceId] = _data;
+            // The inner Dictionary is not thread-safe even though the outer map is, so access to it is locked.
+            var map = Data.GetOrAdd(context, _ => new Dictionary<int, object>());
+            lock (map)
+            {
+                if (map.NotContainsKey(serviceId)) map[serviceId] = null;
+                map[serviceId] = _data;
+            }
         }
     }
 }
