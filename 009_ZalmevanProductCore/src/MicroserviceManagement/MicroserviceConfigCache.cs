@@ -364,7 +364,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement
 				foreach (var productId in allowedProducts)
 				{
 					var service = GetMicroserviceById(productId);
-					if(!service.isUnderDevelopment || AppConfig.IsDevMode)
+					if(service != null && (!service.isUnderDevelopment || AppConfig.IsDevMode))
 						finalProductIds.Add(productId);
 				}
 				
