@@ -8,8 +8,9 @@ using Newtonsoft.Json;
 namespace Zalmevan.ProductCore.MiddleWare
 {
     /// <summary>
-    /// Action filter that rebinds the first class-typed or body-bound parameter from the raw JSON
-    /// body. This replaces whatever model binding produced. Nulls and unknown members are ignored.
+    /// Action filter that rebinds the body-bound parameter, else the first non-string class-typed
+    /// one with no binding source, from the raw JSON body. This replaces whatever model binding
+    /// produced. Nulls and unknown members are ignored.
     /// </summary>
     public class BodyParserMiddleware : ActionFilterAttribute
     {
@@ -33,12 +34,14 @@ namespace Zalmevan.ProductCore.MiddleWare
                     {
                         if (request.Method.ToLower() == "post")
                         {
-                            // Any class-typed parameter matches, so an action with a class
-                            // parameter before the body one would receive the body in the wrong
-                            // argument.
+                            // A body-bound parameter is preferred; otherwise the first class-typed
+                            // parameter that is not a string and not bound from another source.
                             var parameter = filterContext.ActionDescriptor.Parameters.
+                                            FirstOrDefault(p => p.BindingInfo?.BindingSource?.Id == "Body")
+                                            ?? filterContext.ActionDescriptor.Parameters.
                                             FirstOrDefault(p => p.ParameterType.IsClass
-                                            || p.BindingInfo?.BindingSource?.Id == "Body");
+                                            && p.ParameterType != typeof(string)
+                                            && p.BindingInfo?.BindingSource == null);
                             if (parameter != null)
                             {
                                 var parameterValue = JsonConvert.DeserializeObject(bodyAsText, parameter.ParameterType, new JsonSerializerSettings
