@@ -28,12 +28,19 @@ public class DeChunkerMiddleware
                 context.Response.Headers.ContentLength = length;
                 return Task.CompletedTask;
             });
-            await _next(context);
-            // Measured after the pipeline finishes, e.g. 1200 bytes written gives Content-Length
-            // 1200.
-            length = context.Response.Body.Length;
-            context.Response.Body.Seek(0, SeekOrigin.Begin);
-            await responseBody.CopyToAsync(originalBodyStream);
+            try
+            {
+                await _next(context);
+                // Measured after the pipeline finishes, e.g. 1200 bytes written gives Content-Length
+                // 1200.
+                length = context.Response.Body.Length;
+                context.Response.Body.Seek(0, SeekOrigin.Begin);
+                await responseBody.CopyToAsync(originalBodyStream);
+            }
+            finally
+            {
+                context.Response.Body = originalBodyStream;
+            }
         }
     }
 }
