@@ -25,8 +25,8 @@ namespace Zalmevan.ProductCore.MiddleWare
         /// <returns>task</returns>
         public async Task InvokeAsync(HttpContext context)
         {
-            // Exceptions are only logged, not rethrown, so the client gets whatever status and
-            // partial body were already set, 200 by default.
+            // Exceptions are logged and answered with a 500 JSON error response,
+            // unless the response has already started.
             try
             {
                 await this._next(context);
@@ -37,6 +37,7 @@ namespace Zalmevan.ProductCore.MiddleWare
                 var path = context.Request.GetDisplayUrl();
                 Log.Error("API ENDPOINT : " + path);
                 Log.Exception(ex);
+                await HandleExceptionAsync(context, ex);
             }
         }
 
