@@ -44,7 +44,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
         static IDictionary<string, List<IndexMetaData>> indexQueries = new Dictionary<string, List<IndexMetaData>>();
         /// <summary>
         /// Returns the executed CREATE INDEX statement, or a message string when the report is
-        /// grouped or aggregated or an identical index is already cached.
+        /// grouped or aggregated, has no sort options, or an identical index is already cached.
         /// </summary>
         public static string createIndexDynamically(int reportId, ReportDetails reportDetails, Type classType)
         {
@@ -68,6 +68,10 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
             //adding default sort options if it is not available in the user input ( we cannot take all sort options as it will be  in efficient since he sequence of the columns
             // needs to be taken care)
             reportDetails.sortOptions = ((reportDetails.sortOptions == null || reportDetails.sortOptions.Count <= 0) ? ReportConfigCache.Get(reportId, 0).sortBy : reportDetails.sortOptions);
+            if (reportDetails.sortOptions == null || reportDetails.sortOptions.Count <= 0)
+            {
+                return "can't do index for reports without sort options";
+            }
             // Only the first sort option builds the comparer, so for views the first sort column
             // decides which table gets the index; later columns on other tables are skipped.
             foreach (KeyValuePair<string, int> sortOption in reportDetails.sortOptions)
@@ -96,6 +100,8 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
             string sortColumnKeys = "(";
             foreach (KeyValuePair<string, int> keyValuePair in columnsToBeIndexed)
             {
+                if (sortColumnKeys != "(")
+                    sortColumnKeys += ", ";
                 sortColumnKeys += ConvertIntoColumnName(keyValuePair.Key);
                 // A sort value of 1 means ascending; any other value is treated as descending.
                 if (keyValuePair.Value == 1)
@@ -241,7 +247,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
         }
 
         /// <summary>
-        /// Produces e.g. "(name ASC age DESC )" for {name:1, age:0}; the column names are not
+        /// Produces e.g. "(name ASC , age DESC )" for {name:1, age:0}; the column names are
         /// comma-separated.
         /// </summary>
         public static string getSortKeysForBtree(IDictionary<string, int> sortColumns)
@@ -250,6 +256,8 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
             sortColumnKeys.Append("(");
             foreach (var sortColumn in sortColumns)
             {
+                if (sortColumnKeys.Length > 1)
+                    sortColumnKeys.Append(", ");
                 sortColumnKeys.Append(ConvertIntoColumnName(sortColumn.Key));
                 if (sortColumn.Value == 1)
                     sortColumnKeys.Append(" ASC ");
