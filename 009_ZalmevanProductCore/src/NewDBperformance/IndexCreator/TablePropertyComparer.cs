@@ -82,9 +82,9 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
             alternativePropertyName = null;
             for (int i = 0; i < propertyNames.Count; i++)
             {
-                // This is a substring match, so "name" also matches a property such as "userName";
+                // This is an exact name match;
                 // the name returned is the one the caller passed in.
-                if (propertyNames[i].Contains(propertyName))
+                if (propertyNames[i].Equals(propertyName))
                 {
                     alternativePropertyName = propertyName;
                     return true;
