@@ -211,7 +211,7 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                     }
                                     else
                                     {
-                                        dRoot = dRoot + 1 / Math.Pow(10, 1);
+                                        dRoot = dRoot + stackOfDummy.Peek() / Math.Pow(10, 1);
                                     }
                                     stack.Push(dRoot);
                                 }
@@ -325,7 +325,7 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                 {
                                     // The ratio of estimated rows to actual rows. With 0 actual
                                     // rows this gives Infinity or NaN, not an exception.
-                                    queryStats[i.Key]["General"]["Estimated Times"] = ((float.Parse(queryStats[i.Key]["General"]["Plan Rows"], CultureInfo.InstalledUICulture.NumberFormat)) / (float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat))).ToString();
+                                    queryStats[i.Key]["General"]["Estimated Times"] = ((float.Parse(queryStats[i.Key]["General"]["Plan Rows"], CultureInfo.InvariantCulture.NumberFormat)) / (float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat))).ToString();
                                 }
                             }
                             if (j.Key.Equals("Actual Total Time"))
@@ -337,17 +337,17 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                     {
                                         Log.Info($"the second key is " + initial_time);
                                         isTrue = false;
-                                        // A node's own time is its Actual Total Time minus that of
-                                        // its first child, for example 10.5 − 7.5 = 3 ms. Without
+                                        // A node's own time is its Actual Total Time minus those of
+                                        // its children, for example 10.5 − 7.5 = 3 ms. Without
                                         // a child, its startup time is subtracted instead. This
                                         // relies on "Actual Startup Time" having been read before
                                         // "Actual Total Time" in the node.
-                                        queryStats[i.Key]["General"]["Time Taken"] = ((float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat)) - (float.Parse(jsonParser[initial_time]["Actual Total Time"], CultureInfo.InstalledUICulture.NumberFormat))).ToString() + "ms";
+                                        queryStats[i.Key]["General"]["Time Taken"] = ((float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat)) - sumChildTotals(jsonParser, i.Key, "Actual Total Time")).ToString(CultureInfo.InvariantCulture) + "ms";
                                     }
                                 }
                                 if (isTrue == true)
                                 {
-                                    queryStats[i.Key]["General"]["Time Taken"] = ((float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat)) - (float.Parse(queryStats[i.Key]["General"]["Actual Startup Time"], CultureInfo.InstalledUICulture.NumberFormat))).ToString() + "ms";
+                                    queryStats[i.Key]["General"]["Time Taken"] = ((float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat)) - (float.Parse(queryStats[i.Key]["General"]["Actual Startup Time"], CultureInfo.InvariantCulture.NumberFormat))).ToString(CultureInfo.InvariantCulture) + "ms";
                                 }
                                 // nodeType is the value from the last Node Type key seen. This is
                                 // correct only when Node Type comes before the time key, which
@@ -355,9 +355,8 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                 nodeTypeStats[nodeType].Add(" Time Taken : " + queryStats[i.Key]["General"]["Time Taken"]);
                                 Log.Info("the overall time is " + duration);
                                 // Example: 3 ms out of a 12 ms duration gives 25%. Parsing uses
-                                // the installed UI culture, so a comma decimal locale misreads the
-                                // "." in the values.
-                                queryStats[i.Key]["General"]["Execution Time Percentage"] = (((float.Parse((queryStats[i.Key]["General"]["Time Taken"]).Replace("ms", ""), CultureInfo.InstalledUICulture.NumberFormat)) / (float.Parse(duration, CultureInfo.InstalledUICulture.NumberFormat))) * 100).ToString() + "%";
+                                // the invariant culture, matching the "." in the values.
+                                queryStats[i.Key]["General"]["Execution Time Percentage"] = (((float.Parse((queryStats[i.Key]["General"]["Time Taken"]).Replace("ms", ""), CultureInfo.InvariantCulture.NumberFormat)) / (float.Parse(duration, CultureInfo.InvariantCulture.NumberFormat))) * 100).ToString() + "%";
                                 nodeTypeStats[nodeType].Add(" Ratio of Time taken to overall time in Percentage : " + queryStats[i.Key]["General"]["Execution Time Percentage"]);
                                 // tableFound and indexFound are reset for each node, so these only
                                 // fire when Relation Name or Index Name came before Actual Total
@@ -380,19 +379,19 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                 {
                                     if (jsonParser[initial_time].ContainsKey("Total Cost"))
                                     {
-                                        Log.Info("the first total cost is " + float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat).ToString());
-                                        Log.Info("the second total cost is " + float.Parse(jsonParser[initial_time]["Total Cost"], CultureInfo.InstalledUICulture.NumberFormat).ToString());
+                                        Log.Info("the first total cost is " + float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat).ToString());
+                                        Log.Info("the second total cost is " + float.Parse(jsonParser[initial_time]["Total Cost"], CultureInfo.InvariantCulture.NumberFormat).ToString());
                                         isTrue = false;
                                         // The cost is only recorded when the difference from the
-                                        // first child is positive. Otherwise Cost stays unset for
+                                        // children is positive. Otherwise Cost stays unset for
                                         // this node.
-                                        if (float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat) - float.Parse(jsonParser[initial_time]["Total Cost"], CultureInfo.InstalledUICulture.NumberFormat) > 0)
-                                            queryStats[i.Key]["General"]["Cost"] = (float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat) - float.Parse(jsonParser[initial_time]["Total Cost"], CultureInfo.InstalledUICulture.NumberFormat)).ToString();
+                                        if (float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat) - sumChildTotals(jsonParser, i.Key, "Total Cost") > 0)
+                                            queryStats[i.Key]["General"]["Cost"] = (float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat) - sumChildTotals(jsonParser, i.Key, "Total Cost")).ToString();
                                     }
                                 }
                                 if (isTrue == true)
                                 {
-                                    queryStats[i.Key]["General"]["Cost"] = (float.Parse(j.Value.Replace("ms", ""), CultureInfo.InstalledUICulture.NumberFormat)).ToString();
+                                    queryStats[i.Key]["General"]["Cost"] = (float.Parse(j.Value.Replace("ms", ""), CultureInfo.InvariantCulture.NumberFormat)).ToString();
                                 }
                             }
                             if(j.Key.Equals("Actual Loops"))
@@ -400,7 +399,7 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                 // Actual Rows from the plan are per loop, so they are multiplied
                                 // by the loop count, for example 5 rows × 4 loops = 20. This needs
                                 // Actual Rows to come before Actual Loops.
-                                queryStats[i.Key]["General"]["Actual Rows"] = (float.Parse(queryStats[i.Key]["General"]["Actual Rows"], CultureInfo.InstalledUICulture.NumberFormat) * float.Parse(j.Value, CultureInfo.InstalledUICulture.NumberFormat)).ToString();
+                                queryStats[i.Key]["General"]["Actual Rows"] = (float.Parse(queryStats[i.Key]["General"]["Actual Rows"], CultureInfo.InvariantCulture.NumberFormat) * float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat)).ToString();
                             }
                         }
                         else if (inputOutputkeystofind.Contains(j.Key))
@@ -510,6 +509,21 @@ namespace Zalmevan.ProductCore.NewDBperformance
             {
             }
             return jsondata;
+        }
+
+        private static float sumChildTotals(Dictionary<string, Dictionary<string, string>> jsonParser, string parentKey, string field)
+        {
+            double parent = double.Parse(parentKey);
+            int length = parentKey.Length - 1;
+            float sum = 0;
+            for (int n = 1; ; n++)
+            {
+                string childKey = (parent + n / Math.Pow(10, length != 0 ? length : 1)).ToString();
+                if (!jsonParser.ContainsKey(childKey) || !jsonParser[childKey].ContainsKey(field))
+                    break;
+                sum += float.Parse(jsonParser[childKey][field], CultureInfo.InvariantCulture.NumberFormat);
+            }
+            return sum;
         }
     }
 }
