@@ -182,7 +182,7 @@ namespace Zalmevan.ProductCore.NewDBperformance
                     $"select indexrelname , idx_scan ,idx_tup_read ,idx_tup_fetch from pg_stat_all_indexes where relid =  cast('{escapedTableName}' as regclass)";
                 List<object[]> indexUsageStats = new List<object[]>();
                 // When this query fails, the error is logged and the table goes on with no scan
-                // statistics. Any index listed for it then fails at the scan lookup further down.
+                // statistics. Any index listed for it is then skipped further down.
                 try
                 {
                     indexUsageStats =
@@ -204,13 +204,20 @@ namespace Zalmevan.ProductCore.NewDBperformance
 
                 // The CSV field and the database column are written in the same order as the
                 // headers. If an exception is thrown partway through a row, the CSV keeps its
-                // partial fields, and the next table's fields continue on that same record,
-                // because NextRecord is not reached.
+                // partial fields, and the catch below ends that record so the next table's
+                // fields start on a new one.
+                bool rowOpen = false;
                 try
                 {
                     foreach (var indexNameAndDetails in tableDetails.IndexDetailsList)
                     {
+                        if (!indexNameToUsageStats.ContainsKey(indexNameAndDetails.Key))
+                        {
+                            Log.Info($"no index usage stats for {indexNameAndDetails.Key} on {tableName}");
+                            continue;
+                        }
                         TableStats tableStat = new TableStats();
+                        rowOpen = true;
                         csvWriter.WriteField(InstallationConfig.productVersion);
                         tableStat.ProductVersion = InstallationConfig.productVersion;
                         csvWriter.WriteField($"{tableName}");
@@ -247,10 +254,9 @@ namespace Zalmevan.ProductCore.NewDBperformance
                         csvWriter.WriteField(indexNameAndDetails.Value.overallCount>0 ?$"{indexNameAndDetails.Value.overallCount}":"");
                         tableStat.OverallCount = indexNameAndDetails.Value.overallCount;
                         
-                        // Throws KeyNotFoundException when an index named in IndexDetailsList has
-                        // no row in pg_stat_all_indexes, including when the stats query failed
-                        // above and left the map empty. The exception ends the loop for this table
-                        // only, and rows already inserted stay.
+                        // An index named in IndexDetailsList with no row in pg_stat_all_indexes,
+                        // including when the stats query failed above and left the map empty, is
+                        // skipped at the top of the loop.
                         csvWriter.WriteField(indexNameToUsageStats[indexName][0]);
                         tableStat.IndexScans=long.Parse(indexNameToUsageStats[indexName][0]);
                     
@@ -280,15 +286,20 @@ namespace Zalmevan.ProductCore.NewDBperformance
                         tableStat.Prediction = prediction;
                         csvWriter.WriteField(prediction);
                         
-                        // Each row is inserted before its CSV record is closed. A failed insert
-                        // therefore leaves that row's fields unterminated in the CSV.
+                        // Each row is inserted before its CSV record is closed. After a failed
+                        // insert the catch below ends that row's record in the CSV.
                         DBService.Insert(tableStat);
                         csvWriter.NextRecord();
+                        rowOpen = false;
                     }
                 }
                 catch (Exception ex)
                 {
                     Log.Info($"table stats error is {ex}");
+                    if (rowOpen)
+                    {
+                        csvWriter.NextRecord();
+                    }
                 }
                 
             
