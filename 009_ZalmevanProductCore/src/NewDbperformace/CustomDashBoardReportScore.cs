@@ -218,7 +218,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
                     // reference with a title from the visual properties.
                     string title = query.generalProperties.DeserializeFromJson<GeneralProperties>(true, false)?.title?.titleText;
                     int widgetId = query.id;
-                    Widgets widgets = visualObject.DeserializeFromJson<Widgets>(true, false);
+                    Widgets widgets = (visualObject.IsNullOrEmpty() ? null : visualObject.DeserializeFromJson<Widgets>(true, false)) ?? new Widgets();
                     List<Component> components = widgets.components;
                     // This only logs. The widget then matches none of the branches below and adds
                     // no queries.
