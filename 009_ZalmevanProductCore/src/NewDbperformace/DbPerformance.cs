@@ -546,7 +546,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
 
                 var aggregateColumns = getGroupByOrAggregation(groubyAggregationRequestBody.groupByAggregation?.aggregateColumns, persistentModelName);
 
-                var sortByOption = getSortOptions(groubyAggregationRequestBody.groupByAggregation, persistentModelName);
+                var sortByOption = groubyAggregationRequestBody.groupByAggregation != null ? getSortOptions(groubyAggregationRequestBody.groupByAggregation, persistentModelName) : new Dictionary<string, int>();
 
                 var dbPerformance = new DbPerformance(sortByOption, easyFilterDict, new Dictionary<string, List<object>>(), groupByColumns, aggregateColumns, new Dictionary<string, List<object>>(), ReportConfigCache.GetPersistentModelType(reportConfig.persistentModel), reportId, reportId);
 
@@ -1439,7 +1439,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
             // this when the dictionary is non-empty, so Count is never 0 here.
             int maxScorePerColumn = subQueryPenaltyScore / subQueryOrder.Count;
 
-            var columnNames = subQueryOrder.Select(x => GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, DbPerformanceConstants.viewAliasColumnDictionary[actualTableName][ConvertIntoColumnName(x).Split(':')[0]][1], new List<string>()).Split(",")[0]).ToList();
+            var columnNames = subQueryOrder.Select(x => isView ? GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, DbPerformanceConstants.viewAliasColumnDictionary[actualTableName][ConvertIntoColumnName(x).Split(':')[0]][1], new List<string>()).Split(",")[0] : ConvertIntoColumnName(x)).ToList();
 
             int maxScore = 0;
             string indexName = "";
@@ -2632,16 +2632,16 @@ namespace Zalmevan.ProductCore.NewDbperformace
         }
 
         /// <summary>
-        /// Counts index columns that are unchanged by ConvertIntoColumnName.
+        /// Counts filter columns that appear among the index columns.
         /// </summary>
         public static int checkUnorderFilter(List<string> filters, IndexDetails details)
         {
             int columnOverlaps = 0;
             var val = details.indexedColumnName;
             var newConvertedIndex = details.indexedColumnName.Select(x => ConvertIntoColumnName(x)).ToList();
-            foreach (string columnName in val)
+            foreach (string columnName in filters)
             {
-                if (newConvertedIndex.Contains(columnName)) columnOverlaps++;
+                if (newConvertedIndex.Contains(ConvertIntoColumnName(columnName))) columnOverlaps++;
             }
 
 
@@ -3551,14 +3551,14 @@ ORDER BY b.relname,k.n;";
 
             foreach (string key in temp)
             {
-                if (viewColumMapper[key][1].Equals(tableName))
+                if (viewColumMapper[key][0].Equals(tableName))
                 {
                     easyFilter.Remove(key);
                     List<string> pathTracker = new List<string>();
 
                     // Columns reached through the same view path are grouped. The first list item
                     // is the table and the rest are columns.
-                    string namee = GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, viewColumMapper[ConvertIntoColumnName(key)][0], pathTracker);
+                    string namee = GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, viewColumMapper[ConvertIntoColumnName(key)][1], pathTracker);
 
                     tablename = namee.Split(',')[1];
                     namee = namee.Split(',')[0];
@@ -3614,12 +3614,12 @@ ORDER BY b.relname,k.n;";
 
             foreach (string key in temp)
             {
-                if (viewColumMapper[key][1].Equals(tableName))
+                if (viewColumMapper[key][0].Equals(tableName))
                 {
                     easyFilter.Remove(key);
                     List<string> pathTracker = new List<string>();
 
-                    string namee = GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, viewColumMapper[ConvertIntoColumnName(key)][0], pathTracker);
+                    string namee = GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, viewColumMapper[ConvertIntoColumnName(key)][1], pathTracker);
 
                     tablename = namee.Split(',')[1];
                     namee = namee.Split(',')[0];
@@ -3675,11 +3675,11 @@ ORDER BY b.relname,k.n;";
 
             foreach (string key in filters.Keys.ToList())
             {
-                if (viewColumMapper[key][1].Equals(tableName))
+                if (viewColumMapper[key][0].Equals(tableName))
                 {
 
                     List<string> pathTracker = new List<string>();
-                    string namee = GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, viewColumMapper[ConvertIntoColumnName(key)][0], pathTracker);
+                    string namee = GetRealTableNameAndColumnName(DbPerformanceConstants.tablesAliasNames[actualTableName], tableName, viewColumMapper[ConvertIntoColumnName(key)][1], pathTracker);
 
                     tablename = namee.Split(',')[1];
                     namee = namee.Split(',')[0];
@@ -4436,6 +4436,7 @@ ORDER BY b.relname,k.n;";
                 scoreResult scoreList = checkunorder(tableStats[tableName].IndexDetailsList.Values.ToList(), 5, 2, columnNames.Count, null, columnNames);
                 if (!scoreList.score.Equals(5))
                 {
+                    diffCount++;
                     if (diffCount > 1)
                     {
                         iscrt = false;
