@@ -207,7 +207,7 @@ namespace Zalmevan.ProductCore.NewDbperformace
 
                                 if (comsplit.Length > 1)
                                 {
-                                    tableNames.Add(tableNameAlias);
+                                    tableNames.Add(tableAlias.TryGetValue(tableNameAlias, out var realTableName) ? realTableName : tableNameAlias);
                                     if (nameSplit.Length > 1)
                                     {
                                         var aliaName = nameSplit[1].Replace("\n", "").Replace(" ", "");
