@@ -173,18 +173,19 @@ namespace Zalmevan.ProductCore.Persistence
         /// <summary>
         /// Side effect: on a keyword match this already reconnects through CheckAndConnect. It
         /// returns true only if that reconnect succeeded, so a match whose reconnect throws still
-        /// returns false and the caller goes down the read path. Matching is a case-sensitive
-        /// substring test that needs the trailing space. For example, "update t set x=1" matches,
-        /// while "UPDATE t set x=1" and "update\tt" do not. A keyword inside a literal or
-        /// identifier, such as "select 'drop ' ...", also matches. sql must not be null, or
-        /// Contains throws.
+        /// returns false and the caller goes down the read path. Matching is a case-insensitive
+        /// substring test on a lower-cased copy where every whitespace character counts as a space.
+        /// For example, "update t set x=1", "UPDATE t set x=1" and "update\tt" match. A keyword
+        /// inside a literal or identifier, such as "select 'drop ' ...", also matches. sql must not
+        /// be null, or ToLowerInvariant throws.
         /// </summary>
         public bool CheckDmlAndDDlQueries(string sql)
         {
 
+            string normalizedSql = System.Text.RegularExpressions.Regex.Replace(sql.ToLowerInvariant(), @"\s", " ");
             foreach (string query in DmlAndDDlQueries)
             {
-                if (sql.Contains(query))
+                if (normalizedSql.Contains(query))
                 {
                     if (CheckAndConnect())
                     {
@@ -919,56 +920,67 @@ namespace Zalmevan.ProductCore.Persistence
 
         public Task<object> SaveAsync(object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveAsync(obj, cancellationToken);
         }
 
         public Task SaveAsync(object obj, object id, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveAsync(obj, id, cancellationToken);
         }
 
         public Task<object> SaveAsync(string entityName, object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveAsync(entityName, obj, cancellationToken);
         }
 
         public Task SaveAsync(string entityName, object obj, object id, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveAsync(entityName, obj, id, cancellationToken);
         }
 
         public Task SaveOrUpdateAsync(object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveOrUpdateAsync(obj, cancellationToken);
         }
 
         public Task SaveOrUpdateAsync(string entityName, object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveOrUpdateAsync(entityName, obj, cancellationToken);
         }
 
         public Task SaveOrUpdateAsync(string entityName, object obj, object id, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.SaveOrUpdateAsync(entityName, obj, id, cancellationToken);
         }
 
         public Task UpdateAsync(object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.UpdateAsync(obj, cancellationToken);
         }
 
         public Task UpdateAsync(object obj, object id, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.UpdateAsync(obj, id, cancellationToken);
         }
 
         public Task UpdateAsync(string entityName, object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.UpdateAsync(entityName, obj, cancellationToken);
         }
 
         public Task UpdateAsync(string entityName, object obj, object id, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.UpdateAsync(entityName, obj, id, cancellationToken);
         }
 
@@ -994,36 +1006,43 @@ namespace Zalmevan.ProductCore.Persistence
 
         public Task PersistAsync(object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.PersistAsync(obj, cancellationToken);
         }
 
         public Task PersistAsync(string entityName, object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.PersistAsync(entityName, obj, cancellationToken);
         }
 
         public Task DeleteAsync(object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.DeleteAsync(obj, cancellationToken);
         }
 
         public Task DeleteAsync(string entityName, object obj, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.DeleteAsync(entityName, obj, cancellationToken);
         }
 
         public Task<int> DeleteAsync(string query, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.DeleteAsync(query, cancellationToken);
         }
 
         public Task<int> DeleteAsync(string query, object value, IType type, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.DeleteAsync(query, value, type, cancellationToken);
         }
 
         public Task<int> DeleteAsync(string query, object[] values, IType[] types, CancellationToken cancellationToken = default)
         {
+            CheckAndConnect();
             return sessionImpl.DeleteAsync(query, values, types, cancellationToken);
         }
 
