@@ -1456,7 +1456,7 @@ namespace Zalmevan.ProductCore.Persistence
                         T entity = new T();
                         // With one projected column NHibernate returns the bare value instead of
                         // an object array.
-                        if (propertyList.Count == 1)
+                        if (propertyList.Count == 1 && joinedTablePropsByIndex.Count == 0)
                             propertyList[0].SetValue(entity, item);
                         else
                         {
