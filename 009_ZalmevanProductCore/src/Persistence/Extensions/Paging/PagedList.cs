@@ -312,7 +312,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
                             {
                                 // Missing properties are logged for non-grouped reports. In
                                 // grouped reports they are logged only when grouped or aggregated.
-                                if ((reportConfig.groupBy != null && reportConfig.groupBy.Any()) || (reportConfig.aggreagateColumns != null && reportConfig.aggreagateColumns.Any()))
+                                if (reportConfig != null && ((reportConfig.groupBy != null && reportConfig.groupBy.Any()) || (reportConfig.aggreagateColumns != null && reportConfig.aggreagateColumns.Any())))
                                 {
                                     if (reportConfig.groupBy != null && reportConfig.groupBy.Contains(attribute.Key))
                                     {
