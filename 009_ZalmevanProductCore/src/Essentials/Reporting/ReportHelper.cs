@@ -1044,10 +1044,13 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     // appears in the filtered subquery.
                     var multiPropertiesExpression = new MultiPropertiesSubqueryExpression(searchProps.ToArray(), "in",
                         subQuery, false);
-                    var executableBackupSubQuery = subQuery.GetExecutableCriteria(DBService.GetSession());
+                    using (ISession backupSession = DBService.GetSession())
+                    {
+                        var executableBackupSubQuery = subQuery.GetExecutableCriteria(backupSession);
 
-                    PartitionRecordManager.UpdatePartitionIdInCriteria<T>(executableBackupSubQuery);
-                    DelegationRuleManager.UpdateDelegationRules(executableBackupSubQuery);
+                        PartitionRecordManager.UpdatePartitionIdInCriteria<T>(executableBackupSubQuery);
+                        DelegationRuleManager.UpdateDelegationRules(executableBackupSubQuery);
+                    }
 
                     criteria.Add(multiPropertiesExpression);
                 }
@@ -1055,6 +1058,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
             catch (Exception e)
             {
                 Log.Exception(e);
+                criteria.Add(Expression.Sql("1=0"));
             }
         }
 
@@ -1410,9 +1414,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 case ComparisonOperator.IN:
                     return Restrictions.In(property, (object[])value);
                 case ComparisonOperator.NOT_START_WITH:
-                    return Restrictions.Not((Restrictions.Like(property, "%" + value + "%")));
+                    return Restrictions.Not((Restrictions.Like(property, value + "%")));
                 case ComparisonOperator.NOT_START_WITH_IC:
-                    return Restrictions.Not(Restrictions.InsensitiveLike(property, "%" + value + "%"));
+                    return Restrictions.Not(Restrictions.InsensitiveLike(property, value + "%"));
                 case ComparisonOperator.NULL:
                   // NULL here also matches blank strings: the trimmed value equal to "" counts as
                   // null, so "   " is matched too.
@@ -2580,6 +2584,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     // A rule on an attribute unknown to the report must come from another model.
                     if (attributeInfo == null)
                         return true;
+                    if (reportConfig.aggreagateColumns == null)
+                        continue;
                     foreach (var intermediateViewAggregateColumn in reportConfig.aggreagateColumns)
                     {
                         var intermediateAttribute = intermediateViewAggregateColumn.Value.Contains(",") ? intermediateViewAggregateColumn.Value.Split(',')[1] : intermediateViewAggregateColumn.Key;
