@@ -75,5 +75,29 @@ namespace Zalmevan.Tests.Reporting
                 Assert.Equal(new Dictionary<string, int> { { "Disable", 2 }, { "Enable", 3 } }, counts);
             }
         }
+
+        // A not-start-with rule (and its case-insensitive twin) on the report's target drops the row whose target
+        // starts with the text and keeps the row that holds the text further on.
+        [Fact]
+        public void NotStartWithKeepsTheRowsThatOnlyContainTheText()
+        {
+            AdminAuditReport.Define();
+            var text = Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                Assert.True(DBService.Insert(new AccountAudit { actionName = "Enable", targetName = text + "-first", whatTime = DateTime.UtcNow }));
+                Assert.True(DBService.Insert(new AccountAudit { actionName = "Enable", targetName = "inside-" + text, whatTime = DateTime.UtcNow }));
+                foreach (var notStartWith in new[] { ComparisonOperator.NOT_START_WITH, ComparisonOperator.NOT_START_WITH_IC })
+                    Assert.Equal(1L, ReportHelper.GetCount(new ReportDetails
+                    {
+                        reportId = AdminAuditReport.ReportId,
+                        easyFilterForServer = new List<ReportRule>
+                        {
+                            ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.CONTAIN, text),
+                            ReportRule.Create<AccountAudit>("targetName", notStartWith, text)
+                        }
+                    }));
+            }
+        }
     }
 }
