@@ -44,5 +44,23 @@ namespace Zalmevan.Tests.Reporting
                 Assert.Equal(320, (int)columns[0]["width"]);
             }
         }
+
+        // A user who sorted a report by a column of their own layout resets only the sorting: their own sort is
+        // cleared, and the report's default sort (profile 0), which every other user sees, stays.
+        [Fact]
+        public void ResettingTheSortingClearsTheUsersOwnSortAlone()
+        {
+            const int reportId = 880151, userId = 7253;
+            using (DelegationContext.App)
+            {
+                foreach (var profileId in new[] { 0, userId })
+                    ProfiledReportAttributesCache.Put(new ProfiledReportAttributes(profileId, 1, ProfiledAttributesConfigTypes.Report,
+                        new ReportsAttributes { configTypeId = reportId, attributeId = AdminAuditReport.TargetName, priority = 1, sortby = 1, sortByPriority = 1 }));
+
+                Assert.True(ProfiledReportAttributesCache.ResetUserPreference(userId, 1, ProfiledAttributesConfigTypes.Report, reportId, true));
+                Assert.Equal(0, ProfiledReportAttributesCache.TryGetProfileIdBasedReportAttributes(userId, 1, (int)ProfiledAttributesConfigTypes.Report, reportId, AdminAuditReport.TargetName, false).sortBy);
+                Assert.Equal(1, ProfiledReportAttributesCache.TryGetProfileIdBasedReportAttributes(0, 1, (int)ProfiledAttributesConfigTypes.Report, reportId, AdminAuditReport.TargetName, false).sortBy);
+            }
+        }
     }
 }
