@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using System.Net;
 using Xunit;
 using Zalmevan.ProductCore.Essentials.TeamsBot.MessageTemplates;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot;
+using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.SharePoint;
+using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.TeamsApp;
 
 namespace Zalmevan.Tests.Office365
 {
@@ -22,6 +25,19 @@ namespace Zalmevan.Tests.Office365
             var attachments = new AttachmentGenerator(null, files).GetFileAttachments();
 
             Assert.Equal(new[] { "csv", "" }, attachments.ConvertAll(a => ((Content)a.Content).FileType));
+        }
+
+        // Two teams' channels share the default name "General"; a send that fails for both still
+        // gives its summary of failed recipients.
+        [Fact]
+        public void TwoFailedChannelsOfOneNameGiveTheFailureSummary()
+        {
+            var failed = new BotResponse { StatusCode = HttpStatusCode.Forbidden, StatusMessage = "Error occured. StatusCode:Forbidden" };
+            var response = new BotMessengerResponse();
+            response.AddBotResponse(new DetailedBotResponse(1, "19:a@thread.tacv2", TeamsRecipientType.TeamsChannel, "General") { BotResponse = failed });
+            response.AddBotResponse(new DetailedBotResponse(1, "19:b@thread.tacv2", TeamsRecipientType.TeamsChannel, "General") { BotResponse = failed });
+
+            Assert.Equal(failed.StatusMessage, response.FailedRecipientsWithStatusMessage["General"]);
         }
     }
 }
