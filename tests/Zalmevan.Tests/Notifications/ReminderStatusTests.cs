@@ -31,6 +31,22 @@ namespace Zalmevan.Tests.Notifications
             }
         }
 
+        // A reminder sent to a user keeps its assignee type when it is stored and read back.
+        [Fact]
+        public void AStoredReminderKeepsItsAssigneeType()
+        {
+            var reminder = new TemplateNotification
+            {
+                productType = 1, id = Math.Abs(Guid.NewGuid().GetHashCode()) + 1L, templateId = 1, entityDisplayName = "Guest user",
+                notifiedTime = DateTime.UtcNow, assignees = 1, assigneeType = (int)ReminderAssigneeType.User
+            };
+            using (DelegationContext.App)
+            {
+                Assert.True(DBService.Insert(reminder));
+                Assert.Equal((int)ReminderAssigneeType.User, TemplateNotification.Get(reminder.id, 1).assigneeType);
+            }
+        }
+
         // A sent reminder of the Office 365 portal (product 1) that will resolve is disabled through
         // notification/reminder/updateStatus/{id}: it is stored disabled and moved back to Created, so that enabling
         // it later restores it.
