@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Common.Constants;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Dashboard;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.ReportChart;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Persistence;
@@ -97,6 +99,35 @@ namespace Zalmevan.Tests.Reporting
                             ReportRule.Create<AccountAudit>("targetName", notStartWith, text)
                         }
                     }));
+            }
+        }
+
+        // A chart's query (ReportChartHelper.GetAggregatedRawData) with the search box's text (searchStr) keeps the rows
+        // in which any of the report's search columns holds it, as the report's own search does: here the target's rows,
+        // whose action doesn't hold it.
+        [Fact]
+        public void ChartSearchKeepsRowsThatMatchInAnySearchColumn()
+        {
+            AdminAuditReport.Define();
+            var target = "chart-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                for (var i = 0; i < 3; i++)
+                    Assert.True(DBService.Insert(new AccountAudit
+                    {
+                        actionName = i % 2 == 0 ? "Enable" : "Disable", targetName = target, whatTime = DateTime.UtcNow.AddMinutes(-i)
+                    }));
+
+                var report = new ReportConfig
+                {
+                    reportId = AdminAuditReport.ReportId, persistentModel = AdminAuditReport.Model, searchColumns = new List<string> { "actionName", "targetName" }
+                };
+                var (rows, timedOut) = ReportChartHelper.GetAggregatedRawData(
+                    Projections.ProjectionList().Add(Projections.GroupProperty("actionName")).Add(Projections.RowCount()),
+                    report, new ReportDetails { reportId = AdminAuditReport.ReportId, searchStr = target });
+                Assert.False(timedOut);
+                Assert.Equal(new Dictionary<string, int> { { "Disable", 1 }, { "Enable", 2 } },
+                    rows.ToDictionary(row => (string)row[0], row => Convert.ToInt32(row[1])));
             }
         }
     }
