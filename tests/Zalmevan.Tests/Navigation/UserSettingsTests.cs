@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using NHibernate.Criterion;
 using Newtonsoft.Json.Linq;
@@ -6,6 +7,7 @@ using Zalmevan.Configurations.Enums;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Settings;
 using Zalmevan.ProductCore.Essentials.Settings.Controllers;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
@@ -40,6 +42,21 @@ namespace Zalmevan.Tests.Navigation
                 ProfileSettingsManager.Initialize(true);
                 var read = (JToken)controller.getSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, (int)profileId);
                 Assert.True(JToken.DeepEquals(value, read));
+            }
+        }
+
+        // The first read of a UI tip (api/user/settings/uiTips/get) stores it as never shown, count -1, so the client
+        // shows it; the client's own set after showing it brings the count to 0.
+        [Fact]
+        public void FirstReadOfAUiTipStoresItAsNeverShown()
+        {
+            const long profileId = 7302;
+            var key = "tip-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.User(profileId))
+            {
+                var tip = JToken.FromObject(UiTipsSettingsManager.Get(profileId, key, ModulesEnum.Reports));
+                Assert.Equal(-1, (int)tip["count"]);
+                Assert.False((bool)tip["shown"]);
             }
         }
     }
