@@ -97,31 +97,17 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.History
         /// </summary>
         public static void AddToNotify(int puRuleId, string identifiersKeyValue,NotificationData notificationData)
         {
-            if (!PuRulesCache.historyNotificationData.ContainsKey(puRuleId))
+            // GetOrAdd leaves an entry added concurrently in place, so every caller gets
+            // whichever dictionary won.
+            var notificationsByIdentifier = PuRulesCache.historyNotificationData.GetOrAdd(puRuleId, _ => new ConcurrentDictionary<string, List<NotificationData>>());
+            if (!notificationsByIdentifier.TryAdd(identifiersKeyValue, new List<NotificationData> { notificationData }))
             {
-                // TryAdd leaves an entry added concurrently in place, so the lookup below reads
-                // whichever dictionary won.
-                PuRulesCache.historyNotificationData.TryAdd(puRuleId, new ConcurrentDictionary<string, List<NotificationData>>());                
-                if (!PuRulesCache.historyNotificationData[puRuleId].TryAdd(identifiersKeyValue, new List<NotificationData>{notificationData}))
+                // The plain List is not synchronized; concurrent Adds for the same identifier
+                // are serialized by locking the list.
+                var notifications = notificationsByIdentifier[identifiersKeyValue];
+                lock (notifications)
                 {
-                    // The plain List is not synchronized; concurrent Adds for the same identifier
-                    // are serialized by locking the list.
-                    var notifications = PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue];
-                    lock (notifications)
-                    {
-                        notifications.Add(notificationData);
-                    }
-                }
-            }
-            else
-            {
-                if (!PuRulesCache.historyNotificationData[puRuleId].TryAdd(identifiersKeyValue, new List<NotificationData> { notificationData }))
-                {
-                    var notifications = PuRulesCache.historyNotificationData[puRuleId][identifiersKeyValue];
-                    lock (notifications)
-                    {
-                        notifications.Add(notificationData);
-                    }
+                    notifications.Add(notificationData);
                 }
             }
            
