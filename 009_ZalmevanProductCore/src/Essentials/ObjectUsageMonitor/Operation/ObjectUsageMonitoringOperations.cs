@@ -435,7 +435,7 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Operation
                 // its zero count.
                 if (totalAggregatedCountPropertyValue > 0 || usedCMTable)
                     DBService.InsertOrUpdate(sourceObjectSummary, !isNewObject);
-                else if(!usedCMTable)
+                else
                     DBService.Delete(sourceObjectSummary);
             }
         }
