@@ -260,13 +260,6 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.Trend
                 transaction.Commit();
             }
         }
-        public static void RemoveStatsForDimensions<U>( TrendPeriodicColumnDetails trendSettings) where U : class
-        {
-            using (ISession session = DBService.GetSession())
-            {
-                DeleteStatsForDimensions<U>(session, trendSettings);
-            }
-        }
         private static void DeleteStatsForDimensions<U>(ISession session, TrendPeriodicColumnDetails trendSettings) where U : class
         {
             foreach (PeriodType periodType in trendSettings.periodTypes)
