@@ -56,7 +56,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow.Units
             WorkflowExecutionState metdata = callBackData.DeserializeFromJson<WorkflowExecutionState>();
             // Merges additional data into item data; for a key present in both, the additional
             // data value is kept.
-            if (approvalStatus.additionalData != null) metdata.itemData = metdata.itemData.Concat(approvalStatus.additionalData).GroupBy(item => item.Key).ToDictionary(group => group.Key, group => group.Last().Value);
+            if (approvalStatus.additionalData != null) metdata.itemData = metdata.itemData.AddRange(approvalStatus.additionalData);
 
             // Runs the resumed workflow under the original product and as the user who started it.
             using (MicroserviceContext.ForProduct(metdata.mgmtTaskContext.productId))
