@@ -213,7 +213,6 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                 while (toComputeCache.Keys.Count > 1)
                 {
                     List<string> keysSnapshot = toComputeCache.Keys.ToList();
-                    int result = 0;
                     int totalReportBefore = toComputeCache.Keys.Count;
                     var mergedSourceKeys = new HashSet<string>();
                     foreach (var key in keysSnapshot)
@@ -225,7 +224,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.R
                                 continue;
                             string[] targetKeyProperties = targetKey.Split("|", StringSplitOptions.RemoveEmptyEntries);
                             Dictionary<int, int> mapping = new Dictionary<int, int>();
-                            result = 0;
+                            int result = 0;
 
                             // The merged key is the target's columns followed by the source
                             // columns the target lacks. For example, "a|b" merged into "b|c" gives
