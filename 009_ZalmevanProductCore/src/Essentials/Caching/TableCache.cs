@@ -207,15 +207,14 @@ namespace Zalmevan.ProductCore.Essentials.Caching
 
                     }
                 }
-                Items[type] = loaded;
             }
             catch (System.Exception ex)
             {
                 // On failure the type keeps whatever was added before the error, possibly an empty
                 // dictionary, so HasType still reports true.
                 Log.Exception(ex);
-                Items[typeof(T)] = loaded;
             }
+            Items[typeof(T)] = loaded;
         }
 
         public void InitializeOnly<T>(ICriterion Criteria, bool isService) where T : class, ITableCache
