@@ -169,14 +169,8 @@ namespace Zalmevan.ProductCore.Essentials.ExcelToTable
                         Log.Error("Error to get classInstance for sheet - " + sheetName);
                         continue;
                     }
-                    // The per-sheet loader is generic, so it is closed over the type resolved from
-                    // the sheet name and called by reflection. The argument array must match
-                    // LoadExcelSheet1's parameter order and count.
-                    MethodInfo method = typeof(ExcelLoader).GetMethod(nameof(LoadExcelSheet1)).MakeGenericMethod(typee);
-                    if (objCallBack != null)
-                        LoadExcelSheet1ForType(typee, fileLocation, sheetName, objCallBack, null, null, excelUtil, null, false, null);
-                    else
-                        method.Invoke(null, new object[] { fileLocation, sheetName, null, null, callBackMethod, excelUtil, null, false, null });
+                    // The per-sheet loader takes the type resolved from the sheet name.
+                    LoadExcelSheet1ForType(typee, fileLocation, sheetName, objCallBack, null, callBackMethod, excelUtil, null, false, null);
                 }
             }
             catch (Exception ex)
