@@ -70,14 +70,7 @@ namespace Zalmevan.ProductCore.Essentials.FeatureAnalytics.PersistentObjects
                     // memory only, so it is not persisted from here.
                     if (DateRangeUtil.IsDaysCrossed(1, tableSyncSettings.lastUpdateTime))
                     {
-                        try
-                        {
-                            UpdateTrendLinks(productName, featureName, tableSyncSettings);
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.Exception(ex);
-                        }
+                        ExceptionUtil.Try(() => UpdateTrendLinks(productName, featureName, tableSyncSettings));
                         // Set even when the update returned early or failed, so a failed fetch is
                         // not retried until a day later.
                         tableSyncSettings.lastUpdateTime = DateTime.UtcNow;
