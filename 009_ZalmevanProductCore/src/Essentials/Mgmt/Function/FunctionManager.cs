@@ -934,6 +934,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
             {
                 foreach (var data in objectReference)
                 {
+                    bool isSuccess = false;
                     try
                     {
                         Type type = data.Value.GetType();
@@ -941,20 +942,15 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Function
                         Log.Info("Executing "+data.Key);
                         var result = ManagementClassInfo.Get(className).executeMethod.Invoke(data.Value, null);
                         Log.Info($"Executed {data.Key} , IsSuccess: {(bool)result}");
-                        if (!(bool)result)
-                        {
-                            ManagementTaskContext.GetCurrentContext().UpdateFailedTask(true);
-                        }
-                        if (isStrictMode && !(bool)result)
-                        {
-                            objectReference = new Dictionary<string, object>();
-                            ManagementTaskContext.GetCurrentContext().UpdateSubTaskStatus();
-                            return false;
-                        }
+                        isSuccess = (bool)result;
                     }
                     catch (Exception e)
                     {
                         Log.Exception(e, "");
+                    }
+                    // A throwing execution counts as a failed one.
+                    if (!isSuccess)
+                    {
                         ManagementTaskContext.GetCurrentContext().UpdateFailedTask(true);
                         if (isStrictMode)
                         {
