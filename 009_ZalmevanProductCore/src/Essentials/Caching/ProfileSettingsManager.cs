@@ -61,8 +61,8 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                     Log.Exception(ex, isEnvReq: true);
                 }
 
-                // A null list means the query threw. Returning without setting IsInitialized lets
-                // the next read try the load again.
+                // A null list means the query threw. Returning with IsInitialized cleared lets the
+                // next read try the load again.
                 if(profileSettingsCacheList == null)
                 {
                     Log.Info(" Failed to initialize. There may be database is not ready to accept new connection and execute the query");
