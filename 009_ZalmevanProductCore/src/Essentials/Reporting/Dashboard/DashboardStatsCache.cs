@@ -326,7 +326,6 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
         public static void UpdatedStats(HashSet<long> profileIds) {
             lock (Items) {
                 try {
-                    var contexts = new Dictionary<long, DelegationContext>();
                     foreach (var scope in Items) {
                         var key = scope.Key;
                         foreach (var tenant in scope.Value) {
@@ -338,8 +337,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
                                 var stat = (CrunchedStat)stats.Value;
                                 var syncObject = new DashboardSyncObject(stat);
                                 foreach (var userId in profileIds) {
-                                    contexts[userId] = DelegationContext.User(userId, true, true);
-                                    using (contexts[userId]) {
+                                    using (DelegationContext.User(userId, true, true)) {
                                         syncObject.CanPush(userId);
                                     }
                                 }
