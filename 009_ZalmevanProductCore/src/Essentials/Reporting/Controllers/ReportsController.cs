@@ -1037,7 +1037,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Controllers
                         taskInfo.Queue(profileId);
 
                         // Verify whether user have permission to send all reports
-                        if (!scheduledReportInfo.reportsDetailsObject.Keys.All(id => ReportAccessVerifier.Verify(id)))
+                        if (!ReportAccessVerifier.VerifyAll(scheduledReportInfo.reportsDetailsObject.Keys.ToList()))
                         {
                             Log.Preview("You don't have permission to email this report! " + scheduledReportInfo.reportsDetailsObject.Keys.ToList().ToJsonString());
                             taskInfo.SetTaskData("error", "You don't have access to this report!");
