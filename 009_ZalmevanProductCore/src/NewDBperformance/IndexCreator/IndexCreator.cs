@@ -96,22 +96,8 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
             // The index name is double-quoted because a GUID contains hyphens, which are not legal
             // in an unquoted identifier.
             string prefixString = $"Create Index {("\"" + guid.ToString() + "\"")} on{" "}{PersistentManager.NHibernatePersistentManager.GetTableName(classTypeComparer.getEntityType())} ";
-            query = "";
-            string sortColumnKeys = "(";
-            foreach (KeyValuePair<string, int> keyValuePair in columnsToBeIndexed)
-            {
-                if (sortColumnKeys != "(")
-                    sortColumnKeys += ", ";
-                sortColumnKeys += ConvertIntoColumnName(keyValuePair.Key);
-                // A sort value of 1 means ascending; any other value is treated as descending.
-                if (keyValuePair.Value == 1)
-                    sortColumnKeys += " ASC ";
-                else
-                    sortColumnKeys += " DESC ";
-            }
             // With no resolvable sort columns this yields "()", which gives an empty key list.
-            sortColumnKeys += ")";
-            query += sortColumnKeys;
+            query = getSortKeysForBtree(columnsToBeIndexed);
 
             List<ReportRule> reportRules = reportDetails.GetComputedReportRules();
             // Configured report filters are added to the user's rules so the index predicate
@@ -259,6 +245,7 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
                 if (sortColumnKeys.Length > 1)
                     sortColumnKeys.Append(", ");
                 sortColumnKeys.Append(ConvertIntoColumnName(sortColumn.Key));
+                // A sort value of 1 means ascending; any other value is treated as descending.
                 if (sortColumn.Value == 1)
                     sortColumnKeys.Append(" ASC ");
                 else
