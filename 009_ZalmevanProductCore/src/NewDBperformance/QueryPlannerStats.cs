@@ -385,8 +385,9 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                         // The cost is only recorded when the difference from the
                                         // children is positive. Otherwise Cost stays unset for
                                         // this node.
-                                        if (float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat) - sumChildTotals(jsonParser, i.Key, "Total Cost") > 0)
-                                            queryStats[i.Key]["General"]["Cost"] = (float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat) - sumChildTotals(jsonParser, i.Key, "Total Cost")).ToString();
+                                        float ownCost = float.Parse(j.Value, CultureInfo.InvariantCulture.NumberFormat) - sumChildTotals(jsonParser, i.Key, "Total Cost");
+                                        if (ownCost > 0)
+                                            queryStats[i.Key]["General"]["Cost"] = ownCost.ToString();
                                     }
                                 }
                                 if (isTrue == true)
