@@ -21,14 +21,18 @@ namespace Zalmevan.ProductCore.HeadlessChrome
         public static readonly string ApplicationName = "export-engine";
 
         /// <summary>
+        /// The custom application name when one is set, otherwise <see cref="ApplicationName"/>.
+        /// </summary>
+        private static string EffectiveApplicationName => string.IsNullOrEmpty(CustomApplicationName) ? ApplicationName : CustomApplicationName;
+
+        /// <summary>
         /// Application name with .exe extension.
         /// </summary>
         public static string ApplicationNameWithExt
         {
             get
             {
-                var appName = string.IsNullOrEmpty(CustomApplicationName) ? ApplicationName : CustomApplicationName;
-                return appName + ".exe";
+                return EffectiveApplicationName + ".exe";
             }
         }
 
@@ -178,7 +182,7 @@ namespace Zalmevan.ProductCore.HeadlessChrome
 
             HeadlessChromeLog.Dev($"Starting ExportEngine Instance with {args.ToString()}");
 
-            return ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, string.IsNullOrEmpty(CustomApplicationName) ? ApplicationName : CustomApplicationName, $"--headless --disable-gpu " + args.Trim());
+            return ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, EffectiveApplicationName, $"--headless --disable-gpu " + args.Trim());
         }
 
         public static string ConvertHtmlToPngBase64(string htmlContent, string instanceArgs = "")
@@ -208,7 +212,7 @@ namespace Zalmevan.ProductCore.HeadlessChrome
                         string args =
                             $"{CommonHeadlessExeCommand} {CommonExeCommand} --hide-scrollbars --screenshot=\"{outputImagePath}\" \"{new Uri(htmlFilePath).AbsoluteUri}\" {instanceArgs.Trim()}";
                         // Run headless Chrome to generate the PNG image
-                        ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, string.IsNullOrEmpty(CustomApplicationName) ? ApplicationName : CustomApplicationName, args);
+                        ProcessUtil.ExecuteProcessWithResult(ChromeBinaryPath, EffectiveApplicationName, args);
 
                         // Check if the output image was successfully created
                         if (File.Exists(outputImagePath))
