@@ -48,7 +48,6 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.Data
             var map = Data.GetOrAdd(context, _ => new Dictionary<int, object>());
             lock (map)
             {
-                if (map.NotContainsKey(serviceId)) map[serviceId] = null;
                 map[serviceId] = _data;
             }
         }
