@@ -194,7 +194,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.Sources.ExcelS
                                 // Eligible groups narrow across calls to the intersection of every
                                 // matched column's groups. For example, {1,2,3} followed by
                                 // {2,3,4} leaves {2,3}.
-                                var narrowedGroupsIds = (eligibleGroupsIds ?? alternativeColumnWithFilter.Value.Keys.ToList()).Where(x => alternativeColumnWithFilter.Value.Keys.ToList().Contains(x)).ToList();
+                                var narrowedGroupsIds = (eligibleGroupsIds ?? alternativeColumnWithFilter.Value.Keys.ToList()).Where(x => alternativeColumnWithFilter.Value.ContainsKey(x)).ToList();
                                 if (narrowedGroupsIds.Count == 0) continue;
                                 eligibleGroupsIds = narrowedGroupsIds;
                                 eligibleGroupsIds.ForEach(x =>
