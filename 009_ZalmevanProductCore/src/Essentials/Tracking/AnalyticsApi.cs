@@ -110,9 +110,6 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
             }
             //Event params add to main event data
             eventData["params"] = eventParams;
-            //Check if it is possible to send event data manually
-            //This condition might be true if there are a lot events even before timer is completed
-            checkAndSendMeasureMentDataManually();
             //Add the main event data
             addEvents(eventData);
         }
@@ -136,37 +133,14 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
         //Data are collected only for maximum of 1 min or maximum 25 events (based on GA)
         //TimerInterval is the preset time interval
         //If event Data exceed the maximum 25, send the data immediately
-        /// <summary>
-        /// Check ignoring the set time and send the event if there are already session of 25 events
-        /// </summary>
-        private void checkAndSendMeasureMentDataManually()
-        {
-            List<object> currentEventList = null;
-            lock (lockObject)
-            {
-                // Only an exact count of 25 triggers a send; addEvents also sends a full list before
-                // adding to it, so the list never grows past 25.
-                if (eventsData == null || eventsData.Count != maxEventCount)
-                    return;
-                //must stop time before flush data, 
-                stopTimer();
-                //It's a max count of 25
-                currentEventList = eventsData;
-                // Nulling the list lets the next addEvents create a new one and restart the timer.
-                eventsData = null;
-            }
-
-            // The network send happens outside the lock so other threads can keep buffering while
-            // it blocks.
-            Dictionary<string, object> measurementData = GetMeasurementData(currentEventList);
-            sendEvent(measurementData);
-        }
         private void addEvents(Dictionary<string, object> eventData)
         {
             List<object> fullEventList = null;
             //Allow only one thread access analytics object
             lock (lockObject)
             {
+                // A full list of 25 is taken before the new event is added, and sent below without
+                // waiting for the timer, so the list never grows past 25.
                 if (eventsData != null && eventsData.Count >= maxEventCount)
                 {
                     stopTimer();
