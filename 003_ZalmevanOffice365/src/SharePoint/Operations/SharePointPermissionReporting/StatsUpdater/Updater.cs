@@ -219,20 +219,14 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                             int newItem = (int) item;
                             int deductItem = (int)amountToAdd;
                             int prevItem = (int) itemToDeduct;
+                            // Only when the condition holds both before and after does the
+                            // stat move by the difference between old and new values rather
+                            // than the whole value. That happens only on modify, where
+                            // deductItem is 0. Example: previous 100, new 60 moves the stat by
+                            // 60 - 100 = -40.
                             if (conditionClause && conditionClauseOfPrevFile)
-                            {
-                                // Only when the condition holds both before and after does the
-                                // stat move by the difference between old and new values rather
-                                // than the whole value.
-                                if (prevItem > newItem)             // Deduct the difference if amount to deduct is higher than the amount added
-                                    newItem = deductItem = prevItem - newItem;// If newItem is greater, nothing to actually deduct. Check the last line below.
-                                else
-                                    newItem -= prevItem;
-                            }
+                                newItem -= prevItem;
 
-                            // The deduction is applied twice against a newItem equal to it, so a
-                            // net decrease of d lowers the stat by d. Example: previous 100, new 60
-                            // gives deductItem 40 and newItem 40, so the stat moves by 40 - 40 - 40 = -40.
                             propToUpdate.SetValue(driveItemStats, (int) prop + newItem - deductItem - deductItem);
                         }
 
@@ -242,15 +236,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                             long newItem = (long)item;
                             long deductItem = (long)amountToAdd;
                             long prevItem = (long)itemToDeduct;
+                            // Same arithmetic as the int branch.
                             if (conditionClause && conditionClauseOfPrevFile)
-                            {
-                                if (prevItem > newItem)             // Deduct the difference if amount to deduct is higher than the amount added
-                                    newItem = deductItem = prevItem - newItem;// If newItem is greater, nothing to actually deduct. Check the last line below.
-                                else
-                                    newItem -= prevItem;
-                            }
-                            // Same arithmetic as the int branch: a net decrease is subtracted
-                            // twice alongside a newItem equal to it.
+                                newItem -= prevItem;
                             propToUpdate.SetValue(driveItemStats, (long) prop + newItem - deductItem - deductItem);
                         }
                     }
