@@ -47,8 +47,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
         /// </summary>
         public static bool Update(AlertPolicy alertPolicy, bool doUpdate = false)
         {
-            bool result = false;
-            ExceptionUtil.Try(() =>
+            return ExceptionUtil.Try(() =>
             {
                 if (doUpdate)
                 {
@@ -72,10 +71,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     }
                 }
                 DBService.BulkInsert(recipients);
-                result = true;
                 return true;
             });
-            return result;
         }
     }
 
