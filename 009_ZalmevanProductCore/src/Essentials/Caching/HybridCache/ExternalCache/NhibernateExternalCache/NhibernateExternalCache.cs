@@ -116,17 +116,8 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 // update and insert store FullName instead.
                 hybridCache.type = type.AssemblyQualifiedName;
                 // The update runs first so an existing row for this key and identifier is
-                // overwritten in place; only when no row matched is a new entity saved. The column
-                // name is derived from the property name, for example objectIdentifer becomes its
-                // underscore form.
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
-
-                int count = session.CreateSQLQuery(updateQuery)
-                    .SetParameter("data", hybridCache.value)
-                    .SetParameter("type", hybridCache.type)
-                    .SetParameter("key", hybridCache.key)
-                    .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
-                    .ExecuteUpdate();
+                // overwritten in place; only when no row matched is a new entity saved.
+                int count = GetUpdateSQLQuery(session, hybridCache).ExecuteUpdate();
                 // A zero row count is the only signal that the key is new, so only this branch
                 // grows the size counter.
                 if (count == 0)
@@ -346,14 +337,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 hybridCache.type = type.AssemblyQualifiedName;
                 // Same update-then-save sequence as the blocking insertOrUpdate, with size
                 // increased only when a new row is saved.
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
-
-                int count = await session.CreateSQLQuery(updateQuery)
-                    .SetParameter("data", hybridCache.value)
-                    .SetParameter("type", hybridCache.type)
-                    .SetParameter("key", hybridCache.key)
-                    .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
-                    .ExecuteUpdateAsync();
+                int count = await GetUpdateSQLQuery(session, hybridCache).ExecuteUpdateAsync();
                 if (count == 0)
                 {
                     await session.SaveAsync(hybridCache);
@@ -370,14 +354,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
         {
             using (ISession session = DBService.GetSession())
             {
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
-
-                return await session.CreateSQLQuery(updateQuery)
-                    .SetParameter("data", hybridCache.value)
-                    .SetParameter("type", hybridCache.type)
-                    .SetParameter("key", hybridCache.key)
-                    .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
-                    .ExecuteUpdateAsync();
+                return await GetUpdateSQLQuery(session, hybridCache).ExecuteUpdateAsync();
             }
         }
         /// <summary>
@@ -401,14 +378,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
         {
             using (ISession session = DBService.GetSession())
             {
-                string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
-
-                return session.CreateSQLQuery(updateQuery)
-                    .SetParameter("data", hybridCache.value)
-                    .SetParameter("type", hybridCache.type)
-                    .SetParameter("key", hybridCache.key)
-                    .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid)
-                    .ExecuteUpdate();
+                return GetUpdateSQLQuery(session, hybridCache).ExecuteUpdate();
             }
         }
         /// <summary>
@@ -438,6 +408,21 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.ExternalCache.Nhib
                 await SaveAsync(tablekeyValuePair);
             }
             return true;
+        }
+        /// <summary>
+        /// Sets value and type of the row with hybridCache's key under this cache's identifier.
+        /// The column name is derived from the property name, for example objectIdentifer becomes
+        /// its underscore form.
+        /// </summary>
+        private IQuery GetUpdateSQLQuery(ISession session, TableKeyValuePair hybridCache)
+        {
+            string updateQuery = $"{getUpdateQueryPrefix()}  SET value = :data, {nameof(TableKeyValuePair.type)} = :type where {nameof(TableKeyValuePair.key)} = :key and {StringUtil.CamelCaseToUnderscroreCase(nameof(TableKeyValuePair.objectIdentifer))} = :identifier";
+
+            return session.CreateSQLQuery(updateQuery)
+                .SetParameter("data", hybridCache.value)
+                .SetParameter("type", hybridCache.type)
+                .SetParameter("key", hybridCache.key)
+                .SetParameter("identifier", this.objectIdentifier, NHibernateUtil.Guid);
         }
         private IQuery GetDeleteSQLQuery(ISession session, TKey key, bool addValueCheck, TValue value = default)
         {
