@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 
 namespace Zalmevan.Common.Utils
 {
@@ -44,26 +42,6 @@ namespace Zalmevan.Common.Utils
                         }
                     }
                 }
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                // Loader messages and fusion logs are collected here; types found before the
-                // failure are still returned.
-                StringBuilder sb = new StringBuilder();
-                foreach (Exception exSub in ex.LoaderExceptions)
-                {
-                    sb.AppendLine(exSub.Message);
-                    if (exSub is FileNotFoundException exFileNotFound)
-                    {
-                        if (!string.IsNullOrEmpty(exFileNotFound.FusionLog))
-                        {
-                            sb.AppendLine("Fusion Log:");
-                            sb.AppendLine(exFileNotFound.FusionLog);
-                        }
-                    }
-                    sb.AppendLine();
-                }
-                string errorMessage = sb.ToString();
             }
             catch (Exception ex)
             {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 
 namespace Zalmevan.Common.Utils;
 
@@ -53,27 +51,6 @@ public class InterfaceUtil
                     }
                 }
             }
-        }
-        catch (ReflectionTypeLoadException ex)
-        {
-            var sb = new StringBuilder();
-            foreach (var loaderException in ex.LoaderExceptions)
-            {
-                sb.AppendLine(loaderException.Message);
-                if (loaderException is FileNotFoundException fileNotFoundException)
-                {
-                    if (!string.IsNullOrEmpty(fileNotFoundException.FusionLog))
-                    {
-                        sb.AppendLine("Fusion Log:");
-                        sb.AppendLine(fileNotFoundException.FusionLog);
-                    }
-                }
-
-                sb.AppendLine();
-            }
-
-            string errorMessage = sb.ToString();
-            Log.Error(errorMessage);
         }
         catch (Exception ex)
         {
