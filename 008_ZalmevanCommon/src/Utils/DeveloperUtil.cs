@@ -716,14 +716,10 @@ public class {className}
                             if (avoidSequential && passwordChars.Count > 1 &&
                                 !(excludeDuplicates && usedChars.Count >= distinctValidCharCount - 1))
                             {
-                                char lastChar = passwordChars[passwordChars.Count - 1];
-                                char secondLastChar = passwordChars[passwordChars.Count - 2];
-
                                 // This compares character codes, so three steps in a row up or
                                 // down are rejected. For example, after "ab" a "c" is skipped, and
                                 // after "cb" an "a" is skipped.
-                                if ((newChar == lastChar + 1 && lastChar == secondLastChar + 1) ||
-                                    (newChar == lastChar - 1 && lastChar == secondLastChar - 1))
+                                if (IsSequentialRun(passwordChars[passwordChars.Count - 2], passwordChars[passwordChars.Count - 1], newChar))
                                     continue;
                             }
 
@@ -766,12 +762,17 @@ public class {className}
             {
                 for (int i = 2; i < chars.Count; i++)
                 {
-                    if ((chars[i] == chars[i - 1] + 1 && chars[i - 1] == chars[i - 2] + 1) ||
-                        (chars[i] == chars[i - 1] - 1 && chars[i - 1] == chars[i - 2] - 1))
+                    if (IsSequentialRun(chars[i - 2], chars[i - 1], chars[i]))
                         return true;
                 }
 
                 return false;
+            }
+
+            private static bool IsSequentialRun(char first, char second, char third)
+            {
+                return (third == second + 1 && second == first + 1) ||
+                       (third == second - 1 && second == first - 1);
             }
         }
     }
