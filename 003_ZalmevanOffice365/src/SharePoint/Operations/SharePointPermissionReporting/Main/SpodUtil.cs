@@ -603,9 +603,9 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
             var result = client.GetAsync(url);
             using var response = result.Result;
 
-            if (result.Result.Content != null)
+            if (response.Content != null)
             {
-                responseBody = result.Result.Content.ReadAsStringAsync().Result;
+                responseBody = response.Content.ReadAsStringAsync().Result;
             }
 
             return responseBody;
