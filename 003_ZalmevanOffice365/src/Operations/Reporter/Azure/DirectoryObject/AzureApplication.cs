@@ -450,10 +450,11 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             {
                 string claimsType = null;
                 string groupsType = null;
+                string groupMembershipClaims = null;
 
                 if (changes.ContainsKey("groupMembershipClaims"))
                 {
-                    groupsType = changes["groupMembershipClaims"]?.ToString();
+                    groupMembershipClaims = changes["groupMembershipClaims"]?.ToString();
                 }
                 if (changes.ContainsKey("optionalClaims") && changes["optionalClaims"] != null)
                 {
@@ -473,7 +474,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                             if (OptClaimsName == "groups")
                             {
                                 claimsType = "Group Membership Claims";
-                                groupsType = changes.ContainsKey("groupMembershipClaims") ? changes["groupMembershipClaims"]?.ToString() : null;
+                                groupsType = groupMembershipClaims;
                             }
                             else
                             {
