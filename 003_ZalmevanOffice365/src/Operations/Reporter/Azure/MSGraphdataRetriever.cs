@@ -59,15 +59,16 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure
                 url += filterQuery;
                 Log.Info("T:" + tenantId + " - " + url + " - " + ++resultCount);
                 // Within a run, the previous page's nextLink wins. On the first pass, a stored
-                // link is used, which resumes a sync saved by an earlier run.
-                string nextLink = getObjectsResponse?.nextLink ?? GetNextLink(tenantId, url);
+                // link is used, which resumes a sync saved by an earlier run, unless the sync is
+                // forced to start over.
+                string nextLink = getObjectsResponse?.nextLink ?? (forceInitialSync ? null : GetNextLink(tenantId, url));
                 string finalUrl = null;
                 Dictionary<string, string> query1 = null;
 
                 // With no stored link, or when forced, the request starts from the base URL. Only
                 // here are $select and $expand added, because nextLink already carries its own
                 // query.
-                if ((forceInitialSync && getObjectsResponse?.nextLink == null) || nextLink == null)
+                if (nextLink == null)
                 {
                     finalUrl = url;
                     attributes = hasPostAPICall ? attributes : AttributesCache.GetMsGraphAttributesForObject(objectTypeName);
