@@ -95,7 +95,8 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
         public void DeletePermissionsFor(string folderPath)
         {
             // Matches the folder itself and the keys beneath it, using an ordinal comparison.
-            var files = items.Keys.Where(currentKey => currentKey == folderPath || currentKey.StartsWith(folderPath.TrimEnd('/') + "/", StringComparison.Ordinal)).ToList();
+            var folderPrefix = folderPath.TrimEnd('/') + "/";
+            var files = items.Keys.Where(currentKey => currentKey == folderPath || currentKey.StartsWith(folderPrefix, StringComparison.Ordinal)).ToList();
 
             foreach (var file in files)
             {
