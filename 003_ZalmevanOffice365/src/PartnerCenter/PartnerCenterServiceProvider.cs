@@ -40,8 +40,9 @@ namespace Zalmevan.Office365.PartnerCenter
         public static readonly string partnerCenterApiGraphResourceUrl = "https://graph.microsoft.com/DelegatedAdminRelationship.Read.All";
         public int partnerTenantId;
         private int managedThreadId;
-        public static string AppConsentAPI = partnerCenterEndPoint + "customers/{0}/applicationconsents";
-        public static string AppConsentDeleteAPI = partnerCenterEndPoint + "customers/{0}/applicationconsents/{1}";
+        // Built by Initialize from the configured endpoint.
+        public static string AppConsentAPI;
+        public static string AppConsentDeleteAPI;
         public static string test = "";
         private Dictionary<string, string> accessTokenHeader;
         public static object LockObj = new object();
@@ -57,7 +58,7 @@ namespace Zalmevan.Office365.PartnerCenter
         private static void Initialize()
         {
             // A missing config key keeps the built-in default. AppConsentAPI and
-            // AppConsentDeleteAPI are rebuilt here, so they follow the configured endpoint.
+            // AppConsentDeleteAPI are built here, so they follow the configured endpoint.
             partnerCenterEndPoint = AppConfig.HasConfig("PartnerCenterAPI") ? AppConfig.ReadConfig<string>("PartnerCenterAPI") : partnerCenterEndPoint;
             GDAPEndPoint = AppConfig.HasConfig("GdapEndPoint") ? AppConfig.ReadConfig<string>("GdapEndPoint") : GDAPEndPoint;
             AppConsentAPI = partnerCenterEndPoint + "customers/{0}/applicationconsents";
