@@ -11,6 +11,7 @@ using Zalmevan.Office365.SharePoint.Operations.Reporting;
 using Zalmevan.Office365.SharePoint.Util;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 
 namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
@@ -312,47 +313,25 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
         /// This is shared by all instances and keyed by tenant id, so each tenant holds at most one
         /// in-progress entry, and a later update replaces the earlier one.
         /// </summary>
-        static Dictionary<int, SpoStorageInfo> currentSetupingSpoStorageInfo =new Dictionary<int, SpoStorageInfo>();
-        static readonly object currentSetupingSpoStorageInfoLock = new object();
+        static ConcurrentDictionary<int, SpoStorageInfo> currentSetupingSpoStorageInfo = new ConcurrentDictionary<int, SpoStorageInfo>();
 
         public static SpoStorageInfo GetCurrentSetupingSpoStorageInfo(int tenantId)
         {
-            lock (currentSetupingSpoStorageInfoLock)
-            {
-                if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
-                    return currentSetupingSpoStorageInfo[tenantId];
-                else
-                    return null;
-            }
+            return currentSetupingSpoStorageInfo.TryGetValue(tenantId, out var info) ? info : null;
         }
         /// <summary>
         /// An existing entry for the tenant is replaced rather than duplicated.
         /// </summary>
         public static void UpdateCurrentSetupingSpoStorageInfo(int tenantId, SpoStorageInfo spoStorageInfo)
         {
-            lock (currentSetupingSpoStorageInfoLock)
-            {
-                if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
-                    currentSetupingSpoStorageInfo[tenantId] = spoStorageInfo;
-                else
-                    currentSetupingSpoStorageInfo.Add(tenantId, spoStorageInfo);
-            }
+            currentSetupingSpoStorageInfo[tenantId] = spoStorageInfo;
         }
         /// <summary>
         /// This returns false when the tenant had no entry, and does not treat that as an error.
         /// </summary>
         public static bool RemoveCurrentSetupingSpoStorageInfo(int tenantId)
         {
-            lock (currentSetupingSpoStorageInfoLock)
-            {
-                if (currentSetupingSpoStorageInfo.ContainsKey(tenantId))
-                {
-                    currentSetupingSpoStorageInfo.Remove(tenantId);
-                    return true;
-                }
-                else 
-                    return false;
-            }
+            return currentSetupingSpoStorageInfo.TryRemove(tenantId, out _);
         }
 
         private void UpdateOldProductLevelSpoStorageInfo()
