@@ -83,8 +83,7 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                     catch (Exception ex)
                     {
                         Log.Exception(ex, $"Can't fetch SPO site info, SharePoint cloud storage setup failed. TenantId:{spoStorageInfo.SiteTenantId}, SiteUrl:{spoStorageInfo.SiteUrl}", true);
-                        spoStorageInfo.UpdateSpoStorageInfoStatus(SetupStatus.Failed, "Failed to fetch '" + spoStorageInfo.SiteTitle + "' SharePoint site info" + ", Please resetup SharePoint cloud storage again.");
-                        RemoveOldProductLevelSpoStorageInfo();
+                        MarkSiteInfoFetchFailed();
                     }
                 });
             else
@@ -161,11 +160,16 @@ namespace Zalmevan.Office365.Operations.SharePointCloudStorage.Operations
                 }
                 else
                 {
-                    spoStorageInfo.UpdateSpoStorageInfoStatus(SetupStatus.Failed, "Failed to fetch '"+ spoStorageInfo.SiteTitle + "' SharePoint site info" +", Please resetup SharePoint cloud storage again.");
-                    RemoveOldProductLevelSpoStorageInfo();
+                    MarkSiteInfoFetchFailed();
                     Log.Error($"Can't fetch SPO site info, SharePoint cloud storage setup failed. TenantId:{spoStorageInfo.SiteTenantId}, SiteUrl:{spoStorageInfo.SiteUrl}");
                 }
             }
+        }
+
+        void MarkSiteInfoFetchFailed()
+        {
+            spoStorageInfo.UpdateSpoStorageInfoStatus(SetupStatus.Failed, "Failed to fetch '"+ spoStorageInfo.SiteTitle + "' SharePoint site info" +", Please resetup SharePoint cloud storage again.");
+            RemoveOldProductLevelSpoStorageInfo();
         }
 
         void DoRequiredActions(bool isRetry = false)
