@@ -507,7 +507,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                                 // minutes before the shift start. Keys that lie after the start
                                 // are not matched. Key order is insertion order, so the earlier
                                 // steps decide which key wins.
-                                var nearestDate = ret[tenantId].Keys.Where(x => userShift.startTime.Subtract(x).TotalMinutes >= 0 && userShift.startTime.Subtract(x).TotalMinutes < 5).FirstOrDefault();
+                                var nearestDate = ret[tenantId].Keys.Where(x => x <= userShift.startTime && userShift.startTime.Subtract(x).TotalMinutes < 5).FirstOrDefault();
                                 // default(DateTime) from FirstOrDefault means no key matched. In
                                 // that case the shift start itself becomes a new date key.
                                 if (nearestDate == new DateTime())
