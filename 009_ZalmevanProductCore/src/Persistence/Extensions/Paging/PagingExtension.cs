@@ -49,7 +49,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
     {
         /// <summary>
         /// Holds background counts keyed by the negative ticket handed out as a page's totalCount.
-        /// It is a plain Dictionary shared across threads and written from background tasks.
+        /// It is shared across threads and written from background tasks, so every access locks it.
         /// </summary>
         private static Dictionary<long, long> CountBag = new Dictionary<long, long>();
         /// <summary>
@@ -455,7 +455,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                     {
                         // The negative ticket stands in as the total until CountRequest returns
                         // the real count.
-                        totalCount = --CountId;
+                        totalCount = System.Threading.Interlocked.Decrement(ref CountId);
                         close = true;
                     }
                     pagedList = new PagedList<T>(results, reportId, totalCount, pageIndex, pageSize, transform, DynamicTypeFromSql, filterId, reportDetails);
@@ -537,23 +537,32 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                         Regex regex = new Regex(@"(?<=SELECT\s)(.*?)(?=\sFROM)", RegexOptions.IgnoreCase);
                         string newSql = regex.Replace(config.modifiedSql, match => "COUNT(*)", 1);
 
-                        var query = DBService.GetSession().CreateSQLQuery(newSql);
-                        query.setPrameters(config.parameters);
+                        using (var countSession = DBService.GetSession())
+                        {
+                            var query = countSession.CreateSQLQuery(newSql);
+                            query.setPrameters(config.parameters);
 
-                        count = query.UniqueResult<long>();
+                            count = query.UniqueResult<long>();
+                        }
 
                     }
                     // The whole bag is copied into the key-value store after each update, so
                     // lookups can see counts from any report.
-                    CountBag[_totalCount] = count;
-                    KeyValueStore.Add(storeKey, CountBag);
+                    lock (CountBag)
+                    {
+                        CountBag[_totalCount] = count;
+                        KeyValueStore.Add(storeKey, new Dictionary<long, long>(CountBag));
+                    }
 
                 }
                 catch (Exception e)
                 {
                     Log.Exception(e);
-                    CountBag[_totalCount] = -1;
-                    KeyValueStore.Add(storeKey, CountBag);
+                    lock (CountBag)
+                    {
+                        CountBag[_totalCount] = -1;
+                        KeyValueStore.Add(storeKey, new Dictionary<long, long>(CountBag));
+                    }
 
                 }
             });
@@ -728,8 +737,11 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                 {
 
                     var _detachedCriteria = new ConvertedDetachedCriteria(criteria);
-                    // The session obtained here is not disposed, unlike in the other branch.
-                    count = _detachedCriteria.GetExecutableCriteria(DBService.GetSession()).List().Count;
+                    // The session obtained here is disposed, as in the other branch.
+                    using (var session = DBService.GetSession())
+                    {
+                        count = _detachedCriteria.GetExecutableCriteria(session).List().Count;
+                    }
 
                 }
                 else
@@ -760,16 +772,19 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
         {
 
             long result = (long)-1;
-            if (CountBag.ContainsKey(countId))
+            lock (CountBag)
             {
-                long res = CountBag[countId];
-                CountBag.Remove(countId);
-                result = res;
-            }
+                if (CountBag.ContainsKey(countId))
+                {
+                    long res = CountBag[countId];
+                    CountBag.Remove(countId);
+                    result = res;
+                }
 
-            if (updateStore)
-            {
-                KeyValueStore.Add(storeKey, CountBag);
+                if (updateStore)
+                {
+                    KeyValueStore.Add(storeKey, new Dictionary<long, long>(CountBag));
+                }
             }
 
             return result;
