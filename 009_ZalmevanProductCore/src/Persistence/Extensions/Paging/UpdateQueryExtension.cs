@@ -52,8 +52,8 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging
             query.Remove(0, indexOfFrom + 6);
             query.Insert(0, "update ");
             int indexOfWhere = query.ToString().IndexOf(" where ", StringComparison.InvariantCultureIgnoreCase);
-            // Requires a " where " in the SQL. Without one the index is -1 and Insert throws.
-            query.Insert(indexOfWhere, string.Concat(" set ", toUpdate, " "));
+            // Without a " where " in the SQL the SET clause goes at the end, so every row is updated.
+            query.Insert(indexOfWhere < 0 ? query.Length : indexOfWhere, string.Concat(" set ", toUpdate, " "));
             using (ISession session4 = sessionIf.GetSession(EntityMode.Poco))
             {
                 try
