@@ -43,6 +43,12 @@ namespace Zalmevan.ProductCore.Persistence
         public static bool updateSchemaIsOnError = false;
 
         /// <summary>
+        /// Set when the last UpdateSchema call failed; Initialize and Update then keep the updates
+        /// folder, so the schema update runs again on the next start.
+        /// </summary>
+        private bool lastSchemaUpdateFailed;
+
+        /// <summary>
         /// Active only when a configuration exists and the factory is built and not closed.
         /// </summary>
         public bool IsActive =>
@@ -70,9 +76,9 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
-                // The comparison is against the persister class, not the mapped class; any failure
+                // The comparison is against the mapped class; any failure
                 // is treated as not found and returns null.
-                IEnumerable<PersistentClass> persistentClass = configuration.ClassMappings.Where(x => x.EntityPersisterClass == type);
+                IEnumerable<PersistentClass> persistentClass = configuration.ClassMappings.Where(x => x.MappedClass == type);
 
                 if (persistentClass.Any())
                 {
@@ -149,10 +155,11 @@ namespace Zalmevan.ProductCore.Persistence
                 // The updates folder is created by OnPatch; running the schema update and then
                 // deleting the folder makes the update run once per patch rather than on every
                 // start.
-                if (Directory.Exists(updateSchemaFolder))
+                if (Directory.Exists(updateSchemaFolder) && !DBService.isOnError)
                 {
                     UpdateSchema();
-                    Directory.Delete(updateSchemaFolder, true);
+                    if (!lastSchemaUpdateFailed)
+                        Directory.Delete(updateSchemaFolder, true);
                 }
                 else
                 {
@@ -279,7 +286,8 @@ namespace Zalmevan.ProductCore.Persistence
                 if (Directory.Exists(updateSchemaFolder) && !DBService.isOnError)
                 {
                     UpdateSchema();
-                    Directory.Delete(updateSchemaFolder, true);
+                    if (!lastSchemaUpdateFailed)
+                        Directory.Delete(updateSchemaFolder, true);
                 }
                 else
                 {
@@ -456,6 +464,7 @@ namespace Zalmevan.ProductCore.Persistence
         {
             try
             {
+                lastSchemaUpdateFailed = false;
                 // The presence of this file alone disables all schema updates, including the
                 // post-patch one, which still deletes its updates folder afterwards.
                 string skipDbUpdateFile = Plugin.Essentials.configDirectory + "/skip_schema_update.txt";
@@ -501,6 +510,7 @@ namespace Zalmevan.ProductCore.Persistence
             }
             catch (System.Exception e)
             {
+                lastSchemaUpdateFailed = true;
                 Log.Exception(e);
             }
         }
