@@ -233,8 +233,11 @@ namespace Zalmevan.ProductCore
 
                 services.AddCors(o => o.AddPolicy(policyName, builder =>
                 {
-                    builder.AllowAnyOrigin()
-                           .AllowAnyMethod()
+                    if (origins.Length == 0 || origins.Contains("*"))
+                        builder.AllowAnyOrigin();
+                    else
+                        builder.WithOrigins(origins);
+                    builder.AllowAnyMethod()
                            .AllowAnyHeader();
                 }));
                 return services;
