@@ -71,8 +71,8 @@ public class ResponseTransformerMiddleware
             }
             else
             {
-                await using var loggingStream = new StreamWriter(originalBodyStream, System.Text.Encoding.UTF8, leaveOpen: true);
-                await loggingStream.WriteAsync(responseText);
+                newBodyStream.Seek(0, SeekOrigin.Begin);
+                await newBodyStream.CopyToAsync(originalBodyStream);
             }
         }
         finally
