@@ -285,7 +285,7 @@ public class HttpUtil
     {
         try
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             if (queryParams != null)
             {
@@ -395,7 +395,7 @@ public class HttpUtil
     public static HttpResponseMessage Delete(string uri,
         Dictionary<string, string> headers)
     {
-        var httpClient = new HttpClient();
+        using var httpClient = new HttpClient();
         Log.Info(uri);
         try
         {

@@ -187,9 +187,10 @@ namespace Zalmevan.ProductCore.Utils {
            bool isAccessTokenRequired = true, Dictionary<string, object>? headers = null, object? requestBody = null,
             FileInfo? fileInfo = null, string? bodyContent = null) {
             try {
-                // A new HttpClient is created for every call, and the call blocks on .Result.
-                var httpClient = new HttpClient();
-                var request = new HttpRequestMessage();
+                // A new HttpClient is created for every call and disposed with it, and the call
+                // blocks on .Result; the response body is read in before SendAsync completes.
+                using var httpClient = new HttpClient();
+                using var request = new HttpRequestMessage();
                 request.RequestUri = new Uri(endpoint);
                 request.Method = new HttpMethod(GetHttpMethod(httpAction));
 
