@@ -40,9 +40,9 @@ namespace Zalmevan.ActiveDirectory.AD.Operations
             using (DirectorySearcher ds = new DirectorySearcher(entry, ldapFilter))
             {
                 ds.PageSize = 1000;
-                // SizeLimit caps the whole search at 1000 results, so schemas larger than that are
-                // only partly listed.
-                ds.SizeLimit = 1000;
+                // SizeLimit of 0 leaves the whole search uncapped, so paging returns every
+                // attribute definition in the schema.
+                ds.SizeLimit = 0;
                 SearchResultCollection attributeResults = ds.FindAll();
                 try
                 {
