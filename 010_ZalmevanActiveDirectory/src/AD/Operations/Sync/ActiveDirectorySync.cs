@@ -112,8 +112,8 @@ namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
         };
 
         /// <summary>
-        /// With state true it only builds and returns a searcher on the domain root, and the using
-        /// declaration disposes that searcher when the method returns. With state false it runs the
+        /// With state true it only builds and returns a searcher on a new domain root entry, which
+        /// the caller owns and disposes. With state false it runs the
         /// full collection and returns null. Failures are caught here and written to the tenant
         /// status instead of being thrown.
         /// </summary>
@@ -140,7 +140,7 @@ namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
 
                 if (state)
                 {
-                    return searcher;
+                    return new DirectorySearcher(ADCommonFunctions.rootEntry(domainDetailes));
                 }
                 else
                 {
@@ -330,7 +330,7 @@ namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
                 _ADCollectionProgress.adSyncInfo.Finish(new TaskResult(false, "Credential error - " + finalMsg));
                 Log.Exception(ex, "Error while validating username and password");
                 ErrorMessage = finalMsg;
-                _moduleInfo.Finished();
+                _moduleInfo?.Finished();
             }
 
             return null;
@@ -426,6 +426,12 @@ namespace Zalmevan.ActiveDirectory.AD.Operations.Sync
                 // Blocks until both tasks finish, because later steps reuse results and then clear
                 // it.
                 Task.WhenAll(tasks).GetAwaiter().GetResult();
+                // Machine type and entity rules for computers run once, after both tasks finish.
+                if (computedProperties == "computer")
+                {
+                    ADComputers.UpdateMachineType(TaskContext.GetCurrent().taskId);
+                    EntityTracker.ExecuteRule<ADEntities.ADComputersEntity>(ActiveDirectoryDelegationControl.Tenant.id, domainDetailes.id);
+                }
             }
             else if (results.Count > 0)
             {
