@@ -236,10 +236,9 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject {
                         {
                             var userName = result.Properties["sAMAccountName"][0].ToString();
                             domain.SamAccountName = userName;
-                            // Uses the static distinguishedName last set by Domain, not one read
-                            // for this domain, so the prefix reflects whichever domain was
-                            // registered most recently in this process.
-                            domain.UserLogonName = distinguishedName + @"\" + userName;
+                            // Uses the short domain name stored on this domain's row at
+                            // registration as the prefix.
+                            domain.UserLogonName = domain.DistinguishedName + @"\" + userName;
                             if (result.Properties["userPrincipalName"].Count > 0)
                             {
                                 domain.userPrincipalName = result.Properties["userPrincipalName"][0].ToString();
