@@ -42,14 +42,14 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
         public override bool Equals(object obj)
         {
             var that = (ADGroupMembersNestedView)obj;
-            if (that?.TenantId == TenantId && that.rootGroupId == rootGroupId && that.parentGroupId == parentGroupId && that.memberId == memberId) return true;
+            if (that?.TenantId == TenantId && that.rootGroupId == rootGroupId && that.parentGroupId == parentGroupId && that.memberId == memberId && that.nestedLevel == nestedLevel) return true;
 
             return false;
         }
 
         public override int GetHashCode()
         {
-            return string.Join("|", new List<object>() { TenantId, rootGroupId, parentGroupId , memberId }).GetHashCode();
+            return string.Join("|", new List<object>() { TenantId, rootGroupId, parentGroupId , memberId, nestedLevel }).GetHashCode();
         }
     }
 
@@ -63,19 +63,19 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             // CreateView builds it as a materialized view.
             Table(viewName);
             SchemaAction(NHibernate.Mapping.ByCode.SchemaAction.None);
-            // Composite key matches the Equals fields; a member reached through the same parent on
-            // two paths gives rows with the same key.
+            // Composite key matches the Equals fields; the nesting level keeps apart a member reached
+            // through the same parent on paths of different depth.
             ComposedId(map =>
             {
                 map.Property(x => x.TenantId);
                 map.Property(x => x.rootGroupId);
                 map.Property(x => x.parentGroupId);
                 map.Property(x => x.memberId);
+                map.Property(x => x.nestedLevel);
             });
 
             Property(x => x.groupMembers);
             Property(x => x.memberType);
-            Property(x => x.nestedLevel);
             Property(x => x.rootParentMail);
             Property(x => x.parentGroupMail );
             Property(x => x.memberMail);
