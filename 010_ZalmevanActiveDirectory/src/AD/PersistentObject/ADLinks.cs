@@ -198,7 +198,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                         // A group that is not marked deleted is searched again by distinguished
                         // name, and that fresh result replaces the one passed in.
                         var isRestoreObject = RestoredObject(groupResult, domain);
-                        if (isRestoreObject.isRestored)
+                        if (isRestoreObject.isRestored && isRestoreObject.searchResult != null)
                             groupResult = isRestoreObject.searchResult;
 
 
