@@ -71,9 +71,19 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                             context = new PrincipalContext(ContextType.Domain, domain.DomainName);
                         else
                             context = ADCommonFunctions.GetContextForLockOutCheck(domain.id, domain.DomainName, domain.UserName, ProductCore.Essentials.Security.SecurityHelper.Decrypt(domain.PassWord));
-                        var user = UserPrincipal.FindByIdentity(context, IdentityType.Guid, objectGuid.ToString());
-                        if (user != null)
-                            isLockedDirectly = user.IsAccountLockedOut();
+                        try
+                        {
+                            var user = UserPrincipal.FindByIdentity(context, IdentityType.Guid, objectGuid.ToString());
+                            if (user != null)
+                                using (user)
+                                    isLockedDirectly = user.IsAccountLockedOut();
+                        }
+                        finally
+                        {
+                            // Only a context created here is released; one from the helper may be shared.
+                            if (domain.UserName == null)
+                                context.Dispose();
+                        }
                         break;
                     case "computer":
                         PrincipalContext context1;
@@ -81,9 +91,19 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                             context1 = new PrincipalContext(ContextType.Domain, domain.DomainName);
                         else
                             context1 = ADCommonFunctions.GetContextForLockOutCheck(domain.id, domain.DomainName, domain.UserName, ProductCore.Essentials.Security.SecurityHelper.Decrypt(domain.PassWord));
-                        var computer = ComputerPrincipal.FindByIdentity(context1, IdentityType.Guid, objectGuid.ToString());
-                        if (computer != null)
-                            isLockedDirectly = computer.IsAccountLockedOut();
+                        try
+                        {
+                            var computer = ComputerPrincipal.FindByIdentity(context1, IdentityType.Guid, objectGuid.ToString());
+                            if (computer != null)
+                                using (computer)
+                                    isLockedDirectly = computer.IsAccountLockedOut();
+                        }
+                        finally
+                        {
+                            // Only a context created here is released; one from the helper may be shared.
+                            if (domain.UserName == null)
+                                context1.Dispose();
+                        }
                         break;
                 }
                 return isLockedDirectly;
@@ -343,8 +363,10 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             // in res[0] and the scope in res[1].
             string[] res = Zalmevan.ActiveDirectory.Operations.Helper.ActiveDirectoryClientTransform.GroupType_ClientTransfer(intValue).Split(new string[] { " - " }, StringSplitOptions.None);
             if (res.Length == 2)
+            {
                 AdDbUpdate(objname, "GroupTypeStr", res[0]);
-            AdDbUpdate(objname, "GroupScopeStr", res[1]);
+                AdDbUpdate(objname, "GroupScopeStr", res[1]);
+            }
             AdDbUpdate(objname, "GroupType", intValue);
         }
     }
