@@ -123,7 +123,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                               Convert.ToString(
                                   (byte)(byteArray[i - 1] |
                                           byteArray[i - 1]), 2).PadLeft(8, '0');
-                    if (i != test.Length && (i % 3) == 0)
+                    if (i != byteArray.Length && (i % 3) == 0)
                     {
                         test = test + ",";
                     }
