@@ -211,8 +211,8 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                 tempName.Add(tempString);
 
                 guidTransFormedValue value = new guidTransFormedValue();
-                value.ObjectClass = a.samaccountname;
-                value.ObjectName = (string)tempName[(tempName.Count - 1)];
+                value.ObjectClass = (string)tempName[(tempName.Count - 1)];
+                value.ObjectName = a.samaccountname;
                 transformedValue = value;
 
             }
