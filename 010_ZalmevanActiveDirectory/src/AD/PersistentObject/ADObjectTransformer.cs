@@ -253,7 +253,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
         }
         /// <summary>
         /// Adds each group in membersData to output[key] without duplicates, then recurses into
-        /// that group's own parents.
+        /// the own parents of each group that was newly added.
         /// </summary>
         private static void nestedGroupRegression(Dictionary<Guid, List<Guid>> input, List<Guid> membersData, Guid key, Dictionary<Guid, List<Guid>> output)
         {
@@ -261,18 +261,23 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             {
                 try
                 {
+                    bool added = false;
                     if (output.ContainsKey(key))
                     {
                         if (!output[key].Contains(item))
+                        {
                             output[key].Add(item);
+                            added = true;
+                        }
                     }
                     else
                     {
                         output.Add(key, new List<Guid>() { item });
+                        added = true;
                     }
                     // A group with no parents throws here. The exception is logged and the loop
                     // goes on with the next member.
-                    if (input[item].Count > 0)
+                    if (added && input[item].Count > 0)
                     {
                         nestedGroupRegression(input, input[item], key, output);
                     }
