@@ -188,7 +188,11 @@ public class ADUserSecurityDescriptor : ADDirectoryObject
                     // Owner and trustee names are resolved once per rule, so an object with many
                     // rules resolves the same owner many times.
                     SetProperty(obj, "DisplayOwnerName",ADObjectTransformer.SidToNameTransfer(owner.ToString(), domainId));
-                    SetProperty(obj, "DisplayTrusteName",ADObjectTransformer.SidToNameTransfer(rule.IdentityReference.ToString(), domainId));
+                    // The trustee is resolved by its SID; one the domain does not hold (e.g. NT AUTHORITY\SELF)
+                    // keeps its account name.
+                    var trusteeSid = rule.IdentityReference.Translate(typeof(SecurityIdentifier)).ToString();
+                    var trusteeName = ADObjectTransformer.SidToNameTransfer(trusteeSid, domainId);
+                    SetProperty(obj, "DisplayTrusteName", trusteeName == null || trusteeName == trusteeSid ? rule.IdentityReference.ToString() : trusteeName);
 
                     objects.Add(obj);
                 }
