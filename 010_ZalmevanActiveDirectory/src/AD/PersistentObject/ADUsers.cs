@@ -355,6 +355,10 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                             {
                                 siDetails.logonDenied = true;
                             }
+                            else
+                            {
+                                siDetails.logonDenied = false;
+                            }
                             // Trust password rotation status
                             siDetails.TrustPwdRotationStatus = (siDetails.InterDomainTrustAccount && siDetails.PwdLastset.HasValue) ?
                                 ((siDetails.PwdLastsetInDaysCount > TrustPwdRotationGraceDays) ? 2 : 1) : 3;
