@@ -357,7 +357,10 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 
             if (userList.Count == 0)
             {
-                cast = new { domain = domainId, objectId = objGuid };
+                object entity = Activator.CreateInstance(objectType);
+                objectType.GetProperty(ADCommonFunctions.TenantID).SetValue(entity, domainId);
+                objectType.GetProperty(ADCommonFunctions.oguidAttri).SetValue(entity, objGuid);
+                cast = entity;
 
                 dynamic Isuseradded = DBService.Insert(cast);
 
