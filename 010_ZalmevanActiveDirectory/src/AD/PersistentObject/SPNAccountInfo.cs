@@ -68,10 +68,10 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 				using (DirectoryEntry domainEntry = rootEntry(adDomain, null, null))
 				using (DirectorySearcher mySearcher = new DirectorySearcher(domainEntry)) {
 					mySearcher.Filter = "(servicePrincipalName=*)";
-					// With PageSize set the results are paged, but SizeLimit still caps the total
-					// returned at 1000 objects.
+					// With PageSize set the results are paged, and a SizeLimit of 0 leaves the total
+					// returned uncapped.
 					mySearcher.PageSize = 1000;
-					mySearcher.SizeLimit = 1000;
+					mySearcher.SizeLimit = 0;
 					using (SearchResultCollection results = mySearcher.FindAll()) {
 						List<SPNAccountInfo> spnAccountInfoList = new List<SPNAccountInfo>();
 						Guid oguid = new Guid();
