@@ -14,11 +14,11 @@ namespace ActiveDirectory.Constants
         public virtual bool adisdisable { get; set; }
 
         /// <summary>
-        /// Returns the shared static userstate, so a deleted object (one carrying "isdeleted") gets
-        /// back whatever the previous call stored, or null on the first call.
+        /// Returns the state built for this result, or null for a deleted object (one carrying "isdeleted").
         /// </summary>
         public static ActiveDDirectoryObject statesResult(SearchResult result)
         {
+            ActiveDDirectoryObject userstate = null;
             bool foundy = true;
             foreach (string propName in result.Properties.PropertyNames)
             {
