@@ -89,9 +89,9 @@ namespace Zalmevan.ActiveDirectory.Controllers
                             if (!domain.NormalUser)
                                 return false;
                         }
+                        return true;
                     }
-                    // Reached for multiple ids too, looking up the whole comma-joined string as
-                    // one key; a miss throws and so returns false.
+                    // Single id, looked up as one key; a miss throws and so returns false.
                     Zalmevan.ActiveDirectory.AD.PersistentObject.ADDomains adDomains = TableCache.Get<Zalmevan.ActiveDirectory.AD.PersistentObject.ADDomains>((tenantId.ToString())).DeepCopy();
                     if (adDomains.NormalUser)
                     {
