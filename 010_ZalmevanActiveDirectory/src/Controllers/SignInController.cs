@@ -123,6 +123,8 @@ namespace Zalmevan.ActiveDirectory.Controllers
             {
                 if (ProductCore.AppEnvironment.AppConfig.IsDemoMode)
                     return ApiResponse.Error("This functionality is restricted in demo!");
+                if (!AccountManager.GetLoggedInUserAccount().isSuperAdmin)
+                    return "You do not have sufficient privileges to verify the domain credentials.";
                 var currentTenant = TableCache.Get<ADDomains>(adExecution.TenantID.ToString())
                     .DeepCopy<ADDomains>();
                 using (DirectoryEntry domain = ADCommonFunctions
@@ -150,6 +152,8 @@ namespace Zalmevan.ActiveDirectory.Controllers
                 if (ProductCore.AppEnvironment.AppConfig.IsDemoMode)
                     return ApiResponse.Error("This functionality is restricted in demo!");
 
+                if (!AccountManager.GetLoggedInUserAccount().isSuperAdmin)
+                    return "You do not have sufficient privileges to verify a domain.";
                 var domainExists =
                  DBService.FetchDatabaseItems<AdTenantInfo>(
                                  Restrictions.InsensitiveLike("TenantName", adExecution.DomainName, MatchMode.Exact), pageSize: 1000)
