@@ -85,9 +85,8 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
         {
             try
             {
-                // Started as a background task and never awaited. The method returns straight
-                // away, so the tracker records success before any row has changed, and errors
-                // inside the task never reach the tracker.
+                // Started as a task and waited on, so the method returns only after the work has
+                // finished. Errors inside the task are logged there and never reach the tracker.
                 Task.Run(() =>
                 {
                     try
@@ -133,7 +132,7 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
                         Log.Exception(e);
                         return true;
                     }
-                });
+                }).Wait();
 
             }
             catch (Exception e)
