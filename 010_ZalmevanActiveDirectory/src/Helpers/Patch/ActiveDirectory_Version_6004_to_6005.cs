@@ -43,6 +43,11 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
         /// </summary>
         private static readonly List<int> _survivorTenantIdsToRetain = new List<int>();
 
+        /// <summary>
+        /// Max tenantid seeded by SeedAdTenantInfoSequence before deduplication.
+        /// </summary>
+        private static int _seededMaxTenantId;
+
         static ActiveDirectory_Version_6004_to_6005()
         {
             // The patch id is built from the current product version and plugin name, so each
@@ -445,6 +450,7 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
                 }
                 var generator = new SequenceIdGenerator();
                 generator.SetCustomByService<AdTenantInfo>(maxId);
+                _seededMaxTenantId = maxId;
                 Log.Info($"Seeded SequenceIdGenerator<AdTenantInfo> with max tenantid = {maxId}; " +
                          $"next GetNextInt<AdTenantInfo>() will return {maxId + 1}");
                 return true;
@@ -457,7 +463,7 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
         }
 
         /// <summary>
-        /// Delete ad_domains rows that don't have a matching ad_ad_tenant_info row, then realign BOTH sequences to the AdTenantInfo (i.e. tenantid) max,
+        /// Delete ad_domains rows that don't have a matching ad_ad_tenant_info row, then realign BOTH sequences to the AdTenantInfo (i.e. tenantid) max, or to the pre-dedup seed when that is higher,
         /// and reload the ADDomains table cache.
         /// </summary>
         /// <returns></returns>
@@ -468,6 +474,7 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
                 try
                 {
                     int tenantInfoMax;
+                    int generatorSeed;
                     using (var session = DBService.GetSession())
                     {
                         // HQL delete on entities, so this bypasses the ADDomains table cache. The
@@ -480,25 +487,26 @@ namespace Zalmevan.ActiveDirectory.Helpers.Patch
                         tenantInfoMax = session
                             .CreateSQLQuery("select coalesce(max(tenantid),0) from ad_ad_tenant_info")
                             .UniqueResult<int>();
+                        // Both sequences are realigned after deduplication, but never below the
+                        // pre-dedup seed, so ids freed by the deleted rows are not handed out again.
+                        generatorSeed = Math.Max(tenantInfoMax, _seededMaxTenantId);
 
-                        // Align the ad_domains id sequence with the AdTenantInfo max so the next domain id is tenantInfoMax + 1.
+                        // Align the ad_domains id sequence with the AdTenantInfo one so the next domain id is generatorSeed + 1.
                         var adDomainsSeq = session
                             .CreateSQLQuery("select pg_get_serial_sequence('" + DomainMapping.tableName + "','id')")
                             .UniqueResult()?.ToString();
-                        // Skipped when no serial sequence exists or no tenant rows remain. setval
-                        // with is_called=true makes nextval return tenantInfoMax + 1.
-                        if (!adDomainsSeq.IsNullOrEmpty() && tenantInfoMax > 0)
+                        // Skipped when no serial sequence exists or the seed is 0. setval with
+                        // is_called=true makes nextval return generatorSeed + 1.
+                        if (!adDomainsSeq.IsNullOrEmpty() && generatorSeed > 0)
                             session.CreateSQLQuery("select setval(cast(:seq as regclass), :value, true)")
                                 .SetParameter("seq", adDomainsSeq)
-                                .SetParameter("value", (long)tenantInfoMax)
+                                .SetParameter("value", (long)generatorSeed)
                                 .UniqueResult();
                     }
                     var generator = new SequenceIdGenerator();
-                    // The generator is reseeded after deduplication, so it ignores ids freed by
-                    // the deleted rows.
-                    generator.SetCustomByService<AdTenantInfo>(tenantInfoMax);
+                    generator.SetCustomByService<AdTenantInfo>(generatorSeed);
                     TableCache.Initialize<ADDomains>();
-                    Log.Info($"CleanupAndRealignADDomains: realigned ad_domains + AdTenantInfo sequences to {tenantInfoMax}; next id = {tenantInfoMax + 1}");
+                    Log.Info($"CleanupAndRealignADDomains: realigned ad_domains + AdTenantInfo sequences to {generatorSeed}; next id = {generatorSeed + 1}");
                     return true;
                 }
                 catch (Exception e)
