@@ -307,7 +307,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
         
         public void GetPrimaryGroup(Dictionary<string, object> toUpdate)
         {            
-            UpdatePrimaryGroup((string)toUpdate["activedirectory.user:primarygroupname"],true);
+            UpdatePrimaryGroup((string)(toUpdate.TryGetValue("activedirectory.computer:primarygroupname", out object primaryGroup) ? primaryGroup : toUpdate["activedirectory.user:primarygroupname"]),true);
         }
         
         public void DeleteComputer()
@@ -318,6 +318,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
             if(result != null)
             {
                 GeneralHelpers.FormActionSequenceIdLink("deletedObject", actionSequenceIdLink);                
+                computer ??= result.GetDirectoryEntry();
                 using DirectoryEntry parent = result.GetDirectoryEntry();
                 ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "deletedObject", parent.Parent);
             }
