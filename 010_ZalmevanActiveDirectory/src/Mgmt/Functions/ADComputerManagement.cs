@@ -326,6 +326,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
         
         public void UpdateComputerAccidentalDeletion(bool state)
         {
+            GeneralHelpers.FormActionSequenceIdLink("updateTabProperties", actionSequenceIdLink);
             ADCommonMgmtFunctions.updateAccidentalDeletion(computer, state);
             ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", computer);
         }

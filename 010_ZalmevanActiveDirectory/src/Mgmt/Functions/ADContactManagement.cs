@@ -376,6 +376,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
         /// <param name="state">the accidental deletion state of a contact. It's either TRUE or FALSE.</param>
         public void UpdateContactAccidentalDeletion(bool state)
         {
+            GeneralHelpers.FormActionSequenceIdLink("updateTabProperties", actionSequenceIdLink);
             ADCommonMgmtFunctions.updateAccidentalDeletion(this.contact, state);
             ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", contact);
         }
