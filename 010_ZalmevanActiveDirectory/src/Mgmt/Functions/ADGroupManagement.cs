@@ -443,9 +443,9 @@ public class ADGroupManagement : IManagementFunction<ADGroups>
             else
                 acl.RemoveAccessRule(rule);
             group.ObjectSecurity = acl;
-            // In update mode the "updateTabProperties" action is queued by the surrounding
-            // UpdateProperties call, so it is not queued here.
-            if (!isUpdateAction) ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", group);
+            // The "updateTabProperties" action is queued here in every mode, so the edited ACL is
+            // committed even when no other property of the call queues it.
+            ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", group);
         }
         else
         {
@@ -491,6 +491,7 @@ public class ADGroupManagement : IManagementFunction<ADGroups>
     }
     public void UpdateGroupAccidentalDeletion(bool state)
     {
+        GeneralHelpers.FormActionSequenceIdLink("updateTabProperties", actionSequenceIdLink);
         ADCommonMgmtFunctions.updateAccidentalDeletion(group, state);
         ADCommonMgmtFunctions.ActionToExecute(actionToExecute, "updateTabProperties", group);
     }
