@@ -175,7 +175,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
             {
                 try
                 {
-                    foreach (var action in actionToExecute.Keys)
+                    foreach (var action in actionToExecute?.Keys ?? Enumerable.Empty<string>())
                     {
                         try
                         {
@@ -192,7 +192,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                     // Both directory entries are disposed whatever the outcome, so this instance
                     // cannot run further searches after Execute.
                     directoryEntry.Dispose();
-                    ou.Dispose();
+                    ou?.Dispose();
                 }
 
             }
