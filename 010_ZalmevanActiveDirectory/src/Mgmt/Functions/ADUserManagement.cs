@@ -412,9 +412,9 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                     {
                         using (DirectorySearcher filterName = new DirectorySearcher(directoryEntry!))
                         {
-                            // Quote characters are removed from the DN before it is put into the
-                            // LDAP filter.
-                            filterName.Filter = "(DistinguishedName=" + dn.Replace("\"", "") + ")";
+                            // Filter special characters of the DN are escaped (RFC 4515)
+                            // before it is put into the LDAP filter.
+                            filterName.Filter = "(DistinguishedName=" + dn.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00") + ")";
                             filterName.PropertiesToLoad.Add("member");
                             SearchResult result = filterName.FindOne();
                             DirectoryEntry obj1 = result.GetDirectoryEntry();
@@ -460,7 +460,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                 try
                 {
 
-                    executedResult["changepassword"] = new Dictionary<string, string>();
+                    if (!executedResult.ContainsKey("changepassword")) executedResult["changepassword"] = new Dictionary<string, string>();
                     if (isPasswdCantChange)
                     {
                         if (isAllow)
@@ -487,9 +487,10 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                         else
                         {
                             // pwdLastSet = -1 stamps the password as just set, which clears "must
-                            // change at next logon". This value is not committed here and is
-                            // written when the staged entry is committed.
+                            // change at next logon". The value is committed here, like the other
+                            // password flags.
                             user!.Properties["pwdLastSet"].Value = -1;
+                            user.CommitChanges();
                         }
                     }
 
@@ -635,9 +636,9 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                 DateTime? oldDate = oldExpirationDateFileTicks != 0 && oldExpirationDateFileTicks != long.MaxValue
                     ? DateTime.SpecifyKind(DateTime.FromFileTime(oldExpirationDateFileTicks).AddDays(-1), DateTimeKind.Utc)
                     : new DateTime(9999, 12, 31, 23, 59, 59, DateTimeKind.Utc);
-                // The cast throws when expirationDate is null, so this change record needs a value
-                // even though the code below has a null branch.
-                ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADUsers>("AccountExpires", oldDate, DateTime.SpecifyKind((DateTime)expirationDate!, DateTimeKind.Utc));
+                // A null expirationDate is recorded as null in this change record, and the code
+                // below then handles it in its null branch.
+                ManagementTaskContext.GetCurrentContext()?.AddChangeInfo<ADUsers>("AccountExpires", oldDate, expirationDate.HasValue ? DateTime.SpecifyKind(expirationDate.Value, DateTimeKind.Utc) : (DateTime?)null);
                 if (expirationDate != null && expirationDate != new DateTime(9999, 12, 31, 23, 59, 59, DateTimeKind.Utc))
                 {
                     var dDate = expirationDate.Value;
