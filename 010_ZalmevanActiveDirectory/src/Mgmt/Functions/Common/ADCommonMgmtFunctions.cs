@@ -27,7 +27,6 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
 {
     public class ADCommonMgmtFunctions
     {
-        private static SearchResult result;
         public struct AdObjectStatus
         {
             public bool oldValue;
@@ -71,12 +70,12 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
 
         /// <summary>
         /// Moves the object found by sAMAccountName and class under the container at path. A
-        /// missing object is logged and skipped. The search result is kept in the shared static
-        /// field, so concurrent calls overwrite each other's value.
+        /// missing object is logged and skipped. The search result is kept in a local variable,
+        /// so concurrent calls do not share it.
         /// </summary>
         public static void Move(string path, int tenantId, string distinguishedName, string SyncObjectName)
         {
-            result = ADContactManagement.Result(distinguishedName, tenantId, SyncObjectName);
+            var result = ADContactManagement.Result(distinguishedName, tenantId, SyncObjectName);
             if (result != null)
             {
                 ADDomains domainData = TableCache.Get<ADDomains>(tenantId.ToString());
@@ -140,7 +139,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
                         }
                         catch (Exception e)
                         {
-
+                            Log.Error("The member not added to group " + Member + " : " + e);
                         }
                     }
                 }
@@ -153,7 +152,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
         {
             try
             {
-                result = Result(SamAccountName, tenantId, SyncObjectName: SyncObjectName);
+                var result = Result(SamAccountName, tenantId, SyncObjectName: SyncObjectName);
                 if (result != null)
                 {
                     using (var objectEntry = result.GetDirectoryEntry())
@@ -817,7 +816,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
                     // then turns that into null.
                     var domainPropertiesList = DBService.GetSession().CreateCriteria<ADDomains>().Add(Restrictions.Eq("DistinguishedName", ExtractDomainNames(customPath))).List<ADDomains>();
                     var domainProperties = domainPropertiesList.SingleOrDefault();
-                    if (domainProperties == null)
+                    if (domainProperties == null || string.Equals(domainProperties.DistinguishedName, domainData?.DistinguishedName, StringComparison.OrdinalIgnoreCase))
                         return null;
                     return EnterIntoDomain(domainProperties, customPath);
                 }
