@@ -183,8 +183,17 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                 });
                 Log.Exception(e, " ");
             }
-            // This runs whether the sync succeeded or failed, so the module and machine are always
-            // marked finished.
+            if (ActivityClient?._moduleInfo == null)
+            {
+                // Without module info the machine's task is still finished, as the module's is
+                // below, so it does not stay in preparation.
+                TaskInfo.Get<ActiveDirectoryAuditSyncJob>(entity.MachineId * -1).Finish(new TaskResult(StatusFlag, 0));
+                ADCommonFunctions.EntryDisposeAfterSync(entity.TenantId);
+                ADCommonFunctions.ResolvedSidClearCache(entity.TenantId);
+                return (StatusFlag, 0);
+            }
+            // Once the module info is set, this runs whether the sync succeeded or failed, so the
+            // module and machine are always marked finished.
             ActivityClient._moduleInfo.syncInfo.Finish(new TaskResult(StatusFlag, ActivityClient._moduleInfo.count));
             ActivityClient._moduleInfo = ActiveDirectoryAuditCollectionProgress.GetModuleInfo(entity);
             ActivityClient._moduleInfo.Finished();
@@ -513,9 +522,11 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                             record = reader.ReadEvent();
                         }
                     }
-                    // A regular pass saves its resume time in the time map. A background pass
-                    // instead advances its stored range start, but only forward.
-                    if (!isBackgroundSync)
+                    // A regular pass saves its resume time in the time map once it read to the end,
+                    // or got past its start before a stop; stopped before that, it keeps the old
+                    // time. A background pass instead advances its stored range start, but only
+                    // forward.
+                    if (!isBackgroundSync && (record == null || lastConsumedTimeByModel != startDate))
                     {
                         setRecordTime(recentDataTime, lastConsumedTimeByModel, startDate, endDate, recordTypeName);
                     }
@@ -529,9 +540,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
                 }
                 catch (Exception ex)
                 {
-                    // Progress reached before the failure is still saved, so a later run resumes
-                    // instead of starting over.
-                    setRecordTime(recentDataTime, lastConsumedTimeByModel, startDate, endDate, recordTypeName);
+                    // Progress a regular pass reached before the failure is still saved, so a later
+                    // run resumes instead of starting over; with none, the window is read again. A
+                    // background range is left pending and is read again.
+                    if (!isBackgroundSync && lastConsumedTimeByModel != startDate)
+                    {
+                        setRecordTime(recentDataTime, lastConsumedTimeByModel, startDate, endDate, recordTypeName);
+                    }
                     Log.Exception(ex);
                     ErrorMessage = ex.Message;
                     ErrorReason = ex.ToString();
@@ -558,9 +573,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
         }
         /// <summary>
         /// Saves where the next regular sync should start for one record type. If no event moved
-        /// the time past startDate, the whole range counts as done, and endDate is stored. Example:
-        /// range 09:00 to 12:00 with no events stores 12:00; if the last event was at 11:15, 11:15
-        /// is stored.
+        /// the time past startDate, the whole range counts as done, and endDate cut to whole seconds,
+        /// less one second, is stored. Example: range 09:00 to 12:00 with no events stores 11:59:59;
+        /// if the last event was at 11:15, 11:15 is stored.
         /// </summary>
         public static void setRecordTime(Dictionary<string, DateTime> recentDataTime, DateTime lastRecordDateTime, DateTime startDate, DateTime endDate, string recordTypeName)
         {
@@ -570,7 +585,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity
             }
             else
             {
-                recentDataTime[recordTypeName] = endDate;
+                recentDataTime[recordTypeName] = endDate.AddTicks(-(endDate.Ticks % TimeSpan.TicksPerSecond)).AddSeconds(-1);
             }
         }
 
