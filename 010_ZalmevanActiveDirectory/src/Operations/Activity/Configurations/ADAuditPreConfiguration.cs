@@ -133,7 +133,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
                 Log.Info("Configuring Advanced Audit Policies for " + domain.DistinguishedName);
 
                 var groupDn = CreateGroup(domain, groupName);
-                if (AddMembers(domain, groupDn, dn, dnsHostNames, out dnsHostNamesOutput, out dnsHostName1, bulkConfig) && CreateGPO(domain, dnsHostNames, out string gpoGuid, out string createGpoOutput, out dnsHostNamesOutput) && GpUpdate(domain, dnsHostNames, out dnsHostNamesOutput))
+                var membersAdded = AddMembers(domain, groupDn, dn, dnsHostNames, out dnsHostNamesOutput, out dnsHostName1, bulkConfig);
+                if (membersAdded && CreateGPO(domain, dnsHostNames, out string gpoGuid, out string createGpoOutput, out dnsHostNamesOutput) && GpUpdate(domain, dnsHostNames, out dnsHostNamesOutput))
                 {
                     Log.Info(createGpoOutput);
                     ADServiceAccountController.update(domainId.Value, true);
@@ -153,7 +154,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Configurations
                 else
                 {
                     Log.Exception(new Exception(dnsHostNamesOutput));
-                    if (bulkConfig && !String.IsNullOrEmpty(dnsHostName1)) {
+                    if (bulkConfig && !membersAdded && !String.IsNullOrEmpty(dnsHostName1)) {
                         try
                         {
                             var machine = DBService.GetSession().CreateCriteria<ADComputersEntity>().Add(Restrictions.And(Restrictions.Eq("ScopeId", domainId), Restrictions.Eq("IsPreconfigured", false))).List<ADComputersEntity>().ToList();
