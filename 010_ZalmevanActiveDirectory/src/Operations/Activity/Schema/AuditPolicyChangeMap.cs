@@ -104,7 +104,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            AuditPolicyChange item = (AuditPolicyChange)obj;
+            AuditPolicyChange item = obj as AuditPolicyChange;
+            if (item == null)
+                return false;
             if (item.TenantId == this.TenantId &&
                 item.MachineId == this.MachineId &&
                 item.Computer == this.Computer &&
