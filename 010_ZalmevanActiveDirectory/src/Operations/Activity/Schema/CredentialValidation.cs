@@ -17,12 +17,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         public override void Transform()
         {
             base.Transform();
-            // The readable status depends on this value. A null result throws at .Value on the
-            // next line.
+            // The readable status depends on this value. A null result leaves the readable
+            // status empty.
             T_Status = ActiveDirectoryAuditValueTransformer.HexToInt(Status, null);
             // The status is formatted back into an 8-digit uppercase hex string with a 0x prefix,
             // so the lookup key has one fixed form; 0xc000006a becomes "0xC000006A".
-            StatusValue = ActiveDirectoryAuditValueTransformer.StatusTransformer("0x" + Convert.ToString(T_Status.Value, 16).PadLeft(8, '0').ToUpper());
+            if (T_Status.HasValue)
+                StatusValue = ActiveDirectoryAuditValueTransformer.StatusTransformer("0x" + Convert.ToString(T_Status.Value, 16).PadLeft(8, '0').ToUpper());
         }
 
         /// <summary>
