@@ -214,17 +214,17 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
             // and the rest is parsed as a braced GUID (format "B"), so "%{…}" is read as "{…}". A
             // value that parses is mapped to its schema name; one that doesn't is kept as the raw
             // text.
-            ObjectTypeValue = ObjectType != null && ObjectType != "-" ? (Guid.TryParseExact(ObjectType.Substring(1), "B", out guidValue) ? ActiveDirectoryAuditValueTransformer.ParseSchemaIdGuid(guidValue.ToString()) : ObjectType) : null;
+            ObjectTypeValue = ObjectType != null && ObjectType != "-" ? (ObjectType.Length > 0 && Guid.TryParseExact(ObjectType.Substring(1), "B", out guidValue) ? ActiveDirectoryAuditValueTransformer.ParseSchemaIdGuid(guidValue.ToString()) : ObjectType) : null;
             // Stores whatever guidValue holds after the parse attempt above.
             T_ObjectType = guidValue;
 
             // Same parsing as the object type. A parsed GUID is looked up by objectGUID and
             // replaced with the object's distinguishedName; text that doesn't parse is kept as it
             // is.
-            ObjectNameValue = ObjectName != null && ObjectName != "-" ? (Guid.TryParseExact(ObjectName.Substring(1), "B", out guidValue) ? ActiveDirectoryAuditValueTransformer.GUIDTransformer(guidValue, "objectGUID", "distinguishedName") : ObjectName) : null;
+            ObjectNameValue = ObjectName != null && ObjectName != "-" ? (ObjectName.Length > 0 && Guid.TryParseExact(ObjectName.Substring(1), "B", out guidValue) ? ActiveDirectoryAuditValueTransformer.GUIDTransformer(guidValue, "objectGUID", "distinguishedName") : ObjectName) : null;
             // guidValue is reused from the object type step, so this line must stay after the
             // object name parse, which overwrites it.
-            T_ObjectName = guidValue; 
+            T_ObjectName = !string.IsNullOrEmpty(ObjectName) && ObjectName != "-" ? guidValue : (Guid?)null; 
         }
 
         /// <summary>
@@ -233,7 +233,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            DirectoryServiceAccess toEqual = (DirectoryServiceAccess)obj;
+            DirectoryServiceAccess toEqual = obj as DirectoryServiceAccess;
+            if (toEqual == null)
+                return false;
             if ((toEqual.TenantId == TenantId) && (toEqual.MachineId == MachineId) && (toEqual.Computer == Computer) && (toEqual.EventID == EventID) && (toEqual.EventRecordID == EventRecordID))
                 return true;
             return false;
