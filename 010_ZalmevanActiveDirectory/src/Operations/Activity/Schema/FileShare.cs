@@ -92,9 +92,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // The direct cast throws on an object of another type or on null, because other is
-            // dereferenced straight away.
-            FileShare other = (FileShare)obj;
+            // An object of another type or null is never equal to this record.
+            if (obj is not FileShare other)
+                return false;
             // Identity is the five-part event key, the same as the key columns in the mapping.
             if (other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == EventID && other.EventRecordID == EventRecordID)
                 return true;
