@@ -66,10 +66,10 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
             } );
             Property(p => p.NewState);
             Property(p => p.ResourceManager);
-            // The security descriptor strings use the default length here, while FileShareMap
+            // The security descriptor strings use length 4001 here, as FileShareMap
             // gives its descriptors length 4001.
-            Property(p => p.OldSd);
-            Property(p => p.NewSd);
+            Property(p => p.OldSd, mapping => mapping.Length(4001));
+            Property(p => p.NewSd, mapping => mapping.Length(4001));
             Property(p => p.ObjectValueName);
             Property(p => p.OperationType);
             Property(p => p.T_OperationType);
