@@ -56,9 +56,10 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(Object obj)
         {
-            // The direct cast assumes the argument is an IpsecMainMode; any other type throws
-            // InvalidCastException and null throws NullReferenceException.
-            IpsecMainMode ipsecMainMode = (IpsecMainMode)obj;
+            // An argument that is not an IpsecMainMode, including null, compares unequal.
+            IpsecMainMode ipsecMainMode = obj as IpsecMainMode;
+            if (ReferenceEquals(ipsecMainMode, null))
+                return false;
             if (ipsecMainMode.TenantId == this.TenantId &&
                 ipsecMainMode.MachineId == this.MachineId &&
                 ipsecMainMode.Computer == this.Computer &&
