@@ -101,13 +101,14 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Equality uses the five-field database key; a non-matching type throws on the cast and
-        /// null throws on member access.
+        /// Equality uses the five-field database key; null or a non-matching type compares
+        /// as not equal.
         /// </summary>
         public override bool Equals(Object obj)
         {
-            KerberosAuthenticationService kerberos = (KerberosAuthenticationService)obj;
-            if (kerberos.TenantId == this.TenantId &&
+            KerberosAuthenticationService kerberos = obj as KerberosAuthenticationService;
+            if (kerberos != null &&
+                kerberos.TenantId == this.TenantId &&
                 kerberos.MachineId == this.MachineId &&
                 kerberos.Computer == this.Computer &&
                 kerberos.EventID == this.EventID &&
