@@ -144,7 +144,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            var another = (ActiveDirectoryAuditRecord)obj;
+            if (obj is not ActiveDirectoryAuditRecord another)
+                return false;
 
             if (another.TenantId == TenantId
                 && another.MachineId == MachineId

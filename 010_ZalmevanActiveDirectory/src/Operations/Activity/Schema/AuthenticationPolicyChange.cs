@@ -164,12 +164,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Identity uses the same five columns as the table key. A non-null object of another type
-        /// throws InvalidCastException, and a null argument throws NullReferenceException.
+        /// Identity uses the same five columns as the table key. An object of another type, or
+        /// null, is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            AuthenticationPolicyChange other = (AuthenticationPolicyChange)obj;
+            if (obj is not AuthenticationPolicyChange other)
+                return false;
             return other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == this.EventID && other.EventRecordID == EventRecordID;
         }
 

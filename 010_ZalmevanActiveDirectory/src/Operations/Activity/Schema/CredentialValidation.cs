@@ -27,12 +27,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Equality uses the five key columns. A cast failure throws InvalidCastException, and a
-        /// null argument throws NullReferenceException.
+        /// Equality uses the five key columns. An object of another type, or null,
+        /// is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            CredentialValidation other = (CredentialValidation)obj;
+            if (obj is not CredentialValidation other)
+                return false;
             return other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == this.EventID && other.EventRecordID == EventRecordID;
         }
 

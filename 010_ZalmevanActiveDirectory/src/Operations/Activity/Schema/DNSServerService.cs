@@ -84,7 +84,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            DNSServerService other = (DNSServerService)obj;
+            if (obj is not DNSServerService other)
+                return false;
             if (other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == EventID && other.EventRecordID == EventRecordID)
                 return true;
             else return false;

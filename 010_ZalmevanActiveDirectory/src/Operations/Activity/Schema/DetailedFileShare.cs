@@ -159,7 +159,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            DetailedFileShare toEqual = (DetailedFileShare)obj;
+            if (obj is not DetailedFileShare toEqual)
+                return false;
             if ((toEqual.TenantId == TenantId) && (toEqual.MachineId == MachineId) && (toEqual.Computer == Computer) && (toEqual.EventID == EventID) && (toEqual.EventRecordID == EventRecordID))
                 return true;
             return false;

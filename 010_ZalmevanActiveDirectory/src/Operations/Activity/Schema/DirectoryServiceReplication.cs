@@ -193,7 +193,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            DirectoryServiceReplication toEqual = (DirectoryServiceReplication)obj;
+            if (obj is not DirectoryServiceReplication toEqual)
+                return false;
             if ((toEqual.TenantId == TenantId) && (toEqual.MachineId == MachineId) && (toEqual.Computer == Computer) && (toEqual.EventID == EventID) && (toEqual.EventRecordID == EventRecordID))
             {
                 return true;

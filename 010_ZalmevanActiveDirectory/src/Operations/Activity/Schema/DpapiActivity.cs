@@ -65,9 +65,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // The cast throws if obj is not a DpapiActivity, and a null obj fails on the first
-            // member access.
-            DpapiActivity other = (DpapiActivity)obj;
+            // An object that is not a DpapiActivity, or null, is not equal.
+            if (obj is not DpapiActivity other)
+                return false;
             if (other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == EventID && other.EventRecordID == EventRecordID)
             {
                 return true;

@@ -95,13 +95,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
         /// <summary>
         /// Equality uses only the five key values that also form the table key, which is what
-        /// NHibernate needs to match loaded rows against the session. The cast throws for a
-        /// non-FileSystem argument and obj1 is null for a null argument, so the comparison throws
-        /// either way.
+        /// NHibernate needs to match loaded rows against the session. A non-FileSystem argument
+        /// or null is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            FileSystem obj1 = (FileSystem)obj;
+            if (obj is not FileSystem obj1)
+                return false;
 
             if (obj1.TenantId == TenantId && obj1.MachineId == MachineId && obj1.Computer == Computer && obj1.EventID == EventID && obj1.EventRecordID == EventRecordID)
                 return true;

@@ -77,7 +77,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            General other = (General) obj;
+            if (obj is not General other)
+                return false;
             if (other.TenantId == TenantId
                 && other.MachineId == MachineId && other.Computer == Computer 
                 && other.EventID == EventID && other.EventRecordID == EventRecordID)

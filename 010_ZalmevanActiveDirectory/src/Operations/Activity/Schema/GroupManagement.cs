@@ -138,7 +138,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            GroupManagement other = (GroupManagement)obj;
+            if (obj is not GroupManagement other)
+                return false;
             if (other.TenantId == TenantId
                 && other.MachineId == MachineId && other.Computer == Computer
                 && other.EventID == EventID && other.EventRecordID == EventRecordID)

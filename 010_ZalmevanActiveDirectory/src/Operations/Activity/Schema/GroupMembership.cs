@@ -96,7 +96,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            GroupMembership other = (GroupMembership)obj;
+            if (obj is not GroupMembership other)
+                return false;
             if (other.TenantId == TenantId
                 && other.MachineId == MachineId && other.Computer == Computer
                 && other.EventID == EventID && other.EventRecordID == EventRecordID)

@@ -83,9 +83,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            // A direct cast, so comparing with an object of another type throws instead of
-            // returning false.
-            var that = (KnowledgeConsistencyChecker)obj;
+            // An object of another type, or null, is not equal.
+            if (obj is not KnowledgeConsistencyChecker that)
+                return false;
             if (that.TenantId == TenantId && that.MachineId == MachineId && that.Computer == Computer && that.EventID == this.EventID && that.EventRecordID == EventRecordID)
                 return true;
             return false;

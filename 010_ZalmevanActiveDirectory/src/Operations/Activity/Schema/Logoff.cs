@@ -65,8 +65,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
         public override bool Equals(object obj)
         {
-            // A direct cast, so comparing with a non-Logoff object throws.
-            var that = (Logoff)obj;
+            // A non-Logoff object, or null, is not equal.
+            if (obj is not Logoff that)
+                return false;
             if (that.TenantId == TenantId && that.MachineId == MachineId && that.Computer == Computer && that.EventID == this.EventID && that.EventRecordID == EventRecordID)
                 return true;
             return false;

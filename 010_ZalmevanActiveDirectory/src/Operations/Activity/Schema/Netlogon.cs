@@ -83,11 +83,12 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Identity uses only the five key fields; the direct cast throws for other types and null.
+        /// Identity uses only the five key fields; other types and null are not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            Netlogon activity = (Netlogon)obj;
+            if (obj is not Netlogon activity)
+                return false;
             if (activity.TenantId == this.TenantId && activity.MachineId == this.MachineId && activity.Computer == this.Computer && activity.EventID == this.EventID && activity.EventRecordID == this.EventRecordID)
                 return true;
             return false;

@@ -104,12 +104,13 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
         /// <summary>
         /// Identity is the five key columns only, the same set the map uses as the join key, so two
-        /// records of one event compare equal whatever their other fields hold. The cast throws
-        /// when obj is another type, and a null obj throws on the field access.
+        /// records of one event compare equal whatever their other fields hold. An obj of another
+        /// type, or null, is not equal.
         /// </summary>
         public override bool Equals(object obj)
         {
-            var other = (NetworkPolicyServer)obj;
+            if (obj is not NetworkPolicyServer other)
+                return false;
             if ((other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == EventID && other.EventRecordID == EventRecordID))
             {
                 return true;

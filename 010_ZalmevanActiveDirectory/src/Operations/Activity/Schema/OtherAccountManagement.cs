@@ -64,7 +64,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            var other = (OtherAccountManagement)obj;
+            if (obj is not OtherAccountManagement other)
+                return false;
             if ((other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == EventID && other.EventRecordID == EventRecordID))
             {
                 return true;

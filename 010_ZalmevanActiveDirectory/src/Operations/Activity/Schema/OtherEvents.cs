@@ -71,7 +71,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            var other = (OtherEvents)obj;
+            if (obj is not OtherEvents other)
+                return false;
             if ((other.TenantId == TenantId && other.MachineId == MachineId && other.Computer == Computer && other.EventID == EventID && other.EventRecordID == EventRecordID))
             {
                 return true;

@@ -62,9 +62,10 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
         public override bool Equals(object? obj)
         {
-            // Identity is the same five fields as the table key. The cast throws if obj is of
-            // another type, and a null obj fails on the first field access.
-            var item = (SensitivePrivilegeUse)obj;
+            // Identity is the same five fields as the table key. An obj of another type, or
+            // null, is not equal.
+            if (obj is not SensitivePrivilegeUse item)
+                return false;
             if (item.TenantId == this.TenantId && item.MachineId == this.MachineId && item.Computer == this.Computer && item.EventID == this.EventID && item.EventRecordID == this.EventRecordID)
             {
                 return true;

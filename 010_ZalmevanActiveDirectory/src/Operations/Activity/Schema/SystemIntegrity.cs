@@ -144,7 +144,8 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            SystemIntegrity _right = (SystemIntegrity)obj;
+            if (obj is not SystemIntegrity _right)
+                return false;
             if (_right.TenantId == this.TenantId &&
                 _right.MachineId == this.MachineId &&
                 _right.Computer == this.Computer &&

@@ -24,9 +24,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Statistics
 
         public override bool Equals(object obj)
         {
-            // The cast throws on an object of another type, and a null argument causes a
-            // NullReferenceException.
-            var another = (ActiveDirectoryAuditInfo)obj;
+            // An object of another type, or null, is not equal.
+            if (obj is not ActiveDirectoryAuditInfo another)
+                return false;
 
             if (another.DomainId == DomainId
                 && another.MachineName == MachineName)
