@@ -47,9 +47,12 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         /// </summary>
         public override bool Equals(object obj)
         {
-            // The direct cast throws on an object of another type, and a null argument makes the
-            // field access throw.
-            MpssvcRuleLevelPolicyChange activity = (MpssvcRuleLevelPolicyChange)obj;
+            // An object of another type, or a null argument, is never equal to this record.
+            MpssvcRuleLevelPolicyChange activity = obj as MpssvcRuleLevelPolicyChange;
+            if (activity == null)
+            {
+                return false;
+            }
             if (activity.TenantId == this.TenantId && activity.MachineId == this.MachineId && activity.Computer == this.Computer && activity.EventID == this.EventID && activity.EventRecordID == this.EventRecordID)
             {
                 return true;
