@@ -43,9 +43,12 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
         public override bool Equals(object? obj)
         {
-            // Identity is the key's five fields. Comparing with an object of another type throws
-            // on the cast.
-            var item = (ServiceControlManager)obj;
+            // Identity is the key's five fields. Comparing with null or an object of another type
+            // returns false.
+            if (!(obj is ServiceControlManager item))
+            {
+                return false;
+            }
             if (item.TenantId == this.TenantId && item.MachineId == this.MachineId && item.Computer == this.Computer && item.EventID == this.EventID && item.EventRecordID == this.EventRecordID)
             {
                 return true;
