@@ -104,9 +104,10 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
         }
         public override bool Equals(object? obj)
         {
-            // Equal when the five key fields match. A non-SpecialLogon argument throws on the
-            // cast.
-            var item = (SpecialLogon)obj;
+            // Equal when the five key fields match. A non-SpecialLogon argument is not equal.
+            var item = obj as SpecialLogon;
+            if (item == null)
+                return false;
             if (item.TenantId == this.TenantId && item.MachineId == this.MachineId && item.Computer == this.Computer && item.EventID == this.EventID && item.EventRecordID == this.EventRecordID)
                 return true;
             return false;
