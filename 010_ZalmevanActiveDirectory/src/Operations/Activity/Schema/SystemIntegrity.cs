@@ -129,7 +129,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
 
             // Event 4816 may deliver its values only as positional params, so they are copied into
             // the named fields when those were not filled.
-            if (this.EventID == 4816 && this.PeerName == null && this.ProtocolSequence == null && this.SecurityError == null)
+            if (this.EventID == 4816 && this.PeerName == null && this.ProtocolSequence == null && this.SecurityError == 0)
             {
                 this.PeerName = param1;
                 this.ProtocolSequence = param2;
