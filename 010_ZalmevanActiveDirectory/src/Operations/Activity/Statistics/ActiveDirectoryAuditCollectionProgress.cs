@@ -124,14 +124,14 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Statistics
         }
 
         /// <summary>
-        /// Finished (status 2) and never-started (status 0) modules are removed from the list for
-        /// good, so only running modules are sent and the list shrinks with every push.
+        /// Finished (status 2) modules are removed from the list for good; never-started (status 0)
+        /// modules stay in the list but are not sent, so only running modules are sent.
         /// </summary>
         private object GetProgressData()
         {
             info.RemoveAll(new Predicate<ModuleInfo>(tempInfo => tempInfo.status == 2));
-            info.RemoveAll(new Predicate<ModuleInfo>(tempInfo => tempInfo.status == 0));
-            return new Dictionary<string, object> { { "modules", info }, { "totalEvents", totalCount }, { "progressText", progressText } };
+            var runningModules = info.Where(tempInfo => tempInfo.status != 0).ToList();
+            return new Dictionary<string, object> { { "modules", runningModules }, { "totalEvents", totalCount }, { "progressText", progressText } };
         }
 
         public void UpdateProgress(string progress)
