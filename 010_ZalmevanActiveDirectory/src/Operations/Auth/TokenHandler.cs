@@ -90,10 +90,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Auth
                     {
                         directorySearcher.Filter = "(&(objectClass=user)(samaccountName=" + EscapeLdapFilterValue(userName) + "))";
                         directorySearcher.SearchScope = SearchScope.Subtree;
-                        SearchResult result = directorySearcher.FindOne();
-                        var propVal = (byte[])result.Properties["objectguid"][0];
-                        Guid g = new Guid(propVal);
-                        userGuid = userName != null ? Guid.Parse(g.ToString()) : Guid.NewGuid();
+                        // Without a user name (LocalSystem) there is no account to search for.
+                        SearchResult result = userName != null ? directorySearcher.FindOne() : null;
+                        userGuid = userName != null ? new Guid((byte[])result.Properties["objectguid"][0]) : Guid.NewGuid();
                         skipValidation = true;
                         if (userdetails is not null)
                             SignInController.SetDomainDetails(userdetails);
