@@ -360,9 +360,9 @@ namespace Zalmevan.ActiveDirectory.Operations.Helper
 
             if (Time == 1)
                 return $"{Time} minute";
-            else if (Time > 1 && Time <= 30)
+            else if (Time > 1 && Time < 60)
                 return $"{Time} minutes";
-            else if (Time > 30 && Time <= 180)
+            else if (Time >= 60 && Time < 1440)
             {
                 Time = Time / 60;
                 if (Time == 1)
@@ -372,7 +372,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Helper
             }
             else
             {
-                // Above 180 minutes the result is shown in whole days. For example, 4,320 minutes
+                // From 1,440 minutes the result is shown in whole days. For example, 4,320 minutes
                 // / 1,440 gives "3 days".
                 Time = Time / 1440;
                 if (Time == 1)
