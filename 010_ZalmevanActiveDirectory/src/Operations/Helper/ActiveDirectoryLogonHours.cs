@@ -213,11 +213,11 @@ namespace Zalmevan.ActiveDirectory.Operations.Helper
             var set = (string.Concat(logOnHoursDetail));
             var arr = set.ToCharArray();
             var size = arr.Length;
-            var newarr = new char[size];
+            var newarr = (char[])arr.Clone();
 
-            // When bias is 0 neither branch runs and newarr stays all '\0'. In practice
-            // decodeLogonHours only calls this with offsets of 60 minutes or more in either
-            // direction.
+            // When bias is 0 neither branch runs and newarr keeps the unshifted hours.
+            // decodeLogonHours calls this for any non-zero offset, including ones under
+            // 60 minutes in either direction.
             if (bias > 0)
             {
                 bias = bias % size;
