@@ -474,10 +474,10 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
                     int maxPwdAge = ConvertLargeIntegerToDays(maxPwdAgeValue);
                     int pwdHistoryLength = (int)policySchema.Properties["pwdHistoryLength"].Value;
                     int pwdProperties = (int)policySchema.Properties["pwdProperties"].Value;
-                    // Bit 0x0004 of pwdProperties feeds isReversibleEncryptionEnabled below, while
+                    // Bit 0x0010 of pwdProperties feeds isReversibleEncryptionEnabled below, while
                     // bit 0x0001 feeds PwdComplexityEnabled. Keep the two masks matched to those
                     // fields.
-                    var pwdCompEnabled = (pwdProperties & 0x0004) != 0;
+                    var pwdCompEnabled = (pwdProperties & 0x0010) != 0;
                     int lockoutThreshold = GetIntProperty(policySchema, "lockoutThreshold");
                     long lockoutObservationWindow = GetLargeIntegerProperty(policySchema, "lockOutObservationWindow");
                     TimeSpan observationWindow = TimeSpan.FromTicks(lockoutObservationWindow);
