@@ -1,9 +1,15 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
+using Zalmevan.ActiveDirectory.Constants;
+using Zalmevan.ActiveDirectory.Controllers;
+using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.Tests.Mgmt;
 using Zalmevan.Tests.Office365;
 using Zalmevan.Tests.Start;
 
@@ -18,7 +24,7 @@ namespace Zalmevan.Tests.ActiveDirectory
     {
         private readonly RealStart start;
 
-        public AddDomainTests(RealStart start) => this.start = start;
+        public AddDomainTests(RealStart start, ProductStart product) => this.start = start;
 
         static string Post(HttpClient client, string path, string domain, string user, string password) =>
             client.PostAsync(path, new StringContent(new JsonObject { ["DomainName"] = domain, ["UserName"] = user, ["password"] = password }.ToJsonString(), Encoding.UTF8, "application/json"))
@@ -115,6 +121,27 @@ namespace Zalmevan.Tests.ActiveDirectory
             var answer = start.Client.PostAsync("/api/ADUsnPws/verify/credential", new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
             Assert.Contains("The user name or password is incorrect.", answer);
             Assert.Contains("0x8007052E", answer);
+        }
+
+        /// <summary>A signed-in technician who is no super admin may not check a domain's credentials or list its
+        /// controllers (verify/credential, verify/domain), as he may not add or update a domain.</summary>
+        [Fact]
+        public void RefusesVerifyingToATechnician()
+        {
+            var technician = new Account
+            {
+                id = 7421, objectId = Guid.NewGuid(), displayName = "Domain Technician", loginName = "domain.tech@example.com",
+                isSuperAdmin = false, addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+            };
+            var domainId = ADManagementFunctionTests.AddedDomain();
+            using (DelegationContext.App)
+                Assert.True(AccountManager.UpdateTechnician(technician));
+            var credentials = new AdExecutionParams { DomainName = "corp.example.local", UserName = "administrator", password = "Zalmevan#Admin1", TenantID = domainId };
+            using (new SignedInRequest(technician.id))
+            {
+                Assert.Equal("You do not have sufficient privileges to verify the domain credentials.", new SignInController().verifyCredential(credentials));
+                Assert.Equal("You do not have sufficient privileges to verify a domain.", new SignInController().verifyDomain(credentials));
+            }
         }
     }
 }
