@@ -80,7 +80,7 @@ namespace Zalmevan.Tests.Mgmt
         private static SearchResult Find(string filter)
         {
             using var root = new DirectoryEntry("LDAP://corp.example.local/" + Domain, "Administrator", "Zalmevan#Admin1");
-            using var searcher = new DirectorySearcher(root, filter, new[] { "distinguishedName", "department", "title", "userAccountControl" });
+            using var searcher = new DirectorySearcher(root, filter, new[] { "distinguishedName", "department", "title", "userAccountControl", "pwdLastSet" });
             return searcher.FindOne();
         }
 
@@ -160,6 +160,36 @@ namespace Zalmevan.Tests.Mgmt
             Assert.Equal("CN=Frank " + name + ",OU=Engineering," + Domain, (string)Find("(sAMAccountName=frank" + name + ")").Properties["distinguishedName"][0]);
             Assert.True((bool)Run(2016209, 201502, new Row { ["201101"] = domainId, ["201107"] = "CN=" + name + ",OU=Sales," + Domain }, new Row())["isSuccess"]);
             Assert.Null(Find("(sAMAccountName=" + name + ")"));
+        }
+
+        /// <summary>
+        /// A user who must change the password at the next logon (pwdLastSet 0), set through the users' update function
+        /// not to have to: pwdLastSet at the domain controller no longer holds 0.
+        /// </summary>
+        [Fact]
+        public void ClearingChangePasswordAtNextLogonReachesTheDomain()
+        {
+            var domainId = AddedDomain();
+            var name = "gina" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.True((bool)Run(2016103, 201501, new Row(), new Row
+            {
+                ["activedirectory.tenant:id"] = domainId, ["activedirectory.user:givenname"] = "Gina", ["activedirectory.user:displayname"] = "Gina " + name,
+                ["activedirectory.user:userprincipalname"] = name + "@corp.example.local", ["activedirectory.user:samaccountname"] = name,
+                ["activedirectory.user:password"] = "Gina#Pass12", ["activedirectory.user:useroupath"] = "LDAP://corp.example.local/OU=Sales," + Domain,
+                ["activedirectory.user:accountdisabled"] = false
+            })["isSuccess"]);
+            var dn = "CN=Gina " + name + ",OU=Sales," + Domain;
+            using (var entry = new DirectoryEntry("LDAP://corp.example.local/" + dn, "Administrator", "Zalmevan#Admin1"))
+            {
+                entry.Properties["pwdLastSet"].Value = 0;
+                entry.CommitChanges();
+            }
+            Assert.Equal("0", Find("(sAMAccountName=" + name + ")").Properties["pwdLastSet"][0].ToString());
+
+            var detail = Run(2016102, 201501, new Row { ["201001"] = domainId, ["201014"] = dn, ["201003"] = name },
+                new Row { ["activedirectory.user:userchangepwdatnxtlogon"] = false });
+            Assert.True((bool)detail["isSuccess"], detail.ToJsonString());
+            Assert.NotEqual("0", Find("(sAMAccountName=" + name + ")").Properties["pwdLastSet"][0].ToString());
         }
 
         /// <summary>
