@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -72,6 +73,22 @@ namespace Zalmevan.Tests.ActiveDirectory
             JsonObject Rule(int id, string value) => new JsonObject { ["id"] = id, ["condition"] = 86, ["value"] = value };
             var rules = new JsonObject { ["unSavedFilterRules"] = new JsonArray(Rule(202004, "4738"), Rule(202005, "bob"), Rule(202007, "Administrator"), Rule(202009, "dc01.corp.example.local")) };
             Assert.NotEmpty(DirectoryCollectionTests.Rows(client, 202501, rules));
+        }
+
+        /// <summary>
+        /// A run that found no events ends its window in the middle of a second, its filter at the whole second before
+        /// (12:00:00 for 12:00:00.5, inclusive). The next run starts at the stored time plus one second, in whole seconds
+        /// and inclusive, so it must start at 12:00:00 and take the event logged at 12:00:00.7.
+        /// </summary>
+        [Fact]
+        public void TheNextWindowStartsAtTheSecondTheEmptyWindowEndedIn()
+        {
+            var startDate = new DateTime(2026, 1, 5, 9, 0, 0, DateTimeKind.Utc);
+            var endDate = new DateTime(2026, 1, 5, 12, 0, 0, 500, DateTimeKind.Utc);
+            var recentDataTime = new Dictionary<string, DateTime>();
+            ActiveDirectoryActivityClient.setRecordTime(recentDataTime, startDate, startDate, endDate, "CredentialValidation");
+            var nextStart = recentDataTime["CredentialValidation"].AddSeconds(1);
+            Assert.Equal("2026-01-05T12:00:00", nextStart.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
         }
 
         /// <summary>
