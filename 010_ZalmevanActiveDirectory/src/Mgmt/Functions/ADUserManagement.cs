@@ -414,7 +414,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
                         {
                             // Filter special characters of the DN are escaped (RFC 4515)
                             // before it is put into the LDAP filter.
-                            filterName.Filter = "(DistinguishedName=" + dn.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00") + ")";
+                            filterName.Filter = "(DistinguishedName=" + EscapeLdapFilterValue(dn) + ")";
                             filterName.PropertiesToLoad.Add("member");
                             SearchResult result = filterName.FindOne();
                             DirectoryEntry obj1 = result.GetDirectoryEntry();

@@ -426,7 +426,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions.Common
         /// Escapes the characters that are special in LDAP filter values as \ plus two hex digits,
         /// so "a*(b)" becomes "a\2a\28b\29". Null or empty input is returned as it is.
         /// </summary>
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return value;
