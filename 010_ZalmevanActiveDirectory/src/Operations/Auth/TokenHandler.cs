@@ -91,8 +91,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Auth
                         directorySearcher.Filter = "(&(objectClass=user)(samaccountName=" + EscapeLdapFilterValue(userName) + "))";
                         directorySearcher.SearchScope = SearchScope.Subtree;
                         // Without a user name (LocalSystem) there is no account to search for.
-                        SearchResult result = userName != null ? directorySearcher.FindOne() : null;
-                        userGuid = userName != null ? new Guid((byte[])result.Properties["objectguid"][0]) : Guid.NewGuid();
+                        userGuid = userName != null ? new Guid((byte[])directorySearcher.FindOne().Properties["objectguid"][0]) : Guid.NewGuid();
                         skipValidation = true;
                         if (userdetails is not null)
                             SignInController.SetDomainDetails(userdetails);
