@@ -253,7 +253,7 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal("MailboxUsers", Read("Get-DynamicDistributionGroup", "Everyone " + tag, "IncludedRecipients"));
             Refused(8210039, 8202, dynamicGroup, new Dictionary<string, object>(), $"The name \"Everyone {tag}\" is already being used. Please try another name.");
 
-            // The mailbox, list and group rows of issue 36: a shared mailbox made and converted, its litigation hold,
+            // The mailbox, list and group rows: a shared mailbox made and converted, its litigation hold,
             // forwarding, quotas, send on behalf, address list and archive; the list's owners, members and address list;
             // the dynamic group's owner. A recipient that is none is refused as Exchange refuses it.
             var desk = "desk-" + tag.Substring(8) + "@example.org";
