@@ -7,7 +7,7 @@ namespace Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject
 {
     /// <summary>
     /// Same shape and rules as SkypeForBusinessActivityCounts. Its mapping class is in
-    /// SkypeForBusinessActivityUserCounts.2.cs.
+    /// SkypeForBusinessActivityUserCounts.Mapping.cs.
     /// </summary>
     public class SkypeForBusinessActivityUserCounts : UsageReport
     {
