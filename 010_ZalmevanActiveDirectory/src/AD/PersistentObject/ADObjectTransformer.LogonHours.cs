@@ -41,7 +41,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
         {
             try
             {
-                string test = null;
+                string hourBits = null;
                 if (result.Properties[propertyname].Count > 0)
                 {
                     byte[] logonHoursByteArray = result.Properties[propertyname]?[0] as byte[];
@@ -50,48 +50,48 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                     // 21 bytes give 7 comma-separated groups of 24 digits.
                     for (int i = 1; i <= logonHoursByteArray.Length; i++)
                     {
-                        test = test == null
+                        hourBits = hourBits == null
                             ? Convert.ToString(
                                 (byte)(ReverseBits(logonHoursByteArray[i - 1]) |
                                        ReverseBits(logonHoursByteArray[i - 1])), 2).PadLeft(8, '0')
-                            : test +
+                            : hourBits +
                               Convert.ToString(
                                   (byte)(ReverseBits(logonHoursByteArray[i - 1]) |
                                          ReverseBits(logonHoursByteArray[i - 1])), 2).PadLeft(8, '0');
                         if (i != logonHoursByteArray.Length && (i % 3) == 0)
                         {
-                            test = test + ",";
+                            hourBits = hourBits + ",";
                         }
                     }
 
 
                     // The hour groups are shifted by the server offset in minutes only when it is
                     // non-zero. Otherwise they pass through unchanged.
-                    string[] context = serverTimeZone[DomainId]["timezoneinmins"] != 0
-                        ? ActiveDirectoryLogonHours.logonHoursGovernor(Convert.ToString(test).Split(','),
+                    string[] hourGroups = serverTimeZone[DomainId]["timezoneinmins"] != 0
+                        ? ActiveDirectoryLogonHours.logonHoursGovernor(Convert.ToString(hourBits).Split(','),
                             serverTimeZone[DomainId]["timezoneinmins"])
-                        : Convert.ToString(test).Split(',');
-                    List<byte> algo = new List<byte>();
-                    foreach (string aChar in context)
+                        : Convert.ToString(hourBits).Split(',');
+                    List<byte> packedBytes = new List<byte>();
+                    foreach (string hourGroup in hourGroups)
                     {
                         // Packs each group back into bytes, 8 digits at a time. A shorter tail
                         // would become its own byte.
-                        for (int j = 0; j < aChar.Length; j += 8)
+                        for (int j = 0; j < hourGroup.Length; j += 8)
                         {
-                            string dd = aChar.Substring(j, Math.Min(8, aChar.Length - j));
-                            byte convertedByte = Convert.ToByte(dd, 2);
-                            algo.Add(convertedByte);
+                            string byteBits = hourGroup.Substring(j, Math.Min(8, hourGroup.Length - j));
+                            byte convertedByte = Convert.ToByte(byteBits, 2);
+                            packedBytes.Add(convertedByte);
 
                         }
                     }
-                    byte[] logonHours = algo.ToArray();
+                    byte[] logonHours = packedBytes.ToArray();
                     if (objname == null) return logonHours;
                     AdDbUpdate(objname, propertyname, logonHours);
                 }
 
-                // If the property has no values, test stays null and is passed to the decoder as
+                // If the property has no values, hourBits stays null and is passed to the decoder as
                 // null.
-                if (objname != null) ActiveDirectoryLogonHours.decodeLogonHours(test, objname, serverTimeZone[DomainId]["timezoneinmins"]);
+                if (objname != null) ActiveDirectoryLogonHours.decodeLogonHours(hourBits, objname, serverTimeZone[DomainId]["timezoneinmins"]);
                 return null;
             }
             catch (Exception e)
@@ -112,73 +112,73 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
             {
                 GetServerTimeZone(DomainDetails);
                 var byteArray = input.Split(' ').Select(hex => Convert.ToByte(hex, 16)).ToArray();
-                string test = null;
+                string hourBits = null;
                 for (int i = 1; i <= byteArray.Length; ++i)
                 {
-                    test = test == null
+                    hourBits = hourBits == null
                             ? Convert.ToString(
                                 (byte)(byteArray[i - 1] |
                                         byteArray[i - 1]), 2).PadLeft(8, '0')
-                            : test +
+                            : hourBits +
                               Convert.ToString(
                                   (byte)(byteArray[i - 1] |
                                           byteArray[i - 1]), 2).PadLeft(8, '0');
                     if (i != byteArray.Length && (i % 3) == 0)
                     {
-                        test = test + ",";
+                        hourBits = hourBits + ",";
                     }
                 }
 
 
                 // The offset is negated here, shifting in the opposite direction from the read
                 // path in LogonHoursTransformer.
-                string[] context = serverTimeZone[DomainDetails.id]["timezoneinmins"] != 0
-                    ? ActiveDirectoryLogonHours.logonHoursGovernor(Convert.ToString(test).Split(','),
+                string[] hourGroups = serverTimeZone[DomainDetails.id]["timezoneinmins"] != 0
+                    ? ActiveDirectoryLogonHours.logonHoursGovernor(Convert.ToString(hourBits).Split(','),
                         -serverTimeZone[DomainDetails.id]["timezoneinmins"])
-                    : Convert.ToString(test).Split(',');
-                string concatenatedString = string.Concat(context);
+                    : Convert.ToString(hourBits).Split(',');
+                string concatenatedString = string.Concat(hourGroups);
 
-                List<byte> asStringList = new List<byte>();
+                List<byte> shiftedByteList = new List<byte>();
 
                 // Substring(i, 8) throws unless the joined length is a multiple of 8. The
                 // exception is then logged, and null is returned.
                 for (int i = 0; i < concatenatedString.Length; i += 8)
                 {
                     string segment = concatenatedString.Substring(i, 8);
-                    asStringList.Add(Convert.ToByte(segment, 2));
+                    shiftedByteList.Add(Convert.ToByte(segment, 2));
                 }
 
-                byte[] asString = asStringList.ToArray();
+                byte[] shiftedBytes = shiftedByteList.ToArray();
                 string encodedBinaryString = null;
 
                 // Reverses the bits of each byte back into stored order, again grouping 3 bytes
                 // per comma, before repacking.
-                for (int i = 1; i <= asString.Length; ++i)
+                for (int i = 1; i <= shiftedBytes.Length; ++i)
                 {
 
                     encodedBinaryString = encodedBinaryString == null
                             ? Convert.ToString(
-                                (byte)(ReverseBits(asString[i - 1]) |
-                                        ReverseBits(asString[i - 1])), 2).PadLeft(8, '0')
+                                (byte)(ReverseBits(shiftedBytes[i - 1]) |
+                                        ReverseBits(shiftedBytes[i - 1])), 2).PadLeft(8, '0')
                             : encodedBinaryString +
                               Convert.ToString(
-                                  (byte)(ReverseBits(asString[i - 1]) |
-                                          ReverseBits(asString[i - 1])), 2).PadLeft(8, '0');
-                    if (i != asString.Length && (i % 3) == 0)
+                                  (byte)(ReverseBits(shiftedBytes[i - 1]) |
+                                          ReverseBits(shiftedBytes[i - 1])), 2).PadLeft(8, '0');
+                    if (i != shiftedBytes.Length && (i % 3) == 0)
                     {
                         encodedBinaryString = encodedBinaryString + ",";
                     }
                 }
 
-                string[] mySplittedString = encodedBinaryString.Split(',');
+                string[] storedGroups = encodedBinaryString.Split(',');
                 List<byte> convertedBytes = new List<byte>();
 
-                foreach (string aChar in mySplittedString)
+                foreach (string hourGroup in storedGroups)
                 {
-                    for (int j = 0; j < aChar.Length; j += 8)
+                    for (int j = 0; j < hourGroup.Length; j += 8)
                     {
-                        string dd = aChar.Substring(j, Math.Min(8, aChar.Length - j));
-                        byte convertedByte = Convert.ToByte(dd, 2);
+                        string byteBits = hourGroup.Substring(j, Math.Min(8, hourGroup.Length - j));
+                        byte convertedByte = Convert.ToByte(byteBits, 2);
                         convertedBytes.Add(convertedByte);
                     }
                 }
