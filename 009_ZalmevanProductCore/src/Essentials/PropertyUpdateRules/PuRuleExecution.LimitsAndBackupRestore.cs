@@ -141,12 +141,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                         // MessagePack has no non-generic Deserialize overload taking a runtime
                         // Type here, so the generic method is found by reflection and closed over
                         // the model type resolved from the table name.
-                        MethodInfo change = typeof(MessagePackSerializer).GetMethod("Deserialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(ReadOnlyMemory<byte>), typeof(MessagePackSerializerOptions), typeof(CancellationToken) }, null)
+                        MethodInfo deserialize = typeof(MessagePackSerializer).GetMethod("Deserialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(ReadOnlyMemory<byte>), typeof(MessagePackSerializerOptions), typeof(CancellationToken) }, null)
                             .MakeGenericMethod(modelType);
                         // The null is boxed into the CancellationToken parameter, where reflection
                         // turns it into the default token.
-                        var d1 = change.Invoke(null, new Object[] { new ReadOnlyMemory<byte>(itemBytes), options, null });
-                        item.puTableRow = d1;
+                        var typedValue = deserialize.Invoke(null, new Object[] { new ReadOnlyMemory<byte>(itemBytes), options, null });
+                        item.puTableRow = typedValue;
                         PuRulesCache.addToCacheQueue.Enqueue(item);
                     }
                 }
@@ -169,10 +169,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                             var itemBytes = Serialize(item.AuditRowObject, options);
                             // The record type travels with each queue entry, so one saved queue
                             // can hold rows of many audit log types.
-                            MethodInfo change = typeof(MessagePackSerializer).GetMethod("Deserialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(ReadOnlyMemory<byte>), typeof(MessagePackSerializerOptions), typeof(CancellationToken) }, null)
+                            MethodInfo deserialize = typeof(MessagePackSerializer).GetMethod("Deserialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(ReadOnlyMemory<byte>), typeof(MessagePackSerializerOptions), typeof(CancellationToken) }, null)
                                 .MakeGenericMethod(item.AuditLogRecordType);
-                            var d1 = change.Invoke(null, new Object[] { new ReadOnlyMemory<byte>(itemBytes), options, null });
-                            item.AuditRowObject = d1;
+                            var typedValue = deserialize.Invoke(null, new Object[] { new ReadOnlyMemory<byte>(itemBytes), options, null });
+                            item.AuditRowObject = typedValue;
                             PuRuleOrganizer.AddToQueue(item);
                         }
                     }
