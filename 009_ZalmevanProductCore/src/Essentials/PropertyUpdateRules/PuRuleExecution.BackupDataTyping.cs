@@ -68,8 +68,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
                                 // A null argument reaches the CancellationToken parameter as its
                                 // default value.
-                                dynamic serializedObject = genericMethod.Invoke(null, new object[] { new ReadOnlyMemory<byte>(bytes), options, null });
-                                resultData.Add(serializedObject);
+                                dynamic deserializedObject = genericMethod.Invoke(null, new object[] { new ReadOnlyMemory<byte>(bytes), options, null });
+                                resultData.Add(deserializedObject);
                             }
 
                             if (!isChangeTrack)
