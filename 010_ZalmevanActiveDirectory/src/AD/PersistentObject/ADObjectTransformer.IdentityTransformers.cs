@@ -67,16 +67,16 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 
                 // Reads "msDS-PrincipalName" directly rather than propertyname, whatever name the
                 // caller passes.
-                string parent = result.Properties["msDS-PrincipalName"][0]?.ToString();
-                int j = parent.IndexOf('\\');
+                string principalName = result.Properties["msDS-PrincipalName"][0]?.ToString();
+                int j = principalName.IndexOf('\\');
 
                 // Returns without storing when there is no backslash or it is the first character.
-                if (j <= 0 || j > parent.Length - 1) return;
+                if (j <= 0 || j > principalName.Length - 1) return;
 
-                var P = parent.Substring(0, j).ToUpperInvariant();
-                var C = parent.Substring(j + 1);
+                var domainName = principalName.Substring(0, j).ToUpperInvariant();
+                var accountName = principalName.Substring(j + 1);
 
-                AdDbUpdate(objname, replacement, P + "\\" + C);
+                AdDbUpdate(objname, replacement, domainName + "\\" + accountName);
             }
             catch (Exception e)
             {
