@@ -86,9 +86,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
 
             // Copies to a plain Dictionary so the overload below iterates a fixed snapshot instead
             // of the live concurrent dictionary.
-            var memoryTableRows1 = memoryTableRows.ToDictionary(kv => kv.Key, kv => kv.Value);
+            var memoryTableRowsCopy = memoryTableRows.ToDictionary(kv => kv.Key, kv => kv.Value);
 
-            return GetPrimaryKeysValuesDict(tableName, memoryTableRows1, primaryKeysRef);
+            return GetPrimaryKeysValuesDict(tableName, memoryTableRowsCopy, primaryKeysRef);
 
         }
 
@@ -217,7 +217,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 Type toTrendTreeCountTableType = ReportConfigCache.GetPersistentModelType(periodicConfig.toTableName);
                                 typeParams= new Type[]{puTableType, toTrendTreeCountTableType};
                             }
-                            var makeme = constructed.MakeGenericType(typeParams);
+                            var cruncherType = constructed.MakeGenericType(typeParams);
                             /* there is previous period info re-run for contionous time frame */
                             if (periodicConfig.startTime != default(DateTime))
                             {
@@ -229,7 +229,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 if(customRestrictions==null) {
                             customRestrictions=new Dictionary<Type, List<ICriterion>>();
                         }
-                                periodicConfig.startTime = ExecutePeriodicDataCruncher(periodicConfig, puTableType, makeme, puRuleTableName,
+                                periodicConfig.startTime = ExecutePeriodicDataCruncher(periodicConfig, puTableType, cruncherType, puRuleTableName,
                                 customRestrictions, criteriaList, auditDataModule,endTime);
 
 
