@@ -51,7 +51,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
         public static (IList<Object[]>, bool) GetAggregatedRawDataHelper<T>(ProjectionList projection, ReportConfig reportInfo, ReportDetails reportDetails, Dictionary<string, int> sortOptions = null, int startingNumber = 0, int resCount = -1, ReportRule auditChartPreparationDateFilter = null) where T : class
         {
             var isLocked = false;
-            object hinkLocker = null;
+            object lockObject = null;
             ISession session = null;
             var rulesAppliedToCalculatingAggregations = new List<ReportRule>();
             try
@@ -87,7 +87,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                             // point refer to the refreshed model.
                             if (isOldData == false && reportInfo.groupBy is not null)
                             {
-                                IntermediateViewGenerator.CommonComputationPartForIntermediatePersistentModel(reportInfo.reportId, reportDetails, out isLocked, out hinkLocker, true); ;
+                                IntermediateViewGenerator.CommonComputationPartForIntermediatePersistentModel(reportInfo.reportId, reportDetails, out isLocked, out lockObject, true); ;
                                 reportInfo = ReportConfigCache.GetByReportDetails(reportDetails, -1);
                                 classType = reportInfo.classType;
                             }
@@ -152,19 +152,19 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                 properties.Add(property);
                                 subProjections.Add(ReportHelper.GetProjection(subQueryReportConfig.Value[0].ToString()!, subQueryReportConfig.Value[1].ToString()!, null));
                             }
-                            var criteria1 = DetachedCriteria.For(classType).SetProjection(subProjections);
+                            var detachedSubCriteria = DetachedCriteria.For(classType).SetProjection(subProjections);
                             // The subquery gets its own copy of the filters, so later additions to
                             // the main conjunction do not reach it.
                             var conjunctionForsub = conjunction.DeepCopy<Conjunction>();
-                            criteria1.Add(conjunctionForsub);
+                            detachedSubCriteria.Add(conjunctionForsub);
 
-                            MultiPropertiesSubqueryExpression expression = new MultiPropertiesSubqueryExpression(properties.ToArray()!, "in", criteria1, false);
+                            MultiPropertiesSubqueryExpression expression = new MultiPropertiesSubqueryExpression(properties.ToArray()!, "in", detachedSubCriteria, false);
 
 
                             // This executable criteria is used only to add partition and
                             // delegation restrictions to the detached subquery. It is bound to the
                             // using session.
-                            var subCriteria = criteria1.GetExecutableCriteria(session);
+                            var subCriteria = detachedSubCriteria.GetExecutableCriteria(session);
                             PartitionRecordManager.UpdatePartitionIdInCriteria<T>(subCriteria!);
                             DelegationRuleManager.UpdateDelegationRules(subCriteria, true);
 
@@ -401,10 +401,10 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 // and may be held more than once by this thread, so it is exited until released.
                 // This runs even when the query throws, so the intermediate view lock is not kept
                 // after a failure.
-                if (isLocked && hinkLocker != null)
+                if (isLocked && lockObject != null)
                 {
-                    while (Monitor.IsEntered(hinkLocker))
-                        Monitor.Exit(hinkLocker);
+                    while (Monitor.IsEntered(lockObject))
+                        Monitor.Exit(lockObject);
                 }
             }
         }
@@ -424,12 +424,12 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 // no scalars are added.
                 var projectionField = criteria.GetType().GetField("projection", BindingFlags.NonPublic | BindingFlags.Instance)!;
                 var projection = (IProjection)projectionField!.GetValue(criteria)!;
-                var proj2 = projection as ProjectionList;
-                if (proj2 is not null)
+                var projectionList = projection as ProjectionList;
+                if (projectionList is not null)
                 {
-                    for (int i = 0; i < proj2!.Length; i++)
+                    for (int i = 0; i < projectionList!.Length; i++)
                     {
-                        var eachProjectionProperty = getProjectionDetails(proj2[i], typeof(T))[0].propertyName;
+                        var eachProjectionProperty = getProjectionDetails(projectionList[i], typeof(T))[0].propertyName;
                         projectionsOrder.Add(eachProjectionProperty);
                     }
                 }

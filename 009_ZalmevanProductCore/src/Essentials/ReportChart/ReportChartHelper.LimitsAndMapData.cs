@@ -221,7 +221,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                         temp = item.Value.OrderByDescending(objArr => Convert.ToDouble(objArr[valueIndex])).FirstOrDefault();
 
 
-                    var data1 = new Dictionary<string, object>();
+                    var mapEntry = new Dictionary<string, object>();
                     var geoLocationArr = item.Key.Split(new char[] { ',' });
                     foreach (var keyValue in tempGeoPropIndex)
                     {
@@ -231,18 +231,18 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                 // The city and coordinates come from the single chosen row, so a
                                 // group holding several distinct points shows only one marker.
                                 var cityRawValue = temp[geoPropertyNameIndex["City"]];
-                                data1.Add("CityRawValue", cityRawValue);
+                                mapEntry.Add("CityRawValue", cityRawValue);
                                 // An empty or null city is shown as "-" while its raw value is
                                 // kept.
                                 var cityValue = cityRawValue != null && !string.IsNullOrEmpty(Convert.ToString(cityRawValue)) ? cityRawValue : "-";
-                                data1.Add("Longitude", temp[geoPropertyNameIndex["Longitude"]]);
-                                data1.Add("Latitude", temp[geoPropertyNameIndex["Latitude"]]);
-                                data1.Add("City", cityValue);
+                                mapEntry.Add("Longitude", temp[geoPropertyNameIndex["Longitude"]]);
+                                mapEntry.Add("Latitude", temp[geoPropertyNameIndex["Latitude"]]);
+                                mapEntry.Add("City", cityValue);
                                 if (geoName == "City")
-                                    data1["Name"] = cityValue;
+                                    mapEntry["Name"] = cityValue;
                                 break;
                             case "SubKey":
-                                data1.Add("SubKey", temp[geoPropertyNameIndex["SubKey"]]);
+                                mapEntry.Add("SubKey", temp[geoPropertyNameIndex["SubKey"]]);
                                 break;
 
                             default:
@@ -256,21 +256,21 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                                     string rawValue = Convert.ToString(geoDataRow[geoPropertyNameIndex[keyValue.Key]]);
                                     rawValueHashSet.Add(rawValue);
                                 }
-                                data1.Add("Raw" + keyValue.Key, string.Join(",", rawValueHashSet));
+                                mapEntry.Add("Raw" + keyValue.Key, string.Join(",", rawValueHashSet));
                                 // The displayed value is the code-normalized part of the composite
                                 // key, not the raw cell.
                                 var keyRawValue = geoLocationArr[keys.IndexOf(keyValue.Key)];
                                 if (keyValue.Key == geoName)
-                                    data1["Name"] = keyRawValue;
-                                data1.Add(keyValue.Key, keyRawValue);
+                                    mapEntry["Name"] = keyRawValue;
+                                mapEntry.Add(keyValue.Key, keyRawValue);
                                 break;
                         }
                     }
 
                     // The value is aggregated over all rows in the group, not just the chosen row.
-                    data1.Add("Value", AggregateValue(reportId, item.Value, valueIndex, valueAttribute, valueAggregation, reportDetails));
+                    mapEntry.Add("Value", AggregateValue(reportId, item.Value, valueIndex, valueAttribute, valueAggregation, reportDetails));
 
-                    mapChartData.Add(data1);
+                    mapChartData.Add(mapEntry);
                 }
 
                 if (isSubKeyExists)
