@@ -950,7 +950,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
             }
             else
             {
-                // This is an initial guard against the issue AD-1245
+                // This is an initial guard against an empty tenant cache while app auth infos are cached
                 if (AzureAppAuthInfoCache.Items.Count > 0 && ScopeInfoCache<TenantInfo>.Items.Count == 0)
                 {
                     Log.Warn("Found Tenant Cache is Empty. Trying to reinitialize....");
