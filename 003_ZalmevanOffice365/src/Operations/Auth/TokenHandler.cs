@@ -337,7 +337,7 @@ namespace Zalmevan.Office365.Operations.Auth
                         Task.Run(() => AppCatalogManager.ExecuteSetup(tenantId));
                         break;
                     case Module.FullAccess:
-                        if (ScopeInfoCache<TenantInfo>.Get(tenantId)?.SyncStatus == 0)
+                        if (ScopeInfoCache<TenantInfo>.Get(tenantId)?.SyncStatus == (int)SysAccountSetupSate.SYSACC_SETUP_NOT_INITIATED)
                             TenantManagement.SyncStatus(tenantId, true, true);
                         if (requestData.ContainsKey("AccessMode"))
                         {

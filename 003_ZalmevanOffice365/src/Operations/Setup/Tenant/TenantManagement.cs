@@ -235,7 +235,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                 }
 
                 TenantInfo tenantInfo = ScopeInfoCache<TenantInfo>.Get(tenantId);
-                tenantInfo.SyncStatus = toEnable ? 1 : 0;
+                tenantInfo.SyncStatus = toEnable ? (int)SysAccountSetupSate.SYSACC_SETUP_INITIATED : (int)SysAccountSetupSate.SYSACC_SETUP_NOT_INITIATED;
 
                 // The audit entry is written before the cache update.
                 Track(toEnable ? ActionName.EnableSync : ActionName.DisableSync, tenantInfo);
@@ -526,7 +526,7 @@ namespace Zalmevan.Office365.Operations.Setup.Tenant
                 tenant.ServiceAccStatus = true;
                 tenant.ServiceAccConfigureTime = DateTime.UtcNow;
                 tenant.AdvancedReporting = true;
-                if (tenant.SyncStatus == 0)
+                if (tenant.SyncStatus == (int)SysAccountSetupSate.SYSACC_SETUP_NOT_INITIATED)
                     SyncStatus(tenantId, true, true);
                 ScopeInfoCache<TenantInfo>.Update(tenant);
 
