@@ -59,11 +59,11 @@ namespace Zalmevan.Office365.Operations.O365Handler
         /// </summary>
         public override string GetDelegatedServiceAppAuthToken(int id, int module, int authScope)
         {
-            if (authScope == 1) 
+            if (authScope == (int)DelegatedServiceApp.AuthScope.Tenant) 
             {
                 return DelegatedServiceAppTokenGenerator.GetAccessTokenForTenant(id, (DelegatedServiceApp.Module)module);
             }
-            else if (authScope == 2)
+            else if (authScope == (int)DelegatedServiceApp.AuthScope.Profile)
             {
 
                 return DelegatedServiceAppTokenGenerator.GetAccessTokenForUser(id, (DelegatedServiceApp.Module)module);
