@@ -26,7 +26,6 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
         /*
         *Class Name : ADBitLocker
         *Purpose : To load the Active Directory ADBitLocker data from directory.
-        *Jira ID : AD-561
         */
 
         /*
