@@ -170,7 +170,7 @@ namespace Zalmevan.ActiveDirectory.ADEntities
 
                 // Skips the sync when the task's run status is 3, 6 or 7, or when the job refuses
                 // to start for this task id.
-                if ((!taskInfo.runStatus.EqualsAnyOf(3, 7, 6)) && syncJob.CanStart(MachineId * -1, null).isSuccess)
+                if ((!taskInfo.runStatus.EqualsAnyOf(TaskRunStatus.Running, TaskRunStatus.Resume, TaskRunStatus.BackgroundQueued)) && syncJob.CanStart(MachineId * -1, null).isSuccess)
                 {
                     var taskName = taskInfo.taskName;
                     taskInfo.PrepareNew(0, taskName, 0, true);
