@@ -239,7 +239,7 @@ namespace Zalmevan.ActiveDirectory.ADEntities
             base.OnDisable();
             // The disabled message replaces the status only when the last sync did not end in
             // success (1) or partial success (2). Otherwise the last good result stays visible.
-            if (IsPreviousSyncSuccess != 1 && IsPreviousSyncSuccess != 2)
+            if (IsPreviousSyncSuccess != (int)SyncStatus.SUCCESS && IsPreviousSyncSuccess != (int)SyncStatus.IN_PROCESS)
             {
                 DBService.DynamicUpdate(this, (entity) =>
                 {

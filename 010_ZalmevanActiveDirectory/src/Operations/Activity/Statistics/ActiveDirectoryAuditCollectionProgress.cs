@@ -49,7 +49,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Statistics
 
                 // Only computers in this scope whose IsPreviousSyncSuccess equals 2 get a module
                 // up front; others are added later through GetModuleInfo.
-                var adComputers = DBService.GetSession().CreateCriteria<ADComputersEntity>().Add(Restrictions.And(Restrictions.Eq("ScopeId", parentTaskId), Restrictions.Eq("IsPreviousSyncSuccess", 2))).List<ADComputersEntity>();
+                var adComputers = DBService.GetSession().CreateCriteria<ADComputersEntity>().Add(Restrictions.And(Restrictions.Eq("ScopeId", parentTaskId), Restrictions.Eq("IsPreviousSyncSuccess", (int)ADComputersEntity.SyncStatus.IN_PROCESS))).List<ADComputersEntity>();
 
                 foreach (var adComputer in adComputers)
                 {
