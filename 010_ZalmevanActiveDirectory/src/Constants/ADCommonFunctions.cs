@@ -290,7 +290,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                 }
                 using var root = GetRootDse(MergeLDAPString(domain), userName, password, userNameMode);
                 string accountName = username;
-                if (userNameMode == 2)
+                if (userNameMode == (int)LoginType.DomainName)
                 {
                     var parts = username.Split('\\');
                     // In mode 2, a username without a backslash throws here and falls into the
@@ -299,7 +299,7 @@ namespace Zalmevan.ActiveDirectory.Constants
                 }
                 using var search = new DirectorySearcher(root)
                 {
-                    Filter = userNameMode == 3
+                    Filter = userNameMode == (int)LoginType.MailAddress
                     ? $"(&(objectClass=user)(userPrincipalName={EscapeLdapFilterValue(accountName)}))"
                     : $"(&(objectClass=user)(sAMAccountName={EscapeLdapFilterValue(accountName)}))"
                 };
@@ -538,14 +538,14 @@ namespace Zalmevan.ActiveDirectory.Constants
                 {
                     // fallback: adjust based on userNameMode
                     var user = userName;
-                    if (userNameMode == 2) // needs to be in domain\user
+                    if (userNameMode == (int)LoginType.DomainName) // needs to be in domain\user
                     {
                         var parts = user.Split('\\');
                         // Strips to the bare account name. Mode 2 needs a backslash and mode 3 an
                         // '@'; otherwise parts[1] throws out of the catch block.
                         user = parts[1];
                     }
-                    else if (userNameMode == 3) // needs to be in user@domain
+                    else if (userNameMode == (int)LoginType.MailAddress) // needs to be in user@domain
                     {
                         var parts = user.Split('@');
                         user = parts[0];
