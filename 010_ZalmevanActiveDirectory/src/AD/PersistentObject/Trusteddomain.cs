@@ -148,7 +148,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
                             // Null within the forest and for topologies other than 2 and 6; for 2
                             // it follows QuaratinedDomain, for 6 it is the inverse of
                             // TreatAsExternal.
-                            newuser.SidFilteringEnforced = newuser.WithinForest ? null : newuser.TrustTopology == 2 ? (bool?)newuser.QuaratinedDomain : newuser.TrustTopology == 6 ? (bool?)!newuser.TreatAsExternal : null;
+                            newuser.SidFilteringEnforced = newuser.WithinForest ? null : newuser.TrustTopology == (int)TrustTopologyType.External ? (bool?)newuser.QuaratinedDomain : newuser.TrustTopology == (int)TrustTopologyType.Forest ? (bool?)!newuser.TreatAsExternal : null;
                             // Delegation counts as blocked unless enabled explicitly and not
                             // disabled explicitly.
                             newuser.TgtDelegationBlocked = newuser.CrossOrganizationNoTGTDelegation || !newuser.CrossOrganizationEnableTGTDelegation;
