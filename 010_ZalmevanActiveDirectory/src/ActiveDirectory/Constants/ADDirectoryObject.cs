@@ -19,15 +19,15 @@ namespace ActiveDirectory.Constants
         public static ActiveDDirectoryObject statesResult(SearchResult result)
         {
             ActiveDDirectoryObject userstate = null;
-            bool foundy = true;
+            bool notDeleted = true;
             foreach (string propName in result.Properties.PropertyNames)
             {
                 if (propName == "isdeleted")
                 {
-                    foundy = false;
+                    notDeleted = false;
                 }
             }
-            if (foundy)
+            if (notDeleted)
             {
                 int count = 0;
                 foreach (string propName in result.Properties.PropertyNames)
