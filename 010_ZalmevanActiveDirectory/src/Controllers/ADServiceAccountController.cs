@@ -197,7 +197,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
                 var dcInfo =
                     DBService.GetSession().CreateCriteria<AD.PersistentObject.ADComputers>().Add(
                             Restrictions.And(Restrictions.Eq(ADCommonFunctions.TenantID, tenantId),
-                                Restrictions.Eq("MachineTypeId", 0))
+                                Restrictions.Eq("MachineTypeId", (int)Operations.Activity.Schema.MachineType.DomainController))
                         )
                         .List<AD.PersistentObject.ADComputers>();
                 foreach(AD.PersistentObject.ADComputers dc in dcInfo)
