@@ -70,7 +70,7 @@ namespace Zalmevan.WebPortal.Controllers
 					ViewBag.file = mainFile;
 					return View("../Home/Index");
 				}
-				else return RedirectToAction("Retry", "Login", new { errorId = 3 }); ;
+				else return RedirectToAction("Retry", "Login", new { errorId = (int)Zalmevan.Office365.Operations.Auth.LoginPageRetryEnum.DbError }); ;
 			}
 			return this.Redirect("/#/");
 		}

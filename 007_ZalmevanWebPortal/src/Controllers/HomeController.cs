@@ -115,7 +115,7 @@ namespace Zalmevan.WebPortal.Controllers
             else
             {
                 if (!isAuthenticated && DBService.isOnError && IAppConfig.IsRecoveryMode)
-                    return RedirectToAction("Retry", "Login", new { errorId = 3 });
+                    return RedirectToAction("Retry", "Login", new { errorId = (int)LoginPageRetryEnum.DbError });
 
                 var redirectUrl = CheckError(isAuthenticated) ?? (isAuthenticated ? "{0}#/error" : "{0}error/").FormatWith(ProductInfo.GetApplicationEndpoint(true));
                 Tracker.UpdateUserEvent("Error Url", redirectUrl);

@@ -79,7 +79,7 @@ namespace Zalmevan.WebPortal.Controllers
         [AllowAnonymous]
         public ActionResult Retry(int errorId, string validUser, string currentUser, bool isDelegated = false, bool showInvite = false)
         {
-            if (HttpContext.User != null && HttpContext.User.Identity.IsAuthenticated && !(errorId == 3))
+            if (HttpContext.User != null && HttpContext.User.Identity.IsAuthenticated && !(errorId == (int)LoginPageRetryEnum.DbError))
                 return RedirectToAction("index", "home");
             
             LoginPreCheck();
@@ -88,7 +88,7 @@ namespace Zalmevan.WebPortal.Controllers
             ViewBag.note = null;
             ViewBag.showRequestAccess = showInvite;
 
-            if (errorId == 1)
+            if (errorId == (int)LoginPageRetryEnum.UnauthorizedUser)
             {
                 ViewBag.errorMsg = LanguageContent.unauthorized_access;
                 ViewBag.errorDesc = LanguageContent.user_not_allowed_to_login__description.FormatWith(WebUtility.HtmlEncode(currentUser));
@@ -101,13 +101,13 @@ namespace Zalmevan.WebPortal.Controllers
                     ViewBag.errorHint = LanguageContent.user_not_allowed_to_login__troubleshoot_other_administrators.FormatWith(signoutEndpoint);
                 ViewBag.note = LanguageContent.user_not_allowed_to_login__troubleshoot_other_administrators_note;
             }
-            else if (errorId == 2)
+            else if (errorId == (int)LoginPageRetryEnum.AuthError)
             {
                 ViewBag.errorMsg = LanguageContent.error_genneral_signin_title;
                 ViewBag.errorDesc = LanguageContent.error_getting_authCode_desc;
                 ViewBag.errorHint = LanguageContent.error_general_signin_troubleshoot_withRetry;
             }
-            else if (errorId == 3)
+            else if (errorId == (int)LoginPageRetryEnum.DbError)
             {
                 ViewBag.errorMsg = LanguageContent.error_genneral_signin_title;
                 ViewBag.errorDesc = LanguageContent.error_database_desc;
@@ -121,7 +121,7 @@ namespace Zalmevan.WebPortal.Controllers
                     ViewBag.IsEncrypted = latestBackup.isEncrypted;
                 }
             }
-            else if (errorId == 4)
+            else if (errorId == (int)LoginPageRetryEnum.UserDisabled)
             {
                 var officeSignoutEndpoint = AzureAppSettings.office365SignoutEndpoint.FormatWith(ProductInfo.GetApplicationEndpoint(true));
                 ViewBag.errorMsg = LanguageContent.error_disabled_signin_title;
@@ -130,7 +130,7 @@ namespace Zalmevan.WebPortal.Controllers
                 ViewBag.note = LanguageContent.user_not_allowed_to_login__troubleshoot_other_administrators_note;
                 ViewBag.o365SignOutUrl = AzureAppSettings.office365SignoutEndpoint.FormatWith(ProductInfo.GetApplicationEndpoint(true));
             }
-            else if (errorId == 5)
+            else if (errorId == (int)LoginPageRetryEnum.ProductNotSetUp)
             {
                 var officeSignout = AzureAppSettings.office365SignoutEndpoint.FormatWith(ProductInfo.GetApplicationEndpoint(true));
                 ViewBag.errorMsg = "The tenant '<b>" + WebUtility.HtmlEncode(currentUser) + "</b>' is not yet setup!";
