@@ -392,7 +392,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 if (recordPresent = QueueMessageDbCache.ContainsKey(this.cacheId))
                 {
                     existing = QueueMessageDbCache[this.cacheId];
-                    if (existing.deliveryStatus == 1 && !this.isDraft)
+                    if (existing.deliveryStatus == (int)DeliveryStatus.Draft && !this.isDraft)
                     { 
                         newMessage = isNeedToAddReplyTime = true;
                     }
@@ -532,7 +532,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                         classifyEmailStatusandType(thisMessage, thisMailbox.userAlias);
                         classifyOnwershipStatus(thisMessage, thisMailbox);
 
-                        if (this.uniqueBody_contentType == "html" && (((this.deliveryStatus == 2 && thisMailbox.HasSetting(MailboxEntitySetting.ProcessOutgoingLinks)) || (this.deliveryStatus == 3 && thisMailbox.HasSetting(MailboxEntitySetting.ProcessIncomingLinks))) && this.uniqueBody_content != null))
+                        if (this.uniqueBody_contentType == "html" && (((this.deliveryStatus == (int)DeliveryStatus.Sent && thisMailbox.HasSetting(MailboxEntitySetting.ProcessOutgoingLinks)) || (this.deliveryStatus == (int)DeliveryStatus.Received && thisMailbox.HasSetting(MailboxEntitySetting.ProcessIncomingLinks))) && this.uniqueBody_content != null))
                         {
                             processBodyAndClassifyLinks(thisMessage);
                         }
@@ -619,7 +619,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     // calculate the read time when first time read, but read time was not available in NTDB
                     // Else trigger calculation of read time for latest read
-                    if (this.deliveryStatus == 3 && this.isRead && this.readDateTime == null)
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received && this.isRead && this.readDateTime == null)
                     {
                         this.readDateTime = this.lastModifiedDateTime;
                         this.readTime = (long)((DateTimeOffset)readDateTime).Subtract(receivedDateTime).TotalSeconds;// compute read time in seconds 
@@ -628,7 +628,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     // Compose time is only computed for outgoing mail (status 2). For example,
                     // created at 09:00:00 and sent at 09:02:00 gives 120 seconds.
-                    this.composeTime = deliveryStatus == 2 ? (long?)((DateTimeOffset)sentDateTime).Subtract((DateTimeOffset)createdDateTime).TotalSeconds : null; // compute compose time in seconds 
+                    this.composeTime = deliveryStatus == (int)DeliveryStatus.Sent ? (long?)((DateTimeOffset)sentDateTime).Subtract((DateTimeOffset)createdDateTime).TotalSeconds : null; // compute compose time in seconds 
 
                     if(string.Equals(inferenceClassification, "focused", StringComparison.OrdinalIgnoreCase))
                     {
@@ -1199,7 +1199,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                             thisMessage.EmailType |= 1024;
 
                             //as this is false positves or negative Report, we assign its status based on delivery
-                            if (this.deliveryStatus == 3)
+                            if (this.deliveryStatus == (int)DeliveryStatus.Received)
                             {
                                 // this is true positives report - incoming
                                 skipReportingType = true;
@@ -1257,7 +1257,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     // Incoming messages are checked against the report addresses whether or not
                     // report headers are present.
-                    if (this.deliveryStatus == 3)
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received)
                     {
                         // this is an incoming message, calculate reporttype advanced.
                         computeReportedMessageTypeAndReason(thisMessage);
@@ -1302,7 +1302,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     // A reported draft is attributed to its sender, since ownership classification
                     // only sets the user fields for status 2 and 3.
-                    if (this.reportedEmailType == 1 && this.deliveryStatus == 1)
+                    if (this.reportedEmailType == 1 && this.deliveryStatus == (int)DeliveryStatus.Draft)
                     {
                         this.userAddress = this.senderAddress;
                         this.userDomain = this.senderDomain;
@@ -1372,7 +1372,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 if (thisMessage.isDraft)
                 {
                     thisMessage.processPuRule = false;
-                    thisMessage.deliveryStatus = 1;
+                    thisMessage.deliveryStatus = (int)DeliveryStatus.Draft;
                     thisMessage.emailOwnership = 1;
                 }
                 else
@@ -1415,12 +1415,12 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                             thisMessage.EmailType |= 32;
                         if (thisMessage.InternetMessageHeadersExist && thisMessage.parentFolderWellKnownName != "sentitems")
                         {
-                            thisMessage.deliveryStatus = 3;
+                            thisMessage.deliveryStatus = (int)DeliveryStatus.Received;
                             thisMessage.EmailType |= 4;
                         }
                         else
                         {
-                            thisMessage.deliveryStatus = 2;
+                            thisMessage.deliveryStatus = (int)DeliveryStatus.Sent;
                             if (hasMixedRecipients)
                             {
                                 thisMessage.EmailType |= 3;
@@ -1445,7 +1445,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                         {
                             thisMessage.EmailType |= 2;
                         }
-                        thisMessage.deliveryStatus = 2;
+                        thisMessage.deliveryStatus = (int)DeliveryStatus.Sent;
                     }
                     else if (thisMessage.senderAddress != null)
                     {
@@ -1465,7 +1465,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     else
                     {
                         thisMessage.EmailType |= 64;
-                        thisMessage.deliveryStatus = 3;
+                        thisMessage.deliveryStatus = (int)DeliveryStatus.Received;
                     }
                 }
             }
@@ -1485,7 +1485,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
         {
             try
             {
-                if (thisMessage.deliveryStatus == 3)
+                if (thisMessage.deliveryStatus == (int)DeliveryStatus.Received)
                 {
                     foreach (string recipient in thisMessage.allRecipientsList)
                     {
@@ -1526,7 +1526,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     }
                 }
 
-                if (thisMessage.deliveryStatus == 2)
+                if (thisMessage.deliveryStatus == (int)DeliveryStatus.Sent)
                 {
                     if (thisMailbox.userAlias.Contains(thisMessage.senderAddress?.ToLower()))
                     {
@@ -1916,7 +1916,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
             {
                 if (address == "junk@office365.microsoft.com")
                 {
-                    if (this.deliveryStatus == 3) thisMessage.reportedEmailType = 2;
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = 2;
                     else thisMessage.reportedEmailType = 1;
 
                     thisMessage.EmailType |= 1024;
@@ -1927,7 +1927,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 }
                 else if (address == "not_junk@office365.microsoft.com")
                 {
-                    if (this.deliveryStatus == 3) thisMessage.reportedEmailType = 2;
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = 2;
                     else thisMessage.reportedEmailType = 1;
 
                     thisMessage.EmailType |= 1024;
@@ -1938,7 +1938,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 }
                 else if (address == "phish@office365.microsoft.com")
                 {
-                    if (this.deliveryStatus == 3) thisMessage.reportedEmailType = 2;
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = 2;
                     else thisMessage.reportedEmailType = 1;
 
                     thisMessage.EmailType |= 1024;
