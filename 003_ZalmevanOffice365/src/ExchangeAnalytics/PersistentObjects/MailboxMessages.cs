@@ -1203,7 +1203,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                             {
                                 // this is true positives report - incoming
                                 skipReportingType = true;
-                                thisMessage.reportedEmailType = 2;
+                                thisMessage.reportedEmailType = (int)ReportedEmailType.SubmissionNotices;
 
                             }
                             else
@@ -1219,7 +1219,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                                     thisMessage.reportSubmittedTo = 2; // For other submission types , it is not clear whether report is sent only to office365.microsoft or not , so we set this value as 'SentAtLeastOnetoOffice365'
 
 
-                                thisMessage.reportedEmailType = 1;
+                                thisMessage.reportedEmailType = (int)ReportedEmailType.UserSubmissions;
                                 thisMessage.processPuRule = true;
 
                             }
@@ -1266,7 +1266,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     // This reads as (newMessage && reported outgoing) || NDR, so NDRs are parsed
                     // on every pass. The extraction needs the body, which is null when body
                     // collection is off.
-                    if (newMessage && this.reportedEmailType == 1 || this.autoResponseCategory == 1)
+                    if (newMessage && this.reportedEmailType == (int)ReportedEmailType.UserSubmissions || this.autoResponseCategory == 1)
                     {
                         Regex messageIdRegex = new Regex(@"Message-ID:\s*(?:<|&lt;)([^>&]+)(?:>|&gt;)");
                         Regex subjectRegex = new Regex(@"Subject: (.*?)(:|$)", RegexOptions.Multiline);
@@ -1302,7 +1302,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     // A reported draft is attributed to its sender, since ownership classification
                     // only sets the user fields for status 2 and 3.
-                    if (this.reportedEmailType == 1 && this.deliveryStatus == (int)DeliveryStatus.Draft)
+                    if (this.reportedEmailType == (int)ReportedEmailType.UserSubmissions && this.deliveryStatus == (int)DeliveryStatus.Draft)
                     {
                         this.userAddress = this.senderAddress;
                         this.userDomain = this.senderDomain;
@@ -1916,8 +1916,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
             {
                 if (address == "junk@office365.microsoft.com")
                 {
-                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = 2;
-                    else thisMessage.reportedEmailType = 1;
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = (int)ReportedEmailType.SubmissionNotices;
+                    else thisMessage.reportedEmailType = (int)ReportedEmailType.UserSubmissions;
 
                     thisMessage.EmailType |= 1024;
                     thisMessage.reportSubmittedTo = (int)ReportSubmittedTo.ReporttoFm;
@@ -1927,8 +1927,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 }
                 else if (address == "not_junk@office365.microsoft.com")
                 {
-                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = 2;
-                    else thisMessage.reportedEmailType = 1;
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = (int)ReportedEmailType.SubmissionNotices;
+                    else thisMessage.reportedEmailType = (int)ReportedEmailType.UserSubmissions;
 
                     thisMessage.EmailType |= 1024;
                     thisMessage.reportSubmittedTo = (int)ReportSubmittedTo.ReporttoFm;
@@ -1938,8 +1938,8 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 }
                 else if (address == "phish@office365.microsoft.com")
                 {
-                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = 2;
-                    else thisMessage.reportedEmailType = 1;
+                    if (this.deliveryStatus == (int)DeliveryStatus.Received) thisMessage.reportedEmailType = (int)ReportedEmailType.SubmissionNotices;
+                    else thisMessage.reportedEmailType = (int)ReportedEmailType.UserSubmissions;
 
                     thisMessage.EmailType |= 1024;
                     thisMessage.reportSubmittedTo = (int)ReportSubmittedTo.ReporttoFm;
