@@ -1389,11 +1389,11 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                         foreach (string recipient in thisMessage.allRecipientsList)
                         {
                             int domainType = AcceptedDomainCache.ClassifyDomainTypeFromAddressOrHostDomain(thisMessage.tenantId, recipient, false);
-                            if (domainType == 1)
+                            if (domainType == (int)DomainType.Internal)
                             {
                                 allRecipientsExternal = false;
                             }
-                            else if (domainType == 2)
+                            else if (domainType == (int)DomainType.External)
                             {
                                 allRecipientsInternal = false;
                             }
@@ -1449,13 +1449,13 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     }
                     else if (thisMessage.senderAddress != null)
                     {
-                        if (thisMessage.senderDomainType == 1)
+                        if (thisMessage.senderDomainType == (int)DomainType.Internal)
                         {
                             // Plain assignment here overwrites any bits already in EmailType,
                             // unlike the |= used elsewhere.
                             thisMessage.EmailType = 4;
                         }
-                        else if (thisMessage.senderDomainType == 2)
+                        else if (thisMessage.senderDomainType == (int)DomainType.External)
                         {
                             thisMessage.EmailType |= 8;
                         }
@@ -1512,7 +1512,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                         // mailbox UPN, and its domain is taken as internal (type 1).
                         thisMessage.userAddress = thisMailbox.mailboxUpn.ToLower();
                         thisMessage.userDomain = new MailAddress(thisMessage.userAddress)?.Host;
-                        thisMessage.userDomainType = 1;
+                        thisMessage.userDomainType = (int)DomainType.Internal;
                         thisMessage.userRootDomain = thisMessage.userDomain != null ? TopLevelDomainData.GetRootDoamin(thisMessage.userDomain) : null;
                         thisMessage.userTld = thisMessage.userRootDomain != null ? TopLevelDomainData.GetTld(thisMessage.userRootDomain) : null;
                         thisMessage.userTldType = thisMessage.userTld != null ? TopLevelDomainData.GetTldType(thisMessage.userTld) : null;
@@ -1552,7 +1552,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                         thisMessage.emailOwnership = 3;
                         thisMessage.userAddress = thisMailbox.mailboxUpn.ToLower();
                         thisMessage.userDomain = new MailAddress(thisMessage.userAddress)?.Host;
-                        thisMessage.userDomainType = 1;
+                        thisMessage.userDomainType = (int)DomainType.Internal;
                         thisMessage.userRootDomain = thisMessage.userDomain != null ? TopLevelDomainData.GetRootDoamin(thisMessage.userDomain) : null;
                         thisMessage.userTld = thisMessage.userRootDomain != null ? TopLevelDomainData.GetTld(thisMessage.userRootDomain) : null;
                         thisMessage.userTldType = thisMessage.userTld != null ? TopLevelDomainData.GetTldType(thisMessage.userTld) : null;
