@@ -444,18 +444,18 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     // Unless Messages are not come from this folder, deletion status is always 0 - reset it
                     if (thisFolder.wellKnownName == "deleteditems" || thisFolder.folderDeletionStatus == 1/*For Purged Deleted Items*/)
                     {
-                        messageDeletionStatus = 1; // deleted from  mailbox
+                        messageDeletionStatus = (int)DeletionStatus.Deleted; // deleted from  mailbox
                         deletedMessage = true;
 
                     }
                     else if (thisFolder.wellKnownName == "recoverableitemsdeletions")
                     {
-                        messageDeletionStatus = 2; // soft deleted - but can be recovered
+                        messageDeletionStatus = (int)DeletionStatus.SoftDeleted; // soft deleted - but can be recovered
                         deletedMessage = true;
                     }
                     else if (thisFolder.wellKnownName == "recoverableitemspurges" || thisFolder.wellKnownName == "recoverableitemsdiscoveryholds")
                     {
-                        messageDeletionStatus = 3; // hard deleted - cannot be recovered
+                        messageDeletionStatus = (int)DeletionStatus.HardDeleted; // hard deleted - cannot be recovered
                         deletedMessage = true;
                     }
 
@@ -1344,7 +1344,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 {
                     HandlingFlaggedMessage(thisMessage, modifiedEmailFlagDate);
                 }
-                else if ((!limitedChangedMessage) && recordPresent && (thisMessage.messageDeletionStatus == 3))
+                else if ((!limitedChangedMessage) && recordPresent && (thisMessage.messageDeletionStatus == (int)DeletionStatus.HardDeleted))
                 {
                     HandlingPermanentlyDeletedFlaggedMessage(existing, modifiedEmailFlagDate);
                 }
