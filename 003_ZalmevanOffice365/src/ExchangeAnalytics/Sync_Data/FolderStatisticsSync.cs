@@ -201,7 +201,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 allFolderStatDicttemp = TableCache.GetMatching<FolderStats>(thisMailbox.TenantId + ":" + thisMailbox.Id);
                 // Folders whose deletion status is 4 are excluded from every total. A duplicate id
                 // throws, and the method then returns without changing any stats.
-                allFolderStatDict = allFolderStatDicttemp.Where(x => x.FolderdeletionStatus != 4).ToDictionary(x => x.id, x => x);
+                allFolderStatDict = allFolderStatDicttemp.Where(x => x.FolderdeletionStatus != (int)FolderDeletionStatus.PermanentlyDeleted).ToDictionary(x => x.id, x => x);
             }
             catch (Exception uexc)
             {
