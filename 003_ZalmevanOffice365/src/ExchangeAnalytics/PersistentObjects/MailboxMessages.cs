@@ -1373,7 +1373,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 {
                     thisMessage.processPuRule = false;
                     thisMessage.deliveryStatus = (int)DeliveryStatus.Draft;
-                    thisMessage.emailOwnership = 1;
+                    thisMessage.emailOwnership = (int)EmailOwnership.Owner;
                 }
                 else
                 {
@@ -1503,11 +1503,11 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
 
                     if (!string.IsNullOrWhiteSpace(thisMessage.userAddress))
                     {
-                        thisMessage.emailOwnership = 1;
+                        thisMessage.emailOwnership = (int)EmailOwnership.Owner;
                     }
                     else
                     {
-                        thisMessage.emailOwnership = 4;
+                        thisMessage.emailOwnership = (int)EmailOwnership.NonOwner;
                         // When no recipient matches an alias, the user fields fall back to the
                         // mailbox UPN, and its domain is taken as internal (type 1).
                         thisMessage.userAddress = thisMailbox.mailboxUpn.ToLower();
@@ -1522,7 +1522,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     {
                         thisMessage.processPuRule = false;
                         thisMessage.isNeedToAddReplyTime = false;
-                        thisMessage.emailOwnership |= 8;
+                        thisMessage.emailOwnership |= (int)EmailOwnership.InsufficientDetails;
                     }
                 }
 
@@ -1530,7 +1530,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                 {
                     if (thisMailbox.userAlias.Contains(thisMessage.senderAddress?.ToLower()))
                     {
-                        thisMessage.emailOwnership = 1;
+                        thisMessage.emailOwnership = (int)EmailOwnership.Owner;
                         thisMessage.userAddress = thisMessage.senderAddress;
                         thisMessage.userDomain = thisMessage.senderDomain;
                         thisMessage.userDomainType = thisMessage.senderDomainType;
@@ -1543,7 +1543,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                         {
                             thisMessage.delegateType = "SendOnBehalf";
                             thisMessage.delegateUpn = thisMessage.senderAddress;
-                            thisMessage.emailOwnership |= 2;
+                            thisMessage.emailOwnership |= (int)EmailOwnership.Delegated;
                         }
                     }
                     else if (thisMessage.parentFolderWellKnownName == "sentitems")
@@ -1562,7 +1562,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     {
                         thisMessage.processPuRule = false;
                         thisMessage.isNeedToAddReplyTime = false;
-                        thisMessage.emailOwnership |= 8;
+                        thisMessage.emailOwnership |= (int)EmailOwnership.InsufficientDetails;
                     }
                 }
             }
