@@ -1,4 +1,5 @@
 using Zalmevan.Common.Utils;
+using Zalmevan.Office365.ChangeManagement.AzureAD;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
@@ -22,7 +23,7 @@ namespace Zalmevan.Office365.ChangeManagement
 			{
 				var auditEvent = (AzureActiveDirectory)auditRow;
 				// Only rows with ResultStatusId 1 qualify.
-				if (auditEvent.ResultStatusId != 1)
+				if (auditEvent.ResultStatusId != (int)OperationStatusEnum.Success)
 				{
 					return false;
 				}

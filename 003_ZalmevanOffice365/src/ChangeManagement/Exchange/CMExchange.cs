@@ -12,6 +12,7 @@ using NHibernate.Criterion;
 using File = System.IO.File;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Exchange.PersistentObjects;
+using Zalmevan.Office365.ChangeManagement.AzureAD;
 using System.IO;
 using Newtonsoft.Json;
 
@@ -23,7 +24,7 @@ namespace Zalmevan.Office365.ChangeManagement.Exchange
         {
             // Only entries with ResultStatusId 1 are processed. All others are ignored without
             // logging.
-            if ((dynamic)(auditRowObject.ResultStatusId == 1))
+            if ((dynamic)(auditRowObject.ResultStatusId == (int)OperationStatusEnum.Success))
             {
                 try
                 {

@@ -24,7 +24,7 @@ namespace Zalmevan.Office365.ChangeManagement.SharePoint
         {
             // Only audit rows with ResultStatusId 1 produce a snapshot; any other status is
             // ignored without logging.
-            if (auditRowObject.ResultStatusId == 1)
+            if (auditRowObject.ResultStatusId == (int)OperationStatusEnum.Success)
             {
                 try
                 {

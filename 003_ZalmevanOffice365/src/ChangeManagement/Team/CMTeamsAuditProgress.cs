@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Zalmevan.Common.Utils;
 using Zalmevan.Configurations.Enums;
+using Zalmevan.Office365.ChangeManagement.AzureAD;
 using Zalmevan.Office365.Operations.Activity.Schema;
 using Zalmevan.ProductCore.Essentials.ExcelToTable;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules;
@@ -42,7 +43,7 @@ namespace Zalmevan.Office365.ChangeManagement.Team
         /// </summary>
         public static void MicrosoftTeamsController(PuRule puRule, dynamic rowObject, Type auditLogRecordType, string attributeName, dynamic modificationDetails = null)
         {
-            if (rowObject.ResultStatusId == 1)
+            if (rowObject.ResultStatusId == (int)OperationStatusEnum.Success)
             {
                 try
                 {
@@ -138,7 +139,7 @@ namespace Zalmevan.Office365.ChangeManagement.Team
         /// </summary>
         public static void MicrosoftTeamsAdminController(PuRule puRule, dynamic auditRowObject, Type auditLogRecordType, string attributeName, dynamic modificationDetails = null)
         {
-            if (auditRowObject.ResultStatusId == 1)
+            if (auditRowObject.ResultStatusId == (int)OperationStatusEnum.Success)
             {
                 try
                 {
