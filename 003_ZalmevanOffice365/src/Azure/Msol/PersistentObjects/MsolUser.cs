@@ -325,7 +325,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
                         // Recommendation bits are OR'ed onto the current value and never cleared
                         // in Transform, so running it twice on one instance keeps bits from the
                         // earlier run.
-                        AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | 4; // not registered
+                        AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | (int)Data.StrongAuthenticationMethodsRecommendations.NoAuthenticationActivated; // not registered
                         SecurityLevel = 3;
                     }
                     else
@@ -336,7 +336,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
                         if (currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppOTP | Data.MsolMFAMethodTypes.PhoneAppNotification) || currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppOTP))  // OLD MFAMethod as of just before Nov 2022 Update -: PhoneAppOTP = 16
                         {
                             SecurityLevel = 1; //Strong
-                            AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | 2; // no need to contact
+                            AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | (int)Data.StrongAuthenticationMethodsRecommendations.AllAuthenticationActivated; // no need to contact
                         }
                         else
                         {
@@ -350,18 +350,18 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
                         // SMS alone does not add bit 1.
                         if (currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.OneWaySMS | Data.MsolMFAMethodTypes.TwoWayVoiceMobile) &&
                             !currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppOTP | Data.MsolMFAMethodTypes.PhoneAppNotification) && !currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppOTP)) // OLD MFAMethod as of just before Nov 2022 Update -: PhoneAppOTP = 16
-                            AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | 1;// Add MFA App
+                            AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | (int)Data.StrongAuthenticationMethodsRecommendations.ActivateMobileAppAuthentication;// Add MFA App
 
                         if (currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.TwoWayVoiceOffice) &&
                             !currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppOTP | Data.MsolMFAMethodTypes.PhoneAppNotification) && !currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppOTP)) // OLD MFAMethod as of just before Nov 2022 Update -: PhoneAppOTP = 16
-                            AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | 1;// Add MFA App
+                            AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | (int)Data.StrongAuthenticationMethodsRecommendations.ActivateMobileAppAuthentication;// Add MFA App
                     }
 
                     // Bit 8 is set when app notification is registered but a different method is
                     // the default. A DefaultMFAMethod of 0 means no method was marked default, so
                     // nothing is suggested.
                     if (DefaultMFAMethod > 0 && currentMFAMethodTypes.HasFlag(Data.MsolMFAMethodTypes.PhoneAppNotification) && DefaultMFAMethod != (int)Data.MsolMFAMethodTypes.PhoneAppNotification)
-                        AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | 8;//change default method to app
+                        AuthenticationMethodsRecommendations = AuthenticationMethodsRecommendations | (int)Data.StrongAuthenticationMethodsRecommendations.DefaultMethod;//change default method to app
                 });
             }
             else
