@@ -122,13 +122,13 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects {
                 if (this.Flag?.flagStatus == "flagged") {
                     // Flag status codes: flagged 1, notFlagged 2, complete 3; any other value or a
                     // missing Flag leaves flagStatus unchanged.
-                    flagStatus = 1;
+                    flagStatus = (int)FlagStatus.flagged;
                 }
                 else if (this.Flag?.flagStatus == "notFlagged") {
-                    flagStatus = 2;
+                    flagStatus = (int)FlagStatus.notFlagged;
                 }
                 else if (this.Flag?.flagStatus == "complete") {
-                    flagStatus = 3;
+                    flagStatus = (int)FlagStatus.complete;
                 }
                 flagDueDateTime = this.Flag?.dueDateTime?.dateTime;
                 flagDueTimeZone = this.Flag?.dueDateTime?.timeZone;

@@ -477,7 +477,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                             // before they run.
                             if (Regex.IsMatch(internetMessageHeadersRaw, @"X-MS-Exchange-Message-Is-Ndr:", RegexOptions.IgnoreCase))
                             {
-                                this.autoResponseCategory = 1;
+                                this.autoResponseCategory = (int)AutoResponseCategory.NonDeliveryReport;
                                 headerToReceipientAddress = internetMessageHeaders?.Where(x=>x.name== "To")?.FirstOrDefault()?.value;
                                 if(this.headerToReceipientAddress != null)
                                 {
@@ -1266,7 +1266,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects
                     // This reads as (newMessage && reported outgoing) || NDR, so NDRs are parsed
                     // on every pass. The extraction needs the body, which is null when body
                     // collection is off.
-                    if (newMessage && this.reportedEmailType == (int)ReportedEmailType.UserSubmissions || this.autoResponseCategory == 1)
+                    if (newMessage && this.reportedEmailType == (int)ReportedEmailType.UserSubmissions || this.autoResponseCategory == (int)AutoResponseCategory.NonDeliveryReport)
                     {
                         Regex messageIdRegex = new Regex(@"Message-ID:\s*(?:<|&lt;)([^>&]+)(?:>|&gt;)");
                         Regex subjectRegex = new Regex(@"Subject: (.*?)(:|$)", RegexOptions.Multiline);
