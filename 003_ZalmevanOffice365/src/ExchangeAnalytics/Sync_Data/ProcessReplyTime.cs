@@ -55,7 +55,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                 TaskInfo task = TaskContext.GetCurrent();
 
                 int totalProcessed = 0;
-                int conYusery = 0;
+                int lastPageMessageCount = 0;
 
                 // This filter selects only messages that still need reply time. ProcessInfo clears
                 // that flag and the page is saved before the next query, so each loop sees a new
@@ -88,10 +88,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         .SetProjection(Projections.Distinct(Projections.Property("conversationId")))
                         .SetMaxResults(200)
                         .List<string>();
-                     // On an empty page, conYusery is reset to zero below, so the while condition
+                     // On an empty page, lastPageMessageCount is reset to zero below, so the while condition
                      // then ends the loop.
                      lastLoopConvid = convoIds.Count();
-                    conYusery = 0;
+                    lastPageMessageCount = 0;
 
                     getConvoStopwatch.Stop();
 
@@ -136,10 +136,10 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
 
                         getConvoStopwatch.Restart();
 
-                        int convYus = 0;
-                        // convYus receives the number of messages grouped in this page and drives
+                        int pageMessageCount = 0;
+                        // pageMessageCount receives the number of messages grouped in this page and drives
                         // the loop condition.
-                        if (!ProcessMessagesForReplyTime(allConvStats, messages, ref convYus))
+                        if (!ProcessMessagesForReplyTime(allConvStats, messages, ref pageMessageCount))
                         {
                             return false;
                         }
@@ -152,14 +152,14 @@ namespace Zalmevan.Office365.ExchangeAnalytics.Sync_Data
                         if (currentDBUpdationTime == null)
                             return false;
                         totalDbWritetime += currentDBUpdationTime.Elapsed.TotalSeconds;
-                        totalProcessed += convYus;
+                        totalProcessed += pageMessageCount;
 
-                        conYusery = convYus;
+                        lastPageMessageCount = pageMessageCount;
                         task.UpdateClients(task.message, $"Processed {totalProcessed} Emails", "Analyzing Reply & Conversation Metrics");
                     }
 
                     innerloopCounter++;
-                } while ((lastLoopConvid != 0 || conYusery != 0) && innerloopCounter < 1000);
+                } while ((lastLoopConvid != 0 || lastPageMessageCount != 0) && innerloopCounter < 1000);
 
                 if (processedConvoStats.Count > 0)
                 {
