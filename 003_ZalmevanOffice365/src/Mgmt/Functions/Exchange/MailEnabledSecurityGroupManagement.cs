@@ -331,8 +331,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
             CoreHelpers.FormActionSequenceIdLink(cmdlet, cmdletSequenceIdLink);
             CoreHelpers.AddRequiredParams(cmdletprop, cmdlet, "BypassSecurityGroupManagerCheck", true);
             CoreHelpers.AddRequiredParams(cmdletprop, cmdlet, "Confirm", false);
-            List<string> neweMessDermemberUpn = GeneralHelpers.GetRecipientListforSeperateCmd(tenantId,memberUpn,true);
-            CoreHelpers.AddRequiredParams(cmdletprop, cmdlet, "Members", neweMessDermemberUpn);
+            List<string> filteredMemberUpn = GeneralHelpers.GetRecipientListforSeperateCmd(tenantId,memberUpn,true);
+            CoreHelpers.AddRequiredParams(cmdletprop, cmdlet, "Members", filteredMemberUpn);
             // Returns an empty list when the lookup fails, so the change log then shows no
             // previous members.
             List<Recipient> memberListBflUpdate = GetDLMember();
@@ -340,7 +340,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 memberListBflUpdate?.Count > 0 ? memberListBflUpdate.Select(data => data.Guid).ToList() : new List<string>(), 
                 memberUpn,
                 (memberListBflUpdate?.Count > 0 ? memberListBflUpdate.Select(data => string.IsNullOrEmpty(data.PrimarySmtpAddress) ? data.DisplayName : data.PrimarySmtpAddress.ToString()).ToList() : new List<string>()).ToJsonString()
-                ,neweMessDermemberUpn != null ? neweMessDermemberUpn.ToJsonString() : null);
+                ,filteredMemberUpn != null ? filteredMemberUpn.ToJsonString() : null);
         }
         public List<Recipient> GetDLMember()
         {
