@@ -461,7 +461,7 @@ namespace Zalmevan.Office365.PartnerCenter
                 formList.Add(new KeyValuePair<string, string>("client_id", _appInfo.clientId.ToString()));
                 formList.Add(new KeyValuePair<string, string>("client_secret", _appInfo.key));
                 formList.Add(new KeyValuePair<string, string>("scope", "https://graph.microsoft.com/.default"));
-                request.Content = new FormUrlEncodedContent((IEnumerable<KeyValuePair<string, string>>)formList);
+                request.Content = new FormUrlEncodedContent(formList);
 
                 var response = base.SendAsync(request, cancellationToken).Result;
                 // Failures are swallowed, so a reply without a refresh_token leaves _refreshToken

@@ -118,7 +118,7 @@ namespace Zalmevan.Office365.Util
                 // The cache is static and keyed by tenant, so every client for the same tenant
                 // shares this timestamp. It is written only by CreateRunspace after a non-null
                 // runspace comes back.
-                DateTime? lastSuccessfulRunspaceCreationTime = (lastSuccessfulRunspaceCretionCache.ContainsKey(tenantId)) ? lastSuccessfulRunspaceCretionCache[tenantId] : (DateTime?) null;
+                DateTime? lastSuccessfulRunspaceCreationTime = (lastSuccessfulRunspaceCretionCache.ContainsKey(tenantId)) ? lastSuccessfulRunspaceCretionCache[tenantId] : null;
 
                 Log.Info($"T:{tenantId} Last Successful Runspace Creation is: {lastSuccessfulRunspaceCreationTime}");
 

@@ -364,7 +364,7 @@ namespace Zalmevan.Office365.Util
                         }          
                     }
                 }
-                PuRuleUtil.TriggerEntityTrend((object)param.entity);                
+                PuRuleUtil.TriggerEntityTrend(param.entity);                
                 Log.PuruleInfo($"Entity finished resync {param.entity.ToJsonString(false)}");
             }
             catch(Exception ex)
@@ -511,7 +511,7 @@ namespace Zalmevan.Office365.Util
                     AuditRecordProcessStatus.persistToTable(auditProcessedData["cpanel"], tenantId, destinationModel, false, 2);
                     auditProcessedData["cpanel"] = new List<string>();
                 }
-                PuRuleUtil.TriggerEntityTrend((object)dataAnalyticsContextInstance.trendEntityKey);
+                PuRuleUtil.TriggerEntityTrend(dataAnalyticsContextInstance.trendEntityKey);
             }
             catch(Exception ex)
             {
@@ -631,7 +631,7 @@ namespace Zalmevan.Office365.Util
                         AuditRecordProcessStatus.persistToTable(auditRecords, tenantId, destinationModel, true);
                     }
                 }
-                PuRuleUtil.TriggerEntityTrend((object)dataAnalyticsContextInstance.trendEntityKey);
+                PuRuleUtil.TriggerEntityTrend(dataAnalyticsContextInstance.trendEntityKey);
             }
             catch (Exception ex)
             {

@@ -73,7 +73,7 @@ namespace Zalmevan.Office365.ExchangeAnalytics.ExchangeCache
             if (insertsuccess) {
                 // A deep copy is stored so later changes to the caller's object cannot alter the
                 // cached one; the id is used in its string form as the key.
-                Items[type][data.id.ToString()] = (IExchangeCache)data.DeepCopy();
+                Items[type][data.id.ToString()] = data.DeepCopy();
             }
             return insertsuccess;
         }

@@ -142,13 +142,13 @@ namespace Zalmevan.Office365.ExchangeAnalytics.PersistentObjects {
                     // A UTC zone name is taken as is; any other name goes through
                     // FindSystemTimeZoneById, whose exception for an unknown zone ends the whole
                     // transform through the outer catch.
-                    flagStartDateTimeInUtc = (!flagStartTimeZone.Equals("UTC", StringComparison.OrdinalIgnoreCase)) ? TimeZoneInfo.ConvertTime((DateTime)flagStartDateTime, TimeZoneInfo.FindSystemTimeZoneById(flagStartTimeZone), TimeZoneInfo.Utc) : (DateTime?)flagStartDateTime;
+                    flagStartDateTimeInUtc = (!flagStartTimeZone.Equals("UTC", StringComparison.OrdinalIgnoreCase)) ? TimeZoneInfo.ConvertTime((DateTime)flagStartDateTime, TimeZoneInfo.FindSystemTimeZoneById(flagStartTimeZone), TimeZoneInfo.Utc) : flagStartDateTime;
                 }
                 if (flagDueDateTime != null && flagDueTimeZone != null) {
-                    flagDueDateTimeInUtc = (!flagDueTimeZone.Equals("UTC", StringComparison.OrdinalIgnoreCase)) ? TimeZoneInfo.ConvertTime((DateTime)flagDueDateTime, TimeZoneInfo.FindSystemTimeZoneById(flagDueTimeZone), TimeZoneInfo.Utc) : (DateTime?)flagDueDateTime;
+                    flagDueDateTimeInUtc = (!flagDueTimeZone.Equals("UTC", StringComparison.OrdinalIgnoreCase)) ? TimeZoneInfo.ConvertTime((DateTime)flagDueDateTime, TimeZoneInfo.FindSystemTimeZoneById(flagDueTimeZone), TimeZoneInfo.Utc) : flagDueDateTime;
                 }
                 if (flagCompletedDateTime != null && flagCompletedTimeZone != null) {
-                    flagCompleteDateTimeInUtc = (!flagCompletedTimeZone.Equals("UTC", StringComparison.OrdinalIgnoreCase)) ? TimeZoneInfo.ConvertTime((DateTime)flagCompletedDateTime, TimeZoneInfo.FindSystemTimeZoneById(flagCompletedTimeZone), TimeZoneInfo.Utc) : (DateTime?)flagCompletedDateTime;
+                    flagCompleteDateTimeInUtc = (!flagCompletedTimeZone.Equals("UTC", StringComparison.OrdinalIgnoreCase)) ? TimeZoneInfo.ConvertTime((DateTime)flagCompletedDateTime, TimeZoneInfo.FindSystemTimeZoneById(flagCompletedTimeZone), TimeZoneInfo.Utc) : flagCompletedDateTime;
                 }
 
                 //Email Body

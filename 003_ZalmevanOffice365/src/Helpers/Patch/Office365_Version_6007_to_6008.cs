@@ -338,7 +338,7 @@ namespace Zalmevan.Office365.Helpers.Patch
         {
             try
             {
-                var filter = (Junction)Restrictions.Conjunction()
+                var filter = Restrictions.Conjunction()
                                                     .Add(Restrictions.Eq("taskType", nameof(Operations.Activity.AuditSyncJob)))
                                                     .Add(Restrictions.Not(Restrictions.Eq("taskId", 0)));
 

@@ -164,7 +164,7 @@ namespace Zalmevan.Office365.Intune.Devices
 		/// </summary>
 		static ManagedDevice()
 		{
-			GraphClient.RegisterParsingFunction("ManagedDevice", (Func<string, object>)PreParsingHandler);
+			GraphClient.RegisterParsingFunction("ManagedDevice", PreParsingHandler);
 		}
 		/// <summary>
 		/// Returns null instead of throwing when the JSON cannot be read, so callers must check for

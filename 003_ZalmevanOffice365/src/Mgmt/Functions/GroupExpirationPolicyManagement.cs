@@ -251,7 +251,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                                                 GroupId = group
                                             }));
 
-                                        ManagementTaskContext.GetCurrentContext().UpdateSuccess(new List<string>() { (string)actionSequenceIdLink[action][addIndex] });
+                                        ManagementTaskContext.GetCurrentContext().UpdateSuccess(new List<string>() { actionSequenceIdLink[action][addIndex] });
                                     }
                                 }
                                 catch (Exception ex)
@@ -260,7 +260,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
                                     isSuccess = false;
 
-                                    ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(new List<string>() { (string)actionSequenceIdLink[action][addIndex] }, GetErrorMessage(ex.Message));
+                                    ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(new List<string>() { actionSequenceIdLink[action][addIndex] }, GetErrorMessage(ex.Message));
                                 }
                                 addIndex++;
                             }
@@ -283,7 +283,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                                                 GroupId = group
                                             }));
 
-                                        ManagementTaskContext.GetCurrentContext().UpdateSuccess(new List<string>() { (string)actionSequenceIdLink[action][removeIndex] });
+                                        ManagementTaskContext.GetCurrentContext().UpdateSuccess(new List<string>() { actionSequenceIdLink[action][removeIndex] });
                                     }
                                 }
                                 catch (Exception ex)
@@ -292,7 +292,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
 
                                     isSuccess = false;
 
-                                    ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(new List<string>() { (string)actionSequenceIdLink[action][removeIndex] }, GetErrorMessage(ex.Message));
+                                    ManagementTaskContext.GetCurrentContext()?.UpdateErrorMessage(new List<string>() { actionSequenceIdLink[action][removeIndex] }, GetErrorMessage(ex.Message));
                                 }
                                 removeIndex++;
                             }

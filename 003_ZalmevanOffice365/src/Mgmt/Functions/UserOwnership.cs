@@ -106,7 +106,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
                             source.Add("o365.user:id", user.Id);
                             triggerFunctionMangerExecute(functionInfo, source, new Dictionary<string, object>()
                             {
-                                { "o365.user:manager", (string)newOwner }
+                                { "o365.user:manager", newOwner }
                             });
 
                             UpdateEmailBody.AppendFormat($"<ul> <li> {user.UserPrincipalName}({user.Id}) </li> </ul>");
@@ -260,14 +260,14 @@ namespace Zalmevan.Office365.Mgmt.Functions
                             ManagementFunctionInfo functionInfo = ManagementFunctionInfo.Get("ManageMailboxDelegation.RemoveFullAccess");
                             triggerFunctionMangerExecute(functionInfo, targetSource, new Dictionary<string, object>()
                             {
-                                { "o365.mailbox:userlist", new List<string>(){ (string)oldOwner.userId } }
+                                { "o365.mailbox:userlist", new List<string>(){ oldOwner.userId } }
                             });
 
                             UpdateEmailBody.AppendFormat("<ul> <li> " + mailbox.ToString() + " </li> </ul>");
                             functionInfo = ManagementFunctionInfo.Get("ManageMailboxDelegation.AddFullAccess");
                             triggerFunctionMangerExecute(functionInfo, targetSource, new Dictionary<string, object>()
                             {
-                                { "o365.mailbox:userlist", new List<string>(){ (string)newOwner } }
+                                { "o365.mailbox:userlist", new List<string>(){ newOwner } }
                             });
                         }
                     }

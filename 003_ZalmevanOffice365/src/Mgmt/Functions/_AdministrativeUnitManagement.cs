@@ -279,7 +279,7 @@ namespace Zalmevan.Office365.Mgmt.Functions
             // The action still gets a sequence id so the rejection message has an entry to attach
             // to.
             GeneralHelpers.FormActionSequenceIdLink(action, actionSequenceIdLink);
-            ManagementTaskContext.GetCurrentContext().UpdateErrorMessage(actionSequenceIdLink[action], (object)message);
+            ManagementTaskContext.GetCurrentContext().UpdateErrorMessage(actionSequenceIdLink[action], message);
             // A null entry is what Execute treats as a rejected member action: no Graph call, and
             // the result is failure.
             actionToExecute[action] = null;

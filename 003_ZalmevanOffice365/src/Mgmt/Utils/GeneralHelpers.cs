@@ -440,8 +440,8 @@ namespace Zalmevan.Office365.Mgmt.Utils
                 {
                     // Graph exceptions are read through their Error.Message members; a missing key
                     // throws and takes the fallback path.
-                    Dictionary<string, object> exceptionDict = (Dictionary<string, object>)GenericExtension.ObjectToDictionary(exception);
-                    Dictionary<string, object> msgDict = (Dictionary<string, object>)GenericExtension.ObjectToDictionary(exceptionDict["Error"]);
+                    Dictionary<string, object> exceptionDict = GenericExtension.ObjectToDictionary(exception);
+                    Dictionary<string, object> msgDict = GenericExtension.ObjectToDictionary(exceptionDict["Error"]);
                     error = msgDict["Message"];
 
                 }

@@ -68,7 +68,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat
                     if (this.members.ContainsKey(member.userId))
                         Log.Error($"Verify this; data :{member.userId} ; {member.chatId} ; {member.chatTopic}; {member.chatCustomTopic}");
                     if (!member.isStaleStat && !member.IsRemovedMember)
-                        this.members[member.userId] = new TeamsMessagesLastActivityStatsParser((IGenericLastActivityStats)member);
+                        this.members[member.userId] = new TeamsMessagesLastActivityStatsParser(member);
                 }
             }
         }

@@ -323,7 +323,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.PersistentObjects
                                                    .Add(Projections.GroupProperty(groupIdPropertyName))
                                                    .Add(Projections.RowCount());
 
-                    var junction = (Junction)new Conjunction().Add(Restrictions.Eq("tenantId", tenantId))
+                    var junction = new Conjunction().Add(Restrictions.Eq("tenantId", tenantId))
                                                               .Add(Restrictions.Eq("isGuestUser", true))
                                                               .Add(Restrictions.Eq("accountEnabled", true));
 

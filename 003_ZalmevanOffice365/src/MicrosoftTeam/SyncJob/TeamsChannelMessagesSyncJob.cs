@@ -210,7 +210,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.SyncJob
 
             // A value under CriterionKey that is not an ICriterion is ignored.
             if (taskData != null && ((Dictionary<string, object>)taskData).ContainsKey(CriterionKey) && ((Dictionary<string, object>)taskData)[CriterionKey] is ICriterion)
-                junction.Add((ICriterion)((Dictionary<string, object>)taskData)[CriterionKey]);
+                junction.Add((ICriterion)taskData[CriterionKey]);
 
             return junction;
         }

@@ -799,8 +799,8 @@ namespace Zalmevan.Office365.Operations.Auth
                 else if (!data.IsNullOrEmpty())
                 {
                     Dictionary<string, object> customSettings = data.DeserializeFromJson<Dictionary<string, object>>();
-                    Dictionary<string, object> customConfig = customSettings.ContainsKey("customConfig") ? ((Dictionary<string, object>)customSettings["customConfig"].ToJsonString().DeserializeFromJson<Dictionary<string, object>>()) : default(Dictionary<string, object>);
-                    Dictionary <string, object> addonsConfig = customSettings.ContainsKey("addonsConfig") ? ((Dictionary <string, object>)customSettings["addonsConfig"].ToJsonString().DeserializeFromJson<Dictionary<string, object>>()) : default(Dictionary<string, object>);
+                    Dictionary<string, object> customConfig = customSettings.ContainsKey("customConfig") ? (customSettings["customConfig"].ToJsonString().DeserializeFromJson<Dictionary<string, object>>()) : default(Dictionary<string, object>);
+                    Dictionary <string, object> addonsConfig = customSettings.ContainsKey("addonsConfig") ? (customSettings["addonsConfig"].ToJsonString().DeserializeFromJson<Dictionary<string, object>>()) : default(Dictionary<string, object>);
 
                     if (customSettings.ContainsKey("trialConfig"))
                     {

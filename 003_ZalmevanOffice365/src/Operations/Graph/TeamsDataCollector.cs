@@ -327,7 +327,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                             }
                             TeamsChannels teamChannel = channel;
                             UpdateChannels(groupOwnerGuid, team, teamChannel);
-                            ChangeTrackPuRule.AddToChangeTrack((object)channel, typeof (TeamsChannels), AuditDataModule.Azure);
+                            ChangeTrackPuRule.AddToChangeTrack(channel, typeof (TeamsChannels), AuditDataModule.Azure);
                         }
                     }
                     bool success = DBService.InsertPartitionRecord(team);
@@ -335,7 +335,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                     // scanned rather than teams stored.
                     IncrementTeamCount();
                     if (success && team != null)
-                        ChangeTrackPuRule.AddToChangeTrack((object)team, typeof (Teams), AuditDataModule.Azure);
+                        ChangeTrackPuRule.AddToChangeTrack(team, typeof (Teams), AuditDataModule.Azure);
                     if (!success)
                         TeamsLog.Info(((object)team).ToJsonString(false) ?? "");
                 }
@@ -367,7 +367,7 @@ namespace Zalmevan.Office365.Operations.Graph {
 
                 if (channel.membershipTypeCode == 1) {
                     taskInfo.UpdateClients("Scanning Team '" + team.displayName + "'...", "Analyzing Private Channel '" + channel.displayName + "'", "Analyzing Private Channel Members");
-                    IEnumerable<ChannelMembers> privateChannelMembers = ExceptionUtil.Try(() => (IEnumerable<ChannelMembers>)CollectDataEnumerable<ChannelMembers>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "teams/" + team.id.ToString() + "/channels/" + channel.id + "/members", team, channel, true));
+                    IEnumerable<ChannelMembers> privateChannelMembers = ExceptionUtil.Try(() => CollectDataEnumerable<ChannelMembers>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "teams/" + team.id.ToString() + "/channels/" + channel.id + "/members", team, channel, true));
                     if (privateChannelMembers != null) {
                         foreach (var member in privateChannelMembers) {
                             // Roles are lower-cased before being compared with the enum name, so
@@ -393,7 +393,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                 } else if (channel.membershipTypeCode == 3) {
                     if (!channel.IsExternalChannel) {
                         taskInfo.UpdateClients("Scanning Team '" + team.displayName + "'...", "Analyzing Shared Channel '" + channel.displayName + "'", "Analyzing Shared Channel Members");
-                        IEnumerable<ChannelMembers> sharedChannelMembers = ExceptionUtil.Try(() => (IEnumerable<ChannelMembers>)CollectDataEnumerable<ChannelMembers>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "teams/" + channel.HostTeamId.ToString() + "/channels/" + channel.id + "/members", team, channel, true));
+                        IEnumerable<ChannelMembers> sharedChannelMembers = ExceptionUtil.Try(() => CollectDataEnumerable<ChannelMembers>(MicrosoftEndpointUtil.GetMicrosoftGraphBeta(tenantId) + "teams/" + channel.HostTeamId.ToString() + "/channels/" + channel.id + "/members", team, channel, true));
                         if (sharedChannelMembers != null) {
                             foreach (var member in sharedChannelMembers) {
                                 if (member.roles?.ConvertAll(role => role.ToLowerInvariant()).Contains(TeamsRoles.owner.ToString()) == true)
@@ -481,7 +481,7 @@ namespace Zalmevan.Office365.Operations.Graph {
                 try {
                     String response1 = HttpUtil.Get(reqestUrl1, null, header1);
                     var jO = JObject.Parse(response1);
-                    List<Teams> teamsldata = ((JToken)jO["value"]).ToString().DeserializeFromJson<List<Teams>>();
+                    List<Teams> teamsldata = jO["value"].ToString().DeserializeFromJson<List<Teams>>();
                     foreach (Teams team in teamsldata) {
                     }
                 } catch (Exception exception) {

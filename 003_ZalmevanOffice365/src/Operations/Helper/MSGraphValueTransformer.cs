@@ -638,7 +638,7 @@ namespace Zalmevan.Office365.Operations.Helper
                      }
                      // Each device becomes "[k: v, k: v]", and the devices are separated by
                      // commas.
-                     return string.Join(", ",deviceList.Select(val =>  "[" + string.Join(", ", val.Select(kvp => (string)$"{kvp.Key}: {kvp.Value}")) + "]"));
+                     return string.Join(", ",deviceList.Select(val =>  "[" + string.Join(", ", val.Select(kvp => $"{kvp.Key}: {kvp.Value}")) + "]"));
                  }
                  return "-";
              }

@@ -200,7 +200,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 Office365.Constants.DirectoryObjectType.User.properties["disabledLicenseMask"].SetValue(newObject, newCollection.disabledLicenses);
                 Office365.Constants.DirectoryObjectType.User.properties["suspendedLicenseMask"].SetValue(newObject, newCollection.suspendedLicenses);
 
-                Guid guid = (Guid)newObject.objectId;
+                Guid guid = newObject.objectId;
                 // Old rows are deleted only when a previous object exists. A first sync goes
                 // straight to inserts because there is nothing to replace.
                 if (oldObject != null)
@@ -255,7 +255,7 @@ namespace Zalmevan.Office365.Operations.Sync
                 Office365.Constants.DirectoryObjectType.User.properties["licenseCount"].SetValue(newObject, assignedLicenseInfo.Count);
                 Office365.Constants.DirectoryObjectType.User.properties["isLicensed"].SetValue(newObject, assignedLicenseInfo.Count > 0);
 
-                var guid = (Guid)newObject.objectId;
+                var guid = newObject.objectId;
                 // Every entry must carry a parseable "skuId". A missing or malformed one throws
                 // before the delete, so stored rows stay untouched. A skuId listed twice gives two
                 // rows.
@@ -413,7 +413,7 @@ namespace Zalmevan.Office365.Operations.Sync
                         Match objectMatcher = Regex.Match(str, objectPattern);
                         var data = objectMatcher.Success ? objectMatcher.Groups[1].Value : "Error description not found.";
                         errorDetails["Error description"] = data;
-                        DirectoryObjectType.User.properties["serviceProvisioningErrors"].SetValue(newObject, ((Dictionary<string, object>)errorDetails).ToJsonString());
+                        DirectoryObjectType.User.properties["serviceProvisioningErrors"].SetValue(newObject, errorDetails.ToJsonString());
                     }
                 }
 

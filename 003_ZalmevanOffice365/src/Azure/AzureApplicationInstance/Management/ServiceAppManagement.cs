@@ -46,7 +46,7 @@ namespace Zalmevan.Office365.Azure.AzureApplicationInstance.Management
             // is changed, so the override stays with this instance.
             if (AppConfig.HasConfig($"default.serviceappname_{(int)serviceApptype.appName}"))
             {
-                this.serviceApptype = (ServiceApplicationType)serviceApptype.DeepCopy();
+                this.serviceApptype = serviceApptype.DeepCopy();
                 this.serviceApptype.appDisplayName = AppConfig.ReadConfig<string>($"default.serviceappname_{(int)serviceApptype.appName}");
             }
             // The ref argument may rewrite requiredResourceAccess on this.serviceApptype, which is

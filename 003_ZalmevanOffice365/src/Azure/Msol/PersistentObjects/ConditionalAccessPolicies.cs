@@ -809,7 +809,7 @@ namespace Zalmevan.Office365.Azure.Msol.PersistentObjects
                 {
                     if (conditions.applications.applicationFilter.mode == FilterMode.Include)
                     {
-                        includedApplicationsbyFilter = (string)conditions.applications.applicationFilter.rule;
+                        includedApplicationsbyFilter = conditions.applications.applicationFilter.rule;
                         conditionalFlag |= 1 << 23;
 
                     }

@@ -166,7 +166,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             GeneralHelpers.FormActionSequenceIdLink("General", actionSequenceIdLink);
             WebCreationInformation webInfo = new WebCreationInformation();
             webInfo.Title = title;
-            webInfo.WebTemplate = SpoTemplateHelper.GetSiteTemplateIDByTemplateName((ManagementEnums.SharePointSiteTemplate)template);
+            webInfo.WebTemplate = SpoTemplateHelper.GetSiteTemplateIDByTemplateName(template);
             // Spaces become underscores and every other non-alphanumeric character is dropped. For
             // example, "Team Site #1" becomes "Team_Site_1". A title with no usable characters
             // yields an empty segment.

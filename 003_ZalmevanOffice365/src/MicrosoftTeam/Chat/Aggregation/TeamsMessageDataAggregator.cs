@@ -223,7 +223,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.Aggregation
         /// </summary>
         public ICriterion UniqueUsersInChatRestriction(DateTime startTime)
         {
-            DetachedCriteria distinctEntityTypeAndIdCriteria = (DetachedCriteria)DetachedCriteria.For<UserToChatidActivityStats>().SetProjection(Projections.ProjectionList().Add(Projections.Property("EntityType")).Add(Projections.Property("EntityId"))).
+            DetachedCriteria distinctEntityTypeAndIdCriteria = DetachedCriteria.For<UserToChatidActivityStats>().SetProjection(Projections.ProjectionList().Add(Projections.Property("EntityType")).Add(Projections.Property("EntityId"))).
                                     Add(Restrictions.Eq("TenantId", tenantId)).
                                     Add(Restrictions.Eq("period", (int)Zalmevan.Common.Constants.PeriodType.Daily)).
                                     Add(Restrictions.Ge("date", startTime)).

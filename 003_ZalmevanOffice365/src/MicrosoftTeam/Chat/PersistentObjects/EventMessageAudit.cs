@@ -195,7 +195,7 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
             if (initiatorIdentity != null)
             {
                 Pto.InitiatorEntityId = initiatorIdentity.EntityId;
-                Pto.InitiatorUserGuid = (System.Guid)initiatorIdentity.userGuid;
+                Pto.InitiatorUserGuid = initiatorIdentity.userGuid;
                 Pto.InitiatorEntityUpn = initiatorIdentity.upn;
                 Pto.InitiatorEntityType = (int)initiatorIdentity.TeamsEntityType;
             }

@@ -27,7 +27,7 @@ public class SharePointSharingMap : JoinedSubclassMapping<SharePointSharingOpera
       // activity table; cascading delete removes this row whenever its parent is deleted.
       Key(k =>
       {
-        ((IColumnsMapper) k).Columns(new Action<IColumnMapper>[2]{ c1 => c1.Name("TenantId"), c2 => c2.Name("Id") });
+        k.Columns(new Action<IColumnMapper>[2]{ c1 => c1.Name("TenantId"), c2 => c2.Name("Id") });
         k.NotNullable(true);
         k.OnDelete(OnDeleteAction.Cascade);
         k.Unique(true);

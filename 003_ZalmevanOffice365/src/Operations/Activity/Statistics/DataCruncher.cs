@@ -170,7 +170,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics
                     ICriteria criteria = datePeriod == PeriodType.Date && aggregatedType != AggregatedType.WorkloadBased
                         ? session.CreateCriteria<AuditRecord>()
                         : aggregatedType.EqualsAnyOf(AggregatedType.AdminAllEvents, AggregatedType.AdminFailedEvents)
-                            ? (ICriteria)session.CreateCriteria<AggregatedAuditOperationOfUser>()
+                            ? session.CreateCriteria<AggregatedAuditOperationOfUser>()
                             : session.CreateCriteria<AggregatedAuditOperation>();
 
                     criteria = criteria

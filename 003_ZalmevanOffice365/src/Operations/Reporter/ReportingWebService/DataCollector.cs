@@ -37,7 +37,7 @@ public class DataCollector
     private static string ServiceUri = "https://reports.office365.com/ecp/reportingwebservice/reporting.svc";
     public static Dictionary<string,string> ProgressText;
     private static int pageSize = 1000;
-    public static CustomLogger EmailLog = new CustomLogger("EmailLog", ProductFolder.logRoot + "\\webapp\\emailUtil.txt", 2, "5MB", null, (Level)null);
+    public static CustomLogger EmailLog = new CustomLogger("EmailLog", ProductFolder.logRoot + "\\webapp\\emailUtil.txt", 2, "5MB", null, null);
     private static Assembly ReportObjectAssembly;
     private static string ReportObjectNamespace;
     public int tenantId;

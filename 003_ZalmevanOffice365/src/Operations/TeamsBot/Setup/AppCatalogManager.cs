@@ -166,7 +166,7 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Setup
                     {
                         if (jsonObject.ContainsKey("error"))
                         {
-                            Error error = ((string)jsonObject["error"].ToString()).DeserializeFromJson<Error>();
+                            Error error = (jsonObject["error"].ToString()).DeserializeFromJson<Error>();
                             // A "version already exists" response counts as success. It is only
                             // expected on the update path, where teamsApp is non-null and its id
                             // is reused.

@@ -485,7 +485,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                             AzureApplicationClaims azureApplicationClaimsObj = new AzureApplicationClaims
                             {
                                 tenantId = (int)newDirectoryObject.tenantId,
-                                appObjectId = (Guid)newDirectoryObject.id,
+                                appObjectId = newDirectoryObject.id,
                                 claimsType = claimsType,
                                 groupTypes = groupsType,
                                 tokenType = item.Key,
@@ -616,7 +616,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                 {
                     propertyValueChanged = true;
                     var result = JsonConvert.DeserializeObject<List<Dictionary<string, Object>>>(changes["requiredResourceAccess"]?.ToJsonString());
-                    DBService.DeleteDatabaseItems<AzureApplicationAPIPermissions>(Restrictions.And(Restrictions.Eq("tenantId", tenantId), Restrictions.Eq("appObjectId", (Guid)newDirectoryObject.id)));
+                    DBService.DeleteDatabaseItems<AzureApplicationAPIPermissions>(Restrictions.And(Restrictions.Eq("tenantId", tenantId), Restrictions.Eq("appObjectId", newDirectoryObject.id)));
                     foreach (var item in result)
                     {
                         var resourceAppId = new Guid(item["resourceAppId"].ToString());
@@ -872,7 +872,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
                     AzureApplicationRolesandScopes azureApplicationRolesandScopesObj = new AzureApplicationRolesandScopes
                     {
                         tenantId = tenantId,
-                        appObjectId = (Guid)newDirectoryObject.id,
+                        appObjectId = newDirectoryObject.id,
                         roleId = roleId,
                         displayName = displayName,
                         description = description,

@@ -171,7 +171,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
             {
                 try
                 {
-                    var subscription = (SubscribedSku)DBService.FetchDatabaseFirstItem<SubscribedSku>(
+                    var subscription = DBService.FetchDatabaseFirstItem<SubscribedSku>(
                         Restrictions.And(Restrictions.Eq("tenantId", tenantId),
                             Restrictions.Eq("subscriptionId", new Guid(subscriptionObject["id"].ToString()))));
                     if (subscription != null)

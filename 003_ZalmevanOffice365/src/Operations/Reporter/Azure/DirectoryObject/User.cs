@@ -1060,7 +1060,7 @@ namespace Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject
 
                 // Only new, non-deleted users are added to the UPN cache. This casts
                 // changes["accountEnabled"] and so expects that key whenever a UPN is present.
-                if (!(bool)newDirectoryObject.aad_isDeleted && oldDirectoryObject == null && changes.ContainsKey("userPrincipalName"))
+                if (!newDirectoryObject.aad_isDeleted && oldDirectoryObject == null && changes.ContainsKey("userPrincipalName"))
                     UserIdCache.Set(newDirectoryObject.tenantId, changes["userPrincipalName"].ToString(), newDirectoryObject.objectId, (bool)changes["accountEnabled"]);
 
                 if (newDirectoryObject.aad_isDeleted)

@@ -105,7 +105,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
             {
                 Log.Info($"Cleaning up data for MailDetailATP table from {deleteFrom}");
 
-                int averageDB = DBService.DeleteDatabaseItems<MailDetailATP>(Restrictions.And((ICriterion)Restrictions.Eq("TenantId", tenantId), Restrictions.Ge("Date", deleteFrom)));
+                int averageDB = DBService.DeleteDatabaseItems<MailDetailATP>(Restrictions.And(Restrictions.Eq("TenantId", tenantId), Restrictions.Ge("Date", deleteFrom)));
                 Log.Info($"No. of records cleared in MailDetailATP table:{averageDB}");
 
                 // The traffic summary is cleared over the same range, so both tables can be

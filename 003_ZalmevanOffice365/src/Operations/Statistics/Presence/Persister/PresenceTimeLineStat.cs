@@ -244,7 +244,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                 PresenceActivityType ? activityFilter=null;
                 if (payload != null && payload.ContainsKey("easyFilterForServer") )
                 {
-                    var filter = JsonConvert.DeserializeObject<PresenceDataSet.Filter>(((object)payload["easyFilterForServer"]).ToJsonString());
+                    var filter = JsonConvert.DeserializeObject<PresenceDataSet.Filter>(payload["easyFilterForServer"].ToJsonString());
                     filter.ApplyDateFilter(scopeId,aggCriteria,thumbnailUsersCriteria,shiftPredictionCriteria,_aggCriteriaPeriodNone,_thumbnailUsersCriteriaPeriodNone);
                     filter.ApplyUserIdFilter(scopeId, aggCriteria, thumbnailUsersCriteria, shiftPredictionCriteria, _aggCriteriaPeriodNone, _thumbnailUsersCriteriaPeriodNone);
                     activityFilter = filter.ApplyActivityType(aggCriteria, thumbnailUsersCriteria, _aggCriteriaPeriodNone, _thumbnailUsersCriteriaPeriodNone);
@@ -489,7 +489,7 @@ namespace Zalmevan.Office365.Operations.Statistics.Presence.Persister
                             break;
                         case PresenceDataSet.DataPointer.shiftPrediction:
                             // Shift predictions only apply to the no-period timeline.
-                            if ((PeriodType)periodType != PeriodType.None)
+                            if (periodType != PeriodType.None)
                                 break;
 
                             IList<UsersShiftInfo>? result = null;

@@ -1103,7 +1103,7 @@ namespace Zalmevan.Office365.SharePoint.Operations.SharePointPermissionReporting
                  // Any lookup failure, including no matching row, is logged. The flag is then left
                  // unchanged.
                  DriveItem record = DBService.FetchDatabaseFirstItem<DriveItem>(Restrictions.Eq("id", id));
-                 DBIsSharedExternallyBefore = (bool?)record.isSharedExternallyBefore;
+                 DBIsSharedExternallyBefore = record.isSharedExternallyBefore;
                  DBSharedScope = record.shared?.scope;
             }
             catch(Exception e)

@@ -39,7 +39,7 @@ namespace Zalmevan.ProductCore.Essentials.EmailHandler.DataContract
         }
         public static Attachment GetAttachment(AttachmentItem attachment)
         {
-            Dictionary<string, object> attachmentItem = (Dictionary<string, object>)attachment.GetMeta()["AttachmentItem"];
+            Dictionary<string, object> attachmentItem = attachment.GetMeta()["AttachmentItem"];
             // Any type other than the file attachment type is treated as a reference by URL.
             if((string)attachmentItem["@odata.type"]== "#microsoft.graph.fileAttachment")
                 return new Attachment
