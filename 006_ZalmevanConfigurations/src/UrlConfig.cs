@@ -11,7 +11,7 @@ namespace Zalmevan.Configurations
         /// section is absent, every URL is null and WebSiteLink falls back to its own defaults.
         /// </summary>
         public static UrlConfig Configuration { get; set; } =
-            (UrlConfig)AppGlobalContext.AssignAppSettings<UrlConfig>("UrlConfig") ?? new UrlConfig();
+            AppGlobalContext.AssignAppSettings<UrlConfig>("UrlConfig") ?? new UrlConfig();
 
         public string hostURL { get; set; }
         public string authHostUrl { get; set; }

@@ -166,7 +166,7 @@ namespace Zalmevan.ProductCore.AI {
                                     // the array are skipped.
                                     foreach (var obj in jArray) {
                                         if (obj.Type == JTokenType.Integer) {
-                                            operationIdList.Add(((JToken)obj).Value<int>());
+                                            operationIdList.Add(obj.Value<int>());
                                         }
                                     }
                                 } else if (operationIds is List<int> intList) {

@@ -815,7 +815,7 @@ namespace Zalmevan.ProductCore.AI
         {
          
             var impl = (CriteriaImpl)criteria;
-            var session = (NHibernate.Engine.ISessionImplementor)impl.Session;
+            var session = impl.Session;
             var sessionFactory = session.Factory;
             string[] implementors = sessionFactory.GetImplementors(impl.EntityOrClassName);
 

@@ -94,67 +94,67 @@ public class AppConfig
                 Log.Info("Initializing the App Config...");
 
                 if (HasConfig("demo"))
-                    IsDemoMode = (bool)ReadConfig<bool>("demo");
+                    IsDemoMode = ReadConfig<bool>("demo");
 
                 if (HasConfig("debug"))
-                    IsDebugMode = (bool)ReadConfig<bool>("debug");
+                    IsDebugMode = ReadConfig<bool>("debug");
 
                 if (HasConfig("dev"))
-                    IsDevMode = (bool)ReadConfig<bool>("dev");
+                    IsDevMode = ReadConfig<bool>("dev");
 
                 if (HasConfig("autoUpdate"))
-                    AutoUpdateEnabled = (bool)ReadConfig<bool>("autoUpdate");
+                    AutoUpdateEnabled = ReadConfig<bool>("autoUpdate");
 
                 if (HasConfig("improveChartPerformance"))
                 {
-                    ImproveChartPerformance = (bool)ReadConfig<bool>("improveChartPerformance");
+                    ImproveChartPerformance = ReadConfig<bool>("improveChartPerformance");
                     Log.Info($"ImproveChartPerformance: {ImproveChartPerformance}");
                 }
 
                     if (HasConfig("advancedColumnMergeTest"))
                     {
-                        AdvancedColumnMergeTest = (bool)ReadConfig<bool>("advancedColumnMergeTest");
+                        AdvancedColumnMergeTest = ReadConfig<bool>("advancedColumnMergeTest");
                     }
 
                     if (HasConfig("sharepointBeta"))
                     {
-                        SharepointBeta = (bool)ReadConfig<bool>("sharepointBeta");
+                        SharepointBeta = ReadConfig<bool>("sharepointBeta");
                     }
 
                     if (HasConfig("exchangeBeta"))
                     {
-                        ExchangeBeta = (bool)ReadConfig<bool>("exchangeBeta");
+                        ExchangeBeta = ReadConfig<bool>("exchangeBeta");
                     }
 
                     if (HasConfig("teamsBeta"))
                     {
-                        TeamsBeta = (bool)ReadConfig<bool>("teamsBeta");
+                        TeamsBeta = ReadConfig<bool>("teamsBeta");
                     }
 
                     if (HasConfig("productMode"))
                 {
-                    ProductMode = (string)ReadConfig<string>("productMode");
+                    ProductMode = ReadConfig<string>("productMode");
                     Log.Info("ProductMode: "+ProductMode);
                 }
 
                 if (HasConfig("reminderDev"))
                 {
-                    IsReminderDev = (bool)ReadConfig<bool>("reminderDev");
+                    IsReminderDev = ReadConfig<bool>("reminderDev");
                 }
                 
                 if (HasConfig("ShowRowCountInQVInDashboards"))
                 {
-                    ShowRowCountInQVInDashboards = (bool)ReadConfig<bool>("ShowRowCountInQVInDashboards");
+                    ShowRowCountInQVInDashboards = ReadConfig<bool>("ShowRowCountInQVInDashboards");
                 }
                 
                 if (HasConfig("allowCustomDashboardCustomization"))
                 {
-                    allowCustomDashboardCustomization = (bool)ReadConfig<bool>("allowCustomDashboardCustomization");
+                    allowCustomDashboardCustomization = ReadConfig<bool>("allowCustomDashboardCustomization");
                 }
 
                 if (HasConfig("azureEnvironment"))
                 {
-                    azureEnvironment = (string)ReadConfig<string>("azureEnvironment");
+                    azureEnvironment = ReadConfig<string>("azureEnvironment");
                 }
 
                 if (HasConfig("internalLicense"))
@@ -163,13 +163,13 @@ public class AppConfig
                 if (HasConfig("spoSiteInc"))
                 {
                     isInclude = true;
-                    siteurl = (string)ReadConfig<string>("spoSiteInc");
+                    siteurl = ReadConfig<string>("spoSiteInc");
                 }
 
                 if (HasConfig("spoSiteExc"))
                 {
                     isInclude = false;
-                    siteurl = (string)ReadConfig<string>("spoSiteExc");
+                    siteurl = ReadConfig<string>("spoSiteExc");
                 }
 
                 if (HasConfig("spoSyncFlow"))
@@ -184,10 +184,10 @@ public class AppConfig
                     siteId = (int)ReadConfig<int>("siteId");
 
                 if (HasConfig("protocol"))
-                    protocol = (string)ReadConfig<string>("protocol");
+                    protocol = ReadConfig<string>("protocol");
 
                 if (HasConfig("root"))
-                    root = (string)ReadConfig<string>("root");
+                    root = ReadConfig<string>("root");
 
                 if (HasConfig("licenseSite"))
                 {
@@ -212,27 +212,27 @@ public class AppConfig
 
                 if (HasConfig("disableEncode"))
                 {
-                    DisableEncode = (bool)ReadConfig<bool>("disableEncode");
+                    DisableEncode = ReadConfig<bool>("disableEncode");
                 }
 
                     if (HasConfig("adminSite"))
                     {
-                        adminSite = (string)ReadConfig<string>("adminSite");
+                        adminSite = ReadConfig<string>("adminSite");
                         skipAuth = true;
                     }
                         if (HasConfig("multiGeo"))
                     {
-                        multiGeo = (bool)ReadConfig<bool>("multiGeo");
+                        multiGeo = ReadConfig<bool>("multiGeo");
                     }
 
                     if (HasConfig("dbUpgrade"))
-                    Dbupgrade = (bool)ReadConfig<bool>("dbUpgrade");
+                    Dbupgrade = ReadConfig<bool>("dbUpgrade");
 
                 if (HasConfig("recoveryMode"))
-                    IsRecoveryMode = (bool)ReadConfig<bool>("recoveryMode");
+                    IsRecoveryMode = ReadConfig<bool>("recoveryMode");
                 
                 if (HasConfig("multi-container-mode"))
-                    multiContainerMode = (bool)ReadConfig<bool>("multi-container-mode");
+                    multiContainerMode = ReadConfig<bool>("multi-container-mode");
                 
                     IsInitialized = true;
 

@@ -286,7 +286,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 // given browser tabs, no recorded usage (usageInfo is null), and in the MergedView
                 // category. With no guids, persistentModels is empty, so no model is spared for
                 // being open.
-                Junction junctionCondition = ((Junction)Restrictions.Conjunction()).Add(Restrictions.Not(Restrictions.In("persistentModel", persistentModels)))
+                Junction junctionCondition = (Restrictions.Conjunction()).Add(Restrictions.Not(Restrictions.In("persistentModel", persistentModels)))
                     .Add(Restrictions.IsNull("usageInfo"))
                     .Add(Restrictions.Eq("dynamicPersistentModelCategory", DynamicPersistentModelCategory.MergedView));
 

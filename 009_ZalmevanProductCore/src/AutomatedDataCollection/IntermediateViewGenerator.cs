@@ -351,7 +351,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                             if (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports == null || !IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.ContainsKey(reportConfig.reportId))//It is first intermediate view generation
                                 create = true;
                             else if (IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.ContainsKey(reportConfig.reportId)) {
-                                dynamicTableMetaDataInfo = (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(Restrictions.Eq("persistentModel", IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports[reportConfig.reportId]));
+                                dynamicTableMetaDataInfo = DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(Restrictions.Eq("persistentModel", IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports[reportConfig.reportId]));
                                 if (dynamicTableMetaDataInfo == null) {
                                     create = true;
                                     IntermediateViewTrackerCache.mergedPersistentModelsForGroupyReports.Remove(reportConfig.reportId);
@@ -374,7 +374,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
 
 
                                 dynamicTableMetaDataInfo = dynamicTableMetaDataInfo == null ?
-                                    (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(Restrictions.Eq("persistentModel", mpm)) : null;
+                                    DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(Restrictions.Eq("persistentModel", mpm)) : null;
                                 persistentModelVsmpm.Add(reportConfig.reportId, mpm);
                                 if (!ReportConfigCache.persistentModelTypes.ContainsKey(mpm))
                                     mergedPersistentModels.Add(mpm);
@@ -723,7 +723,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 if (attribute != null && attribute.dataType.EqualsAnyOf("datetime", "datetime-local"))
                 {
                     //checking whether the ipm View generated on the same day
-                    dynamicTableMetaDataInfo = dynamicTableMetaDataInfo ?? (!intermediatePersistentModel.IsNullOrEmpty() ? (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(Restrictions.Eq("persistentModel", intermediatePersistentModel)) : null);
+                    dynamicTableMetaDataInfo = dynamicTableMetaDataInfo ?? (!intermediatePersistentModel.IsNullOrEmpty() ? DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(Restrictions.Eq("persistentModel", intermediatePersistentModel)) : null);
                     if (dynamicTableMetaDataInfo != null && !dynamicTableMetaDataInfo.createdTime.Date.Equals(DateTime.Today))
                         return true;
                 }
@@ -1007,7 +1007,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
         {
             var commonPartCondition = Restrictions.Conjunction()
                     .Add(Restrictions.Eq("persistentModel", intermediatePersistentModelName));
-            DynamicTableMetaDataInfo intermediatePersistentModelMetaData = (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
+            DynamicTableMetaDataInfo intermediatePersistentModelMetaData = DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
             IntermediateViewTracker intermediateViewInfo = IntermediateViewTrackerCache.GetIntermediatePersistentModelInfo(intermediatePersistentModelName);
             if (intermediatePersistentModelMetaData == null || intermediateViewInfo == null)
                 return null;
@@ -1081,7 +1081,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             {
                 var commonPartCondition = Restrictions.Conjunction()
                     .Add(Restrictions.Like("persistentModel", intermediatePersistentModelName));
-                DynamicTableMetaDataInfo dynamicTableMetaDataInfo = (DynamicTableMetaDataInfo)DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
+                DynamicTableMetaDataInfo dynamicTableMetaDataInfo = DBService.FetchDatabaseFirstItem<DynamicTableMetaDataInfo>(commonPartCondition);
 
                 if (dynamicTableMetaDataInfo != null)
                     tableName = dynamicTableMetaDataInfo.viewInfo.tableName;

@@ -94,7 +94,7 @@ public class MetadataCollector
             // Table names are lowercased so lookups match view definitions, which use lowercase
             // names.
             var tableName = metadata.TableName.ToLower();
-            var returnedClass = ((NHibernate.Type.AbstractType)metadata.EntityType).ReturnedClass;
+            var returnedClass = metadata.EntityType.ReturnedClass;
             tableNameToClassType[tableName] = returnedClass;
             // Key is the full class name, so two classes with the same short name stay apart.
             classNameToTableName[returnedClass.FullName] = tableName;

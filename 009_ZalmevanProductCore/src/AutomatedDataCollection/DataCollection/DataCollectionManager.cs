@@ -130,7 +130,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
 
             // The flag reflects every error stored on the row, including ones from earlier updates
             // that were not overwritten here.
-            doesRowHasErrorProp.SetValue(toBeUpdatedObj, !((IEnumerable<KeyValuePair<string, SyncErrorDetail>>)sync.errors).IsNullOrEmpty());
+            doesRowHasErrorProp.SetValue(toBeUpdatedObj, !sync.errors.IsNullOrEmpty());
 
             return toBeUpdatedObj;
         }

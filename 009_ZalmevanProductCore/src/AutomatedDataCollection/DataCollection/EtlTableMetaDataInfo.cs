@@ -184,7 +184,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
             var rows = DBService.FetchDatabaseItemsForType(type, Restrictions.Eq("inputId", inputId)).ToList();
             // The row's id is stored as an int and widened to long here. It is passed on as a
             // string.
-            long id = (int)((Dictionary<string, object>)rows[0].ObjectToDictionary())["id"];
+            long id = (int)(rows[0].ObjectToDictionary())["id"];
             propertyNameToValue.Add("id", id.ToString());
 
             object resolvedObj = DataCollectionManager.prepareObjectsFromValues(DPM, propertyNameToValue, rows[0]);

@@ -20,7 +20,7 @@ namespace Zalmevan.ProductCore.Entity.Costing
             TransactionId = transactionId;
             // Model holds the runtime type's full name, not T, so derived types are recorded under
             // their own name.
-            Model = ((object)costableEntity).GetType().FullName;
+            Model = costableEntity.GetType().FullName;
             Action = (int)action;
             Detail = detail;
         }

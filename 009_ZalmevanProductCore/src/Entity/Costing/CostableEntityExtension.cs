@@ -8,7 +8,7 @@ namespace Zalmevan.ProductCore.Entity.Costing
         /// </summary>
         public static bool IsEnabled<T>(this T costableEntity) where T : class, ICostableEntity
         {
-            return ((ICostableEntity)costableEntity).CostingStatus == (int)CostingStatus.Enable;
+            return costableEntity.CostingStatus == (int)CostingStatus.Enable;
         }
     }
 }

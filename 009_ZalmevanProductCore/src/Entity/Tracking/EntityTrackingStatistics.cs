@@ -315,7 +315,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                 }
                 foreach (var addon in _addOns.Values.Where(a => !typeof(Monitoring.IMonitoringEntity).IsAssignableFrom(a.CostableEntityType)))
                 {
-                    addon.UpdateStats((EntityTrackingProfileInfo)null);
+                    addon.UpdateStats(null);
                     if (updateClients) UpdateClients(addon, isInitialize);
                 }
                 return true;
@@ -520,7 +520,7 @@ namespace Zalmevan.ProductCore.Entity.Tracking
                     if (addOnConfig is null)
                         return false;
                     if (compute)
-                        _addOns[addOnConfig.MonitoringEntityModel].UpdateStats((EntityTrackingProfileInfo)null);
+                        _addOns[addOnConfig.MonitoringEntityModel].UpdateStats(null);
                     UpdateClients(_addOns[addOnConfig.MonitoringEntityModel], false);
                 }
                 return true;

@@ -531,7 +531,7 @@ namespace Zalmevan.ProductCore.Essentials.AdvancedZalmeVanAuditData
                                     if (currentProperty.PropertyType.IsGuidOrNullableGuid())
                                     {
                                         // A null source value becomes Guid.Empty for Guid fields.
-                                        retValue = newValue == null ? (object)Guid.Empty : new Guid(newValue.ToString());
+                                        retValue = newValue == null ? Guid.Empty : new Guid(newValue.ToString());
                                     }
                                     else
                                     {

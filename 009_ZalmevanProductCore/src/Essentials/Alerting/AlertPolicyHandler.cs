@@ -1536,7 +1536,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 using (ISession session = DBService.GetSession())
                 {
                     ICriteria criteria = session.CreateCriteria<Alerts>();
-                    criteria.Add(Restrictions.In("alertPolicyId", (System.Collections.ICollection)alertPolicyArray));
+                    criteria.Add(Restrictions.In("alertPolicyId", alertPolicyArray));
 
                     DelegationRuleManager.UpdateDelegationRules(criteria, true);
                     int result = criteria.Delete();
@@ -1552,7 +1552,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                         using (ISession subAlertSession = DBService.GetSession())
                         {
                             ICriteria subAlerts = subAlertSession.CreateCriteria<SubAlerts>();
-                            subAlerts.Add(Restrictions.In("alertPolicyId", (System.Collections.ICollection)alertPolicyArray));
+                            subAlerts.Add(Restrictions.In("alertPolicyId", alertPolicyArray));
                             
                             DelegationRuleManager.UpdateDelegationRules(subAlerts, true);
                             int subResult = subAlerts.Delete();

@@ -168,8 +168,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             // comparison.
             if (dateValue["startDate"] != default(DateTime) && dateValue["endDate"] != default(DateTime))
             {
-                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.GreaterThanOrEqualTo, (object)dateValue["startDate"]));
-                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.LesserThanOrEqualTo, (object)dateValue["endDate"]));
+                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.GreaterThanOrEqualTo, dateValue["startDate"]));
+                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.LesserThanOrEqualTo, dateValue["endDate"]));
             }
             result = PolicyWiseByStatus(filterByPolicy, alertPoliciesDict, true);
 
@@ -181,7 +181,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 // preceding day, and 10 days back gives 10.
                 int numberOfDays = ((DateTime)dateValue["endDate"]).Subtract((DateTime)dateValue["startDate"]).Days;
                 numberOfDays = numberOfDays == 0 ? 1 : numberOfDays;
-                previousFilterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.GreaterThanOrEqualTo, ((DateTime)dateValue["startDate"]).AddDays(-numberOfDays)));
+                previousFilterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.GreaterThanOrEqualTo, dateValue["startDate"].AddDays(-numberOfDays)));
                 // The previous window ends at startDate inclusive, so alerts at exactly startDate
                 // count in both periods.
                 previousFilterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.LesserThanOrEqualTo, dateValue["startDate"]));
@@ -217,8 +217,8 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
             AlertPolicyHandler.UpdateEasyFilters(easyFilters, filterByPolicy, AlertPolicyHandler.OnlyPositiveAlertsReportId);
             if (dateValue["startDate"] != default(DateTime) && dateValue["endDate"] != default(DateTime))
             {
-                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.GreaterThanOrEqualTo, (object)dateValue["startDate"]));
-                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.LesserThanOrEqualTo, (object)dateValue["endDate"]));
+                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.GreaterThanOrEqualTo, dateValue["startDate"]));
+                filterByPolicy.Add(ReportHelper.GetRestriction("generatedTime", ComparisonOperator.LesserThanOrEqualTo, dateValue["endDate"]));
             }
             summary = GetAlertSummary(filterByPolicy, alertPoliciesDict, true);
             return summary;

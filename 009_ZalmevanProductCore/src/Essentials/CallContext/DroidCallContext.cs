@@ -28,7 +28,7 @@ public abstract class DroidCallContext<T> : IDisposable where T : class
     protected static T GetCurrentContext()
     {
         T context = DroidCallContext<T>.LogicalGetData();
-        if ((object)context != null)
+        if (context != null)
             return context;
         // When nothing is set, returns a new T that is not stored, so each call gets a fresh one.
         // T needs a public parameterless constructor.

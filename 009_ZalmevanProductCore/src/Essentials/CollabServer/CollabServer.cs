@@ -89,7 +89,7 @@ namespace Zalmevan.ProductCore.Essentials.CollabServer
 
         public async Task SendCollabUpdate(string methodKey, object[] args)
         {
-            await Clients.All.SendAsync(methodKey, (object)args);
+            await Clients.All.SendAsync(methodKey, args);
         }
 
         public async Task UpdateCursor(string roomId, string user, double x, double y)

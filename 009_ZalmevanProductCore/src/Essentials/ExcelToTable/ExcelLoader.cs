@@ -391,7 +391,7 @@ namespace Zalmevan.ProductCore.Essentials.ExcelToTable
                             // Every other property type, numbers included, is read by JSON
                             // deserialization of the cell text, so 5 parses as an int but an
                             // unquoted word will not deserialize as a string-like type.
-                            propInfo.SetValue(dataItem, colvalue != null ? ((string)colvalue?.ToString()).DeserializeFromJsonUsingType(typeOfProperty) : null);
+                            propInfo.SetValue(dataItem, colvalue != null ? (colvalue?.ToString()).DeserializeFromJsonUsingType(typeOfProperty) : null);
                         }
                     }
                     catch (InvalidCastException ex)

@@ -87,7 +87,7 @@ public class TaskManager
         _hasGlobalTaskLimit = _maxTotalConcurrentTasks > 0;
         // Logging failures during type initialisation are swallowed so they cannot make the type
         // unusable.
-        try { Log.Info($"MaxTotalConcurrentTasks: {(_maxTotalConcurrentTasks == 0 ? "not set (unlimited)" : (object)_maxTotalConcurrentTasks)}"); } catch { }
+        try { Log.Info($"MaxTotalConcurrentTasks: {(_maxTotalConcurrentTasks == 0 ? "not set (unlimited)" : _maxTotalConcurrentTasks)}"); } catch { }
     }
 
     public static bool IsQueued<T>(int taskId)

@@ -107,8 +107,8 @@ namespace Zalmevan.ProductCore.Essentials.ProductLabels
         public static void RegisterLabelModificationCallbacks<T>(Func<object, string> getLabelStrFunction, Action<object, string> updateLabelStrAction) where T : class
         {
             string objectClassName = typeof(T).FullName;
-            MethodInfo getLabelStrFunctionMethodInfo = ((Delegate)getLabelStrFunction).GetMethodInfo();
-            MethodInfo updateLabelStrActionMethodInfo = ((Delegate)updateLabelStrAction).GetMethodInfo();
+            MethodInfo getLabelStrFunctionMethodInfo = getLabelStrFunction.GetMethodInfo();
+            MethodInfo updateLabelStrActionMethodInfo = updateLabelStrAction.GetMethodInfo();
 
             Dictionary<string, Dictionary<string, string>> callBacksDic = new();
 

@@ -795,13 +795,13 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
                     using (DelegationContext.User(notifRule.createdBy))
                     {
                         var attribute = AttributesCache.GetAttributeInfo(notifRule.reportId, notifEvent.attributeId);
-                        var propertyValue = (object)rowObject.GetType().GetProperty(attributeName).GetValue(rowObject);
-                        var oldValue = snapshotHistoryRow != null ? (object)snapshotHistoryRow.GetType().GetProperty(SnapshotConfig.PREVIOUS_VALUE).GetValue(snapshotHistoryRow) : null;
+                        var propertyValue = rowObject.GetType().GetProperty(attributeName).GetValue(rowObject);
+                        var oldValue = snapshotHistoryRow != null ? snapshotHistoryRow.GetType().GetProperty(SnapshotConfig.PREVIOUS_VALUE).GetValue(snapshotHistoryRow) : null;
                         int version = snapshotHistoryRow != null ? (int)snapshotHistoryRow.GetType().GetProperty("VersionId").GetValue(snapshotHistoryRow) : 1;
                         // First find the primary and unique attribue values of att rowObject
 
                         var uniqueAttributes = AttributesCache.GetPrimaryKeyAttributeList(rowObject.GetType().Name);
-                        var uniqueValues = uniqueAttributes.Select(x => (object) rowObject.GetType().GetProperty(x.attributeName, BindingFlags.Instance | BindingFlags.Public).GetValue(rowObject)).ToList();
+                        var uniqueValues = uniqueAttributes.Select(x => rowObject.GetType().GetProperty(x.attributeName, BindingFlags.Instance | BindingFlags.Public).GetValue(rowObject)).ToList();
                         var primaryAttr = new List<Configurations.Attributes.Attributes>();
                         var primaryValues = new List<object>();
                         foreach (var idAttr in AttributesCache.GetPrimaryKeyAttributeList(ReportConfigCache.GetPersistentModel(notifRule.reportId))) // PRIMARY IN Notif

@@ -323,7 +323,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
                 };
             }
 
-            var notifType = (NotificationType)notification.notificationType;
+            var notifType = notification.notificationType;
 
             return isCountIncluded ? CombinedEventMessage(trigger, count: count) : SingleEventMessage(notifType, notification.GetObjectNameOrTitle(), notification.newValue, notification.oldValue, (ComparisonOperator)trigger.triggerOperator);
         }
@@ -415,7 +415,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications
             // (index 0). With no suffix list the result is an empty string, so later
             // concatenations never see null.
             notificationUtil.preferedSuffix = suffixes != null ? suffixes.ElementAtOrDefault(3) != null ? suffixes[3] : triggerCount > 1 ? suffixes[1] : suffixes[0] : "";
-            notificationUtil.triggerUtil = GetDefaultTriggerUtil((NotificationType)notification.notificationType, (AttributeTag)notificationUtil.property.attributeTag);
+            notificationUtil.triggerUtil = GetDefaultTriggerUtil(notification.notificationType, (AttributeTag)notificationUtil.property.attributeTag);
 
             return notificationUtil;
         }

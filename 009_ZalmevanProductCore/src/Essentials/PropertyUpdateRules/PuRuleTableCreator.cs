@@ -1454,7 +1454,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                                 int reportId = int.Parse(interLink.Keys.FirstOrDefault() as String);
                                 string interLinkFor = ReportConfigCache.GetPersistentModel(reportId);
                                 JObject queryObject = (JObject)interLink.Values.FirstOrDefault();
-                                Dictionary<string, Object> queryRuleObj = ((JToken)queryObject).ToObject<Dictionary<string, object>>();
+                                Dictionary<string, Object> queryRuleObj = queryObject.ToObject<Dictionary<string, object>>();
                                 if (queryRuleObj.ContainsKey("queryRule"))
                                 {
                                     JObject queryRule = (JObject)queryRuleObj["queryRule"];
@@ -1764,7 +1764,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules
                             {
                                 JArray interlinksObjArr = JArray.Parse(cachedInterlink["interLinks"].ToString());
                                 JObject interLinksObj = (JObject)interlinksObjArr[0];
-                                interlinkPair = ((JToken)interLinksObj).ToObject<Dictionary<string, Object>>().FirstOrDefault();
+                                interlinkPair = interLinksObj.ToObject<Dictionary<string, Object>>().FirstOrDefault();
                             }
                             JArray updatedAttributeInterlink = new JArray { new JObject { { changedReportId, JToken.FromObject(interlinkPair.Value) } } };
 

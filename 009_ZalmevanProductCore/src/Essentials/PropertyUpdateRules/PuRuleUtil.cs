@@ -401,7 +401,7 @@ public class PuRuleUtil
                         }
                     }
 
-                    TriggerEntityTrend((object)param.entity);
+                    TriggerEntityTrend(param.entity);
                 }
 
                 Log.PuruleInfo("Entity finished its resync " + param.entity.ToJsonString());

@@ -1549,7 +1549,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                     }
                     else
                     {
-                        filterSimpleCondition = GetRestriction(objectValue, property, (ComparisonOperator)condition, (object)value);
+                        filterSimpleCondition = GetRestriction(objectValue, property, (ComparisonOperator)condition, value);
                     }
 
                     // A null result throws when it is made into a bool constant and is caught
@@ -1742,7 +1742,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                 // RoundtripKind.
                                 if (condition == 5 || condition == 3)
                                 {
-                                    DateTime dateValue = DateTime.Parse((string)value, null, System.Globalization.DateTimeStyles.RoundtripKind);
+                                    DateTime dateValue = DateTime.Parse(value, null, System.Globalization.DateTimeStyles.RoundtripKind);
                                     filterCondition = ReportHelper.GetRestriction(propertyName, cond, dateValue);
                                     return filterCondition;
                                 }
@@ -1835,7 +1835,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                                     // need a date.
                                     object parseDateValue = null;
                                     if (!value.IsNullOrEmpty())
-                                        parseDateValue = DateTime.Parse((string)value, null, System.Globalization.DateTimeStyles.RoundtripKind);
+                                        parseDateValue = DateTime.Parse(value, null, System.Globalization.DateTimeStyles.RoundtripKind);
                                     else
                                         parseDateValue = value;
 

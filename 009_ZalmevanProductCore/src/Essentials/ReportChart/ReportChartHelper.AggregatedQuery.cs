@@ -467,7 +467,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     var aliasNameinQuery = $"y{j++}_";
                     if ((idProperties.Concat(properties).Contains(eachColumnsInOrder)))
                     {
-                        var propertyType = PersistentManager.NHibernatePersistentManager.GetPropertyType(typeof(T), (String)eachColumnsInOrder);
+                        var propertyType = PersistentManager.NHibernatePersistentManager.GetPropertyType(typeof(T), eachColumnsInOrder);
                         if (propertyType is NHibernate.Type.CustomType propertyType2)
                         {
                             if (propertyType2.UserType is BitArrayUserType)
@@ -475,7 +475,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                         }
                         else
                         {
-                            query.AddScalar(aliasNameinQuery, (NHibernate.Type.IType)propertyType);
+                            query.AddScalar(aliasNameinQuery, propertyType);
                         }
                     }
                     else if (eachColumnsInOrder.Equals("*"))

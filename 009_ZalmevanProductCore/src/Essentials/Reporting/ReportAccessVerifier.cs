@@ -351,7 +351,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     // A non-super-admin gets a board not in either list only if a board item of
                     // type 3 with that id exists.
                     AbstractCriterion boardById = Restrictions.And(Restrictions.Eq("type", 3), Restrictions.Eq("id", boardId));
-                    var criterion = DBService.FetchDatabaseFirstItem<BoardItem>((ICriterion)boardById);
+                    var criterion = DBService.FetchDatabaseFirstItem<BoardItem>(boardById);
 
                     if (criterion != null) return true;
                 }

@@ -751,7 +751,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                     {
                         // A row with totalDriveSize 0 is read before the delete, because the
                         // delete could remove it.
-                        item = (ProductDriveConsumption)session.QueryOver<ProductDriveConsumption>().Where(x => x.totalDriveSize == 0).ReadOnly().Take(1).SingleOrDefault();
+                        item = session.QueryOver<ProductDriveConsumption>().Where(x => x.totalDriveSize == 0).ReadOnly().Take(1).SingleOrDefault();
 
                         // Delete duplicate rows
                         string query = $"DELETE FROM {table} T1 USING {table} T2 WHERE T1.ctid < T2.ctid  AND date(T1.{groupColumn}) = date(T2.{groupColumn})";

@@ -127,7 +127,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                     // Cut-off counts back from midnight of the last run's start: a run started
                     // during 10 March with 30 retention days gives 9 February 00:00.
                     DateTime? olderRecordDate =
-                        lastRunStartedTime.HasValue ? lastRunStartedTime.Value.Date.Subtract(DateRangeUtil.GetTimeSpan(retentionDays, "d")) : (DateTime?)null;
+                        lastRunStartedTime.HasValue ? lastRunStartedTime.Value.Date.Subtract(DateRangeUtil.GetTimeSpan(retentionDays, "d")) : null;
 
                     Dictionary<string, string> tableAndColumnName =
                         retentionConfig.TableNameVsColumns.DeserializeFromJson<Dictionary<string, string>>();

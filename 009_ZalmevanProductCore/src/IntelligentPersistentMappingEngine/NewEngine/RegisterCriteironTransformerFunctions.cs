@@ -576,24 +576,24 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                     _criteriaImpl = (CriteriaImpl)(object)ICriteriaTransFormer.getTranformedCriteria(_criteriaImpl, true);
                     _detachedCriteria = new ConvertedDetachedCriteria(_criteriaImpl);
                 }
-                string criteriaType = ((ICriterion)criterionInput.criterion).GetType().Name;
+                string criteriaType = criterionInput.criterion.GetType().Name;
                 ConstructorInfo constructor = null; object[] parameters = null;
 
                 // A subquery type that matches none of the branches below leaves constructor null.
                 // Invoke then throws, and the result is empty.
                 if (criteriaType.Equals(CriterionToBeHandled.ExistsSubQueryExpression))
                 {
-                    constructor = ((ICriterion)criterionInput.criterion).GetType().GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, CallingConventions.HasThis, new Type[] { typeof(string), typeof(DetachedCriteria) }, null);
+                    constructor = criterionInput.criterion.GetType().GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, CallingConventions.HasThis, new Type[] { typeof(string), typeof(DetachedCriteria) }, null);
                     parameters = new object[] { quantifier, _detachedCriteria };
                 }
                 else if (criteriaType.Equals(CriterionToBeHandled.SelectSubqueryExpression))
                 {
-                    constructor = ((ICriterion)criterionInput.criterion).GetType().GetConstructor(bindingFlags, null, CallingConventions.HasThis, new Type[] { typeof(DetachedCriteria) }, null);
+                    constructor = criterionInput.criterion.GetType().GetConstructor(bindingFlags, null, CallingConventions.HasThis, new Type[] { typeof(DetachedCriteria) }, null);
                     parameters = new object[] { _detachedCriteria };
                 }
                 else if (criteriaType.Equals(CriterionToBeHandled.NullSubqueryExpression))
                 {
-                    constructor = ((ICriterion)criterionInput.criterion).GetType().GetConstructor(bindingFlags, null, CallingConventions.HasThis, new Type[] { typeof(string), typeof(DetachedCriteria) }, null);
+                    constructor = criterionInput.criterion.GetType().GetConstructor(bindingFlags, null, CallingConventions.HasThis, new Type[] { typeof(string), typeof(DetachedCriteria) }, null);
                     // This constructor takes the quantifier as a string, so it is converted before
                     // the call.
                     parameters = new object[] { quantifier.ToString(), _detachedCriteria };
@@ -603,7 +603,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                     var _value = typeof(SubqueryExpression).GetField("value", bindingFlags).GetValue(subqueryExpression);
                     // The arguments are value, op, quantifier and the criteria, in the order the
                     // constructor declares them.
-                    constructor = ((ICriterion)criterionInput.criterion).GetType().GetConstructor(bindingFlags, null, CallingConventions.HasThis, new Type[] { typeof(object), typeof(string), typeof(string), typeof(DetachedCriteria) }, null);
+                    constructor = criterionInput.criterion.GetType().GetConstructor(bindingFlags, null, CallingConventions.HasThis, new Type[] { typeof(object), typeof(string), typeof(string), typeof(DetachedCriteria) }, null);
                     parameters = new object[] { _value, op, quantifier, _detachedCriteria};
                 }
                 var criterion = (ICriterion)constructor.Invoke(parameters);
@@ -641,7 +641,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                     _criteriaImpl = (CriteriaImpl)(object)ICriteriaTransFormer.getTranformedCriteria(_criteriaImpl, true);
                     _detachedCriteria = new ConvertedDetachedCriteria(_criteriaImpl);
                 }
-                Filter filter = new Filter { propertyName = propertyName.ToString(), criterionType = ((ICriterion)criterionInput.criterion).GetType(),@operator = op.ToString(),value = _criteriaImpl.GetType()};
+                Filter filter = new Filter { propertyName = propertyName.ToString(), criterionType = criterionInput.criterion.GetType(),@operator = op.ToString(),value = _criteriaImpl.GetType()};
 
                 if (filterColumn !=null)
                 {
@@ -654,7 +654,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                     return new CriterionOutput { alternativeCriteiron = alternativeCriterion ,isSucess = true,actualPropertyName = propertyName.ToString(),alternativePropertyName = propertyNameAlternative,value = _criteriaImpl.GetRootEntityTypeIfAvailable(), Operator = op.ToString()};
                 }
                 else
-                    return new CriterionOutput { isSucess = false, actualPropertyName = propertyName.ToString(), value = _criteriaImpl.GetRootEntityTypeIfAvailable(), Operator = op.ToString(),CriteiornType = ((ICriterion)criterionInput.criterion).GetType()};
+                    return new CriterionOutput { isSucess = false, actualPropertyName = propertyName.ToString(), value = _criteriaImpl.GetRootEntityTypeIfAvailable(), Operator = op.ToString(),CriteiornType = criterionInput.criterion.GetType()};
 
 
             }
@@ -705,7 +705,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 criterionInput.criteriaTransformer.filters.Add(ICriteriaTransFormer.getFitlerFromCriterionOutput(lhsCriterionOutput));
                 criterionInput.criteriaTransformer.filters.Add(ICriteriaTransFormer.getFitlerFromCriterionOutput(rhsCriterionOutput));
 
-                ICriterion alternativeCriteiron = (((ICriterion)criterionInput.criterion).GetType().Name.Equals(CriterionToBeHandled.OrExpresssion) ? new OrExpression(rhsICriterion, lhsICriterion) : new AndExpression(rhsICriterion, lhsICriterion));
+                ICriterion alternativeCriteiron = (criterionInput.criterion.GetType().Name.Equals(CriterionToBeHandled.OrExpresssion) ? new OrExpression(rhsICriterion, lhsICriterion) : new AndExpression(rhsICriterion, lhsICriterion));
 
                 return new CriterionOutput { alternativeCriteiron = alternativeCriteiron,isSucess = true,canConvertToFilter = false};
             }
@@ -843,7 +843,7 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 // The filter operator is the incoming operator plus "like". It is "notlike" under
                 // NotExpression, and just "like" when the incoming operator is null, since a null
                 // concatenates as empty.
-                bool ignoreCase = (bool)typeof(LikeExpression).GetField("ignoreCase", bindingFlags).GetValue((object)_criterion);
+                bool ignoreCase = (bool)typeof(LikeExpression).GetField("ignoreCase", bindingFlags).GetValue(_criterion);
 
                 Filter filter = new Filter { value = value, @operator = criterionInput.@operator + "like" };
                 if (propertyName != null)

@@ -79,8 +79,8 @@ namespace Zalmevan.ProductCore.NewDBperformance.IndexCreator
                 if (classTypeComparer == null)
                 {
                     classTypeComparer = (isView) ?
-                                        (IEntityPropertyComaparer)new ViewEntityComparer(sortOption.Key, classType) :
-                                        (IEntityPropertyComaparer)new TablePropertyComparer(classType, sortOption.Key);
+                                        new ViewEntityComparer(sortOption.Key, classType) :
+                                        new TablePropertyComparer(classType, sortOption.Key);
                 }
                 string alternativePropertyName = "";
                 if (classTypeComparer.isPropertyExists(sortOption.Key, out alternativePropertyName))

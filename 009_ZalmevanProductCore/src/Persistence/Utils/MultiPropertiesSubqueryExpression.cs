@@ -162,7 +162,7 @@ namespace Zalmevan.ProductCore.Persistence.Utils
                 // This wrapper is built from the subquery before it may be replaced below, so the
                 // new expression uses the original, untransformed subquery.
                 var criteria = new Zalmevan.ProductCore.Persistence.Extensions.Paging.ConvertedDetachedCriteria(subquery);
-                var value = ((CaseInsensitiveIn)criterion).GetType().GetField("_propertyName;", publicBindingFlags).GetValue(criterion);
+                var value = criterion.GetType().GetField("_propertyName;", publicBindingFlags).GetValue(criterion);
                 AlternativeColumnInput alterntiveInput = new AlternativeColumnInput(value.ToString(), AggregationType.Filter, false, true, "");
                 var validPropertyName = criterionInput.criteriaTransformer.abstractSourceMapper.getALternativeColumn(alterntiveInput);
 

@@ -180,7 +180,7 @@ namespace Zalmevan.ProductCore.DataBase.Pgsql.Backup
                     Zalmevan.Configurations.Enums.ActionName.Create, backupConfig.configName, backupConfig.configId, detail: backupConfig);
 
 
-                Notify.UpdateObjectUsageMonitoring((ProductCore.Essentials.Notification.Config.INotify)config, Essentials.ObjectUsageMonitor.Schema.ChangeType.Added);
+                Notify.UpdateObjectUsageMonitoring(config, Essentials.ObjectUsageMonitor.Schema.ChangeType.Added);
 
                 return ApiResponse.Success("Successfully created DB backup");
             }

@@ -2704,7 +2704,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.Attributes
                     if (tokens[2].Contains(symbol))
                     {
                         var formats = tokens[2].Split(symbol);
-                        order = (string)formats[0];
+                        order = formats[0];
                         seperators = new List<string>() { (string)formats[1], formats.Length > 2 ? (string)formats[2] : "" };
                     }
                     else

@@ -129,7 +129,7 @@ public class PowerShellDataParser
                     else if (transformationInfo.dataTransformationTypeString.EqualsAnyOf(DataTransformationType.Boolean.ToString(), DataTransformationType.Bool.ToString()))
                         propertyInfo[property.Name].SetValue(instance, Convert.ToBoolean(property.Value.ToString()));
                     else if (transformationInfo.dataTransformationTypeString.EqualsAnyOf(DataTransformationType.Boolean.ToString() + "?", DataTransformationType.Bool.ToString() + "?"))
-                        propertyInfo[property.Name].SetValue(instance, (property?.Value == null ? -1 : ((bool)Convert.ToBoolean(property?.Value) ? 1 : 0)));
+                        propertyInfo[property.Name].SetValue(instance, (property?.Value == null ? -1 : (Convert.ToBoolean(property?.Value) ? 1 : 0)));
                     else if (transformationInfo.dataTransformationTypeString.EqualsAnyOf(DataTransformationType.Int.ToString(), DataTransformationType.Int.ToString() + "?", DataTransformationType.Int32.ToString(), DataTransformationType.Int32.ToString() + "?"))
                         propertyInfo[property.Name].SetValue(instance, (property?.Value == null ? -1 : (int)Convert.ToInt32(property?.Value)));
                     else if (transformationInfo.dataTransformationTypeString.EqualsAnyOf(DataTransformationType.UInt.ToString(), DataTransformationType.UInt.ToString() + "?", DataTransformationType.UInt32.ToString(), DataTransformationType.UInt32.ToString() + "?"))

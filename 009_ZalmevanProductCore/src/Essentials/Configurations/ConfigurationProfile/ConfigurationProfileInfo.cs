@@ -1127,7 +1127,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
                     {
                         // Names are grouped by creator so each owner is told only about their own
                         // profiles, while super admins get the full list.
-                        ConfigurationProfileInfo onHoldObject = (ConfigurationProfileInfo)item;
+                        ConfigurationProfileInfo onHoldObject = item;
 
                         // for admin. group by creator of objects
                         if (superAdminNotification.ContainsKey(onHoldObject.createdBy))

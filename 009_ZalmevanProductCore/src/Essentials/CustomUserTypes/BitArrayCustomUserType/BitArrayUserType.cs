@@ -85,7 +85,7 @@ public class BitArrayUserType : IUserType, IParameterizedType
     /// </summary>
     public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
     {
-        var iDataParameter = (DbParameter)cmd.Parameters[index];
+        var iDataParameter = cmd.Parameters[index];
         var parameter = iDataParameter as NpgsqlParameter;
         if (parameter != null)
         {

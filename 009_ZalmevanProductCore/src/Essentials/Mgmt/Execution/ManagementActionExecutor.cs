@@ -401,7 +401,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
             inputDataSource = new InputDataSource(objectDetails, false);
             var reportConfig = ReportConfigCache.Get(reportId);
             var getValueMethodRef = getValueMethod.MakeGenericMethod(reportConfig.classType);
-            var val = getValueMethodRef.Invoke((object) this, parameters.ToArray());
+            var val = getValueMethodRef.Invoke(this, parameters.ToArray());
             return val;
         }
 

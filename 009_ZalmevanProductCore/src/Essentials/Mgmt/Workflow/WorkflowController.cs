@@ -237,7 +237,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             var eachForms = DBService.FetchDatabaseItems<ProfiledReportAttributes>(Restrictions.And(Restrictions.Eq("configType", 10), Restrictions.Eq("configTypeId", workflow.inputReportId)), new List<Order> { Order.Asc("priority") }, 1000);
             foreach (var data in eachForms)
             {
-                var eachAttribute = (Attributes)AttributesCache.GetAttributeInfo(ReportConfigCache.GetPersistentModel(workflow.inputReportId), (int)data.attributeId);
+                var eachAttribute = AttributesCache.GetAttributeInfo(ReportConfigCache.GetPersistentModel(workflow.inputReportId), (int)data.attributeId);
                 if(eachAttribute.showOrder == -1 || eachAttribute.globalIdentifier[0].StartsWith("droid.etl:", StringComparison.OrdinalIgnoreCase) || eachAttribute.managementAvoidAttributeInCSV) //to avoid default columns in export CSV sample
                 {
                     continue;

@@ -198,7 +198,7 @@ public class WorkflowManager
         MethodInfo reportRuleCreateMethod = typeof(ReportRule).GetMethod(nameof(ReportRule.Create),
             BindingFlags.Public | BindingFlags.Static);
         ReportRule boardSearchRule =
-            (ReportRule)(object)GenericUtil.InvokeGenericMethod(reportRuleCreateMethod, dataSource, null, "boardId",
+            (ReportRule)GenericUtil.InvokeGenericMethod(reportRuleCreateMethod, dataSource, null, "boardId",
                 Zalmevan.Common.Constants.ComparisonOperator.Equal, reportBoardId); // Cast to ReportRule
         filterSettings._filterObj = new List<ReportRule> { boardSearchRule };
         filterSettings.filter = filterSettings._filterObj.ToJsonString();

@@ -176,7 +176,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
             {
                 Type notifyInfoType = NotifyTypeRegister.GetNotifyInfoType(notify.Key);
 
-                string recips = GenericUtil.InvokeMethod("GetSimpleRecipientsString", notifyInfoType, (object)notify.Value.ToJsonString().DeserializeFromJsonUsingType(notifyInfoType), null).ToString();
+                string recips = GenericUtil.InvokeMethod("GetSimpleRecipientsString", notifyInfoType, notify.Value.ToJsonString().DeserializeFromJsonUsingType(notifyInfoType), null).ToString();
 
                 if (!recips.IsNullOrEmpty())
                 {
@@ -204,7 +204,7 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
             {
                 Type notifyInfoType = NotifyTypeRegister.GetNotifyInfoType(notifyType);
                 // Indexing the dictionary throws if the profile has no entry for this channel.
-                return GenericUtil.InvokeMethod(nameof(INotifyInfo<INotifyContent, INotifyRecipients, INotifyAttachments, INotifyMetaData, INotifyExecutionResponse>.GetRecipients), notifyInfoType, (object)notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType), null);
+                return GenericUtil.InvokeMethod(nameof(INotifyInfo<INotifyContent, INotifyRecipients, INotifyAttachments, INotifyMetaData, INotifyExecutionResponse>.GetRecipients), notifyInfoType, notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType), null);
 
             }
             return null;
@@ -373,13 +373,13 @@ namespace Zalmevan.ProductCore.Essentials.Notification.Config
 
                 if (notify.Notifies.ContainsKey(notifyType))
                 {
-                    var recipientCount = (int)GenericUtil.InvokeMethod(nameof(INotifyInfo<INotifyContent, INotifyRecipients, INotifyAttachments, INotifyMetaData, INotifyExecutionResponse>.TotalRecipients), notifyInfoType, (object)notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType));
+                    var recipientCount = (int)GenericUtil.InvokeMethod(nameof(INotifyInfo<INotifyContent, INotifyRecipients, INotifyAttachments, INotifyMetaData, INotifyExecutionResponse>.TotalRecipients), notifyInfoType, notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType));
 
-                    var recipientString = Zalmevan.Common.Utils.GenericUtil.InvokeMethod("GetRecipientsString", notifyInfoType, (object)notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType)).ToString();
+                    var recipientString = Zalmevan.Common.Utils.GenericUtil.InvokeMethod("GetRecipientsString", notifyInfoType, notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType)).ToString();
 
-                    var simpleRecipientString = Zalmevan.Common.Utils.GenericUtil.InvokeMethod("GetSimpleRecipientsString", notifyInfoType, (object)notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType)).ToString();
+                    var simpleRecipientString = Zalmevan.Common.Utils.GenericUtil.InvokeMethod("GetSimpleRecipientsString", notifyInfoType, notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType)).ToString();
 
-                    var simpleRecipientStringAsHtml = Zalmevan.Common.Utils.GenericUtil.InvokeMethod("GetSimpleRecipientsStringAsHtml", notifyInfoType, (object)notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType)).ToString();
+                    var simpleRecipientStringAsHtml = Zalmevan.Common.Utils.GenericUtil.InvokeMethod("GetSimpleRecipientsStringAsHtml", notifyInfoType, notify.Notifies[notifyType].ToJsonString().DeserializeFromJsonUsingType(notifyInfoType)).ToString();
 
                     result.Add(notifyType, new List<object> { notify.SendNotifyOn.Contains(notifyType), recipientCount, simpleRecipientString, recipientString, simpleRecipientStringAsHtml });
                 }

@@ -121,7 +121,7 @@ namespace Zalmevan.ProductCore.Essentials.ProductSearch.Controllers
                 {
                     ICriteria criteria = session.CreateCriteria<T>();
                     criteria.Add(clause);
-                    var queryResult = (T)criteria.List<T>()[0];
+                    var queryResult = criteria.List<T>()[0];
                     var photoObj = typeof(T).GetProperty(photoPropertyName);
                     return photoObj?.GetValue(queryResult);
                 }

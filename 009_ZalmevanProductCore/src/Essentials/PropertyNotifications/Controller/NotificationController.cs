@@ -367,7 +367,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller {
                     string attributeName = (string)argument["attributeName"];
                     // The row object is round-tripped through JSON so the loosely typed body
                     // becomes an instance of the report's class type.
-                    object rowObject = JsonConvert.DeserializeObject(((object)argument["rowObject"]).ToJsonString(), reportConfig.classType);
+                    object rowObject = JsonConvert.DeserializeObject(argument["rowObject"].ToJsonString(), reportConfig.classType);
                     NotificationService.GeneratePossibleNotifications(null, attributeName, rowObject);
                 }
                 return ApiResponse.Success("Executing Notification Changes. Check NotifLogs for details");
@@ -386,7 +386,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller {
                 foreach(Dictionary<string, object> objectChange in objectChanges) {
                     ReportConfig reportConfig = ReportConfigCache.Get(Convert.ToInt32(objectChange["reportId"]));
                     string attributeName = (string)objectChange["attributeName"];
-                    object rowObject = JsonConvert.DeserializeObject(((object)objectChange["rowObject"]).ToJsonString(), reportConfig.classType);
+                    object rowObject = JsonConvert.DeserializeObject(objectChange["rowObject"].ToJsonString(), reportConfig.classType);
                     // A template id of 0 passes no rule filter; otherwise only the first rule of
                     // the template is used.
                     sampleNotificationsForObjectChanges.AddRange(NotificationService.GetSampleNotificationsForObjectChanges(rowObject, attributeName, templateId == 0 ? null : new List<long> { template.notificationRules[0].ruleId }));

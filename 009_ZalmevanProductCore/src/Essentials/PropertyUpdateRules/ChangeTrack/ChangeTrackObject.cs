@@ -205,7 +205,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeTrack
             AbstractCriterion query = GetCriteria(type.FullName, currentObject, false);
             // This adds the same not-previous filter that GetCriteria would have added with
             // addPrevCriteria set to true.
-            query = Restrictions.And((ICriterion)query , Restrictions.Eq(SnapshotObject.isPreviousObject, false));
+            query = Restrictions.And(query , Restrictions.Eq(SnapshotObject.isPreviousObject, false));
 
             List<Order> sortTask = new List<Order>() { Order.Desc(SnapshotObject.LastModificationDate) };
             //Fetching the singleRow

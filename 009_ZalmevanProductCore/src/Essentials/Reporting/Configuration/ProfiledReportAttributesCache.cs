@@ -766,7 +766,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                     sortByPriority = 0;
                 }
                 var item1 =
-                        new ProfiledReportAttributes(profileId, moduleId, configType, configTypeId, (long)Convert.ToInt32(attributeId), Convert.ToInt32(priority), Convert.ToInt32(sortBy), Convert.ToInt32(configWidth), Convert.ToInt32(sortByPriority), Convert.ToString(clientTransformer), Convert.ToString(customAttributeName), ((object)columnSettings).ToJsonString());
+                        new ProfiledReportAttributes(profileId, moduleId, configType, configTypeId, (long)Convert.ToInt32(attributeId), Convert.ToInt32(priority), Convert.ToInt32(sortBy), Convert.ToInt32(configWidth), Convert.ToInt32(sortByPriority), Convert.ToString(clientTransformer), Convert.ToString(customAttributeName), columnSettings.ToJsonString());
                 newListAttributes.Add(item1);
             }
             // Previously cached rows that had a sort order but are absent from the new payload are

@@ -129,7 +129,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
             {
                 // Round-trips through JSON to turn List<int?> into List<int>.
                 List<int> reportFilterIds =
-                    ((List<int?>)filterIdList).ToJsonString().DeserializeFromJson<List<int>>();
+                    filterIdList.ToJsonString().DeserializeFromJson<List<int>>();
                 List<ReportsFilter> reportFilters = ReportHelper.GetReportFilters(reportFilterIds);
 
                 if (reportFilters.Count > 0)

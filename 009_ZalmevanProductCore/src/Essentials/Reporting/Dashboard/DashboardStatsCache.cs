@@ -137,7 +137,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Dashboard {
             } catch (KeyNotFoundException) {
                 // type is never null here, because a null type returns before any lookup can
                 // throw.
-                return (object)Activator.CreateInstance(type);
+                return Activator.CreateInstance(type);
             }
         }
 

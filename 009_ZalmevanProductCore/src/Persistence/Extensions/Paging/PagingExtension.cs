@@ -85,7 +85,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
 
                     // The clone is counted separately, so the ordering and paging set later on
                     // criteria never reach the count.
-                    ICriteria countCriteria = (ICriteria)((ICloneable)criteria).Clone();
+                    ICriteria countCriteria = (ICriteria)criteria.Clone();
                     string sql = countCriteria.GetSql();
 
                     if (uniqueResultForAttributeName == null)
@@ -183,7 +183,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                     PartitionRecordManager.UpdatePartitionIdInCriteria<T>(criteria);
                     DelegationRuleManager.UpdateDelegationRules(criteria);
 
-                    ICriteria countCriteria = (ICriteria)((ICloneable)criteria).Clone();
+                    ICriteria countCriteria = (ICriteria)criteria.Clone();
                     // Page 0 leaves the first result unset, and pageSize -1 leaves the row limit
                     // unset, so the whole result is returned.
                     if (pageIndex > 0)
@@ -363,7 +363,7 @@ namespace Zalmevan.ProductCore.Persistence.Extensions.Paging {
                     DelegationRuleManager.UpdateDelegationRules(criteria);
                     // This clone is taken before any paging is applied, so the background count
                     // covers all rows.
-                    saveCriteriaForCount = (ICriteria)((ICloneable)criteria).Clone();
+                    saveCriteriaForCount = (ICriteria)criteria.Clone();
                     // Cursor reading is used when a cursor context exists and either a cursor is
                     // already open or another one may still be opened.
                     if (CursorContext.GetContext() != null && (CursorContext.GetCurrentCursor() != null || !CursorContext.isReachedMaximumActiveCursorCount(true)))

@@ -23,7 +23,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
                 // ToString gives indented JSON, so the stored text is larger than compact JSON but
                 // parses back the same.
                 string jsonString = value.ToString();
-                writer.Write((String)jsonString);
+                writer.Write(jsonString);
             }
         }
 

@@ -400,7 +400,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
             var callBack = PostCollectionConfig.GetPostCollectionConfig(type.FullName);
             if (callBack != null)
             {
-                PostCollectionConfig.CallBackService(callBack, (ICrunchedStat)crunchedStat, isPartial);
+                PostCollectionConfig.CallBackService(callBack, crunchedStat, isPartial);
             }
 
             if (!(!forceUpdate && callBack != null && processedCount % callBack.updateInterval != 0)

@@ -424,7 +424,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
                                         // Records with the same multi-value text would give
                                         // duplicate keys, and ToDictionary would throw; the whole
                                         // entry is then logged and skipped.
-                                        statProviderInfo.MultiValueProperties = data.ToDictionary(obj => (string)obj.GetType().GetProperty(statProviderInfo.multiValuePropertyName)?.GetValue(obj).ToString(), obj => obj);
+                                        statProviderInfo.MultiValueProperties = data.ToDictionary(obj => obj.GetType().GetProperty(statProviderInfo.multiValuePropertyName)?.GetValue(obj).ToString(), obj => obj);
                                     }
                                     statObject = CreateNewStatsObj(destinationType, scopeType, scopeId, statProviderInfo.groupInfo);
                                 }
