@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint.Client
         internal bool IsNullObject { get; set; }
 
         /// <summary>Null until the object is bound to a context; true for an object the server has not got.</summary>
-        public bool? ServerObjectIsNull => Context == null ? (bool?)null : IsNullObject;
+        public bool? ServerObjectIsNull => Context == null ? null : IsNullObject;
 
         /// <summary>Set on an object the server lacks (a site asked for by url): the query that loads it fails with this.</summary>
         internal ServerException Missing { get; set; }

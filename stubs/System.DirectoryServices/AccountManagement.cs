@@ -182,9 +182,9 @@ namespace System.DirectoryServices.AccountManagement
 
         public bool IsAccountLockedOut() => DomainDirectory.Current.IsLockedOut(Object);
 
-        public DateTime? LastPasswordSet => Object.Number("pwdLastSet") > 0 ? DateTime.FromFileTimeUtc(Object.Number("pwdLastSet")) : (DateTime?)null;
+        public DateTime? LastPasswordSet => Object.Number("pwdLastSet") > 0 ? DateTime.FromFileTimeUtc(Object.Number("pwdLastSet")) : null;
 
-        public DateTime? AccountLockoutTime => Object.Number("lockoutTime") > 0 ? DateTime.FromFileTimeUtc(Object.Number("lockoutTime")) : (DateTime?)null;
+        public DateTime? AccountLockoutTime => Object.Number("lockoutTime") > 0 ? DateTime.FromFileTimeUtc(Object.Number("lockoutTime")) : null;
     }
 
     public class UserPrincipal : AuthenticablePrincipal

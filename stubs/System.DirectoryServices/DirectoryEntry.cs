@@ -546,7 +546,7 @@ namespace System.DirectoryServices
         public ICollection Values => values.Values.Where(v => v.Count > 0).ToList();
 
         object IDictionary.this[object key] { get => this[(string)key]; set => throw new NotSupportedException(); }
-        ICollection IDictionary.Keys => (ICollection)PropertyNames;
+        ICollection IDictionary.Keys => PropertyNames;
         bool IDictionary.IsReadOnly => true;
         bool IDictionary.IsFixedSize => true;
         void IDictionary.Add(object key, object value) => throw new NotSupportedException();
@@ -557,7 +557,7 @@ namespace System.DirectoryServices
         IEnumerator IEnumerable.GetEnumerator() => Values.GetEnumerator();
         bool ICollection.IsSynchronized => false;
         object ICollection.SyncRoot => this;
-        void ICollection.CopyTo(Array array, int index) => ((ICollection)Values).CopyTo(array, index);
+        void ICollection.CopyTo(Array array, int index) => Values.CopyTo(array, index);
     }
 
     /// <summary>The values of one attribute in an entry's cache; a change marks it for CommitChanges.</summary>

@@ -45,7 +45,7 @@ namespace System.DirectoryServices
         {
             switch (Of(name))
             {
-                case Syntax.Int: return int.TryParse(text, out var i) ? i : (object)unchecked((int)long.Parse(text));
+                case Syntax.Int: return int.TryParse(text, out var i) ? i : unchecked((int)long.Parse(text));
                 case Syntax.Int8: return long.Parse(text);
                 case Syntax.Bool: return text.Equals("TRUE", StringComparison.OrdinalIgnoreCase);
                 case Syntax.Time: return ParseTime(text);
@@ -176,7 +176,7 @@ namespace System.DirectoryServices
                     var op = s[pos++];
                     var items = new List<LdapFilter>();
                     while (pos < s.Length && s[pos] == '(') items.Add(ParseItem(s, ref pos));
-                    result = op == '&' ? new And(items) : (LdapFilter)new Or(items);
+                    result = op == '&' ? new And(items) : new Or(items);
                     break;
                 case '!':
                     pos++;

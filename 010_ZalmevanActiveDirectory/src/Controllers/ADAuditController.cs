@@ -180,7 +180,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
 
             foreach (ADComputersEntity computer in AuditableComputerlist)
             {
-                auditingMachines.Add(((MonitoringEntity)computer).Name, computer.MachineId);
+                auditingMachines.Add(computer.Name, computer.MachineId);
             }
             return auditingMachines;
         }

@@ -78,7 +78,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
             try
             {
                 staticData["directoryLinkType"] =
-                    (Dictionary<string, object>) SerializationUtil.StaticTypeToDictinary(
+                    SerializationUtil.StaticTypeToDictinary(
                         typeof(ADDirectoryLinkType));
                 var adController = new ADController();         
                 // Indexing with 101 throws if no dashboards are cached for that key, which skips
@@ -97,7 +97,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
                 staticData["auditEventsCategory"] =
                     ActiveDirectoryAuditOperationCategoryInfo.Items;
                 staticData["aggregatedType"] =
-                    (Dictionary<string, object>) SerializationUtil.StaticTypeToDictinary(typeof(AggregatedType));
+                    SerializationUtil.StaticTypeToDictinary(typeof(AggregatedType));
                 // Always an empty list.
                 staticData["easyFilterConfig"] = new List<EasyFilterConfig>();
                 staticData["enumSpecificStyles"] =
@@ -116,7 +116,7 @@ namespace Zalmevan.ActiveDirectory.Controllers
                 // each other.
                 foreach (var type in typeListForFilterEnums)
                 {
-                    reportFilterEnumsData[type.Name] = (Dictionary<string, object>) SerializationUtil.StaticTypeToDictinary(type);
+                    reportFilterEnumsData[type.Name] = SerializationUtil.StaticTypeToDictinary(type);
                 }
 
                 staticData["reportFilterEnums"] = reportFilterEnumsData;

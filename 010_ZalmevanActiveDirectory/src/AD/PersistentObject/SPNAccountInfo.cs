@@ -86,7 +86,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject
 							try {
 								List<string> servicePrincipalNames = null;
 								if (result.Properties.Contains("serviceprincipalname") && ((ICollection)result.Properties["serviceprincipalname"]).Count > 0) {
-									servicePrincipalNames = ((ICollection)result.Properties["serviceprincipalname"]).Cast<string>().ToList();
+									servicePrincipalNames = result.Properties["serviceprincipalname"].Cast<string>().ToList();
 								}
 								foreach (String servicePrincipalName in servicePrincipalNames) {
 									// Example: "MSSQLSvc/db01.corp.local:1433" gives service type

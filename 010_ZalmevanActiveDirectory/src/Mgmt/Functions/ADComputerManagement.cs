@@ -335,7 +335,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
         {
             // The previous value is converted back to dotted form only so the change record shows
             // the old address readably.
-            string oldIp = (string)computer.Properties["msRADIUSFramedIPAddress"].Value?.ToString();
+            string oldIp = computer.Properties["msRADIUSFramedIPAddress"].Value?.ToString();
             if (oldIp != null)
                 oldIp = ActiveDirectoryClientTransform.Ipv4_ClientTransfer(oldIp, null);
             // A null address clears the attribute instead of writing a value.

@@ -978,7 +978,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
         {
             // The logon hours are read from the cached search result, so Get must have run before
             // this.
-            byte[]? hours = (byte[]?)ADObjectTransformer.LogonHoursTransformer(result!, "LogonHours", null, domainDetails.id);
+            byte[]? hours = ADObjectTransformer.LogonHoursTransformer(result!, "LogonHours", null, domainDetails.id);
             return hours != null ? string.Join(" ", hours.Select(b => b.ToString("X2"))) : null;
         }
 

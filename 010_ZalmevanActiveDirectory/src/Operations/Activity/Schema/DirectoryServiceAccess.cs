@@ -224,7 +224,7 @@ namespace Zalmevan.ActiveDirectory.Operations.Activity.Schema
             ObjectNameValue = ObjectName != null && ObjectName != "-" ? (ObjectName.Length > 0 && Guid.TryParseExact(ObjectName.Substring(1), "B", out guidValue) ? ActiveDirectoryAuditValueTransformer.GUIDTransformer(guidValue, "objectGUID", "distinguishedName") : ObjectName) : null;
             // guidValue is reused from the object type step, so this line must stay after the
             // object name parse, which overwrites it.
-            T_ObjectName = !string.IsNullOrEmpty(ObjectName) && ObjectName != "-" ? guidValue : (Guid?)null; 
+            T_ObjectName = !string.IsNullOrEmpty(ObjectName) && ObjectName != "-" ? guidValue : null; 
         }
 
         /// <summary>

@@ -426,7 +426,7 @@ if(DBService.FetchDatabaseFirstItem<AdTenantInfo>(Restrictions.Where<AdTenantInf
             {
                 using (var rootDSE = ADCommonFunctions.GetRootDse(recycleBinfeature, username, password ))
                 {
-                    featurelist = ((System.Collections.IEnumerable)rootDSE.Properties["msDS-EnabledFeature"])
+                    featurelist = rootDSE.Properties["msDS-EnabledFeature"]
                             .Cast<object>()
                             .Select(val => val.ToString())
                             .ToList();
