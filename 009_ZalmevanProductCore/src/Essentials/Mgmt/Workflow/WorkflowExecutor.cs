@@ -512,7 +512,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             {
                 // Unit type 1 is an action node and 3 is a switch node, matching the checks in
                 // GetExtractData.
-                if ((int)node.workflowUnitType == 1)
+                if ((int)node.workflowUnitType == (int)WorkflowUnitType.ActionUnit)
                 {
                     /* Action node */
                     ActionUnit actionUnit = node.actionUnit;
@@ -527,7 +527,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
                         props.UnionWith(requiredParams);
                     }
                 }
-                else if ((int)node.workflowUnitType == 3)
+                else if ((int)node.workflowUnitType == (int)WorkflowUnitType.SwitchUnit)
                 {
                     /* Switch node */
                     var switchUnit = node.switchUnit;
@@ -808,7 +808,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             foreach (WorkflowNode node in nodes.Values)
             {
                 //ADD All Input Param of all actionUnits
-                if (node.workflowUnitType == 1)
+                if (node.workflowUnitType == (int)WorkflowUnitType.ActionUnit)
                 {
                     foreach (InputFieldInfo fieldInfo in node.actionUnit.inputParams.Values)
                     {
@@ -1499,7 +1499,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
         {
             // Function type 2 adds the non-empty output params of the referenced node, keyed by
             // the bare output name.
-            if (contextParams?.functionType == 2)
+            if (contextParams?.functionType == (int)FunctionTypes.Create)
             {
                 ManagementFunctionInfo function = ManagementFunctionInfo.Get(workflow.nodes[contextParams.nodeId].actionUnit.actionId);
                 if (function.className == contextParams.className)
