@@ -265,7 +265,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
 
                     // A runStatus of 9 is handled as a pause. Progress is closed and the task is
                     // marked Paused, and Resume later picks up from the saved state.
-                    if (taskInfo.runStatus == 9)
+                    if (taskInfo.runStatus == (int)PeriodicTaskManagement.TaskStatus.PreparingToPause)
                     {
                         ManagementTaskContext.GetCurrentContext().executionProgress.CompleteProgress();
                         MarkInterruption();
