@@ -147,7 +147,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting.Controllers
 
                 Notify.UpdateObjectUsageMonitoring(alertPolicy, oldPolicy);
                 
-                if (alertPolicy.status == 1)
+                if (alertPolicy.status == (int)AlertPolicyStatus.Disabled)
                 {
                     return ApiResponse.Success("AlertPolicy updated successfully, but it's on paused state so it will not be executed!", new List<object>(){alertPolicy, null});
                 }
