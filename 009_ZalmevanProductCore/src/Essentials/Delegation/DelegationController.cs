@@ -93,7 +93,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                                  .Where(r => !r.isInternal && !r.isDeprecated).OrderBy(x => x.isDefault ? 1 : 0).ThenBy(x => x.isDefault ? x.profileId : 0).ThenByDescending(x => x.isDefault ? DateTime.MinValue : x.creationTime))
                     {
                         if (roleRecords.Any(x => x.ManagementProfileId == configurationProfileInfo.profileId) &&
-                            configurationProfileInfo.profileType == 1)
+                            configurationProfileInfo.profileType == (int)ConfigurationProfileType.ManagementProfile)
                         {
                             var dbMicroService = roleRecords.First(x => x.ManagementProfileId == configurationProfileInfo.profileId);
                             var roleDetails = new Dictionary<string, object>();

@@ -460,7 +460,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 #region HandPick Filter conversion 
                 var virtualTenantProfileInfoList =
                             DBService.FetchDatabaseItems<ManagementProfileInfo>()
-                            .Where(x => x.profileType == 1 && x.moduleType == ModuleType.Resources && !x.isDefault );
+                            .Where(x => x.profileType == (int)ConfigurationProfileType.ManagementProfile && x.moduleType == ModuleType.Resources && !x.isDefault );
                 foreach (var virtualTenantProfileInfo in virtualTenantProfileInfoList)
                 {
                     // Only delegation ids 1 and 50 are converted. A profile with no such rows is
@@ -652,7 +652,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                         List<ManagementProfileDetail> temp = DBService.FetchDatabaseItems<ManagementProfileDetail>().Where(
                             x => x.profileId == ProfileInfo.profileId &&
                                  x.delegationId == 1001 &&
-                                 x.profileType == 1 &&
+                                 x.profileType == (int)ConfigurationProfileType.ManagementProfile &&
                                 x.templateId == 2002).ToList();
 
                         // Profiles with no matching rule, or with one included rule that is

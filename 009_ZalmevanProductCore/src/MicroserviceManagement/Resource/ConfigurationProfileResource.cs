@@ -15,7 +15,7 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.Resource
     {
         public override bool VerifyAccess()
         {
-            if (this.profileType == 2)
+            if (this.profileType == (int)ConfigurationProfileType.WorkflowProfile)
                 return Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile.ConfigurationProfileInfo.Get<Zalmevan.ProductCore.Essentials.Mgmt.Workflow.WorkflowProfile>(this.profileId) != null;
             else
                 throw new NotImplementedException();
@@ -30,9 +30,9 @@ namespace Zalmevan.ProductCore.MicroserviceManagement.Resource
             long userId = context.impersonation.isSet ? context
                 .impersonation.roleId != 0 ? context.impersonation.roleId : context.impersonation.accountId : context.userId;
 
-            if (this.profileType == 2)
+            if (this.profileType == (int)ConfigurationProfileType.WorkflowProfile)
             {
-                var permission = DBService.FetchDatabaseFirstItem<Zalmevan.ProductCore.Essentials.Delegation.ConfigurationProfileDelegation>(NHibernate.Criterion.Restrictions.Where<Zalmevan.ProductCore.Essentials.Delegation.ConfigurationProfileDelegation>((System.Linq.Expressions.Expression<System.Func<Zalmevan.ProductCore.Essentials.Delegation.ConfigurationProfileDelegation, bool>>)(x => x.id == userId && x.profileType == 2 && x.profileId == this.profileId)))?.intraRole;
+                var permission = DBService.FetchDatabaseFirstItem<Zalmevan.ProductCore.Essentials.Delegation.ConfigurationProfileDelegation>(NHibernate.Criterion.Restrictions.Where<Zalmevan.ProductCore.Essentials.Delegation.ConfigurationProfileDelegation>((System.Linq.Expressions.Expression<System.Func<Zalmevan.ProductCore.Essentials.Delegation.ConfigurationProfileDelegation, bool>>)(x => x.id == userId && x.profileType == (int)ConfigurationProfileType.WorkflowProfile && x.profileId == this.profileId)))?.intraRole;
 
                 if (permission != null && permission.Any())
                 {

@@ -63,7 +63,7 @@ namespace Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile
 
                 // Role expansion runs only for profileType 1 during a patch, for every such row,
                 // whether saved or not.
-                if (configProfileLoaded.profileType == 1 && isPatch)
+                if (configProfileLoaded.profileType == (int)ConfigurationProfileType.ManagementProfile && isPatch)
                 {
                     Log.Info($"Patch: Role Expand : {configProfileLoaded.name}");
                     RoleExpand.Begin(configProfileLoaded);

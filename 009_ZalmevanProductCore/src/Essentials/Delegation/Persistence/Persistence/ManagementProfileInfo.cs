@@ -108,7 +108,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.Persistence.Persistence
             {
                 Log.Info($"Scanning roles with boardItems");
                 var profiles =
-                    DBService.FetchDatabaseItemsByProjection<ManagementProfileInfo>(Restrictions.Where<ManagementProfileInfo>(x => x.profileType == 1 && x.isInternal == false),
+                    DBService.FetchDatabaseItemsByProjection<ManagementProfileInfo>(Restrictions.Where<ManagementProfileInfo>(x => x.profileType == (int)ConfigurationProfileType.ManagementProfile && x.isInternal == false),
                     Projections.ProjectionList().Add(Projections.GroupProperty("profileId")));
                 foreach (var profileId in profiles)
                 {
