@@ -1,4 +1,5 @@
 using System;
+using Zalmevan.ProductCore.Essentials.Approval.Const;
 
 namespace Zalmevan.ProductCore.Essentials.Approval.Config;
 
@@ -57,11 +58,11 @@ public class ApprovalTimerConfig
     // is due at once. Unit 2 adds days, 1 hours and 0 minutes. For example, deadline 3 with unit 1
     // gives now plus three hours.
     dueTime = DateTime.UtcNow;
-    if (approvalStageConfig.deadlineUnit == 2)
+    if (approvalStageConfig.deadlineUnit == (int)ApprovalDurationUnit.Day)
       dueTime = DateTime.UtcNow.AddDays(approvalStageConfig.deadline);
-    else if (approvalStageConfig.deadlineUnit == 1)
+    else if (approvalStageConfig.deadlineUnit == (int)ApprovalDurationUnit.Hours)
       dueTime = DateTime.UtcNow.AddHours(approvalStageConfig.deadline);
-    else if (approvalStageConfig.deadlineUnit == 0)
+    else if (approvalStageConfig.deadlineUnit == (int)ApprovalDurationUnit.Minutes)
       dueTime = DateTime.UtcNow.AddMinutes(approvalStageConfig.deadline);
 
     // Only a responseAfterDeadline of 1 is copied. Every other value leaves response at its
