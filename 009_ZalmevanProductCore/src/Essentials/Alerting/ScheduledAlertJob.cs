@@ -521,7 +521,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 macroValues["simpleEditorContent"] = defaultMacroBodyContent;
 
                 //Instant Sharing
-                if (scheduledReportInfo.subscribeStatus == 1 && !scheduledReportInfo.subscribersList.IsNullOrEmpty())
+                if (scheduledReportInfo.subscribeStatus == (int)SchedulerSubscribeStatus.Subscribed && !scheduledReportInfo.subscribersList.IsNullOrEmpty())
                 {
                     EmailRecipients subscribersList = new()
                     {

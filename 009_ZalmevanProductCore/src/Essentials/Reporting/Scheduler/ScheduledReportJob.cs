@@ -708,7 +708,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Scheduler
                 // Notify has SendNotication enabled.
                 var notifyExecutor = new NotifyExecutor(scheduledReportInfo, new InternalTaskExecutionLogInfo(scheduledReportInfo.ScheduledReportStepsWithTaskPercentageQuota[ExecutionLogType.Notify].Values.Sum()));
 
-                if (scheduledReportInfo.subscribeStatus == 1 && !scheduledReportInfo.subscribersList.IsNullOrEmpty())
+                if (scheduledReportInfo.subscribeStatus == (int)SchedulerSubscribeStatus.Subscribed && !scheduledReportInfo.subscribersList.IsNullOrEmpty())
                 {
                     var emailRecipients = new EmailRecipients
                     {
