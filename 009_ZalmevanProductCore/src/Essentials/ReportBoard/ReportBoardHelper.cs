@@ -73,11 +73,11 @@ public class ReportBoardHelper
                         // Only type-1 items are kept. An existing schedule entry is reused so that
                         // its per-report settings survive, and newly matching items get a fresh
                         // ReportDetails.
-                        if (boardItem.type == 1 && initialReportsDetailsObject.ContainsKey(boardItem.id))
+                        if (boardItem.type == (int)ItemType.Report && initialReportsDetailsObject.ContainsKey(boardItem.id))
                         {
                             updatedReportsDetailObject[boardItem.id] = initialReportsDetailsObject[boardItem.id];
                         }
-                        else if (boardItem.type == 1 && !initialReportsDetailsObject.ContainsKey(boardItem.id))
+                        else if (boardItem.type == (int)ItemType.Report && !initialReportsDetailsObject.ContainsKey(boardItem.id))
                         {
                             ReportDetails reportDetails = new ReportDetails();
                             reportDetails.reportId = boardItem.id;
