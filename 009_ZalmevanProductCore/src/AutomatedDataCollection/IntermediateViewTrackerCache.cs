@@ -323,7 +323,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
             ScopeData scopeData = DynamicScopeManager.ParseScopeString(scopeDataStr) ?? DelegationContext.GetCurrentContext().scopeData;
             if (scopeData == null)
                 allReportRulesWithOutGroupBy.Add(new ReportRule());
-            else if (scopeData != null && scopeData.filter.condition == 11)
+            else if (scopeData != null && scopeData.filter.condition == (int)Zalmevan.Common.Constants.ComparisonOperator.IN)
                 allReportRulesWithOutGroupBy.Add(scopeData.filter);
             if (isNotDelegated)
             {

@@ -826,12 +826,12 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
 
             foreach (ReportRule rule in reportDetails.intelligentFilters)
             {
-                if (rule.condition == 3)
+                if (rule.condition == (int)ComparisonOperator.GreaterThanEqual)
                 {
                     startDate = DateTime.Parse(rule.value, CultureInfo.InvariantCulture,
                         DateTimeStyles.RoundtripKind);
                 }
-                else if (rule.condition == 4)
+                else if (rule.condition == (int)ComparisonOperator.LessThan)
                 {
                     endDate = DateTime.Parse(rule.value, CultureInfo.InvariantCulture,
                         DateTimeStyles.RoundtripKind);

@@ -1740,7 +1740,7 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder
                             {
                                 // Conditions 5 and 3 take one date value, parsed with
                                 // RoundtripKind.
-                                if (condition == 5 || condition == 3)
+                                if (condition == (int)ComparisonOperator.LessThanEqual || condition == (int)ComparisonOperator.GreaterThanEqual)
                                 {
                                     DateTime dateValue = DateTime.Parse(value, null, System.Globalization.DateTimeStyles.RoundtripKind);
                                     filterCondition = ReportHelper.GetRestriction(propertyName, cond, dateValue);

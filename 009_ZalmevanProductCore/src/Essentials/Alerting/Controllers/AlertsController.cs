@@ -572,7 +572,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting.Controllers
                     {
                         return ApiResponse.Error("You don't have permission to view reports data");
                     }
-                    reportDetailsWithUpdatedIf.unSavedFilterRules?.RemoveAll(rule => rule.condition == 23);
+                    reportDetailsWithUpdatedIf.unSavedFilterRules?.RemoveAll(rule => rule.condition == (int)Zalmevan.Common.Constants.ComparisonOperator.Is);
                     if (reportDetailsWithUpdatedIf?.unsavedQueryRules != null)
                     {
                         QueryGenerator.RemoveSpecificSimpleRules(reportDetailsWithUpdatedIf.unsavedQueryRules,

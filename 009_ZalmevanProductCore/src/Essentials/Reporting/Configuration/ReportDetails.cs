@@ -255,7 +255,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 foreach (var filter in filterForServer)
                 {
                     if (ReportRule.IsDateTimeInput(AttributesCache.GetAttributeObj(filter.id)?.inputType) &&
-                        filter.condition == 23 &&
+                        filter.condition == (int)ComparisonOperator.Is &&
                         int.TryParse(filter.value?.Split(":")[0], out int dynamicNDaysValue) && Enum.IsDefined(typeof(DynamicNValue), dynamicNDaysValue))
                     {
                         return true;
