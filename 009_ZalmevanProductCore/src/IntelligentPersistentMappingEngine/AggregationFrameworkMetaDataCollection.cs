@@ -182,7 +182,7 @@ public class AggregationFrameWorkMetaDataCollection
                             {
                                 id = leftReportRule.id,
                                 propertyName = leftReportRule.propertyName,
-                                condition = 11,
+                                condition = (int)ComparisonOperator.IN,
                                 value = values.ToJsonString()
                             });
                         }
@@ -240,7 +240,7 @@ public class AggregationFrameWorkMetaDataCollection
                 var reportRule = new ReportRule
                 {
                     id = AttributesCache.GetAttributeInfo(className, propertyName).attributeId,
-                    condition = 11,
+                    condition = (int)ComparisonOperator.IN,
                     value = propertyValues.ToJsonString()
                 };
                 return reportRule;
@@ -258,7 +258,7 @@ public class AggregationFrameWorkMetaDataCollection
                 var reportRule = new ReportRule
                 {
                     id = AttributesCache.GetAttributeInfo(className, propertyName).attributeId,
-                    condition = 15,
+                    condition = (int)ComparisonOperator.IsNull,
                     value = null
                 };
                 return reportRule;
@@ -269,7 +269,7 @@ public class AggregationFrameWorkMetaDataCollection
                 var reportRule = new ReportRule
                 {
                     id = AttributesCache.GetAttributeInfo(className, propertyName).attributeId,
-                    condition = 16,
+                    condition = (int)ComparisonOperator.IsNotNull,
                     value = null
                 };
                 return reportRule;
@@ -587,29 +587,29 @@ public class AggregationFrameWorkMetaDataCollection
                 {
                     id = reportRule.id,
                     propertyName = reportRule.propertyName,
-                    condition = 12,
+                    condition = (int)ComparisonOperator.NotContains,
                     value = reportRule.value
                 };
-                case 19: return new ReportRule
+                case (int)ComparisonOperator.ContainsInSensitive: return new ReportRule
                 {
                     id = reportRule.id,
                     propertyName = reportRule.propertyName,
-                    condition = 20,
+                    condition = (int)ComparisonOperator.NotContainsInSensitive,
                     value = reportRule.value
                 };
-                case 24: return new ReportRule
+                case (int)ComparisonOperator.EqualInSensitive: return new ReportRule
                 {
                     id = reportRule.id,
                     propertyName = reportRule.propertyName,
-                    condition = 25,
+                    condition = (int)ComparisonOperator.NotEqualInSensitive,
                     value = reportRule.value
                 };
                 // Condition 11 is passed through with the same condition and value.
-                case 11: return new ReportRule
+                case (int)ComparisonOperator.IN: return new ReportRule
                 {
                     id = reportRule.id,
                     propertyName = reportRule.propertyName,
-                    condition = 11,
+                    condition = (int)ComparisonOperator.IN,
                     value = reportRule.value
                 };
                 default: return null; //No invert is allowed for these columns

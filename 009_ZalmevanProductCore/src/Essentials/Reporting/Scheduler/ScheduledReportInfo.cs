@@ -502,7 +502,7 @@ public class ScheduledReportInfo : INotify, ISpoStorageConfig
         var rule = new ReportRule()
         {
             id = attributeObject.attributeId,
-            condition = 3,
+            condition = (int)ComparisonOperator.GreaterThanEqual,
             value = startDate.ToString()
         };
 
@@ -511,7 +511,7 @@ public class ScheduledReportInfo : INotify, ISpoStorageConfig
         var rule2 = new ReportRule
         {
             id = attributeObject.attributeId,
-            condition = 5,
+            condition = (int)ComparisonOperator.LessThanEqual,
             value = endDate.ToString()
         };
 
