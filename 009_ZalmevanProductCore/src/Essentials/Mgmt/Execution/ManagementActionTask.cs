@@ -4,6 +4,7 @@ using Zalmevan.ProductCore.Essentials.Approval.Config;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Mgmt.Enum;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function;
 using Zalmevan.ProductCore.Essentials.Mgmt.Function.Configuration;
 using Zalmevan.ProductCore.Essentials.Mgmt.Workflow;
@@ -108,7 +109,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
         if (subSequenceId != 0) criterion = Restrictions.And(criterion, Restrictions.Eq("subSequenceId", subSequenceId));
 
         criterion = Restrictions.And(criterion, Restrictions.Eq("isRevertable", true));
-        criterion = Restrictions.And(criterion, Restrictions.Eq("executionStatus", 2));
+        criterion = Restrictions.And(criterion, Restrictions.Eq("executionStatus", (int)ActionExecutionStatus.succeeded));
 
         // Sub-tasks are handled in ascending id, but within each one the actions are undone in
         // descending sequence order, so the last change made is reverted first.
