@@ -3,6 +3,7 @@ using NHibernate.Criterion;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Approval;
 using Zalmevan.ProductCore.Essentials.Approval.Config;
+using Zalmevan.ProductCore.Essentials.Approval.Const;
 using Zalmevan.ProductCore.Essentials.Configurations;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
@@ -214,7 +215,7 @@ namespace Zalmevan.ProductCore.Essentials.Approval
                 }
 
                 // Only pending (1) requests that were not auto-completed are counted.
-                criteria.Add(Restrictions.Eq("completionStatus", 1));
+                criteria.Add(Restrictions.Eq("completionStatus", ApprovalRequestStatusCode.Pending));
                 criteria.Add(Restrictions.Eq("autoCompletionStatus", 0));
 
                 // A workflowId or approvalUnitId of 0 means no filter on that column.
