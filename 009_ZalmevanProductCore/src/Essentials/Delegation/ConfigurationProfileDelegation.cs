@@ -354,7 +354,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                     UserDelegationSettings newPublicSettings = new UserDelegationSettings();
                     newPublicSettings.userProfileId = 0;
                     newPublicSettings.ruleType = 0;
-                    newPublicSettings.profileType = 1;
+                    newPublicSettings.profileType = (int)ConfigurationProfileType.ManagementProfile;
                     newPublicSettings.profileId = newInternalRole.profileId;
                     DBService.Insert(newPublicSettings);
                     internalRoleId = newPublicSettings.profileId;
@@ -380,7 +380,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                 var crit = new Conjunction();
                 crit.Add(Restrictions.Eq("userProfileId", userId));
                 crit.Add(Restrictions.Eq("ruleType", 0));
-                crit.Add(Restrictions.Eq("profileType", 1));
+                crit.Add(Restrictions.Eq("profileType", (int)ConfigurationProfileType.ManagementProfile));
                 var dbUserSettings = DBService.FetchDatabaseItems<UserDelegationSettings>(crit, null, 1000).FirstOrDefault();
                 var cacheInfo = ConfigurationProfileCache.GetConfigByClassType(sourceObject.GetType().ToString());
                 var delegationControl = DelegationManager.GetDelegationControl(cacheInfo.delegationName);
@@ -424,7 +424,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                 var crit = new Conjunction();
                 crit.Add(Restrictions.Eq("userProfileId", userId));
                 crit.Add(Restrictions.Eq("ruleType", 0));
-                crit.Add(Restrictions.Eq("profileType", 1));
+                crit.Add(Restrictions.Eq("profileType", (int)ConfigurationProfileType.ManagementProfile));
                 var dbUserSettings = DBService.FetchDatabaseItems<UserDelegationSettings>(crit, null, 1000).FirstOrDefault();
                 if (dbUserSettings != null)
                     return dbUserSettings.profileId;
@@ -435,7 +435,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
             UserDelegationSettings settings = new UserDelegationSettings();
             settings.userProfileId = userId;
             settings.ruleType = 0;
-            settings.profileType = 1;
+            settings.profileType = (int)ConfigurationProfileType.ManagementProfile;
             settings.profileId = newInternalRole.profileId;
             DBService.Insert(settings);
             return newInternalRole.profileId;
@@ -468,7 +468,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         public static ManagementProfileDetail PutMgmtDetail(int profileId, ConfigurationProfileInfo sourceObject, int delegationId, string filter, long userId)
         {
             var detail = new ManagementProfileDetail();
-            detail.profileType = 1;
+            detail.profileType = (int)ConfigurationProfileType.ManagementProfile;
             detail.profileId = profileId;
             detail.delegationId = delegationId;
             detail.filter = filter;

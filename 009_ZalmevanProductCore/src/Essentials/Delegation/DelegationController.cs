@@ -580,7 +580,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
                                 .Add(Projections.Property("featureType"))
                                 .Add(Projections.Property("itemId")))
                             .Add(Restrictions.Eq("profileId", roleId))
-                            .Add(Restrictions.Eq("profileType",1));
+                            .Add(Restrictions.Eq("profileType",(int)ConfigurationProfileType.ManagementProfile));
 
                         // This keeps board items whose (type, id) pair is not among the items
                         // recorded for this role under profile type 1, meaning items the role

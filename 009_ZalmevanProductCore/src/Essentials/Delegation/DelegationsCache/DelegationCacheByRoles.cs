@@ -41,7 +41,7 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationsCache
 
                         // Only rows with profileType 1 are listed; RecomputeCache rejects any type
                         // other than ManagementProfile, so the two must agree.
-                        SimpleExpression equalExpression = Restrictions.Eq("profileType", 1);
+                        SimpleExpression equalExpression = Restrictions.Eq("profileType", (int)ConfigurationProfileType.ManagementProfile);
                         ProjectionList projection = Projections.ProjectionList()
                                 .Add(Projections.GroupProperty("profileType"))
                                 .Add(Projections.GroupProperty("profileId"));
