@@ -35,7 +35,7 @@ namespace Zalmevan.ProductCore.Essentials.MailTemplates.Management
         public TemplateManagement()
         {
             // Every instance is tagged with profile type 5 at construction.
-            this.profileType = 5;
+            this.profileType = (int)ConfigurationProfileType.EmailTemplateInfo;
         }
         /// <summary>
         /// Update, Insert, DeleteDependencies and InitialSetup throw NotImplementedException.
