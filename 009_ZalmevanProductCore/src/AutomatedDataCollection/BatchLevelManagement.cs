@@ -75,7 +75,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection
                 UnscheduleJob(objectToUpdate.associatedTriggerId);
                 objectToUpdate.associatedTriggerId = 0;
             }
-            objectToUpdate.currentStage = 1;
+            objectToUpdate.currentStage = (int)EtlDataStages.Draft;
             action = "cancel";
         }
         /// <summary>

@@ -43,7 +43,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         /// </summary>
         public void finish(Boolean isFromBulkFlow)
         {
-            EtlTableMetaDataInfo entry = new EtlTableMetaDataInfo { persistentModel = workflowProfile.persistentModel, workFlowId = workflowProfile.profileId, batchId = this.batchId, totalItems = totalItems, uploadedBy = DelegationContext.GetCurrentContext().userId, uploadedTime = DateTime.UtcNow, currentStage = 1, message = batchMessage, isFromBulkFlow = isFromBulkFlow};
+            EtlTableMetaDataInfo entry = new EtlTableMetaDataInfo { persistentModel = workflowProfile.persistentModel, workFlowId = workflowProfile.profileId, batchId = this.batchId, totalItems = totalItems, uploadedBy = DelegationContext.GetCurrentContext().userId, uploadedTime = DateTime.UtcNow, currentStage = (int)EtlDataStages.Draft, message = batchMessage, isFromBulkFlow = isFromBulkFlow};
             entry.refresh();
             DBService.Insert(entry);
         }

@@ -73,7 +73,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
             long batchId = FindBatchId(reportDetails);
             EtlTableMetaDataInfo entryToBeUpdated = DBService.FetchDatabaseFirstItem<EtlTableMetaDataInfo>(Restrictions.Eq("batchId", batchId));
             if (entryToBeUpdated == null) return null;
-            entryToBeUpdated.currentStage = 3;
+            entryToBeUpdated.currentStage = (int)EtlDataStages.Executed;
             entryToBeUpdated.executionId = executionId;
             DBService.Update(entryToBeUpdated);
             return entryToBeUpdated.message;
@@ -117,7 +117,7 @@ namespace Zalmevan.ProductCore.AutomatedDataCollection.DataCollection
         {
             long batchId = FindBatchId(reportDetails);
             EtlTableMetaDataInfo entryToBeUpdated = DBService.FetchDatabaseFirstItem<EtlTableMetaDataInfo>(Restrictions.Eq("batchId", batchId));
-            entryToBeUpdated.currentStage = 2;
+            entryToBeUpdated.currentStage = (int)EtlDataStages.Scheduled;
             entryToBeUpdated.associatedTriggerId = triggerId;
             DBService.Update(entryToBeUpdated);
             System.Type type = ReportConfigCache.Get(reportDetails.reportId).classType;
