@@ -199,7 +199,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.AlertExtension
 
                 // Each notification is marked with status 2 and a notified time. These changes are
                 // saved only outside a temporary trigger.
-                notifications[i].status = 2;
+                notifications[i].status = (int)NotificationStatus.Notified;
                 notifications[i].recentNotifiedAt = DateTime.UtcNow;
             }
 
