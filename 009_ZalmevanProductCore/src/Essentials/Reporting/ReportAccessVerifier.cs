@@ -350,7 +350,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     if (allowedReportBoardsForAll.Contains(boardId)) return true;
                     // A non-super-admin gets a board not in either list only if a board item of
                     // type 3 with that id exists.
-                    AbstractCriterion boardById = Restrictions.And(Restrictions.Eq("type", 3), Restrictions.Eq("id", boardId));
+                    AbstractCriterion boardById = Restrictions.And(Restrictions.Eq("type", (int)BoardItemType.ReportBoard), Restrictions.Eq("id", boardId));
                     var criterion = DBService.FetchDatabaseFirstItem<BoardItem>(boardById);
 
                     if (criterion != null) return true;
