@@ -134,7 +134,7 @@ public class ManagementActionTask : ResilienceTask, IPeriodicTask
         // For cpiType 2, a workflow profile that can no longer be read blocks the whole revert. It
         // is recorded as a single failed item with an AccessDenied sequence, and revertCount is
         // still counted.
-        if (executionLogs.First().cpiType == 2 &&
+        if (executionLogs.First().cpiType == (int)ConfigurationProfileType.WorkflowProfile &&
             ConfigurationProfileInfo.Get<WorkflowProfile>(executionLogs.First().cpiId) == null)
         {
             criterion = Restrictions.And(
