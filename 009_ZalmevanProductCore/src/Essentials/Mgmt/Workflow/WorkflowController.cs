@@ -109,15 +109,15 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Workflow
             {
                 return DBService.FetchDatabaseItems<EtlTableMetaDataInfo>(Restrictions.Eq("workFlowId", workflowId), null, 1000);
             }
-            else if (mode == 1)
+            else if (mode == (int)EtlDataStages.Draft)
             {
                 return DBService.FetchDatabaseItems<EtlTableMetaDataInfo>(Restrictions.And(Restrictions.Eq("workFlowId", workflowId), Restrictions.Eq("currentStage", mode)), null, 1000);
             }
-            else if (mode == 2)
+            else if (mode == (int)EtlDataStages.Scheduled)
             {
                 return DBService.FetchDatabaseItems<BatchPlusTimerInfo>(Restrictions.And(Restrictions.Eq("workFlowId", workflowId), Restrictions.Eq("currentStage", mode)), null, 1000);
             }
-            else if (mode == 3)
+            else if (mode == (int)EtlDataStages.Executed)
             {
                 return DBService.FetchDatabaseItems<BatchPlusExecutedInfo>(Restrictions.And(Restrictions.Eq("workFlowId", workflowId), Restrictions.Eq("currentStage", mode)), null, 1000);
             }
