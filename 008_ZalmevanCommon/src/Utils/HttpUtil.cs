@@ -47,7 +47,7 @@ public class HttpUtil
             {
                 var request = (HttpWebRequest) WebRequest.Create(uri);
                 request.ServerCertificateValidationCallback =
-                    (sender, certificate, chain, sslPolicyErrors) => true;
+                    (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 if (headers != null)
                 {
                     foreach (var key in headers.Keys)
