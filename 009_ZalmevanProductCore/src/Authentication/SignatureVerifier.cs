@@ -12,6 +12,9 @@ public class SignatureVerifier
     private static readonly Dictionary<string, long> signatures = new();
     private static readonly Dictionary<string, ScopeData> scopeInfo = new();
     private static readonly Dictionary<string, ImpersonationConfig> impersonationConfigs = new();
+    private static readonly Dictionary<string, DateTime> issueTimes = new();
+    // A signature opens a session only when it is used within this time of being issued.
+    private static readonly TimeSpan validity = TimeSpan.FromMinutes(5);
     private static readonly object _lock = new();
 
     public static string GetSignature(long profileId)
@@ -24,6 +27,7 @@ public class SignatureVerifier
             DelegationContext context = DelegationContext.GetCurrentContext();
             scopeInfo.Add(signature, context.scopeData);
             impersonationConfigs.Add(signature, context.impersonation.isSet ? context.impersonation : null);
+            issueTimes.Add(signature, DateTime.UtcNow);
             return signature;
         }
     }
@@ -39,9 +43,12 @@ public class SignatureVerifier
                     var profileId = signatures[signature];
                     var scopeInfoData = scopeInfo[signature];
                     var impersonationConfig = impersonationConfigs[signature];
+                    var issueTime = issueTimes[signature];
                     signatures.Remove(signature);
                     scopeInfo.Remove(signature);
                     impersonationConfigs.Remove(signature);
+                    issueTimes.Remove(signature);
+                    if (DateTime.UtcNow - issueTime > validity) return false;
                     AppAuthenticator.CreateSession(profileId, scopeInfoData, impersonationConfig, false);
                     return true;
                 }
