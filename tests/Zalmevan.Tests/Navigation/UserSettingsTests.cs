@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
+using Microsoft.AspNetCore.Mvc;
 using NHibernate.Criterion;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.Configurations.Enums;
+using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -29,6 +31,7 @@ namespace Zalmevan.Tests.Navigation
             const string key = "navigation.sidebar";
             var value = JObject.Parse("{\"collapsed\":true,\"pinned\":[110050,880101]}");
             var controller = new UserSettingsController();
+            using (SignIn(profileId))
             using (DelegationContext.User(profileId))
             {
                 Assert.NotNull(controller.setSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, value, profileId));
@@ -45,6 +48,27 @@ namespace Zalmevan.Tests.Navigation
             }
         }
 
+        // A signed-in account that names another account's profile id in commonSettings/set is refused (403); the
+        // other account's stored setting stays as it was.
+        [Fact]
+        public void CommonSettingOfAnotherProfileIsNotOverwritten()
+        {
+            const long ownerId = 7303, otherId = 7304;
+            const string key = "navigation.sidebar";
+            var value = JObject.Parse("{\"collapsed\":true}");
+            var controller = new UserSettingsController();
+            using (SignIn(ownerId))
+            using (DelegationContext.User(ownerId))
+                Assert.NotNull(controller.setSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, value, ownerId));
+            using (SignIn(otherId))
+            using (DelegationContext.User(otherId))
+            {
+                var answer = controller.setSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, JObject.Parse("{\"collapsed\":false}"), ownerId);
+                Assert.True(JToken.DeepEquals(value, (JToken)ProfileSettingsManager.GetKeyValue(ModulesEnum.DEFAULT, ConfigurationProfileType.Account, key, ownerId)));
+                Assert.Equal(403, Assert.IsType<StatusCodeResult>(answer).StatusCode);
+            }
+        }
+
         // The first read of a UI tip (api/user/settings/uiTips/get) stores it as never shown, count -1, so the client
         // shows it; the client's own set after showing it brings the count to 0.
         [Fact]
@@ -58,6 +82,18 @@ namespace Zalmevan.Tests.Navigation
                 Assert.Equal(-1, (int)tip["count"]);
                 Assert.False((bool)tip["shown"]);
             }
+        }
+
+        // The account signed in, as the browser is when it calls api/user/settings.
+        private static SignedInRequest SignIn(long accountId)
+        {
+            using (DelegationContext.App)
+                Assert.True(AccountManager.UpdateTechnician(new Account
+                {
+                    id = accountId, objectId = Guid.NewGuid(), displayName = "Settings User " + accountId, loginName = $"settings.user{accountId}@example.com",
+                    addedOn = DateTime.UtcNow, lastLoginTime = DateTime.UtcNow
+                }));
+            return new SignedInRequest(accountId);
         }
     }
 }

@@ -67,6 +67,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings.Controllers
         [Route("commonSettings/set")]
         public object setSettings(int moduleId, int profileType, string key, [FromBody] object value, long profileId = 0)
         {
+            if (profileId != 0 && profileId != AppAuthenticator.GetLoggedInUserId()) { return StatusCode(403); }
             if (profileId == 0) { profileId = AppAuthenticator.GetLoggedInUserId(); }
             dynamic returnObj = new object();
             returnObj = ProfileSettingsManager.Put((Zalmevan.Configurations.Enums.ModulesEnum)moduleId, (ConfigurationProfile.ConfigurationProfileType)profileType, key, value, profileId);
