@@ -40,10 +40,10 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         [PeriodicAggregationAttribute(ProjectionType.GROUP, "MentionedTeamsEntityType")]
         public virtual int EntityType { get; set; }
         /// <summary>
-        /// SUM adds up source rows within each group. The result is a long, so large totals do not
-        /// overflow an int.
+        /// COUNT counts the source rows within each group. The result is a long, so large totals do
+        /// not overflow an int.
         /// </summary>
-        [PeriodicAggregationAttribute(ProjectionType.SUM, "TenantId")]
+        [PeriodicAggregationAttribute(ProjectionType.COUNT, "TenantId")]
         public virtual long count { get; set; }
         public virtual string GetTableName()
         {

@@ -40,10 +40,10 @@ namespace Zalmevan.Office365.MicrosoftTeam.Chat.PersistentObjects
         [PeriodicAggregationAttribute(ProjectionType.GROUP, "reactionType")]
         public virtual int reactionType { get; set; }
         /// <summary>
-        /// SUM adds up source rows within each group. The result is a long, so large totals do not
-        /// overflow an int.
+        /// COUNT counts the source rows within each group. The result is a long, so large totals do
+        /// not overflow an int.
         /// </summary>
-        [PeriodicAggregationAttribute(ProjectionType.SUM, "TeamId")]
+        [PeriodicAggregationAttribute(ProjectionType.COUNT, "TeamId")]
         public virtual long count { get; set; }
         public virtual string GetTableName()
         {
