@@ -106,12 +106,13 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
             Property(x => x.TeamGuid, mapping => { mapping.Length(4001); });
             Property(x => x.ChannelName, mapping => { mapping.Length(4001); });
             Property(x => x.ChannelGuid, mapping => { mapping.Length(4001); });
-            // Only scalar members are mapped. ExtraProperties is kept in memory and
-            // T_ExtraProperties is not listed, so it is not persisted for this type.
+            // Only scalar members are mapped. ExtraProperties is kept in memory and is stored
+            // as its JSON text, T_ExtraProperties.
             Property(x => x.AddOnType);
             Property(x => x.AddonName, mapping => { mapping.Length(4001); });
             Property(x => x.AddOnGuid, mapping => { mapping.Length(4001); });
             Property(x => x.TabType, mapping => { mapping.Length(4001); });
+            Property(x => x.T_ExtraProperties, mapping => { mapping.Length(4001); });
 
         }
     }
