@@ -18,6 +18,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
             // Ids come from a database sequence, so the database must support sequences under this
             // mapping.
             Id(x => x.Id, map => map.Generator(Generators.Sequence));
+            Property(x => x.TenantId);
             Property(x => x.Action);
             Property(x => x.Date);
             Property(x => x.Direction);
