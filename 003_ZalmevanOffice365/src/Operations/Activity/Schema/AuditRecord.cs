@@ -406,8 +406,8 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
         }
 
         /// <summary>
-        /// Returns the newest CreationTime for the tenant, marked as UTC, or DateTime.MaxValue when
-        /// the query throws.
+        /// Returns the newest CreationTime for the tenant, marked as UTC, or DateTime.MinValue when
+        /// the tenant has none or the query throws.
         /// </summary>
         public static DateTime GetLatestCreationTime(int tenantId)
         {
@@ -429,13 +429,13 @@ namespace Zalmevan.Office365.Operations.Activity.Schema
             {
                 Log.Exception(ex);
             }
-            return DateTime.MaxValue;
+            return DateTime.MinValue;
         }
 
         /// <summary>
         /// Returns the oldest CreationTime marked as UTC, or DateTime.MinValue on failure. The
-        /// opposite sentinel from the latest-time method keeps a failed pair from forming a valid
-        /// range.
+        /// latest-time method returns the same sentinel, so a pair whose latest time failed spans
+        /// no time.
         /// </summary>
         public static DateTime GetOldestCreationTime(int tenantId)
         {
