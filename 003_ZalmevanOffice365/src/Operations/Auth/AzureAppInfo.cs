@@ -101,8 +101,8 @@ namespace Zalmevan.Office365.Operations.Auth
 
         /// <summary>
         /// For tenant-based apps, an existing row with the same tenant and name is deleted first,
-        /// together with one cached sign-in record for that app name, so the new app starts without
-        /// old tokens.
+        /// together with the tenant's cached sign-in record for that app name, so the new app starts
+        /// without old tokens.
         /// </summary>
         public virtual void Persist(bool isTenantBasedApp = false)
         {
@@ -119,9 +119,9 @@ namespace Zalmevan.Office365.Operations.Auth
                             {
                                 Log.Info("Deleting AppInfo for App: " + this.name);
                                 DBService.Delete(appInfoList[0]);
-                                // Matches on app name only, not tenant, so the first record with
-                                // this name in any tenant is the one removed.
-                                AzureAppAuthInfo appAuthInfo = AzureAppAuthInfoCache.Items.FirstOrDefault(existingAuthInfo => existingAuthInfo.appName == this.name);
+                                // Matches on app name and tenant, so only this tenant's record
+                                // for the app is removed.
+                                AzureAppAuthInfo appAuthInfo = AzureAppAuthInfoCache.Items.FirstOrDefault(existingAuthInfo => existingAuthInfo.appName == this.name && existingAuthInfo.tenantId == this.tenantId);
                                 if (appAuthInfo != null)
                                 {
                                     Log.Info("Deleting AuthInfo for App: " + this.name);
