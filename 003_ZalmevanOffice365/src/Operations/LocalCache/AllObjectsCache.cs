@@ -1,6 +1,9 @@
 using Zalmevan.Office365.Operations.Reporter.Azure.DirectoryObject;
+using Zalmevan.Office365.Operations.Setup.Tenant;
+using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Persistence;
 using NHibernate;
+using NHibernate.Criterion;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -29,9 +32,8 @@ namespace Zalmevan.Office365.Operations.LocalCache
                 {
                     using (ITransaction transaction = session.BeginTransaction())
                     {
-                        // The query has no tenant filter, so every tenant's objects are loaded
-                        // into this tenant's set.
-                        directoryObjectsInCache = session.CreateCriteria<DirectoryObject>().List<DirectoryObject>();
+                        // Only this tenant's objects are loaded, found by the tenant's scope id.
+                        directoryObjectsInCache = session.CreateCriteria<DirectoryObject>().Add(Restrictions.Eq(nameof(DirectoryObject.tenantId), ScopeInfoCache<TenantInfo>.GetScopeId(tenantId))).List<DirectoryObject>();
                         transaction.Commit();
                     }
                 }
