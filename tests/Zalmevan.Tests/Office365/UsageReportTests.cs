@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using NHibernate.Criterion;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalmevan.Office365.Operations.Reporter.MicrosoftGraph;
 using Zalmevan.Office365.Operations.Reporter.MicrosoftGraph.ReportObject;
+using Zalmevan.Office365.Operations.Reporter.ReportingWebService;
+using Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObject;
+using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
@@ -43,6 +47,31 @@ namespace Zalmevan.Tests.Office365
                 TenantSecureScoresControlScores.UpdateControlScores(tenantId, snapshot);
                 var control = DBService.FetchDatabaseFirstItem<TenantSecureScoresControlScores>(Restrictions.Eq("tenantId", tenantId));
                 Assert.Equal(70, control.scorePercent);
+            }
+        }
+
+        // A day's Outlook version counts and OS summary are crunched for the report screens, each under its own key:
+        // crunching the Outlook counts after the OS summary leaves the OS summary in place.
+        [Fact]
+        public void CrunchedOutlookVersionsLeaveTheOsSummaryInPlace()
+        {
+            var tenantId = Random.Shared.Next(1000, int.MaxValue);
+            var date = DateTime.Today.AddDays(-1);
+            using (DelegationContext.App)
+            {
+                Assert.True(DBService.Insert(new ClientSoftwareOSSummary { TenantId = tenantId, Date = date, Category = "SUMMARY", Name = "Windows", Version = "10", Count = 4 }));
+                Assert.True(DBService.Insert(new EmailAppUsageVersionsUserCounts
+                {
+                    tenantId = tenantId, reportRefreshDate = date, reportDate = date,
+                    outlook2016 = 3, outlook2013 = 0, outlook2010 = 0, outlook2007 = 0, outlookM365 = 0, outlook2019 = 0, undetermined = 0
+                }));
+
+                var cruncher = new DataCruncher(tenantId);
+                cruncher.CrunchOsUsage(date);
+                cruncher.CrunchOutlookUsage(date);
+
+                var os = JObject.FromObject(CacheManager.Get<Dictionary<string, object>>($"{tenantId}-o365-report-db-exch-{nameof(ClientSoftwareOSSummary)}")["data"]);
+                Assert.Equal(4, (long?)os["Windows"]?["SUMMARY"]);
             }
         }
     }

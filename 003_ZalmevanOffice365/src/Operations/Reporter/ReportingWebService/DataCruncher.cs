@@ -456,7 +456,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService
                     if (data.Count > 0)
                     {
                         var outlookData = CompactOutlookData(data);
-                        PutData(tenantId, typeof(ClientSoftwareOSSummary).Name, date, outlookData);
+                        PutData(tenantId, typeof(EmailAppUsageVersionsUserCounts).Name, date, outlookData);
                     }
                     else
                     {
