@@ -61,6 +61,7 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         {
             Table(tableName);
 
+            Property(x => x.TenantId);
             Property(x => x.Platform);
             Property(x => x.TotalDevicesCount);
             Property(x => x.AllowedDevicesCount);
