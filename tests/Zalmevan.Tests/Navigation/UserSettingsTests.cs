@@ -69,6 +69,24 @@ namespace Zalmevan.Tests.Navigation
             }
         }
 
+        // commonSettings/get naming another account's profile id is refused (403) and gives none of its settings out.
+        [Fact]
+        public void CommonSettingOfAnotherProfileIsNotGivenOut()
+        {
+            const long ownerId = 7305, otherId = 7306;
+            const string key = "navigation.sidebar";
+            var controller = new UserSettingsController();
+            using (SignIn(ownerId))
+            using (DelegationContext.User(ownerId))
+                Assert.NotNull(controller.setSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, JObject.Parse("{\"collapsed\":true}"), ownerId));
+            using (SignIn(otherId))
+            using (DelegationContext.User(otherId))
+            {
+                var answer = controller.getSettings((int)ModulesEnum.DEFAULT, (int)ConfigurationProfileType.Account, key, (int)ownerId);
+                Assert.Equal(403, Assert.IsType<StatusCodeResult>(answer).StatusCode);
+            }
+        }
+
         // The first read of a UI tip (api/user/settings/uiTips/get) stores it as never shown, count -1, so the client
         // shows it; the client's own set after showing it brings the count to 0.
         [Fact]

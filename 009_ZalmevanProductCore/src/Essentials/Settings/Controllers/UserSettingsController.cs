@@ -56,6 +56,7 @@ namespace Zalmevan.ProductCore.Essentials.Settings.Controllers
         [SkipResponseTransform]
         public object getSettings(int moduleId, int profileType, string key, int profileId = 0)
         {
+            if (profileId != 0 && profileId != AppAuthenticator.GetLoggedInUserId()) { return StatusCode(403); }
             if (profileId == 0) { profileId = AppAuthenticator.GetLoggedInUserId(); }
             dynamic returnObj = new object();
             returnObj = ProfileSettingsManager.GetKeyValue((Zalmevan.Configurations.Enums.ModulesEnum)moduleId, (ConfigurationProfile.ConfigurationProfileType)profileType, key, profileId);
