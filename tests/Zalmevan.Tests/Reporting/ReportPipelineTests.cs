@@ -5,6 +5,7 @@ using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Common.Constants;
 using Zalmevan.Office365.Controllers;
+using Zalmevan.ProductCore.AI;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Dashboard;
 using Zalmevan.ProductCore.Essentials.Delegation;
@@ -128,6 +129,47 @@ namespace Zalmevan.Tests.Reporting
                 Assert.False(timedOut);
                 Assert.Equal(new Dictionary<string, int> { { "Disable", 1 }, { "Enable", 2 } },
                     rows.ToDictionary(row => (string)row[0], row => Convert.ToInt32(row[1])));
+            }
+        }
+
+        // The chart of an AI report (the question's SQL, kept by IntelligentSqlComposer) takes the question's condition
+        // on top of the chart's own filters: after the report's page is read, its chart narrowed to one target, unsorted and
+        // sorted by count, counts that target's rows that the question keeps and no other target's.
+        [Fact]
+        public void AiReportChartKeepsItsOwnFilters()
+        {
+            AdminAuditReport.Define();
+            var target = "aichart-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                foreach (var name in new[] { target, "aichart-" + Guid.NewGuid().ToString("N") })
+                    for (var i = 0; i < 3; i++)
+                        Assert.True(DBService.Insert(new AccountAudit
+                        {
+                            actionName = i % 2 == 0 ? "Enable" : "Disable", targetName = name, whatTime = DateTime.UtcNow.AddMinutes(-i)
+                        }));
+
+                var question = new CustomReportInfo { Id = Guid.NewGuid(), reportId = AdminAuditReport.ReportId };
+                var composer = new IntelligentSqlComposer(0, AdminAuditReport.ReportId, AdminAuditReport.Model, 1,
+                    "SELECT * FROM " + PersistentManager.NHibernatePersistentManager.GetTableName(typeof(AccountAudit)) + " WHERE action_name = 'Enable'", 1);
+                composer.HandleAliasNames();
+                IntelligentSqlComposer.AddToCache(question.Id, composer);
+                long pageSize = 10;
+                ReportHelper.GetReport(0, ref pageSize, AdminAuditReport.ReportId, null, 0, new ReportDetails { customReportInfo = question },
+                    new ResultFormatSettings { returnPagedListAlone = true, transform = true }, new ResultCountSettings());
+
+                foreach (var sort in new[] { null, new Dictionary<string, int> { { "_count", -1 } } })
+                {
+                    var (rows, timedOut) = ReportChartHelper.GetAggregatedRawData(
+                        Projections.ProjectionList().Add(Projections.GroupProperty("actionName")).Add(Projections.RowCount(), "_count"),
+                        ReportConfigCache.Get(AdminAuditReport.ReportId), new ReportDetails
+                        {
+                            reportId = AdminAuditReport.ReportId, customReportInfo = question,
+                            easyFilterForServer = new List<ReportRule> { ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, target) }
+                        }, sort);
+                    Assert.False(timedOut);
+                    Assert.Equal(new Dictionary<string, int> { { "Enable", 2 } }, rows.ToDictionary(row => (string)row[0], row => Convert.ToInt32(row[1])));
+                }
             }
         }
     }

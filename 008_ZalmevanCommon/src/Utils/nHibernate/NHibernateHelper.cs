@@ -14,9 +14,10 @@ namespace Zalmevan.Common.Utils.nHibernate
     {
         /// <summary>
         /// Returns the criteria's SQL with parameters inlined for diagnostics; any failure is
-        /// logged and yields an empty string.
+        /// logged and yields an empty string. When boundValues is given, each value is added to it
+        /// and named in the SQL as :c0, :c1 and so on, to be bound, and not inlined.
         /// </summary>
-        public static string GetGeneratedSql(ICriteria criteria)
+        public static string GetGeneratedSql(ICriteria criteria, List<object> boundValues = null)
         {
             var generatedSql = "";
             try
@@ -45,6 +46,11 @@ namespace Zalmevan.Common.Utils.nHibernate
                     var paramValue = parameters[index];
 
                     index++;
+                    if (boundValues != null)
+                    {
+                        boundValues.Add(paramValue);
+                        return $":c{boundValues.Count - 1}";
+                    }
                     // Only string, Guid and DateTime are quoted, with no escaping of embedded
                     // quotes.
                     if (paramValue.GetType().EqualsAnyOf(typeof(string), typeof(Guid), typeof(DateTime)))

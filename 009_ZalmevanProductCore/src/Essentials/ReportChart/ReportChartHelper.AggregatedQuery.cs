@@ -434,24 +434,27 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     }
                 }
 
-                var querySql = NHibernateHelper.GetGeneratedSql(criteria);
-                // The generated WHERE text up to ORDER BY, or up to GROUP BY when there is no
-                // ORDER BY, is replaced by the AI report's own condition clause. Its parameters
-                // are bound afterwards with names p0, p1 and so on. If neither pattern matches,
-                // the generated SQL runs unchanged.
-                var pattern = @"this_\sWHERE\s.*?(?=\s\bORDER BY\b)";
-                var pattern2 = @"this_\sWHERE\s.*?(?=\s\bGROUP BY\b)";
+                var criteriaParameters = new List<object>();
+                var querySql = NHibernateHelper.GetGeneratedSql(criteria, criteriaParameters);
+                // The generated WHERE text up to GROUP BY, or up to ORDER BY when there is no
+                // GROUP BY, is kept and joined with AND to the AI report's own condition clause.
+                // The criteria's values are bound with names c0, c1 and so on, the condition's
+                // with p0, p1 and so on. If neither pattern matches, the generated SQL runs
+                // without the condition.
+                var pattern = @"this_\sWHERE\s(.*?)(?=\s\bGROUP BY\b)";
+                var pattern2 = @"this_\sWHERE\s(.*?)(?=\s\bORDER BY\b)";
                 if (Regex.IsMatch(querySql, pattern))
                 {
                     if (config.conditionClause != null)
-                        querySql = Regex.Replace(querySql, pattern, config.conditionClause + " ");
+                        querySql = Regex.Replace(querySql, pattern, match => config.conditionClause + " AND (" + match.Groups[1].Value + ") ");
                 }
                 else if (Regex.IsMatch(querySql, pattern2))
                 {
                     if (config.conditionClause != null)
-                        querySql = Regex.Replace(querySql, pattern2, config.conditionClause + " ");
+                        querySql = Regex.Replace(querySql, pattern2, match => config.conditionClause + " AND (" + match.Groups[1].Value + ") ");
                 }
                 var query = DBService.GetSession().CreateSQLQuery(querySql);
+                query.setPrameters(criteriaParameters.ToArray(), "c{0}");
                 if (config.conditionClause != null)
                     query.setPrameters(config.parameters!, "p{0}");
                 var idProperties = PersistentManager.NHibernatePersistentManager.GetIdProperties(typeof(T));
