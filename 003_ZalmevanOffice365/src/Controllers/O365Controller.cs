@@ -79,10 +79,10 @@ public class O365Controller : ControllerBase
 
     public Object getO365AttributesIdCollection(int reportId, string reportDetailsId)
     {
-        var reportDetails = BrowserTabCache.Get<ReportDetails>(reportDetailsId, "ReportDetails");
-        // The pattern match adds nothing, so reportConfig is null when no config matches the
-        // report details, and the next line then throws.
-        var reportConfig = ReportConfigCache.GetByReportDetails(reportDetails) is { } reportConfigByDetails ? reportConfigByDetails : null;
+        // Without report details in the tab, or without a config that matches them, the report
+        // of reportId is used.
+        var reportDetails = BrowserTabCache.Get<ReportDetails>(reportDetailsId, "ReportDetails") ?? new ReportDetails { reportId = reportId };
+        var reportConfig = ReportConfigCache.GetByReportDetails(reportDetails) is { } reportConfigByDetails ? reportConfigByDetails : ReportConfigCache.Get(reportId);
         var attributesMap = AttributesCache.GetAttributesesByIdMap(reportConfig.persistentModel);
         var validId = reportDetails.reportId;
         var reportViewType = ProfiledAttributesConfigTypes.GenericReport;

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Xunit;
+using Zalmevan.Office365.Controllers;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
 using Zalmevan.ProductCore.Essentials.Reporting.Controllers;
@@ -61,6 +64,22 @@ namespace Zalmevan.Tests.Reporting
                 Assert.Equal(0, ProfiledReportAttributesCache.TryGetProfileIdBasedReportAttributes(userId, 1, (int)ProfiledAttributesConfigTypes.Report, reportId, AdminAuditReport.TargetName, false).sortBy);
                 Assert.Equal(1, ProfiledReportAttributesCache.TryGetProfileIdBasedReportAttributes(0, 1, (int)ProfiledAttributesConfigTypes.Report, reportId, AdminAuditReport.TargetName, false).sortBy);
             }
+        }
+
+        // The columns of a report's page (office365/o365/attributes/idCollection) are those of the report id it names
+        // when its browser tab holds no report details, or details without a report id.
+        [Fact]
+        public void ColumnsOfAReportComeByItsIdWhenTheTabHasNoDetailsOfIt()
+        {
+            AdminAuditReport.Define();
+            var tabWithDetails = Guid.NewGuid().ToString();
+            BrowserTabCache.Put(tabWithDetails, "ReportDetails", new ReportDetails());
+            using (DelegationContext.App)
+                foreach (var tab in new[] { Guid.NewGuid().ToString(), tabWithDetails })
+                {
+                    var columns = (List<object>)new O365Controller().getO365AttributesIdCollection(AdminAuditReport.ReportId, tab);
+                    Assert.Equal("targetName", ((Dictionary<long, Attributes>)columns[0])[AdminAuditReport.TargetName].attributeName);
+                }
         }
     }
 }
