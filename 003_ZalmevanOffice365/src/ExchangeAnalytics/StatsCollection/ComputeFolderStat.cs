@@ -1084,6 +1084,11 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                         thisMailboxStat.itemWithAttachment--;
                     }
 
+                    if (!FetchedObj.isRead)
+                    {
+                        thisMailboxStat.unreadItemCountComputed--;
+                    }
+
                     if (FetchedObj.isDeliveryReceiptRequested == true)
                     {
                         thisMailboxStat.deliveryReceiptRequested--;

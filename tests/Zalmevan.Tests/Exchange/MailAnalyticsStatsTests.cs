@@ -1,0 +1,35 @@
+using System;
+using Xunit;
+using Zalmevan.Office365.ExchangeAnalytics.ExchangeCache;
+using Zalmevan.Office365.ExchangeAnalytics.PersistentObjects;
+using Zalmevan.Office365.ExchangeAnalytics.StatsCollection;
+using Zalmevan.Office365.ExchangeAnalytics.StatsPersistentObjects;
+using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.Tests.Start;
+
+namespace Zalmevan.Tests.Exchange
+{
+    [Collection("Product start")]
+    public class MailAnalyticsStatsTests
+    {
+        public MailAnalyticsStatsTests(ProductStart start) { }
+
+        // The mail analytics sync takes a message of a deleted folder out of its mailbox's totals
+        // (ComputeFolderStat.RemovedMessageStatForDeletedFolder): an unread one leaves the unread count too.
+        [Fact]
+        public void UnreadMessageOfADeletedFolderLeavesTheMailboxUnreadCount()
+        {
+            var stats = new MailboxStats { tenantId = Random.Shared.Next(100_000, 1_000_000), mailboxId = Guid.NewGuid(), mailboxStatType = 1, totalItemComputed = 2, unreadItemCountComputed = 1 };
+            using (DelegationContext.App)
+                Assert.True(TableCache.Put(stats, false));
+            var cache = new ExchangeDataCache();
+
+            new ComputeFolderStat().RemovedMessageStatForDeletedFolder(new MailboxMessages { isRead = false }, stats.cacheId, cache);
+
+            var after = cache.Get<MailboxStats>(stats.cacheId);
+            Assert.Equal(1, after.totalItemComputed);
+            Assert.Equal(0, after.unreadItemCountComputed);
+        }
+    }
+}
