@@ -1,16 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Zalmevan.Office365.Mgmt.Functions.Mail;
 using Zalmevan.Office365.Operations.Auth;
 using Zalmevan.Office365.PersistentObjects;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.EmailHandler;
 using Zalmevan.ProductCore.Essentials.MailTemplates.Management.Controllers;
+using Zalmevan.Tests.Mgmt;
 using Zalmevan.Tests.Start;
+using SendMessageStatusEnum = Zalmevan.ProductCore.Essentials.EmailHandler.DataContract.SendMessageStatusEnum;
 
 namespace Zalmevan.Tests.Office365
 {
@@ -66,6 +70,19 @@ namespace Zalmevan.Tests.Office365
             var mail = Assert.Single(online.Inbox(online.AppToken(Tenant), Recipient).Where(m => (string)m["subject"] == subject));
             Assert.Equal(Sender, (string)mail["from"]["emailAddress"]["address"]);
             Assert.Equal("<p>Template body</p>", (string)mail["body"]["content"]);
+        }
+
+        // A tenant mailbox's mail (MailManagement on the mailbox) is made a draft there and then sent: when Graph
+        // refuses the draft (the directory has no such mailbox), nothing goes out and the send reports failure.
+        [Fact]
+        public void SendAfterARefusedDraftReportsFailure()
+        {
+            var mail = new MailManagement(DirectoryManagementFunctionTests.Tenant(online), "nobody@example.org");
+
+            mail.SendMail(new List<string> { Recipient }, null, null, "Report", "<p>Report body</p>");
+
+            Assert.False(mail.Execute());
+            Assert.Equal(SendMessageStatusEnum.Fail, mail.EmailMessageResponse.Status);
         }
     }
 

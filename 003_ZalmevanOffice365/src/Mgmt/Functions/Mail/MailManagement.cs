@@ -306,8 +306,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                 else
                 {
                     Log.Error($"Error occurred while creating the mail draft.");
-                    // Clearing action makes a later Execute call match no case, so it does nothing
-                    // and returns true when mail is configured.
+                    // Clearing action makes a later Execute call match no case, so it sends nothing
+                    // and returns false.
                     action = string.Empty;
                     return;
                 }
@@ -710,9 +710,10 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                             attachmentUploadUrl = HttpClientUtil.Post<MailAttachmentUploadSession>(uploadSessionEndpoint, tenantId, currentMailAttachment, null, null, !useZalmeVanMailApp, requestHeaders).UploadUrl;
                             break;
                     }
-                    // This is reached only for the upload-session action or an unknown action, and
-                    // it reports success without looking at any response.
-                    return true;
+                    // This is reached only for the upload-session action, which reports success
+                    // without looking at any response, or for an unknown or cleared action, which
+                    // ran nothing and reports failure.
+                    return action == nameof(CreateAttachmentUploadSession);
                 }
                 else
                 {
