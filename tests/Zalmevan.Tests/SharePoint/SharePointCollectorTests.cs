@@ -13,6 +13,7 @@ using Zalmevan.Configurations.Entities;
 using Zalmevan.Configurations.Enums;
 using Zalmevan.Office365.Azure.AzureApplicationInstance.Management.Config;
 using Zalmevan.Office365.Controllers;
+using Zalmevan.Office365.Mgmt.Functions.SharePoint;
 using Zalmevan.Office365.Operations.LocalCache;
 using Zalmevan.Office365.Operations.SharePointCloudStorage;
 using Zalmevan.Office365.Operations.SharePointCloudStorage.Configurations;
@@ -27,6 +28,7 @@ using Zalmevan.ProductCore.Essentials.Caching;
 using Zalmevan.ProductCore.Essentials.CloudStorage;
 using Zalmevan.ProductCore.Essentials.SharePointCloudStorage.Config;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Mgmt;
@@ -317,6 +319,34 @@ namespace Zalmevan.Tests.SharePoint
             Assert.Equal("carol.chen@example.org", (string)permissions["value"].AsArray().Single()["grantedToIdentitiesV2"][0]["user"]["email"]);
             Assert.True((bool)Run(8310041, Item("https://exampleorg-my.sharepoint.com/personal/bob_baker_example_org/Documents", new Row { ["o365.driveitem:filename"] = "Notes " + name }))["isSuccess"]);
             Assert.Equal("Notes " + name, (string)Shared("https://exampleorg-my.sharepoint.com/personal/bob_baker_example_org/Documents/Notes " + name, "driveItem")["name"]);
+        }
+
+        // Users added to a site's owners and to its members in one task (SharePointManagement.AddUserToSiteGroupInRootSite,
+        // both steps on the task's one instance) go each to their own group.
+        [Fact]
+        public void UsersAddedToTheOwnersAndTheMembersInOneTaskGoToTheirOwnGroups()
+        {
+            var tenantId = DirectoryManagementFunctionTests.Tenant(online);
+            Tenant();
+            var url = "https://exampleorg.sharepoint.com/sites/team" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var admin = new Csom.ClientContext("https://exampleorg-admin.sharepoint.com");
+            new SpoTenant(admin).CreateSite(new SiteCreationProperties { Url = url, Title = "Team", Owner = "admin@example.org", Template = "STS#3" });
+            admin.ExecuteQuery();
+
+            using (DelegationContext.App)
+            using (var task = new ManagementTaskContext(0, 0))
+            {
+                task.NewItem<SpoSite>(new Row(), new Row());
+                task.NewSequence(null, "Add users", 0);
+                var site = new SharePointManagement(tenantId, url);
+                site.AddUserToSiteGroupInRootSite(0, new List<string> { "bob.baker@example.org" });
+                site.AddUserToSiteGroupInRootSite(1, new List<string> { "carol.chen@example.org" });
+                Assert.True(site.Execute());
+            }
+
+            var web = new Csom.ClientContext(url).Web;
+            Assert.Equal(new[] { "bob.baker@example.org" }, web.AssociatedOwnerGroup.Users.Select(u => u.Email).Where(e => e != "admin@example.org"));
+            Assert.Equal(new[] { "carol.chen@example.org" }, web.AssociatedMemberGroup.Users.Select(u => u.Email));
         }
 
         // A report's upload to the SharePoint storage (SpoUploader, with the schedule's name, overwriting): a name

@@ -971,12 +971,15 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             var groupTitle = GetDefaultGroupNameByType(groupType);
             ManagementTaskContext.GetCurrentContext()?.AddContextData(new Dictionary<string, object>()
                 { { "O365.SpoSite:Group.Title".ToLower(), groupTitle } });
-            if(clientContexts.ContainsKey(action))
-                siteGroupMgmt=(SiteLevelGroupManagement)clientContexts[action];
+            // One SiteLevelGroupManagement is reused across calls for this action and group, so
+            // each group collects only its own users.
+            string groupKey = action + "|" + groupTitle;
+            if(clientContexts.ContainsKey(groupKey))
+                siteGroupMgmt=(SiteLevelGroupManagement)clientContexts[groupKey];
             else 
                 siteGroupMgmt = new SiteLevelGroupManagement(tenantId, siteUrl, groupTitle);
             siteGroupMgmt.AddUserToSiteGroup(users);
-            clientContexts[action] = siteGroupMgmt;
+            clientContexts[groupKey] = siteGroupMgmt;
             
         }
         public void RemoveUserFromSiteGroupInRootSite(int groupType, List<string> users)
@@ -985,12 +988,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             var groupTitle = GetDefaultGroupNameByType(groupType);
             ManagementTaskContext.GetCurrentContext()?.AddContextData(new Dictionary<string, object>()
                 { { "O365.SpoSite:Group.Title".ToLower(), groupTitle } });
-            if (clientContexts.ContainsKey(action))
-                siteGroupMgmt=(SiteLevelGroupManagement)clientContexts[action];
+            string groupKey = action + "|" + groupTitle;
+            if (clientContexts.ContainsKey(groupKey))
+                siteGroupMgmt=(SiteLevelGroupManagement)clientContexts[groupKey];
             else 
                  siteGroupMgmt = new SiteLevelGroupManagement(tenantId, siteUrl, groupTitle);
             siteGroupMgmt.RemoveUserFromSiteGroup(users);
-            clientContexts[action] = siteGroupMgmt;
+            clientContexts[groupKey] = siteGroupMgmt;
         }
         public void UpdateSiteSharingPermissionForRootSite(int permission)
         {
