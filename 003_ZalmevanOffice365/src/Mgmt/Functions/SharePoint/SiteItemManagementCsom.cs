@@ -113,8 +113,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         {
             try
             {
-                // ExecuteQuery is called directly instead of ExecuteClientContext, so the getter
-                // context is not disposed and no task error is recorded.
+                // ExecuteQuery is called directly instead of ExecuteClientContext, so no task error
+                // is recorded.
                 var folder = getterClientContext.Web.GetFolderByServerRelativeUrl(path);
                 getterClientContext.Load(folder);
                 getterClientContext.ExecuteQuery();
@@ -226,8 +226,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
 
         public Microsoft.SharePoint.Client.FolderCollection GetFoldersUsingPath(string path)
         {
-            // GetFolder returns null on failure, which would throw here. On success the getter
-            // context has already been disposed before Folders is loaded.
+            // GetFolder returns null on failure, which would throw here.
             FolderCollection folderCollection = GetFolder(path).Folders;
             getterClientContext.Load(folderCollection);
 
@@ -372,16 +371,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             if (ExecuteClientContext(newClientContext))
             {               
                 FolderCollection folders = folder.Folders;
-                // The folder list is copied because each per-folder ExecuteClientContext disposes
-                // the context. Only direct subfolders are checked; no recursion takes place.
+                // The folder list is copied before the per-folder executes run. Only direct
+                // subfolders are checked; no recursion takes place.
                 foreach (Microsoft.SharePoint.Client.Folder f in folders.ToList())
                 {
                     newClientContext.Load(f.Files);
                     newClientContext.Load(f.Folders);
                    
-                    // After the first successful execute inside the loop, the context has been
-                    // disposed, so the loads and deletes for the following folders run against a
-                    // disposed context.
                     if (ExecuteClientContext(newClientContext))
                     {
                         if (f.Files.Count == 0 && f.Folders.Count == 0)
@@ -503,8 +499,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         {
             Zalmevan.ProductCore.Essentials.Mgmt.Utils.GeneralHelpers.AddSequenceId(sequenceIds);
             // A separate context is used because the file must be loaded and executed first to
-            // read its URL. The original context is disposed after that execution, and the queued
-            // MoveTo is left in the context stored under "RenameFile".
+            // read its URL. The queued MoveTo is left in that context, stored under "RenameFile".
             ClientContext newClientContext = spoClientContext.GetSiteClientContext(siteUrl);
             Microsoft.SharePoint.Client.File file = newClientContext.Web.GetFileByServerRelativeUrl(path);
             newClientContext.Load(file);
@@ -743,11 +738,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
             try
             {
                 clientContext.ExecuteQuery();
-                clientContext.Dispose();
-                // Runs ExecuteQuery and then disposes the context it was given, so a context is
-                // usable for only one successful batch here. Later calls that reuse
-                // this.clientContext or getterClientContext after a success run against a disposed
-                // context. On failure the context is not disposed.
+                // The context is not disposed: this.clientContext, getterClientContext and the
+                // contexts that functions keep apart take further loads, writes and executes after
+                // a successful batch.
                 ManagementTaskContext.GetCurrentContext()?.UpdateSuccess(sequenceIds, null);
                 return true;
 
