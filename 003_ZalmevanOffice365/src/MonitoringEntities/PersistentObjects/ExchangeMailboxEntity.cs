@@ -295,7 +295,7 @@ namespace Zalmevan.Office365.MonitoringEntities.PersistentObjects
 
             Table(tableName);
 
-            // Guid alone is the database key, while Equals also compares scope type and scope id.
+            // With the scope type and scope id that the base mapping keys on, Guid makes the three-field key that Equals compares.
             ComposedId(map => map.Property(x => x.Guid));
 
             Property(x => x.TenantId);
