@@ -708,12 +708,11 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                             // The session reply is read only for its UploadUrl, and that URL is
                             // what the chunk PUTs target.
                             attachmentUploadUrl = HttpClientUtil.Post<MailAttachmentUploadSession>(uploadSessionEndpoint, tenantId, currentMailAttachment, null, null, !useZalmeVanMailApp, requestHeaders).UploadUrl;
-                            break;
+                            // The upload session reports success without looking at any response.
+                            return true;
                     }
-                    // This is reached only for the upload-session action, which reports success
-                    // without looking at any response, or for an unknown or cleared action, which
-                    // ran nothing and reports failure.
-                    return action == nameof(CreateAttachmentUploadSession);
+                    // An unknown or cleared action ran nothing and reports failure.
+                    return false;
                 }
                 else
                 {
