@@ -62,17 +62,18 @@ namespace Zalmevan.Office365.Operations.TeamsBot.Messenger
                 return botMessengerResponse;
             }
 
+            // This runs before the uploads, so a custom recipient's files are uploaded and shared
+            // under its tenant, and before the loop because it adds new groups to the
+            // RecipientsInfo set, and changing a HashSet while it is being enumerated throws. A
+            // custom recipient whose e-mail domain matches a known tenant ends up in two places. It
+            // stays in its tenant-0 group and is also added to that tenant's group.
+            UpdateCustomRecipientsInfo(teamsNotifyInfo.Recipients.RecipientsInfo);
+
             // Without on-execution preparation, the prebuilt dictionary from the attachments is
             // used. Its keys must follow the GetSpoFileInfoListDictKey format.
             var spoFileInfoListDict = teamsNotifyInfo.PrepareAttachmentsOnExecution
                 ? UploadFilesToStorageContainerBasedOnStorageType(teamsNotifyInfo)
                 : teamsNotifyInfo.Attachments.SPOFileInfos;
-
-            // This runs before the loop because it adds new groups to the RecipientsInfo set, and
-            // changing a HashSet while it is being enumerated throws. A custom recipient whose
-            // e-mail domain matches a known tenant ends up in two places. It stays in its tenant-0
-            // group and is also added to that tenant's group.
-            UpdateCustomRecipientsInfo(teamsNotifyInfo.Recipients.RecipientsInfo);
 
             foreach (var recipientsInfo in teamsNotifyInfo.Recipients.RecipientsInfo)
             {
