@@ -379,6 +379,24 @@ namespace Zalmevan.Tests.SharePoint
                 Assert.Contains(new SharePointCloudPlatform(id).ListFiles(first).OfType<Csom.File>(), f => f.Name == "a.csv");
             }
         }
+
+        // Files uploaded to a tenant's own storage site, not the product site, are listed (for a Teams message) with
+        // the address of that site.
+        [Fact]
+        public void FilesOnATenantSiteAreListedWithThatSite()
+        {
+            using (DelegationContext.App)
+            {
+                var id = SequenceIdGenerator.GetNextInt<TenantInfo>();
+                Assert.True(CloudStorageManager.UpdateCloudStorageInfo(CloudPlatform.SHAREPOINT, id,
+                    new SpoStorageInfo { SiteTenantId = id, SiteScope = SiteScope.TenantLevel, SiteUrl = "https://fabrikam.sharepoint.com/sites/Store" }));
+                var upload = new SpoUploaderResponse(true, "Success", "Data Store/TeamsBotReport/TeamsBotReports/Users",
+                    new Dictionary<string, SharingLinkCreationResponse> { ["Users.csv"] = new SharingLinkCreationResponse(true, "https://fabrikam.sharepoint.com/:x:/s/Store/a", "Success") });
+
+                var file = Assert.Single(upload.GetSPOFileInfoList(id, (tenantId, webLocation) => webLocation));
+                Assert.Equal("https://fabrikam.sharepoint.com/sites/Store/Data Store/TeamsBotReport/TeamsBotReports/Users/Users.csv", file.WebLocation);
+            }
+        }
     }
 
     [Collection("Product start")]

@@ -59,9 +59,9 @@ public class SpoUploaderResponse
     	List<SPOFileInfo> sPOFileInfoList = new List<SPOFileInfo>();
     	foreach(var FileInfo in FileInfos)
     	{
-            // Always uses the product site URL, whatever site the files went to; throws if no
-            // handler is registered.
-            var webLocation = $"{SpoUploadOperationHandler.GetProductSpoSiteInfo().SiteUrl}/{UploadUrl}/{FileInfo.Key}";
+            // Uses the URL of the tenant's site the files went to, or the product site when no
+            // tenant is given; throws if no handler is registered.
+            var webLocation = $"{(tenantId == 0 ? SpoUploadOperationHandler.GetProductSpoSiteInfo() : SpoUploadOperationHandler.GetSpoSiteInfo(tenantId)).SiteUrl}/{UploadUrl}/{FileInfo.Key}";
     		SPOFileInfo sPOFile = new SPOFileInfo{ Name = FileInfo.Key,
     												SharingLink = FileInfo.Value,
     												WebLocation = webLocation,
