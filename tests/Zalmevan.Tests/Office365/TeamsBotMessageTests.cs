@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using System.Net;
+using Newtonsoft.Json;
 using Xunit;
 using Zalmevan.ProductCore.Essentials.TeamsBot.MessageTemplates;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot.Messenger;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.SharePoint;
 using Zalmevan.ProductCore.Essentials.TeamsBot.Schema.TeamsApp;
+using Zalmevan.ProductCore.Utils;
 
 namespace Zalmevan.Tests.Office365
 {
@@ -38,6 +40,18 @@ namespace Zalmevan.Tests.Office365
             response.AddBotResponse(new DetailedBotResponse(1, "19:b@thread.tacv2", TeamsRecipientType.TeamsChannel, "General") { BotResponse = failed });
 
             Assert.Equal(failed.StatusMessage, response.FailedRecipientsWithStatusMessage["General"]);
+        }
+
+        // An activity that carries an attachment layout keeps it when read, and is sent with it under the
+        // connector's key.
+        [Fact]
+        public void AttachmentLayoutIsReadAndSentUnderItsKey()
+        {
+            var activity = JsonConvert.DeserializeObject<Activity>("{\"type\":\"message\",\"attachmentLayout\":\"carousel\"}");
+
+            var sent = JsonConvert.SerializeObject(activity, new JsonSerializerSettings { ContractResolver = new HttpClientUtil.CustomContractResolver() });
+
+            Assert.Contains("\"attachmentLayout\":\"carousel\"", sent);
         }
     }
 }

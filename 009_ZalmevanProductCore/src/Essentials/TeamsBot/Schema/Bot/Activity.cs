@@ -9,7 +9,7 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot
     public class Activity
     {
         public string Action { get; set; }
-        public string AtachmentLayout { get; set; }
+        public string AttachmentLayout { get; set; }
         public Attachment[] Attachments { get; set; }
         public string CallerId { get; set; }
         public object ChannelData { get; set; }
@@ -21,10 +21,10 @@ namespace Zalmevan.ProductCore.Essentials.TeamsBot.Schema.Bot
         public string Expiration { get; set; }
         public ChannelAccountInfo From { get; set; }
         /// <summary>
-        /// The misspelled names AtachmentLayout and HistroyDisclosed bind by this exact spelling,
-        /// so renaming them changes which JSON keys they map to.
+        /// AttachmentLayout and HistoryDisclosed bind by this exact spelling, so renaming them
+        /// changes which JSON keys they map to.
         /// </summary>
-        public bool HistroyDisclosed { get; set; }
+        public bool HistoryDisclosed { get; set; }
         public string Id { get; set; }
         public string Importance { get; set; }
         public string InputHint { get; set; }
