@@ -75,6 +75,23 @@ namespace Zalmevan.Tests.Alerts
                 Assert.Equal(policy.id + 1, AlertEngine.GetNextAlertPolicyId());
         }
 
+        // An export of an alert with two filter groups (ExportNow with filtersInfo) keys each group's details by its
+        // filter and all by the alert's one report: the schedule info made for the export holds that report once.
+        [Fact]
+        public void ExportInfoOfTwoFilterGroupsHoldsTheirReportOnce()
+        {
+            var policy = new AlertPolicy { id = 7003, name = "Two groups", addedBy = Admin.id };
+            var groups = new Dictionary<string, ReportDetails>
+            {
+                { "Mailbox a", new ReportDetails { reportId = AdminAuditReport.ReportId } },
+                { "Mailbox b", new ReportDetails { reportId = AdminAuditReport.ReportId } }
+            };
+
+            var info = ScheduledAlertJob.PrepareScheuleReportInfoObject(policy, groups);
+
+            Assert.Equal(AdminAuditReport.ReportId, Assert.Single(info.reportsDetailsObject).Key);
+        }
+
         // The job's run (Start, as the task manager calls it once CanStart passes) checks the window from the
         // last check (set back as api/alerts/policy/updateLastCheckedTime sets it) to the audit collection delay
         // (60 minutes) before now, and stores one alert for the audit rows in it: their count, first and last time.

@@ -353,14 +353,14 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 NotifyVersion = policy.NotifyVersion
             };
 
-            // The result is keyed by reportId, so two entries for the same report throw on Add.
-            // This can happen with several filter groups of one alert.
+            // The result is keyed by reportId, so the several filter groups of one alert, which
+            // share its report, leave one entry: the last group's details.
             var reportDetailsInstance = new Dictionary<int, ReportDetails>();
 
             foreach (KeyValuePair<string, ReportDetails> reportDetail in reportDetails)
             {
                 var reportId = reportDetail.Value.reportId;
-                reportDetailsInstance.Add(reportId, reportDetail.Value);
+                reportDetailsInstance[reportId] = reportDetail.Value;
             }
 
             scheduledReportInfo.reportsDetailsObject = reportDetailsInstance;
