@@ -60,7 +60,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching
                 }
             }
 
-            var ____result = new global::Zalmevan.ProductCore.Essentials.Caching.PersistentCache(__key__, __value__);
+            var ____result = new global::Zalmevan.ProductCore.Essentials.Caching.PersistentCache() { key = __key__, value = __value__ };
             if(length > 2) ____result.type = __type__;
 
             reader.Depth--;
