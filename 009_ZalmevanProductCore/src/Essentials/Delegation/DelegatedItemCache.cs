@@ -14,10 +14,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
 {
     /// <summary>
     /// Static per-user cache of allowed and denied item ids and per-service data, keyed first by
-    /// user id and then by delegation control id.
+    /// user id and then by delegation control id. Requests share the maps, so every member that
+    /// reads or changes them takes CacheLock.
     /// </summary>
     internal class DelegatedItemCache
     {
+        private static readonly object CacheLock = new object();
         public static Dictionary<long, Dictionary<int, HashSet<dynamic>>> AllowedItems = new Dictionary<long, Dictionary<int, HashSet<dynamic>>>();
         public static Dictionary<long, Dictionary<int, HashSet<dynamic>>> DisallowedItems = new Dictionary<long, Dictionary<int, HashSet<dynamic>>>();
         public static Dictionary<long, Dictionary<int, Dictionary<int, dynamic>>> Data = new Dictionary<long, Dictionary<int, Dictionary<int, dynamic>>>();
@@ -28,9 +30,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void Initialize()
         {
-            AllowedItems = new Dictionary<long, Dictionary<int, HashSet<dynamic>>>();
-            DisallowedItems = new Dictionary<long, Dictionary<int, HashSet<dynamic>>>();
-            Data = new Dictionary<long, Dictionary<int, Dictionary<int, dynamic>>>();
+            lock (CacheLock)
+            {
+                AllowedItems = new Dictionary<long, Dictionary<int, HashSet<dynamic>>>();
+                DisallowedItems = new Dictionary<long, Dictionary<int, HashSet<dynamic>>>();
+                Data = new Dictionary<long, Dictionary<int, Dictionary<int, dynamic>>>();
+            }
             SidebarLinks.ClearSidebarCache();
         }
 
@@ -42,7 +47,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         {
             try
             {
-                if (AllowedItems[userId][delegationId].Contains(itemId) || DisallowedItems[userId][delegationId].Contains(itemId)) return true;
+                lock (CacheLock)
+                    if (AllowedItems[userId][delegationId].Contains(itemId) || DisallowedItems[userId][delegationId].Contains(itemId)) return true;
             }
             catch (KeyNotFoundException) { }
 
@@ -55,20 +61,26 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static bool VerifyAccess(long userId, int delegationId, dynamic itemId)
         {
-            if (AllowedItems[userId][delegationId].Contains(itemId)) return true;
-            else if (DisallowedItems[userId][delegationId].Contains(itemId)) return false;
-            else throw new InvalidOperationException("You should verify the cache for existence first!");
+            lock (CacheLock)
+            {
+                if (AllowedItems[userId][delegationId].Contains(itemId)) return true;
+                else if (DisallowedItems[userId][delegationId].Contains(itemId)) return false;
+                else throw new InvalidOperationException("You should verify the cache for existence first!");
+            }
         }
 
         public static void AddData(long userId, int serviceId, int delegationId, dynamic data)
         {
-            if (Data.NotContainsKey(userId)) Data[userId] = new Dictionary<int, Dictionary<int, dynamic>>();
-            if (Data[userId].NotContainsKey(serviceId)) Data[userId][serviceId] = new Dictionary<int, dynamic>();
-            // The placeholder object is overwritten on the next line; only the nested dictionaries
-            // need to exist.
-            if (Data[userId][serviceId].NotContainsKey(delegationId)) Data[userId][serviceId][delegationId] = new object();
+            lock (CacheLock)
+            {
+                if (Data.NotContainsKey(userId)) Data[userId] = new Dictionary<int, Dictionary<int, dynamic>>();
+                if (Data[userId].NotContainsKey(serviceId)) Data[userId][serviceId] = new Dictionary<int, dynamic>();
+                // The placeholder object is overwritten on the next line; only the nested dictionaries
+                // need to exist.
+                if (Data[userId][serviceId].NotContainsKey(delegationId)) Data[userId][serviceId][delegationId] = new object();
 
-            Data[userId][serviceId][delegationId] = data;
+                Data[userId][serviceId][delegationId] = data;
+            }
         }
 
         /// <summary>
@@ -78,7 +90,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         {
             try
             {
-                return Data[userId][serviceId][delegationId];
+                lock (CacheLock)
+                    return Data[userId][serviceId][delegationId];
             }
             catch (Exception)
             {
@@ -92,26 +105,29 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void AddAccessEntry(bool isAllowed, long userId, int delegationId, dynamic itemId)
         {
-            if (AllowedItems.NotContainsKey(userId))
+            lock (CacheLock)
             {
-                AllowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
-                AllowedItems[userId][delegationId] = new HashSet<dynamic>();
+                if (AllowedItems.NotContainsKey(userId))
+                {
+                    AllowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
+                    AllowedItems[userId][delegationId] = new HashSet<dynamic>();
+                }
+                if (DisallowedItems.NotContainsKey(userId))
+                {
+                    DisallowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
+                    DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
+                }
+                if (AllowedItems[userId].NotContainsKey(delegationId))
+                {
+                    AllowedItems[userId][delegationId] = new HashSet<dynamic>();
+                }
+                if (DisallowedItems[userId].NotContainsKey(delegationId))
+                {
+                    DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
+                }
+                if (isAllowed) AllowedItems[userId][delegationId].Add(itemId);
+                else DisallowedItems[userId][delegationId].Add(itemId);
             }
-            if (DisallowedItems.NotContainsKey(userId))
-            {
-                DisallowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
-                DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
-            }
-            if (AllowedItems[userId].NotContainsKey(delegationId))
-            {
-                AllowedItems[userId][delegationId] = new HashSet<dynamic>();
-            }
-            if (DisallowedItems[userId].NotContainsKey(delegationId))
-            {
-                DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
-            }
-            if (isAllowed) AllowedItems[userId][delegationId].Add(itemId);
-            else DisallowedItems[userId][delegationId].Add(itemId);
         }
 
         /// <summary>
@@ -121,7 +137,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         {
             try
             {
-                return AllowedItems[userId][delegationId];
+                lock (CacheLock)
+                    return AllowedItems[userId][delegationId];
             }
             catch (Exception)
             {
@@ -134,7 +151,8 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         /// </summary>
         public static void ClearRoleCache(long roleId)
         {
-            if(AllowedItems.ContainsKey(roleId)) AllowedItems.Remove(roleId);
+            lock (CacheLock)
+                if(AllowedItems.ContainsKey(roleId)) AllowedItems.Remove(roleId);
         }
 
         public static void ClearForUsers(List<long> userIdList)
@@ -147,9 +165,12 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
 
         public static void ClearForUser(long userId)
         {
-            if (AllowedItems.ContainsKey(userId)) AllowedItems.Remove(userId);
-            if (DisallowedItems.ContainsKey(userId)) DisallowedItems.Remove(userId);
-            if (Data.ContainsKey(userId)) Data.Remove(userId);
+            lock (CacheLock)
+            {
+                if (AllowedItems.ContainsKey(userId)) AllowedItems.Remove(userId);
+                if (DisallowedItems.ContainsKey(userId)) DisallowedItems.Remove(userId);
+                if (Data.ContainsKey(userId)) Data.Remove(userId);
+            }
             // Negative ids have no sidebar cache to clear.
             if (userId >= 0) SidebarLinks.ClearSidebarCacheForUser(userId);
         }
@@ -270,28 +291,31 @@ namespace Zalmevan.ProductCore.Essentials.Delegation
         {
             try
             {
-                if (AllowedItems.NotContainsKey(userId))
+                lock (CacheLock)
                 {
-                    AllowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
-                    AllowedItems[userId][delegationId] = new HashSet<dynamic>();
+                    if (AllowedItems.NotContainsKey(userId))
+                    {
+                        AllowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
+                        AllowedItems[userId][delegationId] = new HashSet<dynamic>();
+                    }
+                    if (DisallowedItems.NotContainsKey(userId))
+                    {
+                        DisallowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
+                        DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
+                    }
+                    if (AllowedItems[userId].NotContainsKey(delegationId))
+                    {
+                        AllowedItems[userId][delegationId] = new HashSet<dynamic>();
+                    }
+                    if (DisallowedItems[userId].NotContainsKey(delegationId))
+                    {
+                        DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
+                    }
+                    // Replaces the whole set with the caller's instance rather than merging, so later
+                    // changes to that set show up in the cache.
+                    if (isAllowed) AllowedItems[userId][delegationId] = itemsHashSet;
+                    else DisallowedItems[userId][delegationId] = itemsHashSet;
                 }
-                if (DisallowedItems.NotContainsKey(userId))
-                {
-                    DisallowedItems[userId] = new Dictionary<int, HashSet<dynamic>>();
-                    DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
-                }
-                if (AllowedItems[userId].NotContainsKey(delegationId))
-                {
-                    AllowedItems[userId][delegationId] = new HashSet<dynamic>();
-                }
-                if (DisallowedItems[userId].NotContainsKey(delegationId))
-                {
-                    DisallowedItems[userId][delegationId] = new HashSet<dynamic>();
-                }
-                // Replaces the whole set with the caller's instance rather than merging, so later
-                // changes to that set show up in the cache.
-                if (isAllowed) AllowedItems[userId][delegationId] = itemsHashSet;
-                else DisallowedItems[userId][delegationId] = itemsHashSet;
             }
             catch (Exception ex)
             {
