@@ -1,6 +1,7 @@
 using Xunit;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems;
 using Zalmevan.ProductCore.Essentials.Delegation.Impersonation;
 
 namespace Zalmevan.Tests.Delegation
@@ -30,6 +31,16 @@ namespace Zalmevan.Tests.Delegation
             var context = new DelegationContext { user = new Account { id = 7401 }, impersonation = new ImpersonationConfig { isSet = true } };
             Assert.Equal(7401, context.GetImpersonatedOrLoggedInAccountId());
             Assert.Same(context.user, context.GetImpersonatedOrLoggedInAccountObject());
+        }
+
+        // Such an impersonation limits the board items (reports, dashboards) to the rules of the signed-in user.
+        [Fact]
+        public void ImpersonationWithoutAccountLimitsBoardItemsToTheUsersRules()
+        {
+            var rules = new NHibernate.Criterion.Conjunction();
+            using (DelegationContext.Existing(new DelegationContext { userId = 7402, impersonation = new ImpersonationConfig { isSet = true } }))
+                BoardItemsByRoles.UpdateRules(rules);
+            Assert.Contains("userProfileId = 7402", rules.ToString());
         }
     }
 }

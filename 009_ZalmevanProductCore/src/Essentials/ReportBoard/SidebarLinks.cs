@@ -1356,7 +1356,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportBoard
             if (currentContext.impersonation.isSet && currentContext.impersonation.roleId != 0)
                 userId = -currentContext.impersonation.roleId;
             else if ((currentContext.impersonation.isSet && currentContext.impersonation.accountId != 0) || currentContext.userId != 0)
-                userId = currentContext.impersonation.isSet ? currentContext.impersonation.accountId : currentContext.userId;
+                userId = currentContext.impersonation.isSet && currentContext.impersonation.accountId != 0 ? currentContext.impersonation.accountId : currentContext.userId;
 
             return userId;
         }

@@ -233,9 +233,9 @@ namespace Zalmevan.ProductCore.Essentials.Delegation.DelegationDependentItems
                 }
                 else if ((context.impersonation.isSet && context.impersonation.accountId != 0) || context.userId != 0)
                 {
-                    // An impersonated account replaces the real user id, even when the account id
-                    // is 0 and the real user id is what allowed this branch.
-                    var userId = context.impersonation.isSet ? context.impersonation.accountId : context.userId;
+                    // An impersonated account replaces the real user id; an impersonation without
+                    // an account keeps the real user id, which is then what allowed this branch.
+                    var userId = context.impersonation.isSet && context.impersonation.accountId != 0 ? context.impersonation.accountId : context.userId;
                     DetachedCriteria subQuery = DetachedCriteria.For<UserDelegationSettings>()
                         .SetProjection(Projections.ProjectionList()
                                 .Add(Projections.Property("profileType"))
