@@ -252,7 +252,7 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
                     // "Device", before the combined model name is looked up.
                     persistentModelFullName = extraProps["persistentModelNameSpace"].ToString().Split('.').LastOrDefault();
                 }
-                var tableName = SnapshotConfig.GetCombinedPersistentModelName(auditDataModule.ToString(), persistentModelFullName);
+                var tableName = SnapshotConfig.GetCombinedPersistentModelName(persistentModelFullName, auditDataModule.ToString());
                 // The flag column must parse as a bool; any other text throws, and the row is only
                 // logged, not added.
                 if (extraProps.ContainsKey("isPrimaryAttribute") && bool.Parse(extraProps["isPrimaryAttribute"].ToString()))
@@ -390,8 +390,8 @@ namespace Zalmevan.ProductCore.Essentials.DynamicTable
         /// <returns>System.Collections.Generic.List&lt;Zalmevan.ProductCore.Essentials.Configurations.Attributes.Attributes&gt;.</returns>
         public static List<Attributes> GetPersistentAttributes(string persistentModel, string auditDataModule)
         {
-            // The arguments are passed in the order the local helper takes them;
-            // AddPeristentAttributes calls it with the module first.
+            // The arguments are passed in the order the local helper takes them, as
+            // AddPeristentAttributes does when it stores the list.
             var combinedModel = SnapshotConfig.GetCombinedPersistentModelName(persistentModel, auditDataModule);
             if (PersistentAttributes.ContainsKey(combinedModel))
             {
