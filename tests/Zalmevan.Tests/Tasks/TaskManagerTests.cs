@@ -1,12 +1,14 @@
 using System;
 using System.Linq;
 using System.Threading;
+using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.Mgmt.Enum;
 using Zalmevan.ProductCore.Essentials.Mgmt.Execution;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
+using Zalmevan.ProductCore.Persistence;
 using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Tasks
@@ -65,6 +67,19 @@ namespace Zalmevan.Tests.Tasks
 
             Assert.Equal(new[] { 2, 3 }, progress.subTaskDetail.Keys.OrderBy(k => k));
             Assert.Equal(2, progress.succeededSubTasks);
+        }
+
+        // A sub-task made with the parameterless constructor, as a database read makes it, holds no item log; storing
+        // it inserts its row.
+        [Fact]
+        public void SubTaskWithoutItemLogIsStored()
+        {
+            var subTask = new ManagementSubTask { executionId = new Random().Next(1_000_000, 1_000_000_000), subTaskId = 1, updateTime = DateTime.UtcNow };
+            using (DelegationContext.App)
+            {
+                subTask.Persist();
+                Assert.NotNull(DBService.FetchDatabaseFirstItem<ManagementSubTask>(Restrictions.Eq("executionId", subTask.executionId)));
+            }
         }
     }
 }

@@ -393,7 +393,7 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
 
             // Only a subtask with exactly one filed log takes its message from that log, error
             // text first. This line assumes currentExecutionLog is set whenever one entry exists.
-            if (executedItemLog.Count == 1) // not for errorNode
+            if (executedItemLog?.Count == 1) // not for errorNode
                 message = currentExecutionLog.errorMessage ?? currentExecutionLog.executionMessage;
 
             if((!isFailed) && state != null)
