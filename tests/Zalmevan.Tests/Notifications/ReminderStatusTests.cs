@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 using Zalmevan.ProductCore.Persistence;
@@ -78,6 +80,19 @@ namespace Zalmevan.Tests.Notifications
                 var stored = DBService.FetchDatabaseFirstItem<TemplateNotification>(Restrictions.And(Restrictions.Eq("productType", 1), Restrictions.Eq("id", reminder.id)));
                 Assert.Equal(0, stored.status);
                 Assert.Equal((int)ReminderResolveStatus.Created, stored.resolveStatus);
+            }
+        }
+
+        // A usage monitor entry, as the reminders by assignee register one, made for a type not yet known keeps the
+        // back-track types it is given: its stored row lists them.
+        [Fact]
+        public void ANewUsageMonitorEntryKeepsItsBackTrackTypes()
+        {
+            var name = "Zalmevan.Tests.Notifications.Plan" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                ObjectUsageMonitorMetaInfo.AddMetaInfo(name, new HashSet<string> { "Zalmevan.Tests.Notifications.Policy" }, new HashSet<string> { "Zalmevan.Tests.Notifications.Group" });
+                Assert.Equal("Zalmevan.Tests.Notifications.Group", DBService.FetchDatabaseFirstItem<ObjectUsageMonitorMetaInfo>(Restrictions.Eq("Name", name)).BackTrackOn);
             }
         }
     }

@@ -105,9 +105,8 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
             }
             else
             {
-                // backTrackOnObjectTypes is not stored on a new entry, so BackTrack is not set
-                // from this call.
-                allMetaInfos.Add(name, new ObjectUsageMonitorMetaInfo() { Name = name, UsedOn = string.Join(",", usedOnObjectTypes), MonitoringType = monitoringType, EnableRecordTable = enableRecordTable, EnableSummaryTable = enableSummaryTable, EnableIdMapperTable = enableIdMapperTable });
+                // A new entry takes its back-track types from this call.
+                allMetaInfos.Add(name, new ObjectUsageMonitorMetaInfo() { Name = name, UsedOn = string.Join(",", usedOnObjectTypes), BackTrackOn = string.Join(",", backTrackOnObjectTypes), MonitoringType = monitoringType, EnableRecordTable = enableRecordTable, EnableSummaryTable = enableSummaryTable, EnableIdMapperTable = enableIdMapperTable });
                 toLoadMetaInfos[name] = allMetaInfos[name];
                 toLoadMetaInfos[name].InfoType = MetaInfoType.New;
                 if (neglectedIdProps != null)
