@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Configurations.Entities;
@@ -7,6 +8,7 @@ using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config;
+using Zalmevan.ProductCore.Essentials.PropertyNotifications;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
 using Zalmevan.ProductCore.Persistence;
@@ -46,6 +48,22 @@ namespace Zalmevan.Tests.Notifications
             {
                 Assert.True(DBService.Insert(reminder));
                 Assert.Equal((int)ReminderAssigneeType.User, TemplateNotification.Get(reminder.id, 1).assigneeType);
+            }
+        }
+
+        // A policy that sends its user mails and, later the same day, its recipient mails keeps a daily count of its
+        // own for each mail type.
+        [Fact]
+        public void EachMailTypeKeepsItsOwnDailyCount()
+        {
+            var template = new NotifierTemplate { profileId = 900000 + Math.Abs(Guid.NewGuid().GetHashCode() % 100000) };
+            using (DelegationContext.App)
+            {
+                TemplateNotificationCount.UpdateNotificationCount(template, MailTemplateType.user, 2);
+                TemplateNotificationCount.UpdateNotificationCount(template, MailTemplateType.recipient, 3);
+                TemplateNotificationCount.UpdateNotificationCount(template, MailTemplateType.user, 1);
+                var counts = NTemplateHandler.GetTemplateNotificationCounts(new List<int> { template.profileId });
+                Assert.Equal(new[] { (0, 3), (1, 3) }, counts.OrderBy(c => c.mailType).Select(c => (c.mailType, c.notificationCount)));
             }
         }
 

@@ -68,8 +68,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
 
 
         /// <summary>
-        /// Adds count to today's total for the template; a stored date other than today restarts
-        /// the total at count.
+        /// Adds count to today's total for the template and mail type; a stored date other than
+        /// today restarts the totals, this one at count.
         /// </summary>
         public static void UpdateNotificationCount(NotifierTemplate template, MailTemplateType mailType, int count = 1)
         {
@@ -81,13 +81,15 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                     notificationCountDictionary = CacheManager.Get<Dictionary<long, Dictionary<string, string>>>(notificationCountCacheKey);
                 }
 
-                // The cache is keyed by template only, so mail type plays no part in which entry
-                // is found.
+                // The cache is keyed by template, and each mail type keeps its count under its own
+                // key in the template's entry ("count" for user mails), as the database keeps a row
+                // per mail type.
+                string countKey = mailType == MailTemplateType.user ? "count" : "count" + (int)mailType;
                 if ((notificationCountDictionary.Count == 0) || notificationCountDictionary.NotContainsKey(template.profileId))
                 {
                     // The date is stored as "dd-MM-yyyy" text and later compared as text, so both
                     // sides must use this exact format.
-                    notificationCountDictionary.Add(template.profileId, new Dictionary<string, string>() { { "count", count.ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } });
+                    notificationCountDictionary.Add(template.profileId, new Dictionary<string, string>() { { countKey, count.ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } });
                     CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
                     // DateTime.Now.Date drops the time, so all rows for one day share the
                     // generatedDate part of the composite key.
@@ -98,12 +100,12 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                 {
                     // The day changes at local midnight; both this check and the stored string use
                     // the local clock.
-                    if (notificationCountDictionary[template.profileId]["date"] == DateTime.Now.ToString("dd-MM-yyyy"))
+                    if (notificationCountDictionary[template.profileId]["date"] == DateTime.Now.ToString("dd-MM-yyyy") && notificationCountDictionary[template.profileId].ContainsKey(countKey))
                     {
                         // Example: cached count "3" and count 2 store "5" in the cache and 5 in
                         // the database.
-                        int existingCount = int.Parse(notificationCountDictionary[template.profileId]["count"]);
-                        notificationCountDictionary[template.profileId] = new Dictionary<string, string>() { { "count", (count + existingCount).ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } };
+                        int existingCount = int.Parse(notificationCountDictionary[template.profileId][countKey]);
+                        notificationCountDictionary[template.profileId][countKey] = (count + existingCount).ToString();
                         CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
                         // An update matched on template, mail type and today's date; it relies on
                         // that row already being in the database.
@@ -115,7 +117,11 @@ namespace Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating
                         // Logged before the cache entry is overwritten, so the old date is still
                         // readable here.
                         Log.Preview($"{template.profileId} Notification Count initialized for {template.profileId} to {count} on {DateTime.Now.Date} and cleared for {notificationCountDictionary[template.profileId]["date"]}");
-                        notificationCountDictionary[template.profileId] = new Dictionary<string, string>() { { "count", count.ToString() }, { "date", DateTime.Now.ToString("dd-MM-yyyy") } };
+                        // A new day restarts every mail type's count; a mail type first sent today
+                        // joins the counts the other types have today.
+                        if (notificationCountDictionary[template.profileId]["date"] != DateTime.Now.ToString("dd-MM-yyyy"))
+                            notificationCountDictionary[template.profileId] = new Dictionary<string, string>() { { "date", DateTime.Now.ToString("dd-MM-yyyy") } };
+                        notificationCountDictionary[template.profileId][countKey] = count.ToString();
                         CacheManager.Put(notificationCountCacheKey, notificationCountDictionary, isPersistent: true);
                         // Previous days' rows are left in place; a new row is added for today.
                         DBService.Insert(new TemplateNotificationCount(template, mailType, count, DateTime.Now.Date));
