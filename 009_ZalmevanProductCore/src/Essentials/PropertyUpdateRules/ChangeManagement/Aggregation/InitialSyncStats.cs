@@ -230,9 +230,9 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         {
             if (!info.sourceView.IsNullOrEmpty())
                 return false;
-            List<ReportRule> rule = info.reportRules;
-            // reportRules is appended to in place, so runtime and callback conditions accumulate
-            // on the shared config list across calls.
+            // A copy of reportRules, so runtime and callback conditions apply to this call only and
+            // never join the shared config list.
+            List<ReportRule> rule = info.reportRules?.ToList();
             if (rule == null) rule = new List<ReportRule>();
             if (!info.toAppendConditions.IsNullOrEmpty())
             {
