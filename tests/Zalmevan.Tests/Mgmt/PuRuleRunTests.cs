@@ -51,6 +51,22 @@ namespace Zalmevan.Tests.Mgmt
             Assert.False(published(before));
         }
 
+        // With more matching rows than the limit, the replay window is the longest listed one within it: of two rows
+        // 100 days and 1 day old, with a limit of 1, the 90-day window, not a window of no width.
+        [Fact]
+        public void BestDurationIsTheLongestWindowWithinTheLimit()
+        {
+            var old = "purule-" + Guid.NewGuid().ToString("N");
+            var recent = "purule-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                Assert.True(DBService.Insert(new AccountAudit { actionName = "Edit policy", targetName = old, whatTime = DateTime.UtcNow.AddDays(-100) }));
+                Assert.True(DBService.Insert(new AccountAudit { actionName = "Edit policy", targetName = recent, whatTime = DateTime.UtcNow.AddDays(-1) }));
+                Assert.Equal(90, PuRuleUtil.FindBestDuration(typeof(AccountAudit), typeof(AccountAudit).GetProperty(nameof(AccountAudit.whatTime)), DateTime.UtcNow, 1,
+                    default(DateTime), Restrictions.In(nameof(AccountAudit.targetName), new[] { old, recent })));
+            }
+        }
+
         static string Read(string path)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

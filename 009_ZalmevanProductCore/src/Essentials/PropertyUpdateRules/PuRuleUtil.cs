@@ -48,7 +48,7 @@ public class PuRuleUtil
     public static bool executorRunning = false;
 
     //in most recent order
-    public static List<int> resyncDurations = new List<int> { 0, 180, 150, 120, 90, 60, 45, 30, 15 };
+    public static List<int> resyncDurations = new List<int> { 180, 150, 120, 90, 60, 45, 30, 15 };
 
     /// <summary>
     /// The context being worked on right now. DoBackUp enqueues it again, so an entity interrupted
@@ -79,9 +79,8 @@ public class PuRuleUtil
         // criteria.
         if (count <= maxProcessCount)
             return 0;
-        // resyncDurations is scanned from its first entry, so 0 days is tried first, then 180, 150
-        // and down to 15. A 0-day window covers only the instant of endDateTime. Any entry that
-        // reaches back past minAllowedDate is skipped.
+        // resyncDurations is scanned from its first entry, so 180 days is tried first, then 150
+        // and down to 15. Any entry that reaches back past minAllowedDate is skipped.
         foreach (int duration in resyncDurations)
         {
             DateTime allowedStartTime = endDateTime.AddDays(-duration);
