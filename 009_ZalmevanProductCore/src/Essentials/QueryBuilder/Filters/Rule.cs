@@ -1,6 +1,7 @@
 using Zalmevan.Common.Extensions;
 using Zalmevan.Common.Utils;
 using System;
+using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -94,10 +95,11 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder.Filters
         }
 
         /// <summary>
-        /// Only exact string, int, float, decimal and DateTime are converted, using the current
-        /// culture, and bad text throws FormatException. Any other type, including nullable forms,
-        /// gets the raw string, which Expression.Constant then accepts only if it is assignable to
-        /// that type.
+        /// Exact string, int, float, decimal and DateTime are converted, using the current
+        /// culture, and bad text throws FormatException. Any other value type, including nullable
+        /// forms, enums and Guid, is converted by its type converter, also in the current culture.
+        /// Any other type gets the raw string, which Expression.Constant then accepts only if it
+        /// is assignable to that type.
         /// </summary>
         protected object CastDataAs(Type t)
         {
@@ -111,6 +113,8 @@ namespace Zalmevan.ProductCore.Essentials.QueryBuilder.Filters
                 return decimal.Parse(Data);
             else if (t == typeof(DateTime))
                 return DateTime.Parse(Data);
+            else if (t.IsValueType)
+                return TypeDescriptor.GetConverter(t).ConvertFromString(Data);
             else
                 return Data;
         }
