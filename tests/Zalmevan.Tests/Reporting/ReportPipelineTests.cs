@@ -7,11 +7,13 @@ using Zalmevan.Common.Constants;
 using Zalmevan.Office365.Controllers;
 using Zalmevan.ProductCore.AI;
 using Zalmevan.ProductCore.Authentication;
+using Zalmevan.ProductCore.Essentials.Configurations.Attributes;
 using Zalmevan.ProductCore.Essentials.Dashboard;
 using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.ReportChart;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
+using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
 using Zalmevan.Tests.Start;
@@ -170,6 +172,22 @@ namespace Zalmevan.Tests.Reporting
                     Assert.False(timedOut);
                     Assert.Equal(new Dictionary<string, int> { { "Enable", 2 } }, rows.ToDictionary(row => (string)row[0], row => Convert.ToInt32(row[1])));
                 }
+            }
+        }
+
+        // A bit-mask column held in a 256-bit wrapper lists one chart value for each set bit, keyed by the bit's
+        // index from the high end, as a 128-bit one does.
+        [Fact]
+        public void BitMaskIn256BitWrapperListsEachSetBit()
+        {
+            var bits = new BitArray256();
+            bits.Set(255, true);
+            bits.Set(250, true);
+            using (DelegationContext.App)
+            {
+                var values = ChartValueTransformer.TransformMultiValue(AdminAuditReport.ReportId, bits,
+                    new Attributes { attributeId = 880199, inputType = "bit-mask-bitarray", clientTransformer = "MaskTransformer_Role" });
+                Assert.Equal(new[] { "5", "0" }, values.Select(value => (string)value.Key));
             }
         }
     }

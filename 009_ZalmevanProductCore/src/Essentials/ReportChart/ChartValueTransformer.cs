@@ -147,11 +147,17 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart {
                 if (AttributesUtil.IsBitMaskInputType(attributeInfo.inputType)) {
                     if (attributeInfo.inputType.Equals("bit-mask-bitarray")) {
                         BitArray bitArrays = null;
-                        // The bits come from one of three places. BitArray128 is converted
-                        // directly, the generic wrappers expose a "bitArray" property read by
-                        // reflection, and anything else is cast to BitArray.
+                        // The bits come from one of three places. BitArray128, BitArray256 and
+                        // BitArray512 are converted directly, the generic wrappers expose a
+                        // "bitArray" property read by reflection, and anything else is cast to BitArray.
                         if (rawData.GetType() == typeof(BitArray128)) {
                             bitArrays = (BitArray)(BitArray128)rawData;
+                        }
+                        else if (rawData.GetType() == typeof(BitArray256)) {
+                            bitArrays = (BitArray)(BitArray256)rawData;
+                        }
+                        else if (rawData.GetType() == typeof(BitArray512)) {
+                            bitArrays = (BitArray)(BitArray512)rawData;
                         }
                         else if (rawData.GetType().IsGenericType && (rawData.GetType().GetGenericTypeDefinition() == typeof(BitArrayEnum<>) ||
                                 rawData.GetType().GetGenericTypeDefinition() == typeof(BitArrayDynamic<>))) {
