@@ -175,6 +175,36 @@ namespace Zalmevan.Tests.Reporting
             }
         }
 
+        // A chart whose row count entry comes before its group-by entry still groups by that attribute: the
+        // projection counts the target's rows per action.
+        [Fact]
+        public void ChartProjectionWithRowCountFirstGroupsByTheNextAttribute()
+        {
+            AdminAuditReport.Define();
+            var target = "rowcount-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                for (var i = 0; i < 3; i++)
+                    Assert.True(DBService.Insert(new AccountAudit
+                    {
+                        actionName = i % 2 == 0 ? "Enable" : "Disable", targetName = target, whatTime = DateTime.UtcNow.AddMinutes(-i)
+                    }));
+
+                var report = ReportConfigCache.Get(AdminAuditReport.ReportId);
+                var projection = ReportChartHelper.GetCustomChartProjection(AdminAuditReport.ReportId, report,
+                    new List<ChartAttribute> { new ChartAttribute("count", "rowsCount"), new ChartAttribute("groupBy", "actionName") }, out var attributes, out _);
+                Assert.Equal("actionName", Assert.Single(attributes).attributeName);
+                var (rows, timedOut) = ReportChartHelper.GetAggregatedRawData(projection, report, new ReportDetails
+                {
+                    reportId = AdminAuditReport.ReportId,
+                    easyFilterForServer = new List<ReportRule> { ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, target) }
+                });
+                Assert.False(timedOut);
+                Assert.Equal(new Dictionary<string, int> { { "Disable", 1 }, { "Enable", 2 } },
+                    rows.ToDictionary(row => (string)row[1], row => Convert.ToInt32(row[0])));
+            }
+        }
+
         // A bit-mask column held in a 256-bit wrapper lists one chart value for each set bit, keyed by the bit's
         // index from the high end, as a 128-bit one does.
         [Fact]

@@ -386,9 +386,10 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                 for (int i = 0; i < chartAttributes.Count; i++)
                 {
                     // The row count entry has no attribute info, so it is not added to the attribute list.
+                    Attributes attr = null;
                     if (chartAttributes[i].attributeName != "rowsCount")
                     {
-                        var attr = AttributesCache.GetAttributeInfo(reportInfo.persistentModel, chartAttributes[i].attributeName);
+                        attr = AttributesCache.GetAttributeInfo(reportInfo.persistentModel, chartAttributes[i].attributeName);
                         attributes.Add(attr);
                     }
 
@@ -410,19 +411,19 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                     {
                         case "groupBy":
                             IProjection groupByProperty;
-                            if (attributes[i].inputType.IsDateTimeInputType())
+                            if (attr.inputType.IsDateTimeInputType())
                             {
                                 IProjection propertyProjection;
                                 // UTC columns are converted to local time before truncation, so
                                 // that day or hour buckets follow local time.
-                                if (!AttributesUtil.IsUtcDateTimeAttribute(reportId: reportId, attribute: attributes[i]))
+                                if (!AttributesUtil.IsUtcDateTimeAttribute(reportId: reportId, attribute: attr))
                                 {
-                                    IProjection prop = Projections.Property(attributes[i].attributeName);
+                                    IProjection prop = Projections.Property(attr.attributeName);
                                     propertyProjection = prop;
                                 }
 
                                 else
-                                    propertyProjection = CustomProjections.UtcToLocalDateTime(Projections.Property(attributes[i].attributeName));
+                                    propertyProjection = CustomProjections.UtcToLocalDateTime(Projections.Property(attr.attributeName));
 
                                 if (dateType == "hourly")
                                     groupByProperty = Projections.GroupProperty(Projections.SqlFunction("date_trunc", NHibernateUtil.Date, Projections.Constant("hour"), propertyProjection));
@@ -443,7 +444,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                             projection.Add(Projections.GroupProperty(Projections.Property(chartAttributes[i].attributeName)));
                             break;
                         case "select":
-                            IProjection property = GetProjection(reportInfo, attributes[i], out string aliasForAttr, false);
+                            IProjection property = GetProjection(reportInfo, attr, out string aliasForAttr, false);
                             if (property != null)
                                 projection.Add(property);
                             else
@@ -478,7 +479,7 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart
                             // For sum value use the report's own projection for groupBy queries.
                             if (reportInfo.groupBy != null && reportInfo.aggreagateColumns != null)
                             {
-                                IProjection sumProperty = GetProjection(reportInfo, attributes[i], out string aliaForAttr, false);
+                                IProjection sumProperty = GetProjection(reportInfo, attr, out string aliaForAttr, false);
                                 if (sumProperty != null)
                                 {
                                     projection.Add(sumProperty, "_sum");
