@@ -175,6 +175,27 @@ namespace Zalmevan.Tests.Reporting
             }
         }
 
+        // The older GetReport (stored filter id, tab GUID and search text) pages the report's rows under its custom
+        // filters and gives back their total count.
+        [Fact]
+        public void OlderGetReportPagesTheFilteredRows()
+        {
+            AdminAuditReport.Define();
+            var target = "older-" + Guid.NewGuid().ToString("N");
+            using (DelegationContext.App)
+            {
+                for (var i = 0; i < 3; i++)
+                    Assert.True(DBService.Insert(new AccountAudit { actionName = "Enable", targetName = target, whatTime = DateTime.UtcNow.AddMinutes(-i) }));
+
+                long pageSize = 10;
+                var page = ReportHelper.GetReport(AdminAuditReport.ReportId, 0, ref pageSize, null, true,
+                    new List<ReportRule> { ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, target) }, null, null, null, null, false,
+                    returnPagedListAlone: true, getCount: true, sendCountInResponse: true);
+                Assert.IsType<PagedList<AccountAudit>>(page);
+                Assert.Equal(3, pageSize);
+            }
+        }
+
         // A chart whose row count entry comes before its group-by entry still groups by that attribute: the
         // projection counts the target's rows per action.
         [Fact]

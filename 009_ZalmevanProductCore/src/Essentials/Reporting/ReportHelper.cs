@@ -222,8 +222,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 }
                 MethodInfo pagedListInfo = GetPagedListMethodInfo.MakeGenericMethod(reportConfig.classType);
                 object[] arguments = {
-                    pageNumber, (int)pageSize, sortOptions, isAscending, reportMandatoryFilters, customFilterRules,
-                    reportConfig, searchStr, transform,0,getCount,sendCountInResponse,false
+                    pageNumber, (int)pageSize, reportConfig, new ReportDetails { reportId = reportId, sortOptions = sortOptions, searchStr = searchStr }, customFilterRules,
+                    new ResultFormatSettings { transform = transform, returnPagedListAlone = returnPagedListAlone, getCompactData = getCompactData },
+                    new ResultCountSettings { getCount = getCount, sendCountInResponse = sendCountInResponse }, -1, false, true, 0, "row"
                 };
                 if (returnPagedListAlone)
                 {
