@@ -498,9 +498,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
             try
             {
                 Log.Info("Initializing reportconfigcache from table...");
-                // Each database row goes through CommonPart. That path reads the instance fields
-                // loadingNamespaces and loadingAssembly, which the constructor used here never
-                // sets.
+                // Each database row goes through CommonPart. The constructor used here sets no
+                // loadingNamespaces or loadingAssembly, so a row adds no type to
+                // persistentModelTypes.
                 var databaseItems = DBService.FetchDatabaseItems<ReportConfig>();
                 foreach (var reportConfig in databaseItems)
                 {
@@ -1077,13 +1077,13 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
         /// <summary>
         /// Resolves the model type once per name: first by namespace prefixes, then by a full-name
         /// lookup in the loading assembly. An unresolved name is not cached, so it is tried again
-        /// next time.
+        /// next time. Without a loading assembly (a database row) nothing is resolved.
         /// </summary>
         public void CommonPart(ReportConfig reportConfig)
         {
             Type persistentModelType = null;
             
-            if (!persistentModelTypes.ContainsKey(reportConfig.persistentModel))
+            if (loadingAssembly != null && !persistentModelTypes.ContainsKey(reportConfig.persistentModel))
             {
                 foreach (var localNamespace in loadingNamespaces)
                 {
