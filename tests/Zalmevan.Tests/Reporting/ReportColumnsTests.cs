@@ -81,5 +81,20 @@ namespace Zalmevan.Tests.Reporting
                     Assert.Equal("targetName", ((Dictionary<long, Attributes>)columns[0])[AdminAuditReport.TargetName].attributeName);
                 }
         }
+
+        // The selected columns of a report (api/reports/getSelectedColumnsList) take the report's configuration from
+        // ReportConfigLoader; when that can't be built (here a report defined without a model) the columns already
+        // gathered come back as they are.
+        [Fact]
+        public void ColumnsStayWhenTheReportsConfigurationCannotBeBuilt()
+        {
+            const int reportId = 880152;
+            ReportConfigCache.reportsById[0][reportId] = new ReportConfig { reportId = reportId, reportName = "Without a model" };
+            var columns = new Dictionary<string, object> { { "persistentModel", null } };
+            using (DelegationContext.App)
+                ReportConfigLoader.LoadForSelectedColumnList(columns, reportId);
+            ReportConfigCache.reportsById[0].Remove(reportId);
+            Assert.Equal(new[] { "persistentModel" }, columns.Keys);
+        }
     }
 }

@@ -370,9 +370,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 
         /// <summary>
         /// Builds a request for one report (and its parent report when parentReportId is positive)
-        /// and merges the answer into result. Existing keys in result are overwritten. filterId and
-        /// filterIdList are combined, and filterIds above 0 count. An empty dynamicClass adds no
-        /// persistent model.
+        /// and merges the answer into result. Existing keys in result are overwritten; a failed
+        /// build (null answer) leaves result as it is. filterId and filterIdList are combined, and
+        /// filterIds above 0 count. An empty dynamicClass adds no persistent model.
         /// </summary>
         public static void LoadForSelectedColumnList(Dictionary<string, object> result, int reportId, string dynamicClass = "", int filterId = 0, List<int> filterIdList = null, int parentReportId = 0)
         {
@@ -395,7 +395,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 tempDic["filterIdList"] = filterIds;
             var reportData = GetAllConfigs(tempDic);
 
-            foreach (var KeyValue in reportData)
+            foreach (var KeyValue in reportData ?? new Dictionary<string, object>())
             {
                 result[KeyValue.Key] = KeyValue.Value;
             }
