@@ -843,6 +843,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                     // dynamic>>; any other runtime type throws and is reported through the catch
                     // as a failed check.
                     var links = (List<Dictionary<string, dynamic>>)(interLinks);
+                    var checkedLinks = new List<Dictionary<string, dynamic>>();
                     foreach (var interLinkDatas in links)
                     {
                         // Only the first key of each link entry is read; that key is the target
@@ -975,17 +976,18 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                             }
 
                             var interLink = new Dictionary<string, dynamic> { { interLinkData.Key, migratedTvalue } };
-                            // Each processed link is appended to the same list being iterated, so
-                            // the foreach throws on its next step after the first appended entry;
-                            // the catch then marks the result false.
-                            links.Add(interLink);
+                            // Each processed link goes to a new list, which replaces interLinks
+                            // once every link is checked; the list being iterated stays as it is.
+                            checkedLinks.Add(interLink);
                         }
                         else
                         {
                             TestReportConfigXls.CustomLog.Error(logCaseName, $"reportId = {reportId} , value id = {interLinkData.Key} , Reason = reportLink report value was Null");
                             returnValue = false;
+                            checkedLinks.Add(interLinkDatas);
                         }
                     }
+                    interLinks = checkedLinks;
                 }
                 else
                 {
@@ -999,7 +1001,8 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                 returnValue = false;
             }
             // The returned class carries the overall pass flag plus the interLinks object, which
-            // callers in migration mode read back after it has been modified.
+            // after a full walk is the list of checked links that callers in migration mode read
+            // back.
             returnClass.returnValue = returnValue;
             returnClass.interLinks = interLinks;
             return returnClass;
