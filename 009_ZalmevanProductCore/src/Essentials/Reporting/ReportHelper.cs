@@ -215,7 +215,6 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     customFilterRules.AddRange(customFilters);
                 }
                 ReportConfig reportConfig = ReportConfigCache.Get(reportId);
-                var reportMandatoryFilters = reportConfig.filters;
                 if (sortOptions == null || sortOptions.Count == 0)
                 {
                     sortOptions = reportConfig.sortBy;
