@@ -63,7 +63,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
         /// </summary>
         protected Dictionary<int, int> keysHashCode = new Dictionary<int, int>();
 
-        public HybridCache() : this(defaultKeySerializer, defaultValueSerializer, null)
+        public HybridCache() : this(defaultKeySerializer, defaultValueSerializer, new ExternalCache.NhibernateExternalCache.NhibernateExternalCache<TKey, TValue>())
         {
 
         }
@@ -531,6 +531,7 @@ namespace Zalmevan.ProductCore.Essentials.Caching.HybridCache.InMemoryCache
             objectIdenfier = Zalmevan.Common.Utils.RandomUtil.Guid();
             this.valueSerialzer = valueSerializer;
             this.externalCache = externalCache;
+            this.inMemoryCache = new LRUCache<TKey, HybridCacheValue<TValue>>(DEFAULT_CAPACITY);
             // Hash tracking is enabled only when the external store is not permanent; a null
             // external store here fails on this call.
             this.storeKeyHashCode = !externalCache.IsPermentantCache();
