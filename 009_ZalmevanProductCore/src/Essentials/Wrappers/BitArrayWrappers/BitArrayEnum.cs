@@ -5,13 +5,14 @@ namespace Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers
 {
     /// <summary>
     /// The length equals the number of names in T, so adding an enum member changes the size. This
-    /// class declares its own bitArray property, which hides BitArrayX.bitArray.
+    /// class's bitArray property hides BitArrayX.bitArray and keeps its array there, where the
+    /// inherited members read it.
     /// </summary>
     public class BitArrayEnum<T> : BitArrayX where T : struct
     {
         private static int Length { get; } = Enum.GetNames(typeof(T)).Length;
         public static string TypeIdentifierString { get; } = typeof(BitArrayEnum<T>).AssemblyQualifiedName;
-        public BitArray bitArray { get; set; }
+        public new BitArray bitArray { get => base.bitArray; set => base.bitArray = value; }
         public BitArrayEnum()
         {
             bitArray = new BitArray(BitArrayEnum<T>.Length);
