@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
 
@@ -13,6 +15,34 @@ namespace Zalmevan.Tests.Reporting
             var stored = new Filter("department", "like", "%sales%");
             Assert.False(stored.Equals(new Filter("department", "like", "%ales%")));
             Assert.True(stored.Equals(new Filter("department", "like", "%sales%")));
+        }
+
+        // A source whose columns keep the aggregation they are asked for, under another name.
+        private class RenamingSourceMapper : AbstractSourceMapper
+        {
+            public RenamingSourceMapper() : base(typeof(object), typeof(object)) { }
+            public override IAlterntiveColumn getALternativeColumn(IAlternativeColumnInput input) =>
+                new AlterntiveColumnOutput { baseClassType = typeof(object), targetColumnName = "alt_" + input.getColumnName(), sourceAggregationType = input.getAggregationType() };
+            public override bool checkIntegrity() => true;
+            public override List<ICriterion> getFilersTobeRemoved() => new List<ICriterion>();
+            public override List<ICriterion> getFiltersShouldBePresent() => new List<ICriterion>();
+            public override List<ICriterion> getFilersToBeAdded() => new List<ICriterion>();
+        }
+
+        // A count over an expression is taken over that expression on the source's column.
+        [Fact]
+        public void CountOverAnExpressionCountsTheSourceColumn()
+        {
+            RegisterProjectionTransformerFunctions.init();
+            var output = RegisterProjectionTransformerFunctions.CountProjection(new ProjectionInput
+            {
+                projection = Projections.Count(Projections.Property("mailboxId")),
+                abstractSourceMapper = new RenamingSourceMapper()
+            });
+
+            Assert.True(output.isSucess);
+            Assert.IsType<CountProjection>(output.alternativeProjection);
+            Assert.Contains("alt_mailboxId", output.alternativeProjection.ToString());
         }
     }
 }

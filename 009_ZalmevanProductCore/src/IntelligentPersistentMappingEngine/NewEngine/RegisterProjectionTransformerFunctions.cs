@@ -558,8 +558,8 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                         }
                         else
                         {
-                            tempProjectionOutput.alternativeProjection = isDistinct ? Projections.Count(tempProjectionOutput.alternativeProjection).SetDistinct() : Projections.Count(tempProjectionOutput.alternativeProjection);
-                            return new ProjectionOutput();
+                            tempProjectionOutput.alternativeProjection = isDistinct ? Projections.Count(projectionResult.alternativeProjection).SetDistinct() : Projections.Count(projectionResult.alternativeProjection);
+                            return tempProjectionOutput;
                         }
                     }
                 }
