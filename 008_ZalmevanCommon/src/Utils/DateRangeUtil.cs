@@ -28,10 +28,11 @@ namespace Zalmevan.Common.Utils
 
         private DateRangeUtil(DateTime startTime = default, DateTime endTime = default, bool isUTC = true)
         {
-            // The local clock value is labelled UTC without conversion, so with no start time the
-            // ranges follow the local wall clock.
-            now = startTime == default? DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Utc) : startTime;
-            today = isUTC ? now.Date : TimeZoneInfo.ConvertTime(now.Date, TimeZoneInfo.Local);
+            // In UTC mode the local clock value is labelled UTC without conversion, so with no start
+            // time the ranges follow the local wall clock. Otherwise the moment is taken to local
+            // time before its day is taken, so the ranges start at local midnight.
+            now = startTime == default? DateTime.SpecifyKind(DateTime.Now, isUTC ? DateTimeKind.Utc : DateTimeKind.Local) : startTime;
+            today = isUTC ? now.Date : TimeZoneInfo.ConvertTime(now, TimeZoneInfo.Local).Date;
 
             DayOfWeek firstDayOfWeek = GetFirstDayOfWeek();
 
