@@ -181,7 +181,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                     }
                 }
                 // Only changed rows are written; an empty list still returns true.
-                DBService.BulkInsertOrUpdate(modifiedReportAttributes);
+                DBService.BulkInsertOrUpdate(modifiedReportAttributes, true);
                 return true;
             }
 
@@ -257,9 +257,9 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                     }
                 }
 
-                // A call to BulkInsertOrUpdate with duplicate entries writes the same object state
-                // each time.
-                DBService.BulkInsertOrUpdate(modifiedAttributes);
+                // The rows are updated in one session, where a duplicate entry is the same object,
+                // so a row listed more than once is written once.
+                DBService.BulkInsertOrUpdate(modifiedAttributes, true);
                 return true;
             }
             catch (Exception ex)
