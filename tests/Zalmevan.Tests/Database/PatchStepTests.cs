@@ -24,6 +24,13 @@ namespace Zalmevan.Tests.Database
             Assert.Equal(new[] { "BooleanTransformer_Type:YesNo" }, RunTransformerStep(1));
         }
 
+        // More attribute rows to mend than one page of the fetch (1000): every one of them gets the colon.
+        [Fact]
+        public void TheTransformerStepMendsEveryAttributeRowPastTheFirstThousand()
+        {
+            Assert.Equal(new[] { "BooleanTransformer_Type:YesNo" }, RunTransformerStep(1001));
+        }
+
         private static List<string> RunTransformerStep(int rows)
         {
             var model = "Zalmevan.Tests.Database.PatchedModel" + Guid.NewGuid().ToString("N");

@@ -160,10 +160,9 @@ namespace Zalmevan.ProductCore.Helpers.Patch
             {
                 AbstractCriterion criterion = Restrictions.IsNotNull("clientTransformer");
 
-                // The query is capped at 1000 rows, so report attributes beyond that are not
-                // rewritten by this run.
+                // The rows are fetched 1000 at a time, so every report attribute is rewritten.
                 List<ProfiledReportAttributes> reportAttributes = DBService
-                    .FetchDatabaseItems<ProfiledReportAttributes>(criterion, top: 1000).ToList();
+                    .FetchDatabaseItems<ProfiledReportAttributes>(criterion, pageSize: 1000).ToList();
 
                 List<ProfiledReportAttributes> modifiedReportAttributes = new List<ProfiledReportAttributes>();
                 
@@ -225,7 +224,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
 
                 List<Attributes> modifiedAttributes = new List<Attributes>();
 
-                foreach (var attribute in DBService.FetchDatabaseItems<Attributes>(criterion, top: 1000))
+                foreach (var attribute in DBService.FetchDatabaseItems<Attributes>(criterion, pageSize: 1000))
                 {
                     // The null-conditional "== true" skips null fields instead of throwing.
                     if (attribute.clientTransformer?.StartsWith(targetKey) == true && !attribute.clientTransformer.Contains(":"))
