@@ -296,7 +296,7 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                 {
                     using (DelegationContext.App)
                     {
-                        foreach (var WorkflowProfile in DBService.FetchDatabaseItems<WorkflowProfile>(top: 1000))
+                        foreach (var WorkflowProfile in DBService.FetchDatabaseItems<WorkflowProfile>(pageSize: 1000))
                         {
                             // The ServiceId is read directly from the lookup result, so a profile
                             // with no mapping throws and ends the run with false.
@@ -308,8 +308,8 @@ namespace Zalmevan.ProductCore.Helpers.Patch
                         }
 
                         // Notifier templates are processed the same way as workflow profiles; each
-                        // fetch is capped at 1000 rows.
-                        foreach (var emailNotifierTemplate in DBService.FetchDatabaseItems<NotifierTemplate>(top: 1000))
+                        // fetch reads its rows 1000 at a time.
+                        foreach (var emailNotifierTemplate in DBService.FetchDatabaseItems<NotifierTemplate>(pageSize: 1000))
                         {
                             var serviceId = ConfigurationProfileServiceIdMap.GetProductIdForCPI(emailNotifierTemplate.profileType, emailNotifierTemplate.profileId).ServiceId;
                             using (MicroserviceContext.ForProduct(serviceId))
