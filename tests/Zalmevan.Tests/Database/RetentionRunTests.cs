@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 using Zalmevan.Configurations.Entities;
@@ -82,6 +83,31 @@ namespace Zalmevan.Tests.Database
                 var stats = PgsqlTableStat.GetByTableNames(new List<string> { tableName });
                 Assert.Equal(oldest, stats.Single(s => s.tableOid == 1002).oldestRecordDate);
                 Assert.Null(stats.Single(s => s.tableOid == 1001).oldestRecordDate);
+            }
+        }
+
+        // A table kept by date whose child table declares two foreign keys (one to it, one to another table): when
+        // the advanced retention run stops on an error, the child gets back the key to the table that the run had
+        // dropped, beside its other key.
+        [Fact]
+        public void AdvancedRetentionRestoresEachForeignKeyOfAChildWithTwo()
+        {
+            var name = "retention_fk_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            using (DelegationContext.App)
+            {
+                var session = DBService.GetSession();
+                session.CreateSQLQuery($@"create table {name}_p (id int primary key, created timestamp);
+                    create table {name}_q (id int primary key);
+                    create table {name}_c (id int primary key, p_id int references {name}_p(id) on delete cascade, q_id int references {name}_q(id))").ExecuteUpdate();
+                try
+                {
+                    typeof(AdvancedRetentionExecutor).GetMethod("Execute", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { name + "_p", "created", "2024-01-01" });
+
+                    var keys = DBService.GetSession().CreateSQLQuery("select cast(cast(confrelid as regclass) as text) from pg_constraint where conrelid = cast(:c as regclass) and contype = 'f' order by 1")
+                        .SetParameter("c", name + "_c").List<string>();
+                    Assert.Equal(new[] { name + "_p", name + "_q" }, keys);
+                }
+                finally { DBService.GetSession().CreateSQLQuery($"drop table {name}_c, {name}_q, {name}_p").ExecuteUpdate(); }
             }
         }
     }

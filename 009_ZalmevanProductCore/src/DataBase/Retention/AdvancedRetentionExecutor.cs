@@ -20,12 +20,12 @@ public class AdvancedRetentionExecutor
     private string tableName; // parent table
     private bool isChild;
     List<string> indexList;
-    string foreignKeyDefinition;
+    List<string> foreignKeyDefinitions;
     private AdvancedRetentionExecutor(string tName, bool isChildTable)
     {
         tableName = tName; isChild = isChildTable;
         indexList = GetIndexes(tName);
-        foreignKeyDefinition = GetFkDefinition(tName);
+        foreignKeyDefinitions = GetFkDefinition(tName);
 
     }
    
@@ -43,16 +43,15 @@ WHERE p.confrelid = CAST(:tName AS regclass)
         }
     }
     /// <summary>
-    /// Find the foreign key definition declared on tName table
+    /// Find the foreign key definitions declared on tName table
     /// </summary>
     /// <param name="tName"></param>
     /// <returns></returns>
-    private static string GetFkDefinition(string tName)
+    private static List<string> GetFkDefinition(string tName)
     {
         try
         {
-            // Expects at most one foreign key on the table; with several, UniqueResult throws and
-            // null is returned, so no key is restored for it.
+            // One statement for each foreign key on the table, so every key can be restored.
             var childsql = @"SELECT 
    'ALTER TABLE '||CAST(conrelid AS regclass) ||
    ' ADD CONSTRAINT '||conname || ' '||
@@ -62,14 +61,14 @@ JOIN pg_namespace n ON n.oid = c.connamespace
 
 WHERE conrelid = CAST(:tName AS regclass)
   AND contype = 'f' ";
-            var childResult = DBService.GetSession().CreateSQLQuery(childsql).SetParameter("tName", tName).UniqueResult<string>();
+            var childResult = (List<string>)DBService.GetSession().CreateSQLQuery(childsql).SetParameter("tName", tName).List<string>();
 
             return childResult;
         }
         catch (Exception ex)
         {
             Log.Exception(ex);
-            return null;
+            return new List<string>();
         }
     }
     /// <summary>
@@ -163,7 +162,8 @@ WHERE
                         // Child rows are kept only when they join to a kept row of the top table;
                         // the date filter applies to the joined result.
                         string joinchild = @"join " + tName + " T2  on TRUE";
-                        dynamic customForeignKey = PgsqlUtil.ParseForeignKeyDef(child.foreignKeyDefinition);
+                        // The key that joins the child is the one referencing a table of this run.
+                        dynamic customForeignKey = PgsqlUtil.ParseForeignKeyDef(child.foreignKeyDefinitions.First(def => childs.Any(c => def.Contains(" REFERENCES " + c.tableName + "("))));
                         // Each child's referenced columns are recorded under its own name, so a
                         // grandchild whose key points at that child reuses those column names for
                         // the join; a table reached twice makes this Add throw.
@@ -216,11 +216,11 @@ WHERE
             {
                 foreach (var child in childs)
                 {
-                    if (child.foreignKeyDefinition != null)
+                    foreach (var foreignKeyDefinition in child.foreignKeyDefinitions)
                     {
                         try
                         {
-                            var ownupdateResult = DBService.GetSession().CreateSQLQuery(child.foreignKeyDefinition).ExecuteUpdate();
+                            var ownupdateResult = DBService.GetSession().CreateSQLQuery(foreignKeyDefinition).ExecuteUpdate();
                         }
                         catch (Exception fkEx)
                         {
