@@ -94,8 +94,8 @@ namespace Zalmevan.ProductCore.NewDBperformance
         }
         /// <summary>
         /// Returns an empty dictionary when anything fails, because every exception is caught
-        /// below. The result holds the query text, per-node stats keyed by a dotted path, the node,
-        /// table and index summaries, and the overall duration.
+        /// and logged below. The result holds the query text, per-node stats keyed by a dotted
+        /// path, the node, table and index summaries, and the overall duration.
         /// </summary>
         public Dictionary<string, object> plannReader(ISession session)
         {
@@ -220,7 +220,7 @@ namespace Zalmevan.ProductCore.NewDBperformance
                                 dRoot = stack.Peek();
                                 // Reassigning the key replaces any earlier node with the same
                                 // path. Add on a repeated key within one node throws, which the
-                                // outer catch then swallows.
+                                // outer catch then logs.
                                 jsonParser[dRoot.ToString()] = new Dictionary<string, string>();
                                 Log.Info($"the dictionary current is {dRoot} and the count is {stack.Count}");
 
@@ -506,8 +506,9 @@ namespace Zalmevan.ProductCore.NewDBperformance
                 Log.Info("The table stats is " + tableNameStats.ToJsonString());
                 Log.Info("The index stats is " + indexNameStats.ToJsonString());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Exception(ex);
             }
             return jsondata;
         }
