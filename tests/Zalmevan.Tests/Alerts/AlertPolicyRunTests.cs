@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using NHibernate.Criterion;
 using Xunit;
 using Zalmevan.Common.Constants;
@@ -9,7 +10,11 @@ using Zalmevan.ProductCore.Essentials.Alerting;
 using Zalmevan.ProductCore.Essentials.Alerting.Controllers;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Caching;
+using Zalmevan.ProductCore.Essentials.Configurations.ConfigurationProfile;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.EmailHandler.Notify;
+using Zalmevan.ProductCore.Essentials.Notification.Config;
+using Zalmevan.ProductCore.Essentials.Notification.Schema;
 using Zalmevan.ProductCore.Essentials.PeriodicTaskManagement;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -127,6 +132,43 @@ namespace Zalmevan.Tests.Alerts
                 Assert.Equal(now.AddMinutes(-150), alert.startDateTime, TimeSpan.FromSeconds(1));
                 Assert.Equal(now.AddMinutes(-100), alert.endDateTime, TimeSpan.FromSeconds(1));
             }
+        }
+
+        // A policy that mails its alerts to one recipient (its notify profile's e-mail channel, as the policy screen
+        // saves it).
+        private static AlertPolicy Notifying(string recipient)
+        {
+            var policy = Create("summary-" + Guid.NewGuid().ToString("N"));
+            using (DelegationContext.App)
+            {
+                var notify = new Notify("Summary " + recipient, "", false);
+                notify.PrepareNew<Notify>(ConfigurationProfileType.Notify);
+                notify.SendNotifyOn.Add(NotifyType.Email);
+                notify.Notifies[NotifyType.Email] = new EmailNotifyInfo { IsEnabled = true, Recipients = new EmailRecipients { ToRecipients = { new RecipientIdentity { Email = recipient } } } };
+                Assert.True(DBService.Insert(notify));
+                policy.NotifyId = notify.profileId;
+                Assert.True(DBService.Update(policy));
+            }
+            return policy;
+        }
+
+        // The summary of yesterday's alerts that the daily morning job mails (SendTemplateMail.TriggerSummaryForLimitExceededPolicies),
+        // per recipient, with the filter that job gives for the recipients' policies.
+        private static Dictionary<NotifyType, Dictionary<string, dynamic>> Summary(Func<List<AlertPolicyToRecipient>, Dictionary<string, DateTime>, List<AlertPolicyToRecipient>> policyFilter)
+        {
+            using (DelegationContext.App)
+                return (Dictionary<NotifyType, Dictionary<string, dynamic>>)typeof(SendTemplateMail).GetMethod("GetAlertSummaryContent", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "", "1", policyFilter });
+        }
+
+        // A recipient whose policies raised no alert yesterday gets no summary; the summaries of the others are made.
+        [Fact]
+        public void DailySummaryLeavesOutARecipientWhosePoliciesRaisedNoAlert()
+        {
+            var recipient = "summary-" + Guid.NewGuid().ToString("N") + "@example.com";
+            Notifying(recipient);
+
+            Assert.DoesNotContain(recipient, Summary(null)[NotifyType.Email].Keys);
         }
     }
 }
