@@ -170,5 +170,20 @@ namespace Zalmevan.Tests.Alerts
 
             Assert.DoesNotContain(recipient, Summary(null)[NotifyType.Email].Keys);
         }
+
+        // The job's filter (with includeOnlyExceeded, the policies that reached their notification limit) is given each
+        // recipient's policies, and a recipient whose policies it drops gets no summary.
+        [Fact]
+        public void DailySummaryGivesTheRecipientsPoliciesToTheFilterAndLeavesOutThoseItDrops()
+        {
+            var recipient = "summary-" + Guid.NewGuid().ToString("N") + "@example.com";
+            var policy = Notifying(recipient);
+            var given = new List<AlertPolicyToRecipient>();
+
+            var summary = Summary((policyToRecipients, dateValue) => { given.AddRange(policyToRecipients); return new List<AlertPolicyToRecipient>(); });
+
+            Assert.Contains(new AlertPolicyToRecipient(policy.id, recipient), given);
+            Assert.DoesNotContain(recipient, summary[NotifyType.Email].Keys);
+        }
     }
 }

@@ -1065,6 +1065,14 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                     }
                 }
 
+                // Only the recipient and policy pairs that the filter keeps are summarised
+                if (policyFilter != null)
+                {
+                    List<AlertPolicyToRecipient> keptPolicyToRecipients = policyFilter(emailToAlertIds.Concat(teamsToAlertIds).SelectMany(entry => entry.Value.Select(alertPolicyId => new AlertPolicyToRecipient(alertPolicyId, entry.Key))).ToList(), dateValue);
+                    foreach (KeyValuePair<string, List<long>> recipientToAlertIds in emailToAlertIds.Concat(teamsToAlertIds))
+                        recipientToAlertIds.Value.RemoveAll(alertPolicyId => !keptPolicyToRecipients.Contains(new AlertPolicyToRecipient(alertPolicyId, recipientToAlertIds.Key)));
+                }
+
                 List<int> indexList = new List<int>() { -1, 0, 1 };
 
                 Dictionary<long, Dictionary<int, AlertStatProps>> statusWiseData = new Dictionary<long, Dictionary<int, AlertStatProps>>();
