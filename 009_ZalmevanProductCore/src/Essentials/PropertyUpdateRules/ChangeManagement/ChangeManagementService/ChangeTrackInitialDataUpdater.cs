@@ -452,6 +452,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
                     catch (Exception e)
                     {
                         Log.Exception(e);
+                        // Without the stored rows the group would go in again as version 1; the next sync takes it.
+                        continue;
                     }
 
                     foreach (dynamic contextObject in contextObjects)
