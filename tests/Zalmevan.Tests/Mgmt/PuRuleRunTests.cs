@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Threading;
 using NHibernate.Criterion;
 using Xunit;
@@ -20,7 +23,9 @@ namespace Zalmevan.Tests.Mgmt
         // to the product's subscriber callback, which writes the row to the PuRule log.
         const int RuleId = 7001;
 
-        public PuRuleRunTests(ProductStart start) { }
+        private readonly RealStart real;
+
+        public PuRuleRunTests(ProductStart start, RealStart real) => this.real = real;
 
         // The rule is loaded by the Office 365 start (PuRules.xls into the rule table, its table config from
         // AzureADPuRuleAttributes.xls, PuRule.Initialize into the cache). A stored audit row replayed through the
@@ -65,6 +70,17 @@ namespace Zalmevan.Tests.Mgmt
                 Assert.Equal(90, PuRuleUtil.FindBestDuration(typeof(AccountAudit), typeof(AccountAudit).GetProperty(nameof(AccountAudit.whatTime)), DateTime.UtcNow, 1,
                     default(DateTime), Restrictions.In(nameof(AccountAudit.targetName), new[] { old, recent })));
             }
+        }
+
+        // The rule screen's save (PuRuleApi/Add on the started server) answers whether the rule was saved: a body
+        // without a rule saves nothing and is answered false.
+        [Fact]
+        public void AddWithoutARuleAnswersFalse()
+        {
+            var answer = real.Client.PostAsync("/PuRuleApi/Add", new StringContent("{}", Encoding.UTF8, "application/json")).Result;
+
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+            Assert.Equal("false", answer.Content.ReadAsStringAsync().Result);
         }
 
         static string Read(string path)

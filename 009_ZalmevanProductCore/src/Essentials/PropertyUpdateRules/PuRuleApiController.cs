@@ -58,7 +58,7 @@ public object GetPuRuleEnum()
 
 [AcceptVerbs("POST")]
 [Route("Add")]
-public void Add(CombinedPuRule data)
+public bool Add(CombinedPuRule data)
 {
 
 try
@@ -111,11 +111,12 @@ PuRuleCrud.InsertDerivedAttributesFromPuRule(puRule, new Dictionary<string, int>
 PuRuleApi.PuRuleApi.AddPuRule(puRule,previousTableName);
 
 WriteCombinedPuRuleToExcel(data);
-
+return true;
 }
 catch (Exception ex)
 {
 Log.Exception(ex);
+return false;
 }
 
 }
