@@ -37,7 +37,7 @@ namespace Zalmevan.ActiveDirectory.AD.PersistentObject {
         public virtual int MachineId { get; set; }
         public virtual bool isInAnyGroup { get; set; }
 
-        public virtual bool Id { get; set; }
+        public virtual int Id { get; set; }
         public virtual Guid ParentId { get; set; }
 
         public virtual Guid ms_DS_ConsistencyGUID { get; set; }
