@@ -93,14 +93,15 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Utils
     public class RDCSManagementHelper
     {
         /// <summary>
-        /// A missing attribute gets a fixed blob. A value of exactly 96 bytes as UTF-16 (48
-        /// characters) gets one property appended. Any other value has a flag set in place.
+        /// With isEnable, a missing attribute gets a fixed blob, a value of exactly 96 bytes as
+        /// UTF-16 (48 characters) gets one property appended, and any other value has a flag set in
+        /// place. Without it, only that flag is cleared in place.
         /// </summary>
         public static void SetRDSHostServices(DirectoryEntry userEntry, bool isEnable)
         {
             if (userEntry.Properties["userParameters"].Count == 0)
             {
-                HostServiceIsEmpty(userEntry);
+                if (isEnable) HostServiceIsEmpty(userEntry);
                 return;
             }
             var value = userEntry.Properties["userParameters"][0].ToString();
@@ -109,11 +110,11 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Utils
             // If property value exists for AD user, prepend to the updatedValue
             if (oldValueBytes.Length == 96)
             {
-                HostServiceTsNotConfig(userEntry, oldValueBytes);
+                if (isEnable) HostServiceTsNotConfig(userEntry, oldValueBytes);
             }
             else
             {
-                HostServiceTsIsExist(userEntry, oldValueBytes);
+                HostServiceTsIsExist(userEntry, oldValueBytes, isEnable);
             }
         }
 
@@ -177,7 +178,7 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Utils
         /// bytes. For example, a 24-byte name with an 8-byte value takes 38 bytes. If no entry is
         /// named CtxCfgFlags1, nothing is written.
         /// </summary>
-        private static void HostServiceTsIsExist(System.DirectoryServices.DirectoryEntry userEntry, byte[] oldValue)
+        private static void HostServiceTsIsExist(System.DirectoryServices.DirectoryEntry userEntry, byte[] oldValue, bool isEnable)
         {
             var isUpdated = false;
             using (MemoryStream ms = new MemoryStream(oldValue))
@@ -226,10 +227,11 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Utils
                     if (propertyNameString == "CtxCfgFlags1")
                     {
                         // This moves headerlength to the start of the value. For a first entry
-                        // with a 24-byte name that is 100 + 6 + 24 = 130, so byte 135 gets its low
-                        // bit set and the other bits are kept.
+                        // with a 24-byte name that is 100 + 6 + 24 = 130, so byte 135, a hex
+                        // digit, gets its low bit set (or cleared) and the other bits are kept.
                         headerlength = headerlength + 6 + proprtynamelength;
-                        oldValue[headerlength + 5] |= 1;
+                        var flagDigit = Convert.ToInt32(((char)oldValue[headerlength + 5]).ToString(), 16);
+                        oldValue[headerlength + 5] = (byte)(isEnable ? flagDigit | 1 : flagDigit & ~1).ToString("x")[0];
                         userEntry.Properties["userParameters"].Clear();
                         userEntry.CommitChanges();
 
