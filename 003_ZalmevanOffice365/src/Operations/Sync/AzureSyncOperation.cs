@@ -192,7 +192,7 @@ namespace Zalmevan.Office365.Operations.Sync
         {
             this.totalChanges = totalChanges;
             message = errorMessage;
-            timeTaken = DateTime.UtcNow.Subtract(startTime).Ticks;
+            timeTaken = (long) DateTime.UtcNow.Subtract(startTime).TotalSeconds;
             operationStatus = false;
             Update();
         }
