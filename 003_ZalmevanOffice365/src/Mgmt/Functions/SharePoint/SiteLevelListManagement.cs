@@ -1229,13 +1229,13 @@ namespace Zalmevan.Office365.Mgmt.Functions.SharePoint
         }
 
         /// <summary>
-        /// Runs the batch and then disposes the context. Failures surface as exceptions, never as
-        /// false.
+        /// Runs the batch. Failures surface as exceptions, never as false. The context is not
+        /// disposed: clientContext, getterClientContext and the contexts kept for Execute() take
+        /// further loads, writes and executes after a batch.
         /// </summary>
         private bool ExecuteClientContext(ClientContext clientContext)
         {
             clientContext.ExecuteQuery();
-            clientContext.Dispose();
             return true;
         }
 
