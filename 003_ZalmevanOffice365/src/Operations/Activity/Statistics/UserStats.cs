@@ -521,8 +521,8 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics {
                                     }
                                 };
                                 // The group goes into unsavedQueryRules rather than into
-                                // reportRules.
-                                reportDetails.unsavedQueryRules = queryRule;
+                                // reportRules, ANDed with the group of any earlier such condition.
+                                reportDetails.unsavedQueryRules = reportDetails.unsavedQueryRules == null ? queryRule : QueryGenerator.CombineQueryRulesListToSingleQueryRule(new List<QueryRule> { reportDetails.unsavedQueryRules, queryRule }, CriteriaType.AND, false);
                             }
                         } else {
                             reportRules.Add(new ReportRule() {
