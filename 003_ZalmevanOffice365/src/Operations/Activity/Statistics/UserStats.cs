@@ -492,7 +492,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics {
                             List<string> ids = ((JArray)item[2]).ToObject<List<string>>();
                             Common.Utils.Log.Enabled($"ListValue:{ids.ToJsonString(false)}  NullFound: {ids.Contains(null)}");
                             // A null in the list cannot be matched by contains_one_of_multiple
-                            // alone. When one is present, a group is built instead, holding an
+                            // alone. When one is present, an OR group is built instead, holding an
                             // equal-to-null rule and a contains rule over the values.
                             if (!ids.Contains(null)) {
                                 reportRules.Add(new ReportRule() {
@@ -502,7 +502,7 @@ namespace Zalmevan.Office365.Operations.Activity.Statistics {
                                 });
                             } else {
                                 QueryRule queryRule = new QueryRule() {
-                                    type = QueryRule.RuleType.GROUP,
+                                    type = (int)CriteriaType.OR,
                                     expression = new List<QueryRule>() {
                                         new QueryRule() {
                                             type = QueryRule.RuleType.RULE,
