@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using NHibernate.Criterion;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -72,6 +73,19 @@ namespace Zalmevan.Tests.Office365
 
                 var os = JObject.FromObject(CacheManager.Get<Dictionary<string, object>>($"{tenantId}-o365-report-db-exch-{nameof(ClientSoftwareOSSummary)}")["data"]);
                 Assert.Equal(4, (long?)os["Windows"]?["SUMMARY"]);
+            }
+        }
+
+        // A tenant's client OS scorecard for a day holds one row for each operating system.
+        [Fact]
+        public void ScorecardKeepsEveryOperatingSystemOfADay()
+        {
+            var tenantId = Random.Shared.Next(1000, int.MaxValue);
+            using (DelegationContext.App)
+            {
+                foreach (var name in new[] { "Windows", "macOS" })
+                    Assert.True(DBService.Insert(new ScorecardClientOS { TenantId = tenantId, Date = DateTime.Today, Name = name, UserCount = 2 }));
+                Assert.Equal(2, DBService.FetchDatabaseItems<ScorecardClientOS>(Restrictions.Eq("TenantId", tenantId)).Count());
             }
         }
     }

@@ -17,14 +17,14 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         public virtual int DisplayOrder { get; set; }
 
         /// <summary>
-        /// Equality rests only on TenantId and Date. Name and UserCount are ignored, and a
+        /// Equality rests on TenantId, Date and Name, the composed key. UserCount is ignored, and a
         /// non-matching type throws on the cast.
         /// </summary>
         public override bool Equals(Object obj)
         {
             ScorecardClientOS row = (ScorecardClientOS)obj;
 
-            if (row?.TenantId == this.TenantId && row?.Date == this.Date)
+            if (row?.TenantId == this.TenantId && row?.Date == this.Date && row?.Name == this.Name)
             {
                 return true;
             }
@@ -32,11 +32,11 @@ namespace Zalmevan.Office365.Operations.Reporter.ReportingWebService.ReportObjec
         }
 
         /// <summary>
-        /// Hash comes from the same "TenantId|Date" string used for equality.
+        /// Hash comes from the same "TenantId|Date|Name" string used for equality.
         /// </summary>
         public override int GetHashCode()
         {
-            var type = new List<Object> { this.TenantId, this.Date };
+            var type = new List<Object> { this.TenantId, this.Date, this.Name };
             return string.Join("|", type).GetHashCode();
         }
     }
