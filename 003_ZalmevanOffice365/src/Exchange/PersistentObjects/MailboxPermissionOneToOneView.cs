@@ -37,7 +37,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         public virtual int RecipientType { get; set; }
         public virtual long RecipientTypeDetails { get; set; }
         public virtual bool IsMailboxEnabled { get; set; }
-        public virtual bool accountEnabled { get; set; }
+        public virtual bool? accountEnabled { get; set; }
         public virtual string city { get; set; }
         public virtual string companyName { get; set; }
         public virtual string country { get; set; }
@@ -59,18 +59,18 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         public virtual string surname { get; set; }
         public virtual string telephoneNumber { get; set; }
         public virtual string userType { get; set; }
-        public virtual int manager { get; set; }
-        public virtual int directReports { get; set; }
-        public virtual int members { get; set; }
-        public virtual int memberOf { get; set; }
+        public virtual int? manager { get; set; }
+        public virtual int? directReports { get; set; }
+        public virtual int? members { get; set; }
+        public virtual int? memberOf { get; set; }
         public virtual BitArrayDynamic<LicenseHoldingType> licenseMask { get; set; }
-        public virtual int licenseCount { get; set; }
-        public virtual bool noPasswordExpiry { get; set; }
-        public virtual bool weakPassword { get; set; }
+        public virtual int? licenseCount { get; set; }
+        public virtual bool? noPasswordExpiry { get; set; }
+        public virtual bool? weakPassword { get; set; }
         public virtual string aad_originalUserPrincipalName { get; set; }
         public virtual BitArrayDynamic<DirectoryRoleTemplatesInfo> roleFlags { get; set; }
-        public virtual bool isLicensed { get; set; }
-        public virtual bool hasPhoto { get; set; }
+        public virtual bool? isLicensed { get; set; }
+        public virtual bool? hasPhoto { get; set; }
         public virtual string photo48 { get; set; }
         public virtual string photo96 { get; set; }
         public virtual string thumbnailPhoto { get; set; }
@@ -78,7 +78,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         public virtual string externalDomain { get; set; }
         public virtual bool isGuestUser { get; set; }
 
-        public virtual Guid objectId { get; set; }
+        public virtual Guid? objectId { get; set; }
         public virtual bool userAadIsDeleted { get; set; }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Zalmevan.Office365.Exchange.PersistentObjects
         public virtual string passwordPolicies { get; set; }
         public virtual string userProvisioningErrors { get; set; }
         public virtual string userProxyAddresses { get; set; }
-        public virtual int objectType { get; set; }
+        public virtual int? objectType { get; set; }
         public virtual string sipProxyAddress { get; set; }
         public virtual string userUsageLocation { get; set; }
         public virtual BitArrayDynamic<DirectoryRoleTemplatesInfo> managementRoleFlags { get; set; }
