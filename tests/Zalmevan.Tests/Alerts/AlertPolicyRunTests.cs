@@ -132,6 +132,14 @@ namespace Zalmevan.Tests.Alerts
                 Assert.Equal(now.AddMinutes(-150), alert.startDateTime, TimeSpan.FromSeconds(1));
                 Assert.Equal(now.AddMinutes(-100), alert.endDateTime, TimeSpan.FromSeconds(1));
             }
+
+            // The policies overview (api/alerts/policy/overview) counts that alert for its policy.
+            using (MicroserviceContext.ForProduct(1))
+            using (DelegationContext.User(Admin.id))
+            {
+                var overview = (Dictionary<string, object>)new AlertsController().GetAlertPoliciesOverView();
+                Assert.Equal(1, ((Dictionary<long, Dictionary<int, AlertStatProps>>)overview["PolicyWiseAlertStatus"])[policy.id][-1].count);
+            }
         }
 
         // A policy that mails its alerts to one recipient (its notify profile's e-mail channel, as the policy screen

@@ -1328,6 +1328,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                 case ComparisonOperator.END_WITH_IC:
                     return Restrictions.InsensitiveLike(property, "%" + value);
                 case ComparisonOperator.GT:
+                case ComparisonOperator.GreaterThan:
                     if (typeof(BitArray) == value.GetType())
                     {
                         var camelCasedProperty = property.CamelCaseToUnderscroreCase();
@@ -1342,16 +1343,20 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                     else
                         return Restrictions.Gt(property, value);
                 case ComparisonOperator.GE:
+                case ComparisonOperator.GreaterThanEqualTo:
+                case ComparisonOperator.GreaterThanOrEqualTo:
                     if (valueProperty != null)
                         return Restrictions.GeProperty(property, valueProperty);
                     else
                         return Restrictions.Ge(property, value);
                 case ComparisonOperator.LT:
+                case ComparisonOperator.LesserThan:
                     if (valueProperty != null)
                         return Restrictions.LtProperty(property, valueProperty);
                     else
                         return Restrictions.Lt(property, value);
                 case ComparisonOperator.LE:
+                case ComparisonOperator.LesserThanOrEqualTo:
                     if (valueProperty != null)
                         return Restrictions.LeProperty(property, valueProperty);
                     else
@@ -1412,6 +1417,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting
                                 "({{alias}}.{0} | {1}) as bitWiseOrResult".FormatWith(propertyAsType, ToSqlInteger(value)),
                                 new[] { "bitWiseOrResult" }, new[] { NHibernateUtil.Int64 })), value);
                 case ComparisonOperator.IN:
+                case ComparisonOperator.In:
                     return Restrictions.In(property, (object[])value);
                 case ComparisonOperator.NOT_START_WITH:
                     return Restrictions.Not((Restrictions.Like(property, value + "%")));
