@@ -20,7 +20,7 @@ public class AdvancedRetentionExecutor
     private string tableName; // parent table
     private bool isChild;
     List<string> indexList;
-    List<string> foreignKeyDefinitions;
+    IList<string> foreignKeyDefinitions;
     private AdvancedRetentionExecutor(string tName, bool isChildTable)
     {
         tableName = tName; isChild = isChildTable;
@@ -47,7 +47,7 @@ WHERE p.confrelid = CAST(:tName AS regclass)
     /// </summary>
     /// <param name="tName"></param>
     /// <returns></returns>
-    private static List<string> GetFkDefinition(string tName)
+    private static IList<string> GetFkDefinition(string tName)
     {
         try
         {
@@ -61,7 +61,7 @@ JOIN pg_namespace n ON n.oid = c.connamespace
 
 WHERE conrelid = CAST(:tName AS regclass)
   AND contype = 'f' ";
-            var childResult = (List<string>)DBService.GetSession().CreateSQLQuery(childsql).SetParameter("tName", tName).List<string>();
+            var childResult = DBService.GetSession().CreateSQLQuery(childsql).SetParameter("tName", tName).List<string>();
 
             return childResult;
         }

@@ -1068,7 +1068,7 @@ namespace Zalmevan.ProductCore.Essentials.Alerting
                 // Only the recipient and policy pairs that the filter keeps are summarised
                 if (policyFilter != null)
                 {
-                    List<AlertPolicyToRecipient> keptPolicyToRecipients = policyFilter(emailToAlertIds.Concat(teamsToAlertIds).SelectMany(entry => entry.Value.Select(alertPolicyId => new AlertPolicyToRecipient(alertPolicyId, entry.Key))).ToList(), dateValue);
+                    HashSet<AlertPolicyToRecipient> keptPolicyToRecipients = new HashSet<AlertPolicyToRecipient>(policyFilter(emailToAlertIds.Concat(teamsToAlertIds).SelectMany(entry => entry.Value.Select(alertPolicyId => new AlertPolicyToRecipient(alertPolicyId, entry.Key))).ToList(), dateValue));
                     foreach (KeyValuePair<string, List<long>> recipientToAlertIds in emailToAlertIds.Concat(teamsToAlertIds))
                         recipientToAlertIds.Value.RemoveAll(alertPolicyId => !keptPolicyToRecipients.Contains(new AlertPolicyToRecipient(alertPolicyId, recipientToAlertIds.Key)));
                 }
