@@ -16,15 +16,9 @@ namespace Zalmevan.Tests.Database
     {
         public PatchStepTests(ProductStart start) { }
 
-        // The 6.0.0.4 patch step puts the colon after "BooleanTransformer_Type" in the stored attribute rows:
-        // "BooleanTransformer_TypeYesNo" is stored again as "BooleanTransformer_Type:YesNo".
-        [Fact]
-        public void TheTransformerStepStoresTheColonInTheAttributeRows()
-        {
-            Assert.Equal(new[] { "BooleanTransformer_Type:YesNo" }, RunTransformerStep(1));
-        }
-
-        // More attribute rows to mend than one page of the fetch (1000): every one of them gets the colon.
+        // The 6.0.0.4 patch step puts the colon after "BooleanTransformer_Type" in the stored attribute rows
+        // ("BooleanTransformer_TypeYesNo" is stored again as "BooleanTransformer_Type:YesNo"), in every one of them when
+        // there are more than one page of the fetch (1000).
         [Fact]
         public void TheTransformerStepMendsEveryAttributeRowPastTheFirstThousand()
         {
