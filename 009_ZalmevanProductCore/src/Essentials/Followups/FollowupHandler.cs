@@ -46,6 +46,7 @@ namespace Zalmevan.ProductCore.Essentials.Followups
                 rule.id = SequenceIdGenerator.GetNextInt<FollowupRule>();
             rule.callBackClass = methodInfo.DeclaringType.FullName;
             rule.callBackMethod = methodInfo.Name;
+            rule.dynamicProperties = dynamicProperties ?? rule.dynamicProperties;
             DBService.Insert(rule);
             return rule.id;
         }
@@ -103,7 +104,10 @@ namespace Zalmevan.ProductCore.Essentials.Followups
                     nextExecution = DateTime.Today.AddDays(followupRule.frequencies[0].GetNoOfDaysToAdd()),
                     frequencyNo = 1,
                     isActive = true,
-                    dynamicProperties = dynamicProperties,
+                    // The rule's global properties come first, and the instance's own properties
+                    // replace any of the same name.
+                    dynamicProperties = followupRule.dynamicProperties == null ? dynamicProperties
+                        : followupRule.dynamicProperties.AddRange(dynamicProperties ?? new Dictionary<string, object>()),
                 };
 
                 // DateTime is immutable and the result of Add is discarded, so nextExecution stays

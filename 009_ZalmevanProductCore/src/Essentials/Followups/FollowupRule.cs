@@ -10,7 +10,8 @@ using NHibernate.Mapping.ByCode.Conformist;
 namespace Zalmevan.ProductCore.Essentials.Followups
 {
     /// <summary>
-    /// A persisted followup rule. frequencies and mailSettings are stored as JSON columns.
+    /// A persisted followup rule. frequencies, mailSettings and dynamicProperties are stored as
+    /// JSON columns.
     /// </summary>
     public class FollowupRule
     {
@@ -28,6 +29,11 @@ namespace Zalmevan.ProductCore.Essentials.Followups
         public virtual string defaultReferId { get; set; }
         public virtual bool isActive { get; set; }
         public virtual Dictionary<int, MailTemplateSettings> mailSettings { get; set; }
+        /// <summary>
+        /// The rule's global properties given to FollowupHandler.AddRule. ScheduleFollowups puts
+        /// them into every instance's dynamicProperties.
+        /// </summary>
+        public virtual Dictionary<string, object> dynamicProperties { get; set; }
         /// <summary>
         /// InitMailSettings sets this to true whenever the user content is not empty.
         /// </summary>
@@ -91,6 +97,11 @@ namespace Zalmevan.ProductCore.Essentials.Followups
             Property(x => x.frequencies, map=>
             {
                 map.Type<AutomatedDataCollection.JsonCustomNhibernateType.JsonType<List<FollowupInfo>>>();
+                map.Column(col => col.SqlType("json"));
+            });
+            Property(x => x.dynamicProperties, map =>
+            {
+                map.Type<AutomatedDataCollection.JsonCustomNhibernateType.JsonType<Dictionary<string, object>>>();
                 map.Column(col => col.SqlType("json"));
             });
         }
