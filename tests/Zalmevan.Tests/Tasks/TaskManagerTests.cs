@@ -81,5 +81,23 @@ namespace Zalmevan.Tests.Tasks
                 Assert.NotNull(DBService.FetchDatabaseFirstItem<ManagementSubTask>(Restrictions.Eq("executionId", subTask.executionId)));
             }
         }
+
+        // A sub-task stored while its first step is still in progress, as a management run stores it when it moves on
+        // to the next item or pauses, then logs its next step: that step becomes the current one and the first stays filed.
+        [Fact]
+        public void SubTaskStoredMidStepLogsItsNextStep()
+        {
+            using (DelegationContext.App)
+            using (var context = new ManagementTaskContext(0, 0))
+            {
+                var subTask = new ManagementSubTask { executionId = context.executionId, subTaskId = 1, updateTime = DateTime.UtcNow, executedItemLog = new() };
+                subTask.AddExecutionLog(1, "1", "First step", 1, (int)ActionExecutionStatus.inProgress, false, 0);
+                subTask.Persist();
+                subTask.AddExecutionLog(2, "2", "Second step", 1, (int)ActionExecutionStatus.inProgress, false, 0);
+
+                Assert.Equal(2, subTask.currentExecutionLog.sequenceId);
+                Assert.Equal(1, subTask.executedItemLog["1|0"].sequenceId);
+            }
+        }
     }
 }

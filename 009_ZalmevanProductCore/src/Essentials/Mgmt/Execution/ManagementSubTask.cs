@@ -330,13 +330,13 @@ namespace Zalmevan.ProductCore.Essentials.Mgmt.Execution
                                     int executionStatus, bool isPending, int subSequenceId, bool isFromAction = false, bool dependencyExecution = false)
         {
             // The finished log is saved and filed under "sequenceId|subSequenceId" before a new
-            // one replaces it. Dictionary.Add throws if the same pair was filed already, so each
-            // pair must be logged only once. Dependency executions keep updating the same log, so
-            // nothing is filed for them.
+            // one replaces it. Persist may have filed it under that key already, so the entry is
+            // set rather than added. Dependency executions keep updating the same log, so nothing
+            // is filed for them.
             if ((currentExecutionLog != null) && !dependencyExecution)
             {
                 DBService.TryInsertOrUpdate(currentExecutionLog);
-                executedItemLog.Add($"{currentExecutionLog.sequenceId}|{currentExecutionLog.subSequenceId}", currentExecutionLog);
+                executedItemLog[$"{currentExecutionLog.sequenceId}|{currentExecutionLog.subSequenceId}"] = currentExecutionLog;
             }
 
             if (isFromAction)
