@@ -7,7 +7,9 @@ using Zalmevan.Configurations.Entities;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.Essentials.CallContext;
 using Zalmevan.ProductCore.Essentials.Delegation;
+using Zalmevan.ProductCore.Essentials.Maintenance;
 using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config;
+using Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Schema;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Controller;
 using Zalmevan.ProductCore.Essentials.PropertyNotifications.Templating;
@@ -111,6 +113,20 @@ namespace Zalmevan.Tests.Notifications
             {
                 ObjectUsageMonitorMetaInfo.AddMetaInfo(name, new HashSet<string> { "Zalmevan.Tests.Notifications.Policy" }, new HashSet<string> { "Zalmevan.Tests.Notifications.Group" });
                 Assert.Equal("Zalmevan.Tests.Notifications.Group", DBService.FetchDatabaseFirstItem<ObjectUsageMonitorMetaInfo>(Restrictions.Eq("Name", name)).BackTrackOn);
+            }
+        }
+
+        // A usage monitor entry, as a notification template registers one for its report's model, whose used-on type
+        // is not a known persistent model: the monitored type's configuration is still loaded.
+        [Fact]
+        public void AUsageMonitorEntryUsedOnAnUnknownTypeIsLoaded()
+        {
+            using (DelegationContext.App)
+            {
+                ObjectUsageMonitorMetaInfo.AddMetaInfo(typeof(ProductDriveConsumption).FullName,
+                    new HashSet<string> { "Zalmevan.Tests.Notifications.Unknown" + Guid.NewGuid().ToString("N") }, new HashSet<string>(),
+                    MonitoringType.Manual, false);
+                Assert.True(ObjectUsageMonitorConfig.IsObjectConfigExists(typeof(ProductDriveConsumption), false));
             }
         }
     }

@@ -176,10 +176,10 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
                             CreateRequiredTables(config, metaInfos[persistentModelName], isStartUpInitialize);
                             config.UsedOnObjectInfoWithTypesAndCategories = UsedOnObjectConfiguration.GetUsedOnObjectsInfo(modelInfo.PersistentTypeAsType, config.RequiredMapperConfig);
 
-                            // PersistentModelInfo.Get(key) is dereferenced without a null check.
-                            // An unknown used-on name throws here, and the outer catch then stops
-                            // the rest of the loading.
-                            var missedUsedOnObjects = config.UsedOn.Where(key => !config.UsedOnObjectInfoWithTypesAndCategories.ContainsKey(PersistentModelInfo.Get(key).PersistentTypeAsType.FullName)).ToList();
+                            // A used-on name with no persistent type (unknown to
+                            // PersistentModelInfo) has no mapper entry either, so it counts as
+                            // missed.
+                            var missedUsedOnObjects = config.UsedOn.Where(key => !(PersistentModelInfo.Get(key).PersistentTypeAsType is Type usedOnType && config.UsedOnObjectInfoWithTypesAndCategories.ContainsKey(usedOnType.FullName))).ToList();
                             if (config.RequiredMapperConfig && missedUsedOnObjects.Count > 0)
                             {
                                 Log.Error($"Object id mapper config entries missed. Make sure to done the entry on ObjectUsageMonitoring xls. SourceType:{config.TypeName}, MissedUsedOnObjects:{missedUsedOnObjects.ToJsonString(false)}");
