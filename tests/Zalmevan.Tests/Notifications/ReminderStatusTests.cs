@@ -129,5 +129,13 @@ namespace Zalmevan.Tests.Notifications
                 Assert.True(ObjectUsageMonitorConfig.IsObjectConfigExists(typeof(ProductDriveConsumption), false));
             }
         }
+
+        // The summary table of such an entry gives the unknown used-on type one column under the default category.
+        [Fact]
+        public void ASummaryTableUsedOnAnUnknownTypeHasItsColumn()
+        {
+            var config = new ObjectUsageMonitorConfig { Type = typeof(ProductDriveConsumption), UsedOn = new HashSet<string> { "Zalmevan.Tests.Notifications.Unknown" } };
+            Assert.Contains("Unknown", ObjectUsageMonitoringInfo.GetSummaryTableNormalProperties(config, false).Keys);
+        }
     }
 }

@@ -164,9 +164,9 @@ namespace Zalmevan.ProductCore.Essentials.ObjectUsageMonitor.Config
                 string typeName = string.Empty;
                 string propertyNName = string.Empty;
                 Dictionary<string, UsedOnObjectInfo>? categoryCaptionDictionary;
-                // Types with category captions get one column per category. A type with none gets
-                // a single column under the default category.
-                if (usedOnObjectTypetoUsedOnObjectInfo.TryGetValue(PersistentModelInfo.Get(typeFullName).PersistentTypeAsType.FullName, out categoryCaptionDictionary))
+                // Types with category captions get one column per category. A type with none, or
+                // a name with no persistent type, gets a single column under the default category.
+                if (PersistentModelInfo.Get(typeFullName).PersistentTypeAsType is Type usedOnType && usedOnObjectTypetoUsedOnObjectInfo.TryGetValue(usedOnType.FullName, out categoryCaptionDictionary))
                 {
                     foreach (string categoryDisplayName in categoryCaptionDictionary.Keys)
                     {
