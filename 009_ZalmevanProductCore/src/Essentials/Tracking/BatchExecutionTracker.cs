@@ -267,8 +267,9 @@ namespace Zalmevan.ProductCore.Essentials.Tracking
             string identifier = "BatchProgress-Patch-" + InstallationConfig.productVersion + "-" + pluginName;
             ExecutionInfo executionInfo = CacheManager.Get<ExecutionInfo>(identifier);
 
-            // Counts as successful if any module was recorded at all, including failed ones.
-            return executionInfo != null ? executionInfo.status.Count > 0 : false;
+            // Counts as successful if any module was recorded and none of them is left failed
+            // (a negative status).
+            return executionInfo != null ? executionInfo.status.Count > 0 && executionInfo.status.Values.All(status => status >= 0) : false;
         }
         public static ExecutionInfo GetExecutionInfo(string pluginName)
         {
