@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Xunit;
 using Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.Aggregation;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
@@ -26,6 +28,24 @@ namespace Zalmevan.Tests.Dashboards
             var info = new CrunchedStatSouceMappingConfig { reportRules = new List<ReportRule>(), toAppendConditions = "{\"scopeId\":[0,\"scopeId\"]}" };
             Assert.True(InitialSyncStats.CheckReportRule(info, new ScopeStat { scopeId = 1 }, typeof(ScopeRow), new ScopeRow { scopeId = 1 }));
             Assert.True(InitialSyncStats.CheckReportRule(info, new ScopeStat { scopeId = 2 }, typeof(ScopeRow), new ScopeRow { scopeId = 2 }));
+        }
+
+        // The end of a run (InsertAndClearCache) waits for a row of that run that is being prepared, which holds the
+        // run's cache as Prepare locks it, instead of pushing and removing the run's caches under it.
+        [Fact]
+        public void EndOfRunWaitsForTheRowBeingPrepared()
+        {
+            var run = "run-" + Guid.NewGuid().ToString("N");
+            InitialSyncStats.InitializeCache(run);
+            Task end;
+            lock (InitialSyncStats.statsCaches[run])
+            {
+                end = Task.Run(() => InitialSyncStats.InsertAndClearCache(run));
+                Assert.False(end.Wait(500));
+                Assert.True(InitialSyncStats.processedCount.ContainsKey(run));
+            }
+            Assert.True(end.Wait(10000));
+            Assert.False(InitialSyncStats.statsCaches.ContainsKey(run));
         }
     }
 }

@@ -256,7 +256,10 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.A
         {
             if (statsCaches.ContainsKey(executionId))
             {
+                // The run's own cache is locked as Prepare locks it, so a row being prepared
+                // finishes before the caches are pushed and removed.
                 lock (statsCaches)
+                lock (statsCaches[executionId])
                 {
                     PushToBrowser(statsCaches[executionId].Values.ToList(), executionId);
                     if (statsCaches.ContainsKey(executionId)) statsCaches.Remove(executionId);
