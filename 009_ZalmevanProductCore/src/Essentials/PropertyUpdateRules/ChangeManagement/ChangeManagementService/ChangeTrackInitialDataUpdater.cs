@@ -282,7 +282,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
             else
             {
                 // Rows are matched on all primary key columns plus the scope column, which is
-                // given without a table prefix.
+                // taken from the source table, since the target may have a column of that name too.
                 string whereConditions = GetWhereConditions(primaryColumns, scopeName, scopeId);
 
                 string updateSet = string.Join(", ",
@@ -305,7 +305,7 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
 
             whereConditions.Append("WHERE ");
 
-            whereConditions.Append($"{scopeName.CamelCaseToUnderscroreCase()} = {scopeId} ");
+            whereConditions.Append($"source.{scopeName.CamelCaseToUnderscroreCase()} = {scopeId} ");
 
             if (sourceTargetColumn.Count > 0)
             {
