@@ -382,10 +382,6 @@ public class PuRuleUtil
                                 DateTime startTime = duration == 0 ? default : param.endDateTime.AddDays(-duration); 
                                 ResyncForPuRuleProcess(costableEntity.CostingStatusChangeDateTime, param.endDateTime, persistentType, AuditDataSource.UnifiedAuditLog,
                                     AuditDataModule.M365, persistentType.GetProperty("InsertTime"), crit);
-                                // Clearing the change date after the replay means the next resync
-                                // of this entity falls back to the size-based window in the else
-                                // branch.
-                                costableEntity.CostingStatusChangeDateTime = default;
                             }
                             else
                             {
@@ -399,6 +395,12 @@ public class PuRuleUtil
                             }
                         }
                     }
+
+                    // Clearing the change date after every related model is replayed means the
+                    // next resync of this entity falls back to the size-based window in the else
+                    // branch, while this one uses the costing window for all of them.
+                    if (param.entity is IPuRuleCostableEntity resyncedEntity)
+                        resyncedEntity.CostingStatusChangeDateTime = default;
 
                     TriggerEntityTrend(param.entity);
                 }
