@@ -194,8 +194,8 @@ namespace Zalmevan.ProductCore.Essentials.PropertyUpdateRules.ChangeManagement.C
                     // from before the task began writing changes.
                     criteria.Add(Restrictions.Ge(SnapshotConfig.INSERT_TIME, startTime));
                     criteria.Add(Restrictions.In(SnapshotConfig.ATTRIBUTE_NAME, attributes));
-                    // At most 1,000 history rows are read per record model, so a larger batch
-                    // reaches subscribers only in part.
+                    // 1,000 is the page size, not a limit: every matching history row is read,
+                    // one page after another.
                     var snapshots = DBService.FetchDatabaseItemsForType(entityType, criteria, null, 1_000).ToList();
                     var primaryKeyAttributes = AttributesCache.GetPrimaryKeyAttributeList(persistent);
                     var addedItems = ChangeTrackMetaInfo.AddPersistentCriteria(snapshots, out _, true, false);
