@@ -226,6 +226,17 @@ namespace Zalmevan.Tests.Reporting
             }
         }
 
+        // A storage value that a chart card is given in kilobytes (ChartValueTransformer.TransformValue with the
+        // source unit "KB") shows as that many kilobytes: 2 KB is 2,048 bytes, not 2 bytes.
+        [Fact]
+        public void StorageValueInKilobytesShowsAsKilobytes()
+        {
+            var size = new Attributes { attributeId = 880301, persistentModel = "Zalmevan.Tests.StorageModel", attributeName = "usedSize", inputType = "storage-input", clientTransformer = "MemoryUnitTransformer_fromByteToKbMbGb" };
+            AttributesCache.AddAttribute(size.persistentModel, size);
+            using (DelegationContext.App)
+                Assert.Equal("2 KB", ChartValueTransformer.TransformValue(2, AdminAuditReport.ReportId, new ReportDetails(), size, "KB"));
+        }
+
         // A bit-mask column held in a 256-bit wrapper lists one chart value for each set bit, keyed by the bit's
         // index from the high end, as a 128-bit one does.
         [Fact]

@@ -261,9 +261,9 @@ namespace Zalmevan.ProductCore.Essentials.ReportChart {
             if (convertFrom != null && valueAttribute.inputType.EqualsAnyOf("number-input", "storage-input", "time-duration")) {
                 if (valueTransformer.EqualsAnyOf("MemoryUnitTransformer_fromByteToKbMbGb", "MemoryUnitTransformer_fromByteToMB", "MemoryUnitTransformer_fromByteToGB")) {
                     if (Enum.TryParse(Convert.ToString(convertFrom), out MemoryUnitSize convertedMemoryUnit)) {
-                        // BYTES and KB inputs are passed through unchanged. All other units are
+                        // BYTES inputs are passed through unchanged. All other units are
                         // scaled to bytes first, then Convert.ToInt64 rounds to a whole number.
-                        var byteValue = Convert.ToInt64(convertedMemoryUnit.EqualsAnyOf(MemoryUnitSize.BYTES, MemoryUnitSize.KB) ? Convert.ToDouble(value) :
+                        var byteValue = Convert.ToInt64(convertedMemoryUnit.EqualsAnyOf(MemoryUnitSize.BYTES) ? Convert.ToDouble(value) :
                             Convert.ToDouble(value).ConvertToBytes(convertedMemoryUnit));
 
                         return ValueTransformer.ValueTransformer.Transform(reportId, valueAttribute.attributeId, byteValue,
