@@ -13,6 +13,7 @@ using Zalmevan.ProductCore.Essentials.Delegation;
 using Zalmevan.ProductCore.Essentials.ReportChart;
 using Zalmevan.ProductCore.Essentials.Reporting;
 using Zalmevan.ProductCore.Essentials.Reporting.Configuration;
+using Zalmevan.ProductCore.Essentials.Reporting.Filter;
 using Zalmevan.ProductCore.Essentials.Wrappers.BitArrayWrappers;
 using Zalmevan.ProductCore.Persistence;
 using Zalmevan.ProductCore.Persistence.Extensions.Paging;
@@ -235,6 +236,20 @@ namespace Zalmevan.Tests.Reporting
             AttributesCache.AddAttribute(size.persistentModel, size);
             using (DelegationContext.App)
                 Assert.Equal("2 KB", ChartValueTransformer.TransformValue(2, AdminAuditReport.ReportId, new ReportDetails(), size, "KB"));
+        }
+
+        // A rule list whose second rule holds a date that can't be read (CustomFilterHelper.GetRestriction) fails
+        // instead of giving back the first rule alone, which would match the rows that the second one leaves out.
+        [Fact]
+        public void RestrictionWithAnUnreadableLaterRuleFails()
+        {
+            AdminAuditReport.Define();
+            using (DelegationContext.App)
+                Assert.ThrowsAny<Exception>(() => CustomFilterHelper.GetRestriction<AccountAudit>(new List<ReportRule>
+                {
+                    ReportRule.Create<AccountAudit>("targetName", ComparisonOperator.EQ, "restriction-target"),
+                    ReportRule.Create<AccountAudit>("whatTime", ComparisonOperator.GT, "not a date")
+                }));
         }
 
         // A bit-mask column held in a 256-bit wrapper lists one chart value for each set bit, keyed by the bit's

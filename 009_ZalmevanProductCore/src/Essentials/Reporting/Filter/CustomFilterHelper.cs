@@ -445,7 +445,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
 
         /// <summary>
         /// ANDs all rules that map to a property of T into one criterion. Returns null when no rule
-        /// applies; on error the criterion built so far is returned.
+        /// applies; errors are logged and rethrown, so no criterion missing a rule is returned.
         /// </summary>
         public static ICriterion GetRestriction<T>(List<ReportRule> reportRules)
         {
@@ -477,6 +477,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Filter
             catch(Exception ex)
             {
                 Log.Exception(ex, reportRules.ToJsonString() ?? "");
+                throw;
             }
 
             return abstractCriteria;
