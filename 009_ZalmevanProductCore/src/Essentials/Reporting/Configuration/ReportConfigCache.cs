@@ -538,13 +538,14 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
 
         /// <summary>
         /// The persist parameter is never read in this method. Every call only updates the
-        /// in-memory dictionaries.
+        /// in-memory dictionaries. Only shared (profile 0) reports are filed by product name;
+        /// per-user copies stay under their profile id.
         /// </summary>
         public static void Put(ReportConfig info, bool persist = true)
         {
             try
             {
-                if (!ProductName.IsNullOrEmpty())
+                if (!ProductName.IsNullOrEmpty() && info.profileId == 0)
                 {
                     var productName = ProductName;
                     // The installation's Office 365 product name is mapped to the shared constant,
