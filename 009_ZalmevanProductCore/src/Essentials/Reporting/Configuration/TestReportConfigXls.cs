@@ -1582,9 +1582,9 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
             {
                 if (childViewDetailData.NotContainsKey(tab.configTypeId))
                 {
-                    childViewDetailData[tab.configTypeId] = new ChildViewDetail();
-
-                    var childViewDetail = childViewDetailData[tab.configTypeId];
+                    // The view is stored only once it is filled, so a lookup that throws below
+                    // leaves no half-filled entry for a later visit.
+                    var childViewDetail = new ChildViewDetail();
                     // The view name comes from the default filter cache; a view id missing there
                     // throws and the view is skipped by the catch.
                     var highlightedTab = ReportConfigCache.defaultFilterCache[tab.configTypeId];
@@ -1597,6 +1597,7 @@ namespace Zalmevan.ProductCore.Essentials.Reporting.Configuration
                     childViewDetail.persistentModel = reports[parentReportId].persistentModel;
                     childViewDetail.presentInTheseReportIds = new List<string>();
                     childViewDetail.presentInTheseParentReportIds = new List<int>();
+                    childViewDetailData[tab.configTypeId] = childViewDetail;
                 }
                 childViewDetailData[tab.configTypeId].presentInTheseParentReportIds.Add(superParentReportId);
                 if (!childViewDetailData[tab.configTypeId].presentInTheseReportIds.Contains($"{groupId}/{parentReportId}"))
