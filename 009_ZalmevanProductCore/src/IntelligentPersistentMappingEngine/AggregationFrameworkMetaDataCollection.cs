@@ -697,7 +697,7 @@ public class AggregationFrameWorkMetaDataCollection
                     {
                         id = AttributesCache.GetAttributeInfo(className, propertyName).attributeId,
                         propertyName = propertyName,
-                        condition = (int)ComparisonOperator.StartsWith,
+                        condition = (int)ComparisonOperator.EndsWith,
                         value = patterNValue
                     };
                 else if (patterNValue.EndsWith("%"))
@@ -705,7 +705,7 @@ public class AggregationFrameWorkMetaDataCollection
                     {
                         id = AttributesCache.GetAttributeInfo(className, propertyName).attributeId,
                         propertyName = propertyName,
-                        condition = (int)ComparisonOperator.EndsWith,
+                        condition = (int)ComparisonOperator.StartsWith,
                         value = patterNValue
                     };
                 else return null;

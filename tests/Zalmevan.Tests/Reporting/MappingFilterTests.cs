@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using NHibernate.Criterion;
 using Xunit;
+using Zalmevan.Common.Constants;
+using Zalmevan.ProductCore.IntelligentPersistentMappingEngine;
 using Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine;
+using Zalmevan.Tests.Start;
 
 namespace Zalmevan.Tests.Reporting
 {
@@ -43,6 +46,24 @@ namespace Zalmevan.Tests.Reporting
             Assert.True(output.isSucess);
             Assert.IsType<CountProjection>(output.alternativeProjection);
             Assert.Contains("alt_mailboxId", output.alternativeProjection.ToString());
+        }
+    }
+
+    [Collection("Product start")]
+    public class MappingFilterRuleTests
+    {
+        public MappingFilterRuleTests(ProductStart start) { }
+
+        // The filter a summary table was filled under is kept as report rules: a like pattern with its wildcard in
+        // front matches the texts that end with the rest, and one with its wildcard at the end those that start with it.
+        [Fact]
+        public void OneSidedLikeFilterKeepsItsDirection()
+        {
+            AdminAuditReport.Define();
+            Assert.Equal((int)ComparisonOperator.EndsWith,
+                AggregationFrameWorkMetaDataCollection.gerReportRuleFromICriterion(Restrictions.Like("targetName", "%@example.com"), AdminAuditReport.Model).condition);
+            Assert.Equal((int)ComparisonOperator.StartsWith,
+                AggregationFrameWorkMetaDataCollection.gerReportRuleFromICriterion(Restrictions.Like("targetName", "admin%"), AdminAuditReport.Model).condition);
         }
     }
 }
