@@ -700,9 +700,9 @@ namespace Zalmevan.ProductCore.IntelligentPersistentMappingEngine.NewEngine
                 if (whenTrueProjection == null) return new ProjectionOutput();
                 tempProjectionInput.projection = whenFalse;
                 ProjectionOutput whenFalseProjectionOutput = projectionTransformers[whenFalse.GetType().Name](tempProjectionInput);
-                if (whenFalseProjectionOutput == null) return new ProjectionOutput();
+                if (whenFalseProjectionOutput?.alternativeProjection == null) return new ProjectionOutput();
 
-                ConditionalProjection _projection = new ConditionalProjection(criterionResult.alternativeCriteiron, whenTrue, whenFalse);
+                ConditionalProjection _projection = new ConditionalProjection(criterionResult.alternativeCriteiron, whenTrueProjection, whenFalseProjectionOutput.alternativeProjection);
 
                 return new ProjectionOutput() { alternativeProjection = _projection, isSucess = true };
             }
