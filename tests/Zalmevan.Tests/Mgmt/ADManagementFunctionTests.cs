@@ -10,6 +10,7 @@ using Zalmevan.ActiveDirectory.AD.PersistentObject;
 using Zalmevan.ActiveDirectory.ADEntities;
 using Zalmevan.ActiveDirectory.Constants;
 using Zalmevan.ActiveDirectory.Controllers;
+using Zalmevan.ActiveDirectory.Mgmt.Functions;
 using Zalmevan.ActiveDirectory.Operations.Setup.Tenant;
 using Zalmevan.ProductCore.Authentication;
 using Zalmevan.ProductCore.DataBase;
@@ -190,6 +191,30 @@ namespace Zalmevan.Tests.Mgmt
                 new Row { ["activedirectory.user:userchangepwdatnxtlogon"] = false });
             Assert.True((bool)detail["isSuccess"], detail.ToJsonString());
             Assert.NotEqual("0", Find("(sAMAccountName=" + name + ")").Properties["pwdLastSet"][0].ToString());
+        }
+
+        /// <summary>
+        /// A password expiry date that has passed, set through the users' management class, expires the password at once:
+        /// pwdLastSet at the domain controller holds 0, one of the two values (0, -1) a domain controller takes for it.
+        /// </summary>
+        [Fact]
+        public void PassedPasswordExpiryDateExpiresThePassword()
+        {
+            var domainId = AddedDomain();
+            var name = "hugo" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.True((bool)Run(2016103, 201501, new Row(), new Row
+            {
+                ["activedirectory.tenant:id"] = domainId, ["activedirectory.user:givenname"] = "Hugo", ["activedirectory.user:displayname"] = "Hugo " + name,
+                ["activedirectory.user:userprincipalname"] = name + "@corp.example.local", ["activedirectory.user:samaccountname"] = name,
+                ["activedirectory.user:password"] = "Hugo#Pass12", ["activedirectory.user:useroupath"] = "LDAP://corp.example.local/OU=Sales," + Domain,
+                ["activedirectory.user:accountdisabled"] = false
+            })["isSuccess"]);
+            Assert.NotEqual("0", Find("(sAMAccountName=" + name + ")").Properties["pwdLastSet"][0].ToString());
+
+            using (new SignedInRequest(Admin.id))
+            using (MicroserviceContext.ForProduct(101))
+                new ADUserManagement(new ADTenantMgmt(domainId), "CN=Hugo " + name + ",OU=Sales," + Domain, name).PwdSetExpiryDate(DateTime.Now.AddDays(-1));
+            Assert.Equal("0", Find("(sAMAccountName=" + name + ")").Properties["pwdLastSet"][0].ToString());
         }
 
         /// <summary>

@@ -588,12 +588,14 @@ namespace Zalmevan.ActiveDirectory.Mgmt.Functions
             result = ADCommonMgmtFunctions.GetObjectDetails(directoryEntry, "ADUsers", userId, SyncObjectName).searchResultValue;
             if (result != null)
             {
-                // The date is stored in pwdLastSet at once, not through the staged actions. A user
-                // that cannot be found is only logged.
-                long fileTimeExpiration = expirationDate.ToFileTime();
+                // pwdLastSet is written at once, not through the staged actions. A user that cannot
+                // be found is only logged. The directory takes only 0 or -1 here: a date that has
+                // come expires the password now (0); a later one stamps it as just set (-1), so it
+                // expires after the domain's maximum password age.
+                int pwdLastSet = expirationDate.ToUniversalTime() <= DateTime.UtcNow ? 0 : -1;
                 using (DirectoryEntry realTimeData = result.GetDirectoryEntry())
                 {
-                    realTimeData.Properties["pwdLastSet"].Value = fileTimeExpiration;
+                    realTimeData.Properties["pwdLastSet"].Value = pwdLastSet;
                     realTimeData.CommitChanges();
                 }
             }
