@@ -31,5 +31,29 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal(1, after.totalItemComputed);
             Assert.Equal(0, after.unreadItemCountComputed);
         }
+
+        // A sent message's SPF verdict was never counted (the header counters count received mail only), so taking the
+        // message out of the mailbox's totals leaves the SPF counter where it was.
+        [Fact]
+        public void SentMessageOfADeletedFolderLeavesTheHeaderCounters()
+        {
+            var stats = Stats(new MailboxStats { totalItemComputed = 1, sentItems = 1 });
+            var cache = new ExchangeDataCache();
+
+            new ComputeFolderStat().RemovedMessageStatForDeletedFolder(new MailboxMessages { isRead = true, deliveryStatus = (int)DeliveryStatus.Sent, spf = (int)Header_SpfResult.SpfPass }, stats.cacheId, cache);
+
+            Assert.Equal(0, cache.Get<MailboxStats>(stats.cacheId).spfPass);
+        }
+
+        /// <summary>A mailbox's totals, stored in the table cache under a mailbox of their own.</summary>
+        private static MailboxStats Stats(MailboxStats stats)
+        {
+            stats.tenantId = Random.Shared.Next(100_000, 1_000_000);
+            stats.mailboxId = Guid.NewGuid();
+            stats.mailboxStatType = 1;
+            using (DelegationContext.App)
+                Assert.True(TableCache.Put(stats, false));
+            return stats;
+        }
     }
 }

@@ -1157,284 +1157,286 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                         thisMailboxStat.sensitivityLevel_confidential--;
                     }
 
-                    // These header counters are subtracted whatever the delivery state, while
-                    // UpdateStats added them only for received messages; a sent message here can
-                    // push them below zero.
-                    if (FetchedObj.spf == (int)Header_SpfResult.SpfPass)
+                    // Like UpdateStats, these header counters are taken out only for received
+                    // messages, the only ones it added them for.
+                    if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Received)
                     {
-                        thisMailboxStat.spfPass--;
-                    }
-                    else if (FetchedObj.spf == (int)Header_SpfResult.SpfFail)
-                    {
-                        thisMailboxStat.spfFail--;
-                    }
-                    else if (FetchedObj.spf == (int)Header_SpfResult.SpfSoftFail)
-                    {
-                        thisMailboxStat.spfSoftfail--;
-                    }
-                    else if (FetchedObj.spf == (int)Header_SpfResult.SpfNeutral)
-                    {
-                        thisMailboxStat.spfNeutral--;
-                    }
-                    else if (FetchedObj.spf == (int)Header_SpfResult.SpfNone)
-                    {
-                        thisMailboxStat.spfNone--;
-                    }
-                    else if (FetchedObj.spf == (int)Header_SpfResult.SpfTempError)
-                    {
-                        thisMailboxStat.spfTemperror--;
-                    }
-                    else if (FetchedObj.spf == (int)Header_SpfResult.SpfPermerror)
-                    {
-                        thisMailboxStat.spfPermerror--;
-                    }
-
-                    if (FetchedObj.dkim == (int)Header_DkimResult.DkimPass)
-                    {
-                        thisMailboxStat.dkimPass--;
-                    }
-                    else if (FetchedObj.dkim == (int)Header_DkimResult.DkimFail)
-                    {
-                        thisMailboxStat.dkimFail--;
-                    }
-                    else if (FetchedObj.dkim == (int)Header_DkimResult.DkimNone)
-                    {
-                        thisMailboxStat.dkimNone--;
-                    }
-
-                    if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcPass)
-                    {
-                        thisMailboxStat.dmarcPass--;
-                    }
-                    else if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcFail)
-                    {
-                        thisMailboxStat.dmarcFail--;
-                    }
-                    else if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcBestGuessPass)
-                    {
-                        thisMailboxStat.dmarcBestguesspass--;
-                    }
-                    else if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcNone)
-                    {
-                        thisMailboxStat.dmarcNone--;
-                    }
-
-                    if (FetchedObj.compauth == (int)Header_CompAuthResult.Pass)
-                    {
-                        thisMailboxStat.compAuthPass--;
-                    }
-                    else if (FetchedObj.compauth == (int)Header_CompAuthResult.Fail)
-                    {
-                        thisMailboxStat.compAuthFail--;
-
-                    }
-                    else if (FetchedObj.compauth == (int)Header_CompAuthResult.SoftFail)
-                    {
-                        thisMailboxStat.compAuthSoftfail--;
-
-                    }
-                    else if (FetchedObj.compauth == (int)Header_CompAuthResult.None)
-                    {
-                        thisMailboxStat.compAuthNone--;
-                    }
-
-                    if (FetchedObj.header_ipv == (int)ASF_IPV.IPV_NoV4BecauseIPv6)
-                    {
-                        thisMailboxStat.ipvNvi--;
-                    }
-                    else if (FetchedObj.header_ipv == (int)ASF_IPV.IPV_IPv4OK)
-                    {
-                        thisMailboxStat.ipvCal--;
-                    }
-
-                    switch ((uint)FetchedObj.header_cat)
-                    {
-                        case (uint)ASF_CAT.CAT_Amp:
-                            thisMailboxStat.catAmp--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Bulk:
-                            thisMailboxStat.catBulk--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Dimp:
-                            thisMailboxStat.catDimp--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Gimp:
-                            thisMailboxStat.catGimp--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_HPhsh:
-                            thisMailboxStat.catHphsh--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Hspm:
-                            thisMailboxStat.catHspm--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Malw:
-                            thisMailboxStat.catMalw--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Phsh:
-                            thisMailboxStat.catPhsh--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_OSPM:
-                            thisMailboxStat.catOsmp--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_SAP:
-                            thisMailboxStat.catSap--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Spm:
-                            thisMailboxStat.catSpm--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Spoof:
-                            thisMailboxStat.catSpoof--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Uimp:
-                            thisMailboxStat.catUimp--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Ftbp:
-                            thisMailboxStat.catFtbp--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_INTOS:
-                            thisMailboxStat.catIntos--;
-                            break;
-
-                        case (uint)ASF_CAT.CAT_Bimp:
-                            thisMailboxStat.catBimp--;
-                            break;
-                    }
-
-                    switch ((uint)FetchedObj.header_sfv)
-                    {
-                        case (uint)ASF_SFV.SFV_Block:
-                            thisMailboxStat.sfvBlk--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Nspm:
-                            thisMailboxStat.sfvNspm--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Sfe:
-                            thisMailboxStat.sfvSfe--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Ska:
-                            thisMailboxStat.sfvSka--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Skb:
-                            thisMailboxStat.sfvSkb--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Ski:
-                            thisMailboxStat.sfvSki--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Skn:
-                            thisMailboxStat.sfvSkn--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Skq:
-                            thisMailboxStat.sfvSkq--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Sks:
-                            thisMailboxStat.sfvSks--;
-                            break;
-
-                        case (uint)ASF_SFV.SFV_Spm:
-                            thisMailboxStat.sfvSpm--;
-                            break;
-                    }
-
-                    // BCL is bucketed from the raw header value: 0 to A, 1-3 to B, 4-7 to C, 8-9
-                    // to D. Null or values outside 0-9 change nothing.
-                    if (FetchedObj.header_bcl == null)
-                    {
-                    }
-                    else
-                        switch (FetchedObj.header_bcl)
+                        if (FetchedObj.spf == (int)Header_SpfResult.SpfPass)
                         {
-                            case 0:
-                                thisMailboxStat.bclA--;
+                            thisMailboxStat.spfPass--;
+                        }
+                        else if (FetchedObj.spf == (int)Header_SpfResult.SpfFail)
+                        {
+                            thisMailboxStat.spfFail--;
+                        }
+                        else if (FetchedObj.spf == (int)Header_SpfResult.SpfSoftFail)
+                        {
+                            thisMailboxStat.spfSoftfail--;
+                        }
+                        else if (FetchedObj.spf == (int)Header_SpfResult.SpfNeutral)
+                        {
+                            thisMailboxStat.spfNeutral--;
+                        }
+                        else if (FetchedObj.spf == (int)Header_SpfResult.SpfNone)
+                        {
+                            thisMailboxStat.spfNone--;
+                        }
+                        else if (FetchedObj.spf == (int)Header_SpfResult.SpfTempError)
+                        {
+                            thisMailboxStat.spfTemperror--;
+                        }
+                        else if (FetchedObj.spf == (int)Header_SpfResult.SpfPermerror)
+                        {
+                            thisMailboxStat.spfPermerror--;
+                        }
+
+                        if (FetchedObj.dkim == (int)Header_DkimResult.DkimPass)
+                        {
+                            thisMailboxStat.dkimPass--;
+                        }
+                        else if (FetchedObj.dkim == (int)Header_DkimResult.DkimFail)
+                        {
+                            thisMailboxStat.dkimFail--;
+                        }
+                        else if (FetchedObj.dkim == (int)Header_DkimResult.DkimNone)
+                        {
+                            thisMailboxStat.dkimNone--;
+                        }
+
+                        if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcPass)
+                        {
+                            thisMailboxStat.dmarcPass--;
+                        }
+                        else if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcFail)
+                        {
+                            thisMailboxStat.dmarcFail--;
+                        }
+                        else if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcBestGuessPass)
+                        {
+                            thisMailboxStat.dmarcBestguesspass--;
+                        }
+                        else if (FetchedObj.dmarc == (int)Header_DmarcResult.DmarcNone)
+                        {
+                            thisMailboxStat.dmarcNone--;
+                        }
+
+                        if (FetchedObj.compauth == (int)Header_CompAuthResult.Pass)
+                        {
+                            thisMailboxStat.compAuthPass--;
+                        }
+                        else if (FetchedObj.compauth == (int)Header_CompAuthResult.Fail)
+                        {
+                            thisMailboxStat.compAuthFail--;
+
+                        }
+                        else if (FetchedObj.compauth == (int)Header_CompAuthResult.SoftFail)
+                        {
+                            thisMailboxStat.compAuthSoftfail--;
+
+                        }
+                        else if (FetchedObj.compauth == (int)Header_CompAuthResult.None)
+                        {
+                            thisMailboxStat.compAuthNone--;
+                        }
+
+                        if (FetchedObj.header_ipv == (int)ASF_IPV.IPV_NoV4BecauseIPv6)
+                        {
+                            thisMailboxStat.ipvNvi--;
+                        }
+                        else if (FetchedObj.header_ipv == (int)ASF_IPV.IPV_IPv4OK)
+                        {
+                            thisMailboxStat.ipvCal--;
+                        }
+
+                        switch ((uint)FetchedObj.header_cat)
+                        {
+                            case (uint)ASF_CAT.CAT_Amp:
+                                thisMailboxStat.catAmp--;
                                 break;
 
-                            case 1:
-                            case 2:
-                            case 3:
-                                thisMailboxStat.bclB--;
+                            case (uint)ASF_CAT.CAT_Bulk:
+                                thisMailboxStat.catBulk--;
                                 break;
 
-                            case 4:
-                            case 5:
-                            case 6:
-                            case 7:
-                                thisMailboxStat.bclC--;
+                            case (uint)ASF_CAT.CAT_Dimp:
+                                thisMailboxStat.catDimp--;
                                 break;
 
-                            case 8:
-                            case 9:
-                                thisMailboxStat.bclD--;
+                            case (uint)ASF_CAT.CAT_Gimp:
+                                thisMailboxStat.catGimp--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_HPhsh:
+                                thisMailboxStat.catHphsh--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Hspm:
+                                thisMailboxStat.catHspm--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Malw:
+                                thisMailboxStat.catMalw--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Phsh:
+                                thisMailboxStat.catPhsh--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_OSPM:
+                                thisMailboxStat.catOsmp--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_SAP:
+                                thisMailboxStat.catSap--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Spm:
+                                thisMailboxStat.catSpm--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Spoof:
+                                thisMailboxStat.catSpoof--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Uimp:
+                                thisMailboxStat.catUimp--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Ftbp:
+                                thisMailboxStat.catFtbp--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_INTOS:
+                                thisMailboxStat.catIntos--;
+                                break;
+
+                            case (uint)ASF_CAT.CAT_Bimp:
+                                thisMailboxStat.catBimp--;
                                 break;
                         }
 
-                    // SCL buckets: -1 to A, 0-1 to B, 5-6 to C, 9 to D, and 2-4, 7, 8 to Other.
-                    // Null or any other value changes nothing.
-                    if (FetchedObj.header_scl == null)
-                    {
-                    }
-                    else
-                        switch (FetchedObj.header_scl)
+                        switch ((uint)FetchedObj.header_sfv)
                         {
-                            case -1:
-                                thisMailboxStat.sclA--;
+                            case (uint)ASF_SFV.SFV_Block:
+                                thisMailboxStat.sfvBlk--;
                                 break;
 
-                            case 0:
-                            case 1:
-                                thisMailboxStat.sclB--;
+                            case (uint)ASF_SFV.SFV_Nspm:
+                                thisMailboxStat.sfvNspm--;
                                 break;
 
-                            case 5:
-                            case 6:
-                                thisMailboxStat.sclC--;
+                            case (uint)ASF_SFV.SFV_Sfe:
+                                thisMailboxStat.sfvSfe--;
                                 break;
 
-                            case 9:
-                                thisMailboxStat.sclD--;
+                            case (uint)ASF_SFV.SFV_Ska:
+                                thisMailboxStat.sfvSka--;
                                 break;
 
-                            case 2:
-                            case 3:
-                            case 4:
-                            case 7:
-                            case 8:
-                                thisMailboxStat.sclOther--;
+                            case (uint)ASF_SFV.SFV_Skb:
+                                thisMailboxStat.sfvSkb--;
+                                break;
+
+                            case (uint)ASF_SFV.SFV_Ski:
+                                thisMailboxStat.sfvSki--;
+                                break;
+
+                            case (uint)ASF_SFV.SFV_Skn:
+                                thisMailboxStat.sfvSkn--;
+                                break;
+
+                            case (uint)ASF_SFV.SFV_Skq:
+                                thisMailboxStat.sfvSkq--;
+                                break;
+
+                            case (uint)ASF_SFV.SFV_Sks:
+                                thisMailboxStat.sfvSks--;
+                                break;
+
+                            case (uint)ASF_SFV.SFV_Spm:
+                                thisMailboxStat.sfvSpm--;
                                 break;
                         }
 
-                    // As in UpdateStats, none is skipped and every value besides none and Inbound
-                    // counts as other.
-                    if (FetchedObj.header_dir == (int)Direction.none)
-                    {
-                    }
-                    else if (FetchedObj.header_dir == (int)Direction.Inbound)
-                    {
-                        thisMailboxStat.directionalityInb--;
-                    }
-                    else
-                    {
-                        thisMailboxStat.directionalityOther--;
+                        // BCL is bucketed from the raw header value: 0 to A, 1-3 to B, 4-7 to C, 8-9
+                        // to D. Null or values outside 0-9 change nothing.
+                        if (FetchedObj.header_bcl == null)
+                        {
+                        }
+                        else
+                            switch (FetchedObj.header_bcl)
+                            {
+                                case 0:
+                                    thisMailboxStat.bclA--;
+                                    break;
+
+                                case 1:
+                                case 2:
+                                case 3:
+                                    thisMailboxStat.bclB--;
+                                    break;
+
+                                case 4:
+                                case 5:
+                                case 6:
+                                case 7:
+                                    thisMailboxStat.bclC--;
+                                    break;
+
+                                case 8:
+                                case 9:
+                                    thisMailboxStat.bclD--;
+                                    break;
+                            }
+
+                        // SCL buckets: -1 to A, 0-1 to B, 5-6 to C, 9 to D, and 2-4, 7, 8 to Other.
+                        // Null or any other value changes nothing.
+                        if (FetchedObj.header_scl == null)
+                        {
+                        }
+                        else
+                            switch (FetchedObj.header_scl)
+                            {
+                                case -1:
+                                    thisMailboxStat.sclA--;
+                                    break;
+
+                                case 0:
+                                case 1:
+                                    thisMailboxStat.sclB--;
+                                    break;
+
+                                case 5:
+                                case 6:
+                                    thisMailboxStat.sclC--;
+                                    break;
+
+                                case 9:
+                                    thisMailboxStat.sclD--;
+                                    break;
+
+                                case 2:
+                                case 3:
+                                case 4:
+                                case 7:
+                                case 8:
+                                    thisMailboxStat.sclOther--;
+                                    break;
+                            }
+
+                        // As in UpdateStats, none is skipped and every value besides none and Inbound
+                        // counts as other.
+                        if (FetchedObj.header_dir == (int)Direction.none)
+                        {
+                        }
+                        else if (FetchedObj.header_dir == (int)Direction.Inbound)
+                        {
+                            thisMailboxStat.directionalityInb--;
+                        }
+                        else
+                        {
+                            thisMailboxStat.directionalityOther--;
+                        }
                     }
 
                 exchangeDataCache.Put(thisMailboxStat, false);
