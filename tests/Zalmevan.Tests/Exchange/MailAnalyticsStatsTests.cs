@@ -45,6 +45,21 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal(0, cache.Get<MailboxStats>(stats.cacheId).spfPass);
         }
 
+        // A message sent to an internal and an external recipient counts in both sent counters; taking it out takes it
+        // out of both.
+        [Fact]
+        public void MessageSentInsideAndOutsideLeavesBothSentCounters()
+        {
+            var stats = Stats(new MailboxStats { totalItemComputed = 1, sentItems = 1, sentInternally = 1, sentExternally = 1 });
+            var cache = new ExchangeDataCache();
+
+            new ComputeFolderStat().RemovedMessageStatForDeletedFolder(new MailboxMessages { isRead = true, deliveryStatus = (int)DeliveryStatus.Sent, EmailType = (int)(EmailType.SentInternally | EmailType.SentExternally) }, stats.cacheId, cache);
+
+            var after = cache.Get<MailboxStats>(stats.cacheId);
+            Assert.Equal(0, after.sentInternally);
+            Assert.Equal(0, after.sentExternally);
+        }
+
         /// <summary>A mailbox's totals, stored in the table cache under a mailbox of their own.</summary>
         private static MailboxStats Stats(MailboxStats stats)
         {

@@ -1028,27 +1028,27 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                     {
                         thisMailboxStat.sentInternally--;
                     }
-                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.SentExternally))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.SentExternally))
                     {
                         thisMailboxStat.sentExternally--;
                     }
-                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ReceivedInternally))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ReceivedInternally))
                     {
                         thisMailboxStat.receivedInternally--;
                     }
-                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ReceivedExternally))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.ReceivedExternally))
                     {
                         thisMailboxStat.receivedExternally--;
                     }
-                    else if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Draft)
+                    if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Draft)
                     {
                         thisMailboxStat.drafted--;
                     }
-                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.Self))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.Self))
                     {
                         thisMailboxStat.selfSentReceived--;
                     }
-                    else if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.Rss))
+                    if (((EmailType)FetchedObj.EmailType).HasFlag(EmailType.Rss))
                     {
                         thisMailboxStat.RSS_count--;
                     }
