@@ -60,6 +60,31 @@ namespace Zalmevan.Tests.Exchange
             Assert.Equal(0, after.sentExternally);
         }
 
+        // A received message with two file attachments (as the sync records them) leaves the attachment counters too.
+        [Fact]
+        public void MessageWithAttachmentsOfADeletedFolderLeavesTheAttachmentCounters()
+        {
+            var stats = Stats(new MailboxStats
+            {
+                totalItemComputed = 1, receivedItems = 1, itemWithAttachment = 1,
+                totalAttachmentsCount = 2, totalAttachmentsSize = 500, receivedAttachmentsCount = 2, receivedAttachmentsSize = 500
+            });
+            var cache = new ExchangeDataCache();
+
+            new ComputeFolderStat().RemovedMessageStatForDeletedFolder(new MailboxMessages
+            {
+                isRead = true, deliveryStatus = (int)DeliveryStatus.Received, allAttachmentsCount = 2, allAttachmentSize = 500,
+                messageAttachmentContext = (int)MessageAttachmentContext.File_As_Link_or_Copy
+            }, stats.cacheId, cache);
+
+            var after = cache.Get<MailboxStats>(stats.cacheId);
+            Assert.Equal(0, after.itemWithAttachment);
+            Assert.Equal(0, after.totalAttachmentsCount);
+            Assert.Equal(0, after.totalAttachmentsSize);
+            Assert.Equal(0, after.receivedAttachmentsCount);
+            Assert.Equal(0, after.receivedAttachmentsSize);
+        }
+
         /// <summary>A mailbox's totals, stored in the table cache under a mailbox of their own.</summary>
         private static MailboxStats Stats(MailboxStats stats)
         {

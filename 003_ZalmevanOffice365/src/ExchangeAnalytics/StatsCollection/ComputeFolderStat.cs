@@ -1074,14 +1074,23 @@ namespace Zalmevan.Office365.ExchangeAnalytics.StatsCollection
                         thisMailboxStat.autoResponded--;
                     }
 
-                    // The attachment test here uses messageAttachmentContext, not
-                    // allAttachmentsCount as UpdateStats does. Attachment counts and sizes are not
-                    // subtracted at all; only itemWithAttachment drops.
-                    if (((MessageAttachmentContext)FetchedObj.messageAttachmentContext).HasFlag(MessageAttachmentContext.Inline) ||
-                        ((MessageAttachmentContext)FetchedObj.messageAttachmentContext).HasFlag(MessageAttachmentContext.Independent))
-                        // attachement exists
+                    // As in UpdateStats, allAttachmentsCount tells a message with attachments, and
+                    // its attachment counts and sizes leave the totals with it.
+                    if (FetchedObj.allAttachmentsCount > 0) // attachement exists
                     {
                         thisMailboxStat.itemWithAttachment--;
+                        thisMailboxStat.totalAttachmentsCount -= FetchedObj.allAttachmentsCount;
+                        thisMailboxStat.totalAttachmentsSize -= FetchedObj.allAttachmentSize;
+                        if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Sent)
+                        {
+                            thisMailboxStat.sentAttachmentsCount -= FetchedObj.allAttachmentsCount;
+                            thisMailboxStat.sentAttachmentsSize -= FetchedObj.allAttachmentSize;
+                        }
+                        else if (FetchedObj.deliveryStatus == (int)DeliveryStatus.Received)
+                        {
+                            thisMailboxStat.receivedAttachmentsCount -= FetchedObj.allAttachmentsCount;
+                            thisMailboxStat.receivedAttachmentsSize -= FetchedObj.allAttachmentSize;
+                        }
                     }
 
                     if (!FetchedObj.isRead)
