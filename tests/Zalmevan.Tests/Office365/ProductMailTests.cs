@@ -84,6 +84,22 @@ namespace Zalmevan.Tests.Office365
             Assert.False(mail.Execute());
             Assert.Equal(SendMessageStatusEnum.Fail, mail.EmailMessageResponse.Status);
         }
+
+        // A tenant mailbox's mail with a file over 4 MB is made a draft, the file uploaded to it and the draft sent. When
+        // the upload fails (here a file named without an extension, to whose bytes HttpClientUtil gives no content type),
+        // the mail does not go out without the file, and the send reports what happened.
+        [Fact]
+        public void MailWhoseLargeFileFailsToUploadDoesNotGoWithoutIt()
+        {
+            var subject = "Report " + Guid.NewGuid().ToString("N");
+            var mail = new MailManagement(DirectoryManagementFunctionTests.Tenant(online), Sender);
+
+            mail.SendMail(new List<string> { Recipient }, null, null, subject, "<p>Report body</p>", new Dictionary<string, byte[]> { ["report"] = new byte[4 * 1024 * 1024 + 1] });
+            var sent = mail.Execute();
+
+            Assert.DoesNotContain(online.Inbox(online.AppToken(Tenant), Recipient), m => (string)m["subject"] == subject && !(bool)m["hasAttachments"]);
+            Assert.Equal(sent ? SendMessageStatusEnum.Sent : SendMessageStatusEnum.Fail, mail.EmailMessageResponse.Status);
+        }
     }
 
     /// <summary>

@@ -295,8 +295,17 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                     triggerEndpoint = specificMessageEndpoint + "/send";
                     uploadSessionEndpoint = specificMessageEndpoint + "/attachments/createUploadSession";
 
-                    // upload session check and handling
-                    CheckAndExecuteUploadSessionForLargeFile(fileAttachments);
+                    // upload session check and handling. A failed upload stops the send, so the
+                    // mail never goes out without one of its files.
+                    if (!CheckAndExecuteUploadSessionForLargeFile(fileAttachments))
+                    {
+                        Log.Error($"Error occurred while uploading the mail attachments.");
+                        EmailMessageResponse.Status = SendMessageStatusEnum.Fail;
+                        EmailMessageResponse.StatusMessage = "Error: Failed to upload the email attachments.";
+                        EmailMessageResponse.FailedRecipientsWithStatusMessage = recipientsList.ToDictionary(recipient => recipient, _ => EmailMessageResponse.StatusMessage);
+                        action = string.Empty;
+                        return;
+                    }
 
                     // The draft already holds the message, so the send POST carries no body. This
                     // must be cleared before TriggerMail runs, because Execute posts
@@ -339,7 +348,7 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
             currentMailAttachment.AttachmentItem = new ManagementObjects.AttachmentItem(AttachmentType.File.ToString().ToLower(), attachment.Key, attachment.Value.Length);
         }
 
-        private void CheckAndExecuteUploadSessionForLargeFile(Dictionary<string, byte[]> attachments)
+        private bool CheckAndExecuteUploadSessionForLargeFile(Dictionary<string, byte[]> attachments)
         {
             try
             {
@@ -354,8 +363,8 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                         {
                             CreateAttachmentUploadSession(attachment);
                             // Execute stores the upload URL in attachmentUploadUrl. It returns
-                            // true even when no session was created, as long as mail is
-                            // configured.
+                            // false when the session could not be created, and then this file
+                            // cannot be uploaded.
                             if (Execute())
                             {
 
@@ -421,16 +430,21 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                                         mailAttachmentUploadSession = response.DeserializeFromJson<MailAttachmentUploadSession>();
                                 }
                             }
+                            else
+                            {
+                                return false;
+                            }
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                // Upload failures are logged and swallowed, so the send still goes ahead. One
-                // failing attachment also stops the rest of the attachments from being uploaded.
+                // An upload failure is logged and reported as false, so the caller does not send.
                 Log.Exception(e);
+                return false;
             }
+            return true;
         }
 
 
