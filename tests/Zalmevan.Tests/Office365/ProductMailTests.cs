@@ -100,6 +100,33 @@ namespace Zalmevan.Tests.Office365
             Assert.DoesNotContain(online.Inbox(online.AppToken(Tenant), Recipient), m => (string)m["subject"] == subject && !(bool)m["hasAttachments"]);
             Assert.Equal(sent ? SendMessageStatusEnum.Sent : SendMessageStatusEnum.Fail, mail.EmailMessageResponse.Status);
         }
+
+        // The product account's mail through its "MailSend" sign-in goes out in one sendMail call, with no draft to
+        // upload to: a file over 4 MB goes in that call and arrives with the mail.
+        [Fact]
+        public void LargeFileArrivesWithTheProductAccountsMail()
+        {
+            var subject = "Report " + Guid.NewGuid().ToString("N");
+            var saved = MailAppSettings.Get();
+            var app = ProductAccount();
+            try
+            {
+                using (DelegationContext.App)
+                {
+                    var mail = new MailManagement(MailAppSettings.ProductAccountProfileId);
+                    mail.SendMail(new List<string> { Recipient }, null, null, subject, "<p>Report body</p>", new Dictionary<string, byte[]> { ["report.pdf"] = new byte[4 * 1024 * 1024 + 1] });
+                    Assert.True(mail.Execute());
+                }
+            }
+            finally
+            {
+                MailAppSettings.Set(saved);
+                AzureAppAuthInfoCache.RemoveOldAuthInfo(app);
+            }
+
+            var arrived = Assert.Single(online.Inbox(online.AppToken(Tenant), Recipient).Where(m => (string)m["subject"] == subject));
+            Assert.True((bool)arrived["hasAttachments"]);
+        }
     }
 
     /// <summary>

@@ -526,9 +526,11 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
             {
                 foreach (var file in attachments)
                 {
-                    // Larger files are skipped here and uploaded through an upload session. Inline
-                    // attachments are never size-checked and always go in the body.
-                    if (file.Value.Length <= attachmentMaxSize) // If file size not exceeds 4MB, won't use the upload session
+                    // In draft mode larger files are skipped here and uploaded through an upload
+                    // session. The single-call send has no draft to upload to, so every file goes
+                    // in its body. Inline attachments are never size-checked and always go in the
+                    // body.
+                    if (!createDraft || file.Value.Length <= attachmentMaxSize) // If file size not exceeds 4MB, won't use the upload session
                     {
                         AttachmentItem attachment = new(file.Key, file.Value, false, "#microsoft.graph.fileAttachment");
                         attachmentList.Add(attachment);
