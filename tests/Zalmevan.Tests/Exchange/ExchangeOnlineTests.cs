@@ -314,6 +314,17 @@ namespace Zalmevan.Tests.Exchange
             }
         }
 
+        // ManageAutomaticReply made on the tenant and a mailbox's address (not on a MailBoxManagement) reads the mailbox's
+        // automatic reply with the mailbox's address and GUID.
+        [Fact]
+        public void AutomaticReplyMadeOnAnAddressReadsItsMailbox()
+        {
+            var reply = new Zalmevan.Office365.Mgmt.Functions.Exchange.ManageAutomaticReply(tenant, "bob.baker@example.org").Get();
+
+            Assert.NotNull(reply);
+            Assert.Equal("bob.baker@example.org", reply.PrimarySmtpAddress);
+        }
+
         /// <summary>The rows of a report that a signed-in super admin reads, with one rule.</summary>
         private static int Count<T>(int reportId, string property, object value)
         {

@@ -192,14 +192,15 @@ namespace Zalmevan.Office365.Mgmt.Functions.Exchange
                 // Only the first result object is parsed. An empty result throws, and the catch
                 // returns null.
                 var mailboxAutoReplyConfiguration = PowerShellDataParser.ProcessObject<MailboxAutoReplyConfiguration>(PropertyDescriptorCollectionCache.Get(typeof(Zalmevan.Office365.Exchange.PersistentObjects.MailboxAutoReplyConfiguration)), result[0], false);
-                // The SMTP address and GUID are filled from the mailbox itself. This needs the
-                // constructor that takes MailBoxManagement; with any other constructor
-                // mailboxManagement is null, and the catch returns null.
-                var mailbox = mailboxManagement.Get();
+                // The SMTP address and GUID are filled from the mailbox itself: the MailBoxManagement
+                // given to the constructor, or with any other constructor one made here on this
+                // tenant and mailbox.
+                var mailboxSource = mailboxManagement ?? new MailBoxManagement(tenantId, mailBoxUPN, RecipientTypeDetail);
+                var mailbox = mailboxSource.Get();
                 mailboxAutoReplyConfiguration.PrimarySmtpAddress = mailbox.PrimarySmtpAddress;
                 mailboxAutoReplyConfiguration.MailboxGuid = mailbox.Guid;
                 // This disposes the mailbox's client, not exchClient, which Execute still needs.
-                mailboxManagement.exchClient.Dispose();
+                mailboxSource.exchClient.Dispose();
                 return mailboxAutoReplyConfiguration;
             }
             catch (Exception e)
