@@ -87,7 +87,7 @@ namespace Zalmevan.Tests.Office365
 
         // A tenant mailbox's mail with a file over 4 MB is made a draft, the file uploaded to it and the draft sent. When
         // the upload fails (here a file named without an extension, to whose bytes HttpClientUtil gives no content type),
-        // the mail does not go out without the file, and the send reports what happened.
+        // the mail does not go out without the file, and the send reports what happened, naming no recipient as reached.
         [Fact]
         public void MailWhoseLargeFileFailsToUploadDoesNotGoWithoutIt()
         {
@@ -99,6 +99,7 @@ namespace Zalmevan.Tests.Office365
 
             Assert.DoesNotContain(online.Inbox(online.AppToken(Tenant), Recipient), m => (string)m["subject"] == subject && !(bool)m["hasAttachments"]);
             Assert.Equal(sent ? SendMessageStatusEnum.Sent : SendMessageStatusEnum.Fail, mail.EmailMessageResponse.Status);
+            Assert.Equal(sent ? new List<string> { Recipient } : new List<string>(), mail.EmailMessageResponse.SuccessfullRecipients);
         }
 
         // The product account's mail through its "MailSend" sign-in goes out in one sendMail call, with no draft to

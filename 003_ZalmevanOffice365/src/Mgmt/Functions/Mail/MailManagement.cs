@@ -656,10 +656,9 @@ namespace Zalmevan.Office365.Mgmt.Functions.Mail
                 {
                     EmailMessageResponse.Status = SendMessageStatusEnum.Sent;
                     EmailMessageResponse.StatusMessage = $"Email successfully sent to {recipientsCount} recipient{(recipientsCount == 1 ? "" : "s")}.";
+                    // Only a send reaches the recipients, so a draft alone names none of them.
+                    EmailMessageResponse.SuccessfullRecipients = recipientsList;
                 }
-                // This is also set after a successful draft creation, before anything has actually
-                // been sent.
-                EmailMessageResponse.SuccessfullRecipients = recipientsList;
             }
             else
             {
